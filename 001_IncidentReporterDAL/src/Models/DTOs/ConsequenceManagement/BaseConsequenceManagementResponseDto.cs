@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models.DTOs.ConsequenceManagement
+{
+    /// <summary>
+    /// Read shape of one consequence management record.
+    /// </summary>
+    public class BaseConsequenceManagementResponseDto
+    {
+        public int Id { get; set; }
+        public string Uid { get; set; }
+        public int OrganisationId { get; set; }
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
+        public int CategoryId { get; set; }
+        public string CategoryName { get; set; }
+        public int InitiatedBy { get; set; }
+        public string InitiatedByName { get; set; }
+        public int ConsequenceManagementStatusId { get; set; }
+        public string ConsequenceManagementStatusName { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+        /// <summary>
+        /// Record-level state, separate from ConsequenceManagementStatusId.
+        /// </summary>
+        public RecordStatus Status { get; set; }
+        /// <summary>
+        /// Null unless the producer assigns it.
+        /// </summary>
+        public List<AssociatedModuleRecordDto> AssociatedModules { get; set; }
+        /// <summary>
+        /// Starts empty, never null, on a new instance.
+        /// </summary>
+        public Dictionary<int, string> UserIdNameMap { get; set; } = new Dictionary<int, string>();
+    }
+}

@@ -1,0 +1,22 @@
+using Newtonsoft.Json.Linq;
+using System.ComponentModel.DataAnnotations;
+
+namespace IncidentReporter.DAL.Models.DTOs.ConsequenceManagement
+{
+    /// <summary>
+    /// Create body. Checks carries the dynamic form answers as JSON.
+    /// </summary>
+    public class CreateConsequenceManagementRequestDto
+    {
+        [Required(ErrorMessage = "Field is required")]
+        public int SiteId { get; set; }
+        [Required(ErrorMessage = "Field is required")]
+        public int CategoryId { get; set; }
+        public JToken Checks { get; set; }
+        /// <summary>
+        /// Required rejects a null or empty StartTrigger.
+        /// </summary>
+        [Required(ErrorMessage = "Field is required")]
+        public string StartTrigger { get; set; }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models.DTOs.InspectionV2
+{
+    /// <summary>
+    /// DTO for InspectionV2 filter parameters.
+    /// </summary>
+    public class InspectionV2FilterParamDto
+    {
+        /// <summary>
+        /// Gets or sets the initiated by filter.
+        /// </summary>
+        public List<int> InitiatedBy { get; set; }
+
+        /// <summary>
+        /// Gets or sets the category identifier filter.
+        /// </summary>
+        public List<int> CategoryIds { get; set; }
+
+        /// <summary>
+        /// Gets or sets the hierarchy node identifier filter.
+        /// </summary>
+        public List<int> HierarchyNodeIds { get; set; }
+
+        /// <summary>
+        /// Gets or sets the inspection status identifier filter.
+        /// </summary>
+        public List<int> InspectionStatusId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the site identifier filter.
+        /// </summary>
+        public List<int> SiteIds { get; set; }
+
+        /// <summary>
+        /// Gets or sets the to date filter.
+        /// </summary>
+        public DateTime? ToDate { get; set; }
+
+        /// <summary>
+        /// Gets or sets the from date filter.
+        /// </summary>
+        public DateTime? FromDate { get; set; }
+
+        /// <summary>
+        /// Gets or sets the due-from date filter.
+        /// </summary>
+        public DateTime? DueFromDate { get; set; }
+
+        /// <summary>
+        /// Gets or sets the due-to date filter.
+        /// </summary>
+        public DateTime? DueToDate { get; set; }
+
+        /// <summary>
+        /// Gets or sets the page number for pagination.
+        /// </summary>
+        public int? PageNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the page limit for pagination.
+        /// </summary>
+        public int? PageLimit { get; set; }
+
+        /// <summary>
+        /// Gets or sets the search term for keyword search.
+        /// </summary>
+        public string SearchTerm { get; set; }
+
+        /// <summary>
+        /// Gets or sets the sorting column for pagination.
+        /// </summary>
+        public List<string> SortingColumn { get; set; }
+
+        /// <summary>
+        /// Gets or sets the sorting order for pagination.
+        /// </summary>
+        public List<string> SortingOrder { get; set; }
+
+        /// <summary>
+        /// Gets or sets the association filters (ISO, Policies & Documents).
+        /// </summary>
+        public List<ModuleAssociationFilterDto> AssociationFilters { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to show only records pending with current user.
+        /// </summary>
+        public bool ShowPendingWithMe { get; set; }
+
+        /// <summary>
+        /// Gets or sets the pre-resolved inspection IDs for pending-with-me filter.
+        /// Resolved at service layer from user's role/team/hierarchy context.
+        /// </summary>
+        public List<int> PendingWithMeInspectionIds { get; set; }
+
+        /// <summary>
+        /// Columns to return in the response.
+        /// </summary>
+        public List<string> Columns { get; set; }
+    }
+}

@@ -1,0 +1,56 @@
+using BRIRIBEX.Api.Utilities;
+using BRIRIBEX.API.ApplicationCore.Entities;
+using BRIRIBEX.API.ApplicationCore.Entities.Common;
+using BRIRIBEX.API.ApplicationCore.Helper;
+using IncidentReporter.API.ApplicationCore.Entities;
+using IncidentReporter.API.ApplicationCore.Models;
+using System;
+using System.Collections.Generic;
+using System.Web;
+using BRIRIBEX.API.ApplicationCore.DTO;
+
+namespace IncidentReporter.DAL.Models
+{
+    /// <summary>
+    /// Date range for the OSHA spreadsheet export, where both ends are required because they are
+    /// not nullable.
+    /// </summary>
+    public class OSHAExcelFilter
+    {        
+        public string OrganisationId { get; set; }
+        public DateTime FromDate { get; set; }
+        public DateTime ToDate { get; set; }
+    }
+
+    /// <summary>
+    /// Site, division and company ids for a user and for their organisation, where the user's site
+    /// ids are signed and the rest are unsigned.
+    /// </summary>
+    public class OrganisationDetailsDBO
+    {
+        public List<int> UserSiteIds { get; set; }
+        public List<uint> UserDivisionIds { get; set; }
+        public uint CompanyId { get; set; }
+        public List<uint> OrgSiteIds { get; set; }
+        public List<uint> OrgDivisionIds { get; set; }
+    }
+
+    public class DashboardTicketCountFilters : DashboardCountFilters
+    {
+        public List<int> CategoryId { get; set; }
+    }
+
+    /// <summary>
+    /// Extends the ticket count filters so they can cover several sites and single categories.
+    /// </summary>
+    public class MultiDashboardCountFilters : DashboardTicketCountFilters
+    {
+        public List<int> SiteIds { get; set; }
+        public List<int> IndividualIncidentCategoryIds { get; set; }
+        public int? CurrentUserId { get; set; }
+        /// <summary>
+        /// Not nullable, so it is 0 when it is left unset.
+        /// </summary>
+        public int ExcludeStatusId { get; set; }         
+    }
+}

@@ -1,0 +1,9 @@
+namespace IncidentReporter.DAL.Models
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class WhatsAppDBO
+    {
+    }
+}

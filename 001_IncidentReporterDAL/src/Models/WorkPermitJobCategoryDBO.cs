@@ -1,0 +1,11 @@
+namespace IncidentReporter.DAL.Models
+{
+    /// <summary>
+    /// This is a slim pairing of a permit with a category name.
+    /// </summary>
+    public class WorkPermitJobCategoryDBO
+    {
+        public int WorkPermitId { get; set; }
+        public string CategoryName { get; set; }
+    }
+}

@@ -1,0 +1,1077 @@
+using Dapper;
+using IncidentReporter.DAL.Helpers;
+using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
+using IncidentReporter.DAL.Models.DTOs.R7;
+using Microsoft.SqlServer.Server;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace IncidentReporter.DAL.Repositories
+{
+    /// <summary>
+    /// Repository for r7 records and their r7_checks rows. Every query is scoped to active rows
+    /// (RecordStatus.Active), so soft-deleted records and checks never come back from reads here.
+    /// </summary>
+    public class R7Repo : BaseRepo
+    {
+        public R7Repo(string connectionString) : base(connectionString) { }
+
+        public R7Repo(MySqlConnection conn) : base(conn) { }
+
+        /// <summary>
+        /// Returns true only when the category exists, is active, and belongs to both the given
+        /// organisation and the given module.
+        /// </summary>
+        public async Task<bool> IsValidR7CategoryIdAsync(int orgId, int categoryId, int moduleId)
+        {
+            // Ids of zero or below are rejected without touching the database.
+            if (categoryId <= 0)
+            {
+                return false;
+            }
+
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT COUNT(1)
+                    FROM category_configurations
+                    WHERE organisation_id = @OrgId
+                      AND status = @Status
+                      AND module_id = @ModuleId
+                      AND id = @CategoryId;";
+
+                int count = await _conn.ExecuteScalarAsync<int>(sql, new
+                {
+                    OrgId = orgId,
+                    CategoryId = categoryId,
+                    Status = RecordStatus.Active,
+                    ModuleId = moduleId
+                }).ConfigureAwait(false);
+
+                return count > 0;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Returns null when no active category matches the organisation, module and id.
+        /// </summary>
+        public async Task<string> GetR7CategoryShortCodeByIdAsync(int orgId, int categoryId, int moduleId)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT short_code
+                    FROM category_configurations
+                    WHERE id = @CategoryId
+                      AND organisation_id = @OrganisationId
+                      AND status = @Status
+                      AND module_id = @ModuleId
+                    LIMIT 1;";
+
+                return await _conn.QueryFirstOrDefaultAsync<string>(sql, new
+                {
+                    CategoryId = categoryId,
+                    OrganisationId = orgId,
+                    Status = RecordStatus.Active,
+                    ModuleId = moduleId
+                }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Returns uids of every r7 row in the organisation, whatever its status, so inactive
+        /// records are included.
+        /// </summary>
+        public async Task<List<string>> GetExistingR7UidsAsync(int orgId)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT uid
+                    FROM r7
+                    WHERE organisation_id = @OrgId;";
+
+                var result = await _conn.QueryAsync<string>(sql, new { OrgId = orgId })
+                                        .ConfigureAwait(false);
+
+                return result.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+        /// <summary>
+        /// When a transaction is passed, the caller owns the connection and its lifetime, so it is
+        /// neither opened nor closed here. The other tx-aware methods below follow the same rule.
+        /// </summary>
+        public async Task<int> InsertR7Async(R7Dbo r7, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+                // LAST_INSERT_ID runs in the same batch on the same connection, so it returns the
+                // id generated by this INSERT. That id is the method's return value.
+                const string sql = @"
+                    INSERT INTO r7
+                        (uid, organisation_id, site_id, category_id,
+                         r7_state,
+                         r7_state_type_id, created_on, modified_on,
+                         created_by, modified_by, status)
+                    VALUES
+                        (@Uid, @OrganisationId, @SiteId, @CategoryId,
+                         @R7State,
+                         @R7StateTypeId, @CreatedOn, @ModifiedOn,
+                         @CreatedBy, @ModifiedBy, @Status);
+                    SELECT LAST_INSERT_ID();";
+
+                return await _conn.ExecuteScalarAsync<int>(sql, r7, tx)
+                                           .ConfigureAwait(false);
+            }
+            finally
+            {
+                // Only a connection this method opened itself is closed, and only when no
+                // transaction was supplied.
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Returns the number of rows affected. It is 0 when the record is inactive, belongs to
+        /// another organisation, or does not exist.
+        /// </summary>
+        public async Task<int> UpdateR7Async(R7Dbo r7, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+                // Uid, organisation, creation fields and status are not in the SET list, so an
+                // update can never move a record between organisations or revive a soft-deleted
+                // one.
+                const string sql = @"
+                    UPDATE r7
+                    SET
+                        site_id = @SiteId,
+                        category_id = @CategoryId,
+                        r7_state = @R7State,
+                        r7_state_type_id = @R7StateTypeId,
+                        modified_on = @ModifiedOn,
+                        modified_by = @ModifiedBy
+                    WHERE organisation_id = @OrganisationId
+                      AND id = @Id
+                      AND status = @Status;";
+
+                return await _conn.ExecuteAsync(sql, r7, tx)
+                                           .ConfigureAwait(false);
+            }
+            finally
+            {
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+
+
+        public async Task<int> InsertR7ChecksAsync(R7ChecksDbo r7Checks, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+                const string sql = @"
+                INSERT INTO r7_checks
+                 (r7_id, organisation_id, checks, action_checks, list_page_checks,
+                 created_on, modified_on, created_by, modified_by, status, transition_history)
+                VALUES
+                 (@R7Id, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks,
+                 @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status, @TransitionHistory);";
+
+                return await _conn.ExecuteAsync(sql, r7Checks, tx)
+                                  .ConfigureAwait(false);
+            }
+            finally
+            {
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+
+
+        /// <summary>
+        /// Marks every active checks row of the record as inactive and returns how many rows
+        /// changed. It returns 0 when none were active.
+        /// </summary>
+        public async Task<int> SoftDeleteR7ChecksByR7IdAsync(int r7Id, int currentUserId, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+
+                const string sql = @"
+                    UPDATE r7_checks
+                    SET
+                        status = @InactiveStatus,
+                        modified_on = @UtcNow,
+                        modified_by = @CurrentUserId
+                    WHERE r7_id = @R7Id
+                      AND status = @ActiveStatus;";
+
+                return await _conn.ExecuteAsync(sql,
+                    new
+                    {
+                        R7Id = r7Id,
+                        InactiveStatus = RecordStatus.Inactive,
+                        ActiveStatus = RecordStatus.Active,
+                        UtcNow = DateTime.UtcNow,
+                        CurrentUserId = currentUserId
+                    },
+                    tx
+                ).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Only the active checks row of the record in the given organisation is changed. The
+        /// returned count is 0 if there is none.
+        /// </summary>
+        public async Task<int> UpdateR7ChecksAsync(R7ChecksDbo checksDbo, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+                const string sql = @"
+                    UPDATE r7_checks
+                    SET
+                        checks = @Checks,
+                        action_checks = @ActionChecks,
+                        list_page_checks = @ListPageChecks,
+                        modified_on = @ModifiedOn,
+                        modified_by = @ModifiedBy
+                    WHERE r7_id = @R7Id
+                      AND organisation_id = @OrganisationId
+                      AND status = @Status;";
+
+                return await _conn.ExecuteAsync(sql,
+                    new
+                    {
+                        checksDbo.Checks,
+                        checksDbo.ActionChecks,
+                        checksDbo.ListPageChecks,
+                        checksDbo.ModifiedOn,
+                        checksDbo.ModifiedBy,
+                        checksDbo.R7Id,
+                        checksDbo.OrganisationId,
+                        Status = RecordStatus.Active,
+                        checksDbo.TransitionHistory
+                    },
+                    tx
+                ).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+        /// <summary>
+        /// Returns null when the record is missing, inactive, or in another organisation.
+        /// </summary>
+        public async Task<R7Dbo> GetR7ByIdRecordAsync(int orgId, int r7Id)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT
+                        id AS Id,
+                        uid AS Uid,
+                        organisation_id AS OrganisationId,
+                        site_id AS SiteId,
+                        category_id AS CategoryId,
+                        r7_state AS R7State,
+                        r7_state_type_id AS R7StateTypeId,
+                        created_on AS CreatedOn,
+                        modified_on AS ModifiedOn,
+                        created_by AS CreatedBy,
+                        modified_by AS ModifiedBy,
+                        status AS Status
+                    FROM r7
+                    WHERE organisation_id = @OrgId
+                      AND id = @R7Id
+                      AND status = @Status
+                    LIMIT 1;";
+
+                return await _conn.QueryFirstOrDefaultAsync<R7Dbo>(
+                    sql,
+                    new
+                    {
+                        OrgId = orgId,
+                        R7Id = r7Id,
+                        Status = RecordStatus.Active
+                    }
+                ).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+
+        /// <summary>
+        /// Returns null when the record is not active in the organisation. Otherwise the checks and
+        /// action checks are loaded from the newest active r7_checks row.
+        /// </summary>
+        public async Task<R7ResponseDto?> GetR7DetailsByIdAsync(int orgId, int r7Id)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                // The LEFT JOINs keep the record even when its site, category or creator row is
+                // missing. The name fields are then null.
+                const string mainSql = @"
+                   SELECT
+                       r7.id AS Id,
+                       r7.uid AS Uid,
+                       r7.organisation_id AS OrganisationId,
+                       r7.site_id AS SiteId,
+                       il.location_name AS SiteName,
+                       r7.category_id AS CategoryId,
+                       cc.name AS CategoryName,
+                       r7.created_by AS InitiatedBy,
+                       u.display_name AS InitiatedByName,
+                       r7.r7_state 
+                           AS R7StatusName,
+                       r7.r7_state_type_id 
+                           AS R7StatusId,
+                       r7.created_on AS CreatedOn,
+                       r7.modified_on AS ModifiedOn,
+                       r7.created_by AS CreatedBy,
+                       r7.modified_by AS ModifiedBy,
+                       r7.status AS Status
+                   FROM r7 r7
+                   LEFT JOIN incident_locations il ON il.id = r7.site_id
+                   LEFT JOIN category_configurations cc ON cc.id = r7.category_id
+                   LEFT JOIN users u ON u.id = r7.created_by
+                   WHERE r7.organisation_id = @OrgId
+                     AND r7.id = @R7Id
+                     AND r7.status = @Status
+                   LIMIT 1;";
+
+                var dto = await _conn.QueryFirstOrDefaultAsync<R7ResponseDto>(
+                    mainSql,
+                    new
+                    {
+                        OrgId = orgId,
+                        R7Id = r7Id,
+                        Status = RecordStatus.Active
+                    }
+                ).ConfigureAwait(false);
+
+                // The checks queries run only for a record that was found.
+                if (dto == null)
+                    return null;
+
+                // When several active checks rows exist, ORDER BY id DESC picks the most recently
+                // inserted one.
+                const string checksSql = @"
+                    SELECT checks
+                    FROM r7_checks
+                    WHERE r7_id = @R7Id
+                      AND status = @Status
+                    ORDER BY id DESC
+                    LIMIT 1;";
+
+                var checksJson = await _conn.QueryFirstOrDefaultAsync<string>(
+                    checksSql,
+                    new
+                    {
+                        R7Id = r7Id,
+                        Status = RecordStatus.Active
+                    }
+                ).ConfigureAwait(false);
+
+                // Checks are left unset when the column is null, empty or whitespace.
+                if (!string.IsNullOrWhiteSpace(checksJson))
+                {
+                    try
+                    {
+                        // Valid JSON is exposed as a JToken. Text that fails to parse is returned
+                        // as the raw string instead of throwing.
+                        dto.Checks = JToken.Parse(checksJson);
+                    }
+                    catch
+                    {
+                        dto.Checks = checksJson;
+                    }
+                }
+
+                const string actionChecksSql = @"
+                    SELECT action_checks
+                    FROM r7_checks
+                    WHERE r7_id = @R7Id
+                      AND status = @Status
+                    ORDER BY id DESC
+                    LIMIT 1;";
+
+                var actionChecksJson = await _conn.QueryFirstOrDefaultAsync<string>(
+                    actionChecksSql,
+                    new
+                    {
+                        R7Id = r7Id,
+                        Status = RecordStatus.Active
+                    }
+                ).ConfigureAwait(false);
+
+                // Action checks follow the same rules as checks: unset when blank, raw string when
+                // not valid JSON.
+                if (!string.IsNullOrWhiteSpace(actionChecksJson))
+                {
+                    try
+                    {
+                        dto.ActionChecks = JToken.Parse(actionChecksJson);
+                    }
+                    catch
+                    {
+                        dto.ActionChecks = actionChecksJson;
+                    }
+                }
+
+                return dto;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+        public async Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT id
+                    FROM r7
+                    WHERE organisation_id = @OrgId
+                      AND category_id IN @CategoryIds
+                      AND status = @Status";
+
+                var ids = await _conn.QueryAsync<int>(
+                   sql,
+                   new
+                   {
+                       OrgId = orgId,
+                       CategoryIds = categoryIds,
+                       Status = RecordStatus.Active
+                   }
+                ).ConfigureAwait(false);
+
+                return ids.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Returns null when no active record matches.
+        /// </summary>
+        public async Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromR7ByIdAsync(int orgId, int r7Id)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string sql = @"
+                    SELECT
+                        r7.category_id AS CategoryTypeId
+                    FROM r7 r7
+                    WHERE r7.organisation_id = @OrgId
+                      AND r7.id = @R7Id
+                      AND r7.status = @Status";
+
+                var dimensional = await _conn.QueryFirstOrDefaultAsync<EntityWorkflowDimensionsDto>(
+                    sql,
+                    new
+                    {
+                        OrgId = orgId,
+                        R7Id = r7Id,
+                        Status = RecordStatus.Active
+                    }
+                ).ConfigureAwait(false);
+
+                return dimensional;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// A null filter is replaced by a default one, which lists every active record in the
+        /// organisation. Without paging, TotalRecords is simply the number of rows returned.
+        /// </summary>
+        public async Task<R7ListResponseDto> GetAllR7Async(int orgId, R7FilterParamDto filter)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                filter = filter ?? new R7FilterParamDto();
+
+                var moduleRepo = new TaltetorRepo(_conn);
+                // The module id is needed only by association filters, which match links whose
+                // source is this module.
+                int sourceModuleId = moduleRepo.GetMimetoModuleIdByModuleName("R7");
+
+                bool hasPaging = HasPaging(filter);
+
+                string sortColumn = GetSortColumn(filter);
+                string sortOrder = GetSortOrder(filter);
+
+                string sql = BuildGetAllQuery(filter, hasPaging, sortColumn, sortOrder);
+
+                isOpened = OpenConnection();
+
+                List<R7ResponseDto> rows = new List<R7ResponseDto>();
+                int totalRecords = 0;
+
+                var parameters = BuildGetAllParameters(orgId, sourceModuleId, filter);
+
+                if (hasPaging)
+                {
+                    // Paging produces two statements: the page rows first, then FOUND_ROWS(). They
+                    // must be read in that order.
+                    using (var result = await _conn.QueryMultipleAsync(sql, parameters).ConfigureAwait(false))
+                    {
+                        var rowsResult = await result.ReadAsync<R7ResponseDto>().ConfigureAwait(false);
+                        rows = rowsResult.ToList();
+
+                        var totalRecordsResult = await result.ReadAsync<long>().ConfigureAwait(false);
+                        // FOUND_ROWS() is cast to SIGNED and read as long, then narrowed to int.
+                        totalRecords = Convert.ToInt32(totalRecordsResult.ToList().FirstOrDefault());
+                    }
+                }
+                else
+                {
+                    var rowsResult = await _conn.QueryAsync<R7ResponseDto>(sql, parameters).ConfigureAwait(false);
+
+                    rows = rowsResult.ToList();
+                    totalRecords = rows.Count;
+                }
+
+                return new R7ListResponseDto
+                {
+                    R7List = rows,
+                    TotalRecords = totalRecords
+                };
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+
+        /// <summary>
+        /// Paging needs both values, and the limit must be positive. A limit of 0 or less, or a
+        /// missing page number, returns all matching rows.
+        /// </summary>
+        private static bool HasPaging(R7FilterParamDto filter)
+        {
+            return filter.PageNumber.HasValue &&
+                   filter.PageLimit.HasValue &&
+                   filter.PageLimit.Value > 0;
+        }
+
+        /// <summary>
+        /// Only the first requested column is used. It is mapped onto a fixed set of column names
+        /// because the result is concatenated into ORDER BY. Any unknown or missing name falls back
+        /// to r7.id.
+        /// </summary>
+        private static string GetSortColumn(R7FilterParamDto filter)
+        {
+            string requestedSort = filter.SortingColumn?
+                                        .FirstOrDefault()?
+                                        .Trim()
+                                        .ToLowerInvariant() ?? string.Empty;
+
+            return requestedSort switch
+            {
+                "uid" => "r7.uid",
+                "id" => "r7.id",
+                "site" or "sitename" => "il.location_name",
+                "category" or "categoryname" => "cc.name",
+                "department" or "departmentname" => "r7.id",
+                "requestedby" or "initiatedby" => "u.display_name",
+                "status" => "r7.r7_state",
+                "createdon" => "r7.created_on",
+                "modifiedon" => "r7.modified_on",
+                _ => "r7.id"
+            };
+        }
+
+        /// <summary>
+        /// The order is ascending only when the first entry is "asc", in any case. Everything else,
+        /// including no entry, sorts descending.
+        /// </summary>
+        private static string GetSortOrder(R7FilterParamDto filter)
+        {
+            return filter.SortingOrder != null &&
+                   filter.SortingOrder.Any() &&
+                   string.Equals(filter.SortingOrder.FirstOrDefault(), "asc", StringComparison.OrdinalIgnoreCase)
+                ? "ASC"
+                : "DESC";
+        }
+
+        private static string BuildGetAllQuery(
+            R7FilterParamDto filter,
+            bool hasPaging,
+            string sortColumn,
+            string sortOrder)
+        {
+            StringBuilder query = new StringBuilder();
+
+            // SQL_CALC_FOUND_ROWS is used only when pagination is applied.
+            // It allows us to get paginated rows and the total matching row count
+            // in a single MySQL query using FOUND_ROWS().
+            query.Append(hasPaging ? "SELECT SQL_CALC_FOUND_ROWS " : "SELECT ");
+
+            query.Append(@"
+                r7.id AS Id,
+                r7.uid AS Uid,
+                r7.organisation_id AS OrganisationId,
+                r7.site_id AS SiteId,
+                il.location_name AS SiteName,
+                r7.category_id AS CategoryId,
+                cc.name AS CategoryName,
+                r7.created_by AS InitiatedBy,
+                u.display_name AS InitiatedByName,
+                r7.r7_state 
+                    AS R7StatusName,
+                r7.r7_state_type_id 
+                    AS R7StatusId,
+                r7.created_on AS CreatedOn,
+                r7.modified_on AS ModifiedOn,
+                r7.created_by AS CreatedBy,
+                r7.modified_by AS ModifiedBy,
+                r7.status AS Status,
+                bmc.action_checks AS ActionChecks,
+                bmc.list_page_checks AS ListPageChecks
+            FROM r7 r7
+            LEFT JOIN incident_locations il ON il.id = r7.site_id
+            LEFT JOIN category_configurations cc ON cc.id = r7.category_id
+            LEFT JOIN users u ON u.id = r7.created_by
+            LEFT JOIN r7_checks bmc
+                ON bmc.r7_id = r7.id
+                AND bmc.status = @Status
+            WHERE r7.organisation_id = @OrgId
+              AND r7.status = @Status");
+
+            // Filters are appended as AND conditions after the organisation and status
+            // restriction, so every filter narrows the result.
+            AppendGetAllFilters(query, filter);
+
+            // Both values come from the fixed mappings above and never from raw input.
+            query.Append(" ORDER BY " + sortColumn + " " + sortOrder);
+
+            if (hasPaging)
+            {
+                // MySQL's LIMIT takes offset, count. @PageNumber carries the computed offset, not
+                // the page number.
+                query.Append(" LIMIT @PageNumber, @PageLimit; ");
+                query.Append("SELECT CAST(FOUND_ROWS() AS SIGNED);");
+            }
+
+            return query.ToString();
+        }
+
+        private static void AppendGetAllFilters(StringBuilder query, R7FilterParamDto filter)
+        {
+            // Each list filter is added only when the list is non-empty. An empty list would
+            // expand into an empty IN clause, so it is left out instead.
+            if (filter.SiteIds != null && filter.SiteIds.Any())
+            {
+                query.Append(" AND r7.site_id IN @SiteIds");
+            }
+
+            if (filter.InitiatedBy != null && filter.InitiatedBy.Any())
+            {
+                query.Append(" AND r7.created_by IN @InitiatedBy");
+            }
+
+            if (filter.R7StatusId != null && filter.R7StatusId.Any())
+            {
+                query.Append(" AND r7.r7_state_type_id IN @R7StatusIds");
+            }
+
+            if (filter.CategoryIds != null && filter.CategoryIds.Any())
+            {
+                query.Append(" AND r7.category_id IN @CategoryIds");
+            }
+
+            // Both dates compare calendar days only, so the bounds include the whole From and To
+            // days. For example, From = To = the same day returns every record created on that
+            // day.
+            if (filter.FromDate.HasValue)
+            {
+                query.Append(" AND DATE(r7.created_on) >= DATE(@FromDate)");
+            }
+
+            if (filter.ToDate.HasValue)
+            {
+                query.Append(" AND DATE(r7.created_on) <= DATE(@ToDate)");
+            }
+
+            // The term matches anywhere in the uid, the site, category and creator names, the
+            // state text, or the created or modified date rendered as day-month abbreviation-year
+            // text.
+            if (!string.IsNullOrWhiteSpace(filter.SearchTerm))
+            {
+                query.Append(@"
+                    AND (
+                        r7.uid LIKE @SearchTerm
+                        OR il.location_name LIKE @SearchTerm
+                        OR cc.name LIKE @SearchTerm
+                        OR u.display_name LIKE @SearchTerm
+                        OR r7.r7_state LIKE @SearchTerm
+                        OR DATE_FORMAT(r7.created_on, '%d-%b-%Y') LIKE @SearchTerm
+                        OR DATE_FORMAT(r7.modified_on, '%d-%b-%Y') LIKE @SearchTerm    
+                    )");
+            }
+
+            // The pending-with-me restriction applies only when the flag is set and ids were
+            // supplied. An empty id list means no restriction, not an empty result.
+            if (filter.ShowPendingWithMe &&
+                filter.PendingWithMeIds != null &&
+                filter.PendingWithMeIds.Any())
+            {
+                query.Append(" AND r7.id IN @PendingWithMeIds");
+            }
+
+            AppendAssociationFilters(query, filter.AssociationFilters);
+        }
+
+        /// <summary>
+        /// Each association filter adds its own EXISTS, so a record must match every filter. Within
+        /// one filter, it may link to any of the listed target ids. Only active links through
+        /// active primary association configs count.
+        /// </summary>
+        private static void AppendAssociationFilters(
+            StringBuilder query,
+            List<ModuleAssociationFilterDto>? associationFilters)
+        {
+            if (associationFilters == null || !associationFilters.Any())
+            {
+                return;
+            }
+
+            for (int i = 0; i < associationFilters.Count; i++)
+            {
+                var association = associationFilters[i];
+
+                // This skip condition and the parameter index {i} must stay identical to those in
+                // BuildGetAllParameters. Otherwise the SQL would reference parameters that were
+                // never added.
+                if (association.TargetRecordIds != null &&
+                    association.TargetRecordIds.Any())
+                {
+                    query.Append($@"
+                    AND EXISTS (
+                        SELECT 1
+                        FROM module_record_associations mra
+                        INNER JOIN org_module_association_configs omac
+                            ON mra.association_config_id = omac.id
+                        WHERE mra.source_record_id = r7.id
+                          AND mra.source_module_id = @SourceModuleId
+                          AND mra.target_module_id = @TargetModuleId_{i}
+                          AND mra.target_record_id IN @TargetRecordIds_{i}
+                          AND mra.status = @Status
+                          AND omac.is_primary_association = 1
+                          AND omac.status = @Status
+                    )");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Parameters for lists that the SQL does not reference are still added, with empty lists
+        /// in place of null. Unused parameters do no harm.
+        /// </summary>
+        private static DynamicParameters BuildGetAllParameters(
+            int orgId,
+            int sourceModuleId,
+            R7FilterParamDto filter)
+        {
+            int? pageNumber = filter.PageNumber;
+            int? pageLimit = filter.PageLimit;
+
+            // The offset is computed only when HasPaging holds, so the null-forgiving Value reads
+            // cannot fail.
+            int? pageOffset = HasPaging(filter)
+                ? GetPageOffset(pageNumber!.Value, pageLimit!.Value)
+                : null;
+
+            DynamicParameters parameters = new DynamicParameters();
+            parameters.Add("OrgId", orgId);
+            parameters.Add("Status", RecordStatus.Active);
+
+            parameters.Add("SiteIds", filter.SiteIds ?? new List<int>());
+            parameters.Add("InitiatedBy", filter.InitiatedBy ?? new List<int>());
+            parameters.Add("CategoryIds", filter.CategoryIds ?? new List<int>());
+            parameters.Add("R7StatusIds", filter.R7StatusId ?? new List<int>());
+            parameters.Add("FromDate", filter.FromDate);
+            parameters.Add("ToDate", filter.ToDate);
+            // The term is trimmed and wrapped in %, for example "abc" becomes "%abc%". For a blank
+            // term the clause is not appended, so this value is unused.
+            parameters.Add("SearchTerm", $"%{filter.SearchTerm?.Trim()}%");
+            parameters.Add("PageNumber", pageOffset);
+            parameters.Add("PageLimit", pageLimit);
+            parameters.Add("SourceModuleId", sourceModuleId);
+
+            if (filter.AssociationFilters != null && filter.AssociationFilters.Any())
+            {
+                // Parameter names use the list index, which keeps the numbering aligned with
+                // AppendAssociationFilters even when entries are skipped.
+                for (int i = 0; i < filter.AssociationFilters.Count; i++)
+                {
+                    var association = filter.AssociationFilters[i];
+
+                    if (association.TargetRecordIds != null &&
+                        association.TargetRecordIds.Any())
+                    {
+                        parameters.Add($"TargetModuleId_{i}", association.TargetModuleId);
+                        parameters.Add($"TargetRecordIds_{i}", association.TargetRecordIds);
+                    }
+                }
+            }
+
+            if (filter.ShowPendingWithMe &&
+                filter.PendingWithMeIds != null &&
+                filter.PendingWithMeIds.Any())
+            {
+                parameters.Add("PendingWithMeIds", filter.PendingWithMeIds);
+            }
+
+            return parameters;
+        }
+
+        /// <summary>
+        /// Converts a 1-based page number into a row offset. For example, page 3 with a limit of 20
+        /// gives (3 - 1) * 20 = 40. Page numbers of 0 or below are treated as page 1.
+        /// </summary>
+        private static int GetPageOffset(int pageNumber, int pageLimit)
+        {
+            return (Math.Max(pageNumber, 1) - 1) * pageLimit;
+        }
+
+        /// <summary>
+        /// Returns false when nothing changed: the record is missing, already inactive, or in
+        /// another organisation. Its checks rows are not touched here.
+        /// </summary>
+        public async Task<bool> SoftDeleteR7Async(int orgId, int r7Id, int currentUserId, IDbTransaction tx = null)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                if (tx == null)
+                {
+                    isOpened = OpenConnection();
+                }
+
+                const string sql = @"
+                    UPDATE r7
+                    SET
+                        status = @InactiveStatus,
+                        modified_on = @UtcNow,
+                        modified_by = @CurrentUserId
+                    WHERE organisation_id = @OrgId
+                      AND id = @R7Id
+                      AND status = @ActiveStatus;";
+
+                var result = await _conn.ExecuteAsync(
+                    sql,
+                    new
+                    {
+                        OrgId = orgId,
+                        R7Id = r7Id,
+                        InactiveStatus = RecordStatus.Inactive,
+                        ActiveStatus = RecordStatus.Active,
+                        UtcNow = DateTime.UtcNow,
+                        CurrentUserId = currentUserId
+                    },
+                    tx
+                ).ConfigureAwait(false);
+
+                return result > 0;
+            }
+            finally
+            {
+                if (tx == null)
+                    CloseConnection(isOpened);
+            }
+        }
+
+
+        /// <summary>
+        /// Returns null when the record has no active checks row.
+        /// </summary>
+        public async Task<R7ChecksDbo?> GetR7ChecksAsync(int r7Id)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                var parameters = new
+                {
+                    R7Id = r7Id,
+                    Status = RecordStatus.Active,
+                };
+
+                // Without ORDER BY, the row returned when several active checks rows exist is not
+                // determined by this query.
+                const string sql = @"
+            SELECT checks AS Checks, 
+                action_checks AS ActionChecks, 
+                list_page_checks AS ListPageChecks
+            FROM r7_checks
+            WHERE r7_id = @R7Id AND status = @Status
+            LIMIT 1;
+        ";
+
+                return await _conn.QueryFirstOrDefaultAsync<R7ChecksDbo>(sql, parameters)
+                                      .ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+
+        /// <summary>
+        /// Returns null both when there is no active checks row and when its history column is
+        /// null.
+        /// </summary>
+        public async Task<string?> GetR7TransitionHistoryAsync(int r7Id)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                var parameters = new
+                {
+                    R7Id = r7Id,
+                    Status = RecordStatus.Active,
+                };
+
+                const string sql = @"
+            SELECT transition_history AS TransitionHistory
+            FROM r7_checks
+            WHERE r7_id = @R7Id AND status = @Status
+            LIMIT 1;
+        ";
+
+                return await _conn.QueryFirstOrDefaultAsync<string>(sql, parameters)
+                                      .ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// This is synchronous, unlike the other methods. The table and column names passed tell
+        /// the shared helper how r7 stores its state, checks and creator.
+        /// </summary>
+        public List<int> GetPendingWithMeR7Ids(int orgId, int moduleId, int currentUserId)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(_conn,orgId, moduleId, currentUserId, "r7", "r7_checks", "r7_id", "r7_state", "r7_state_type_id", "category_id", "created_by");
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,490 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using IncidentReporter.DAL.Models;
+using Newtonsoft.Json;
+using MySql.Data.MySqlClient;
+
+namespace IncidentReporter.DAL.Repositories
+{
+    public partial class TaskRepo : BaseRepo
+    {
+        public int UpdateTaskDetailsFromTicket(TasksDBO task)
+        {
+            var isOpened = false;
+            try
+            {
+                // The timestamp CASEs all read the old task_status, since MySQL evaluates
+                // single-table SET assignments left to right and task_status is set last. Moving
+                // task_status = @TaskStatus earlier would make every "status changed" test false,
+                // so a re-entered status would keep its old stamp.
+                const string query = @"
+                        UPDATE tasks
+                        SET 
+                            due_date = @DueDate,
+                            task_description = @TaskDescription,
+                            closable_status_on = CASE
+                                WHEN (
+                                    SELECT COALESCE(ts.closable_status, 0)
+                                    FROM task_statuses ts
+                                    WHERE ts.id = @TaskStatus
+                                    LIMIT 1
+                                ) = 1
+                                THEN COALESCE(closable_status_on, @ModifiedOn)
+                                ELSE NULL
+                            END,
+                            resolved_on = CASE
+                                WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatus LIMIT 1) = @ResolvedStatusName
+                                THEN CASE WHEN task_status != @TaskStatus OR resolved_on IS NULL THEN @ModifiedOn ELSE resolved_on END
+                                ELSE resolved_on
+                            END,
+                            assigned_on = CASE
+                                WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatus LIMIT 1) = @AssignedStatusName
+                                THEN CASE WHEN task_status != @TaskStatus OR assigned_on IS NULL THEN @ModifiedOn ELSE assigned_on END
+                                ELSE assigned_on
+                            END,
+                            validated_on = CASE
+                                WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatus LIMIT 1) = @ValidatedStatusName
+                                THEN CASE WHEN task_status != @TaskStatus OR validated_on IS NULL THEN @ModifiedOn ELSE validated_on END
+                                ELSE validated_on
+                            END,
+                            closed_on = CASE
+                                WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatus LIMIT 1) = @ClosedStatusName
+                                THEN CASE WHEN task_status != @TaskStatus OR closed_on IS NULL THEN @ModifiedOn ELSE closed_on END
+                                ELSE closed_on
+                            END,
+                            pending_with = @PendingWith,
+                            modified_by = @ModifiedBy,
+                            modified_on = @ModifiedOn,
+                            task_status = @TaskStatus
+                        WHERE id = @Id 
+                          AND organisation_id = @OrganisationId 
+                          AND status = @Status";
+
+                isOpened = OpenConnection();
+                // ModifiedOn comes from the caller and is used both as modified_on and as every
+                // milestone stamp written in this call.
+                var parameters = new {
+                    PendingWith = task.PendingWith,
+                    Id = task.Id,
+                    TaskStatus = task.TaskStatus,
+                    DueDate = task.DueDate,
+                    TaskDescription = task.TaskDescription,
+                    OrganisationId = task.OrganisationId,
+                    ModifiedBy = task.ModifiedBy,
+                    ModifiedOn = task.ModifiedOn,
+                    Status = 1,
+                    AssignedStatusName = "Assigned",
+                    ValidatedStatusName = "Validated",
+                    ClosedStatusName = "Closed",
+                    ResolvedStatusName = "Resolved"
+                };
+                
+                // Returns the affected-row count; 0 means no active task with that Id in that
+                // organisation.
+                return _conn.Execute(query, parameters);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        //for base PSSR
+        public async Task<List<AssociatedPssrTasksDTO>> GetAllTasksByPssrIdAndOrgId(int pssrId, int orgId, int mimetoModuleId)
+        {
+            var isOpened = false;
+            try
+            {
+
+                // GROUP_CONCAT collapses multiple active assignees into one comma-separated
+                // AssigneeNames per task. With no active assignee the LEFT JOINs yield NULL here.
+                // The INNER JOIN on incident_locations drops tasks whose site_id has no location
+                // row.
+                const string query = @"SELECT 
+                                    t.id AS Id,
+                                    t.task_uid AS TaskUid,
+                                    i.location_name AS SiteName,
+                                    t.created_on AS CreatedOn,
+                                    td.name AS CategoryName,
+                                    t.task_description AS TaskDescription, 
+                                    t.due_date AS DueDate, 
+                                    t.priority AS Priority,
+                                    ts.name AS TaskStatusName,
+                                    GROUP_CONCAT(u.display_name SEPARATOR ', ') AS AssigneeNames
+                                FROM tasks AS t
+                                INNER JOIN entity_tasks AS et 
+                                    ON et.task_id = t.id 
+                                    AND et.mimeto_module_id = @MimetoModuleId
+                                INNER JOIN task_statuses AS ts 
+                                    ON t.task_status = ts.id
+                                INNER JOIN incident_locations AS i 
+                                    ON i.id = t.site_id
+                                LEFT JOIN task_categories AS td 
+                                    ON td.id = t.category_id 
+                                    AND td.status = @Status
+                                LEFT JOIN task_assignees AS ta 
+                                    ON ta.task_id = t.id 
+                                    AND ta.status = @Status
+                                LEFT JOIN users AS u 
+                                    ON u.id = ta.user_id
+                                WHERE 
+                                    et.entity_id = @PssrId 
+                                    AND t.organisation_id = @OrgId 
+                                    AND et.status = @Status 
+                                    AND t.status = @Status
+                                GROUP BY 
+                                    t.id, t.task_uid, i.location_name, t.created_on, td.name,
+                                    t.task_description, t.due_date, t.priority, ts.name
+                                ORDER BY 
+                                    t.created_on DESC;";
+
+                var parameters = new
+                {
+                    PssrId = pssrId,
+                    OrgId = orgId,
+                    Status = RecordStatus.Active,
+                    MimetoModuleId = mimetoModuleId
+                };
+
+                isOpened = OpenConnection();
+                var tasks = await _conn.QueryAsync<AssociatedPssrTasksDTO>(query, parameters);
+                return tasks.ToList();
+
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public int GetPssrIdByTask(int taskId, int moduleId)
+        {
+            var isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                // A missing link maps to 0 through the nullable scalar, so callers must treat 0 as
+                // "no linked record".
+                return _conn.ExecuteScalar<int?>(@"SELECT et.entity_id
+                           FROM entity_tasks et
+                           WHERE et.task_id = @TaskId
+                             AND et.mimeto_module_id = @ModuleId
+                             AND et.status = @Status
+                           LIMIT 1",
+                    new { TaskId = taskId, ModuleId = moduleId, Status = RecordStatus.Active }) ?? 0;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public int GetPendingTaskCountByPssr(int pssrId, int moduleId)
+        {
+            var isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                // COUNT(DISTINCT t.id) prevents double counting when a task has more than one
+                // active link to the same record and module. Open means the task's status has
+                // closable_status = 0.
+                return _conn.ExecuteScalar<int>(@"SELECT COUNT(DISTINCT t.id)
+                           FROM entity_tasks et
+                           JOIN tasks t ON t.id = et.task_id
+                           JOIN task_statuses ts ON ts.id = t.task_status
+                           WHERE et.entity_id = @PssrId
+                             AND et.mimeto_module_id = @ModuleId
+                             AND ts.closable_status = 0
+                             AND t.status = @Status
+                             AND et.status = @Status",
+                    new { PssrId = pssrId, ModuleId = moduleId, Status = RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public LinkedEntityDbo GetLinkedEntityDetailsByTaskId(int taskId)
+        {
+            var isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                // If a task has several active links, QueryFirstOrDefault returns an arbitrary one
+                // because there is no ORDER BY. With none it returns null.
+                return _conn.QueryFirstOrDefault<LinkedEntityDbo>(@"
+                SELECT 
+                    et.entity_id AS EntityId,
+                    et.mimeto_module_id AS MimetoModuleId,
+                    et.entity_uid AS EntityUid                           
+                FROM entity_tasks et
+                WHERE et.task_id = @TaskId
+                    AND et.status = @Status",
+                    new { TaskId = taskId, Status = RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public async Task<List<EntityTaskRawDbo>> GetTasksByEntityAndModule(int orgId, int entityId, int moduleId)
+        {
+            var isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var p = new
+                {
+                    OrgId = orgId,
+                    EntityId = entityId,
+                    ModuleId = moduleId,
+                    Status = RecordStatus.Active
+                };
+
+                // One row per active link, so a task linked to several sections appears once per
+                // section.
+                var data = await _conn.QueryAsync<EntityTaskRawDbo>(@"
+                SELECT 
+                    et.entity_section_id AS SectionId,
+                    et.task_id AS TaskId
+                FROM entity_tasks et
+                INNER JOIN tasks t ON t.id = et.task_id
+                WHERE et.entity_id = @EntityId
+                  AND t.organisation_id = @OrgId
+                  AND et.mimeto_module_id = @ModuleId
+                  AND et.status = @Status
+                  AND t.status = @Status", p).ConfigureAwait(false);
+
+                return data.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public Dictionary<int, List<IncidentHistoryAttachmentDBO>> GetAttachmentsByTaskIds(List<int> taskIds, EntityType entityType)
+        {
+            var isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+
+                // Dapper expands IN @TaskIds into one parameter per id. An empty list therefore
+                // yields no rows, and the dictionary is empty.
+                var attachments = _conn.Query<IncidentHistoryAttachmentDBO>(@"
+                    SELECT 
+                        a.id AS Id,
+                        a.entity_id AS EntityId,
+                        a.entity_type AS EntityType,
+                        a.attachment_type AS AttachmentTypeName,
+                        a.path AS Path,
+                        a.created AS Created,
+                        a.created_by AS CreatedBy,
+                        a.file_name AS FileName
+                    FROM attachments a
+                    WHERE a.entity_type = @EntityType
+                      AND a.entity_id IN @TaskIds",
+                    new { TaskIds = taskIds, EntityType = entityType });
+
+                // EntityId.Value throws if any matching attachment has a NULL entity_id. Tasks
+                // without attachments get no key, so callers should use TryGetValue.
+                return attachments
+                    .GroupBy(x => x.EntityId.Value)
+                    .ToDictionary(g => g.Key, g => g.ToList());
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        #region Site Based Task Auto-Assign Methods
+
+        /// <summary>
+        /// Returns the first active user ID (ordered by u.id ASC) assigned to any of the
+        /// specified organisation-scoped roles at the given site.
+        /// Validates that the user is active in users, organisations, and incident_locations.
+        /// Returns null if no qualifying user is found at the site.
+        /// </summary>
+        public async Task<int?> GetFirstUserIdByRolesInSiteAsync(int orgId, int siteId, List<int> roleIds)
+        {
+            var isOpened = false;
+            try
+            {
+                // An empty role list returns null before any query, because IN with no values has
+                // no rows to match.
+                if (roleIds == null || roleIds.Count == 0)
+                {
+                    return null;
+                }
+
+                // DISTINCT plus ORDER BY u.id with LIMIT 1 makes the choice deterministic, always
+                // the lowest matching user id. The role row must belong to the location's own
+                // organisation, which equals @OrgId here.
+                const string query = @"
+                    SELECT DISTINCT
+                        u.id
+                    FROM incident_locations AS il
+                    INNER JOIN incident_sites AS isite 
+                    ON isite.incident_location_id = il.id
+                    INNER JOIN users AS u ON u.id = isite.user_id
+                    JOIN user_organisation AS uo ON 
+                        uo.user_id = u.id AND 
+                        uo.organisation_id = @OrgId
+                    INNER JOIN user_mimeto_role AS uar ON uar.user_id = u.id 
+                    AND uar.org_id = il.organisation_id
+                    WHERE il.organisation_id = @OrgId
+                      AND il.id = @SiteId
+                      AND uar.mimeto_role_id IN @RoleIds
+                      AND u.status = @Status
+                      AND il.status = @Status
+                      AND il.is_active = @Status
+                      AND uo.status = @Status
+                      AND uo.is_active = @Status
+                    ORDER BY u.id ASC
+                    LIMIT 1;";
+
+                var parameters = new
+                {
+                    OrgId = orgId,
+                    SiteId = siteId,
+                    RoleIds = roleIds,
+                    Status = 1
+                };
+
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstOrDefaultAsync<int?>(query, parameters).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        public async Task<int> UpdateTaskStatusByTaskIdsAsync(int orgId, List<int> taskIds, int taskStatusId, int modifiedBy, MySqlTransaction transaction)
+        {
+            var isOpened = false;
+            try
+            {
+                // An empty id list returns 0 without touching the database. The IN clause could
+                // not match anything anyway.
+                if (taskIds == null || taskIds.Count == 0)
+                {
+                    return 0;
+                }
+
+                // Same stamping rules as UpdateTaskDetailsFromTicket, and task_status must stay
+                // the last assignment for the same reason. Unlike that method, this one does not
+                // filter on the row status column, so inactive tasks in the organisation are
+                // updated too.
+                const string updateTaskStatusSql = @"
+            UPDATE tasks
+            SET closable_status_on = CASE
+                    WHEN (
+                        SELECT COALESCE(ts.closable_status, 0)
+                        FROM task_statuses ts
+                        WHERE ts.id = @TaskStatusId
+                        LIMIT 1
+                    ) = 1
+                    THEN COALESCE(closable_status_on, @ModifiedOn)
+                    ELSE NULL
+                END,
+                resolved_on = CASE
+                    WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatusId LIMIT 1) = @ResolvedStatusName
+                    THEN CASE WHEN task_status != @TaskStatusId OR resolved_on IS NULL THEN @ModifiedOn ELSE resolved_on END
+                    ELSE resolved_on
+                END,
+                assigned_on = CASE
+                    WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatusId LIMIT 1) = @AssignedStatusName
+                    THEN CASE WHEN task_status != @TaskStatusId OR assigned_on IS NULL THEN @ModifiedOn ELSE assigned_on END
+                    ELSE assigned_on
+                END,
+                validated_on = CASE
+                    WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatusId LIMIT 1) = @ValidatedStatusName
+                    THEN CASE WHEN task_status != @TaskStatusId OR validated_on IS NULL THEN @ModifiedOn ELSE validated_on END
+                    ELSE validated_on
+                END,
+                closed_on = CASE
+                    WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatusId LIMIT 1) = @ClosedStatusName
+                    THEN CASE WHEN task_status != @TaskStatusId OR closed_on IS NULL THEN @ModifiedOn ELSE closed_on END
+                    ELSE closed_on
+                END,
+                modified_by = @ModifiedBy,
+                modified_on = @ModifiedOn,
+                task_status = @TaskStatusId
+            WHERE organisation_id = @OrgId
+              AND id IN @TaskIds;";
+
+                // All tasks in one call share a single UtcNow stamp, so their milestone times
+                // match exactly.
+                var updateParams = new
+                {
+                    OrgId = orgId,
+                    TaskIds = taskIds,
+                    TaskStatusId = taskStatusId,
+                    ModifiedBy = modifiedBy,
+                    ModifiedOn = DateTime.UtcNow,
+                    AssignedStatusName = "Assigned",
+                    ValidatedStatusName = "Validated",
+                    ClosedStatusName = "Closed",
+                    ResolvedStatusName = "Resolved"
+                };
+
+                isOpened = OpenConnection();
+                // The caller's transaction is passed through. It must belong to the same
+                // connection as _conn, or the command will fail.
+                return await _conn.ExecuteAsync(updateTaskStatusSql, updateParams, transaction).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+        #endregion
+
+        #region Action Tracker Metrics
+
+        public ActionTrackerMetrics GetActionTrackerMetricsForOrg(MySqlConnection connection, int orgId, List<int> siteIds, WeeklyReportPeriods periods)
+        {
+            var isOpened = false;
+            try
+            {
+                var parameters = CreateWeeklyQueryParameters(orgId, siteIds, periods);
+                isOpened = OpenConnection();
+                // The connection argument is not used; the query runs on _conn.
+                var metrics = BuildWeeklyMetricsDictionary(_conn.Query<dynamic>(GetSiteMetricsQuery(), parameters).ToList());
+                // Sites with no rows in the result are still added to the metrics, so every
+                // requested site id appears in the output.
+                EnsureAllWeeklySitesRepresented(metrics, siteIds);
+                return metrics;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        private object CreateWeeklyQueryParameters(int orgId, List<int> siteIds, WeeklyReportPeriods periods)
+        {
+            // OverdueDate is 30 days before today's UTC date. For example, on 2 March it is 31
+            // January, both at midnight UTC.
+            return new
+            {
+                OrgId = orgId,
+                Status = 1,
+                SiteIds = siteIds,
+                CurrentDate = DateTime.UtcNow.Date,
+                OverdueDate = DateTime.UtcNow.Date.AddDays(-30),
+                YearStart = periods.YearStart,
+                YearEnd = periods.YearEnd
+            };
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,6 @@
+using System.Web;
+using WebApiThrottle;
+
+namespace IncidentReporter.API
+{
+}

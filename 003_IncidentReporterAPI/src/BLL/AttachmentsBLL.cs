@@ -1,0 +1,8 @@
+using System.Net.Http;
+
+namespace IncidentReporter.API.BLL
+{
+    public class AttachmentsBLL
+    {
+    }
+}

@@ -1,0 +1,721 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Configuration;
+using MySql.Data.MySqlClient;
+using System.Web;
+using IncidentReporter.DAL.Repositories;
+using IncidentReporter.API.Helpers;
+using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.DataStore;
+using IncidentReporter.DAL.Helpers;
+using System.IO;
+using NLog;
+using IncidentReporter.API.Enums;
+using System.Data;
+using System.Text.RegularExpressions;
+using OfficeOpenXml;
+
+namespace IncidentReporter.API.BLL
+{
+    public partial class IncidentsBLL : BaseBLL
+    {
+        public BaseResponse GetIncidentStatsReportToCSV(int orgId, int reportType, IncidentStatReportFilter reportFilter, bool extractDataToCSV = false)
+        {
+            var result = new BaseResponse(ResponseStatus.Fail);
+
+            try
+            {
+                if (reportType != 1 && reportType != 2 && reportType != 3)
+                {
+                    result.Data = "Invalid report type.";
+                    return result;
+                }
+
+                Dictionary<string, List<IncidentStatDBO>> incidentStatsReportData = new Dictionary<string, List<IncidentStatDBO>>();
+                Dictionary<string, int> months = new Dictionary<string, int>()
+                {
+                    { "january", 1 },
+                    { "february", 2 },
+                    { "march", 3 },
+                    { "april", 4 },
+                    { "may", 5 },
+                    { "june", 6 },
+                    { "july", 7 },
+                    { "august", 8 },
+                    { "september", 9 },
+                    { "october", 10 },
+                    { "november", 11 },
+                    { "december", 12 }
+                };
+                int currentYear = DateTime.Now.Year;
+                if (months.ContainsKey(reportFilter.StartMonth.ToLower()) && months.ContainsKey(reportFilter.EndMonth.ToLower()))
+                {
+                    if (reportFilter.StartYear <= currentYear && reportFilter.EndYear <= currentYear)
+                    {
+                        if (reportType == 1)
+                        {
+                            var inicidentStatsReport = _repo.GetIncidentStatReportsByDivisionId(orgId, reportFilter);
+                            foreach (IncidentStatDBO issDBO in inicidentStatsReport)
+                            {
+                                string incListStr = issDBO.IncidentsListStr;
+                                incListStr = incListStr.Substring(1, incListStr.Length - 2);
+                                issDBO.IncidentsList = Array.ConvertAll(incListStr.Split(','), long.Parse).ToList();
+                                issDBO.IncidentsListStr = null;
+                                issDBO.TotalIncidentsCount = issDBO.IncidentsList.Count();
+                            }
+                            foreach (IncidentStatDBO isDBO in inicidentStatsReport)
+                            {
+                                if (isDBO.TotalResolvedIncidents > 0 && isDBO.TotalResolvedIncidents != null)
+                                {
+                                    isDBO.AvgResolutionTime = Convert.ToInt32(Math.Ceiling((double)isDBO.TotalResolvedDays / (double)isDBO.TotalResolvedIncidents));
+                                }
+                                else
+                                {
+                                    isDBO.AvgResolutionTime = 0;
+                                }
+                            }
+                            if (inicidentStatsReport.Count > 0)
+                                incidentStatsReportData.Add(reportFilter.DivisionId.ToString(), inicidentStatsReport);
+                        }
+
+                        else if (reportType == 2 || reportType == 3)
+                        {
+                            var incidentIdDivisionIdMappings = _repo.GetDivisionIdsOfInicidentStatReport(orgId, reportFilter);
+
+                            foreach (int divisionId in incidentIdDivisionIdMappings)
+                            {
+                                reportFilter.DivisionId = divisionId; //setting the division id every time
+                                var incidentStatsReport = _repo.GetIncidentStatReportsByDivisionId(orgId, reportFilter);
+
+                                #region converting the idlist from string to List
+                                foreach (IncidentStatDBO issDBO in incidentStatsReport)
+                                {
+                                    string incidentListStr = issDBO.IncidentsListStr;
+                                    incidentListStr = incidentListStr.Substring(1, incidentListStr.Length - 2);
+                                    issDBO.IncidentsList = Array.ConvertAll(incidentListStr.Split(','), long.Parse).ToList();
+                                    issDBO.IncidentsListStr = null;
+                                    issDBO.TotalIncidentsCount = issDBO.IncidentsList.Count();
+                                }
+                                #endregion
+
+                                if (reportType == 2)
+                                {
+                                    foreach (IncidentStatDBO isDBO in incidentStatsReport)
+                                    {
+                                        if (isDBO.TotalResolvedIncidents > 0 && isDBO.TotalResolvedIncidents != null)
+                                        {
+                                            isDBO.AvgResolutionTime = Convert.ToInt32(Math.Ceiling((double)isDBO.TotalResolvedDays / (double)isDBO.TotalResolvedIncidents));
+                                        }
+                                        else
+                                        {
+                                            isDBO.AvgResolutionTime = 0;
+                                        }
+                                    }
+                                    incidentStatsReportData.Add(divisionId.ToString(), incidentStatsReport);
+                                }
+                                else if (reportType == 3)
+                                {
+                                    string divisionName = incidentStatsReport[0].DivisionName;
+                                    foreach (IncidentStatDBO isDBO in incidentStatsReport)
+                                    {
+                                        if (isDBO.TotalResolvedIncidents > 0 && isDBO.TotalResolvedIncidents != null)
+                                        {
+                                            isDBO.AvgResolutionTime = Convert.ToInt32(Math.Ceiling((double)isDBO.TotalResolvedDays / (double)isDBO.TotalResolvedIncidents));
+                                        }
+                                        else
+                                        {
+                                            isDBO.AvgResolutionTime = 0;
+                                        }
+                                    }
+                                    incidentStatsReportData.Add(divisionName, incidentStatsReport);
+                                }
+
+                            }
+                        }
+
+                    }
+                    else
+                    {
+                        result.Message = "The report cannot be calculated for a future dates, Please enter valid start/end year";
+                    }
+                }
+                else
+                {
+                    result.Message = "Please Enter valid Month";
+                }
+
+                #region Export To CSV - Generating CSV File
+                string incidentName = _repo.GetIncidentNameByDivisionId(reportFilter.DivisionId.ToString());
+                DataTable dataTable = null;
+                if (reportType == 1)
+                {
+                    dataTable = ConvertMonthlyReportToDataTable(incidentName, reportFilter, incidentStatsReportData, months);
+                }
+                else if (reportType == 2 || reportType == 3)
+                {
+                    dataTable = OverallReportToDataTable(incidentName, reportFilter, incidentStatsReportData, months);
+                }
+                #endregion
+
+                #region Export To CSV - Getting timezone by orgid and converting utc to local
+                OrganisationRepo organisationRepo = new OrganisationRepo(_conn);
+                string timezone = organisationRepo.GetTimeZoneByOrgId(orgId);
+
+                DateTime utcNow = DateTime.UtcNow;
+                DateTime localDateTime = TimeConverter.LocalTime(utcNow, timezone);
+                #endregion
+
+                #region Export To CSV -- Write Data To CSV file
+                string incidentExportFolder = ConfigurationManager.AppSettings["INCIDENTS_EXPORTS_FOLDER"];
+                string dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
+
+                string fileName = Path.Combine(incidentExportFolder, string.Format("IR365_Incidents_{0}{1}", localDateTime.ToString(dateFormat), ".csv"));
+                string exportedFilePhysicalPath = HttpContext.Current.Server.MapPath(Path.Combine("~", fileName));
+                ExcelHelper.WriteDataToCSV(dataTable, exportedFilePhysicalPath);
+                AttachmentsHelper.UploadFileToS3(exportedFilePhysicalPath, fileName);
+                #endregion
+
+                result.Status = ResponseStatus.Success;
+                result.Data = new BaseResponseData()
+                {
+                    ExportResponse = new ExportResponse()
+                    {
+                        FilePath = fileName
+                    }
+                };
+
+                return result;
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, null, "GetIncidentStatsReportToCSV");
+                result.Message = "An unexpected error occurred.";
+                result.Status = ResponseStatus.Error;
+            }
+
+            return result;
+        }
+
+        public DataTable OverallReportToDataTable(string incidentName, IncidentStatReportFilter reportFilter,
+            Dictionary<string, List<IncidentStatDBO>> incidentStatsReportData, Dictionary<string, int> months)
+        {
+            DataTable dataTable = new DataTable();
+            dataTable.Columns.Add("IncidentType");
+            dataTable.Columns.Add("Stats");
+
+            DateTime startDate = new DateTime(reportFilter.StartYear, months[reportFilter.StartMonth.ToLower()], 1);
+            DateTime endDate = new DateTime(reportFilter.EndYear, months[reportFilter.EndMonth.ToLower()], 1);
+
+            List<string> monthsYear = new List<string>();
+            while (startDate <= endDate)
+            {
+                string monthName = startDate.ToString("MMMM yyyy");
+                monthsYear.Add(monthName);
+                startDate = startDate.AddMonths(1);
+            }
+
+            for (int i = 0; i < monthsYear.Count; i++)
+            {
+                dataTable.Columns.Add(monthsYear[i]);
+            }
+
+            DataRow dataRow, dataRow1 = null;
+            foreach (string key in incidentStatsReportData.Keys.ToList())
+            {
+                dataRow = dataTable.NewRow();
+                dataRow1 = dataTable.NewRow();
+
+                dataRow["IncidentType"] = key;
+                dataRow1["IncidentType"] = string.Empty;
+                dataRow["Stats"] = "Average Resolution Time (in days)";
+                dataRow1["Stats"] = "Total Incidents Resolved";
+
+                foreach (var cols in monthsYear)
+                {
+                    dataRow[cols] = 0;
+                    dataRow1[cols] = 0;
+                }
+
+                foreach (IncidentStatDBO isDBO in incidentStatsReportData[key])
+                {
+                    DateTime startMonth = new DateTime(isDBO.Year ?? 0, isDBO.Month ?? 0, 1);
+                    string filterdate = startMonth.ToString("MMMM yyyy");
+                    foreach (string date in monthsYear)
+                    {
+                        if (filterdate.ToLower().Equals(date.ToLower()))
+                        {
+                            dataRow[date] = isDBO.AvgResolutionTime ?? 0;
+                            dataRow1[date] = isDBO.TotalResolvedIncidents ?? 0;
+                        }
+                    }
+                }
+                dataTable.Rows.Add(dataRow);
+                dataTable.Rows.Add(dataRow1);
+            }
+
+            return dataTable;
+        }
+
+        public DataTable ConvertMonthlyReportToDataTable(string incidentName, IncidentStatReportFilter reportFilter,
+            Dictionary<string, List<IncidentStatDBO>> incidentStatsReportData, Dictionary<string, int> months)
+        {
+            DataTable dataTable = new DataTable();
+            dataTable.Columns.Add(incidentName);
+
+            DateTime startDate = new DateTime(reportFilter.StartYear, months[reportFilter.StartMonth.ToLower()], 1);
+            DateTime endDate = new DateTime(reportFilter.EndYear, months[reportFilter.EndMonth.ToLower()], 1);
+            List<string> monthsYear = new List<string>();
+            while (startDate <= endDate)
+            {
+                string monthName = startDate.ToString("MMMM yyyy");
+                monthsYear.Add(monthName);
+                startDate = startDate.AddMonths(1);
+            }
+
+            for (int i = 0; i < monthsYear.Count; i++)
+            {
+                dataTable.Columns.Add(monthsYear[i]);
+            }
+
+            DataRow dataRow, dataRow1, dataRow2, dataRow3, dataRow4 = null;
+            List<string> keys = incidentStatsReportData.Keys.ToList();
+
+            dataRow = dataTable.NewRow();
+            dataRow1 = dataTable.NewRow();
+            dataRow2 = dataTable.NewRow();
+            dataRow3 = dataTable.NewRow();
+            dataRow4 = dataTable.NewRow();
+
+            dataRow[incidentName] = "Total Number of Incidents";
+            dataRow1[incidentName] = "Total Number of Incidents Resolved";
+            dataRow2[incidentName] = "Maximum time to resolve";
+            dataRow3[incidentName] = "Minimum time to resolve";
+            dataRow4[incidentName] = "Average time to resolve";
+
+            foreach (string key in keys)
+            {
+                foreach (string cols in monthsYear)
+                {
+                    dataRow[cols] = 0;
+                    dataRow1[cols] = 0;
+                    dataRow2[cols] = 0;
+                    dataRow3[cols] = 0;
+                    dataRow4[cols] = 0;
+                }
+
+                foreach (IncidentStatDBO isDBO in incidentStatsReportData[key])
+                {
+                    DateTime startMonth = new DateTime(isDBO.Year ?? 0, isDBO.Month ?? 0, 1);
+                    string filterdate = startMonth.ToString("MMMM yyyy");
+
+                    foreach (string date in monthsYear)
+                    {
+                        if (filterdate.ToLower().Equals(date.ToLower()))
+                        {
+                            dataRow[date] = isDBO.TotalIncidentsCount;
+                            dataRow1[date] = isDBO.TotalResolvedIncidents != null ? (int)isDBO.TotalResolvedIncidents : 0;
+                            dataRow2[date] = isDBO.MaxResolvedDays != null ? (int)isDBO.MaxResolvedDays : 0;
+                            dataRow3[date] = isDBO.MinResolvedDays != null ? (int)isDBO.MinResolvedDays : 0;
+                            dataRow4[date] = isDBO.AvgResolutionTime != null ? (int)isDBO.AvgResolutionTime : 0;
+                        }
+                    }
+                }
+                dataTable.Rows.Add(dataRow);
+                dataTable.Rows.Add(dataRow1);
+                dataTable.Rows.Add(dataRow2);
+                dataTable.Rows.Add(dataRow3);
+                dataTable.Rows.Add(dataRow4);
+            }
+
+            return dataTable;
+        }
+        public BaseResponse GetAllIncidentsForDashboard(IncidentsFilter objIncidentFilter)
+        {
+            BaseResponse result = new BaseResponse(ResponseStatus.Success);
+            try
+            {
+                int maxPageSize = Convert.ToInt32(ConfigurationManager.AppSettings["MAX_PAGE_LIMIT"]);
+                int totalCount = 0;
+
+                if (objIncidentFilter == null) objIncidentFilter = new IncidentsFilter();
+
+                if (objIncidentFilter.OrgId == null) objIncidentFilter.OrgId = _currentUserDetails.OwnedOrgs;
+
+                objIncidentFilter.PageLimit = (objIncidentFilter.PageLimit > maxPageSize) ? maxPageSize : objIncidentFilter.PageLimit;
+                #region Need to calculate skip count as repo is doing new pagination
+                objIncidentFilter.PageNumber = (((objIncidentFilter.PageNumber - 1) * objIncidentFilter.PageLimit));
+                #endregion
+
+                List<DashboardIncidentDBO> incidents = _repo.GetAllIncidentsForDashboard(objIncidentFilter, out totalCount);
+
+                if (objIncidentFilter.PageNumber > 0 || objIncidentFilter.PageLimit > 0)
+                {
+                    result.Data = new BaseResponseData()
+                    {
+                        DashboardIncidents = incidents,
+                        TotalNumberOfRecords = totalCount
+                    };
+                }
+                else
+                {
+                    result.Data = new BaseResponseData()
+                    {
+                        DashboardIncidents = incidents
+                    };
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+                result.Message = "An unexpected error occurred.";
+                result.Status = ResponseStatus.Error;
+            }
+
+            return result;
+        }
+        public BaseResponse GetAllTickets(TicketsFilter ticketsFilter)
+        {
+            BaseResponse result = new BaseResponse(ResponseStatus.Fail);
+            OrganisationRepo orgRepo = new OrganisationRepo(_conn);
+            DivisionsRepo divRepo = new DivisionsRepo(_conn);
+            AppointmentsRepo appRepo = new AppointmentsRepo(_conn);
+            try
+            {
+                int maxPageSize = Convert.ToInt32(ConfigurationManager.AppSettings["MAX_PAGE_LIMIT"]);
+                int totalCount = 0;
+                int? incidentTypeIdForProductSupport = Convert.ToInt32(ConfigurationManager.AppSettings["PRODUCT_SUPPORT_DEFAULT_DIVISION_ID"]);
+
+                if (incidentTypeIdForProductSupport == null)
+                {
+                    result.Message = "Incident type for product support is not present";
+                    result.Status = ResponseStatus.Error;
+                    return result;
+                }
+
+                if (ticketsFilter == null) ticketsFilter = new TicketsFilter();
+
+                ticketsFilter.PageLimit = (ticketsFilter.PageLimit > maxPageSize) ? maxPageSize : ticketsFilter.PageLimit;
+                #region Need to calculate skip count as repo is doing new pagination
+                ticketsFilter.PageNumber = (((ticketsFilter.PageNumber - 1) * ticketsFilter.PageLimit));
+                #endregion
+               
+                List<int> orgIds = _repo.GetIncidentIdsByChecklistAnswers(incidentTypeIdForProductSupport.Value, "Organisation id", ticketsFilter.OrganisationId);
+                List<int> userIds = _repo.GetIncidentIdsByChecklistAnswers(incidentTypeIdForProductSupport.Value, "Login user id", ticketsFilter.UserId);
+
+                List<int> incidentIds = orgIds.Intersect(userIds).ToList();
+                List<TicketsDBO> incidentsFromDb = (incidentIds != null && incidentIds.Any()) ? _repo.GetIncidentsByIds(ticketsFilter, incidentIds, out totalCount) : new List<TicketsDBO>();
+
+                foreach (TicketsDBO t in incidentsFromDb)
+                {
+                    t.TicketDescription = _repo.GetChecklistAnswersByQuestion("Description", (int)t.Id);
+
+                    if (t.TicketSeverity == null)
+                        t.TicketSeverity = _repo.GetChecklistAnswersByQuestion("Severity", (int)t.Id);
+                }
+
+                if (ticketsFilter.SortingColumn == "TicketDescription" && ticketsFilter.SortingOrder == "desc")
+                {
+                    incidentsFromDb = incidentsFromDb.OrderByDescending(t => t.TicketDescription).ToList();
+                }
+                else if (ticketsFilter.SortingColumn == "TicketDescription" && ticketsFilter.SortingOrder == "asc")
+                {
+                    incidentsFromDb = incidentsFromDb.OrderBy(t => t.TicketDescription).ToList();
+                }
+
+                result.Status = ResponseStatus.Success;
+                result.Data = (ticketsFilter.PageNumber > 0 || ticketsFilter.PageLimit > 0) ? new BaseResponseData() { Tickets = incidentsFromDb, TotalNumberOfRecords = totalCount }
+                                                                                            : new BaseResponseData() { Tickets = incidentsFromDb };
+                result.Status = ResponseStatus.Success;
+
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+                result.Message = "An unexpected error occurred.";
+                result.Status = ResponseStatus.Error;
+            }
+
+            return result;
+        }
+        public async Task<BaseResponse> CreateIncidentTeams(IncidentTeamsDBO incident)
+        {
+            BaseResponse resp = new BaseResponse(ResponseStatus.Fail);
+
+            List<int> monVariables = new List<int>();
+            monVariables.Add(Convert.ToInt32(ConfigurationManager.AppSettings["MON_INITIATION_DIVISION"]));
+            monVariables.Add(Convert.ToInt32(ConfigurationManager.AppSettings["MON_COMPLETED_DIVISION"]));
+            monVariables.Add(Convert.ToInt32(ConfigurationManager.AppSettings["MON_CARECOORDINATOR_DIVISION"]));
+            monVariables.Add(Convert.ToInt32(ConfigurationManager.AppSettings["MON_ASSESSTOR_DIVISION"]));
+
+            var DivisionIdsList = new List<string>((incident.IncidentType).Split(','));
+            DivisionIdsList = DivisionIdsList.Where(s => !string.IsNullOrEmpty(s)).ToList();
+            if (DivisionIdsList != null)
+            {
+                foreach (string s in DivisionIdsList)
+                {
+                    int divisionId = Convert.ToInt32(s);
+
+                    // Checking in MON Variable incidents are present
+                    if (monVariables.Contains(divisionId))
+                    {
+                        bool isOrgIdExist = false;
+                        int orgId = 0;
+
+                        // Getting Incident Excel Form values                             
+                        FillFormModel filterObj = _repo.GetIncidentFormValues(incident.IncidentId, divisionId);
+
+                        if (filterObj.Headers != null && filterObj.Headers.Any())
+                        {
+                            for (int headersIndex = 0; headersIndex < filterObj.Headers.Count; headersIndex++)
+                            {
+                                var dbHeader = filterObj.Headers[headersIndex];
+
+                                // Check if Organization Id exist in Highlights
+                                if (dbHeader.FormFields.Any(x => x.Question.ToLower() == HighlightCaption.ORGANIZATIONID.GetStringValue().ToLower()))
+                                {
+                                    dbHeader.FormFields.Where(x => x.Question.ToLower() == HighlightCaption.ORGANIZATIONID.GetStringValue().ToLower()).ToList().ForEach(r =>
+                                   {
+                                       if (r.Answer != null)
+                                       {
+                                           orgId = Convert.ToInt32(r.Answer);
+                                           isOrgIdExist = true;
+                                       }
+                                   });
+                                   
+                                    if (isOrgIdExist)
+                                    {
+                                        if (orgId != null)
+                                        {   
+                                            if (filterObj.Values != null && filterObj.Values.Any())
+                                            {
+                                                for (var valueIndex = 0;valueIndex < filterObj.Values.Count;valueIndex++)
+                                                {
+                                                    var res = filterObj.Values[valueIndex];
+                                                    string teamMessage = "";
+                                                    string client = _repo.GetOrderById(res).Client;
+                                                    string templateName = "";
+                                                    string colorCode = "";
+                                                    string incidentTitle = "";
+                                                    string org_name = "";
+
+                                                    if (res != null && res.Any())
+                                                    {
+                                                        for (var fieldIndex = 0; fieldIndex < res.Count; fieldIndex++)
+                                                        {
+                                                            var field = res[fieldIndex];
+
+                                                            // The incoming search may be for the exact name match          
+                                                            if (field.Value != null &&
+                                                                (field.Question.ToLower() == HighlightCaption.DESCRIPTION.GetStringValue().ToLower() ||
+                                                                    field.Question == null &&
+                                                                    (filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.ORGANIZATIONID.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.ORGANIZATION.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.LOGINUSERID.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.CONCERN_STATUS.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.TITLE.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.TASK_TITLE.GetStringValue().ToLower() && y.ID == field.ID)) ||
+                                                                    filterObj.Headers.Any(x => x.FormFields.Any(y => (y.Question ?? "").ToLower() == HighlightCaption.RESOLVE_COMPLETE_COMMENT.GetStringValue().ToLower() && y.ID == field.ID))
+                                                                   )) &&
+                                                                field.Value != "" &&
+                                                                client != null && (client == ClientCode.SHIELD.GetStringValue() || client == ClientCode.OLS.GetStringValue()))
+                                                            {
+                                                                Match m = Regex.Match(field.Value, @"<a\s.*?</a>", RegexOptions.Singleline);
+                                                                field.Value = m.Success ? m.Value : Regex.IsMatch(field.Value, @"^\d+-\S{5}-\d+$") ? field.Value : Regex.IsMatch(field.Value, @"<.*(\/?)>") ? Regex.Replace(field.Value, "(<.*?>)|(&nbsp;|\r)", string.Empty) : field.Value;
+
+                                                                if (field.Question.ToLower() == HighlightCaption.ORGANIZATIONID.GetStringValue().ToLower() && orgId > 0)
+                                                                {
+                                                                    // Get Email Template based on Org
+                                                                    templateName = _repo.GetClientEmailTemplateBasedOnOrgid(orgId);
+                                                                    org_name = _repo.GetOrgNameByOrgId(orgId);
+
+                                                                    EmailTemplateConfigDBO config_obj = _repo.GetEMailTemplateConfigForOrg(orgId, templateName);
+                                                                    if (config_obj != null)
+                                                                        colorCode = config_obj.ThemeColour;
+                                                                }
+
+                                                                if (field.Question != null && field.Question.ToLower() == HighlightCaption.TITLE.GetStringValue().ToLower())
+                                                                    incidentTitle = field.Value;
+
+                                                                if (field.Question != null &&
+                                                                        (field.Question.ToLower() == HighlightCaption.CONCERN_STATUS.GetStringValue().ToLower() ||
+                                                                          field.Question.ToLower() == HighlightCaption.ORGANIZATION.GetStringValue().ToLower() ||
+                                                                          field.Question.ToLower() == HighlightCaption.LOGINUSERID.GetStringValue().ToLower()
+                                                                        )
+                                                                    )
+                                                                {
+                                                                    teamMessage = teamMessage + "<strong>" + field.Question + ":</strong> " + field.Value + "<br />";
+                                                                    if (field.Question != null && field.Question.ToLower() == HighlightCaption.ORGANIZATION.GetStringValue().ToLower())
+                                                                        org_name = field.Value;
+                                                                }
+                                                                else if (field.Question != null && field.Question.ToLower() == HighlightCaption.DESCRIPTION.GetStringValue().ToLower())
+                                                                {
+                                                                    teamMessage = teamMessage + "<strong>" + HighlightCaption.DESCRIPTION.GetStringValue() + ":</strong> " + field.Value + "<br />";
+                                                                }
+                                                            }
+                                                        }
+                                                    }
+
+                                                    // Building Adaptive Card details
+                                                    TeamMessageCardDBO teamsCardDetails = new TeamMessageCardDBO();
+                                                    List<Fact> factList = new List<Fact>();
+                                                    List<OpenUrlAction> actionList = new List<OpenUrlAction>();
+                                                    OpenUrlAction viewAction = new OpenUrlAction();
+
+                                                    teamsCardDetails.body = new List<Body>();
+                                                    teamsCardDetails.facts = new List<Fact>();
+
+                                                    // For heading
+                                                    teamsCardDetails.body.Add(new Body
+                                                    {
+                                                        type = "TextBlock",
+                                                        size = "Medium",
+                                                        weight = "Bolder",
+                                                        text = "New Incident Reported",
+                                                    });
+
+                                                    // For client name
+                                                    if (!string.IsNullOrEmpty(org_name))
+                                                    {
+                                                        teamsCardDetails.body.Add(new Body
+                                                        {
+                                                            type = "TextBlock",
+                                                            text = org_name,
+                                                        });
+                                                    }
+
+                                                    // For Message card theme color
+                                                    teamsCardDetails.themeColor = colorCode;
+
+                                                    // For Incident Title
+                                                    teamsCardDetails.title = incidentTitle;
+
+                                                    // To add content for the message card
+                                                    factList.Add(new Fact() { name = "", value = teamMessage });
+                                                    teamsCardDetails.sections = factList;
+
+                                                    // To add View button into the card
+                                                    viewAction.type = "OpenUrl";
+                                                    viewAction.title = "View";
+                                                    viewAction.targets = new List<UrlTargets> { new UrlTargets() { os = "default", uri = new List<string>() { "" + new Uri(incident.IncidentUrl) + ""} } };
+                                                    actionList.Add(viewAction);
+                                                    teamsCardDetails.actions = actionList;
+
+                                                    // Search WebHook By DivisionId
+                                                    IncidentTeamsDBO webHookDetails = _repo.GetWebHookByDivisionId(divisionId);
+                                                    if (webHookDetails != null)
+                                                    {
+                                                        // Send Teams Message Card
+                                                        var isWebHookSent = await PostMessageCardToTheTeamAsync(webHookDetails.WebHookUrl, teamsCardDetails);
+
+                                                        object msgCardObj = null;
+                                                        bool isAlreadyExist = false;
+                                                        MessageStatusDBO existingCardMessage = _repo.GetTeamsMessageCard(incident.IncidentId, divisionId);
+                                                        if (existingCardMessage != null)
+                                                        {
+                                                            existingCardMessage.ActivityId = _resultFromTeams.id;
+
+                                                            // Update the Incident Team Message card details
+                                                            msgCardObj = _repo.UpdateTeamsMessageCardDetails(existingCardMessage);
+
+                                                            isAlreadyExist = true;
+                                                        }
+
+                                                        if (msgCardObj != null)
+                                                        {
+                                                            resp.Status = ResponseStatus.Success;
+                                                            resp.Message = "Updated Incident Team Message card details successfully";
+                                                            resp.Data = true;
+                                                        }
+                                                        else
+                                                        {
+                                                            resp.Status = ResponseStatus.Fail;
+                                                            resp.Message = "Unable to Update Incident Team Message Id ";
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }                               
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                resp.Status = ResponseStatus.Error;
+                resp.Message = "IncidentType is empty.";
+            }
+
+            return resp;
+        }
+
+        public BaseResponse ExportOSHA300Excel( OSHAExcelFilter oSHAExcelFilter)
+        {
+            ExcelPackage.LicenseContext = LicenseContext.Commercial;
+            BaseResponse result = new BaseResponse(ResponseStatus.Fail);
+            try
+            {
+                oSHAExcelFilter.ToDate = oSHAExcelFilter.ToDate.AddHours(TimeSpan.FromDays(1).TotalHours -1).AddMinutes(TimeSpan.FromHours(1).TotalMinutes - 1).AddSeconds(TimeSpan.FromMinutes(1).TotalSeconds - 1);
+
+                var incidents = _repo.GetIncidentByDateRange(oSHAExcelFilter);
+                if(incidents == null || incidents.Count == 0) {
+                    result.ErrorCode = ErrorCode.DateRangeInvalid;
+                    return result;
+                }
+                using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(HttpContext.Current.Server.MapPath(Path.Combine("~", ConfigurationManager.AppSettings["INCIDENTS_EXCEL_OSHA_300_TEMPLATE"])))))
+                {
+                    Dictionary<string, object> occurrenceData = new Dictionary<string, object>() {
+                        { "divisionStartIndex", 25 },
+                        { "others", 0 },
+                        { "hearingLoss", 0 },
+                        { "poisoning", 0 },
+                        { "respiratoryCondition", 0 },
+                        { "skinDisorderCount", 0 },
+                        { "injuryCount", 0 },
+                        { "totalCount", 0 },
+                        { "orgOwnerID", 0 },
+                        { "organisationName", "" },
+                        { "orgAddress", "" }
+                    };
+                    //Fill First Sheet of excel Form 300       
+                    FillForm300(excelPackage.Workbook.Worksheets[0], incidents, occurrenceData);
+                    //Second sheet of form 300A
+                    User userDetail = new UsersRepo(_conn).GetUserById((int)occurrenceData["orgOwnerID"]);
+                    //fill 2nd sheet
+                    FillForm300A(excelPackage.Workbook.Worksheets[1], oSHAExcelFilter, occurrenceData);
+
+                    string incidentExportFolder = ConfigurationManager.AppSettings["INCIDENTS_EXPORTS_FOLDER"];
+                    string dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
+                    string excelRelativePath = Path.Combine(incidentExportFolder, string.Format("Osha_300_form_{0}.xlsx", DateTime.UtcNow.ToString(dateFormat)));
+                    string physicalPath = HttpContext.Current.Server.MapPath(Path.Combine("~", excelRelativePath));
+                    excelPackage.SaveAs(new FileInfo(physicalPath));
+                    AttachmentsHelper.UploadFileToS3(physicalPath, excelRelativePath);
+
+                    result.Data = new BaseResponseData()
+                    {
+                        ExportResponse = new ExportResponse()
+                        {
+                            FilePath = excelRelativePath
+                        }
+                    };
+
+                    result.Status = ResponseStatus.Success;
+                    return result;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, null, "ExportOSHA300Excel");
+                result.Message = "An unexpected error occurred.";
+                result.Status = ResponseStatus.Error;
+            }
+
+            return result;
+        }
+    }
+}

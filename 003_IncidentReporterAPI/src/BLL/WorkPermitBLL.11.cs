@@ -1,0 +1,501 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Data;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models.Shared;
+using IncidentReporter.DAL.Repositories;
+using Newtonsoft.Json;
+using IncidentReporter.DAL.Models;
+using IncidentReporter.API.Models.RequestModels;
+using IncidentReporter.API.Models.ResponseModels;
+using static IncidentReporter.API.Constants.Enums;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using IncidentReporter.API.Constants;
+
+namespace IncidentReporter.API.BLL
+{
+    public partial class WorkPermitBLL : BaseBLL
+    {
+
+        public async Task<BaseResponse> AddWorkPermitCommentAsync(int orgId, int workPermitId, AddWorkPermitCommentRequest createWorkPermitCommentRequest)
+        {
+            BaseResponse response = new BaseResponse(ResponseStatus.Fail);
+            try
+            {
+
+                var org = await new OrganisationRepo(_conn).GetOrgById(orgId);
+
+                if (org == null)
+                {
+                    response.Message = "No Organisation found for given orgId";
+                    response.Status = ResponseStatus.Error;
+                    response.HttpStatusCode = (int)HttpStatusCode.NotFound;
+
+                    return response;
+                }
+
+                var workPermit = await _repo.GetWorkPermitById(orgId, workPermitId).ConfigureAwait(false);
+                if (workPermit == null)
+                {
+                    response.Message = "Work Permit Not Found";
+                    response.Status = ResponseStatus.Error;
+                    response.HttpStatusCode = (int)HttpStatusCode.NotFound;
+                    return response;
+                }
+                var currentUserId = _currentUserDetails.CurentUserId;
+                var dateTimeNow = DateTime.UtcNow;
+                WorkPermitApproverDBO approver = null;
+                WorkPermitHistoryDBO statusHistory = null;
+                WorkPermitHistoryDBO commentHistory = null;
+                bool isComment = !string.IsNullOrEmpty(createWorkPermitCommentRequest.Comment);
+                bool isStatusChange = createWorkPermitCommentRequest.StatusId != null;
+
+                var currentStatus = _repo.GetWorkPermitStatusById(workPermit.WorkPermitStatusId,orgId);
+                WorkPermitStatusDBO newStatus = null;
+
+                if (isStatusChange)
+                {
+                    var tempStatus = _repo.GetWorkPermitStatusById(createWorkPermitCommentRequest.StatusId.Value, orgId);
+                    if (tempStatus is null)
+                    {
+                        response.Message = "Work Permit Status Not Found";
+                        response.Status = ResponseStatus.Error;
+                        return response;
+                    }
+
+                    if (tempStatus.Position == 5)
+                    {
+                        //Mark Approver As Signed
+                        approver = null;
+                        if (createWorkPermitCommentRequest.ApproverLevel != null && createWorkPermitCommentRequest.Sequence != null)
+                            approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
+                        else
+                            approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
+                        if (approver != null && approver.ApproverLevel == ApproverLevel.L1)
+                        {
+                            _repo.MarkApproverAsApproved(approver.Id, workPermitId, orgId, currentUserId);
+
+                            await SendWorkPermitApprovedInformToCreatorNotificationAsync(approver.UserId, workPermitId, orgId, DateTime.UtcNow).ConfigureAwait(false);
+                        }
+
+                        var clarifications = await _repo.GetPendingClarificationsByWorkPermitId(workPermitId).ConfigureAwait(false);
+                        newStatus = clarifications.Count == 0 ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+
+                        var approversLevel1 = _repo.GetApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.L1);
+                        int totalApprovers = approversLevel1.Count();
+                        int totalApproved = approversLevel1.Count(a => a.IsApproved);
+
+
+
+                        var tempNewStatus = (totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3));
+                        if (tempNewStatus.Position == 5 && newStatus.Position == 5)
+                        {
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5);
+                        }
+                        else
+                        {
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                        }
+
+
+
+                        var l2Approvers = _repo.GetApproversByWorkPermitId(workPermitId, orgId);
+                        if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.L2 && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == 5)
+                        {
+                            if (approver != null && approver.ApproverLevel == ApproverLevel.L1)
+                            {
+                                await SendNotificationToNextL2Approvers(workPermitId, orgId, 1).ConfigureAwait(false);
+                            }
+
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                            if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.L2)
+                            {
+                                //Process Next NEAR ME Approver
+                                newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
+                            }
+                        }
+
+                        if (newStatus != null && newStatus.Position != currentStatus.Position)
+                        {
+                            //Adding Status Change History
+                            statusHistory = new WorkPermitHistoryDBO()
+                            {
+                                EntityId = workPermitId,
+                                EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                                StatusId = newStatus.Id,
+                                Comment = $@"Status has been updated to {newStatus.PastTenseName}",
+                                CreatedBy = currentUserId,
+                                ModifiedBy = currentUserId,
+                                CreatedOn = dateTimeNow,
+                                ModifiedOn = dateTimeNow,
+                                Status = RecordStatus.Active
+                            };
+                        }
+                    }
+                    else if (tempStatus.Position == 3)
+                    {
+                        if (createWorkPermitCommentRequest.ApproverLevel != null && createWorkPermitCommentRequest.Sequence != null)
+                            approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
+                        else
+                            approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
+                        if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.L2)
+                        {
+                            //Process Next NEAR ME Approver
+                            newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
+                        }
+                    }
+                    else if (tempStatus.Position == 4)
+                    {
+                        approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
+
+                        if (tempStatus.Id != currentStatus.Id)
+                        {
+                            newStatus = tempStatus;
+
+                            statusHistory = new WorkPermitHistoryDBO()
+                            {
+                                EntityId = workPermitId,
+                                EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                                StatusId = newStatus.Id,
+                                Comment = $@"Status has been updated to {newStatus.PastTenseName}",
+                                CreatedBy = currentUserId,
+                                ModifiedBy = currentUserId,
+                                CreatedOn = dateTimeNow,
+                                ModifiedOn = dateTimeNow,
+                                Status = RecordStatus.Active
+                            };
+                        }
+
+                        if (isComment)
+                        {
+                            // Added/sending by creator
+                            if (workPermit.CreatedBy == currentUserId)
+                            {
+                                if (createWorkPermitCommentRequest.ClarificationId == null && (createWorkPermitCommentRequest.ClarificationId == null || createWorkPermitCommentRequest.ClarificationId < 1))
+                                {
+                                    if (approver != null)
+                                    {
+                                        //New Clarification
+                                        var newClarification = new WorkPermitClarificationDBO()
+                                        {
+                                            WorkPermitId = workPermitId,
+                                            ApproverId = approver.Id,
+                                            UserId = currentUserId,
+                                            Clarification = createWorkPermitCommentRequest.Comment,
+                                            ClarificationStatus = WorkPermitClarificationStatusEnum.Pending,
+                                            ClarificationStatusString = WorkPermitClarificationStatusEnum.Pending.ToString(),
+                                            CreatedBy = currentUserId,
+                                            ModifiedBy = currentUserId,
+                                            CreatedOn = dateTimeNow,
+                                            ModifiedOn = null,
+                                            Status = RecordStatus.Active
+                                        };
+                                        newClarification.Id = _repo.InsertWorkPermitClarification(newClarification);
+                                        await SendNotificationToWorkPermitCreatorForClarification(workPermitId, orgId, currentUserId, newClarification.Clarification).ConfigureAwait(false);
+                                    }
+                                }
+                                else
+                                {
+                                    var currentClarification = await _repo.GetClarificationById(createWorkPermitCommentRequest.ClarificationId.Value).ConfigureAwait(false);
+                                    if (currentClarification == null)
+                                    {
+                                        response.Message = "Invalid Clarification.";
+                                        response.Status = ResponseStatus.Error;
+                                        return response;
+                                    }
+                                    var clarificationToAdd = new WorkPermitClarificationDBO()
+                                    {
+                                        Answer = createWorkPermitCommentRequest.Comment,
+                                        ClarificationStatus = WorkPermitClarificationStatusEnum.Answered,
+                                        ClarificationStatusString = WorkPermitClarificationStatusEnum.Answered.ToString(),
+                                        ModifiedBy = currentUserId,
+                                        ModifiedOn = dateTimeNow
+                                    };
+                                    _repo.UpdateWorkPermitClarification(createWorkPermitCommentRequest.ClarificationId.Value, clarificationToAdd);
+                                    await SendNotificationToWorkPermitApproverForClarificationAnswer(workPermitId, orgId, currentClarification.UserId, currentClarification.Clarification, createWorkPermitCommentRequest.Comment).ConfigureAwait(false);
+                                }
+                            }
+                            else
+                            {
+                                if (approver != null)
+                                {
+                                    //New Clarification
+                                    var newClarification = new WorkPermitClarificationDBO()
+                                    {
+                                        WorkPermitId = workPermitId,
+                                        ApproverId = approver.Id,
+                                        UserId = currentUserId,
+                                        Clarification = createWorkPermitCommentRequest.Comment,
+                                        ClarificationStatus = WorkPermitClarificationStatusEnum.Pending,
+                                        ClarificationStatusString = WorkPermitClarificationStatusEnum.Pending.ToString(),
+                                        CreatedBy = currentUserId,
+                                        ModifiedBy = currentUserId,
+                                        CreatedOn = dateTimeNow,
+                                        ModifiedOn = null,
+                                        Status = RecordStatus.Active
+                                    };
+                                    newClarification.Id = _repo.InsertWorkPermitClarification(newClarification);
+                                    await SendNotificationToWorkPermitCreatorForClarification(workPermitId, orgId, currentUserId, newClarification.Clarification).ConfigureAwait(false);
+                                }
+                                else
+                                {
+                                    //New Clarification
+                                    var newClarification = new WorkPermitClarificationDBO()
+                                    {
+                                        WorkPermitId = workPermitId,
+                                        ApproverId = currentUserId,
+                                        UserId = currentUserId,
+                                        Clarification = createWorkPermitCommentRequest.Comment,
+                                        ClarificationStatus = WorkPermitClarificationStatusEnum.Pending,
+                                        ClarificationStatusString = WorkPermitClarificationStatusEnum.Pending.ToString(),
+                                        CreatedBy = currentUserId,
+                                        ModifiedBy = currentUserId,
+                                        CreatedOn = dateTimeNow,
+                                        ModifiedOn = null,
+                                        Status = RecordStatus.Active
+                                    };
+                                    newClarification.Id = _repo.InsertWorkPermitClarification(newClarification);
+                                    await SendNotificationToWorkPermitCreatorForClarification(workPermitId, orgId, currentUserId, newClarification.Clarification).ConfigureAwait(false);
+                                }
+                            }
+
+                            approver = null;
+                        }
+                        
+                    }
+                    else if (tempStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                    {
+                        var activeExtension = await _repo.GetLastActiveWorkPermitExtensionId(workPermitId).ConfigureAwait(false);
+                        if (!activeExtension.HasValue || !activeExtension.HasValue)
+                        {
+                            response.Message = "No Active Extension Present for Given Work Permit";
+                            response.Status = ResponseStatus.Error;
+                            return response;
+                        }
+
+                        var optionalModules = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
+                        var jToken = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>
+                            (optionalModules.PageFlags);
+                        int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Work Permit");
+                        var key = "ExtensionApprovers";
+                        var config = jToken.FirstOrDefault(c => c[key] != null);
+                        if (config == null)
+                            LogInfo($"Configuration '{key}' not found for module {moduleId}");
+
+                        bool approversNeedToApprove = config != null ? Convert.ToBoolean(config[key]) : false;
+                        if (approversNeedToApprove)
+                        {
+                            //Mark Extension Approver As Signed
+                            WorkPermitExtensionApproverDBO extensionApprover = _repo.GetExtensionApproverById(currentUserId, workPermitId, orgId, activeExtension.Value);
+                            if (extensionApprover != null && extensionApprover.Sequence == 0)
+                            {
+                                _repo.MarkExtensionApproverAsApproved(extensionApprover.Id, workPermitId, orgId, currentUserId, activeExtension.Value);
+                                await SendExtensionWorkPermitApprovedInformToCreatorNotificationAsync(extensionApprover.UserId, workPermitId, orgId, DateTime.UtcNow).ConfigureAwait(false);
+                            }
+
+                            var extensionApprovers = _repo.GetExtensionApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.L1, activeExtension.Value);
+
+                            int totalApprovers = extensionApprovers.Count();
+                            int totalApproved = extensionApprovers.Count(a => a.IsApproved);
+
+
+
+                            newStatus = totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionApproved) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionPending);
+
+
+
+                            var l2Approvers = _repo.GetExtensionApproversByWorkPermitId(workPermitId, orgId, activeExtension.Value);
+                            if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.L2 && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                            {
+                                if (extensionApprover != null && extensionApprover.Sequence == 0)
+                                {
+                                    await SendExtensionNotificationToNextL2Approvers(workPermitId, orgId, 1).ConfigureAwait(false);
+                                }
+
+                                newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionPending);
+                                if (createWorkPermitCommentRequest.Sequence != null)
+                                {
+                                    //Process Next NEAR ME Approver
+                                    newStatus = await ProcessWorkPermitExtensionNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, activeExtension.Value).ConfigureAwait(false);
+                                }
+                            }
+                        }
+                        else
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionApproved);
+
+                        if (newStatus != null && newStatus.Position != currentStatus.Position)
+                        {
+                            //Adding Status Change History
+                            statusHistory = new WorkPermitHistoryDBO()
+                            {
+                                EntityId = workPermitId,
+                                EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                                StatusId = newStatus.Id,
+                                Comment = $@"Status has been updated to {newStatus.PastTenseName}",
+                                CreatedBy = currentUserId,
+                                ModifiedBy = currentUserId,
+                                CreatedOn = dateTimeNow,
+                                ModifiedOn = dateTimeNow,
+                                Status = RecordStatus.Active
+                            };
+                        }
+
+                        await _repo.UpdateWorkPermitExtensionStatus(activeExtension.Value, newStatus.Id).ConfigureAwait(false);
+
+                        var extension = await _repo.GetWorkPermitExtensionById(activeExtension.Value).ConfigureAwait(false);
+                        if (extension != null && extension.DurationInHours.HasValue && extension.DurationInHours.HasValue && newStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                        {
+                            var startDateAndTime = workPermit.StartDate.Date.Add(workPermit.StartTime);
+                            var endDateAndTime = workPermit.EndDate.Date.Add(workPermit.EndTime).AddHours(extension.DurationInHours.Value);
+                            await _repo.UpdateWorkPermitExtensionTimes(activeExtension.Value, startDateAndTime, endDateAndTime, _currentUserDetails.CurentUserId).ConfigureAwait(false);
+
+                            await _repo.UpdateWorkPermitEndDateTime(workPermitId, endDateAndTime.Date, endDateAndTime.TimeOfDay).ConfigureAwait(false);
+
+                            if (!approversNeedToApprove)
+                            {
+                                await SendExtensionInformationNotificationToAllApprovers(workPermitId, orgId, extension.DurationInHours.Value).ConfigureAwait(false);
+                                if (extension.HandoverUserId > 0)
+                                {
+                                    await SendExtensionHandoverWorkPermitNotificationAsync(workPermitId, extension.HandoverUserId, orgId).ConfigureAwait(false);
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        newStatus = tempStatus;
+                        if (newStatus != null)
+                        {
+                            if (newStatus.Position != currentStatus.Position)
+                            {
+                                //Adding Status Change History
+                                statusHistory = new WorkPermitHistoryDBO()
+                                {
+                                    EntityId = workPermitId,
+                                    EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                                    StatusId = newStatus.Id,
+                                    Comment = $@"Status has been updated to {newStatus.PastTenseName}",
+                                    CreatedBy = currentUserId,
+                                    ModifiedBy = currentUserId,
+                                    CreatedOn = dateTimeNow,
+                                    ModifiedOn = dateTimeNow,
+                                    Status = RecordStatus.Active
+                                };
+                            }
+                        }
+                    }
+                }
+
+                if (isComment)
+                {
+                    //Adding Comment History
+                    commentHistory = new WorkPermitHistoryDBO()
+                    {
+                        EntityId = workPermitId,
+                        EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                        StatusId = currentStatus.Id,
+                        Comment = createWorkPermitCommentRequest.Comment,
+                        CreatedBy = currentUserId,
+                        ModifiedBy = currentUserId,
+                        CreatedOn = dateTimeNow,
+                        ModifiedOn = dateTimeNow,
+                        Status = RecordStatus.Active
+                    };
+                }
+
+                var history = new WorkPermitHistoryDBO()
+                {
+                    EntityId = workPermitId,
+                    EntityType = IncidentReporter.DAL.Models.WorkPermitCommentEntityType.WorkPermit,
+                    CreatedBy = currentUserId,
+                    ModifiedBy = currentUserId,
+                    CreatedOn = dateTimeNow,
+                    ModifiedOn = dateTimeNow,
+                    Status = RecordStatus.Active
+                };
+
+                if (statusHistory != null && !string.IsNullOrEmpty(statusHistory.Comment))
+                {
+                    history.Comment = statusHistory.Comment;
+                }
+
+                if (commentHistory != null && !string.IsNullOrEmpty(commentHistory.Comment))
+                {
+                    history.Comment = string.Format("{0}\n{1}", history.Comment, commentHistory.Comment);
+                }
+
+                List<WorkPermitHistoryDBO> workPermitHistory = new List<WorkPermitHistoryDBO>();
+                if (!string.IsNullOrEmpty(history.Comment))
+                {
+                    history.Id = _repo.InsertWorkPermitHistory(history);
+                    workPermitHistory.Add(history);
+                }
+
+
+                if (newStatus != null && newStatus.Position != currentStatus.Position)
+                {
+                    _repo.UpdateWorkPermitStatus(workPermitId, orgId, newStatus.Id);
+                    if (newStatus.Position == (int)Constants.Enums.WorkPermitStatus.Submitted)
+                    {
+                        await SendWorkPermitSubmitNotificationAsync(workPermitId, newStatus.Id, orgId).ConfigureAwait(false);
+
+                        await SendWorkPermitSubmitNotificationDepartmentIncharge(workPermitId, newStatus.Id, orgId);
+                    }
+                    else if (newStatus.Position == 6)
+                    {
+                        await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
+                    }
+                    else if (newStatus.Position == 8)
+                    {
+                        await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
+                    }
+                    else if (newStatus.Position == 7)
+                    {
+                        await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
+                    }
+
+                    if (newStatus.Position == 5)
+                    {
+                        var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Work Permit");
+                        var approvers = new IncidentsRepo(_conn).GetInformToUsersFromModulePreferences(orgId, moduleId, newStatus.Name, workPermit.SiteId.Value).Distinct().ToList();
+                        await SendWorkPermitApprovedInformToRoleBasedUsers(approvers, workPermitId, orgId, DateTime.UtcNow);
+
+
+                        await SendWorkPermitApprovedToContractorSupervisor(workPermitId, orgId, DateTime.UtcNow);
+                    }
+
+                }
+                if (newStatus != null && newStatus.Position != currentStatus.Position)
+                {
+                    var available = newStatus.Position == 8
+                      ? await _repo.AreAllActiveWorkPermitApproversApproved(workPermitId).ConfigureAwait(false) : (bool?)null;
+                    await _repo.UpdateWorkPermitIsApproved(workPermitId, available).ConfigureAwait(false);
+                }
+
+                response.Status = ResponseStatus.Success;
+                response.Data = new
+                {
+                    workPermitId = workPermitId,
+                    history = workPermitHistory
+                };
+                return response;
+
+            }
+
+            catch (Exception ex)
+            {
+                response.Status = ResponseStatus.Error;
+                response.Message = ex.Message;
+                LogError(ex, null);
+            }
+
+            return response;
+        }
+    }
+}

@@ -1,0 +1,126 @@
+using IncidentReporter.API.BLL;
+using IncidentReporter.API.Handlers;
+using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models;
+using System;
+using System.Threading.Tasks;
+using System.Web.Http;
+
+namespace IncidentReporter.API.Controllers
+{
+    public class TaltetorController : BaseController
+    {
+        /// <summary>
+        /// Scoped by the organisation id in the route, whose access check uses the Taltetor
+        /// module; the overload without an id below has no such check.
+        /// </summary>
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("AccessControl/Modules/{orgId}")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> GetAllModules(int orgId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetAllModules(orgId);
+        }
+
+        /// <summary>
+        /// Same name as the scoped overload; routing tells them apart by the path, not by the
+        /// method signature.
+        /// </summary>
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("AccessControl/Modules")]
+        public async Task<BaseResponse> GetAllModules()
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetAllModulesAsync();
+        }
+
+        /// <summary>
+        /// The route's organisation id is checked for access but not passed on, so the BLL takes
+        /// the target organisation from the request body.
+        /// </summary>
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> CreateRole([FromBody] RoleRequest request)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.CreateRoleAsync(request);
+        }
+
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> GetRoleById(int roleId, int orgId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetRoleById(roleId, orgId);
+        }
+
+        /// <summary>
+        /// Only the role id and body are passed on; the organisation id in the route is used only
+        /// by the access check.
+        /// </summary>
+        [HttpPut, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> UpdateRole(int roleId, [FromBody] RoleRequest request)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.UpdateRoleAsync(roleId, request);
+        }
+
+        /// <summary>
+        /// Arguments are passed as organisation first, then role, unlike GetRoleById, which takes
+        /// role first.
+        /// </summary>
+        [HttpDelete, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> DeleteRoleById(int orgId, int roleId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.DeleteRoleById(orgId, roleId);
+        }
+
+        /// <summary>
+        /// The filter is bound from the query string; when no query values are sent, it may arrive
+        /// null.
+        /// </summary>
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> GetAllRoles(int orgId, [FromUri] RolesFilterDTO filter)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetAllRoles(orgId,filter);
+        }
+
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}/Users")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> GetAllUsersByRoleId(int orgId, int roleId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetAllUsersByRoleId(orgId,roleId);
+        }        
+
+        /// <summary>
+        /// Unlike the other role actions, this one uses owned-organisations authorisation and
+        /// checks access against the Training module rather than Taltetor.
+        /// </summary>
+        [HttpGet]
+        [Authorise(AuthType.OWNED_ORGS, true)]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Training, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        [Route("Organisations/{orgId}/Roles/{roleId}/Comments")]
+        public async Task<BaseResponse> GetRolesComments(int orgId, int roleId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            // The entity type is fixed, so this action returns only role comments.
+            return await appConfig.GetRolesComments(orgId, roleId, RolesCommentEntityType.ROLE_COMMENT);
+        }
+
+        /// <summary>
+        /// Pull visible modules for mobile app
+        /// </summary>
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("AppVisibleModules/{orgId}")]
+        [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
+        public async Task<BaseResponse> GetAppVisibleModules(int orgId)
+        {
+            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await appConfig.GetAppVisibleModules(orgId);
+        }
+    }
+}
