@@ -11,18 +11,26 @@ namespace IncidentReporter.DAL.Repositories
     /// Base for the repositories here. It holds one MySQL connection per instance and lets each
     /// call open and close it around its own work.
     /// </summary>
-    public class BaseRepo
+    public abstract class BaseRepo
     {
         protected MySqlConnection _conn;
+
+        /// <summary>
+        /// The mysql connection string, kept so ExecuteQuery can open its own short-lived
+        /// connections next to the shared _conn.
+        /// </summary>
+        private readonly string _connectionString;
 
         public BaseRepo(string connectionString)
         {
             _conn = new MySqlConnection(connectionString);
+            _connectionString = connectionString;
         }
 
         public BaseRepo(MySqlConnection conn)
         {
             _conn = conn;
+            _connectionString = conn?.ConnectionString;
         }
 
         /// <summary>
@@ -142,5 +150,24 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
+        protected T ExecuteQuery<T>(Func<IDbConnection, T> query)
+        {
+            // Each call gets a fresh connection that is disposed when the query returns; anything
+            // the delegate returns that is read lazily must be consumed inside it.
+            using (var connection = new MySqlConnection(_connectionString))
+            {
+                connection.Open();
+                return query(connection);
+            }
+        }
+
+        protected async Task<T> ExecuteQueryAsync<T>(Func<IDbConnection, Task<T>> query)
+        {
+            using (var connection = new MySqlConnection(_connectionString))
+            {
+                await connection.OpenAsync();
+                return await query(connection);
+            }
+        }
     }
 }

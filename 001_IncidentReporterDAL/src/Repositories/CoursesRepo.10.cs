@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
         private static void MergeEightHourCounts(
         Dictionary<int, TrainingMetric> metrics,

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
 
         /// <summary>

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
         #region Client APIs
         /// <summary>

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
         /// <summary>
         /// Both dates are passed through as strings and compared by MySQL. BETWEEN includes both

@@ -20,7 +20,7 @@ namespace IncidentReporter.DAL.Repositories
   /// Every method opens the shared connection itself and passes the result of OpenConnection to
   /// CloseConnection in a finally block, so the close runs even when the query throws.
   /// </summary>
-  public class CoursesRepo : BaseRepo
+  public partial class CoursesRepo : BaseRepo
   {
     #region PUBLIC_METHODS
 

@@ -14,7 +14,7 @@ namespace IncidentReporter.DAL.Repositories
     /// OpenConnection is stored, and the same flag goes to CloseConnection in finally. If anything
     /// throws before OpenConnection runs, finally still runs and passes false.
     /// </summary>
-    public class IncidentsRepo : BaseRepo
+    public partial class IncidentsRepo : BaseRepo
     {
         /// <summary>
         /// The two date strings are bound as parameters and compared with BETWEEN, so both ends of

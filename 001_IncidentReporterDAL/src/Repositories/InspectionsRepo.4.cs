@@ -10,7 +10,7 @@ using static Dapper.SqlMapper;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class InspectionsRepo : BaseRepo
+    public partial class InspectionsRepo : BaseRepo
     {
 
         /// <summary>

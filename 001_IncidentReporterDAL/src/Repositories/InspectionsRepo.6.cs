@@ -7,28 +7,8 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class InspectionsRepo : BaseRepo
+    public partial class InspectionsRepo : BaseRepo
     {
-        private const string SelectSignatureCheckIdQuery = @"SELECT 
-	            signature_check_id
-            FROM inspection_signature_departments
-            WHERE inspection_id = @InspectionId
-            AND status = @Status
-            ORDER BY signature_check_id ASC;";
-
-
-
-        /// <summary>
-        /// MAX() only gives a single name per id under the GROUP BY i.id appended later. The
-        /// filters below are appended after the status condition, so each must start with AND.
-        /// </summary>
-        private const string InspectionTypeDropDownString = @"SELECT 
-                i.id AS InspectionId,
-                MAX(i.inspection_type) AS InspectionTypeName
-            FROM inspection_types i
-            WHERE i.organisation_id = @OrgId
-              AND i.status = @Status";
-
         public InspectionsMetrics GetInspectionsMetricsForOrg(MySql.Data.MySqlClient.MySqlConnection connection, int orgId, List<int> siteIds, WeeklyReportPeriods periods)
         {
             bool isOpened = false;

@@ -44,6 +44,10 @@ namespace IncidentReporter.DAL.Repositories
             AND status = @Status
             ORDER BY signature_check_id ASC;";
 
+        /// <summary>
+        /// MAX() only gives a single name per id under the GROUP BY i.id appended later. The
+        /// filters below are appended after the status condition, so each must start with AND.
+        /// </summary>
         private const string InspectionTypeDropDownString = @"SELECT 
                 i.id AS InspectionId,
                 MAX(i.inspection_type) AS InspectionTypeName

@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// finally block. The flag returned by OpenConnection is passed to CloseConnection, so a
     /// connection that was already open when the call started can be left as it was.
     /// </summary>
-    public class OrganisationRepo : BaseRepo
+    public partial class OrganisationRepo : BaseRepo
     {
         /// <summary>
         /// Returns null when the division does not exist or its status is not 1. The count covers

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         public List<PtwConfigurationDTO> GetPtwConfigurationById(int orgId,int ptwConfigId, List<int> siteIds, List<int> jobTypeIds)
         {

@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Builds the permit-to-work tree from one flat joined query: job types hold sections, sections
     /// hold checks, and checks hold options.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Returns null, not an empty list, when no organisation IDs are given or no rows match, so

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         public List<int> GetActiveSitesByOrganisationId(int organisationId)
         {

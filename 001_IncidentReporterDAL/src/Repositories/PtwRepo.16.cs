@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
     /// that OpenConnection returns, and hands that flag to CloseConnection in a finally block, so
     /// the close step runs even when the query throws.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Inserts PTW configuration into the database.

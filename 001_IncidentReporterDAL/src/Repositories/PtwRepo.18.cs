@@ -17,7 +17,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Repository for permit-to-work data. Each query runs against the database of the client named
     /// by the caller.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         #region Get
         /// <summary>

@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// extension rows. Every method opens the shared connection and passes the OpenConnection
     /// result to CloseConnection in finally, including on exceptions.
     /// </summary>
-    public sealed class PtwRepo: BaseRepo
+    public sealed partial class PtwRepo: BaseRepo
     {
         /// <summary>
         /// Returns the status rows for the given extension uids, oldest first. Users are joined

@@ -11,7 +11,7 @@ namespace IncidentReporter.DAL.Repositories
     /// OpenConnection back to CloseConnection in a finally block, so the close step runs even when
     /// a query throws.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Reads every preference row. EnablePtwDailySummaryMail is not selected, so it keeps its

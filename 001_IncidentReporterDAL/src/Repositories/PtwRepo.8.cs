@@ -8,7 +8,7 @@ using MySql.Data.MySqlClient;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Sets the six role flags on the caller's object and returns that same object. The

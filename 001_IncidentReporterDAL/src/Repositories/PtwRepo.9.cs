@@ -11,7 +11,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Repository for permit-to-work templates. Each read opens and closes its own connection
     /// through the base class.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Returns the active job types of one organisation, each with its sections in rank order,

@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// <summary>
     /// Reads risk assessment activity configuration through the connection managed by BaseRepo.
     /// </summary>
-    public class RiskAssessmentRepo : BaseRepo
+    public partial class RiskAssessmentRepo : BaseRepo
     {
         /// <summary>
         /// Fetches full activity and sub-activity configuration for a given risk assessment record

@@ -14,7 +14,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Every method opens the shared connection and passes the flag from OpenConnection to
     /// CloseConnection in finally, so the connection is closed on both success and exception.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
         /// Lists the active, verified users of one organisation for drop-downs, narrowed by

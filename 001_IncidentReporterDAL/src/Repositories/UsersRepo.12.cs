@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Most methods open the shared connection and close it in finally only when they opened it, so
     /// calls can nest inside an already open connection or transaction.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
         /// Get all site faculty users

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
         /// Sets the QR image path for one user in one organisation. It returns the affected row

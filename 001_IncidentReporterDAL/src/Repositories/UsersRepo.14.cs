@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Each method opens the shared connection on its own and closes it in finally. No method holds
     /// a transaction across its statements.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         public void BulkDeleteUserPhotos(List<int> deleteUserPhotoIds, int modifiedBy)
         {

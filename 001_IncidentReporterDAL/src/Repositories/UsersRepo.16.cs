@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
         /// Retrieves a list of distinct user IDs from the database based on the specified organization ID and role IDs.

@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// calls here never share a transaction. A failure partway through a multi-step removal leaves
     /// the earlier deletes committed.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
 
 

@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// then in finally close only in that case. A caller that already holds an open connection
     /// keeps it open across these calls.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
         /// Returns the id of an active user whose display name matches within the organisation, and

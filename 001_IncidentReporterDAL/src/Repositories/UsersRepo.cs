@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
     /// opened the connection, and closes it in finally only in that case, so a connection the
     /// caller opened stays open.
     /// </summary>
-    public sealed class UsersRepo : BaseRepo
+    public sealed partial class UsersRepo : BaseRepo
     {
         #region Constructor
         public UsersRepo(MySql.Data.MySqlClient.MySqlConnection conn)
