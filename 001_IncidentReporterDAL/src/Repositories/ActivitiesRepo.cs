@@ -874,13 +874,13 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    tableName:         "activities_v2",
-                    checksTableName:   "activities_v2_checks",
-                    idColumnName:      "activities_v2_id",
-                    entityStateField:  "activities_v2_state",
-                    stateMachineField: "activities_v2_state_type_id",
-                    categoryIdField:   "category_id",
-                    createdByIdField:  "created_by");
+                    "activities_v2",
+                    "activities_v2_checks",
+                    "activities_v2_id",
+                    "activities_v2_state",
+                    "activities_v2_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

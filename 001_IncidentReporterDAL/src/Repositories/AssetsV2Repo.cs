@@ -789,13 +789,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     currentUserId,
-                    tableName: "assets_v2",
-                    versionStatusTableName: "assets_v2_checks",
-                    versionStatusFkColumnName: "assets_v2_id",
-                    currentStateColumnName: "assets_v2_state",
-                    currentStateTypeIdColumnName: "assets_v2_state_type_id",
-                    categoryIdColumnName: "category_id",
-                    createdByColumnName: "created_by");
+                    "assets_v2",
+                    "assets_v2_checks",
+                    "assets_v2_id",
+                    "assets_v2_state",
+                    "assets_v2_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally { CloseConnection(isOpened); }
         }

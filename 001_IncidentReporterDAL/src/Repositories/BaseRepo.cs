@@ -19,7 +19,7 @@ namespace IncidentReporter.DAL.Repositories
         /// The mysql connection string, kept so ExecuteQuery can open its own short-lived
         /// connections next to the shared _conn.
         /// </summary>
-        private readonly string _connectionString;
+        protected readonly string _connectionString;
 
         public BaseRepo(string connectionString)
         {

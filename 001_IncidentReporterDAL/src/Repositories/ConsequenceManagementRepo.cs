@@ -1021,17 +1021,17 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
 
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    connection: _conn,
-                    orgId: orgId,
-                    moduleId: moduleId,
-                    currentUserId: currentUserId,
-                    tableName: "consequence_management",
-                    checksTableName: "consequence_management_checks",
-                    recordIdColumn: "consequence_management_id",
-                    stateColumn: "consequence_management_state",
-                    stateTypeIdColumn: "consequence_management_state_type_id",
-                    categoryIdColumn: "category_id",
-                    createdByColumn: "created_by"
+                    _conn,
+                    orgId,
+                    moduleId,
+                    currentUserId,
+                    "consequence_management",
+                    "consequence_management_checks",
+                    "consequence_management_id",
+                    "consequence_management_state",
+                    "consequence_management_state_type_id",
+                    "category_id",
+                    "created_by"
                 );
             }
             finally

@@ -9,6 +9,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class IncidentManagementRepo : BaseRepo
     {
+        public IncidentManagementRepo(string connectionString) : base(connectionString) { }
+        public IncidentManagementRepo(MySqlConnection conn) : base(conn) { }
+
         /// <summary>
         /// Inserts each attachment as its own row and returns how many rows were written in total,
         /// for example 3 for three attachments. A null or empty list returns 0 without opening a

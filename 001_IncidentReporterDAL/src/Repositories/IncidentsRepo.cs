@@ -10,6 +10,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class IncidentsRepo : BaseRepo
     {
+        public IncidentsRepo(string connectionString) : base(connectionString) { }
+        public IncidentsRepo(MySqlConnection conn) : base(conn) { }
+
         /// <summary>
         /// Inserts every attachment in the list with one prepared command and returns the total
         /// number of rows inserted. An empty list inserts nothing and returns 0.

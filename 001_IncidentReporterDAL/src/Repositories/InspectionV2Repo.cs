@@ -961,13 +961,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     currentUserId,
-                    tableName: "inspections_v2",
-                    checkTableName: "inspection_checks_v2",
-                    entityIdField: "inspection_id",
-                    stateField: "inspection_state",
-                    stateIdField: "inspection_state_type_id",
-                    categoryIdField: "category_id",
-                    createdByField: "created_by"
+                    "inspections_v2",
+                    "inspection_checks_v2",
+                    "inspection_id",
+                    "inspection_state",
+                    "inspection_state_type_id",
+                    "category_id",
+                    "created_by"
                 );
             }
             finally
@@ -988,13 +988,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     entityIds,
-                    tableName: "inspections_v2",
-                    checkTableName: "inspection_checks_v2",
-                    entityIdField: "inspection_id",
-                    stateField: "inspection_state",
-                    stateIdField: "inspection_state_type_id",
-                    categoryIdField: "category_id",
-                    createdByField: "created_by"
+                    "inspections_v2",
+                    "inspection_checks_v2",
+                    "inspection_id",
+                    "inspection_state",
+                    "inspection_state_type_id",
+                    "category_id",
+                    "created_by"
                 );
             }
             finally

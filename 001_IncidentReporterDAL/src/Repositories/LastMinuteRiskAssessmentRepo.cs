@@ -929,13 +929,13 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                     return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    tableName: "last_minute_risk_assessment",
-                    checksTable: "last_minute_risk_assessment_checks",
-                    checksIdColumn: "last_minute_risk_assessment_id",
-                    stateNameColumn: "last_minute_risk_assessment_state",
-                    stateTypeIdColumn: "last_minute_risk_assessment_state_type_id",
-                    categoryIdColumn: "category_id",
-                    createdByColumn: "created_by");
+                    "last_minute_risk_assessment",
+                    "last_minute_risk_assessment_checks",
+                    "last_minute_risk_assessment_id",
+                    "last_minute_risk_assessment_state",
+                    "last_minute_risk_assessment_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

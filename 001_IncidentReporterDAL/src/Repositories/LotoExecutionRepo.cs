@@ -875,13 +875,13 @@ namespace IncidentReporter.DAL.Repositories
                 // pending-approval query for this module.
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    tableName: "loto_execution",
-                    checksTableName: "loto_execution_checks",
-                    recordIdColumn: "loto_execution_id",
-                    stateColumn: "loto_execution_state",
-                    stateTypeIdColumn: "loto_execution_state_type_id",
-                    categoryTypeIdColumn: "category_id",
-                    initiatedByColumn: "created_by");
+                    "loto_execution",
+                    "loto_execution_checks",
+                    "loto_execution_id",
+                    "loto_execution_state",
+                    "loto_execution_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally { CloseConnection(isOpened); }
         }

@@ -975,13 +975,13 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    entityTable: "non_conformance_report",
-                    checksTable: "non_conformance_report_checks",
-                    entityIdColumn: "non_conformance_report_id",
-                    entityStateColumn: "non_conformance_report_state",
-                    entityStateTypeColumn: "non_conformance_report_state_type_id",
-                    categoryColumn: "category_id",
-                    createdByColumn: "created_by");
+                    "non_conformance_report",
+                    "non_conformance_report_checks",
+                    "non_conformance_report_id",
+                    "non_conformance_report_state",
+                    "non_conformance_report_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

@@ -218,7 +218,7 @@ namespace IncidentReporter.DAL.Repositories
                     SearchTerm = "%" + notificationFilter.SearchTerm + "%",
                 };
                 isOpened = OpenConnection();
-                var multiQuery = _conn.QueryMultiple(query.ToString(), param, buffered: true);
+                var multiQuery = _conn.QueryMultiple(query.ToString(), param);
                 var notificationList = multiQuery.Read<NotificationDBO>(buffered: true).ToList();
                 // execute count of rows
                 if (notificationFilter.PageNumber > 0 || notificationFilter.PageLimit > 0)
@@ -682,7 +682,7 @@ namespace IncidentReporter.DAL.Repositories
                 // two branches read the result differently.
                 if (notificationFilter.PageNumber > 0 || notificationFilter.PageLimit > 0)
                 {
-                    var multiQuery = _conn.QueryMultiple(query.ToString(), param, buffered: true);
+                    var multiQuery = _conn.QueryMultiple(query.ToString(), param);
                     var notificationList = multiQuery.Read<UserMobileNotificationsDBO>(buffered: true).ToList();
                     recordCount = multiQuery.Read<int>(buffered: true).Single();
                     return notificationList;
@@ -857,7 +857,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 if (filter.PageNumber > 0 || filter.PageLimit > 0)
                 {
-                    var multiQuery = _conn.QueryMultiple(query.ToString(), param, buffered: true);
+                    var multiQuery = _conn.QueryMultiple(query.ToString(), param);
                     var activityList = multiQuery.Read<ActivityDBO>(buffered: true).ToList();
                     // execute count of rows
                     recordCount = multiQuery.Read<int>(buffered: true).Single();

@@ -884,11 +884,11 @@ namespace IncidentReporter.DAL.Repositories
                     currentUserId,
                     "pmc_v2",
                     "pmc_checks_v2",
-                    entityIdColumn: "pmc_id",
-                    entityStateColumn: "pmc_state",
-                    entityStateTypeIdColumn: "pmc_state_type_id",
-                    categoryIdColumn: "category_id",
-                    createdByColumn: "created_by"
+                    "pmc_id",
+                    "pmc_state",
+                    "pmc_state_type_id",
+                    "category_id",
+                    "created_by"
                 );
             }
             finally

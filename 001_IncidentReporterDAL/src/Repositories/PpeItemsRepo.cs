@@ -828,13 +828,13 @@ namespace IncidentReporter.DAL.Repositories {
                 isOpened = OpenConnection();
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    entityTable: "ppe_items",
-                    checksTable: "ppe_items_checks",
-                    checksFk: "ppe_items_id",
-                    statusNameColumn: "ppe_items_state",
-                    statusTypeIdColumn: "ppe_items_state_type_id",
-                    dimensionColumn: "category_id",
-                    createdByColumn: "created_by");
+                    "ppe_items",
+                    "ppe_items_checks",
+                    "ppe_items_id",
+                    "ppe_items_state",
+                    "ppe_items_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally {
                 CloseConnection(isOpened);

@@ -471,13 +471,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     currentUserId,
-                    entityTableName: "preventive_maintenance",
-                    checksTableName: "preventive_maintenance_checks",
-                    entityIdColumnName: "maintenance_id",
-                    currentStateColumnName: "maintenance_state",
-                    currentStateTypeColumnName: "maintenance_state_type_id",
-                    categoryTypeColumnName: "category_id",
-                    createdByColumnName: "created_by");
+                    "preventive_maintenance",
+                    "preventive_maintenance_checks",
+                    "maintenance_id",
+                    "maintenance_state",
+                    "maintenance_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

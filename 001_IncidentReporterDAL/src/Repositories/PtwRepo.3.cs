@@ -66,10 +66,7 @@ namespace IncidentReporter.DAL.Repositories
                     .ToDictionary(
                         group => group.Key,
                         group => group
-                            .Select(comment => $"{comment.CreatedOn.ToString(
-                                "dd-MMM-yyyy",
-                                CultureInfo.InvariantCulture
-                            )} - {comment.DisplayName} : {comment.CommentText}")
+                            .Select(comment => $"{comment.CreatedOn.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)} - {comment.DisplayName} : {comment.CommentText}")
                             .ToList()
                     );
             }

@@ -16,6 +16,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public sealed partial class PtwRepo : BaseRepo
     {
+        public PtwRepo(string connectionString) : base(connectionString) { }
+        public PtwRepo(MySqlConnection conn) : base(conn) { }
+
         public int CreatePtwActivityStatus(PtwActivityStatusDBO ptwActivityStatus)
         {
             bool isOpen = false;

@@ -664,16 +664,16 @@ namespace IncidentReporter.DAL.Repositories
                 // serves as the dimension column and created_by as the creator column.
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn,
-                    orgId: orgId,
-                    moduleId: moduleId,
-                    currentUserId: currentUserId,
-                    entityTable: "quality_management_v2",
-                    checksTable: "quality_management_checks_v2",
-                    entityIdColumn: "quality_management_id",
-                    entityStateColumn: "quality_management_state",
-                    entityStateIdColumn: "quality_management_state_type_id",
-                    entityDimensionColumn: "category_id",
-                    entityCreatedByColumn: "created_by");
+                    orgId,
+                    moduleId,
+                    currentUserId,
+                    "quality_management_v2",
+                    "quality_management_checks_v2",
+                    "quality_management_id",
+                    "quality_management_state",
+                    "quality_management_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

@@ -905,9 +905,9 @@ namespace IncidentReporter.DAL.Repositories
 
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    entityTable: "r5", checksTable: "r5_checks", checksFk: "r5_id",
-                    l1StateColumn: "r5_state", l1TypeIdColumn: "r5_state_type_id",
-                    entityCategoryColumn: "category_id", creatorColumn: "created_by");
+                    "r5", "r5_checks", "r5_id",
+                    "r5_state", "r5_state_type_id",
+                    "category_id", "created_by");
             }
             finally
             {

@@ -1072,13 +1072,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     currentUserId,
-                    tableName: "r8",
-                    checksTableName: "r8_checks",
-                    recordIdColumn: "r8_id",
-                    stateStringColumn: "r8_state",
-                    stateTypeIdColumn: "r8_state_type_id",
-                    categoryIdColumn: "category_id",
-                    createdByColumn: "created_by");
+                    "r8",
+                    "r8_checks",
+                    "r8_id",
+                    "r8_state",
+                    "r8_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

@@ -1150,21 +1150,21 @@ namespace IncidentReporter.DAL.Repositories
                 opened = OpenConnection();
 
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    connection: _conn,
-                    orgId: orgId,
-                    moduleId: moduleId,
-                    currentUserId: currentUserId,
+                    _conn,
+                    orgId,
+                    moduleId,
+                    currentUserId,
 
-                    entityTable: "safety_committee_meeting",
-                    entityChecksTable: "safety_committee_meeting_checks",
+                    "safety_committee_meeting",
+                    "safety_committee_meeting_checks",
 
-                    entityChecksFK: "safety_committee_meeting_id",
-                    entityStateColumn: "safety_committee_meeting_state",
-                    entityStateTyoeIdColumn: "safety_committee_meeting_state_type_id",
+                    "safety_committee_meeting_id",
+                    "safety_committee_meeting_state",
+                    "safety_committee_meeting_state_type_id",
 
-                    categoryTypeColumn: "category_id",
+                    "category_id",
 
-                    entityRaisedByColumn: "created_by"
+                    "created_by"
                 );
             }
             finally

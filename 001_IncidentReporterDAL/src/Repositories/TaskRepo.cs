@@ -12,6 +12,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class TaskRepo : BaseRepo
     {
+        public TaskRepo(string connectionString) : base(connectionString) { }
+        public TaskRepo(MySqlConnection conn) : base(conn) { }
+
         /// <summary>
         /// Deactivates module associations for site_id and module_id for given Task Category ID.
         /// </summary>

@@ -12,6 +12,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class WorkPermitRepo : BaseRepo
     {
+        public WorkPermitRepo(string connectionString) : base(connectionString) { }
+        public WorkPermitRepo(MySqlConnection conn) : base(conn) { }
+
 
 
         /// <summary>

@@ -1091,13 +1091,13 @@ namespace IncidentReporter.DAL.Repositories
                     orgId,
                     moduleId,
                     currentUserId,
-                    tableName: "r11",
-                    checksTableName: "r11_checks",
-                    idColumn: "r11_id",
-                    stateColumn: "r11_state",
-                    stateTypeIdColumn: "r11_state_type_id",
-                    categoryIdColumn: "category_id",
-                    createdByColumn: "created_by"
+                    "r11",
+                    "r11_checks",
+                    "r11_id",
+                    "r11_state",
+                    "r11_state_type_id",
+                    "category_id",
+                    "created_by"
                 );
             }
             finally
