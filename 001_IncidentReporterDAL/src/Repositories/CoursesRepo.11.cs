@@ -811,5 +811,32 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isNewConnection);
             }
         }
+
+        /// <summary>
+        /// Maps a sort key (a result property of the participant training list) to the column
+        /// the select reads it from. An unknown key returns null and is skipped by the callers.
+        /// </summary>
+        private static string ReturnParticipantsDBColumnName(string sortColumn)
+        {
+            switch (sortColumn?.Trim())
+            {
+                case "SiteName": return "s.location_name";
+                case "BatchId": return "cb.id";
+                case "BatchName": return "cb.batch_name";
+                case "UserName": return "u.display_name";
+                case "EmpCode": return "u.employee_number";
+                case "FatherName": return "u.father_name";
+                case "Designation": return "od.name";
+                case "DateOfJoining": return "u.date_of_joining";
+                case "CourseName": return "c.course_name";
+                case "CourseId": return "c.id";
+                case "Mode": return "c.is_online_training";
+                case "TrainingStatus": return "bp.participant_course_status";
+                case "BatchStatus": return "cb.batch_status";
+                case "StartDate": return "cb.start_date";
+                case "TNIName": return "tni.name";
+                default: return null;
+            }
+        }
     }
 }

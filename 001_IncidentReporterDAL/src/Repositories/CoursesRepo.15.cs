@@ -594,5 +594,37 @@ namespace IncidentReporter.DAL.Repositories
                                              ELSE 0
                                            END AS IsDefault;";
 
+
+        /// <summary>
+        /// Links the given sites to a batch, one active batch_sites row per site.
+        /// </summary>
+        public void InsertBatchSites(int batchId, List<int> siteIds, int organisationId, int currentUserId, MySqlTransaction transaction = null)
+        {
+            if (siteIds == null || !siteIds.Any()) return;
+
+            bool isOpen = false;
+            try
+            {
+                if (transaction == null) isOpen = OpenConnection();
+
+                string insertSql = @"
+                    INSERT INTO batch_sites (batch_id, site_id, organisation_id, status, created_on, created_by, modified_on, modified_by)
+                    VALUES (@BatchId, @SiteId, @OrganisationId, 1, @Now, @CurrentUserId, @Now, @CurrentUserId)";
+
+                var now = DateTime.UtcNow;
+                _conn.Execute(insertSql, siteIds.Distinct().Select(siteId => new
+                {
+                    BatchId = batchId,
+                    SiteId = siteId,
+                    OrganisationId = organisationId,
+                    Now = now,
+                    CurrentUserId = currentUserId
+                }), transaction: transaction);
+            }
+            finally
+            {
+                if (transaction == null) CloseConnection(isOpen);
+            }
+        }
      }
 }

@@ -422,5 +422,25 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Maps a sort key (a result property of the TNI progress list) to its column or select
+        /// alias. An unknown key returns null and is skipped by the caller.
+        /// </summary>
+        private string ReturnTniProgressDBColumnName(string sortColumn)
+        {
+            switch (sortColumn?.Trim())
+            {
+                case "Uid": return "tni.uid";
+                case "Name": return "tni.name";
+                case "CreatedOn": return "tni.created_on";
+                case "ModifiedOn": return "tni.modified_on";
+                case "RoleNames": return "RoleNames";
+                case "CourseName": return "c.course_name";
+                case "AssignedCount": return "AssignedCount";
+                case "CompletedCount": return "CompletedCount";
+                default: return null;
+            }
+        }
     }
 }

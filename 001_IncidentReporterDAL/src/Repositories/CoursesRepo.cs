@@ -886,6 +886,31 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isInternal);
             }
         }
+
+        /// <summary>
+        /// Maps a sort key (a result property of the course list) to its courses column. An
+        /// unknown key returns an empty string and the caller skips it.
+        /// </summary>
+        private string ReturnCoursesDBColumnName(string sortColumn)
+        {
+            switch (sortColumn?.Trim())
+            {
+                case "Id": return "c.id";
+                case "CourseShortCode": return "c.course_short_code";
+                case "CourseName": return "c.course_name";
+                case "Description": return "c.description";
+                case "CourseCertification": return "c.course_certification";
+                case "CoursePrerequisites": return "c.course_prerequisites";
+                case "CourseWeeks": return "c.course_weeks";
+                case "CourseDays": return "c.course_days";
+                case "CourseHrs": return "c.course_hrs";
+                case "CreatedOn": return "c.created_on";
+                case "ModifiedOn": return "c.modified_on";
+                case "Status": return "c.status";
+                case "IsOnlineTraining": return "c.is_online_training";
+                default: return string.Empty;
+            }
+        }
     }
 
 }

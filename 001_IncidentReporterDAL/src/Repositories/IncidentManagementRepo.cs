@@ -1,5 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
+using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;

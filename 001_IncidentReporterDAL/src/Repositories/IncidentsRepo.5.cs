@@ -680,5 +680,30 @@ namespace IncidentReporter.DAL.Repositories
 
 
 
+
+        /// <summary>
+        /// Maps a sort key (a result property of the incident lists) to its column. Both list
+        /// queries alias incidents as i, locations as l, the owner as u2, divisions as od and
+        /// statuses as ts. An unknown key sorts by i.id, since the callers put the result
+        /// straight into ORDER BY.
+        /// </summary>
+        private string ReturnDBColumnName(string sortColumn)
+        {
+            switch (sortColumn?.Trim())
+            {
+                case "IncidentUid": return "i.incident_uid";
+                case "CreatedOn": return "i.created";
+                case "ResolvedOn": return "i.resolved_on";
+                case "Severity": return "i.severity";
+                case "LocationName": return "l.location_name";
+                case "ReportedBy": return "u2.display_name";
+                case "DivisionName": return "od.division_name";
+                case "IncidentStatus": return "i.incident_status";
+                case "IncidentStatusName": return "ts.name";
+                case "IncidentDateTime": return "i.incident_created_on";
+                case "TargetDate": return "i.target_date";
+                default: return "i.id";
+            }
+        }
     }
 }

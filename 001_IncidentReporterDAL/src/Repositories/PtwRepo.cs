@@ -19,6 +19,17 @@ namespace IncidentReporter.DAL.Repositories
         public PtwRepo(string connectionString) : base(connectionString) { }
         public PtwRepo(MySqlConnection conn) : base(conn) { }
 
+        /// <summary>
+        /// Text form of a date filter value as MySQL reads a DATETIME literal.
+        /// </summary>
+        private const string SqlDateTimeFormat = "yyyy-MM-dd HH:mm:ss";
+
+        /// <summary>
+        /// How often the pending-with reminder job runs, in seconds. It travels with the reminder
+        /// query's parameters; the query itself compares against each organisation's interval.
+        /// </summary>
+        private const int PendingWithReminderCronCadenceSeconds = 60;
+
         public int CreatePtwActivityStatus(PtwActivityStatusDBO ptwActivityStatus)
         {
             bool isOpen = false;

@@ -486,5 +486,30 @@ namespace IncidentReporter.DAL.Repositories
             };
         }
         #endregion
+
+        /// <summary>
+        /// Per-site action tracker counts for the year of the report: tasks created between
+        /// YearStart and YearEnd, split into closed (status named 'Closed') and open, with the
+        /// open ones past their due date counted as overdue and those due before OverdueDate
+        /// counted again as overdue by more than 30 days.
+        /// </summary>
+        private static string GetSiteMetricsQuery()
+        {
+            return @"
+                SELECT
+                    t.site_id AS SiteId,
+                    CAST(COUNT(*) AS SIGNED) AS TotalActions,
+                    CAST(COALESCE(SUM(CASE WHEN ts.name = 'Closed' THEN 1 ELSE 0 END), 0) AS SIGNED) AS ClosedActions,
+                    CAST(COALESCE(SUM(CASE WHEN ts.name <> 'Closed' THEN 1 ELSE 0 END), 0) AS SIGNED) AS OpenActions,
+                    CAST(COALESCE(SUM(CASE WHEN ts.name <> 'Closed' AND t.due_date < @CurrentDate THEN 1 ELSE 0 END), 0) AS SIGNED) AS OverdueActions,
+                    CAST(COALESCE(SUM(CASE WHEN ts.name <> 'Closed' AND t.due_date < @OverdueDate THEN 1 ELSE 0 END), 0) AS SIGNED) AS Overdue30PlusActions
+                FROM tasks t
+                INNER JOIN task_statuses ts ON ts.id = t.task_status
+                WHERE t.organisation_id = @OrgId
+                  AND t.status = @Status
+                  AND t.site_id IN @SiteIds
+                  AND t.created_on BETWEEN @YearStart AND @YearEnd
+                GROUP BY t.site_id";
+        }
     }
 }
