@@ -830,5 +830,79 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// Returns one incident with its status, site, division, organisation, department and
+        /// people names, or null when the id does not exist. Reporter details stay empty for an
+        /// anonymously reported incident, as in the incident lists.
+        /// </summary>
+        public IncidentDBO GetIncidentById(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT i.id AS Id,
+                                        i.image_count AS ImageCount,
+                                        i.location AS Location,
+                                        i.longitude AS Longitude,
+                                        i.latitude AS Latitude,
+                                        i.organisation_id AS OrganisationId,
+                                        if(i.anonymously_reported,null,i.user_id) AS UserId,
+                                        i.incident_description AS IncidentDescription,
+                                        i.status AS Status,
+                                        i.incident_uid AS IncidentUid,
+                                        i.division_id AS DivisionId,
+                                        i.anonymously_reported AS AnonymouslyReported,
+                                        i.owner_id AS OwnerId,
+                                        i.location_id AS LocationId,
+                                        i.created AS CreatedOn,
+                                        i.created AS Created,
+                                        i.modified AS ModifiedOn,
+                                        i.incident_created_on AS IncidentCreatedOn,
+                                        i.incident_created_on AS IncidentDateTime,
+                                        i.resolved_on AS ResolvedOn,
+                                        i.resolved_by AS ResolvedById,
+                                        u3.display_name AS ResolvedBy,
+                                        i.assigned_to AS AssignedToID,
+                                        u1.display_name AS AssignedToName,
+                                        i.assigned_on AS AssignedOn,
+                                        i.severity AS Severity,
+                                        i.target_date AS TargetDate,
+                                        i.incident_status AS IncidentStatus,
+                                        i.incident_status_id AS IncidentStatusId,
+                                        ts.name AS IncidentStatusName,
+                                        ts.position AS IncidentStatusPosition,
+                                        i.comments AS Comments,
+                                        i.others_involved AS OthersInvolved,
+                                        i.users_involved AS UsersInvolved,
+                                        i.department_id AS DepartmentId,
+                                        d.name AS DepartmentName,
+                                        l.location_name AS LocationName,
+                                        od.division_name AS DivisionName,
+                                        o.organisation_name AS OrganisationName,
+                                        o.can_resolve_incidents AS CanResolveIncidents,
+                                        if(i.anonymously_reported,null,u2.display_name) AS ReportedBy,
+                                        if(i.anonymously_reported,null,u2.mobile_number) AS MobileNumber,
+                                        if(i.anonymously_reported,null,u2.email) AS UserEmail,
+                                        if(i.anonymously_reported,'',u2.photo) AS IncidentOwnerPicture
+                                FROM incidents AS i
+                                LEFT JOIN incident_statuses AS ts ON ts.id = i.incident_status_id
+                                LEFT JOIN incident_locations l ON l.id = i.location_id
+                                LEFT JOIN organisation_divisions od ON od.id = i.division_id
+                                LEFT JOIN organisations o ON o.id = i.organisation_id
+                                LEFT JOIN departments d ON d.id = i.department_id
+                                LEFT JOIN users u1 ON u1.id = i.assigned_to
+                                LEFT JOIN users u2 ON u2.id = i.owner_id
+                                LEFT JOIN users u3 ON u3.id = i.resolved_by
+                                WHERE i.id = @IncidentId";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentDBO>(sqlQuery, new { IncidentId = incidentId }).FirstOrDefault();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }

@@ -450,6 +450,69 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
+
+        /// <summary>
+        /// Returns the active permit of this organisation with its site, department, status and
+        /// initiator names, or null when there is none. CategoryIds is not filled here.
+        /// </summary>
+        public async Task<WorkPermitDBO> GetWorkPermitById(int orgId, int workPermitId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"
+                    SELECT
+                        wp.id AS Id,
+                        wp.organisation_id AS OrganisationId,
+                        wp.uid AS Uid,
+                        wp.site_id AS SiteId,
+                        il.location_name AS SiteName,
+                        wp.department_id AS DepartmentId,
+                        d.name AS DepartmentName,
+                        wp.department_incharge_id AS DepartmentInchargeId,
+                        wp.initiated_by AS InitiatedBy,
+                        u.display_name AS InitiatedByName,
+                        wp.work_permit_status_id AS WorkPermitStatusId,
+                        s.name AS WorkPermitStatusName,
+                        wp.checks_json AS ChecksJson,
+                        wp.is_online AS IsOnline,
+                        wp.shift_id AS ShiftId,
+                        wp.start_date AS StartDate,
+                        wp.end_date AS EndDate,
+                        wp.start_time AS StartTime,
+                        wp.end_time AS EndTime,
+                        wp.due_date AS DueDate,
+                        wp.description AS Description,
+                        wp.contractor AS Contractor,
+                        wp.company_id AS CompanyId,
+                        wp.project_id AS ProjectId,
+                        wp.status AS Status,
+                        wp.created_on AS CreatedOn,
+                        wp.created_by AS CreatedBy,
+                        wp.modified_on AS ModifiedOn,
+                        wp.modified_by AS ModifiedBy
+                    FROM work_permits wp
+                    LEFT JOIN incident_locations il ON il.id = wp.site_id
+                    LEFT JOIN departments d ON d.id = wp.department_id
+                    LEFT JOIN users u ON u.id = wp.initiated_by
+                    LEFT JOIN work_permit_statuses s ON s.id = wp.work_permit_status_id
+                    WHERE wp.id = @WorkPermitId
+                      AND wp.organisation_id = @OrgId
+                      AND wp.status = @Status";
+
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstOrDefaultAsync<WorkPermitDBO>(sql, new
+                {
+                    WorkPermitId = workPermitId,
+                    OrgId = orgId,
+                    Status = (int)RecordStatus.Active
+                });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 
 }
