@@ -5,6 +5,6252 @@
 
 -- ==================== 001 DAL: tables the repositories read and write ====================
 
+-- Every table that the SQL in 001_IncidentReporterDAL/src/Repositories reads or writes, with the columns
+-- that SQL names. Types follow the DBO/DTO property that Dapper fills from a column (by its AS name or
+-- its own name), else the column name (ids INT, *_on/*_at DATETIME, is_*/can_* TINYINT(1), json and
+-- free text TEXT, other text VARCHAR(255)). Every column is nullable; each table has an id key.
+
+CREATE TABLE IF NOT EXISTS `active_ptw_stats` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `active_ptw_man_hours_decimal` DECIMAL(18,4) NULL,
+  `active_ptws_total` INT NULL,
+  `company_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `date` VARCHAR(255) NULL,
+  `location_id` INT NULL,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `activities` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `activity_type` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `data` VARCHAR(255) NULL,
+  `incident_id` INT NULL,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `activities_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `activities_v2_state` VARCHAR(255) NULL,
+  `activities_v2_state_type_id` INT NULL,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `activities_v2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `activities_v2_id` INT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `admin_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `admin_role_privileges` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `can_create` TINYINT(1) NULL,
+  `can_delete` TINYINT(1) NULL,
+  `can_read` TINYINT(1) NULL,
+  `can_update` TINYINT(1) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `role_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `admin_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `role_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `admin_user_organisations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `admin_user_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `role_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `api_routes` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `api` VARCHAR(255) NULL,
+  `module_id` INT NULL,
+  `type` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `api_tokens` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `created_by` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `token` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `app_user_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `preference_name` VARCHAR(255) NULL,
+  `preferences` TEXT NULL,
+  `screen` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `app_versions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `description` TEXT NULL,
+  `device_type` INT NULL,
+  `is_deprecated` TINYINT(1) NULL,
+  `is_latest_version` TINYINT(1) NULL,
+  `is_telmevo` TINYINT(1) NULL,
+  `modified` DATETIME NULL,
+  `release_notes` TEXT NULL,
+  `version` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `appointment_settings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `appointments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `appointment_end_time` DATETIME NULL,
+  `appointment_start_time` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `purpose` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `area_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `area_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `areas` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `area_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `asset_iot_devices` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `device_id` INT NULL,
+  `device_snapshot` VARCHAR(255) NULL,
+  `device_type` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `asset_maintenance` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `asset_maintenance_mimeto_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_module_id` INT NULL,
+  `module_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `asset_stats` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `asset_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type` VARCHAR(255) NULL,
+  `is_default` TINYINT(1) NULL,
+  `org_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `assets` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `created` DATETIME NULL,
+  `is_active` TINYINT(1) NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `unique_asset_id` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `assets_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assets_v2_state` VARCHAR(255) NULL,
+  `assets_v2_state_type_id` INT NULL,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `assets_v2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `assets_v2_id` INT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `attachments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attachment_type` VARCHAR(255) NULL,
+  `created` DATETIME NULL,
+  `created_by` INT NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `file_name` VARCHAR(255) NULL,
+  `path` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audit_log_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `new_value` VARCHAR(255) NULL,
+  `old_value` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audit_log_records` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_by_name` VARCHAR(255) NULL,
+  `entity_id` INT NULL,
+  `module_id` INT NULL,
+  `new_value` VARCHAR(255) NULL,
+  `old_value` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `transition_history_data` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audit_type_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `audit_type_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audit_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audits_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `allocation_availability_checks` TEXT NULL,
+  `allocation_booked_state_ids` TEXT NULL,
+  `allocation_one_audit_per_day` VARCHAR(255) NULL,
+  `audit_state` VARCHAR(255) NULL,
+  `audit_state_type_id` INT NULL,
+  `category_id` INT NULL,
+  `end_date` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_attachments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_attendance_ocr_jobs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attendance` VARCHAR(255) NULL,
+  `batch_id` VARCHAR(255) NULL,
+  `batch_status` INT NULL,
+  `company_name` VARCHAR(255) NULL,
+  `emp_code` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `post_marks` VARCHAR(255) NULL,
+  `pre_marks` VARCHAR(255) NULL,
+  `remarks` TEXT NULL,
+  `role` INT NULL,
+  `status` INT NULL,
+  `worker_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_contractors` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_company_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_face_recognition` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `annotated_image_path` VARCHAR(255) NULL,
+  `batch_id` VARCHAR(255) NULL,
+  `batch_participant_id` INT NULL,
+  `created_by` INT NULL,
+  `is_recognized` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_faculties` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_faculties_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_participants` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attendance` VARCHAR(255) NULL,
+  `attendance_marked_by` INT NULL,
+  `attendance_marked_on` DATETIME NULL,
+  `batch_id` VARCHAR(255) NULL,
+  `batch_status` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `emp_code` VARCHAR(255) NULL,
+  `incharge_id` INT NULL,
+  `incharge_signed_date` DATETIME NULL,
+  `is_additional_participant` TINYINT(1) NULL,
+  `marks` DECIMAL(18,4) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `participant_course_status` VARCHAR(255) NULL,
+  `participant_name` VARCHAR(255) NULL,
+  `post_marks` VARCHAR(255) NULL,
+  `pre_marks` VARCHAR(255) NULL,
+  `remarks` TEXT NULL,
+  `result` VARCHAR(255) NULL,
+  `schedule_confirmed_by` INT NULL,
+  `schedule_confirmed_on` DATETIME NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `batch_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `breakdown_maintenance` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `breakdown_maintenance_state` VARCHAR(255) NULL,
+  `breakdown_maintenance_state_type_id` INT NULL,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `breakdown_maintenance_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `breakdown_maintenance_id` INT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `bulk_export_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `file_path` VARCHAR(255) NULL,
+  `filters_json` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `org_id` INT NULL,
+  `requested_by` INT NULL,
+  `status` INT NULL,
+  `task_engine_batch_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `category_configurations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `for_module_id` INT NULL,
+  `is_published` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `pending_configuration` TEXT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `category_configurations_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `category_hierarchy_mappings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `include_descendants` VARCHAR(255) NULL,
+  `is_pending` TINYINT(1) NULL,
+  `node_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `checklist_reponses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `answer` TEXT NULL,
+  `checklist_id` INT NULL,
+  `incident_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `checklists` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checklist_type` INT NULL,
+  `display_order` INT NULL,
+  `division_id` INT NULL,
+  `is_mandatory` INT NULL,
+  `multi_select` TINYINT(1) NULL,
+  `no_of_options` INT NULL,
+  `option_1` VARCHAR(255) NULL,
+  `option_2` VARCHAR(255) NULL,
+  `option_3` VARCHAR(255) NULL,
+  `option_4` VARCHAR(255) NULL,
+  `options` VARCHAR(255) NULL,
+  `question` TEXT NULL,
+  `question_type` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `checks_types_supported` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `config_schema` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `company_key_contacts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_id` INT NULL,
+  `org_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `consequence_management` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `consequence_management_state` VARCHAR(255) NULL,
+  `consequence_management_state_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `consequence_management_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `consequence_management_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `contractor_lifecycle` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `contractor_lifecycle_state` VARCHAR(255) NULL,
+  `contractor_lifecycle_state_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `contractor_lifecycle_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `contractor_lifecycle_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `conversations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `message_sid` TEXT NULL,
+  `message_status` INT NULL,
+  `message_text` TEXT NULL,
+  `ptw_id` INT NULL,
+  `response_time` DATETIME NULL,
+  `sent_time` DATETIME NULL,
+  `status` INT NULL,
+  `user_involved_id` INT NULL,
+  `user_response` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `countries` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `country_name` VARCHAR(255) NULL,
+  `phone_code` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `coupon_usage` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `coupon_id` INT NULL,
+  `created` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `coupons` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `coupon_code` VARCHAR(255) NULL,
+  `discount_percentage` INT NULL,
+  `end_date` DATETIME NULL,
+  `max_value_gbp` DOUBLE NULL,
+  `max_value_inr` DOUBLE NULL,
+  `max_value_usd` DOUBLE NULL,
+  `no_of_users` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_batches` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attendance_sheet_path` VARCHAR(255) NULL,
+  `batch_name` VARCHAR(255) NULL,
+  `batch_status` INT NULL,
+  `comments` TEXT NULL,
+  `course_id` INT NULL,
+  `course_schedule_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `created_source` VARCHAR(255) NULL,
+  `external_trainer_company` VARCHAR(255) NULL,
+  `external_trainer_name` VARCHAR(255) NULL,
+  `group_photo_path` VARCHAR(255) NULL,
+  `is_absentees_batch` TINYINT(1) NULL,
+  `is_frozen` TINYINT(1) NULL,
+  `is_participants_photo_updated` TINYINT(1) NULL,
+  `is_post_training_quiz_released` TINYINT(1) NULL,
+  `is_pre_training_quiz_released` TINYINT(1) NULL,
+  `location` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `qr_code_png_path` VARCHAR(255) NULL,
+  `site_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `training_need_identification_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_contents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_schedule_faculties` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_schedule_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_schedule_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_schedule_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_schedules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `faculty_user_id` INT NULL,
+  `frequency` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `next_schedule_date` DATETIME NULL,
+  `number_of_sessions` INT NULL,
+  `site_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `course_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `courses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_size` INT NULL,
+  `course_certification` VARCHAR(255) NULL,
+  `course_days` INT NULL,
+  `course_hrs` INT NULL,
+  `course_name` VARCHAR(255) NULL,
+  `course_prerequisites` VARCHAR(255) NULL,
+  `course_short_code` VARCHAR(255) NULL,
+  `course_weeks` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `end_date` DATETIME NULL,
+  `holidays` VARCHAR(255) NULL,
+  `is_online_training` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaint_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `customer_complaint_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaint_configurations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaint_configurations_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaint_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `customer_complaint_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaints` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `complaint_state` VARCHAR(255) NULL,
+  `complaint_state_type_id` INT NULL,
+  `configuration_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `customer_complaints_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_to` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `customer_complaint_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `dashboard_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `dashboard_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `dashboard_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `email` VARCHAR(255) NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `password` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `dashboards` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `default_incident_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `incident_type` VARCHAR(255) NULL,
+  `modified` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `default_industry_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `industry_type` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `department_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `department_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `departments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `location` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `division_asset` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `division_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `division_field_staff` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `division_id` INT NULL,
+  `role_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `division_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `duplicate_incidents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `duplicate_incident_id` BIGINT NULL,
+  `incident_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `employee_recognition` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `path` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `entity_comments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `entity_tasks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_by` INT NULL,
+  `entity_category_id` INT NULL,
+  `entity_id` INT NULL,
+  `entity_section_id` INT NULL,
+  `entity_uid` VARCHAR(255) NULL,
+  `mimeto_module_id` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `environment_management_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `environment_management_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `environment_management_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `environment_management_state` VARCHAR(255) NULL,
+  `environment_management_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `escalate_cron` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `escalated_master_id` INT NULL,
+  `incident_id` INT NULL,
+  `notification_time` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `escalate_master` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_to_notification` TINYINT(1) NULL,
+  `created` DATETIME NULL,
+  `days_after_escalation` INT NULL,
+  `division_id` INT NULL,
+  `hrs_after_escalation` INT NULL,
+  `mins_after_escalation` INT NULL,
+  `modified` DATETIME NULL,
+  `notification_type` INT NULL,
+  `parent_uuid` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `event_module_mapping` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `event_name` VARCHAR(255) NULL,
+  `mimeto_module_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `failed_login_attempts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attempt_time` DATETIME NULL,
+  `blocked_until` DATETIME NULL,
+  `ip_address` VARCHAR(255) NULL,
+  `login_identifier` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `features` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `feature_name` VARCHAR(255) NULL,
+  `sorting_order` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `fieldstaff_stats` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `incidents_list` TEXT NULL,
+  `max_resolved_days` INT NULL,
+  `min_resolved_days` INT NULL,
+  `month` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `total_resolved_days` INT NULL,
+  `total_resolved_incidents` INT NULL,
+  `user_id` INT NULL,
+  `year` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `health_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `health_v2_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_checkup_setup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `config` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `org_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_checkup_setup_site_mapping` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `setup_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_incident_mapping` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `health_id` INT NULL,
+  `incident_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_organisation_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_request_processes` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `health_request_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `process_list_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `description` TEXT NULL,
+  `due_date` DATETIME NULL,
+  `health_status_id` INT NULL,
+  `initiated_by` INT NULL,
+  `location` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `patient_company` VARCHAR(255) NULL,
+  `patient_company_id` INT NULL,
+  `patient_id` INT NULL,
+  `patient_name` VARCHAR(255) NULL,
+  `patient_type` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `supervisor_id` INT NULL,
+  `type_of_illness_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_requests_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `health_state` VARCHAR(255) NULL,
+  `health_state_type_id` INT NULL,
+  `linked_incident_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_type` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `health_type_name` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_type_of_illness` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `health_type_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `health_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `hira_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `hira_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `hira_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `hira_state` VARCHAR(255) NULL,
+  `hira_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_assets` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NULL,
+  `incident_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_to` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `incident_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_escalations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `escalation_status` INT NULL,
+  `incident_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_field_staff` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created` DATETIME NULL,
+  `created_by` INT NULL,
+  `incident_id` INT NULL,
+  `incident_status` INT NULL,
+  `incident_status_id` INT NULL,
+  `incident_update_comments` TEXT NULL,
+  `modified` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_location_companies` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_id` INT NULL,
+  `incident_location_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_locations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `calendar_config` TEXT NULL,
+  `center` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `geo_fence` TEXT NULL,
+  `is_active` TINYINT(1) NULL,
+  `latitude` DECIMAL(18,4) NULL,
+  `location_address` TEXT NULL,
+  `location_id` INT NULL,
+  `location_name` VARCHAR(255) NULL,
+  `longitude` DECIMAL(18,4) NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `permit_all_companies` INT NULL,
+  `permit_all_users` INT NULL,
+  `ppe_return_expected_by_in_days` INT NULL,
+  `qr_code_attendance_png_path` VARCHAR(255) NULL,
+  `qr_code_png_path` VARCHAR(255) NULL,
+  `short_code` VARCHAR(255) NULL,
+  `short_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `zoom_level` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `incident_management_incident_id` INT NULL,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_category_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `incident_management_incident_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incident_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_incidents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `area_id` INT NULL,
+  `associated_health_id` INT NULL,
+  `category_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `incident_date_time` DATETIME NULL,
+  `incident_description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reported_by` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  `treatment_of_injury` VARCHAR(255) NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `incident_id` INT NULL,
+  `investigation_category_id` INT NULL,
+  `investigation_uid` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `investigation_id` INT NULL,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_category` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_category_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `investigation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_management_investigation_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_location_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_stats` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `division_id` INT NULL,
+  `incidents_list` TEXT NULL,
+  `max_resolved_days` INT NULL,
+  `min_resolved_days` INT NULL,
+  `month` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `total_incident_count` INT NULL,
+  `total_resolved_days` INT NULL,
+  `total_resolved_incidents` INT NULL,
+  `year` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_status_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_id` INT NULL,
+  `incident_status` INT NULL,
+  `incident_status_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_type_locations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_location_id` INT NULL,
+  `incident_type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incident_users_involved` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incidents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `anonymously_reported` TINYINT(1) NULL,
+  `assigned_on` DATETIME NULL,
+  `assigned_to` VARCHAR(255) NULL,
+  `can_escalated` TINYINT(1) NULL,
+  `comments` TEXT NULL,
+  `created` DATETIME NULL,
+  `department_id` INT NULL,
+  `division_id` INT NULL,
+  `image_count` INT NULL,
+  `incident_created_on` DATETIME NULL,
+  `incident_description` TEXT NULL,
+  `incident_status` INT NULL,
+  `incident_status_id` INT NULL,
+  `incident_uid` VARCHAR(255) NULL,
+  `latitude` DECIMAL(18,4) NULL,
+  `location` VARCHAR(255) NULL,
+  `location_id` INT NULL,
+  `longitude` DECIMAL(18,4) NULL,
+  `modified` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `others_involved` VARCHAR(255) NULL,
+  `owner_id` INT NULL,
+  `pending_with` VARCHAR(255) NULL,
+  `reported_by` VARCHAR(255) NULL,
+  `resolved_by` INT NULL,
+  `resolved_on` DATETIME NULL,
+  `severity` INT NULL,
+  `status` INT NULL,
+  `target_date` DATETIME NULL,
+  `user_id` INT NULL,
+  `users_involved` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `incidents_sync_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `external_id` VARCHAR(255) NULL,
+  `incident_id` INT NULL,
+  `integration_id` INT NULL,
+  `sync_status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `industry_incident_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `incident_type_id` INT NULL,
+  `industry_type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_to` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `config_checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_reminder_status` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reminder_id` INT NULL,
+  `reminder_status` INT NULL,
+  `reminder_trigger_date` DATETIME NULL,
+  `triggered_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `days` INT NULL,
+  `email` VARCHAR(255) NULL,
+  `hours` INT NULL,
+  `inspection_id` INT NULL,
+  `inspection_uid` VARCHAR(255) NULL,
+  `minutes` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `reminder_time` DATETIME NULL,
+  `status` INT NULL,
+  `user_id` VARCHAR(255) NULL,
+  `whatsapp` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_signature_departments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_to_user_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `inspection_id` INT NULL,
+  `is_signed` TINYINT(1) NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `signature_check_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `location_name` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` INT NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  `status_description` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_tasks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_id` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_asset_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inspection_type_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_inspector_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_type_id` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_notification_role_ids` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `role_ids` TEXT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_notification_user_ids` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_ids` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_processes` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `process_list_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_type_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inspection_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspection_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `config` TEXT NULL,
+  `created_by` INT NULL,
+  `frequency` VARCHAR(255) NULL,
+  `inspection_type` VARCHAR(255) NULL,
+  `is_for_qr_user` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspections` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `area_id` INT NULL,
+  `asset_id` INT NULL,
+  `asset_type_id` INT NULL,
+  `auto_inspection_created` VARCHAR(255) NULL,
+  `company_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `due_date` DATETIME NULL,
+  `frequency` VARCHAR(255) NULL,
+  `incident_location_id` INT NULL,
+  `inspection_status_id` INT NULL,
+  `inspection_type_id` INT NULL,
+  `last_inspected_by_id` INT NULL,
+  `location` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `non_telmevo_assets` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `process_id` INT NULL,
+  `project_id` INT NULL,
+  `save_status` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspections_team_member_status_view` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `due_date` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `inspection_type_id` INT NULL,
+  `is_my_turn` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `raised_by` INT NULL,
+  `site_id` INT NULL,
+  `status_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inspections_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `inspection_state` VARCHAR(255) NULL,
+  `inspection_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `integration_settings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `integration_id` INT NULL,
+  `key_name` VARCHAR(255) NULL,
+  `key_value` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `integrations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `remarks` TEXT NULL,
+  `status` INT NULL,
+  `type` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inventory` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inventory_name` VARCHAR(255) NULL,
+  `inventory_state` VARCHAR(255) NULL,
+  `inventory_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inventory_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inventory_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `inventory_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inventory_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `invoices` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `amount_paid` DOUBLE NULL,
+  `comments` TEXT NULL,
+  `coupon_id` INT NULL,
+  `created` DATETIME NULL,
+  `created_by` INT NULL,
+  `currency_code` VARCHAR(255) NULL,
+  `division_id` INT NULL,
+  `end_date` DATETIME NULL,
+  `location_id` INT NULL,
+  `modified` DATETIME NULL,
+  `no_of_months` INT NULL,
+  `organisation_id` INT NULL,
+  `package_id` INT NULL,
+  `payment_reference_number` VARCHAR(255) NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `jwt_token_blacklist` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_blacklisted` TINYINT(1) NULL,
+  `jti` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `kiken_yochi_training` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `kiken_yochi_training_state` VARCHAR(255) NULL,
+  `kiken_yochi_training_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `kiken_yochi_training_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `kiken_yochi_training_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `kpi_mimeto_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `last_minute_risk_assessment` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `last_minute_risk_assessment_state` VARCHAR(255) NULL,
+  `last_minute_risk_assessment_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `last_minute_risk_assessment_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `last_minute_risk_assessment_id` INT NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `library_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `allow_multiple_upload` TINYINT(1) NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `library_category_documents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `document_id` INT NULL,
+  `library_category_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `library_document_files` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attachment_type` INT NULL,
+  `file_name` VARCHAR(255) NULL,
+  `library_document_id` INT NULL,
+  `path` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `uploaded_by` INT NULL,
+  `uploaded_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `library_documents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `enable_temp_block` TINYINT(1) NULL,
+  `is_active` TINYINT(1) NULL,
+  `keywords` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `uploaded_by` INT NULL,
+  `uploaded_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `library_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `locations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `is_active` TINYINT(1) NULL,
+  `location_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `login_otp_disabled_numbers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `loto_device_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `loto_device_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `loto_devices` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `loto_devices_state` VARCHAR(255) NULL,
+  `loto_devices_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `loto_execution` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `loto_execution_state` VARCHAR(255) NULL,
+  `loto_execution_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `loto_execution_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `loto_execution_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `master_dashboard_charts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `master_dashboard_id` INT NULL,
+  `status` INT NULL,
+  `superset_wrapper_uuid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `master_dashboards` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `superset_full_dashboard_uuid` VARCHAR(255) NULL,
+  `superset_full_embed_uuid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `mimeto_app_modules_lookup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mimeto_app_module_id` INT NULL,
+  `mimeto_portal_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `mimeto_module_privileges` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `create` INT NULL,
+  `mimeto_module_id` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `read` INT NULL,
+  `update` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `mimeto_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `description` TEXT NULL,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `mimeto_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `description` TEXT NULL,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `moc_id` INT NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_site_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `category_of_change` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `initiated_by` INT NULL,
+  `moc_end_date` DATETIME NULL,
+  `moc_start_date` DATETIME NULL,
+  `moc_state` VARCHAR(255) NULL,
+  `moc_state_type_id` INT NULL,
+  `moc_uid` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `moc_v2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `moc_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_assigned_to_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `inform_to_mimeto_role_id` INT NULL,
+  `inform_to_user_id` INT NULL,
+  `mimeto_module_id` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  `status_name` VARCHAR(255) NULL,
+  `title` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_entity_lifecycles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `closed_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `is_renewed` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `parent_entity_id` INT NULL,
+  `renewal_count` INT NULL,
+  `renewal_deadline` DATETIME NULL,
+  `renewed_entity_id` INT NULL,
+  `root_entity_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_hierarchy_levels` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_root` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `source_key` VARCHAR(255) NULL,
+  `source_module_id` INT NULL,
+  `source_type` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_hierarchy_nodes` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `child_level_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `level_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `parent_node_id` INT NULL,
+  `path` VARCHAR(255) NULL,
+  `source_record_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_id_table_mapping` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id_column_name` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `status` INT NULL,
+  `table_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_notifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification_type` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `view_link` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_record_associations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `allow_cross_site_visibility` TINYINT(1) NULL,
+  `association_config_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `source_module_id` INT NULL,
+  `source_record_id` INT NULL,
+  `status` INT NULL,
+  `target_module_id` INT NULL,
+  `target_record_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_table_configs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks_id_column` VARCHAR(255) NULL,
+  `checks_json_column` TEXT NULL,
+  `checks_table` VARCHAR(255) NULL,
+  `mimeto_module_id` INT NULL,
+  `module_display_name` VARCHAR(255) NULL,
+  `name_column` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `table_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_trigger_execution_logs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_type` VARCHAR(255) NULL,
+  `execution_status` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `target_module_id` INT NULL,
+  `target_record_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `module_versions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `last_updated_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `type` VARCHAR(255) NULL,
+  `version` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `modules_name_customisations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `custom_name` VARCHAR(255) NULL,
+  `mimeto_module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `non_conformance_report` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `non_conformance_report_state` VARCHAR(255) NULL,
+  `non_conformance_report_state_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `non_conformance_report_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `non_conformance_report_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `notification_entities` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `entity_type` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `status` INT NULL,
+  `variables` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `notification_queue` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `event_json` TEXT NULL,
+  `event_name` VARCHAR(255) NULL,
+  `last_error` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `processed_on` DATETIME NULL,
+  `queue_status` INT NULL,
+  `retry_count` INT NULL,
+  `scheduled_for` DATETIME NULL,
+  `status` INT NULL,
+  `topic_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `notification_sounds` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `channel_type` VARCHAR(255) NULL,
+  `file_name` VARCHAR(255) NULL,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `notification_templates` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `body` TEXT NULL,
+  `channel` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `entity_type` INT NULL,
+  `event_type` VARCHAR(255) NULL,
+  `html_preview` TEXT NULL,
+  `jsreport_template_id` VARCHAR(255) NULL,
+  `local_file_path` VARCHAR(255) NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `provider` VARCHAR(255) NULL,
+  `provider_template_sid` TEXT NULL,
+  `status` INT NULL,
+  `subject` VARCHAR(255) NULL,
+  `variables` VARCHAR(255) NULL,
+  `version` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `notifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `description` TEXT NULL,
+  `file_type` VARCHAR(255) NULL,
+  `file_url` VARCHAR(255) NULL,
+  `link_url` VARCHAR(255) NULL,
+  `modified` DATETIME NULL,
+  `notification_deliver_type` INT NULL,
+  `notification_status` INT NULL,
+  `notification_type` INT NULL,
+  `organisation_id` INT NULL,
+  `owner_id` INT NULL,
+  `schedule_time` DATETIME NULL,
+  `scheduled_time` DATETIME NULL,
+  `status` INT NULL,
+  `video_url` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_invoice_details` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `item_name` VARCHAR(255) NULL,
+  `org_invoice_id` BIGINT NULL,
+  `price` DOUBLE NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_invoices` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `appointment_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `currency_code` VARCHAR(255) NULL,
+  `due_date` DATETIME NULL,
+  `incident_id` INT NULL,
+  `invoice_number` VARCHAR(255) NULL,
+  `invoice_status` INT NULL,
+  `organisation_id` INT NULL,
+  `paid_on` DATETIME NULL,
+  `payment_reference_number` VARCHAR(255) NULL,
+  `payment_type` INT NULL,
+  `total_amount` DOUBLE NULL,
+  `updated_by` INT NULL,
+  `updated_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_association_configs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_primary_association` TINYINT(1) NULL,
+  `label` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `source_module_id` INT NULL,
+  `status` INT NULL,
+  `target_module_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_jsreport_templates` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `file_extension` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `status` INT NULL,
+  `template_id` VARCHAR(255) NULL,
+  `template_name` TEXT NULL,
+  `template_usage` TEXT NULL,
+  `template_version` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_lifecycle_configs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `auto_close_enabled` TINYINT(1) NULL,
+  `auto_close_from_state_type_id` INT NULL,
+  `auto_close_to_state_type_id` INT NULL,
+  `auto_close_trigger` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `max_renewals` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `renewal_enabled` TINYINT(1) NULL,
+  `renewal_window_days` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_trigger_configs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_type` VARCHAR(255) NULL,
+  `condition_check_id` VARCHAR(255) NULL,
+  `condition_operator` VARCHAR(255) NULL,
+  `condition_section_id` INT NULL,
+  `condition_value` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `enable_reverse_association` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `reverse_check_id` VARCHAR(255) NULL,
+  `reverse_section_id` INT NULL,
+  `source_module_id` INT NULL,
+  `source_module_type_id` INT NULL,
+  `status` INT NULL,
+  `target_module_id` INT NULL,
+  `target_module_type_id` INT NULL,
+  `trigger_event` VARCHAR(255) NULL,
+  `trigger_from_status_id` VARCHAR(255) NULL,
+  `trigger_to_status_id` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_trigger_field_mappings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `source_check_id` VARCHAR(255) NULL,
+  `source_db_column` VARCHAR(255) NULL,
+  `source_section_id` INT NULL,
+  `source_static_value` VARCHAR(255) NULL,
+  `source_type` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `target_check_id` VARCHAR(255) NULL,
+  `target_db_column` VARCHAR(255) NULL,
+  `target_section_id` INT NULL,
+  `target_type` VARCHAR(255) NULL,
+  `trigger_config_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_trigger_status_mappings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `source_state_type_id` INT NULL,
+  `status` INT NULL,
+  `target_state_type_id` INT NULL,
+  `trigger_config_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `org_module_trigger_target_mappings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `source_module_id` INT NULL,
+  `status` INT NULL,
+  `target_module_ids` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_company_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_type` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_dashboard_access` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `granted_on` DATETIME NULL,
+  `master_dashboard_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_designations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_divisions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `anonymous_reporting` TINYINT(1) NULL,
+  `assets_enabled` INT NULL,
+  `assigned_to` INT NULL,
+  `created_at` DATETIME NULL,
+  `division_name` VARCHAR(255) NULL,
+  `dup_det_location_proximity` INT NULL,
+  `dup_det_timeframe` INT NULL,
+  `duplicate_detection` TINYINT(1) NULL,
+  `escalate_after` INT NULL,
+  `incidents_in_geofence_only` TINYINT(1) NULL,
+  `media_enabled` TINYINT(1) NULL,
+  `modified_at` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `permit_all_app_users` TINYINT(1) NULL,
+  `permit_all_field_staff` TINYINT(1) NULL,
+  `preferred_emails` VARCHAR(255) NULL,
+  `preferred_phone_numbers` VARCHAR(255) NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `users_enabled` TINYINT(1) NULL,
+  `whatsapp_to_app_users` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_faculties` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `faculty_name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_field_staff` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_grid_filter_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_grid_filter_preferences_lookup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_filter_preferences_id` INT NULL,
+  `preference_name` VARCHAR(255) NULL,
+  `preferences_json` TEXT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_mimeto_role` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_role_id` INT NULL,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_mimeto_role_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comment` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `is_mandatory` INT NULL,
+  `is_visible` INT NULL,
+  `module_flags_description` TEXT NULL,
+  `modules` VARCHAR(255) NULL,
+  `position` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_owners` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `updated_by` INT NULL,
+  `updated_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_ppe_items` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `item_description` TEXT NULL,
+  `item_name` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `return_period_days` INT NULL,
+  `return_period_months` INT NULL,
+  `return_period_years` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `enable_summary_email` TINYINT(1) NULL,
+  `org_id` INT NULL,
+  `page_flags` TEXT NULL,
+  `preferences` TEXT NULL,
+  `user_password_retention_days` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_sections` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisation_settings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `additional_settings` TEXT NULL,
+  `audio_duration` INT NULL,
+  `audio_size` DOUBLE NULL,
+  `created` DATETIME NULL,
+  `file_size` DOUBLE NULL,
+  `image_size` DOUBLE NULL,
+  `modified` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `user_consent_required` TINYINT(1) NULL,
+  `video_duration` INT NULL,
+  `video_size` DOUBLE NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `organisations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `address` TEXT NULL,
+  `allow_portal_user_creation` TINYINT(1) NULL,
+  `allow_sms` TINYINT(1) NULL,
+  `calendar_config` TEXT NULL,
+  `call_out` TINYINT(1) NULL,
+  `can_resolve_incidents` TINYINT(1) NULL,
+  `center` VARCHAR(255) NULL,
+  `created_at` DATETIME NULL,
+  `default_company_id` INT NULL,
+  `division` VARCHAR(255) NULL,
+  `email` VARCHAR(255) NULL,
+  `enable_assigned_to` TINYINT(1) NULL,
+  `enable_payments` TINYINT(1) NULL,
+  `enable_severity` TINYINT(1) NULL,
+  `feed_status` TINYINT(1) NULL,
+  `geo_fence` TEXT NULL,
+  `geofencing_buffer_distance_meters` INT NULL,
+  `industry_type_id` INT NULL,
+  `invoice_id` INT NULL,
+  `is_close_organisation` TINYINT(1) NULL,
+  `is_incident_closed` TINYINT(1) NULL,
+  `last_login_at` DATETIME NULL,
+  `modified_at` DATETIME NULL,
+  `organisation_banner` VARCHAR(255) NULL,
+  `organisation_icon` VARCHAR(255) NULL,
+  `organisation_name` VARCHAR(255) NULL,
+  `organisation_uid` VARCHAR(255) NULL,
+  `owner_id` INT NULL,
+  `paypal_email` VARCHAR(255) NULL,
+  `preferred_emails` VARCHAR(255) NULL,
+  `severity_config` TEXT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `sub_domain` VARCHAR(255) NULL,
+  `tenant_id` INT NULL,
+  `timezone_id` INT NULL,
+  `user_id` INT NULL,
+  `verification_status` INT NULL,
+  `visibility` TINYINT(1) NULL,
+  `zoom_level` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `otps` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `created` DATETIME NULL,
+  `expires_on` DATETIME NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `otp` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `package_discounts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `discount_percentage` INT NULL,
+  `min_qty` INT NULL,
+  `package_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `package_features` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `enabled` TINYINT(1) NULL,
+  `feature_id` INT NULL,
+  `feature_threshold` VARCHAR(255) NULL,
+  `package_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `packages` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NULL,
+  `price_per_month_gbp` DOUBLE NULL,
+  `price_per_month_inr` DOUBLE NULL,
+  `price_per_month_usd` DOUBLE NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `password_reset_tokens` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `expires_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification_medium` INT NULL,
+  `org_id` INT NULL,
+  `organisation_name` VARCHAR(255) NULL,
+  `reset_on` DATETIME NULL,
+  `reset_status` INT NULL,
+  `status` INT NULL,
+  `token` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `periodic_health_checkup_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `permit_definitions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `description` TEXT NULL,
+  `document_type_id` INT NULL,
+  `issuing_authority` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `permit_number` VARCHAR(255) NULL,
+  `recipient_of_permit` VARCHAR(255) NULL,
+  `size_category` VARCHAR(255) NULL,
+  `special_work_permit` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `permit_to_work` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `approved_by` INT NULL,
+  `approved_on` DATETIME NULL,
+  `approver_assigned_to` INT NULL,
+  `closure_requested_by` INT NULL,
+  `closure_requested_on` DATETIME NULL,
+  `company_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `is_online` INT NULL,
+  `is_uninterrupted_work` TINYINT(1) NULL,
+  `issued_by` INT NULL,
+  `issued_on` DATETIME NULL,
+  `issuer_assigned_to` INT NULL,
+  `last_pending_notification_sent_on` DATETIME NULL,
+  `lat` DECIMAL(18,4) NULL,
+  `latest_extension_uid` VARCHAR(255) NULL,
+  `long` DECIMAL(18,4) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `no_of_workers` INT NULL,
+  `organisation_id` INT NULL,
+  `ptw_end_date` DATETIME NULL,
+  `ptw_end_time` TIME NULL,
+  `ptw_start_date` DATETIME NULL,
+  `ptw_start_time` TIME NULL,
+  `ptw_status` INT NULL,
+  `ptw_uid` VARCHAR(255) NULL,
+  `ptw_version` INT NULL,
+  `reference_permit_no` VARCHAR(255) NULL,
+  `requested_by` INT NULL,
+  `requested_on` DATETIME NULL,
+  `reviewed_by` INT NULL,
+  `reviewed_on` DATETIME NULL,
+  `reviewer_assigned_to` INT NULL,
+  `scope_of_work` VARCHAR(255) NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `status_updated_on` DATETIME NULL,
+  `tools_used` VARCHAR(255) NULL,
+  `work_description` TEXT NULL,
+  `work_location` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `permit_to_work_activity` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `lat` DECIMAL(18,4) NULL,
+  `long` DECIMAL(18,4) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_activity_status` VARCHAR(255) NULL,
+  `ptw_extension_id` INT NULL,
+  `ptw_id` INT NULL,
+  `ptw_validation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `permit_to_work_job_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `job_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `permit_to_work_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pmc_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `pmc_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pmc_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `pmc_state` VARCHAR(255) NULL,
+  `pmc_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_issuance_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ppe_issuance_v2_state` VARCHAR(255) NULL,
+  `ppe_issuance_v2_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_issuance_v2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ppe_issuance_v2_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_issue_attachments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `attachment_type` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `file_path` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ppe_issue_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_issued_items` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `ppe_due_date` DATETIME NULL,
+  `ppe_issue_id` INT NULL,
+  `ppe_item_comments` TEXT NULL,
+  `ppe_item_id` INT NULL,
+  `ppe_item_issued_at` DATETIME NULL,
+  `ppe_variant` VARCHAR(255) NULL,
+  `returned_on` DATETIME NULL,
+  `returned_status` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_issues` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `collected_by` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `issue_status` INT NULL,
+  `issued_by` INT NULL,
+  `issued_to` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ppe_status_id` INT NULL,
+  `ppe_uid` VARCHAR(255) NULL,
+  `ptw_id` INT NULL,
+  `returned_by` INT NULL,
+  `returned_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_item_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ppe_item_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_items` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ppe_items_state` VARCHAR(255) NULL,
+  `ppe_items_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_items_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ppe_items_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_org_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  `status_display_name` VARCHAR(255) NULL,
+  `status_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ppe_status_actions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ppe_id` INT NULL,
+  `ppe_status_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pre_startup_safety_review_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `pssr_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pre_startup_safety_reviews` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `location` VARCHAR(255) NULL,
+  `moc_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `pssr_state` VARCHAR(255) NULL,
+  `pssr_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `precast_column_registry` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `column_class` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `data_type` VARCHAR(255) NULL,
+  `element_type` VARCHAR(255) NULL,
+  `key` VARCHAR(255) NULL,
+  `label` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `sort_order` INT NULL,
+  `status` INT NULL,
+  `visible` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `precast_elements` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `casted_date` DATETIME NULL,
+  `casting_remarks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `custom_attrs` VARCHAR(255) NULL,
+  `dispatch_date` DATETIME NULL,
+  `dispatch_remarks` TEXT NULL,
+  `element_type` VARCHAR(255) NULL,
+  `erection_date` DATETIME NULL,
+  `erection_remarks` TEXT NULL,
+  `full_id` VARCHAR(255) NULL,
+  `grade` VARCHAR(255) NULL,
+  `length` INT NULL,
+  `level` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `plan_cast_date` DATETIME NULL,
+  `plan_dispatch_date` DATETIME NULL,
+  `planned_erection_date` DATETIME NULL,
+  `pour` VARCHAR(255) NULL,
+  `project_id` INT NULL,
+  `sd_id` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `thickness` INT NULL,
+  `tonnage_mt` DECIMAL(18,4) NULL,
+  `tower_id` INT NULL,
+  `unique_id` VARCHAR(255) NULL,
+  `vol_m3` DECIMAL(18,4) NULL,
+  `width` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `preventive_maintenance` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `maintenance_state` VARCHAR(255) NULL,
+  `maintenance_state_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `preventive_maintenance_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `maintenance_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `process_lists` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `process_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `projects` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `project_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pssr_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `is_approved` TINYINT(1) NULL,
+  `pssr_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pssr_organisation_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pssr_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_check_configuration` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `check_configuration` TEXT NULL,
+  `check_id` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_check_options` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `check_id` VARCHAR(255) NULL,
+  `option_text` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `permit_to_work_checks` TEXT NULL,
+  `permit_to_work_id` INT NULL,
+  `ptw_closure_checks` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `check_type` VARCHAR(255) NULL,
+  `check_type_value` VARCHAR(255) NULL,
+  `closure_check` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_mandatory` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `path` VARCHAR(255) NULL,
+  `ptw_history_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_companies` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `address` TEXT NULL,
+  `batch_id` VARCHAR(255) NULL,
+  `company_name` VARCHAR(255) NULL,
+  `company_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_active` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `other_details` TEXT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `updated_by` INT NULL,
+  `updated_on` DATETIME NULL,
+  `website` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_company_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_name` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ptw_id` INT NULL,
+  `status` INT NULL,
+  `user_email` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_configuration_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_configuration_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_configurations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `job_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `ptw_config` TEXT NULL,
+  `site_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_extension_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `check` VARCHAR(255) NULL,
+  `check_type` VARCHAR(255) NULL,
+  `check_type_value` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `is_mandatory` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `permit_to_work_id` INT NULL,
+  `ptw_status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_inspections` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `inspection_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_job_type_companies` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_id` INT NULL,
+  `ptw_job_type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_job_type_section` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `job_type_id` INT NULL,
+  `section_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_job_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `document_number` VARCHAR(255) NULL,
+  `job_type` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_organisation_preference` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `enable_auto_close` TINYINT(1) NULL,
+  `enable_auto_suspend` TINYINT(1) NULL,
+  `enable_auto_updates` TINYINT(1) NULL,
+  `enable_ptw_daily_summary_mail` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `ptw_preferences` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_organisation_shifts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `shift_end_time` TIME NULL,
+  `shift_name` VARCHAR(255) NULL,
+  `shift_start_time_hours` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_section_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `check` VARCHAR(255) NULL,
+  `check_type` VARCHAR(255) NULL,
+  `check_type_value` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `is_mandatory` INT NULL,
+  `job_type_id` INT NULL,
+  `section_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_sections` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `allow_attachments` TINYINT(1) NULL,
+  `created_on` DATETIME NULL,
+  `file_upload_control` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `rank` INT NULL,
+  `section_name` VARCHAR(255) NULL,
+  `section_type` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `display_name` VARCHAR(255) NULL,
+  `level` VARCHAR(255) NULL,
+  `name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_tertiary_status_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `approver_assigned_to` INT NULL,
+  `company_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `duration` INT NULL,
+  `extension_checks` TEXT NULL,
+  `extension_uid` VARCHAR(255) NULL,
+  `issuer_assigned_to` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_end_date` DATETIME NULL,
+  `ptw_end_time` TIME NULL,
+  `ptw_id` INT NULL,
+  `rejection_reason` TEXT NULL,
+  `reviewer_assigned_to` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_user_job_designations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `job_designation_id` INT NULL,
+  `organisation_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_user_job_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `job_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_users_involved` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `ptw_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  `validation_id` INT NULL,
+  `worker_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ptw_validations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `approved_by` INT NULL,
+  `approved_on` DATETIME NULL,
+  `approver_assigned_to` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `issued_by` INT NULL,
+  `issued_on` DATETIME NULL,
+  `issuer_assigned_to` INT NULL,
+  `ptw_data` TEXT NULL,
+  `ptw_id` INT NULL,
+  `ptw_previous_data` TEXT NULL,
+  `rejected_by` INT NULL,
+  `rejected_on` DATETIME NULL,
+  `rejection_reason` TEXT NULL,
+  `requested_by` INT NULL,
+  `requested_on` DATETIME NULL,
+  `updated_by` INT NULL,
+  `updated_on` DATETIME NULL,
+  `validation_status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `push_notification_delivery_log` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `alratec_notification_id` BIGINT NULL,
+  `check_count` INT NULL,
+  `created_on` DATETIME NULL,
+  `delivery_status` INT NULL,
+  `is_resolved` TINYINT(1) NULL,
+  `modified_on` DATETIME NULL,
+  `user_device_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pwa_default_courses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `role_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `training_batch_id` VARCHAR(255) NULL,
+  `user_type` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pwa_qrcode_default_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_role_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `pwa_qrcode_ticket_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `division_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `quality_management_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `quality_management_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `quality_management_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `quality_management_state` VARCHAR(255) NULL,
+  `quality_management_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r10` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r10_state` VARCHAR(255) NULL,
+  `r10_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r10_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r10_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r11` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r11_state` VARCHAR(255) NULL,
+  `r11_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r11_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r11_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r12` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r12_state` VARCHAR(255) NULL,
+  `r12_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r12_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r12_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r5` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r5_state` VARCHAR(255) NULL,
+  `r5_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r5_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r5_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r6` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r6_state` VARCHAR(255) NULL,
+  `r6_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r6_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r6_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r7` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r7_state` VARCHAR(255) NULL,
+  `r7_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r7_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r7_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r8` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r8_state` VARCHAR(255) NULL,
+  `r8_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r8_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r8_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r9` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r9_state` VARCHAR(255) NULL,
+  `r9_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `r9_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `r9_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `renewal_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `renewal_days_left` VARCHAR(255) NULL,
+  `user_email` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `report_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reports_v2_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `reports_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reports_v2_state` VARCHAR(255) NULL,
+  `reports_v2_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_activities` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_activity_subactivity` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `activity_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `sub_activity_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_activity_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `risk_assessment_id` INT NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `activity_id` INT NULL,
+  `config_checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `risk_assessment_id` INT NULL,
+  `status` INT NULL,
+  `sub_activity_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_reminder_status` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reminder_id` INT NULL,
+  `reminder_status` INT NULL,
+  `reminder_trigger_date` DATETIME NULL,
+  `risk_assessment_id` INT NULL,
+  `triggered_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `days` INT NULL,
+  `email` VARCHAR(255) NULL,
+  `hours` INT NULL,
+  `minutes` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `reminder_time` DATETIME NULL,
+  `risk_assessment_id` INT NULL,
+  `risk_assessment_uid` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `user_id` VARCHAR(255) NULL,
+  `whatsapp` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  `status_description` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_subactivities` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_tasks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `risk_assessment_id` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_transition_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `org_id` INT NULL,
+  `risk_assessment_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_type_activities` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `risk_assessment_activity_id` INT NULL,
+  `risk_assessment_type_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_type_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `risk_assessment_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessment_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `risk_score_max_limit` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `risk_assessments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `aspect_impact_risk_assessment_id` INT NULL,
+  `company_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `document_number` VARCHAR(255) NULL,
+  `due_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `next_revision_date` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `revision_number` DECIMAL(18,4) NULL,
+  `risk_assessment_status_id` INT NULL,
+  `risk_assessment_type_id` INT NULL,
+  `risk_score` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `title` VARCHAR(255) NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_alerts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `alert_state` VARCHAR(255) NULL,
+  `category_id` INT NULL,
+  `created_on` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_committee_meeting` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `safety_committee_meeting_state` VARCHAR(255) NULL,
+  `safety_committee_meeting_state_type_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_committee_meeting_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `safety_committee_meeting_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_date` DATETIME NULL,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `safety_kaizen_id` INT NULL,
+  `safety_kaizen_status_id` INT NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_name` VARCHAR(255) NULL,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `safety_kaizen_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_organisation_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `days` INT NULL,
+  `email` VARCHAR(255) NULL,
+  `hours` INT NULL,
+  `minutes` INT NULL,
+  `notification` TINYINT(1) NULL,
+  `reminder_time` DATETIME NULL,
+  `safety_kaizen_id` INT NULL,
+  `safety_kaizen_uid` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `user_id` VARCHAR(255) NULL,
+  `whatsapp` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `description` TEXT NULL,
+  `due_date` DATETIME NULL,
+  `initiated_by` INT NULL,
+  `location` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `position` INT NULL,
+  `safety_kaizen_status_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `status_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `safety_kaizen_site_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `section_departments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `section_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `signature_configuration` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `signature_check_id` INT NULL,
+  `signature_check_type` VARCHAR(255) NULL,
+  `signature_configuration` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `site_images` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `filepath` VARCHAR(255) NULL,
+  `height` VARCHAR(255) NULL,
+  `image_order` INT NULL,
+  `site_id` INT NULL,
+  `width` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `site_markers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `site_image_id` INT NULL,
+  `x_coord` DECIMAL(18,4) NULL,
+  `y_coord` DECIMAL(18,4) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `site_module_association` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `module_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `updated_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `site_notification_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `role_id` INT NULL,
+  `site_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `address` TEXT NULL,
+  `city` VARCHAR(255) NULL,
+  `country_id` INT NULL,
+  `created_at` DATETIME NULL,
+  `facility` VARCHAR(255) NULL,
+  `lga` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `site_code` VARCHAR(255) NULL,
+  `state` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `sites_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `skill_levels` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `color` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `rank` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `skills` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `suggestions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `department` VARCHAR(255) NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `phone_number` VARCHAR(255) NULL,
+  `site` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `suggestion` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_assets` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assets_enabled` INT NULL,
+  `category_description` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `created_source` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_category_asset_type` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `task_category_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_category_locations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `location_id` INT NULL,
+  `status` INT NULL,
+  `task_category_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_checklist_options` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checklist_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `display_order` INT NULL,
+  `label` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_checklist_response_answers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `option_id` INT NULL,
+  `response_id` INT NULL,
+  `text_value` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_checklist_responses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checklist_id` INT NULL,
+  `task_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_checklists` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `display_order` INT NULL,
+  `is_mandatory` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `multi_select` TINYINT(1) NULL,
+  `no_of_options` INT NULL,
+  `options` VARCHAR(255) NULL,
+  `question` TEXT NULL,
+  `question_type` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `commented_by` INT NULL,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `is_reopen_comment` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_reminder_status` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `completed_on` DATETIME NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reminder_status` INT NULL,
+  `task_id` INT NULL,
+  `task_reminder_date` DATETIME NULL,
+  `task_reminder_id` INT NULL,
+  `triggered_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `days` INT NULL,
+  `email` VARCHAR(255) NULL,
+  `hours` INT NULL,
+  `minutes` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `parent_uid` VARCHAR(255) NULL,
+  `reminder_time` DATETIME NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  `user_id` VARCHAR(255) NULL,
+  `whatsapp` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_status_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `task_id` INT NULL,
+  `task_status_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `task_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `closable_status` VARCHAR(255) NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `v_status` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `tasks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_on` DATETIME NULL,
+  `category_id` INT NULL,
+  `closable_status_on` DATETIME NULL,
+  `company_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `created_source` VARCHAR(255) NULL,
+  `due_date` DATETIME NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `priority` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `task_description` TEXT NULL,
+  `task_status` INT NULL,
+  `task_title` VARCHAR(255) NULL,
+  `task_uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `tasks_temporary` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assignees` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `parent_task_id` INT NULL,
+  `priority` INT NULL,
+  `status` INT NULL,
+  `task_description` TEXT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `telmevo_lorvirio` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NULL,
+  `asset_uid` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `division_id` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `ticket_tasks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `assigned_by` INT NULL,
+  `task_id` INT NULL,
+  `ticket_id` INT NULL,
+  `ticket_uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `timezones` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `timezone_code` VARCHAR(255) NULL,
+  `timezone_region` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `toolbox_talk` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `toolbox_talk_state` VARCHAR(255) NULL,
+  `toolbox_talk_state_type_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `toolbox_talk_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `toolbox_talk_id` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `total_ptw_stats` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `location_id` INT NULL,
+  `organisation_id` INT NULL,
+  `total_ptws_created` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_attendance_qr_requests` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `decision_reason` TEXT NULL,
+  `decision_status` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `participant_user_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_need_identification` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_need_identification_courses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `organisation_id` INT NULL,
+  `remarks` TEXT NULL,
+  `status` INT NULL,
+  `training_need_identification_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_need_identification_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comment` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_need_identification_roles` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_role_id` INT NULL,
+  `status` INT NULL,
+  `training_need_identification_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nomination_courses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `nomination_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nomination_departments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `nomination_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nomination_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `nomination_id` INT NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nomination_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `course_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `nomination_id` INT NULL,
+  `remarks` TEXT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nominations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `nomination_status_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `training_need_identification_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_nominations_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `nomination_id` INT NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_tni_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `tni_id` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `training_tni_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `tni_state` VARCHAR(255) NULL,
+  `tni_state_type_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `usage_maintenance_mimeto_modules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_module_id` INT NULL,
+  `module_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_asset_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_associated_photos` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  `user_image_path` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_companies` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `ptw_company_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_dashboards` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `dashboard_name` VARCHAR(255) NULL,
+  `dashboard_preference` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_departments` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_details_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_devices` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `deployment_channel` VARCHAR(255) NULL,
+  `device_id` INT NULL,
+  `device_type` INT NULL,
+  `end_point` VARCHAR(255) NULL,
+  `is_app_user` TINYINT(1) NULL,
+  `is_telmevo` TINYINT(1) NULL,
+  `manufacturer` VARCHAR(255) NULL,
+  `model` VARCHAR(255) NULL,
+  `owner_id` INT NULL,
+  `serial` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `subscription_arn` VARCHAR(255) NULL,
+  `topic_arn` VARCHAR(255) NULL,
+  `updated` DATETIME NULL,
+  `user_id` INT NULL,
+  `uuid` VARCHAR(255) NULL,
+  `version` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_grid_filter_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_grid_filter_preferences_lookup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_grid_filter_preferences_lookup_id` INT NULL,
+  `preference_name` VARCHAR(255) NULL,
+  `preferences_json` TEXT NULL,
+  `status` INT NULL,
+  `user_filter_preferences_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `app_version` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `last_action_app` VARCHAR(255) NULL,
+  `last_action_portal` VARCHAR(255) NULL,
+  `last_login_ip` VARCHAR(255) NULL,
+  `last_opened_app` DATETIME NULL,
+  `last_signed_app` DATETIME NULL,
+  `last_signed_portal` DATETIME NULL,
+  `portal_version` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_images` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `incident_id` INT NULL,
+  `media_url` VARCHAR(255) NULL,
+  `modified` DATETIME NULL,
+  `status` INT NULL,
+  `type` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_kpi_master` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `kpi_master_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_kpi_master_config` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `status` INT NULL,
+  `user_kpi_master_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_kpi_master_lookup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `description` TEXT NULL,
+  `status` INT NULL,
+  `unit` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_kpis` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `achieved_number` VARCHAR(255) NULL,
+  `achieved_rating` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `expected_numbers` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  `user_kpi_master_config_id` INT NULL,
+  `user_kpi_master_lookup_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_logins` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `app_password` VARCHAR(255) NULL,
+  `email` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `password` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  `user_uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_mimeto_role` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `mimeto_role_id` INT NULL,
+  `org_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_module_notification_preferences` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `is_notification_allowed` TINYINT(1) NULL,
+  `mimeto_module_id` INT NULL,
+  `modified_by` INT NULL,
+  `org_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_module_notifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_read` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_notification_id` INT NULL,
+  `notification_body` TEXT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_module_type_mapping` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_active` TINYINT(1) NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `module_type_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_notifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `is_read` TINYINT(1) NULL,
+  `notification_id` BIGINT NULL,
+  `notification_status` INT NULL,
+  `receiver_id` BIGINT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_organisation` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `additional_qualifications` VARCHAR(255) NULL,
+  `contract_expires_on` DATETIME NULL,
+  `contract_started_on` DATETIME NULL,
+  `created_at` DATETIME NULL,
+  `created_date` DATETIME NULL,
+  `exempt_from_geofencing` TINYINT(1) NULL,
+  `is_active` TINYINT(1) NULL,
+  `is_portal_user` TINYINT(1) NULL,
+  `modified_at` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `qr_code_pdf_path` VARCHAR(255) NULL,
+  `qr_code_png_path` VARCHAR(255) NULL,
+  `receive_all_ptw_notification` TINYINT(1) NULL,
+  `role_id` INT NULL,
+  `see_all_inspections` TINYINT(1) NULL,
+  `see_all_ptws` TINYINT(1) NULL,
+  `select_all_division` TINYINT(1) NULL,
+  `select_all_division_field_staff` TINYINT(1) NULL,
+  `send_notifications_on_checked_out` TINYINT(1) NULL,
+  `show_all_incidents` TINYINT(1) NULL,
+  `status` INT NULL,
+  `user_creation_source` INT NULL,
+  `user_id` INT NULL,
+  `user_login_id` INT NULL,
+  `user_type` VARCHAR(255) NULL,
+  `verification_status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_periodic_health_checkup` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checkup_data` TEXT NULL,
+  `checkup_date` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `health_checkup_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `process_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_photos` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `media_url` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_push_notification_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_read` TINYINT(1) NULL,
+  `message` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `module_id` INT NULL,
+  `notification_type` INT NULL,
+  `reference_id` INT NULL,
+  `status` INT NULL,
+  `title` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_registration_consents` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `consent_status` INT NULL,
+  `consented_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `message_sid` TEXT NULL,
+  `message_text` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification_medium` INT NULL,
+  `org_id` INT NULL,
+  `reference_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_sections` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  `organisation_id` INT NULL,
+  `section_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_skills` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notes` TEXT NULL,
+  `organisation_id` INT NULL,
+  `skill_id` INT NULL,
+  `skill_level_id` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_skills_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `changed_by` INT NULL,
+  `changed_on` DATETIME NULL,
+  `new_level_name` VARCHAR(255) NULL,
+  `new_skill_level_id` INT NULL,
+  `notes` TEXT NULL,
+  `old_level_name` VARCHAR(255) NULL,
+  `old_skill_level_id` INT NULL,
+  `organisation_id` INT NULL,
+  `skill_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `access_token` VARCHAR(255) NULL,
+  `address` TEXT NULL,
+  `anonymous_reporting` TINYINT(1) NULL,
+  `app_uid_password_last_changed_on` DATETIME NULL,
+  `azure_user_id` VARCHAR(255) NULL,
+  `city` VARCHAR(255) NULL,
+  `country` VARCHAR(255) NULL,
+  `country_code` VARCHAR(255) NULL,
+  `country_id` INT NULL,
+  `created` DATETIME NULL,
+  `date_of_birth` VARCHAR(255) NULL,
+  `date_of_joining` DATETIME NULL,
+  `department` VARCHAR(255) NULL,
+  `designation_id` INT NULL,
+  `display_name` VARCHAR(255) NULL,
+  `email` VARCHAR(255) NULL,
+  `emergency_contact_name` VARCHAR(255) NULL,
+  `emergency_contact_number` VARCHAR(255) NULL,
+  `employee_number` VARCHAR(255) NULL,
+  `father_name` VARCHAR(255) NULL,
+  `first_name` VARCHAR(255) NULL,
+  `gender` INT NULL,
+  `last_name` VARCHAR(255) NULL,
+  `latitude` DECIMAL(18,4) NULL,
+  `location` VARCHAR(255) NULL,
+  `longitude` DECIMAL(18,4) NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `modified` DATETIME NULL,
+  `notification_sound_id` INT NULL,
+  `owner_id` INT NULL,
+  `password` VARCHAR(255) NULL,
+  `photo` VARCHAR(255) NULL,
+  `pincode` VARCHAR(255) NULL,
+  `portal_password_last_changed_on` DATETIME NULL,
+  `refresh_token` VARCHAR(255) NULL,
+  `reporting_manager` VARCHAR(255) NULL,
+  `role_id` INT NULL,
+  `status` INT NULL,
+  `user_type` VARCHAR(255) NULL,
+  `user_uid` VARCHAR(255) NULL,
+  `whatsapp_country_code` VARCHAR(255) NULL,
+  `whatsapp_country_id` INT NULL,
+  `whatsapp_number` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `users_facemate_ids` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `facemate_user_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `telmevo_user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `users_reporting_managers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `org_id` INT NULL,
+  `reporting_manager_user_id` INT NULL,
+  `status` INT NULL,
+  `updated_by` INT NULL,
+  `updated_on` DATETIME NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `visitor_gate_otps` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `country_code` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
+  `expires_on` DATETIME NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `otp` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  `visitor_management_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `visitor_management` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_gate_otp_verified` TINYINT(1) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `pass_otp` VARCHAR(255) NULL,
+  `person_to_visit_user_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `visitor_state` VARCHAR(255) NULL,
+  `visitor_state_type_id` INT NULL,
+  `visitor_user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `visitor_management_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  `visitor_management_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `visitors_visiting_records` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `visitor_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_date` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `is_approved` TINYINT(1) NULL,
+  `level_of_approver` INT NULL,
+  `mimeto_role_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `sequence` INT NULL,
+  `status` INT NULL,
+  `user_id` INT NULL,
+  `work_permit_id` INT NULL,
+  `work_permit_status_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_name` VARCHAR(255) NULL,
+  `configuration` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `created_source` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_category` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `code` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `organisation_id` INT NULL,
+  `permit_badge_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_checklist_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_checklist_detail` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `badge_color` VARCHAR(255) NULL,
+  `badge_name` VARCHAR(255) NULL,
+  `checklist_category_id` INT NULL,
+  `description` TEXT NULL,
+  `organisation_id` INT NULL,
+  `question` TEXT NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `closure_checks` TEXT NULL,
+  `comments` TEXT NULL,
+  `e_signature` VARCHAR(255) NULL,
+  `extension_id` INT NULL,
+  `guidance_notes` TEXT NULL,
+  `organisation_id` INT NULL,
+  `response` TEXT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_checks_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_checks` TEXT NULL,
+  `checks` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `list_page_checks` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `transition_history` VARCHAR(255) NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_company_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `company_name` VARCHAR(255) NULL,
+  `country_code` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `mobile_number` VARCHAR(255) NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `user_email` VARCHAR(255) NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_compliance_details` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `safety_induction_required` VARCHAR(255) NULL,
+  `site_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_extension_approvers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `approve_contact` VARCHAR(255) NULL,
+  `approve_email` VARCHAR(255) NULL,
+  `approver_name` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_extensions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `duration_in_hours` INT NULL,
+  `end_date` DATETIME NULL,
+  `extension_checks` TEXT NULL,
+  `handover_user_id` INT NULL,
+  `job_performer_name` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_job_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `details` VARCHAR(255) NULL,
+  `job_category_id` INT NULL,
+  `organisation_id` INT NULL,
+  `other` VARCHAR(255) NULL,
+  `permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_job_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_job_types_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `acted_state` VARCHAR(255) NULL,
+  `acted_user_id` INT NULL,
+  `category_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `jt_action_type` VARCHAR(255) NULL,
+  `jt_stage_order` INT NULL,
+  `jt_transition_id` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_organisation_shifts` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `shift_end_time` TIME NULL,
+  `shift_name` VARCHAR(255) NULL,
+  `shift_start_time_hours` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_reminder_status` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `reminder_id` INT NULL,
+  `reminder_status` INT NULL,
+  `reminder_trigger_date` DATETIME NULL,
+  `triggered_on` DATETIME NULL,
+  `user_id` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_reminders` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `days` INT NULL,
+  `email` VARCHAR(255) NULL,
+  `hours` INT NULL,
+  `minutes` INT NULL,
+  `modified_on` DATETIME NULL,
+  `notification` TINYINT(1) NULL,
+  `organisation_id` INT NULL,
+  `permit_id` INT NULL,
+  `reminder_time` DATETIME NULL,
+  `scheduled_time` DATETIME NULL,
+  `sent_status` VARCHAR(255) NULL,
+  `sent_status_updated_by` INT NULL,
+  `sent_status_updated_on` DATETIME NULL,
+  `sent_time` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `user_id` VARCHAR(255) NULL,
+  `users` VARCHAR(255) NULL,
+  `whatsapp` TINYINT(1) NULL,
+  `work_permit_id` INT NULL,
+  `work_permit_status` VARCHAR(255) NULL,
+  `work_permit_uid` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_settings` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `arc_verification_required` VARCHAR(255) NULL,
+  `firewatch_or_safetyobserver_required` VARCHAR(255) NULL,
+  `hoto_verification_required` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_site_categories` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `category_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_statuses` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `name` VARCHAR(255) NULL,
+  `node_type` VARCHAR(255) NULL,
+  `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
+  `position` INT NULL,
+  `state` VARCHAR(255) NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_time_extensions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permits` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `arc_flag` TINYINT(1) NULL,
+  `checks_json` TEXT NULL,
+  `company_id` INT NULL,
+  `contractor` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `department_id` INT NULL,
+  `department_incharge_id` INT NULL,
+  `description` TEXT NULL,
+  `due_date` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `end_time` TIME NULL,
+  `initiated_by` INT NULL,
+  `is_extension` TINYINT(1) NULL,
+  `is_online` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `permit_definition_id` INT NULL,
+  `permit_number` VARCHAR(255) NULL,
+  `project_id` INT NULL,
+  `shift_id` INT NULL,
+  `site_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `start_time` TIME NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `work_permit_category_id` INT NULL,
+  `work_permit_status_id` INT NULL,
+  `working_hrs_flag` TINYINT(1) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permits_v2` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `work_permit_state` VARCHAR(255) NULL,
+  `work_permit_state_type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_configuration_discriminators` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration_id` INT NULL,
+  `dimension_key` VARCHAR(255) NULL,
+  `dimension_value` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_configurations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_state_types` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `module_id` INT NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_states` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `configuration_id` INT NULL,
+  `state_name` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `type_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_transition_actor_rules` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `actor_type` INT NULL,
+  `dynamic_actor_key` VARCHAR(255) NULL,
+  `role_id` INT NULL,
+  `stage_order` INT NULL,
+  `static_actor_key` VARCHAR(255) NULL,
+  `status` INT NULL,
+  `transition_id` INT NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `workflow_transitions` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `approval_mode` INT NULL,
+  `configuration_id` INT NULL,
+  `from_state_id` INT NULL,
+  `intermediate_state_id` INT NULL,
+  `require_all_actors_to_act` TINYINT(1) NULL,
+  `status` INT NULL,
+  `to_state_id` INT NULL,
+  `trigger` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `zone_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `status` INT NULL,
+  `zone_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `zones` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `description` TEXT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `organisation_id` INT NULL,
+  `status` INT NULL,
+  `zone_name` VARCHAR(255) NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 001 ====================
 
 
