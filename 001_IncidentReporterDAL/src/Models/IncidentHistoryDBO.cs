@@ -1,9 +1,3 @@
-using BRIRIBEX.Api.Utilities;
-using BRIRIBEX.API.ApplicationCore.Builders;
-using BRIRIBEX.API.ApplicationCore.Entities;
-using BRIRIBEX.API.ApplicationCore.Entities.Common;
-using BRIRIBEX.API.Entities;
-using IncidentReporter.API.ApplicationCore.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,5 +1,3 @@
-using BRIRIBEX.API.ApplicationCore.Entities;
-using IncidentReporter.API.ApplicationCore.Models;
 using System;
 using System.Collections.Generic;
 using System.Web;

@@ -1,6 +1,3 @@
-using BRIRIBEX.Api.Utilities;
-using BRIRIBEX.API.ApplicationCore.Entities;
-using BRIRIBEX.API.ApplicationCore.Entities.Common;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,3 @@
-using BRIRIBEX.API.ApplicationCore.Entities;
 using System;
 using System.Collections.Generic;
 

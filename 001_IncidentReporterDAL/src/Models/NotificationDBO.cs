@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using BRIRIBEX.API.ApplicationCore.Entities;
-using BRIRIBEX.API.ApplicationCore.Entities.Common;
-using BRIRIBEX.Api.Utilities;
-using IncidentReporter.API.ApplicationCore.Entities;
 
 
 namespace IncidentReporter.DAL.Models

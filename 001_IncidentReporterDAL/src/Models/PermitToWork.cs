@@ -1,4 +1,3 @@
-using Commons.Enums;
 using IncidentReporter.DAL.Models.Activities;
 using Newtonsoft.Json;
 using System;

@@ -1,8 +1,4 @@
-using BRIRIBEX.Api.Utilities;
-using BRIRIBEX.API.ApplicationCore.Entities;
-using BRIRIBEX.API.ApplicationCore.Entities.Common;
 using Dapper;
-using IncidentReporter.API.ApplicationCore.Entities;
 using System;
 using System.Collections.Generic;
 using System.Web;

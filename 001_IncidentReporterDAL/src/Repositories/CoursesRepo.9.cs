@@ -1,9 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.web.Models;
-using IncidentReporter.web.Models.Courses.Request;
-using IncidentReporter.web.Models.Courses.Response;
-using IncidentReporter.web.Models.Sites.Response;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using MySql.Data.MySqlClient;

@@ -1,8 +1,6 @@
 #region using
 
 using Dapper;
-using Incident.Common.Extensions;
-using IncidentReporter.Common.Constants;
 using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;

@@ -3,7 +3,6 @@ using Dapper;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.SPs;
-using IncidentReporter.Helper;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
