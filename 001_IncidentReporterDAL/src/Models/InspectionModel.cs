@@ -1,6 +1,5 @@
 namespace IncidentReporter.DAL.Models
 {
-    using IncidentReporter.Common.CustomAttributes;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System;

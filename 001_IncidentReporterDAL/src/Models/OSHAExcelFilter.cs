@@ -1,13 +1,6 @@
-using BRIRIBEX.Api.Utilities;
-using BRIRIBEX.API.ApplicationCore.Entities;
-using BRIRIBEX.API.ApplicationCore.Entities.Common;
-using BRIRIBEX.API.ApplicationCore.Helper;
-using IncidentReporter.API.ApplicationCore.Entities;
-using IncidentReporter.API.ApplicationCore.Models;
 using System;
 using System.Collections.Generic;
 using System.Web;
-using BRIRIBEX.API.ApplicationCore.DTO;
 
 namespace IncidentReporter.DAL.Models
 {

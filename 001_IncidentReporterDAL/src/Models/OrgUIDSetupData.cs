@@ -1,5 +1,4 @@
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.ModelValidationAttributes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

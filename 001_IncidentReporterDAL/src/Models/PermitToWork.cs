@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Models.Activities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Module;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

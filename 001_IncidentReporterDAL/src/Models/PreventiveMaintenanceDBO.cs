@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Module;
 using System;
 
 namespace IncidentReporter.DAL.Models

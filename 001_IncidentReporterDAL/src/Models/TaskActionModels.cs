@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
-using static IncidentReporter.Models.Constants;
 
 namespace IncidentReporter.DAL.Models
 {

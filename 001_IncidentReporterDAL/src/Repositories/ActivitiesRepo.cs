@@ -1,5 +1,4 @@
 using Dapper;
-using IncidentReporter.DAL.Data;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
@@ -7,11 +6,7 @@ using IncidentReporter.DAL.Models.DTOs.Activities;
 using IncidentReporter.DAL.Models.DTOs.CategoryConfigurations;
 using IncidentReporter.DAL.Models.DTOs.Common;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
-using IncidentReporter.DAL.Models.DTOs.LocationGroupTypes;
-using IncidentReporter.DAL.Models.DTOs.Notification;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Models.DTOs.SystemModules;
-using IncidentReporter.DAL.Models.DTOs.Users;
 using MySqlX.XDevAPI.Common;
 using Newtonsoft.Json.Linq;
 using System;

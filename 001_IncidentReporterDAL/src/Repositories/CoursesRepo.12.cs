@@ -1,6 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Repositories.RepoHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,5 @@
 using MySql.Data.MySqlClient;
 using Dapper;
-using IncidentReporter.DAL.Contracts;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;

@@ -6,9 +6,6 @@ using System.Data;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using IncidentReporter.DAL.Models.Reports;
-using IncidentReporter.DAL.Utility;
-using IncidentReporter.DAL.Models.Response;
 
 namespace IncidentReporter.DAL.Repositories
 {

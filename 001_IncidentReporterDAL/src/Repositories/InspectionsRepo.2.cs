@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Utility;
 
 namespace IncidentReporter.DAL.Repositories
 {

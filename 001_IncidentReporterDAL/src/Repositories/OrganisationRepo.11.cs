@@ -1,6 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.ViewModels;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

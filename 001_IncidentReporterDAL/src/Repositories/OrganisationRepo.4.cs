@@ -2,7 +2,6 @@ using Dapper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IncidentReporter.DAL.Domain;
 
 namespace IncidentReporter.DAL.Repositories
 {

@@ -11,7 +11,6 @@ namespace IncidentReporter.DAL.Repositories
     using System.Linq;
     using System.Threading.Tasks;
     using System.Text;
-    using PackageDtos = IncidentReporter.DAL.Models.DTOs.Packages;
 
     #endregion
 

@@ -1,8 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
-using IncidentReporter.DAL.Models.DTOs.Home;
-using IncidentReporter.DAL.Models.DTOs.Incident;
 using IncidentReporter.DAL.Models.DTOs.PpeItems;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

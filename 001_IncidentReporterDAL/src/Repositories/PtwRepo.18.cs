@@ -5,12 +5,8 @@ namespace IncidentReporter.DAL.Repositories
     using System.Threading.Tasks;
     using Dapper;
     using IncidentReporter.DAL.Constants;
-    using IncidentReporter.DAL.Interfaces;
     using IncidentReporter.DAL.Models;
     using IncidentReporter.DAL.Models.DTOs.Ptw;
-    using IncidentReporter.DAL.Models.DTOs.User;
-    using IncidentReporter.DAL.Models.Request;
-    using IncidentReporter.DAL.Models.Response;
     using IncidentReporter.DAL.Utils;
 
     /// <summary>

@@ -1,5 +1,4 @@
 using Dapper;
-using IncidentReporter.DAL.Core;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;

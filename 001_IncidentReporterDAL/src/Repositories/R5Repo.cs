@@ -4,7 +4,6 @@ using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.R5;
-using IncidentReporter.DAL.Repositories.Base;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;

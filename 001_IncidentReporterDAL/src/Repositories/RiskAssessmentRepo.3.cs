@@ -2,7 +2,6 @@
 using Dapper;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.SPs;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;

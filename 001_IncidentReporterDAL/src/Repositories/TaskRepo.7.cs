@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 
 using System.Threading.Tasks;
-using IncidentReporter.DAL.Repositories.Common;
 namespace IncidentReporter.DAL.Repositories
 {
     public partial class TaskRepo : BaseRepo

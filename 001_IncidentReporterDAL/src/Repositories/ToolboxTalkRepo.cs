@@ -8,7 +8,6 @@ using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.ToolboxTalk;
-using IncidentReporter.DAL.Models.DTOs.IncidentReport;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,5 @@
 using Dapper;
-using Incidentreporter.DAL;
 using IncidentReporter.DAL.Helpers;
-using IncidentReporter.DAL.Interfaces;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ namespace IncidentReporter.DAL.Repositories
     using System.Threading.Tasks;
     using Dapper;
     using IncidentReporter.DAL.Models;
-    using IncidentReporter.DAL.Repositories.Interfaces;
 
     public partial class WorkPermitRepo : BaseRepo
     {

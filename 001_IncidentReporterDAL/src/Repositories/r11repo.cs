@@ -3,7 +3,6 @@ using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.R11;
-using IncidentReporter.DAL.Models.DTOs.State;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Models.RequestType;
 using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models.DTOs.InspectionV2
