@@ -904,5 +904,138 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// Ids of the organisation's active sites.
+        /// </summary>
+        public List<int> GetLocationIds(int orgId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT l.id
+                                FROM incident_locations l
+                                WHERE l.organisation_id = @OrgId
+                                  AND l.status = @Status
+                                  AND l.is_active = @Status";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<int>(sqlQuery, new { OrgId = orgId, Status = 1 }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Queues one escalation notice for an incident and returns the new escalate_cron id. The
+        /// row starts as Pending with no retries.
+        /// </summary>
+        public int InsertEscaltedCron(CronDiffDBO escalatedCron, int incidentId, EscalateType escalateType)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO escalate_cron
+                                    (escalated_master_id, incident_id, notification_time, escalate_type, retry_count, status, created)
+                                VALUES
+                                    (@EscalatedMasterId, @IncidentId, @NotificationTime, @EscalateType, 0, @Status, @Created);
+                                SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    escalatedCron.EscalatedMasterId,
+                    IncidentId = incidentId,
+                    escalatedCron.NotificationTime,
+                    EscalateType = (int)escalateType,
+                    Status = (int)Status.Pending,
+                    Created = DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Returns the delivery state of one escalation notice, or null when the id is unknown.
+        /// </summary>
+        public EscalateCronDBO GetEscalatedCronById(int escalateCronId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ec.id AS EscalateCronId,
+                                        ec.retry_count AS RetryCount,
+                                        ec.status AS Status,
+                                        ec.response AS Response,
+                                        ec.user_details AS UserDetails
+                                FROM escalate_cron ec
+                                WHERE ec.id = @EscalateCronId";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<EscalateCronDBO>(sqlQuery, new { EscalateCronId = escalateCronId }).FirstOrDefault();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Writes back the delivery state (retries, status, response and recipient details) of an
+        /// escalation notice; returns the number of rows changed.
+        /// </summary>
+        public int UpdateEscalatedCronById(EscalateCronDBO escalateCron)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"UPDATE escalate_cron
+                                SET retry_count = @RetryCount,
+                                    status = @Status,
+                                    response = @Response,
+                                    user_details = @UserDetails,
+                                    modified = @Modified
+                                WHERE id = @EscalateCronId";
+
+                var param = new
+                {
+                    escalateCron.RetryCount,
+                    Status = (int)escalateCron.Status,
+                    escalateCron.Response,
+                    escalateCron.UserDetails,
+                    Modified = DateTime.UtcNow,
+                    escalateCron.EscalateCronId
+                };
+                openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Removes one escalation notice; returns the number of rows deleted.
+        /// </summary>
+        public int DeleteEsclatedCron(int escalateCronId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"DELETE FROM escalate_cron WHERE id = @EscalateCronId", new { EscalateCronId = escalateCronId });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
