@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class AuditCheckDTO
+    {
+    }
+}

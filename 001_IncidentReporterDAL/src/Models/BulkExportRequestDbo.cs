@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class BulkExportRequestDbo
+    {
+        public int OrgId { get; set; }
+        public int ModuleId { get; set; }
+        public string FiltersJson { get; set; }
+        public int RequestedBy { get; set; }
+        public int Status { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+    }
+}

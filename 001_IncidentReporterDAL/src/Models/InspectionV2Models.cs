@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class InspectionChecksV2Dbo
+    {
+        public string ActionChecks { get; set; }
+        public string Checks { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public int Id { get; set; }
+        public int InspectionId { get; set; }
+        public string ListPageChecks { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int OrganisationId { get; set; }
+        public int Status { get; set; }
+    }
+
+    public class InspectionDueTodayResponseDto
+    {
+        public string AssetName { get; set; }
+        public int CreatedByUserId { get; set; }
+        public string DepartmentName { get; set; }
+        public string Frequency { get; set; }
+        public int InspectionId { get; set; }
+        public string InspectionName { get; set; }
+        public string InspectionStatusName { get; set; }
+        public int InspectionTypeId { get; set; }
+        public string InspectionTypeName { get; set; }
+        public string InspectionUid { get; set; }
+        public int LastInspectedByUserId { get; set; }
+        public DateTime NextDueDate { get; set; }
+        public int OrganisationId { get; set; }
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
+        public int CompanyId { get; set; }
+        public int InspectionStatusId { get; set; }
+        public string Location { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class NominationStatusDbo
+    {
+    }
+
+    public class NominationsDbo
+    {
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int NominationStatusId { get; set; }
+        public int OrganisationId { get; set; }
+        public RecordStatus Status { get; set; }
+        public int TrainingNeedIdentificationId { get; set; }
+        public string Uid { get; set; }
+    }
+}

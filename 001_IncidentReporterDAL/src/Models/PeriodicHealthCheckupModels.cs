@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class HealthCheckupSetupDataRow
+    {
+        public int Id { get; set; }
+        public int OrgId { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string ConfigJson { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string CreatedByName { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string ModifiedByName { get; set; }
+        public int Status { get; set; }
+    }
+
+    public class HealthCheckupSetupDbo
+    {
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int ModifiedBy { get; set; }
+        public int CreatedBy { get; set; }
+        public string Config { get; set; }
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int OrgId { get; set; }
+        public int Status { get; set; }
+    }
+
+    public class HealthCheckupSetupResponseDto
+    {
+        public int Id { get; set; }
+        public int OrgId { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public JObject Config { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string CreatedByName { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string ModifiedByName { get; set; }
+        public int Status { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class PeriodicHealthCheckupParameterDefinition
+    {
+        public string CheckId { get; set; }
+        public string Name { get; set; }
+        public string NormalRange { get; set; }
+        public string SectionName { get; set; }
+        public string SectionRank { get; set; }
+        public string Unit { get; set; }
+    }
+}

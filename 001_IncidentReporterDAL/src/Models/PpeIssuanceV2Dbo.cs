@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class PpeIssuanceV2Dbo
+    {
+        public int CategoryId { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public int Id { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int OrganisationId { get; set; }
+        public string PpeIssuanceV2State { get; set; }
+        public int PpeIssuanceV2StateTypeId { get; set; }
+        public int SiteId { get; set; }
+        public RecordStatus Status { get; set; }
+        public string Uid { get; set; }
+    }
+}

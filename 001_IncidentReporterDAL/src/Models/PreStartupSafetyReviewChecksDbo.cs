@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class PreStartupSafetyReviewChecksDbo
+    {
+        public string ActionChecks { get; set; }
+        public string Checks { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string ListPageChecks { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int OrganisationId { get; set; }
+        public int PssrId { get; set; }
+        public int Status { get; set; }
+    }
+}

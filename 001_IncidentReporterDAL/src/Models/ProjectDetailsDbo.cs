@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class ProjectDetailsDbo
+    {
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string Description { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string Name { get; set; }
+        public int OrganisationId { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+}

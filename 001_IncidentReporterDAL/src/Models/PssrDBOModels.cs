@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class PssrApproverDBO
+    {
+    }
+
+    public class PssrCheckResponseDTO
+    {
+    }
+
+    public class PssrReminderDTO
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models
+{
+    public class UsersInvolvedDetails
+    {
+        public int Id { get; set; }
+    }
+}
