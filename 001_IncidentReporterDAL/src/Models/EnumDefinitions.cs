@@ -1212,7 +1212,11 @@ public enum MocStatusEnum
     {
         Issued = 1,
         PartiallyReturned = 2,
-        Returned = 3
+        Returned = 3,
+        Pending = 4,
+        Approved = 5,
+        Cancelled = 6,
+        Damaged = 7
     }
 
     public enum PpeIssuanceStatus

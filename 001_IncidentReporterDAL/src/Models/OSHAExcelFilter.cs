@@ -31,6 +31,18 @@ namespace IncidentReporter.DAL.Models
     public class DashboardTicketCountFilters : DashboardCountFilters
     {
         public List<int> CategoryId { get; set; }
+        /// <summary>
+        /// Sites, Modules and Statuses are comma-separated id lists, e.g. "3,7".
+        /// </summary>
+        public string Sites { get; set; }
+        public string Modules { get; set; }
+        public string Statuses { get; set; }
+        public string ModuleViewTypes { get; set; }
+        public string Search { get; set; }
+        public DateTime? ReportedDateFrom { get; set; }
+        public DateTime? ReportedDateTo { get; set; }
+        public string Lang { get; set; }
+        public int? RequestingUserId { get; set; }
     }
 
     /// <summary>
@@ -45,5 +57,8 @@ namespace IncidentReporter.DAL.Models
         /// Not nullable, so it is 0 when it is left unset.
         /// </summary>
         public int ExcludeStatusId { get; set; }         
+        public string RequestId { get; set; }
+        public int? Type { get; set; }
+        public int? UserId { get; set; }
     }
 }

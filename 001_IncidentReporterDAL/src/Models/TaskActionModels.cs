@@ -724,6 +724,12 @@ namespace IncidentReporter.DAL.Models
         public DateTime? ToDate { get; set; }
         public List<int> CategoryId { get; set; }
         public int? MimetoModuleId { get; set; }
+        /// <summary>
+        /// "site" or "company"; with "company" the counts cover SiteIds.
+        /// </summary>
+        public string Type { get; set; }
+        public List<int> SiteIds { get; set; }
+        public List<int> ChartStatusIds { get; set; }
     }
     /// <summary>
     /// This extends the single dashboard filters with a site list and the requesting user, for
@@ -731,7 +737,6 @@ namespace IncidentReporter.DAL.Models
     /// </summary>
     public class MultiDashboardTaskCountFilters: DashboardTaskCountFilters
     {
-        public List<int> SiteIds { get; set; }
         public int? CurrentUserId { get; set; }
     }
 

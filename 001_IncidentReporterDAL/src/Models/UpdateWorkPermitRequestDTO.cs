@@ -109,6 +109,15 @@ namespace IncidentReporter.DAL.Models
         public int Rank { get; set; }
         public WorkPermitCheckMatrixConfiguration CheckConfiguration { get; set; }
         public WorkPermitCheckSignatureConfiguration SignatureConfiguration { get; set; }
+        /// <summary>
+        /// The checklist item this check comes from, as the permit checklist lists it.
+        /// </summary>
+        public int SectionCheckId { get; set; }
+        public string SectionCheckDescription { get; set; }
+        public string BadgeName { get; set; }
+        public string BadgeColor { get; set; }
+        public string CategoryName { get; set; }
+        public string Question { get; set; }
     }
 
     /// <summary>

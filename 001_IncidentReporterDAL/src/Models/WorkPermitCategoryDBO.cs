@@ -25,5 +25,9 @@ namespace IncidentReporter.DAL.Models
         public int Status { get; set; }
         public string ShortCode { get; set; }
         public JToken ClosureConfiguration { get; set; }
+        public string Description { get; set; }
+        public string Code { get; set; }
+        public int PermitBadgeId { get; set; }
+        public int OrgId { get; set; }
     }
 }

@@ -19,6 +19,20 @@ namespace IncidentReporter.DAL.Models
         public RecordStatus Status { get; set; }
         public string StringWorkPermitClosureChecks { get; set; }
         public JToken WorkPermitClosureChecks { get; set; }
+        /// <summary>
+        /// The answer row of one checklist item (work_permit_checks read by checklist detail).
+        /// </summary>
+        public int ChecklistDetailsId { get; set; }
+        public string Response { get; set; }
+        public string Comments { get; set; }
+        public string GuidanceNotes { get; set; }
+        public string VerifyingAuthority { get; set; }
+        public string ESignature { get; set; }
+        public string Version { get; set; }
+        public string LATEST_VERSION { get; set; }
+        public string VersionLog { get; set; }
+        public int ExtensionId { get; set; }
+        public int OrgId { get; set; }
     }
 
     /// <summary>

@@ -7,5 +7,7 @@ namespace IncidentReporter.DAL.Models
     {
         public int WorkPermitId { get; set; }
         public string CategoryName { get; set; }
+        public int PermitId { get; set; }
+        public string Other { get; set; }
     }
 }

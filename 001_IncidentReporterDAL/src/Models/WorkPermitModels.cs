@@ -140,7 +140,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ScheduledTime { get; set; }
         public DateTime SentTime { get; set; }
         public List<int> UserId { get; set; }
-        public int SentStatus { get; set; }
+        public string SentStatus { get; set; }
         public DateTime LastAttemptedOn { get; set; }
         public int LastAttemptedBy { get; set; }
         public int CreatedBy { get; set; }

@@ -38,6 +38,18 @@ namespace IncidentReporter.DAL.Models
         /// UserIdRaw and UserId must be kept in step if either one is changed.
         /// </summary>
         public string UserIdRaw { get; set; }
+
+        /// <summary>
+        /// Delivery state of a scheduled reminder row (work_permit_reminders): SentStatus is the
+        /// stored text such as 'Pending'; LastAttempted* record the latest send attempt.
+        /// </summary>
+        public int PermitId { get; set; }
+        public int SiteId { get; set; }
+        public System.DateTime ScheduledTime { get; set; }
+        public System.DateTime SentTime { get; set; }
+        public string SentStatus { get; set; }
+        public System.DateTime LastAttemptedOn { get; set; }
+        public int LastAttemptedBy { get; set; }
         
     }
 }

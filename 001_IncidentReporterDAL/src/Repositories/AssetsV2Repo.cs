@@ -497,9 +497,9 @@ namespace IncidentReporter.DAL.Repositories
                 // whatever the lookup returns.
                 var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Assets V2");
 
-                bool hasPaging = filter.HasPaging();
+                bool hasPaging = V2ModuleListQuery.HasPaging(filter);
                 string sortColumn = ListQuery.GetSortColumn(filter);
-                string sortOrder = filter.GetSortOrder();
+                string sortOrder = V2ModuleListQuery.GetSortOrder(filter);
 
                 string query = BuildGetAllQuery(filter, hasPaging, sortColumn, sortOrder);
 

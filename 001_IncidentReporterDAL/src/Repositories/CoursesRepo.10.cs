@@ -203,7 +203,7 @@ namespace IncidentReporter.DAL.Repositories
                     SiteId = batchFilters.SiteId,
                     FromDate = batchFilters.FromDate,
                     ToDate = batchFilters.ToDate,
-                    RecordStatusActive = (int)Status.Active,
+                    RecordStatusActive = (int)RecordStatus.Active,
                     BatchStatusCompleted = BatchStatus.Completed.ToString().ToUpper(),
                 };
                 canCloseConnection = OpenConnection();
@@ -235,7 +235,7 @@ namespace IncidentReporter.DAL.Repositories
                 var dataBag = new
                 {
                     RoleIds = roleIds,
-                    Status = (int)Status.Active
+                    Status = (int)RecordStatus.Active
                 };
                 canCloseConnection = OpenConnection();
                 return _conn.Query<int>(query, dataBag).ToList();
@@ -276,8 +276,8 @@ namespace IncidentReporter.DAL.Repositories
                     ModifiedBy = modifiedById,
                     UserId = userId,
                     RoleIds = roleIds,
-                    Status = (int)Status.Active,
-                    InActiveStatus = (int)Status.Inactive
+                    Status = (int)RecordStatus.Active,
+                    InActiveStatus = (int)RecordStatus.Inactive
                 };
                 return _conn.Execute(query, dataBag);
 
@@ -306,7 +306,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     BatchIds = batchIds,
                     UserId = userId,
-                    Status = (int)Status.Active
+                    Status = (int)RecordStatus.Active
                 };
                 canCloseConnection = OpenConnection();
                 return _conn.Query<int>(query, dataBag).ToList();
@@ -321,7 +321,7 @@ namespace IncidentReporter.DAL.Repositories
         public List<int> GetUserBatchIds(int userId)
         {
             var query = "SELECT batch_id FROM batch_participants WHERE user_id = @UserId AND status = @Status";
-            return _conn.Query<int>(query, new { UserId = userId, Status = (int)Status.Active })
+            return _conn.Query<int>(query, new { UserId = userId, Status = (int)RecordStatus.Active })
                         .ToList();
         }
     }

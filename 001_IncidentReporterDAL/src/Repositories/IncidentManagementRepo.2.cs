@@ -246,7 +246,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     IncidentId = incidentId,
-                    InactiveStatus = (int)RecordStatus.InActive,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ActiveStatus = (int)RecordStatus.Active,
                 };
 
@@ -270,7 +270,7 @@ namespace IncidentReporter.DAL.Repositories
                     var relatedParams = new
                     {
                         IncidentId = incidentId,
-                        InactiveStatus = (int)RecordStatus.InActive,
+                        InactiveStatus = (int)RecordStatus.Inactive,
                         ActiveStatus = (int)RecordStatus.Active
                     };
 
@@ -300,7 +300,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     IncidentId = incidentId,
-                    InactiveStatus = (int)RecordStatus.InActive,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ActiveStatus = (int)RecordStatus.Active
                 });
                 
@@ -321,7 +321,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     IncidentId = incidentId,
-                    InactiveStatus = (int)RecordStatus.InActive,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ActiveStatus = (int)RecordStatus.Active
                 });
 
@@ -339,7 +339,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     IncidentId = incidentId,
-                    InactiveStatus = (int)RecordStatus.InActive,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ActiveStatus = (int)RecordStatus.Active
                 });
 
@@ -378,7 +378,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     CategoryId = categoryId,
-                    InactiveStatus = (int)RecordStatus.InActive,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ActiveStatus = (int)RecordStatus.Active
                 });
 
@@ -399,7 +399,7 @@ namespace IncidentReporter.DAL.Repositories
                 _ = await _conn.ExecuteAsync(updateSiteModuleAssociationSql, new
                     {
                         CategoryId = categoryId,
-                        InactiveStatus = (int)RecordStatus.InActive,
+                        InactiveStatus = (int)RecordStatus.Inactive,
                         ActiveStatus = (int)RecordStatus.Active,
                         ModuleName = "Incident Management",
                         UpdatedOn = DateTime.UtcNow
@@ -422,7 +422,7 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         OrganisationId = organisationId,
                         CategoryId = categoryId,
-                        InactiveStatus = (int)RecordStatus.InActive,
+                        InactiveStatus = (int)RecordStatus.Inactive,
                         ActiveStatus = (int)RecordStatus.Active,
                         updatedOn = DateTime.UtcNow
                     })
@@ -466,7 +466,7 @@ namespace IncidentReporter.DAL.Repositories
                         _ = await _conn.ExecuteAsync(sql, new
                         {
                             IncidentIds = incidentIds,
-                            InactiveStatus = (int)RecordStatus.InActive,
+                            InactiveStatus = (int)RecordStatus.Inactive,
                             ActiveStatus = (int)RecordStatus.Active
                         });
                     }

@@ -547,7 +547,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         InspectionIds = inspectionIds,  // List of inspection IDs
-                        EntityType = (int)EntityType.Inspection
+                        EntityType = (int)EntityType.Inspections
                     }
                 ).ConfigureAwait(false);
 

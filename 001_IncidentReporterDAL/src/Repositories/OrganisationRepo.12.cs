@@ -800,7 +800,7 @@ namespace IncidentReporter.DAL.Repositories
                 var queueStatus = new
                 {
                     PendingStatus = (int)NotificationQueueStatus.Pending,
-                    FailedStatus = (int)NotificationQueueStatus.RetryPending,
+                    FailedStatus = (int)NotificationQueueStatus.Failed,
                     ProcessingStatus = (int)NotificationQueueStatus.Processing,
                     Status = (int)EntityStatus.Active
                 };
@@ -891,7 +891,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     Id = id,
-                    QueueStatus = (int)NotificationQueueStatus.RetryPending,
+                    QueueStatus = (int)NotificationQueueStatus.Failed,
                     RetryCount = retryCount,
                     LastError = error,
                     ModifiedOn = DateTime.UtcNow
@@ -924,7 +924,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     Id = id,
-                    QueueStatus = (int)NotificationQueueStatus.DeadLetter,
+                    QueueStatus = (int)NotificationQueueStatus.Dead,
                     RetryCount = retryCount,
                     LastError = error,
                     ModifiedOn = DateTime.UtcNow

@@ -279,7 +279,7 @@ namespace IncidentReporter.DAL.Repositories
                     query,
                     new
                     {
-                        DeletedStatus = (int)RecordStatus.Deleted,
+                        DeletedStatus = (int)RecordStatus.Inactive,
                         ModifiedBy = modifiedBy,
                         ModifiedOn = DateTime.UtcNow,
                         CheckupId = checkupId,
@@ -348,7 +348,7 @@ namespace IncidentReporter.DAL.Repositories
                     query,
                     new
                     {
-                        DeletedStatus = (int)RecordStatus.Deleted,
+                        DeletedStatus = (int)RecordStatus.Inactive,
                         ModifiedBy = modifiedBy,
                         ModifiedOn = DateTime.UtcNow,
                         SetupId = setupId,

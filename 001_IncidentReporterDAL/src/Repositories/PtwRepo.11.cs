@@ -186,8 +186,8 @@ namespace IncidentReporter.DAL.Repositories
                     && permitToWorkFilter.Live is null && permitToWorkFilter.Pending is null)
                 {
                     // Only when no status list, Live or Pending is given does the default apply:
-                    // every status except Validation.
-                    strBuilder.Append($" AND p.ptw_status NOT IN ({(int)WorkPermitStatus.Validation})");
+                    // every status except ValidationRequested.
+                    strBuilder.Append($" AND p.ptw_status NOT IN ({(int)WorkPermitStatus.ValidationRequested})");
                 }
                 else
                 {
@@ -335,7 +335,7 @@ namespace IncidentReporter.DAL.Repositories
                     RequestedBy = permitToWorkFilter?.RequestedBy,
                     PageNumber = permitToWorkFilter?.PageNumber,
                     PageLimit = permitToWorkFilter?.PageLimit,
-                    Status = (int)Status.Success,
+                    Status = (int)RecordStatus.Active,
                     SiteId = permitToWorkFilter?.SiteId,
                     FromDate = permitToWorkFilter?.FromDate?.ToString(SqlDateTimeFormat),
                     ToDate = permitToWorkFilter?.ToDate is not DateTime toDate

@@ -49,7 +49,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = (int)RecordStatus.Active,
                     ExcludedStatuses = new List<int> {
                         (int)WorkPermitStatus.Closed,
-                        (int)WorkPermitStatus.Complete,
+                        (int)WorkPermitStatus.Cancelled,
                         (int)WorkPermitStatus.Rejected
                     }
                 };
@@ -546,15 +546,15 @@ namespace IncidentReporter.DAL.Repositories
                 // against.
                 var pendingStatuses = new List<int>
                 {
-                    (int)WorkPermitStatus.PTWInitiated,  // 3
-                    (int)WorkPermitStatus.PTWIssued,     // 2
-                    (int)WorkPermitStatus.PTWAccepted,   // 1
-                    (int)WorkPermitStatus.PTWExtensionApproved, // 9
-                    (int)WorkPermitStatus.PTWExtensionRejected, // 10
-                    (int)WorkPermitStatus.PTWExtensionRevised,  // 12
-                    (int)WorkPermitStatus.PTWValidationInitiated, // 14
-                    (int)WorkPermitStatus.PTWValidationApproved,  // 17
-                    (int)WorkPermitStatus.PTWValidationRejected   // 21
+                    (int)WorkPermitStatus.Requested,  // 3
+                    (int)WorkPermitStatus.Issued,     // 2
+                    (int)WorkPermitStatus.Approved,   // 1
+                    (int)WorkPermitStatus.ExtRequested, // 9
+                    (int)WorkPermitStatus.ExtIssued, // 10
+                    (int)WorkPermitStatus.ExtApproved,  // 12
+                    (int)WorkPermitStatus.ValidationRequested, // 14
+                    (int)WorkPermitStatus.ValidationIssued,  // 17
+                    (int)WorkPermitStatus.RequestAgain   // 21
                 };
                 // Assignees come from the newest extension row when the status is 9–12, from the
                 // newest validation row when it is 14, 17 or 18, and from the permit otherwise.

@@ -310,7 +310,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var model = new
                 {
-                    PtwStatus = (int)WorkPermitStatus.ExtensionApproved,
+                    PtwStatus = (int)WorkPermitStatus.ExtApproved,
                     CurrentDateString = currentDateString,
                     Status = 1,
                     OrgIds = orgIds
