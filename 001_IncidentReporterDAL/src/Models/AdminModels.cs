@@ -75,10 +75,21 @@ namespace IncidentReporter.DAL.Models
 
     public class RoleResponseDto
     {
-        public string Privileges { get; set; }
+        public List<RolePrivilegeResponseDto> Privileges { get; set; }
     }
 
     public class RoleSummaryDto
     {
+    }
+
+    public class RolePrivilegeResponseDto
+    {
+        public int Id { get; set; }
+        public int ModuleId { get; set; }
+        public bool CanRead { get; set; }
+        public bool CanCreate { get; set; }
+        public bool CanUpdate { get; set; }
+        public bool CanDelete { get; set; }
+        public string ModuleName { get; set; }
     }
 }

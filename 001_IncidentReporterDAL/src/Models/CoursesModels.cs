@@ -44,7 +44,7 @@ namespace IncidentReporter.DAL.Models
     public class BatchByDepartmentDTO
     {
         public int BatchId { get; set; }
-        public List<int> Roles { get; set; }
+        public List<TniRolesDTO> Roles { get; set; }
     }
 
     public class BatchCompanyDTO
@@ -73,10 +73,10 @@ namespace IncidentReporter.DAL.Models
 
     public class BatchExportDataDTO
     {
-        public string Details { get; set; }
-        public string Participants { get; set; }
-        public string Contractors { get; set; }
-        public string Faculties { get; set; }
+        public BatchExportDetailsDTO Details { get; set; }
+        public List<BatchExportParticipantDTO> Participants { get; set; }
+        public List<BatchExportContractorDTO> Contractors { get; set; }
+        public List<BatchExportFacultyDTO> Faculties { get; set; }
     }
 
     public class BatchFaceRecognitionDBO
@@ -242,7 +242,7 @@ namespace IncidentReporter.DAL.Models
     {
         public DateTime? StartDate { get; set; }
         public DateTime? EndDate { get; set; }
-        public int? SiteId { get; set; }
+        public List<int> SiteId { get; set; }
         public DateTime? FromDate { get; set; }
         public DateTime? ToDate { get; set; }
         public int? SiteType { get; set; }
@@ -251,7 +251,7 @@ namespace IncidentReporter.DAL.Models
 
     public class GetAllTNIProgressResponseDTO
     {
-        public List<int> TNIProgress { get; set; }
+        public List<TNIProgressResponseDTO> TNIProgress { get; set; }
         public int TotalRecordCount { get; set; }
     }
 
@@ -379,5 +379,104 @@ namespace IncidentReporter.DAL.Models
     {
         public int BatchId { get; set; }
         public int CourseId { get; set; }
+    }
+
+    /// <summary>
+    /// Header of a batch's attendance export.
+    /// </summary>
+    public class BatchExportDetailsDTO
+    {
+        public string CourseName { get; set; }
+        public decimal? CourseDurationHrs { get; set; }
+        public string TrainingRegisterName { get; set; }
+        public DateTime? StartDate { get; set; }
+        public string BatchStatus { get; set; }
+        public string Sites { get; set; }
+        public string Location { get; set; }
+        public string ExternalTrainerName { get; set; }
+        public string ExternalTrainerCompany { get; set; }
+    }
+
+    public class BatchExportParticipantDTO
+    {
+        public string ParticipantName { get; set; }
+        public string EmpCode { get; set; }
+        public string Designation { get; set; }
+        public string DepartmentName { get; set; }
+        public string SectionName { get; set; }
+        public string Attendance { get; set; }
+        public bool IsAdditionalParticipant { get; set; }
+        public DateTime? AttendanceMarkedOn { get; set; }
+        public int? AttendanceMarkedBy { get; set; }
+        public string PreMarks { get; set; }
+        public string PostMarks { get; set; }
+        public string Remarks { get; set; }
+        public string CompanyName { get; set; }
+        public string InchargeName { get; set; }
+        public DateTime? InchargeSignedDate { get; set; }
+    }
+
+    public class BatchExportContractorDTO
+    {
+        public string CompanyName { get; set; }
+        public string WorkerName { get; set; }
+        public string Role { get; set; }
+        public string EmpCode { get; set; }
+        public string Attendance { get; set; }
+        public string PreMarks { get; set; }
+        public string PostMarks { get; set; }
+        public string Remarks { get; set; }
+    }
+
+    public class BatchExportFacultyDTO
+    {
+        public string EmpCode { get; set; }
+        public string FacultyUserName { get; set; }
+        public string Designation { get; set; }
+        public string DepartmentName { get; set; }
+    }
+
+    public class CourseScheduleSiteDTO
+    {
+        public int CourseScheduleId { get; set; }
+        public int SiteId { get; set; }
+    }
+
+    public class CourseScheduleFacultyDTO
+    {
+        public int CourseScheduleId { get; set; }
+        public int FacultyId { get; set; }
+    }
+
+    public class CourseSiteDto
+    {
+        public int CourseId { get; set; }
+        public int SiteId { get; set; }
+    }
+
+    /// <summary>
+    /// A role of a training need, joined onto the batches listed by department.
+    /// </summary>
+    public class TniRolesDTO
+    {
+        public int RoleId { get; set; }
+        public string RoleName { get; set; }
+    }
+
+
+    /// <summary>
+    /// One training need with its roles and how many of its people were assigned to and completed
+    /// the course.
+    /// </summary>
+    public class TNIProgressResponseDTO
+    {
+        public string Uid { get; set; }
+        public string Name { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime? ModifiedOn { get; set; }
+        public string RoleNames { get; set; }
+        public string CourseName { get; set; }
+        public int AssignedCount { get; set; }
+        public int CompletedCount { get; set; }
     }
 }

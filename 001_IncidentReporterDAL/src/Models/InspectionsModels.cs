@@ -68,4 +68,16 @@ namespace IncidentReporter.DAL.Models
     {
         public InspectionDashboardCountsDTO Counts { get; set; }
     }
+
+    public class InspectionApprovalDateResult
+    {
+        public int EntityId { get; set; }
+        public DateTime? ApprovalDate { get; set; }
+    }
+
+    public class InspectionCheckRow
+    {
+        public int InspectionId { get; set; }
+        public string ConfigChecks { get; set; }
+    }
 }

@@ -95,7 +95,7 @@ namespace IncidentReporter.DAL.Models
         public string Name { get; set; }
         public List<string> Keywords { get; set; }
         public List<string> Categories { get; set; }
-        public string Attachment { get; set; }
+        public AttachmentDTO Attachment { get; set; }
         public int UploadedBy { get; set; }
         public int UploadedById { get; set; }
         public DateTime UploadedOn { get; set; }
@@ -142,7 +142,7 @@ namespace IncidentReporter.DAL.Models
 
     public class LibraryHistoryAttachmentDBO
     {
-        public string EntityType { get; set; }
+        public int? EntityType { get; set; }
         public int EntityId { get; set; }
         public string AttachmentTypeName { get; set; }
         public string Path { get; set; }
@@ -187,5 +187,27 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public string Name { get; set; }
+    }
+
+    /// <summary>
+    /// The file of a library document.
+    /// </summary>
+    public class AttachmentDTO
+    {
+        public int? AttachmentId { get; set; }
+        public string FilePath { get; set; }
+        public string FileName { get; set; }
+        public string FileType { get; set; }
+    }
+
+    /// <summary>
+    /// UID format of the Library module, kept in the organisation's page flags.
+    /// </summary>
+    public class LibraryUIDFormatOptions
+    {
+        public List<string> Attributes { get; set; }
+        public string Separator { get; set; }
+        public List<string> OptionalAttributes { get; set; }
+        public int NumberOfStandardShortCodes { get; set; }
     }
 }

@@ -19,4 +19,35 @@ namespace IncidentReporter.DAL.Models
         public int TrainingNeedIdentificationId { get; set; }
         public string Uid { get; set; }
     }
+
+    // Rows of the nomination's mapping tables, read to sync them with a request.
+
+    public class NominationSiteDbo
+    {
+        public int Id { get; set; }
+        public int SiteId { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+
+    public class NominationDepartmentDbo
+    {
+        public int Id { get; set; }
+        public int DepartmentId { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+
+    public class NominationCourseDbo
+    {
+        public int Id { get; set; }
+        public int CourseId { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+
+    public class NominationUserDbo
+    {
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public int CourseId { get; set; }
+        public RecordStatus Status { get; set; }
+    }
 }

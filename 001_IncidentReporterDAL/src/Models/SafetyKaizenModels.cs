@@ -7,7 +7,7 @@ namespace IncidentReporter.DAL.Models
     public class SafetyKaizenCategoryFilterDTO
     {
         public string SearchTerm { get; set; }
-        public int? SiteId { get; set; }
+        public List<int> SiteId { get; set; }
         public List<string> SortingColumn { get; set; }
         public List<string> SortingOrder { get; set; }
         public int PageNumber { get; set; }

@@ -24,7 +24,7 @@ namespace IncidentReporter.DAL.Models
     {
         public DateTime? FromDate { get; set; }
         public DateTime? ToDate { get; set; }
-        public int? SiteId { get; set; }
+        public List<int> SiteId { get; set; }
         public int CompanyId { get; set; }
     }
 
@@ -159,11 +159,25 @@ namespace IncidentReporter.DAL.Models
         public int ReminderTime { get; set; }
     }
 
+    /// <summary>
+    /// The moves out of one work permit status: forward moves, failed checks, and rejection or
+    /// suspension.
+    /// </summary>
     public class WorkPermitStepResult
     {
-        public List<int> Success { get; set; }
-        public List<int> Failure { get; set; }
-        public List<int> RejectOrSuspend { get; set; }
+        public List<WorkPermitTransition> Success { get; set; }
+        public List<WorkPermitTransition> Failure { get; set; }
+        public List<WorkPermitTransition> RejectOrSuspend { get; set; }
+    }
+
+    /// <summary>
+    /// One move to the Target status; Condition "NONE" marks the unconditional move.
+    /// </summary>
+    public class WorkPermitTransition
+    {
+        public string Name { get; set; }
+        public string Target { get; set; }
+        public string Condition { get; set; }
     }
 
 }
