@@ -1,5 +1,3 @@
-using Commons.Enums;
-using IncidentReporter.DAL.Models.Activities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
