@@ -1,0 +1,1 @@
+<%@ Application Inherits="IncidentReporter.API.WebApiApplication" Language="C#" %>
