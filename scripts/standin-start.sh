@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Starts the stand-ins for outside services: stubs/ServiceStandIn on 127.0.0.1:8086 (built first if needed; it
+# records what it is sent under .run/standin/) and, where it is installed, moto_server (AWS SNS/S3) on 127.0.0.1:8087.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+RUN=$ROOT/.run
+mkdir -p "$RUN/standin"
+export MONO_IOMAP=all
+EXE=$ROOT/stubs/ServiceStandIn/bin/Debug/ServiceStandIn.exe
+
+if [ ! -f "$EXE" ]; then
+  (cd "$ROOT" && dotnet build stubs/ServiceStandIn/ServiceStandIn.csproj -v q -clp:NoSummary)
+fi
+
+if [ -f "$RUN/standin.pid" ] && kill -0 "$(cat "$RUN/standin.pid")" 2> /dev/null; then
+  echo "stand-in already running (pid $(cat "$RUN/standin.pid"))"
+else
+  nohup mono --debug "$EXE" 8086 "$RUN/standin" > "$RUN/standin.log" 2>&1 < /dev/null &
+  echo $! > "$RUN/standin.pid"
+  for _ in $(seq 1 30); do
+    curl -s -o /dev/null -m 5 "http://127.0.0.1:8086/" && break
+    sleep 1
+  done
+  curl -s -o /dev/null -m 5 "http://127.0.0.1:8086/" || { echo "stand-in did not start"; tail -20 "$RUN/standin.log"; exit 1; }
+  echo "stand-in on http://127.0.0.1:8086/ (records in .run/standin/)"
+fi
+
+if command -v moto_server > /dev/null 2>&1; then
+  if [ -f "$RUN/moto.pid" ] && kill -0 "$(cat "$RUN/moto.pid")" 2> /dev/null; then
+    echo "moto_server already running"
+  else
+    nohup moto_server -H 127.0.0.1 -p 8087 > "$RUN/moto.log" 2>&1 < /dev/null &
+    echo $! > "$RUN/moto.pid"
+    for _ in $(seq 1 30); do
+      curl -s -o /dev/null -m 5 "http://127.0.0.1:8087/" && break
+      sleep 1
+    done
+    echo "moto_server on http://127.0.0.1:8087/"
+  fi
+else
+  echo "moto_server not installed: AWS SNS/S3 calls have no local endpoint"
+fi

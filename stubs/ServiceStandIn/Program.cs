@@ -1,0 +1,340 @@
+// Stands in for the outside HTTP services that Back end calls by URL settings, on 127.0.0.1 (port 8086):
+//   - the notification gateway (ALRATEC-X-URL + ALRATEC-X-NOTIFICATIONS_ROUTE: e-mail, SMS, WhatsApp, push, call-out;
+//     ALRATEC-X-URL + /graphql: a sent notification looked up by id),
+//   - the access-control service (TALTETOR_API_URL: roles and their module privileges, read from the MariaDB tables
+//     mimeto_roles / mimeto_modules / mimeto_module_privileges that the API writes),
+//   - the media server (MEDIA_SERVER_URL = http://127.0.0.1:8086/media/: files kept under <records>/media),
+//   - the log sink (SLOGERR_API_BASE_ADDRESS + SLOGERR_API_END_POINT),
+//   - WhatsApp (360_DIALOG_URL = http://127.0.0.1:8086/360dialog/messages),
+//   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found).
+// Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
+// so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
+// Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ServiceStandIn
+{
+    public static class Program
+    {
+        static string records;
+        static readonly object recordLock = new object();
+        static readonly List<JObject> notifications = new List<JObject>();
+        static string connectionString;
+
+        public static int Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8086;
+            records = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(".run", "standin"));
+            Directory.CreateDirectory(Path.Combine(records, "media"));
+            connectionString = Environment.GetEnvironmentVariable("IR_CONNECTION_STRING")
+                ?? "server=127.0.0.1;port=3307;database=incident_reporter;uid=ir;pwd=ir;Allow User Variables=true;SslMode=none;Convert Zero Datetime=True";
+
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Console.WriteLine("ServiceStandIn on http://127.0.0.1:" + port + "/, records in " + records);
+            while (true)
+            {
+                var context = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+            }
+        }
+
+        static void Serve(HttpListenerContext context)
+        {
+            var request = context.Request;
+            int status;
+            string contentType = "application/json";
+            byte[] answer;
+            try
+            {
+                byte[] body;
+                using (var ms = new MemoryStream())
+                {
+                    if (request.HasEntityBody) request.InputStream.CopyTo(ms);
+                    body = ms.ToArray();
+                }
+                Record(request, body);
+                string path = request.Url.AbsolutePath;
+                string method = request.HttpMethod;
+
+                if (path.StartsWith("/media/", StringComparison.Ordinal))
+                    status = Media(method, path.Substring("/media/".Length), body, out answer, out contentType);
+                else
+                {
+                    object json;
+                    status = Route(method, path, request, Encoding.UTF8.GetString(body), out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { message = ex.Message }));
+            }
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = contentType;
+                context.Response.ContentLength64 = answer.Length;
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("ServiceStandIn: " + ex.Message);
+            }
+        }
+
+        static void Record(HttpListenerRequest request, byte[] body)
+        {
+            var headers = new JObject();
+            foreach (string name in request.Headers.AllKeys)
+                headers[name] = request.Headers[name];
+            bool text = request.ContentType == null || request.ContentType.Contains("json") || request.ContentType.StartsWith("text")
+                || request.ContentType.Contains("form-urlencoded") || request.ContentType.Contains("xml");
+            var line = new JObject
+            {
+                ["time"] = DateTime.UtcNow.ToString("o"),
+                ["method"] = request.HttpMethod,
+                ["path"] = request.Url.AbsolutePath,
+                ["query"] = request.Url.Query.TrimStart('?'),
+                ["headers"] = headers,
+                ["body"] = text ? Encoding.UTF8.GetString(body) : Convert.ToBase64String(body),
+            };
+            if (!text) line["bodyEncoding"] = "base64";
+            lock (recordLock)
+                File.AppendAllText(Path.Combine(records, "requests.jsonl"), line.ToString(Formatting.None) + "\n");
+        }
+
+        static int Route(string method, string path, HttpListenerRequest request, string body, out object json)
+        {
+            string lower = path.ToLowerInvariant();
+
+            if (path == "/" && method == "GET")
+            {
+                json = new { service = "ServiceStandIn" };
+                return 200;
+            }
+
+            // Notification gateway: a delivery status lookup (GraphQL), or a notification to send.
+            if (lower.EndsWith("/graphql") && method == "POST")
+                return NotificationById(body, out json);
+            if (lower.EndsWith("/notifications") && method == "POST")
+                return SendNotification(body, out json);
+
+            // Access-control service.
+            if (lower.StartsWith("/api/access-control/"))
+                return AccessControl(method, lower, request, out json);
+
+            // Log sink: the entry is kept in requests.jsonl.
+            if (lower.EndsWith("/logs") && method == "POST")
+            {
+                json = new { status = "ok" };
+                return 200;
+            }
+
+            // WhatsApp (360dialog): the message is kept in requests.jsonl.
+            if (lower.StartsWith("/360dialog/") && method == "POST")
+            {
+                json = new { messages = new[] { new { id = "wamid." + Guid.NewGuid().ToString("N") } } };
+                return 201;
+            }
+
+            // Payment service: a token is given, but no order is ever paid.
+            if (lower.EndsWith("/v1/oauth2/token") && method == "POST")
+            {
+                json = new { access_token = "standin-" + Guid.NewGuid().ToString("N"), token_type = "Bearer", expires_in = 3600, nonce = "" };
+                return 200;
+            }
+            if (lower.Contains("/v2/checkout/orders/"))
+            {
+                json = new { name = "RESOURCE_NOT_FOUND", message = "The order is not paid." };
+                return 404;
+            }
+
+            json = new { message = "No stand-in for " + method + " " + path };
+            return 404;
+        }
+
+        // The gateway keeps each notification it accepts, gives it an id and counts it delivered.
+        static int SendNotification(string body, out object json)
+        {
+            JObject sent;
+            try { sent = JObject.Parse(body); }
+            catch (JsonException)
+            {
+                json = new { message = "The body is not JSON." };
+                return 400;
+            }
+            JObject notification;
+            lock (notifications)
+            {
+                var data = sent.GetValue("Data", StringComparison.OrdinalIgnoreCase);
+                notification = new JObject
+                {
+                    ["id"] = notifications.Count + 1,
+                    ["providerId"] = sent.GetValue("ProviderId", StringComparison.OrdinalIgnoreCase),
+                    ["channelType"] = sent.GetValue("ChannelType", StringComparison.OrdinalIgnoreCase),
+                    ["data"] = data == null ? null : data.ToString(Formatting.None),
+                    ["deliveryStatus"] = 5,
+                    ["result"] = "delivered",
+                    ["status"] = "SENT",
+                    ["applicationId"] = sent.GetValue("ApplicationId", StringComparison.OrdinalIgnoreCase),
+                    ["notificationSentOn"] = DateTime.UtcNow.ToString("o"),
+                };
+                notifications.Add(notification);
+            }
+            lock (recordLock)
+                File.AppendAllText(Path.Combine(records, "notifications.jsonl"), notification.ToString(Formatting.None) + "\n");
+            json = notification;
+            return 201;
+        }
+
+        static int NotificationById(string body, out object json)
+        {
+            var query = JObject.Parse(body);
+            long id = query.SelectToken("variables.notificationId")?.Value<long>() ?? 0;
+            JObject found;
+            lock (notifications)
+                found = notifications.FirstOrDefault(n => n.Value<long>("id") == id);
+            json = new { data = new { notification = found } };
+            return 200;
+        }
+
+        static int AccessControl(string method, string path, HttpListenerRequest request, out object json)
+        {
+            var parts = path.Trim('/').Split('/');
+            // /api/access-control/roles/{roleId}
+            if (method == "GET" && parts.Length == 4 && parts[2] == "roles")
+            {
+                var role = Role(int.Parse(parts[3]));
+                json = role == null
+                    ? (object)new { Status = "Fail", Data = (object)null, Message = "Role not found" }
+                    : new { Status = "Success", Data = role };
+                return 200;
+            }
+            // /api/access-control/modules/validate-access/roles/{roleId}?moduleId=&moduleName=&read=&create=&update=
+            if (method == "GET" && parts.Length == 6 && parts[2] == "modules" && parts[3] == "validate-access" && parts[4] == "roles")
+            {
+                var role = Role(int.Parse(parts[5]));
+                var q = request.QueryString;
+                bool allowed = false;
+                if (role != null)
+                {
+                    var privileges = role["ModulesPrivileges"].Children<JObject>();
+                    var module = privileges.FirstOrDefault(p =>
+                        !string.IsNullOrEmpty(q["moduleId"]) ? p.Value<int?>("MimetoModuleId")?.ToString() == q["moduleId"]
+                        : string.Equals(p.Value<string>("MimetoModuleName"), q["moduleName"], StringComparison.OrdinalIgnoreCase));
+                    allowed = module != null && Grants(module, "Read", q["read"]) && Grants(module, "Create", q["create"])
+                        && Grants(module, "Update", q["update"]);
+                }
+                json = new { Status = "Success", Data = allowed };
+                return 200;
+            }
+            json = new { Status = "Fail", Message = "No stand-in for " + method + " " + path };
+            return 404;
+        }
+
+        // A level asked for is granted when the role's level for the module is at least as high.
+        static bool Grants(JObject privilege, string level, string wanted)
+        {
+            if (string.IsNullOrEmpty(wanted)) return true;
+            int have = privilege.Value<int?>(level) ?? 0;
+            return have >= int.Parse(wanted);
+        }
+
+        static JObject Role(int roleId)
+        {
+            using (var conn = new MySqlConnection(connectionString))
+            {
+                conn.Open();
+                JObject role = null;
+                using (var cmd = new MySqlCommand("SELECT id, name, description, status FROM mimeto_roles WHERE id = @roleId", conn))
+                {
+                    cmd.Parameters.AddWithValue("@roleId", roleId);
+                    using (var reader = cmd.ExecuteReader())
+                        if (reader.Read())
+                            role = new JObject
+                            {
+                                ["Id"] = reader.GetInt32(0),
+                                ["Name"] = reader.IsDBNull(1) ? null : reader.GetString(1),
+                                ["Description"] = reader.IsDBNull(2) ? null : reader.GetString(2),
+                                ["Status"] = reader.IsDBNull(3) ? null : (int?)Convert.ToInt32(reader.GetValue(3)),
+                            };
+                }
+                if (role == null) return null;
+                var privileges = new JArray();
+                using (var cmd = new MySqlCommand(@"SELECT p.id, m.id, m.name, p.`read`, p.`create`, p.`update`
+                    FROM mimeto_module_privileges p JOIN mimeto_modules m ON m.id = p.mimeto_module_id
+                    WHERE p.mimeto_role_id = @roleId ORDER BY m.id", conn))
+                {
+                    cmd.Parameters.AddWithValue("@roleId", roleId);
+                    using (var reader = cmd.ExecuteReader())
+                        while (reader.Read())
+                            privileges.Add(new JObject
+                            {
+                                ["Id"] = reader.GetInt32(0),
+                                ["MimetoModuleId"] = reader.GetInt32(1),
+                                ["MimetoModuleName"] = reader.IsDBNull(2) ? null : reader.GetString(2),
+                                ["Read"] = reader.IsDBNull(3) ? null : (int?)Convert.ToInt32(reader.GetValue(3)),
+                                ["Create"] = reader.IsDBNull(4) ? null : (int?)Convert.ToInt32(reader.GetValue(4)),
+                                ["Update"] = reader.IsDBNull(5) ? null : (int?)Convert.ToInt32(reader.GetValue(5)),
+                            });
+                }
+                role["ModulesPrivileges"] = privileges;
+                return role;
+            }
+        }
+
+        // Media server: GET gives a stored file, PUT or POST stores the body under the path.
+        static int Media(string method, string relative, byte[] body, out byte[] answer, out string contentType)
+        {
+            contentType = "application/octet-stream";
+            string file = Path.GetFullPath(Path.Combine(records, "media", Uri.UnescapeDataString(relative)));
+            if (!file.StartsWith(Path.Combine(records, "media"), StringComparison.Ordinal))
+            {
+                answer = new byte[0];
+                return 400;
+            }
+            if (method == "PUT" || method == "POST")
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllBytes(file, body);
+                answer = new byte[0];
+                return 201;
+            }
+            if ((method == "GET" || method == "HEAD") && File.Exists(file))
+            {
+                answer = method == "GET" ? File.ReadAllBytes(file) : new byte[0];
+                contentType = MimeMapping(file);
+                return 200;
+            }
+            answer = new byte[0];
+            return 404;
+        }
+
+        static string MimeMapping(string file)
+        {
+            switch (Path.GetExtension(file).ToLowerInvariant())
+            {
+                case ".png": return "image/png";
+                case ".jpg": case ".jpeg": return "image/jpeg";
+                case ".gif": return "image/gif";
+                case ".pdf": return "application/pdf";
+                case ".json": return "application/json";
+                case ".txt": return "text/plain";
+                default: return "application/octet-stream";
+            }
+        }
+    }
+}
