@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    public class AppVersionsTests
+    {
+        [Fact]
+        public async Task AddedVersionIsListed()
+        {
+            string version = "9." + (DateTime.UtcNow.Ticks % 100000) + ".1";
+            var added = await TestEnv.CallApi(HttpMethod.Post, "AppVersions", new
+            {
+                DeviceType = 0,
+                Version = version,
+                IsDeprecated = false,
+                IsLatestVersion = false,
+                Description = "test build " + version,
+                ReleaseNotes = "notes",
+                IsTelmevo = false,
+            });
+            Assert.True(added.Status == 200, "POST AppVersions: " + added.Status + " " + added.Body);
+            Assert.Equal("Success", (string)added.Body["Status"]);
+
+            var all = await TestEnv.CallApi(HttpMethod.Get, "AppVersions/All?PageNumber=1&PageLimit=50&SearchTerm=" + version);
+            Assert.True(all.Status == 200, "GET AppVersions/All: " + all.Status + " " + all.Body);
+            Assert.Contains(all.Body.SelectTokens("$..Version"), v => (string)v == version);
+        }
+    }
+}
