@@ -50,6 +50,12 @@ namespace IncidentReporter.API
             formatter.SerializerSettings.Converters.Add(new StringEnumConverter());
             // The Z is a literal character, so any DateTime is written with Z whatever its Kind.
             formatter.SerializerSettings.DateFormatString = "yyyy-MM-ddTHH:mm:ssZ"; // ISO 8601 with Z suffix
+            // Entity graphs with back-references would otherwise throw on serialization; loops are
+            // dropped silently instead.
+            formatter.SerializerSettings.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
+            // Removing the XML formatter makes every response JSON, whatever Accept header the
+            // client sends.
+            config.Formatters.Remove(config.Formatters.XmlFormatter);
 
 
             // Add throttle handler
