@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using OsmMailer.SMS.Interfaces;
 using OsmMailer.SMS.Plivo;
 using OsmMailer.SMS.Plivo.Models;
 using RestSharp;

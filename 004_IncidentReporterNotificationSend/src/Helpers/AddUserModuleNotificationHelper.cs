@@ -85,7 +85,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                     ModifiedBy = createdById,
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
 
                 moduleNotification.Id = existingNotificationId > 0
@@ -117,7 +117,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                         ModifiedBy = createdById,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = RecordStatus.ACTIVE,
+                        Status = RecordStatus.Active,
                         NotificationBody = content
                     };
 

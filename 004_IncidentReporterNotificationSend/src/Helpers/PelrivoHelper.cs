@@ -28,7 +28,7 @@ namespace IncidentReporter.NotificationSender.Helpers
             _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
             _logger = LogManager.GetCurrentClassLogger();
 
-            // An absent or unparsable setting falls back to Error, so only errors are forwarded by
+            // An absent or unparsable setting falls back to ErrorOnly, so only errors are forwarded by
             // default.
             if (Enum.TryParse<PelrivoLogLevel>(ConfigurationManager.AppSettings["PELRIVO_LOG_LEVEL"], out var logLevel))
             {
@@ -36,7 +36,7 @@ namespace IncidentReporter.NotificationSender.Helpers
             }
             else
             {
-                _pelrivoLogLevel = PelrivoLogLevel.Error;
+                _pelrivoLogLevel = PelrivoLogLevel.ErrorOnly;
             }
         }
 
@@ -49,7 +49,7 @@ namespace IncidentReporter.NotificationSender.Helpers
             [CallerMemberName] string callerName = default)
         {
             _exceptionLogger.Error(ex);
-            if (_pelrivoLogLevel == PelrivoLogLevel.Off)
+            if (_pelrivoLogLevel == PelrivoLogLevel.None)
                 return;
 
             // Message and AdditionalData must match the properties the API target deserializes
@@ -82,7 +82,7 @@ namespace IncidentReporter.NotificationSender.Helpers
         {
             _exceptionLogger.Error(message);
 
-            if (_pelrivoLogLevel == PelrivoLogLevel.Off)
+            if (_pelrivoLogLevel == PelrivoLogLevel.None)
                 return;
 
             var jsonLog = JsonConvert.SerializeObject(new
@@ -103,7 +103,7 @@ namespace IncidentReporter.NotificationSender.Helpers
             object? additionalData = null,
             [CallerMemberName] string callerName = default)
         {
-            // Info is forwarded only at Debug level, so Warn and Error settings keep informational
+            // Info is forwarded only at ErrorWarningInfo, so ErrorAndWarning and ErrorOnly settings keep informational
             // traffic local.
             if (additionalData != null)
             {
@@ -114,7 +114,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 _logger.Info(message);
             }
 
-            if (_pelrivoLogLevel != PelrivoLogLevel.Debug)
+            if (_pelrivoLogLevel != PelrivoLogLevel.ErrorWarningInfo)
                 return;
 
             LogPayload payload = new LogPayload
@@ -139,8 +139,8 @@ namespace IncidentReporter.NotificationSender.Helpers
         {
             _logger.Warn(message, additionalData);
 
-            // Warnings are forwarded at every level except Off and Error.
-            if (_pelrivoLogLevel == PelrivoLogLevel.Off || _pelrivoLogLevel == PelrivoLogLevel.Error)
+            // Warnings are forwarded at every level except None and ErrorOnly.
+            if (_pelrivoLogLevel == PelrivoLogLevel.None || _pelrivoLogLevel == PelrivoLogLevel.ErrorOnly)
                 return;
 
             LogPayload payload = new LogPayload

@@ -1,5 +1,4 @@
 using IncidentReporter.API.Handlers;
-using IncidentReporter.DAL.APIModels;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.NotificationSender.Models;
 using Newtonsoft.Json;

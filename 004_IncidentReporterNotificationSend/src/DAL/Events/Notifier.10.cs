@@ -5,7 +5,6 @@ using IncidentReporter.NotificationSender.Models;
 using Newtonsoft.Json;
 using NLog;
 using NsqSharp;
-using SoltazoMailer;
 using RestSharp;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Twilio.Types;
 using Twilio.Rest.Api.V2010.Account;
 using IncidentReporter.NotificationSender.Helpers;
 using Newtonsoft.Json.Linq;
-using IncidentReporter.DAL.Models.Inspection;
 using IncidentReporter.NotificationSender.Models;
 
 namespace IncidentReporter.NotificationSender.DAL.Events

@@ -1,17 +1,10 @@
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.Interfaces;
-using IncidentReporter.DAL.Utils;
-using IncidentReporter.NotificationSender.BLL;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
 using Newtonsoft.Json;
 using NLog;
 using OsmMailer;
-using OsmMailer.Enums;
-using OsmMailer.EventArgs;
-using OsmMailer.Implementations;
-using OsmMailer.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -8,20 +8,13 @@ using IncidentReporter.DAL.Models;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.NotificationSender.Helpers;
 using System.Net;
-using IncidentReporter.Common.Constants.Incident;
 using IncidentReporter.API.Models;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using IncidentReporter.DAL.Core;
-using IncidentReporter.API.ViewModels.CustomForms;
-using IncidentReporter.API.Extensions;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.API.ViewModels.Rams;
 using Newtonsoft.Json;
-using IncidentReporter.API.Services;
 using IncidentReporter.NotificationSender.Models;
 using Twilio.Rest.Lookups.V1;
-using IncidentReporter.API.Repositories;
 using IncidentReporter.DAL.Helpers;
 using System.Security.Cryptography;
 using NLog;
@@ -30,7 +23,6 @@ using Twilio.Rest.Api.V2010.Account;
 using Twilio.Types;
 using Amazon.Runtime;
 using Amazon;
-using Amazon.DynamoDBv2.Model;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {

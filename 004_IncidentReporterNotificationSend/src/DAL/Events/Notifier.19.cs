@@ -10,7 +10,6 @@ using IncidentReporter.NotificationSender.Models;
 using IncidentReporter.NotificationSender.Service;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using OsmContainer.Common;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,6 +1,4 @@
-using IncidentReporter.API.Business.String_Resource;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.NotificationSender.Helpers;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using Newtonsoft.Json;
-using IncidentReporter.NotificationSender.DAL.Repositories;
 using IncidentReporter.NotificationSender.Models;
 using System.Threading.Tasks;
 using NLog;

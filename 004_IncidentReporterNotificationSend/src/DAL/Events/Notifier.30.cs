@@ -15,14 +15,10 @@ using System.Linq;
 using Twilio;
 using Twilio.Rest.Api.V2010.Account;
 using Twilio.Types;
-using IncidentReporter.NotificationSender.Models.SmsTemplateModels;
 using IncidentReporter.API.BLL;
 using System.IO;
-using IncidentReporter.NotificationSender.Models.EmailTemplateModels;
 using OsmMailer;
-using IncidentReporter.Notifier;
 using System.IO.Compression;
-using IncidentReporter.NotificationSender.Models.WhatsappTemplateModels;
 
 
 
@@ -33,20 +29,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
     /// WhatsApp, email and mobile push, using per-organisation sender addresses, footers and
     /// templates.
     /// </summary>
-    public class Notifier : PelrivoHelper
+    public partial class Notifier : PelrivoHelper
     {
-        /// <summary>
-        /// Keyed by organisation id. Lookups use GetValueOrDefault, so an organisation with no
-        /// entry gets the default value and no organisation-specific sender.
-        /// </summary>
-        private readonly Dictionary<int, IncidentReporter.DAL.Models.OrganisationFromConfig> organisationEmailFromMappings;
-
-        private Logger _objLogger;
-
-        public readonly MySqlConnection _conn;
-
-        public static readonly string connectionString;
-
 
         /// <summary>
         /// userIds is a JSON array of user ids. Only ids that pass GetActiveUserIdsForOrganisation

@@ -12,9 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using IncidentReporter.API.Helpers;
 using MySql.Data.MySqlClient;
-using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.SubModels;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {

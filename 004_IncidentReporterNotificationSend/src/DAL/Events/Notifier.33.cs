@@ -13,7 +13,6 @@ using IncidentReporter.DAL.Helpers;
 using IncidentReporter.NotificationSender.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using AlratecMailer;
 using IncidentReporter.API.Helpers;
 using System.Net.Http;
 using RestSharp;

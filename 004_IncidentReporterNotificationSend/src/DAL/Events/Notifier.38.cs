@@ -1,11 +1,8 @@
-using IncidentReporter.DAL.DTO;
-using IncidentReporter.DAL.JsonConverterHelpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.NotificationSender.DAL.Events;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
-using IncidentReporter.NotificationSender.UI.Models;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NLog;

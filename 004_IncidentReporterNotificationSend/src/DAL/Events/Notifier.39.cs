@@ -1,10 +1,6 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.Analytics;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utilities;
-using IncidentReporter.NotificationSender.API.Services;
-using IncidentReporter.NotificationSender.DAL.Utilities;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
 using MySql.Data.MySqlClient;

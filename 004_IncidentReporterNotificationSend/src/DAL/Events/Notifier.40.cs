@@ -8,8 +8,6 @@ using System.Web;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.CommonModule;
-using IncidentReporter.NLog;
 
 using IncidentReporter.NotificationSender.DAL.Events;
 using IncidentReporter.NotificationSender.Helpers;
@@ -17,14 +15,10 @@ using IncidentReporter.NotificationSender.Models;
 using NLog;
 
 using Newtonsoft.Json;
-using IncidentReporter.API.Actions;
 using IncidentReporter.API.Models;
 using System.Threading.Tasks;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Handlers;
-using IncidentReporter.NotificationSender.Resources;
-using NsqSharp.Utils;
-using IncidentReporter.API.StoredProceduresCalls;
 using MySql.Data.MySqlClient;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
@@ -34,21 +28,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
     /// push, and announces app updates on an SNS topic. Repositories are built per call, some on
     /// the shared _conn and some on connectionString.
     /// </summary>
-    public class Notifier : PelrivoHelper
+    public partial class Notifier : PelrivoHelper
     {
-        /// <summary>
-        /// Sender settings per organisation id. Organisations without an entry get null from
-        /// GetValueOrDefault, and EmailHelper receives that null.
-        /// </summary>
-        private readonly Dictionary<int, OrganisationFromConfig> organisationEmailFromMappings;
-        private Logger _objLogger = null;
-        private Logger _exceptionLogger = null;
-        public readonly MySqlConnection _conn;
-        /// <summary>
-        /// Static, so it is read once when the type initialises. Config changes need a service
-        /// restart.
-        /// </summary>
-        public static readonly string connectionString = AppConfig.Get("CONNECTION_STRING");
 
         /// <summary>
         /// Ids arrive as strings. Convert.ToInt32 returns 0 for null and throws FormatException for

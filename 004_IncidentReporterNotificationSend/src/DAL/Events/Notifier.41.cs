@@ -13,11 +13,8 @@ using NLog;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
-    public class Notifier : PelrivoHelper
+    public partial class Notifier : PelrivoHelper
     {
-        private readonly Dictionary<int, OrganisationFromConfig> organisationEmailFromMappings;
-        private Logger _exceptionLogger;
-        public readonly MySqlConnection _conn;
 
         /// <summary>
         /// Notifies batch participants by push and the role users configured for

@@ -1,4 +1,3 @@
-using IncidentReporter.API.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.NotificationSender.Helpers;

@@ -8,13 +8,12 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.NotificationSender.DAL.Database;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NLog;
-using static IncidentReporter.NotificationSender.Helpers.EmailHelper;
+using static IncidentReporter.NotificationSender.EmailHelper;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
@@ -26,7 +25,6 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         /// These static settings are read once, when the type is first used. A config change needs
         /// a service restart to take effect.
         /// </summary>
-        public static readonly string connectionString = AppConfig.Get("CONNECTION_STRING");
         private static readonly Logger _linkTraceLogger = LogManager.GetLogger("SubDomainLinks");
 
         private static readonly bool _tracePortalLinks =

@@ -1,10 +1,8 @@
 using IncidentReporter.API.BLL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.NotificationSender.Constants;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
-using IncidentReporter.NotificationSender.SingletonS3;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NLog;
@@ -16,7 +14,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using static IncidentReporter.NotificationSender.Constants.ConstantObjects;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {

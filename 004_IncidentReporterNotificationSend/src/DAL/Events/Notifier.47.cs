@@ -15,8 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using static IncidentReporter.API.Helpers.ESignatureHelper;
-using static OsmMailer.OsmMail;
 using IncidentReporter.NotificationSender.Helpers;
 
 namespace IncidentReporter.NotificationSender.DAL.Events

@@ -1,8 +1,6 @@
 using IncidentReporter.API.BLL;
-using IncidentReporter.DAL.Configuration;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.NotificationSender.Handlers;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
 using System;

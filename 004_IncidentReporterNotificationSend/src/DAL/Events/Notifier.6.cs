@@ -1,9 +1,7 @@
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
     using IncidentReporter.DAL.Models;
-    using IncidentReporter.DAL.Models.EmailTemplate;
     using IncidentReporter.DAL.Repositories;
-    using IncidentReporter.NotificationSender.Events;
     using IncidentReporter.NotificationSender.Helpers;
     using IncidentReporter.NotificationSender.Models;
     using Newtonsoft.Json;
@@ -18,11 +16,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
     using MySql.Data;
     using IncidentReporter.API.Helpers;
 
-    public class Notifier : PelrivoHelper
+    public partial class Notifier : PelrivoHelper
     {
-        private readonly Dictionary<int, OrganisationFromConfig> organisationEmailFromMappings;
-        private Logger _objLogger;
-        public readonly MySqlConnection _conn;
         public static readonly string connectionString = ConfigurationManager.ConnectionStrings["DBCon"].ConnectionString;
 
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
-using TaltetorMailer;
 using System.Configuration;
 using IncidentReporter.NotificationSender.DAL.Events;
 using IncidentReporter.DAL.Repositories;

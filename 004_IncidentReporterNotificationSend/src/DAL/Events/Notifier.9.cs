@@ -1,5 +1,4 @@
 using IncidentReporter.API.Helpers;
-using IncidentReporter.DAL.EventLog;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
