@@ -17,6 +17,7 @@ using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.BLL;
 using IncidentReporter.RenewalReminder.Models;
+using Events = IncidentReporter.RenewalReminder.Models.Events;
 
 namespace IncidentReporter.RenewalReminder.Helpers
 {

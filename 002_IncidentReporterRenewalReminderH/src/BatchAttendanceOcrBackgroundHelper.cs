@@ -219,7 +219,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
         {
             if (batchParticipantIds != null && batchParticipantIds.Any())
             {
-                IncidentReporter.DAL.Models.Event objEvent = new IncidentReporter.DAL.Models.Event(IncidentReporter.API.Models.Events.TRAINING_ATTENDANCE_SHEET_REGISTRATION.ToString());
+                IncidentReporter.DAL.Models.Event objEvent = new IncidentReporter.DAL.Models.Event(IncidentReporter.RenewalReminder.Models.Events.TRAINING_ATTENDANCE_SHEET_REGISTRATION.ToString());
                 objEvent.Add("BatchParticipantIds", JsonConvert.SerializeObject(batchParticipantIds));
                 objEvent.Add("BatchId", batchId);
 

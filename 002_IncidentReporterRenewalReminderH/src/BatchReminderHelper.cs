@@ -9,6 +9,7 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.API.Models;
+using Events = IncidentReporter.RenewalReminder.Models.Events;
 using System.Linq;
 using Newtonsoft.Json;
 

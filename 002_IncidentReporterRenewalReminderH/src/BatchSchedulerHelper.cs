@@ -325,7 +325,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             // nothing.
             if (allBatchFacultyNotifications != null && allBatchFacultyNotifications.Any())
             {
-                Event eventObj = new Event(IncidentReporter.API.Models.Events.BATCH_FACULTY_NOTIFICATION.ToString());
+                Event eventObj = new Event(IncidentReporter.RenewalReminder.Models.Events.BATCH_FACULTY_NOTIFICATION.ToString());
                 eventObj.Add("AllBatchFacultyNotifications", JsonConvert.SerializeObject(allBatchFacultyNotifications));
 
                 _logger.Info("Pushing Batch Participant Notification to NSQ ");

@@ -4,7 +4,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Services;
 using Newtonsoft.Json;
 using NLog;
 using System;

@@ -5,7 +5,6 @@ using IncidentReporter.DAL;
 using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Services;
 using IncidentReporter.RenewalReminder.Models;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

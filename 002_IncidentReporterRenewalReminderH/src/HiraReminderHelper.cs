@@ -54,7 +54,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                     _logger.Info("Fetched {0} HIRA reminders.", notificationDbOs.Count);
 
-                    var notificationObject = new Event(API.Models.Events.HIRA_REMINDER_NOTIFICATION.ToString());
+                    var notificationObject = new Event(API.Models.Events.NOTIFICATION_FOR_HIRA_REMINDER.ToString());
                     // The whole list is serialised after conversion, so consumers receive local
                     // due dates, not stored ones.
                     notificationObject.Add("HiraReminderNotification", JsonConvert.SerializeObject(notificationDbOs));

@@ -11,6 +11,7 @@ using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.RenewalReminder.Models;
+using Events = IncidentReporter.RenewalReminder.Models.Events;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -984,7 +984,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 .ToList();
             if (uniqueNotifications.Any())
             {
-                Event notificationObject = new Event(IncidentReporter.API.Models.Events.EmailMonthlyReport.ToString());
+                Event notificationObject = new Event(IncidentReporter.API.Models.Events.MONTHLY_SUMMARY_EMAIL_NOTIFICATION.ToString());
                 notificationObject.Add("MonthlyReportNotifications", JsonConvert.SerializeObject(uniqueNotifications));
                 LogInfo($"Pushing {uniqueNotifications.Count} Monthly Report Notifications to NSQ");
                 LogInfo($"NotificationObject: {{@Object}}", notificationObject);

@@ -3,7 +3,6 @@ using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Handlers;
 using NLog;
 using System;
-using IncidentReporter.API.Common.Utility;
 using System.Threading.Tasks;
 using System.Linq;
 using IncidentReporter.API.Helpers;

@@ -2,6 +2,7 @@ using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.RenewalReminder.Models;
+using Events = IncidentReporter.RenewalReminder.Models.Events;
 using NLog;
 using System;
 using System.Configuration;

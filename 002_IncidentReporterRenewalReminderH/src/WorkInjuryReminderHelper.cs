@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Threading.Tasks;
 using RequestParams = IncidentReporter.API.Models.RequestParams;
 
 namespace IncidentReporter.RenewalReminder.Helpers
@@ -40,10 +41,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
             organisationRepo = new OrganisationRepo(_conn);
         }
         /// <summary>
-        /// This is async void, so callers cannot await it, and exceptions raised after the first
-        /// await surface only through the catch below.
+        /// Exceptions raised after the first await surface only through the catch below.
         /// </summary>
-        public async void WorkInjuryReminderExecution()
+        public async Task WorkInjuryReminderExecution()
         {
             try
             {
@@ -123,7 +123,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             {
                 foreach (var incidentId in escalatedSupervisors)
                 {
-                    var notificationObject = new IncidentReporter.DAL.Models.Event(API.Models.Events.SUPERVISOR_WORK_INJURY_INCIDENT_ALERT.ToString());
+                    var notificationObject = new IncidentReporter.DAL.Models.Event(API.Models.Events.SUPERVISOR_ALERT_WORKPLACE_INJURY_INCIDENT.ToString());
                     notificationObject.Add("UserId", incidentId.UserId.ToString());
                     notificationObject.Add("OrgId", incidentId.OrgId.ToString());
                     notificationObject.Add("IncidentId", incidentId.IncidentId.ToString());

@@ -4,8 +4,11 @@ namespace IncidentReporter.RenewalReminder
 
     using NLog;
     using System;
+	using System.Collections.Generic;
 	using System.Configuration;
 	using System.IO;
+	using System.Threading.Tasks;
+	using IncidentReporter.API.Helpers;
 
     using Models;
     public class Program : PelrivoHelper
@@ -41,7 +44,9 @@ namespace IncidentReporter.RenewalReminder
 					_logger.Debug("Processing command line args" + args[i]);
 
 					// Each argument has its own try, so one failing job group is logged and the
-					// remaining arguments still run.
+					// remaining arguments still run. Jobs started without waiting go into pending,
+					// and the argument ends only when they have all finished.
+					var pending = new List<Task>();
 					try
 					{
 						// Names are matched against the RemainderEvents member names exactly, so
@@ -82,25 +87,25 @@ namespace IncidentReporter.RenewalReminder
 						else if (args[i].Equals(RemainderEvents.HOURLY_EXECUTE.ToString()))
 						{
 							var assetMaintenanceObj = new AssetMaintenanceHelper();
-							assetMaintenanceObj.AssetMaintenanceExecution();
+							assetMaintenanceObj.AssetMaintenanceExecution().GetAwaiter().GetResult();
 
 							var l1PtwtatsObj = new PtwStatsHelper();
-							// This task and the others discarded with "_ =" are not awaited, so
-							// they run alongside the following jobs and may still be running when
-							// Main returns. Their exceptions skip the catch below.
-							_ = l1PtwtatsObj.PtwStatusStatsExecution().ConfigureAwait(false);
+							// This task and the others put in pending run alongside the following
+							// jobs; they are waited for, and their exceptions logged, once the
+							// argument's jobs have all started.
+							pending.Add(l1PtwtatsObj.PtwStatusStatsExecution());
 							var ptwstatsActiveObj = new PtwStatsHelper();
 							 // Synchronous, unlike its neighbours, so it finishes before the total
 							 // stats job starts.
 							 ptwstatsActiveObj.AggregateAndInsertActivePtwStats();
 							var ptwstatstotalobj = new PtwStatsHelper();
-							_ = ptwstatstotalobj.AggregateAndInsertTotalPtwStatsAsync();
+							pending.Add(ptwstatstotalobj.AggregateAndInsertTotalPtwStatsAsync());
 
 							var usageIncidentHelperObj = new UsageIncidentHelper();
-							usageIncidentHelperObj.ExecuteUsageIncidentCheck();
+							usageIncidentHelperObj.ExecuteUsageIncidentCheck().GetAwaiter().GetResult();
 
 							var safetyAlertEscalationHelperObj = new SafetyAlertEscalationHelper();
-							safetyAlertEscalationHelperObj.ExecuteSafetyAlertEscalation();
+							safetyAlertEscalationHelperObj.ExecuteSafetyAlertEscalation().GetAwaiter().GetResult();
 
 							var safetyAlertEhsSummaryEmailHelperObj = new SafetyAlertEhsSummaryEmailHelper();
 							safetyAlertEhsSummaryEmailHelperObj.ExecuteHourlyReport();
@@ -123,24 +128,24 @@ namespace IncidentReporter.RenewalReminder
 						else if (args[i].Equals(RemainderEvents.MIDNIGHT_EXECUTE.ToString()))
 						{
 							var inspectionNextDueDateReminderHelperObj = new InspectionNextDueDateReminderHelper();
-							// The inspection reminder, creation and auto-creation tasks are not
-							// awaited and may overlap each other and the attendance stats.
-							_ = inspectionNextDueDateReminderHelperObj.InspectionNextDueDateReminderExecuteAsync();
+							// The inspection reminder, creation and auto-creation tasks may overlap
+							// each other and the attendance stats; they are waited for at the end.
+							pending.Add(inspectionNextDueDateReminderHelperObj.InspectionNextDueDateReminderExecuteAsync());
 
 							var batchSchedulerHelperObj = new BatchSchedulerHelper();
 							batchSchedulerHelperObj.BatchSchedulerExecution();
 
 							var userAttendanceStatsHelperObj = new UserAttendanceStatsHelper();
-							_= userAttendanceStatsHelperObj.UserAttendanceStatsExecution().ConfigureAwait(false);
+							pending.Add(userAttendanceStatsHelperObj.UserAttendanceStatsExecution());
 
 							var inspectionNextCreationDayReminderHelperObj = new InspectionNextDueDateReminderHelper();
-							_ = inspectionNextCreationDayReminderHelperObj.NextInspectionCreationReminderExecuteAsync();
+							pending.Add(inspectionNextCreationDayReminderHelperObj.NextInspectionCreationReminderExecuteAsync());
 
 							var inspectionV2NextDueDateReminderHelperObj = new InspectionV2NextDueDateReminderHelper();
-							_ = inspectionV2NextDueDateReminderHelperObj.NextInspectionV2CreationReminderExecuteAsync();
+							pending.Add(inspectionV2NextDueDateReminderHelperObj.NextInspectionV2CreationReminderExecuteAsync());
 
 							var autoInspectionCreationHelper = new InspectionNextDueDateReminderHelper();
-							_ = autoInspectionCreationHelper.AutoInspectionCreationAsync();
+							pending.Add(autoInspectionCreationHelper.AutoInspectionCreationAsync());
 
 							var assetCertificationReminderHelperObj = new AssetCertificationReminderHelper();
 							// Blocking on the result keeps the process alive until certificate
@@ -154,21 +159,21 @@ namespace IncidentReporter.RenewalReminder
 							tasksReminderObj.TaskReminderExecute();
 
 							var inspectionReminderHelperObj = new InspectionReminderHelper();
-							// Only TaskReminderExecute is synchronous here; the module reminders
-							// after it are started and not awaited.
-							_ = inspectionReminderHelperObj.InspectionReminderExecuteAsync();
+							// The HIRA, PSSR and MOC reminders are started and waited for at the
+							// end of the argument.
+							inspectionReminderHelperObj.InspectionReminderExecuteAsync();
 
 							var hiraReminderHelperObj = new HiraReminderHelper();
-							_ = hiraReminderHelperObj.HiraReminderExecuteAsync();
+							pending.Add(hiraReminderHelperObj.HiraReminderExecuteAsync());
 
 							var auditReminderHelperObj = new AuditReminderHelper();
-							_ = auditReminderHelperObj.AuditReminderExecuteAsync();
+							auditReminderHelperObj.AuditReminderExecuteAsync();
 
 							var pssrReminderHelperObj = new PssrReminderHelper();
-							_ = pssrReminderHelperObj.PssrReminderExecuteAsync();
+							pending.Add(pssrReminderHelperObj.PssrReminderExecuteAsync());
 
 							var mocReminderHelperObj = new MocReminderHelper();
-							_ = mocReminderHelperObj.MocReminderExecuteAsync();
+							pending.Add(mocReminderHelperObj.MocReminderExecuteAsync());
 
 							var ptwPendingWithReminderHelperObj = new PtwPendingWithReminderHelper();
 							ptwPendingWithReminderHelperObj.ExecutePtwPendingWithReminder();
@@ -177,18 +182,18 @@ namespace IncidentReporter.RenewalReminder
 						else if (args[i].Equals(RemainderEvents.EMPLOYEE_KPI.ToString()))
 						{
 							var employeeKpiHelperObj = new EmployeeKpiHelper();
-							employeeKpiHelperObj.EmployeeKpiCalculation();
+							employeeKpiHelperObj.EmployeeKpiCalculation().GetAwaiter().GetResult();
 						}
 						else if (args[i].Equals(RemainderEvents.PLANT_KPI.ToString()))
 						{
 							var plantKpiHelperObj = new PlantKpiHelper();
-							plantKpiHelperObj.PlantKpiCalculation();
+							plantKpiHelperObj.PlantKpiCalculation().GetAwaiter().GetResult();
 
 							var dailySiteKpiHelperObj = new DailySiteKpiHelper();
-							dailySiteKpiHelperObj.ExecuteDailySiteKpiCalculation();
+							dailySiteKpiHelperObj.ExecuteDailySiteKpiCalculation().GetAwaiter().GetResult();
 
 							var monthlySiteKpiHelperObj = new MonthlySiteKpiHelper();
-							monthlySiteKpiHelperObj.ExecuteMonthlySiteKpiCalculation();
+							monthlySiteKpiHelperObj.ExecuteMonthlySiteKpiCalculation().GetAwaiter().GetResult();
 						}
 						else if (args[i].Equals(RemainderEvents.NOTIFICATION_QUEUE_PROCESSOR.ToString()))
 						{
@@ -198,42 +203,42 @@ namespace IncidentReporter.RenewalReminder
 						else if (args[i].Equals(RemainderEvents.WEEKLY_SUMMARY.ToString()))
 						{
 							var weeklySummaryEmailHelperObj = new WeeklySummaryEmailHelper();
-							weeklySummaryEmailHelperObj.WeeklySummaryEmail();
+							weeklySummaryEmailHelperObj.WeeklySummaryEmail().GetAwaiter().GetResult();
 						}
 						else if (args[i].Equals(RemainderEvents.WEEKLY_REPORTS_REMINDERS.ToString()))
 						{
 							var sendWeeklyReportToUsersObj = new SendWeeklyReportToUsers();
 							// The daily and weekly report arguments call the same method and
 							// differ only in the ReportType they pass.
-							_ = sendWeeklyReportToUsersObj.ExecuteSendingWeeklyReportToUsersAsync(DAL.Models.ReportType.Weekly);
+							pending.Add(sendWeeklyReportToUsersObj.ExecuteSendingWeeklyReportToUsersAsync(DAL.Models.ReportType.Weekly));
 						}
 
 						else if (args[i].Equals(RemainderEvents.DAILY_REPORTS_REMINDERS.ToString()))
 						{
 							var sendWeeklyReportToUsersObj = new SendWeeklyReportToUsers();
-							_ = sendWeeklyReportToUsersObj.ExecuteSendingWeeklyReportToUsersAsync(DAL.Models.ReportType.Daily);
+							pending.Add(sendWeeklyReportToUsersObj.ExecuteSendingWeeklyReportToUsersAsync(DAL.Models.ReportType.Daily));
 						}
 						else if (args[i].Equals(RemainderEvents.TASK_ESCALATIONS.ToString()))
 						{
 							var actionTrackerEscalationHelper = new ActionTrackerEscalationHelper();
-							// Not awaited, so Main can return while escalations are still being
-							// queued.
-							_ = actionTrackerEscalationHelper.ExecuteActionTrackerEscalation();
+							// Waited for at the end of the argument, so every escalation is queued
+							// before Main returns.
+							pending.Add(actionTrackerEscalationHelper.ExecuteActionTrackerEscalation());
 						}
 						else if (args[i].Equals(RemainderEvents.MONTHLY_SUMMARY.ToString()))
 						{
 							var monthlyReportEmailHelperObj = new MonthlyReportEmailHelper();
-							monthlyReportEmailHelperObj.MonthlyReportEmail();
+							monthlyReportEmailHelperObj.MonthlyReportEmail().GetAwaiter().GetResult();
 						}
 						else if (args[i].Equals(RemainderEvents.HALF_HOURLY_EXECUTE.ToString()))
 						{
 							var workInjuryReminderHelperObj = new WorkInjuryReminderHelper();
-							workInjuryReminderHelperObj.WorkInjuryReminderExecution();
+							workInjuryReminderHelperObj.WorkInjuryReminderExecution().GetAwaiter().GetResult();
 						}
 						else if (args[i].Equals(RemainderEvents.HEALTH_RECORDS_CRON.ToString()))
 						{
 							var draftHealthRecordsReminderHelperObj = new DraftHealthRecordsReminderHelper();
-							draftHealthRecordsReminderHelperObj.ExecuteDraftHealthRecordsReminder();
+							draftHealthRecordsReminderHelperObj.ExecuteDraftHealthRecordsReminder().GetAwaiter().GetResult();
 						}
 
 						// BATCH ATTENDANCE CRON - OCR-based batch attendance processing
@@ -269,6 +274,15 @@ namespace IncidentReporter.RenewalReminder
 						LogError(ex);
 					}
 
+					try
+					{
+						Task.WaitAll(pending.ToArray());
+					}
+					catch(Exception ex)
+					{
+						_logger.Error(ex.Message);
+						LogError(ex);
+					}
 				}
 			
 
