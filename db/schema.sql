@@ -17,6 +17,408 @@
 
 -- ==================== 002 RenewalReminder ====================
 
+-- Employee (user) KPIs: lookups, masters with their per-lookup configs, and each user's KPI rows
+-- whose achieved numbers the sp_employeekpi_* procedures write (EMPLOYEE_KPI).
+CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  description VARCHAR(255) NOT NULL,
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL
+);
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
+
+CREATE TABLE IF NOT EXISTS user_kpi_master (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  kpi_master_name VARCHAR(255) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_config (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  user_kpi_master_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
+
+CREATE TABLE IF NOT EXISTS user_kpis (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  user_id INT NOT NULL,
+  user_kpi_master_config_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_numbers DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
+
+-- Plant (site) KPIs: lookups (the daily and monthly site KPI jobs compute those marked
+-- is_computed, by frequency), masters with their configs, and each site's KPI rows whose achieved
+-- numbers the sp_plantkpi_* procedures write (PLANT_KPI).
+CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  description VARCHAR(255) NOT NULL,
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  frequency VARCHAR(20) NULL,
+  is_computed TINYINT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  kpi_master_name VARCHAR(255) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  plant_kpi_master_id INT NOT NULL,
+  plant_kpi_master_lookup_id INT NOT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS site_kpis (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NOT NULL,
+  plant_kpi_master_config_id INT NOT NULL,
+  plant_kpi_master_lookup_id INT NOT NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_number DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+
+-- Per-site counts written by the daily and monthly site KPI jobs (PLANT_KPI): one row per site,
+-- lookup and day (or month, stored as its first day).
+CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NOT NULL,
+  plant_kpi_master_lookup_id INT NOT NULL,
+  kpi_date DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
+);
+
+CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NOT NULL,
+  plant_kpi_master_lookup_id INT NOT NULL,
+  kpi_month DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
+);
+
+-- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
+-- configured KPIs (config, lookup, module, category) and writes the achieved number of every
+-- active KPI row under that config, counted over the row's own start/end window. The rating
+-- procedures turn achieved numbers into 0-5 stars against the config's thresholds rating_0 to
+-- rating_5: ascending thresholds (more is better) are met by achieved >= threshold, descending
+-- ones (fewer is better) by achieved <= threshold; the rating is the highest level met.
+DROP FUNCTION IF EXISTS fn_kpi_rating;
+DROP PROCEDURE IF EXISTS sp_employeekpi_incidents;
+DROP PROCEDURE IF EXISTS sp_employeekpi_tasks;
+DROP PROCEDURE IF EXISTS sp_employeekpi_incidents_category123;
+DROP PROCEDURE IF EXISTS sp_employeekpi_incidents_fire_accident;
+DROP PROCEDURE IF EXISTS sp_employeekpi_tasks_hod_department;
+DROP PROCEDURE IF EXISTS sp_employeekpi_rating;
+DROP PROCEDURE IF EXISTS sp_plantkpi_rating;
+DROP PROCEDURE IF EXISTS sp_plantkpi_incidents;
+DROP PROCEDURE IF EXISTS sp_plantkpi_action_tracker_closure;
+DROP PROCEDURE IF EXISTS sp_plantkpi_safety_walkthrough_by_hod;
+DROP PROCEDURE IF EXISTS sp_plantkpi_reportable_accidents;
+DROP PROCEDURE IF EXISTS sp_plantkpi_non_reportable_accidents;
+DROP PROCEDURE IF EXISTS sp_plantkpi_incident_management_fire_accidents;
+DROP PROCEDURE IF EXISTS sp_plantkpi_safety_committee_meeting;
+DROP PROCEDURE IF EXISTS sp_plantkpi_im_count;
+
+DELIMITER $$
+
+CREATE FUNCTION fn_kpi_rating(p_achieved DECIMAL(18,2), r0 INT, r1 INT, r2 INT, r3 INT, r4 INT, r5 INT)
+RETURNS DECIMAL(4,2) DETERMINISTIC
+BEGIN
+  DECLARE v_achieved DECIMAL(18,2) DEFAULT IFNULL(p_achieved, 0);
+  IF r5 >= r0 THEN
+    RETURN CASE WHEN v_achieved >= r5 THEN 5 WHEN v_achieved >= r4 THEN 4 WHEN v_achieved >= r3 THEN 3
+                WHEN v_achieved >= r2 THEN 2 WHEN v_achieved >= r1 THEN 1 ELSE 0 END;
+  END IF;
+  RETURN CASE WHEN v_achieved <= r5 THEN 5 WHEN v_achieved <= r4 THEN 4 WHEN v_achieved <= r3 THEN 3
+              WHEN v_achieved <= r2 THEN 2 WHEN v_achieved <= r1 THEN 1 ELSE 0 END;
+END$$
+
+-- Safety alerts (incidents) the user raised, of the KPI's category when it has one.
+CREATE PROCEDURE sp_employeekpi_incidents(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                          IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE user_kpis uk
+     SET uk.achieved_number = (SELECT COUNT(*) FROM incidents i
+                                WHERE i.organisation_id = p_org_id AND i.status = 1 AND i.user_id = uk.user_id
+                                  AND (p_module_category_id IS NULL OR i.division_id = p_module_category_id)
+                                  AND i.created BETWEEN uk.start_date AND uk.end_date),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
+END$$
+
+-- Tasks of the KPI's module (and category) assigned to the user and closed in the window.
+CREATE PROCEDURE sp_employeekpi_tasks(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                      IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE user_kpis uk
+     SET uk.achieved_number = (SELECT COUNT(DISTINCT t.id) FROM tasks t
+                                 JOIN task_assignees ta ON ta.task_id = t.id AND ta.status = 1
+                                 JOIN task_statuses ts ON ts.id = t.task_status
+                                WHERE t.organisation_id = p_org_id AND t.status = 1 AND ta.user_id = uk.user_id
+                                  AND ts.closable_status = 1
+                                  AND (p_mimeto_module_id IS NULL OR t.mimeto_module_id = p_mimeto_module_id)
+                                  AND (p_module_category_id IS NULL OR t.category_id = p_module_category_id)
+                                  AND t.modified_on BETWEEN uk.start_date AND uk.end_date),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
+END$$
+
+-- Reportable accidents (category 1, 2 or 3, or the KPI's category) in the user's departments.
+CREATE PROCEDURE sp_employeekpi_incidents_category123(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                      IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE user_kpis uk
+     SET uk.achieved_number = (SELECT COUNT(*) FROM incident_management_incidents imi
+                                 LEFT JOIN incident_management_incident_categories c ON c.id = imi.category_id
+                                WHERE imi.organisation_id = p_org_id AND imi.status = 1
+                                  AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
+                                  AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
+                                       OR (p_module_category_id IS NULL AND c.name REGEXP 'cat(egory)?[ -]?[123]([^0-9]|$)'))
+                                  AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
+END$$
+
+-- Fire accidents (a category named fire, or the KPI's category) in the user's departments.
+CREATE PROCEDURE sp_employeekpi_incidents_fire_accident(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                        IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE user_kpis uk
+     SET uk.achieved_number = (SELECT COUNT(*) FROM incident_management_incidents imi
+                                 LEFT JOIN incident_management_incident_categories c ON c.id = imi.category_id
+                                WHERE imi.organisation_id = p_org_id AND imi.status = 1
+                                  AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
+                                  AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
+                                       OR (p_module_category_id IS NULL AND c.name LIKE '%fire%'))
+                                  AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
+END$$
+
+-- Tasks of the KPI's module (and category) closed in the window by anyone in the user's
+-- departments (the head of department's department-wide closure).
+CREATE PROCEDURE sp_employeekpi_tasks_hod_department(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                     IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE user_kpis uk
+     SET uk.achieved_number = (SELECT COUNT(DISTINCT t.id) FROM tasks t
+                                 JOIN task_assignees ta ON ta.task_id = t.id AND ta.status = 1
+                                 JOIN task_statuses ts ON ts.id = t.task_status
+                                WHERE t.organisation_id = p_org_id AND t.status = 1 AND ts.closable_status = 1
+                                  AND ta.user_id IN (SELECT ud2.user_id FROM user_departments ud2
+                                                      WHERE ud2.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id))
+                                  AND (p_mimeto_module_id IS NULL OR t.mimeto_module_id = p_mimeto_module_id)
+                                  AND (p_module_category_id IS NULL OR t.category_id = p_module_category_id)
+                                  AND t.modified_on BETWEEN uk.start_date AND uk.end_date),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
+END$$
+
+CREATE PROCEDURE sp_employeekpi_rating(IN p_org_id INT)
+BEGIN
+  UPDATE user_kpis uk
+    JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id
+     SET uk.achieved_rating = fn_kpi_rating(uk.achieved_number, c.rating_0, c.rating_1, c.rating_2, c.rating_3, c.rating_4, c.rating_5),
+         uk.modified_on = UTC_TIMESTAMP()
+   WHERE uk.organisation_id = p_org_id AND uk.status = 1;
+END$$
+
+-- The plant procedures write each site KPI row under the config, counted for its site over its
+-- window, then rate the rows of that config.
+CREATE PROCEDURE sp_plantkpi_rating(IN p_org_id INT, IN p_kpi_master_config_id INT)
+BEGIN
+  UPDATE site_kpis sk
+    JOIN plant_kpi_master_config c ON c.id = sk.plant_kpi_master_config_id
+     SET sk.achieved_rating = fn_kpi_rating(sk.achieved_number, c.rating_0, c.rating_1, c.rating_2, c.rating_3, c.rating_4, c.rating_5)
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+END$$
+
+-- Safety alerts (incidents) raised at the site, of the KPI's category when it has one.
+CREATE PROCEDURE sp_plantkpi_incidents(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                       IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE site_kpis sk
+     SET sk.achieved_number = (SELECT COUNT(*) FROM incidents i
+                                WHERE i.organisation_id = p_org_id AND i.status = 1 AND i.location_id = sk.site_id
+                                  AND (p_module_category_id IS NULL OR i.division_id = p_module_category_id)
+                                  AND i.created BETWEEN sk.start_date AND sk.end_date),
+         sk.modified_on = UTC_TIMESTAMP()
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+  CALL sp_plantkpi_rating(p_org_id, p_kpi_master_config_id);
+END$$
+
+-- Percentage of the site's action tracker tasks (of the KPI's module and category) due since the
+-- start of the window's year that are closed.
+CREATE PROCEDURE sp_plantkpi_action_tracker_closure(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                    IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE site_kpis sk
+     SET sk.achieved_number = (SELECT IFNULL(ROUND(100 * SUM(ts.closable_status = 1) / COUNT(*), 2), 0)
+                                 FROM tasks t JOIN task_statuses ts ON ts.id = t.task_status
+                                WHERE t.organisation_id = p_org_id AND t.status = 1 AND t.site_id = sk.site_id
+                                  AND (p_mimeto_module_id IS NULL OR t.mimeto_module_id = p_mimeto_module_id)
+                                  AND (p_module_category_id IS NULL OR t.category_id = p_module_category_id)
+                                  AND t.created_on BETWEEN MAKEDATE(YEAR(sk.end_date), 1) AND sk.end_date),
+         sk.modified_on = UTC_TIMESTAMP()
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+  CALL sp_plantkpi_rating(p_org_id, p_kpi_master_config_id);
+END$$
+
+-- Safety walkthrough tasks (the KPI's module and category) at the site created in the window by a
+-- department head (a user listed in user_departments).
+CREATE PROCEDURE sp_plantkpi_safety_walkthrough_by_hod(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                       IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE site_kpis sk
+     SET sk.achieved_number = (SELECT COUNT(*) FROM tasks t
+                                WHERE t.organisation_id = p_org_id AND t.status = 1 AND t.site_id = sk.site_id
+                                  AND t.created_by IN (SELECT ud.user_id FROM user_departments ud)
+                                  AND (p_mimeto_module_id IS NULL OR t.mimeto_module_id = p_mimeto_module_id)
+                                  AND (p_module_category_id IS NULL OR t.category_id = p_module_category_id)
+                                  AND t.created_on BETWEEN sk.start_date AND sk.end_date),
+         sk.modified_on = UTC_TIMESTAMP()
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+  CALL sp_plantkpi_rating(p_org_id, p_kpi_master_config_id);
+END$$
+
+-- Incident management incidents at the site in the window whose category name matches the
+-- pattern (or the KPI's category).
+CREATE PROCEDURE sp_plantkpi_im_count(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_module_category_id INT, IN p_name_pattern VARCHAR(100))
+BEGIN
+  UPDATE site_kpis sk
+     SET sk.achieved_number = (SELECT COUNT(*) FROM incident_management_incidents imi
+                                 LEFT JOIN incident_management_incident_categories c ON c.id = imi.category_id
+                                WHERE imi.organisation_id = p_org_id AND imi.status = 1 AND imi.site_id = sk.site_id
+                                  AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
+                                       OR (p_module_category_id IS NULL AND c.name REGEXP p_name_pattern))
+                                  AND imi.created_on BETWEEN sk.start_date AND sk.end_date),
+         sk.modified_on = UTC_TIMESTAMP()
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+  CALL sp_plantkpi_rating(p_org_id, p_kpi_master_config_id);
+END$$
+
+CREATE PROCEDURE sp_plantkpi_reportable_accidents(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                  IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  CALL sp_plantkpi_im_count(p_org_id, p_kpi_master_config_id, p_module_category_id, 'cat(egory)?[ -]?[123]([^0-9]|$)');
+END$$
+
+CREATE PROCEDURE sp_plantkpi_non_reportable_accidents(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                      IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  CALL sp_plantkpi_im_count(p_org_id, p_kpi_master_config_id, p_module_category_id, 'cat(egory)?[ -]?[45]([^0-9]|$)|first aid');
+END$$
+
+CREATE PROCEDURE sp_plantkpi_incident_management_fire_accidents(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                                IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  CALL sp_plantkpi_im_count(p_org_id, p_kpi_master_config_id, p_module_category_id, 'fire');
+END$$
+
+-- Safety committee meetings held at the site in the window.
+CREATE PROCEDURE sp_plantkpi_safety_committee_meeting(IN p_org_id INT, IN p_kpi_master_config_id INT, IN p_kpi_master_lookup_id INT,
+                                                      IN p_mimeto_module_id INT, IN p_module_category_id INT)
+BEGIN
+  UPDATE site_kpis sk
+     SET sk.achieved_number = (SELECT COUNT(*) FROM safety_committee_meeting m
+                                WHERE m.organisation_id = p_org_id AND m.status = 1 AND m.site_id = sk.site_id
+                                  AND m.created_on BETWEEN sk.start_date AND sk.end_date),
+         sk.modified_on = UTC_TIMESTAMP()
+   WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
+  CALL sp_plantkpi_rating(p_org_id, p_kpi_master_config_id);
+END$$
+
+DELIMITER ;
+
+
 -- ==================== end 002 ====================
 
 
