@@ -184,6 +184,44 @@ CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
   UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
 );
 
+-- Attendance check-ins/check-outs and the per-user travel stats the midnight job builds from the
+-- last day's points (MIDNIGHT_EXECUTE, UserAttendanceStatsHelper).
+CREATE TABLE IF NOT EXISTS attendance (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  user_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  check_in_time DATETIME NULL,
+  check_out_time DATETIME NULL,
+  check_in_comment VARCHAR(500) NULL,
+  check_out_comment VARCHAR(500) NULL,
+  duration INT NULL,
+  check_in_photo VARCHAR(500) NULL,
+  check_out_photo VARCHAR(500) NULL,
+  check_in_latitude DECIMAL(10,7) NULL,
+  check_in_longitude DECIMAL(10,7) NULL,
+  check_out_latitude DECIMAL(10,7) NULL,
+  check_out_longitude DECIMAL(10,7) NULL,
+  geofence_config TEXT NULL,
+  session_status VARCHAR(20) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  updated_on DATETIME NULL,
+  updated_by INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS user_attendance_stats (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  user_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  kms_travelled DECIMAL(12,3) NOT NULL DEFAULT 0,
+  google_maps_polyline TEXT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
 -- active KPI row under that config, counted over the row's own start/end window. The rating

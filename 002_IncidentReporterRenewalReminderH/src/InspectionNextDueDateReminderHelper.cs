@@ -12,6 +12,7 @@ using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.RenewalReminder.Models;
 using Events = IncidentReporter.RenewalReminder.Models.Events;
+using AuditLogChangeType = IncidentReporter.DAL.Models.AuditLogChangeType;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -173,7 +174,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 var userId = systemUserId > 0 ? systemUserId : 0;
                                 // This writes only fields whose value changed and is not blank. If
                                 // nothing changed, it records the new status.
-                                await AddInspectionAuditCommentAsync(inspectionsRepo, inspection.InspectionId, userId, AuditLogChangeType.StatusChange, newData, existingRecord).ConfigureAwait(false);
+                                await AddInspectionAuditCommentAsync(inspectionsRepo, inspection.InspectionId, userId, AuditLogChangeType.Updated, newData, existingRecord).ConfigureAwait(false);
                             }
                             existingRecord = null;
                         }
@@ -558,7 +559,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                         Area = newInspectionData.AreaName
                                     };
                                     var userId = systemUserId > 0 ? systemUserId : 0;
-                                    await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Creation, newData, null).ConfigureAwait(false);
+                                    await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Created, newData, null).ConfigureAwait(false);
                                 }
 
                                 // When there are no assignees, the creator is notified instead.
@@ -768,7 +769,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
             switch (changeType)
             {
-                case AuditLogChangeType.Creation:
+                case AuditLogChangeType.Created:
                     if (newData != null)
                     {
                         comment.AppendLine("A new record was created:");
@@ -798,7 +799,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     }
                     break;
 
-                case AuditLogChangeType.StatusChange:
+                case AuditLogChangeType.Updated:
                     if (newData != null)
                     {
                         if (oldData != null)
@@ -916,7 +917,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     Area = newInspectionData.AreaName
                 };
                 var userId = systemUserId > 0 ? systemUserId : 0;
-                await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Creation, newData, null).ConfigureAwait(false);
+                await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Created, newData, null).ConfigureAwait(false);
             }
 
             // The returned item carries the new id and uid. All other fields are copied from the
