@@ -325,13 +325,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
             // nothing.
             if (allBatchFacultyNotifications != null && allBatchFacultyNotifications.Any())
             {
-                Event eventObj = new Event(IncidentReporter.RenewalReminder.Models.Events.BATCH_FACULTY_NOTIFICATION.ToString());
+                Event eventObj = new Event(IncidentReporter.API.Models.Events.NEW_BATCH_CREATION.ToString());
                 eventObj.Add("AllBatchFacultyNotifications", JsonConvert.SerializeObject(allBatchFacultyNotifications));
 
                 _logger.Info("Pushing Batch Participant Notification to NSQ ");
 
                 _logger.Info("NotificationObject: {@Object}", eventObj);
-                NsqHelper.AddToNSQ(eventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], tracing: true);
+                NsqHelper.AddToNSQ(eventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
             }
         }
     }

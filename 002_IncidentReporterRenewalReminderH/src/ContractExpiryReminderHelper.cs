@@ -47,7 +47,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             _logger.Info("Pushing Contract Expiry Notification to NSQ ");
 
                             _logger.Info("NotificationObject: {@Object}", eventObj);
-                            NsqHelper.AddToNSQ(eventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], tracing: true);
+                            NsqHelper.AddToNSQ(eventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
 
                         }
                     }
