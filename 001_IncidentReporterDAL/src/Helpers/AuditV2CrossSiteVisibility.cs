@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
+using IncidentReporter.DAL.Models.DTOs;
 
 namespace IncidentReporter.DAL.Helpers
 {

@@ -152,7 +152,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         Id = id,
-                        Status = (int)ExportStatus.Completed,
+                        Status = (int)BulkExportStatus.Processed,
                         FilePath = filePath,
                         ModifiedOn = DateTime.UtcNow
                     }
@@ -179,7 +179,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         Id = id,
-                        Status = (int)ExportStatus.Failed,
+                        Status = (int)BulkExportStatus.Failed,
                         ModifiedOn = DateTime.UtcNow
                     }
                 ).ConfigureAwait(false);

@@ -1,7 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.Utilities;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -35,7 +34,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     UserId = userId,
                     BatchId = batchId,
-                    Status = (int)CommonEnums.EntityStatus.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 // Returns null when the user has no active row for the batch.
@@ -125,7 +124,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     BatchId = batchId,
-                    ActiveStatus = (int)CommonEnums.EntityStatus.Active
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isNewConnection = OpenConnection();
@@ -310,7 +309,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     BatchId = batchId,
-                    Status = (int)CommonEnums.EntityStatus.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 isNewConnection = OpenConnection();
@@ -684,7 +683,7 @@ namespace IncidentReporter.DAL.Repositories
                     * filter.PageLimit,
                 Limit = filter.PageLimit,
                 Status =
-                    (int)CommonEnums.EntityStatus.Active,
+                    (int)RecordStatus.Active,
                 SearchTerm =
                     $"%{filter.SearchTerm}%",
                 StatusNames =

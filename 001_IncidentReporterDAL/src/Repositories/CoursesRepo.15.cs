@@ -47,7 +47,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
 
                 // Dapper automatically maps the SQL columns to the DTO properties
-                return _conn.Query<AllocatedParticipantDto>(sql, new { BatchIds = batchIds, OrgId = orgId, Status = (int)DataBaseStatus.ACTIVE })
+                return _conn.Query<AllocatedParticipantDto>(sql, new { BatchIds = batchIds, OrgId = orgId, Status = (int)RecordStatus.Active })
                             .ToList();
             }
             finally
@@ -84,7 +84,7 @@ namespace IncidentReporter.DAL.Repositories
                     ModifiedBy = modifiedBy,
                     BatchId = batchId,
                     OrgId = orgId,
-                    Status = (int)DataBaseStatus.ACTIVE
+                    Status = (int)RecordStatus.Active
                 });
             }
             finally
@@ -157,7 +157,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 BatchId = batchId,
                 DepartmentIds = departmentIds,
-                Status = (int)DataBaseStatus.ACTIVE
+                Status = (int)RecordStatus.Active
             }).ToList();
         }
 

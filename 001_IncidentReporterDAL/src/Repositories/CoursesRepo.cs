@@ -1,5 +1,4 @@
 using Dapper;
-using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using System;

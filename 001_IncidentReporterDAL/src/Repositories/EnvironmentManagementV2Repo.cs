@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Data;
-using IncidentReporter.DAL.Utils.Extensions;
 
 namespace IncidentReporter.DAL.Repositories
 {

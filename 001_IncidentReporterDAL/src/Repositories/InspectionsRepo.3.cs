@@ -223,10 +223,10 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     OrganisationId = appFilter.OrgId,
-                    Status = (int)IncidentReporter.DAL.Enums.StatusType.Active,
+                    Status = (int)RecordStatus.Active,
                     RoleIds = appFilter.RoleIds,
                     DepartmentIds = appFilter.DepartmentIds,
-                    SignatureStatus = (int)IncidentReporter.DAL.Enums.YesNoStatus.No,
+                    SignatureStatus = (int)UserResponse.No,
                     SiteId = appFilter.Filters.SiteId,
                     CompanyId = appFilter.Filters.CompanyId,
                     AssignedTo = appFilter.Filters.AssignedTo,

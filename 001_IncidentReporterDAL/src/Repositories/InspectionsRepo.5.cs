@@ -660,7 +660,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId,
                     siteId = siteId,
                     siteType = filter != null && filter.SiteType != null ? filter.SiteType : 0,
-                    moduleId = (int)MIMETOModules.Inspection,
+                    moduleId = (int)AssetMimetoModules.INSPECTION,
                     ActiveStatus = (int)RecordStatus.Active,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
@@ -724,7 +724,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId,
                     type = filter != null && filter.Type != null ? filter.Type : 0,
                     userId = filter != null && filter.UserId != null ? filter.UserId : 0,
-                    moduleId = (int)MIMETOModules.Inspection,
+                    moduleId = (int)AssetMimetoModules.INSPECTION,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     endOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
@@ -816,7 +816,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId,
                     userId,
                     type = filter != null && filter.Type != null ? filter.Type : 0,
-                    moduleId = (int)MIMETOModules.Inspection,
+                    moduleId = (int)AssetMimetoModules.INSPECTION,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     endOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)

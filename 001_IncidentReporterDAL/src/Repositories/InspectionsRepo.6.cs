@@ -273,7 +273,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    Status = (int)Mimeto.Status.Active,
+                    Status = (int)RecordStatus.Active,
                     AssetTypeIds = assetTypeIds,
                     ProcessIds = processIds,
                     SiteIds = siteIds,
@@ -298,7 +298,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     InspectionIds = inspectionIds,
-                    Status = (int)Mimeto.Status.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -342,7 +342,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     UserIds = userIds,
-                    InactiveStatus = (int)Mimeto.Status.InActive
+                    InactiveStatus = (int)RecordStatus.Inactive
                 };
 
                 isOpened = OpenConnection();
@@ -375,7 +375,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 var parameters = new
                 {
-                    IsSigned = (int)Mimeto.Grid2Deal.InspectionsIsSigned.No,
+                    IsSigned = (int)UserResponse.No,
                     ModifiedOn = DateTime.UtcNow,
                     ModifiedBy = modifiedById,
                     InspectionId = inspectionId
@@ -414,7 +414,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     InspectionIds = inspectionIds,
-                    Status = (int)Mimeto.Status.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Data;
 using Dapper;
 using Newtonsoft.Json.Linq;
-using IncidentReporter.DAL.Common.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.LastMinuteRiskAssessment;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;

@@ -1,6 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Utils;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;

@@ -95,7 +95,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         OrganisationId = organisationId,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     }).ToList();
             }
             finally
@@ -135,7 +135,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         OrganisationId = organisationId,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     }).ToList();
             }
             finally
@@ -485,7 +485,7 @@ namespace IncidentReporter.DAL.Repositories
                         CategoryId = categoryId,
                         CreatedOn = DateTime.UtcNow,
                         UpdatedOn = DateTime.UtcNow,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     },
                     transaction);
             }
@@ -546,7 +546,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         OrganisationId = organisationId,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     }).ToList();
             }
             finally
@@ -640,7 +640,7 @@ namespace IncidentReporter.DAL.Repositories
                         ModifiedOn = DateTime.UtcNow,
                         CreatedBy = 1,
                         ModifiedBy = 1,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     },
                     transaction);
             }
@@ -686,7 +686,7 @@ namespace IncidentReporter.DAL.Repositories
                     new
                     {
                         CategoryId = categoryId,
-                        Status = (int)EntityStatus.Active
+                        Status = (int)RecordStatus.Active
                     },
                     transaction);
             }
@@ -802,7 +802,7 @@ namespace IncidentReporter.DAL.Repositories
                     PendingStatus = (int)NotificationQueueStatus.Pending,
                     FailedStatus = (int)NotificationQueueStatus.Failed,
                     ProcessingStatus = (int)NotificationQueueStatus.Processing,
-                    Status = (int)EntityStatus.Active
+                    Status = (int)RecordStatus.Active
                 };
                 return _conn.Query<NotificationQueue>(sql, queueStatus).ToList();
             }

@@ -1,6 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Utils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

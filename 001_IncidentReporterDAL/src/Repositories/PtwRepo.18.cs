@@ -7,7 +7,6 @@ namespace IncidentReporter.DAL.Repositories
     using IncidentReporter.DAL.Constants;
     using IncidentReporter.DAL.Models;
     using IncidentReporter.DAL.Models.DTOs.Ptw;
-    using IncidentReporter.DAL.Utils;
 
     /// <summary>
     /// Repository for permit-to-work data. Each query runs against the database of the client named

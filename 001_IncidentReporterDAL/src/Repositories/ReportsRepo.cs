@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Dapper;
 using IncidentReporter.DAL.Models;
-using Utility.Constants;
 using MySql.Data.MySqlClient;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -351,11 +350,11 @@ namespace IncidentReporter.DAL.Repositories
                 startDate = filter.FromDate,
                 endDate = filter.ToDate,
                 Status = RecordStatus.Active,
-                Open = (int)IncidentFinalStatus.Open,
-                Resolved = (int)IncidentFinalStatus.Resolved,
-                Closed = (int)IncidentFinalStatus.Closed,
-                AppRoleIds = new List<int> { (int)UserRole.StandardUser, (int)UserRole.Supervisor},
-                PortalRoleIds = new List<int> { (int)UserRole.Admin }
+                Open = (int)IncidentStatus.Open,
+                Resolved = (int)IncidentStatus.Resolved,
+                Closed = (int)IncidentStatus.Closed,
+                AppRoleIds = new List<int> { (int)Role.Subscriber, (int)Role.FieldStaff},
+                PortalRoleIds = new List<int> { (int)Role.Admin }
             };
         }
 

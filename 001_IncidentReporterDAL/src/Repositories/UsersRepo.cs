@@ -63,7 +63,7 @@ namespace IncidentReporter.DAL.Repositories
                 // Generate OTP inside function if not provided
                 if (string.IsNullOrWhiteSpace(otp))
                 {
-                    otpRequest.Otp = RandomGenerationHelper.GenerateRandomString(Constants.RANDOM_OTP_LENGTH, Constants.OTP_CHARACTER_SET);
+                    otpRequest.Otp = RandomGenerationHelper.GenerateRandomString(Helpers.Constants.RANDOM_OTP_LENGTH, Helpers.Constants.OTP_CHARACTER_SET);
                 }
 
                 // LAST_INSERT_ID() is per connection, so it must run in the same command, on the

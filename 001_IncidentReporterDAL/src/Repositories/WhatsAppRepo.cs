@@ -56,7 +56,7 @@ namespace IncidentReporter.DAL.Repositories
                     conversationResponse.UserInvolvedId,
                     conversationResponse.PtwId,
                     Pending = WhatsAppMessageStatus.Pending,
-                    Status = (int)StatusEnum.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Execute(sql, parameters);
@@ -90,7 +90,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     ConsentDate = DateTime.UtcNow,
                     ConsentStatus = (int)response,
-                    Status = (int)StatusEnum.Active
+                    Status = (int)RecordStatus.Active
                 };
 
 
@@ -124,7 +124,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = Convert.ToInt32(orgId),
                     conversation.MessageSid,
                     conversation.MessageText,
-                    Status = (int)StatusEnum.Active
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Execute(sql, parameters);

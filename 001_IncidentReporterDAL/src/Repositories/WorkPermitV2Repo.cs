@@ -1068,9 +1068,9 @@ namespace IncidentReporter.DAL.Repositories
                 // test that follows does the exact match.
                 parameters.Add("ShowOwnActionPattern", $"%\"UserId\":{filter.CurrentUserId.Value},%");
                 parameters.Add("ShowOwnChecksPattern", $"%{filter.CurrentUserId.Value}%");
-                parameters.Add("ActorTypeRole", (int)ModuleActorSource.Role);
-                parameters.Add("ActorTypeUser", (int)ModuleActorSource.User);
-                parameters.Add("ActorTypeStatic", (int)ModuleActorSource.Static);
+                parameters.Add("ActorTypeRole", (int)ActorType.Role);
+                parameters.Add("ActorTypeUser", (int)ActorType.User);
+                parameters.Add("ActorTypeStatic", (int)ActorType.StaticActor);
             }
 
             if (filter.AssociationFilters != null && filter.AssociationFilters.Any())
@@ -1582,9 +1582,9 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     ModuleId = moduleId,
                     CurrentUserId = currentUserId,
-                    ActorTypeRole = (int)ModuleActorSource.Role,
-                    ActorTypeUser = (int)ModuleActorSource.User,
-                    ActorTypeDynamic = (int)ModuleActorSource.Dynamic
+                    ActorTypeRole = (int)ActorType.Role,
+                    ActorTypeUser = (int)ActorType.User,
+                    ActorTypeDynamic = (int)ActorType.DynamicActor
                 }).ToList();
             }
             finally { CloseConnection(isOpened); }
