@@ -682,7 +682,14 @@ namespace IncidentReporter.DAL.Models
         PendingClosure,
         StartWork,
         RequestAgain,
-        Abandoned
+        Abandoned,
+        /// <summary>
+        /// Live, Extended and Pending are the values of the client-level listing's ptw_status
+        /// (PtwRepo.GetPtw), which groups permits that way.
+        /// </summary>
+        Live,
+        Extended,
+        Pending
     }
     /// <summary>
     /// Values equal WorkPermitStatus up to 19 and Abandoned is 22; 20 and 21 (StartWork,

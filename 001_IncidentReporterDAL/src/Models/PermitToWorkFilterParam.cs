@@ -52,6 +52,12 @@ namespace IncidentReporter.DAL.Models
         /// </summary>
         public int? IsOnline { get; set; } // To help fetch only the offline data from the database
         public bool IsExport { get; set; }
+        /// <summary>
+        /// The client-level listing (PtwRepo.GetPtw): the ptw_status groups asked for (Live,
+        /// Extended, Pending, ...) and whether to leave out the caller's own permits.
+        /// </summary>
+        public List<WorkPermitStatus> STATUS { get; set; } = new List<WorkPermitStatus>();
+        public bool HideOwnPtwStatus { get; set; }
 
     }
 

@@ -447,5 +447,66 @@ namespace IncidentReporter.DAL.Repositories
             return permitToWorkResult;
         }
         #endregion
+
+        #region Helpers
+        /// <summary>
+        /// Parameters of the client-level listing query. Filters the request does not carry are
+        /// passed as NULL, which the query reads as "no restriction". The IN-list parameters are
+        /// one-element lists, because the query tests the same name with IS NULL: a list holding
+        /// NULL leaves that filter open.
+        /// </summary>
+        private DynamicParameters PermitToWorkLisiting(int userId, int userSiteId, PermitToWorkFilterParam permitToWorkFilter)
+        {
+            var parms = new DynamicParameters();
+            var searchTerm = permitToWorkFilter.SearchTerm?.Trim();
+            var jobTypes = permitToWorkFilter.JobType?.Where(x => x.HasValue).Select(x => x.Value).ToList();
+            var branchIds = permitToWorkFilter.SiteId?.Where(x => x.HasValue).Select(x => x.Value).ToList();
+            int? issuerId = permitToWorkFilter.AssignedToId?.FirstOrDefault(x => x.HasValue);
+            int pageLimit = permitToWorkFilter.PageLimit ?? 0;
+            int pageNumber = permitToWorkFilter.PageNumber ?? 0;
+
+            parms.Add("pPermitToWorkNum", string.IsNullOrEmpty(searchTerm) ? null : "%" + searchTerm + "%");
+            parms.Add("pPTWCategoryIDFilter", jobTypes != null && jobTypes.Count == 1 ? jobTypes[0] : (int?)null);
+            parms.Add("pPTWCategoryIDFilters", jobTypes != null && jobTypes.Count > 0 ? Newtonsoft.Json.JsonConvert.SerializeObject(jobTypes) : null);
+            parms.Add("pIsManager", permitToWorkFilter.IsAdminUser ? 1 : (int?)null);
+            parms.Add("pIsIssuer", null);
+            parms.Add("pIsRequestor", null);
+            parms.Add("pRequestorRoleID", null);
+            parms.Add("pWorkPermitStatusFilter", permitToWorkFilter.PtwStatusId);
+            parms.Add("pWorkPermitStatusFilterJSON", null);
+            parms.Add("pPTWSiteIDs", new System.Collections.Generic.List<int?> { userSiteId > 0 ? userSiteId : (int?)null });
+            parms.Add("pBranchIDsJSON", branchIds != null && branchIds.Count > 0 ? Newtonsoft.Json.JsonConvert.SerializeObject(branchIds) : null);
+            parms.Add("pCrossSiteApprovalStatus", null);
+            parms.Add("pWorkPermitIssuerIDsFilter", new System.Collections.Generic.List<int?> { issuerId });
+            parms.Add("pWorkPermitIssuerIDsFilters", null);
+            parms.Add("pWorkPermitIssuerIDs", null);
+            parms.Add("pWorkPermitRequestorsFilter", new System.Collections.Generic.List<int?> { permitToWorkFilter.RequestedBy });
+            parms.Add("pWorkPermitRequestorsFilters", null);
+            parms.Add("pWorkPermitRequesters", null);
+            parms.Add("pWorkPermitRequestersJSON", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { userId }));
+            parms.Add("LoggedInUserId", userId);
+            parms.Add("IsContractor", null);
+            parms.Add("dateFrom", permitToWorkFilter.FromDate);
+            parms.Add("dateTo", permitToWorkFilter.ToDate);
+            parms.Add("dabStarted", permitToWorkFilter.DashboardFromDate);
+            parms.Add("dabEnded", permitToWorkFilter.DashboardToDate);
+            parms.Add("pPageLimit", pageLimit);
+            parms.Add("rCount", pageNumber > 1 ? (pageNumber - 1) * pageLimit : 0);
+            return parms;
+        }
+
+        /// <summary>
+        /// Opens a connection of its own for the client: the connection string named by the
+        /// client code in the configuration, else this repository's own database. The caller
+        /// disposes it.
+        /// </summary>
+        private async Task<MySql.Data.MySqlClient.MySqlConnection> GetClientConnectionAsync(string clientCode)
+        {
+            var named = string.IsNullOrWhiteSpace(clientCode) ? null : System.Configuration.ConfigurationManager.ConnectionStrings[clientCode];
+            var connection = new MySql.Data.MySqlClient.MySqlConnection(named?.ConnectionString ?? _connectionString ?? _conn.ConnectionString);
+            await connection.OpenAsync().ConfigureAwait(false);
+            return connection;
+        }
+        #endregion
     }
 }
