@@ -76,10 +76,17 @@ namespace IncidentReporter.DAL.Models
     public class RoleResponseDto
     {
         public List<RolePrivilegeResponseDto> Privileges { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     public class RoleSummaryDto
     {
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     public class RolePrivilegeResponseDto

@@ -12,5 +12,11 @@ namespace IncidentReporter.DAL.Models
         public int Status { get; set; }
         public int CreatedBy { get; set; }
         public int ModifiedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string FilePath { get; set; }
+        public int Id { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string ModuleName { get; set; }
+        public int TaskEngineBatchId { get; set; }
     }
 }

@@ -286,6 +286,10 @@ namespace IncidentReporter.DAL.Models
         public DateTime StartDate { get; set; }
         public int UserId { get; set; }
         public string UserName { get; set; }
+        public int TrainingsPending { get; set; }
+        public int TrainingsCompleted { get; set; }
+        public int CourseCriteriaCount { get; set; }
+        public int CourseCriteriaCompletedCount { get; set; }
     }
 
     public class ParticipantTrainingDBO
@@ -309,6 +313,28 @@ namespace IncidentReporter.DAL.Models
         public int OrganisationId { get; set; }
         public List<int> RollRoleIds { get; set; }
         public List<int> DepartmentIds { get; set; }
+        public int? UserId { get; set; }
+        public int? NominationId { get; set; }
+        public string UserName { get; set; }
+        public string EmpCode { get; set; }
+        public string FatherName { get; set; }
+        public DateTime? DateOfJoining { get; set; }
+        public string Designation { get; set; }
+        public string TNIName { get; set; }
+        public int? CourseId { get; set; }
+        public string CourseName { get; set; }
+        public int? BatchId { get; set; }
+        public string BatchName { get; set; }
+        public string BatchStatus { get; set; }
+        public DateTime? StartDate { get; set; }
+        public string Mode { get; set; }
+        public string TrainingStatus { get; set; }
+        public string SiteName { get; set; }
+        public string PreMarks { get; set; }
+        public string PostMarks { get; set; }
+        public string DeptNamesAgg { get; set; }
+        public List<string> DepartmentNames { get; set; }
+        public List<string> SiteNames { get; set; }
     }
 
     public class PwaDefaultCourseBatchDBO
@@ -381,6 +407,49 @@ namespace IncidentReporter.DAL.Models
         public int CourseId { get; set; }
     }
 
+    public class CourseScheduleSiteDTO
+    {
+        public int CourseScheduleId { get; set; }
+        public int SiteId { get; set; }
+    }
+
+    public class CourseScheduleFacultyDTO
+    {
+        public int CourseScheduleId { get; set; }
+        public int FacultyId { get; set; }
+    }
+
+    public class CourseSiteDto
+    {
+        public int CourseId { get; set; }
+        public int SiteId { get; set; }
+    }
+
+    /// <summary>
+    /// A role of a training need, joined onto the batches listed by department.
+    /// </summary>
+    public class TniRolesDTO
+    {
+        public int RoleId { get; set; }
+        public string RoleName { get; set; }
+    }
+
+    /// <summary>
+    /// One training need with its roles and how many of its people were assigned to and completed
+    /// the course.
+    /// </summary>
+    public class TNIProgressResponseDTO
+    {
+        public string Uid { get; set; }
+        public string Name { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime? ModifiedOn { get; set; }
+        public string RoleNames { get; set; }
+        public string CourseName { get; set; }
+        public int AssignedCount { get; set; }
+        public int CompletedCount { get; set; }
+    }
+
     /// <summary>
     /// Header of a batch's attendance export.
     /// </summary>
@@ -434,49 +503,5 @@ namespace IncidentReporter.DAL.Models
         public string FacultyUserName { get; set; }
         public string Designation { get; set; }
         public string DepartmentName { get; set; }
-    }
-
-    public class CourseScheduleSiteDTO
-    {
-        public int CourseScheduleId { get; set; }
-        public int SiteId { get; set; }
-    }
-
-    public class CourseScheduleFacultyDTO
-    {
-        public int CourseScheduleId { get; set; }
-        public int FacultyId { get; set; }
-    }
-
-    public class CourseSiteDto
-    {
-        public int CourseId { get; set; }
-        public int SiteId { get; set; }
-    }
-
-    /// <summary>
-    /// A role of a training need, joined onto the batches listed by department.
-    /// </summary>
-    public class TniRolesDTO
-    {
-        public int RoleId { get; set; }
-        public string RoleName { get; set; }
-    }
-
-
-    /// <summary>
-    /// One training need with its roles and how many of its people were assigned to and completed
-    /// the course.
-    /// </summary>
-    public class TNIProgressResponseDTO
-    {
-        public string Uid { get; set; }
-        public string Name { get; set; }
-        public DateTime CreatedOn { get; set; }
-        public DateTime? ModifiedOn { get; set; }
-        public string RoleNames { get; set; }
-        public string CourseName { get; set; }
-        public int AssignedCount { get; set; }
-        public int CompletedCount { get; set; }
     }
 }

@@ -47,5 +47,6 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int SiteId { get; set; }
         public RecordStatus Status { get; set; }
+        public int Id { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int OrganisationId { get; set; }
         public RecordStatus Status { get; set; }
+        public int Id { get; set; }
+        public string TransitionHistory { get; set; }
     }
 }

@@ -16,5 +16,6 @@ namespace IncidentReporter.DAL.Models
         public int SiteId { get; set; }
         public RecordStatus Status { get; set; }
         public string Uid { get; set; }
+        public int Id { get; set; }
     }
 }

@@ -12,6 +12,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
+        public string ID { get; set; }
     }
 
     public class InspectionCountDTO
@@ -23,10 +24,40 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionDashboardCountsDTO
     {
+        public string AssignedToMe { get; set; }
+        public string DueToday { get; set; }
+        public string Pending { get; set; }
+        public string RaisedByMe { get; set; }
+        public string RaisedForMe { get; set; }
     }
 
     public class InspectionReminderNotificationDBO
     {
+        public string AssetName { get; set; }
+        public string CreatedByName { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string DepartmentName { get; set; }
+        public DateTime DueDate { get; set; }
+        public string Email { get; set; }
+        public string EmailFlag { get; set; }
+        public int InspectionId { get; set; }
+        public string InspectionName { get; set; }
+        public string InspectionStatusName { get; set; }
+        public int InspectionType { get; set; }
+        public string InspectionUid { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string NotificationFlag { get; set; }
+        public int OrganisationId { get; set; }
+        public int ReminderId { get; set; }
+        public int ReminderStatus { get; set; }
+        public DateTime ReminderTriggerDate { get; set; }
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
+        public DateTime TriggeredOn { get; set; }
+        public int UserId { get; set; }
+        public string UserName { get; set; }
+        public string WhatsAppFlag { get; set; }
+        public string WhatsAppNumber { get; set; }
     }
 
     public class InspectionReminderResponseDTO
@@ -62,11 +93,21 @@ namespace IncidentReporter.DAL.Models
         public int AssetTypeId { get; set; }
         public int CreatedBy { get; set; }
         public int InspectionTypeId { get; set; }
+        public string Status { get; set; }
+        public int StatusPosition { get; set; }
+        public int Count { get; set; }
     }
 
     public class MultiSiteInspectionDashboardCountsDTO
     {
         public InspectionDashboardCountsDTO Counts { get; set; }
+        public string AssignedToMe { get; set; }
+        public string DueToday { get; set; }
+        public string Pending { get; set; }
+        public string RaisedByMe { get; set; }
+        public string RaisedForMe { get; set; }
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
     }
 
     public class InspectionApprovalDateResult

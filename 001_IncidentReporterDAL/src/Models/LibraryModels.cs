@@ -33,6 +33,8 @@ namespace IncidentReporter.DAL.Models
         public int? UserId { get; set; }
         public List<string> SortingColumn { get; set; }
         public List<string> SortingOrder { get; set; }
+        public int LibraryCategoryId { get; set; }
+        public int DocumentId { get; set; }
     }
 
     public class LibraryCategoryListDTO

@@ -16,5 +16,6 @@ namespace IncidentReporter.DAL.Models
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
         public int Status { get; set; }
+        public int Id { get; set; }
     }
 }

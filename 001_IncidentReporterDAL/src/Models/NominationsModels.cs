@@ -5,6 +5,14 @@ namespace IncidentReporter.DAL.Models
 {
     public class NominationStatusDbo
     {
+        public DateTime CreatedOn { get; set; }
+        public int Id { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string Name { get; set; }
+        public int OrganisationId { get; set; }
+        public string PastTenseName { get; set; }
+        public int Position { get; set; }
+        public int Status { get; set; }
     }
 
     public class NominationsDbo

@@ -47,5 +47,11 @@ namespace IncidentReporter.DAL.Models
         public int QuestionType { get; set; }
         public int QuizType { get; set; }
         public int Status { get; set; }
+        public string CourseName { get; set; }
+        public string CourseShortCode { get; set; }
+        public int CourseWeeks { get; set; }
+        public int CourseDays { get; set; }
+        public int CourseHrs { get; set; }
+        public bool? IsOnlineTraining { get; set; }
     }
 }

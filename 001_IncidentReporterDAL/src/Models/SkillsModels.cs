@@ -5,6 +5,12 @@ namespace IncidentReporter.DAL.Models
 {
     public class AuditCategoryConfigRow
     {
+        public string Configuration { get; set; }
+        public bool HasPending { get; set; }
+        public int Id { get; set; }
+        public string LiveConfiguration { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string Name { get; set; }
     }
 
     public class SkillDbo
@@ -40,5 +46,6 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public int SkillLevelId { get; set; }
         public string Notes { get; set; }
+        public int OrganisationId { get; set; }
     }
 }

@@ -5,6 +5,8 @@ namespace IncidentReporter.DAL.Models
 {
     public class AppModules
     {
+        public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     public class MimetoModuleDBO
@@ -26,9 +28,16 @@ namespace IncidentReporter.DAL.Models
 
     public class OrganisationMimetoRole
     {
+        public int Id { get; set; }
+        public int MimetoRoleId { get; set; }
+        public int OrganisationId { get; set; }
     }
 
     public class RoleModulePrivilegeDTO
     {
+        public int Id { get; set; }
+        public int MimetoRoleId { get; set; }
+        public int OrgId { get; set; }
+        public int UserId { get; set; }
     }
 }

@@ -14,6 +14,7 @@ namespace IncidentReporter.DAL.Models
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
         public RecordStatus Status { get; set; }
+        public int Id { get; set; }
     }
 
     public class TniV2Dbo

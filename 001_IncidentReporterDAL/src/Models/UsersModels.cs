@@ -11,6 +11,15 @@ namespace IncidentReporter.DAL.Models
 
     public class DesignationResponse
     {
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public string Name { get; set; }
+        public int OrganisationId { get; set; }
+        public int Status { get; set; }
     }
 
     public class KPIMimetoModuleResponseDTO
@@ -68,6 +77,12 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public string Name { get; set; }
         public int OrganisationId { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string Description { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int Status { get; set; }
     }
 
     public class ReportingManagersDBO
@@ -117,6 +132,8 @@ namespace IncidentReporter.DAL.Models
 
     public class UserAssetTypesDTO
     {
+        public int AssetTypeId { get; set; }
+        public string AssetTypeName { get; set; }
     }
 
     public class UserDropDownFilter

@@ -5,6 +5,15 @@ namespace IncidentReporter.DAL.Models
 {
     public class ZoneDbo
     {
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string Description { get; set; }
+        public int Id { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int OrganisationId { get; set; }
+        public int Status { get; set; }
+        public string ZoneName { get; set; }
     }
 
     public class ZoneDetailsDbo
