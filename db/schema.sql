@@ -8,7 +8,8 @@
 -- Every table that the SQL in 001_IncidentReporterDAL/src/Repositories reads or writes, with the columns
 -- that SQL names. Types follow the DBO/DTO property that Dapper fills from a column (by its AS name or
 -- its own name), else the column name (ids INT, *_on/*_at DATETIME, is_*/can_* TINYINT(1), json and
--- free text TEXT, other text VARCHAR(255)). Every column is nullable; each table has an id key.
+-- free text TEXT, geo_fence/center GEOMETRY, other text VARCHAR(255)). Every column is nullable; each table has
+-- an id key. Each complete statement of the repositories' SQL runs against these tables.
 
 CREATE TABLE IF NOT EXISTS `active_ptw_stats` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -378,7 +379,7 @@ CREATE TABLE IF NOT EXISTS `batch_attachments` (
 
 CREATE TABLE IF NOT EXISTS `batch_attendance_ocr_jobs` (
   id INT NOT NULL AUTO_INCREMENT,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `created_on` DATETIME NULL,
   `modified_on` DATETIME NULL,
   `status` INT NULL,
@@ -388,7 +389,7 @@ CREATE TABLE IF NOT EXISTS `batch_attendance_ocr_jobs` (
 CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   id INT NOT NULL AUTO_INCREMENT,
   `attendance` VARCHAR(255) NULL,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `batch_status` INT NULL,
   `company_name` VARCHAR(255) NULL,
   `emp_code` VARCHAR(255) NULL,
@@ -400,12 +401,13 @@ CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   `role` INT NULL,
   `status` INT NULL,
   `worker_name` VARCHAR(255) NULL,
+  `ContractorParticipantsCount` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `batch_contractors` (
   id INT NOT NULL AUTO_INCREMENT,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `modified_by` INT NULL,
@@ -418,7 +420,7 @@ CREATE TABLE IF NOT EXISTS `batch_contractors` (
 CREATE TABLE IF NOT EXISTS `batch_face_recognition` (
   id INT NOT NULL AUTO_INCREMENT,
   `annotated_image_path` VARCHAR(255) NULL,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `batch_participant_id` INT NULL,
   `created_by` INT NULL,
   `is_recognized` TINYINT(1) NULL,
@@ -429,7 +431,7 @@ CREATE TABLE IF NOT EXISTS `batch_face_recognition` (
 
 CREATE TABLE IF NOT EXISTS `batch_faculties` (
   id INT NOT NULL AUTO_INCREMENT,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `modified_by` INT NULL,
@@ -445,7 +447,7 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `attendance` VARCHAR(255) NULL,
   `attendance_marked_by` INT NULL,
   `attendance_marked_on` DATETIME NULL,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `batch_status` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
@@ -466,12 +468,15 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `schedule_confirmed_on` DATETIME NULL,
   `status` INT NULL,
   `user_id` INT NULL,
+  `InductionResult` VARCHAR(255) NULL,
+  `InductionScore` VARCHAR(255) NULL,
+  `InductionStatus` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `batch_sites` (
   id INT NOT NULL AUTO_INCREMENT,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `modified_by` INT NULL,
@@ -959,7 +964,7 @@ CREATE TABLE IF NOT EXISTS `default_incident_types` (
 
 CREATE TABLE IF NOT EXISTS `default_industry_types` (
   id INT NOT NULL AUTO_INCREMENT,
-  `industry_type` VARCHAR(255) NULL,
+  `industry_type` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -1107,9 +1112,16 @@ CREATE TABLE IF NOT EXISTS `environment_management_v2` (
 
 CREATE TABLE IF NOT EXISTS `escalate_cron` (
   id INT NOT NULL AUTO_INCREMENT,
+  `created` DATETIME NULL,
+  `escalate_type` VARCHAR(255) NULL,
   `escalated_master_id` INT NULL,
   `incident_id` INT NULL,
+  `modified` DATETIME NULL,
   `notification_time` DATETIME NULL,
+  `response` TEXT NULL,
+  `retry_count` INT NULL,
+  `status` INT NULL,
+  `user_details` TEXT NULL,
   PRIMARY KEY (id)
 );
 
@@ -1428,9 +1440,9 @@ CREATE TABLE IF NOT EXISTS `incident_location_companies` (
 CREATE TABLE IF NOT EXISTS `incident_locations` (
   id INT NOT NULL AUTO_INCREMENT,
   `calendar_config` TEXT NULL,
-  `center` VARCHAR(255) NULL,
+  `center` GEOMETRY NULL,
   `created_on` DATETIME NULL,
-  `geo_fence` TEXT NULL,
+  `geo_fence` GEOMETRY NULL,
   `is_active` TINYINT(1) NULL,
   `latitude` DECIMAL(18,4) NULL,
   `location_address` TEXT NULL,
@@ -2940,7 +2952,7 @@ CREATE TABLE IF NOT EXISTS `organisation_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` VARCHAR(255) NULL,
+  `uid` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -3076,7 +3088,7 @@ CREATE TABLE IF NOT EXISTS `organisations` (
   `calendar_config` TEXT NULL,
   `call_out` TINYINT(1) NULL,
   `can_resolve_incidents` TINYINT(1) NULL,
-  `center` VARCHAR(255) NULL,
+  `center` GEOMETRY NULL,
   `created_at` DATETIME NULL,
   `default_company_id` INT NULL,
   `division` VARCHAR(255) NULL,
@@ -3085,7 +3097,7 @@ CREATE TABLE IF NOT EXISTS `organisations` (
   `enable_payments` TINYINT(1) NULL,
   `enable_severity` TINYINT(1) NULL,
   `feed_status` TINYINT(1) NULL,
-  `geo_fence` TEXT NULL,
+  `geo_fence` GEOMETRY NULL,
   `geofencing_buffer_distance_meters` INT NULL,
   `industry_type_id` INT NULL,
   `invoice_id` INT NULL,
@@ -3513,7 +3525,7 @@ CREATE TABLE IF NOT EXISTS `precast_column_registry` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `org_id` INT NULL,
-  `sort_order` INT NULL,
+  `sort_order` VARCHAR(255) NULL,
   `status` INT NULL,
   `visible` TINYINT(1) NULL,
   PRIMARY KEY (id)
@@ -3677,7 +3689,7 @@ CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
 CREATE TABLE IF NOT EXISTS `ptw_companies` (
   id INT NOT NULL AUTO_INCREMENT,
   `address` TEXT NULL,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `company_name` VARCHAR(255) NULL,
   `company_type_id` INT NULL,
   `created_by` INT NULL,
@@ -3690,6 +3702,7 @@ CREATE TABLE IF NOT EXISTS `ptw_companies` (
   `updated_by` INT NULL,
   `updated_on` DATETIME NULL,
   `website` VARCHAR(255) NULL,
+  `ParticipantCount` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3943,7 +3956,7 @@ CREATE TABLE IF NOT EXISTS `push_notification_delivery_log` (
   `alratec_notification_id` BIGINT NULL,
   `check_count` INT NULL,
   `created_on` DATETIME NULL,
-  `delivery_status` INT NULL,
+  `delivery_status` VARCHAR(255) NULL,
   `is_resolved` TINYINT(1) NULL,
   `modified_on` DATETIME NULL,
   `user_device_id` INT NULL,
@@ -3961,7 +3974,7 @@ CREATE TABLE IF NOT EXISTS `pwa_default_courses` (
   `role_id` INT NULL,
   `site_id` INT NULL,
   `status` INT NULL,
-  `training_batch_id` VARCHAR(255) NULL,
+  `training_batch_id` INT NULL,
   `user_type` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
@@ -4742,6 +4755,8 @@ CREATE TABLE IF NOT EXISTS `site_markers` (
   `site_image_id` INT NULL,
   `x_coord` DECIMAL(18,4) NULL,
   `y_coord` DECIMAL(18,4) NULL,
+  `entityId` VARCHAR(255) NULL,
+  `entityType` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -4839,6 +4854,7 @@ CREATE TABLE IF NOT EXISTS `suggestions` (
 CREATE TABLE IF NOT EXISTS `task_assets` (
   id INT NOT NULL AUTO_INCREMENT,
   `status` INT NULL,
+  `task_id` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -5022,6 +5038,7 @@ CREATE TABLE IF NOT EXISTS `tasks` (
   `assigned_on` DATETIME NULL,
   `category_id` INT NULL,
   `closable_status_on` DATETIME NULL,
+  `closed_on` DATETIME NULL,
   `company_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
@@ -5031,13 +5048,16 @@ CREATE TABLE IF NOT EXISTS `tasks` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
+  `pending_with` VARCHAR(255) NULL,
   `priority` INT NULL,
+  `resolved_on` DATETIME NULL,
   `site_id` INT NULL,
   `status` INT NULL,
   `task_description` TEXT NULL,
   `task_status` INT NULL,
   `task_title` VARCHAR(255) NULL,
   `task_uid` VARCHAR(255) NULL,
+  `validated_on` DATETIME NULL,
   PRIMARY KEY (id)
 );
 
@@ -5130,7 +5150,7 @@ CREATE TABLE IF NOT EXISTS `total_ptw_stats` (
 
 CREATE TABLE IF NOT EXISTS `training_attendance_qr_requests` (
   id INT NOT NULL AUTO_INCREMENT,
-  `batch_id` VARCHAR(255) NULL,
+  `batch_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `decision_reason` TEXT NULL,
@@ -5414,7 +5434,7 @@ CREATE TABLE IF NOT EXISTS `user_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` VARCHAR(255) NULL,
+  `uid` INT NULL,
   `user_id` INT NULL,
   PRIMARY KEY (id)
 );
@@ -5724,7 +5744,7 @@ CREATE TABLE IF NOT EXISTS `users` (
   `date_of_joining` DATETIME NULL,
   `department` VARCHAR(255) NULL,
   `designation_id` INT NULL,
-  `display_name` VARCHAR(255) NULL,
+  `display_name` INT NULL,
   `email` VARCHAR(255) NULL,
   `emergency_contact_name` VARCHAR(255) NULL,
   `emergency_contact_number` VARCHAR(255) NULL,
@@ -5910,6 +5930,10 @@ CREATE TABLE IF NOT EXISTS `work_permit_checks` (
   `organisation_id` INT NULL,
   `response` TEXT NULL,
   `work_permit_id` INT NULL,
+  `LATEST_VERSION` VARCHAR(255) NULL,
+  `VERSION` VARCHAR(255) NULL,
+  `checklist_detailsId` INT NULL,
+  `verifying_Authority` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -5969,6 +5993,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_extensions` (
   `duration_in_hours` INT NULL,
   `end_date` DATETIME NULL,
   `extension_checks` TEXT NULL,
+  `extension_status` INT NULL,
   `handover_user_id` INT NULL,
   `job_performer_name` VARCHAR(255) NULL,
   `modified_by` INT NULL,
@@ -6073,9 +6098,9 @@ CREATE TABLE IF NOT EXISTS `work_permit_reminders` (
 
 CREATE TABLE IF NOT EXISTS `work_permit_settings` (
   id INT NOT NULL AUTO_INCREMENT,
-  `arc_verification_required` VARCHAR(255) NULL,
-  `firewatch_or_safetyobserver_required` VARCHAR(255) NULL,
-  `hoto_verification_required` VARCHAR(255) NULL,
+  `arc_verification_required` TINYINT(1) NULL,
+  `firewatch_or_safetyobserver_required` TINYINT(1) NULL,
+  `hoto_verification_required` TINYINT(1) NULL,
   `organisation_id` INT NULL,
   `site_id` INT NULL,
   PRIMARY KEY (id)
@@ -6098,12 +6123,13 @@ CREATE TABLE IF NOT EXISTS `work_permit_statuses` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `name` VARCHAR(255) NULL,
-  `node_type` VARCHAR(255) NULL,
+  `node_type` INT NULL,
   `organisation_id` INT NULL,
   `past_tense_name` VARCHAR(255) NULL,
   `position` INT NULL,
   `state` VARCHAR(255) NULL,
   `status` INT NULL,
+  `workFlow_Step` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -6114,7 +6140,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_time_extensions` (
 
 CREATE TABLE IF NOT EXISTS `work_permits` (
   id INT NOT NULL AUTO_INCREMENT,
-  `arc_flag` TINYINT(1) NULL,
+  `arc_flag` VARCHAR(255) NULL,
   `checks_json` TEXT NULL,
   `company_id` INT NULL,
   `contractor` VARCHAR(255) NULL,
@@ -6143,7 +6169,7 @@ CREATE TABLE IF NOT EXISTS `work_permits` (
   `uid` VARCHAR(255) NULL,
   `work_permit_category_id` INT NULL,
   `work_permit_status_id` INT NULL,
-  `working_hrs_flag` TINYINT(1) NULL,
+  `working_hrs_flag` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
