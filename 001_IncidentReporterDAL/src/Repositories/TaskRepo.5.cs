@@ -511,5 +511,188 @@ namespace IncidentReporter.DAL.Repositories
                   AND t.created_on BETWEEN @YearStart AND @YearEnd
                 GROUP BY t.site_id";
         }
+
+        /// <summary>
+        /// Returns one active task of the organisation with its status, category, pending-with and
+        /// assignee names, or null when there is none.
+        /// </summary>
+        public TasksDBO GetTaskById(int taskId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sqlStatement = @"
+                        SELECT
+                            t.id AS Id,
+                            t.task_uid AS TaskUid,
+                            t.organisation_id AS OrganisationId,
+                            t.site_id AS SiteId,
+                            t.task_title AS TaskTitle,
+                            t.task_description AS TaskDescription,
+                            t.priority AS Priority,
+                            t.task_status AS TaskStatus,
+                            ts.name AS TaskStatusName,
+                            t.category_id AS TaskCategoryId,
+                            tc.name AS CategoryName,
+                            t.due_date AS DueDate,
+                            t.resolved_on AS ResolvedOn,
+                            t.assigned_on AS AssignedOn,
+                            t.validated_on AS ValidatedOn,
+                            t.closed_on AS ClosedOn,
+                            t.pending_with AS PendingWith,
+                            t.parent_task_id AS ParentTaskId,
+                            t.extensions_requested AS ExtensionsRequested,
+                            t.created_by AS CreatedBy,
+                            t.created_on AS CreatedOn,
+                            t.modified_by AS ModifiedBy,
+                            t.modified_on AS ModifiedOn,
+                            t.status AS Status,
+                            (SELECT GROUP_CONCAT(u.display_name ORDER BY u.display_name SEPARATOR ', ')
+                                FROM task_assignees ta
+                                JOIN users u ON u.id = ta.user_id
+                                WHERE ta.task_id = t.id AND ta.status = @Status) AS TaskAssigneeNames,
+                            (SELECT GROUP_CONCAT(ta.user_id SEPARATOR ',')
+                                FROM task_assignees ta
+                                WHERE ta.task_id = t.id AND ta.status = @Status) AS AssigneeIdsCsv
+                        FROM tasks t
+                        LEFT JOIN task_statuses ts ON ts.id = t.task_status
+                        LEFT JOIN task_categories tc ON tc.id = t.category_id
+                        WHERE t.id = @TaskId
+                          AND t.organisation_id = @OrgId
+                          AND t.status = @Status";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<TasksDBO>(sqlStatement, new { TaskId = taskId, OrgId = orgId, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// User ids of the task's active assignees.
+        /// </summary>
+        public List<int> GetTaskAssigneeIdsByTaskId(int taskId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sqlStatement = @"
+                        SELECT DISTINCT ta.user_id
+                        FROM task_assignees ta
+                        WHERE ta.task_id = @TaskId
+                          AND ta.organisation_id = @OrgId
+                          AND ta.status = @Status";
+
+                isOpened = OpenConnection();
+                return _conn.Query<int>(sqlStatement, new { TaskId = taskId, OrgId = orgId, Status = (int)RecordStatus.Active }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Distinct, non-empty email addresses of the active reporting managers of the task's
+        /// active assignees.
+        /// </summary>
+        public List<string> GetReportingManagersEmailByTaskId(int taskId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sqlStatement = @"
+                        SELECT DISTINCT u.email
+                        FROM task_assignees ta
+                        INNER JOIN users_reporting_managers urm
+                            ON urm.user_id = ta.user_id
+                           AND urm.org_id = @OrgId
+                           AND urm.status = @Status
+                        INNER JOIN users u ON u.id = urm.reporting_manager_user_id
+                        WHERE ta.task_id = @TaskId
+                          AND ta.organisation_id = @OrgId
+                          AND ta.status = @Status
+                          AND u.email IS NOT NULL
+                          AND u.email <> ''";
+
+                isOpened = OpenConnection();
+                return _conn.Query<string>(sqlStatement, new { TaskId = taskId, OrgId = orgId, Status = (int)RecordStatus.Active }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Ids of the organisation's active tasks in one of the given statuses that are due for an
+        /// escalation notice on localDate. The first notice goes out when the task is exactly
+        /// days past its due date; with isRecurring the notice repeats for tasks already notified,
+        /// once days have passed since the last notice.
+        /// </summary>
+        public async Task<List<int>> GetTasksForEscalationAsync(int orgId, int days, List<int> escalateOnStatuses, DateTime localDate, bool isRecurring = false)
+        {
+            if (escalateOnStatuses == null || !escalateOnStatuses.Any() || (isRecurring && days <= 0))
+                return new List<int>();
+
+            bool isOpened = false;
+            try
+            {
+                string sqlStatement = @"
+                        SELECT t.id
+                        FROM tasks t
+                        WHERE t.organisation_id = @OrgId
+                          AND t.status = @Status
+                          AND t.task_status IN @Statuses
+                          AND t.due_date IS NOT NULL" +
+                    (isRecurring
+                        ? @"
+                          AND t.escalation_notification_sent_on IS NOT NULL
+                          AND DATEDIFF(@LocalDate, t.escalation_notification_sent_on) >= @Days"
+                        : @"
+                          AND DATEDIFF(@LocalDate, t.due_date) = @Days");
+
+                isOpened = OpenConnection();
+                var ids = await _conn.QueryAsync<int>(sqlStatement, new
+                {
+                    OrgId = orgId,
+                    Status = (int)RecordStatus.Active,
+                    Statuses = escalateOnStatuses,
+                    LocalDate = localDate.Date,
+                    Days = days
+                }).ConfigureAwait(false);
+                return ids.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Records the (organisation-local) date on which the task's escalation notice was sent;
+        /// the recurring escalation counts from it.
+        /// </summary>
+        public async Task<int> UpdateTaskEscalationNotificationSent(int taskId, int orgId, DateTime sentOn)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sqlStatement = @"
+                        UPDATE tasks
+                        SET escalation_notification_sent_on = @SentOn
+                        WHERE id = @TaskId
+                          AND organisation_id = @OrgId";
+
+                isOpened = OpenConnection();
+                return await _conn.ExecuteAsync(sqlStatement, new { SentOn = sentOn, TaskId = taskId, OrgId = orgId }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
