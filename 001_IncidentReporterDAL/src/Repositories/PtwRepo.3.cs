@@ -841,5 +841,95 @@ namespace IncidentReporter.DAL.Repositories
             // caller expects, when this is called.
             return _conn.Execute(sql, param);
         }
+
+        /// <summary>
+        /// One PTW history (comment) row with its author's name, or null when the id is unknown.
+        /// </summary>
+        public PermitToWorkHistoryDBO GetWorkPermitHistoryByPermitHistoryId(int ptwHistoryId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT ph.id AS Id,
+                                            ph.permit_to_work_id AS PermitToWorkId,
+                                            ph.entity_id AS EntityId,
+                                            ph.entity_type AS EntityType,
+                                            ph.comments AS Comments,
+                                            ph.ptw_status AS PtwStatus,
+                                            ph.created_on AS CreatedOn,
+                                            ph.created_by AS CreatedBy,
+                                            u.display_name AS CommentedByDisplayName
+                                     FROM ptw_history ph
+                                     LEFT JOIN users u ON u.id = ph.created_by
+                                     WHERE ph.id = @PtwHistoryId";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<PermitToWorkHistoryDBO>(sql, new { PtwHistoryId = ptwHistoryId });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The latest attachment of a PTW history (comment) row, or null when it has none.
+        /// </summary>
+        public PtwCommentAttachmentsDBO GetAttachmentsLatesByHistoryId(int ptwHistoryId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT pca.id AS Id,
+                                            pca.ptw_history_id AS PtwHistoryId,
+                                            pca.attachment_type AS AttachmentTypeName,
+                                            pca.path AS Path,
+                                            pca.created_by AS CreatedBy,
+                                            pca.created_on AS CreatedOn
+                                     FROM ptw_comment_attachments pca
+                                     WHERE pca.ptw_history_id = @PtwHistoryId
+                                     ORDER BY pca.id DESC
+                                     LIMIT 1";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<PtwCommentAttachmentsDBO>(sql, new { PtwHistoryId = ptwHistoryId });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Name and phone of the given people involved in permits (ptw_users_involved rows), for
+        /// the WhatsApp badge messages.
+        /// </summary>
+        public List<OtherUsers> GetPtwUsersInvolvedById(List<int?> userInvolvedIds)
+        {
+            var ids = userInvolvedIds?.Where(x => x.HasValue).Select(x => x.Value).Distinct().ToList();
+            if (ids == null || !ids.Any())
+                return new List<OtherUsers>();
+
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT pui.id AS UserInvolvedId,
+                                            COALESCE(u.display_name, pui.worker_name) AS UserName,
+                                            COALESCE(pui.country_code, c.phone_code) AS CountryCode,
+                                            COALESCE(pui.mobile_number, u.mobile_number) AS UserMobileNumber
+                                     FROM ptw_users_involved pui
+                                     LEFT JOIN users u ON u.id = pui.user_id
+                                     LEFT JOIN countries c ON c.id = u.country_id
+                                     WHERE pui.id IN @Ids
+                                       AND pui.status = @Status";
+
+                isOpened = OpenConnection();
+                return _conn.Query<OtherUsers>(sql, new { Ids = ids, Status = (int)RecordStatus.Active }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
