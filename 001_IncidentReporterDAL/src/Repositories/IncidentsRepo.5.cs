@@ -705,5 +705,53 @@ namespace IncidentReporter.DAL.Repositories
                 default: return "i.id";
             }
         }
+
+        /// <summary>
+        /// The users to inform for a ticket status through the module's role preferences, grouped
+        /// by the role they hold: role id to the active users of that role linked to the site.
+        /// </summary>
+        public Dictionary<int, List<int>> GetInformToUsersByMimetoRoleIdAndStatus(int orgId, int moduleId, string ticketStatusName, int siteId)
+        {
+            var isOpened = false;
+
+            try
+            {
+                const string sqlQuery = @"
+                            SELECT pref.inform_to_mimeto_role_id AS RoleId, uar.user_id AS UserId
+                            FROM module_assigned_to_preferences pref
+                            JOIN user_mimeto_role uar 
+                                ON uar.mimeto_role_id = pref.inform_to_mimeto_role_id 
+                                AND uar.org_id = pref.organisation_id
+                            JOIN incident_sites ic 
+                                ON ic.user_id = uar.user_id
+                            JOIN user_organisation uo
+                                ON uo.user_id = uar.user_id
+                                AND uo.organisation_id = @OrgId
+                            WHERE pref.organisation_id = @OrgId
+                              AND pref.mimeto_module_id = @ModuleId
+                              AND ic.incident_location_id = @SiteId
+                              AND pref.status_name = @StatusName
+                              AND pref.status = @Status
+                              AND uo.status = @Status
+                              AND uo.is_active = @Status
+                              AND pref.inform_to_mimeto_role_id IS NOT NULL;";
+
+                isOpened = OpenConnection();
+                var rows = _conn.Query<(int RoleId, int UserId)>(sqlQuery, new
+                {
+                    OrgId = orgId,
+                    ModuleId = moduleId,
+                    StatusName = ticketStatusName,
+                    SiteId = siteId,
+                    Status = (int)RecordStatus.Active
+                });
+                return rows.GroupBy(r => r.RoleId)
+                           .ToDictionary(g => g.Key, g => g.Select(r => r.UserId).Distinct().ToList());
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }

@@ -638,5 +638,50 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The inspection's own row with its type name and raiser, or null when the id is
+        /// unknown.
+        /// </summary>
+        public InspectionDBO GetInspectionDetailsByInspectionId(int inspectionId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"
+                            SELECT
+                                i.id AS Id,
+                                i.name AS Name,
+                                i.uid AS Uid,
+                                i.inspection_type_id AS InspectionTypeId,
+                                it.inspection_type AS InspectionType,
+                                i.organisation_id AS OrganisationId,
+                                i.company_id AS CompanyId,
+                                i.site_id AS SiteId,
+                                i.frequency AS Frequency,
+                                i.due_date AS DueDate,
+                                i.asset_id AS AssetId,
+                                i.inspection_status_id AS InspectionStatusId,
+                                i.save_status AS SaveStatus,
+                                i.department_id AS DepartmentId,
+                                i.created_on AS CreatedOn,
+                                i.created_by AS CreatedBy,
+                                u.display_name AS RaisedByName,
+                                i.modified_on AS ModifiedOn,
+                                i.modified_by AS ModifiedBy,
+                                i.status AS Status
+                            FROM inspections i
+                            LEFT JOIN inspection_types it ON it.id = i.inspection_type_id
+                            LEFT JOIN users u ON u.id = i.created_by
+                            WHERE i.id = @InspectionId";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<InspectionDBO>(sql, new { InspectionId = inspectionId });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
