@@ -275,6 +275,10 @@ namespace IncidentReporter.DAL.Models
 
     public class IndividualCourseDashboardCountsDTO
     {
+        public int TrainingsPending { get; set; }
+        public int TrainingsCompleted { get; set; }
+        public int CourseCriteriaCount { get; set; }
+        public int CourseCriteriaCompletedCount { get; set; }
     }
 
     public class OtherBatchParticipantDTO
@@ -286,33 +290,10 @@ namespace IncidentReporter.DAL.Models
         public DateTime StartDate { get; set; }
         public int UserId { get; set; }
         public string UserName { get; set; }
-        public int TrainingsPending { get; set; }
-        public int TrainingsCompleted { get; set; }
-        public int CourseCriteriaCount { get; set; }
-        public int CourseCriteriaCompletedCount { get; set; }
     }
 
     public class ParticipantTrainingDBO
     {
-    }
-
-    public class ParticipantTrainingFilter
-    {
-        public int PageNumber { get; set; }
-        public int PageLimit { get; set; }
-        public List<int> SiteIds { get; set; }
-        public List<int> UserIds { get; set; }
-        public List<int> CourseIds { get; set; }
-        public List<int> ParticipantsCourseStatus { get; set; }
-        public DateTime? FromDate { get; set; }
-        public DateTime? ToDate { get; set; }
-        public List<int> TniIds { get; set; }
-        public string SearchTerm { get; set; }
-        public List<string> SortingColumn { get; set; }
-        public List<string> SortingOrder { get; set; }
-        public int OrganisationId { get; set; }
-        public List<int> RollRoleIds { get; set; }
-        public List<int> DepartmentIds { get; set; }
         public int? UserId { get; set; }
         public int? NominationId { get; set; }
         public string UserName { get; set; }
@@ -335,6 +316,25 @@ namespace IncidentReporter.DAL.Models
         public string DeptNamesAgg { get; set; }
         public List<string> DepartmentNames { get; set; }
         public List<string> SiteNames { get; set; }
+    }
+
+    public class ParticipantTrainingFilter
+    {
+        public int PageNumber { get; set; }
+        public int PageLimit { get; set; }
+        public List<int> SiteIds { get; set; }
+        public List<int> UserIds { get; set; }
+        public List<int> CourseIds { get; set; }
+        public List<int> ParticipantsCourseStatus { get; set; }
+        public DateTime? FromDate { get; set; }
+        public DateTime? ToDate { get; set; }
+        public List<int> TniIds { get; set; }
+        public string SearchTerm { get; set; }
+        public List<string> SortingColumn { get; set; }
+        public List<string> SortingOrder { get; set; }
+        public int OrganisationId { get; set; }
+        public List<int> RollRoleIds { get; set; }
+        public List<int> DepartmentIds { get; set; }
     }
 
     public class PwaDefaultCourseBatchDBO

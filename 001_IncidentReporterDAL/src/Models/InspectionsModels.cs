@@ -24,11 +24,11 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionDashboardCountsDTO
     {
-        public string AssignedToMe { get; set; }
-        public string DueToday { get; set; }
-        public string Pending { get; set; }
-        public string RaisedByMe { get; set; }
-        public string RaisedForMe { get; set; }
+        public int AssignedToMe { get; set; }
+        public int DueToday { get; set; }
+        public int Pending { get; set; }
+        public int RaisedByMe { get; set; }
+        public int RaisedForMe { get; set; }
     }
 
     public class InspectionReminderNotificationDBO
@@ -39,14 +39,14 @@ namespace IncidentReporter.DAL.Models
         public string DepartmentName { get; set; }
         public DateTime DueDate { get; set; }
         public string Email { get; set; }
-        public string EmailFlag { get; set; }
+        public bool EmailFlag { get; set; }
         public int InspectionId { get; set; }
         public string InspectionName { get; set; }
         public string InspectionStatusName { get; set; }
         public int InspectionType { get; set; }
         public string InspectionUid { get; set; }
         public DateTime ModifiedOn { get; set; }
-        public string NotificationFlag { get; set; }
+        public bool NotificationFlag { get; set; }
         public int OrganisationId { get; set; }
         public int ReminderId { get; set; }
         public int ReminderStatus { get; set; }
@@ -56,7 +56,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime TriggeredOn { get; set; }
         public int UserId { get; set; }
         public string UserName { get; set; }
-        public string WhatsAppFlag { get; set; }
+        public bool WhatsAppFlag { get; set; }
         public string WhatsAppNumber { get; set; }
     }
 
@@ -86,6 +86,9 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionStatusGroupCountDTO
     {
+        public string Status { get; set; }
+        public int StatusPosition { get; set; }
+        public int Count { get; set; }
     }
 
     public class InspectionTypeAssetTypeMappingDTO
@@ -93,19 +96,16 @@ namespace IncidentReporter.DAL.Models
         public int AssetTypeId { get; set; }
         public int CreatedBy { get; set; }
         public int InspectionTypeId { get; set; }
-        public string Status { get; set; }
-        public int StatusPosition { get; set; }
-        public int Count { get; set; }
     }
 
     public class MultiSiteInspectionDashboardCountsDTO
     {
         public InspectionDashboardCountsDTO Counts { get; set; }
-        public string AssignedToMe { get; set; }
-        public string DueToday { get; set; }
-        public string Pending { get; set; }
-        public string RaisedByMe { get; set; }
-        public string RaisedForMe { get; set; }
+        public int AssignedToMe { get; set; }
+        public int DueToday { get; set; }
+        public int Pending { get; set; }
+        public int RaisedByMe { get; set; }
+        public int RaisedForMe { get; set; }
         public int SiteId { get; set; }
         public string SiteName { get; set; }
     }

@@ -22,6 +22,8 @@ namespace IncidentReporter.DAL.Models
 
     public class LibraryCategoryDocumentDBO
     {
+        public int LibraryCategoryId { get; set; }
+        public int DocumentId { get; set; }
     }
 
     public class LibraryCategoryFilterParams
@@ -33,8 +35,6 @@ namespace IncidentReporter.DAL.Models
         public int? UserId { get; set; }
         public List<string> SortingColumn { get; set; }
         public List<string> SortingOrder { get; set; }
-        public int LibraryCategoryId { get; set; }
-        public int DocumentId { get; set; }
     }
 
     public class LibraryCategoryListDTO

@@ -33,6 +33,12 @@ namespace IncidentReporter.DAL.Models
 
     public class BatchCourseDTO
     {
+        public string CourseName { get; set; }
+        public string CourseShortCode { get; set; }
+        public int CourseWeeks { get; set; }
+        public int CourseDays { get; set; }
+        public int CourseHrs { get; set; }
+        public bool? IsOnlineTraining { get; set; }
     }
 
     public class CourseQuizQuestionDBO
@@ -47,11 +53,5 @@ namespace IncidentReporter.DAL.Models
         public int QuestionType { get; set; }
         public int QuizType { get; set; }
         public int Status { get; set; }
-        public string CourseName { get; set; }
-        public string CourseShortCode { get; set; }
-        public int CourseWeeks { get; set; }
-        public int CourseDays { get; set; }
-        public int CourseHrs { get; set; }
-        public bool? IsOnlineTraining { get; set; }
     }
 }

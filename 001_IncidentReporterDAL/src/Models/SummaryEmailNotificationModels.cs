@@ -5,6 +5,13 @@ namespace IncidentReporter.DAL.Models
 {
     public class AuditWeeklyReminderDTO
     {
+        public int Id { get; set; }
+        public int OrganisationId { get; set; }
+        public string Uid { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string SiteName { get; set; }
+        public string TypeName { get; set; }
+        public string CreatedByName { get; set; }
     }
 
     public class PssrWeeklyReminderDTO
@@ -14,8 +21,7 @@ namespace IncidentReporter.DAL.Models
         public string Uid { get; set; }
         public DateTime CreatedOn { get; set; }
         public string SiteName { get; set; }
-        public string TypeName { get; set; }
-        public string CreatedByName { get; set; }
+        public string InitiatedByName { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
@@ -31,9 +37,5 @@ namespace IncidentReporter.DAL.Models
         public int ParticipantStatus { get; set; }
         public List<int> SiteIds { get; set; }
         public string SiteNames { get; set; }
-        public int Id { get; set; }
-        public string Uid { get; set; }
-        public string SiteName { get; set; }
-        public string InitiatedByName { get; set; }
     }
 }
