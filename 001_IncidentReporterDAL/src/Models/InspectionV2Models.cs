@@ -3,20 +3,6 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    public class InspectionChecksV2Dbo
-    {
-        public string ActionChecks { get; set; }
-        public string Checks { get; set; }
-        public int CreatedBy { get; set; }
-        public DateTime CreatedOn { get; set; }
-        public int Id { get; set; }
-        public int InspectionId { get; set; }
-        public string ListPageChecks { get; set; }
-        public int ModifiedBy { get; set; }
-        public DateTime ModifiedOn { get; set; }
-        public int OrganisationId { get; set; }
-        public int Status { get; set; }
-    }
 
     public class InspectionDueTodayResponseDto
     {
