@@ -5,10 +5,23 @@ namespace IncidentReporter.DAL.Models
 {
     public class AuditWeeklyReminderDTO
     {
+        public int Id { get; set; }
+        public int OrganisationId { get; set; }
+        public string Uid { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string SiteName { get; set; }
+        public string TypeName { get; set; }
+        public string CreatedByName { get; set; }
     }
 
     public class PssrWeeklyReminderDTO
     {
+        public int Id { get; set; }
+        public int OrganisationId { get; set; }
+        public string Uid { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public string SiteName { get; set; }
+        public string InitiatedByName { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
