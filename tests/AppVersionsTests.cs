@@ -22,11 +22,11 @@ namespace IncidentReporter.Tests
                 ReleaseNotes = "notes",
                 IsTelmevo = false,
             });
-            Assert.True(added.Status == 200, "POST AppVersions: " + added.Status + " " + added.Body);
+            Assert.True(added.Status == 200, "POST AppVersions: " + TestEnv.Show(added));
             Assert.Equal("Success", (string)added.Body["Status"]);
 
             var all = await TestEnv.CallApi(HttpMethod.Get, "AppVersions/All?PageNumber=1&PageLimit=50&SearchTerm=" + version);
-            Assert.True(all.Status == 200, "GET AppVersions/All: " + all.Status + " " + all.Body);
+            Assert.True(all.Status == 200, "GET AppVersions/All: " + TestEnv.Show(all));
             Assert.Contains(all.Body.SelectTokens("$..Version"), v => (string)v == version);
         }
     }

@@ -54,6 +54,13 @@ namespace IncidentReporter.Tests
             }
         }
 
+        /// <summary>A status and answer for an assertion message, cut short (error pages are long).</summary>
+        public static string Show((int Status, JToken Body) answer)
+        {
+            string text = answer.Status + " " + answer.Body;
+            return text.Length > 1500 ? text.Substring(0, 1500) + "..." : text;
+        }
+
         public static MySqlConnection OpenDb()
         {
             var conn = new MySqlConnection(ConnectionString);
