@@ -74,33 +74,55 @@ namespace IncidentReporter.Tests
         /// </summary>
         public static (int ExitCode, string Output) RunProgram(string exeFromRoot, string[] args, int timeoutSeconds = 300)
         {
-            string exe = Path.Combine(Root, exeFromRoot);
-            var start = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            using (var program = StartProgram(exeFromRoot, args))
             {
-                WorkingDirectory = Path.GetDirectoryName(exe),
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                RedirectStandardInput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var output = new StringBuilder();
-            using (var process = new Process { StartInfo = start })
+                if (!program.Process.WaitForExit(timeoutSeconds * 1000))
+                    return (-1, program.Output + "\n(killed after " + timeoutSeconds + " s)");
+                program.Process.WaitForExit();
+                return (program.Process.ExitCode, program.Output);
+            }
+        }
+
+        /// <summary>
+        /// Starts a built program under Mono that runs until it is stopped (e.g. 004's service); disposing the
+        /// result stops it.
+        /// </summary>
+        public static RunningProgram StartProgram(string exeFromRoot, params string[] args)
+        {
+            return new RunningProgram(Path.Combine(Root, exeFromRoot), args);
+        }
+
+        public sealed class RunningProgram : IDisposable
+        {
+            readonly StringBuilder output = new StringBuilder();
+            public readonly Process Process;
+
+            public RunningProgram(string exe, string[] args)
             {
-                process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-                process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-                process.Start();
-                process.StandardInput.Close();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                if (!process.WaitForExit(timeoutSeconds * 1000))
+                var start = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
                 {
-                    process.Kill();
-                    process.WaitForExit();
-                    return (-1, output + "\n(killed after " + timeoutSeconds + " s)");
-                }
-                process.WaitForExit();
-                return (process.ExitCode, output.ToString());
+                    WorkingDirectory = Path.GetDirectoryName(exe),
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    RedirectStandardInput = true,
+                };
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                Process = new Process { StartInfo = start };
+                Process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                Process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                Process.Start();
+                Process.StandardInput.Close();
+                Process.BeginOutputReadLine();
+                Process.BeginErrorReadLine();
+            }
+
+            public string Output { get { lock (output) return output.ToString(); } }
+
+            public void Dispose()
+            {
+                try { if (!Process.HasExited) { Process.Kill(); Process.WaitForExit(10000); } } catch (InvalidOperationException) { }
+                Process.Dispose();
             }
         }
 

@@ -48,6 +48,8 @@ namespace AspNetHost
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8085;
             site = Path.GetFullPath(args.Length > 1 ? args[1] : Directory.GetCurrentDirectory());
+            // Each request holds a pool thread here while System.Web runs it on others.
+            ThreadPool.SetMinThreads(32, 32);
             GetHost();
 
             var listener = new HttpListener();
