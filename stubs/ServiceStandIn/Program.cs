@@ -6,6 +6,7 @@
 //   - the media server (MEDIA_SERVER_URL = http://127.0.0.1:8086/media/: files kept under <records>/media),
 //   - the log sink (SLOGERR_API_BASE_ADDRESS + SLOGERR_API_END_POINT),
 //   - WhatsApp (360_DIALOG_URL = http://127.0.0.1:8086/360dialog/messages),
+//   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
@@ -28,6 +29,7 @@ namespace ServiceStandIn
         static string records;
         static readonly object recordLock = new object();
         static readonly List<JObject> notifications = new List<JObject>();
+        static readonly Dictionary<string, int> timerRules = new Dictionary<string, int>();
         static string connectionString;
 
         public static int Main(string[] args)
@@ -148,6 +150,25 @@ namespace ServiceStandIn
             {
                 json = new { messages = new[] { new { id = "wamid." + Guid.NewGuid().ToString("N") } } };
                 return 201;
+            }
+
+            // Timer engine: a frequency rule gets an id (the same one again for the same source record); events are taken.
+            if (lower.EndsWith("/api/timer-engine/frequency-rules/upsert") && method == "POST")
+            {
+                var rule = JObject.Parse(body);
+                string key = rule.Value<string>("organisationId") + "/" + rule.Value<string>("sourceModuleId") + "/" + rule.Value<string>("sourceRecordId");
+                int ruleId;
+                lock (timerRules)
+                    if (!timerRules.TryGetValue(key, out ruleId))
+                        timerRules[key] = ruleId = timerRules.Count + 1;
+                json = new { success = true, data = new { timerRuleId = ruleId } };
+                return 200;
+            }
+            if (lower.StartsWith("/api/timer-engine/events") && method == "POST")
+            {
+                var events = JToken.Parse(body);
+                json = new { success = true, data = new { accepted = events is JArray ? events.Count() : 1 } };
+                return 200;
             }
 
             // Payment service: a token is given, but no order is ever paid.
