@@ -1,5 +1,4 @@
 using Dapper;
-using IncidentReporter.DAL.Data;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
@@ -7,11 +6,7 @@ using IncidentReporter.DAL.Models.DTOs.Activities;
 using IncidentReporter.DAL.Models.DTOs.CategoryConfigurations;
 using IncidentReporter.DAL.Models.DTOs.Common;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
-using IncidentReporter.DAL.Models.DTOs.LocationGroupTypes;
-using IncidentReporter.DAL.Models.DTOs.Notification;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Models.DTOs.SystemModules;
-using IncidentReporter.DAL.Models.DTOs.Users;
 using MySqlX.XDevAPI.Common;
 using Newtonsoft.Json.Linq;
 using System;
@@ -874,13 +869,13 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    tableName:         "activities_v2",
-                    checksTableName:   "activities_v2_checks",
-                    idColumnName:      "activities_v2_id",
-                    entityStateField:  "activities_v2_state",
-                    stateMachineField: "activities_v2_state_type_id",
-                    categoryIdField:   "category_id",
-                    createdByIdField:  "created_by");
+                    "activities_v2",
+                    "activities_v2_checks",
+                    "activities_v2_id",
+                    "activities_v2_state",
+                    "activities_v2_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally
             {

@@ -1,5 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
+using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +10,9 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class IncidentManagementRepo : BaseRepo
     {
+        public IncidentManagementRepo(string connectionString) : base(connectionString) { }
+        public IncidentManagementRepo(MySqlConnection conn) : base(conn) { }
+
         /// <summary>
         /// Inserts each attachment as its own row and returns how many rows were written in total,
         /// for example 3 for three attachments. A null or empty list returns 0 without opening a
