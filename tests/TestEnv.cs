@@ -57,7 +57,13 @@ namespace IncidentReporter.Tests
         /// <summary>A status and answer for an assertion message, cut short (error pages are long).</summary>
         public static string Show((int Status, JToken Body) answer)
         {
-            string text = answer.Status + " " + answer.Body;
+            string text = answer.Body?.ToString() ?? "";
+            if (text.Contains("<html"))
+            {
+                text = System.Text.RegularExpressions.Regex.Replace(text, "<(style|script)[^>]*>.*?</\\1>", " ", System.Text.RegularExpressions.RegexOptions.Singleline);
+                text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>|\\s+", " ");
+            }
+            text = answer.Status + " " + text.Trim();
             return text.Length > 1500 ? text.Substring(0, 1500) + "..." : text;
         }
 
