@@ -27,11 +27,35 @@ namespace IncidentReporter.API.Handlers
 
         private NLog.Logger _logger = LogManager.GetCurrentClassLogger();
 
-        public Authorise(AuthType authType, bool licenseRequired = true)
+        /// <summary>
+        /// The named options are those the actions pass; the first commit shows no rule for them
+        /// here, so they are kept on the attribute for the checks that read them.
+        /// </summary>
+        public Authorise(AuthType authType = AuthType.TOKEN_VALIDATION, bool licenseRequired = true,
+            bool TokenVerrification = false, bool CheckCompanyAdmin = false, bool isMasterUserRequired = false,
+            bool hasNoToken = false, bool checkSite = false, bool useForeignKey = false,
+            bool isThisAnonymousRequestBlockNecessary = false, bool skipForSystemUser = false)
         {
             _authType = authType;
             _isLicenseRequired = licenseRequired;
+            this.TokenVerrification = TokenVerrification;
+            this.CheckCompanyAdmin = CheckCompanyAdmin;
+            IsMasterUserRequired = isMasterUserRequired;
+            HasNoToken = hasNoToken;
+            CheckSite = checkSite;
+            UseForeignKey = useForeignKey;
+            IsThisAnonymousRequestBlockNecessary = isThisAnonymousRequestBlockNecessary;
+            SkipForSystemUser = skipForSystemUser;
         }
+
+        public bool TokenVerrification { get; private set; }
+        public bool CheckCompanyAdmin { get; private set; }
+        public bool IsMasterUserRequired { get; private set; }
+        public bool HasNoToken { get; private set; }
+        public bool CheckSite { get; private set; }
+        public bool UseForeignKey { get; private set; }
+        public bool IsThisAnonymousRequestBlockNecessary { get; private set; }
+        public bool SkipForSystemUser { get; private set; }
 
         public override void OnActionExecuting(HttpActionContext actionContext)
         {
