@@ -1,6 +1,5 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Repositories.RepoHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -9,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
 
         /// <summary>

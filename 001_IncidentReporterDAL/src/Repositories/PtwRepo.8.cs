@@ -1,5 +1,4 @@
 using Dapper;
-using IncidentReporter.DAL.Core;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,7 @@ using MySql.Data.MySqlClient;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         /// <summary>
         /// Sets the six role flags on the caller's object and returns that same object. The

@@ -4,7 +4,6 @@ using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.R5;
-using IncidentReporter.DAL.Repositories.Base;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -905,9 +904,9 @@ namespace IncidentReporter.DAL.Repositories
 
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    entityTable: "r5", checksTable: "r5_checks", checksFk: "r5_id",
-                    l1StateColumn: "r5_state", l1TypeIdColumn: "r5_state_type_id",
-                    entityCategoryColumn: "category_id", creatorColumn: "created_by");
+                    "r5", "r5_checks", "r5_id",
+                    "r5_state", "r5_state_type_id",
+                    "category_id", "created_by");
             }
             finally
             {
