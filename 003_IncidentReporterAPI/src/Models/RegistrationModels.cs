@@ -28,16 +28,21 @@ namespace IncidentReporter.API.Models
         public string CaptchaToken { get; set; }
     }
 
-    /// <summary>A new customer's sign-up (Register), also the e-mail of ResetPassword.</summary>
+    /// <summary>
+    /// A new customer's sign-up (Register): who they are, how they sign in, their organisation; a
+    /// mobile number comes with the OTP sent to it. ResetPassword reads only the e-mail.
+    /// </summary>
     public class RegistrationRequest
     {
-        public string Name { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
         public string Email { get; set; }
         public string Password { get; set; }
         public string CountryCode { get; set; }
         public string MobileNumber { get; set; }
         public string OTP { get; set; }
         public string OrganisationName { get; set; }
+        public string Address { get; set; }
     }
 
     public class ForgotPasswordRequest
