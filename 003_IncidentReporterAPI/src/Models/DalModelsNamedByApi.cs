@@ -1,0 +1,28 @@
+namespace IncidentReporter.DAL.Models
+{
+    // Answer shapes that only the API names (BaseResponseData and the BLLs that fill it), in the
+    // models namespace where the callers look for them. No repository reads them yet, so they carry
+    // no members until a caller needs one; if the DAL declares one of them, this copy goes.
+
+    public class AssetTypesDBO { }
+
+    public class ActionTrackersDbo { }
+
+    public class AuditStatusDBO { }
+
+    public class IncidentManagementInjuryDBO { }
+
+    public class IncidentManagementInvestigationIncidentCategoriesDBO { }
+
+    public class IncidentManagementStatusDBO { }
+
+    public class InspectionStatusCountSummaryDTO { }
+
+    public class MocStatusDBO { }
+
+    public class PermitToWorkUserDTO { }
+
+    public class VisitorRequestStatusDBO { }
+
+    public class VisitorVisitTypeDBO { }
+}
