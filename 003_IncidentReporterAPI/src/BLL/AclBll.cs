@@ -4,7 +4,6 @@ using IncidentReporter.DAL.Repositories;
 using NLog;
 using System;
 using System.Collections.Generic;
-using IncidentReporter.API.Utils;
 
 namespace IncidentReporter.API.BLL
 {

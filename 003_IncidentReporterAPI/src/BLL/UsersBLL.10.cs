@@ -14,8 +14,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using System.Web;
-using IncidentReporter.API.Models.LocationDtls;
-using IncidentReporter.API.BLL.Request;
 using System.Net;
 using System.IO;
 using System.Drawing;

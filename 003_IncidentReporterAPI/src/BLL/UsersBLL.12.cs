@@ -1,9 +1,7 @@
-using IncidentReporter.API.Code;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utilities;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -13,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.API.BLL
 {
-    public sealed class UsersBLL : BaseBLL
+    public sealed partial class UsersBLL : BaseBLL
     {
         private async Task<BaseResponse> UpdateAllUserTypesInternal(AddAllUserTypeRequest regRequest, int userId, bool useDomainUserFlow)
         {

@@ -5,24 +5,13 @@ using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
-using static IncidentReporter.DAL.Helpers.EncryptionHelper;
-using static IncidentReporter.DAL.Repositories.ReportRepo;
-using static IncidentReporter.API.BLL.ReportBLL;
 using System.Net.Http;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models;
 using AutoMapper;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Mail;
-using IncidentReporter.API.Helpers.Services;
 using System.IO.Compression;
-using static DocumentService.DocumentParser.DocxParser;
-using static IncidentReporter.API.BLL.NotificationBLL;
-using static IncidentReporter.API.BLL.SchedulerNotificationBLL;
-using static IncidentReporter.API.Helpers.Services.QueueHelper;
-using static IncidentReporter.DAL.Helpers.LogHelper;
-using static IncidentReporter.API.Helpers.CommonHelper;
 
 namespace IncidentReporter.API.BLL
 {

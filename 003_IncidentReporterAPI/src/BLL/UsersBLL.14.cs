@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Repositories;
-using Utilities = IncidentReporter.API.Common.Utilities;
 using Newtonsoft.Json;
 using NLog;
 using System.Data;
@@ -16,7 +14,7 @@ using System.Dynamic;
 
 namespace IncidentReporter.API.BLL
 {
-    public sealed class UsersBLL : BaseBLL
+    public sealed partial class UsersBLL : BaseBLL
     {
         private UsersRepo _repo;
         private RequestParams _currentUserDetails;

@@ -3,7 +3,6 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.API.QuotationService;
 using MySql.Data.MySqlClient;
 using NLog;
 using Newtonsoft.Json;
@@ -15,8 +14,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web;
-using IncidentReporter.API.ApplicationUserService;
-using IncidentReporter.API.EmailService;
 using AngleSharp.Dom;
 
 namespace IncidentReporter.API.BLL

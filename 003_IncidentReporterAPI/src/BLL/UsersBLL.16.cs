@@ -1,11 +1,7 @@
 using AutoMapper;
 using IncidentReporter.API.Handlers;
-using IncidentReporter.API.Handlers.Exception;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.RequestModels;
-using IncidentReporter.API.Models.ResponseModels;
-using IncidentReporter.DAL.Classes;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

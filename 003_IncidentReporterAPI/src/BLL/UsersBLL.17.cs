@@ -13,7 +13,6 @@ using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using Newtonsoft.Json;
-using static IncidentReporter.DAL.Models.ConstantsDBO;
 using System.Threading.Tasks;
 
 namespace IncidentReporter.API.BLL

@@ -11,7 +11,6 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.NSQ;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;

@@ -2,7 +2,6 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Mysql;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using System;

@@ -1,4 +1,3 @@
-using DocumentService;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

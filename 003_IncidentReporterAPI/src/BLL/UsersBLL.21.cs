@@ -1,14 +1,9 @@
-using DocumentService.Models;
-using IncidentReporter.API.CloudServices;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.JobAssignmentModels;
-using IncidentReporter.DAL.Models.UserModels;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.API.Models.UserRoleModels;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using System;
@@ -18,27 +13,11 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using IncidentReporter.API.Models.CustomerModels;
-using IncidentReporter.API.Models.SphModels;
-using IncidentReporter.DAL.Models.DailyStockChecklist;
-using IncidentReporter.DAL.Models.Installation;
-using IncidentReporter.DAL.Models.ServiceCall;
-using IncidentReporter.API.Models.ServiceCall;
-using IncidentReporter.DAL.Models.MultiSelect;
-using IncidentReporter.API.Cache;
-using IncidentReporter.API.Constants;
 using System.Web;
 using System.IO.Compression;
 using System.Net;
-using IncidentReporter.API.Models.MultiSelect;
-using IncidentReporter.DAL.Models.MultipleStockAssignment;
 using NLog;
 using System.Security.Cryptography;
-using IncidentReporter.API.Models.SMSGateWay;
-using IncidentReporter.API.Models.HospitalModel;
-using IncidentReporter.DAL.Models.ServiceCallDetailsline;
-using IncidentReporter.API.Models.ServiceDefinitionModels;
-using IncidentReporter.API.Models.Occupational_Safe_Habits;
 
 namespace IncidentReporter.API.BLL
 {

@@ -12,8 +12,6 @@ using System.Web;
 using System.Web.Compilation;
 using System.Web.UI;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Models.PWA;
-using DocumentService;
 using System.Data;
 using Newtonsoft.Json;
 using Amazon.Util;

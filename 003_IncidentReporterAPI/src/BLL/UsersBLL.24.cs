@@ -1,8 +1,4 @@
-using IncidentReporter.API.GlobalExceptionHandling;
-using IncidentReporter.API.HelperClasses;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Modules;
-using IncidentReporter.API.Resources;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using JWT;

@@ -1,4 +1,3 @@
-using IncidentReporter.API.Cache.CachedObjects;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -11,7 +10,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web.UI.WebControls;
-using IncidentReporter.API.Common;
 
 namespace IncidentReporter.API.BLL
 {

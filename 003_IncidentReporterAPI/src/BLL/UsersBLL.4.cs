@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.BLL.Interfaces;
 using IncidentReporter.DAL.Models;
 using System.IO;
 using System.Web;
-using IncidentReporter.API.Constants;
 using IncidentReporter.API.Helpers;
 
 namespace IncidentReporter.API.BLL

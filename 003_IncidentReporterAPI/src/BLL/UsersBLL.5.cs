@@ -1,8 +1,5 @@
-using DocumentService.Utilities;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Users;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -18,7 +15,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
-using static IncidentReporter.API.Models.IncidentFilter;
 
 namespace IncidentReporter.API.BLL;
 

@@ -10,7 +10,6 @@ using System.Configuration;
 using System.Linq;
 using RestSharp;
 using IncidentReporter.API.Handlers;
-using DAL.Models;
 using System.Data;
 using System.Web;
 using System.IO;

@@ -1,10 +1,8 @@
 using Amazon.SimpleNotificationService;
-using IncidentReporter.API.Extensions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using Microsoft.Reporting.WebForms;
 using MySql.Data.MySqlClient;
 using NLog;
 using System;

@@ -15,17 +15,15 @@ using NLog;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The part of UsersBLL that holds its state (one connection shared by the repositories, so a
-    /// transaction begun on it covers their writes) and the sign-up calls: Register, the OTPs of
+    /// The part of UsersBLL that sets up its state (one connection shared by the repositories, so a
+    /// transaction begun on it covers their writes) and holds the sign-up calls: Register, the OTPs of
     /// sign-up and of the web app, and the support sign-in as another user.
     /// </summary>
     public sealed partial class UsersBLL : BaseBLL
     {
-        private readonly MySqlConnection _conn;
+        // _conn, _repo and _currentUserDetails are declared with the other parts' helpers (UsersBLL.14).
         private readonly string _connectionString;
-        private readonly UsersRepo _repo;
         private readonly JwtRepo _jwtRepo;
-        private readonly RequestParams _currentUserDetails;
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private readonly Logger _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
 

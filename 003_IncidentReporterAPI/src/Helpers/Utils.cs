@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using IncidentReporter.API.Handlers;
+using IncidentReporter.DAL.Helpers;
+using IncidentReporter.DAL.Models;
+using Newtonsoft.Json.Linq;
+
+namespace IncidentReporter.API.Helpers
+{
+    /// <summary>
+    /// Small helpers the BLLs share: the organisation subdomain a request comes from, password
+    /// checks, WKT text of map points and areas, and the organisation's page flags.
+    /// </summary>
+    public static class Utils
+    {
+        private const string DomainPlaceholder = "{domain}";
+
+        /// <summary>
+        /// The subdomain of the portal the request was sent from: the host of its Origin (else its
+        /// Referer) matched against the tenant patterns of SUBDOMAIN_HOST_PATTERNS, e.g. with
+        /// "portal.example.com={domain}.portal.example.com" a request from acme.portal.example.com gives
+        /// "acme". Null when there is no request, no such header or no pattern matches.
+        /// </summary>
+        public static string GetSubdomainFromRequest()
+        {
+            var request = HttpContext.Current?.Request;
+            if (request == null)
+                return null;
+
+            string source = request.Headers["Origin"];
+            if (string.IsNullOrWhiteSpace(source))
+                source = request.UrlReferrer?.ToString();
+
+            Uri uri;
+            if (string.IsNullOrWhiteSpace(source) || !Uri.TryCreate(source, UriKind.Absolute, out uri))
+                return null;
+
+            string host = uri.Host;
+            foreach (var pattern in SubDomainUrlHelper.ParseHostPatterns(AppConfig.Get("SUBDOMAIN_HOST_PATTERNS")).Values)
+            {
+                int index = pattern.IndexOf(DomainPlaceholder, StringComparison.OrdinalIgnoreCase);
+                string prefix = pattern.Substring(0, index);
+                string suffix = pattern.Substring(index + DomainPlaceholder.Length);
+                if (host.Length > prefix.Length + suffix.Length
+                    && host.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                    && host.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                {
+                    string label = host.Substring(prefix.Length, host.Length - prefix.Length - suffix.Length);
+                    if (label.IndexOf('.') < 0)
+                        return label.ToLowerInvariant();
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>Whether the plain password matches the stored BCrypt hash.</summary>
+        public static bool ValidatePassword(string password, string passwordHash)
+        {
+            if (string.IsNullOrEmpty(password) || string.IsNullOrEmpty(passwordHash))
+                return false;
+            return PasswordHelper.VerifyPassword(password, passwordHash);
+        }
+
+        /// <summary>"POINT(lat lng)", the text MySQL's ST_GeomFromText reads.</summary>
+        public static string ConvertPointToText(Point point)
+        {
+            if (point == null || !point.Lat.HasValue || !point.Lng.HasValue)
+                return null;
+            return string.Format(CultureInfo.InvariantCulture, "POINT({0} {1})", point.Lat.Value, point.Lng.Value);
+        }
+
+        /// <summary>"POLYGON((lat lng, ...))"; the ring is closed on its first point.</summary>
+        public static string ConvertPolygonToText(List<Point> polygon)
+        {
+            if (polygon == null || polygon.Count == 0)
+                return null;
+            var ring = polygon.Where(p => p.Lat.HasValue && p.Lng.HasValue).ToList();
+            if (ring.Count == 0)
+                return null;
+            if (ring[0].Lat != ring[ring.Count - 1].Lat || ring[0].Lng != ring[ring.Count - 1].Lng)
+                ring.Add(ring[0]);
+            return "POLYGON((" + string.Join(", ", ring.Select(p => string.Format(CultureInfo.InvariantCulture, "{0} {1}", p.Lat.Value, p.Lng.Value))) + "))";
+        }
+
+        /// <summary>The point of ST_AsText's "POINT(lat lng)"; null for other text.</summary>
+        public static Point ConvertTextToPoint(string text)
+        {
+            var points = ParseCoordinates(text, "POINT");
+            return points.Count == 1 ? points[0] : null;
+        }
+
+        /// <summary>The outer ring of ST_AsText's "POLYGON((lat lng, ...))"; null for other text.</summary>
+        public static List<Point> ConvertTextToPolygon(string text)
+        {
+            var points = ParseCoordinates(text, "POLYGON");
+            return points.Count > 0 ? points : null;
+        }
+
+        private static List<Point> ParseCoordinates(string text, string kind)
+        {
+            var points = new List<Point>();
+            if (string.IsNullOrWhiteSpace(text) || !text.TrimStart().StartsWith(kind, StringComparison.OrdinalIgnoreCase))
+                return points;
+
+            // Only the first ring of a polygon (the outer boundary) is read.
+            var body = text.Substring(text.IndexOf('(') + 1).TrimStart('(');
+            int end = body.IndexOf(')');
+            if (end >= 0)
+                body = body.Substring(0, end);
+
+            foreach (var pair in body.Split(','))
+            {
+                var parts = Regex.Split(pair.Trim(), @"\s+");
+                double lat, lng;
+                if (parts.Length == 2
+                    && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)
+                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out lng))
+                {
+                    points.Add(new Point { Lat = lat, Lng = lng });
+                }
+            }
+            return points;
+        }
+
+        /// <summary>
+        /// A flag of one module in the organisation's PageFlags (a JSON array with one object per
+        /// module, keyed by mimetoModuleId); defaultValue when the module or the flag is absent or
+        /// not a boolean.
+        /// </summary>
+        public static bool GetModuleScopedBooleanFlagFromPageFlags(OrganisationPreferences preferences, int moduleId, string flagName, bool defaultValue = false)
+        {
+            var value = ModulePageFlags(preferences, moduleId)?[flagName];
+            if (value == null || value.Type == JTokenType.Null)
+                return defaultValue;
+            if (value.Type == JTokenType.Boolean)
+                return value.Value<bool>();
+            bool parsed;
+            return bool.TryParse(value.ToString(), out parsed) ? parsed : defaultValue;
+        }
+
+        /// <summary>Whether the module's exports carry all columns unless the request names some.</summary>
+        public static bool GetExportAllColumnsByDefaultFlag(OrganisationPreferences preferences, int moduleId)
+        {
+            return GetModuleScopedBooleanFlagFromPageFlags(preferences, moduleId, "ExportAllColumnsByDefault", false);
+        }
+
+        private static JObject ModulePageFlags(OrganisationPreferences preferences, int moduleId)
+        {
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
+                return null;
+            var flags = JToken.Parse(preferences.PageFlags) as JArray;
+            return flags?.OfType<JObject>().FirstOrDefault(flag => (int?)flag["mimetoModuleId"] == moduleId);
+        }
+    }
+}
