@@ -1,3 +1,4 @@
+using IncidentReporter.API.Helpers;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Service;
 using System;

@@ -35,7 +35,7 @@ namespace IncidentReporter.NotificationSender.Models
 
         public string? Link { get; set; }
 
-        public List<DAL.Models.UserDBO>? ApproversInfo { get; set; }
+        public List<IncidentReporter.DAL.Models.UserDBO>? ApproversInfo { get; set; }
     }
 
     /// <summary>
