@@ -1,6 +1,5 @@
 using MySql.Data.MySqlClient;
 using Dapper;
-using IncidentReporter.DAL.Contracts;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,7 @@ using System.Linq;
 
 namespace IncidentReporter.DAL.Repositories
 {
-    public class CoursesRepo : BaseRepo
+    public partial class CoursesRepo : BaseRepo
     {
         #region Client APIs
         /// <summary>

@@ -5,19 +5,15 @@ namespace IncidentReporter.DAL.Repositories
     using System.Threading.Tasks;
     using Dapper;
     using IncidentReporter.DAL.Constants;
-    using IncidentReporter.DAL.Interfaces;
     using IncidentReporter.DAL.Models;
     using IncidentReporter.DAL.Models.DTOs.Ptw;
-    using IncidentReporter.DAL.Models.DTOs.User;
-    using IncidentReporter.DAL.Models.Request;
-    using IncidentReporter.DAL.Models.Response;
     using IncidentReporter.DAL.Utils;
 
     /// <summary>
     /// Repository for permit-to-work data. Each query runs against the database of the client named
     /// by the caller.
     /// </summary>
-    public sealed class PtwRepo : BaseRepo
+    public sealed partial class PtwRepo : BaseRepo
     {
         #region Get
         /// <summary>
