@@ -30,7 +30,7 @@ namespace IncidentReporter.NotificationSender
         /// Response. A null toAddress or ccAddress throws on Split and is reported through the
         /// catch.
         /// </summary>
-        public static ResponseDBO SendEmail(string template, string subject, object args, string toAddress, string ccAddress, List<KeyValuePair<string, Byte[]>> reportAttachments = null, List<string> additionalAttachmentsFilePath = null, string rootEmailTemplatePath = null, OrganisationFromConfig organisationFromAddress = null)
+        public static ResponseDBO SendEmail(string template, string subject, object args, string toAddress, string ccAddress = "", List<KeyValuePair<string, Byte[]>> reportAttachments = null, List<string> additionalAttachmentsFilePath = null, string rootEmailTemplatePath = null, OrganisationFromConfig organisationFromAddress = null)
         {
             ResponseDBO responseModel = new ResponseDBO();
             try

@@ -10,6 +10,7 @@ namespace IncidentReporter.DAL.Models
         ADM =2,
         WNS=3,
         MPNS=4,
-        APNS_SANDBOX=5
+        APNS_SANDBOX=5,
+        BAIDU=6
     }
 }

@@ -92,7 +92,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var sound = NotificationSoundMappings.GetSound(userDevice.NotificationSoundFileName);
                 var channelId = NotificationSoundMappings.GetChannel(userDevice.NotificationSoundChannel);
                 var message = new object();
-                if (userDevice.DeviceType == DeviceType.IOS)
+                if (userDevice.DeviceType == DeviceType.iOS)
                 {
                     var title = notificationProperties?.TitleOverride ?? organisationName;
                     var apnsPayload = new ApnsPayload
@@ -109,7 +109,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                     // displayed. On Android, FileUrl is passed as Image whatever the file type.
                     if (
                        !string.IsNullOrEmpty(notification.FileUrl) &&
-                       notification.FileType == PortalNotificationFileType.IMAGE)
+                       notification.FileType == PortalNotificationFileType.image)
                     {
                         apnsPayload.Node.MutableContent = 1;
                         apnsPayload.CustomData.Add("imageUrl", notification.FileUrl);
@@ -747,11 +747,11 @@ namespace IncidentReporter.NotificationSender.Helpers
         /// </summary>
         public static string ReturnDeviceTypeInfo(DeviceType? device)
         {
-            if (device.Equals(DeviceType.ANDROID))
+            if (device.Equals(DeviceType.Android))
             {
                 return ConfigurationManager.AppSettings["ANDRIOD_SNS_PLATFORM"].ToString();
             }
-            else if (device.Equals(DeviceType.IOS))
+            else if (device.Equals(DeviceType.iOS))
             {
                 return ConfigurationManager.AppSettings["IOS_SNS_PLATFORM"].ToString();
             }
@@ -777,7 +777,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
                 var message = new object();
 
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -853,7 +853,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                     var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                     var message = new object();
-                    if (device.DeviceType == DeviceType.IOS)
+                    if (device.DeviceType == DeviceType.iOS)
                     {
                         message = new
                         {
@@ -934,7 +934,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -987,7 +987,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -1040,7 +1040,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -1094,7 +1094,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -1147,7 +1147,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {
@@ -1204,7 +1204,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                 var awsDevice = (AWSSNSDevicePlatfrom)Enum.Parse(typeof(AWSSNSDevicePlatfrom), (deviceTypeInfo));
 
                 var message = new object();
-                if (device.DeviceType == DeviceType.IOS)
+                if (device.DeviceType == DeviceType.iOS)
                 {
                     message = new
                     {

@@ -529,7 +529,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string othersInvolved = null;
             IncidentsRepo incidentsRepo = new IncidentsRepo(_conn);
             List<UserDBO> lstWhatsAppUsers = new UsersRepo(_conn).GetAllWhatsAppToAppUsers(Convert.ToInt32(incident.Id));
-            List<CronInfo> cronUsersOfDivision = incidentsRepo.GetImmediateNotifDetails(incident.DivisionId.Value, Convert.ToInt32(NotificationType.Email));
+            List<CronInfo> cronUsersOfDivision = incidentsRepo.GetImmediateNotifDetails(incident.DivisionId.Value, Convert.ToInt32(EscalateNotificationType.email));
             List<int> cronUsers = new List<int>();
             foreach (CronInfo record in cronUsersOfDivision)
             {

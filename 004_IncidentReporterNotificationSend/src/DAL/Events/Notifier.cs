@@ -229,7 +229,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 objPushNotificationProperties.OrganisationName = organisaionName;
 
                 LogInfo("### Updating NotificationStatus ###");
-                status = NotificationStatus.IN_PROGRESS;
+                status = NotificationStatus.Processing;
 
                 LogInfo("### Calling UpdateNotificationStatus for NotificationId: " +
                         notification.Id.ToString() + "###");
@@ -253,12 +253,12 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         if (isNotificationSent)
                         {
                             LogInfo("### NotificationStatus Sent Sucessfully  ###");
-                            userNotification.Status = NotificationStatus.SENT;
+                            userNotification.Status = NotificationStatus.Sent;
                         }
                         else
                         {
                             LogInfo("### Failed to Send NotificationStatus  ###");
-                            userNotification.Status = NotificationStatus.FAILED;
+                            userNotification.Status = NotificationStatus.Failed;
 
                         }
 
@@ -268,7 +268,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     }
                 }
 
-                status = NotificationStatus.SENT;
+                status = NotificationStatus.Sent;
                 notificationsRepo.UpdateNotificationStatus(notification.Id, status);
                 LogInfo("### Notification Status Updated to Sent ###");
             }
