@@ -122,7 +122,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // nobody was e-mailed.
             if (custumsUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), custumsUserIds, templateByUser, moduleId, UserModuleNotificationType.awaiting_action, custumsUserIds.FirstOrDefault(), connectionString, ptwLink);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), custumsUserIds, templateByUser, moduleId, UserModuleNotificationType.Email, custumsUserIds.FirstOrDefault(), connectionString, ptwLink);
             }
             #endregion
             
@@ -260,7 +260,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // This runs once for all e-mailed users and is skipped when the list is empty.
             if (customUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), customUserIds, templateByUser, moduleId, UserModuleNotificationType.awaiting_action, customUserIds.FirstOrDefault(), connectionString, ptwLink);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), customUserIds, templateByUser, moduleId, UserModuleNotificationType.Email, customUserIds.FirstOrDefault(), connectionString, ptwLink);
             }
             #endregion
 

@@ -64,7 +64,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // name. That happens before any message is sent, so an unknown status stops the whole
             // notification run.
             var nextCustomStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)Enum.Parse(typeof(WorkPermitStatus), nextStatus));
-            var validation_requested_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Validation_Requested);
+            var validation_requested_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ValidationRequested);
             var issued_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Issued);
             var approved_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Approved);
 

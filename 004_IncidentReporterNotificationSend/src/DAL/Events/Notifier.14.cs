@@ -256,7 +256,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // the final user argument.
             if (ptwNotificationUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), ptwNotificationUserIds, templateContent, ptwModuleId, UserModuleNotificationType.EMAIL, ptwNotificationUserIds.FirstOrDefault(), connectionString, link);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), ptwNotificationUserIds, templateContent, ptwModuleId, UserModuleNotificationType.Email, ptwNotificationUserIds.FirstOrDefault(), connectionString, link);
             }
         }
 
@@ -468,7 +468,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             if (taskUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(taskId), taskUserIds, templateContent, taskModuleId, UserModuleNotificationType.EMAIL, taskUserIds.FirstOrDefault(), connectionString, link);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(taskId), taskUserIds, templateContent, taskModuleId, UserModuleNotificationType.Email, taskUserIds.FirstOrDefault(), connectionString, link);
             }
         }
 

@@ -65,7 +65,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // The sender address is looked up by organisation. GetValueOrDefault falls
                         // back to the default for organisations with no mapping. The user's
                         // OrganisationId and Id must have values here, or .Value throws.
-                        ResponseDBO response= EmailHelper.SendEmail(emailTemplate, string.Format(emailClosureFormat, permitToWork.PermitToWorkUId), messagePayload, user.Email, fromid:organisationEmailFromMappings.GetValueOrDefault(user.OrganisationId.Value));
+                        ResponseDBO response= EmailHelper.SendEmail(emailTemplate, string.Format(emailClosureFormat, permitToWork.PermitToWorkUId), messagePayload, user.Email, organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault(user.OrganisationId.Value));
                         if (response !=null && response.isSent) 
                         { 
                             UserModuleNotificationUserIds.Add(user.Id.Value);
@@ -223,7 +223,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     // The subject template receives the module name as {0}, the task UID as {1}
                     // and the due date (or "N/A") as {2}.
                     string subject = string.Format(subjectTemplate, moduleName, reminder.TaskUid, dueDateResult);
-                    ResponseDBO TemplateData = EmailHelper.SendEmail(template, subject, messagePayload, reminder.Email, fromid:organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
+                    ResponseDBO TemplateData = EmailHelper.SendEmail(template, subject, messagePayload, reminder.Email, organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
                     if (TemplateData != null && TemplateData.isSent)
                     {                  
                         UserModuleNotificationUserIds.Add(reminder.UserId);
@@ -359,7 +359,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             };
 
                             _objLogger.Info($"Sending AssetCertificationReminder to {user.Email} for asset {reminder.AssetId}.");
-                            EmailHelper.SendEmail(template, subject, messagePayload, user.Email, "",fromid:organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
+                            EmailHelper.SendEmail(template, subject, messagePayload, user.Email, "",organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
                         }
                     }
                 }
@@ -549,7 +549,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     _objLogger.Info("Sending Inspection update email to user: " + user.Email);
                     var template = ConfigurationManager.AppSettings["INSPECTION_UPDATE_EMAIL_TEMPLATE"];
                     var subject = string.Format(ConfigurationManager.AppSettings["INSPECTION_UPDATE_EMAIL_SUBJECT"], inspectionUID);
-                    EmailHelper.SendEmail(template, subject, emailmessagePayload, user.Email, "", fromid:organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
+                    EmailHelper.SendEmail(template, subject, emailmessagePayload, user.Email, "", organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
                 }
             }
 

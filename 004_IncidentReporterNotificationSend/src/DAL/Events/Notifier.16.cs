@@ -544,7 +544,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                                                                   notficationUserIds,
                                                                                   notificationMessage,
                                                                                   intModuleId,
-                                                                                  UserModuleNotificationType.Info,
+                                                                                  UserModuleNotificationType.Email,
                                                                                   notficationUserIds.FirstOrDefault(),
                                                                                   connectionString,
                                                                                   deepLink);

@@ -49,9 +49,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     // WhatsAppNumber with every "+" removed, so "+91" and "98765" become
                     // "9198765".
                     WhatsappHelper.SendWhatsAppMessage(
-                        whatsapp_template_code: notification.ReminderTime == 0 ? WhatsAppEvents.telmevo_audit_reminder_before_template.ToString() : WhatsAppEvents.telmevo_audit_reminder_after_template.ToString(),
-                        whatsapp_template_params_value: whatsappPayload,
-                        whatsapp_number: (notification.CountryCode + notification.WhatsAppNumber).Replace("+", "")
+                        templateName: notification.ReminderTime == 0 ? WhatsAppEvents.telmevo_audit_reminder_before_template.ToString() : WhatsAppEvents.telmevo_audit_reminder_after_template.ToString(),
+                        args: whatsappPayload,
+                        mobileNumber: (notification.CountryCode + notification.WhatsAppNumber).Replace("+", "")
                     );
                 }
 
@@ -122,7 +122,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     // The sender address is looked up per organisation. GetValueOrDefault returns
                     // the default when the organisation has no mapping.
-                    var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailPayload, reminder.Email, bccEmailAddress: string.Empty, senderOrganisationEmail: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
+                    var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailPayload, reminder.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
 
                     // Only a confirmed send is recorded. A null response or isSent == false leaves
                     // the user out of the module notification log.
@@ -234,9 +234,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     _objLogger.Info("## Sending WhatsApp notification to: " + record.CountryCode + record.WhatsAppNumber + " ##");
                     WhatsappHelper.SendWhatsAppMessage(
-                        whatsapp_template_code: record.ReminderTime == 0 ? WhatsAppEvents.telmevo_hira_reminder_before_template.ToString() : WhatsAppEvents.telmevo_hira_reminder_after_template.ToString(),
-                        whatsapp_template_params_value: whatsappPayload,
-                        whatsapp_number: (record.CountryCode + record.WhatsAppNumber).Replace("+", "")
+                        templateName: record.ReminderTime == 0 ? WhatsAppEvents.telmevo_hira_reminder_before_template.ToString() : WhatsAppEvents.telmevo_hira_reminder_after_template.ToString(),
+                        args: whatsappPayload,
+                        mobileNumber: (record.CountryCode + record.WhatsAppNumber).Replace("+", "")
                     );
                 }
 
@@ -315,7 +315,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         reminder.Title,
                         formattedDueDate);
 
-                    var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailPayload, reminder.Email, bccEmailAddress: string.Empty, senderOrganisationEmail: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
+                    var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailPayload, reminder.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
                     if (computedEmailResponse != null && computedEmailResponse.isSent)
                     {
                         notifyUsers.Add(reminder.UserId);
@@ -503,7 +503,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var emailSubject = ConfigurationManager.AppSettings["MOC_STATUS_CHANGE_EMAIL_SUBJECT"];
             // A single recipient is sent one email. The log entry below is written only when the
             // send is confirmed.
-            var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailModel, toEmail, bccEmailAddress: "", senderOrganisationEmail: organisationEmailFromMappings.GetValueOrDefault(orgId));
+            var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailModel, toEmail, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(orgId));
             if (computedEmailResponse != null && computedEmailResponse.isSent)
             {
                 if (!string.IsNullOrWhiteSpace(computedEmailResponse.TemplateContent))
@@ -545,9 +545,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             };
             _objLogger.Info("Sending MOC status change WhatsApp message to: " + toNumber);
             WhatsappHelper.SendWhatsAppMessage(
-                whatsapp_template_code: WhatsAppEvents.telmevo_moc_update_template_v6.ToString(),
-                whatsapp_template_params_value: whatsappModel,
-                whatsapp_number: toNumber
+                templateName: WhatsAppEvents.telmevo_moc_update_template_v6.ToString(),
+                args: whatsappModel,
+                mobileNumber: toNumber
             );
         }
         public void SendNotificationForMocCreationNew(string eventName, string approverIdsJson, string mocId,
@@ -657,7 +657,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var emailSubject = ConfigurationManager.AppSettings["MOC_CREATE_EMAIL_SUBJECT"];
             // The email is sent from the organisation's mapped address when one exists. The log
             // entry is written only after a confirmed send.
-            var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailModel, toEmail, bccEmailAddress: "", senderOrganisationEmail: organisationEmailFromMappings.GetValueOrDefault(orgId));
+            var computedEmailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailModel, toEmail, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(orgId));
             if (computedEmailResponse != null && computedEmailResponse.isSent)
             {
                 if (!string.IsNullOrWhiteSpace(computedEmailResponse.TemplateContent))
@@ -697,9 +697,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             };
             _objLogger.Info("Sending MOC creation WhatsApp message to: " + toNumber);
             WhatsappHelper.SendWhatsAppMessage(
-                whatsapp_template_code: WhatsAppEvents.telmevo_moc_creation_alert_v4.ToString(),
-                whatsapp_template_params_value: whatsappModel,
-                whatsapp_number: toNumber
+                templateName: WhatsAppEvents.telmevo_moc_creation_alert_v4.ToString(),
+                args: whatsappModel,
+                mobileNumber: toNumber
             );
         }
     }

@@ -104,22 +104,20 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             _objLogger.Info("Sending Pssr status change email to: " + email);
 
             var response = EmailHelper.SendEmail(
-                templatePath: ConfigurationManager.AppSettings["PSSR_STATUS_CHANGE_EMAIL_TEMPLATE"],
+                template: ConfigurationManager.AppSettings["PSSR_STATUS_CHANGE_EMAIL_TEMPLATE"],
                 subject: ConfigurationManager.AppSettings["PSSR_STATUS_CHANGE_EMAIL_SUBJECT"],
-                values: emailModel,
-                toAddresses: email,
-                ccAddresses: "",
-                bccAddresses: null,
-                attachmentData: null,
-                attachmentContentType: null,
-                orgnisationMappings: organisationEmailFromMappings.GetValueOrDefault(orgId));
+                args: emailModel,
+                toAddress: email,
+                ccAddress: "",
+                reportAttachments: null,
+                organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(orgId));
             if (response != null && response.isSent)
             {
                 if (!string.IsNullOrWhiteSpace(response.TemplateContent))
                 {
                     toEmailTemplateMap[userId] = response.TemplateContent;
                 }
-                AddUserModuleNotificationHelper.AddUserModuleNotification(orgId, pssrId, new List<int> { userId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.EMAIL, userId, connectionString, link);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(orgId, pssrId, new List<int> { userId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.Email, userId, connectionString, link);
             }
         }
         public void PssrReminderNotification(string pssrReminder)
@@ -201,22 +199,20 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         ? ConfigurationManager.AppSettings["PSSR_REMINDER_BEFORE_EMAIL_SUBJECT"]
                         : ConfigurationManager.AppSettings["PSSR_REMINDER_AFTER_EMAIL_SUBJECT"], reminder.PssrUid, reminder.DueDateFormatted);
                     ResponseDBO response = EmailHelper.SendEmail(
-                        templatePath: templatePath,
+                        template: templatePath,
                         subject: subject,
-                        values: payload,
-                        toAddresses: reminder.Email,
-                        ccAddresses: String.Empty,
-                        bccAddresses: null,
-                        attachmentData: null,
-                        attachmentContentType: null,
-                        orgnisationMappings: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
+                        args: payload,
+                        toAddress: reminder.Email,
+                        ccAddress: String.Empty,
+                        reportAttachments: null,
+                        organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
                     if (response != null && response.isSent)
                     {
                         if (!string.IsNullOrWhiteSpace(response.TemplateContent))
                         {
                             toEmailTemplateMap[reminder.UserId] = response.TemplateContent;
                         }
-                        AddUserModuleNotificationHelper.AddUserModuleNotification(reminder.OrganisationId, reminder.PssrId, new List<int> { reminder.UserId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.EMAIL, reminder.UserId, connectionString, link);
+                        AddUserModuleNotificationHelper.AddUserModuleNotification(reminder.OrganisationId, reminder.PssrId, new List<int> { reminder.UserId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.Email, reminder.UserId, connectionString, link);
                     }
                 }
             }
@@ -477,22 +473,20 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         ? ConfigurationManager.AppSettings["MOC_REMINDER_BEFORE_EMAIL_SUBJECT"]
                         : ConfigurationManager.AppSettings["MOC_REMINDER_AFTER_EMAIL_SUBJECT"], reminder.DueDate);
                     ResponseDBO response = EmailHelper.SendEmail(
-                        templatePath: templatePath,
+                        template: templatePath,
                         subject: subject,
-                        values: payload,
-                        toAddresses: reminder.Email,
-                        ccAddresses: String.Empty,
-                        bccAddresses: null,
-                        attachmentData: null,
-                        attachmentContentType: null,
-                        orgnisationMappings: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
+                        args: payload,
+                        toAddress: reminder.Email,
+                        ccAddress: String.Empty,
+                        reportAttachments: null,
+                        organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(reminder.OrganisationId));
                     if (response != null && response.isSent)
                     {
                         if (!string.IsNullOrWhiteSpace(response.TemplateContent))
                         {
                             toEmailTemplateMap[reminder.UserId] = response.TemplateContent;
                         }
-                        AddUserModuleNotificationHelper.AddUserModuleNotification(reminder.OrganisationId, reminder.MocId, new List<int> { reminder.UserId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.EMAIL, reminder.UserId, connectionString, link);
+                        AddUserModuleNotificationHelper.AddUserModuleNotification(reminder.OrganisationId, reminder.MocId, new List<int> { reminder.UserId }, toEmailTemplateMap, mimetoModuleId, UserModuleNotificationType.Email, reminder.UserId, connectionString, link);
                     }
                 }
             }
@@ -558,15 +552,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     NotificationSender.Helpers.PelrivoHelper.LogInfo($"Calling Send Email Function for Update User Email", null, nameof(SendUpdateUserEmail));
                     var encryptedEmailResponse = EmailHelper.SendEmail(
-                        templatePath: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
+                        template: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
                         subject: ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"],
-                        values: encryptedEmailModel,
-                        toAddresses: email,
-                        ccAddresses: "",
-                        bccAddresses: null,
-                        attachmentData: null,
-                        attachmentContentType: null,
-                        orgnisationMappings: null);
+                        args: encryptedEmailModel,
+                        toAddress: email,
+                        ccAddress: "",
+                        reportAttachments: null,
+                        organisationFromAddress: null);
                 }
                 else
                 {
@@ -584,15 +576,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     NotificationSender.Helpers.PelrivoHelper.LogInfo($"Calling Send Email Function for Update User Email", null, nameof(SendUpdateUserEmail));
                     var response = EmailHelper.SendEmail(
-                        templatePath: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
+                        template: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
                         subject: ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"],
-                        values: emailModel,
-                        toAddresses: email,
-                        ccAddresses: "",
-                        bccAddresses: null,
-                        attachmentData: null,
-                        attachmentContentType: null,
-                        orgnisationMappings: null);
+                        args: emailModel,
+                        toAddress: email,
+                        ccAddress: "",
+                        reportAttachments: null,
+                        organisationFromAddress: null);
                 }
             }
             else if (!string.IsNullOrWhiteSpace(oldEmail))
@@ -611,15 +601,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 NotificationSender.Helpers.PelrivoHelper.LogInfo($"Calling Send Email Function for Update User Email", null, nameof(SendUpdateUserEmail));
                 var response = EmailHelper.SendEmail(
-                    templatePath: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
+                    template: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
                     subject: ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"],
-                    values: emailModel,
-                    toAddresses: email,
-                    ccAddresses: "",
-                    bccAddresses: null,
-                    attachmentData: null,
-                    attachmentContentType: null,
-                    orgnisationMappings: null);
+                    args: emailModel,
+                    toAddress: email,
+                    ccAddress: "",
+                    reportAttachments: null,
+                    organisationFromAddress: null);
             }
             else
             {
@@ -636,15 +624,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 NotificationSender.Helpers.PelrivoHelper.LogInfo($"Calling Send Email Function for Update User Email", null, nameof(SendUpdateUserEmail));
                 var response = EmailHelper.SendEmail(
-                    templatePath: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
+                    template: ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"],
                     subject: ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"],
-                    values: emailModel,
-                    toAddresses: email,
-                    ccAddresses: "",
-                    bccAddresses: null,
-                    attachmentData: null,
-                    attachmentContentType: null,
-                    orgnisationMappings: null);
+                    args: emailModel,
+                    toAddress: email,
+                    ccAddress: "",
+                    reportAttachments: null,
+                    organisationFromAddress: null);
             }
         }
     }

@@ -121,7 +121,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 // inspectionId must parse as an int or Convert.ToInt32 throws here. That would
                 // happen after emails and WhatsApp messages have already gone out.
-                AddUserModuleNotificationHelper.AddUserModuleNotification((int)organisationId, Convert.ToInt32(inspectionId), notificationUserIds, userIdToDeviceTokenMap, inspectionsModuleId, UserModuleNotificationType.AssignedInspection, notificationUserIds.FirstOrDefault(), connectionString, linkUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification((int)organisationId, Convert.ToInt32(inspectionId), notificationUserIds, userIdToDeviceTokenMap, inspectionsModuleId, UserModuleNotificationType.Email, notificationUserIds.FirstOrDefault(), connectionString, linkUrl);
             }
 
             var dbo = new NotificationDBO();

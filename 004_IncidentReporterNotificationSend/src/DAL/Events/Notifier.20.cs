@@ -104,13 +104,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Assignees are first added to usersToNotify so that the Except below drops the
             // reporter, the history author and the assignees from the role-mapped list, leaving
             // only the extra role users.
-            if (usersRoleMappedToIds.Any() && incident.IncidentStatusPosition != (int)IncidentStatus.ASSIGNED)
+            if (usersRoleMappedToIds.Any() && incident.IncidentStatusPosition != (int)IncidentStatus.Assigned)
             {
                 LogInfo("Sending notification to Site EHS or EHS Head for ticket status: " + incident.IncidentStatusName + " to " + JsonConvert.SerializeObject(usersRoleMappedToIds), null, "SendInformToUpdateNotification");
                 usersToNotify.AddRange(_asignedTO);
                 usersRoleMappedToIds = usersRoleMappedToIds.Except(usersToNotify).ToList();
             }
-            else if (!isTicketAssignedRecently && incident.IncidentStatusPosition == (int)IncidentStatus.ASSIGNED)
+            else if (!isTicketAssignedRecently && incident.IncidentStatusPosition == (int)IncidentStatus.Assigned)
             {
                 LogInfo("Sending notification only if the ticket is not assigned recently and comments are added along with status as Assigned", null, "SendInformToUpdateNotification");
                 usersRoleMappedToIds = _asignedTO;
@@ -151,7 +151,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // {1}.
                         string emailSubject = string.Format(ConfigurationManager.AppSettings["INFORM_TO_TICKET_UPDATE_EMAIL_SUBJECT"], ticketCustomName, incident.IncidentUid);
                         _objLogger.Debug("Sending Inform-To Update Email for IncidentId:" + incident.Id.ToString());
-                        ResponseDBO response = EmailHelper.SendEmail(templateFileOverride, emailSubject, userDetails, user.Email, "", organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
+                        ResponseDBO response = EmailHelper.SendEmail(templateFileOverride, emailSubject, userDetails, user.Email, "", organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
                         if (response != null && response.isSent)
                         {
                             // Only users whose email was reported as sent are recorded. Template
@@ -220,7 +220,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 emailFooter = orgEmailFooter
             };
             _objLogger.Info("Sending MOC Approver Clarification email to MOC Creator: " + userDetails.Email);
-            ResponseDBO response = EmailHelper.SendEmail(ConfigurationManager.AppSettings["MOC_CREATOR_CLARIFICATION_ANSWER_EMAIL_TEMPLATE"], ConfigurationManager.AppSettings["MOC_CREATOR_CLARIFICATION_ANSWER_EMAIL_SUBJECT"], userDetailsObj, userDetails.Email, "", organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+            ResponseDBO response = EmailHelper.SendEmail(ConfigurationManager.AppSettings["MOC_CREATOR_CLARIFICATION_ANSWER_EMAIL_TEMPLATE"], ConfigurationManager.AppSettings["MOC_CREATOR_CLARIFICATION_ANSWER_EMAIL_SUBJECT"], userDetailsObj, userDetails.Email, "", organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
             if (response != null && response.isSent)
             {
                 if (!string.IsNullOrWhiteSpace(response.TemplateContent))
@@ -315,7 +315,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 emailFooter = orgEmailFooter
             };
             _objLogger.Info("Sending MOC Approver Clarification email to MOC Creator: " + userDetails.Email);
-            ResponseDBO response = EmailHelper.SendEmail(ConfigurationManager.AppSettings["MOC_APPROVER_CLARIFICATION_EMAIL_TEMPLATE"], ConfigurationManager.AppSettings["MOC_APPROVER_CLARIFICATION_EMAIL_SUBJECT"], userDetailsObj, userDetails.Email, "", organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+            ResponseDBO response = EmailHelper.SendEmail(ConfigurationManager.AppSettings["MOC_APPROVER_CLARIFICATION_EMAIL_TEMPLATE"], ConfigurationManager.AppSettings["MOC_APPROVER_CLARIFICATION_EMAIL_SUBJECT"], userDetailsObj, userDetails.Email, "", organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
             if (response != null && response.isSent)
             {
                 if (!string.IsNullOrWhiteSpace(response.TemplateContent))
@@ -421,7 +421,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // {1}.
                 string emailSubject = string.Format(ConfigurationManager.AppSettings["INCIDENT_REOPEN_EMAIL_SUBJECT"], incident.IncidentUid, incident.DivisionName);
                 _objLogger.Debug("Sending Assigned To Email for IncidentId:" + incident.Id.ToString());
-                ResponseDBO response = EmailHelper.SendEmail(templateFileOverride, emailSubject, userDetails, closedBy.Email, "", organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
+                ResponseDBO response = EmailHelper.SendEmail(templateFileOverride, emailSubject, userDetails, closedBy.Email, "", organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
                 if (response != null && response.isSent)
                 {
                     if (!string.IsNullOrWhiteSpace(response.TemplateContent))

@@ -74,8 +74,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var emailSubject = string.Format(ConfigurationManager.AppSettings["MOC_APPROVED_INFORM_TO_CREATOR_EMAIL_SUBJECT"], approverName);
             var emailSentDetails = EmailHelper.SendEmail(templateName, emailSubject,
                 dynamicEmailData,
-                toEmail: creator.Email,
-                org_email: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                toAddress: creator.Email,
+                organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
             // The send record is written only when the email helper reports success. A null result
             // or isSent false leaves no trace in the user module notifications.
             if (emailSentDetails != null && emailSentDetails.isSent)
@@ -86,7 +86,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     // record is still written, but with no body for this user.
                     userTemplateContent[creator.Id.Value] = emailSentDetails.TemplateContent;
                 }
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), mId, new List<int>() { creator.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, creator.Id.Value, connectionString,link: mocRedirectUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), mId, new List<int>() { creator.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, creator.Id.Value, connectionString,viewLink: mocRedirectUrl);
             }
 
             #region Whatsapp
@@ -129,7 +129,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var userDeviceRepo = new UserDeviceRepo(connectionString);
 
 
-            LogInfo("# Preparing notification body #", methodName: "SendMOCApprovedInformToCreatorNotification");
+            LogInfo("# Preparing notification body #", callerName: "SendMOCApprovedInformToCreatorNotification");
             // The body setting uses {0} for the change request uid and {1} for the approver name.
             // A placeholder beyond {1} would make string.Format throw.
             bodyTemplate = string.Format(bodyTemplate, mocUid, approverName);
@@ -148,26 +148,26 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // properties, and a failed push is only logged.
             foreach (var userDevice in GetTargetedUserDevices(eventName, (int)orgId, creatorIdInt))
             {
-                LogInfo("# Checking for device existence #", methodName: "SendMOCApprovedInformToCreatorNotification");
+                LogInfo("# Checking for device existence #", callerName: "SendMOCApprovedInformToCreatorNotification");
 
                 if (userDevice != null)
                 {
-                    LogInfo("# User device exists #", methodName: "SendMOCApprovedInformToCreatorNotification");
+                    LogInfo("# User device exists #", callerName: "SendMOCApprovedInformToCreatorNotification");
                     _objLogger.Debug("Sending MOC Approval Confirmed To Creator Notification for MOC Id:" + mocId);
                     var sendAppNotification = AwsHelper.SendAppNotification(userDevice, noticationBody, organisationName, connectionString, notificationProperties);
 
                     if (!sendAppNotification)
                     {
-                        LogInfo("# Push notification did not send #", methodName: "SendMOCApprovedInformToCreatorNotification");
+                        LogInfo("# Push notification did not send #", callerName: "SendMOCApprovedInformToCreatorNotification");
                     }
                     else
                     {
-                        LogInfo("# Push notification sent #", methodName: "SendMOCApprovedInformToCreatorNotification");
+                        LogInfo("# Push notification sent #", callerName: "SendMOCApprovedInformToCreatorNotification");
                     }
                 }
                 else
                 {
-                    LogInfo("# No device exists #", methodName: "SendMOCApprovedInformToCreatorNotification");
+                    LogInfo("# No device exists #", callerName: "SendMOCApprovedInformToCreatorNotification");
                 }
             }
             #endregion
@@ -228,8 +228,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 var emailSentDetails = EmailHelper.SendEmail(templateName, emailSubject,
                     dynamicEmailData,
-                    toEmail: user.Email,
-                    org_email: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                    toAddress: user.Email,
+                    organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                 if (emailSentDetails != null && emailSentDetails.isSent)
                 {
                     emailNotificationSentToUserIds.Add(user.Id.Value);
@@ -268,7 +268,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // Writes one email record covering every approver whose email was sent. The first
                 // such id is passed as the acting user. The guard skips the write when no email
                 // went out.
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(mocId), emailNotificationSentToUserIds, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, emailNotificationSentToUserIds.FirstOrDefault(), connectionString, link: mocRedirectUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(mocId), emailNotificationSentToUserIds, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, emailNotificationSentToUserIds.FirstOrDefault(), connectionString, viewLink: mocRedirectUrl);
             }
 
 
@@ -276,7 +276,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var noticationBody = new NotificationDBO();
             var titleTemplate = ConfigurationManager.AppSettings["MOC_APPROVAL_INVITATION_PUSH_NOTIFICATION_TEMPLATE_SUBJECT"];
             var bodyTemplate = ConfigurationManager.AppSettings["MOC_APPROVAL_INVITATION_PUSH_NOTIFICATION_TEMPLATE_BODY"];
-            LogInfo("# Preparing notification body #", methodName: "SendMOCApprovalInvitationNotification");
+            LogInfo("# Preparing notification body #", callerName: "SendMOCApprovalInvitationNotification");
             // Only the change request uid is formatted into the approval invitation body, so the
             // template may use {0} alone.
             bodyTemplate = string.Format(bodyTemplate, mocUid);
@@ -299,26 +299,26 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 foreach (var userDevice in GetTargetedUserDevices(eventName, (int)orgId, userId))
                 {
-                    LogInfo("# Checking for device existence #", methodName: "SendMOCApprovalInvitationNotification");
+                    LogInfo("# Checking for device existence #", callerName: "SendMOCApprovalInvitationNotification");
 
                     if (userDevice != null)
                     {
-                        LogInfo("# User device exists #", methodName: "SendMOCApprovalInvitationNotification");
+                        LogInfo("# User device exists #", callerName: "SendMOCApprovalInvitationNotification");
                         _objLogger.Debug("Sending MOC Approval Required Notification for MOC Id:" + mocId);
                         var sendAppNotification = AwsHelper.SendAppNotification(userDevice, noticationBody, organisationName, connectionString, notificationProperties);
 
                         if (!sendAppNotification)
                         {
-                            LogInfo("# Push notification did not send #", methodName: "SendMOCApprovalInvitationNotification");
+                            LogInfo("# Push notification did not send #", callerName: "SendMOCApprovalInvitationNotification");
                         }
                         else
                         {
-                            LogInfo("# Push notification sent #", methodName: "SendMOCApprovalInvitationNotification");
+                            LogInfo("# Push notification sent #", callerName: "SendMOCApprovalInvitationNotification");
                         }
                     }
                     else
                     {
-                        LogInfo("# No device exists #", methodName: "SendMOCApprovalInvitationNotification");
+                        LogInfo("# No device exists #", callerName: "SendMOCApprovalInvitationNotification");
                     }
                 }
             }
@@ -385,7 +385,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string emailSubject = GetIncidentEmailSubjectByKey(preferences, incidentNotificationDetails.StatusId, ConfigurationManager.AppSettings["INCIDENT_SUBMITTED_EMAIL_SUBJECT"], incidentNotificationDetails.Uid, incidentNotificationDetails.SiteName, incidentNotificationDetails.CategoryName);
 
             var emailSentDetails = EmailHelper.SendEmail(templatePath, emailSubject,
-                dynamicEmailData, toEmail: user.Email, org_email: organisationEmailFromMappings.GetValueOrDefault(orgId));
+                dynamicEmailData, toAddress: user.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(orgId));
 
             if (emailSentDetails != null && emailSentDetails.isSent)
             {
@@ -393,7 +393,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     userTemplateContent[user.Id.Value] = emailSentDetails.TemplateContent;
                 }
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), incidentId, new List<int>() { user.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, user.Id.Value, connectionString, link: incidentReviewRedirectUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), incidentId, new List<int>() { user.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, user.Id.Value, connectionString, viewLink: incidentReviewRedirectUrl);
             }
 
             #endregion
@@ -426,7 +426,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var bodyTemplate = ConfigurationManager.AppSettings["INCIDENT_SUBMITTED_PUSH_NOTIFICATION_TEMPLATE_BODY"];
             var userDeviceRepo = new UserDeviceRepo(connectionString);
 
-            LogInfo("# Preparing notification body #", methodName: "SendIncidentSubmittedNotificationAsync");
+            LogInfo("# Preparing notification body #", callerName: "SendIncidentSubmittedNotificationAsync");
             // The submitted push body uses {0} for the incident uid and {1} for the site name.
             bodyTemplate = string.Format(bodyTemplate, incidentNotificationDetails.Uid, incidentNotificationDetails.SiteName);
             notificationBody.Description = bodyTemplate;
@@ -441,11 +441,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             foreach (var userDevice in GetTargetedUserDevices(eventName, orgId, userIdInt))
             {
-                LogInfo("# Checking for device existence #", methodName: "SendIncidentSubmittedNotificationAsync");
+                LogInfo("# Checking for device existence #", callerName: "SendIncidentSubmittedNotificationAsync");
 
                 if (userDevice != null)
                 {
-                    LogInfo("# User device exists #", methodName: "SendIncidentSubmittedNotificationAsync");
+                    LogInfo("# User device exists #", callerName: "SendIncidentSubmittedNotificationAsync");
                     _objLogger.Debug("Sending Incident Submitted Notification for Incident Id:" + incidentId);
                     // This push reads OrganisationName from the org record, unlike the earlier
                     // null-tolerant footer lookup.
@@ -453,16 +453,16 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     if (!sendAppNotification)
                     {
-                        LogInfo("# Push notification did not send #", methodName: "SendIncidentSubmittedNotificationAsync");
+                        LogInfo("# Push notification did not send #", callerName: "SendIncidentSubmittedNotificationAsync");
                     }
                     else
                     {
-                        LogInfo("# Push notification sent #", methodName: "SendIncidentSubmittedNotificationAsync");
+                        LogInfo("# Push notification sent #", callerName: "SendIncidentSubmittedNotificationAsync");
                     }
                 }
                 else
                 {
-                    LogInfo("# No device exists #", methodName: "SendIncidentSubmittedNotificationAsync");
+                    LogInfo("# No device exists #", callerName: "SendIncidentSubmittedNotificationAsync");
                 }
             }
             #endregion
@@ -519,7 +519,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string emailSubject = GetIncidentEmailSubjectByKey(preferences, incidentNotificationDetails.StatusId, ConfigurationManager.AppSettings["INCIDENT_VALIDATED_EMAIL_SUBJECT"], incidentNotificationDetails.Uid, incidentNotificationDetails.SiteName, incidentNotificationDetails.CategoryName);
 
             var emailSentDetails = EmailHelper.SendEmail(ConfigurationManager.AppSettings["INCIDENT_VALIDATED_EMAIL_TEMPLATE"], emailSubject,
-                dynamicEmailData, toEmail: user.Email, org_email: organisationEmailFromMappings.GetValueOrDefault(orgId));
+                dynamicEmailData, toAddress: user.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(orgId));
 
             if (emailSentDetails != null && emailSentDetails.isSent)
             {
@@ -527,7 +527,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     userTemplateContent[user.Id.Value] = emailSentDetails.TemplateContent;
                 }
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), incidentId, new List<int>() { user.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, user.Id.Value, connectionString, link: incidentReviewRedirectUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), incidentId, new List<int>() { user.Id.Value }, userTemplateContent, mimetoModuleId, UserModuleNotificationType.Email, user.Id.Value, connectionString, viewLink: incidentReviewRedirectUrl);
             }
 
             #endregion
@@ -561,7 +561,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var bodyTemplate = ConfigurationManager.AppSettings["INCIDENT_VALIDATED_PUSH_NOTIFICATION_TEMPLATE_BODY"];
             var userDeviceRepo = new UserDeviceRepo(connectionString);
 
-            LogInfo("# Preparing notification body #", methodName: "SendIncidentValidatedNotificationAsync");
+            LogInfo("# Preparing notification body #", callerName: "SendIncidentValidatedNotificationAsync");
             // The validated push body formats only the incident uid into {0}.
             bodyTemplate = string.Format(bodyTemplate, incidentNotificationDetails.Uid);
             notificationBody.Description = bodyTemplate;
@@ -576,26 +576,26 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             foreach (var userDevice in GetTargetedUserDevices(eventName, orgId, userIdInt))
             {
-                LogInfo("# Checking for device existence #", methodName: "SendIncidentValidatedNotificationAsync");
+                LogInfo("# Checking for device existence #", callerName: "SendIncidentValidatedNotificationAsync");
 
                 if (userDevice != null)
                 {
-                    LogInfo("# User device exists #", methodName: "SendIncidentValidatedNotificationAsync");
+                    LogInfo("# User device exists #", callerName: "SendIncidentValidatedNotificationAsync");
                     _objLogger.Debug("Sending Incident Validated Notification for Incident Id:" + incidentId);
                     var sendAppNotification = AwsHelper.SendAppNotification(userDevice, notificationBody, organisationConfig.OrganisationName, connectionString, notificationProperties);
 
                     if (!sendAppNotification)
                     {
-                        LogInfo("# Push notification did not send #", methodName: "SendIncidentValidatedNotificationAsync");
+                        LogInfo("# Push notification did not send #", callerName: "SendIncidentValidatedNotificationAsync");
                     }
                     else
                     {
-                        LogInfo("# Push notification sent #", methodName: "SendIncidentValidatedNotificationAsync");
+                        LogInfo("# Push notification sent #", callerName: "SendIncidentValidatedNotificationAsync");
                     }
                 }
                 else
                 {
-                    LogInfo("# No device exists #", methodName: "SendIncidentValidatedNotificationAsync");
+                    LogInfo("# No device exists #", callerName: "SendIncidentValidatedNotificationAsync");
                 }
             }
             #endregion

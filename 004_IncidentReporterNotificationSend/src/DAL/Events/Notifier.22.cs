@@ -140,7 +140,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var pushBody = ConfigurationManager.AppSettings["INCIDENT_FIRRELEASED_PUSH_NOTIFICATION_TEMPLATE_BODY"];
             var userDevicesRepo = new UserDeviceRepo(connectionString);
-            LogInfo("# Preparing notification body #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+            LogInfo("# Preparing notification body #", callerName: "SendIncidentFIRReleasedNotificationAsync");
             // The configured push body takes the incident Uid as its {0} placeholder.
             pushBody = string.Format(pushBody, incidentNotificationDetails.Uid);
             notificationObject.Description = pushBody;
@@ -160,26 +160,26 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             foreach (var userDevice in targetedUserDevices)
             {
-                LogInfo("# Checking for device existence #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+                LogInfo("# Checking for device existence #", callerName: "SendIncidentFIRReleasedNotificationAsync");
                 if (userDevice != null)
                 {
-                    LogInfo("# User device exists #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+                    LogInfo("# User device exists #", callerName: "SendIncidentFIRReleasedNotificationAsync");
                     _objLogger.Debug("Sending Incident FIR Released Notification for Incident Id:" + incidentId.ToString());
                     // A failed push is only logged. There is no retry, and the loop carries on to
                     // the remaining devices.
                     var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org.OrganisationName, connectionString, notificationSlice);
                     if (!successStatus)
                     {
-                        LogInfo("# Push notification did not send #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+                        LogInfo("# Push notification did not send #", callerName: "SendIncidentFIRReleasedNotificationAsync");
                     }
                     else
                     {
-                        LogInfo("# Push notification sent #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+                        LogInfo("# Push notification sent #", callerName: "SendIncidentFIRReleasedNotificationAsync");
                     }
                 }
                 else
                 {
-                    LogInfo("# No device exists #", methodName: "SendIncidentFIRReleasedNotificationAsync");
+                    LogInfo("# No device exists #", callerName: "SendIncidentFIRReleasedNotificationAsync");
                 }
             }
         }
@@ -306,7 +306,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var pushBody = ConfigurationManager.AppSettings["INCIDENT_INVESTIGATION_INPROGRESS_PUSH_NOTIFICATION_TEMPLATE_BODY"];
             var userDevicesRepo = new UserDeviceRepo(connectionString);
-            LogInfo("# Preparing notification body #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+            LogInfo("# Preparing notification body #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
             pushBody = string.Format(pushBody, incidentNotificationDetails.Uid);
             notificationObject.Description = pushBody;
             notificationObject.LinkUrl = viewLink;
@@ -325,24 +325,24 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var targetedUserDevices = GetTargetedUserDevices(eventName, orgId, approverId.Value);
                 foreach (var userDevice in targetedUserDevices)
                 {
-                    LogInfo("# Checking for device existence #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+                    LogInfo("# Checking for device existence #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                     if (userDevice != null)
                     {
-                        LogInfo("# User device exists #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+                        LogInfo("# User device exists #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                         _objLogger.Debug("Sending Investigation In Progress Notification for Investigation Id:" + incidentNotificationDetails.InvestigationId.ToString());
                         var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org.OrganisationName, connectionString, notificationSlice);
                         if (!successStatus)
                         {
-                            LogInfo("# Push notification did not send #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+                            LogInfo("# Push notification did not send #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                         }
                         else
                         {
-                            LogInfo("# Push notification sent #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+                            LogInfo("# Push notification sent #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                         }
                     }
                     else
                     {
-                        LogInfo("# No device exists #", methodName: "SendIncidentInvestigationInProgressNotificationAsync");
+                        LogInfo("# No device exists #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                     }
                 }
             }
@@ -425,7 +425,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var pushBody = ConfigurationManager.AppSettings["INCIDENT_REVERTED_PUSH_NOTIFICATION_TEMPLATE_BODY"];
 
             var userDevicesRepo = new UserDeviceRepo(connectionString);
-            LogInfo("# Preparing notification body #", methodName: "SendIncidentRevertedNotificationAsync");
+            LogInfo("# Preparing notification body #", callerName: "SendIncidentRevertedNotificationAsync");
 
             // The revert push body takes the incident Uid as {0}.
             pushBody = string.Format(pushBody, details.Uid);
@@ -447,11 +447,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             foreach (var userDevice in targetedUserDevices)
             {
-                LogInfo("# Checking for device existence #", methodName: "SendIncidentRevertedNotificationAsync");
+                LogInfo("# Checking for device existence #", callerName: "SendIncidentRevertedNotificationAsync");
 
                 if (userDevice != null)
                 {
-                    LogInfo("# User device exists #", methodName: "SendIncidentRevertedNotificationAsync");
+                    LogInfo("# User device exists #", callerName: "SendIncidentRevertedNotificationAsync");
                     _objLogger.Debug("Sending Incident Reverted Notification for Incident Id:" + incidentId.ToString());
 
                     var successStatus = AwsHelper.SendAppNotification(
@@ -463,16 +463,16 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     if (!successStatus)
                     {
-                        LogInfo("# Push notification did not send #", methodName: "SendIncidentRevertedNotificationAsync");
+                        LogInfo("# Push notification did not send #", callerName: "SendIncidentRevertedNotificationAsync");
                     }
                     else
                     {
-                        LogInfo("# Push notification sent #", methodName: "SendIncidentRevertedNotificationAsync");
+                        LogInfo("# Push notification sent #", callerName: "SendIncidentRevertedNotificationAsync");
                     }
                 }
                 else
                 {
-                    LogInfo("# No device exists #", methodName: "SendIncidentRevertedNotificationAsync");
+                    LogInfo("# No device exists #", callerName: "SendIncidentRevertedNotificationAsync");
                 }
             }
         }

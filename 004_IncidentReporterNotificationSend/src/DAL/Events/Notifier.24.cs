@@ -321,7 +321,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     notifiedUsers,
                     emailBodyByUserId,
                     moduleId,
-                    UserModuleNotificationType.Internal,
+                    UserModuleNotificationType.Email,
                     notifiedUsers.FirstOrDefault(),
                     connectionString,
                     linkUrl
@@ -446,7 +446,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 notifiedUsers,
                 emailBodyByUserId,
                 moduleId,
-                UserModuleNotificationType.Internal,
+                UserModuleNotificationType.Email,
                 notifiedUsers.FirstOrDefault(),
                 connectionString,
                 linkUrl

@@ -238,7 +238,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var taltetorRepo = new TaltetorRepo(connectionString);
                 int mimetoModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Audit Management");
                 AddUserModuleNotificationHelper.AddUserModuleNotification(orgId, auditId, emailUserIds, userTemplateContent, mimetoModuleId,
-                    UserModuleNotificationType.AUDIT_CREATED, emailUserIds.FirstOrDefault(), connectionString, auditViewLink);
+                    UserModuleNotificationType.Email, emailUserIds.FirstOrDefault(), connectionString, auditViewLink);
             }
 
             NotificationDBO notification = new NotificationDBO();
@@ -562,7 +562,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // Recorded even if the e-mail was not sent; the template content map is then empty.
             AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Hiraid, new List<int>() { creator.Id.Value }, userTemplateContent, mimetoModuleId,
-                UserModuleNotificationType.HIRA_NOTIFICATION, Convert.ToInt32(userId), connectionString, hiraViewLink);
+                UserModuleNotificationType.Email, Convert.ToInt32(userId), connectionString, hiraViewLink);
 
             NotificationDBO notification = new NotificationDBO();
             string push_notification_subject = ConfigurationManager.AppSettings["HIRA_APPROVED_INFORM_TO_CREATOR_PUSH_NOTIFICATION_TEMPLATE_SUBJECT"];

@@ -288,7 +288,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 			PelrivoHelper.LogInfo("## Sending notification to Site EHS user ##", null, "SendTaskOpenDetailsToSiteEHS");
 			// Recipients come from the organisation's validation preferences for the open status
 			// at the task's site.
-			var EHSUserIds = taskRepo.GetValidationUsersFromPreferences(objTasks.OrganisationId, moduleId, IncidentStatus.open.ToString(), objTasks.SiteId);
+			var EHSUserIds = taskRepo.GetValidationUsersFromPreferences(objTasks.OrganisationId, moduleId, IncidentStatus.Open.ToString(), objTasks.SiteId);
 			PelrivoHelper.LogInfo($"## Notification to be send for these users: {JsonConvert.SerializeObject(EHSUserIds)}", null, "SendTaskOpenDetailsToSiteEHS");
 
 			if (EHSUserIds != null && EHSUserIds.Count > 0)

@@ -159,7 +159,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     new List<int> { requestorRecipientId },
                     new Dictionary<int, string> { { requestorRecipientId, emailResponse.TemplateContent } },
                     moduleId,
-                    UserModuleNotificationType.ALERTS,
+                    UserModuleNotificationType.Email,
                     requestorRecipientId,
                     connectionString,
                     workPermitViewLink
@@ -331,7 +331,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     addedRecipientIds,
                     notificationContents,
                     moduleId,
-                    UserModuleNotificationType.ALERTS,
+                    UserModuleNotificationType.Email,
                     addedRecipientIds.FirstOrDefault(),
                     connectionString,
                     workPermitViewLink
@@ -473,7 +473,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 new List<int> { creator.Id.Value },
                 notificationContents,
                 moduleId,
-                UserModuleNotificationType.ALERTS,
+                UserModuleNotificationType.Email,
                 creator.Id.Value,
                 connectionString,
                 workPermitViewLink
@@ -606,7 +606,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 new List<int> { approver.Id.Value },
                 notificationContents,
                 moduleId,
-                UserModuleNotificationType.ALERTS,
+                UserModuleNotificationType.Email,
                 approver.Id.Value,
                 connectionString,
                 workPermitViewLink

@@ -131,7 +131,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                                                       new List<int> { CreatorUserDetails.Id.Value },
                                                                       _templateContents,
                                                                       mimetoModuleId,
-                                                                      UserModuleNotificationType.WorkPermit,
+                                                                      UserModuleNotificationType.Email,
                                                                       CreatorUserDetails.Id.Value,
                                                                       connectionString,
                                                                       urlWorkPermit);
@@ -280,7 +280,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                                                           emailSentUsers,
                                                                           _templateContents,
                                                                           mimetoModuleId,
-                                                                          UserModuleNotificationType.WorkPermit,
+                                                                          UserModuleNotificationType.Email,
                                                                           emailSentUsers.FirstOrDefault(),
                                                                           connectionString,
                                                                           urlWorkPermit);
@@ -422,7 +422,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                                                       new List<int> { approverUserDetails.Id.Value },
                                                                       _templateContents,
                                                                       mimetoModuleId,
-                                                                      UserModuleNotificationType.WorkPermit,
+                                                                      UserModuleNotificationType.Email,
                                                                       approverUserDetails.Id.Value,
                                                                       connectionString,
                                                                       urlWorkPermit);
@@ -558,7 +558,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                                                               emailSentUsers,
                                                                               _templateContents,
                                                                               mimetoModuleId,
-                                                                              UserModuleNotificationType.WorkPermit,
+                                                                              UserModuleNotificationType.Email,
                                                                               emailSentUsers.FirstOrDefault(),
                                                                               connectionString,
                                                                               urlWorkPermit);

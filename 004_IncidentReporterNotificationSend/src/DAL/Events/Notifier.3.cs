@@ -203,12 +203,12 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                         if (notification.FileType == PortalNotificationFileType.pdf)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_doc.ToString();
-                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(fileType: "document", filename: "doc.pdf", fileLink: notification.FileUrl));
+                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "document", filename: "doc.pdf", link: notification.FileUrl));
                                         }
                                         else if (notification.FileType == PortalNotificationFileType.image)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_img.ToString();
-                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(fileType: "image", filename: "ValdaTra.jpg", fileLink: notification.FileUrl));
+                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "image", filename: "ValdaTra.jpg", link: notification.FileUrl));
                                         }
                                     }
                                     else
@@ -226,12 +226,12 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                         if (notification.FileType == PortalNotificationFileType.pdf)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_doc_link.ToString();
-                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(fileType: "document", filename: "doc.pdf", fileLink: notification.FileUrl));
+                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "document", filename: "doc.pdf", link: notification.FileUrl));
                                         }
                                         else if (notification.FileType == PortalNotificationFileType.image)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_img_link.ToString();
-                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(fileType: "image", filename: "ValdaTra.jpg", fileLink: notification.FileUrl));
+                                            whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "image", filename: "ValdaTra.jpg", link: notification.FileUrl));
                                         }
                                     }
                                     else
@@ -255,7 +255,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                         MobileNumber = mobile,
                                         TemplateName = WhatsAppEvents.telmevo_notification_video.ToString()
                                     };
-                                    whatsApp.components.Add(whatsApp.GetFileHeaderComponent(fileType: "video", filename: "video.mp4", fileLink: notification.VideoUrl));
+                                    whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "video", filename: "video.mp4", link: notification.VideoUrl));
 
                                     LogInfo("Sending whatsapp video message: ", null, nameof(SendWhatsAppNotifcationsToUsers));
                                     WhatsappHelper.SendWhatsAppWithCustomBody(whatsApp);

@@ -110,7 +110,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     // One email is sent per user who has a non-blank address. WhatsApp is tried
                     // first, and the two sends do not depend on each other.
-                    EmailHelper.SendEmail(templatePath, emailSubjectWithTitleAndUid, modal, user.Email,  orgEmailFrom: organisationEmailFromMappings.GetValueOrDefault(inspectionDetails.OrganisationId));
+                    EmailHelper.SendEmail(templatePath, emailSubjectWithTitleAndUid, modal, user.Email,  organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(inspectionDetails.OrganisationId));
                 }
             }
             // One notification model and one set of properties are built once and reused for every
@@ -283,7 +283,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     LogInfo($"## Safety Alert Email Sent to {user.DisplayName}##");
                     _objLogger.Debug("Sending Asset Maintenance for Ticket Email for IncidentId: " + incident.Id.ToString());
 
-                    EmailHelper.SendEmail(templatePath, emailSubject, modal, user.Email,  orgEmailFrom: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
+                    EmailHelper.SendEmail(templatePath, emailSubject, modal, user.Email,  organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(incident.OrganisationId.Value));
                 }
             }
         }
@@ -352,7 +352,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     ConfigurationManager.AppSettings["DEPARTMENT_INCHARGE_WORK_PERMIT_CREATE_EMAIL_SUBJECT"],
                     emailModel,
                     user.Email,
-                   orgEmailFrom: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
+                   organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                 );
 
                 // Only users whose email was reported as sent get an in-app notification. The
@@ -398,7 +398,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             if (userNotificationSmsList.Any())
             {
                 // User Module Notification
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), workPermitIdInt, userNotificationSmsList, userNotificationSmsDict, userNotificationmoduleId, UserModuleNotificationType.WorkPermitAssignee, userNotificationSmsList.FirstOrDefault(), connectionString, viewLink);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), workPermitIdInt, userNotificationSmsList, userNotificationSmsDict, userNotificationmoduleId, UserModuleNotificationType.Email, userNotificationSmsList.FirstOrDefault(), connectionString, viewLink);
             }
             var genericNotificationModal = new NotificationDBO();
 

@@ -167,7 +167,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         var emailSubject = string.Format(ConfigurationManager.AppSettings["WORK_PERMIT_APPROVED_INFORM_TO_ROLES_EMAIL_SUBJECT"], workPermitUid);
                         // The sender mapping is looked up per organisation. If none is configured,
                         // GetValueOrDefault passes the default value.
-                        EmailHelper.SendEmail(emailTemplatePath, emailSubject, placeholders: placeholders, emailTo: CS.UserEmail, filesToAttach: filesToAttach, mapping: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                        EmailHelper.SendEmail(emailTemplatePath, emailSubject, args: placeholders, toAddress: CS.UserEmail, reportAttachments: filesToAttach, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                     }
 
                     // Step 2: Send WhatsApp if the mobile number is available
@@ -352,7 +352,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         var emailTemplatePath = ConfigurationManager.AppSettings["TASK_EXTENSION_REQUEST_EMAIL_TEMPLATE"];
                         var emailSubject = string.Format(ConfigurationManager.AppSettings["TASK_EXTENSION_REQUEST_EMAIL_SUBJECT"], taskName, taskUid);
                         _objLogger?.Debug(string.Format("Sending Task Extension Request Email for TaskId: {0}, UserId: {1}", taskId, approver.Id));
-                        var ResponseDb = EmailHelper.SendEmail(emailTemplatePath, emailSubject, placeholders: placeholders, emailTo: approver.Email, mapping: organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
+                        var ResponseDb = EmailHelper.SendEmail(emailTemplatePath, emailSubject, args: placeholders, toAddress: approver.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
                         // Only approvers whose email reports isSent are recorded. WhatsApp-only
                         // recipients are not tracked.
                         if (ResponseDb != null && ResponseDb.isSent)
@@ -475,7 +475,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 _objLogger.Info("Sending WorkPermit Extension Handover email: " + user.Email);
                 var emailTemplatePath = ConfigurationManager.AppSettings["WORK_PERMIT_EXTENSION_HANDOVER_EMAIL_TEMPLATE"];
                 var emailSubject = string.Format(ConfigurationManager.AppSettings["WORK_PERMIT_EXTENSION_HANDOVER_EMAIL_SUBJECT"], workPermitUid);
-                var responseObj = EmailHelper.SendEmail(emailTemplatePath, emailSubject, placeholders: placeholders, emailTo: user.Email, mapping: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                var responseObj = EmailHelper.SendEmail(emailTemplatePath, emailSubject, args: placeholders, toAddress: user.Email, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                 // responseObj is used without a null check, unlike the task flow, which tests for
                 // null and isSent.
                 if (!string.IsNullOrWhiteSpace(responseObj.TemplateContent))

@@ -256,7 +256,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     // The first recipient is passed as the acting user id. The record is written
                     // only if at least one email was sent.
-                    AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(organisationId), Convert.ToInt32(incidentId), sentUserIds, sentEmailMessages, moduleId, UserModuleNotificationType.Extension, sentUserIds.FirstOrDefault(), connectionString, incidentViewLink);
+                    AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(organisationId), Convert.ToInt32(incidentId), sentUserIds, sentEmailMessages, moduleId, UserModuleNotificationType.Email, sentUserIds.FirstOrDefault(), connectionString, incidentViewLink);
                 }
             }
             catch (Exception ex)
@@ -327,7 +327,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         ApproverUserId = r.UserId.GetValueOrDefault(),
                         IsApproved = r.IsApproved.GetValueOrDefault(),
                         Sequence = r.Sequence.GetValueOrDefault(),
-                        Status = RecordStatus.ACTIVE,
+                        Status = RecordStatus.Active,
                         ApproverCreatedBy = r.ApproverCreatedBy,
                         ApproverName = r.ApproverName,
                         LevelOfApprover = r.LevelOfApprover

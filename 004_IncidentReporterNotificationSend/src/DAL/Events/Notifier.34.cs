@@ -165,7 +165,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     emailSentUserIds,
                     usernameById,
                     safetyKaizenModuleId,
-                    UserModuleNotificationType.UPDATED,
+                    UserModuleNotificationType.Email,
                     emailSentUserIds.FirstOrDefault(),
                     connectionString,
                     portalSafetyKaizenViewLink
@@ -356,7 +356,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     emailSentUserIds,
                     usernameById,
                     safetyKaizenModuleId,
-                    UserModuleNotificationType.UPDATED,
+                    UserModuleNotificationType.Email,
                     emailSentUserIds.FirstOrDefault(),
                     connectionString,
                     portalSafetyKaizenViewLink
@@ -540,7 +540,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     emailSentUserIds,
                     usernameById,
                     safetyKaizenModuleId,
-                    UserModuleNotificationType.UPDATED,
+                    UserModuleNotificationType.Email,
                     emailSentUserIds.FirstOrDefault(),
                     connectionString,
                     portalSafetyKaizenViewLink

@@ -196,7 +196,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // The concurrent dictionary is copied into a plain one for the call. ConcurrentBag
                 // has no defined order, so FirstOrDefault yields an arbitrary emailed user id.
                 AddUserModuleNotification(Convert.ToInt32(orgId), docIdInt, emailUserIds.ToList(), new Dictionary<int, string>(userTemplateContent),
-                    mimetoModuleId, UserModuleNotificationType.EMAIL, emailUserIds.FirstOrDefault(), connectionString, link);
+                    mimetoModuleId, UserModuleNotificationType.Email, emailUserIds.FirstOrDefault(), connectionString, link);
             }
 
             #region Sending push notification for library document updated
@@ -247,7 +247,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // A failed push is only logged. Remaining devices and users are still
                         // attempted.
                         if (!SendAppNotification(item, notificationDbo, organisation?.OrganisationName ?? string.Empty, connectionString,
-                         additionalData: additionalData))
+                         notificationProperties: additionalData))
                         {
                             PelrivoHelper.LogInfo($"# Push notification did not send #");
                         }
@@ -428,7 +428,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // Recording happens once, after all batches, and only for users whose send was
                 // confirmed.
                 AddUserModuleNotification(orgId, kpiMasterId, emailUserIds.ToList(), new Dictionary<int, string>(userTemplateContent),
-                    mimetoModuleId, UserModuleNotificationType.EMAIL, emailUserIds.FirstOrDefault(), connectionString, link);
+                    mimetoModuleId, UserModuleNotificationType.Email, emailUserIds.FirstOrDefault(), connectionString, link);
             }
 
             #region Sending push notification for KPI master created
@@ -474,7 +474,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         _objLogger.Debug($"Sending KPI Master Created Notification for KPI Master Id:" + kpiMasterId.ToString());
 
                         if (!SendAppNotification(item, notificationDbo, organisation?.OrganisationName ?? string.Empty, connectionString,
-                         additionalData: additionalData))
+                         notificationProperties: additionalData))
                         {
                             PelrivoHelper.LogInfo($"# Push notification did not send #");
                         }

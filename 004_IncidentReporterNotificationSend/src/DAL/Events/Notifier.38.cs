@@ -207,7 +207,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 emailedUsers,
                 templateContent,
                 mimetoModuleId,
-                UserModuleNotificationType.MODULE_DETAILSVIEW,
+                UserModuleNotificationType.Email,
                 emailedUsers.FirstOrDefault(),
                 connectionString,
                 context.Link);
@@ -764,7 +764,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     new List<int> { context.UserId },
                     templateContent,
                     context.MimetoModuleId,
-                    UserModuleNotificationType.MODULE_DETAILSVIEW,
+                    UserModuleNotificationType.Email,
                     context.UserId,
                     connectionString,
                     context.Link

@@ -113,7 +113,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                  context.UserIds,
                  toSendNotifications,
                  context.ModuleId,
-                 UserModuleNotificationType.REASSIGN,
+                 UserModuleNotificationType.Email,
                  context.UserIds.FirstOrDefault(),
                  connectionString,
                  context.Link);
@@ -284,7 +284,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                  context.UserIds,
                  toSendNotifications,
                  context.ModuleId,
-                 UserModuleNotificationType.REASSIGN,
+                 UserModuleNotificationType.Email,
                  context.UserIds.FirstOrDefault(),
                  connectionString,
                  context.Link);

@@ -411,7 +411,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // a sent WhatsApp or push message is not recorded.
                 if (IncidentUserModuleNotifications.Any())
                 {
-                    AddUserModuleNotificationHelper.AddUserModuleNotification((int)incident.OrganisationId, Convert.ToInt32(incidentId), IncidentUserModuleNotifications, userModuleNotificationList, ticketModuleId, UserModuleNotificationType.Incident, IncidentUserModuleNotifications.FirstOrDefault(), connectionString, deepLinkUrl);
+                    AddUserModuleNotificationHelper.AddUserModuleNotification((int)incident.OrganisationId, Convert.ToInt32(incidentId), IncidentUserModuleNotifications, userModuleNotificationList, ticketModuleId, UserModuleNotificationType.Email, IncidentUserModuleNotifications.FirstOrDefault(), connectionString, deepLinkUrl);
                 }
 
             }

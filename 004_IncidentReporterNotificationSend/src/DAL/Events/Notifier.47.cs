@@ -93,7 +93,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     incidentDetails.ReportedBy = "a user";
                 if (!string.IsNullOrWhiteSpace(user.Email))
                 {
-                    LogInfo($"## Sending email to {user.DisplayName}, UserId : {((int)assignedId).ToString()} for assigned to notification ##", methodName: "SendNotificationToAssignedId");
+                    LogInfo($"## Sending email to {user.DisplayName}, UserId : {((int)assignedId).ToString()} for assigned to notification ##", callerName: "SendNotificationToAssignedId");
                     var variables = new
                     {
                         user.DisplayName,
@@ -190,7 +190,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 string title = ConfigurationManager.AppSettings["INCIDENT_ASSIGNED_PUSH_NOTIFICATION_TEMPLATE_SUBJECT"];
                 string body = ConfigurationManager.AppSettings["INCIDENT_ASSIGNED_PUSH_NOTIFICATION_TEMPLATE_BODY"];
                 List<UserDeviceDBO> userDevices = null;
-                LogInfo($"# Preparing notification body #", methodName: "SendNotificationToAssignedId");
+                LogInfo($"# Preparing notification body #", callerName: "SendNotificationToAssignedId");
                 // The subject template takes the incident UID as {0} and the body template takes
                 // the organisation name as {0}.
                 title = String.Format(title, incidentDetails.IncidentUid);
@@ -215,25 +215,25 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     foreach (var userDevice in userDevices)
                     {
-                        LogInfo($"# Checking for device existence #", methodName: "SendNotificationToAssignedId");
+                        LogInfo($"# Checking for device existence #", callerName: "SendNotificationToAssignedId");
                         if (userDevice != null)
                         {
-                            LogInfo($"# User device exists #", methodName: "SendNotificationToAssignedId");
+                            LogInfo($"# User device exists #", callerName: "SendNotificationToAssignedId");
                             _objLogger.Debug("Sending Assigned To Notification for IncidentId:" + incidentDetails.Id);
                             // One payload and title are shared by all devices; a failed send is
                             // only logged and does not stop the other devices.
                             if (!AwsHelper.SendAppNotification(userDevice, notificationPayload, title, connectionString, notificationProperties))
                             {
-                                LogInfo($"# Push notification did not send #", methodName: "SendNotificationToAssignedId");
+                                LogInfo($"# Push notification did not send #", callerName: "SendNotificationToAssignedId");
                             }
                             else
                             {
-                                LogInfo($"# Push notification sent #", methodName: "SendNotificationToAssignedId");
+                                LogInfo($"# Push notification sent #", callerName: "SendNotificationToAssignedId");
                             }
                         }
                         else
                         {
-                            LogInfo($"# No device exists #", methodName: "SendNotificationToAssignedId");
+                            LogInfo($"# No device exists #", callerName: "SendNotificationToAssignedId");
                         }
                     }
                 }

@@ -325,7 +325,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             UsersRepo usersRepo = new UsersRepo(_conn);
                             eusers = usersRepo.GetUserById(item);
                             emailAddress = eusers.Email;
-                            if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.Email)
+                            if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.email)
                             {
                                 var emailParams = new
                                 {

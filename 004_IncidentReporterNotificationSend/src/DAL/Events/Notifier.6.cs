@@ -57,7 +57,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // The branch depends on the participant's own status, not the batch status; every
                 // status other than COMPLETED, including stopped ones, gets the
                 // planned/in-progress template.
-                if(batchParticipant.BatchStatus ==BatchStatus.COMPLETED)
+                if(batchParticipant.BatchStatus ==BatchStatus.Completed)
                 {
                     if (!string.IsNullOrWhiteSpace(user.WhatsAppNumber) && !string.IsNullOrWhiteSpace(user.CountryCode))
                     {
@@ -300,9 +300,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // The configured subject is a format string taking {0} course name and {1}
                         // batch name.
                         string emailTempSubject = string.Format(ConfigurationManager.AppSettings["BATCH_COMPLETE_EMAIL_TEMPLATE_SUBJECT"], batch.CourseName, batch.BatchName);
-                        EmailHelper.SendEmail(emailFileName: batchParticiapntEmailTemplateFilePath, emailSubject: emailTempSubject,
-                                              emailBody: emailBody, sendTo: user.Email, cc: "", attachments: kvp, wordDocumentAttachments: wordAttachments, templatePath: batchParticiapntEmailTemplateFilePath,
-                                              organisationEmailFromMappings.GetValueOrDefault(batch.OrganisationId.Value)
+                        EmailHelper.SendEmail(template: batchParticiapntEmailTemplateFile, subject: emailTempSubject,
+                                              args: emailBody, toAddress: user.Email, ccAddress: "", reportAttachments: kvp, additionalAttachmentsFilePath: wordAttachments, rootEmailTemplatePath: batchParticiapntEmailTemplateFilePath,
+                                              organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(batch.OrganisationId.Value)
                                              );
                         PelrivoHelper.LogInfo("## Email Sent to " + userDisplayName + "##", null, nameof(SendNotificationToBatchParticipantsForCompletedStatus));
                     }

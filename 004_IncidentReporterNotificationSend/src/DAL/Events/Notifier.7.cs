@@ -59,7 +59,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 _objLogger.Error("Invalid PTW status received: " + nextStatus + ". Defaulting to Requested.");
                 // Any unknown status is treated as requested so that the names and templates below
                 // always have a value to work with.
-                nextStatusEnum = WorkPermitStatus.requested;
+                nextStatusEnum = WorkPermitStatus.Requested;
             }
 
             // A custom status is chosen only by the numeric value of the parsed or defaulted enum,
@@ -68,7 +68,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             if (customStatus != null)
             {
                 // Use custom status names
-                mailToIssuersPtwStatus = customStatuses.Where(c => c.StatusId == (byte)WorkPermitStatus.requested)
+                mailToIssuersPtwStatus = customStatuses.Where(c => c.StatusId == (byte)WorkPermitStatus.Requested)
                     .Select(p => p.PastTenseName).FirstOrDefault();
                 pastTenseStatus = customStatus.PastTenseName;
                 presentTenseStatus = customStatus.PresentTenseName;
@@ -78,15 +78,15 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // Fallback to enum defaults
                 switch (nextStatusEnum)
                 {
-                    case WorkPermitStatus.issued:
+                    case WorkPermitStatus.Issued:
                         presentTenseStatus = "Issue";
                         pastTenseStatus = "Issued";
                         break;
-                    case WorkPermitStatus.approved:
+                    case WorkPermitStatus.Approved:
                         presentTenseStatus = "Approve";
                         pastTenseStatus = "Approved";
                         break;
-                    case WorkPermitStatus.reviewed:
+                    case WorkPermitStatus.Reviewed:
                         presentTenseStatus = "Review";
                         pastTenseStatus = "Reviewed";
                         break;
@@ -138,7 +138,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             // The subject is lower-cased with ?. because the custom requested name
                             // may be null. ToLower uses the current culture.
                             var mailResponse = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_ASSIGNED_TO_GENERIC_TEMPLATE"], string.Format(ConfigurationManager.AppSettings["PTW_GENERIC_SUBJECT"], permitToWorkUId, mailToIssuersPtwStatus?.ToLower(), statusChangeUserDisplayName),
-                                model, issuerDetail.Email, string.Empty, fromEmailAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                                model, issuerDetail.Email, string.Empty, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                             if (mailResponse != null && mailResponse.isSent)
                             {
                                 // Only delivered e-mails are recorded. Id.Value throws if a
@@ -176,7 +176,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             // This branch always says "requested" in the subject, unlike the
                             // assigned branch, which uses the custom requested name.
                             var mailResponse = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"], string.Format(ConfigurationManager.AppSettings["PTW_GENERIC_SUBJECT"], permitToWorkUId, "Requested".ToLower(), statusChangeUserDisplayName),
-                                model, issuerDetail.Email, string.Empty, fromEmailAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                                model, issuerDetail.Email, string.Empty, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                             if(mailResponse != null && mailResponse.isSent)
                             {
                                 receivedUserIds.Add(issuerDetail.Id.Value);
@@ -292,7 +292,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     _objLogger.Info("Sending Inspection creation email to user: " + associatedUser.Email);
                     string inspectionEmailTemplate = ConfigurationManager.AppSettings["INSPECTION_CREATION_EMAIL_TEMPLATE"];
                     string emailSubject = string.Format(ConfigurationManager.AppSettings["INSPECTION_CREATION_EMAIL_SUBJECT"], inspectionUID);
-                    EmailHelper.SendEmail(inspectionEmailTemplate, emailSubject, emailModel, associatedUser.Email, "",  fromEmailAddress: organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
+                    EmailHelper.SendEmail(inspectionEmailTemplate, emailSubject, emailModel, associatedUser.Email, "",  organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)organisationId));
                 }
 
                 _objLogger.Debug("Executing sending notification to associated user through whatsapp");

@@ -223,7 +223,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Nothing is written when no e-mail reached anyone.
             if (moduleNotificationUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), moduleNotificationUserIds, notificationMessages, mimetoModuleID, UserModuleNotificationType.PtwGeneralNotification, moduleNotificationUserIds.FirstOrDefault(), connectionString, linkUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), moduleNotificationUserIds, notificationMessages, mimetoModuleID, UserModuleNotificationType.Email, moduleNotificationUserIds.FirstOrDefault(), connectionString, linkUrl);
             }
             PelrivoHelper.LogInfo("# Preparing notification body #");
             PelrivoHelper.LogInfo($" # Push Subject {permitToWorkUId}");
@@ -426,7 +426,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             }
             if (moduleNotificationUserIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), moduleNotificationUserIds, notificationMessages, mimetoModuleId, UserModuleNotificationType.PtwGeneralNotification, Convert.ToInt32(moduleNotificationUserIds.FirstOrDefault()), connectionString, linkUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), moduleNotificationUserIds, notificationMessages, mimetoModuleId, UserModuleNotificationType.Email, Convert.ToInt32(moduleNotificationUserIds.FirstOrDefault()), connectionString, linkUrl);
             }
 
 

@@ -84,7 +84,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_TEMPLATE"],
                       string.Format(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_SUBJECT"], historyCreatedUserDisplayName, permitToWorkUID),
-                      ptwDetails, item.Email, string.Empty, organisationEmailFromMappings:organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                      ptwDetails, item.Email, string.Empty, organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(permitToWorkHistory.Comments) && ptwCommentAttachment != null)
@@ -172,7 +172,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_TEMPLATE"],
                         string.Format(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_SUBJECT"], historyCreatedUserDisplayName, permitToWorkUID),
-                        ptwParameters, item.Email, string.Empty, files: files, attachments: null, organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                        ptwParameters, item.Email, string.Empty, additionalAttachmentsFilePath: files, reportAttachments: null, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                     }
                 }
             }
@@ -322,7 +322,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         var sentResult = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                         string.Format(ConfigurationManager.AppSettings["PTW_GENERIC_SUBJECT"], permitToWorkUID, rejectedPastTense.ToLower(), statusChangeUserDisplayName),
-                        ptwDetails, item.Email, string.Empty, organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                        ptwDetails, item.Email, string.Empty, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
 
                         // A user is recorded for the module notification only after an e-mail is
                         // confirmed sent. WhatsApp-only deliveries are never recorded.
@@ -343,7 +343,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 // The first notified user's ID is passed as a separate argument next to the full
                 // list.
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), userModuleNotifyIds, emailContentPerUser, moduleId, UserModuleNotificationType.PermitToWorkModule,
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), userModuleNotifyIds, emailContentPerUser, moduleId, UserModuleNotificationType.Email,
                   Convert.ToInt32(userModuleNotifyIds.FirstOrDefault()), connectionString, permitToWorkLink);
             }
 
