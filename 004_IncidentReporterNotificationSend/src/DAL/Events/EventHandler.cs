@@ -110,6 +110,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Incidents
             { NotificationEvents.NEW_INCIDENT, NewIncident },
             { NotificationEvents.ASSET_MAINTENANCE_TICKET_NOTIFICATION, Call("SendAssetMaintenanceTicketCreationNotification", "IncidentId", "UserIds") },
+            { NotificationEvents.INCIDENT_MEDIA_REPORT, Call("SendIncidentAttachmentsReport", "IncidentID") },
             { NotificationEvents.NEW_INCIDENT_WHATSAPP, Call("SendIncidentCreationWhatsAppNotifcationsToAppUsers", "IncidentIDWhatsappToAppUsers") },
             { NotificationEvents.INCIDENT_RESOLUTION, Call("SendResolutionNotification", "UserID", "IncidentID") },
             { NotificationEvents.ESCLATED_MAIL, Call("SendEscalatedEmail", "IncidentId") },
