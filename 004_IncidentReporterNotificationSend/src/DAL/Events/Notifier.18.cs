@@ -24,6 +24,8 @@ using Twilio.Types;
 using Amazon.Runtime;
 using Amazon;
 
+using NotificationType = IncidentReporter.NotificationSender.Models.NotificationType;
+
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
     public partial class Notifier : PelrivoHelper

@@ -200,7 +200,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 {
                                     if (!string.IsNullOrEmpty(notification.FileUrl))
                                     {
-                                        if (notification.FileType == PortalNotificationFileType.pdf)
+                                        if (notification.FileType == PortalNotificationFileType.other)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_doc.ToString();
                                             whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "document", filename: "doc.pdf", link: notification.FileUrl));
@@ -223,7 +223,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                     textParams.Add(notification.LinkUrl);
                                     if (!string.IsNullOrEmpty(notification.FileUrl))
                                     {
-                                        if (notification.FileType == PortalNotificationFileType.pdf)
+                                        if (notification.FileType == PortalNotificationFileType.other)
                                         {
                                             whatsApp.TemplateName = WhatsAppEvents.telmevo_notification_doc_link.ToString();
                                             whatsApp.components.Add(whatsApp.GetFileHeaderComponent(type: "document", filename: "doc.pdf", link: notification.FileUrl));

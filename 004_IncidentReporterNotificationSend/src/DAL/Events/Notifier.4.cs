@@ -111,7 +111,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             fetchedCronData.UserDetails = JsonConvert.SerializeObject(userDetailsJson);
                             if (isTagged)
                             {
-                                fetchedCronData.Status = Status.Success;
+                                fetchedCronData.Status = Status.Passed;
                                 LogInfo("# Updating escalate cron : " + cronData[i].EscalateCronId.ToString() + " Status to Passed #");
                             }
                             else
@@ -199,7 +199,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     // selected, which is not decided here.
                     if (sent)
                     {
-                        fetchedCronData.Status = Status.Success;
+                        fetchedCronData.Status = Status.Passed;
                         fetchedCronData.Response = sent.ToString();
 
                         var userDetailsJson = new
@@ -293,7 +293,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     if (sent)
                     {
-                        fetchedCronData.Status = Status.Success;
+                        fetchedCronData.Status = Status.Passed;
                         fetchedCronData.Response = sent.ToString();
 
                         var userDetailsJson = new

@@ -21,6 +21,9 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Handlers;
 using MySql.Data.MySqlClient;
 
+using NotificationType = IncidentReporter.NotificationSender.Models.NotificationType;
+using CapawesomeEventType = IncidentReporter.NotificationSender.Models.CapawesomeEventType;
+
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
     /// <summary>

@@ -4,6 +4,7 @@ using IncidentReporter.DAL.Repositories;
 using IncidentReporter.NotificationSender.Helpers;
 using IncidentReporter.NotificationSender.Models;
 using System;
+using IncidentReporter.API.Handlers;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -362,7 +363,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 }
                                 EmailHelper.SendEmail(relativeTemplatePath, emailSubject, emailParams, emailAddress, "", null, null, emailPath, organisationEmailFromMappings.GetValueOrDefault(response.OrganisationId.Value));
                             }
-                            else if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.Phone)
+                            else if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.call_out)
                             {
                                 if (!string.IsNullOrWhiteSpace(eusers.CountryCode) && !string.IsNullOrWhiteSpace(eusers.WhatsAppNumber))
                                 {
@@ -388,7 +389,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                     WhatsappHelper.SendWhatsAppMessage(templateName, whatsappParam, phoneno);
                                 }
                             }
-                            else if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.App)
+                            else if (firstlevelusers[i].NotificationType.GetValueOrDefault() == EscalateNotificationType.push_notification)
                             {
                                 UserDeviceRepo deviceRepo = new UserDeviceRepo(_conn);
                                 NotificationDBO notification = new NotificationDBO();
