@@ -247,7 +247,7 @@ namespace IncidentReporter.NotificationSender.Models
         /// telmevo_inspection_template, and the two are not aliases. Choosing between them picks a
         /// different name string.
         /// </summary>
-        telmevo_workpermit_approver_notification, telmevo_notification_for_inspection_asset, telmevo_asset_maintenance_ticket_notification, telmevo_audit_creation_template_v1, telmevo_new_work_permit_department_incharge, telmevo_work_permit_approved_contractor_supervisor, telmevo_task_extension_request_notification_v1, telmevo_work_permit_handover_template, telmevo_inspection_completion_template, telmevo_health_incident_creation_notification_v1, telmevo_ticket_task_extension_request_notification_v1, telmevo_supervisor_alert_work_injury_incident, telmevo_inspection_template_v1, telmevo_inspection_assigned_template_v1, telmevo_notification_for_inspection_asset_v1, telmevo_inspection_assignees_template_v1, telmevo_safety_kaizen_creation_template_v1, telmevo_safety_kaizen_update_template_v1, telmevo_pwa_training_register_completion_v2, telmevo_pwa_visitor_security_code, visitor_entry_notification_to_security_officer, visitor_office_gate_checkin_qr_v3, visitor_office_gate_checkin_qr_v4, telmevo_ppe_requested_template_v1, telmevo_ppe_approved_template_v1, telmevo_ppe_issued_template_v1, telmevo_ppe_rejected_template_v1, telmevo_work_permit_reassigning_template, telmevo_work_permit_rejection_template, telmevo_inspection_schedule_notification, telmevo_pssr_assigned_template, telmevo_hira_creation_for_all_site, telmevo_audit_submitted_template, telmevo_work_permit_approved_inform_to_v2, telmevo_work_permit_approval_invitation_v3, telmevo_user_registration_v4, telmevo_domain_user_credentials_v1, user_verification_sub_domain
+        telmevo_workpermit_approver_notification, telmevo_notification_for_inspection_asset, telmevo_asset_maintenance_ticket_notification, telmevo_audit_creation_template_v1, telmevo_new_work_permit_department_incharge, telmevo_work_permit_approved_contractor_supervisor, telmevo_task_extension_request_notification_v1, telmevo_work_permit_handover_template, telmevo_inspection_completion_template, telmevo_health_incident_creation_notification_v1, telmevo_ticket_task_extension_request_notification_v1, telmevo_supervisor_alert_work_injury_incident, telmevo_inspection_template_v1, telmevo_inspection_assigned_template_v1, telmevo_notification_for_inspection_asset_v1, telmevo_inspection_assignees_template_v1, telmevo_safety_kaizen_creation_template_v1, telmevo_safety_kaizen_update_template_v1, telmevo_pwa_training_register_completion_v2, telmevo_pwa_visitor_security_code, visitor_entry_notification_to_security_officer, visitor_office_gate_checkin_qr_v3, visitor_office_gate_checkin_qr_v4, telmevo_ppe_requested_template_v1, telmevo_ppe_approved_template_v1, telmevo_ppe_issued_template_v1, telmevo_ppe_rejected_template_v1, telmevo_work_permit_reassigning_template, telmevo_work_permit_rejection_template, telmevo_inspection_schedule_notification, telmevo_pssr_assigned_template, telmevo_hira_creation_for_all_site, telmevo_audit_submitted_template, telmevo_work_permit_approved_inform_to_v2, telmevo_work_permit_approval_invitation_v3, telmevo_user_registration_v4, telmevo_domain_user_credentials_v1, user_verification_sub_domain, telmevo_pwa_training_register_completion_v3
     };
     /// <summary>
     /// Enumeration of the notification events which needs notification on received. Cannonot be modified, Can only add notification events at the end of the variables. Available 180 events.
@@ -565,5 +565,33 @@ namespace IncidentReporter.NotificationSender.Models
         UNAUTHORIZED_SITE_CHECK_IN,
         TRAINING_BATCH_ALLOCATION,
         TRAINING_BATCH_REMINDER
+    }
+
+    /// <summary>
+    /// Closure validation level of an incident or task: the level 1 validator is the site EHS
+    /// officer, level 2 the EHS head (the _VALIDATION_1 and _VALIDATION_2 events).
+    /// </summary>
+    public enum ValidationLevel
+    {
+        SiteEHSOfficer = 1,
+        EHSHead = 2
+    }
+
+    /// <summary>
+    /// Media header types of a WhatsApp template message, by their names in the message.
+    /// </summary>
+    public enum WAMessageType
+    {
+        image,
+        video,
+        document
+    }
+
+    /// <summary>
+    /// Checklist questions whose answers go into an incident SMS, by their question text.
+    /// </summary>
+    public enum CheckListSmsBody
+    {
+        Description
     }
 }

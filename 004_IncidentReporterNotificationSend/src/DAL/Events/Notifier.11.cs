@@ -60,8 +60,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var ptwCustomStatus = string.IsNullOrWhiteSpace(customStatusJson) ? new List<PtwCustomStatus>() : JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson);
             // Only the first entry with a matching StatusId is used, so duplicate entries are
             // ignored.
-            var pendingReviewStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)PtwStateTransitionStatus.Pending_Extension_Review);
-            var startWorkStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)PtwStateTransitionStatus.Issued_Extension_Active);
+            var pendingReviewStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtRequested);
+            var startWorkStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtIssued);
             string pendingReviewStatusPastTense = pendingReviewStatus?.PastTenseName ?? "Extension reviewed";
             string startWorkStatusPresentTense = startWorkStatus?.PresentTenseName ?? "Start work";
             var custumsUserIds = new List<int>();
@@ -209,8 +209,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var ptwCustomStatus = string.IsNullOrWhiteSpace(customStatusJson) ? new List<PtwCustomStatus>() : JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson);
             // A custom status name overrides the default wording only when its StatusId matches.
             // Otherwise the fixed fallbacks below apply.
-            var rejectedStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)PtwStateTransitionStatus.Issued_Extension_Rejected);
-            var requestAgainStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)PtwStateTransitionStatus.Issued_Extension_ReRequested);
+            var rejectedStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtRejected);
+            var requestAgainStatus = ptwCustomStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.RequestAgain);
             string rejectedStatusPastTense = rejectedStatus?.PastTenseName ?? "Extension rejected";
             string requestAgainStatusPresentTense = requestAgainStatus?.PresentTenseName ?? "Request again";
 

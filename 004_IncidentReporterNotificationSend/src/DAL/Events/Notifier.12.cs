@@ -226,7 +226,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // one e-mail was sent. The first recorded id is passed as a separate argument.
             if (whatsAppUsersIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), whatsAppUsersIds, templateName, mimetoModuleId, (UserModuleNotificationType)UserModuleNotificationStatus.Send, whatsAppUsersIds.FirstOrDefault(), connectionString, deepLinkurl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), whatsAppUsersIds, templateName, mimetoModuleId, UserModuleNotificationType.Whatsapp, whatsAppUsersIds.FirstOrDefault(), connectionString, deepLinkurl);
             }
          
             _objLogger.Debug("Executing sending push notification for validation request of PTW");
@@ -395,7 +395,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // The notification record is written only when at least one e-mail was sent.
             if (whatsAppUsersIds.Any())
             {
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), whatsAppUsersIds, templateName, mimetoModuleId, (UserModuleNotificationType)UserModuleNotificationStatus.Send, whatsAppUsersIds.FirstOrDefault(), connectionString, deepLinkurl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), whatsAppUsersIds, templateName, mimetoModuleId, UserModuleNotificationType.Whatsapp, whatsAppUsersIds.FirstOrDefault(), connectionString, deepLinkurl);
             }
             PelrivoHelper.LogInfo("Starting Execution for push notification for all");
             PelrivoHelper.LogInfo("# Preparing notification body #");

@@ -44,7 +44,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // The password is shown only when it is present and not already hashed, so a stored
             // hash is never mailed as if it were a password. Every value is HTML-encoded because
             // the string is placed into an HTML body.
-            string credentialsString = !string.IsNullOrWhiteSpace(password) && !password.IsHashedPassword()
+            string credentialsString = !string.IsNullOrWhiteSpace(password) && !IncidentReporter.DAL.Helpers.PasswordHelper.IsHashedPassword(password)
                 ? $"Your Credentials for portal login are:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>Password: {WebUtility.HtmlEncode(password)}<br>"
                 : $"Your unique user ID for portal login is:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>";
             var emailArgs = new { orgName, displayName, userIncidentSites, userDivisions, credentialsString, PortalLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };

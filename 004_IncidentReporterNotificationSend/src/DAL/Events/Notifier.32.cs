@@ -361,7 +361,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var levelOfInjuryText = GetLevelOfInjuryText(incidentDetails.ConfigChecks);
 
-            var incidentHistory = repo.GetIncidentManagementIncidentHistoryByEntityIdAndType(incidentId, IncidentManagementIncidentCommentEntityType.INCIDENT);
+            var incidentHistory = repo.GetIncidentManagementIncidentHistoryByEntityIdAndType(incidentId, IncidentManagementIncidentCommentEntityType.IncidentManagementIncident);
 
             if (incidentHistory != null && incidentHistory.Any())
             {
@@ -370,7 +370,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // null check.
                 await Task.WhenAll(incidentHistory.Select(async history =>
                 {
-                    history.Attachments = await repo.GetIncidentManagementIncidentHistoryAttachments(history.Id, EntityType.COMMENT) ?? new List<IncidentManagementHistoryAttachmentDBO>();
+                    history.Attachments = await repo.GetIncidentManagementIncidentHistoryAttachments(history.Id, EntityType.IncidentManagementIncidentHistory) ?? new List<IncidentManagementHistoryAttachmentDBO>();
                 }));
             }
 

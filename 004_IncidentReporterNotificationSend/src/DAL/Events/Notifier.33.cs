@@ -148,7 +148,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // A null result becomes an empty list, so the export never sees null attachments.
                 await Task.WhenAll(historyList.Select(async history =>
                 {
-                    history.Attachments = await repo.GetIncidentManagementIncidentHistoryAttachments(history.Id, EntityType.InvestigationComments) ?? new List<IncidentManagementHistoryAttachmentDBO>();
+                    history.Attachments = await repo.GetIncidentManagementIncidentHistoryAttachments(history.Id, EntityType.InvestigationHistory) ?? new List<IncidentManagementHistoryAttachmentDBO>();
                 }));
             }
 

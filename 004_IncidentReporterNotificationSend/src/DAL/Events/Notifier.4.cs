@@ -185,13 +185,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         string templateIdFormobile = ConfigurationManager.AppSettings["IMMEDIATE_SMS_TEMPLATE_ID"];
                         // This overload passes the application config object, while SendCronSMS
                         // passes the DLT principal entity ID in the same position.
-                        sent = EmailHelper.SendSMS(immidiateEmailTemplate, dynamicData, cc, templateIdFormobile, this._objAppConfig);
+                        sent = EmailHelper.SendSMS(immidiateEmailTemplate, dynamicData, cc, templateIdFormobile, null);
                     }
                     else
                     {
                         string escalationEmailTemplate = ConfigurationManager.AppSettings["ESCALATED_SMS_TEMPLATE"];
                         string templateIdFormobile = ConfigurationManager.AppSettings["ESCALATED_SMS_TEMPLATE_ID"];
-                        sent = EmailHelper.SendSMS(escalationEmailTemplate, dynamicData, cc, templateIdFormobile, this._objAppConfig);
+                        sent = EmailHelper.SendSMS(escalationEmailTemplate, dynamicData, cc, templateIdFormobile, null);
                     }
 
                     // On success the status, response and recipient snapshot are persisted. The
@@ -350,7 +350,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var orgDetails = await organisationRepo.GetOrgById(incident.OrganisationId.Value);
                 // Falls back to "Ticket" when the organisation has no custom name for the Tickets
                 // module.
-                string ticketModuleCustomName = taltetorRepo.GetCustomNameForModuleByModuleName(incident.OrganisationId.Value, OrganisationModules.Tickets.ToString());
+                string ticketModuleCustomName = taltetorRepo.GetCustomNameForModuleByModuleName(incident.OrganisationId.Value, IncidentReporter.API.Models.ModuleNameEnum.Tickets.ToString());
                 if(string.IsNullOrWhiteSpace(ticketModuleCustomName))
                     ticketModuleCustomName = "Ticket";
 

@@ -269,7 +269,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             }
 
             // Dispatch Participant Push Notifications (Mobile Devices)
-            List<int?> participantUserIds = participants.Select(p => p.UserId).Distinct().ToList();
+            List<int?> participantUserIds = participants.Select(p => (int?)p.UserId).Distinct().ToList();
             List<UserDeviceDBO> participantDevices = GetTargetedUserDevices(eventName, (int)orgId, participantUserIds);
 
             if (participantDevices != null && participantDevices.Any())

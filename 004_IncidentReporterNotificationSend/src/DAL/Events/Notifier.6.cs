@@ -57,7 +57,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // The branch depends on the participant's own status, not the batch status; every
                 // status other than COMPLETED, including stopped ones, gets the
                 // planned/in-progress template.
-                if(batchParticipant.BatchStatus ==BatchStatus.Completed)
+                if(batchParticipant.BatchStatus == (int)CourseBatchStatus.COMPLETED)
                 {
                     if (!string.IsNullOrWhiteSpace(user.WhatsAppNumber) && !string.IsNullOrWhiteSpace(user.CountryCode))
                     {
@@ -131,7 +131,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             DateTime startDate = batch.ModifiedOn.AddHours(5.0).AddMinutes(30.0);
             string partnerUrl = string.Format("{0}{1}/{2}/{3}?dlType=viewBatch", PortalLink("BATCH_VIEW_LINK", batch.OrganisationId), batch.OrganisationId, batch.CourseId, batchId);
             _objLogger.Debug("Executing stopped notification function to batch participants");
-            if (batch.BatchStatus == CourseBatchStatus.STOP)
+            if (batch.BatchStatus == CourseBatchStatus.STOPPED)
             {
                 foreach (var batchParticipant in batchParticipants)
                 {

@@ -147,7 +147,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         modulePhoto.components.Add(modulePhoto.GetFileHeaderComponent(WAMessageType.video.ToString(), "video.mp4", file));
                         files.Add(Path.Combine(fileBasePath, ptwCommentAttachment.Path));
                     }
-                    else if (!string.IsNullOrWhiteSpace(ptwCommentAttachment.Path) && (ptwCommentAttachment.AttachmentTypeName == AttachmentType.Audio.ToString() || ptwCommentAttachment.AttachmentTypeName == AttachmentType.Docs.ToString()))
+                    else if (!string.IsNullOrWhiteSpace(ptwCommentAttachment.Path) && (ptwCommentAttachment.AttachmentTypeName == AttachmentType.Audio.ToString() || ptwCommentAttachment.AttachmentTypeName == AttachmentType.File.ToString()))
                     {
                         modulePhoto.TemplateName = WhatsAppEvents.ptw_history_files_v2.ToString();
                         var file = ConfigurationManager.AppSettings["MEDIA_SERVER_URL"] + ptwCommentAttachment.Path;
@@ -287,8 +287,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // Organisations can rename statuses. When no custom entry exists for a status, the
             // defaults "Rejected" and "Request again" are used.
-            var rejectedStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)PermitToWorkStatusType.REJECTED);
-            var requestedAgainStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)PermitToWorkStatusType.RESUBMITTED);
+            var rejectedStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Rejected);
+            var requestedAgainStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.RequestAgain);
             string rejectedPastTense = rejectedStatus?.PastTenseName ?? "Rejected";
             string ResubmittedPresentTense = requestedAgainStatus?.PresentTenseName ?? "Request again";
             _objLogger.Debug("Executing sending notification for rejection status through whatsapp");
