@@ -69,4 +69,20 @@ namespace IncidentReporter.NotificationSender.Models
         public string type { get; set; }
         public string text { get; set; }
     }
+
+	/// <summary>
+	/// Values of the batch-completion e-mail sent to each participant of a completed batch.
+	/// </summary>
+	public class BatchParticipantTemplate
+	{
+		public string ParticipantName { get; set; }
+		public string BatchName { get; set; }
+		public string CourseName { get; set; }
+		public string OrganisationName { get; set; }
+		public string CourseDuration { get; set; }
+		public string Faculties { get; set; }
+		public string StartDate { get; set; }
+		public string BatchPartnerUrl { get; set; }
+		public string EmailFooter { get; set; }
+	}
 }
