@@ -84,7 +84,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_TEMPLATE"],
                       string.Format(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_SUBJECT"], historyCreatedUserDisplayName, permitToWorkUID),
-                      ptwDetails, item.Email, string.Empty, organisationEmailFromMappings:organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                      ptwDetails, item.Email, string.Empty, organisationFromAddress:organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(permitToWorkHistory.Comments) && ptwCommentAttachment != null)
@@ -147,7 +147,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         modulePhoto.components.Add(modulePhoto.GetFileHeaderComponent(WAMessageType.video.ToString(), "video.mp4", file));
                         files.Add(Path.Combine(fileBasePath, ptwCommentAttachment.Path));
                     }
-                    else if (!string.IsNullOrWhiteSpace(ptwCommentAttachment.Path) && (ptwCommentAttachment.AttachmentTypeName == AttachmentType.Audio.ToString() || ptwCommentAttachment.AttachmentTypeName == AttachmentType.Docs.ToString()))
+                    else if (!string.IsNullOrWhiteSpace(ptwCommentAttachment.Path) && (ptwCommentAttachment.AttachmentTypeName == AttachmentType.Audio.ToString() || ptwCommentAttachment.AttachmentTypeName == AttachmentType.File.ToString()))
                     {
                         modulePhoto.TemplateName = WhatsAppEvents.ptw_history_files_v2.ToString();
                         var file = ConfigurationManager.AppSettings["MEDIA_SERVER_URL"] + ptwCommentAttachment.Path;
@@ -172,7 +172,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_TEMPLATE"],
                         string.Format(ConfigurationManager.AppSettings["PTW_HISTORY_EMAIL_SUBJECT"], historyCreatedUserDisplayName, permitToWorkUID),
-                        ptwParameters, item.Email, string.Empty, files: files, attachments: null, organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                        ptwParameters, item.Email, string.Empty, additionalAttachmentsFilePath: files, reportAttachments: null, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
                     }
                 }
             }
@@ -287,8 +287,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // Organisations can rename statuses. When no custom entry exists for a status, the
             // defaults "Rejected" and "Request again" are used.
-            var rejectedStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)PermitToWorkStatusType.REJECTED);
-            var requestedAgainStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)PermitToWorkStatusType.RESUBMITTED);
+            var rejectedStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Rejected);
+            var requestedAgainStatus = customStatus.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.RequestAgain);
             string rejectedPastTense = rejectedStatus?.PastTenseName ?? "Rejected";
             string ResubmittedPresentTense = requestedAgainStatus?.PresentTenseName ?? "Request again";
             _objLogger.Debug("Executing sending notification for rejection status through whatsapp");
@@ -322,7 +322,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         var sentResult = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                         string.Format(ConfigurationManager.AppSettings["PTW_GENERIC_SUBJECT"], permitToWorkUID, rejectedPastTense.ToLower(), statusChangeUserDisplayName),
-                        ptwDetails, item.Email, string.Empty, organisationEmailFromMappings: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                        ptwDetails, item.Email, string.Empty, organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId));
 
                         // A user is recorded for the module notification only after an e-mail is
                         // confirmed sent. WhatsApp-only deliveries are never recorded.
@@ -343,7 +343,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 // The first notified user's ID is passed as a separate argument next to the full
                 // list.
-                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), userModuleNotifyIds, emailContentPerUser, moduleId, UserModuleNotificationType.PermitToWorkModule,
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId), Convert.ToInt32(ptwId), userModuleNotifyIds, emailContentPerUser, moduleId, UserModuleNotificationType.Email,
                   Convert.ToInt32(userModuleNotifyIds.FirstOrDefault()), connectionString, permitToWorkLink);
             }
 
