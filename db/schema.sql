@@ -222,6 +222,145 @@ CREATE TABLE IF NOT EXISTS user_attendance_stats (
   modified_on DATETIME NULL
 );
 
+-- Assets as the scheduled jobs read them (AssetsRepo): sites (asset_locations), scheduled
+-- maintenance with its roles, assignees and logs (HOURLY_EXECUTE), usage readings, units and
+-- usage-based maintenance with its alerts (HOURLY_EXECUTE), incidents linked to assets and the
+-- monthly asset stats (MONTHLY_EXECUTE).
+CREATE TABLE IF NOT EXISTS assets (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  asset_type_id INT NULL,
+  name VARCHAR(255) NULL,
+  unique_asset_id VARCHAR(100) NULL,
+  brand VARCHAR(255) NULL,
+  is_active TINYINT NOT NULL DEFAULT 1,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS unique_asset_id VARCHAR(100) NULL;
+
+CREATE TABLE IF NOT EXISTS asset_locations (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NOT NULL,
+  location_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS incident_assets (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  incident_id INT NOT NULL,
+  asset_id INT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS asset_maintenance (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NULL,
+  organisation_id INT NULL,
+  start_date DATETIME NULL,
+  frequency INT NOT NULL DEFAULT 0,
+  module_category_id INT NOT NULL DEFAULT 0,
+  comment VARCHAR(1000) NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NOT NULL,
+  mimeto_role_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_assignees (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NOT NULL,
+  user_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_logs (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NULL,
+  scheduled_on DATETIME NULL,
+  entity_ids VARCHAR(1000) NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS asset_stats (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  asset_id INT NULL,
+  asset_type_id INT NULL,
+  month INT NULL,
+  year INT NULL,
+  total_resolved_incidents INT NULL,
+  total_resolved_days INT NULL,
+  max_resolved_days INT NULL,
+  min_resolved_days INT NULL,
+  avg_resolve_days INT NULL,
+  incidents_list TEXT NULL,
+  resolved_incidents_list TEXT NULL,
+  created_on DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS usage_units (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  unit VARCHAR(50) NOT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS asset_usage (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  asset_usage DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  recorded_on DATETIME NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS usage_maintenance (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NULL,
+  usage_limit DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  last_serviced_at DECIMAL(18,2) NULL,
+  reminder_alert_before DECIMAL(18,2) NULL,
+  is_reminder_alert_sent TINYINT NOT NULL DEFAULT 0,
+  organisation_id INT NOT NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  module_category_id INT NOT NULL DEFAULT 0,
+  comments VARCHAR(1000) NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS usage_maintenance_alerts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  asset_id INT NOT NULL,
+  usage_maintenance_id INT NULL,
+  mimeto_module_id INT NULL,
+  usage_value DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  alert_status INT NOT NULL DEFAULT 0,
+  alert_time DATETIME NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
 -- active KPI row under that config, counted over the row's own start/end window. The rating

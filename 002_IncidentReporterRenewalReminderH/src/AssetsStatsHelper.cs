@@ -76,7 +76,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             catch (Exception ex)
             {
                 _logger.Error("Could not process asset status generation");
-                LogError(ex, methodName: nameof(AssetsStatsExecution));
+                LogError(ex, methodNameOrCallerName: nameof(AssetsStatsExecution));
                 return;
             }
             _logger.Debug("## Ended asset stats generation execution ##");

@@ -36,7 +36,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             }
         }
 
-        protected static void LogError(Exception ex, object additionalData = null, [CallerMemberName] string callerName = null)
+        protected static void LogError(Exception ex, object additionalData = null, [CallerMemberName] string methodNameOrCallerName = null)
         {
             _exceptionLogger.Error(ex);
             // The local log is written first, so None silences only the central service.
@@ -46,7 +46,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             string message = JsonConvert.SerializeObject(
                 new
                 {
-                    MethodName = callerName,
+                    MethodName = methodNameOrCallerName,
                     Message = ex.Message,
                     AdditionalData = new { entryPoint, additionalData }
                 }, Formatting.Indented);
@@ -58,21 +58,21 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 context.Items["__last_exception"] = ex;
         }
 
-        protected static void LogError(string message, object additionalData = null, [CallerMemberName] string callerName = null)
+        protected static void LogError(string message, object additionalData = null, [CallerMemberName] string methodNameOrCallerName = null)
         {
             _exceptionLogger.Error(message);
             if (_pelrivoLogLevel == PelrivoLogLevel.None) return;
             string logMessage = JsonConvert.SerializeObject(
                 new
                 {
-                    MethodName = callerName,
+                    MethodName = methodNameOrCallerName,
                     Message = message,
                     AdditionalData = new { entryPoint, additionalData }
                 }, Formatting.Indented);
             _apiLogger.Error(logMessage);
         }
 
-        protected static void LogInfo(string message, object additionalData = null, [CallerMemberName] string callerName = null)
+        protected static void LogInfo(string message, object additionalData = null, [CallerMemberName] string methodNameOrCallerName = null)
         {
             if (additionalData != null)
                 _logger.Info(message, additionalData);
@@ -84,7 +84,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             string logMessage = JsonConvert.SerializeObject(
                 new LogPayload
                 {
-                    MethodName = callerName,
+                    MethodName = methodNameOrCallerName,
                     Message = message,
                     AdditionalData = new { entryPoint, additionalData }
                 }, Formatting.Indented);

@@ -45,7 +45,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 if (orgConfigLookup == null || orgConfigLookup.Count == 0)
                 {
                     LogInfo("No Daily report configuration found; skipping Daily report generation.",
-                   methodName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                   methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
                     return;
                 }
                 // Looked up once per run so MOC configs can be split from the rest for every
@@ -131,7 +131,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         }     
                         LogInfo($"Daily Report email Process completed. " +
                               $"Total notifications: {notifications.Count}",
-                   methodName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                   methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
 
                     }
                 }
@@ -139,12 +139,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error while sending Daily reports to users.");
-                LogError(ex, methodName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                LogError(ex, methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
                 return;
             }
 
             LogInfo("Daily report processing completed for all organisations.",
-                   methodName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                   methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
         }
 
         private string ConstructEmailBody(WeeklyReportDataDTO weeklyReport)
@@ -327,7 +327,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             if (notifications == null || !notifications.Any())
             {
                 LogInfo("No summary email notifications to send.",
-                    methodName: nameof(SendDailyReportNotifications));
+                    methodNameOrCallerName: nameof(SendDailyReportNotifications));
                 return;
             }
             // Keeps the first notification for each user and organisation pair so duplicates are
@@ -342,10 +342,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 notificationObject.Add("DailyReportNotifications", JsonConvert.SerializeObject(notificationstoSend));
 
                 LogInfo($"Pushing {notificationstoSend.Count} Daily Report Notifications to NSQ",
-                    methodName: nameof(SendDailyReportNotifications));
+                    methodNameOrCallerName: nameof(SendDailyReportNotifications));
 
                 LogInfo("NotificationObject: {@Object}", notificationObject,
-                    methodName: nameof(SendDailyReportNotifications));
+                    methodNameOrCallerName: nameof(SendDailyReportNotifications));
 
                 NsqHelper.AddToNSQ(notificationObject,
                     ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"],

@@ -100,7 +100,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             catch (Exception ex)
             {
                 _logger.Error("Could not process supervisor work injury alert cron");
-                LogError(ex, methodName: nameof(WorkInjuryReminderExecution));
+                LogError(ex, methodNameOrCallerName: nameof(WorkInjuryReminderExecution));
                 return;
             }
 
@@ -129,10 +129,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     notificationObject.Add("IncidentId", incidentId.IncidentId.ToString());
 
                     LogInfo("Pushing supervisor work injury incident alert event to NSQ",
-                        methodName: nameof(ProcessWorkInjuryReminderForOrg));
+                        methodNameOrCallerName: nameof(ProcessWorkInjuryReminderForOrg));
 
                     LogInfo("NotificationObject: {@Object}", notificationObject,
-                        methodName: nameof(ProcessWorkInjuryReminderForOrg));
+                        methodNameOrCallerName: nameof(ProcessWorkInjuryReminderForOrg));
 
                     NsqHelper.AddToNSQ(
                         notificationObject,
@@ -142,7 +142,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 }
 
                 LogInfo($"Total supervisor work injury alerts pushed to NSQ: {escalatedSupervisors.Count}",
-                    methodName: nameof(ProcessWorkInjuryReminderForOrg));
+                    methodNameOrCallerName: nameof(ProcessWorkInjuryReminderForOrg));
             }
 
             // Update last alert sent time for processed incidents

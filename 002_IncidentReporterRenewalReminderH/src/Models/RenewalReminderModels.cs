@@ -48,4 +48,13 @@ namespace IncidentReporter.DAL.Models
         public int? BatchId { get; set; }
         public string BatchName { get; set; }
     }
+
+    /// <summary>
+    /// One site an asset is placed at.
+    /// </summary>
+    public class AssetLocationDBO
+    {
+        public int AssetId { get; set; }
+        public int LocationId { get; set; }
+    }
 }
