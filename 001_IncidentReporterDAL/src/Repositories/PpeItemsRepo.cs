@@ -1,8 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
-using IncidentReporter.DAL.Models.DTOs.Home;
-using IncidentReporter.DAL.Models.DTOs.Incident;
 using IncidentReporter.DAL.Models.DTOs.PpeItems;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -828,13 +826,13 @@ namespace IncidentReporter.DAL.Repositories {
                 isOpened = OpenConnection();
                 return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
                     _conn, orgId, moduleId, currentUserId,
-                    entityTable: "ppe_items",
-                    checksTable: "ppe_items_checks",
-                    checksFk: "ppe_items_id",
-                    statusNameColumn: "ppe_items_state",
-                    statusTypeIdColumn: "ppe_items_state_type_id",
-                    dimensionColumn: "category_id",
-                    createdByColumn: "created_by");
+                    "ppe_items",
+                    "ppe_items_checks",
+                    "ppe_items_id",
+                    "ppe_items_state",
+                    "ppe_items_state_type_id",
+                    "category_id",
+                    "created_by");
             }
             finally {
                 CloseConnection(isOpened);
