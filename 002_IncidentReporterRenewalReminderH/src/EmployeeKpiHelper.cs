@@ -1,7 +1,6 @@
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;

@@ -2,7 +2,6 @@ using IncidentReporter.API;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.RenewalReminder.Models;

@@ -96,7 +96,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             CurentUserId = systemUserId,
                             OrgId = orgId
                         };
-                        var inspectionsBll = new InspectionsBLL(_conn, requestParams);
+                        var inspectionsBll = new AssetMaintenanceHelper();
                         var timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
                         var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
                         // Rebuilt so that notifications describe the newly created follow-ups
@@ -504,13 +504,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             CurentUserId = systemUserId > 0 ? systemUserId : 0,
                             OrgId = orgId
                         };
-                        var inspectionsBll = new InspectionsBLL(_conn, requestParams);
+                        var inspectionsBll = new AssetMaintenanceHelper();
                         var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
                         foreach (var inspection in inspectionData)
                         {
                             int newInspectionCheckId = 0;
                             var shortCode = inspectionsRepo.GetShortCodeAutoInspection(orgId, inspection.SiteId, inspection.InspectionTypeId);
-                            var uid = await inspectionsBll.GenerateInspectionUidAutoCreation(orgId, shortCode);
+                            var uid = await inspectionsBll.GenerateInspectionUidAsync(orgId, shortCode);
                             var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
                             if (newInspectionId > 0)
                             {
@@ -859,10 +859,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// its creation. It returns a notification item for the new inspection, or null if creating
         /// the inspection or its checks failed.
         /// </summary>
-        private static async Task<InspectionDueTodayResponseDto> CreateNextInspectionCloneForDueDateAsync(InspectionDueTodayResponseDto inspection, InspectionsRepo inspectionsRepo, InspectionsBLL inspectionsBll, int statusId, int systemUserId, string timeZoneByOrgId, bool isHideInspectionNameEnabled)
+        private static async Task<InspectionDueTodayResponseDto> CreateNextInspectionCloneForDueDateAsync(InspectionDueTodayResponseDto inspection, InspectionsRepo inspectionsRepo, AssetMaintenanceHelper inspectionsBll, int statusId, int systemUserId, string timeZoneByOrgId, bool isHideInspectionNameEnabled)
         {
             var shortCode = inspectionsRepo.GetShortCodeAutoInspection(inspection.OrganisationId, inspection.SiteId, inspection.InspectionTypeId);
-            var uid = await inspectionsBll.GenerateInspectionUidAutoCreation(inspection.OrganisationId, shortCode);
+            var uid = await inspectionsBll.GenerateInspectionUidAsync(inspection.OrganisationId, shortCode);
             var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
             if (newInspectionId <= 0)
             {
