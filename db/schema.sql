@@ -6289,8 +6289,12 @@ CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
   status TINYINT NOT NULL DEFAULT 1,
   created_on DATETIME NULL
 );
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
 ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
 ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpi_master (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6303,6 +6307,12 @@ CREATE TABLE IF NOT EXISTS user_kpi_master (
   modified_by INT NULL
 );
 ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpi_master_config (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6322,13 +6332,21 @@ CREATE TABLE IF NOT EXISTS user_kpi_master_config (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_id INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpis (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6347,8 +6365,20 @@ CREATE TABLE IF NOT EXISTS user_kpis (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_config_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS expected_numbers DECIMAL(18,2) NULL;
 ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
 ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- Plant (site) KPIs: lookups (the daily and monthly site KPI jobs compute those marked
 -- is_computed, by frequency), masters with their configs, and each site's KPI rows whose achieved
@@ -6364,6 +6394,14 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
   status TINYINT NOT NULL DEFAULT 1,
   created_on DATETIME NULL
 );
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS frequency VARCHAR(20) NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS is_computed TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS plant_kpi_master (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6375,6 +6413,13 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6394,6 +6439,21 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS site_kpis (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6412,6 +6472,20 @@ CREATE TABLE IF NOT EXISTS site_kpis (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_config_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS expected_number DECIMAL(18,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- Per-site counts written by the daily and monthly site KPI jobs (PLANT_KPI): one row per site,
 -- lookup and day (or month, stored as its first day).
@@ -6429,6 +6503,17 @@ CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
   modified_by INT NULL,
   UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
 );
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_date DATE NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS uq_daily_site_kpi ON daily_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_date);
 
 CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6444,6 +6529,17 @@ CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
   modified_by INT NULL,
   UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
 );
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_month DATE NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS uq_monthly_site_kpi ON monthly_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_month);
 
 -- Attendance check-ins/check-outs and the per-user travel stats the midnight job builds from the
 -- last day's points (MIDNIGHT_EXECUTE, UserAttendanceStatsHelper).
@@ -6471,6 +6567,27 @@ CREATE TABLE IF NOT EXISTS attendance (
   updated_on DATETIME NULL,
   updated_by INT NULL
 );
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_time DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_time DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_comment VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_comment VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS duration INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_photo VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_photo VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_latitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_longitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_latitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_longitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS geofence_config TEXT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS session_status VARCHAR(20) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS updated_on DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS updated_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_attendance_stats (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6482,6 +6599,13 @@ CREATE TABLE IF NOT EXISTS user_attendance_stats (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS kms_travelled DECIMAL(12,3) NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS google_maps_polyline TEXT NULL;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
 -- Assets as the scheduled jobs read them (AssetsRepo): sites (asset_locations), scheduled
 -- maintenance with its roles, assignees and logs (HOURLY_EXECUTE), usage readings, units and
@@ -6499,8 +6623,15 @@ CREATE TABLE IF NOT EXISTS assets (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
 ALTER TABLE assets ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
 ALTER TABLE assets ADD COLUMN IF NOT EXISTS unique_asset_id VARCHAR(100) NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS brand VARCHAR(255) NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS is_active TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS asset_locations (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6508,12 +6639,17 @@ CREATE TABLE IF NOT EXISTS asset_locations (
   location_id INT NOT NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS location_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS incident_assets (
   id INT AUTO_INCREMENT PRIMARY KEY,
   incident_id INT NOT NULL,
   asset_id INT NOT NULL
 );
+ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS incident_id INT NOT NULL DEFAULT 0;
+ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6528,6 +6664,16 @@ CREATE TABLE IF NOT EXISTS asset_maintenance (
   modified_on DATETIME NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS frequency INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS comment VARCHAR(1000) NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6535,6 +6681,9 @@ CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
   mimeto_role_id INT NOT NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS mimeto_role_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance_assignees (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6542,6 +6691,9 @@ CREATE TABLE IF NOT EXISTS asset_maintenance_assignees (
   user_id INT NOT NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance_logs (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6553,6 +6705,13 @@ CREATE TABLE IF NOT EXISTS asset_maintenance_logs (
   modified_on DATETIME NULL,
   status TINYINT NOT NULL DEFAULT 0
 );
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS scheduled_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS entity_ids VARCHAR(1000) NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 0;
 
 CREATE TABLE IF NOT EXISTS asset_stats (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6570,6 +6729,19 @@ CREATE TABLE IF NOT EXISTS asset_stats (
   resolved_incidents_list TEXT NULL,
   created_on DATETIME NULL
 );
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS month INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS year INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_incidents INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS max_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS min_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS avg_resolve_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS incidents_list TEXT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS resolved_incidents_list TEXT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS usage_units (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6579,6 +6751,11 @@ CREATE TABLE IF NOT EXISTS usage_units (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS asset_usage (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6589,6 +6766,12 @@ CREATE TABLE IF NOT EXISTS asset_usage (
   recorded_on DATETIME NOT NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS asset_usage DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS recorded_on DATETIME NULL;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS usage_maintenance (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6606,6 +6789,19 @@ CREATE TABLE IF NOT EXISTS usage_maintenance (
   modified_on DATETIME NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS usage_limit DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS last_serviced_at DECIMAL(18,2) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS reminder_alert_before DECIMAL(18,2) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS is_reminder_alert_sent TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS comments VARCHAR(1000) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS usage_maintenance_alerts (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6621,6 +6817,17 @@ CREATE TABLE IF NOT EXISTS usage_maintenance_alerts (
   modified_on DATETIME NULL,
   status TINYINT NOT NULL DEFAULT 1
 );
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS usage_maintenance_id INT NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS usage_value DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS alert_status INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS alert_time DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
