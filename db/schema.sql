@@ -6906,7 +6906,7 @@ BEGIN
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1
                                   AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name REGEXP 'cat(egory)?[ -]?[123]([^0-9]|$)'))
+                                       OR (p_module_category_id IS NULL AND c.category_name REGEXP 'cat(egory)?[ -]?[123]([^0-9]|$)'))
                                   AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
          uk.modified_on = UTC_TIMESTAMP()
    WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
@@ -6922,7 +6922,7 @@ BEGIN
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1
                                   AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name LIKE '%fire%'))
+                                       OR (p_module_category_id IS NULL AND c.category_name LIKE '%fire%'))
                                   AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
          uk.modified_on = UTC_TIMESTAMP()
    WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
@@ -7023,7 +7023,7 @@ BEGIN
                                  LEFT JOIN incident_management_incident_categories c ON c.id = imi.category_id
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1 AND imi.site_id = sk.site_id
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name REGEXP p_name_pattern))
+                                       OR (p_module_category_id IS NULL AND c.category_name REGEXP p_name_pattern))
                                   AND imi.created_on BETWEEN sk.start_date AND sk.end_date),
          sk.modified_on = UTC_TIMESTAMP()
    WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;
