@@ -491,7 +491,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             monthStart, 
             monthEnd);
 
-            var hseKpiMetrics = employeeKpiRepo.MapPlantKpiToHSEMetrics(plantKpiData, siteIds);
+            var hseKpiMetrics = MapPlantKpiToHSEMetrics(plantKpiData);
 
             return new AllOrganisationMetrics
             {

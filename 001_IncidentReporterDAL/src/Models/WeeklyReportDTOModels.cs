@@ -101,5 +101,6 @@ namespace IncidentReporter.DAL.Models
     {
         public string KPIName { get; set; }
         public string Rating { get; set; }
+        public string Actual { get; set; }
     }
 }

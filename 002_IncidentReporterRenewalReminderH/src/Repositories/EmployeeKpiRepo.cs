@@ -227,5 +227,42 @@ namespace IncidentReporter.DAL.Repositories
                                  ON DUPLICATE KEY UPDATE count = VALUES(count), status = VALUES(status),
                                      modified_on = VALUES(modified_on), modified_by = VALUES(modified_by);", rows, transaction).ConfigureAwait(false);
         }
+            /// <summary>
+        /// The organisation's site KPI rows of the given sites (of one plant KPI master, or of all
+        /// when kpiMasterId is 0) whose window overlaps the period, with their config's thresholds.
+        /// </summary>
+        public async Task<List<PlantKpiFlatDTO>> GetKPIReportByDateRange(int orgId, int kpiMasterId, List<int> siteIds, DateTime startDate, DateTime endDate)
+        {
+            if (siteIds == null || siteIds.Count == 0)
+                return new List<PlantKpiFlatDTO>();
+
+            return await QueryListAsync<PlantKpiFlatDTO>(@"SELECT sk.site_id AS SiteId, pl.description AS Description,
+                                                                  c.rating_0 AS Rating_0, c.rating_1 AS Rating_1, c.rating_2 AS Rating_2,
+                                                                  c.rating_3 AS Rating_3, c.rating_4 AS Rating_4, c.rating_5 AS Rating_5,
+                                                                  sk.achieved_number AS AchievedNumber, sk.achieved_rating AS AchievedRating
+                                                           FROM site_kpis sk
+                                                           JOIN plant_kpi_master_config c ON c.id = sk.plant_kpi_master_config_id AND c.status = @Status
+                                                           JOIN plant_kpi_master_lookup pl ON pl.id = sk.plant_kpi_master_lookup_id
+                                                           WHERE sk.organisation_id = @OrgId AND sk.status = @Status AND sk.site_id IN @SiteIds
+                                                             AND (@KpiMasterId = 0 OR c.plant_kpi_master_id = @KpiMasterId)
+                                                             AND sk.start_date <= @EndDate AND sk.end_date >= @StartDate
+                                                           ORDER BY sk.site_id, pl.id;",
+                new { OrgId = orgId, KpiMasterId = kpiMasterId, SiteIds = siteIds, StartDate = startDate, EndDate = endDate, Status = RecordStatus.Active }).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Each site's plant KPIs of the report month, keyed by site id: the KPI name, its achieved
+        /// number and its rating ("N/A" when not rated yet).
+        /// </summary>
+        public async Task<Dictionary<int, List<HSEKPIItem>>> GetHseKpiMetricsWithDetails(int orgId, List<int> siteIds, MonthlyReportPeriods periods)
+        {
+            var rows = await GetKPIReportByDateRange(orgId, 0, siteIds, periods.MonthStart, periods.MonthEnd).ConfigureAwait(false);
+            return rows.GroupBy(r => r.SiteId).ToDictionary(g => g.Key, g => g.Select(r => new HSEKPIItem
+            {
+                KPIName = r.Description,
+                Actual = r.AchievedNumber?.ToString() ?? "0",
+                Rating = r.AchievedRating?.ToString() ?? "N/A"
+            }).ToList());
+        }
     }
 }
