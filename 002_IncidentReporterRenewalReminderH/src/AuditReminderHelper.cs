@@ -64,7 +64,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                     IncidentReporter.DAL.Models.Event notificationObject = new IncidentReporter.DAL.Models.Event(IncidentReporter.RenewalReminder.Models.Events.NOTIFICATION_FOR_AUDIT_REMINDER.ToString());
                     notificationObject.Add("AuditReminderNotification", JsonConvert.SerializeObject(auditReminders));
-                    NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], isAudit: true);
+                    NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
 
                     _logger.Info("Notification successfully pushed to NSQ.");
                 }

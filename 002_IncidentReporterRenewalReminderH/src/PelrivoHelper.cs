@@ -24,15 +24,15 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
         static PelrivoHelper()
         {
-            // A missing or unparsable setting falls back to Error, so only errors are forwarded by
-            // default.
+            // A missing or unparsable setting falls back to ErrorOnly, so only errors are forwarded
+            // by default.
             if (Enum.TryParse(ConfigurationManager.AppSettings["PELRIVO_LOG_LEVEL"], out PelrivoLogLevel level))
             {
                 _pelrivoLogLevel = level;
             }
             else
             {
-                _pelrivoLogLevel = PelrivoLogLevel.Error;
+                _pelrivoLogLevel = PelrivoLogLevel.ErrorOnly;
             }
         }
 
@@ -78,8 +78,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 _logger.Info(message, additionalData);
             else
                 _logger.Info(message);
-            // Only the Info level forwards info messages; Warn and Error levels keep them local.
-            if (_pelrivoLogLevel != PelrivoLogLevel.Info)
+            // Only ErrorWarningInfo forwards info messages; ErrorAndWarning and ErrorOnly keep them
+            // local.
+            if (_pelrivoLogLevel != PelrivoLogLevel.ErrorWarningInfo)
                 return;
             string logMessage = JsonConvert.SerializeObject(
                 new LogPayload
@@ -94,8 +95,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
         protected static void LogWarn(string message, Dictionary<string, object> additionalData = null, [CallerMemberName] string callerName = null)
         {
             _logger.Warn(message, additionalData);
-            // Warnings are forwarded at Warn or Info, never at None or Error.
-            if (_pelrivoLogLevel == PelrivoLogLevel.None || _pelrivoLogLevel == PelrivoLogLevel.Error)
+            // Warnings are forwarded at ErrorAndWarning or ErrorWarningInfo, never at None or
+            // ErrorOnly.
+            if (_pelrivoLogLevel == PelrivoLogLevel.None || _pelrivoLogLevel == PelrivoLogLevel.ErrorOnly)
                 return;
             string logMessage = JsonConvert.SerializeObject(
                 new LogPayload

@@ -349,7 +349,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 NsqHelper.AddToNSQ(notificationObject,
                     ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"],
-                    isAudit: true);
+                    true);
             }
                  
 

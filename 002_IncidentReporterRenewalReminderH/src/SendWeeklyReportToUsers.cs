@@ -585,7 +585,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 NsqHelper.AddToNSQ(
                   notificationObject,
                   ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"],
-                  useNsqCluster: true
+                  true
                 );
             }
         }

@@ -67,7 +67,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     // date, so reminders without one still reach the payload unconverted.
                     eventPayload.Add("TaskReminderNotification", JsonConvert.SerializeObject(taskReminders));
 
-                    NsqHelper.AddToNSQ(eventPayload, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], isNotification: true);
+                    NsqHelper.AddToNSQ(eventPayload, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
 
                     _logger.Info("Notification successfully pushed to NSQ.");
                 }

@@ -137,7 +137,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     NsqHelper.AddToNSQ(
                         notificationObject,
                         ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"],
-                        isAudit: true
+                        true
                     );
                 }
 
