@@ -275,7 +275,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         {
                             UserId = i.CreatedByUserId,
                             Inspection = i,
-                            RelationType = InspectionUserRelationType.CreatedBy
+                            RelationType = InspectionUserRelationType.Creator
                         }
                     };
 
@@ -287,7 +287,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         {
                             UserId = i.LastInspectedByUserId.Value,
                             Inspection = i,
-                            RelationType = InspectionUserRelationType.LastInspectedBy
+                            RelationType = InspectionUserRelationType.Inspector
                         });
                     }
 
@@ -299,9 +299,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 {
                     UserId = g.Key.UserId,
                     Inspection = g.First().Inspection,
-                    RelationType = g.Any(x => x.RelationType == InspectionUserRelationType.LastInspectedBy)
-                        ? InspectionUserRelationType.LastInspectedBy
-                        : InspectionUserRelationType.CreatedBy
+                    RelationType = g.Any(x => x.RelationType == InspectionUserRelationType.Inspector)
+                        ? InspectionUserRelationType.Inspector
+                        : InspectionUserRelationType.Creator
                 })
                 // Group final result by user
                 .GroupBy(x => x.UserId)

@@ -333,7 +333,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                             SiteId = site.Id,
                                             CompanyId = null,
                                             DueDate = DateTime.UtcNow.AddDays(7),
-                                            Priority = (byte)TaskPriority.Medium,
+                                            Priority = (byte)Priority.Medium,
                                             TaskTitle = $"Asset Scheduled Maintenance Task",
                                             TaskDescription = lastServiceDate,
                                             TaskStatus = taskRepo.GetFirstTaskStatus(org.Id.Value),

@@ -30,7 +30,7 @@ namespace IncidentReporter.DAL.Models
         public int InspectionTypeId { get; set; }
         public string InspectionTypeName { get; set; }
         public string InspectionUid { get; set; }
-        public int LastInspectedByUserId { get; set; }
+        public int? LastInspectedByUserId { get; set; }
         public DateTime NextDueDate { get; set; }
         public int OrganisationId { get; set; }
         public int SiteId { get; set; }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace IncidentReporter.DAL.Models
 {
     /// <summary>
@@ -56,5 +58,41 @@ namespace IncidentReporter.DAL.Models
     {
         public int AssetId { get; set; }
         public int LocationId { get; set; }
+    }
+
+    /// <summary>
+    /// One user to be told of one due inspection, as its creator or its last inspector.
+    /// </summary>
+    public class UserInspectionMappingDto
+    {
+        public int UserId { get; set; }
+        public InspectionDueTodayResponseDto Inspection { get; set; }
+        public InspectionUserRelationType RelationType { get; set; }
+    }
+
+    /// <summary>
+    /// One batch in the bulk nomination reminder: the batch and its training need identification.
+    /// </summary>
+    public class BulkBatchPayload
+    {
+        public int TniId { get; set; }
+        public int BatchId { get; set; }
+    }
+
+    /// <summary>
+    /// Column headers by which the certification reminder recognises, in an asset's table
+    /// section, the certificate name column and the due date column.
+    /// </summary>
+    public static class ConstantsDBO
+    {
+        public static readonly List<string> ExpectedCertificateNameKeys = new List<string>
+        {
+            "Certificate Name", "Certificate", "Certification Name", "Certification", "Certificate Type"
+        };
+
+        public static readonly List<string> ExpectedAssetsDueDateKeys = new List<string>
+        {
+            "Due Date", "Expiry Date", "Expiry", "Valid Till", "Valid Until", "Validity", "Next Due Date"
+        };
     }
 }
