@@ -25,4 +25,13 @@ namespace IncidentReporter.DAL.Models
         public int InspectionStatusId { get; set; }
         public string Location { get; set; }
     }
+
+    /// <summary>
+    /// The same inspection_checks_v2 row as InspectionV2ChecksDbo, under the name
+    /// InspectionV2Repo.GetInspectionChecksByInspectionIdsAsync uses; goes once that caller names
+    /// InspectionV2ChecksDbo.
+    /// </summary>
+    public class InspectionChecksV2Dbo : InspectionV2ChecksDbo
+    {
+    }
 }

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+
+namespace IncidentReporter.DAL.Models.DTOs.R8
+{
+    /// <summary>
+    /// Filters, paging and sorting for the R8 list.
+    /// </summary>
+    public class R8FilterParamDto
+    {
+        public List<int> SiteIds { get; set; }
+        public List<int> CategoryIds { get; set; }
+        public List<int> InitiatedBy { get; set; }
+        public List<int> R8StatusId { get; set; }
+        public bool ShowPendingWithMe { get; set; }
+        public List<int> PendingWithMeIds { get; set; }
+        public DateTime? FromDate { get; set; }
+        public DateTime? ToDate { get; set; }
+        public string SearchTerm { get; set; }
+
+        // Pagination and Sorting
+        public int? PageNumber { get; set; }
+        public int? PageLimit { get; set; }
+        public List<string> SortingColumn { get; set; }
+        public List<string> SortingOrder { get; set; }
+
+        // Associations Filtering
+        public List<ModuleAssociationFilterDto> AssociationFilters { get; set; }
+    }
+
+    /// <summary>
+    /// Header row of the r8 table.
+    /// </summary>
+    public class R8Dbo
+    {
+        public int Id { get; set; }
+        public string Uid { get; set; }
+        public int OrganisationId { get; set; }
+        public int SiteId { get; set; }
+        public int CategoryId { get; set; }
+        public string R8State { get; set; }
+        public int R8StateTypeId { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+
+    /// <summary>
+    /// Row of the r8_checks table; the JSON columns are kept as raw text.
+    /// </summary>
+    public class R8ChecksDbo
+    {
+        public int R8Id { get; set; }
+        public int OrganisationId { get; set; }
+        public string Checks { get; set; }
+        public string ActionChecks { get; set; }
+        public string ListPageChecks { get; set; }
+        public string TransitionHistory { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+        public RecordStatus Status { get; set; }
+    }
+
+    /// <summary>
+    /// A R8 record as returned to callers. The checks hold parsed JSON when the stored text
+    /// parses, else the raw text.
+    /// </summary>
+    public class R8ResponseDto
+    {
+        public int Id { get; set; }
+        public string Uid { get; set; }
+        public int OrganisationId { get; set; }
+        public int? SiteId { get; set; }
+        public string SiteName { get; set; }
+        public int CategoryId { get; set; }
+        public string CategoryName { get; set; }
+        public int? CategoryTypeId { get; set; }
+        public int InitiatedBy { get; set; }
+        public string InitiatedByName { get; set; }
+        public int? R8StatusId { get; set; }
+        public string R8StatusName { get; set; }
+        public string R8State { get; set; }
+        public int? R8StateTypeId { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+        public RecordStatus Status { get; set; }
+        public object Checks { get; set; }
+        public object ActionChecks { get; set; }
+        public object ListPageChecks { get; set; }
+        public string TransitionHistory { get; set; }
+    }
+
+    public class R8ListResponseDto
+    {
+        public List<R8ResponseDto> R8List { get; set; }
+        public int TotalRecords { get; set; }
+    }
+}
