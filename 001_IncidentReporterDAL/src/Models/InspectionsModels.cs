@@ -113,7 +113,7 @@ namespace IncidentReporter.DAL.Models
     public class InspectionApprovalDateResult
     {
         public int EntityId { get; set; }
-        public DateTime? ApprovalDate { get; set; }
+        public DateTime ApprovalDate { get; set; }
     }
 
     public class InspectionCheckRow

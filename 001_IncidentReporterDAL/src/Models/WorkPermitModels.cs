@@ -54,7 +54,7 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public int WorkPermitId { get; set; }
         public int ChecklistDetailsId { get; set; }
-        public string Response { get; set; }
+        public List<WorkPermitCheckResponseDTO> Response { get; set; }
         public string Comments { get; set; }
         public string GuidanceNotes { get; set; }
         public string VerifyingAuthority { get; set; }
@@ -67,7 +67,7 @@ namespace IncidentReporter.DAL.Models
         public string NextStatus { get; set; }
         public int RejectedCount { get; set; }
         public string ApprovedUserId { get; set; }
-        public string Checklist { get; set; }
+        public List<WorkPermitSectionCheck> Checklist { get; set; }
     }
 
     public class WorkPermitDefinitionDTO
