@@ -48,13 +48,17 @@ namespace IncidentReporter.DAL.Models
         public int OrgId { get; set; }
     }
 
+    /// <summary>
+    /// Serves both as one check row, where Response is the row's answer text, and as the reply of
+    /// GetWorkPermitChecks, where Response is the list of check rows.
+    /// </summary>
     public class WorkPermitCheckResponseDTO
     {
         public string PermitStatus { get; set; }
         public int Id { get; set; }
         public int WorkPermitId { get; set; }
         public int ChecklistDetailsId { get; set; }
-        public List<WorkPermitCheckResponseDTO> Response { get; set; }
+        public object Response { get; set; }
         public string Comments { get; set; }
         public string GuidanceNotes { get; set; }
         public string VerifyingAuthority { get; set; }
