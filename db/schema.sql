@@ -6315,8 +6315,12 @@ CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
   status TINYINT NOT NULL DEFAULT 1,
   created_on DATETIME NULL
 );
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
 ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
 ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpi_master (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6329,6 +6333,12 @@ CREATE TABLE IF NOT EXISTS user_kpi_master (
   modified_by INT NULL
 );
 ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpi_master_config (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6348,13 +6358,21 @@ CREATE TABLE IF NOT EXISTS user_kpi_master_config (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_id INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
 ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_kpis (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6373,8 +6391,20 @@ CREATE TABLE IF NOT EXISTS user_kpis (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_config_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS expected_numbers DECIMAL(18,2) NULL;
 ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
 ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- Plant (site) KPIs: lookups (the daily and monthly site KPI jobs compute those marked
 -- is_computed, by frequency), masters with their configs, and each site's KPI rows whose achieved
@@ -6390,6 +6420,14 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
   status TINYINT NOT NULL DEFAULT 1,
   created_on DATETIME NULL
 );
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS frequency VARCHAR(20) NULL;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS is_computed TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS plant_kpi_master (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6401,6 +6439,13 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6420,6 +6465,21 @@ CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS site_kpis (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6438,6 +6498,20 @@ CREATE TABLE IF NOT EXISTS site_kpis (
   modified_on DATETIME NULL,
   modified_by INT NULL
 );
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_config_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS expected_number DECIMAL(18,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- Per-site counts written by the daily and monthly site KPI jobs (PLANT_KPI): one row per site,
 -- lookup and day (or month, stored as its first day).
@@ -6455,6 +6529,17 @@ CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
   modified_by INT NULL,
   UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
 );
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_date DATE NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS uq_daily_site_kpi ON daily_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_date);
 
 CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6470,6 +6555,17 @@ CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
   modified_by INT NULL,
   UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
 );
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_month DATE NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS uq_monthly_site_kpi ON monthly_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_month);
 
 -- Attendance check-ins/check-outs and the per-user travel stats the midnight job builds from the
 -- last day's points (MIDNIGHT_EXECUTE, UserAttendanceStatsHelper).
@@ -6497,6 +6593,27 @@ CREATE TABLE IF NOT EXISTS attendance (
   updated_on DATETIME NULL,
   updated_by INT NULL
 );
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_time DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_time DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_comment VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_comment VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS duration INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_photo VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_photo VARCHAR(500) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_latitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_in_longitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_latitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS check_out_longitude DECIMAL(10,7) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS geofence_config TEXT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS session_status VARCHAR(20) NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS updated_on DATETIME NULL;
+ALTER TABLE attendance ADD COLUMN IF NOT EXISTS updated_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS user_attendance_stats (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -6508,6 +6625,235 @@ CREATE TABLE IF NOT EXISTS user_attendance_stats (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS kms_travelled DECIMAL(12,3) NOT NULL DEFAULT 0;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS google_maps_polyline TEXT NULL;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+-- Assets as the scheduled jobs read them (AssetsRepo): sites (asset_locations), scheduled
+-- maintenance with its roles, assignees and logs (HOURLY_EXECUTE), usage readings, units and
+-- usage-based maintenance with its alerts (HOURLY_EXECUTE), incidents linked to assets and the
+-- monthly asset stats (MONTHLY_EXECUTE).
+CREATE TABLE IF NOT EXISTS assets (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  asset_type_id INT NULL,
+  name VARCHAR(255) NULL,
+  unique_asset_id VARCHAR(100) NULL,
+  brand VARCHAR(255) NULL,
+  is_active TINYINT NOT NULL DEFAULT 1,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS unique_asset_id VARCHAR(100) NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS brand VARCHAR(255) NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS is_active TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS asset_locations (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NOT NULL,
+  location_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS location_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS incident_assets (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  incident_id INT NOT NULL,
+  asset_id INT NOT NULL
+);
+ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS incident_id INT NOT NULL DEFAULT 0;
+ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+
+CREATE TABLE IF NOT EXISTS asset_maintenance (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NULL,
+  organisation_id INT NULL,
+  start_date DATETIME NULL,
+  frequency INT NOT NULL DEFAULT 0,
+  module_category_id INT NOT NULL DEFAULT 0,
+  comment VARCHAR(1000) NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS frequency INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS comment VARCHAR(1000) NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NOT NULL,
+  mimeto_role_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS mimeto_role_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_roles ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_assignees (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NOT NULL,
+  user_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_assignees ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS asset_maintenance_logs (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_maintenance_id INT NULL,
+  scheduled_on DATETIME NULL,
+  entity_ids VARCHAR(1000) NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 0
+);
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS asset_maintenance_id INT NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS scheduled_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS entity_ids VARCHAR(1000) NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 0;
+
+CREATE TABLE IF NOT EXISTS asset_stats (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  asset_id INT NULL,
+  asset_type_id INT NULL,
+  month INT NULL,
+  year INT NULL,
+  total_resolved_incidents INT NULL,
+  total_resolved_days INT NULL,
+  max_resolved_days INT NULL,
+  min_resolved_days INT NULL,
+  avg_resolve_days INT NULL,
+  incidents_list TEXT NULL,
+  resolved_incidents_list TEXT NULL,
+  created_on DATETIME NULL
+);
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS month INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS year INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_incidents INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS max_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS min_resolved_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS avg_resolve_days INT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS incidents_list TEXT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS resolved_incidents_list TEXT NULL;
+ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS usage_units (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  unit VARCHAR(50) NOT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_units ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS asset_usage (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  asset_usage DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  recorded_on DATETIME NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS asset_usage DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS recorded_on DATETIME NULL;
+ALTER TABLE asset_usage ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS usage_maintenance (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  asset_id INT NULL,
+  usage_limit DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  last_serviced_at DECIMAL(18,2) NULL,
+  reminder_alert_before DECIMAL(18,2) NULL,
+  is_reminder_alert_sent TINYINT NOT NULL DEFAULT 0,
+  organisation_id INT NOT NULL,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  module_category_id INT NOT NULL DEFAULT 0,
+  comments VARCHAR(1000) NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS usage_limit DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS last_serviced_at DECIMAL(18,2) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS reminder_alert_before DECIMAL(18,2) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS is_reminder_alert_sent TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS comments VARCHAR(1000) NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE usage_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS usage_maintenance_alerts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  asset_id INT NOT NULL,
+  usage_maintenance_id INT NULL,
+  mimeto_module_id INT NULL,
+  usage_value DECIMAL(18,2) NOT NULL DEFAULT 0,
+  unit_id INT NOT NULL,
+  alert_status INT NOT NULL DEFAULT 0,
+  alert_time DATETIME NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS usage_maintenance_id INT NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS usage_value DECIMAL(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS unit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS alert_status INT NOT NULL DEFAULT 0;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS alert_time DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
@@ -6586,7 +6932,7 @@ BEGIN
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1
                                   AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name REGEXP 'cat(egory)?[ -]?[123]([^0-9]|$)'))
+                                       OR (p_module_category_id IS NULL AND c.category_name REGEXP 'cat(egory)?[ -]?[123]([^0-9]|$)'))
                                   AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
          uk.modified_on = UTC_TIMESTAMP()
    WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
@@ -6602,7 +6948,7 @@ BEGIN
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1
                                   AND imi.department_id IN (SELECT ud.department_id FROM user_departments ud WHERE ud.user_id = uk.user_id)
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name LIKE '%fire%'))
+                                       OR (p_module_category_id IS NULL AND c.category_name LIKE '%fire%'))
                                   AND imi.created_on BETWEEN uk.start_date AND uk.end_date),
          uk.modified_on = UTC_TIMESTAMP()
    WHERE uk.organisation_id = p_org_id AND uk.user_kpi_master_config_id = p_kpi_master_config_id AND uk.status = 1;
@@ -6703,7 +7049,7 @@ BEGIN
                                  LEFT JOIN incident_management_incident_categories c ON c.id = imi.category_id
                                 WHERE imi.organisation_id = p_org_id AND imi.status = 1 AND imi.site_id = sk.site_id
                                   AND ((p_module_category_id IS NOT NULL AND imi.category_id = p_module_category_id)
-                                       OR (p_module_category_id IS NULL AND c.name REGEXP p_name_pattern))
+                                       OR (p_module_category_id IS NULL AND c.category_name REGEXP p_name_pattern))
                                   AND imi.created_on BETWEEN sk.start_date AND sk.end_date),
          sk.modified_on = UTC_TIMESTAMP()
    WHERE sk.organisation_id = p_org_id AND sk.plant_kpi_master_config_id = p_kpi_master_config_id AND sk.status = 1;

@@ -3,20 +3,6 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    public class InspectionChecksV2Dbo
-    {
-        public string ActionChecks { get; set; }
-        public string Checks { get; set; }
-        public int CreatedBy { get; set; }
-        public DateTime CreatedOn { get; set; }
-        public int Id { get; set; }
-        public int InspectionId { get; set; }
-        public string ListPageChecks { get; set; }
-        public int ModifiedBy { get; set; }
-        public DateTime ModifiedOn { get; set; }
-        public int OrganisationId { get; set; }
-        public int Status { get; set; }
-    }
 
     public class InspectionDueTodayResponseDto
     {
@@ -30,7 +16,7 @@ namespace IncidentReporter.DAL.Models
         public int InspectionTypeId { get; set; }
         public string InspectionTypeName { get; set; }
         public string InspectionUid { get; set; }
-        public int LastInspectedByUserId { get; set; }
+        public int? LastInspectedByUserId { get; set; }
         public DateTime NextDueDate { get; set; }
         public int OrganisationId { get; set; }
         public int SiteId { get; set; }
@@ -38,5 +24,14 @@ namespace IncidentReporter.DAL.Models
         public int CompanyId { get; set; }
         public int InspectionStatusId { get; set; }
         public string Location { get; set; }
+    }
+
+    /// <summary>
+    /// The same inspection_checks_v2 row as InspectionV2ChecksDbo, under the name
+    /// InspectionV2Repo.GetInspectionChecksByInspectionIdsAsync uses; goes once that caller names
+    /// InspectionV2ChecksDbo.
+    /// </summary>
+    public class InspectionChecksV2Dbo : InspectionV2ChecksDbo
+    {
     }
 }

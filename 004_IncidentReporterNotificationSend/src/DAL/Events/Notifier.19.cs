@@ -44,7 +44,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // The password is shown only when it is present and not already hashed, so a stored
             // hash is never mailed as if it were a password. Every value is HTML-encoded because
             // the string is placed into an HTML body.
-            string credentialsString = !string.IsNullOrWhiteSpace(password) && !password.IsHashedPassword()
+            string credentialsString = !string.IsNullOrWhiteSpace(password) && !IncidentReporter.DAL.Helpers.PasswordHelper.IsHashedPassword(password)
                 ? $"Your Credentials for portal login are:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>Password: {WebUtility.HtmlEncode(password)}<br>"
                 : $"Your unique user ID for portal login is:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>";
             var emailArgs = new { orgName, displayName, userIncidentSites, userDivisions, credentialsString, PortalLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };
@@ -121,7 +121,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 // inspectionId must parse as an int or Convert.ToInt32 throws here. That would
                 // happen after emails and WhatsApp messages have already gone out.
-                AddUserModuleNotificationHelper.AddUserModuleNotification((int)organisationId, Convert.ToInt32(inspectionId), notificationUserIds, userIdToDeviceTokenMap, inspectionsModuleId, UserModuleNotificationType.AssignedInspection, notificationUserIds.FirstOrDefault(), connectionString, linkUrl);
+                AddUserModuleNotificationHelper.AddUserModuleNotification((int)organisationId, Convert.ToInt32(inspectionId), notificationUserIds, userIdToDeviceTokenMap, inspectionsModuleId, UserModuleNotificationType.Email, notificationUserIds.FirstOrDefault(), connectionString, linkUrl);
             }
 
             var dbo = new NotificationDBO();
