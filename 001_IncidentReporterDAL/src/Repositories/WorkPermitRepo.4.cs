@@ -208,7 +208,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     SubmittedStatus = WorkPermitStatusEnum.Submit.ToString(),
-                    Pending = ActiveStatus.Pending
+                    Pending = ReminderStatus.Pending
                 })).ToList();
         }
 

@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Models.DTOs.RacV2;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Models.DTOs.BaseStateMachine;
 using System;
 using System.Collections.Generic;
 

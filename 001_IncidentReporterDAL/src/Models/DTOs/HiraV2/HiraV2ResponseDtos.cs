@@ -1,4 +1,3 @@
-using IncidentReporter.DAL.Models.DTOs.BaseStateMachine;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
