@@ -3681,6 +3681,9 @@ CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
 
 CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
+  `attachment_type` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
   `path` VARCHAR(255) NULL,
   `ptw_history_id` INT NULL,
   PRIMARY KEY (id)
@@ -5044,10 +5047,13 @@ CREATE TABLE IF NOT EXISTS `tasks` (
   `created_on` DATETIME NULL,
   `created_source` VARCHAR(255) NULL,
   `due_date` DATETIME NULL,
+  `escalation_notification_sent_on` DATETIME NULL,
+  `extensions_requested` INT NULL,
   `mimeto_module_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
+  `parent_task_id` INT NULL,
   `pending_with` VARCHAR(255) NULL,
   `priority` INT NULL,
   `resolved_on` DATETIME NULL,
