@@ -10,6 +10,8 @@
 -- its own name), else the column name (ids INT, *_on/*_at DATETIME, is_*/can_* TINYINT(1), json and
 -- free text TEXT, geo_fence/center GEOMETRY, other text VARCHAR(255)). Every column is nullable; each table has
 -- an id key. Each complete statement of the repositories' SQL runs against these tables.
+-- Where another section also declares one of these tables, its column definitions are taken over here, so
+-- that the table has both sets of columns whichever CREATE runs first.
 
 CREATE TABLE IF NOT EXISTS `active_ptw_stats` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -163,15 +165,15 @@ CREATE TABLE IF NOT EXISTS `app_user_preferences` (
 
 CREATE TABLE IF NOT EXISTS `app_versions` (
   id INT NOT NULL AUTO_INCREMENT,
-  `created` DATETIME NULL,
-  `description` TEXT NULL,
-  `device_type` INT NULL,
-  `is_deprecated` TINYINT(1) NULL,
-  `is_latest_version` TINYINT(1) NULL,
-  `is_telmevo` TINYINT(1) NULL,
-  `modified` DATETIME NULL,
-  `release_notes` TEXT NULL,
-  `version` VARCHAR(255) NULL,
+  created DATETIME NULL,
+  description TEXT NULL,
+  device_type VARCHAR(20) NOT NULL,
+  is_deprecated TINYINT(1) NULL,
+  is_latest_version TINYINT(1) NULL,
+  is_telmevo TINYINT(1) NOT NULL DEFAULT 0,
+  modified DATETIME NULL,
+  release_notes TEXT NULL,
+  version VARCHAR(50) NULL,
   PRIMARY KEY (id)
 );
 
@@ -221,7 +223,16 @@ CREATE TABLE IF NOT EXISTS `asset_iot_devices` (
 
 CREATE TABLE IF NOT EXISTS `asset_maintenance` (
   id INT NOT NULL AUTO_INCREMENT,
-  `organisation_id` INT NULL,
+  asset_id INT NULL,
+  comment VARCHAR(1000) NULL,
+  created_on DATETIME NULL,
+  frequency INT NOT NULL DEFAULT 0,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  modified_on DATETIME NULL,
+  module_category_id INT NOT NULL DEFAULT 0,
+  organisation_id INT NULL,
+  start_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
   PRIMARY KEY (id)
 );
 
@@ -235,7 +246,19 @@ CREATE TABLE IF NOT EXISTS `asset_maintenance_mimeto_modules` (
 
 CREATE TABLE IF NOT EXISTS `asset_stats` (
   id INT NOT NULL AUTO_INCREMENT,
-  `organisation_id` INT NULL,
+  asset_id INT NULL,
+  asset_type_id INT NULL,
+  avg_resolve_days INT NULL,
+  created_on DATETIME NULL,
+  incidents_list TEXT NULL,
+  max_resolved_days INT NULL,
+  min_resolved_days INT NULL,
+  month INT NULL,
+  organisation_id INT NULL,
+  resolved_incidents_list TEXT NULL,
+  total_resolved_days INT NULL,
+  total_resolved_incidents INT NULL,
+  year INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -250,13 +273,16 @@ CREATE TABLE IF NOT EXISTS `asset_types` (
 
 CREATE TABLE IF NOT EXISTS `assets` (
   id INT NOT NULL AUTO_INCREMENT,
-  `asset_type_id` INT NULL,
+  asset_type_id INT NULL,
+  brand VARCHAR(255) NULL,
   `created` DATETIME NULL,
-  `is_active` TINYINT(1) NULL,
-  `name` VARCHAR(255) NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `unique_asset_id` VARCHAR(255) NULL,
+  created_on DATETIME NULL,
+  is_active TINYINT NOT NULL DEFAULT 1,
+  modified_on DATETIME NULL,
+  name VARCHAR(255) NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  unique_asset_id VARCHAR(100) NULL,
   PRIMARY KEY (id)
 );
 
@@ -1383,8 +1409,8 @@ CREATE TABLE IF NOT EXISTS `hira_v2` (
 
 CREATE TABLE IF NOT EXISTS `incident_assets` (
   id INT NOT NULL AUTO_INCREMENT,
-  `asset_id` INT NULL,
-  `incident_id` INT NULL,
+  asset_id INT NOT NULL,
+  incident_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2530,17 +2556,18 @@ CREATE TABLE IF NOT EXISTS `module_id_table_mapping` (
 
 CREATE TABLE IF NOT EXISTS `module_notifications` (
   id INT NOT NULL AUTO_INCREMENT,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `entity_id` INT NULL,
-  `mimeto_module_id` INT NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `notification_type` INT NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `view_link` VARCHAR(255) NULL,
-  PRIMARY KEY (id)
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  entity_id INT NOT NULL,
+  mimeto_module_id INT NOT NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  notification_type INT NOT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  view_link VARCHAR(1024) NULL,
+  PRIMARY KEY (id),
+  KEY ix_module_notifications_entity (organisation_id, entity_id, mimeto_module_id, notification_type, status)
 );
 
 CREATE TABLE IF NOT EXISTS `module_record_associations` (
@@ -5489,41 +5516,63 @@ CREATE TABLE IF NOT EXISTS `user_images` (
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master` (
   id INT NOT NULL AUTO_INCREMENT,
-  `kpi_master_name` VARCHAR(255) NULL,
-  `status` INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  kpi_master_name VARCHAR(255) NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master_config` (
   id INT NOT NULL AUTO_INCREMENT,
-  `status` INT NULL,
-  `user_kpi_master_id` INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  unit VARCHAR(50) NULL,
+  user_kpi_master_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master_lookup` (
   id INT NOT NULL AUTO_INCREMENT,
-  `description` TEXT NULL,
-  `status` INT NULL,
-  `unit` VARCHAR(255) NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  description VARCHAR(255) NOT NULL,
+  mimeto_module_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  unit VARCHAR(50) NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpis` (
   id INT NOT NULL AUTO_INCREMENT,
-  `achieved_number` VARCHAR(255) NULL,
-  `achieved_rating` VARCHAR(255) NULL,
-  `created_on` DATETIME NULL,
-  `end_date` DATETIME NULL,
-  `expected_numbers` VARCHAR(255) NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `organisation_id` INT NULL,
-  `start_date` DATETIME NULL,
-  `status` INT NULL,
-  `user_id` INT NULL,
-  `user_kpi_master_config_id` INT NULL,
-  `user_kpi_master_lookup_id` INT NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_numbers DECIMAL(18,2) NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NOT NULL,
+  start_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  user_id INT NOT NULL,
+  user_kpi_master_config_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
@@ -5560,17 +5609,19 @@ CREATE TABLE IF NOT EXISTS `user_module_notification_preferences` (
 
 CREATE TABLE IF NOT EXISTS `user_module_notifications` (
   id INT NOT NULL AUTO_INCREMENT,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `is_read` TINYINT(1) NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `module_notification_id` INT NULL,
-  `notification_body` TEXT NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `user_id` INT NULL,
-  PRIMARY KEY (id)
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  is_read TINYINT NOT NULL DEFAULT 0,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  module_notification_id INT NOT NULL,
+  notification_body TEXT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  user_id INT NOT NULL,
+  PRIMARY KEY (id),
+  KEY ix_user_module_notifications_user (user_id, is_read),
+  KEY ix_user_module_notifications_header (module_notification_id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_module_type_mapping` (
