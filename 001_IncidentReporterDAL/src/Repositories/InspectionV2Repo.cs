@@ -1003,7 +1003,7 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
-        public async Task<List<InspectionChecksV2Dbo>> GetInspectionChecksByInspectionIdsAsync(int orgId, List<int> inspectionIds)
+        public async Task<List<InspectionV2ChecksDbo>> GetInspectionChecksByInspectionIdsAsync(int orgId, List<int> inspectionIds)
         {
             var isOpened = false;
             try
@@ -1031,7 +1031,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                var results = await _conn.QueryAsync<InspectionChecksV2Dbo>(query, parameters).ConfigureAwait(false);
+                var results = await _conn.QueryAsync<InspectionV2ChecksDbo>(query, parameters).ConfigureAwait(false);
                 return results.ToList();
             }
             finally
