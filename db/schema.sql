@@ -6257,20 +6257,9 @@ CREATE TABLE IF NOT EXISTS `zones` (
 
 -- ==================== 003 API ====================
 
--- AppVersionsRepo / AppVersionDBO: one row per released mobile app version.
--- device_type holds the DeviceType enum name in lower case ('android', 'ios').
-CREATE TABLE IF NOT EXISTS app_versions (
-    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    device_type VARCHAR(20) NOT NULL,
-    version VARCHAR(50) NULL,
-    is_deprecated TINYINT(1) NULL,
-    is_latest_version TINYINT(1) NULL,
-    description TEXT NULL,
-    release_notes TEXT NULL,
-    created DATETIME NULL,
-    modified DATETIME NULL,
-    is_telmevo TINYINT(1) NOT NULL DEFAULT 0
-);
+-- AppVersionsRepo writes and filters device_type as the DeviceType name in lower case ('android',
+-- 'ios'), so the column holds text.
+ALTER TABLE app_versions MODIFY COLUMN device_type VARCHAR(20) NULL;
 
 -- ==================== end 003 ====================
 
