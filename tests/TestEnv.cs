@@ -36,21 +36,33 @@ namespace IncidentReporter.Tests
             return dir?.FullName ?? Directory.GetCurrentDirectory();
         }
 
-        /// <summary>Sends a request to the API; a body is sent as JSON. Returns the status and the parsed answer.</summary>
+        /// <summary>
+        /// Sends a request to the API; a body is sent as JSON. Returns the status and the parsed answer. The API
+        /// throttles each client address (429): such an answer is waited out and the request sent again.
+        /// </summary>
         public static async Task<(int Status, JToken Body)> CallApi(HttpMethod method, string path, object body = null, string token = null)
         {
-            var request = new HttpRequestMessage(method, path);
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            if (token != null)
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            using (var response = await Api.SendAsync(request))
+            var giveUp = DateTime.UtcNow.AddMinutes(2);
+            while (true)
             {
-                string text = await response.Content.ReadAsStringAsync();
-                JToken parsed;
-                try { parsed = string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text); }
-                catch (JsonReaderException) { parsed = new JValue(text); }
-                return ((int)response.StatusCode, parsed);
+                var request = new HttpRequestMessage(method, path);
+                if (body != null)
+                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                if (token != null)
+                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                using (var response = await Api.SendAsync(request))
+                {
+                    if ((int)response.StatusCode == 429 && DateTime.UtcNow < giveUp)
+                    {
+                        await Task.Delay(response.Headers.RetryAfter?.Delta ?? TimeSpan.FromSeconds(1));
+                        continue;
+                    }
+                    string text = await response.Content.ReadAsStringAsync();
+                    JToken parsed;
+                    try { parsed = string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text); }
+                    catch (JsonReaderException) { parsed = new JValue(text); }
+                    return ((int)response.StatusCode, parsed);
+                }
             }
         }
 

@@ -126,7 +126,7 @@ namespace AspNetHost
             var data = new RequestData
             {
                 Verb = request.HttpMethod,
-                Path = request.Url.AbsolutePath,
+                Path = Uri.UnescapeDataString(request.Url.AbsolutePath),
                 RawUrl = request.RawUrl,
                 Protocol = "HTTP/" + request.ProtocolVersion,
                 RemoteAddress = request.RemoteEndPoint.Address.ToString(),
