@@ -6,6 +6,9 @@
 //   - the media server (MEDIA_SERVER_URL = http://127.0.0.1:8086/media/: files kept under <records>/media),
 //   - the log sink (SLOGERR_API_BASE_ADDRESS + SLOGERR_API_END_POINT),
 //   - WhatsApp (360_DIALOG_URL = http://127.0.0.1:8086/360dialog/messages),
+//   - Plivo SMS (PLIVO_API_URL = http://127.0.0.1:8086/plivo: the message is queued),
+//   - the maps service (GOOGLE_MAPS_BASE_URL = http://127.0.0.1:8086/maps/: an address written as "lat,lng" is
+//     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
@@ -151,6 +154,19 @@ namespace ServiceStandIn
                 json = new { messages = new[] { new { id = "wamid." + Guid.NewGuid().ToString("N") } } };
                 return 201;
             }
+
+            // Plivo SMS: the message is queued (and kept in requests.jsonl).
+            if (lower.Contains("/v1/account/") && lower.EndsWith("/message/") && method == "POST")
+            {
+                json = new { api_id = Guid.NewGuid().ToString(), message = "message(s) queued", message_uuid = new[] { Guid.NewGuid().ToString() } };
+                return 202;
+            }
+
+            // Maps: geocoding and directions.
+            if (lower.EndsWith("/geocode/json"))
+                return Geocode(request.QueryString["address"], out json);
+            if (lower.EndsWith("/directions/json"))
+                return Directions(request.QueryString, out json);
 
             // Timer engine: a frequency rule gets an id (the same one again for the same source record); events are taken.
             if (lower.EndsWith("/api/timer-engine/frequency-rules/upsert") && method == "POST")
@@ -315,6 +331,84 @@ namespace ServiceStandIn
                 role["ModulesPrivileges"] = privileges;
                 return role;
             }
+        }
+
+        static bool TryPoint(string text, out double lat, out double lng)
+        {
+            lat = lng = 0;
+            var parts = (text ?? "").Split(',');
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            var style = System.Globalization.NumberStyles.Float;
+            return parts.Length == 2 && double.TryParse(parts[0].Trim(), style, culture, out lat)
+                && double.TryParse(parts[1].Trim(), style, culture, out lng) && Math.Abs(lat) <= 90 && Math.Abs(lng) <= 180;
+        }
+
+        static int Geocode(string address, out object json)
+        {
+            double lat, lng;
+            json = TryPoint(address, out lat, out lng)
+                ? (object)new { status = "OK", results = new[] { new { formatted_address = address, geometry = new { location = new { lat, lng } } } } }
+                : new { status = "ZERO_RESULTS", results = new object[0] };
+            return 200;
+        }
+
+        static int Directions(System.Collections.Specialized.NameValueCollection query, out object json)
+        {
+            var stops = new List<string> { query["origin"] };
+            if (!string.IsNullOrEmpty(query["waypoints"])) stops.AddRange(query["waypoints"].Split('|'));
+            stops.Add(query["destination"]);
+            var points = new List<double[]>();
+            foreach (var stop in stops)
+            {
+                double lat, lng;
+                if (!TryPoint(stop, out lat, out lng))
+                {
+                    json = new { status = "NOT_FOUND", routes = new object[0] };
+                    return 200;
+                }
+                points.Add(new[] { lat, lng });
+            }
+            var legs = new List<object>();
+            for (int i = 1; i < points.Count; i++)
+            {
+                double meters = Math.Round(Distance(points[i - 1], points[i]));
+                legs.Add(new { distance = new { value = meters, text = (meters / 1000).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " km" } });
+            }
+            json = new { status = "OK", routes = new[] { new { legs, overview_polyline = new { points = EncodePolyline(points) } } } };
+            return 200;
+        }
+
+        // Great-circle distance in metres.
+        static double Distance(double[] a, double[] b)
+        {
+            double rad = Math.PI / 180, dLat = (b[0] - a[0]) * rad, dLng = (b[1] - a[1]) * rad;
+            double h = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(a[0] * rad) * Math.Cos(b[0] * rad) * Math.Sin(dLng / 2) * Math.Sin(dLng / 2);
+            return 2 * 6371000 * Math.Asin(Math.Min(1, Math.Sqrt(h)));
+        }
+
+        // The encoded polyline format of the maps service: each coordinate as the difference from the one before,
+        // in 1e-5 degrees, written in 5-bit groups.
+        static string EncodePolyline(List<double[]> points)
+        {
+            var sb = new StringBuilder();
+            long lastLat = 0, lastLng = 0;
+            foreach (var p in points)
+            {
+                long lat = (long)Math.Round(p[0] * 1e5), lng = (long)Math.Round(p[1] * 1e5);
+                foreach (long delta in new[] { lat - lastLat, lng - lastLng })
+                {
+                    long v = delta < 0 ? ~(delta << 1) : delta << 1;
+                    while (v >= 0x20)
+                    {
+                        sb.Append((char)((0x20 | (v & 0x1f)) + 63));
+                        v >>= 5;
+                    }
+                    sb.Append((char)(v + 63));
+                }
+                lastLat = lat;
+                lastLng = lng;
+            }
+            return sb.ToString();
         }
 
         // Media server: GET gives a stored file, PUT or POST stores the body under the path.
