@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts MariaDB (Debian's packages) in a folder of its own, .run/db, on 127.0.0.1:3307; creates the database
-# incident_reporter and the user ir/ir, and loads db/schema.sql. Safe to run again: a running server is kept.
+# incident_reporter and the user ir/ir, and loads db/schema.sql. Safe to run again: a running server is kept and the
+# schema loaded again over the tables it has. With --fresh the database is dropped first (an empty one gets the schema).
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=$ROOT/.run
@@ -25,6 +26,9 @@ if ! mariadb-admin --no-defaults --socket="$SOCK" -uroot ping > /dev/null 2>&1; 
   mariadb-admin --no-defaults --socket="$SOCK" -uroot ping > /dev/null || { tail -20 "$RUN/db.log"; exit 1; }
 fi
 
+if [ "${1:-}" = "--fresh" ]; then
+  mariadb --no-defaults --socket="$SOCK" -uroot -e "DROP DATABASE IF EXISTS incident_reporter"
+fi
 mariadb --no-defaults --socket="$SOCK" -uroot <<'SQL'
 CREATE DATABASE IF NOT EXISTS incident_reporter CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS 'ir'@'127.0.0.1' IDENTIFIED BY 'ir';
@@ -33,5 +37,6 @@ GRANT ALL PRIVILEGES ON incident_reporter.* TO 'ir'@'127.0.0.1';
 GRANT ALL PRIVILEGES ON incident_reporter.* TO 'ir'@'localhost';
 FLUSH PRIVILEGES;
 SQL
-mariadb --no-defaults --socket="$SOCK" -uroot incident_reporter < "$ROOT/db/schema.sql"
+mariadb --no-defaults --socket="$SOCK" -uroot incident_reporter < "$ROOT/db/schema.sql" \
+  || { echo "db/schema.sql did not load over the existing tables; try: bash scripts/db-start.sh --fresh"; exit 1; }
 echo "MariaDB on 127.0.0.1:3307, database incident_reporter (user ir/ir), schema loaded"
