@@ -149,29 +149,6 @@ namespace IncidentReporter.API.Helpers
             return GetModuleScopedBooleanFlagFromPageFlags(preferences, moduleId, "ExportAllColumnsByDefault", false);
         }
 
-        /// <summary>
-        /// An organisation-wide value of its PageFlags: the first flag object holding the key, read as
-        /// T; defaultValue when no object holds it or it does not convert.
-        /// </summary>
-        public static T GetValueFromPageFlags<T>(OrganisationPreferences preferences, string flagName, T defaultValue = default(T))
-        {
-            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
-                return defaultValue;
-            var value = (JToken.Parse(preferences.PageFlags) as JArray)?.OfType<JObject>()
-                .Select(flag => flag[flagName])
-                .FirstOrDefault(token => token != null);
-            if (value == null || value.Type == JTokenType.Null)
-                return defaultValue;
-            try
-            {
-                return value.ToObject<T>();
-            }
-            catch (Exception)
-            {
-                return defaultValue;
-            }
-        }
-
         private static JObject ModulePageFlags(OrganisationPreferences preferences, int moduleId)
         {
             if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
