@@ -68,10 +68,13 @@ namespace IncidentReporter.API.Handlers
 
             try
             {
-                var repo = new UsersRepo(AppConfig.Conn("CONNECTION_STRING"));
+                // The organisations where the user has an active membership.
+                var memberOf = jwt == null || jwt.userId <= 0
+                    ? new List<int>()
+                    : new UsersRepo(AppConfig.Conn("CONNECTION_STRING")).GetUserOrganisationIds(jwt.userId) ?? new List<int>();
                 foreach (var orgId in orgIds)
                 {
-                    if (jwt == null || jwt.userId <= 0 || repo.GetUserOrganisation(jwt.userId, orgId) == null)
+                    if (!memberOf.Contains(orgId))
                     {
                         _logger.Warn($"UserOrganisationAccess: user {jwt?.userId} is not in organisation {orgId} ({ModuleName}).");
                         actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Forbidden,

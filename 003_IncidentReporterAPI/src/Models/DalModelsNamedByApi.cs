@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace IncidentReporter.DAL.Models
 {
     // Answer shapes that only the API names (BaseResponseData and the BLLs that fill it), in the
@@ -25,4 +28,16 @@ namespace IncidentReporter.DAL.Models
     public class VisitorRequestStatusDBO { }
 
     public class VisitorVisitTypeDBO { }
+
+    /// <summary>Fixed lookups the BLLs and access attributes read.</summary>
+    public static class ConstantsDBO
+    {
+        /// <summary>
+        /// App module names whose portal module is not the name without its "app-" prefix (app name
+        /// to portal name). The first commit names no such module, so every app module maps by the
+        /// prefix rule until one is listed here.
+        /// </summary>
+        public static readonly Dictionary<string, string> AppToPortalModuleExceptions =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    }
 }

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using IncidentReporter.DAL.Models;
+
+namespace IncidentReporter.API.Models
+{
+    // Request bodies of the user administration calls (UsersController, UsersBLL), with the members
+    // their callers read.
+
+    /// <summary>A portal user added to the caller's organisation (AddUser, AddAppUser).</summary>
+    public class AddUserRequest
+    {
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public string UserUid { get; set; }
+        public string CountryCode { get; set; }
+        public string MobileNumber { get; set; }
+        public string WhatsAppCountryCode { get; set; }
+        /// <summary>A country code (not an id), resolved to the country's id by the BLL.</summary>
+        public string WhatsAppCountryId { get; set; }
+        public string WhatsAppNumber { get; set; }
+        public string Address { get; set; }
+        public string Pincode { get; set; }
+        public string Country { get; set; }
+        public string City { get; set; }
+        public bool? IsFieldStaff { get; set; }
+        public bool? IsSelectAll { get; set; }
+        public bool? IsSelectAllFieldStaff { get; set; }
+        public List<IncidentSitesDBO> IncidentSites { get; set; }
+    }
+
+    /// <summary>A user of any kind (portal, app, both) added to or updated in the caller's organisation.</summary>
+    public class AddAllUserTypeRequest
+    {
+        public List<int> MimetoRoleId { get; set; }
+        public List<int> ReportingManagers { get; set; }
+        public UserModuleAssociationsDto ModuleAssociations { get; set; }
+        public UserType? UserType { get; set; }
+        public bool? IsActive { get; set; }
+        public bool? IsSelectAll { get; set; }
+        public bool? IsSelectAllFieldStaff { get; set; }
+        public bool? ShowAllIncidents { get; set; }
+        public bool? ReceiveAllPtwNotifications { get; set; }
+        public bool? SeeAllPtws { get; set; }
+        public bool? SeeAllInspections { get; set; }
+        public bool ExemptFromGeofencing { get; set; }
+        public bool SendNotificationsOnCheckedOut { get; set; }
+        public string AdditionalQualifications { get; set; }
+        public DateTime? ContractStartedOn { get; set; }
+        public DateTime? ContractEndsOn { get; set; }
+    }
+
+    /// <summary>The module types a user is mapped to, per module.</summary>
+    public class UserModuleAssociationsDto
+    {
+        public List<ModuleTypeDto> ModuleMappings { get; set; }
+    }
+
+    /// <summary>
+    /// One module's types for a user; an empty list removes all of them, a null list leaves them.
+    /// </summary>
+    public class ModuleTypeDto
+    {
+        public int ModuleId { get; set; }
+        public List<int> ModuleTypeIds { get; set; }
+    }
+
+    public class ModuleNotificationPreferenceDto
+    {
+        public int MimetoModuleId { get; set; }
+        public bool IsNotificationAllowed { get; set; }
+    }
+}
