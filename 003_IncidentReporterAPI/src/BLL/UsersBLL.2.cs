@@ -170,7 +170,7 @@ namespace IncidentReporter.API.BLL
                 {
                     tokenValidityInDays = Convert.ToInt32(ConfigurationManager.AppSettings["TOKEN_VALIDITY"]);
                     var jti = Guid.NewGuid().ToString();
-                    var token = JWTHelper.GenerateToken(user.Id.Value, tokenValidityInDays, tokenSalt, JsonConvert.SerializeObject(userOrgRoles), jti, deviceType: loginRequest.DeviceType.HasValue);
+                    var token = JWTHelper.GenerateToken(user.Id.Value, tokenValidityInDays, tokenSalt, JsonConvert.SerializeObject(userOrgRoles), jti, isAppClient: loginRequest.DeviceType.HasValue);
                     var jwtId = await _jwtRepo.SaveJti(jti, user.Id.Value);
                     response.Data = new BaseResponseData()
                     {
@@ -189,7 +189,7 @@ namespace IncidentReporter.API.BLL
                 else
                 {
                     var jti = Guid.NewGuid().ToString();
-                    var token = JWTHelper.GeneratePermanentToken(user.Id.Value, tokenSalt, JsonConvert.SerializeObject(userOrgRoles), jti, deviceType: loginRequest.DeviceType.HasValue);
+                    var token = JWTHelper.GeneratePermanentToken(user.Id.Value, tokenSalt, JsonConvert.SerializeObject(userOrgRoles), jti, isAppClient: loginRequest.DeviceType.HasValue);
                     var jwtId = await _jwtRepo.SaveJti(jti, user.Id.Value);
                     response.Data = new BaseResponseData()
                     {

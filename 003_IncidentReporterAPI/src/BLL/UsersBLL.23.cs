@@ -110,7 +110,7 @@ namespace IncidentReporter.API.BLL
 
                 // Blacklist all token ids of this user so existing sessions are invalidated.
                 int blacklistedCount = _jwtRepo.BlacklistAllJtisForUserId((long)userInfo.Id.Value);
-                LogInfo($"Current User: {_currentUserDetails.CurentUserId}, JTIs blacklisted count for the userId ({userInfo.Id.Value}) = {blacklistedCount}", message3: "ChangeUserPassword");
+                LogInfo($"Current User: {_currentUserDetails.CurentUserId}, JTIs blacklisted count for the userId ({userInfo.Id.Value}) = {blacklistedCount}", callerName: "ChangeUserPassword");
 
                 // Log password change to history
                 if (rowUpdated > 0)
@@ -136,7 +136,7 @@ namespace IncidentReporter.API.BLL
                 // exception apart from a rejected request.
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, message3: "ChangeUserPassword");
+                LogError(ex, callerName: "ChangeUserPassword");
             }
             return response;
         }
@@ -325,7 +325,7 @@ namespace IncidentReporter.API.BLL
                 // A fixed message is returned instead of ex.Message, so exception details do not
                 // reach the caller of this unauthenticated flow.
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, message3: "SendUserOTP");
+                LogError(ex, callerName: "SendUserOTP");
             }
 
             return response;

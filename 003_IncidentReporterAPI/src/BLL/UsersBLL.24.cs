@@ -147,7 +147,7 @@ namespace IncidentReporter.API.BLL
             {
                 r.Status = ResponseStatus.Error;
                 r.Message = "An unexpected error occurred.";
-                LogError(e, description: "JoinOrganisation");
+                LogError(e, callerName: "JoinOrganisation");
             }
             return r;
         }
@@ -191,7 +191,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, description: "GetUserDetails");
+                LogError(ex, callerName: "GetUserDetails");
                 r.Message = "An unexpected error occurred.";
                 r.Status = ResponseStatus.Error;
             }

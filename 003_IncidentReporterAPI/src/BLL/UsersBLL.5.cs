@@ -114,7 +114,7 @@ public sealed partial class UsersBLL : BaseBLL
 					CreatedOn = DateTime.UtcNow,
 					ModifiedBy = this._currentUserDetails.CurentUserId,
 					ModifiedOn = DateTime.UtcNow,
-					Status = RecordStatus.ACTIVE
+					Status = RecordStatus.Active
 				};
 				this._repo.InsertUsersHistory(entity);
 				baseResponse.Status = ResponseStatus.Success;

@@ -211,7 +211,7 @@ namespace IncidentReporter.API.BLL
                 // the whole profile into a generic error. No partial data is returned.
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, funcName: "GetUserOrganisation");
+                LogError(ex, callerName: "GetUserOrganisation");
             }
             return response;
         }

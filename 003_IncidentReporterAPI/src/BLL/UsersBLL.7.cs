@@ -47,7 +47,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                this.LogError(ex, httpCode: "GetUserIncidentSites");
+                this.LogError(ex, callerName: "GetUserIncidentSites");
             }
             return response;
         }
@@ -77,7 +77,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                this.LogError(ex, httpCode: "UpdatePicture");
+                this.LogError(ex, callerName: "UpdatePicture");
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }
@@ -161,8 +161,8 @@ namespace IncidentReporter.API.BLL
                 evt.Add("IndustryType", demoRequest.IndustryType);
 
                 //To send notification to user
-                LogInfo("Pushing Demo Request Notification object to NSQ ", httpCode: "DemoRequest");
-                LogInfo("NotificationObject: {@Object}", eventParams: evt, httpCode: "DemoRequest");
+                LogInfo("Pushing Demo Request Notification object to NSQ ", callerName: "DemoRequest");
+                LogInfo("NotificationObject: {@Object}", additionalData: evt, callerName: "DemoRequest");
                 NsqHelper.AddToNSQ(evt, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                 response.Status = ResponseStatus.Success;
             }
@@ -170,7 +170,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                this.LogError(ex, httpCode: "DemoRequest");
+                this.LogError(ex, callerName: "DemoRequest");
             }
             finally
             {
@@ -244,7 +244,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedBy = userId,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     };
 
                     _repo.InsertUsersHistory(history);
@@ -255,7 +255,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                this.LogError(ex, httpCode: "ResetPassword");
+                this.LogError(ex, callerName: "ResetPassword");
             }
             finally
             {
@@ -347,7 +347,7 @@ namespace IncidentReporter.API.BLL
                     UserId = existingUser.Id.Value,
                     OrgId = orgId,
                     OrganisationName = existingUser.OrganisationName,
-                    ResetStatus = PasswordResetStatus.ACTIVE,
+                    ResetStatus = PasswordResetStatus.Pending,
                     NotificationMedium = GetPasswordResetNotificationMedium(existingUser),
                     Token = resetToken,
                     ExpiresOn = expiresOn,
@@ -355,7 +355,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = now,
                     CreatedBy = existingUser.Id,
                     ModifiedBy = existingUser.Id,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
 
                 int resetRequestId = _repo.InsertPasswordResetToken(resetRequest);
@@ -370,7 +370,7 @@ namespace IncidentReporter.API.BLL
             {
                 result.Status = ResponseStatus.Error;
                 result.Message = ex.Message;
-                this.LogError(ex, httpCode: "ForgotPassword");
+                this.LogError(ex, callerName: "ForgotPassword");
             }
             finally
             {
@@ -422,7 +422,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedBy = passwordReset.UserId,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     };
 
                     _repo.InsertUsersHistory(history);
@@ -434,7 +434,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                this.LogError(ex, httpCode: "ResetPasswordWithToken");
+                this.LogError(ex, callerName: "ResetPasswordWithToken");
             }
             finally
             {
@@ -511,7 +511,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                this.LogError(ex, httpCode: "GetOrganisationInfoByTokenAsync");
+                this.LogError(ex, callerName: "GetOrganisationInfoByTokenAsync");
             }
             finally
             {
@@ -553,7 +553,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                this.LogError(ex, httpCode: "AdminPortalResetPassword");
+                this.LogError(ex, callerName: "AdminPortalResetPassword");
             }
             finally
             {

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
-using RestSharp;
+using ResponseStatus = IncidentReporter.API.Models.ResponseStatus;
 using IncidentReporter.API.Handlers;
 using System.Data;
 using System.Web;

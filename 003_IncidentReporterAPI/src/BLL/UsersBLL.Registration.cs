@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Net;
@@ -26,6 +27,21 @@ namespace IncidentReporter.API.BLL
         private readonly JwtRepo _jwtRepo;
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private readonly Logger _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
+
+        /// <summary>Messages of the user import's row checks (ValidateImportUserRequest), by code.</summary>
+        public Dictionary<string, string> Errors = new Dictionary<string, string>()
+        {
+            { "INVALID_COUNTRY_CODE", "Please enter a valid Country Code." },
+            { "MISSING_COMPANY_NAME", "Company Name is required." },
+            { "INVALID_COMPANY_NAME", "Please enter a valid Company Name." },
+            { "MISSING_USER_TYPE", "User Type is required." },
+            { "PORTAL_USER_EXISTS", "A portal user with this mobile number or email already exists." },
+            { "APP_USER_EXISTS", "An app user with this mobile number already exists." },
+            { "INVALID_INCIDENT_SITES", "Please enter valid Site(s)." },
+            { "MISSING_CONTRACT_START", "Contract start date is required for this User Type." },
+            { "MISSING_CONTRACT_END", "Contract end date is required for this User Type." },
+            { "INVALID_CONTRACT_PERIOD", "Contract start date cannot be later than its end date." }
+        };
 
         public UsersBLL(string connectionString, RequestParams currentUserDetails)
         {
