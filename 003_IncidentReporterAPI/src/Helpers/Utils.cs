@@ -150,20 +150,20 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
-        /// An organisation-wide value of its PageFlags: the first flag object holding the key, read as
-        /// T; defaultValue when no object holds it or it does not convert.
+        /// A flag from the organisation's PageFlags, whatever module it sits under: the value of the
+        /// first object holding the key, as T; defaultValue when the preferences, the flags or the
+        /// key are absent or the value does not convert.
         /// </summary>
-        public static T GetValueFromPageFlags<T>(OrganisationPreferences preferences, string flagName, T defaultValue = default(T))
+        public static T GetValueFromPageFlags<T>(OrganisationPreferences preferences, string key, T defaultValue = default(T))
         {
-            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
-                return defaultValue;
-            var value = (JToken.Parse(preferences.PageFlags) as JArray)?.OfType<JObject>()
-                .Select(flag => flag[flagName])
-                .FirstOrDefault(token => token != null);
-            if (value == null || value.Type == JTokenType.Null)
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags) || string.IsNullOrEmpty(key))
                 return defaultValue;
             try
             {
+                var flags = JToken.Parse(preferences.PageFlags) as JArray;
+                var value = flags?.OfType<JObject>().Select(flag => flag[key]).FirstOrDefault(v => v != null);
+                if (value == null || value.Type == JTokenType.Null)
+                    return defaultValue;
                 return value.ToObject<T>();
             }
             catch (Exception)
