@@ -181,7 +181,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 // Devices are fetched only for the reminder's own user. Each device gets its own
                 // send.
-                devices = userDeviceRepo.GetUserDevicesByUserIds(userIds: new List<int?>() { reminder.UserId });
+                devices = userDeviceRepo.GetUserDevicesByUserIds(userId: new List<int?>() { reminder.UserId });
 
                 if (devices != null && devices.Count > 0)
                 {
@@ -364,7 +364,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 //Fetch devices for the user
                 UserDeviceRepo userDeviceRepo = new UserDeviceRepo(_conn);
-                devices = userDeviceRepo.GetUserDevicesByUserIds(userIds: new List<int?>() { reminder.UserId });
+                devices = userDeviceRepo.GetUserDevicesByUserIds(userId: new List<int?>() { reminder.UserId });
 
                 if (devices != null && devices.Count > 0)
                 {

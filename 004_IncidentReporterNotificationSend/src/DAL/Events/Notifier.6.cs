@@ -300,7 +300,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // The configured subject is a format string taking {0} course name and {1}
                         // batch name.
                         string emailTempSubject = string.Format(ConfigurationManager.AppSettings["BATCH_COMPLETE_EMAIL_TEMPLATE_SUBJECT"], batch.CourseName, batch.BatchName);
-                        EmailHelper.SendEmail(template: batchParticiapntEmailTemplateFile, subject: emailTempSubject,
+                        IncidentReporter.NotificationSender.EmailHelper.SendEmail(template: batchParticiapntEmailTemplateFile, subject: emailTempSubject,
                                               args: emailBody, toAddress: user.Email, ccAddress: "", reportAttachments: kvp, additionalAttachmentsFilePath: wordAttachments, rootEmailTemplatePath: batchParticiapntEmailTemplateFilePath,
                                               organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault(batch.OrganisationId.Value)
                                              );
