@@ -149,6 +149,29 @@ namespace IncidentReporter.API.Helpers
             return GetModuleScopedBooleanFlagFromPageFlags(preferences, moduleId, "ExportAllColumnsByDefault", false);
         }
 
+        /// <summary>
+        /// A flag from the organisation's PageFlags, whatever module it sits under: the value of the
+        /// first object holding the key, as T; defaultValue when the preferences, the flags or the
+        /// key are absent or the value does not convert.
+        /// </summary>
+        public static T GetValueFromPageFlags<T>(OrganisationPreferences preferences, string key, T defaultValue = default(T))
+        {
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags) || string.IsNullOrEmpty(key))
+                return defaultValue;
+            try
+            {
+                var flags = JToken.Parse(preferences.PageFlags) as JArray;
+                var value = flags?.OfType<JObject>().Select(flag => flag[key]).FirstOrDefault(v => v != null);
+                if (value == null || value.Type == JTokenType.Null)
+                    return defaultValue;
+                return value.ToObject<T>();
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
+        }
+
         private static JObject ModulePageFlags(OrganisationPreferences preferences, int moduleId)
         {
             if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
