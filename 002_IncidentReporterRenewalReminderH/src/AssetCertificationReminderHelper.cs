@@ -411,7 +411,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         {
                             OrganisationId = reminder.OrganisationId,
                             UserId = systemUserId,
-                            VerificationStatus = VerificationStatus.Approved,
+                            VerificationStatus = VerificationStatus.Verified,
                             IsPortalUser = false,
                             Role = (Role)adminRole,
                             IsActive = true

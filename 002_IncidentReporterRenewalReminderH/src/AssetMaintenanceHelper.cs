@@ -98,26 +98,26 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             
                             switch (mimetoModule)
                             {
-                                case AssetMimetoModules.Ticket:
+                                case AssetMimetoModules.TICKET:
                                     // Ticket creation is synchronous and blocks internally on UID
                                     // generation; the other modules are awaited.
                                     var ticketId = this.HandleTicketCreation(incidentLocation, assetMaintenanceLog, assetMaintenance, systemUserId, asset, orgName);
                                     entityIds.Add(ticketId);
                                     break;
-                                case AssetMimetoModules.Task:
+                                case AssetMimetoModules.TASK:
                                     var taskId = await this.HandleTaskCreation(incidentLocation, assetMaintenanceLog, assetMaintenance, systemUserId, asset);
                                     entityIds.Add(taskId);
                                     break;
-                                case AssetMimetoModules.Inspection:
+                                case AssetMimetoModules.INSPECTION:
                                     var inspectionId = await this.HandleInspectionCreation(incidentLocation, assetMaintenanceLog, assetMaintenance, systemUserId, asset);
                                     entityIds.Add(inspectionId);
                                     break;
-                                case AssetMimetoModules.PreventiveMaintenance:
+                                case AssetMimetoModules.PREVENTIVE_MAINTENANCE:
                                     var maintenanceId = await this.HandlePreventiveMaintenanceCreation(
                                         incidentLocation, assetMaintenanceLog, assetMaintenance, systemUserId, asset);
                                     entityIds.Add(maintenanceId);
                                     break;
-                                case AssetMimetoModules.InspectionV2:
+                                case AssetMimetoModules.INSPECTION_V2:
                                     var inspectionV2Id = await this.HandleInspectionV2Creation(
                                         incidentLocation, assetMaintenanceLog, assetMaintenance, systemUserId, asset);
                                     entityIds.Add(inspectionV2Id);
@@ -153,28 +153,28 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         // ScheduledOn null and the series ends.
                         switch (assetMaintenance.Frequency) 
                         {
-                            case Frequency.Daily : 
+                            case Frequency.daily : 
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddDays(1);
                                 break;
-                            case Frequency.Weekly:
+                            case Frequency.weekly:
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddDays(7);
                                 break;
-                            case Frequency.Monthly:
+                            case Frequency.monthly:
                                 // AddMonths clamps to the last day of the month. For example, 31
                                 // Jan plus one month gives 28 Feb (29 in a leap year), and the
                                 // following month is then counted from the 28th.
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddMonths(1);
                                 break;
-                            case Frequency.HalfYearly:
+                            case Frequency.half_yearly:
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddMonths(6);
                                 break;
-                            case Frequency.Yearly:
+                            case Frequency.yearly:
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddYears(1);
                                 break;
-                            case Frequency.Quarterly:
+                            case Frequency.quarterly:
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddMonths(3);
                                 break;
-                            case Frequency.Fortnightly:
+                            case Frequency.fortnightly:
                                 newAssetMaintenanceLog.ScheduledOn = assetMaintenanceLog.ScheduledOn.Value.AddDays(14);
                                 break;
                         }
@@ -292,7 +292,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 OrganisationId = assetMaintenance.OrganisationId.Value,
                 AssetId = assetMaintenance.AssetId.Value,
                 AssetTypeId = (int)asset.AssetTypeId,
-                SaveStatus = SaveStatus.Saved,
+                SaveStatus = SaveStatus.Published,
                 CreatedBy = systemUserId,
                 CreatedOn = DateTime.UtcNow,
                 Status = RecordStatus.Active
@@ -483,12 +483,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     var checklist = new CheckListDBO
                     {
                         DivisionId = assetMaintenance.ModuleCategoryId,
-                        CheckListType = CheckListType.Core,
+                        CheckListType = CheckListType.Checklist,
                         IsMandatory = false,
                         MultiSelect = false,
                         DisplayOrder = divisionCheckListCount + 1,
                         Question = "Describe the incident",
-                        QuestionType = QuestionType.Text,
+                        QuestionType = QuestionType.FREETEXT,
                         Status = RecordStatus.Active
                     };
                     checklist.Id = this.divisionsRepo.CreateDefaultChecklist(checklist);
@@ -509,7 +509,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     OrganisationId = asset.OrganisationId,
                     IncidentId = newIncident.Id,
                     CreatedBy = systemUserId,
-                    ActivityType = ActivityType.TicketGeneration,
+                    ActivityType = ActivityType.INCIDENT_CREATION,
                     Data = JsonConvert.SerializeObject(new
                     {
                         CreatedBy = "System User",
@@ -895,7 +895,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             {
                 // User ids travel as a JSON array string inside the event, for example "[3,7]".
                 var UserIds = JsonConvert.SerializeObject(userIds);
-                var notificationObject = new Event(AppEvents.NEW_INSPECTION_CREATED.ToString());
+                var notificationObject = new Event(IncidentReporter.RenewalReminder.Models.Events.NEW_INSPECTION_CREATED.ToString());
                 notificationObject.Add("UserIds", UserIds);
                 notificationObject.Add("InspectionUID", inspection.Uid);
                 notificationObject.Add("Name", inspection.Name);
@@ -963,7 +963,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             {
                 var userIdsString = JsonConvert.SerializeObject(userIds);
 
-                var notificationObject = new Event(AppEvents.NEW_INSPECTION_ASSIGNED_TO_USERS.ToString());
+                var notificationObject = new Event(AppEvents.NOTIFICATION_FOR_INSPECTION_ASSIGNEES.ToString());
                 notificationObject.Add("UserIds", userIdsString);
                 notificationObject.Add("InspectionUID", inspection.Uid);
                 notificationObject.Add("Name", inspection.Name);

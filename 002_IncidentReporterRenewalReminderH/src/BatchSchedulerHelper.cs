@@ -77,7 +77,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         case CourseScheduleFrequency.Quarterly:
                             courseSchedule.NextScheduleDate = courseSchedule.NextScheduleDate.Value.AddMonths(3);
                             break;
-                        case CourseScheduleFrequency.Biweekly:
+                        case CourseScheduleFrequency.Fortnightly:
                             courseSchedule.NextScheduleDate = courseSchedule.NextScheduleDate.Value.AddDays(14);
                             break;
                         case CourseScheduleFrequency.Weekly:
@@ -207,7 +207,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                     {
                                         CourseId = courseSchedule.CourseId.Value,
                                         StartDate = courseSchedule.StartDate.Value,
-                                        BatchStatus = CourseBatchStatus.Planned,
+                                        BatchStatus = CourseBatchStatus.PLANNED,
                                         CreatedBy = systemUserId,
                                         Location = string.Empty,
                                         CourseScheduleId = courseSchedule.Id,

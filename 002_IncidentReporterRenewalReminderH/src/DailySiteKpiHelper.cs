@@ -358,7 +358,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // Only completed batches count. A batch is dated by the calendar date of its
                 // StartDate.
-                var completedBatches = batches.Where(x => x.BatchStatus == CourseBatchStatus.Completed).ToList();
+                var completedBatches = batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED).ToList();
 
                 // Group completed batches by SiteId and DateTime
                 var siteDateCountMap = new Dictionary<int, Dictionary<DateTime, int>>();
@@ -459,7 +459,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     return;
                 }
 
-                var completedBatches = batches.Where(x => x.BatchStatus == CourseBatchStatus.Completed).ToList();
+                var completedBatches = batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED).ToList();
 
                 // Group attendance counts by SiteId and DateTime
                 var siteDateCountMap = new Dictionary<int, Dictionary<DateTime, int>>();

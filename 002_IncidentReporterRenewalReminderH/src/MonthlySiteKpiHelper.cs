@@ -375,7 +375,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     if (batches == null || batches.Count == 0) continue;
                     // Only batches in Completed status count. ToList fixes the filtered set before
                     // the per-batch queries below run.
-                    foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.Completed)
+                    foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED)
                         .ToList())
                     {
                         // The batch start date is the date compared against the month window. Only
@@ -468,7 +468,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                     // Uses the same completed-status and start-date window as the batch count
                     // handler, so the two KPIs cover the same batches.
-                    foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.Completed)
+                    foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED)
                         .ToList())
                     {
                         var completionDate = batch.StartDate;

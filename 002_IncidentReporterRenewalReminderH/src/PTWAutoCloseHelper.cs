@@ -226,7 +226,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     // enum and formatted dates.
                     string valueString = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})",
                         ptw.Id,
-                        PtwEntityType.WorkPermit,
+                        PtwEntityType.Ptw,
                         MySqlHelper.EscapeString(commentValue),
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -251,7 +251,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     // insert.
                     string valueString = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})",
                         ptw.Id,
-                        PtwEntityType.WorkPermit,
+                        PtwEntityType.Ptw,
                         MySqlHelper.EscapeString(commentValue),
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),

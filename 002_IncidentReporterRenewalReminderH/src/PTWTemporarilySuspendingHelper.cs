@@ -341,7 +341,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         string historyComment = "The status has changed to " + MySql.Data.MySqlClient.MySqlHelper.EscapeString(abandonedStatusName) + " automatically.";
                         // One parenthesised row of nine values. All rows are joined with commas
                         // into a single multi-row insert.
-                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.PTW, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.NotActualised, systemUserId);
+                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.NotActualised, systemUserId);
                         sqlQueries.Add(historyEntry);
                     }
                 }
@@ -360,7 +360,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     
                         // creating history entries
                         string historyComment = "The status has changed to " + MySql.Data.MySqlClient.MySqlHelper.EscapeString(autoSuspendedStatusName) + " automatically.";
-                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.PTW, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.AutoSuspend, systemUserId);
+                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.AutoSuspend, systemUserId);
                         sqlQueries.Add(historyEntry);
                     }
                 }

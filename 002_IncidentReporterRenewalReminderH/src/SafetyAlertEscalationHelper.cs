@@ -127,7 +127,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         EscalatedToUserId = reportingManager.ReportingManagerUserId,
                         EscalatedAt = DateTime.UtcNow,
                         NextEscalationAt = nextEscalationTime,
-                        EscalationStatus = EscalationStatus.PENDING,
+                        EscalationStatus = EscalationStatus.Pending,
                         CreatedOn = DateTime.UtcNow,
                         CreatedBy = systemUserId,
                         ModifiedOn = null,
@@ -168,7 +168,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 {
                     // The status is checked again here because the ticket may have changed since
                     // the escalation was created. A ticket that has left the configured statuses
-                    // gets STOPPED instead of passing to the next manager.
+                    // gets Resolved instead of passing to the next manager.
                     if (!config.StatusIds.Contains(escalation.StatusId))
                     {
                         _logger.Info($"[SafetyAlertEscalation] Incident {escalation.IncidentUid} " +
@@ -177,13 +177,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                         await incidentsRepo.UpdateIncidentEscalationStatusAsync(
                             escalation.Id,
-                            EscalationStatus.STOPPED,
+                            EscalationStatus.Resolved,
                             systemUserId);
                         continue;
                     }
 
                     // Levels counts levels, not steps: with Levels = 3, a level 3 escalation that
-                    // falls due is closed as COMPLETED, never moved on, so Levels = 1 means only
+                    // falls due is closed as MaxLevelReached, never moved on, so Levels = 1 means only
                     // the first manager is ever notified.
                     if (escalation.EscalationLevel >= config.Levels)
                     {
@@ -192,7 +192,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                         await incidentsRepo.UpdateIncidentEscalationStatusAsync(
                             escalation.Id,
-                            EscalationStatus.COMPLETED,
+                            EscalationStatus.MaxLevelReached,
                             systemUserId);
                         continue;
                     }
@@ -208,7 +208,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                     var reportingManagers = usersRepo.GetUserReportingManagers(orgId, escalation.EscalatedToUserId.Value);
                     // When the current recipient has no manager the chain has reached its top, so
-                    // the escalation is closed as COMPLETED rather than left due and checked again
+                    // the escalation is closed as MaxLevelReached rather than left due and checked again
                     // on every run.
                     if (reportingManagers == null || reportingManagers.Count == 0)
                     {
@@ -217,7 +217,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                         await incidentsRepo.UpdateIncidentEscalationStatusAsync(
                             escalation.Id,
-                            EscalationStatus.COMPLETED,
+                            EscalationStatus.MaxLevelReached,
                             systemUserId);
                         continue;
                     }
@@ -235,7 +235,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         reportingManager.ReportingManagerUserId,
                         nextLevel);
 
-                    // Each level is a new row and the old one is marked STOPPED, so the history
+                    // Each level is a new row and the old one is marked Resolved, so the history
                     // keeps one row per manager. The new row is inserted before the old one is
                     // closed. If the status update fails, the old row stays pending, and on the
                     // next run another level would be inserted and another notification sent.
@@ -248,7 +248,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         EscalatedToUserId = reportingManager.ReportingManagerUserId,
                         EscalatedAt = DateTime.UtcNow,
                         NextEscalationAt = DateTime.UtcNow.AddHours(config.Hours),
-                        EscalationStatus = EscalationStatus.PENDING,
+                        EscalationStatus = EscalationStatus.Pending,
                         CreatedOn = DateTime.UtcNow,
                         CreatedBy = systemUserId,
                         ModifiedOn = null,
@@ -257,11 +257,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     };
 
                     await incidentsRepo.InsertIncidentEscalationAsync(nextEscalation);
-                    // STOPPED also marks an escalation that was passed upward, so it does not only
+                    // Resolved also marks an escalation that was passed upward, so it does not only
                     // mean the ticket left the eligible statuses.
                     await incidentsRepo.UpdateIncidentEscalationStatusAsync(
                         escalation.Id,
-                        EscalationStatus.STOPPED,
+                        EscalationStatus.Resolved,
                         systemUserId);
 
                     _logger.Info($"[SafetyAlertEscalation] Escalated incident " +

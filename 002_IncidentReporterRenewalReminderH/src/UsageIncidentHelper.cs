@@ -224,7 +224,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 MimetoModuleId = usageLimit.MimetoModuleId,
                                 UsageValue = latestUsageBasedOnUsageLimitUnit.AssetUsage,
                                 UnitId = latestUsageBasedOnUsageLimitUnit.UnitId,
-                                AlertStatus = markAsSent ? UsageMaintenanceAlertStatus.Reminded : UsageMaintenanceAlertStatus.Due,
+                                AlertStatus = markAsSent ? UsageMaintenanceAlertStatus.ReminderAlert : UsageMaintenanceAlertStatus.Raised,
                                 AlertTime = DateTime.UtcNow,
                                 CreatedOn = DateTime.UtcNow,
                                 ModifiedOn = DateTime.UtcNow,
@@ -274,7 +274,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 switch (usageLimit.MimetoModuleId)
                                 {
 
-                                    case (int)AssetMimetoModules.Incidents:
+                                    case (int)AssetMimetoModules.TICKET:
 
                                         IncidentDBO incident = new IncidentDBO
                                         {
@@ -314,7 +314,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                                         break;
 
-                                    case (int)AssetMimetoModules.Tasks:
+                                    case (int)AssetMimetoModules.TASK:
 
                                         string taskUid;
                                         
@@ -350,7 +350,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                                         break;
 
-                                    case (int)AssetMimetoModules.Inspections:
+                                    case (int)AssetMimetoModules.INSPECTION:
 
                                         var inspection = new InspectionDBO
                                         {
@@ -411,7 +411,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         OrganisationId = incidentsToInsert[i].OrganisationId,
                         IncidentId = incidentIdsList[i],
                         CreatedBy = systemUserId,
-                        ActivityType = ActivityType.IncidentCreationActivity,
+                        ActivityType = ActivityType.INCIDENT_CREATION,
                         Data = JsonConvert.SerializeObject(new
                         {
                             user = "System User",

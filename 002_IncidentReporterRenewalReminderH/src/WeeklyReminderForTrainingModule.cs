@@ -66,7 +66,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 					var pendingBatchesForUser = allBatches
 						.Where(course =>
 							course.BatchParticipantUserId == userId &&
-							course.ParticipantStatus!= ParticipantCourseStatus.Complete)
+							course.ParticipantStatus!= ParticipantCourseStatus.Completed)
 						.ToList();
 
 					if (pendingBatchesForUser.Any())

@@ -130,7 +130,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // Find pending level 0 approvers
                 var level0Pending = mocApprovers
-                    .Where(a => a.ApproverLevel == ApproverLevel.Main && a.Status == RecordStatus.Active && !a.IsApproved)
+                    .Where(a => a.ApproverLevel == ApproverLevel.LevelOne && a.Status == RecordStatus.Active && !a.IsApproved)
                     .ToList();
 
                 // Every unapproved active main approver is awaited at once; secondary approvers
@@ -144,7 +144,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 {
                     // Find first level 1 approver by sequence
                     var firstLevel1Approver = mocApprovers
-                        .Where(a => a.ApproverLevel == ApproverLevel.Secondary && a.Status == RecordStatus.Active && !a.IsApproved)
+                        .Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active && !a.IsApproved)
                         .OrderBy(a => a.Sequence)
                         .FirstOrDefault();
 

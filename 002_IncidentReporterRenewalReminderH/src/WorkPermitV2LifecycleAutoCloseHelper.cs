@@ -153,7 +153,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         ModifiedOn = closedOn,
                         CreatedBy = systemUserId,
                         ModifiedBy = systemUserId,
-                        Status = RecordStatus.Enabled
+                        Status = RecordStatus.Active
                     });
                     affectedRows++;
                 }

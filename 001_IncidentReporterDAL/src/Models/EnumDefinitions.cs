@@ -779,6 +779,7 @@ namespace IncidentReporter.DAL.Models
         Verify,
         Planned,
         Draft,
+        Completed,
     }
 
 /// <summary>
