@@ -218,7 +218,7 @@ namespace IncidentReporter.DAL.Models
         public string CourseShortCode { get; set; }
         public int? OrganisationId { get; set; }
         public string OrganisationName { get; set; }
-        public DateTime StartDate { get; set; }
+        public DateTime? StartDate { get; set; }
         public DateTime NextScheduleDate { get; set; }
         public CourseScheduleFrequency? Frequency { get; set; }
         public int? NumberOfSessions { get; set; }
@@ -232,7 +232,7 @@ namespace IncidentReporter.DAL.Models
         public string SiteShortCode { get; set; }
         public int? FacultyUserId { get; set; }
         public string FacultyUserName { get; set; }
-        public int WhatsappNumber { get; set; }
+        public string WhatsappNumber { get; set; }
         public string CountryCode { get; set; }
         public List<int> SiteIds { get; set; }
         public List<int> FacultyUserIds { get; set; }

@@ -37,7 +37,8 @@ namespace IncidentReporter.DAL.Models
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }
         public string DepartmentName { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
+        public string DueDateFormatted { get; set; }
         public string Email { get; set; }
         public bool EmailFlag { get; set; }
         public int InspectionId { get; set; }

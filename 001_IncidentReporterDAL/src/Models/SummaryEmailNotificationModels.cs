@@ -21,6 +21,7 @@ namespace IncidentReporter.DAL.Models
         public string Uid { get; set; }
         public DateTime CreatedOn { get; set; }
         public string SiteName { get; set; }
+        public string MocUid { get; set; }
         public string InitiatedByName { get; set; }
     }
 
