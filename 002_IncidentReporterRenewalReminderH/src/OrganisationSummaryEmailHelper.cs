@@ -150,7 +150,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     ?? new List<InspectionResponseDBO>(),
                 MOCsApproved = orgData.MOCsApproved?.Where(x => userSiteIds.Contains(x.SiteId.Value)).ToList()
                     ?? new List<MocDBO>(),
-                HIRAsApproved = orgData.HIRAsApproved?.Where(x => userSiteIds.Contains(x.SiteId)).ToList()
+                HIRAsApproved = orgData.HIRAsApproved?.Where(x => userSiteIds.Contains(x.SiteId.Value)).ToList()
                     ?? new List<RiskAssessmentResponseDTO>(),
                 TrainingCompleted = orgData.TrainingCompleted?.Where(x => userSiteIds.Contains(x.SiteId.Value)).ToList()
                     ?? new List<CourseBatchesDBO>(),
