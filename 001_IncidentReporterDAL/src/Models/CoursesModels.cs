@@ -219,7 +219,7 @@ namespace IncidentReporter.DAL.Models
         public int? OrganisationId { get; set; }
         public string OrganisationName { get; set; }
         public DateTime? StartDate { get; set; }
-        public DateTime NextScheduleDate { get; set; }
+        public DateTime? NextScheduleDate { get; set; }
         public CourseScheduleFrequency? Frequency { get; set; }
         public int? NumberOfSessions { get; set; }
         public int? CreatedBy { get; set; }
