@@ -21,20 +21,21 @@ namespace IncidentReporter.DAL.Models
         public string Uid { get; set; }
         public DateTime CreatedOn { get; set; }
         public string SiteName { get; set; }
+        public string MocUid { get; set; }
         public string InitiatedByName { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
     {
         public int BatchId { get; set; }
-        public int BatchStatus { get; set; }
+        public CourseBatchStatus BatchStatus { get; set; }
         public int CourseId { get; set; }
         public string CourseName { get; set; }
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }
         public bool IsOnlineTraining { get; set; }
         public int OrganisationId { get; set; }
-        public int ParticipantStatus { get; set; }
+        public ParticipantCourseStatus ParticipantStatus { get; set; }
         public List<int> SiteIds { get; set; }
         public string SiteNames { get; set; }
     }
