@@ -144,4 +144,15 @@ namespace IncidentReporter.DAL.Models
         public int UserId { get; set; }
         public string DesignationName { get; set; }
     }
+
+    /// <summary>
+    /// A password change asked for by the user: the login's email, the current password and the
+    /// new one, both as typed.
+    /// </summary>
+    public class UserPasswordChangeDTO
+    {
+        public string Email { get; set; }
+        public string OldPassword { get; set; }
+        public string NewPassword { get; set; }
+    }
 }

@@ -741,5 +741,139 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The logins (user id and organisation) that use this email; one email can have a login
+        /// in several organisations.
+        /// </summary>
+        public async Task<List<UserDBO>> GetUserDetailsByEmailAsync(string email)
+        {
+            var isOpened = false;
+            try
+            {
+                string query = @"SELECT ul.user_id AS Id,
+                                        ul.organisation_id AS OrganisationId,
+                                        ul.email AS Email,
+                                        ul.user_uid AS UserUid
+                                FROM user_logins ul
+                                WHERE ul.email = @Email;";
+
+                isOpened = OpenConnection();
+                return (await _conn.QueryAsync<UserDBO>(query, new { Email = email }).ConfigureAwait(false)).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Changes the password of the login with this email (in the subdomain's organisation when
+        /// one is given). Returns false, changing nothing, when there is no such login, the old
+        /// password does not verify, or the new password was used before by this user; otherwise
+        /// both the portal and the app password become the new one.
+        /// </summary>
+        public async Task<bool> UpdatePasswordAsync(UserPasswordChangeDTO passwordChange, int? subdomainOrgId)
+        {
+            var isOpened = false;
+            try
+            {
+                string loginQuery = @"SELECT ul.id AS Id, ul.user_id AS UserId, ul.password AS Password
+                                      FROM user_logins ul
+                                      WHERE ul.email = @Email
+                                        AND (@OrgId IS NULL OR ul.organisation_id = @OrgId)
+                                      ORDER BY ul.id
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                var login = await _conn.QueryFirstOrDefaultAsync<dynamic>(loginQuery,
+                    new { Email = passwordChange.Email, OrgId = subdomainOrgId }).ConfigureAwait(false);
+                string storedHash = login?.Password;
+
+                if (login == null
+                    || string.IsNullOrEmpty(storedHash)
+                    || !PasswordHelper.VerifyPassword(passwordChange.OldPassword, storedHash))
+                {
+                    return false;
+                }
+
+                var previousHashes = GetOldPasswordHashesByUserId((int)login.UserId);
+                if (previousHashes.Any(hash => !string.IsNullOrEmpty(hash) && PasswordHelper.VerifyPassword(passwordChange.NewPassword, hash)))
+                {
+                    return false;
+                }
+
+                string updateQuery = @"UPDATE user_logins
+                                       SET password = @NewPassword,
+                                           app_password = @NewPassword
+                                       WHERE id = @Id;";
+
+                var rows = await _conn.ExecuteAsync(updateQuery, new
+                {
+                    NewPassword = PasswordHelper.HashPassword(passwordChange.NewPassword),
+                    Id = (int)login.Id
+                }).ConfigureAwait(false);
+                return rows > 0;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Hashes of the passwords this user had before, newest first.
+        /// </summary>
+        public List<string> GetOldPasswordHashesByUserId(int userId)
+        {
+            var isOpened = false;
+            try
+            {
+                string query = @"SELECT password_hash
+                                FROM user_password_history
+                                WHERE user_id = @UserId
+                                ORDER BY created_on DESC, id DESC;";
+
+                isOpened = OpenConnection();
+                return _conn.Query<string>(query, new { UserId = userId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Keeps the hash of a password the user has just replaced, so it cannot be chosen again.
+        /// The user is found by the login's email (in the subdomain's organisation when given);
+        /// returns the rows written, 0 when there is no such login.
+        /// </summary>
+        public int AddOldPasswordToUserById(string email, string oldPassword, int? subdomainOrgId)
+        {
+            var isOpened = false;
+            try
+            {
+                string query = @"INSERT INTO user_password_history (user_id, password_hash, created_on)
+                                 SELECT ul.user_id, @PasswordHash, @CreatedOn
+                                 FROM user_logins ul
+                                 WHERE ul.email = @Email
+                                   AND (@OrgId IS NULL OR ul.organisation_id = @OrgId)
+                                 ORDER BY ul.id
+                                 LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.Execute(query, new
+                {
+                    PasswordHash = PasswordHelper.HashPassword(oldPassword),
+                    CreatedOn = DateTime.UtcNow,
+                    Email = email,
+                    OrgId = subdomainOrgId
+                });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
