@@ -1037,5 +1037,37 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The organisation's active incident (ticket) statuses in workflow order.
+        /// </summary>
+        public List<IncidentOrgStatusDBO> GetIncidentStatusesByOrgId(int orgId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ts.id AS Id,
+                                        ts.name AS Name,
+                                        ts.past_tense_name AS PastTenseName,
+                                        ts.position AS Position,
+                                        ts.organisation_id AS OrganisationId,
+                                        ts.created_on AS CreatedOn,
+                                        ts.created_by AS CreatedBy,
+                                        ts.modified_on AS ModifiedOn,
+                                        ts.modified_by AS ModifiedBy,
+                                        ts.status AS Status
+                                FROM incident_statuses ts
+                                WHERE ts.organisation_id = @OrgId
+                                  AND ts.status = @Status
+                                ORDER BY ts.position, ts.id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentOrgStatusDBO>(sqlQuery, new { OrgId = orgId, Status = 1 }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }

@@ -641,5 +641,88 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        private const string WorkPermitStatusColumns = @"
+                                      SELECT id AS Id,
+                                             organisation_id AS OrganisationId,
+                                             name AS Name,
+                                             past_tense_name AS PastTenseName,
+                                             position AS Position,
+                                             created_on AS CreatedOn,
+                                             created_by AS CreatedBy,
+                                             modified_on AS ModifiedOn,
+                                             modified_by AS ModifiedBy,
+                                             status AS Status
+                                      FROM work_permit_statuses";
+
+        /// <summary>
+        /// The organisation's active work permit status at this position of its workflow, or null.
+        /// </summary>
+        public WorkPermitStatusDBO GetWorkPermitStatusByOrgIdAndPosition(int orgId, int position)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sql = WorkPermitStatusColumns + @"
+                                      WHERE organisation_id = @OrgId
+                                        AND position = @Position
+                                        AND status = @Status
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<WorkPermitStatusDBO>(sql, new { OrgId = orgId, Position = position, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's work permit status with this id, or null when it belongs to another
+        /// organisation or does not exist.
+        /// </summary>
+        public WorkPermitStatusDBO GetWorkPermitStatusById(int? statusId, int? orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sql = WorkPermitStatusColumns + @"
+                                      WHERE id = @StatusId
+                                        AND organisation_id = @OrgId
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<WorkPermitStatusDBO>(sql, new { StatusId = statusId, OrgId = orgId });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The name of the organisation's active work permit status with this id, or null.
+        /// </summary>
+        public string GetWorkPermitStatusName(int? orgId, int? statusId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT name
+                                      FROM work_permit_statuses
+                                      WHERE id = @StatusId
+                                        AND organisation_id = @OrgId
+                                        AND status = @Status
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<string>(sql, new { StatusId = statusId, OrgId = orgId, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
