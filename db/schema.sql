@@ -165,15 +165,15 @@ CREATE TABLE IF NOT EXISTS `app_user_preferences` (
 
 CREATE TABLE IF NOT EXISTS `app_versions` (
   id INT NOT NULL AUTO_INCREMENT,
-  created DATETIME NULL,
-  description TEXT NULL,
-  device_type VARCHAR(20) NOT NULL,
-  is_deprecated TINYINT(1) NULL,
-  is_latest_version TINYINT(1) NULL,
-  is_telmevo TINYINT(1) NOT NULL DEFAULT 0,
-  modified DATETIME NULL,
-  release_notes TEXT NULL,
-  version VARCHAR(50) NULL,
+  `created` DATETIME NULL,
+  `description` TEXT NULL,
+  `device_type` VARCHAR(20) NULL,
+  `is_deprecated` TINYINT(1) NULL,
+  `is_latest_version` TINYINT(1) NULL,
+  `is_telmevo` TINYINT(1) NULL,
+  `modified` DATETIME NULL,
+  `release_notes` TEXT NULL,
+  `version` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -320,7 +320,7 @@ CREATE TABLE IF NOT EXISTS `assets_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` VARCHAR(255) NULL,
+  `attachment_type` INT NULL,
   `created` DATETIME NULL,
   `created_by` INT NULL,
   `entity_id` INT NULL,
@@ -416,7 +416,7 @@ CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   id INT NOT NULL AUTO_INCREMENT,
   `attendance` VARCHAR(255) NULL,
   `batch_id` INT NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `company_name` VARCHAR(255) NULL,
   `emp_code` VARCHAR(255) NULL,
   `modified_by` INT NULL,
@@ -427,7 +427,7 @@ CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   `role` INT NULL,
   `status` INT NULL,
   `worker_name` VARCHAR(255) NULL,
-  `ContractorParticipantsCount` VARCHAR(255) NULL,
+  `ContractorParticipantsCount` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -474,7 +474,7 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `attendance_marked_by` INT NULL,
   `attendance_marked_on` DATETIME NULL,
   `batch_id` INT NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `emp_code` VARCHAR(255) NULL,
@@ -495,7 +495,7 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `status` INT NULL,
   `user_id` INT NULL,
   `InductionResult` VARCHAR(255) NULL,
-  `InductionScore` VARCHAR(255) NULL,
+  `InductionScore` DECIMAL(18,4) NULL,
   `InductionStatus` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
@@ -618,14 +618,14 @@ CREATE TABLE IF NOT EXISTS `checklists` (
   `division_id` INT NULL,
   `is_mandatory` INT NULL,
   `multi_select` TINYINT(1) NULL,
-  `no_of_options` INT NULL,
+  `no_of_options` VARCHAR(255) NULL,
   `option_1` VARCHAR(255) NULL,
   `option_2` VARCHAR(255) NULL,
   `option_3` VARCHAR(255) NULL,
   `option_4` VARCHAR(255) NULL,
   `options` VARCHAR(255) NULL,
   `question` TEXT NULL,
-  `question_type` INT NULL,
+  `question_type` TEXT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
@@ -717,14 +717,14 @@ CREATE TABLE IF NOT EXISTS `contractor_lifecycle_checks` (
 CREATE TABLE IF NOT EXISTS `conversations` (
   id INT NOT NULL AUTO_INCREMENT,
   `message_sid` TEXT NULL,
-  `message_status` INT NULL,
+  `message_status` TEXT NULL,
   `message_text` TEXT NULL,
   `ptw_id` INT NULL,
   `response_time` DATETIME NULL,
   `sent_time` DATETIME NULL,
   `status` INT NULL,
   `user_involved_id` INT NULL,
-  `user_response` INT NULL,
+  `user_response` TEXT NULL,
   PRIMARY KEY (id)
 );
 
@@ -762,7 +762,7 @@ CREATE TABLE IF NOT EXISTS `course_batches` (
   id INT NOT NULL AUTO_INCREMENT,
   `attendance_sheet_path` VARCHAR(255) NULL,
   `batch_name` VARCHAR(255) NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `comments` TEXT NULL,
   `course_id` INT NULL,
   `course_schedule_id` INT NULL,
@@ -1495,7 +1495,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_incident_approvers` (
   `created_on` DATETIME NULL,
   `incident_management_incident_id` INT NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -1574,7 +1574,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_incidents` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
-  `reported_by` INT NULL,
+  `reported_by` VARCHAR(255) NULL,
   `site_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
@@ -1601,7 +1601,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation_approvers` (
   `created_on` DATETIME NULL,
   `investigation_id` INT NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -1696,8 +1696,13 @@ CREATE TABLE IF NOT EXISTS `incident_status_users` (
 
 CREATE TABLE IF NOT EXISTS `incident_statuses` (
   id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
   `position` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
@@ -1743,7 +1748,7 @@ CREATE TABLE IF NOT EXISTS `incidents` (
   `owner_id` INT NULL,
   `pending_with` VARCHAR(255) NULL,
   `reported_by` VARCHAR(255) NULL,
-  `resolved_by` INT NULL,
+  `resolved_by` VARCHAR(255) NULL,
   `resolved_on` DATETIME NULL,
   `severity` INT NULL,
   `status` INT NULL,
@@ -1849,7 +1854,7 @@ CREATE TABLE IF NOT EXISTS `inspection_reminders` (
   `organisation_id` INT NULL,
   `reminder_time` DATETIME NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -1877,7 +1882,7 @@ CREATE TABLE IF NOT EXISTS `inspection_statuses` (
   `location_name` VARCHAR(255) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
-  `name` INT NULL,
+  `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
   `past_tense_name` VARCHAR(255) NULL,
   `position` INT NULL,
@@ -1985,7 +1990,7 @@ CREATE TABLE IF NOT EXISTS `inspections` (
   `organisation_id` INT NULL,
   `process_id` INT NULL,
   `project_id` INT NULL,
-  `save_status` INT NULL,
+  `save_status` VARCHAR(255) NULL,
   `site_id` INT NULL,
   `status` INT NULL,
   `uid` VARCHAR(255) NULL,
@@ -2037,7 +2042,7 @@ CREATE TABLE IF NOT EXISTS `integrations` (
   `organisation_id` INT NULL,
   `remarks` TEXT NULL,
   `status` INT NULL,
-  `type` INT NULL,
+  `type` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -2402,7 +2407,7 @@ CREATE TABLE IF NOT EXISTS `mimeto_roles` (
 CREATE TABLE IF NOT EXISTS `moc_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `moc_id` INT NULL,
   `sequence` INT NULL,
   `status` INT NULL,
@@ -2711,7 +2716,7 @@ CREATE TABLE IF NOT EXISTS `notification_templates` (
   `entity_type` INT NULL,
   `event_type` VARCHAR(255) NULL,
   `html_preview` TEXT NULL,
-  `jsreport_template_id` VARCHAR(255) NULL,
+  `jsreport_template_id` INT NULL,
   `local_file_path` VARCHAR(255) NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
@@ -2805,7 +2810,7 @@ CREATE TABLE IF NOT EXISTS `org_module_jsreport_templates` (
   `template_id` VARCHAR(255) NULL,
   `template_name` TEXT NULL,
   `template_usage` TEXT NULL,
-  `template_version` INT NULL,
+  `template_version` TEXT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2979,7 +2984,7 @@ CREATE TABLE IF NOT EXISTS `organisation_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` INT NULL,
+  `uid` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3249,7 +3254,7 @@ CREATE TABLE IF NOT EXISTS `permit_to_work` (
   `issued_on` DATETIME NULL,
   `issuer_assigned_to` INT NULL,
   `last_pending_notification_sent_on` DATETIME NULL,
-  `lat` DECIMAL(18,4) NULL,
+  `lat` DOUBLE NULL,
   `latest_extension_uid` VARCHAR(255) NULL,
   `long` DECIMAL(18,4) NULL,
   `modified_by` INT NULL,
@@ -3283,7 +3288,7 @@ CREATE TABLE IF NOT EXISTS `permit_to_work_activity` (
   id INT NOT NULL AUTO_INCREMENT,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
-  `lat` DECIMAL(18,4) NULL,
+  `lat` DOUBLE NULL,
   `long` DECIMAL(18,4) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -3708,7 +3713,7 @@ CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
 
 CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` VARCHAR(255) NULL,
+  `attachment_type` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `path` VARCHAR(255) NULL,
@@ -3732,7 +3737,7 @@ CREATE TABLE IF NOT EXISTS `ptw_companies` (
   `updated_by` INT NULL,
   `updated_on` DATETIME NULL,
   `website` VARCHAR(255) NULL,
-  `ParticipantCount` VARCHAR(255) NULL,
+  `ParticipantCount` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -3853,7 +3858,7 @@ CREATE TABLE IF NOT EXISTS `ptw_organisation_shifts` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
-  `shift_end_time` TIME NULL,
+  `shift_end_time` DATETIME NULL,
   `shift_name` VARCHAR(255) NULL,
   `shift_start_time_hours` INT NULL,
   `status` INT NULL,
@@ -4399,7 +4404,7 @@ CREATE TABLE IF NOT EXISTS `risk_assessment_approvers` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -4467,7 +4472,7 @@ CREATE TABLE IF NOT EXISTS `risk_assessment_reminders` (
   `risk_assessment_id` INT NULL,
   `risk_assessment_uid` VARCHAR(255) NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -4579,7 +4584,7 @@ CREATE TABLE IF NOT EXISTS `safety_alerts` (
   id INT NOT NULL AUTO_INCREMENT,
   `alert_state` VARCHAR(255) NULL,
   `category_id` INT NULL,
-  `created_on` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `site_id` INT NULL,
   `status` INT NULL,
@@ -4622,7 +4627,7 @@ CREATE TABLE IF NOT EXISTS `safety_kaizen_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
   `action_date` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `safety_kaizen_id` INT NULL,
   `safety_kaizen_status_id` INT NULL,
@@ -4697,7 +4702,7 @@ CREATE TABLE IF NOT EXISTS `safety_kaizen_reminders` (
   `safety_kaizen_id` INT NULL,
   `safety_kaizen_uid` VARCHAR(255) NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -4785,8 +4790,8 @@ CREATE TABLE IF NOT EXISTS `site_markers` (
   `site_image_id` INT NULL,
   `x_coord` DECIMAL(18,4) NULL,
   `y_coord` DECIMAL(18,4) NULL,
-  `entityId` VARCHAR(255) NULL,
-  `entityType` VARCHAR(255) NULL,
+  `entityId` INT NULL,
+  `entityType` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -4978,10 +4983,10 @@ CREATE TABLE IF NOT EXISTS `task_checklists` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `multi_select` TINYINT(1) NULL,
-  `no_of_options` INT NULL,
+  `no_of_options` VARCHAR(255) NULL,
   `options` VARCHAR(255) NULL,
   `question` TEXT NULL,
-  `question_type` INT NULL,
+  `question_type` TEXT NULL,
   `status` INT NULL,
   `task_id` INT NULL,
   PRIMARY KEY (id)
@@ -5033,7 +5038,7 @@ CREATE TABLE IF NOT EXISTS `task_reminders` (
   `reminder_time` DATETIME NULL,
   `status` INT NULL,
   `task_id` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -5452,7 +5457,7 @@ CREATE TABLE IF NOT EXISTS `user_devices` (
   `status` INT NULL,
   `subscription_arn` VARCHAR(255) NULL,
   `topic_arn` VARCHAR(255) NULL,
-  `updated` DATETIME NULL,
+  `updated` TINYINT(1) NULL,
   `user_id` INT NULL,
   `uuid` VARCHAR(255) NULL,
   `version` VARCHAR(255) NULL,
@@ -5467,7 +5472,7 @@ CREATE TABLE IF NOT EXISTS `user_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` INT NULL,
+  `uid` VARCHAR(255) NULL,
   `user_id` INT NULL,
   PRIMARY KEY (id)
 );
@@ -5681,6 +5686,14 @@ CREATE TABLE IF NOT EXISTS `user_organisation` (
   PRIMARY KEY (id)
 );
 
+CREATE TABLE IF NOT EXISTS `user_password_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `password_hash` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
 CREATE TABLE IF NOT EXISTS `user_periodic_health_checkup` (
   id INT NOT NULL AUTO_INCREMENT,
   `checkup_data` TEXT NULL,
@@ -5801,7 +5814,7 @@ CREATE TABLE IF NOT EXISTS `users` (
   `date_of_joining` DATETIME NULL,
   `department` VARCHAR(255) NULL,
   `designation_id` INT NULL,
-  `display_name` INT NULL,
+  `display_name` VARCHAR(255) NULL,
   `email` VARCHAR(255) NULL,
   `emergency_contact_name` VARCHAR(255) NULL,
   `emergency_contact_number` VARCHAR(255) NULL,
@@ -5920,7 +5933,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_approvers` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -6103,7 +6116,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_job_types_v2` (
 CREATE TABLE IF NOT EXISTS `work_permit_organisation_shifts` (
   id INT NOT NULL AUTO_INCREMENT,
   `organisation_id` INT NULL,
-  `shift_end_time` TIME NULL,
+  `shift_end_time` DATETIME NULL,
   `shift_name` VARCHAR(255) NULL,
   `shift_start_time_hours` INT NULL,
   `status` INT NULL,
@@ -6144,7 +6157,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_reminders` (
   `sent_time` DATETIME NULL,
   `site_id` INT NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `users` VARCHAR(255) NULL,
   `whatsapp` TINYINT(1) NULL,
   `work_permit_id` INT NULL,
