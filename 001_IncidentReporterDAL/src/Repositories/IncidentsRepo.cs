@@ -1069,5 +1069,120 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// Adds one entry to an incident's history and returns its id. CreatedBy and ModifiedBy
+        /// carry the user id as text.
+        /// </summary>
+        public int CreateIncidentHistory(IncidentHistoryDBO incidentHistory)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incident_history
+                                    (incident_id, comments, incident_update_comments, incident_status, incident_status_id,
+                                     users_involved, created, created_by, modified, modified_by)
+                                VALUES
+                                    (@IncidentId, @Comments, @IncidentUpdateComments, @IncidentStatus, @IncidentStatusId,
+                                     @UsersInvolved, @Now, @CreatedBy, @Now, @ModifiedBy);
+                                SELECT LAST_INSERT_ID();";
+
+                int? createdBy = int.TryParse(incidentHistory.CreatedBy, out var c) ? c : (int?)null;
+                int? modifiedBy = int.TryParse(incidentHistory.ModifiedBy, out var m) ? m : createdBy;
+                var param = new
+                {
+                    incidentHistory.IncidentId,
+                    incidentHistory.Comments,
+                    incidentHistory.IncidentUpdateComments,
+                    IncidentStatus = incidentHistory.IncidentStatus.HasValue ? (int?)incidentHistory.IncidentStatus.Value : null,
+                    incidentHistory.IncidentStatusId,
+                    incidentHistory.UsersInvolved,
+                    Now = DateTime.UtcNow,
+                    CreatedBy = createdBy,
+                    ModifiedBy = modifiedBy
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The incident's history, newest first, with the author's name and picture and the status
+        /// name at each step.
+        /// </summary>
+        public List<IncidentHistoryDBO> GetIncidentHistory(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ih.id AS Id,
+                                        ih.incident_id AS IncidentId,
+                                        ih.comments AS Comments,
+                                        ih.incident_update_comments AS IncidentUpdateComments,
+                                        ih.incident_status AS IncidentStatus,
+                                        ih.incident_status_id AS IncidentStatusId,
+                                        ts.name AS IncidentStatusName,
+                                        ih.users_involved AS UsersInvolved,
+                                        ih.created AS Created,
+                                        ih.created_by AS CreatedById,
+                                        u.display_name AS CreatedBy,
+                                        u.photo AS CreatedByPicture,
+                                        ih.modified AS Modified
+                                FROM incident_history ih
+                                LEFT JOIN users u ON u.id = ih.created_by
+                                LEFT JOIN incident_statuses ts ON ts.id = ih.incident_status_id
+                                WHERE ih.incident_id = @IncidentId
+                                ORDER BY ih.created DESC, ih.id DESC";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentHistoryDBO>(sqlQuery, new { IncidentId = incidentId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The active attachments of all history entries of an incident (attachments stored
+        /// against EntityType.IncidentHistory with the entry's id).
+        /// </summary>
+        public List<IncidentHistoryAttachmentDBO> GetIncidentHistroyAttachments(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT a.id AS Id,
+                                        a.entity_type AS EntityType,
+                                        a.entity_id AS EntityId,
+                                        a.attachment_type AS AttachmentType,
+                                        a.path AS Path,
+                                        a.created_by AS CreatedBy,
+                                        a.created AS Created,
+                                        a.file_name AS FileName
+                                FROM attachments a
+                                INNER JOIN incident_history ih ON ih.id = a.entity_id
+                                WHERE a.entity_type = @EntityType
+                                  AND ih.incident_id = @IncidentId
+                                  AND (a.status IS NULL OR a.status = @Status)
+                                ORDER BY a.id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentHistoryAttachmentDBO>(sqlQuery, new
+                {
+                    EntityType = (int)EntityType.IncidentHistory,
+                    IncidentId = incidentId,
+                    Status = 1
+                }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
