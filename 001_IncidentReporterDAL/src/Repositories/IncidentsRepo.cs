@@ -1184,5 +1184,34 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The checklist answers recorded for an active incident, with each question and its
+        /// type, in checklist order.
+        /// </summary>
+        public List<CheckListDetails> GetCheckListsByIncidentId(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT cr.answer AS Answer,
+                                        cr.checklist_id AS CheckListId,
+                                        c.question AS Question,
+                                        i.id AS IncidentId,
+                                        c.checklist_type AS CheckListType
+                                FROM incidents i
+                                JOIN checklist_reponses cr ON cr.incident_id = i.id
+                                JOIN checklists c ON c.id = cr.checklist_id
+                                WHERE i.id = @IncidentId AND i.status = 1
+                                ORDER BY cr.checklist_id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<CheckListDetails>(sqlQuery, new { IncidentId = incidentId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
