@@ -931,5 +931,47 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Adds one PTW history (comment) row and returns its id. The row hangs off EntityId
+        /// (the permit when not given) with EntityType (a permit when not given); the commenter is
+        /// CommentedBy, else CreatedBy.
+        /// </summary>
+        public int CreateWorkPermitHistory(PermitToWorkHistoryDBO history)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"INSERT INTO ptw_history
+                                        (permit_to_work_id, entity_id, entity_type, comments, ptw_status,
+                                         created_by, created_on, modified_by, modified_on)
+                                     VALUES
+                                        (@PermitToWorkId, @EntityId, @EntityType, @Comments, @PtwStatus,
+                                         @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn);
+                                     SELECT LAST_INSERT_ID();";
+
+                var now = DateTime.UtcNow;
+                var entityType = history.EntityType ?? PtwEntityType.Ptw;
+                var param = new
+                {
+                    PermitToWorkId = history.PermitToWorkId ?? (entityType == PtwEntityType.Ptw ? history.EntityId : null),
+                    EntityId = history.EntityId ?? history.PermitToWorkId,
+                    EntityType = (int)entityType,
+                    history.Comments,
+                    PtwStatus = history.PtwStatus.HasValue ? (int?)history.PtwStatus.Value : null,
+                    CreatedBy = history.CommentedBy ?? history.CreatedBy,
+                    CreatedOn = history.CreatedOn ?? now,
+                    ModifiedBy = history.ModifiedBy ?? history.CommentedBy ?? history.CreatedBy,
+                    ModifiedOn = history.ModifiedOn ?? now
+                };
+
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql, param);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }

@@ -724,5 +724,45 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Adds one history (comment) row for a work permit or a work permit category and returns
+        /// its id.
+        /// </summary>
+        public int InsertWorkPermitHistory(WorkPermitHistoryDBO history)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"INSERT INTO work_permit_history
+                                        (work_permit_id, entity_id, entity_type, comments,
+                                         created_by, created_on, modified_by, modified_on, status)
+                                     VALUES
+                                        (@WorkPermitId, @EntityId, @EntityType, @Comments,
+                                         @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn, @Status);
+                                     SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    WorkPermitId = history.WorkPermitId != 0 ? history.WorkPermitId
+                        : (history.EntityType == WorkPermitCommentEntityType.WorkPermit ? history.EntityId : (int?)null),
+                    history.EntityId,
+                    EntityType = (int)history.EntityType,
+                    history.Comments,
+                    history.CreatedBy,
+                    history.CreatedOn,
+                    history.ModifiedBy,
+                    history.ModifiedOn,
+                    Status = (int)history.Status
+                };
+
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql, param);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
