@@ -826,5 +826,80 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
         #endregion
+
+        private const string CourseBatchColumns = @"SELECT cb.id AS Id,
+                                        cb.course_id AS CourseId,
+                                        c.course_name AS CourseName,
+                                        c.organisation_id AS OrganisationId,
+                                        cb.batch_name AS BatchName,
+                                        cb.start_date AS StartDate,
+                                        cb.batch_status AS BatchStatus,
+                                        cb.created_on AS CreatedOn,
+                                        cb.created_by AS CreatedBy,
+                                        cb.modified_on AS ModifiedOn,
+                                        cb.modified_by AS ModifiedBy,
+                                        cb.status AS Status
+                                    FROM course_batches cb JOIN courses c ON c.id = cb.course_id";
+
+        /// <summary>
+        /// The active batch with this id, or null.
+        /// </summary>
+        public CourseBatchesDBO GetBatchById(int batchId)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = CourseBatchColumns + " WHERE cb.id = @BatchId AND cb.status = 1;";
+                connIsNew = OpenConnection();
+                return _conn.Query<CourseBatchesDBO>(query, new { BatchId = batchId }).FirstOrDefault();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
+
+        /// <summary>
+        /// The active batch with this id when it belongs to the course, or null.
+        /// </summary>
+        public CourseBatchesDBO GetCourseBatchByIdAndCourseId(int courseId, int batchId)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = CourseBatchColumns + " WHERE cb.id = @BatchId AND cb.course_id = @CourseId AND cb.status = 1;";
+                connIsNew = OpenConnection();
+                return _conn.Query<CourseBatchesDBO>(query, new { BatchId = batchId, CourseId = courseId }).FirstOrDefault();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
+
+        /// <summary>
+        /// The sites a batch is held for (its active batch_sites rows), for a batch of this
+        /// organisation.
+        /// </summary>
+        public List<int> GetSiteIdsForBatch(int batchId, int orgId)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = @"SELECT DISTINCT bs.site_id
+                                 FROM batch_sites bs
+                                 JOIN course_batches cb ON cb.id = bs.batch_id
+                                 JOIN courses c ON c.id = cb.course_id
+                                 WHERE bs.batch_id = @BatchId
+                                   AND c.organisation_id = @OrgId
+                                   AND bs.status = 1;";
+                connIsNew = OpenConnection();
+                return _conn.Query<int>(query, new { BatchId = batchId, OrgId = orgId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
     }
 }
