@@ -901,5 +901,86 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(connIsNew);
             }
         }
+
+        /// <summary>
+        /// The active participants of a batch with their names and employee codes.
+        /// </summary>
+        public List<BatchParticipantsDBO> GetbatchParticipantsBybatchId(int batchId)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = @"SELECT bp.id AS Id,
+                                        bp.batch_id AS BatchId,
+                                        bp.batch_id AS CourseBatchesId,
+                                        bp.user_id AS UserId,
+                                        bp.user_id AS ParticipantId,
+                                        bp.participant_course_status AS ParticipantCourseStatus,
+                                        COALESCE(u.display_name, bp.participant_name) AS ParticipantName,
+                                        COALESCE(u.employee_number, bp.emp_code) AS EmpCode,
+                                        bp.attendance AS Attendance,
+                                        bp.attendance_marked_by AS AttendanceMarkedBy,
+                                        bp.attendance_marked_on AS AttendanceMarkedOn,
+                                        bp.is_additional_participant AS IsAdditionalParticipant,
+                                        bp.created_on AS CreatedOn,
+                                        bp.created_by AS CreatedBy,
+                                        bp.modified_on AS ModifiedOn,
+                                        bp.modified_by AS ModifiedBy,
+                                        bp.status AS Status
+                                 FROM batch_participants bp
+                                 LEFT JOIN users u ON u.id = bp.user_id
+                                 WHERE bp.batch_id = @BatchId
+                                   AND bp.status = 1
+                                 ORDER BY bp.id;";
+                connIsNew = OpenConnection();
+                return _conn.Query<BatchParticipantsDBO>(query, new { BatchId = batchId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
+
+        /// <summary>
+        /// Adds the participants to their batches in one statement per row; returns the rows
+        /// written. A row without BatchId uses CourseBatchesId, one without UserId uses
+        /// ParticipantId, and a row without a status is active.
+        /// </summary>
+        public int BulkAddBatchParticipants(List<BatchParticipantsDBO> batchParticipants)
+        {
+            if (batchParticipants == null || !batchParticipants.Any()) return 0;
+
+            bool connIsNew = false;
+            try
+            {
+                string query = @"INSERT INTO batch_participants
+                                    (batch_id, user_id, participant_course_status, participant_name, emp_code,
+                                     is_additional_participant, created_on, created_by, modified_on, modified_by, status)
+                                 VALUES
+                                    (@BatchId, @UserId, @ParticipantCourseStatus, @ParticipantName, @EmpCode,
+                                     @IsAdditionalParticipant, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status);";
+                var now = DateTime.UtcNow;
+                var rows = batchParticipants.Select(p => new
+                {
+                    BatchId = p.BatchId != 0 ? p.BatchId : p.CourseBatchesId,
+                    UserId = p.UserId != 0 ? p.UserId : p.ParticipantId,
+                    p.ParticipantCourseStatus,
+                    p.ParticipantName,
+                    p.EmpCode,
+                    p.IsAdditionalParticipant,
+                    CreatedOn = p.CreatedOn == default(DateTime) ? now : p.CreatedOn,
+                    p.CreatedBy,
+                    ModifiedOn = p.ModifiedOn == default(DateTime) ? now : p.ModifiedOn,
+                    ModifiedBy = p.ModifiedBy != 0 ? p.ModifiedBy : p.CreatedBy,
+                    Status = p.Status != 0 ? p.Status : 1
+                }).ToList();
+                connIsNew = OpenConnection();
+                return _conn.Execute(query, rows);
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
     }
 }
