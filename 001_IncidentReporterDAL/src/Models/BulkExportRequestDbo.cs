@@ -18,5 +18,8 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public string ModuleName { get; set; }
         public int TaskEngineBatchId { get; set; }
+        public string RequestedByFirstName { get; set; }
+        public string RequestedByLastName { get; set; }
+        public string RequestedByEmail { get; set; }
     }
 }

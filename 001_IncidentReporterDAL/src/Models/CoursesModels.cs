@@ -77,6 +77,8 @@ namespace IncidentReporter.DAL.Models
         public List<BatchExportParticipantDTO> Participants { get; set; }
         public List<BatchExportContractorDTO> Contractors { get; set; }
         public List<BatchExportFacultyDTO> Faculties { get; set; }
+        public string OrganisationName { get; set; }
+        public string OrganisationBannerPath { get; set; }
     }
 
     public class BatchFaceRecognitionDBO
@@ -98,6 +100,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime CreatedOn { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
+        public string UserUid { get; set; }
     }
 
     public class BatchFilters
@@ -106,7 +109,7 @@ namespace IncidentReporter.DAL.Models
         public List<int> CourseId { get; set; }
         public DateTime? FromDate { get; set; }
         public DateTime? ToDate { get; set; }
-        public int OrgId { get; set; }
+        public List<int> OrgId { get; set; }
         public int PageNumber { get; set; }
         public int PageLimit { get; set; }
         public List<int> FacultyUserId { get; set; }
@@ -154,11 +157,18 @@ namespace IncidentReporter.DAL.Models
         public int NominatedBy { get; set; }
         public int ParticipantId { get; set; }
         public int ParticipantType { get; set; }
-        public string Attendance { get; set; }
+        public AttendanceEnum? Attendance { get; set; }
         public int AttendanceMarkedBy { get; set; }
         public DateTime AttendanceMarkedOn { get; set; }
         public int BatchStatus { get; set; }
         public bool IsAdditionalParticipant { get; set; }
+        public string Marks { get; set; }
+        public string PreMarks { get; set; }
+        public string PostMarks { get; set; }
+        public string Remarks { get; set; }
+        public string Result { get; set; }
+        public int? InchargeId { get; set; }
+        public DateTime? InchargeSignedDate { get; set; }
     }
 
     public class CourseBatchInsertDto
@@ -236,9 +246,13 @@ namespace IncidentReporter.DAL.Models
         public string CountryCode { get; set; }
         public List<int> SiteIds { get; set; }
         public List<int> FacultyUserIds { get; set; }
+        public bool? FacultyUserNotification { get; set; }
+        public TimeSpan? StartTime { get; set; }
+        public TimeSpan? EndTime { get; set; }
+        public int? Timer { get; set; }
     }
 
-    public class DashboardCountFilters
+    public class DashboardCountFilters : IDateFilter
     {
         public DateTime? StartDate { get; set; }
         public DateTime? EndDate { get; set; }
@@ -294,7 +308,7 @@ namespace IncidentReporter.DAL.Models
 
     public class ParticipantTrainingDBO
     {
-        public int? UserId { get; set; }
+        public int UserId { get; set; }
         public int? NominationId { get; set; }
         public string UserName { get; set; }
         public string EmpCode { get; set; }
@@ -335,6 +349,8 @@ namespace IncidentReporter.DAL.Models
         public int OrganisationId { get; set; }
         public List<int> RollRoleIds { get; set; }
         public List<int> DepartmentIds { get; set; }
+        public List<string> Column { get; set; }
+        public List<OnOffRoll> Roll { get; set; }
     }
 
     public class PwaDefaultCourseBatchDBO

@@ -5,7 +5,7 @@ namespace IncidentReporter.DAL.Models
 {
     public class CustomerComplaintAssigneesDbo
     {
-        public string AssignedTo { get; set; }
+        public int AssignedTo { get; set; }
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
         public int CustomerComplaintId { get; set; }

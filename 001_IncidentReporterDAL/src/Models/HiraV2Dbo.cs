@@ -9,7 +9,7 @@ namespace IncidentReporter.DAL.Models
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
         public string HiraState { get; set; }
-        public int HiraStateTypeId { get; set; }
+        public int? HiraStateTypeId { get; set; }
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int OrganisationId { get; set; }

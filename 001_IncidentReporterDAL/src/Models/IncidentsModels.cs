@@ -17,16 +17,16 @@ namespace IncidentReporter.DAL.Models
         public DateTime Created { get; set; }
         public int CreatedBy { get; set; }
         public string FilePath { get; set; }
-        public string Height { get; set; }
+        public int Height { get; set; }
         public int Id { get; set; }
         public int Order { get; set; }
         public int SiteId { get; set; }
-        public string Width { get; set; }
+        public int Width { get; set; }
     }
 
     public class TaskAssigneeDBO
     {
-        public string AssignedTo { get; set; }
+        public int AssignedTo { get; set; }
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
         public bool IsAssigned { get; set; }

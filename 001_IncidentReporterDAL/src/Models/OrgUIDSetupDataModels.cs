@@ -8,6 +8,9 @@ namespace IncidentReporter.DAL.Models
         public int BatchId { get; set; }
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
+        public string FilePath { get; set; }
+        public string AttachmentType { get; set; }
+        public int Id { get; set; }
     }
 
     public class BatchAttendanceAttachmentDBO
@@ -29,6 +32,19 @@ namespace IncidentReporter.DAL.Models
         public DateTime CreatedOn { get; set; }
         public RecordStatus Status { get; set; }
         public string WorkerName { get; set; }
+        public int? Id { get; set; }
+        public int? ContractorId { get; set; }
+        public string EmpCode { get; set; }
+        public string Role { get; set; }
+        public string BatchStatus { get; set; }
+        public string Marks { get; set; }
+        public string PreMarks { get; set; }
+        public string PostMarks { get; set; }
+        public string Remarks { get; set; }
+        public string Result { get; set; }
+        public string Attendance { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
     }
 
     public class BatchCourseDTO
@@ -44,14 +60,37 @@ namespace IncidentReporter.DAL.Models
     public class CourseQuizQuestionDBO
     {
         public int DisplayOrder { get; set; }
-        public int Id { get; set; }
-        public bool IsMandatory { get; set; }
-        public string MultiSelect { get; set; }
-        public string NoOfOptions { get; set; }
+        public int? Id { get; set; }
+        public int IsMandatory { get; set; }
+        public bool MultiSelect { get; set; }
+        public int NoOfOptions { get; set; }
         public string Question { get; set; }
-        public string QuestionOptions { get; set; }
-        public int QuestionType { get; set; }
-        public int QuizType { get; set; }
+        public List<CourseQuizOptionDBO> QuestionOptions { get; set; }
+        public string QuestionType { get; set; }
+        public CourseQuizType QuizType { get; set; }
         public int Status { get; set; }
+        public bool RemoveReferenceImage { get; set; }
+        public string ReferenceImage { get; set; }
+        public string ReferenceImageKey { get; set; }
+        public int CourseId { get; set; }
+        public int ModifiedBy { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+    }
+
+    /// <summary>
+    /// One answer option of a course quiz question.
+    /// </summary>
+    public class CourseQuizOptionDBO
+    {
+        public int? Id { get; set; }
+        public int QuestionId { get; set; }
+        public string Label { get; set; }
+        public int DisplayOrder { get; set; }
+        public bool ExpectedAnswer { get; set; }
+        public int CreatedBy { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public RecordStatus Status { get; set; }
     }
 }

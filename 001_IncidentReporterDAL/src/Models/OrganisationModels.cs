@@ -15,9 +15,10 @@ namespace IncidentReporter.DAL.Models
         public DateTime CreatedOn { get; set; }
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
-        public int OrgGridPreferenceUId { get; set; }
+        public string OrgGridPreferenceUId { get; set; }
         public int OrganisationId { get; set; }
         public RecordStatus Status { get; set; }
+        public int OrgGridPreferenceId { get; set; }
     }
 
     public class OrgGridPreferenceLookupDBO
@@ -42,6 +43,8 @@ namespace IncidentReporter.DAL.Models
         public int InvoiceId { get; set; }
         public int PackageId { get; set; }
         public DateTime StartDate { get; set; }
+        public int OrganisationId { get; set; }
+        public bool IsActive { get; set; }
     }
 
     public class UserEmailInfoDBO

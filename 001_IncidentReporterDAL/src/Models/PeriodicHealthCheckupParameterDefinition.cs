@@ -9,7 +9,7 @@ namespace IncidentReporter.DAL.Models
         public string Name { get; set; }
         public string NormalRange { get; set; }
         public string SectionName { get; set; }
-        public string SectionRank { get; set; }
+        public int SectionRank { get; set; }
         public string Unit { get; set; }
     }
 }

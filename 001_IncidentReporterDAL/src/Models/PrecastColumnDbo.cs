@@ -18,5 +18,6 @@ namespace IncidentReporter.DAL.Models
         public int CreatedBy { get; set; }
         public int ModifiedBy { get; set; }
         public RecordStatus Status { get; set; }
+        public int Id { get; set; }
     }
 }

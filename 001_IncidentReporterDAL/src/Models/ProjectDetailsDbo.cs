@@ -13,5 +13,6 @@ namespace IncidentReporter.DAL.Models
         public string Name { get; set; }
         public int OrganisationId { get; set; }
         public RecordStatus Status { get; set; }
+        public int Id { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace IncidentReporter.DAL.Models
     public class DashboardCountFilter
     {
         public bool SafetyAlertV2 { get; set; }
-        public int IncidentLocationId { get; set; }
+        public List<int> IncidentLocationId { get; set; }
         public DateTime FromDate { get; set; }
         public DateTime ToDate { get; set; }
     }
@@ -16,6 +16,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime? FromDate { get; set; }
         public DateTime? ToDate { get; set; }
         public List<int> SiteIds { get; set; }
+        public int? Duration { get; set; }
     }
 
     public class ReportsFilter
@@ -25,5 +26,8 @@ namespace IncidentReporter.DAL.Models
         public int OrgId { get; set; }
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }
+        public List<int> DivId { get; set; }
+        public DateTime? FromDate { get; set; }
+        public DateTime? ToDate { get; set; }
     }
 }

@@ -12,6 +12,7 @@ namespace IncidentReporter.DAL.Models
         public List<string> SortingOrder { get; set; }
         public int PageNumber { get; set; }
         public int PageSize { get; set; }
+        public int? UserId { get; set; }
     }
 
     public class SafetyKaizenCheckDBO

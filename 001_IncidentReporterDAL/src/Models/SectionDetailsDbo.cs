@@ -14,5 +14,7 @@ namespace IncidentReporter.DAL.Models
         public string Name { get; set; }
         public int OrganisationId { get; set; }
         public int Id { get; set; }
+        public List<SectionSiteDetailsDbo> Sites { get; set; }
+        public List<SectionDepartmentDetailsDbo> Departments { get; set; }
     }
 }

@@ -24,6 +24,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public int CreatedBy { get; set; }
         public int Status { get; set; }
+        public List<int> SiteIds { get; set; }
     }
 
     public class SkillLevelDbo
@@ -31,7 +32,7 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public int OrganisationId { get; set; }
         public string Name { get; set; }
-        public string Rank { get; set; }
+        public int Rank { get; set; }
         public string Description { get; set; }
         public string Color { get; set; }
         public int ModifiedBy { get; set; }

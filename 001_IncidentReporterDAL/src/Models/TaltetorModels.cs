@@ -16,6 +16,8 @@ namespace IncidentReporter.DAL.Models
         public string Name { get; set; }
         public int OrganisationModuleId { get; set; }
         public int Status { get; set; }
+        public int? AppModuleId { get; set; }
+        public int? AppModuleLookupId { get; set; }
     }
 
     public class ModulePrivilege
@@ -39,5 +41,6 @@ namespace IncidentReporter.DAL.Models
         public int MimetoRoleId { get; set; }
         public int OrgId { get; set; }
         public int UserId { get; set; }
+        public List<ModulePrivileges> ModulesPrivileges { get; set; }
     }
 }

@@ -6,10 +6,10 @@ namespace IncidentReporter.DAL.Models
     public class TaskBulkImportRowDTO
     {
         public string AssignedTo { get; set; }
-        public string ChecklistValues { get; set; }
-        public DateTime DueDate { get; set; }
+        public Dictionary<string, string> ChecklistValues { get; set; }
+        public string DueDate { get; set; }
         public string Priority { get; set; }
-        public string RowNumber { get; set; }
+        public int RowNumber { get; set; }
         public string Site { get; set; }
         public string TaskCategory { get; set; }
         public string TaskDescription { get; set; }

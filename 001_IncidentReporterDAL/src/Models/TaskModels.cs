@@ -9,7 +9,7 @@ namespace IncidentReporter.DAL.Models
         public string TaskUid { get; set; }
         public int OrganisationId { get; set; }
         public int SiteId { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
         public byte Priority { get; set; }
         public string TaskTitle { get; set; }
         public string TaskDescription { get; set; }

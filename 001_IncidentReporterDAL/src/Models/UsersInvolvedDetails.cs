@@ -6,5 +6,8 @@ namespace IncidentReporter.DAL.Models
     public class UsersInvolvedDetails
     {
         public int Id { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string DisplayName { get; set; }
     }
 }

@@ -83,6 +83,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
+        public int? signOffFormId { get; set; }
     }
 
     public class ReportingManagersDBO
@@ -156,6 +157,9 @@ namespace IncidentReporter.DAL.Models
         public List<int> SectionId { get; set; }
         public int? MimetoModuleId { get; set; }
         public List<int> CategoryIds { get; set; }
+        public string ModuleName { get; set; }
+        public List<int> RoleId { get; set; }
+        public bool ExcludeDailyCourseParticipants { get; set; }
     }
 
     public class UserGridPreferenceDBO
@@ -165,7 +169,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int OrganisationId { get; set; }
-        public int PreferenceUId { get; set; }
+        public string PreferenceUId { get; set; }
         public RecordStatus Status { get; set; }
         public int UserId { get; set; }
         public int Id { get; set; }
@@ -228,13 +232,13 @@ namespace IncidentReporter.DAL.Models
 
     public class UserKpiFlatDTO
     {
-        public string AchievedNumber { get; set; }
+        public decimal? AchievedNumber { get; set; }
         public string Description { get; set; }
         public DateTime EndDate { get; set; }
-        public string ExpectedNumber { get; set; }
+        public decimal? ExpectedNumber { get; set; }
         public string KpiMasterName { get; set; }
         public int LookupId { get; set; }
-        public string Rating { get; set; }
+        public decimal? Rating { get; set; }
         public DateTime StartDate { get; set; }
         public string Unit { get; set; }
         public int UserId { get; set; }
@@ -263,6 +267,7 @@ namespace IncidentReporter.DAL.Models
     public class UserModuleTypeFilterDto
     {
         public List<int> SiteIds { get; set; }
+        public int UserId { get; set; }
     }
 
     public class UserModuleTypeMappingDbo
@@ -283,7 +288,7 @@ namespace IncidentReporter.DAL.Models
         public int PageNumber { get; set; }
         public int PageLimit { get; set; }
         public List<int> CompanyId { get; set; }
-        public int? LocationId { get; set; }
+        public List<int> LocationId { get; set; }
         public string SearchTerm { get; set; }
         public List<string> SortingColumn { get; set; }
         public List<string> SortingOrder { get; set; }
@@ -300,6 +305,7 @@ namespace IncidentReporter.DAL.Models
         public bool? IsFetchAllAppUsers { get; set; }
         public bool? IsFetchAllPortalUsers { get; set; }
         public Role? Role { get; set; }
+        public List<string> Column { get; set; }
     }
 
     public class UsersHistoryDBO
@@ -318,8 +324,8 @@ namespace IncidentReporter.DAL.Models
 
     public class UsersInvolvedFilter
     {
-        public int OrgId { get; set; }
-        public int? LocationId { get; set; }
+        public List<int> OrgId { get; set; }
+        public List<int> LocationId { get; set; }
         public Role? Role { get; set; }
         public int? DivisionId { get; set; }
     }

@@ -92,6 +92,12 @@ namespace IncidentReporter.DAL.Models
         public int Rating_5 { get; set; }
         public decimal? AchievedNumber { get; set; }
         public decimal? AchievedRating { get; set; }
+        public int LookupId { get; set; }
+        public string Unit { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public bool IsManual { get; set; }
+        public string SiteName { get; set; }
     }
 
     /// <summary>

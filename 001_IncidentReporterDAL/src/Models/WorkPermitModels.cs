@@ -26,6 +26,8 @@ namespace IncidentReporter.DAL.Models
         public DateTime? ToDate { get; set; }
         public List<int> SiteId { get; set; }
         public int CompanyId { get; set; }
+        public bool? IsLive { get; set; }
+        public bool? IsPending { get; set; }
     }
 
     public class SiteDetailsDTO

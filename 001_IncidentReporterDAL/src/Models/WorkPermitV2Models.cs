@@ -7,7 +7,7 @@ namespace IncidentReporter.DAL.Models
     {
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
         public DateTime EndDate { get; set; }
         public int Id { get; set; }
         public int ModifiedBy { get; set; }

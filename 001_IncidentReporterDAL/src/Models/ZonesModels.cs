@@ -29,6 +29,7 @@ namespace IncidentReporter.DAL.Models
         public string CreatedByName { get; set; }
         public int Id { get; set; }
         public string ModifiedByName { get; set; }
+        public List<ZoneSiteDetailsDbo> Sites { get; set; }
     }
 
     public class ZoneFilterDto

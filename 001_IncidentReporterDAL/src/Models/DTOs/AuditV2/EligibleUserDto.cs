@@ -7,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.AuditV2
     {
         public string Email { get; set; }
         public string Name { get; set; }
-        public int Status { get; set; }
+        public string Status { get; set; }
         public int UserId { get; set; }
     }
 }

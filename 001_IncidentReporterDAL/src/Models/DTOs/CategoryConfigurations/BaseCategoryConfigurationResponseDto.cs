@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models.DTOs.CategoryConfigurations
 {
@@ -20,5 +21,6 @@ namespace IncidentReporter.DAL.Models.DTOs.CategoryConfigurations
         public int CreatedBy { get; set; }
         public int ModifiedBy { get; set; }
         public RecordStatus Status { get; set; }
+        public List<string> HierarchyPaths { get; set; }
     }
 }
