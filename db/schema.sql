@@ -382,7 +382,7 @@ CREATE TABLE IF NOT EXISTS `audits_v2` (
   id INT NOT NULL AUTO_INCREMENT,
   `allocation_availability_checks` TEXT NULL,
   `allocation_booked_state_ids` TEXT NULL,
-  `allocation_one_audit_per_day` VARCHAR(255) NULL,
+  `allocation_one_audit_per_day` TINYINT(1) NULL,
   `audit_state` VARCHAR(255) NULL,
   `audit_state_type_id` INT NULL,
   `category_id` INT NULL,
@@ -481,7 +481,7 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `incharge_id` INT NULL,
   `incharge_signed_date` DATETIME NULL,
   `is_additional_participant` TINYINT(1) NULL,
-  `marks` DECIMAL(18,4) NULL,
+  `marks` VARCHAR(255) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `participant_course_status` VARCHAR(255) NULL,
@@ -618,7 +618,7 @@ CREATE TABLE IF NOT EXISTS `checklists` (
   `division_id` INT NULL,
   `is_mandatory` INT NULL,
   `multi_select` TINYINT(1) NULL,
-  `no_of_options` VARCHAR(255) NULL,
+  `no_of_options` INT NULL,
   `option_1` VARCHAR(255) NULL,
   `option_2` VARCHAR(255) NULL,
   `option_3` VARCHAR(255) NULL,
@@ -1453,6 +1453,8 @@ CREATE TABLE IF NOT EXISTS `incident_history` (
   `incident_status_id` INT NULL,
   `incident_update_comments` TEXT NULL,
   `modified` DATETIME NULL,
+  `modified_by` INT NULL,
+  `users_involved` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3798,6 +3800,8 @@ CREATE TABLE IF NOT EXISTS `ptw_history` (
   `created_on` DATETIME NULL,
   `entity_id` INT NULL,
   `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `permit_to_work_id` INT NULL,
   `ptw_status` INT NULL,
   PRIMARY KEY (id)
@@ -4777,7 +4781,7 @@ CREATE TABLE IF NOT EXISTS `site_images` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `filepath` VARCHAR(255) NULL,
-  `height` VARCHAR(255) NULL,
+  `height` INT NULL,
   `image_order` INT NULL,
   `site_id` INT NULL,
   `width` INT NULL,
@@ -4983,7 +4987,7 @@ CREATE TABLE IF NOT EXISTS `task_checklists` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `multi_select` TINYINT(1) NULL,
-  `no_of_options` VARCHAR(255) NULL,
+  `no_of_options` INT NULL,
   `options` VARCHAR(255) NULL,
   `question` TEXT NULL,
   `question_type` TEXT NULL,
@@ -6069,6 +6073,20 @@ CREATE TABLE IF NOT EXISTS `work_permit_extensions` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `start_date` DATETIME NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `work_permit_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `status` INT NULL,
   `work_permit_id` INT NULL,
   PRIMARY KEY (id)
