@@ -764,5 +764,102 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The organisation's active work permit category with this id, its configuration parsed
+        /// into Configuration, or null.
+        /// </summary>
+        public async Task<WorkPermitCategoryDBO> GetWorkPermitCategoryById(int orgId, int categoryId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var result = await _conn.QueryFirstOrDefaultAsync<WorkPermitCategoryDBO>(
+                    @"SELECT id AS Id, category_name AS CategoryName,
+                                organisation_id AS OrganisationId,
+                                configuration AS ConfigurationJson, status AS Status,
+                                created_by AS CreatedBy, created_on AS CreatedOn,
+                                modified_by AS ModifiedBy, modified_on AS ModifiedOn, short_code AS ShortCode
+                                FROM work_permit_categories
+                                WHERE id = @CategoryId
+                                AND organisation_id = @OrgId
+                                AND status = @Status",
+                    new { CategoryId = categoryId, OrgId = orgId, Status = RecordStatus.Active });
+                if (result != null && !string.IsNullOrWhiteSpace(result.ConfigurationJson))
+                {
+                    result.Configuration = JToken.Parse(result.ConfigurationJson);
+                }
+
+                return result;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The id of the organisation's active work permit category with this name (compared as
+        /// the database collation does), or null when there is none.
+        /// </summary>
+        public int? GetWorkPermitCategoryIdByOrgIdAndName(int orgId, string categoryName)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<int?>(
+                    @"SELECT id FROM work_permit_categories
+                      WHERE organisation_id = @OrgId
+                        AND category_name = @CategoryName
+                        AND status = @Status
+                      LIMIT 1",
+                    new { OrgId = orgId, CategoryName = categoryName, Status = RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// All approver rows of a permit of this organisation (active and inactive), in approval
+        /// order. ApproverLevel is read from the stored level name (L1, L2).
+        /// </summary>
+        public List<WorkPermitApproverDBO> GetApproversByWorkPermitId(int workPermitId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT a.id AS Id,
+                                            a.work_permit_id AS WorkPermitId,
+                                            a.mimeto_role_id AS MimetoRoleId,
+                                            a.user_id AS UserId,
+                                            a.work_permit_status_id AS WorkPermitStatusId,
+                                            a.action_date AS ActionDate,
+                                            a.is_approved AS IsApproved,
+                                            a.sequence AS Sequence,
+                                            a.level_of_approver AS ApproverLevel,
+                                            a.level_of_approver AS ApproverLevelString,
+                                            a.created_on AS CreatedOn,
+                                            a.modified_on AS ModifiedOn,
+                                            a.created_by AS CreatedBy,
+                                            a.modified_by AS ModifiedBy,
+                                            a.status AS Status
+                                     FROM work_permit_approvers a
+                                     INNER JOIN work_permits wp ON wp.id = a.work_permit_id
+                                     WHERE a.work_permit_id = @WorkPermitId
+                                       AND wp.organisation_id = @OrgId
+                                     ORDER BY a.sequence, a.id";
+
+                isOpened = OpenConnection();
+                return _conn.Query<WorkPermitApproverDBO>(sql, new { WorkPermitId = workPermitId, OrgId = orgId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
