@@ -982,5 +982,37 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(connIsNew);
             }
         }
+
+        /// <summary>
+        /// The active faculty members of a batch with their display names (read into DisplayName).
+        /// </summary>
+        public List<BatchFacultiesDBO> GetBatchFacultiesDisplayNameByBatchId(int batchId)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = @"SELECT bf.id AS Id,
+                                        bf.batch_id AS BatchId,
+                                        bf.user_id AS UserId,
+                                        u.user_uid AS UserUid,
+                                        u.display_name AS DisplayName,
+                                        bf.created_on AS CreatedOn,
+                                        bf.created_by AS CreatedBy,
+                                        bf.modified_on AS ModifiedOn,
+                                        bf.modified_by AS ModifiedBy,
+                                        bf.status AS Status
+                                 FROM batch_faculties bf
+                                 LEFT JOIN users u ON u.id = bf.user_id
+                                 WHERE bf.batch_id = @BatchId
+                                   AND bf.status = 1
+                                 ORDER BY u.display_name;";
+                connIsNew = OpenConnection();
+                return _conn.Query<BatchFacultiesDBO>(query, new { BatchId = batchId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
     }
 }
