@@ -891,5 +891,114 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally { CloseConnection(isOpened); }
         }
+
+        /// <summary>
+        /// One active investigation of the organisation with its status, category and incident
+        /// uid, or null. Approvers and checks are read separately.
+        /// </summary>
+        public async Task<InvestigationResponseDTO> GetInvestigationByIdAsync(int orgId, int investigationId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT inv.id AS Id,
+                                            inv.investigation_uid AS InvestigationUid,
+                                            inv.incident_id AS IncidentId,
+                                            inv.organisation_id AS OrganisationId,
+                                            inv.investigation_category_id AS InvestigationCategoryId,
+                                            cat.category_name AS InvestigationCategoryName,
+                                            inv.status_id AS StatusId,
+                                            st.name AS StatusName,
+                                            st.past_tense_name AS StatusPastTenseName,
+                                            i.uid AS IncidentUid,
+                                            inv.created_by AS CreatedBy,
+                                            inv.created_on AS CreatedOn,
+                                            inv.modified_by AS ModifiedBy,
+                                            inv.modified_on AS ModifiedOn,
+                                            inv.status AS Status
+                                     FROM incident_management_investigation inv
+                                     LEFT JOIN incident_management_investigation_statuses st ON st.id = inv.status_id
+                                     LEFT JOIN incident_management_investigation_category cat ON cat.id = inv.investigation_category_id
+                                     LEFT JOIN incident_management_incidents i ON i.id = inv.incident_id
+                                     WHERE inv.id = @InvestigationId
+                                       AND inv.organisation_id = @OrgId
+                                       AND inv.status = @Status";
+
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstOrDefaultAsync<InvestigationResponseDTO>(sql, new
+                {
+                    InvestigationId = investigationId,
+                    OrgId = orgId,
+                    Status = (int)RecordStatus.Active
+                }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The stored checks JSON of an investigation (its active checks row), or null.
+        /// </summary>
+        public async Task<string> GetInvestigationChecksByInvestigationIdAsync(int investigationId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT ic.checks
+                                     FROM incident_management_investigation_checks ic
+                                     WHERE ic.investigation_id = @InvestigationId
+                                       AND ic.status = @Status
+                                     ORDER BY ic.id DESC
+                                     LIMIT 1";
+
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstOrDefaultAsync<string>(sql, new
+                {
+                    InvestigationId = investigationId,
+                    Status = (int)RecordStatus.Active
+                }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The investigation's active approvers in approval order, with their names.
+        /// </summary>
+        public async Task<List<InvestigationApproverDTO>> GetInvestigationApproversByInvestigationIdAsync(int investigationId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT ia.id AS Id,
+                                            ia.mimeto_role_id AS MimetoRoleId,
+                                            ia.user_id AS UserId,
+                                            ia.is_approved AS IsApproved,
+                                            ia.action_date AS ActionDate,
+                                            ia.sequence AS Sequence,
+                                            ia.level_of_approver AS LevelOfApprover,
+                                            u.display_name AS ApproverName
+                                     FROM incident_management_investigation_approvers ia
+                                     LEFT JOIN users u ON u.id = ia.user_id
+                                     WHERE ia.investigation_id = @InvestigationId
+                                       AND ia.status = @Status
+                                     ORDER BY ia.sequence, ia.id";
+
+                isOpened = OpenConnection();
+                return (await _conn.QueryAsync<InvestigationApproverDTO>(sql, new
+                {
+                    InvestigationId = investigationId,
+                    Status = (int)RecordStatus.Active
+                }).ConfigureAwait(false)).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
