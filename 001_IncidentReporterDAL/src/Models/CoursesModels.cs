@@ -101,6 +101,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
         public string UserUid { get; set; }
+        public string DisplayName { get; set; }
     }
 
     public class BatchFilters
@@ -242,7 +243,7 @@ namespace IncidentReporter.DAL.Models
         public string SiteShortCode { get; set; }
         public int? FacultyUserId { get; set; }
         public string FacultyUserName { get; set; }
-        public int WhatsappNumber { get; set; }
+        public string WhatsappNumber { get; set; }
         public string CountryCode { get; set; }
         public List<int> SiteIds { get; set; }
         public List<int> FacultyUserIds { get; set; }

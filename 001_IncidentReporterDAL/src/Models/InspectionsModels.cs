@@ -43,7 +43,7 @@ namespace IncidentReporter.DAL.Models
         public int InspectionId { get; set; }
         public string InspectionName { get; set; }
         public string InspectionStatusName { get; set; }
-        public int InspectionType { get; set; }
+        public string InspectionType { get; set; }
         public string InspectionUid { get; set; }
         public DateTime ModifiedOn { get; set; }
         public bool NotificationFlag { get; set; }
@@ -58,6 +58,10 @@ namespace IncidentReporter.DAL.Models
         public string UserName { get; set; }
         public bool WhatsAppFlag { get; set; }
         public string WhatsAppNumber { get; set; }
+        public int Id { get; set; }
+        public string DueDateFormatted { get; set; }
+        public string CountryCode { get; set; }
+        public int ReminderTime { get; set; }
     }
 
     public class InspectionReminderResponseDTO

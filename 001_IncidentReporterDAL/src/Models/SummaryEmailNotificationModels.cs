@@ -22,6 +22,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime CreatedOn { get; set; }
         public string SiteName { get; set; }
         public string InitiatedByName { get; set; }
+        public string MocUid { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
