@@ -34,7 +34,7 @@ namespace IncidentReporter.DAL.Models
         public string Email { get; set; }
         public string Name { get; set; }
         public string CountryCode { get; set; }
-        public int MobileNumber { get; set; }
+        public string MobileNumber { get; set; }
         public int CreatedBy { get; set; }
         public int ModifiedBy { get; set; }
         public int UserId { get; set; }

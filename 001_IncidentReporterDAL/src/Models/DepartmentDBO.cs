@@ -14,7 +14,7 @@ namespace IncidentReporter.DAL.Models
         public int? ModifiedBy { get; set; }
         public RecordStatus Status { get; set; }
         public int Id { get; set; }
-        public string NumberOfContractors { get; set; }
-        public string NumberOfEmployees { get; set; }
+        public int NumberOfContractors { get; set; }
+        public int NumberOfEmployees { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
-        public string ID { get; set; }
+        public int Id { get; set; }
     }
 
     public class InspectionCountDTO

@@ -6,7 +6,7 @@ namespace IncidentReporter.DAL.Models
     public class IndustryTypeDBO
     {
         public int Id { get; set; }
-        public int IndustryType { get; set; }
+        public string IndustryType { get; set; }
     }
 
     public class OrgGridPreferenceDBO

@@ -67,7 +67,7 @@ namespace IncidentReporter.DAL.Models
         public int OrgGridPreferenceId { get; set; }
         public int OrgGridPreferenceLookupId { get; set; }
         public string PreferenceName { get; set; }
-        public int PreferenceUId { get; set; }
+        public string PreferenceUId { get; set; }
         public string PreferencesJson { get; set; }
         public int Status { get; set; }
     }
@@ -111,11 +111,11 @@ namespace IncidentReporter.DAL.Models
 
     public class RoleModulePrivilegesDTO
     {
-        public string Create { get; set; }
+        public int? Create { get; set; }
         public int MimetoModuleId { get; set; }
         public string MimetoModuleName { get; set; }
-        public string Read { get; set; }
-        public string Update { get; set; }
+        public int? Read { get; set; }
+        public int? Update { get; set; }
     }
 
     public class UserAssetTypesDBO
@@ -205,7 +205,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int OrganisationFilterPreferencesLookupId { get; set; }
         public string PreferenceName { get; set; }
-        public int PreferenceUId { get; set; }
+        public string PreferenceUId { get; set; }
         public string PreferencesJson { get; set; }
         public int Status { get; set; }
         public int Id { get; set; }

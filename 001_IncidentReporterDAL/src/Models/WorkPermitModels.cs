@@ -90,12 +90,12 @@ namespace IncidentReporter.DAL.Models
 
     public class WorkPermitDetailsDTO
     {
-        public string ArcFlag { get; set; }
+        public int? ArcFlag { get; set; }
         public string CategoryCode { get; set; }
         public string CategoryDescription { get; set; }
         public string Description { get; set; }
         public DateTime EndDate { get; set; }
-        public DateTime EndTime { get; set; }
+        public TimeSpan? EndTime { get; set; }
         public int Id { get; set; }
         public bool IsExtension { get; set; }
         public int OrgId { get; set; }
@@ -105,11 +105,11 @@ namespace IncidentReporter.DAL.Models
         public string SiteNameShort { get; set; }
         public string SpecialWorkPermit { get; set; }
         public DateTime StartDate { get; set; }
-        public DateTime StartTime { get; set; }
+        public TimeSpan? StartTime { get; set; }
         public int Status { get; set; }
         public int WorkPermitCategoryDBOId { get; set; }
         public int WorkPermitStatusId { get; set; }
-        public string WorkingHrsFlag { get; set; }
+        public int? WorkingHrsFlag { get; set; }
     }
 
     public class WorkPermitExtensionDBO
