@@ -101,6 +101,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
         public string UserUid { get; set; }
+        public string DisplayName { get; set; }
     }
 
     public class BatchFilters
