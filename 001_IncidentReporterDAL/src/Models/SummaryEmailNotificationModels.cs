@@ -23,6 +23,7 @@ namespace IncidentReporter.DAL.Models
         public string SiteName { get; set; }
         public string MocUid { get; set; }
         public string InitiatedByName { get; set; }
+        public string MocUid { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
