@@ -3,7 +3,6 @@ using Amazon.S3.IO;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using IncidentReporter.API.Handlers;
-using IncidentReporter.DAL.Enums;
 using IncidentReporter.DAL.Models;
 using ImageMagick;
 using NLog;

@@ -1,5 +1,4 @@
 using IncidentReporter.API.Handlers;
-using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using IncidentReporter.DAL.Repositories;
