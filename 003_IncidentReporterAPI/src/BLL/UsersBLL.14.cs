@@ -36,7 +36,7 @@ namespace IncidentReporter.API.BLL
                 userOrganisation.VerificationStatus = VerificationStatus.NEW;
                 // Only the ADMIN role is marked as a portal user; every other role is stored with
                 // this false.
-                userOrganisation.IsPortalUser = roleId == (int)Role.ADMIN;
+                userOrganisation.IsPortalUser = roleId == (int)Role.Admin;
                 userOrganisation.Role = (Role)roleId;
                 userOrganisation.IsSelectAll = regRequest.IsSelectAll;
                 userOrganisation.IsSelectAllFieldStaff = regRequest.IsSelectAllFieldStaff;

@@ -257,7 +257,7 @@ namespace IncidentReporter.API.BLL
                 // keyed on the current user's organisation.
                 List<IncidentSitesDBO> incidentSites = await _repo.GetIncidentSiteByUserIdOrgId(userId,orgId);
                 List<UserDivisionDBO> divisionNames = new DivisionsRepo(_conn).GetDistinctUserOrgDivisionsDetails(orgId, userId);
-                var incSite = incidentSites != null && incidentSites.Count > 0
+                var incSiteNames = incidentSites != null && incidentSites.Count > 0
                                          ? string.Join(", ", incidentSites.Select(site => site.LocationName).ToList())
                                          : string.Empty;
                 var divisions = divisionNames != null && divisionNames.Count > 0 ? string.Join(", ", divisionNames.Select(division => division.DivisionName).ToList()) : string.Empty;
@@ -266,7 +266,7 @@ namespace IncidentReporter.API.BLL
                 var whatsAppNumber = GetPreferredWhatsAppNumber(regRequest.WhatsAppCountryCode, regRequest.WhatsAppNumber, regRequest.CountryCode, regRequest.MobileNumber);
 
                 // Adding the event to notification topic
-                AddUserEventToQueue(org.OrganisationName, (regRequest.FirstName + " " + regRequest.LastName), regRequest.Email, originalPassword, Events.ADD_USER.ToString(), divisions, incSite, null, whatsAppNumber, null, org.Id ?? 0, regRequest.CountryCode + regRequest.MobileNumber);
+                AddUserEventToQueue(org.OrganisationName, (regRequest.FirstName + " " + regRequest.LastName), regRequest.Email, originalPassword, Events.ADD_USER.ToString(), divisions, incSiteNames, null, whatsAppNumber, null, org.Id ?? 0, regRequest.CountryCode + regRequest.MobileNumber);
                 // The password is cleared before the login record goes into the response, so it
                 // reaches the user only through the notification.
                 userLogin.Password = null;

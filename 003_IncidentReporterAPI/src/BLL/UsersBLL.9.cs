@@ -105,7 +105,7 @@ namespace IncidentReporter.API.BLL
             UserDBO user = null;
             try
             {
-                if (!string.IsNullOrWhiteSpace(regRequest.Email) && !this.IsValidEmail(regRequest.Email))
+                if (!string.IsNullOrWhiteSpace(regRequest.Email) && !IsValidEmail(regRequest.Email))
                 {
                     response.ErrorCode = ErrorCode.InvalidValue;
                     response.HttpStatusCode = (int)HttpStatusCode.BadRequest;

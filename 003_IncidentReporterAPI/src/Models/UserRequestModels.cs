@@ -12,6 +12,7 @@ namespace IncidentReporter.API.Models
     {
         public string FirstName { get; set; }
         public string LastName { get; set; }
+        public string DisplayName { get; set; }
         public string Email { get; set; }
         public string UserUid { get; set; }
         public string CountryCode { get; set; }
@@ -28,6 +29,8 @@ namespace IncidentReporter.API.Models
         public bool? IsSelectAll { get; set; }
         public bool? IsSelectAllFieldStaff { get; set; }
         public List<IncidentSitesDBO> IncidentSites { get; set; }
+        /// <summary>Site ids as sent; the BLL adds each to IncidentSites.</summary>
+        public List<int?> IncidentSitesArray { get; set; }
     }
 
     /// <summary>A user of any kind (portal, app, both) added to or updated in the caller's organisation.</summary>
@@ -69,6 +72,7 @@ namespace IncidentReporter.API.Models
     public class ModuleNotificationPreferenceDto
     {
         public int MimetoModuleId { get; set; }
+        public string MimetoModuleName { get; set; }
         public bool IsNotificationAllowed { get; set; }
     }
 }
