@@ -81,7 +81,9 @@ namespace IncidentReporter.API.Handlers
                             new BaseResponse(ResponseStatus.Fail)
                             {
                                 ErrorCode = ErrorCode.ACCESS_DENIED_FOR_ORGANISATION,
-                                Message = ErrorConstants.OrganisationAccessDenied
+                                Message = ErrorConstants.OrganisationAccessDenied,
+                                // ErrorResponseHandler keeps this status instead of its 400 for Fail.
+                                HttpStatusCode = (int)HttpStatusCode.Forbidden
                             });
                         return;
                     }
