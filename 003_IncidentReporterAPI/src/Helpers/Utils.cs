@@ -179,5 +179,19 @@ namespace IncidentReporter.API.Helpers
             var flags = JToken.Parse(preferences.PageFlags) as JArray;
             return flags?.OfType<JObject>().FirstOrDefault(flag => (int?)flag["mimetoModuleId"] == moduleId);
         }
+
+        /// <summary>The date and time in the given .NET format (invariant culture); the round-trip form without one.</summary>
+        public static string FormatDateTime(DateTime value, string format)
+        {
+            return string.IsNullOrWhiteSpace(format)
+                ? value.ToString("o", CultureInfo.InvariantCulture)
+                : value.ToString(format, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>As FormatDateTime, or null when there is no value.</summary>
+        public static string FormatDateTime(DateTime? value, string format)
+        {
+            return value.HasValue ? FormatDateTime(value.Value, format) : null;
+        }
     }
 }
