@@ -352,16 +352,16 @@ namespace IncidentReporter.API.BLL
                     {
                         this.AddUserEventToQueue(
                             orgName: organisation.OrganisationName,
-                            userFullName: portalUserFullName,
+                            displayName: portalUserFullName,
                             email: regRequest.Email,
                             password: originalPassword,
-                            actionType: (useDomainUserFlow ? Events.ADD_DOMAIN_USER.ToString() : Events.ADD_USER.ToString()),
-                            siteLocations: siteLocations,
-                            division: userOrgDivisionDetails,
+                            eventName: (useDomainUserFlow ? Events.ADD_DOMAIN_USER.ToString() : Events.ADD_USER.ToString()),
+                            userIncidentSites: siteLocations,
+                            userDivisions: userOrgDivisionDetails,
                             whatsAppNumber: preferredWhatsApp,
-                            uniqueUserId: regRequest.UserUid,
+                            userUid: regRequest.UserUid,
                             organisationId: organisation.Id ?? 0,
-                            portalUserMobileNumber: portalUserMobileNumber
+                            mobileNumber: portalUserMobileNumber
                         );
                     }
 

@@ -611,7 +611,7 @@ namespace IncidentReporter.API.BLL
         /// <returns>API response</returns>
         public async Task<BaseResponse> UpdateAllUserTypes(AddAllUserTypeRequest regRequest, int userId)
         {
-            return await UpdateAllUserTypesInternal(regRequest, userId, isDomainUser: false);
+            return await UpdateAllUserTypesInternal(regRequest, userId, useDomainUserFlow: false);
         }
 
         /// <summary>
@@ -624,7 +624,7 @@ namespace IncidentReporter.API.BLL
             // Overwrites the caller's OrgId on the shared _currentUserDetails, so every later step
             // of this request works against the target organisation.
             _currentUserDetails.OrgId = orgId;
-            return await UpdateAllUserTypesInternal(regRequest, userId, isDomainUser: true);
+            return await UpdateAllUserTypesInternal(regRequest, userId, useDomainUserFlow: true);
         }
     }
 }

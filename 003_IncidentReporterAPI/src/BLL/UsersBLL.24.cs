@@ -215,7 +215,7 @@ namespace IncidentReporter.API.BLL
                 // Unlike the overload above, only commas separate values here, and a bad item
                 // throws out of this method to the caller.
                 List<int>? rolesList = userRoles?.Split(',').Select(int.Parse).ToList();
-                jobDesignations = userJobDesignations?.Split(',').Select(int.Parse).ToList() ?? [];
+                jobDesignations = userJobDesignations?.Split(',').Select(int.Parse).ToList() ?? new List<int>();
 
                 List<GetUserRolesDTO> getUserRolesDTOList = await _repo.GetUserRolesByUserIdAndOrgId(userId, orgId);
                 // Keeps only the roles whose id appears in the user's role list, for example list

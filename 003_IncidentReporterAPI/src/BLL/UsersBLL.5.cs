@@ -6,7 +6,7 @@ using IncidentReporter.DAL.Repositories;
 using Microsoft.CSharp.RuntimeBinder;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using RestSharp;
+using ResponseStatus = IncidentReporter.API.Models.ResponseStatus;
 using System;
 using System.Collections;
 using System.Collections.Generic;
