@@ -74,15 +74,15 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var nextStatusName = extendedStatus?.PresentTenseName ?? "Requested";
             // nextStatus is compared with enum names, so it must match a WorkPermitStatus name
             // exactly, including case. Any other value keeps the extension-requested wording.
-            if (nextStatus == WorkPermitStatus.Issue.ToString())
+            if (nextStatus == WorkPermitStatus.Issued.ToString())
             {
                 nextStatusName = issuedStatus?.PresentTenseName ?? "Issue";
             }
-            else if (nextStatus == WorkPermitStatus.Approve.ToString())
+            else if (nextStatus == WorkPermitStatus.Approved.ToString())
             {
                 nextStatusName = approvedStatus?.PresentTenseName ?? "Approve";
             }
-            else if (nextStatus == WorkPermitStatus.Review.ToString())
+            else if (nextStatus == WorkPermitStatus.Reviewed.ToString())
             {
                 nextStatusName = reviewedStatus?.PresentTenseName ?? "Review";
             }
@@ -308,7 +308,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var userIds = new List<int>();
             var succesUserEmailTemplate = new Dictionary<int, string>();
-            if (nextStatus == WorkPermitStatus.Approve.ToString())
+            if (nextStatus == WorkPermitStatus.Approved.ToString())
             {
                 nextStatusName = nextActualStatusRecord?.PresentTenseName ?? "Approve";
 
@@ -316,7 +316,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // ext_issued by A, please approve."
                 employmentDisplayStatus = "This has been " + issuedStatusName.ToLower() + " by " + issuerUserDisplayName + ", please " + (nextActualStatusRecord?.PresentTenseName.ToLower() ?? "approve") + ".";
             }
-            else if (nextStatus == WorkPermitStatus.Review.ToString())
+            else if (nextStatus == WorkPermitStatus.Reviewed.ToString())
             {
                 nextStatusName = nextActualStatusRecord?.PresentTenseName ?? "Review";
 

@@ -146,13 +146,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                   (
                                     template: ConfigurationManager.AppSettings["PTW_ASSIGNED_TO_GENERIC_TEMPLATE"],
                                     subject: string.Format(ConfigurationManager.AppSettings["PTW_VALIDATION_GENERIC_SUBJECT"], permitToWorkUId, pastTense.ToLower(), statusChangeUserDisplayName),
-                                    templateObject: templateObject,
+                                    args: templateObject,
                                     toAddress: userDBO.Email,
-                                    attachments: string.Empty,
-                                    onSuccess: null,
-                                    onFail: null,
-                                    reTryTimesOnFail: null,
-                                    from: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
+                                    organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                                   );
                                 // Only e-mails reported as sent are recorded. WhatsApp sends are
                                 // not checked or recorded, despite the list's name. Id.Value
@@ -201,13 +197,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 (
                                   template: ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                                   subject: string.Format(ConfigurationManager.AppSettings["PTW_VALIDATION_GENERIC_SUBJECT"], permitToWorkUId, pastTense, statusChangeUserDisplayName),
-                                  templateObject: templateObject,
+                                  args: templateObject,
                                   toAddress: userDBO.Email,
-                                  attachments: string.Empty,
-                                  onSuccess: null,
-                                  onFail: null,
-                                  reTryTimesOnFail: null,
-                                  from: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
+                                  organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                                 );
                                 if (response != null && response.isSent)
                                 {
@@ -320,7 +312,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var customStatusList = !string.IsNullOrWhiteSpace(customStatusJson) ? JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson) : new List<PtwCustomStatus>();
 
             var approved_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Approved);
-            var start_work_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Started);
+            var start_work_customStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.StartWork);
 
             // With no custom status, the message reads "Validation approved" as what happened and
             // "Start work" as the next action. Custom Approved and Started names replace these.
@@ -369,13 +361,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                               (
                                 template: ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                                 subject: string.Format(ConfigurationManager.AppSettings["PTW_VALIDATION_GENERIC_SUBJECT"], permitToWorkUId, pastTense.ToLower(), statusChangeUserDisplayName),
-                                templateObject: templateObject,
+                                args: templateObject,
                                 toAddress: userDBO.Email,
-                                attachments: string.Empty,
-                                onSuccess: null,
-                                onFail: null,
-                                reTryTimesOnFail: null,
-                                from: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
+                                organisationFromAddress: organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                               );
 
                             // Only successful e-mail sends are recorded, keyed by user id. A

@@ -52,9 +52,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var customStatusList = !string.IsNullOrWhiteSpace(customStatusJson) ? 
                 JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson): 
                 new List<PtwCustomStatus>();
-            var validationIssuedStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Validated);
+            var validationIssuedStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ValidationIssued);
             var approveValidationStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ValidationApproved);
-            var startWorkStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.OpenedForWork);
+            var startWorkStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.StartWork);
 
             // Custom names override the defaults only when a matching status id is present. A
             // present entry with a null name also falls back through the null-coalescing operator.
@@ -260,7 +260,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson) :
                 new List<PtwCustomStatus>();
             var validationRejectedStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ValidationRejected);
-            var cancelValidationStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ValidationCancelled);
+            var cancelValidationStatus = customStatusList.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Cancelled);
             var validationRejectedString = validationRejectedStatus?.PastTenseName ?? "Validation rejected";
             // requestAgain is computed here, but the message below uses the literal "Request
             // again" as its next action.

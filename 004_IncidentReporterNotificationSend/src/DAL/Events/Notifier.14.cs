@@ -149,15 +149,15 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // For these three statuses a readable verb replaces the raw enum name, but only when
             // the organisation has no custom name for the status.
-            if (nextStatus == WorkPermitStatus.ReadyForIssuer.ToString())
+            if (nextStatus == WorkPermitStatus.Issued.ToString())
             {
                 nextAction = matchedStatus?.PresentTenseName ?? "Issue";
             }
-            else if (nextStatus == WorkPermitStatus.PendingApproval.ToString())
+            else if (nextStatus == WorkPermitStatus.Approved.ToString())
             {
                 nextAction = matchedStatus?.PresentTenseName ?? "Approve";
             }
-            else if (nextStatus == WorkPermitStatus.InReview.ToString())
+            else if (nextStatus == WorkPermitStatus.Reviewed.ToString())
             {
                 nextAction = matchedStatus?.PresentTenseName ?? "Review";
             }
@@ -199,7 +199,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     // The status label always uses the Draft status's past-tense name, or
                     // "Requested", whatever the permit's real next status is.
-                    var genericPropertiesStatus = customStatusNames?.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Draft)?.PastTenseName ?? "Requested";
+                    var genericPropertiesStatus = customStatusNames?.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Requested)?.PastTenseName ?? "Requested";
 
                     var newSignaturePayload = new
                     {

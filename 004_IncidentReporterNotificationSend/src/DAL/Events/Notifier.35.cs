@@ -161,7 +161,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                         var customReceiver = string.Empty;
 
-                        var resp = Helpers.EmailHelper.SendEmail(emailTemplate, emailSubject, parms, user.Email, customReceiver, null, null, null, fromConfig);
+                        var resp = IncidentReporter.NotificationSender.EmailHelper.SendEmail(emailTemplate, emailSubject, parms, user.Email, customReceiver, null, null, null, fromConfig);
 
                         // Only confirmed sends are recorded. A failed or throwing send is logged
                         // and skipped with no retry, so that user has no email record.
@@ -396,7 +396,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                         var customReceiver = string.Empty;
 
-                        var resp = Helpers.EmailHelper.SendEmail(emailTemplate, emailSubject, parms, user.Email, customReceiver, null, null, null, fromConfig);
+                        var resp = IncidentReporter.NotificationSender.EmailHelper.SendEmail(emailTemplate, emailSubject, parms, user.Email, customReceiver, null, null, null, fromConfig);
 
                         // Only successful sends are recorded; a failure is logged and the loop
                         // moves on to the next user.

@@ -18,7 +18,6 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
     public partial class Notifier : PelrivoHelper
     {
-        public static readonly string connectionString = ConfigurationManager.ConnectionStrings["DBCon"].ConnectionString;
 
 
         /// <summary>
