@@ -33,6 +33,8 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionReminderNotificationDBO
     {
+        /// <summary>The inspection_reminder_schedule row's id (the query's irs.id).</summary>
+        public int Id { get; set; }
         public string AssetName { get; set; }
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }

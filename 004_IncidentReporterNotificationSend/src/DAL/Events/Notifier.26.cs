@@ -271,7 +271,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 			// fallback.
 			string customName = new TaltetorRepo(connectionString).GetCustomNameForModuleByModuleName((int)orgId, "Tasks") ?? "Task";
 			var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Tasks");
-			var roleId = new TaltetorRepo(_conn).GetMimetoRoleIdByRoleName("Site EHS");
+			var roleId = new TaltetorRepo(_conn).GetRoleIdByName("Site EHS");
 			bool isEHSWhatsAppNotificationDisabled = false;
 			var preferences = organisationRepo.GetOrganisationPreferencesByOrgId((int)orgId);
 			if (!string.IsNullOrWhiteSpace(preferences?.PageFlags))

@@ -300,9 +300,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             IncidentManagementRepo repoIncidentManagement = new IncidentManagementRepo(_conn);
             int orgId = Convert.ToInt32(orgIdString);
             int incidentId = Convert.ToInt32(incidentIdString);
-            var incidentDetailResponse = await repoIncidentManagement.GetIncidentManagementIncidentDetails(orgId, incidentId);
-            // First throws if the incident has no detail rows, so nothing is emailed.
-            var incidentDetails = incidentDetailResponse.First();
+            var incidentDetails = await repoIncidentManagement.GetIncidentNotificationDetailsAsync(orgId, incidentId);
+            // An unknown incident gives null, and reading it below throws, so nothing is emailed.
             var organisation = await organisationRepo.GetOrgById(orgId).ConfigureAwait(false);
             var organisationFooterEncoded = GetValueFromAdditionalSettings(organisation?.AdditionalSettings, "emailFooter");
 

@@ -40,7 +40,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // Time; an unknown id throws and is caught below.
                 var tz = TimeZoneInfo.FindSystemTimeZoneById(tzId ?? "India Standard Time");
 
-                CourseBatchesDBO batch = coursesRepo.GetBatchById((int)batchId);
+                CourseBatchesDBO batch = coursesRepo.GetBatchDetailsByBatchId((int)batchId);
                 CoursesDBO course = coursesRepo.GetCourseByIdAndOrgId((int)orgId, (int)courseId);
                 UserDBO updater = usersRepo.GetUserById((int)updaterId);
 

@@ -65,8 +65,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var userTimeZone = TimeZoneInfo.FindSystemTimeZoneById(oslTimeZoneStr);
                 
                 var coursesRepo = new CoursesRepo(_conn);
-                var fromBatch = coursesRepo.GetBatchById((int)fromBatchId);
-                var toBatch = coursesRepo.GetBatchById((int)toBatchId);
+                var fromBatch = coursesRepo.GetBatchDetailsByBatchId((int)fromBatchId);
+                var toBatch = coursesRepo.GetBatchDetailsByBatchId((int)toBatchId);
                 
                 // Both batches are needed for names and the start date, so a missing one stops
                 // every e-mail and push.
