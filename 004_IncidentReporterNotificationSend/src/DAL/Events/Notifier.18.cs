@@ -70,7 +70,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 }
             }
-            var approvers = usersList.Where(u => ((bool?)u.Status ?? false) && !string.IsNullOrWhiteSpace(u.Email)).ToList();
+            var approvers = usersList.Where(u => u.Status == RecordStatus.Active && !string.IsNullOrWhiteSpace(u.Email)).ToList();
             foreach (var user in approvers)
             {
                 string userDisplayName = "User";

@@ -43,7 +43,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 // Get Batch Details
                 CoursesRepo courseRepo = new CoursesRepo(_conn);
-                CourseBatchesDBO batch = courseRepo.GetBatchById((int)batchId);
+                CourseBatchesDBO batch = courseRepo.GetBatchDetailsByBatchId((int)batchId);
                 // An unknown batch ends the run quietly, with no participant or manager messages
                 // and no log entry.
                 if (batch == null) return;
@@ -139,7 +139,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 // Get Batch Details
                 CoursesRepo courseRepo = new CoursesRepo(_conn);
-                CourseBatchesDBO batch = courseRepo.GetBatchById((int)batchId);
+                CourseBatchesDBO batch = courseRepo.GetBatchDetailsByBatchId((int)batchId);
                 if (batch == null) return;
 
                 // 1. Process Participant Notifications
