@@ -41,18 +41,20 @@ namespace IncidentReporter.DAL.Models
         public string DepartmentName { get; set; }
         public DateTime? DueDate { get; set; }
         public string DueDateFormatted { get; set; }
+        public string CountryCode { get; set; }
         public string Email { get; set; }
         public bool EmailFlag { get; set; }
         public int InspectionId { get; set; }
         public string InspectionName { get; set; }
         public string InspectionStatusName { get; set; }
-        public int InspectionType { get; set; }
+        public string InspectionType { get; set; }
         public string InspectionUid { get; set; }
         public DateTime ModifiedOn { get; set; }
         public bool NotificationFlag { get; set; }
         public int OrganisationId { get; set; }
         public int ReminderId { get; set; }
         public int ReminderStatus { get; set; }
+        public int ReminderTime { get; set; }
         public DateTime ReminderTriggerDate { get; set; }
         public int SiteId { get; set; }
         public string SiteName { get; set; }
