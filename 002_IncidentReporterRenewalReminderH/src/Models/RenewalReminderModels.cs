@@ -78,21 +78,4 @@ namespace IncidentReporter.DAL.Models
         public int TniId { get; set; }
         public int BatchId { get; set; }
     }
-
-    /// <summary>
-    /// Column headers by which the certification reminder recognises, in an asset's table
-    /// section, the certificate name column and the due date column.
-    /// </summary>
-    public static class ConstantsDBO
-    {
-        public static readonly List<string> ExpectedCertificateNameKeys = new List<string>
-        {
-            "Certificate Name", "Certificate", "Certification Name", "Certification", "Certificate Type"
-        };
-
-        public static readonly List<string> ExpectedAssetsDueDateKeys = new List<string>
-        {
-            "Due Date", "Expiry Date", "Expiry", "Valid Till", "Valid Until", "Validity", "Next Due Date"
-        };
-    }
 }

@@ -39,5 +39,19 @@ namespace IncidentReporter.DAL.Models
         /// </summary>
         public static readonly Dictionary<string, string> AppToPortalModuleExceptions =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Column headers by which the certification reminder (002) recognises, in an asset's table
+        /// section, the certificate name column and the due date column.
+        /// </summary>
+        public static readonly List<string> ExpectedCertificateNameKeys = new List<string>
+        {
+            "Certificate Name", "Certificate", "Certification Name", "Certification", "Certificate Type"
+        };
+
+        public static readonly List<string> ExpectedAssetsDueDateKeys = new List<string>
+        {
+            "Due Date", "Expiry Date", "Expiry", "Valid Till", "Valid Until", "Validity", "Next Due Date"
+        };
     }
 }
