@@ -6850,6 +6850,11 @@ ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS created_on DATETIM
 ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
+-- Scheduled escalations that CRON_EXECUTE sends when due (CronHelper): the columns it reads on
+-- escalate_cron, which the 001 section creates.
+ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS escalate_type INT NULL;
+ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS status INT NULL;
+
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
 -- active KPI row under that config, counted over the row's own start/end window. The rating
