@@ -28,7 +28,7 @@ namespace IncidentReporter.DAL.Repositories
                                         ec.id AS CronId,
                                         ec.escalate_type AS EscalateCronType,
                                         CAST(em.notification_type AS CHAR) AS NotificationType,
-                                        em.user_id AS UserIds
+                                        CAST(em.user_id AS CHAR) AS UserIds
                                  FROM escalate_cron ec
                                  JOIN escalate_master em ON em.id = ec.escalated_master_id
                                  JOIN incidents i ON i.id = ec.incident_id
