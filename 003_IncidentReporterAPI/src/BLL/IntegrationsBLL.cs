@@ -45,7 +45,7 @@ namespace IncidentReporter.API.BLL
 
                 // The duplicate check compares the integration type by its string name, so
                 // renaming an enum member changes what counts as existing.
-                int? existingIntegration = _repo.CheckIntegrationsExits(_currentUserDetails.ResourceId, integration.IntegrationType.ToString());
+                var existingIntegration = _repo.CheckIntegrationsExits(_currentUserDetails.ResourceId, integration.IntegrationType.ToString());
                 if (existingIntegration != null)
                 {
                     response.ErrorCode = ErrorCode.ResourceAlreadyExists;

@@ -255,7 +255,7 @@ namespace IncidentReporter.API.BLL
             {
                 return "Level name is required.";
             }
-            if (context.HasLevelNamed(level.Name))
+            if (context.HasLevelNamed(level.Name, level.Id))
             {
                 return "A level with this name already exists in this module.";
             }
@@ -758,7 +758,7 @@ namespace IncidentReporter.API.BLL
                 return "Value name is required.";
             }
             var newName = name.Trim();
-            var sibling = context.FindSibling(node.LevelId, node.ParentNodeId, newName);
+            var sibling = context.FindSibling(node.LevelId, node.ParentNodeId, newName, null);
             if (sibling != null && sibling.Id != node.Id)
             {
                 return "A value with this name already exists under this parent.";

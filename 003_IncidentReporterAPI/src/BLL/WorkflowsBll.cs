@@ -163,10 +163,10 @@ namespace IncidentReporter.API.BLL
                
                     response.Data = updateResult;
                     // Status depends only on whether the handler's Result is null: non-null gives
-                    // Success, null gives NotFound. Data is set in both cases, so callers still
+                    // Success, null gives Fail. Data is set in both cases, so callers still
                     // get the handler's full reply when the workflow is missing. No message is set
                     // on either path.
-                    response.Status = updateResult.Result != null ? ResponseStatus.Success : ResponseStatus.NotFound;
+                    response.Status = updateResult.Result != null ? ResponseStatus.Success : ResponseStatus.Fail;
               
                 return response;
             }

@@ -2,7 +2,6 @@ using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.DTOs.DocumentManagement;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
