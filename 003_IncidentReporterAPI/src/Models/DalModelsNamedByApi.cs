@@ -39,5 +39,33 @@ namespace IncidentReporter.DAL.Models
         /// </summary>
         public static readonly Dictionary<string, string> AppToPortalModuleExceptions =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Operators a trigger condition can test a check value with (stored value to label),
+        /// offered by GET Trigger-Configs/Dropdowns.
+        /// </summary>
+        public static readonly Dictionary<string, string> TriggerConditionOperators = new Dictionary<string, string>
+        {
+            { "equals", "Equals" },
+            { "not_equals", "Not equals" },
+            { "contains", "Contains" },
+            { "not_contains", "Does not contain" },
+            { "greater_than", "Greater than" },
+            { "less_than", "Less than" },
+            { "is_empty", "Is empty" },
+            { "is_not_empty", "Is not empty" }
+        };
+
+        /// <summary>
+        /// Where a trigger field mapping takes its value from: a column of the source record, a
+        /// check of one of its sections, or a fixed value (SourceDbColumn, SourceSectionId and
+        /// SourceCheckId, SourceStaticValue of TriggerMappingDto).
+        /// </summary>
+        public static readonly Dictionary<string, string> TriggerSourceTypes = new Dictionary<string, string>
+        {
+            { "db_column", "Record field" },
+            { "check", "Checklist field" },
+            { "static", "Fixed value" }
+        };
     }
 }
