@@ -6293,6 +6293,76 @@ CREATE TABLE IF NOT EXISTS `zones` (
 -- 'ios'), so the column holds text.
 ALTER TABLE app_versions MODIFY COLUMN device_type VARCHAR(20) NULL;
 
+-- AuditLogHelper (GET AuditLog; LogAuditAsync of the module BLLs): one row per compared change of an entity,
+-- with the old and new values and the changed paths as JSON.
+CREATE TABLE IF NOT EXISTS audit_logs (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    timestamp DATETIME(6) NOT NULL,
+    entity_type_id INT NOT NULL,
+    entity_id INT NOT NULL,
+    application_id INT NOT NULL,
+    changed_by_id INT NULL,
+    changed_by_name VARCHAR(255) NULL,
+    change_type INT NOT NULL,
+    old_value LONGTEXT NULL,
+    new_value LONGTEXT NULL,
+    changes LONGTEXT NULL,
+    KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
+);
+
+-- AuditLogHelper.LogGenericAuditAsync and AuditLogHistoryRepo keep entity_type as the AuditLogEntityType name and
+-- the old and new values as JSON; entity comments keep the name too.
+ALTER TABLE audit_log_history MODIFY COLUMN entity_type VARCHAR(100) NULL,
+    MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
+ALTER TABLE entity_comments MODIFY COLUMN entity_type VARCHAR(100) NULL;
+
+-- ModuleIdTableMappingRepo inserts a mapping without a status and reads the rows of status 1.
+ALTER TABLE module_id_table_mapping MODIFY COLUMN status INT NULL DEFAULT 1;
+
+-- ModuleStatusRepo takes a state's name from its state type when the request names none.
+ALTER TABLE workflow_state_types ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+
+-- ModuleStatusRepo (PATCH .../Records/{recordId}/Status) appends to the JSON transition history of a record's
+-- checks row, which TransitionHistoryRepo reads back whole.
+ALTER TABLE activities_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE assets_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE breakdown_maintenance_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE consequence_management_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE contractor_lifecycle_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE environment_management_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE health_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE inspection_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE inventory_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE kiken_yochi_training_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE last_minute_risk_assessment_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE loto_device_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE loto_execution_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE moc_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE non_conformance_report_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE pmc_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE ppe_issuance_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE ppe_items_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE pre_startup_safety_review_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE quality_management_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r10_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r11_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r12_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r5_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r6_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r7_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r8_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r9_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE report_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE safety_committee_meeting_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE toolbox_talk_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE training_tni_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE visitor_management_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE work_permit_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+
+-- IntegrationsRepo writes the IntegrationType enum by its number and IntegrationsBLL looks an organisation's
+-- integration up by the type's name: an ENUM column of the type names answers to both.
+ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
+
 -- ==================== end 003 ====================
 
 

@@ -12,8 +12,8 @@ namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
     /// Sets the workflow state of one record of a state-machine module (the tables of
-    /// ModuleAssociationConstants), found through module_id_table_mapping, and appends the change
-    /// to the record's transition_history. Not in the first commit: written from ModuleStatusBll and
+    /// ModuleAssociationConstants), found through module_table_configs, and appends the change to
+    /// the transition_history of the record's checks row. Not in the first commit: written from ModuleStatusBll and
     /// TriggerConfigsBll, which call UpdateStatusAsync and SupportsModule.
     /// </summary>
     public class ModuleStatusRepo : BaseRepo
@@ -32,14 +32,14 @@ namespace IncidentReporter.DAL.Repositories
         private class TableMapping
         {
             public string TableName { get; set; }
-            public string EntityIdColumnName { get; set; }
+            public string ChecksTable { get; set; }
+            public string ChecksIdColumn { get; set; }
         }
 
         private class RecordState
         {
             public int? StateTypeId { get; set; }
             public string State { get; set; }
-            public string TransitionHistory { get; set; }
         }
 
         /// <summary>
@@ -66,9 +66,10 @@ namespace IncidentReporter.DAL.Repositories
         private static TableMapping GetMapping(System.Data.IDbConnection conn, int moduleId)
         {
             return conn.QueryFirstOrDefault<TableMapping>(@"
-                SELECT table_name AS TableName, entity_id_column_name AS EntityIdColumnName
-                FROM module_id_table_mapping
-                WHERE module_id = @ModuleId AND status = 1;", new { ModuleId = moduleId });
+                SELECT table_name AS TableName, checks_table AS ChecksTable, checks_id_column AS ChecksIdColumn
+                FROM module_table_configs
+                WHERE mimeto_module_id = @ModuleId AND status = 1
+                LIMIT 1;", new { ModuleId = moduleId });
         }
 
         private static string Quote(string identifier)
@@ -106,14 +107,13 @@ namespace IncidentReporter.DAL.Repositories
                 }
 
                 string table = Quote(mapping.TableName);
-                string idColumn = Quote(string.IsNullOrWhiteSpace(mapping.EntityIdColumnName) ? "id" : mapping.EntityIdColumnName);
 
                 using (var transaction = conn.BeginTransaction())
                 {
                     var current = await conn.QueryFirstOrDefaultAsync<RecordState>($@"
-                        SELECT {Quote(stateTypeColumn)} AS StateTypeId, {Quote(stateColumn)} AS State, transition_history AS TransitionHistory
+                        SELECT {Quote(stateTypeColumn)} AS StateTypeId, {Quote(stateColumn)} AS State
                         FROM {table}
-                        WHERE {idColumn} = @RecordId AND organisation_id = @OrgId AND status = @Status
+                        WHERE id = @RecordId AND organisation_id = @OrgId AND status = @Status
                         FOR UPDATE;",
                         new { RecordId = recordId, OrgId = orgId, Status = RecordStatus.Active }, transaction).ConfigureAwait(false);
 
@@ -159,42 +159,58 @@ namespace IncidentReporter.DAL.Repositories
                         return result;
                     }
 
-                    var history = string.IsNullOrWhiteSpace(current.TransitionHistory)
-                        ? new List<TransitionHistoryDbo>()
-                        : JsonConvert.DeserializeObject<List<TransitionHistoryDbo>>(current.TransitionHistory) ?? new List<TransitionHistoryDbo>();
                     var modifiedOn = DateTime.UtcNow;
-                    history.Add(new TransitionHistoryDbo
-                    {
-                        StateName = newState,
-                        StateTypeId = request.NewStateTypeId,
-                        Trigger = request.TriggerName,
-                        UserId = request.ModifiedBy,
-                        Comments = string.IsNullOrWhiteSpace(request.HistoryComment) ? request.Comments : request.HistoryComment,
-                        TransitionedAt = modifiedOn
-                    });
-
                     await conn.ExecuteAsync($@"
                         UPDATE {table}
                         SET {Quote(stateColumn)} = @NewState, {Quote(stateTypeColumn)} = @NewStateTypeId,
-                            transition_history = @TransitionHistory, modified_on = @ModifiedOn, modified_by = @ModifiedBy
-                        WHERE {idColumn} = @RecordId AND organisation_id = @OrgId;",
+                            modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                        WHERE id = @RecordId AND organisation_id = @OrgId;",
                         new
                         {
                             NewState = newState,
                             request.NewStateTypeId,
-                            TransitionHistory = JsonConvert.SerializeObject(history),
                             ModifiedOn = modifiedOn,
                             request.ModifiedBy,
                             RecordId = recordId,
                             OrgId = orgId
                         }, transaction).ConfigureAwait(false);
 
+                    // The history goes onto the record's checks row, where the module keeps it.
+                    if (!string.IsNullOrWhiteSpace(mapping.ChecksTable) && !string.IsNullOrWhiteSpace(mapping.ChecksIdColumn))
+                    {
+                        string checksTable = Quote(mapping.ChecksTable);
+                        string checksIdColumn = Quote(mapping.ChecksIdColumn);
+                        var checksRow = (await conn.QueryAsync<string>($@"
+                            SELECT transition_history FROM {checksTable}
+                            WHERE {checksIdColumn} = @RecordId
+                            FOR UPDATE;", new { RecordId = recordId }, transaction).ConfigureAwait(false)).AsList();
+                        if (checksRow.Count > 0)
+                        {
+                            var history = string.IsNullOrWhiteSpace(checksRow[0])
+                                ? new List<TransitionHistoryDbo>()
+                                : JsonConvert.DeserializeObject<List<TransitionHistoryDbo>>(checksRow[0]) ?? new List<TransitionHistoryDbo>();
+                            history.Add(new TransitionHistoryDbo
+                            {
+                                StateName = newState,
+                                StateTypeId = request.NewStateTypeId,
+                                Trigger = request.TriggerName,
+                                UserId = request.ModifiedBy,
+                                Comments = string.IsNullOrWhiteSpace(request.HistoryComment) ? request.Comments : request.HistoryComment,
+                                TransitionedAt = modifiedOn
+                            });
+                            await conn.ExecuteAsync($@"
+                                UPDATE {checksTable} SET transition_history = @TransitionHistory
+                                WHERE {checksIdColumn} = @RecordId;",
+                                new { TransitionHistory = JsonConvert.SerializeObject(history), RecordId = recordId }, transaction).ConfigureAwait(false);
+                            result.TransitionHistoryUpdated = true;
+                        }
+                    }
+
                     transaction.Commit();
 
                     result.NewState = newState;
                     result.ModifiedOn = modifiedOn;
                     result.Updated = true;
-                    result.TransitionHistoryUpdated = true;
                     result.Message = "Status updated successfully.";
                     return result;
                 }
