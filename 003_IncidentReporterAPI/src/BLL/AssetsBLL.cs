@@ -1,8 +1,5 @@
-using DocumentService.Models;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.SPVM;
-using IncidentReporter.API.MQTT;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

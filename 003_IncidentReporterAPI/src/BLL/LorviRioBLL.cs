@@ -1,7 +1,6 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.QueryBrain;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json.Linq;
 using System;

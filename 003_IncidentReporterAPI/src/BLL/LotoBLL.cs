@@ -5,7 +5,6 @@ using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using System.Web.Http.ModelBinding;
 using AutoMapper;
-using IncidentReporter.API.Models.Location;
 
 namespace IncidentReporter.API.BLL
 {

@@ -1,9 +1,7 @@
-using IncidentReporter.API.MiddleWares.Filters.Caching;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -11,12 +9,10 @@ using System.Data;
 using System.Linq;
 using System.Web.Hosting;
 using Newtonsoft.Json.Linq;
-using IncidentReporter.DAL.Services;
 using MySql.Data.MySqlClient;
 using DocumentService;
 using NLog;
 using System.Transactions;
-using IncidentReporter.DAL.Enums;
 
 
 namespace IncidentReporter.API.BLL

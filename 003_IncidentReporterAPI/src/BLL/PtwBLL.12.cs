@@ -13,8 +13,6 @@ using System.Configuration;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using IncidentReporter.API.Services;
-using IncidentReporter.DAL.ModelsExtensions;
 
 namespace IncidentReporter.API.BLL
 {

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Util;
 using NLog;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.API.Util.Notifications.MobilePushNotification;
-using IncidentReporter.API.Util.Emailer;
-using IncidentReporter.DAL.Utils;
 
 namespace IncidentReporter.API.BLL
 {

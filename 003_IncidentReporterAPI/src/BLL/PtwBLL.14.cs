@@ -6,18 +6,14 @@ using System.Runtime.Caching;
 using AutoMapper;
 using DocumentService;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Utilities;
 using NLog;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using System.Web;
 using MySql.Data.MySqlClient;
-using IncidentReporter.API.Models.API;
-using IncidentReporter.API.Models.API.RootCause;
 using Newtonsoft.Json;
 using System.Web.UI;
-using IncidentReporter.API.Int;
 using NPOI.OpenXmlFormats.Dml;
 using AngleSharp.Io;
 

@@ -14,8 +14,6 @@ using IncidentReporter.API.Helpers;
 using MySql.Data.MySqlClient;
 using System.Configuration;
 using System.Data;
-using ActivityType = IncidentReporter.API.Models.ActivityType;
-using EntityType = IncidentReporter.API.Models.EntityType;
 
 namespace IncidentReporter.API.BLL
 {

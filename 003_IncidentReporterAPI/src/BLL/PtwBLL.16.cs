@@ -1,10 +1,8 @@
 using DocumentService;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utilities;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NLog;

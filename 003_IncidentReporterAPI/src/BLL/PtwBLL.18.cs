@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Security;
-using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

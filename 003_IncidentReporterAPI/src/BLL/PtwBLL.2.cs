@@ -1,4 +1,3 @@
-using IncidentReporter.API.Constants;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;

@@ -1,13 +1,8 @@
 // Ignore Spelling: Ptw
 
 using Amazon.Runtime;
-using IncidentReporter.API.DTOs;
-using IncidentReporter.API.DTOs.Request;
-using IncidentReporter.API.DTOs.Response;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Utilities;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

@@ -10,15 +10,10 @@ using System.Threading.Tasks;
 using IncidentReporter.API.Helpers;
 using System.Linq;
 using System.Web;
-using IncidentReporter.API.Providers;
 using System.IO;
-using static IncidentReporter.API.Helpers.NotificationHelper;
-using static IncidentReporter.DAL.Repositories.NotificationRepo;
-using IncidentReporter.API.Helpers.NotificationHelpers;
 using Newtonsoft.Json;
 using System.Net;
 using System.Web.UI;
-using TwilioMessage = IncidentReporter.API.Helpers.NotificationHelpers.TwilioMessage;
 using Microsoft.Reporting.WebForms;
 
 namespace IncidentReporter.API.BLL

@@ -21,14 +21,10 @@ using System.Transactions;
 using AngleSharp.Common;
 using IncidentReporter.API.BLL;
 using System.Diagnostics.CodeAnalysis;
-using static IncidentReporter.API.Errors.ApplyTemplateError;
-using IncidentReporter.API.Notification;
 
 using System.Net.Http;
 using System.Net.Http.Headers;
-using static IncidentReporter.API.Errors.CreatePermitToWorkError;
 using Amazon.Runtime.Internal.Util;
-using IncidentReporter.API.Extensions;
 
 namespace IncidentReporter.API.BLL
 {

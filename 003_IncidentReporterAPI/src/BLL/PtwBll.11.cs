@@ -4,8 +4,6 @@ using System.Data.SqlTypes;
 using System.Linq;
 using System.Transactions;
 using Amazon.Runtime.Internal.Util;
-using IncidentReporter.API.Extensions;
-using IncidentReporter.API.Internals;
 using Twilio.Jwt.AccessToken;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;

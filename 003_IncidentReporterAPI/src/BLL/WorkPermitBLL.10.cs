@@ -1,5 +1,3 @@
-using DBO = IncidentReporter.DAL.Models.WorkPermitAttachmentDBO;
-using DTO = IncidentReporter.DAL.Models.WorkPermitAttachmentDTO;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
@@ -19,11 +17,9 @@ using System.Web;
 using System.Web.Hosting;
 using IncidentReporter.API.Helpers;
 using System.Security.Cryptography;
-using static IncidentReporter.API.Helpers.TemplateHelper;
 using System.Transactions;
 using System.Web.Http.Results;
 using Newtonsoft.Json.Linq;
-using DocumentService.WorkPermitPdfReport;
 
 
 namespace IncidentReporter.API.BLL

@@ -6,17 +6,12 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Models.Shared;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.API.Models.RequestModels;
-using IncidentReporter.API.Models.ResponseModels;
-using static IncidentReporter.API.Constants.Enums;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using IncidentReporter.API.Constants;
 
 namespace IncidentReporter.API.BLL
 {

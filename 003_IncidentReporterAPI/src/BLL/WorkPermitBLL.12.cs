@@ -1,7 +1,5 @@
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.DAO;
-using IncidentReporter.DAL.Enums;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;

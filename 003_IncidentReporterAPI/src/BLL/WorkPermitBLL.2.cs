@@ -1,6 +1,5 @@
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Constants;
-using IncidentReporter.DAL.Constants.Taltetor.AuditLog;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;

@@ -17,7 +17,6 @@ using IncidentReporter.API.Helpers;
 using System.Configuration;
 using Newtonsoft.Json;
 using DocumentService;
-using IncidentReporter.API.TempModels;
 
 namespace IncidentReporter.API.BLL {
 	public partial class WorkPermitBLL : BaseBLL

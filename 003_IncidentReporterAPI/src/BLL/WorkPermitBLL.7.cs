@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Twilio;
 using static System.Net.Mime.MediaTypeNames;
 using IncidentReporter.API.Helpers;
-using static IncidentReporter.DAL.Models.Compliance;
-using IncidentReporter.API.Utility;
 
 namespace IncidentReporter.API.BLL
 {

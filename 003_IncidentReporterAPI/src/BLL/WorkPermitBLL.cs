@@ -8,7 +8,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -9,7 +9,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.WorkPermitV2;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.WorkPermitV2;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.API.Handlers;
 

@@ -9,8 +9,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Threading.Tasks;
-using DocumentService.Models;
-using DocumentService.Repositories;
 using System.Linq;
 using System.Collections.Generic;
 

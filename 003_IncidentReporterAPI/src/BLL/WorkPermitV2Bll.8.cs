@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.BLL;
-using IncidentReporter.DAL.BLL.WorkPermitV2;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.WorkPermitV2;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.WorkPermitV2;
 using System.Net.Http.Headers;
@@ -13,26 +10,15 @@ using System.Runtime.Caching;
 using System.Security.Cryptography;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using System.Net.Http;
-using IncidentReporter.API.App_Start;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Helpers;
-using IncidentReporter.DAL.Models.DTOs.EntityState;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using MySql.Data.MySqlClient;
 using Task = System.Threading.Tasks.Task;
-using IncidentReporter.DAL.Models.DocumentBuilder.Create;
-using IncidentReporter.DAL.Models.DTOs.Pagination;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GridJqOption = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.GridJqOption;
-using WorkPermitV2AttachmentDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2AttachmentDto;
-using WorkPermitV2AttachmentsDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2AttachmentsDto;
-using WorkPermitV2DetailResponseDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2DetailResponseDto;
-using WorkPermitV2AssociatedRecordExportDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2AssociatedRecordExportDto;
-using WorkPermitV2PermitCheckExportDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2PermitCheckExportDto;
 using WorkPermitV2ResponseDto = IncidentReporter.DAL.Models.DTOs.WorkPermitV2.WorkPermitV2ResponseDto;
-using WorkPermitV2MigrationClassResult = IncidentReporter.DAL.BLL.WorkPermitV2.WorkPermitV2MigrationClassResult;
 
 namespace IncidentReporter.API.BLL
 {
@@ -241,6 +227,16 @@ namespace IncidentReporter.API.BLL
             {
                 return valueSelector(item);
             }
+        }
+    
+        /// <summary>
+        /// The permit's start and end read from its checks by ExtractDatesFromChecks, in UTC; a side
+        /// not found stays null.
+        /// </summary>
+        private class ExtractedWorkPermitDates
+        {
+            public DateTime? StartDate { get; set; }
+            public DateTime? EndDate { get; set; }
         }
     }
 }

@@ -1,10 +1,7 @@
 using MySql.Data.MySqlClient;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Models.Requests.WorkPermitV2;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Responses.WorkPermitV2;
-using IncidentReporter.DAL.Common.SendGridHelper.HelperModels;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
@@ -17,8 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using IncidentReporter.DAL.Common;
-using IncidentReporter.DAL.Common.Utilities;
 using System.Data.SqlClient;
 
 namespace IncidentReporter.API.BLL

@@ -21,7 +21,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.ORG_OWNER, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Update)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Assets")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets/{Id}")]
@@ -41,8 +41,8 @@ namespace IncidentReporter.API.Controllers
         /// <param name="orgId">Organisation Id</param>
         [HttpPut]
         [Authorise(AuthType.ORG_OWNER, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Update)]
-        [VersioningMiddleware(ModuleName = "Assets", Type = DAL.Models.VersionType.UPDATE)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
+        [VersioningMiddleware(ModuleName = "Assets", Type = DAL.Models.VersionType.Data)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisation/{orgId}/AssetType/{assetTypeId}")]
         public async Task<BaseResponse> UpdateAssetType(int orgId, int assetTypeId, [FromBody] UpdateAssetTypeDTO request)
@@ -56,7 +56,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpDelete]
         [Authorise(AuthType.ORG_OWNER, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Update = (int)ActionEnum.Update)]
+        [MimetoAuthorise(ModuleName = "Assets", Update = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Assets")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets/{Id}")]
@@ -72,7 +72,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.ORG_OWNER, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Update)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Assets")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets")]
@@ -88,8 +88,8 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Update)]
-        [VersioningMiddleware(ModuleName ="Assets", Type =DAL.Models.VersionType.UPDATE)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
+        [VersioningMiddleware(ModuleName ="Assets", Type =DAL.Models.VersionType.Data)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/AssetType")]
         public async Task<BaseResponse> CreateAssetType(int orgId,CreateAssetTypeDTO assetType)
@@ -119,7 +119,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="orgId"></param>
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets")]
         public BaseResponse GetAssetsByOrgId(int orgId)
@@ -130,7 +130,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/AssetType/{assetTypeId}")]
         public BaseResponse GetAssetTypeDetails(int orgId,int assetTypeId)
@@ -145,7 +145,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets/{id}")]
         public async Task<BaseResponse> GetAssetByOrgIdAssetId(int orgId, int id)
@@ -162,7 +162,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Assets/{id}/Usage")]
         public BaseResponse GetAssetUsageByOrgIdAssetId(int orgId, int id,AssetUsageFilter assetUsageFilter)
@@ -178,7 +178,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/AssetMaintenance")]
         public BaseResponse GetAssetMaintenance(int orgId, [FromUri] AssetMaintenanceFilter assetMaintenanceFilter)
@@ -195,7 +195,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Reports", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Reports", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Reports/Organisation/{orgId}/AssetStats/{reportType}")]
         public async Task<BaseResponse> GetAssetStatsReport(int orgId,int reportType, [FromUri] AssetStatReportFilter reportFilter)
@@ -242,7 +242,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.OWNED_ORGS, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "OrgId", PropertyLocation = PropertyLocationEnum.Body)]
         [Route("Assets/Export")]
         public async Task<BaseResponse> ExportAssets(bool Export, [FromBody] AssetsFilter assetsFilter)
@@ -259,7 +259,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/ImportAssets")]
         public BaseResponse ImportAssets(int orgId)
@@ -277,7 +277,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/ImportAssetUsage")]
         public async Task<BaseResponse> ImportAssetUsage(int orgId)
@@ -360,7 +360,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ActionEnum.Read)]
+        [MimetoAuthorise(ModuleName = "Assets", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Assets/{assetId}/History")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAssetHistory(int orgId,int assetId)

@@ -2,18 +2,15 @@ using System;
 using System.Web.Http;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models;
 using System.Net.Http;
 using System.Threading.Tasks;
 using OfficeOpenXml;
-using IncidentReporter.API.Utilities;
-using IncidentReporter.API.EmailHelper;
 using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Models.DTOs.LotoDevices;
 using IncidentReporter.API.BLL;
 using AutoMapper;
-using IncidentReporter.DAL.DataAccess.Interfaces;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.POCOs.Models;
 
 namespace IncidentReporter.API.Controllers
 {
@@ -35,7 +32,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Create = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoDevices")]
         public async Task<BaseResponse> CreateLotoDevicesAsync(int orgId, [FromBody] CreateLotoDevicesRequestDto request)
@@ -50,7 +47,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Create = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoDevices/{lotoDevicesId}")]
         public async Task<BaseResponse> UpdateLotoDevicesAsync(int orgId, int lotoDevicesId, [FromBody] UpdateLotoDevicesRequestDto request)
@@ -67,7 +64,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoDevices/{lotoDevicesId}")]
         public async Task<BaseResponse> GetLotoDevicesDetailsById(int orgId, int lotoDevicesId)
         {
@@ -82,7 +79,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoDevices/{lotoDevicesId}/Export")]
         public async Task<BaseResponse> ExportLotoDevicesPDFAsync(int orgId, int lotoDevicesId, int? sectionId = null)
         {
@@ -97,7 +94,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoDevices/All")]
         public async Task<BaseResponse> GetAllLotoDevices(int orgId, [FromBody] LotoDevicesFilterParamDto filter)
         {
@@ -112,7 +109,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoDevices/Export")]
         public async Task<BaseResponse> ExportLotoDevicesAsync(int orgId, [FromBody] LotoDevicesFilterParamDto filter)
         {
@@ -127,7 +124,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoDevices, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoDevices), Update = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoDevices), Update = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoDevices/{lotoDevicesId}")]
         public async Task<BaseResponse> DeleteLotoDevicesAsync(int orgId, int lotoDevicesId)
         {

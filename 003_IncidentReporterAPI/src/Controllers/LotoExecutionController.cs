@@ -2,18 +2,15 @@ using System;
 using System.Web.Http;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models;
 using System.Net.Http;
 using System.Threading.Tasks;
 using OfficeOpenXml;
-using IncidentReporter.API.Utilities;
-using IncidentReporter.API.EmailHelper;
 using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Models.DTOs.LotoExecution;
 using IncidentReporter.API.BLL;
 using AutoMapper;
-using IncidentReporter.DAL.DataAccess.Interfaces;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.POCOs.Models;
 
 namespace IncidentReporter.API.Controllers
 {
@@ -37,7 +34,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Create = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoExecution")]
         public async Task<BaseResponse> CreateLotoExecutionAsync(int orgId, [FromBody] CreateLotoExecutionRequestDto request)
@@ -53,7 +50,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Create = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoExecution/{lotoExecutionId}")]
         public async Task<BaseResponse> UpdateLotoExecutionAsync(int orgId, int lotoExecutionId, [FromBody] UpdateLotoExecutionRequestDto request)
@@ -69,7 +66,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoExecution/{lotoExecutionId}")]
         public async Task<BaseResponse> GetLotoExecutionDetailsById(int orgId, int lotoExecutionId)
@@ -86,7 +83,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LotoExecution/{lotoExecutionId}/Export")]
         public async Task<BaseResponse> ExportLotoExecutionPDFAsync(int orgId, int lotoExecutionId, int? sectionId = null)
@@ -103,7 +100,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoExecution/All")]
         public async Task<BaseResponse> GetAllLotoExecution(int orgId, [FromBody] LotoExecutionFilterParamDto filter)
         {
@@ -119,7 +116,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Read = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoExecution/Export")]
         public async Task<BaseResponse> ExportLotoExecutionAsync(int orgId, [FromBody] LotoExecutionFilterParamDto filter)
         {
@@ -134,7 +131,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.LotoExecution, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = nameof(Modules.LotoExecution), Update = (int)PermissionLevel.PUBLIC)]
+        [MimetoAuthorise(ModuleName = nameof(ModuleNameEnum.LotoExecution), Update = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LotoExecution/{lotoExecutionId}")]
         public async Task<BaseResponse> DeleteLotoExecutionAsync(int orgId, int lotoExecutionId)
         {

@@ -1,6 +1,7 @@
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.PmcV2;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -37,7 +38,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreatePmcV2Async(int orgId, [FromBody] CreatePmcV2RequestDto request)
         {
@@ -59,7 +60,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2/{pmcId}")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdatePmcV2ByIdAsync(int orgId, int pmcId, [FromBody] UpdatePmcV2RequestDto request)
         {
@@ -80,7 +81,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2/{pmcId}")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetPmcV2ByIdAsync(int orgId, int pmcId)
         {
@@ -99,7 +100,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2/All")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetPmcV2ListAsync(int orgId, [FromBody] PmcV2FilterParamDto filter)
         {
@@ -118,7 +119,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2/{pmcId}")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Update = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Update = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeletePmcV2ByIdAsync(int orgId, int pmcId)
         {
@@ -136,7 +137,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/PmcV2/Export")]
-        [MimetoAuthorise(ModuleName = "PMC V2", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "PMC V2", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PmcV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportPmcV2Async(int orgId, [FromBody] PmcV2FilterParamDto filter)
         {

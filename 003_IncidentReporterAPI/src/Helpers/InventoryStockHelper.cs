@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using IncidentReporter.API.Controllers.Base;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json.Linq;
 

@@ -41,6 +41,32 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// The permit's config checks by section id, every check by its Id, the transition history
+        /// rows and the user names that ids in check values resolve to.
+        /// </summary>
+        private class SectionMap
+        {
+            public Dictionary<int, SectionEntry> Sections { get; } = new Dictionary<int, SectionEntry>();
+            public Dictionary<string, JToken> AllChecks { get; } = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+            public List<JToken> TransitionHistory { get; set; }
+            public Dictionary<int, string> UserIdNameMap { get; set; } = new Dictionary<int, string>();
+        }
+
+        private class SectionEntry
+        {
+            public int SectionId { get; set; }
+            public string SectionName { get; set; }
+            public string SectionType { get; set; }
+            public int Rank { get; set; }
+            public bool IsSectionTable { get; set; }
+            public JToken Raw { get; set; }
+            public JToken TableConfigRaw { get; set; }
+            public List<JToken> TableRows { get; set; } = new List<JToken>();
+            public List<JToken> ChecksOrdered { get; set; } = new List<JToken>();
+            public Dictionary<string, JToken> Checks { get; } = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Throws FileNotFoundException when the category template is absent for the organisation.
         /// Creates the output folder if needed.
         /// </summary>
