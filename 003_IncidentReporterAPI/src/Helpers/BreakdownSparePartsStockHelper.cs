@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IncidentReporter.API.Controllers.Base;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json.Linq;
 

@@ -143,6 +143,25 @@ namespace IncidentReporter.API.Helpers
             return bool.TryParse(value.ToString(), out parsed) ? parsed : defaultValue;
         }
 
+        /// <summary>
+        /// A flag of one module in the organisation's PageFlags, as T; defaultValue when the module
+        /// or the flag is absent or the value does not convert.
+        /// </summary>
+        public static T GetModuleScopedValueFromPageFlags<T>(OrganisationPreferences preferences, int moduleId, string flagName, T defaultValue = default(T))
+        {
+            var value = ModulePageFlags(preferences, moduleId)?[flagName];
+            if (value == null || value.Type == JTokenType.Null)
+                return defaultValue;
+            try
+            {
+                return value.ToObject<T>();
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
+        }
+
         /// <summary>Whether the module's exports carry all columns unless the request names some.</summary>
         public static bool GetExportAllColumnsByDefaultFlag(OrganisationPreferences preferences, int moduleId)
         {
