@@ -1,15 +1,9 @@
 using DocumentService;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.ActionTracker;
-using IncidentReporter.API.Models.DTO;
-using IncidentReporter.API.Models.DTOs;
-using IncidentReporter.DAL.Common.Constants;
 using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Models.DTOs.Incident;
-using IncidentReporter.DAL.Models.Incident;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

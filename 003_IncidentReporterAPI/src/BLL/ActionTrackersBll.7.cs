@@ -1,11 +1,9 @@
 using AutoMapper;
-using IncidentReporter.API.Exceptions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Constants;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
-using IncidentReporter.DAL.Repository;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -15,9 +13,6 @@ using System.Threading.Tasks;
 using System.Web.Hosting;
 using System.Web.Http;
 using System.Web.Http.Results;
-using IncidentReporter.API.Helpers.SQS;
-using IncidentReporter.API.Models.DTOs.Analytics;
-using IncidentReporter.API.Models.Enums;
 
 namespace IncidentReporter.API.BLL
 {

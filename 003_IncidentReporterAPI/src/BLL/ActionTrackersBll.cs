@@ -9,7 +9,6 @@ using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Repositories;
 using System.Configuration;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.PathConstants;
 using IncidentReporter.API.Helpers;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

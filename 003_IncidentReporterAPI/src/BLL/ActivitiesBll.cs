@@ -9,7 +9,6 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
-using IncidentReporter.DAL.Enums;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.Activities;

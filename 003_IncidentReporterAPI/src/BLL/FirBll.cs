@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Web;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Helpers;
-using IncidentReporter.API.Services;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;

@@ -1,7 +1,6 @@
 namespace IncidentReporter.API.BLL
 {
     using IncidentReporter.API.Models;
-    using IncidentReporter.Common;
     using IncidentReporter.DAL.Models;
     using IncidentReporter.DAL.Repositories;
     using IncidentReporter.DAL;
@@ -16,7 +15,6 @@ namespace IncidentReporter.API.BLL
     using System.Linq;
     using System.Threading.Tasks;
     using static IncidentReporter.Common.Constants;
-    using DAL.AWSCommon;
 
     using System.Transactions;
 

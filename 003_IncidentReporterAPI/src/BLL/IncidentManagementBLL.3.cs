@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using IncidentReporter.DAL.Helpers;
-using IncidentReporter.DAL.Interfaces;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Models;

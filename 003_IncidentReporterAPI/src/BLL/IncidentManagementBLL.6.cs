@@ -14,11 +14,8 @@ using System.Diagnostics;
 using IncidentReporter.API.Models;
 using MySql.Data.MySqlClient;
 using AngleSharp.Dom;
-using IncidentReporter.API.Models.Requests;
 using Button = IncidentReporter.DAL.Models.Button;
 using SupportingDocumentRequest = IncidentReporter.DAL.Models.SupportingDocumentRequest;
-using IncidentReporter.API.Models.CustomExceptions;
-using IncidentReporter.API.Constants;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 namespace IncidentReporter.API.BLL

@@ -8,16 +8,10 @@ using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Swashbuckle.Swagger;
 using System.Web.Http;
-using Document_Service.Models;
-using Document_Service.DocumentUtil;
 using static IncidentReporter.DAL.Models.EnumProcessStatus;
-using DocumentService.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Linq;
-using DAL.Repositories;
-using IncidentReporter.API.Utilities;
-using IncidentReporter.API.BLL.Partials;
 namespace IncidentReporter.API.BLL
 {
     public partial class IncidentManagementBLL

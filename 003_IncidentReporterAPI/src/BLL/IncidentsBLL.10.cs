@@ -1,12 +1,7 @@
-using IncidentReporter.API.DALMYSQL;
-using IncidentReporter.API.Enums;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.MongoDB;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.Definitions;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.SQS;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NLog;

@@ -1,4 +1,3 @@
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Repositories;

@@ -16,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using System.IO.Compression;
 using System.Web;
 using RestSharp;
-using DocumentService.Helpers;
 using Amazon.S3.Util;
 using System.Drawing;
 using System.Drawing.Imaging;

@@ -18,7 +18,7 @@ using System.Web;
 
 namespace IncidentReporter.API.BLL
 {
-    public class IncidentsBLL : BaseBLL
+    public partial class IncidentsBLL : BaseBLL
     {
         public async Task<BaseResponse> ExportIncidentsPDF(int incidentId)
         {

@@ -16,7 +16,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using NPOI.POIFS.Properties;
-using IncidentReporter.API.EventQueue.EventModels;
 using System.Collections.Concurrent;
 using System.Web.SessionState;
 using HttpStatusCode = System.Net.HttpStatusCode;

@@ -1,10 +1,5 @@
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Hubs;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Dashboard;
-using IncidentReporter.API.Models.ReportManagement.Request;
-using IncidentReporter.API.Models.ReportManagement.Response;
-using IncidentReporter.API.NSQ;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -19,11 +14,10 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using System.Web;
-using IncidentReporter.API.IOT_Hub;
 
 namespace IncidentReporter.API.BLL
 {
-    public class IncidentsBLL : BaseBLL
+    public partial class IncidentsBLL : BaseBLL
     {
         /// <summary>
         /// Being async void, this method cannot be awaited, and an exception thrown after its first

@@ -1,5 +1,4 @@
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Mapper;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

@@ -1,6 +1,5 @@
 using IncidentReporter.API.Filters;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Util;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;

@@ -3,7 +3,6 @@ using System.Configuration;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using IncidentReporter.API.Constants;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;

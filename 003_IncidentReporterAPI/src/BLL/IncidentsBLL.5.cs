@@ -3,7 +3,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.Requests;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using QRCoder;
@@ -420,47 +419,6 @@ namespace IncidentReporter.API.BLL
             {
                 LogError(ex);
                 result.Message = "An unexpected error occurred.";
-                result.Status = ResponseStatus.Error;
-            }
-
-            return result;
-        }
-
-        public async Task<BaseResponse> CreateLocations(int orgId)
-        {
-            var result = new BaseResponse(ResponseStatus.Success);
-            try
-            {
-                var orgRepo = new OrganisationRepo(_conn);
-                // The spreadsheet is read from the current HTTP request, so this method only works
-                // inside a request.
-                var content = await DocumentParser.GetExcelDocumentsFromRequest(HttpContext.Current.Request);
-                var locationsResult = DocumentParser.GetDocumentData<SitesUploadModel>(content.DocumentBytes, Constants.InvalidExcelTemplate);
-
-                if (locationsResult.IsValid)
-                {
-                    var locations = locationsResult.Records.ToList();
-                    var locationsResults = _repo.UploadSites(orgId, _currentUserDetails.ResourceId, locations, orgRepo.GetOrgById(orgId).Result.SubDomain);
-                    var validLocations = locationsResults.Where(i => !i.IsInError).ToList().Count;
-                    var invalidLocations = locationsResults.Where(i => i.IsInError).ToList().Count;
-                    result = new BaseResponse(ResponseStatus.Success);
-                    // Zero parsed rows gives the no-data message. Otherwise any invalid row gives
-                    // the mixed message with both counts, for example 8 saved and 2 invalid. If
-                    // every row is valid, the success message is used.
-                    result.Message = locationsResults.Count == 0 ? Constants.ExcelTemplateHaveNoData :
-                        invalidLocations > 0 ? string.Format(Constants.ExcelHaveSomeInvalidInfo, validLocations, invalidLocations) :
-                        string.Format(Constants.ExcelSavedSuccessfullyMessage, validLocations);
-                }
-                else
-                {
-                    result.Status = ResponseStatus.Fail;
-                    result.Message = locationsResult.Error;
-                }
-            }
-            catch (Exception exc)
-            {
-                LogError(exc);
-                result.Message = Constants.InternalServerError;
                 result.Status = ResponseStatus.Error;
             }
 

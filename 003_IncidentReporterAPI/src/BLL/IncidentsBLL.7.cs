@@ -8,7 +8,6 @@ using System.Net.Http;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Services.Email;
 using System.IO;
 using Twilio.Rest.Api.V2010.Account;
 using NLog;

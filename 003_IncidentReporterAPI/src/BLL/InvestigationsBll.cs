@@ -17,7 +17,6 @@ using System.Web;
 using System.Web.Http;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Handlers;
-using IncidentReporter.API.Services;
 using static IncidentReporter.API.Helpers.JsReportImageUrlHelper;
 using static IncidentReporter.DAL.Repositories.InvestigationsRepo;
 using IncidentReporter.DAL.Models.DTOs.Fir;

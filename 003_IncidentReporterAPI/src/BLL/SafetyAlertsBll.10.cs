@@ -1,7 +1,5 @@
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.RC;
-using IncidentReporter.API.Models.RC.ManageSafetyAlerts;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
@@ -13,8 +11,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using static IncidentReporter.API.Models.TimeOfConcern;
 using static IncidentReporter.DAL.Repositories.UserRepository;
-using IncidentReporter.DAL.Models.RC;
-using IncidentReporter.API.Models.RC.Analytics;
 using IncidentReporter.API.Helpers;
 using OfficeOpenXml;
 using NPOI.XSSF.UserModel;

@@ -1,4 +1,3 @@
-using IncidentReporter.API.BLL.Exceptions;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;

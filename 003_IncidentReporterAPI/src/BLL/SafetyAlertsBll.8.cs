@@ -1,11 +1,8 @@
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Mapper;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Notifications;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.AssociatedModule;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using IncidentReporter.DAL.Models.DTOs.SafetyAlerts;

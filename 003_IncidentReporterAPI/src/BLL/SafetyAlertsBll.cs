@@ -1,14 +1,9 @@
 using IncidentReporter.API.Controllers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Common;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.DTOs.Assessments;
-using IncidentReporter.DAL.Models.DTOs.Audits;
-using IncidentReporter.DAL.Models.DTOs.Organizations;
 using IncidentReporter.DAL.Models.DTOs.SafetyAlerts;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using IncidentReporter.API.Common;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Models;
 using System.Web;
@@ -11,7 +10,6 @@ using MySql.Data.MySqlClient;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.API.Models.NewTaskEnginModel;
 
 namespace IncidentReporter.API.BLL
 {
@@ -19,10 +17,8 @@ namespace IncidentReporter.API.BLL
     /// Business logic for task categories; reads through TaskRepo over the shared MySqlConnection
     /// held in _conn.
     /// </summary>
-    public class TaskBLL : BaseBLL
+    public partial class TaskBLL : BaseBLL
     {
-        private TaskRepo _repo;
-        private MySqlConnection _conn;
 
         /// <summary>
         /// Returns one category of an organisation with checklists, options, sites, asset types and

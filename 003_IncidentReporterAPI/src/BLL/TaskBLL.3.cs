@@ -1,7 +1,4 @@
-using IncidentReporter.API.Extensions;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Services;
-using IncidentReporter.API.Utils;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
@@ -24,13 +21,9 @@ namespace IncidentReporter.API.BLL
 {
     public partial class TaskBLL : BaseBLL
     {
-        private TaskRepo _repo;
 
-        private RequestParams _currentUserDetails;
 
-        private MySqlConnection _conn;
 
-        private Logger _logger;
 
         private List<TaskBulkImportRowDTO> ParseTaskBulkImportRows(Stream stream, string taskModuleCustomName)
         {

@@ -11,9 +11,6 @@ namespace IncidentReporter.API.BLL
 {
     public partial class TaskBLL : BaseBLL
     {
-        private TaskRepo _repo;
-        private RequestParams _currentUserDetails;
-        private MySqlConnection _conn;
 
         #region Copy data helpers for Sub-Tasks
 

@@ -1,6 +1,5 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Resources;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
@@ -20,11 +19,6 @@ namespace IncidentReporter.API.BLL
 {
         public partial class TaskBLL : BaseBLL
         {
-                private TaskRepo _repo;
-                private RequestParams _currentUserDetails;
-                private MySql.Data.MySqlClient.MySqlConnection _conn;
-                private NLog.Logger _logger;
-                private string _connectionString;
 
 
                 /// <summary>

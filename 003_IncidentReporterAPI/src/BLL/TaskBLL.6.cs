@@ -15,10 +15,6 @@ namespace IncidentReporter.API.BLL
 {
     public partial class TaskBLL : BaseBLL
     {
-        TaskRepo _repo;
-        RequestParams _currentUserDetails;
-        MySqlConnection _conn;
-        Logger _logger;
 
         public async Task<BaseResponse> GetMultiSiteTaskCounts(int orgId, MultiDashboardTaskCountFilters filter)
         {

@@ -1,6 +1,5 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Entities;
 using IncidentReporter.DAL.Repositories;
 using AngleSharp.Dom;
 using MySql.Data.MySqlClient;

@@ -1,7 +1,6 @@
 using AutoMapper;
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
-using IncidentReporter.API.Helper;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;

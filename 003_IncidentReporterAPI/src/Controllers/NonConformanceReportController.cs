@@ -5,15 +5,11 @@ using IncidentReporter.API.Models;
 using System.Net.Http;
 using System.Threading.Tasks;
 using OfficeOpenXml;
-using IncidentReporter.API.Utilities;
-using IncidentReporter.API.EmailHelper;
 using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Models.DTOs.NonConformanceReport;
 using IncidentReporter.API.BLL;
 using AutoMapper;
-using IncidentReporter.DAL.DataAccess.Interfaces;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.POCOs.Models;
 
 namespace IncidentReporter.API.Controllers
 {
