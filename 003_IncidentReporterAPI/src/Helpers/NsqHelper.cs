@@ -1,4 +1,5 @@
 using IncidentReporter.API.Handlers;
+using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using IncidentReporter.DAL.Repositories;
