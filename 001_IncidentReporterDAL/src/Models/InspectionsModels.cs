@@ -33,12 +33,15 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionReminderNotificationDBO
     {
+        /// <summary>The inspection_reminder_schedule row's id (the query's irs.id).</summary>
+        public int Id { get; set; }
         public string AssetName { get; set; }
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }
         public string DepartmentName { get; set; }
         public DateTime? DueDate { get; set; }
         public string DueDateFormatted { get; set; }
+        public string CountryCode { get; set; }
         public string Email { get; set; }
         public bool EmailFlag { get; set; }
         public int InspectionId { get; set; }
@@ -51,6 +54,7 @@ namespace IncidentReporter.DAL.Models
         public int OrganisationId { get; set; }
         public int ReminderId { get; set; }
         public int ReminderStatus { get; set; }
+        public int ReminderTime { get; set; }
         public DateTime ReminderTriggerDate { get; set; }
         public int SiteId { get; set; }
         public string SiteName { get; set; }
@@ -59,10 +63,6 @@ namespace IncidentReporter.DAL.Models
         public string UserName { get; set; }
         public bool WhatsAppFlag { get; set; }
         public string WhatsAppNumber { get; set; }
-        public int Id { get; set; }
-        public string DueDateFormatted { get; set; }
-        public string CountryCode { get; set; }
-        public int ReminderTime { get; set; }
     }
 
     public class InspectionReminderResponseDTO

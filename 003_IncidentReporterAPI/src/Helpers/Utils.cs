@@ -143,6 +143,25 @@ namespace IncidentReporter.API.Helpers
             return bool.TryParse(value.ToString(), out parsed) ? parsed : defaultValue;
         }
 
+        /// <summary>
+        /// A flag of one module in the organisation's PageFlags, as T; defaultValue when the module
+        /// or the flag is absent or the value does not convert.
+        /// </summary>
+        public static T GetModuleScopedValueFromPageFlags<T>(OrganisationPreferences preferences, int moduleId, string flagName, T defaultValue = default(T))
+        {
+            var value = ModulePageFlags(preferences, moduleId)?[flagName];
+            if (value == null || value.Type == JTokenType.Null)
+                return defaultValue;
+            try
+            {
+                return value.ToObject<T>();
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
+        }
+
         /// <summary>Whether the module's exports carry all columns unless the request names some.</summary>
         public static bool GetExportAllColumnsByDefaultFlag(OrganisationPreferences preferences, int moduleId)
         {
@@ -178,6 +197,20 @@ namespace IncidentReporter.API.Helpers
                 return null;
             var flags = JToken.Parse(preferences.PageFlags) as JArray;
             return flags?.OfType<JObject>().FirstOrDefault(flag => (int?)flag["mimetoModuleId"] == moduleId);
+        }
+
+        /// <summary>The date and time in the given .NET format (invariant culture); the round-trip form without one.</summary>
+        public static string FormatDateTime(DateTime value, string format)
+        {
+            return string.IsNullOrWhiteSpace(format)
+                ? value.ToString("o", CultureInfo.InvariantCulture)
+                : value.ToString(format, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>As FormatDateTime, or null when there is no value.</summary>
+        public static string FormatDateTime(DateTime? value, string format)
+        {
+            return value.HasValue ? FormatDateTime(value.Value, format) : null;
         }
     }
 }

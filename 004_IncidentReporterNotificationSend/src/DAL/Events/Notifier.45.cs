@@ -25,6 +25,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         /// These static settings are read once, when the type is first used. A config change needs
         /// a service restart to take effect.
         /// </summary>
+        public static readonly string connectionString = AppConfig.Get("CONNECTION_STRING");
         private static readonly Logger _linkTraceLogger = LogManager.GetLogger("SubDomainLinks");
 
         private static readonly bool _tracePortalLinks =
@@ -64,8 +65,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var userTimeZone = TimeZoneInfo.FindSystemTimeZoneById(oslTimeZoneStr);
                 
                 var coursesRepo = new CoursesRepo(_conn);
-                var fromBatch = coursesRepo.GetBatchById((int)fromBatchId);
-                var toBatch = coursesRepo.GetBatchById((int)toBatchId);
+                var fromBatch = coursesRepo.GetBatchDetailsByBatchId((int)fromBatchId);
+                var toBatch = coursesRepo.GetBatchDetailsByBatchId((int)toBatchId);
                 
                 // Both batches are needed for names and the start date, so a missing one stops
                 // every e-mail and push.
