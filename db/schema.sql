@@ -361,6 +361,22 @@ CREATE TABLE IF NOT EXISTS `audit_log_records` (
   PRIMARY KEY (id)
 );
 
+CREATE TABLE IF NOT EXISTS `audit_logs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  application_id INT NOT NULL,
+  change_type INT NOT NULL,
+  changed_by_id INT NULL,
+  changed_by_name VARCHAR(255) NULL,
+  changes LONGTEXT NULL,
+  entity_id INT NOT NULL,
+  entity_type_id INT NOT NULL,
+  new_value LONGTEXT NULL,
+  old_value LONGTEXT NULL,
+  timestamp DATETIME(6) NOT NULL,
+  PRIMARY KEY (id),
+  KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
+);
+
 CREATE TABLE IF NOT EXISTS `audit_type_sites` (
   id INT NOT NULL AUTO_INCREMENT,
   `audit_type_id` INT NULL,
@@ -990,7 +1006,7 @@ CREATE TABLE IF NOT EXISTS `default_incident_types` (
 
 CREATE TABLE IF NOT EXISTS `default_industry_types` (
   id INT NOT NULL AUTO_INCREMENT,
-  `industry_type` INT NULL,
+  `industry_type` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -1139,7 +1155,7 @@ CREATE TABLE IF NOT EXISTS `environment_management_v2` (
 CREATE TABLE IF NOT EXISTS `escalate_cron` (
   id INT NOT NULL AUTO_INCREMENT,
   `created` DATETIME NULL,
-  `escalate_type` VARCHAR(255) NULL,
+  `escalate_type` INT NULL,
   `escalated_master_id` INT NULL,
   `incident_id` INT NULL,
   `modified` DATETIME NULL,
@@ -1588,9 +1604,12 @@ CREATE TABLE IF NOT EXISTS `incident_management_incidents` (
 CREATE TABLE IF NOT EXISTS `incident_management_investigation` (
   id INT NOT NULL AUTO_INCREMENT,
   `created_by` INT NULL,
+  `created_on` DATETIME NULL,
   `incident_id` INT NULL,
   `investigation_category_id` INT NULL,
   `investigation_uid` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
@@ -1599,6 +1618,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation` (
 
 CREATE TABLE IF NOT EXISTS `incident_management_investigation_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
+  `action_date` DATETIME NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `investigation_id` INT NULL,
@@ -1632,6 +1652,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation_category_sites` (
 
 CREATE TABLE IF NOT EXISTS `incident_management_investigation_checks` (
   id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
   `investigation_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
@@ -6228,7 +6249,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_time_extensions` (
 
 CREATE TABLE IF NOT EXISTS `work_permits` (
   id INT NOT NULL AUTO_INCREMENT,
-  `arc_flag` VARCHAR(255) NULL,
+  `arc_flag` INT NULL,
   `checks_json` TEXT NULL,
   `company_id` INT NULL,
   `contractor` VARCHAR(255) NULL,
@@ -6257,7 +6278,7 @@ CREATE TABLE IF NOT EXISTS `work_permits` (
   `uid` VARCHAR(255) NULL,
   `work_permit_category_id` INT NULL,
   `work_permit_status_id` INT NULL,
-  `working_hrs_flag` VARCHAR(255) NULL,
+  `working_hrs_flag` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -6299,6 +6320,7 @@ CREATE TABLE IF NOT EXISTS `workflow_configurations` (
 CREATE TABLE IF NOT EXISTS `workflow_state_types` (
   id INT NOT NULL AUTO_INCREMENT,
   `module_id` INT NULL,
+  `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
