@@ -505,5 +505,99 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
+
+        /// <summary>
+        /// Adds an escalation row for an incident and returns its id. The status is stored as the
+        /// enum name, which the escalation queries compare with 'Pending'.
+        /// </summary>
+        public async Task<int> InsertIncidentEscalationAsync(IncidentEscalationDbo escalation)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+
+                return await _conn.ExecuteScalarAsync<int>(@"
+                    INSERT INTO incident_escalations
+                        (incident_id, org_id, escalation_level, escalated_from_user_id, escalated_to_user_id,
+                         escalated_at, next_escalation_at, escalation_status, created_on, created_by,
+                         modified_on, modified_by, status)
+                    VALUES
+                        (@IncidentId, @OrgId, @EscalationLevel, @EscalatedFromUserId, @EscalatedToUserId,
+                         @EscalatedAt, @NextEscalationAt, @EscalationStatus, @CreatedOn, @CreatedBy,
+                         @ModifiedOn, @ModifiedBy, @Status);
+                    SELECT LAST_INSERT_ID();",
+                    new
+                    {
+                        escalation.IncidentId,
+                        escalation.OrgId,
+                        escalation.EscalationLevel,
+                        escalation.EscalatedFromUserId,
+                        escalation.EscalatedToUserId,
+                        escalation.EscalatedAt,
+                        escalation.NextEscalationAt,
+                        EscalationStatus = escalation.EscalationStatus.ToString(),
+                        escalation.CreatedOn,
+                        escalation.CreatedBy,
+                        escalation.ModifiedOn,
+                        escalation.ModifiedBy,
+                        escalation.Status
+                    }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's active 'Pending' escalations whose next escalation time has come,
+        /// with the incident's uid and current status and the names of both managers. A null or
+        /// empty siteIds means every site.
+        /// </summary>
+        public async Task<List<IncidentEscalationDto>> GetPendingIncidentEscalationsAsync(int orgId, DateTime currentUtcTime, List<int> siteIds = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+
+                bool siteFilter = siteIds != null && siteIds.Any();
+                var result = await _conn.QueryAsync<IncidentEscalationDto>(@"
+                    SELECT 
+                        e.id AS Id,
+                        e.incident_id AS IncidentId,
+                        i.incident_uid AS IncidentUid,
+                        e.org_id AS OrgId,
+                        e.escalation_level AS EscalationLevel,
+                        e.escalated_from_user_id AS EscalatedFromUserId,
+                        uf.display_name AS EscalatedFromUserName,
+                        e.escalated_to_user_id AS EscalatedToUserId,
+                        ut.display_name AS EscalatedToUserName,
+                        ut.email AS EscalatedToUserEmail,
+                        e.escalated_at AS EscalatedAt,
+                        e.next_escalation_at AS NextEscalationAt,
+                        e.escalation_status AS EscalationStatus,
+                        e.escalated_to_user_id AS SupervisorId,
+                        i.incident_status_id AS StatusId,
+                        e.created_on AS CreatedOn
+                    FROM incident_escalations e
+                        INNER JOIN incidents i ON i.id = e.incident_id AND i.status = @Status
+                        LEFT JOIN users uf ON uf.id = e.escalated_from_user_id
+                        LEFT JOIN users ut ON ut.id = e.escalated_to_user_id
+                    WHERE e.org_id = @OrgId
+                        AND e.status = @Status
+                        AND e.escalation_status = 'Pending'
+                        AND e.next_escalation_at <= @CurrentTime
+                        AND (@HasSiteFilter = 0 OR i.location_id IN @SiteIds);",
+                    new { OrgId = orgId, Status = 1, CurrentTime = currentUtcTime, HasSiteFilter = siteFilter ? 1 : 0, SiteIds = siteIds ?? new List<int>() }).ConfigureAwait(false);
+
+                return result.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
