@@ -1213,5 +1213,48 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The id of the organisation's open incident status (its active status at position 1);
+        /// 0 when it has none.
+        /// </summary>
+        public int GetOpentIncidentStatus(int orgId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ts.id
+                                FROM incident_statuses ts
+                                WHERE ts.organisation_id = @OrgId
+                                  AND ts.status = @Status
+                                  AND ts.position = @OpenPosition
+                                ORDER BY ts.id
+                                LIMIT 1";
+
+                openConn = this.OpenConnection();
+                return _conn.QueryFirstOrDefault<int>(sqlQuery, new { OrgId = orgId, Status = 1, OpenPosition = 1 });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// True when an incident with this uid already exists.
+        /// </summary>
+        public bool VerifyWhetherIncidentUIDExists(string incidentUid)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(@"SELECT COUNT(1) FROM incidents WHERE incident_uid = @IncidentUid", new { IncidentUid = incidentUid }) > 0;
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }

@@ -694,5 +694,114 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The organisation's first task status (the lowest id among its active, visible
+        /// statuses), the one a new task starts in; 0 when it has none.
+        /// </summary>
+        public int GetFirstTaskStatus(int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT ts.id
+                                     FROM task_statuses ts
+                                     WHERE ts.organisation_id = @OrgId
+                                       AND ts.status = @Status
+                                       AND ts.v_status = 0
+                                     ORDER BY ts.id
+                                     LIMIT 1";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<int>(sql, new { OrgId = orgId, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Inserts a task (inside the caller's transaction when given) and returns its id. As
+        /// for tasks created from tickets, assigned_on is stamped when the first status is
+        /// 'Assigned'.
+        /// </summary>
+        public int CreateTask(TasksDBO task, MySqlTransaction transaction = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"INSERT INTO tasks (task_uid, organisation_id, site_id, company_id, due_date, priority, task_title, task_description,
+                                                        task_status, created_by, modified_by, created_on, modified_on, status, category_id, parent_task_id, assigned_on)
+                                     VALUES (@TaskUid, @OrganisationId, @SiteId, @CompanyId, @DueDate, @Priority, @TaskTitle, @TaskDescription,
+                                             @TaskStatus, @CreatedBy, @ModifiedBy, @CreatedOn, @ModifiedOn, @Status, @TaskCategoryId, @ParentTaskId,
+                                             CASE WHEN (SELECT ts.past_tense_name FROM task_statuses ts WHERE ts.id = @TaskStatus LIMIT 1) = 'Assigned' THEN @CreatedOn ELSE NULL END);
+                                     SELECT LAST_INSERT_ID();";
+
+                var parms = new
+                {
+                    task.TaskUid,
+                    task.OrganisationId,
+                    task.SiteId,
+                    task.CompanyId,
+                    task.DueDate,
+                    Priority = task.Priority.HasValue ? (int?)task.Priority.Value : null,
+                    task.TaskTitle,
+                    task.TaskDescription,
+                    task.TaskStatus,
+                    task.CreatedBy,
+                    ModifiedBy = task.ModifiedBy ?? task.CreatedBy,
+                    task.CreatedOn,
+                    ModifiedOn = task.ModifiedOn ?? task.CreatedOn,
+                    Status = (int)(task.Status ?? RecordStatus.Active),
+                    task.TaskCategoryId,
+                    task.ParentTaskId
+                };
+
+                if (transaction == null) isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql, parms, transaction);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Links an asset to a task (inside the caller's transaction when given).
+        /// </summary>
+        public int InsertIntoTaskAssets(int taskId, int assetId, int userId, MySqlTransaction transaction = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"INSERT INTO task_assets (task_id, asset_id, created_by, created_on, modified_by, modified_on, status)
+                                     VALUES (@TaskId, @AssetId, @UserId, @Now, @UserId, @Now, @Status)";
+
+                if (transaction == null) isOpened = OpenConnection();
+                return _conn.Execute(sql, new { TaskId = taskId, AssetId = assetId, UserId = userId, Now = DateTime.UtcNow, Status = (int)RecordStatus.Active }, transaction);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// True when a task with this uid already exists.
+        /// </summary>
+        public bool VerifyWhetherTaskUIDExists(string taskUid)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"SELECT COUNT(1) FROM tasks WHERE task_uid = @TaskUid", new { TaskUid = taskUid }) > 0;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
