@@ -17,19 +17,19 @@ namespace IncidentReporter.DAL.Models
         public static readonly Dictionary<string, ModuleQueryConfig> ModuleConfigsByName =
             new Dictionary<string, ModuleQueryConfig>(StringComparer.OrdinalIgnoreCase)
             {
-                { "Safety Alerts", Config("Safety Alerts", "safety_alerts", "category_id", "site_id", "created_on", "organisation_id") },
+                { "Safety Alerts", Config("Safety Alerts", "safety_alerts", "category_id", "site_id", "created_on", "organisation_id", null) },
                 { "Incident Management", Config("Incident Management", "incident_management_incidents", "category_id", "site_id", "incident_date_time", "organisation_id") },
                 { "HIRA", Config("HIRA", "risk_assessments", "risk_assessment_type_id", "site_id", "created_on", "organisation_id") },
                 { "Inspections", Config("Inspections", "inspections", "inspection_type_id", "site_id", "created_on", "organisation_id") },
                 { "Tickets", Config("Tickets", "incidents", "division_id", "location_id", "incident_created_on", "organisation_id") },
-                { "Tasks", Config("Tasks", "tasks", "category_id", "site_id", "created_on", "organisation_id") },
+                { "Tasks", Config("Tasks", "tasks", "category_id", "site_id", "created_on", "organisation_id", null) },
                 { "Health", Config("Health", "health_requests", "category_id", "site_id", "created_on", "organisation_id") },
                 { "Periodic Health Checkup", Config("Periodic Health Checkup", "user_periodic_health_checkup", "process_id", "site_id", "checkup_date", "org_id") },
                 { "Work Permit", Config("Work Permit", "work_permits", "work_permit_category_id", "site_id", "created_on", "organisation_id") },
                 { "Safety Kaizen", Config("Safety Kaizen", "safety_kaizen_requests", "category_id", "site_id", "created_on", "organisation_id") },
             };
 
-        private static ModuleQueryConfig Config(string name, string table, string categoryColumn, string siteColumn, string dateColumn, string orgColumn)
+        private static ModuleQueryConfig Config(string name, string table, string categoryColumn, string siteColumn, string dateColumn, string orgColumn, string departmentColumn = "department_id")
         {
             return new ModuleQueryConfig
             {
@@ -40,7 +40,7 @@ namespace IncidentReporter.DAL.Models
                 DateColumn = dateColumn,
                 OrgColumn = orgColumn,
                 StatusColumn = "status",
-                DepartmentColumn = "department_id",
+                DepartmentColumn = departmentColumn,
                 IsActive = true
             };
         }
