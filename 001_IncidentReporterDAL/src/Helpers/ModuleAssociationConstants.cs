@@ -98,5 +98,15 @@ namespace IncidentReporter.DAL.Helpers
                 { "visitor_management",           "visitor_state_type_id" },
                 { "work_permits_v2",              "work_permit_state_type_id" },
             };
+
+        /// <summary>
+        /// A section's list-module key (its V2ListModuleKey, or "action-tracker-v2" when only
+        /// AllowTaskListPageIntegrationV2 is set) to the mimeto module name it lists.
+        /// </summary>
+        public static readonly Dictionary<string, string> V2_LIST_MODULE_KEY_MAP =
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                { "action-tracker-v2", "Action Trackers" },
+            };
     }
 }
