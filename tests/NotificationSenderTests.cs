@@ -25,7 +25,10 @@ namespace IncidentReporter.Tests
 
             // A queue folder of this test's own (the sender started below inherits it), so no other sender on the
             // machine takes the message.
+            string spool = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
             Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test"));
+            try
+            {
             using (var sender = TestEnv.StartProgram(exe))
             {
                 var producer = new NsqSharp.Producer("127.0.0.1:4150");
@@ -44,6 +47,8 @@ namespace IncidentReporter.Tests
                 Assert.True(SentToGateway(mobileNumber, otp), "no gateway request with the OTP; sender output:\n" +
                     (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
             }
+            }
+            finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
         }
 
         static bool SentToGateway(string mobileNumber, string otp)
