@@ -1444,10 +1444,18 @@ CREATE TABLE IF NOT EXISTS `incident_assignees` (
 
 CREATE TABLE IF NOT EXISTS `incident_escalations` (
   id INT NOT NULL AUTO_INCREMENT,
-  `escalation_status` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `escalated_at` DATETIME NULL,
+  `escalated_from_user_id` INT NULL,
+  `escalated_to_user_id` INT NULL,
+  `escalation_level` INT NULL,
+  `escalation_status` VARCHAR(255) NULL,
   `incident_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
+  `next_escalation_at` DATETIME NULL,
+  `org_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
@@ -4913,6 +4921,11 @@ CREATE TABLE IF NOT EXISTS `suggestions` (
 
 CREATE TABLE IF NOT EXISTS `task_assets` (
   id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `status` INT NULL,
   `task_id` INT NULL,
   PRIMARY KEY (id)
