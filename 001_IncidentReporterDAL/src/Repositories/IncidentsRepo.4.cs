@@ -921,5 +921,137 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Adds an active site to the organisation and returns its id. The geofence and centre
+        /// arrive as WKT text (GeoFenceText, CenterText) and are stored as geometry.
+        /// </summary>
+        public int CreateLocation(LocationDBO location)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incident_locations
+                                    (organisation_id, location_name, short_code, location_address, latitude, longitude,
+                                     geo_fence, center, zoom_level, permit_all_users, permit_all_companies,
+                                     ppe_return_expected_by_in_days, calendar_config, is_active, status, created_on, modified_on)
+                                VALUES
+                                    (@OrganisationId, @LocationName, @SiteShortCode, @Address, @Latitude, @Longitude,
+                                     IF(@GeoFenceText IS NULL OR @GeoFenceText = '', NULL, ST_GeomFromText(@GeoFenceText)),
+                                     IF(@CenterText IS NULL OR @CenterText = '', NULL, ST_GeomFromText(@CenterText)),
+                                     @ZoomLevel, @AllowSiteAllUsers, @AllowSiteAllCompanies,
+                                     @PPEReturnExpectedByInDays, @CalendarConfigString, @IsActive, 1, @Now, @Now);
+                                SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    location.OrganisationId,
+                    location.LocationName,
+                    location.SiteShortCode,
+                    Address = location.Address ?? location.LocationAddress,
+                    location.Latitude,
+                    location.Longitude,
+                    location.GeoFenceText,
+                    location.CenterText,
+                    location.ZoomLevel,
+                    AllowSiteAllUsers = location.AllowSiteAllUsers ?? 0,
+                    AllowSiteAllCompanies = location.AllowSiteAllCompanies ?? 0,
+                    location.PPEReturnExpectedByInDays,
+                    location.CalendarConfigString,
+                    location.IsActive,
+                    Now = DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's active site with this name (compared as the database collation
+        /// does, so case aside), or null.
+        /// </summary>
+        public LocationDBO GetLocationbyorgIdandLocationName(int orgId, string locationName)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT l.id AS Id,
+                                        l.organisation_id AS OrganisationId,
+                                        l.location_name AS LocationName,
+                                        l.short_code AS SiteShortCode,
+                                        l.location_address AS LocationAddress,
+                                        l.is_active AS IsActive,
+                                        l.status AS Status
+                                FROM incident_locations l
+                                WHERE l.organisation_id = @OrgId
+                                  AND l.location_name = @LocationName
+                                  AND l.status = 1
+                                LIMIT 1";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<LocationDBO>(sqlQuery, new { OrgId = orgId, LocationName = locationName }).FirstOrDefault();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Writes a site's editable fields back (name, short code, address, position, geofence,
+        /// access flags, PPE return days, calendar and active flag); returns the rows changed.
+        /// </summary>
+        public int UpdateLocation(LocationDBO location)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"UPDATE incident_locations
+                                SET location_name = @LocationName,
+                                    short_code = @SiteShortCode,
+                                    location_address = @Address,
+                                    latitude = @Latitude,
+                                    longitude = @Longitude,
+                                    geo_fence = IF(@GeoFenceText IS NULL OR @GeoFenceText = '', geo_fence, ST_GeomFromText(@GeoFenceText)),
+                                    center = IF(@CenterText IS NULL OR @CenterText = '', center, ST_GeomFromText(@CenterText)),
+                                    zoom_level = @ZoomLevel,
+                                    permit_all_users = @AllowSiteAllUsers,
+                                    permit_all_companies = @AllowSiteAllCompanies,
+                                    ppe_return_expected_by_in_days = @PPEReturnExpectedByInDays,
+                                    calendar_config = @CalendarConfigString,
+                                    is_active = @IsActive,
+                                    modified_on = @Now
+                                WHERE id = @Id";
+
+                var param = new
+                {
+                    location.Id,
+                    location.LocationName,
+                    location.SiteShortCode,
+                    Address = location.Address ?? location.LocationAddress,
+                    location.Latitude,
+                    location.Longitude,
+                    location.GeoFenceText,
+                    location.CenterText,
+                    location.ZoomLevel,
+                    AllowSiteAllUsers = location.AllowSiteAllUsers ?? 0,
+                    AllowSiteAllCompanies = location.AllowSiteAllCompanies ?? 0,
+                    location.PPEReturnExpectedByInDays,
+                    location.CalendarConfigString,
+                    location.IsActive,
+                    Now = DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
