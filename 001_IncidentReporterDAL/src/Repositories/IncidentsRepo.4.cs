@@ -1053,5 +1053,146 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// All module/category associations of a site (active and inactive).
+        /// </summary>
+        public List<SiteModuleAssociationDbo> GetSiteAssociations(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT sma.id AS Id,
+                                        sma.organisation_id AS OrganisationId,
+                                        sma.site_id AS SiteId,
+                                        sma.module_id AS ModuleId,
+                                        sma.module_type_id AS ModuleTypeId,
+                                        sma.status AS Status,
+                                        sma.created_on AS CreatedOn,
+                                        sma.updated_on AS UpdatedOn
+                                FROM site_module_association sma
+                                WHERE sma.organisation_id = @OrgId
+                                  AND sma.site_id = @SiteId";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<SiteModuleAssociationDbo>(sqlQuery, new { OrgId = orgId, SiteId = siteId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Adds site module/category associations (inside the caller's transaction when given);
+        /// returns the rows written.
+        /// </summary>
+        public int InsertSiteAssociations(List<SiteModuleAssociationDbo> associations, MySql.Data.MySqlClient.MySqlTransaction transaction = null)
+        {
+            if (associations == null || !associations.Any()) return 0;
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status, created_on, updated_on)
+                                VALUES (@OrganisationId, @SiteId, @ModuleId, @ModuleTypeId, @Status, @CreatedOn, @UpdatedOn)";
+
+                if (transaction == null) openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, associations.Select(a => new
+                {
+                    a.OrganisationId,
+                    a.SiteId,
+                    a.ModuleId,
+                    a.ModuleTypeId,
+                    a.Status,
+                    CreatedOn = a.CreatedOn ?? DateTime.UtcNow,
+                    UpdatedOn = a.UpdatedOn ?? a.CreatedOn ?? DateTime.UtcNow
+                }), transaction);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Writes each association's Status and UpdatedOn back by id (inside the caller's
+        /// transaction when given); returns the rows changed.
+        /// </summary>
+        public int UpdateSiteAssociationsStatus(List<SiteModuleAssociationDbo> associations, MySql.Data.MySqlClient.MySqlTransaction transaction = null)
+        {
+            if (associations == null || !associations.Any()) return 0;
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"UPDATE site_module_association SET status = @Status, updated_on = @UpdatedOn WHERE id = @Id";
+
+                if (transaction == null) openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, associations.Select(a => new
+                {
+                    a.Id,
+                    a.Status,
+                    UpdatedOn = a.UpdatedOn ?? DateTime.UtcNow
+                }), transaction);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Marks every module association of the site inactive; returns the rows changed.
+        /// </summary>
+        public int SoftDeleteSiteAssociations(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"UPDATE site_module_association SET status = 0, updated_on = @Now
+                                       WHERE organisation_id = @OrgId AND site_id = @SiteId AND status = 1",
+                    new { OrgId = orgId, SiteId = siteId, Now = DateTime.UtcNow });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Soft-deletes a site of the organisation (status 0); returns 0 when no such site.
+        /// </summary>
+        public int DeleteSiteById(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"UPDATE incident_locations SET status = 0, modified_on = @Now
+                                       WHERE id = @SiteId AND organisation_id = @OrgId AND status = 1",
+                    new { OrgId = orgId, SiteId = siteId, Now = DateTime.UtcNow });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Removes every user's link to the site (incident_sites rows); returns the rows deleted.
+        /// </summary>
+        public int DeletefromIncidentSites(int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"DELETE FROM incident_sites WHERE incident_location_id = @SiteId", new { SiteId = siteId });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
