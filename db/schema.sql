@@ -1756,6 +1756,7 @@ CREATE TABLE IF NOT EXISTS `incident_users_involved` (
 CREATE TABLE IF NOT EXISTS `incidents` (
   id INT NOT NULL AUTO_INCREMENT,
   `anonymously_reported` TINYINT(1) NULL,
+  `area_id` INT NULL,
   `assigned_on` DATETIME NULL,
   `assigned_to` VARCHAR(255) NULL,
   `can_escalated` TINYINT(1) NULL,

@@ -1256,5 +1256,65 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// Stores a new incident (ticket) as an active row and returns its id. Created and
+        /// modified are stamped now; the incident's own date is IncidentDateTime when given.
+        /// Reporter fields are kept as given even when it is reported anonymously: the reads
+        /// hide them.
+        /// </summary>
+        public int CreateIncident(IncidentDBO incident)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incidents
+                                    (incident_uid, organisation_id, user_id, owner_id, division_id, location_id, location,
+                                     longitude, latitude, incident_description, anonymously_reported, incident_status,
+                                     incident_status_id, severity, target_date, others_involved, users_involved, department_id,
+                                     area_id, image_count, can_escalated, assigned_to, incident_created_on, created, modified, status)
+                                VALUES
+                                    (@IncidentUid, @OrganisationId, @UserId, @OwnerId, @DivisionId, @LocationId, @Location,
+                                     @Longitude, @Latitude, @IncidentDescription, @AnonymouslyReported, @IncidentStatus,
+                                     @IncidentStatusId, @Severity, @TargetDate, @OthersInvolved, @UsersInvolved, @DepartmentId,
+                                     @AreaId, @ImageCount, @CanEscalated, @AssignedToID, @IncidentCreatedOn, @Now, @Now, 1);
+                                SELECT LAST_INSERT_ID();";
+
+                var now = DateTime.UtcNow;
+                var param = new
+                {
+                    incident.IncidentUid,
+                    incident.OrganisationId,
+                    incident.UserId,
+                    incident.OwnerId,
+                    incident.DivisionId,
+                    incident.LocationId,
+                    incident.Location,
+                    incident.Longitude,
+                    incident.Latitude,
+                    incident.IncidentDescription,
+                    AnonymouslyReported = incident.AnonymouslyReported ?? false,
+                    IncidentStatus = incident.IncidentStatus.HasValue ? (int?)incident.IncidentStatus.Value : null,
+                    IncidentStatusId = incident.IncidentStatusId != 0 ? (int?)incident.IncidentStatusId : null,
+                    Severity = incident.Severity.HasValue ? (int?)incident.Severity.Value : null,
+                    incident.TargetDate,
+                    incident.OthersInvolved,
+                    incident.UsersInvolved,
+                    incident.DepartmentId,
+                    incident.AreaId,
+                    ImageCount = incident.ImageCount ?? 0,
+                    CanEscalated = incident.CanEscalated ?? false,
+                    incident.AssignedToID,
+                    IncidentCreatedOn = incident.IncidentDateTime ?? incident.IncidentCreatedOn ?? now,
+                    Now = now
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
