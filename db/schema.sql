@@ -320,7 +320,7 @@ CREATE TABLE IF NOT EXISTS `assets_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created` DATETIME NULL,
   `created_by` INT NULL,
   `entity_id` INT NULL,
@@ -2256,7 +2256,7 @@ CREATE TABLE IF NOT EXISTS `library_category_documents` (
 
 CREATE TABLE IF NOT EXISTS `library_document_files` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `file_name` VARCHAR(255) NULL,
   `library_document_id` INT NULL,
   `path` VARCHAR(255) NULL,
@@ -3424,7 +3424,7 @@ CREATE TABLE IF NOT EXISTS `ppe_issuance_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `ppe_issue_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `entity_id` INT NULL,
@@ -3745,7 +3745,7 @@ CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
 
 CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `path` VARCHAR(255) NULL,
