@@ -1316,5 +1316,66 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// Stores one attachment of an incident (a user_images row, as GetIncidentAttachments
+        /// reads them) and returns its id.
+        /// </summary>
+        public int InsertIncidentAttachment(IncidentAttachmentDBO attachment)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO user_images (media_url, user_id, incident_id, type, status, created, modified)
+                                VALUES (@MediaUrl, @UserId, @IncidentId, @Type, @Status, @Now, @Now);
+                                SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    attachment.MediaUrl,
+                    attachment.UserId,
+                    attachment.IncidentId,
+                    attachment.Type,
+                    Status = (int)(attachment.Status ?? RecordStatus.Active),
+                    Now = attachment.CreatedOn ?? DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The display names of the active assignees of each given incident, keyed by incident id;
+        /// incidents without assignees are absent.
+        /// </summary>
+        public Dictionary<int, List<string>> GetAssignedUsersByIncidentIds(List<int> incidentIds)
+        {
+            if (incidentIds == null || !incidentIds.Any())
+                return new Dictionary<int, List<string>>();
+
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ia.incident_id AS IncidentId, u.display_name AS DisplayName
+                                FROM incident_assignees ia
+                                JOIN users u ON u.id = ia.assigned_to
+                                WHERE ia.incident_id IN @IncidentIds
+                                  AND ia.status = @Status
+                                ORDER BY u.display_name";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<(int IncidentId, string DisplayName)>(sqlQuery, new { IncidentIds = incidentIds, Status = 1 })
+                            .GroupBy(r => r.IncidentId)
+                            .ToDictionary(g => g.Key, g => g.Select(r => r.DisplayName).Distinct().ToList());
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
