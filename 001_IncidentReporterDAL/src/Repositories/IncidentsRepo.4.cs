@@ -1194,5 +1194,47 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The incidents of active organisations and divisions that were both created and
+        /// resolved (status at position 2) in the month of the given date, for the monthly
+        /// division statistics. The incidents created earlier and resolved in that month are
+        /// GetResolvedIncidentsByDateMonth's.
+        /// </summary>
+        public List<IncidentDBO> GetAllIncidentsOfDivisionsInOrg(DateTime date)
+        {
+            bool isOpened = false;
+            try
+            {
+                var strQuery = @"SELECT
+                                    i.id AS Id,
+                                    i.created AS CreatedOn,
+                                    i.resolved_on AS ResolvedOn,
+                                    i.division_id AS DivisionId,
+                                    i.organisation_id AS OrganisationId,
+                                    ogd.division_name AS DivisionName,
+                                    og.organisation_name AS OrganisationName
+                                FROM incidents i
+                                INNER JOIN incident_statuses AS ts ON ts.id = i.incident_status_id AND ts.organisation_id = i.organisation_id AND ts.status = @Status
+                                INNER JOIN organisation_divisions ogd ON ogd.id = i.division_id
+                                INNER JOIN organisations og ON og.id = i.organisation_id
+                                WHERE
+                                    MONTH(i.created) = @Month
+                                    AND YEAR(i.created) = @Year
+                                    AND MONTH(i.resolved_on) = @Month
+                                    AND YEAR(i.resolved_on) = @Year
+                                    AND i.status = @Status
+                                    AND ts.position = @StatusPosition
+                                    AND og.status = @Status
+                                    AND ogd.status = @Status;";
+
+                isOpened = OpenConnection();
+                return _conn.Query<IncidentDBO>(strQuery, new { Month = date.Month, Year = date.Year, Status = 1, StatusPosition = 2 }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
