@@ -683,5 +683,69 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The organisation's active inspection type with this id, its stored config in
+        /// ConfigJson, or null.
+        /// </summary>
+        public InspectionTypeDBO GetInspectionTypeByOrgId(int orgId, int? inspectionTypeId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"
+                            SELECT it.id AS InspectionTypeId,
+                                   it.inspection_type AS InspectionTypeName,
+                                   it.short_code AS ShortCode,
+                                   it.frequency AS Frequency,
+                                   it.asset_type_id AS AssetTypeId,
+                                   it.organisation_id AS OrganisationId,
+                                   it.config AS ConfigJson,
+                                   it.config AS ConfigString,
+                                   it.created_on AS CreatedOn,
+                                   it.created_by AS CreatedBy,
+                                   it.modified_on AS ModifiedOn,
+                                   it.modified_by AS ModifiedBy
+                            FROM inspection_types it
+                            WHERE it.id = @InspectionTypeId
+                              AND it.organisation_id = @OrgId
+                              AND it.status = @Status";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<InspectionTypeDBO>(sql, new { InspectionTypeId = inspectionTypeId, OrgId = orgId, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The active members of the organisation who hold this role.
+        /// </summary>
+        public List<int> GetUserIdsWithMimetoRoleIdOrgId(int mimetoRoleId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"
+                            SELECT DISTINCT umr.user_id
+                            FROM user_mimeto_role umr
+                            INNER JOIN user_organisation uo
+                                ON uo.user_id = umr.user_id
+                               AND uo.organisation_id = umr.org_id
+                               AND uo.status = @Status
+                               AND uo.is_active = @Status
+                            WHERE umr.mimeto_role_id = @MimetoRoleId
+                              AND umr.org_id = @OrgId";
+
+                isOpened = OpenConnection();
+                return _conn.Query<int>(sql, new { MimetoRoleId = mimetoRoleId, OrgId = orgId, Status = (int)RecordStatus.Active }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
