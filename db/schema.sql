@@ -1989,11 +1989,14 @@ CREATE TABLE IF NOT EXISTS `inspection_types` (
   `asset_type_id` INT NULL,
   `config` TEXT NULL,
   `created_by` INT NULL,
+  `created_on` DATETIME NULL,
   `frequency` VARCHAR(255) NULL,
   `inspection_type` VARCHAR(255) NULL,
   `is_for_qr_user` TINYINT(1) NULL,
   `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
