@@ -803,5 +803,71 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// The organisation's active tasks in the given statuses created up to now, for the
+        /// weekly pending-task report. With userIds, one row per task and assignee among those
+        /// users (ApproverUserId is the assignee); with siteIds (non-empty), only tasks of those
+        /// sites; with neither, every site.
+        /// </summary>
+        public List<WeeklyReminderReportTaskDTO> GetPendingTasks(int orgId, List<int> statusIds, DateTime now, List<int> userIds, List<int> siteIds)
+        {
+            if (statusIds == null || !statusIds.Any())
+                return new List<WeeklyReminderReportTaskDTO>();
+
+            bool byUser = userIds != null && userIds.Any();
+            bool bySite = siteIds != null && siteIds.Any();
+            bool isOpened = false;
+            try
+            {
+                var sql = new System.Text.StringBuilder(@"
+                        SELECT t.id AS TaskId,
+                               t.task_uid AS TaskUId,
+                               t.organisation_id AS OrganisationId,
+                               t.site_id AS SiteId,
+                               il.location_name AS SiteName,
+                               t.task_status AS StatusId,
+                               ts.name AS StatusName,
+                               t.category_id AS CategoryId,
+                               tc.name AS CategoryName,
+                               u.display_name AS CreatedByName,
+                               t.created_on AS CreatedOn" +
+                        (byUser ? ", ta.user_id AS ApproverUserId" : ", 0 AS ApproverUserId") + @"
+                        FROM tasks t
+                        LEFT JOIN incident_locations il ON il.id = t.site_id
+                        LEFT JOIN task_statuses ts ON ts.id = t.task_status
+                        LEFT JOIN task_categories tc ON tc.id = t.category_id
+                        LEFT JOIN users u ON u.id = t.created_by");
+                if (byUser)
+                {
+                    sql.Append(@"
+                        INNER JOIN task_assignees ta ON ta.task_id = t.id AND ta.status = @Status AND ta.user_id IN @UserIds");
+                }
+                sql.Append(@"
+                        WHERE t.organisation_id = @OrgId
+                          AND t.status = @Status
+                          AND t.task_status IN @StatusIds
+                          AND t.created_on <= @Now");
+                if (bySite)
+                {
+                    sql.Append(" AND t.site_id IN @SiteIds");
+                }
+
+                isOpened = OpenConnection();
+                return _conn.Query<WeeklyReminderReportTaskDTO>(sql.ToString(), new
+                {
+                    OrgId = orgId,
+                    Status = (int)RecordStatus.Active,
+                    StatusIds = statusIds,
+                    Now = now,
+                    UserIds = userIds ?? new List<int>(),
+                    SiteIds = siteIds ?? new List<int>()
+                }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
