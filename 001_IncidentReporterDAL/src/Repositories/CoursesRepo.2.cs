@@ -1014,5 +1014,53 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(connIsNew);
             }
         }
+
+        /// <summary>
+        /// The organisation's active batches marked completed whose last change falls in the
+        /// period, one row per batch site (SiteId, SiteName), for the weekly summary.
+        /// </summary>
+        public async System.Threading.Tasks.Task<List<CourseBatchesDBO>> GetCompletedCourseBatchesForPeriod(int orgId, DateTime fromDate, DateTime toDate)
+        {
+            bool connIsNew = false;
+            try
+            {
+                string query = @"SELECT cb.id AS Id,
+                                        cb.course_id AS CourseId,
+                                        c.course_name AS CourseName,
+                                        c.organisation_id AS OrganisationId,
+                                        cb.batch_name AS BatchName,
+                                        cb.start_date AS StartDate,
+                                        cb.batch_status AS BatchStatus,
+                                        bs.site_id AS SiteId,
+                                        il.location_name AS SiteName,
+                                        cb.created_on AS CreatedOn,
+                                        cb.created_by AS CreatedBy,
+                                        cb.modified_on AS ModifiedOn,
+                                        cb.modified_by AS ModifiedBy,
+                                        cb.status AS Status
+                                 FROM course_batches cb
+                                 JOIN courses c ON c.id = cb.course_id
+                                 JOIN batch_sites bs ON bs.batch_id = cb.id AND bs.status = 1
+                                 LEFT JOIN incident_locations il ON il.id = bs.site_id
+                                 WHERE c.organisation_id = @OrgId
+                                   AND cb.status = 1
+                                   AND UPPER(cb.batch_status) = @Completed
+                                   AND cb.modified_on >= @FromDate
+                                   AND cb.modified_on <= @ToDate
+                                 ORDER BY cb.modified_on;";
+                connIsNew = OpenConnection();
+                return (await _conn.QueryAsync<CourseBatchesDBO>(query, new
+                {
+                    OrgId = orgId,
+                    Completed = BatchStatus.Completed.ToString().ToUpper(),
+                    FromDate = fromDate,
+                    ToDate = toDate
+                }).ConfigureAwait(false)).ToList();
+            }
+            finally
+            {
+                CloseConnection(connIsNew);
+            }
+        }
     }
 }
