@@ -1000,5 +1000,47 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Incident counts of the organisation per site and calendar day for the given
+        /// categories, over whole days from startDate to endDate (by incident date), for the
+        /// daily site KPIs.
+        /// </summary>
+        public async Task<List<IncidentCountDTO>> GetIncidentCountByCategoryIds(int orgId, List<int> categoryIds, DateTime startDate, DateTime endDate)
+        {
+            if (categoryIds == null || !categoryIds.Any())
+                return new List<IncidentCountDTO>();
+
+            bool isOpened = false;
+            try
+            {
+                const string query = @"
+                            SELECT site_id AS SiteId,
+                                   DATE(incident_date_time) AS IncidentDate,
+                                   COUNT(*) AS Count
+                            FROM incident_management_incidents
+                            WHERE organisation_id = @OrgId
+                              AND status = @Status
+                              AND category_id IN @CategoryIds
+                              AND incident_date_time BETWEEN @StartDate
+                                                         AND DATE_ADD(@EndDate, INTERVAL 1 DAY) - INTERVAL 1 SECOND
+                            GROUP BY site_id, DATE(incident_date_time);";
+
+                isOpened = OpenConnection();
+                var result = await _conn.QueryAsync<IncidentCountDTO>(query, new
+                {
+                    OrgId = orgId,
+                    Status = (int)RecordStatus.Active,
+                    CategoryIds = categoryIds,
+                    StartDate = startDate.Date,
+                    EndDate = endDate.Date
+                }).ConfigureAwait(false);
+                return result.ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
