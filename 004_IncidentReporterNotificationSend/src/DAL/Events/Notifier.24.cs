@@ -205,7 +205,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 PelrivoHelper.LogInfo("## Sending notification to EHS head user ##", null, "SendTaskClosureNotification");
 
 
-                var siteIds = taskRepo.GetValidationUsersFromPreferences(taskDetails.OrganisationId, moduleId, IncidentStatus.Verified.ToString(), taskDetails.SiteId);
+                var siteIds = taskRepo.GetValidationUsersFromPreferences(taskDetails.OrganisationId, moduleId, VerificationStatus.Verified.ToString(), taskDetails.SiteId);
                 PelrivoHelper.LogInfo($"## Notification to be send for these users: {JsonConvert.SerializeObject(siteIds)}", null, "SendTaskClosureNotification");
                 if (siteIds != null && siteIds.Count > 0)
                 {
