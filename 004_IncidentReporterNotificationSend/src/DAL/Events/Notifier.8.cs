@@ -41,7 +41,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // out.
             List<string> companyEmailIds = string.IsNullOrWhiteSpace(companyUsersEmails) ? new List<string>() : JsonConvert.DeserializeObject<List<string>>(companyUsersEmails);
             
-            PermitToWorkDBO permitToWork = ptwRepo.GetWorkPermitDetailsByPermitId((int)ptwId, (int)orgId);
+            PermitToWorkDBO permitToWork = ptwRepo.GetWorkPermitDetailsByPermitIdAndOrgid((int)ptwId, (int)orgId);
             userIds = GetActiveUserIdsForOrganisation(userIds, (int)orgId);
             List<UserDBO> userDetails = userRepo.GetUserDetailsByIds(userIds);
 
