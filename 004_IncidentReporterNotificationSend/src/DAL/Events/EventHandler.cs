@@ -89,6 +89,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.UPDATE_DOMAIN_USER, Call("SendUpdateDomainUserEmail", "DisplayName", "Password", "Email", "UserUid", "OrganisationName", "UserDivisions", "UserIncidentSites", "WhatsAppNumber", "OrganisationId") },
             { NotificationEvents.Update_APP_USER, Call("SendUpdateAppUserEmail", "DisplayName", "Password", "Email", "OrganisationName", "UserUid", "MobileNumber", "UserDivisions", "UserIncidentSites", "OrganisationId") },
             { NotificationEvents.ADD_ADMIN_USER, Call("SendAdminUserCreatedEmail", "Name", "Email", "Password") },
+            { NotificationEvents.NEW_REGISTRATION, Call("SendNewUserRegisterAcknowledgementEmail", "OrganisationName", "Email", "FirstName", "LastName", "Address") },
             { NotificationEvents.PASSWORD_RESET, Call("SendPasswordResetEmail", "DisplayName", "Password", "Email", "OrganisationId") },
             { NotificationEvents.FORGOT_PASSWORD_RESET, Call("SendForgotPasswordResetNotification", "UserName", "ResetPasswordLink", "TokenValidityMinutes", "NotificationMedium", "Email") },
             { NotificationEvents.NEW_ORGANISATION_OWNER, Call("SendNotificationForNewOrganisationOwner", "UserIds", "OrganisationName") },
