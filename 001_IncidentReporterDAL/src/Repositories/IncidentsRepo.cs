@@ -1037,5 +1037,181 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The organisation's active incident (ticket) statuses in workflow order.
+        /// </summary>
+        public List<IncidentOrgStatusDBO> GetIncidentStatusesByOrgId(int orgId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ts.id AS Id,
+                                        ts.name AS Name,
+                                        ts.past_tense_name AS PastTenseName,
+                                        ts.position AS Position,
+                                        ts.organisation_id AS OrganisationId,
+                                        ts.created_on AS CreatedOn,
+                                        ts.created_by AS CreatedBy,
+                                        ts.modified_on AS ModifiedOn,
+                                        ts.modified_by AS ModifiedBy,
+                                        ts.status AS Status
+                                FROM incident_statuses ts
+                                WHERE ts.organisation_id = @OrgId
+                                  AND ts.status = @Status
+                                ORDER BY ts.position, ts.id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentOrgStatusDBO>(sqlQuery, new { OrgId = orgId, Status = 1 }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Adds one entry to an incident's history and returns its id. CreatedBy and ModifiedBy
+        /// carry the user id as text.
+        /// </summary>
+        public int CreateIncidentHistory(IncidentHistoryDBO incidentHistory)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incident_history
+                                    (incident_id, comments, incident_update_comments, incident_status, incident_status_id,
+                                     users_involved, created, created_by, modified, modified_by)
+                                VALUES
+                                    (@IncidentId, @Comments, @IncidentUpdateComments, @IncidentStatus, @IncidentStatusId,
+                                     @UsersInvolved, @Now, @CreatedBy, @Now, @ModifiedBy);
+                                SELECT LAST_INSERT_ID();";
+
+                int? createdBy = int.TryParse(incidentHistory.CreatedBy, out var c) ? c : (int?)null;
+                int? modifiedBy = int.TryParse(incidentHistory.ModifiedBy, out var m) ? m : createdBy;
+                var param = new
+                {
+                    incidentHistory.IncidentId,
+                    incidentHistory.Comments,
+                    incidentHistory.IncidentUpdateComments,
+                    IncidentStatus = incidentHistory.IncidentStatus.HasValue ? (int?)incidentHistory.IncidentStatus.Value : null,
+                    incidentHistory.IncidentStatusId,
+                    incidentHistory.UsersInvolved,
+                    Now = DateTime.UtcNow,
+                    CreatedBy = createdBy,
+                    ModifiedBy = modifiedBy
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The incident's history, newest first, with the author's name and picture and the status
+        /// name at each step.
+        /// </summary>
+        public List<IncidentHistoryDBO> GetIncidentHistory(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ih.id AS Id,
+                                        ih.incident_id AS IncidentId,
+                                        ih.comments AS Comments,
+                                        ih.incident_update_comments AS IncidentUpdateComments,
+                                        ih.incident_status AS IncidentStatus,
+                                        ih.incident_status_id AS IncidentStatusId,
+                                        ts.name AS IncidentStatusName,
+                                        ih.users_involved AS UsersInvolved,
+                                        ih.created AS Created,
+                                        ih.created_by AS CreatedById,
+                                        u.display_name AS CreatedBy,
+                                        u.photo AS CreatedByPicture,
+                                        ih.modified AS Modified
+                                FROM incident_history ih
+                                LEFT JOIN users u ON u.id = ih.created_by
+                                LEFT JOIN incident_statuses ts ON ts.id = ih.incident_status_id
+                                WHERE ih.incident_id = @IncidentId
+                                ORDER BY ih.created DESC, ih.id DESC";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentHistoryDBO>(sqlQuery, new { IncidentId = incidentId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The active attachments of all history entries of an incident (attachments stored
+        /// against EntityType.IncidentHistory with the entry's id).
+        /// </summary>
+        public List<IncidentHistoryAttachmentDBO> GetIncidentHistroyAttachments(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT a.id AS Id,
+                                        a.entity_type AS EntityType,
+                                        a.entity_id AS EntityId,
+                                        a.attachment_type AS AttachmentType,
+                                        a.path AS Path,
+                                        a.created_by AS CreatedBy,
+                                        a.created AS Created,
+                                        a.file_name AS FileName
+                                FROM attachments a
+                                INNER JOIN incident_history ih ON ih.id = a.entity_id
+                                WHERE a.entity_type = @EntityType
+                                  AND ih.incident_id = @IncidentId
+                                  AND (a.status IS NULL OR a.status = @Status)
+                                ORDER BY a.id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<IncidentHistoryAttachmentDBO>(sqlQuery, new
+                {
+                    EntityType = (int)EntityType.IncidentHistory,
+                    IncidentId = incidentId,
+                    Status = 1
+                }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The checklist answers recorded for an active incident, with each question and its
+        /// type, in checklist order.
+        /// </summary>
+        public List<CheckListDetails> GetCheckListsByIncidentId(int incidentId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT cr.answer AS Answer,
+                                        cr.checklist_id AS CheckListId,
+                                        c.question AS Question,
+                                        i.id AS IncidentId,
+                                        c.checklist_type AS CheckListType
+                                FROM incidents i
+                                JOIN checklist_reponses cr ON cr.incident_id = i.id
+                                JOIN checklists c ON c.id = cr.checklist_id
+                                WHERE i.id = @IncidentId AND i.status = 1
+                                ORDER BY cr.checklist_id";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<CheckListDetails>(sqlQuery, new { IncidentId = incidentId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }

@@ -641,5 +641,225 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        private const string WorkPermitStatusColumns = @"
+                                      SELECT id AS Id,
+                                             organisation_id AS OrganisationId,
+                                             name AS Name,
+                                             past_tense_name AS PastTenseName,
+                                             position AS Position,
+                                             created_on AS CreatedOn,
+                                             created_by AS CreatedBy,
+                                             modified_on AS ModifiedOn,
+                                             modified_by AS ModifiedBy,
+                                             status AS Status
+                                      FROM work_permit_statuses";
+
+        /// <summary>
+        /// The organisation's active work permit status at this position of its workflow, or null.
+        /// </summary>
+        public WorkPermitStatusDBO GetWorkPermitStatusByOrgIdAndPosition(int orgId, int position)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sql = WorkPermitStatusColumns + @"
+                                      WHERE organisation_id = @OrgId
+                                        AND position = @Position
+                                        AND status = @Status
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<WorkPermitStatusDBO>(sql, new { OrgId = orgId, Position = position, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's work permit status with this id, or null when it belongs to another
+        /// organisation or does not exist.
+        /// </summary>
+        public WorkPermitStatusDBO GetWorkPermitStatusById(int? statusId, int? orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                string sql = WorkPermitStatusColumns + @"
+                                      WHERE id = @StatusId
+                                        AND organisation_id = @OrgId
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<WorkPermitStatusDBO>(sql, new { StatusId = statusId, OrgId = orgId });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The name of the organisation's active work permit status with this id, or null.
+        /// </summary>
+        public string GetWorkPermitStatusName(int? orgId, int? statusId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT name
+                                      FROM work_permit_statuses
+                                      WHERE id = @StatusId
+                                        AND organisation_id = @OrgId
+                                        AND status = @Status
+                                      LIMIT 1;";
+
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<string>(sql, new { StatusId = statusId, OrgId = orgId, Status = (int)RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// Adds one history (comment) row for a work permit or a work permit category and returns
+        /// its id.
+        /// </summary>
+        public int InsertWorkPermitHistory(WorkPermitHistoryDBO history)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"INSERT INTO work_permit_history
+                                        (work_permit_id, entity_id, entity_type, comments,
+                                         created_by, created_on, modified_by, modified_on, status)
+                                     VALUES
+                                        (@WorkPermitId, @EntityId, @EntityType, @Comments,
+                                         @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn, @Status);
+                                     SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    WorkPermitId = history.WorkPermitId != 0 ? history.WorkPermitId
+                        : (history.EntityType == WorkPermitCommentEntityType.WorkPermit ? history.EntityId : (int?)null),
+                    history.EntityId,
+                    EntityType = (int)history.EntityType,
+                    history.Comments,
+                    history.CreatedBy,
+                    history.CreatedOn,
+                    history.ModifiedBy,
+                    history.ModifiedOn,
+                    Status = (int)history.Status
+                };
+
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql, param);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's active work permit category with this id, its configuration parsed
+        /// into Configuration, or null.
+        /// </summary>
+        public async Task<WorkPermitCategoryDBO> GetWorkPermitCategoryById(int orgId, int categoryId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var result = await _conn.QueryFirstOrDefaultAsync<WorkPermitCategoryDBO>(
+                    @"SELECT id AS Id, category_name AS CategoryName,
+                                organisation_id AS OrganisationId,
+                                configuration AS ConfigurationJson, status AS Status,
+                                created_by AS CreatedBy, created_on AS CreatedOn,
+                                modified_by AS ModifiedBy, modified_on AS ModifiedOn, short_code AS ShortCode
+                                FROM work_permit_categories
+                                WHERE id = @CategoryId
+                                AND organisation_id = @OrgId
+                                AND status = @Status",
+                    new { CategoryId = categoryId, OrgId = orgId, Status = RecordStatus.Active });
+                if (result != null && !string.IsNullOrWhiteSpace(result.ConfigurationJson))
+                {
+                    result.Configuration = JToken.Parse(result.ConfigurationJson);
+                }
+
+                return result;
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The id of the organisation's active work permit category with this name (compared as
+        /// the database collation does), or null when there is none.
+        /// </summary>
+        public int? GetWorkPermitCategoryIdByOrgIdAndName(int orgId, string categoryName)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<int?>(
+                    @"SELECT id FROM work_permit_categories
+                      WHERE organisation_id = @OrgId
+                        AND category_name = @CategoryName
+                        AND status = @Status
+                      LIMIT 1",
+                    new { OrgId = orgId, CategoryName = categoryName, Status = RecordStatus.Active });
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// All approver rows of a permit of this organisation (active and inactive), in approval
+        /// order. ApproverLevel is read from the stored level name (L1, L2).
+        /// </summary>
+        public List<WorkPermitApproverDBO> GetApproversByWorkPermitId(int workPermitId, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                const string sql = @"SELECT a.id AS Id,
+                                            a.work_permit_id AS WorkPermitId,
+                                            a.mimeto_role_id AS MimetoRoleId,
+                                            a.user_id AS UserId,
+                                            a.work_permit_status_id AS WorkPermitStatusId,
+                                            a.action_date AS ActionDate,
+                                            a.is_approved AS IsApproved,
+                                            a.sequence AS Sequence,
+                                            a.level_of_approver AS ApproverLevel,
+                                            a.level_of_approver AS ApproverLevelString,
+                                            a.created_on AS CreatedOn,
+                                            a.modified_on AS ModifiedOn,
+                                            a.created_by AS CreatedBy,
+                                            a.modified_by AS ModifiedBy,
+                                            a.status AS Status
+                                     FROM work_permit_approvers a
+                                     INNER JOIN work_permits wp ON wp.id = a.work_permit_id
+                                     WHERE a.work_permit_id = @WorkPermitId
+                                       AND wp.organisation_id = @OrgId
+                                     ORDER BY a.sequence, a.id";
+
+                isOpened = OpenConnection();
+                return _conn.Query<WorkPermitApproverDBO>(sql, new { WorkPermitId = workPermitId, OrgId = orgId }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
