@@ -19,7 +19,7 @@ namespace IncidentReporter.DAL.Models
         public string ParticipantName { get; set; }
         public int SiteId { get; set; }
         public DateTime StartDate { get; set; }
-        public int UserId { get; set; }
+        public int? UserId { get; set; }
     }
 
     public class BatchAttendanceDocumentExtractorJobsDto
@@ -126,7 +126,7 @@ namespace IncidentReporter.DAL.Models
     {
         public string Email { get; set; }
         public string ParticipantName { get; set; }
-        public int UserId { get; set; }
+        public int? UserId { get; set; }
     }
 
     public class BatchParticipantRecognizedPhotosDBO
@@ -490,7 +490,7 @@ namespace IncidentReporter.DAL.Models
         public string Designation { get; set; }
         public string DepartmentName { get; set; }
         public string SectionName { get; set; }
-        public string Attendance { get; set; }
+        public AttendanceEnum? Attendance { get; set; }
         public bool IsAdditionalParticipant { get; set; }
         public DateTime? AttendanceMarkedOn { get; set; }
         public int? AttendanceMarkedBy { get; set; }
@@ -508,7 +508,7 @@ namespace IncidentReporter.DAL.Models
         public string WorkerName { get; set; }
         public string Role { get; set; }
         public string EmpCode { get; set; }
-        public string Attendance { get; set; }
+        public AttendanceEnum? Attendance { get; set; }
         public string PreMarks { get; set; }
         public string PostMarks { get; set; }
         public string Remarks { get; set; }
