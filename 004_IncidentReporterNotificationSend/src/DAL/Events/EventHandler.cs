@@ -299,7 +299,16 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         attachmentCount = Convert.ToInt64(objEvent.Get("attachmentCount" + suffix) ?? 0),
                     });
                 }
-                Invoke(notifier, sender.Method, crons, isImmediate);
+                // The channels are sent independently: one channel failing does not hold back the others.
+                try
+                {
+                    Invoke(notifier, sender.Method, crons, isImmediate);
+                }
+                catch (Exception ex)
+                {
+                    LogError(ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex,
+                        new { Channel = sender.Channel }, nameof(Escalate));
+                }
             }
         }
 
