@@ -25,7 +25,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         /// These static settings are read once, when the type is first used. A config change needs
         /// a service restart to take effect.
         /// </summary>
-        public static readonly string connectionString = AppConfig.Get("CONNECTION_STRING");
+        public static readonly string connectionString = ConfigurationManager.ConnectionStrings["DBCon"].ConnectionString;
         private static readonly Logger _linkTraceLogger = LogManager.GetLogger("SubDomainLinks");
 
         private static readonly bool _tracePortalLinks =
