@@ -63,10 +63,6 @@ namespace IncidentReporter.DAL.Models
         public string UserName { get; set; }
         public bool WhatsAppFlag { get; set; }
         public string WhatsAppNumber { get; set; }
-        public int Id { get; set; }
-        public string DueDateFormatted { get; set; }
-        public string CountryCode { get; set; }
-        public int ReminderTime { get; set; }
     }
 
     public class InspectionReminderResponseDTO

@@ -23,7 +23,6 @@ namespace IncidentReporter.DAL.Models
         public string SiteName { get; set; }
         public string MocUid { get; set; }
         public string InitiatedByName { get; set; }
-        public string MocUid { get; set; }
     }
 
     public class WeeklyReminderReportTrainingDTO
