@@ -7007,6 +7007,339 @@ ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT
 ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS escalate_type INT NULL;
 ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS status INT NULL;
 
+-- Audits, MOCs, PSSRs and their reminders as the scheduled jobs read them (AuditRepo, MocRepo,
+-- PssrRepo: MINUTE_EXECUTE's reminders, the weekly report rows, the monthly audit count); the
+-- reminder tables follow the inspection reminders' shape.
+CREATE TABLE IF NOT EXISTS audits (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  audit_type_id INT NULL,
+  status_id INT NULL,
+  name VARCHAR(255) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS audit_type_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS status_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS audit_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  audit_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  audit_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS audit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS audit_uid VARCHAR(100) NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS audit_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS audit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS moc_requests (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  name VARCHAR(255) NULL,
+  site_id INT NULL,
+  department_id INT NULL,
+  category_id INT NULL,
+  initiated_by INT NULL,
+  moc_status_id INT NULL,
+  due_date DATETIME NULL,
+  closed_on DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS moc_status_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_approvers (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NOT NULL,
+  mimeto_role_id INT NULL,
+  user_id INT NOT NULL,
+  is_approved TINYINT NOT NULL DEFAULT 0,
+  sequence INT NOT NULL DEFAULT 0,
+  level_of_approver VARCHAR(20) NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS is_approved TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS sequence INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS level_of_approver VARCHAR(20) NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  moc_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  moc_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS moc_uid VARCHAR(100) NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  moc_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS pssr_requests (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  department_id INT NULL,
+  moc_id INT NULL,
+  status_id INT NULL,
+  due_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS moc_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS pssr_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  pssr_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  pssr_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS pssr_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS pssr_uid VARCHAR(100) NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS pssr_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  pssr_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS pssr_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+-- Safety alerts (v2), FIRs, action trackers and safety kaizens (v2) as the hourly EHS summary,
+-- the monthly site KPI counts and the monthly report read them.
+CREATE TABLE IF NOT EXISTS safety_alerts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  alert_state_type_id INT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS fir (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS action_trackers (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
 -- active KPI row under that config, counted over the row's own start/end window. The rating
