@@ -1,3 +1,4 @@
+using IncidentReporter.API;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;

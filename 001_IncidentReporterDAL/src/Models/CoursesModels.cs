@@ -151,7 +151,7 @@ namespace IncidentReporter.DAL.Models
         public int Status { get; set; }
         public string ParticipantName { get; set; }
         public string EmpCode { get; set; }
-        public int Id { get; set; }
+        public int? Id { get; set; }
         public string CompanyName { get; set; }
         public int CourseBatchesId { get; set; }
         public int CreatedSource { get; set; }
