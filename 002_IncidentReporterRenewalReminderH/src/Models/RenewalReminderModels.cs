@@ -33,15 +33,6 @@ namespace IncidentReporter.DAL.Models
     }
 
     /// <summary>
-    /// One site an asset is placed at.
-    /// </summary>
-    public class AssetLocationDBO
-    {
-        public int AssetId { get; set; }
-        public int LocationId { get; set; }
-    }
-
-    /// <summary>
     /// One user to be told of one due inspection, as its creator or its last inspector.
     /// </summary>
     public class UserInspectionMappingDto
