@@ -69,7 +69,7 @@ namespace IncidentReporter.API.Handlers
             // Initialization only succeeds when the start trigger actually advanced the entity. A
             // successful response with any other outcome, such as a pending approval, is treated
             // as a failure. With a 404 there is no response message, so the fallback text is used.
-            if (response == null || !response.IsSuccess || response.Outcome != TransitionOutcome.Advanced)
+            if (response == null || !response.IsSuccess || response.Outcome != TransitionOutcome.StateAdvanced)
                 return new InitialWorkflowStateResult { IsSuccess = false, ErrorMessage = response?.ErrorMessage ?? "No workflow found for the given module"};
 
             return new InitialWorkflowStateResult
@@ -144,7 +144,7 @@ namespace IncidentReporter.API.Handlers
                 // ApprovalActionFormRequired. They match the router's message text exactly, so any
                 // rewording upstream silently stops setting ErrorCode while Status and Message are
                 // still set.
-                if (responseDto.ResultType == TransitionResultType.ValidationError
+                if (responseDto.ResultType == TransitionResultType.ValidationFailed
                     && responseDto.Outcome is not null and TransitionOutcome.ApprovalActionFormRequired
                     && !string.IsNullOrWhiteSpace(responseDto.ErrorMessage))
                 {
@@ -220,7 +220,7 @@ namespace IncidentReporter.API.Handlers
             if (executeTransitionHttpResponse.StatusCode == HttpStatusCode.BadRequest)
             {
                 var errorResponse = await HttpRequestHelper.DeserializeHttpResponseAsync<EntityWorkflowStateResponseDto<int>>(executeTransitionHttpResponse).ConfigureAwait(false);
-                return new EntityStateTransitionResponseDto { IsSuccess = false, IsEntityStateChanged = false, ResultType = TransitionResultType.ValidationError, ErrorMessage = errorResponse.Message };
+                return new EntityStateTransitionResponseDto { IsSuccess = false, IsEntityStateChanged = false, ResultType = TransitionResultType.ValidationFailed, ErrorMessage = errorResponse.Message };
             }
 
             if (!executeTransitionHttpResponse.IsSuccessStatusCode)
