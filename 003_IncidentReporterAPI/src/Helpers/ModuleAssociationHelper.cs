@@ -85,7 +85,7 @@ namespace IncidentReporter.API.Helpers
                 // visibility.
                 var crossSiteChecks = categoryConfiguration != null && usersModuleId > 0
                     ? DAL.Helpers.AuditV2CrossSiteVisibility.ReadEnabledChecks(categoryConfiguration.ToString(), usersModuleId)
-                    : new List<DAL.Helpers.CrossSiteVisibilityCheck>();
+                    : new List<DAL.Models.DTOs.CrossSiteVisibilityCheck>();
 
                 // ── 4. For each config, process associations ──
                 foreach (var config in allConfigs)
