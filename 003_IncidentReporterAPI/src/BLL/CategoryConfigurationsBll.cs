@@ -69,7 +69,7 @@ namespace IncidentReporter.API.BLL
             int moduleId,
             CreateCategoryConfigurationRequestDto request)
         {
-            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail, null);
+            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail);
             MySqlConnection conn = null;
 
             try
@@ -216,9 +216,9 @@ namespace IncidentReporter.API.BLL
                     await new ModuleHierarchyRepo(_connectionString).ReplaceMappingsAsync(
                         categoryId,
                         request.HierarchyNodeIds,
-                        useDraftStorage: !request.IsPublished,
-                        currentUserId: _currentUserDetails.CurentUserId,
-                        conn: conn,
+                        isPending: !request.IsPublished,
+                        userId: _currentUserDetails.CurentUserId,
+                        connection: conn,
                         transaction: transaction)
                         .ConfigureAwait(false);
 
@@ -302,7 +302,7 @@ namespace IncidentReporter.API.BLL
             int categoryId,
             UpdateCategoryConfigurationRequestDto request)
         {
-            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail, null);
+            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail);
             MySqlConnection conn = null;
 
             try
@@ -487,7 +487,7 @@ namespace IncidentReporter.API.BLL
             int moduleId,
             int categoryId)
         {
-            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail, null);
+            var response = new IncidentReporter.API.Models.BaseResponse(IncidentReporter.API.Models.ResponseStatus.Fail);
 
             try
             {
@@ -584,7 +584,7 @@ namespace IncidentReporter.API.BLL
         /// <returns></returns>
         public async Task<BaseResponse> GetRecordIdsByCategoryAsync(int orgId, int moduleId, List<int> categoryIds)
         {
-            var response = new BaseResponse(ResponseStatus.Fail, null);
+            var response = new BaseResponse(ResponseStatus.Fail);
 
             try
             {
@@ -769,7 +769,7 @@ namespace IncidentReporter.API.BLL
             int moduleId,
             CategoryConfigurationFilterParamsDto? filter)
         {
-            var response = new BaseResponse(ResponseStatus.Fail, null);
+            var response = new BaseResponse(ResponseStatus.Fail);
 
             try
             {
@@ -863,7 +863,7 @@ namespace IncidentReporter.API.BLL
             int orgId,
             int moduleId)
         {
-            var response = new BaseResponse(ResponseStatus.Fail, null);
+            var response = new BaseResponse(ResponseStatus.Fail);
 
             try
             {
@@ -906,7 +906,7 @@ namespace IncidentReporter.API.BLL
             int moduleId,
             int categoryId)
         {
-            var response = new BaseResponse(ResponseStatus.Fail, null);
+            var response = new BaseResponse(ResponseStatus.Fail);
             MySqlConnection conn = null;
 
             try
@@ -992,7 +992,7 @@ namespace IncidentReporter.API.BLL
             int categoryId,
             bool isPublished)
         {
-            var response = new BaseResponse(ResponseStatus.Fail, null);
+            var response = new BaseResponse(ResponseStatus.Fail);
 
             try
             {
@@ -1087,9 +1087,9 @@ namespace IncidentReporter.API.BLL
                 await hierarchyRepo.ReplaceMappingsAsync(
                     categoryId,
                     nodeIds,
-                    useDraftStorage: true,
-                    currentUserId: currentUserId,
-                    conn: conn,
+                    isPending: true,
+                    userId: currentUserId,
+                    connection: conn,
                     transaction: transaction).ConfigureAwait(false);
                 return;
             }
