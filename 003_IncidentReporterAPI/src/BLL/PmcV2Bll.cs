@@ -521,7 +521,7 @@ namespace IncidentReporter.API.BLL
                 // A result of zero or less is treated as a failure and rolls back. This depends on
                 // the repository returning affected rows, so an update that changes nothing may
                 // count as a failure.
-                var updatePmcV2Result = await _pmcV2Repo.UpdatePmcV2ByIdAsync(pmcV2ToUpdate, transaction).ConfigureAwait(false);
+                var updatePmcV2Result = await _pmcV2Repo.UpdatePmcV2Async(pmcV2ToUpdate, transaction).ConfigureAwait(false);
 
                 if (updatePmcV2Result <= 0)
                 {
@@ -658,10 +658,10 @@ namespace IncidentReporter.API.BLL
                 int pmcV2ModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("PMC V2");
                 // Category filter is replaced by the categories this user may see for the module.
                 // This runs even when the caller sent no categories.
-                filter.CategoryIds = ResolveAccessibleModuleTypeIds(
+                filter.CategoryId = ResolveAccessibleModuleTypeIds(
                                         _connectionString, _currentUserDetails.CurentUserId,
                                         orgId, pmcV2ModuleId,
-                                        filter.CategoryIds, fetchCompanyType: true);
+                                        filter.CategoryId, isV2Module: true);
 
                 if (filter.ShowPendingWithMe)
                 {
@@ -949,7 +949,7 @@ namespace IncidentReporter.API.BLL
 
             var entityIds = pmcV2List.Select(i => i.Id).ToList();
             var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, enabledOnly: true)
+                                            _connectionString, orgId, moduleId, entityIds, true)
                                             .ConfigureAwait(false);
 
             foreach (var item in pmcV2List)
@@ -990,10 +990,10 @@ namespace IncidentReporter.API.BLL
                 }
 
                 var pmcV2ModuleId = GetPmcV2ModuleId();
-                filter.CategoryIds = ResolveAccessibleModuleTypeIds(
+                filter.CategoryId = ResolveAccessibleModuleTypeIds(
                                         _connectionString, _currentUserDetails.CurentUserId,
                                         orgId, pmcV2ModuleId,
-                                        filter.CategoryIds, fetchCompanyType: true);
+                                        filter.CategoryId, isV2Module: true);
                 // Paging is cleared so that the export includes every matching row, not a single
                 // page.
                 filter.PageNumber = null;
@@ -1273,13 +1273,13 @@ namespace IncidentReporter.API.BLL
 
             var payload = JsReportNormaliser.BuildBasePayload(
                 "PMC V2",
-                recordInfo: recordInfo,
+                metadata: recordInfo,
                 checksToken: checksToken,
-                transitionHistory: InspectionV2JsReportPayloadBuilder.ToToken(transitionHistory),
-                signatureActorMap: null,
+                transitionHistoryToken: InspectionV2JsReportPayloadBuilder.ToToken(transitionHistory),
+                actionChecksToken: null,
                 timeZone: timeZone,
                 userIdNameMap: userIdNameMap,
-                moduleAssocNameMap: moduleAssocNameMap);
+                associationNameMapByModuleId: moduleAssocNameMap);
 
             JsReportPdfExportHelper.ApplyAssociatedActionTracker(payload, associatedActionTrackers);
 
