@@ -272,7 +272,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, methodName: nameof(CreateAssetsV2Async));
+                LogError(ex, callerName: nameof(CreateAssetsV2Async));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -560,7 +560,7 @@ namespace IncidentReporter.API.BLL
 
                 bool assocSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, assetsV2Id,
-                    request.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                    request.CategoryId, request.Checks, currentUserId, isUpdate: true).ConfigureAwait(false);
                 if (!assocSynced)
                 {
                     transaction.Rollback();
@@ -579,7 +579,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, methodName: nameof(UpdateAssetsV2Async));
+                LogError(ex, callerName: nameof(UpdateAssetsV2Async));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -618,7 +618,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetAssetsV2DetailsByIdAsync));
+                LogError(ex, callerName: nameof(GetAssetsV2DetailsByIdAsync));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -894,7 +894,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetAllAssetsV2));
+                LogError(ex, callerName: nameof(GetAllAssetsV2));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -952,7 +952,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, methodName: nameof(DeleteAssetsV2Async));
+                LogError(ex, callerName: nameof(DeleteAssetsV2Async));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -1025,7 +1025,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(ExportAssetsV2Async));
+                LogError(ex, callerName: nameof(ExportAssetsV2Async));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -1110,8 +1110,8 @@ namespace IncidentReporter.API.BLL
                     ExportsFolder = V2ModuleExportHelper.GetExportsFolder(ExportsFolderConfigKey, DefaultExportsFolder),
                     TimeZone = timeZone,
                     Metadata = BuildJsReportMetadata(record, org),
-                    LogInfo = msg => LogInfo(msg, methodName: nameof(ExportAssetsV2PDFAsync)),
-                    LogError = err => LogError(err, methodName: nameof(ExportAssetsV2PDFAsync))
+                    LogInfo = msg => LogInfo(msg, callerName: nameof(ExportAssetsV2PDFAsync)),
+                    LogError = err => LogError(err, callerName: nameof(ExportAssetsV2PDFAsync))
                 }).ConfigureAwait(false);
                 // An empty path from the renderer means the PDF was not produced.
                 if (string.IsNullOrEmpty(filePath))
@@ -1131,7 +1131,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(ExportAssetsV2PDFAsync));
+                LogError(ex, callerName: nameof(ExportAssetsV2PDFAsync));
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }

@@ -104,7 +104,7 @@ namespace IncidentReporter.API.BLL
                 var handler = new EntityStateWorkflowHandler();
 
                 var initialWorkflowStateResult = await handler.InitializeWorkflowStateAsync(
-                    orgId: orgId,
+                    organisationId: orgId,
                     moduleId: moduleId,
                     new InitializeWorkflowStateRequestDto
                     {
@@ -583,9 +583,9 @@ namespace IncidentReporter.API.BLL
 
                 string actionChecksJson = ActionChecksHelper.AppendAction(
                     existingActionChecksJson: oldChecks?.ActionChecks,
-                    incomingChecks: request.Checks,
+                    requestChecks: request.Checks,
                     actorContext: request.ActorContext,
-                    actionEntry: new ActionCheckEntryDto
+                    entry: new ActionCheckEntryDto
                     {
                         UserId = currentUserId,
                         UserName = userOrganisationDbo?.DisplayName,

@@ -253,7 +253,7 @@ namespace IncidentReporter.API.BLL
 
                 // Runs inside the same transaction, so a failed sync also undoes the insert above.
                 bool moduleAssociationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
-                    _conn, transaction, orgId, moduleId, maintenanceId, request.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                    _conn, transaction, orgId, moduleId, maintenanceId, request.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
                 if (!moduleAssociationSynced)
                 {
                     transaction.Rollback();
@@ -880,10 +880,11 @@ namespace IncidentReporter.API.BLL
                             "Preventive Maintenance",
                             basePayload,
                             checksToken,
-                            actionChecks: actionChecksToken,
+                            transitionHistoryToken: null,
+                            actionChecksToken: actionChecksToken,
                             timeZone: timeZone,
                             userIdNameMap: userIdNameMap,
-                            moduleAssociationNameMap: moduleAssociationNameMap);
+                            associationNameMapByModuleId: moduleAssociationNameMap);
                         JsReportPdfExportHelper.ApplyAssociatedActionTracker(result, associatedActionTrackers);
                         JsReportNormaliser.NormaliseMediaUrls(result);
                         return System.Threading.Tasks.Task.FromResult(result);

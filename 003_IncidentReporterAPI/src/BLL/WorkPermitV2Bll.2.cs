@@ -394,7 +394,7 @@ namespace IncidentReporter.API.BLL
                     var moduleTriggerConfigsRepo = new ModuleTriggerConfigsRepo(_connectionString);
                     var hasConfig = await moduleTriggerConfigsRepo.HasActiveTriggerConfigAsync(orgId, moduleId, "record_updated", workPermit.CategoryIds.FirstOrDefault()).ConfigureAwait(false);
 
-                    LogInfo($"Trigger config check for Module: Work Permit V2, TriggerEvent: record_updated, CategoryId: {workPermit.CategoryIds.FirstOrDefault()} returned: {hasConfig}", methodName: "UpdateWorkPermitV2ByIdAsync");
+                    LogInfo($"Trigger config check for Module: Work Permit V2, TriggerEvent: record_updated, CategoryId: {workPermit.CategoryIds.FirstOrDefault()} returned: {hasConfig}", callerName: "UpdateWorkPermitV2ByIdAsync");
 
                     if (hasConfig)
                     {
@@ -415,7 +415,7 @@ namespace IncidentReporter.API.BLL
                 }
                 catch (Exception ex)
                 {
-                    LogError(ex, methodName: "UpdateWorkPermitV2ByIdAsync");
+                    LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
                 }
 
                 // Publish timer event
@@ -430,7 +430,7 @@ namespace IncidentReporter.API.BLL
                 }
                 catch (Exception ex)
                 {
-                    LogError(ex, methodName: "UpdateWorkPermitV2ByIdAsync");
+                    LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
                 }
 
                 // Success is reported once the commit is done, whether or not the events above
@@ -473,14 +473,14 @@ namespace IncidentReporter.API.BLL
                 }
                 catch (Exception ex)
                 {
-                    LogError(ex, methodName: "UpdateWorkPermitV2ByIdAsync");
+                    LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
                 }
                 return response;
             }
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, methodName: "UpdateWorkPermitV2ByIdAsync");
+                LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 return response;

@@ -241,7 +241,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 // The exception is logged and the caller gets a generic message with no detail.
-                LogError(ex, method: nameof(GetActiveWorkPermitV2ByUserAsync));
+                LogError(ex, callerName: nameof(GetActiveWorkPermitV2ByUserAsync));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -308,7 +308,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, method: nameof(GetWorkPermitV2ByIdAsync));
+                LogError(ex, callerName: nameof(GetWorkPermitV2ByIdAsync));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -434,8 +434,8 @@ namespace IncidentReporter.API.BLL
                         .AddUnifiedPermitLayout()
                         .AddActionTrackerAssociationCards(associatedActionTrackers)),
                     filePath,
-                    message => LogInfo(message, method: nameof(ExportWorkPermitV2PDFAsync)),
-                    exception => LogError(exception, method: nameof(ExportWorkPermitV2PDFAsync))
+                    message => LogInfo(message, callerName: nameof(ExportWorkPermitV2PDFAsync)),
+                    exception => LogError(exception, callerName: nameof(ExportWorkPermitV2PDFAsync))
                 ).ConfigureAwait(false);
 
                 // When JsReport is not used, the older PDF helper writes to the same file path, so
@@ -464,7 +464,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, method: nameof(ExportWorkPermitV2PDFAsync));
+                LogError(ex, callerName: nameof(ExportWorkPermitV2PDFAsync));
                 response.Status = ResponseStatus.Error;
                 // Unlike the other methods, the raw exception message goes back to the caller.
                 response.Message = ex.Message;

@@ -135,8 +135,8 @@ namespace IncidentReporter.API.BLL
             string operationName,
             int moduleId)
         {
-            this.LogInfo($"Work Permit V2 Notification Count from State Router: {notifications?.Count ?? 0}", optFunction: nameof(PublishWorkPermitV2NotificationEvents));
-            LogInfo($"Work Permit V2 ActorContext from State Router: {actorContext}", optFunction: nameof(PublishWorkPermitV2NotificationEvents));
+            this.LogInfo($"Work Permit V2 Notification Count from State Router: {notifications?.Count ?? 0}", callerName: nameof(PublishWorkPermitV2NotificationEvents));
+            LogInfo($"Work Permit V2 ActorContext from State Router: {actorContext}", callerName: nameof(PublishWorkPermitV2NotificationEvents));
             var existingWorkPermit = await _workPermitV2Repo.GetWorkPermitV2RecordByIdAsync(orgId, workPermitId).ConfigureAwait(false);
             var oldChecks = await _workPermitV2Repo.GetWorkPermitV2ChecksAsync(workPermitId);
 
@@ -162,12 +162,12 @@ namespace IncidentReporter.API.BLL
                 })
                 .ToList();
 
-            LogInfo($"Work Permit V2 NotificationRequest Count: {notificationRequests.Count}", optFunction: nameof(PublishWorkPermitV2NotificationEvents));
+            LogInfo($"Work Permit V2 NotificationRequest Count: {notificationRequests.Count}", callerName: nameof(PublishWorkPermitV2NotificationEvents));
 
             if (!notificationRequests.Any())
                 return;
 
-            this.LogInfo($"Pushing Work Permit V2 {operationName} notification events to NSQ", optFunction: nameof(PublishWorkPermitV2NotificationEvents));
+            this.LogInfo($"Pushing Work Permit V2 {operationName} notification events to NSQ", callerName: nameof(PublishWorkPermitV2NotificationEvents));
 
             var topicName = ConfigurationManager.AppSettings["NOTIFICATIONS_ORCHESTRATOR_TOPIC_NAME"];
             // All requests go to the topic named in app settings in a single call.
@@ -240,7 +240,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, optFunction: nameof(PublishWorkPermitV2NonTelmevoUserNotifications));
+                LogError(ex, callerName: nameof(PublishWorkPermitV2NonTelmevoUserNotifications));
             }
         }
 
