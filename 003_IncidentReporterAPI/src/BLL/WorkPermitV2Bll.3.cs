@@ -274,7 +274,7 @@ namespace IncidentReporter.API.BLL
             }
 
             LogWarn($"Timezone '{timeZoneId}' for organisation {orgId} could not be resolved; " +
-                            $"using UTC for the active work permit check.", method: nameof(ResolveOrgTimeZone));
+                            $"using UTC for the active work permit check.", callerName: nameof(ResolveOrgTimeZone));
             // Falls back to UTC so the rule still runs; dates are then judged against UTC
             // midnight, not local midnight.
             return TimeZoneInfo.Utc;

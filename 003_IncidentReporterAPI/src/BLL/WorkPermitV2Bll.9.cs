@@ -381,7 +381,7 @@ namespace IncidentReporter.API.BLL
                 // If the exception happens after commit, for example while publishing events, a
                 // rollback call on a committed transaction can throw inside this catch.
                 tran?.Rollback();
-                LogError(ex, logPrefix: "CreateWorkPermitV2Async");
+                LogError(ex, callerName: "CreateWorkPermitV2Async");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
