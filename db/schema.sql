@@ -6445,6 +6445,10 @@ ALTER TABLE work_permit_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL
 -- integration up by the type's name: an ENUM column of the type names answers to both.
 ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 
+-- LorviRioRepo (POST .../LorviRio/AddAsset) inserts a camera asset without a status and reads the rows of
+-- status 1 (Active).
+ALTER TABLE telmevo_lorvirio MODIFY COLUMN status INT NULL DEFAULT 1;
+
 -- ==================== end 003 ====================
 
 

@@ -10,7 +10,9 @@
 //   - the maps service (GOOGLE_MAPS_BASE_URL = http://127.0.0.1:8086/maps/: an address written as "lat,lng" is
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
-//   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found).
+//   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found),
+//   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
+//     camera assets per tenant kept in memory, a connection test that accepts an address with a port).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -33,6 +35,7 @@ namespace ServiceStandIn
         static readonly object recordLock = new object();
         static readonly List<JObject> notifications = new List<JObject>();
         static readonly Dictionary<string, int> timerRules = new Dictionary<string, int>();
+        static readonly Dictionary<int, JObject> lorviRioAssets = new Dictionary<int, JObject>();
         static string connectionString;
 
         public static int Main(string[] args)
@@ -186,6 +189,10 @@ namespace ServiceStandIn
                 json = new { success = true, data = new { accepted = events is JArray ? events.Count() : 1 } };
                 return 200;
             }
+
+            // LorviRio vision service.
+            if (lower.StartsWith("/lorvirio/"))
+                return LorviRio(method, lower.Substring("/lorvirio".Length), request, body, out json);
 
             // Payment service: a token is given, but no order is ever paid.
             if (lower.EndsWith("/v1/oauth2/token") && method == "POST")
@@ -412,6 +419,86 @@ namespace ServiceStandIn
         }
 
         // Media server: GET gives a stored file, PUT or POST stores the body under the path.
+        // The assets are answered in the service's own shape (camelCase); the API reads them case-insensitively.
+        static int LorviRio(string method, string path, HttpListenerRequest request, string body, out object json)
+        {
+            if (path == "/model-classes" && method == "GET")
+            {
+                json = new[]
+                {
+                    new { id = 1, name = "person", description = "People in the frame" },
+                    new { id = 2, name = "helmet", description = "Safety helmets worn" },
+                    new { id = 3, name = "vest", description = "High-visibility vests worn" },
+                    new { id = 4, name = "vehicle", description = "Vehicles and mobile plant" },
+                };
+                return 200;
+            }
+            if (path == "/asset/test-connection" && method == "POST")
+            {
+                var creds = JObject.Parse(body);
+                var connection = creds["connection"] as JObject;
+                bool reachable = connection != null && !string.IsNullOrWhiteSpace(connection.Value<string>("ip")) && connection.Value<int?>("port") > 0;
+                json = new { success = reachable };
+                return 200;
+            }
+            lock (lorviRioAssets)
+            {
+                if (path == "/asset" && method == "GET")
+                {
+                    int tenant = int.Parse(request.QueryString["tenantId"] ?? "0");
+                    int page = Math.Max(1, int.Parse(request.QueryString["page"] ?? "1"));
+                    int size = Math.Max(1, int.Parse(request.QueryString["size"] ?? "100"));
+                    json = lorviRioAssets.Values.Where(a => a.Value<int>("tenantId") == tenant).OrderBy(a => a.Value<int>("id"))
+                        .Skip((page - 1) * size).Take(size).ToList();
+                    return 200;
+                }
+                if (path == "/asset" && method == "POST")
+                {
+                    var asset = JObject.Parse(body);
+                    int id = lorviRioAssets.Count == 0 ? 1 : lorviRioAssets.Keys.Max() + 1;
+                    asset["id"] = id;
+                    if (string.IsNullOrWhiteSpace(asset.Value<string>("assetUid"))) asset["assetUid"] = "LR-" + id.ToString("D5");
+                    asset["assetStatus"] = "active";
+                    asset["createdOn"] = asset["updatedOn"] = DateTime.UtcNow;
+                    lorviRioAssets[id] = asset;
+                    json = asset;
+                    return 201;
+                }
+                int assetId;
+                if (path.StartsWith("/asset/") && int.TryParse(path.Substring("/asset/".Length), out assetId))
+                {
+                    JObject asset;
+                    if (!lorviRioAssets.TryGetValue(assetId, out asset))
+                    {
+                        json = new { detail = "Asset " + assetId + " not found" };
+                        return 404;
+                    }
+                    if (method == "GET")
+                    {
+                        json = asset;
+                        return 200;
+                    }
+                    if (method == "PUT")
+                    {
+                        var changes = JObject.Parse(body);
+                        foreach (var property in changes.Properties().Where(p => p.Value.Type != JTokenType.Null && p.Name != "id"))
+                            asset[property.Name] = property.Value;
+                        asset["updatedOn"] = DateTime.UtcNow;
+                        json = asset;
+                        return 200;
+                    }
+                    if (method == "DELETE")
+                    {
+                        lorviRioAssets.Remove(assetId);
+                        json = new { success = true, id = assetId };
+                        return 200;
+                    }
+                }
+            }
+            json = new { detail = "Not found" };
+            return 404;
+        }
+
         static int Media(string method, string relative, byte[] body, out byte[] answer, out string contentType)
         {
             contentType = "application/octet-stream";
