@@ -112,7 +112,7 @@ namespace IncidentReporter.API.BLL
                 // counted as 0 and an empty list giving 1; for example existing orders 2, 5 and
                 // null give 6. The result is cast back to short, so a maximum of 32767 wraps to a
                 // negative value rather than failing.
-                var sortOrder = (short)(existingColumns.Select(c => (int)(c.SortOrder ?? 0)).DefaultIfEmpty(0).Max() + 1);
+                var sortOrder = (short)(existingColumns.Select(c => c.SortOrder).DefaultIfEmpty(0).Max() + 1);
 
                 var userId = _currentUserDetails.CurentUserId;
                 var now = DateTime.UtcNow;
