@@ -267,9 +267,9 @@ namespace IncidentReporter.API.BLL
                     // describes the action recorded by workflow initialisation.
                     string actionChecksJson = ActionChecksHelper.AppendAction(
                         existingActionChecksJson: null,
-                        incomingChecks: request.Checks,
+                        requestChecks: request.Checks,
                         actorContext: null,
-                        actionEntry: new ActionCheckEntryDto
+                        entry: new ActionCheckEntryDto
                         {
                             UserId = currentUserId,
                             UserName = userOrganisationDbo?.DisplayName,
