@@ -14,7 +14,6 @@ namespace IncidentReporter.API.BLL
     using System.Data.OleDb;
     using System.Linq;
     using System.Threading.Tasks;
-    using static IncidentReporter.Common.Constants;
 
     using System.Transactions;
 

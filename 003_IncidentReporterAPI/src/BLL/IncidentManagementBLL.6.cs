@@ -14,8 +14,6 @@ using System.Diagnostics;
 using IncidentReporter.API.Models;
 using MySql.Data.MySqlClient;
 using AngleSharp.Dom;
-using Button = IncidentReporter.DAL.Models.Button;
-using SupportingDocumentRequest = IncidentReporter.DAL.Models.SupportingDocumentRequest;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 namespace IncidentReporter.API.BLL

@@ -8,7 +8,6 @@ using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Swashbuckle.Swagger;
 using System.Web.Http;
-using static IncidentReporter.DAL.Models.EnumProcessStatus;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Linq;

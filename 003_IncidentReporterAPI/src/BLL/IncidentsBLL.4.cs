@@ -11,7 +11,6 @@ using System.Configuration;
 using NLog;
 using Event = IncidentReporter.DAL.Models.Event;
 using AuditLogHelper = IncidentReporter.API.Models.AuditLogHelper;
-using OrganisationSetting = IncidentReporter.API.Models.OrganisationSetting;
 
 namespace IncidentReporter.API.BLL
 {
