@@ -661,7 +661,7 @@ namespace IncidentReporter.API.BLL
                 filter.CategoryIds = ResolveAccessibleModuleTypeIds(
                                         _connectionString, _currentUserDetails.CurentUserId,
                                         orgId, nonConformanceReportModuleId,
-                                        filter.CategoryIds, fetchCompanyType: true);
+                                        filter.CategoryIds, isV2Module: true);
 
                 if (filter.ShowPendingWithMe)
                 {
@@ -949,7 +949,7 @@ namespace IncidentReporter.API.BLL
 
             var entityIds = nonConformanceReportList.Select(i => i.Id).ToList();
             var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, enabledOnly: true)
+                                            _connectionString, orgId, moduleId, entityIds, primaryOnly: true)
                                             .ConfigureAwait(false);
 
             foreach (var item in nonConformanceReportList)
@@ -993,7 +993,7 @@ namespace IncidentReporter.API.BLL
                 filter.CategoryIds = ResolveAccessibleModuleTypeIds(
                                         _connectionString, _currentUserDetails.CurentUserId,
                                         orgId, nonConformanceReportModuleId,
-                                        filter.CategoryIds, fetchCompanyType: true);
+                                        filter.CategoryIds, isV2Module: true);
                 // Paging is cleared so that the export includes every matching row, not a single
                 // page.
                 filter.PageNumber = null;
@@ -1271,13 +1271,13 @@ namespace IncidentReporter.API.BLL
 
             var payload = JsReportNormaliser.BuildBasePayload(
                 "Non-Conformance Report",
-                recordInfo: recordInfo,
+                metadata: recordInfo,
                 checksToken: checksToken,
-                transitionHistory: InspectionV2JsReportPayloadBuilder.ToToken(transitionHistory),
-                signatureActorMap: null,
+                transitionHistoryToken: InspectionV2JsReportPayloadBuilder.ToToken(transitionHistory),
+                actionChecksToken: null,
                 timeZone: timeZone,
                 userIdNameMap: userIdNameMap,
-                moduleAssocNameMap: moduleAssocNameMap);
+                associationNameMapByModuleId: moduleAssocNameMap);
 
             JsReportPdfExportHelper.ApplyAssociatedActionTracker(payload, associatedActionTrackers);
 
