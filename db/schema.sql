@@ -10,6 +10,8 @@
 -- its own name), else the column name (ids INT, *_on/*_at DATETIME, is_*/can_* TINYINT(1), json and
 -- free text TEXT, geo_fence/center GEOMETRY, other text VARCHAR(255)). Every column is nullable; each table has
 -- an id key. Each complete statement of the repositories' SQL runs against these tables.
+-- Where another section also declares one of these tables, its column definitions are taken over here, so
+-- that the table has both sets of columns whichever CREATE runs first.
 
 CREATE TABLE IF NOT EXISTS `active_ptw_stats` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -165,7 +167,7 @@ CREATE TABLE IF NOT EXISTS `app_versions` (
   id INT NOT NULL AUTO_INCREMENT,
   `created` DATETIME NULL,
   `description` TEXT NULL,
-  `device_type` INT NULL,
+  `device_type` VARCHAR(20) NULL,
   `is_deprecated` TINYINT(1) NULL,
   `is_latest_version` TINYINT(1) NULL,
   `is_telmevo` TINYINT(1) NULL,
@@ -221,7 +223,16 @@ CREATE TABLE IF NOT EXISTS `asset_iot_devices` (
 
 CREATE TABLE IF NOT EXISTS `asset_maintenance` (
   id INT NOT NULL AUTO_INCREMENT,
-  `organisation_id` INT NULL,
+  asset_id INT NULL,
+  comment VARCHAR(1000) NULL,
+  created_on DATETIME NULL,
+  frequency INT NOT NULL DEFAULT 0,
+  mimeto_module_id INT NOT NULL DEFAULT 0,
+  modified_on DATETIME NULL,
+  module_category_id INT NOT NULL DEFAULT 0,
+  organisation_id INT NULL,
+  start_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
   PRIMARY KEY (id)
 );
 
@@ -235,7 +246,19 @@ CREATE TABLE IF NOT EXISTS `asset_maintenance_mimeto_modules` (
 
 CREATE TABLE IF NOT EXISTS `asset_stats` (
   id INT NOT NULL AUTO_INCREMENT,
-  `organisation_id` INT NULL,
+  asset_id INT NULL,
+  asset_type_id INT NULL,
+  avg_resolve_days INT NULL,
+  created_on DATETIME NULL,
+  incidents_list TEXT NULL,
+  max_resolved_days INT NULL,
+  min_resolved_days INT NULL,
+  month INT NULL,
+  organisation_id INT NULL,
+  resolved_incidents_list TEXT NULL,
+  total_resolved_days INT NULL,
+  total_resolved_incidents INT NULL,
+  year INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -250,13 +273,16 @@ CREATE TABLE IF NOT EXISTS `asset_types` (
 
 CREATE TABLE IF NOT EXISTS `assets` (
   id INT NOT NULL AUTO_INCREMENT,
-  `asset_type_id` INT NULL,
+  asset_type_id INT NULL,
+  brand VARCHAR(255) NULL,
   `created` DATETIME NULL,
-  `is_active` TINYINT(1) NULL,
-  `name` VARCHAR(255) NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `unique_asset_id` VARCHAR(255) NULL,
+  created_on DATETIME NULL,
+  is_active TINYINT NOT NULL DEFAULT 1,
+  modified_on DATETIME NULL,
+  name VARCHAR(255) NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  unique_asset_id VARCHAR(100) NULL,
   PRIMARY KEY (id)
 );
 
@@ -294,7 +320,7 @@ CREATE TABLE IF NOT EXISTS `assets_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` VARCHAR(255) NULL,
+  `attachment_type` INT NULL,
   `created` DATETIME NULL,
   `created_by` INT NULL,
   `entity_id` INT NULL,
@@ -356,7 +382,7 @@ CREATE TABLE IF NOT EXISTS `audits_v2` (
   id INT NOT NULL AUTO_INCREMENT,
   `allocation_availability_checks` TEXT NULL,
   `allocation_booked_state_ids` TEXT NULL,
-  `allocation_one_audit_per_day` VARCHAR(255) NULL,
+  `allocation_one_audit_per_day` TINYINT(1) NULL,
   `audit_state` VARCHAR(255) NULL,
   `audit_state_type_id` INT NULL,
   `category_id` INT NULL,
@@ -390,7 +416,7 @@ CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   id INT NOT NULL AUTO_INCREMENT,
   `attendance` VARCHAR(255) NULL,
   `batch_id` INT NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `company_name` VARCHAR(255) NULL,
   `emp_code` VARCHAR(255) NULL,
   `modified_by` INT NULL,
@@ -401,7 +427,7 @@ CREATE TABLE IF NOT EXISTS `batch_contractor_participants` (
   `role` INT NULL,
   `status` INT NULL,
   `worker_name` VARCHAR(255) NULL,
-  `ContractorParticipantsCount` VARCHAR(255) NULL,
+  `ContractorParticipantsCount` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -448,14 +474,14 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `attendance_marked_by` INT NULL,
   `attendance_marked_on` DATETIME NULL,
   `batch_id` INT NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `emp_code` VARCHAR(255) NULL,
   `incharge_id` INT NULL,
   `incharge_signed_date` DATETIME NULL,
   `is_additional_participant` TINYINT(1) NULL,
-  `marks` DECIMAL(18,4) NULL,
+  `marks` VARCHAR(255) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `participant_course_status` VARCHAR(255) NULL,
@@ -469,7 +495,7 @@ CREATE TABLE IF NOT EXISTS `batch_participants` (
   `status` INT NULL,
   `user_id` INT NULL,
   `InductionResult` VARCHAR(255) NULL,
-  `InductionScore` VARCHAR(255) NULL,
+  `InductionScore` DECIMAL(18,4) NULL,
   `InductionStatus` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
@@ -599,7 +625,7 @@ CREATE TABLE IF NOT EXISTS `checklists` (
   `option_4` VARCHAR(255) NULL,
   `options` VARCHAR(255) NULL,
   `question` TEXT NULL,
-  `question_type` INT NULL,
+  `question_type` TEXT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
@@ -691,14 +717,14 @@ CREATE TABLE IF NOT EXISTS `contractor_lifecycle_checks` (
 CREATE TABLE IF NOT EXISTS `conversations` (
   id INT NOT NULL AUTO_INCREMENT,
   `message_sid` TEXT NULL,
-  `message_status` INT NULL,
+  `message_status` TEXT NULL,
   `message_text` TEXT NULL,
   `ptw_id` INT NULL,
   `response_time` DATETIME NULL,
   `sent_time` DATETIME NULL,
   `status` INT NULL,
   `user_involved_id` INT NULL,
-  `user_response` INT NULL,
+  `user_response` TEXT NULL,
   PRIMARY KEY (id)
 );
 
@@ -736,7 +762,7 @@ CREATE TABLE IF NOT EXISTS `course_batches` (
   id INT NOT NULL AUTO_INCREMENT,
   `attendance_sheet_path` VARCHAR(255) NULL,
   `batch_name` VARCHAR(255) NULL,
-  `batch_status` INT NULL,
+  `batch_status` VARCHAR(255) NULL,
   `comments` TEXT NULL,
   `course_id` INT NULL,
   `course_schedule_id` INT NULL,
@@ -1383,8 +1409,8 @@ CREATE TABLE IF NOT EXISTS `hira_v2` (
 
 CREATE TABLE IF NOT EXISTS `incident_assets` (
   id INT NOT NULL AUTO_INCREMENT,
-  `asset_id` INT NULL,
-  `incident_id` INT NULL,
+  asset_id INT NOT NULL,
+  incident_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
@@ -1427,6 +1453,8 @@ CREATE TABLE IF NOT EXISTS `incident_history` (
   `incident_status_id` INT NULL,
   `incident_update_comments` TEXT NULL,
   `modified` DATETIME NULL,
+  `modified_by` INT NULL,
+  `users_involved` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -1469,7 +1497,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_incident_approvers` (
   `created_on` DATETIME NULL,
   `incident_management_incident_id` INT NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -1548,7 +1576,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_incidents` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
-  `reported_by` INT NULL,
+  `reported_by` VARCHAR(255) NULL,
   `site_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
@@ -1575,7 +1603,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation_approvers` (
   `created_on` DATETIME NULL,
   `investigation_id` INT NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -1670,8 +1698,13 @@ CREATE TABLE IF NOT EXISTS `incident_status_users` (
 
 CREATE TABLE IF NOT EXISTS `incident_statuses` (
   id INT NOT NULL AUTO_INCREMENT,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
+  `past_tense_name` VARCHAR(255) NULL,
   `position` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
@@ -1717,7 +1750,7 @@ CREATE TABLE IF NOT EXISTS `incidents` (
   `owner_id` INT NULL,
   `pending_with` VARCHAR(255) NULL,
   `reported_by` VARCHAR(255) NULL,
-  `resolved_by` INT NULL,
+  `resolved_by` VARCHAR(255) NULL,
   `resolved_on` DATETIME NULL,
   `severity` INT NULL,
   `status` INT NULL,
@@ -1823,7 +1856,7 @@ CREATE TABLE IF NOT EXISTS `inspection_reminders` (
   `organisation_id` INT NULL,
   `reminder_time` DATETIME NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -1851,7 +1884,7 @@ CREATE TABLE IF NOT EXISTS `inspection_statuses` (
   `location_name` VARCHAR(255) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
-  `name` INT NULL,
+  `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
   `past_tense_name` VARCHAR(255) NULL,
   `position` INT NULL,
@@ -1959,7 +1992,7 @@ CREATE TABLE IF NOT EXISTS `inspections` (
   `organisation_id` INT NULL,
   `process_id` INT NULL,
   `project_id` INT NULL,
-  `save_status` INT NULL,
+  `save_status` VARCHAR(255) NULL,
   `site_id` INT NULL,
   `status` INT NULL,
   `uid` VARCHAR(255) NULL,
@@ -2011,7 +2044,7 @@ CREATE TABLE IF NOT EXISTS `integrations` (
   `organisation_id` INT NULL,
   `remarks` TEXT NULL,
   `status` INT NULL,
-  `type` INT NULL,
+  `type` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -2376,7 +2409,7 @@ CREATE TABLE IF NOT EXISTS `mimeto_roles` (
 CREATE TABLE IF NOT EXISTS `moc_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `moc_id` INT NULL,
   `sequence` INT NULL,
   `status` INT NULL,
@@ -2530,17 +2563,18 @@ CREATE TABLE IF NOT EXISTS `module_id_table_mapping` (
 
 CREATE TABLE IF NOT EXISTS `module_notifications` (
   id INT NOT NULL AUTO_INCREMENT,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `entity_id` INT NULL,
-  `mimeto_module_id` INT NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `notification_type` INT NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `view_link` VARCHAR(255) NULL,
-  PRIMARY KEY (id)
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  entity_id INT NOT NULL,
+  mimeto_module_id INT NOT NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  notification_type INT NOT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  view_link VARCHAR(1024) NULL,
+  PRIMARY KEY (id),
+  KEY ix_module_notifications_entity (organisation_id, entity_id, mimeto_module_id, notification_type, status)
 );
 
 CREATE TABLE IF NOT EXISTS `module_record_associations` (
@@ -2684,7 +2718,7 @@ CREATE TABLE IF NOT EXISTS `notification_templates` (
   `entity_type` INT NULL,
   `event_type` VARCHAR(255) NULL,
   `html_preview` TEXT NULL,
-  `jsreport_template_id` VARCHAR(255) NULL,
+  `jsreport_template_id` INT NULL,
   `local_file_path` VARCHAR(255) NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
@@ -2778,7 +2812,7 @@ CREATE TABLE IF NOT EXISTS `org_module_jsreport_templates` (
   `template_id` VARCHAR(255) NULL,
   `template_name` TEXT NULL,
   `template_usage` TEXT NULL,
-  `template_version` INT NULL,
+  `template_version` TEXT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2952,7 +2986,7 @@ CREATE TABLE IF NOT EXISTS `organisation_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` INT NULL,
+  `uid` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3222,7 +3256,7 @@ CREATE TABLE IF NOT EXISTS `permit_to_work` (
   `issued_on` DATETIME NULL,
   `issuer_assigned_to` INT NULL,
   `last_pending_notification_sent_on` DATETIME NULL,
-  `lat` DECIMAL(18,4) NULL,
+  `lat` DOUBLE NULL,
   `latest_extension_uid` VARCHAR(255) NULL,
   `long` DECIMAL(18,4) NULL,
   `modified_by` INT NULL,
@@ -3256,7 +3290,7 @@ CREATE TABLE IF NOT EXISTS `permit_to_work_activity` (
   id INT NOT NULL AUTO_INCREMENT,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
-  `lat` DECIMAL(18,4) NULL,
+  `lat` DOUBLE NULL,
   `long` DECIMAL(18,4) NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -3681,7 +3715,7 @@ CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
 
 CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` VARCHAR(255) NULL,
+  `attachment_type` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `path` VARCHAR(255) NULL,
@@ -3705,7 +3739,7 @@ CREATE TABLE IF NOT EXISTS `ptw_companies` (
   `updated_by` INT NULL,
   `updated_on` DATETIME NULL,
   `website` VARCHAR(255) NULL,
-  `ParticipantCount` VARCHAR(255) NULL,
+  `ParticipantCount` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -3766,6 +3800,8 @@ CREATE TABLE IF NOT EXISTS `ptw_history` (
   `created_on` DATETIME NULL,
   `entity_id` INT NULL,
   `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `permit_to_work_id` INT NULL,
   `ptw_status` INT NULL,
   PRIMARY KEY (id)
@@ -3826,7 +3862,7 @@ CREATE TABLE IF NOT EXISTS `ptw_organisation_shifts` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
-  `shift_end_time` TIME NULL,
+  `shift_end_time` DATETIME NULL,
   `shift_name` VARCHAR(255) NULL,
   `shift_start_time_hours` INT NULL,
   `status` INT NULL,
@@ -4372,7 +4408,7 @@ CREATE TABLE IF NOT EXISTS `risk_assessment_approvers` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -4440,7 +4476,7 @@ CREATE TABLE IF NOT EXISTS `risk_assessment_reminders` (
   `risk_assessment_id` INT NULL,
   `risk_assessment_uid` VARCHAR(255) NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -4552,7 +4588,7 @@ CREATE TABLE IF NOT EXISTS `safety_alerts` (
   id INT NOT NULL AUTO_INCREMENT,
   `alert_state` VARCHAR(255) NULL,
   `category_id` INT NULL,
-  `created_on` VARCHAR(255) NULL,
+  `created_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `site_id` INT NULL,
   `status` INT NULL,
@@ -4595,7 +4631,7 @@ CREATE TABLE IF NOT EXISTS `safety_kaizen_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
   `action_date` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `safety_kaizen_id` INT NULL,
   `safety_kaizen_status_id` INT NULL,
@@ -4670,7 +4706,7 @@ CREATE TABLE IF NOT EXISTS `safety_kaizen_reminders` (
   `safety_kaizen_id` INT NULL,
   `safety_kaizen_uid` VARCHAR(255) NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -4745,7 +4781,7 @@ CREATE TABLE IF NOT EXISTS `site_images` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `filepath` VARCHAR(255) NULL,
-  `height` VARCHAR(255) NULL,
+  `height` INT NULL,
   `image_order` INT NULL,
   `site_id` INT NULL,
   `width` INT NULL,
@@ -4758,8 +4794,8 @@ CREATE TABLE IF NOT EXISTS `site_markers` (
   `site_image_id` INT NULL,
   `x_coord` DECIMAL(18,4) NULL,
   `y_coord` DECIMAL(18,4) NULL,
-  `entityId` VARCHAR(255) NULL,
-  `entityType` VARCHAR(255) NULL,
+  `entityId` INT NULL,
+  `entityType` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -4954,7 +4990,7 @@ CREATE TABLE IF NOT EXISTS `task_checklists` (
   `no_of_options` INT NULL,
   `options` VARCHAR(255) NULL,
   `question` TEXT NULL,
-  `question_type` INT NULL,
+  `question_type` TEXT NULL,
   `status` INT NULL,
   `task_id` INT NULL,
   PRIMARY KEY (id)
@@ -5006,7 +5042,7 @@ CREATE TABLE IF NOT EXISTS `task_reminders` (
   `reminder_time` DATETIME NULL,
   `status` INT NULL,
   `task_id` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `whatsapp` TINYINT(1) NULL,
   PRIMARY KEY (id)
 );
@@ -5425,7 +5461,7 @@ CREATE TABLE IF NOT EXISTS `user_devices` (
   `status` INT NULL,
   `subscription_arn` VARCHAR(255) NULL,
   `topic_arn` VARCHAR(255) NULL,
-  `updated` DATETIME NULL,
+  `updated` TINYINT(1) NULL,
   `user_id` INT NULL,
   `uuid` VARCHAR(255) NULL,
   `version` VARCHAR(255) NULL,
@@ -5440,7 +5476,7 @@ CREATE TABLE IF NOT EXISTS `user_grid_filter_preferences` (
   `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
-  `uid` INT NULL,
+  `uid` VARCHAR(255) NULL,
   `user_id` INT NULL,
   PRIMARY KEY (id)
 );
@@ -5489,41 +5525,63 @@ CREATE TABLE IF NOT EXISTS `user_images` (
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master` (
   id INT NOT NULL AUTO_INCREMENT,
-  `kpi_master_name` VARCHAR(255) NULL,
-  `status` INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  kpi_master_name VARCHAR(255) NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master_config` (
   id INT NOT NULL AUTO_INCREMENT,
-  `status` INT NULL,
-  `user_kpi_master_id` INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  unit VARCHAR(50) NULL,
+  user_kpi_master_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpi_master_lookup` (
   id INT NOT NULL AUTO_INCREMENT,
-  `description` TEXT NULL,
-  `status` INT NULL,
-  `unit` VARCHAR(255) NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  description VARCHAR(255) NOT NULL,
+  mimeto_module_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  unit VARCHAR(50) NULL,
   PRIMARY KEY (id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_kpis` (
   id INT NOT NULL AUTO_INCREMENT,
-  `achieved_number` VARCHAR(255) NULL,
-  `achieved_rating` VARCHAR(255) NULL,
-  `created_on` DATETIME NULL,
-  `end_date` DATETIME NULL,
-  `expected_numbers` VARCHAR(255) NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `organisation_id` INT NULL,
-  `start_date` DATETIME NULL,
-  `status` INT NULL,
-  `user_id` INT NULL,
-  `user_kpi_master_config_id` INT NULL,
-  `user_kpi_master_lookup_id` INT NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_numbers DECIMAL(18,2) NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  organisation_id INT NOT NULL,
+  start_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  user_id INT NOT NULL,
+  user_kpi_master_config_id INT NOT NULL,
+  user_kpi_master_lookup_id INT NOT NULL,
   PRIMARY KEY (id)
 );
 
@@ -5560,17 +5618,19 @@ CREATE TABLE IF NOT EXISTS `user_module_notification_preferences` (
 
 CREATE TABLE IF NOT EXISTS `user_module_notifications` (
   id INT NOT NULL AUTO_INCREMENT,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `is_read` TINYINT(1) NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `module_notification_id` INT NULL,
-  `notification_body` TEXT NULL,
-  `organisation_id` INT NULL,
-  `status` INT NULL,
-  `user_id` INT NULL,
-  PRIMARY KEY (id)
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  is_read TINYINT NOT NULL DEFAULT 0,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  module_notification_id INT NOT NULL,
+  notification_body TEXT NULL,
+  organisation_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  user_id INT NOT NULL,
+  PRIMARY KEY (id),
+  KEY ix_user_module_notifications_user (user_id, is_read),
+  KEY ix_user_module_notifications_header (module_notification_id)
 );
 
 CREATE TABLE IF NOT EXISTS `user_module_type_mapping` (
@@ -5627,6 +5687,14 @@ CREATE TABLE IF NOT EXISTS `user_organisation` (
   `user_login_id` INT NULL,
   `user_type` VARCHAR(255) NULL,
   `verification_status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `user_password_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `created_on` DATETIME NULL,
+  `password_hash` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -5750,7 +5818,7 @@ CREATE TABLE IF NOT EXISTS `users` (
   `date_of_joining` DATETIME NULL,
   `department` VARCHAR(255) NULL,
   `designation_id` INT NULL,
-  `display_name` INT NULL,
+  `display_name` VARCHAR(255) NULL,
   `email` VARCHAR(255) NULL,
   `emergency_contact_name` VARCHAR(255) NULL,
   `emergency_contact_number` VARCHAR(255) NULL,
@@ -5869,7 +5937,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_approvers` (
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `is_approved` TINYINT(1) NULL,
-  `level_of_approver` INT NULL,
+  `level_of_approver` VARCHAR(255) NULL,
   `mimeto_role_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
@@ -6010,6 +6078,20 @@ CREATE TABLE IF NOT EXISTS `work_permit_extensions` (
   PRIMARY KEY (id)
 );
 
+CREATE TABLE IF NOT EXISTS `work_permit_history` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `comments` TEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `entity_id` INT NULL,
+  `entity_type` INT NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  `work_permit_id` INT NULL,
+  PRIMARY KEY (id)
+);
+
 CREATE TABLE IF NOT EXISTS `work_permit_job_categories` (
   id INT NOT NULL AUTO_INCREMENT,
   `details` VARCHAR(255) NULL,
@@ -6052,7 +6134,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_job_types_v2` (
 CREATE TABLE IF NOT EXISTS `work_permit_organisation_shifts` (
   id INT NOT NULL AUTO_INCREMENT,
   `organisation_id` INT NULL,
-  `shift_end_time` TIME NULL,
+  `shift_end_time` DATETIME NULL,
   `shift_name` VARCHAR(255) NULL,
   `shift_start_time_hours` INT NULL,
   `status` INT NULL,
@@ -6093,7 +6175,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_reminders` (
   `sent_time` DATETIME NULL,
   `site_id` INT NULL,
   `status` INT NULL,
-  `user_id` VARCHAR(255) NULL,
+  `user_id` INT NULL,
   `users` VARCHAR(255) NULL,
   `whatsapp` TINYINT(1) NULL,
   `work_permit_id` INT NULL,
@@ -6292,6 +6374,76 @@ CREATE TABLE IF NOT EXISTS `zones` (
 -- AppVersionsRepo writes and filters device_type as the DeviceType name in lower case ('android',
 -- 'ios'), so the column holds text.
 ALTER TABLE app_versions MODIFY COLUMN device_type VARCHAR(20) NULL;
+
+-- AuditLogHelper (GET AuditLog; LogAuditAsync of the module BLLs): one row per compared change of an entity,
+-- with the old and new values and the changed paths as JSON.
+CREATE TABLE IF NOT EXISTS audit_logs (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    timestamp DATETIME(6) NOT NULL,
+    entity_type_id INT NOT NULL,
+    entity_id INT NOT NULL,
+    application_id INT NOT NULL,
+    changed_by_id INT NULL,
+    changed_by_name VARCHAR(255) NULL,
+    change_type INT NOT NULL,
+    old_value LONGTEXT NULL,
+    new_value LONGTEXT NULL,
+    changes LONGTEXT NULL,
+    KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
+);
+
+-- AuditLogHelper.LogGenericAuditAsync and AuditLogHistoryRepo keep entity_type as the AuditLogEntityType name and
+-- the old and new values as JSON; entity comments keep the name too.
+ALTER TABLE audit_log_history MODIFY COLUMN entity_type VARCHAR(100) NULL,
+    MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
+ALTER TABLE entity_comments MODIFY COLUMN entity_type VARCHAR(100) NULL;
+
+-- ModuleIdTableMappingRepo inserts a mapping without a status and reads the rows of status 1.
+ALTER TABLE module_id_table_mapping MODIFY COLUMN status INT NULL DEFAULT 1;
+
+-- ModuleStatusRepo takes a state's name from its state type when the request names none.
+ALTER TABLE workflow_state_types ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+
+-- ModuleStatusRepo (PATCH .../Records/{recordId}/Status) appends to the JSON transition history of a record's
+-- checks row, which TransitionHistoryRepo reads back whole.
+ALTER TABLE activities_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE assets_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE breakdown_maintenance_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE consequence_management_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE contractor_lifecycle_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE environment_management_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE health_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE inspection_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE inventory_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE kiken_yochi_training_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE last_minute_risk_assessment_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE loto_device_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE loto_execution_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE moc_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE non_conformance_report_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE pmc_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE ppe_issuance_v2_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE ppe_items_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE pre_startup_safety_review_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE quality_management_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r10_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r11_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r12_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r5_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r6_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r7_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r8_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE r9_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE report_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE safety_committee_meeting_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE toolbox_talk_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE training_tni_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE visitor_management_checks MODIFY COLUMN transition_history LONGTEXT NULL;
+ALTER TABLE work_permit_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL;
+
+-- IntegrationsRepo writes the IntegrationType enum by its number and IntegrationsBLL looks an organisation's
+-- integration up by the type's name: an ENUM column of the type names answers to both.
+ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 
 -- ==================== end 003 ====================
 
@@ -6849,6 +7001,11 @@ ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS alert_time DATETIM
 ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+-- Scheduled escalations that CRON_EXECUTE sends when due (CronHelper): the columns it reads on
+-- escalate_cron, which the 001 section creates.
+ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS escalate_type INT NULL;
+ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS status INT NULL;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every

@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Models
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
-        public string ID { get; set; }
+        public int Id { get; set; }
     }
 
     public class InspectionCountDTO
@@ -33,24 +33,28 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionReminderNotificationDBO
     {
+        /// <summary>The inspection_reminder_schedule row's id (the query's irs.id).</summary>
+        public int Id { get; set; }
         public string AssetName { get; set; }
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }
         public string DepartmentName { get; set; }
         public DateTime? DueDate { get; set; }
         public string DueDateFormatted { get; set; }
+        public string CountryCode { get; set; }
         public string Email { get; set; }
         public bool EmailFlag { get; set; }
         public int InspectionId { get; set; }
         public string InspectionName { get; set; }
         public string InspectionStatusName { get; set; }
-        public int InspectionType { get; set; }
+        public string InspectionType { get; set; }
         public string InspectionUid { get; set; }
         public DateTime ModifiedOn { get; set; }
         public bool NotificationFlag { get; set; }
         public int OrganisationId { get; set; }
         public int ReminderId { get; set; }
         public int ReminderStatus { get; set; }
+        public int ReminderTime { get; set; }
         public DateTime ReminderTriggerDate { get; set; }
         public int SiteId { get; set; }
         public string SiteName { get; set; }

@@ -41,6 +41,20 @@ namespace IncidentReporter.DAL.Models
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
+        /// Column headers by which the certification reminder (002) recognises, in an asset's table
+        /// section, the certificate name column and the due date column.
+        /// </summary>
+        public static readonly List<string> ExpectedCertificateNameKeys = new List<string>
+        {
+            "Certificate Name", "Certificate", "Certification Name", "Certification", "Certificate Type"
+        };
+
+        public static readonly List<string> ExpectedAssetsDueDateKeys = new List<string>
+        {
+            "Due Date", "Expiry Date", "Expiry", "Valid Till", "Valid Until", "Validity", "Next Due Date"
+        };
+
+        /// <summary>
         /// Operators a trigger condition can test a check value with (stored value to label),
         /// offered by GET Trigger-Configs/Dropdowns.
         /// </summary>
