@@ -128,7 +128,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = utcNow,
                     CreatedBy = currentUserId,
                     ModifiedBy = currentUserId,
-                    Status = RecordStatus.Visible
+                    Status = RecordStatus.Active
                 };
                 // These lookups use separate connections built from the connection string, so they
                 // run while _conn is still closed.
@@ -200,7 +200,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn      = utcNow,
                         CreatedBy       = currentUserId,
                         ModifiedBy      = currentUserId,
-                        Status          = RecordStatus.Visible
+                        Status          = RecordStatus.Active
                     };
                     await _activitiesRepo.InsertActivitiesChecksAsync(activitiesChecksToInsert, transaction).ConfigureAwait(false);
                 }
@@ -232,7 +232,7 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
                 response.Status = ResponseStatus.Success;
                 response.Message = "Activity created successfully.";
-                response.Data = new ResponseData<int>(activitiesId);
+                response.Data = new BaseResponseData<int>(activitiesId);
             }
             catch (Exception ex)
             {
@@ -466,13 +466,13 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn      = utcNow,
                         CreatedBy       = currentUserId,
                         ModifiedBy      = currentUserId,
-                        Status          = RecordStatus.Visible
+                        Status          = RecordStatus.Active
                     };
                     await _activitiesRepo.UpdateActivitiesChecksAsync(activitiesChecksToUpdate, transaction).ConfigureAwait(false);
                 }
                 var associationSyncSucceeded = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, activitiesId,
-                    request.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                    request.CategoryId, request.Checks, currentUserId, true).ConfigureAwait(false);
                 if (!associationSyncSucceeded)
                 {
                     transaction.Rollback();
@@ -482,7 +482,7 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
                 response.Status = ResponseStatus.Success;
                 response.Message = "Activity updated successfully.";
-                response.Data = new ResponseData<int>(activitiesId);
+                response.Data = new BaseResponseData<int>(activitiesId);
                 response.NextUiScreen = nextUiScreen;
             }
             catch (Exception ex)

@@ -142,8 +142,8 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = moduleId,
                         EntityId = configId,
-                        EntityTypeEnum = AuditLogEntityType.CustomerComplaintConfiguration,
-                        ChangeType = AuditLogChangeType.Create,
+                        EntityTypeEnum = AuditLogEntityType.CustomerComplaintSetup,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = new AuditLogCustomerComplaintConfigurationDto
                         {
@@ -301,8 +301,8 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = moduleId,
                         EntityId = configId,
-                        EntityTypeEnum = AuditLogEntityType.CustomerComplaintConfiguration,
-                        ChangeType = AuditLogChangeType.Update,
+                        EntityTypeEnum = AuditLogEntityType.CustomerComplaintSetup,
+                        ChangeType = AuditLogChangeType.Updated,
                         OldValue = new AuditLogCustomerComplaintConfigurationDto
                         {
                             Name = oldName,
@@ -622,7 +622,7 @@ namespace IncidentReporter.API.BLL
                     };
                     // On create, the audit runs before Commit. If it throws, the using block
                     // disposes the transaction without committing it.
-                    await LogAuditAsync(orgId, complaintId, AuditLogEntityType.CustomerComplaints, AuditLogChangeType.Create, new { }, auditCreate);
+                    await LogAuditAsync(orgId, complaintId, AuditLogEntityType.CustomerComplaint, AuditLogChangeType.Created, new { }, auditCreate);
 
                     transaction.Commit();
 
@@ -735,7 +735,8 @@ namespace IncidentReporter.API.BLL
                         customerComplaint.CreatedBy,
                         request.Trigger,
                         request.Comments,
-                        response
+                        response,
+                        null
                     ).ConfigureAwait(false);
 
                 if (!transitionResult.IsSuccess)
@@ -837,8 +838,8 @@ namespace IncidentReporter.API.BLL
                     await LogAuditAsync(
                         orgId,
                         complaintId,
-                        AuditLogEntityType.CustomerComplaints,
-                        AuditLogChangeType.Update,
+                        AuditLogEntityType.CustomerComplaint,
+                        AuditLogChangeType.Updated,
                         oldAudit,
                         newAudit);
 

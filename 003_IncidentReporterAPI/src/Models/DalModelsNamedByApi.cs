@@ -81,5 +81,19 @@ namespace IncidentReporter.DAL.Models
             { "check", "Checklist field" },
             { "static", "Fixed value" }
         };
+
+        /// <summary>
+        /// Labels under which a record's list-page checks carry the expected due date that an action
+        /// tracker takes when it has none of its own (compared trimmed and without regard to case, or
+        /// as letters and digits only).
+        /// </summary>
+        public static readonly string[] ExpectedDueDateKeys = { "ExpectedDueDate" };
+
+        /// <summary>
+        /// Data properties that JsonSanitizationHelper.CompareJsonSchema lets through without a
+        /// counterpart in the setup JSON. The first commit names none, so every data property must
+        /// stand in the setup until one is listed here.
+        /// </summary>
+        public static readonly HashSet<string> IgnoredJsonSchemaProperties = new HashSet<string>(StringComparer.Ordinal);
     }
 }

@@ -40,7 +40,7 @@ namespace IncidentReporter.DAL.Helpers
         /// rather than thrown. Setup JSON gets a smaller default limit (100 KB) than data JSON (500
         /// KB).
         /// </summary>
-        public static BaseResponse ValidateJsonStructure(string json, bool isSetupJson)
+        public static BaseResponse ValidateJsonStructure(string json, bool isSetupJson = false)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             try
