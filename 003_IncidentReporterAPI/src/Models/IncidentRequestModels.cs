@@ -19,13 +19,6 @@ namespace IncidentReporter.API.Models
         public List<string> Column { get; set; } = new List<string>();
     }
 
-    /// <summary>One entry of a stored "id:email;email" list (IncidentsBLL.ConvertEmailsListToObject).</summary>
-    public class InvitedUserModel
-    {
-        public int Id { get; set; }
-        public string Email { get; set; }
-    }
-
     /// <summary>An incident (FIR) of the incident-management module as it is asked to be created.</summary>
     public class IncidentManagementIncidentRequest
     {
