@@ -11,6 +11,9 @@ namespace IncidentReporter.DAL.Models
         PLANNED = 3,
         STOPPED = 4,
         PENDING = 5,
-        ABSENTEE = 6
+        ABSENTEE = 6,
+        // Names the API gives the same states.
+        WaitingForAttendance = PENDING,
+        Canceled = STOPPED,
     }
 }

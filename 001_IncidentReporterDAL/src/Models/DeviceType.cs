@@ -6,6 +6,7 @@ namespace IncidentReporter.DAL.Models
     public enum DeviceType
     {
         Android = 0,
-        iOS = 1
+        iOS = 1,
+        IOS = iOS,
     }
 }

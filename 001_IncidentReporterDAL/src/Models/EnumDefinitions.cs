@@ -63,8 +63,13 @@ namespace IncidentReporter.DAL.Models
     {
         Pending = 0,
         Verified = 1,
-        Rejected = 2
-
+        Rejected = 2,
+        // Names the API gives the same states.
+        NEW = Pending,
+        NonVerified = Pending,
+        Approved = Verified,
+        Active = Verified,
+        Declined = Rejected,
     }
 
     public enum OrganisationType
@@ -82,6 +87,12 @@ namespace IncidentReporter.DAL.Models
         Subscriber = 1,
         Admin = 2,
         FieldStaff = 3,
+        // Names the API gives the member roles: a portal member is a subscriber, the app users field staff.
+        Member = Subscriber,
+        User = FieldStaff,
+        AppUser = FieldStaff,
+        OrgUser = FieldStaff,
+        NormalUser = FieldStaff,
     }
     public enum Features
     {
@@ -420,14 +431,20 @@ namespace IncidentReporter.DAL.Models
         WebPortal = 1,
         PWARegistration = 2,
         HealthModule = 3,
-        System = 4
+        System = 4,
+        // Names the API gives the same sources.
+        ADMIN_PANEL = WebPortal,
+        Portal = WebPortal,
+        PwaAppSelfOnboarding = PWARegistration,
+        Api = System,
     }
 
     public enum ParticipantCourseStatus
     {
         Planned = 0,
         Completed = 1,
-        Nominated = 2
+        Nominated = 2,
+        NotStarted = 3,
     }
 
     /// <summary>
@@ -1340,7 +1357,9 @@ public enum MocStatusEnum
     public enum UserConsentMedium
     {
         Email = 1,
-        WhatsApp = 2
+        WhatsApp = 2,
+        Whatsapp = WhatsApp,
+        PortalLogin = 3,
     }
 
     public enum UserConsentStatus
