@@ -6445,6 +6445,16 @@ ALTER TABLE work_permit_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL
 -- integration up by the type's name: an ENUM column of the type names answers to both.
 ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 
+-- UsersRepo.GetSiteAttendanceSettingsAsync (the PWA sign-in's geofence check): a site's attendance settings.
+CREATE TABLE IF NOT EXISTS site_attendance_settings (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    organisation_id INT NOT NULL,
+    site_id INT NOT NULL,
+    is_geofence_validation_disabled TINYINT(1) NOT NULL DEFAULT 0,
+    status INT NOT NULL DEFAULT 1,
+    KEY ix_site_attendance_settings_site (organisation_id, site_id)
+);
+
 -- ==================== end 003 ====================
 
 

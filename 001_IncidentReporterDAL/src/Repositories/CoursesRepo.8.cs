@@ -118,7 +118,7 @@ namespace IncidentReporter.DAL.Repositories
       int orgId,
       int siteId,
       List<int> roleIds,
-      UserType userType)
+      UserType? userType)
         {
             // Dapper expands IN @RoleIds into one parameter per item. An empty list would produce
             // invalid SQL, so this returns early with an empty result.

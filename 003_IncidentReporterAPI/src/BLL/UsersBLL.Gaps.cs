@@ -7,7 +7,11 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
+using System.Configuration;
+using IncidentReporter.API.Handlers;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using RestSharp;
 
 namespace IncidentReporter.API.BLL
 {
@@ -69,6 +73,62 @@ namespace IncidentReporter.API.BLL
                 ? words[0].Substring(0, Math.Min(3, words[0].Length))
                 : string.Concat(words.Select(w => w[0]));
             return code.ToUpperInvariant();
+        }
+            /// <summary>
+        /// The WhatsApp message carrying a one-time password: the notification gateway's 360Dialog
+        /// template message (as VisitorManagementBll builds its PWA link), template
+        /// OTP_WHATSAPP_TEMPLATE_NAME with the code as its one body parameter.
+        /// </summary>
+        public string BuildOtpWhatsappPayload(string fullPhone, string otp)
+        {
+            int channelId = Convert.ToInt32(ConfigurationManager.AppSettings["ALRATEC-X-360WA_PROVIDER_ID"]);
+            var payload = new
+            {
+                channelId = channelId,
+                message = new
+                {
+                    to = fullPhone.Replace("+", string.Empty),
+                    channel = "whatsapp",
+                    type = "template",
+                    template = new
+                    {
+                        @namespace = AppConfig.Get("360_DIALOG_NAME_SPACE"),
+                        name = ConfigurationManager.AppSettings["OTP_WHATSAPP_TEMPLATE_NAME"],
+                        language = new { policy = "deterministic", code = "en" },
+                        components = new object[]
+                        {
+                            new
+                            {
+                                type = "body",
+                                sub_type = default(string),
+                                parameters = new object[] { new { type = "text", text = otp } }
+                            }
+                        }
+                    }
+                }
+            };
+            return JsonConvert.SerializeObject(payload);
+        }
+
+        /// <summary>Posts a message payload to the notification gateway (ALRATEC-X-URL + ALRATEC-X-NOTIFICATIONS_ROUTE); true when it took it.</summary>
+        public bool SendMessage(string payload)
+        {
+            try
+            {
+                var client = new RestClient { BaseUrl = new Uri(ConfigurationManager.AppSettings["ALRATEC-X-URL"]) };
+                var request = new RestRequest(ConfigurationManager.AppSettings["ALRATEC-X-NOTIFICATIONS_ROUTE"], Method.POST);
+                request.AddHeader("x-api-key", AppConfig.Get("ALRATEC-X-SERVER_API_KEY"));
+                request.AddParameter("application/json; charset=utf-8", payload, ParameterType.RequestBody);
+                request.RequestFormat = DataFormat.Json;
+                var result = client.Execute(request);
+                _logger.Info("Message gateway answered {0}", (int)result.StatusCode);
+                return result.IsSuccessful;
+            }
+            catch (Exception ex)
+            {
+                _exceptionLogger.Error(ex);
+                return false;
+            }
         }
     }
 }

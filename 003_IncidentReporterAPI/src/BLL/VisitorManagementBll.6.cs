@@ -108,8 +108,8 @@ namespace IncidentReporter.API.BLL
                     .Replace("+", string.Empty);
 
                 var usersBll = new UsersBLL(_connectionString, _currentUserDetails);
-                string payload = usersBll.BuildAlratecXPayload(fullPhone, otp);
-                usersBll.SendAlratecXMessage(payload);
+                string payload = usersBll.BuildOtpWhatsappPayload(fullPhone, otp);
+                usersBll.SendMessage(payload);
 
                 LogInfo($"[VM-GateOtp] OTP sent — visitorManagementId={visitorManagementId} to={fullPhone}");
 
@@ -292,7 +292,7 @@ namespace IncidentReporter.API.BLL
                     orgId, courseId, batchId);
 
                 // The gateway result is logged only and is not returned to the caller.
-                bool sent = new UsersBLL(_connectionString, _currentUserDetails).SendAlratecXMessage(payload);
+                bool sent = new UsersBLL(_connectionString, _currentUserDetails).SendMessage(payload);
 
                 LogInfo(string.Format("[VM-Notify] PWA link delivered={0} | to={1}", sent, fullPhone));
             }

@@ -97,7 +97,7 @@ namespace IncidentReporter.API.Models
         public UserType? UserType { get; set; }
         public bool IsExistingUser { get; set; }
         public List<int> CategoryIds { get; set; }
-        public int? RoleId { get; set; }
+        public List<int> RoleId { get; set; }
     }
 
     public class DisableOtpRequest
