@@ -8,7 +8,7 @@ namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
     /// Asset types of an organisation (the asset_types table), as the API's user flows read them:
-    /// the types a new app user is linked to and the names of a user's types.
+    /// the types a new app user is linked to.
     /// </summary>
     public partial class AssetsRepo : BaseRepo
     {
@@ -25,27 +25,6 @@ namespace IncidentReporter.DAL.Repositories
                 const string sql = @"SELECT id FROM asset_types WHERE org_id = @OrganisationId AND status = @Status";
                 openConn = OpenConnection();
                 return _conn.Query<int>(sql, new { OrganisationId = organisationId, Status = (int)RecordStatus.Active }).ToList();
-            }
-            finally
-            {
-                CloseConnection(openConn);
-            }
-        }
-
-        /// <summary>The names of the given active asset types of the organisation, comma-separated ("" when none).</summary>
-        public string GetAssetTypeNames(List<int> assetTypeIds, int organisationId)
-        {
-            if (assetTypeIds == null || assetTypeIds.Count == 0)
-                return string.Empty;
-
-            bool openConn = false;
-            try
-            {
-                const string sql = @"SELECT asset_type FROM asset_types
-                                     WHERE id IN @AssetTypeIds AND org_id = @OrganisationId AND status = @Status";
-                openConn = OpenConnection();
-                var names = _conn.Query<string>(sql, new { AssetTypeIds = assetTypeIds, OrganisationId = organisationId, Status = (int)RecordStatus.Active });
-                return string.Join(", ", names);
             }
             finally
             {

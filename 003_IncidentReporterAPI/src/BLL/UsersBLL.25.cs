@@ -76,7 +76,7 @@ namespace IncidentReporter.API.BLL
 
             var assetTypeIdsByUser = _repo.GetAssetTypeIdsByUser(userId, orgId);
 
-            var assetTypeNames = new AssetsRepo(_conn).GetAssetTypeNames(assetTypeIdsByUser,orgId);
+            var assetTypeNames = new InspectionsRepo(_conn).GetAssetTypeNames(assetTypeIdsByUser,orgId);
 
             var toReturn = new UserAuditLogDTO
             {
