@@ -280,5 +280,12 @@ namespace IncidentReporter.DAL.Repositories
                                         WHERE id = @Id;",
                 new { usageMaintenance.Id, usageMaintenance.LastServicedAt, usageMaintenance.IsReminderAlertSent, usageMaintenance.ModifiedOn }).ConfigureAwait(false);
         }
+
+        /// <summary>The ids of the organisation's active asset types.</summary>
+        public List<int> GetActiveAssetTypeIdsByOrganisation(int organisationId)
+        {
+            return QueryList<int>(@"SELECT id FROM asset_types WHERE org_id = @OrganisationId AND status = @Status",
+                                  new { OrganisationId = organisationId, Status = (int)RecordStatus.Active });
+        }
     }
 }
