@@ -6445,6 +6445,24 @@ ALTER TABLE work_permit_checks_v2 MODIFY COLUMN transition_history LONGTEXT NULL
 -- integration up by the type's name: an ENUM column of the type names answers to both.
 ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 
+-- ProjectsRepo (Organisations/{orgId}/Project routes): projects of an organisation and the sites each is
+-- mapped to, soft-deleted through status, as zones and zone_sites are.
+ALTER TABLE projects ADD COLUMN IF NOT EXISTS description TEXT NULL,
+    ADD COLUMN IF NOT EXISTS organisation_id INT NULL, ADD COLUMN IF NOT EXISTS status INT NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+CREATE TABLE IF NOT EXISTS project_sites (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    project_id INT NULL,
+    site_id INT NULL,
+    organisation_id INT NULL,
+    created_by INT NULL,
+    created_on DATETIME NULL,
+    modified_by INT NULL,
+    modified_on DATETIME NULL,
+    status INT NULL
+);
+
 -- ==================== end 003 ====================
 
 

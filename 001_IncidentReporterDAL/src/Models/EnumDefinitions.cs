@@ -399,7 +399,9 @@ namespace IncidentReporter.DAL.Models
     public enum VersionType
     { 
         Data = 1,
-        Module =2
+        Module =2,
+        V2 = 3,
+        organisation_config = 4
     }
     
 

@@ -14,5 +14,6 @@ namespace IncidentReporter.DAL.Models
         public int OrganisationId { get; set; }
         public RecordStatus Status { get; set; }
         public int Id { get; set; }
+        public List<ProjectSiteDetailsDbo> Sites { get; set; }
     }
 }

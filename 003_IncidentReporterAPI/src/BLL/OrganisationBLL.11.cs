@@ -1,13 +1,10 @@
-using IncidentReporter.API.Constants;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.Events;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.Organisations;
-using IncidentReporter.DAL.Models.DTOs.Search;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using System;

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
-using static IncidentReporter.API.Models.Constants;
 
 namespace IncidentReporter.API.BLL
 {

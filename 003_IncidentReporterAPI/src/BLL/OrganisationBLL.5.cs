@@ -318,21 +318,6 @@ namespace IncidentReporter.API.BLL
             return result;
         }
 
-        /// <summary>
-        /// There is no try/catch here, unlike the sibling methods, so a handler exception
-        /// propagates to the caller instead of becoming an Error response.
-        /// </summary>
-        public async Task<BaseResponse> GetEntityStateAvailableTransitionsAsync(
-     int orgId,
-     int moduleId,
-     GetAvailableTransitionsRequestDto request)
-        {
-            var response = new BaseResponse(ResponseStatus.Fail);
-            response.Status = ResponseStatus.Success;
-            response.Data = await new EntityStateWorkflowHandler().GetAvailableTransitionsAsync(orgId, moduleId, request);
-            return response;
-        }
-
         public async Task<BaseResponse> GetEntityStateStaticActorsAsync()
         {
             var response = new BaseResponse(ResponseStatus.Fail);

@@ -3,9 +3,7 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DataExport;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Utilities;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using NPOI.SS.UserModel;
@@ -22,12 +20,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Text.RegularExpressions;
-using IncidentReporter.API.Domain.Services.Common.Actions;
 using System.Threading.Tasks;
 using DocumentService;
 using IncidentReporter.DAL.Models.DTOs.Organisations;
-using IncidentReporter.DAL.Models.DTOs.Modules;
-using IncidentReporter.DAL.Models.DTOs.Tubiao;
 
 namespace IncidentReporter.API.BLL
 {

@@ -4,24 +4,9 @@ using System.Threading.Tasks;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Services;
-using IncidentReporter.API.Models.ActionTracker;
 using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json;
-using IncidentReporter.API.Models.Analytics;
-using IncidentReporter.DAL.Models.Analytics;
-using IncidentReporter.API.Models.Compliance;
-using IncidentReporter.API.Models.Organisation;
-using IncidentReporter.API.Models.PSSR;
-using IncidentReporter.API.Services.Compliance;
-using IncidentReporter.API.Services.Notfication;
-using IncidentReporter.API.Services.Notification;
-using OrgFiscalYearDatesSettings = IncidentReporter.DAL.Models.OrgFiscalYearDatesSettings;
-using OrganisationSettingsUpdateRequestDTO = IncidentReporter.API.Models.Organisation.OrganisationSettingsUpdateRequestDTO;
-using StringUtils = IncidentReporter.DAL.Repositories.StringUtils;
-using IncidentReporter.API.Models.Validation;
-using IncidentReporter.DAL.Interfaces.Repositories;
 
 namespace IncidentReporter.API.BLL
 {

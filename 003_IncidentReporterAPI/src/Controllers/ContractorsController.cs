@@ -1,5 +1,4 @@
 using IncidentReporter.API.BLL;
-using IncidentReporter.API.Extensions;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;

@@ -10,7 +10,6 @@ using System.Web.Http.Description;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.BLL;
-using IncidentReporter.DAL.Models.DTOs.CAPMAction;
 
 namespace IncidentReporter.API.Controllers
 {

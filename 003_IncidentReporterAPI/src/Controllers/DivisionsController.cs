@@ -5,7 +5,6 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
-using Swashbuckle.Swagger.Annotations;
 using System.Threading.Tasks;
 
 namespace IncidentReporter.API.Controllers

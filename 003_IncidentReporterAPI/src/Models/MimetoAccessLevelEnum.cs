@@ -1,0 +1,12 @@
+namespace IncidentReporter.API.Models
+{
+    /// <summary>
+    /// Module access level asked of the access-control service by [MimetoAuthorise] for viewing
+    /// and adding (the same scale as the plain "Read = 2" / "Create = 2" the other controllers pass).
+    /// </summary>
+    public enum MimetoAccessLevelEnum
+    {
+        VIEW = 2,
+        ADD = 2
+    }
+}
