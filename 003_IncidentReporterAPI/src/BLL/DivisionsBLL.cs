@@ -442,7 +442,7 @@ namespace IncidentReporter.API.BLL
 
                 if (division.PermitAllAppUsers == true)
                 {
-                    foreach (var user in _repo.GetUsersByRolefromUserOrganisation(_currentUserDetails.OrgId, (int)Role.Owner))
+                    foreach (var user in _repo.GetUsersByRolefromUserOrganisation(_currentUserDetails.OrgId, (int)Role.Subscriber))
                     {
                         var userDivision = new UserDivisionDBO
                         {
@@ -476,7 +476,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var checkList in division.CheckLists)
                     {
                         checkList.DivisionId = division.Id;
-                        checkList.CheckListType = checkList.CheckListType == null ? CheckListType.EscalateAndInform : checkList.CheckListType;
+                        checkList.CheckListType = checkList.CheckListType == null ? CheckListType.Checklist : checkList.CheckListType;
                         if (checkList.Options != null)
                         {
                             checkList.OptionsStr = String.Join(",", checkList.Options);
@@ -485,7 +485,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var checkList in division.CheckLists)
                     {
                         checkList.DivisionId = division.Id;
-                        checkList.CheckListType = checkList.CheckListType == CheckListType.EscalateAndInform ? checkList.CheckListType : CheckListType.Investigation;
+                        checkList.CheckListType = checkList.CheckListType == CheckListType.Checklist ? checkList.CheckListType : CheckListType.Investigation;
                     }
                     _repo.CreateCheckList(division.CheckLists);
                     foreach (var checkLists in division.CheckLists)
@@ -501,7 +501,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var checkList in division.Investigation)
                     {
                         checkList.DivisionId = division.Id;
-                        checkList.CheckListType = checkList.CheckListType == null ? CheckListType.EscalateAndInform : checkList.CheckListType;
+                        checkList.CheckListType = checkList.CheckListType == null ? CheckListType.Checklist : checkList.CheckListType;
                         if (checkList.Options != null)
                         {
                             checkList.OptionsStr = String.Join(",", checkList.Options);
@@ -510,7 +510,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var checkList in division.Investigation)
                     {
                         checkList.DivisionId = division.Id;
-                        checkList.CheckListType = checkList.CheckListType == CheckListType.EscalateAndInform ? checkList.CheckListType : CheckListType.Investigation;
+                        checkList.CheckListType = checkList.CheckListType == CheckListType.Checklist ? checkList.CheckListType : CheckListType.Investigation;
                     }
                     _repo.CreateCheckList(division.Investigation);
                     foreach (var checkLists in division.Investigation)
@@ -529,7 +529,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var escConfig in division.EscalateConfig)
                     {
                         var parentUuid = Guid.NewGuid().ToString();
-                        var notifyingBy = (int)TypeOfNotification.Email;
+                        var notifyingBy = (int)EscalateNotificationType.email;
                         var notifierUserIds = escConfig.NotifierUserIds;
                         if (escConfig.NotificationTypeIds.Contains(notifyingBy.ToString()))
                         {
@@ -643,7 +643,7 @@ namespace IncidentReporter.API.BLL
                     ModuleId = moduleId,
                     EntityId = division.Id.Value,
                     EntityTypeEnum = AuditLogEntityType.Division,
-                    ChangeType = AuditLogChangeType.Create,
+                    ChangeType = AuditLogChangeType.Created,
                     OldValue = null,
                     NewValue = auditLog,
                     UserId = _currentUserDetails.CurentUserId,
@@ -720,7 +720,7 @@ namespace IncidentReporter.API.BLL
                 var oldAllowReportingInsideGeofenceOnly = oldDivision?.IncidentsInGeofenceOnly;
                 var oldAllowThisForAllAppUsers = oldDivision?.PermitAllAppUsers;
                 var oldAllowThisForAllFieldStaff = oldDivision?.PermitAllFieldStaff;
-                var oldChecklistCount = _repo.GetCheckListCountByDivisionId(division.Id.Value, CheckListType.EscalateAndInform);
+                var oldChecklistCount = _repo.GetCheckListCountByDivisionId(division.Id.Value, CheckListType.Checklist);
                 var oldInvestigationChecklistCount = _repo.GetCheckListCountByDivisionId(division.Id.Value, CheckListType.Investigation);
                 var oldEscalateAndInformToCount = _repo.GetEscalateConfigCountByDivisionId(division.Id.Value);
                 var oldFieldStaffCount = _repo.GetFieldStaffCountByDivisionId(division.Id.Value);
@@ -777,8 +777,8 @@ namespace IncidentReporter.API.BLL
                 var userOrgsToAdd = new List<UserOrganisationDBO>();
                 if (division.PermitAllAppUsers == true)
                 {
-                    var ownerUsersInDivisionFieldStaff = _repo.GetUsersFromDivisionFieldStaff(division.Id.Value, (int)Role.Owner);
-                    var remainingUsers = _repo.GetRemainingUsersByRolefromUserOrganisation(_currentUserDetails.OrgId, (int)Role.Owner, ownerUsersInDivisionFieldStaff);
+                    var ownerUsersInDivisionFieldStaff = _repo.GetUsersFromDivisionFieldStaff(division.Id.Value, (int)Role.Subscriber);
+                    var remainingUsers = _repo.GetRemainingUsersByRolefromUserOrganisation(_currentUserDetails.OrgId, (int)Role.Subscriber, ownerUsersInDivisionFieldStaff);
                     foreach (var user in remainingUsers)
                     {
                         var userDivision = new UserDivisionDBO
@@ -887,7 +887,7 @@ namespace IncidentReporter.API.BLL
                         {
                             escConfig.CreatedOn = DateTime.UtcNow;
                         }
-                        var notifyingBy = (int)TypeOfNotification.Email;
+                        var notifyingBy = (int)EscalateNotificationType.email;
                         var notifierUserIds = escConfig.NotifierUserIds;
                         if (escConfig.AssignedToNotification)
                         {
@@ -1042,7 +1042,7 @@ namespace IncidentReporter.API.BLL
                     ModuleId = moduleId,
                     EntityId = division.Id.Value,
                     EntityTypeEnum = AuditLogEntityType.Division,
-                    ChangeType = AuditLogChangeType.Update,
+                    ChangeType = AuditLogChangeType.Updated,
                     OldValue = oldValueDto,
                     NewValue = newValueDto,
                     UserId = _currentUserDetails.CurentUserId,
@@ -1087,7 +1087,7 @@ namespace IncidentReporter.API.BLL
 
                 if (divisionsFilter != null)
                 {
-                    allowedDivisions = _repo.GetDivisionsByUserRoleId(divisionsFilter.UserId, (int)Role.Owner);
+                    allowedDivisions = _repo.GetDivisionsByUserRoleId(divisionsFilter.UserId, (int)Role.Subscriber);
                     locationIds = divisionsFilter.SiteId;
                 }
 
@@ -1574,7 +1574,7 @@ namespace IncidentReporter.API.BLL
                         {
                             AttachmentTypeName = attachmentList[i].AttachmentType.ToString(),
                             Path = attachmentList[i].RelativePath,
-                            EntityType = EntityType.Division,
+                            EntityType = EntityType.Divisions,
                             EntityId = Convert.ToInt32(divisionId),
                             Created = DateTime.UtcNow,
                             CreatedBy = _currentUserDetails.CurentUserId,
@@ -1782,7 +1782,7 @@ namespace IncidentReporter.API.BLL
                     mimetoModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Tickets");
                 }
 
-                var data = await _repo.GetAllDivisionsList(orgId, allowedDivision: null, locationIds, userId, mimetoModuleId);
+                var data = await _repo.GetAllDivisionsList(orgId, divisionIds: null, locationIds, userId, mimetoModuleId);
 
                 response.Data = new BaseResponseData
                 {
