@@ -802,7 +802,7 @@ namespace IncidentReporter.API.BLL
                 orgId,
                 moduleId,
                 assetsV2Ids,
-                includeSectionMapping: true).ConfigureAwait(false);
+                true).ConfigureAwait(false);
 
             foreach (var assetsV2 in assetsV2List)
             {
