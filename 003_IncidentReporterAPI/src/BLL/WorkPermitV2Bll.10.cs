@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
+using MySql.Data.MySqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using IncidentReporter.API.Helpers;
@@ -26,7 +26,7 @@ namespace IncidentReporter.API.BLL
             // Fail is the default, so each early return only has to set a message. Only the path
             // through the commit sets Success.
             var response = new BaseResponse(ResponseStatus.Fail);
-            SqlTransaction transaction = null;
+            MySqlTransaction transaction = null;
             try
             {
                 if (request == null)
@@ -288,7 +288,7 @@ namespace IncidentReporter.API.BLL
 
                 // Associations are taken from the checks and linked to the primary category only.
                 // A false result undoes every insert made so far.
-                bool moduleAssociationSyncResult = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, workPermitId, categoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                bool moduleAssociationSyncResult = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, workPermitId, categoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
 
                 if (!moduleAssociationSyncResult)
                 {

@@ -351,7 +351,8 @@ namespace IncidentReporter.API.BLL
                     workPermitId,
                     associationCategoryId,
                     request.Checks,
-                    currentUserId
+                    currentUserId,
+                    isUpdate: true
                 ).ConfigureAwait(false);
 
                 if (!associationSyncSucceeded)

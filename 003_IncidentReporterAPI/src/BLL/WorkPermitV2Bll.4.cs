@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;

@@ -26,8 +26,8 @@ namespace IncidentReporter.API.BLL
         {
             var nextStatus = new[]
             {
-                ListPageChecksHelper.GetValue(item.ListPageChecks, "Next Status"),
-                ListPageChecksHelper.GetValue(item.ListPageChecks, "Next action:"),
+                ListPageChecksHelper.GetValue((object)item.ListPageChecks, "Next Status"),
+                ListPageChecksHelper.GetValue((object)item.ListPageChecks, "Next action:"),
                 item.NextStatus
             }.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
 
@@ -217,7 +217,7 @@ namespace IncidentReporter.API.BLL
                 orgId,
                 moduleId,
                 recordIds,
-                includeCommentCount: true)
+                true)
                 .ConfigureAwait(false);
 
             foreach (var workPermit in workPermits)

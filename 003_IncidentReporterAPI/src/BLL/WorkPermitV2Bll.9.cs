@@ -212,7 +212,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 // ----------- Step 4)----------- Insert job types
-                IEnumerable<WorkPermitV2JobTypeDbo> workPermitJobTypes = jobTypeIds.Select(categoryId => new WorkPermitV2JobTypeDbo
+                List<WorkPermitV2JobTypeDbo> workPermitJobTypes = jobTypeIds.Select(categoryId => new WorkPermitV2JobTypeDbo
                 {
                     WorkPermitId = workPermitId,
                     CategoryId = categoryId,
@@ -266,8 +266,8 @@ namespace IncidentReporter.API.BLL
                     // exists for a new permit.
                     var actionChecksJson = ActionChecksHelper.AppendAction(
                             existingActionChecksJson: null,
-                            checksJson: request.Checks,
-                            statesJson: null,
+                            requestChecks: request.Checks,
+                            actorContext: null,
                             entry: actionCheckEntry
                     );
 
@@ -321,7 +321,8 @@ namespace IncidentReporter.API.BLL
                     workPermitId,
                     firstCategoryIdOrDefault,
                     request.Checks,
-                    currentUserId
+                    currentUserId,
+                    isUpdate: false
                 ).ConfigureAwait(false);
 
                 if (!associationsSaved)

@@ -35,7 +35,7 @@ namespace IncidentReporter.API.BLL
             var response = new BaseResponse(ResponseStatus.Fail);
             try
             {
-                var result = await _workPermitV2Repo.CreateWorkPermitV2Async(orgId, request, _currentUserDetails.LoggedInUserId).ConfigureAwait(false);
+                var result = await _workPermitV2Repo.CreateWorkPermitV2Async(orgId, request, _currentUserDetails.CurentUserId).ConfigureAwait(false);
 
                 if (result > 0)
                 {
@@ -63,7 +63,7 @@ namespace IncidentReporter.API.BLL
                 // permit is created that points back to the parent as a revised copy.
                 if (!request.ReviseWorkPermit)
                 {
-                    var result = await _workPermitV2Repo.RenewWorkPermitV2Async(orgId, parentWorkPermitId, request, _currentUserDetails.LoggedInUserId).ConfigureAwait(false);
+                    var result = await _workPermitV2Repo.RenewWorkPermitV2Async(orgId, parentWorkPermitId, request, _currentUserDetails.CurentUserId).ConfigureAwait(false);
                     if (result > 0)
                     {
                         response.Status = ResponseStatus.Success;
@@ -85,7 +85,7 @@ namespace IncidentReporter.API.BLL
                 createRequest.RenewalParentWorkPermitV2Id = parentWorkPermitId;
                 createRequest.RenewalType = "revise";
 
-                var revisedResult = await _workPermitV2Repo.CreateWorkPermitV2Async(orgId, createRequest, _currentUserDetails.LoggedInUserId).ConfigureAwait(false);
+                var revisedResult = await _workPermitV2Repo.CreateWorkPermitV2Async(orgId, createRequest, _currentUserDetails.CurentUserId).ConfigureAwait(false);
                 // A result of zero or below is reported as the parent not qualifying for revision.
                 if (revisedResult > 0)
                 {
