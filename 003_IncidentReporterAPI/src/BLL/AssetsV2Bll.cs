@@ -365,21 +365,21 @@ namespace IncidentReporter.API.BLL
                 var newStateTypeId = transitionResult.NewStateTypeId;
                 var nextUiScreen = transitionResult.NextUiScreen;
 
-                // A blocked decision returns before any write, so neither the checks nor the audit
-                // entry are stored.
-                if (transitionResult.Outcome == TransitionOutcome.BlockedByDecision)
+                // A repeated approval (AlreadyRecorded) returns before any write, so neither the
+                // checks nor the audit entry are stored.
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
 
-                else if (transitionResult.Outcome == TransitionOutcome.Executed || transitionResult.Outcome == TransitionOutcome.NotExecuted)
+                else if (transitionResult.Outcome == TransitionOutcome.StateAdvanced || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.WaitingForApproval)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     // While approval is pending the record takes the intermediate state; a null
                     // ApprovalProgress leaves both values null, which is rejected just below only

@@ -459,9 +459,9 @@ namespace IncidentReporter.API.BLL
                 int? newStateTypeId = transitionResult.NewStateTypeId;
 
                 var nextUiScreen = transitionResult.NextUiScreen;
-                // Outcome FullyCompleted is handled as an error here and returns the handler's
-                // ErrorMessage without saving anything.
-                if (transitionResult.Outcome == TransitionOutcome.FullyCompleted)
+                // A repeated approval (AlreadyRecorded) is handled as an error here and returns the
+                // handler's ErrorMessage without saving anything.
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
 
@@ -469,13 +469,13 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                else if (transitionResult.Outcome == TransitionOutcome.Finalized || transitionResult.Outcome == TransitionOutcome.NoMatchingTransition)
+                else if (transitionResult.Outcome == TransitionOutcome.StateAdvanced || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
 
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.AwaitingAdditionalAction)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     newEntityState = transitionResult.ApprovalProgress?.IntermediateState;
                     newStateTypeId = transitionResult.ApprovalProgress?.IntermediateStateTypeId;
