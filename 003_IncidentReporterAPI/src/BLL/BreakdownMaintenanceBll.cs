@@ -1218,9 +1218,19 @@ namespace IncidentReporter.API.BLL
                     err => LogError(err, null, nameof(RenderAndUploadPdfViaJsReportAsync)),
                     sectionId)
                 .ConfigureAwait(false);
-            // A null return tells the caller that rendering failed. In that case nothing is
-            // uploaded.
-            if (!rendered) return null;
+            // Without a JsReport template for the category the file comes from the module's own
+            // PDF template (ExportBreakdownMaintenancePDFHelper), as preventive maintenance does.
+            if (!rendered)
+            {
+                string moduleCustomName = new TaltetorRepo(_conn).GetCustomNameForModuleByModuleName(orgId, "Breakdown Maintenance");
+                ExportBreakdownMaintenancePDFHelper.ExportBreakdownMaintenancePDF(
+                    breakdownMaintenance,
+                    org.OrganisationName,
+                    org.OrganisationBanner,
+                    filePath,
+                    string.IsNullOrWhiteSpace(moduleCustomName) ? "Breakdown Maintenance" : moduleCustomName,
+                    transitionHistory);
+            }
 
             AttachmentsHelper.UploadFileToS3(filePath, relativePath);
             return relativePath;
