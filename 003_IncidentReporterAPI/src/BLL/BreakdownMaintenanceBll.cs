@@ -249,6 +249,16 @@ namespace IncidentReporter.API.BLL
                 // It is written before the association sync, which can still roll back.
                 await new AuditLogHistoryRepo(_conn).InsertAuditLogRecordAsync(auditLog);
 
+                // Spare parts used by the breakdown are taken from the inventory stock in the same
+                // transaction (when the organisation enables it); a refused adjustment rolls back.
+                var stockAdjustment = await AdjustInventoryStockAsync(transaction, orgId, breakdownMaintenanceModuleId, currentUserId, null, request.Checks).ConfigureAwait(false);
+                if (!stockAdjustment.IsSuccess)
+                {
+                    transaction.Rollback();
+                    response.Message = stockAdjustment.ErrorMessage;
+                    return response;
+                }
+
                 var synced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, breakdownMaintenanceModuleId, insertedId,
                     request.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
@@ -548,6 +558,16 @@ namespace IncidentReporter.API.BLL
                     };
 
                     await _breakdownMaintenanceRepo.UpdateBreakdownMaintenanceChecksAsync(breakdownMaintenanceChecksToUpdate, transaction).ConfigureAwait(false);
+                }
+
+                // The stock follows the change of the spare parts between the stored and the new checks.
+                var stockAdjustment = await AdjustInventoryStockAsync(transaction, orgId, breakdownMaintenanceModuleId, currentUserId,
+                    oldChecks?.Checks != null ? JsonConvert.DeserializeObject<JToken>(oldChecks.Checks) : null, request.Checks).ConfigureAwait(false);
+                if (!stockAdjustment.IsSuccess)
+                {
+                    transaction.Rollback();
+                    response.Message = stockAdjustment.ErrorMessage;
+                    return response;
                 }
 
                 var synced = await ModuleAssociationHelper.SyncAssociationsAsync(
@@ -963,6 +983,16 @@ namespace IncidentReporter.API.BLL
                     item.AssociatedModules = new List<AssociatedModuleRecordDto>();
                 }
             }
+        }
+
+        private async Task<BreakdownInventoryStockAdjuster.AdjustmentResult> AdjustInventoryStockAsync(
+            MySqlTransaction transaction, int orgId, int breakdownMaintenanceModuleId, int currentUserId, JToken oldChecks, JToken newChecks)
+        {
+            // Read on their own connections: the shared one is inside the transaction here.
+            var preferences = await new OrganisationRepo(_connectionString).GetOrganisationPreferences(orgId).ConfigureAwait(false);
+            int inventoryModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Inventory");
+            return await BreakdownInventoryStockAdjuster.ApplyAsync(
+                _conn, transaction, orgId, breakdownMaintenanceModuleId, inventoryModuleId, currentUserId, preferences, oldChecks, newChecks).ConfigureAwait(false);
         }
 
         private int GetBreakdownMaintenanceModuleId()
