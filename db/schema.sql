@@ -320,7 +320,7 @@ CREATE TABLE IF NOT EXISTS `assets_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created` DATETIME NULL,
   `created_by` INT NULL,
   `entity_id` INT NULL,
@@ -359,6 +359,22 @@ CREATE TABLE IF NOT EXISTS `audit_log_records` (
   `organisation_id` INT NULL,
   `transition_history_data` TEXT NULL,
   PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS `audit_logs` (
+  id INT NOT NULL AUTO_INCREMENT,
+  application_id INT NOT NULL,
+  change_type INT NOT NULL,
+  changed_by_id INT NULL,
+  changed_by_name VARCHAR(255) NULL,
+  changes LONGTEXT NULL,
+  entity_id INT NOT NULL,
+  entity_type_id INT NOT NULL,
+  new_value LONGTEXT NULL,
+  old_value LONGTEXT NULL,
+  timestamp DATETIME(6) NOT NULL,
+  PRIMARY KEY (id),
+  KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
 );
 
 CREATE TABLE IF NOT EXISTS `audit_type_sites` (
@@ -990,7 +1006,7 @@ CREATE TABLE IF NOT EXISTS `default_incident_types` (
 
 CREATE TABLE IF NOT EXISTS `default_industry_types` (
   id INT NOT NULL AUTO_INCREMENT,
-  `industry_type` INT NULL,
+  `industry_type` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -1139,7 +1155,7 @@ CREATE TABLE IF NOT EXISTS `environment_management_v2` (
 CREATE TABLE IF NOT EXISTS `escalate_cron` (
   id INT NOT NULL AUTO_INCREMENT,
   `created` DATETIME NULL,
-  `escalate_type` VARCHAR(255) NULL,
+  `escalate_type` INT NULL,
   `escalated_master_id` INT NULL,
   `incident_id` INT NULL,
   `modified` DATETIME NULL,
@@ -1428,10 +1444,18 @@ CREATE TABLE IF NOT EXISTS `incident_assignees` (
 
 CREATE TABLE IF NOT EXISTS `incident_escalations` (
   id INT NOT NULL AUTO_INCREMENT,
-  `escalation_status` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `escalated_at` DATETIME NULL,
+  `escalated_from_user_id` INT NULL,
+  `escalated_to_user_id` INT NULL,
+  `escalation_level` INT NULL,
+  `escalation_status` VARCHAR(255) NULL,
   `incident_id` INT NULL,
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
+  `next_escalation_at` DATETIME NULL,
+  `org_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
@@ -1588,9 +1612,12 @@ CREATE TABLE IF NOT EXISTS `incident_management_incidents` (
 CREATE TABLE IF NOT EXISTS `incident_management_investigation` (
   id INT NOT NULL AUTO_INCREMENT,
   `created_by` INT NULL,
+  `created_on` DATETIME NULL,
   `incident_id` INT NULL,
   `investigation_category_id` INT NULL,
   `investigation_uid` VARCHAR(255) NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
@@ -1599,6 +1626,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation` (
 
 CREATE TABLE IF NOT EXISTS `incident_management_investigation_approvers` (
   id INT NOT NULL AUTO_INCREMENT,
+  `action_date` DATETIME NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `investigation_id` INT NULL,
@@ -1632,6 +1660,7 @@ CREATE TABLE IF NOT EXISTS `incident_management_investigation_category_sites` (
 
 CREATE TABLE IF NOT EXISTS `incident_management_investigation_checks` (
   id INT NOT NULL AUTO_INCREMENT,
+  `checks` TEXT NULL,
   `investigation_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
@@ -1727,6 +1756,7 @@ CREATE TABLE IF NOT EXISTS `incident_users_involved` (
 CREATE TABLE IF NOT EXISTS `incidents` (
   id INT NOT NULL AUTO_INCREMENT,
   `anonymously_reported` TINYINT(1) NULL,
+  `area_id` INT NULL,
   `assigned_on` DATETIME NULL,
   `assigned_to` VARCHAR(255) NULL,
   `can_escalated` TINYINT(1) NULL,
@@ -1959,11 +1989,14 @@ CREATE TABLE IF NOT EXISTS `inspection_types` (
   `asset_type_id` INT NULL,
   `config` TEXT NULL,
   `created_by` INT NULL,
+  `created_on` DATETIME NULL,
   `frequency` VARCHAR(255) NULL,
   `inspection_type` VARCHAR(255) NULL,
   `is_for_qr_user` TINYINT(1) NULL,
   `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `organisation_id` INT NULL,
+  `short_code` VARCHAR(255) NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
@@ -2226,7 +2259,7 @@ CREATE TABLE IF NOT EXISTS `library_category_documents` (
 
 CREATE TABLE IF NOT EXISTS `library_document_files` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `file_name` VARCHAR(255) NULL,
   `library_document_id` INT NULL,
   `path` VARCHAR(255) NULL,
@@ -3394,7 +3427,7 @@ CREATE TABLE IF NOT EXISTS `ppe_issuance_v2_checks` (
 
 CREATE TABLE IF NOT EXISTS `ppe_issue_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `entity_id` INT NULL,
@@ -3715,7 +3748,7 @@ CREATE TABLE IF NOT EXISTS `ptw_closure_checks` (
 
 CREATE TABLE IF NOT EXISTS `ptw_comment_attachments` (
   id INT NOT NULL AUTO_INCREMENT,
-  `attachment_type` INT NULL,
+  `attachment_type` VARCHAR(50) NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,
   `path` VARCHAR(255) NULL,
@@ -4892,6 +4925,11 @@ CREATE TABLE IF NOT EXISTS `suggestions` (
 
 CREATE TABLE IF NOT EXISTS `task_assets` (
   id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
   `status` INT NULL,
   `task_id` INT NULL,
   PRIMARY KEY (id)
@@ -6228,7 +6266,7 @@ CREATE TABLE IF NOT EXISTS `work_permit_time_extensions` (
 
 CREATE TABLE IF NOT EXISTS `work_permits` (
   id INT NOT NULL AUTO_INCREMENT,
-  `arc_flag` VARCHAR(255) NULL,
+  `arc_flag` INT NULL,
   `checks_json` TEXT NULL,
   `company_id` INT NULL,
   `contractor` VARCHAR(255) NULL,
@@ -6257,7 +6295,7 @@ CREATE TABLE IF NOT EXISTS `work_permits` (
   `uid` VARCHAR(255) NULL,
   `work_permit_category_id` INT NULL,
   `work_permit_status_id` INT NULL,
-  `working_hrs_flag` VARCHAR(255) NULL,
+  `working_hrs_flag` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -6299,6 +6337,7 @@ CREATE TABLE IF NOT EXISTS `workflow_configurations` (
 CREATE TABLE IF NOT EXISTS `workflow_state_types` (
   id INT NOT NULL AUTO_INCREMENT,
   `module_id` INT NULL,
+  `name` VARCHAR(255) NULL,
   `organisation_id` INT NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
@@ -7064,6 +7103,339 @@ ALTER TABLE usage_maintenance_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT
 -- escalate_cron, which the 001 section creates.
 ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS escalate_type INT NULL;
 ALTER TABLE escalate_cron ADD COLUMN IF NOT EXISTS status INT NULL;
+
+-- Audits, MOCs, PSSRs and their reminders as the scheduled jobs read them (AuditRepo, MocRepo,
+-- PssrRepo: MINUTE_EXECUTE's reminders, the weekly report rows, the monthly audit count); the
+-- reminder tables follow the inspection reminders' shape.
+CREATE TABLE IF NOT EXISTS audits (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  audit_type_id INT NULL,
+  status_id INT NULL,
+  name VARCHAR(255) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS audit_type_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS status_id INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS audit_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  audit_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  audit_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS audit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS audit_uid VARCHAR(100) NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE audit_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS audit_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS audit_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS moc_requests (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  name VARCHAR(255) NULL,
+  site_id INT NULL,
+  department_id INT NULL,
+  category_id INT NULL,
+  initiated_by INT NULL,
+  moc_status_id INT NULL,
+  due_date DATETIME NULL,
+  closed_on DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS moc_status_id INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_approvers (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NOT NULL,
+  mimeto_role_id INT NULL,
+  user_id INT NOT NULL,
+  is_approved TINYINT NOT NULL DEFAULT 0,
+  sequence INT NOT NULL DEFAULT 0,
+  level_of_approver VARCHAR(20) NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS is_approved TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS sequence INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS level_of_approver VARCHAR(20) NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  moc_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  moc_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS moc_uid VARCHAR(100) NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE moc_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS moc_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  moc_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+CREATE TABLE IF NOT EXISTS pssr_requests (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  uid VARCHAR(100) NULL,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  department_id INT NULL,
+  moc_id INT NULL,
+  status_id INT NULL,
+  due_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS moc_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS pssr_reminders (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  pssr_id INT NOT NULL,
+  user_id VARCHAR(500) NULL,
+  days INT NOT NULL DEFAULT 0,
+  hours INT NOT NULL DEFAULT 0,
+  minutes INT NOT NULL DEFAULT 0,
+  notification TINYINT NOT NULL DEFAULT 0,
+  email TINYINT NOT NULL DEFAULT 0,
+  whatsapp TINYINT NOT NULL DEFAULT 0,
+  reminder_time INT NOT NULL DEFAULT 0,
+  pssr_uid VARCHAR(100) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS pssr_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS user_id VARCHAR(500) NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS days INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS hours INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS minutes INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS notification TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS email TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS whatsapp TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS reminder_time INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS pssr_uid VARCHAR(100) NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE pssr_reminders ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS pssr_reminder_status (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  reminder_id INT NOT NULL,
+  pssr_id INT NOT NULL,
+  user_id INT NOT NULL,
+  reminder_status INT NOT NULL DEFAULT 0,
+  triggered_on DATETIME NULL,
+  reminder_trigger_date DATETIME NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS pssr_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_status INT NOT NULL DEFAULT 0;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+
+-- Safety alerts (v2), FIRs, action trackers and safety kaizens (v2) as the hourly EHS summary,
+-- the monthly site KPI counts and the monthly report read them.
+CREATE TABLE IF NOT EXISTS safety_alerts (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  alert_state_type_id INT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS fir (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE fir ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS action_trackers (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
+
+CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS site_id INT NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS category_id INT NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every

@@ -1213,5 +1213,169 @@ namespace IncidentReporter.DAL.Repositories
                 this.CloseConnection(openConn);
             }
         }
+
+        /// <summary>
+        /// The id of the organisation's open incident status (its active status at position 1);
+        /// 0 when it has none.
+        /// </summary>
+        public int GetOpentIncidentStatus(int orgId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ts.id
+                                FROM incident_statuses ts
+                                WHERE ts.organisation_id = @OrgId
+                                  AND ts.status = @Status
+                                  AND ts.position = @OpenPosition
+                                ORDER BY ts.id
+                                LIMIT 1";
+
+                openConn = this.OpenConnection();
+                return _conn.QueryFirstOrDefault<int>(sqlQuery, new { OrgId = orgId, Status = 1, OpenPosition = 1 });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// True when an incident with this uid already exists.
+        /// </summary>
+        public bool VerifyWhetherIncidentUIDExists(string incidentUid)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(@"SELECT COUNT(1) FROM incidents WHERE incident_uid = @IncidentUid", new { IncidentUid = incidentUid }) > 0;
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Stores a new incident (ticket) as an active row and returns its id. Created and
+        /// modified are stamped now; the incident's own date is IncidentDateTime when given.
+        /// Reporter fields are kept as given even when it is reported anonymously: the reads
+        /// hide them.
+        /// </summary>
+        public int CreateIncident(IncidentDBO incident)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incidents
+                                    (incident_uid, organisation_id, user_id, owner_id, division_id, location_id, location,
+                                     longitude, latitude, incident_description, anonymously_reported, incident_status,
+                                     incident_status_id, severity, target_date, others_involved, users_involved, department_id,
+                                     area_id, image_count, can_escalated, assigned_to, incident_created_on, created, modified, status)
+                                VALUES
+                                    (@IncidentUid, @OrganisationId, @UserId, @OwnerId, @DivisionId, @LocationId, @Location,
+                                     @Longitude, @Latitude, @IncidentDescription, @AnonymouslyReported, @IncidentStatus,
+                                     @IncidentStatusId, @Severity, @TargetDate, @OthersInvolved, @UsersInvolved, @DepartmentId,
+                                     @AreaId, @ImageCount, @CanEscalated, @AssignedToID, @IncidentCreatedOn, @Now, @Now, 1);
+                                SELECT LAST_INSERT_ID();";
+
+                var now = DateTime.UtcNow;
+                var param = new
+                {
+                    incident.IncidentUid,
+                    incident.OrganisationId,
+                    incident.UserId,
+                    incident.OwnerId,
+                    incident.DivisionId,
+                    incident.LocationId,
+                    incident.Location,
+                    incident.Longitude,
+                    incident.Latitude,
+                    incident.IncidentDescription,
+                    AnonymouslyReported = incident.AnonymouslyReported ?? false,
+                    IncidentStatus = incident.IncidentStatus.HasValue ? (int?)incident.IncidentStatus.Value : null,
+                    IncidentStatusId = incident.IncidentStatusId != 0 ? (int?)incident.IncidentStatusId : null,
+                    Severity = incident.Severity.HasValue ? (int?)incident.Severity.Value : null,
+                    incident.TargetDate,
+                    incident.OthersInvolved,
+                    incident.UsersInvolved,
+                    incident.DepartmentId,
+                    incident.AreaId,
+                    ImageCount = incident.ImageCount ?? 0,
+                    CanEscalated = incident.CanEscalated ?? false,
+                    incident.AssignedToID,
+                    IncidentCreatedOn = incident.IncidentDateTime ?? incident.IncidentCreatedOn ?? now,
+                    Now = now
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Stores one attachment of an incident (a user_images row, as GetIncidentAttachments
+        /// reads them) and returns its id.
+        /// </summary>
+        public int InsertIncidentAttachment(IncidentAttachmentDBO attachment)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO user_images (media_url, user_id, incident_id, type, status, created, modified)
+                                VALUES (@MediaUrl, @UserId, @IncidentId, @Type, @Status, @Now, @Now);
+                                SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    attachment.MediaUrl,
+                    attachment.UserId,
+                    attachment.IncidentId,
+                    attachment.Type,
+                    Status = (int)(attachment.Status ?? RecordStatus.Active),
+                    Now = attachment.CreatedOn ?? DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The display names of the active assignees of each given incident, keyed by incident id;
+        /// incidents without assignees are absent.
+        /// </summary>
+        public Dictionary<int, List<string>> GetAssignedUsersByIncidentIds(List<int> incidentIds)
+        {
+            if (incidentIds == null || !incidentIds.Any())
+                return new Dictionary<int, List<string>>();
+
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT ia.incident_id AS IncidentId, u.display_name AS DisplayName
+                                FROM incident_assignees ia
+                                JOIN users u ON u.id = ia.assigned_to
+                                WHERE ia.incident_id IN @IncidentIds
+                                  AND ia.status = @Status
+                                ORDER BY u.display_name";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<(int IncidentId, string DisplayName)>(sqlQuery, new { IncidentIds = incidentIds, Status = 1 })
+                            .GroupBy(r => r.IncidentId)
+                            .ToDictionary(g => g.Key, g => g.Select(r => r.DisplayName).Distinct().ToList());
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
     }
 }
