@@ -1,7 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
-using MySql.Data.MySqlClient;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,14 +11,11 @@ namespace IncidentReporter.DAL.Repositories
     /// Action trackers (module "Action Trackers"): one row per tracker in action_trackers, its answered checks
     /// in action_tracker_checks and its assignees in action_tracker_assignees. A tracker raised from another
     /// module's record keeps that record in module_id/entity_id (and the section/check it was raised from).
-    /// Not in the first commit: written from its callers; the members the action tracker BLL calls are added
-    /// as further parts of this class.
+    /// Not in the first commit: written from its callers (this part: the API's record PDFs, workflow
+    /// dimensions and category look-ups; the class and its constructors stand in ModuleCountRepos.cs).
     /// </summary>
-    public partial class ActionTrackersRepo : BaseRepo
+    public partial class ActionTrackersRepo
     {
-        public ActionTrackersRepo(string connectionString) : base(connectionString) { }
-        public ActionTrackersRepo(MySqlConnection conn) : base(conn) { }
-
         /// <summary>
         /// The active trackers raised from one record of another module, oldest first, with the site,
         /// category, reporter and assignee names and the latest list-page checks (for the record's PDF).
