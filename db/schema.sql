@@ -6542,6 +6542,40 @@ CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
   PRIMARY KEY (id)
 );
 
+-- InvestigationsRepo (investigations, not in the first commit): one row per investigation (the FIR it follows,
+-- its category and workflow state) and its answered checks, as InvestigationDbo/InvestigationChecksDbo name them.
+CREATE TABLE IF NOT EXISTS `investigations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `fir_id` INT NULL,
+  `category_id` INT NULL,
+  `investigation_state` VARCHAR(255) NULL,
+  `investigation_state_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `investigation_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `investigation_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -80,66 +80,15 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>The workflow dimensions of one active tracker (its category); null when there is none.</summary>
-        public async Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromActionTrackerByIdAsync(int orgId, int actionTrackerId)
+        public Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromActionTrackerByIdAsync(int orgId, int actionTrackerId)
         {
-            bool isOpened = false;
-
-            try
-            {
-                isOpened = OpenConnection();
-
-                const string query = @"
-                    SELECT at.category_id AS CategoryTypeId
-                    FROM action_trackers at
-                    WHERE at.organisation_id = @OrgId
-                      AND at.id = @ActionTrackerId
-                      AND at.status = @Status";
-
-                return await _conn.QueryFirstOrDefaultAsync<EntityWorkflowDimensionsDto>(query, new
-                {
-                    OrgId = orgId,
-                    ActionTrackerId = actionTrackerId,
-                    Status = RecordStatus.Active
-                }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return new FirRepo(_conn).DimensionsById("action_trackers", orgId, actionTrackerId);
         }
 
         /// <summary>The ids of the organisation's active trackers in the given categories.</summary>
-        public async Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
+        public Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
         {
-            if (categoryIds == null || !categoryIds.Any())
-                return new List<int>();
-
-            bool isOpened = false;
-
-            try
-            {
-                isOpened = OpenConnection();
-
-                const string query = @"
-                    SELECT id
-                    FROM action_trackers
-                    WHERE organisation_id = @OrgId
-                      AND category_id IN @CategoryIds
-                      AND status = @Status";
-
-                var rows = await _conn.QueryAsync<int>(query, new
-                {
-                    OrgId = orgId,
-                    CategoryIds = categoryIds,
-                    Status = RecordStatus.Active
-                }).ConfigureAwait(false);
-
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return new FirRepo(_conn).RecordIdsByCategory("action_trackers", orgId, categoryIds);
         }
     }
 }
