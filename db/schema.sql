@@ -6576,6 +6576,34 @@ CREATE TABLE IF NOT EXISTS `investigation_checks` (
   PRIMARY KEY (id)
 );
 
+-- UsersRepo.GetSiteAttendanceSettingsAsync (the PWA sign-in's geofence check): a site's attendance settings.
+CREATE TABLE IF NOT EXISTS site_attendance_settings (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    organisation_id INT NOT NULL,
+    site_id INT NOT NULL,
+    is_geofence_validation_disabled TINYINT(1) NOT NULL DEFAULT 0,
+    status INT NOT NULL DEFAULT 1,
+    KEY ix_site_attendance_settings_site (organisation_id, site_id)
+);
+
+-- ProjectsRepo (Organisations/{orgId}/Project routes): projects of an organisation and the sites each is
+-- mapped to, soft-deleted through status, as zones and zone_sites are.
+ALTER TABLE projects ADD COLUMN IF NOT EXISTS description TEXT NULL,
+    ADD COLUMN IF NOT EXISTS organisation_id INT NULL, ADD COLUMN IF NOT EXISTS status INT NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+CREATE TABLE IF NOT EXISTS project_sites (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    project_id INT NULL,
+    site_id INT NULL,
+    organisation_id INT NULL,
+    created_by INT NULL,
+    created_on DATETIME NULL,
+    modified_by INT NULL,
+    modified_on DATETIME NULL,
+    status INT NULL
+);
+
 -- ==================== end 003 ====================
 
 
