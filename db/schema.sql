@@ -6604,6 +6604,42 @@ CREATE TABLE IF NOT EXISTS project_sites (
     status INT NULL
 );
 
+-- FirRepo (FIRs; the API reads a report's details and checks): the report row as FirResponseDto names its
+-- columns (the 002 section adds the ones its jobs read), and its checks.
+CREATE TABLE IF NOT EXISTS `fir` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `fir_state` VARCHAR(255) NULL,
+  `fir_state_type_id` INT NULL,
+  `reported_by` VARCHAR(255) NULL,
+  `fir_timestamp` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `fir_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `fir_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 003 ====================
 
 

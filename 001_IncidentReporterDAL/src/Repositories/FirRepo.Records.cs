@@ -1,6 +1,7 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
+using IncidentReporter.DAL.Models.DTOs.Fir;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -49,6 +50,49 @@ namespace IncidentReporter.DAL.Repositories
                 return await _conn.QueryFirstOrDefaultAsync<int?>(query, new
                 {
                     RoleName = ToolPusherRoleName,
+                    Status = RecordStatus.Active
+                }).ConfigureAwait(false);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        /// <summary>
+        /// The details of an active report with its site and category names and its latest active checks row
+        /// (checks, action checks, list-page checks as stored); null when there is none.
+        /// </summary>
+        public async Task<FirResponseDto> GetFirDetailsByIdAsync(int orgId, int moduleId, int firId)
+        {
+            bool isOpened = false;
+
+            try
+            {
+                isOpened = OpenConnection();
+
+                const string query = @"
+                    SELECT
+                        f.id AS Id, f.organisation_id AS OrganisationId, f.site_id AS SiteId, f.category_id AS CategoryId,
+                        f.uid AS Uid, f.description AS Description, f.fir_state AS FirState, f.fir_state_type_id AS FirStateTypeId,
+                        f.reported_by AS ReportedBy, f.fir_timestamp AS FirTimestamp, f.created_on AS CreatedOn,
+                        f.modified_on AS ModifiedOn, f.created_by AS CreatedBy, f.modified_by AS ModifiedBy, f.status AS Status,
+                        il.location_name AS LocationName, cc.name AS CategoryName,
+                        fc.checks AS ChecksString, fc.action_checks AS ActionChecksString, fc.list_page_checks AS ListPageChecksString
+                    FROM fir f
+                    LEFT JOIN incident_locations il ON il.id = f.site_id
+                    LEFT JOIN category_configurations cc ON cc.id = f.category_id
+                    LEFT JOIN fir_checks fc ON fc.fir_id = f.id AND fc.status = @Status
+                    WHERE f.organisation_id = @OrgId
+                      AND f.id = @FirId
+                      AND f.status = @Status
+                    ORDER BY fc.id DESC
+                    LIMIT 1";
+
+                return await _conn.QueryFirstOrDefaultAsync<FirResponseDto>(query, new
+                {
+                    OrgId = orgId,
+                    FirId = firId,
                     Status = RecordStatus.Active
                 }).ConfigureAwait(false);
             }

@@ -17,7 +17,7 @@ using System.Web;
 using System.Web.Http;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Handlers;
-using static IncidentReporter.API.Helpers.JsReportImageUrlHelper;
+using IncidentReporter.API.Services;
 using static IncidentReporter.DAL.Repositories.InvestigationsRepo;
 using IncidentReporter.DAL.Models.DTOs.Fir;
 using IncidentReporter.DAL.Models.DTOs.ModuleTrigger;
@@ -128,7 +128,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = currentDatetime,
                     CreatedBy = currentMimetoUserId,
                     ModifiedBy = currentMimetoUserId,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
                 
                 var usersRepo = new UsersRepo(_connectionString);
@@ -218,13 +218,13 @@ namespace IncidentReporter.API.BLL
                             ModifiedOn = currentDatetime,
                             CreatedBy = currentMimetoUserId,
                             ModifiedBy = currentMimetoUserId,
-                            Status = RecordStatus.ACTIVE
+                            Status = RecordStatus.Active
                         },  conn, transaction);
                     }
 
                     // Associations are synced even when Checks is null, and a failed sync undoes
                     // the record insert.
-                    var is_associations_synced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, insertedId, request.CategoryId, request.Checks, currentMimetoUserId);
+                    var is_associations_synced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, insertedId, request.CategoryId, request.Checks, currentMimetoUserId, false);
                     if (!is_associations_synced)
                     {
                         transaction.Rollback();
@@ -395,15 +395,15 @@ namespace IncidentReporter.API.BLL
                 var transitionResult = await new EntityStateWorkflowHandler().ExecuteWorkflowTransitionAsync(
                     orgId: orgId,
                     moduleId: moduleId,
-                    recordId: investigation.Id,
-                    currentState: investigation.InvestigationState,
+                    entityId: investigation.Id,
+                    currentEntityState: investigation.InvestigationState,
                     userId: _currentUserDetails.CurentUserId,
-                    currentUserMimetoIds: userMimetoRoles,
-                    creatorUserId: investigation.CreatedBy,
-                    triggerName: request.Trigger,
+                    userMimetoRoles: userMimetoRoles,
+                    createdBy: investigation.CreatedBy,
+                    trigger: request.Trigger,
                     comments: request.Comments,
                     response: response,
-                    actions: actionsTaken,
+                    actionsTaken: actionsTaken,
                     dimensions: dimensions,
                     actorContext: request.ActorContext
                 ).ConfigureAwait(false);
@@ -575,7 +575,7 @@ namespace IncidentReporter.API.BLL
                                 ModifiedOn = currentDatetime,
                                 CreatedBy = currentUserId,
                                 ModifiedBy = currentUserId,
-                                Status = RecordStatus.ACTIVE
+                                Status = RecordStatus.Active
                             }, conn, transaction);
                         }
                     }
