@@ -5,7 +5,6 @@ using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
@@ -286,70 +285,31 @@ namespace IncidentReporter.DAL.Repositories
         public async Task<GetInvestigationListDto> GetInvestigationsAsync(int orgId, InvestigationListFilter filter, int moduleId)
         {
             filter = filter ?? new InvestigationListFilter();
-            bool hasPaging = filter.PageNumber > 0 && filter.PageLimit > 0;
 
-            var where = new StringBuilder(" WHERE i.organisation_id = @OrgId AND i.status = @Status");
-            var parameters = new DynamicParameters();
-            parameters.Add("OrgId", orgId);
-            parameters.Add("Status", RecordStatus.Active);
-            parameters.Add("ModuleId", moduleId);
-
-            if (filter.SiteId != null && filter.SiteId.Any())
-            {
-                where.Append(" AND i.site_id IN @SiteIds");
-                parameters.Add("SiteIds", filter.SiteId);
-            }
-            if (filter.CategoryId != null)
-            {
-                // An empty accessible-category list means no category may be seen.
-                where.Append(filter.CategoryId.Any() ? " AND i.category_id IN @CategoryIds" : " AND 1 = 0");
-                parameters.Add("CategoryIds", filter.CategoryId);
-            }
-            if (filter.StateTypeId != null && filter.StateTypeId.Any())
-            {
-                where.Append(" AND i.investigation_state_type_id IN @StateTypeIds");
-                parameters.Add("StateTypeIds", filter.StateTypeId);
-            }
-            if (!string.IsNullOrWhiteSpace(filter.SearchTerm))
-            {
-                where.Append(" AND (i.uid LIKE @Search OR f.uid LIKE @Search OR il.location_name LIKE @Search OR cc.name LIKE @Search)");
-                parameters.Add("Search", "%" + filter.SearchTerm.Trim() + "%");
-            }
-            if (filter.StartDate.HasValue)
-            {
-                where.Append(" AND i.created_on >= @StartDate");
-                parameters.Add("StartDate", filter.StartDate.Value);
-            }
-            if (filter.EndDate.HasValue)
-            {
-                where.Append(" AND i.created_on <= @EndDate");
-                parameters.Add("EndDate", filter.EndDate.Value);
-            }
-            if (filter.ShowPendingWithMe && filter.PendingWithMeIds != null)
-            {
-                where.Append(" AND i.id IN @PendingWithMeIds");
-                parameters.Add("PendingWithMeIds", filter.PendingWithMeIds.Any() ? filter.PendingWithMeIds : new List<int> { -1 });
-            }
-            if (filter.ShowOwnUserId.HasValue)
-            {
-                where.Append(" AND i.created_by = @ShowOwnUserId");
-                parameters.Add("ShowOwnUserId", filter.ShowOwnUserId.Value);
-            }
+            var list = new ModuleListQuery("i", orgId);
+            list.Parameters.Add("ModuleId", moduleId);
+            list.In("i.site_id", "SiteIds", filter.SiteId);
+            list.AccessibleCategories("i.category_id", filter.CategoryId);
+            list.In("i.investigation_state_type_id", "StateTypeIds", filter.StateTypeId);
+            list.Search(filter.SearchTerm, "i.uid", "f.uid", "il.location_name", "cc.name");
+            list.Period("i.created_on", filter.StartDate, filter.EndDate);
+            list.PendingWithMe("i.id", filter.ShowPendingWithMe, filter.PendingWithMeIds);
+            list.Owner("i.created_by", filter.ShowOwnUserId);
             int associationIndex = 0;
             foreach (var association in filter.AssociationFilters ?? new List<ModuleAssociationFilterDto>())
             {
                 if (association?.TargetRecordIds == null || !association.TargetRecordIds.Any())
                     continue;
                 string n = (associationIndex++).ToString();
-                where.Append(@" AND EXISTS (SELECT 1 FROM module_record_associations mra
+                list.And(@"EXISTS (SELECT 1 FROM module_record_associations mra
                                  WHERE mra.organisation_id = @OrgId AND mra.status = @Status
                                    AND mra.source_module_id = @ModuleId AND mra.source_record_id = i.id
                                    AND mra.target_module_id = @AssocModule" + n + " AND mra.target_record_id IN @AssocRecords" + n +
                                  (association.TargetSectionId.HasValue ? " AND mra.section_id = @AssocSection" + n : "") + ")");
-                parameters.Add("AssocModule" + n, association.TargetModuleId);
-                parameters.Add("AssocRecords" + n, association.TargetRecordIds);
+                list.Parameters.Add("AssocModule" + n, association.TargetModuleId);
+                list.Parameters.Add("AssocRecords" + n, association.TargetRecordIds);
                 if (association.TargetSectionId.HasValue)
-                    parameters.Add("AssocSection" + n, association.TargetSectionId.Value);
+                    list.Parameters.Add("AssocSection" + n, association.TargetSectionId.Value);
             }
 
             string sortColumn;
@@ -364,36 +324,22 @@ namespace IncidentReporter.DAL.Repositories
                 case "modifiedon": sortColumn = "i.modified_on"; break;
                 default: sortColumn = "i.id"; break;
             }
-            string sortOrder = string.Equals(filter.SortingOrder?.FirstOrDefault(), "asc", StringComparison.OrdinalIgnoreCase) ? "ASC" : "DESC";
 
-            var query = new StringBuilder("SELECT" + DetailsColumns + @",
-                    u.display_name AS CreatedByName,
-                    ic.action_checks AS ActionChecks,
-                    ic.list_page_checks AS ListPageChecksString" + DetailsJoins + @"
-                LEFT JOIN users u ON u.id = i.created_by");
-            query.Append(where);
-            query.Append(" ORDER BY " + sortColumn + " " + sortOrder);
-            if (hasPaging)
-            {
-                query.Append(" LIMIT @Offset, @PageLimit");
-                parameters.Add("Offset", (filter.PageNumber - 1) * filter.PageLimit);
-                parameters.Add("PageLimit", filter.PageLimit);
-            }
-            query.Append(";");
+            // PageNumber is the page (from 1) here; paging needs both it and a limit.
+            bool hasPaging = filter.PageNumber > 0 && filter.PageLimit > 0;
 
             bool isOpened = false;
             try
             {
                 isOpened = OpenConnection();
-                var rows = (await _conn.QueryAsync<InvestigationDbo>(query.ToString(), parameters).ConfigureAwait(false)).ToList();
-                long count = rows.Count;
-                if (hasPaging)
-                {
-                    count = await _conn.ExecuteScalarAsync<long>(
-                        "SELECT COUNT(*)" + DetailsJoins + " LEFT JOIN users u ON u.id = i.created_by" + where + ";",
-                        parameters).ConfigureAwait(false);
-                }
-                return new GetInvestigationListDto { Investigations = rows, RecordCount = count };
+                var result = await list.RunAsync<InvestigationDbo>(_conn, DetailsColumns + @",
+                    u.display_name AS CreatedByName,
+                    ic.action_checks AS ActionChecks,
+                    ic.list_page_checks AS ListPageChecksString",
+                    DetailsJoins + " LEFT JOIN users u ON u.id = i.created_by",
+                    sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder),
+                    hasPaging ? (filter.PageNumber - 1) * filter.PageLimit : 0, hasPaging ? filter.PageLimit : 0).ConfigureAwait(false);
+                return new GetInvestigationListDto { Investigations = result.Rows, RecordCount = result.Count };
             }
             finally
             {

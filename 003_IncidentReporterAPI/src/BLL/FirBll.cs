@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Web;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Helpers;
+using IncidentReporter.API.Services;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
@@ -831,7 +832,7 @@ namespace IncidentReporter.API.BLL
 
                 filter.OrgId = orgId;
                 filter.CurrentUserId = _currentUserDetails.CurentUserId;
-                filter.CategoryId = ResolveAccessibleModuleTypeIds(_connectionString, _currentUserDetails.CurentUserId, orgId, moduleId, filter.CategoryId, isExport: true);
+                filter.CategoryId = ResolveAccessibleModuleTypeIds(_connectionString, _currentUserDetails.CurentUserId, orgId, moduleId, filter.CategoryId, isV2Module: true);
 
                 // If no site filter was explicitly provided (null or empty), apply all user-accessible sites
                 if (filter.SiteId == null || !filter.SiteId.Any())
@@ -893,7 +894,7 @@ namespace IncidentReporter.API.BLL
                         orgId,
                         moduleId,
                         firIds,
-                        viewingFromPrimarySide: true // FIR is primary side
+                        primaryOnly: true // FIR is primary side
                     );
                     foreach (var f in firResult.Firs)
                     {
@@ -953,7 +954,7 @@ namespace IncidentReporter.API.BLL
 
                 int moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("FIR");
 
-                filter.CategoryId = ResolveAccessibleModuleTypeIds(_connectionString, _currentUserDetails.CurentUserId, orgId, moduleId, filter.CategoryId, isExport: true);
+                filter.CategoryId = ResolveAccessibleModuleTypeIds(_connectionString, _currentUserDetails.CurentUserId, orgId, moduleId, filter.CategoryId, isV2Module: true);
 
                 // If no site filter was explicitly provided (null or empty), apply all user-accessible sites
                 if (filter.SiteId == null || filter.SiteId.Count == 0)
@@ -981,7 +982,7 @@ namespace IncidentReporter.API.BLL
                         orgId,
                         moduleId,
                         firIds,
-                        viewingFromPrimarySide: true
+                        primaryOnly: true
                     );
                     foreach (var f in firResult.Firs)
                     {
@@ -1391,7 +1392,7 @@ namespace IncidentReporter.API.BLL
                     orgId,
                     moduleId,
                     new List<int> { firId },
-                    viewingFromPrimarySide: false
+                    primaryOnly: false
                 );
                 associated = associatedMap.TryGetValue(firId, out var assoc)
                     ? assoc
@@ -1452,8 +1453,8 @@ namespace IncidentReporter.API.BLL
                     connectionString: _connectionString,
                     orgId: orgId,
                     moduleId: moduleId,
-                    moduleTypeId: fir.CategoryId,
-                    payloadFactory: () =>
+                    categoryId: fir.CategoryId,
+                    buildPayloadAsync: () =>
                     {
                         var recordPayload = new JObject
                         {
@@ -1487,7 +1488,7 @@ namespace IncidentReporter.API.BLL
                         JsReportNormaliser.NormaliseMediaUrls(payload);
                         return Task.FromResult(payload);
                     },
-                    filePath: filePath,
+                    outputFilePath: filePath,
                     logInfo: message => LogInfo(message, null, nameof(ExportFirPDFAsync)),
                     logError: exception => LogError(exception, null, nameof(ExportFirPDFAsync))).ConfigureAwait(false);
                 // The built-in generator runs only when jsreport did not render. Both write to the
