@@ -309,24 +309,24 @@ namespace IncidentReporter.API.BLL
                 var newStateTypeId = transitionResult.NewStateTypeId;
                 var nextUiScreen = transitionResult.NextUiScreen;
 
-                // A missing workflow mapping is reported as an error, not a plain failure, even
+                // A refused transition (AlreadyRecorded) is reported as an error, not a plain failure, even
                 // when the transition call succeeded.
-                if (transitionResult.Outcome == TransitionOutcome.RequiresWorkflowMapping)
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
 
-                if (transitionResult.Outcome == TransitionOutcome.PartialApproval ||
-                    transitionResult.Outcome == TransitionOutcome.Completed)
+                if (transitionResult.Outcome == TransitionOutcome.StateAdvanced ||
+                    transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.PendingParallelApprovals)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
-                    // While parallel approvals are pending, the record moves to the intermediate
+                    // While the approval is pending (ApprovalRecorded), the record moves to the intermediate
                     // state, not the target state.
                     newEntityState = transitionResult.ApprovalProgress?.IntermediateState;
                     newStateTypeId = transitionResult.ApprovalProgress?.IntermediateStateTypeId;
