@@ -6488,6 +6488,94 @@ ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 -- status 1 (Active).
 ALTER TABLE telmevo_lorvirio MODIFY COLUMN status INT NULL DEFAULT 1;
 
+-- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
+-- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
+-- its assignees. Columns as the tracker DTOs name them.
+CREATE TABLE IF NOT EXISTS `action_trackers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `action_tracker_state` VARCHAR(255) NULL,
+  `action_tracker_state_type_id` INT NULL,
+  `reported_by` INT NULL,
+  `action_tracker_timestamp` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `priority` INT NULL,
+  `module_id` INT NULL,
+  `entity_id` INT NULL,
+  `section_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `user_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+-- InvestigationsRepo (investigations, not in the first commit): one row per investigation (the FIR it follows,
+-- its category and workflow state) and its answered checks, as InvestigationDbo/InvestigationChecksDbo name them.
+CREATE TABLE IF NOT EXISTS `investigations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `fir_id` INT NULL,
+  `category_id` INT NULL,
+  `investigation_state` VARCHAR(255) NULL,
+  `investigation_state_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `investigation_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `investigation_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- UsersRepo.GetSiteAttendanceSettingsAsync (the PWA sign-in's geofence check): a site's attendance settings.
 CREATE TABLE IF NOT EXISTS site_attendance_settings (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -6514,6 +6602,42 @@ CREATE TABLE IF NOT EXISTS project_sites (
     modified_by INT NULL,
     modified_on DATETIME NULL,
     status INT NULL
+);
+
+-- FirRepo (FIRs; the API reads a report's details and checks): the report row as FirResponseDto names its
+-- columns (the 002 section adds the ones its jobs read), and its checks.
+CREATE TABLE IF NOT EXISTS `fir` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `fir_state` VARCHAR(255) NULL,
+  `fir_state_type_id` INT NULL,
+  `reported_by` VARCHAR(255) NULL,
+  `fir_timestamp` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `fir_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `fir_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
 );
 
 -- ==================== end 003 ====================
