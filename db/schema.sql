@@ -6455,6 +6455,24 @@ CREATE TABLE IF NOT EXISTS site_attendance_settings (
     KEY ix_site_attendance_settings_site (organisation_id, site_id)
 );
 
+-- VisitorsRepo (the user forms' visitor details): a visitor user's visit to an organisation.
+CREATE TABLE IF NOT EXISTS user_organisation_visitors (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    user_id INT NOT NULL,
+    organisation_id INT NOT NULL,
+    person_to_visit_user_id INT NULL,
+    purpose_of_visit VARCHAR(500) NULL,
+    visitor_entry_time DATETIME NULL,
+    visitor_expected_exit_time DATETIME NULL,
+    visitor_actual_exit_time DATETIME NULL,
+    status INT NOT NULL DEFAULT 1,
+    created_on DATETIME NULL,
+    created_by INT NULL,
+    modified_on DATETIME NULL,
+    modified_by INT NULL,
+    KEY ix_user_organisation_visitors_user (user_id, organisation_id)
+);
+
 -- ==================== end 003 ====================
 
 

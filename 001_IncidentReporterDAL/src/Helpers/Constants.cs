@@ -6,6 +6,16 @@ namespace IncidentReporter.DAL.Helpers
 {
     public static class Constants
     {
+        /// <summary>Messages of a refused password change (UsersBLL.UpdatePasswordAsync).</summary>
+        public static readonly string CannotReusePreviousPasswordException = "The new password cannot be one of your previous passwords.";
+        public static readonly string IncorrectPasswordException = "The old password is incorrect.";
+
+        /// <summary>HTTP status codes as the responses' HttpStatusCode numbers.</summary>
+        public static class HttpStatusCode
+        {
+            public const int BadRequest = 400;
+        }
+
         public static readonly string ORG_TABLE_NAME = "organisations";
         public static readonly int RANDOM_UID_LENGTH = 6;
         public static readonly int RANDOM_PASSWORD_LENGTH = 8;

@@ -15,5 +15,7 @@ namespace IncidentReporter.DAL.Models
         // Names the API gives the same states.
         WaitingForAttendance = PENDING,
         Canceled = STOPPED,
+        Cancelled = STOPPED,
+        Closed = COMPLETED,
     }
 }

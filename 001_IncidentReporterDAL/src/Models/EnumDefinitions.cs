@@ -93,6 +93,7 @@ namespace IncidentReporter.DAL.Models
         AppUser = FieldStaff,
         OrgUser = FieldStaff,
         NormalUser = FieldStaff,
+        NONE = 0,
     }
     public enum Features
     {

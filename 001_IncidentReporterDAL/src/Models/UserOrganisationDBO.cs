@@ -9,6 +9,10 @@ namespace IncidentReporter.DAL.Models
     /// </summary>
     public class UserOrganisationDBO : UserDBO
     {
+        /// <summary>The user's access role ids and permit-to-work designation ids in the organisation, comma-separated (the user audit reads them).</summary>
+        public string UserOrgRole { get; set; }
+        public string UserJobDesignation { get; set; }
+
         /// <summary>
         /// Nullable ids and flags here let a partial load leave a value unset rather than
         /// defaulting it to zero or false.

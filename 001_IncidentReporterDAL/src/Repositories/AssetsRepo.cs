@@ -31,5 +31,25 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(openConn);
             }
         }
+
+        /// <summary>The ids of the organisation's active asset types among the given ids.</summary>
+        public List<int> GetAssetTypesByOrgAndAssetTypeIds(int organisationId, List<int> assetTypeIds)
+        {
+            if (assetTypeIds == null || assetTypeIds.Count == 0)
+                return new List<int>();
+
+            bool openConn = false;
+            try
+            {
+                const string sql = @"SELECT id FROM asset_types
+                                     WHERE org_id = @OrganisationId AND id IN @AssetTypeIds AND status = @Status";
+                openConn = OpenConnection();
+                return _conn.Query<int>(sql, new { OrganisationId = organisationId, AssetTypeIds = assetTypeIds, Status = (int)RecordStatus.Active }).ToList();
+            }
+            finally
+            {
+                CloseConnection(openConn);
+            }
+        }
     }
 }

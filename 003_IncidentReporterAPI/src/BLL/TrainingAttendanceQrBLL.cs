@@ -365,12 +365,12 @@ namespace IncidentReporter.API.BLL
             }
             else if (!result.IsDuplicate)
             {
-                context.Repo.MarkParticipantPresent(participant.Id.Value, result, context.ActorId, context.Transaction);
+                context.Repo.MarkParticipantPresent(participant.Id, result, context.ActorId, context.Transaction);
             }
             else if (result.IsAdditionalParticipant
                 && !participant.IsAdditionalParticipant)
             {
-                context.Repo.FlagAdditionalParticipant(participant.Id.Value, result.ActionOn, context.ActorId, context.Transaction);
+                context.Repo.FlagAdditionalParticipant(participant.Id, result.ActionOn, context.ActorId, context.Transaction);
             }
         }
 

@@ -38,8 +38,8 @@ namespace IncidentReporter.API.BLL
                 string originalPassword = string.Empty;
                 bool loginUsingUid = String.IsNullOrWhiteSpace(regRequest.UserUid) ? false : true;
                 bool loginUsingEmail = String.IsNullOrWhiteSpace(regRequest.Email) ? false : true;
-                bool isPortalUser = regRequest.RoleIds.Contains((int)Roles.PortalAccess);
-                bool isAppUser = regRequest.RoleIds.Contains((int)Roles.GuiAccess);
+                bool isPortalUser = regRequest.RoleIds.Contains((int)Role.Admin);
+                bool isAppUser = regRequest.RoleIds.Contains((int)Role.FieldStaff);
 
                 if (!ValidateAddAllUserTypesRequest(regRequest, _response, isAppUser, isPortalUser, useDomainUserFlow, out countryId, out whatsAppCountryId, out userId))
                 {
@@ -292,7 +292,7 @@ namespace IncidentReporter.API.BLL
                             UserId = userId,
                             OrgId = _currentUserDetails.OrgId,
                             ReportingManagerUserId = reportingManager,
-                            Status = (int)Status.Active,
+                            Status = (int)RecordStatus.Active,
                             CreatedBy = _currentUserDetails.CurentUserId,
                             CreatedOn = DateTime.UtcNow,
                             UpdatedBy = _currentUserDetails.CurentUserId,
@@ -393,8 +393,8 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
-                var userAuditLog = await SetUserAuditLogDetailsAsync(userId, _currentUserDetails.OrgId).ConfigureAwait(continueOnCapturedContext: false);
-                await this.LogAuditAsync(user.Id.Value, AuditLogEntityType.UserForm, AuditLogChangeType.Add, null, userAuditLog);
+                var userAuditLog = await GetUserDetails(userId, _currentUserDetails.OrgId).ConfigureAwait(continueOnCapturedContext: false);
+                await this.LogAuditAsync(user.Id.Value, AuditLogEntityType.User, AuditLogChangeType.Created, null, userAuditLog);
 
                 // Prepare response data
                 _response.Data = new BaseResponseData

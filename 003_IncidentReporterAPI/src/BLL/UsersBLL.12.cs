@@ -23,10 +23,10 @@ namespace IncidentReporter.API.BLL
                 string originalAppPassword = string.Empty;
                 bool loginUsingUid = !string.IsNullOrWhiteSpace(regRequest.UserUid);
                 bool loginUsingEmail = !string.IsNullOrWhiteSpace(regRequest.Email);
-                bool isPortalUser = regRequest.RoleIds.Contains((int)UserRole.Portal);
-                bool isAppUser = regRequest.RoleIds.Contains((int)UserRole.App);
+                bool isPortalUser = regRequest.RoleIds.Contains((int)Role.Admin);
+                bool isAppUser = regRequest.RoleIds.Contains((int)Role.FieldStaff);
 
-                var existingUserAuditLog = await SetUserAuditLogDetailsAsync(userId, _currentUserDetails.OrgId).ConfigureAwait(false);
+                var existingUserAuditLog = await GetUserDetails(userId, _currentUserDetails.OrgId).ConfigureAwait(false);
                 var currentUserOrgDetails = _repo.GetUserOrganisationByRoleId(userId, _currentUserDetails.OrgId, 2);
 
                 if (!ValidateUserUpdate(regRequest, userId, loginUsingUid, isPortalUser, isAppUser, currentUserOrgDetails, useDomainUserFlow, out response))
@@ -201,7 +201,7 @@ namespace IncidentReporter.API.BLL
                     {
                         if (userRoles.Contains(roleId))
                         {
-                            if (roleId == (int)UserRole.Portal)
+                            if (roleId == (int)Role.Admin)
                             {
                                 UpdateAdminRole(user, regRequest, existUserLogin, userLogin, roleId);
                             }
@@ -283,7 +283,7 @@ namespace IncidentReporter.API.BLL
                                     UserId = userId,
                                     OrgId = _currentUserDetails.OrgId,
                                     ReportingManagerUserId = reportingManager,
-                                    Status = (int)UserReportingManagerStatus.Active,
+                                    Status = (int)RecordStatus.Active,
                                     CreatedBy = _currentUserDetails.CurentUserId,
                                     CreatedOn = DateTime.UtcNow,
                                     UpdatedBy = _currentUserDetails.CurentUserId,
@@ -421,7 +421,7 @@ namespace IncidentReporter.API.BLL
                     {
                         if (regRequest.RoleIds.Contains(roleId))
                         {
-                            if (roleId == (int)UserRole.Portal)
+                            if (roleId == (int)Role.Admin)
                             {
                                 UpdateAdminRole(user, regRequest, existUserLogin, userLogin, roleId);
                             }
@@ -549,7 +549,7 @@ namespace IncidentReporter.API.BLL
                                     UserId = userId,
                                     OrgId = _currentUserDetails.OrgId,
                                     ReportingManagerUserId = reportingManager,
-                                    Status = (int)UserReportingManagerStatus.Active,
+                                    Status = (int)RecordStatus.Active,
                                     CreatedBy = _currentUserDetails.CurentUserId,
                                     CreatedOn = DateTime.UtcNow,
                                     UpdatedBy = _currentUserDetails.CurentUserId,
@@ -596,9 +596,9 @@ namespace IncidentReporter.API.BLL
                         user.ShowAllIncidents = regRequest.ShowAllIncidents;
                     }
 
-                    var updatedUserAuditLog = await SetUserAuditLogDetailsAsync(userId, _currentUserDetails.OrgId).ConfigureAwait(false);
+                    var updatedUserAuditLog = await GetUserDetails(userId, _currentUserDetails.OrgId).ConfigureAwait(false);
 
-                    await LogAuditAsync((int)user.Id, AuditLogEntityType.Users, AuditLogChangeType.Modified, existingUserAuditLog, updatedUserAuditLog);
+                    await LogAuditAsync((int)user.Id, AuditLogEntityType.User, AuditLogChangeType.Updated, existingUserAuditLog, updatedUserAuditLog);
                     response.Data = new BaseResponseData { User = user };
                     response.Status = ResponseStatus.Success;
                 }

@@ -521,7 +521,7 @@ namespace IncidentReporter.API.BLL{
                         {
                             AttachmentTypeName = userAssociatedDocument[i].AttachmentType.ToString(),
                             Path = userAssociatedDocument[i].RelativePath,
-                            EntityType = EntityType.User,
+                            EntityType = EntityType.UserAssociatedDocuments,
                             EntityId = Convert.ToInt32(userId),
                             Created = DateTime.UtcNow,
                             CreatedBy = _currentUserDetails.CurentUserId,

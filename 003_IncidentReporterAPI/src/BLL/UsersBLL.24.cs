@@ -232,11 +232,11 @@ namespace IncidentReporter.API.BLL
                     // The incident site is looked up only when the user record exists, and the
                     // first site is used; with none, the id is 0.
                     IncidentSitesDBO? incidentSite = (await _repo.GetIncidentSiteByUserIdOrgId(userId, orgId))?.FirstOrDefault();
-                    userAuditLogDTO.IncidentSiteId = incidentSite?.IncidentLocationId ?? 0;
+                    userAuditLogDTO.IncidentSiteId = incidentSite?.Id ?? 0;
                 }
 
                 List<JobTypeDTO> jobTypes = await _utilityRepo.GetJobTypesAsync().ConfigureAwait(false);
-                Dictionary<int, string> jobDesignationMap = jobTypes.ToDictionary(jobType => jobType.OId, jobType => jobType.Name);
+                Dictionary<int, string> jobDesignationMap = jobTypes.ToDictionary(jobType => jobType.JobTypeId, jobType => jobType.JobTypeName);
                 // Designation ids with no matching job type are dropped, so ids 3 and 9 with only
                 // 3 known give a single name.
                 List<string> getFilterJobDesignationList = jobDesignations.Where(id => jobDesignationMap.ContainsKey(id)).Select(id => jobDesignationMap[id]).ToList();
@@ -244,7 +244,7 @@ namespace IncidentReporter.API.BLL
                 userAuditLogDTO.OrgId = orgId;
                 userAuditLogDTO.UserId = userId;
                 userAuditLogDTO.JobDesignation = getFilterJobDesignationList;
-                userAuditLogDTO.FullName = userDetailsFromApcUsers?.FullName;
+                userAuditLogDTO.FullName = userDetailsFromApcUsers?.DisplayName;
                 userAuditLogDTO.Email = userDetailsFromApcUsers?.Email;
                 userAuditLogDTO.MobileNumber = userDetailsFromApcUsers?.MobileNumber;
                 userAuditLogDTO.SelectedRoles = getUserRolesDTOList!;

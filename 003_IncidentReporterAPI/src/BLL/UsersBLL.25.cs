@@ -1,4 +1,5 @@
 using IncidentReporter.API.Helpers;
+using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using NLog;
@@ -179,7 +180,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
                 throw;
             }
             
@@ -229,14 +230,14 @@ namespace IncidentReporter.API.BLL
                     {
                        exception = Constants.CannotReusePreviousPasswordException;
 
-                        logger.Error("Error: Cannot reuse previous password");
+                        _logger.Error("Error: Cannot reuse previous password");
 
                         return (false, exception);
                     }
                     
                     exception = Constants.IncorrectPasswordException;
 
-                    logger.Error("Error: Invalid Old Password");
+                    _logger.Error("Error: Invalid Old Password");
 
                     return (false, exception);
 
@@ -250,7 +251,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception e)
             {
-                logger.Error($"UpdatePasswordAsync failed: {e.Message}");
+                _logger.Error($"UpdatePasswordAsync failed: {e.Message}");
                 exception = e.Message;
                 return (false, exception);
             }

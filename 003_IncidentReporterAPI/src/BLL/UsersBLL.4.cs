@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using System.IO;
 using System.Web;

@@ -7,6 +7,7 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.Repositories;
 using System.Configuration;
 using IncidentReporter.API.Handlers;
 using MySql.Data.MySqlClient;
@@ -129,6 +130,115 @@ namespace IncidentReporter.API.BLL
                 _exceptionLogger.Error(ex);
                 return false;
             }
+        }
+
+        /// <summary>The category table of each module by its name (shared with IncidentsBLL).</summary>
+        private readonly Dictionary<string, ModuleMetaConfig> _moduleMetaByName = ModuleMetaConfigs.ByModuleName;
+
+        private VisitorsRepo _visitorsRepo => new VisitorsRepo(_conn);
+
+        private UtilityRepo _utilityRepo => new UtilityRepo(_conn);
+
+        /// <summary>Writes the audit trail of a change to a user, as the other BLLs do, in the current user's name.</summary>
+        private async Task LogAuditAsync(int entityId, AuditLogEntityType entityType, AuditLogChangeType changeType, object oldValue, object newValue)
+        {
+            var userId = _currentUserDetails.CurentUserId;
+            var userName = new UsersRepo(_connectionString).GetUserNameById(userId);
+            await new AuditLogHelper().LogAuditAsync(entityId, entityType, changeType, oldValue, newValue, new AuditLogUser(userId, userName));
+        }
+
+        /// <summary>Queues the notification of an edited portal user (the AddUserEventToQueue event, with the edit's event name).</summary>
+        private void UpdateUserEventToQueue(string orgName, string displayName, string email, string password, string eventName,
+            string userDivisions, string userIncidentSites, string oldEmail, string userUid, string whatsAppNumber, int organisationId)
+        {
+            AddUserEventToQueue(orgName, displayName, email, password, eventName, userDivisions, userIncidentSites,
+                oldEmail: oldEmail, whatsAppNumber: whatsAppNumber, userUid: userUid, organisationId: organisationId);
+        }
+
+        /// <summary>Queues the notification of an edited app user (the AddAppUserEventToQueue event, with the edit's event name).</summary>
+        private void UpdateAppUserEventToQueue(string orgName, string displayName, string email, string password, string userUid,
+            string mobileNumber, string eventName, string userDivisions, string userIncidentSites, int organisationId)
+        {
+            AddAppUserEventToQueue(orgName, displayName, email, password, userUid, mobileNumber, eventName,
+                userDivisions, userIncidentSites, organisationId: organisationId);
+        }
+
+        /// <summary>
+        /// Records that the user's consent to the organisation is asked for on the given medium:
+        /// a pending consent row with a fresh reference id, which the consent answer names.
+        /// </summary>
+        private UserConsentDBO CreateUserConsentRecord(int userId, int orgId, UserConsentMedium medium, int createdBy)
+        {
+            var now = DateTime.UtcNow;
+            var consent = new UserConsentDBO
+            {
+                UserId = userId,
+                OrgId = orgId,
+                ConsentStatus = UserConsentStatus.Pending,
+                NotificationMedium = medium,
+                ReferenceId = Guid.NewGuid().ToString("N"),
+                CreatedOn = now,
+                ModifiedOn = now,
+                CreatedBy = createdBy,
+                ModifiedBy = createdBy,
+                Status = RecordStatus.Active
+            };
+            _repo.AddUserConsentRecord(consent);
+            return consent;
+        }
+
+        /// <summary>
+        /// Replaces the user's module type mappings of the modules named in the new mappings: the
+        /// old ones of each such module are deactivated, the new ones inserted.
+        /// </summary>
+        private async Task UpdateUserModuleAssociationsAsync(int organisationId, int userId, int mimetoRoleId,
+            List<UserModuleTypeMappingDbo> mappings, MySqlTransaction transaction)
+        {
+            foreach (var moduleId in mappings.Select(m => m.ModuleId).Distinct())
+            {
+                await _repo.DeactivateAllModuleTypesForModuleAsync(organisationId, userId, moduleId, transaction).ConfigureAwait(false);
+            }
+            await _repo.InsertUserModuleTypeMappingsAsync(mappings, transaction).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// The types (categories, job types, asset types ...) a user can be given in each visible
+        /// module of the organisation that has them, for the user's sites.
+        /// </summary>
+        private List<UserModuleTypesDto> BuildUserModuleTypes(int orgId, List<Modules> modulesConfig, UserModuleTypeFilterDto filter, HashSet<int> visibleModules)
+        {
+            var lookups = new List<KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>>
+            {
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Safety Alerts", _repo.GetSafetyAlertCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Action Trackers", _repo.GetActionTrackerCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Incident Management", _repo.GetIncidentCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Inspection", _repo.GetInspectionTypes),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Audit Management", _repo.GetAuditTypes),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("MOC", _repo.GetMocCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Library", _repo.GetPillarCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Work Permit", _repo.GetWorkPermitJobTypes),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Tasks", _repo.GetActionTrackerStatuses),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Investigations", _repo.GetInvestigationCategories),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Assets", _repo.GetAssetTypesForUserModule),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("HIRA", _repo.GetHiraTypes),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Health", _repo.GetHealthRecordTypes),
+                new KeyValuePair<string, Func<int, UserModuleTypeFilterDto, int, List<UserModuleTypeCategoryDto>>>("Safety Kaizen", _repo.GetKaizenCategories)
+            };
+
+            var result = new List<UserModuleTypesDto>();
+            foreach (var lookup in lookups)
+            {
+                var module = FindModule(modulesConfig, lookup.Key);
+                if (module == null || !visibleModules.Contains(module.Id))
+                    continue;
+                result.Add(new UserModuleTypesDto
+                {
+                    ModuleId = module.Id,
+                    ModuleName = module.ModuleName,
+                    Types = lookup.Value(orgId, filter, module.Id) ?? new List<UserModuleTypeCategoryDto>()
+                });
+            }
+            return result;
         }
     }
 }

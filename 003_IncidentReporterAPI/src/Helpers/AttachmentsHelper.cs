@@ -262,19 +262,19 @@ namespace IncidentReporter.API.Helpers
 
             if (imageExtensions.IndexOf(extension) != -1)
             {
-                return AttachmentTypeDBO.IMAGE;
+                return AttachmentTypeDBO.Image;
             }
 
             if (audioExtensions.IndexOf(extension) != -1)
             {
-                return AttachmentTypeDBO.AUDIO;
+                return AttachmentTypeDBO.Audio;
             }
 
             if (videoExtensions.IndexOf(extension) != -1)
             {
-                return AttachmentTypeDBO.VIDEO;
+                return AttachmentTypeDBO.Video;
             }
-            return AttachmentTypeDBO.FILE;
+            return AttachmentTypeDBO.File;
         }
 
         public static string GetAttachmentFolderPath(AttachmentTypeDBO attachmentType)

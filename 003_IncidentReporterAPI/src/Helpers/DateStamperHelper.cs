@@ -50,7 +50,7 @@ namespace IncidentReporter.API.Helpers
                     }
 
                     // --- 2. Font size relative to image ---
-                    int shortSide = Math.Min(image.Width, image.Height);
+                    int shortSide = (int)Math.Min(image.Width, image.Height);
                     // Font size is 4% of the shorter side with a floor of 12 points; a 1200x800
                     // photo gets 32 points, a 200x150 thumbnail gets 12.
                     double fontSize = Math.Max(12, shortSide * 0.04);

@@ -42,4 +42,34 @@ namespace IncidentReporter.API.Models
         public int MasterLookupId { get; set; }
         public string Value { get; set; }
     }
+
+    /// <summary>The types a user can be given in one module (GetUserModuleTypes).</summary>
+    public class UserModuleTypesDto
+    {
+        public int ModuleId { get; set; }
+        public string ModuleName { get; set; }
+        public List<UserModuleTypeCategoryDto> Types { get; set; }
+    }
+
+    /// <summary>A response's data that is one message.</summary>
+    public class MsgData<T>
+    {
+        public MsgData(T msg)
+        {
+            Msg = msg;
+        }
+
+        public T Msg { get; set; }
+    }
+
+    /// <summary>A response's data that is one warning.</summary>
+    public class WarningData<T>
+    {
+        public WarningData(T warning)
+        {
+            Warning = warning;
+        }
+
+        public T Warning { get; set; }
+    }
 }
