@@ -6473,6 +6473,18 @@ CREATE TABLE IF NOT EXISTS user_organisation_visitors (
     KEY ix_user_organisation_visitors_user (user_id, organisation_id)
 );
 
+-- OrganisationRepo staff flags (UsersBLL onboarding): a user flagged as staff of an organisation section.
+CREATE TABLE IF NOT EXISTS staff_flag_form_builder_org_sections (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    organisation_id INT NOT NULL,
+    user_id INT NULL,
+    organisation_section_id INT NULL,
+    sign_off_form_id INT NULL,
+    status INT NOT NULL DEFAULT 1,
+    created_on DATETIME NULL,
+    KEY ix_staff_flag_sections_user (organisation_id, user_id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -133,6 +133,8 @@ namespace IncidentReporter.DAL.Models
         public int RoleId { get; set; }
         public string StringUserSiteIds { get; set; }
         public List<int> SiteIds { get; set; }
+        /// <summary>The sections the user is flagged to as staff (onboarding), each with its sign-off form.</summary>
+        public List<UserStaffFlagDBO> UserStaffFlags { get; set; }
         public UserCreationSource? UserCreationSource { get; set; }
         public string Gender { get; set; }
         public int? DesignationId { get; set; }

@@ -203,7 +203,7 @@ namespace IncidentReporter.DAL.Models
         public int MimetoModuleId { get; set; }
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
-        public int OrganisationFilterPreferencesLookupId { get; set; }
+        public int? OrganisationFilterPreferencesLookupId { get; set; }
         public string PreferenceName { get; set; }
         public string PreferenceUId { get; set; }
         public string PreferencesJson { get; set; }

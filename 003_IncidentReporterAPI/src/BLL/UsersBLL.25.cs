@@ -215,7 +215,7 @@ namespace IncidentReporter.API.BLL
                     if (user == null)
                         return (false, null);
 
-                    var oldHashes = _repo.GetOldPasswordHashesByUserId(user.Id);
+                    var oldHashes = _repo.GetOldPasswordHashesByUserId((int)user.Id);
 
                     // A failed update is told apart here: if the supplied old password verifies
                     // against any stored previous hash, the caller gets the reuse message,

@@ -139,14 +139,6 @@ namespace IncidentReporter.API.BLL
 
         private UtilityRepo _utilityRepo => new UtilityRepo(_conn);
 
-        /// <summary>Writes the audit trail of a change to a user, as the other BLLs do, in the current user's name.</summary>
-        private async Task LogAuditAsync(int entityId, AuditLogEntityType entityType, AuditLogChangeType changeType, object oldValue, object newValue)
-        {
-            var userId = _currentUserDetails.CurentUserId;
-            var userName = new UsersRepo(_connectionString).GetUserNameById(userId);
-            await new AuditLogHelper().LogAuditAsync(entityId, entityType, changeType, oldValue, newValue, new AuditLogUser(userId, userName));
-        }
-
         /// <summary>Queues the notification of an edited portal user (the AddUserEventToQueue event, with the edit's event name).</summary>
         private void UpdateUserEventToQueue(string orgName, string displayName, string email, string password, string eventName,
             string userDivisions, string userIncidentSites, string oldEmail, string userUid, string whatsAppNumber, int organisationId)
