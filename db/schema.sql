@@ -6485,6 +6485,28 @@ CREATE TABLE IF NOT EXISTS staff_flag_form_builder_org_sections (
     KEY ix_staff_flag_sections_user (organisation_id, user_id)
 );
 
+-- JwtRepo.SaveJti stores a signed-in token's jti without the flag, and sign-out of all devices
+-- (BlacklistAllJtisForUserId) ends the rows still at 0: a new row starts not blacklisted.
+ALTER TABLE jwt_token_blacklist MODIFY COLUMN is_blacklisted TINYINT(1) NULL DEFAULT 0;
+
+-- AppointmentsRepo: an appointment's approval, site and times; an organisation's appointment setting
+-- (opening hours, slots, auto-approval, working days).
+ALTER TABLE appointments ADD COLUMN IF NOT EXISTS approval_status INT NULL,
+    ADD COLUMN IF NOT EXISTS location_id INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
+ALTER TABLE appointment_settings ADD COLUMN IF NOT EXISTS start_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS end_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS appointments_limit_per_slot INT NULL,
+    ADD COLUMN IF NOT EXISTS slot_duration INT NULL,
+    ADD COLUMN IF NOT EXISTS auto_approval TINYINT(1) NULL,
+    ADD COLUMN IF NOT EXISTS working_days INT NULL,
+    ADD COLUMN IF NOT EXISTS location_id INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
+
 -- ==================== end 003 ====================
 
 

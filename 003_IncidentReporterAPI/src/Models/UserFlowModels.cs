@@ -72,4 +72,10 @@ namespace IncidentReporter.API.Models
 
         public T Warning { get; set; }
     }
+
+    /// <summary>An appointment's new approval status (PUT Organisations/{orgId}/Appointments/{Id}).</summary>
+    public class ApprovalStatusRequest
+    {
+        public AppointmentApprovalStatus? ApprovalStatus { get; set; }
+    }
 }
