@@ -6507,6 +6507,10 @@ ALTER TABLE appointment_settings ADD COLUMN IF NOT EXISTS start_time TIME NULL,
     ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
     ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
 
+-- Reference data the sign-up reads: the free-trial package (InvoicesRepo.GetFreeTrailPackageId looks it up by
+-- name; its id is Package.FreeTrial). A new organisation's first invoice names it, with no paid period.
+INSERT INTO packages (id, name) SELECT 1, 'FreeTrial' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM packages WHERE id = 1);
+
 -- ==================== end 003 ====================
 
 

@@ -149,6 +149,7 @@ namespace IncidentReporter.API.BLL
                     UserLoginId = userLogin.Id,
                     VerificationStatus = VerificationStatus.Verified,
                     IsPortalUser = true,
+                    IsActive = true,
                     Role = Role.Admin
                 };
                 userOrganisation.Id = _repo.InsertUserOrganisation(userOrganisation);
