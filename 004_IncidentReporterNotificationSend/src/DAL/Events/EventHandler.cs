@@ -89,6 +89,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.UPDATE_DOMAIN_USER, Call("SendUpdateDomainUserEmail", "DisplayName", "Password", "Email", "UserUid", "OrganisationName", "UserDivisions", "UserIncidentSites", "WhatsAppNumber", "OrganisationId") },
             { NotificationEvents.Update_APP_USER, Call("SendUpdateAppUserEmail", "DisplayName", "Password", "Email", "OrganisationName", "UserUid", "MobileNumber", "UserDivisions", "UserIncidentSites", "OrganisationId") },
             { NotificationEvents.ADD_ADMIN_USER, Call("SendAdminUserCreatedEmail", "Name", "Email", "Password") },
+            { NotificationEvents.NEW_REGISTRATION, Call("SendNewUserRegisterAcknowledgementEmail", "OrganisationName", "Email", "FirstName", "LastName", "Address") },
             { NotificationEvents.PASSWORD_RESET, Call("SendPasswordResetEmail", "DisplayName", "Password", "Email", "OrganisationId") },
             { NotificationEvents.FORGOT_PASSWORD_RESET, Call("SendForgotPasswordResetNotification", "UserName", "ResetPasswordLink", "TokenValidityMinutes", "NotificationMedium", "Email") },
             { NotificationEvents.NEW_ORGANISATION_OWNER, Call("SendNotificationForNewOrganisationOwner", "UserIds", "OrganisationName") },
@@ -298,7 +299,16 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         attachmentCount = Convert.ToInt64(objEvent.Get("attachmentCount" + suffix) ?? 0),
                     });
                 }
-                Invoke(notifier, sender.Method, crons, isImmediate);
+                // The channels are sent independently: one channel failing does not hold back the others.
+                try
+                {
+                    Invoke(notifier, sender.Method, crons, isImmediate);
+                }
+                catch (Exception ex)
+                {
+                    LogError(ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex,
+                        new { Channel = sender.Channel }, nameof(Escalate));
+                }
             }
         }
 
