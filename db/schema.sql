@@ -6572,6 +6572,38 @@ CREATE TABLE IF NOT EXISTS project_sites (
     status INT NULL
 );
 
+-- Reference data the sign-up and sign-in read (GET Countries; a mobile number's country by its dialling code):
+-- the countries of the DAL's Constants.COUNTRIES_DATA, dialling code and name as it gives them.
+INSERT INTO countries (phone_code, country_name)
+SELECT v.phone_code, v.country_name FROM (
+    SELECT NULL AS phone_code, NULL AS country_name UNION ALL VALUES
+    ('+91', 'India'),
+    ('+44', 'UnitedKingdom'),
+    ('+966', 'SaudiArabia'),
+    ('+1', 'UnitedStates'),
+    ('+86', 'China'),
+    ('+61', 'Australia'),
+    ('+43', 'Austria'),
+    ('+32', 'Belgium'),
+    ('+45', 'Denmark'),
+    ('+358', 'Finland'),
+    ('+33', 'France'),
+    ('+49', 'Germany'),
+    ('+30', 'Greece'),
+    ('+36', 'Hungary'),
+    ('+353', 'Ireland'),
+    ('+39', 'Italy'),
+    ('+356', 'Malta'),
+    ('+31', 'Netherlands'),
+    ('+47', 'Norway'),
+    ('+48', 'Poland'),
+    ('+351', 'Portugal'),
+    ('+7', 'Russia'),
+    ('+34', 'Spain'),
+    ('+46', 'Sweden'),
+    ('+971', 'UnitedArabEmirates')
+) v WHERE v.phone_code IS NOT NULL AND NOT EXISTS (SELECT 1 FROM countries c WHERE c.phone_code = v.phone_code);
+
 -- ==================== end 003 ====================
 
 
