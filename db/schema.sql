@@ -6463,6 +6463,15 @@ CREATE TABLE IF NOT EXISTS project_sites (
     status INT NULL
 );
 
+-- DepartmentsRepo.CheckDepartmentHasAssociatedDataAsync (DELETE Organisations/{orgId}/Department/{deptId}) looks for
+-- the department's active records in each module's table, the MOC and PSSR requests among them.
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
+
+-- DepartmentsRepo writes a department's history entity_type as the DepartmentEntityType number and reads and clears
+-- it by the type's name: an ENUM column of the type names answers to both.
+ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL;
+
 -- ==================== end 003 ====================
 
 
