@@ -6472,6 +6472,12 @@ ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
 -- it by the type's name: an ENUM column of the type names answers to both.
 ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL;
 
+-- The repositories that keep attachments (contractors, divisions, incidents, tasks, ...) write attachment_type as
+-- the attachment type's name and entity_type as the EntityType number, and read entity_type back by number or by
+-- name: attachment_type holds text, entity_type is an ENUM of the EntityType names in their order (1 = Incidents).
+ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
+    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
+
 -- ==================== end 003 ====================
 
 
