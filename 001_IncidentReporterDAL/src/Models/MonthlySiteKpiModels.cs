@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    // The monthly site KPI report as EmployeeKpiBLL builds it and ExcelHelper.WriteMonthlySiteKpiReportToExcel
-    // writes it: per KPI lookup, per month, one count per site.
+    // The monthly site KPI report (EmployeeKpiBLL's batch response and ExcelHelper's workbook of
+    // it), with the members their readers use.
 
-    /// <summary>A KPI lookup row of the organisation: its description, section label and place in the list.</summary>
+    /// <summary>A plant KPI lookup entry: its id, description, section label and order.</summary>
     public class PlantKpiDBO
     {
         public int Id { get; set; }

@@ -921,5 +921,320 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
+
+        /// <summary>
+        /// Adds an active site to the organisation and returns its id. The geofence and centre
+        /// arrive as WKT text (GeoFenceText, CenterText) and are stored as geometry.
+        /// </summary>
+        public int CreateLocation(LocationDBO location)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO incident_locations
+                                    (organisation_id, location_name, short_code, location_address, latitude, longitude,
+                                     geo_fence, center, zoom_level, permit_all_users, permit_all_companies,
+                                     ppe_return_expected_by_in_days, calendar_config, is_active, status, created_on, modified_on)
+                                VALUES
+                                    (@OrganisationId, @LocationName, @SiteShortCode, @Address, @Latitude, @Longitude,
+                                     IF(@GeoFenceText IS NULL OR @GeoFenceText = '', NULL, ST_GeomFromText(@GeoFenceText)),
+                                     IF(@CenterText IS NULL OR @CenterText = '', NULL, ST_GeomFromText(@CenterText)),
+                                     @ZoomLevel, @AllowSiteAllUsers, @AllowSiteAllCompanies,
+                                     @PPEReturnExpectedByInDays, @CalendarConfigString, @IsActive, 1, @Now, @Now);
+                                SELECT LAST_INSERT_ID();";
+
+                var param = new
+                {
+                    location.OrganisationId,
+                    location.LocationName,
+                    location.SiteShortCode,
+                    Address = location.Address ?? location.LocationAddress,
+                    location.Latitude,
+                    location.Longitude,
+                    location.GeoFenceText,
+                    location.CenterText,
+                    location.ZoomLevel,
+                    AllowSiteAllUsers = location.AllowSiteAllUsers ?? 0,
+                    AllowSiteAllCompanies = location.AllowSiteAllCompanies ?? 0,
+                    location.PPEReturnExpectedByInDays,
+                    location.CalendarConfigString,
+                    location.IsActive,
+                    Now = DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.ExecuteScalar<int>(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The organisation's active site with this name (compared as the database collation
+        /// does, so case aside), or null.
+        /// </summary>
+        public LocationDBO GetLocationbyorgIdandLocationName(int orgId, string locationName)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT l.id AS Id,
+                                        l.organisation_id AS OrganisationId,
+                                        l.location_name AS LocationName,
+                                        l.short_code AS SiteShortCode,
+                                        l.location_address AS LocationAddress,
+                                        l.is_active AS IsActive,
+                                        l.status AS Status
+                                FROM incident_locations l
+                                WHERE l.organisation_id = @OrgId
+                                  AND l.location_name = @LocationName
+                                  AND l.status = 1
+                                LIMIT 1";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<LocationDBO>(sqlQuery, new { OrgId = orgId, LocationName = locationName }).FirstOrDefault();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Writes a site's editable fields back (name, short code, address, position, geofence,
+        /// access flags, PPE return days, calendar and active flag); returns the rows changed.
+        /// </summary>
+        public int UpdateLocation(LocationDBO location)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"UPDATE incident_locations
+                                SET location_name = @LocationName,
+                                    short_code = @SiteShortCode,
+                                    location_address = @Address,
+                                    latitude = @Latitude,
+                                    longitude = @Longitude,
+                                    geo_fence = IF(@GeoFenceText IS NULL OR @GeoFenceText = '', geo_fence, ST_GeomFromText(@GeoFenceText)),
+                                    center = IF(@CenterText IS NULL OR @CenterText = '', center, ST_GeomFromText(@CenterText)),
+                                    zoom_level = @ZoomLevel,
+                                    permit_all_users = @AllowSiteAllUsers,
+                                    permit_all_companies = @AllowSiteAllCompanies,
+                                    ppe_return_expected_by_in_days = @PPEReturnExpectedByInDays,
+                                    calendar_config = @CalendarConfigString,
+                                    is_active = @IsActive,
+                                    modified_on = @Now
+                                WHERE id = @Id";
+
+                var param = new
+                {
+                    location.Id,
+                    location.LocationName,
+                    location.SiteShortCode,
+                    Address = location.Address ?? location.LocationAddress,
+                    location.Latitude,
+                    location.Longitude,
+                    location.GeoFenceText,
+                    location.CenterText,
+                    location.ZoomLevel,
+                    AllowSiteAllUsers = location.AllowSiteAllUsers ?? 0,
+                    AllowSiteAllCompanies = location.AllowSiteAllCompanies ?? 0,
+                    location.PPEReturnExpectedByInDays,
+                    location.CalendarConfigString,
+                    location.IsActive,
+                    Now = DateTime.UtcNow
+                };
+                openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, param);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// All module/category associations of a site (active and inactive).
+        /// </summary>
+        public List<SiteModuleAssociationDbo> GetSiteAssociations(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"SELECT sma.id AS Id,
+                                        sma.organisation_id AS OrganisationId,
+                                        sma.site_id AS SiteId,
+                                        sma.module_id AS ModuleId,
+                                        sma.module_type_id AS ModuleTypeId,
+                                        sma.status AS Status,
+                                        sma.created_on AS CreatedOn,
+                                        sma.updated_on AS UpdatedOn
+                                FROM site_module_association sma
+                                WHERE sma.organisation_id = @OrgId
+                                  AND sma.site_id = @SiteId";
+
+                openConn = this.OpenConnection();
+                return _conn.Query<SiteModuleAssociationDbo>(sqlQuery, new { OrgId = orgId, SiteId = siteId }).ToList();
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Adds site module/category associations (inside the caller's transaction when given);
+        /// returns the rows written.
+        /// </summary>
+        public int InsertSiteAssociations(List<SiteModuleAssociationDbo> associations, MySql.Data.MySqlClient.MySqlTransaction transaction = null)
+        {
+            if (associations == null || !associations.Any()) return 0;
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status, created_on, updated_on)
+                                VALUES (@OrganisationId, @SiteId, @ModuleId, @ModuleTypeId, @Status, @CreatedOn, @UpdatedOn)";
+
+                if (transaction == null) openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, associations.Select(a => new
+                {
+                    a.OrganisationId,
+                    a.SiteId,
+                    a.ModuleId,
+                    a.ModuleTypeId,
+                    a.Status,
+                    CreatedOn = a.CreatedOn ?? DateTime.UtcNow,
+                    UpdatedOn = a.UpdatedOn ?? a.CreatedOn ?? DateTime.UtcNow
+                }), transaction);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Writes each association's Status and UpdatedOn back by id (inside the caller's
+        /// transaction when given); returns the rows changed.
+        /// </summary>
+        public int UpdateSiteAssociationsStatus(List<SiteModuleAssociationDbo> associations, MySql.Data.MySqlClient.MySqlTransaction transaction = null)
+        {
+            if (associations == null || !associations.Any()) return 0;
+            var openConn = false;
+            try
+            {
+                var sqlQuery = @"UPDATE site_module_association SET status = @Status, updated_on = @UpdatedOn WHERE id = @Id";
+
+                if (transaction == null) openConn = this.OpenConnection();
+                return _conn.Execute(sqlQuery, associations.Select(a => new
+                {
+                    a.Id,
+                    a.Status,
+                    UpdatedOn = a.UpdatedOn ?? DateTime.UtcNow
+                }), transaction);
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Marks every module association of the site inactive; returns the rows changed.
+        /// </summary>
+        public int SoftDeleteSiteAssociations(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"UPDATE site_module_association SET status = 0, updated_on = @Now
+                                       WHERE organisation_id = @OrgId AND site_id = @SiteId AND status = 1",
+                    new { OrgId = orgId, SiteId = siteId, Now = DateTime.UtcNow });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Soft-deletes a site of the organisation (status 0); returns 0 when no such site.
+        /// </summary>
+        public int DeleteSiteById(int orgId, int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"UPDATE incident_locations SET status = 0, modified_on = @Now
+                                       WHERE id = @SiteId AND organisation_id = @OrgId AND status = 1",
+                    new { OrgId = orgId, SiteId = siteId, Now = DateTime.UtcNow });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// Removes every user's link to the site (incident_sites rows); returns the rows deleted.
+        /// </summary>
+        public int DeletefromIncidentSites(int siteId)
+        {
+            var openConn = false;
+            try
+            {
+                openConn = this.OpenConnection();
+                return _conn.Execute(@"DELETE FROM incident_sites WHERE incident_location_id = @SiteId", new { SiteId = siteId });
+            }
+            finally
+            {
+                this.CloseConnection(openConn);
+            }
+        }
+
+        /// <summary>
+        /// The incidents of active organisations and divisions that were both created and
+        /// resolved (status at position 2) in the month of the given date, for the monthly
+        /// division statistics. The incidents created earlier and resolved in that month are
+        /// GetResolvedIncidentsByDateMonth's.
+        /// </summary>
+        public List<IncidentDBO> GetAllIncidentsOfDivisionsInOrg(DateTime date)
+        {
+            bool isOpened = false;
+            try
+            {
+                var strQuery = @"SELECT
+                                    i.id AS Id,
+                                    i.created AS CreatedOn,
+                                    i.resolved_on AS ResolvedOn,
+                                    i.division_id AS DivisionId,
+                                    i.organisation_id AS OrganisationId,
+                                    ogd.division_name AS DivisionName,
+                                    og.organisation_name AS OrganisationName
+                                FROM incidents i
+                                INNER JOIN incident_statuses AS ts ON ts.id = i.incident_status_id AND ts.organisation_id = i.organisation_id AND ts.status = @Status
+                                INNER JOIN organisation_divisions ogd ON ogd.id = i.division_id
+                                INNER JOIN organisations og ON og.id = i.organisation_id
+                                WHERE
+                                    MONTH(i.created) = @Month
+                                    AND YEAR(i.created) = @Year
+                                    AND MONTH(i.resolved_on) = @Month
+                                    AND YEAR(i.resolved_on) = @Year
+                                    AND i.status = @Status
+                                    AND ts.position = @StatusPosition
+                                    AND og.status = @Status
+                                    AND ogd.status = @Status;";
+
+                isOpened = OpenConnection();
+                return _conn.Query<IncidentDBO>(strQuery, new { Month = date.Month, Year = date.Year, Status = 1, StatusPosition = 2 }).ToList();
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
     }
 }
