@@ -40,7 +40,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public string Comments { get; set; }
         public DateTime EndDate { get; set; }
-        public int InvoiceId { get; set; }
+        public int? InvoiceId { get; set; }
         public int PackageId { get; set; }
         public DateTime StartDate { get; set; }
         public int OrganisationId { get; set; }

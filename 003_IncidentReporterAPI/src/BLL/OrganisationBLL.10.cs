@@ -320,11 +320,9 @@ namespace IncidentReporter.API.BLL
 
                     // The name is the one read before this update, so a rename in the same request
                     // sends the old name.
-                    var eventObject = new Event(Models.Events.NEW_ORGANISATION_OWNER.ToString())
-                    {
-                        { "OrganisationName", orgDetails.OrganisationName },
-                        { "UserIds", userIds }
-                    };
+                    var eventObject = new Event(Models.Events.NEW_ORGANISATION_OWNER.ToString());
+                    eventObject.Add("OrganisationName", orgDetails.OrganisationName);
+                    eventObject.Add("UserIds", userIds);
 
                     LogInfo("NotificationObject: {@Object}", eventObject, nameof(UpdateDashboardDetails));
                     NsqHelper.AddToNSQ(eventObject,
@@ -374,7 +372,7 @@ namespace IncidentReporter.API.BLL
                     comment = latestComment;
                 }
 
-                await LogAuditAsync(orgId, AuditLogEntityType.ORGANISATION, AuditLogChangeType.UPDATED,
+                await LogAuditAsync(orgId, AuditLogEntityType.Organisation, AuditLogChangeType.Updated,
                     dashboardAuditLog, dashboardNewAuditLog, comment).ConfigureAwait(false);
 
                 response.Status = ResponseStatus.Success;

@@ -49,7 +49,7 @@ namespace IncidentReporter.API.BLL
                     {
                         var roleResponse = await TaltetorApiHelper.GetAsync<MimetoBaseResponse<RoleModulePrivilegeDTO>>(talteTorApiUrl
                             + string.Format("/api/access-control/roles/{0}", roleId));
-                        if (roleResponse.Status == MimetoBaseResponse<RoleModulePrivilegeDTO>.ResponseStatus.success &&
+                        if (roleResponse.Status == ResponseStatus.Success &&
                             roleResponse.Data != null)
                         {
                             List<ModulePrivileges> modulePrivilegeList = roleResponse.Data.ModulesPrivileges;

@@ -257,7 +257,7 @@ namespace IncidentReporter.API.BLL
             BaseResponse result = new BaseResponse(ResponseStatus.Fail);
             try
             {
-                string ptwPreferences = new PtwRepo(_conn).GetPtwOrganisationPreferences(orgId);
+                string ptwPreferences = (string)new PtwRepo(_conn).GetPtwOrganisationPreferences(orgId);
                 if (string.IsNullOrEmpty(ptwPreferences))
                 {
                     result.Message = "No Organisation found or PTW preferences missing for given orgId";

@@ -55,7 +55,7 @@ namespace IncidentReporter.API.BLL
                 var response = await TaltetorApiHelper.GetAsync<MimetoBaseResponse<RoleModulePrivilegeDTO>>($"{apiUrl}/api/access-control/roles/{roleId}");
                 // A role whose lookup does not report Success, or returns no data, adds nothing;
                 // the merge carries on with the remaining roles instead of failing.
-                if (response.Status == MimetoBaseResponse<RoleModulePrivilegeDTO>.ResponseStatus.Success && response.Data != null)
+                if (response.Status == ResponseStatus.Success && response.Data != null)
                     MergePrivileges(privilegeMap, response.Data.ModulesPrivileges);
             }
 

@@ -148,7 +148,7 @@ namespace IncidentReporter.API.BLL
 
                     response.Message = "No Organisation found for given orgId";
 
-                    response.HttpStatusCode = StatusCodes.Status400BadRequest;
+                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
 
                     return response;
                 }
@@ -161,7 +161,7 @@ namespace IncidentReporter.API.BLL
 
                     response.Message = "No module found for given moduleId";
 
-                    response.HttpStatusCode = StatusCodes.Status400BadRequest;
+                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
 
                     return response;
                 }
@@ -255,7 +255,7 @@ namespace IncidentReporter.API.BLL
 
                     response.Message = "No Organisation found for given orgId";
 
-                    response.HttpStatusCode = StatusCodes.Status400BadRequest;
+                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
 
                     return response;
                 }
