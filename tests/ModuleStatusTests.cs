@@ -17,11 +17,10 @@ namespace IncidentReporter.Tests
         {
             int moduleId = 90000 + (int)(DateTime.UtcNow.Ticks % 9000);
             int orgId, recordId, openId, closedId;
+            ModulesTestData.RegisterToolboxTalkTables(moduleId);
             using (var db = TestEnv.OpenDb())
             {
                 orgId = Convert.ToInt32(new MySqlCommand("INSERT INTO organisations (organisation_name, status) VALUES ('Module Status Org', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
-                new MySqlCommand("INSERT INTO module_table_configs (mimeto_module_id, table_name, name_column, module_display_name, checks_table, checks_id_column, status) " +
-                                 "VALUES (" + moduleId + ", 'toolbox_talk', 'uid', 'Toolbox Talk', 'toolbox_talk_checks', 'toolbox_talk_id', 1)", db).ExecuteNonQuery();
                 openId = Convert.ToInt32(new MySqlCommand("INSERT INTO workflow_state_types (organisation_id, module_id, name, status) VALUES (" + orgId + ", " + moduleId + ", 'Open', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
                 closedId = Convert.ToInt32(new MySqlCommand("INSERT INTO workflow_state_types (organisation_id, module_id, name, status) VALUES (" + orgId + ", " + moduleId + ", 'Closed', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
                 recordId = Convert.ToInt32(new MySqlCommand("INSERT INTO toolbox_talk (organisation_id, uid, status, toolbox_talk_state, toolbox_talk_state_type_id) " +
