@@ -6516,6 +6516,22 @@ CREATE TABLE IF NOT EXISTS project_sites (
     status INT NULL
 );
 
+-- ActionTrackersRepo.GetAssociatedActionTrackersForRecordAsync (the JsReport exports of the V2 modules):
+-- the action trackers raised from another module's record and check.
+CREATE TABLE IF NOT EXISTS action_trackers (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS description TEXT NULL, ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS priority INT NULL, ADD COLUMN IF NOT EXISTS action_tracker_state VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS reported_by INT NULL, ADD COLUMN IF NOT EXISTS module_id INT NULL,
+    ADD COLUMN IF NOT EXISTS entity_id INT NULL, ADD COLUMN IF NOT EXISTS section_id INT NULL,
+    ADD COLUMN IF NOT EXISTS check_id VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS list_page_checks LONGTEXT NULL;
+
 -- ==================== end 003 ====================
 
 

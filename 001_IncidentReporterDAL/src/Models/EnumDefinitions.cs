@@ -412,7 +412,9 @@ namespace IncidentReporter.DAL.Models
         Data = 1,
         Module =2,
         V2 = 3,
-        organisation_config = 4
+        organisation_config = 4,
+        LibraryVersion = 5,
+        RiskAssessment_Types = 6
     }
     
 

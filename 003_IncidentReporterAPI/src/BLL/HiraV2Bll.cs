@@ -153,7 +153,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = utcNow,
                     CreatedBy = createdBy,
                     ModifiedBy = createdBy,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
 
                 // The connection is opened only for the writing phase. The finally block closes it
@@ -213,7 +213,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = utcNow,
                         CreatedBy = createdBy,
                         ModifiedBy = createdBy,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     };
                     await _hiraV2Repo.InsertHiraV2ChecksAsync(checksDbo, transaction).ConfigureAwait(false);
                 }
@@ -417,7 +417,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = checksUtcNow,
                         CreatedBy = _currentUserDetails.CurentUserId,
                         ModifiedBy = _currentUserDetails.CurentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     };
                     await _hiraV2Repo.InsertHiraV2ChecksAsync(checksDbo, transaction).ConfigureAwait(false);
                 }
@@ -437,7 +437,7 @@ namespace IncidentReporter.API.BLL
                 var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
                 // This reads org and its settings without a null check. An exception here lands in
                 // the catch after the data has already been committed.
-                string emailFooter = org.AdditionalSettings.GetValueFromAdditionalSettings("emailFooter");
+                string emailFooter = Utils.GetValueFromAdditionalSettings(org.AdditionalSettings, "emailFooter");
                 var contextParams = new Dictionary<string, string>
                 {
                     { "hiraId", hiraId.ToString() },
@@ -578,7 +578,7 @@ namespace IncidentReporter.API.BLL
 
                 var result = await _hiraV2Repo.GetAllHiraV2Async(orgId, filter).ConfigureAwait(false);
 
-                (result?.Hiras).ParseActionChecksStringOnList(
+                ActionChecksHelper.ParseActionChecksStringOnList(result?.Hiras,
                     x => x.ActionChecksString,
                     (x, v) => x.ActionChecks = v);
 

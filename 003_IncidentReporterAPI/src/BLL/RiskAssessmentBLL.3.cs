@@ -1,6 +1,5 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Utilities;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
@@ -12,14 +11,13 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using static IncidentReporter.DAL.Models.NotificationConfigData;
 using static IncidentReporter.API.BLL.RiskAssessmentBLL;
 
 namespace IncidentReporter.API.BLL
 {
     public partial class RiskAssessmentBLL : BaseBLL
     {
-        public async Task<BaseResponse> UpdateRiskAssessment(int orgId, int riskAssessmentId, UpdateRiskAssessmentAndActivityConfigRequest request)
+        public async Task<BaseResponse> UpdateRiskAssessment(int orgId, int riskAssessmentId, UpdateRiskAssessmentDTO request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;

@@ -12,7 +12,6 @@ using System.Configuration;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static IncidentReporter.API.Helpers.Utilities;
 
 namespace IncidentReporter.API.BLL
 {

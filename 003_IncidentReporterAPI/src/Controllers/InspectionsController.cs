@@ -14,7 +14,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateInspection([FromBody] InspectionRequestDTO request)
@@ -62,7 +62,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllInspection(int orgId, [FromUri] InspectionFilterDBO filter)
@@ -75,7 +75,7 @@ namespace IncidentReporter.API.Controllers
         #region "Export Inspection"
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections/Export")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportInspections(int orgId, [FromBody] ExportColumnsFilter exportFilter)
@@ -92,7 +92,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections/Feed")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllInspectionApp(int orgId, [FromUri] InspectionFilterDBO filter)
@@ -110,7 +110,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionByOrgIdInspectionId(int orgId, int inspectionId)
@@ -130,7 +130,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="orgId">The org identifier.</param>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}/Export")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportInspectionPDF(int inspectionId, int orgId)
@@ -148,7 +148,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Inspections", Type = VersionType.LibraryVersion)]
 
         [Route("Organisations/{orgId}/InspectionType")]
@@ -169,7 +169,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Inspections", Type = VersionType.LibraryVersion)]
 
         [Route("Organisations/{orgId}/InspectionType/{inspectionTypeId}")]
@@ -190,7 +190,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/InspectionType/{inspectionTypeId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInsepctionType(int orgId, int inspectionTypeId)
@@ -208,7 +208,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisation/{orgId}/InspectionType/All")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllInspectionTypes(int orgId,[FromUri] InspectionTypeFilter inspectionTypeFilter)
@@ -228,7 +228,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="isForQrUser">Whether its qr user</param>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/User/{userId}/InspectionTypes")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetUserInspectionTypes(int orgId, int userId, [FromUri] bool isForQrUser = false)
@@ -245,7 +245,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/InspectionType/{inspectionTypeId}/AssociatedDocument")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse UploadInspectionTypeDocument(
@@ -265,7 +265,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}/Comments")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionComments(int orgId, int inspectionId)
@@ -286,7 +286,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/InspectionType/{inspectionTypeId}/Comments")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionTypeComments(int orgId,
@@ -305,7 +305,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}/Comment/{inspectionCommentId}/UploadInspectionCommentMedia")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UploadInspectionCommentMedia(int orgId,int inspectionid, int inspectionCommentId)
@@ -320,7 +320,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}/Attachments")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> InsertAssociatedAttachment(int orgId, int inspectionId)
@@ -339,7 +339,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns><see cref="BaseResponse" />with appropriate response code</returns>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisation/{orgId}/Inspection/{inspectionId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateInspectionDetails(int orgId, int inspectionId)
@@ -357,7 +357,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisation/{orgId}/Inspection/{inspectionId}/AssociatedTasks")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionAssociatedTasks(int orgId, int inspectionId)
@@ -375,7 +375,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspection/{inspectionId}/Checks")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateInspectionChecks([FromBody] UpdateInspectionChecksDTO updateChecks,int orgId, int inspectionId)
@@ -391,7 +391,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Route("Organisations/{orgId}/InspectionFileUpload")]
-        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Create = (int)ModulePrivilegesEnum.All)]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse UploadFiles(
@@ -408,7 +408,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Update = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Update = (int)ModulePrivilegesEnum.All)]
         [VersioningMiddleware(ModuleName = "Inspections", Type = VersionType.LibraryVersion)]
 
         [Route("Organisations/{orgId}/InspectionType/{inspectionTypeId}")]
@@ -427,7 +427,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Update = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Update = (int)ModulePrivilegesEnum.All)]
 
         [Route("Organisations/{orgId}/Inspection/{inspectionId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
@@ -459,7 +459,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisation/{orgId}/InspectionType/All")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionTypeList(int orgId, [FromBody] InspectionTypeFilter inspectionTypeFilter)
@@ -476,7 +476,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="filter">The filter.</param>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections/Site/{siteId}/Counts")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionCounts(int orgId, int siteId, [FromUri]DashboardCountFilters filter)
@@ -495,7 +495,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="filter">The filter.</param>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections/Counts")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetMultiSiteInspectionCounts(int orgId, [FromBody] MultiDashboardCountFilters filter)
@@ -529,7 +529,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections/Asset/{assetId}")]
 
         public async Task<BaseResponse> GetInspectionsByAssetId(int orgId, int assetId, [FromUri] InspectionByAssetIdFilterDto filter)
@@ -545,7 +545,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)MimetoAccess.Yes)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/InspectionStatus/Counts")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionStatusCount(int orgId, [FromBody] InspectionFilterDBO filter)

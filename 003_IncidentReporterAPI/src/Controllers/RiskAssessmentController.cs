@@ -8,7 +8,6 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.API.Resources;
 using System.Net.Http.Headers;
 using System.Linq;
 using NLog;
@@ -31,7 +30,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route(template: "Organisations/{orgId}/RiskAssessment")]
         public async Task<BaseResponse> CreateRiskAssessmentAsync(int orgId)
@@ -52,7 +51,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}")]
         public async Task<BaseResponse> UpdateRiskAssessmentById(int orgId, int riskAssessmentId, UpdateRiskAssessmentDTO request)
@@ -73,7 +72,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}/Comments")]
         public async Task<BaseResponse> GetRiskAssessmentCommentsAsync(int orgId, int riskAssessmentId)
         {
@@ -96,7 +95,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}/Comment")]
         [Obsolete()]
         public async Task<BaseResponse> AddRiskAssessmentCommentAsync(int orgId, int riskAssessmentId, [FromBody] CreateRiskAssessmentCommentRequestDTO request)
@@ -117,7 +116,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}/Comment/{riskAssessmentCommentId}/UploadCommentMedia")]
         public async Task<BaseResponse> UploadRiskAssessmentHistoryAttachments(int orgId, int riskAssessmentId, int riskAssessmentCommentId)
         {
@@ -137,7 +136,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/All")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentTypes(int orgId, [FromBody] RiskAssessmentTypeFilterParams filterParams)
         {
@@ -156,7 +155,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/{RiskAssessmentTypeId}")]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentTypesById(int orgId, int riskAssessmentTypeId)
         {
@@ -176,7 +175,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentById(int orgId, int riskAssessmentId)
         {
@@ -194,7 +193,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/Statuses")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllRiskAssessmentStatuses(int orgId)
         {
@@ -213,7 +212,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/ActivityTypes")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllRiskAssessmentActivityTypes(int orgId)
         {
@@ -233,7 +232,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/All")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllRiskAssessments(int orgId, [FromBody] RiskAssessmentFilterDTO filter, [FromUri] RiskFilter parms)
@@ -252,7 +251,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns></returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentFileUpload")]
         public async Task<BaseResponse> UploadFiles(int orgId)
@@ -272,7 +271,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: false)]
         [Route(template: "Organisation/{orgId}/RiskAssessments/{riskAssessmentId}/AssociatedTasks")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentAssociatedTasks(int orgId, int riskAssessmentId)
         {
@@ -290,7 +289,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="orgId"></param>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessments/Export")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportRiskAssessments(int orgId, [FromBody] RiskAssessmentExportFilter filters)
@@ -315,7 +314,7 @@ namespace IncidentReporter.API.Controllers
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [VersioningMiddleware(ModuleName = "HIRA", Type = VersionType.RiskAssessment_Types)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType")]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateRiskAssessmentTypes(RiskAssessmentTypeRequestDto createRiskAssessmentTypeRequest, int orgId)
         {
@@ -336,7 +335,7 @@ namespace IncidentReporter.API.Controllers
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [VersioningMiddleware(ModuleName = "HIRA", Type = VersionType.RiskAssessment_Types)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/{riskAssessmentTypeId}")]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateRiskAssessmentTypes(int orgId, int riskAssessmentTypeId, [FromBody] RiskAssessmentTypeRequestDto updateRequest)
         {
@@ -355,7 +354,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/{riskAssessmentTypeId}")]
-        [MimetoAuthorise(ModuleName = "HIRA", Update = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Update = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteRiskAssessmentType(int orgId, int riskAssessmentTypeId)
         {
@@ -373,7 +372,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}")]
-        [MimetoAuthorise(ModuleName = "HIRA", Update = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Update = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteRiskAssessment(int orgId, int riskAssessmentId)
         {
@@ -394,7 +393,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{riskAssessmentId}/ExportPdf")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportRiskAssessmentPdf(int orgId, int riskAssessmentId, bool? ExportCsv = null)
         {
@@ -415,7 +414,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: false)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/{riskAssessmentTypeId}/Comments")]
         public async Task<BaseResponse> GetRiskAssessmentTypeCommentsAsync(int orgId, int riskAssessmentTypeId)
         {
@@ -434,7 +433,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/Activity")]
-        [MimetoAuthorise(ModuleName = "HIRA", Create = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateRiskAssessmentActivity(int orgId, [FromBody] RiskAssessmentActivitiesRequestDTO request)
         {
@@ -453,7 +452,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/Activities")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentActivities(int orgId, [FromUri] int? departmentId = default(int?))
         {
@@ -475,7 +474,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessment/{activityId}/SubActivities")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentSubActivities(int orgId, int activityId)
         {
@@ -495,7 +494,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, CheckCompanyAdmin: true)]
         [Route(template: "Organisations/{orgId}/RiskAssessmentType/{riskAssessmentTypeId}/GetRiskAssessmentByStatus")]
-        [MimetoAuthorise(ModuleName = "HIRA", Read = PermissionAccessLevel.All)]
+        [MimetoAuthorise(ModuleName = "HIRA", Read = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.HIRA, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRiskAssessmentDetailsByHiraStatus(int orgId, int riskAssessmentTypeId, [FromUri] int? riskAssessmentStatusId = default(int?))
         {

@@ -49,7 +49,8 @@ namespace IncidentReporter.API.Helpers
             string configuredExtension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(
                 request.ConnectionString,
                 request.OrgId,
-                request.ModuleId).ConfigureAwait(false);
+                request.ModuleId,
+                0).ConfigureAwait(false);
 
             var fileExtension = configuredExtension;
             // FileName has no extension of its own; the extension configured for this org and
@@ -63,6 +64,7 @@ namespace IncidentReporter.API.Helpers
                 request.ModuleId,
                 () => BuildPayloadAsync(request),
                 filePath,
+                logInfo: null,
                 logError: request.LogError).ConfigureAwait(false);
 
             // A null return means rendering did not happen. Callers must handle this case

@@ -15,7 +15,7 @@ namespace IncidentReporter.API.Helpers
     /// Small helpers the BLLs share: the organisation subdomain a request comes from, password
     /// checks, WKT text of map points and areas, and the organisation's page flags.
     /// </summary>
-    public static class Utils
+    public partial class Utils
     {
         private const string DomainPlaceholder = "{domain}";
 

@@ -79,7 +79,9 @@ namespace IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow
         ApprovalRecorded = 1,
         AlreadyRecorded = 2,
         Rejected = 3,
-        RejectedFinal = 4
+        RejectedFinal = 4,
+        ApprovalActionFormRequired = 5,
+        AdvanceToIntermediateState = 6
     }
 
     public enum EntityWorkflowStateResponseStatus
