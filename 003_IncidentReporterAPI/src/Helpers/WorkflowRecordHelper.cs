@@ -119,7 +119,8 @@ namespace IncidentReporter.API.Helpers
 
         /// <summary>
         /// A new record UID: the parts the organisation's page flag uidOptionsKey lists (by
-        /// default organisation, site and type short codes) joined by its separator ("/"), and a
+        /// default organisation, site and type short codes; a letter
+        /// attribute such as I_SSC gives its letter) joined by its separator ("/"), and a
         /// five-digit serial one above the highest already used under the same prefix.
         /// </summary>
         public static async Task<string> GenerateUidAsync(MySqlConnection conn, int orgId, string uidOptionsKey, string typeAttribute,
@@ -155,6 +156,8 @@ namespace IncidentReporter.API.Helpers
                     parts.Add(typeShortCode);
                 else if (attribute == "CurrentYear")
                     parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
+                else if (attribute.EndsWith("_SSC"))
+                    parts.Add(attribute.Substring(0, attribute.Length - "_SSC".Length));
                 else
                     throw new InvalidOperationException($"Unknown UID attribute: {attribute}");
             }
