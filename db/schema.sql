@@ -6532,6 +6532,25 @@ ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
     ADD COLUMN IF NOT EXISTS entity_id INT NULL, ADD COLUMN IF NOT EXISTS section_id INT NULL,
     ADD COLUMN IF NOT EXISTS check_id VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS list_page_checks LONGTEXT NULL;
 
+-- AuditV2Repo (Organisations/{orgId}/AuditV2 routes): the audit's author and change columns, and its checks row.
+ALTER TABLE audits_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS audit_checks_v2 (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    audit_id INT NOT NULL,
+    organisation_id INT NOT NULL,
+    checks LONGTEXT NULL,
+    action_checks LONGTEXT NULL,
+    list_page_checks LONGTEXT NULL,
+    transition_history LONGTEXT NULL,
+    created_on DATETIME NULL,
+    modified_on DATETIME NULL,
+    created_by INT NULL,
+    modified_by INT NULL,
+    status INT NOT NULL DEFAULT 1,
+    KEY ix_audit_checks_v2_audit (audit_id)
+);
+
 -- ==================== end 003 ====================
 
 

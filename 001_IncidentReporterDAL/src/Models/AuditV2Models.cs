@@ -5,6 +5,7 @@ namespace IncidentReporter.DAL.Models
 {
     public class AuditV2Dbo
     {
+        public int Id { get; set; }
         public string AllocationAvailabilityChecks { get; set; }
         public string AllocationBookedStateIds { get; set; }
         public bool AllocationOneAuditPerDay { get; set; }

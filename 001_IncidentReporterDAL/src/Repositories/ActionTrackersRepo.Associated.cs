@@ -28,7 +28,7 @@ namespace IncidentReporter.DAL.Repositories
                                    at.check_id AS AssocCheckId, at.section_id AS AssocSectionId,
                                    at.list_page_checks AS ListPageChecksString
                               FROM action_trackers at
-                              LEFT JOIN locations l ON l.id = at.site_id
+                              LEFT JOIN incident_locations l ON l.id = at.site_id
                               LEFT JOIN users u ON u.id = at.reported_by
                              WHERE at.organisation_id = @orgId AND at.module_id = @sourceModuleId
                                AND at.entity_id = @sourceRecordId AND at.status = 1

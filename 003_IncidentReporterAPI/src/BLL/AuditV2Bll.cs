@@ -149,7 +149,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = createdOn,
                     CreatedBy = createdBy,
                     ModifiedBy = createdBy,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
 
                 // The connection is opened only after all read-only validation, so early returns
@@ -233,7 +233,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = createdOn,
                         CreatedBy = createdBy,
                         ModifiedBy = createdBy,
-                        Status = RecordStatus.ACTIVE,
+                        Status = RecordStatus.Active,
                         TransitionHistory = JsonConvert.SerializeObject(new List<AuditLogTransitionHistoryDbo> { transitionHistoryEntry })
                     };
 
@@ -594,7 +594,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = updatedOn,
                         CreatedBy = updatedBy,
                         ModifiedBy = updatedBy,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     };
 
                     await _auditV2Repo.InsertAuditV2ChecksAsync(insertChecks, transaction).ConfigureAwait(false);

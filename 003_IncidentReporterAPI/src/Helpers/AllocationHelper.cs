@@ -279,7 +279,7 @@ namespace IncidentReporter.API.Helpers
                 }
             }
 
-            string[] names = start ? ConstantsDBO.AuditV2StartDateCheckNames : ConstantsDBO.AuditV2EndDateCheckNames;
+            string[] names = start ? AuditV2DateHelper.StartCheckNames : AuditV2DateHelper.EndCheckNames;
 
             return FindDateCheck(checks, names);
         }
@@ -358,12 +358,12 @@ namespace IncidentReporter.API.Helpers
             // one named check is not.
             if (FindBoundaryCheck(checks, frozen.Settings, start: true) == null)
             {
-                return $"The audit type needs exactly one date or date-time check for the {"start"} of the audit, named one of: {string.Join(", ", ConstantsDBO.AuditV2StartDateCheckNames)}.";
+                return $"The audit type needs exactly one date or date-time check for the {"start"} of the audit, named one of: {string.Join(", ", AuditV2DateHelper.StartCheckNames)}.";
             }
 
             if (FindBoundaryCheck(checks, frozen.Settings, start: false) == null)
             {
-                return $"The audit type needs exactly one date or date-time check for the {"end"} of the audit, named one of: {string.Join(", ", ConstantsDBO.AuditV2EndDateCheckNames)}.";
+                return $"The audit type needs exactly one date or date-time check for the {"end"} of the audit, named one of: {string.Join(", ", AuditV2DateHelper.EndCheckNames)}.";
             }
 
             return null;

@@ -3,6 +3,20 @@ using System.Collections.Generic;
 namespace IncidentReporter.DAL.Models.DTOs.AuditV2
 {
   /// <summary>
+  /// One page of users of the availability calendar between From and To, with their days.
+  /// </summary>
+  public class AvailabilityCalendarResponseDto
+  {
+    public string From { get; set; }
+    public string To { get; set; }
+    public int TotalCount { get; set; }
+    public int PageNumber { get; set; }
+    public int PageSize { get; set; }
+    public bool BusyStatesConfigured { get; set; }
+    public List<AvailabilityUserDto> Users { get; set; } = new List<AvailabilityUserDto>();
+  }
+
+  /// <summary>
   /// An audit shown on a day of the availability grid.
   /// </summary>
   public class CalendarDayAuditDto
