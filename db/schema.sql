@@ -6409,6 +6409,79 @@ CREATE TABLE IF NOT EXISTS `zones` (
 
 
 -- ==================== 003 API ====================
+-- AuditV2Repo (Organisations/{orgId}/AuditV2 routes): the audit's author and change columns, and its checks row.
+ALTER TABLE audits_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS audit_checks_v2 (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    audit_id INT NOT NULL,
+    organisation_id INT NOT NULL,
+    checks LONGTEXT NULL,
+    action_checks LONGTEXT NULL,
+    list_page_checks LONGTEXT NULL,
+    transition_history LONGTEXT NULL,
+    created_on DATETIME NULL,
+    modified_on DATETIME NULL,
+    created_by INT NULL,
+    modified_by INT NULL,
+    status INT NOT NULL DEFAULT 1,
+    KEY ix_audit_checks_v2_audit (audit_id)
+);
+
+-- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
+-- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
+-- its assignees. Columns as the tracker DTOs name them.
+CREATE TABLE IF NOT EXISTS `action_trackers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `action_tracker_state` VARCHAR(255) NULL,
+  `action_tracker_state_type_id` INT NULL,
+  `reported_by` INT NULL,
+  `action_tracker_timestamp` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `priority` INT NULL,
+  `module_id` INT NULL,
+  `entity_id` INT NULL,
+  `section_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `user_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 
 -- AppVersionsRepo writes and filters device_type as the DeviceType name in lower case ('android',
 -- 'ios'), so the column holds text.
@@ -6514,41 +6587,6 @@ CREATE TABLE IF NOT EXISTS project_sites (
     modified_by INT NULL,
     modified_on DATETIME NULL,
     status INT NULL
-);
-
--- ActionTrackersRepo.GetAssociatedActionTrackersForRecordAsync (the JsReport exports of the V2 modules):
--- the action trackers raised from another module's record and check.
-CREATE TABLE IF NOT EXISTS action_trackers (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL DEFAULT 0,
-  site_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
-    ADD COLUMN IF NOT EXISTS description TEXT NULL, ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS priority INT NULL, ADD COLUMN IF NOT EXISTS action_tracker_state VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS reported_by INT NULL, ADD COLUMN IF NOT EXISTS module_id INT NULL,
-    ADD COLUMN IF NOT EXISTS entity_id INT NULL, ADD COLUMN IF NOT EXISTS section_id INT NULL,
-    ADD COLUMN IF NOT EXISTS check_id VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS list_page_checks LONGTEXT NULL;
-
--- AuditV2Repo (Organisations/{orgId}/AuditV2 routes): the audit's author and change columns, and its checks row.
-ALTER TABLE audits_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-CREATE TABLE IF NOT EXISTS audit_checks_v2 (
-    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    audit_id INT NOT NULL,
-    organisation_id INT NOT NULL,
-    checks LONGTEXT NULL,
-    action_checks LONGTEXT NULL,
-    list_page_checks LONGTEXT NULL,
-    transition_history LONGTEXT NULL,
-    created_on DATETIME NULL,
-    modified_on DATETIME NULL,
-    created_by INT NULL,
-    modified_by INT NULL,
-    status INT NOT NULL DEFAULT 1,
-    KEY ix_audit_checks_v2_audit (audit_id)
 );
 
 -- ==================== end 003 ====================

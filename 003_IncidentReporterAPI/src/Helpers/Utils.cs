@@ -13,9 +13,10 @@ namespace IncidentReporter.API.Helpers
 {
     /// <summary>
     /// Small helpers the BLLs share: the organisation subdomain a request comes from, password
-    /// checks, WKT text of map points and areas, and the organisation's page flags.
+    /// checks, WKT text of map points and areas, the organisation's page flags and additional
+    /// settings, and the QR links written into a new record's checks (the one instance member).
     /// </summary>
-    public partial class Utils
+    public class Utils
     {
         private const string DomainPlaceholder = "{domain}";
 
@@ -188,6 +189,53 @@ namespace IncidentReporter.API.Helpers
             catch (Exception)
             {
                 return defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// A value of the organisation's AdditionalSettings JSON object, as text; null when the settings
+        /// are blank, not an object or do not hold the key.
+        /// </summary>
+        public static string GetValueFromAdditionalSettings(string additionalSettings, string key)
+        {
+            if (string.IsNullOrWhiteSpace(additionalSettings) || string.IsNullOrEmpty(key))
+                return null;
+            try
+            {
+                var value = (JToken.Parse(additionalSettings) as JObject)?[key];
+                return value == null || value.Type == JTokenType.Null ? null : value.ToString();
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Points the QR code checks of a record just created at it: each check whose Type names a QR
+        /// code gets baseUrlQrRecords, the record's link on the organisation's portal
+        /// (TELMEVO_BASE_LINK_DOMAIN for the subdomain, then recordLink), and baseUrlQrWebview, the same
+        /// link on the site the request came from (its scheme and host). The checks are changed in place.
+        /// </summary>
+        public void UpdateQrCodePath(JToken checks, string moduleName, int recordId, string recordLink, string subDomain, string sourceUrl)
+        {
+            if (checks == null)
+                return;
+
+            string portalBase = System.Configuration.ConfigurationManager.AppSettings["TELMEVO_BASE_LINK_DOMAIN"];
+            string recordsUrl = string.IsNullOrWhiteSpace(portalBase) ? recordLink : string.Format(portalBase, subDomain ?? string.Empty).TrimEnd('/') + recordLink;
+            Uri source;
+            string webviewUrl = Uri.TryCreate(sourceUrl, UriKind.Absolute, out source)
+                ? source.GetLeftPart(UriPartial.Authority) + recordLink
+                : recordsUrl;
+
+            foreach (var check in checks.SelectTokens("$..Checks[*]").OfType<JObject>())
+            {
+                string type = check.Value<string>("Type") ?? string.Empty;
+                if (type.IndexOf("qr", StringComparison.OrdinalIgnoreCase) < 0)
+                    continue;
+                check["baseUrlQrRecords"] = recordsUrl;
+                check["baseUrlQrWebview"] = webviewUrl;
             }
         }
 
