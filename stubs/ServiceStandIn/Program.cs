@@ -11,6 +11,10 @@
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found),
+//   - the workflow State Router (ALRATEC_STATE_ROUTER_API_BASE_URL = http://127.0.0.1:8086/state-router/ and
+//     EXECUTE_WORKFLOW_STATE_TRANSITION = organisations/{0}/transitions: a trigger moves a record along the workflow
+//     the organisation configured for the module and category, read from the MariaDB tables workflow_configurations,
+//     workflow_configuration_discriminators, workflow_states and workflow_transitions),
 //   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
 //     camera assets per tenant kept in memory, a connection test that accepts an address with a port).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
@@ -140,6 +144,10 @@ namespace ServiceStandIn
             if (lower.EndsWith("/notifications") && method == "POST")
                 return SendNotification(body, out json);
 
+            // Workflow State Router: a record's transition on a trigger.
+            if (lower.StartsWith("/state-router/organisations/") && lower.EndsWith("/transitions") && method == "POST")
+                return StateTransition(lower.Split('/')[3], body, out json);
+
             // Access-control service.
             if (lower.StartsWith("/api/access-control/"))
                 return AccessControl(method, lower, request, out json);
@@ -211,6 +219,99 @@ namespace ServiceStandIn
         }
 
         // The gateway keeps each notification it accepts, gives it an id and counts it delivered.
+        // The transition of a record on a trigger: the organisation's active workflow for the module whose discriminators
+        // all match the request's dimensions (else its workflow without discriminators), and in it the active transition
+        // with that trigger from the record's current state (from no state: the start). 404 when the organisation has no
+        // such workflow, 400 when the trigger does not apply to the current state.
+        static int StateTransition(string orgText, string body, out object json)
+        {
+            // The API sends the request in camel case (its dictionary keys as they are).
+            var request = JObject.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            Func<JToken, string, JToken> field = (o, name) => (o as JObject)?.GetValue(name, StringComparison.OrdinalIgnoreCase);
+            int orgId = int.Parse(orgText);
+            int moduleId = field(field(request, "Entity"), "ModuleId")?.Value<int?>() ?? 0;
+            string currentState = field(field(request, "Entity"), "CurrentState")?.Value<string>();
+            string trigger = field(request, "Trigger")?.Value<string>();
+            var dimensions = field(request, "Dimensions") as JObject ?? new JObject();
+
+            using (var conn = new MySqlConnection(connectionString))
+            {
+                conn.Open();
+                int? configurationId = null;
+                var candidates = new List<KeyValuePair<int, List<KeyValuePair<string, int>>>>();
+                using (var cmd = new MySqlCommand(@"SELECT c.id, d.dimension_key, d.dimension_value FROM workflow_configurations c
+                        LEFT JOIN workflow_configuration_discriminators d ON d.configuration_id = c.id AND d.status = 1
+                        WHERE c.organisation_id = @orgId AND c.module_id = @moduleId AND c.status = 1 ORDER BY c.id", conn))
+                {
+                    cmd.Parameters.AddWithValue("@orgId", orgId);
+                    cmd.Parameters.AddWithValue("@moduleId", moduleId);
+                    using (var reader = cmd.ExecuteReader())
+                        while (reader.Read())
+                        {
+                            int id = reader.GetInt32(0);
+                            if (!candidates.Any(c => c.Key == id))
+                                candidates.Add(new KeyValuePair<int, List<KeyValuePair<string, int>>>(id, new List<KeyValuePair<string, int>>()));
+                            if (!reader.IsDBNull(1))
+                                candidates.First(c => c.Key == id).Value.Add(new KeyValuePair<string, int>(reader.GetString(1), reader.GetInt32(2)));
+                        }
+                }
+                foreach (var candidate in candidates.Where(c => c.Value.Count > 0))
+                    if (candidate.Value.GroupBy(d => d.Key).All(g => (dimensions[g.Key] as JArray)?.Any(v => g.Any(d => d.Value.ToString() == v.ToString())) == true))
+                    {
+                        configurationId = candidate.Key;
+                        break;
+                    }
+                if (configurationId == null)
+                    configurationId = candidates.Where(c => c.Value.Count == 0).Select(c => (int?)c.Key).FirstOrDefault();
+                if (configurationId == null)
+                {
+                    json = new { Status = 1, Message = "No workflow found for the given module" };
+                    return 404;
+                }
+
+                using (var cmd = new MySqlCommand(@"SELECT t.id, t.`trigger`, s.state_name, s.type_id FROM workflow_transitions t
+                        JOIN workflow_states s ON s.id = t.to_state_id
+                        LEFT JOIN workflow_states f ON f.id = t.from_state_id
+                        WHERE t.configuration_id = @configurationId AND t.status = 1 AND LOWER(t.`trigger`) = LOWER(@trigger)
+                          AND ((@currentState IS NULL AND t.from_state_id IS NULL) OR f.state_name = @currentState)
+                        ORDER BY t.id LIMIT 1", conn))
+                {
+                    cmd.Parameters.AddWithValue("@configurationId", configurationId.Value);
+                    cmd.Parameters.AddWithValue("@trigger", trigger ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@currentState", (object)currentState ?? DBNull.Value);
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        if (!reader.Read())
+                        {
+                            json = new { Status = 1, Message = "Trigger '" + trigger + "' is not allowed from " + (currentState == null ? "the start" : "state '" + currentState + "'") };
+                            return 400;
+                        }
+                        var data = new JObject
+                        {
+                            ["IsSuccess"] = true,
+                            ["IsEntityStateChanged"] = true,
+                            ["NewState"] = reader.GetString(2),
+                            ["NewStateTypeId"] = reader.IsDBNull(3) ? null : (int?)reader.GetInt32(3),
+                            ["Outcome"] = 0,
+                            ["ResultType"] = 0,
+                            ["Notifications"] = new JArray(),
+                            ["RecordedAction"] = new JObject
+                            {
+                                ["TransitionId"] = reader.GetInt32(0),
+                                ["Trigger"] = reader.GetString(1),
+                                ["UserId"] = field(field(request, "User"), "UserId")?.Value<int?>() ?? 0,
+                                ["ActionType"] = "Transition",
+                                ["ActedOn"] = DateTime.UtcNow,
+                                ["Comments"] = field(request, "Comments")?.Value<string>()
+                            }
+                        };
+                        json = new JObject { ["Status"] = 0, ["Data"] = data };
+                        return 200;
+                    }
+                }
+            }
+        }
+
         static int SendNotification(string body, out object json)
         {
             JObject sent;

@@ -519,7 +519,13 @@ namespace IncidentReporter.API.BLL
                 var associated = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(_connectionString, orgId, moduleId,
                     result.InspectionList.Select(x => x.Id).ToList(), true).ConfigureAwait(false);
                 foreach (var item in result.InspectionList)
+                {
                     item.AssociatedModules = associated.TryGetValue(item.Id, out var modules) ? modules : new List<AssociatedModuleRecordDto>();
+                    if (item.ActionChecks is string actionChecks)
+                        item.ActionChecks = ActionChecksHelper.ParseForResponse(actionChecks);
+                    if (item.ListPageChecks is string listPageChecks)
+                        item.ListPageChecks = ListPageChecksHelper.ParseForResponse(listPageChecks);
+                }
             }
             return result;
         }
