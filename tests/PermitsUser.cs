@@ -1,0 +1,127 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    /// <summary>
+    /// A customer who signs up through the API (POST Register makes the user and its organisation) and signs in
+    /// (POST Login), as the permit, asset and maintenance tests need one.
+    /// </summary>
+    public sealed class PermitsUser
+    {
+        public int OrgId { get; private set; }
+        public string Token { get; private set; }
+
+        public static async Task<PermitsUser> SignUpAndIn(string organisationName)
+        {
+            string email = "permits." + Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.test";
+            const string password = "Permit#2026pass";
+            var registered = await TestEnv.CallApi(HttpMethod.Post, "Register", new
+            {
+                FirstName = "Pat",
+                LastName = "Permit",
+                Email = email,
+                Password = password,
+                OrganisationName = organisationName,
+            });
+            Assert.True(registered.Status == 200 && (string)registered.Body["Status"] == "Success", "POST Register: " + TestEnv.Show(registered));
+
+            var signedIn = await TestEnv.CallApi(HttpMethod.Post, "Login", new { Email = email, Password = password });
+            Assert.True(signedIn.Status == 200 && (string)signedIn.Body["Status"] == "Success", "POST Login: " + TestEnv.Show(signedIn));
+            string token = signedIn.Body.SelectTokens("$..Token").Select(t => (string)t).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+            Assert.False(string.IsNullOrEmpty(token), "no token in the Login answer: " + TestEnv.Show(signedIn));
+
+            return new PermitsUser { OrgId = (int)registered.Body["Data"]["Organisation"]["Id"], Token = token };
+        }
+
+        /// <summary>
+        /// Sets the organisation up for a workflow (V2) module: the module, a category of it, a site, the record UID format
+        /// in the page flags, and a workflow Create (start -> Open) and Close (Open -> Closed) that the State Router stand-in
+        /// follows. Returns the category and site ids.
+        /// </summary>
+        public (int CategoryId, int SiteId) SetUpWorkflowModule(string moduleName, string uidFormatFlag, string typeCodeAttribute)
+        {
+            using (var db = TestEnv.OpenDb())
+            {
+                Func<string, object> scalar = sql => new MySqlCommand(sql, db).ExecuteScalar();
+                object existing = scalar("SELECT id FROM mimeto_modules WHERE name = '" + moduleName + "' LIMIT 1");
+                int moduleId = existing != null ? Convert.ToInt32(existing)
+                    : Convert.ToInt32(scalar("INSERT INTO mimeto_modules (name, status) VALUES ('" + moduleName + "', 1); SELECT LAST_INSERT_ID();"));
+                int categoryId = Convert.ToInt32(scalar("INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES ("
+                    + OrgId + ", " + moduleId + ", 'General', 'GEN', 1, '{}'); SELECT LAST_INSERT_ID();"));
+                int siteId = Convert.ToInt32(scalar("INSERT INTO incident_locations (organisation_id, location_name, short_code, status, is_active) VALUES ("
+                    + OrgId + ", 'North Yard', 'NY', 1, 1); SELECT LAST_INSERT_ID();"));
+                scalar("UPDATE organisations SET short_code = 'PT' WHERE id = " + OrgId);
+                string flags = "[{\"mimetoModuleId\":" + moduleId + ",\"" + uidFormatFlag + "\":{\"Attributes\":[\"OrganisationShortCode\",\"" + typeCodeAttribute
+                    + "\",\"CurrentYear\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]";
+                if (Convert.ToInt32(scalar("SELECT COUNT(*) FROM organisation_preferences WHERE org_id = " + OrgId)) == 0)
+                    scalar("INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + OrgId + ", '" + flags + "', '[]')");
+                else
+                    scalar("UPDATE organisation_preferences SET page_flags = '" + flags + "' WHERE org_id = " + OrgId);
+                int configurationId = Convert.ToInt32(scalar("INSERT INTO workflow_configurations (organisation_id, module_id, status) VALUES ("
+                    + OrgId + ", " + moduleId + ", 1); SELECT LAST_INSERT_ID();"));
+                int open = Convert.ToInt32(scalar("INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (" + configurationId + ", 'Open', 1, 1); SELECT LAST_INSERT_ID();"));
+                int closed = Convert.ToInt32(scalar("INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (" + configurationId + ", 'Closed', 2, 1); SELECT LAST_INSERT_ID();"));
+                scalar("INSERT INTO workflow_transitions (configuration_id, from_state_id, to_state_id, `trigger`, status) VALUES (" + configurationId + ", NULL, " + open + ", 'Create', 1), ("
+                    + configurationId + ", " + open + ", " + closed + ", 'Close', 1)");
+                return (categoryId, siteId);
+            }
+        }
+
+        /// <summary>
+        /// The job of a workflow (V2) module's controller: a record is created (Create), listed, read, moved on (Close) with
+        /// changed checks, exported as a list file, deleted and then no longer found; an unknown category is refused.
+        /// siteField gives the record's site in the module's request shape ("SiteId" or "SiteIds").
+        /// </summary>
+        public async Task WorkflowRecordJob(string route, string siteField, string moduleName, string uidFormatFlag, string typeCodeAttribute)
+        {
+            var (categoryId, siteId) = SetUpWorkflowModule(moduleName, uidFormatFlag, typeCodeAttribute);
+            string path = "Organisations/" + OrgId + "/" + route;
+            object site = siteField == "SiteIds" ? (object)new[] { siteId } : siteId;
+            Func<string, JObject> checks = value => JObject.FromObject(new { Sections = new[] { new { SectionId = 1, SectionName = "Main",
+                Checks = new[] { new { Id = "c1", Check = "Description", Type = "text", Value = value } } } } });
+            Func<object, string, object> body = (trigger, text) =>
+            {
+                var request = new JObject { [siteField] = JToken.FromObject(site), ["CategoryId"] = categoryId, ["Checks"] = checks(text) };
+                request[text == "first" ? "StartTrigger" : "Trigger"] = (string)trigger;
+                return request;
+            };
+
+            var created = await Call(HttpMethod.Post, path, body("Create", "first"));
+            Assert.True(created.Status == 200 && (string)created.Body["Status"] == "Success", "POST " + route + ": " + TestEnv.Show(created));
+            int id = created.Body["Data"].Children<JProperty>().Select(p => (int)p.Value).First();
+
+            var listed = await Call(HttpMethod.Post, path + "/All", new { PageNumber = 1, PageLimit = 50 });
+            Assert.True(listed.Status == 200 && (string)listed.Body["Status"] == "Success", "POST " + route + "/All: " + TestEnv.Show(listed));
+            Assert.Contains(listed.Body.SelectTokens("$.Data.*[*].Id"), x => (int)x == id);
+
+            var moved = await Call(HttpMethod.Put, path + "/" + id, body("Close", "second"));
+            Assert.True(moved.Status == 200 && (string)moved.Body["Status"] == "Success", "PUT " + route + ": " + TestEnv.Show(moved));
+            var read = await Call(HttpMethod.Get, path + "/" + id);
+            Assert.True(read.Status == 200, "GET " + route + ": " + TestEnv.Show(read));
+            Assert.Contains(read.Body.SelectTokens("$.Data.Checks..Value"), v => (string)v == "second");
+            Assert.Contains(read.Body.SelectTokens("$.Data..StateName"), v => (string)v == "Closed");
+
+            var exported = await Call(HttpMethod.Post, path + "/Export", new { });
+            Assert.True(exported.Status == 200 && !string.IsNullOrEmpty((string)exported.Body.SelectToken("$.Data.ExportResponse.FilePath")), "POST " + route + "/Export: " + TestEnv.Show(exported));
+
+            var deleted = await Call(HttpMethod.Delete, path + "/" + id);
+            Assert.True(deleted.Status == 200 && (string)deleted.Body["Status"] == "Success", "DELETE " + route + ": " + TestEnv.Show(deleted));
+            var gone = await Call(HttpMethod.Get, path + "/" + id);
+            Assert.NotEqual("Success", (string)gone.Body["Status"]);
+
+            var refused = await Call(HttpMethod.Post, path, new JObject { [siteField] = JToken.FromObject(site), ["CategoryId"] = 999999, ["StartTrigger"] = "Create" });
+            Assert.NotEqual("Success", (string)refused.Body["Status"]);
+        }
+
+        public Task<(int Status, JToken Body)> Call(HttpMethod method, string path, object body = null)
+        {
+            return TestEnv.CallApi(method, path, body, Token);
+        }
+    }
+}
