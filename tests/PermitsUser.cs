@@ -75,10 +75,11 @@ namespace IncidentReporter.Tests
 
         /// <summary>
         /// The job of a workflow (V2) module's controller: a record is created (Create), listed, read, moved on (Close) with
-        /// changed checks, exported as a list file, deleted and then no longer found; an unknown category is refused.
-        /// siteField gives the record's site in the module's request shape ("SiteId" or "SiteIds").
+        /// changed checks, exported as a list file (and, with pdf, as a PDF file of the record), deleted and then no longer
+        /// found; an unknown category is refused. siteField gives the record's site in the module's request shape ("SiteId" or
+        /// "SiteIds").
         /// </summary>
-        public async Task WorkflowRecordJob(string route, string siteField, string moduleName, string uidFormatFlag, string typeCodeAttribute)
+        public async Task WorkflowRecordJob(string route, string siteField, string moduleName, string uidFormatFlag, string typeCodeAttribute, bool pdf = false)
         {
             var (categoryId, siteId) = SetUpWorkflowModule(moduleName, uidFormatFlag, typeCodeAttribute);
             string path = "Organisations/" + OrgId + "/" + route;
@@ -109,6 +110,15 @@ namespace IncidentReporter.Tests
 
             var exported = await Call(HttpMethod.Post, path + "/Export", new { });
             Assert.True(exported.Status == 200 && !string.IsNullOrEmpty((string)exported.Body.SelectToken("$.Data.ExportResponse.FilePath")), "POST " + route + "/Export: " + TestEnv.Show(exported));
+
+            if (pdf)
+            {
+                var document = await Call(HttpMethod.Get, path + "/" + id + "/Export");
+                string file = (string)document.Body.SelectToken("$.Data.ExportResponse.FilePath");
+                Assert.True(document.Status == 200 && file != null, "GET " + route + "/Export: " + TestEnv.Show(document));
+                string written = System.IO.Path.Combine(TestEnv.Root, "out", "site", file.Replace('\\', '/'));
+                Assert.True(System.IO.File.Exists(written) && System.IO.File.ReadAllText(written).StartsWith("%PDF"), "no PDF at " + written);
+            }
 
             var deleted = await Call(HttpMethod.Delete, path + "/" + id);
             Assert.True(deleted.Status == 200 && (string)deleted.Body["Status"] == "Success", "DELETE " + route + ": " + TestEnv.Show(deleted));
