@@ -1046,7 +1046,7 @@ namespace IncidentReporter.API.BLL
         
         private string GenerateAndSaveCsvFile(List<ConsequenceManagementResponseDto> records, string timeZone)
         {
-            var folderPath = ConfigurationManager.AppSettings["CONSEQUENCE_MANAGEMENT_EXPORTS_FOLDER"] ?? @"attachments\consequence management-report\exports";
+            var folderPath = ConfigurationManager.AppSettings["CONSEQUENCE_MANAGEMENT_EXPORTS_FOLDER"] ?? @"attachments\consequence-management\exports";
             var dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
             var currentTimeZoneTime = TimeConverter.LocalTime(DateTime.UtcNow, timeZone);
             var exportedFileNamePrefix = "TELMEVO_Consequence_Management_";
