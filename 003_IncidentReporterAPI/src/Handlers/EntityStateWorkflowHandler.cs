@@ -141,11 +141,11 @@ namespace IncidentReporter.API.Handlers
             if (!responseDto.IsSuccess)
             {
                 // Approval error codes are only mapped for validation errors whose outcome is
-                // AlreadyRecorded (a refused approval action). They match the router's message text exactly, so any
+                // ApprovalActionFormRequired. They match the router's message text exactly, so any
                 // rewording upstream silently stops setting ErrorCode while Status and Message are
                 // still set.
                 if (responseDto.ResultType == TransitionResultType.ValidationFailed
-                    && responseDto.Outcome is not null and TransitionOutcome.AlreadyRecorded
+                    && responseDto.Outcome is not null and TransitionOutcome.ApprovalActionFormRequired
                     && !string.IsNullOrWhiteSpace(responseDto.ErrorMessage))
                 {
                     // Map known approval errors to structured error codes so the frontend can distinguish
@@ -182,7 +182,7 @@ namespace IncidentReporter.API.Handlers
 
             // When the approval is still in-flight, surface the intermediate state so the module can
             // display / filter items that are awaiting approval (but are not yet in the terminal state).
-            if (result.Outcome == TransitionOutcome.ApprovalRecorded)
+            if (result.Outcome == TransitionOutcome.AdvanceToIntermediateState)
             {
                 // Overrides the terminal state reported by the router with the intermediate
                 // approval state. ApprovalProgress is assumed present for this outcome. If it were
