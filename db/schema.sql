@@ -6762,6 +6762,9 @@ ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL
 ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
     MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
 
+-- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
+ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
+
 -- ==================== end 003 ====================
 
 
