@@ -62,10 +62,7 @@ namespace IncidentReporter.Tests
             {
                 int moduleId = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = @p0 LIMIT 1", moduleName));
                 int categoryId = Convert.ToInt32(Scalar(db, "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES (@p0, @p1, 'General', 'GN', 1, '{\"Sections\":[]}'); SELECT LAST_INSERT_ID();", s.OrgId, moduleId));
-                int workflow = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_configurations (organisation_id, module_id, status) VALUES (@p0, @p1, 1); SELECT LAST_INSERT_ID();", s.OrgId, moduleId));
-                int open = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (@p0, 'Open', 1, 1); SELECT LAST_INSERT_ID();", workflow));
-                int done = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (@p0, 'Closed', 3, 1); SELECT LAST_INSERT_ID();", workflow));
-                Scalar(db, "INSERT INTO workflow_transitions (configuration_id, `trigger`, from_state_id, to_state_id, status) VALUES (@p0, 'Create', NULL, @p1, 1), (@p0, 'Close', @p1, @p2, 1)", workflow, open, done);
+                AddWorkflow(db, s.OrgId, moduleId);
 
                 var flags = new JArray(new JObject { [uidFlag] = new JObject { ["Attributes"] = new JArray("SiteShortCode", moduleCode, "FiveDigitSerialNumber"), ["Separator"] = "/" } });
                 object existing = Scalar(db, "SELECT page_flags FROM organisation_preferences WHERE org_id = @p0 LIMIT 1", s.OrgId);
@@ -76,6 +73,21 @@ namespace IncidentReporter.Tests
                         new JArray(JArray.Parse(existing as string ?? "[]").Concat(flags)).ToString(Formatting.None));
                 return categoryId;
             }
+        }
+
+        /// <summary>The organisation's workflow for the module: Create (start → Open) and Close (Open → Closed).</summary>
+        public static void AddWorkflow(OrgSetupSession s, string moduleName)
+        {
+            using (var db = TestEnv.OpenDb())
+                AddWorkflow(db, s.OrgId, Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = @p0 LIMIT 1", moduleName)));
+        }
+
+        static void AddWorkflow(MySqlConnection db, int orgId, int moduleId)
+        {
+            int workflow = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_configurations (organisation_id, module_id, status) VALUES (@p0, @p1, 1); SELECT LAST_INSERT_ID();", orgId, moduleId));
+            int open = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (@p0, 'Open', 1, 1); SELECT LAST_INSERT_ID();", workflow));
+            int done = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_states (configuration_id, state_name, type_id, status) VALUES (@p0, 'Closed', 3, 1); SELECT LAST_INSERT_ID();", workflow));
+            Scalar(db, "INSERT INTO workflow_transitions (configuration_id, `trigger`, from_state_id, to_state_id, status) VALUES (@p0, 'Create', NULL, @p1, 1), (@p0, 'Close', @p1, @p2, 1)", workflow, open, done);
         }
 
         static object Scalar(MySqlConnection db, string sql, params object[] values)
