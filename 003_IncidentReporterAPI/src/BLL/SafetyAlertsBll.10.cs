@@ -9,14 +9,11 @@ using MySql.Data.MySqlClient;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using static IncidentReporter.API.Models.TimeOfConcern;
-using static IncidentReporter.DAL.Repositories.UserRepository;
 using IncidentReporter.API.Helpers;
 using OfficeOpenXml;
 using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
-using S3 = IncidentReporter.DAL.S3;
 
 namespace IncidentReporter.API.BLL
 {

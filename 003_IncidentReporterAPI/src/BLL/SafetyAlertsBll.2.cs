@@ -16,7 +16,6 @@ using System.Data;
 using DocumentService;
 using System.Web;
 using System.Reflection;
-using IncidentReporter.API.Models.Events;
 using IncidentReporter.DAL.Models.DTOs.SafetyAlerts;
 using System.Security.Cryptography.X509Certificates;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;

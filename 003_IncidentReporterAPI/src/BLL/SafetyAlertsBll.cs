@@ -10,11 +10,10 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;
 using System.Web.Http;
-using AudioVideoRecording = IncidentReporter.DAL.Models.AudioVideoRecording;
 
 namespace IncidentReporter.API.BLL
 {
-    public class SafetyAlertsBll : BaseBLL
+    public partial class SafetyAlertsBll : BaseBLL
     {
         private string _connectionString = string.Empty;
         private RequestParams _currentUserDetails;

@@ -1751,5 +1751,32 @@ namespace IncidentReporter.API.Helpers
             var dateFmt = ConfigurationManager.AppSettings["DATE_TIME_FORMAT"];
             return DateConversionHelper.ConvertDateTimeToLocalString(date.Value, timeZone);
         }
-    }
+
+        /// <summary>
+        /// The sections of a safety alert's check configuration (BuildSectionMap): SectionId → section, check Id →
+        /// check over all sections, the transition history and the user names of the record's user checks.
+        /// </summary>
+        private class SectionMap
+        {
+            public Dictionary<int, SectionEntry> Sections { get; } = new Dictionary<int, SectionEntry>();
+            public Dictionary<string, JToken> AllChecks { get; } = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+            public List<JToken> TransitionHistory { get; set; } = new List<JToken>();
+            public Dictionary<int, string> UserIdNameMap { get; set; } = new Dictionary<int, string>();
+        }
+
+        /// <summary>One entry of the Sections array, with its checks by Id and in order, and a table section's rows.</summary>
+        private class SectionEntry
+        {
+            public int SectionId { get; set; }
+            public string SectionName { get; set; }
+            public string SectionType { get; set; }
+            public int Rank { get; set; }
+            public bool IsSectionTable { get; set; }
+            public JToken Raw { get; set; }
+            public JToken TableConfigRaw { get; set; }
+            public List<JToken> TableRows { get; set; } = new List<JToken>();
+            public List<JToken> ChecksOrdered { get; set; } = new List<JToken>();
+            public Dictionary<string, JToken> Checks { get; } = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+        }
+}
 }
