@@ -15,12 +15,12 @@ namespace IncidentReporter.Tests
     /// The job of a workflow (V2) record module, over HTTP as a signed-in user with rights on the module: in the
     /// user's organisation a category of the module, the module's record number format (page flags) and its workflow
     /// (Create: start → Open, Close: Open → Closed; the State Router stand-in reads it) are set up; then a record is
-    /// created, read, listed, moved to Closed by an update, exported to a real file and deleted, and a record that is
-    /// not there answers an error.
+    /// created, read, listed, moved to Closed by an update, exported to a real file (and, where the module has one,
+    /// printed to a PDF) and deleted, and a record that is not there answers an error.
     /// </summary>
     public static class WorkflowRecordJob
     {
-        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode)
+        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false)
         {
             var s = OrgSetupSession.Create(moduleName);
             int categoryId = Prepare(s, moduleName, uidFlag, moduleCode);
@@ -49,6 +49,14 @@ namespace IncidentReporter.Tests
             Assert.True((string)exported.Body?["Status"] == "Success", "POST " + route + "/Export: " + TestEnv.Show(exported));
             string file = (string)exported.Body.SelectToken("$..FilePath");
             Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", file)), "no exported file " + file);
+
+            if (pdf)
+            {
+                var printed = await TestEnv.CallApi(HttpMethod.Get, path + "/" + id + "/Export", null, s.Token);
+                Assert.True((string)printed.Body?["Status"] == "Success", "GET " + route + "/{id}/Export: " + TestEnv.Show(printed));
+                string pdfFile = Path.Combine(TestEnv.Root, "out", "site", (string)printed.Body.SelectToken("$..FilePath"));
+                Assert.True(File.Exists(pdfFile) && File.ReadAllText(pdfFile).StartsWith("%PDF"), "no PDF at " + pdfFile);
+            }
 
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, path + "/" + id, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE " + route + ": " + TestEnv.Show(deleted));
