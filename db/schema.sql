@@ -6409,6 +6409,79 @@ CREATE TABLE IF NOT EXISTS `zones` (
 
 
 -- ==================== 003 API ====================
+-- AuditV2Repo (Organisations/{orgId}/AuditV2 routes): the audit's author and change columns, and its checks row.
+ALTER TABLE audits_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS audit_checks_v2 (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    audit_id INT NOT NULL,
+    organisation_id INT NOT NULL,
+    checks LONGTEXT NULL,
+    action_checks LONGTEXT NULL,
+    list_page_checks LONGTEXT NULL,
+    transition_history LONGTEXT NULL,
+    created_on DATETIME NULL,
+    modified_on DATETIME NULL,
+    created_by INT NULL,
+    modified_by INT NULL,
+    status INT NOT NULL DEFAULT 1,
+    KEY ix_audit_checks_v2_audit (audit_id)
+);
+
+-- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
+-- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
+-- its assignees. Columns as the tracker DTOs name them.
+CREATE TABLE IF NOT EXISTS `action_trackers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `action_tracker_state` VARCHAR(255) NULL,
+  `action_tracker_state_type_id` INT NULL,
+  `reported_by` INT NULL,
+  `action_tracker_timestamp` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `priority` INT NULL,
+  `module_id` INT NULL,
+  `entity_id` INT NULL,
+  `section_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `user_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 
 -- AppVersionsRepo writes and filters device_type as the DeviceType name in lower case ('android',
 -- 'ios'), so the column holds text.
@@ -6488,6 +6561,94 @@ ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 -- status 1 (Active).
 ALTER TABLE telmevo_lorvirio MODIFY COLUMN status INT NULL DEFAULT 1;
 
+-- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
+-- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
+-- its assignees. Columns as the tracker DTOs name them.
+CREATE TABLE IF NOT EXISTS `action_trackers` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `action_tracker_state` VARCHAR(255) NULL,
+  `action_tracker_state_type_id` INT NULL,
+  `reported_by` INT NULL,
+  `action_tracker_timestamp` DATETIME NULL,
+  `due_date` DATETIME NULL,
+  `priority` INT NULL,
+  `module_id` INT NULL,
+  `entity_id` INT NULL,
+  `section_id` INT NULL,
+  `check_id` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `action_tracker_id` INT NULL,
+  `user_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+-- InvestigationsRepo (investigations, not in the first commit): one row per investigation (the FIR it follows,
+-- its category and workflow state) and its answered checks, as InvestigationDbo/InvestigationChecksDbo name them.
+CREATE TABLE IF NOT EXISTS `investigations` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `fir_id` INT NULL,
+  `category_id` INT NULL,
+  `investigation_state` VARCHAR(255) NULL,
+  `investigation_state_type_id` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `investigation_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `investigation_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- UsersRepo.GetSiteAttendanceSettingsAsync (the PWA sign-in's geofence check): a site's attendance settings.
 CREATE TABLE IF NOT EXISTS site_attendance_settings (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -6497,6 +6658,62 @@ CREATE TABLE IF NOT EXISTS site_attendance_settings (
     status INT NOT NULL DEFAULT 1,
     KEY ix_site_attendance_settings_site (organisation_id, site_id)
 );
+
+-- VisitorsRepo (the user forms' visitor details): a visitor user's visit to an organisation.
+CREATE TABLE IF NOT EXISTS user_organisation_visitors (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    user_id INT NOT NULL,
+    organisation_id INT NOT NULL,
+    person_to_visit_user_id INT NULL,
+    purpose_of_visit VARCHAR(500) NULL,
+    visitor_entry_time DATETIME NULL,
+    visitor_expected_exit_time DATETIME NULL,
+    visitor_actual_exit_time DATETIME NULL,
+    status INT NOT NULL DEFAULT 1,
+    created_on DATETIME NULL,
+    created_by INT NULL,
+    modified_on DATETIME NULL,
+    modified_by INT NULL,
+    KEY ix_user_organisation_visitors_user (user_id, organisation_id)
+);
+
+-- OrganisationRepo staff flags (UsersBLL onboarding): a user flagged as staff of an organisation section.
+CREATE TABLE IF NOT EXISTS staff_flag_form_builder_org_sections (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    organisation_id INT NOT NULL,
+    user_id INT NULL,
+    organisation_section_id INT NULL,
+    sign_off_form_id INT NULL,
+    status INT NOT NULL DEFAULT 1,
+    created_on DATETIME NULL,
+    KEY ix_staff_flag_sections_user (organisation_id, user_id)
+);
+
+-- JwtRepo.SaveJti stores a signed-in token's jti without the flag, and sign-out of all devices
+-- (BlacklistAllJtisForUserId) ends the rows still at 0: a new row starts not blacklisted.
+ALTER TABLE jwt_token_blacklist MODIFY COLUMN is_blacklisted TINYINT(1) NULL DEFAULT 0;
+
+-- AppointmentsRepo: an appointment's approval, site and times; an organisation's appointment setting
+-- (opening hours, slots, auto-approval, working days).
+ALTER TABLE appointments ADD COLUMN IF NOT EXISTS approval_status INT NULL,
+    ADD COLUMN IF NOT EXISTS location_id INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
+ALTER TABLE appointment_settings ADD COLUMN IF NOT EXISTS start_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS end_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS appointments_limit_per_slot INT NULL,
+    ADD COLUMN IF NOT EXISTS slot_duration INT NULL,
+    ADD COLUMN IF NOT EXISTS auto_approval TINYINT(1) NULL,
+    ADD COLUMN IF NOT EXISTS working_days INT NULL,
+    ADD COLUMN IF NOT EXISTS location_id INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
+
+-- Reference data the sign-up reads: the free-trial package (InvoicesRepo.GetFreeTrailPackageId looks it up by
+-- name; its id is Package.FreeTrial). A new organisation's first invoice names it, with no paid period.
+INSERT INTO packages (id, name) SELECT 1, 'FreeTrial' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM packages WHERE id = 1);
 
 -- ProjectsRepo (Organisations/{orgId}/Project routes): projects of an organisation and the sites each is
 -- mapped to, soft-deleted through status, as zones and zone_sites are.
@@ -6515,6 +6732,74 @@ CREATE TABLE IF NOT EXISTS project_sites (
     modified_on DATETIME NULL,
     status INT NULL
 );
+
+-- FirRepo (FIRs; the API reads a report's details and checks): the report row as FirResponseDto names its
+-- columns (the 002 section adds the ones its jobs read), and its checks.
+CREATE TABLE IF NOT EXISTS `fir` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `uid` VARCHAR(255) NULL,
+  `description` TEXT NULL,
+  `fir_state` VARCHAR(255) NULL,
+  `fir_state_type_id` INT NULL,
+  `reported_by` VARCHAR(255) NULL,
+  `fir_timestamp` DATETIME NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `fir_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `fir_id` INT NULL,
+  `organisation_id` INT NULL,
+  `checks` LONGTEXT NULL,
+  `action_checks` LONGTEXT NULL,
+  `list_page_checks` LONGTEXT NULL,
+  `transition_history` LONGTEXT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (id)
+);
+
+-- Reference data the sign-up and sign-in read (GET Countries; a mobile number's country by its dialling code):
+-- the countries of the DAL's Constants.COUNTRIES_DATA, dialling code and name as it gives them.
+INSERT INTO countries (phone_code, country_name)
+SELECT v.phone_code, v.country_name FROM (
+    SELECT NULL AS phone_code, NULL AS country_name UNION ALL VALUES
+    ('+91', 'India'),
+    ('+44', 'UnitedKingdom'),
+    ('+966', 'SaudiArabia'),
+    ('+1', 'UnitedStates'),
+    ('+86', 'China'),
+    ('+61', 'Australia'),
+    ('+43', 'Austria'),
+    ('+32', 'Belgium'),
+    ('+45', 'Denmark'),
+    ('+358', 'Finland'),
+    ('+33', 'France'),
+    ('+49', 'Germany'),
+    ('+30', 'Greece'),
+    ('+36', 'Hungary'),
+    ('+353', 'Ireland'),
+    ('+39', 'Italy'),
+    ('+356', 'Malta'),
+    ('+31', 'Netherlands'),
+    ('+47', 'Norway'),
+    ('+48', 'Poland'),
+    ('+351', 'Portugal'),
+    ('+7', 'Russia'),
+    ('+34', 'Spain'),
+    ('+46', 'Sweden'),
+    ('+971', 'UnitedArabEmirates')
+) v WHERE v.phone_code IS NOT NULL AND NOT EXISTS (SELECT 1 FROM countries c WHERE c.phone_code = v.phone_code);
 
 -- DepartmentsRepo.CheckDepartmentHasAssociatedDataAsync (DELETE Organisations/{orgId}/Department/{deptId}) looks for
 -- the department's active records in each module's table, the MOC and PSSR requests among them.

@@ -93,6 +93,7 @@ namespace IncidentReporter.DAL.Models
         AppUser = FieldStaff,
         OrgUser = FieldStaff,
         NormalUser = FieldStaff,
+        NONE = 0,
     }
     public enum Features
     {
@@ -412,7 +413,9 @@ namespace IncidentReporter.DAL.Models
         Data = 1,
         Module =2,
         V2 = 3,
-        organisation_config = 4
+        organisation_config = 4,
+        LibraryVersion = 5,
+        RiskAssessment_Types = 6
     }
     
 
