@@ -359,22 +359,22 @@ namespace IncidentReporter.API.BLL
                 int? newStateTypeId = transitionResult.NewStateTypeId;
                 var nextUiScreen = transitionResult.NextUiScreen;
 
-                if (transitionResult.Outcome == TransitionOutcome.Blocked)
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
 
-                // The state to record depends on the outcome. Finalized and Immediate use the
-                // transition's new state. InProgress uses the intermediate approval state, which
+                // The state to record depends on the outcome. StateAdvanced and RejectedFinal use the
+                // transition's new state. ApprovalRecorded uses the intermediate approval state, which
                 // may be null.
-                if (transitionResult.Outcome == TransitionOutcome.Finalized || transitionResult.Outcome == TransitionOutcome.Immediate)
+                if (transitionResult.Outcome == TransitionOutcome.StateAdvanced || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.InProgress)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     newEntityState = transitionResult.ApprovalProgress?.IntermediateState;
                     newStateTypeId = transitionResult.ApprovalProgress?.IntermediateStateTypeId;
@@ -486,7 +486,7 @@ namespace IncidentReporter.API.BLL
                 await new AuditLogHistoryRepo(_conn).InsertAuditLogRecordAsync(auditLog);
                 
                 // Falls back to the current stored state when no new state was resolved, for
-                // example when InProgress has no intermediate state.
+                // example when ApprovalRecorded has no intermediate state.
                 string newCheckState = string.IsNullOrWhiteSpace(newEntityState)
                     ? existingContractorLifecycle.ContractorLifecycleState
                     : newEntityState;
