@@ -17,14 +17,13 @@ namespace IncidentReporter.Tests
     /// </summary>
     public sealed class OrgSetupSession
     {
-        public int UserId, OrgId, SiteA, SiteB;
+        public int UserId, OrgId, SiteA, SiteB, RoleId;
         public string Token;
 
         public static OrgSetupSession Create(params string[] modules)
         {
             var s = new OrgSetupSession();
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            int roleId;
             using (var db = TestEnv.OpenDb())
             {
                 s.UserId = Insert(db, "INSERT INTO users (first_name, last_name, display_name, email, status) VALUES ('Set', 'Up', 'Set Up', 'setup-" + tag + "@example.com', 1)");
@@ -33,17 +32,17 @@ namespace IncidentReporter.Tests
                 Insert(db, "INSERT INTO user_organisation (user_id, organisation_id, is_active) VALUES (" + s.UserId + ", " + s.OrgId + ", 1)");
                 s.SiteA = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('North " + tag + "', " + s.OrgId + ", 1, 1)");
                 s.SiteB = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('South " + tag + "', " + s.OrgId + ", 1, 1)");
-                roleId = Insert(db, "INSERT INTO mimeto_roles (name, status) VALUES ('Setup " + tag + "', 1)");
+                s.RoleId = Insert(db, "INSERT INTO mimeto_roles (name, status) VALUES ('Setup " + tag + "', 1)");
                 foreach (string module in modules)
                 {
                     var find = new MySqlCommand("SELECT id FROM mimeto_modules WHERE name = @name LIMIT 1", db);
                     find.Parameters.AddWithValue("@name", module);
                     object found = find.ExecuteScalar();
                     int moduleId = found != null ? Convert.ToInt32(found) : InsertNamed(db, "INSERT INTO mimeto_modules (name, status) VALUES (@name, 1)", module);
-                    Insert(db, "INSERT INTO mimeto_module_privileges (mimeto_module_id, mimeto_role_id, `read`, `create`, `update`) VALUES (" + moduleId + ", " + roleId + ", 2, 2, 2)");
+                    Insert(db, "INSERT INTO mimeto_module_privileges (mimeto_module_id, mimeto_role_id, `read`, `create`, `update`) VALUES (" + moduleId + ", " + s.RoleId + ", 2, 2, 2)");
                 }
             }
-            s.Token = SignToken(s.UserId, new Dictionary<int, List<int>> { { s.OrgId, new List<int> { roleId } } });
+            s.Token = SignToken(s.UserId, new Dictionary<int, List<int>> { { s.OrgId, new List<int> { s.RoleId } } });
             return s;
         }
 
