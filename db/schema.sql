@@ -6428,6 +6428,9 @@ CREATE TABLE IF NOT EXISTS audit_checks_v2 (
     KEY ix_audit_checks_v2_audit (audit_id)
 );
 
+-- AuditLogHistoryRepo.InsertAuditLogRecordAsync: a record's old and new values are JSON (state and checks).
+ALTER TABLE audit_log_records MODIFY COLUMN new_value LONGTEXT NULL, MODIFY COLUMN old_value LONGTEXT NULL;
+
 -- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
 -- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
 -- its assignees. Columns as the tracker DTOs name them.

@@ -35,7 +35,16 @@ namespace IncidentReporter.API.BLL
             _repo = new InspectionV2Repo(_conn);
         }
 
-        public async Task<BaseResponse> CreateInspectionV2Async(int orgId, CreateInspectionV2RequestDto request)
+        public Task<BaseResponse> CreateInspectionV2Async(int orgId, CreateInspectionV2RequestDto request)
+        {
+            return CreateAsync(orgId, request, _currentUserDetails.CurentUserId);
+        }
+
+        /// <summary>
+        /// Creates the record on behalf of userId (the signed-in user, or for a scheduled occurrence,
+        /// which the timer engine asks for without signing in, the scheduled inspection's creator).
+        /// </summary>
+        private async Task<BaseResponse> CreateAsync(int orgId, CreateInspectionV2RequestDto request, int userId)
         {
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
@@ -66,7 +75,6 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                int userId = _currentUserDetails.CurentUserId;
                 var start = await WorkflowRecordHelper.StartAsync(_conn, orgId, moduleId, request.CategoryId, request.StartTrigger, userId).ConfigureAwait(false);
                 if (start.Error != null)
                 {
@@ -174,14 +182,14 @@ namespace IncidentReporter.API.BLL
                 }
 
                 var sourceChecks = await _repo.GetInspectionChecksAsync(inspectionId).ConfigureAwait(false);
-                return await CreateInspectionV2Async(orgId, new CreateInspectionV2RequestDto
+                return await CreateAsync(orgId, new CreateInspectionV2RequestDto
                 {
                     SiteId = source.SiteId,
                     CategoryId = source.CategoryId,
                     Checks = string.IsNullOrWhiteSpace(sourceChecks?.Checks) ? null : Newtonsoft.Json.Linq.JToken.Parse(sourceChecks.Checks),
                     StartTrigger = request?.StartTrigger,
                     ActorContext = request?.ActorContext
-                }).ConfigureAwait(false);
+                }, source.CreatedBy).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
