@@ -1,5 +1,6 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -76,6 +77,18 @@ namespace IncidentReporter.DAL.Repositories
             {
                 CloseConnection(isOpened);
             }
+        }
+
+        /// <summary>The workflow dimensions of one active tracker (its category); null when there is none.</summary>
+        public Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromActionTrackerByIdAsync(int orgId, int actionTrackerId)
+        {
+            return new FirRepo(_conn).DimensionsById("action_trackers", orgId, actionTrackerId);
+        }
+
+        /// <summary>The ids of the organisation's active trackers in the given categories.</summary>
+        public Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
+        {
+            return new FirRepo(_conn).RecordIdsByCategory("action_trackers", orgId, categoryIds);
         }
     }
 }
