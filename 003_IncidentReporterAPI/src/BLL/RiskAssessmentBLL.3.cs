@@ -17,7 +17,7 @@ namespace IncidentReporter.API.BLL
 {
     public partial class RiskAssessmentBLL : BaseBLL
     {
-        public async Task<BaseResponse> UpdateRiskAssessment(int orgId, int riskAssessmentId, UpdateRiskAssessmentDTO request)
+        public async Task<BaseResponse> UpdateRiskAssessmentAsync(int orgId, int riskAssessmentId, UpdateRiskAssessmentDTO request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
