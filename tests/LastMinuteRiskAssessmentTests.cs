@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
@@ -7,7 +8,7 @@ namespace IncidentReporter.Tests
     public class LastMinuteRiskAssessmentTests
     {
         // An assessment starts in its workflow's first state and is closed by the "Close" trigger; a trigger the
-        // closed state does not have is refused and leaves it closed; deleted, it is no longer found.
+        // closed state does not have is refused and leaves it closed; its PDF is written; deleted, it is no longer found.
         [Fact]
         public async Task AssessmentIsClosedByItsTrigger()
         {
@@ -25,6 +26,10 @@ namespace IncidentReporter.Tests
 
             var list = await TestEnv.CallApi(HttpMethod.Post, path + "/All", new { }, s.Token);
             Assert.Equal("Closed", (string)list.Body["Data"]["LastMinuteRiskAssessmentList"][0]["LastMinuteRiskAssessmentStatusName"]);
+
+            var pdf = await TestEnv.CallApi(HttpMethod.Get, item + "/Export", null, s.Token);
+            Assert.True((string)pdf.Body?["Status"] == "Success", "PDF: " + TestEnv.Show(pdf));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(TestEnv.Root, "out", "site", (string)pdf.Body["Data"]["ExportResponse"]["FilePath"])));
 
             Assert.Equal("Success", (string)(await TestEnv.CallApi(HttpMethod.Delete, item, null, s.Token)).Body["Status"]);
             var gone = await TestEnv.CallApi(HttpMethod.Get, item, null, s.Token);
