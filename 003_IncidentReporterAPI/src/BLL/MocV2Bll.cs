@@ -288,7 +288,7 @@ namespace IncidentReporter.API.BLL
                     await new AuditLogHistoryRepo(conn).InsertAuditLogRecordAsync(auditRecord);
 
                     await ModuleAssociationHelper.SyncAssociationsAsync(
-                        conn, transaction, orgId, moduleId, mocId, moc.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                        conn, transaction, orgId, moduleId, mocId, moc.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
 
                     // Success is set only after Commit, so a failure in the notification step
                     // below is still caught by the surrounding handler. In that case the record
@@ -436,15 +436,15 @@ namespace IncidentReporter.API.BLL
                     orgId,
                     moduleId,
                     entityId: moc.Id,
-                    currentState: moc.MocState,
-                    currentUserId: _currentUserDetails.CurentUserId,
-                    currentUserMimetoRoles: currentUserMimetoRolesIds,
-                    currentUserCreatorId: moc.CreatedBy,
+                    currentEntityState: moc.MocState,
+                    userId: _currentUserDetails.CurentUserId,
+                    userMimetoRoles: currentUserMimetoRolesIds,
+                    createdBy: moc.CreatedBy,
                     trigger: request.Trigger,
                     comments: request.Comments,
                     response: response,
                     actionsTaken: actionsTaken,
-                    workflowDimensions: workflowDimensions,
+                    dimensions: workflowDimensions,
                     actorContext: request.ActorContext
                 ).ConfigureAwait(false);
 
@@ -628,7 +628,7 @@ namespace IncidentReporter.API.BLL
                         }
 
                         var assocSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
-                            conn, transaction, orgId, moduleId, moc.Id, moc.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                            conn, transaction, orgId, moduleId, moc.Id, moc.CategoryId, request.Checks, currentUserId, isUpdate: true).ConfigureAwait(false);
 
                         // Association sync failing is the only step after the main update that
                         // rolls back explicitly. Other failures are thrown out of the using block,
@@ -825,7 +825,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "MoC fetched successfully.";
-                response.Data = new ResultdataDto<MocV2ResponseDto, int?>(moc, associatedFirId);
+                response.Data = new BaseResponseData<MocV2ResponseDto, int?>(moc, associatedFirId);
             }
             catch (Exception ex)
             {
@@ -909,7 +909,7 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
-                response.Data = new ResultdataDto<List<MocV2Dbo>, long>(mocs, mocsDto.RecordCount);
+                response.Data = new BaseResponseData<List<MocV2Dbo>, long>(mocs, mocsDto.RecordCount);
             }
             catch (Exception ex)
             {

@@ -3,7 +3,7 @@ using System.Web.Http;
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Service;
+using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Models;
 
 namespace IncidentReporter.API.Controllers
