@@ -94,8 +94,7 @@ namespace IncidentReporter.API.BLL
                             UserId = _currentUserDetails.CurentUserId,
                             Roles = userMimetoRoles
                         }
-                    },
-                    transitionComment: null).ConfigureAwait(false);
+                    }).ConfigureAwait(false);
 
                 if (!initialState.IsSuccess)
                 {
@@ -220,9 +219,9 @@ namespace IncidentReporter.API.BLL
                     // workflow action as its first entry.
                     string initialActionChecks = ActionChecksHelper.AppendAction(
                         existingActionChecksJson: null,
-                        currentChecks: request.Checks,
-                        clientActorContext: null,
-                        serverEntry: new ActionCheckEntryDto
+                        requestChecks: request.Checks,
+                        actorContext: null,
+                        entry: new ActionCheckEntryDto
                         {
                             UserId = currentUserId,
                             UserName = transitionUserAuditLog?.DisplayName,
@@ -412,21 +411,21 @@ namespace IncidentReporter.API.BLL
                 string newEntityState = transitionResult.NewState;
                 int? newStateTypeId = transitionResult.NewStateTypeId;
 
-                // A soft condition failure is returned as an error with the handler's message.
+                // A refused transition (AlreadyRecorded) is returned as an error with the handler's message.
                 // Nothing is written for it.
-                if (transitionResult.Outcome == TransitionOutcome.SoftConditionFail)
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
 
-                if (transitionResult.Outcome == TransitionOutcome.ApprovalFinalized || transitionResult.Outcome == TransitionOutcome.SameState)
+                if (transitionResult.Outcome == TransitionOutcome.StateAdvanced || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.PendingApproval)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     // While approval is still pending, the stored state becomes the intermediate
                     // state from the approval progress rather than the transition target. If that
@@ -735,14 +734,14 @@ namespace IncidentReporter.API.BLL
                 int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Safety Committee Meeting");
 
                 // Requested categories are narrowed to those the user may access.
-                // eligibleForInitiateOnly: true limits this to categories the user can initiate.
+                // isV2Module: true limits this to categories the user can initiate.
                 filter.CategoryIds = ResolveAccessibleModuleTypeIds(
                     _connectionString,
                     _currentUserDetails.CurentUserId,
                     orgId,
                     moduleId,
                     filter.CategoryIds,
-                    eligibleForInitiateOnly: true);
+                    isV2Module: true);
 
                 if (filter.ShowPendingWithMe)
                 {
@@ -1080,8 +1079,7 @@ namespace IncidentReporter.API.BLL
                 _connectionString,
                 orgId,
                 moduleId,
-                safetyCommitteeMeetingIds,
-                includeClosed: true).ConfigureAwait(false);
+                safetyCommitteeMeetingIds).ConfigureAwait(false);
 
             foreach (var safetyCommitteeMeeting in safetyCommitteeMeetingList)
             {
@@ -1134,7 +1132,7 @@ namespace IncidentReporter.API.BLL
                         orgId,
                         moduleId,
                         categoryIds,
-                        eligibleForInitiateOnly: true));
+                        isV2Module: true));
 
                 var exportData = await _safetyCommitteeMeetingRepo
                     .GetAllSafetyCommitteeMeetingAsync(orgId, filter)
