@@ -130,6 +130,7 @@ namespace IncidentReporter.DAL.Models
         /// only if something assigns null.
         /// </summary>
         public Dictionary<int, string> UserIdNameMap { get; set; } = new Dictionary<int, string>();
+        public List<AssociatedModuleRecordDto> AssociatedModules { get; set; }
     }
 
     public class PreStartupSafetyReviewListResponseDto
