@@ -11,7 +11,8 @@
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found),
-//   - the workflow State Router (ALRATEC_STATE_ROUTER_API_BASE_URL = http://127.0.0.1:8086/state-router/ and
+//   - the workflow State Router (ALRATEC_STATE_ROUTER_API_BASE_URL = http://127.0.0.1:8086/state-router/; a module's
+//     state types under organisations/{org}/modules/{module}/state-types, kept in workflow_state_types; and
 //     EXECUTE_WORKFLOW_STATE_TRANSITION = organisations/{0}/transitions: a trigger moves a record along the workflow
 //     the organisation configured for the module and category, read from the MariaDB tables workflow_configurations,
 //     workflow_configuration_discriminators, workflow_states and workflow_transitions),
@@ -147,6 +148,10 @@ namespace ServiceStandIn
             // Workflow State Router: a record's transition on a trigger.
             if (lower.StartsWith("/state-router/organisations/") && lower.EndsWith("/transitions") && method == "POST")
                 return StateTransition(lower.Split('/')[3], body, out json);
+
+            // Workflow State Router: a module's state types (organisations/{org}/modules/{module}/state-types[/{id}]).
+            if (lower.StartsWith("/state-router/organisations/") && lower.Split('/').Length >= 7 && lower.Split('/')[6] == "state-types")
+                return StateTypes(method, lower.Split('/'), body, out json);
 
             // Access-control service.
             if (lower.StartsWith("/api/access-control/"))
@@ -310,6 +315,69 @@ namespace ServiceStandIn
                     }
                 }
             }
+        }
+
+        // The state types of an organisation's module, kept in workflow_state_types (where the API's common status route
+        // reads a state's name): listed, added by name (a name the module has already keeps its id) and deleted.
+        static int StateTypes(string method, string[] parts, string body, out object json)
+        {
+            int orgId = int.Parse(parts[3]), moduleId = int.Parse(parts[5]);
+            using (var conn = new MySqlConnection(connectionString))
+            {
+                conn.Open();
+                Func<string, MySqlCommand> command = sql =>
+                {
+                    var cmd = new MySqlCommand(sql, conn);
+                    cmd.Parameters.AddWithValue("@orgId", orgId);
+                    cmd.Parameters.AddWithValue("@moduleId", moduleId);
+                    return cmd;
+                };
+                if (method == "GET" && parts.Length == 7)
+                {
+                    var types = new JArray();
+                    using (var reader = command("SELECT id, name FROM workflow_state_types WHERE organisation_id = @orgId AND module_id = @moduleId AND status = 1 ORDER BY id").ExecuteReader())
+                        while (reader.Read())
+                            types.Add(new JObject { ["Id"] = reader.GetInt32(0), ["Name"] = reader.IsDBNull(1) ? null : reader.GetString(1) });
+                    json = new JObject { ["Status"] = 0, ["Data"] = types };
+                    return 200;
+                }
+                if (method == "POST" && parts.Length == 7)
+                {
+                    var names = (JObject.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body).GetValue("Names", StringComparison.OrdinalIgnoreCase) as JArray)?
+                        .Select(n => ((string)n ?? "").Trim()).Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    if (names == null || names.Count == 0)
+                    {
+                        json = new JObject { ["Status"] = 1, ["Message"] = "Names are required.", ["Errors"] = new JObject { ["Names"] = new JArray("Names are required.") } };
+                        return 400;
+                    }
+                    var ids = new JObject();
+                    foreach (string name in names)
+                    {
+                        var find = command("SELECT id FROM workflow_state_types WHERE organisation_id = @orgId AND module_id = @moduleId AND status = 1 AND name = @name LIMIT 1");
+                        find.Parameters.AddWithValue("@name", name);
+                        object found = find.ExecuteScalar();
+                        if (found == null)
+                        {
+                            var insert = command("INSERT INTO workflow_state_types (organisation_id, module_id, name, status) VALUES (@orgId, @moduleId, @name, 1); SELECT LAST_INSERT_ID();");
+                            insert.Parameters.AddWithValue("@name", name);
+                            found = insert.ExecuteScalar();
+                        }
+                        ids[name] = Convert.ToInt32(found);
+                    }
+                    json = new JObject { ["Status"] = 0, ["Message"] = "State types created.", ["Data"] = ids };
+                    return 200;
+                }
+                if (method == "DELETE" && parts.Length == 8)
+                {
+                    var delete = command("UPDATE workflow_state_types SET status = 0 WHERE id = @id AND organisation_id = @orgId AND module_id = @moduleId AND status = 1");
+                    delete.Parameters.AddWithValue("@id", int.Parse(parts[7]));
+                    bool deleted = delete.ExecuteNonQuery() > 0;
+                    json = new JObject { ["Status"] = deleted ? 0 : 1, ["Data"] = deleted, ["Message"] = deleted ? "State type deleted." : "State type not found." };
+                    return deleted ? 200 : 404;
+                }
+            }
+            json = new JObject { ["Status"] = 1, ["Message"] = "Not found" };
+            return 404;
         }
 
         static int SendNotification(string body, out object json)
