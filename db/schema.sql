@@ -6428,6 +6428,9 @@ CREATE TABLE IF NOT EXISTS audit_checks_v2 (
     KEY ix_audit_checks_v2_audit (audit_id)
 );
 
+-- AuditLogHistoryRepo.InsertAuditLogRecordAsync: a record's old and new values are JSON (state and checks).
+ALTER TABLE audit_log_records MODIFY COLUMN new_value LONGTEXT NULL, MODIFY COLUMN old_value LONGTEXT NULL;
+
 -- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
 -- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
 -- its assignees. Columns as the tracker DTOs name them.
@@ -6560,60 +6563,6 @@ ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 -- LorviRioRepo (POST .../LorviRio/AddAsset) inserts a camera asset without a status and reads the rows of
 -- status 1 (Active).
 ALTER TABLE telmevo_lorvirio MODIFY COLUMN status INT NULL DEFAULT 1;
-
--- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
--- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
--- its assignees. Columns as the tracker DTOs name them.
-CREATE TABLE IF NOT EXISTS `action_trackers` (
-  id INT NOT NULL AUTO_INCREMENT,
-  `organisation_id` INT NULL,
-  `site_id` INT NULL,
-  `category_id` INT NULL,
-  `uid` VARCHAR(255) NULL,
-  `description` TEXT NULL,
-  `action_tracker_state` VARCHAR(255) NULL,
-  `action_tracker_state_type_id` INT NULL,
-  `reported_by` INT NULL,
-  `action_tracker_timestamp` DATETIME NULL,
-  `due_date` DATETIME NULL,
-  `priority` INT NULL,
-  `module_id` INT NULL,
-  `entity_id` INT NULL,
-  `section_id` INT NULL,
-  `check_id` VARCHAR(255) NULL,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `status` INT NULL,
-  PRIMARY KEY (id)
-);
-CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
-  id INT NOT NULL AUTO_INCREMENT,
-  `action_tracker_id` INT NULL,
-  `organisation_id` INT NULL,
-  `checks` LONGTEXT NULL,
-  `action_checks` LONGTEXT NULL,
-  `list_page_checks` LONGTEXT NULL,
-  `transition_history` LONGTEXT NULL,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `status` INT NULL,
-  PRIMARY KEY (id)
-);
-CREATE TABLE IF NOT EXISTS `action_tracker_assignees` (
-  id INT NOT NULL AUTO_INCREMENT,
-  `action_tracker_id` INT NULL,
-  `user_id` INT NULL,
-  `created_by` INT NULL,
-  `created_on` DATETIME NULL,
-  `modified_by` INT NULL,
-  `modified_on` DATETIME NULL,
-  `status` INT NULL,
-  PRIMARY KEY (id)
-);
 
 -- InvestigationsRepo (investigations, not in the first commit): one row per investigation (the FIR it follows,
 -- its category and workflow state) and its answered checks, as InvestigationDbo/InvestigationChecksDbo name them.
@@ -6815,6 +6764,9 @@ ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL
 -- name: attachment_type holds text, entity_type is an ENUM of the EntityType names in their order (1 = Incidents).
 ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
     MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
+
+-- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
+ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
 
 -- ==================== end 003 ====================
 
