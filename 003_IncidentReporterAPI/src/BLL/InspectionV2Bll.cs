@@ -403,7 +403,7 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Success;
                 response.Data = new BaseResponseData
                 {
-                    ExportResponse = new ExportResponse { FilePath = WorkflowRecordHelper.ExportExcel("RISK_ASSESSMENT_EXPORT_CSV_FOLDER", fileName, table) }
+                    ExportResponse = new ExportResponse { FilePath = WorkflowRecordHelper.ExportExcel("INSPECTION_EXPORT_CSV_FOLDER", fileName, table) }
                 };
             }
             catch (Exception ex)
