@@ -1,6 +1,5 @@
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.Medical;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using NLog;

@@ -288,11 +288,11 @@ namespace IncidentReporter.API.BLL
 
                 await auditLogRepo.InsertAuditLogRecordAsync(auditLogRecord).ConfigureAwait(false);
 
-                // On create every association found in the checks is kept (persistOnlyMapped:
-                // false). Update passes true instead.
+                // On create no existing links are compared (isUpdate: false).
+                // Update passes true instead.
                 var assocSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, insertedHealthV2Id,
-                    moduleTypeId: request.CategoryId, checks: request.Checks, userId: currentXUserId, persistOnlyMapped: false).ConfigureAwait(false);
+                    categoryId: request.CategoryId, sectionsJson: request.Checks, currentUserId: currentXUserId, isUpdate: false).ConfigureAwait(false);
                 // A failed association sync undoes the whole create, including the record insert.
                 if (!assocSynced)
                 {
@@ -533,10 +533,10 @@ namespace IncidentReporter.API.BLL
                     await _healthV2Repo.InsertHealthV2ChecksAsync(checksDbo, transaction).ConfigureAwait(false);
                 }
 
-                // persistOnlyMapped: true on update, while create passes false.
+                // isUpdate: true on update, while create passes false.
                 var assocSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, healthId,
-                    moduleTypeId: request.CategoryId, checks: request.Checks, userId: currentUserId, persistOnlyMapped: true).ConfigureAwait(false);
+                    categoryId: request.CategoryId, sectionsJson: request.Checks, currentUserId: currentUserId, isUpdate: true).ConfigureAwait(false);
                 if (!assocSynced)
                 {
                     transaction.Rollback();

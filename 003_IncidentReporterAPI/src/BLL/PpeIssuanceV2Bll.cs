@@ -226,9 +226,9 @@ namespace IncidentReporter.API.BLL
 	                    // this single entry.
 	                    string actionChecksJson = ActionChecksHelper.AppendAction(
 	                        existingActionChecksJson: null, // first action — history is seeded with this entry
-	                        request: request.Checks,
+	                        requestChecks: request.Checks,
 	                        actorContext: null,
-	                        actionEntry: actionEntry);
+	                        entry: actionEntry);
 
 	                    // Extract ListPageChecks and persist a pre-filtered structure so list endpoints can read it directly.
 	                    string listPageChecksJson = IncidentReporter.API.Helpers.ListPageChecksHelper.BuildListPageChecksJson(request.Checks);
@@ -273,7 +273,7 @@ namespace IncidentReporter.API.BLL
                 // 4. Extract and sync associated modules
                 bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, ppeIssuanceV2Id,
-                    request.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                    request.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
                 // If association sync fails, the record and checks inserts are undone as well, so
                 // creation happens all or nothing with its associations.
                 if (!associationSynced)
@@ -376,8 +376,7 @@ namespace IncidentReporter.API.BLL
                     response,
                     actionsTaken,
                     dimensions,
-                    request.ActorContext,
-                    useCache: null
+                    request.ActorContext
                 ).ConfigureAwait(false);
 
                 // On failure, the workflow handler writes its outcome straight into response,
@@ -389,22 +388,22 @@ namespace IncidentReporter.API.BLL
                 string newEntityState = transitionResult.NewState;
                 int? newStateTypeId = transitionResult.NewStateTypeId;
                 string nextUiScreen = transitionResult.NextUiScreen;
-                // An Error outcome overrides any state values that were read above.
-                if (transitionResult.Outcome == TransitionOutcome.Error)
+                // A refused transition (AlreadyRecorded) overrides any state values that were read above.
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
-                // For a full transition, or one that is awaiting final approval, the result's
+                // For a move to the new state, or a final rejection, the result's
                 // NewState is used. This restates the values already read above.
-                if (transitionResult.Outcome == TransitionOutcome.PendingFinalApproval
-                    || transitionResult.Outcome == TransitionOutcome.Transitioned)
+                if (transitionResult.Outcome == TransitionOutcome.StateAdvanced
+                    || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.IntermediateApprovalAdvanced)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     // Mid-chain action — use the recorded stage's intermediate state.
                     newEntityState = transitionResult.ApprovalProgress?.IntermediateState;
@@ -533,9 +532,9 @@ namespace IncidentReporter.API.BLL
                 // across updates.
                 string actionChecksJson = ActionChecksHelper.AppendAction(
                     existingActionChecksJson: oldChecks?.ActionChecks,
-                    request: request.Checks,
+                    requestChecks: request.Checks,
                     actorContext: request.ActorContext,
-                    actionEntry: actionEntry);
+                    entry: actionEntry);
 
                 // Extract ListPageChecks and persist a pre-filtered structure so list endpoints can read it directly.
                 string listPageChecksJson = IncidentReporter.API.Helpers.ListPageChecksHelper.BuildListPageChecksJson(request.Checks);
@@ -579,7 +578,7 @@ namespace IncidentReporter.API.BLL
                 bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, ppeIssuanceV2Id,
                     request.CategoryId, request.Checks, currentUserId,
-                    notifyAdditions: true).ConfigureAwait(false);
+                    isUpdate: true).ConfigureAwait(false);
                 if (!associationSynced)
                 {
                     transaction.Rollback();
@@ -712,7 +711,7 @@ namespace IncidentReporter.API.BLL
                     orgId,
                     moduleId,
                     filter.CategoryIds,
-                    allowAllFallback: true);
+                    isV2Module: true);
 
                 // My Tasks: pending-with-me lookup (falls back to -1 so the filter
                 // returns zero rows when the user has no pending records).
@@ -1022,9 +1021,9 @@ namespace IncidentReporter.API.BLL
 	                // Prepare the export filter (default site ids, accessible category ids).
 	                filter = V2ModuleExportHelper.PrepareExportFilter(
 	                    filter ?? new global::IncidentReporter.DAL.Models.DTOs.PpeIssuanceV2.PpeIssuanceV2FilterParamDto(),
-	                    defaultSiteIds: () => new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, currentUserId),
+	                    getAccessibleSiteIds: () => new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, currentUserId),
 	                    resolveCategoryIds: (categoryIds) => ResolveAccessibleModuleTypeIds(
-	                        _connectionString, currentUserId, orgId, moduleId, categoryIds, allowAllFallback: true));
+	                        _connectionString, currentUserId, orgId, moduleId, categoryIds, isV2Module: true));
 
                 // Fetch records
                 PpeIssuanceV2ListResponseDto exportData = await _ppeIssuanceV2Repo.GetAllPpeIssuanceV2Async(orgId, filter).ConfigureAwait(false);

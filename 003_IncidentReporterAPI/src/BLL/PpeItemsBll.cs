@@ -264,7 +264,7 @@ namespace IncidentReporter.API.BLL
 				await new AuditLogHistoryRepo(_conn).InsertAuditLogRecordAsync(logObj);
 				// Association sync runs inside the same transaction. A failed sync rolls back the
 				// item and checks rows as well.
-				bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, insertedPpeItemsId, request.CategoryId, request.Checks, currentUserId).ConfigureAwait(continueOnCapturedContext: false);
+				bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, insertedPpeItemsId, request.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(continueOnCapturedContext: false);
 				if (!associationSynced)
 				{
 					transaction.Rollback();
@@ -347,19 +347,19 @@ namespace IncidentReporter.API.BLL
 				int? newStateTypeId = transitionResult.NewStateTypeId;
 				string nextUiScreen = transitionResult.NextUiScreen;
 				TransitionOutcome? outcome = transitionResult.Outcome;
-				if (outcome == TransitionOutcome.Failed)
+				if (outcome == TransitionOutcome.AlreadyRecorded)
 				{
 					response.Message = transitionResult.ErrorMessage;
 					response.Status = ResponseStatus.Error;
 					return response;
 				}
 				// On completion the transition's final state is used.
-				if (outcome == TransitionOutcome.Completed || outcome == TransitionOutcome.CompletedWithErrors)
+				if (outcome == TransitionOutcome.StateAdvanced || outcome == TransitionOutcome.RejectedFinal)
 				{
 					newState = transitionResult.NewState;
 					newStateTypeId = transitionResult.NewStateTypeId;
 				}
-				else if (outcome == TransitionOutcome.Pending)
+				else if (outcome == TransitionOutcome.ApprovalRecorded)
 				{
 					// While approvals are still pending, the record moves to the intermediate
 					// state reported with the approval progress. That state may be null.
@@ -507,7 +507,7 @@ namespace IncidentReporter.API.BLL
 
 				// Unlike create, update removes links no longer present in the checks, so
 				// associations follow the latest checks.
-				bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, ppeItemsId, request.CategoryId, request.Checks, currentUserId, cleanupStaleLinks: true).ConfigureAwait(continueOnCapturedContext: false);
+				bool associationSynced = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, ppeItemsId, request.CategoryId, request.Checks, currentUserId, isUpdate: true).ConfigureAwait(continueOnCapturedContext: false);
 				if (!associationSynced)
 				{
 					transaction.Rollback();

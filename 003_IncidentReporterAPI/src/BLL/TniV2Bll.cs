@@ -11,7 +11,6 @@ using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.DAL.Models.DTOs.Training;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 
 namespace IncidentReporter.API.BLL

@@ -36,7 +36,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/TniV2")]
-        [MimetoAuthorise(ModuleName = "TNI V2", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "TNI V2", Create = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TniV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateTniV2Async(int orgId, [FromBody] CreateTniV2RequestDto request)
         {
@@ -57,7 +57,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/TniV2/{tniId}")]
-        [MimetoAuthorise(ModuleName = "TNI V2", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "TNI V2", Create = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TniV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateTniV2ByIdAsync(int orgId, int tniId, [FromBody] UpdateTniV2RequestDto request)
         {
@@ -77,7 +77,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/TniV2/{tniId}")]
-        [MimetoAuthorise(ModuleName = "TNI V2", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "TNI V2", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TniV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetTniV2ByIdAsync(int orgId, int tniId)
         {
@@ -96,7 +96,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/TniV2/All")]
-        [MimetoAuthorise(ModuleName = "TNI V2", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "TNI V2", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TniV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetTniV2ListAsync(int orgId, [FromBody] TniV2FilterParamDto filter)
         {
@@ -115,7 +115,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/TniV2/{tniId}")]
-        [MimetoAuthorise(ModuleName = "TNI V2", Update = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "TNI V2", Update = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TniV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteTniV2ByIdAsync(int orgId, int tniId)
         {

@@ -1,0 +1,11 @@
+namespace IncidentReporter.API.Models
+{
+    /// <summary>
+    /// Module access level asked of the access-control service by [MimetoAuthorise]: a user's own rights
+    /// (the same scale as the plain "Read = 2" / "Create = 2" the other controllers pass).
+    /// </summary>
+    public enum MimetoPermission
+    {
+        User = 2
+    }
+}
