@@ -13,7 +13,7 @@ using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.API.Helpers;
 using System.IO;
 using System.Web;
-using IncidentReporter.DAL.Models.DTOs.ActionTracker;
+using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
 using Newtonsoft.Json;
 using MySql.Data.MySqlClient;
 using System.Configuration;
@@ -132,7 +132,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = utcNow,
                     CreatedBy = currentUserId,
                     ModifiedBy = currentUserId,
-                    Status = RecordStatus.WithIncident
+                    Status = RecordStatus.Active
                 };
                 
 
@@ -206,7 +206,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = utcNow,
                         CreatedBy = currentUserId,
                         ModifiedBy = currentUserId,
-                        Status = RecordStatus.WithIncident,
+                        Status = RecordStatus.Active,
                         TransitionHistory = Newtonsoft.Json.JsonConvert.SerializeObject(
                             new List<AuditLogTransitionHistoryDbo> { createTransitionEntry }
                         )
@@ -343,19 +343,19 @@ namespace IncidentReporter.API.BLL
                 string newEntityState = transitionResult.NewState;
                 int? newStateTypeId = transitionResult.NewStateTypeId;
                 string nextUiScreen = transitionResult.NextUiScreen;
-                if (transitionResult.Outcome == TransitionOutcome.WaitingForAllYes)
+                if (transitionResult.Outcome == TransitionOutcome.AlreadyRecorded)
                 {
                     response.Message = transitionResult.ErrorMessage;
                     response.Status = ResponseStatus.Error;
                     return response;
                 }
 
-                if (transitionResult.Outcome == TransitionOutcome.AllYesCompleted || transitionResult.Outcome == TransitionOutcome.Default)
+                if (transitionResult.Outcome == TransitionOutcome.StateAdvanced || transitionResult.Outcome == TransitionOutcome.RejectedFinal)
                 {
                     newEntityState = transitionResult.NewState;
                     newStateTypeId = transitionResult.NewStateTypeId;
                 }
-                else if (transitionResult.Outcome == TransitionOutcome.QuorumMet)
+                else if (transitionResult.Outcome == TransitionOutcome.ApprovalRecorded)
                 {
                     newEntityState = transitionResult.ApprovalProgress?.IntermediateState;
                     newStateTypeId = transitionResult.ApprovalProgress?.IntermediateStateTypeId;
@@ -493,7 +493,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = utcNow,
                         CreatedBy = currentUserId,
                         ModifiedBy = currentUserId,
-                        Status = RecordStatus.WithIncident
+                        Status = RecordStatus.Active
                     };
 
                     await _reportsV2Repo.UpdateReportsV2ChecksAsync(reportsV2ChecksToUpdate, transaction).ConfigureAwait(false);
@@ -843,7 +843,7 @@ namespace IncidentReporter.API.BLL
                 .ToList();
 
             var associationsByReportsV2Id = await ModuleAssociationHelper
-                .GetAssociatedRecordsForListAsync(_connectionString, orgId, moduleId, reportsV2Ids, includeInactiveUserAssociations: true)
+                .GetAssociatedRecordsForListAsync(_connectionString, orgId, moduleId, reportsV2Ids)
                 .ConfigureAwait(false);
 
             foreach (var reportsV2 in reportsV2List)
