@@ -3,7 +3,6 @@ using System.Web.Http;
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Utilities;
 using IncidentReporter.DAL.Models.DTOs.R6;
 
 namespace IncidentReporter.API.Controllers

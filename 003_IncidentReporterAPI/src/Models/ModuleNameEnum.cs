@@ -198,5 +198,19 @@ namespace IncidentReporter.API.Models
         /// </summary>
         [Description("None")]
         None = 84,
+        [Description("R6")]
+        R6 = 85,
+        [Description("R7")]
+        R7 = 86,
+        [Description("R8")]
+        R8 = 87,
+        [Description("R9")]
+        R9 = 88,
+        [Description("R10")]
+        R10 = 89,
+        [Description("R11")]
+        R11 = 90,
+        [Description("R12")]
+        R12 = 91,
     }
 }

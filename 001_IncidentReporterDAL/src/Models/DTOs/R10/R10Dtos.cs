@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R10
     /// <summary>
     /// Filters, paging and sorting for the R10 list.
     /// </summary>
-    public class R10FilterParamDto
+    public class R10FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R10
     /// <summary>
     /// Header row of the r10 table.
     /// </summary>
-    public class R10Dbo
+    public class R10Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R10State; set => R10State = value; }
+        int INumberedRecordRow.StateTypeId { get => R10StateTypeId; set => R10StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R10
     /// <summary>
     /// Row of the r10_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R10ChecksDbo
+    public class R10ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R10Id; set => R10Id = value; }
         public int R10Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -101,4 +105,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R10
         public List<R10ResponseDto> R10List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR10RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR10RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

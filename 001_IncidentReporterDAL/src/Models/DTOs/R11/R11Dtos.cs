@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R11
     /// <summary>
     /// Filters, paging and sorting for the R11 list.
     /// </summary>
-    public class R11FilterParamDto
+    public class R11FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R11
     /// <summary>
     /// Header row of the r11 table.
     /// </summary>
-    public class R11Dbo
+    public class R11Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R11State; set => R11State = value; }
+        int INumberedRecordRow.StateTypeId { get => R11StateTypeId; set => R11StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R11
     /// <summary>
     /// Row of the r11_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R11ChecksDbo
+    public class R11ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R11Id; set => R11Id = value; }
         public int R11Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -101,4 +105,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R11
         public List<R11ResponseDto> R11List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR11RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR11RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

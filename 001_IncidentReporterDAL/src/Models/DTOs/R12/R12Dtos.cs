@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R12
     /// <summary>
     /// Filters, paging and sorting for the R12 list.
     /// </summary>
-    public class R12FilterParamDto
+    public class R12FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R12
     /// <summary>
     /// Header row of the r12 table.
     /// </summary>
-    public class R12Dbo
+    public class R12Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R12State; set => R12State = value; }
+        int INumberedRecordRow.StateTypeId { get => R12StateTypeId; set => R12StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R12
     /// <summary>
     /// Row of the r12_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R12ChecksDbo
+    public class R12ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R12Id; set => R12Id = value; }
         public int R12Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -96,4 +100,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R12
         public List<R12ResponseDto> R12List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR12RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR12RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

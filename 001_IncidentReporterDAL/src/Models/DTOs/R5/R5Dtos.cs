@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R5
     /// <summary>
     /// Filters, paging and sorting for the R5 list.
     /// </summary>
-    public class R5FilterParamDto
+    public class R5FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R5
     /// <summary>
     /// Header row of the r5 table.
     /// </summary>
-    public class R5Dbo
+    public class R5Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R5State; set => R5State = value; }
+        int INumberedRecordRow.StateTypeId { get => R5StateTypeId; set => R5StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R5
     /// <summary>
     /// Row of the r5_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R5ChecksDbo
+    public class R5ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R5Id; set => R5Id = value; }
         public int R5Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -96,4 +100,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R5
         public List<R5ResponseDto> R5List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR5RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR5RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R6
     /// <summary>
     /// Filters, paging and sorting for the R6 list.
     /// </summary>
-    public class R6FilterParamDto
+    public class R6FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R6
     /// <summary>
     /// Header row of the r6 table.
     /// </summary>
-    public class R6Dbo
+    public class R6Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R6State; set => R6State = value; }
+        int INumberedRecordRow.StateTypeId { get => R6StateTypeId; set => R6StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R6
     /// <summary>
     /// Row of the r6_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R6ChecksDbo
+    public class R6ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R6Id; set => R6Id = value; }
         public int R6Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -96,4 +100,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R6
         public List<R6ResponseDto> R6List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR6RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR6RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

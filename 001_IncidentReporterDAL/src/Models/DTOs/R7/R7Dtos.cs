@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R7
     /// <summary>
     /// Filters, paging and sorting for the R7 list.
     /// </summary>
-    public class R7FilterParamDto
+    public class R7FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R7
     /// <summary>
     /// Header row of the r7 table.
     /// </summary>
-    public class R7Dbo
+    public class R7Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R7State; set => R7State = value; }
+        int INumberedRecordRow.StateTypeId { get => R7StateTypeId; set => R7StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R7
     /// <summary>
     /// Row of the r7_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R7ChecksDbo
+    public class R7ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R7Id; set => R7Id = value; }
         public int R7Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -101,4 +105,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R7
         public List<R7ResponseDto> R7List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR7RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR7RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R8
     /// <summary>
     /// Filters, paging and sorting for the R8 list.
     /// </summary>
-    public class R8FilterParamDto
+    public class R8FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -31,8 +32,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R8
     /// <summary>
     /// Header row of the r8 table.
     /// </summary>
-    public class R8Dbo
+    public class R8Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R8State; set => R8State = value; }
+        int INumberedRecordRow.StateTypeId { get => R8StateTypeId; set => R8StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -50,8 +53,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R8
     /// <summary>
     /// Row of the r8_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R8ChecksDbo
+    public class R8ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R8Id; set => R8Id = value; }
         public int R8Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -101,4 +105,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R8
         public List<R8ResponseDto> R8List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR8RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR8RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }

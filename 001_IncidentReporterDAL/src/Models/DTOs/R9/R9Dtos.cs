@@ -1,3 +1,4 @@
+using IncidentReporter.DAL.Models.DTOs.NumberedRecords;
 using System;
 using System.Collections.Generic;
 
@@ -6,7 +7,7 @@ namespace IncidentReporter.DAL.Models.DTOs.R9
     /// <summary>
     /// Filters, paging and sorting for the R9 list.
     /// </summary>
-    public class R9FilterParamDto
+    public class R9FilterParamDto : INumberedRecordFilter
     {
         public List<int> SiteIds { get; set; }
         public List<int> CategoryIds { get; set; }
@@ -32,8 +33,10 @@ namespace IncidentReporter.DAL.Models.DTOs.R9
     /// <summary>
     /// Header row of the r9 table.
     /// </summary>
-    public class R9Dbo
+    public class R9Dbo : INumberedRecordRow
     {
+        string INumberedRecordRow.State { get => R9State; set => R9State = value; }
+        int INumberedRecordRow.StateTypeId { get => R9StateTypeId; set => R9StateTypeId = value; }
         public int Id { get; set; }
         public string Uid { get; set; }
         public int OrganisationId { get; set; }
@@ -51,8 +54,9 @@ namespace IncidentReporter.DAL.Models.DTOs.R9
     /// <summary>
     /// Row of the r9_checks table; the JSON columns are kept as raw text.
     /// </summary>
-    public class R9ChecksDbo
+    public class R9ChecksDbo : INumberedRecordChecksRow
     {
+        int INumberedRecordChecksRow.RecordId { get => R9Id; set => R9Id = value; }
         public int R9Id { get; set; }
         public int OrganisationId { get; set; }
         public string Checks { get; set; }
@@ -98,4 +102,14 @@ namespace IncidentReporter.DAL.Models.DTOs.R9
         public List<R9ResponseDto> R9List { get; set; }
         public int TotalRecords { get; set; }
     }
+
+    /// <summary>
+    /// Body of a create; the same fields as a Reports V2 create.
+    /// </summary>
+    public class CreateR9RequestDto : ReportsV2.CreateReportsV2RequestDto { }
+
+    /// <summary>
+    /// Body of an update; the same fields as a Reports V2 update.
+    /// </summary>
+    public class UpdateR9RequestDto : ReportsV2.UpdateReportsV2RequestDto { }
 }
