@@ -6768,6 +6768,35 @@ ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
 
+-- Safety Kaizen V2 (SafetyKaizenV2Repo): the kaizen's UID and workflow state, and its checks row.
+CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NOT NULL,
+  site_id INT NULL,
+  category_id INT NULL,
+  created_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS state VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS state_type_id INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS safety_kaizen_v2_checks (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  safety_kaizen_v2_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  action_checks LONGTEXT NULL,
+  list_page_checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
 -- ==================== end 003 ====================
 
 

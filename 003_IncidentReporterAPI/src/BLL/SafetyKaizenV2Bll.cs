@@ -1219,7 +1219,7 @@ namespace IncidentReporter.API.BLL
 
             var recordIds = safetyKaizens.Select(i => i.Id).ToList();
             var associatedMap = await ModuleAssociationHelper
-                .GetAssociatedRecordsForListAsync(_connectionString, orgId, moduleId, recordIds, filterSiteId: true)
+                .GetAssociatedRecordsForListAsync(_connectionString, orgId, moduleId, recordIds)
                 .ConfigureAwait(false);
 
             foreach (var record in safetyKaizens)
@@ -1347,7 +1347,7 @@ namespace IncidentReporter.API.BLL
                 // store pdf path
                 additional.KaizenQRCodePdf = outputFileRelativePath;
                 orgSettings.AdditionalSettings = additional;
-                _ = await _repo.UpdateOrganisationAdditionalSettingsAsync(orgId, orgSettings.AdditionalSettingsJson);
+                _ = new OrganisationRepo(_conn).UpdateAdditionalOrganisationSettings(orgId, orgSettings.AdditionalSettingsJson);
 
                 response.Data = new BaseResponseData
                 {
