@@ -10,7 +10,7 @@ namespace IncidentReporter.Tests
         [Fact]
         public Task KaizenIsRaisedClosedExportedAndDeleted()
         {
-            return WorkflowRecordJob.Run("Safety Kaizen V2", "SafetyKaizenV2", "SafetyKaizenV2UIDFormatOptions", "SK");
+            return WorkflowRecordJob.Run("Safety Kaizen V2", "SafetyKaizenV2", "SafetyKaizenV2UIDFormatOptions", "SK", pdf: true);
         }
     }
 }
