@@ -1128,13 +1128,7 @@ namespace IncidentReporter.API.BLL
                 pssr.CreatedOn = TimeConverter.LocalTime(pssr.CreatedOn, timeZone);
                 pssr.ModifiedOn = TimeConverter.LocalTime(pssr.ModifiedOn, timeZone);
 
-                // With a section id only that section of the checks is printed.
-                if (sectionId.HasValue && pssr.Checks?["Sections"] is JArray sections)
-                {
-                    pssr.Checks["Sections"] = new JArray(sections.Where(sec => (int?)sec["SectionId"] == sectionId.Value));
-                }
-
-                var url = await RenderAndUploadPdfViaJsReportAsync(orgId, preStartupSafetyReviewModuleId, pssr, org, timeZone).ConfigureAwait(false);
+                var url = await RenderAndUploadPdfViaJsReportAsync(orgId, preStartupSafetyReviewModuleId, pssr, org, timeZone, sectionId).ConfigureAwait(false);
                 if (string.IsNullOrEmpty(url))
                 {
                     response.Message = "Failed to generate PDF via JsReport template.";
@@ -1163,7 +1157,8 @@ namespace IncidentReporter.API.BLL
             int moduleId,
             PreStartupSafetyReviewResponseDto pssr,
             OrganisationDBO org,
-            string timeZone)
+            string timeZone,
+            int? sectionId)
         {
             var attachmentsFolder = ConfigurationManager.AppSettings["PRE_STARTUP_SAFETY_REVIEW_EXPORTS_FOLDER"] ?? @"attachments\pre-startup-safety-review\exports";
             // Slashes in the UID are replaced so that a UID like "A/B/00001" does not create
@@ -1200,7 +1195,8 @@ namespace IncidentReporter.API.BLL
                     () => Task.FromResult(BuildJsReportPayload(pssr, org, timeZone, checksToken, transitionHistory, userIdNameMap, moduleAssocNameMap, associatedActionTrackers)),
                     filePath,
                     msg => LogInfo(msg, null, nameof(RenderAndUploadPdfViaJsReportAsync)),
-                    err => LogError(err, null, nameof(RenderAndUploadPdfViaJsReportAsync)))
+                    err => LogError(err, null, nameof(RenderAndUploadPdfViaJsReportAsync)),
+                    sectionId)
                 .ConfigureAwait(false);
             // A null return tells the caller that rendering failed. In that case nothing is
             // uploaded.
