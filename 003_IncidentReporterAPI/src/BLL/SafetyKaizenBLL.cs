@@ -69,7 +69,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetSafetyKaizenStatuses));
+                LogError(ex, callerName: nameof(GetSafetyKaizenStatuses));
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }
@@ -172,7 +172,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(UploadSafetyKaizenHistoryAttachments));
+                LogError(ex, callerName: nameof(UploadSafetyKaizenHistoryAttachments));
             }
             return response;
         }
@@ -234,7 +234,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, methodName: nameof(GetSafetyKaizenById));
+                LogError(ex, callerName: nameof(GetSafetyKaizenById));
             }
             return response;
         }
@@ -551,7 +551,7 @@ namespace IncidentReporter.API.BLL
                 await LogAuditAsync(
                     safetyKaizenId,
                     AuditLogEntityType.SafetyKaizen,
-                    AuditLogChangeType.Create,
+                    AuditLogChangeType.Created,
                     null,
                     auditLogSafetyKaizenDTO,
                     null
@@ -592,7 +592,7 @@ namespace IncidentReporter.API.BLL
                 }
                 // The submit notification goes out only when the chosen status's Position equals
                 // the Submitted enum value. Drafts created in other statuses send nothing.
-                if (safetyKaizenStatus.Position == (int)SafetyKaizenStatusEnum.Submitted)
+                if (safetyKaizenStatus.Position == (int)SafetyKaizenStatusEnum.Open)
                 {
                     await SendSafetyKaizenSubmitNotificationAsync(safetyKaizenId, request.OrganisationId);
                 }
@@ -606,7 +606,7 @@ namespace IncidentReporter.API.BLL
                 transaction?.Rollback();
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(CreateSafetyKaizen));
+                LogError(ex, callerName: nameof(CreateSafetyKaizen));
             }
             finally
             {
@@ -676,7 +676,7 @@ namespace IncidentReporter.API.BLL
     ? configToken.ToString(Newtonsoft.Json.Formatting.None)
     : "{}";
 
-                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(configJson, mustHaveProperties: true);
+                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(configJson, true);
                 if (validationResult.Status != ResponseStatus.Success)
                 {
                     return validationResult;
@@ -754,7 +754,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = moduleId,
                         EntityId = categoryId,
                         EntityTypeEnum = AuditLogEntityType.SafetyKaizenCategory,
-                        ChangeType = AuditLogChangeType.Create,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = newValue,
                         UserId = _currentUserDetails.CurentUserId,
@@ -776,7 +776,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(CreateSafetyKaizenCategory));
+                LogError(ex, callerName: nameof(CreateSafetyKaizenCategory));
             }
             finally
             {
@@ -968,7 +968,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetSafetyKaizenRequestsAsync));
+                LogError(ex, callerName: nameof(GetSafetyKaizenRequestsAsync));
 
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
@@ -1046,7 +1046,7 @@ namespace IncidentReporter.API.BLL
     ? configToken.ToString(Newtonsoft.Json.Formatting.None)
     : "{}";
 
-                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(configJson, mustHaveProperties: true);
+                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(configJson, true);
                 if (validationResult.Status != ResponseStatus.Success)
                 {
                     return validationResult;
@@ -1153,7 +1153,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = moduleId,
                         EntityId = categoryId,
                         EntityTypeEnum = AuditLogEntityType.SafetyKaizenCategory,
-                        ChangeType = AuditLogChangeType.Update,
+                        ChangeType = AuditLogChangeType.Updated,
                         OldValue = oldValue,
                         NewValue = newValue,
                         UserId = _currentUserDetails.CurentUserId,
@@ -1175,7 +1175,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, methodName: nameof(UpdateSafetyKaizenCategory));
+                LogError(ex, callerName: nameof(UpdateSafetyKaizenCategory));
             }
             finally
             {
@@ -1287,7 +1287,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, methodName: nameof(GetSafetyKaizenCategoryById));
+                LogError(ex, callerName: nameof(GetSafetyKaizenCategoryById));
             }
 
             return response;
@@ -1331,7 +1331,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(GetAllSafetyKaizenCategories));
+                LogError(ex, callerName: nameof(GetAllSafetyKaizenCategories));
             }
 
             return response;
@@ -1396,9 +1396,8 @@ namespace IncidentReporter.API.BLL
                     ? AuditLogEntityType.SafetyKaizen.ToString()
                     : AuditLogEntityType.SafetyKaizenCategory.ToString();
 
-                var auditBll = new AuditLogBLL(_connectionString, _currentUserDetails);
-
-                var allComments = await auditBll.GetEntityComments(orgId, null, entityId, entityType);
+                var allComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, entityId, entityType, orgId)
+                    ?? new List<AuditLogHistoryDbo>();
 
                 var auditComments = allComments
                     .Select(c => new SafetyKaizenHistoryDBO
@@ -1460,7 +1459,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetSafetyKaizenHistory));
+                LogError(ex, callerName: nameof(GetSafetyKaizenHistory));
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }
@@ -1558,7 +1557,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(AddSafetyKaizenCommentAsync));
+                LogError(ex, callerName: nameof(AddSafetyKaizenCommentAsync));
             }
 
             return response;
@@ -1770,7 +1769,7 @@ namespace IncidentReporter.API.BLL
                 await LogAuditAsync(
                                 safetyKaizenId,
                                 AuditLogEntityType.SafetyKaizen,
-                                AuditLogChangeType.Update,
+                                AuditLogChangeType.Updated,
                                 safetyKaizenDetailsForAudit,
                                 safetyKaizenDetailsForLog,
                                 request.CommentRequest?.Comment
@@ -1797,7 +1796,7 @@ namespace IncidentReporter.API.BLL
                     {
                         await SendSafetyKaizenUpdateNotificationAsync(safetyKaizenId, request.SafetyKaizenStatusId, orgId, newStatusName, request.CommentRequest?.Comment);
                     }
-                    else if (newStatusName == SafetyKaizenStatusEnum.Submitted.ToString())
+                    else if (newStatusName == SafetyKaizenStatusEnum.Open.ToString())
                     {
                         // This uses request.OrganisationId, not the orgId from the route.
                         await SendSafetyKaizenSubmitNotificationAsync(safetyKaizenId, request.OrganisationId);
@@ -1817,7 +1816,7 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
 
-                LogError(ex, methodName: nameof(UpdateSafetyKaizen));
+                LogError(ex, callerName: nameof(UpdateSafetyKaizen));
             }
             finally
             {
@@ -1855,7 +1854,7 @@ namespace IncidentReporter.API.BLL
                 var assetDir = System.IO.Path.Combine(root);
                 System.IO.Directory.CreateDirectory(assetDir);
                 var filesList = new List<object>();
-                AttachmentsHelper.ProcessUploadedFiles(request, assetDir, folderPath, filesList, entityCreatedTime: null);
+                AttachmentsHelper.ProcessUploadedFiles(request, assetDir, folderPath, filesList);
                 AttachmentsHelper.ProcessBase64Files(request, assetDir, folderPath, filesList);
 
                 response.Status = IncidentReporter.API.Models.ResponseStatus.Success;
@@ -1864,7 +1863,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(UploadFiles));
+                LogError(ex, callerName: nameof(UploadFiles));
             }
             return response;
         }
@@ -1914,7 +1913,7 @@ namespace IncidentReporter.API.BLL
                     
                     // The serial attribute adds nothing here, because the serial is always
                     // appended last, wherever it appears in the configured order.
-                    case nameof(SafetyKaizenShortCodesDTO.FiveDigitSerialNumber):
+                    case "FiveDigitSerialNumber":
                         break;
 
                     case nameof(SafetyKaizenShortCodesDTO.OrganisationShortCode):
@@ -1930,7 +1929,7 @@ namespace IncidentReporter.API.BLL
                         parts.Add(shortCodes.SafetyKaizenTypeShortCode);
                         break;
 
-                    case nameof(SafetyKaizenShortCodesDTO.CurrentYear):
+                    case "CurrentYear":
                         // Two-digit UTC year, so 2025 gives "25". Near midnight on New Year's Eve
                         // the org's local year can differ from this.
                         parts.Add(DateTime.UtcNow.Year.ToString().Substring(2));
@@ -2081,7 +2080,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(DeleteSafetyKaizenByIdAsync));
+                LogError(ex, callerName: nameof(DeleteSafetyKaizenByIdAsync));
             }
 
             return response;
@@ -2117,7 +2116,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(DeleteSafetyKaizenCategoryAsync));
+                LogError(ex, callerName: nameof(DeleteSafetyKaizenCategoryAsync));
             }
 
             return response;
@@ -2269,7 +2268,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(ExportSafetyKaizenRequests));
+                LogError(ex, callerName: nameof(ExportSafetyKaizenRequests));
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
             }
@@ -2472,7 +2471,7 @@ namespace IncidentReporter.API.BLL
 
                 // First, try to find unapproved MainApprover (Level 0)
                 var mainApproversParallel = approvers
-                    .Where(x => x.SafetyKaizenApproverLevel == SafetyKaizenApproverLevel.MainApprover && x.Status == RecordStatus.Active && !x.IsApproved)
+                    .Where(x => x.SafetyKaizenApproverLevel == SafetyKaizenApproverLevel.LevelOne && x.Status == RecordStatus.Active && !x.IsApproved)
                     .ToList();
 
                 if (mainApproversParallel.Any())
@@ -2501,7 +2500,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // No unapproved MainApprovers, find unapproved Approver (Level 1)
                     var sequentialApprover = approvers
-                        .Where(x => x.SafetyKaizenApproverLevel == SafetyKaizenApproverLevel.Approver && x.Status == RecordStatus.Active)
+                        .Where(x => x.SafetyKaizenApproverLevel == SafetyKaizenApproverLevel.LevelTwo && x.Status == RecordStatus.Active)
                         .OrderBy(x => x.Sequence)
                         .FirstOrDefault(x => !x.IsApproved);
 
@@ -2573,7 +2572,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(GetSafetyKaizenCounts));
+                LogError(ex, callerName: nameof(GetSafetyKaizenCounts));
 
             }
 
@@ -2636,7 +2635,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(GetMultiSiteSafetyKaizenCounts));
+                LogError(ex, callerName: nameof(GetMultiSiteSafetyKaizenCounts));
             }
 
             return response;
@@ -2699,7 +2698,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: nameof(GetSafetyKaizenCategoriesDropDown));
+                LogError(ex, callerName: nameof(GetSafetyKaizenCategoriesDropDown));
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }

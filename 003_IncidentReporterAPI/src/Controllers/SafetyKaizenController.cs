@@ -8,7 +8,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using System.Web;
 using NLog;
-using IncidentReporter.DAL.Classes;
 
 namespace IncidentReporter.API.Controllers
 {

@@ -185,5 +185,8 @@ namespace IncidentReporter.API.Models
         /// value fixed.
         /// </summary>
         NOTIFICATION_FOR_ATTENDEE_ALLOCATION_COMPLETED,
+        NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED,
+        NOTIFICATION_FOR_SAFETY_KAIZEN_VALIDATED,
+        NOTIFICATION_FOR_SAFETY_KAIZEN_REJECTED,
     }
 }
