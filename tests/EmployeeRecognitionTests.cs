@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -8,20 +9,30 @@ namespace IncidentReporter.Tests
 {
     public class EmployeeRecognitionTests
     {
-        // An organisation's recognitions are added, listed, replaced by an update (one changed, the other dropped) and an
-        // empty request is refused.
+        // A recognition picture is uploaded, the organisation's recognitions are added, listed, replaced by an update (one
+        // changed, the other dropped) and an empty request is refused.
         [Fact]
         public async Task RecognitionsAreAddedListedAndReplaced()
         {
             var s = OrgSetupSession.Create("Employee Recognition");
             string path = "Organisations/" + s.OrgId + "/EmployeeRecognition";
 
+            using (var db = TestEnv.OpenDb())
+                new MySql.Data.MySqlClient.MySqlCommand("INSERT INTO organisation_settings (organisation_id, image_size, file_size, audio_size, video_size) VALUES (" + s.OrgId + ", 5, 5, 5, 5)", db).ExecuteNonQuery();
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }), "file", "medal.png");
+            var upload = new HttpRequestMessage(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload") { Content = form };
+            upload.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", s.Token);
+            var uploaded = JToken.Parse(await (await TestEnv.Api.SendAsync(upload)).Content.ReadAsStringAsync());
+            string picture = (string)uploaded.SelectToken("$..FilePath");
+            Assert.True(picture != null && File.Exists(Path.Combine(TestEnv.Root, "out", "site", picture)), "upload: " + uploaded);
+
             var empty = await TestEnv.CallApi(HttpMethod.Post, path, new { Recognitions = new object[0] }, s.Token);
             Assert.NotEqual("Success", (string)empty.Body?["Status"]);
 
             var created = await TestEnv.CallApi(HttpMethod.Post, path, new
             {
-                Recognitions = new[] { new { Description = "Safe driver of the month", Path = "a.png" }, new { Description = "Best housekeeping", Path = "b.png" } }
+                Recognitions = new[] { new { Description = "Safe driver of the month", Path = picture }, new { Description = "Best housekeeping", Path = "b.png" } }
             }, s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST: " + TestEnv.Show(created));
 
