@@ -7898,6 +7898,14 @@ END$$
 DELIMITER ;
 
 
+-- BATCH_ATTENDANCE_CRON: contractor participants read from an attendance sheet are stored with their creator and time.
+ALTER TABLE batch_contractor_participants ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE batch_contractor_participants ADD COLUMN IF NOT EXISTS created_by INT NULL;
+
+-- WORK_INJURY supervisor alerts (WorkInjuryReminderHelper): when the supervisor of a workplace-injury incident was
+-- last alerted, so that the next alert waits the organisation's time gap.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS last_alert_sent_on DATETIME NULL;
+
 -- ==================== end 002 ====================
 
 
