@@ -7906,6 +7906,23 @@ ALTER TABLE batch_contractor_participants ADD COLUMN IF NOT EXISTS created_by IN
 -- last alerted, so that the next alert waits the organisation's time gap.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS last_alert_sent_on DATETIME NULL;
 
+-- PTW_STATS (PtwStatsHelper.PtwStatusStatsExecution): each day's permits per site, company, job type and status.
+CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  location_id INT NULL,
+  company_id INT NULL,
+  job_type_id INT NULL,
+  ptw_status_id INT NULL,
+  total_ptws INT NULL,
+  stats_date DATE NULL,
+  status INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
+
 -- ==================== end 002 ====================
 
 
