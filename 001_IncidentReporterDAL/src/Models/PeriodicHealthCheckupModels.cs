@@ -18,6 +18,18 @@ namespace IncidentReporter.DAL.Models
         public int Status { get; set; }
     }
 
+    /// <summary>
+    /// Payload to create or edit a health checkup setup: its configuration (stored as JSON) and the sites it applies
+    /// to ([-1] for all sites).
+    /// </summary>
+    public class HealthCheckupSetupRequestDto
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public JObject Config { get; set; }
+        public List<int> SiteIds { get; set; }
+    }
+
     public class HealthCheckupSetupDbo
     {
         public DateTime CreatedOn { get; set; }
@@ -44,5 +56,6 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public string ModifiedByName { get; set; }
         public int Status { get; set; }
+        public List<int> SiteIds { get; set; }
     }
 }

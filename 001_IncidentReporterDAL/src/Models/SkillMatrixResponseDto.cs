@@ -54,6 +54,29 @@ namespace IncidentReporter.DAL.Models
         public int TotalRecords { get; set; }
     }
 
+    /// <summary>
+    /// The skill categories in use, each once; uncategorised skills show as the flag, not as an empty category.
+    /// </summary>
+    public class SkillCategoriesResponseDto
+    {
+        public List<string> Categories { get; set; } = new List<string>();
+        public bool HasUncategorised { get; set; }
+    }
+
+    /// <summary>
+    /// The skills matrix: the organisation's levels and skills (the columns) and one page of user rows with the
+    /// total that pages them.
+    /// </summary>
+    public class SkillMatrixResponseDto
+    {
+        public List<SkillLevelDbo> Levels { get; set; } = new List<SkillLevelDbo>();
+        public List<SkillDbo> Skills { get; set; } = new List<SkillDbo>();
+        public List<SkillMatrixUserDto> Users { get; set; } = new List<SkillMatrixUserDto>();
+        public int TotalCount { get; set; }
+        public int PageNumber { get; set; }
+        public int PageSize { get; set; }
+    }
+
     public class SkillMatrixUpdateItemDto
     {
         public int UserId { get; set; }

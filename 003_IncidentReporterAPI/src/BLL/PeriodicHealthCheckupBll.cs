@@ -133,7 +133,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = auditModuleIdCreate,
                         EntityId = checkupId,
                         EntityTypeEnum = AuditLogEntityType.PeriodicHealthCheckup,
-                        ChangeType = AuditLogChangeType.Create,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = new AuditLogPeriodicHealthCheckupDto
                         {
@@ -263,7 +263,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = auditModuleIdUpdate,
                         EntityId = checkupId,
                         EntityTypeEnum = AuditLogEntityType.PeriodicHealthCheckup,
-                        ChangeType = AuditLogChangeType.Update,
+                        ChangeType = AuditLogChangeType.Updated,
                         OldValue = new AuditLogPeriodicHealthCheckupDto
                         {
                             Uid = existingCheckup.Uid,
@@ -286,7 +286,7 @@ namespace IncidentReporter.API.BLL
                             CheckupDate = newLocalCheckupDate,
                             CheckupData = updatedCheckup.CheckupData
                         },
-                        UserId = checkup.ModifiedBy ?? _currentUserDetails.CurentUserId,
+                        UserId = checkup.ModifiedBy,
                         OrganisationId = orgId,
                         ChangedByName = new UsersRepo(_conn).GetUserNameById(checkup.ModifiedBy)
                     };
@@ -470,8 +470,8 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = auditModuleIdCreate,
                         EntityId = setupId,
-                        EntityTypeEnum = AuditLogEntityType.HealthCheckupSetup,
-                        ChangeType = AuditLogChangeType.Create,
+                        EntityTypeEnum = AuditLogEntityType.PeriodicHealthCheckupType,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = new AuditLogHealthCheckupSetupDto
                         {
@@ -666,8 +666,8 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = auditModuleIdUpdate,
                         EntityId = setupId,
-                        EntityTypeEnum = AuditLogEntityType.HealthCheckupSetup,
-                        ChangeType = AuditLogChangeType.Update,
+                        EntityTypeEnum = AuditLogEntityType.PeriodicHealthCheckupType,
+                        ChangeType = AuditLogChangeType.Updated,
                         OldValue = new AuditLogHealthCheckupSetupUpdateDto
                         {
                             Name = oldName,
@@ -680,7 +680,7 @@ namespace IncidentReporter.API.BLL
                             Description = request.Description,
                             Config = request.Config
                         },
-                        UserId = setup.ModifiedBy ?? _currentUserDetails.CurentUserId,
+                        UserId = setup.ModifiedBy,
                         OrganisationId = orgId,
                         ChangedByName = new UsersRepo(_conn).GetUserNameById(setup.ModifiedBy)
                     };
@@ -1477,7 +1477,7 @@ namespace IncidentReporter.API.BLL
 
                 // Existence is checked only for the setup entity type; other types read history
                 // for the id as passed.
-                if (entityType == HealthCheckupEntityType.HealthCheckupType)
+                if (entityType == HealthCheckupEntityType.HealthCheckupSetup)
                 {
                     bool exists = await _repo.SetupExists(orgId, setupId);
                     if (!exists)

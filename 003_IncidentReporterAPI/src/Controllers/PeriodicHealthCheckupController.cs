@@ -252,7 +252,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> GetPeriodicHealthSetupHistory(int orgId, int setupId)
         {
             PeriodicHealthCheckupBll periodicHealthCheckupBll = new PeriodicHealthCheckupBll(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await periodicHealthCheckupBll.GetHealthCheckupSetupHistory(orgId, setupId, HealthCheckupEntityType.PeriodicHealthCheckup);
+            return await periodicHealthCheckupBll.GetHealthCheckupSetupHistory(orgId, setupId, HealthCheckupEntityType.HealthCheckupSetup);
         }
         #endregion
 

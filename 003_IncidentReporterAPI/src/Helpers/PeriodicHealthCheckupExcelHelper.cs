@@ -33,8 +33,6 @@ namespace IncidentReporter.API.Helpers
 
         public static byte[] ExportDetailsWorkbook(PeriodicHealthCheckupDetailsExportContext context)
         {
-            // EPPlus requires a license context before a package is created.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using (var package = new ExcelPackage())
             {
@@ -906,7 +904,6 @@ namespace IncidentReporter.API.Helpers
 
         public static byte[] ExportPmcBulkMultiSheet(PeriodicHealthCheckupMultiSheetExportContext context)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using (var package = new ExcelPackage())
             {
