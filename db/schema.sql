@@ -6768,6 +6768,10 @@ ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
 
+-- Nominations' batch scheduling keeps a training need identification's progress (BatchSchedulingStatus:
+-- 0 pending, 1 processing, 2 completed, 3 failed).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS batch_scheduling_status INT NOT NULL DEFAULT 0;
+
 -- ==================== end 003 ====================
 
 

@@ -180,6 +180,15 @@ namespace IncidentReporter.DAL.Models
         public int TrainingNeedIdentificationId { get; set; }
     }
 
+    /// <summary>
+    /// A site link of a scheduled batch (batch_sites).
+    /// </summary>
+    public class BatchSiteInsertDto
+    {
+        public int BatchId { get; set; }
+        public int SiteId { get; set; }
+    }
+
     public class CourseBatchResponseDto
     {
         public int BatchId { get; set; }
@@ -215,8 +224,8 @@ namespace IncidentReporter.DAL.Models
         public string CourseName { get; set; }
         public int CourseHrs { get; set; }
         public DateTime StartDate { get; set; }
-        public DateTime EndDate { get; set; }
-        public int BatchSize { get; set; }
+        public DateTime? EndDate { get; set; }
+        public int? BatchSize { get; set; }
         public string Holidays { get; set; }
     }
 

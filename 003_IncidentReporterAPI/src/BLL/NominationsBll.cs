@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using IncidentReporter.API.App_Start;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
@@ -529,7 +528,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // 3. Check Batch Scheduling status
-                if (tniDetails.BatchSchedulingStatus == BatchSchedulingStatus.InProgress)
+                if (tniDetails.BatchSchedulingStatus == BatchSchedulingStatus.Processing)
                 {
                     response.Status = ResponseStatus.Error;
                     response.ErrorCode = ErrorCode.BatchesBeingScheduled;
@@ -563,7 +562,7 @@ namespace IncidentReporter.API.BLL
                 var capturedConnectionString = _connectionString;
 
                 // Mark status as in progress
-                await coursesRepo.UpdateTniBatchSchedulingStatusAsync(tniId, BatchSchedulingStatus.InProgress, currentUserId).ConfigureAwait(false);
+                await coursesRepo.UpdateTniBatchSchedulingStatusAsync(tniId, BatchSchedulingStatus.Processing, currentUserId).ConfigureAwait(false);
 
                 // The work item receives the connection string, ids and already-fetched data as
                 // arguments, so the background run does not depend on the request after this

@@ -1,5 +1,4 @@
 using IncidentReporter.API.BLL;
-using IncidentReporter.API.BLL._Interface;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL;
