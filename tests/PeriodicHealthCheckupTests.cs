@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using MySql.Data.MySqlClient;
 using System.Threading.Tasks;
@@ -26,8 +27,14 @@ namespace IncidentReporter.Tests
             var setup = await TestEnv.CallApi(HttpMethod.Post, org + "/HealthCheckupSetup",
                 new { Name = "Annual", Description = "Yearly checkup", Config = new { Fields = new[] { new { Name = "BP", Type = "number" } } }, SiteIds = new[] { s.SiteA } }, s.Token);
             Assert.True((string)setup.Body?["Status"] == "Success", "POST HealthCheckupSetup: " + TestEnv.Show(setup));
+            int setupId = (int)setup.Body["Data"]["Id"];
+            var setupChanged = await TestEnv.CallApi(HttpMethod.Put, org + "/HealthCheckupSetup/" + setupId, new { Name = "Annual review", SiteIds = new[] { s.SiteA, s.SiteB } }, s.Token);
+            Assert.True((string)setupChanged.Body?["Status"] == "Success", "PUT HealthCheckupSetup/{id}: " + TestEnv.Show(setupChanged));
+            var setupRead = await TestEnv.CallApi(HttpMethod.Get, org + "/HealthCheckupSetup/" + setupId, null, s.Token);
+            Assert.Equal("Annual review", (string)setupRead.Body["Data"]["Name"]);
+            Assert.Equal(2, setupRead.Body["Data"]["SiteIds"].Count());
             var setups = await TestEnv.CallApi(HttpMethod.Post, org + "/HealthCheckupSetup/List", new { PageNumber = 1, PageSize = 10 }, s.Token);
-            Assert.Contains("Annual", setups.Body.ToString());
+            Assert.Contains("Annual review", setups.Body.ToString());
 
             var created = await TestEnv.CallApi(HttpMethod.Post, org + "/PeriodicHealthCheckup",
                 new { UserId = s.UserId, ProcessId = processId, SiteId = s.SiteA, CheckupDate = "2026-11-02T00:00:00Z", CheckupData = new { BP = "120/80" } }, s.Token);
@@ -55,6 +62,11 @@ namespace IncidentReporter.Tests
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE PeriodicHealthCheckup/{id}: " + TestEnv.Show(deleted));
             var gone = await TestEnv.CallApi(HttpMethod.Get, org + "/PeriodicHealthCheckup/" + id, null, s.Token);
             Assert.NotEqual("Success", (string)gone.Body?["Status"]);
+
+            var setupDeleted = await TestEnv.CallApi(HttpMethod.Delete, org + "/HealthCheckupSetup/" + setupId, null, s.Token);
+            Assert.True((string)setupDeleted.Body?["Status"] == "Success", "DELETE HealthCheckupSetup/{id}: " + TestEnv.Show(setupDeleted));
+            var setupGone = await TestEnv.CallApi(HttpMethod.Get, org + "/HealthCheckupSetup/" + setupId, null, s.Token);
+            Assert.Equal("Health checkup setup not found for this organisation", (string)setupGone.Body?["Message"]);
         }
     }
 }
