@@ -6797,6 +6797,10 @@ CREATE TABLE IF NOT EXISTS safety_kaizen_v2_checks (
   status TINYINT NOT NULL DEFAULT 1
 );
 
+-- Nominations' batch scheduling keeps a training need identification's progress (BatchSchedulingStatus:
+-- 0 pending, 1 processing, 2 completed, 3 failed).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS batch_scheduling_status INT NOT NULL DEFAULT 0;
+
 -- ==================== end 003 ====================
 
 
