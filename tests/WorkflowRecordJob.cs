@@ -15,12 +15,12 @@ namespace IncidentReporter.Tests
     /// The job of a workflow (V2) record module, over HTTP as a signed-in user with rights on the module: in the
     /// user's organisation a category of the module, the module's record number format (page flags) and its workflow
     /// (Create: start → Open, Close: Open → Closed; the State Router stand-in reads it) are set up; then a record is
-    /// created, read, listed, moved to Closed by an update, exported to a real file (and, where the module has one,
-    /// printed to a PDF) and deleted, and a record that is not there answers an error.
+    /// created, read, listed, moved to Closed by an update, exported to a real file where the module has an export (and,
+    /// where it has one, printed to a PDF) and deleted, and a record that is not there answers an error.
     /// </summary>
     public static class WorkflowRecordJob
     {
-        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false)
+        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true)
         {
             var s = OrgSetupSession.Create(moduleName);
             int categoryId = Prepare(s, moduleName, uidFlag, moduleCode);
@@ -45,10 +45,13 @@ namespace IncidentReporter.Tests
             Assert.True((string)closed.Body?["Status"] == "Success", "PUT " + route + ": " + TestEnv.Show(closed));
             Assert.Contains("Closed", (await TestEnv.CallApi(HttpMethod.Get, path + "/" + id, null, s.Token)).Body.ToString());
 
-            var exported = await TestEnv.CallApi(HttpMethod.Post, path + "/Export", new { }, s.Token);
-            Assert.True((string)exported.Body?["Status"] == "Success", "POST " + route + "/Export: " + TestEnv.Show(exported));
-            string file = (string)exported.Body.SelectToken("$..FilePath");
-            Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", file)), "no exported file " + file);
+            if (export)
+            {
+                var exported = await TestEnv.CallApi(HttpMethod.Post, path + "/Export", new { }, s.Token);
+                Assert.True((string)exported.Body?["Status"] == "Success", "POST " + route + "/Export: " + TestEnv.Show(exported));
+                string file = (string)exported.Body.SelectToken("$..FilePath");
+                Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", file)), "no exported file " + file);
+            }
 
             if (pdf)
             {
