@@ -89,7 +89,7 @@ namespace IncidentReporter.API.BLL
                 _logger.Error(ex, "Error while processing Capawesome webhook");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex,methodName:nameof(ProcessWebhook));
+                LogError(ex,callerName:nameof(ProcessWebhook));
             }
 
             return response;
