@@ -390,7 +390,7 @@ namespace IncidentReporter.API.BLL
                 // 2. Create organisation Invoice
                 InvoicesRepo repo = new InvoicesRepo(_conn);
                 invoice.OrganisationId = _currentUserDetails.OrgId;
-                invoice.InvoiceStatus = InvoiceStatus.PendingPayment;
+                invoice.InvoiceStatus = InvoiceStatus.Pending;
                 invoice.InvoiceNumber = GenerateInvoiceNumber();
                 invoice.Id = repo.InsertOrganisationInvoice(invoice);
 

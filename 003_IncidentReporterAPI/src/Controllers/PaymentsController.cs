@@ -6,7 +6,6 @@ using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
-using static IncidentReporter.API.Models.Constants;
 
 
 namespace IncidentReporter.API.Controllers
