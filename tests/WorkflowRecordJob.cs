@@ -15,8 +15,8 @@ namespace IncidentReporter.Tests
     /// The job of a workflow (V2) record module, over HTTP as a signed-in user with rights on the module: in the
     /// user's organisation a category of the module, the module's record number format (page flags) and its workflow
     /// (Create: start → Open, Close: Open → Closed; the State Router stand-in reads it) are set up; then a record is
-    /// created, read, listed, moved to Closed by an update, exported to a real file where the module has an export (and,
-    /// where it has one, printed to a PDF) and deleted, and a record that is not there answers an error.
+    /// created, read, listed, moved to Closed by an update, exported to a real file where the module has a list export (and, where the module has one,
+    /// printed to a PDF) and deleted, and a record that is not there answers an error.
     /// </summary>
     public static class WorkflowRecordJob
     {
