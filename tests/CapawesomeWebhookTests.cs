@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,7 +20,7 @@ namespace IncidentReporter.Tests
         public async Task SignedWebhookQueuesTheOtaEvent()
         {
             string deployment = Guid.NewGuid().ToString("N");
-            string body = "{\"event\":\"app-deployment-created\",\"data\":{\"id\":\"" + deployment + "\"}}";
+            var body = new JObject { ["event"] = "app-deployment-created", ["data"] = new JObject { ["id"] = deployment } };
 
             var sent = await Post(body, Sign(body, "local-capawesome-webhook-secret"));
             Assert.True((string)sent["Status"] == "Success", "POST capawesome-webhook: " + sent);
@@ -32,18 +34,17 @@ namespace IncidentReporter.Tests
             Assert.Equal("Error", (string)forged["Status"]);
         }
 
-        static async Task<JToken> Post(string body, string signature)
+        static async Task<JToken> Post(JObject body, string signature)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "capawesome-webhook") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            request.Headers.Add("x-signature", signature);
-            using (var response = await TestEnv.Api.SendAsync(request))
-                return JToken.Parse(await response.Content.ReadAsStringAsync());
+            var answer = await TestEnv.CallApi(HttpMethod.Post, "capawesome-webhook", body, null, new Dictionary<string, string> { ["x-signature"] = signature });
+            return answer.Body;
         }
 
-        static string Sign(string body, string secret)
+        // The signature of the body exactly as CallApi sends it.
+        static string Sign(JObject body, string secret)
         {
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
-                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(body))).Replace("-", "").ToLower();
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body)))).Replace("-", "").ToLower();
         }
     }
 }

@@ -37,10 +37,11 @@ namespace IncidentReporter.Tests
         }
 
         /// <summary>
-        /// Sends a request to the API; a body is sent as JSON. Returns the status and the parsed answer. The API
-        /// throttles each client address (429): such an answer is waited out and the request sent again.
+        /// Sends a request to the API; a body is sent as JSON, with any headers given. Returns the status and the parsed
+        /// answer. The API throttles each client address (429): such an answer is waited out and the request sent again.
         /// </summary>
-        public static async Task<(int Status, JToken Body)> CallApi(HttpMethod method, string path, object body = null, string token = null)
+        public static async Task<(int Status, JToken Body)> CallApi(HttpMethod method, string path, object body = null, string token = null,
+            IDictionary<string, string> headers = null)
         {
             var giveUp = DateTime.UtcNow.AddMinutes(2);
             while (true)
@@ -50,6 +51,8 @@ namespace IncidentReporter.Tests
                     request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 if (token != null)
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                foreach (var header in headers ?? new Dictionary<string, string>())
+                    request.Headers.Add(header.Key, header.Value);
                 using (var response = await Api.SendAsync(request))
                 {
                     if ((int)response.StatusCode == 429 && DateTime.UtcNow < giveUp)

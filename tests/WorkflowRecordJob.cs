@@ -20,10 +20,10 @@ namespace IncidentReporter.Tests
     /// </summary>
     public static class WorkflowRecordJob
     {
-        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true)
+        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true, string reportTemplate = null)
         {
             var s = OrgSetupSession.Create(moduleName);
-            int categoryId = Prepare(s, moduleName, uidFlag, moduleCode);
+            int categoryId = Prepare(s, moduleName, uidFlag, moduleCode, reportTemplate);
             string path = "Organisations/" + s.OrgId + "/" + route;
             var checks = JObject.Parse("{\"Sections\":[{\"SectionId\":1,\"SectionName\":\"Details\",\"Checks\":[{\"Id\":\"c1\",\"Check\":\"Description\",\"Type\":\"text\",\"Value\":\"Loose guard rail\"}]}]}");
 
@@ -67,13 +67,16 @@ namespace IncidentReporter.Tests
             Assert.NotEqual("Success", (string)gone.Body?["Status"]);
         }
 
-        static int Prepare(OrgSetupSession s, string moduleName, string uidFlag, string moduleCode)
+        static int Prepare(OrgSetupSession s, string moduleName, string uidFlag, string moduleCode, string reportTemplate)
         {
             using (var db = TestEnv.OpenDb())
             {
                 int moduleId = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = @p0 LIMIT 1", moduleName));
                 int categoryId = Convert.ToInt32(Scalar(db, "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES (@p0, @p1, 'General', 'GN', 1, '{\"Sections\":[]}'); SELECT LAST_INSERT_ID();", s.OrgId, moduleId));
                 AddWorkflow(db, s.OrgId, moduleId);
+                // Where the module prints its records only through the organisation's report template (JsReport), the category has one.
+                if (reportTemplate != null)
+                    Scalar(db, "INSERT INTO org_module_jsreport_templates (organisation_id, module_id, category_id, template_id, template_name, file_extension, status) VALUES (@p0, @p1, @p2, @p3, @p3, 'pdf', 1)", s.OrgId, moduleId, categoryId, reportTemplate);
 
                 var flags = new JArray(new JObject { [uidFlag] = new JObject { ["Attributes"] = new JArray("SiteShortCode", moduleCode, "FiveDigitSerialNumber"), ["Separator"] = "/" } });
                 object existing = Scalar(db, "SELECT page_flags FROM organisation_preferences WHERE org_id = @p0 LIMIT 1", s.OrgId);

@@ -11,6 +11,8 @@
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found),
+//   - the report renderer (JSREPORT_BASE_URL = http://127.0.0.1:8086/jsreport: POST render with a template id and
+//     data answers a PDF listing the template and the data's fields, laid out by the DocumentService stand-in's TextPdf),
 //   - the workflow State Router (ALRATEC_STATE_ROUTER_API_BASE_URL = http://127.0.0.1:8086/state-router/; a module's
 //     state types under organisations/{org}/modules/{module}/state-types, kept in workflow_state_types; and
 //     EXECUTE_WORKFLOW_STATE_TRANSITION = organisations/{0}/transitions: a trigger moves a record along the workflow
@@ -82,6 +84,8 @@ namespace ServiceStandIn
 
                 if (path.StartsWith("/media/", StringComparison.Ordinal))
                     status = Media(method, path.Substring("/media/".Length), body, out answer, out contentType);
+                else if (path == "/jsreport/render" && method == "POST")
+                    status = JsReportRender(Encoding.UTF8.GetString(body), out answer, out contentType);
                 else
                 {
                     object json;
@@ -221,6 +225,25 @@ namespace ServiceStandIn
 
             json = new { message = "No stand-in for " + method + " " + path };
             return 404;
+        }
+
+        // The report renderer: the template named and every field of the data, one "path: value" line each, as a PDF.
+        static int JsReportRender(string body, out byte[] answer, out string contentType)
+        {
+            var request = JObject.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            string templateId = request.Value<string>("template_id");
+            if (string.IsNullOrWhiteSpace(templateId))
+            {
+                contentType = "application/json";
+                answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { message = "template_id is required" }));
+                return 400;
+            }
+            var lines = new List<string> { "Template " + templateId + (request["version"] != null ? " version " + request["version"] : "") };
+            foreach (var field in (request["data"] ?? new JObject()).SelectTokens("$..*").OfType<JValue>())
+                lines.Add(field.Path + ": " + field);
+            contentType = "application/pdf";
+            answer = DocumentService.Pdf.TextPdf.Render(lines);
+            return 200;
         }
 
         // The gateway keeps each notification it accepts, gives it an id and counts it delivered.
