@@ -190,7 +190,7 @@ namespace IncidentReporter.API.BLL
 
                 // Associations are taken from the checks JSON and synced inside the same
                 // transaction. A false result rolls back the record and its checks.
-                var associationSaveResult = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, environmentManagementId, request.CategoryId, request.Checks, currentUserId).ConfigureAwait(false);
+                var associationSaveResult = await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, environmentManagementId, request.CategoryId, request.Checks, currentUserId, isUpdate: false).ConfigureAwait(false);
 
                 if (!associationSaveResult)
                 {
@@ -209,7 +209,7 @@ namespace IncidentReporter.API.BLL
                 // Rollback is attempted only once a transaction exists. Failures before the
                 // connection opened have nothing to undo.
                 transaction?.Rollback();
-                LogError(ex, message: "CreateEnvironmentManagementV2Async");
+                LogError(ex, null, "CreateEnvironmentManagementV2Async");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -398,7 +398,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, message: "UpdateEnvironmentManagementV2ByIdAsync");
+                LogError(ex, null, "UpdateEnvironmentManagementV2ByIdAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -433,7 +433,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, message: "GetEnvironmentManagementV2ByIdAsync");
+                LogError(ex, null, "GetEnvironmentManagementV2ByIdAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -469,7 +469,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, message: "GetEnvironmentManagementV2ListAsync");
+                LogError(ex, null, "GetEnvironmentManagementV2ListAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -520,7 +520,7 @@ namespace IncidentReporter.API.BLL
                 var folder = ConfigurationManager.AppSettings["ENVIRONMENT_MANAGEMENT_V2_EXPORTS_FOLDER"];
                 var dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
                 var timeZone = organisationRepo.GetTimeZoneByOrgId(orgId);
-                var localTime = DateTime.UtcNow.LocalTime(timeZone);
+                var localTime = TimeConverter.LocalTime(DateTime.UtcNow, timeZone);
                 var fileName = string.Format("{0}{1}", "TELMEVO_Environment_Management_", localTime.ToString(dateFormat));
                 var jsReportExportResponse = await JsReportListExporter.TryExportAsync(new JsReportListExportRequest
                 {
@@ -536,7 +536,7 @@ namespace IncidentReporter.API.BLL
                     ChecksTable = IncidentReporter.DAL.Repositories.ModuleChecksTable.EnvironmentManagementV2,
                     RecordIds = exportData.EnvironmentManagementRecords.Select(record => record.Id),
                     BuildRecords = checks => BuildEnvironmentManagementV2ListRecords(exportData.EnvironmentManagementRecords, timeZone, checks),
-                    LogError = exception => LogError(exception, message: "ExportEnvironmentManagementV2Async")
+                    LogError = exception => LogError(exception, null, "ExportEnvironmentManagementV2Async")
                 }).ConfigureAwait(false);
                 // A non-null response means the jsReport export handled the request, whether it
                 // succeeded or failed. Only a null result falls through to the spreadsheet path
@@ -563,8 +563,8 @@ namespace IncidentReporter.API.BLL
                 // path above receives the original UTC values and converts them itself.
                 foreach (var record in exportData.EnvironmentManagementRecords)
                 {
-                    record.CreatedOn = record.CreatedOn.LocalTime(timeZone);
-                    record.ModifiedOn = record.ModifiedOn.LocalTime(timeZone);
+                    record.CreatedOn = TimeConverter.LocalTime(record.CreatedOn, timeZone);
+                    record.ModifiedOn = TimeConverter.LocalTime(record.ModifiedOn, timeZone);
                 }
 
                 var dataTable = ConvertEnvironmentManagementV2ToDataTable(exportData.EnvironmentManagementRecords);
@@ -587,7 +587,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, message: "ExportEnvironmentManagementV2Async");
+                LogError(ex, null, "ExportEnvironmentManagementV2Async");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -651,7 +651,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, message: "DeleteEnvironmentManagementV2ByIdAsync");
+                LogError(ex, null, "DeleteEnvironmentManagementV2ByIdAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -1011,8 +1011,8 @@ namespace IncidentReporter.API.BLL
                 var timeZone = organisationRepo.GetTimeZoneByOrgId(orgId);
                 // Times are converted to local time before the payload is built and before the
                 // fallback renderer runs. Both render paths therefore see local times.
-                envMgmt.CreatedOn = envMgmt.CreatedOn.LocalTime(timeZone);
-                envMgmt.ModifiedOn = envMgmt.ModifiedOn.LocalTime(timeZone);
+                envMgmt.CreatedOn = TimeConverter.LocalTime(envMgmt.CreatedOn, timeZone);
+                envMgmt.ModifiedOn = TimeConverter.LocalTime(envMgmt.ModifiedOn, timeZone);
 
                 JToken checksToken = new JObject();
 
@@ -1108,8 +1108,8 @@ namespace IncidentReporter.API.BLL
                         return Task.FromResult(normalisedPayload);
                     },
                     filePath,
-                    message => LogInfo(message, message: "ExportEnvironmentManagementV2PDFAsync"),
-                    exception => LogError(exception, message: "ExportEnvironmentManagementV2PDFAsync")).ConfigureAwait(false);
+                    message => LogInfo(message, null, "ExportEnvironmentManagementV2PDFAsync"),
+                    exception => LogError(exception, null, "ExportEnvironmentManagementV2PDFAsync")).ConfigureAwait(false);
 
                 // The built-in PDF helper writes to the same file path only when jsReport did not
                 // render it.
@@ -1139,7 +1139,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, message: "ExportEnvironmentManagementV2PDFAsync");
+                LogError(ex, null, "ExportEnvironmentManagementV2PDFAsync");
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
                 return response;

@@ -1,10 +1,7 @@
 using DocumentService.Pdf;
 using DocumentService.Pdf.Models;
-using IncidentReporter.DAL.BLL.Logic.IncidentReporter;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.DTOs.EnvironmentManagement;
 using IncidentReporter.DAL.Models.DTOs.EnvironmentManagementV2;
-using IncidentReporter.DAL.Models.DTOs.Template;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
