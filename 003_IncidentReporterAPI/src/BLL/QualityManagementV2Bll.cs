@@ -277,7 +277,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Quality Management created successfully.";
-                response.Data = new BaseResponseId<int>(newId);
+                response.Data = new BaseResponseData<int>(newId);
             }
             catch (Exception ex)
             {
@@ -563,7 +563,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Quality Management updated successfully.";
-                response.Data = new BaseResponseId<int>(qualityManagementId);
+                response.Data = new BaseResponseData<int>(qualityManagementId);
 
                 // The previous category and state type are passed so trigger configuration can
                 // match on what the record was before this update.
@@ -1379,7 +1379,6 @@ namespace IncidentReporter.API.BLL
                 qmMgmt.CreatedOn = TimeConverter.LocalTime(qmMgmt.CreatedOn, timeZone);
                 qmMgmt.ModifiedOn = TimeConverter.LocalTime(qmMgmt.ModifiedOn, timeZone);
 
-                var checksToken = new JObject();
                 JToken checksToken = new JObject();
                 if (qmMgmt.Checks != null)
                 {

@@ -37,7 +37,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Create = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateQualityManagementV2Async(int orgId, [FromBody] CreateQualityManagementV2RequestDto request)
         {
@@ -58,7 +58,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/{qualityManagementId}")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Create = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Create = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateQualityManagementV2ByIdAsync(int orgId, int qualityManagementId, [FromBody] UpdateQualityManagementV2RequestDto request)
         {
@@ -78,7 +78,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/{qualityManagementId}")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetQualityManagementV2ByIdAsync(int orgId, int qualityManagementId)
         {
@@ -97,7 +97,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/All")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetQualityManagementV2ListAsync(int orgId, [FromBody] QualityManagementV2FilterParamDto filter)
         {
@@ -116,7 +116,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/Export")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportQualityManagementV2Async(int orgId, [FromBody] QualityManagementV2FilterParamDto filter)
         {
@@ -136,7 +136,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/{qualityManagementId}")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Update = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Update = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteQualityManagementV2ByIdAsync(int orgId, int qualityManagementId)
         {
@@ -154,7 +154,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/QualityManagementV2/{qualityManagementId}/Export")]
-        [MimetoAuthorise(ModuleName = "Quality Management", Read = (uint)MimetoPermission.User)]
+        [MimetoAuthorise(ModuleName = "Quality Management", Read = (int)MimetoPermission.User)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.QualityManagementV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportQualityManagementV2PDFAsync(int orgId, int qualityManagementId)
         {
