@@ -17,7 +17,8 @@
 //     the organisation configured for the module and category, read from the MariaDB tables workflow_configurations,
 //     workflow_configuration_discriminators, workflow_states and workflow_transitions),
 //   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
-//     camera assets per tenant kept in memory, a connection test that accepts an address with a port).
+//     camera assets per tenant kept in memory, a connection test that accepts an address with a port),
+//   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -82,6 +83,12 @@ namespace ServiceStandIn
 
                 if (path.StartsWith("/media/", StringComparison.Ordinal))
                     status = Media(method, path.Substring("/media/".Length), body, out answer, out contentType);
+                else if (path.StartsWith("/oblalio/", StringComparison.OrdinalIgnoreCase) && method == "POST")
+                {
+                    object json;
+                    status = OblaLio.Describe(request.ContentType, request.Headers["X-API-Key"], body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
                 else
                 {
                     object json;
