@@ -4,13 +4,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using IncidentReporter.API.DTO.Request;
-using IncidentReporter.API.DocumentExtractor;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json;
-using IncidentReporter.API.Models.DOcumentExtractorDTO;
 
 namespace IncidentReporter.API.Controllers
 {
