@@ -28,24 +28,21 @@ namespace IncidentReporter.Tests
             Assert.True(none.Status == 400, "DescribeImage without an image: " + TestEnv.Show(none));
         }
 
-        static async Task<(int Status, JToken Body)> Send(string path, string token, byte[] image)
+        static Task<(int Status, JToken Body)> Send(string path, string token, byte[] image)
         {
-            var form = new MultipartFormDataContent();
-            form.Add(new StringContent("Incident"), "ModuleKey");
-            form.Add(new StringContent("English"), "Language");
-            if (image != null)
+            return TestEnv.CallApi(HttpMethod.Post, path, (Func<HttpContent>)(() =>
             {
-                var file = new ByteArrayContent(image);
-                file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-                form.Add(file, "Files", "guard-rail.png");
-            }
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            using (var response = await TestEnv.Api.SendAsync(request))
-            {
-                string text = await response.Content.ReadAsStringAsync();
-                return ((int)response.StatusCode, string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text));
-            }
+                var form = new MultipartFormDataContent();
+                form.Add(new StringContent("Incident"), "ModuleKey");
+                form.Add(new StringContent("English"), "Language");
+                if (image != null)
+                {
+                    var file = new ByteArrayContent(image);
+                    file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+                    form.Add(file, "Files", "guard-rail.png");
+                }
+                return form;
+            }), token);
         }
     }
 }

@@ -47,7 +47,8 @@ namespace IncidentReporter.Tests
             {
                 var request = new HttpRequestMessage(method, path);
                 if (body != null)
-                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                    request.Content = body is Func<HttpContent> makeContent ? makeContent() // a form, made anew for each try
+                        : new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 if (token != null)
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 using (var response = await Api.SendAsync(request))

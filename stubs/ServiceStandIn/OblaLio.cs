@@ -6,8 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 
 namespace ServiceStandIn
 {
@@ -20,22 +18,9 @@ namespace ServiceStandIn
                 json = new { status = "error", message = "missing X-API-Key" };
                 return 401;
             }
-            var boundary = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)\"?").Groups[1].Value;
             var descriptions = new List<object>();
-            if (boundary.Length > 0)
-            {
-                foreach (var part in Parts(body, Encoding.ASCII.GetBytes("--" + boundary)))
-                {
-                    int headerEnd = IndexOf(part, Encoding.ASCII.GetBytes("\r\n\r\n"), 0);
-                    if (headerEnd < 0) continue;
-                    string headers = Encoding.UTF8.GetString(part, 0, headerEnd);
-                    if (!Regex.IsMatch(headers, "name=\"?images\"?[;\r\n]|name=\"?images\"?$", RegexOptions.IgnoreCase)) continue;
-                    byte[] data = part.Skip(headerEnd + 4).ToArray();
-                    string fileName = Regex.Match(headers, "filename=\"?([^\";\r\n]+)\"?").Groups[1].Value;
-                    string type = Regex.Match(headers, "Content-Type: *([^\r\n]+)", RegexOptions.IgnoreCase).Groups[1].Value.Trim();
-                    descriptions.Add(new { description = "Image " + (descriptions.Count + 1) + " (" + fileName + "): " + Kind(data, type) + ", " + data.Length + " bytes." });
-                }
-            }
+            foreach (var part in Multipart.Read(contentType, body).Where(p => p.Name == "images"))
+                descriptions.Add(new { description = "Image " + (descriptions.Count + 1) + " (" + part.FileName + "): " + Kind(part.Data, part.ContentType) + ", " + part.Data.Length + " bytes." });
             if (descriptions.Count == 0)
             {
                 json = new { status = "error", message = "no images" };
@@ -71,31 +56,6 @@ namespace ServiceStandIn
         static long BigEndian(byte[] d, int at)
         {
             return (long)d[at] << 24 | (long)d[at + 1] << 16 | (long)d[at + 2] << 8 | d[at + 3];
-        }
-
-        static IEnumerable<byte[]> Parts(byte[] body, byte[] delimiter)
-        {
-            int start = IndexOf(body, delimiter, 0);
-            while (start >= 0)
-            {
-                int from = start + delimiter.Length + 2;
-                int next = IndexOf(body, delimiter, from);
-                if (next < 0) yield break;
-                int end = next - 2;
-                if (end > from) yield return body.Skip(from).Take(end - from).ToArray();
-                start = next;
-            }
-        }
-
-        static int IndexOf(byte[] hay, byte[] needle, int from)
-        {
-            for (int i = Math.Max(from, 0); i <= hay.Length - needle.Length; i++)
-            {
-                int j = 0;
-                while (j < needle.Length && hay[i + j] == needle[j]) j++;
-                if (j == needle.Length) return i;
-            }
-            return -1;
         }
     }
 }

@@ -18,7 +18,8 @@
 //     workflow_configuration_discriminators, workflow_states and workflow_transitions),
 //   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
 //     camera assets per tenant kept in memory, a connection test that accepts an address with a port),
-//   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs).
+//   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs),
+//   - the document extractor's templates (DOCUMENT_EXTRACTOR_API_BASE_URL: DocumentExtractor.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -83,6 +84,12 @@ namespace ServiceStandIn
 
                 if (path.StartsWith("/media/", StringComparison.Ordinal))
                     status = Media(method, path.Substring("/media/".Length), body, out answer, out contentType);
+                else if (path.TrimEnd('/').Equals("/document-extractor/templates", StringComparison.OrdinalIgnoreCase) && (method == "GET" || method == "POST"))
+                {
+                    object json;
+                    status = DocumentExtractor.Templates(method, records, request.ContentType, body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
                 else if (path.StartsWith("/oblalio/", StringComparison.OrdinalIgnoreCase) && method == "POST")
                 {
                     object json;
