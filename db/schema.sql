@@ -6768,6 +6768,38 @@ ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
 
+-- Library V2 (LibraryV2Repo): folders, nested by parent; the folder configuration and the checks of each document
+-- (entity_type Folder / File, one row per entity); the documents are attachments with entity_type LibraryV2.
+CREATE TABLE IF NOT EXISTS `libraries` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NOT NULL,
+  `organisation_id` INT NOT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `parent_library_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  `status` INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY `ix_libraries_org` (`organisation_id`, `status`)
+);
+CREATE TABLE IF NOT EXISTS `libraryv2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NOT NULL,
+  `entity_id` INT NOT NULL,
+  `entity_type` VARCHAR(20) NOT NULL,
+  `checks` LONGTEXT NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  `status` INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  UNIQUE KEY `ux_libraryv2_checks_entity` (`organisation_id`, `entity_type`, `entity_id`)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -119,7 +119,7 @@ namespace IncidentReporter.API.BLL
                 {
                     OrganisationId      = orgId,
                     EntityId            = newLibraryId,
-                    EntityType          = LibraryV2EntityType.Library.ToString(),
+                    EntityType          = LibraryV2EntityType.Folder.ToString(),
                     Checks              = checksJson,
                     CreatedOn           = DateTime.UtcNow,
                     ModifiedOn          = DateTime.UtcNow,
@@ -259,7 +259,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Fetch FolderConfiguration from libraryv2_checks
-                var checksJson = await _repo.GetChecksByEntityIdAsync(libraryId, LibraryV2EntityType.Library, orgId);
+                var checksJson = await _repo.GetChecksByEntityIdAsync(libraryId, LibraryV2EntityType.Folder, orgId);
                 // A blank or missing checks value yields an empty object, so callers always get an
                 // object for FolderConfiguration.
                 var folderConfiguration = !string.IsNullOrWhiteSpace(checksJson)
@@ -725,7 +725,7 @@ namespace IncidentReporter.API.BLL
                 var checksDbo = new LibraryV2ChecksDBO
                 {
                     EntityId = libraryV2AttachmentChecks.AttachmentId,
-                    EntityType = LibraryV2EntityType.Attachment.ToString(),
+                    EntityType = LibraryV2EntityType.File.ToString(),
                     OrganisationId = orgId,
                     Checks = checksJson,
                     CreatedOn = DateTime.UtcNow,
