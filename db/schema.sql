@@ -6768,6 +6768,45 @@ ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
 
+-- Tasks (TaskController/TaskBLL): status rows kept with their description and who made them;
+-- extension requests on tasks; the PSSR history row a task deletion writes.
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS status_description VARCHAR(255) NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS entity_extension_requests (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NULL,
+  entity_type VARCHAR(50) NULL,
+  org_id INT NULL,
+  current_due_date DATETIME NULL,
+  requested_ext_date DATETIME NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS past_tense_name VARCHAR(255) NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+CREATE TABLE IF NOT EXISTS pssr_history (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NULL,
+  entity_type INT NULL,
+  comment TEXT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+
+
 -- ==================== end 003 ====================
 
 

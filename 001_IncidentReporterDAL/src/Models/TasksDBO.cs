@@ -100,6 +100,7 @@ namespace IncidentReporter.DAL.Models
         /// </summary>
         public List<CheckListResponseDTO> CheckListResponses { get; set; } = new List<CheckListResponseDTO>();
         public int? ParentTaskId { get; set; }
+        public int? SourceActivityId { get; set; }
         /// <summary>
         /// Ids of rows written during a save, gathered for the caller.
         /// </summary>

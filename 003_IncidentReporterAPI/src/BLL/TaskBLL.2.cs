@@ -55,7 +55,7 @@ namespace IncidentReporter.API.BLL
 
                 // Collect checklist IDs of the questions that have answer options
                 List<int> checklistIds = taskCategory.Checklists
-                    .Where(cl => cl.QuestionType == QuestionType.MultipleChoice && cl.ChecklistId.HasValue)
+                    .Where(cl => cl.QuestionType == QuestionType.MCQ && cl.ChecklistId.HasValue)
                     .Select(cl => cl.ChecklistId.Value)
                     .ToList();
 
@@ -63,7 +63,7 @@ namespace IncidentReporter.API.BLL
                 // are not fetched per question.
                 Dictionary<int, List<ChecklistOptionDTO>> checklistOptions = _repo.GetChecklistOptionsByChecklistIds(checklistIds);
 
-                // Nulls get defaults: DisplayOrder 1, not mandatory, CheckList type, single
+                // Nulls get defaults: DisplayOrder 1, not mandatory, free-text type, single
                 // select. Questions with no ChecklistId or no entry in the lookup get an empty
                 // option list rather than null.
                 List<TaskChecklistDTO> checklistDTOs = taskCategory.Checklists.Select(cl => new TaskChecklistDTO
@@ -73,7 +73,7 @@ namespace IncidentReporter.API.BLL
                     Question = cl.Question,
                     DisplayOrder = cl.DisplayOrder ?? 1,
                     IsMandatory = cl.IsMandatory ?? false,
-                    QuestionType = cl.QuestionType ?? QuestionType.CheckList,
+                    QuestionType = cl.QuestionType ?? QuestionType.FREETEXT,
                     Options = cl.ChecklistId.HasValue && checklistOptions.ContainsKey(cl.ChecklistId.Value)
                                 ? checklistOptions[cl.ChecklistId.Value]
                                 : new List<ChecklistOptionDTO>(),

@@ -190,7 +190,7 @@ namespace IncidentReporter.API.BLL
                                                 attachmentToUpdate.AddRange(task.Attachments.Select(a => new IncidentHistoryAttachmentDBO
                                                 {
                                                         Id = a.Id,
-                                                        EntityType = EntityType.MyTasks,
+                                                        EntityType = EntityType.Tasks,
                                                         EntityId = taskId,
                                                         AttachmentTypeName = a.AttachmentTypeName,
                                                         Path = a.Path
@@ -280,7 +280,7 @@ namespace IncidentReporter.API.BLL
                         await LogAuditAsync(
                                 entityId: taskId,
                                 entityType: AuditLogEntityType.Task,
-                                changeType: AuditLogChangeType.Add,
+                                changeType: AuditLogChangeType.Created,
                                 oldValueObj: null,
                                 newValueObj: auditLogTaskDTO,
                                 remarks: null
@@ -407,7 +407,7 @@ namespace IncidentReporter.API.BLL
                                                 {
                                                         AttachmentTypeName = attachment.AttachmentType.ToString(),
                                                         Path = attachment.RelativePath,
-                                                        EntityType = request.IsTempTask ? EntityType.MyTasksTemporary : EntityType.MyTasks,
+                                                        EntityType = request.IsTempTask ? EntityType.TempTasks : EntityType.Tasks,
                                                         EntityId = request.TaskId,
                                                         Created = DateTime.UtcNow,
                                                         CreatedBy = _currentUserDetails.CurentUserId,

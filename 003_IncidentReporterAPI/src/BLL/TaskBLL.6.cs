@@ -205,14 +205,14 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Success;
                     response.Message = "Task deleted successfully";
-                    // After a linked task is removed, the PSSR goes to Conditionally Approved if
-                    // any of its tasks are still pending, otherwise to Approved.
+                    // After a linked task is removed, the PSSR goes to PartiallyApprove if
+                    // any of its tasks are still pending, otherwise to Approve.
                     if (pssrId > 0)
                     {
                         var pendingTaskCount = _repo.GetPendingTaskCountByPssr(pssrId, pssrModuleId);
                         var statusName = pendingTaskCount > 0
-                            ? PssrStatusEnum.ConditionallyApproved.ToString()
-                            : PssrStatusEnum.Approved.ToString();
+                            ? PssrStatusEnum.PartiallyApprove.ToString()
+                            : PssrStatusEnum.Approve.ToString();
                         
                         await UpdatePssrStatusWithHistory(pssrId, orgId, statusName);
                     }
@@ -233,7 +233,7 @@ namespace IncidentReporter.API.BLL
 
                     // The task as read before deletion is logged as the old state, with an empty
                     // object as the new state.
-                    await LogAuditAsync(task.Id, AuditLogEntityType.TASK, AuditLogChangeType.DELETED, task, new { });
+                    await LogAuditAsync(task.Id, AuditLogEntityType.Task, AuditLogChangeType.Deleted, task, new { });
                 }
                 else
                 {
@@ -374,13 +374,13 @@ namespace IncidentReporter.API.BLL
                 var comment = new TaskHistoryDBO
                 {
                     EntityId = taskId,
-                    EntityType = TaskCommentEntityType.TASK,
+                    EntityType = TaskCommentEntityType.Task,
                     Comments = $"Extension requested until {request.NewDueDate:dd-MMM-yyyy}: {request.Comment}",
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = RecordStatus.ACTIVE,
+                    Status = RecordStatus.Active,
                     CommentedBy = _currentUserDetails.CurentUserId
                 };
 
@@ -395,7 +395,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = RecordStatus.ACTIVE
+                    Status = RecordStatus.Active
                 };
                 _repo.InsertEntityExtensionRequest(extensionRequest);
                 
@@ -491,13 +491,13 @@ namespace IncidentReporter.API.BLL
             var historyRecord = new PssrHistoryDBO
             {
                 EntityId = pssrId,
-                EntityType = PssrEntityType.PSSR,
+                EntityType = PssrEntityType.PssrHistory,
                 Comment = $"Status has been updated to {statusPastTense}",
                 CreatedBy = _currentUserDetails.CurentUserId,
                 ModifiedBy = _currentUserDetails.CurentUserId,
                 CreatedOn = DateTime.UtcNow,
                 ModifiedOn = DateTime.UtcNow,
-                Status = RecordStatus.ACTIVE
+                Status = RecordStatus.Active
             };
 
             pssrRepo.InsertPssrHistory(historyRecord);

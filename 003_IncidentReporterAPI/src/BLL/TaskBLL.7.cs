@@ -48,7 +48,7 @@ namespace IncidentReporter.API.BLL
                         var jsonPayload = String.Empty;
                         if (task.DueDate.HasValue)
                         {
-                            var dueDateLocalString = task.DueDate.Value.ConvertDateTimeToLocalString(timeZoneId);
+                            var dueDateLocalString = DateConversionHelper.ConvertDateTimeToLocalString(task.DueDate.Value, timeZoneId);
                             if (DateTime.TryParse(dueDateLocalString, out var dt))
                             {
                                 jsonPayload = dt.ToString("dd-MMM-yyyy");

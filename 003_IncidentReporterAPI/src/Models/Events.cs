@@ -185,5 +185,6 @@ namespace IncidentReporter.API.Models
         /// value fixed.
         /// </summary>
         NOTIFICATION_FOR_ATTENDEE_ALLOCATION_COMPLETED,
+        TASK_CREATE,
     }
 }
