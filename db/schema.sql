@@ -6793,6 +6793,10 @@ ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS organisation_id 
 ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS past_tense_name VARCHAR(255) NULL;
 ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+-- task_history.entity_type holds the TaskCommentEntityType names (the repository's SQL compares it with 'Task';
+-- rows are written with the number); checklist options are written without a status and read when status = 1.
+ALTER TABLE task_history MODIFY COLUMN entity_type ENUM('Task','TaskCategory') NULL;
+ALTER TABLE task_checklist_options MODIFY COLUMN status INT NULL DEFAULT 1;
 CREATE TABLE IF NOT EXISTS pssr_history (
   id INT NOT NULL AUTO_INCREMENT,
   entity_id INT NULL,

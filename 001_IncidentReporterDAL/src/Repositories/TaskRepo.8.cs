@@ -297,14 +297,13 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Names and details of the task as written to its audit log.</summary>
         public async Task<AuditLogTaskDTO> GetAuditLogTaskDetails(int taskId, int orgId)
         {
-            const string sql = @"SELECT il.location_name AS SiteName, c.name AS CompanyName, tc.name AS TaskCategory,
+            const string sql = @"SELECT il.location_name AS SiteName, tc.name AS TaskCategory,
                                         t.task_description AS TaskDescription, t.priority AS Priority, ts.name AS TaskStatus,
                                         DATE_FORMAT(t.due_date, '%Y-%m-%d %H:%i:%s') AS DueDate,
                                         (SELECT GROUP_CONCAT(u.display_name SEPARATOR ', ') FROM task_assignees ta JOIN users u ON u.id = ta.user_id
                                           WHERE ta.task_id = t.id AND ta.status = @Active) AS TaskAssignees
                                  FROM tasks t
                                  LEFT JOIN incident_locations il ON il.id = t.site_id
-                                 LEFT JOIN companies c ON c.id = t.company_id
                                  LEFT JOIN task_categories tc ON tc.id = t.category_id
                                  LEFT JOIN task_statuses ts ON ts.id = t.task_status
                                  WHERE t.id = @TaskId AND t.organisation_id = @OrgId";

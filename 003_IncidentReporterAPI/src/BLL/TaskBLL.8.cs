@@ -685,6 +685,11 @@ namespace IncidentReporter.API.BLL
             try
             {
                 filter = filter ?? new TaskCategoryFilter();
+                // The repository reads PageNumber as the row offset of its LIMIT.
+                if (filter.PageNumber > 0 && filter.PageLimit > 0)
+                {
+                    filter.PageNumber = (filter.PageNumber - 1) * filter.PageLimit;
+                }
                 int recordCount;
                 var categories = dropdown
                     ? _repo.GetAllTaskCategoriesForDropdown(orgId, filter, out recordCount)
