@@ -117,7 +117,15 @@ namespace IncidentReporter.API.BLL
                 await AuditLogCreateTaskComment(task.Id, orgId, timeZone);
                 var notifyIds = new List<int> { task.Id };
                 notifyIds.AddRange(task.InsertedTaskIds);
-                await NotifyTaskCreatedToAssignees(notifyIds, orgId);
+                try
+                {
+                    // The task is committed; a failed notification is logged, not answered.
+                    await NotifyTaskCreatedToAssignees(notifyIds, orgId);
+                }
+                catch (Exception ex)
+                {
+                    LogError(ex, notifyIds, "NotifyTaskCreatedToAssignees");
+                }
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Task created successfully";
