@@ -6797,6 +6797,85 @@ CREATE TABLE IF NOT EXISTS safety_kaizen_v2_checks (
   status TINYINT NOT NULL DEFAULT 1
 );
 
+-- Nominations' batch scheduling keeps a training need identification's progress (BatchSchedulingStatus:
+-- 0 pending, 1 processing, 2 completed, 3 failed).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS batch_scheduling_status INT NOT NULL DEFAULT 0;
+
+-- Library V2 (LibraryV2Repo): folders, nested by parent; the folder configuration and the checks of each document
+-- (entity_type Folder / File, one row per entity); the documents are attachments with entity_type LibraryV2.
+CREATE TABLE IF NOT EXISTS `libraries` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(255) NOT NULL,
+  `organisation_id` INT NOT NULL,
+  `site_id` INT NULL,
+  `category_id` INT NULL,
+  `parent_library_id` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  `status` INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY `ix_libraries_org` (`organisation_id`, `status`)
+);
+CREATE TABLE IF NOT EXISTS `libraryv2_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NOT NULL,
+  `entity_id` INT NOT NULL,
+  `entity_type` VARCHAR(20) NOT NULL,
+  `checks` LONGTEXT NULL,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
+  `status` INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  UNIQUE KEY `ux_libraryv2_checks_entity` (`organisation_id`, `entity_type`, `entity_id`)
+);
+
+-- Tasks (TaskController/TaskBLL): status rows kept with their description and who made them;
+-- extension requests on tasks; the PSSR history row a task deletion writes.
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS status_description VARCHAR(255) NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE task_statuses ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS entity_extension_requests (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NULL,
+  entity_type VARCHAR(50) NULL,
+  org_id INT NULL,
+  current_due_date DATETIME NULL,
+  requested_ext_date DATETIME NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS past_tense_name VARCHAR(255) NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+-- task_history.entity_type holds the TaskCommentEntityType names (the repository's SQL compares it with 'Task';
+-- rows are written with the number); checklist options are written without a status and read when status = 1.
+ALTER TABLE task_history MODIFY COLUMN entity_type ENUM('Task','TaskCategory') NULL;
+ALTER TABLE task_checklist_options MODIFY COLUMN status INT NULL DEFAULT 1;
+CREATE TABLE IF NOT EXISTS pssr_history (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NULL,
+  entity_type INT NULL,
+  comment TEXT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+
+
 -- ==================== end 003 ====================
 
 
@@ -7926,6 +8005,31 @@ END$$
 
 DELIMITER ;
 
+
+-- BATCH_ATTENDANCE_CRON: contractor participants read from an attendance sheet are stored with their creator and time.
+ALTER TABLE batch_contractor_participants ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE batch_contractor_participants ADD COLUMN IF NOT EXISTS created_by INT NULL;
+
+-- WORK_INJURY supervisor alerts (WorkInjuryReminderHelper): when the supervisor of a workplace-injury incident was
+-- last alerted, so that the next alert waits the organisation's time gap.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS last_alert_sent_on DATETIME NULL;
+
+-- PTW_STATS (PtwStatsHelper.PtwStatusStatsExecution): each day's permits per site, company, job type and status.
+CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  location_id INT NULL,
+  company_id INT NULL,
+  job_type_id INT NULL,
+  ptw_status_id INT NULL,
+  total_ptws INT NULL,
+  stats_date DATE NULL,
+  status INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL
+);
 
 -- ==================== end 002 ====================
 

@@ -11,13 +11,17 @@
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
 //   - the payment service (PAYPAL_API_URL = http://127.0.0.1:8086: every order is unpaid, i.e. not found),
+//   - the report renderer (JSREPORT_BASE_URL = http://127.0.0.1:8086/jsreport: POST render with a template id and
+//     data answers a PDF listing the template and the data's fields, laid out by the DocumentService stand-in's TextPdf),
 //   - the workflow State Router (ALRATEC_STATE_ROUTER_API_BASE_URL = http://127.0.0.1:8086/state-router/; a module's
 //     state types under organisations/{org}/modules/{module}/state-types, kept in workflow_state_types; and
 //     EXECUTE_WORKFLOW_STATE_TRANSITION = organisations/{0}/transitions: a trigger moves a record along the workflow
 //     the organisation configured for the module and category, read from the MariaDB tables workflow_configurations,
 //     workflow_configuration_discriminators, workflow_states and workflow_transitions),
 //   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
-//     camera assets per tenant kept in memory, a connection test that accepts an address with a port).
+//     camera assets per tenant kept in memory, a connection test that accepts an address with a port),
+//   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs),
+//   - the document extractor's templates (DOCUMENT_EXTRACTOR_API_BASE_URL: DocumentExtractor.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -82,6 +86,20 @@ namespace ServiceStandIn
 
                 if (path.StartsWith("/media/", StringComparison.Ordinal))
                     status = Media(method, path.Substring("/media/".Length), body, out answer, out contentType);
+                else if (path == "/jsreport/render" && method == "POST")
+                    status = JsReportRender(Encoding.UTF8.GetString(body), out answer, out contentType);
+                else if (path.TrimEnd('/').Equals("/document-extractor/templates", StringComparison.OrdinalIgnoreCase) && (method == "GET" || method == "POST"))
+                {
+                    object json;
+                    status = DocumentExtractor.Templates(method, records, request.ContentType, body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
+                else if (path.StartsWith("/oblalio/", StringComparison.OrdinalIgnoreCase) && method == "POST")
+                {
+                    object json;
+                    status = OblaLio.Describe(request.ContentType, request.Headers["X-API-Key"], body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
                 else
                 {
                     object json;
@@ -221,6 +239,25 @@ namespace ServiceStandIn
 
             json = new { message = "No stand-in for " + method + " " + path };
             return 404;
+        }
+
+        // The report renderer: the template named and every field of the data, one "path: value" line each, as a PDF.
+        static int JsReportRender(string body, out byte[] answer, out string contentType)
+        {
+            var request = JObject.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+            string templateId = request.Value<string>("template_id");
+            if (string.IsNullOrWhiteSpace(templateId))
+            {
+                contentType = "application/json";
+                answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { message = "template_id is required" }));
+                return 400;
+            }
+            var lines = new List<string> { "Template " + templateId + (request["version"] != null ? " version " + request["version"] : "") };
+            foreach (var field in (request["data"] ?? new JObject()).SelectTokens("$..*").OfType<JValue>())
+                lines.Add(field.Path + ": " + field);
+            contentType = "application/pdf";
+            answer = DocumentService.Pdf.TextPdf.Render(lines);
+            return 200;
         }
 
         // The gateway keeps each notification it accepts, gives it an id and counts it delivered.
