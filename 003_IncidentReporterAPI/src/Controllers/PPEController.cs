@@ -17,7 +17,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Route("Organisations/{orgId}/PPEItems")]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.WEB)]
+        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.Data)]
         [MimetoAuthorise(ModuleName = "PPE Issuance", Create = (int)Permission.ENABLED)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PPEIssuance, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreatePPEItem(int orgId, [FromBody] CreatePPEItemDTO createPPEItem)
@@ -88,7 +88,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Route("Organisations/{orgId}/PPEItems/{ppeItemId}")]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.WEB)]
+        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.Data)]
         [MimetoAuthorise(ModuleName = "PPE Issuance", Create = (int)Permission.ENABLED)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PPEIssuance, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdatePPEItem(int orgId,int ppeItemId, [FromBody] CreatePPEItemDTO PPEItem)
@@ -111,7 +111,7 @@ namespace IncidentReporter.API.Controllers
         [HttpDelete]
         [Route("Organisations/{orgId}/PPEItems/{ppeItemId}")]
         [Authorise(AuthType.TOKEN_VALIDATION)]
-        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.WEB)]
+        [VersioningMiddleware(ModuleName = "PPE Issuance", Type = VersionType.Data)]
         [MimetoAuthorise(ModuleName = "PPE Issuance", Update = (int)Permission.ENABLED)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.PPEIssuance, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeletePPEItems(int orgId ,int ppeItemId)
@@ -178,7 +178,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> GetPpeHistoryByPpeIssuanceId(int orgId, int issuanceId)
         {
             var bll = new BLL.PPEBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await bll.GetPpeHistoryByPpeIssuanceId(orgId, issuanceId, PPEEntityType.ISSUANCE);
+            return await bll.GetPpeHistoryByPpeIssuanceId(orgId, issuanceId, PPEEntityType.PPEIssue);
         }
 
         [HttpPost]
@@ -221,7 +221,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> GetPpeHistoryByPpeItemId(int orgId, int itemId)
         {
             var bll = new BLL.PPEBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await bll.GetPpeHistoryByPpeIssuanceId(orgId, itemId, PPEEntityType.PPE_ITEM);
+            return await bll.GetPpeHistoryByPpeIssuanceId(orgId, itemId, PPEEntityType.PPEItem);
         }
         #endregion
     }

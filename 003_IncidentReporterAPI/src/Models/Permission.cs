@@ -1,0 +1,11 @@
+namespace IncidentReporter.API.Models
+{
+    /// <summary>
+    /// Module access level asked of the access-control service by [MimetoAuthorise]: the module enabled for the user
+    /// (the same scale as the plain "Read = 2" / "Create = 2" the other controllers pass).
+    /// </summary>
+    public enum Permission
+    {
+        ENABLED = 2
+    }
+}
