@@ -9,7 +9,7 @@ namespace IncidentReporter.Tests
     public class PPETests
     {
         // A PPE item is created on a site, read, listed and changed; the organisation's issuance statuses are set up on first
-        // read; the item is issued to a worker, the issue read, listed, returned, exported to a file and shown in the worker's
+        // read; the item is issued to a worker, the issue read, listed, returned (in its history), exported to a file and shown in the worker's
         // holdings; the item is deleted and then not found; an item without a name is refused.
         [Fact]
         public async Task ItemIsIssuedReturnedAndDeleted()
@@ -54,6 +54,9 @@ namespace IncidentReporter.Tests
                 new { PpeIssuanceStatusId = issuedStatusId, PPEItems = new[] { new { PPEIssuedItemId = issuedItemId, PPEItemId = itemId, PPEItemComments = "back in stock", ReturnedStatus = 1 } } }, s.Token);
             Assert.True((string)returned.Body?["Status"] == "Success", "PUT PPEIssues/{id}/Items: " + TestEnv.Show(returned));
             Assert.Contains("back in stock", (await TestEnv.CallApi(HttpMethod.Post, org + "/PPEIssues", new { PageNumber = 0, PageLimit = 10 }, s.Token)).Body.ToString());
+
+            var history = await TestEnv.CallApi(HttpMethod.Get, org + "/PPEIssues/" + issueId + "/History", null, s.Token);
+            Assert.Contains("Issued 1 PPE item.", history.Body.ToString());
 
             var exported = await TestEnv.CallApi(HttpMethod.Post, org + "/PPEIssues/Export", new { }, s.Token);
             Assert.True((string)exported.Body?["Status"] == "Success", "POST PPEIssues/Export: " + TestEnv.Show(exported));

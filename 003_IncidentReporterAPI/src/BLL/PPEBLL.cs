@@ -287,7 +287,7 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
                 transaction = null;
 
-                _repo.InsertPpeHistory(NewHistory(issue.Id, PPEEntityType.PPEIssue, $"Issued {request.PPEItems.Count} PPE item{(request.PPEItems.Count == 1 ? "" : "s")}."));
+                _repo.InsertPpeHistory(NewHistory(issue.Id, $"Issued {request.PPEItems.Count} PPE item{(request.PPEItems.Count == 1 ? "" : "s")}."));
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "PPE issued successfully.";
@@ -395,7 +395,7 @@ namespace IncidentReporter.API.BLL
                 issue.ModifiedBy = _currentUserDetails.CurentUserId;
                 await _repo.UpdatePPEIssue(issue);
 
-                _repo.InsertPpeHistory(NewHistory(ppeIssueId, PPEEntityType.PPEIssue, "PPE issue updated."));
+                _repo.InsertPpeHistory(NewHistory(ppeIssueId, "PPE issue updated."));
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "PPE issue updated successfully.";
@@ -532,7 +532,7 @@ namespace IncidentReporter.API.BLL
                     response.Message = "Comments are required.";
                     return response;
                 }
-                int historyId = _repo.InsertPpeHistory(NewHistory(issuanceId, PPEEntityType.PPEIssue, comments));
+                int historyId = _repo.InsertPpeHistory(NewHistory(issuanceId, comments));
                 response.Status = ResponseStatus.Success;
                 response.Message = "History added successfully.";
                 response.Data = new { Id = historyId };
@@ -618,13 +618,17 @@ namespace IncidentReporter.API.BLL
             };
         }
 
-        private PpeHistory NewHistory(int entityId, PPEEntityType entityType, string comments)
+        /// <summary>
+        /// A history comment on an issuance; history rows are kept as PpeComment entries of the issuance's id, as
+        /// the history query reads them.
+        /// </summary>
+        private PpeHistory NewHistory(int entityId, string comments)
         {
             var now = DateTime.UtcNow;
             return new PpeHistory
             {
                 EntityId = entityId,
-                EntityType = (int)entityType,
+                EntityType = (int)PPEEntityType.PpeComment,
                 Comments = comments,
                 CreatedBy = _currentUserDetails.CurentUserId,
                 ModifiedBy = _currentUserDetails.CurentUserId,
