@@ -37,7 +37,7 @@ namespace IncidentReporter.Tests
         }
 
         /// <summary>
-        /// Sends a request to the API; a body is sent as JSON, with any headers given. Returns the status and the parsed
+        /// Sends a request to the API; a body is sent as JSON (HttpContent as it is), with any headers given. Returns the status and the parsed
         /// answer. The API throttles each client address (429): such an answer is waited out and the request sent again.
         /// </summary>
         public static async Task<(int Status, JToken Body)> CallApi(HttpMethod method, string path, object body = null, string token = null,
@@ -48,7 +48,7 @@ namespace IncidentReporter.Tests
             {
                 var request = new HttpRequestMessage(method, path);
                 if (body != null)
-                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                    request.Content = body as HttpContent ?? new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 if (token != null)
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 foreach (var header in headers ?? new Dictionary<string, string>())

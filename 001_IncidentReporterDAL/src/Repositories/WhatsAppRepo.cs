@@ -131,5 +131,45 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally { CloseConnection(opened); }
         }
+
+        /// <summary>
+        /// The PTW consent conversation that a WhatsApp message (by its message SID) started, or null; replies are
+        /// matched to it through that SID.
+        /// </summary>
+        public Conversation GetConversationByMessageSid(string messageSid)
+        {
+            bool opened = false;
+            try
+            {
+                string sql = @"SELECT id AS Id, message_sid AS MessageSid, user_involved_id AS UserInvolvedId, ptw_id AS PtwId,
+                                      message_text AS MessageText, sent_time AS SentTime, message_status AS MessageStatus, status AS Status
+                                 FROM conversations
+                                 WHERE message_sid = @MessageSid AND status = @Status
+                                 LIMIT 1;";
+
+                opened = OpenConnection();
+                return _conn.QueryFirstOrDefault<Conversation>(sql, new { MessageSid = messageSid, Status = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(opened); }
+        }
+
+        /// <summary>
+        /// The registration consent record that a WhatsApp message (by its message SID) asked about, or null.
+        /// </summary>
+        public UserConsentDBO GetUserConsentByMessageSid(string messageSid)
+        {
+            bool opened = false;
+            try
+            {
+                string sql = @"SELECT id AS Id, user_id AS UserId, org_id AS OrgId, consent_status AS ConsentStatus, message_sid AS MessageSID
+                                 FROM user_registration_consents
+                                 WHERE message_sid = @MessageSid AND status = @Status
+                                 LIMIT 1;";
+
+                opened = OpenConnection();
+                return _conn.QueryFirstOrDefault<UserConsentDBO>(sql, new { MessageSid = messageSid, Status = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(opened); }
+        }
     }
 }
