@@ -48,7 +48,7 @@ namespace IncidentReporter.Tests
 
         static Task<(int Status, Newtonsoft.Json.Linq.JToken Body)> Reply(string repliedSid, string text)
         {
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["OriginalRepliedMessageSid"] = repliedSid, ["ButtonText"] = text, ["From"] = "whatsapp:+15550001" });
+            Func<HttpContent> form = () => new FormUrlEncodedContent(new Dictionary<string, string> { ["OriginalRepliedMessageSid"] = repliedSid, ["ButtonText"] = text, ["From"] = "whatsapp:+15550001" });
             return TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/receive-message", form);
         }
     }
