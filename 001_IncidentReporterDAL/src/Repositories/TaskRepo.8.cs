@@ -171,11 +171,11 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>Marks the task's assignee rows inactive.</summary>
-        public int DeleteTaskAssignees(int taskId, int modifiedBy, MySqlTransaction transaction = null)
+        public int DeleteTaskAssignees(int taskId, int orgId, MySqlTransaction transaction = null)
         {
-            const string sql = @"UPDATE task_assignees SET status = @Inactive, modified_by = @ModifiedBy, modified_on = UTC_TIMESTAMP()
-                                 WHERE task_id = @TaskId AND status = @Active";
-            return Run(() => _conn.Execute(sql, new { TaskId = taskId, ModifiedBy = modifiedBy, Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active }, transaction), transaction);
+            const string sql = @"UPDATE task_assignees SET status = @Inactive, modified_on = UTC_TIMESTAMP()
+                                 WHERE task_id = @TaskId AND organisation_id = @OrgId AND status = @Active";
+            return Run(() => _conn.Execute(sql, new { TaskId = taskId, OrgId = orgId, Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active }, transaction), transaction);
         }
 
         /// <summary>Marks the task's asset links inactive.</summary>
@@ -203,7 +203,15 @@ namespace IncidentReporter.DAL.Repositories
             if (assignees == null || !assignees.Any()) return;
             const string sql = @"INSERT INTO task_assignees (organisation_id, task_id, user_id, created_by, created_on, modified_by, modified_on, status)
                                  VALUES (@OrganisationId, @TaskId, @UserId, @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn, @Status)";
-            await Run(() => _conn.ExecuteAsync(sql, assignees, transaction), transaction);
+            // Ticket callers name the user in AssignedTo and leave status and modification unset.
+            var rows = assignees.Select(a => new
+            {
+                a.OrganisationId, a.TaskId, UserId = a.UserId != 0 ? a.UserId : a.AssignedTo, a.CreatedBy, a.CreatedOn,
+                ModifiedBy = a.ModifiedBy != 0 ? a.ModifiedBy : a.CreatedBy,
+                ModifiedOn = a.ModifiedOn != default(DateTime) ? a.ModifiedOn : a.CreatedOn,
+                Status = a.Status != 0 ? a.Status : (int)RecordStatus.Active
+            }).ToList();
+            await Run(() => _conn.ExecuteAsync(sql, rows, transaction), transaction);
         }
 
         /// <summary>One task_reminders row per reminder and user.</summary>

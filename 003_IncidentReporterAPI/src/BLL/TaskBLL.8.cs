@@ -145,6 +145,35 @@ namespace IncidentReporter.API.BLL
             return response;
         }
 
+        /// <summary>
+        /// Queues the assignee notification (NOTIFICATION_TO_TASK_ASSIGNEES) for a task whose details
+        /// the caller holds; nothing is sent when there are no assignees.
+        /// </summary>
+        public void SendTaskAssigneeNotifications(TasksDBO task, List<int> assigneeIds, int orgId)
+        {
+            if (assigneeIds == null || !assigneeIds.Any())
+            {
+                return;
+            }
+            var users = new UsersRepo(_conn).GetUserDetailsByIds(assigneeIds.Distinct().Cast<int?>().ToList());
+            string dueDate = string.Empty;
+            if (task.DueDate.HasValue && DateTime.TryParse(DateConversionHelper.ConvertDateTimeToLocalString(task.DueDate.Value,
+                    new OrganisationRepo(_conn).GetTimeZoneByOrgId(orgId)), out var localDue))
+            {
+                dueDate = localDue.ToString("dd-MMM-yyyy");
+            }
+            var message = new Event(Models.Events.NOTIFICATION_TO_TASK_ASSIGNEES.ToString());
+            message.Add("TaskId", task.Id);
+            message.Add("OrganisationId", orgId);
+            message.Add("TaskUid", task.TaskUid);
+            message.Add("TaskPriority", ((Priority)(task.Priority ?? 0)).ToString());
+            message.Add("TaskDescription", task.TaskDescription);
+            message.Add("DueDate", dueDate);
+            message.Add("AssigneeUserDetails", JsonConvert.SerializeObject(users));
+            message.Add("CategoryName", task.CategoryName);
+            NsqHelper.AddToNSQ(message, ConfigurationManager.AppSettings["TASK_ASSIGNEE_NOTIFICATIONS_TOPIC_NAME"]);
+        }
+
         /// <summary>One page of the organisation's tasks with the filter given.</summary>
         public async Task<BaseResponse> GetAllTask(int orgId, TaskFilterParam filter)
         {
@@ -252,7 +281,7 @@ namespace IncidentReporter.API.BLL
                 _repo.UpdateTask(existing, transaction);
                 if (update.AssigneeIds != null)
                 {
-                    _repo.DeleteTaskAssignees(taskId, currentUserId, transaction);
+                    _repo.DeleteTaskAssignees(taskId, orgId, transaction);
                     await _repo.BulkInsertTaskAssigneesAsync(update.AssigneeIds.Distinct().Select(userId => new TaskAssigneeDBO
                     {
                         OrganisationId = orgId,
