@@ -61,7 +61,7 @@ namespace IncidentReporter.API.BLL
                     var allSites = new IncidentsRepo(_conn)
                         .GetIncidentSitesForOrg(orgId, filter.SiteIds);
 
-                    var rawResults = await _repo.GetMultiSiteDashboardTasksCounts(orgId, filter);
+                    var rawResults = await _repo.GetTaskDashboardCountsBySite(orgId, filter);
 
                     // ToDictionary throws if the repository returns two rows for the same SiteId;
                     // the catch below would then report a generic error.

@@ -1308,7 +1308,9 @@ namespace IncidentReporter.API.BLL
             {
                 var rows = await _repo.GetTasksByEntityAndModule(orgId, entityId, moduleId);
                 response.Status = ResponseStatus.Success;
-                response.Data = rows;
+                response.Data = rows.GroupBy(r => r.SectionId)
+                    .Select(g => new EntityTaskSectionGroupDbo { SectionId = g.Key, TaskIds = g.Select(r => r.TaskId).ToList() })
+                    .ToList();
             }
             catch (Exception ex)
             {
