@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
+using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -49,6 +52,37 @@ namespace IncidentReporter.Tests
             }
             }
             finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
+        }
+
+        /// <summary>
+        /// A suggestion sent to the API (POST Organisations/{orgId}/Suggestions) is queued as SUGGESTION_REQUEST; the
+        /// running sender (004, on the API's queue folder) mails it through the gateway stand-in.
+        /// </summary>
+        [Fact]
+        public async Task SuggestionFromTheApiIsMailedThroughTheGateway()
+        {
+            int orgId;
+            using (var db = TestEnv.OpenDb())
+                orgId = Convert.ToInt32(new MySqlCommand("INSERT INTO organisations (organisation_name, sub_domain, status) VALUES ('Notified Org', 'notified-org', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+            string text = "Paint the stairs " + Guid.NewGuid().ToString("N");
+
+            using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+            {
+                var sent = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + orgId + "/Suggestions",
+                    new { Name = "Ann", PhoneNumber = "+15550002", Suggestion = text });
+                Assert.True(sent.Status == 200 && (string)sent.Body["Status"] == "Success", "POST Suggestions: " + TestEnv.Show(sent));
+
+                Func<bool> mailed = () => TestEnv.StandInRequests().Any(r =>
+                    ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
+                    ((string)r["body"] ?? "").Contains(text) && ((string)r["body"] ?? "").Contains("Notified Org"));
+                var deadline = DateTime.UtcNow.AddSeconds(180);
+                while (DateTime.UtcNow < deadline && !mailed())
+                    await Task.Delay(500);
+
+                string log = sender.Output;
+                Assert.True(mailed(), "no gateway mail with the suggestion; sender output:\n" +
+                    (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
+            }
         }
 
         static bool SentToGateway(string mobileNumber, string otp)
