@@ -300,7 +300,8 @@ namespace IncidentReporter.DAL.Models
     {
         Employee = 1,
         Contractor = 2,
-        Visitor = 3
+        Visitor = 3,
+        OtherCompany = 4
     }
 
     public enum SignatureStatus

@@ -86,7 +86,7 @@ namespace IncidentReporter.API.Helpers
                 {
                     foreach (var data in incident.CheckListData)
                     {
-                        if (data.CheckListType == CheckListType.Standard)
+                        if (data.CheckListType == CheckListType.Checklist)
                         {
                             checkListBuilder.Append("<tr>");
                             checkListBuilder.Append($"<td class='key'>{WebUtility.HtmlEncode(data.Question)}</td>");
