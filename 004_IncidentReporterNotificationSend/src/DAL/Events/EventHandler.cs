@@ -312,7 +312,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             }
         }
 
-        /// <summary>Batch reminders come as one event per organisation with the list of its batches.</summary>
+        /// <summary>Batch reminders come as one event per organisation with the list of its batches ({TniId, BatchId}, as 002 writes BatchesList).</summary>
         private static void BatchReminders(Notifier notifier, Event objEvent, string methodName)
         {
             var batches = ToArgument(objEvent.Get("BatchesList"), typeof(JArray)) as JArray ?? new JArray();
@@ -320,7 +320,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 Invoke(notifier, methodName, objEvent.EventName, objEvent.Get("OrgId"),
                     (object)batch.GetValue("TniId", StringComparison.OrdinalIgnoreCase) ?? 0,
-                    (object)batch.GetValue("Id", StringComparison.OrdinalIgnoreCase) ?? 0);
+                    (object)batch.GetValue("BatchId", StringComparison.OrdinalIgnoreCase) ?? 0);
             }
         }
 
