@@ -38,11 +38,9 @@ namespace IncidentReporter.Tests
             var read = await TestEnv.CallApi(HttpMethod.Get, tasks + "/" + taskId, null, s.Token);
             Assert.Equal(text, (string)read.Body["Data"]["TaskDescription"]);
 
-            var form = new MultipartFormDataContent { { new StringContent("{\"TaskDescription\":\"" + text + " both sides\",\"Priority\":3}"), "Request" } };
-            var put = new HttpRequestMessage(HttpMethod.Put, tasks + "/" + taskId) { Content = form };
-            put.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", s.Token);
-            using (var answer = await TestEnv.Api.SendAsync(put))
-                Assert.Equal("Success", (string)JObject.Parse(await answer.Content.ReadAsStringAsync())["Status"]);
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"TaskDescription\":\"" + text + " both sides\",\"Priority\":3}"), "Request" } };
+            var put = await TestEnv.CallApi(HttpMethod.Put, tasks + "/" + taskId, form, s.Token);
+            Assert.True((string)put.Body?["Status"] == "Success", "PUT Tasks: " + TestEnv.Show(put));
             read = await TestEnv.CallApi(HttpMethod.Get, tasks + "/" + taskId, null, s.Token);
             Assert.Equal(text + " both sides", (string)read.Body["Data"]["TaskDescription"]);
 
