@@ -19,11 +19,13 @@ namespace IncidentReporter.Tests
 
             using (var db = TestEnv.OpenDb())
                 new MySql.Data.MySqlClient.MySqlCommand("INSERT INTO organisation_settings (organisation_id, image_size, file_size, audio_size, video_size) VALUES (" + s.OrgId + ", 5, 5, 5, 5)", db).ExecuteNonQuery();
-            var form = new MultipartFormDataContent();
-            form.Add(new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }), "file", "medal.png");
-            var upload = new HttpRequestMessage(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload") { Content = form };
-            upload.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", s.Token);
-            var uploaded = JToken.Parse(await (await TestEnv.Api.SendAsync(upload)).Content.ReadAsStringAsync());
+            System.Func<HttpContent> form = () =>
+            {
+                var content = new MultipartFormDataContent();
+                content.Add(new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }), "file", "medal.png");
+                return content;
+            };
+            var uploaded = (await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload", form, s.Token)).Body;
             string picture = (string)uploaded.SelectToken("$..FilePath");
             Assert.True(picture != null && File.Exists(Path.Combine(TestEnv.Root, "out", "site", picture)), "upload: " + uploaded);
 
