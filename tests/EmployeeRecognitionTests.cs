@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -20,9 +19,11 @@ namespace IncidentReporter.Tests
 
             using (var db = TestEnv.OpenDb())
                 new MySql.Data.MySqlClient.MySqlCommand("INSERT INTO organisation_settings (organisation_id, image_size, file_size, audio_size, video_size) VALUES (" + s.OrgId + ", 5, 5, 5, 5)", db).ExecuteNonQuery();
-            Func<HttpContent> form = () => new MultipartFormDataContent
+            System.Func<HttpContent> form = () =>
             {
-                { new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }), "file", "medal.png" }
+                var content = new MultipartFormDataContent();
+                content.Add(new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 }), "file", "medal.png");
+                return content;
             };
             var uploaded = (await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload", form, s.Token)).Body;
             string picture = (string)uploaded.SelectToken("$..FilePath");
