@@ -44,35 +44,22 @@ namespace IncidentReporter.Tests
             Assert.Equal(404, (await TestEnv.CallApi(HttpMethod.Get, org + "/Contractors/" + (id + 100000), null, s.Token)).Status);
         }
 
-        // The company's fields go as JSON in the form field "data", a file (if named) beside them; a throttled (429)
-        // answer is waited out as TestEnv.CallApi does.
-        static async Task<(int Status, JToken Body)> SendForm(HttpMethod method, string path, object data, string fileName, string token)
+        // The company's fields go as JSON in the form field "data", a file (if named) beside them.
+        static Task<(int Status, JToken Body)> SendForm(HttpMethod method, string path, object data, string fileName, string token)
         {
-            while (true)
+            Func<HttpContent> form = () =>
             {
-                var form = new MultipartFormDataContent();
-                form.Add(new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data)), "data");
+                var content = new MultipartFormDataContent();
+                content.Add(new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data)), "data");
                 if (fileName != null)
                 {
                     var file = new ByteArrayContent(Encoding.UTF8.GetBytes("%PDF-1.4 permit"));
                     file.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
-                    form.Add(file, "file", fileName);
+                    content.Add(file, "file", fileName);
                 }
-                var request = new HttpRequestMessage(method, path) { Content = form };
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (var response = await TestEnv.Api.SendAsync(request))
-                {
-                    if ((int)response.StatusCode == 429)
-                    {
-                        await Task.Delay(TimeSpan.FromSeconds(1));
-                        continue;
-                    }
-                    string text = await response.Content.ReadAsStringAsync();
-                    JToken body;
-                    try { body = JToken.Parse(text); } catch (Newtonsoft.Json.JsonReaderException) { body = new JValue(text); }
-                    return ((int)response.StatusCode, body);
-                }
-            }
+                return content;
+            };
+            return TestEnv.CallApi(method, path, form, token);
         }
     }
 }
