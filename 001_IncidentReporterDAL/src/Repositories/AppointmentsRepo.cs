@@ -13,7 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// settings: opening hours, slot length and size, auto-approval (appointment_settings), as
     /// AppointmentsBLL and the user data export read and write them.
     /// </summary>
-    public class AppointmentsRepo : BaseRepo
+    public partial class AppointmentsRepo : BaseRepo
     {
         public AppointmentsRepo(string connectionString) : base(connectionString) { }
 
