@@ -6876,6 +6876,66 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
+-- incidents: incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
+-- author and skip-investigation flag, a category's short code, configuration and the ticket category a FIR is
+-- raised from, outside approvers named by e-mail, the processes and assets of an incident, the user who set each
+-- status, and the FIR raised from a ticket.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS is_skip_investigation TINYINT(1) NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS short_code VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS configuration TEXT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS ticket_category_id INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS approver_name VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS email_address VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS approval_status_id INT NULL;
+CREATE TABLE IF NOT EXISTS incident_management_incident_processes (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  process_list_id INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS incident_management_incident_assets (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  asset_id INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS incident_management_status_users (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  organisation_id INT NULL,
+  user_id INT NULL,
+  status_id INT NULL,
+  created_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS ticket_fir_mapping (
+  id INT NOT NULL AUTO_INCREMENT,
+  ticket_id INT NULL,
+  fir_id INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -580,6 +580,7 @@ namespace IncidentReporter.DAL.Models
     {
         IncidentManagementIncident = 1,
         IncidentManagementIncidentCategory = 2,
+        Audit_Log = 3,
     }
 
     public enum RiskAssessmentCommentEntityType

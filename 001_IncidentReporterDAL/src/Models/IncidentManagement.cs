@@ -46,6 +46,11 @@ namespace IncidentReporter.DAL.Models
         public int MimetoRoleId { get; set; }
         public int? UserId { get; set; }
         public string ApproverName { get; set; }
+        /// <summary>
+        /// An outside approver named by e-mail (no user account).
+        /// </summary>
+        public string EmailAddress { get; set; }
+        public int? ApprovalStatusId { get; set; }
         public bool IsApproved { get; set; }
         /// <summary>
         /// Sequence sets the approval order among approvers of one incident.

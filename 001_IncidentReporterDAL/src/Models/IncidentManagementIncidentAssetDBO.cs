@@ -16,5 +16,6 @@ namespace IncidentReporter.DAL.Models
         public DateTime? ModifiedOn { get; set; }
         public int? ModifiedBy { get; set; }
         public RecordStatus Status { get; set; }
+        public string AssetName { get; set; }
     }
 }

@@ -222,7 +222,7 @@ namespace IncidentReporter.API.BLL
                 {
                     approvers = request.Approvers.Select(x => new IncidentApproverDBO
                     {
-                        IncidentId = incidentManagementIncident.Id,
+                        IncidentManagementIncidentId = incidentManagementIncident.Id,
                         EmailAddress = x.Email,
                         ApproverName = x.Name
                     }).ToList();
@@ -262,8 +262,8 @@ namespace IncidentReporter.API.BLL
                 // Log audit - NEW INCIDENT CREATED (new entity)
                 await LogAuditAsync(
                     incidentId: incidentManagementIncident.Id,
-                    AuditLogEntityType.Incident,
-                    AuditLogChangeType.IncidentCreated,
+                    AuditLogEntityType.IncidentManagementIncident,
+                    AuditLogChangeType.Created,
                     null,
                     incidentIncidentManagementIncident
                 );

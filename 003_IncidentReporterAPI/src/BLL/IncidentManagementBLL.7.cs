@@ -67,14 +67,14 @@ namespace IncidentReporter.API.BLL
                     ["ModifiedOn"] = incidentDetails.ModifiedOn.ToString("o")
                 };
                 var payload = JsReportNormaliser.BuildBasePayload(
-                    moduleName: "Incident Management",
-                    extraAttributes: extra,
-                    checks: checksToken,
-                    lineItems: InspectionV2JsReportPayloadBuilder.ToToken(incidentHistory),
-                    userAssociation: null,
-                    timeZoneName: timeZoneByOrgId,
-                    userAssociationMap: UserAssociationMapBuilder.BuildForConfigChecksJson(incidentDetails.ConfigChecks, urf.urd._connectionString),
-                    areaLookup: null);
+                    moduleKey: "Incident Management",
+                    metadata: extra,
+                    checksToken: checksToken,
+                    transitionHistoryToken: InspectionV2JsReportPayloadBuilder.ToToken(incidentHistory),
+                    actionChecksToken: null,
+                    timeZone: timeZoneByOrgId,
+                    userIdNameMap: UserAssociationMapBuilder.BuildForConfigChecksJson(incidentDetails.ConfigChecks, urf.urd._connectionString),
+                    associationNameMapByModuleId: null);
                 // ExportData is attached after the base payload is built, so the normalisation
                 // below also covers it.
                 payload["ExportData"] = JToken.FromObject(exportData);
@@ -136,7 +136,7 @@ namespace IncidentReporter.API.BLL
                 List<string> pendingWithNames = new List<string>();
 
                 //level 0 approval PendingWith checking values
-                List<IncidentApproverDBO> levelZeroApprovers = incidentApprovers.Where(x => x.LevelOfApprover == IncidentApproverLevel.Level_0 && x.Status == RecordStatus.Active && !x.IsApproved).ToList();
+                List<IncidentApproverDBO> levelZeroApprovers = incidentApprovers.Where(x => x.LevelOfApprover == IncidentApproverLevel.LevelOne && x.Status == RecordStatus.Active && !x.IsApproved).ToList();
                 // Level 1 approvers are only considered once no active, unapproved level 0
                 // approver remains.
                 if (levelZeroApprovers.Any())
@@ -173,7 +173,7 @@ namespace IncidentReporter.API.BLL
                     // Approvers are tried in Sequence order. The first user with access to the
                     // incident's site, or the first role, becomes the single pending approver.
                     // Users without site access are passed over.
-                    List<IncidentApproverDBO> levelOneApprovers = incidentApprovers.Where(x => x.LevelOfApprover == IncidentApproverLevel.Level_1 && x.Status == RecordStatus.Active && !x.IsApproved).OrderBy(x => x.Sequence).ToList();
+                    List<IncidentApproverDBO> levelOneApprovers = incidentApprovers.Where(x => x.LevelOfApprover == IncidentApproverLevel.LevelTwo && x.Status == RecordStatus.Active && !x.IsApproved).OrderBy(x => x.Sequence).ToList();
                     IncidentApproverDBO incidentApproverDBO = null;
                     List<int> siteIds = new List<int> { incident.SiteId };
 

@@ -45,7 +45,7 @@ namespace IncidentReporter.API.BLL
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
                     Status = RecordStatus.Active,
-                    EntityType = entityType == AuditLogEntityType.Version ? InvestigationCommentEntityType.IR : InvestigationCommentEntityType.Task
+                    EntityType = entityType == AuditLogEntityType.Investigation ? InvestigationCommentEntityType.Investigation : InvestigationCommentEntityType.InvestigationCategory
                 };
                 _repo.InsertInvestigationHistory(investigationHistory);
             }
