@@ -8070,4 +8070,17 @@ CREATE TABLE IF NOT EXISTS user_module_notifications (
   KEY ix_user_module_notifications_header (module_notification_id)
 );
 
+-- notif2: a user's general notification settings (GeneralNotificationSettingService.CheckIfUserAllowed, Notifier
+-- part 11): one row per user and GeneralNotificationType; no row means the notification is sent.
+CREATE TABLE IF NOT EXISTS user_general_notification_settings (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  user_id INT NOT NULL,
+  notification_type INT NOT NULL,
+  is_allowed TINYINT(1) NOT NULL DEFAULT 1,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  KEY ix_user_general_notification_settings_user (user_id, notification_type)
+);
+
 -- ==================== end 004 ====================

@@ -30,7 +30,7 @@ namespace IncidentReporter.NotificationSender
         /// Response. A null toAddress or ccAddress throws on Split and is reported through the
         /// catch.
         /// </summary>
-        public static ResponseDBO SendEmail(string template, string subject, object args, string toAddress, string ccAddress = "", List<KeyValuePair<string, Byte[]>> reportAttachments = null, List<string> additionalAttachmentsFilePath = null, string rootEmailTemplatePath = null, OrganisationFromConfig organisationFromAddress = null)
+        public static ResponseDBO SendEmail(string template, string subject, object args, string toAddress, string ccAddress = "", List<KeyValuePair<string, Byte[]>> reportAttachments = null, List<string> additionalAttachmentsFilePath = null, string rootEmailTemplatePath = null, OrganisationFromConfig organisationFromAddress = null, string organisationLogo = null)
         {
             ResponseDBO responseModel = new ResponseDBO();
             try
@@ -62,6 +62,7 @@ namespace IncidentReporter.NotificationSender
                 // holds the rendered body even if the gateway call later fails.
                 string templateBody = ReadFile(template, rootEmailTemplatePath);
                 templateBody = BindDataToTemplate(templateBody, args);
+                templateBody = templateBody.Replace("{OrganisationLogo}", organisationLogo ?? string.Empty);
                 responseModel.TemplateContent = templateBody;
 
                 LogInfo("Initializing Email Service Client", null, "SendEmail");

@@ -594,4 +594,13 @@ namespace IncidentReporter.NotificationSender.Models
     {
         Description
     }
+
+    /// <summary>
+    /// Notification types a user can turn off in the general notification settings
+    /// (user_general_notification_settings.notification_type).
+    /// </summary>
+    public enum GeneralNotificationType
+    {
+        PtwRequestStatusChanged = 1
+    }
 }

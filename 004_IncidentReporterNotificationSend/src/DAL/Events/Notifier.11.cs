@@ -100,7 +100,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         var result = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                           string.Format(ConfigurationManager.AppSettings["PTW_EXTENSION_GENERIC_SUBJECT"], durationInHours, permitToWorkUId, pendingReviewStatusPastTense.ToLower(), statusChangeUserDisplayName),
-                          pushParams, user.Email, string.Empty, null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId),null,orgLogoTag);
+                          pushParams, user.Email, string.Empty, null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId), orgLogoTag);
                         if (result != null && result.isSent)
                         {
                             // Only users whose e-mail reports as sent are queued for the in-app
@@ -241,7 +241,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         var result = EmailHelper.SendEmail(ConfigurationManager.AppSettings["PTW_GENERIC_EMAIL_TEMPLATE"],
                          string.Format(ConfigurationManager.AppSettings["PTW_EXTENSION_GENERIC_SUBJECT"], durationInHours, permitToWorkUId, "Rejected".ToLower(), statusChangeUserDisplayName),
-                         pushParams, user.Email, string.Empty, null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId), null, orgLogoTag);
+                         pushParams, user.Email, string.Empty, null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId), orgLogoTag);
                         if (result != null && result.isSent)
                         {
                             // Only a confirmed e-mail send adds the user to the in-app
