@@ -343,7 +343,7 @@ namespace IncidentReporter.API.BLL
 
                 // Checks may arrive as a JSON token or as another object; both become a string for
                 // the export.
-                var checksJson = workPermit.Checks is JToken jToken
+                string checksJson = workPermit.Checks is JToken jToken
                     ? jToken.ToString(Formatting.None)
                     : workPermit.Checks?.ToString();
                 var transitionHistoryJson = await _workPermitV2Repo
@@ -430,7 +430,7 @@ namespace IncidentReporter.API.BLL
                         .AddNameValue("modifiedOn", JsReportPdfExportHelper.FormatDateForPdf(workPermit.ModifiedOn, timeZone))
                         .AddChecks(pdfChecksToken)
                         .AddTransitionHistory(IncidentReporter.API.Helpers.JsReportPayloadModelHelper.ConvertJsonToModuleTransitionModels(transitionHistoryJson, timeZone))
-                        .AddModuleAssociationMaps(IncidentReporter.API.Helpers.ModuleAssociationHelper.CreateUserAssociationMapForJsReport(checksJson), moduleAssociationNameMap)
+                        .AddModuleAssociationMaps(UserAssociationMapBuilder.BuildForConfigChecksJson(checksJson, _connectionString), moduleAssociationNameMap)
                         .AddUnifiedPermitLayout()
                         .AddActionTrackerAssociationCards(associatedActionTrackers)),
                     filePath,

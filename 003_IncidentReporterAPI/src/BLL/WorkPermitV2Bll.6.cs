@@ -153,12 +153,16 @@ namespace IncidentReporter.API.BLL
             var notificationRequests = notifications
                 .Select(row => new NotificationOrchestratorRequestDto
                 {
-                    OrgId = orgId,
-                    EntityId = row.EntityId,
-                    EntityIds = new List<int> { row.EntityId },
-                    EntityTypeId = NotificationOrchestratorEntityTypeHelper.WorkPermit,
-                    ContextParameters = contextParams,
-                    WorkflowTransitionNotification = row
+                    TemplateId = row.TemplateId,
+                    TargetType = row.TargetType,
+                    RecipientScopePolicy = row.RecipientScopePolicy,
+                    EntityType = WorkPermitV2NotificationEntityTypes[0],
+                    ModuleId = moduleId,
+                    NotifyRoleId = row.NotifyRoleId,
+                    NotifyUserId = row.NotifyUserId,
+                    NotifyDynamicActor = row.DynamicActorKey,
+                    EntityContext = new EntityContextDto { Parameters = contextParams },
+                    ActorContext = actorContext
                 })
                 .ToList();
 
@@ -235,7 +239,7 @@ namespace IncidentReporter.API.BLL
                     entityType: WorkPermitV2NotificationEntityTypes[0],
                     moduleId: moduleId,
                     entityId: workPermitId,
-                    contextParameters: BuildWorkPermitV2NotificationContext(
+                    contextParams: BuildWorkPermitV2NotificationContext(
                         orgId, workPermitId, organisation));
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> CreateWorkPermitV2Async(int orgId, [FromBody] CreateWorkPermitV2RequestDto request)
         {
             var workPermitBusinessService = new WorkPermitV2Bll(_connectionString, CurrentUserDetails);
-            return await workPermitBusinessService.CreateWorkPermitV2Async(orgId, request);
+            return await workPermitBusinessService.CreateWorkPermitV2Async(request, orgId);
         }
 
         [HttpPost]
@@ -34,7 +34,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> RenewWorkPermitV2Async(int orgId, int workPermitId, [FromBody] CreateRenewalWorkPermitV2RequestDto request)
         {
             var workPermitBusinessService = new WorkPermitV2Bll(_connectionString, CurrentUserDetails);
-            return await workPermitBusinessService.RenewWorkPermitV2Async(orgId, workPermitId, request);
+            return await workPermitBusinessService.RenewWorkPermitV2Async(request, orgId, workPermitId);
         }
 
         [HttpPut]

@@ -17,7 +17,7 @@ namespace IncidentReporter.API.Helpers
     /// Builds export file names and report payload data for rendering records through the report
     /// service.
     /// </summary>
-    public static class JsReportPdfExportHelper
+    public static partial class JsReportPdfExportHelper
     {
         public static async Task<string> GetConfiguredFileExtensionAsync(
             string connectionString,

@@ -30,7 +30,7 @@ namespace IncidentReporter.DAL.Models
     public class VisitorVisitTypeDBO { }
 
     /// <summary>Fixed lookups the BLLs and access attributes read.</summary>
-    public static class ConstantsDBO
+    public static partial class ConstantsDBO
     {
         /// <summary>
         /// App module names whose portal module is not the name without its "app-" prefix (app name
