@@ -6876,6 +6876,20 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
+-- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
+-- in an organisation, with its answers.
+CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `user_id` INT NULL,
+  `query` TEXT NULL,
+  `response` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (`id`),
+  KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
+);
+
 -- ==================== end 003 ====================
 
 

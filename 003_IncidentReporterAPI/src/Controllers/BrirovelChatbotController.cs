@@ -18,7 +18,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<IHttpActionResult> AskBrirovelAssistant(int orgId, [FromBody] BrirovelQueryRequestDTO request)
         {
             var connectionString = AppConfig.Conn("CONNECTION_STRING");
-            var chatbotHelper = new BrirovelChatbotHelper(connectionString, CurrentUserDetails);
+            var chatbotHelper = new BrirovelBLL(connectionString, CurrentUserDetails);
             var response = await chatbotHelper.GetChatbotResponseAsync(orgId,request);
             return Ok(response);
         }
@@ -35,7 +35,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<IHttpActionResult> GetUserChatHistory(int orgId)
         {
             var connectionString = AppConfig.Conn("CONNECTION_STRING");
-            var chatbotHelper = new BrirovelChatbotHelper(connectionString, CurrentUserDetails);
+            var chatbotHelper = new BrirovelBLL(connectionString, CurrentUserDetails);
             var response = await chatbotHelper.GetUserChatHistory(orgId);
             return Ok(response);
         }
