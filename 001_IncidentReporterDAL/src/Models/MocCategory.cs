@@ -62,6 +62,16 @@ namespace IncidentReporter.DAL.Models
     }
 
     /// <summary>
+    /// Filter of the category list; with no SiteId the list is limited to the user's sites.
+    /// </summary>
+    public class MocCategoryFilterDTO
+    {
+        public List<int> SiteId { get; set; }
+        public int PageNumber { get; set; }
+        public int PageSize { get; set; }
+    }
+
+    /// <summary>
     /// TotalCount is the full match count, which can exceed Categories when results are paged.
     /// </summary>
     public class MocCategoryListResult

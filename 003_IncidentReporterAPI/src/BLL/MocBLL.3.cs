@@ -1,6 +1,5 @@
 using Amazon.Runtime.Internal;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Caching;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -22,12 +21,8 @@ namespace IncidentReporter.API.BLL
     /// data, then delegates storage to MocRepo on one shared MySqlConnection, which must be closed
     /// after each transactional use.
     /// </summary>
-    public class MocBLL : BaseBLL
+    public partial class MocBLL : BaseBLL
     {
-        private readonly MocRepo _repo;
-        private readonly RequestParams _currentUserDetails;
-        private readonly MySqlConnection _conn;
-        private readonly string _connectionString;
         /// <summary>
         /// Replaces a category's name, configuration, optional short code and full set of site
         /// assignments. On success it records an audit entry holding the old and new name and

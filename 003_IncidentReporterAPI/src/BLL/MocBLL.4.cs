@@ -1,7 +1,5 @@
-using IncidentReporter.API.Configuration;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Transformers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;

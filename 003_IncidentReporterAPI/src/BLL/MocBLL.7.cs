@@ -1,10 +1,8 @@
 using IncidentReporter.API.Controllers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.FluentMigrator;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Transactions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;

@@ -1,6 +1,5 @@
 using AutoMapper;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.S3;
 using IncidentReporter.API.Services;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
@@ -11,8 +10,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Threading.Tasks;
-using static IncidentReporter.API.Models.NotificationModel;
-using static IncidentReporter.DAL.Models.CommonEnums;
 
 namespace IncidentReporter.API.BLL
 {

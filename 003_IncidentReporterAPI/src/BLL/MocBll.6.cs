@@ -1,12 +1,9 @@
 using AutoMapper;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Helpers.CustomExceptions;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Quim;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Services;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using System;
@@ -23,9 +20,6 @@ using System.Web;
 using System.Web.Http.Results;
 using System.Web.Security;
 using static IncidentReporter.API.Helpers.AttachmentsHelper;
-using static IncidentReporter.DAL.Models.ConvertQuimRequestToJsonPayloadFormatDTO;
-using static IncidentReporter.DAL.Models.ConvertQuimRequestToJsonPayloadFormatDTO.ConvertAnswerItem;
-using static IncidentReporter.DAL.Models.ConvertQuimRequestToJsonPayloadFormatDTO.ConvertSectionItem;
 
 namespace IncidentReporter.API.BLL
 {

@@ -1,7 +1,6 @@
 using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Common;
 using IncidentReporter.DAL.Models;
 using NLog;
 using System;
