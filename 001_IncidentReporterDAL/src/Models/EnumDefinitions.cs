@@ -671,6 +671,10 @@ namespace IncidentReporter.DAL.Models
     {
         LevelOne = 0,//initiator
         LevelTwo = 1,
+        Role,
+        User,
+        Organisation,
+        Department,
     }
 
     public enum SafetyKaizenApproverLevel

@@ -15,7 +15,6 @@ using System.Web;
 using System.Web.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RestSharp;
 
 namespace IncidentReporter.API.BLL
 {
@@ -175,9 +174,12 @@ namespace IncidentReporter.API.BLL
                         LevelOfApprover = approver.LevelOfApprover,
                         Sequence = approver.Sequence,
                         UserId = approver.UserId,
-                        RoleId = approver.RoleId,
+                        MimetoRoleId = approver.MimetoRoleId,
+                        LevelOfApproverString = approver.LevelOfApprover.ToString(),
                         RiskAssessmentId = riskAssessment.Id,
-                        OrganisationId = orgId
+                        Status = RecordStatus.Active,
+                        CreatedBy = _currentUserDetails.CurentUserId,
+                        CreatedOn = DateTime.UtcNow
                     }).ToList();
 
                     // Persist approvers atomically within the outer transaction and await completion.
@@ -228,7 +230,7 @@ namespace IncidentReporter.API.BLL
                     var attachment = AttachmentsHelper.ConvertToAttachment(HttpContext.Current.Request.Files[i]);
                     if (attachment != null && attachment.AttachmentType != null)
                     {
-                        var attachmentType = AttachmentsHelper.GetFileAttachmentType(attachment.FileName.GetFileExtension());
+                        var attachmentType = AttachmentsHelper.GetFileAttachmentType(AttachmentsHelper.GetFileExtension(attachment.FileName));
                         if (attachmentType == null)
                         {
                             response.ErrorCode = DAL.Models.ErrorCode.InvalidImage;
@@ -268,7 +270,7 @@ namespace IncidentReporter.API.BLL
                     {
                         AttachmentTypeName = Convert.ToString(attachmentTypes[i].Value),
                         Path = savedPath,
-                        EntityType = EntityType.Hira,
+                        EntityType = EntityType.RiskAssessments,
                         EntityId = riskAssessment.Id,
                         FileName = attachments[i].FileName,
                         Created = DateTime.UtcNow,
@@ -325,7 +327,7 @@ namespace IncidentReporter.API.BLL
                 }
 
 
-                await LogAuditAsync(riskAssessment.Id, AuditLogEntityType.HIRA, AuditLogChangeType.Create, null, hiraAuditLogData);
+                await LogAuditAsync(riskAssessment.Id, AuditLogEntityType.RiskAssessment, AuditLogChangeType.Created, null, hiraAuditLogData);
 
                 // Falls back to a fresh read when the config loaded after insert came back null.
                 var riskAssessmentActivityConfig = riskAssessment.RiskAssessmentActivityConfig;

@@ -121,14 +121,16 @@ namespace IncidentReporter.API.BLL
                     {
                         RiskAssessmentId = riskAssessmentId,
                         LevelOfApprover = x.LevelOfApprover,
-                        TeamName = x.TeamName,
+                        LevelOfApproverString = x.LevelOfApprover.ToString(),
+                        MimetoRoleId = x.MimetoRoleId,
                         UserId = x.UserId,
-                        Status = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation ? ApprovalStatus.Approved : ApprovalStatus.Pending,
+                        Status = RecordStatus.Active,
+                        IsApproved = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation,
                         Sequence = x.Sequence,
-                        CreatedBy = x.CreatedBy,
-                        CreatedDate = DateTime.UtcNow,
-                        ApprovedBy = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation ? _currentUserDetails.CurentUserId : null,
-                        ApprovedDate = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation ? DateTime.UtcNow : (DateTime?)null
+                        CreatedBy = _currentUserDetails.CurentUserId,
+                        CreatedOn = DateTime.UtcNow,
+                        ModifiedBy = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation ? _currentUserDetails.CurentUserId : (int?)null,
+                        ModifiedOn = x.LevelOfApprover == RiskAssessmentApproverLevel.Organisation ? DateTime.UtcNow : (DateTime?)null
                     }).ToList();
 
                     var insertedCount = await _repo.BulkInsertRiskAssessmentApproversAsync(allApprovers, transaction);
@@ -312,7 +314,7 @@ namespace IncidentReporter.API.BLL
 
                 }
 
-                await LogAuditAsync(riskAssessmentId, AuditLogEntityType.HIRA, AuditLogChangeType.updated, previous, updated, 
+                await LogAuditAsync(riskAssessmentId, AuditLogEntityType.RiskAssessment, AuditLogChangeType.Updated, previous, updated, 
                    request.CommentRequest?.Comment
                 );
                 var oldChecks = BuildAuditChecksFromConfig(riskAssessment.RiskAssessmentActivityConfig);

@@ -82,7 +82,7 @@ namespace IncidentReporter.API.Controllers
             // comment actions, uses CheckCompanyAdmin: false, so users who are not company admins
             // can reach it with HIRA read permission.
             var riskAssessmentBLL = new RiskAssessmentBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await riskAssessmentBLL.GetRiskAssessmentCommentsAsync(orgId, riskAssessmentId, RiskAssessmentCommentEntityType.Assessment);
+            return await riskAssessmentBLL.GetRiskAssessmentCommentsAsync(orgId, riskAssessmentId, RiskAssessmentCommentEntityType.RiskAssessment);
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace IncidentReporter.API.Controllers
             var riskAssessmentBLL = new RiskAssessmentBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // HIRA marks the id as a risk assessment type id rather than an assessment id. See
             // GetRiskAssessmentCommentsAsync above.
-            return await riskAssessmentBLL.GetRiskAssessmentCommentsAsync(orgId, riskAssessmentTypeId, RiskAssessmentCommentEntityType.HIRA);
+            return await riskAssessmentBLL.GetRiskAssessmentCommentsAsync(orgId, riskAssessmentTypeId, RiskAssessmentCommentEntityType.RiskAssessmentType);
         }
 
         /// <summary>
