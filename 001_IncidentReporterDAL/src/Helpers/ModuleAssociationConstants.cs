@@ -108,5 +108,29 @@ namespace IncidentReporter.DAL.Helpers
             {
                 { "action-tracker-v2", "Action Trackers" },
             };
+
+        /// <summary>
+        /// Table name to the portal route of one of its records; {orgId} and {id} are filled in
+        /// per record. These are the routes the modules' own links point at.
+        /// </summary>
+        public static readonly Dictionary<string, string> PORTAL_ROUTE_MAP =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "audits_v2",                    "#/audit-v2/view/{orgId}/{id}" },
+                { "environment_management_v2",    "#/environment-management/edit-environment-management/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "fir",                          "#/fir-v2/view/{orgId}/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "health_requests_v2",           "#/health-v2/edit-health-v2/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "hira_v2",                      "#/hira-v2/edit-hira-v2/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "inspections_v2",               "#/inspection-v2/edit/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "investigations",               "#/investigation-v2/edit/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "kiken_yochi_training",         "#/kiken-yochi-training/edit/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "last_minute_risk_assessment",  "#/last-minute-risk-assessment/edit/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "libraries",                    "#/library-v2/edit-library-v2/{id}" },
+                { "moc_v2",                       "#/moc-v2/edit-moc-v2/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "preventive_maintenance",       "#/preventive-maintenance/edit-preventive-maintenance/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "quality_management_v2",        "#/quality-management/edit-quality-management/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "safety_kaizen_v2",             "#/kaizen-v2/edit-kaizen-v2/{id}?dlType=viewRecord&orgId={orgId}" },
+                { "work_permits_v2",              "#/work-permit-v2/view-work-permit/{orgId}/{id}?dlType=viewRecord&orgId={orgId}" },
+            };
     }
 }

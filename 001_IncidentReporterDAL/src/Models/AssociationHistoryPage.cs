@@ -6,8 +6,8 @@ namespace IncidentReporter.DAL.Models
     public class AssociationHistoryPage
     {
         public int TotalCount { get; set; }
-        public List<int> FirstRecordIds { get; set; }
-        public List<int> LastRecordIds { get; set; }
-        public List<int> TargetRecordIds { get; set; }
+        public List<int> FirstRecordIds { get; set; } = new List<int>();
+        public List<int> LastRecordIds { get; set; } = new List<int>();
+        public List<int> TargetRecordIds { get; set; } = new List<int>();
     }
 }

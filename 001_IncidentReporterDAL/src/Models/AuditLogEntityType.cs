@@ -3,7 +3,7 @@ namespace IncidentReporter.DAL.Models
     /// <summary>
     /// Each number is stored in change-log rows to name the record kind, so keep existing values
     /// fixed. New kinds go at the end with the next unused number; the list has no gaps from 1 to
-    /// 44.
+    /// 56.
     /// </summary>
     public enum AuditLogEntityType
     {
@@ -50,6 +50,18 @@ namespace IncidentReporter.DAL.Models
         CustomerComplaint = 41,
         PeriodicHealthCheckup = 42,
         Organisation=43,
-        CustomerComplaintSetup = 44
+        CustomerComplaintSetup = 44,
+        Incident = 45,
+        IncidentCompletion = 46,
+        IncidentPository = 47,
+        NearMiss = 48,
+        NearMissCompletion = 49,
+        Workplace = 50,
+        HazardReporting = 51,
+        InspectionResponse = 52,
+        WorkplaceCompletion = 53,
+        RiskAssessmentCompletion = 54,
+        HazardReportReply = 55,
+        IncidentInvestigation = 56
     }
 }

@@ -2,7 +2,7 @@ namespace IncidentReporter.DAL.Models
 {
     /// <summary>
     /// Names the kind of record that files or history rows are stored against. Stored rows keep
-    /// these numbers, so never renumber them. Add new kinds at the end; values run from 1 to 37
+    /// these numbers, so never renumber them. Add new kinds at the end; values run from 1 to 50
     /// without gaps.
     /// </summary>
     public enum EntityType
@@ -43,6 +43,19 @@ namespace IncidentReporter.DAL.Models
         HealthHistory = 34,
         PeriodicHealthCheckupHistory = 35,
         ActionTrackers = 36,
-        LibraryV2 = 37
+        LibraryV2 = 37,
+        Incident = 38,
+        IncidentCompletionAttachments = 39,
+        IncidentPositoryCommentsAttachments = 40,
+        NearMiss = 41,
+        NearMissCompletionAttachments = 42,
+        Workplaces = 43,
+        RiskAssessment = 44,
+        HazardReporting = 45,
+        Inspection = 46,
+        InspectionResponse = 47,
+        RiskAssessmentCompletion = 48,
+        HazardReportReplyAttachments = 49,
+        IncidentInvestigationAttachments = 50
     }
 }
