@@ -1,8 +1,5 @@
-using IncidentReporter.API.EncryptTokenHandler;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.SendGridEmailService;
-using IncidentReporter.API.SMTPEmailService;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -14,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using IncidentReporter.API.MobileAppDataGateway;
 
 namespace IncidentReporter.API.BLL
 {

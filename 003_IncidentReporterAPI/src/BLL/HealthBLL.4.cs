@@ -1,9 +1,7 @@
 using AutoMapper;
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.Services;
 using IncidentReporter.DAL.Models;
-using IncidentReporter.DAL.Models.AI;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

@@ -1,15 +1,5 @@
 using Amazon.SimpleNotificationService.Model;
-using IncidentReporter.API.BusinessLogicLayer;
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Admin;
-using IncidentReporter.API.Models.Inspection;
-using IncidentReporter.API.Models.Notification;
-using IncidentReporter.API.Models.TalteTor;
-using IncidentReporter.API.Models.QrCode;
-using IncidentReporter.API.Models.Resolve;
-using IncidentReporter.API.Models.Users;
-using IncidentReporter.API.QueueManager;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Controllers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
