@@ -1,7 +1,5 @@
 using IncidentReporter.API.Helpers;
-using IncidentReporter.API.Helpers.Custom_Exceptions;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.DTO;
 using IncidentReporter.DAL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;

@@ -1,7 +1,5 @@
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Request;
-using IncidentReporter.API.Models.Response;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Helpers;
@@ -14,10 +12,8 @@ using System.Linq;
 using System.Transactions;
 using System.Web;
 using System.Threading.Tasks;
-using IncidentReporter.API.Models.Proxies;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using IncidentReporter.API.Extensions;
 using NLog;
 
 namespace IncidentReporter.API.BLL

@@ -1,5 +1,4 @@
 using IncidentReporter.API.BLL;
-using IncidentReporter.API.Config;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.Services;

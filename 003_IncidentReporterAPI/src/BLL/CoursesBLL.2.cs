@@ -1,13 +1,10 @@
 using AutoMapper;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Services.Interfaces;
-using IncidentReporter.DAL.Common.Enums;
 using IncidentReporter.DAL.Constants;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.Interfaces;
 using Microsoft.Reporting.WebForms;
 using MySql.Data.MySqlClient;
 using OfficeOpenXml;

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Transactions;
 using System.Net.Http;
 using NLog;
-using IncidentReporter.API.Extensions;
 using Newtonsoft.Json;
 using static IncidentReporter.DAL.Repositories.BaseRepo;
 using MySql.Data.MySqlClient;
@@ -19,16 +18,11 @@ using System.Data;
 using System.Data.SqlClient;
 using static IncidentReporter.API.Controllers.CoursesController;
 using System.Net.Http.Headers;
-using IncidentReporter.DAL.Interface;
 using System.Data.Common;
 namespace IncidentReporter.API.BLL
 {
-    public class CoursesBLL : BaseBLL
+    public partial class CoursesBLL : BaseBLL
     {
-        private CoursesRepo _repo;
-        private RequestParams _currentUserDetails;
-        string _connectionString;
-        private MySqlConnection _conn = null;
 
       
 

@@ -12,7 +12,6 @@ using IncidentReporter.DAL.Models;
 using System.Data;
 using System.Security.Cryptography;
 using System.Web;
-using IncidentReporter.API.Utilities;
 using NLog;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;

@@ -1,14 +1,10 @@
 using AutoMapper;
-using DocumentService.Services;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.DTOs.Courses;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
-using IncidentReporter.DAL.Models.Enums;
-using IncidentReporter.DAL.Models.VO;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -30,9 +26,6 @@ namespace IncidentReporter.API.BLL
 {
     public partial class CoursesBLL : BaseBLL
     {
-        private CoursesRepo _repo;
-        private string _connectionString;
-        private MySqlConnection _conn;
 
         /// <summary>
         /// Returns the relative storage path of the rendered PNG, or null when no active

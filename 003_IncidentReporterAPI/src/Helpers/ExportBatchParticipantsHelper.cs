@@ -28,7 +28,7 @@ namespace IncidentReporter.API.Helpers
         /// <summary>
         /// Generates the PDF document for a batch participants list.
         /// </summary>
-        public static string GenerateBatchParticipantsPDF(int orgId, DAL.BatchExportDataDTO exportData, string outputFilePath)
+        public static string GenerateBatchParticipantsPDF(int orgId, DAL.Models.BatchExportDataDTO exportData, string outputFilePath)
         {
             _logger.Info("[BatchParticipantsPDF] Export started for Course: {CourseName}, Batch: {BatchName}, Participants: {Count}",
                 exportData.Details?.CourseName, exportData.Details?.TrainingRegisterName, exportData.Participants?.Count ?? 0);
@@ -223,7 +223,7 @@ namespace IncidentReporter.API.Helpers
         /// Formats the incharge signature as "Name" + line break + "dd-MMM-yyyy".
         /// If only one value is available, returns that value without adding an empty line.
         /// </summary>
-        private static string BuildInchargeSignature(DAL.BatchExportParticipantDTO participant)
+        private static string BuildInchargeSignature(DAL.Models.BatchExportParticipantDTO participant)
         {
             if (participant == null) return DefaultNaValue;
             
