@@ -8161,4 +8161,42 @@ CREATE TABLE IF NOT EXISTS user_general_notification_settings (
   KEY ix_user_general_notification_settings_user (user_id, notification_type)
 );
 
+-- notif2: an audit's checks, internal auditors, leads and auditees, as the audit creation/submit notices (Notifier
+-- parts 24/25, AuditRepo.notif2) read them; the audit's own description, scope and rating.
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS description TEXT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS scope TEXT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS audit_rating DECIMAL(10,2) NULL;
+CREATE TABLE IF NOT EXISTS audit_checks (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  KEY ix_audit_checks_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_auditors (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NULL,
+  external_auditor_name VARCHAR(255) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_auditors_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_leads (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_leads_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_auditees (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_auditees_audit (audit_id)
+);
+
 -- ==================== end 004 ====================

@@ -17,9 +17,6 @@ public static class ExportAuditExcelHelper
     /// <returns></returns>
     public static byte[] ExportAuditExcel(AuditDTO audit, JToken checksJson)
     {
-        // The license context must be set before an ExcelPackage is created, or EPPlus throws on
-        // construction.
-        OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
         using (var package = new OfficeOpenXml.ExcelPackage())
         {
             var worksheet = package.Workbook.Worksheets.Add("Audit Report");
@@ -484,8 +481,6 @@ public static class ExportAuditExcelHelper
     /// <returns></returns>
     public static byte[] ExportAuditExcelWithoutRating(AuditDTO audit, JToken checksJson, bool enableAuditNumberInsteadOfName)
     {
-        OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-
         using (var package = new OfficeOpenXml.ExcelPackage())
         {
             var worksheet = package.Workbook.Worksheets.Add("Audit Report");

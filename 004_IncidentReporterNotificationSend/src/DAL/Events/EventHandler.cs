@@ -153,6 +153,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.SAFETY_ALERT_EHS_SUMMARY_EMAIL_NOTIFICATION, Call("SendSafetyAlertEhsSummaryEmailAsync", "SafetyAlertEhsSummaryNotifications") },
             { NotificationEvents.NOTIFICATION_FOR_WEEKLY_PRESENTATION_REPORT, Call("SendWeeklyPresentationReportEmail", "OrgId", "FromDate", "ToDate", "FilePath") },
 
+            // Audits
+            { NotificationEvents.AUDIT_CREATION_NOTIFICATION, Call("SendAuditCreationNotificationAsync", "@EventName", "AuditorsUserIds", "AuditId", "OrgId") },
+            { NotificationEvents.AUDIT_CREATION_NOTIFICATION_SUBMIT, Call("SendAuditCreationNotificationSubmitAsync", "@EventName", "AuditorsUserIds", "AuditId", "OrgId") },
+
             // Inspections
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_ASSIGNEES, Call("SendNotificationForInspectionAssignees", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn", "OrganisationId") },
 
@@ -188,6 +192,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.MOC_APPROVER_CLARIFICATION_ANSWER_NOTIFICATION, Call("SendNotificationToMOCApproverForClarificationAnswer", "@EventName", "UserId", "MocId", "MocUid", "SiteName", "OrganisationName", "CreatorName", "Clarification", "Answer", "answeredOn", "OrgId") },
             { NotificationEvents.MOC_APPROVAL_INVITATION_NOTIFICATION, Call("SendMOCApprovalInvitationNotification", "@EventName", "UserIds", "InitiatorName", "MocId", "MocUid", "SiteName", "OrganisationName", "OrgId") },
             { NotificationEvents.MOC_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendMOCApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "MocId", "MocUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
+            { NotificationEvents.HIRA_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendHIRAApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.INFORM_ADMIN_FOR_HIRA_MODIFICATION, Call("SendNotificationToInformAdminForHiraModification", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId") },
             { NotificationEvents.SEND_HIRA_STATUS_NOTIFICATION, Call("SendNotificationForHiraStatus", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId", "ModifiedByName") },
             { NotificationEvents.NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED, Call("SendSafetyKaizenCreatedNotification", "@EventName", "RecipientIds", "SafetyKaizenId", "SiteName", "CreatedByName", "SafetyKaizenUid", "OrganisationName", "OrgId") },

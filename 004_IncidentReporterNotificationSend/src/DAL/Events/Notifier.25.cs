@@ -349,7 +349,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // failing.
             JToken ratingPointTOTs = !string.IsNullOrWhiteSpace(auditChecks?.Checks) ? JToken.Parse(auditChecks.Checks) : null;
 
-            byte[] fileContents = ExportAuditExcelHelper.ExportAuditExcelWithoutRating(auditExportDto, ratingPointTOTs, showSignature: false);
+            byte[] fileContents = ExportAuditExcelHelper.ExportAuditExcelWithoutRating(auditExportDto, ratingPointTOTs, enableAuditNumberInsteadOfName: false);
             // Slashes are replaced because a uid such as "AU/2/15" would otherwise be read as a
             // path in the file name; it becomes "Audit_AU_2_15.xlsx".
             string auditUid = auditExportDto.Uid.Replace("/", "_");
