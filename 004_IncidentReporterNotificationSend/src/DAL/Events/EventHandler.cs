@@ -118,6 +118,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.ESCALATE_NOTIFICATION, Escalate },
             { NotificationEvents.ASSIGNED_TO_NOTIFICATION, Call("TriggerAssignedToNotification", "AssignedIncidentID", "AssignedToID", "@EventName") },
             { NotificationEvents.INFORM_TO_INCIDENT_CREATION_NOTIFICATION, Call("SendInformToNotificationAsync", "@EventName", "IncidentId", "InformToUserId") },
+            { NotificationEvents.UPDATE_INCIDENT_NOTIFICATION, Call("SendUpdateIncidentNotification", "@EventName", "IncidentId", "IncidentHistoryId", "IsTicketAssigned") },
+            { NotificationEvents.INFORM_TO_INCIDENT_UPDATE_NOTIFICATION, Call("SendInformToUpdateNotification", "IncidentId", "IncidentHistoryId", "IsTicketAssignedRecently", "CurrentLoggedInUserRoles") },
             { NotificationEvents.INCIDENT_CLOSURE_NOTIFICATION_VALIDATION_1, Call("SendIncidentClosureNotification", "IncidentId", "ClosedById", "=1", "@EventName") },
             { NotificationEvents.INCIDENT_CLOSURE_NOTIFICATION_VALIDATION_2, Call("SendIncidentClosureNotification", "IncidentId", "ClosedById", "=2", "@EventName") },
             { NotificationEvents.INCIDENT_REOPEN_NOTIFICATION, Call("SendIncidentReopenNotification", "@EventName", "IncidentId", "ClosedById") },
@@ -159,6 +161,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // Inspections
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_ASSIGNEES, Call("SendNotificationForInspectionAssignees", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn", "OrganisationId") },
+            { NotificationEvents.NOTIFICATION_FOR_INSPECTION_INFORM_TO_USERS, Call("SendNotificationForInspectionInformToUser", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
+            { NotificationEvents.ASSET_MAINTENANCE_INSPECTION_NOTIFICATION, Call("SendAssetMaintenanceInspectionCreationNotification", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
 
             // Permits to work
             { NotificationEvents.NOTIFICATION_TO_ISSUER, Call("SendNotificationToIssuerForCreatingPermitToWork", "@EventName", "PtwId", "CompanyId", "StringIssuerIds", "StringReceieveAllPtwUserIds", "OrganisationId", "SiteName", "JobType", "StatusChangeByUserDisplayName", "RequestedOnTime", "PermitToWorkUID", "StartDate", "WorkLocation", "AssignedUserDisplayName", "NextStatus", "ModeOfNotifications", "CustomStatusNames") },
@@ -176,6 +180,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.WORK_PERMIT_STATUS_CHANGE_TO_APPROVERS, Call("SendNotificationToApproversForWorkPermitStatusChange", "@EventName", "ApproverIds", "WorkPermitId", "NewStatus", "ChangedByName", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
             { NotificationEvents.WORK_PERMIT_REJECTED_MAIL_TO_REQUESTOR, Call("SendNotificationToRequestorForWorkPermitRejection", "@EventName", "RecipientIds", "WorkPermitId", "RejectedByName", "NewStatus", "OrgId") },
             { NotificationEvents.NOTIFICATION_FOR_WORK_PERMIT_CREATION, Call("SendNotificationForWorkPermitCreation", "@EventName", "ApproverIds", "WorkPermitId", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
+            { NotificationEvents.DEPARTMENT_INCHARGE_NOTIFICATION_FOR_WORK_PERMIT_CREATION, Call("SendDepartmentInchargeNotificationForWorkPermitCreation", "@EventName", "UserIds", "WorkPermitId", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
             { NotificationEvents.WORK_PERMIT_CREATOR_CLARIFICATION_NOTIFICATION, Call("SendNotificationToWorkPermitCreatorForClarification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApproverName", "Clarification", "RequestedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVER_CLARIFICATION_ANSWER_NOTIFICATION, Call("SendNotificationToWorkPermitApproverForClarificationAnswer", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "CreatorName", "Clarification", "Answer", "answeredOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVAL_INVITATION_NOTIFICATION, Call("SendWorkPermitApprovalInvitationNotification", "@EventName", "UserIds", "InitiatorName", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "OrgId", "NextStatusName") },
