@@ -6935,6 +6935,24 @@ CREATE TABLE IF NOT EXISTS ticket_fir_mapping (
   status INT NULL,
   PRIMARY KEY (id)
 );
+-- Tickets (IncidentsRepo): a ticket's extension count, an organisation's resolution notifications and monthly
+-- ticket limit (none when unset), a site's QR code PDFs and the roles a site is open to.
+ALTER TABLE incidents ADD COLUMN IF NOT EXISTS extensions_requested INT NULL;
+ALTER TABLE organisations ADD COLUMN IF NOT EXISTS resolution_notification TINYINT(1) NULL;
+ALTER TABLE organisations ADD COLUMN IF NOT EXISTS incidents_per_month_limit INT NULL;
+ALTER TABLE incident_locations ADD COLUMN IF NOT EXISTS qr_code_pdf_path VARCHAR(255) NULL;
+ALTER TABLE incident_locations ADD COLUMN IF NOT EXISTS qr_code_attendance_pdf_path VARCHAR(255) NULL;
+CREATE TABLE IF NOT EXISTS site_role_assignments (
+  id INT NOT NULL AUTO_INCREMENT,
+  site_id INT NULL,
+  mimeto_role_id INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
 
 -- ==================== end 003 ====================
 

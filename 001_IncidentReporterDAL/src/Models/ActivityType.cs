@@ -11,6 +11,8 @@ namespace IncidentReporter.DAL.Models
         INCIDENT_ASSIGNMENT = 4,
         INCIDENT_COMMENT = 5,
         NOTIFICATION_CREATION = 6,
-        INCIDENT_CLOSED = 7
+        INCIDENT_CLOSED = 7,
+        IncidentEscalate = 8,
+        IncidentAccepted = 9
     }
 }

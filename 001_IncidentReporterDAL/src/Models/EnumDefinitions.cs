@@ -267,7 +267,12 @@ namespace IncidentReporter.DAL.Models
         Assigned,
         Rejected,
         Validated,
-        ExtensionRequested
+        ExtensionRequested,
+        Pending,
+        PendingWithUser,
+        InProgress,
+        InProgressWithOthers,
+        Overdue
     }
 
     public enum RecordStatus

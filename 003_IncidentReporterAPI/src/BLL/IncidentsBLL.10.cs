@@ -37,45 +37,45 @@ namespace IncidentReporter.API.BLL
 
             if (incidentStatus.Any())
             {
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Open))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Open))
                 {
                     ticketStatusCountDTO.OpenStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Open)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Open)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
 
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Resolved))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Resolved))
                 {
                     ticketStatusCountDTO.ResolvedStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Resolved)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Resolved)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
 
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Assigned))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Assigned))
                 {
                     ticketStatusCountDTO.AssignedStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Assigned)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Assigned)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
 
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Closed))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Closed))
                 {
                     ticketStatusCountDTO.ClosedStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Closed)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Closed)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
 
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Validated))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Validated))
                 {
                     ticketStatusCountDTO.ValidatedStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Validated)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Validated)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
 
-                if (incidentStatus.Any(s => s.Position == (int)IncidentStatusPosition.Rejected))
+                if (incidentStatus.Any(s => s.Position == (int)IncidentStatus.Rejected))
                 {
                     ticketStatusCountDTO.RejectedStatusCount = incidentStatusCountData
-                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatusPosition.Rejected)
+                        .Where(ticketStatus => ticketStatus.StatusPosition == (int)IncidentStatus.Rejected)
                         .Select(statusCount => statusCount.Count).FirstOrDefault();
                 }
             }
@@ -186,7 +186,7 @@ namespace IncidentReporter.API.BLL
 
                 var counts = await _repo.GetDashboardIncidentsCounts(orgId, siteId, filter, incidentOrgStatus);
 
-                var alertbll = new ReportsBLL(_connectionString, _currentUserDetails);
+                var alertbll = this;
                 var enableSafetyAlertV2 = await alertbll.GetEnableSafetyAlertV2FlagAsync(orgId).ConfigureAwait(false);
                 if (enableSafetyAlertV2)
                 {
@@ -206,7 +206,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(GetIncidentsCounts));
+                LogError(ex, callerName: nameof(GetIncidentsCounts));
             }
 
             return response;
@@ -217,7 +217,7 @@ namespace IncidentReporter.API.BLL
 
             try
             {
-                var alertbll = new ReportsBLL(_connectionString, _currentUserDetails);
+                var alertbll = this;
 
                 var enableSafetyAlertV2 = await alertbll.GetEnableSafetyAlertV2FlagAsync(orgId).ConfigureAwait(false);
 
@@ -330,7 +330,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, methodName: nameof(GetMultiSiteIncidentsCounts));
+                LogError(ex, callerName: nameof(GetMultiSiteIncidentsCounts));
             }
 
             return response;
@@ -379,14 +379,14 @@ namespace IncidentReporter.API.BLL
         private string AddPendingWithUser(IncidentDBO incident, int ticketModuleId, bool enablePendingWithForNormalOrg = false)
         {
             // Closed and Rejected tickets always return an empty string, whatever the flag.
-            if (incident.IncidentStatusPosition == (int)IncidentStatusPosition.Closed || incident.IncidentStatusPosition == (int)IncidentStatusPosition.Rejected)
+            if (incident.IncidentStatusPosition == (int)IncidentStatus.Closed || incident.IncidentStatusPosition == (int)IncidentStatus.Rejected)
             {
                 return string.Empty;    //Return empty for closed and rejected tickets
             }
 
             // When the flag is set, Resolved tickets are treated as waiting on the ticket's
             // creator.
-            if (enablePendingWithForNormalOrg && incident.IncidentStatusPosition == (int)IncidentStatusPosition.Resolved)
+            if (enablePendingWithForNormalOrg && incident.IncidentStatusPosition == (int)IncidentStatus.Resolved)
             {
                 if (incident.UserId == null)
                 {
@@ -399,7 +399,7 @@ namespace IncidentReporter.API.BLL
             var repo = new IncidentsRepo(_conn);
 
             // For Open and Assigned tickets, return the username for assigned to user
-            if ((enablePendingWithForNormalOrg && incident.IncidentStatusPosition == (int)IncidentStatusPosition.Open) || incident.IncidentStatusPosition == (int)IncidentStatusPosition.Assigned)
+            if ((enablePendingWithForNormalOrg && incident.IncidentStatusPosition == (int)IncidentStatus.Open) || incident.IncidentStatusPosition == (int)IncidentStatus.Assigned)
             {
                 var users = _repo.GetAssignedUsersByIncidentIds(new List<int> { (int)incident.Id });
                 if (users != null && users.ContainsKey((int)incident.Id))

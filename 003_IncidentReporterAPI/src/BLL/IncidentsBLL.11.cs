@@ -162,7 +162,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = RecordStatus.InProgress,
+                    Status = RecordStatus.Active,
                 };
                 _repo.InsertTicketEntityExtensionRequest(requestEntry);
 

@@ -397,7 +397,7 @@ namespace IncidentReporter.API.BLL
                 ChecksString = configurationJson,
                 CreatedBy = currentUserId,
                 ModifiedBy = currentUserId,
-                Status = RecordStatus.ACTIVE,
+                Status = RecordStatus.Active,
                 CreatedOn = DateTime.UtcNow
             };
 
@@ -434,7 +434,7 @@ namespace IncidentReporter.API.BLL
                 StatusId = context.FirStatus.Id,
                 CreatedBy = context.CurrentUserId,
                 ModifiedBy = context.CurrentUserId,
-                Status = (int)RecordStatus.ACTIVE,
+                Status = (int)RecordStatus.Active,
                 CreatedOn = DateTime.UtcNow,
                 ModifiedOn = DateTime.UtcNow,
                 IsSkipInvestigation = false
@@ -497,14 +497,14 @@ namespace IncidentReporter.API.BLL
                 .Where(roleId => context.userRoles.ContainsKey(roleId))
                 .Select(roleId => new IncidentApproverDBO
                 {
-                    ApprovedBy = context.userRoles[roleId],
+                    UserId = context.userRoles[roleId],
                     ApprovalStatusId = 1,
                     CreatedBy = context.currentUserId,
                     CreatedOn = DateTime.UtcNow,
-                    UpdatedBy = context.currentUserId,
-                    UpdatedOn = DateTime.UtcNow,
-                    ApproverSequence = context.sequence,
-                    IncidentId = context.incidentId
+                    ModifiedBy = context.currentUserId,
+                    ModifiedOn = DateTime.UtcNow,
+                    Sequence = context.sequence,
+                    IncidentManagementIncidentId = context.incidentId
                 }).ToList();
 
             // An empty result means no approver rows are written, but the FIR itself still
@@ -537,7 +537,7 @@ namespace IncidentReporter.API.BLL
                 ModifiedBy = _currentUserDetails.CurentUserId,
                 CreatedOn = DateTime.UtcNow,
                 ModifiedOn = DateTime.UtcNow,
-                Status = RecordStatus.ACTIVE
+                Status = RecordStatus.Active
             };
             await repo.MapFirToTicket(mapping, transaction);
         }

@@ -86,41 +86,19 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Get Incident Comments
-                AuditLogBLL auditLog = new AuditLogBLL(_connectionString, _currentUserDetails);
+                AuditLogHistoryRepo auditLog = new AuditLogHistoryRepo(_connectionString);
                 // Comments are reshaped into history entries so the report renders both in one
-                // timeline. CreatedFrom "comment" is what tells them apart from real history rows.
-                // A comment missing either first or last name gets a null PerformedBy rather than
-                // a partial name.
-                var comments = (await auditLog.GetEntityComments(incident.OrganisationId.Value, null, incidentId, AuditLogEntityType.Incident.ToString())).Select(
+                // timeline, as the ticket history route does.
+                var comments = (await auditLog.GetEntityCommentsAsync(null, incidentId, AuditLogEntityType.Tickets.ToString(), incident.OrganisationId.Value)).Select(
                     x => new IncidentHistoryDBO
                     {
-                        Created = x.Created,
                         Id = x.Id,
-                        IsFixAssessmentComment = x.IsFixAssessmentComment,
-                        IsManagerComment = x.IsManagerComment,
-                        IsPrivate = x.IsPrivate,
-                        EntrySource = x.EntrySource,
-                        VerificationComments = x.VerificationComments,
-                        Message = x.Comments,
-                        PerformedBy = x.FirstName == null || x.LastName == null ? null : x.FirstName + ' ' + x.LastName,
-                        Modified = null,
-                        ModifiedBy = null,
-                        CreatedFrom = "comment",
-                        IsDefaultComment = false,
-                        CommentCategoryId = x.CommentCategoryId,
-                        Attachments = x.Attachments?.Select(att => new IncidentHistoryAttachmentDBO()
-                            {
-                                Id = att.Id,
-                                EntityId = Convert.ToInt32(att.EntityId),
-                                IsDeleted = att.IsDeleted,
-                                FileName = att.FileName,
-                                S3FileName = att.S3FileName,
-                                S3Bucket = att.S3Bucket,
-                                OriginalFileName = att.OriginalFileName,
-                                Size = att.Size,
-                                UUID = Guid.Empty,
-                                FileType = att.FileType,
-                            }).ToList()
+                        IncidentId = incidentId,
+                        IncidentUpdateComments = x.Comments,
+                        Created = x.CreatedOn,
+                        CreatedBy = x.CommentedByName,
+                        CreatedById = x.CreatedBy,
+                        CreatedByPicture = x.CreatedByPicture
                     }
                     ).ToList();
 
@@ -206,7 +184,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 // The exception detail goes only to the log; the caller sees a fixed message.
-                LogError(ex, method: "ExportIncidentsPDF");
+                LogError(ex, callerName: "ExportIncidentsPDF");
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }

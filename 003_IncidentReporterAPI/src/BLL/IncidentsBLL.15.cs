@@ -277,7 +277,7 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
 
                 // Create FIR if Enable Create FIR is true and Incident Severity is High
-                if (enableCreateFirFromTickets && incident.Severity != null && incident.Severity == Severity.High)
+                if (enableCreateFirFromTickets && incident.Severity != null && incident.Severity == Severity.Major)
                 {
                     incident.IncidentDescription = this._repo.GetChecklistAnswersByQuestion("Description", (int)incident.Id);
                     await CreateFirBasedOnTicketDetails(incident, shortCodes);
@@ -314,7 +314,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 InsertIncidentActivity((int)incident.Id, _currentUserDetails.OrgId,
-                ActivityType.TicketCreated
+                ActivityType.INCIDENT_CREATION
                 , _currentUserDetails.CurentUserId
                 , activityText, false);
 
@@ -346,7 +346,7 @@ namespace IncidentReporter.API.BLL
                     Area = incidentRecord.AreaName, //Locations
                 };
 
-                var auditLogDescription = await LogAuditTicketsAsync((int)incident.Id, AuditLogEntityType.TicketCreated, AuditLogChangeType.Create, null, auditLogObject);
+                var auditLogDescription = await LogAuditTicketsAsync((int)incident.Id, AuditLogEntityType.Tickets, AuditLogChangeType.Created, null, auditLogObject);
 
                 var incidentHistoryComment = auditLogDescription;
                 var tempUserId = _currentUserDetails.CurentUserId;

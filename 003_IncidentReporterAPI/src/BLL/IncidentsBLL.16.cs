@@ -301,7 +301,7 @@ namespace IncidentReporter.API.BLL
                 var saveAuditLog = SetSiteAuditLogData(data);
                 // The audit entry is written before the images are processed, so the logged data
                 // does not include image rows.
-                await LogAuditAsync((int)data.Id, AuditLogEntityType.Site, AuditLogChangeType.Create, null, saveAuditLog);
+                await LogAuditAsync((int)data.Id, AuditLogEntityType.Site, AuditLogChangeType.Created, null, saveAuditLog);
 
                 // Add site image 
                 for (var f = 0; f < HttpContext.Current.Request.Files.Count; f++)
@@ -399,7 +399,7 @@ namespace IncidentReporter.API.BLL
                 // The null-conditional covers failures that happen before the transaction is
                 // begun.
                 trans?.Rollback();
-                LogError(ex, data: null, failedSection: nameof(CreateLocations));
+                LogError(ex, null, callerName: nameof(CreateLocations));
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }

@@ -68,7 +68,7 @@ namespace IncidentReporter.API.BLL
                 DataRow incident = null;
                 ImportDBO import = null;
                 DataTable incidentToImport = null;
-                List<string> instructionLines = null;
+                string[] instructionLines = null;
                 // Keyed by the new incident id, so each created incident appears once in the
                 // response.
                 var ListOfValidIncidents = new Dictionary<long, IncidentDBO>();
@@ -409,7 +409,7 @@ namespace IncidentReporter.API.BLL
                             var incidentStatus = this._repo.GetIncidentStatusAndUID((int)tempIncident.Id).IncidentUid;
                             var additionalActivityParam = new { User = user, StatusUID = incidentStatus, OrgName = organisationName, Anonymous = anonymous };
 
-                            this.InsertIncidentActivity(tempIncident.Id, orgId, ActivityType.CREATED, userId, additionalActivityParam);
+                            this.InsertIncidentActivity(tempIncident.Id, orgId, ActivityType.INCIDENT_CREATION, userId, additionalActivityParam);
 
                             //Inserting Cron tasks to queue
                             tempIncident.ImageCount = tempIncident.ImageCount ?? 0;
@@ -423,7 +423,7 @@ namespace IncidentReporter.API.BLL
                             AddNewIncidentEventToQueue(tempIncident.Id, attachmentCount);
                             AddDuplicateIncidentEventToQueue(tempIncident.Id, orgId);
                             
-                            var incidentEventCronDetails = new List<CronDiffDBO>();
+                            var incidentEventCronDetails = new List<IncidentEventCronDBO>();
                             // incidentEventCronDetails is filled per notification type but not
                             // used after this point.
                             _repo.GetCronDetails((int)tempIncident.DivisionId).ForEach(cron =>
@@ -431,8 +431,8 @@ namespace IncidentReporter.API.BLL
                                 var notificationCrons = new List<CronInfo>();
                                 switch (cron.NotificationTypeId)
                                 {
-                                    case (int)NotificationType.Push:
-                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.Push);
+                                    case (int)EscalateNotificationType.push_notification:
+                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.push_notification);
                                         if (notificationCrons.Any())
                                         {
                                             var incidentContactIDs = notificationCrons.Select(a => a.UserId).Distinct().ToList();
@@ -443,18 +443,18 @@ namespace IncidentReporter.API.BLL
                                                     IncidentId = tempIncident.Id,
                                                     OrganisationId = orgId,
                                                     UserOrganisationId = incidentContactId,
-                                                    NotificationType = NotificationType.Push
+                                                    NotificationType = EscalateNotificationType.push_notification
                                                 };
 
                                                 incidentEventCronDetails.Add(incidentCron);
                                             }
                                         }
                                         break;
-                                    case (int)NotificationType.Email:
+                                    case (int)EscalateNotificationType.email:
                                         // Check for attachment count
                                         if (attachmentCount > 0)
                                         {
-                                            notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.Email);
+                                            notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.email);
                                             if (notificationCrons.Any())
                                             {
                                                 var incidentContactIDs = notificationCrons.Select(a => a.UserId).Distinct().ToList();
@@ -465,7 +465,7 @@ namespace IncidentReporter.API.BLL
                                                         IncidentId = tempIncident.Id,
                                                         OrganisationId = orgId,
                                                         UserOrganisationId = incidentContactId,
-                                                        NotificationType = NotificationType.Email,
+                                                        NotificationType = EscalateNotificationType.email,
                                                         IncidentAttachmentCount = (int)attachmentCount
                                                     };
 
@@ -474,8 +474,8 @@ namespace IncidentReporter.API.BLL
                                             }
                                         }
                                         break;
-                                    case (int)NotificationType.WhatsApp:
-                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.WhatsApp);
+                                    case (int)EscalateNotificationType.whats_app:
+                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.whats_app);
                                         if (notificationCrons.Any())
                                         {
                                             var incidentContactIDs = notificationCrons.Select(a => a.UserId).Distinct().ToList();
@@ -486,7 +486,7 @@ namespace IncidentReporter.API.BLL
                                                     IncidentId = tempIncident.Id,
                                                     OrganisationId = orgId,
                                                     UserOrganisationId = incidentContactId,
-                                                    NotificationType = NotificationType.WhatsApp
+                                                    NotificationType = EscalateNotificationType.whats_app
                                                 };
 
                                                 incidentEventCronDetails.Add(incidentCron);
@@ -494,8 +494,8 @@ namespace IncidentReporter.API.BLL
                                         }
                                         break;
 
-                                    case (int)NotificationType.SMS:
-                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.SMS);
+                                    case (int)EscalateNotificationType.sms:
+                                        notificationCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.sms);
                                         if (notificationCrons.Any())
                                         {
                                             var incidentContactIDs = notificationCrons.Select(a => a.UserId).Distinct().ToList();
@@ -506,7 +506,7 @@ namespace IncidentReporter.API.BLL
                                                     IncidentId = tempIncident.Id,
                                                     OrganisationId = orgId,
                                                     UserOrganisationId = incidentContactId,
-                                                    NotificationType = NotificationType.SMS
+                                                    NotificationType = EscalateNotificationType.sms
                                                 };
 
                                                 incidentEventCronDetails.Add(incidentCron);
@@ -520,14 +520,14 @@ namespace IncidentReporter.API.BLL
                             // Builds one event carrying every immediate recipient. Keys are
                             // numbered from 1 per channel, so "UserID2Push" is the second push
                             // recipient.
-                            var pushCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.Push);
+                            var pushCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.push_notification);
                             List<CronInfo> emailCrons = null;
                             if (attachmentCount == 0)
                             {
-                                emailCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.Email);
+                                emailCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.email);
                             }
-                            var whatsAppCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.WhatsApp);
-                            var smsCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)NotificationType.SMS);
+                            var whatsAppCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.whats_app);
+                            var smsCrons = _repo.GetImmediateNotifDetails((int)tempIncident.DivisionId, (int)EscalateNotificationType.sms);
 
                             var immediateEvent = new Event(Events.ESCALATE_NOTIFICATION.ToString());
                             immediateEvent.Add("CronCountPush", pushCrons.Count);

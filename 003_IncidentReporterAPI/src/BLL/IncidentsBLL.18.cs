@@ -7,7 +7,6 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using MimetoRole = IncidentReporter.DAL.Models.MimetoRole;
 
 namespace IncidentReporter.API.BLL
 {
@@ -133,7 +132,7 @@ namespace IncidentReporter.API.BLL
                     incidentDBO.AssignedToName = assignTo.DisplayName;
                 }
 
-                incidentDBO.Id = _repo.CreateIncidentTeams(incidentDBO);
+                incidentDBO.Id = _repo.CreateIncident(incidentDBO);
 
                 if (incident.CheckListData != null)
                 {

@@ -407,7 +407,7 @@ namespace IncidentReporter.API.BLL
             // The reporter is excluded from inform-to recipients, and duplicate ids are removed so
             // that each user receives one event. LocationId and UserId must be set, or the casts
             // throw.
-            var informToUsers = _repo.GetInformToUsersFromPreferences((int)incident.OrganisationId, moduleId, IncidentStatus.OPEN.ToString(), (int)incident.LocationId).Where(userId => userId != (int)incident.UserId).Distinct().ToList();
+            var informToUsers = _repo.GetInformToUsersFromPreferences((int)incident.OrganisationId, moduleId, IncidentStatus.Open.ToString(), (int)incident.LocationId).Where(userId => userId != (int)incident.UserId).Distinct().ToList();
             if (informToUsers != null && informToUsers.Count > 0)
             {
                 foreach (var userId in informToUsers)

@@ -157,7 +157,7 @@ namespace IncidentReporter.API.BLL
                             // The same CronDiffDBO instance is reused for every row. Each insert
                             // returns the id that is then sent under that row's EscalateCronID
                             // key.
-                            escalatedCron.EscalateCronId = _repo.InsertEscaltedCron(escalatedCron, incidentdata.Id, EscalateType.Immediate);
+                            escalatedCron.EscalateCronId = _repo.InsertEscaltedCron(escalatedCron, (int)incidentdata.Id, EscalateType.Immediate);
                             theEvent.Add("EscalateCronID" + (i + 1) + "Email", escalatedCron.EscalateCronId);
                             theEvent.Add("attachmentCount" + (i + 1) + "Email", incidentAttachments.Count);
                         }
@@ -454,7 +454,7 @@ namespace IncidentReporter.API.BLL
                             AssignedToName = assignedNameTo
                         };
 
-                        InsertIncidentActivity(Convert.ToInt32(incidentId), orgId, ActivityType.IncidentReAssignment, _currentUserDetails.CurentUserId, valueObject, false);
+                        InsertIncidentActivity(Convert.ToInt32(incidentId), orgId, ActivityType.INCIDENT_ASSIGNMENT, _currentUserDetails.CurentUserId, valueObject, false);
                         Event theEvent = new Event(Events.ASSIGNED_TO_NOTIFICATION.ToString());
                         theEvent.Add("AssignedIncidentID", incidentId);
                         theEvent.Add("AssignedToID", assignedTo);
@@ -519,10 +519,10 @@ namespace IncidentReporter.API.BLL
                     incidentIdList.Add(incidentId);
                 }
                 var data = _repo.GetIncidentHistory(objIncidentHistoryFilter, incidentIdList, out records);
-                AuditLogBLL auditLogBLL = new AuditLogBLL(_connectionString, _currentUserDetails);
+                AuditLogHistoryRepo auditLogBLL = new AuditLogHistoryRepo(_connectionString);
                 // Comments are fetched only for the current incident, even when similar incidents
                 // are included above. The call blocks on the async result.
-                var auditLogList = auditLogBLL.GetEntityComments(objIncidentHistoryFilter.OrgId, null, incidentId, AuditLogEntityType.Incidents.ToString()).Result;
+                var auditLogList = auditLogBLL.GetEntityCommentsAsync(null, incidentId, AuditLogEntityType.Tickets.ToString(), objIncidentHistoryFilter.OrgId).Result;
                 var commentsAuditLog = auditLogList.Select(c => new IncidentHistoryDBO
                 {
                     Id = c.Id,

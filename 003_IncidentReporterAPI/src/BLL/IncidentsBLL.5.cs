@@ -43,7 +43,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // Assignees are stored as one comma-separated string, for example "Ann, Bob".
                     var userDetails = new { userName = userName, incidentUid = incidentUid, organisationName = organisationName, assignedToUserName = string.Join(", ", userNames) };
-                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.IncidentAssigned, userDetails));
+                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.INCIDENT_ASSIGNMENT, userDetails));
                 }
 
                 // Each status activity is recorded only on a transition into that status. Saving
@@ -64,14 +64,14 @@ namespace IncidentReporter.API.BLL
                 if (incidentStatus == IncidentStatus.Resolved && existingincidentData.IncidentStatus != IncidentStatus.Resolved)
                 {
                     var userDetails = new { userName = userName, incidentUid = incidentUid, organisationName = organisationName };
-                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.IncidentResolved, userDetails));
+                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.INCIDENT_RESOLVE, userDetails));
                 }
 
                 // Blank or whitespace-only comments add no IncidentUpdate activity.
                 if (!string.IsNullOrWhiteSpace(comments))
                 {
                     var userDetails = new { userName = userName, incidentUid = incidentUid, organisationName = organisationName, incidentComments = comments };
-                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.IncidentUpdate, userDetails));
+                    activities.Add(new KeyValuePair<ActivityType, object>(ActivityType.INCIDENT_COMMENT, userDetails));
                 }
 
                 // Timestamp offsets in InsertIncidentActivity apply only when this call records
@@ -217,7 +217,7 @@ namespace IncidentReporter.API.BLL
 
         public async void SendNewIncidentStatusUpdateEmail(int incidentId)
         {
-            await EmailHelper.SendEmail(incidentId);
+            SendStatusUpdateNotification(incidentId);
         }
 
         public void AddDuplicateIncidentEventToQueue(long incidentId, int orgId)
@@ -277,7 +277,7 @@ namespace IncidentReporter.API.BLL
 
             // A report activity takes the incident's own creation time instead of the insert time.
             // incidentId must then have a value, and the incident must exist.
-            if (activityData.ActivityType == ActivityType.IncidentReport)
+            if (activityData.ActivityType == ActivityType.INCIDENT_CREATION)
             {
                 IncidentDBO incident = _repo.GetIncidentById((int)incidentId.Value);
                 activityData.CreatedOn = incident.CreatedOn;
@@ -297,12 +297,12 @@ namespace IncidentReporter.API.BLL
                 activityData.CreatedOn = DateTime.UtcNow.AddSeconds(10);
             }
 
-            if (addDelay && activityData.ActivityType == ActivityType.IncidentResolved)
+            if (addDelay && activityData.ActivityType == ActivityType.INCIDENT_RESOLVE)
             {
                 activityData.CreatedOn = DateTime.UtcNow.AddSeconds(5);
             }
 
-            if (addDelay && activityData.ActivityType == ActivityType.IncidentAssigned)
+            if (addDelay && activityData.ActivityType == ActivityType.INCIDENT_ASSIGNMENT)
             {
                 activityData.CreatedOn = DateTime.UtcNow.AddSeconds(3);
             }

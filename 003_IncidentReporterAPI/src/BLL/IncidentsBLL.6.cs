@@ -150,7 +150,7 @@ namespace IncidentReporter.API.BLL
 
                 if (docIdsToDelete.Any())
                 {
-                    _repo.DeleteAttachmentsBulk(docIdsToDelete, siteToUpdate.Id.Value, EntityType.Site_AssociatedDocument);
+                    _repo.DeleteAttachmentsBulk(docIdsToDelete, siteToUpdate.Id.Value, EntityType.SitesAssociatedDocuments);
                 }
 
                 List<int> associatedRoleIds;
@@ -350,7 +350,7 @@ namespace IncidentReporter.API.BLL
                     _repo.UpdateSiteAssociationsStatus(associationsToDeactivate, transaction);
 
                 updatedSiteData = SetSiteAuditLogData(siteToUpdate);
-                await LogAuditAsync(locationId, AuditLogEntityType.Site, AuditLogChangeType.Update, siteData, updatedSiteData);
+                await LogAuditAsync(locationId, AuditLogEntityType.Site, AuditLogChangeType.Updated, siteData, updatedSiteData);
 
                 transaction.Commit();
 
@@ -359,7 +359,7 @@ namespace IncidentReporter.API.BLL
             catch (Exception ex)
             {
                 transaction?.Rollback();
-                LogError(ex, source: "UpdateLocations");
+                LogError(ex, callerName: "UpdateLocations");
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }
@@ -436,7 +436,7 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
 
-                LogError(ex, source: "GetQrCodePDF");
+                LogError(ex, callerName: "GetQrCodePDF");
             }
 
             return response;
@@ -482,7 +482,7 @@ namespace IncidentReporter.API.BLL
                         {                            
                             AttachmentTypeName = attachments[i].AttachmentType.ToString(),
                             Path = attachments[i].RelativePath,
-                            EntityType = EntityType.Site_AssociatedDocument,
+                            EntityType = EntityType.SitesAssociatedDocuments,
                             EntityId = Convert.ToInt32(incidentLocationId),
                             Created = DateTime.UtcNow,
                             CreatedBy = _currentUserDetails.CurentUserId,
@@ -504,7 +504,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, source: "UploadSitesAssociatedMedia");
+                LogError(ex, callerName: "UploadSitesAssociatedMedia");
             }
 
             return response;
@@ -531,8 +531,8 @@ namespace IncidentReporter.API.BLL
                     }
 
                     DeserializeCalendarConfig(location);
-                    location.Attachments = _repo.GetLocationAttachments(location.Id.Value, EntityType.Site);
-                    location.SitesAssociatedDocuments = _repo.GetLocationAttachments(location.Id.Value, EntityType.Site_AssociatedDocument);
+                    location.Attachments = _repo.GetLocationAttachments(location.Id.Value, EntityType.IncidentLocations);
+                    location.SitesAssociatedDocuments = _repo.GetLocationAttachments(location.Id.Value, EntityType.SitesAssociatedDocuments);
                     location.MimetoRoleIds = _repo.GetSiteRoleIdsByLocationId(location.Id.Value);
                 }
 
@@ -541,7 +541,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, source: "GetLocations");
+                LogError(ex, callerName: "GetLocations");
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }

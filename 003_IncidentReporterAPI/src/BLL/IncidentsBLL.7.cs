@@ -118,8 +118,8 @@ namespace IncidentReporter.API.BLL
 
                 // Fetch site attachments and sites-associated documents
                 int locationId = (int)location.Id;
-                location.Attachments = _repo.GetLocationAttachments(locationId, IncidentReporter.DAL.Models.EntityType.LocationAttachments);
-                location.SitesAssociatedDocuments = _repo.GetLocationAttachments(locationId, IncidentReporter.DAL.Models.EntityType.LocationDocuments);
+                location.Attachments = _repo.GetLocationAttachments(locationId, IncidentReporter.DAL.Models.EntityType.IncidentLocations);
+                location.SitesAssociatedDocuments = _repo.GetLocationAttachments(locationId, IncidentReporter.DAL.Models.EntityType.SitesAssociatedDocuments);
 
                 // for MimetoRoleIds
                 location.MimetoRoleIds = _repo.GetSiteRoleIdsByLocationId(id);

@@ -63,7 +63,7 @@ namespace IncidentReporter.API.BLL
             {
                 statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.InProgressWithOthers, Name = IncidentStatus.InProgressWithOthers.ToString() });
             }
-            statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.Close, Name = IncidentStatus.Close.ToString() });
+            statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.Closed, Name = IncidentStatus.Closed.ToString() });
 
             response.Status = ResponseStatus.Success;
             response.Data = new BaseResponseData
@@ -233,7 +233,7 @@ namespace IncidentReporter.API.BLL
                 OrganisationId = orgId,
                 SiteId = (int)incident.LocationId,
                 DueDate = incident.DueDate,
-                Priority = (byte)IncidentPriority.Medium,
+                Priority = (byte)Priority.Medium,
                 TaskTitle = $"Follow up on {ticketModuleCustomName}",
                 TaskDescription = taskDescription,
                 TaskStatus = taskStatusId,
@@ -243,7 +243,7 @@ namespace IncidentReporter.API.BLL
                 ModifiedOn = DateTime.UtcNow,
                 Status = RecordStatus.Active,
                 TaskCategoryId = CategoryId,
-                CreatedSource = CreatedSource.IM,
+                CreatedSource = CreatedSource.System.ToString(),
                 MimetoModuleId = ticketModuleId
             };
 
@@ -447,7 +447,7 @@ namespace IncidentReporter.API.BLL
                 // Fetch site history for the given site ID
                 var siteHistory = _repo.GetSiteHistoryByEntityIdAndType(entityId, type);
                 response.Status = ResponseStatus.Success;
-                response.Data = new pa<int, List<SitesHistoryDBO>>(
+                response.Data = new KeyValuePair<int, List<SitesHistoryDBO>>(
                     entityId,
                     siteHistory
                 );

@@ -719,7 +719,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> GetSitesHistory(int orgId, int siteId)
         {
             IncidentsBLL objIncidentsBLL = new IncidentsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await objIncidentsBLL.GetSitesHistoryAsync(orgId, siteId, SiteEntityType.INCIDENT_LOCATION);
+            return await objIncidentsBLL.GetSitesHistoryAsync(orgId, siteId, SiteEntityType.Site);
         }
 
 
