@@ -6954,6 +6954,24 @@ CREATE TABLE IF NOT EXISTS site_role_assignments (
   PRIMARY KEY (id)
 );
 
+-- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
+-- in an organisation, with its answers.
+CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `user_id` INT NULL,
+  `query` TEXT NULL,
+  `response` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (`id`),
+  KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
+);
+
+-- misc: the audit trail's comment attachments (AuditLogBLL) are stored under the EntityType kinds 38 to 50, which
+-- the attachments.entity_type ENUM gains in the same order.
+ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
+
 -- ==================== end 003 ====================
 
 
@@ -8146,6 +8164,19 @@ CREATE TABLE IF NOT EXISTS user_module_notifications (
   status TINYINT NOT NULL DEFAULT 1,
   KEY ix_user_module_notifications_user (user_id, is_read),
   KEY ix_user_module_notifications_header (module_notification_id)
+);
+
+-- notif2: a user's general notification settings (GeneralNotificationSettingService.CheckIfUserAllowed, Notifier
+-- part 11): one row per user and GeneralNotificationType; no row means the notification is sent.
+CREATE TABLE IF NOT EXISTS user_general_notification_settings (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  user_id INT NOT NULL,
+  notification_type INT NOT NULL,
+  is_allowed TINYINT(1) NOT NULL DEFAULT 1,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  KEY ix_user_general_notification_settings_user (user_id, notification_type)
 );
 
 -- ==================== end 004 ====================
