@@ -1331,7 +1331,8 @@ public enum MocStatusEnum
 
     public enum RolesCommentEntityType
     {
-        Role = 1
+        Role = 1,
+        ROLE_COMMENT = Role
     }
 
     public enum SignatureType

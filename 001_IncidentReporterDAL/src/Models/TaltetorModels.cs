@@ -20,12 +20,13 @@ namespace IncidentReporter.DAL.Models
         public int? AppModuleLookupId { get; set; }
     }
 
+    /// <summary>A role's access level on a module (0 none, 2 all; the INT columns of mimeto_module_privileges).</summary>
     public class ModulePrivilege
     {
         public int MimetoModuleId { get; set; }
-        public bool Read { get; set; }
-        public bool Create { get; set; }
-        public bool Update { get; set; }
+        public int Read { get; set; }
+        public int Create { get; set; }
+        public int Update { get; set; }
     }
 
     public class OrganisationMimetoRole

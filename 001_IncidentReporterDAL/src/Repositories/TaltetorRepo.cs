@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
     /// block, so the close step runs even when the query throws. The methods that never call
     /// OpenConnection run on _conn in whatever state the caller left it.
     /// </summary>
-    public class TaltetorRepo : BaseRepo
+    public partial class TaltetorRepo : BaseRepo
     {
         public TaltetorRepo(MySql.Data.MySqlClient.MySqlConnection conn) : base(conn)
         {

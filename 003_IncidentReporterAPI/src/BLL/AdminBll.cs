@@ -109,8 +109,7 @@ namespace IncidentReporter.API.BLL
 
                     NsqHelper.AddToNSQ(
                         evAddAdmin,
-                        ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"],
-                        forceJsonMessageType: true);
+                        ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"]);
 
                     LogInfo($"ADD_ADMIN_USER NSQ event pushed for user {newUserId}");
                 }
