@@ -6972,6 +6972,16 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
 -- the attachments.entity_type ENUM gains in the same order.
 ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
 
+-- users: dashboard_users (the admin portal's users) is keyed by user_id: AdminRepo inserts a user without it and
+-- answers LAST_INSERT_ID, and every reader and writer finds the user by user_id (sign-in, AdminAuthorise, Admin/Users).
+ALTER TABLE dashboard_users DROP COLUMN IF EXISTS id, ADD UNIQUE KEY IF NOT EXISTS dashboard_users_user_id (user_id);
+ALTER TABLE dashboard_users MODIFY user_id INT NOT NULL AUTO_INCREMENT;
+-- AdminRepo adds a role, a role's privileges and a user's role without a status and lists only those of status 1:
+-- a new row is active.
+ALTER TABLE admin_roles ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE admin_role_privileges ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE admin_user_roles ALTER COLUMN status SET DEFAULT 1;
+
 -- ==================== end 003 ====================
 
 

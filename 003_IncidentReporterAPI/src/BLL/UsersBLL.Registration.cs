@@ -53,9 +53,9 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// A new customer signs up: the user, their organisation (which they own, as a portal user)
-        /// and the e-mail and password they sign in with. A mobile number, when given, must come with
-        /// the OTP sent to it (Otp). The organisation gets its first invoice on the free-trial package
+        /// A new customer signs up: the user, their organisation (which they own, as a portal user,
+        /// holding its Admin access-control role) and the e-mail and password they sign in with. A
+        /// mobile number, when given, must come with the OTP sent to it (Otp). The organisation gets its first invoice on the free-trial package
         /// with no period, so it holds no licence until one is bought (AclBll answers 405 meanwhile).
         /// </summary>
         public BaseResponse Register(RegistrationRequest request)
@@ -153,6 +153,14 @@ namespace IncidentReporter.API.BLL
                     Role = Role.Admin
                 };
                 userOrganisation.Id = _repo.InsertUserOrganisation(userOrganisation);
+
+                // The organisation's own Admin access-control role, with every module's privileges,
+                // held by the owner.
+                var taltetorRepo = new TaltetorRepo(_conn);
+                int adminRoleId = taltetorRepo.InsertRole("Admin", "The organisation's administrators: every module.");
+                taltetorRepo.InsertModulePrivilege(adminRoleId);
+                taltetorRepo.InsertOrganisationRole(organisation.Id.Value, adminRoleId);
+                taltetorRepo.InsertUserRole(user.Id.Value, organisation.Id.Value, adminRoleId);
 
                 var invoicesRepo = new InvoicesRepo(_conn);
                 invoicesRepo.InsertInvoice(new InvoicesDBO
