@@ -6981,6 +6981,9 @@ ALTER TABLE dashboard_users MODIFY user_id INT NOT NULL AUTO_INCREMENT;
 ALTER TABLE admin_roles ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE admin_role_privileges ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE admin_user_roles ALTER COLUMN status SET DEFAULT 1;
+-- ForgotPassword keeps the medium the reset link goes by under its name ("Email", "WhatsApp"), as
+-- PasswordResetTokenDBO.NotificationMedium holds it.
+ALTER TABLE password_reset_tokens MODIFY notification_medium VARCHAR(255) NULL;
 
 -- ==================== end 003 ====================
 
