@@ -32,7 +32,8 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>
-        /// Soft-deletes a ticket of the organisation; returns the rows changed.
+        /// Deletes a ticket of the organisation, as the organisation's other ticket deletions do; returns the
+        /// rows removed.
         /// </summary>
         public int DeleteIncident(int incidentId, int orgId)
         {
@@ -40,9 +41,8 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 isOpened = OpenConnection();
-                return _conn.Execute(@"UPDATE incidents SET status = @Deleted, modified = UTC_TIMESTAMP()
-                                       WHERE id = @IncidentId AND organisation_id = @OrgId AND status = @Active",
-                    new { IncidentId = incidentId, OrgId = orgId, Deleted = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active });
+                return _conn.Execute("DELETE FROM incidents WHERE id = @IncidentId AND organisation_id = @OrgId",
+                    new { IncidentId = incidentId, OrgId = orgId });
             }
             finally { CloseConnection(isOpened); }
         }
