@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    /// <summary>
+    /// The RenewalReminder (002) events, each group run as the program runs: out/reminder's exe with the event name as
+    /// its argument, against the database that holds the due records; what it queues goes to a spool folder of the
+    /// test's own (NSQ_SPOOL_DIR, inherited by the program), read back per topic.
+    /// </summary>
+    public class RenewalReminderTests
+    {
+        const string Exe = "out/reminder/IncidentReporter.RenewalReminder.exe";
+
+        /// <summary>Runs the events; returns the messages queued, as (topic, message) pairs.</summary>
+        static List<(string Topic, JObject Message)> Run(params string[] events)
+        {
+            string spool = Path.Combine(TestEnv.Root, ".run", "rr-spool-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string previous = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
+            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool);
+            try
+            {
+                var run = TestEnv.RunProgram(Exe, events);
+                Assert.True(run.ExitCode == 0, string.Join(",", events) + " exit " + run.ExitCode + ": " + Tail(run.Output));
+                if (!Directory.Exists(spool)) return new List<(string, JObject)>();
+                return Directory.GetFiles(spool, "*", SearchOption.AllDirectories)
+                    .Where(f => !f.Contains(Path.DirectorySeparatorChar + ".tmp" + Path.DirectorySeparatorChar))
+                    .Select(f => (Path.GetFileName(Path.GetDirectoryName(f)) == ".pending"
+                        ? Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(f)))
+                        : Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(f))), JObject.Parse(File.ReadAllText(f))))
+                    .ToList();
+            }
+            finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", previous); }
+        }
+
+        static string Tail(string text) => text.Length > 1500 ? text.Substring(text.Length - 1500) : text;
+
+        static object Scalar(MySqlConnection db, string sql, params (string, object)[] args)
+        {
+            using (var cmd = new MySqlCommand(sql, db))
+            {
+                foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void KpiEventsWriteAchievedNumbersAndRatings()
+        {
+            int org = 900000 + (int)(DateTime.UtcNow.Ticks % 90000);
+            using (var db = TestEnv.OpenDb())
+            {
+                // An employee KPI "Safety Alert Raised" for user 7 over a window holding two of
+                // their incidents, and a plant KPI of the same lookup for site 11 holding three.
+                Scalar(db, @"INSERT INTO user_kpi_master (organisation_id, kpi_master_name, status) VALUES (@o, 'Employees', 1);
+                             SET @m = LAST_INSERT_ID();
+                             INSERT INTO user_kpi_master_lookup (description, status) VALUES ('Safety Alert Raised', 1);
+                             SET @l = LAST_INSERT_ID();
+                             INSERT INTO user_kpi_master_config (user_kpi_master_id, user_kpi_master_lookup_id, status, rating_0, rating_1, rating_2, rating_3, rating_4, rating_5)
+                                  VALUES (@m, @l, 1, 0, 1, 2, 3, 4, 5);
+                             INSERT INTO user_kpis (organisation_id, user_id, user_kpi_master_config_id, user_kpi_master_lookup_id, start_date, end_date, status)
+                                  VALUES (@o, 7, LAST_INSERT_ID(), @l, UTC_TIMESTAMP() - INTERVAL 5 DAY, UTC_TIMESTAMP() + INTERVAL 5 DAY, 1);
+                             INSERT INTO plant_kpi_master (organisation_id, kpi_master_name, status) VALUES (@o, 'Plant', 1);
+                             SET @pm = LAST_INSERT_ID();
+                             INSERT INTO plant_kpi_master_lookup (description, status) VALUES ('Safety Alert Raised', 1);
+                             SET @pl = LAST_INSERT_ID();
+                             INSERT INTO plant_kpi_master_config (plant_kpi_master_id, plant_kpi_master_lookup_id, status, rating_0, rating_1, rating_2, rating_3, rating_4, rating_5)
+                                  VALUES (@pm, @pl, 1, 0, 1, 2, 3, 4, 5);
+                             INSERT INTO site_kpis (organisation_id, site_id, plant_kpi_master_config_id, plant_kpi_master_lookup_id, start_date, end_date, status)
+                                  VALUES (@o, 11, LAST_INSERT_ID(), @pl, UTC_TIMESTAMP() - INTERVAL 5 DAY, UTC_TIMESTAMP() + INTERVAL 5 DAY, 1);
+                             INSERT INTO incidents (organisation_id, user_id, location_id, created, status) VALUES
+                                  (@o, 7, 11, UTC_TIMESTAMP(), 1), (@o, 7, 11, UTC_TIMESTAMP(), 1), (@o, 8, 11, UTC_TIMESTAMP(), 1);",
+                       ("@o", org));
+            }
+
+            Run("EMPLOYEE_KPI", "PLANT_KPI");
+
+            using (var db = TestEnv.OpenDb())
+            {
+                Assert.Equal(2m, Convert.ToDecimal(Scalar(db, "SELECT achieved_number FROM user_kpis WHERE organisation_id = @o", ("@o", org))));
+                Assert.Equal(2m, Convert.ToDecimal(Scalar(db, "SELECT achieved_rating FROM user_kpis WHERE organisation_id = @o", ("@o", org))));
+                Assert.Equal(3m, Convert.ToDecimal(Scalar(db, "SELECT achieved_number FROM site_kpis WHERE organisation_id = @o", ("@o", org))));
+                Assert.Equal(3m, Convert.ToDecimal(Scalar(db, "SELECT achieved_rating FROM site_kpis WHERE organisation_id = @o", ("@o", org))));
+            }
+        }
+
+        // A notification held in notification_queue and due is handed to the queue on its topic and marked processed.
+        [Fact]
+        public void QueuedNotificationIsPublishedAndMarkedProcessed()
+        {
+            string topic = "rr_topic_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            long id;
+            using (var db = TestEnv.OpenDb())
+                id = Convert.ToInt64(Scalar(db, @"INSERT INTO notification_queue (org_id, topic_name, event_name, event_json, scheduled_for, queue_status, retry_count, created_on, status)
+                    VALUES (1, @t, 'TASK_REMINDER_NOTIFICATION', '{""EventName"":""TASK_REMINDER_NOTIFICATION"",""EventArgs"":[{""Key"":""TaskId"",""Value"":""42""}]}',
+                    UTC_TIMESTAMP() - INTERVAL 1 MINUTE, 1, 0, UTC_TIMESTAMP(), 1); SELECT LAST_INSERT_ID();", ("@t", topic)));
+
+            var queued = Run("NOTIFICATION_QUEUE_PROCESSOR");
+
+            Assert.Contains(queued, m => m.Topic == topic && (string)m.Message["EventName"] == "TASK_REMINDER_NOTIFICATION" && m.Message.ToString().Contains("42"));
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(3, Convert.ToInt32(Scalar(db, "SELECT queue_status FROM notification_queue WHERE id = @i", ("@i", id))));
+        }
+
+        /// <summary>
+        /// An organisation with the Work Permit V2 state types "Start Work" and "Closed" (the State Router stand-in
+        /// reads them) and a permit in "Start Work" whose end passed an hour ago; the system user the jobs act as.
+        /// </summary>
+        static (OrgSetupSession S, int Module, int Open, int Closed, int Permit) PermitPastItsEnd()
+        {
+            var s = OrgSetupSession.Create("Work Permit V2");
+            using (var db = TestEnv.OpenDb())
+            {
+                int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1"));
+                int open = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_state_types (organisation_id, module_id, name, status) VALUES (@o, @m, 'Start Work', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@m", module)));
+                int closed = Convert.ToInt32(Scalar(db, "INSERT INTO workflow_state_types (organisation_id, module_id, name, status) VALUES (@o, @m, 'Closed', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@m", module)));
+                if (Scalar(db, "SELECT id FROM users WHERE user_uid = 'SYSTEM_USER_001'") == null)
+                    Scalar(db, "INSERT INTO users (first_name, last_name, display_name, user_uid, status) VALUES ('System', 'User', 'System User', 'SYSTEM_USER_001', 1)");
+                int permit = Convert.ToInt32(Scalar(db, @"INSERT INTO work_permits_v2 (uid, organisation_id, site_id, start_date, end_date, work_permit_state, work_permit_state_type_id, created_on, modified_on, created_by, modified_by, status)
+                    VALUES ('RR/WP/00001', @o, @s, UTC_TIMESTAMP() - INTERVAL 2 DAY, UTC_TIMESTAMP() - INTERVAL 1 HOUR, 'Start Work', @f, UTC_TIMESTAMP(), UTC_TIMESTAMP(), @u, @u, 1); SELECT LAST_INSERT_ID();",
+                    ("@o", s.OrgId), ("@s", s.SiteA), ("@f", open), ("@u", s.UserId)));
+                Scalar(db, "INSERT INTO work_permit_checks_v2 (work_permit_id, organisation_id, checks, status) VALUES (@p, @o, '{\"Sections\":[]}', 1)", ("@p", permit), ("@o", s.OrgId));
+                return (s, module, open, closed, permit);
+            }
+        }
+
+        static void AssertClosed(int permit, int closed)
+        {
+            using (var db = TestEnv.OpenDb())
+            {
+                Assert.Equal(closed, Convert.ToInt32(Scalar(db, "SELECT work_permit_state_type_id FROM work_permits_v2 WHERE id = @p", ("@p", permit))));
+                Assert.Equal("Closed", (string)Scalar(db, "SELECT work_permit_state FROM work_permits_v2 WHERE id = @p", ("@p", permit)));
+            }
+        }
+
+        // The organisation's Work Permit V2 lifecycle closes permits past their end: the permit in the lifecycle's
+        // "from" state is moved to its closed state by the system user, and its lifecycle row (open for renewal) is written.
+        [Fact]
+        public void WorkPermitV2PastItsEndIsClosedByTheLifecycle()
+        {
+            var p = PermitPastItsEnd();
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO org_module_lifecycle_configs (organisation_id, module_id, renewal_enabled, renewal_window_days, max_renewals, auto_close_enabled,
+                    auto_close_from_state_type_id, auto_close_to_state_type_id, auto_close_trigger, status) VALUES (@o, @m, 1, 3, 2, 1, @f, @c, 'AutoClose', 1)",
+                    ("@o", p.S.OrgId), ("@m", p.Module), ("@f", p.Open), ("@c", p.Closed));
+
+            Run("WORK_PERMIT_V2_LIFECYCLE_AUTO_CLOSE");
+
+            AssertClosed(p.Permit, p.Closed);
+            using (var db = TestEnv.OpenDb())
+                Assert.NotNull(Scalar(db, "SELECT renewal_deadline FROM module_entity_lifecycles WHERE organisation_id = @o AND entity_id = @p AND closed_on IS NOT NULL", ("@o", p.S.OrgId), ("@p", p.Permit)));
+        }
+
+        // The cron run closes, in an organisation that shows Work Permit V2 and has permit auto close on, a permit still
+        // in "Start Work" after its end.
+        [Fact]
+        public void CronClosesAWorkPermitV2PastItsEnd()
+        {
+            var p = PermitPastItsEnd();
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[]', '[{\"ModuleName\":\"Work Permit V2\",\"IsVisible\":1}]')", ("@o", p.S.OrgId));
+                Scalar(db, "INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates) VALUES (@o, 1, 0, 0)", ("@o", p.S.OrgId));
+            }
+
+            Run("CRON_EXECUTE");
+
+            AssertClosed(p.Permit, p.Closed);
+        }
+
+        // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
+        // (stand-in), saved as a file, and its mail event queued with the file.
+        [Fact]
+        public void WeeklyPresentationIsMadeAndItsMailQueued()
+        {
+            var s = OrgSetupSession.Create("Brirovel Chatbot");
+            string env = Path.Combine(TestEnv.Root, "out", "reminder", ".env");
+            File.WriteAllText(env, "GALBETIA_ORG_ID=" + s.OrgId + "\nGALBETIA_USER_ID=" + s.UserId + "\n");
+            List<(string Topic, JObject Message)> queued;
+            try { queued = Run("PRESENTATION_CRON"); }
+            finally { File.Delete(env); }
+
+            var sent = queued.Select(m => m.Message).FirstOrDefault(m => (string)m["EventName"] == "NOTIFICATION_FOR_WEEKLY_PRESENTATION_REPORT"
+                && m.ToString().Contains("\"" + s.OrgId + "\""));
+            Assert.True(sent != null, "no presentation event queued: " + string.Join("\n", queued.Select(m => m.Message.ToString())));
+            string file = (string)sent.SelectTokens("$..[?(@.Key == 'FilePath')].Value").FirstOrDefault();
+            Assert.True(file != null && File.Exists(file) && File.ReadAllText(file).StartsWith("%PDF"), "no presentation file " + file);
+        }
+    }
+}
