@@ -8109,6 +8109,10 @@ CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
   modified_by INT NULL
 );
 
+-- reminder2: the task reminder job (MINUTE_EXECUTE) reads task_reminders.email as the reminder's e-mail flag, a bool
+-- (TaskReminderNotificationDBO.EmailFlag) as the API writes it, like notification and whatsapp beside it.
+ALTER TABLE task_reminders MODIFY COLUMN email TINYINT(1) NULL;
+
 -- ==================== end 002 ====================
 
 

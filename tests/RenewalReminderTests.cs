@@ -173,6 +173,47 @@ namespace IncidentReporter.Tests
             AssertClosed(p.Permit, p.Closed);
         }
 
+        // An organisation whose subscription (invoice) ends in 7 days with none after it: its owner is mailed the renewal
+        // reminder through the notification gateway, and the reminder is recorded with the days left.
+        [Fact]
+        public void SubscriptionEndingSoonGetsItsRenewalReminder()
+        {
+            string email = "renew." + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
+            int org;
+            using (var db = TestEnv.OpenDb())
+            {
+                org = Convert.ToInt32(Scalar(db, "INSERT INTO organisations (organisation_name, organisation_uid, email, status) VALUES ('Renewing Org', @u, @e, 1); SELECT LAST_INSERT_ID();",
+                    ("@u", "ORG-" + email.Substring(6, 10)), ("@e", email)));
+                Scalar(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (@o, UTC_DATE() - INTERVAL 358 DAY, UTC_DATE() + INTERVAL 7 DAY, 1)", ("@o", org));
+            }
+
+            Run("SIMPLE_EXECUTE");
+
+            Assert.Contains(TestEnv.StandInRequests(), r => ((string)r["path"] ?? "").EndsWith("/notifications") && ((string)r["body"] ?? "").Contains(email));
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(7, Convert.ToInt32(Scalar(db, "SELECT renewal_days_left FROM renewal_reminders WHERE organisation_id = @o", ("@o", org))));
+        }
+
+        // A task reminder falling due this minute: the reminder of the task, with its due date in the organisation's
+        // time, is queued for the notification sender.
+        [Fact]
+        public void TaskReminderDueNowIsQueued()
+        {
+            var s = OrgSetupSession.Create("Tasks");
+            string title = "Replace fire extinguisher " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var db = TestEnv.OpenDb())
+            {
+                int task = Convert.ToInt32(Scalar(db, "INSERT INTO tasks (organisation_id, task_title, task_uid, due_date, status) VALUES (@o, @t, 'TSK-RR-1', UTC_TIMESTAMP() + INTERVAL 1 DAY, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@t", title)));
+                int reminder = Convert.ToInt32(Scalar(db, "INSERT INTO task_reminders (organisation_id, task_id, user_id, notification, email, status) VALUES (@o, @t, @u, 1, '1', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@t", task), ("@u", s.UserId)));
+                Scalar(db, "INSERT INTO task_reminder_status (organisation_id, task_reminder_id, task_id, user_id, reminder_status, task_reminder_date, created_on) VALUES (@o, @r, @t, @u, 0, UTC_TIMESTAMP() - INTERVAL 1 MINUTE, UTC_TIMESTAMP())",
+                    ("@o", s.OrgId), ("@r", reminder), ("@t", task), ("@u", s.UserId));
+            }
+
+            var queued = Run("MINUTE_EXECUTE");
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == "TASK_REMINDER_NOTIFICATION" && m.Message.ToString().Contains(title));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
