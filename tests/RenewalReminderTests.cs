@@ -214,6 +214,55 @@ namespace IncidentReporter.Tests
             Assert.Contains(queued, m => (string)m.Message["EventName"] == "TASK_REMINDER_NOTIFICATION" && m.Message.ToString().Contains(title));
         }
 
+        // An organisation's task escalation matrix (page flags of its Tasks module) escalates a task still open two days
+        // after its due date: the escalation is queued for the notification sender.
+        [Fact]
+        public void OverdueTaskIsEscalated()
+        {
+            var s = OrgSetupSession.Create("Tasks");
+            int task;
+            using (var db = TestEnv.OpenDb())
+            {
+                int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Tasks' LIMIT 1"));
+                string flags = "[{\"mimetoModuleId\":" + module + ",\"EscalationMatrix\":[{\"CcRoleIds\":[],\"SendDaysAfterDueDate\":2,\"RecurringDays\":0,"
+                    + "\"TemplateHtmlPath\":\"Templates/TaskEscalation.html\",\"EscalateOnStatuses\":[1]}]}]";
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId), ("@f", flags));
+                task = Convert.ToInt32(Scalar(db, "INSERT INTO tasks (organisation_id, task_title, task_uid, task_status, due_date, status) VALUES (@o, 'Fix the guard rail', 'TSK-RR-2', 1, UTC_DATE() - INTERVAL 2 DAY, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+            }
+
+            var queued = Run("TASK_ESCALATIONS");
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == "TASK_ESCLATION_NOTIFICATION"
+                && m.Message.SelectTokens("$..[?(@.Key == 'TaskId')].Value").Any(v => (string)v == task.ToString()));
+        }
+
+        // An organisation with supervisor alerts on (page flags of its Incident Management module): a workplace injury
+        // incident still pending with the injured person's supervisor past the alert gap is alerted to the supervisor
+        // (queued), and its last alert time is set.
+        [Fact]
+        public void InjuryPendingWithTheSupervisorIsAlerted()
+        {
+            var s = OrgSetupSession.Create("Incident Management");
+            int incident;
+            using (var db = TestEnv.OpenDb())
+            {
+                int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Incident Management' LIMIT 1"));
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')",
+                    ("@o", s.OrgId), ("@f", "[{\"mimetoModuleId\":" + module + ",\"EnableSupervisorAlert\":true,\"SupervisorAlertTimeGapHours\":2}]"));
+                int health = Convert.ToInt32(Scalar(db, "INSERT INTO health_requests (organisation_id, supervisor_id, status) VALUES (@o, @u, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@u", s.UserId)));
+                int pending = Convert.ToInt32(Scalar(db, "INSERT INTO incident_management_incident_statuses (organisation_id, position, status) VALUES (@o, 1, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+                incident = Convert.ToInt32(Scalar(db, "INSERT INTO incident_management_incidents (organisation_id, associated_health_id, status_id, status, created_on) VALUES (@o, @h, @s, 1, UTC_TIMESTAMP() - INTERVAL 3 HOUR); SELECT LAST_INSERT_ID();",
+                    ("@o", s.OrgId), ("@h", health), ("@s", pending)));
+            }
+
+            var queued = Run("HALF_HOURLY_EXECUTE");
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == "SUPERVISOR_ALERT_WORKPLACE_INJURY_INCIDENT"
+                && m.Message.SelectTokens("$..[?(@.Key == 'IncidentId')].Value").Any(v => (string)v == incident.ToString()));
+            using (var db = TestEnv.OpenDb())
+                Assert.NotNull(Scalar(db, "SELECT last_alert_sent_on FROM incident_management_incidents WHERE id = @i", ("@i", incident)));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
