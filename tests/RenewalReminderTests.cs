@@ -38,6 +38,15 @@ namespace IncidentReporter.Tests
             finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", previous); }
         }
 
+        /// <summary>Runs the events with a .env of these settings in the program's DIRECTORY_PATH (its own folder).</summary>
+        static List<(string Topic, JObject Message)> RunWithDotEnv(string settings, params string[] events)
+        {
+            string env = Path.Combine(TestEnv.Root, "out", "reminder", ".env");
+            File.WriteAllText(env, settings);
+            try { return Run(events); }
+            finally { File.Delete(env); }
+        }
+
         static string Tail(string text) => text.Length > 1500 ? text.Substring(text.Length - 1500) : text;
 
         static object Scalar(MySqlConnection db, string sql, params (string, object)[] args)
@@ -263,17 +272,61 @@ namespace IncidentReporter.Tests
                 Assert.NotNull(Scalar(db, "SELECT last_alert_sent_on FROM incident_management_incidents WHERE id = @i", ("@i", incident)));
         }
 
+        // An organisation whose Health module reminds a role of its draft health records: a user of that role with a
+        // draft record gets the reminder (queued) naming it.
+        [Fact]
+        public void DraftHealthRecordsAreRemindedToTheirAuthor()
+        {
+            var s = OrgSetupSession.Create("Health");
+            int record;
+            using (var db = TestEnv.OpenDb())
+            {
+                int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Health' LIMIT 1"));
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId),
+                    ("@f", "[{\"mimetoModuleId\":" + module + ",\"DraftHealthRecordReminderConfig\":{\"Roles\":[" + s.RoleId + "],\"HealthRecordStatuses\":[1]}}]"));
+                Scalar(db, "UPDATE user_organisation SET status = 1 WHERE user_id = @u AND organisation_id = @o", ("@u", s.UserId), ("@o", s.OrgId));
+                Scalar(db, "INSERT INTO user_mimeto_role (user_id, org_id, mimeto_role_id) VALUES (@u, @o, @r)", ("@u", s.UserId), ("@o", s.OrgId), ("@r", s.RoleId));
+                record = Convert.ToInt32(Scalar(db, "INSERT INTO health_requests (organisation_id, initiated_by, health_status_id, status) VALUES (@o, @u, 1, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@u", s.UserId)));
+            }
+
+            var queued = Run("HEALTH_RECORDS_CRON");
+
+            var reminder = queued.Select(m => m.Message).FirstOrDefault(m => (string)m["EventName"] == "DRAFT_HEALTH_RECORD_REMINDER"
+                && m.SelectTokens("$..[?(@.Key == 'UserId')].Value").Any(v => (string)v == s.UserId.ToString()));
+            Assert.True(reminder != null, "no draft reminder queued");
+            Assert.Equal("[" + record + "]", (string)reminder.SelectTokens("$..[?(@.Key == 'DraftHealthRecordIds')].Value").First());
+        }
+
+        // The training organisation named by the .env (BRIDAZA_ORG_ID), with nominations on: its batches starting the day
+        // after tomorrow get the nomination reminder and those starting tomorrow the overdue one (queued in bulk).
+        [Fact]
+        public void BatchesStartingSoonGetNominationReminders()
+        {
+            var s = OrgSetupSession.Create("Courses");
+            int soon, tomorrow;
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[{\"EnableTniNominationButton\":true}]', '[]')", ("@o", s.OrgId));
+                int course = Convert.ToInt32(Scalar(db, "INSERT INTO courses (organisation_id, status) VALUES (@o, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+                soon = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B1', 5, UTC_DATE() + INTERVAL 2 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
+                tomorrow = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B2', 5, UTC_DATE() + INTERVAL 1 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
+            }
+
+            var queued = RunWithDotEnv("BRIDAZA_ORG_ID=" + s.OrgId + "\n", "BATCH_REMINDER_CRON");
+
+            Func<string, string> batches = name => (string)queued.Select(m => m.Message).Where(m => (string)m["EventName"] == name)
+                .SelectMany(m => m.SelectTokens("$..[?(@.Key == 'BatchesList')].Value")).FirstOrDefault();
+            Assert.Contains("\"BatchId\":" + soon, batches("TRAINING_NOMINATION_REMINDER") ?? "");
+            Assert.Contains("\"BatchId\":" + tomorrow, batches("TRAINING_NOMINATION_REMINDER_OVERDUE") ?? "");
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
         public void WeeklyPresentationIsMadeAndItsMailQueued()
         {
             var s = OrgSetupSession.Create("Brirovel Chatbot");
-            string env = Path.Combine(TestEnv.Root, "out", "reminder", ".env");
-            File.WriteAllText(env, "GALBETIA_ORG_ID=" + s.OrgId + "\nGALBETIA_USER_ID=" + s.UserId + "\n");
-            List<(string Topic, JObject Message)> queued;
-            try { queued = Run("PRESENTATION_CRON"); }
-            finally { File.Delete(env); }
+            var queued = RunWithDotEnv("GALBETIA_ORG_ID=" + s.OrgId + "\nGALBETIA_USER_ID=" + s.UserId + "\n", "PRESENTATION_CRON");
 
             var sent = queued.Select(m => m.Message).FirstOrDefault(m => (string)m["EventName"] == "NOTIFICATION_FOR_WEEKLY_PRESENTATION_REPORT"
                 && m.ToString().Contains("\"" + s.OrgId + "\""));
