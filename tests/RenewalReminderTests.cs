@@ -320,6 +320,25 @@ namespace IncidentReporter.Tests
             Assert.Contains("\"BatchId\":" + tomorrow, batches("TRAINING_NOMINATION_REMINDER_OVERDUE") ?? "");
         }
 
+        // An organisation that reminds of permits (PTW) 30 minutes before they close: its online permit ending in 30
+        // minutes is queued on the PTW closure reminder topic.
+        [Fact]
+        public void PermitClosingSoonIsReminded()
+        {
+            var s = OrgSetupSession.Create("Permit To Work");
+            string uid = "PTW-RR-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates, ptw_preferences) VALUES (@o, 0, 0, 0, '{\"PtwReminderForClosingInMinutes\":30,\"ClosableStatus\":[1]}')", ("@o", s.OrgId));
+                Scalar(db, @"INSERT INTO permit_to_work (organisation_id, site_id, ptw_uid, ptw_status, is_online, status, ptw_end_date, ptw_end_time)
+                    VALUES (@o, @s, @u, 1, 1, 1, DATE(UTC_TIMESTAMP() + INTERVAL 30 MINUTE), TIME(UTC_TIMESTAMP() + INTERVAL 30 MINUTE))", ("@o", s.OrgId), ("@s", s.SiteA), ("@u", uid));
+            }
+
+            var queued = Run("CRON_EXECUTE_FOR_PTW_CLOSURE");
+
+            Assert.Contains(queued, m => m.Topic == "ptw_reminder_for_closure" && (string)m.Message["EventName"] == "REMINDER_NOTIFICATION_FOR_PTW_CLOSURE" && m.Message.ToString().Contains(uid));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
