@@ -339,6 +339,28 @@ namespace IncidentReporter.Tests
             Assert.Contains(queued, m => m.Topic == "ptw_reminder_for_closure" && (string)m.Message["EventName"] == "REMINDER_NOTIFICATION_FOR_PTW_CLOSURE" && m.Message.ToString().Contains(uid));
         }
 
+        // The monthly run writes each field staff member's statistics of the incidents they resolved last month: their
+        // count and the fewest, most and total days taken.
+        [Fact]
+        public void MonthlyRunWritesFieldStaffStatistics()
+        {
+            var s = OrgSetupSession.Create("Incidents");
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"SET @start = DATE_FORMAT(UTC_DATE() - INTERVAL 1 MONTH, '%Y-%m-01');
+                    INSERT INTO incidents (organisation_id, user_id, assigned_to, status, created, resolved_on) VALUES
+                    (@o, @u, @u, 1, @start + INTERVAL 1 DAY, @start + INTERVAL 3 DAY),
+                    (@o, @u, @u, 1, @start + INTERVAL 2 DAY, @start + INTERVAL 6 DAY)", ("@o", s.OrgId), ("@u", s.UserId));
+
+            Run("MONTHLY_EXECUTE");
+
+            using (var db = TestEnv.OpenDb())
+            using (var reader = new MySqlCommand("SELECT total_resolved_incidents, min_resolved_days, max_resolved_days, total_resolved_days FROM fieldstaff_stats WHERE organisation_id = " + s.OrgId + " AND user_id = " + s.UserId, db).ExecuteReader())
+            {
+                Assert.True(reader.Read(), "no field staff statistics written");
+                Assert.Equal(new[] { 2, 2, 4, 6 }, Enumerable.Range(0, 4).Select(i => Convert.ToInt32(reader.GetValue(i))).ToArray());
+            }
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
