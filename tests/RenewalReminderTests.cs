@@ -361,6 +361,30 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // An organisation with the weekly summary e-mail on, sent to its testing recipients: a summary of each site is
+        // queued for them.
+        [Fact]
+        public void WeeklySummaryIsQueuedForEachSite()
+        {
+            var s = OrgSetupSession.Create("Incidents");
+            string email = "weekly." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
+                Scalar(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@a, @u), (@b, @u)", ("@a", s.SiteA), ("@b", s.SiteB), ("@u", s.UserId));
+                Scalar(db, "INSERT INTO organisation_settings (organisation_id, additional_settings, created, modified) VALUES (@o, @a, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@o", s.OrgId),
+                    ("@a", "{\"SummaryEmail\":[{\"SummaryEmailId\":1,\"RolesToSend\":[],\"EmailTemplateHtmlPath\":\"WeeklySummary.html\"}],"
+                        + "\"TestingRecipents\":[{\"UserId\":" + s.UserId + ",\"RecepientEmailAddress\":[\"" + email + "\"]}]}"));
+            }
+
+            var queued = Run("WEEKLY_SUMMARY");
+
+            var summary = queued.Select(m => m.Message).FirstOrDefault(m => (string)m["EventName"] == "WEEKLY_SUMMARY_EMAIL_NOTIFICATION" && m.ToString().Contains(email));
+            Assert.True(summary != null, "no weekly summary queued for " + email);
+            Assert.Contains("North ", summary.ToString());
+            Assert.Contains("South ", summary.ToString());
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
