@@ -385,6 +385,28 @@ namespace IncidentReporter.Tests
             Assert.Contains("South ", summary.ToString());
         }
 
+        // An organisation with the monthly report e-mail on for outside recipients: the report of its sites for last month
+        // is queued for them.
+        [Fact]
+        public void MonthlyReportIsQueuedForOutsideRecipients()
+        {
+            var s = OrgSetupSession.Create("Incidents");
+            string email = "monthly." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
+                Scalar(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@a, @u)", ("@a", s.SiteA), ("@u", s.UserId));
+                Scalar(db, "INSERT INTO organisation_settings (organisation_id, additional_settings, created, modified) VALUES (@o, @a, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@o", s.OrgId),
+                    ("@a", "{\"SummaryEmail\":[{\"SummaryEmailId\":2,\"RolesToSend\":[],\"EmailTemplateHtmlPath\":\"MonthlyReport.html\",\"ExternalUserEmails\":[\"" + email + "\"]}]}"));
+            }
+
+            var queued = Run("MONTHLY_SUMMARY");
+
+            var report = queued.Select(m => m.Message).FirstOrDefault(m => (string)m["EventName"] == "MONTHLY_SUMMARY_EMAIL_NOTIFICATION" && m.ToString().Contains(email));
+            Assert.True(report != null, "no monthly report queued for " + email);
+            Assert.Contains("North ", report.ToString());
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
