@@ -407,6 +407,32 @@ namespace IncidentReporter.Tests
             Assert.Contains("North ", report.ToString());
         }
 
+        // An organisation whose report configuration sends a role its open tasks: the weekly run, and the daily run, queue
+        // a report mail to the user of that role listing the task.
+        [Theory]
+        [InlineData("WEEKLY_REPORTS_REMINDERS", "WEEKLY_REPORT_EMAIL_NOTIFICATION")]
+        [InlineData("DAILY_REPORTS_REMINDERS", "DAILY_REPORT_EMAIL_NOTIFICATION")]
+        public void ReportOfOpenTasksIsQueuedForTheRole(string job, string eventName)
+        {
+            var s = OrgSetupSession.Create("Tasks");
+            string uid = "TSK-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string email;
+            using (var db = TestEnv.OpenDb())
+            {
+                int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Tasks' LIMIT 1"));
+                email = (string)Scalar(db, "SELECT email FROM users WHERE id = @u", ("@u", s.UserId));
+                Scalar(db, "INSERT INTO user_mimeto_role (user_id, org_id, mimeto_role_id) VALUES (@u, @o, @r)", ("@u", s.UserId), ("@o", s.OrgId), ("@r", s.RoleId));
+                Scalar(db, "INSERT INTO organisation_settings (organisation_id, additional_settings, created, modified) VALUES (@o, @a, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@o", s.OrgId),
+                    ("@a", "{\"ReportConfiguration\":[{\"ModuleId\":" + module + ",\"MimetoRoleId\":[" + s.RoleId + "],\"PendingForAllStatusIds\":[1],\"IsGetDataFromAllSites\":true}]}"));
+                Scalar(db, "INSERT INTO tasks (organisation_id, site_id, task_title, task_uid, task_status, due_date, created_on, status) VALUES (@o, @s, 'Inspect the crane', @t, 1, UTC_TIMESTAMP() + INTERVAL 3 DAY, UTC_TIMESTAMP() - INTERVAL 1 DAY, 1)",
+                    ("@o", s.OrgId), ("@s", s.SiteA), ("@t", uid));
+            }
+
+            var queued = Run(job);
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == eventName && m.Message.ToString().Contains(email) && m.Message.ToString().Contains(uid));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
