@@ -433,6 +433,28 @@ namespace IncidentReporter.Tests
             Assert.Contains(queued, m => (string)m.Message["EventName"] == eventName && m.Message.ToString().Contains(email) && m.Message.ToString().Contains(uid));
         }
 
+        // The midnight run writes each user's distance travelled over the last day's attendance (check-ins and check-outs,
+        // routed through the maps service stand-in) and its path.
+        [Fact]
+        public void MidnightRunWritesTheDistanceTravelled()
+        {
+            var s = OrgSetupSession.Create("Attendance");
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO attendance (user_id, organisation_id, check_in_time, check_in_latitude, check_in_longitude, check_out_time, check_out_latitude, check_out_longitude, status)
+                    VALUES (@u, @o, UTC_TIMESTAMP() - INTERVAL 10 HOUR, 12.9716, 77.5946, UTC_TIMESTAMP() - INTERVAL 2 HOUR, 13.0827, 80.2707, 1)", ("@u", s.UserId), ("@o", s.OrgId));
+
+            Run("MIDNIGHT_EXECUTE");
+
+            using (var db = TestEnv.OpenDb())
+            {
+                // Bengaluru to Chennai, as the crow flies: about 290 km.
+                object kms = Scalar(db, "SELECT kms_travelled FROM user_attendance_stats WHERE user_id = @u AND organisation_id = @o", ("@u", s.UserId), ("@o", s.OrgId));
+                Assert.True(kms != null, "no attendance statistics written");
+                Assert.InRange(Convert.ToDouble(kms), 250, 330);
+                Assert.False(string.IsNullOrEmpty((string)Scalar(db, "SELECT google_maps_polyline FROM user_attendance_stats WHERE user_id = @u", ("@u", s.UserId))));
+            }
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
