@@ -455,6 +455,24 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats.
+        [Fact]
+        public void HourlyRunCountsTheDaysPermits()
+        {
+            var s = OrgSetupSession.Create("Permit To Work");
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO permit_to_work (organisation_id, site_id, company_id, ptw_uid, ptw_status, status, created_on) VALUES
+                        (@o, @s, 4, 'PTW-S-1', 3, 1, UTC_TIMESTAMP()), (@o, @s, 4, 'PTW-S-2', 3, 1, UTC_TIMESTAMP());
+                    INSERT INTO permit_to_work_job_types (permit_to_work_id, job_type_id, status) SELECT id, 8, 1 FROM permit_to_work WHERE organisation_id = @o",
+                    ("@o", s.OrgId), ("@s", s.SiteA));
+
+            Run("HOURLY_EXECUTE");
+
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(2, Convert.ToInt32(Scalar(db, "SELECT total_ptws FROM ptw_statuses_stats WHERE organisation_id = @o AND location_id = @s AND job_type_id = 8 AND ptw_status_id = 3 AND stats_date = UTC_DATE()",
+                    ("@o", s.OrgId), ("@s", s.SiteA))));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
