@@ -473,6 +473,26 @@ namespace IncidentReporter.Tests
                     ("@o", s.OrgId), ("@s", s.SiteA))));
         }
 
+        // The attendance sheet reading (OCR) job of a batch whose sheet is not a picture has nothing to read: the job is
+        // taken off the pending list.
+        [Fact]
+        public void AttendanceJobWithoutAPictureIsClosed()
+        {
+            var s = OrgSetupSession.Create("Courses");
+            int job;
+            using (var db = TestEnv.OpenDb())
+            {
+                int course = Convert.ToInt32(Scalar(db, "INSERT INTO courses (organisation_id, status) VALUES (@o, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+                int batch = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, attendance_sheet_path, created_by, start_date, batch_status, status) VALUES (@c, 'B3', 'attendance/sheet.pdf', @u, UTC_TIMESTAMP(), 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course), ("@u", s.UserId)));
+                job = Convert.ToInt32(Scalar(db, "INSERT INTO batch_attendance_ocr_jobs (batch_id, status, created_on) VALUES (@b, 1, UTC_TIMESTAMP()); SELECT LAST_INSERT_ID();", ("@b", batch)));
+            }
+
+            Run("BATCH_ATTENDANCE_CRON");
+
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(0, Convert.ToInt32(Scalar(db, "SELECT status FROM batch_attendance_ocr_jobs WHERE id = @j", ("@j", job))));
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
