@@ -12,8 +12,8 @@ namespace IncidentReporter.Tests
     public class WorkPermitV2Tests
     {
         // A work permit (V2) goes through its workflow as a signed-in user: created with its start and end read from the
-        // form, listed, read, closed by an update, printed to a PDF, deleted and no longer found; an unknown category is
-        // refused.
+        // form, listed, read, closed by an update, printed to a PDF, its list exported and counted by state, renewed once
+        // (not twice) within its lifecycle, deleted and no longer found; an unknown category is refused.
         [Fact]
         public async Task PermitGoesThroughItsWorkflow()
         {
@@ -26,6 +26,7 @@ namespace IncidentReporter.Tests
                 categoryId = Convert.ToInt32(scalar("INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES ("
                     + s.OrgId + ", " + moduleId + ", 'Hot Work', 'HW', 1, '{}'); SELECT LAST_INSERT_ID();"));
                 scalar("UPDATE organisations SET short_code = 'PT' WHERE id = " + s.OrgId);
+                scalar("UPDATE user_organisation SET status = 1 WHERE organisation_id = " + s.OrgId);
                 // The organisation prints its permits through its report template (JsReport).
                 scalar("INSERT INTO org_module_jsreport_templates (organisation_id, module_id, category_id, template_id, template_name, file_extension, status) VALUES ("
                     + s.OrgId + ", " + moduleId + ", " + categoryId + ", 'permit-v2', 'permit-v2', 'pdf', 1)");
@@ -66,6 +67,35 @@ namespace IncidentReporter.Tests
             string written = Path.Combine(TestEnv.Root, "out", "site", file.Replace('\\', '/'));
             Assert.True(File.Exists(written) && File.ReadAllText(written).StartsWith("%PDF"), "no PDF at " + written);
             Assert.Contains("Hot work finished", File.ReadAllText(written));
+
+            var listed2 = await Call(HttpMethod.Post, path + "/Export", new { PageNumber = 1, PageLimit = 20 });
+            string listFile = (string)listed2.Body?.SelectToken("$..FilePath");
+            Assert.True((string)listed2.Body?["Status"] == "Success" && listFile != null, "POST WorkPermitV2/Export: " + TestEnv.Show(listed2));
+            Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", listFile.Replace('\\', '/'))), "no list export " + listFile);
+            var active = await Call(HttpMethod.Get, "Organisations/" + s.OrgId + "/User/" + s.UserId + "/ActiveWorkPermitV2");
+            Assert.True((string)active.Body?["Status"] == "Success", "GET ActiveWorkPermitV2: " + TestEnv.Show(active));
+            var counted = await Call(HttpMethod.Post, path + "/StatusGroupCount", new { });
+            Assert.True((string)counted.Body?["Status"] == "Success", "POST WorkPermitV2/StatusGroupCount: " + TestEnv.Show(counted));
+
+            // The closed permit renewed, as the organisation's lifecycle allows once the permit was closed (the lifecycle
+            // row that 002's auto close job writes), and the renewal chain holds both.
+            using (var db = TestEnv.OpenDb())
+            {
+                Func<string, object> scalar = sql => new MySqlCommand(sql, db).ExecuteScalar();
+                int moduleId = Convert.ToInt32(scalar("SELECT id FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1"));
+                int closedType = Convert.ToInt32(scalar("SELECT work_permit_state_type_id FROM work_permits_v2 WHERE id = " + id));
+                scalar("INSERT INTO org_module_lifecycle_configs (organisation_id, module_id, renewal_enabled, renewal_window_days, max_renewals, auto_close_enabled, auto_close_to_state_type_id, status) VALUES ("
+                    + s.OrgId + ", " + moduleId + ", 1, 3, 2, 0, " + closedType + ", 1)");
+                scalar("INSERT INTO module_entity_lifecycles (organisation_id, module_id, entity_id, root_entity_id, renewal_count, is_renewed, closed_on, renewal_deadline, status) VALUES ("
+                    + s.OrgId + ", " + moduleId + ", " + id + ", " + id + ", 0, 0, UTC_TIMESTAMP(), UTC_TIMESTAMP() + INTERVAL 3 DAY, 1)");
+            }
+            var renewed = await Call(HttpMethod.Post, path + "/" + id + "/Renew", new { SiteId = siteId, CategoryIds = new[] { categoryId }, StartTrigger = "Create", Checks = checks("Hot work, second shift") });
+            Assert.True((string)renewed.Body?["Status"] == "Success", "POST WorkPermitV2/{id}/Renew: " + TestEnv.Show(renewed));
+            int renewal = (int)renewed.Body["Data"]["NewWorkPermitId"];
+            var chain = await Call(HttpMethod.Get, path + "/" + renewal + "/RenewalChain");
+            Assert.Equal(new[] { id, renewal }, chain.Body?["Data"]?.Select(x => (int)x["Id"]).OrderBy(x => x).ToArray());
+            var again = await Call(HttpMethod.Post, path + "/" + id + "/Renew", new { SiteId = siteId, CategoryIds = new[] { categoryId }, StartTrigger = "Create" });
+            Assert.NotEqual("Success", (string)again.Body?["Status"]);
 
             var deleted = await Call(HttpMethod.Delete, path + "/" + id);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE WorkPermitV2: " + TestEnv.Show(deleted));
