@@ -781,6 +781,7 @@ namespace IncidentReporter.DAL.Models
     }
     public enum WorkPermitStatusEnum
     {
+        NA = 0,
         Draft = 1,
         Submit,
         PartiallyApprove,

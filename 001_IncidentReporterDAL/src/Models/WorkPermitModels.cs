@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 
@@ -116,16 +117,16 @@ namespace IncidentReporter.DAL.Models
     {
         public int CreatedBy { get; set; }
         public DateTime CreatedOn { get; set; }
-        public int DurationInHours { get; set; }
-        public DateTime EndDate { get; set; }
-        public string ExtensionChecks { get; set; }
+        public int? DurationInHours { get; set; }
+        public DateTime? EndDate { get; set; }
+        public JToken ExtensionChecks { get; set; }
         public string ExtensionChecksString { get; set; }
         public int ExtensionStatus { get; set; }
         public int HandoverUserId { get; set; }
         public string JobPerformerName { get; set; }
         public int ModifiedBy { get; set; }
         public DateTime ModifiedOn { get; set; }
-        public DateTime StartDate { get; set; }
+        public DateTime? StartDate { get; set; }
         public RecordStatus Status { get; set; }
         public int WorkPermitId { get; set; }
         public int Id { get; set; }

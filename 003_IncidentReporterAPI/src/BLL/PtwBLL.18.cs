@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 namespace IncidentReporter.API.BLL
 {
-    public sealed class PtwBLL : BaseBLL
+    public sealed partial class PtwBLL : BaseBLL
     {
 
         /// <summary>

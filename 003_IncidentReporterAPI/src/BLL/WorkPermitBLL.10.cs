@@ -33,7 +33,7 @@ namespace IncidentReporter.API.BLL
         /// Fail, Error or Success in a BaseResponse; exceptions are caught, rolled back and
         /// returned as Error with the exception message.
         /// </summary>
-        public async Task<BaseResponse> UpdateWorkPermitAsync(UpdateWorkPermitRequest request, int workPermitId, int orgId)
+        public async Task<BaseResponse> UpdateWorkPermitAsync(int orgId, int workPermitId, UpdateWorkPermitRequestDTO request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
@@ -271,7 +271,7 @@ namespace IncidentReporter.API.BLL
                             .Select(jobId => new WorkPermitJobTypeDBO
                             {
                                 WorkPermitId = workPermitId,
-                                JobId = jobId,
+                                CategoryId = jobId,
                                 Status = RecordStatus.Active,
                                 CreatedBy = _currentUserDetails.CurentUserId,
                                 CreatedOn = DateTime.UtcNow,
@@ -464,7 +464,7 @@ request.WorkPermitClosureChecks != null
                     Description = request.Description,
                     Location = request.Location
                 };
-                await LogAuditAsync(workPermitId, AuditLogEntityType.WorkPermit, AuditLogChangeType.Modified, description, updateAudit);
+                await LogAuditAsync(workPermitId, AuditLogEntityType.WorkPermit, AuditLogChangeType.Updated, description, updateAudit);
 
 
 
@@ -563,8 +563,10 @@ request.WorkPermitClosureChecks != null
                         {
                             ExtensionId = extension.Id,
                             UserId = a.UserId,
-                            CompanyId = a.CompanyId,
-                            LevelOfApprover = a.LevelOfApprover,
+                            MimetoRoleId = a.MimetoRoleId,
+                            ApproverLevel = a.ApproverLevel,
+                            ApproverLevelString = a.ApproverLevel.ToString(),
+                            Sequence = a.Sequence,
                             Status = RecordStatus.Active,
                             CreatedBy = _currentUserDetails.CurentUserId,
                             ModifiedBy = _currentUserDetails.CurentUserId,
@@ -604,7 +606,7 @@ request.WorkPermitClosureChecks != null
                         var history = new WorkPermitHistoryDBO
                         {
                             EntityId = workPermitId,
-                            EntityType = WorkPermitCommentEntityType.Workpermit,
+                            EntityType = WorkPermitCommentEntityType.WorkPermit,
                             StatusId = currentStatu.Id,
                             Comment = $"Status has been updated to {currentStatu.PastTenseName}",
                             CreatedBy = _currentUserDetails.CurentUserId,

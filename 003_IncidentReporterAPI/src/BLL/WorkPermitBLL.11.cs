@@ -18,7 +18,7 @@ namespace IncidentReporter.API.BLL
     public partial class WorkPermitBLL : BaseBLL
     {
 
-        public async Task<BaseResponse> AddWorkPermitCommentAsync(int orgId, int workPermitId, AddWorkPermitCommentRequest createWorkPermitCommentRequest)
+        public async Task<BaseResponse> AddWorkPermitCommentAsync(int orgId, int workPermitId, CreateWorkPermitCommentRequestDTO createWorkPermitCommentRequest)
         {
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             try
@@ -72,7 +72,7 @@ namespace IncidentReporter.API.BLL
                             approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
                         else
                             approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
-                        if (approver != null && approver.ApproverLevel == ApproverLevel.L1)
+                        if (approver != null && approver.ApproverLevel == ApproverLevel.LevelOne)
                         {
                             _repo.MarkApproverAsApproved(approver.Id, workPermitId, orgId, currentUserId);
 
@@ -82,7 +82,7 @@ namespace IncidentReporter.API.BLL
                         var clarifications = await _repo.GetPendingClarificationsByWorkPermitId(workPermitId).ConfigureAwait(false);
                         newStatus = clarifications.Count == 0 ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
 
-                        var approversLevel1 = _repo.GetApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.L1);
+                        var approversLevel1 = _repo.GetApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.LevelOne);
                         int totalApprovers = approversLevel1.Count();
                         int totalApproved = approversLevel1.Count(a => a.IsApproved);
 
@@ -101,15 +101,15 @@ namespace IncidentReporter.API.BLL
 
 
                         var l2Approvers = _repo.GetApproversByWorkPermitId(workPermitId, orgId);
-                        if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.L2 && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == 5)
+                        if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == 5)
                         {
-                            if (approver != null && approver.ApproverLevel == ApproverLevel.L1)
+                            if (approver != null && approver.ApproverLevel == ApproverLevel.LevelOne)
                             {
                                 await SendNotificationToNextL2Approvers(workPermitId, orgId, 1).ConfigureAwait(false);
                             }
 
                             newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
-                            if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.L2)
+                            if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.LevelTwo)
                             {
                                 //Process Next NEAR ME Approver
                                 newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
@@ -139,7 +139,7 @@ namespace IncidentReporter.API.BLL
                             approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
                         else
                             approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
-                        if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.L2)
+                        if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.LevelTwo)
                         {
                             //Process Next NEAR ME Approver
                             newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
@@ -207,8 +207,8 @@ namespace IncidentReporter.API.BLL
                                     var clarificationToAdd = new WorkPermitClarificationDBO()
                                     {
                                         Answer = createWorkPermitCommentRequest.Comment,
-                                        ClarificationStatus = WorkPermitClarificationStatusEnum.Answered,
-                                        ClarificationStatusString = WorkPermitClarificationStatusEnum.Answered.ToString(),
+                                        ClarificationStatus = WorkPermitClarificationStatusEnum.Clarified,
+                                        ClarificationStatusString = WorkPermitClarificationStatusEnum.Clarified.ToString(),
                                         ModifiedBy = currentUserId,
                                         ModifiedOn = dateTimeNow
                                     };
@@ -264,7 +264,7 @@ namespace IncidentReporter.API.BLL
                         }
                         
                     }
-                    else if (tempStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.ExtensionApprove)
                     {
                         var activeExtension = await _repo.GetLastActiveWorkPermitExtensionId(workPermitId).ConfigureAwait(false);
                         if (!activeExtension.HasValue || !activeExtension.HasValue)
@@ -294,26 +294,26 @@ namespace IncidentReporter.API.BLL
                                 await SendExtensionWorkPermitApprovedInformToCreatorNotificationAsync(extensionApprover.UserId, workPermitId, orgId, DateTime.UtcNow).ConfigureAwait(false);
                             }
 
-                            var extensionApprovers = _repo.GetExtensionApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.L1, activeExtension.Value);
+                            var extensionApprovers = _repo.GetExtensionApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.LevelOne, activeExtension.Value);
 
                             int totalApprovers = extensionApprovers.Count();
                             int totalApproved = extensionApprovers.Count(a => a.IsApproved);
 
 
 
-                            newStatus = totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionApproved) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionPending);
+                            newStatus = totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionApprove) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionPartiallyApprove);
 
 
 
                             var l2Approvers = _repo.GetExtensionApproversByWorkPermitId(workPermitId, orgId, activeExtension.Value);
-                            if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.L2 && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                            if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == (int)WorkPermitStatusEnum.ExtensionApprove)
                             {
                                 if (extensionApprover != null && extensionApprover.Sequence == 0)
                                 {
                                     await SendExtensionNotificationToNextL2Approvers(workPermitId, orgId, 1).ConfigureAwait(false);
                                 }
 
-                                newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionPending);
+                                newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionPartiallyApprove);
                                 if (createWorkPermitCommentRequest.Sequence != null)
                                 {
                                     //Process Next NEAR ME Approver
@@ -322,7 +322,7 @@ namespace IncidentReporter.API.BLL
                             }
                         }
                         else
-                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)Constants.Enums.WorkPermitStatus.ExtensionApproved);
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionApprove);
 
                         if (newStatus != null && newStatus.Position != currentStatus.Position)
                         {
@@ -344,7 +344,7 @@ namespace IncidentReporter.API.BLL
                         await _repo.UpdateWorkPermitExtensionStatus(activeExtension.Value, newStatus.Id).ConfigureAwait(false);
 
                         var extension = await _repo.GetWorkPermitExtensionById(activeExtension.Value).ConfigureAwait(false);
-                        if (extension != null && extension.DurationInHours.HasValue && extension.DurationInHours.HasValue && newStatus.Position == (int)Constants.Enums.WorkPermitStatus.ExtensionApproved)
+                        if (extension != null && extension.DurationInHours.HasValue && extension.DurationInHours.HasValue && newStatus.Position == (int)WorkPermitStatusEnum.ExtensionApprove)
                         {
                             var startDateAndTime = workPermit.StartDate.Date.Add(workPermit.StartTime);
                             var endDateAndTime = workPermit.EndDate.Date.Add(workPermit.EndTime).AddHours(extension.DurationInHours.Value);
@@ -436,7 +436,7 @@ namespace IncidentReporter.API.BLL
                 if (newStatus != null && newStatus.Position != currentStatus.Position)
                 {
                     _repo.UpdateWorkPermitStatus(workPermitId, orgId, newStatus.Id);
-                    if (newStatus.Position == (int)Constants.Enums.WorkPermitStatus.Submitted)
+                    if (newStatus.Position == (int)WorkPermitStatusEnum.Submit)
                     {
                         await SendWorkPermitSubmitNotificationAsync(workPermitId, newStatus.Id, orgId).ConfigureAwait(false);
 

@@ -62,8 +62,8 @@ namespace IncidentReporter.API.BLL
                     : false;
 
                 filters.SeeAllWorkPermits = isPrivileged
-                    ? WorkPermitAccessLevel.AllowSeeAll
-                    : WorkPermitAccessLevel.RestrictSeeAll;
+                    ? WorkPermitAccessLevel.All
+                    : WorkPermitAccessLevel.OwnOnly;
 
                 filters.CurrentUserId = _currentUserDetails.CurentUserId;
                 var repoResult = await _repo.GetAllWorkPermitsAsync(orgId, filters);
@@ -139,8 +139,8 @@ namespace IncidentReporter.API.BLL
 
                 // NA and Cancelled permits always show the initiator, whatever approver rows
                 // exist.
-                if (workPermit.WorkPermitStatusPosition == (int)WorkPermitStatus.NA
-                    || workPermit.WorkPermitStatusPosition == (int)WorkPermitStatus.Cancelled)
+                if (workPermit.WorkPermitStatusPosition == (int)WorkPermitStatusEnum.NA
+                    || workPermit.WorkPermitStatusPosition == (int)WorkPermitStatusEnum.Cancel)
                 {
                     workPermit.PendingWith = workPermit.InitiatedByName;
                     continue;
@@ -151,7 +151,7 @@ namespace IncidentReporter.API.BLL
                     .ToList();
 
                 var level0Pending = approversForThisPermit
-                    .Where(x => x.ApproverLevel == ApproverLevel.Initiator
+                    .Where(x => x.ApproverLevel == ApproverLevel.LevelOne
                              && !x.IsApproved
                              && x.Status == RecordStatus.Active)
                     .ToList();
@@ -179,7 +179,7 @@ namespace IncidentReporter.API.BLL
                 else
                 {
                     var level1Pending = approversForThisPermit
-                        .Where(x => x.ApproverLevel == ApproverLevel.Checker
+                        .Where(x => x.ApproverLevel == ApproverLevel.LevelTwo
                                  && x.Status == RecordStatus.Active)
                         .ToList();
 
@@ -207,7 +207,7 @@ namespace IncidentReporter.API.BLL
 
                 // Drafts never get a pending-with value computed here, and an empty result leaves
                 // any existing value untouched.
-                if (pendingWith.Any() && workPermit.WorkPermitStatusPosition != (int)WorkPermitStatus.Draft)
+                if (pendingWith.Any() && workPermit.WorkPermitStatusPosition != (int)WorkPermitStatusEnum.Draft)
                     workPermit.PendingWith = string.Join(", ", pendingWith);
             }
 
@@ -468,8 +468,8 @@ namespace IncidentReporter.API.BLL
 
                 var workPermitHistoryDetails = _repo.GetWorkPermitHistoryByEntityIdAndType(filter, entityId, type, out recordCount);
 
-                AuditLogBLL workPermitHistory = new AuditLogBLL(_connectionString, _currentUserDetails);
-                var entityComments = await workPermitHistory.GetEntityComments(orgId, null, entityId, type.ToString());
+                var entityComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, entityId, type.ToString(), orgId)
+                    ?? new List<AuditLogHistoryDbo>();
                 // Each audit comment is reshaped into a history row so both sources serialize the
                 // same way. Created and modified fields are both filled from the single comment
                 // timestamp and author, because an audit entry has only one of each.

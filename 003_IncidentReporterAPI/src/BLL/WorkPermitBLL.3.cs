@@ -714,11 +714,11 @@ namespace IncidentReporter.API.BLL
             var usersRepo = new UsersRepo(_conn);
             string userName = usersRepo.GetUserNameById(userId);
 
-            // Only the user name is known here, so it is passed as firstName.
+            // Only the user name is known here, so it is passed as the name.
             var auditUser = new IncidentReporter.API.Models.AuditLogUser
             (
                 id: userId,
-                firstName: userName
+                name: userName
             );
 
             var auditHelper = new AuditLogHelper();

@@ -328,11 +328,11 @@ namespace IncidentReporter.API.BLL
 
 
             var specialApprovers = recipientDetails
-                .Where(x => x.ApproverLevel == ApproverLevel.ApproverCategory)
+                .Where(x => x.ApproverLevel == ApproverLevel.LevelOne)
                 .ToList();
 
             var sequenceApprovers = recipientDetails
-        .Where(x => x.ApproverLevel == ApproverLevel.Approver && x.Sequence == 1)
+        .Where(x => x.ApproverLevel == ApproverLevel.LevelTwo && x.Sequence == 1)
         .ToList();
             List<int> userIds = new List<int>();
 

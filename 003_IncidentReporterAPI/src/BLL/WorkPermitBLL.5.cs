@@ -6,6 +6,7 @@ using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using RestSharp;
+using ResponseStatus = IncidentReporter.API.Models.ResponseStatus;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -67,13 +68,13 @@ namespace IncidentReporter.API.BLL
             @event.Add("OrgId", orgId);
 
             LogInfo($"Pushing WorkPermit Approval Invitation Notification Event to NSQ",
-                methodName: nameof(SendWorkPermitApprovalInvitationNotificationAsync));
+                callerName: nameof(SendWorkPermitApprovalInvitationNotificationAsync));
             LogInfo($"NotificationObject: {{@Object}}", @event,
-                methodName: nameof(SendWorkPermitApprovalInvitationNotificationAsync));
-            // Published as a partitioned message to the topic named in app settings. A missing
+                callerName: nameof(SendWorkPermitApprovalInvitationNotificationAsync));
+            // Published to the topic named in app settings. A missing
             // setting passes null as the topic.
             NsqHelper.AddToNSQ(@event,
-                ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], partitioned: true);
+                ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"]);
         }
 
         /// <summary>
@@ -113,11 +114,11 @@ namespace IncidentReporter.API.BLL
             @event.Add("OrgId", orgId);
 
             LogInfo($"Pushing WorkPermit Approved Inform to Creator Notification Event to NSQ",
-                methodName: nameof(SendWorkPermitApprovedInformToCreatorNotificationAsync));
+                callerName: nameof(SendWorkPermitApprovedInformToCreatorNotificationAsync));
             LogInfo($"NotificationObject: {{@Object}}", @event,
-                methodName: nameof(SendWorkPermitApprovedInformToCreatorNotificationAsync));
+                callerName: nameof(SendWorkPermitApprovedInformToCreatorNotificationAsync));
             NsqHelper.AddToNSQ(@event,
-                ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], partitioned: true);
+                ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"]);
         }
 
         #endregion Notification methods
@@ -139,7 +140,7 @@ namespace IncidentReporter.API.BLL
             // approving at one sequence never marks a row at another.
             var currentApprover = _repo.GetApproverByLevelSequenceUserId(
                 currentUserId, 
-                ApproverLevel.CurrentApprovers, 
+                ApproverLevel.LevelTwo, 
                 sequence, 
                 workPermitId, 
                 orgId);
@@ -176,7 +177,7 @@ namespace IncidentReporter.API.BLL
             var approversAtLevel = _repo.GetApproversByLevelAndWorkPermitId(
                 workPermitId, 
                 orgId, 
-                ApproverLevel.CurrentApprovers);
+                ApproverLevel.LevelTwo);
 
             int totalCurrentApprovers = approversAtLevel.Count;
             // Both counts come from the same list, so they stay consistent even if approvals
@@ -210,7 +211,7 @@ namespace IncidentReporter.API.BLL
             // Only current-level approvers at the requested sequence with a positive user ID are
             // kept, so placeholder rows with no user are skipped.
             var approverUserIds = _repo.GetApproversByWorkPermitId(workPermitId, orgId)
-                .Where(a => a.ApproverLevel == ApproverLevel.CurrentApprovers && a.Sequence == sequence)
+                .Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Sequence == sequence)
                 .ToList()
                 .Where(a => a.UserId > 0) // Only valid user IDs
                 .Select(a => a.UserId) // Returns User IDs
@@ -285,11 +286,11 @@ namespace IncidentReporter.API.BLL
                     && await IsWorkPermitUserPrivilegedAsync(orgId, roleIds)
                     .ConfigureAwait(false);
 
-                // Only privileged users see all permits. Everyone else gets access level None, and
+                // Only privileged users see all permits. Everyone else gets access level OwnOnly, and
                 // the repository then filters on CurrentUserId.
                 filters.SeeAllWorkPermits = isPrivileged
                     ? WorkPermitAccessLevel.All
-                    : WorkPermitAccessLevel.None;
+                    : WorkPermitAccessLevel.OwnOnly;
                 filters.CurrentUserId = _currentUserDetails.CurentUserId;
                 // Page 0 with an int.MaxValue limit returns every matching permit in one page, so
                 // the export is not truncated.
@@ -391,7 +392,7 @@ namespace IncidentReporter.API.BLL
             {
                 // Any failure is logged and returned as Error with the exception message, not
                 // thrown to the controller.
-                LogError(ex, methodName: nameof(ExportWorkPermits));
+                LogError(ex, callerName: nameof(ExportWorkPermits));
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
             }

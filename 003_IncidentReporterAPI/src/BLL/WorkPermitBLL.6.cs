@@ -136,7 +136,7 @@ namespace IncidentReporter.API.BLL {
 			await SendExtensionNotificationToNextL2Approvers(workPermitId, orgId, nextSequence).ConfigureAwait(false);
 
 			// 3. Check if all approvers are complete
-			var allApprovers = _repo.GetExtensionApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.L2, extensionId);
+			var allApprovers = _repo.GetExtensionApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.LevelTwo, extensionId);
 			var totalCount = allApprovers.Count;
 			var completedCount = allApprovers.Count(a => a.IsApproved);
 			// When every L2 approver of this extension has approved, the status at position 11 is
@@ -239,23 +239,23 @@ namespace IncidentReporter.API.BLL {
 			var workPermitHistoryDetails = _repo.GetWorkPermitHistoryByEntityIdAndType(
 			    historyFilter,
 			    permitId,
-			    WorkPermitCommentEntityType.Comment,
+			    WorkPermitCommentEntityType.WorkPermit,
 			    out totalCount);
 			// Attachments are loaded for all history entries at once, so these repo calls can run
 			// at the same time.
 			await Task.WhenAll(workPermitHistoryDetails.Select(async history =>
 			{
-			    history.Attachments = (await _repo.GetWorkPermitHistoryAttachments(history.Id, EntityType.workPermitHistory)) ?? new List<WorkPermitHistoryAttachmentDBO>();
+			    history.Attachments = (await _repo.GetWorkPermitHistoryAttachments(history.Id, EntityType.WorkPermitHistory)) ?? new List<WorkPermitHistoryAttachmentDBO>();
 			}));
 
-			var auditlogBLL = new AuditLogBLL(_connectionString, _currentUserDetails);
-			var permitComments = await auditlogBLL.GetEntityComments(orgId, null, permitId, WorkPermitCommentEntityType.Comment.ToString());
+			var permitComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, permitId, WorkPermitCommentEntityType.WorkPermit.ToString(), orgId)
+			    ?? new List<AuditLogHistoryDbo>();
 			var legacyWorkPermitComments = permitComments.Select(c => new WorkPermitHistoryDBO
 			{
 			    Id = c.Id,
 			    WorkPermitId = permitId,
 			    EntityId = permitId,
-			    EntityType = WorkPermitCommentEntityType.Comment,
+			    EntityType = WorkPermitCommentEntityType.WorkPermit,
 			    Comments = c.Comments,
 			    Comment = c.Comments,
 			    CreatedOn = c.CreatedOn,

@@ -53,11 +53,11 @@ namespace IncidentReporter.API.BLL
                 var workPermitRepo = new WorkPermitRepo(_conn);
                 // Approved and Closed count as live. The status names are resolved to ids per
                 // organisation, so the ids can differ between organisations.
-                var permitToWorkStatusNames = new[] { WorkPermitStatusEnum.Approved.ToString(), WorkPermitStatusEnum.Closed.ToString() };
-                // Every request, review, verification and extension stage counts as pending, and
-                // so does Suspended. Adding a new workflow status means deciding which of these
-                // two lists it belongs to.
-                var pendingStatusNames = new[] { WorkPermitStatusEnum.RaiseRequest.ToString(), WorkPermitStatusEnum.RaiseExtensionRequest.ToString(), WorkPermitStatusEnum.Reviewed.ToString(), WorkPermitStatusEnum.Verified.ToString(), WorkPermitStatusEnum.ApprovedExtension.ToString(), WorkPermitStatusEnum.ReviewedExtension.ToString(), WorkPermitStatusEnum.VerifiedExtension.ToString(), WorkPermitStatusEnum.Suspended.ToString() };
+                var permitToWorkStatusNames = new[] { WorkPermitStatusEnum.Approve.ToString(), WorkPermitStatusEnum.Close.ToString() };
+                // Every request, review, clarification and extension stage counts as pending.
+                // Adding a new workflow status means deciding which of these two lists it belongs
+                // to.
+                var pendingStatusNames = new[] { WorkPermitStatusEnum.Submit.ToString(), WorkPermitStatusEnum.ExtensionRequest.ToString(), WorkPermitStatusEnum.PartiallyApprove.ToString(), WorkPermitStatusEnum.Clarify.ToString(), WorkPermitStatusEnum.ExtensionApprove.ToString(), WorkPermitStatusEnum.ExtensionPartiallyApprove.ToString() };
 
                 IList<int> liveStatusIds = await workPermitRepo.GetWorkPermitStatusIdsAsync(orgId, permitToWorkStatusNames);
                 IList<int> pendingStatusIds = await workPermitRepo.GetWorkPermitStatusIdsAsync(orgId, pendingStatusNames);
@@ -185,7 +185,7 @@ namespace IncidentReporter.API.BLL
             // the method name says L2. User ids of zero or below are discarded. If nothing
             // matches, no event is queued.
             var userIds = _repo.GetApproversByWorkPermitId(workPermitId, orgId)
-       .Where(a => a.ApproverLevel == ApproverLevel.L1 && a.Sequence == sequence)
+       .Where(a => a.ApproverLevel == ApproverLevel.LevelOne && a.Sequence == sequence)
        .Where(a => a.UserId > 0)
        .Select(a => a.UserId)
        .ToList();
@@ -259,7 +259,7 @@ namespace IncidentReporter.API.BLL
             notificationData.Add("OrganisationName", orgDetails.OrganisationName);
             // The approval time is sent already formatted in the organisation's local time zone.
             // The consumer should not convert it again.
-            notificationData.Add("ApprovedOn", approvedOn.ConvertDateTimeToLocalString(timeZone));
+            notificationData.Add("ApprovedOn", DateConversionHelper.ConvertDateTimeToLocalString(approvedOn, timeZone));
             notificationData.Add("OrgId", orgId);
 
             LogInfo("Pushing WorkPermit Extension Approved Inform to Creator Notification Event to NSQ");
@@ -297,7 +297,7 @@ namespace IncidentReporter.API.BLL
                 notificationData.Add("WorkPermitUid", workPermitDetails.Uid.ToString());
                 notificationData.Add("SiteName", workPermitDetails.SiteName);
                 notificationData.Add("OrganisationName", orgDetails.OrganisationName);
-                notificationData.Add("ApprovedOn", approvedOn.ConvertDateTimeToLocalString(timeZone));
+                notificationData.Add("ApprovedOn", DateConversionHelper.ConvertDateTimeToLocalString(approvedOn, timeZone));
                 notificationData.Add("OrgId", orgId);
 
                 LogInfo("Pushing WorkPermit Approved Inform to Roles Event to NSQ");
@@ -327,7 +327,7 @@ namespace IncidentReporter.API.BLL
             notificationData.Add("WorkPermitUid", workPermitDetails.Uid.ToString());
             notificationData.Add("SiteName", workPermitDetails.SiteName);
             notificationData.Add("OrganisationName", orgDetails.OrganisationName);
-            notificationData.Add("ApprovedOn", approvedOn.ConvertDateTimeToLocalString(timeZone));
+            notificationData.Add("ApprovedOn", DateConversionHelper.ConvertDateTimeToLocalString(approvedOn, timeZone));
             notificationData.Add("OrgId", orgId);
 
             LogInfo("Pushing WorkPermit Contractor Supervisor Event to NSQ");

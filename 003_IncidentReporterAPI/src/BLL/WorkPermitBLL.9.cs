@@ -25,7 +25,7 @@ namespace IncidentReporter.API.BLL
         /// instead of throwing, except exceptions, which roll back the transaction and return the
         /// exception message.
         /// </summary>
-        public async Task<BaseResponse> CreateWorkPermitAsync(WorkPermitRequestDTO request)
+        public async Task<BaseResponse> CreateWorkPermitAsync(CreateWorkPermitRequestDTO request)
         {
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
@@ -298,7 +298,7 @@ namespace IncidentReporter.API.BLL
 
 
                 // The Name read in the response below throws if this lookup returns null.
-                DepartmentInfo dept = new DepartmentsRepo(_conn).GetDepartmentById(wp.DepartmentId);
+                DepartmentDBO dept = new DepartmentsRepo(_conn).GetDepartmentById(wp.DepartmentId);
                 // SiteId.Value throws when SiteId is null. This lookup runs after the inserts, so
                 // the catch block rolls them back.
                 string siteName = _repo.GetSiteNames(wp.OrganisationId, new List<int> { wp.SiteId.Value });
@@ -414,7 +414,7 @@ namespace IncidentReporter.API.BLL
 
                 // The create is logged with the Updated change type and no previous state, so the
                 // audit entry holds only the new values.
-                await LogAuditAsync(workPermitId, AuditLogEntityType.WorkPermitDetails, AuditLogChangeType.Updated, null, dto);
+                await LogAuditAsync(workPermitId, AuditLogEntityType.WorkPermit, AuditLogChangeType.Updated, null, dto);
 
                 response.Status = ResponseStatus.Success;
                 response.Data = insertedPermit;

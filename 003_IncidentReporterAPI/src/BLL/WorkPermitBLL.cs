@@ -68,135 +68,6 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// This API is used to create WorkPermit.
-        /// </summary>
-        /// <param name="request">WorkPermit details</param>
-        /// <returns></returns>
-        public async Task<BaseResponse> CreateWorkPermitAsync(CreateWorkPermitRequestDTO request)
-        {
-            BaseResponse response = new BaseResponse(ResponseStatus.Fail);
-            try
-            {
-
-                // Validate WorkPermit Code exists for given organisation
-                var statusname = _repo.GetWorkPermitStatusName(request.OrganisationId, request.WorkPermitStatusId);
-                if (string.IsNullOrEmpty(statusname))
-                {
-                    response.Message = "Invalid WorkPermitStatusId for this organisation";
-                    response.Status = ResponseStatus.Error;
-                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
-                    return response;
-                }
-
-                var createWorkPermitResponse = _repo.CreateWorkPermit(request);
-
-                if (createWorkPermitResponse > 0)
-                {
-                    if (createWorkPermitResponse > 0 && request.CompanyUsers.Any())
-                    {
-                        List<WorkPermitCompanyUsersDBO> requestCompanyUserList = request.CompanyUsers
-                                .Select(u => new WorkPermitCompanyUsersDBO
-                                {
-                                    UserId = u.UserId,
-                                    EntityId = createWorkPermitResponse,
-                                    CreatedBy = _currentUserDetails.CurentUserId
-                                }).ToList();
-                        _repo.AddWorkPermitCompanyUsers(requestCompanyUserList);
-
-                        List<int> ToUserIds = requestCompanyUserList.Select(c => c.UserId).ToList();
-                        this.SendNotificationToWorkPermitCompanyUsers(createWorkPermitResponse ,request.OrganisationId, ToUserIds, "Setup");
-
-                    }
-                    List<ChecksOutput> workPermitChecks = new List<ChecksOutput>();
-                    if (request.CreateInitialChecks)
-                    {
-                        List<string> defaultChecks = new List<string>
-                        {
-                            "Method statement approved",
-                            "MSDS reviewed",
-                            "Permit approvals obtained",
-                            "Personnel are trained & capable",
-                            "Re-calibration provided",
-                            "Risk Assessment approved",
-                            "Tool-box talk conducted",
-                        };
-                        // Insert Default checks into WorkpermitChecks Table
-                        List<WorkPermitCheckDBO> requestList = request.Checks
-                                .Select(c => new WorkPermitCheckDBO
-                                {
-                                    CheckName = c.CheckName,
-                                    CheckValueType = c.CheckValueType,
-                                    CheckValue = c.CheckValue,
-                                    WorkPermitId = createWorkPermitResponse,
-                                    Status = defaultChecks.Contains(c.CheckName) ? DAL.Models.RecordStatus.Active : DAL.Models.RecordStatus.Inactive,
-                                    CreatedBy = _currentUserDetails.CurentUserId,
-                                })
-                                .ToList();
-
-                        _repo.AddChecks(requestList);
-
-
-                        workPermitChecks = requestList
-                        .Select(mapUser => new ChecksOutput
-                        {
-                            CheckName = mapUser.CheckName,
-                            CheckValueType = mapUser.CheckValueType,
-                            CheckValue = mapUser.CheckValue,
-                            IsDefaultSelected = mapUser.Status == DAL.Models.RecordStatus.Active
-                        }).ToList();
-                    }
-
-                    if(request.CreateApprovals)
-                    {
-                        List<OutlierDBO> approvers = _repo.GetAllUsersForOutlier(request.OutlierTypeId, request.CategoryShortCode, new System.Collections.Generic.List<int>(), true);
-
-                        if (approvers != null && approvers.Any())
-                        {
-                            foreach (OutlierDBO app in approvers)
-                            {
-                                app.ObjectID = createWorkPermitResponse;
-                                _repo.SaveOutliers(app);
-                            }
-                            
-                        }
-                    }
-
-                    var workPermitCreateResponse = new WorkPermitResponseDTO()
-                    {
-                        Id = createWorkPermitResponse,
-                        OrganisationId = request.OrganisationId,
-                        SiteId = (int)request.SiteId,
-                        Location = request.Location ?? string.Empty,
-                        DepartmentId = request.DepartmentId,
-                        DepartmentInchargeId = request.DepartmentInchargeId,
-                        CategoryIds = request.CategoryIds,
-                        InitiatedBy = request.InitiatedBy,
-                        WorkPermitStatusId = request.WorkPermitStatusId,
-                        WorkPermitStatusName = statusname,
-                        CreatedOn = request.CreatedOn,
-                        Checks = workPermitChecks,
-                        Approvers = new List<WorkPermitApproverResponseDTO>()
-                    };
-                    response.Status = ResponseStatus.Success;
-                    response.Data = workPermitCreateResponse;
-                }
-                else
-                {
-                    response.Message = "Error occured while processing the request";
-                    response.Status = ResponseStatus.Error;
-                }
-
-            }
-            catch (Exception ex)
-            {
-                this.LogError(ex, null, "CreateWorkPermitAsync");
-                response.Message = ex.Message;
-                response.Status = ResponseStatus.Error;
-            }
-
-            return response;
-        }
-        /// <summary>
         /// This API is used to validate whether the work permit entries are valid,
         /// mandatory, and match the expected pre-configured structure.
         /// </summary>
@@ -341,80 +212,6 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// This API is used to update work permit details.
-        /// </summary>
-        /// <param name="orgId">The id of organization.</param>
-        /// <param name="workPermitId">The id of work permit record</param>
-        /// <param name="request">WorkPermit details</param>
-        /// <returns></returns>
-        public async Task<BaseResponse> UpdateWorkPermitAsync(int orgId,int workPermitId,UpdateWorkPermitRequestDTO request)
-        {
-            BaseResponse response = new BaseResponse(ResponseStatus.Fail);
-            try
-            {
-
-                // Validate WorkPermit Code exists for given organisation
-                var statusname = _repo.GetWorkPermitStatusName(request.OrganisationId, request.WorkPermitStatusId);
-                if (string.IsNullOrEmpty(statusname))
-                {
-                    response.Message = "Invalid WorkPermitStatusId for this organisation";
-                    response.Status = ResponseStatus.Error;
-                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
-                    return response;
-                }
-
-                var validationResponse = await ValidateWorkPermitUpdateInput(request.OrganisationId);
-
-                if (!validationResponse.IsValid)
-                {
-                    response.Message = validationResponse.Message;
-                    response.Status = ResponseStatus.Error;
-                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.BadRequest;
-                    return response;
-                }
-
-
-                var createWorkPermitResponse = _repo.UpdateWorkPermit(request);
-
-                if (createWorkPermitResponse)
-                {
-                    if (createWorkPermitResponse && request.CompanyUsers.Any())
-                    {
-                        List<WorkPermitCompanyUsersDBO> requestCompanyUserList = request.CompanyUsers
-                                .Select(u => new WorkPermitCompanyUsersDBO
-                                {
-                                    UserId = u.UserId,
-                                    EntityId = request.Id,
-                                    ModifiedBy = _currentUserDetails.CurentUserId
-                                })
-                                .ToList();
-                        _repo.SyncWorkPermitCompanyUsers(request.Id, requestCompanyUserList);
-                        List<int> ToUserIds = requestCompanyUserList.Select(c => c.UserId).ToList();
-                        this.SendNotificationToWorkPermitCompanyUsers(request.Id, request.OrganisationId,ToUserIds, "Setup");
-                    }
-
-
-                    response.Status = ResponseStatus.Success;
-                    response.Message = string.Empty;
-                }
-                else
-                {
-                    response.Message = "Error occured while processing the request";
-                    response.Status = ResponseStatus.Error;
-                }
-
-            }
-            catch (Exception ex)
-            {
-                this.LogError(ex, null, "UpdateWorkPermitAsync");
-                response.Message = ex.Message;
-                response.Status = ResponseStatus.Error;
-            }
-
-            return response;
-        }
-
-        /// <summary>
         /// This API is used to validate that the organisation of an update request exists.
         /// </summary>
         /// <param name="organisationId">The id of organisation.</param>
@@ -473,8 +270,8 @@ namespace IncidentReporter.API.BLL
                 var clarification = existingClarifications.FirstOrDefault(x => x.Id == commentItem.ClarificationId);
 
                 clarification.Answer = commentItem.Comment;
-                clarification.ClarificationStatus = WorkPermitClarificationStatusEnum.Answered;
-                clarification.ClarificationStatusString = WorkPermitClarificationStatusEnum.Answered.ToString();
+                clarification.ClarificationStatus = WorkPermitClarificationStatusEnum.Clarified;
+                clarification.ClarificationStatusString = WorkPermitClarificationStatusEnum.Clarified.ToString();
                 clarification.ModifiedBy = _currentUserDetails.CurentUserId;
                 clarification.ModifiedOn = DateTime.UtcNow;
 
@@ -501,56 +298,6 @@ namespace IncidentReporter.API.BLL
 
             response.Status = ResponseStatus.Success;
             response.Message = $"{updatedCount} clarification(s) updated successfully.";
-            return response;
-        }
-
-        /// <summary>
-        /// This API is used submit comments in workpermit table.
-        /// </summary>
-        /// <param name="orgId">The id of organization</param>
-        /// <param name="workPermitId">The id of record. </param>
-        /// <param name="createWorkPermitCommentRequest">The comment as request object. </param>
-        /// <returns></returns>
-        public async Task<BaseResponse> AddWorkPermitCommentAsync(int orgId,int workPermitId, CreateWorkPermitCommentRequestDTO createWorkPermitCommentRequest)
-        {
-            var response = new BaseResponse(ResponseStatus.Fail);
-
-            var commentUserId = _currentUserDetails.CurentUserId;
-            var userRepo = new UsersRepo(_conn);
-            var userName = await userRepo.GetUserNameById(commentUserId);
-
-            var workPermitCommentDBO = new WorkPermitHistoryDBO()
-            {
-                EntityId = workPermitId,
-                EntityType = WorkPermitCommentEntityType.WorkPermit,
-                CreatedBy = commentUserId,
-                ModifiedBy = commentUserId,
-                CreatedOn = DateTime.UtcNow,
-                ModifiedOn = DateTime.UtcNow,
-                Comment = createWorkPermitCommentRequest.Comment,
-                Status = DAL.Models.RecordStatus.Active
-            };
-            workPermitCommentDBO.Id = _repo.InsertWorkPermitHistory(workPermitCommentDBO);
-            if (workPermitCommentDBO.Id != 0)
-            {
-                response.Status = ResponseStatus.Success;
-                response.Data = new CreateWorkPermitCommentResponse
-                {
-                    Id = workPermitCommentDBO.Id,
-                    EntityId = workPermitId,
-                    EntityType = WorkPermitCommentEntityType.WorkPermit,
-                    CreatedBy = commentUserId,
-                    CreatedByName = userName,
-                    CreatedOn = workPermitCommentDBO.CreatedOn,
-                    ModifiedBy = commentUserId,
-                    ModifiedByName = userName,
-                    ModifiedOn = workPermitCommentDBO.ModifiedOn,
-                    Comment = createWorkPermitCommentRequest.Comment
-                };
-                await SendNotificationToWorkPermitCompanyUsers(workPermitId, orgId, createWorkPermitCommentRequest.CompanyUserIds, "Comment", commentUserId).ConfigureAwait(false);
-                
-            }
-
             return response;
         }
 
@@ -588,16 +335,16 @@ namespace IncidentReporter.API.BLL
                     { 
                         if (approver.PendingClarifications > 0) 
                         {
-                            approver.ApproverStatus = WorkPermitApproverStatus.Clarify;
+                            approver.ApproverStatus = WorkPermitApproverStatus.SeekClarification;
                         }
                         else
                         {
-                            approver.ApproverStatus = WorkPermitApproverStatus.Pending;
+                            approver.ApproverStatus = WorkPermitApproverStatus.NotApproved;
                         }
                     }
                     else
                     {
-                        approver.ApproverStatus = WorkPermitApproverStatus.Pending;
+                        approver.ApproverStatus = WorkPermitApproverStatus.NotApproved;
                     }
                 }
 
