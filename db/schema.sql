@@ -6954,6 +6954,47 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
 -- the attachments.entity_type ENUM gains in the same order.
 ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
 
+-- permits: the work permit (V1) module as WorkPermitRepo writes it: the permit's location and approval flag, its
+-- checks row (checks JSON, status, audit columns), extension approvers as rows per approver, the status a history
+-- row records, and the clarifications approvers ask of the permit's creator.
+ALTER TABLE work_permits ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `is_approved` TINYINT(1) NULL;
+ALTER TABLE work_permit_checks ADD COLUMN IF NOT EXISTS `checks` LONGTEXT NULL,
+    ADD COLUMN IF NOT EXISTS `status` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_on` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_on` DATETIME NULL;
+ALTER TABLE work_permit_extension_approvers ADD COLUMN IF NOT EXISTS `extension_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `mimeto_role_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `user_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `is_approved` TINYINT(1) NULL,
+    ADD COLUMN IF NOT EXISTS `action_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `level_of_approver` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `sequence` INT NULL,
+    ADD COLUMN IF NOT EXISTS `status` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_on` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_on` DATETIME NULL;
+ALTER TABLE work_permit_history ADD COLUMN IF NOT EXISTS `status_id` INT NULL;
+CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `work_permit_id` INT NULL,
+  `approver_id` INT NULL,
+  `user_id` INT NULL,
+  `clarification` TEXT NULL,
+  `answer` TEXT NULL,
+  `clarification_status` INT NULL,
+  `clarified_by` INT NULL,
+  `status` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -169,7 +169,7 @@ namespace IncidentReporter.API.BLL
 
         /// <summary>
         /// Today's permits that a ticket can be linked to, limited to the filter's sites (else the
-        /// user's accessible sites) and statuses.
+        /// user's accessible sites) and statuses (else all the organisation's statuses).
         /// </summary>
         public async Task<BaseResponse> GetTicketLinkedWorkPermitsAsync(int orgId, WorkPermitFilterDTO filters)
         {
@@ -181,7 +181,11 @@ namespace IncidentReporter.API.BLL
                     ? filters.SiteIds
                     : new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
 
-                response.Data = await _repo.GetTicketLinkedWorkPermitsAsync(orgId, siteIds, filters.WorkPermitStatusId);
+                var statusIds = filters.WorkPermitStatusId != null && filters.WorkPermitStatusId.Any()
+                    ? filters.WorkPermitStatusId
+                    : (await _repo.GetWorkPermitStatusesByOrgId(orgId)).Select(s => s.Id).ToList();
+
+                response.Data = await _repo.GetTicketLinkedWorkPermitsAsync(orgId, siteIds, statusIds);
                 response.Status = ResponseStatus.Success;
             }
             catch (Exception ex)

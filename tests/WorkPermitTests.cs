@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    public class WorkPermitTests
+    {
+        // A signed-in user with Work Permit rights sets up a permit category, raises a permit under it (the approvers are
+        // told through the queue), finds it in the list, changes it, exports it as a PDF and deletes it; a category
+        // without a name and an unknown permit get their error answers. The organisation's work permit statuses and
+        // UID format are its configuration, put in place as the organisation set-up does.
+        [Fact]
+        public async Task PermitIsRaisedListedChangedExportedAndDeleted()
+        {
+            var s = OrgSetupSession.Create("Work Permit");
+            string org = "Organisations/" + s.OrgId;
+            int departmentId, submitStatusId;
+            using (var db = TestEnv.OpenDb())
+            {
+                departmentId = Insert(db, "INSERT INTO departments (name, organisation_id, status) VALUES ('Maintenance', " + s.OrgId + ", 1)");
+                string[] names = { "Draft", "Submit", "PartiallyApprove", "Clarify", "Approve", "Cancel", "Reject", "Close" };
+                for (int i = 0; i < names.Length; i++)
+                    Insert(db, "INSERT INTO work_permit_statuses (organisation_id, name, past_tense_name, position, status) VALUES ("
+                        + s.OrgId + ", '" + names[i] + "', '" + names[i] + "', " + (i + 1) + ", 1)");
+                submitStatusId = Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = "
+                    + s.OrgId + " AND position = 2", db).ExecuteScalar());
+                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[{\"WorkPermitUIDFormatOptions\":"
+                    + "{\"Attributes\":[\"WP_SSC\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')");
+            }
+
+            var category = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit/Category",
+                new { CategoryName = "Hot Work", SiteIds = new[] { s.SiteA } }, s.Token);
+            Assert.True((string)category.Body?["Status"] == "Success", "POST Category: " + TestEnv.Show(category));
+            int categoryId = (int)category.Body["Data"]["categoryId"];
+
+            var unnamed = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit/Category", new { CategoryName = "", SiteIds = new[] { s.SiteA } }, s.Token);
+            Assert.True(unnamed.Status == 400, "a category without a name: " + TestEnv.Show(unnamed));
+
+            string description = "Weld the header pipe " + Guid.NewGuid().ToString("N");
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId },
+                WorkPermitStatusId = submitStatusId, Location = "Boiler room", Description = description,
+                StartDate = "2026-12-15", EndDate = "2026-12-15", StartTime = "08:00:00", EndTime = "17:00:00",
+                Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } },
+                Checks = new { Sections = new[] { new { SectionId = 1, SectionName = "Safety", Checks = new[] { new { Id = "c1", Check = "Extinguisher at hand", Type = "boolean", Value = true } } } } }
+            }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST WorkPermit: " + TestEnv.Show(created));
+            int permitId = (int)created.Body["Data"]["Id"];
+            string uid = (string)created.Body["Data"]["Uid"];
+
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications");
+            bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Any(f => { try { string m = File.ReadAllText(f); return m.Contains("NOTIFICATION_FOR_WORK_PERMIT_CREATION") && m.Contains(uid); } catch (IOException) { return false; } });
+            Assert.True(queued, "no NOTIFICATION_FOR_WORK_PERMIT_CREATION event for " + uid + " under " + spool);
+
+            var list = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit/All", new { PageNumber = 1, PageLimit = 10 }, s.Token);
+            Assert.True(((JArray)list.Body?["Data"]?["WorkPermitList"])?.Any(p => (int)p["Id"] == permitId) == true, "list: " + TestEnv.Show(list));
+
+            var changed = await TestEnv.CallApi(HttpMethod.Put, org + "/WorkPermit/" + permitId, new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId },
+                Description = description + " (changed)", StartDate = "2026-12-15", EndDate = "2026-12-15", StartTime = "08:00:00", EndTime = "18:00:00",
+                Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } }
+            }, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT WorkPermit: " + TestEnv.Show(changed));
+            var read = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
+            Assert.Equal(description + " (changed)", (string)read.Body?["Data"]?["Description"]);
+
+            var export = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId + "/Export", null, s.Token);
+            string pdfPath = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True(pdfPath != null && pdfPath.EndsWith(".pdf"), "Export: " + TestEnv.Show(export));
+            byte[] pdf = await TestEnv.Api.GetByteArrayAsync(pdfPath);
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, org + "/WorkPermit/" + permitId, null, s.Token);
+            Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE: " + TestEnv.Show(deleted));
+            var gone = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
+            Assert.Equal(404, gone.Status);
+        }
+
+        static int Insert(MySqlConnection db, string sql)
+        {
+            return Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+        }
+    }
+}
