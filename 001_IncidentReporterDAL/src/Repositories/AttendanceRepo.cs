@@ -11,7 +11,7 @@ namespace IncidentReporter.DAL.Repositories
     /// Attendance check-in/check-out records and the per-user travel stats built from them. The
     /// stats cover the records of the last day (the midnight job's day).
     /// </summary>
-    public class AttendanceRepo : BaseRepo
+    public partial class AttendanceRepo : BaseRepo
     {
         public AttendanceRepo(MySqlConnection conn) : base(conn)
         {
