@@ -6876,6 +6876,84 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
+-- incidents: incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
+-- author and skip-investigation flag, a category's short code, configuration and the ticket category a FIR is
+-- raised from, outside approvers named by e-mail, the processes and assets of an incident, the user who set each
+-- status, and the FIR raised from a ticket.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS is_skip_investigation TINYINT(1) NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS short_code VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS configuration TEXT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS ticket_category_id INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE incident_management_incident_categories ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS approver_name VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS email_address VARCHAR(255) NULL;
+ALTER TABLE incident_management_incident_approvers ADD COLUMN IF NOT EXISTS approval_status_id INT NULL;
+CREATE TABLE IF NOT EXISTS incident_management_incident_processes (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  process_list_id INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS incident_management_incident_assets (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  asset_id INT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS incident_management_status_users (
+  id INT NOT NULL AUTO_INCREMENT,
+  incident_id INT NULL,
+  organisation_id INT NULL,
+  user_id INT NULL,
+  status_id INT NULL,
+  created_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS ticket_fir_mapping (
+  id INT NOT NULL AUTO_INCREMENT,
+  ticket_id INT NULL,
+  fir_id INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+
+-- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
+-- in an organisation, with its answers.
+CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `organisation_id` INT NULL,
+  `user_id` INT NULL,
+  `query` TEXT NULL,
+  `response` TEXT NULL,
+  `created_on` DATETIME NULL,
+  `status` INT NULL,
+  PRIMARY KEY (`id`),
+  KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
+);
+
+-- misc: the audit trail's comment attachments (AuditLogBLL) are stored under the EntityType kinds 38 to 50, which
+-- the attachments.entity_type ENUM gains in the same order.
+ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
+
 -- ==================== end 003 ====================
 
 
@@ -8068,6 +8146,19 @@ CREATE TABLE IF NOT EXISTS user_module_notifications (
   status TINYINT NOT NULL DEFAULT 1,
   KEY ix_user_module_notifications_user (user_id, is_read),
   KEY ix_user_module_notifications_header (module_notification_id)
+);
+
+-- notif2: a user's general notification settings (GeneralNotificationSettingService.CheckIfUserAllowed, Notifier
+-- part 11): one row per user and GeneralNotificationType; no row means the notification is sent.
+CREATE TABLE IF NOT EXISTS user_general_notification_settings (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  user_id INT NOT NULL,
+  notification_type INT NOT NULL,
+  is_allowed TINYINT(1) NOT NULL DEFAULT 1,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  KEY ix_user_general_notification_settings_user (user_id, notification_type)
 );
 
 -- ==================== end 004 ====================
