@@ -93,6 +93,8 @@ namespace IncidentReporter.DAL.Models
         AppUser = FieldStaff,
         OrgUser = FieldStaff,
         NormalUser = FieldStaff,
+        // The health module's contractor patients are app users too.
+        Contractor = FieldStaff,
         NONE = 0,
     }
     public enum Features
@@ -293,7 +295,9 @@ namespace IncidentReporter.DAL.Models
     {
         Employee = 1,
         Contractor = 2,
-        Visitor = 3
+        Visitor = 3,
+        // The health report of a patient from outside the organisation (a contractor's worker).
+        External = Contractor
     }
 
     public enum ReportedByType

@@ -64,7 +64,7 @@ namespace IncidentReporter.API.BLL
                 var dataJson = request.HealthChecks?.ToString(Formatting.None) ?? "{}";
 
                 // --- 1. Validate raw JSON structure ---
-                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(dataJson, allowComplexValueObjects: false);
+                var validationResult = JsonSanitizationHelper.ValidateJsonStructure(dataJson, false);
                 if (validationResult.Status != ResponseStatus.Success)
                 {
                     response.Message = validationResult.Message;
@@ -374,7 +374,7 @@ namespace IncidentReporter.API.BLL
                 // rolls back the update.
                 await new AuditLogHistoryRepo(_conn).InsertAuditLogRecordAsync(auditLog);
 
-                await LogAuditAsync(healthId, AuditLogEntityType.HealthRequest, AuditLogChangeType.Update, oldAudit, newAudit);
+                await LogAuditAsync(healthId, AuditLogEntityType.Health, AuditLogChangeType.Updated, oldAudit, newAudit);
 
                 // Notifications are sent only after the commit, so a failed update never notifies
                 // anyone.
@@ -412,7 +412,7 @@ namespace IncidentReporter.API.BLL
                 transaction?.Rollback();
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, module: "UpdateHealthRequest");
+                LogError(ex, null, "UpdateHealthRequest");
             }
             finally
             {
@@ -461,7 +461,7 @@ namespace IncidentReporter.API.BLL
                     }
                     catch (Exception jEx)
                     {
-                        LogError(jEx, module: "GetHealthRequestById");
+                        LogError(jEx, null, "GetHealthRequestById");
                     }
                 }
                 health.HealthStatusName = healthStatusName;
@@ -478,7 +478,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
-                LogError(ex, module: "GetHealthRequestById");
+                LogError(ex, null, "GetHealthRequestById");
             }
 
             return response;
@@ -529,7 +529,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, module: "GetHealthRequestsAsync");
+                LogError(ex, null, "GetHealthRequestsAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = ex.Message;
             }
@@ -564,7 +564,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, module: "GetHealthOrganisationStatuses");
+                LogError(ex, null, "GetHealthOrganisationStatuses");
                 response.Message = "An unexpected error occurred.";
                 return response;
             }
@@ -630,7 +630,7 @@ namespace IncidentReporter.API.BLL
                 // The exception details are logged but not returned to the caller; the status
                 // stays Fail.
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, module: "UploadFiles");
+                LogError(ex, null, "UploadFiles");
             }
 
             return response;
@@ -655,7 +655,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, module: "GetHealthIllnessDropdown");
+                LogError(ex, null, "GetHealthIllnessDropdown");
                 response.Message = "An unexpected error occurred.";
                 return response;
             }

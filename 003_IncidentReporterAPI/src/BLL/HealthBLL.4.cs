@@ -115,7 +115,7 @@ namespace IncidentReporter.API.BLL
                 OrganisationId = request.OrganisationId,
                 Role = Role.Contractor,
                 VerificationStatus = VerificationStatus.Verified,
-                UserCreationSource = UserCreationSource.HealthReport,
+                UserCreationSource = UserCreationSource.HealthModule,
                 IsPortalUser = false,
                 UserType = UserType.Contractor,
                 IsActive = true

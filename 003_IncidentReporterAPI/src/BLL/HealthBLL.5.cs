@@ -6,7 +6,6 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
-using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -137,7 +136,7 @@ namespace IncidentReporter.API.BLL
                 var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Health");
                 // The entity type is cast from the API enum to the DAL enum by numeric value, so
                 // both enums must keep the same numbers.
-                var auditLogs = await new AuditLogHistoryRepo(_conn).GetAuditLogsByEntityModuleAndTypeAsync(moduleId, healthRequestId, (IncidentReporter.DAL.Models.AuditLogEntityType)AuditLogEntityType.HealthRequestManagementPortal,orgId);
+                var auditLogs = await new AuditLogHistoryRepo(_conn).GetAuditLogsByEntityModuleAndTypeAsync(moduleId, healthRequestId, (IncidentReporter.DAL.Models.AuditLogEntityType)AuditLogEntityType.Health,orgId);
                 response.Status = ResponseStatus.Success;
                 response.Data = new { healthId = healthRequestId, healthhistory = auditLogs };
             }
@@ -180,7 +179,7 @@ namespace IncidentReporter.API.BLL
 
                 // The type lookup only runs for HealthTypeManagement. For other types the ID is
                 // passed straight to the history query.
-                if (type == HealthCommentEntityType.HealthTypeManagement)
+                if (type == HealthCommentEntityType.HealthType)
                 {
                     var healthType = await _repo.GetHealthTypeById(orgId, healthTypeId);
                     if (healthType == null)
@@ -199,14 +198,14 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                if (type == HealthCommentEntityType.HealthTypeManagement)
+                if (type == HealthCommentEntityType.HealthType)
                 {
                     // Attachments are loaded in parallel, one query per history entry, and only
                     // for health type management history. A null result becomes an empty list so
                     // clients always get a list.
                     await Task.WhenAll(healthHistory.Select(async history =>
                     {
-                        history.HealthAttachments = await _repo.GetHealthAttachments(history.Id, EntityType.HealthHistoryComments)
+                        history.HealthAttachments = await _repo.GetHealthAttachments(history.Id, EntityType.HealthHistory)
                                                    ?? new List<HealthCommentAttachmentDbo>();
                     }));
                 }
@@ -256,25 +255,25 @@ namespace IncidentReporter.API.BLL
                     // An optional Site attribute is dropped when the site has no short code, which
                     // changes the prefix and so starts a separate sequence. Other optional
                     // attributes are still added even when empty.
-                    if (optionalAttributes.Contains(attribute) && attr == HealthUidAttribute.Site && string.IsNullOrEmpty(shortCodes.SiteShortCode))
+                    if (optionalAttributes.Contains(attribute) && attr == HealthUidAttribute.SiteShortCode && string.IsNullOrEmpty(shortCodes.SiteShortCode))
                         continue;
                     switch (attr)
                     {
-                        case HealthUidAttribute.Org:
+                        case HealthUidAttribute.OrganisationShortCode:
                             components.Add(shortCodes.OrganisationShortCode);
                             break;
-                        case HealthUidAttribute.Site:
+                        case HealthUidAttribute.SiteShortCode:
                             components.Add(shortCodes.SiteShortCode);
                             break;
-                        case HealthUidAttribute.HealthType:
+                        case HealthUidAttribute.HealthTypeShortCode:
                             components.Add(shortCodes.HealthTypeShortCode);
                             break;
-                        case HealthUidAttribute.Year:
+                        case HealthUidAttribute.CurrentYear:
                             // Two-digit year from UTC, for example 2031 gives "31". Near midnight
                             // on New Year this can differ from the local year.
                             components.Add(DateTime.UtcNow.Year.ToString().Substring(2));
                             break;
-                        case HealthUidAttribute.Hty:
+                        case HealthUidAttribute.HT_SSC:
                             components.Add("HT");
                             break;
                     }

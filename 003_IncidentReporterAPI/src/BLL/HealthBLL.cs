@@ -159,7 +159,7 @@ namespace IncidentReporter.API.BLL
                         EntityId          = healthTypeId,
                         OrganisationId    = orgId,
                         OldValue          = null,
-                        NewValue = new AuditLogHealthTypeDTO
+                        NewValue = new AuditLogHealthTypeUpdate
                         {
                             HealthTypeName = dbo.HealthTypeName,
                             Description    = request.Description,
@@ -608,7 +608,7 @@ namespace IncidentReporter.API.BLL
                     CreatedOn = DateTime.UtcNow,
                     CreatedBy = requestedBy,
                     Status = RecordStatus.Active,
-                    EntityType = entityType == AuditLogEntityType.ManageHealthType ? HealthCommentEntityType.HealthType : HealthCommentEntityType.HealthEntry
+                    EntityType = entityType == AuditLogEntityType.HealthType ? HealthCommentEntityType.HealthType : HealthCommentEntityType.Health
                 };
 
                 _repo.InsertHealthHistory(alertHistory);
