@@ -6954,6 +6954,12 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
 -- the attachments.entity_type ENUM gains in the same order.
 ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
 
+-- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
+-- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- HealthRepo writes the member's number and compares with its name.
+ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+
 -- ==================== end 003 ====================
 
 
