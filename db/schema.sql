@@ -7026,6 +7026,12 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
   PRIMARY KEY (id)
 );
 
+-- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
+-- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- HealthRepo writes the member's number and compares with its name.
+ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+
 -- ==================== end 003 ====================
 
 
