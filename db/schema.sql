@@ -6876,6 +6876,11 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
+-- mocrisk: RiskAssessmentRepo inserts a HIRA type without its dates and reads CreatedOn/ModifiedOn back as set
+-- (RiskAssessmentController's types): a new type is dated when it is written.
+ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+    MODIFY COLUMN modified_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
+
 -- ==================== end 003 ====================
 
 

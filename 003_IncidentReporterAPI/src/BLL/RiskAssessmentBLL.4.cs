@@ -347,7 +347,7 @@ namespace IncidentReporter.API.BLL
                 riskAssessment.ApprovedByNames = _repo.GetApprovedByNames(orgId, riskAssessmentId);
 
                 string timeZone = new OrganisationRepo(_conn).GetTimeZoneByOrgId(orgId);
-                string relativePath = Path.Combine(string.Format(ConfigurationManager.AppSettings["RISK_ASSESSMENT_EXPORT_PDF_FOLDER"], orgId),
+                string relativePath = Path.Combine(ConfigurationManager.AppSettings["RISK_ASSESSMENT_EXPORT_CSV_FOLDER"], orgId.ToString(),
                     riskAssessment.Uid.Replace("/", "_") + "_" + DateTime.UtcNow.Ticks + ".pdf");
                 string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
