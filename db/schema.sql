@@ -6881,6 +6881,55 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
     MODIFY COLUMN modified_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
 
+-- PssrController (PssrBLL, PssrRepo.mocrisk): a review's initiator and location, its approvers' roles and
+-- dates, the statuses' order; one active checks row per review (the sections as JSON), the files of a review or of
+-- one of its comments (entity_type as PssrEntityType's number), and the organisation's PSSR categories with their
+-- checks configuration.
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS position INT NULL;
+CREATE TABLE IF NOT EXISTS pssr_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  pssr_id INT NULL,
+  checks LONGTEXT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS pssr_attachments (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_type INT NULL,
+  entity_id INT NULL,
+  attachment_type VARCHAR(50) NULL,
+  file_path VARCHAR(500) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS pssr_categories (
+  id INT NOT NULL AUTO_INCREMENT,
+  category_name VARCHAR(255) NULL,
+  organisation_id INT NULL,
+  configuration LONGTEXT NULL,
+  short_code VARCHAR(50) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+
 -- ==================== end 003 ====================
 
 

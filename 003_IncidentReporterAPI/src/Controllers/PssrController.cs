@@ -209,7 +209,7 @@ namespace IncidentReporter.API.Controllers
             // The entity type is fixed to Pssr, so this route returns only the record's own
             // history, not that of its comments.
             var bll = new PssrBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await bll.GetPssrHistory(orgId, pssrId, PssrEntityType.Pssr);
+            return await bll.GetPssrHistory(orgId, pssrId, PssrEntityType.PssrHistory);
         }
     }
 }
