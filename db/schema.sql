@@ -6929,6 +6929,11 @@ CREATE TABLE IF NOT EXISTS pssr_categories (
   status INT NULL,
   PRIMARY KEY (id)
 );
+-- InspectionsController (InspectionsBLL, InspectionsRepo.mocrisk): a type's save status, what it is based on
+-- (InspectionBasedOn's number); a comment's status.
+ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS save_status INT NULL;
+ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS inspection_based_on INT NULL;
+ALTER TABLE inspection_history ADD COLUMN IF NOT EXISTS status INT NULL;
 
 -- incidents: incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
 -- author and skip-investigation flag, a category's short code, configuration and the ticket category a FIR is

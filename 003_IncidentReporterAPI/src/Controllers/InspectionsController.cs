@@ -274,7 +274,7 @@ namespace IncidentReporter.API.Controllers
             return
                 await
                     business.GetInspectionComments(orgId, inspectionId,
-                        InspectionCommentEntityType.AssetInspection);
+                        InspectionCommentEntityType.Inspection);
         }
 
         #endregion
