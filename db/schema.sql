@@ -6763,7 +6763,7 @@ ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL
 -- the attachment type's name and entity_type as the EntityType number, and read entity_type back by number or by
 -- name: attachment_type holds text, entity_type is an ENUM of the EntityType names in their order (1 = Incidents).
 ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
-    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
+    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments','LibraryHistory') NULL;
 
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
@@ -6876,9 +6876,14 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
--- misc: the audit trail's comment attachments (AuditLogBLL) are stored under the EntityType kinds 38 to 50, which
--- the attachments.entity_type ENUM gains in the same order.
-ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
+-- misc: the audit trail's comment attachments (AuditLogBLL) and the library comments' files (LibraryBLL) are stored
+-- under the EntityType kinds 38 to 51, named at the end of the attachments.entity_type ENUM above.
+-- The library's history rows are written and read by the LibraryCommentEntityType name; documents, their files and
+-- category links are inserted without is_active/status and read as active.
+ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','LibraryCategory') NULL;
+ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
+ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
+ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
 
 -- ==================== end 003 ====================
 

@@ -2,7 +2,7 @@ namespace IncidentReporter.DAL.Models
 {
     /// <summary>
     /// Names the kind of record that files or history rows are stored against. Stored rows keep
-    /// these numbers, so never renumber them. Add new kinds at the end; values run from 1 to 50
+    /// these numbers, so never renumber them. Add new kinds at the end; values run from 1 to 51
     /// without gaps.
     /// </summary>
     public enum EntityType
@@ -56,6 +56,7 @@ namespace IncidentReporter.DAL.Models
         InspectionResponse = 47,
         RiskAssessmentCompletion = 48,
         HazardReportReplyAttachments = 49,
-        IncidentInvestigationAttachments = 50
+        IncidentInvestigationAttachments = 50,
+        LibraryHistory = 51
     }
 }

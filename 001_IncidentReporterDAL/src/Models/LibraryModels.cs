@@ -62,10 +62,14 @@ namespace IncidentReporter.DAL.Models
         public DateTime UploadedOn { get; set; }
         public int Status { get; set; }
         public string ConfigChecks { get; set; }
-        public string ConfigChecksJson { get; set; }
+        public object ConfigChecksJson { get; set; }
+        public string Uid { get; set; }
+        public int UploadedBy { get; set; }
+        public int OrganisationId { get; set; }
+        public bool EnableTemporaryBlock { get; set; }
         public string FileName { get; set; }
         public string FilePath { get; set; }
-        public int FileType { get; set; }
+        public string FileType { get; set; }
         public int Id { get; set; }
         public string Keywords { get; set; }
         public string Name { get; set; }
@@ -82,7 +86,7 @@ namespace IncidentReporter.DAL.Models
         public string Uid { get; set; }
         public int DocumentId { get; set; }
         public string Name { get; set; }
-        public int UploadedBy { get; set; }
+        public string UploadedBy { get; set; }
         public int UploadedById { get; set; }
         public DateTime UploadedOn { get; set; }
         public string ConfigChecks { get; set; }
@@ -98,7 +102,7 @@ namespace IncidentReporter.DAL.Models
         public List<string> Keywords { get; set; }
         public List<string> Categories { get; set; }
         public AttachmentDTO Attachment { get; set; }
-        public int UploadedBy { get; set; }
+        public string UploadedBy { get; set; }
         public int UploadedById { get; set; }
         public DateTime UploadedOn { get; set; }
         public string ConfigChecks { get; set; }
@@ -107,7 +111,7 @@ namespace IncidentReporter.DAL.Models
 
     public class LibraryDocumentFileDBO
     {
-        public int AttachmentType { get; set; }
+        public string AttachmentType { get; set; }
         public string FileName { get; set; }
         public int Id { get; set; }
         public int LibraryDocumentId { get; set; }
@@ -134,7 +138,7 @@ namespace IncidentReporter.DAL.Models
     {
         public string FileName { get; set; }
         public string FilePath { get; set; }
-        public int FileType { get; set; }
+        public string FileType { get; set; }
         public int Id { get; set; }
         public string Name { get; set; }
         public int UploadedBy { get; set; }
@@ -144,14 +148,14 @@ namespace IncidentReporter.DAL.Models
 
     public class LibraryHistoryAttachmentDBO
     {
-        public int? EntityType { get; set; }
+        public EntityType? EntityType { get; set; }
         public int EntityId { get; set; }
         public string AttachmentTypeName { get; set; }
         public string Path { get; set; }
         public DateTime Created { get; set; }
         public int CreatedBy { get; set; }
         public string FileName { get; set; }
-        public int AttachmentType { get; set; }
+        public string AttachmentType { get; set; }
         public int Id { get; set; }
     }
 
@@ -165,7 +169,7 @@ namespace IncidentReporter.DAL.Models
         public string CreatedByName { get; set; }
         public DateTime CreatedOn { get; set; }
         public int EntityId { get; set; }
-        public int EntityType { get; set; }
+        public string EntityType { get; set; }
         public int Id { get; set; }
         public int ModifiedBy { get; set; }
         public string ModifiedByName { get; set; }
@@ -194,6 +198,19 @@ namespace IncidentReporter.DAL.Models
     /// <summary>
     /// The file of a library document.
     /// </summary>
+    public class LibraryCategoryDTO
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool AllowMultipleUpload { get; set; }
+        public string ShortCode { get; set; }
+        public object ConfigChecks { get; set; }
+    }
+
+    public class LibraryExportFilter : LibraryDocumentFilterParam
+    {
+    }
+
     public class AttachmentDTO
     {
         public int? AttachmentId { get; set; }

@@ -17,7 +17,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Route("Organisations/{orgId}/Library/Category")]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateLibraryCategory([FromBody] LibraryCategoryDTO libraryCategory, int orgId)
         {
@@ -27,7 +27,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Categories")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLibraryCategories(LibraryCategoryFilterParams filterParams, int orgId)
@@ -38,7 +38,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Category/{categoryId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateLibraryCategory(int orgId, int categoryId, [FromBody] LibraryCategoryDTO categoryDTO)
@@ -49,7 +49,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Category/{categoryId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLibraryCategoryDetails(int orgId, int categoryId)
@@ -60,7 +60,7 @@ namespace IncidentReporter.API.Controllers
         #region LIBRARY DOCUMENTS
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LibraryDocument/{categoryId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLibraryDocument(int categoryId, int orgId)
@@ -71,7 +71,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LibraryDocument")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateLibraryDocumentAsync(int orgId)
@@ -82,7 +82,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/document/{documentId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetDocumentById(int documentId, int orgId)
@@ -93,7 +93,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Documents/All")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllLibraryDocuments(LibraryDocumentFilterParam filterParams, int orgId)
@@ -104,7 +104,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/LibraryDocument/{documentId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateLibraryDocumentById(int orgId, int documentId)
@@ -115,7 +115,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Update = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Update = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Document/{documentId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteLibraryDocument(int orgId, int documentId)
@@ -126,7 +126,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpDelete]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Update = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Update = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Category/{categoryId}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteLibraryCategory(int orgId, int categoryId)
@@ -139,29 +139,29 @@ namespace IncidentReporter.API.Controllers
         #region LIBRARY HISTORY
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Category/{categoryId}/History")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLibraryCategoryHistory(int orgId, int categoryId, [FromUri] LibraryHistoryFilterDTO filter)
         {
             var bll = new LibraryBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await bll.GetLibraryHistory(orgId, categoryId, filter, LibraryCommentEntityType.Category);
+            return await bll.GetLibraryHistory(orgId, categoryId, filter, LibraryCommentEntityType.LibraryCategory);
         }
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Document/{documentId}/History")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLibraryDocumentHistory(int orgId, int documentId, [FromUri]LibraryHistoryFilterDTO filter)
         {
             var bll = new LibraryBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await bll.GetLibraryHistory(orgId, documentId, filter, LibraryCommentEntityType.Document);
+            return await bll.GetLibraryHistory(orgId, documentId, filter, LibraryCommentEntityType.LibraryDocument);
         }
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Library/Document/{documentId}/Comment")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> AddLibraryCommentAsync(int orgId, int documentId, [FromBody] string comment)
@@ -175,7 +175,7 @@ namespace IncidentReporter.API.Controllers
         #region LIBRARY EXPORT
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Library", Read = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/library/Export")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportLibrary(int orgId, [FromBody]LibraryExportFilter filters)
@@ -189,7 +189,7 @@ namespace IncidentReporter.API.Controllers
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [Route("Organisations/{orgId}/LibraryDocument/{libraryDocumentId}/Comment/{commentId}/Upload")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Library, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Library", Create = (int)MimetoAccessType.Yes)]
+        [MimetoAuthorise(ModuleName = "Library", Create = (int)ModulePrivilegesEnum.All)]
         public async Task<BaseResponse> UploadLibraryHistoryAttachments(int orgId, int libraryDocumentId, int commentId )
         {
             var bll = new LibraryBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
