@@ -580,6 +580,7 @@ namespace IncidentReporter.DAL.Models
     {
         IncidentManagementIncident = 1,
         IncidentManagementIncidentCategory = 2,
+        Audit_Log = 3,
     }
 
     public enum RiskAssessmentCommentEntityType
@@ -671,6 +672,10 @@ namespace IncidentReporter.DAL.Models
     {
         LevelOne = 0,//initiator
         LevelTwo = 1,
+        Role,
+        User,
+        Organisation,
+        Department,
     }
 
     public enum SafetyKaizenApproverLevel
