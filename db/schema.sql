@@ -6958,6 +6958,92 @@ ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','Li
 ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
 ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
 ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
+-- Energy (EnergyRepo): energy types (ESG material types) and the sites each applies to, ESG purchases (workflow
+-- records) with their assignees and checks, and the comments of both (entity_type: the EnergyCommentEntityType number).
+CREATE TABLE IF NOT EXISTS esg_material_types (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  category_name VARCHAR(255) NULL,
+  configuration LONGTEXT NULL,
+  short_code VARCHAR(50) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_types_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_material_type_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  type_id INT NOT NULL,
+  site_id INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_type_sites_type (type_id)
+);
+CREATE TABLE IF NOT EXISTS energy_history (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NOT NULL,
+  entity_type INT NOT NULL,
+  comments TEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_energy_history_entity (entity_type, entity_id)
+);
+CREATE TABLE IF NOT EXISTS esg_purchases (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  uid VARCHAR(100) NULL,
+  location_id INT NULL,
+  material_type INT NULL,
+  obtained_from VARCHAR(255) NULL,
+  purchase_date DATETIME NULL,
+  purchase_month INT NULL,
+  purchase_year INT NULL,
+  unit_purchased DECIMAL(18,4) NULL,
+  total_ghg_emission DECIMAL(18,4) NULL,
+  state VARCHAR(255) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchases_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_purchase_assignees (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  assigned_to INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchase_assignees_purchase (esg_purchase_id)
+);
+CREATE TABLE IF NOT EXISTS esg_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_checks_purchase (esg_purchase_id)
+);
 
 -- ==================== end 003 ====================
 

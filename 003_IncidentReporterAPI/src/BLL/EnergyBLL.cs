@@ -1,6 +1,5 @@
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
-using IncidentReporter.DAL.Handlers;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models;
@@ -95,7 +94,7 @@ namespace IncidentReporter.API.BLL
                 // An absent configuration is stored as "{}" rather than null, so later reads
                 // always find an object.
                 var configJsonWithArray = configJson != null ? configJson.ToString(Formatting.None) : "{}";
-                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJsonWithArray, isStrictMode: true);
+                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJsonWithArray, isSetupJson: true);
                 if (validationResponse.Status != ResponseStatus.Success)
                 {
                     return validationResponse;
@@ -170,7 +169,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = entityModuleId, 
                         EntityId = typeId, 
                         EntityTypeEnum = AuditLogEntityType.EnergyType,
-                        ChangeType = AuditLogChangeType.Insert,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = new AuditLogEnergyTypeDTO
                         {
@@ -265,7 +264,7 @@ namespace IncidentReporter.API.BLL
 
                 string configJson1 = configJson != null ? configJson.ToString(Formatting.None) : "{}";
 
-                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson1, isStrictMode: true);
+                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson1, isSetupJson: true);
                 if (validationResponse.Status != ResponseStatus.Success)
                 {
                     return validationResponse;
@@ -374,7 +373,7 @@ namespace IncidentReporter.API.BLL
                         ModuleId = entityModuleId, 
                         EntityId = typeId, 
                         EntityTypeEnum = AuditLogEntityType.EnergyType,
-                        ChangeType = AuditLogChangeType.Update,
+                        ChangeType = AuditLogChangeType.Updated,
                         OldValue = oldValue,
                         NewValue = newValue,
                         UserId = _currentUserDetails.CurentUserId,
@@ -603,7 +602,7 @@ namespace IncidentReporter.API.BLL
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
                     Status = 1,
-                    EntityType = (int)EnergyCommentEntityType.Type
+                    EntityType = (int)EnergyCommentEntityType.EnergyType
                 };
 
                 // Called without a transaction, so the history row is independent of any
@@ -632,7 +631,7 @@ namespace IncidentReporter.API.BLL
 
                 // typeId holds a type id or a purchase id depending on entityType. Other entity
                 // types skip the existence check.
-                if (entityType == EnergyCommentEntityType.Type)
+                if (entityType == EnergyCommentEntityType.EnergyType)
                 {
                     var type = await _repo.GetEnergyTypeById(orgId, typeId);
                     if (type == null)
@@ -642,7 +641,7 @@ namespace IncidentReporter.API.BLL
                         return response;
                     }
                 }
-                else if (entityType == EnergyCommentEntityType.Record)
+                else if (entityType == EnergyCommentEntityType.EsgPurchase)
                 {
                     var record = await _repo.GetEsgPurchaseByIdAsync(typeId, orgId);
                     if (record == null)
@@ -863,7 +862,7 @@ namespace IncidentReporter.API.BLL
                 await LogAuditAsync(
                     esgPurchase.Id,
                     AuditLogEntityType.EsgPurchase,
-                    AuditLogChangeType.Insert,
+                    AuditLogChangeType.Created,
                     null,
                     createdAuditDetails);
 
@@ -1067,7 +1066,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 esgPurchase.AssignedTo = await _repo.GetEsgPurchaseAssigneesAsync(esgPurchaseId, orgId).ConfigureAwait(false);
-                esgPurchase.Attachments = await _repo.GetEsgPurchaseAttachmentsAsync(esgPurchaseId, EntityType.ESG).ConfigureAwait(false);
+                esgPurchase.Attachments = await _repo.GetEsgPurchaseAttachmentsAsync(esgPurchaseId, EntityType.EsgPurchase).ConfigureAwait(false);
                 // The stored checks blob is moved into EsgChecks as parsed JSON, and the raw
                 // string is cleared so it is not sent twice.
                 if (esgPurchase.Checks != null)
@@ -1257,7 +1256,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
                         Status = 1,
-                        EntityType = (int)EnergyCommentEntityType.Record,
+                        EntityType = (int)EnergyCommentEntityType.EsgPurchase,
                     };
                     // This call is not given the transaction, so the comment is written outside it
                     // and is not undone by a rollback.
@@ -1290,7 +1289,7 @@ namespace IncidentReporter.API.BLL
                 await LogAuditAsync(
                     esgPurchaseId,
                     AuditLogEntityType.EsgPurchase,
-                    AuditLogChangeType.Update,
+                    AuditLogChangeType.Updated,
                     existingEsgAuditDetails,
                     updatedAuditDetails);
 

@@ -27,7 +27,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to create new energy type
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Create = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Create = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, false), Route("Organisations/{orgId}/Energy/Type")]
         public async Task<BaseResponse> CreateEnergyType(int orgId, [FromBody] CreateEnergyTypeRequestDTO request)
@@ -42,7 +42,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to update energy type
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Create = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Create = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpPut, Authorise(AuthType.TOKEN_VALIDATION, false), Route("Organisations/{orgId}/Energy/Type/{typeId}")]
         public async Task<BaseResponse> UpdateEnergyType(int orgId, int typeId,
@@ -57,7 +57,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to get energy type details
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Read = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Read = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, false), Route("Organisations/{orgId}/Energy/Type/{typeId}")]
         public async Task<BaseResponse> GetEnergyTypeById(int orgId, int typeId)
@@ -69,7 +69,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to get all energy types
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Read = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Read = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, false), Route("Organisations/{orgId}/Energy/Types")]
         public async Task<BaseResponse> GetAllEnergyTypes(int orgId, [FromBody] EnergyTypeFilterDTO filter)
@@ -84,7 +84,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to get energy reading history of an energy type
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Read = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Read = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisations/{orgId}/Energy/{typeId}/History")]
         public async Task<BaseResponse> GetEnergyHistory(int orgId, int typeId, [FromUri] EnergyHistoryFilterDTO filter)
@@ -93,7 +93,7 @@ namespace IncidentReporter.API.Controllers
             // Passing EnergyReading makes the typeId route value select reading history for that
             // energy type. The purchase history endpoint uses EsgPurchase instead, so the two must
             // not be swapped.
-            return await energyBLL.GetEnergyHistory(orgId, typeId, filter, EnergyCommentEntityType.EnergyReading);
+            return await energyBLL.GetEnergyHistory(orgId, typeId, filter, EnergyCommentEntityType.EnergyType);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, true)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Esg", Create = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Create = (int)MimetoPermissionLevel.Organisation)]
         [Route("Organisations/{orgId}/EsgPurchases")]
         public async Task<BaseResponse> CreateEsgPurchaseAsync(int orgId, [FromBody] CreateEsgPurchaseDTO request)
         {
@@ -116,7 +116,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Esg", Read = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Read = (int)MimetoPermissionLevel.Organisation)]
         [Route("Organisations/{orgId}/EsgPurchases/{esgPurchaseId}")]
         public async Task<BaseResponse> GetEsgPurchaseDetailsAsync(int orgId, int esgPurchaseId)
         {
@@ -129,7 +129,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut, Authorise(AuthType.TOKEN_VALIDATION, true)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Esg", Create = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Create = (int)MimetoPermissionLevel.Organisation)]
         [Route("Organisations/{orgId}/EsgPurchases/{esgPurchaseId}")]
         public async Task<BaseResponse> UpdateEsgPurchaseAsync(int orgId, int esgPurchaseId, [FromBody] UpdateEsgPurchaseDTO request)
         {
@@ -144,7 +144,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, true)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Esg", Create = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Create = (int)MimetoPermissionLevel.Organisation)]
         [Route("Organisations/{orgId}/EsgPurchases/All")]
         public async Task<BaseResponse> GetAllEsgPurchasesAsync(int orgId, [FromBody] EsgPurchasesFilterDTO filter)
         {
@@ -159,7 +159,7 @@ namespace IncidentReporter.API.Controllers
         /// <summary>
         /// End point to get esg purchase history
         /// </summary>
-        [MimetoAuthorise(ModuleName = "Esg", Read = (int)AuthorisationLevel.Organisation)]
+        [MimetoAuthorise(ModuleName = "Esg", Read = (int)MimetoPermissionLevel.Organisation)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Esg, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisations/{orgId}/EsgPurchases/{purchaseId}/History")]
         public async Task<BaseResponse> GetEsgPurchaseyHistory(int orgId, int purchaseId, [FromUri] EnergyHistoryFilterDTO filter)
