@@ -6763,7 +6763,7 @@ ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL
 -- the attachment type's name and entity_type as the EntityType number, and read entity_type back by number or by
 -- name: attachment_type holds text, entity_type is an ENUM of the EntityType names in their order (1 = Incidents).
 ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
-    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
+    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments','LibraryHistory') NULL;
 
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
@@ -7027,9 +7027,100 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
   KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
 );
 
--- misc: the audit trail's comment attachments (AuditLogBLL) are stored under the EntityType kinds 38 to 50, which
--- the attachments.entity_type ENUM gains in the same order.
-ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
+-- misc: the audit trail's comment attachments (AuditLogBLL) and the library comments' files (LibraryBLL) are stored
+-- under the EntityType kinds 38 to 51, named at the end of the attachments.entity_type ENUM above.
+-- The library's history rows are written and read by the LibraryCommentEntityType name; documents, their files and
+-- category links are inserted without is_active/status and read as active.
+ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','LibraryCategory') NULL;
+ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
+ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
+ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
+-- Energy (EnergyRepo): energy types (ESG material types) and the sites each applies to, ESG purchases (workflow
+-- records) with their assignees and checks, and the comments of both (entity_type: the EnergyCommentEntityType number).
+CREATE TABLE IF NOT EXISTS esg_material_types (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  category_name VARCHAR(255) NULL,
+  configuration LONGTEXT NULL,
+  short_code VARCHAR(50) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_types_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_material_type_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  type_id INT NOT NULL,
+  site_id INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_type_sites_type (type_id)
+);
+CREATE TABLE IF NOT EXISTS energy_history (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NOT NULL,
+  entity_type INT NOT NULL,
+  comments TEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_energy_history_entity (entity_type, entity_id)
+);
+CREATE TABLE IF NOT EXISTS esg_purchases (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  uid VARCHAR(100) NULL,
+  location_id INT NULL,
+  material_type INT NULL,
+  obtained_from VARCHAR(255) NULL,
+  purchase_date DATETIME NULL,
+  purchase_month INT NULL,
+  purchase_year INT NULL,
+  unit_purchased DECIMAL(18,4) NULL,
+  total_ghg_emission DECIMAL(18,4) NULL,
+  state VARCHAR(255) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchases_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_purchase_assignees (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  assigned_to INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchase_assignees_purchase (esg_purchase_id)
+);
+CREATE TABLE IF NOT EXISTS esg_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_checks_purchase (esg_purchase_id)
+);
 
 -- users: dashboard_users (the admin portal's users) is keyed by user_id: AdminRepo inserts a user without it and
 -- answers LAST_INSERT_ID, and every reader and writer finds the user by user_id (sign-in, AdminAuthorise, Admin/Users).
