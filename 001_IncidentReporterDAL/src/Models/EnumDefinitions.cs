@@ -274,7 +274,9 @@ namespace IncidentReporter.DAL.Models
         PendingWithUser,
         InProgress,
         InProgressWithOthers,
-        Overdue
+        Overdue,
+        Published,
+        PartiallyCompleted
     }
 
     public enum RecordStatus
