@@ -16,7 +16,7 @@ namespace IncidentReporter.API.Helpers
     /// EXPORT_WORK_PERMIT_PDF_TEMPLATE template's placeholders and rendering it. Dates are shown
     /// in the organisation's time zone.
     /// </summary>
-    public class ExportWorkPermitPDFHelper
+    public partial class ExportWorkPermitPDFHelper
     {
         public static void ExportWorkPermitPDF(WorkPermitExportDTO exportData, string organisationBannerRelativePath, string organisationName,
             string outputAbsoluteFilePath, string timeZone, bool enableRemarksInPermitDetails)

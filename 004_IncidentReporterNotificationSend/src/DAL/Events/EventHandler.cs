@@ -189,6 +189,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.WORK_PERMIT_EXTENSION_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendWorkPermitExtensionApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVED_INFORM_TO_ROLES_NOTIFICATION, Call("SendWorkPermitApprovedInformToRolesNotification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVED_CONTRACTOR_SUPERVISOR_NOTIFICATION, Call("SendWorkPermitApprovedToContractorSupervisor", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
+            { NotificationEvents.WORK_PERMIT_EXTENSION_HANDOVER_NOTIFICATION, Call("SendWorkPermitExtensionHandoverInformationNotification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ExtensionTakenOn", "OrgId") },
 
             // Management of change, HIRA, safety kaizen, KPI
             { NotificationEvents.MOC_STATUS_CHANGE_TO_APPROVERS, Call("SendNotificationToApproversForMocStatusChange", "@EventName", "ApproverIds", "MocId", "NewStatus", "ChangedByName", "OrganisationName", "SiteName", "CreatedBy", "MocUid", "OrgId") },
