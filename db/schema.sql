@@ -6953,6 +6953,38 @@ CREATE TABLE IF NOT EXISTS site_role_assignments (
   status INT NULL,
   PRIMARY KEY (id)
 );
+-- IncidentsRepo.GetDashboardIncidentsCounts / GetDashboardIncidentsCountsForUser (the tickets dashboard counts)
+-- call this procedure: the organisation's active tickets in the given statuses, those at the open and closed
+-- status positions, and those assigned and not closed; optionally one user's own or assigned tickets. The
+-- caller's filter text (its site, status, date and search conditions on i/ts/il/od/u) is appended as given.
+DROP PROCEDURE IF EXISTS GetTicketsCountForOrg;
+DELIMITER $$
+CREATE PROCEDURE GetTicketsCountForOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
+  IN ClosedStatus INT, IN Status INT, IN Modules TEXT, IN Sites TEXT, IN ReportedDateFrom DATETIME,
+  IN ReportedDateTo DATETIME, IN ParamterFilters TEXT, IN Lang VARCHAR(20), IN UserId INT, IN ModuleViewTypes TEXT)
+BEGIN
+  SET @tc_open = OpenStatus, @tc_closed = ClosedStatus, @tc_status = Status, @tc_org = OrgId,
+      @tc_statuses = IFNULL(IncidentStatusIds, ''), @tc_user = UserId,
+      @tc_from = ReportedDateFrom, @tc_to = ReportedDateTo;
+  SET @tc_sql = CONCAT('SELECT COUNT(DISTINCT i.id) AS TotalAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = @tc_open THEN i.id END) AS OpenAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = @tc_closed THEN i.id END) AS ClosedAlert,
+      COUNT(DISTINCT CASE WHEN ia.id IS NOT NULL AND ts.position <> @tc_closed THEN i.id END) AS AssignedAlert
+    FROM incidents i
+    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
+    LEFT JOIN incident_locations il ON il.id = i.location_id
+    LEFT JOIN organisation_divisions od ON od.id = i.division_id
+    LEFT JOIN users u ON u.id = i.user_id
+    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @tc_status
+    WHERE i.organisation_id = @tc_org AND i.status = @tc_status AND FIND_IN_SET(i.incident_status_id, @tc_statuses) > 0
+      AND (@tc_user IS NULL OR i.user_id = @tc_user OR ia.assigned_to = @tc_user)
+      AND (@tc_from IS NULL OR i.created >= @tc_from) AND (@tc_to IS NULL OR i.created < @tc_to) ',
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@tc_from'), '@ReportedDateTo', '@tc_to'));
+  PREPARE tc_stmt FROM @tc_sql;
+  EXECUTE tc_stmt;
+  DEALLOCATE PREPARE tc_stmt;
+END$$
+DELIMITER ;
 
 -- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
 -- in an organisation, with its answers.
