@@ -6763,7 +6763,7 @@ ALTER TABLE department_history MODIFY COLUMN entity_type ENUM('Department') NULL
 -- the attachment type's name and entity_type as the EntityType number, and read entity_type back by number or by
 -- name: attachment_type holds text, entity_type is an ENUM of the EntityType names in their order (1 = Incidents).
 ALTER TABLE attachments MODIFY COLUMN attachment_type VARCHAR(50) NULL,
-    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2') NULL;
+    MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments','LibraryHistory') NULL;
 
 -- The V2 records' audit rows (AuditLogHistoryRepo.InsertAuditLogRecordAsync) keep the old and new record as JSON.
 ALTER TABLE audit_log_records MODIFY COLUMN old_value LONGTEXT NULL, MODIFY COLUMN new_value LONGTEXT NULL;
@@ -6875,6 +6875,65 @@ CREATE TABLE IF NOT EXISTS pssr_history (
   PRIMARY KEY (id)
 );
 
+
+-- mocrisk: RiskAssessmentRepo inserts a HIRA type without its dates and reads CreatedOn/ModifiedOn back as set
+-- (RiskAssessmentController's types): a new type is dated when it is written.
+ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+    MODIFY COLUMN modified_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
+
+-- PssrController (PssrBLL, PssrRepo.mocrisk): a review's initiator and location, its approvers' roles and
+-- dates, the statuses' order; one active checks row per review (the sections as JSON), the files of a review or of
+-- one of its comments (entity_type as PssrEntityType's number), and the organisation's PSSR categories with their
+-- checks configuration.
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
+ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_by INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS position INT NULL;
+CREATE TABLE IF NOT EXISTS pssr_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  pssr_id INT NULL,
+  checks LONGTEXT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS pssr_attachments (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_type INT NULL,
+  entity_id INT NULL,
+  attachment_type VARCHAR(50) NULL,
+  file_path VARCHAR(500) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS pssr_categories (
+  id INT NOT NULL AUTO_INCREMENT,
+  category_name VARCHAR(255) NULL,
+  organisation_id INT NULL,
+  configuration LONGTEXT NULL,
+  short_code VARCHAR(50) NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL,
+  PRIMARY KEY (id)
+);
+-- InspectionsController (InspectionsBLL, InspectionsRepo.mocrisk): a type's save status, what it is based on
+-- (InspectionBasedOn's number); a comment's status.
+ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS save_status INT NULL;
+ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS inspection_based_on INT NULL;
+ALTER TABLE inspection_history ADD COLUMN IF NOT EXISTS status INT NULL;
 
 -- incidents: incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
 -- author and skip-investigation flag, a category's short code, configuration and the ticket category a FIR is
@@ -7000,9 +7059,160 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
   KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
 );
 
--- misc: the audit trail's comment attachments (AuditLogBLL) are stored under the EntityType kinds 38 to 50, which
--- the attachments.entity_type ENUM gains in the same order.
-ALTER TABLE attachments MODIFY COLUMN entity_type ENUM('Incidents','Divisions','Organisations','IncidentHistory','Assets','Notifications','IncidentLocations','AssetAssociatedDocuments','SitesAssociatedDocuments','UserAssociatedDocuments','Contractors','ContractorAssociatedAttachments','InspectionTypeAssociatedDocuments','Tasks','TaskHistory','Inspections','InspectionHistory','TaskCategoryAssociatedDocuments','RiskAssessments','RiskAssessmentHistory','MocHistory','AuditHistory','Investigation','IncidentManagementIncident','IncidentManagementIncidentHistory','InvestigationHistory','BatchAttendance','TempTasks','WorkPermit','WorkPermitHistory','SafetyKaizenHistory','EsgPurchase','AssetHistory','HealthHistory','PeriodicHealthCheckupHistory','ActionTrackers','LibraryV2','Incident','IncidentCompletionAttachments','IncidentPositoryCommentsAttachments','NearMiss','NearMissCompletionAttachments','Workplaces','RiskAssessment','HazardReporting','Inspection','InspectionResponse','RiskAssessmentCompletion','HazardReportReplyAttachments','IncidentInvestigationAttachments') NULL;
+-- misc: the audit trail's comment attachments (AuditLogBLL) and the library comments' files (LibraryBLL) are stored
+-- under the EntityType kinds 38 to 51, named at the end of the attachments.entity_type ENUM above.
+-- The library's history rows are written and read by the LibraryCommentEntityType name; documents, their files and
+-- category links are inserted without is_active/status and read as active.
+ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','LibraryCategory') NULL;
+ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
+ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
+ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
+-- Energy (EnergyRepo): energy types (ESG material types) and the sites each applies to, ESG purchases (workflow
+-- records) with their assignees and checks, and the comments of both (entity_type: the EnergyCommentEntityType number).
+CREATE TABLE IF NOT EXISTS esg_material_types (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  category_name VARCHAR(255) NULL,
+  configuration LONGTEXT NULL,
+  short_code VARCHAR(50) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_types_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_material_type_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  type_id INT NOT NULL,
+  site_id INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_material_type_sites_type (type_id)
+);
+CREATE TABLE IF NOT EXISTS energy_history (
+  id INT NOT NULL AUTO_INCREMENT,
+  entity_id INT NOT NULL,
+  entity_type INT NOT NULL,
+  comments TEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_energy_history_entity (entity_type, entity_id)
+);
+CREATE TABLE IF NOT EXISTS esg_purchases (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  uid VARCHAR(100) NULL,
+  location_id INT NULL,
+  material_type INT NULL,
+  obtained_from VARCHAR(255) NULL,
+  purchase_date DATETIME NULL,
+  purchase_month INT NULL,
+  purchase_year INT NULL,
+  unit_purchased DECIMAL(18,4) NULL,
+  total_ghg_emission DECIMAL(18,4) NULL,
+  state VARCHAR(255) NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchases_org (organisation_id, status)
+);
+CREATE TABLE IF NOT EXISTS esg_purchase_assignees (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  assigned_to INT NOT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_purchase_assignees_purchase (esg_purchase_id)
+);
+CREATE TABLE IF NOT EXISTS esg_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  esg_purchase_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_esg_checks_purchase (esg_purchase_id)
+);
+
+-- users: dashboard_users (the admin portal's users) is keyed by user_id: AdminRepo inserts a user without it and
+-- answers LAST_INSERT_ID, and every reader and writer finds the user by user_id (sign-in, AdminAuthorise, Admin/Users).
+ALTER TABLE dashboard_users DROP COLUMN IF EXISTS id, ADD UNIQUE KEY IF NOT EXISTS dashboard_users_user_id (user_id);
+ALTER TABLE dashboard_users MODIFY user_id INT NOT NULL AUTO_INCREMENT;
+-- AdminRepo adds a role, a role's privileges and a user's role without a status and lists only those of status 1:
+-- a new row is active.
+ALTER TABLE admin_roles ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE admin_role_privileges ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE admin_user_roles ALTER COLUMN status SET DEFAULT 1;
+-- ForgotPassword keeps the medium the reset link goes by under its name ("Email", "WhatsApp"), as
+-- PasswordResetTokenDBO.NotificationMedium holds it.
+ALTER TABLE password_reset_tokens MODIFY notification_medium VARCHAR(255) NULL;
+
+-- permits: the work permit (V1) module as WorkPermitRepo writes it: the permit's location and approval flag, its
+-- checks row (checks JSON, status, audit columns), extension approvers as rows per approver, the status a history
+-- row records, and the clarifications approvers ask of the permit's creator.
+ALTER TABLE work_permits ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `is_approved` TINYINT(1) NULL;
+ALTER TABLE work_permit_checks ADD COLUMN IF NOT EXISTS `checks` LONGTEXT NULL,
+    ADD COLUMN IF NOT EXISTS `status` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_on` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_on` DATETIME NULL;
+ALTER TABLE work_permit_extension_approvers ADD COLUMN IF NOT EXISTS `extension_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `mimeto_role_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `user_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `is_approved` TINYINT(1) NULL,
+    ADD COLUMN IF NOT EXISTS `action_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `level_of_approver` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `sequence` INT NULL,
+    ADD COLUMN IF NOT EXISTS `status` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `created_on` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_on` DATETIME NULL;
+ALTER TABLE work_permit_history ADD COLUMN IF NOT EXISTS `status_id` INT NULL;
+CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `work_permit_id` INT NULL,
+  `approver_id` INT NULL,
+  `user_id` INT NULL,
+  `clarification` TEXT NULL,
+  `answer` TEXT NULL,
+  `clarification_status` INT NULL,
+  `clarified_by` INT NULL,
+  `status` INT NULL,
+  `created_by` INT NULL,
+  `created_on` DATETIME NULL,
+  `modified_by` INT NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+-- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
+-- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- HealthRepo writes the member's number and compares with its name.
+ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
 
 -- ==================== end 003 ====================
 
@@ -8159,6 +8369,10 @@ CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
   modified_by INT NULL
 );
 
+-- reminder2: the task reminder job (MINUTE_EXECUTE) reads task_reminders.email as the reminder's e-mail flag, a bool
+-- (TaskReminderNotificationDBO.EmailFlag) as the API writes it, like notification and whatsapp beside it.
+ALTER TABLE task_reminders MODIFY COLUMN email TINYINT(1) NULL;
+
 -- ==================== end 002 ====================
 
 
@@ -8209,6 +8423,44 @@ CREATE TABLE IF NOT EXISTS user_general_notification_settings (
   created_on DATETIME NULL,
   modified_on DATETIME NULL,
   KEY ix_user_general_notification_settings_user (user_id, notification_type)
+);
+
+-- notif2: an audit's checks, internal auditors, leads and auditees, as the audit creation/submit notices (Notifier
+-- parts 24/25, AuditRepo.notif2) read them; the audit's own description, scope and rating.
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS description TEXT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS scope TEXT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS audit_rating DECIMAL(10,2) NULL;
+CREATE TABLE IF NOT EXISTS audit_checks (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  KEY ix_audit_checks_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_auditors (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NULL,
+  external_auditor_name VARCHAR(255) NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_auditors_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_leads (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_leads_audit (audit_id)
+);
+CREATE TABLE IF NOT EXISTS audit_auditees (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_by INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_auditees_audit (audit_id)
 );
 
 -- ==================== end 004 ====================

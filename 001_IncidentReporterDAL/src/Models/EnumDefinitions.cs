@@ -93,6 +93,8 @@ namespace IncidentReporter.DAL.Models
         AppUser = FieldStaff,
         OrgUser = FieldStaff,
         NormalUser = FieldStaff,
+        // The health module's contractor patients are app users too.
+        Contractor = FieldStaff,
         NONE = 0,
     }
     public enum Features
@@ -298,7 +300,9 @@ namespace IncidentReporter.DAL.Models
     {
         Employee = 1,
         Contractor = 2,
-        Visitor = 3
+        Visitor = 3,
+        // The health report of a patient from outside the organisation (a contractor's worker).
+        External = Contractor
     }
 
     public enum ReportedByType
@@ -791,6 +795,7 @@ namespace IncidentReporter.DAL.Models
     }
     public enum WorkPermitStatusEnum
     {
+        NA = 0,
         Draft = 1,
         Submit,
         PartiallyApprove,
@@ -1331,7 +1336,8 @@ public enum MocStatusEnum
 
     public enum RolesCommentEntityType
     {
-        Role = 1
+        Role = 1,
+        ROLE_COMMENT = Role
     }
 
     public enum SignatureType
