@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    public class IncidentsTests
+    {
+        // A ticket of an organisation's category (division) is raised at a site by a signed-in user with rights on
+        // Tickets: it is queued as a new ticket, listed, read, resolved, printed to a PDF and deleted; one that is not
+        // there answers an error.
+        [Fact]
+        public async Task TicketIsRaisedListedResolvedPrintedAndDeleted()
+        {
+            var s = OrgSetupSession.Create("Tickets", "Sites");
+            string org = "Organisations/" + s.OrgId;
+            int divisionId, resolvedId;
+            using (var db = TestEnv.OpenDb())
+            {
+                divisionId = Insert(db, "INSERT INTO organisation_divisions (division_name, organisation_id, status) VALUES ('Spills', " + s.OrgId + ", 1)");
+                Insert(db, "INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status) SELECT " + s.OrgId +
+                    ", -1, id, " + divisionId + ", 1 FROM mimeto_modules WHERE name = 'Tickets' LIMIT 1");
+                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
+                // The user owns the organisation (a ticket is deleted by its organisation's owner).
+                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId, db).ExecuteNonQuery();
+                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Open', 'Opened', 1, " + s.OrgId + ", 1)");
+                resolvedId = Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Resolve', 'Resolved', 2, " + s.OrgId + ", 1)");
+                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Close', 'Closed', 3, " + s.OrgId + ", 1)");
+            }
+            string description = "Oil on the floor " + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/Tickets",
+                new { DivisionId = divisionId, LocationId = s.SiteA, IncidentDescription = description, Latitude = 51.5m, Longitude = -0.1m }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Incident"]["Id"];
+
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications");
+            bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Any(f => { try { var t = File.ReadAllText(f); return t.Contains("NEW_INCIDENT") && t.Contains(id.ToString()); } catch (IOException) { return false; } });
+            Assert.True(queued, "no NEW_INCIDENT event for ticket " + id + " under " + spool);
+
+            var listed = await TestEnv.CallApi(HttpMethod.Post, "Incidents", new { OrgId = new[] { s.OrgId }, PageNumber = 1, PageLimit = 20 }, s.Token);
+            Assert.True(listed.Body?["Data"]?["Incidents"]?.Any(i => (int)i["Id"] == id) == true, "POST Incidents: " + TestEnv.Show(listed));
+
+            var read = await TestEnv.CallApi(HttpMethod.Get, org + "/Incidents/" + id, null, s.Token);
+            Assert.True((string)read.Body?["Status"] == "Success", "GET ticket: " + TestEnv.Show(read));
+            Assert.Equal(description, (string)read.Body["Data"]["Incident"]["IncidentDescription"]);
+
+            var resolved = await TestEnv.CallApi(HttpMethod.Put, org + "/Incidents/" + id, new { IncidentStatusId = resolvedId, Comments = "Cleaned up" }, s.Token);
+            Assert.True((string)resolved.Body?["Status"] == "Success", "PUT ticket: " + TestEnv.Show(resolved));
+            var reread = await TestEnv.CallApi(HttpMethod.Get, org + "/Incidents/" + id, null, s.Token);
+            Assert.Equal(resolvedId, (int)reread.Body["Data"]["Incident"]["IncidentStatusId"]);
+
+            var pdf = await TestEnv.CallApi(HttpMethod.Get, "Incident/" + id + "?Export=true", null, s.Token);
+            string path = (string)pdf.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True(path != null && File.Exists(Path.Combine(TestEnv.Root, "out", "site", path)), "GET Incident PDF: " + TestEnv.Show(pdf));
+
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, org + "/Incidents/" + id, null, s.Token);
+            Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE ticket: " + TestEnv.Show(deleted));
+            var gone = await TestEnv.CallApi(HttpMethod.Get, org + "/Incidents/" + id, null, s.Token);
+            Assert.NotEqual("Success", (string)gone.Body?["Status"]);
+
+            var noSite = await TestEnv.CallApi(HttpMethod.Post, org + "/Tickets", new { DivisionId = divisionId, IncidentDescription = "no site" }, s.Token);
+            Assert.Equal(400, noSite.Status);
+        }
+
+        static int Insert(MySqlConnection db, string sql)
+        {
+            return Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+        }
+    }
+}
