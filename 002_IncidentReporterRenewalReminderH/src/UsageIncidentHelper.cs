@@ -322,7 +322,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                         // already exists in the store.
                                         do
                                         {
-                                            taskUid = taskBLL.GenerateTaskUID(orgName);
+                                            taskUid = taskBLL.GenerateTaskUidAsync(org.Id.Value, new TaskShortCodesDTO
+                                            {
+                                                OrganisationShortCode = org.OrganisationShortCode,
+                                                SiteShortCode = incidentsRepo.GetLocationByOrgIdAndId(org.Id.Value, site.Id)?.SiteShortCode,
+                                                TaskCategoryShortCode = taskRepo.GetTaskCategoryShortCodeById(org.Id.Value, usageLimit.ModuleCategoryId).GetAwaiter().GetResult()
+                                            }).GetAwaiter().GetResult();
 
                                         } while (taskRepo.VerifyWhetherTaskUIDExists(taskUid));
 
