@@ -493,6 +493,31 @@ namespace IncidentReporter.Tests
                 Assert.Equal(0, Convert.ToInt32(Scalar(db, "SELECT status FROM batch_attendance_ocr_jobs WHERE id = @j", ("@j", job))));
         }
 
+        // The hourly run raises, for an asset whose usage passed its maintenance limit, the inspection the limit names at
+        // the asset's site, and records the alert.
+        [Fact]
+        public void AssetPastItsUsageLimitGetsAnInspection()
+        {
+            var s = OrgSetupSession.Create("Assets");
+            int asset;
+            using (var db = TestEnv.OpenDb())
+            {
+                asset = Convert.ToInt32(Scalar(db, "INSERT INTO assets (organisation_id, name, status) VALUES (@o, 'Crane 7', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+                Scalar(db, "INSERT INTO asset_locations (asset_id, location_id, status) VALUES (@a, @s, 1)", ("@a", asset), ("@s", s.SiteA));
+                Scalar(db, @"INSERT INTO usage_maintenance (asset_id, organisation_id, usage_limit, unit_id, last_serviced_at, is_reminder_alert_sent, mimeto_module_id, module_category_id, status)
+                    VALUES (@a, @o, 100, 1, 0, 0, 29, 5, 1)", ("@a", asset), ("@o", s.OrgId));
+                Scalar(db, "INSERT INTO asset_usage (asset_id, organisation_id, asset_usage, unit_id, recorded_on, status) VALUES (@a, @o, 150, 1, UTC_TIMESTAMP(), 1)", ("@a", asset), ("@o", s.OrgId));
+            }
+
+            Run("HOURLY_EXECUTE");
+
+            using (var db = TestEnv.OpenDb())
+            {
+                Assert.Equal(s.SiteA, Convert.ToInt32(Scalar(db, "SELECT site_id FROM inspections WHERE asset_id = @a AND organisation_id = @o", ("@a", asset), ("@o", s.OrgId))));
+                Assert.Equal(150m, Convert.ToDecimal(Scalar(db, "SELECT usage_value FROM usage_maintenance_alerts WHERE asset_id = @a", ("@a", asset))));
+            }
+        }
+
         // The weekly presentation of the organisation named by the .env (GALBETIA_ORG_ID): made by the assistant
         // (stand-in), saved as a file, and its mail event queued with the file.
         [Fact]
