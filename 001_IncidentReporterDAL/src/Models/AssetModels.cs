@@ -72,7 +72,7 @@ namespace IncidentReporter.DAL.Models
     /// Asset record used for both input and output: the Delete* fields carry removals on update,
     /// the counts and lists carry read results.
     /// </summary>
-    public class AssetDBO
+    public partial class AssetDBO
     {
         public int? Id
         {

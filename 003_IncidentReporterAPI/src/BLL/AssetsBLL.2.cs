@@ -37,8 +37,8 @@ namespace IncidentReporter.API.BLL
                 asset.Inspections = _repo.GetInspectionsByAssetId(asset.Id.Value);
                 // Attachments are fetched with the requested id, which matches asset.Id because
                 // the asset was found by it.
-                asset.Attachments = _repo.GetAssetAttachments(id, EntityType.Asset);
-                asset.AssociatedAttachments = _repo.GetAssetAttachments(id, EntityType.AssociatedAttachment);
+                asset.Attachments = _repo.GetAssetAttachments(id, EntityType.Assets);
+                asset.AssociatedAttachments = _repo.GetAssetAttachments(id, EntityType.AssetAssociatedDocuments);
                 // An asset type id of 1 or null gets the default asset type instead of an
                 // organisation lookup.
                 if (asset.AssetTypeId != 1 && asset.AssetTypeId != null)

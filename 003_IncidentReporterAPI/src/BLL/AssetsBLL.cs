@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using QRCoder;
 using RestSharp;
+using ResponseStatus = IncidentReporter.API.Models.ResponseStatus;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -146,7 +147,7 @@ namespace IncidentReporter.API.BLL
                             {
                                 AttachmentTypeName = file.AttachmentType.ToString(),
                                 Path = file.RelativePath,
-                                EntityType = IncidentReporter.DAL.Models.EntityType.ASSET,
+                                EntityType = IncidentReporter.DAL.Models.EntityType.Assets,
                                 EntityId = Convert.ToInt32(assetId),
                                 Created = DateTime.UtcNow,
                                 CreatedBy = _currentUserDetails.CurentUserId,
@@ -263,8 +264,8 @@ namespace IncidentReporter.API.BLL
                 {
                     ModuleId = moduleId,
                     EntityId = assetTypeId,
-                    EntityTypeEnum = AuditLogEntityType.ASSET_TYPE,
-                    ChangeType = AuditLogChangeType.Insert,
+                    EntityTypeEnum = AuditLogEntityType.AssetType,
+                    ChangeType = AuditLogChangeType.Created,
                     OldValue = null,
                     NewValue = new AuditLogAssetTypeDto
                     {
@@ -400,7 +401,7 @@ namespace IncidentReporter.API.BLL
                         {
                             AttachmentTypeName = attachments[i].AttachmentType.ToString(),
                             Path = attachments[i].RelativePath,
-                            EntityType = IncidentReporter.DAL.Models.EntityType.ASSET_ASSOCIATIED_DOCUMENTS,
+                            EntityType = IncidentReporter.DAL.Models.EntityType.AssetAssociatedDocuments,
                             EntityId = Convert.ToInt32(assetId),
                             Created = DateTime.UtcNow,
                             CreatedBy = _currentUserDetails.CurentUserId,
@@ -523,7 +524,7 @@ namespace IncidentReporter.API.BLL
                                 {
                                     AttachmentTypeName = file.AttachmentType.ToString(),
                                     Path = file.RelativePath,
-                                    EntityType = IncidentReporter.DAL.Models.EntityType.ASSET,
+                                    EntityType = IncidentReporter.DAL.Models.EntityType.Assets,
                                     EntityId = id,
                                     Created = DateTime.UtcNow,
                                     CreatedBy = _currentUserDetails.CurentUserId,
@@ -568,8 +569,8 @@ namespace IncidentReporter.API.BLL
                         {
                             ModuleId = moduleId,
                             EntityId = id,
-                            EntityTypeEnum = AuditLogEntityType.ASSET,
-                            ChangeType = AuditLogChangeType.Update,
+                            EntityTypeEnum = AuditLogEntityType.Asset,
+                            ChangeType = AuditLogChangeType.Updated,
                             OldValue = existingAsset,
                             NewValue = updatedAsset,
                             UserId = _currentUserDetails.CurentUserId,
@@ -645,8 +646,8 @@ namespace IncidentReporter.API.BLL
                 {
                     ModuleId = moduleId,
                     EntityId = assetTypeId,
-                    EntityTypeEnum = AuditLogEntityType.ASSET_TYPE,
-                    ChangeType = AuditLogChangeType.Update,
+                    EntityTypeEnum = AuditLogEntityType.AssetType,
+                    ChangeType = AuditLogChangeType.Updated,
                     OldValue = new AuditLogAssetTypeDto
                     {
                         AssetType = currentName,
@@ -709,7 +710,7 @@ namespace IncidentReporter.API.BLL
                 {
                     AttachmentTypeName = attachments[i].AttachmentType.ToString(),
                     Path = attachments[i].RelativePath,
-                    EntityType = IncidentReporter.DAL.Models.EntityType.ASSET,
+                    EntityType = IncidentReporter.DAL.Models.EntityType.Assets,
                     EntityId = Convert.ToInt32(assetId),
                     Created = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
@@ -845,8 +846,8 @@ namespace IncidentReporter.API.BLL
             foreach (AssetDBO asset in assetData)
             {
                 asset.Incidents = _repo.GetIncidentsByAssetId(asset.Id.Value);
-                asset.Attachments = _repo.GetAssetAttachments(asset.Id.Value, IncidentReporter.DAL.Models.EntityType.ASSET);
-                asset.AssociatedAttachments = _repo.GetAssetAttachments(asset.Id.Value, IncidentReporter.DAL.Models.EntityType.ASSET_ASSOCIATIED_DOCUMENTS);
+                asset.Attachments = _repo.GetAssetAttachments(asset.Id.Value, IncidentReporter.DAL.Models.EntityType.Assets);
+                asset.AssociatedAttachments = _repo.GetAssetAttachments(asset.Id.Value, IncidentReporter.DAL.Models.EntityType.AssetAssociatedDocuments);
                 asset.LocationIds = _repo.GetLocationsByAssetId(asset.Id.Value);
                 if (asset.AssetTypeId != 1)
                     asset.AssetType = _repo.GetAssetTypeByOrgIdAndAssetTypeId(orgId, asset.AssetTypeId.Value);

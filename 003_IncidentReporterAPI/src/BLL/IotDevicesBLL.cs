@@ -300,7 +300,7 @@ namespace IncidentReporter.API.BLL
 
                 // MapMyIndia credentials require their configuration block, which is checked here
                 // before the request is built.
-                if (deviceTypeId == (int) IotDeviceTypes.MapMyIndia && credentialRequest.MapMyIndia == null)
+                if (deviceTypeId == (int) IotDeviceTypes.MapMyIndiaDevice && credentialRequest.MapMyIndia == null)
                 {
                     response.Status = ResponseStatus.Error;
                     response.Message = "Map My India credential configuration is required";
@@ -410,7 +410,7 @@ namespace IncidentReporter.API.BLL
 
                 // Only MapMyIndia credentials are listed. Other valid types return success with a
                 // count of 0 and no credential list.
-                if (deviceTypeId == (int) IotDeviceTypes.MapMyIndia)
+                if (deviceTypeId == (int) IotDeviceTypes.MapMyIndiaDevice)
                 {
                     var sortedDeviceCredentialsByClientId = deviceCredentials.Where(cred => 
                         (!string.IsNullOrWhiteSpace(cred.Configuration.MapMyIndia.ClientId) && string.IsNullOrWhiteSpace(credentialFilter.SearchTerm)) 
@@ -516,7 +516,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // Only MapMyIndia credentials that have a client ID are offered, because the
                     // client ID is used as the display name.
-                    if (deviceTypeId == (int)IotDeviceTypes.MapMyIndia && deviceCredential.Configuration.MapMyIndia != null && !string.IsNullOrWhiteSpace(deviceCredential.Configuration.MapMyIndia.ClientId))
+                    if (deviceTypeId == (int)IotDeviceTypes.MapMyIndiaDevice && deviceCredential.Configuration.MapMyIndia != null && !string.IsNullOrWhiteSpace(deviceCredential.Configuration.MapMyIndia.ClientId))
                     {
                         filteredDeviceCredentials.Add(new DeviceCredentialDropdownResponseDTO
                         {
