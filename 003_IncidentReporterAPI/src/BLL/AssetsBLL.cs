@@ -68,7 +68,7 @@ namespace IncidentReporter.API.BLL
 
                     organisationId = RequestParamsHelper.GetOrganisationIdFromRequest(HttpContext.Current.Request);
 
-                    Organisation org = await GetOrganisation(organisationId);
+                    OrganisationDBO org = await GetOrganisation(organisationId);
 
                     if (org == null)
                     {
