@@ -142,7 +142,7 @@ namespace IncidentReporter.DAL.Models
     public class BatchParticipantsDBO
     {
         public int BatchId { get; set; }
-        public int UserId { get; set; }
+        public int? UserId { get; set; }
         public string ParticipantCourseStatus { get; set; }
         public DateTime CreatedOn { get; set; }
         public int CreatedBy { get; set; }

@@ -56,7 +56,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, additionalData: null, actionName: "GetTniComments");
+                LogError(ex, additionalData: null, callerName: "GetTniComments");
             }
             return response;
         }
@@ -305,7 +305,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, additionalData: null, actionName: "ExportTrainingCertificateAsync");
+                LogError(ex, additionalData: null, callerName: "ExportTrainingCertificateAsync");
                 response.Message = ex.Message;
                 response.Status = ResponseStatus.Error;
                 return response;

@@ -11,7 +11,6 @@ using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using OfficeOpenXml.Table;
 using OfficeOpenXml.Table.PivotTable;
-using RestSharp;
 using System;
 using OfficeOpenXml.DataValidation;
 using System.Collections.Generic;

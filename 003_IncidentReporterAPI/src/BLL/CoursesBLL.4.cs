@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Transactions;
+using System.Net;
 using System.Net.Http;
 using NLog;
 using Newtonsoft.Json;
@@ -31,7 +32,7 @@ namespace IncidentReporter.API.BLL
             var notificationObject = new DAL.Models.Event(Models.Events.BATCH_GROUP_PHOTO_RECOGNITION.ToString());
             notificationObject.Add("BatchId", batchId);
 
-            LogInfo("Pushing batch id to NSQ ", topic: "SendGroupPhotoForFaceRecognition");
+            LogInfo("Pushing batch id to NSQ ", callerName: "SendGroupPhotoForFaceRecognition");
             LogInfo("NotificationObject: {@Object}", notificationObject, "SendGroupPhotoForFaceRecognition");
             NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["FACE_RECOGNITION_TOPIC_NAME"], true);
         }
@@ -46,7 +47,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Message = "Course not found.";
-                    response.HttpStatusCode = (int)MessageResponse.NotFound;
+                    response.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return response;
                 }
                 var existingBatch = _repo.GetCourseBatchByIdAndCourseId(courseId, batchId);
@@ -54,7 +55,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Message = "Batch not found.";
-                    response.HttpStatusCode = (int)MessageResponse.NotFound;
+                    response.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return response;
                 }
                 var updatedCourseId = batch.CourseId > 0 ? batch.CourseId : courseId;
@@ -62,7 +63,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Message = "Course not found.";
-                    response.HttpStatusCode = (int)MessageResponse.NotFound;
+                    response.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return response;
                 }
 
@@ -87,7 +88,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Data = "Batch name is required";
-                    response.HttpStatusCode = (int)MessageResponse.BadRequest;
+                    response.HttpStatusCode = (int)HttpStatusCode.BadRequest;
                     return response;
                 }
 
@@ -96,7 +97,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Data = "SiteIds is required";
-                    response.HttpStatusCode = (int)MessageResponse.BadRequest;
+                    response.HttpStatusCode = (int)HttpStatusCode.BadRequest;
                     return response;
                 }
                 batch.ExternalTrainerName = string.IsNullOrWhiteSpace(batch.ExternalTrainerName) ? null : batch.ExternalTrainerName;
@@ -333,7 +334,7 @@ namespace IncidentReporter.API.BLL
                     notificationObject.Add("BatchId", batch.Id);
                     notificationObject.Add("UpdaterId", _currentUserDetails.CurentUserId);
 
-                    LogInfo("Pushing Batch Schedule Updated Notification to NSQ", topic: "UpdateBatch");
+                    LogInfo("Pushing Batch Schedule Updated Notification to NSQ", callerName: "UpdateBatch");
                     LogInfo("NotificationObject: {@Object}", notificationObject, "UpdateBatch");
                     NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                 }
@@ -345,7 +346,7 @@ namespace IncidentReporter.API.BLL
                     string serializedBatchParticipantIds = JsonConvert.SerializeObject(batchParticipantIds);
                     notificationObject.Add("BatchParticipantIds", serializedBatchParticipantIds);
                     notificationObject.Add("BatchId", batch.Id);
-                    LogInfo("Pushing Batch Participant Notification to NSQ ", topic: "UpdateBatch");
+                    LogInfo("Pushing Batch Participant Notification to NSQ ", callerName: "UpdateBatch");
                     LogInfo("NotificationObject: {@Object}", notificationObject, "UpdateBatch");
                     NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                 }
@@ -355,7 +356,7 @@ namespace IncidentReporter.API.BLL
 
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.COMPLETED_BATCH.ToString());
                     notificationObject.Add("BatchId", batch.Id);
-                    LogInfo("Pushing Batch Participant Notification to NSQ ", topic: "UpdateBatch");
+                    LogInfo("Pushing Batch Participant Notification to NSQ ", callerName: "UpdateBatch");
                     LogInfo("NotificationObject: {@Object}", notificationObject, "UpdateBatch");
                     NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
 
@@ -378,7 +379,7 @@ namespace IncidentReporter.API.BLL
                         var roleNotificationObject = new DAL.Models.Event(Models.Events.NOTIFICATION_FOR_BATCH_COMPLETION_ROLE_USERS.ToString());
                         roleNotificationObject.Add("BatchId", batch.Id);
                         roleNotificationObject.Add("OrganisationId", orgId);
-                        LogInfo("Pushing Batch Completion Role Notification to NSQ", topic: "UpdateBatch");
+                        LogInfo("Pushing Batch Completion Role Notification to NSQ", callerName: "UpdateBatch");
                         NsqHelper.AddToNSQ(roleNotificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                     }
                 }
@@ -387,7 +388,7 @@ namespace IncidentReporter.API.BLL
                 {
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.STOPPED_BATCH.ToString());
                     notificationObject.Add("BatchId", batch.Id);
-                    LogInfo("Pushing Batch Participant Notification to NSQ ", topic: "UpdateBatch");
+                    LogInfo("Pushing Batch Participant Notification to NSQ ", callerName: "UpdateBatch");
                     LogInfo("NotificationObject: {@Object}", notificationObject, "UpdateBatch");
                     NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                 }
@@ -401,7 +402,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(e, topic: "UpdateBatch");
+                LogError(e, callerName: "UpdateBatch");
             }
             return response;
         }
@@ -415,14 +416,14 @@ namespace IncidentReporter.API.BLL
                 {
                     resp.Status = ResponseStatus.Error;
                     resp.Message = "Course not found.";
-                    resp.HttpStatusCode = (int)MessageResponse.NotFound;
+                    resp.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return resp;
                 }
                 if (_repo.GetCourseBatchByIdAndCourseId(courseId, batchId) == null)
                 {
                     resp.Status = ResponseStatus.Error;
                     resp.Message = "Batch not found.";
-                    resp.HttpStatusCode = (int)MessageResponse.NotFound;
+                    resp.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return resp;
                 }
                 var existingParticipant = _repo.GetBatchParticipantByUserIdAndBatchId(batchId, userId);
@@ -430,7 +431,7 @@ namespace IncidentReporter.API.BLL
                 {
                     resp.Status = ResponseStatus.Error;
                     resp.Message = "Batch participant not found.";
-                    resp.HttpStatusCode = (int)MessageResponse.NotFound;
+                    resp.HttpStatusCode = (int)HttpStatusCode.NotFound;
                     return resp;
                 }
                 existingParticipant.ModifiedBy = _currentUserDetails.CurentUserId;
@@ -446,7 +447,7 @@ namespace IncidentReporter.API.BLL
             {
                 resp.Status = ResponseStatus.Error;
                 resp.Message = "An unexpected error occurred.";
-                LogError(e, topic: "DeleteBatchParticipant");
+                LogError(e, callerName: "DeleteBatchParticipant");
             }
             return resp;
         }

@@ -90,8 +90,8 @@ namespace IncidentReporter.API.BLL
                         siteAddress,
                         timeZone)),
                     jsReportAbsoluteImagePath,
-                    message => LogInfo(message, methodName: "TryGenerateVisitorGatePassImage"),
-                    ex => LogError(ex, methodName: "TryGenerateVisitorGatePassImage"),
+                    message => LogInfo(message, callerName: "TryGenerateVisitorGatePassImage"),
+                    ex => LogError(ex, callerName: "TryGenerateVisitorGatePassImage"),
                     template).GetAwaiter().GetResult();
                 if (!rendered)
                 {
@@ -105,7 +105,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: "TryGenerateVisitorGatePassImage");
+                LogError(ex, callerName: "TryGenerateVisitorGatePassImage");
                 return null;
             }
         }
@@ -386,7 +386,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(e, methodName: "GetBatchQrCodePDF");
+                LogError(e, callerName: "GetBatchQrCodePDF");
             }
 
             return response;

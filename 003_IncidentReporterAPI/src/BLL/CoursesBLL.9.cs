@@ -236,7 +236,7 @@ namespace IncidentReporter.API.BLL
                         // User ids go on the event as one JSON array string, not as separate
                         // fields.
                         SendTniCreatedNotificationEventObject.Add("UserIds", JsonConvert.SerializeObject(userIdsToNotify));
-                        LogInfo("Triggering NOTIFICATION_FOR_TNI_CREATED to NSQ", methodName: "CreateTniAsync");
+                        LogInfo("Triggering NOTIFICATION_FOR_TNI_CREATED to NSQ", callerName: "CreateTniAsync");
                         LogInfo("NotificationEventObject: {@Object}", SendTniCreatedNotificationEventObject, "CreateTniAsync");
                         // The event is queued after all inserts, so the receiver can look up the
                         // assessment by TniId.
@@ -254,7 +254,7 @@ namespace IncidentReporter.API.BLL
             {
                 // Any exception is logged in full, and the caller sees only a generic message with
                 // Error status.
-                LogError(ex, methodName: "CreateTniAsync");
+                LogError(ex, callerName: "CreateTniAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -301,7 +301,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, methodName: "DeleteTniAsync");
+                LogError(ex, callerName: "DeleteTniAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
             }
@@ -323,7 +323,7 @@ namespace IncidentReporter.API.BLL
                 // Participant ids are sent as one JSON array string, with the batch id alongside.
                 pushBatchParticipantNotificationsEventObject.Add("BatchParticipantIds", JsonConvert.SerializeObject(batchParticipantIds));
                 pushBatchParticipantNotificationsEventObject.Add("BatchId", batch.Id);
-                LogInfo("Pushing Batch Participant Notification to NSQ ", methodName: "SendTNIBatchNotifications");
+                LogInfo("Pushing Batch Participant Notification to NSQ ", callerName: "SendTNIBatchNotifications");
                 LogInfo("NotificationObject: {@Object}", pushBatchParticipantNotificationsEventObject, "SendTNIBatchNotifications");
                 
                 NsqHelper.AddToNSQ(pushBatchParticipantNotificationsEventObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
@@ -335,7 +335,7 @@ namespace IncidentReporter.API.BLL
             {
                 var completedBatchEventObject = new Event(Events.COMPLETED_BATCH.ToString());
                 completedBatchEventObject.Add("BatchId", batch.Id);
-                LogInfo("Pushing Batch Completion Notification to NSQ ", methodName: "SendTNIBatchNotifications");
+                LogInfo("Pushing Batch Completion Notification to NSQ ", callerName: "SendTNIBatchNotifications");
                
                 NsqHelper.AddToNSQ(completedBatchEventObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
             }
@@ -343,7 +343,7 @@ namespace IncidentReporter.API.BLL
             {
                 var StoppedBatchEventObject = new Event(Events.STOPPED_BATCH.ToString());
                 StoppedBatchEventObject.Add("BatchId", batch.Id);
-                LogInfo("Pushing Batch Stopped Notification to NSQ ", methodName: "SendTNIBatchNotifications");
+                LogInfo("Pushing Batch Stopped Notification to NSQ ", callerName: "SendTNIBatchNotifications");
                 
                 NsqHelper.AddToNSQ(StoppedBatchEventObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
             }

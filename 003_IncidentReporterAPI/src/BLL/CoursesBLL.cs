@@ -103,7 +103,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, message: "GetCoursesByOrgId");
+                LogError(ex, callerName: "GetCoursesByOrgId");
             }
             return response;
         }
@@ -527,7 +527,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, message: "CreateCourse");
+                LogError(ex, callerName: "CreateCourse");
             }
             finally
             {

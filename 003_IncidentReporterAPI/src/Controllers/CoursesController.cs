@@ -528,7 +528,7 @@ namespace IncidentReporter.API.Controllers
             CoursesBLL coursesBLL = new CoursesBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // GET and POST on the same "AnswerQuiz" route are split by verb. This POST stores
             // answers and the GET below reads them.
-            return await coursesBLL.AddQuizAnswersAsync(orgId, courseId, batchId, participantId, request);
+            return await coursesBLL.AddQuizAnswersAsync(participantId, request, orgId, courseId, batchId);
         }
 
         /// <summary>
