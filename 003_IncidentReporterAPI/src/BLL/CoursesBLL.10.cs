@@ -256,7 +256,7 @@ namespace IncidentReporter.API.BLL
                               ? string.Join(Environment.NewLine, updatedRemarks)
                               : null
                 };
-                await LogAuditAsync(tniId, AuditLogEntityType.TNI, AuditLogChangeType.OverviewTabUpdate, oldTniData, newTniData);
+                await LogAuditAsync(tniId, AuditLogEntityType.Tni, AuditLogChangeType.Updated, oldTniData, newTniData);
                 // Notifications are queued only when the nomination flag is on, which is exactly
                 // when no batches were created above. Each path notifies in its own way.
                 if (isNominationsEnabled)

@@ -67,7 +67,7 @@ namespace IncidentReporter.API.BLL
                 // A TNI already marked InProgress is rejected so that only one background
                 // allocation runs for it at a time; the check and the later status update are
                 // separate calls, so two requests arriving together can both pass here.
-                if (tniDetails.AttendeeAllocationStatus == AttendeeAllocationStatus.InProgress)
+                if (tniDetails.AttendeeAllocationStatus == AttendeeAllocationStatus.Processing)
                 {
                     response.Status = ResponseStatus.Error;
                     response.ErrorCode = IncidentReporter.DAL.Models.ErrorCode.ALLOCATION_IN_PROGRESS;
@@ -77,7 +77,7 @@ namespace IncidentReporter.API.BLL
                 // A TNI whose allocation already succeeded is never re-allocated through this
                 // method; only a status other than InProgress or Success (for example one left by
                 // a failed earlier run) lets allocation start again.
-                if (tniDetails.AttendeeAllocationStatus == AttendeeAllocationStatus.Success)
+                if (tniDetails.AttendeeAllocationStatus == AttendeeAllocationStatus.Completed)
                 {
                     response.Status = ResponseStatus.Error;
                     response.ErrorCode = IncidentReporter.DAL.Models.ErrorCode.ALREADY_ALLOCATED;
@@ -101,7 +101,7 @@ namespace IncidentReporter.API.BLL
                 var capturedConnectionString = _connectionString;
 
                 // 1. Lock the TNI
-                await _repo.UpdateTniAllocationStatusAsync(tniId, AttendeeAllocationStatus.InProgress, currentUserId).ConfigureAwait(false);
+                await _repo.UpdateTniAllocationStatusAsync(tniId, AttendeeAllocationStatus.Processing, currentUserId).ConfigureAwait(false);
 
                 // 2. Fire the background task, passing the captured variables
                 HostingEnvironment.QueueBackgroundWorkItem(ct => AllocateAttendeeBgProcess(tniDetails, orgId, currentUserId, capturedConnectionString));

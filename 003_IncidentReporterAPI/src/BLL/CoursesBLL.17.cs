@@ -198,13 +198,13 @@ namespace IncidentReporter.API.BLL
                     if (isAutoCompletionEnabled)
                     {
                         _repo.UpdateParticipantPrePostMarks(participantId, batchId, totalMarks, request.QuizType, nowUtc, currentUserId, transaction);
-                        if (request.QuizType == CourseQuizType.PostTest)
+                        if (request.QuizType == CourseQuizType.PostTraining)
                             _repo.UpdateParticipantAttendance(participantId, batchId, AttendanceEnum.Present.ToString(), nowUtc, currentUserId, transaction);
                     }
                     // ---------------------------------------------
                     // 5) Business Rules: Training Completion logic
                     // ---------------------------------------------
-                    if (request.QuizType == CourseQuizType.PostTest)
+                    if (request.QuizType == CourseQuizType.PostTraining)
                     {
                         if (result == "Pass")
                         {
@@ -274,12 +274,12 @@ namespace IncidentReporter.API.BLL
                                 if (!isVisitorManagementDefaultBatch)
                                 {
                                     // Mark batch completed
-                                    batch.BatchStatus = CourseBatchStatus.Completed;
+                                    batch.BatchStatus = CourseBatchStatus.COMPLETED;
                                     _repo.UpdateBatch(batch, 0);
                                 }
                             }
                         }
-                        else if (request.QuizType == CourseQuizType.PostTest && result == "Fail" && _repo.IsVisitorDefaultPwaBatch(batchId) && _repo.IsParticipantPwaSystemUser(participantId))
+                        else if (request.QuizType == CourseQuizType.PostTraining && result == "Fail" && _repo.IsVisitorDefaultPwaBatch(batchId) && _repo.IsParticipantPwaSystemUser(participantId))
                         {
                             //  Fail Logic - only for visitor-management (PWA), IsSuccess = false, CompletionStatus = Incomplete
                             if (!isAutoCompletionEnabled)

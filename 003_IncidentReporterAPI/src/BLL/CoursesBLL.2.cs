@@ -58,8 +58,8 @@ namespace IncidentReporter.API.BLL
         /// </summary>
         private void PreserveExistingReferenceImagesForQuizQuestions(CoursesDBO course, int courseId)
         {
-            var existingPreQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.Pre);
-            var existingPostQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.Post);
+            var existingPreQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PreTraining);
+            var existingPostQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PostTraining);
 
             // Only questions that carry an Id and still exist in the stored pre list are touched.
             // New questions pass through unchanged.
@@ -320,8 +320,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                var existingPreQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.Pre);
-                var existingPostQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.Post);
+                var existingPreQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PreTraining);
+                var existingPostQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PostTraining);
                 // Id checks against the stored questions run before HasErrors is read, so their
                 // errors are reported together with the parse errors.
                 ValidateImportedQuestionIds(parsed, existingPreQuestions, existingPostQuestions);
@@ -365,8 +365,8 @@ namespace IncidentReporter.API.BLL
                 // Stale questions are soft-deleted before the upsert. The deletion compares
                 // against the Ids in the file, so questions inserted by the upsert are never
                 // caught by it.
-                SoftDeleteObsoleteQuizQuestions(courseId, preQuestions, CourseQuizType.Pre);
-                SoftDeleteObsoleteQuizQuestions(courseId, postQuestions, CourseQuizType.Post);
+                SoftDeleteObsoleteQuizQuestions(courseId, preQuestions, CourseQuizType.PreTraining);
+                SoftDeleteObsoleteQuizQuestions(courseId, postQuestions, CourseQuizType.PostTraining);
 
                 // When the file has no pre-training rows this upsert is skipped. The soft-delete
                 // above has already removed every existing pre-training question. A file holding
@@ -374,12 +374,12 @@ namespace IncidentReporter.API.BLL
                 // the other way round.
                 if (preQuestions.Any())
                 {
-                    UpdateCourseQuizQuestions(courseId, modifiedBy, preQuestions, CourseQuizType.Pre);
+                    UpdateCourseQuizQuestions(courseId, modifiedBy, preQuestions, CourseQuizType.PreTraining);
                 }
 
                 if (postQuestions.Any())
                 {
-                    UpdateCourseQuizQuestions(courseId, modifiedBy, postQuestions, CourseQuizType.Post);
+                    UpdateCourseQuizQuestions(courseId, modifiedBy, postQuestions, CourseQuizType.PostTraining);
                 }
 
                 transaction.Commit();
@@ -427,8 +427,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                var preQuestions = GetQuizQuestionsWithOptions(courseId, CourseQuizType.Pre);
-                var postQuestions = GetQuizQuestionsWithOptions(courseId, CourseQuizType.Post);
+                var preQuestions = GetQuizQuestionsWithOptions(courseId, CourseQuizType.PreTraining);
+                var postQuestions = GetQuizQuestionsWithOptions(courseId, CourseQuizType.PostTraining);
 
                 // Export is refused only when both quiz types are empty. One empty type still
                 // exports, with only the other type's questions.

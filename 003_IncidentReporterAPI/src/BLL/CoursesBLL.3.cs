@@ -412,7 +412,7 @@ namespace IncidentReporter.API.BLL
                     {
                         // A batch created as Completed gives its participants Completed status at
                         // once. Any other status starts them as Pending.
-                        participant.ParticipantCourseStatus = batch.BatchStatus == CourseBatchStatus.Completed
+                        participant.ParticipantCourseStatus = batch.BatchStatus == CourseBatchStatus.COMPLETED
                             ? ParticipantCourseStatus.Completed.ToString()
                             : ParticipantCourseStatus.Pending.ToString();
                         participant.Id = _repo.AddBatchParticipant(participant);
@@ -516,7 +516,7 @@ namespace IncidentReporter.API.BLL
                 NsqHelper.AddToNSQ(eventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"]);
             }
 
-            if (batch.BatchStatus == CourseBatchStatus.Completed)
+            if (batch.BatchStatus == CourseBatchStatus.COMPLETED)
             {
                 var batchCompletionEventObj = new Event(Events.COMPLETED_BATCH.ToString());
                 batchCompletionEventObj.Add("BatchId", batch.Id);
@@ -524,7 +524,7 @@ namespace IncidentReporter.API.BLL
                 NsqHelper.AddToNSQ(batchCompletionEventObj, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"]);
             }
 
-            if (batch.BatchStatus == CourseBatchStatus.Stopped)
+            if (batch.BatchStatus == CourseBatchStatus.STOPPED)
             {
                 var batchStoppedEventObj = new Event(Events.STOPPED_BATCH.ToString());
                 batchStoppedEventObj.Add("BatchId", batch.Id);

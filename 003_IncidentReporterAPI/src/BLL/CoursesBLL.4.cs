@@ -116,7 +116,7 @@ namespace IncidentReporter.API.BLL
 
                 if (batch.DeleteAttendanceAttachmentIds != null && batch.DeleteAttendanceAttachmentIds.Any())
                 {
-                    _repo.DeleteBatchAttendanceAttachments(batch.DeleteAttendanceAttachmentIds, batchId, EntityType.AttendanceSheet);
+                    _repo.DeleteBatchAttendanceAttachments(batch.DeleteAttendanceAttachmentIds, batchId, EntityType.BatchAttendance);
 
                     // refetch the updated list of attendance sheet and store it in the table
                     string updatedAttendanceSheetPath = _repo.GetLatestAttendanceSheetPathForBatch(batchId);
@@ -175,7 +175,7 @@ namespace IncidentReporter.API.BLL
                             {
                                 continue;
                             }
-                            var shouldMarkCompleted = !string.IsNullOrWhiteSpace(existingparticipant.ParticipantCourseStatus) && batch.BatchStatus == CourseBatchStatus.Completed;
+                            var shouldMarkCompleted = !string.IsNullOrWhiteSpace(existingparticipant.ParticipantCourseStatus) && batch.BatchStatus == CourseBatchStatus.COMPLETED;
                             participant.ParticipantCourseStatus= shouldMarkCompleted ? ParticipantCourseStatus.Completed.ToString() : existingparticipant.ParticipantCourseStatus;
                             participant.EmpCode = !string.IsNullOrWhiteSpace(participant.EmpCode) ? participant.EmpCode : existingparticipant.EmpCode;
                             participant.BatchStatus = participant?.BatchStatus ?? existingparticipant.BatchStatus;
@@ -206,7 +206,7 @@ namespace IncidentReporter.API.BLL
 
                             if (existingParticipant == null)
                             {
-                                participant.ParticipantCourseStatus = batch.BatchStatus == CourseBatchStatus.Completed
+                                participant.ParticipantCourseStatus = batch.BatchStatus == CourseBatchStatus.COMPLETED
                                     ? ParticipantCourseStatus.Completed.ToString()
                                     : participant.ParticipantCourseStatus;
                                 participant.Id = _repo.AddBatchParticipant(participant);
@@ -278,8 +278,8 @@ namespace IncidentReporter.API.BLL
                         _repo.AddBatchContractorParticipantsBulk(newContractors);
                     }
                 }
-                if (batch.BatchStatus == CourseBatchStatus.Completed &&
-                  existingBatch.BatchStatus != CourseBatchStatus.Completed)
+                if (batch.BatchStatus == CourseBatchStatus.COMPLETED &&
+                  existingBatch.BatchStatus != CourseBatchStatus.COMPLETED)
                 {
                     _repo.UpdateBatchParticipantStatusByBatchId(batch);
                     _repo.UpdateBatchContractorParticipantStatusByBatchId(batch);
@@ -325,8 +325,8 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
 
                 if (enableTniButton && existingBatch.StartDate != batch.StartDate
-                        && batch.BatchStatus != CourseBatchStatus.Completed
-                        && batch.BatchStatus != CourseBatchStatus.Stopped)
+                        && batch.BatchStatus != CourseBatchStatus.COMPLETED
+                        && batch.BatchStatus != CourseBatchStatus.STOPPED)
                 {
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.NOTIFICATION_FOR_BATCH_SCHEDULE_UPDATED.ToString());
                     notificationObject.Add("OrganisationId", orgId);
@@ -351,7 +351,7 @@ namespace IncidentReporter.API.BLL
                     NsqHelper.AddToNSQ(notificationObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
                 }
 
-                if (batch.BatchStatus == CourseBatchStatus.Completed && existingBatch.BatchStatus != batch.BatchStatus)
+                if (batch.BatchStatus == CourseBatchStatus.COMPLETED && existingBatch.BatchStatus != batch.BatchStatus)
                 {
 
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.COMPLETED_BATCH.ToString());
@@ -384,7 +384,7 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
-                if (batch.BatchStatus == CourseBatchStatus.Stopped && existingBatch.BatchStatus != batch.BatchStatus)
+                if (batch.BatchStatus == CourseBatchStatus.STOPPED && existingBatch.BatchStatus != batch.BatchStatus)
                 {
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.STOPPED_BATCH.ToString());
                     notificationObject.Add("BatchId", batch.Id);

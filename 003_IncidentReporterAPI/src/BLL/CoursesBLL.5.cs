@@ -444,7 +444,7 @@ namespace IncidentReporter.API.BLL
                     var siteIds = _repo.GetSiteIdsForCourse(courseId,orgId);
                     courseDetails.SiteIds = siteIds;
                     // Fetch PRE_TRAINING quiz questions with options and set them inside the same course object
-                    var preTrainingQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PRE_TRAINING);
+                    var preTrainingQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PreTraining);
                     var preTrainingQuestionIds = preTrainingQuestions
                         .Where(q => q.Id.HasValue)
                         .Select(q => q.Id.Value)
@@ -460,7 +460,7 @@ namespace IncidentReporter.API.BLL
                     }
                     courseDetails.PreTrainingQuizQuestions = preTrainingQuestions;
                     // Fetch POST_TRAINING quiz questions with options and set them inside the same course object
-                    var postTrainingQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.POST_TRAINING);
+                    var postTrainingQuestions = _repo.GetCourseQuizQuestionsByCourseId(courseId, CourseQuizType.PostTraining);
                     var postTrainingQuestionIds = postTrainingQuestions
                         .Where(q => q.Id.HasValue)
                         .Select(q => q.Id.Value)

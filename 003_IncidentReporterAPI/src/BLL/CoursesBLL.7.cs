@@ -463,7 +463,7 @@ namespace IncidentReporter.API.BLL
                     {
                         AttachmentTypeName = attachments[k].AttachmentType.ToString(),
                         Path = attachments[k].RelativePath,
-                        EntityType = EntityType.BatchAttendanceAttachment,
+                        EntityType = EntityType.BatchAttendance,
                         EntityId = Convert.ToInt32(batchId),
                         Created = DateTime.UtcNow,
                         CreatedBy = _currentUserDetails.CurentUserId,

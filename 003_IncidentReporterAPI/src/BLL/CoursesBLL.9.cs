@@ -93,7 +93,7 @@ namespace IncidentReporter.API.BLL
                             CreatedOn = DateTime.UtcNow,
                             ModifiedOn = DateTime.UtcNow,
                             Status = (int)RecordStatus.Active,
-                            CreatedSource = CreatedSource.API,
+                            CreatedSource = CreatedSource.System,
                             TrainingNeedIdentificationId = tniId
                         };
                         // The id is copied onto the batch so that SendTNIBatchNotifications can
@@ -331,7 +331,7 @@ namespace IncidentReporter.API.BLL
             }
             // Completed and Stopped events carry only the batch id, and are sent whether or not
             // there are participants.
-            if(batch.BatchStatus == CourseBatchStatus.Completed)
+            if(batch.BatchStatus == CourseBatchStatus.COMPLETED)
             {
                 var completedBatchEventObject = new Event(Events.COMPLETED_BATCH.ToString());
                 completedBatchEventObject.Add("BatchId", batch.Id);
@@ -339,7 +339,7 @@ namespace IncidentReporter.API.BLL
                
                 NsqHelper.AddToNSQ(completedBatchEventObject, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
             }
-            if(batch.BatchStatus == CourseBatchStatus.Stopped)
+            if(batch.BatchStatus == CourseBatchStatus.STOPPED)
             {
                 var StoppedBatchEventObject = new Event(Events.STOPPED_BATCH.ToString());
                 StoppedBatchEventObject.Add("BatchId", batch.Id);

@@ -258,7 +258,7 @@ namespace IncidentReporter.API.BLL
                         courseContent.CourseId = course.Id.Value;
                         courseContent.CreatedBy =
                             course.ModifiedBy;
-                        if (courseContent.ContentType == CourseContentType.File && newContents != null &&
+                        if (courseContent.ContentType == CourseContentType.FILE && newContents != null &&
                             i < newContents.Count)
                         {
                             courseContent.FileUrl = newContents[i].RelativePath;
@@ -295,7 +295,7 @@ namespace IncidentReporter.API.BLL
                                 .ModuleDuration)
                                 ? courseContent.ModuleDuration
                                 : content.ModuleDuration;
-                        if (courseContent.ContentType == CourseContentType.File && contents != null &&
+                        if (courseContent.ContentType == CourseContentType.FILE && contents != null &&
                             i < contents.Count)
                         {
                             content.FileUrl = contents[i].RelativePath;

@@ -888,7 +888,7 @@ namespace IncidentReporter.API.Controllers
             // The comment entity type is fixed to TNI_COMMENT here. This route can only ever read
             // comments of that type. Organisation access is checked against the Training module,
             // while the MIMETO check uses "TNI".
-            return await coursesBLL.GetTniComments(orgId, id, TniCommentEntityType.TNI_COMMENT);
+            return await coursesBLL.GetTniComments(orgId, id, TniCommentEntityType.Tni);
         }
 
         /// <summary>
