@@ -3,7 +3,7 @@ namespace IncidentReporter.DAL.Models
     /// <summary>
     /// One batch of a course schedule, told to its faculty when the batch scheduler creates it.
     /// </summary>
-    public class BatchFacultyNotificationDBO
+    public partial class BatchFacultyNotificationDBO
     {
         public string CourseName { get; set; }
         public int? FacultyUserId { get; set; }

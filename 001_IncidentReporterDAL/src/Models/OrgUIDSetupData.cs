@@ -624,7 +624,7 @@ namespace IncidentReporter.DAL.Models
         public int BatchParticipantStatus { get; set; }
     }
 
-    public class CourseBatchesDBO
+    public partial class CourseBatchesDBO
     {
         public int? Id { get; set; }
         public int CourseId { get; set; }

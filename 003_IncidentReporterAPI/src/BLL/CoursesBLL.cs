@@ -440,7 +440,7 @@ namespace IncidentReporter.API.BLL
                                     {
                                         CourseId = course.Id.Value,
                                         CourseScheduleId = courseSchedule.Id,
-                                        Name = $"{facultyUserNameMapping[facultyUserId]} - {organisationName} / {siteShortCodeMapping[siteId]}",
+                                        BatchName = $"{facultyUserNameMapping[facultyUserId]} - {organisationName} / {siteShortCodeMapping[siteId]}",
                                         FacultyUserNotification = courseSchedule.FacultyUserNotification,
                                         CreatedBy = _currentUserDetails.CurentUserId,
                                         BatchSchedule = courseSchedule.Frequency,
