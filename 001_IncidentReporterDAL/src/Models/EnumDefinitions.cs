@@ -269,7 +269,12 @@ namespace IncidentReporter.DAL.Models
         Assigned,
         Rejected,
         Validated,
-        ExtensionRequested
+        ExtensionRequested,
+        Pending,
+        PendingWithUser,
+        InProgress,
+        InProgressWithOthers,
+        Overdue
     }
 
     public enum RecordStatus
@@ -790,6 +795,7 @@ namespace IncidentReporter.DAL.Models
     }
     public enum WorkPermitStatusEnum
     {
+        NA = 0,
         Draft = 1,
         Submit,
         PartiallyApprove,
@@ -1330,7 +1336,8 @@ public enum MocStatusEnum
 
     public enum RolesCommentEntityType
     {
-        Role = 1
+        Role = 1,
+        ROLE_COMMENT = Role
     }
 
     public enum SignatureType
