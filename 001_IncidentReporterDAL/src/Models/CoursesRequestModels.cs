@@ -20,7 +20,7 @@ namespace IncidentReporter.DAL.Models
     {
         public string TniName { get; set; }
         public DateTime StartDate { get; set; }
-        public DateTime EndDate { get; set; }
+        public DateTime? EndDate { get; set; }
         public List<int> RoleIds { get; set; }
         public List<TniCourseDetailDTO> CourseDetails { get; set; }
     }
