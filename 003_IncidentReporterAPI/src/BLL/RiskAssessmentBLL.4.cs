@@ -390,10 +390,9 @@ namespace IncidentReporter.API.BLL
             try
             {
                 var history = _repo.GetHistoryByEntityIdAndType(entityId, entityType);
-                var attachmentEntity = entityType == RiskAssessmentCommentEntityType.RiskAssessment ? EntityType.RiskAssessmentHistory : EntityType.RiskAssessmentHistory;
                 foreach (var entry in history)
                 {
-                    entry.HistoryAttachments = await _repo.GetAttachmentsByEntityIdAndType(entry.Id, attachmentEntity).ConfigureAwait(false);
+                    entry.HistoryAttachments = await _repo.GetAttachmentsByEntityIdAndType(entry.Id, EntityType.RiskAssessmentHistory).ConfigureAwait(false);
                 }
                 response.Status = ResponseStatus.Success;
                 response.Data = history;
