@@ -582,18 +582,7 @@ namespace IncidentReporter.API.BLL
                     ShortCode = GenerateShortCode(request.Name)
                 }).ConfigureAwait(false);
 
-                if (request.SiteIds != null && request.SiteIds.Any())
-                {
-                    await _repo.BulkInsertRiskAssessmentTypeSiteMappings(request.SiteIds.Select(siteId => new RiskAssessmentTypeSiteDBO
-                    {
-                        RiskAssessmentTypeId = id,
-                        SiteId = siteId,
-                        CreatedBy = _currentUserDetails.CurentUserId,
-                        ModifiedBy = _currentUserDetails.CurentUserId,
-                        Status = RecordStatus.Active
-                    }).ToList()).ConfigureAwait(false);
-                    await _repo.InsertRiskAssessmentTypeSitesAsync(id, request.SiteIds, _currentUserDetails.CurentUserId).ConfigureAwait(false);
-                }
+                await _repo.InsertRiskAssessmentTypeSitesAsync(id, request.SiteIds, _currentUserDetails.CurentUserId).ConfigureAwait(false);
 
                 await LogAuditAsync(id, AuditLogEntityType.RiskAssessmentType, AuditLogChangeType.Created, null, new { Name = request.Name, SiteNames = _repo.GetSiteNames(orgId, request.SiteIds ?? new List<int>()) });
 
@@ -683,7 +672,6 @@ namespace IncidentReporter.API.BLL
                             Status = RecordStatus.Active
                         }).ToList()).ConfigureAwait(false);
                     }
-                    await _repo.InsertRiskAssessmentTypeSitesAsync(riskAssessmentTypeId, newSites, _currentUserDetails.CurentUserId).ConfigureAwait(false);
                 }
 
                 await LogAuditAsync(riskAssessmentTypeId, AuditLogEntityType.RiskAssessmentType, AuditLogChangeType.Updated, new { Name = existing.Name }, new { Name = request.Name });
