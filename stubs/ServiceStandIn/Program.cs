@@ -23,6 +23,7 @@
 //   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs),
 //   - the document extractor's templates (DOCUMENT_EXTRACTOR_API_BASE_URL: DocumentExtractor.cs),
 //   - the Brirovel assistant (BRIROVEL_API_BASE_URL = http://127.0.0.1:8086/brirovel: Brirovel.cs).
+//   - the Superset server of the embedded dashboards (SUPERSET_URL = http://127.0.0.1:8086/superset: Superset.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -99,6 +100,12 @@ namespace ServiceStandIn
                 {
                     object json;
                     status = OblaLio.Describe(request.ContentType, request.Headers["X-API-Key"], body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
+                else if (path.StartsWith("/superset/", StringComparison.OrdinalIgnoreCase))
+                {
+                    object json;
+                    status = Superset.Handle(method, path, request.Headers["Authorization"], request.Headers["X-GuestToken"], Encoding.UTF8.GetString(body), out json);
                     answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
                 }
                 else if (path.Equals("/brirovel/chat", StringComparison.OrdinalIgnoreCase) && method == "POST")
