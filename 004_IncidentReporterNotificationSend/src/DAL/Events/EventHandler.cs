@@ -118,6 +118,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.ESCALATE_NOTIFICATION, Escalate },
             { NotificationEvents.ASSIGNED_TO_NOTIFICATION, Call("TriggerAssignedToNotification", "AssignedIncidentID", "AssignedToID", "@EventName") },
             { NotificationEvents.INFORM_TO_INCIDENT_CREATION_NOTIFICATION, Call("SendInformToNotificationAsync", "@EventName", "IncidentId", "InformToUserId") },
+            { NotificationEvents.UPDATE_INCIDENT_NOTIFICATION, Call("SendUpdateIncidentNotification", "@EventName", "IncidentId", "IncidentHistoryId", "IsTicketAssigned") },
+            { NotificationEvents.INFORM_TO_INCIDENT_UPDATE_NOTIFICATION, Call("SendInformToUpdateNotification", "IncidentId", "IncidentHistoryId", "IsTicketAssignedRecently", "CurrentLoggedInUserRoles") },
             { NotificationEvents.INCIDENT_CLOSURE_NOTIFICATION_VALIDATION_1, Call("SendIncidentClosureNotification", "IncidentId", "ClosedById", "=1", "@EventName") },
             { NotificationEvents.INCIDENT_CLOSURE_NOTIFICATION_VALIDATION_2, Call("SendIncidentClosureNotification", "IncidentId", "ClosedById", "=2", "@EventName") },
             { NotificationEvents.INCIDENT_REOPEN_NOTIFICATION, Call("SendIncidentReopenNotification", "@EventName", "IncidentId", "ClosedById") },
@@ -153,8 +155,14 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.SAFETY_ALERT_EHS_SUMMARY_EMAIL_NOTIFICATION, Call("SendSafetyAlertEhsSummaryEmailAsync", "SafetyAlertEhsSummaryNotifications") },
             { NotificationEvents.NOTIFICATION_FOR_WEEKLY_PRESENTATION_REPORT, Call("SendWeeklyPresentationReportEmail", "OrgId", "FromDate", "ToDate", "FilePath") },
 
+            // Audits
+            { NotificationEvents.AUDIT_CREATION_NOTIFICATION, Call("SendAuditCreationNotificationAsync", "@EventName", "AuditorsUserIds", "AuditId", "OrgId") },
+            { NotificationEvents.AUDIT_CREATION_NOTIFICATION_SUBMIT, Call("SendAuditCreationNotificationSubmitAsync", "@EventName", "AuditorsUserIds", "AuditId", "OrgId") },
+
             // Inspections
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_ASSIGNEES, Call("SendNotificationForInspectionAssignees", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn", "OrganisationId") },
+            { NotificationEvents.NOTIFICATION_FOR_INSPECTION_INFORM_TO_USERS, Call("SendNotificationForInspectionInformToUser", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
+            { NotificationEvents.ASSET_MAINTENANCE_INSPECTION_NOTIFICATION, Call("SendAssetMaintenanceInspectionCreationNotification", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
 
             // Permits to work
             { NotificationEvents.NOTIFICATION_TO_ISSUER, Call("SendNotificationToIssuerForCreatingPermitToWork", "@EventName", "PtwId", "CompanyId", "StringIssuerIds", "StringReceieveAllPtwUserIds", "OrganisationId", "SiteName", "JobType", "StatusChangeByUserDisplayName", "RequestedOnTime", "PermitToWorkUID", "StartDate", "WorkLocation", "AssignedUserDisplayName", "NextStatus", "ModeOfNotifications", "CustomStatusNames") },
@@ -172,6 +180,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.WORK_PERMIT_STATUS_CHANGE_TO_APPROVERS, Call("SendNotificationToApproversForWorkPermitStatusChange", "@EventName", "ApproverIds", "WorkPermitId", "NewStatus", "ChangedByName", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
             { NotificationEvents.WORK_PERMIT_REJECTED_MAIL_TO_REQUESTOR, Call("SendNotificationToRequestorForWorkPermitRejection", "@EventName", "RecipientIds", "WorkPermitId", "RejectedByName", "NewStatus", "OrgId") },
             { NotificationEvents.NOTIFICATION_FOR_WORK_PERMIT_CREATION, Call("SendNotificationForWorkPermitCreation", "@EventName", "ApproverIds", "WorkPermitId", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
+            { NotificationEvents.DEPARTMENT_INCHARGE_NOTIFICATION_FOR_WORK_PERMIT_CREATION, Call("SendDepartmentInchargeNotificationForWorkPermitCreation", "@EventName", "UserIds", "WorkPermitId", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
             { NotificationEvents.WORK_PERMIT_CREATOR_CLARIFICATION_NOTIFICATION, Call("SendNotificationToWorkPermitCreatorForClarification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApproverName", "Clarification", "RequestedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVER_CLARIFICATION_ANSWER_NOTIFICATION, Call("SendNotificationToWorkPermitApproverForClarificationAnswer", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "CreatorName", "Clarification", "Answer", "answeredOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVAL_INVITATION_NOTIFICATION, Call("SendWorkPermitApprovalInvitationNotification", "@EventName", "UserIds", "InitiatorName", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "OrgId", "NextStatusName") },
@@ -188,6 +197,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.MOC_APPROVER_CLARIFICATION_ANSWER_NOTIFICATION, Call("SendNotificationToMOCApproverForClarificationAnswer", "@EventName", "UserId", "MocId", "MocUid", "SiteName", "OrganisationName", "CreatorName", "Clarification", "Answer", "answeredOn", "OrgId") },
             { NotificationEvents.MOC_APPROVAL_INVITATION_NOTIFICATION, Call("SendMOCApprovalInvitationNotification", "@EventName", "UserIds", "InitiatorName", "MocId", "MocUid", "SiteName", "OrganisationName", "OrgId") },
             { NotificationEvents.MOC_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendMOCApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "MocId", "MocUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
+            { NotificationEvents.HIRA_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendHIRAApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.INFORM_ADMIN_FOR_HIRA_MODIFICATION, Call("SendNotificationToInformAdminForHiraModification", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId") },
             { NotificationEvents.SEND_HIRA_STATUS_NOTIFICATION, Call("SendNotificationForHiraStatus", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId", "ModifiedByName") },
             { NotificationEvents.NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED, Call("SendSafetyKaizenCreatedNotification", "@EventName", "RecipientIds", "SafetyKaizenId", "SiteName", "CreatedByName", "SafetyKaizenUid", "OrganisationName", "OrgId") },
