@@ -7035,6 +7035,9 @@ ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','Li
 ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
 ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
 ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
+-- Divisions (DivisionsRepo.CreateDivision) are inserted without a status and read as active (status = 1); the
+-- WhatsApp flag is read as DivisionDBO.WhatsAppToAppUsers (bool).
+ALTER TABLE organisation_divisions MODIFY COLUMN status INT NULL DEFAULT 1, MODIFY COLUMN whatsapp_to_app_users TINYINT(1) NULL;
 -- Energy (EnergyRepo): energy types (ESG material types) and the sites each applies to, ESG purchases (workflow
 -- records) with their assignees and checks, and the comments of both (entity_type: the EnergyCommentEntityType number).
 CREATE TABLE IF NOT EXISTS esg_material_types (
