@@ -7184,6 +7184,38 @@ ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id
 -- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+-- Visitors (VisitorsRepo, misc part): the kinds of visit an organisation receives (a row without an organisation is
+-- offered to all), and a visit's details, approval, photo, check-in and check-out.
+CREATE TABLE IF NOT EXISTS visitor_visit_types (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  name VARCHAR(255) NOT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+ALTER TABLE visitors_visiting_records
+  ADD COLUMN IF NOT EXISTS visit_uid VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS visitor_mobile_number VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS visitor_photo VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS visit_type INT NULL,
+  ADD COLUMN IF NOT EXISTS site_id INT NULL,
+  ADD COLUMN IF NOT EXISTS person_to_visit_user_id INT NULL,
+  ADD COLUMN IF NOT EXISTS visitor_count INT NULL,
+  ADD COLUMN IF NOT EXISTS other_visitors_names TEXT NULL,
+  ADD COLUMN IF NOT EXISTS visitor_entry_time DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS visitor_expected_exit_time DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS purpose_of_visit VARCHAR(1000) NULL,
+  ADD COLUMN IF NOT EXISTS is_induction_done TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS visit_approved_by INT NULL,
+  ADD COLUMN IF NOT EXISTS visit_request_status INT NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_in_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_in_at DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
 -- ==================== end 003 ====================
 

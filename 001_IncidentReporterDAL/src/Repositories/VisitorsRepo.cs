@@ -10,7 +10,7 @@ namespace IncidentReporter.DAL.Repositories
     /// A visitor's visit to an organisation (user_organisation_visitors): whom they visit, why and
     /// when, as the user forms (UsersBLL) add and edit it with a visitor user.
     /// </summary>
-    public class VisitorsRepo : BaseRepo
+    public partial class VisitorsRepo : BaseRepo
     {
         public VisitorsRepo(string connectionString) : base(connectionString) { }
 

@@ -25,10 +25,6 @@ namespace IncidentReporter.DAL.Models
 
     public class PermitToWorkUserDTO { }
 
-    public class VisitorRequestStatusDBO { }
-
-    public class VisitorVisitTypeDBO { }
-
     /// <summary>Fixed lookups the BLLs and access attributes read.</summary>
     public static partial class ConstantsDBO
     {
