@@ -528,7 +528,7 @@ namespace IncidentReporter.API.Controllers
             CoursesBLL coursesBLL = new CoursesBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // GET and POST on the same "AnswerQuiz" route are split by verb. This POST stores
             // answers and the GET below reads them.
-            return await coursesBLL.AddQuizAnswersAsync(orgId, courseId, batchId, participantId, request);
+            return await coursesBLL.AddQuizAnswersAsync(participantId, request, orgId, courseId, batchId);
         }
 
         /// <summary>
@@ -888,7 +888,7 @@ namespace IncidentReporter.API.Controllers
             // The comment entity type is fixed to TNI_COMMENT here. This route can only ever read
             // comments of that type. Organisation access is checked against the Training module,
             // while the MIMETO check uses "TNI".
-            return await coursesBLL.GetTniComments(orgId, id, TniCommentEntityType.TNI_COMMENT);
+            return await coursesBLL.GetTniComments(orgId, id, TniCommentEntityType.Tni);
         }
 
         /// <summary>
