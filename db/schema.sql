@@ -8447,8 +8447,10 @@ CREATE TABLE IF NOT EXISTS user_module_notifications (
   KEY ix_user_module_notifications_header (module_notification_id)
 );
 
--- notif2: a user's general notification settings (GeneralNotificationSettingService.CheckIfUserAllowed, Notifier
--- part 11): one row per user and GeneralNotificationType; no row means the notification is sent.
+-- notif2: tables the Notifier parts brought in by notif2 read. A user's general notification settings
+-- (GeneralNotificationSettingService.CheckIfUserAllowed, part 11): one row per user and GeneralNotificationType; no row
+-- means the notification is sent. An audit's checks, internal auditors, leads and auditees, and the audit's own
+-- description, scope and rating, as the audit creation/submit notices (parts 24/25, AuditRepo.notif2) read them.
 CREATE TABLE IF NOT EXISTS user_general_notification_settings (
   id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   user_id INT NOT NULL,
@@ -8459,9 +8461,6 @@ CREATE TABLE IF NOT EXISTS user_general_notification_settings (
   modified_on DATETIME NULL,
   KEY ix_user_general_notification_settings_user (user_id, notification_type)
 );
-
--- notif2: an audit's checks, internal auditors, leads and auditees, as the audit creation/submit notices (Notifier
--- parts 24/25, AuditRepo.notif2) read them; the audit's own description, scope and rating.
 ALTER TABLE audits ADD COLUMN IF NOT EXISTS description TEXT NULL;
 ALTER TABLE audits ADD COLUMN IF NOT EXISTS scope TEXT NULL;
 ALTER TABLE audits ADD COLUMN IF NOT EXISTS audit_rating DECIMAL(10,2) NULL;
