@@ -7175,6 +7175,63 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
   `modified_on` DATETIME NULL,
   PRIMARY KEY (id)
 );
+-- permits (Assets V1, AssetsRepo): the asset form's fields and QR code path, an asset type's configuration, the
+-- feature attribute values of an asset, an asset's checks, its projects, an entity's sites per kind
+-- (Organisation_SitesRepo) and the users a maintenance schedule is assigned to.
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS `model` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `description` VARCHAR(1000) NULL,
+    ADD COLUMN IF NOT EXISTS `start_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `end_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `company_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `latitude` DOUBLE NULL,
+    ADD COLUMN IF NOT EXISTS `longitude` DOUBLE NULL,
+    ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `qr_code_png_path` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL;
+ALTER TABLE asset_types ADD COLUMN IF NOT EXISTS `configuration` TEXT NULL;
+CREATE TABLE IF NOT EXISTS `asset_attribute_values` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `feature_id` INT NOT NULL,
+  `attribute_value` TEXT NULL,
+  `organisation_id` INT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `checks` LONGTEXT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_projects` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `project_id` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `organisation_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `entity_id` INT NOT NULL,
+  `location_id` INT NOT NULL,
+  `entity_type` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_maintenance_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_maintenance_id` INT NOT NULL,
+  `user_id` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
 
 -- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;

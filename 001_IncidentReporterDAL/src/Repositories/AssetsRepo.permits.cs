@@ -221,7 +221,7 @@ namespace IncidentReporter.DAL.Repositories
         public List<IncidentDBO> GetIncidentsByAssetId(int assetId)
         {
             return QueryList<IncidentDBO>(@"SELECT i.id AS Id, i.organisation_id AS OrganisationId, i.incident_uid AS IncidentUid,
-                        i.incident_description AS IncidentDescription, i.location_id AS LocationId, i.created_on AS CreatedOn
+                        i.incident_description AS IncidentDescription, i.location_id AS LocationId, i.created AS CreatedOn
                     FROM incident_assets ia JOIN incidents i ON i.id = ia.incident_id
                     WHERE ia.asset_id = @AssetId ORDER BY i.id DESC;", new { AssetId = assetId });
         }
@@ -303,6 +303,105 @@ namespace IncidentReporter.DAL.Repositories
                         organisation_id AS OrganisationId, mimeto_module_id AS MimetoModuleId, module_category_id AS ModuleCategoryId
                     FROM usage_maintenance WHERE organisation_id = @OrgId AND asset_id = @AssetId AND status = 1 ORDER BY id;",
                 new { OrgId = orgId, AssetId = assetId });
+        }
+
+        // ---- lists ----
+
+        /// <summary>One page of the assets of the filter's organisations, with the total.</summary>
+        public (List<AssetDBO> Assets, int Total) GetAssets(AssetsFilter filter)
+        {
+            var where = new List<string> { "a.status = 1", "a.organisation_id IN @OrgIds" };
+            if (filter.AssetTypeId != null && filter.AssetTypeId.Any()) where.Add("a.asset_type_id IN @AssetTypeIds");
+            if (filter.LocationId != null && filter.LocationId.Any())
+                where.Add("EXISTS (SELECT 1 FROM asset_locations al WHERE al.asset_id = a.id AND al.status = 1 AND al.location_id IN @LocationIds)");
+            if (filter.IsActive.HasValue) where.Add("a.is_active = @IsActive");
+            if (!string.IsNullOrWhiteSpace(filter.SearchTerm)) where.Add("(a.name LIKE @Search OR a.unique_asset_id LIKE @Search OR a.brand LIKE @Search)");
+            string whereSql = string.Join(" AND ", where);
+            int limit = filter.PageLimit > 0 ? filter.PageLimit : int.MaxValue;
+            int page = filter.PageNumber > 0 ? filter.PageNumber : 1;
+            var p = new
+            {
+                OrgIds = filter.OrgId ?? new List<int>(), AssetTypeIds = filter.AssetTypeId, LocationIds = filter.LocationId,
+                IsActive = filter.IsActive, Search = "%" + filter.SearchTerm + "%",
+                Offset = limit == int.MaxValue ? 0 : (long)(page - 1) * limit, Limit = limit
+            };
+            var assets = QueryList<AssetDBO>("SELECT " + AssetColumns + ", at.asset_type AS AssetType FROM assets a LEFT JOIN asset_types at ON at.id = a.asset_type_id WHERE "
+                + whereSql + " ORDER BY a.id DESC LIMIT @Offset, @Limit;", p);
+            int total = QueryList<int>("SELECT COUNT(*) FROM assets a WHERE " + whereSql + ";", p).First();
+            return (assets, total);
+        }
+
+        public List<AssetDBO> GetAssetsForDropdown(int orgId, AssetDropdownFilter filter)
+        {
+            return QueryList<AssetDBO>(@"SELECT a.id AS Id, a.unique_asset_id AS UniqueAssetId, a.name AS Name, a.asset_type_id AS AssetTypeId, a.company_id AS CompanyId
+                    FROM assets a
+                    WHERE a.organisation_id = @OrgId AND a.status = 1 AND a.is_active = 1
+                      AND (@AssetTypeId IS NULL OR a.asset_type_id = @AssetTypeId)
+                      AND (@CompanyId IS NULL OR a.company_id = @CompanyId)
+                      AND (@SiteId IS NULL OR EXISTS (SELECT 1 FROM asset_locations al WHERE al.asset_id = a.id AND al.status = 1 AND al.location_id = @SiteId))
+                    ORDER BY a.name;", new { OrgId = orgId, filter?.AssetTypeId, filter?.CompanyId, filter?.SiteId });
+        }
+
+        public List<AssetTypesDBO> GetAssetTypes(AssetTypeFilters filter)
+        {
+            var orgIds = (filter?.OrgId ?? new List<int?>()).Where(o => o.HasValue).Select(o => o.Value).ToList();
+            int limit = filter != null && filter.PageLimit > 0 ? filter.PageLimit : int.MaxValue;
+            int page = filter != null && filter.PageNumber > 0 ? filter.PageNumber : 1;
+            return QueryList<AssetTypesDBO>(@"SELECT id AS Id, asset_type AS AssetType, org_id AS OrganisationId, IFNULL(is_default, 0) AS IsDefault, status AS Status
+                    FROM asset_types
+                    WHERE status = 1 AND (is_default = 1 OR org_id IN @OrgIds) AND (@Search IS NULL OR asset_type LIKE @Search)
+                    ORDER BY is_default DESC, asset_type LIMIT @Offset, @Limit;",
+                new
+                {
+                    OrgIds = orgIds.Any() ? orgIds : new List<int> { 0 },
+                    Search = string.IsNullOrWhiteSpace(filter?.SearchTerm) ? null : "%" + filter.SearchTerm + "%",
+                    Offset = limit == int.MaxValue ? 0 : (long)(page - 1) * limit, Limit = limit
+                });
+        }
+
+        public List<AssetsUsageResponseDTO> GetAssetUsage(int orgId, int assetId, int pageNumber, int pageLimit)
+        {
+            int limit = pageLimit > 0 ? pageLimit : int.MaxValue;
+            int page = pageNumber > 0 ? pageNumber : 1;
+            return QueryList<AssetsUsageResponseDTO>(@"SELECT u.id AS Id, u.asset_id AS AssetId, u.organisation_id AS OrganisationId, u.asset_usage AS AssetUsage,
+                        u.unit_id AS UnitId, un.unit AS UnitName, u.recorded_on AS RecordedOn
+                    FROM asset_usage u LEFT JOIN usage_units un ON un.id = u.unit_id
+                    WHERE u.organisation_id = @OrgId AND u.asset_id = @AssetId AND u.status = 1
+                    ORDER BY u.recorded_on DESC LIMIT @Offset, @Limit;",
+                new { OrgId = orgId, AssetId = assetId, Offset = limit == int.MaxValue ? 0 : (long)(page - 1) * limit, Limit = limit });
+        }
+
+        public List<AssetStatsDBO> GetAssetStats(int orgId, int? assetId, int fromYearMonth, int toYearMonth)
+        {
+            return QueryList<AssetStatsDBO>(@"SELECT s.id AS Id, s.asset_id AS AssetId, s.asset_type_id AS AssetTypeId, s.month AS Month, s.year AS Year,
+                        s.total_resolved_incidents AS TotalResolvedIncidents, s.total_resolved_days AS TotalResolvedDays,
+                        s.max_resolved_days AS MaxResolvedDays, s.min_resolved_days AS MinResolvedDays, s.avg_resolve_days AS AvgResolveDays,
+                        s.incidents_list AS IncidentsListStr, s.resolved_incidents_list AS ResolvedIncidentsListStr, s.organisation_id AS OrganisationId,
+                        a.name AS AssetName, a.unique_asset_id AS UniqueAssetId, s.created_on AS CreatedOn
+                    FROM asset_stats s LEFT JOIN assets a ON a.id = s.asset_id
+                    WHERE s.organisation_id = @OrgId AND (@AssetId IS NULL OR s.asset_id = @AssetId)
+                      AND s.year * 100 + s.month BETWEEN @From AND @To
+                    ORDER BY s.year, s.month, s.asset_id;", new { OrgId = orgId, AssetId = assetId, From = fromYearMonth, To = toYearMonth });
+        }
+
+        public List<AssetMaintenanceMimetoModule> GetAssetMaintenanceMimetoModules()
+        {
+            return QueryList<AssetMaintenanceMimetoModule>(@"SELECT id AS Id, module_name AS ModuleName, IFNULL(mimeto_module_id, 0) AS MimetoModuleId, IFNULL(status, 1) AS Status
+                    FROM asset_maintenance_mimeto_modules WHERE IFNULL(status, 1) = 1 ORDER BY id;", new { });
+        }
+
+        /// <summary>The organisation's categories of a module, read from the module's category table.</summary>
+        public List<KeyValuePair<int, string>> GetModuleCategories(ModuleMetaConfig config, int orgId)
+        {
+            return QueryList<(int Id, string Name)>("SELECT " + config.IdCol + " AS Id, " + config.NameCol + " AS Name FROM " + config.Table
+                    + " WHERE " + config.OrgCol + " = @OrgId AND status = 1 ORDER BY " + config.NameCol + ";", new { OrgId = orgId })
+                .Select(r => new KeyValuePair<int, string>(r.Id, r.Name)).ToList();
+        }
+
+        public int? GetAssetIdByUniqueAssetId(int orgId, string uniqueAssetId)
+        {
+            return QueryList<int?>("SELECT id FROM assets WHERE organisation_id = @OrgId AND unique_asset_id = @Uid AND status = 1 LIMIT 1;",
+                new { OrgId = orgId, Uid = uniqueAssetId }).FirstOrDefault();
         }
     }
 }
