@@ -7012,6 +7012,38 @@ CREATE TABLE IF NOT EXISTS site_role_assignments (
   status INT NULL,
   PRIMARY KEY (id)
 );
+-- IncidentsRepo.GetDashboardIncidentsCounts / GetDashboardIncidentsCountsForUser (the tickets dashboard counts)
+-- call this procedure: the organisation's active tickets in the given statuses, those at the open and closed
+-- status positions, and those assigned and not closed; optionally one user's own or assigned tickets. The
+-- caller's filter text (its site, status, date and search conditions on i/ts/il/od/u) is appended as given.
+DROP PROCEDURE IF EXISTS GetTicketsCountForOrg;
+DELIMITER $$
+CREATE PROCEDURE GetTicketsCountForOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
+  IN ClosedStatus INT, IN Status INT, IN Modules TEXT, IN Sites TEXT, IN ReportedDateFrom DATETIME,
+  IN ReportedDateTo DATETIME, IN ParamterFilters TEXT, IN Lang VARCHAR(20), IN UserId INT, IN ModuleViewTypes TEXT)
+BEGIN
+  SET @tc_open = OpenStatus, @tc_closed = ClosedStatus, @tc_status = Status, @tc_org = OrgId,
+      @tc_statuses = IFNULL(IncidentStatusIds, ''), @tc_user = UserId,
+      @tc_from = ReportedDateFrom, @tc_to = ReportedDateTo;
+  SET @tc_sql = CONCAT('SELECT COUNT(DISTINCT i.id) AS TotalAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = @tc_open THEN i.id END) AS OpenAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = @tc_closed THEN i.id END) AS ClosedAlert,
+      COUNT(DISTINCT CASE WHEN ia.id IS NOT NULL AND ts.position <> @tc_closed THEN i.id END) AS AssignedAlert
+    FROM incidents i
+    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
+    LEFT JOIN incident_locations il ON il.id = i.location_id
+    LEFT JOIN organisation_divisions od ON od.id = i.division_id
+    LEFT JOIN users u ON u.id = i.user_id
+    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @tc_status
+    WHERE i.organisation_id = @tc_org AND i.status = @tc_status AND FIND_IN_SET(i.incident_status_id, @tc_statuses) > 0
+      AND (@tc_user IS NULL OR i.user_id = @tc_user OR ia.assigned_to = @tc_user)
+      AND (@tc_from IS NULL OR i.created >= @tc_from) AND (@tc_to IS NULL OR i.created < @tc_to) ',
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@tc_from'), '@ReportedDateTo', '@tc_to'));
+  PREPARE tc_stmt FROM @tc_sql;
+  EXECUTE tc_stmt;
+  DEALLOCATE PREPARE tc_stmt;
+END$$
+DELIMITER ;
 
 -- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
 -- in an organisation, with its answers.
@@ -7035,6 +7067,9 @@ ALTER TABLE library_history MODIFY COLUMN entity_type ENUM('LibraryDocument','Li
 ALTER TABLE library_documents MODIFY COLUMN is_active TINYINT(1) NULL DEFAULT 1;
 ALTER TABLE library_document_files MODIFY COLUMN status INT NULL DEFAULT 1;
 ALTER TABLE library_category_documents MODIFY COLUMN status INT NULL DEFAULT 1;
+-- Divisions (DivisionsRepo.CreateDivision) are inserted without a status and read as active (status = 1); the
+-- WhatsApp flag is read as DivisionDBO.WhatsAppToAppUsers (bool).
+ALTER TABLE organisation_divisions MODIFY COLUMN status INT NULL DEFAULT 1, MODIFY COLUMN whatsapp_to_app_users TINYINT(1) NULL;
 -- Energy (EnergyRepo): energy types (ESG material types) and the sites each applies to, ESG purchases (workflow
 -- records) with their assignees and checks, and the comments of both (entity_type: the EnergyCommentEntityType number).
 CREATE TABLE IF NOT EXISTS esg_material_types (
@@ -7238,6 +7273,38 @@ ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id
 -- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+-- Visitors (VisitorsRepo, misc part): the kinds of visit an organisation receives (a row without an organisation is
+-- offered to all), and a visit's details, approval, photo, check-in and check-out.
+CREATE TABLE IF NOT EXISTS visitor_visit_types (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  name VARCHAR(255) NOT NULL,
+  status INT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+ALTER TABLE visitors_visiting_records
+  ADD COLUMN IF NOT EXISTS visit_uid VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS visitor_mobile_number VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS visitor_photo VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS visit_type INT NULL,
+  ADD COLUMN IF NOT EXISTS site_id INT NULL,
+  ADD COLUMN IF NOT EXISTS person_to_visit_user_id INT NULL,
+  ADD COLUMN IF NOT EXISTS visitor_count INT NULL,
+  ADD COLUMN IF NOT EXISTS other_visitors_names TEXT NULL,
+  ADD COLUMN IF NOT EXISTS visitor_entry_time DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS visitor_expected_exit_time DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS purpose_of_visit VARCHAR(1000) NULL,
+  ADD COLUMN IF NOT EXISTS is_induction_done TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS visit_approved_by INT NULL,
+  ADD COLUMN IF NOT EXISTS visit_request_status INT NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_in_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_in_at DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
+  ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
 -- ==================== end 003 ====================
 

@@ -103,7 +103,7 @@ namespace IncidentReporter.API.BLL
             {
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, message: "GetCoursesByOrgId");
+                LogError(ex, callerName: "GetCoursesByOrgId");
             }
             return response;
         }
@@ -440,7 +440,7 @@ namespace IncidentReporter.API.BLL
                                     {
                                         CourseId = course.Id.Value,
                                         CourseScheduleId = courseSchedule.Id,
-                                        Name = $"{facultyUserNameMapping[facultyUserId]} - {organisationName} / {siteShortCodeMapping[siteId]}",
+                                        BatchName = $"{facultyUserNameMapping[facultyUserId]} - {organisationName} / {siteShortCodeMapping[siteId]}",
                                         FacultyUserNotification = courseSchedule.FacultyUserNotification,
                                         CreatedBy = _currentUserDetails.CurentUserId,
                                         BatchSchedule = courseSchedule.Frequency,
@@ -527,7 +527,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, message: "CreateCourse");
+                LogError(ex, callerName: "CreateCourse");
             }
             finally
             {
