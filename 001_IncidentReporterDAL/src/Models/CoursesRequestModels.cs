@@ -199,4 +199,51 @@ namespace IncidentReporter.DAL.Models
         public string Result { get; set; }
         public string QuizType { get; set; }
     }
+
+    /// <summary>The training register's summary counts of completed batches, with their display labels.</summary>
+    public class BatchSummaryResponseDTO
+    {
+        public int TotalTrainingManHours { get; set; }
+        public int TotalTrainingCompletedCount { get; set; }
+        public string TotalParticipantsTrained { get; set; }
+        public int UserEmployeeParticipantsCount { get; set; }
+        public int UserContractorParticipantsCount { get; set; }
+        public int ContractorParticipantsCount { get; set; }
+        public Dictionary<string, string> Labels { get; set; }
+    }
+
+    public class GetBatchesByDepartmentResponseDTO
+    {
+        public int TotalNumberOfRecords { get; set; }
+        public List<BatchByDepartmentDTO> CourseBatches { get; set; }
+    }
+
+    /// <summary>A site's course dashboard counts.</summary>
+    public class MultiSiteCourseDashboardCountsDTO
+    {
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
+        public CourseDashboardCountsDTO Counts { get; set; }
+    }
+
+    public class TrainingDashboardCountsDto
+    {
+        public int PeopleTrained { get; set; }
+        public int ManHoursTrained { get; set; }
+    }
+
+    /// <summary>A site's training dashboard counts.</summary>
+    public class MultiSiteTrainingDashboardCountsDto
+    {
+        public int SiteId { get; set; }
+        public string SiteName { get; set; }
+        public TrainingDashboardCountsDto Counts { get; set; }
+    }
+
+    /// <summary>The roles counted as on the organisation's roll and off it (the training report's page flag).</summary>
+    public class RollConfigurationDto
+    {
+        public List<int> OnRoll { get; set; }
+        public List<int> OffRoll { get; set; }
+    }
 }

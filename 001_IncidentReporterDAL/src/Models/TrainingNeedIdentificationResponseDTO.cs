@@ -6,7 +6,7 @@ namespace IncidentReporter.DAL.Models
     /// A training need identification (TNI) as read by id: its name, the period its batches are scheduled in and
     /// how far their scheduling has gone.
     /// </summary>
-    public class TrainingNeedIdentificationResponseDTO
+    public partial class TrainingNeedIdentificationResponseDTO
     {
         public int Id { get; set; }
         public string Uid { get; set; }
