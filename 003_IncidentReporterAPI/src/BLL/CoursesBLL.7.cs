@@ -127,7 +127,7 @@ namespace IncidentReporter.API.BLL
 
                 // Only an Image attachment is accepted here. Any other type, or a file that cannot
                 // be converted, fails without saving anything.
-                Attachment AttachmentData = HttpContext.Current.Request.Files[0].ConvertToAttachment();
+                Attachment AttachmentData = AttachmentsHelper.ConvertToAttachment(HttpContext.Current.Request.Files[0]);
                 if (AttachmentData == null || AttachmentData.AttachmentType != AttachmentType.Image)
                 {
                     response.Message = "Upload request contains invalid attachment.";
@@ -137,7 +137,7 @@ namespace IncidentReporter.API.BLL
                 // The organisation id is passed to SaveAttachment along with the folder, so the
                 // photo is stored under that organisation.
                 int orgId = _repo.GetOrgIdByBatchId(batchId);
-                string relativePath = AttachmentData.SaveAttachment( ConfigurationManager.AppSettings["BATCH_GROUP_PHOTO_FOLDER"], orgId);
+                string relativePath = AttachmentsHelper.SaveAttachment(AttachmentData, ConfigurationManager.AppSettings["BATCH_GROUP_PHOTO_FOLDER"], orgId);
 
                 // Face recognition is triggered only when the batch row was actually updated. If
                 // no row changes, the file stays saved but the response stays Fail with no
@@ -407,7 +407,7 @@ namespace IncidentReporter.API.BLL
                 {
                     var file = HttpContext.Current.Request.Files[i];
                     // Convert to attachment model and save file
-                    Attachment attachmentData = file.ConvertToAttachment();
+                    Attachment attachmentData = AttachmentsHelper.ConvertToAttachment(file);
                     // A missing AttachmentType is rejected because the size check below needs it
                     // to pick the limit.
                     if (attachmentData == null || !attachmentData.AttachmentType.HasValue)
@@ -437,7 +437,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // Files are saved one at a time. If a later save returns no path, files saved
                     // earlier stay on disk with no database record.
-                    attachments[j].RelativePath = attachments[j].SaveAttachment(folderPath);
+                    attachments[j].RelativePath = AttachmentsHelper.SaveAttachment(attachments[j], folderPath);
                     if (string.IsNullOrWhiteSpace(attachments[j].RelativePath))
                     {
                         response.Status = ResponseStatus.Error;

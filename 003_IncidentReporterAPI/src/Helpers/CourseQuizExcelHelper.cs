@@ -90,7 +90,6 @@ namespace IncidentReporter.API.Helpers
         {
             CourseQuizImportResult result = new CourseQuizImportResult();
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using (ExcelPackage package = new ExcelPackage(new FileInfo(filePath)))
             {
@@ -473,7 +472,6 @@ namespace IncidentReporter.API.Helpers
             List<CourseQuizQuestionDBO> preTrainingQuestions,
             List<CourseQuizQuestionDBO> postTrainingQuestions)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             if (!new FileInfo(templatePath).Exists)
             {
