@@ -7176,11 +7176,22 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
   PRIMARY KEY (id)
 );
 
--- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+-- courses: Health (HealthBLL, IncidentManagementRepo.courses.cs) and the TNI of Courses (CoursesRepo.courses.cs).
+-- The incident a health record raises keeps the record's supervisor.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
--- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- A health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+-- A TNI's author and where its attendee allocation stands (AttendeeAllocationStatus), whether each of its
+-- courses gets a batch, and who wrote its course and role links when (CoursesRepo.courses.cs).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS attendee_allocation_status INT NOT NULL DEFAULT 0;
+ALTER TABLE training_need_identification_courses ADD COLUMN IF NOT EXISTS is_enabled INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE training_need_identification_roles ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- ==================== end 003 ====================
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
@@ -63,5 +64,31 @@ namespace IncidentReporter.DAL.Models
         public string Roles { get; set; }
         public string Courses { get; set; }
         public string Remarks { get; set; }
+    }
+
+    public class TniDropdownDTO
+    {
+        public int Id { get; set; }
+        public string Uid { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>A TNI of the list, with the names of its courses.</summary>
+    public class TniListItemDTO
+    {
+        public int Id { get; set; }
+        public string Uid { get; set; }
+        public string Name { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public List<string> CourseNames { get; set; }
+    }
+
+    /// <summary>A page of TNIs and the count of all that match the filter.</summary>
+    public class TniListDTO
+    {
+        public List<TniListItemDTO> Tnis { get; set; }
+        public int TotalCount { get; set; }
     }
 }

@@ -24,7 +24,8 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 return await _conn.QueryFirstOrDefaultAsync<TrainingNeedIdentificationResponseDTO>(@"
                     SELECT id AS Id, uid AS Uid, name AS Name, organisation_id AS OrganisationId,
-                           start_date AS StartDate, end_date AS EndDate, batch_scheduling_status AS BatchSchedulingStatus
+                           start_date AS StartDate, end_date AS EndDate, batch_scheduling_status AS BatchSchedulingStatus,
+                           attendee_allocation_status AS AttendeeAllocationStatus
                     FROM training_need_identification
                     WHERE id = @TniId AND organisation_id = @OrgId AND status = @Status;",
                     new { TniId = tniId, OrgId = orgId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);

@@ -1,0 +1,310 @@
+using Dapper;
+using IncidentReporter.DAL.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace IncidentReporter.DAL.Repositories
+{
+    /// <summary>
+    /// The training need identification (TNI) as CoursesBLL creates, changes, lists and comments on
+    /// it: the record (training_need_identification), its courses and roles, its history comments.
+    /// </summary>
+    public partial class CoursesRepo
+    {
+        /// <summary>Whether another active TNI of the organisation has this name (the one being changed excepted).</summary>
+        public async Task<bool> IsTniNameExistsAsync(int orgId, string name, int? exceptTniId = null)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.ExecuteScalarAsync<int>(@"SELECT COUNT(*) FROM training_need_identification
+                    WHERE organisation_id = @OrgId AND LOWER(TRIM(name)) = LOWER(TRIM(@Name)) AND status = @Active
+                      AND (@ExceptId IS NULL OR id <> @ExceptId);",
+                    new { OrgId = orgId, Name = name, Active = (int)RecordStatus.Active, ExceptId = exceptTniId }).ConfigureAwait(false) > 0;
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public bool VerifyWhetherTniUIDExists(string uid)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>("SELECT COUNT(*) FROM training_need_identification WHERE uid = @Uid;", new { Uid = uid }) > 0;
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<int> CreateTniAsync(TrainingNeedIdentificationDBO tni)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.ExecuteScalarAsync<int>(@"INSERT INTO training_need_identification
+                        (organisation_id, name, uid, start_date, end_date, created_on, created_by, modified_on, modified_by, status)
+                    VALUES (@OrganisationId, @Name, @Uid, @StartDate, @EndDate, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status);
+                    SELECT LAST_INSERT_ID();",
+                    new
+                    {
+                        tni.OrganisationId, tni.Name, tni.Uid, tni.StartDate, tni.EndDate, tni.CreatedOn, tni.CreatedBy,
+                        tni.ModifiedOn, tni.ModifiedBy, Status = (int)tni.Status
+                    }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task UpdateTniAsync(TrainingNeedIdentificationDBO tni)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"UPDATE training_need_identification
+                    SET name = @Name, start_date = @StartDate, end_date = @EndDate, modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                    WHERE id = @Id AND organisation_id = @OrganisationId AND status = @Active;",
+                    new { tni.Name, tni.StartDate, tni.EndDate, tni.ModifiedOn, tni.ModifiedBy, tni.Id, tni.OrganisationId, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task InsertTniRolesAsync(List<TrainingNeedIdentificationRoleDBO> roles)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"INSERT INTO training_need_identification_roles
+                        (training_need_identification_id, mimeto_role_id, created_on, created_by, modified_on, modified_by, status)
+                    VALUES (@TrainingNeedIdentificationId, @RoleId, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status);",
+                    roles.Select(r => new
+                    {
+                        r.TrainingNeedIdentificationId, r.RoleId, CreatedOn = Stamp(r.CreatedOn), r.CreatedBy,
+                        ModifiedOn = Stamp(r.ModifiedOn), r.ModifiedBy, Status = (int)RecordStatus.Active
+                    })).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task InsertTniCoursesAsync(List<TrainingNeedIdentificationCourseDBO> courses)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"INSERT INTO training_need_identification_courses
+                        (training_need_identification_id, course_id, organisation_id, is_enabled, created_on, created_by, modified_on, modified_by, status)
+                    SELECT @TrainingNeedIdentificationId, @CourseId, tni.organisation_id, @IsEnabled, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status
+                    FROM training_need_identification tni WHERE tni.id = @TrainingNeedIdentificationId;",
+                    courses.Select(c => new
+                    {
+                        c.TrainingNeedIdentificationId, c.CourseId, c.IsEnabled, CreatedOn = Stamp(c.CreatedOn), c.CreatedBy,
+                        ModifiedOn = Stamp(c.ModifiedOn), c.ModifiedBy, Status = (int)RecordStatus.Active
+                    })).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task SoftDeleteTniRolesByMasterId(int tniId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"UPDATE training_need_identification_roles SET status = @Inactive
+                    WHERE training_need_identification_id = @TniId AND status = @Active;",
+                    new { TniId = tniId, Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task SoftDeleteTniCoursesByMasterId(int tniId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"UPDATE training_need_identification_courses SET status = @Inactive
+                    WHERE training_need_identification_id = @TniId AND status = @Active;",
+                    new { TniId = tniId, Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The names of the active courses of each TNI, by TNI id (TNIs without courses are absent).</summary>
+        public Dictionary<int, List<string>> GetCourseNamesByTniIds(List<int> tniIds, int orgId)
+        {
+            if (tniIds == null || !tniIds.Any())
+            {
+                return new Dictionary<int, List<string>>();
+            }
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<(int TniId, string CourseName)>(@"SELECT tnc.training_need_identification_id AS TniId, c.course_name AS CourseName
+                        FROM training_need_identification_courses tnc
+                        JOIN courses c ON c.id = tnc.course_id
+                        JOIN training_need_identification tni ON tni.id = tnc.training_need_identification_id
+                        WHERE tnc.training_need_identification_id IN @TniIds AND tni.organisation_id = @OrgId AND tnc.status = @Active
+                        ORDER BY c.course_name;",
+                        new { TniIds = tniIds, OrgId = orgId, Active = (int)RecordStatus.Active })
+                    .GroupBy(r => r.TniId)
+                    .ToDictionary(g => g.Key, g => g.Select(r => r.CourseName).ToList());
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<List<string>> GetRoleNamesByIds(List<int> roleIds)
+        {
+            if (roleIds == null || !roleIds.Any())
+            {
+                return new List<string>();
+            }
+            return await QueryListAsync<string>("SELECT name FROM mimeto_roles WHERE id IN @RoleIds;", new { RoleIds = roleIds }).ConfigureAwait(false);
+        }
+
+        public async Task<List<TniRolesDTO>> GetRolesByTniIdAsync(int orgId, int tniId)
+        {
+            return await QueryListAsync<TniRolesDTO>(@"SELECT tnr.mimeto_role_id AS RoleId, mr.name AS RoleName
+                FROM training_need_identification_roles tnr
+                JOIN training_need_identification tni ON tni.id = tnr.training_need_identification_id
+                LEFT JOIN mimeto_roles mr ON mr.id = tnr.mimeto_role_id
+                WHERE tnr.training_need_identification_id = @TniId AND tni.organisation_id = @OrgId AND tnr.status = @Active;",
+                new { TniId = tniId, OrgId = orgId, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+        }
+
+        public async Task<List<TniCourseDetailDTO>> GetCoursesByTniIdAsync(int orgId, int tniId)
+        {
+            return await QueryListAsync<TniCourseDetailDTO>(@"SELECT tnc.course_id AS CourseId, c.course_name AS CourseName,
+                       IFNULL(tnc.is_enabled, 0) AS IsEnabled, tnc.remarks AS Remark
+                FROM training_need_identification_courses tnc
+                JOIN training_need_identification tni ON tni.id = tnc.training_need_identification_id
+                LEFT JOIN courses c ON c.id = tnc.course_id
+                WHERE tnc.training_need_identification_id = @TniId AND tni.organisation_id = @OrgId AND tnc.status = @Active;",
+                new { TniId = tniId, OrgId = orgId, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+        }
+
+        /// <summary>The ids of the courses that already have an active batch of the TNI.</summary>
+        public List<int> GetBatchCoursesByTniId(int tniId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<int>(@"SELECT DISTINCT course_id FROM course_batches
+                    WHERE training_need_identification_id = @TniId AND status = @Active;",
+                    new { TniId = tniId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task UpdateTniAllocationStatusAsync(int tniId, AttendeeAllocationStatus status, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"UPDATE training_need_identification
+                    SET attendee_allocation_status = @Status, modified_by = @ModifiedBy, modified_on = @ModifiedOn
+                    WHERE id = @TniId;",
+                    new { TniId = tniId, Status = (int)status, ModifiedBy = modifiedBy, ModifiedOn = DateTime.UtcNow }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task AddTniComment(TniHistoryDBO history)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                await _conn.ExecuteAsync(@"INSERT INTO training_need_identification_history
+                        (entity_id, entity_type, comment, created_by, created_on, modified_by, modified_on, status)
+                    VALUES (@EntityId, @EntityType, @Comment, @CreatedBy, @CreatedOn, @CreatedBy, @CreatedOn, @Status);",
+                    new { history.EntityId, EntityType = (int)history.EntityType, history.Comment, history.CreatedBy, history.CreatedOn, history.Status }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The active history comments of a TNI (or training register entry), newest first.</summary>
+        public async Task<List<TniHistoryDBO>> GetTniHistory(int entityId, TniCommentEntityType type)
+        {
+            return await QueryListAsync<TniHistoryDBO>(@"SELECT id AS Id, entity_id AS EntityId, entity_type AS EntityType, comment AS Comment,
+                       created_by AS CreatedBy, created_on AS CreatedOn, status AS Status
+                FROM training_need_identification_history
+                WHERE entity_id = @EntityId AND entity_type = @EntityType AND status = @Active
+                ORDER BY created_on DESC, id DESC;",
+                new { EntityId = entityId, EntityType = (int)type, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+        }
+
+        public async Task<List<TniDropdownDTO>> GetTniDropdownAsync(int orgId)
+        {
+            return await QueryListAsync<TniDropdownDTO>(@"SELECT id AS Id, uid AS Uid, name AS Name
+                FROM training_need_identification
+                WHERE organisation_id = @OrgId AND status = @Active ORDER BY name;",
+                new { OrgId = orgId, Active = (int)RecordStatus.Active }).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A page of the organisation's active TNIs (PageNumber is the row offset CoursesBLL passes),
+        /// filtered by a search on the name or UID and the start date range, with the count of all
+        /// that match.
+        /// </summary>
+        public async Task<TniListDTO> GetTniListAsync(TniFilters filter, int orgId)
+        {
+            var where = "tni.organisation_id = @OrgId AND tni.status = @Active";
+            var p = new DynamicParameters(new { OrgId = orgId, Active = (int)RecordStatus.Active });
+            if (!string.IsNullOrWhiteSpace(filter.SearchTerm))
+            {
+                where += " AND (tni.name LIKE @Search OR tni.uid LIKE @Search)";
+                p.Add("Search", "%" + filter.SearchTerm.Trim() + "%");
+            }
+            if (filter.FromDate.HasValue) { where += " AND tni.start_date >= @FromDate"; p.Add("FromDate", filter.FromDate); }
+            if (filter.ToDate.HasValue) { where += " AND tni.start_date <= @ToDate"; p.Add("ToDate", filter.ToDate); }
+
+            var sortable = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "Name", "tni.name" }, { "Uid", "tni.uid" }, { "StartDate", "tni.start_date" }, { "EndDate", "tni.end_date" }, { "CreatedOn", "tni.created_on" }
+            };
+            var orderBy = new List<string>();
+            for (int i = 0; filter.SortingColumn != null && i < filter.SortingColumn.Count; i++)
+            {
+                string column;
+                if (filter.SortingColumn[i] == null || !sortable.TryGetValue(filter.SortingColumn[i], out column)) continue;
+                bool desc = filter.SortingOrder != null && i < filter.SortingOrder.Count
+                            && string.Equals(filter.SortingOrder[i], "desc", StringComparison.OrdinalIgnoreCase);
+                orderBy.Add(column + (desc ? " DESC" : " ASC"));
+            }
+            if (!orderBy.Any()) orderBy.Add("tni.id DESC");
+            string paging = "";
+            if (filter.PageLimit > 0)
+            {
+                paging = " LIMIT @Limit OFFSET @Offset";
+                p.Add("Limit", filter.PageLimit);
+                p.Add("Offset", Math.Max(filter.PageNumber, 0));
+            }
+
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var tnis = (await _conn.QueryAsync<TniListItemDTO>(@"SELECT tni.id AS Id, tni.uid AS Uid, tni.name AS Name,
+                           tni.start_date AS StartDate, tni.end_date AS EndDate, tni.created_on AS CreatedOn
+                    FROM training_need_identification tni WHERE " + where + " ORDER BY " + string.Join(", ", orderBy) + paging, p).ConfigureAwait(false)).ToList();
+                int total = await _conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM training_need_identification tni WHERE " + where, p).ConfigureAwait(false);
+                return new TniListDTO { Tnis = tnis, TotalCount = total };
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private static DateTime Stamp(DateTime value)
+        {
+            return value == default(DateTime) ? DateTime.UtcNow : value;
+        }
+    }
+}
