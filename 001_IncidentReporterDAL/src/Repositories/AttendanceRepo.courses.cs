@@ -1,4 +1,5 @@
 using Dapper;
+using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;
@@ -96,16 +97,7 @@ namespace IncidentReporter.DAL.Repositories
                 { "CheckOutTime", "a.check_out_time" }, { "SessionStatus", "a.session_status" }, { "Duration", "a.duration" },
                 { "AttendanceTime", "a.check_in_time" }, { "CreatedOn", "a.created_on" }
             };
-            var orderBy = new List<string>();
-            for (int i = 0; filter.SortingColumn != null && i < filter.SortingColumn.Count; i++)
-            {
-                string column;
-                if (filter.SortingColumn[i] == null || !sortable.TryGetValue(filter.SortingColumn[i], out column)) continue;
-                bool desc = filter.SortingOrder != null && i < filter.SortingOrder.Count
-                            && string.Equals(filter.SortingOrder[i], "desc", StringComparison.OrdinalIgnoreCase);
-                orderBy.Add(column + (desc ? " DESC" : " ASC"));
-            }
-            if (!orderBy.Any()) orderBy.Add("a.check_in_time DESC");
+            string orderBy = SortClause.Build(sortable, filter.SortingColumn, filter.SortingOrder, "a.check_in_time DESC");
 
             string from = @" FROM attendance a
                 LEFT JOIN users u ON u.id = a.user_id
@@ -124,7 +116,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 opened = await OpenConnectionAsync().ConfigureAwait(false);
                 var rows = (await _conn.QueryAsync<AttendanceRecordDTO>("SELECT " + AttendanceColumns + ", a.duration AS Duration" + from
-                    + " ORDER BY " + string.Join(", ", orderBy) + paging, p).ConfigureAwait(false)).ToList();
+                    + " ORDER BY " + orderBy + paging, p).ConfigureAwait(false)).ToList();
                 int total = await _conn.ExecuteScalarAsync<int>("SELECT COUNT(*)" + from, p).ConfigureAwait(false);
                 return new AttendanceResult { AttendanceList = rows, RecordCount = rows.Count, TotalRecordCount = total };
             }

@@ -1,4 +1,5 @@
 using Dapper;
+using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using System;
 using System.Collections.Generic;
@@ -271,16 +272,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 { "Name", "tni.name" }, { "Uid", "tni.uid" }, { "StartDate", "tni.start_date" }, { "EndDate", "tni.end_date" }, { "CreatedOn", "tni.created_on" }
             };
-            var orderBy = new List<string>();
-            for (int i = 0; filter.SortingColumn != null && i < filter.SortingColumn.Count; i++)
-            {
-                string column;
-                if (filter.SortingColumn[i] == null || !sortable.TryGetValue(filter.SortingColumn[i], out column)) continue;
-                bool desc = filter.SortingOrder != null && i < filter.SortingOrder.Count
-                            && string.Equals(filter.SortingOrder[i], "desc", StringComparison.OrdinalIgnoreCase);
-                orderBy.Add(column + (desc ? " DESC" : " ASC"));
-            }
-            if (!orderBy.Any()) orderBy.Add("tni.id DESC");
+            string orderBy = SortClause.Build(sortable, filter.SortingColumn, filter.SortingOrder, "tni.id DESC");
             string paging = "";
             if (filter.PageLimit > 0)
             {
@@ -295,7 +287,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 var tnis = (await _conn.QueryAsync<TniListItemDTO>(@"SELECT tni.id AS Id, tni.uid AS Uid, tni.name AS Name,
                            tni.start_date AS StartDate, tni.end_date AS EndDate, tni.created_on AS CreatedOn
-                    FROM training_need_identification tni WHERE " + where + " ORDER BY " + string.Join(", ", orderBy) + paging, p).ConfigureAwait(false)).ToList();
+                    FROM training_need_identification tni WHERE " + where + " ORDER BY " + orderBy + paging, p).ConfigureAwait(false)).ToList();
                 int total = await _conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM training_need_identification tni WHERE " + where, p).ConfigureAwait(false);
                 return new TniListDTO { Tnis = tnis, TotalCount = total };
             }
