@@ -7192,6 +7192,11 @@ ALTER TABLE training_need_identification_courses ADD COLUMN IF NOT EXISTS is_ena
 ALTER TABLE training_need_identification_roles ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
     ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
     ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A course's content modules (CourseContentDBO): name, kind (CourseContentType), file or link, duration, stamps, status.
+ALTER TABLE course_contents ADD COLUMN IF NOT EXISTS module_name VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS content_type INT NULL,
+    ADD COLUMN IF NOT EXISTS file_url VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS link_url VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS module_duration VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS status INT NULL;
 
 -- ==================== end 003 ====================
 

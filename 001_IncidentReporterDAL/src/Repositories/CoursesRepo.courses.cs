@@ -294,6 +294,143 @@ namespace IncidentReporter.DAL.Repositories
             finally { CloseConnection(isOpened); }
         }
 
+        // ---- A course's contents (course_contents) and the soft delete of a course with its batches ----
+
+        private const string CourseContentColumns = @"id AS Id, course_id AS CourseId, module_name AS ModuleName, content_type AS ContentType,
+                   file_url AS FileUrl, link_url AS LinkUrl, module_duration AS ModuleDuration, created_on AS CreatedOn,
+                   created_by AS CreatedBy, modified_on AS ModifiedOn, modified_by AS ModifiedBy, status AS Status";
+
+        public int AddCourseContent(CourseContentDBO content)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"INSERT INTO course_contents
+                        (course_id, module_name, content_type, file_url, link_url, module_duration, created_on, created_by, modified_on, modified_by, status)
+                    VALUES (@CourseId, @ModuleName, @ContentType, @FileUrl, @LinkUrl, @ModuleDuration, @Now, @CreatedBy, @Now, @CreatedBy, @Active);
+                    SELECT LAST_INSERT_ID();",
+                    new
+                    {
+                        content.CourseId, content.ModuleName, ContentType = (int?)content.ContentType, content.FileUrl, content.LinkUrl,
+                        content.ModuleDuration, Now = DateTime.UtcNow, content.CreatedBy, Active = (int)RecordStatus.Active
+                    });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int UpdateCourseContent(CourseContentDBO content)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE course_contents
+                    SET module_name = @ModuleName, content_type = @ContentType, file_url = @FileUrl, link_url = @LinkUrl,
+                        module_duration = @ModuleDuration, modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE id = @Id AND course_id = @CourseId AND status = @Active;",
+                    new
+                    {
+                        content.ModuleName, ContentType = (int?)content.ContentType, content.FileUrl, content.LinkUrl, content.ModuleDuration,
+                        Now = DateTime.UtcNow, content.ModifiedBy, content.Id, content.CourseId, Active = (int)RecordStatus.Active
+                    });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public List<CourseContentDBO> GetCourseContentsByCourseId(int courseId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseContentDBO>("SELECT " + CourseContentColumns + @" FROM course_contents
+                    WHERE course_id = @CourseId AND status = @Active ORDER BY id;", new { CourseId = courseId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public CourseContentDBO GetCourseContentByIdAndCourseId(int id, int courseId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<CourseContentDBO>("SELECT " + CourseContentColumns + @" FROM course_contents
+                    WHERE id = @Id AND course_id = @CourseId AND status = @Active;", new { Id = id, CourseId = courseId, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Soft-deletes one content row of a course (the content's id and course, by its modifier).</summary>
+        public int DeleteCourseContentByIdAndBatchId(CourseContentDBO content)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE course_contents SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE id = @Id AND course_id = @CourseId;",
+                    new { Inactive = (int)RecordStatus.Inactive, Now = DateTime.UtcNow, content.ModifiedBy, content.Id, content.CourseId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int DeleteCourseContentByCourseId(int courseId, int modifiedBy)
+        {
+            return SoftDeleteRows(@"UPDATE course_contents SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                WHERE course_id = @CourseId AND status = @Active;", courseId, modifiedBy);
+        }
+
+        public int DeleteBatchParticipantByCourseId(int courseId, int modifiedBy)
+        {
+            return SoftDeleteRows(@"UPDATE batch_participants bp JOIN course_batches cb ON cb.id = bp.batch_id
+                SET bp.status = @Inactive, bp.modified_on = @Now, bp.modified_by = @ModifiedBy
+                WHERE cb.course_id = @CourseId AND bp.status = @Active;", courseId, modifiedBy);
+        }
+
+        public int DeleteBatchFacultiesByCourseId(int courseId, int modifiedBy)
+        {
+            return SoftDeleteRows(@"UPDATE batch_faculties bf JOIN course_batches cb ON cb.id = bf.batch_id
+                SET bf.status = @Inactive, bf.modified_on = @Now, bf.modified_by = @ModifiedBy
+                WHERE cb.course_id = @CourseId AND bf.status = @Active;", courseId, modifiedBy);
+        }
+
+        public int DeleteBatchByCourseId(int courseId, int modifiedBy)
+        {
+            return SoftDeleteRows(@"UPDATE course_batches SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                WHERE course_id = @CourseId AND status = @Active;", courseId, modifiedBy);
+        }
+
+        /// <summary>Soft-deletes the course (its id and organisation, by its modifier); the number of rows changed.</summary>
+        public int DeleteCourseByCourseId(CoursesDBO course)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE courses SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE id = @Id AND organisation_id = @OrganisationId AND status = @Active;",
+                    new { Inactive = (int)RecordStatus.Inactive, Now = DateTime.UtcNow, course.ModifiedBy, course.Id, course.OrganisationId, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private int SoftDeleteRows(string sql, int courseId, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(sql, new
+                {
+                    CourseId = courseId, ModifiedBy = modifiedBy, Now = DateTime.UtcNow,
+                    Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active
+                });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
         private static DateTime Stamp(DateTime value)
         {
             return value == default(DateTime) ? DateTime.UtcNow : value;
