@@ -7197,6 +7197,14 @@ ALTER TABLE course_contents ADD COLUMN IF NOT EXISTS module_name VARCHAR(255) NU
     ADD COLUMN IF NOT EXISTS file_url VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS link_url VARCHAR(500) NULL,
     ADD COLUMN IF NOT EXISTS module_duration VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
     ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS status INT NULL;
+-- A course schedule's times, quiz timer and faculty notification (CourseScheduleDBO), and who linked its faculty and
+-- sites when.
+ALTER TABLE course_schedules ADD COLUMN IF NOT EXISTS start_time TIME NULL, ADD COLUMN IF NOT EXISTS end_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS timer INT NULL, ADD COLUMN IF NOT EXISTS faculty_user_notification TINYINT(1) NULL;
+ALTER TABLE course_schedule_faculties ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE course_schedule_sites ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 -- ==================== end 003 ====================
 

@@ -431,6 +431,128 @@ namespace IncidentReporter.DAL.Repositories
             finally { CloseConnection(isOpened); }
         }
 
+        // ---- A course's schedules (course_schedules), their faculty and site links, and the batches made from them ----
+
+        public int AddIntoCourseSchedule(CourseScheduleDBO schedule)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"INSERT INTO course_schedules
+                        (course_id, start_date, frequency, number_of_sessions, next_schedule_date, start_time, end_time, timer,
+                         faculty_user_notification, created_on, created_by, modified_on, modified_by, status)
+                    VALUES (@CourseId, @StartDate, @Frequency, @NumberOfSessions, @NextScheduleDate, @StartTime, @EndTime, @Timer,
+                         @FacultyUserNotification, @Now, @CreatedBy, @Now, @CreatedBy, @Active);
+                    SELECT LAST_INSERT_ID();",
+                    new
+                    {
+                        schedule.CourseId, schedule.StartDate, Frequency = schedule.Frequency?.ToString(), schedule.NumberOfSessions,
+                        schedule.NextScheduleDate, schedule.StartTime, schedule.EndTime, schedule.Timer, schedule.FacultyUserNotification,
+                        Now = DateTime.UtcNow, schedule.CreatedBy, Active = (int)RecordStatus.Active
+                    });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Links each schedule (key) to its faculty users.</summary>
+        public void AddCourseScheduleFacultiesMappings(Dictionary<int, List<int>> facultiesBySchedule, int createdBy)
+        {
+            ExecuteForEachLink(@"INSERT INTO course_schedule_faculties (course_schedule_id, user_id, status, created_on, created_by)
+                VALUES (@ScheduleId, @LinkedId, @Active, @Now, @CreatedBy);", facultiesBySchedule, createdBy);
+        }
+
+        /// <summary>Links each schedule (key) to its sites.</summary>
+        public void AddCourseScheduleSitesMappings(Dictionary<int, List<int>> sitesBySchedule, int createdBy)
+        {
+            ExecuteForEachLink(@"INSERT INTO course_schedule_sites (course_schedule_id, site_id, status, created_on, created_by)
+                VALUES (@ScheduleId, @LinkedId, @Active, @Now, @CreatedBy);", sitesBySchedule, createdBy);
+        }
+
+        public void DeleteCourseScheduleSites(List<int> scheduleIds, int modifiedBy)
+        {
+            ExecuteForIds(@"UPDATE course_schedule_sites SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                WHERE course_schedule_id IN @Ids AND status = @Active;", scheduleIds, modifiedBy);
+        }
+
+        public void DeleteCourseScheduleFaculties(List<int> scheduleIds, int modifiedBy)
+        {
+            ExecuteForIds(@"UPDATE course_schedule_faculties SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                WHERE course_schedule_id IN @Ids AND status = @Active;", scheduleIds, modifiedBy);
+        }
+
+        public void DeleteCourseScheduleByIds(List<int> scheduleIds)
+        {
+            ExecuteForIds(@"UPDATE course_schedules SET status = @Inactive, modified_on = @Now
+                WHERE id IN @Ids AND status = @Active;", scheduleIds, 0);
+        }
+
+        public void DeleteBatchesByCourseScheduleByIds(List<int> scheduleIds)
+        {
+            ExecuteForIds(@"UPDATE course_batches SET status = @Inactive, modified_on = @Now
+                WHERE course_schedule_id IN @Ids AND status = @Active;", scheduleIds, 0);
+        }
+
+        public void DeleteBatchSitesAssociation(List<int> batchIds, int modifiedBy)
+        {
+            ExecuteForIds(@"UPDATE batch_sites SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                WHERE batch_id IN @Ids AND status = @Active;", batchIds, modifiedBy);
+        }
+
+        public List<int> GetBatchIdsByCourseScheduleIds(List<int> scheduleIds)
+        {
+            if (scheduleIds == null || !scheduleIds.Any())
+            {
+                return new List<int>();
+            }
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<int>("SELECT id FROM course_batches WHERE course_schedule_id IN @Ids AND status = @Active;",
+                    new { Ids = scheduleIds, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private void ExecuteForEachLink(string sql, Dictionary<int, List<int>> linksByParent, int createdBy)
+        {
+            var rows = linksByParent.SelectMany(p => (p.Value ?? new List<int>()).Distinct().Select(id => new
+            {
+                ScheduleId = p.Key, LinkedId = id, Active = (int)RecordStatus.Active, Now = DateTime.UtcNow, CreatedBy = createdBy
+            })).ToList();
+            if (!rows.Any())
+            {
+                return;
+            }
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(sql, rows);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private void ExecuteForIds(string sql, List<int> ids, int modifiedBy)
+        {
+            if (ids == null || !ids.Any())
+            {
+                return;
+            }
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(sql, new
+                {
+                    Ids = ids, ModifiedBy = modifiedBy, Now = DateTime.UtcNow,
+                    Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active
+                });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
         private static DateTime Stamp(DateTime value)
         {
             return value == default(DateTime) ? DateTime.UtcNow : value;
