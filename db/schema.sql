@@ -7205,6 +7205,10 @@ ALTER TABLE course_schedule_faculties ADD COLUMN IF NOT EXISTS created_on DATETI
     ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 ALTER TABLE course_schedule_sites ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
     ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A batch's attachments (BatchAttachmentDBO): the batch, the file and its kind, who added it when.
+ALTER TABLE batch_attachments ADD COLUMN IF NOT EXISTS batch_id INT NULL, ADD COLUMN IF NOT EXISTS file_path VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS attachment_type VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL;
 
 -- ==================== end 003 ====================
 

@@ -553,6 +553,217 @@ namespace IncidentReporter.DAL.Repositories
             finally { CloseConnection(isOpened); }
         }
 
+        // ---- A batch (course_batches): insert, its faculty, participants, sites and attachments ----
+
+        public int AddCourseBatch(CourseBatchesDBO batch, MySql.Data.MySqlClient.MySqlTransaction transaction = null)
+        {
+            const string sql = @"INSERT INTO course_batches
+                    (course_id, course_schedule_id, batch_name, start_date, batch_status, site_id, location, created_source,
+                     training_need_identification_id, created_on, created_by, modified_on, modified_by, status)
+                VALUES (@CourseId, @CourseScheduleId, @BatchName, @StartDate, @BatchStatus, @SiteId, @Location, @CreatedSource,
+                     @TrainingNeedIdentificationId, @Now, @CreatedBy, @Now, @ModifiedBy, @Status);
+                SELECT LAST_INSERT_ID();";
+            var parameters = new
+            {
+                batch.CourseId, batch.CourseScheduleId, batch.BatchName, batch.StartDate, BatchStatus = (int)batch.BatchStatus, batch.SiteId,
+                batch.Location, CreatedSource = (int)batch.CreatedSource, batch.TrainingNeedIdentificationId, Now = DateTime.UtcNow,
+                batch.CreatedBy, ModifiedBy = batch.ModifiedBy == 0 ? batch.CreatedBy : batch.ModifiedBy,
+                Status = batch.Status == 0 ? (int)RecordStatus.Active : batch.Status
+            };
+            if (transaction != null)
+            {
+                return transaction.Connection.ExecuteScalar<int>(sql, parameters, transaction);
+            }
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql, parameters);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int AddBatchFaculty(BatchFacultiesDBO faculty)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"INSERT INTO batch_faculties (batch_id, user_id, created_on, created_by, modified_on, modified_by, status)
+                    VALUES (@BatchId, @UserId, @Now, @CreatedBy, @Now, @CreatedBy, @Active);
+                    SELECT LAST_INSERT_ID();",
+                    new { faculty.BatchId, faculty.UserId, Now = DateTime.UtcNow, faculty.CreatedBy, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public List<BatchFacultiesDBO> GetListOfBatchFacultiesByBatchId(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<BatchFacultiesDBO>(@"SELECT bf.id AS Id, bf.batch_id AS BatchId, bf.user_id AS UserId, u.display_name AS DisplayName,
+                           bf.created_on AS CreatedOn, bf.created_by AS CreatedBy, bf.modified_on AS ModifiedOn, bf.modified_by AS ModifiedBy, bf.status AS Status
+                    FROM batch_faculties bf LEFT JOIN users u ON u.id = bf.user_id
+                    WHERE bf.batch_id = @BatchId AND bf.status = @Active;", new { BatchId = batchId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The user ids of the batch's active participants.</summary>
+        public List<int> GetParticipantUserIdsByBatchId(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<int>(@"SELECT user_id FROM batch_participants
+                    WHERE batch_id = @BatchId AND status = @Active AND user_id IS NOT NULL;", new { BatchId = batchId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private const string BatchParticipantColumns = @"bp.id AS Id, bp.batch_id AS BatchId, bp.batch_id AS CourseBatchesId, bp.user_id AS UserId,
+                   bp.user_id AS ParticipantId, IFNULL(bp.participant_name, u.display_name) AS ParticipantName, bp.emp_code AS EmpCode,
+                   bp.participant_course_status AS ParticipantCourseStatus, bp.attendance AS Attendance, bp.attendance_marked_by AS AttendanceMarkedBy,
+                   bp.attendance_marked_on AS AttendanceMarkedOn, bp.batch_status AS BatchStatus, bp.is_additional_participant AS IsAdditionalParticipant,
+                   bp.marks AS Marks, bp.pre_marks AS PreMarks, bp.post_marks AS PostMarks, bp.remarks AS Remarks, bp.result AS Result,
+                   bp.incharge_id AS InchargeId, bp.incharge_signed_date AS InchargeSignedDate, bp.created_on AS CreatedOn,
+                   bp.created_by AS CreatedBy, bp.modified_on AS ModifiedOn, bp.modified_by AS ModifiedBy, bp.status AS Status";
+
+        public BatchParticipantsDBO GetBatchParticipantByIdAndBatchId(int batchId, int participantId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<BatchParticipantsDBO>("SELECT " + BatchParticipantColumns + @"
+                    FROM batch_participants bp LEFT JOIN users u ON u.id = bp.user_id
+                    WHERE bp.id = @ParticipantId AND bp.batch_id = @BatchId AND bp.status = @Active;",
+                    new { BatchId = batchId, ParticipantId = participantId, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The batch's active participants with their users' names.</summary>
+        public List<BatchParticipantsDBO> GetUserDetailsByBatchId(int? batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<BatchParticipantsDBO>("SELECT " + BatchParticipantColumns + @"
+                    FROM batch_participants bp LEFT JOIN users u ON u.id = bp.user_id
+                    WHERE bp.batch_id = @BatchId AND bp.status = @Active ORDER BY bp.id;",
+                    new { BatchId = batchId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Writes a participant's attendance, marks, result and status.</summary>
+        public int UpdateBatchParticipant(BatchParticipantsDBO participant)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE batch_participants
+                    SET attendance = @Attendance, attendance_marked_by = @AttendanceMarkedBy, attendance_marked_on = @AttendanceMarkedOn,
+                        marks = @Marks, pre_marks = @PreMarks, post_marks = @PostMarks, remarks = @Remarks, result = @Result,
+                        participant_course_status = @ParticipantCourseStatus, batch_status = @BatchStatus,
+                        modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE id = @Id;",
+                    new
+                    {
+                        Attendance = participant.Attendance?.ToString(), participant.AttendanceMarkedBy, participant.AttendanceMarkedOn, participant.Marks,
+                        participant.PreMarks, participant.PostMarks, participant.Remarks, participant.Result, participant.ParticipantCourseStatus,
+                        participant.BatchStatus, Now = DateTime.UtcNow, participant.ModifiedBy, participant.Id
+                    });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void DeleteBatchSites(int batchId, int orgId, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"UPDATE batch_sites SET status = @Inactive, modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE batch_id = @BatchId AND organisation_id = @OrgId AND status = @Active;",
+                    new { BatchId = batchId, OrgId = orgId, ModifiedBy = modifiedBy, Now = DateTime.UtcNow, Inactive = (int)RecordStatus.Inactive, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The organisation's active batches with their course names, newest first.</summary>
+        public List<CourseBatchesDBO> GetBatchesByOrgId(int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseBatchesDBO>(@"SELECT cb.id AS Id, cb.course_id AS CourseId, cb.batch_name AS BatchName, cb.start_date AS StartDate,
+                           cb.batch_status AS BatchStatus, c.course_name AS CourseName, c.organisation_id AS OrganisationId
+                    FROM course_batches cb JOIN courses c ON c.id = cb.course_id
+                    WHERE c.organisation_id = @OrgId AND cb.status = @Active AND c.status = @Active
+                    ORDER BY cb.start_date DESC, cb.id DESC;", new { OrgId = orgId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The organisation's active courses (id, name, short code), searched by name or short code and limited to online or classroom ones.</summary>
+        public List<CourseNameDTO> GetCourseListByOrganisationId(int orgId, CourseFilters filters)
+        {
+            filters = filters ?? new CourseFilters();
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseNameDTO>(@"SELECT id AS Id, course_name AS CourseName, course_short_code AS CourseShortCode
+                    FROM courses
+                    WHERE organisation_id = @OrgId AND status = @Active
+                      AND (@Search IS NULL OR course_name LIKE @Search OR course_short_code LIKE @Search)
+                      AND (@Online IS NULL OR is_online_training = @Online)
+                    ORDER BY course_name;",
+                    new
+                    {
+                        OrgId = orgId, Active = (int)RecordStatus.Active, Online = filters.IsOnlineTraining,
+                        Search = string.IsNullOrWhiteSpace(filters.SearchTerm) ? null : "%" + filters.SearchTerm.Trim() + "%"
+                    }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public List<BatchAttachmentDBO> GetBatchAttachmentsByBatchId(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<BatchAttachmentDBO>(@"SELECT id AS Id, batch_id AS BatchId, file_path AS FilePath, attachment_type AS AttachmentType,
+                           created_on AS CreatedOn, created_by AS CreatedBy
+                    FROM batch_attachments WHERE batch_id = @BatchId AND status = @Active ORDER BY id;",
+                    new { BatchId = batchId, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int InsertAttachmentToBatch(BatchAttachmentDBO attachment)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"INSERT INTO batch_attachments (batch_id, file_path, attachment_type, created_on, created_by, status)
+                    VALUES (@BatchId, @FilePath, @AttachmentType, @CreatedOn, @CreatedBy, @Active);
+                    SELECT LAST_INSERT_ID();",
+                    new { attachment.BatchId, attachment.FilePath, attachment.AttachmentType, CreatedOn = Stamp(attachment.CreatedOn), attachment.CreatedBy, Active = (int)RecordStatus.Active });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
         private static DateTime Stamp(DateTime value)
         {
             return value == default(DateTime) ? DateTime.UtcNow : value;
