@@ -7268,11 +7268,40 @@ CREATE TABLE IF NOT EXISTS `asset_maintenance_users` (
   PRIMARY KEY (id)
 );
 
--- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+-- courses: Health (HealthBLL, IncidentManagementRepo.courses.cs) and the TNI of Courses (CoursesRepo.courses.cs).
+-- The incident a health record raises keeps the record's supervisor.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
--- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- A health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+-- A TNI's author and where its attendee allocation stands (AttendeeAllocationStatus), whether each of its
+-- courses gets a batch, and who wrote its course and role links when (CoursesRepo.courses.cs).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS attendee_allocation_status INT NOT NULL DEFAULT 0;
+ALTER TABLE training_need_identification_courses ADD COLUMN IF NOT EXISTS is_enabled INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE training_need_identification_roles ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A course's content modules (CourseContentDBO): name, kind (CourseContentType), file or link, duration, stamps, status.
+ALTER TABLE course_contents ADD COLUMN IF NOT EXISTS module_name VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS content_type INT NULL,
+    ADD COLUMN IF NOT EXISTS file_url VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS link_url VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS module_duration VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS status INT NULL;
+-- A course schedule's times, quiz timer and faculty notification (CourseScheduleDBO), and who linked its faculty and
+-- sites when.
+ALTER TABLE course_schedules ADD COLUMN IF NOT EXISTS start_time TIME NULL, ADD COLUMN IF NOT EXISTS end_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS timer INT NULL, ADD COLUMN IF NOT EXISTS faculty_user_notification TINYINT(1) NULL;
+ALTER TABLE course_schedule_faculties ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE course_schedule_sites ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A batch's attachments (BatchAttachmentDBO): the batch, the file and its kind, who added it when.
+ALTER TABLE batch_attachments ADD COLUMN IF NOT EXISTS batch_id INT NULL, ADD COLUMN IF NOT EXISTS file_path VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS attachment_type VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL;
+
 -- Visitors (VisitorsRepo, misc part): the kinds of visit an organisation receives (a row without an organisation is
 -- offered to all), and a visit's details, approval, photo, check-in and check-out.
 CREATE TABLE IF NOT EXISTS visitor_visit_types (
