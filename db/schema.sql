@@ -7249,6 +7249,91 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
+-- moc: the MOC requests of MocController (MocRepo.mocrisk.cs): the organisation's MOC statuses in position order
+-- (3 pending with the approvers, 4 sent for clarification, 5 approved/ready for review, 6 rejected); a request's
+-- location, description and editor; approvers by role or user with the date they acted; a category's checks
+-- configuration and short code; one active checks row per request (the sections as JSON); the clarifications
+-- approvers ask of the initiator (status as MocClarificationStatusEnum's number and name); the history of a request
+-- or category (entity_type as MocCommentEntityType's number), whose files are attachments of EntityType MocHistory.
+CREATE TABLE IF NOT EXISTS moc_organisation_statuses (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  name VARCHAR(255) NULL,
+  past_tense_name VARCHAR(255) NULL,
+  position INT NULL,
+  status INT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS site_id INT NULL,
+  ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS department_id INT NULL,
+  ADD COLUMN IF NOT EXISTS category_id INT NULL,
+  ADD COLUMN IF NOT EXISTS initiated_by INT NULL,
+  ADD COLUMN IF NOT EXISTS moc_status_id INT NULL,
+  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS description TEXT NULL,
+  ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL,
+  ADD COLUMN IF NOT EXISTS action_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_categories ADD COLUMN IF NOT EXISTS configuration LONGTEXT NULL,
+  ADD COLUMN IF NOT EXISTS short_code VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_site_categories ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS moc_checks (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL
+);
+CREATE TABLE IF NOT EXISTS moc_clarifications (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  approver_id INT NULL,
+  user_id INT NULL,
+  clarification TEXT NULL,
+  answer TEXT NULL,
+  clarification_status INT NULL,
+  clarification_status_string VARCHAR(50) NULL,
+  clarified_by INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL
+);
+CREATE TABLE IF NOT EXISTS moc_history (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  entity_id INT NULL,
+  entity_type INT NULL,
+  comment TEXT NULL,
+  status_id INT NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status INT NULL
+);
+
 -- ==================== end 003 ====================
 
 

@@ -527,6 +527,7 @@ namespace IncidentReporter.DAL.Models
     {
         Moc = 1,
         MocCategory = 2,
+        Clarification = 3,
     }
     public enum MocClarificationStatusEnum
     {

@@ -31,6 +31,34 @@ namespace IncidentReporter.DAL.Repositories
             finally { CloseConnection(isOpened); }
         }
 
+        protected int Execute(string sql, object param)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(sql, param);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
+        protected int InsertReturningId(string sql, object param)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(sql + " SELECT LAST_INSERT_ID();", param);
+            }
+            finally
+            {
+                CloseConnection(isOpened);
+            }
+        }
+
         /// <summary>
         /// The reminder status rows whose trigger time fell in the last three minutes, joined by
         /// the caller's SQL; @CurrentDateTime is now in UTC.

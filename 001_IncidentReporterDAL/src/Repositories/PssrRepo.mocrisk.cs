@@ -27,34 +27,6 @@ namespace IncidentReporter.DAL.Repositories
                 LEFT JOIN incident_locations s ON s.id = pr.site_id
                 LEFT JOIN moc_requests m ON m.id = pr.moc_id";
 
-        private int Execute(string sql, object param)
-        {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return _conn.Execute(sql, param);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
-        }
-
-        private int InsertReturningId(string sql, object param)
-        {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return _conn.ExecuteScalar<int>(sql + " SELECT LAST_INSERT_ID();", param);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
-        }
-
         public Task<List<PssrStatusDBO>> GetPssrStatusesByOrgId(int orgId)
         {
             return Task.FromResult(QueryList<PssrStatusDBO>(@"SELECT id AS Id, organisation_id AS OrganisationId, name AS Name,

@@ -165,8 +165,8 @@ namespace IncidentReporter.API.BLL
                 };
                 await LogAuditAsync(
                     entityId: mocId,
-                    entityType: AuditLogEntityType.MocAdded,
-                    changeType: AuditLogChangeType.Add,
+                    entityType: AuditLogEntityType.Moc,
+                    changeType: AuditLogChangeType.Created,
                     oldValue: null,
                     newValue: auditData
                 );
@@ -202,8 +202,8 @@ namespace IncidentReporter.API.BLL
                     TimeConverter.LocalTime((DateTime)mocDetails.DueDate, timeZone).ToString(ConfigurationManager.AppSettings["DATE_FORMAT"], CultureInfo.InvariantCulture);
                 }
 
-                var personInCharges = approverDbos.Where(x => x.ApproverLevel == ApproverLevel.PersonInCharge).ToList();
-                var initialApprovers = approverDbos.Where(x => x.ApproverLevel == ApproverLevel.Approver && x.Sequence == 1).ToList();
+                var personInCharges = approverDbos.Where(x => x.ApproverLevel == ApproverLevel.LevelOne).ToList();
+                var initialApprovers = approverDbos.Where(x => x.ApproverLevel == ApproverLevel.LevelTwo && x.Sequence == 1).ToList();
                 var mocStatus = _repo.GetMocStatusById(request.MocStatusId, request.OrganisationId);
                 if (mocStatus == null)
                 {
@@ -325,8 +325,8 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = moduleId,
                         EntityId = categoryId,
-                        EntityTypeEnum = AuditLogEntityType.MocCategoryAdd,
-                        ChangeType = AuditLogChangeType.Add,
+                        EntityTypeEnum = AuditLogEntityType.MocCategory,
+                        ChangeType = AuditLogChangeType.Created,
                         OldValue = null,
                         NewValue = auditData,
                         UserId = _currentUserDetails.CurentUserId,
@@ -383,7 +383,7 @@ namespace IncidentReporter.API.BLL
             var errors = new List<string>();
 
             // Step 1: Load and convert config schemas
-            var allCheckTypes = await _repo.GetAllChecksType();
+            var allCheckTypes = await _repo.GetAllCheckTypes();
 
             foreach (var type in allCheckTypes)
             {

@@ -82,7 +82,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 string configJson = configToken?.ToString(Formatting.None) ?? "{}";
-                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson, enforceObject: true);
+                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson, true);
                 if (validationResponse.Status != ResponseStatus.Success)
                 {
                     return validationResponse; // Return failure immediately
@@ -185,7 +185,7 @@ namespace IncidentReporter.API.BLL
                     {
                         ModuleId = mimetoModuleId,
                         EntityId = categoryId,
-                        EntityTypeEnum = AuditLogEntityType.MOCCategory,
+                        EntityTypeEnum = AuditLogEntityType.MocCategory,
                         ChangeType = AuditLogChangeType.Updated,
                         OldValue = oldValue,
                         NewValue = newValue,
@@ -382,7 +382,7 @@ namespace IncidentReporter.API.BLL
                     response.HttpStatusCode = 404;
                     return response;
                 }
-                if (type == MocCommentEntityType.MocRequest)
+                if (type == MocCommentEntityType.Moc)
                 {
                     var mocRequestExists = _repo.MocRequestExists(entityId, orgId);
                     if (!mocRequestExists)
@@ -414,14 +414,14 @@ namespace IncidentReporter.API.BLL
                 filter.PageNumber = ((filter.PageNumber - 1) * filter.PageLimit);
 
                 List<MocHistoryDBO> mocHistoryDetails = _repo.GetMocHistoryByEntityIdAndType(filter, entityId, type, out recordCount);
-                if (type == MocCommentEntityType.MocRequest && mocHistoryDetails != null)
+                if (type == MocCommentEntityType.Moc && mocHistoryDetails != null)
                 {
                     // Attachments load concurrently, one repo call per history row, and only for
                     // request history. A null result becomes an empty list so callers never see
                     // null.
                     await Task.WhenAll(mocHistoryDetails.Select(async history =>
                     {
-                        history.Attachments = await _repo.GetMocHistoryAttachments(history.Id, IncidentReporter.DAL.Models.EntityType.MocComment)
+                        history.Attachments = await _repo.GetMocHistoryAttachments(history.Id, IncidentReporter.DAL.Models.EntityType.MocHistory)
                             ?? new List<MocHistoryAttachmentDBO>();
                     }));
                 }

@@ -48,7 +48,7 @@ namespace IncidentReporter.API.BLL
                 bool hasStatus = createMocCommentRequest.StatusId.HasValue && createMocCommentRequest.StatusId.HasValue;
 
                 MocDBO mocDetails = await _repo.GetMocInfo(orgId, mocId).ConfigureAwait(false);
-                MocStatusDBO existingMocStatus = _repo.GetMocStatusById(mocDetails.Status, orgId);
+                MocStatusDBO existingMocStatus = _repo.GetMocStatusById(mocDetails.MocStatusId, orgId);
                 MocStatusDBO updatedMocStatus = null; // Only assign if the status is actually getting updated
 
                 if (hasStatus)
@@ -73,7 +73,7 @@ namespace IncidentReporter.API.BLL
                             await SendMocApprovedInformToCreatorNotificationAsync(approver.UserId, mocId, orgId, DateTime.UtcNow).ConfigureAwait(false);
                         }
 
-                        var l1Approvers = _repo.GetApproversByLevelAndMocId(mocId, orgId, ApproverLevel.L1);
+                        var l1Approvers = _repo.GetApproversByLevelAndMocId(mocId, orgId, ApproverLevel.LevelOne);
                         int l1ApproverCount = l1Approvers.Count;
                         int approvedL1ApproverCount = l1Approvers.Count(a => a.IsApproved);
 
@@ -84,7 +84,7 @@ namespace IncidentReporter.API.BLL
 
                         //Check if L2 Approvers exists
                         var l2Approvers = _repo.GetApproversByMocId(mocId, orgId)
-                            .Where(a => a.ApproverLevel == ApproverLevel.L2 && a.Status == RecordStatus.Active)
+                            .Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active)
                             .ToList();
                         if (l2Approvers.Count > 0 && updatedMocStatus.Position == 5)
                         {
@@ -161,8 +161,8 @@ namespace IncidentReporter.API.BLL
                                             ApproverId = approver.Id,
                                             UserId = currentUserId,
                                             Clarification = createMocCommentRequest.Comment,
-                                            ClarificationStatus = MocClarificationStatusEnum.Open, // Open
-                                            ClarificationStatusString = MocClarificationStatusEnum.Open.ToString(),
+                                            ClarificationStatus = MocClarificationStatusEnum.Pending, // Open
+                                            ClarificationStatusString = MocClarificationStatusEnum.Pending.ToString(),
                                             CreatedBy = currentUserId,
                                             ModifiedBy = currentUserId,
                                             CreatedOn = now,
@@ -189,8 +189,8 @@ namespace IncidentReporter.API.BLL
                                     MocClarificationDBO updatedClarification = new MocClarificationDBO
                                     {
                                         Answer = createMocCommentRequest.Comment,
-                                        ClarificationStatus = MocClarificationStatusEnum.Close, // Resolved
-                                        ClarificationStatusString = MocClarificationStatusEnum.Close.ToString(),
+                                        ClarificationStatus = MocClarificationStatusEnum.Clarified, // Resolved
+                                        ClarificationStatusString = MocClarificationStatusEnum.Clarified.ToString(),
                                         ModifiedBy = currentUserId,
                                         ModifiedOn = now
                                     };
@@ -212,8 +212,8 @@ namespace IncidentReporter.API.BLL
                                         ApproverId = approver.Id,
                                         UserId = currentUserId,
                                         Clarification = createMocCommentRequest.Comment,
-                                        ClarificationStatus = MocClarificationStatusEnum.Open, //open
-                                        ClarificationStatusString = MocClarificationStatusEnum.Open.ToString(),
+                                        ClarificationStatus = MocClarificationStatusEnum.Pending, //open
+                                        ClarificationStatusString = MocClarificationStatusEnum.Pending.ToString(),
                                         CreatedBy = currentUserId,
                                         ModifiedBy = currentUserId,
                                         CreatedOn = now,
@@ -233,8 +233,8 @@ namespace IncidentReporter.API.BLL
                                         ApproverId = currentUserId,
                                         UserId = currentUserId,
                                         Clarification = createMocCommentRequest.Comment,
-                                        ClarificationStatus = MocClarificationStatusEnum.Open, // Open
-                                        ClarificationStatusString = MocClarificationStatusEnum.Open.ToString(),
+                                        ClarificationStatus = MocClarificationStatusEnum.Pending, // Open
+                                        ClarificationStatusString = MocClarificationStatusEnum.Pending.ToString(),
                                         CreatedBy = currentUserId,
                                         ModifiedBy = currentUserId,
                                         CreatedOn = now,

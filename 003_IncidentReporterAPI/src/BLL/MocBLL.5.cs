@@ -277,7 +277,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 // Log audit after successful update
-                await LogAuditAsync(mocId, AuditLogEntityType.MocRequest, AuditLogChangeType.Update, existingMocAuditLogData, updatedMocAuditLogData );
+                await LogAuditAsync(mocId, AuditLogEntityType.Moc, AuditLogChangeType.Updated, existingMocAuditLogData, updatedMocAuditLogData );
 
                 // Reminder handling logic
                 if (request.RemindersConfig != null)
@@ -391,7 +391,7 @@ namespace IncidentReporter.API.BLL
                 Directory.CreateDirectory(uploadDirectory);
 
                 var allAttachments = new List<object>();
-                string didPath = null;
+                List<string> didPath = null;
                 AttachmentsHelper.ProcessUploadedFiles(request, uploadDirectory, mocUploadFolder, allAttachments, didPath);
                 AttachmentsHelper.ProcessBase64Files(request, uploadDirectory, mocUploadFolder, allAttachments);
 
@@ -545,8 +545,8 @@ namespace IncidentReporter.API.BLL
                 null, "SendMocSubmitNotificationAsync");
 
             var approvers = _repo.GetApproversByMocId(mocId, orgId);
-            var initialApprovers = approvers.Where(x => x.ApproverLevel == ApproverLevel.AdHoc).ToList();
-            var firstLevelApprovers = approvers.Where(x => x.ApproverLevel == ApproverLevel.FirstLevel && x.Sequence == 1).ToList();
+            var initialApprovers = approvers.Where(x => x.ApproverLevel == ApproverLevel.LevelOne).ToList();
+            var firstLevelApprovers = approvers.Where(x => x.ApproverLevel == ApproverLevel.LevelTwo && x.Sequence == 1).ToList();
 
             List<int> userIds = new List<int>();
             // Ad hoc approvers take priority. First-level approvers with sequence 1 are notified

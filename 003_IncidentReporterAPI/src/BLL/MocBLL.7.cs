@@ -308,19 +308,19 @@ namespace IncidentReporter.API.BLL
             await SendNotificationToNextL2Approvers(mocId, orgId, nextSequence)
                 .ConfigureAwait(false);
 
-            var allL1Approvers = _repo.GetApproversByLevelAndMocId(mocId, orgId, ApproverLevel.LEVEL_1);
+            var allL1Approvers = _repo.GetApproversByLevelAndMocId(mocId, orgId, ApproverLevel.LevelTwo);
             int totalL1Count = allL1Approvers.Count;
             int approvedL1Count = allL1Approvers.Count(a => a.IsApproved);
 
             return totalL1Count == approvedL1Count
-                ? _repo.GetMocStatusByOrgIdAndPosition(orgId, (int)MocStatuses.READY_FOR_REVIEW)
-                : _repo.GetMocStatusByOrgIdAndPosition(orgId, (int)MocStatuses.PENDING);
+                ? _repo.GetMocStatusByOrgIdAndPosition(orgId, (int)MocStatusPosition.ReadyForReview)
+                : _repo.GetMocStatusByOrgIdAndPosition(orgId, (int)MocStatusPosition.Pending);
         }
 
         public async Task SendNotificationToNextL2Approvers(int mocId, int orgId, int sequence)
         {
             var nextApprovers = _repo.GetApproversByMocId(mocId, orgId)
-                .Where(a => a.ApproverLevel == ApproverLevel.LEVEL_1 && a.Sequence == sequence)
+                .Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Sequence == sequence)
                 .ToList();
 
             var userIds = nextApprovers.Where(a => a.UserId > 0).Select(a => a.UserId).ToList();
@@ -341,7 +341,7 @@ namespace IncidentReporter.API.BLL
 
             // Check if there are undeleted, pending L0 approvers.
             var activePendingL0ApproversList = approvers
-                .Where(x => x.ApproverLevel == ApproverLevel.LEVEL_0 && x.Status == RecordStatus.ACTIVE && !x.IsApproved)
+                .Where(x => x.ApproverLevel == ApproverLevel.LevelOne && x.Status == RecordStatus.Active && !x.IsApproved)
                 .ToList();
 
             if (activePendingL0ApproversList.Any())
@@ -364,7 +364,7 @@ namespace IncidentReporter.API.BLL
 
             // If no valid L0 approvers, check for pending L1 approvers
             var pendingL1Approver = approvers
-                .Where(x => x.ApproverLevel == ApproverLevel.LEVEL_1 && x.Status == RecordStatus.ACTIVE)
+                .Where(x => x.ApproverLevel == ApproverLevel.LevelTwo && x.Status == RecordStatus.Active)
                 .OrderBy(x => x.Sequence)
                 .ToList()
                 .FirstOrDefault(x => !x.IsApproved);

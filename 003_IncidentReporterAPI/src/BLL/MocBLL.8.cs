@@ -32,7 +32,7 @@ namespace IncidentReporter.API.BLL
 
                 var pendingWithList = new List<string>();
 
-                var serial1 = currentMocApprovers.Where(x => x.ApproverLevel == ApproverLevel.Serial1 && x.Status == RecordStatus.Active && !x.IsApproved).ToList();
+                var serial1 = currentMocApprovers.Where(x => x.ApproverLevel == ApproverLevel.LevelOne && x.Status == RecordStatus.Active && !x.IsApproved).ToList();
 
                 if (serial1.Any())
                 {
@@ -50,7 +50,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // If serial 1 doesn't have any pending approvals then only look at serial 2 approvals
                     var currentSerial2Approver = currentMocApprovers
-                        .Where(x => x.ApproverLevel == ApproverLevel.Serial2 && x.Status == RecordStatus.Active)
+                        .Where(x => x.ApproverLevel == ApproverLevel.LevelTwo && x.Status == RecordStatus.Active)
                         .OrderBy(x => x.Sequence)
                         .FirstOrDefault(x => !x.IsApproved);
 
@@ -99,8 +99,8 @@ namespace IncidentReporter.API.BLL
 
                 // Update the clarification's status and answer
                 clarification.Answer = commentItem.Comment;
-                clarification.ClarificationStatus = MocClarificationStatusEnum.Answered;
-                clarification.ClarificationStatusString = MocClarificationStatusEnum.Answered.ToString();
+                clarification.ClarificationStatus = MocClarificationStatusEnum.Clarified;
+                clarification.ClarificationStatusString = MocClarificationStatusEnum.Clarified.ToString();
                 clarification.ModifiedBy = _currentUserDetails.CurentUserId;
                 clarification.ModifiedOn = DateTime.UtcNow;
                 clarificationsToUpdate.Add(clarification);

@@ -156,7 +156,7 @@ namespace IncidentReporter.API.BLL
                         {
                             AttachmentTypeName = attachments[i].AttachmentType.ToString(),
                             Path = attachments[i].RelativePath,
-                            EntityType = EntityType.MOCHistory,
+                            EntityType = EntityType.MocHistory,
                             EntityId = Convert.ToInt32(mocHistoryId),
                             Created = DateTime.UtcNow,
                             CreatedBy = _currentUserDetails.CurentUserId,
@@ -175,7 +175,7 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Success;
                 // The response carries the saved relative paths in the same order the files were
                 // posted.
-                response.Data = new ib<List<string>>(FilePaths);
+                response.Data = FilePaths;
             }
             catch (Exception ex)
             {
@@ -219,19 +219,19 @@ namespace IncidentReporter.API.BLL
                     }
                     else if (approver.TotalClarifications > 0)
                     {
-                        // An approver who has not approved but has clarifications is NotResponded
-                        // while any clarification is still pending, and Responded once all are
-                        // answered. For example, 3 total with 1 pending gives NotResponded, and 3
-                        // total with 0 pending gives Responded.
+                        // An approver who has not approved but has clarifications is SeekClarification
+                        // while any clarification is still pending, and NotApproved once all are
+                        // answered. For example, 3 total with 1 pending gives SeekClarification, and 3
+                        // total with 0 pending gives NotApproved.
                         approver.ApproverStatus = approver.PendingClarifications > 0
-                            ? MocApproverStatus.NotResponded
-                            : MocApproverStatus.Responded;
+                            ? MocApproverStatus.SeekClarification
+                            : MocApproverStatus.NotApproved;
                     }
                     else
                     {
                         // An approver with no approval and no clarifications is also reported as
-                        // Responded, the same as one whose clarifications are all answered.
-                        approver.ApproverStatus = MocApproverStatus.Responded;
+                        // NotApproved, the same as one whose clarifications are all answered.
+                        approver.ApproverStatus = MocApproverStatus.NotApproved;
                     }
                 }
 

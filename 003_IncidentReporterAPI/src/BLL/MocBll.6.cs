@@ -75,7 +75,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     Status = RecordStatus.Active
                 };
-                auditComment.EntityType = entityType == AuditLogEntityType.MOC_REQUEST ? MocCommentEntityType.MOC_REQUEST : MocCommentEntityType.MOC_APPROVERS;
+                auditComment.EntityType = entityType == AuditLogEntityType.Moc ? MocCommentEntityType.Moc : MocCommentEntityType.MocCategory;
                 _repo.InsertMocHistory(auditComment);
 
             }

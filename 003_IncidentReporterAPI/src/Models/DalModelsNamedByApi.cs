@@ -19,8 +19,6 @@ namespace IncidentReporter.DAL.Models
 
     public class InspectionStatusCountSummaryDTO { }
 
-    public class MocStatusDBO { }
-
     public class PermitToWorkUserDTO { }
 
     /// <summary>Fixed lookups the BLLs and access attributes read.</summary>
