@@ -219,8 +219,8 @@ namespace IncidentReporter.API.Controllers
             var mocBll = new MocBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // Moc history and category history share one business method. The entity type decides
             // whether the second id is read as a moc id or a category id, so
-            // MocCommentEntityType.MOC must stay paired with this route.
-            BaseResponse mocHistories = await mocBll.GetMocHistory(orgId, mocId, filter, MocCommentEntityType.MOC);
+            // MocCommentEntityType.Moc must stay paired with this route.
+            BaseResponse mocHistories = await mocBll.GetMocHistory(orgId, mocId, filter, MocCommentEntityType.Moc);
             return mocHistories;
         }
 
@@ -236,9 +236,9 @@ namespace IncidentReporter.API.Controllers
         {
             var mocBll = new MocBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // This passes a category id in the slot that GetMocHistory also uses for moc ids.
-            // MocCommentEntityType.Category is what keeps the lookup on categories, so the two
+            // MocCommentEntityType.MocCategory is what keeps the lookup on categories, so the two
             // must change together.
-            BaseResponse mocHistories = await mocBll.GetMocHistory(orgId, categoryId, filter, MocCommentEntityType.Category);
+            BaseResponse mocHistories = await mocBll.GetMocHistory(orgId, categoryId, filter, MocCommentEntityType.MocCategory);
             return mocHistories;
         }
 
