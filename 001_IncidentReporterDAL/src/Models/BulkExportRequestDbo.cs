@@ -9,7 +9,7 @@ namespace IncidentReporter.DAL.Models
         public int ModuleId { get; set; }
         public string FiltersJson { get; set; }
         public int RequestedBy { get; set; }
-        public int Status { get; set; }
+        public BulkExportStatus Status { get; set; }
         public int CreatedBy { get; set; }
         public int ModifiedBy { get; set; }
         public DateTime CreatedOn { get; set; }
@@ -17,7 +17,7 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public DateTime ModifiedOn { get; set; }
         public string ModuleName { get; set; }
-        public int TaskEngineBatchId { get; set; }
+        public string TaskEngineBatchId { get; set; }
         public string RequestedByFirstName { get; set; }
         public string RequestedByLastName { get; set; }
         public string RequestedByEmail { get; set; }

@@ -13,6 +13,12 @@ namespace IncidentReporter.DAL.Models
         public string CategoryName { get; set; }
         public int SiteId { get; set; }
         public List<YearlyTrendDto> Trend { get; set; }
+        public string ModuleName { get; set; }
+        public string SiteName { get; set; }
+        public int OrgId { get; set; }
+        public string OrgName { get; set; }
+        public int Count { get; set; }
+        public decimal WeightedScore { get; set; }
     }
 
     public class YearlyTrendDto
@@ -35,6 +41,11 @@ namespace IncidentReporter.DAL.Models
         public int SiteId { get; set; }
         public int Year { get; set; }
         public int Count { get; set; } // Count of records for that Year
+        public string ModuleName { get; set; }
+        public string SiteName { get; set; }
+        public int OrgId { get; set; }
+        public string OrgName { get; set; }
+        public decimal WeightedScore { get; set; }
     }
 
     /// <summary>
@@ -115,6 +126,16 @@ namespace IncidentReporter.DAL.Models
         public int? DepartmentId { get; set; }
         public int Ftm { get; set; }
         public int Ytd { get; set; }
+        public string ModuleName { get; set; }
+        public bool? Reportable { get; set; }
+    }
+
+    public class LaggingIndicatorTrendsRequestDto
+    {
+        public int? SiteId { get; set; }
+        public List<int> Modules { get; set; }
+        public DateTime? FromDate { get; set; }
+        public DateTime? ToDate { get; set; }
     }
 
     public class TableWidgetRequestDto
@@ -137,5 +158,22 @@ namespace IncidentReporter.DAL.Models
         public int SiteId { get; set; }
         public string SiteName { get; set; }
         public List<ModuleTableDataDto> Modules { get; set; }
+        public ReportableData Reportable { get; set; }
+        public ReportableData NonReportable { get; set; }
+        public DepartmentData Department { get; set; }
+    }
+
+    /// <summary>
+    /// One chart series of the table widget: Counts[i] belongs to Types[i].
+    /// </summary>
+    public class ReportableData
+    {
+        public List<int> Counts { get; set; }
+        public List<string> Types { get; set; }
+    }
+
+    /// <summary>The table widget's department series, in the same shape.</summary>
+    public class DepartmentData : ReportableData
+    {
     }
 }

@@ -24,8 +24,8 @@ namespace IncidentReporter.DAL.Models
         public List<int> LocationId { get; set; }
         public List<int> DivisionId { get; set; }
         public int OrgId { get; set; }
-        public DateTime StartDate { get; set; }
-        public DateTime EndDate { get; set; }
+        public DateTime? StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
         public List<int> DivId { get; set; }
         public DateTime? FromDate { get; set; }
         public DateTime? ToDate { get; set; }

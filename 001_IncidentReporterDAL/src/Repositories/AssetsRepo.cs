@@ -288,19 +288,19 @@ namespace IncidentReporter.DAL.Repositories
                                   new { OrganisationId = organisationId, Status = (int)RecordStatus.Active });
         }
 
-        /// <summary>The ids of the organisation's active asset types among the given ids.</summary>
-        public List<int> GetAssetTypesByOrgAndAssetTypeIds(int organisationId, List<int> assetTypeIds)
+        /// <summary>The organisation's active asset types (id and name) among the given ids.</summary>
+        public List<AssetTypesDBO> GetAssetTypesByOrgAndAssetTypeIds(int organisationId, List<int> assetTypeIds)
         {
             if (assetTypeIds == null || assetTypeIds.Count == 0)
-                return new List<int>();
+                return new List<AssetTypesDBO>();
 
             bool openConn = false;
             try
             {
-                const string sql = @"SELECT id FROM asset_types
+                const string sql = @"SELECT id AS Id, asset_type AS AssetType FROM asset_types
                                      WHERE org_id = @OrganisationId AND id IN @AssetTypeIds AND status = @Status";
                 openConn = OpenConnection();
-                return _conn.Query<int>(sql, new { OrganisationId = organisationId, AssetTypeIds = assetTypeIds, Status = (int)RecordStatus.Active }).ToList();
+                return _conn.Query<AssetTypesDBO>(sql, new { OrganisationId = organisationId, AssetTypeIds = assetTypeIds, Status = (int)RecordStatus.Active }).ToList();
             }
             finally
             {

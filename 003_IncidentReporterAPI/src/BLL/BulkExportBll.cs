@@ -14,9 +14,7 @@ using Newtonsoft.Json.Linq;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models.DTOs.Ptw;
-using IncidentReporter.API.Models.Ptw;
 using IncidentReporter.DAL.Models.DTOs.WorkPermitV2;
-using IncidentReporter.API.BLL.Whatsapp;
 using System.Dynamic;
 
 namespace IncidentReporter.API.BLL
@@ -103,7 +101,7 @@ namespace IncidentReporter.API.BLL
                     ModuleId = moduleId,
                     FiltersJson = request.Filters != null ? JsonConvert.SerializeObject(request.Filters) : null,
                     RequestedBy = _currentUserDetails.CurentUserId,
-                    Status = BulkExportStatus.InProgress,
+                    Status = BulkExportStatus.Processing,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                 }).ConfigureAwait(false);
@@ -192,7 +190,7 @@ namespace IncidentReporter.API.BLL
                     ModuleId = moduleId,
                     FiltersJson = filtersJson,
                     RequestedBy = _currentUserDetails.CurentUserId,
-                    Status = BulkExportStatus.InProgress,
+                    Status = BulkExportStatus.Processing,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                 }).ConfigureAwait(false);
@@ -314,7 +312,7 @@ namespace IncidentReporter.API.BLL
                     ModuleId = moduleId,
                     FiltersJson = request.Filters != null ? JsonConvert.SerializeObject(request.Filters) : null,
                     RequestedBy = _currentUserDetails.CurentUserId,
-                    Status = BulkExportStatus.InProgress,
+                    Status = BulkExportStatus.Processing,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                 }).ConfigureAwait(false);

@@ -6,11 +6,9 @@ using IncidentReporter.DAL.Repositories;
 using IncidentReporter.API.Filters;
 using Newtonsoft.Json;
 using System.Net;
-using static IncidentReporter.DAL.Repositories.AccessRepo;
 using System.Collections.Generic;
 using System.Web.SessionState;
 using System.Web;
-using IncidentReporter.API.Common;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -283,9 +281,9 @@ namespace IncidentReporter.API.BLL
                         date = monthDate.ToString("MMM yyyy"),
                         categories = categories.Select(cat => new
                         {
-                            id = cat.Id,
-                            name = cat.Name,
-                            count = counts.FirstOrDefault(c => c.Year == monthDate.Year && c.Month == monthDate.Month && c.CategoryId == cat.Id)?.Count ?? 0
+                            id = cat.TicketCategoryId,
+                            name = cat.TicketCategoryName,
+                            count = counts.FirstOrDefault(c => c.YearNum == monthDate.Year && c.MonthNum == monthDate.Month && c.SafetyAlertCategoryId == cat.TicketCategoryId)?.Count ?? 0
                         }).ToList()
                     })?.Cast<object>()?.ToList();
 
@@ -334,18 +332,18 @@ namespace IncidentReporter.API.BLL
 
                 // cache this data with some expiry to reduce frequent calls to the database & improve performance
                 var counts = await AsyncCacheHelper.GetOrSetAsync(cacheKey, async () =>
-                   await _repo.GetSafetyAlertCountsBySiteAndDivisionV2Async(orgId, siteIds, fromDate, toDate), 15);
+                   await _repo.GetSafetyAlertSitesComparison(orgId, siteIds, divisionIds, fromDate, toDate), 15);
 
                 // Step 5: Projection
                 var siteData = sites.Select(site => new
                 {
                     siteId = site.Id,
-                    siteName = site.Name,
+                    siteName = site.LocationName,
                     divisions = divisions.Select(div => new
                     {
                         divisionId = div.Id,
-                        divisionName = div.Name,
-                        safetyAlerts = counts.FirstOrDefault(c => c.SiteId == site.Id && c.DivisionId == div.Id)?.Count ?? 0
+                        divisionName = div.DivisionName,
+                        safetyAlerts = counts.FirstOrDefault(c => c.SiteId == site.Id && c.TicketCategoryId == div.Id)?.Count ?? 0
                     }).ToList()
                 }).ToList()?.Cast<object>()?.ToList();
 
@@ -414,8 +412,8 @@ namespace IncidentReporter.API.BLL
                         categories = categories.Select(cat => new
                         {
                             id = cat.Id,
-                            name = cat.Name,
-                            count = counts.FirstOrDefault(c => c.Year == monthDate.Year && c.Month == monthDate.Month && c.CategoryId == cat.Id)?.Count ?? 0
+                            name = cat.CategoryName,
+                            count = counts.FirstOrDefault(c => c.YearNum == monthDate.Year && c.MonthNum == monthDate.Month && c.IncidentCategoryId == cat.Id)?.Count ?? 0
                         }).ToList()
                     })?.Cast<object>()?.ToList();
 
@@ -460,14 +458,14 @@ namespace IncidentReporter.API.BLL
 
                 // Cached result using a unified key builder
                 var inspectionsCompletedBySites = await AsyncCacheHelper.GetOrSetAsync(
-                    key: AsyncCacheHelper.BuildCacheKey(orgId, "InspectionsCompletedBySites", filter.SiteIds, filter.FromDate, filter.ToDate),
-                    factory: async () =>
+                    cacheKey: AsyncCacheHelper.BuildCacheKey(orgId, "InspectionsCompletedBySites", filter.SiteIds, filter.FromDate, filter.ToDate),
+                    fetchFunction: async () =>
                     {
                         var result = await _repo.GetInspectionsCompletedBySitesAsync(orgId, filter)
                                                 .ConfigureAwait(false);
                         return result;
                     },
-                    CachetimeInMin: 15
+                    ttlMinutes: 15
                 );
 
                 response.Data = new { inspectionsCompletedBySites = inspectionsCompletedBySites };
@@ -504,14 +502,14 @@ namespace IncidentReporter.API.BLL
                 }
 
                 List<DaysSinceSafetyAlertDTO> daysSinceSafetyAlerts = await AsyncCacheHelper.GetOrSetAsync(
-                    key: AsyncCacheHelper.BuildCacheKey(orgId, "DaysSinceSafetyAlertsReportedData"),
-                    factory: async () =>
+                    cacheKey: AsyncCacheHelper.BuildCacheKey(orgId, "DaysSinceSafetyAlertsReportedData"),
+                    fetchFunction: async () =>
                     {
                         var result = await _repo.GetDaysSinceSafetyAlertsReportedAsync(orgId)
                                                 .ConfigureAwait(false);
                         return result;
                     },
-                    CachetimeInMin: 15
+                    ttlMinutes: 15
                 );
 
                 response.Data = new { daysSinceSafetyAlerts = daysSinceSafetyAlerts };

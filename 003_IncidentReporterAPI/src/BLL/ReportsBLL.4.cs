@@ -7,12 +7,9 @@ using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
-using IncidentReporter.API.Models.DocumentGeneration;
 using System.Web;
-using IncidentReporter.DAL.Models.Cobot;
 using Amazon.S3;
 using System.Data;
-using IncidentReporter.API.PtwTranslationService;
 
 namespace IncidentReporter.API.BLL
 {
@@ -42,7 +39,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // A user with no accessible sites gets a successful empty result, not an
                     // error.
-                    response.Data = new ReportsResponse<List<PtwCountsDto>>(new List<PtwCountsDto>());
+                    response.Data = new GenericResponse<List<PtwCountsDto>>(new List<PtwCountsDto>());
                     response.Status = ResponseStatus.Success;
                     return response;
                 }
@@ -61,7 +58,7 @@ namespace IncidentReporter.API.BLL
                     siteIds = siteIds.Where(id => userSiteIds.Contains(id)).ToList();
                     if (!siteIds.Any())
                     {
-                        response.Data = new ReportsResponse<List<PtwCountsDto>>(new List<PtwCountsDto>());
+                        response.Data = new GenericResponse<List<PtwCountsDto>>(new List<PtwCountsDto>());
                         response.Status = ResponseStatus.Success;
                         return response;
                     }
@@ -106,7 +103,7 @@ namespace IncidentReporter.API.BLL
                     .ToList();
 
                 response.Status = ResponseStatus.Success;
-                response.Data = new ReportsResponse<List<PtwCountsDto>>(data);
+                response.Data = new GenericResponse<List<PtwCountsDto>>(data);
             }
             catch (Exception ex)
             {

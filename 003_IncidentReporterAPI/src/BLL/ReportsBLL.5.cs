@@ -5,30 +5,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using static IncidentReporter.API.Models.Enums;
 using IncidentReporter.DAL;
 using System.Data;
-using static IncidentReporter.DAL.Models.Enums;
-using static IncidentReporter.DAL.Queries.DataColumns;
 using IncidentReporter.API.Helpers;
 using System.Web.UI.WebControls;
-using static IncidentReporter.API.Models.Enums.ResponseMessages;
 using System.Text.RegularExpressions;
 using System.Data.Common;
 using IncidentReporter.API.BLL;
-using IncidentReporter.DAL.Models.TableModels;
 using System.Security.Principal;
-using IncidentReporter.DAL.Queries;
 using System.Data.Odbc;
 using System.Threading.Tasks;
-using static IncidentReporter.DAL.Models.TableModels.SelectDropDownItemModel;
-using IncidentReporter.DAL.Models.TableModels.Form;
 using NLog;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.CategoryConfigurations;
-using IncidentReporter.DAL.Models.DTOs.MOC;
-using static IncidentReporter.API.Models.Enums.SearchBasedColumns;
-using IncidentReporter.Helpers;
 
 namespace IncidentReporter.API.BLL
 {
@@ -116,14 +105,13 @@ namespace IncidentReporter.API.BLL
                     var result2 = await categoryConfigRepo.GetCategoryConfigurationsAsync(
                         orgId: orgId,
                         moduleId: moduleId,
-                        filterDto: new CategoryConfigurationFilterParamsDto
+                        filter: new CategoryConfigurationFilterParamsDto
                         {
                             PageNumber = 0,
                             PageLimit = 0,
                             FetchAll = false
                         },
-                        categoryConfigIdsToInclude: uniqueIds,
-                        applyActiveFilter: true
+                        categoryIds: uniqueIds
                     );
 
                     // Map result to dictionary (Id -> Name)
@@ -392,7 +380,7 @@ namespace IncidentReporter.API.BLL
                 var rawData = await _repo.GetLaggingIndicatorTrendsAsync(
                     orgId: orgId,
                     siteIds: siteIdsToQuery,
-                    modules: enabledModules,
+                    moduleIds: enabledModules,
                     fromDate: request.FromDate,
                     toDate: request.ToDate
                 );
@@ -428,7 +416,7 @@ namespace IncidentReporter.API.BLL
                             SiteName = firstItem.SiteName,
                             OrgId = firstItem.OrgId,
                             OrgName = firstItem.OrgName,
-                            Count = g.Sum(x => x.BaseCount),
+                            Count = g.Sum(x => x.Count),
                             WeightedScore = g.Sum(x => x.WeightedScore)
                         };
                     })

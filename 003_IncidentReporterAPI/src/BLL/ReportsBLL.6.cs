@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Incidentreporter.API.Helpers;
 using IncidentReporter.API.Filters;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
@@ -14,7 +13,6 @@ using IncidentReporter.DAL.Models.DTOs.CategoryConfigurations;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using IncidentReporter.API.Filters.Attributes;
 #endregion
 
 namespace IncidentReporter.API.BLL

@@ -1,6 +1,4 @@
 using IncidentReporter.API.BLL;
-using IncidentReporter.API.DAL;
-using IncidentReporter.API.DAL.Models;
 using IncidentReporter.API.Filters;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
@@ -22,7 +20,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.OWNED_ORGS, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Heatmap", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Heatmap", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [Route("Reports/Heatmap")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "OrgId", PropertyLocation = PropertyLocationEnum.Query)]
         public async Task<BaseResponse> GetHeatMapData([FromUri] ReportsFilter objReportsFilter)
@@ -41,7 +39,7 @@ namespace IncidentReporter.API.Controllers
         }
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [Route("Reports/IncidentStatusReport")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "OrgId", PropertyLocation = PropertyLocationEnum.Query)]
         public async Task<BaseResponse> IncidentStatusReportAsync([FromUri] ReportsFilter objReportsFilter)
@@ -73,7 +71,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Reports", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Reports", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [Route("Reports/Organisation/{orgId}/FieldstaffReport/{reportType}")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetFieldstaffStatsReport(int orgId, int reportType, [FromUri] FieldstaffStatsFilter fieldStaffFilter)
@@ -96,7 +94,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [Route("Organisations/{orgId}/Reports/SafetyAlertAcrossSites")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("SafetyAlertsByMonth", 15)]
@@ -106,7 +104,7 @@ namespace IncidentReporter.API.Controllers
             return await objReportsBLL.GetSafetyAlertsByMonth(orgId, filter);
         }
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/IncidentsByMonth"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/IncidentsByMonth"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("IncidentsByMonth", 15)]
         public async Task<BaseResponse> GetIncidentsByMonth(int orgId, [FromBody] DashboardReportFilter filter)
         {
@@ -117,7 +115,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
-        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [CacheResponse("InspectionsCompletedBySites")]
         [Route("Organisations/{orgId}/Reports/InspectionsCompletedBySites")]
         public async Task<BaseResponse> GetInspectionsCompletedBySites(int orgId, [FromBody] DashboardReportFilter filter)
@@ -128,7 +126,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("DaysSinceSafetyAlertsReportedData")]
         [Route("Organisations/{orgId}/Reports/DaysSinceSafetyAlertsReported")]
@@ -149,7 +147,7 @@ namespace IncidentReporter.API.Controllers
             return await objReportsBLL.GetSafetyAlertSitesData(orgId, filter);
         }
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/InspectionByStatuses"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/InspectionByStatuses"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("InspectionsComparisonBySites")]
         public async Task<BaseResponse> GetInspectionStatuses(int orgId, [FromBody] DashboardReportFilter filter)
         {
@@ -159,7 +157,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true)]
-        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access)]
+        [MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Reports/DaysSinceIncidentsReported")]
         [CacheResponse("DaysSinceIncidentsReportedData")]
@@ -169,7 +167,7 @@ namespace IncidentReporter.API.Controllers
             return await reportBLL.GetDaysSinceIncidentsReported(orgId);
         }
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/IncidentsComparisonBySites"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/IncidentsComparisonBySites"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("IncidentsComparisonBySites", 15)]
         public async Task<BaseResponse> GetIncidentsComparisonBySites(int orgId, [FromBody] DashboardReportFilter filter)
         {
@@ -177,7 +175,7 @@ namespace IncidentReporter.API.Controllers
             return await objReportsBLL.GetIncidentsComparisonBySites(orgId, filter);
         }
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/PermitToWorkByStatuses"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/PermitToWorkByStatuses"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("PermitToWorkByStatuses", 15)]
         public async Task<BaseResponse> GetPermitToWorkByStatuses(int orgId, [FromBody] DashboardReportFilter filter)
         {
@@ -185,7 +183,7 @@ namespace IncidentReporter.API.Controllers
             return await objReportsBLL.GetPermitToWorkByStatusesAsync(orgId, filter);
         }
 
-        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/PermitToWorkByStatusesAndSites"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/PermitToWorkByStatusesAndSites"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetPermitToWorkByStatusesAndSites(int orgId, [FromUri] DashboardReportFilter filter)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -194,35 +192,35 @@ namespace IncidentReporter.API.Controllers
 
         #region Dashboards
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Create = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/Dashboards"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Create = (int)MimetoAccessLevelEnum.ADD), Route("Organisations/{orgId}/Reports/Dashboards"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse CreateDashboard(int orgId, [FromBody] DashboardRequest request)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return objReportsBLL.CreateDashboard(orgId, request);
         }
 
-        [HttpPut, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Create = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPut, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Create = (int)MimetoAccessLevelEnum.ADD), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse UpdateDashboard(int orgId, int dashboardId, [FromBody] DashboardRequest request)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return objReportsBLL.UpdateDashboard(orgId, dashboardId, request);
         }
 
-        [HttpDelete, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Update = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpDelete, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Update = (int)MimetoAccessLevelEnum.ADD), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse DeleteDashboard(int orgId, int dashboardId)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return objReportsBLL.DeleteDashboard(orgId, dashboardId);
         }
 
-        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/Dashboards"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/Dashboards"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse GetDashboards(int orgId)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return objReportsBLL.GetDashboards(orgId);
         }
 
-        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/Dashboards/{dashboardId}"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public BaseResponse GetDashboardById(int orgId, int dashboardId)
         {
             ReportsBLL objReportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -232,20 +230,20 @@ namespace IncidentReporter.API.Controllers
 
         #region Dashboard V2
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard V2", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/LaggingIndicatorTrends"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard V2", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/LaggingIndicatorTrends"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetLaggingIndicatorTrends(int orgId, [FromBody] LaggingIndicatorTrendsRequestDto request)
         {
             ReportsBLL reportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return await reportsBLL.GetLaggingIndicatorTrendsAsync(orgId, request);
         }
 
-        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard V2", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/TableWidget"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard V2", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/TableWidget"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetTableWidgetData(int orgId, [FromBody] TableWidgetRequestDto request)
         {
             ReportsBLL reportsBLL = new ReportsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return await reportsBLL.GetTableWidgetDataAsync(orgId, request);
         }
-        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)moduleAccess.access), Route("Organisations/{orgId}/Reports/AuditQuarterWiseRemarks"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
+        [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, TokenVerrification: true), MimetoAuthorise(ModuleName = "Dashboard", Read = (int)MimetoAccessLevelEnum.VIEW), Route("Organisations/{orgId}/Reports/AuditQuarterWiseRemarks"), UserOrganisationAccess(ModuleName = ModuleNameEnum.Reports, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [CacheResponse("AuditQuarterWiseRemarks")]
         public async Task<BaseResponse> GetAuditQuarterWiseRemarks(int orgId, [FromUri] string quarter, [FromUri] int year)
         {
