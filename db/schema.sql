@@ -7249,6 +7249,10 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
+-- reports: a bulk export's Task Engine batch id is text (BulkExportRepo stores the id the Task Engine answers and
+-- finds the export by it when the engine's webhook names the batch).
+ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) NULL;
+
 -- ==================== end 003 ====================
 
 

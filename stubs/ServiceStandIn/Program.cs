@@ -24,6 +24,7 @@
 //   - the document extractor's templates (DOCUMENT_EXTRACTOR_API_BASE_URL: DocumentExtractor.cs),
 //   - the Brirovel assistant (BRIROVEL_API_BASE_URL = http://127.0.0.1:8086/brirovel: Brirovel.cs).
 //   - the Superset server of the embedded dashboards (SUPERSET_URL = http://127.0.0.1:8086/superset: Superset.cs).
+//   - the Task Engine of the bulk exports (TASK_ENGINE_BASE_URL = http://127.0.0.1:8086: TaskEngine.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -102,6 +103,8 @@ namespace ServiceStandIn
                     status = OblaLio.Describe(request.ContentType, request.Headers["X-API-Key"], body, out json);
                     answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
                 }
+                else if (path.StartsWith("/api/v1/batches", StringComparison.OrdinalIgnoreCase))
+                    status = TaskEngine.Handle(method, path, connectionString, "http://" + request.Url.Authority + "/", body, out answer, out contentType);
                 else if (path.StartsWith("/superset/", StringComparison.OrdinalIgnoreCase))
                 {
                     object json;
