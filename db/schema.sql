@@ -7420,6 +7420,10 @@ CREATE TABLE IF NOT EXISTS moc_history (
   status INT NULL
 );
 
+-- reports: a bulk export's Task Engine batch id is text (BulkExportRepo stores the id the Task Engine answers and
+-- finds the export by it when the engine's webhook names the batch).
+ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) NULL;
+
 -- ==================== end 003 ====================
 
 
