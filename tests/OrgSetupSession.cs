@@ -2,18 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
+using System.Net.Http;
+using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
-using Newtonsoft.Json;
+using Xunit;
 
 namespace IncidentReporter.Tests
 {
     /// <summary>
-    /// A portal user of a new organisation with two sites, whose access-control role grants full rights on the given
-    /// modules (read from MariaDB by the access-control stand-in), and a bearer token for that user signed with the
-    /// API's JWT_SALT (the site's .env), as the API's sign-in hands one out. Used by the organisation set-up tests
-    /// until sign-up and sign-in through the API can be used by them.
+    /// A customer who signs up (POST Register makes the user, owner of a new organisation) and signs in (POST Login)
+    /// through the API; before the sign-in the organisation gets two sites and a time zone, and the user an
+    /// access-control role with full rights on the given modules (read from MariaDB by the access-control stand-in),
+    /// so the token that Login hands out carries that role.
     /// </summary>
     public sealed class OrgSetupSession
     {
@@ -24,15 +24,27 @@ namespace IncidentReporter.Tests
         {
             var s = new OrgSetupSession();
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string email = "setup-" + tag + "@example.com";
+            const string password = "Setup#2026pass";
+            var registered = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Register", new
+            {
+                FirstName = "Set",
+                LastName = "Up",
+                Email = email,
+                Password = password,
+                OrganisationName = "Setup " + tag,
+            })).GetAwaiter().GetResult();
+            Assert.True(registered.Status == 200 && (string)registered.Body["Status"] == "Success", "POST Register: " + TestEnv.Show(registered));
+            s.UserId = (int)registered.Body["Data"]["Id"];
+            s.OrgId = (int)registered.Body["Data"]["Organisation"]["Id"];
             using (var db = TestEnv.OpenDb())
             {
-                s.UserId = Insert(db, "INSERT INTO users (first_name, last_name, display_name, email, status) VALUES ('Set', 'Up', 'Set Up', 'setup-" + tag + "@example.com', 1)");
                 int tz = Insert(db, "INSERT INTO timezones (timezone_code) VALUES ('UTC')");
-                s.OrgId = Insert(db, "INSERT INTO organisations (organisation_name, status, timezone_id) VALUES ('Setup " + tag + "', 1, " + tz + ")");
-                Insert(db, "INSERT INTO user_organisation (user_id, organisation_id, is_active) VALUES (" + s.UserId + ", " + s.OrgId + ", 1)");
+                new MySqlCommand("UPDATE organisations SET timezone_id = " + tz + " WHERE id = " + s.OrgId, db).ExecuteNonQuery();
                 s.SiteA = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('North " + tag + "', " + s.OrgId + ", 1, 1)");
                 s.SiteB = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('South " + tag + "', " + s.OrgId + ", 1, 1)");
                 s.RoleId = Insert(db, "INSERT INTO mimeto_roles (name, status) VALUES ('Setup " + tag + "', 1)");
+                Insert(db, "INSERT INTO user_mimeto_role (mimeto_role_id, org_id, user_id) VALUES (" + s.RoleId + ", " + s.OrgId + ", " + s.UserId + ")");
                 foreach (string module in modules)
                 {
                     var find = new MySqlCommand("SELECT id FROM mimeto_modules WHERE name = @name LIMIT 1", db);
@@ -42,7 +54,9 @@ namespace IncidentReporter.Tests
                     Insert(db, "INSERT INTO mimeto_module_privileges (mimeto_module_id, mimeto_role_id, `read`, `create`, `update`) VALUES (" + moduleId + ", " + s.RoleId + ", 2, 2, 2)");
                 }
             }
-            s.Token = SignToken(s.UserId, new Dictionary<int, List<int>> { { s.OrgId, new List<int> { s.RoleId } } });
+            var signedIn = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Login", new { Email = email, Password = password })).GetAwaiter().GetResult();
+            s.Token = signedIn.Body?.SelectTokens("$..Token").Select(t => (string)t).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+            Assert.True(signedIn.Status == 200 && !string.IsNullOrEmpty(s.Token), "POST Login: " + TestEnv.Show(signedIn));
             return s;
         }
 
@@ -56,33 +70,6 @@ namespace IncidentReporter.Tests
             var cmd = new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db);
             cmd.Parameters.AddWithValue("@name", name);
             return Convert.ToInt32(cmd.ExecuteScalar());
-        }
-
-        static string SignToken(int userId, Dictionary<int, List<int>> orgRoles)
-        {
-            string salt = File.ReadAllLines(Path.Combine(TestEnv.Root, "out", "site", ".env"))
-                .Where(l => l.StartsWith("JWT_SALT=")).Select(l => l.Substring("JWT_SALT=".Length).Trim()).First();
-            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            string header = Encode(JsonConvert.SerializeObject(new { alg = "HS256", typ = "JWT" }));
-            string payload = Encode(JsonConvert.SerializeObject(new
-            {
-                jti = Guid.NewGuid().ToString(),
-                userId,
-                iat = now,
-                exp = now + 3600,
-                OrgRoles = JsonConvert.SerializeObject(orgRoles),
-                IsPortalUser = true,
-                IsAppClient = false
-            }));
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(salt)))
-                return header + "." + payload + "." + Encode(hmac.ComputeHash(Encoding.UTF8.GetBytes(header + "." + payload)));
-        }
-
-        static string Encode(string text) { return Encode(Encoding.UTF8.GetBytes(text)); }
-
-        static string Encode(byte[] bytes)
-        {
-            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
     }
 }
