@@ -36,7 +36,7 @@ namespace ServiceStandIn
         static readonly Dictionary<string, string> Queries = new Dictionary<string, string>
         {
             { "telmevo-ptw-export", "SELECT * FROM permit_to_work WHERE id = @id AND organisation_id = @orgId" },
-            { "telmevo-work-permit-v2-export", "SELECT * FROM work_permits WHERE id = @id AND organisation_id = @orgId" },
+            { "telmevo-work-permit-v2-export", "SELECT * FROM work_permits_v2 WHERE id = @id AND organisation_id = @orgId" },
             { "telmevo-pmc-bulk-export", "SELECT * FROM periodic_health_checkup_history WHERE organisation_id = @id" },
         };
 
