@@ -7249,6 +7249,52 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
+-- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
+-- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
+ALTER TABLE safety_alerts
+  ADD COLUMN IF NOT EXISTS uid VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS description TEXT NULL,
+  ADD COLUMN IF NOT EXISTS alert_state VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL,
+  ADD COLUMN IF NOT EXISTS reported_by INT NULL,
+  ADD COLUMN IF NOT EXISTS is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS alert_timestamp DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+
+CREATE TABLE IF NOT EXISTS safety_alert_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  safety_alert_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  action_checks LONGTEXT NULL,
+  list_page_checks LONGTEXT NULL,
+  transition_history LONGTEXT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  status INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_safety_alert_checks_alert (safety_alert_id)
+);
+
+CREATE TABLE IF NOT EXISTS safety_alert_assignees (
+  id INT NOT NULL AUTO_INCREMENT,
+  safety_alert_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  status INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_safety_alert_assignees_alert (safety_alert_id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -115,6 +115,11 @@ namespace IncidentReporter.DAL.Models
         /// </summary>
         public int SafetyAlertId { get; set; }
         public int AssignedTo { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ModifiedOn { get; set; }
+        public int CreatedBy { get; set; }
+        public int ModifiedBy { get; set; }
+        public RecordStatus Status { get; set; }
     }
 
     /// <summary>

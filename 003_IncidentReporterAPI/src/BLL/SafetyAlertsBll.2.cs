@@ -344,10 +344,10 @@ namespace IncidentReporter.API.BLL
                     await _safetyAlertsRepo.DeleteSafetyAlertAssigneesByAlertIdAsync(alertId, currentUserId);
                     if (request.AssignedTo != null && request.AssignedTo.Any())
                     {
-                        var assigneesList = new List<SafetyAlertsAssigneesDbo>();
+                        var assigneesList = new List<SafetyAlertAssigneeDbo>();
                         foreach (var assignedToUserId in request.AssignedTo)
                         {
-                            assigneesList.Add(new SafetyAlertsAssigneesDbo
+                            assigneesList.Add(new SafetyAlertAssigneeDbo
                             {
                                 SafetyAlertId = alertId,
                                 AssignedTo = assignedToUserId,
@@ -445,14 +445,16 @@ namespace IncidentReporter.API.BLL
                     var notificationRequests = notifications
                         .Select(n => new NotificationOrchestratorRequestDto
                         {
-                            OrgId = orgId,
-                            RuleType = n.RuleType,
-                            Channel = n.Channel,
-                            RecipientType = n.RecipientType,
-                            ModuleName = NotificationConstantsDBO.SafetyAlerts,
-                            FollowerUserName = alertFollower,
-                            RecepientUserId = n.RecepientUserId,
-                            ContextParams = contextParams,
+                            TemplateId = n.TemplateId,
+                            TargetType = n.TargetType,
+                            RecipientScopePolicy = n.RecipientScopePolicy,
+                            EntityType = "safety_alerts",
+                            EventType = "Update",
+                            ModuleId = moduleId,
+                            NotifyUserId = EntityStateWorkflowHandler.ResolveNotifyUserId(n, alert.CreatedBy, oldChecks?.ActionChecks),
+                            NotifyRoleId = n.NotifyRoleId,
+                            NotifyDynamicActor = n.DynamicActorKey,
+                            EntityContext = new EntityContextDto { Parameters = contextParams },
                             ActorContext = request.ActorContext
                         })
                         .ToList();

@@ -454,7 +454,7 @@ namespace IncidentReporter.API.BLL
             var permitRepo = new IncidentReporter.DAL.Repositories.PtwRepo(_conn);
             int defaultCompanyId = permitRepo.GetDefaultCompany(orgId);
 
-            var userInfo = await _safetyAlertsRepo.GetUserAccessInfoAsync(_currentUserDetails.CurentUserId, orgId, _conn);
+            var userInfo = await new IncidentReporter.DAL.Repositories.IncidentsRepo(_conn).GetUserAccessInfoAsync(_currentUserDetails.CurentUserId, orgId, _conn);
 
             if (noSiteFilter)
             {

@@ -402,7 +402,7 @@ namespace IncidentReporter.API.BLL
                 var safetyAlertDisplayName = moduleRepo.GetCustomNameForModuleByModuleName(orgId, "Safety Alert");
                 if (string.IsNullOrWhiteSpace(safetyAlertDisplayName))
                 {
-                    safetyAlertDisplayName = moduleRepo.GetMimetoCustomModuleNameByModuleId(safetyAlertsModuleId);
+                    safetyAlertDisplayName = await new UsersRepo(_connectionString).GetModuleNameById(safetyAlertsModuleId);
                 }
 
                 var rows = new List<SafetyAlertExportRow>();

@@ -586,28 +586,6 @@ namespace IncidentReporter.API.BLL
             return "TELMEVO Team";
         }
 
-        /// <summary>
-        /// The sequence number is the existing count plus one, zero-padded to four digits, for
-        /// example a count of 41 gives "0042". The count and the new record are not taken
-        /// atomically, so two calls that run at the same time can produce the same UID.
-        /// </summary>
-        private async Task<string> GenerateSafetyAlertUid(int orgId, int? siteId, int categoryId)
-        {
-            string orgCode = GenerateOrganizationCode(orgId, siteId);
-            
-            string categoryName = await DALSafetyAlertsBll.GetObservationTypeNameByCategoryIdAsync(categoryId);
-            string observationCode = GenerateCategoryCode(categoryName);
-            
-            int recordCount = await DALSafetyAlertsBll.GetObservationsCountAsync(orgId, siteId, categoryId, observationCode);
-            int nextNumber = recordCount + 1;
-            
-            var uid = $"{orgCode}-{observationCode}-{string.Format("{0:D4}", nextNumber)}";
-            
-            LogInfo($"Generated UID: {uid}", null, "GenerateSafetyAlertUid");
-            
-            return uid;
-        }
-
         private string GenerateCategoryCode(string categoryName)
         {
             if (string.IsNullOrWhiteSpace(categoryName))

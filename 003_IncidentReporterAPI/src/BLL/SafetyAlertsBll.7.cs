@@ -26,7 +26,7 @@ namespace IncidentReporter.API.BLL
     {
         public async Task<BaseResponse> CreateSafetyAlertAsync(
             int orgId,
-            SafetyAlertsCreateRequest request)
+            CreateSafetyAlertRequestDto request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             var requestUrl = System.Web.HttpContext.Current?.Request?.UrlReferrer?.ToString();
@@ -124,7 +124,7 @@ namespace IncidentReporter.API.BLL
                 // ModifiedBy still hold the real user id.
                 var isAnonymous = IsAnonymousReportingRequested(request);
 
-                var uid = await GenerateSafetyAlertUid(orgId, request.SiteId, category.Id);
+                var uid = await GenerateUIDAsync(orgId, request.SiteId, category.Id);
                 var safetyAlert = new SafetyAlertsDbo
                 {
                     OrganisationId = orgId,
@@ -303,7 +303,8 @@ namespace IncidentReporter.API.BLL
                         insertedAlertId,
                         request.CategoryId,
                         request.Checks,
-                        currentUserId);
+                        currentUserId,
+                        isUpdate: false);
                     if (!associationSyncResult)
                     {
                         transaction.Rollback();
@@ -314,12 +315,12 @@ namespace IncidentReporter.API.BLL
                     // Step 5: Insert assignees
                     if (request.AssignedTo != null && request.AssignedTo.Any())
                     {
-                        var assignees = new List<SafetyAlertsAssigneesDbo>();
+                        var assignees = new List<SafetyAlertAssigneeDbo>();
                         // One assignee row is built per id, in request order; duplicate ids give
                         // duplicate rows.
                         foreach (var userId in request.AssignedTo)
                         {
-                            assignees.Add(new SafetyAlertsAssigneesDbo
+                            assignees.Add(new SafetyAlertAssigneeDbo
                             {
                                 SafetyAlertId = insertedAlertId,
                                 AssignedTo = userId,
@@ -365,7 +366,7 @@ namespace IncidentReporter.API.BLL
                     }
                     catch (Exception ex)
                     {
-                        LogError(ex, functionName: nameof(CreateSafetyAlertAsync));
+                        LogError(ex, null, nameof(CreateSafetyAlertAsync));
                     }
 
                     // The footer comes from the organisation's additional settings. The
@@ -413,29 +414,32 @@ namespace IncidentReporter.API.BLL
                                 { "AssignedToAso", GetCheckValueFromChecksInternal(request.Checks, ConstantsDBO.AssignedToAsoCheckLabels) }
                             };
 
-                            // Every notification shares the same contextParams instance. An empty
-                            // Event defaults to "Create".
+                            // Every notification shares the same contextParams instance.
                             orchestrationRequests.AddRange(initialStateResult.Notifications.Select(notification => new NotificationOrchestratorRequestDto
                             {
-                                OrgId = orgId,
-                                ModuleId = notification.ModuleId,
-                                NotificationTriggerId = notification.NotificationTriggerId,
-                                Event = string.IsNullOrWhiteSpace(notification.Event) ? "Create" : notification.Event,
-                                CurrentUserId = currentUserId,
-                                OverriddenChannel = notification.OverriddenChannel,
-                                ContextParams = contextParams
+                                TemplateId = notification.TemplateId,
+                                TargetType = notification.TargetType,
+                                RecipientScopePolicy = notification.RecipientScopePolicy,
+                                EntityType = "safety_alerts",
+                                EventType = "Create",
+                                ModuleId = moduleId,
+                                NotifyUserId = EntityStateWorkflowHandler.ResolveNotifyUserId(notification, currentUserId, null),
+                                NotifyRoleId = notification.NotifyRoleId,
+                                NotifyDynamicActor = notification.DynamicActorKey,
+                                EntityContext = new EntityContextDto { Parameters = contextParams },
+                                ActorContext = request.ActorContext
                             }));
 
                             if (orchestrationRequests.Any())
                             {
-                                LogInfo($"Pushing safety alert create notification events to NSQ for orgId={orgId}", functionName: nameof(CreateSafetyAlertAsync));
+                                LogInfo($"Pushing safety alert create notification events to NSQ for orgId={orgId}", null, nameof(CreateSafetyAlertAsync));
                                 NsqHelper.AddToNSQ(orchestrationRequests, nsqTopic);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogError(ex, functionName: nameof(CreateSafetyAlertAsync));
+                        LogError(ex, null, nameof(CreateSafetyAlertAsync));
                         // Do not fail alert creation if publishing fails
                     }
 
@@ -457,7 +461,7 @@ namespace IncidentReporter.API.BLL
                 // generic message for the caller. The details only go to the log.
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
-                LogError(ex, functionName: nameof(CreateSafetyAlertAsync));
+                LogError(ex, null, nameof(CreateSafetyAlertAsync));
             }
             finally
             {

@@ -42,17 +42,6 @@ namespace IncidentReporter.API.BLL
             _divisionRepo = new DivisionsRepo(_connectionString);
         }
 
-        public async Task<BaseResponse> CreateSafetyAlertAsync(int orgId, [FromBody] CreateSafetyAlertRequestDto request)
-        {
-            var anonymousReporting = IsAnonymousReportingRequested(request);
-
-            // With no current user the id passed is 0; Convert.ToUInt32 throws OverflowException
-            // for a negative UserId.
-            var response = await _safetyAlertsRepo.InsertAsync(orgId, request, Convert.ToUInt32(_currentUserDetails?.UserId ?? 0), anonymousReporting);
-
-            return response;
-        }
-
         /// <summary>
         /// Walks Checks.Sections[].Checks[] and reads the anonymous flag; entries that are not JSON
         /// objects are ignored.

@@ -170,6 +170,25 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// Whether the organisation's preferences (a JSON list of modules) show the named module; false when the
+        /// preferences, the module or its flag are absent.
+        /// </summary>
+        public static bool IsOrgModuleVisible(OrganisationPreferences preferences, string moduleName)
+        {
+            if (string.IsNullOrWhiteSpace(preferences?.Preferences))
+                return false;
+            try
+            {
+                var modules = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Modules>>(preferences.Preferences);
+                return modules?.Any(m => string.Equals(m.ModuleName, moduleName, StringComparison.OrdinalIgnoreCase) && m.IsVisible == 1) == true;
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// A flag from the organisation's PageFlags, whatever module it sits under: the value of the
         /// first object holding the key, as T; defaultValue when the preferences, the flags or the
         /// key are absent or the value does not convert.
