@@ -7210,12 +7210,98 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
   `modified_on` DATETIME NULL,
   PRIMARY KEY (id)
 );
+-- permits (Assets V1, AssetsRepo): the asset form's fields and QR code path, an asset type's configuration, the
+-- feature attribute values of an asset, an asset's checks, its projects, an entity's sites per kind
+-- (Organisation_SitesRepo) and the users a maintenance schedule is assigned to.
+ALTER TABLE assets ADD COLUMN IF NOT EXISTS `model` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `description` VARCHAR(1000) NULL,
+    ADD COLUMN IF NOT EXISTS `start_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `end_date` DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS `company_id` INT NULL,
+    ADD COLUMN IF NOT EXISTS `latitude` DOUBLE NULL,
+    ADD COLUMN IF NOT EXISTS `longitude` DOUBLE NULL,
+    ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `qr_code_png_path` VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
+    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL;
+ALTER TABLE asset_types ADD COLUMN IF NOT EXISTS `configuration` TEXT NULL;
+CREATE TABLE IF NOT EXISTS `asset_attribute_values` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `feature_id` INT NOT NULL,
+  `attribute_value` TEXT NULL,
+  `organisation_id` INT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_checks` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `checks` LONGTEXT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_projects` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_id` INT NOT NULL,
+  `project_id` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `organisation_sites` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `entity_id` INT NOT NULL,
+  `location_id` INT NOT NULL,
+  `entity_type` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  `created_on` DATETIME NULL,
+  `modified_on` DATETIME NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS `asset_maintenance_users` (
+  id INT NOT NULL AUTO_INCREMENT,
+  `asset_maintenance_id` INT NOT NULL,
+  `user_id` INT NOT NULL,
+  `status` TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id)
+);
 
--- courses: the incident a health record raises (HealthBLL, IncidentManagementRepo.courses.cs) keeps the record's supervisor.
+-- courses: Health (HealthBLL, IncidentManagementRepo.courses.cs) and the TNI of Courses (CoursesRepo.courses.cs).
+-- The incident a health record raises keeps the record's supervisor.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
--- courses: a health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
+-- A health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
+-- A TNI's author and where its attendee allocation stands (AttendeeAllocationStatus), whether each of its
+-- courses gets a batch, and who wrote its course and role links when (CoursesRepo.courses.cs).
+ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS attendee_allocation_status INT NOT NULL DEFAULT 0;
+ALTER TABLE training_need_identification_courses ADD COLUMN IF NOT EXISTS is_enabled INT NULL,
+    ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE training_need_identification_roles ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL, ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A course's content modules (CourseContentDBO): name, kind (CourseContentType), file or link, duration, stamps, status.
+ALTER TABLE course_contents ADD COLUMN IF NOT EXISTS module_name VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS content_type INT NULL,
+    ADD COLUMN IF NOT EXISTS file_url VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS link_url VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS module_duration VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS status INT NULL;
+-- A course schedule's times, quiz timer and faculty notification (CourseScheduleDBO), and who linked its faculty and
+-- sites when.
+ALTER TABLE course_schedules ADD COLUMN IF NOT EXISTS start_time TIME NULL, ADD COLUMN IF NOT EXISTS end_time TIME NULL,
+    ADD COLUMN IF NOT EXISTS timer INT NULL, ADD COLUMN IF NOT EXISTS faculty_user_notification TINYINT(1) NULL;
+ALTER TABLE course_schedule_faculties ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE course_schedule_sites ADD COLUMN IF NOT EXISTS created_on DATETIME NULL, ADD COLUMN IF NOT EXISTS created_by INT NULL,
+    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL, ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+-- A batch's attachments (BatchAttachmentDBO): the batch, the file and its kind, who added it when.
+ALTER TABLE batch_attachments ADD COLUMN IF NOT EXISTS batch_id INT NULL, ADD COLUMN IF NOT EXISTS file_path VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS attachment_type VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS created_by INT NULL;
+
 -- Visitors (VisitorsRepo, misc part): the kinds of visit an organisation receives (a row without an organisation is
 -- offered to all), and a visit's details, approval, photo, check-in and check-out.
 CREATE TABLE IF NOT EXISTS visitor_visit_types (
@@ -7248,6 +7334,96 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_in_at DATETIME NULL,
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
+
+-- moc: the MOC requests of MocController (MocRepo.mocrisk.cs): the organisation's MOC statuses in position order
+-- (3 pending with the approvers, 4 sent for clarification, 5 approved/ready for review, 6 rejected); a request's
+-- location, description and editor; approvers by role or user with the date they acted; a category's checks
+-- configuration and short code; one active checks row per request (the sections as JSON); the clarifications
+-- approvers ask of the initiator (status as MocClarificationStatusEnum's number and name); the history of a request
+-- or category (entity_type as MocCommentEntityType's number), whose files are attachments of EntityType MocHistory.
+CREATE TABLE IF NOT EXISTS moc_organisation_statuses (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  organisation_id INT NULL,
+  name VARCHAR(255) NULL,
+  past_tense_name VARCHAR(255) NULL,
+  position INT NULL,
+  status INT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL
+);
+ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS site_id INT NULL,
+  ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS department_id INT NULL,
+  ADD COLUMN IF NOT EXISTS category_id INT NULL,
+  ADD COLUMN IF NOT EXISTS initiated_by INT NULL,
+  ADD COLUMN IF NOT EXISTS moc_status_id INT NULL,
+  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS description TEXT NULL,
+  ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL,
+  ADD COLUMN IF NOT EXISTS action_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_categories ADD COLUMN IF NOT EXISTS configuration LONGTEXT NULL,
+  ADD COLUMN IF NOT EXISTS short_code VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE moc_site_categories ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS moc_checks (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  checks LONGTEXT NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  status INT NULL
+);
+CREATE TABLE IF NOT EXISTS moc_clarifications (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  approver_id INT NULL,
+  user_id INT NULL,
+  clarification TEXT NULL,
+  answer TEXT NULL,
+  clarification_status INT NULL,
+  clarification_status_string VARCHAR(50) NULL,
+  clarified_by INT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status INT NULL
+);
+CREATE TABLE IF NOT EXISTS moc_history (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  moc_id INT NULL,
+  entity_id INT NULL,
+  entity_type INT NULL,
+  comment TEXT NULL,
+  status_id INT NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  status INT NULL
+);
+
+-- reports: a bulk export's Task Engine batch id is text (BulkExportRepo stores the id the Task Engine answers and
+-- finds the export by it when the engine's webhook names the batch).
+ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) NULL;
+
 
 -- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
 -- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
