@@ -8583,6 +8583,10 @@ CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
 -- (TaskReminderNotificationDBO.EmailFlag) as the API writes it, like notification and whatsapp beside it.
 ALTER TABLE task_reminders MODIFY COLUMN email TINYINT(1) NULL;
 
+-- ptw: the auto close and auto suspend jobs (PtwRepo.BulkPtwHistoryInsertionForPtw) write who made a permit's
+-- history row as its commenter too.
+ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
+
 -- ==================== end 002 ====================
 
 

@@ -19,8 +19,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
     {
         /// <summary>
         /// Auto-closes legacy permits whose end time has passed. Permits in a closable status
-        /// become COMPLETED, and the rest become READY_FOR_APPROVAL, which the history text calls
-        /// abandoned. Organisations using WorkPermitV2 are left out.
+        /// become Closed, and the rest become Abandoned. Organisations using WorkPermitV2 are left
+        /// out.
         /// </summary>
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private static Logger _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
@@ -101,9 +101,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         List<int> closableStatusList = orgStatusPair.Value;
 
                         // Status that are not closable are : 
-                        // COMPLETED = 6; READY_FOR_APPROVAL = 22; INELIGIBLE_FOR_APPROVAL = 7; CANCELLED = 19;
-                        // STOPPED = 16; WAITING_FOR_APPROVAL = 5; APPROVED = 13; ACTIVE = 15;
-                        List<int> finalClosableStatusList = closableStatusList.Union(new List<int>() { (int)WorkPermitStatus.COMPLETED, (int)WorkPermitStatus.READY_FOR_APPROVAL, (int)WorkPermitStatus.INELIGIBLE_FOR_APPROVAL, (int)WorkPermitStatus.CANCELLED, (int)WorkPermitStatus.STOPPED, (int)WorkPermitStatus.WAITING_FOR_APPROVAL, (int)WorkPermitStatus.APPROVED, (int)WorkPermitStatus.ACTIVE }).ToList();
+                        // Closed = 6; Abandoned = 22; Cancelled = 7; PendingClosure = 19;
+                        // TemporarilySuspended = 16; Rejected = 5; ExtRejected = 13; ValidationRejected = 15;
+                        List<int> finalClosableStatusList = closableStatusList.Union(new List<int>() { (int)WorkPermitStatus.Closed, (int)WorkPermitStatus.Abandoned, (int)WorkPermitStatus.Cancelled, (int)WorkPermitStatus.PendingClosure, (int)WorkPermitStatus.TemporarilySuspended, (int)WorkPermitStatus.Rejected, (int)WorkPermitStatus.ExtRejected, (int)WorkPermitStatus.ValidationRejected }).ToList();
 
                         // The abandon list is every status not in the configured closable list and
                         // not in the eight fixed statuses. So a fixed status is never abandoned,
@@ -165,20 +165,20 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             var preferences = JsonConvert.DeserializeObject<PtwPreferences>(org.PtwPreferences);
                             if (preferences?.PtwStatusNames != null)
                             {
-                                // For COMPLETED status
-                                var completedStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.COMPLETED);
+                                // For Closed status
+                                var completedStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Closed);
                                 // If there is no custom name, the enum name is cast to the
                                 // display-name enum, so the name shown depends on that enum
                                 // sharing the value.
                                 string completedStatusName = completedStatus == null
-                                    ? ((WorkPermitStatusDisplayName)WorkPermitStatus.COMPLETED).ToString()
+                                    ? ((WorkPermitStatusDisplayName)WorkPermitStatus.Closed).ToString()
                                     : completedStatus.PastTenseName;
                                 closedStatusDisplayNames[org.OrganisationId] = completedStatusName;
 
-                                // For READY_FOR_APPROVAL status
-                                var readyForApprovalStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.READY_FOR_APPROVAL);
+                                // For Abandoned status
+                                var readyForApprovalStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Abandoned);
                                 string readyForApprovalStatusName = readyForApprovalStatus == null
-                                    ? ((WorkPermitStatusDisplayName)WorkPermitStatus.READY_FOR_APPROVAL).ToString()
+                                    ? ((WorkPermitStatusDisplayName)WorkPermitStatus.Abandoned).ToString()
                                     : readyForApprovalStatus.PastTenseName;
                                 abandonedStatusDisplayNames[org.OrganisationId] = readyForApprovalStatusName;
                             }
@@ -197,13 +197,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 if (ptwIdsToClose.Any())
                 {
                     // The count adds closed and abandoned rows together into one total.
-                    totalStatusClosedCount += ptwRepo.BulkUpdatePermitToWorkStatus(ptwIdsToClose, updatedByUserId, WorkPermitStatus.COMPLETED);
+                    totalStatusClosedCount += ptwRepo.BulkUpdatePermitToWorkStatus(ptwIdsToClose, updatedByUserId, WorkPermitStatus.Closed);
                 }
 
                 LogInfo("## Updating PTW Id's to abandoned: " + JsonConvert.SerializeObject(ptwIdsToAbandon) + " ##");
                 if (ptwIdsToAbandon.Any())
                 {
-                    totalStatusClosedCount += ptwRepo.BulkUpdatePermitToWorkStatus(ptwIdsToAbandon, updatedByUserId, WorkPermitStatus.READY_FOR_APPROVAL);
+                    totalStatusClosedCount += ptwRepo.BulkUpdatePermitToWorkStatus(ptwIdsToAbandon, updatedByUserId, WorkPermitStatus.Abandoned);
                 }
 
                 LogInfo($"## Number of rows affected for auto close execution: {totalStatusClosedCount} ##");
@@ -217,7 +217,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     int organisationId = ptw.OrganisationId.Value;
                     string statusDisplayName = closedStatusDisplayNames.ContainsKey(organisationId)
                         ? closedStatusDisplayNames[organisationId]
-                        : ((WorkPermitStatusDisplayName)WorkPermitStatus.COMPLETED).ToString();
+                        : ((WorkPermitStatusDisplayName)WorkPermitStatus.Closed).ToString();
 
                     string commentValue = "The status has changed to " + statusDisplayName + " automatically.";
 
@@ -232,7 +232,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                         updatedByUserId,
                         updatedByUserId,
-                        (int)WorkPermitStatus.COMPLETED,
+                        (int)WorkPermitStatus.Closed,
                         updatedByUserId);
 
                     statusOrCloseBatches.Add(valueString);
@@ -244,7 +244,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     int organisationId = ptw.OrganisationId.Value;
                     string statusDisplayName = abandonedStatusDisplayNames.ContainsKey(organisationId)
                         ? abandonedStatusDisplayNames[organisationId]
-                        : ((WorkPermitStatusDisplayName)WorkPermitStatus.READY_FOR_APPROVAL).ToString();
+                        : ((WorkPermitStatusDisplayName)WorkPermitStatus.Abandoned).ToString();
 
                     string commentValue = "The status has changed to " + statusDisplayName + " automatically.";
                     // The tuple layout must match the close loop, because both go into the same
@@ -257,7 +257,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                         updatedByUserId,
                         updatedByUserId,
-                        (int)WorkPermitStatus.READY_FOR_APPROVAL,
+                        (int)WorkPermitStatus.Abandoned,
                         updatedByUserId);
 
                     statusOrCloseBatches.Add(valueString);

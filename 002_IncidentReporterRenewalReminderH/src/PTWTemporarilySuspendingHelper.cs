@@ -11,7 +11,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 {
     /// <summary>
     /// Scheduled job that moves overdue permits in organisations with auto suspension enabled to
-    /// NotActualised or AutoSuspend, and records one history row per changed permit.
+    /// Abandoned or TemporarilySuspended, and records one history row per changed permit.
     /// </summary>
     public class PTWTemporarilySuspendingHelper : PelrivoHelper
     {
@@ -84,16 +84,16 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             if (preferences?.PtwStatusNames != null)
                             {
                                 var autoSuspendStatus = preferences.PtwStatusNames
-                                    .FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.AutoSuspend);
+                                    .FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.TemporarilySuspended);
 
                                 // When the organisation has not configured a name for this status,
                                 // the enum member name is used instead.
-                                string autoSuspendStatusName = autoSuspendStatus != null ? autoSuspendStatus.PastTenseName : WorkPermitStatus.AutoSuspend.ToString();
+                                string autoSuspendStatusName = autoSuspendStatus != null ? autoSuspendStatus.PastTenseName : WorkPermitStatus.TemporarilySuspended.ToString();
                                 orgAutoSuspendedStatusNames[org.OrganisationId] = autoSuspendStatusName;
 
                                 var notActualisedStatus = preferences.PtwStatusNames
-                                    .FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.NotActualised);
-                                string notActualisedPtwStatusName = notActualisedStatus != null ? notActualisedStatus.PastTenseName : WorkPermitStatus.NotActualised.ToString();
+                                    .FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Abandoned);
+                                string notActualisedPtwStatusName = notActualisedStatus != null ? notActualisedStatus.PastTenseName : WorkPermitStatus.Abandoned.ToString();
                                 orgNotActualisedPtwStatusNames[org.OrganisationId] = notActualisedPtwStatusName;
                             }
                         }
@@ -120,7 +120,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 validationPtwRecords = FetchPtwValidationRecords(ptwAllStatus, abandonPtwStatus, ptwRepo);
                 
                 PelrivoHelper.LogInfo("## Filtering abandonedStatusPtw for actual exceeded permits ##", null, "PTWTemporarilySuspendingExcecution");
-                // A permit stays only when it is past its end time. For ApprovalRequested and
+                // A permit stays only when it is past its end time. For ValidationRequested and
                 // Issued permits, that end is measured from the latest request or issue time. For
                 // example, a permit issued at 20:00 with an 18:00 end is not overdue until 18:00
                 // the next day.
@@ -128,9 +128,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                                    .ToList();
 
                 PelrivoHelper.LogInfo("## Making a list of extension ptw ##", null, "PTWTemporarilySuspendingExcecution");
-                var extensionPtwIds = ptwAllStatus.Where(x => x.PermitToWorkStatus == WorkPermitStatus.ExtensionRequested
-                                                           || x.PermitToWorkStatus == WorkPermitStatus.ExtensionIssued
-                                                           || x.PermitToWorkStatus == WorkPermitStatus.ExtensionApproved)
+                var extensionPtwIds = ptwAllStatus.Where(x => x.PermitToWorkStatus == WorkPermitStatus.ExtRequested
+                                                           || x.PermitToWorkStatus == WorkPermitStatus.ExtIssued
+                                                           || x.PermitToWorkStatus == WorkPermitStatus.ExtApproved)
                                                   .Select(x => x.Id.Value)
                                                   .ToList();
                 // filtered out those ptws whose extension entries has been reviewed
@@ -148,9 +148,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         continue;
                     }
 
-                    // Self-cancelled permits that carry an extension are judged by the extension
+                    // ReApproved permits that carry an extension are judged by the extension
                     // pass rather than by the permit's own window.
-                    if (permit.PermitToWorkStatus == WorkPermitStatus.SelfCancelled && permit.LatestExtensionUid != null)
+                    if (permit.PermitToWorkStatus == WorkPermitStatus.ReApproved && permit.LatestExtensionUid != null)
                     {
                         ptwPermitsForSelfApproveOrSelfAssignCancelled.Add(permit);
                         continue;
@@ -166,7 +166,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         {
                             if (serverTime > permit.PtwEndTime)
                             {
-                                if (permit.PermitToWorkStatus == WorkPermitStatus.ApprovalRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
+                                if (permit.PermitToWorkStatus == WorkPermitStatus.ValidationRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
                                 {
                                     PtwValidationDBO validationPtwRecord = validationPtwRecords.ContainsKey(permit.Id.Value) ? validationPtwRecords[permit.Id.Value] : new PtwValidationDBO();
 
@@ -184,9 +184,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         }
                         else if (permit.PtwStartTime > permit.PtwEndTime)
                         {
-                            // ApprovalRequested and Issued permits with an overnight window are
+                            // ValidationRequested and Issued permits with an overnight window are
                             // never suspended in this loop.
-                            if (permit.PermitToWorkStatus != WorkPermitStatus.ApprovalRequested && permit.PermitToWorkStatus != WorkPermitStatus.Issued)
+                            if (permit.PermitToWorkStatus != WorkPermitStatus.ValidationRequested && permit.PermitToWorkStatus != WorkPermitStatus.Issued)
                             {
                                 // For example, at 23:00 on day D with an end of 06:00, the cutoff
                                 // is 06:00 on day D+1.
@@ -195,10 +195,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 // upper bound for "still on the start evening".
                                 TimeSpan cutoffTimeSpan = TimeSpan.FromHours(24).Subtract(TimeSpan.FromSeconds(1));
 
-                                // SelfApproved and RejectionPending permits are judged only from
+                                // ValidationApproved and ValidationRejected permits are judged only from
                                 // the time they were approved or rejected, using the validation
                                 // record.
-                                if (permit.PermitToWorkStatus == WorkPermitStatus.SelfApproved || permit.PermitToWorkStatus == WorkPermitStatus.RejectionPending)
+                                if (permit.PermitToWorkStatus == WorkPermitStatus.ValidationApproved || permit.PermitToWorkStatus == WorkPermitStatus.ValidationRejected)
                                 {
                                     PtwValidationDBO validationPtwRecord = validationPtwRecords.ContainsKey(permit.Id.Value) ? validationPtwRecords[permit.Id.Value] : new PtwValidationDBO();
 
@@ -325,23 +325,23 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // update ptw entries to be abandoned
                 PelrivoHelper.LogInfo("## Updating PTW Id's to Abandoned status: " + JsonConvert.SerializeObject(abandonPtwIds) + " ##", null, "PTWTemporarilySuspendingExcecution");
-                // NotActualised is applied before AutoSuspend. Each bulk update is a separate
+                // Abandoned is applied before TemporarilySuspended. Each bulk update is a separate
                 // call, so a failure in a later step leaves the earlier updates in place.
                 if (abandonPtwIds != null && abandonPtwIds.Any())
                 {
-                    totalRowsUpdated = ptwRepo.BulkUpdatePermitToWorkStatus(abandonPtwIds, systemUserId, WorkPermitStatus.NotActualised);
+                    totalRowsUpdated = ptwRepo.BulkUpdatePermitToWorkStatus(abandonPtwIds, systemUserId, WorkPermitStatus.Abandoned);
                     
                     // create ptw history entries
                     foreach (var permit in abandonPtwStatus)
                     {
                         int permitOrgId = permit.OrganisationId.Value;
-                        string abandonedStatusName = orgAutoSuspendedStatusNames.ContainsKey(permitOrgId) ? orgNotActualisedPtwStatusNames[permitOrgId] : WorkPermitStatusDisplayName.NotActualised.ToString();
+                        string abandonedStatusName = orgAutoSuspendedStatusNames.ContainsKey(permitOrgId) ? orgNotActualisedPtwStatusNames[permitOrgId] : WorkPermitStatusDisplayName.Abandoned.ToString();
                        
                         // creating history entries
                         string historyComment = "The status has changed to " + MySql.Data.MySqlClient.MySqlHelper.EscapeString(abandonedStatusName) + " automatically.";
                         // One parenthesised row of nine values. All rows are joined with commas
                         // into a single multi-row insert.
-                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.NotActualised, systemUserId);
+                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.Abandoned, systemUserId);
                         sqlQueries.Add(historyEntry);
                     }
                 }
@@ -350,17 +350,17 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 PelrivoHelper.LogInfo("## Updating PTW Id's to Temporarily suspended: " + JsonConvert.SerializeObject(temporaryPtwIds) + " ##", null, "PTWTemporarilySuspendingExcecution");
                 if (temporaryPtwIds != null && temporaryPtwIds.Any())
                 {
-                    totalRowsUpdated = ptwRepo.BulkUpdatePermitToWorkStatus(temporaryPtwIds, systemUserId, WorkPermitStatus.AutoSuspend);
+                    totalRowsUpdated = ptwRepo.BulkUpdatePermitToWorkStatus(temporaryPtwIds, systemUserId, WorkPermitStatus.TemporarilySuspended);
                     
                     // create ptw history entries
                     foreach (var permit in temporaryPtws)
                     {
                         int permitOrgId = permit.OrganisationId.Value;
-                        string autoSuspendedStatusName = orgAutoSuspendedStatusNames.ContainsKey(permitOrgId) ? orgAutoSuspendedStatusNames[permitOrgId] : WorkPermitStatusDisplayName.AutoSuspend.ToString();
+                        string autoSuspendedStatusName = orgAutoSuspendedStatusNames.ContainsKey(permitOrgId) ? orgAutoSuspendedStatusNames[permitOrgId] : WorkPermitStatusDisplayName.Temporarily_Suspended.ToString();
                     
                         // creating history entries
                         string historyComment = "The status has changed to " + MySql.Data.MySqlClient.MySqlHelper.EscapeString(autoSuspendedStatusName) + " automatically.";
-                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.AutoSuspend, systemUserId);
+                        var historyEntry = string.Format("({0},'{1}','{2}','{3}','{4}',{5},{6},{7},{8})", permit.Id, PtwEntityType.Ptw, historyComment, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), systemUserId, systemUserId, (int)WorkPermitStatus.TemporarilySuspended, systemUserId);
                         sqlQueries.Add(historyEntry);
                     }
                 }
@@ -408,15 +408,15 @@ namespace IncidentReporter.RenewalReminder.Helpers
             // when the ptw end time is greater than the start time and the current time is not greater than the ptw end time return false.
             if (permit.PtwStartTime < permit.PtwEndTime)
             {
-                // ApprovalRequested and Issued permits are judged from their latest request or
+                // ValidationRequested and Issued permits are judged from their latest request or
                 // issue time, not from the current day.
-                if (permit.PermitToWorkStatus == WorkPermitStatus.ApprovalRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
+                if (permit.PermitToWorkStatus == WorkPermitStatus.ValidationRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
                 {
                     PtwValidationDBO validationPtwRecord = validationRecords.ContainsKey(permit.Id.Value) ? validationRecords[permit.Id.Value] : new PtwValidationDBO();
                     return CheckValidationPtwThatExceedsEndTime(permit, currentDateTime, validationPtwRecord);
                 }
 
-                // This null check is reached only for statuses other than ApprovalRequested and
+                // This null check is reached only for statuses other than ValidationRequested and
                 // Issued.
                 if (permit.PtwEndTime == null)
                 {
@@ -433,7 +433,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 // began this evening and ends tomorrow.
                 var nextDayTime = TimeSpan.FromHours(24).Subtract(TimeSpan.FromSeconds(1));
 
-                if (permit.PermitToWorkStatus == WorkPermitStatus.ApprovalRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
+                if (permit.PermitToWorkStatus == WorkPermitStatus.ValidationRequested || permit.PermitToWorkStatus == WorkPermitStatus.Issued)
                 {
                     PtwValidationDBO validationPtwRecord = validationRecords.ContainsKey(permit.Id.Value) ? validationRecords[permit.Id.Value] : new PtwValidationDBO();
                     return CheckValidationPtwThatExceedsEndTime(permit, currentDateTime, validationPtwRecord);
@@ -465,14 +465,14 @@ namespace IncidentReporter.RenewalReminder.Helpers
         public Dictionary<int, PtwValidationDBO> FetchPtwValidationRecords(List<PermitToWorkDBO> ptwAllStatus, List<PermitToWorkDBO> abandonPtwStatus, PtwRepo ptwRepo)
         {
             var validationIds = new List<int>();
-            validationIds.AddRange(ptwAllStatus.Where(p => p.PermitToWorkStatus == WorkPermitStatus.SelfApproved
-                             || p.PermitToWorkStatus == WorkPermitStatus.RejectionPending
+            validationIds.AddRange(ptwAllStatus.Where(p => p.PermitToWorkStatus == WorkPermitStatus.ValidationApproved
+                             || p.PermitToWorkStatus == WorkPermitStatus.ValidationRejected
                              || p.PermitToWorkStatus == WorkPermitStatus.Issued
-                             || p.PermitToWorkStatus == WorkPermitStatus.ApprovalRequested)
+                             || p.PermitToWorkStatus == WorkPermitStatus.ValidationRequested)
         .Select(p => p.Id.Value));
 
 
-        validationIds.AddRange(abandonPtwStatus.Where(p => p.PermitToWorkStatus == WorkPermitStatus.ApprovalRequested || 
+        validationIds.AddRange(abandonPtwStatus.Where(p => p.PermitToWorkStatus == WorkPermitStatus.ValidationRequested || 
                                                         p.PermitToWorkStatus == WorkPermitStatus.Issued)
         .Select(p => p.Id.Value));
 
@@ -507,16 +507,16 @@ namespace IncidentReporter.RenewalReminder.Helpers
             // null and returns false.
             switch (permit.PermitToWorkStatus)
             {
-                case WorkPermitStatus.ApprovalRequested:
+                case WorkPermitStatus.ValidationRequested:
                     refDateTime = validationRecords.RequestedOn;
                     break;
                 case WorkPermitStatus.Issued:
                     refDateTime = validationRecords.IssuedOn;
                     break;
-                case WorkPermitStatus.RejectionPending:
+                case WorkPermitStatus.ValidationRejected:
                     refDateTime = validationRecords.RejectedOn;
                     break;
-                case WorkPermitStatus.SelfApproved:
+                case WorkPermitStatus.ValidationApproved:
                     refDateTime = validationRecords.ApprovedOn;
                     break;
             }

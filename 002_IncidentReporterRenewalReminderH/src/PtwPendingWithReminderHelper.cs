@@ -208,26 +208,26 @@ namespace IncidentReporter.RenewalReminder.Helpers
             switch (ptw.PermitToWorkStatus)
             {
                 // Pending with Issuer
-                case WorkPermitStatus.REQUESTED:
-                case WorkPermitStatus.ISSUED_REJECTED_BY_RECEIVER:
-                case WorkPermitStatus.ISSUED_SUSPENSION:
+                case WorkPermitStatus.Requested:
+                case WorkPermitStatus.ExtRequested:
+                case WorkPermitStatus.ValidationRequested:
                     // Issuer-stage statuses fall back to approver, then reviewer.
                     return ptw.IssuerAssignedTo ?? ptw.ApproverAssignedTo ?? ptw.ReviewerAssignedTo;
 
                 // Pending with Approver
-                case WorkPermitStatus.APPROVED:
-                case WorkPermitStatus.REVIEW_REJECTED_BY_ISSUER:
-                case WorkPermitStatus.CANCELLATION_WITHDRAWN:
+                case WorkPermitStatus.Issued:
+                case WorkPermitStatus.ExtIssued:
+                case WorkPermitStatus.ValidationIssued:
                     return ptw.ApproverAssignedTo ?? ptw.ReviewerAssignedTo;
 
                 // Pending with Reviewer
-                case WorkPermitStatus.SUBMITTED:
-                case WorkPermitStatus.REAPPROVAL_PENDING:
+                case WorkPermitStatus.Approved:
+                case WorkPermitStatus.ExtApproved:
                     return ptw.ReviewerAssignedTo;
 
                 // Pending with PTW Initiator
-                case WorkPermitStatus.CLOSURE_REJECTED:
-                    // Closure rejection goes back to the requester, with no fallback.
+                case WorkPermitStatus.RequestAgain:
+                    // A permit to be requested again goes back to the requester, with no fallback.
                     return ptw.RequestedBy;
 
                 default:
