@@ -526,7 +526,7 @@ namespace IncidentReporter.DAL.Repositories
         }
         /// <summary>
         /// Builds a map from organisation id to its closable status ids, using only organisations
-        /// with auto-close turned on. ptw_preferences is a JSON object. Organisations whose
+        /// with auto-close turned on. ptw_preferences is a JSON object. Organisations with none, or whose
         /// preferences lack "closableStatus", or whose JSON parses to null, are left out of the
         /// map, so callers must use TryGetValue or ContainsKey.
         /// </summary>
@@ -551,7 +551,7 @@ namespace IncidentReporter.DAL.Repositories
                     // throws if the query returns the same organisation twice.
                     int orgId = (int)item.organisation_id;
                     string preferences = item.ptw_preferences;
-                    Dictionary<string, object> dictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(preferences);
+                    Dictionary<string, object> dictionary = preferences == null ? null : JsonConvert.DeserializeObject<Dictionary<string, object>>(preferences);
                     if (dictionary != null && dictionary.ContainsKey("closableStatus"))
                     {
                         // The value arrives as a JSON token. ToString turns it back into JSON text
