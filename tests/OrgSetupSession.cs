@@ -22,6 +22,11 @@ namespace IncidentReporter.Tests
 
         public static OrgSetupSession Create(params string[] modules)
         {
+            return SignUp("Setup " + Guid.NewGuid().ToString("N").Substring(0, 8), modules);
+        }
+
+        public static OrgSetupSession SignUp(string organisationName, params string[] modules)
+        {
             var s = new OrgSetupSession();
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             string email = "setup-" + tag + "@example.com";
@@ -32,7 +37,7 @@ namespace IncidentReporter.Tests
                 LastName = "Up",
                 Email = email,
                 Password = password,
-                OrganisationName = "Setup " + tag,
+                OrganisationName = organisationName,
             })).GetAwaiter().GetResult();
             Assert.True(registered.Status == 200 && (string)registered.Body["Status"] == "Success", "POST Register: " + TestEnv.Show(registered));
             s.UserId = (int)registered.Body["Data"]["Id"];

@@ -10,7 +10,7 @@ namespace IncidentReporter.Tests
 {
     /// <summary>
     /// A customer who signs up through the API (POST Register makes the user and its organisation) and signs in
-    /// (POST Login), as the permit, asset and maintenance tests need one.
+    /// (POST Login), with rights on the permit, asset, maintenance and precast modules (OrgSetupSession).
     /// </summary>
     public sealed class PermitsUser
     {
@@ -19,24 +19,9 @@ namespace IncidentReporter.Tests
 
         public static async Task<PermitsUser> SignUpAndIn(string organisationName)
         {
-            string email = "permits." + Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.test";
-            const string password = "Permit#2026pass";
-            var registered = await TestEnv.CallApi(HttpMethod.Post, "Register", new
-            {
-                FirstName = "Pat",
-                LastName = "Permit",
-                Email = email,
-                Password = password,
-                OrganisationName = organisationName,
-            });
-            Assert.True(registered.Status == 200 && (string)registered.Body["Status"] == "Success", "POST Register: " + TestEnv.Show(registered));
-
-            var signedIn = await TestEnv.CallApi(HttpMethod.Post, "Login", new { Email = email, Password = password });
-            Assert.True(signedIn.Status == 200 && (string)signedIn.Body["Status"] == "Success", "POST Login: " + TestEnv.Show(signedIn));
-            string token = signedIn.Body.SelectTokens("$..Token").Select(t => (string)t).FirstOrDefault(t => !string.IsNullOrEmpty(t));
-            Assert.False(string.IsNullOrEmpty(token), "no token in the Login answer: " + TestEnv.Show(signedIn));
-
-            return new PermitsUser { OrgId = (int)registered.Body["Data"]["Organisation"]["Id"], Token = token };
+            var s = await Task.Run(() => OrgSetupSession.SignUp(organisationName, "Precast", "Assets V2", "Breakdown Maintenance",
+                "Inventory", "PMC V2", "Preventive Maintenance", "LotoDevices", "LotoExecution"));
+            return new PermitsUser { OrgId = s.OrgId, Token = s.Token };
         }
 
         /// <summary>
