@@ -7249,6 +7249,13 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
+-- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
+-- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
+ALTER TABLE action_trackers
+  ADD COLUMN IF NOT EXISTS resolved_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
+ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+
 -- ==================== end 003 ====================
 
 

@@ -190,7 +190,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 var transitionHistoryJson = await _actionTrackersRepo.GetActionTrackerTransitionHistoryAsync(actionTrackerId);
-                actionTracker.Attachments = _actionTrackersRepo.GetActionTrackerAttachments(actionTrackerId, EntityType.ActionTracker);
+                actionTracker.Attachments = _actionTrackersRepo.GetActionTrackerAttachments(actionTrackerId, EntityType.ActionTrackers);
 
                 int departmentModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Departments");
                 var departments = _actionTrackersRepo.GetDepartmentsByActionTrackerIds(
@@ -227,8 +227,9 @@ namespace IncidentReporter.API.BLL
                         Departments = actionTracker.Departments,
                         Attachments = actionTracker.Attachments?.Select(a => new ActionTrackerAttachmentDbo
                         {
-                            Data = AttachmentsHelper.ReadAttachment(a),
-                            FileType = a.FileType
+                            Path = a.Path,
+                            FileName = a.FileName,
+                            AttachmentTypeName = a.AttachmentTypeName
                         }).ToList(),
                         UserIdNameMap = UserAssociationMapBuilder.BuildForConfigChecksJson(actionTracker.Checks, _connectionString)
                     },
@@ -284,7 +285,7 @@ namespace IncidentReporter.API.BLL
                             departments = exportData.Details.Departments,
                             associatedActionTrackers,
                             associatedActionTracker = associatedActionTrackers,
-                            user_id_name_map = JsReportDataBuilder.ParseJsonToken(exportData.Details.UserIdNameMap) ?? new JObject(),
+                            user_id_name_map = InspectionV2JsReportPayloadBuilder.ToToken(exportData.Details.UserIdNameMap) ?? new JObject(),
                             module_association_name_map = InspectionV2JsReportPayloadBuilder.ToToken(moduleAssociationNameMap)
                                 ?? new JObject()
                         },

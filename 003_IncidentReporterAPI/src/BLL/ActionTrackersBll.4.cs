@@ -686,7 +686,7 @@ namespace IncidentReporter.API.BLL
             {
                 AttachmentTypeName = attachment.AttachmentType.ToString(),
                 Path = attachment.RelativePath,
-                EntityType = EntityType.ActionTracker,
+                EntityType = EntityType.ActionTrackers,
                 EntityId = actionTrackerId,
                 Created = DateTime.UtcNow,
                 CreatedBy = _currentUserDetails.CurentUserId,

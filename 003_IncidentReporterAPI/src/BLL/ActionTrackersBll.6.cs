@@ -4,6 +4,7 @@ using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
+using IncidentReporter.DAL.Models.DTOs.ActionTrackers;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
 using System;
@@ -18,7 +19,7 @@ namespace IncidentReporter.API.BLL
     {
         // ── UPDATE ────────────────────────────────────────────────────────────
 
-        public async Task<BaseResponse> UpdateActionTrackerByIdAsync(int orgId, int actionTrackerId, Models.Requests.ActionTrackers.ActionTrackerUpdateRequest request)
+        public async Task<BaseResponse> UpdateActionTrackerByIdAsync(int orgId, int actionTrackerId, UpdateActionTrackersRequestDto request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;

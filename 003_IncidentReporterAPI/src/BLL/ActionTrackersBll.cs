@@ -10,6 +10,8 @@ using IncidentReporter.DAL.Repositories;
 using System.Configuration;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.Helpers;
+using IncidentReporter.API.Handlers;
+using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -38,183 +40,196 @@ namespace IncidentReporter.API.BLL
 			_conn = new MySqlConnection(_connectionString);
 		}
 
+		/// <summary>
+		/// Creates one tracker per site of the request, per tracker entry and (when the organisation allows
+		/// multi creation) per row of the checks' MultiRecordValues, all in the workflow's start state, with their
+		/// checks, assignees, departments and linked records, in one transaction.
+		/// </summary>
 		public async Task<BaseResponse> CreateActionTrackerAsync(int orgId, RequestActionTrackerDto request)
-        {
-            BaseResponse response = new BaseResponse(ResponseStatus.Fail);
-
-            try
-            {
-				var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName(FolderNamesConstant.ActionTrackers);
-				// Validate Organisation
-				var org = await new OrganisationRepo(_connectionString).GetOrgById(orgId);
-
-                if (org == null)
-                {
-                    response.Message = "Please provide valid organisation id";
-                    return response;
-                }
-
-				// Insert ActionTracker
-				var id = await _actionTrackersRepo.CreateActionTrackerAsync(orgId, request);
-				// A non-positive id means the insert did not happen. Nothing else is saved in that
-				// case.
-				if (id <= 0)
-				{
-					response.Message = "Failed to create Action Tracker";
-					return response;
-				}
-				// Save attachments if any
-				if (request.Attachments != null)
-				{
-					await SaveActionTrackerAttachmentsAsync(orgId, id, request.Attachments);
-				}
-
-				//Save linked modules
-				if (request.Modules != null)
-				{
-					var associatedModuleRecords = new List<AssociatedModuleRecordDto>();
-
-					foreach (var moduleRecord in request.Modules)
-					{
-						associatedModuleRecords.Add(new AssociatedModuleRecordDto()
-						{
-							LinkedModuleTypeId = moduleRecord.ModuleId,
-							LinkedModuleRecordId = moduleRecord.RecordId
-						});
-					}
-					// Linked records are stored under the Action Trackers module id found at the
-					// start of the method.
-					await _actionTrackersRepo.SaveActionTrackerModulesAsync(orgId, id, moduleId, associatedModuleRecords);
-				}
-
-				//Save Departments
-				if (orgId > 0 && id > 0 && request.Department != null)
-				{
-					var departmentsModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName(FolderNamesConstant.Departments);
-					var associatedModuleRecords = new List<AssociatedModuleRecordDto>();
-
-					foreach (var item in request.Department)
-					{
-						associatedModuleRecords.Add(new AssociatedModuleRecordDto()
-						{
-							LinkedModuleTypeId = item
-						});
-					}
-					// Department ids go into LinkedModuleTypeId with no record id, under the
-					// Departments module rather than the Action Trackers module.
-					await _actionTrackersRepo.SaveActionTrackerModulesAsync(orgId, id, departmentsModuleId, associatedModuleRecords, IsMultiple: true);
-				}
-				// Assignees are saved even when AssignedTo is null. The repository decides what a
-				// null list means.
-				await _actionTrackersRepo.SaveActionTrackerAssigneesAsync(orgId, request.CurrentUserId, id, request.AssignedTo, moduleId);
-				ActionHistoryHandler(request.CurrentUserId, _connectionString, id, moduleId, null, ActionTypeConstants.INSERT, orgId, moduleId, false);
-				response.Status = ResponseStatus.Success;
-                response.Message = $"Action Tracker record successfully created.";
-                response.Data = new {id};
-            }
-            catch (Exception ex)
-            {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(CreateActionTrackerAsync));
-            }
-            return response;
-        }
-
-		public async Task<BaseResponse> UpdateActionTrackerByIdAsync(int orgId, int actionTrackerId, UpdateActionTrackersRequestDto request)
 		{
-			var response = new BaseResponse(ResponseStatus.Fail);
+			BaseResponse response = new BaseResponse(ResponseStatus.Fail);
+			MySqlTransaction transaction = null;
+
 			try
 			{
+				if (request == null || request.SiteIds == null || !request.SiteIds.Any())
+				{
+					response.Message = "Invalid request payload. Missing required fields.";
+					return response;
+				}
+
 				var org = await new OrganisationRepo(_connectionString).GetOrgById(orgId);
 				if (org == null)
 				{
-					response.Message = "No Organisation found for given orgId";
-					return response;
-				}
-				var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName(FolderNamesConstant.ActionTrackers);
-				var actionTracker = await _actionTrackersRepo.GetActionTrackerByIdAsync(actionTrackerId, orgId);
-				if (actionTracker == null)
-				{
-					response.Message = "Action tracker not found by given ID";
+					response.Message = "Please provide valid organisation id";
 					return response;
 				}
 
-				// Update Action Tracker
-				var updated = await _actionTrackersRepo.UpdateActionTrackerAsync(orgId, actionTrackerId, request);
-				 
-				var departmentsModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName(FolderNamesConstant.Departments);
-				// When the update reports no change, attachments, links, departments and assignees
-				// are left as they were, yet the response still says success.
-				if (updated)
+				if (string.IsNullOrWhiteSpace(request.StartTrigger))
 				{
-					// Update attachments
-					if (request.Attachments != null)
-					{
-						await SaveActionTrackerAttachmentsAsync(orgId, actionTrackerId, request.Attachments);
-					}
-					//Save linked modules
-					if (request.Modules != null)
-					{
-						var associatedModuleRecords = new List<AssociatedModuleRecordDto>();
-						foreach (var moduleRecord in request.Modules)
-						{
-							associatedModuleRecords.Add(new AssociatedModuleRecordDto()
-							{
-								LinkedModuleTypeId = moduleRecord.ModuleId,
-								LinkedModuleRecordId = moduleRecord.RecordId
-							});
-						}
-						await _actionTrackersRepo.SaveActionTrackerModulesAsync(orgId, actionTrackerId, moduleId, associatedModuleRecords);
-					}
-					else
-					{
-						// A null Modules list is passed on to the repository as null, in place of
-						// the caller's links.
-						await _actionTrackersRepo.SaveActionTrackerModulesAsync(orgId, actionTrackerId, moduleId, null);
-					}
-
-					//Save Departments
-					if (orgId > 0 && actionTrackerId > 0 && request.Department != null)
-					{
-						var associatedModuleRecords = new List<AssociatedModuleRecordDto>();
-
-						foreach (var item in request.Department)
-						{
-							associatedModuleRecords.Add(new AssociatedModuleRecordDto()
-							{
-								LinkedModuleTypeId = item
-							});
-						}
-						// Existing department links are removed before the new set is saved, so
-						// the request's list replaces them instead of adding to them.
-						await _actionTrackersRepo.RemoveActionTrackerAssignedDepartments(orgId, actionTrackerId, moduleId, departmentId: null);
-						await _actionTrackersRepo.SaveActionTrackerModulesAsync(orgId, actionTrackerId, departmentsModuleId, associatedModuleRecords, IsMultiple: true);
-					}
-					else
-					{
-						// A null Department list clears every department link.
-						await _actionTrackersRepo.RemoveActionTrackerAssignedDepartments(orgId, actionTrackerId, moduleId, departmentId: null);
-					}
-
-					await _actionTrackersRepo.SaveActionTrackerAssigneesAsync(orgId, request.CurrentUserId, actionTrackerId, request.AssignedTo, moduleId);
-
-					// The history entry is written only after all related data is saved, and only
-					// when the update went through.
-					ActionHistoryHandler(request.CurrentUserId, _connectionString, actionTrackerId, moduleId, null, actionType: ActionTypeConstants.UPDATE, orgId: orgId, moduleId: moduleId);
+					response.Message = "Start trigger for record is not found.";
+					return response;
 				}
+
+				var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Action Trackers");
+				var sitesRepo = new IncidentsRepo(_connectionString);
+				if (request.SiteIds.Any(siteId => sitesRepo.GetLocationByOrgIdAndId(orgId, siteId) == null))
+				{
+					response.Message = "Site not found or inactive for given site Id";
+					return response;
+				}
+
+				var shortCodes = await _actionTrackersRepo.GetActionTrackerShortCodesAsync(orgId, moduleId, request.CategoryId, request.SiteIds);
+				if (shortCodes == null)
+				{
+					response.Message = "Action tracker category not found by ID";
+					return response;
+				}
+
+				var trackers = GroupActionTrackers(request, GetActionTrackerPageFlag(orgId, "AllowMultiCreation"), out string groupingError);
+				if (trackers == null || !trackers.Any())
+				{
+					response.Message = groupingError ?? "No action trackers given to create.";
+					return response;
+				}
+
+				var currentUserId = _currentUserDetails.CurentUserId;
+				var userMimetoRoles = new UsersRepo(_connectionString).GetUserMimetoRoleByUserIdOrgId(currentUserId, orgId)
+					.Where(x => x.MimetoRoleId.HasValue).Select(x => x.MimetoRoleId.Value).ToList();
+				var initialStateResult = await new EntityStateWorkflowHandler().InitializeWorkflowStateAsync(orgId, moduleId, new InitializeWorkflowStateRequestDto
+				{
+					Dimensions = EntityStateWorkflowHandler.GetWorkflowDimensions(request.CategoryId),
+					StartTriggerName = request.StartTrigger,
+					User = new UserContextDto { UserId = currentUserId, Roles = userMimetoRoles }
+				}).ConfigureAwait(false);
+				if (!initialStateResult.IsSuccess)
+				{
+					response.Message = initialStateResult.ErrorMessage;
+					return response;
+				}
+
+				var now = DateTime.UtcNow;
+				var context = new ActionTrackerBulkContext
+				{
+					OrgId = orgId,
+					ModuleId = moduleId,
+					CategoryId = request.CategoryId,
+					StateName = initialStateResult.StateName,
+					StateTypeId = initialStateResult.StateTypeId,
+					Now = now,
+					UserId = currentUserId
+				};
+				var siteUidMap = await GenerateBulkUidsPerSite(orgId, shortCodes, trackers);
+				var actionTrackers = PrepareActionTrackers(trackers, siteUidMap, context);
+				var userDetails = await new UsersRepo(_connectionString).GetUserDetailsAsync(currentUserId, orgId);
+				int departmentsModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Departments");
+
+				_conn.Open();
+				transaction = _conn.BeginTransaction();
+
+				var ids = new List<int>();
+				for (int i = 0; i < actionTrackers.Count; i++)
+				{
+					var tracker = actionTrackers[i];
+					var source = trackers[i];
+					// The record the tracker was raised from (another module's record, its section and check).
+					tracker.ModuleId = source.ModuleId;
+					tracker.EntityId = source.EntityId;
+					tracker.SectionId = source.SectionId;
+					tracker.CheckId = source.CheckId;
+
+					var id = await _actionTrackersRepo.InsertActionTrackerAsync(tracker, _conn, transaction);
+					if (id <= 0)
+					{
+						transaction.Rollback();
+						response.Message = "Failed to create Action Tracker";
+						return response;
+					}
+					ids.Add(id);
+
+					if (source.Checks != null)
+					{
+						var actionChecks = ActionChecksHelper.AppendAction(null, source.Checks, null, new ActionCheckEntryDto
+						{
+							UserId = currentUserId,
+							UserName = userDetails?.DisplayName,
+							StateName = context.StateName,
+							DynamicActor = initialStateResult.RecordedAction?.DynamicActorKey,
+							TimestampUtc = now,
+							ActionType = initialStateResult.RecordedAction?.ActionType,
+							TransitionId = initialStateResult.RecordedAction?.TransitionId,
+							Trigger = initialStateResult.RecordedAction?.Trigger,
+							MatchedRuleId = initialStateResult.RecordedAction?.MatchedRuleId,
+							StageOrder = initialStateResult.RecordedAction?.StageOrder,
+							IsFinalizingAction = initialStateResult.RecordedAction?.IsFinalizingAction,
+							GroupKey = initialStateResult.RecordedAction?.GroupKey,
+							Comments = initialStateResult.RecordedAction?.Comments,
+							ActedOn = initialStateResult.RecordedAction?.ActedOn
+						});
+						await _actionTrackersRepo.InsertTrackerChecksAsync(new ActionTrackerChecksDbo
+						{
+							ActionTrackerId = id,
+							OrganisationId = orgId,
+							Checks = JsonConvert.SerializeObject(source.Checks),
+							ActionChecks = actionChecks,
+							ListPageChecks = ListPageChecksHelper.BuildListPageChecksJson(source.Checks),
+							CreatedOn = now,
+							ModifiedOn = now,
+							CreatedBy = currentUserId,
+							ModifiedBy = currentUserId,
+							Status = RecordStatus.Active
+						}, _conn, transaction);
+
+						if (!await ModuleAssociationHelper.SyncAssociationsAsync(_conn, transaction, orgId, moduleId, id, (int?)request.CategoryId,
+								GetActionTrackerAssociationChecks(source.Checks), currentUserId, isUpdate: false))
+						{
+							transaction.Rollback();
+							response.Message = "Failed to sync module associations.";
+							return response;
+						}
+					}
+
+					if (source.AssignedTo != null && source.AssignedTo.Any())
+					{
+						await _actionTrackersRepo.InsertActionTrackerAssigneesAsync(source.AssignedTo.Select(userId => new ActionTrackersAssigneesDbo
+						{
+							ActionTrackerId = id,
+							AssignedTo = userId,
+							OrganisationId = orgId,
+							CreatedOn = now,
+							ModifiedOn = now,
+							CreatedBy = currentUserId,
+							ModifiedBy = currentUserId,
+							Status = RecordStatus.Active
+						}).ToList(), _conn, transaction);
+					}
+
+					if (source.Department != null && source.Department.Any())
+					{
+						await ModuleAssociationHelper.UpsertActionTrackerDepartmentAssociationsAsync(_conn, transaction, orgId, moduleId,
+							departmentsModuleId, id, source.Department, currentUserId, isUpdate: false);
+					}
+				}
+
+				transaction.Commit();
+
 				response.Status = ResponseStatus.Success;
-				response.Message = "Action Tracker updated successfully.";
-				
-				response.Data = new { id = actionTrackerId };
+				response.Message = "Action Tracker record successfully created.";
+				response.Data = new { id = ids.First(), ids };
 			}
 			catch (Exception ex)
 			{
+				transaction?.Rollback();
 				response.Status = ResponseStatus.Error;
 				response.Message = "An unexpected error occurred.";
-				// Logs the whole request body as JSON along with the error, to give context for
-				// the failure.
-				LogError(ex, $"actionTrackerId={actionTrackerId}, request={JsonConvert.SerializeObject(request)}", nameof(UpdateActionTrackerByIdAsync));
+				LogError(ex, null, nameof(CreateActionTrackerAsync));
+			}
+			finally
+			{
+				if (_conn.State == System.Data.ConnectionState.Open)
+				{
+					_conn.Close();
+				}
 			}
 			return response;
 		}

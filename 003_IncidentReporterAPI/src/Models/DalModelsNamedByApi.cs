@@ -7,8 +7,6 @@ namespace IncidentReporter.DAL.Models
     // models namespace where the callers look for them. No repository reads them yet, so they carry
     // no members until a caller needs one; if the DAL declares one of them, this copy goes.
 
-    public class ActionTrackersDbo { }
-
     public class AuditStatusDBO { }
 
     public class IncidentManagementInjuryDBO { }
