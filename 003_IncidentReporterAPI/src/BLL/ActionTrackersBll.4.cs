@@ -115,12 +115,12 @@ namespace IncidentReporter.API.BLL
                 // a failure even though the tracker was found above.
                 if (rowsAffected <= 0)
                 {
-                    response.Message = "FIR delete failed";
+                    response.Message = "Action tracker delete failed";
                     return response;
                 }
 
                 response.Status = ResponseStatus.Success;
-                response.Message = "FIR deleted successfully.";
+                response.Message = "Action tracker deleted successfully.";
             }
             catch (Exception ex)
             {

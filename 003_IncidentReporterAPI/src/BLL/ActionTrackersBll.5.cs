@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Hosting;
 
 namespace IncidentReporter.API.BLL
 {
@@ -39,7 +40,7 @@ namespace IncidentReporter.API.BLL
                             // Path.Combine("~", Doc.Path) turns a stored relative path such as
                             // "uploads/a.pdf" into "~/uploads/a.pdf", which MapPath resolves under
                             // the application root.
-                            var fullPath = HttpContext.Current.Server.MapPath(Path.Combine("~", Doc.Path));
+                            var fullPath = HostingEnvironment.MapPath(Path.Combine("~", Doc.Path));
 
                             // A missing file is skipped without error, so the attachment record
                             // below is still removed when the stored file is already gone.
