@@ -7424,6 +7424,53 @@ CREATE TABLE IF NOT EXISTS moc_history (
 -- finds the export by it when the engine's webhook names the batch).
 ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) NULL;
 
+
+-- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
+-- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
+ALTER TABLE safety_alerts
+  ADD COLUMN IF NOT EXISTS uid VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS description TEXT NULL,
+  ADD COLUMN IF NOT EXISTS alert_state VARCHAR(255) NULL,
+  ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL,
+  ADD COLUMN IF NOT EXISTS reported_by INT NULL,
+  ADD COLUMN IF NOT EXISTS is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS alert_timestamp DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL,
+  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS created_by INT NULL,
+  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+
+CREATE TABLE IF NOT EXISTS safety_alert_checks (
+  id INT NOT NULL AUTO_INCREMENT,
+  safety_alert_id INT NOT NULL,
+  organisation_id INT NOT NULL,
+  checks LONGTEXT NULL,
+  action_checks LONGTEXT NULL,
+  list_page_checks LONGTEXT NULL,
+  transition_history LONGTEXT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  status INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_safety_alert_checks_alert (safety_alert_id)
+);
+
+CREATE TABLE IF NOT EXISTS safety_alert_assignees (
+  id INT NOT NULL AUTO_INCREMENT,
+  safety_alert_id INT NOT NULL,
+  user_id INT NOT NULL,
+  created_on DATETIME NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
+  status INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_safety_alert_assignees_alert (safety_alert_id)
+);
+
 -- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
 -- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
 ALTER TABLE action_trackers
@@ -8589,6 +8636,10 @@ CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
 -- reminder2: the task reminder job (MINUTE_EXECUTE) reads task_reminders.email as the reminder's e-mail flag, a bool
 -- (TaskReminderNotificationDBO.EmailFlag) as the API writes it, like notification and whatsapp beside it.
 ALTER TABLE task_reminders MODIFY COLUMN email TINYINT(1) NULL;
+
+-- ptw: the auto close and auto suspend jobs (PtwRepo.BulkPtwHistoryInsertionForPtw) write who made a permit's
+-- history row as its commenter too.
+ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
 
 -- ==================== end 002 ====================
 
