@@ -7471,6 +7471,13 @@ CREATE TABLE IF NOT EXISTS safety_alert_assignees (
   KEY ix_safety_alert_assignees_alert (safety_alert_id)
 );
 
+-- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
+-- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
+ALTER TABLE action_trackers
+  ADD COLUMN IF NOT EXISTS resolved_on DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
+ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+
 -- ==================== end 003 ====================
 
 
