@@ -7301,6 +7301,39 @@ ALTER TABLE course_schedule_sites ADD COLUMN IF NOT EXISTS created_on DATETIME N
 ALTER TABLE batch_attachments ADD COLUMN IF NOT EXISTS batch_id INT NULL, ADD COLUMN IF NOT EXISTS file_path VARCHAR(500) NULL,
     ADD COLUMN IF NOT EXISTS attachment_type VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
     ADD COLUMN IF NOT EXISTS created_by INT NULL;
+-- A course's pre/post training quiz (CourseQuizQuestionDBO, CourseQuizOptionDBO) and a participant's submitted quiz with
+-- the options answered per question; a batch's QR PDF.
+CREATE TABLE IF NOT EXISTS course_quiz_questions (
+  id INT NOT NULL AUTO_INCREMENT,
+  course_id INT NULL, quiz_type INT NULL, question TEXT NULL, question_type VARCHAR(50) NULL, multi_select TINYINT(1) NULL,
+  no_of_options INT NULL, is_mandatory INT NULL, display_order INT NULL, reference_image VARCHAR(500) NULL,
+  created_on DATETIME NULL, created_by INT NULL, modified_on DATETIME NULL, modified_by INT NULL, status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS course_quiz_options (
+  id INT NOT NULL AUTO_INCREMENT,
+  question_id INT NULL, label VARCHAR(1000) NULL, display_order INT NULL, expected_answer TINYINT(1) NULL,
+  created_on DATETIME NULL, created_by INT NULL, status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS participant_user_quizzes (
+  id INT NOT NULL AUTO_INCREMENT,
+  course_id INT NULL, batch_id INT NULL, participant_id INT NULL, quiz_type INT NULL, uid VARCHAR(64) NULL,
+  total_marks INT NULL, total_marks_in_percentage DECIMAL(7,2) NULL,
+  created_on DATETIME NULL, created_by INT NULL, modified_on DATETIME NULL, modified_by INT NULL, status INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS user_question_responses (
+  id INT NOT NULL AUTO_INCREMENT,
+  participant_quiz_id INT NULL, question_id INT NULL,
+  PRIMARY KEY (id)
+);
+CREATE TABLE IF NOT EXISTS user_question_response_answers (
+  id INT NOT NULL AUTO_INCREMENT,
+  response_id INT NULL, option_id INT NULL, created_on DATETIME NULL, created_by INT NULL,
+  PRIMARY KEY (id)
+);
+ALTER TABLE course_batches ADD COLUMN IF NOT EXISTS qr_code_pdf_path VARCHAR(500) NULL;
 
 -- Visitors (VisitorsRepo, misc part): the kinds of visit an organisation receives (a row without an organisation is
 -- offered to all), and a visit's details, approval, photo, check-in and check-out.

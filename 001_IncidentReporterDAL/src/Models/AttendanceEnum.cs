@@ -6,7 +6,8 @@ namespace IncidentReporter.DAL.Models
     public enum AttendanceEnum
     {
         Present = 1,
-        Absent = 2
+        Absent = 2,
+        INCOMING = 3
     }
 
 

@@ -17,5 +17,9 @@ namespace IncidentReporter.DAL.Models
         Canceled = STOPPED,
         Cancelled = STOPPED,
         Closed = COMPLETED,
+        Scheduled = PLANNED,
+        Assigned = PLANNED,
+        Ongoing = PLANNED,
+        InProgress = PLANNED,
     }
 }

@@ -6,6 +6,7 @@ namespace IncidentReporter.DAL.Models
     public enum CourseContentType
     {
         FILE = 1,
-        URL = 2
+        URL = 2,
+        Image = 3
     }
 }

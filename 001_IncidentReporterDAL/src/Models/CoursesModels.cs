@@ -96,7 +96,7 @@ namespace IncidentReporter.DAL.Models
         public int Id { get; set; }
         public int BatchId { get; set; }
         public int CreatedBy { get; set; }
-        public int UserId { get; set; }
+        public int? UserId { get; set; }
         public DateTime CreatedOn { get; set; }
         public DateTime ModifiedOn { get; set; }
         public int Status { get; set; }
@@ -139,7 +139,7 @@ namespace IncidentReporter.DAL.Models
         public string UserCroppedImage { get; set; }
     }
 
-    public class BatchParticipantsDBO
+    public partial class BatchParticipantsDBO
     {
         public int BatchId { get; set; }
         public int? UserId { get; set; }

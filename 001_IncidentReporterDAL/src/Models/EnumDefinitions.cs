@@ -462,6 +462,9 @@ namespace IncidentReporter.DAL.Models
         Completed = 1,
         Nominated = 2,
         NotStarted = 3,
+        InProgress = 4,
+        Incomplete = 5,
+        Pending = Planned,
     }
 
     /// <summary>

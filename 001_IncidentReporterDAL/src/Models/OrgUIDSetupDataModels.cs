@@ -19,7 +19,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime Created { get; set; }
         public int CreatedBy { get; set; }
         public int EntityId { get; set; }
-        public int EntityType { get; set; }
+        public EntityType EntityType { get; set; }
         public string FileName { get; set; }
         public string Path { get; set; }
     }

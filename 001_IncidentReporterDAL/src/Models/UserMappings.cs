@@ -12,7 +12,7 @@ namespace IncidentReporter.DAL.Models
         public List<UserSiteInfo> SiteBasedUsers { get; set; } = new List<UserSiteInfo>();
     }
 
-    public class UserInfo
+    public partial class UserInfo
     {
         public int UserId { get; set; }
         public int OrganisationId { get; set; }

@@ -1,4 +1,5 @@
 using Dapper;
+using MySql.Data.MySqlClient;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using System;
@@ -768,5 +769,749 @@ namespace IncidentReporter.DAL.Repositories
         {
             return value == default(DateTime) ? DateTime.UtcNow : value;
         }
-    }
+    
+        // ---- Course quiz questions and options (course_quiz_questions, course_quiz_options) ----
+
+        public List<CourseQuizQuestionDBO> GetCourseQuizQuestionsByCourseId(int courseId, CourseQuizType quizType)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseQuizQuestionDBO>(@"SELECT id AS Id, course_id AS CourseId, quiz_type AS QuizType, question AS Question,
+                        question_type AS QuestionType, multi_select AS MultiSelect, no_of_options AS NoOfOptions, is_mandatory AS IsMandatory,
+                        display_order AS DisplayOrder, reference_image AS ReferenceImage, status AS Status
+                    FROM course_quiz_questions WHERE course_id = @CourseId AND quiz_type = @QuizType AND status = @Active
+                    ORDER BY display_order, id;",
+                    new { CourseId = courseId, QuizType = (int)quizType, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public List<CourseQuizQuestionDBO> GetCourseQuizQuestionsByIds(List<int> questionIds)
+        {
+            if (questionIds == null || !questionIds.Any()) return new List<CourseQuizQuestionDBO>();
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseQuizQuestionDBO>(@"SELECT id AS Id, course_id AS CourseId, quiz_type AS QuizType, question AS Question,
+                        question_type AS QuestionType, multi_select AS MultiSelect, no_of_options AS NoOfOptions, is_mandatory AS IsMandatory,
+                        display_order AS DisplayOrder, reference_image AS ReferenceImage, status AS Status
+                    FROM course_quiz_questions WHERE id IN @Ids;", new { Ids = questionIds }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Inserts the questions in list order; the answer maps each one's position in the list to its new id.</summary>
+        public Dictionary<int, int> BulkInsertCourseQuestions(List<CourseQuizQuestionDBO> questions)
+        {
+            var ids = new Dictionary<int, int>();
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                for (int i = 0; i < questions.Count; i++)
+                {
+                    var q = questions[i];
+                    ids[i] = _conn.ExecuteScalar<int>(@"INSERT INTO course_quiz_questions
+                            (course_id, quiz_type, question, question_type, multi_select, no_of_options, is_mandatory, display_order,
+                             reference_image, created_on, created_by, modified_on, modified_by, status)
+                        VALUES (@CourseId, @QuizType, @Question, @QuestionType, @MultiSelect, @NoOfOptions, @IsMandatory, @DisplayOrder,
+                             @ReferenceImage, @CreatedOn, @CreatedBy, @CreatedOn, @CreatedBy, @Active);
+                        SELECT LAST_INSERT_ID();",
+                        new
+                        {
+                            q.CourseId, QuizType = (int)q.QuizType, q.Question, q.QuestionType, q.MultiSelect, q.NoOfOptions, q.IsMandatory,
+                            q.DisplayOrder, q.ReferenceImage, q.CreatedOn, q.CreatedBy, Active = (int)RecordStatus.Active
+                        });
+                }
+                return ids;
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void BulkUpdateCourseQuestions(List<CourseQuizQuestionDBO> questions)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"UPDATE course_quiz_questions SET question = @Question, question_type = @QuestionType, multi_select = @MultiSelect,
+                        no_of_options = @NoOfOptions, is_mandatory = @IsMandatory, display_order = @DisplayOrder, reference_image = @ReferenceImage,
+                        modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                    WHERE id = @Id;", questions);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void SoftDeleteCourseQuizQuestionsByIds(List<int> questionIds)
+        {
+            if (questionIds == null || !questionIds.Any()) return;
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute("UPDATE course_quiz_questions SET status = @Deleted, modified_on = @Now WHERE id IN @Ids;",
+                    new { Ids = questionIds, Deleted = (int)RecordStatus.Inactive, Now = DateTime.UtcNow });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void SoftDeleteCourseQuizOptionsByQuestionIds(List<int> questionIds)
+        {
+            if (questionIds == null || !questionIds.Any()) return;
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute("UPDATE course_quiz_options SET status = @Deleted WHERE question_id IN @Ids;",
+                    new { Ids = questionIds, Deleted = (int)RecordStatus.Inactive });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void BulkInsertCourseQuestionOptions(List<CourseQuizOptionDBO> options)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"INSERT INTO course_quiz_options (question_id, label, display_order, expected_answer, created_on, created_by, status)
+                    VALUES (@QuestionId, @Label, @DisplayOrder, @ExpectedAnswer, @CreatedOn, @CreatedBy, 1);", options);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public List<CourseQuizOptionDBO> GetCourseQuizOptionsByQuestionIds(List<int> questionIds)
+        {
+            if (questionIds == null || !questionIds.Any()) return new List<CourseQuizOptionDBO>();
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<CourseQuizOptionDBO>(@"SELECT id AS Id, question_id AS QuestionId, label AS Label, display_order AS DisplayOrder,
+                        expected_answer AS ExpectedAnswer, created_on AS CreatedOn, created_by AS CreatedBy, status AS Status
+                    FROM course_quiz_options WHERE question_id IN @Ids AND status = @Active;",
+                    new { Ids = questionIds, Active = (int)RecordStatus.Active }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        // ---- A participant's quiz submission (participant_user_quizzes, user_question_responses, user_question_response_answers) ----
+
+        public async Task<int> InsertParticipantUserQuizAsync(int courseId, int batchId, int participantId, CourseQuizType quizType, DateTime now, int createdBy, string uniqueIdentifier, MySqlTransaction transaction)
+        {
+            return await transaction.Connection.ExecuteScalarAsync<int>(@"INSERT INTO participant_user_quizzes
+                    (course_id, batch_id, participant_id, quiz_type, uid, total_marks, total_marks_in_percentage, created_on, created_by, modified_on, modified_by, status)
+                VALUES (@CourseId, @BatchId, @ParticipantId, @QuizType, @Uid, 0, 0, @Now, @By, @Now, @By, 1);
+                SELECT LAST_INSERT_ID();",
+                new { CourseId = courseId, BatchId = batchId, ParticipantId = participantId, QuizType = (int)quizType, Uid = uniqueIdentifier, Now = now, By = createdBy },
+                transaction).ConfigureAwait(false);
+        }
+
+        /// <summary>Inserts one response per question in list order and answers their ids in the same order.</summary>
+        public async Task<List<int>> InsertUserQuestionResponsesBulkAsync(List<UserQuestionResponseDTO> responses, MySqlTransaction transaction)
+        {
+            var ids = new List<int>();
+            foreach (var r in responses)
+            {
+                ids.Add(await transaction.Connection.ExecuteScalarAsync<int>(@"INSERT INTO user_question_responses (participant_quiz_id, question_id)
+                    VALUES (@ParticipantQuizId, @QuestionId); SELECT LAST_INSERT_ID();", r, transaction).ConfigureAwait(false));
+            }
+            return ids;
+        }
+
+        public async Task InsertUserQuestionResponseAnswersBulkAsync(List<UserQuestionResponseAnswerDTO> answers, MySqlTransaction transaction)
+        {
+            if (answers == null || !answers.Any()) return;
+            await transaction.Connection.ExecuteAsync(@"INSERT INTO user_question_response_answers (response_id, option_id, created_on, created_by)
+                VALUES (@ResponseId, @OptionId, @CreatedOn, @CreatedBy);", answers, transaction).ConfigureAwait(false);
+        }
+
+        /// <summary>The expected (correct) option ids of each question that has any.</summary>
+        public async Task<Dictionary<int, List<int>>> GetExpectedAnswersForQuestionsAsync(List<int> questionIds, MySqlTransaction transaction)
+        {
+            var rows = await transaction.Connection.QueryAsync<(int QuestionId, int OptionId)>(@"SELECT question_id, id FROM course_quiz_options
+                WHERE question_id IN @Ids AND expected_answer = 1 AND status = 1;", new { Ids = questionIds }, transaction).ConfigureAwait(false);
+            return rows.GroupBy(r => r.QuestionId).ToDictionary(g => g.Key, g => g.Select(r => r.OptionId).ToList());
+        }
+
+        public async Task<Dictionary<int, bool>> GetQuestionMultiSelectMapAsync(List<int> questionIds, MySqlTransaction transaction)
+        {
+            var rows = await transaction.Connection.QueryAsync<(int Id, bool MultiSelect)>(@"SELECT id, COALESCE(multi_select, 0) FROM course_quiz_questions
+                WHERE id IN @Ids;", new { Ids = questionIds }, transaction).ConfigureAwait(false);
+            return rows.ToDictionary(r => r.Id, r => r.MultiSelect);
+        }
+
+        public async Task UpdateParticipantUserQuizAsync(int quizId, int totalMarks, decimal percentage, DateTime now, int modifiedBy, MySqlTransaction transaction)
+        {
+            await transaction.Connection.ExecuteAsync(@"UPDATE participant_user_quizzes SET total_marks = @TotalMarks, total_marks_in_percentage = @Percentage,
+                    modified_on = @Now, modified_by = @By WHERE id = @Id;",
+                new { Id = quizId, TotalMarks = totalMarks, Percentage = percentage, Now = now, By = modifiedBy }, transaction).ConfigureAwait(false);
+        }
+
+        public async Task<List<ParticipantUserQuizDBO>> GetQuizAnswersAsync(int courseId, int batchId, int participantId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return (await _conn.QueryAsync<ParticipantUserQuizDBO>(@"SELECT id AS Id, batch_id AS BatchId, course_id AS CourseId, participant_id AS ParticipantId,
+                        quiz_type AS QuizType, total_marks AS TotalMarks, total_marks_in_percentage AS TotalMarksInPercentage
+                    FROM participant_user_quizzes WHERE course_id = @CourseId AND batch_id = @BatchId AND participant_id = @ParticipantId AND status = 1
+                    ORDER BY created_on;", new { CourseId = courseId, BatchId = batchId, ParticipantId = participantId }).ConfigureAwait(false)).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        // ---- A participant's course status and result (participantId is the participant's user id) ----
+
+        public void UpdateParticipantCourseStatus(int participantId, int batchId, ParticipantCourseStatus status, DateTime now, int modifiedBy, MySqlTransaction transaction)
+        {
+            transaction.Connection.Execute(@"UPDATE batch_participants SET participant_course_status = @CourseStatus, modified_on = @Now, modified_by = @By
+                WHERE user_id = @UserId AND batch_id = @BatchId AND status = 1;",
+                new { CourseStatus = status.ToString(), Now = now, By = modifiedBy, UserId = participantId, BatchId = batchId }, transaction);
+        }
+
+        public void UpdateParticipantResult(int participantId, int batchId, bool isSuccess, int marks, DateTime now, int modifiedBy, MySqlTransaction transaction)
+        {
+            transaction.Connection.Execute(@"UPDATE batch_participants SET result = @Result, marks = @Marks, modified_on = @Now, modified_by = @By
+                WHERE user_id = @UserId AND batch_id = @BatchId AND status = 1;",
+                new { Result = isSuccess ? "Pass" : "Fail", Marks = marks.ToString(), Now = now, By = modifiedBy, UserId = participantId, BatchId = batchId }, transaction);
+        }
+
+        /// <summary>Marks one participant's batch status completed.</summary>
+        public void UpdateCurrentBatchParticipantStatusByBatchId(CourseBatchesDBO batch, int participantId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"UPDATE batch_participants SET batch_status = @Completed, modified_on = @Now
+                    WHERE batch_id = @BatchId AND user_id = @UserId AND status = 1;",
+                    new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, BatchId = batch.Id, UserId = participantId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Marks every participant of a completed batch completed.</summary>
+        public void UpdateBatchParticipantStatusByBatchId(CourseBatchesDBO batch)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"UPDATE batch_participants SET batch_status = @Completed, modified_on = @Now, modified_by = @By
+                    WHERE batch_id = @BatchId AND status = 1;",
+                    new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, By = batch.ModifiedBy, BatchId = batch.Id });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void UpdateBatchContractorParticipantStatusByBatchId(CourseBatchesDBO batch)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"UPDATE batch_contractor_participants SET batch_status = @Completed, modified_on = @Now, modified_by = @By
+                    WHERE batch_id = @BatchId AND status = 1;",
+                    new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, By = batch.ModifiedBy, BatchId = batch.Id });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        // ---- A batch's own row, attendance sheets and QR code ----
+
+        /// <summary>Writes a batch's changed fields; courseId, where not 0, is the course the batch belonged to.</summary>
+        public int UpdateBatch(CourseBatchesDBO batch, int courseId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE course_batches SET course_id = @CourseId, batch_name = COALESCE(@BatchName, batch_name),
+                        start_date = @StartDate, batch_status = @BatchStatus, location = @Location, comments = @Comments,
+                        site_id = COALESCE(@SiteId, site_id), modified_on = @Now, modified_by = @ModifiedBy
+                    WHERE id = @Id AND (@OldCourseId = 0 OR course_id = @OldCourseId);",
+                    new
+                    {
+                        batch.Id, batch.CourseId, batch.BatchName, batch.StartDate, BatchStatus = (int)batch.BatchStatus, batch.Location, batch.Comments,
+                        batch.SiteId, Now = DateTime.UtcNow, batch.ModifiedBy, OldCourseId = courseId
+                    });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void UpdateBatchForQrCode(int batchId, string qrPngFileName, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute("UPDATE course_batches SET qr_code_png_path = @Path, modified_on = @Now, modified_by = @By WHERE id = @Id;",
+                    new { Path = qrPngFileName, Now = DateTime.UtcNow, By = modifiedBy, Id = batchId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<string> GetBatchQrCodeImagePath(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.ExecuteScalarAsync<string>("SELECT qr_code_png_path FROM course_batches WHERE id = @Id AND status = 1;",
+                    new { Id = batchId }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<int> UpdateBatchQrPdfPath(int batchId, int orgId, string pdfPath)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.ExecuteAsync(@"UPDATE course_batches b JOIN courses c ON c.id = b.course_id
+                    SET b.qr_code_pdf_path = @Path, b.modified_on = @Now WHERE b.id = @Id AND c.organisation_id = @OrgId;",
+                    new { Path = pdfPath, Now = DateTime.UtcNow, Id = batchId, OrgId = orgId }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void InsertBatchAttendanceAttachments(List<BatchAttendanceAttachmentDBO> attachments)
+        {
+            if (attachments == null || !attachments.Any()) return;
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute(@"INSERT INTO attachments (attachment_type, created, created_by, entity_id, entity_type, file_name, path, status)
+                    VALUES (@AttachmentTypeName, @Created, @CreatedBy, @EntityId, @EntityType, @FileName, @Path, 1);", attachments);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void DeleteBatchAttendanceAttachments(List<int> attachmentIds, int batchId, EntityType entityType)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute("UPDATE attachments SET status = @Deleted WHERE id IN @Ids AND entity_id = @BatchId AND entity_type = @EntityType;",
+                    new { Deleted = (int)RecordStatus.Inactive, Ids = attachmentIds, BatchId = batchId, EntityType = (int)entityType });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public string GetLatestAttendanceSheetPathForBatch(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<string>(@"SELECT path FROM attachments WHERE entity_id = @BatchId AND entity_type = @EntityType AND status = 1
+                    ORDER BY created DESC, id DESC LIMIT 1;", new { BatchId = batchId, EntityType = (int)EntityType.BatchAttendance });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public void UpdateAttendanceSheetPath(int batchId, string path, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                _conn.Execute("UPDATE course_batches SET attendance_sheet_path = @Path, modified_on = @Now, modified_by = @By WHERE id = @Id;",
+                    new { Path = path, Now = DateTime.UtcNow, By = modifiedBy, Id = batchId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        // ---- Contractor participants (batch_contractor_participants) ----
+
+        public List<BatchContractorParticipantsDBO> GetBatchContractorParticipantsByBatchId(int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<BatchContractorParticipantsDBO>(@"SELECT id AS Id, batch_id AS BatchId, worker_name AS WorkerName, company_name AS CompanyName,
+                        emp_code AS EmpCode, role AS Role, attendance AS Attendance, pre_marks AS PreMarks, post_marks AS PostMarks, remarks AS Remarks,
+                        batch_status AS BatchStatus, status AS Status
+                    FROM batch_contractor_participants WHERE batch_id = @BatchId AND status = 1;", new { BatchId = batchId }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int DeleteContractorParticipantByIdAndBatchId(BatchContractorParticipantsDBO contractor)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE batch_contractor_participants SET status = @Deleted, modified_on = @Now, modified_by = @By
+                    WHERE id = @Id AND batch_id = @BatchId;",
+                    new { Deleted = (int)RecordStatus.Inactive, Now = DateTime.UtcNow, By = contractor.ModifiedBy, contractor.Id, contractor.BatchId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int DeleteContractorParticipantsByBatchId(int batchId, int modifiedBy)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE batch_contractor_participants SET status = @Deleted, modified_on = @Now, modified_by = @By WHERE batch_id = @BatchId;",
+                    new { Deleted = (int)RecordStatus.Inactive, Now = DateTime.UtcNow, By = modifiedBy, BatchId = batchId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int UpdateBatchContractorParticipant(BatchContractorParticipantsDBO c)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE batch_contractor_participants SET worker_name = COALESCE(@WorkerName, worker_name),
+                        company_name = COALESCE(@CompanyName, company_name), emp_code = @EmpCode, role = @Role, attendance = @Attendance,
+                        pre_marks = @PreMarks, post_marks = @PostMarks, remarks = @Remarks, batch_status = @BatchStatus,
+                        modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                    WHERE id = @Id AND batch_id = @BatchId;", c);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        // ---- Lists, sites and dashboards ----
+
+        public List<UsersDropDownDBO> GetOrganisationFacultyByOrgId(int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Query<UsersDropDownDBO>(@"SELECT id AS Id, faculty_name AS DisplayName, organisation_id AS OrganisationId
+                    FROM organisation_faculties WHERE organisation_id = @OrgId ORDER BY faculty_name;", new { OrgId = orgId }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public Dictionary<int, List<string>> GetSitesByCourseIds(List<int?> courseIds, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var rows = _conn.Query<(int CourseId, string SiteName)>(@"SELECT cs.course_id, il.location_name FROM course_sites cs
+                    JOIN incident_locations il ON il.id = cs.site_id
+                    WHERE cs.course_id IN @Ids AND cs.organisation_id = @OrgId;",
+                    new { Ids = courseIds.Where(i => i.HasValue).Select(i => i.Value).DefaultIfEmpty(0).ToList(), OrgId = orgId });
+                return rows.GroupBy(r => r.CourseId).ToDictionary(g => g.Key, g => g.Select(r => r.SiteName).ToList());
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<Dictionary<int, List<string>>> GetSitesByBatchIdsAsync(List<int> batchIds, int orgId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var rows = await _conn.QueryAsync<(int BatchId, string SiteName)>(@"SELECT bs.batch_id, il.location_name FROM batch_sites bs
+                    JOIN incident_locations il ON il.id = bs.site_id
+                    WHERE bs.batch_id IN @Ids AND bs.organisation_id = @OrgId AND bs.status = 1;",
+                    new { Ids = batchIds, OrgId = orgId }).ConfigureAwait(false);
+                return rows.GroupBy(r => r.BatchId).ToDictionary(g => g.Key, g => g.Select(r => r.SiteName).ToList());
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Batch participants of the organisation with their course and batch, paged; recordCount is the match count.</summary>
+        public List<ParticipantTrainingDBO> GetParticipantsTrainingList(ParticipantTrainingFilter filter, out int recordCount)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                const string from = @" FROM batch_participants bp
+                    JOIN course_batches b ON b.id = bp.batch_id AND b.status = 1
+                    JOIN courses c ON c.id = b.course_id
+                    LEFT JOIN users u ON u.id = bp.user_id
+                    LEFT JOIN training_need_identification t ON t.id = b.training_need_identification_id
+                    WHERE bp.status = 1 AND c.organisation_id = @OrgId
+                      AND (@NoUsers OR bp.user_id IN @UserIds) AND (@NoCourses OR c.id IN @CourseIds)
+                      AND (@NoTnis OR b.training_need_identification_id IN @TniIds)
+                      AND (@FromDate IS NULL OR b.start_date >= @FromDate) AND (@ToDate IS NULL OR b.start_date <= @ToDate)
+                      AND (@Search IS NULL OR bp.participant_name LIKE @Search OR u.display_name LIKE @Search OR c.course_name LIKE @Search)";
+                var p = new
+                {
+                    OrgId = filter.OrganisationId,
+                    NoUsers = filter.UserIds == null || !filter.UserIds.Any(), UserIds = (filter.UserIds ?? new List<int>()).DefaultIfEmpty(0),
+                    NoCourses = filter.CourseIds == null || !filter.CourseIds.Any(), CourseIds = (filter.CourseIds ?? new List<int>()).DefaultIfEmpty(0),
+                    NoTnis = filter.TniIds == null || !filter.TniIds.Any(), TniIds = (filter.TniIds ?? new List<int>()).DefaultIfEmpty(0),
+                    filter.FromDate, filter.ToDate,
+                    Search = string.IsNullOrWhiteSpace(filter.SearchTerm) ? null : "%" + filter.SearchTerm.Trim() + "%",
+                    Offset = filter.PageNumber > 0 && filter.PageLimit > 0 ? (filter.PageNumber - 1) * filter.PageLimit : 0,
+                    Limit = filter.PageLimit > 0 ? filter.PageLimit : int.MaxValue
+                };
+                recordCount = _conn.ExecuteScalar<int>("SELECT COUNT(*)" + from, p);
+                return _conn.Query<ParticipantTrainingDBO>(@"SELECT COALESCE(bp.user_id, 0) AS UserId, COALESCE(u.display_name, bp.participant_name) AS UserName,
+                        COALESCE(bp.emp_code, u.employee_number) AS EmpCode, u.date_of_joining AS DateOfJoining, t.name AS TNIName, c.id AS CourseId,
+                        c.course_name AS CourseName, b.id AS BatchId, b.batch_name AS BatchName, b.batch_status AS BatchStatus, b.start_date AS StartDate,
+                        bp.participant_course_status AS TrainingStatus, bp.pre_marks AS PreMarks, bp.post_marks AS PostMarks" + from +
+                    " ORDER BY b.start_date DESC, bp.id DESC LIMIT @Offset, @Limit;", p).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public TrainingCertificateDTO GetTrainingCertificateDetails(int batchId, int participantId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<TrainingCertificateDTO>(@"SELECT b.id AS BatchId, bp.user_id AS UserId,
+                        COALESCE(u.display_name, bp.participant_name) AS ParticipantName, COALESCE(bp.emp_code, u.employee_number) AS EmpCode,
+                        c.course_name AS CourseName, COALESCE(c.course_hrs, 0) AS CourseHrs, b.batch_name AS BatchName, o.organisation_name AS OrganisationName,
+                        b.location AS Location, b.external_trainer_name AS ExternalTrainerName, bp.result AS Result,
+                        COALESCE(bp.modified_on, b.start_date) AS CompletionDate
+                    FROM batch_participants bp
+                    JOIN course_batches b ON b.id = bp.batch_id
+                    JOIN courses c ON c.id = b.course_id
+                    LEFT JOIN organisations o ON o.id = c.organisation_id
+                    LEFT JOIN users u ON u.id = bp.user_id
+                    WHERE bp.batch_id = @BatchId AND bp.user_id = @UserId AND bp.status = 1 LIMIT 1;",
+                    new { BatchId = batchId, UserId = participantId });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>The organisation's TNI batch of a course starting on the given day.</summary>
+        public CourseBatchesDBO GetTniBatchForCourseAndDate(int courseId, DateTime startDate)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.QueryFirstOrDefault<CourseBatchesDBO>(@"SELECT id AS Id, course_id AS CourseId, batch_name AS BatchName, start_date AS StartDate,
+                        training_need_identification_id AS TrainingNeedIdentificationId
+                    FROM course_batches WHERE course_id = @CourseId AND DATE(start_date) = DATE(@StartDate)
+                      AND training_need_identification_id IS NOT NULL AND status = 1 ORDER BY id LIMIT 1;",
+                    new { CourseId = courseId, StartDate = startDate });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public int DeleteParticipantsFromBatch(int batchId, List<int> userIds, int modifiedBy)
+        {
+            if (userIds == null || !userIds.Any()) return 0;
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.Execute(@"UPDATE batch_participants SET status = @Deleted, modified_on = @Now, modified_by = @By
+                    WHERE batch_id = @BatchId AND user_id IN @UserIds AND status = 1;",
+                    new { Deleted = (int)RecordStatus.Inactive, Now = DateTime.UtcNow, By = modifiedBy, BatchId = batchId, UserIds = userIds });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<Dictionary<int, BatchValidationDetailsDTO>> GetBatchValidationDetailsAsync(int orgId, List<int> batchIds)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var rows = await _conn.QueryAsync<BatchValidationDetailsDTO>(@"SELECT b.id AS BatchId, b.course_id AS CourseId,
+                        b.training_need_identification_id AS TrainingNeedIdentificationId, b.batch_status AS BatchStatus
+                    FROM course_batches b JOIN courses c ON c.id = b.course_id
+                    WHERE b.id IN @Ids AND c.organisation_id = @OrgId AND b.status = 1;", new { Ids = batchIds, OrgId = orgId }).ConfigureAwait(false);
+                return rows.ToDictionary(r => r.BatchId, r => r);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Moves the users' active participant rows from one batch to another; false when none of them is in the source batch.</summary>
+        public async Task<bool> MoveBatchParticipantsAsync(int fromBatchId, int toBatchId, List<int> userIds, int modifiedBy)
+        {
+            if (userIds == null || !userIds.Any()) return false;
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.ExecuteAsync(@"UPDATE batch_participants SET batch_id = @ToBatchId, modified_on = @Now, modified_by = @By
+                    WHERE batch_id = @FromBatchId AND user_id IN @UserIds AND status = 1;",
+                    new { ToBatchId = toBatchId, FromBatchId = fromBatchId, UserIds = userIds, Now = DateTime.UtcNow, By = modifiedBy }).ConfigureAwait(false) > 0;
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private const string AllocatedAttendeesSql = @"SELECT b.id AS BatchId, b.batch_name AS BatchName, c.id AS CourseId, c.course_name AS CourseName,
+                b.start_date AS StartDate, b.training_need_identification_id AS TrainingNeedIdentificationId,
+                bp.id AS Id, bp.user_id AS UserId, bp.participant_name AS ParticipantName, bp.emp_code AS EmpCode, bp.attendance AS Attendance,
+                COALESCE(bp.is_additional_participant, 0) AS IsAdditionalParticipant, u.email AS Email, COALESCE(b.site_id, 0) AS SiteId
+            FROM course_batches b JOIN courses c ON c.id = b.course_id
+            LEFT JOIN batch_participants bp ON bp.batch_id = b.id AND bp.status = 1
+            LEFT JOIN users u ON u.id = bp.user_id
+            WHERE c.organisation_id = @OrgId AND b.status = 1 ";
+
+        private static List<AllocatedBatchAttendeesDTO> GroupAllocatedAttendees(IEnumerable<AllocatedParticipantDto> rows)
+        {
+            return rows.GroupBy(r => r.BatchId).Select(g => new AllocatedBatchAttendeesDTO
+            {
+                BatchId = g.Key, BatchName = g.First().BatchName, CourseId = g.First().CourseId, CourseName = g.First().CourseName,
+                StartDate = g.First().StartDate,
+                Participants = g.Where(r => r.Id > 0).ToList()
+            }).ToList();
+        }
+
+        public async Task<List<AllocatedBatchAttendeesDTO>> GetAllocatedAttendeesSummaryForTniAsync(int orgId, AllocateAttendeesFilterParams filters)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var rows = await _conn.QueryAsync<AllocatedParticipantDto>(AllocatedAttendeesSql +
+                    @"AND (@TniId = 0 OR b.training_need_identification_id = @TniId) AND (@NoCourses OR c.id IN @CourseIds)
+                      AND (@NoBatches OR b.id IN @BatchIds) ORDER BY b.start_date, b.id, bp.id;",
+                    new
+                    {
+                        OrgId = orgId, TniId = filters.TrainingNeedIdentificationId,
+                        NoCourses = filters.CourseIds == null || !filters.CourseIds.Any(), CourseIds = (filters.CourseIds ?? new List<int>()).DefaultIfEmpty(0),
+                        NoBatches = filters.BatchIds == null || !filters.BatchIds.Any(), BatchIds = (filters.BatchIds ?? new List<int>()).DefaultIfEmpty(0)
+                    }).ConfigureAwait(false);
+                return GroupAllocatedAttendees(rows);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<AllocatedBatchAttendeesDTO> GetAllocatedAttendeesForBatchAsync(int orgId, int batchId)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                var rows = await _conn.QueryAsync<AllocatedParticipantDto>(AllocatedAttendeesSql + "AND b.id = @BatchId ORDER BY bp.id;",
+                    new { OrgId = orgId, BatchId = batchId }).ConfigureAwait(false);
+                return GroupAllocatedAttendees(rows).FirstOrDefault();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private const string TrainedSql = @"FROM batch_participants bp
+            JOIN course_batches b ON b.id = bp.batch_id AND b.status = 1
+            JOIN courses c ON c.id = b.course_id
+            WHERE bp.status = 1 AND c.organisation_id = @OrgId AND bp.batch_status = @Completed
+              AND (@FromDate IS NULL OR b.start_date >= @FromDate) AND (@ToDate IS NULL OR b.start_date <= @ToDate) ";
+
+        /// <summary>People trained (completed participants), their man-hours, and those trained on courses of at least durationCriteria hours.</summary>
+        public async Task<CourseDashboardCountsDTO> GetDashboardCoursesCounts(int orgId, int siteId, DashboardCountFilters filter, int durationCriteria)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstAsync<CourseDashboardCountsDTO>(@"SELECT COUNT(DISTINCT COALESCE(bp.user_id, -bp.id)) AS PeopleTrained,
+                        COALESCE(SUM(COALESCE(c.course_hrs, 0)), 0) AS ManHoursTrained,
+                        COUNT(DISTINCT CASE WHEN COALESCE(c.course_hrs, 0) >= @Criteria THEN COALESCE(bp.user_id, -bp.id) END) AS CriteriaBasedPeopleTrained " +
+                    TrainedSql + "AND (@SiteId = 0 OR b.site_id = @SiteId);",
+                    new
+                    {
+                        OrgId = orgId, SiteId = siteId, Completed = ((int)BatchStatus.Completed).ToString(), Criteria = durationCriteria,
+                        FromDate = filter?.FromDate ?? filter?.StartDate, ToDate = filter?.ToDate ?? filter?.EndDate
+                    }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>Users of the organisation at the site (all sites for 0) holding one of the roles (any role when none given).</summary>
+        public int GetCourseUserCountBySiteId(int orgId, int siteId, List<int> roleIds)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return _conn.ExecuteScalar<int>(@"SELECT COUNT(DISTINCT uo.user_id) FROM user_organisation uo
+                    LEFT JOIN incident_sites s ON s.user_id = uo.user_id
+                    WHERE uo.organisation_id = @OrgId AND (@SiteId = 0 OR s.incident_location_id = @SiteId)
+                      AND (@NoRoles OR uo.role_id IN @RoleIds);",
+                    new { OrgId = orgId, SiteId = siteId, NoRoles = roleIds == null || !roleIds.Any(), RoleIds = (roleIds ?? new List<int>()).DefaultIfEmpty(0) });
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        /// <summary>A user's trainings pending and completed, and those on courses of at least durationCriteria hours.</summary>
+        public async Task<IndividualCourseDashboardCountsDTO> GetDashboardCoursesCountsForUser(int orgId, int userId, MultiDashboardCountFilters filter, int durationCriteria)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return await _conn.QueryFirstAsync<IndividualCourseDashboardCountsDTO>(@"SELECT
+                        COALESCE(SUM(bp.batch_status IS NULL OR bp.batch_status <> @Completed), 0) AS TrainingsPending,
+                        COALESCE(SUM(bp.batch_status = @Completed), 0) AS TrainingsCompleted,
+                        COALESCE(SUM(COALESCE(c.course_hrs, 0) >= @Criteria), 0) AS CourseCriteriaCount,
+                        COALESCE(SUM(COALESCE(c.course_hrs, 0) >= @Criteria AND bp.batch_status = @Completed), 0) AS CourseCriteriaCompletedCount
+                    FROM batch_participants bp
+                    JOIN course_batches b ON b.id = bp.batch_id AND b.status = 1
+                    JOIN courses c ON c.id = b.course_id
+                    WHERE bp.status = 1 AND bp.user_id = @UserId AND c.organisation_id = @OrgId;",
+                    new { OrgId = orgId, UserId = userId, Completed = ((int)BatchStatus.Completed).ToString(), Criteria = durationCriteria }).ConfigureAwait(false);
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        private async Task<List<(int SiteId, string SiteName, int PeopleTrained, int ManHoursTrained, int CriteriaBasedPeopleTrained)>> TrainedBySite(int orgId, MultiDashboardCountFilters filter, int durationCriteria)
+        {
+            var rows = await _conn.QueryAsync<(int SiteId, string SiteName, int PeopleTrained, int ManHoursTrained, int CriteriaBasedPeopleTrained)>(
+                @"SELECT b.site_id, MAX(il.location_name), COUNT(DISTINCT COALESCE(bp.user_id, -bp.id)), COALESCE(SUM(COALESCE(c.course_hrs, 0)), 0),
+                        COUNT(DISTINCT CASE WHEN COALESCE(c.course_hrs, 0) >= @Criteria THEN COALESCE(bp.user_id, -bp.id) END) " +
+                TrainedSql.Replace("WHERE", "LEFT JOIN incident_locations il ON il.id = b.site_id WHERE") +
+                "AND b.site_id IS NOT NULL AND (@NoSites OR b.site_id IN @SiteIds) GROUP BY b.site_id;",
+                new
+                {
+                    OrgId = orgId, Completed = ((int)BatchStatus.Completed).ToString(), Criteria = durationCriteria, filter?.FromDate, filter?.ToDate,
+                    NoSites = filter?.SiteIds == null || !filter.SiteIds.Any(), SiteIds = (filter?.SiteIds ?? new List<int>()).DefaultIfEmpty(0)
+                }).ConfigureAwait(false);
+            return rows.ToList();
+        }
+
+        public async Task<List<MultiSiteCourseDashboardCountsDTO>> GetMultiSiteDashboardCoursesCounts(int orgId, MultiDashboardCountFilters filter, int durationCriteria, List<int> roleIds)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return (await TrainedBySite(orgId, filter, durationCriteria).ConfigureAwait(false)).Select(r => new MultiSiteCourseDashboardCountsDTO
+                {
+                    SiteId = r.SiteId, SiteName = r.SiteName,
+                    Counts = new CourseDashboardCountsDTO
+                    {
+                        PeopleTrained = r.PeopleTrained, ManHoursTrained = r.ManHoursTrained, CriteriaBasedPeopleTrained = r.CriteriaBasedPeopleTrained,
+                        SiteUserCount = GetCourseUserCountBySiteId(orgId, r.SiteId, roleIds)
+                    }
+                }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+
+        public async Task<List<MultiSiteTrainingDashboardCountsDto>> GetMultiSiteDashboardTrainingCounts(int orgId, MultiDashboardCountFilters filter, int durationCriteria, List<int> roleIds)
+        {
+            bool isOpened = false;
+            try
+            {
+                isOpened = OpenConnection();
+                return (await TrainedBySite(orgId, filter, durationCriteria).ConfigureAwait(false)).Select(r => new MultiSiteTrainingDashboardCountsDto
+                {
+                    SiteId = r.SiteId, SiteName = r.SiteName,
+                    Counts = new TrainingDashboardCountsDto { PeopleTrained = r.PeopleTrained, ManHoursTrained = r.ManHoursTrained }
+                }).ToList();
+            }
+            finally { CloseConnection(isOpened); }
+        }
+}
 }

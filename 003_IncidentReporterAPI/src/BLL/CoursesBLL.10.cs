@@ -135,8 +135,8 @@ namespace IncidentReporter.API.BLL
                                 var batchParticipants = users.Select(u => new BatchParticipantsDBO
                                 {
                                     BatchId = batchId,
-                                    Status = BatchParticipantsStatus.Nominated,
-                                    UserId = u.Id,
+                                    ParticipantCourseStatus = ParticipantCourseStatus.Nominated.ToString(),
+                                    UserId = u.UserId,
                                     NominatedBy = currentUserId,
                                 }).ToList();
                                 // Notifications are sent only when at least one user holds the

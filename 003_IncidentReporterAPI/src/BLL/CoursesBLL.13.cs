@@ -288,7 +288,7 @@ namespace IncidentReporter.API.BLL
                 dr["TNI name"] = roster.TNIName;
                 dr["Course name"] = roster.CourseName;
                 dr["Mode of course"] = roster.Mode;
-                dr["Start date"] = roster.StartDate.ToString(date);
+                dr["Start date"] = roster.StartDate?.ToString(date);
                 dr["Status"] = roster.BatchStatus;
                 dt.Rows.Add(dr);
             }
@@ -400,7 +400,7 @@ namespace IncidentReporter.API.BLL
                 }
                 if (exportFilter.Column.Contains("StartDate"))
                 {
-                    dr["Start date"] = roster.StartDate.ToString(date);
+                    dr["Start date"] = roster.StartDate?.ToString(date);
                 }
                 if (exportFilter.Column.Contains("Status"))
                 {

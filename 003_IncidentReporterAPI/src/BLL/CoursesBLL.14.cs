@@ -104,7 +104,7 @@ namespace IncidentReporter.API.BLL
                 await _repo.UpdateTniAllocationStatusAsync(tniId, AttendeeAllocationStatus.Processing, currentUserId).ConfigureAwait(false);
 
                 // 2. Fire the background task, passing the captured variables
-                HostingEnvironment.QueueBackgroundWorkItem(ct => AllocateAttendeeBgProcess(tniDetails, orgId, currentUserId, capturedConnectionString));
+                HostingEnvironment.QueueBackgroundWorkItem(ct => ProcessAllocationsInBackground(capturedConnectionString, orgId, tniDetails, currentUserId));
 
                 // 3. Respond to the Frontend immediately
                 response.Status = ResponseStatus.Success;

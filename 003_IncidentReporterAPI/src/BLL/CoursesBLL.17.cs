@@ -269,7 +269,7 @@ namespace IncidentReporter.API.BLL
                             }
                             // Reads participant statuses after this participant's update; default
                             // visitor batches are never closed here.
-                            if (participants.All(p => p.BatchStatus == BatchStatus.Completed))
+                            if (participants.All(p => p.BatchStatus == (int)BatchStatus.Completed))
                             {
                                 if (!isVisitorManagementDefaultBatch)
                                 {

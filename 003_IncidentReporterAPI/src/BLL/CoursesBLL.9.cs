@@ -117,9 +117,9 @@ namespace IncidentReporter.API.BLL
                         var batchParticipants = users.Select(u => new BatchParticipantsDBO
                         {
                             CourseBatchesId = batchId,
-                            ParticipantId = u.Id,
+                            ParticipantId = u.UserId,
                             ParticipantType = u.UserRoles == null ? 1 : u.UserRoles.Any(x => x == 6) ? 3 : 1,
-                            CreatedSource = (int)Constants.CreatedSource.ADMIN_BY_ALRATEC,
+                            CreatedSource = (int)CreatedSource.System,
                             CreatedOn = DateTime.UtcNow,
                             ModifiedOn = DateTime.UtcNow,
                             CreatedBy = currentUserId,

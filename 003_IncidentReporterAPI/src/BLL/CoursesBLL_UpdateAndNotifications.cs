@@ -512,15 +512,13 @@ namespace IncidentReporter.API.BLL
                                     BatchId = b.Batch.Id.Value,
                                     CreatedBy = _currentUserDetails.CurentUserId
                                 }));
-                            // StartDate, StartTime and EndTime are not set on the batches built
-                            // above, so .Value here throws when a batch is created. That rolls
-                            // back the transaction.
+                            // The schedule's frequency is carried as on course creation.
                             batchFacultyNotifierList.AddRange(scheduleBatches.Select(b => new BatchFacultyNotificationDBO
                             {
                                 BatchId = b.Batch.Id.Value,
                                 OrganisationId = orgId,
                                 UserId = b.FacultyUserId,
-                                BatchSchedule = string.Format("{0} {1} - {2}", b.Batch.StartDate.Value.ToShortDateString(), b.Batch.StartTime.Value.ToString(@"hh\:mm"), b.Batch.EndTime.Value.ToString(@"hh\:mm"))
+                                BatchSchedule = courseSchedule.Frequency
                             }));
                         }
                     }
