@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    public class CoursesTests
+    {
+        // A signed-in owner of a licensed organisation with rights on Courses and the Training register creates a course (a form whose "Request" field
+        // carries the course), schedules a batch of it with himself as participant, lists and reads them, changes the batch,
+        // exports the batch's QR PDF as a file, and deletes the batch and the course; a course sent without its
+        // IsOnlineTraining flag is refused.
+        [Fact]
+        public async Task CourseAndBatchAreCreatedListedChangedExportedAndDeleted()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            using (var db = TestEnv.OpenDb())
+            {
+                // A licensed organisation (an invoice running today) with no page flags set, at whose first site the admin works.
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId
+                    + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+                new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')", db).ExecuteNonQuery();
+                new MySqlCommand("INSERT INTO incident_sites (incident_location_id, user_id) VALUES (" + s.SiteA + ", " + s.UserId + ")", db).ExecuteNonQuery();
+            }
+            string courses = "Organisations/" + s.OrgId + "/Courses";
+            string code = "WAH" + Guid.NewGuid().ToString("N").Substring(0, 5);
+            Func<object, Func<HttpContent>> form = course => () =>
+                new MultipartFormDataContent { { new StringContent(JsonConvert.SerializeObject(course)), "Request" } };
+
+            var refused = await TestEnv.CallApi(HttpMethod.Post, courses, form(new { CourseName = "Work at height", CourseShortCode = "WAH" }), s.Token);
+            Assert.True((string)refused.Body?.SelectToken("$..Message") == "IsOnlineTraining is required", "POST Courses (no IsOnlineTraining): " + TestEnv.Show(refused));
+
+            var created = await TestEnv.CallApi(HttpMethod.Post, courses, form(new
+            {
+                CourseName = "Work at height", CourseShortCode = code, IsOnlineTraining = false, CourseHrs = 4, CourseDays = 1,
+                BatchSize = 20, SiteIds = new[] { s.SiteA }, Description = "Harness and anchor points"
+            }), s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Courses: " + TestEnv.Show(created));
+            int courseId = (int)created.Body.SelectToken("$..Id");
+
+            var list = await TestEnv.CallApi(HttpMethod.Get, courses + "?PageNumber=1&PageLimit=10", null, s.Token);
+            Assert.True((string)list.Body?["Status"] == "Success", "GET Courses: " + TestEnv.Show(list));
+            Assert.Contains("Work at height", list.Body.ToString());
+
+            string batches = courses + "/" + courseId + "/Batches";
+            var batch = await TestEnv.CallApi(HttpMethod.Post, batches, new
+            {
+                BatchName = "WAH batch 1", StartDate = DateTime.UtcNow.AddDays(2), BatchStatus = 3, SiteId = s.SiteA, SiteIds = new[] { s.SiteA },
+                Location = "Yard", BatchParticipants = new[] { new { UserId = s.UserId } }
+            }, s.Token);
+            Assert.True((string)batch.Body?["Status"] == "Success", "POST Batches: " + TestEnv.Show(batch));
+            int batchId = (int)batch.Body["Data"]["batch"]["Id"];
+
+            var read = await TestEnv.CallApi(HttpMethod.Get, batches + "/" + batchId, null, s.Token);
+            Assert.True((string)read.Body?["Status"] == "Success", "GET Batches/{id}: " + TestEnv.Show(read));
+            Assert.Contains("WAH batch 1", read.Body.ToString());
+
+            var changed = await TestEnv.CallApi(HttpMethod.Put, batches + "/" + batchId, new
+            {
+                BatchName = "WAH batch 1 (moved)", StartDate = DateTime.UtcNow.AddDays(3), BatchStatus = 3, SiteId = s.SiteA, SiteIds = new[] { s.SiteA }, Location = "North gate"
+            }, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT Batches/{id}: " + TestEnv.Show(changed));
+            Assert.Contains("WAH batch 1 (moved)", (await TestEnv.CallApi(HttpMethod.Get, batches + "/" + batchId, null, s.Token)).Body.ToString());
+
+            var qr = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Batches/" + batchId + "/QrcodeFile", null, s.Token);
+            Assert.True((string)qr.Body?["Status"] == "Success", "GET QrcodeFile: " + TestEnv.Show(qr));
+            string file = (string)qr.Body.SelectToken("$..FilePath");
+            Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", file ?? "")), "no exported file " + file);
+
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, batches + "/" + batchId, null, s.Token);
+            Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Batches/{id}: " + TestEnv.Show(deleted));
+            var gone = await TestEnv.CallApi(HttpMethod.Delete, courses + "/" + courseId, null, s.Token);
+            Assert.True((string)gone.Body?["Status"] == "Success", "DELETE Courses/{id}: " + TestEnv.Show(gone));
+            Assert.DoesNotContain("Work at height", (await TestEnv.CallApi(HttpMethod.Get, courses + "?PageNumber=1&PageLimit=10", null, s.Token)).Body.ToString());
+        }
+    }
+}
