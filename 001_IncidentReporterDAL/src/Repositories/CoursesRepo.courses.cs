@@ -981,16 +981,22 @@ namespace IncidentReporter.DAL.Repositories
                 new { Result = isSuccess ? "Pass" : "Fail", Marks = marks.ToString(), Now = now, By = modifiedBy, UserId = participantId, BatchId = batchId }, transaction);
         }
 
-        /// <summary>Marks one participant's batch status completed.</summary>
-        public void UpdateCurrentBatchParticipantStatusByBatchId(CourseBatchesDBO batch, int participantId)
+        /// <summary>Marks one participant's batch status completed (on the caller's transaction where given).</summary>
+        public void UpdateCurrentBatchParticipantStatusByBatchId(CourseBatchesDBO batch, int participantId, MySqlTransaction transaction = null)
         {
+            const string sql = @"UPDATE batch_participants SET batch_status = @Completed, modified_on = @Now
+                    WHERE batch_id = @BatchId AND user_id = @UserId AND status = 1;";
+            var parameters = new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, BatchId = batch.Id, UserId = participantId };
+            if (transaction != null)
+            {
+                transaction.Connection.Execute(sql, parameters, transaction);
+                return;
+            }
             bool isOpened = false;
             try
             {
                 isOpened = OpenConnection();
-                _conn.Execute(@"UPDATE batch_participants SET batch_status = @Completed, modified_on = @Now
-                    WHERE batch_id = @BatchId AND user_id = @UserId AND status = 1;",
-                    new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, BatchId = batch.Id, UserId = participantId });
+                _conn.Execute(sql, parameters);
             }
             finally { CloseConnection(isOpened); }
         }
@@ -1418,7 +1424,7 @@ namespace IncidentReporter.DAL.Repositories
                 return await _conn.QueryFirstAsync<CourseDashboardCountsDTO>(@"SELECT COUNT(DISTINCT COALESCE(bp.user_id, -bp.id)) AS PeopleTrained,
                         COALESCE(SUM(COALESCE(c.course_hrs, 0)), 0) AS ManHoursTrained,
                         COUNT(DISTINCT CASE WHEN COALESCE(c.course_hrs, 0) >= @Criteria THEN COALESCE(bp.user_id, -bp.id) END) AS CriteriaBasedPeopleTrained " +
-                    TrainedSql + "AND (@SiteId = 0 OR b.site_id = @SiteId);",
+                    TrainedSql + "AND (@SiteId = 0 OR EXISTS (SELECT 1 FROM batch_sites bs WHERE bs.batch_id = b.id AND bs.site_id = @SiteId AND bs.status = 1));",
                     new
                     {
                         OrgId = orgId, SiteId = siteId, Completed = ((int)BatchStatus.Completed).ToString(), Criteria = durationCriteria,
@@ -1468,10 +1474,11 @@ namespace IncidentReporter.DAL.Repositories
         private async Task<List<(int SiteId, string SiteName, int PeopleTrained, int ManHoursTrained, int CriteriaBasedPeopleTrained)>> TrainedBySite(int orgId, MultiDashboardCountFilters filter, int durationCriteria)
         {
             var rows = await _conn.QueryAsync<(int SiteId, string SiteName, int PeopleTrained, int ManHoursTrained, int CriteriaBasedPeopleTrained)>(
-                @"SELECT b.site_id, MAX(il.location_name), COUNT(DISTINCT COALESCE(bp.user_id, -bp.id)), COALESCE(SUM(COALESCE(c.course_hrs, 0)), 0),
+                @"SELECT bs.site_id, MAX(il.location_name), COUNT(DISTINCT COALESCE(bp.user_id, -bp.id)), COALESCE(SUM(COALESCE(c.course_hrs, 0)), 0),
                         COUNT(DISTINCT CASE WHEN COALESCE(c.course_hrs, 0) >= @Criteria THEN COALESCE(bp.user_id, -bp.id) END) " +
-                TrainedSql.Replace("WHERE", "LEFT JOIN incident_locations il ON il.id = b.site_id WHERE") +
-                "AND b.site_id IS NOT NULL AND (@NoSites OR b.site_id IN @SiteIds) GROUP BY b.site_id;",
+                TrainedSql.Replace("WHERE", @"JOIN batch_sites bs ON bs.batch_id = b.id AND bs.status = 1
+                    LEFT JOIN incident_locations il ON il.id = bs.site_id WHERE") +
+                "AND (@NoSites OR bs.site_id IN @SiteIds) GROUP BY bs.site_id;",
                 new
                 {
                     OrgId = orgId, Completed = ((int)BatchStatus.Completed).ToString(), Criteria = durationCriteria, filter?.FromDate, filter?.ToDate,

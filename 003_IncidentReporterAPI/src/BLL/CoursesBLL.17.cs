@@ -221,7 +221,7 @@ namespace IncidentReporter.API.BLL
                             }
 
                             if (!isAutoCompletionEnabled)
-                                _repo.UpdateCurrentBatchParticipantStatusByBatchId(batch, participantId);
+                                _repo.UpdateCurrentBatchParticipantStatusByBatchId(batch, participantId, transaction);
 
                             // Check batch completion
                             var participants = _repo.GetbatchParticipantsBybatchId(batchId);
