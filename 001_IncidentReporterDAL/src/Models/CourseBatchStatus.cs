@@ -17,9 +17,5 @@ namespace IncidentReporter.DAL.Models
         Canceled = STOPPED,
         Cancelled = STOPPED,
         Closed = COMPLETED,
-        Scheduled = PLANNED,
-        Assigned = PLANNED,
-        Ongoing = PLANNED,
-        InProgress = PLANNED,
     }
 }

@@ -464,7 +464,6 @@ namespace IncidentReporter.DAL.Models
         NotStarted = 3,
         InProgress = 4,
         Incomplete = 5,
-        Pending = Planned,
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ namespace IncidentReporter.API.BLL
                                     CourseId = course.CourseId,
                                     BatchName = $"{request.TniName} - {course.CourseName} (System)",
                                     StartDate = request.StartDate,
-                                    BatchStatus= CourseBatchStatus.Scheduled,
+                                    BatchStatus= CourseBatchStatus.PLANNED,
                                     CreatedBy = currentUserId,
                                     ModifiedBy = currentUserId,
                                     CreatedOn = DateTime.UtcNow,

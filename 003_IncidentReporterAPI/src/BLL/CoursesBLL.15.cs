@@ -332,7 +332,7 @@ namespace IncidentReporter.API.BLL
                         TrainingNeedIdentificationId = TNIId,
                         BatchName = $"Absentees - {course.CourseName} - Batch-{newBatchNumbering}",
                         StartDate = freezeDate,
-                        BatchStatus = CourseBatchStatus.InProgress,
+                        BatchStatus = CourseBatchStatus.PLANNED,
                         CreatedBy = _currentUserDetails.CurentUserId
                     };
 

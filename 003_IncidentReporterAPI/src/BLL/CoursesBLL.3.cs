@@ -411,10 +411,10 @@ namespace IncidentReporter.API.BLL
                     if (existing == null)
                     {
                         // A batch created as Completed gives its participants Completed status at
-                        // once. Any other status starts them as Pending.
+                        // once. Any other status starts them as Planned.
                         participant.ParticipantCourseStatus = batch.BatchStatus == CourseBatchStatus.COMPLETED
                             ? ParticipantCourseStatus.Completed.ToString()
-                            : ParticipantCourseStatus.Pending.ToString();
+                            : ParticipantCourseStatus.Planned.ToString();
                         participant.Id = _repo.AddBatchParticipant(participant);
                         // Only newly inserted participants are collected, and only they receive
                         // the assignment notification.
@@ -502,9 +502,9 @@ namespace IncidentReporter.API.BLL
 
         private void SendBatchNotifications(CourseBatchesDBO batch, List<int> batchParticipantIds)
         {
-            // The participant message goes out only for an Assigned batch that has new
+            // The participant message goes out only for a Planned batch that has new
             // participants. Completed and Stopped batches each raise their own event instead.
-            if (batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.Assigned)
+            if (batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.PLANNED)
             {
                 var eventObj = new Event(Events.WHATSAPP_TO_BATCH_PARTICIPANTS.ToString());
                 // The Id list is sent as a JSON string inside the event.

@@ -340,7 +340,7 @@ namespace IncidentReporter.API.BLL
                 }
 
 
-                if (batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.InProgress)
+                if (batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.PLANNED)
                 {
                     var notificationObject = new IncidentReporter.DAL.Models.Event(Models.Events.WHATSAPP_TO_BATCH_PARTICIPANTS.ToString());
                     string serializedBatchParticipantIds = JsonConvert.SerializeObject(batchParticipantIds);

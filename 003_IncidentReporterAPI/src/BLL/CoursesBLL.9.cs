@@ -87,7 +87,7 @@ namespace IncidentReporter.API.BLL
                             CourseId = course.CourseId,
                             BatchName = $"{request.TniName} - {course.CourseName} (System)",
                             StartDate = request.StartDate,
-                            BatchStatus = CourseBatchStatus.Ongoing,
+                            BatchStatus = CourseBatchStatus.PLANNED,
                             CreatedBy = currentUserId,
                             ModifiedBy = currentUserId,
                             CreatedOn = DateTime.UtcNow,
@@ -311,13 +311,13 @@ namespace IncidentReporter.API.BLL
 
         /// <summary>
         /// Emits at most one event per call, chosen by batch status. Batches made in CreateTniAsync
-        /// are always Ongoing, so only the participant event fires from there.
+        /// are always Planned, so only the participant event fires from there.
         /// </summary>
         private void SendTNIBatchNotifications(CourseBatchesDBO batch,List<int> batchParticipantIds)
         {
-            // The participant event is skipped when the list is null or empty, even for an Ongoing
+            // The participant event is skipped when the list is null or empty, even for a Planned
             // batch.
-            if (batchParticipantIds != null && batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.Ongoing)
+            if (batchParticipantIds != null && batchParticipantIds.Any() && batch.BatchStatus == CourseBatchStatus.PLANNED)
             {
                 var pushBatchParticipantNotificationsEventObject = new Event(Events.WHATSAPP_TO_BATCH_PARTICIPANTS.ToString());
                 // Participant ids are sent as one JSON array string, with the batch id alongside.
