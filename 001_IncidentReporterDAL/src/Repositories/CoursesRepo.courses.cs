@@ -1236,7 +1236,8 @@ namespace IncidentReporter.DAL.Repositories
             finally { CloseConnection(isOpened); }
         }
 
-        /// <summary>Batch participants of the organisation with their course and batch, paged; recordCount is the match count.</summary>
+        /// <summary>Batch participants of the organisation with their course and batch, filtered by user, course, TNI, site, course
+        /// status, role and start date, newest first, paged; recordCount is the match count.</summary>
         public List<ParticipantTrainingDBO> GetParticipantsTrainingList(ParticipantTrainingFilter filter, out int recordCount)
         {
             bool isOpened = false;
@@ -1252,6 +1253,9 @@ namespace IncidentReporter.DAL.Repositories
                       AND (@NoUsers OR bp.user_id IN @UserIds) AND (@NoCourses OR c.id IN @CourseIds)
                       AND (@NoTnis OR b.training_need_identification_id IN @TniIds)
                       AND (@FromDate IS NULL OR b.start_date >= @FromDate) AND (@ToDate IS NULL OR b.start_date <= @ToDate)
+                      AND (@NoSites OR EXISTS (SELECT 1 FROM batch_sites bs WHERE bs.batch_id = b.id AND bs.status = 1 AND bs.site_id IN @SiteIds))
+                      AND (@NoStatuses OR bp.participant_course_status IN @Statuses)
+                      AND (@NoRoles OR EXISTS (SELECT 1 FROM user_organisation uo WHERE uo.user_id = bp.user_id AND uo.organisation_id = c.organisation_id AND uo.role_id IN @RoleIds))
                       AND (@Search IS NULL OR bp.participant_name LIKE @Search OR u.display_name LIKE @Search OR c.course_name LIKE @Search)";
                 var p = new
                 {
@@ -1260,6 +1264,10 @@ namespace IncidentReporter.DAL.Repositories
                     NoCourses = filter.CourseIds == null || !filter.CourseIds.Any(), CourseIds = (filter.CourseIds ?? new List<int>()).DefaultIfEmpty(0),
                     NoTnis = filter.TniIds == null || !filter.TniIds.Any(), TniIds = (filter.TniIds ?? new List<int>()).DefaultIfEmpty(0),
                     filter.FromDate, filter.ToDate,
+                    NoSites = filter.SiteIds == null || !filter.SiteIds.Any(), SiteIds = (filter.SiteIds ?? new List<int>()).DefaultIfEmpty(0),
+                    NoStatuses = filter.ParticipantsCourseStatus == null || !filter.ParticipantsCourseStatus.Any(),
+                    Statuses = (filter.ParticipantsCourseStatus ?? new List<int>()).Select(i => ((ParticipantCourseStatus)i).ToString()).DefaultIfEmpty(""),
+                    NoRoles = filter.RollRoleIds == null || !filter.RollRoleIds.Any(), RoleIds = (filter.RollRoleIds ?? new List<int>()).DefaultIfEmpty(0),
                     Search = string.IsNullOrWhiteSpace(filter.SearchTerm) ? null : "%" + filter.SearchTerm.Trim() + "%",
                     Offset = filter.PageNumber > 0 && filter.PageLimit > 0 ? (filter.PageNumber - 1) * filter.PageLimit : 0,
                     Limit = filter.PageLimit > 0 ? filter.PageLimit : int.MaxValue
