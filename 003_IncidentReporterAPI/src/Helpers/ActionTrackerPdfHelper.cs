@@ -417,7 +417,7 @@ namespace IncidentReporter.API.Helpers
             }
         }
 
-        private static string FormatTableDateCell(object value)
+        internal static string FormatTableDateCell(object value)
         {
             if (value == null)
             {

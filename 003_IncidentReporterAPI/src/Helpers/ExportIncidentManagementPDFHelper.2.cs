@@ -113,7 +113,7 @@ namespace IncidentReporter.API.Helpers
                         }
                         else {
                             sectionContent.AppendFormat("<h4>{0}</h4>", HttpUtility.HtmlEncode(section.SectionName));
-                            formattedSectionContent = FormatIncidentSectionContent(section, incident.UserIdNameMap);
+                            formattedSectionContent = FormatStandAloneChecks(section, incident.UserIdNameMap);
                         }
 
                     }
@@ -178,8 +178,8 @@ namespace IncidentReporter.API.Helpers
             // approver list yields an empty list rather than null.
             var approverList = incident.IncidentDetails?
                 .IncidentApprovers?
-                .Where(a => (a.LevelOfApprover == IncidentApproverLevel.L2 && a.Sequence > 3) ||
-                            (a.LevelOfApprover == IncidentApproverLevel.L1)
+                .Where(a => (a.LevelOfApprover == IncidentApproverLevel.LevelTwo && a.Sequence > 3) ||
+                            (a.LevelOfApprover == IncidentApproverLevel.LevelOne)
                 )
                 .OrderBy(a => a.Sequence)
                 .ToList()
@@ -275,7 +275,7 @@ namespace IncidentReporter.API.Helpers
                     : null);
                 // Hydration runs after the placeholder pass, so it sees a template with the tokens
                 // already replaced.
-                var hydratedTemplateText = HydrateIncidentSkeletonForIncident(templateText, sectionMap, incident, timeZone);
+                var hydratedTemplateText = HydrateIncidentSkeleton(templateText, sectionMap, new InvestigationExportDBO { IncidentDetails = incident.IncidentDetails, UserIdNameMap = incident.UserIdNameMap }, timeZone);
 
                 // Write hydrated template to a temp file and generate PDF from it
                 var tempHydratedHtmlPath = Path.Combine(Path.GetTempPath(), $"inc_{Guid.NewGuid():N}.html");

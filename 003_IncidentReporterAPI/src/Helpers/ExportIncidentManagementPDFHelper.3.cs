@@ -1,3 +1,4 @@
+using static IncidentReporter.API.Helpers.CheckValueProcessor;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -45,7 +46,7 @@ using System.Text;
                 }
                 else if (string.Equals(c.Type, "radiobutton", StringComparison.OrdinalIgnoreCase) || string.Equals(c.Type, "radio", StringComparison.OrdinalIgnoreCase))
                 {
-                    var selectedText = c.CheckOptions?.FirstOrDefault(o => o.Value == value)?.OptionText;
+                    var selectedText = c.CheckOptions?.FirstOrDefault(o => o.OptionId.ToString() == value)?.OptionText;
                     derivedValue = !string.IsNullOrWhiteSpace(selectedText) ? WebUtility.HtmlEncode(selectedText) : DefaultNaValue;
                 }
                 else if (c.Type == "dynamicradiobutton")
@@ -57,7 +58,7 @@ using System.Text;
                     }
                     else
                     {
-                        var selectedText = c.CheckOptions?.FirstOrDefault(o => o.Value == c.Value?.ToString())?.OptionText ?? DefaultNaValue;
+                        var selectedText = c.CheckOptions?.FirstOrDefault(o => o.OptionId.ToString() == c.Value?.ToString())?.OptionText ?? DefaultNaValue;
                         derivedValue = WebUtility.HtmlEncode(selectedText);
                     }
                 }
@@ -181,7 +182,7 @@ using System.Text;
             }
             else if (string.Equals(c.Type, "radiobutton", StringComparison.OrdinalIgnoreCase) || string.Equals(c.Type, "radio", StringComparison.OrdinalIgnoreCase))
             {
-                var selectedText = c.CheckOptions?.FirstOrDefault(o => o.Value == value)?.OptionText;
+                var selectedText = c.CheckOptions?.FirstOrDefault(o => o.OptionId.ToString() == value)?.OptionText;
                 derivedValue = !string.IsNullOrWhiteSpace(selectedText) ? WebUtility.HtmlEncode(selectedText) : DefaultNaValue;
                 content.AppendFormat("<strong>{0}</strong>: {1}", checkLabel, derivedValue);
             }
@@ -261,7 +262,7 @@ using System.Text;
                 {
                     // When no option matches, the raw stored value is shown instead of the N/A
                     // text, unlike the two-column layout.
-                    var selectedText = c.CheckOptions?.FirstOrDefault(o => o.Value == c.Value?.ToString())?.OptionText 
+                    var selectedText = c.CheckOptions?.FirstOrDefault(o => o.OptionId.ToString() == c.Value?.ToString())?.OptionText 
                         ?? c.Value?.ToString() 
                         ?? DefaultNaValue;
                     derivedValue = WebUtility.HtmlEncode(selectedText);
@@ -327,7 +328,7 @@ using System.Text;
                                             {
                                                 // Date columns are formatted by FormatTableDateCell.
                                                 // All other cells are shown as encoded text.
-                                                cellValue = FormatTableDateCell(row[field]);
+                                                cellValue = ActionTrackerPdfHelper.FormatTableDateCell(row[field]);
                                             }
                                             else
                                             {

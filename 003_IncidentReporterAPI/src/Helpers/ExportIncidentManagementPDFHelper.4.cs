@@ -1,3 +1,4 @@
+using static IncidentReporter.API.Helpers.CheckValueProcessor;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -164,7 +165,7 @@ namespace IncidentReporter.API.Helpers
                         {
                             // Options are listed from the check definition, so options no longer
                             // defined are not shown even if selected.
-                            bool isChecked = selectedOptions.Any(o => o.option_id == option.OptionId);
+                            bool isChecked = selectedOptions.Any(o => o.OptionId == option.OptionId);
                             html.Append("<tr>");
                             html.AppendFormat("<td style='border:0; padding:2px;'><input type='checkbox' {0} disabled> {1}</td>", isChecked ? "checked='checked'" : "", WebUtility.HtmlEncode(option.OptionText));
                             html.Append("</tr>");

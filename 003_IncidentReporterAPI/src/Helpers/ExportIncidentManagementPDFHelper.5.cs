@@ -1,3 +1,4 @@
+using static IncidentReporter.API.Helpers.CheckValueProcessor;
 using IncidentReporter.DAL.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -88,7 +89,7 @@ namespace IncidentReporter.API.Helpers
                                     // ---- Handle each type ----
                                     if (string.Equals(colType, "date", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        displayValue = FormatTableDateCell(row[fieldKey]);
+                                        displayValue = ActionTrackerPdfHelper.FormatTableDateCell(row[fieldKey]);
                                     }
                                     else if (string.Equals(colType, "select", StringComparison.OrdinalIgnoreCase) ||
                                              string.Equals(colType, "radio", StringComparison.OrdinalIgnoreCase))
@@ -233,7 +234,7 @@ namespace IncidentReporter.API.Helpers
                 .ToList();
 
             var documentAttachments = attachments
-                .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.Document.ToString())
+                .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.File.ToString())
                 .Select(a => new AttachmentView { Path = string.Format("{0}{1}", mediaServerUrl, a.Path).Replace("\\", "/"), FileName = a.FileName })
                 .ToList();
 

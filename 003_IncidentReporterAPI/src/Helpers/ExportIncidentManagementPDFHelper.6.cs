@@ -1,3 +1,4 @@
+using static IncidentReporter.API.Helpers.CheckValueProcessor;
 namespace IncidentReporter.API.Helpers
 {
     using IncidentReporter.DAL.Models;

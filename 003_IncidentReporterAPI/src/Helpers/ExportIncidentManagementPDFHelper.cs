@@ -10,6 +10,13 @@ namespace IncidentReporter.API.Helpers
 {
     public partial class ExportIncidentManagementPDFHelper
     {
+        private static readonly string DefaultNaValue = ConfigurationManager.AppSettings["DEFAULT_NA_VALUE"] ?? "N/A";
+
+        private static readonly string[] PdfUnsupportedImageTypes =
+            (ConfigurationManager.AppSettings["PDF_UNSUPPORTED_IMAGE_TYPES"] ?? string.Empty)
+                .Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(x => x.Trim().ToLowerInvariant()).ToArray();
+
         public static void ExportInvestigationPDF(InvestigationExportDBO investigation, string organisationBannerRelativePath, string organisationName, string outputAbsoluteFilePath, string timeZone, bool isTwoColumnQaEnabled, bool allowDynamicConfig)
         {
             var apiBaseFolder = ConfigurationManager.AppSettings["API_BASE_FOLDER"];
@@ -146,7 +153,7 @@ namespace IncidentReporter.API.Helpers
 
                         if (sectionName.IndexOf("StandAlone", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            htmlString = FormatStandAloneInvestigationChecks(section, investigation.UserIdNameMap);
+                            htmlString = FormatSectionContent(section, isTwoColumnQaEnabled, investigation.PreventiveActionsData, timeZone, investigation.UserIdNameMap);
                         }
                         else
                         {
@@ -367,8 +374,8 @@ namespace IncidentReporter.API.Helpers
             templatePlaceholderMapping.Add(new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "InvestigationHistory", Content = string.IsNullOrWhiteSpace(investigationHistory) ? "NA" : investigationHistory });
 
             var filteredApprovers = investigation.IncidentDetails?.IncidentApprovers?
-                .Where(a => a.LevelOfApprover == IncidentApproverLevel.QA ||
-                       (a.LevelOfApprover == IncidentApproverLevel.Reporter && a.Sequence > 3))
+                .Where(a => a.LevelOfApprover == IncidentApproverLevel.LevelOne ||
+                       (a.LevelOfApprover == IncidentApproverLevel.LevelTwo && a.Sequence > 3))
                 .OrderBy(a => a.Sequence)
                 .ToList() ?? new List<IncidentManagementIncidentResponseApproverDTO>();
 
