@@ -1,8 +1,10 @@
 using IncidentReporter.DAL.Helpers;
+using IncidentReporter.DAL.Models;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -24,6 +26,27 @@ namespace IncidentReporter.API.Helpers
             "Horizontal Deployment of Preventive Actions With in the Site",
             "Horizontal Deployment of Preventive Actions Across the Sites"
         };
+
+        public static byte[] ExportIncidentPDFAsByteArray(IncidentManagementExportDBO incident, string organisationBannerRelativePath, string organisationName, string timeZone, bool isTwoColumnQaEnabled, bool allowDynamicConfig = false)
+        {
+            var outputAbsoluteFilePath = Path.Combine(Path.GetTempPath(), $"Incident_{Guid.NewGuid():N}.pdf");
+            ExportIncidentPDF(incident, organisationBannerRelativePath, organisationName, outputAbsoluteFilePath, timeZone, isTwoColumnQaEnabled, allowDynamicConfig);
+            return ReadAndRemove(outputAbsoluteFilePath);
+        }
+
+        public static byte[] ExportInvestigationPDFAsByteArray(InvestigationExportDBO investigation, string organisationBannerRelativePath, string organisationName, string timeZone, bool isTwoColumnQaEnabled, bool allowDynamicConfig)
+        {
+            var outputAbsoluteFilePath = Path.Combine(Path.GetTempPath(), $"Investigation_{Guid.NewGuid():N}.pdf");
+            ExportInvestigationPDF(investigation, organisationBannerRelativePath, organisationName, outputAbsoluteFilePath, timeZone, isTwoColumnQaEnabled, allowDynamicConfig);
+            return ReadAndRemove(outputAbsoluteFilePath);
+        }
+
+        private static byte[] ReadAndRemove(string path)
+        {
+            var bytes = File.ReadAllBytes(path);
+            File.Delete(path);
+            return bytes;
+        }
 
         private static string FormatDateTimeWithTimeZone(DateTime? date, string timeZone) =>
             date.HasValue ? TimeConverter.LocalTime(date.Value, timeZone).ToString("dd-MMM-yyyy hh:mm tt") : DefaultNaValue;

@@ -32,7 +32,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             int orgId = Convert.ToInt32(orgIdString);
             int investigationId = Convert.ToInt32(investigationIdString);
             var preferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId).ConfigureAwait(false);
-            bool isRowWiseSectionLayoutEnabled = API.Helpers.Utils.GetBooleanFlagFromPageFlags(preferences, "IsTwoColumnQaEnabled");
+            bool isRowWiseSectionLayoutEnabled = API.Helpers.Utils.GetValueFromPageFlags<bool>(preferences, "IsTwoColumnQaEnabled");
             var mimetoModuleIdIncMgmt = new TaltetorRepo(connectionString).GetMimetoModuleIdByModuleName("Incident Management");
             var userTemplateContent = new Dictionary<int, string>();
             IncidentManagementRepo repo = new IncidentManagementRepo(_conn);
