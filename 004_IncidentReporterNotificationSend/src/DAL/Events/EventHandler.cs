@@ -125,6 +125,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.INCIDENT_REOPEN_NOTIFICATION, Call("SendIncidentReopenNotification", "@EventName", "IncidentId", "ClosedById") },
             { NotificationEvents.HEALTH_INCIDENT_CREATION_NOTIFICATION, Call("SendHealthIncidentFIRCreationNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "HealthId") },
             { NotificationEvents.TICKET_EXTENSION_REQUEST_NOTIFICATION, Call("SendIncidentExtensionRequestNotification", "UserIds", "OrganisationId", "IncidentId", "IncidentUid", "Comment", "RequestedExtensionDate", "RequestedByUserName") },
+            { NotificationEvents.EXTERNAL_INCIDENT_FIRRELEASED_NOTIFICATION, Call("SendExternalIncidentFIRReleasedNotificationAsync", "EmailIds", "IncidentId", "OrgId") },
+            { NotificationEvents.EXTERNAL_INVESTIGATION_FINAL_REPORT_RELEASED_NOTIFICATION, Call("SendExternalUserIncidentInvestigationFinalReportNotificationAsync", "EmailIds", "InvestigationId", "OrgId") },
+            { NotificationEvents.SUPERVISOR_ALERT_WORKPLACE_INJURY_INCIDENT, Call("SendSupervisorAlertWorkplaceInjuryAsync", "UserId", "IncidentId", "OrgId") },
 
             // Tasks
             { NotificationEvents.NOTIFICATION_TO_TASK_ASSIGNEES, Call("SendNotificationToTaskAssignees", "@EventName", "TaskId", "OrganisationId", "TaskUid", "TaskPriority", "TaskDescription", "DueDate", "AssigneeUserDetails", "CategoryName") },
@@ -161,6 +164,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // Inspections
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_ASSIGNEES, Call("SendNotificationForInspectionAssignees", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn", "OrganisationId") },
+            { NotificationEvents.NOTIFICATION_FOR_INSPECTION_COMPLETION, Call("SendNotificationForInspectionCompletion", "@EventName", "UserId", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedOn", "OrganisationId") },
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_INFORM_TO_USERS, Call("SendNotificationForInspectionInformToUser", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
             { NotificationEvents.ASSET_MAINTENANCE_INSPECTION_NOTIFICATION, Call("SendAssetMaintenanceInspectionCreationNotification", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
 
