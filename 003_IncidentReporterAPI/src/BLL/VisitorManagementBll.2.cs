@@ -1,4 +1,3 @@
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
@@ -65,15 +64,16 @@ namespace IncidentReporter.API.BLL
                 var transitionResult = await new Handlers.EntityStateWorkflowHandler()
                     .ExecuteWorkflowTransitionAsync(
                         orgId: orgId,
-                        sourceModuleId: moduleId,
-                        recordId: existingVisitor.Id,
-                        currentState: existingVisitor.VisitorState,
-                        currentUserId: _currentUserDetails.CurentUserId,
-                        currentUserRoles: userMimetoRoles,
-                        recordCreatedBy: existingVisitor.CreatedBy,
+                        moduleId: moduleId,
+                        entityId: existingVisitor.Id,
+                        currentEntityState: existingVisitor.VisitorState,
+                        userId: _currentUserDetails.CurentUserId,
+                        userMimetoRoles: userMimetoRoles,
+                        createdBy: existingVisitor.CreatedBy,
                         trigger: request.Trigger,
                         comments: request.Comments,
                         response: response,
+                        actionsTaken: null,
                         dimensions: workflowDimensions,
                         actorContext: request.ActorContext)
                     .ConfigureAwait(false);
@@ -191,7 +191,7 @@ namespace IncidentReporter.API.BLL
 
                 bool syncSuccess = await API.Helpers.ModuleAssociationHelper.SyncAssociationsAsync(
                     _conn, transaction, orgId, moduleId, visitorId, request.CategoryId,
-                    request.Checks, currentUserId, syncChildModules: true).ConfigureAwait(false);
+                    request.Checks, currentUserId, isUpdate: true).ConfigureAwait(false);
                 // A failed association sync rolls back the visitor and checks writes too, so all
                 // three always change together.
                 if (!syncSuccess)
@@ -267,14 +267,17 @@ namespace IncidentReporter.API.BLL
                 {
                     updateNotifications.AddRange(transitionResult.Notifications.Select(notification => new DAL.Models.DTOs.NotificationOrchestrator.NotificationOrchestratorRequestDto
                     {
-                        RecordIds = new List<int> { visitorId },
-                        Channel = notification.Channel,
-                        NotificationTo = notification.To,
-                        OrgId = orgId,
+                        TemplateId = notification.TemplateId,
+                        TargetType = notification.TargetType,
+                        RecipientScopePolicy = notification.RecipientScopePolicy,
+                        EntityType = "visitor",
+                        EventType = "Update",
                         ModuleId = moduleId,
-                        RuleId = notification.RuleId,
+                        NotifyUserId = Handlers.EntityStateWorkflowHandler.ResolveNotifyUserId(notification, currentUserId, null),
+                        NotifyRoleId = notification.NotifyRoleId,
+                        NotifyDynamicActor = notification.DynamicActorKey,
                         ActorContext = updateActorContext,
-                        ContextParameters = updateContextParams
+                        EntityContext = new DAL.Models.DTOs.NotificationOrchestrator.EntityContextDto { Parameters = updateContextParams }
                     }));
                 }
 
@@ -310,18 +313,18 @@ namespace IncidentReporter.API.BLL
                     orgId: orgId,
                     recordId: existingVisitor.Id,
                     uid: visitorToUpdate.Uid,
-                    entityState: newEntityState,
+                    state: newEntityState,
                     stateTypeId: newStateTypeId,
-                    moduleTypeId: request.CategoryId,
+                    categoryId: request.CategoryId,
                     siteId: request.SiteId,
                     checks: request.Checks,
-                    triggerState: newEntityState,
-                    now: utcNow,
-                    currentUserId: currentUserId);
+                    triggerEvent: newEntityState,
+                    eventTimeUtc: utcNow,
+                    requestedBy: currentUserId);
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Visitor Management updated successfully.";
-                response.Data = new IdResponse<int>(visitorId);
+                response.Data = new ResIdDto<int>(visitorId);
             }
             catch (Exception ex)
             {
@@ -362,7 +365,7 @@ namespace IncidentReporter.API.BLL
                 var associationMap = await API.Helpers.ModuleAssociationHelper
                     .GetAssociatedRecordsForListAsync(
                         _connectionString, orgId, vmModuleId,
-                        new List<int> { visitor.Id }, fetchChildModules: true)
+                        new List<int> { visitor.Id }, primaryOnly: false)
                     .ConfigureAwait(false);
                 // A visitor with no entry in the association map gets an empty list rather than
                 // null.

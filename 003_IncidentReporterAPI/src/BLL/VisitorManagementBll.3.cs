@@ -379,7 +379,7 @@ namespace IncidentReporter.API.BLL
             string relativePath = Path.Combine(exportsFolder, JsReportPdfExportHelper.BuildExportFileName("TELMEVO_Visitor_Management_", visitor.Uid?.Replace('/', '_'), visitor.CategoryName, ext, timeZone));
             string filePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", relativePath));
 
-            bool success = await RenderVisitorPdfAsync(orgId, moduleId, visitorManagementId, sectionId, visitor, filePath).ConfigureAwait(false);
+            bool success = await CreateVisitorPdfWithCheckListAsync(visitor, orgId, visitorManagementId, filePath, moduleId, sectionId).ConfigureAwait(false);
             // On a failed render nothing is uploaded.
             if (!success) { return null; }
 

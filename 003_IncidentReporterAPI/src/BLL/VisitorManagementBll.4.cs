@@ -1,17 +1,12 @@
-using IncidentReporter.API.AppSettings;
-using IncidentReporter.API.AppGlobal;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
 using IncidentReporter.API.Services;
-using IncidentReporter.DAL.BLL;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Repositories.OrganisationStructure;
-using IncidentReporter.DAL.Repositories.OrganisationStructure.Site;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -47,7 +42,7 @@ namespace IncidentReporter.API.BLL
                 {
                     LogInfo($"[VM-ExportPass] Check-In transition returned no NewStateTypeId — " +
                         $"visitorManagementId={visitorRecord.Id} orgId={orgId}.",
-                        functionName: nameof(this.ApplyCheckInStateAndNotifyAsync));
+                        callerName: nameof(this.ApplyCheckInStateAndNotifyAsync));
                     return;
                 }
 
@@ -80,7 +75,7 @@ namespace IncidentReporter.API.BLL
                 {
                     LogInfo($"[VM-ExportPass] Check-In state update affected 0 rows — " +
                         $"visitorManagementId={visitorRecord.Id} orgId={orgId}.",
-                        functionName: nameof(this.ApplyCheckInStateAndNotifyAsync));
+                        callerName: nameof(this.ApplyCheckInStateAndNotifyAsync));
                     return;
                 }
 
@@ -135,7 +130,7 @@ namespace IncidentReporter.API.BLL
             {
                 // Swallowed so a notification or update failure never fails the check-in that
                 // already succeeded.
-                LogError(ex, functionName: nameof(this.ApplyCheckInStateAndNotifyAsync));
+                LogError(ex, callerName: nameof(this.ApplyCheckInStateAndNotifyAsync));
             }
         }
 
@@ -153,7 +148,7 @@ namespace IncidentReporter.API.BLL
                 {
                     LogInfo($"[VM-Notify] Gate-pass skipped — no VisitorUserId | " +
                         $"visitorManagementId={visitorManagementId} orgId={orgId}.",
-                        functionName: nameof(this.NotifyVisitorWithGatePassPdf));
+                        callerName: nameof(this.NotifyVisitorWithGatePassPdf));
                     return;
                 }
 
@@ -186,14 +181,8 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, functionName: nameof(this.NotifyVisitorWithGatePassPdf));
+                LogError(ex, callerName: nameof(this.NotifyVisitorWithGatePassPdf));
             }
-        }
-
-        /// <summary>Reads MainSetup.EmailFooter for the given org. Returns empty string if not set.</summary>
-        private async Task<string> GetEmailFooterAsync(int orgId)
-        {
-            return await _confiShieldRepo.GetEmailFooterAsync(orgId);
         }
 
         /// <summary>
@@ -214,7 +203,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                LogError(ex, functionName: nameof(AddPdfLinkToContextAsync));
+                LogError(ex, callerName: nameof(AddPdfLinkToContextAsync));
             }
         }
 
@@ -235,7 +224,7 @@ namespace IncidentReporter.API.BLL
             await RecordPdfLinkHelper.AddGeneratedPdfLinkAsync(
                 contextParams,
                 visitor.Uid,
-                () => GenerateRecordPdfAsync(orgId, visitorManagementId, visitor)).ConfigureAwait(false);
+                () => GenerateRecordPdfAsync(orgId, visitorManagementId, visitor, null)).ConfigureAwait(false);
         }
 
         private List<AuditLogTransitionHistoryDbo> GetExistingTransitionHistory(int visitorId)
@@ -453,12 +442,12 @@ namespace IncidentReporter.API.BLL
         {
             // Both helpers log under the RenderVisitorPdfAsync name so PDF rendering entries group
             // together.
-            LogInfo(message, functionName: "RenderVisitorPdfAsync");
+            LogInfo(message, callerName: "RenderVisitorPdfAsync");
         }
 
         private void LogRenderPdfError(Exception exception)
         {
-            LogError(exception, functionName: "RenderVisitorPdfAsync");
+            LogError(exception, callerName: "RenderVisitorPdfAsync");
         }
 
         private sealed class VisitorChecksData

@@ -1,12 +1,11 @@
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.Requests.VisitorManagement;
-using IncidentReporter.API.Models.Responses.VisitorManagement;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.ModuleTrigger;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
+using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -27,7 +26,7 @@ namespace IncidentReporter.API.BLL
         /// state, then publishes trigger, notification and timer events. Returns Fail or Error with
         /// a message on any refusal, and Success with the new id only when every step has run.
         /// </summary>
-        public async Task<BaseResponse> CreateVisitorManagementAsync(int orgId, VisitorManagementCreateRequest request)
+        public async Task<BaseResponse> CreateVisitorManagementAsync(int orgId, CreateVisitorManagementRequestDto request)
         {
             // Stays Fail unless a branch sets Error or the end of the try block sets Success.
             // Every early return therefore reports failure.
@@ -223,14 +222,15 @@ namespace IncidentReporter.API.BLL
                 // Associations are written on the same connection and transaction as the visitor
                 // row. A false result undoes the transaction's inserts.
                 bool isAssociationValid = await ModuleAssociationHelper.SyncAssociationsAsync(
-                   connection: _conn,
+                   conn: _conn,
                    transaction: trans,
                    orgId: orgId,
                    sourceModuleId: moduleId,
                    sourceRecordId: visitorId,
-                   sourceModuleTypeId: request.CategoryId,
-                   checks: request.Checks,
-                   userId: userId
+                   categoryId: request.CategoryId,
+                   sectionsJson: request.Checks,
+                   currentUserId: userId,
+                   isUpdate: false
                 ).ConfigureAwait(false);
 
                 if (!isAssociationValid)
@@ -294,16 +294,17 @@ namespace IncidentReporter.API.BLL
                     notificationDtos.AddRange(workflowResult.Notifications.Select(n =>
                         new NotificationOrchestratorRequestDto
                         {
-                            TriggerEvent           = IncidentReporter.DAL.Models.DTOs.ModuleTrigger.TriggerEvents.RecordCreated,
-                            OrgId                  = orgId,
-                            SourceModuleId         = moduleId,
-                            SourceRecordId         = visitorId,
-                            SourceModuleTypeId     = request.CategoryId,
-                            SourceCurrentStateType = null,
-                            SourceModuleType       = "visitor",
+                            TemplateId             = n.TemplateId,
+                            TargetType             = n.TargetType,
+                            RecipientScopePolicy   = n.RecipientScopePolicy,
+                            EntityType             = "visitor",
+                            EventType              = "Create",
+                            ModuleId               = moduleId,
+                            NotifyUserId           = EntityStateWorkflowHandler.ResolveNotifyUserId(n, userId, null),
+                            NotifyRoleId           = n.NotifyRoleId,
+                            NotifyDynamicActor     = n.DynamicActorKey,
                             ActorContext           = createActorContext,
-                            TargetConfigurations   = n.TargetConfigurations,
-                            Context                = new Dictionary<string, string>(createContextParams)
+                            EntityContext          = new EntityContextDto { Parameters = new Dictionary<string, string>(createContextParams) }
                         }));
                 }
 
@@ -351,7 +352,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Visitor Management created successfully.";
-                response.Data = new DataId<int>(visitorId);
+                response.Data = new ResIdDto<int>(visitorId);
 
             }
             catch (Exception ex)

@@ -1,15 +1,9 @@
-using IncidentReporter.API.Constant;
-using IncidentReporter.API.DAL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.VisitorManagement;
-using IncidentReporter.API.Reports;
-using IncidentReporter.API.Validators;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
-using IncidentReporter.DAL.Models.Enums;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json.Linq;
 using System;
@@ -19,22 +13,10 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using static IncidentReporter.API.Helpers.AttachmentsHelper;
-using static IncidentReporter.API.Models.H_S_EApis.SignatureAssociationRequest;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Configuration;
-using static IncidentReporter.API.Models.VisitorManagement.VisitorCheckInRequest;
-using IncidentReporter.API.Notifications.Email;
-using IncidentReporter.DAL.Models.Notifications.SMS;
-using IncidentReporter.API.Notifications.SMS;
 using IncidentReporter.API.BLL;
-using static IncidentReporter.API.Reports.JsReportClient;
-using static IncidentReporter.API.Reports.JsReportTemplateHelper;
-using static IncidentReporter.API.Reports.ReportsHelper;
-using static IncidentReporter.DAL.Models.Enums.EnumMimetoModules;
-using static IncidentReporter.DAL.Models.Enums.EnumApp;
-using static IncidentReporter.DAL.Models.Enums.EnumHybridEntity;
-using static IncidentReporter.DAL.Models.Enums.EnumHybridEntityState;
 
 namespace IncidentReporter.API.BLL
 {
@@ -252,8 +234,8 @@ namespace IncidentReporter.API.BLL
 
                 // The photo has already been saved above, so a visitor profile picture can change
                 // even when rendering fails here.
-                var pdfBuilt = await RenderVisitorPdfAsync(
-                    orgId, mimetoModuleId, visitorManagementId, null, visitor, absoluteAttachmentPath
+                var pdfBuilt = await CreateVisitorPdfWithCheckListAsync(
+                    visitor, orgId, visitorManagementId, absoluteAttachmentPath, mimetoModuleId, null
                 ).ConfigureAwait(false);
 
                 // False means no template is configured for this module and category. An exception

@@ -6,11 +6,7 @@ using System.Threading.Tasks;
 using System.Web;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
-using IncidentReporter.DAL.Models.DTOs.Authentication;
-using IncidentReporter.DAL.Models.DTOs.Search;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
-using IncidentReporter.DAL.Models.ModuleTableView;
-using IncidentReporter.API.Common;
 
 
 using IncidentReporter.DAL.Repositories;

@@ -11,7 +11,6 @@ using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
 using IncidentReporter.DAL.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IncidentReporter.DAL.Utilities;
 
 namespace IncidentReporter.API.BLL
 {
@@ -33,81 +32,6 @@ namespace IncidentReporter.API.BLL
             // it.
             _conn = new MySql.Data.MySqlClient.MySqlConnection(connectionString);
             _visitorManagementRepo = new VisitorManagementRepo(_conn);
-        }
-
-        /// <summary>Create form for a visitor management record.</summary>
-        public async Task<BaseResponse> CreateVisitorManagementAsync(int orgId, CreateVisitorManagementRequestDto request)
-        {
-            // The response starts as Fail. Success is set only after the record is saved.
-            BaseResponse response = new BaseResponse(ResponseStatus.Fail);
-            try
-            {
-                // ── Normalise Checks field names ──────────────────────────────────
-                bool isUserDetails = string.Equals(
-                    request.TemplateType,
-                    VisitorTemplateConstants.UserDetails,
-                    StringComparison.OrdinalIgnoreCase);
-
-                // ── Extract visitor data from Checks (absorbs old GetVisitorTypeAsync) ──
-                var visitorData = ExtractVisitorDataFromChecks(request.Checks);
-
-                // Merge extracted values back into the top-level request fields
-                request.Name = CoalesceIfEmpty(
-                    string.IsNullOrWhiteSpace(request.Name) ? null : request.Name,
-                    visitorData.Name,
-                    visitorData.FirstName);   // firstName used as participant row name only
-
-                if (!string.IsNullOrWhiteSpace(visitorData.Phone))
-                    request.VisitorPhone = visitorData.Phone;
-
-                if (!string.IsNullOrWhiteSpace(visitorData.CountryCode))
-                    request.CountryCode = visitorData.CountryCode;
-
-                // When either an id or a name was extracted, PersonToVisitUserId is taken from the
-                // extracted data as is. It can be null when only a display name was found.
-                if (visitorData.PersonToVisitUserId.HasValue || !string.IsNullOrWhiteSpace(visitorData.PersonToVisit))
-                {
-                    request.PersonToVisitUserId = visitorData.PersonToVisitUserId;
-                    if (!string.IsNullOrWhiteSpace(visitorData.PersonToVisit))
-                        request.PersonToVisit = visitorData.PersonToVisit;
-                }
-
-                // The record is saved before the trigger fires. If the trigger throws, the caller
-                // gets Error even though the record already exists.
-                var result = await _visitorManagementRepo.CreateAsync(orgId, request).ConfigureAwait(false);
-                response.Status = ResponseStatus.Success;
-                response.Data = result;
-
-                // ── Gate the callbackUrl ──────────────────────────────────────────
-                // User details form: the trigger's UserPayload already delivers the
-                // onboarding callback URL — gates must be skipped to avoid duplicates.
-                bool shouldFireTrigger =
-                    request.IsDraft != true &&
-                    !isUserDetails;
-
-                if (shouldFireTrigger)
-                {
-                    var triggerQuestionResponses = BuildTriggerQuestionResponses(
-                        request.Checks, visitorData.PersonToVisitUserId);
-
-                    TriggerVisitorCreatedEvent(
-                        orgId,
-                        request.SiteId,
-                        result.Id,
-                        null,
-                        triggerQuestionResponses,
-                        request.EmployeeId);
-                }
-            }
-            catch (Exception ex)
-            {
-                // Details go to the log only. The caller sees a generic message.
-                LogError(ex);
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-            }
-
-            return response;
         }
 
         /// <summary>
@@ -498,12 +422,6 @@ namespace IncidentReporter.API.BLL
         }
 
         // ── Private helpers ────────────────────────────────────────────────────────
-
-        private async Task SendVisitorPwaLinkAsync(
-            string fullPhone, string visitorName, string siteName,
-            int orgId, int courseId, int batchId)
-        {
-        }
 
         /// <summary>
         /// Builds the 360Dialog MessageModuleApiModel payload for the PWA link.
