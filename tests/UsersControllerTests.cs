@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace IncidentReporter.Tests
@@ -9,39 +11,60 @@ namespace IncidentReporter.Tests
     public class UsersControllerTests
     {
         /// <summary>
-        /// A customer who signed up keeps the organisation's designations: one is created, listed, read, renamed and
-        /// deleted, then no longer found; one without a name is refused. Adding a user waits for a licence: the
-        /// free-trial organisation is answered 405.
+        /// The owner of a paying organisation (an invoice running today, its settings and preferences, a contractor
+        /// company) adds a user with a site and an access-control role; the user is listed, read, changed, gets a QR code
+        /// PDF, is deleted and then no longer found; a user without a company is refused.
         /// </summary>
         [Fact]
-        public async Task DesignationIsCreatedListedChangedAndDeleted()
+        public async Task UserIsCreatedListedChangedAndDeleted()
         {
-            var owner = await PermitsUser.SignUpAndIn("Designations " + Guid.NewGuid().ToString("N").Substring(0, 6));
-            string path = "Organisations/" + owner.OrgId + "/Designation";
+            var s = OrgSetupSession.Create("Users");
+            int companyId;
+            using (var db = TestEnv.OpenDb())
+            {
+                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1, verification_status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId + "; " +
+                                 "INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
+                                 "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
+                                 "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
+                                 "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
+                                 "INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
+                companyId = Convert.ToInt32(new MySqlCommand("INSERT INTO ptw_companies (company_name, company_type_id, organisation_id, status, is_active) VALUES ('Hand Ltd', 1, "
+                                                             + s.OrgId + ", 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+            }
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            string mobile = "77009" + new Random().Next(10000, 99999);
+            Func<string, object> user = first => new
+            {
+                FirstName = first, LastName = "Hand " + tag, Email = "lee." + tag + "@example.test", CountryCode = "+44", MobileNumber = mobile,
+                RoleIds = new[] { 2, 3 }, MimetoRoleId = new[] { s.RoleId }, CompanyId = companyId, IncidentSitesArray = new[] { s.SiteA },
+                ResponsibleDivisionsArray = new object[0], IsActive = true
+            };
 
-            var created = await owner.Call(HttpMethod.Post, path, new { Name = "Welder", Description = "Hot work" });
-            Assert.True(created.Status == 200 && (string)created.Body["Status"] == "Success", "POST Designation: " + TestEnv.Show(created));
-            int id = (int)created.Body["Data"]["Id"];
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", user("Lee"), s.Token);
+            Assert.True(created.Status == 200 && (string)created.Body["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["User"]["Id"];
 
-            var listed = await owner.Call(HttpMethod.Get, "Organisations/" + owner.OrgId + "/Designations");
-            Assert.Contains(listed.Body["Data"].Select(d => (int)d["Id"]), x => x == id);
+            var listed = await TestEnv.CallApi(HttpMethod.Get, "PortalUsers?OrgId=" + s.OrgId + "&LocationId=" + s.SiteA + "&PageNumber=1&PageLimit=20", null, s.Token);
+            Assert.Contains(listed.Body.SelectTokens("$.Data.Users[*].Id"), x => (int)x == id);
 
-            var renamed = await owner.Call(HttpMethod.Put, path + "/" + id, new { Name = "Senior welder", Description = "Hot work" });
-            Assert.True((string)renamed.Body["Status"] == "Success", "PUT Designation: " + TestEnv.Show(renamed));
-            var read = await owner.Call(HttpMethod.Get, path + "/" + id);
-            Assert.Equal("Senior welder", (string)read.Body["Data"]["Name"]);
+            var changed = await TestEnv.CallApi(HttpMethod.Put, "Organisations/" + s.OrgId + "/AddAllUserTypes/" + id, user("Leo"), s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT AddAllUserTypes: " + TestEnv.Show(changed));
+            var read = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id, null, s.Token);
+            Assert.True((string)read.Body.SelectToken("$.Data.UserOrganisation.FirstName") == "Leo", "GET Users/{userId}: " + TestEnv.Show(read));
 
-            var deleted = await owner.Call(HttpMethod.Delete, path + "/" + id);
-            Assert.True((string)deleted.Body["Status"] == "Success", "DELETE Designation: " + TestEnv.Show(deleted));
-            var gone = await owner.Call(HttpMethod.Get, path + "/" + id);
-            Assert.NotEqual("Success", (string)gone.Body["Status"]);
+            var qr = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/User/" + id + "/QrcodeFile", null, s.Token);
+            string file = (string)qr.Body.SelectToken("$.Data.ExportResponse.FilePath");
+            Assert.True(file != null, "GET QrcodeFile: " + TestEnv.Show(qr));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(TestEnv.Root, "out", "site", file.Replace('\\', '/'))));
 
-            var nameless = await owner.Call(HttpMethod.Post, path, new { Description = "no name" });
-            Assert.True(nameless.Status == 400 && ((string)nameless.Body["Message"]).Contains("name is required"), "POST Designation without a name: " + TestEnv.Show(nameless));
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, "AllUserTypes/" + id + "?OrgId=" + s.OrgId, null, s.Token);
+            Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE AllUserTypes: " + TestEnv.Show(deleted));
+            var gone = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id, null, s.Token);
+            Assert.True(gone.Status == 404, "GET a deleted user: " + TestEnv.Show(gone));
 
-            var unlicensed = await owner.Call(HttpMethod.Post, "Organisations/" + owner.OrgId + "/AddAllUserTypes",
-                new { FirstName = "Lee", LastName = "Hand", CountryCode = "+44", MobileNumber = "7700900123" });
-            Assert.True(unlicensed.Status == 405, "POST AddAllUserTypes on the free trial: " + TestEnv.Show(unlicensed));
+            var companyless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes",
+                new { FirstName = "Ann", LastName = "Other", Email = "ann." + tag + "@example.test", RoleIds = new[] { 2 } }, s.Token);
+            Assert.True((string)companyless.Body.SelectToken("$.Data.error") == "Company Id is required", "POST AddAllUserTypes without a company: " + TestEnv.Show(companyless));
         }
     }
 }

@@ -452,6 +452,7 @@ namespace IncidentReporter.API.BLL
             String qrCodeUrlPath = Path.Combine(ConfigurationManager.AppSettings["USER_QR_CODE_FOLDER"], qrCodeFileName);
             String qrCodeFilePath = HttpContext.Current.Server.MapPath(Path.Combine("~", qrCodeUrlPath));
 
+            AttachmentsHelper.CreateDirectory(ConfigurationManager.AppSettings["USER_QR_CODE_FOLDER"]);
             qrCodeBmp.Save(qrCodeFilePath, ImageFormat.Png);
             AttachmentsHelper.UploadFileToS3(qrCodeFilePath, qrCodeUrlPath);
             return qrCodeUrlPath;

@@ -246,7 +246,6 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                Directory.CreateDirectory(HttpContext.Current.Server.MapPath(Path.Combine("~", ConfigurationManager.AppSettings["USER_QR_CODE_FOLDER"])));
                 string qrImagePath = GenerateUserQrCode(userId, orgId);
                 var organisationRepo = new OrganisationRepo(_conn);
                 string organisationName = organisationRepo.GetOrganisationName(orgId);
