@@ -87,7 +87,7 @@ namespace IncidentReporter.API.BLL
                         });
                         if (added.Status == ResponseStatus.Success)
                         {
-                            importedUserIds.Add(Convert.ToInt32((added.Data as BaseResponseData)?.User?.Id ?? 0));
+                            importedUserIds.Add(Convert.ToInt32((added.Data as BaseResponseData)?.UserLoginDetails?.UserId ?? 0));
                         }
                         else
                         {
