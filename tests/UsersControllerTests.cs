@@ -22,8 +22,7 @@ namespace IncidentReporter.Tests
             int companyId;
             using (var db = TestEnv.OpenDb())
             {
-                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1, verification_status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId + "; " +
-                                 "INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
+                new MySqlCommand("INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                                  "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
