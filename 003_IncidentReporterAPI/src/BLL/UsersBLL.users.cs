@@ -82,8 +82,8 @@ namespace IncidentReporter.API.BLL
                             MobileNumber = import.MobileNumber,
                             WhatsAppNumber = import.WhatsAppNumber,
                             Address = import.Address,
-                            IncidentSitesArray = (import.IncidentSites ?? new string[0])
-                                .Select(site => (int?)_repo.GetIncidentSitesIdByIncidentSites(site, orgId)).ToList()
+                            IncidentSites = (import.IncidentSites ?? new string[0])
+                                .Select(site => new IncidentSitesDBO { Id = _repo.GetIncidentSitesIdByIncidentSites(site, orgId) }).ToList()
                         });
                         if (added.Status == ResponseStatus.Success)
                         {
