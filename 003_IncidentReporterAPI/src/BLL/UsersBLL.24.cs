@@ -209,7 +209,7 @@ namespace IncidentReporter.API.BLL
             UserOrganisationDBO? userDetailsForUserOrg = await _repo.GetUserRoleAndDesignationByUserIdAndOrgId(userId, orgId);
             if (userDetailsForUserOrg != null)
             {
-                string? userRoles = userDetailsForUserOrg.UserOrgRole.ToString();
+                string? userRoles = userDetailsForUserOrg.UserOrgRole?.ToString();
                 string? userJobDesignations = userDetailsForUserOrg.UserJobDesignation;
 
                 // Unlike the overload above, only commas separate values here, and a bad item
