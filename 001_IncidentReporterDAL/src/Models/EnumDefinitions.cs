@@ -87,10 +87,11 @@ namespace IncidentReporter.DAL.Models
         Subscriber = 1,
         Admin = 2,
         FieldStaff = 3,
-        // Names the API gives the member roles: a portal member is a subscriber, the app users field staff.
+        // Names the API gives the member roles: a portal member and an app user (role_id 1 to UsersRepo.IsAppUser and
+        // DeleteAppUserByRole) are subscribers, the other users field staff.
         Member = Subscriber,
         User = FieldStaff,
-        AppUser = FieldStaff,
+        AppUser = Subscriber,
         OrgUser = FieldStaff,
         NormalUser = FieldStaff,
         // The health module's contractor patients are app users too.
