@@ -82,12 +82,12 @@ namespace IncidentReporter.API.BLL
                             MobileNumber = import.MobileNumber,
                             WhatsAppNumber = import.WhatsAppNumber,
                             Address = import.Address,
-                            IncidentSitesArray = (import.IncidentSites ?? new string[0])
-                                .Select(site => (int?)_repo.GetIncidentSitesIdByIncidentSites(site, orgId)).ToList()
+                            IncidentSites = (import.IncidentSites ?? new string[0])
+                                .Select(site => new IncidentSitesDBO { Id = _repo.GetIncidentSitesIdByIncidentSites(site, orgId) }).ToList()
                         });
                         if (added.Status == ResponseStatus.Success)
                         {
-                            importedUserIds.Add(Convert.ToInt32((added.Data as BaseResponseData)?.User?.Id ?? 0));
+                            importedUserIds.Add(Convert.ToInt32((added.Data as BaseResponseData)?.UserLoginDetails?.UserId ?? 0));
                         }
                         else
                         {
@@ -246,7 +246,6 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                Directory.CreateDirectory(HttpContext.Current.Server.MapPath(Path.Combine("~", ConfigurationManager.AppSettings["USER_QR_CODE_FOLDER"])));
                 string qrImagePath = GenerateUserQrCode(userId, orgId);
                 var organisationRepo = new OrganisationRepo(_conn);
                 string organisationName = organisationRepo.GetOrganisationName(orgId);
