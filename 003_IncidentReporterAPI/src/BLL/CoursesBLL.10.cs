@@ -110,7 +110,7 @@ namespace IncidentReporter.API.BLL
                                     CourseId = course.CourseId,
                                     BatchName = $"{request.TniName} - {course.CourseName} (System)",
                                     StartDate = request.StartDate,
-                                    BatchStatus= CourseBatchStatus.Scheduled,
+                                    BatchStatus= CourseBatchStatus.PLANNED,
                                     CreatedBy = currentUserId,
                                     ModifiedBy = currentUserId,
                                     CreatedOn = DateTime.UtcNow,
@@ -135,8 +135,8 @@ namespace IncidentReporter.API.BLL
                                 var batchParticipants = users.Select(u => new BatchParticipantsDBO
                                 {
                                     BatchId = batchId,
-                                    Status = BatchParticipantsStatus.Nominated,
-                                    UserId = u.Id,
+                                    ParticipantCourseStatus = ParticipantCourseStatus.Nominated.ToString(),
+                                    UserId = u.UserId,
                                     NominatedBy = currentUserId,
                                 }).ToList();
                                 // Notifications are sent only when at least one user holds the
