@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -16,21 +17,8 @@ namespace IncidentReporter.Tests
         [Fact]
         public async Task TicketIsRaisedListedResolvedPrintedAndDeleted()
         {
-            var s = OrgSetupSession.Create("Tickets", "Sites");
+            var (s, divisionId, resolvedId) = SetUpTickets();
             string org = "Organisations/" + s.OrgId;
-            int divisionId, resolvedId;
-            using (var db = TestEnv.OpenDb())
-            {
-                divisionId = Insert(db, "INSERT INTO organisation_divisions (division_name, organisation_id, status) VALUES ('Spills', " + s.OrgId + ", 1)");
-                Insert(db, "INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status) SELECT " + s.OrgId +
-                    ", -1, id, " + divisionId + ", 1 FROM mimeto_modules WHERE name = 'Tickets' LIMIT 1");
-                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
-                // The user owns the organisation (a ticket is deleted by its organisation's owner).
-                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId, db).ExecuteNonQuery();
-                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Open', 'Opened', 1, " + s.OrgId + ", 1)");
-                resolvedId = Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Resolve', 'Resolved', 2, " + s.OrgId + ", 1)");
-                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Close', 'Closed', 3, " + s.OrgId + ", 1)");
-            }
             string description = "Oil on the floor " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
             var created = await TestEnv.CallApi(HttpMethod.Post, org + "/Tickets",
@@ -66,6 +54,51 @@ namespace IncidentReporter.Tests
 
             var noSite = await TestEnv.CallApi(HttpMethod.Post, org + "/Tickets", new { DivisionId = divisionId, IncidentDescription = "no site" }, s.Token);
             Assert.Equal(400, noSite.Status);
+        }
+
+        // The OSHA 300 log (with its 300A summary) of the organisation's tickets in a period, and the OSHA 301 report of
+        // one ticket, come back as workbooks filled from the templates with the ticket's row.
+        [Fact]
+        public async Task OshaFormsAreExportedWithTheTicket()
+        {
+            var (s, divisionId, _) = SetUpTickets();
+            string description = "Cut on a sheet edge " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Tickets",
+                new { DivisionId = divisionId, LocationId = s.SiteA, IncidentDescription = description }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Incident"]["Id"];
+
+            string day = DateTime.UtcNow.ToString("yyyy-MM-dd");
+            foreach (string route in new[] { "Incidents/Export-OSHA300-Excel?OrganisationId=" + s.OrgId + "&FromDate=" + day + "&ToDate=" + day,
+                                             "Incidents/Export-OSHA301-Excel?incidentId=" + id })
+            {
+                var exported = await TestEnv.CallApi(HttpMethod.Get, route, null, s.Token);
+                string file = (string)exported.Body?["Data"]?["ExportResponse"]?["FilePath"];
+                Assert.True(file != null && file.EndsWith(".xlsx"), "GET " + route + ": " + TestEnv.Show(exported));
+                using (var zip = new ZipArchive(File.OpenRead(Path.Combine(TestEnv.Root, "out", "site", file))))
+                using (var reader = new StreamReader(zip.GetEntry("xl/sharedStrings.xml").Open()))
+                    Assert.Contains(description, reader.ReadToEnd());
+            }
+        }
+
+        // An organisation with a ticket category (division) open at every site, the Open/Resolve/Close statuses, and the
+        // signed-in user as its owner (a ticket is deleted by its organisation's owner).
+        static (OrgSetupSession Session, int DivisionId, int ResolvedId) SetUpTickets()
+        {
+            var s = OrgSetupSession.Create("Tickets", "Sites");
+            int divisionId, resolvedId;
+            using (var db = TestEnv.OpenDb())
+            {
+                divisionId = Insert(db, "INSERT INTO organisation_divisions (division_name, organisation_id, status) VALUES ('Spills', " + s.OrgId + ", 1)");
+                Insert(db, "INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status) SELECT " + s.OrgId +
+                    ", -1, id, " + divisionId + ", 1 FROM mimeto_modules WHERE name = 'Tickets' LIMIT 1");
+                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
+                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId, db).ExecuteNonQuery();
+                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Open', 'Opened', 1, " + s.OrgId + ", 1)");
+                resolvedId = Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Resolve', 'Resolved', 2, " + s.OrgId + ", 1)");
+                Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Close', 'Closed', 3, " + s.OrgId + ", 1)");
+            }
+            return (s, divisionId, resolvedId);
         }
 
         static int Insert(MySqlConnection db, string sql)

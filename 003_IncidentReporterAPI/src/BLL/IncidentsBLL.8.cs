@@ -476,6 +476,7 @@ namespace IncidentReporter.API.BLL
                     string dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
                     string excelRelativePath = Path.Combine(incidentExportFolder, string.Format("Osha_300_form_{0}.xlsx", DateTime.UtcNow.ToString(dateFormat)));
                     string physicalPath = HttpContext.Current.Server.MapPath(Path.Combine("~", excelRelativePath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(physicalPath));
                     excelPackage.SaveAs(new FileInfo(physicalPath));
                     AttachmentsHelper.UploadFileToS3(physicalPath, excelRelativePath);
 

@@ -525,7 +525,7 @@ namespace IncidentReporter.API.BLL
                 var owner = incident.OwnerId != null ? new UsersRepo(_conn).GetUserById(incident.OwnerId.Value) : null;
                 using (var excelPackage = new ExcelPackage(new FileInfo(HttpContext.Current.Server.MapPath(Path.Combine("~", ConfigurationManager.AppSettings["INCIDENTS_EXCEL_OSHA_301_TEMPLATE"])))))
                 {
-                    var sheet = excelPackage.Workbook.Worksheets[1];
+                    var sheet = excelPackage.Workbook.Worksheets[0];
                     int row = 2;
                     sheet.Cells[row, 1].Value = "Case number"; sheet.Cells[row++, 2].Value = incident.IncidentUid;
                     sheet.Cells[row, 1].Value = "Employee"; sheet.Cells[row++, 2].Value = owner?.DisplayName ?? incident.ReportedBy;
@@ -541,6 +541,7 @@ namespace IncidentReporter.API.BLL
                     string excelRelativePath = Path.Combine(ConfigurationManager.AppSettings["INCIDENTS_EXPORTS_FOLDER"],
                         string.Format("Osha_301_form_{0}.xlsx", DateTime.UtcNow.ToString(ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"])));
                     string physicalPath = HttpContext.Current.Server.MapPath(Path.Combine("~", excelRelativePath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(physicalPath));
                     excelPackage.SaveAs(new FileInfo(physicalPath));
                     AttachmentsHelper.UploadFileToS3(physicalPath, excelRelativePath);
                     result.Data = new BaseResponseData { ExportResponse = new ExportResponse { FilePath = excelRelativePath } };
