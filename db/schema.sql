@@ -7516,6 +7516,56 @@ ALTER TABLE action_trackers
   ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
+-- osha: the multi-site ticket counts (IncidentsRepo.GetMultiDashboardIncidentsCounts, POST Organisations/{orgId}/Incidents/Counts).
+-- The procedure counts the organisation's active tickets in the given statuses per site (an area under its site) into the
+-- session's table `@@TicketsCountForMultipleSites`, which the caller reads next on the same connection: JobsOpened all of
+-- them, JobsNew those at the open status position, JobsPendingApproval at the pending one (2), JobsClosed at the closed
+-- one (3), JobsInProgress those assigned and not closed, JobsValidated those resolved, JobsNormal/High/Critical by
+-- severity (low or moderate, major, critical); a ticket has no stop-work state (JobsStop 0). Optionally one user's own
+-- or assigned tickets; the caller's filter text (conditions on i/ts/il/od/u) is appended as given.
+DROP PROCEDURE IF EXISTS GetTicketsCountForMultiSiteOrg;
+DELIMITER $$
+CREATE PROCEDURE GetTicketsCountForMultiSiteOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
+  IN Status INT, IN Modules TEXT, IN Sites TEXT, IN ReportedDateFrom DATETIME, IN ReportedDateTo DATETIME,
+  IN ParamterFilters TEXT, IN Lang VARCHAR(20), IN UserId INT, IN ModuleViewTypes TEXT)
+BEGIN
+  DROP TEMPORARY TABLE IF EXISTS `@@TicketsCountForMultipleSites`;
+  CREATE TEMPORARY TABLE `@@TicketsCountForMultipleSites` (SiteId INT NOT NULL, RequestId VARCHAR(64) NULL,
+    SiteName VARCHAR(255) NULL, JobsOpened INT NOT NULL, JobsValidated INT NOT NULL, JobsClosed INT NOT NULL,
+    JobsNew INT NOT NULL, JobsInProgress INT NOT NULL, JobsNormal INT NOT NULL, JobsHigh INT NOT NULL,
+    JobsCritical INT NOT NULL, JobsStop INT NOT NULL, JobsPendingApproval INT NOT NULL);
+  SET @mc_open = OpenStatus, @mc_status = Status, @mc_org = OrgId, @mc_statuses = IFNULL(IncidentStatusIds, ''),
+      @mc_user = UserId, @mc_from = ReportedDateFrom, @mc_to = ReportedDateTo;
+  SET @mc_sql = CONCAT('INSERT INTO `@@TicketsCountForMultipleSites`
+    SELECT IFNULL(p.id, il.id), NULL, IFNULL(p.location_name, il.location_name),
+      COUNT(DISTINCT i.id),
+      COUNT(DISTINCT CASE WHEN i.resolved_on IS NOT NULL THEN i.id END),
+      COUNT(DISTINCT CASE WHEN ts.position = 3 THEN i.id END),
+      COUNT(DISTINCT CASE WHEN ts.position = @mc_open THEN i.id END),
+      COUNT(DISTINCT CASE WHEN ia.id IS NOT NULL AND ts.position <> 3 THEN i.id END),
+      COUNT(DISTINCT CASE WHEN IFNULL(i.severity, 1) <= 2 THEN i.id END),
+      COUNT(DISTINCT CASE WHEN i.severity = 3 THEN i.id END),
+      COUNT(DISTINCT CASE WHEN i.severity = 4 THEN i.id END),
+      0,
+      COUNT(DISTINCT CASE WHEN ts.position = 2 THEN i.id END)
+    FROM incidents i
+    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
+    INNER JOIN incident_locations il ON il.id = i.location_id
+    LEFT JOIN incident_locations p ON p.id = il.location_id
+    LEFT JOIN organisation_divisions od ON od.id = i.division_id
+    LEFT JOIN users u ON u.id = i.user_id
+    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @mc_status
+    WHERE i.organisation_id = @mc_org AND i.status = @mc_status AND FIND_IN_SET(i.incident_status_id, @mc_statuses) > 0
+      AND (@mc_user IS NULL OR i.user_id = @mc_user OR ia.assigned_to = @mc_user)
+      AND (@mc_from IS NULL OR i.created >= @mc_from) AND (@mc_to IS NULL OR i.created < @mc_to) ',
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@mc_from'), '@ReportedDateTo', '@mc_to'),
+    ' GROUP BY IFNULL(p.id, il.id), IFNULL(p.location_name, il.location_name)');
+  PREPARE mc_stmt FROM @mc_sql;
+  EXECUTE mc_stmt;
+  DEALLOCATE PREPARE mc_stmt;
+END$$
+DELIMITER ;
+
 -- ==================== end 003 ====================
 
 

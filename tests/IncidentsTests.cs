@@ -81,6 +81,25 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // The dashboard's ticket counts over several sites: each site of the request with its tickets raised, open and
+        // closed, and the share closed over all of them.
+        [Fact]
+        public async Task MultiSiteCountsCountEachSitesTickets()
+        {
+            var (s, divisionId, _) = SetUpTickets();
+            foreach (int site in new[] { s.SiteA, s.SiteA, s.SiteB })
+            {
+                var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Tickets",
+                    new { DivisionId = divisionId, LocationId = site, IncidentDescription = "Blocked exit" }, s.Token);
+                Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
+            }
+            var counts = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Incidents/Counts", new { SiteIds = new[] { s.SiteA, s.SiteB } }, s.Token);
+            var sites = counts.Body?["Data"]?["Sites"];
+            Assert.True(sites != null && (int)counts.Body["Data"]["TotalAlertsAggregated"] == 3, "POST Incidents/Counts: " + TestEnv.Show(counts));
+            Assert.Equal(2, (int)sites.Single(x => (int)x["SiteId"] == s.SiteA)["Counts"]["TotalAlert"]);
+            Assert.Equal(1, (int)sites.Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["OpenAlert"]);
+        }
+
         // An organisation with a ticket category (division) open at every site, the Open/Resolve/Close statuses, and the
         // signed-in user as its owner (a ticket is deleted by its organisation's owner).
         static (OrgSetupSession Session, int DivisionId, int ResolvedId) SetUpTickets()

@@ -397,7 +397,7 @@ namespace IncidentReporter.DAL.Models
         public int OpenAlert { get; set; }
     }
 
-    public class MultiSiteTicketDashboardCountsDTO
+    public partial class MultiSiteTicketDashboardCountsDTO
     {
         public int SiteId { get; set; }
         public string SiteName { get; set; }
