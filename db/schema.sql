@@ -7566,6 +7566,27 @@ BEGIN
 END$$
 DELIMITER ;
 
+-- osha: the notifications a workflow defines on a transition, which the State Router (stand-in) answers with the move
+-- (WorkflowTransitionNotificationDto): whom (target type 1 role, 2 user, 3 dynamic actor, 4 static actor), the channel,
+-- the template, the approval step it belongs to (scope: 1 intermediate, 2 approval, 3 rejection; none: the move itself)
+-- and the recipient scope policy (JSON: Mode, Scopes).
+CREATE TABLE IF NOT EXISTS workflow_transition_notifications (
+  id INT NOT NULL AUTO_INCREMENT,
+  transition_id INT NOT NULL,
+  target_type INT NOT NULL DEFAULT 1,
+  notify_role_id INT NULL,
+  notify_user_id INT NULL,
+  dynamic_actor_key VARCHAR(64) NULL,
+  static_actor_key VARCHAR(64) NULL,
+  notification_channel VARCHAR(500) NULL,
+  template_id INT NOT NULL,
+  scope INT NULL,
+  recipient_scope_policy LONGTEXT NULL,
+  status INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (id),
+  KEY ix_workflow_transition_notifications_transition (transition_id)
+);
+
 -- ==================== end 003 ====================
 
 

@@ -54,12 +54,14 @@ namespace IncidentReporter.Tests
             Assert.Contains(list.Body["Data"].SelectTokens("$..Id"), t => t.Type == JTokenType.Integer && (int)t == id);
             Assert.Contains("Set Up", list.Body.ToString());
 
+            SafetyAlertsTests.NotifyOnClose(s, "Action Trackers", 42);
             var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id, new
             {
                 SiteId = s.SiteA, CategoryId = categoryId, ReportedBy = s.UserId, Description = "Guard rail fixed", Priority = 2,
                 Trigger = "Close", Comments = "fixed", AssignedTo = new[] { s.UserId }, Checks = checks
             }, s.Token);
             Assert.True((string)closed.Body?["Status"] == "Success", "PUT Action-Trackers/{id}: " + TestEnv.Show(closed));
+            Assert.True(SafetyAlertsTests.NotificationQueued("action_trackers", 42, s.UserId), "no notification of action tracker " + id + " queued");
             var reread = await TestEnv.CallApi(HttpMethod.Get, path + "/" + id, null, s.Token);
             Assert.Equal("Closed", (string)reread.Body.SelectToken("$..ActionTrackerState"));
             Assert.Contains("Guard rail fixed", reread.Body.ToString());

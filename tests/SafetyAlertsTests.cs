@@ -53,6 +53,39 @@ namespace IncidentReporter.Tests
 
             var counts = await TestEnv.CallApi(HttpMethod.Post, path + "/StatusGroupCount", new { }, s.Token);
             Assert.True((string)counts.Body?["Status"] == "Success", "POST Safety-Alerts/StatusGroupCount: " + TestEnv.Show(counts));
+
+            // The workflow notifies the user on Close: closing the alert hands that notification to the queue.
+            NotifyOnClose(s, "Safety Alerts", 41);
+            var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id, new { SiteId = s.SiteA, CategoryId = categoryId, Trigger = "Close",
+                Comments = "done", Checks = JObject.Parse("{\"Sections\":[]}") }, s.Token);
+            Assert.True((string)closed.Body?["Status"] == "Success", "PUT Safety-Alerts/{id}: " + TestEnv.Show(closed));
+            Assert.True(NotificationQueued("safety_alerts", 41, s.UserId), "no notification of safety alert " + id + " queued");
+        }
+
+        /// <summary>The organisation's workflow of the module notifies the session's user with the template on Close.</summary>
+        internal static void NotifyOnClose(OrgSetupSession s, string moduleName, int templateId)
+        {
+            using (var db = TestEnv.OpenDb())
+            {
+                var cmd = new MySqlCommand(@"INSERT INTO workflow_transition_notifications (transition_id, target_type, notify_user_id, notification_channel, template_id)
+                    SELECT t.id, 2, @user, 'Email', @template FROM workflow_transitions t JOIN workflow_configurations c ON c.id = t.configuration_id
+                    JOIN mimeto_modules m ON m.id = c.module_id WHERE c.organisation_id = @org AND m.name = @module AND t.`trigger` = 'Close'", db);
+                cmd.Parameters.AddWithValue("@user", s.UserId);
+                cmd.Parameters.AddWithValue("@template", templateId);
+                cmd.Parameters.AddWithValue("@org", s.OrgId);
+                cmd.Parameters.AddWithValue("@module", moduleName);
+                Assert.Equal(1, cmd.ExecuteNonQuery());
+            }
+        }
+
+        /// <summary>Whether the notification orchestrator's topic holds a notification of the template to the user.</summary>
+        internal static bool NotificationQueued(string entityType, int templateId, int userId)
+        {
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications_orchestrator");
+            return Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Any(f => { try { var t = JToken.Parse(File.ReadAllText(f)); return t.SelectTokens("$..EntityType").Any(e => (string)e == entityType)
+                    && t.SelectTokens("$..TemplateId").Any(e => (int)e == templateId) && t.SelectTokens("$..NotifyUserId").Any(e => e.Type == JTokenType.Integer && (int)e == userId); }
+                    catch (Exception) { return false; } });
         }
     }
 }

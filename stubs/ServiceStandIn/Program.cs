@@ -17,7 +17,8 @@
 //     state types under organisations/{org}/modules/{module}/state-types, kept in workflow_state_types; and
 //     EXECUTE_WORKFLOW_STATE_TRANSITION = organisations/{0}/transitions: a trigger moves a record along the workflow
 //     the organisation configured for the module and category, read from the MariaDB tables workflow_configurations,
-//     workflow_configuration_discriminators, workflow_states and workflow_transitions),
+//     workflow_configuration_discriminators, workflow_states and workflow_transitions, and answers the notifications
+//     the workflow defines on the transition taken, from workflow_transition_notifications),
 //   - the LorviRio vision service (LORVIRIO_API_URL = http://127.0.0.1:8086/lorvirio: the model classes it detects,
 //     camera assets per tenant kept in memory, a connection test that accepts an address with a port),
 //   - the OblaLio vision service (OBLALIO_API_BASE_URL = http://127.0.0.1:8086/oblalio: OblaLio.cs),
@@ -347,6 +348,7 @@ namespace ServiceStandIn
                     cmd.Parameters.AddWithValue("@configurationId", configurationId.Value);
                     cmd.Parameters.AddWithValue("@trigger", trigger ?? string.Empty);
                     cmd.Parameters.AddWithValue("@currentState", (object)currentState ?? DBNull.Value);
+                    JObject data;
                     using (var reader = cmd.ExecuteReader())
                     {
                         if (!reader.Read())
@@ -354,7 +356,7 @@ namespace ServiceStandIn
                             json = new { Status = 1, Message = "Trigger '" + trigger + "' is not allowed from " + (currentState == null ? "the start" : "state '" + currentState + "'") };
                             return 400;
                         }
-                        var data = new JObject
+                        data = new JObject
                         {
                             ["IsSuccess"] = true,
                             ["IsEntityStateChanged"] = true,
@@ -362,7 +364,6 @@ namespace ServiceStandIn
                             ["NewStateTypeId"] = reader.IsDBNull(3) ? null : (int?)reader.GetInt32(3),
                             ["Outcome"] = 0,
                             ["ResultType"] = 0,
-                            ["Notifications"] = new JArray(),
                             ["RecordedAction"] = new JObject
                             {
                                 ["TransitionId"] = reader.GetInt32(0),
@@ -373,11 +374,41 @@ namespace ServiceStandIn
                                 ["Comments"] = field(request, "Comments")?.Value<string>()
                             }
                         };
-                        json = new JObject { ["Status"] = 0, ["Data"] = data };
-                        return 200;
                     }
+                    data["Notifications"] = TransitionNotifications(conn, (int)data["RecordedAction"]["TransitionId"]);
+                    json = new JObject { ["Status"] = 0, ["Data"] = data };
+                    return 200;
                 }
             }
+        }
+
+        // The notifications the workflow defines on a transition (workflow_transition_notifications), sent back with the
+        // move for the API to address and queue: whom (a role, a user, a dynamic or static actor), the channel, the
+        // template and the recipient scope policy. A move here completes at once, so the notifications scoped to an
+        // approval's intermediate, approval or rejection step are not among them.
+        static JArray TransitionNotifications(MySqlConnection conn, int transitionId)
+        {
+            var notifications = new JArray();
+            using (var cmd = new MySqlCommand(@"SELECT target_type, notify_role_id, notify_user_id, dynamic_actor_key, static_actor_key,
+                    notification_channel, template_id, recipient_scope_policy FROM workflow_transition_notifications
+                    WHERE transition_id = @transitionId AND status = 1 AND scope IS NULL ORDER BY id", conn))
+            {
+                cmd.Parameters.AddWithValue("@transitionId", transitionId);
+                using (var reader = cmd.ExecuteReader())
+                    while (reader.Read())
+                        notifications.Add(new JObject
+                        {
+                            ["TargetType"] = reader.GetInt32(0),
+                            ["NotifyRoleId"] = reader.IsDBNull(1) ? null : (int?)reader.GetInt32(1),
+                            ["NotifyUserId"] = reader.IsDBNull(2) ? null : (int?)reader.GetInt32(2),
+                            ["DynamicActorKey"] = reader.IsDBNull(3) ? null : reader.GetString(3),
+                            ["StaticActorKey"] = reader.IsDBNull(4) ? null : reader.GetString(4),
+                            ["NotificationChannel"] = reader.IsDBNull(5) ? null : reader.GetString(5),
+                            ["TemplateId"] = reader.GetInt32(6),
+                            ["RecipientScopePolicy"] = reader.IsDBNull(7) ? null : JToken.Parse(reader.GetString(7))
+                        });
+            }
+            return notifications;
         }
 
         // The state types of an organisation's module, kept in workflow_state_types (where the API's common status route
