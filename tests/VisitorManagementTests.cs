@@ -1,4 +1,10 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace IncidentReporter.Tests
@@ -12,6 +18,65 @@ namespace IncidentReporter.Tests
         public Task VisitorIsRegisteredUpdatedExportedAndDeleted()
         {
             return WorkflowRecordJob.Run("Visitor Management", "VisitorManagement", "VisitorManagementUIDFormatOptions", "VisitorManagement_SSC", pdf: true, reportTemplate: "visitor-management-record");
+        }
+
+        // At the gate: a visitor whose mobile number is a user's (added through the API) is registered and linked to that
+        // user; a gate OTP is sent to the number through the gateway stand-in and verified once; the visitor's pass OTP
+        // (set on finishing the induction) issues the gate pass as a PDF, once.
+        [Fact]
+        public async Task VisitorGetsGateOtpAndGatePass()
+        {
+            var s = OrgSetupSession.Create("Visitor Management", "Users");
+            int categoryId, companyId;
+            using (var db = TestEnv.OpenDb())
+            {
+                // A paying customer (an invoice running today) with its settings, preferences and a contractor company, as adding a user needs.
+                companyId = Convert.ToInt32(new MySqlCommand("INSERT INTO packages (name) VALUES ('Gate " + s.OrgId + "'); " +
+                    "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", LAST_INSERT_ID(), UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); " +
+                    "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
+                    "INSERT INTO organisation_settings (organisation_id, user_consent_required) VALUES (" + s.OrgId + ", 0); " +
+                    "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]'); " +
+                    "INSERT INTO ptw_companies (company_name, company_type_id, organisation_id, status, is_active) VALUES ('Gate Ltd', 1, " + s.OrgId + ", 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+                categoryId = Convert.ToInt32(new MySqlCommand("SET @m = (SELECT id FROM mimeto_modules WHERE name = 'Visitor Management' LIMIT 1); " +
+                                 "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES (" + s.OrgId + ", @m, 'Guest', 'GU', 1, '{\"Sections\":[]}'); SET @c = LAST_INSERT_ID(); " +
+                                 "INSERT INTO org_module_jsreport_templates (organisation_id, module_id, category_id, template_id, template_name, file_extension, status) VALUES (" + s.OrgId + ", @m, @c, 'visitor-pass', 'visitor-pass', 'pdf', 1); SELECT @c;", db).ExecuteScalar());
+            }
+            WorkflowRecordJob.AddWorkflow(s, "Visitor Management");
+            string mobile = "77008" + new Random().Next(10000, 99999);
+            var user = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", new
+            {
+                FirstName = "Gita", LastName = "Rao", Email = "gita." + mobile + "@example.test", CountryCode = "+44", MobileNumber = mobile,
+                RoleIds = new[] { 2 }, MimetoRoleId = new[] { s.RoleId }, CompanyId = companyId, IncidentSitesArray = new[] { s.SiteA }, ResponsibleDivisionsArray = new object[0], IsActive = true
+            }, s.Token);
+            Assert.True((string)user.Body?["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(user));
+            int userId = (int)user.Body["Data"]["User"]["Id"];
+
+            string path = "Organisations/" + s.OrgId + "/VisitorManagement";
+            var checks = JObject.Parse("{\"Sections\":[{\"SectionId\":1,\"SectionName\":\"Visitor\",\"Checks\":[{\"Id\":\"c1\",\"Check\":\"Name\",\"Value\":\"Gita Rao\"}," +
+                "{\"Id\":\"c2\",\"Check\":\"Mobile Number\",\"Value\":\"" + mobile + "\"},{\"Id\":\"c3\",\"Check\":\"Country Code\",\"Value\":\"+44\"}]}]}");
+            var created = await TestEnv.CallApi(HttpMethod.Post, path, new { SiteId = s.SiteA, CategoryId = categoryId, StartTrigger = "Create", Checks = checks }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST VisitorManagement: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Id"];
+            Assert.Equal(userId, (int)(await TestEnv.CallApi(HttpMethod.Get, path + "/" + id, null, s.Token)).Body.SelectToken("$..VisitorUserId"));
+
+            var sent = await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/SendGateOtp", null, s.Token);
+            Assert.True((string)sent.Body?["Status"] == "Success", "POST SendGateOtp: " + TestEnv.Show(sent));
+            string otp;
+            using (var db = TestEnv.OpenDb())
+                otp = (string)new MySqlCommand("SELECT otp FROM visitor_gate_otps WHERE visitor_management_id = " + id + " AND status = 1", db).ExecuteScalar();
+            Assert.Contains(TestEnv.StandInRequests(), r => ((string)r["body"] ?? "").Contains("44" + mobile) && ((string)r["body"]).Contains(otp));
+            var verified = await TestEnv.CallApi(HttpMethod.Post, path + "/GateVerifyOtp", new { Otp = otp }, s.Token);
+            Assert.True((string)verified.Body?["Status"] == "Success" && (int)verified.Body["Data"]["Id"] == id, "POST GateVerifyOtp: " + TestEnv.Show(verified));
+            Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, path + "/GateVerifyOtp", new { Otp = otp }, s.Token)).Body?["Status"]);
+
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("UPDATE visitor_management SET pass_otp = '482913' WHERE id = " + id, db).ExecuteNonQuery();
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("482913"), "Otp" } };
+            var pass = await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/ExportPass", form, s.Token);
+            Assert.True((string)pass.Body?["Status"] == "Success", "POST ExportPass: " + TestEnv.Show(pass));
+            string pdf = Path.Combine(TestEnv.Root, "out", "site", ((string)pass.Body.SelectToken("$.Data.export.FilePath")).Replace('\\', '/'));
+            Assert.True(File.Exists(pdf) && File.ReadAllText(pdf).StartsWith("%PDF"), "no gate pass PDF at " + pdf);
+            Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/ExportPass", form, s.Token)).Body?["Status"]);
         }
     }
 }

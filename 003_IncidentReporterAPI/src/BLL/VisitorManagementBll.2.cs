@@ -221,6 +221,7 @@ namespace IncidentReporter.API.BLL
                 // outside the transaction. An exception past this point lands in the catch after
                 // the data is already committed.
                 transaction.Commit();
+                transaction = null;
 
                 // The trigger event goes out only on a real state change, carrying both the
                 // previous and new state type ids. An edit without a transition raises none.

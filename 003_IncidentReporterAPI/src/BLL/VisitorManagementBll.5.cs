@@ -243,6 +243,7 @@ namespace IncidentReporter.API.BLL
                 // All NSQ publishing comes after the commit, so consumers are only told about a
                 // record that has been committed.
                 trans.Commit();
+                trans = null;
 
                 // PUBLISH MODULE TRIGGER EVENT TO NSQ
                 ModuleTriggerHelper.PublishTriggerEvent(new ModuleTriggerEventDto
@@ -357,8 +358,8 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                // Any exception inside the try, whether thrown before or after the commit, leads
-                // to a rollback attempt and a generic Error message. Details go only to the log.
+                // An exception before the commit rolls the transaction back; after the commit there
+                // is nothing to roll back. Either way a generic Error message; details go only to the log.
                 trans?.Rollback();
                 LogError(ex, null, nameof(CreateVisitorManagementAsync));
                 response.Status = ResponseStatus.Error;
