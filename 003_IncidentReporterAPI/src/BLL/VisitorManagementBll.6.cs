@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Web;
 using IncidentReporter.API.Models;
+using IncidentReporter.DAL.Enums;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs;
 using IncidentReporter.DAL.Models.DTOs.VisitorManagement;
@@ -12,7 +13,6 @@ using IncidentReporter.DAL.Repositories;
 using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using IncidentReporter.DAL.Models.DTOs.NotificationOrchestrator;
 using IncidentReporter.API.Services;
-using IncidentReporter.API.Handlers;
 
 namespace IncidentReporter.API.BLL
 {
@@ -127,34 +127,39 @@ namespace IncidentReporter.API.BLL
         #region VM notifications
 
         /// <summary>
-        /// Queues, for the notification orchestrator, the notifications configured on the
-        /// visitor_management workflow's start transitions (those entering its initial state); the
-        /// visitorId argument is used only in the notification context.
+        /// Sends the notifications configured for the visitor_management state found by the flag
+        /// lookup; the visitorId argument is used only in the notification context.
         /// </summary>
         public async Task ImmediateNotifyAsync(int orgId, int visitorId, Dictionary<string,string> updateContextParams, int moduleId, Dictionary<string, List<int>> updateActorContext)
         {
-            var workflow = await new EntityStateWorkflowHandler().GetWorkflowAsync(orgId, moduleId).ConfigureAwait(false);
-            var startTransitions = (workflow?.Transitions ?? new List<WorkflowTransitionDefinitionDto>())
-                .Where(t => string.IsNullOrEmpty(t.FromState))
-                .ToList();
-            string currentState = startTransitions.Select(t => t.ToState).FirstOrDefault();
-            var transitionNotifications = startTransitions
-                .Where(t => t.ToState == currentState)
-                .SelectMany(t => t.Notifications ?? new List<WorkflowTransitionNotificationDto>())
-                .ToList();
+            int currentStateId = await _taskManagementRepo.GetEntityStateValueByFlagsAsync(orgId, "visitor_management", Convert.ToInt32(EntityRules.EntityRuleType.EntityState), true, false);
+            
+            var transitionNotifications = await _notificationOrchestratorService.GetWorkflowTransitionNotificationsAsync(
+                    orgId: orgId,
+                    moduleId: moduleId,
+                    entityType: "visitor_management",
+                    entityState: currentStateId.ToString()
+                ).ConfigureAwait(false);
 
             var appRequests = new List<NotificationOrchestratorRequestDto>();
+            int pwaSent = 0;
+            
             foreach (var n in transitionNotifications)
             {
-                appRequests.Add(new NotificationOrchestratorRequestDto
+                var request = new NotificationOrchestratorRequestDto
                 {
                     TemplateId = n.TemplateId,
                     TargetType = n.TargetType,
                     RecipientScopePolicy = n.RecipientScopePolicy,
                     NotificationContext = new NotificationContextBuilder()
-                        .Build(orgId, moduleId, "visitor_management", visitorId, updateContextParams),
+                        .Build(
+                            orgId: orgId,
+                            moduleId: moduleId,
+                            entityType: "visitor_management",
+                            entityId: visitorId,
+                            parameters: updateContextParams
+                        ),
                     EntityType = "visitor_management",
-                    ModuleId = moduleId,
                     NotifyUserId = n.NotifyUserId,
                     NotifyRoleId = n.NotifyRoleId,
                     NotifyDynamicActor = n.DynamicActorKey,
@@ -163,18 +168,105 @@ namespace IncidentReporter.API.BLL
                     {
                         Parameters = updateContextParams
                     }
-                });
+                };
+
+                // Each rule with the PWA flag is resolved on its own, and a failure is logged and
+                // skipped so the remaining rules still run.
+                if (n.NotifyForPWA)
+                {
+                    // PWA channel — resolve recipients and store the rendered content for the PWA to fetch.
+                    try
+                    {
+                        var pwaRecipients = await _notificationOrchestratorService.ProcessRequestAsync(request).ConfigureAwait(false);
+                        
+                        // Post-Filtration of the User ID and Role ID to match the Title and Message data with it
+                        var formattedrecipiets= pwaRecipients.Where(a => a.UserId!=null).ToList();
+                        
+                        // Recipients with a user id are kept, and recipients with role 105 are
+                        // appended; an entry that has both appears twice in the list.
+                        formattedrecipiets.AddRange(pwaRecipients.Where(a => a.RoleId ==105).ToList());
+                        
+                        BuildTaskDetailsResponse(formattedrecipiets, request.NotificationContext, recipientType:TaskType.Task,moduleId,orgId);
+                        // The count uses every resolved recipient, including those filtered out
+                        // above.
+                        pwaSent += pwaRecipients.Count;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWarn("[VM-Notify] PWA orchestrator resolve failed (non-fatal): " + ex.Message);
+                    }
+                }
+                
+                if (n.NotifyInAppNotification || n.NotifyForSchedulelog || n.NotifyForEmail)
+                {
+                    appRequests.Add(request);
+                }
+            }
+
+            // Once any PWA recipient has been recorded, the method returns without sending in-app,
+            // schedule-log or email notifications for any rule in this call.
+            if (pwaSent > 0)
+            {
+                LogInfo(string.Format(
+                    "[VM-Notify] {0} PWA notification instruction(s) recorded for visitor_management/{1}. No notification will be sent. Use the PWA endpoint to get the notification content.",
+                    pwaSent, currentStateId));
+                return;
             }
 
             if (appRequests.Count == 0)
             {
                 LogInfo(string.Format(
-                    "[VM-Notify] No notification rule for visitor_management/{0}. No notification will be sent.",
-                    currentState));
+                    "[VM-Notify] No In-App Notification/Scheduler Log/Email rule for visitor_management/{0}. No notification will be sent.",
+                    currentStateId));
                 return;
             }
 
-            IncidentReporter.API.Helpers.NsqHelper.AddToNSQ(appRequests, ConfigurationManager.AppSettings["NOTIFICATIONS_ORCHESTRATOR_TOPIC_NAME"]);
+            // Build the flat recipients list once; it is reused below for every request.
+            var appRecipients = new List<(int? UserId, int? RoleId, string DynamicActorKey)>();
+            // A request whose resolution throws adds no recipients, but it stays in appRequests
+            // and is still sent below, using the recipients resolved for the other requests.
+            foreach (var r in appRequests)
+            {
+                try
+                {
+                    appRecipients.AddRange(await _notificationOrchestratorService.ProcessRequestAsync(r).ConfigureAwait(false));
+                }
+                catch (Exception ex)
+                {
+                    LogWarn("[VM-Notify] Orchestrator ProcessRequestAsync failed (non-fatal): " + ex.Message);
+                }
+            }
+            
+            //Filter Role ID and Account ID from the send only to those who has the Recipient Type: IN-APP Notification, Scheduler Log
+            appRecipients = appRecipients.Where(a => a.UserId != null || a.RoleId==105).ToList();
+
+            string finalRecipientType = Enum.GetName(typeof(TaskType), TaskType.Task);
+
+            var batchUtil = new NotificationBatchUtil(new InAppNotificationGatewayService(_notificationSettings));
+            var scheduleUtil = new ScheduleNotificationUtil(new ScheduleLogGatewayService(_notificationSettings));
+
+            // Requests are awaited one after another; a null task from BuildParallelTask means
+            // nothing is awaited for that request.
+            foreach (var r in appRequests)
+            {
+                // Notifications via NotificationBatchUtil, and Schedule Log via ScheduleNotificationUtil.
+                var notificationAndSchedulerTask = batchUtil.BuildParallelTask(
+                    r,
+                    authBearerToken: _currentUserDetails.AuthToken,
+                    orgId: orgId,
+                    appName: ConfigurationManager.AppSettings["CONFIG_SETTING_VMGATE_NAME"] ?? string.Empty,
+                    domainName: HttpContext.Current?.Request?.Url?.Host ?? string.Empty,
+                    taskRecipientsList: appRecipients,
+                    recipientType: finalRecipientType,
+                    userTimeZone: _currentUserDetails.UserTimeZone,
+                    taskManagementRepo: _taskManagementRepo,
+                    scheduleUtil: scheduleUtil);
+
+                if (notificationAndSchedulerTask != null)
+                {
+                    await Task.WhenAll(notificationAndSchedulerTask).ConfigureAwait(false);
+                }
+            }
         }
 
         /// <summary>

@@ -89,6 +89,7 @@ namespace IncidentReporter.API.Handlers
             RequestParams requestParams = ExtractRouteParams(actionContext);
             requestParams.CurentUserId = jwt.userId;
             requestParams.IsPortalUser = jwt.IsPortalUser;
+            requestParams.AuthToken = token;
 
             requestParams.SubdomainOrgId = ResolveSubdomainOrgId();
 

@@ -21,5 +21,9 @@ namespace IncidentReporter.API.Models
         /// </summary>
         public int? SubdomainOrgId { get; set; }
         public bool IsPortalUser { get; set; }
+        /// <summary>The bearer token the request came with (set by Authorise), passed on to the notification gateway.</summary>
+        public string AuthToken { get; set; }
+        /// <summary>The time zone the user's notifications are timed in; null leaves it to the gateway.</summary>
+        public string UserTimeZone { get; set; }
     }
 }
