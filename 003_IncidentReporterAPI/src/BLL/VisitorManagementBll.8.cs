@@ -61,7 +61,6 @@ namespace IncidentReporter.API.BLL
                 var user = usersRepo.GetUserById(visitor.VisitorUserId.Value);
                 if (!string.IsNullOrWhiteSpace(user?.Photo))
                 {
-                    user.Photo = "attachments/users/photo1789114546100_d8f57c06-538f-4971-94c2-76266d3540c2.jpeg";
                     visitorPhotoUrl = JsReportNormaliser.BuildMediaUrl(user.Photo);
                 }
             }
