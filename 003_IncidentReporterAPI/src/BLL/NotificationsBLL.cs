@@ -706,7 +706,7 @@ namespace IncidentReporter.API.BLL
                 {
                     notification.VideoType = (PortalNotificationVideoType)int.Parse(videoType);
 
-                    if (notification.VideoType == PortalNotificationVideoType.Link)
+                    if (notification.VideoType == PortalNotificationVideoType.video_url)
                     {
                         notification.VideoUrl = HttpContext.Current.Request.Form.Get("VideoUrl");
                         if (AttachmentsHelper.UrlExtension(notification.VideoUrl) != null
@@ -718,7 +718,7 @@ namespace IncidentReporter.API.BLL
                             return response;
                         }
                     }
-                    else if (notification.VideoType == PortalNotificationVideoType.UploadNew)
+                    else if (notification.VideoType == PortalNotificationVideoType.video_file)
                     {
                         notification.Attachments = new List<IncidentHistoryAttachmentDBO>();
                         if (attachments.Count > 0)
@@ -785,12 +785,12 @@ namespace IncidentReporter.API.BLL
 
                 notification.Id = _repo.CreateNotification(notification);
 
-                if (notification.PortalNotificationType == PortalNotificationType.Notification)
+                if (notification.PortalNotificationType == PortalNotificationType.push_notification)
                 {
                     string orgName = new OrganisationRepo(_connectionString).GetOrganisationName(_currentUserDetails.OrgId);
                     var notificationData = new { UserName = new UsersRepo(_connectionString).GetUserNameById(_currentUserDetails.CurentUserId), OrgName = orgName, notification.FileUrl, notification.LinkUrl };
 
-                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFIED, _currentUserDetails.CurentUserId, notificationData, false);
+                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFICATION_CREATION, _currentUserDetails.CurentUserId, notificationData, false);
 
                     if (notification.NotificationDeliverType == NotificationDeliverType.Immediate)
                     {
@@ -822,7 +822,7 @@ namespace IncidentReporter.API.BLL
                                 {
                                     NotificationId = notification.Id,
                                     ReceiverId = Convert.ToInt64(user.Id),
-                                    Status = NotificationStatus.Unread
+                                    Status = NotificationStatus.Pending
                                 };
                                 userNotifications.Add(userNotification);
                             }
@@ -830,12 +830,12 @@ namespace IncidentReporter.API.BLL
                         _repo.InsertUserNotifications(userNotifications);
                     }
                 }
-                else if (notification.PortalNotificationType == PortalNotificationType.WhatsApp)
+                else if (notification.PortalNotificationType == PortalNotificationType.whats_app)
                 {
                     string orgName = new OrganisationRepo(_connectionString).GetOrganisationName(_currentUserDetails.OrgId);
                     var notificationData = new { UserName = new UsersRepo(_connectionString).GetUserNameById(_currentUserDetails.CurentUserId), OrgName = orgName };
 
-                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFIED, _currentUserDetails.CurentUserId, notificationData, false);
+                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFICATION_CREATION, _currentUserDetails.CurentUserId, notificationData, false);
 
                     if (notification.NotificationDeliverType == NotificationDeliverType.Immediate)
                     {
@@ -868,7 +868,7 @@ namespace IncidentReporter.API.BLL
                                 {
                                     NotificationId = notification.Id,
                                     ReceiverId = Convert.ToInt64(user.Id),
-                                    Status = NotificationStatus.Unread
+                                    Status = NotificationStatus.Pending
                                 };
                                 userNotifications.Add(userNotification);
                             }
@@ -876,12 +876,12 @@ namespace IncidentReporter.API.BLL
                         _repo.InsertUserNotifications(userNotifications);
                     }
                 }
-                else if (notification.PortalNotificationType == PortalNotificationType.SMS)
+                else if (notification.PortalNotificationType == PortalNotificationType.sms)
                 {
                     string orgName = new OrganisationRepo(_connectionString).GetOrganisationName(_currentUserDetails.OrgId);
                     var notificationData = new { UserName = new UsersRepo(_connectionString).GetUserNameById(_currentUserDetails.CurentUserId), OrgName = orgName };
 
-                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFIED, _currentUserDetails.CurentUserId, notificationData, false);
+                    new IncidentsBLL(_connectionString, _currentUserDetails).InsertIncidentActivity(null, _currentUserDetails.OrgId, ActivityType.NOTIFICATION_CREATION, _currentUserDetails.CurentUserId, notificationData, false);
 
                     if (notification.NotificationDeliverType == NotificationDeliverType.Immediate)
                     {
@@ -913,7 +913,7 @@ namespace IncidentReporter.API.BLL
                                 {
                                     NotificationId = notification.Id,
                                     ReceiverId = Convert.ToInt64(user.Id),
-                                    Status = NotificationStatus.Unread
+                                    Status = NotificationStatus.Pending
                                 };
                                 userNotifications.Add(userNotification);
                             }
@@ -1391,7 +1391,7 @@ namespace IncidentReporter.API.BLL
 
                 // Filter notifications that are unread (IsRead == 0) and extract their IDs
                 var userModuleNotificationIds = updateUserModuleNotification.UserModuleNotifications
-                    .Where(n => n.IsRead == ReadNotification.Unread)
+                    .Where(n => n.IsRead == ReadNotification.NotRead)
                     .Select(n => n.UserModuleNotificationId)
                     .Distinct()
                     .ToList();

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using static IncidentReporter.API.Models.Constants;
+using static IncidentReporter.DAL.Helpers.Constants;
 
 namespace IncidentReporter.API.Controllers
 {
