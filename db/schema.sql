@@ -7516,6 +7516,11 @@ ALTER TABLE action_trackers
   ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
+-- notifs: NotificationsRepo inserts a notification and its deliveries (user_notifications) without their row status or
+-- read flag and lists only rows of status 1: a new row is active and a new delivery unread.
+ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
+
 -- ==================== end 003 ====================
 
 

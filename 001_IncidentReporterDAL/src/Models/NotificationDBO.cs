@@ -42,5 +42,7 @@ namespace IncidentReporter.DAL.Models
         /// Used with the delivery type, where a null value gives no scheduled time.
         /// </summary>
         public DateTime? ScheduleTime { get; set; }
+        /// <summary>NotificationsRepo's reads select the schedule_time column under this name.</summary>
+        public DateTime? ScheduledTime { set { ScheduleTime = value; } }
     }
 }

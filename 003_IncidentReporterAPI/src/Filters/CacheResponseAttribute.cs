@@ -13,8 +13,8 @@ using IncidentReporter.DAL.Models;
 namespace IncidentReporter.API.Filters
 {
     /// <summary>
-    /// Dashboard response cache keyed by org, dashboard, sites, duration and dates, with no user in
-    /// the key, so all users of an org share entries.
+    /// Dashboard response cache keyed by org, dashboard, sites, duration, dates and all of the
+    /// action's arguments, with no user in the key, so all users of an org share entries.
     /// </summary>
     public class CacheResponseAttribute : ActionFilterAttribute
     {
@@ -49,7 +49,7 @@ namespace IncidentReporter.API.Filters
                 filter?.FromDate,
                 filter?.ToDate,
                 filter?.Duration
-            );
+            ) + "_" + Newtonsoft.Json.JsonConvert.SerializeObject(actionContext.ActionArguments);
 
             // Check cache
             if (_cache.Contains(cacheKey))
