@@ -7587,6 +7587,11 @@ CREATE TABLE IF NOT EXISTS workflow_transition_notifications (
   KEY ix_workflow_transition_notifications_transition (transition_id)
 );
 
+-- notifs: NotificationsRepo inserts a notification and its deliveries (user_notifications) without their row status or
+-- read flag and lists only rows of status 1: a new row is active and a new delivery unread.
+ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
+ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
+
 -- ==================== end 003 ====================
 
 
