@@ -8768,4 +8768,28 @@ CREATE TABLE IF NOT EXISTS audit_auditees (
   KEY ix_audit_auditees_audit (audit_id)
 );
 
+-- auditbll: AuditBLL's create and update (AuditRepo.auditbll.cs), placed after the audit tables the 002 and 004 blocks
+-- create: the audit's due date, external lead names and modifier; its type's checklist template (configuration JSON),
+-- short code and description; who set a lead or auditee inactive; the inspections an audit covers.
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS external_audit_lead_names TEXT NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
+ALTER TABLE audits ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE audit_types ADD COLUMN IF NOT EXISTS configuration LONGTEXT NULL;
+ALTER TABLE audit_types ADD COLUMN IF NOT EXISTS short_code VARCHAR(255) NULL;
+ALTER TABLE audit_types ADD COLUMN IF NOT EXISTS description TEXT NULL;
+ALTER TABLE audit_leads ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+ALTER TABLE audit_auditees ADD COLUMN IF NOT EXISTS modified_by INT NULL;
+CREATE TABLE IF NOT EXISTS audit_inspections (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  audit_id INT NOT NULL,
+  inspection_id INT NOT NULL,
+  created_by INT NULL,
+  created_on DATETIME NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  KEY ix_audit_inspections_audit (audit_id)
+);
+
 -- ==================== end 004 ====================

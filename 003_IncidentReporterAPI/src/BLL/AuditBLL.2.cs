@@ -217,7 +217,7 @@ namespace IncidentReporter.API.BLL
 
                 // If the log write fails after the commit, the catch below still rolls back. The
                 // saved changes remain, but the response reports an error.
-                await LogAuditAsync(auditId, AuditLogEntityType.Inspection, AuditLogChangeType.Modified, old, nw, auditRequest.Comment);
+                await LogAuditAsync(auditId, AuditLogEntityType.Audit, AuditLogChangeType.Updated, old, nw, auditRequest.Comment);
 
                 result.Data = new { auditRequest, comment = auditRequest.Comment }; 
                 result.Status = ResponseStatus.Success;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using System.Dynamic;
 using Newtonsoft.Json.Linq;
 using Audit = IncidentReporter.DAL.Models.TasksDBO;
-using IncidentReporter.API.Utils;
 
 namespace IncidentReporter.API.BLL
 {
@@ -58,7 +57,7 @@ namespace IncidentReporter.API.BLL
                             // Attachments for all drafts are loaded in one call. Drafts with no
                             // entry in the dictionary get an empty list, so Attachments is never
                             // null below.
-                            var tempAttachmentsDict = taskRepo.GetAttachmentsByTaskIds(tempSubTaskIds, EntityType.Task);
+                            var tempAttachmentsDict = taskRepo.GetAttachmentsByTaskIds(tempSubTaskIds, EntityType.TempTasks);
                             foreach (var task in parentTask.TempSubTask)
                             {
                                 task.Attachments = tempAttachmentsDict.TryGetValue(task.Id, out var attachments)
@@ -156,7 +155,7 @@ namespace IncidentReporter.API.BLL
                         catch (Exception ex)
                         {
                             transaction.Rollback();
-                            LogError(ex, methodName: $"{nameof(PublishAuditAssociatedTask)}");
+                            LogError(ex, callerName: $"{nameof(PublishAuditAssociatedTask)}");
                         }
                     }
                 }
@@ -165,7 +164,7 @@ namespace IncidentReporter.API.BLL
             {
                 // This catches failures outside the per-task loop, such as the module lookup or
                 // fetching linked task ids.
-                LogError(ex, methodName: $"{nameof(PublishAuditAssociatedTask)}");
+                LogError(ex, callerName: $"{nameof(PublishAuditAssociatedTask)}");
             }
         }
     }

@@ -266,7 +266,7 @@ namespace IncidentReporter.API.BLL
                     AuditScope = auditResponse.Scope
                 };
 
-                await LogAuditAsync(auditResponse.Id, AuditLogEntityType.Audit, AuditLogChangeType.Create, auditData: auditLogData);
+                await LogAuditAsync(auditResponse.Id, AuditLogEntityType.Audit, AuditLogChangeType.Created, auditData: auditLogData);
 
 
                 var status = _repo.GetAuditStatusName(request.OrganisationId, request.AuditStatusId);

@@ -81,12 +81,12 @@ namespace IncidentReporter.API.Helpers
             {
                 dynamicSections.AppendFormat("<h4>{0}</h4>", HtmlEncode(section.SectionName));
 
-                // Check if any check in the section is of type "matrix" or SectionTypes.MatrixCombinations
+                // Check if any check in the section is of type "matrix" or SectionTypes.Matrix
                 var sectionData = string.Empty;
                 // Either a "matrix" check (exact, case-sensitive) or the section type selects the
                 // matrix layout.
                 var isMatrixSection = section.Checks.Any(c => c.Type == "matrix") ||
-                                      section.SectionType == SectionTypes.MatrixCombinations;
+                                      section.SectionType == SectionTypes.Matrix;
 
                 if (isMatrixSection)
                 {
@@ -187,22 +187,22 @@ namespace IncidentReporter.API.Helpers
                         // forward slashes so they work as web links. Attachment types that are not
                         // audio, video, image or file are not shown.
                         var audioFiles = comment.PtwHistoryAttachments
-                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.audio.ToString())
+                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.Audio.ToString())
                             .Select(a => string.Format("{0}{1}", mediaServerUrl, a.Path).Replace("\\", "/"))
                             .ToList();
 
                         var videoFiles = comment.PtwHistoryAttachments
-                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.video.ToString())
+                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.Video.ToString())
                             .Select(a => string.Format("{0}{1}", mediaServerUrl, a.Path).Replace("\\", "/"))
                             .ToList();
 
                         var imageFiles = comment.PtwHistoryAttachments
-                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.image.ToString())
+                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.Image.ToString())
                             .Select(a => string.Format("{0}{1}", mediaServerUrl, a.Path).Replace("\\", "/"))
                             .ToList();
 
                         var otherFiles = comment.PtwHistoryAttachments
-                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.file.ToString())
+                            .Where(a => a.AttachmentTypeName == AttachmentTypeDBO.File.ToString())
                             .Select(a => string.Format("{0}{1}", mediaServerUrl, a.Path).Replace("\\", "/"))
                             .ToList();
 
@@ -812,10 +812,10 @@ namespace IncidentReporter.API.Helpers
                 sb.Append("<div class='extensions-section'>");
                 sb.AppendFormat("<h4>Extension UID: {0}</h4>", HtmlEncode(extension.ExtensionUid));
 
-                var requesterStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.RequestForExtension.ToString());
-                var issuerStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.InitialExtensionApproval.ToString());
-                var approverStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtensionApproved.ToString());
-                var reviewerStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtensionReviewed.ToString());
+                var requesterStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtRequested.ToString());
+                var issuerStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtIssued.ToString());
+                var approverStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtApproved.ToString());
+                var reviewerStage = extension.Stages.FirstOrDefault(s => s.Status == PTWTertiaryStatus.ExtReviewed.ToString());
 
                 // Prepare checks only once from the latest available stage
                 object extensionChecks = null;

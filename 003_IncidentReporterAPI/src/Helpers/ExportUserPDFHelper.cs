@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using DocumentService.Pdf;
 using DocumentService.Pdf.Models;
-using DocumentService.Pdf.Exceptions;
 using System.Configuration;
 
 namespace IncidentReporter.API.Helpers
