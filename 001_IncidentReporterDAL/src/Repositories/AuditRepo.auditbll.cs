@@ -33,6 +33,13 @@ namespace IncidentReporter.DAL.Repositories
             return await transaction.Connection.ExecuteScalarAsync<int>(sql + " SELECT LAST_INSERT_ID();", param, transaction).ConfigureAwait(false);
         }
 
+        private async Task<T> QueryFirstInAsync<T>(string sql, object param, IDbTransaction transaction)
+        {
+            if (transaction == null)
+                return (await QueryListAsync<T>(sql, param).ConfigureAwait(false)).FirstOrDefault();
+            return (await transaction.Connection.QueryAsync<T>(sql, param, transaction).ConfigureAwait(false)).FirstOrDefault();
+        }
+
         private static string StatusName(int statusId)
         {
             return Enum.IsDefined(typeof(AuditStatusEnum), statusId) ? ((AuditStatusEnum)statusId).ToString() : null;
@@ -178,15 +185,19 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task UpdateAuditAssociatedTasks(int auditId, List<int> taskIds, int modifiedBy, IDbTransaction transaction = null)
         {
-            var moduleId = (await QueryListAsync<int>("SELECT id FROM mimeto_modules WHERE name = @Name;", new { Name = AuditModuleName }, true, transaction)
-                .ConfigureAwait(false)).FirstOrDefault();
-            var parms = new { AuditId = auditId, TaskIds = taskIds, ModuleId = moduleId, AssignedBy = modifiedBy,
+            var moduleId = await QueryFirstInAsync<int>("SELECT id FROM mimeto_modules WHERE name = @Name;", new { Name = AuditModuleName }, transaction)
+                .ConfigureAwait(false);
+            // The UID is read on its own (a plain read takes no lock on the audit row, which the
+            // caller's update transaction may hold).
+            var auditUid = await QueryFirstInAsync<string>("SELECT uid FROM audits WHERE id = @AuditId;", new { AuditId = auditId }, transaction)
+                .ConfigureAwait(false);
+            var parms = new { AuditId = auditId, AuditUid = auditUid, TaskIds = taskIds, ModuleId = moduleId, AssignedBy = modifiedBy,
                               Active = (int)RecordStatus.Active, Inactive = (int)RecordStatus.Inactive };
             await ExecuteInAsync(@"UPDATE entity_tasks SET status = @Inactive
                 WHERE entity_id = @AuditId AND mimeto_module_id = @ModuleId AND status = @Active AND task_id NOT IN @TaskIds;", parms, transaction).ConfigureAwait(false);
             await ExecuteInAsync(@"INSERT INTO entity_tasks (task_id, mimeto_module_id, entity_id, entity_uid, assigned_by, status)
-                SELECT t.id, @ModuleId, a.id, a.uid, @AssignedBy, @Active
-                FROM tasks t JOIN audits a ON a.id = @AuditId
+                SELECT t.id, @ModuleId, @AuditId, @AuditUid, @AssignedBy, @Active
+                FROM tasks t
                 WHERE t.id IN @TaskIds AND NOT EXISTS (SELECT 1 FROM entity_tasks et WHERE et.task_id = t.id AND et.entity_id = @AuditId
                       AND et.mimeto_module_id = @ModuleId AND et.status = @Active);", parms, transaction).ConfigureAwait(false);
         }

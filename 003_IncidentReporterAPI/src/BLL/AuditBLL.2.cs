@@ -131,13 +131,13 @@ namespace IncidentReporter.API.BLL
 
                 }
 
-                // This call takes no transaction, so its writes are not rolled back if a later
-                // step fails.
+                // This call takes no transaction argument; it runs on the transaction's connection
+                // all the same, so a later failure rolls its writes back too.
                 if (auditRequest.TaskIds != null && auditRequest.TaskIds.Any())
                     await _repo.UpdateAuditAssociatedTasks(auditId, auditRequest.TaskIds, _currentUserDetails.CurentUserId);
 
                 // A null RemindersConfig leaves reminders untouched, while an empty one deletes
-                // them all. The delete is also called without the transaction.
+                // them all. The delete, too, is called without the transaction argument.
                 if (auditRequest.RemindersConfig != null)
                 {
                     if (auditRequest.RemindersConfig.Count > 0)

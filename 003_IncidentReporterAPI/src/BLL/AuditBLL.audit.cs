@@ -26,10 +26,12 @@ namespace IncidentReporter.API.BLL
 
         public AuditBLL(string connectionString, RequestParams currentUserDetails = null)
         {
-            _repo = new AuditRepo(connectionString);
             _currentUserDetails = currentUserDetails;
             _connectionString = connectionString;
             _conn = new MySqlConnection(connectionString);
+            // The repository shares the connection, so its reads inside the create/update
+            // transaction see the rows written there.
+            _repo = new AuditRepo(_conn);
         }
 
         /// <summary>
