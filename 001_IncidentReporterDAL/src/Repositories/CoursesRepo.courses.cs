@@ -772,16 +772,18 @@ namespace IncidentReporter.DAL.Repositories
     
         // ---- Course quiz questions and options (course_quiz_questions, course_quiz_options) ----
 
+        private const string QuizQuestionSelect = @"SELECT id AS Id, course_id AS CourseId, quiz_type AS QuizType, question AS Question,
+                        question_type AS QuestionType, multi_select AS MultiSelect, no_of_options AS NoOfOptions, is_mandatory AS IsMandatory,
+                        display_order AS DisplayOrder, reference_image AS ReferenceImage, status AS Status
+                    FROM course_quiz_questions WHERE ";
+
         public List<CourseQuizQuestionDBO> GetCourseQuizQuestionsByCourseId(int courseId, CourseQuizType quizType)
         {
             bool isOpened = false;
             try
             {
                 isOpened = OpenConnection();
-                return _conn.Query<CourseQuizQuestionDBO>(@"SELECT id AS Id, course_id AS CourseId, quiz_type AS QuizType, question AS Question,
-                        question_type AS QuestionType, multi_select AS MultiSelect, no_of_options AS NoOfOptions, is_mandatory AS IsMandatory,
-                        display_order AS DisplayOrder, reference_image AS ReferenceImage, status AS Status
-                    FROM course_quiz_questions WHERE course_id = @CourseId AND quiz_type = @QuizType AND status = @Active
+                return _conn.Query<CourseQuizQuestionDBO>(QuizQuestionSelect + @"course_id = @CourseId AND quiz_type = @QuizType AND status = @Active
                     ORDER BY display_order, id;",
                     new { CourseId = courseId, QuizType = (int)quizType, Active = (int)RecordStatus.Active }).ToList();
             }
@@ -795,10 +797,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 isOpened = OpenConnection();
-                return _conn.Query<CourseQuizQuestionDBO>(@"SELECT id AS Id, course_id AS CourseId, quiz_type AS QuizType, question AS Question,
-                        question_type AS QuestionType, multi_select AS MultiSelect, no_of_options AS NoOfOptions, is_mandatory AS IsMandatory,
-                        display_order AS DisplayOrder, reference_image AS ReferenceImage, status AS Status
-                    FROM course_quiz_questions WHERE id IN @Ids;", new { Ids = questionIds }).ToList();
+                return _conn.Query<CourseQuizQuestionDBO>(QuizQuestionSelect + @"id IN @Ids;", new { Ids = questionIds }).ToList();
             }
             finally { CloseConnection(isOpened); }
         }
@@ -1004,24 +1003,21 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Marks every participant of a completed batch completed.</summary>
         public void UpdateBatchParticipantStatusByBatchId(CourseBatchesDBO batch)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                _conn.Execute(@"UPDATE batch_participants SET batch_status = @Completed, modified_on = @Now, modified_by = @By
-                    WHERE batch_id = @BatchId AND status = 1;",
-                    new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, By = batch.ModifiedBy, BatchId = batch.Id });
-            }
-            finally { CloseConnection(isOpened); }
+            MarkBatchParticipantsCompleted("batch_participants", batch);
         }
 
         public void UpdateBatchContractorParticipantStatusByBatchId(CourseBatchesDBO batch)
+        {
+            MarkBatchParticipantsCompleted("batch_contractor_participants", batch);
+        }
+
+        private void MarkBatchParticipantsCompleted(string table, CourseBatchesDBO batch)
         {
             bool isOpened = false;
             try
             {
                 isOpened = OpenConnection();
-                _conn.Execute(@"UPDATE batch_contractor_participants SET batch_status = @Completed, modified_on = @Now, modified_by = @By
+                _conn.Execute("UPDATE " + table + @" SET batch_status = @Completed, modified_on = @Now, modified_by = @By
                     WHERE batch_id = @BatchId AND status = 1;",
                     new { Completed = ((int)BatchStatus.Completed).ToString(), Now = DateTime.UtcNow, By = batch.ModifiedBy, BatchId = batch.Id });
             }

@@ -35,6 +35,13 @@ namespace IncidentReporter.API.BLL
             _currentUserDetails = currentUserDetails;
         }
 
+        private void SetUnexpectedError(BaseResponse response, Exception ex, string method)
+        {
+            response.Status = ResponseStatus.Error;
+            response.Message = "An unexpected error occurred.";
+            LogError(ex, null, method);
+        }
+
         public async Task<BaseResponse> CreateAttendance(int orgId)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
@@ -85,9 +92,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(CreateAttendance));
+                SetUnexpectedError(response, ex, nameof(CreateAttendance));
             }
             return response;
         }
@@ -180,9 +185,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(GetAllAttendance));
+                SetUnexpectedError(response, ex, nameof(GetAllAttendance));
             }
             return response;
         }
@@ -237,9 +240,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(GetAttendanceById));
+                SetUnexpectedError(response, ex, nameof(GetAttendanceById));
             }
             return response;
         }
@@ -267,9 +268,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(GetAttendanceStatus));
+                SetUnexpectedError(response, ex, nameof(GetAttendanceStatus));
             }
             return response;
         }
@@ -298,9 +297,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(GetAttendanceUserStats));
+                SetUnexpectedError(response, ex, nameof(GetAttendanceUserStats));
             }
             return response;
         }
@@ -322,9 +319,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(GetAttendanceConfigurationByOrgId));
+                SetUnexpectedError(response, ex, nameof(GetAttendanceConfigurationByOrgId));
             }
             return response;
         }
@@ -371,9 +366,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(ExportAttendance));
+                SetUnexpectedError(response, ex, nameof(ExportAttendance));
             }
             return response;
         }
@@ -430,9 +423,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                response.Status = ResponseStatus.Error;
-                response.Message = "An unexpected error occurred.";
-                LogError(ex, null, nameof(CaptureAttendanceByFaceRecognition));
+                SetUnexpectedError(response, ex, nameof(CaptureAttendanceByFaceRecognition));
             }
             return response;
         }
