@@ -95,18 +95,12 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<TicketFirMappingDbo> FetchExistingTicketFirMapping(int ticketId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<TicketFirMappingDbo>(@"
-                    SELECT id AS Id, ticket_id AS TicketId, fir_id AS FirId, created_by AS CreatedBy, created_on AS CreatedOn,
-                           modified_by AS ModifiedBy, modified_on AS ModifiedOn, status AS Status
-                    FROM ticket_fir_mapping
-                    WHERE ticket_id = @TicketId AND status = @Status
-                    LIMIT 1", new { TicketId = ticketId, Status = (int)RecordStatus.Active });
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryFirstOrDefaultAsync<TicketFirMappingDbo>(@"
+                SELECT id AS Id, ticket_id AS TicketId, fir_id AS FirId, created_by AS CreatedBy, created_on AS CreatedOn,
+                       modified_by AS ModifiedBy, modified_on AS ModifiedOn, status AS Status
+                FROM ticket_fir_mapping
+                WHERE ticket_id = @TicketId AND status = @Status
+                LIMIT 1", new { TicketId = ticketId, Status = (int)RecordStatus.Active });
         }
 
         /// <summary>
@@ -139,23 +133,17 @@ namespace IncidentReporter.DAL.Repositories
             if (mimetoRoleIds == null || !mimetoRoleIds.Any())
                 return result;
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<(int RoleId, int UserId)>(@"
-                    SELECT umr.mimeto_role_id AS RoleId, MIN(u.id) AS UserId
-                    FROM user_mimeto_role umr
-                    INNER JOIN users u ON u.id = umr.user_id AND u.status = @Active
-                    INNER JOIN incident_sites ins ON ins.user_id = u.id AND ins.incident_location_id = @SiteId
-                    WHERE umr.org_id = @OrgId AND umr.mimeto_role_id IN @RoleIds
-                    GROUP BY umr.mimeto_role_id",
-                    new { OrgId = orgId, SiteId = siteId, RoleIds = mimetoRoleIds.Distinct().ToList(), Active = (int)RecordStatus.Active });
-                foreach (var row in rows)
-                    result[row.RoleId] = row.UserId;
-                return result;
-            }
-            finally { CloseConnection(isOpened); }
+            var rows = await QueryListAsync<(int RoleId, int UserId)>(@"
+                SELECT umr.mimeto_role_id AS RoleId, MIN(u.id) AS UserId
+                FROM user_mimeto_role umr
+                INNER JOIN users u ON u.id = umr.user_id AND u.status = @Active
+                INNER JOIN incident_sites ins ON ins.user_id = u.id AND ins.incident_location_id = @SiteId
+                WHERE umr.org_id = @OrgId AND umr.mimeto_role_id IN @RoleIds
+                GROUP BY umr.mimeto_role_id",
+                new { OrgId = orgId, SiteId = siteId, RoleIds = mimetoRoleIds.Distinct().ToList(), Active = (int)RecordStatus.Active });
+            foreach (var row in rows)
+                result[row.RoleId] = row.UserId;
+            return result;
         }
 
         /// <summary>
@@ -163,16 +151,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<IncidentCategoryDBO> FetchFirCategoryByTicketCategory(int orgId, int ticketCategoryId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<IncidentCategoryDBO>(IncidentCategorySelect + @"
-                    WHERE organisation_id = @OrgId AND ticket_category_id = @TicketCategoryId AND status = @Status
-                    ORDER BY id LIMIT 1",
-                    new { OrgId = orgId, TicketCategoryId = ticketCategoryId, Status = (int)RecordStatus.Active });
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryFirstOrDefaultAsync<IncidentCategoryDBO>(IncidentCategorySelect + @"
+                WHERE organisation_id = @OrgId AND ticket_category_id = @TicketCategoryId AND status = @Status
+                ORDER BY id LIMIT 1",
+                new { OrgId = orgId, TicketCategoryId = ticketCategoryId, Status = (int)RecordStatus.Active });
         }
 
         /// <summary>
@@ -180,15 +162,9 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<IncidentCategoryDBO> GetIncidentCategoryById(int orgId, int categoryId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<IncidentCategoryDBO>(IncidentCategorySelect + @"
-                    WHERE organisation_id = @OrgId AND id = @CategoryId AND status = @Status",
-                    new { OrgId = orgId, CategoryId = categoryId, Status = (int)RecordStatus.Active });
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryFirstOrDefaultAsync<IncidentCategoryDBO>(IncidentCategorySelect + @"
+                WHERE organisation_id = @OrgId AND id = @CategoryId AND status = @Status",
+                new { OrgId = orgId, CategoryId = categoryId, Status = (int)RecordStatus.Active });
         }
 
         private const string IncidentCategorySelect = @"
@@ -202,48 +178,30 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<IncidentStatusDBO> GetIncidentStatusById(int statusId, int organisationId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<IncidentStatusDBO>(@"
-                    SELECT id AS Id, name AS Name, past_tense_name AS PastTenseName, position AS Position,
-                           organisation_id AS OrganisationId
-                    FROM incident_management_incident_statuses
-                    WHERE id = @Id AND organisation_id = @OrganisationId AND status = @Status",
-                    new { Id = statusId, OrganisationId = organisationId, Status = (int)RecordStatus.Active });
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryFirstOrDefaultAsync<IncidentStatusDBO>(@"
+                SELECT id AS Id, name AS Name, past_tense_name AS PastTenseName, position AS Position,
+                       organisation_id AS OrganisationId
+                FROM incident_management_incident_statuses
+                WHERE id = @Id AND organisation_id = @OrganisationId AND status = @Status",
+                new { Id = statusId, OrganisationId = organisationId, Status = (int)RecordStatus.Active });
         }
 
         public async Task InsertIncidentManagementIncidentProcessesAsync(List<IncidentManagementIncidentProcessDBO> processes)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                await _conn.ExecuteAsync(@"
-                    INSERT INTO incident_management_incident_processes
-                        (incident_id, process_list_id, created_on, created_by, modified_on, modified_by, status)
-                    VALUES (@IncidentId, @ProcessListId, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status)",
-                    processes.Select(p => new { p.IncidentId, p.ProcessListId, p.CreatedOn, p.CreatedBy, p.ModifiedOn, p.ModifiedBy, Status = (int)p.Status }));
-            }
-            finally { CloseConnection(isOpened); }
+            await ExecuteAsync(@"
+                INSERT INTO incident_management_incident_processes
+                    (incident_id, process_list_id, created_on, created_by, modified_on, modified_by, status)
+                VALUES (@IncidentId, @ProcessListId, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status)",
+                processes.Select(p => new { p.IncidentId, p.ProcessListId, p.CreatedOn, p.CreatedBy, p.ModifiedOn, p.ModifiedBy, Status = (int)p.Status }));
         }
 
         public async Task InsertIncidentManagementIncidentAssetsAsync(List<IncidentManagementIncidentAssetDBO> assets)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                await _conn.ExecuteAsync(@"
-                    INSERT INTO incident_management_incident_assets
-                        (incident_id, asset_id, created_on, created_by, modified_on, modified_by, status)
-                    VALUES (@IncidentId, @AssetId, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status)",
-                    assets.Select(a => new { a.IncidentId, a.AssetId, a.CreatedOn, a.CreatedBy, a.ModifiedOn, a.ModifiedBy, Status = (int)a.Status }));
-            }
-            finally { CloseConnection(isOpened); }
+            await ExecuteAsync(@"
+                INSERT INTO incident_management_incident_assets
+                    (incident_id, asset_id, created_on, created_by, modified_on, modified_by, status)
+                VALUES (@IncidentId, @AssetId, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status)",
+                assets.Select(a => new { a.IncidentId, a.AssetId, a.CreatedOn, a.CreatedBy, a.ModifiedOn, a.ModifiedBy, Status = (int)a.Status }));
         }
 
         /// <summary>
@@ -251,18 +209,12 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<List<IncidentManagementIncidentProcessDBO>> GetIncidentManagementProcessesAsync(int incidentId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return (await _conn.QueryAsync<IncidentManagementIncidentProcessDBO>(@"
-                    SELECT ip.id AS Id, ip.incident_id AS IncidentId, ip.process_list_id AS ProcessListId, pl.process_name AS ProcessName
-                    FROM incident_management_incident_processes ip
-                    LEFT JOIN process_lists pl ON pl.id = ip.process_list_id
-                    WHERE ip.incident_id = @IncidentId AND ip.status = @Status",
-                    new { IncidentId = incidentId, Status = (int)RecordStatus.Active })).ToList();
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryListAsync<IncidentManagementIncidentProcessDBO>(@"
+                SELECT ip.id AS Id, ip.incident_id AS IncidentId, ip.process_list_id AS ProcessListId, pl.process_name AS ProcessName
+                FROM incident_management_incident_processes ip
+                LEFT JOIN process_lists pl ON pl.id = ip.process_list_id
+                WHERE ip.incident_id = @IncidentId AND ip.status = @Status",
+                new { IncidentId = incidentId, Status = (int)RecordStatus.Active });
         }
 
         /// <summary>
@@ -270,18 +222,12 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<List<IncidentManagementIncidentAssetDBO>> GetIncidentManagementAssetsAsync(int incidentId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return (await _conn.QueryAsync<IncidentManagementIncidentAssetDBO>(@"
-                    SELECT ia.id AS Id, ia.incident_id AS IncidentId, ia.asset_id AS AssetId, a.name AS AssetName
-                    FROM incident_management_incident_assets ia
-                    LEFT JOIN assets a ON a.id = ia.asset_id
-                    WHERE ia.incident_id = @IncidentId AND ia.status = @Status",
-                    new { IncidentId = incidentId, Status = (int)RecordStatus.Active })).ToList();
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryListAsync<IncidentManagementIncidentAssetDBO>(@"
+                SELECT ia.id AS Id, ia.incident_id AS IncidentId, ia.asset_id AS AssetId, a.name AS AssetName
+                FROM incident_management_incident_assets ia
+                LEFT JOIN assets a ON a.id = ia.asset_id
+                WHERE ia.incident_id = @IncidentId AND ia.status = @Status",
+                new { IncidentId = incidentId, Status = (int)RecordStatus.Active });
         }
 
         /// <summary>
@@ -289,16 +235,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task InsertIntoIncidentManagementStatusUsersAsync(int incidentId, int organisationId, int userId, int statusId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                await _conn.ExecuteAsync(@"
-                    INSERT INTO incident_management_status_users (incident_id, organisation_id, user_id, status_id, created_on, status)
-                    VALUES (@IncidentId, @OrganisationId, @UserId, @StatusId, @CreatedOn, @Status)",
-                    new { IncidentId = incidentId, OrganisationId = organisationId, UserId = userId, StatusId = statusId, CreatedOn = DateTime.UtcNow, Status = (int)RecordStatus.Active });
-            }
-            finally { CloseConnection(isOpened); }
+            await ExecuteAsync(@"
+                INSERT INTO incident_management_status_users (incident_id, organisation_id, user_id, status_id, created_on, status)
+                VALUES (@IncidentId, @OrganisationId, @UserId, @StatusId, @CreatedOn, @Status)",
+                new { IncidentId = incidentId, OrganisationId = organisationId, UserId = userId, StatusId = statusId, CreatedOn = DateTime.UtcNow, Status = (int)RecordStatus.Active });
         }
 
         /// <summary>
@@ -309,23 +249,16 @@ namespace IncidentReporter.DAL.Repositories
             if (incidentIds == null || !incidentIds.Any())
                 return new List<IncidentApproverDBO>();
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<IncidentApproverDBO>(@"
-                    SELECT ia.id AS Id, ia.incident_management_incident_id AS IncidentManagementIncidentId,
-                           ia.mimeto_role_id AS MimetoRoleId, ia.user_id AS UserId, ia.is_approved AS IsApproved,
-                           ia.sequence AS Sequence, ia.level_of_approver AS LevelOfApprover, ia.status AS Status,
-                           COALESCE(u.display_name, ia.approver_name) AS ApproverName, mr.name AS MimetoRoleName
-                    FROM incident_management_incident_approvers ia
-                    LEFT JOIN users u ON u.id = ia.user_id
-                    LEFT JOIN mimeto_roles mr ON mr.id = ia.mimeto_role_id
-                    WHERE ia.incident_management_incident_id IN @IncidentIds",
-                    new { IncidentIds = incidentIds });
-                return rows.ToList();
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryListAsync<IncidentApproverDBO>(@"
+                SELECT ia.id AS Id, ia.incident_management_incident_id AS IncidentManagementIncidentId,
+                       ia.mimeto_role_id AS MimetoRoleId, ia.user_id AS UserId, ia.is_approved AS IsApproved,
+                       ia.sequence AS Sequence, ia.level_of_approver AS LevelOfApprover, ia.status AS Status,
+                       COALESCE(u.display_name, ia.approver_name) AS ApproverName, mr.name AS MimetoRoleName
+                FROM incident_management_incident_approvers ia
+                LEFT JOIN users u ON u.id = ia.user_id
+                LEFT JOIN mimeto_roles mr ON mr.id = ia.mimeto_role_id
+                WHERE ia.incident_management_incident_id IN @IncidentIds",
+                new { IncidentIds = incidentIds });
         }
 
         /// <summary>
@@ -382,16 +315,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<List<string>> GetExistingInvestigationReportUids(int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return (await _conn.QueryAsync<string>(@"
-                    SELECT investigation_uid FROM incident_management_investigation
-                    WHERE organisation_id = @OrgId AND investigation_uid IS NOT NULL",
-                    new { OrgId = orgId })).ToList();
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryListAsync<string>(@"
+                SELECT investigation_uid FROM incident_management_investigation
+                WHERE organisation_id = @OrgId AND investigation_uid IS NOT NULL",
+                new { OrgId = orgId });
         }
 
         /// <summary>
@@ -399,16 +326,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<List<string>> GetExistingIncidentUids(int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return (await _conn.QueryAsync<string>(@"
-                    SELECT uid FROM incident_management_incidents
-                    WHERE organisation_id = @OrgId AND uid IS NOT NULL",
-                    new { OrgId = orgId })).ToList();
-            }
-            finally { CloseConnection(isOpened); }
+            return await QueryListAsync<string>(@"
+                SELECT uid FROM incident_management_incidents
+                WHERE organisation_id = @OrgId AND uid IS NOT NULL",
+                new { OrgId = orgId });
         }
     }
 }

@@ -38,52 +38,34 @@ namespace IncidentReporter.DAL.Repositories
 
         public async Task<int> InsertSafetyAlertAsync(SafetyAlertsDbo alert)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteScalarAsync<int>(@"
-                    INSERT INTO safety_alerts
-                        (organisation_id, site_id, category_id, uid, description, alert_state, alert_state_type_id, reported_by,
-                         is_anonymous, alert_timestamp, due_date, created_on, modified_on, created_by, modified_by, status)
-                    VALUES
-                        (@OrganisationId, @SiteId, @CategoryId, @Uid, @Description, @AlertState, @AlertStateTypeId, @ReportedBy,
-                         @IsAnonymous, @AlertTimestamp, @DueDate, @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                    SELECT LAST_INSERT_ID();", alert).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteScalarAsync(@"
+                INSERT INTO safety_alerts
+                    (organisation_id, site_id, category_id, uid, description, alert_state, alert_state_type_id, reported_by,
+                     is_anonymous, alert_timestamp, due_date, created_on, modified_on, created_by, modified_by, status)
+                VALUES
+                    (@OrganisationId, @SiteId, @CategoryId, @Uid, @Description, @AlertState, @AlertStateTypeId, @ReportedBy,
+                     @IsAnonymous, @AlertTimestamp, @DueDate, @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
+                SELECT LAST_INSERT_ID();", alert).ConfigureAwait(false);
         }
 
         /// <summary>Adds a checks row; the alert's own checks column (which the scheduled summaries read) follows it.</summary>
         public async Task<int> InsertSafetyAlertChecksAsync(SafetyAlertChecksDbo checks)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteScalarAsync<int>(@"
-                    INSERT INTO safety_alert_checks
-                        (safety_alert_id, organisation_id, checks, action_checks, list_page_checks, transition_history,
-                         created_on, modified_on, created_by, modified_by, status)
-                    VALUES
-                        (@SafetyAlertId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks, @TransitionHistory,
-                         @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                    SET @NewId = LAST_INSERT_ID();
-                    UPDATE safety_alerts SET checks = @Checks WHERE id = @SafetyAlertId;
-                    SELECT @NewId;",
-                    new
-                    {
-                        checks.SafetyAlertId, checks.OrganisationId, checks.Checks, checks.ActionChecks, checks.ListPageChecks,
-                        checks.TransitionHistory, checks.CreatedOn, checks.ModifiedOn, checks.CreatedBy, checks.ModifiedBy, checks.Status
-                    }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteScalarAsync(@"
+                INSERT INTO safety_alert_checks
+                    (safety_alert_id, organisation_id, checks, action_checks, list_page_checks, transition_history,
+                     created_on, modified_on, created_by, modified_by, status)
+                VALUES
+                    (@SafetyAlertId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks, @TransitionHistory,
+                     @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
+                SET @NewId = LAST_INSERT_ID();
+                UPDATE safety_alerts SET checks = @Checks WHERE id = @SafetyAlertId;
+                SELECT @NewId;",
+                new
+                {
+                    checks.SafetyAlertId, checks.OrganisationId, checks.Checks, checks.ActionChecks, checks.ListPageChecks,
+                    checks.TransitionHistory, checks.CreatedOn, checks.ModifiedOn, checks.CreatedBy, checks.ModifiedBy, checks.Status
+                }).ConfigureAwait(false);
         }
 
         public async Task InsertSafetyAlertAssigneesAsync(List<SafetyAlertAssigneeDbo> assignees)
@@ -91,37 +73,19 @@ namespace IncidentReporter.DAL.Repositories
             if (assignees == null || !assignees.Any())
                 return;
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                await _conn.ExecuteAsync(@"
-                    INSERT INTO safety_alert_assignees
-                        (safety_alert_id, user_id, created_on, modified_on, created_by, modified_by, status)
-                    VALUES
-                        (@SafetyAlertId, @AssignedTo, @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);", assignees).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            await ExecuteAsync(@"
+                INSERT INTO safety_alert_assignees
+                    (safety_alert_id, user_id, created_on, modified_on, created_by, modified_by, status)
+                VALUES
+                    (@SafetyAlertId, @AssignedTo, @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);", assignees).ConfigureAwait(false);
         }
 
         /// <summary>An active alert of the organisation; null when there is none.</summary>
         public async Task<SafetyAlertsDbo> GetSafetyAlertByIdAsync(int orgId, int alertId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<SafetyAlertsDbo>(
-                    "SELECT" + AlertColumns + AlertJoins + " WHERE sa.organisation_id = @OrgId AND sa.id = @AlertId AND sa.status = @Status LIMIT 1;",
-                    new { OrgId = orgId, AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<SafetyAlertsDbo>(
+                "SELECT" + AlertColumns + AlertJoins + " WHERE sa.organisation_id = @OrgId AND sa.id = @AlertId AND sa.status = @Status LIMIT 1;",
+                new { OrgId = orgId, AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -130,53 +94,35 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<SafetyAlertsResponseDto> GetSafetyAlertsDetailsByIdAsync(int orgId, int moduleId, int alertId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<SafetyAlertsResponseDto>(@"
-                    SELECT sa.id AS Id, sa.organisation_id AS OrganisationId, sa.site_id AS SiteId, sa.category_id AS CategoryId,
-                           sa.uid AS Uid, sa.description AS Description, sa.alert_state AS AlertState,
-                           CASE WHEN sa.is_anonymous = 1 THEN NULL ELSE CAST(sa.reported_by AS CHAR) END AS ReportedBy,
-                           sa.is_anonymous AS IsAnonymous, DATE_FORMAT(sa.alert_timestamp, '%Y-%m-%dT%H:%i:%s') AS AlertTimestamp,
-                           DATE_FORMAT(sa.due_date, '%Y-%m-%dT%H:%i:%s') AS DueDate, sa.created_on AS CreatedOn, sa.modified_on AS ModifiedOn,
-                           sa.created_by AS CreatedBy, sa.modified_by AS ModifiedBy, sa.status AS Status,
-                           il.location_name AS LocationName, cc.name AS CategoryName,
-                           CASE WHEN sa.is_anonymous = 1 THEN 'Anonymous' ELSE u.display_name END AS ReportedByName,
-                           CASE WHEN sa.is_anonymous = 1 THEN NULL ELSE u.mobile_number END AS ReportedByMobileNumber,
-                           sc.checks AS Checks, sc.action_checks AS ActionChecksString, sc.list_page_checks AS ListPageChecksString
-                    FROM safety_alerts sa
-                    LEFT JOIN incident_locations il ON il.id = sa.site_id
-                    LEFT JOIN category_configurations cc ON cc.id = sa.category_id
-                    LEFT JOIN users u ON u.id = sa.reported_by
-                    LEFT JOIN safety_alert_checks sc ON sc.safety_alert_id = sa.id AND sc.status = @Status
-                    WHERE sa.organisation_id = @OrgId AND sa.id = @AlertId AND sa.status = @Status
-                    ORDER BY sc.id DESC
-                    LIMIT 1;", new { OrgId = orgId, AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<SafetyAlertsResponseDto>(@"
+                SELECT sa.id AS Id, sa.organisation_id AS OrganisationId, sa.site_id AS SiteId, sa.category_id AS CategoryId,
+                       sa.uid AS Uid, sa.description AS Description, sa.alert_state AS AlertState,
+                       CASE WHEN sa.is_anonymous = 1 THEN NULL ELSE CAST(sa.reported_by AS CHAR) END AS ReportedBy,
+                       sa.is_anonymous AS IsAnonymous, DATE_FORMAT(sa.alert_timestamp, '%Y-%m-%dT%H:%i:%s') AS AlertTimestamp,
+                       DATE_FORMAT(sa.due_date, '%Y-%m-%dT%H:%i:%s') AS DueDate, sa.created_on AS CreatedOn, sa.modified_on AS ModifiedOn,
+                       sa.created_by AS CreatedBy, sa.modified_by AS ModifiedBy, sa.status AS Status,
+                       il.location_name AS LocationName, cc.name AS CategoryName,
+                       CASE WHEN sa.is_anonymous = 1 THEN 'Anonymous' ELSE u.display_name END AS ReportedByName,
+                       CASE WHEN sa.is_anonymous = 1 THEN NULL ELSE u.mobile_number END AS ReportedByMobileNumber,
+                       sc.checks AS Checks, sc.action_checks AS ActionChecksString, sc.list_page_checks AS ListPageChecksString
+                FROM safety_alerts sa
+                LEFT JOIN incident_locations il ON il.id = sa.site_id
+                LEFT JOIN category_configurations cc ON cc.id = sa.category_id
+                LEFT JOIN users u ON u.id = sa.reported_by
+                LEFT JOIN safety_alert_checks sc ON sc.safety_alert_id = sa.id AND sc.status = @Status
+                WHERE sa.organisation_id = @OrgId AND sa.id = @AlertId AND sa.status = @Status
+                ORDER BY sc.id DESC
+                LIMIT 1;", new { OrgId = orgId, AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The active checks row of an alert (the latest); null when there is none.</summary>
         public async Task<SafetyAlertChecksDbo> GetSafetyAlertChecksAsync(int alertId, int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<SafetyAlertChecksDbo>(
-                    "SELECT " + ChecksColumns + @" FROM safety_alert_checks
-                      WHERE safety_alert_id = @AlertId AND organisation_id = @OrgId AND status = @Status
-                      ORDER BY id DESC LIMIT 1;",
-                    new { AlertId = alertId, OrgId = orgId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<SafetyAlertChecksDbo>(
+                "SELECT " + ChecksColumns + @" FROM safety_alert_checks
+                  WHERE safety_alert_id = @AlertId AND organisation_id = @OrgId AND status = @Status
+                  ORDER BY id DESC LIMIT 1;",
+                new { AlertId = alertId, OrgId = orgId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The transition history of an alert's active checks row, as stored (JSON text).</summary>
@@ -188,22 +134,12 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>The active assignees of an alert with their display names.</summary>
         public async Task<List<SafetyAlertsAssignedUsersDto>> GetSafetyAlertAssigneesAsync(int alertId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<SafetyAlertsAssignedUsersDto>(@"
-                    SELECT a.user_id AS UserId, u.display_name AS UserName
-                    FROM safety_alert_assignees a
-                    LEFT JOIN users u ON u.id = a.user_id
-                    WHERE a.safety_alert_id = @AlertId AND a.status = @Status
-                    ORDER BY a.id;", new { AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryListAsync<SafetyAlertsAssignedUsersDto>(@"
+                SELECT a.user_id AS UserId, u.display_name AS UserName
+                FROM safety_alert_assignees a
+                LEFT JOIN users u ON u.id = a.user_id
+                WHERE a.safety_alert_id = @AlertId AND a.status = @Status
+                ORDER BY a.id;", new { AlertId = alertId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The users of the given ids with their display names; ids that match no user give no row.</summary>
@@ -212,69 +148,41 @@ namespace IncidentReporter.DAL.Repositories
             if (userIds == null || !userIds.Any())
                 return new List<SafetyAlertsAssignedUsersDto>();
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<SafetyAlertsAssignedUsersDto>(
-                    "SELECT id AS UserId, display_name AS UserName FROM users WHERE id IN @UserIds;",
-                    new { UserIds = userIds }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryListAsync<SafetyAlertsAssignedUsersDto>(
+                "SELECT id AS UserId, display_name AS UserName FROM users WHERE id IN @UserIds;",
+                new { UserIds = userIds }).ConfigureAwait(false);
         }
 
         public async Task<int> UpdateSafetyAlertAsync(SafetyAlertsDbo alert)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE safety_alerts
-                       SET site_id = @SiteId, category_id = @CategoryId, description = @Description, alert_state = @AlertState,
-                           alert_state_type_id = @AlertStateTypeId, alert_timestamp = @AlertTimestamp, due_date = @DueDate,
-                           modified_on = @ModifiedOn, modified_by = @ModifiedBy
-                     WHERE id = @Id AND organisation_id = @OrganisationId AND status = @ActiveStatus;",
-                    new
-                    {
-                        alert.SiteId, alert.CategoryId, alert.Description, alert.AlertState, alert.AlertStateTypeId, alert.AlertTimestamp,
-                        alert.DueDate, alert.ModifiedOn, alert.ModifiedBy, alert.Id, alert.OrganisationId, ActiveStatus = RecordStatus.Active
-                    }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE safety_alerts
+                   SET site_id = @SiteId, category_id = @CategoryId, description = @Description, alert_state = @AlertState,
+                       alert_state_type_id = @AlertStateTypeId, alert_timestamp = @AlertTimestamp, due_date = @DueDate,
+                       modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                 WHERE id = @Id AND organisation_id = @OrganisationId AND status = @ActiveStatus;",
+                new
+                {
+                    alert.SiteId, alert.CategoryId, alert.Description, alert.AlertState, alert.AlertStateTypeId, alert.AlertTimestamp,
+                    alert.DueDate, alert.ModifiedOn, alert.ModifiedBy, alert.Id, alert.OrganisationId, ActiveStatus = RecordStatus.Active
+                }).ConfigureAwait(false);
         }
 
         /// <summary>Rewrites the active checks row of an alert (checks only when given); 0 when it has none.</summary>
         public async Task<int> UpdateSafetyAlertChecksAsync(SafetyAlertChecksDbo checks)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE safety_alert_checks
-                       SET checks = COALESCE(@Checks, checks), action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
-                           transition_history = COALESCE(@TransitionHistory, transition_history),
-                           modified_by = @ModifiedBy, modified_on = @ModifiedOn
-                     WHERE safety_alert_id = @SafetyAlertId AND organisation_id = @OrganisationId AND status = @Status;
-                    UPDATE safety_alerts SET checks = COALESCE(@Checks, checks) WHERE id = @SafetyAlertId;",
-                    new
-                    {
-                        checks.Checks, checks.ActionChecks, checks.ListPageChecks, checks.TransitionHistory, checks.ModifiedBy,
-                        checks.ModifiedOn, checks.SafetyAlertId, checks.OrganisationId, Status = RecordStatus.Active
-                    }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE safety_alert_checks
+                   SET checks = COALESCE(@Checks, checks), action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
+                       transition_history = COALESCE(@TransitionHistory, transition_history),
+                       modified_by = @ModifiedBy, modified_on = @ModifiedOn
+                 WHERE safety_alert_id = @SafetyAlertId AND organisation_id = @OrganisationId AND status = @Status;
+                UPDATE safety_alerts SET checks = COALESCE(@Checks, checks) WHERE id = @SafetyAlertId;",
+                new
+                {
+                    checks.Checks, checks.ActionChecks, checks.ListPageChecks, checks.TransitionHistory, checks.ModifiedBy,
+                    checks.ModifiedOn, checks.SafetyAlertId, checks.OrganisationId, Status = RecordStatus.Active
+                }).ConfigureAwait(false);
         }
 
         /// <summary>Removes the active assignees of an alert before the new list is written.</summary>
@@ -285,74 +193,37 @@ namespace IncidentReporter.DAL.Repositories
 
         public async Task<int> SoftDeleteSafetyAlertAssigneesByAlertIdAsync(int alertId, int deletedBy, IDbTransaction transaction)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE safety_alert_assignees SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
-                     WHERE safety_alert_id = @AlertId AND status = @Active;",
-                    new { AlertId = alertId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
-                    transaction).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE safety_alert_assignees SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
+                 WHERE safety_alert_id = @AlertId AND status = @Active;",
+                new { AlertId = alertId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
+                transaction).ConfigureAwait(false);
         }
 
         public async Task<int> SoftDeleteSafetyAlertChecksByAlertIdAsync(int orgId, int alertId, int deletedBy, IDbTransaction transaction)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE safety_alert_checks SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
-                     WHERE safety_alert_id = @AlertId AND organisation_id = @OrgId AND status = @Active;",
-                    new { AlertId = alertId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
-                    transaction).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE safety_alert_checks SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
+                 WHERE safety_alert_id = @AlertId AND organisation_id = @OrgId AND status = @Active;",
+                new { AlertId = alertId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
+                transaction).ConfigureAwait(false);
         }
 
         /// <summary>Soft-deletes an active alert; the number of rows changed.</summary>
         public async Task<int> SoftDeleteSafetyAlertByIdAsync(int orgId, int alertId, int deletedBy, IDbTransaction transaction)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE safety_alerts SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
-                     WHERE id = @AlertId AND organisation_id = @OrgId AND status = @Active;",
-                    new { AlertId = alertId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
-                    transaction).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE safety_alerts SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
+                 WHERE id = @AlertId AND organisation_id = @OrgId AND status = @Active;",
+                new { AlertId = alertId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive },
+                transaction).ConfigureAwait(false);
         }
 
         /// <summary>Every alert uid of the organisation (whatever its status), for the next serial.</summary>
         public async Task<List<string>> GetExistingSafetyAlertUids(int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<string>(
-                    "SELECT uid FROM safety_alerts WHERE organisation_id = @OrgId AND uid IS NOT NULL;", new { OrgId = orgId }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryListAsync<string>(
+                "SELECT uid FROM safety_alerts WHERE organisation_id = @OrgId AND uid IS NOT NULL;", new { OrgId = orgId }).ConfigureAwait(false);
         }
 
         public List<int> GetPendingWithMeSafetyAlertIds(int orgId, int moduleId, int currentUserId)
@@ -485,19 +356,10 @@ namespace IncidentReporter.DAL.Repositories
             var list = BuildListQuery(filter);
             list.And("sa.alert_state_type_id IS NOT NULL");
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<SafetyAlertStateTypeCountDbo>(
-                    "SELECT sa.alert_state_type_id AS StateTypeId, COUNT(DISTINCT sa.id) AS Count" + AlertJoins +
-                    list.Where + " GROUP BY sa.alert_state_type_id;", list.Parameters).ConfigureAwait(false);
-                return rows.ToDictionary(r => r.StateTypeId, r => r.Count);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            var rows = await QueryListAsync<SafetyAlertStateTypeCountDbo>(
+                "SELECT sa.alert_state_type_id AS StateTypeId, COUNT(DISTINCT sa.id) AS Count" + AlertJoins +
+                list.Where + " GROUP BY sa.alert_state_type_id;", list.Parameters).ConfigureAwait(false);
+            return rows.ToDictionary(r => r.StateTypeId, r => r.Count);
         }
 
         /// <summary>
