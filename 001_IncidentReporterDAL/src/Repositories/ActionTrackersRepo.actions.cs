@@ -41,19 +41,10 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>One active tracker of the organisation (its own columns); null when there is none.</summary>
         public async Task<ActionTrackersDbo> GetActionTrackerByIdAsync(int orgId, int actionTrackerId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<ActionTrackersDbo>(
-                    "SELECT" + TrackerColumns + TrackerJoins + @"
-                    WHERE at.organisation_id = @OrgId AND at.id = @Id AND at.status = @Status;",
-                    new { OrgId = orgId, Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<ActionTrackersDbo>(
+                "SELECT" + TrackerColumns + TrackerJoins + @"
+                WHERE at.organisation_id = @OrgId AND at.id = @Id AND at.status = @Status;",
+                new { OrgId = orgId, Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -62,64 +53,37 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<ActionTrackersResponseDto> GetActionTrackersDetailsByIdAsync(int orgId, int moduleId, int actionTrackerId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<ActionTrackersResponseDto>(
-                    "SELECT" + TrackerColumns + @",
-                    (SELECT atc.checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS Checks,
-                    (SELECT atc.action_checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS ActionChecksString,
-                    (SELECT atc.list_page_checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS ListPageChecksString"
-                    + TrackerJoins + @"
-                    WHERE at.organisation_id = @OrgId AND at.id = @Id AND at.status = @Status;",
-                    new { OrgId = orgId, Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<ActionTrackersResponseDto>(
+                "SELECT" + TrackerColumns + @",
+                (SELECT atc.checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS Checks,
+                (SELECT atc.action_checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS ActionChecksString,
+                (SELECT atc.list_page_checks FROM action_tracker_checks atc WHERE atc.action_tracker_id = at.id AND atc.status = @Status ORDER BY atc.id DESC LIMIT 1) AS ListPageChecksString"
+                + TrackerJoins + @"
+                WHERE at.organisation_id = @OrgId AND at.id = @Id AND at.status = @Status;",
+                new { OrgId = orgId, Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The tracker's latest active checks row; null when it has none.</summary>
         public async Task<ActionTrackerChecksDbo> GetActionTrackerChecksByIdAsync(int actionTrackerId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<ActionTrackerChecksDbo>(@"
-                    SELECT id AS Id, action_tracker_id AS ActionTrackerId, organisation_id AS OrganisationId, checks AS Checks,
-                           action_checks AS ActionChecks, list_page_checks AS ListPageChecks, created_on AS CreatedOn,
-                           modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy, status AS Status
-                    FROM action_tracker_checks
-                    WHERE action_tracker_id = @Id AND status = @Status
-                    ORDER BY id DESC LIMIT 1;",
-                    new { Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<ActionTrackerChecksDbo>(@"
+                SELECT id AS Id, action_tracker_id AS ActionTrackerId, organisation_id AS OrganisationId, checks AS Checks,
+                       action_checks AS ActionChecks, list_page_checks AS ListPageChecks, created_on AS CreatedOn,
+                       modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy, status AS Status
+                FROM action_tracker_checks
+                WHERE action_tracker_id = @Id AND status = @Status
+                ORDER BY id DESC LIMIT 1;",
+                new { Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The JSON transition history of the tracker's checks row; null when there is none.</summary>
         public async Task<string> GetActionTrackerTransitionHistoryAsync(int actionTrackerId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<string>(@"
-                    SELECT transition_history FROM action_tracker_checks
-                    WHERE action_tracker_id = @Id AND status = @Status
-                    ORDER BY id DESC LIMIT 1;",
-                    new { Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<string>(@"
+                SELECT transition_history FROM action_tracker_checks
+                WHERE action_tracker_id = @Id AND status = @Status
+                ORDER BY id DESC LIMIT 1;",
+                new { Id = actionTrackerId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -148,44 +112,21 @@ namespace IncidentReporter.DAL.Repositories
             list.Period("at.created_on", filter.StartDate, filter.EndDate);
             list.Owner("at.reported_by", filter.ShowOwnUserId);
 
-            bool isOpened = false;
-            try
+            if (filter.ShowPendingWithMe && filter.CurrentUserId.HasValue)
             {
-                isOpened = OpenConnection();
-                if (filter.ShowPendingWithMe && filter.CurrentUserId.HasValue)
-                {
-                    int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Action Trackers");
-                    list.PendingWithMe("at.id", true, PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                        _conn, filter.OrgId, moduleId, filter.CurrentUserId.Value,
-                        "action_trackers", "action_tracker_checks", "action_tracker_id", "action_tracker_state", "action_tracker_state_type_id",
-                        "category_id", "created_by"));
-                }
+                int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Action Trackers");
+                list.PendingWithMe("at.id", true, PendingWithMeIds(filter.OrgId, moduleId, filter.CurrentUserId.Value,
+                    "action_trackers", "action_tracker_checks", "action_tracker_id", "action_tracker_state", "action_tracker_state_type_id"));
+            }
 
-                return list.RunAsync<ActionTrackersDbo>(_conn, TrackerColumns + "," + LatestChecks, TrackerJoins,
-                    "at.id DESC", paged ? filter.PageNumber : 0, paged ? filter.PageLimit : 0).GetAwaiter().GetResult();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return list.RunAsync<ActionTrackersDbo>(_conn, TrackerColumns + "," + LatestChecks, TrackerJoins,
+                "at.id DESC", paged ? filter.PageNumber : 0, paged ? filter.PageLimit : 0).GetAwaiter().GetResult();
         }
 
         /// <summary>The names of whoever each tracker is pending with, by tracker id.</summary>
         public Dictionary<int, string> GetPendingWithNames(int orgId, int moduleId, List<int> actionTrackerIds)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithQueryHelper.GetPendingWithNameMap(
-                    _conn, orgId, moduleId, actionTrackerIds,
-                    "action_trackers", "action_tracker_checks", "action_tracker_id", "action_tracker_state", "action_tracker_state_type_id",
-                    "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithNames(orgId, moduleId, actionTrackerIds, "action_trackers", "action_tracker_checks", "action_tracker_id", "action_tracker_state", "action_tracker_state_type_id");
         }
 
         /// <summary>The active assignees of one tracker (user id and display name).</summary>
@@ -295,9 +236,7 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>The uids the organisation's trackers already have (for the next serial number).</summary>
         public async Task<List<string>> GetExistingActionTrackerUids(int orgId)
         {
-            return await QueryListAsync<string>(
-                "SELECT uid FROM action_trackers WHERE organisation_id = @OrgId AND uid IS NOT NULL;",
-                new { OrgId = orgId }).ConfigureAwait(false);
+            return await ExistingUids("action_trackers", orgId).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -82,13 +82,13 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>The workflow dimensions of one active tracker (its category); null when there is none.</summary>
         public Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromActionTrackerByIdAsync(int orgId, int actionTrackerId)
         {
-            return new FirRepo(_conn).DimensionsById("action_trackers", orgId, actionTrackerId);
+            return DimensionsById("action_trackers", orgId, actionTrackerId);
         }
 
         /// <summary>The ids of the organisation's active trackers in the given categories.</summary>
         public Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
         {
-            return new FirRepo(_conn).RecordIdsByCategory("action_trackers", orgId, categoryIds);
+            return RecordIdsByCategory("action_trackers", orgId, categoryIds);
         }
     }
 }

@@ -30,83 +30,47 @@ namespace IncidentReporter.DAL.Repositories
 
         public async Task<int> InsertFirAsync(FirDbo fir)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteScalarAsync<int>(@"
-                    INSERT INTO fir
-                        (organisation_id, site_id, category_id, uid, description, fir_state, fir_state_type_id, fir_timestamp,
-                         created_on, modified_on, created_by, modified_by, status)
-                    VALUES
-                        (@OrganisationId, @SiteId, @CategoryId, @Uid, @Description, @FirState, @FirStateTypeId, @FirTimestamp,
-                         @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                    SELECT LAST_INSERT_ID();", fir).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteScalarAsync(@"
+                INSERT INTO fir
+                    (organisation_id, site_id, category_id, uid, description, fir_state, fir_state_type_id, fir_timestamp,
+                     created_on, modified_on, created_by, modified_by, status)
+                VALUES
+                    (@OrganisationId, @SiteId, @CategoryId, @Uid, @Description, @FirState, @FirStateTypeId, @FirTimestamp,
+                     @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
+                SELECT LAST_INSERT_ID();", fir).ConfigureAwait(false);
         }
 
         public async Task<int> InsertFirChecksAsync(FirChecksDbo checks)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteScalarAsync<int>(@"
-                    INSERT INTO fir_checks
-                        (fir_id, organisation_id, checks, action_checks, list_page_checks, transition_history,
-                         created_on, modified_on, created_by, modified_by, status)
-                    VALUES
-                        (@FirId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks, @TransitionHistory,
-                         @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                    SELECT LAST_INSERT_ID();", checks).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteScalarAsync(@"
+                INSERT INTO fir_checks
+                    (fir_id, organisation_id, checks, action_checks, list_page_checks, transition_history,
+                     created_on, modified_on, created_by, modified_by, status)
+                VALUES
+                    (@FirId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks, @TransitionHistory,
+                     @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
+                SELECT LAST_INSERT_ID();", checks).ConfigureAwait(false);
         }
 
         /// <summary>An active FIR of the organisation; null when there is none.</summary>
         public async Task<FirDbo> GetFirByIdAsync(int orgId, int firId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<FirDbo>(
-                    "SELECT" + FirColumns + FirJoins + " WHERE f.organisation_id = @OrgId AND f.id = @FirId AND f.status = @Status LIMIT 1;",
-                    new { OrgId = orgId, FirId = firId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<FirDbo>(
+                "SELECT" + FirColumns + FirJoins + " WHERE f.organisation_id = @OrgId AND f.id = @FirId AND f.status = @Status LIMIT 1;",
+                new { OrgId = orgId, FirId = firId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The active checks row of a FIR (the latest); null when there is none.</summary>
         public async Task<FirChecksDbo> GetFirChecksAsync(int firId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<FirChecksDbo>(@"
-                    SELECT id AS Id, organisation_id AS OrganisationId, fir_id AS FirId, checks AS Checks, action_checks AS ActionChecks,
-                           list_page_checks AS ListPageChecks, transition_history AS TransitionHistory, created_on AS CreatedOn,
-                           modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy, status AS Status
-                    FROM fir_checks
-                    WHERE fir_id = @FirId AND status = @Status
-                    ORDER BY id DESC
-                    LIMIT 1;", new { FirId = firId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<FirChecksDbo>(@"
+                SELECT id AS Id, organisation_id AS OrganisationId, fir_id AS FirId, checks AS Checks, action_checks AS ActionChecks,
+                       list_page_checks AS ListPageChecks, transition_history AS TransitionHistory, created_on AS CreatedOn,
+                       modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy, status AS Status
+                FROM fir_checks
+                WHERE fir_id = @FirId AND status = @Status
+                ORDER BY id DESC
+                LIMIT 1;", new { FirId = firId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The active checks rows of the given FIRs of the organisation, one per FIR (the latest).</summary>
@@ -115,24 +79,14 @@ namespace IncidentReporter.DAL.Repositories
             if (firIds == null || !firIds.Any())
                 return new List<FirChecksDbo>();
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<FirChecksDbo>(@"
-                    SELECT fc.id AS Id, fc.organisation_id AS OrganisationId, fc.fir_id AS FirId, fc.checks AS Checks,
-                           fc.action_checks AS ActionChecks, fc.list_page_checks AS ListPageChecks
-                    FROM fir_checks fc
-                    INNER JOIN (SELECT MAX(id) AS id FROM fir_checks
-                                 WHERE organisation_id = @OrgId AND fir_id IN @FirIds AND status = @Status
-                                 GROUP BY fir_id) latest ON latest.id = fc.id;",
-                    new { OrgId = orgId, FirIds = firIds, Status = RecordStatus.Active }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryListAsync<FirChecksDbo>(@"
+                SELECT fc.id AS Id, fc.organisation_id AS OrganisationId, fc.fir_id AS FirId, fc.checks AS Checks,
+                       fc.action_checks AS ActionChecks, fc.list_page_checks AS ListPageChecks
+                FROM fir_checks fc
+                INNER JOIN (SELECT MAX(id) AS id FROM fir_checks
+                             WHERE organisation_id = @OrgId AND fir_id IN @FirIds AND status = @Status
+                             GROUP BY fir_id) latest ON latest.id = fc.id;",
+                new { OrgId = orgId, FirIds = firIds, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The transition history of a FIR's active checks row, as stored (JSON text).</summary>
@@ -143,138 +97,69 @@ namespace IncidentReporter.DAL.Repositories
 
         public async Task<int> UpdateFirAsync(FirDbo fir)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE fir
-                       SET site_id = @SiteId, category_id = @CategoryId, description = @Description, fir_state = @FirState,
-                           fir_state_type_id = @FirStateTypeId, fir_timestamp = @FirTimestamp,
-                           modified_on = @ModifiedOn, modified_by = @ModifiedBy
-                     WHERE id = @Id AND organisation_id = @OrganisationId AND status = @ActiveStatus;",
-                    new
-                    {
-                        fir.SiteId, fir.CategoryId, fir.Description, fir.FirState, fir.FirStateTypeId, fir.FirTimestamp,
-                        fir.ModifiedOn, fir.ModifiedBy, fir.Id, fir.OrganisationId, ActiveStatus = RecordStatus.Active
-                    }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE fir
+                   SET site_id = @SiteId, category_id = @CategoryId, description = @Description, fir_state = @FirState,
+                       fir_state_type_id = @FirStateTypeId, fir_timestamp = @FirTimestamp,
+                       modified_on = @ModifiedOn, modified_by = @ModifiedBy
+                 WHERE id = @Id AND organisation_id = @OrganisationId AND status = @ActiveStatus;",
+                new
+                {
+                    fir.SiteId, fir.CategoryId, fir.Description, fir.FirState, fir.FirStateTypeId, fir.FirTimestamp,
+                    fir.ModifiedOn, fir.ModifiedBy, fir.Id, fir.OrganisationId, ActiveStatus = RecordStatus.Active
+                }).ConfigureAwait(false);
         }
 
         /// <summary>Rewrites the active checks row of a FIR; 0 when it has none.</summary>
         public async Task<int> UpdateFirChecksByFirIdAsync(int orgId, int firId, string checks, string actionChecks, string listPageChecks,
             int modifiedBy, DateTime modifiedOn)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE fir_checks
-                       SET checks = @Checks, action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
-                           modified_by = @ModifiedBy, modified_on = @ModifiedOn
-                     WHERE fir_id = @FirId AND organisation_id = @OrgId AND status = @Status;",
-                    new
-                    {
-                        Checks = checks, ActionChecks = actionChecks, ListPageChecks = listPageChecks, ModifiedBy = modifiedBy,
-                        ModifiedOn = modifiedOn, FirId = firId, OrgId = orgId, Status = RecordStatus.Active
-                    }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE fir_checks
+                   SET checks = @Checks, action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
+                       modified_by = @ModifiedBy, modified_on = @ModifiedOn
+                 WHERE fir_id = @FirId AND organisation_id = @OrgId AND status = @Status;",
+                new
+                {
+                    Checks = checks, ActionChecks = actionChecks, ListPageChecks = listPageChecks, ModifiedBy = modifiedBy,
+                    ModifiedOn = modifiedOn, FirId = firId, OrgId = orgId, Status = RecordStatus.Active
+                }).ConfigureAwait(false);
         }
 
         /// <summary>Soft-deletes the active checks rows of a FIR.</summary>
         public async Task<int> DeleteFirChecksByFirIdAsync(int orgId, int firId, int deletedBy)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE fir_checks SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
-                     WHERE fir_id = @FirId AND organisation_id = @OrgId AND status = @Active;",
-                    new { FirId = firId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive })
-                    .ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE fir_checks SET status = @Inactive, modified_by = @DeletedBy, modified_on = @Now
+                 WHERE fir_id = @FirId AND organisation_id = @OrgId AND status = @Active;",
+                new { FirId = firId, OrgId = orgId, DeletedBy = deletedBy, Now = DateTime.UtcNow, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive })
+                .ConfigureAwait(false);
         }
 
         /// <summary>Soft-deletes an active FIR; the number of rows changed.</summary>
         public async Task<int> SoftDeleteFirByIdAsync(int orgId, int firId, int deletedBy, DateTime deletedOn)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.ExecuteAsync(@"
-                    UPDATE fir SET status = @Inactive, modified_by = @DeletedBy, modified_on = @DeletedOn
-                     WHERE id = @FirId AND organisation_id = @OrgId AND status = @Active;",
-                    new { FirId = firId, OrgId = orgId, DeletedBy = deletedBy, DeletedOn = deletedOn, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive })
-                    .ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExecuteAsync(@"
+                UPDATE fir SET status = @Inactive, modified_by = @DeletedBy, modified_on = @DeletedOn
+                 WHERE id = @FirId AND organisation_id = @OrgId AND status = @Active;",
+                new { FirId = firId, OrgId = orgId, DeletedBy = deletedBy, DeletedOn = deletedOn, Active = RecordStatus.Active, Inactive = RecordStatus.Inactive })
+                .ConfigureAwait(false);
         }
 
         /// <summary>Every FIR uid of the organisation (whatever its status), for the next serial.</summary>
         public async Task<List<string>> GetExistingFirUids(int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<string>(
-                    "SELECT uid FROM fir WHERE organisation_id = @OrgId AND uid IS NOT NULL;", new { OrgId = orgId }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExistingUids("fir", orgId).ConfigureAwait(false);
         }
 
         public List<int> GetPendingWithMeFirIds(int orgId, int moduleId, int currentUserId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    _conn, orgId, moduleId, currentUserId,
-                    "fir", "fir_checks", "fir_id", "fir_state", "fir_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithMeIds(orgId, moduleId, currentUserId, "fir", "fir_checks", "fir_id", "fir_state", "fir_state_type_id");
         }
 
         public Dictionary<int, string> GetPendingWithNames(int orgId, int moduleId, List<int> firIds)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithQueryHelper.GetPendingWithNameMap(
-                    _conn, orgId, moduleId, firIds,
-                    "fir", "fir_checks", "fir_id", "fir_state", "fir_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithNames(orgId, moduleId, firIds, "fir", "fir_checks", "fir_id", "fir_state", "fir_state_type_id");
         }
 
         /// <summary>
@@ -309,20 +194,11 @@ namespace IncidentReporter.DAL.Repositories
                 default: sortColumn = "f.id"; break;
             }
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var result = await list.RunAsync<FirDbo>(_conn, FirColumns + @",
-                    (SELECT fc.action_checks FROM fir_checks fc WHERE fc.fir_id = f.id AND fc.status = @Status ORDER BY fc.id DESC LIMIT 1) AS ActionChecks,
-                    (SELECT fc.list_page_checks FROM fir_checks fc WHERE fc.fir_id = f.id AND fc.status = @Status ORDER BY fc.id DESC LIMIT 1) AS ListPageChecksString",
-                    FirJoins, sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder), filter.PageNumber, filter.PageLimit).ConfigureAwait(false);
-                return new GetFirListDto { Firs = result.Rows, RecordCount = result.Count };
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            var result = await list.RunAsync<FirDbo>(_conn, FirColumns + @",
+                (SELECT fc.action_checks FROM fir_checks fc WHERE fc.fir_id = f.id AND fc.status = @Status ORDER BY fc.id DESC LIMIT 1) AS ActionChecks,
+                (SELECT fc.list_page_checks FROM fir_checks fc WHERE fc.fir_id = f.id AND fc.status = @Status ORDER BY fc.id DESC LIMIT 1) AS ListPageChecksString",
+                FirJoins, sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder), filter.PageNumber, filter.PageLimit).ConfigureAwait(false);
+            return new GetFirListDto { Firs = result.Rows, RecordCount = result.Count };
         }
     }
 }

@@ -10,9 +10,8 @@ namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
     /// First information reports (table fir): the members the API's shared look-ups call (a record's workflow
-    /// dimensions, the records of given categories, the Tool Pusher role that FIR and MOC notifications go to),
-    /// and the two look-ups the other module tables share (as CountByCategory). The class and its constructors
-    /// stand in ModuleCountRepos.cs.
+    /// dimensions, the records of given categories, the Tool Pusher role that FIR and MOC notifications go to).
+    /// The class and its constructors stand in ModuleCountRepos.cs.
     /// </summary>
     public partial class FirRepo
     {
@@ -65,92 +64,30 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<FirResponseDto> GetFirDetailsByIdAsync(int orgId, int moduleId, int firId)
         {
-            bool isOpened = false;
+            const string query = @"
+                SELECT
+                    f.id AS Id, f.organisation_id AS OrganisationId, f.site_id AS SiteId, f.category_id AS CategoryId,
+                    f.uid AS Uid, f.description AS Description, f.fir_state AS FirState, f.fir_state_type_id AS FirStateTypeId,
+                    f.reported_by AS ReportedBy, f.fir_timestamp AS FirTimestamp, f.created_on AS CreatedOn,
+                    f.modified_on AS ModifiedOn, f.created_by AS CreatedBy, f.modified_by AS ModifiedBy, f.status AS Status,
+                    il.location_name AS LocationName, cc.name AS CategoryName,
+                    fc.checks AS ChecksString, fc.action_checks AS ActionChecksString, fc.list_page_checks AS ListPageChecksString
+                FROM fir f
+                LEFT JOIN incident_locations il ON il.id = f.site_id
+                LEFT JOIN category_configurations cc ON cc.id = f.category_id
+                LEFT JOIN fir_checks fc ON fc.fir_id = f.id AND fc.status = @Status
+                WHERE f.organisation_id = @OrgId
+                  AND f.id = @FirId
+                  AND f.status = @Status
+                ORDER BY fc.id DESC
+                LIMIT 1";
 
-            try
+            return await QueryFirstOrDefaultAsync<FirResponseDto>(query, new
             {
-                isOpened = OpenConnection();
-
-                const string query = @"
-                    SELECT
-                        f.id AS Id, f.organisation_id AS OrganisationId, f.site_id AS SiteId, f.category_id AS CategoryId,
-                        f.uid AS Uid, f.description AS Description, f.fir_state AS FirState, f.fir_state_type_id AS FirStateTypeId,
-                        f.reported_by AS ReportedBy, f.fir_timestamp AS FirTimestamp, f.created_on AS CreatedOn,
-                        f.modified_on AS ModifiedOn, f.created_by AS CreatedBy, f.modified_by AS ModifiedBy, f.status AS Status,
-                        il.location_name AS LocationName, cc.name AS CategoryName,
-                        fc.checks AS ChecksString, fc.action_checks AS ActionChecksString, fc.list_page_checks AS ListPageChecksString
-                    FROM fir f
-                    LEFT JOIN incident_locations il ON il.id = f.site_id
-                    LEFT JOIN category_configurations cc ON cc.id = f.category_id
-                    LEFT JOIN fir_checks fc ON fc.fir_id = f.id AND fc.status = @Status
-                    WHERE f.organisation_id = @OrgId
-                      AND f.id = @FirId
-                      AND f.status = @Status
-                    ORDER BY fc.id DESC
-                    LIMIT 1";
-
-                return await _conn.QueryFirstOrDefaultAsync<FirResponseDto>(query, new
-                {
-                    OrgId = orgId,
-                    FirId = firId,
-                    Status = RecordStatus.Active
-                }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
-        }
-
-        /// <summary>
-        /// The workflow dimensions (the category) of one active record of a module table; null when there is none.
-        /// The table name is one of the fixed module tables named by the callers here.
-        /// </summary>
-        internal async Task<EntityWorkflowDimensionsDto> DimensionsById(string table, int orgId, int id)
-        {
-            bool isOpened = false;
-
-            try
-            {
-                isOpened = OpenConnection();
-
-                return await _conn.QueryFirstOrDefaultAsync<EntityWorkflowDimensionsDto>(
-                    "SELECT category_id AS CategoryTypeId FROM " + table + @"
-                      WHERE organisation_id = @OrgId AND id = @Id AND status = @Status;",
-                    new { OrgId = orgId, Id = id, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
-        }
-
-        /// <summary>
-        /// The ids of the organisation's active records of a module table in the given categories (none for none).
-        /// The table name is one of the fixed module tables named by the callers here.
-        /// </summary>
-        internal async Task<List<int>> RecordIdsByCategory(string table, int orgId, List<int> categoryIds)
-        {
-            if (categoryIds == null || !categoryIds.Any())
-                return new List<int>();
-
-            bool isOpened = false;
-
-            try
-            {
-                isOpened = OpenConnection();
-
-                var rows = await _conn.QueryAsync<int>(
-                    "SELECT id FROM " + table + @"
-                      WHERE organisation_id = @OrgId AND category_id IN @CategoryIds AND status = @Status;",
-                    new { OrgId = orgId, CategoryIds = categoryIds, Status = RecordStatus.Active }).ConfigureAwait(false);
-
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+                OrgId = orgId,
+                FirId = firId,
+                Status = RecordStatus.Active
+            }).ConfigureAwait(false);
         }
     }
 }

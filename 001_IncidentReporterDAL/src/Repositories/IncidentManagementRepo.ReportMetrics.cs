@@ -1,4 +1,3 @@
-using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using System;
@@ -10,16 +9,6 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class IncidentManagementRepo
     {
-        private class IncidentClassCountRow
-        {
-            public int SiteId { get; set; }
-            public string IncidentClass { get; set; }
-            public int PeriodCount { get; set; }
-            public int MtdCount { get; set; }
-            public int YtdCount { get; set; }
-            public int PendingCount { get; set; }
-        }
-
         /// <summary>
         /// Active incidents per site and report class, created in the period (last week or last
         /// month), month to date and year to date, and those (of any date) whose investigation has
@@ -28,15 +17,10 @@ namespace IncidentReporter.DAL.Repositories
         /// REPORTABLE (category 1, 2 or 3), FIRST_AID_HOSPITAL / FIRST_AID_OHC (category 4 or 5, or
         /// first aid; hospital when the treatment names a hospital).
         /// </summary>
-        private List<IncidentClassCountRow> GetIncidentClassCounts(int orgId, List<int> siteIds, DateTime periodStart, DateTime periodEnd,
+        private List<ReportCountRow> GetIncidentClassCounts(int orgId, List<int> siteIds, DateTime periodStart, DateTime periodEnd,
             DateTime monthStart, DateTime monthEnd, DateTime yearStart, DateTime yearEnd)
         {
-            if (siteIds == null || !siteIds.Any()) return new List<IncidentClassCountRow>();
-
-            const string sql = @"SELECT x.SiteId, x.IncidentClass,
-                                        CAST(COALESCE(SUM(x.created_on BETWEEN @PeriodStart AND @PeriodEnd), 0) AS SIGNED) AS PeriodCount,
-                                        CAST(COALESCE(SUM(x.created_on BETWEEN @MonthStart AND @MonthEnd), 0) AS SIGNED) AS MtdCount,
-                                        CAST(COALESCE(SUM(x.created_on BETWEEN @YearStart AND @YearEnd), 0) AS SIGNED) AS YtdCount,
+            return ModuleListQuery.ReportCounts(_conn, "x.SiteId, x.IncidentClass", "x.created_on", @",
                                         CAST(COALESCE(SUM(x.IsPending), 0) AS SIGNED) AS PendingCount
                                  FROM (
                                      SELECT i.site_id AS SiteId, i.created_on,
@@ -55,28 +39,7 @@ namespace IncidentReporter.DAL.Repositories
                                      WHERE i.organisation_id = @OrgId AND i.status = @ActiveStatus AND i.site_id IN @SiteIds
                                  ) x
                                  WHERE x.IncidentClass IS NOT NULL
-                                 GROUP BY x.SiteId, x.IncidentClass";
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return _conn.Query<IncidentClassCountRow>(sql, new
-                {
-                    OrgId = orgId,
-                    ActiveStatus = (int)RecordStatus.Active,
-                    SiteIds = siteIds,
-                    PeriodStart = periodStart,
-                    PeriodEnd = periodEnd,
-                    MonthStart = monthStart,
-                    MonthEnd = monthEnd,
-                    YearStart = yearStart,
-                    YearEnd = yearEnd
-                }).ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+                                 GROUP BY x.SiteId, x.IncidentClass", orgId, siteIds, periodStart, periodEnd, monthStart, monthEnd, yearStart, yearEnd);
         }
 
         /// <summary>

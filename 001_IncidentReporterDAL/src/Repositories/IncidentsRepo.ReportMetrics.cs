@@ -1,4 +1,3 @@
-using Dapper;
 using IncidentReporter.DAL.Models;
 using MySql.Data.MySqlClient;
 using System;
@@ -10,51 +9,17 @@ namespace IncidentReporter.DAL.Repositories
 {
     public partial class IncidentsRepo
     {
-        private class SafetyAlertCountRow
-        {
-            public int SiteId { get; set; }
-            public int PeriodCount { get; set; }
-            public int MtdCount { get; set; }
-            public int YtdCount { get; set; }
-        }
-
         /// <summary>
         /// Active safety alerts (incidents) per site created in the period (last week or last
         /// month), month to date and year to date.
         /// </summary>
-        private List<SafetyAlertCountRow> GetSafetyAlertCounts(int orgId, List<int> siteIds, DateTime periodStart, DateTime periodEnd,
+        private List<ReportCountRow> GetSafetyAlertCounts(int orgId, List<int> siteIds, DateTime periodStart, DateTime periodEnd,
             DateTime monthStart, DateTime monthEnd, DateTime yearStart, DateTime yearEnd)
         {
-            if (siteIds == null || !siteIds.Any()) return new List<SafetyAlertCountRow>();
-
-            const string sql = @"SELECT i.location_id AS SiteId,
-                                        CAST(COALESCE(SUM(i.created BETWEEN @PeriodStart AND @PeriodEnd), 0) AS SIGNED) AS PeriodCount,
-                                        CAST(COALESCE(SUM(i.created BETWEEN @MonthStart AND @MonthEnd), 0) AS SIGNED) AS MtdCount,
-                                        CAST(COALESCE(SUM(i.created BETWEEN @YearStart AND @YearEnd), 0) AS SIGNED) AS YtdCount
+            return ModuleListQuery.ReportCounts(_conn, "i.location_id AS SiteId", "i.created", @"
                                  FROM incidents i
                                  WHERE i.organisation_id = @OrgId AND i.status = @ActiveStatus AND i.location_id IN @SiteIds
-                                 GROUP BY i.location_id";
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return _conn.Query<SafetyAlertCountRow>(sql, new
-                {
-                    OrgId = orgId,
-                    ActiveStatus = (int)RecordStatus.Active,
-                    SiteIds = siteIds,
-                    PeriodStart = periodStart,
-                    PeriodEnd = periodEnd,
-                    MonthStart = monthStart,
-                    MonthEnd = monthEnd,
-                    YearStart = yearStart,
-                    YearEnd = yearEnd
-                }).ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+                                 GROUP BY i.location_id", orgId, siteIds, periodStart, periodEnd, monthStart, monthEnd, yearStart, yearEnd);
         }
 
         /// <summary>

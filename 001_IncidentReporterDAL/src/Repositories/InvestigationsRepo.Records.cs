@@ -72,44 +72,26 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>An active investigation of the organisation; null when there is none.</summary>
         public async Task<InvestigationDbo> GetInvestigationByIdAsync(int orgId, int investigationId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<InvestigationDbo>(
-                    "SELECT" + DetailsColumns + DetailsJoins + @"
-                     WHERE i.organisation_id = @OrgId AND i.id = @InvestigationId AND i.status = @Status
-                     LIMIT 1;",
-                    new { OrgId = orgId, InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<InvestigationDbo>(
+                "SELECT" + DetailsColumns + DetailsJoins + @"
+                 WHERE i.organisation_id = @OrgId AND i.id = @InvestigationId AND i.status = @Status
+                 LIMIT 1;",
+                new { OrgId = orgId, InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The active checks row of an investigation (the latest); null when there is none.</summary>
         public async Task<InvestigationChecksDbo> GetInvestigationChecksAsync(int investigationId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<InvestigationChecksDbo>(@"
-                    SELECT id AS Id, organisation_id AS OrganisationId, investigation_id AS InvestigationId, checks AS Checks,
-                           action_checks AS ActionChecks, list_page_checks AS ListPageChecks, transition_history AS TransitionHistory,
-                           created_on AS CreatedOn, modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy,
-                           status AS Status
-                    FROM investigation_checks
-                    WHERE investigation_id = @InvestigationId AND status = @Status
-                    ORDER BY id DESC
-                    LIMIT 1;",
-                    new { InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<InvestigationChecksDbo>(@"
+                SELECT id AS Id, organisation_id AS OrganisationId, investigation_id AS InvestigationId, checks AS Checks,
+                       action_checks AS ActionChecks, list_page_checks AS ListPageChecks, transition_history AS TransitionHistory,
+                       created_on AS CreatedOn, modified_on AS ModifiedOn, created_by AS CreatedBy, modified_by AS ModifiedBy,
+                       status AS Status
+                FROM investigation_checks
+                WHERE investigation_id = @InvestigationId AND status = @Status
+                ORDER BY id DESC
+                LIMIT 1;",
+                new { InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>The checks of an investigation's active checks row, as stored (JSON text).</summary>
@@ -175,26 +157,17 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<InvestigationResponseDto> GetInvestigationDetailsByIdAsync(int orgId, int investigationId, int moduleId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return await _conn.QueryFirstOrDefaultAsync<InvestigationResponseDto>(
-                    "SELECT" + DetailsColumns + @",
-                        o.organisation_name AS OrganisationName,
-                        ic.checks AS ConfigChecks,
-                        ic.action_checks AS ActionChecksString,
-                        ic.list_page_checks AS ListPageChecksString" + DetailsJoins + @"
-                     LEFT JOIN organisations o ON o.id = i.organisation_id
-                     WHERE i.organisation_id = @OrgId AND i.id = @InvestigationId AND i.status = @Status
-                     ORDER BY ic.id DESC
-                     LIMIT 1;",
-                    new { OrgId = orgId, InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await QueryFirstOrDefaultAsync<InvestigationResponseDto>(
+                "SELECT" + DetailsColumns + @",
+                    o.organisation_name AS OrganisationName,
+                    ic.checks AS ConfigChecks,
+                    ic.action_checks AS ActionChecksString,
+                    ic.list_page_checks AS ListPageChecksString" + DetailsJoins + @"
+                 LEFT JOIN organisations o ON o.id = i.organisation_id
+                 WHERE i.organisation_id = @OrgId AND i.id = @InvestigationId AND i.status = @Status
+                 ORDER BY ic.id DESC
+                 LIMIT 1;",
+                new { OrgId = orgId, InvestigationId = investigationId, Status = RecordStatus.Active }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -244,36 +217,12 @@ namespace IncidentReporter.DAL.Repositories
 
         public List<int> GetPendingWithMeInvestigationIds(int orgId, int moduleId, int currentUserId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    _conn, orgId, moduleId, currentUserId,
-                    "investigations", "investigation_checks", "investigation_id",
-                    "investigation_state", "investigation_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithMeIds(orgId, moduleId, currentUserId, "investigations", "investigation_checks", "investigation_id", "investigation_state", "investigation_state_type_id");
         }
 
         public Dictionary<int, string> GetPendingWithNames(int orgId, int moduleId, List<int> investigationIds)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithQueryHelper.GetPendingWithNameMap(
-                    _conn, orgId, moduleId, investigationIds,
-                    "investigations", "investigation_checks", "investigation_id",
-                    "investigation_state", "investigation_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithNames(orgId, moduleId, investigationIds, "investigations", "investigation_checks", "investigation_id", "investigation_state", "investigation_state_type_id");
         }
 
         /// <summary>
@@ -328,23 +277,14 @@ namespace IncidentReporter.DAL.Repositories
             // PageNumber is the page (from 1) here; paging needs both it and a limit.
             bool hasPaging = filter.PageNumber > 0 && filter.PageLimit > 0;
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var result = await list.RunAsync<InvestigationDbo>(_conn, DetailsColumns + @",
-                    u.display_name AS CreatedByName,
-                    ic.action_checks AS ActionChecks,
-                    ic.list_page_checks AS ListPageChecksString",
-                    DetailsJoins + " LEFT JOIN users u ON u.id = i.created_by",
-                    sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder),
-                    hasPaging ? (filter.PageNumber - 1) * filter.PageLimit : 0, hasPaging ? filter.PageLimit : 0).ConfigureAwait(false);
-                return new GetInvestigationListDto { Investigations = result.Rows, RecordCount = result.Count };
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            var result = await list.RunAsync<InvestigationDbo>(_conn, DetailsColumns + @",
+                u.display_name AS CreatedByName,
+                ic.action_checks AS ActionChecks,
+                ic.list_page_checks AS ListPageChecksString",
+                DetailsJoins + " LEFT JOIN users u ON u.id = i.created_by",
+                sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder),
+                hasPaging ? (filter.PageNumber - 1) * filter.PageLimit : 0, hasPaging ? filter.PageLimit : 0).ConfigureAwait(false);
+            return new GetInvestigationListDto { Investigations = result.Rows, RecordCount = result.Count };
         }
 
         /// <summary>Soft-deletes an active investigation and its checks; the number of investigation rows changed.</summary>
@@ -370,19 +310,7 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Every investigation uid of the organisation (whatever its status), for the next serial.</summary>
         public async Task<List<string>> GetExistingInvestigationsUidsAsync(int orgId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var rows = await _conn.QueryAsync<string>(
-                    "SELECT uid FROM investigations WHERE organisation_id = @OrgId AND uid IS NOT NULL;",
-                    new { OrgId = orgId }).ConfigureAwait(false);
-                return rows.ToList();
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return await ExistingUids("investigations", orgId).ConfigureAwait(false);
         }
     }
 }

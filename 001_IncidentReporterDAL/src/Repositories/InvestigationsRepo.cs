@@ -23,13 +23,13 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>The workflow dimensions of one active investigation (its category); null when there is none.</summary>
         public Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromInvestigationByIdAsync(int orgId, int investigationId)
         {
-            return new FirRepo(_conn).DimensionsById("investigations", orgId, investigationId);
+            return DimensionsById("investigations", orgId, investigationId);
         }
 
         /// <summary>The ids of the organisation's active investigations in the given categories.</summary>
         public Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
         {
-            return new FirRepo(_conn).RecordIdsByCategory("investigations", orgId, categoryIds);
+            return RecordIdsByCategory("investigations", orgId, categoryIds);
         }
     }
 }

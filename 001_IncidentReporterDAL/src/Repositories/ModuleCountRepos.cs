@@ -27,17 +27,6 @@ namespace IncidentReporter.DAL.Repositories
         {
             return CountByCategory("fir", orgId, siteId, categoryIds, startDate, endDate);
         }
-
-        internal Task<int> CountByCategory(string table, int orgId, int siteId, List<int> categoryIds, DateTime startDate, DateTime endDate)
-        {
-            if (categoryIds == null || categoryIds.Count == 0)
-                return Task.FromResult(0);
-            // The table name is one of the fixed module tables named by the callers here.
-            return ExecuteScalarAsync("SELECT COUNT(*) FROM " + table + @"
-                                       WHERE organisation_id = @OrgId AND site_id = @SiteId AND category_id IN @CategoryIds
-                                         AND status = 1 AND created_on BETWEEN @StartDate AND @EndDate;",
-                new { OrgId = orgId, SiteId = siteId, CategoryIds = categoryIds, StartDate = startDate, EndDate = endDate });
-        }
     }
 
     /// <summary>
@@ -58,7 +47,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public Task<int> GetActionTrackerCountByCategoryIds(int orgId, int siteId, List<int> categoryIds, DateTime startDate, DateTime endDate)
         {
-            return new FirRepo(_conn).CountByCategory("action_trackers", orgId, siteId, categoryIds, startDate, endDate);
+            return CountByCategory("action_trackers", orgId, siteId, categoryIds, startDate, endDate);
         }
     }
 

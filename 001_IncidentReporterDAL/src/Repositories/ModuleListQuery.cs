@@ -1,8 +1,8 @@
 using Dapper;
 using IncidentReporter.DAL.Models;
-using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -103,10 +103,51 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>
-        /// Runs "SELECT columns FROM ... WHERE ... ORDER BY ..." with LIMIT offset, limit when a limit is given, and
-        /// returns the rows and the number of all matching rows.
+        /// The report counts per site (and class) of a module table: "SELECT keys," then the records created in the
+        /// period, month to date and year to date (sums over the creation column), then the caller's rest (further
+        /// columns, FROM, WHERE, GROUP BY) with @OrgId, @ActiveStatus, @SiteIds and the periods' bounds as parameters.
+        /// No site gives no rows.
         /// </summary>
-        public async Task<(List<T> Rows, int Count)> RunAsync<T>(MySqlConnection conn, string columns, string from, string orderBy, int offset, int limit)
+        public static List<ReportCountRow> ReportCounts(IDbConnection conn, string keys, string createdColumn, string rest, int orgId,
+            List<int> siteIds, DateTime periodStart, DateTime periodEnd, DateTime monthStart, DateTime monthEnd, DateTime yearStart, DateTime yearEnd)
+        {
+            if (siteIds == null || !siteIds.Any()) return new List<ReportCountRow>();
+
+            string sql = "SELECT " + keys + @",
+                CAST(COALESCE(SUM(" + createdColumn + @" BETWEEN @PeriodStart AND @PeriodEnd), 0) AS SIGNED) AS PeriodCount,
+                CAST(COALESCE(SUM(" + createdColumn + @" BETWEEN @MonthStart AND @MonthEnd), 0) AS SIGNED) AS MtdCount,
+                CAST(COALESCE(SUM(" + createdColumn + @" BETWEEN @YearStart AND @YearEnd), 0) AS SIGNED) AS YtdCount" + rest;
+            bool opened = conn.State == ConnectionState.Closed;
+            if (opened)
+                conn.Open();
+            try
+            {
+                return conn.Query<ReportCountRow>(sql, new
+                {
+                    OrgId = orgId,
+                    ActiveStatus = (int)RecordStatus.Active,
+                    SiteIds = siteIds,
+                    PeriodStart = periodStart,
+                    PeriodEnd = periodEnd,
+                    MonthStart = monthStart,
+                    MonthEnd = monthEnd,
+                    YearStart = yearStart,
+                    YearEnd = yearEnd
+                }).ToList();
+            }
+            finally
+            {
+                if (opened)
+                    conn.Close();
+            }
+        }
+
+        /// <summary>
+        /// Runs "SELECT columns FROM ... WHERE ... ORDER BY ..." with LIMIT offset, limit when a limit is given, and
+        /// returns the rows and the number of all matching rows. A closed connection is opened for the call and
+        /// closed after it; an open one (a caller's) stays open.
+        /// </summary>
+        public async Task<(List<T> Rows, int Count)> RunAsync<T>(IDbConnection conn, string columns, string from, string orderBy, int offset, int limit)
         {
             string query = "SELECT" + columns + from + Where + " ORDER BY " + orderBy;
             if (limit > 0)
@@ -116,11 +157,33 @@ namespace IncidentReporter.DAL.Repositories
                 Parameters.Add("PageLimit", limit);
             }
 
-            var rows = (await conn.QueryAsync<T>(query + ";", Parameters).ConfigureAwait(false)).ToList();
-            int count = limit > 0
-                ? await conn.ExecuteScalarAsync<int>("SELECT COUNT(*)" + from + Where + ";", Parameters).ConfigureAwait(false)
-                : rows.Count;
-            return (rows, count);
+            bool opened = conn.State == ConnectionState.Closed;
+            if (opened)
+                conn.Open();
+            try
+            {
+                var rows = (await conn.QueryAsync<T>(query + ";", Parameters).ConfigureAwait(false)).ToList();
+                int count = limit > 0
+                    ? await conn.ExecuteScalarAsync<int>("SELECT COUNT(*)" + from + Where + ";", Parameters).ConfigureAwait(false)
+                    : rows.Count;
+                return (rows, count);
+            }
+            finally
+            {
+                if (opened)
+                    conn.Close();
+            }
         }
+    }
+
+    /// <summary>One row of ModuleListQuery.ReportCounts: a site's (and class's) counts.</summary>
+    internal sealed class ReportCountRow
+    {
+        public int SiteId { get; set; }
+        public string IncidentClass { get; set; }
+        public int PeriodCount { get; set; }
+        public int MtdCount { get; set; }
+        public int YtdCount { get; set; }
+        public int PendingCount { get; set; }
     }
 }

@@ -13,13 +13,13 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>The workflow dimensions of one active alert (its category); null when there is none.</summary>
         public Task<EntityWorkflowDimensionsDto> GetDimensionsDataFromSafetyAlertByIdAsync(int orgId, int safetyAlertId)
         {
-            return new FirRepo(_conn).DimensionsById("safety_alerts", orgId, safetyAlertId);
+            return DimensionsById("safety_alerts", orgId, safetyAlertId);
         }
 
         /// <summary>The ids of the organisation's active alerts in the given categories.</summary>
         public Task<List<int>> GetRecordIdsByCategoryIdsAsync(int orgId, List<int> categoryIds)
         {
-            return new FirRepo(_conn).RecordIdsByCategory("safety_alerts", orgId, categoryIds);
+            return RecordIdsByCategory("safety_alerts", orgId, categoryIds);
         }
     }
 }

@@ -222,40 +222,17 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Every alert uid of the organisation (whatever its status), for the next serial.</summary>
         public async Task<List<string>> GetExistingSafetyAlertUids(int orgId)
         {
-            return await QueryListAsync<string>(
-                "SELECT uid FROM safety_alerts WHERE organisation_id = @OrgId AND uid IS NOT NULL;", new { OrgId = orgId }).ConfigureAwait(false);
+            return await ExistingUids("safety_alerts", orgId).ConfigureAwait(false);
         }
 
         public List<int> GetPendingWithMeSafetyAlertIds(int orgId, int moduleId, int currentUserId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    _conn, orgId, moduleId, currentUserId,
-                    "safety_alerts", "safety_alert_checks", "safety_alert_id", "alert_state", "alert_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithMeIds(orgId, moduleId, currentUserId, "safety_alerts", "safety_alert_checks", "safety_alert_id", "alert_state", "alert_state_type_id");
         }
 
         public Dictionary<int, string> GetPendingWithNames(int orgId, int moduleId, List<int> alertIds)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithQueryHelper.GetPendingWithNameMap(
-                    _conn, orgId, moduleId, alertIds,
-                    "safety_alerts", "safety_alert_checks", "safety_alert_id", "alert_state", "alert_state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithNames(orgId, moduleId, alertIds, "safety_alerts", "safety_alert_checks", "safety_alert_id", "alert_state", "alert_state_type_id");
         }
 
         /// <summary>The number of active action trackers raised from each of the given alerts (alerts with none give no entry).</summary>
@@ -329,24 +306,15 @@ namespace IncidentReporter.DAL.Repositories
                 default: sortColumn = "sa.id"; break;
             }
 
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                var result = list.RunAsync<SafetyAlertsDbo>(_conn, AlertColumns + @",
-                    (SELECT sc.action_checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS ActionChecks,
-                    (SELECT sc.list_page_checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS ListPageChecks,
-                    (SELECT GROUP_CONCAT(au.display_name ORDER BY au.display_name SEPARATOR ', ') FROM safety_alert_assignees aa
-                       INNER JOIN users au ON au.id = aa.user_id WHERE aa.safety_alert_id = sa.id AND aa.status = @Status) AS AssignedToName",
-                    AlertJoins, sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder), filter.PageNumber, filter.PageLimit)
-                    .GetAwaiter().GetResult();
-                recordCount = result.Count;
-                return result.Rows;
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            var result = list.RunAsync<SafetyAlertsDbo>(_conn, AlertColumns + @",
+                (SELECT sc.action_checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS ActionChecks,
+                (SELECT sc.list_page_checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS ListPageChecks,
+                (SELECT GROUP_CONCAT(au.display_name ORDER BY au.display_name SEPARATOR ', ') FROM safety_alert_assignees aa
+                   INNER JOIN users au ON au.id = aa.user_id WHERE aa.safety_alert_id = sa.id AND aa.status = @Status) AS AssignedToName",
+                AlertJoins, sortColumn + " " + ModuleListQuery.SortOrder(filter.SortingOrder), filter.PageNumber, filter.PageLimit)
+                .GetAwaiter().GetResult();
+            recordCount = result.Count;
+            return result.Rows;
         }
 
         /// <summary>The number of the filter's alerts in each state type (alerts with no state type are left out).</summary>
@@ -377,27 +345,17 @@ namespace IncidentReporter.DAL.Repositories
 
             for (var offset = 0; ; offset += batchSize)
             {
-                List<SafetyAlertExportRow> rows;
-                bool isOpened = false;
-                try
-                {
-                    isOpened = OpenConnection();
-                    var result = await list.RunAsync<SafetyAlertExportRow>(_conn, @"
-                        sa.uid AS Uid, sa.created_on AS CreatedOn, COALESCE(sa.modified_on, sa.created_on) AS ModifiedOn,
-                        il.location_name AS LocationName, cc.name AS CategoryName, sa.description AS Description,
-                        CASE WHEN sa.is_anonymous = 1 THEN 'Anonymous' ELSE u.display_name END AS ReportedByName,
-                        sa.alert_state AS AlertState, COALESCE(sa.alert_timestamp, sa.created_on) AS AlertTimestamp,
-                        COALESCE(sa.due_date, sa.created_on) AS DueDate, COALESCE(sa.modified_on, sa.created_on) AS ResolvedOn,
-                        (SELECT GROUP_CONCAT(au.display_name ORDER BY au.display_name SEPARATOR ', ') FROM safety_alert_assignees aa
-                           INNER JOIN users au ON au.id = aa.user_id WHERE aa.safety_alert_id = sa.id AND aa.status = @Status) AS AssignedToName,
-                        (SELECT sc.checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS Checks",
-                        AlertJoins, "sa.id DESC", offset, batchSize).ConfigureAwait(false);
-                    rows = result.Rows;
-                }
-                finally
-                {
-                    CloseConnection(isOpened);
-                }
+                var result = await list.RunAsync<SafetyAlertExportRow>(_conn, @"
+                    sa.uid AS Uid, sa.created_on AS CreatedOn, COALESCE(sa.modified_on, sa.created_on) AS ModifiedOn,
+                    il.location_name AS LocationName, cc.name AS CategoryName, sa.description AS Description,
+                    CASE WHEN sa.is_anonymous = 1 THEN 'Anonymous' ELSE u.display_name END AS ReportedByName,
+                    sa.alert_state AS AlertState, COALESCE(sa.alert_timestamp, sa.created_on) AS AlertTimestamp,
+                    COALESCE(sa.due_date, sa.created_on) AS DueDate, COALESCE(sa.modified_on, sa.created_on) AS ResolvedOn,
+                    (SELECT GROUP_CONCAT(au.display_name ORDER BY au.display_name SEPARATOR ', ') FROM safety_alert_assignees aa
+                       INNER JOIN users au ON au.id = aa.user_id WHERE aa.safety_alert_id = sa.id AND aa.status = @Status) AS AssignedToName,
+                    (SELECT sc.checks FROM safety_alert_checks sc WHERE sc.safety_alert_id = sa.id AND sc.status = @Status ORDER BY sc.id DESC LIMIT 1) AS Checks",
+                    AlertJoins, "sa.id DESC", offset, batchSize).ConfigureAwait(false);
+                var rows = result.Rows;
 
                 if (rows.Count == 0)
                     break;

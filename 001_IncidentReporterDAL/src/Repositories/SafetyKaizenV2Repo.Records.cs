@@ -5,7 +5,6 @@ using IncidentReporter.DAL.Models.DTOs.SafetyKaizenV2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace IncidentReporter.DAL.Repositories
@@ -22,13 +21,15 @@ namespace IncidentReporter.DAL.Repositories
                        sk.created_on AS CreatedOn, sk.modified_on AS ModifiedOn, sk.created_by AS CreatedBy,
                        sk.modified_by AS ModifiedBy, sk.status AS Status";
 
-        const string SelectResponse = @"
-                SELECT sk.id AS Id, sk.organisation_id AS OrganisationId, sk.site_id AS SiteId, il.location_name AS SiteName,
+        const string ResponseColumns = @"
+                       sk.id AS Id, sk.organisation_id AS OrganisationId, sk.site_id AS SiteId, il.location_name AS SiteName,
                        sk.category_id AS CategoryId, cc.name AS CategoryName, sk.uid AS Uid, sk.state AS StateName,
                        sk.state_type_id AS StateTypeId, u.display_name AS InitiatedByName,
                        sk.created_on AS CreatedOn, sk.modified_on AS ModifiedOn, sk.created_by AS CreatedBy,
                        sk.modified_by AS ModifiedBy, sk.status AS Status,
-                       chk.checks AS ChecksString, chk.action_checks AS ActionChecksString, chk.list_page_checks AS ListPageChecksString
+                       chk.checks AS ChecksString, chk.action_checks AS ActionChecksString, chk.list_page_checks AS ListPageChecksString";
+
+        const string ResponseJoins = @"
                 FROM safety_kaizen_v2 sk
                 LEFT JOIN incident_locations il ON il.id = sk.site_id
                 LEFT JOIN category_configurations cc ON cc.id = sk.category_id
@@ -110,7 +111,7 @@ namespace IncidentReporter.DAL.Repositories
         public async Task<SafetyKaizenV2ResponseDto> GetDetailsByIdAsync(int orgId, int id)
         {
             return await ExecuteQueryAsync(connection => connection.QueryFirstOrDefaultAsync<SafetyKaizenV2ResponseDto>(
-                SelectResponse + @"
+                "SELECT" + ResponseColumns + ResponseJoins + @"
                 WHERE sk.id = @Id AND sk.organisation_id = @OrgId AND sk.status = @Status
                 LIMIT 1",
                 new { Id = id, OrgId = orgId, Status = RecordStatus.Active })).ConfigureAwait(false);
@@ -140,43 +141,17 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Every UID the organisation has used, deleted kaizens included, so a serial is never reused.</summary>
         public async Task<List<string>> GetExistingUidsAsync(int orgId)
         {
-            return await ExecuteQueryAsync(async connection => (await connection.QueryAsync<string>(
-                "SELECT uid FROM safety_kaizen_v2 WHERE organisation_id = @OrgId AND uid IS NOT NULL",
-                new { OrgId = orgId }).ConfigureAwait(false)).ToList()).ConfigureAwait(false);
+            return await ExistingUids("safety_kaizen_v2", orgId).ConfigureAwait(false);
         }
 
         public List<int> GetPendingWithMeKaizenIds(int orgId, int moduleId, int currentUserId)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithMeQueryHelper.GetPendingWithMeEntityIds(
-                    _conn, orgId, moduleId, currentUserId,
-                    "safety_kaizen_v2", "safety_kaizen_v2_checks", "safety_kaizen_v2_id",
-                    "state", "state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithMeIds(orgId, moduleId, currentUserId, "safety_kaizen_v2", "safety_kaizen_v2_checks", "safety_kaizen_v2_id", "state", "state_type_id");
         }
 
         public Dictionary<int, string> GetPendingWithNames(int orgId, int moduleId, List<int> entityIds)
         {
-            bool isOpened = false;
-            try
-            {
-                isOpened = OpenConnection();
-                return PendingWithQueryHelper.GetPendingWithNameMap(
-                    _conn, orgId, moduleId, entityIds,
-                    "safety_kaizen_v2", "safety_kaizen_v2_checks", "safety_kaizen_v2_id",
-                    "state", "state_type_id", "category_id", "created_by");
-            }
-            finally
-            {
-                CloseConnection(isOpened);
-            }
+            return PendingWithNames(orgId, moduleId, entityIds, "safety_kaizen_v2", "safety_kaizen_v2_checks", "safety_kaizen_v2_id", "state", "state_type_id");
         }
 
         /// <summary>
@@ -185,24 +160,15 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<SafetyKaizenV2ListResult> GetAllAsync(int orgId, SafetyKaizenV2FilterParamDto filter)
         {
-            var sql = new StringBuilder(SelectResponse + " WHERE sk.organisation_id = @OrgId AND sk.status = @Status");
-            var p = new DynamicParameters();
-            p.Add("OrgId", orgId);
-            p.Add("Status", RecordStatus.Active);
-
-            if (filter.SiteIds != null && filter.SiteIds.Any()) { sql.Append(" AND sk.site_id IN @SiteIds"); p.Add("SiteIds", filter.SiteIds); }
-            if (filter.CategoryIds != null && filter.CategoryIds.Any()) { sql.Append(" AND sk.category_id IN @CategoryIds"); p.Add("CategoryIds", filter.CategoryIds); }
-            if (filter.StatusTypeIds != null && filter.StatusTypeIds.Any()) { sql.Append(" AND sk.state_type_id IN @StatusTypeIds"); p.Add("StatusTypeIds", filter.StatusTypeIds); }
-            if (filter.InitiatedBy != null && filter.InitiatedBy.Any()) { sql.Append(" AND sk.created_by IN @InitiatedBy"); p.Add("InitiatedBy", filter.InitiatedBy); }
-            if (filter.PendingWithMeIds != null && filter.PendingWithMeIds.Any()) { sql.Append(" AND sk.id IN @PendingWithMeIds"); p.Add("PendingWithMeIds", filter.PendingWithMeIds); }
-            if (filter.ShowOwnUserId.HasValue) { sql.Append(" AND sk.created_by = @ShowOwnUserId"); p.Add("ShowOwnUserId", filter.ShowOwnUserId); }
-            if (filter.FromDate.HasValue) { sql.Append(" AND sk.created_on >= @FromDate"); p.Add("FromDate", filter.FromDate); }
-            if (filter.ToDate.HasValue) { sql.Append(" AND sk.created_on <= @ToDate"); p.Add("ToDate", filter.ToDate); }
-            if (!string.IsNullOrWhiteSpace(filter.SearchTerm))
-            {
-                sql.Append(" AND (sk.uid LIKE @SearchTerm OR il.location_name LIKE @SearchTerm OR cc.name LIKE @SearchTerm OR sk.state LIKE @SearchTerm OR u.display_name LIKE @SearchTerm)");
-                p.Add("SearchTerm", "%" + filter.SearchTerm.Trim() + "%");
-            }
+            var list = new ModuleListQuery("sk", orgId);
+            list.In("sk.site_id", "SiteIds", filter.SiteIds);
+            list.In("sk.category_id", "CategoryIds", filter.CategoryIds);
+            list.In("sk.state_type_id", "StatusTypeIds", filter.StatusTypeIds);
+            list.In("sk.created_by", "InitiatedBy", filter.InitiatedBy);
+            list.In("sk.id", "PendingWithMeIds", filter.PendingWithMeIds);
+            list.Owner("sk.created_by", filter.ShowOwnUserId);
+            list.Period("sk.created_on", filter.FromDate, filter.ToDate);
+            list.Search(filter.SearchTerm, "sk.uid", "il.location_name", "cc.name", "sk.state", "u.display_name");
             if (filter.AssociationFilters != null)
             {
                 for (int i = 0; i < filter.AssociationFilters.Count; i++)
@@ -210,13 +176,13 @@ namespace IncidentReporter.DAL.Repositories
                     var af = filter.AssociationFilters[i];
                     if (af.TargetRecordIds == null || !af.TargetRecordIds.Any())
                         continue;
-                    sql.Append($@" AND EXISTS (SELECT 1 FROM module_record_associations mra
+                    list.And($@"EXISTS (SELECT 1 FROM module_record_associations mra
                         WHERE mra.source_record_id = sk.id AND mra.organisation_id = @OrgId
                           AND mra.source_module_id = (SELECT id FROM mimeto_modules WHERE name = 'Safety Kaizen V2' LIMIT 1)
                           AND mra.target_module_id = @TargetModuleId_{i} AND mra.target_record_id IN @TargetRecordIds_{i}
                           AND mra.status = @Status)");
-                    p.Add($"TargetModuleId_{i}", af.TargetModuleId);
-                    p.Add($"TargetRecordIds_{i}", af.TargetRecordIds);
+                    list.Parameters.Add($"TargetModuleId_{i}", af.TargetModuleId);
+                    list.Parameters.Add($"TargetRecordIds_{i}", af.TargetRecordIds);
                 }
             }
 
@@ -230,23 +196,11 @@ namespace IncidentReporter.DAL.Repositories
                         sorts.Add(column + (string.Equals(filter.SortingOrder[i], "DESC", StringComparison.OrdinalIgnoreCase) ? " DESC" : " ASC"));
                 }
             }
-            sql.Append(sorts.Any() ? " ORDER BY " + string.Join(", ", sorts) : " ORDER BY sk.id DESC");
-
-            string countSql = "SELECT COUNT(1) FROM (" + sql + ") matched";
             bool paged = filter.PageNumber.HasValue && filter.PageLimit.HasValue && filter.PageLimit.Value > 0;
-            if (paged)
-            {
-                sql.Append(" LIMIT @Offset, @PageLimit");
-                p.Add("Offset", (Math.Max(filter.PageNumber.Value, 1) - 1) * filter.PageLimit.Value);
-                p.Add("PageLimit", filter.PageLimit.Value);
-            }
-
-            return await ExecuteQueryAsync(async connection =>
-            {
-                var list = (await connection.QueryAsync<SafetyKaizenV2ResponseDto>(sql.ToString(), p).ConfigureAwait(false)).ToList();
-                int count = await connection.ExecuteScalarAsync<int>(countSql, p).ConfigureAwait(false);
-                return new SafetyKaizenV2ListResult { SafetyKaizenList = list, RecordCount = count };
-            }).ConfigureAwait(false);
+            var result = await ExecuteQueryAsync(connection => list.RunAsync<SafetyKaizenV2ResponseDto>(connection, ResponseColumns, ResponseJoins,
+                sorts.Any() ? string.Join(", ", sorts) : "sk.id DESC",
+                paged ? (Math.Max(filter.PageNumber.Value, 1) - 1) * filter.PageLimit.Value : 0, paged ? filter.PageLimit.Value : 0)).ConfigureAwait(false);
+            return new SafetyKaizenV2ListResult { SafetyKaizenList = result.Rows, RecordCount = result.Count };
         }
 
         /// <summary>The column a list may be sorted on, by the name the client sends; null for any other name.</summary>
