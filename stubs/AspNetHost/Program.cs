@@ -155,7 +155,10 @@ namespace AspNetHost
         public ResponseData Process(RequestData request)
         {
             var worker = new WorkerRequest(request);
-            HttpRuntime.ProcessRequest(worker);
+            // Mono's System.Web now and then throws from its error path (HttpApplication.ProcessError) after the
+            // request has ended; the response it ended with is the answer then, as IIS would send it.
+            try { HttpRuntime.ProcessRequest(worker); }
+            catch (Exception) when (worker.Done.WaitOne(TimeSpan.FromSeconds(5))) { }
             worker.Done.WaitOne();
             return worker.Response;
         }
