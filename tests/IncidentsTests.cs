@@ -100,8 +100,33 @@ namespace IncidentReporter.Tests
             Assert.Equal(1, (int)sites.Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["OpenAlert"]);
         }
 
-        // An organisation with a ticket category (division) open at every site, the Open/Resolve/Close statuses, and the
-        // signed-in user as its owner (a ticket is deleted by its organisation's owner).
+        // A site is created (with its QR codes), read, printed to its QR code PDF, exported and deleted.
+        [Fact]
+        public async Task SiteIsCreatedPrintedExportedAndDeleted()
+        {
+            var (s, _, _) = SetUpTickets();
+            string sites = "Organisations/" + s.OrgId + "/IncidentLocations";
+            string name = "Yard " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"LocationName\":\"" + name + "\",\"Address\":\"1 Dock Rd\",\"Latitude\":51.5,\"Longitude\":-0.1}"), "Request" } };
+            var created = await TestEnv.CallApi(HttpMethod.Post, sites, form, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST IncidentLocations: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Id"];
+
+            var read = await TestEnv.CallApi(HttpMethod.Get, sites + "/" + id, null, s.Token);
+            Assert.Equal(name, (string)read.Body?["Data"]?["Location"]?["LocationName"]);
+            var pdf = await TestEnv.CallApi(HttpMethod.Get, sites + "/" + id + "/QrcodeFile", null, s.Token);
+            string pdfFile = Path.Combine(TestEnv.Root, "out", "site", (string)pdf.Body?["Data"]?["ExportResponse"]?["FilePath"] ?? "none");
+            Assert.True(File.Exists(pdfFile) && File.ReadAllText(pdfFile).StartsWith("%PDF"), "QrcodeFile: " + TestEnv.Show(pdf));
+            var export = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Sites/Export", new { Column = new[] { "SiteId", "LocationName" } }, s.Token);
+            string csv = Path.Combine(TestEnv.Root, "out", "site", (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"] ?? "none");
+            Assert.True(File.Exists(csv) && File.ReadAllText(csv).Contains(name), "Sites/Export: " + TestEnv.Show(export));
+
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, sites + "/" + id, null, s.Token);
+            Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE IncidentLocations: " + TestEnv.Show(deleted));
+        }
+
+        // A paying organisation with a ticket category (division) open at every site, the Open/Resolve/Close statuses, and
+        // the signed-in user as its owner (a ticket is deleted by its organisation's owner).
         static (OrgSetupSession Session, int DivisionId, int ResolvedId) SetUpTickets()
         {
             var s = OrgSetupSession.Create("Tickets", "Sites");
@@ -113,6 +138,7 @@ namespace IncidentReporter.Tests
                     ", -1, id, " + divisionId + ", 1 FROM mimeto_modules WHERE name = 'Tickets' LIMIT 1");
                 Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
                 new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId, db).ExecuteNonQuery();
+                Insert(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)");
                 Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Open', 'Opened', 1, " + s.OrgId + ", 1)");
                 resolvedId = Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Resolve', 'Resolved', 2, " + s.OrgId + ", 1)");
                 Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Close', 'Closed', 3, " + s.OrgId + ", 1)");

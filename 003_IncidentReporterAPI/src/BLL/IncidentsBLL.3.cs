@@ -20,6 +20,10 @@ namespace IncidentReporter.API.BLL
             {
                 List<CheckListDetails> checkListData = new List<CheckListDetails>();
                 IncidentDBO data = _repo.GetIncidentById(incidentId);
+                // The repository gives no row (or Id 0) for a missing incident. The response is returned
+                // still marked Fail with no data, before any access check or related lookups run.
+                if (data == null || data.Id == 0)
+                    return response;
                 // A stored status takes precedence. The numeric position is cast to the enum only
                 // when no status is set and the position is a defined IncidentStatus member, so an
                 // unknown position leaves the status empty instead of holding an undefined enum
@@ -31,10 +35,6 @@ namespace IncidentReporter.API.BLL
                 List<IncidentDBO> similarIncidents = new List<IncidentDBO>();
                 var incidentAssignees = _repo.GetIncidentAssignees(incidentId);
                 data.AssignedToUsers = incidentAssignees.Select(user => user.AssignedTo).Distinct().ToList();
-                // The repository signals a missing incident with Id 0. The response is returned
-                // still marked Fail with no data, before any access check or related lookups run.
-                if (data != null && data.Id == 0)
-                    return response;
 
                 var userRepo = new DAL.Repositories.UsersRepo(_conn);
                 var currentUser = await userRepo.GetUserDetailsByUserIdAndOrgId(_currentUserDetails.CurentUserId, orgId);

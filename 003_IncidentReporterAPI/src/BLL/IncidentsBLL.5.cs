@@ -474,6 +474,7 @@ namespace IncidentReporter.API.BLL
             // The image is first written under the web root. It needs the request context and a
             // writable folder.
             string fullFilePath = HttpContext.Current.Server.MapPath(Path.Combine("~", filePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(fullFilePath));
             fileToWrite.Save(fullFilePath, System.Drawing.Imaging.ImageFormat.Png);
 
             // The same relative path serves as the storage key and as the return value. Callers

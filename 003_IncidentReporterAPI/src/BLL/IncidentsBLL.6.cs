@@ -401,7 +401,7 @@ namespace IncidentReporter.API.BLL
                 string organisationName = organisationRepo.GetOrganisationName(orgId);
                 string organisationTimeZone = organisationRepo.GetTimeZoneByOrgId(orgId);
 
-                string tempPdfFileName = System.IO.Path.Combine(ConfigurationManager.AppSettings["INCIDENTS_LOCATION_ATTACHMENTS_FOLDER"], $"{"TELMEVO_Site_"}{incidentLocationId}_{JsReportPdfExportHelper.GetExportTimestamp(organisationTimeZone)}{".pdf"}");
+                string tempPdfFileName = System.IO.Path.Combine(string.Format(ConfigurationManager.AppSettings["INCIDENTS_LOCATION_ATTACHMENTS_FOLDER"], orgId), $"{"TELMEVO_Site_"}{incidentLocationId}_{JsReportPdfExportHelper.GetExportTimestamp(organisationTimeZone)}{".pdf"}");
                 string tempPdfFilePath = HttpContext.Current.Server.MapPath(System.IO.Path.Combine("~", tempPdfFileName));
 
                 string qrTemplate = ConfigurationManager.AppSettings["EXPORT_SITE_PDF_TEMPLATE"];
