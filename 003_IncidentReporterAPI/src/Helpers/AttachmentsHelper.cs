@@ -227,16 +227,16 @@ namespace IncidentReporter.API.Helpers
             switch (type)
             {
                 case AttachmentType.Audio:
-                    size = organisationSettings.AudioSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["AUDIO_SIZE_DEFAULT"]);
+                    size = organisationSettings?.AudioSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["AUDIO_SIZE_DEFAULT"]);
                     break;
                 case AttachmentType.Video:
-                    size = organisationSettings.VideoSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["VIDEO_SIZE_DEFAULT"]);
+                    size = organisationSettings?.VideoSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["VIDEO_SIZE_DEFAULT"]);
                     break;
                 case AttachmentType.Image:
-                    size = organisationSettings.ImageSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["IMAGE_SIZE_DEFAULT"]);
+                    size = organisationSettings?.ImageSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["IMAGE_SIZE_DEFAULT"]);
                     break;
                 default:
-                    size = organisationSettings.FileSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["FILE_SIZE_DEFAULT"]);
+                    size = organisationSettings?.FileSize ?? Convert.ToDouble(ConfigurationManager.AppSettings["FILE_SIZE_DEFAULT"]);
                     break;
             }
 
