@@ -648,6 +648,7 @@ namespace IncidentReporter.API.BLL
                     // error sheets.
                     exportFileLocation = Path.Combine(ConfigurationManager.AppSettings["INCIDENTS_IMPORTS_FOLDER"], $"{"ImportTickets_"}{Guid.NewGuid()}{".csv"}");
                     var tempLocation = HttpContext.Current.Server.MapPath(Path.Combine("~", exportFileLocation));
+                    Directory.CreateDirectory(Path.GetDirectoryName(tempLocation));
                     ExcelHelper.WriteDataToCSVWithInstruction(invalidIncidentsDataTable, tempLocation, instructionLines);
 
                     // Uploading exported file to S3 server
