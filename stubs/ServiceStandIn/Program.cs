@@ -25,6 +25,7 @@
 //   - the Brirovel assistant (BRIROVEL_API_BASE_URL = http://127.0.0.1:8086/brirovel: Brirovel.cs).
 //   - the Superset server of the embedded dashboards (SUPERSET_URL = http://127.0.0.1:8086/superset: Superset.cs).
 //   - the Task Engine of the bulk exports (TASK_ENGINE_BASE_URL = http://127.0.0.1:8086: TaskEngine.cs).
+//   - the face recognition service of the attendance capture (FACE_RECOGNITION_BASE_URL = http://127.0.0.1:8086/face: FaceRecognition.cs).
 // Every request is recorded as one JSON line (time, method, path, query, headers, body) in <records>/requests.jsonl,
 // so a test can read what was sent. A path no service here knows gets 404 (and is recorded too).
 // Usage: mono ServiceStandIn.exe [port=8086] [records folder=.run/standin]
@@ -101,6 +102,12 @@ namespace ServiceStandIn
                 {
                     object json;
                     status = OblaLio.Describe(request.ContentType, request.Headers["X-API-Key"], body, out json);
+                    answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
+                }
+                else if (path.Equals("/face/recognize", StringComparison.OrdinalIgnoreCase) && method == "POST")
+                {
+                    object json;
+                    status = FaceRecognition.Recognize(request.ContentType, request.Headers["x-api-key"], body, connectionString, records, out json);
                     answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json));
                 }
                 else if (path.StartsWith("/api/v1/batches", StringComparison.OrdinalIgnoreCase))

@@ -381,10 +381,10 @@ namespace IncidentReporter.DAL.Models
 
     public class SwapParticipantsRequestDTO
     {
-        public string ParticipantIdsFromSourceToTarget { get; set; }
+        public List<int> ParticipantIdsFromSourceToTarget { get; set; }
         public int TargetBatchId { get; set; }
         public int SourceBatchId { get; set; }
-        public string ParticipantIdsFromTargetToSource { get; set; }
+        public List<int> ParticipantIdsFromTargetToSource { get; set; }
     }
 
     public class TniCourseBatchDto
