@@ -61,7 +61,7 @@ namespace ServiceStandIn
             using (var db = new MySqlConnection(connectionString))
             {
                 db.Open();
-                var cmd = new MySqlCommand("SELECT user_id, media_url FROM user_photos WHERE status = 1 AND user_id IS NOT NULL AND media_url IS NOT NULL", db);
+                var cmd = new MySqlCommand("SELECT user_id, media_url FROM user_photos WHERE status = 1 AND user_id IS NOT NULL AND media_url IS NOT NULL ORDER BY id", db);
                 using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                         photos.Add(new KeyValuePair<int, string>(reader.GetInt32(0), reader.GetString(1)));
