@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
@@ -76,6 +78,52 @@ namespace IncidentReporter.Tests
             var gone = await TestEnv.CallApi(HttpMethod.Delete, courses + "/" + courseId, null, s.Token);
             Assert.True((string)gone.Body?["Status"] == "Success", "DELETE Courses/{id}: " + TestEnv.Show(gone));
             Assert.DoesNotContain("Work at height", (await TestEnv.CallApi(HttpMethod.Get, courses + "?PageNumber=1&PageLimit=10", null, s.Token)).Body.ToString());
+        }
+
+        // The owner downloads the course quiz question workbook, fills a question into its Post-Training sheet and
+        // imports it to a course; the course's quiz exported again holds the question; a file that is no workbook is refused.
+        [Fact]
+        public async Task QuizQuestionsAreImportedFromTheTemplateAndExported()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); "
+                    + "INSERT INTO organisation_settings (organisation_id, image_size, file_size) VALUES (" + s.OrgId + ", 500, 500)", db).ExecuteNonQuery();
+            string courses = "Organisations/" + s.OrgId + "/Courses";
+            var created = await TestEnv.CallApi(HttpMethod.Post, courses, (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent(JsonConvert.SerializeObject(new
+            {
+                CourseName = "Fall arrest", CourseShortCode = "FA" + Guid.NewGuid().ToString("N").Substring(0, 5), IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA }
+            })), "Request" } }), s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Courses: " + TestEnv.Show(created));
+            string quiz = courses + "/" + (int)created.Body.SelectToken("$..Id") + "/QuizQuestions";
+
+            var template = await TestEnv.CallApi(HttpMethod.Get, courses + "/QuizQuestions/Template", null, s.Token);
+            Assert.True((string)template.Body?["Status"] == "Success", "GET QuizQuestions/Template: " + TestEnv.Show(template));
+            var workbook = new MemoryStream();
+            using (var file = File.OpenRead(Path.Combine(TestEnv.Root, "out", "site", (string)template.Body.SelectToken("$..FilePath")))) file.CopyTo(workbook);
+            using (var zip = new ZipArchive(workbook, ZipArchiveMode.Update, true))
+            {
+                var sheet = zip.GetEntry("xl/worksheets/sheet3.xml"); // the template's Post-Training Questions sheet
+                string xml;
+                using (var reader = new StreamReader(sheet.Open())) xml = reader.ReadToEnd();
+                string[] row = { "", "Where is the anchor point?", "Yes", "Single Choice", "Above the worker", "At the feet", "", "", "1" };
+                xml = xml.Replace("</row></sheetData>", "</row><row r=\"2\">" + string.Concat(row.Select((v, i) => v == "" ? "" : "<c r=\"" + (char)('A' + i) + "2\" t=\"inlineStr\"><is><t>" + v + "</t></is></c>")) + "</row></sheetData>");
+                sheet.Delete();
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet3.xml").Open())) writer.Write(xml);
+            }
+            Func<byte[], string, Func<HttpContent>> upload = (bytes, name) => () =>
+                new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } };
+
+            var imported = await TestEnv.CallApi(HttpMethod.Post, quiz + "/Import", upload(workbook.ToArray(), "quiz.xlsx"), s.Token);
+            Assert.True((string)imported.Body?["Status"] == "Success", "POST QuizQuestions/Import: " + TestEnv.Show(imported));
+            Assert.Equal(1, (int)imported.Body.SelectToken("$..QuestionsAdded"));
+
+            var exported = await TestEnv.CallApi(HttpMethod.Get, quiz + "/Export", null, s.Token);
+            Assert.True((string)exported.Body?["Status"] == "Success", "GET QuizQuestions/Export: " + TestEnv.Show(exported));
+            using (var zip = new ZipArchive(File.OpenRead(Path.Combine(TestEnv.Root, "out", "site", (string)exported.Body.SelectToken("$..FilePath")))))
+                Assert.Contains(zip.Entries, e => new StreamReader(e.Open()).ReadToEnd().Contains("Where is the anchor point?"));
+
+            Assert.Equal(400, (await TestEnv.CallApi(HttpMethod.Post, quiz + "/Import", upload(new byte[] { 1, 2, 3 }, "quiz.txt"), s.Token)).Status);
         }
     }
 }
