@@ -7516,6 +7516,11 @@ ALTER TABLE action_trackers
   ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
+-- training: the QR attendance of a training batch (TrainingAttendanceQrRepo.AddHistory) writes a history row's entity_type
+-- as the TniCommentEntityType name, CoursesRepo writes and reads it by number: an ENUM column of the type names in
+-- their order (1 = Tni) answers to both.
+ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM('Tni','TrainingRegister') NULL;
+
 -- ==================== end 003 ====================
 
 
