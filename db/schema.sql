@@ -7520,6 +7520,9 @@ ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id IN
 -- as the TniCommentEntityType name, CoursesRepo writes and reads it by number: an ENUM column of the type names in
 -- their order (1 = Tni) answers to both.
 ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM('Tni','TrainingRegister') NULL;
+-- PPERepo writes a PPE attachment's entity_type as the PPEEntityType name and reads it by number: an ENUM of the
+-- type names in their order (1 = PPEIssue).
+ALTER TABLE ppe_issue_attachments MODIFY COLUMN entity_type ENUM('PPEIssue','PPEItem','PpeComment') NULL;
 
 -- ==================== end 003 ====================
 
