@@ -131,7 +131,7 @@ namespace ServiceStandIn
                     return grey.Select(v => spread < 1e-6 ? 0 : (v - mean) / spread).ToArray();
                 }
             }
-            catch (ArgumentException)
+            catch (Exception) // not a picture libgdiplus can read
             {
                 return null;
             }
