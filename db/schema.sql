@@ -7516,6 +7516,14 @@ ALTER TABLE action_trackers
   ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
+-- training: the QR attendance of a training batch (TrainingAttendanceQrRepo.AddHistory) writes a history row's entity_type
+-- as the TniCommentEntityType name, CoursesRepo writes and reads it by number: an ENUM column of the type names in
+-- their order (1 = Tni) answers to both.
+ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM('Tni','TrainingRegister') NULL;
+-- PPERepo writes a PPE attachment's entity_type as the PPEEntityType name and reads it by number: an ENUM of the
+-- type names in their order (1 = PPEIssue).
+ALTER TABLE ppe_issue_attachments MODIFY COLUMN entity_type ENUM('PPEIssue','PPEItem','PpeComment') NULL;
+
 -- osha: the multi-site ticket counts (IncidentsRepo.GetMultiDashboardIncidentsCounts, POST Organisations/{orgId}/Incidents/Counts).
 -- The procedure counts the organisation's active tickets in the given statuses per site (an area under its site) into the
 -- session's table `@@TicketsCountForMultipleSites`, which the caller reads next on the same connection: JobsOpened all of
