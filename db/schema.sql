@@ -7592,6 +7592,10 @@ CREATE TABLE IF NOT EXISTS workflow_transition_notifications (
 ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
 
+-- visitors3: the pending-with-me filter of the environment management list (PendingWithMeQueryHelper) reads the actions
+-- taken on a record from its checks row, as the other V2 modules' checks tables have them.
+ALTER TABLE environment_management_checks_v2 ADD COLUMN IF NOT EXISTS `action_checks` TEXT NULL;
+
 -- ==================== end 003 ====================
 
 
