@@ -22,7 +22,7 @@ namespace IncidentReporter.Tests
 
         // At the gate: a visitor whose mobile number is a user's (added through the API) is registered and linked to that
         // user; a gate OTP is sent to the number through the gateway stand-in and verified once; the visitor's pass OTP
-        // (set on finishing the induction) issues the gate pass as a PDF, once.
+        // (issued when the visitor passes the site's induction quiz) issues the gate pass as a PDF, once.
         [Fact]
         public async Task VisitorGetsGateOtpAndGatePass()
         {
@@ -69,9 +69,23 @@ namespace IncidentReporter.Tests
             Assert.True((string)verified.Body?["Status"] == "Success" && (int)verified.Body["Data"]["Id"] == id, "POST GateVerifyOtp: " + TestEnv.Show(verified));
             Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, path + "/GateVerifyOtp", new { Otp = otp }, s.Token)).Body?["Status"]);
 
+            // The visitor passes the site's default visitor induction (a one-question post-training quiz), which issues the pass OTP.
+            int[] quiz;
             using (var db = TestEnv.OpenDb())
-                new MySqlCommand("UPDATE visitor_management SET pass_otp = '482913' WHERE id = " + id, db).ExecuteNonQuery();
-            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("482913"), "Otp" } };
+                quiz = new MySqlCommand("INSERT INTO courses (organisation_id, course_name, status) VALUES (" + s.OrgId + ", 'Induction', 1); SET @c = LAST_INSERT_ID(); " +
+                    "INSERT INTO course_batches (course_id, batch_name, site_id, status) VALUES (@c, 'Visitors', " + s.SiteA + ", 1); SET @b = LAST_INSERT_ID(); " +
+                    "INSERT INTO batch_sites (batch_id, site_id, status) VALUES (@b, " + s.SiteA + ", 1); INSERT INTO batch_participants (batch_id, user_id, status) VALUES (@b, " + userId + ", 1); " +
+                    "INSERT INTO pwa_default_courses (org_id, site_id, course_id, training_batch_id, user_type, status) VALUES (" + s.OrgId + ", " + s.SiteA + ", @c, @b, 'Visitor', 1); " +
+                    "INSERT INTO course_quiz_questions (course_id, quiz_type, question, multi_select, status) VALUES (@c, 2, 'Assembly point?', 0, 1); SET @q = LAST_INSERT_ID(); " +
+                    "INSERT INTO course_quiz_options (question_id, label, expected_answer, status) VALUES (@q, 'Gate A', 1, 1); SELECT CONCAT_WS(',', @c, @b, @q, LAST_INSERT_ID());", db)
+                    .ExecuteScalar().ToString().Split(',').Select(int.Parse).ToArray();
+            var passed = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Courses/" + quiz[0] + "/Batches/" + quiz[1] + "/Participants/" + userId + "/AnswerQuiz",
+                new { QuizType = 2, QuizAnswers = new[] { new { QuestionId = quiz[2], OptionIds = new[] { quiz[3] } } } }, s.Token);
+            Assert.True((string)passed.Body?["Data"]?["Result"] == "Pass", "POST AnswerQuiz: " + TestEnv.Show(passed));
+            string passOtp;
+            using (var db = TestEnv.OpenDb())
+                passOtp = (string)new MySqlCommand("SELECT pass_otp FROM visitor_management WHERE id = " + id, db).ExecuteScalar();
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent(passOtp), "Otp" } };
             var pass = await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/ExportPass", form, s.Token);
             Assert.True((string)pass.Body?["Status"] == "Success", "POST ExportPass: " + TestEnv.Show(pass));
             string pdf = Path.Combine(TestEnv.Root, "out", "site", ((string)pass.Body.SelectToken("$.Data.export.FilePath")).Replace('\\', '/'));

@@ -440,7 +440,7 @@ namespace IncidentReporter.DAL.Repositories
 
             if (induction != null)
             {
-                dto.InductionScore = induction.InductionScore;
+                dto.InductionScore = induction.InductionScore == null ? (decimal?)null : Convert.ToDecimal(induction.InductionScore, System.Globalization.CultureInfo.InvariantCulture);
                 dto.InductionResult = induction.InductionResult;
                 dto.InductionStatus = induction.InductionStatus;
             }
