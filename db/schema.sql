@@ -5561,68 +5561,6 @@ CREATE TABLE IF NOT EXISTS `user_images` (
   PRIMARY KEY (id)
 );
 
-CREATE TABLE IF NOT EXISTS `user_kpi_master` (
-  id INT NOT NULL AUTO_INCREMENT,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NOT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpi_master_config` (
-  id INT NOT NULL AUTO_INCREMENT,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  unit VARCHAR(50) NULL,
-  user_kpi_master_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpi_master_lookup` (
-  id INT NOT NULL AUTO_INCREMENT,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  description VARCHAR(255) NOT NULL,
-  mimeto_module_id INT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  unit VARCHAR(50) NULL,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpis` (
-  id INT NOT NULL AUTO_INCREMENT,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_numbers DECIMAL(18,2) NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NOT NULL,
-  start_date DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  user_id INT NOT NULL,
-  user_kpi_master_config_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  PRIMARY KEY (id)
-);
-
 CREATE TABLE IF NOT EXISTS `user_logins` (
   id INT NOT NULL AUTO_INCREMENT,
   `app_password` VARCHAR(255) NULL,
@@ -6402,6 +6340,222 @@ CREATE TABLE IF NOT EXISTS `zones` (
   `status` INT NULL,
   `zone_name` VARCHAR(255) NULL,
   PRIMARY KEY (id)
+);
+
+-- kpi: employee (user) and plant (site) KPIs (EmployeeKpiRepo; EmployeeKpiController, EMPLOYEE_KPI and PLANT_KPI).
+-- Lookups; masters with their per-lookup lines (expected number, unit, rating thresholds), sites and (employee)
+-- roles; each matching user's / site's KPI rows whose achieved numbers the sp_employeekpi_* / sp_plantkpi_*
+-- procedures or a manual entry (is_manual) write; the per-site daily and monthly counts (a month as its first day).
+CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
+  id INT NOT NULL AUTO_INCREMENT,
+  description VARCHAR(255) NOT NULL DEFAULT '',
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  kpi_master_name VARCHAR(255) NULL,
+  master_uid VARCHAR(50) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  title VARCHAR(255) NULL,
+  description TEXT NULL,
+  plant_kpi_master_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_config (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  user_kpi_master_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  expected_number INT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  user_kpi_master_id INT NOT NULL,
+  site_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_roles (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  user_kpi_master_id INT NOT NULL,
+  role_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpis (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  user_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_config_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_numbers DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  is_manual TINYINT(1) NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
+  id INT NOT NULL AUTO_INCREMENT,
+  description VARCHAR(255) NOT NULL DEFAULT '',
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  frequency VARCHAR(20) NULL,
+  is_computed TINYINT NOT NULL DEFAULT 0,
+  label VARCHAR(255) NULL,
+  position INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  kpi_master_name VARCHAR(255) NULL,
+  master_uid VARCHAR(50) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  plant_kpi_master_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  expected_number INT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  plant_kpi_master_id INT NOT NULL,
+  site_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS site_kpis (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_config_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_number DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  is_manual TINYINT(1) NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  kpi_date DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id),
+  UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
+);
+
+CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  kpi_month DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id),
+  UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
 );
 
 -- ==================== end 001 ====================
@@ -7521,269 +7675,6 @@ ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id IN
 
 
 -- ==================== 002 RenewalReminder ====================
-
--- Employee (user) KPIs: lookups, masters with their per-lookup configs, and each user's KPI rows
--- whose achieved numbers the sp_employeekpi_* procedures write (EMPLOYEE_KPI).
-CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  description VARCHAR(255) NOT NULL,
-  unit VARCHAR(50) NULL,
-  mimeto_module_id INT NULL,
-  category_id INT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL
-);
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpi_master (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpi_master_config (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  user_kpi_master_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  unit VARCHAR(50) NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpis (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  user_id INT NOT NULL,
-  user_kpi_master_config_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  start_date DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_numbers DECIMAL(18,2) NULL,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_config_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS expected_numbers DECIMAL(18,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
--- Plant (site) KPIs: lookups (the daily and monthly site KPI jobs compute those marked
--- is_computed, by frequency), masters with their configs, and each site's KPI rows whose achieved
--- numbers the sp_plantkpi_* procedures write (PLANT_KPI).
-CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  description VARCHAR(255) NOT NULL,
-  unit VARCHAR(50) NULL,
-  mimeto_module_id INT NULL,
-  category_id INT NULL,
-  frequency VARCHAR(20) NULL,
-  is_computed TINYINT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL
-);
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS frequency VARCHAR(20) NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS is_computed TINYINT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS plant_kpi_master (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  plant_kpi_master_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  unit VARCHAR(50) NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS site_kpis (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_config_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  start_date DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_number DECIMAL(18,2) NULL,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_config_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS expected_number DECIMAL(18,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
--- Per-site counts written by the daily and monthly site KPI jobs (PLANT_KPI): one row per site,
--- lookup and day (or month, stored as its first day).
-CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  kpi_date DATE NOT NULL,
-  count INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL,
-  UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
-);
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_date DATE NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-CREATE UNIQUE INDEX IF NOT EXISTS uq_daily_site_kpi ON daily_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_date);
-
-CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  kpi_month DATE NOT NULL,
-  count INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL,
-  UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
-);
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_month DATE NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-CREATE UNIQUE INDEX IF NOT EXISTS uq_monthly_site_kpi ON monthly_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_month);
 
 -- Attendance check-ins/check-outs and the per-user travel stats the midnight job builds from the
 -- last day's points (MIDNIGHT_EXECUTE, UserAttendanceStatsHelper).

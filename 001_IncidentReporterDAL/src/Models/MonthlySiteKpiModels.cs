@@ -7,7 +7,7 @@ namespace IncidentReporter.DAL.Models
     // it), with the members their readers use.
 
     /// <summary>A plant KPI lookup entry: its id, description, section label and order.</summary>
-    public class PlantKpiDBO
+    public partial class PlantKpiDBO
     {
         public int Id { get; set; }
         public string Description { get; set; }

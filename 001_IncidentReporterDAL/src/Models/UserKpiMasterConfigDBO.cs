@@ -1,7 +1,7 @@
 namespace IncidentReporter.DAL.Models
 {
     /// <summary>One KPI line of an organisation's KPI master (user_kpi_master_config).</summary>
-    public class UserKpiMasterConfigDBO
+    public partial class UserKpiMasterConfigDBO
     {
         public int Id { get; set; }
         public int OrganisationId { get; set; }

@@ -230,7 +230,7 @@ namespace IncidentReporter.DAL.Models
         public int UserKpiMasterLookupId { get; set; }
     }
 
-    public class UserKpiFlatDTO
+    public partial class UserKpiFlatDTO
     {
         public decimal? AchievedNumber { get; set; }
         public string Description { get; set; }

@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
             bool openConn = false;
             try
             {
-                const string sql = @"SELECT id AS Id, organisation_id AS OrganisationId, user_kpi_master_id AS UserKpiMasterId,
+                const string sql = @"SELECT id AS Id, organisation_id AS OrganisationId, user_kpi_master_id AS UserKpiMasterId, COALESCE(expected_number, 0) AS ExpectedNumber,
                                             user_kpi_master_lookup_id AS UserKpiMasterLookupId, unit AS Unit
                                      FROM user_kpi_master_config
                                      WHERE organisation_id = @OrgId AND user_kpi_master_id = @KpiMasterId AND status = 1";

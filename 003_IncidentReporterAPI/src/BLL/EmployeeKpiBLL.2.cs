@@ -95,7 +95,7 @@ namespace IncidentReporter.API.BLL
                         CreatedBy = currentUserId,
                         ModifiedOn = now,
                         ModifiedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     }).ToList();
 
                     await _repo.InsertPlantKpiConfig(configs);
@@ -108,12 +108,12 @@ namespace IncidentReporter.API.BLL
                 {
                     var siteEntries = request.SiteIds.Select(siteId => new PlantKpiMasterSitesDBO
                     {
-                        PlantKpiMasterId = masterId,
+                        KpiMasterId = masterId,
                         OrganisationId = orgId,
                         SiteId = siteId,
                         CreatedOn = now,
                         CreatedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     }).ToList();
 
                     await _repo.InsertPlantKpiSitesAsync(siteEntries);
@@ -127,7 +127,7 @@ namespace IncidentReporter.API.BLL
                     var masterConfig = await _repo.GetPlantKpiMasterConfigs(orgId, masterId);
                     // Site records are rebuilt only when sites were sent; with no sites the
                     // existing site records are not touched here.
-                    await HandlePlantKpisFromKpiMasterAsync(orgId, request.SiteIds, masterConfig, masterId,KpiEvent.UPDATE);
+                    await HandlePlantKpisFromKpiMasterAsync(orgId, request.SiteIds, masterConfig, masterId,KpiEvent.Update);
                 }
 
                 // Commit comes only after master, config, sites and site records are all written,
@@ -184,7 +184,7 @@ namespace IncidentReporter.API.BLL
             var masterConfigIds = config.Select(u=>u.Id).ToList();
             var plantMaster = await _repo.GetPlantKpiMasterById(masterId);
             // Delete existing records
-            if (type == KpiEvent.UPDATE)
+            if (type == KpiEvent.Update)
                 await _repo.softDeleteSiteKpiRecord(orgId, sites, lookupId, currentUserId, masterConfigIds);
 
             var siteKpis = new List<SiteKpiDBO>();
@@ -207,7 +207,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = now,
                         CreatedBy = currentUserId,
                         ModifiedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     });
                 }
             }

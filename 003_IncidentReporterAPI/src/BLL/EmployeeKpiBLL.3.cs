@@ -365,7 +365,7 @@ namespace IncidentReporter.API.BLL
                 string timezone = organisationRepo.GetTimeZoneByOrgId(orgId);
                 // The timestamp is shown in the organisation's time zone, so the file name matches
                 // the local date and time people expect there.
-                DateTime exportDate = DateTime.UtcNow.LocalTime(timezone);
+                DateTime exportDate = TimeConverter.LocalTime(DateTime.UtcNow, timezone);
 
                 // The file name holds only a timestamp in the configured format. Two exports in
                 // the same timestamp unit get the same name and path.

@@ -10,7 +10,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Response_Models;
 using MySql.Data.MySqlClient;
 using NLog;
 
@@ -49,7 +48,7 @@ namespace IncidentReporter.API.BLL
                 double avgRating = 0;
                 if (siteSummaries.ContainsKey(site))
                 {
-                    avgRating = siteSummaries[site];
+                    avgRating = (double)siteSummaries[site];
                 }
 
                 summaryRow[site] = GetRatingDisplay(avgRating);

@@ -123,7 +123,7 @@ namespace IncidentReporter.API.BLL
         {
             // Only the percentage unit adds a suffix, e.g. "Sales (Target: 80 %)"; other or null
             // units show the bare number.
-            var unitSuffix = (c.Unit.HasValue && c.Unit.Value == KpiUnitType.percentage) ? " %" : string.Empty;
+            var unitSuffix = (c.Unit.HasValue && c.Unit.Value == KpiUnitType.Percentage) ? " %" : string.Empty;
             return $"{c.Description} (Target: {c.ExpectedNumber}{unitSuffix})";
         }
 

@@ -365,11 +365,11 @@ namespace IncidentReporter.API.BLL
                 }
 
                 ExcelHelper.WriteDailySiteKpiReportToExcel(
-                    dataTable: dataTable,
+                    dt: dataTable,
                     filePath: physicalFilePath,
                     organisationName: organisation.OrganisationName,
-                    fromDate: data.FromDate,
-                    imagePath: organisationBannerUrl);
+                    reportMonthDate: data.FromDate,
+                    logoSource: organisationBannerUrl);
 
                 AttachmentsHelper.UploadFileToS3(physicalFilePath, filePath);
 

@@ -1,4 +1,3 @@
-using IncidentReporter.API.Common;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
@@ -12,12 +11,8 @@ using System.Threading.Tasks;
 
 namespace IncidentReporter.API.BLL
 {
-    public class EmployeeKpiBLL : BaseBLL
+    public partial class EmployeeKpiBLL : BaseBLL
     {
-        private EmployeeKpiRepo _repo;
-        private RequestParams _currentUserDetails;
-        private MySqlConnection _conn;
-
         public async Task<BaseResponse> UpdateDailySiteKpiDataAsync(DailySiteKpiUpdateDTO request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
@@ -122,12 +117,12 @@ namespace IncidentReporter.API.BLL
                     decimal achievedRating = CalculatePlantAchievedRating(
                         config.Unit,
                         item.AchievedNumber,
-                        config.Rating_0,
-                        config.Rating_1,
-                        config.Rating_2,
-                        config.Rating_3,
-                        config.Rating_4,
-                        config.Rating_5
+                        config.Rating0,
+                        config.Rating1,
+                        config.Rating2,
+                        config.Rating3,
+                        config.Rating4,
+                        config.Rating5
                     );
 
                     await _repo.UpdateSiteKpiManualValue(
@@ -526,7 +521,7 @@ namespace IncidentReporter.API.BLL
                         CreatedBy = currentUserId,
                         ModifiedOn = now,
                         ModifiedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     }).ToList();
 
                     await _repo.CreateUserKpiMasterConfig(configEntities, transaction);
@@ -539,12 +534,12 @@ namespace IncidentReporter.API.BLL
                 {
                     var siteEntities = request.SiteIds.Select(siteId => new UserKpiMasterSitesDBO
                     {
-                        UserKpiMasterId = masterId,
+                        KpiMasterId = masterId,
                         OrganisationId = orgId,
                         SiteId = siteId,
                         CreatedOn = now,
                         CreatedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     }).ToList();
 
                     await _repo.MapUserKpiMasterSites(siteEntities, transaction);
@@ -557,12 +552,12 @@ namespace IncidentReporter.API.BLL
                 {
                     var roleEntities = request.RoleIds.Select(roleId => new UserKpiMasterRolesDBO
                     {
-                        UserKpiMasterId = masterId,
+                        KpiMasterId = masterId,
                         OrganisationId = orgId,
                         RoleId = roleId,
                         CreatedOn = now,
                         CreatedBy = currentUserId,
-                        Status = RecordStatus.ACTIVE
+                        Status = RecordStatus.Active
                     }).ToList();
 
                     await _repo.MapUserKpiMasterRoles(roleEntities, transaction);

@@ -1,9 +1,5 @@
-using IncidentReporter.API.CacheHelper;
-using IncidentReporter.API.Configs;
-using IncidentReporter.API.Custom_Exceptions;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
-using IncidentReporter.API.Models.AWS.SQS;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
 using MySql.Data.MySqlClient;
@@ -98,14 +94,14 @@ namespace IncidentReporter.API.BLL
                 // 2. Bulk Save Configs (The Numbers)
                 if (request.ExpectedNumbers != null && request.ExpectedNumbers.Any())
                 {
-                    // Each config row carries the new master id in its Id property; the repository
-                    // call receives the whole list at once.
+                    // Each config row carries the new master id; the repository call receives the
+                    // whole list at once.
                     var configs = request.ExpectedNumbers.Select(c => new UserKpiMasterConfigDBO
                     {
                         UserKpiMasterLookupId = c.UserKpiMasterLookupId,
                         ExpectedNumber = c.ExpectedNumber,
                         OrganisationId = orgId,
-                        Id = masterId,
+                        UserKpiMasterId = masterId,
                         CreatedOn = DateTime.UtcNow,
                         CreatedBy = currentUserId,
                         ModifiedOn = DateTime.UtcNow,
@@ -170,7 +166,7 @@ namespace IncidentReporter.API.BLL
                 bool sendOnCreate = await GetSendNotificationOnCreateAsync(orgId);
                 if (sendOnCreate)
                 {
-                    await PublishKpiMasterCreatedAsync(orgId: orgId, masterId: masterId, masterUid: masterUid, newValue: "Low");
+                    await PublishKpiMasterCreatedAsync(orgId: orgId, masterId: masterId, masterUid: masterUid, priority: "Low");
                 }
 
                 response.Data = new { MasterId = masterId };
@@ -247,7 +243,7 @@ namespace IncidentReporter.API.BLL
                     {
                         var configs = request.ExpectedNumbers.Select(c => new UserKpiMasterConfigDBO
                         {
-                            Id = masterId,
+                            UserKpiMasterId = masterId,
                             OrganisationId = orgId,
                             UserKpiMasterLookupId = c.UserKpiMasterLookupId,
                             ExpectedNumber = c.ExpectedNumber,
@@ -430,7 +426,7 @@ namespace IncidentReporter.API.BLL
                     {
                         UserId = userId,
                         OrganisationId = orgId,
-                        ExpectedNumbers = c.ExpectedNumber,
+                        ExpectedNumbers = c.ExpectedNumber.ToString(),
                         UserKpiMasterConfigId = c.Id,
                         UserKpiMasterLookupId = c.UserKpiMasterLookupId,
                         StartDate = userMaster.StartDate,
@@ -643,7 +639,7 @@ namespace IncidentReporter.API.BLL
                     var configs = request.ExpectedNumbers.Select(c => new PlantKpiMasterConfigDBO
                     {
                         OrganisationId = orgId,
-                        Id = masterId,
+                        PlantKpiMasterId = masterId,
                         PlantKpiMasterLookupId = c.PlantKpiMasterLookupId,
                         ExpectedNumber = c.ExpectedNumber,
                         CreatedOn = DateTime.UtcNow,
