@@ -337,7 +337,7 @@ namespace IncidentReporter.DAL.Repositories
                                                   uk.expected_numbers AS ExpectedNumber, uk.achieved_number AS AchievedNumber, uk.achieved_rating AS Rating,
                                                   uk.is_manual AS IsManual
                                            FROM user_kpis uk
-                                           JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id
+                                           JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id AND c.status = @Status
                                            JOIN user_kpi_master m ON m.id = c.user_kpi_master_id
                                            JOIN user_kpi_master_lookup l ON l.id = uk.user_kpi_master_lookup_id
                                            WHERE uk.organisation_id = @OrgId AND uk.user_id = @UserId AND m.id = @MasterId AND uk.status = @Status
@@ -354,11 +354,11 @@ namespace IncidentReporter.DAL.Repositories
             return await QueryListAsync<EmployeeKpiRatingDTO>(@"SELECT m.id AS UserKpiMasterId, m.kpi_master_name AS UserKpiMasterName, uk.user_id AS UserId,
                                                                        CONCAT(u.first_name, ' ', u.last_name) AS UserName,
                                                                        (SELECT AVG(o.achieved_rating) FROM user_kpis o JOIN user_kpi_master_config oc ON oc.id = o.user_kpi_master_config_id
-                                                                        WHERE o.user_id = uk.user_id AND oc.user_kpi_master_id = m.id AND o.status = @Status) AS OverallRating,
+                                                                        WHERE o.user_id = uk.user_id AND oc.user_kpi_master_id = m.id AND o.status = @Status AND oc.status = @Status) AS OverallRating,
                                                                        uk.user_kpi_master_lookup_id AS LookupId, l.description AS Description,
                                                                        uk.achieved_number AS AchievedNumber, uk.achieved_rating AS Rating
                                                                 FROM user_kpis uk
-                                                                JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id
+                                                                JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id AND c.status = @Status
                                                                 JOIN user_kpi_master m ON m.id = c.user_kpi_master_id AND m.status = @Status
                                                                 JOIN user_kpi_master_lookup l ON l.id = uk.user_kpi_master_lookup_id
                                                                 JOIN users u ON u.id = uk.user_id
@@ -373,7 +373,7 @@ namespace IncidentReporter.DAL.Repositories
         {
             return await QueryListAsync<KpiUserDropdownDTO>(@"SELECT DISTINCT u.id AS UserId, CONCAT(u.first_name, ' ', u.last_name) AS UserName
                                                               FROM user_kpis uk
-                                                              JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id
+                                                              JOIN user_kpi_master_config c ON c.id = uk.user_kpi_master_config_id AND c.status = @Status
                                                               JOIN users u ON u.id = uk.user_id
                                                               WHERE uk.organisation_id = @OrgId AND c.user_kpi_master_id = @MasterId AND uk.status = @Status
                                                               ORDER BY UserName;", new { OrgId = orgId, MasterId = kpiMasterId, Status = RecordStatus.Active }).ConfigureAwait(false);

@@ -373,7 +373,7 @@ namespace IncidentReporter.API.BLL
                 // One relative path does two jobs. It is mapped to a server location for writing,
                 // and it is reused unchanged as the storage key and as the path returned to the
                 // caller.
-                string filePath = Path.Combine(exportPath, string.Format("{0}{1}", plantKpiFileName, ".csv"));
+                string filePath = Path.Combine(exportPath, string.Format("{0}{1}", plantKpiFileName, ".xls"));
                 // This needs a live HttpContext, so the method only works while serving a web
                 // request.
                 string fullFilePath = System.Web.HttpContext.Current.Server.MapPath("~/" + filePath);

@@ -232,7 +232,7 @@ namespace IncidentReporter.API.BLL
                 string timeZore = organisationRepo.GetTimeZoneByOrgId(orgId);
                 var now = TimeConverter.LocalTime(DateTime.UtcNow, timeZore);
                 var sheetname = $"TELMEVO_EmployeeKPI_{now.ToString(dateFormat)}";
-                string fileName = $"{sheetname}" + ".csv";
+                string fileName = $"{sheetname}" + ".xls";
                 var virtualPath = System.IO.Path.Combine(uploadDirectory, $"{fileName}");
                 // ✅ Resolve full physical path
                 string physicalPath = HttpContext.Current.Server.MapPath("~/" + virtualPath);

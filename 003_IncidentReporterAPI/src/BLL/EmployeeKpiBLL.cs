@@ -321,11 +321,11 @@ namespace IncidentReporter.API.BLL
 
                 transaction.Commit();
 
-                // --- TRIGGER NOTIFICATION: KPI_MASTER : CREATE ---
+                // --- TRIGGER NOTIFICATION: KPI_MASTER : UPDATE ---
                 bool sendOnCreate = await GetSendNotificationOnUpdateAsync(orgId);
                 if (sendOnCreate)
                 {
-                    await PublishKpiMasterCreatedAsync(orgId, masterId, masterUid: masterDbo.MasterUid, "Low");
+                    await PublishKpiMasterUpdatedAsync(orgId, masterId, (await _repo.GetUserKpiMasterById(masterId))?.MasterUid ?? string.Empty, "Low");
                 }
 
                 response.Message = "KPI Master updated successfully.";

@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IncidentReporter.Tests
+{
+    public class EmployeeKpiTests
+    {
+        // A paying customer's signed-in user with KPI rights sets up an employee KPI master for a site and role of theirs:
+        // it is listed and read back with its lines, the user gets a KPI row per line, a manual value is rated against the
+        // expected number, the master is renamed with a new target, and the KPI summary exports to a workbook. An unknown
+        // master and a manual entry without values answer their errors.
+        [Fact]
+        public async Task EmployeeKpiMasterIsCreatedListedChangedAndExported()
+        {
+            var s = OrgSetupSession.Create("KPI");
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            int incidents, attendance;
+            using (var db = TestEnv.OpenDb())
+            {
+                new MySqlCommand("INSERT INTO incident_sites (incident_location_id, user_id) VALUES (" + s.SiteA + ", " + s.UserId + ")", db).ExecuteNonQuery();
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId
+                    + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+                var lookup = new MySqlCommand("INSERT INTO user_kpi_master_lookup (description, unit, status) VALUES (@d, @u, 1); SELECT LAST_INSERT_ID();", db);
+                lookup.Parameters.AddWithValue("@d", "Incidents reported " + tag);
+                lookup.Parameters.AddWithValue("@u", "Number");
+                incidents = Convert.ToInt32(lookup.ExecuteScalar());
+                lookup.Parameters["@d"].Value = "Training attendance " + tag;
+                lookup.Parameters["@u"].Value = "Percentage";
+                attendance = Convert.ToInt32(lookup.ExecuteScalar());
+            }
+            string kpi = "Organisation/" + s.OrgId + "/KPI/";
+
+            var created = await TestEnv.CallApi(HttpMethod.Post, kpi + "EmployeeMaster", new
+            {
+                KpiMasterName = "Safety " + tag,
+                StartDate = "2026-01-01",
+                EndDate = "2026-12-31",
+                ExpectedNumbers = new[] { new { UserKpiMasterLookupId = incidents, ExpectedNumber = 10 }, new { UserKpiMasterLookupId = attendance, ExpectedNumber = 90 } },
+                SiteIds = new[] { s.SiteA },
+                RoleIds = new[] { s.RoleId },
+            }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST EmployeeMaster: " + TestEnv.Show(created));
+            int masterId = (int)created.Body["Data"]["MasterId"];
+
+            var list = await TestEnv.CallApi(HttpMethod.Post, kpi + "EmployeeMaster/List", new { PageNumber = 1, PageLimit = 10 }, s.Token);
+            var row = list.Body?["Data"]?["Data"]?.Single(m => (int)m["Id"] == masterId);
+            Assert.Equal("Safety " + tag, (string)row["KpiMasterName"]);
+
+            var read = await TestEnv.CallApi(HttpMethod.Get, kpi + "EmployeeMaster/" + masterId, null, s.Token);
+            Assert.Equal(new[] { 10, 90 }, read.Body["Data"]["Config"].Select(c => (int)c["ExpectedNumber"]).ToArray());
+            Assert.Equal(s.RoleId, (int)read.Body["Data"]["Roles"].Single()["RoleId"]);
+
+            var manual = await TestEnv.CallApi(HttpMethod.Put, "Organisation/" + s.OrgId + "/EmployeeKpi/ManualLookup",
+                new[] { new { KpiMasterId = masterId, LookupUpId = incidents, UserId = s.UserId, AchievedNumber = 5 } }, s.Token);
+            Assert.True((string)manual.Body?["Status"] == "Success", "PUT ManualLookup: " + TestEnv.Show(manual));
+            var mine = await TestEnv.CallApi(HttpMethod.Get, "Organisation/" + s.OrgId + "/Users/" + s.UserId + "/Kpis?kpiMasterId=" + masterId, null, s.Token);
+            var rated = mine.Body["Data"]["UserKpisList"].Single(k => (int)k["LookupId"] == incidents);
+            Assert.Equal(2.5m, (decimal)rated["Rating"]);
+
+            var changed = await TestEnv.CallApi(HttpMethod.Put, kpi + "EmployeeMaster/" + masterId, new
+            {
+                KpiMasterName = "Safety " + tag + " (rev)",
+                StartDate = "2026-01-01",
+                EndDate = "2026-12-31",
+                ExpectedNumbers = new[] { new { UserKpiMasterLookupId = incidents, ExpectedNumber = 12 } },
+            }, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT EmployeeMaster: " + TestEnv.Show(changed));
+            read = await TestEnv.CallApi(HttpMethod.Get, kpi + "EmployeeMaster/" + masterId, null, s.Token);
+            Assert.Equal("Safety " + tag + " (rev)", (string)read.Body["Data"]["KpiMasterName"]);
+            Assert.Equal(12, (int)read.Body["Data"]["Config"].Single()["ExpectedNumber"]);
+
+            var export = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeKPI/Summary/Export", new { KpiMasterId = masterId }, s.Token);
+            string file = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True(file != null, "Export: " + TestEnv.Show(export));
+            byte[] workbook = await TestEnv.Api.GetByteArrayAsync(file);
+            Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, workbook.Take(4).ToArray());
+            Assert.Contains("Incidents reported " + tag, Encoding.Unicode.GetString(workbook) + Encoding.ASCII.GetString(workbook));
+
+            Assert.Equal("User Kpi Master Record Not Found", (string)(await TestEnv.CallApi(HttpMethod.Get, kpi + "EmployeeMaster/" + (masterId + 100000), null, s.Token)).Body["Message"]);
+            Assert.Equal("Invalid KPI payload.", (string)(await TestEnv.CallApi(HttpMethod.Put, "Organisation/" + s.OrgId + "/EmployeeKpi/ManualLookup", new object[0], s.Token)).Body["Message"]);
+        }
+    }
+}
