@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -13,7 +14,8 @@ namespace IncidentReporter.Tests
     {
         // A paying customer's signed-in user with KPI rights sets up an employee KPI master for a site and role of theirs:
         // it is listed and read back with its lines, the user gets a KPI row per line, a manual value is rated against the
-        // expected number, the master is renamed with a new target, and the KPI summary exports to a workbook. An unknown
+        // expected number, the master is renamed with a new target (the organisation asks for update notifications: the
+        // event is queued with the master's uid), and the KPI summary exports to a workbook. An unknown
         // master and a manual entry without values answer their errors.
         [Fact]
         public async Task EmployeeKpiMasterIsCreatedListedChangedAndExported()
@@ -33,6 +35,8 @@ namespace IncidentReporter.Tests
                 lookup.Parameters["@d"].Value = "Training attendance " + tag;
                 lookup.Parameters["@u"].Value = "Percentage";
                 attendance = Convert.ToInt32(lookup.ExecuteScalar());
+                new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) SELECT " + s.OrgId
+                    + ", CONCAT('[{\"mimetoModuleId\":', id, ',\"SendNotificationOnUpdate\":true}]') FROM mimeto_modules WHERE name = 'KPI' LIMIT 1", db).ExecuteNonQuery();
             }
             string kpi = "Organisation/" + s.OrgId + "/KPI/";
 
@@ -74,6 +78,11 @@ namespace IncidentReporter.Tests
             read = await TestEnv.CallApi(HttpMethod.Get, kpi + "EmployeeMaster/" + masterId, null, s.Token);
             Assert.Equal("Safety " + tag + " (rev)", (string)read.Body["Data"]["KpiMasterName"]);
             Assert.Equal(12, (int)read.Body["Data"]["Config"].Single()["ExpectedNumber"]);
+            string uid = (string)read.Body["Data"]["MasterUid"];
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications");
+            bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Any(f => { try { var t = File.ReadAllText(f); return t.Contains("NOTIFICATION_FOR_KPI_MASTER_UPDATED") && t.Contains("\"" + uid + "\""); } catch (IOException) { return false; } });
+            Assert.True(queued, "no NOTIFICATION_FOR_KPI_MASTER_UPDATED event for " + uid + " under " + spool);
 
             var export = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeKPI/Summary/Export", new { KpiMasterId = masterId }, s.Token);
             string file = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];
