@@ -10,7 +10,6 @@ using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Helpers;
 using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Repositories;
-using IncidentReporter.DAL.Response_Models;
 using MySql.Data.MySqlClient;
 using NLog;
 
@@ -49,7 +48,7 @@ namespace IncidentReporter.API.BLL
                 double avgRating = 0;
                 if (siteSummaries.ContainsKey(site))
                 {
-                    avgRating = siteSummaries[site];
+                    avgRating = (double)siteSummaries[site];
                 }
 
                 summaryRow[site] = GetRatingDisplay(avgRating);
@@ -233,7 +232,7 @@ namespace IncidentReporter.API.BLL
                 string timeZore = organisationRepo.GetTimeZoneByOrgId(orgId);
                 var now = TimeConverter.LocalTime(DateTime.UtcNow, timeZore);
                 var sheetname = $"TELMEVO_EmployeeKPI_{now.ToString(dateFormat)}";
-                string fileName = $"{sheetname}" + ".csv";
+                string fileName = $"{sheetname}" + ".xls";
                 var virtualPath = System.IO.Path.Combine(uploadDirectory, $"{fileName}");
                 // ✅ Resolve full physical path
                 string physicalPath = HttpContext.Current.Server.MapPath("~/" + virtualPath);
