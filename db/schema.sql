@@ -7520,6 +7520,10 @@ ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id IN
 -- read flag and lists only rows of status 1: a new row is active and a new delivery unread.
 ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
+-- A notification template's entity type and JSReport template id are text (NotificationTemplateDBO), its variables a
+-- JSON list, its version a number.
+ALTER TABLE notification_templates MODIFY entity_type VARCHAR(255) NULL, MODIFY jsreport_template_id VARCHAR(255) NULL,
+  MODIFY variables TEXT NULL, MODIFY version INT NULL;
 
 -- ==================== end 003 ====================
 

@@ -10,7 +10,8 @@ namespace IncidentReporter.Tests
     {
         // A dashboard of an organisation is created with its checks, listed, read, renamed and deleted by a signed-in user
         // with rights on the Dashboard; one without a name is refused and one that is gone answers 404. An audit's
-        // remarks in the quarter-wise report come from its score and its performance rating.
+        // remarks in the quarter-wise report come from its score and its performance rating, and another quarter answers
+        // with its own remarks.
         [Fact]
         public async Task DashboardIsCreatedListedChangedAndDeleted()
         {
@@ -52,6 +53,9 @@ namespace IncidentReporter.Tests
             var remarks = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Reports/AuditQuarterWiseRemarks?quarter=Oct-Dec&year=2026", null, s.Token);
             var site = remarks.Body?["Data"]?["AuditCounts"]?.FirstOrDefault(c => (int)c["SiteId"] == s.SiteA);
             Assert.True(site != null && (int)site["VeryGood"] == 1 && (int)site["Excellent"] == 0, "GET AuditQuarterWiseRemarks: " + TestEnv.Show(remarks));
+            // The previous quarter has no audit: its answer is its own, not the cached one of Oct-Dec.
+            var previous = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Reports/AuditQuarterWiseRemarks?quarter=Jul-Sep&year=2026", null, s.Token);
+            Assert.True((string)previous.Body?["Data"]?["Quarter"] == "Jul-Sep" && !previous.Body["Data"]["AuditCounts"].Any(), "GET AuditQuarterWiseRemarks Jul-Sep: " + TestEnv.Show(previous));
         }
     }
 }
