@@ -7594,10 +7594,10 @@ ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN i
 -- A notification template's and a notification entity's entity type and a template's JSReport template id are text
 -- (NotificationTemplateDBO, NotificationEntitiesDbo), their variables a list, a template's version a number.
 ALTER TABLE notification_entities MODIFY entity_type VARCHAR(255) NULL, MODIFY variables TEXT NULL;
--- A user's push history keeps the push's type by name (UserPushNotificationHistoryDBO.NotificationType, 004's AwsHelper).
-ALTER TABLE user_push_notification_history MODIFY notification_type VARCHAR(255) NULL;
 ALTER TABLE notification_templates MODIFY entity_type VARCHAR(255) NULL, MODIFY jsreport_template_id VARCHAR(255) NULL,
   MODIFY variables TEXT NULL, MODIFY version INT NULL;
+-- A user's push history keeps the push's type by name (UserPushNotificationHistoryDBO.NotificationType, 004's AwsHelper).
+ALTER TABLE user_push_notification_history MODIFY notification_type VARCHAR(255) NULL;
 
 -- ==================== end 003 ====================
 
