@@ -283,6 +283,17 @@ CREATE TABLE IF NOT EXISTS `assets` (
   organisation_id INT NOT NULL,
   status TINYINT NOT NULL DEFAULT 1,
   unique_asset_id VARCHAR(100) NULL,
+  `model` VARCHAR(255) NULL,
+  `description` VARCHAR(1000) NULL,
+  `start_date` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `company_id` INT NULL,
+  `latitude` DOUBLE NULL,
+  `longitude` DOUBLE NULL,
+  `location` VARCHAR(255) NULL,
+  `qr_code_png_path` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2447,6 +2458,12 @@ CREATE TABLE IF NOT EXISTS `moc_approvers` (
   `sequence` INT NULL,
   `status` INT NULL,
   `user_id` INT NULL,
+  mimeto_role_id INT NULL,
+  action_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2462,6 +2479,21 @@ CREATE TABLE IF NOT EXISTS `moc_requests` (
   id INT NOT NULL AUTO_INCREMENT,
   `organisation_id` INT NULL,
   `status` INT NULL,
+  department_id INT NULL,
+  uid VARCHAR(100) NULL,
+  site_id INT NULL,
+  location VARCHAR(255) NULL,
+  category_id INT NULL,
+  initiated_by INT NULL,
+  moc_status_id INT NULL,
+  due_date DATETIME NULL,
+  description TEXT NULL,
+  closed_on DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  name VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3706,6 +3738,15 @@ CREATE TABLE IF NOT EXISTS `pssr_requests` (
   `site_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
+  department_id INT NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  initiated_by INT NULL,
+  location VARCHAR(255) NULL,
+  uid VARCHAR(100) NULL,
+  moc_id INT NULL,
+  due_date DATETIME NULL,
+  created_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -4625,6 +4666,17 @@ CREATE TABLE IF NOT EXISTS `safety_alerts` (
   `organisation_id` INT NULL,
   `site_id` INT NULL,
   `status` INT NULL,
+  uid VARCHAR(255) NULL,
+  description TEXT NULL,
+  alert_state_type_id INT NULL,
+  reported_by INT NULL,
+  is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
+  alert_timestamp DATETIME NULL,
+  due_date DATETIME NULL,
+  checks LONGTEXT NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -6456,6 +6508,8 @@ CREATE TABLE IF NOT EXISTS `action_trackers` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `status` INT NULL,
+  resolved_on DATETIME NULL,
+  resolved_by INT NULL,
   PRIMARY KEY (id)
 );
 CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
@@ -6492,20 +6546,6 @@ ALTER TABLE app_versions MODIFY COLUMN device_type VARCHAR(20) NULL;
 
 -- AuditLogHelper (GET AuditLog; LogAuditAsync of the module BLLs): one row per compared change of an entity,
 -- with the old and new values and the changed paths as JSON.
-CREATE TABLE IF NOT EXISTS audit_logs (
-    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    timestamp DATETIME(6) NOT NULL,
-    entity_type_id INT NOT NULL,
-    entity_id INT NOT NULL,
-    application_id INT NOT NULL,
-    changed_by_id INT NULL,
-    changed_by_name VARCHAR(255) NULL,
-    change_type INT NOT NULL,
-    old_value LONGTEXT NULL,
-    new_value LONGTEXT NULL,
-    changes LONGTEXT NULL,
-    KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
-);
 
 -- AuditLogHelper.LogGenericAuditAsync and AuditLogHistoryRepo keep entity_type as the AuditLogEntityType name and
 -- the old and new values as JSON; entity comments keep the name too.
@@ -6752,8 +6792,6 @@ SELECT v.phone_code, v.country_name FROM (
 
 -- DepartmentsRepo.CheckDepartmentHasAssociatedDataAsync (DELETE Organisations/{orgId}/Department/{deptId}) looks for
 -- the department's active records in each module's table, the MOC and PSSR requests among them.
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
 
 -- DepartmentsRepo writes a department's history entity_type as the DepartmentEntityType number and reads and clears
 -- it by the type's name: an ENUM column of the type names answers to both.
@@ -6775,14 +6813,14 @@ CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
   site_id INT NULL,
   category_id INT NULL,
   created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
+  status TINYINT NOT NULL DEFAULT 1,
+  uid VARCHAR(100) NULL,
+  state VARCHAR(100) NULL,
+  state_type_id INT NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL
 );
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
-    ADD COLUMN IF NOT EXISTS state VARCHAR(100) NULL,
-    ADD COLUMN IF NOT EXISTS state_type_id INT NULL,
-    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS created_by INT NULL,
-    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 CREATE TABLE IF NOT EXISTS safety_kaizen_v2_checks (
   id INT AUTO_INCREMENT PRIMARY KEY,
   safety_kaizen_v2_id INT NOT NULL,
@@ -6856,8 +6894,6 @@ CREATE TABLE IF NOT EXISTS entity_extension_requests (
 );
 ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS past_tense_name VARCHAR(255) NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 -- task_history.entity_type holds the TaskCommentEntityType names (the repository's SQL compares it with 'Task';
 -- rows are written with the number); checklist options are written without a status and read when status = 1.
 ALTER TABLE task_history MODIFY COLUMN entity_type ENUM('Task','TaskCategory') NULL;
@@ -6885,8 +6921,6 @@ ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT
 -- dates, the statuses' order; one active checks row per review (the sections as JSON), the files of a review or of
 -- one of its comments (entity_type as PssrEntityType's number), and the organisation's PSSR categories with their
 -- checks configuration.
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_by INT NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
@@ -7218,17 +7252,6 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
 -- permits (Assets V1, AssetsRepo): the asset form's fields and QR code path, an asset type's configuration, the
 -- feature attribute values of an asset, an asset's checks, its projects, an entity's sites per kind
 -- (Organisation_SitesRepo) and the users a maintenance schedule is assigned to.
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS `model` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `description` VARCHAR(1000) NULL,
-    ADD COLUMN IF NOT EXISTS `start_date` DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS `end_date` DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS `company_id` INT NULL,
-    ADD COLUMN IF NOT EXISTS `latitude` DOUBLE NULL,
-    ADD COLUMN IF NOT EXISTS `longitude` DOUBLE NULL,
-    ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `qr_code_png_path` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
-    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL;
 ALTER TABLE asset_types ADD COLUMN IF NOT EXISTS `configuration` TEXT NULL;
 CREATE TABLE IF NOT EXISTS `asset_attribute_values` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -7389,26 +7412,6 @@ CREATE TABLE IF NOT EXISTS moc_organisation_statuses (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
-  ADD COLUMN IF NOT EXISTS site_id INT NULL,
-  ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS department_id INT NULL,
-  ADD COLUMN IF NOT EXISTS category_id INT NULL,
-  ADD COLUMN IF NOT EXISTS initiated_by INT NULL,
-  ADD COLUMN IF NOT EXISTS moc_status_id INT NULL,
-  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS description TEXT NULL,
-  ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL,
-  ADD COLUMN IF NOT EXISTS action_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 ALTER TABLE moc_categories ADD COLUMN IF NOT EXISTS configuration LONGTEXT NULL,
   ADD COLUMN IF NOT EXISTS short_code VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
@@ -7465,19 +7468,6 @@ ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) 
 
 -- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
 -- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
-ALTER TABLE safety_alerts
-  ADD COLUMN IF NOT EXISTS uid VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS description TEXT NULL,
-  ADD COLUMN IF NOT EXISTS alert_state VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL,
-  ADD COLUMN IF NOT EXISTS reported_by INT NULL,
-  ADD COLUMN IF NOT EXISTS is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS alert_timestamp DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS safety_alert_checks (
   id INT NOT NULL AUTO_INCREMENT,
@@ -7511,9 +7501,6 @@ CREATE TABLE IF NOT EXISTS safety_alert_assignees (
 
 -- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
 -- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
-ALTER TABLE action_trackers
-  ADD COLUMN IF NOT EXISTS resolved_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
 -- ==================== end 003 ====================
@@ -7855,27 +7842,6 @@ ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS modified_on DATETIME 
 -- maintenance with its roles, assignees and logs (HOURLY_EXECUTE), usage readings, units and
 -- usage-based maintenance with its alerts (HOURLY_EXECUTE), incidents linked to assets and the
 -- monthly asset stats (MONTHLY_EXECUTE).
-CREATE TABLE IF NOT EXISTS assets (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  asset_type_id INT NULL,
-  name VARCHAR(255) NULL,
-  unique_asset_id VARCHAR(100) NULL,
-  brand VARCHAR(255) NULL,
-  is_active TINYINT NOT NULL DEFAULT 1,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL
-);
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS unique_asset_id VARCHAR(100) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS brand VARCHAR(255) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS is_active TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS asset_locations (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -7886,38 +7852,6 @@ CREATE TABLE IF NOT EXISTS asset_locations (
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS location_id INT NOT NULL DEFAULT 0;
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS incident_assets (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  incident_id INT NOT NULL,
-  asset_id INT NOT NULL
-);
-ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS incident_id INT NOT NULL DEFAULT 0;
-ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS asset_maintenance (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  asset_id INT NULL,
-  organisation_id INT NULL,
-  start_date DATETIME NULL,
-  frequency INT NOT NULL DEFAULT 0,
-  module_category_id INT NOT NULL DEFAULT 0,
-  comment VARCHAR(1000) NULL,
-  mimeto_module_id INT NOT NULL DEFAULT 0,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS frequency INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS comment VARCHAR(1000) NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -7956,36 +7890,6 @@ ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS mimeto_module_id INT
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS asset_stats (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  asset_id INT NULL,
-  asset_type_id INT NULL,
-  month INT NULL,
-  year INT NULL,
-  total_resolved_incidents INT NULL,
-  total_resolved_days INT NULL,
-  max_resolved_days INT NULL,
-  min_resolved_days INT NULL,
-  avg_resolve_days INT NULL,
-  incidents_list TEXT NULL,
-  resolved_incidents_list TEXT NULL,
-  created_on DATETIME NULL
-);
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS month INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS year INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_incidents INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS max_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS min_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS avg_resolve_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS incidents_list TEXT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS resolved_incidents_list TEXT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS usage_units (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -8163,56 +8067,6 @@ ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date
 ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
-CREATE TABLE IF NOT EXISTS moc_requests (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  uid VARCHAR(100) NULL,
-  organisation_id INT NOT NULL,
-  name VARCHAR(255) NULL,
-  site_id INT NULL,
-  department_id INT NULL,
-  category_id INT NULL,
-  initiated_by INT NULL,
-  moc_status_id INT NULL,
-  due_date DATETIME NULL,
-  closed_on DATETIME NULL,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS moc_status_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS moc_approvers (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  moc_id INT NOT NULL,
-  mimeto_role_id INT NULL,
-  user_id INT NOT NULL,
-  is_approved TINYINT NOT NULL DEFAULT 0,
-  sequence INT NOT NULL DEFAULT 0,
-  level_of_approver VARCHAR(20) NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS is_approved TINYINT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS sequence INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS level_of_approver VARCHAR(20) NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
 CREATE TABLE IF NOT EXISTS moc_reminders (
   id INT AUTO_INCREMENT PRIMARY KEY,
   organisation_id INT NOT NULL,
@@ -8268,30 +8122,6 @@ ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME N
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS pssr_requests (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  uid VARCHAR(100) NULL,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  department_id INT NULL,
-  moc_id INT NULL,
-  status_id INT NULL,
-  due_date DATETIME NULL,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS moc_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS pssr_reminders (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -8351,65 +8181,6 @@ ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME N
 
 -- Safety alerts (v2), FIRs, action trackers and safety kaizens (v2) as the hourly EHS summary,
 -- the monthly site KPI counts and the monthly report read them.
-CREATE TABLE IF NOT EXISTS safety_alerts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  alert_state_type_id INT NULL,
-  checks LONGTEXT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS fir (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS action_trackers (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
@@ -8687,36 +8458,6 @@ ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
 -- In-app notifications that the NotificationSender writes (NotificationsRepo.InsertModuleNotification /
 -- BulkInsertUserModuleNotification) and the API lists: one shared header per alert in module_notifications,
 -- one row per user in user_module_notifications.
-CREATE TABLE IF NOT EXISTS module_notifications (
-  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  entity_id INT NOT NULL,
-  mimeto_module_id INT NOT NULL,
-  notification_type INT NOT NULL,
-  view_link VARCHAR(1024) NULL,
-  created_by INT NULL,
-  modified_by INT NULL,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  KEY ix_module_notifications_entity (organisation_id, entity_id, mimeto_module_id, notification_type, status)
-);
-
-CREATE TABLE IF NOT EXISTS user_module_notifications (
-  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  module_notification_id INT NOT NULL,
-  organisation_id INT NOT NULL,
-  user_id INT NOT NULL,
-  notification_body TEXT NULL,
-  is_read TINYINT NOT NULL DEFAULT 0,
-  created_by INT NULL,
-  modified_by INT NULL,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  KEY ix_user_module_notifications_user (user_id, is_read),
-  KEY ix_user_module_notifications_header (module_notification_id)
-);
 
 -- notif2: tables the Notifier parts brought in by notif2 read. A user's general notification settings
 -- (GeneralNotificationSettingService.CheckIfUserAllowed, part 11): one row per user and GeneralNotificationType; no row
