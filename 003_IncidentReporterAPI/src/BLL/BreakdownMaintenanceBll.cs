@@ -54,7 +54,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 int breakdownMaintenanceModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Breakdown Maintenance");
-                var validationError = await ValidateCreateInputAsync(request, orgId, breakdownMaintenanceModuleId).ConfigureAwait(false);
+                var validationError = await ValidateInputAsync(request.SiteId, request.CategoryId, orgId, breakdownMaintenanceModuleId).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(validationError))
                 {
                     response.Message = validationError;
@@ -324,7 +324,7 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                var validationError = await ValidateUpdateInputAsync(request, orgId, breakdownMaintenanceModuleId).ConfigureAwait(false);
+                var validationError = await ValidateInputAsync(request.SiteId, request.CategoryId, orgId, breakdownMaintenanceModuleId).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(validationError))
                 {
                     response.Message = validationError;
@@ -861,76 +861,24 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
-            var basePrefix = string.Join(separator, parts);
-
-            var existingUids = await _breakdownMaintenanceRepo.GetExistingBreakdownMaintenanceUidsAsync(orgId).ConfigureAwait(false);
-
-            var serialNumbers = new List<int>();
-            foreach (var uid in existingUids)
-            {
-                // Only UIDs that start with the full prefix followed by the separator count.
-                // Suffixes that are not integers are ignored. A UID built with a different format
-                // or separator is never matched.
-                if (uid.StartsWith(basePrefix + separator))
-                {
-                    var suffix = uid.Substring((basePrefix + separator).Length);
-                    if (int.TryParse(suffix, out var serial))
-                    {
-                        serialNumbers.Add(serial);
-                    }
-                }
-            }
-
-            int serialNum = 1;
-            // Next serial is one more than the highest numeric suffix already used under the same
-            // prefix, or 1 when none exist. Gaps are never reused. For example, existing suffixes
-            // 00001 and 00007 give 00008. Two creates running at the same time can read the same
-            // set and produce the same UID.
-            int nextSerial = serialNumbers.Any() ? serialNumbers.Max() + 1 : serialNum;
-
-            // The serial is zero-padded to five digits and always appended last. This is why the
-            // "FiveDigitSerialNumber" case in the switch adds nothing. Values above 99999 simply
-            // grow longer.
-            parts.Add(nextSerial.ToString("D5"));
-            return string.Join(separator, parts);
+            return WorkflowRecordHelper.AppendNextSerial(parts, separator,
+                await _breakdownMaintenanceRepo.GetExistingBreakdownMaintenanceUidsAsync(orgId).ConfigureAwait(false));
         }
 
-        private async Task<string> ValidateCreateInputAsync(CreateBreakdownMaintenanceRequestDto request, int orgId, int moduleId)
+        private async Task<string> ValidateInputAsync(int siteId, int categoryId, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
+            var orgError = await ValidateOrganisationAndSiteAsync(orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
             }
 
-            if (request.CategoryId <= 0)
+            if (categoryId <= 0)
             {
                 return ErrorConstants.BreakdownMaintenanceTypeRequired;
             }
 
-            var isValidCategory = await _breakdownMaintenanceRepo.IsValidBreakdownMaintenanceCategoryIdAsync(orgId, request.CategoryId, moduleId).ConfigureAwait(false);
-            if (!isValidCategory)
-            {
-                return ErrorConstants.BreakdownMaintenanceTypeIdsNotFound;
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateUpdateInputAsync(UpdateBreakdownMaintenanceRequestDto request, int orgId, int moduleId)
-        {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(orgError))
-            {
-                return orgError;
-            }
-
-            if (request.CategoryId <= 0)
-            {
-                return ErrorConstants.BreakdownMaintenanceTypeRequired;
-            }
-
-            var isValidCategory = await _breakdownMaintenanceRepo.IsValidBreakdownMaintenanceCategoryIdAsync(orgId, request.CategoryId, moduleId).ConfigureAwait(false);
+            var isValidCategory = await _breakdownMaintenanceRepo.IsValidBreakdownMaintenanceCategoryIdAsync(orgId, categoryId, moduleId).ConfigureAwait(false);
             if (!isValidCategory)
             {
                 return ErrorConstants.BreakdownMaintenanceTypeIdsNotFound;

@@ -663,19 +663,7 @@ namespace IncidentReporter.API.BLL
                         throw new InvalidOperationException("Unknown " + _moduleName + " UID attribute: " + attribute + ".");
                 }
             }
-            string prefix = string.Join(separator, parts) + separator;
-
-            var serialNumbers = new List<int>();
-            foreach (var uid in await GetExistingUidsAsync(orgId).ConfigureAwait(false))
-            {
-                if (uid.StartsWith(prefix) && int.TryParse(uid.Substring(prefix.Length), out int serial))
-                {
-                    serialNumbers.Add(serial);
-                }
-            }
-
-            parts.Add((serialNumbers.Any() ? serialNumbers.Max() + 1 : 1).ToString("D5"));
-            return string.Join(separator, parts);
+            return WorkflowRecordHelper.AppendNextSerial(parts, separator, await GetExistingUidsAsync(orgId).ConfigureAwait(false));
         }
 
         private async Task<string> ValidateInputAsync(int orgId, int siteId, int categoryId, int moduleId)

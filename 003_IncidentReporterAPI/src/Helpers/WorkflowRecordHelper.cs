@@ -173,6 +173,28 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// The UID parts joined by the separator with a five-digit serial appended (always last): one above the
+        /// highest numeric suffix the existing UIDs carry after the same prefix and separator, or 1 when none does.
+        /// Other suffixes and UIDs of another format are not counted, gaps are never reused, values above 99999
+        /// grow longer, and two creates running at the same time can read the same UIDs and give the same one.
+        /// </summary>
+        public static string AppendNextSerial(List<string> parts, string separator, IEnumerable<string> existingUids)
+        {
+            string prefix = string.Join(separator, parts) + separator;
+            var serialNumbers = new List<int>();
+            foreach (var uid in existingUids)
+            {
+                if (uid.StartsWith(prefix) && int.TryParse(uid.Substring(prefix.Length), out int serial))
+                {
+                    serialNumbers.Add(serial);
+                }
+            }
+
+            parts.Add((serialNumbers.Any() ? serialNumbers.Max() + 1 : 1).ToString("D5"));
+            return string.Join(separator, parts);
+        }
+
+        /// <summary>
         /// Hands the transition's notifications for the record to the notification orchestrator's
         /// queue topic; nothing when the transition has none.
         /// </summary>
