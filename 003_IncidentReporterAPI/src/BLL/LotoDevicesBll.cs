@@ -847,7 +847,7 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateInputAsync(int siteId, int categoryId, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, siteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -862,23 +862,6 @@ namespace IncidentReporter.API.BLL
             if (!isValidCategory)
             {
                 return ErrorConstants.LotoDevicesTypeIdsNotFound;
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateOrganisationAndSiteAsync(int orgId, int siteId)
-        {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
-            {
-                return "No Organisation found for given orgId";
-            }
-
-            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (location == null)
-            {
-                return "Site not found or inactive for given site Id";
             }
 
             return null;
@@ -1149,7 +1132,7 @@ namespace IncidentReporter.API.BLL
                 Directory.CreateDirectory(directory);
             }
 
-            var checksToken = ParseChecksToken(lotoDevice.Checks);
+            var checksToken = V2ModuleExportHelper.ParseChecksToken(lotoDevice.Checks);
             var transitionHistory = await _lotoDevicesRepo.GetLotoDevicesTransitionHistoryAsync(lotoDevice.Id).ConfigureAwait(false);
             var userIdNameMap = UserAssociationMapBuilder.BuildForConfigChecksToken(checksToken, _connectionString);
             var moduleAssocNameMap = await ModuleAssociationHelper.GetAssociatedEntityNamesFromChecksAsync(_connectionString, checksToken).ConfigureAwait(false);
@@ -1172,23 +1155,6 @@ namespace IncidentReporter.API.BLL
 
             AttachmentsHelper.UploadFileToS3(filePath, relativePath);
             return relativePath;
-        }
-
-        private JToken ParseChecksToken(object checks)
-        {
-            // Null, blank or unparseable checks all become an empty object, so the PDF can still
-            // render without checks.
-            if (checks == null) return new JObject();
-            var rawChecks = checks.ToString();
-            if (string.IsNullOrWhiteSpace(rawChecks)) return new JObject();
-            try
-            {
-                return JsonConvert.DeserializeObject<JToken>(rawChecks) ?? new JObject();
-            }
-            catch
-            {
-                return new JObject();
-            }
         }
 
         private JObject BuildJsReportPayload(

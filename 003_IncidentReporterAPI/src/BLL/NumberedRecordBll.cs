@@ -668,15 +668,10 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateInputAsync(int orgId, int siteId, int categoryId, int moduleId)
         {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
+            if (orgError != null)
             {
-                return "No Organisation found for given orgId";
-            }
-
-            if (new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId) == null)
-            {
-                return "Site not found or inactive for given site Id";
+                return orgError;
             }
 
             if (categoryId <= 0)

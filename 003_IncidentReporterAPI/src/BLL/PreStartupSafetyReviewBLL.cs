@@ -827,7 +827,7 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateCreateInputAsync(CreatePreStartupSafetyReviewRequestDto request, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, request.SiteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -849,7 +849,7 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateUpdateInputAsync(UpdatePreStartupSafetyReviewRequestDto request, int orgId, int siteId, int categoryId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, siteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -864,23 +864,6 @@ namespace IncidentReporter.API.BLL
             if (!isValidCategory)
             {
                 return "One or more Pre Startup Safety Review type ids are invalid.";
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateOrganisationAndSiteAsync(int orgId, int siteId)
-        {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
-            {
-                return "No Organisation found for given orgId";
-            }
-
-            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (location == null)
-            {
-                return "Site not found or inactive for given site Id";
             }
 
             return null;
@@ -1151,7 +1134,7 @@ namespace IncidentReporter.API.BLL
                 Directory.CreateDirectory(directory);
             }
 
-            var checksToken = ParseChecksToken(pssr.Checks);
+            var checksToken = V2ModuleExportHelper.ParseChecksToken(pssr.Checks);
             var transitionHistory = await _preStartupSafetyReviewRepo.GetPreStartupSafetyReviewTransitionHistoryAsync(pssr.Id).ConfigureAwait(false);
             var userIdNameMap = UserAssociationMapBuilder.BuildForConfigChecksToken(checksToken, _connectionString);
             var moduleAssocNameMap = await ModuleAssociationHelper.GetAssociatedEntityNamesFromChecksAsync(_connectionString, checksToken).ConfigureAwait(false);
@@ -1174,23 +1157,6 @@ namespace IncidentReporter.API.BLL
 
             AttachmentsHelper.UploadFileToS3(filePath, relativePath);
             return relativePath;
-        }
-
-        private JToken ParseChecksToken(object checks)
-        {
-            // Null, blank or unparseable checks all become an empty object, so the PDF can still
-            // render without checks.
-            if (checks == null) return new JObject();
-            var rawChecks = checks.ToString();
-            if (string.IsNullOrWhiteSpace(rawChecks)) return new JObject();
-            try
-            {
-                return JsonConvert.DeserializeObject<JToken>(rawChecks) ?? new JObject();
-            }
-            catch
-            {
-                return new JObject();
-            }
         }
 
         private JObject BuildJsReportPayload(

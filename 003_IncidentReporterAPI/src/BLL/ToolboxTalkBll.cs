@@ -847,7 +847,7 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateInputAsync(int siteId, int categoryId, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, siteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -862,23 +862,6 @@ namespace IncidentReporter.API.BLL
             if (!isValidCategory)
             {
                 return "One or more Toolbox Talk type ids are invalid.";
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateOrganisationAndSiteAsync(int orgId, int siteId)
-        {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
-            {
-                return "No Organisation found for given orgId";
-            }
-
-            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (location == null)
-            {
-                return "Site not found or inactive for given site Id";
             }
 
             return null;

@@ -173,6 +173,27 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// The message for an organisation that does not exist or a site of it that does not (or is inactive); null
+        /// when both are there.
+        /// </summary>
+        public static async Task<string> ValidateOrganisationAndSiteAsync(MySqlConnection conn, int orgId, int siteId)
+        {
+            var org = await new OrganisationRepo(conn).GetOrgById(orgId).ConfigureAwait(false);
+            if (org == null)
+            {
+                return "No Organisation found for given orgId";
+            }
+
+            var location = new IncidentsRepo(conn).GetLocationByOrgIdAndId(orgId, siteId);
+            if (location == null)
+            {
+                return "Site not found or inactive for given site Id";
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// The UID parts joined by the separator with a five-digit serial appended (always last): one above the
         /// highest numeric suffix the existing UIDs carry after the same prefix and separator, or 1 when none does.
         /// Other suffixes and UIDs of another format are not counted, gaps are never reused, values above 99999
