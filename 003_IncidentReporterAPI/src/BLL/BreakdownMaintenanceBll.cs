@@ -891,29 +891,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToBreakdownMaintenanceListAsync(int orgId, int moduleId, List<BreakdownMaintenanceResponseDto> breakdownMaintenanceList)
+        private Task AttachAssociatedModulesToBreakdownMaintenanceListAsync(int orgId, int moduleId, List<BreakdownMaintenanceResponseDto> breakdownMaintenanceList)
         {
-            if (breakdownMaintenanceList == null || breakdownMaintenanceList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = breakdownMaintenanceList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in breakdownMaintenanceList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, breakdownMaintenanceList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private async Task<BreakdownInventoryStockAdjuster.AdjustmentResult> AdjustInventoryStockAsync(

@@ -871,29 +871,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToContractorLifecycleListAsync(int orgId, int moduleId, List<ContractorLifecycleResponseDto> contractorLifecycleList)
+        private Task AttachAssociatedModulesToContractorLifecycleListAsync(int orgId, int moduleId, List<ContractorLifecycleResponseDto> contractorLifecycleList)
         {
-            if (contractorLifecycleList == null || contractorLifecycleList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = contractorLifecycleList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, primaryOnly: true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in contractorLifecycleList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, contractorLifecycleList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetContractorLifecycleModuleId()

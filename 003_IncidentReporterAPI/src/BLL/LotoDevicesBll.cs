@@ -871,29 +871,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToLotoDevicesListAsync(int orgId, int moduleId, List<LotoDevicesResponseDto> lotoDevicesList)
+        private Task AttachAssociatedModulesToLotoDevicesListAsync(int orgId, int moduleId, List<LotoDevicesResponseDto> lotoDevicesList)
         {
-            if (lotoDevicesList == null || lotoDevicesList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = lotoDevicesList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in lotoDevicesList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, lotoDevicesList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetLotoDevicesModuleId()

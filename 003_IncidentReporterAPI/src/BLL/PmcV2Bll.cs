@@ -871,29 +871,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToPmcV2ListAsync(int orgId, int moduleId, List<PmcV2ResponseDto> pmcV2List)
+        private Task AttachAssociatedModulesToPmcV2ListAsync(int orgId, int moduleId, List<PmcV2ResponseDto> pmcV2List)
         {
-            if (pmcV2List == null || pmcV2List.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = pmcV2List.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in pmcV2List)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, pmcV2List, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetPmcV2ModuleId()

@@ -873,29 +873,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToPreStartupSafetyReviewListAsync(int orgId, int moduleId, List<PreStartupSafetyReviewResponseDto> preStartupSafetyReviewList)
+        private Task AttachAssociatedModulesToPreStartupSafetyReviewListAsync(int orgId, int moduleId, List<PreStartupSafetyReviewResponseDto> preStartupSafetyReviewList)
         {
-            if (preStartupSafetyReviewList == null || preStartupSafetyReviewList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = preStartupSafetyReviewList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, primaryOnly: true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in preStartupSafetyReviewList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, preStartupSafetyReviewList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetPreStartupSafetyReviewModuleId()

@@ -871,29 +871,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToToolboxTalkListAsync(int orgId, int moduleId, List<ToolboxTalkResponseDto> toolboxTalkList)
+        private Task AttachAssociatedModulesToToolboxTalkListAsync(int orgId, int moduleId, List<ToolboxTalkResponseDto> toolboxTalkList)
         {
-            if (toolboxTalkList == null || toolboxTalkList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = toolboxTalkList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, primaryOnly: true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in toolboxTalkList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, toolboxTalkList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetToolboxTalkModuleId()

@@ -173,6 +173,22 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// Gives every list item its associated module records (the primary ones), an empty list when it has none;
+        /// a null or empty list is left as is.
+        /// </summary>
+        public static async Task AttachAssociatedModulesAsync<T>(string connectionString, int orgId, int moduleId, List<T> items,
+            Func<T, int> id, Action<T, List<AssociatedModuleRecordDto>> setAssociatedModules)
+        {
+            if (items == null || !items.Any())
+                return;
+
+            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
+                connectionString, orgId, moduleId, items.Select(id).ToList(), true).ConfigureAwait(false);
+            foreach (var item in items)
+                setAssociatedModules(item, associatedModulesMap.TryGetValue(id(item), out var modules) ? modules : new List<AssociatedModuleRecordDto>());
+        }
+
+        /// <summary>
         /// The message for an organisation that does not exist or a site of it that does not (or is inactive); null
         /// when both are there.
         /// </summary>
