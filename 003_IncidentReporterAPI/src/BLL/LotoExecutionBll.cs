@@ -54,7 +54,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 int lotoExecutionModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("LotoExecution");
-                var validationError = await ValidateCreateInputAsync(request, orgId, lotoExecutionModuleId).ConfigureAwait(false);
+                var validationError = await ValidateInputAsync(request.SiteId, request.CategoryId, orgId, lotoExecutionModuleId).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(validationError))
                 {
                     response.Message = validationError;
@@ -314,7 +314,7 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                var validationError = await ValidateUpdateInputAsync(request, orgId, lotoExecutionModuleId).ConfigureAwait(false);
+                var validationError = await ValidateInputAsync(request.SiteId, request.CategoryId, orgId, lotoExecutionModuleId).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(validationError))
                 {
                     response.Message = validationError;
@@ -841,96 +841,27 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
-            var basePrefix = string.Join(separator, parts);
-
-            var existingUids = await _lotoExecutionRepo.GetExistingLotoExecutionUidsAsync(orgId).ConfigureAwait(false);
-
-            var serialNumbers = new List<int>();
-            foreach (var uid in existingUids)
-            {
-                // Only UIDs that start with the full prefix followed by the separator count.
-                // Suffixes that are not integers are ignored. A UID built with a different format
-                // or separator is never matched.
-                if (uid.StartsWith(basePrefix + separator))
-                {
-                    var suffix = uid.Substring((basePrefix + separator).Length);
-                    if (int.TryParse(suffix, out var serial))
-                    {
-                        serialNumbers.Add(serial);
-                    }
-                }
-            }
-
-            int serialNum = 1;
-            // Next serial is one more than the highest numeric suffix already used under the same
-            // prefix, or 1 when none exist. Gaps are never reused. For example, existing suffixes
-            // 00001 and 00007 give 00008. Two creates running at the same time can read the same
-            // set and produce the same UID.
-            int nextSerial = serialNumbers.Any() ? serialNumbers.Max() + 1 : serialNum;
-
-            // The serial is zero-padded to five digits and always appended last. This is why the
-            // "FiveDigitSerialNumber" case in the switch adds nothing. Values above 99999 simply
-            // grow longer.
-            parts.Add(nextSerial.ToString("D5"));
-            return string.Join(separator, parts);
+            return WorkflowRecordHelper.AppendNextSerial(parts, separator,
+                await _lotoExecutionRepo.GetExistingLotoExecutionUidsAsync(orgId).ConfigureAwait(false));
         }
 
-        private async Task<string> ValidateCreateInputAsync(CreateLotoExecutionRequestDto request, int orgId, int moduleId)
+        private async Task<string> ValidateInputAsync(int siteId, int categoryId, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
             }
 
-            if (request.CategoryId <= 0)
+            if (categoryId <= 0)
             {
                 return ErrorConstants.LotoExecutionTypeRequired;
             }
 
-            var isValidCategory = await _lotoExecutionRepo.IsValidLotoExecutionCategoryIdAsync(orgId, request.CategoryId, moduleId).ConfigureAwait(false);
+            var isValidCategory = await _lotoExecutionRepo.IsValidLotoExecutionCategoryIdAsync(orgId, categoryId, moduleId).ConfigureAwait(false);
             if (!isValidCategory)
             {
                 return ErrorConstants.LotoExecutionTypeIdsNotFound;
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateUpdateInputAsync(UpdateLotoExecutionRequestDto request, int orgId, int moduleId)
-        {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(orgError))
-            {
-                return orgError;
-            }
-
-            if (request.CategoryId <= 0)
-            {
-                return ErrorConstants.LotoExecutionTypeRequired;
-            }
-
-            var isValidCategory = await _lotoExecutionRepo.IsValidLotoExecutionCategoryIdAsync(orgId, request.CategoryId, moduleId).ConfigureAwait(false);
-            if (!isValidCategory)
-            {
-                return ErrorConstants.LotoExecutionTypeIdsNotFound;
-            }
-
-            return null;
-        }
-
-        private async Task<string> ValidateOrganisationAndSiteAsync(int orgId, int siteId)
-        {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
-            {
-                return "No Organisation found for given orgId";
-            }
-
-            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (location == null)
-            {
-                return "Site not found or inactive for given site Id";
             }
 
             return null;
@@ -940,29 +871,9 @@ namespace IncidentReporter.API.BLL
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToLotoExecutionListAsync(int orgId, int moduleId, List<LotoExecutionResponseDto> lotoExecutionList)
+        private Task AttachAssociatedModulesToLotoExecutionListAsync(int orgId, int moduleId, List<LotoExecutionResponseDto> lotoExecutionList)
         {
-            if (lotoExecutionList == null || lotoExecutionList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = lotoExecutionList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in lotoExecutionList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, lotoExecutionList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetLotoExecutionModuleId()
@@ -1201,7 +1112,7 @@ namespace IncidentReporter.API.BLL
                 Directory.CreateDirectory(directory);
             }
 
-            var checksToken = ParseChecksToken(lotoExecution.Checks);
+            var checksToken = V2ModuleExportHelper.ParseChecksToken(lotoExecution.Checks);
             var transitionHistory = await _lotoExecutionRepo.GetLotoExecutionTransitionHistoryAsync(lotoExecution.Id).ConfigureAwait(false);
             var userIdNameMap = UserAssociationMapBuilder.BuildForConfigChecksToken(checksToken, _connectionString);
             var moduleAssocNameMap = await ModuleAssociationHelper.GetAssociatedEntityNamesFromChecksAsync(_connectionString, checksToken).ConfigureAwait(false);
@@ -1224,23 +1135,6 @@ namespace IncidentReporter.API.BLL
 
             AttachmentsHelper.UploadFileToS3(filePath, relativePath);
             return relativePath;
-        }
-
-        private JToken ParseChecksToken(object checks)
-        {
-            // Null, blank or unparseable checks all become an empty object, so the PDF can still
-            // render without checks.
-            if (checks == null) return new JObject();
-            var rawChecks = checks.ToString();
-            if (string.IsNullOrWhiteSpace(rawChecks)) return new JObject();
-            try
-            {
-                return JsonConvert.DeserializeObject<JToken>(rawChecks) ?? new JObject();
-            }
-            catch
-            {
-                return new JObject();
-            }
         }
 
         private JObject BuildJsReportPayload(

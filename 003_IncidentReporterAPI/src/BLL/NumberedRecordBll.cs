@@ -663,32 +663,15 @@ namespace IncidentReporter.API.BLL
                         throw new InvalidOperationException("Unknown " + _moduleName + " UID attribute: " + attribute + ".");
                 }
             }
-            string prefix = string.Join(separator, parts) + separator;
-
-            var serialNumbers = new List<int>();
-            foreach (var uid in await GetExistingUidsAsync(orgId).ConfigureAwait(false))
-            {
-                if (uid.StartsWith(prefix) && int.TryParse(uid.Substring(prefix.Length), out int serial))
-                {
-                    serialNumbers.Add(serial);
-                }
-            }
-
-            parts.Add((serialNumbers.Any() ? serialNumbers.Max() + 1 : 1).ToString("D5"));
-            return string.Join(separator, parts);
+            return WorkflowRecordHelper.AppendNextSerial(parts, separator, await GetExistingUidsAsync(orgId).ConfigureAwait(false));
         }
 
         private async Task<string> ValidateInputAsync(int orgId, int siteId, int categoryId, int moduleId)
         {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
+            if (orgError != null)
             {
-                return "No Organisation found for given orgId";
-            }
-
-            if (new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId) == null)
-            {
-                return "Site not found or inactive for given site Id";
+                return orgError;
             }
 
             if (categoryId <= 0)
