@@ -397,7 +397,7 @@ namespace IncidentReporter.API.BLL
             if (await GetOrganisation(orgId) == null)
                 return OrganisationNotFound(response);
             string moduleName = new TaltetorRepo(_conn).GetMimetoModuleNameByModuleId(mimetoModuleId);
-            if (string.IsNullOrWhiteSpace(moduleName) || !ModuleMetaConfigs.ByModuleName.TryGetValue(moduleName, out var config))
+            if (string.IsNullOrWhiteSpace(moduleName) || !IncidentsBLL._moduleMetaByName.TryGetValue(moduleName, out var config))
             {
                 response.Message = "Module not found or it has no categories.";
                 response.HttpStatusCode = 404;

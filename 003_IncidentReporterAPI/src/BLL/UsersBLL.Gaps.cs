@@ -133,7 +133,7 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>The category table of each module by its name (shared with IncidentsBLL).</summary>
-        private readonly Dictionary<string, ModuleMetaConfig> _moduleMetaByName = ModuleMetaConfigs.ByModuleName;
+        private readonly Dictionary<string, ModuleMetaConfig> _moduleMetaByName = IncidentsBLL._moduleMetaByName;
 
         private VisitorsRepo _visitorsRepo => new VisitorsRepo(_conn);
 
