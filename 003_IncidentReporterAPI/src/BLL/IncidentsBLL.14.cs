@@ -86,19 +86,27 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Get Incident Comments
-                AuditLogHistoryRepo auditLog = new AuditLogHistoryRepo(_connectionString);
+                AuditLogBLL auditLog = new AuditLogBLL(_connectionString, _currentUserDetails);
                 // Comments are reshaped into history entries so the report renders both in one
-                // timeline, as the ticket history route does.
-                var comments = (await auditLog.GetEntityCommentsAsync(null, incidentId, AuditLogEntityType.Tickets.ToString(), incident.OrganisationId.Value)).Select(
+                // timeline.
+                var comments = (await auditLog.GetEntityComments(incident.OrganisationId.Value, null, incidentId, AuditLogEntityType.Incident.ToString())).Select(
                     x => new IncidentHistoryDBO
                     {
+                        Created = x.CreatedOn,
                         Id = x.Id,
                         IncidentId = incidentId,
                         IncidentUpdateComments = x.Comments,
-                        Created = x.CreatedOn,
                         CreatedBy = x.CommentedByName,
                         CreatedById = x.CreatedBy,
-                        CreatedByPicture = x.CreatedByPicture
+                        CreatedByPicture = x.CreatedByPicture,
+                        Modified = null,
+                        ModifiedBy = null,
+                        Attachments = x.Attachments?.Select(att => new IncidentHistoryAttachmentDBO()
+                            {
+                                Id = att.Id,
+                                EntityId = Convert.ToInt32(att.EntityId),
+                                FileName = att.FileName,
+                            }).ToList()
                     }
                     ).ToList();
 
