@@ -1396,8 +1396,9 @@ namespace IncidentReporter.API.BLL
                     ? AuditLogEntityType.SafetyKaizen.ToString()
                     : AuditLogEntityType.SafetyKaizenCategory.ToString();
 
-                var allComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, entityId, entityType, orgId)
-                    ?? new List<AuditLogHistoryDbo>();
+                var auditBll = new AuditLogBLL(_connectionString, _currentUserDetails);
+
+                var allComments = await auditBll.GetEntityComments(orgId, null, entityId, entityType);
 
                 var auditComments = allComments
                     .Select(c => new SafetyKaizenHistoryDBO
