@@ -186,7 +186,7 @@ namespace IncidentReporter.API.BLL
 
                 var counts = await _repo.GetDashboardIncidentsCounts(orgId, siteId, filter, incidentOrgStatus);
 
-                var alertbll = this;
+                var alertbll = new ReportsBLL(_connectionString, _currentUserDetails);
                 var enableSafetyAlertV2 = await alertbll.GetEnableSafetyAlertV2FlagAsync(orgId).ConfigureAwait(false);
                 if (enableSafetyAlertV2)
                 {
@@ -217,7 +217,7 @@ namespace IncidentReporter.API.BLL
 
             try
             {
-                var alertbll = this;
+                var alertbll = new ReportsBLL(_connectionString, _currentUserDetails);
 
                 var enableSafetyAlertV2 = await alertbll.GetEnableSafetyAlertV2FlagAsync(orgId).ConfigureAwait(false);
 

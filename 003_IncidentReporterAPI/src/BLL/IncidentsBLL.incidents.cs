@@ -309,18 +309,6 @@ namespace IncidentReporter.API.BLL
 
         #endregion
 
-        /// <summary>
-        /// The Dashboard module's "EnableSafetyAlertV2" page flag of the organisation (false when absent).
-        /// </summary>
-        public async Task<bool> GetEnableSafetyAlertV2FlagAsync(int orgId)
-        {
-            var preferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
-            int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Dashboard");
-            var pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences?.PageFlags ?? "[]") ?? new List<Dictionary<string, object>>();
-            var pageFlag = pageFlags.FirstOrDefault(p => p.ContainsKey("mimetoModuleId") && Convert.ToInt32(p["mimetoModuleId"]) == moduleId && p.ContainsKey("EnableSafetyAlertV2"));
-            return pageFlag != null && Convert.ToBoolean(pageFlag["EnableSafetyAlertV2"]);
-        }
-
         #region Routes of IncidentsController
 
         /// <summary>
