@@ -519,10 +519,10 @@ namespace IncidentReporter.API.BLL
                     incidentIdList.Add(incidentId);
                 }
                 var data = _repo.GetIncidentHistory(objIncidentHistoryFilter, incidentIdList, out records);
-                AuditLogHistoryRepo auditLogBLL = new AuditLogHistoryRepo(_connectionString);
+                AuditLogBLL auditLogBLL = new AuditLogBLL(_connectionString, _currentUserDetails);
                 // Comments are fetched only for the current incident, even when similar incidents
                 // are included above. The call blocks on the async result.
-                var auditLogList = auditLogBLL.GetEntityCommentsAsync(null, incidentId, AuditLogEntityType.Tickets.ToString(), objIncidentHistoryFilter.OrgId).Result;
+                var auditLogList = auditLogBLL.GetEntityComments(objIncidentHistoryFilter.OrgId, null, incidentId, AuditLogEntityType.Incident.ToString()).Result;
                 var commentsAuditLog = auditLogList.Select(c => new IncidentHistoryDBO
                 {
                     Id = c.Id,
