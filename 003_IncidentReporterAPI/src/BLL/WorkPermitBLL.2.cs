@@ -468,8 +468,8 @@ namespace IncidentReporter.API.BLL
 
                 var workPermitHistoryDetails = _repo.GetWorkPermitHistoryByEntityIdAndType(filter, entityId, type, out recordCount);
 
-                var entityComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, entityId, type.ToString(), orgId)
-                    ?? new List<AuditLogHistoryDbo>();
+                AuditLogBLL workPermitHistory = new AuditLogBLL(_connectionString, _currentUserDetails);
+                var entityComments = await workPermitHistory.GetEntityComments(orgId, null, entityId, type.ToString());
                 // Each audit comment is reshaped into a history row so both sources serialize the
                 // same way. Created and modified fields are both filled from the single comment
                 // timestamp and author, because an audit entry has only one of each.
