@@ -248,8 +248,8 @@ namespace IncidentReporter.API.BLL {
 			    history.Attachments = (await _repo.GetWorkPermitHistoryAttachments(history.Id, EntityType.WorkPermitHistory)) ?? new List<WorkPermitHistoryAttachmentDBO>();
 			}));
 
-			var permitComments = await new AuditLogHistoryRepo(_conn).GetEntityCommentsAsync(null, permitId, WorkPermitCommentEntityType.WorkPermit.ToString(), orgId)
-			    ?? new List<AuditLogHistoryDbo>();
+			var auditlogBLL = new AuditLogBLL(_connectionString, _currentUserDetails);
+			var permitComments = await auditlogBLL.GetEntityComments(orgId, null, permitId, WorkPermitCommentEntityType.WorkPermit.ToString());
 			var legacyWorkPermitComments = permitComments.Select(c => new WorkPermitHistoryDBO
 			{
 			    Id = c.Id,
