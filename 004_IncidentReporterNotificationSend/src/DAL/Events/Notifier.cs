@@ -31,6 +31,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
     {
 
         private readonly OrganisationRepo _organisationRepo;
+        /// <summary>
+        /// Keyed by organisation id. Lookups use GetValueOrDefault, so an organisation with no
+        /// entry gets the default value and no organisation-specific sender.
+        /// </summary>
         private readonly Dictionary<int, IncidentReporter.DAL.Models.OrganisationFromConfig> organisationEmailFromMappings;
         private NLog.Logger _objLogger = LogManager.GetCurrentClassLogger();
         private NLog.Logger _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
