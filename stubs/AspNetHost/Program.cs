@@ -152,6 +152,10 @@ namespace AspNetHost
     {
         public override object InitializeLifetimeService() { return null; }
 
+        // Under CreateApplicationHost Mono's System.Web makes no hosting environment object, which
+        // HostingEnvironment.QueueBackgroundWorkItem needs; making its bare application host sets one up.
+        static Host() { Activator.CreateInstance(typeof(HttpRuntime).Assembly.GetType("System.Web.Hosting.BareApplicationHost"), true); }
+
         public ResponseData Process(RequestData request)
         {
             var worker = new WorkerRequest(request);
