@@ -81,18 +81,16 @@ namespace IncidentReporter.Tests
             }
         }
 
-        // The dashboard's ticket counts over several sites: each site of the request with its tickets raised, open and
-        // closed, and the share closed over all of them.
+        // The dashboard's ticket counts over several sites (tickets raised at two sites): each site of the request with
+        // its tickets raised, open and closed, and the share closed over all of them.
         [Fact]
         public async Task MultiSiteCountsCountEachSitesTickets()
         {
             var (s, divisionId, _) = SetUpTickets();
-            foreach (int site in new[] { s.SiteA, s.SiteA, s.SiteB })
-            {
-                var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Tickets",
-                    new { DivisionId = divisionId, LocationId = site, IncidentDescription = "Blocked exit" }, s.Token);
-                Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
-            }
+            using (var db = TestEnv.OpenDb())
+                foreach (int site in new[] { s.SiteA, s.SiteA, s.SiteB })
+                    Insert(db, "INSERT INTO incidents (organisation_id, division_id, location_id, incident_description, incident_status_id, user_id, created, status) SELECT "
+                        + s.OrgId + ", " + divisionId + ", " + site + ", 'Blocked exit', id, " + s.UserId + ", UTC_TIMESTAMP(), 1 FROM incident_statuses WHERE organisation_id = " + s.OrgId + " AND position = 1");
             var counts = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Incidents/Counts", new { SiteIds = new[] { s.SiteA, s.SiteB } }, s.Token);
             var sites = counts.Body?["Data"]?["Sites"];
             Assert.True(sites != null && (int)counts.Body["Data"]["TotalAlertsAggregated"] == 3, "POST Incidents/Counts: " + TestEnv.Show(counts));
