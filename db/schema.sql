@@ -283,6 +283,17 @@ CREATE TABLE IF NOT EXISTS `assets` (
   organisation_id INT NOT NULL,
   status TINYINT NOT NULL DEFAULT 1,
   unique_asset_id VARCHAR(100) NULL,
+  `model` VARCHAR(255) NULL,
+  `description` VARCHAR(1000) NULL,
+  `start_date` DATETIME NULL,
+  `end_date` DATETIME NULL,
+  `company_id` INT NULL,
+  `latitude` DOUBLE NULL,
+  `longitude` DOUBLE NULL,
+  `location` VARCHAR(255) NULL,
+  `qr_code_png_path` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `modified_by` INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2447,6 +2458,12 @@ CREATE TABLE IF NOT EXISTS `moc_approvers` (
   `sequence` INT NULL,
   `status` INT NULL,
   `user_id` INT NULL,
+  mimeto_role_id INT NULL,
+  action_date DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -2462,6 +2479,21 @@ CREATE TABLE IF NOT EXISTS `moc_requests` (
   id INT NOT NULL AUTO_INCREMENT,
   `organisation_id` INT NULL,
   `status` INT NULL,
+  department_id INT NULL,
+  uid VARCHAR(100) NULL,
+  site_id INT NULL,
+  location VARCHAR(255) NULL,
+  category_id INT NULL,
+  initiated_by INT NULL,
+  moc_status_id INT NULL,
+  due_date DATETIME NULL,
+  description TEXT NULL,
+  closed_on DATETIME NULL,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  name VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 
@@ -3706,6 +3738,15 @@ CREATE TABLE IF NOT EXISTS `pssr_requests` (
   `site_id` INT NULL,
   `status` INT NULL,
   `status_id` INT NULL,
+  department_id INT NULL,
+  modified_by INT NULL,
+  modified_on DATETIME NULL,
+  initiated_by INT NULL,
+  location VARCHAR(255) NULL,
+  uid VARCHAR(100) NULL,
+  moc_id INT NULL,
+  due_date DATETIME NULL,
+  created_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -4625,6 +4666,17 @@ CREATE TABLE IF NOT EXISTS `safety_alerts` (
   `organisation_id` INT NULL,
   `site_id` INT NULL,
   `status` INT NULL,
+  uid VARCHAR(255) NULL,
+  description TEXT NULL,
+  alert_state_type_id INT NULL,
+  reported_by INT NULL,
+  is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
+  alert_timestamp DATETIME NULL,
+  due_date DATETIME NULL,
+  checks LONGTEXT NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL,
   PRIMARY KEY (id)
 );
 
@@ -5561,68 +5613,6 @@ CREATE TABLE IF NOT EXISTS `user_images` (
   PRIMARY KEY (id)
 );
 
-CREATE TABLE IF NOT EXISTS `user_kpi_master` (
-  id INT NOT NULL AUTO_INCREMENT,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NOT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpi_master_config` (
-  id INT NOT NULL AUTO_INCREMENT,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  unit VARCHAR(50) NULL,
-  user_kpi_master_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpi_master_lookup` (
-  id INT NOT NULL AUTO_INCREMENT,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  description VARCHAR(255) NOT NULL,
-  mimeto_module_id INT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  unit VARCHAR(50) NULL,
-  PRIMARY KEY (id)
-);
-
-CREATE TABLE IF NOT EXISTS `user_kpis` (
-  id INT NOT NULL AUTO_INCREMENT,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  created_by INT NULL,
-  created_on DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_numbers DECIMAL(18,2) NULL,
-  modified_by INT NULL,
-  modified_on DATETIME NULL,
-  organisation_id INT NOT NULL,
-  start_date DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  user_id INT NOT NULL,
-  user_kpi_master_config_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  PRIMARY KEY (id)
-);
-
 CREATE TABLE IF NOT EXISTS `user_logins` (
   id INT NOT NULL AUTO_INCREMENT,
   `app_password` VARCHAR(255) NULL,
@@ -6404,6 +6394,222 @@ CREATE TABLE IF NOT EXISTS `zones` (
   PRIMARY KEY (id)
 );
 
+-- kpi: employee (user) and plant (site) KPIs (EmployeeKpiRepo; EmployeeKpiController, EMPLOYEE_KPI and PLANT_KPI).
+-- Lookups; masters with their per-lookup lines (expected number, unit, rating thresholds), sites and (employee)
+-- roles; each matching user's / site's KPI rows whose achieved numbers the sp_employeekpi_* / sp_plantkpi_*
+-- procedures or a manual entry (is_manual) write; the per-site daily and monthly counts (a month as its first day).
+CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
+  id INT NOT NULL AUTO_INCREMENT,
+  description VARCHAR(255) NOT NULL DEFAULT '',
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  kpi_master_name VARCHAR(255) NULL,
+  master_uid VARCHAR(50) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  title VARCHAR(255) NULL,
+  description TEXT NULL,
+  plant_kpi_master_id INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_config (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  user_kpi_master_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  expected_number INT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  user_kpi_master_id INT NOT NULL,
+  site_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpi_master_roles (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  user_kpi_master_id INT NOT NULL,
+  role_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS user_kpis (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  user_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_config_id INT NOT NULL DEFAULT 0,
+  user_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_numbers DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  is_manual TINYINT(1) NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
+  id INT NOT NULL AUTO_INCREMENT,
+  description VARCHAR(255) NOT NULL DEFAULT '',
+  unit VARCHAR(50) NULL,
+  mimeto_module_id INT NULL,
+  category_id INT NULL,
+  frequency VARCHAR(20) NULL,
+  is_computed TINYINT NOT NULL DEFAULT 0,
+  label VARCHAR(255) NULL,
+  position INT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  kpi_master_name VARCHAR(255) NULL,
+  master_uid VARCHAR(50) NULL,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NULL,
+  plant_kpi_master_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  expected_number INT NULL,
+  unit VARCHAR(50) NULL,
+  rating_0 INT NOT NULL DEFAULT 0,
+  rating_1 INT NOT NULL DEFAULT 0,
+  rating_2 INT NOT NULL DEFAULT 0,
+  rating_3 INT NOT NULL DEFAULT 0,
+  rating_4 INT NOT NULL DEFAULT 0,
+  rating_5 INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS plant_kpi_master_sites (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL,
+  plant_kpi_master_id INT NOT NULL,
+  site_id INT NOT NULL,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS site_kpis (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_config_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  start_date DATETIME NULL,
+  end_date DATETIME NULL,
+  expected_number DECIMAL(18,2) NULL,
+  achieved_number DECIMAL(18,2) NULL,
+  achieved_rating DECIMAL(4,2) NULL,
+  is_manual TINYINT(1) NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id)
+);
+
+CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  kpi_date DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id),
+  UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
+);
+
+CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
+  id INT NOT NULL AUTO_INCREMENT,
+  organisation_id INT NOT NULL DEFAULT 0,
+  site_id INT NOT NULL DEFAULT 0,
+  plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0,
+  kpi_month DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1,
+  created_on DATETIME NULL,
+  created_by INT NULL,
+  modified_on DATETIME NULL,
+  modified_by INT NULL,
+  PRIMARY KEY (id),
+  UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
+);
+
 -- ==================== end 001 ====================
 
 
@@ -6456,6 +6662,8 @@ CREATE TABLE IF NOT EXISTS `action_trackers` (
   `modified_by` INT NULL,
   `modified_on` DATETIME NULL,
   `status` INT NULL,
+  resolved_on DATETIME NULL,
+  resolved_by INT NULL,
   PRIMARY KEY (id)
 );
 CREATE TABLE IF NOT EXISTS `action_tracker_checks` (
@@ -6492,20 +6700,6 @@ ALTER TABLE app_versions MODIFY COLUMN device_type VARCHAR(20) NULL;
 
 -- AuditLogHelper (GET AuditLog; LogAuditAsync of the module BLLs): one row per compared change of an entity,
 -- with the old and new values and the changed paths as JSON.
-CREATE TABLE IF NOT EXISTS audit_logs (
-    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-    timestamp DATETIME(6) NOT NULL,
-    entity_type_id INT NOT NULL,
-    entity_id INT NOT NULL,
-    application_id INT NOT NULL,
-    changed_by_id INT NULL,
-    changed_by_name VARCHAR(255) NULL,
-    change_type INT NOT NULL,
-    old_value LONGTEXT NULL,
-    new_value LONGTEXT NULL,
-    changes LONGTEXT NULL,
-    KEY ix_audit_logs_entity (entity_type_id, entity_id, timestamp)
-);
 
 -- AuditLogHelper.LogGenericAuditAsync and AuditLogHistoryRepo keep entity_type as the AuditLogEntityType name and
 -- the old and new values as JSON; entity comments keep the name too.
@@ -6752,8 +6946,6 @@ SELECT v.phone_code, v.country_name FROM (
 
 -- DepartmentsRepo.CheckDepartmentHasAssociatedDataAsync (DELETE Organisations/{orgId}/Department/{deptId}) looks for
 -- the department's active records in each module's table, the MOC and PSSR requests among them.
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
 
 -- DepartmentsRepo writes a department's history entity_type as the DepartmentEntityType number and reads and clears
 -- it by the type's name: an ENUM column of the type names answers to both.
@@ -6775,14 +6967,14 @@ CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
   site_id INT NULL,
   category_id INT NULL,
   created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
+  status TINYINT NOT NULL DEFAULT 1,
+  uid VARCHAR(100) NULL,
+  state VARCHAR(100) NULL,
+  state_type_id INT NULL,
+  modified_on DATETIME NULL,
+  created_by INT NULL,
+  modified_by INT NULL
 );
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
-    ADD COLUMN IF NOT EXISTS state VARCHAR(100) NULL,
-    ADD COLUMN IF NOT EXISTS state_type_id INT NULL,
-    ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS created_by INT NULL,
-    ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 CREATE TABLE IF NOT EXISTS safety_kaizen_v2_checks (
   id INT AUTO_INCREMENT PRIMARY KEY,
   safety_kaizen_v2_id INT NOT NULL,
@@ -6856,8 +7048,6 @@ CREATE TABLE IF NOT EXISTS entity_extension_requests (
 );
 ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 ALTER TABLE pssr_organisation_statuses ADD COLUMN IF NOT EXISTS past_tense_name VARCHAR(255) NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 -- task_history.entity_type holds the TaskCommentEntityType names (the repository's SQL compares it with 'Task';
 -- rows are written with the number); checklist options are written without a status and read when status = 1.
 ALTER TABLE task_history MODIFY COLUMN entity_type ENUM('Task','TaskCategory') NULL;
@@ -6885,8 +7075,6 @@ ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT
 -- dates, the statuses' order; one active checks row per review (the sections as JSON), the files of a review or of
 -- one of its comments (entity_type as PssrEntityType's number), and the organisation's PSSR categories with their
 -- checks configuration.
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_by INT NULL;
 ALTER TABLE pssr_approvers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
@@ -7218,17 +7406,6 @@ CREATE TABLE IF NOT EXISTS `work_permit_clarifications` (
 -- permits (Assets V1, AssetsRepo): the asset form's fields and QR code path, an asset type's configuration, the
 -- feature attribute values of an asset, an asset's checks, its projects, an entity's sites per kind
 -- (Organisation_SitesRepo) and the users a maintenance schedule is assigned to.
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS `model` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `description` VARCHAR(1000) NULL,
-    ADD COLUMN IF NOT EXISTS `start_date` DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS `end_date` DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS `company_id` INT NULL,
-    ADD COLUMN IF NOT EXISTS `latitude` DOUBLE NULL,
-    ADD COLUMN IF NOT EXISTS `longitude` DOUBLE NULL,
-    ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `qr_code_png_path` VARCHAR(255) NULL,
-    ADD COLUMN IF NOT EXISTS `created_by` INT NULL,
-    ADD COLUMN IF NOT EXISTS `modified_by` INT NULL;
 ALTER TABLE asset_types ADD COLUMN IF NOT EXISTS `configuration` TEXT NULL;
 CREATE TABLE IF NOT EXISTS `asset_attribute_values` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -7389,26 +7566,6 @@ CREATE TABLE IF NOT EXISTS moc_organisation_statuses (
   created_on DATETIME NULL,
   modified_on DATETIME NULL
 );
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL,
-  ADD COLUMN IF NOT EXISTS site_id INT NULL,
-  ADD COLUMN IF NOT EXISTS location VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS department_id INT NULL,
-  ADD COLUMN IF NOT EXISTS category_id INT NULL,
-  ADD COLUMN IF NOT EXISTS initiated_by INT NULL,
-  ADD COLUMN IF NOT EXISTS moc_status_id INT NULL,
-  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS description TEXT NULL,
-  ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL,
-  ADD COLUMN IF NOT EXISTS action_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 ALTER TABLE moc_categories ADD COLUMN IF NOT EXISTS configuration LONGTEXT NULL,
   ADD COLUMN IF NOT EXISTS short_code VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS created_on DATETIME NULL,
@@ -7465,19 +7622,6 @@ ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) 
 
 -- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
 -- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
-ALTER TABLE safety_alerts
-  ADD COLUMN IF NOT EXISTS uid VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS description TEXT NULL,
-  ADD COLUMN IF NOT EXISTS alert_state VARCHAR(255) NULL,
-  ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL,
-  ADD COLUMN IF NOT EXISTS reported_by INT NULL,
-  ADD COLUMN IF NOT EXISTS is_anonymous TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS alert_timestamp DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS due_date DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL,
-  ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS created_by INT NULL,
-  ADD COLUMN IF NOT EXISTS modified_by INT NULL;
 
 CREATE TABLE IF NOT EXISTS safety_alert_checks (
   id INT NOT NULL AUTO_INCREMENT,
@@ -7511,10 +7655,15 @@ CREATE TABLE IF NOT EXISTS safety_alert_assignees (
 
 -- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
 -- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
-ALTER TABLE action_trackers
-  ADD COLUMN IF NOT EXISTS resolved_on DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS resolved_by INT NULL;
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
+
+-- training: the QR attendance of a training batch (TrainingAttendanceQrRepo.AddHistory) writes a history row's entity_type
+-- as the TniCommentEntityType name, CoursesRepo writes and reads it by number: an ENUM column of the type names in
+-- their order (1 = Tni) answers to both.
+ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM('Tni','TrainingRegister') NULL;
+-- PPERepo writes a PPE attachment's entity_type as the PPEEntityType name and reads it by number: an ENUM of the
+-- type names in their order (1 = PPEIssue).
+ALTER TABLE ppe_issue_attachments MODIFY COLUMN entity_type ENUM('PPEIssue','PPEItem','PpeComment') NULL;
 
 -- osha: the multi-site ticket counts (IncidentsRepo.GetMultiDashboardIncidentsCounts, POST Organisations/{orgId}/Incidents/Counts).
 -- The procedure counts the organisation's active tickets in the given statuses per site (an area under its site) into the
@@ -7591,275 +7740,23 @@ CREATE TABLE IF NOT EXISTS workflow_transition_notifications (
 -- read flag and lists only rows of status 1: a new row is active and a new delivery unread.
 ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
+-- A notification template's and a notification entity's entity type and a template's JSReport template id are text
+-- (NotificationTemplateDBO, NotificationEntitiesDbo), their variables a list, a template's version a number.
+ALTER TABLE notification_entities MODIFY entity_type VARCHAR(255) NULL, MODIFY variables TEXT NULL;
+ALTER TABLE notification_templates MODIFY entity_type VARCHAR(255) NULL, MODIFY jsreport_template_id VARCHAR(255) NULL,
+  MODIFY variables TEXT NULL, MODIFY version INT NULL;
+-- A user's push history keeps the push's type by name (UserPushNotificationHistoryDBO.NotificationType, 004's AwsHelper).
+ALTER TABLE user_push_notification_history MODIFY notification_type VARCHAR(255) NULL;
+
+-- visitors3: the pending-with-me filter of the environment management list (PendingWithMeQueryHelper) reads the actions
+-- taken on a record from its checks row, as the other V2 modules' checks tables have them.
+ALTER TABLE environment_management_checks_v2 ADD COLUMN IF NOT EXISTS `action_checks` TEXT NULL;
 
 -- ==================== end 003 ====================
 
 
 
 -- ==================== 002 RenewalReminder ====================
-
--- Employee (user) KPIs: lookups, masters with their per-lookup configs, and each user's KPI rows
--- whose achieved numbers the sp_employeekpi_* procedures write (EMPLOYEE_KPI).
-CREATE TABLE IF NOT EXISTS user_kpi_master_lookup (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  description VARCHAR(255) NOT NULL,
-  unit VARCHAR(50) NULL,
-  mimeto_module_id INT NULL,
-  category_id INT NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL
-);
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpi_master (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpi_master_config (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  user_kpi_master_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  unit VARCHAR(50) NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS user_kpis (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  user_id INT NOT NULL,
-  user_kpi_master_config_id INT NOT NULL,
-  user_kpi_master_lookup_id INT NOT NULL,
-  start_date DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_numbers DECIMAL(18,2) NULL,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_config_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS user_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS expected_numbers DECIMAL(18,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE user_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
--- Plant (site) KPIs: lookups (the daily and monthly site KPI jobs compute those marked
--- is_computed, by frequency), masters with their configs, and each site's KPI rows whose achieved
--- numbers the sp_plantkpi_* procedures write (PLANT_KPI).
-CREATE TABLE IF NOT EXISTS plant_kpi_master_lookup (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  description VARCHAR(255) NOT NULL,
-  unit VARCHAR(50) NULL,
-  mimeto_module_id INT NULL,
-  category_id INT NULL,
-  frequency VARCHAR(20) NULL,
-  is_computed TINYINT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL
-);
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS description VARCHAR(255) NOT NULL DEFAULT '';
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS mimeto_module_id INT NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS frequency VARCHAR(20) NULL;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS is_computed TINYINT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master_lookup ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS plant_kpi_master (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  kpi_master_name VARCHAR(255) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS kpi_master_name VARCHAR(255) NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE plant_kpi_master ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS plant_kpi_master_config (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  plant_kpi_master_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  unit VARCHAR(50) NULL,
-  rating_0 INT NOT NULL DEFAULT 0,
-  rating_1 INT NOT NULL DEFAULT 0,
-  rating_2 INT NOT NULL DEFAULT 0,
-  rating_3 INT NOT NULL DEFAULT 0,
-  rating_4 INT NOT NULL DEFAULT 0,
-  rating_5 INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS unit VARCHAR(50) NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_0 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_1 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_2 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_3 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_4 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS rating_5 INT NOT NULL DEFAULT 0;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE plant_kpi_master_config ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
-CREATE TABLE IF NOT EXISTS site_kpis (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_config_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  start_date DATETIME NULL,
-  end_date DATETIME NULL,
-  expected_number DECIMAL(18,2) NULL,
-  achieved_number DECIMAL(18,2) NULL,
-  achieved_rating DECIMAL(4,2) NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL
-);
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_config_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS end_date DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS expected_number DECIMAL(18,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_number DECIMAL(18,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS achieved_rating DECIMAL(4,2) NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE site_kpis ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-
--- Per-site counts written by the daily and monthly site KPI jobs (PLANT_KPI): one row per site,
--- lookup and day (or month, stored as its first day).
-CREATE TABLE IF NOT EXISTS daily_site_kpi_counts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  kpi_date DATE NOT NULL,
-  count INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL,
-  UNIQUE KEY uq_daily_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_date)
-);
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_date DATE NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE daily_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-CREATE UNIQUE INDEX IF NOT EXISTS uq_daily_site_kpi ON daily_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_date);
-
-CREATE TABLE IF NOT EXISTS monthly_site_kpi_counts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NOT NULL,
-  plant_kpi_master_lookup_id INT NOT NULL,
-  kpi_month DATE NOT NULL,
-  count INT NOT NULL DEFAULT 0,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  modified_by INT NULL,
-  UNIQUE KEY uq_monthly_site_kpi (site_id, plant_kpi_master_lookup_id, kpi_month)
-);
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS site_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS plant_kpi_master_lookup_id INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS kpi_month DATE NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS count INT NOT NULL DEFAULT 0;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE monthly_site_kpi_counts ADD COLUMN IF NOT EXISTS modified_by INT NULL;
-CREATE UNIQUE INDEX IF NOT EXISTS uq_monthly_site_kpi ON monthly_site_kpi_counts (site_id, plant_kpi_master_lookup_id, kpi_month);
 
 -- Attendance check-ins/check-outs and the per-user travel stats the midnight job builds from the
 -- last day's points (MIDNIGHT_EXECUTE, UserAttendanceStatsHelper).
@@ -7931,27 +7828,6 @@ ALTER TABLE user_attendance_stats ADD COLUMN IF NOT EXISTS modified_on DATETIME 
 -- maintenance with its roles, assignees and logs (HOURLY_EXECUTE), usage readings, units and
 -- usage-based maintenance with its alerts (HOURLY_EXECUTE), incidents linked to assets and the
 -- monthly asset stats (MONTHLY_EXECUTE).
-CREATE TABLE IF NOT EXISTS assets (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  asset_type_id INT NULL,
-  name VARCHAR(255) NULL,
-  unique_asset_id VARCHAR(100) NULL,
-  brand VARCHAR(255) NULL,
-  is_active TINYINT NOT NULL DEFAULT 1,
-  status TINYINT NOT NULL DEFAULT 1,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL
-);
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS unique_asset_id VARCHAR(100) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS brand VARCHAR(255) NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS is_active TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE assets ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS asset_locations (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -7962,38 +7838,6 @@ CREATE TABLE IF NOT EXISTS asset_locations (
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS location_id INT NOT NULL DEFAULT 0;
 ALTER TABLE asset_locations ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS incident_assets (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  incident_id INT NOT NULL,
-  asset_id INT NOT NULL
-);
-ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS incident_id INT NOT NULL DEFAULT 0;
-ALTER TABLE incident_assets ADD COLUMN IF NOT EXISTS asset_id INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS asset_maintenance (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  asset_id INT NULL,
-  organisation_id INT NULL,
-  start_date DATETIME NULL,
-  frequency INT NOT NULL DEFAULT 0,
-  module_category_id INT NOT NULL DEFAULT 0,
-  comment VARCHAR(1000) NULL,
-  mimeto_module_id INT NOT NULL DEFAULT 0,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS asset_id INT NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS start_date DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS frequency INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS module_category_id INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS comment VARCHAR(1000) NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS mimeto_module_id INT NOT NULL DEFAULT 0;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE asset_maintenance ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS asset_maintenance_roles (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -8032,36 +7876,6 @@ ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS mimeto_module_id INT
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 ALTER TABLE asset_maintenance_logs ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS asset_stats (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NULL,
-  asset_id INT NULL,
-  asset_type_id INT NULL,
-  month INT NULL,
-  year INT NULL,
-  total_resolved_incidents INT NULL,
-  total_resolved_days INT NULL,
-  max_resolved_days INT NULL,
-  min_resolved_days INT NULL,
-  avg_resolve_days INT NULL,
-  incidents_list TEXT NULL,
-  resolved_incidents_list TEXT NULL,
-  created_on DATETIME NULL
-);
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS asset_type_id INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS month INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS year INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_incidents INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS total_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS max_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS min_resolved_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS avg_resolve_days INT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS incidents_list TEXT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS resolved_incidents_list TEXT NULL;
-ALTER TABLE asset_stats ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 
 CREATE TABLE IF NOT EXISTS usage_units (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -8239,56 +8053,6 @@ ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date
 ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE audit_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
 
-CREATE TABLE IF NOT EXISTS moc_requests (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  uid VARCHAR(100) NULL,
-  organisation_id INT NOT NULL,
-  name VARCHAR(255) NULL,
-  site_id INT NULL,
-  department_id INT NULL,
-  category_id INT NULL,
-  initiated_by INT NULL,
-  moc_status_id INT NULL,
-  due_date DATETIME NULL,
-  closed_on DATETIME NULL,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS initiated_by INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS moc_status_id INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS closed_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-ALTER TABLE moc_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS moc_approvers (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  moc_id INT NOT NULL,
-  mimeto_role_id INT NULL,
-  user_id INT NOT NULL,
-  is_approved TINYINT NOT NULL DEFAULT 0,
-  sequence INT NOT NULL DEFAULT 0,
-  level_of_approver VARCHAR(20) NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS moc_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS mimeto_role_id INT NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS user_id INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS is_approved TINYINT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS sequence INT NOT NULL DEFAULT 0;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS level_of_approver VARCHAR(20) NULL;
-ALTER TABLE moc_approvers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
 CREATE TABLE IF NOT EXISTS moc_reminders (
   id INT AUTO_INCREMENT PRIMARY KEY,
   organisation_id INT NOT NULL,
@@ -8344,30 +8108,6 @@ ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS triggered_on DATETIME N
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS reminder_trigger_date DATETIME NULL;
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
 ALTER TABLE moc_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS pssr_requests (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  uid VARCHAR(100) NULL,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  department_id INT NULL,
-  moc_id INT NULL,
-  status_id INT NULL,
-  due_date DATETIME NULL,
-  created_on DATETIME NULL,
-  created_by INT NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS uid VARCHAR(100) NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS department_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS moc_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status_id INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS created_by INT NULL;
-ALTER TABLE pssr_requests ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 CREATE TABLE IF NOT EXISTS pssr_reminders (
   id INT AUTO_INCREMENT PRIMARY KEY,
@@ -8427,65 +8167,6 @@ ALTER TABLE pssr_reminder_status ADD COLUMN IF NOT EXISTS modified_on DATETIME N
 
 -- Safety alerts (v2), FIRs, action trackers and safety kaizens (v2) as the hourly EHS summary,
 -- the monthly site KPI counts and the monthly report read them.
-CREATE TABLE IF NOT EXISTS safety_alerts (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  alert_state_type_id INT NULL,
-  checks LONGTEXT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS alert_state_type_id INT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS checks LONGTEXT NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE safety_alerts ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS fir (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE fir ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS action_trackers (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE action_trackers ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS safety_kaizen_v2 (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  site_id INT NULL,
-  category_id INT NULL,
-  created_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1
-);
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS organisation_id INT NOT NULL DEFAULT 0;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS site_id INT NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS category_id INT NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS created_on DATETIME NULL;
-ALTER TABLE safety_kaizen_v2 ADD COLUMN IF NOT EXISTS status TINYINT NOT NULL DEFAULT 1;
 
 -- Procedures called by EmployeeKpiRepo. Each KPI procedure takes the organisation and one of its
 -- configured KPIs (config, lookup, module, category) and writes the achieved number of every
@@ -8763,36 +8444,6 @@ ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
 -- In-app notifications that the NotificationSender writes (NotificationsRepo.InsertModuleNotification /
 -- BulkInsertUserModuleNotification) and the API lists: one shared header per alert in module_notifications,
 -- one row per user in user_module_notifications.
-CREATE TABLE IF NOT EXISTS module_notifications (
-  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  organisation_id INT NOT NULL,
-  entity_id INT NOT NULL,
-  mimeto_module_id INT NOT NULL,
-  notification_type INT NOT NULL,
-  view_link VARCHAR(1024) NULL,
-  created_by INT NULL,
-  modified_by INT NULL,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  KEY ix_module_notifications_entity (organisation_id, entity_id, mimeto_module_id, notification_type, status)
-);
-
-CREATE TABLE IF NOT EXISTS user_module_notifications (
-  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  module_notification_id INT NOT NULL,
-  organisation_id INT NOT NULL,
-  user_id INT NOT NULL,
-  notification_body TEXT NULL,
-  is_read TINYINT NOT NULL DEFAULT 0,
-  created_by INT NULL,
-  modified_by INT NULL,
-  created_on DATETIME NULL,
-  modified_on DATETIME NULL,
-  status TINYINT NOT NULL DEFAULT 1,
-  KEY ix_user_module_notifications_user (user_id, is_read),
-  KEY ix_user_module_notifications_header (module_notification_id)
-);
 
 -- notif2: tables the Notifier parts brought in by notif2 read. A user's general notification settings
 -- (GeneralNotificationSettingService.CheckIfUserAllowed, part 11): one row per user and GeneralNotificationType; no row

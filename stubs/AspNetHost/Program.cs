@@ -152,10 +152,17 @@ namespace AspNetHost
     {
         public override object InitializeLifetimeService() { return null; }
 
+        // Under CreateApplicationHost Mono's System.Web makes no hosting environment object, which
+        // HostingEnvironment.QueueBackgroundWorkItem needs; making its bare application host sets one up.
+        static Host() { Activator.CreateInstance(typeof(HttpRuntime).Assembly.GetType("System.Web.Hosting.BareApplicationHost"), true); }
+
         public ResponseData Process(RequestData request)
         {
             var worker = new WorkerRequest(request);
-            HttpRuntime.ProcessRequest(worker);
+            // Mono's System.Web now and then throws from its error path (HttpApplication.ProcessError) after the
+            // request has ended; the response it ended with is the answer then, as IIS would send it.
+            try { HttpRuntime.ProcessRequest(worker); }
+            catch (Exception) when (worker.Done.WaitOne(TimeSpan.FromSeconds(5))) { }
             worker.Done.WaitOne();
             return worker.Response;
         }

@@ -821,43 +821,13 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
-            var basePrefix = string.Join(separator, parts);
-
-            var existingUids = await _preStartupSafetyReviewRepo.GetExistingPSSRUidsAsync(orgId).ConfigureAwait(false);
-
-            var serialNumbers = new List<int>();
-            foreach (var uid in existingUids)
-            {
-                // Only UIDs that start with the full prefix followed by the separator count.
-                // Suffixes that are not integers are ignored. A UID built with a different format
-                // or separator is never matched.
-                if (uid.StartsWith(basePrefix + separator))
-                {
-                    var suffix = uid.Substring((basePrefix + separator).Length);
-                    if (int.TryParse(suffix, out var serial))
-                    {
-                        serialNumbers.Add(serial);
-                    }
-                }
-            }
-
-            int serialNum = 1;
-            // Next serial is one more than the highest numeric suffix already used under the same
-            // prefix, or 1 when none exist. Gaps are never reused. For example, existing suffixes
-            // 00001 and 00007 give 00008. Two creates running at the same time can read the same
-            // set and produce the same UID.
-            int nextSerial = serialNumbers.Any() ? serialNumbers.Max() + 1 : serialNum;
-
-            // The serial is zero-padded to five digits and always appended last. This is why the
-            // "FiveDigitSerialNumber" case in the switch adds nothing. Values above 99999 simply
-            // grow longer.
-            parts.Add(nextSerial.ToString("D5"));
-            return string.Join(separator, parts);
+            return WorkflowRecordHelper.AppendNextSerial(parts, separator,
+                await _preStartupSafetyReviewRepo.GetExistingPSSRUidsAsync(orgId).ConfigureAwait(false));
         }
 
         private async Task<string> ValidateCreateInputAsync(CreatePreStartupSafetyReviewRequestDto request, int orgId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, request.SiteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, request.SiteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -879,7 +849,7 @@ namespace IncidentReporter.API.BLL
 
         private async Task<string> ValidateUpdateInputAsync(UpdatePreStartupSafetyReviewRequestDto request, int orgId, int siteId, int categoryId, int moduleId)
         {
-            var orgError = await ValidateOrganisationAndSiteAsync(orgId, siteId).ConfigureAwait(false);
+            var orgError = await WorkflowRecordHelper.ValidateOrganisationAndSiteAsync(_conn, orgId, siteId).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(orgError))
             {
                 return orgError;
@@ -899,50 +869,13 @@ namespace IncidentReporter.API.BLL
             return null;
         }
 
-        private async Task<string> ValidateOrganisationAndSiteAsync(int orgId, int siteId)
-        {
-            var org = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
-            if (org == null)
-            {
-                return "No Organisation found for given orgId";
-            }
-
-            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (location == null)
-            {
-                return "Site not found or inactive for given site Id";
-            }
-
-            return null;
-        }
-
         /// <summary>
         /// Gives every list item a non-null AssociatedModules list. Items with no associations get
         /// an empty list. A null or empty input list is left as is.
         /// </summary>
-        private async Task AttachAssociatedModulesToPreStartupSafetyReviewListAsync(int orgId, int moduleId, List<PreStartupSafetyReviewResponseDto> preStartupSafetyReviewList)
+        private Task AttachAssociatedModulesToPreStartupSafetyReviewListAsync(int orgId, int moduleId, List<PreStartupSafetyReviewResponseDto> preStartupSafetyReviewList)
         {
-            if (preStartupSafetyReviewList == null || preStartupSafetyReviewList.Any() == false)
-            {
-                return;
-            }
-
-            var entityIds = preStartupSafetyReviewList.Select(i => i.Id).ToList();
-            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
-                                            _connectionString, orgId, moduleId, entityIds, primaryOnly: true)
-                                            .ConfigureAwait(false);
-
-            foreach (var item in preStartupSafetyReviewList)
-            {
-                if (associatedModulesMap.TryGetValue(item.Id, out var associatedModules))
-                {
-                    item.AssociatedModules = associatedModules;
-                }
-                else
-                {
-                    item.AssociatedModules = new List<AssociatedModuleRecordDto>();
-                }
-            }
+            return WorkflowRecordHelper.AttachAssociatedModulesAsync(_connectionString, orgId, moduleId, preStartupSafetyReviewList, i => i.Id, (i, modules) => i.AssociatedModules = modules);
         }
 
         private int GetPreStartupSafetyReviewModuleId()
@@ -1181,7 +1114,7 @@ namespace IncidentReporter.API.BLL
                 Directory.CreateDirectory(directory);
             }
 
-            var checksToken = ParseChecksToken(pssr.Checks);
+            var checksToken = V2ModuleExportHelper.ParseChecksToken(pssr.Checks);
             var transitionHistory = await _preStartupSafetyReviewRepo.GetPreStartupSafetyReviewTransitionHistoryAsync(pssr.Id).ConfigureAwait(false);
             var userIdNameMap = UserAssociationMapBuilder.BuildForConfigChecksToken(checksToken, _connectionString);
             var moduleAssocNameMap = await ModuleAssociationHelper.GetAssociatedEntityNamesFromChecksAsync(_connectionString, checksToken).ConfigureAwait(false);
@@ -1204,23 +1137,6 @@ namespace IncidentReporter.API.BLL
 
             AttachmentsHelper.UploadFileToS3(filePath, relativePath);
             return relativePath;
-        }
-
-        private JToken ParseChecksToken(object checks)
-        {
-            // Null, blank or unparseable checks all become an empty object, so the PDF can still
-            // render without checks.
-            if (checks == null) return new JObject();
-            var rawChecks = checks.ToString();
-            if (string.IsNullOrWhiteSpace(rawChecks)) return new JObject();
-            try
-            {
-                return JsonConvert.DeserializeObject<JToken>(rawChecks) ?? new JObject();
-            }
-            catch
-            {
-                return new JObject();
-            }
         }
 
         private JObject BuildJsReportPayload(

@@ -173,6 +173,65 @@ namespace IncidentReporter.API.Helpers
         }
 
         /// <summary>
+        /// Gives every list item its associated module records (the primary ones), an empty list when it has none;
+        /// a null or empty list is left as is.
+        /// </summary>
+        public static async Task AttachAssociatedModulesAsync<T>(string connectionString, int orgId, int moduleId, List<T> items,
+            Func<T, int> id, Action<T, List<AssociatedModuleRecordDto>> setAssociatedModules)
+        {
+            if (items == null || !items.Any())
+                return;
+
+            var associatedModulesMap = await ModuleAssociationHelper.GetAssociatedRecordsForListAsync(
+                connectionString, orgId, moduleId, items.Select(id).ToList(), true).ConfigureAwait(false);
+            foreach (var item in items)
+                setAssociatedModules(item, associatedModulesMap.TryGetValue(id(item), out var modules) ? modules : new List<AssociatedModuleRecordDto>());
+        }
+
+        /// <summary>
+        /// The message for an organisation that does not exist or a site of it that does not (or is inactive); null
+        /// when both are there.
+        /// </summary>
+        public static async Task<string> ValidateOrganisationAndSiteAsync(MySqlConnection conn, int orgId, int siteId)
+        {
+            var org = await new OrganisationRepo(conn).GetOrgById(orgId).ConfigureAwait(false);
+            if (org == null)
+            {
+                return "No Organisation found for given orgId";
+            }
+
+            var location = new IncidentsRepo(conn).GetLocationByOrgIdAndId(orgId, siteId);
+            if (location == null)
+            {
+                return "Site not found or inactive for given site Id";
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The UID parts joined by the separator with a five-digit serial appended (always last): one above the
+        /// highest numeric suffix the existing UIDs carry after the same prefix and separator, or 1 when none does.
+        /// Other suffixes and UIDs of another format are not counted, gaps are never reused, values above 99999
+        /// grow longer, and two creates running at the same time can read the same UIDs and give the same one.
+        /// </summary>
+        public static string AppendNextSerial(List<string> parts, string separator, IEnumerable<string> existingUids)
+        {
+            string prefix = string.Join(separator, parts) + separator;
+            var serialNumbers = new List<int>();
+            foreach (var uid in existingUids)
+            {
+                if (uid.StartsWith(prefix) && int.TryParse(uid.Substring(prefix.Length), out int serial))
+                {
+                    serialNumbers.Add(serial);
+                }
+            }
+
+            parts.Add((serialNumbers.Any() ? serialNumbers.Max() + 1 : 1).ToString("D5"));
+            return string.Join(separator, parts);
+        }
+
+        /// <summary>
         /// Hands the transition's notifications for the record to the notification orchestrator's
         /// queue topic; nothing when the transition has none.
         /// </summary>
