@@ -47,6 +47,7 @@ namespace IncidentReporter.API.Helpers
             }
 
             // Map relative path to absolute physical path for saving
+            CreateDirectory(baseFolder);
             string localAbsolutePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativeDbPath));
             uploadedfile.SaveAs(localAbsolutePath);
 
