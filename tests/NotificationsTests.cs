@@ -48,6 +48,18 @@ namespace IncidentReporter.Tests
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, "Notifications/" + id, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Notifications: " + TestEnv.Show(deleted));
             Assert.Null(await listed());
+
+            // Sent now to no one named, it is pushed by the running sender (004) to the devices of the organisation's users.
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO user_devices (user_id, owner_id, device_type, end_point, status, created) VALUES (" + s.UserId + ", " + s.UserId + ", 0, 'arn:aws:sns:us-west-2:123456789012:endpoint/GCM/app/" + s.UserId + "', 1, UTC_TIMESTAMP())", db).ExecuteNonQuery();
+            using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+            {
+                var now = await TestEnv.CallApi(HttpMethod.Post, create, (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent("Leave the building"), "Description" }, { new StringContent("push_notification"), "PortalNotificationType" } }), s.Token);
+                string sent = "SELECT COUNT(*) FROM user_notifications WHERE notification_status = 3 AND receiver_id = " + s.UserId + " AND notification_id = " + (long?)now.Body?["Data"]?["Notification"]?["Id"];
+                Func<bool> pushed = () => { using (var db = TestEnv.OpenDb()) return Convert.ToInt32(new MySqlCommand(sent, db).ExecuteScalar()) == 1; };
+                for (var deadline = DateTime.UtcNow.AddSeconds(180); DateTime.UtcNow < deadline && !pushed();) await Task.Delay(500);
+                Assert.True(pushed(), "immediate notification not pushed: " + TestEnv.Show(now) + "\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
+            }
         }
     }
 }

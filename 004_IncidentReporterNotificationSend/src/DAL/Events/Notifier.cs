@@ -227,6 +227,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     LogInfo("### Calling GetUserDevicesbyUserIds Function ###");
                     parentDevices = userDeviceRepo.GetUserDevicesByUserIds(petParentId);
                 }
+                else
+                {
+                    parentDevices = userDeviceRepo.GetUserDeviceDetailsBasedonOrgId(notification.OrganisationId);
+                }
 
                 LogInfo("### Calling GetOrganisationname Function ###");
                 var organisaionName = organisationRepo.GetOrganisationName(notification.OrganisationId);
