@@ -7752,6 +7752,10 @@ ALTER TABLE user_push_notification_history MODIFY notification_type VARCHAR(255)
 -- taken on a record from its checks row, as the other V2 modules' checks tables have them.
 ALTER TABLE environment_management_checks_v2 ADD COLUMN IF NOT EXISTS `action_checks` TEXT NULL;
 
+-- wfdef: the State Router stand-in keeps each workflow transition's request (display name, comment and geo-fence flags,
+-- next screen, approval policy) as JSON beside its columns, to answer the definition, startable states and transitions.
+ALTER TABLE workflow_transitions ADD COLUMN IF NOT EXISTS definition LONGTEXT NULL;
+
 -- ==================== end 003 ====================
 
 

@@ -32,5 +32,38 @@ namespace IncidentReporter.Tests
             var unknown = await TestEnv.CallApi(HttpMethod.Delete, root + "/" + (closedId + 100000), null, user.Token);
             Assert.Equal("State type not found.", (string)unknown.Body["Message"]);
         }
+
+        // A module's workflow is created, read, started and moved by the roles given, its static actors listed, then
+        // replaced and deleted through the State Router (the stand-in keeps it in the workflow_* tables).
+        [Fact]
+        public async Task WorkflowIsCreatedReadUpdatedAndDeleted()
+        {
+            var user = OrgSetupSession.Create();
+            using (var db = TestEnv.OpenDb())
+                new MySql.Data.MySqlClient.MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + user.OrgId
+                    + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+            string root = "Organisations/" + user.OrgId + "/Modules/" + ModulesTestData.NewModule("Workflow Module") + "/Workflows";
+            object Step(string from, string to, string trigger, string staticActor = null) => new { FromStateName = from, ToStateName = to, TriggerName = trigger, TriggerDisplayName = trigger, TransitionType = 1,
+                ActorRules = staticActor == null ? new object[0] : new object[] { new { ActorType = 4, StaticActorKey = staticActor } } };
+
+            var created = await TestEnv.CallApi(HttpMethod.Post, root, new { Transitions = new[] { Step(null, "Open", "Start"), Step("Open", "Closed", "Close"), Step("Open", "Approved", "Approve", "Supervisor") } }, user.Token);
+            Assert.True((string)created.Body?["Status"] == "Success" && (int?)created.Body["Data"]?["Result"]?["TotalTransitions"] == 3, "POST Workflows: " + TestEnv.Show(created));
+            var read = await TestEnv.CallApi(HttpMethod.Post, root + "/States", new { }, user.Token);
+            Assert.Equal(new[] { "Start", "Close", "Approve" }, read.Body["Data"]["Transitions"].Select(t => (string)t["Trigger"]).ToArray());
+            var startable = await TestEnv.CallApi(HttpMethod.Get, root + "/States/Startable", null, user.Token);
+            Assert.True((string)startable.Body?["Data"]?[0]?["StateName"] == "Open", "Startable: " + TestEnv.Show(startable));
+            var available = await TestEnv.CallApi(HttpMethod.Get, root + "/Transitions/Available?currentEntityState=Open", null, user.Token);
+            Assert.Equal(new[] { "Close" }, available.Body["Data"].Select(t => (string)t["Trigger"]).ToArray());
+            var targets = await TestEnv.CallApi(HttpMethod.Post, root + "/Static-Actor/Notifications", new { }, user.Token);
+            Assert.Equal(new[] { "Supervisor" }, targets.Body["Data"].Select(k => (string)k).ToArray());
+            Assert.Contains("Supervisor", (await TestEnv.CallApi(HttpMethod.Get, "Workflows/Static-Actor", null, user.Token)).Body["Data"].Select(k => (string)k));
+
+            var updated = await TestEnv.CallApi(HttpMethod.Put, root, new { Transitions = new[] { Step(null, "Open", "Start"), Step("Open", "Closed", "Close") } }, user.Token);
+            Assert.True((string)updated.Body?["Status"] == "Success", "PUT Workflows: " + TestEnv.Show(updated));
+            Assert.Equal(2, (await TestEnv.CallApi(HttpMethod.Post, root + "/States", new { }, user.Token)).Body["Data"]["Transitions"].Count());
+            var deleted = await TestEnv.CallApi(HttpMethod.Delete, root, new { }, user.Token);
+            Assert.True((bool?)deleted.Body?["Data"]?["Data"] == true, "DELETE Workflows: " + TestEnv.Show(deleted));
+            Assert.Equal("Unable to find any workflow definition", (string)(await TestEnv.CallApi(HttpMethod.Post, root + "/States", new { }, user.Token)).Body["Message"]);
+        }
     }
 }

@@ -197,6 +197,10 @@ namespace ServiceStandIn
             if (lower.EndsWith("/notifications") && method == "POST")
                 return SendNotification(body, out json);
 
+            // Workflow State Router: the workflow definitions (StateRouterDefinitions.cs).
+            if (StateRouterDefinitions.Handles(lower))
+                return StateRouterDefinitions.Route(method, lower, body, connectionString, out json);
+
             // Workflow State Router: a record's transition on a trigger.
             if (lower.StartsWith("/state-router/organisations/") && lower.EndsWith("/transitions") && method == "POST")
                 return StateTransition(lower.Split('/')[3], body, out json);
