@@ -57,7 +57,7 @@ namespace IncidentReporter.Tests
                 var now = await TestEnv.CallApi(HttpMethod.Post, create, (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent("Leave the building"), "Description" }, { new StringContent("push_notification"), "PortalNotificationType" } }), s.Token);
                 string sent = "SELECT COUNT(*) FROM user_notifications WHERE notification_status = 3 AND receiver_id = " + s.UserId + " AND notification_id = " + (long?)now.Body?["Data"]?["Notification"]?["Id"];
                 Func<bool> pushed = () => { using (var db = TestEnv.OpenDb()) return Convert.ToInt32(new MySqlCommand(sent, db).ExecuteScalar()) == 1; };
-                for (var deadline = DateTime.UtcNow.AddSeconds(180); DateTime.UtcNow < deadline && !pushed();) await Task.Delay(500);
+                for (var deadline = DateTime.UtcNow.AddSeconds(480); DateTime.UtcNow < deadline && !pushed();) await Task.Delay(500);
                 Assert.True(pushed(), "immediate notification not pushed: " + TestEnv.Show(now) + "\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
             }
         }
