@@ -75,7 +75,8 @@ namespace IncidentReporter.Tests
                 Func<bool> mailed = () => TestEnv.StandInRequests().Any(r =>
                     ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
                     ((string)r["body"] ?? "").Contains(text) && ((string)r["body"] ?? "").Contains("Notified Org"));
-                var deadline = DateTime.UtcNow.AddSeconds(180);
+                // The sender first works through the events that earlier tests left on the API's queue.
+                var deadline = DateTime.UtcNow.AddSeconds(480);
                 while (DateTime.UtcNow < deadline && !mailed())
                     await Task.Delay(500);
 
