@@ -158,13 +158,22 @@ namespace AspNetHost
 
         public ResponseData Process(RequestData request)
         {
-            var worker = new WorkerRequest(request);
-            // Mono's System.Web now and then throws from its error path (HttpApplication.ProcessError) after the
-            // request has ended; the response it ended with is the answer then, as IIS would send it.
-            try { HttpRuntime.ProcessRequest(worker); }
-            catch (Exception) when (worker.Done.WaitOne(TimeSpan.FromSeconds(5))) { }
-            worker.Done.WaitOne();
-            return worker.Response;
+            for (int attempt = 0; ; attempt++)
+            {
+                var worker = new WorkerRequest(request);
+                // Mono's System.Web now and then throws from its error path (HttpApplication.ProcessError) after the
+                // request has ended; the response it ended with is the answer then, as IIS would send it.
+                try { HttpRuntime.ProcessRequest(worker); }
+                catch (Exception) when (worker.Done.WaitOne(TimeSpan.FromSeconds(5))) { }
+                // The same race (an async handler completing while its Begin call still runs) can also lose the
+                // pipeline, so the request never ends: as a proxy does, the host sends a GET once more.
+                if (attempt > 0 || request.Verb != "GET" || worker.Done.WaitOne(TimeSpan.FromSeconds(60)))
+                {
+                    worker.Done.WaitOne();
+                    return worker.Response;
+                }
+                Console.Error.WriteLine("AspNetHost: " + request.RawUrl + " did not end in 60 s; sent once more");
+            }
         }
     }
 
