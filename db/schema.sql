@@ -7715,6 +7715,64 @@ BEGIN
 END$$
 DELIMITER ;
 
+-- sacounts: the safety alert counts (IncidentsRepo.GetDashboardSafetyAlertCounts / GetMultiDashboardSafetyAlertCounts,
+-- POST Organisations/{orgId}/Incidents/Counts with the organisation's EnableSafetyAlertV2 page flag on). The organisation's
+-- active alerts (safety_alerts), counted as the ticket procedure counts tickets: all raised, those open (state 'open'),
+-- those assigned and not closed, those closed (state 'closed', as the V2 reports count them, ReportsRepo). The caller's
+-- filter text names ticket columns and is appended as given: i is the alert (incident_uid its uid, ticket_module_id its
+-- category, created its creation time), ts its workflow state type, ma its category (title its name), il its site, u its
+-- reporter, od a division (an alert has none).
+DROP PROCEDURE IF EXISTS GetSafetyAlertsCountForOrg;
+DROP PROCEDURE IF EXISTS GetSafetyAlertsCountForMultiSiteOrg;
+DROP FUNCTION IF EXISTS SafetyAlertsCountSource;
+DELIMITER $$
+-- The alerts both procedures count, with the tables the filter text names (@sc_* set by the procedure).
+CREATE FUNCTION SafetyAlertsCountSource() RETURNS TEXT DETERMINISTIC NO SQL
+  RETURN '
+    FROM (SELECT sa.*, sa.uid AS incident_uid, sa.category_id AS ticket_module_id, sa.created_on AS created
+          FROM safety_alerts sa WHERE sa.organisation_id = @sc_org AND sa.status = @sc_status) i
+    INNER JOIN incident_locations il ON il.id = i.site_id
+    LEFT JOIN workflow_state_types ts ON ts.id = i.alert_state_type_id
+    LEFT JOIN (SELECT id, name AS title FROM category_configurations) ma ON ma.id = i.category_id
+    LEFT JOIN organisation_divisions od ON 1 = 0
+    LEFT JOIN users u ON u.id = i.reported_by
+    LEFT JOIN safety_alert_assignees sa_a ON sa_a.safety_alert_id = i.id AND sa_a.status = @sc_status
+    WHERE (@sc_from IS NULL OR i.created >= @sc_from) AND (@sc_to IS NULL OR i.created < @sc_to) '$$
+CREATE PROCEDURE GetSafetyAlertsCountForOrg(IN OrgId INT, IN ModuleId INT, IN Status INT, IN Modules TEXT, IN Sites TEXT,
+  IN ReportedDateFrom DATETIME, IN ReportedDateTo DATETIME, IN ParamterFilters TEXT)
+BEGIN
+  SET @sc_status = Status, @sc_org = OrgId, @sc_from = ReportedDateFrom, @sc_to = ReportedDateTo;
+  SET @sc_sql = CONCAT('SELECT COUNT(DISTINCT i.id) AS TotalAlert,
+      COUNT(DISTINCT CASE WHEN sa_a.id IS NOT NULL AND LOWER(IFNULL(i.alert_state, '''')) <> ''closed'' THEN i.id END) AS AssignedAlert,
+      COUNT(DISTINCT CASE WHEN LOWER(i.alert_state) = ''closed'' THEN i.id END) AS ClosedAlert,
+      COUNT(DISTINCT CASE WHEN LOWER(i.alert_state) = ''open'' THEN i.id END) AS OpenAlert
+  ', SafetyAlertsCountSource(),
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@sc_from'), '@ReportedDateTo', '@sc_to'));
+  PREPARE sc_stmt FROM @sc_sql;
+  EXECUTE sc_stmt;
+  DEALLOCATE PREPARE sc_stmt;
+END$$
+-- Per site into the session's table `@@SafetyAlertsCountForMultipleSites`, which the caller reads next on the same
+-- connection: SafetyObservationsOpened all raised, SafetyObservationsClosed those closed.
+CREATE PROCEDURE GetSafetyAlertsCountForMultiSiteOrg(IN OrgId INT, IN ModuleId INT, IN Status INT, IN Modules TEXT,
+  IN Sites TEXT, IN ReportedDateFrom DATETIME, IN ReportedDateTo DATETIME, IN ParamterFilters TEXT)
+BEGIN
+  DROP TEMPORARY TABLE IF EXISTS `@@SafetyAlertsCountForMultipleSites`;
+  CREATE TEMPORARY TABLE `@@SafetyAlertsCountForMultipleSites` (SiteId INT NOT NULL, RequestId VARCHAR(64) NULL,
+    SiteName VARCHAR(255) NULL, SafetyObservationsOpened INT NOT NULL, SafetyObservationsClosed INT NOT NULL);
+  SET @sc_status = Status, @sc_org = OrgId, @sc_from = ReportedDateFrom, @sc_to = ReportedDateTo;
+  SET @sc_sql = CONCAT('INSERT INTO `@@SafetyAlertsCountForMultipleSites`
+    SELECT il.id, NULL, il.location_name, COUNT(DISTINCT i.id),
+      COUNT(DISTINCT CASE WHEN LOWER(i.alert_state) = ''closed'' THEN i.id END)
+  ', SafetyAlertsCountSource(),
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@sc_from'), '@ReportedDateTo', '@sc_to'),
+    ' GROUP BY il.id, il.location_name');
+  PREPARE sc_stmt FROM @sc_sql;
+  EXECUTE sc_stmt;
+  DEALLOCATE PREPARE sc_stmt;
+END$$
+DELIMITER ;
+
 -- osha: the notifications a workflow defines on a transition, which the State Router (stand-in) answers with the move
 -- (WorkflowTransitionNotificationDto): whom (target type 1 role, 2 user, 3 dynamic actor, 4 static actor), the channel,
 -- the template, the approval step it belongs to (scope: 1 intermediate, 2 approval, 3 rejection; none: the move itself)

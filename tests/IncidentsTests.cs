@@ -96,6 +96,14 @@ namespace IncidentReporter.Tests
             Assert.True(sites != null && (int)counts.Body["Data"]["TotalAlertsAggregated"] == 3, "POST Incidents/Counts: " + TestEnv.Show(counts));
             Assert.Equal(2, (int)sites.Single(x => (int)x["SiteId"] == s.SiteA)["Counts"]["TotalAlert"]);
             Assert.Equal(1, (int)sites.Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["OpenAlert"]);
+
+            // With the organisation's safety alert V2 flag on, the sites' safety alerts are counted instead (one closed).
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("UPDATE organisation_preferences SET page_flags = CONCAT('[{\"mimetoModuleId\":', IFNULL((SELECT MIN(id) FROM mimeto_modules WHERE name = 'Dashboard'), 0), ',\"EnableSafetyAlertV2\":true}]') WHERE org_id = " + s.OrgId + "; INSERT INTO safety_alerts (organisation_id, site_id, alert_state, created_on, status) VALUES ("
+                    + s.OrgId + ", " + s.SiteA + ", 'Open', UTC_TIMESTAMP(), 1), (" + s.OrgId + ", " + s.SiteB + ", 'Open', UTC_TIMESTAMP(), 1), (" + s.OrgId + ", " + s.SiteB + ", 'Closed', UTC_TIMESTAMP(), 1)", db).ExecuteNonQuery();
+            var alerts = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Incidents/Counts", new { SiteIds = new[] { s.SiteA, s.SiteB } }, s.Token);
+            Assert.True((int?)alerts.Body?["Data"]?["TotalAlertsAggregated"] == 3, "POST Incidents/Counts (safety alerts): " + TestEnv.Show(alerts));
+            Assert.Equal(1, (int)alerts.Body["Data"]["Sites"].Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["ClosedAlert"]);
         }
 
         // A site is created (with its QR codes), read, printed to its QR code PDF, exported and deleted.
