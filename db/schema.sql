@@ -7200,38 +7200,6 @@ CREATE TABLE IF NOT EXISTS site_role_assignments (
   status INT NULL,
   PRIMARY KEY (id)
 );
--- IncidentsRepo.GetDashboardIncidentsCounts / GetDashboardIncidentsCountsForUser (the tickets dashboard counts)
--- call this procedure: the organisation's active tickets in the given statuses, those at the open and closed
--- status positions, and those assigned and not closed; optionally one user's own or assigned tickets. The
--- caller's filter text (its site, status, date and search conditions on i/ts/il/od/u) is appended as given.
-DROP PROCEDURE IF EXISTS GetTicketsCountForOrg;
-DELIMITER $$
-CREATE PROCEDURE GetTicketsCountForOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
-  IN ClosedStatus INT, IN Status INT, IN Modules TEXT, IN Sites TEXT, IN ReportedDateFrom DATETIME,
-  IN ReportedDateTo DATETIME, IN ParamterFilters TEXT, IN Lang VARCHAR(20), IN UserId INT, IN ModuleViewTypes TEXT)
-BEGIN
-  SET @tc_open = OpenStatus, @tc_closed = ClosedStatus, @tc_status = Status, @tc_org = OrgId,
-      @tc_statuses = IFNULL(IncidentStatusIds, ''), @tc_user = UserId,
-      @tc_from = ReportedDateFrom, @tc_to = ReportedDateTo;
-  SET @tc_sql = CONCAT('SELECT COUNT(DISTINCT i.id) AS TotalAlert,
-      COUNT(DISTINCT CASE WHEN ts.position = @tc_open THEN i.id END) AS OpenAlert,
-      COUNT(DISTINCT CASE WHEN ts.position = @tc_closed THEN i.id END) AS ClosedAlert,
-      COUNT(DISTINCT CASE WHEN ia.id IS NOT NULL AND ts.position <> @tc_closed THEN i.id END) AS AssignedAlert
-    FROM incidents i
-    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
-    LEFT JOIN incident_locations il ON il.id = i.location_id
-    LEFT JOIN organisation_divisions od ON od.id = i.division_id
-    LEFT JOIN users u ON u.id = i.user_id
-    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @tc_status
-    WHERE i.organisation_id = @tc_org AND i.status = @tc_status AND FIND_IN_SET(i.incident_status_id, @tc_statuses) > 0
-      AND (@tc_user IS NULL OR i.user_id = @tc_user OR ia.assigned_to = @tc_user)
-      AND (@tc_from IS NULL OR i.created >= @tc_from) AND (@tc_to IS NULL OR i.created < @tc_to) ',
-    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@tc_from'), '@ReportedDateTo', '@tc_to'));
-  PREPARE tc_stmt FROM @tc_sql;
-  EXECUTE tc_stmt;
-  DEALLOCATE PREPARE tc_stmt;
-END$$
-DELIMITER ;
 
 -- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
 -- in an organisation, with its answers.
@@ -7671,7 +7639,8 @@ ALTER TABLE ppe_issue_attachments MODIFY COLUMN entity_type ENUM('PPEIssue','PPE
 -- them, JobsNew those at the open status position, JobsPendingApproval at the pending one (2), JobsClosed at the closed
 -- one (3), JobsInProgress those assigned and not closed, JobsValidated those resolved, JobsNormal/High/Critical by
 -- severity (low or moderate, major, critical); a ticket has no stop-work state (JobsStop 0). Optionally one user's own
--- or assigned tickets; the caller's filter text (conditions on i/ts/il/od/u) is appended as given.
+-- or assigned tickets; the caller's filter text (conditions on i/ts/il/od/u) is appended as given (TicketsCountSource,
+-- in the sitecounts block below).
 DROP PROCEDURE IF EXISTS GetTicketsCountForMultiSiteOrg;
 DELIMITER $$
 CREATE PROCEDURE GetTicketsCountForMultiSiteOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
@@ -7697,18 +7666,7 @@ BEGIN
       COUNT(DISTINCT CASE WHEN i.severity = 4 THEN i.id END),
       0,
       COUNT(DISTINCT CASE WHEN ts.position = 2 THEN i.id END)
-    FROM incidents i
-    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
-    INNER JOIN incident_locations il ON il.id = i.location_id
-    LEFT JOIN incident_locations p ON p.id = il.location_id
-    LEFT JOIN organisation_divisions od ON od.id = i.division_id
-    LEFT JOIN users u ON u.id = i.user_id
-    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @mc_status
-    WHERE i.organisation_id = @mc_org AND i.status = @mc_status AND FIND_IN_SET(i.incident_status_id, @mc_statuses) > 0
-      AND (@mc_user IS NULL OR i.user_id = @mc_user OR ia.assigned_to = @mc_user)
-      AND (@mc_from IS NULL OR i.created >= @mc_from) AND (@mc_to IS NULL OR i.created < @mc_to) ',
-    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@mc_from'), '@ReportedDateTo', '@mc_to'),
-    ' GROUP BY IFNULL(p.id, il.id), IFNULL(p.location_name, il.location_name)');
+  ', TicketsCountSource(ParamterFilters), ' GROUP BY IFNULL(p.id, il.id), IFNULL(p.location_name, il.location_name)');
   PREPARE mc_stmt FROM @mc_sql;
   EXECUTE mc_stmt;
   DEALLOCATE PREPARE mc_stmt;
@@ -7770,6 +7728,46 @@ BEGIN
   PREPARE sc_stmt FROM @sc_sql;
   EXECUTE sc_stmt;
   DEALLOCATE PREPARE sc_stmt;
+END$$
+DELIMITER ;
+
+-- sitecounts: the single-site ticket counts (IncidentsRepo.GetDashboardIncidentsCounts, GET Organisations/{orgId}/Incidents/
+-- Site/{siteId}/Counts; GetDashboardIncidentsCountsForUser). The organisation's tickets are counted as the multi-site
+-- procedure counts them (the same tickets and tables, TicketsCountSource), in one row as TicketDashboardCountsDTO names
+-- it: TotalAlert all, OpenAlert those at the open status position, ClosedAlert those at the closed one (3, as JobsClosed;
+-- the caller's ClosedStatus 4 is the assigned position, IncidentOrgStatusEnum), AssignedAlert those assigned and not
+-- closed (as JobsInProgress). The caller's filter text (its site, an area counting under its site) is appended as given.
+DROP PROCEDURE IF EXISTS GetTicketsCountForOrg;
+DROP FUNCTION IF EXISTS TicketsCountSource;
+DELIMITER $$
+-- The tickets both procedures count, with the tables the filter text names (@mc_* set by the procedure).
+CREATE FUNCTION TicketsCountSource(ParamterFilters TEXT) RETURNS TEXT DETERMINISTIC NO SQL
+  RETURN CONCAT('
+    FROM incidents i
+    INNER JOIN incident_statuses ts ON ts.id = i.incident_status_id
+    INNER JOIN incident_locations il ON il.id = i.location_id
+    LEFT JOIN incident_locations p ON p.id = il.location_id
+    LEFT JOIN organisation_divisions od ON od.id = i.division_id
+    LEFT JOIN users u ON u.id = i.user_id
+    LEFT JOIN incident_assignees ia ON ia.incident_id = i.id AND ia.status = @mc_status
+    WHERE i.organisation_id = @mc_org AND i.status = @mc_status AND FIND_IN_SET(i.incident_status_id, @mc_statuses) > 0
+      AND (@mc_user IS NULL OR i.user_id = @mc_user OR ia.assigned_to = @mc_user)
+      AND (@mc_from IS NULL OR i.created >= @mc_from) AND (@mc_to IS NULL OR i.created < @mc_to) ',
+    REPLACE(REPLACE(IFNULL(ParamterFilters, ''), '@ReportedDateFrom', '@mc_from'), '@ReportedDateTo', '@mc_to'))$$
+CREATE PROCEDURE GetTicketsCountForOrg(IN OrgId INT, IN ModuleId INT, IN IncidentStatusIds TEXT, IN OpenStatus INT,
+  IN ClosedStatus INT, IN Status INT, IN Modules TEXT, IN Sites TEXT, IN ReportedDateFrom DATETIME,
+  IN ReportedDateTo DATETIME, IN ParamterFilters TEXT, IN Lang VARCHAR(20), IN UserId INT, IN ModuleViewTypes TEXT)
+BEGIN
+  SET @mc_open = OpenStatus, @mc_status = Status, @mc_org = OrgId, @mc_statuses = IFNULL(IncidentStatusIds, ''),
+      @mc_user = UserId, @mc_from = ReportedDateFrom, @mc_to = ReportedDateTo;
+  SET @mc_sql = CONCAT('SELECT COUNT(DISTINCT i.id) AS TotalAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = @mc_open THEN i.id END) AS OpenAlert,
+      COUNT(DISTINCT CASE WHEN ts.position = 3 THEN i.id END) AS ClosedAlert,
+      COUNT(DISTINCT CASE WHEN ia.id IS NOT NULL AND ts.position <> 3 THEN i.id END) AS AssignedAlert
+  ', TicketsCountSource(ParamterFilters));
+  PREPARE mc_stmt FROM @mc_sql;
+  EXECUTE mc_stmt;
+  DEALLOCATE PREPARE mc_stmt;
 END$$
 DELIMITER ;
 

@@ -96,6 +96,8 @@ namespace IncidentReporter.Tests
             Assert.True(sites != null && (int)counts.Body["Data"]["TotalAlertsAggregated"] == 3, "POST Incidents/Counts: " + TestEnv.Show(counts));
             Assert.Equal(2, (int)sites.Single(x => (int)x["SiteId"] == s.SiteA)["Counts"]["TotalAlert"]);
             Assert.Equal(1, (int)sites.Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["OpenAlert"]);
+            var siteA = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Incidents/Site/" + s.SiteA + "/Counts", null, s.Token);
+            Assert.True((int?)siteA.Body?["Data"]?["Data"]?["TotalAlert"] == 2, "GET Incidents/Site/{siteId}/Counts: " + TestEnv.Show(siteA));
 
             // With the organisation's safety alert V2 flag on, the sites' safety alerts are counted instead (one closed).
             using (var db = TestEnv.OpenDb())
