@@ -34,6 +34,9 @@ namespace IncidentReporter.Tests
                     + ", '[{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]', '[]')");
             }
             WorkflowRecordJob.AddWorkflow(s, "Work Permit V2");
+            using (var db = TestEnv.OpenDb())  // the organisation's lifecycle: a permit closed (state type 3) may be renewed within 3 days, twice
+                new MySqlCommand("INSERT INTO org_module_lifecycle_configs (organisation_id, module_id, renewal_enabled, renewal_window_days, max_renewals, auto_close_enabled, auto_close_to_state_type_id, status) "
+                    + "SELECT " + s.OrgId + ", id, 1, 3, 2, 0, 3, 1 FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1", db).ExecuteNonQuery();
             int siteId = s.SiteA;
             Task<(int Status, JToken Body)> Call(HttpMethod method, string route, object body = null) => TestEnv.CallApi(method, route, body, s.Token);
             string path = "Organisations/" + s.OrgId + "/WorkPermitV2";
@@ -77,18 +80,7 @@ namespace IncidentReporter.Tests
             var counted = await Call(HttpMethod.Post, path + "/StatusGroupCount", new { });
             Assert.True((string)counted.Body?["Status"] == "Success", "POST WorkPermitV2/StatusGroupCount: " + TestEnv.Show(counted));
 
-            // The closed permit renewed, as the organisation's lifecycle allows once the permit was closed (the lifecycle
-            // row that 002's auto close job writes), and the renewal chain holds both.
-            using (var db = TestEnv.OpenDb())
-            {
-                Func<string, object> scalar = sql => new MySqlCommand(sql, db).ExecuteScalar();
-                int moduleId = Convert.ToInt32(scalar("SELECT id FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1"));
-                int closedType = Convert.ToInt32(scalar("SELECT work_permit_state_type_id FROM work_permits_v2 WHERE id = " + id));
-                scalar("INSERT INTO org_module_lifecycle_configs (organisation_id, module_id, renewal_enabled, renewal_window_days, max_renewals, auto_close_enabled, auto_close_to_state_type_id, status) VALUES ("
-                    + s.OrgId + ", " + moduleId + ", 1, 3, 2, 0, " + closedType + ", 1)");
-                scalar("INSERT INTO module_entity_lifecycles (organisation_id, module_id, entity_id, root_entity_id, renewal_count, is_renewed, closed_on, renewal_deadline, status) VALUES ("
-                    + s.OrgId + ", " + moduleId + ", " + id + ", " + id + ", 0, 0, UTC_TIMESTAMP(), UTC_TIMESTAMP() + INTERVAL 3 DAY, 1)");
-            }
+            // The permit its user closed renewed, as the organisation's lifecycle allows, and the renewal chain holds both.
             var renewed = await Call(HttpMethod.Post, path + "/" + id + "/Renew", new { SiteId = siteId, CategoryIds = new[] { categoryId }, StartTrigger = "Create", Checks = checks("Hot work, second shift") });
             Assert.True((string)renewed.Body?["Status"] == "Success", "POST WorkPermitV2/{id}/Renew: " + TestEnv.Show(renewed));
             int renewal = (int)renewed.Body["Data"]["NewWorkPermitId"];

@@ -366,6 +366,12 @@ namespace IncidentReporter.API.BLL
                 // saved data.
                 transaction.Commit();
 
+                // A permit closed by its user (moved to the lifecycle's closed state) gets its lifecycle row, as
+                // 002's auto close gives one, so that it can be renewed.
+                var lifecycleConfig = await new ModuleLifecycleConfigRepo(_conn).GetConfigAsync(orgId, moduleId).ConfigureAwait(false);
+                if (isEntityStateChanged && lifecycleConfig != null && newStateTypeId == lifecycleConfig.AutoCloseToStateTypeId)
+                    await new ModuleLifecycleBll(_conn).MarkEntityClosedAsync(orgId, moduleId, workPermitId, lifecycleConfig, utcNow, currentUserId).ConfigureAwait(false);
+
                 var organisation = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
                 var actorRoles = request.ActorContext;
                 PublishWorkPermitV2NotificationEvents(
