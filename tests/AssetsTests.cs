@@ -12,8 +12,8 @@ namespace IncidentReporter.Tests
     public class AssetsTests
     {
         // The organisation's admin (with a running licence) registers an asset at a site through the asset form, reads
-        // it, finds it in the list, changes it, exports the list as a file and deletes it; an unknown asset gets its
-        // error answer.
+        // it, finds it in the list, changes it, prints its QR code, exports the list as a file and deletes it; an unknown
+        // asset gets its error answer.
         [Fact]
         public async Task AssetIsRegisteredListedChangedExportedAndDeleted()
         {
@@ -46,6 +46,11 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT Assets: " + TestEnv.Show(changed));
             read = await TestEnv.CallApi(HttpMethod.Get, org + "/Assets/" + assetId, null, s.Token);
             Assert.Equal("Fire pump (rebuilt)", (string)read.Body?["Data"]?["Asset"]?["Name"]);
+
+            var qr = await TestEnv.CallApi(HttpMethod.Get, org + "/Assets/" + assetId + "/Qrcode", null, s.Token);
+            string qrPdf = (string)qr.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True(qrPdf != null, "Qrcode: " + TestEnv.Show(qr));
+            Assert.Contains(uid, await TestEnv.Api.GetStringAsync(qrPdf.Replace('\\', '/')));
 
             var export = await TestEnv.CallApi(HttpMethod.Post, "Assets/Export?Export=true", new { OrgId = new[] { s.OrgId } }, s.Token);
             string file = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];

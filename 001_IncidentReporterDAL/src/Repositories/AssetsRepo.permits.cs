@@ -80,6 +80,11 @@ namespace IncidentReporter.DAL.Repositories
             return QueryList<int>("SELECT organisation_id FROM assets WHERE id = @AssetId;", new { AssetId = assetId }).FirstOrDefault();
         }
 
+        public int UpdateAssetQrCodeImagePath(int assetId, string qrCodeImagePath)
+        {
+            return ExecuteSql("UPDATE assets SET qr_code_png_path = @Path WHERE id = @AssetId;", new { AssetId = assetId, Path = qrCodeImagePath });
+        }
+
         public async Task<string> GetAssetQrCodeImagePath(int assetId)
         {
             bool isOpened = false;

@@ -168,6 +168,7 @@ namespace IncidentReporter.API.BLL
                             _orgSiteRepo.SetSites(Convert.ToInt32(assetId), locationId, 7);
                         }
                     }
+                    _repo.UpdateAssetQrCodeImagePath(assetId, QrCodeImageGenration(assetId, assetData.IncidentLocations ?? new List<int>(), organisationId, assetData.AssetTypeId ?? 0));
                     #endregion
 
                     #region Save Asset Attribute values
