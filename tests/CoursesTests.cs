@@ -14,12 +14,12 @@ namespace IncidentReporter.Tests
     {
         // A signed-in owner of a licensed organisation with rights on Courses and the Training register creates a course (a form whose "Request" field
         // carries the course), schedules a batch of it with himself as participant, lists and reads them, changes the batch,
-        // exports the batch's QR PDF as a file, and deletes the batch and the course; a course sent without its
-        // IsOnlineTraining flag is refused.
+        // exports the batch's QR PDF and its participants list, records a training need of the course (enabled, with a
+        // remark), and deletes the batch and the course; a course sent without its IsOnlineTraining flag is refused.
         [Fact]
         public async Task CourseAndBatchAreCreatedListedChangedExportedAndDeleted()
         {
-            var s = OrgSetupSession.Create("Courses", "Training register");
+            var s = OrgSetupSession.Create("Courses", "Training register", "TNI");
             using (var db = TestEnv.OpenDb())
             {
                 // A licensed organisation (an invoice running today) with no page flags set, at whose first site the admin works.
@@ -72,6 +72,13 @@ namespace IncidentReporter.Tests
             Assert.True((string)qr.Body?["Status"] == "Success", "GET QrcodeFile: " + TestEnv.Show(qr));
             string file = (string)qr.Body.SelectToken("$..FilePath");
             Assert.True(File.Exists(Path.Combine(TestEnv.Root, "out", "site", file ?? "")), "no exported file " + file);
+
+            var participants = await TestEnv.CallApi(HttpMethod.Get, batches + "/" + batchId + "/ExportBatchParticipants", null, s.Token);
+            Assert.True((string)participants.Body?["Status"] == "Success", "GET ExportBatchParticipants: " + TestEnv.Show(participants));
+            var tni = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/TrainingNeedIdentification", new { TniName = "TNI " + code,
+                StartDate = DateTime.UtcNow.AddDays(5), CourseDetails = new[] { new { CourseId = courseId, CourseName = "Work at height", IsEnabled = 1, Remark = "new joiners" } } }, s.Token);
+            var tniRead = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/TrainingNeedIdentification/" + tni.Body?.SelectToken("$.Data.TniId"), null, s.Token);
+            Assert.True((int?)tniRead.Body?.SelectToken("$..IsEnabled") == 1 && tniRead.Body.ToString().Contains("new joiners"), "TNI: " + TestEnv.Show(tniRead));
 
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, batches + "/" + batchId, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Batches/{id}: " + TestEnv.Show(deleted));

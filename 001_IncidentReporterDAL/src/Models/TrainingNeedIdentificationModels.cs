@@ -27,6 +27,7 @@ namespace IncidentReporter.DAL.Models
         public int CourseId { get; set; }
         /// <summary>1 when the course gets a batch.</summary>
         public int IsEnabled { get; set; }
+        public string Remark { get; set; }
         public DateTime CreatedOn { get; set; }
         public int CreatedBy { get; set; }
         public DateTime ModifiedOn { get; set; }

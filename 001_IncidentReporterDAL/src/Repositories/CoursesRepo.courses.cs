@@ -99,12 +99,12 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 await _conn.ExecuteAsync(@"INSERT INTO training_need_identification_courses
-                        (training_need_identification_id, course_id, organisation_id, is_enabled, created_on, created_by, modified_on, modified_by, status)
-                    SELECT @TrainingNeedIdentificationId, @CourseId, tni.organisation_id, @IsEnabled, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status
+                        (training_need_identification_id, course_id, organisation_id, is_enabled, remarks, created_on, created_by, modified_on, modified_by, status)
+                    SELECT @TrainingNeedIdentificationId, @CourseId, tni.organisation_id, @IsEnabled, @Remark, @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status
                     FROM training_need_identification tni WHERE tni.id = @TrainingNeedIdentificationId;",
                     courses.Select(c => new
                     {
-                        c.TrainingNeedIdentificationId, c.CourseId, c.IsEnabled, CreatedOn = Stamp(c.CreatedOn), c.CreatedBy,
+                        c.TrainingNeedIdentificationId, c.CourseId, c.IsEnabled, c.Remark, CreatedOn = Stamp(c.CreatedOn), c.CreatedBy,
                         ModifiedOn = Stamp(c.ModifiedOn), c.ModifiedBy, Status = (int)RecordStatus.Active
                     })).ConfigureAwait(false);
             }

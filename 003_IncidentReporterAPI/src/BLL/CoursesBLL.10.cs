@@ -200,6 +200,7 @@ namespace IncidentReporter.API.BLL
                         TrainingNeedIdentificationId = tniId,
                         CourseId = c.CourseId,
                         IsEnabled = Convert.ToInt32(c.IsEnabled),
+                        Remark = c.Remark,
                     }).ToList();
 
                     await _repo.InsertTniCoursesAsync(courseDetails);

@@ -165,6 +165,8 @@ namespace IncidentReporter.API.BLL
                     {
                         TrainingNeedIdentificationId = tniId,
                         CourseId = course.CourseId,
+                        IsEnabled = course.IsEnabled,
+                        Remark = course.Remark,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
                         CreatedBy = currentUserId,

@@ -39,10 +39,12 @@ namespace IncidentReporter.API.Helpers
 
             // ------- PER-ORGANISATION TEMPLATE PATH CONFIGURATION -------
             var pdfTemplatesRootFolder = ConfigurationManager.AppSettings["PDF_TEMPLATES_ROOT_FOLDER"];
-            // Only the file name of the configured template is kept, so the template is always
-            // taken from the organisation's own folder.
+            // Only the file name of the configured template is kept: the organisation's own folder
+            // is tried first, then the shared templates folder, as the other record PDFs do.
             var pdfTemplateName = Path.GetFileName(ConfigurationManager.AppSettings["EXPORT_BATCH_PARTICIPANTS_PDF_TEMPLATE"]);
             var ouPath = Path.Combine(APIBaseFolder, pdfTemplatesRootFolder, orgId.ToString(), pdfTemplateName);
+            if (!File.Exists(ouPath))
+                ouPath = Path.Combine(APIBaseFolder, ConfigurationManager.AppSettings["TEMPLATES_FOLDER"], pdfTemplateName);
 
             if (!File.Exists(ouPath))
             {
