@@ -3285,10 +3285,12 @@ CREATE TABLE IF NOT EXISTS `periodic_health_checkup_history` (
   `comments` TEXT NULL,
   `created_on` DATETIME NULL,
   `entity_id` INT NULL,
-  `entity_type` INT NULL,
+  `entity_type` VARCHAR(50) NULL,
   `status` INT NULL,
   PRIMARY KEY (id)
 );
+-- PeriodicHealthCheckupRepo writes and reads the entity type by its name (HealthCheckupEntityType).
+ALTER TABLE periodic_health_checkup_history MODIFY COLUMN entity_type VARCHAR(50) NULL;
 
 CREATE TABLE IF NOT EXISTS `permit_definitions` (
   id INT NOT NULL AUTO_INCREMENT,

@@ -33,6 +33,8 @@ namespace IncidentReporter.Tests
             var setupRead = await TestEnv.CallApi(HttpMethod.Get, org + "/HealthCheckupSetup/" + setupId, null, s.Token);
             Assert.Equal("Annual review", (string)setupRead.Body["Data"]["Name"]);
             Assert.Equal(2, setupRead.Body["Data"]["SiteIds"].Count());
+            var history = await TestEnv.CallApi(HttpMethod.Get, org + "/HealthCheckupSetup/" + setupId + "/History", null, s.Token);
+            Assert.True((int?)history.Body?.SelectToken("$.Data.History.RecordCount") == 2, "GET HealthCheckupSetup/{id}/History: " + TestEnv.Show(history));
             var setups = await TestEnv.CallApi(HttpMethod.Post, org + "/HealthCheckupSetup/List", new { PageNumber = 1, PageSize = 10 }, s.Token);
             Assert.Contains("Annual review", setups.Body.ToString());
 

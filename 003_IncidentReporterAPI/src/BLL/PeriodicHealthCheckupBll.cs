@@ -463,6 +463,7 @@ namespace IncidentReporter.API.BLL
                     response.Status = ResponseStatus.Success;
                     response.Message = "Health checkup setup created successfully";
                     response.Data = new { Id = setupId };
+                    await InsertSetupHistoryAsync(setupId, response.Message);
 
                     // Audit log after commit
                     var auditModuleIdCreate = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Periodic Health Checkup");
@@ -659,6 +660,7 @@ namespace IncidentReporter.API.BLL
 
                     response.Status = ResponseStatus.Success;
                     response.Message = "Health checkup setup updated successfully";
+                    await InsertSetupHistoryAsync(setupId, response.Message);
 
                     // Audit log after commit
                     var auditModuleIdUpdate = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Periodic Health Checkup");
@@ -1461,6 +1463,16 @@ namespace IncidentReporter.API.BLL
         }
 
 
+
+        /// <summary>The setup's history entry (read by GET HealthCheckupSetup/{id}/History) for its create and update.</summary>
+        private Task InsertSetupHistoryAsync(int setupId, string comments)
+        {
+            return _repo.InsertHealthCheckupHistory(new PeriodicHealthCheckupHistoryDto
+            {
+                EntityId = setupId, EntityType = HealthCheckupEntityType.HealthCheckupSetup, Comments = comments,
+                CreatedOn = DateTime.UtcNow, CommentedBy = _currentUserDetails.CurentUserId, Status = RecordStatus.Active
+            });
+        }
 
         public async Task<BaseResponse> GetHealthCheckupSetupHistory(int orgId, int setupId, HealthCheckupEntityType entityType)
         {
