@@ -56,6 +56,7 @@ namespace IncidentReporter.Tests
             Assert.Equal("Closed", (string)closed.Body["Data"]["State"]);
             var history = await TestEnv.CallApi(HttpMethod.Get, org + "/EsgPurchases/" + purchaseId + "/History?PageNumber=1&PageLimit=10", null, s.Token);
             Assert.Contains(history.Body.SelectTokens("$..Comments"), c => (string)c == "Invoice checked");
+            Assert.True(history.Body.SelectTokens("$..Comments").Count() >= 3, "the purchase's creation and change: " + TestEnv.Show(history));
 
             Assert.Equal(404, (await TestEnv.CallApi(HttpMethod.Get, org + "/EsgPurchases/" + (purchaseId + 100000), null, s.Token)).Status);
         }

@@ -579,8 +579,7 @@ namespace IncidentReporter.API.BLL
 
         /// <summary>
         /// Writes the generic audit log and, when the helper produces a readable comment, also
-        /// stores that comment as history. The history row is always tagged as a Type entity, even
-        /// when entityId is a purchase.
+        /// stores that comment as the purchase's history (it is called for purchases only).
         /// </summary>
         private async Task LogAuditAsync(int entityId, AuditLogEntityType entityType, AuditLogChangeType changeType, object oldValue, object newValue)
         {
@@ -602,7 +601,7 @@ namespace IncidentReporter.API.BLL
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
                     Status = 1,
-                    EntityType = (int)EnergyCommentEntityType.EnergyType
+                    EntityType = (int)EnergyCommentEntityType.EsgPurchase
                 };
 
                 // Called without a transaction, so the history row is independent of any
