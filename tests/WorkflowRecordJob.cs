@@ -20,7 +20,7 @@ namespace IncidentReporter.Tests
     /// </summary>
     public static class WorkflowRecordJob
     {
-        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true, string reportTemplate = null)
+        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true, string reportTemplate = null, bool pdfTransitions = false)
         {
             var s = OrgSetupSession.Create(moduleName);
             int categoryId = Prepare(s, moduleName, uidFlag, moduleCode, reportTemplate);
@@ -59,6 +59,8 @@ namespace IncidentReporter.Tests
                 Assert.True((string)printed.Body?["Status"] == "Success", "GET " + route + "/{id}/Export: " + TestEnv.Show(printed));
                 string pdfFile = Path.Combine(TestEnv.Root, "out", "site", (string)printed.Body.SelectToken("$..FilePath"));
                 Assert.True(File.Exists(pdfFile) && File.ReadAllText(pdfFile).StartsWith("%PDF"), "no PDF at " + pdfFile);
+                if (pdfTransitions)  // the record's transitions listed (its create, then its close)
+                    Assert.Contains(" - Create ", File.ReadAllText(pdfFile));
             }
 
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, path + "/" + id, null, s.Token);

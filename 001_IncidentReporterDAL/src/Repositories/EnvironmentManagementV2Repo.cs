@@ -228,10 +228,10 @@ namespace IncidentReporter.DAL.Repositories
 
                 const string insertQuery = @"
                     INSERT INTO environment_management_checks_v2
-                        (environment_management_id, organisation_id, checks,
+                        (environment_management_id, organisation_id, checks, transition_history,
                          created_on, modified_on, created_by, modified_by, status)
                     VALUES
-                        (@EnvironmentManagementId, @OrganisationId, @Checks,
+                        (@EnvironmentManagementId, @OrganisationId, @Checks, @TransitionHistory,
                          @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);";
 
                 int rows = await _conn.ExecuteAsync(insertQuery, checks, tx).ConfigureAwait(false);
@@ -262,15 +262,15 @@ namespace IncidentReporter.DAL.Repositories
                     UPDATE environment_management_checks_v2
                     SET
                         checks = @Checks,
+                        transition_history = @TransitionHistory,
                         modified_on = @ModifiedOn,
                         modified_by = @ModifiedBy
                     WHERE environment_management_id = @EnvironmentManagementId
                       AND organisation_id = @OrganisationId
                       AND status = @Status;";
 
-                // TransitionHistory is passed as a parameter, but the UPDATE text does not
-                // reference it, so that column is left unchanged. The Status in the WHERE clause
-                // is forced to active, ignoring the value on the checks object.
+                // The Status in the WHERE clause is forced to active, ignoring the value on the
+                // checks object.
                 int rows = await _conn.ExecuteAsync(updateQuery, new
                 {
                     checks.EnvironmentManagementId,

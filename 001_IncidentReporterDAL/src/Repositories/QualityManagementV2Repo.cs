@@ -242,10 +242,10 @@ namespace IncidentReporter.DAL.Repositories
 
                 const string insertQuery = @"
                     INSERT INTO quality_management_checks_v2
-                        (quality_management_id, organisation_id, checks, action_checks, list_page_checks,
+                        (quality_management_id, organisation_id, checks, action_checks, list_page_checks, transition_history,
                          created_on, modified_on, created_by, modified_by, status)
                     VALUES
-                        (@QualityManagementId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks,
+                        (@QualityManagementId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks, @TransitionHistory,
                          @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);";
 
                 return await _conn.ExecuteAsync(insertQuery, checks, tx).ConfigureAwait(false);
@@ -278,6 +278,7 @@ namespace IncidentReporter.DAL.Repositories
                         checks = @Checks,
                         action_checks = @ActionChecks,
                         list_page_checks = @ListPageChecks,
+                        transition_history = @TransitionHistory,
                         modified_on = @ModifiedOn,
                         modified_by = @ModifiedBy
                     WHERE quality_management_id = @QualityManagementId
