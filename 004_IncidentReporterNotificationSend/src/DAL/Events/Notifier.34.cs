@@ -105,8 +105,6 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // Every recipient gets an email attempt, and its result is checked before the
                 // WhatsApp step.
                 _objLogger.Info($"Sending Safety Kaizen validated email to: {user.Email}");
-                // The sender is read by direct indexing on the organisation id, so this step needs
-                // a sender mapping for every organisation that raises this event.
                 var emailResult = EmailHelper.SendEmail(
                     ConfigurationManager.AppSettings["SAFETY_KAIZEN_UPDATED_EMAIL_TEMPLATE"],
                     ConfigurationManager.AppSettings["SAFETY_KAIZEN_UPDATED_EMAIL_SUBJECT"],
@@ -116,7 +114,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     null,
                     null,
                     null,
-                    organisationEmailFromMappings[(int)orgId]
+                    organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                 );
 
                 // Only users whose email was reported sent are added to the in-app notification.
@@ -315,7 +313,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     null,
                     null,
                     null,
-                    organisationEmailFromMappings[(int)orgId]
+                    organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                 );
 
                 // Only reported sends reach the in-app notification list.
@@ -489,8 +487,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 };
 
                 _objLogger.Info($"Sending Safety Kaizen created email to: {user.Email}");
-                // The created template and subject settings are used here. The sender is indexed
-                // directly by organisation id.
+                // The created template and subject settings are used here.
                 var emailResult = EmailHelper.SendEmail(
                     ConfigurationManager.AppSettings["SAFETY_KAIZEN_CREATED_EMAIL_TEMPLATE"],
                     ConfigurationManager.AppSettings["SAFETY_KAIZEN_CREATED_EMAIL_SUBJECT"],
@@ -500,7 +497,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     null,
                     null,
                     null,
-                    organisationEmailFromMappings[(int)orgId]
+                    organisationEmailFromMappings.GetValueOrDefault((int)orgId)
                 );
 
                 if (emailResult != null && emailResult.isSent)
