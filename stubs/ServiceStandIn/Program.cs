@@ -1,6 +1,7 @@
 // Stands in for the outside HTTP services that Back end calls by URL settings, on 127.0.0.1 (port 8086):
 //   - the notification gateway (ALRATEC-X-URL + ALRATEC-X-NOTIFICATIONS_ROUTE: e-mail, SMS, WhatsApp, push, call-out;
-//     ALRATEC-X-URL + /graphql: a sent notification looked up by id),
+//     a message to an SNS topic is published on the topic in moto_server; ALRATEC-X-URL + /graphql: a sent
+//     notification looked up by id),
 //   - the access-control service (TALTETOR_API_URL: roles and their module privileges, read from the MariaDB tables
 //     mimeto_roles / mimeto_modules / mimeto_module_privileges that the API writes),
 //   - the media server (MEDIA_SERVER_URL = http://127.0.0.1:8086/media/: files kept under <records>/media),
@@ -494,6 +495,9 @@ namespace ServiceStandIn
                 json = new { message = "The body is not JSON." };
                 return 400;
             }
+            var topicArn = (string)sent.SelectToken("data.topicArn");
+            if (topicArn != null && !PublishToTopic(topicArn, sent.SelectToken("data.message"), out json))
+                return 502;
             JObject notification;
             lock (notifications)
             {
@@ -516,6 +520,32 @@ namespace ServiceStandIn
                 File.AppendAllText(Path.Combine(records, "notifications.jsonl"), notification.ToString(Formatting.None) + "\n");
             json = notification;
             return 201;
+        }
+
+        // AWS SNS (the gateway's provider): a message to a topic is published on that topic in moto_server (127.0.0.1:8087),
+        // each platform's payload as SNS's JSON message structure.
+        static bool PublishToTopic(string topicArn, JToken message, out object json)
+        {
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    // moto tells the service (and region) from the request's credential scope.
+                    client.Headers["Authorization"] = "AWS4-HMAC-SHA256 Credential=testing/20260101/us-east-1/sns/aws4_request, SignedHeaders=host, Signature=0";
+                    client.UploadValues("http://127.0.0.1:8087/", new System.Collections.Specialized.NameValueCollection
+                    {
+                        ["Action"] = "Publish", ["TopicArn"] = topicArn, ["MessageStructure"] = "json",
+                        ["Message"] = message?.ToString(Formatting.None)
+                    });
+                }
+                json = null;
+                return true;
+            }
+            catch (WebException ex)
+            {
+                json = new { message = "SNS publish to " + topicArn + " failed: " + ex.Message };
+                return false;
+            }
         }
 
         static int NotificationById(string body, out object json)

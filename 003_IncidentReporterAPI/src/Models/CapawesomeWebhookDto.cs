@@ -8,7 +8,7 @@ namespace IncidentReporter.API.Models
     public class CapawesomeWebhookDto
     {
         [JsonProperty("event")]
-        public string Event { get; set; }
+        public CapawesomeEventType Event { get; set; }
 
         [JsonProperty("data")]
         public CapawesomeWebhookDataDto Data { get; set; }
