@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -11,36 +10,38 @@ namespace IncidentReporter.Tests
 {
     public class WhatsAppTests
     {
-        // A consent request for a permit's users is handed to the queue as ASK_USER_CONSENT; a WhatsApp "Yes" that
-        // answers a consent message (by its SID) is recorded on that conversation; a reply to no known message, or one
-        // without a permit, is refused.
+        // A consent request for a permit's users is handed to the queue as ASK_USER_CONSENT; the running sender (004)
+        // sends it to the user through Twilio's messages endpoint (the stand-in) and keeps the conversation under the
+        // message's SID; a WhatsApp "Yes" that answers that message is recorded on the conversation; a reply to no known
+        // message, or a request without a permit, is refused.
         [Fact]
         public async Task ConsentIsAskedAndTheAnswerRecorded()
         {
             string ptwUid = "PTW-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            int ptwId = new Random().Next(100000, 999999);
-            var asked = await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { UserInvolvedIds = new[] { 7 }, PtwId = ptwId, PtwUid = ptwUid, JobType = "Hot work", Site = "North" });
-            Assert.True((string)asked.Body?["Status"] == "Success", "POST send-consent: " + TestEnv.Show(asked));
-
-            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications");
-            bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
-                .Any(f => { try { string m = File.ReadAllText(f); return m.Contains(ptwUid) && m.Contains("ASK_USER_CONSENT"); } catch (IOException) { return false; } });
-            Assert.True(queued, "no ASK_USER_CONSENT event for " + ptwUid + " under " + spool);
-
-            string sid = "SM" + Guid.NewGuid().ToString("N");
-            int conversationId;
+            int ptwId = new Random().Next(100000, 999999), userInvolvedId;
+            string mobile = "555" + (DateTime.UtcNow.Ticks % 10000000).ToString("D7");
+            // The permit's worker (a permit's own route keeps it; the consent route is the job here).
             using (var db = TestEnv.OpenDb())
+                userInvolvedId = Convert.ToInt32(new MySqlCommand("INSERT INTO ptw_users_involved (ptw_id, worker_name, country_code, mobile_number, status) VALUES (" + ptwId + ", 'Wes Worker', '+1', '" + mobile + "', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+
+            string sid;
+            using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
             {
-                var insert = new MySqlCommand("INSERT INTO conversations (message_sid, user_involved_id, ptw_id, message_text, sent_time, message_status, status) VALUES (@sid, 7, @ptw, 'consent?', NOW(), 0, 1); SELECT LAST_INSERT_ID();", db);
-                insert.Parameters.AddWithValue("@sid", sid);
-                insert.Parameters.AddWithValue("@ptw", ptwId);
-                conversationId = Convert.ToInt32(insert.ExecuteScalar());
+                var asked = await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { UserInvolvedIds = new[] { userInvolvedId }, PtwId = ptwId, PtwUid = ptwUid, JobType = "Hot work", Site = "North" });
+                Assert.True((string)asked.Body?["Status"] == "Success", "POST send-consent: " + TestEnv.Show(asked));
+
+                Func<string> stored = () => { using (var db = TestEnv.OpenDb()) return (string)new MySqlCommand("SELECT message_sid FROM conversations WHERE ptw_id = " + ptwId, db).ExecuteScalar(); };
+                // The sender first works through the events that earlier tests left on the API's queue.
+                for (var deadline = DateTime.UtcNow.AddSeconds(480); DateTime.UtcNow < deadline && stored() == null;) await Task.Delay(500);
+                sid = stored();
+                Assert.True(sid != null && TestEnv.StandInRequests().Any(r => ((string)r["path"]).StartsWith("/twilio/") && ((string)r["body"]).Contains(mobile) && ((string)r["body"]).Contains(ptwUid)),
+                    "no Twilio consent message and conversation for " + ptwUid + ":\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
             }
 
             var answered = await Reply(sid, "Yes");
             Assert.True((string)answered.Body?["Status"] == "Success", "POST receive-message: " + TestEnv.Show(answered));
             using (var db = TestEnv.OpenDb())
-                Assert.Equal("1", Convert.ToString(new MySqlCommand("SELECT user_response FROM conversations WHERE id = " + conversationId, db).ExecuteScalar()));
+                Assert.Equal("1", Convert.ToString(new MySqlCommand("SELECT user_response FROM conversations WHERE ptw_id = " + ptwId, db).ExecuteScalar()));
 
             Assert.NotEqual("Success", (string)(await Reply("SM-unknown-" + sid, "Yes")).Body?["Status"]);
             Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { PtwUid = ptwUid })).Body?["Status"]);

@@ -8,6 +8,7 @@
 //   - the log sink (SLOGERR_API_BASE_ADDRESS + SLOGERR_API_END_POINT),
 //   - WhatsApp (360_DIALOG_URL = http://127.0.0.1:8086/360dialog/messages),
 //   - Plivo SMS (PLIVO_API_URL = http://127.0.0.1:8086/plivo: the message is queued),
+//   - Twilio's messages (TWILIO_API_URL = http://127.0.0.1:8086/twilio: a WhatsApp message is queued under a new SID),
 //   - the maps service (GOOGLE_MAPS_BASE_URL = http://127.0.0.1:8086/maps/: an address written as "lat,lng" is
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
@@ -225,6 +226,14 @@ namespace ServiceStandIn
             if (lower.StartsWith("/360dialog/") && method == "POST")
             {
                 json = new { messages = new[] { new { id = "wamid." + Guid.NewGuid().ToString("N") } } };
+                return 201;
+            }
+
+            // Twilio's messages (TWILIO_API_URL + 2010-04-01/Accounts/{sid}/Messages.json): the message is queued under a
+            // new SID, which a WhatsApp reply names as the message it answers (and kept in requests.jsonl).
+            if (lower.StartsWith("/twilio/") && lower.EndsWith("/messages.json") && method == "POST")
+            {
+                json = new { sid = "SM" + Guid.NewGuid().ToString("N"), status = "queued" };
                 return 201;
             }
 

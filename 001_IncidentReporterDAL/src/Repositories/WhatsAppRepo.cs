@@ -16,8 +16,8 @@ namespace IncidentReporter.DAL.Repositories
             bool opened = false;
             try
             {
-                string sql = @"INSERT INTO conversations(user_involved_id, message_sid, ptw_id, message_text, sent_time, message_status)
-                                 VALUES (@UserInvolvedId, @MessageSid, @PtwId, @MessageText, @SentTime, @MessageStatus);
+                string sql = @"INSERT INTO conversations(user_involved_id, message_sid, ptw_id, message_text, sent_time, message_status, status)
+                                 VALUES (@UserInvolvedId, @MessageSid, @PtwId, @MessageText, @SentTime, @MessageStatus, @Status);
                                  SELECT LAST_INSERT_ID();";
 
                 // The flag records whether this call opened the connection, so the finally block

@@ -11,6 +11,8 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using Twilio.Clients;
+using Twilio.Http;
 using Twilio.Rest.Api.V2010.Account;
 
 namespace IncidentReporter.NotificationSender.Helpers
@@ -292,7 +294,7 @@ namespace IncidentReporter.NotificationSender.Helpers
         {
             try
             {
-                var twilioMessage = MessageResource.Create(message);
+                var twilioMessage = MessageResource.Create(message, TwilioApiClient());
                 _logger.Debug("Twilio WhatsApp Message has been Sent");
                 return twilioMessage.Sid;
             }
@@ -303,6 +305,23 @@ namespace IncidentReporter.NotificationSender.Helpers
             }
             // Null means the Twilio call failed; callers must check before using the returned id.
             return null;
+        }
+
+        // Twilio's library sends to its own fixed host; the requests go to TWILIO_API_URL instead (the same paths under
+        // it), as the account of the TWILIO_ACCOUNT_SID and TWILIO_AUTH_TOKEN settings.
+        private static ITwilioRestClient TwilioApiClient()
+        {
+            var http = new System.Net.Http.HttpClient(new TwilioApiUrlHandler { InnerHandler = new System.Net.Http.HttpClientHandler() });
+            return new TwilioRestClient(AppConfig.Get("TWILIO_ACCOUNT_SID"), AppConfig.Get("TWILIO_AUTH_TOKEN"), httpClient: new SystemNetHttpClient(http));
+        }
+
+        private class TwilioApiUrlHandler : System.Net.Http.DelegatingHandler
+        {
+            protected override System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            {
+                request.RequestUri = new Uri(AppConfig.Get("TWILIO_API_URL").TrimEnd('/') + request.RequestUri.PathAndQuery);
+                return base.SendAsync(request, cancellationToken);
+            }
         }
 
         private static bool IsValidWhatsappNumber(string number)
