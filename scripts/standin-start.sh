@@ -35,10 +35,11 @@ if command -v moto_server > /dev/null 2>&1; then
       curl -s -o /dev/null -m 5 "http://127.0.0.1:8087/" && break
       sleep 1
     done
-    # The over-the-air update topic (004's SNS_TOPIC_ARN_TELMEVO_ALRATEC), on which the gateway stand-in publishes.
-    # (moto tells the service from the request's credential scope.)
+    # The over-the-air update topic (004's SNS_TOPIC_ARN_TELMEVO_ALRATEC), on which the gateway stand-in publishes, and
+    # 004's S3 bucket (S3_BUCKET_NAME). (moto tells the service from the request's credential scope.)
     curl -s -o /dev/null -m 5 "http://127.0.0.1:8087/" -d Action=CreateTopic -d Name=telmevo-alratec \
       -H "Authorization: AWS4-HMAC-SHA256 Credential=testing/20260101/us-east-1/sns/aws4_request, SignedHeaders=host, Signature=0"
+    curl -s -o /dev/null -m 5 -X PUT "http://127.0.0.1:8087/incident-reporter-media"
     echo "moto_server on http://127.0.0.1:8087/"
   fi
 else
