@@ -1,12 +1,14 @@
 // Stands in for the outside HTTP services that Back end calls by URL settings, on 127.0.0.1 (port 8086):
 //   - the notification gateway (ALRATEC-X-URL + ALRATEC-X-NOTIFICATIONS_ROUTE: e-mail, SMS, WhatsApp, push, call-out;
-//     ALRATEC-X-URL + /graphql: a sent notification looked up by id),
+//     a message to an SNS topic is published on the topic in moto_server; ALRATEC-X-URL + /graphql: a sent
+//     notification looked up by id),
 //   - the access-control service (TALTETOR_API_URL: roles and their module privileges, read from the MariaDB tables
 //     mimeto_roles / mimeto_modules / mimeto_module_privileges that the API writes),
 //   - the media server (MEDIA_SERVER_URL = http://127.0.0.1:8086/media/: files kept under <records>/media),
 //   - the log sink (SLOGERR_API_BASE_ADDRESS + SLOGERR_API_END_POINT),
 //   - WhatsApp (360_DIALOG_URL = http://127.0.0.1:8086/360dialog/messages),
 //   - Plivo SMS (PLIVO_API_URL = http://127.0.0.1:8086/plivo: the message is queued),
+//   - Twilio's messages (TWILIO_API_URL = http://127.0.0.1:8086/twilio: a WhatsApp message is queued under a new SID),
 //   - the maps service (GOOGLE_MAPS_BASE_URL = http://127.0.0.1:8086/maps/: an address written as "lat,lng" is
 //     geocoded, others have no result; directions between "lat,lng" points go straight, great-circle distance),
 //   - the timer engine (TIMER_ENGINE_BASE_URL: frequency rules get an id, one per source record; events are taken),
@@ -224,6 +226,14 @@ namespace ServiceStandIn
             if (lower.StartsWith("/360dialog/") && method == "POST")
             {
                 json = new { messages = new[] { new { id = "wamid." + Guid.NewGuid().ToString("N") } } };
+                return 201;
+            }
+
+            // Twilio's messages (TWILIO_API_URL + 2010-04-01/Accounts/{sid}/Messages.json): the message is queued under a
+            // new SID, which a WhatsApp reply names as the message it answers (and kept in requests.jsonl).
+            if (lower.StartsWith("/twilio/") && lower.EndsWith("/messages.json") && method == "POST")
+            {
+                json = new { sid = "SM" + Guid.NewGuid().ToString("N"), status = "queued" };
                 return 201;
             }
 
@@ -494,6 +504,9 @@ namespace ServiceStandIn
                 json = new { message = "The body is not JSON." };
                 return 400;
             }
+            var topicArn = (string)sent.SelectToken("data.topicArn");
+            if (topicArn != null && !PublishToTopic(topicArn, sent.SelectToken("data.message"), out json))
+                return 502;
             JObject notification;
             lock (notifications)
             {
@@ -516,6 +529,32 @@ namespace ServiceStandIn
                 File.AppendAllText(Path.Combine(records, "notifications.jsonl"), notification.ToString(Formatting.None) + "\n");
             json = notification;
             return 201;
+        }
+
+        // AWS SNS (the gateway's provider): a message to a topic is published on that topic in moto_server (127.0.0.1:8087),
+        // each platform's payload as SNS's JSON message structure.
+        static bool PublishToTopic(string topicArn, JToken message, out object json)
+        {
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    // moto tells the service (and region) from the request's credential scope.
+                    client.Headers["Authorization"] = "AWS4-HMAC-SHA256 Credential=testing/20260101/us-east-1/sns/aws4_request, SignedHeaders=host, Signature=0";
+                    client.UploadValues("http://127.0.0.1:8087/", new System.Collections.Specialized.NameValueCollection
+                    {
+                        ["Action"] = "Publish", ["TopicArn"] = topicArn, ["MessageStructure"] = "json",
+                        ["Message"] = message?.ToString(Formatting.None)
+                    });
+                }
+                json = null;
+                return true;
+            }
+            catch (WebException ex)
+            {
+                json = new { message = "SNS publish to " + topicArn + " failed: " + ex.Message };
+                return false;
+            }
         }
 
         static int NotificationById(string body, out object json)
