@@ -378,9 +378,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var data = new { approverName, incident.Uid, incident.ReportedByName, IncidentDateTime = IncidentReporter.API.Helpers.DateConversionHelper.ConvertDateTimeToLocalString(incident.IncidentDateTime, timeZoneOfOrg), incident.SiteName, IncidentDescription = string.IsNullOrWhiteSpace(incident.IncidentDescription) ? "NA" : incident.IncidentDescription, linkString, emailFooter };
                 string templateName = ConfigurationManager.AppSettings["SUPERVISOR_ALERT_WORKINJURY_INCIDENT_EMAIL_TEMPLATE"];
                 string emailSubject = string.Format(ConfigurationManager.AppSettings["SUPERVISOR_ALERT_WORKINJURY_INCIDENT_EMAIL_SUBJECT"], incident.Uid);
-                // The sender mapping is read with the indexer here, so an org missing from
-                // organisationEmailFromMappings throws KeyNotFoundException.
-                var emailRes = EmailHelper.SendEmail(templateName, emailSubject, data, user.Email, "", null, null, null, organisationEmailFromMappings[orgId]);
+                var emailRes = EmailHelper.SendEmail(templateName, emailSubject, data, user.Email, "", null, null, null, organisationEmailFromMappings.GetValueOrDefault(orgId));
                 // The notification record is written only when the email reports it was sent.
                 if (emailRes != null && emailRes.isSent)
                 {
