@@ -128,6 +128,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.EXTERNAL_INCIDENT_FIRRELEASED_NOTIFICATION, Call("SendExternalIncidentFIRReleasedNotificationAsync", "EmailIds", "IncidentId", "OrgId") },
             { NotificationEvents.EXTERNAL_INVESTIGATION_FINAL_REPORT_RELEASED_NOTIFICATION, Call("SendExternalUserIncidentInvestigationFinalReportNotificationAsync", "EmailIds", "InvestigationId", "OrgId") },
             { NotificationEvents.SUPERVISOR_ALERT_WORKPLACE_INJURY_INCIDENT, Call("SendSupervisorAlertWorkplaceInjuryAsync", "UserId", "IncidentId", "OrgId") },
+            { NotificationEvents.DRAFT_HEALTH_RECORD_REMINDER, Call("SendDraftHealthRecordReminderEmail", "OrgId", "UserId", "Email", "DraftHealthRecordIds") },
 
             // Tasks
             { NotificationEvents.NOTIFICATION_TO_TASK_ASSIGNEES, Call("SendNotificationToTaskAssignees", "@EventName", "TaskId", "OrganisationId", "TaskUid", "TaskPriority", "TaskDescription", "DueDate", "AssigneeUserDetails", "CategoryName") },
@@ -205,6 +206,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.HIRA_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendHIRAApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.INFORM_ADMIN_FOR_HIRA_MODIFICATION, Call("SendNotificationToInformAdminForHiraModification", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId") },
             { NotificationEvents.SEND_HIRA_STATUS_NOTIFICATION, Call("SendNotificationForHiraStatus", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId", "ModifiedByName") },
+            { NotificationEvents.HIRA_APPROVAL_INVITATION_NOTIFICATION, Call("SendHIRAApprovalInvitationNotification", "@EventName", "UserIds", "CreatorName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "OrgId", "InitiatedById") },
+            { NotificationEvents.NOTIFICATION_FOR_PSSR_ASSIGNMENT, Call("SendNotificationForPssrAssignmentAsync", "@EventName", "UserIds", "PssrId", "PssrUid", "OrganisationName", "SiteName", "CreatedByUserName", "OrgId") },
             { NotificationEvents.NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED, Call("SendSafetyKaizenCreatedNotification", "@EventName", "RecipientIds", "SafetyKaizenId", "SiteName", "CreatedByName", "SafetyKaizenUid", "OrganisationName", "OrgId") },
             { NotificationEvents.NOTIFICATION_FOR_SAFETY_KAIZEN_VALIDATED, Call("SendSafetyKaizenValidatedNotification", "@EventName", "RecipientIds", "SafetyKaizenId", "SiteName", "CreatedByName", "SafetyKaizenUid", "Status", "OrgId", "Comment") },
             { NotificationEvents.NOTIFICATION_FOR_SAFETY_KAIZEN_REJECTED, Call("SendSafetyKaizenRejectedNotification", "@EventName", "RecipientIds", "SafetyKaizenId", "SiteName", "CreatedByName", "SafetyKaizenUid", "Status", "OrgId", "Comment") },

@@ -47,7 +47,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string credentialsString = !string.IsNullOrWhiteSpace(password) && !IncidentReporter.DAL.Helpers.PasswordHelper.IsHashedPassword(password)
                 ? $"Your Credentials for portal login are:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>Password: {WebUtility.HtmlEncode(password)}<br>"
                 : $"Your unique user ID for portal login is:<br><br>Unique user ID: {WebUtility.HtmlEncode(userUid)}<br>";
-            var emailArgs = new { orgName, displayName, userIncidentSites, userDivisions, credentialsString, PortalLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };
+            var emailArgs = new { OrganisationName = orgName, DisplayName = displayName, Sites = userIncidentSites, IncidentDivisions = userDivisions, Credentials = credentialsString, LoginLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };
             LogInfo("Calling Send Email Function for Update Domain User Email", null, "SendUpdateDomainUserEmail");
             EmailHelper.SendEmail(ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"], ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"], emailArgs, email, "", null, null, null, null);
         }
@@ -68,7 +68,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             userIncidentSites = userIncidentSites == string.Empty ? "No incident sites available" : userIncidentSites;
             // The email address is always listed first because it is the one required login value
             // here.
-            var emailArgs = new { orgName, displayName, userIncidentSites, userDivisions, credentialsString = $"Your Credentials for app login are:<br><br>Email: {WebUtility.HtmlEncode(email)}{userUidString}{mobilenumber}{Password}",  PortalLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };
+            var emailArgs = new { OrganisationName = orgName, DisplayName = displayName, Sites = userIncidentSites, IncidentDivisions = userDivisions, Credentials = $"Your Credentials for app login are:<br><br>Email: {WebUtility.HtmlEncode(email)}{userUidString}{mobilenumber}{Password}",  LoginLink = PortalLink("TELMEVO_LOGIN_PAGE_LINK", organisationId) };
             LogInfo("Calling Send Email Function for Update User Email", null, "SendUpdateAppUserEmail");
             EmailHelper.SendEmail(ConfigurationManager.AppSettings["UPDATE_USER_TEMPLATE"], ConfigurationManager.AppSettings["UPDATE_EMAIL_SUBJECT"], emailArgs, email, "", null, null, null, null);
         }
