@@ -86,6 +86,57 @@ namespace IncidentReporter.Tests
             }
         }
 
+        /// <summary>
+        /// Events that the API publishes (HIRA_APPROVAL_INVITATION_NOTIFICATION, NOTIFICATION_FOR_PSSR_ASSIGNMENT,
+        /// PASSWORD_RESET, BULK_EXPORT_READY), with the arguments their publishers add, each reach their Notifier
+        /// method and end in a mail whose template's placeholders are all filled.
+        /// </summary>
+        [Fact]
+        public void PublishedEventsAreMailedWithTheirTemplatesFilled()
+        {
+            var org = OrgSetupSession.Create();
+            string email;
+            using (var db = TestEnv.OpenDb())
+                email = (string)new MySqlCommand("SELECT email FROM users WHERE id = " + org.UserId, db).ExecuteScalar();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string users = "[" + org.UserId + "]";
+            var events = new[]
+            {
+                new { Name = "HIRA_APPROVAL_INVITATION_NOTIFICATION", Mark = "HIRA-" + tag, Args = new object[] { "UserIds", users, "CreatorName", "Ann", "HiraId", "1", "HiraUid", "HIRA-" + tag, "SiteName", "North", "OrganisationName", "Org", "OrgId", org.OrgId, "InitiatedById", org.UserId } },
+                new { Name = "NOTIFICATION_FOR_PSSR_ASSIGNMENT", Mark = "PSSR-" + tag, Args = new object[] { "UserIds", users, "PssrId", 1, "PssrUid", "PSSR-" + tag, "OrganisationName", "Org", "SiteName", "North", "CreatedByUserName", "Ann", "OrgId", org.OrgId } },
+                new { Name = "PASSWORD_RESET", Mark = "Pw" + tag, Args = new object[] { "DisplayName", "Ann", "Password", "Pw" + tag, "Email", email, "OrganisationId", org.OrgId } },
+                new { Name = "BULK_EXPORT_READY", Mark = "export-" + tag, Args = new object[] { "UserId", org.UserId, "DownloadLink", "http://127.0.0.1/export-" + tag } },
+            };
+
+            string spool = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
+            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test"));
+            try
+            {
+                using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+                {
+                    var producer = new NsqSharp.Producer("127.0.0.1:4150");
+                    foreach (var e in events)
+                        producer.Publish("notifications", JsonConvert.SerializeObject(new
+                        {
+                            EventName = e.Name,
+                            EventArgs = Enumerable.Range(0, e.Args.Length / 2).Select(i => new { Key = (string)e.Args[2 * i], Value = e.Args[2 * i + 1] }),
+                        }));
+                    producer.Stop();
+
+                    Func<string[]> unsent = () => events.Where(e => !TestEnv.StandInRequests().Select(r => (string)r["body"] ?? "")
+                        .Any(body => body.Contains(e.Mark) && !System.Text.RegularExpressions.Regex.IsMatch(body, @"\{[A-Za-z_]+\}"))).Select(e => e.Name).ToArray();
+                    var deadline = DateTime.UtcNow.AddSeconds(120);
+                    while (DateTime.UtcNow < deadline && unsent().Any())
+                        Thread.Sleep(500);
+
+                    string log = sender.Output;
+                    Assert.True(!unsent().Any(), "not mailed filled: " + string.Join(", ", unsent()) + "; sender output:\n" +
+                        (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
+        }
+
         static bool SentToGateway(string mobileNumber, string otp)
         {
             return TestEnv.StandInRequests().Any(r =>
