@@ -129,6 +129,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.EXTERNAL_INVESTIGATION_FINAL_REPORT_RELEASED_NOTIFICATION, Call("SendExternalUserIncidentInvestigationFinalReportNotificationAsync", "EmailIds", "InvestigationId", "OrgId") },
             { NotificationEvents.SUPERVISOR_ALERT_WORKPLACE_INJURY_INCIDENT, Call("SendSupervisorAlertWorkplaceInjuryAsync", "UserId", "IncidentId", "OrgId") },
             { NotificationEvents.DRAFT_HEALTH_RECORD_REMINDER, Call("SendDraftHealthRecordReminderEmail", "OrgId", "UserId", "Email", "DraftHealthRecordIds") },
+            { NotificationEvents.INCIDENT_SUBMITTED_NOTIFICATION, Call("SendIncidentSubmittedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "InjuredCount") },
+            { NotificationEvents.INCIDENT_VALIDATED_NOTIFICATION, Call("SendIncidentValidatedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "PreviousApproverName", "InjuredCount") },
+            { NotificationEvents.INCIDENT_FIRRELEASED_NOTIFICATION, Call("SendIncidentFIRReleasedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "PreviousApproverName", "InjuredCount") },
+            { NotificationEvents.INCIDENT_REVERTED_NOTIFICATION, Call("SendIncidentRevertedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "RevertComments") },
+            { NotificationEvents.SAFETY_ALERT_ESCALATION_NOTIFICATION, Call("SendSafetyAlertEscalationNotification", "IncidentId", "IncidentUid", "OrgId", "UserId") },
 
             // Tasks
             { NotificationEvents.NOTIFICATION_TO_TASK_ASSIGNEES, Call("SendNotificationToTaskAssignees", "@EventName", "TaskId", "OrganisationId", "TaskUid", "TaskPriority", "TaskDescription", "DueDate", "AssigneeUserDetails", "CategoryName") },
@@ -168,6 +173,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_COMPLETION, Call("SendNotificationForInspectionCompletion", "@EventName", "UserId", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedOn", "OrganisationId") },
             { NotificationEvents.NOTIFICATION_FOR_INSPECTION_INFORM_TO_USERS, Call("SendNotificationForInspectionInformToUser", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
             { NotificationEvents.ASSET_MAINTENANCE_INSPECTION_NOTIFICATION, Call("SendAssetMaintenanceInspectionCreationNotification", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
+            { NotificationEvents.NEW_INSPECTION_CREATED, Call("SendAssetMaintenanceInspectionCreationNotification", "@EventName", "UserIds", "InspectionUID", "Name", "Type", "Site", "InspectionId", "Status", "CreatedBy", "CreatedOn") },
 
             // Permits to work
             { NotificationEvents.NOTIFICATION_TO_ISSUER, Call("SendNotificationToIssuerForCreatingPermitToWork", "@EventName", "PtwId", "CompanyId", "StringIssuerIds", "StringReceieveAllPtwUserIds", "OrganisationId", "SiteName", "JobType", "StatusChangeByUserDisplayName", "RequestedOnTime", "PermitToWorkUID", "StartDate", "WorkLocation", "AssignedUserDisplayName", "NextStatus", "ModeOfNotifications", "CustomStatusNames") },
@@ -182,6 +188,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.PTW_CLOSURE_NOTIFICATION, Call("SendNotificationForPendingClosure", "@EventName", "PermitToWork", "OrganisationPreference") },
             { NotificationEvents.REMINDER_NOTIFICATION_FOR_PTW_CLOSURE, Call("SendNotificationForPtwClosureReminder", "PtwRecords") },
             { NotificationEvents.REMINDER_PUSH_NOTIFICATION_FOR_PTW_CLOSURE, Call("SendPtwEndTimeReminderPushNotification", "@EventName", "PtwRecords") },
+            { NotificationEvents.REMINDER_PUSH_NOTIFICATION_FOR_PTW_PENDING_WITH, Call("SendPtwPendingWithReminderPushNotification", "@EventName", "PtwPendingWithRecords") },
             { NotificationEvents.WORK_PERMIT_STATUS_CHANGE_TO_APPROVERS, Call("SendNotificationToApproversForWorkPermitStatusChange", "@EventName", "ApproverIds", "WorkPermitId", "NewStatus", "ChangedByName", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
             { NotificationEvents.WORK_PERMIT_REJECTED_MAIL_TO_REQUESTOR, Call("SendNotificationToRequestorForWorkPermitRejection", "@EventName", "RecipientIds", "WorkPermitId", "RejectedByName", "NewStatus", "OrgId") },
             { NotificationEvents.NOTIFICATION_FOR_WORK_PERMIT_CREATION, Call("SendNotificationForWorkPermitCreation", "@EventName", "ApproverIds", "WorkPermitId", "OrganisationName", "SiteName", "CreatedBy", "WorkPermitUid", "OrgId") },
@@ -195,6 +202,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.WORK_PERMIT_APPROVED_INFORM_TO_ROLES_NOTIFICATION, Call("SendWorkPermitApprovedInformToRolesNotification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_APPROVED_CONTRACTOR_SUPERVISOR_NOTIFICATION, Call("SendWorkPermitApprovedToContractorSupervisor", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.WORK_PERMIT_EXTENSION_HANDOVER_NOTIFICATION, Call("SendWorkPermitExtensionHandoverInformationNotification", "@EventName", "UserId", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "ExtensionTakenOn", "OrgId") },
+            { NotificationEvents.WORK_PERMIT_EXTENSION_INFORMATION_NOTIFICATION, Call("SendWorkPermitExtensionInformationNotification", "@EventName", "UserIds", "CreatorName", "WorkPermitId", "WorkPermitUid", "SiteName", "OrganisationName", "OrgId", "ExtensionTakenOn", "ExtensionHours") },
 
             // Management of change, HIRA, safety kaizen, KPI
             { NotificationEvents.MOC_STATUS_CHANGE_TO_APPROVERS, Call("SendNotificationToApproversForMocStatusChange", "@EventName", "ApproverIds", "MocId", "NewStatus", "ChangedByName", "OrganisationName", "SiteName", "CreatedBy", "MocUid", "OrgId") },
@@ -205,6 +213,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.MOC_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendMOCApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "MocId", "MocUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.HIRA_APPROVED_INFORM_TO_CREATOR_NOTIFICATION, Call("SendHIRAApprovedInformToCreatorNotification", "@EventName", "CreatorId", "ApproverName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "ApprovedOn", "OrgId") },
             { NotificationEvents.INFORM_ADMIN_FOR_HIRA_MODIFICATION, Call("SendNotificationToInformAdminForHiraModification", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId") },
+            { NotificationEvents.INFORM_TO_USERS_FOR_HIRA_CREATION_ALL_SITES, Call("SendNotificationToInformUsersForHiraCreationForAllSites", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId") },
             { NotificationEvents.SEND_HIRA_STATUS_NOTIFICATION, Call("SendNotificationForHiraStatus", "@EventName", "UserIds", "HiraId", "HiraUid", "InitiatorName", "InitiatedOn", "OrgId", "ModifiedByName") },
             { NotificationEvents.HIRA_APPROVAL_INVITATION_NOTIFICATION, Call("SendHIRAApprovalInvitationNotification", "@EventName", "UserIds", "CreatorName", "HiraId", "HiraUid", "SiteName", "OrganisationName", "OrgId", "InitiatedById") },
             { NotificationEvents.NOTIFICATION_FOR_PSSR_ASSIGNMENT, Call("SendNotificationForPssrAssignmentAsync", "@EventName", "UserIds", "PssrId", "PssrUid", "OrganisationName", "SiteName", "CreatedByUserName", "OrgId") },
