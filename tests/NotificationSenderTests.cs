@@ -109,7 +109,7 @@ namespace IncidentReporter.Tests
             };
 
             string spool = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
-            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test"));
+            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test-dispatch"));
             try
             {
                 using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
