@@ -6710,6 +6710,10 @@ ALTER TABLE entity_comments MODIFY COLUMN entity_type VARCHAR(100) NULL;
 -- ModuleIdTableMappingRepo inserts a mapping without a status and reads the rows of status 1.
 ALTER TABLE module_id_table_mapping MODIFY COLUMN status INT NULL DEFAULT 1;
 
+-- The inspection and HIRA reminders keep their email channel as a flag (written as the request's bool, read as EmailFlag).
+ALTER TABLE inspection_reminders MODIFY COLUMN email TINYINT(1) NULL;
+ALTER TABLE risk_assessment_reminders MODIFY COLUMN email TINYINT(1) NULL;
+
 -- ModuleStatusRepo takes a state's name from its state type when the request names none.
 ALTER TABLE workflow_state_types ADD COLUMN IF NOT EXISTS name VARCHAR(255) NULL;
 

@@ -51,151 +51,158 @@ namespace IncidentReporter.RenewalReminder.Helpers
             var inspectionsRepo = new InspectionsRepo(_conn);
             var organisationRepo = new OrganisationRepo(_conn);
 
-            // The single try covers the whole organisation loop. An exception ends the run for
-            // every organisation not yet processed, and it is logged rather than rethrown.
+            // Each organisation has its own try: an exception is logged and the loop goes on
+            // with the next organisation.
             try
             {
                 _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - Fetching inspection reminders for current timestamp...");
                 var organisationIds = organisationRepo.GetAllActiveOrganisations();
                 foreach (var orgId in organisationIds)
                 {
-                    var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
-                    var taltetorRepo = new TaltetorRepo(_conn);
-                    var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
-
-                    var enableNextInspectionTrackingFlag = await GetEnableNextInspectionTrackingFlagAsync(preferences, moduleId).ConfigureAwait(false);
-                    // Organisations without the tracking flag are skipped entirely, so nothing is
-                    // closed or sent for them.
-                    if (!enableNextInspectionTrackingFlag)
+                    try
                     {
-                        continue;
-                    }
+                        var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
+                        var taltetorRepo = new TaltetorRepo(_conn);
+                        var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
 
-                    // The statuses counted as completed control which inspections are picked up as
-                    // due today.
-                    var completedInspectionStatusIds = await GetCompletedStatusIdsForTrackingAsync(preferences, moduleId, inspectionsRepo, orgId).ConfigureAwait(false);
-                    var inspectionData = await inspectionsRepo.GetInspectionsDueTodayAsync(orgId, completedInspectionStatusIds).ConfigureAwait(false);
-                    // Starts as the raw query result. If there is anything to process, it is
-                    // replaced below by the follow-up inspections.
-                    List<InspectionDueTodayResponseDto> notificationInspectionData = inspectionData;
-
-                    if (inspectionData != null && inspectionData.Count > 0)
-                    {
-                        var autoInspectionCreationFlag = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
-                        // Zero means no creation status is configured for the module. Follow-ups
-                        // then start in the organisation's "Draft" status.
-                        if (autoInspectionCreationFlag == 0)
+                        var enableNextInspectionTrackingFlag = await GetEnableNextInspectionTrackingFlagAsync(preferences, moduleId).ConfigureAwait(false);
+                        // Organisations without the tracking flag are skipped entirely, so nothing is
+                        // closed or sent for them.
+                        if (!enableNextInspectionTrackingFlag)
                         {
-                            autoInspectionCreationFlag = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Draft");
+                            continue;
                         }
 
-                        var closedStatusId = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Closed");
-                        var systemUserId = 1;
-                        var requestParams = new RequestParams
-                        {
-                            CurentUserId = systemUserId,
-                            OrgId = orgId
-                        };
-                        var inspectionsBll = new AssetMaintenanceHelper();
-                        var timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
-                        var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
-                        // Rebuilt so that notifications describe the newly created follow-ups
-                        // rather than the inspections being closed.
-                        notificationInspectionData = new List<InspectionDueTodayResponseDto>();
+                        // The statuses counted as completed control which inspections are picked up as
+                        // due today.
+                        var completedInspectionStatusIds = await GetCompletedStatusIdsForTrackingAsync(preferences, moduleId, inspectionsRepo, orgId).ConfigureAwait(false);
+                        var inspectionData = await inspectionsRepo.GetInspectionsDueTodayAsync(orgId, completedInspectionStatusIds).ConfigureAwait(false);
+                        // Starts as the raw query result. If there is anything to process, it is
+                        // replaced below by the follow-up inspections.
+                        List<InspectionDueTodayResponseDto> notificationInspectionData = inspectionData;
 
-                        foreach (var inspection in inspectionData)
+                        if (inspectionData != null && inspectionData.Count > 0)
                         {
-                            var inspectedInspection = await CreateNextInspectionCloneForDueDateAsync(inspection, inspectionsRepo, inspectionsBll, autoInspectionCreationFlag, systemUserId, timeZoneByOrgId, hideInspectionNameFlag).ConfigureAwait(false);
-                            // If creating the follow-up fails, the original inspection is still
-                            // notified, so recipients are told about every due inspection either
-                            // way.
-                            notificationInspectionData.Add(inspectedInspection ?? inspection);
-
-                            // This snapshot must be taken before the status update below. The
-                            // history comment is the difference between this state and the re-read
-                            // state.
-                            var existingRecord = default(AuditLogInspectionDTO);
-                            var currentInspection = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
-                            // Assignee names are read once and reused for both snapshots. The
-                            // "Assigned To" field therefore never shows up as a change in this
-                            // comment.
-                            string currentAssignedUsers = inspectionsRepo.GetInspectionAssigneeNames(inspection.InspectionId, orgId);
-                            if (currentInspection != null)
+                            var autoInspectionCreationFlag = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
+                            // Zero means no creation status is configured for the module. Follow-ups
+                            // then start in the organisation's "Draft" status.
+                            if (autoInspectionCreationFlag == 0)
                             {
-                                existingRecord = new AuditLogInspectionDTO
-                                {
-                                    Site = currentInspection.SiteName,
-                                    Department = currentInspection.DepartmentName,
-                                    InspectionName = hideInspectionNameFlag ? null : currentInspection.Name,
-                                    AssetType = currentInspection.AssetTypeName,
-                                    InspectionType = currentInspection.InspectionType,
-                                    Status = currentInspection.InspectionPastStatusName,
-                                    Asset = currentInspection.AssetName,
-                                    NonTelmevoAssets = currentInspection.NonTelmevoAssets,
-                                    DueDate = currentInspection.DueDate != null ? TimeConverter.LocalTime(currentInspection.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
-                                    AssignedTo = currentAssignedUsers,
-                                    Area = currentInspection.AreaName
-                                };
+                                autoInspectionCreationFlag = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Draft");
                             }
 
-                            // The closing is attributed to the system user whenever that id is
-                            // positive.
-                            var createdOrModifiedByUserId = systemUserId > 0 ? systemUserId : inspection.CreatedByUserId;
-                            var inspectionStatus = new InspectionStatusDBO
+                            var closedStatusId = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Closed");
+                            var systemUserId = 1;
+                            var requestParams = new RequestParams
                             {
-                                Id = closedStatusId,
-                                ModifiedBy = createdOrModifiedByUserId,
-                                ModifiedOn = DateTime.UtcNow
+                                CurentUserId = systemUserId,
+                                OrgId = orgId
                             };
-                            // Sets the inspection to the organisation's "Closed" status. This runs
-                            // after the follow-up is created, so the clone is made from the
-                            // inspection before it is closed.
-                            await inspectionsRepo.UpdateInspectionStatus(inspection.InspectionId, inspectionStatus);
+                            var inspectionsBll = new AssetMaintenanceHelper();
+                            var timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
+                            var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
+                            // Rebuilt so that notifications describe the newly created follow-ups
+                            // rather than the inspections being closed.
+                            notificationInspectionData = new List<InspectionDueTodayResponseDto>();
 
-                            // The inspection is re-read after the update so that the history
-                            // compares stored values rather than values assumed here.
-                            var inspectionData2 = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
-                            if (inspectionData2 != null)
+                            foreach (var inspection in inspectionData)
                             {
-                                var newData = new AuditLogInspectionDTO
+                                var inspectedInspection = await CreateNextInspectionCloneForDueDateAsync(inspection, inspectionsRepo, inspectionsBll, autoInspectionCreationFlag, systemUserId, timeZoneByOrgId, hideInspectionNameFlag).ConfigureAwait(false);
+                                // If creating the follow-up fails, the original inspection is still
+                                // notified, so recipients are told about every due inspection either
+                                // way.
+                                notificationInspectionData.Add(inspectedInspection ?? inspection);
+
+                                // This snapshot must be taken before the status update below. The
+                                // history comment is the difference between this state and the re-read
+                                // state.
+                                var existingRecord = default(AuditLogInspectionDTO);
+                                var currentInspection = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
+                                // Assignee names are read once and reused for both snapshots. The
+                                // "Assigned To" field therefore never shows up as a change in this
+                                // comment.
+                                string currentAssignedUsers = inspectionsRepo.GetInspectionAssigneeNames(inspection.InspectionId, orgId);
+                                if (currentInspection != null)
                                 {
-                                    Site = inspectionData2.SiteName,
-                                    Department = inspectionData2.DepartmentName,
-                                    InspectionName = hideInspectionNameFlag ? null : inspectionData2.Name,
-                                    AssetType = inspectionData2.AssetTypeName,
-                                    InspectionType = inspectionData2.InspectionType,
-                                    Asset = inspectionData2.AssetName,
-                                    NonTelmevoAssets = inspectionData2.NonTelmevoAssets,
-                                    Status = inspectionData2.InspectionPastStatusName,
-                                    AssignedTo = currentAssignedUsers,
-                                    DueDate = inspectionData2.DueDate != null ? TimeConverter.LocalTime(inspectionData2.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
-                                    Area = inspectionData2.AreaName
+                                    existingRecord = new AuditLogInspectionDTO
+                                    {
+                                        Site = currentInspection.SiteName,
+                                        Department = currentInspection.DepartmentName,
+                                        InspectionName = hideInspectionNameFlag ? null : currentInspection.Name,
+                                        AssetType = currentInspection.AssetTypeName,
+                                        InspectionType = currentInspection.InspectionType,
+                                        Status = currentInspection.InspectionPastStatusName,
+                                        Asset = currentInspection.AssetName,
+                                        NonTelmevoAssets = currentInspection.NonTelmevoAssets,
+                                        DueDate = currentInspection.DueDate != null ? TimeConverter.LocalTime(currentInspection.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
+                                        AssignedTo = currentAssignedUsers,
+                                        Area = currentInspection.AreaName
+                                    };
+                                }
+
+                                // The closing is attributed to the system user whenever that id is
+                                // positive.
+                                var createdOrModifiedByUserId = systemUserId > 0 ? systemUserId : inspection.CreatedByUserId;
+                                var inspectionStatus = new InspectionStatusDBO
+                                {
+                                    Id = closedStatusId,
+                                    ModifiedBy = createdOrModifiedByUserId,
+                                    ModifiedOn = DateTime.UtcNow
                                 };
-                                var userId = systemUserId > 0 ? systemUserId : 0;
-                                // This writes only fields whose value changed and is not blank. If
-                                // nothing changed, it records the new status.
-                                await AddInspectionAuditCommentAsync(inspectionsRepo, inspection.InspectionId, userId, AuditLogChangeType.Updated, newData, existingRecord).ConfigureAwait(false);
+                                // Sets the inspection to the organisation's "Closed" status. This runs
+                                // after the follow-up is created, so the clone is made from the
+                                // inspection before it is closed.
+                                await inspectionsRepo.UpdateInspectionStatus(inspection.InspectionId, inspectionStatus);
+
+                                // The inspection is re-read after the update so that the history
+                                // compares stored values rather than values assumed here.
+                                var inspectionData2 = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
+                                if (inspectionData2 != null)
+                                {
+                                    var newData = new AuditLogInspectionDTO
+                                    {
+                                        Site = inspectionData2.SiteName,
+                                        Department = inspectionData2.DepartmentName,
+                                        InspectionName = hideInspectionNameFlag ? null : inspectionData2.Name,
+                                        AssetType = inspectionData2.AssetTypeName,
+                                        InspectionType = inspectionData2.InspectionType,
+                                        Asset = inspectionData2.AssetName,
+                                        NonTelmevoAssets = inspectionData2.NonTelmevoAssets,
+                                        Status = inspectionData2.InspectionPastStatusName,
+                                        AssignedTo = currentAssignedUsers,
+                                        DueDate = inspectionData2.DueDate != null ? TimeConverter.LocalTime(inspectionData2.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
+                                        Area = inspectionData2.AreaName
+                                    };
+                                    var userId = systemUserId > 0 ? systemUserId : 0;
+                                    // This writes only fields whose value changed and is not blank. If
+                                    // nothing changed, it records the new status.
+                                    await AddInspectionAuditCommentAsync(inspectionsRepo, inspection.InspectionId, userId, AuditLogChangeType.Updated, newData, existingRecord).ConfigureAwait(false);
+                                }
+                                existingRecord = null;
                             }
-                            existingRecord = null;
+                        }
+
+                        // An empty list gives an empty map, which only logs and sends nothing.
+                        var inspectionsByUser = MapInspectionsByUser(notificationInspectionData);
+
+                        if (inspectionsByUser == null || inspectionsByUser.Count == 0)
+                        {
+                            _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - No inspection reminders found for the current Date.");
+                        }
+                        else
+                        {
+                            _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - Fetched inspection reminders for {0} users.", inspectionsByUser.Count);
+                            var nsqEvent = new Event(Events.INSPECTION_NEXT_DUE_DATE_NOTIFICATION.ToString());
+                            // The payload maps each user id to that user's inspections, serialised as
+                            // JSON.
+                            nsqEvent.Add("InspectionNextDueDateNotification", JsonConvert.SerializeObject(inspectionsByUser));
+                            NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
+                            _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - Notification successfully pushed to NSQ.");
                         }
                     }
-
-                    // An empty list gives an empty map, which only logs and sends nothing.
-                    var inspectionsByUser = MapInspectionsByUser(notificationInspectionData);
-
-                    if (inspectionsByUser == null || inspectionsByUser.Count == 0)
+                    catch (Exception ex)
                     {
-                        _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - No inspection reminders found for the current Date.");
-                    }
-                    else
-                    {
-                        _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - Fetched inspection reminders for {0} users.", inspectionsByUser.Count);
-                        var nsqEvent = new Event(Events.INSPECTION_NEXT_DUE_DATE_NOTIFICATION.ToString());
-                        // The payload maps each user id to that user's inspections, serialised as
-                        // JSON.
-                        nsqEvent.Add("InspectionNextDueDateNotification", JsonConvert.SerializeObject(inspectionsByUser));
-                        NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
-                        _logger.Info("INSPECTION_NEXT_DUE_DATE_NOTIFICATION - Notification successfully pushed to NSQ.");
+                        _exceptionLogger.Error(ex, $"Error while processing OrgId {orgId}");
                     }
                 }
             }
@@ -328,68 +335,75 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 var organisationIds = organisationRepo.GetAllActiveOrganisations();
                 foreach (var orgId in organisationIds)
                 {
-                    var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
-                    var taltetorRepo = new TaltetorRepo(_conn);
-                    var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
-
-                    var enableNextInspectionReminder = await EnableNextInspectionReminderNotification(preferences, moduleId).ConfigureAwait(false);
-                    if (!enableNextInspectionReminder)
+                    try
                     {
-                        continue;
-                    }
+                        var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
+                        var taltetorRepo = new TaltetorRepo(_conn);
+                        var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
 
-                    var daysBeforeNextInspectionReminder = await GetDaysBeforeReminderFlagAsync(preferences, moduleId).ConfigureAwait(false);
-                    var allowedNextInspectionCreationStatusIds = GetAllowedNextInspectionCreationStatusIds(preferences, moduleId);
-                    var inspectionData = await inspectionsRepo.GetCreationInspectionsDueAsync(orgId, daysBeforeNextInspectionReminder, allowedNextInspectionCreationStatusIds).ConfigureAwait(false);
-                    
-                    // The map is built before the extra recipients are resolved. The event is sent
-                    // only when this map is non-empty, so configured recipients alone never
-                    // trigger a notification.
-                    var inspectionsByUser = MapInspectionsByUser(inspectionData);
-                    List<int> UserIds = new List<int>();
-                    if (inspectionData != null && inspectionData.Count > 0)
-                    {
-                        var inspectionTypeGroups = inspectionData.GroupBy(i => i.InspectionTypeId);
-                        var resolvedRoleIds = new HashSet<int>();
-                        foreach (var group in inspectionTypeGroups)
+                        var enableNextInspectionReminder = await EnableNextInspectionReminderNotification(preferences, moduleId).ConfigureAwait(false);
+                        if (!enableNextInspectionReminder)
                         {
-                            var inspectionTypeId = group.Key;
-                            var typeUserIds = await inspectionsRepo.GetInspectionTypeNotificationUserIds(inspectionTypeId);
-                            var typeRoleIds = await inspectionsRepo.GetInspectionTypeNotificationRoleIds(inspectionTypeId);
-                            UserIds.AddRange(typeUserIds);
+                            continue;
+                        }
 
-                            // Roles are resolved against the organisation of the group's first
-                            // inspection.
-                            var orgIdForRole = group.First().OrganisationId;
-                            foreach (var roleId in typeRoleIds)
+                        var daysBeforeNextInspectionReminder = await GetDaysBeforeReminderFlagAsync(preferences, moduleId).ConfigureAwait(false);
+                        var allowedNextInspectionCreationStatusIds = GetAllowedNextInspectionCreationStatusIds(preferences, moduleId);
+                        var inspectionData = await inspectionsRepo.GetCreationInspectionsDueAsync(orgId, daysBeforeNextInspectionReminder, allowedNextInspectionCreationStatusIds).ConfigureAwait(false);
+                    
+                        // The map is built before the extra recipients are resolved. The event is sent
+                        // only when this map is non-empty, so configured recipients alone never
+                        // trigger a notification.
+                        var inspectionsByUser = MapInspectionsByUser(inspectionData);
+                        List<int> UserIds = new List<int>();
+                        if (inspectionData != null && inspectionData.Count > 0)
+                        {
+                            var inspectionTypeGroups = inspectionData.GroupBy(i => i.InspectionTypeId);
+                            var resolvedRoleIds = new HashSet<int>();
+                            foreach (var group in inspectionTypeGroups)
                             {
-                                // HashSet.Add returns false for a role already seen. Each role's
-                                // users are therefore looked up once per organisation, even when
-                                // several inspection types share the role.
-                                if (resolvedRoleIds.Add(roleId))
+                                var inspectionTypeId = group.Key;
+                                var typeUserIds = await inspectionsRepo.GetInspectionTypeNotificationUserIds(inspectionTypeId);
+                                var typeRoleIds = await inspectionsRepo.GetInspectionTypeNotificationRoleIds(inspectionTypeId);
+                                UserIds.AddRange(typeUserIds);
+
+                                // Roles are resolved against the organisation of the group's first
+                                // inspection.
+                                var orgIdForRole = group.First().OrganisationId;
+                                foreach (var roleId in typeRoleIds)
                                 {
-                                    var roleUserIds = inspectionsRepo.GetUserIdsWithMimetoRoleIdOrgId(roleId, orgIdForRole);
-                                    UserIds.AddRange(roleUserIds);
+                                    // HashSet.Add returns false for a role already seen. Each role's
+                                    // users are therefore looked up once per organisation, even when
+                                    // several inspection types share the role.
+                                    if (resolvedRoleIds.Add(roleId))
+                                    {
+                                        var roleUserIds = inspectionsRepo.GetUserIdsWithMimetoRoleIdOrgId(roleId, orgIdForRole);
+                                        UserIds.AddRange(roleUserIds);
+                                    }
                                 }
                             }
                         }
-                    }
-                    // A user can come from several types and roles, so duplicates are removed
-                    // before sending.
-                    UserIds = UserIds.Distinct().ToList();
+                        // A user can come from several types and roles, so duplicates are removed
+                        // before sending.
+                        UserIds = UserIds.Distinct().ToList();
 
-                    if (inspectionsByUser == null || inspectionsByUser.Count == 0)
-                    {
-                        _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - No inspection reminders found for the current Date.");
+                        if (inspectionsByUser == null || inspectionsByUser.Count == 0)
+                        {
+                            _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - No inspection reminders found for the current Date.");
+                        }
+                        else
+                        {
+                            _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - Fetched inspection reminders for {0} users.", inspectionsByUser.Count);
+                            var nsqEvent = new Event(Events.NEXT_INSPECTION_CREATION_NOTIFICATION.ToString());
+                            nsqEvent.Add("NextInspectionCreationReminder", JsonConvert.SerializeObject(inspectionsByUser));
+                            nsqEvent.Add("AdditionalUserIds", JsonConvert.SerializeObject(UserIds));
+                            NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
+                            _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - Notification successfully pushed to NSQ.");
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - Fetched inspection reminders for {0} users.", inspectionsByUser.Count);
-                        var nsqEvent = new Event(Events.NEXT_INSPECTION_CREATION_NOTIFICATION.ToString());
-                        nsqEvent.Add("NextInspectionCreationReminder", JsonConvert.SerializeObject(inspectionsByUser));
-                        nsqEvent.Add("AdditionalUserIds", JsonConvert.SerializeObject(UserIds));
-                        NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"], true);
-                        _logger.Info("NEXT_INSPECTION_CREATION_NOTIFICATION - Notification successfully pushed to NSQ.");
+                        _exceptionLogger.Error(ex, $"Error while processing OrgId {orgId}");
                     }
                 }
             }
@@ -436,165 +450,172 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 var organisationIds = organisationRepo.GetAllActiveOrganisations();
                 foreach (var orgId in organisationIds)
                 {
-                    var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
-                    var taltetorRepo = new TaltetorRepo(_conn);
-                    var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
-
-                    var enableNextInspectionAutoCreationFlag = await GetEnableNextInspectionAutoCreationFlagAsync(preferences, moduleId).ConfigureAwait(false);
-                    var daysBeforeAutoInspectionCreation = await DaysBeforeAutoInspectionFlagAsync(preferences, moduleId).ConfigureAwait(false);
-                    var AutoInspectionCreatedStatusId = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
-                    var allowedCreationStatusIds = GetAllowedNextInspectionCreationStatusIds(preferences, moduleId);
-
-                    var organizationData = await organisationRepo.GetOrgById(orgId);
-                    string timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
-
-                    if (enableNextInspectionAutoCreationFlag)
+                    try
                     {
-                        var inspectionData = await inspectionsRepo.GetNewInspectionsDueCreationAsync(orgId, daysBeforeAutoInspectionCreation, allowedCreationStatusIds).ConfigureAwait(false);
-                        int statusId = 0;
-                        string statusName = string.Empty;
-                        // With no configured status, this scans for "Draft" or "Planned". The
-                        // later match in list order overwrites the earlier one. If neither exists,
-                        // statusId stays 0 and statusName stays empty.
-                        if (AutoInspectionCreatedStatusId == 0)
+                        var preferences = await organisationRepo.GetOrganisationPreferences(orgId);
+                        var taltetorRepo = new TaltetorRepo(_conn);
+                        var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
+
+                        var enableNextInspectionAutoCreationFlag = await GetEnableNextInspectionAutoCreationFlagAsync(preferences, moduleId).ConfigureAwait(false);
+                        var daysBeforeAutoInspectionCreation = await DaysBeforeAutoInspectionFlagAsync(preferences, moduleId).ConfigureAwait(false);
+                        var AutoInspectionCreatedStatusId = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
+                        var allowedCreationStatusIds = GetAllowedNextInspectionCreationStatusIds(preferences, moduleId);
+
+                        var organizationData = await organisationRepo.GetOrgById(orgId);
+                        string timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
+
+                        if (enableNextInspectionAutoCreationFlag)
                         {
-                            var statuses = await inspectionsRepo.GetAllInspectionStatus(orgId);
-                            if (statuses != null)
+                            var inspectionData = await inspectionsRepo.GetNewInspectionsDueCreationAsync(orgId, daysBeforeAutoInspectionCreation, allowedCreationStatusIds).ConfigureAwait(false);
+                            int statusId = 0;
+                            string statusName = string.Empty;
+                            // With no configured status, this scans for "Draft" or "Planned". The
+                            // later match in list order overwrites the earlier one. If neither exists,
+                            // statusId stays 0 and statusName stays empty.
+                            if (AutoInspectionCreatedStatusId == 0)
                             {
-                                foreach (var status in statuses)
+                                var statuses = await inspectionsRepo.GetAllInspectionStatus(orgId);
+                                if (statuses != null)
                                 {
-                                    if (status.Name == "Draft")
+                                    foreach (var status in statuses)
                                     {
-                                        statusId = status.Id;
-                                        statusName = status.PastTenseName;
-                                    }
-                                    else if (status.Name == "Planned")
-                                    {
-                                        statusId = status.Id;
-                                        statusName = status.PastTenseName;
-                                    }
-                                }
-                            }
-                        }
-                        else
-                        {
-                            var statuses = await inspectionsRepo.GetAllInspectionStatus(orgId);
-                            if (statuses != null)
-                            {
-                                foreach (var status in statuses)
-                                {
-                                    // A configured id that is not in the organisation's status
-                                    // list also leaves statusId at 0.
-                                    if (status.Id == AutoInspectionCreatedStatusId)
-                                    {
-                                        statusId = status.Id;
-                                        statusName = status.PastTenseName;
-                                        break;
+                                        if (status.Name == "Draft")
+                                        {
+                                            statusId = status.Id;
+                                            statusName = status.PastTenseName;
+                                        }
+                                        else if (status.Name == "Planned")
+                                        {
+                                            statusId = status.Id;
+                                            statusName = status.PastTenseName;
+                                        }
                                     }
                                 }
-                            }
-                        }
-
-                        var usersRepo = new UsersRepo(_conn);
-                        // A lookup that finds no system user yields a non-positive id. It is then
-                        // recorded as 0 for creator, modifier and history author.
-                        var systemUserId = usersRepo.GetUserIdByUserUid("SYSTEM_USER_001");
-                        var requestParams = new RequestParams
-                        {
-                            CurentUserId = systemUserId > 0 ? systemUserId : 0,
-                            OrgId = orgId
-                        };
-                        var inspectionsBll = new AssetMaintenanceHelper();
-                        var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
-                        foreach (var inspection in inspectionData)
-                        {
-                            int newInspectionCheckId = 0;
-                            var shortCode = inspectionsRepo.GetShortCodeAutoInspection(orgId, inspection.SiteId, inspection.InspectionTypeId);
-                            var uid = await inspectionsBll.GenerateInspectionUidAsync(orgId, shortCode);
-                            var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
-                            if (newInspectionId > 0)
-                            {
-                                newInspectionCheckId = await inspectionsRepo.CreateNextInspectionCheck(newInspectionId, inspection.InspectionTypeId).ConfigureAwait(false);
-                                _logger.Info("AUTO_INSPECTION_CREATION - New Inspection check created with ID {0} based on inspection type ID {1}.", newInspectionCheckId, inspection.InspectionTypeId);
-                            }
-                            // The rest of the steps run only when both the inspection and its
-                            // checks were created. Otherwise a warning is logged and the template
-                            // is left as it is.
-                            if (newInspectionId > 0 && newInspectionCheckId > 0)
-                            {
-                                _logger.Info("AUTO_INSPECTION_CREATION - Successfully created new inspection with ID {0} based on template inspection ID {1}.", newInspectionId, inspection.InspectionId);
-                                // Marks the template inspection after its successor exists.
-                                await inspectionsRepo.UpdateParentInspectionFlag(inspection.InspectionId).ConfigureAwait(false);
-                                // Assignees are copied from the template onto the new inspection.
-                                var UserIds = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
-                                var assignedUserIds = UserIds.Select(u => u.AssignedToUserId).ToList();
-                                var assignedUsers = assignedUserIds.Select(userId => new InspectionAssignedToUser
-                                {
-                                    InspectionId = newInspectionId,
-                                    AssignedToUserId = userId,
-                                    Status = 1,
-                                    CreatedOn = DateTime.UtcNow,
-                                    ModifiedOn = DateTime.UtcNow,
-                                    CreatedBy = systemUserId > 0 ? systemUserId : 0,
-                                    ModifiedBy = systemUserId > 0 ? systemUserId : 0
-                                }).ToList();
-                                await inspectionsRepo.InsertAssignedToUsers(assignedUsers);
-
-                                var newInspectionData = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, newInspectionId).ConfigureAwait(false);
-                                if (newInspectionData != null)
-                                {
-                                    string assignedUsers2 = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, orgId);
-                                    var newData = new AuditLogInspectionDTO
-                                    {
-                                        InspectionName = hideInspectionNameFlag ? null : newInspectionData.Name,
-                                        InspectionType = newInspectionData.InspectionType,
-                                        Status = newInspectionData.InspectionPastStatusName,
-                                        Site = newInspectionData.SiteName,
-                                        Asset = newInspectionData.AssetName,
-                                        AssetType = newInspectionData.AssetTypeName,
-                                        NonTelmevoAssets = newInspectionData.NonTelmevoAssets,
-                                        DueDate = newInspectionData.DueDate != null ? TimeConverter.LocalTime(newInspectionData.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
-                                        Department = newInspectionData.DepartmentName,
-                                        AssignedTo = assignedUsers2,
-                                        Area = newInspectionData.AreaName
-                                    };
-                                    var userId = systemUserId > 0 ? systemUserId : 0;
-                                    await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Created, newData, null).ConfigureAwait(false);
-                                }
-
-                                // When there are no assignees, the creator is notified instead.
-                                // This happens after the insert, so the creator is not stored as
-                                // an assignee.
-                                if (!assignedUserIds.Any())
-                                {
-                                    assignedUserIds.Add(inspection.CreatedByUserId);
-                                }
-
-                                string userIdsJson = JsonConvert.SerializeObject(assignedUserIds);
-
-                                var nsqEvent = new Event(Events.NOTIFICATION_FOR_INSPECTION_ASSIGNEES.ToString());
-                                nsqEvent.Add("UserIds", userIdsJson);
-                                nsqEvent.Add("InspectionUID", uid);
-                                nsqEvent.Add("Name", inspection.InspectionName);
-                                nsqEvent.Add("Type", inspection.InspectionTypeName);
-                                nsqEvent.Add("Site", inspection.SiteName);
-                                nsqEvent.Add("Status", statusName);
-                                nsqEvent.Add("CreatedBy", "System User");
-                                // Twelve-hour clock with an AM/PM marker, in the organisation's
-                                // local time.
-                                nsqEvent.Add("CreatedOn", TimeConverter.LocalTime(DateTime.UtcNow, timeZoneByOrgId).ToString("dd-MMM-yyyy hh:mm:ss tt"));
-                                nsqEvent.Add("InspectionId", newInspectionId.ToString());
-                                nsqEvent.Add("OrganisationId", inspection.OrganisationId);
-
-                                _logger.Info("Pushing Inspection auto creation event to NSQ ");
-                                _logger.Info("NotificationObject: {@Object}", nsqEvent);
-                                NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["INSPECTION_NOTIFICATION_TOPIC_NAME"], true);
                             }
                             else
                             {
-                                _logger.Warn("AUTO_INSPECTION_CREATION - Failed to create new inspection based on template inspection ID {0}.", inspection.InspectionId);
+                                var statuses = await inspectionsRepo.GetAllInspectionStatus(orgId);
+                                if (statuses != null)
+                                {
+                                    foreach (var status in statuses)
+                                    {
+                                        // A configured id that is not in the organisation's status
+                                        // list also leaves statusId at 0.
+                                        if (status.Id == AutoInspectionCreatedStatusId)
+                                        {
+                                            statusId = status.Id;
+                                            statusName = status.PastTenseName;
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+
+                            var usersRepo = new UsersRepo(_conn);
+                            // A lookup that finds no system user yields a non-positive id. It is then
+                            // recorded as 0 for creator, modifier and history author.
+                            var systemUserId = usersRepo.GetUserIdByUserUid("SYSTEM_USER_001");
+                            var requestParams = new RequestParams
+                            {
+                                CurentUserId = systemUserId > 0 ? systemUserId : 0,
+                                OrgId = orgId
+                            };
+                            var inspectionsBll = new AssetMaintenanceHelper();
+                            var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
+                            foreach (var inspection in inspectionData)
+                            {
+                                int newInspectionCheckId = 0;
+                                var shortCode = inspectionsRepo.GetShortCodeAutoInspection(orgId, inspection.SiteId, inspection.InspectionTypeId);
+                                var uid = await inspectionsBll.GenerateInspectionUidAsync(orgId, shortCode);
+                                var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
+                                if (newInspectionId > 0)
+                                {
+                                    newInspectionCheckId = await inspectionsRepo.CreateNextInspectionCheck(newInspectionId, inspection.InspectionTypeId).ConfigureAwait(false);
+                                    _logger.Info("AUTO_INSPECTION_CREATION - New Inspection check created with ID {0} based on inspection type ID {1}.", newInspectionCheckId, inspection.InspectionTypeId);
+                                }
+                                // The rest of the steps run only when both the inspection and its
+                                // checks were created. Otherwise a warning is logged and the template
+                                // is left as it is.
+                                if (newInspectionId > 0 && newInspectionCheckId > 0)
+                                {
+                                    _logger.Info("AUTO_INSPECTION_CREATION - Successfully created new inspection with ID {0} based on template inspection ID {1}.", newInspectionId, inspection.InspectionId);
+                                    // Marks the template inspection after its successor exists.
+                                    await inspectionsRepo.UpdateParentInspectionFlag(inspection.InspectionId).ConfigureAwait(false);
+                                    // Assignees are copied from the template onto the new inspection.
+                                    var UserIds = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
+                                    var assignedUserIds = UserIds.Select(u => u.AssignedToUserId).ToList();
+                                    var assignedUsers = assignedUserIds.Select(userId => new InspectionAssignedToUser
+                                    {
+                                        InspectionId = newInspectionId,
+                                        AssignedToUserId = userId,
+                                        Status = 1,
+                                        CreatedOn = DateTime.UtcNow,
+                                        ModifiedOn = DateTime.UtcNow,
+                                        CreatedBy = systemUserId > 0 ? systemUserId : 0,
+                                        ModifiedBy = systemUserId > 0 ? systemUserId : 0
+                                    }).ToList();
+                                    await inspectionsRepo.InsertAssignedToUsers(assignedUsers);
+
+                                    var newInspectionData = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, newInspectionId).ConfigureAwait(false);
+                                    if (newInspectionData != null)
+                                    {
+                                        string assignedUsers2 = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, orgId);
+                                        var newData = new AuditLogInspectionDTO
+                                        {
+                                            InspectionName = hideInspectionNameFlag ? null : newInspectionData.Name,
+                                            InspectionType = newInspectionData.InspectionType,
+                                            Status = newInspectionData.InspectionPastStatusName,
+                                            Site = newInspectionData.SiteName,
+                                            Asset = newInspectionData.AssetName,
+                                            AssetType = newInspectionData.AssetTypeName,
+                                            NonTelmevoAssets = newInspectionData.NonTelmevoAssets,
+                                            DueDate = newInspectionData.DueDate != null ? TimeConverter.LocalTime(newInspectionData.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
+                                            Department = newInspectionData.DepartmentName,
+                                            AssignedTo = assignedUsers2,
+                                            Area = newInspectionData.AreaName
+                                        };
+                                        var userId = systemUserId > 0 ? systemUserId : 0;
+                                        await AddInspectionAuditCommentAsync(inspectionsRepo, newInspectionId, userId, AuditLogChangeType.Created, newData, null).ConfigureAwait(false);
+                                    }
+
+                                    // When there are no assignees, the creator is notified instead.
+                                    // This happens after the insert, so the creator is not stored as
+                                    // an assignee.
+                                    if (!assignedUserIds.Any())
+                                    {
+                                        assignedUserIds.Add(inspection.CreatedByUserId);
+                                    }
+
+                                    string userIdsJson = JsonConvert.SerializeObject(assignedUserIds);
+
+                                    var nsqEvent = new Event(Events.NOTIFICATION_FOR_INSPECTION_ASSIGNEES.ToString());
+                                    nsqEvent.Add("UserIds", userIdsJson);
+                                    nsqEvent.Add("InspectionUID", uid);
+                                    nsqEvent.Add("Name", inspection.InspectionName);
+                                    nsqEvent.Add("Type", inspection.InspectionTypeName);
+                                    nsqEvent.Add("Site", inspection.SiteName);
+                                    nsqEvent.Add("Status", statusName);
+                                    nsqEvent.Add("CreatedBy", "System User");
+                                    // Twelve-hour clock with an AM/PM marker, in the organisation's
+                                    // local time.
+                                    nsqEvent.Add("CreatedOn", TimeConverter.LocalTime(DateTime.UtcNow, timeZoneByOrgId).ToString("dd-MMM-yyyy hh:mm:ss tt"));
+                                    nsqEvent.Add("InspectionId", newInspectionId.ToString());
+                                    nsqEvent.Add("OrganisationId", inspection.OrganisationId);
+
+                                    _logger.Info("Pushing Inspection auto creation event to NSQ ");
+                                    _logger.Info("NotificationObject: {@Object}", nsqEvent);
+                                    NsqHelper.AddToNSQ(nsqEvent, ConfigurationManager.AppSettings["INSPECTION_NOTIFICATION_TOPIC_NAME"], true);
+                                }
+                                else
+                                {
+                                    _logger.Warn("AUTO_INSPECTION_CREATION - Failed to create new inspection based on template inspection ID {0}.", inspection.InspectionId);
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        _exceptionLogger.Error(ex, $"Error while processing OrgId {orgId}");
                     }
                 }
             }

@@ -102,40 +102,47 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 // preferences is in neither group, so nothing is inserted for it.
                 foreach (var organisationId in activeOrganisations)
                 {
-                    // Calculate local date for this organization
-                    var tz = TimeZoneInfo.FindSystemTimeZoneById(organisationRepo.GetTimeZoneByOrgId(organisationId));
-                    // Each organisation gets its own local date, so two organisations can write
-                    // stats under different dates in the same run, and near midnight UTC their
-                    // dates can differ from the UTC date used by the status and total jobs.
-                    var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tz);
-                    var collectionDate = localNow.Date;
-
-                    var orgStats = new List<PtwStatsDBO>();
-
-                    // JSON-based orgs (PtwRenderVersion = "V2"): use checks_json approach
-                    if (jsonBasedOrgsIds.Contains(organisationId))
+                    try
                     {
-                        var jsonStats = ptwStatsRepo.GetAggregatedPtwStatsFromChecks(organisationId, collectionDate);
-                        orgStats.AddRange(jsonStats);
-                    }
+                        // Calculate local date for this organization
+                        var tz = TimeZoneInfo.FindSystemTimeZoneById(organisationRepo.GetTimeZoneByOrgId(organisationId));
+                        // Each organisation gets its own local date, so two organisations can write
+                        // stats under different dates in the same run, and near midnight UTC their
+                        // dates can differ from the UTC date used by the status and total jobs.
+                        var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tz);
+                        var collectionDate = localNow.Date;
 
-                    // Direct-based orgs (no PtwRenderVersion = "V2"): use direct approach
-                    if (directBasedOrgIds.Contains(organisationId))
-                    {
-                        var directStats = ptwStatsRepo.GetAggregatedPtwStatsFromNoOfWorkers(organisationId, collectionDate);
-                        orgStats.AddRange(directStats);
-                    }
+                        var orgStats = new List<PtwStatsDBO>();
 
-                    if (orgStats.Any())
-                    {
-                        foreach (var stats in orgStats)
+                        // JSON-based orgs (PtwRenderVersion = "V2"): use checks_json approach
+                        if (jsonBasedOrgsIds.Contains(organisationId))
                         {
-                            // Stats are inserted one row at a time with no transaction, so a
-                            // failure partway through leaves the rows already written in place.
-                            ptwStatsRepo.InsertActivePtwStats(stats, collectionDate);
+                            var jsonStats = ptwStatsRepo.GetAggregatedPtwStatsFromChecks(organisationId, collectionDate);
+                            orgStats.AddRange(jsonStats);
                         }
-                    }
 
+                        // Direct-based orgs (no PtwRenderVersion = "V2"): use direct approach
+                        if (directBasedOrgIds.Contains(organisationId))
+                        {
+                            var directStats = ptwStatsRepo.GetAggregatedPtwStatsFromNoOfWorkers(organisationId, collectionDate);
+                            orgStats.AddRange(directStats);
+                        }
+
+                        if (orgStats.Any())
+                        {
+                            foreach (var stats in orgStats)
+                            {
+                                // Stats are inserted one row at a time with no transaction, so a
+                                // failure partway through leaves the rows already written in place.
+                                ptwStatsRepo.InsertActivePtwStats(stats, collectionDate);
+                            }
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        _exceptionLogger.Error(ex, $"## [PTW Aggregation] Error while aggregating OrgId {organisationId} ##");
+                    }
                 }
 
                 _logger.Debug("## [PTW Aggregation] Completed PTW statistics aggregation ##");

@@ -1852,7 +1852,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var param = new
                 {
-                    ReturnedStatus = (int)ReturnedStatus.Returned,
+                    ReturnedStatus = (int)PPEIssueStatus.Returned,
                     Status = RecordStatus.Active
                 };
 

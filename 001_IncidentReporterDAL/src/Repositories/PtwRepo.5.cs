@@ -552,12 +552,12 @@ namespace IncidentReporter.DAL.Repositories
                     int orgId = (int)item.organisation_id;
                     string preferences = item.ptw_preferences;
                     Dictionary<string, object> dictionary = preferences == null ? null : JsonConvert.DeserializeObject<Dictionary<string, object>>(preferences);
-                    if (dictionary != null && dictionary.ContainsKey("closableStatus"))
+                    if (dictionary != null && dictionary.ContainsKey("ClosableStatus"))
                     {
                         // The value arrives as a JSON token. ToString turns it back into JSON text
                         // so it can be parsed as an int list, for example [6,7] becomes a
                         // List<int> of 6 and 7.
-                        List<int> list = JsonConvert.DeserializeObject<List<int>>(dictionary["closableStatus"].ToString());
+                        List<int> list = JsonConvert.DeserializeObject<List<int>>(dictionary["ClosableStatus"].ToString());
                         result.Add(orgId, list);
                     }
                 }

@@ -1868,14 +1868,14 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                // Requests are counted as in progress when their status name is 'Submit' and
-                // completed when it is 'Approve'. Other statuses count only toward the total. SUM
+                // Requests are counted as in progress when their status name is 'Open' and
+                // completed when it is 'Validated'. Other statuses count only toward the total. SUM
                 // over no rows is NULL, while COUNT gives 0.
                 var sql = new StringBuilder(@"
                                                 SELECT 
                                                     COUNT(skr.id) AS TotalSafetyKaizen,
-                                                    SUM(CASE WHEN skos.name = 'Submit' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
-                                                    SUM(CASE WHEN skos.name = 'Approve' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen
+                                                    SUM(CASE WHEN skos.name = 'Open' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
+                                                    SUM(CASE WHEN skos.name = 'Validated' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen
                                                 FROM safety_kaizen_requests skr
                                                 INNER JOIN safety_kaizen_organisation_statuses skos ON skr.safety_kaizen_status_id = skos.id
                                                 WHERE skr.status = @Status
@@ -1918,8 +1918,8 @@ namespace IncidentReporter.DAL.Repositories
                         skr.site_id AS SiteId,
                         l.location_name AS SiteName,
                         COUNT(skr.id) AS TotalSafetyKaizen,
-                        SUM(CASE WHEN ms.name = 'Submit' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
-                        SUM(CASE WHEN ms.name = 'Approve' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen,
+                        SUM(CASE WHEN ms.name = 'Open' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
+                        SUM(CASE WHEN ms.name = 'Validated' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen,
                         (
                             SELECT COUNT(*)
                             FROM pssr_requests pr
@@ -2034,8 +2034,8 @@ namespace IncidentReporter.DAL.Repositories
                 var sql = new StringBuilder(@"
                                                 SELECT 
                                                     COUNT(skr.id) AS TotalSafetyKaizen,
-                                                    SUM(CASE WHEN skos.name = 'Submit' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
-                                                    SUM(CASE WHEN skos.name = 'Approve' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen
+                                                    SUM(CASE WHEN skos.name = 'Open' THEN 1 ELSE 0 END) AS InProgressSafetyKaizen,
+                                                    SUM(CASE WHEN skos.name = 'Validated' THEN 1 ELSE 0 END) AS CompletedSafetyKaizen
                                                 FROM safety_kaizen_requests skr
                                                 INNER JOIN safety_kaizen_organisation_statuses skos ON skr.safety_kaizen_status_id = skos.id
                                                 WHERE skr.status = @Status
