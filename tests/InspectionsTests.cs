@@ -24,7 +24,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO inspection_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Open', 'Opened', 1, 1), (@o, 'Completed', 'Completed', 2, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""InspectionUIDFormatOptions"":{""Attributes"":[""InspectionTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
+                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""InspectionUIDFormatOptions"":{""Attributes"":[""I_SSC"",""InspectionTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
                 cmd.Parameters.AddWithValue("@o", s.OrgId);
                 cmd.ExecuteNonQuery();
                 open = Convert.ToInt32(new MySqlCommand("SELECT id FROM inspection_statuses WHERE organisation_id = " + s.OrgId + " AND position = 1", db).ExecuteScalar());
@@ -46,6 +46,8 @@ namespace IncidentReporter.Tests
             Assert.True((string)renamed.Body?["Status"] == "Success", "PUT InspectionType: " + TestEnv.Show(renamed));
             var types = await TestEnv.CallApi(HttpMethod.Get, "Organisation/" + s.OrgId + "/InspectionType/All?PageLimit=10", null, s.Token);
             Assert.True(types.Body?.ToString().Contains("Fire extinguisher check") == true, "GET InspectionType/All: " + TestEnv.Show(types));
+            var dropDown = await TestEnv.CallApi(HttpMethod.Get, org + "InspectionTypeDropDown?SiteIds=" + s.SiteA, null, s.Token);
+            Assert.True(dropDown.Body?.ToString().Contains("Fire extinguisher check") == true, "GET InspectionTypeDropDown?SiteIds=: " + TestEnv.Show(dropDown));
 
             var unknown = await TestEnv.CallApi(HttpMethod.Post, org + "Inspection", new { InspectionTypeId = typeId + 1000, OrganisationId = s.OrgId, SiteId = s.SiteA }, s.Token);
             Assert.True((string)unknown.Body?["Status"] == "Error", "POST Inspection of an unknown type: " + TestEnv.Show(unknown));
@@ -58,6 +60,7 @@ namespace IncidentReporter.Tests
             Assert.True((string)created.Body?["Status"] == "Success", "POST Inspection: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["Id"];
             string uid = (string)created.Body["Data"]["Uid"];
+            Assert.StartsWith("I/", uid);
 
             string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications");
             bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)

@@ -44,16 +44,6 @@ namespace IncidentReporter.Tests
                 new { CategoryName = "Plant change", SiteIds = new[] { s.SiteA }, Configuration = config }, s.Token);
             Assert.True((string)type.Body?["Status"] == "Success", "POST Category: " + TestEnv.Show(type));
             int categoryId = (int)type.Body["Data"]["categoryId"];
-            using (var db = TestEnv.OpenDb())
-            {
-                // The user's access to the new type at the site, as the organisation's site-association conversion maps it.
-                var map = new MySqlCommand(@"INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status, created_on)
-                    SELECT @o, @site, id, @type, 1, UTC_TIMESTAMP() FROM mimeto_modules WHERE name = 'MOC' LIMIT 1;", db);
-                map.Parameters.AddWithValue("@o", s.OrgId);
-                map.Parameters.AddWithValue("@site", s.SiteA);
-                map.Parameters.AddWithValue("@type", categoryId);
-                map.ExecuteNonQuery();
-            }
 
             var checks = JObject.Parse("{\"Sections\":[{\"SectionName\":\"Impact\",\"Checks\":[{\"Id\":1,\"Check\":\"Affects safety\",\"Type\":\"text\",\"Value\":\"No\"}]}]}");
             var unknownType = await TestEnv.CallApi(HttpMethod.Post, org + "ManagementOfChange", new

@@ -88,7 +88,7 @@ namespace IncidentReporter.Tests
         [Fact]
         public void CronClosesAndAbandonsPermitsPastTheirEnd()
         {
-            var s = Org(1, 0, "{\"closableStatus\":[4]}");
+            var s = Org(1, 0, "{\"ClosableStatus\":[4]}");
             int live = Permit(s, 4, -2, -1, "08:00:00", "17:00:00");
             int requested = Permit(s, 3, -2, -1, "08:00:00", "17:00:00");
 

@@ -223,6 +223,51 @@ namespace IncidentReporter.Tests
             Assert.Contains(queued, m => (string)m.Message["EventName"] == "TASK_REMINDER_NOTIFICATION" && m.Message.ToString().Contains(title));
         }
 
+        // Two inspections and a HIRA with a reminder falling due this minute, e-mail on as the API writes it: the
+        // inspection reminders and the HIRA reminder are queued for the notification sender.
+        [Fact]
+        public void InspectionAndHiraRemindersDueNowAreQueued()
+        {
+            var s = OrgSetupSession.Create("Inspections", "HIRA");
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            while (DateTime.UtcNow.Second > 40) System.Threading.Thread.Sleep(1000);
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO inspection_types (organisation_id, inspection_type, status) VALUES (@o, 'Extinguisher', 1);
+                    INSERT INTO inspections (organisation_id, site_id, created_by, inspection_type_id, uid, name, due_date, status)
+                        SELECT @o, @s, @u, LAST_INSERT_ID(), CONCAT('I-', @t, '-', n), 'Extinguisher', UTC_TIMESTAMP() + INTERVAL 1 DAY, 1 FROM (SELECT 1 n UNION SELECT 2) two;
+                    INSERT INTO inspection_reminders (organisation_id, inspection_id, user_id, notification, email, status) SELECT @o, id, @u, 1, 1, 1 FROM inspections WHERE organisation_id = @o;
+                    INSERT INTO inspection_reminder_status (organisation_id, reminder_id, inspection_id, user_id, reminder_status, reminder_trigger_date)
+                        SELECT @o, id, inspection_id, @u, 0, UTC_TIMESTAMP() FROM inspection_reminders WHERE organisation_id = @o;
+                    INSERT INTO risk_assessment_types (organisation_id, name, status) VALUES (@o, 'Lifting', 1);
+                    INSERT INTO risk_assessments (organisation_id, site_id, created_by, risk_assessment_type_id, uid, title, due_date, status)
+                        VALUES (@o, @s, @u, LAST_INSERT_ID(), CONCAT('H-', @t), 'Lifting', UTC_TIMESTAMP() + INTERVAL 1 DAY, 1);
+                    INSERT INTO risk_assessment_reminders (organisation_id, risk_assessment_id, user_id, notification, email, status) VALUES (@o, LAST_INSERT_ID(), @u, 1, 1, 1);
+                    INSERT INTO risk_assessment_reminder_status (organisation_id, reminder_id, risk_assessment_id, user_id, reminder_status, reminder_trigger_date)
+                        SELECT @o, id, risk_assessment_id, @u, 0, UTC_TIMESTAMP() FROM risk_assessment_reminders WHERE organisation_id = @o",
+                    ("@o", s.OrgId), ("@s", s.SiteA), ("@u", s.UserId), ("@t", tag));
+
+            var queued = Run("MINUTE_EXECUTE").Select(m => m.Message.ToString()).ToList();
+
+            Assert.Contains(queued, m => m.Contains("INSPECTION_REMINDER_NOTIFICATION") && m.Contains("I-" + tag + "-1") && m.Contains("I-" + tag + "-2"));
+            Assert.Contains(queued, m => m.Contains("NOTIFICATION_FOR_HIRA_REMINDER") && m.Contains("H-" + tag));
+        }
+
+        // The cron run's PPE return reminder: the issue still issued is reminded, the one returned is not.
+        [Fact]
+        public void CronRemindsTheIssuedPpeNotTheReturned()
+        {
+            var s = OrgSetupSession.Create("PPE Issuance");
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "INSERT INTO ppe_issues (ppe_uid, organisation_id, site_id, issued_to, issue_status, status) VALUES (@i, @o, @s, @u, 1, 1), (@r, @o, @s, @u, 3, 1)",
+                    ("@i", "PPE-I-" + tag), ("@r", "PPE-R-" + tag), ("@o", s.OrgId), ("@s", s.SiteA), ("@u", s.UserId));
+
+            var reminded = Run("CRON_EXECUTE").Where(m => (string)m.Message["EventName"] == "NOTIFICATION_FOR_PPE_KIT_RETURN").Select(m => m.Message.ToString()).ToList();
+
+            Assert.Contains(reminded, m => m.Contains("PPE-I-" + tag));
+            Assert.DoesNotContain(reminded, m => m.Contains("PPE-R-" + tag));
+        }
+
         // An organisation's task escalation matrix (page flags of its Tasks module) escalates a task still open two days
         // after its due date: the escalation is queued for the notification sender.
         [Fact]
@@ -455,10 +500,13 @@ namespace IncidentReporter.Tests
             }
         }
 
-        // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats.
+        // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats, past an
+        // organisation without a time zone.
         [Fact]
         public void HourlyRunCountsTheDaysPermits()
         {
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "INSERT INTO organisations (organisation_name, status) VALUES ('No time zone', 1)");
             var s = OrgSetupSession.Create("Permit To Work");
             using (var db = TestEnv.OpenDb())
                 Scalar(db, @"INSERT INTO permit_to_work (organisation_id, site_id, company_id, ptw_uid, ptw_status, status, created_on) VALUES

@@ -12,6 +12,24 @@ namespace IncidentReporter.DAL.Repositories
     public partial class OrganisationRepo : BaseRepo
     {
         /// <summary>
+        /// InsertMissingSiteModuleAssociations with the eleven modules' ids read from mimeto_modules
+        /// by name; a module not there is passed as 0. Run after a type's or category's sites are
+        /// written (MOC categories, inspection types), so their readers of site_module_association
+        /// find them.
+        /// </summary>
+        public int InsertMissingSiteModuleAssociations()
+        {
+            var names = new Dictionary<string, string>
+            {
+                { "tickets", "Tickets" }, { "tasks", "Tasks" }, { "incidentManagement", "Incident Management" },
+                { "investigation", "Investigations" }, { "inspections", "Inspections" }, { "audit", "Audit Management" },
+                { "moc", "MOC" }, { "workPermit", "Work Permit" }, { "hira", "HIRA" }, { "health", "Health" }, { "kaizen", "Safety Kaizen" }
+            };
+            var ids = GetAppModuleIdsByName(names.Values.ToList());
+            return InsertMissingSiteModuleAssociations(names.ToDictionary(n => n.Key, n => ids.TryGetValue(n.Value, out int id) ? id : 0));
+        }
+
+        /// <summary>
         /// Adds an active site_module_association row for every active category-site or type-site
         /// link that has no active association yet. Each step skips pairs that already have a
         /// status 1 row, so running this again only adds links created since the last run. The

@@ -633,6 +633,7 @@ namespace IncidentReporter.API.BLL
                     CreatedBy = UserId
                 });
                 _repo.ReplaceInspectionTypeMappings(orgId, id, dto.SiteIds, dto.AssetTypeIds, dto.ProcessIds, dto.RoleIds, UserId);
+                new OrganisationRepo(_conn).InsertMissingSiteModuleAssociations();
                 await SaveNotificationUsersAsync(orgId, id, dto.UserIds).ConfigureAwait(false);
                 await LogAuditAsync(id, AuditLogEntityType.InspectionType, AuditLogChangeType.Created, null,
                     new { Name = dto.InspectionTypeName, Sites = _repo.GetSiteNames(orgId, dto.SiteIds) }).ConfigureAwait(false);
@@ -679,6 +680,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedBy = UserId
                 });
                 _repo.ReplaceInspectionTypeMappings(orgId, inspectionTypeId, dto.SiteIds, dto.AssetTypeIds, dto.ProcessIds, dto.RoleIds, UserId);
+                new OrganisationRepo(_conn).InsertMissingSiteModuleAssociations();
                 if (dto.UserIds != null)
                 {
                     await SaveNotificationUsersAsync(orgId, inspectionTypeId, dto.UserIds).ConfigureAwait(false);

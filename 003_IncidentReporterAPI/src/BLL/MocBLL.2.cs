@@ -307,6 +307,7 @@ namespace IncidentReporter.API.BLL
                     }
 
                     transaction.Commit();
+                    new OrganisationRepo(_conn).InsertMissingSiteModuleAssociations();
                     JObject configObj = null;
 
                     if (!string.IsNullOrWhiteSpace(configString) && configString != "null")

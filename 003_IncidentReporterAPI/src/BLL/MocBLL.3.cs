@@ -178,6 +178,7 @@ namespace IncidentReporter.API.BLL
                     // exception from the audit lookups or the logger still lands in the catch and
                     // returns Error, even though the category change is already saved.
                     transaction.Commit();
+                    new OrganisationRepo(_conn).InsertMissingSiteModuleAssociations();
 
                     var mimetoModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("MOC");
                     var changedByName = new UsersRepo(_conn).GetUserNameById(_currentUserDetails.CurentUserId);

@@ -1261,6 +1261,29 @@ namespace IncidentReporter.API.BLL
 
             return dt;
         }
+
+        /// <summary>
+        /// The organisation's Safety Kaizen QR code, made as the site and user QR codes are: a PNG of the link to
+        /// a new kaizen on the organisation's portal (TELMEVO_BASE_LINK_DOMAIN), saved in the organisation's
+        /// SAFETY_KAIZEN_ATTACHMENTS_FOLDER and uploaded; answers its relative path.
+        /// </summary>
+        private async Task<string> GenerateKaizenQrCodeAsync(int orgId)
+        {
+            string subDomain = await new OrganisationRepo(_conn).GetSubDomainByOrgIdAsync(orgId).ConfigureAwait(false);
+            string link = string.Format(ConfigurationManager.AppSettings["TELMEVO_BASE_LINK_DOMAIN"], subDomain ?? "portal")
+                + $"/#/kaizen-v2/add-kaizen-v2?orgId={orgId}";
+            using (var qrCode = new QRCoder.QRCode(new QRCoder.QRCodeGenerator().CreateQrCode(link, QRCoder.QRCodeGenerator.ECCLevel.Q)))
+            using (var image = qrCode.GetGraphic(20))
+            {
+                string relativePath = Path.Combine(string.Format(ConfigurationManager.AppSettings["SAFETY_KAIZEN_ATTACHMENTS_FOLDER"], orgId), $"KaizenQrCode_{Guid.NewGuid()}.png");
+                string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                image.Save(filePath, System.Drawing.Imaging.ImageFormat.Png);
+                AttachmentsHelper.UploadFileToS3(filePath, relativePath);
+                return relativePath;
+            }
+        }
+
         public async Task<BaseResponse> GetSafetyKaizenV2QrCodePDFAsync(int orgId)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
@@ -1278,13 +1301,12 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                var relativeQrImagePath = additional.KaizenQRCode;
-                if (string.IsNullOrWhiteSpace(relativeQrImagePath))
+                // The QR code is made on the first call and kept in the settings (saved below).
+                if (string.IsNullOrWhiteSpace(additional.KaizenQRCode))
                 {
-                    response.Message = "Qr Code not found";
-                    response.HttpStatusCode = 404;
-                    return response;
+                    additional.KaizenQRCode = await GenerateKaizenQrCodeAsync(orgId).ConfigureAwait(false);
                 }
+                var relativeQrImagePath = additional.KaizenQRCode;
 
                 var organisationRepo = new OrganisationRepo(_conn);
 
