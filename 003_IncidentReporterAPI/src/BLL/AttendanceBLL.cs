@@ -469,14 +469,17 @@ namespace IncidentReporter.API.BLL
             return AttachmentsHelper.SaveAttachment(folder);
         }
 
-        /// <summary>The organisation's attendance settings, read from its preferences document.</summary>
+        /// <summary>
+        /// The organisation's attendance settings, read from its preferences document when that is an object; the
+        /// modules list that switching modules on stores there (an array) holds none, so it gives the defaults.
+        /// </summary>
         private async Task<ConfigurationAttendancePreference> ReadAttendancePreferences(int orgId)
         {
             OrganisationPreferences preferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
             ConfigurationAttendancePreference configuration = null;
             if (!string.IsNullOrWhiteSpace(preferences?.Preferences))
             {
-                configuration = JObject.Parse(preferences.Preferences).ToObject<ConfigurationAttendancePreference>();
+                configuration = (JToken.Parse(preferences.Preferences) as JObject)?.ToObject<ConfigurationAttendancePreference>();
             }
             configuration = configuration ?? new ConfigurationAttendancePreference();
             configuration.Id = preferences?.Id ?? 0;

@@ -90,7 +90,7 @@ namespace IncidentReporter.API.BLL
                     var trainingModuleId = alratec_repo.GetMimetoModuleIdByModuleName("Training register");
                     // Reads the page flag for the training module; when the flag is absent or
                     // ShowPrePostColumn is missing, auto completion stays off.
-                    var pageFlag = pageFlags.FirstOrDefault(d => d.ContainsKey("TrainingModuleTypeId") && Convert.ToInt32(d["TrainingModuleTypeId"]) == trainingModuleId);
+                    var pageFlag = pageFlags.FirstOrDefault(d => d.ContainsKey("mimetoModuleId") && Convert.ToInt32(d["mimetoModuleId"]) == trainingModuleId);
                     var isAutoCompletionEnabled = false;
                     if (pageFlag != null && pageFlag.ContainsKey("ShowPrePostColumn"))
                     {

@@ -71,7 +71,7 @@ namespace IncidentReporter.API.BLL
                 var organizationRepo = new OrganisationRepo(_conn);
                 var orgPreferences = organizationRepo.GetOrganisationPreferences(orgId).Result;
                 var pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(orgPreferences.PageFlags);
-                var tniPref = pageFlags.FirstOrDefault(x => Convert.ToInt32(x["moduleId"]) == tniModuleId);
+                var tniPref = pageFlags.FirstOrDefault(x => x.ContainsKey("mimetoModuleId") && Convert.ToInt32(x["mimetoModuleId"]) == tniModuleId);
 
                 bool enableTniButton = false;
                 if (tniPref != null && tniPref.ContainsKey("EnableTniNominationButton"))
@@ -286,7 +286,7 @@ namespace IncidentReporter.API.BLL
 
                     #region Check for the pre and post marks column
                     var TrainingRegisterModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Training register");
-                    var trainingRegisterPref = pageFlags.FirstOrDefault(x => Convert.ToInt32(x["moduleId"]) == TrainingRegisterModuleId);
+                    var trainingRegisterPref = pageFlags.FirstOrDefault(x => x.ContainsKey("mimetoModuleId") && Convert.ToInt32(x["mimetoModuleId"]) == TrainingRegisterModuleId);
                     var showMarksColumn = false;
                     if (trainingRegisterPref != null && trainingRegisterPref.ContainsKey("ShowPrePostColumn"))
                     {
@@ -363,7 +363,7 @@ namespace IncidentReporter.API.BLL
                     // Check if EnableBatchCompletionRoleNotification is enabled
                     var TrainingRegisterModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Training register");
 
-                    var trainingRegisterPref = pageFlags.FirstOrDefault(x => Convert.ToInt32(x["moduleId"]) == TrainingRegisterModuleId);
+                    var trainingRegisterPref = pageFlags.FirstOrDefault(x => x.ContainsKey("mimetoModuleId") && Convert.ToInt32(x["mimetoModuleId"]) == TrainingRegisterModuleId);
 
                     string enableBatchCompletionRoleNotification = "EnableBatchCompletionRoleNotification";
                     bool roleNotification = false;

@@ -886,6 +886,7 @@ namespace IncidentReporter.API.BLL
                     case "InspectionTypeShortCode": parts.Add(shortCodes?.InspectionTypeShortCode); break;
                     case "CurrentYear": parts.Add(DateTime.UtcNow.Year.ToString().Substring(2)); break;
                     case "CustomPrefix": parts.Add(options.CustomPrefixValue); break;
+                    case "I_SSC": parts.Add("I"); break;
                     default: throw new InvalidOperationException($"Unknown inspection UID attribute: {attribute}");
                 }
             }

@@ -561,20 +561,32 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// The organisation's PageFlags (one object per module, keyed by mimetoModuleId) with an entry added for
-        /// each enabled module that has none; the existing entries are kept as they are.
+        /// The organisation's PageFlags (one object per module, keyed by mimetoModuleId) with each enabled module's
+        /// default flags (OrgUidPageFlagConstants.PageFlagGenerators: its record-number format and options) added:
+        /// a module with no entry gets one, an existing entry gets only the flags it lacks, so set values are kept.
         /// </summary>
         private static string GeneratePageFlagsJson(Dictionary<string, int> enabledModules, OrganisationPreferences preferences)
         {
             JArray flags = string.IsNullOrWhiteSpace(preferences?.PageFlags)
                 ? new JArray()
                 : (JToken.Parse(preferences.PageFlags) as JArray ?? new JArray());
+            var serializer = JsonSerializer.Create(new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             bool added = false;
             foreach (var module in enabledModules)
             {
-                if (!flags.OfType<JObject>().Any(flag => (int?)flag["mimetoModuleId"] == module.Value))
+                var defaults = OrgUidPageFlagConstants.PageFlagGenerators.TryGetValue(module.Key, out var generator)
+                    ? JObject.FromObject(generator(module.Value), serializer)
+                    : new JObject { ["mimetoModuleId"] = module.Value, ["moduleName"] = module.Key };
+                var existing = flags.OfType<JObject>().FirstOrDefault(flag => (int?)flag["mimetoModuleId"] == module.Value);
+                if (existing == null)
                 {
-                    flags.Add(new JObject { ["mimetoModuleId"] = module.Value, ["moduleName"] = module.Key });
+                    flags.Add(defaults);
+                    added = true;
+                    continue;
+                }
+                foreach (var flag in defaults.Properties().Where(flag => existing[flag.Name] == null).ToList())
+                {
+                    existing.Add(flag.Name, flag.Value);
                     added = true;
                 }
             }
@@ -582,31 +594,67 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// Gives the organisation the default statuses of the Health and Inspections modules when they are
-        /// enabled and it has none yet.
+        /// Gives the organisation the default statuses of each enabled module that keeps its own (Health,
+        /// Inspections, HIRA, Work Permit, Safety Kaizen, Tickets, MOC, PSSR) when it has none yet: one status per
+        /// member of the module's status enum, its position the member's value.
         /// </summary>
         private async Task InsertDefaultModuleStatusesAsync(int orgId, List<Modules> modules)
         {
             var enabled = (modules ?? new List<Modules>()).Where(m => m.IsVisible == 1).Select(m => m.ModuleName).ToList();
-            if (enabled.Contains("Health"))
+            var healthRepo = new HealthRepo(_connectionString);
+            await InsertStatusesIfNoneAsync<HealthStatusEnum>(enabled.Contains("Health"),
+                async () => (await healthRepo.GetHealthOrganisationStatusesByOrgId(orgId)).Count, status => healthRepo.InsertHealthStatusAsync(orgId, status));
+            var inspectionsRepo = new InspectionsRepo(_connectionString);
+            await InsertStatusesIfNoneAsync<InspectionStatusEnum>(enabled.Contains("Inspections"),
+                async () => (await inspectionsRepo.GetAllInspectionStatus(orgId)).Count, status => inspectionsRepo.InsertInspectionStatusAsync(orgId, status));
+            var riskAssessmentRepo = new RiskAssessmentRepo(_connectionString);
+            await InsertStatusesIfNoneAsync<RiskAssessmentStatusEnum>(enabled.Contains("HIRA"),
+                async () => (await riskAssessmentRepo.GetRiskAssessmentStatusesByOrganisationId(orgId)).Count, status => riskAssessmentRepo.InsertRiskAssessmentStatusAsync(orgId, status));
+            var workPermitRepo = new WorkPermitRepo(_connectionString);
+            await InsertStatusesIfNoneAsync<WorkPermitStatusEnum>(enabled.Contains("Work Permit"),
+                async () => (await workPermitRepo.GetWorkPermitStatusesByOrgId(orgId)).Count, status => workPermitRepo.InsertWorkPermitStatusAsync(orgId, status));
+            var safetyKaizenRepo = new SafetyKaizenRepo(_connectionString);
+            await InsertStatusesIfNoneAsync<SafetyKaizenStatusEnum>(enabled.Contains("Safety Kaizen"),
+                async () => (await safetyKaizenRepo.GetSafetyKaizenStatusesByOrgId(orgId)).Count, status => safetyKaizenRepo.InsertSafetyKaizenStatusAsync(orgId, status));
+
+            // Tickets, MOC and PSSR have no insert of their own: their statuses are stored by name, as the code looks
+            // them up (IncidentStatus Open to Validated are the positions the ticket flow moves through).
+            await InsertStatusesIfNoneAsync<IncidentStatus>(enabled.Contains("Tickets"),
+                () => Task.FromResult(new IncidentsRepo(_connectionString).GetIncidentStatusesByOrgId(orgId).Count),
+                status => status > IncidentStatus.Validated ? Task.CompletedTask : InsertNamedStatusAsync("incident_statuses", orgId, status));
+            await InsertStatusesIfNoneAsync<MocStatusEnum>(enabled.Contains("MOC"),
+                async () => (await new MocRepo(_connectionString).GetMocStatusesByOrgId(orgId)).Count,
+                status => InsertNamedStatusAsync("moc_organisation_statuses", orgId, status));
+            await InsertStatusesIfNoneAsync<PssrStatusEnum>(enabled.Contains("PSSR"),
+                async () => (await new PssrRepo(_connectionString).GetPssrStatusesByOrgId(orgId)).Count,
+                status => InsertNamedStatusAsync("pssr_organisation_statuses", orgId, status));
+        }
+
+        /// <summary>Inserts every member of TStatus above 0 (WorkPermitStatusEnum's NA is none) when the module is enabled and counts no status.</summary>
+        private static async Task InsertStatusesIfNoneAsync<TStatus>(bool moduleEnabled, Func<Task<int>> countStatuses, Func<TStatus, Task> insertStatus)
+        {
+            if (!moduleEnabled || await countStatuses() > 0)
+                return;
+            foreach (TStatus status in Enum.GetValues(typeof(TStatus)))
             {
-                var healthRepo = new HealthRepo(_connectionString);
-                if (!(await healthRepo.GetHealthOrganisationStatusesByOrgId(orgId)).Any())
-                {
-                    foreach (HealthStatusEnum status in Enum.GetValues(typeof(HealthStatusEnum)))
-                        await healthRepo.InsertHealthStatusAsync(orgId, status);
-                }
-            }
-            if (enabled.Contains("Inspections"))
-            {
-                var inspectionsRepo = new InspectionsRepo(_connectionString);
-                if (!(await inspectionsRepo.GetAllInspectionStatus(orgId)).Any())
-                {
-                    foreach (InspectionStatusEnum status in Enum.GetValues(typeof(InspectionStatusEnum)))
-                        await inspectionsRepo.InsertInspectionStatusAsync(orgId, status);
-                }
+                if (Convert.ToInt32(status) > 0)
+                    await insertStatus(status);
             }
         }
+
+        private Task InsertNamedStatusAsync(string statusTable, int orgId, Enum status)
+        {
+            string name = status.ToString();
+            string pastTenseName = DefaultStatusPastTenseNames.TryGetValue(name, out var pastTense) ? pastTense : name;
+            return _repo.InsertOrganisationStatusAsync(statusTable, orgId, name, pastTenseName, Convert.ToInt32(status));
+        }
+
+        /// <summary>The past tense of the status names that are verbs (the rest, e.g. Draft, Resolved, stand as they are).</summary>
+        private static readonly Dictionary<string, string> DefaultStatusPastTenseNames = new Dictionary<string, string>
+        {
+            { "Open", "Opened" }, { "Submit", "Submitted" }, { "PartiallyApprove", "Partially Approved" },
+            { "Clarify", "Clarified" }, { "Approve", "Approved" }, { "Cancel", "Cancelled" }
+        };
 
         private static BaseResponse OrganisationNotFound(BaseResponse response)
         {

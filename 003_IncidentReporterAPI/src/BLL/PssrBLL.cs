@@ -705,6 +705,7 @@ namespace IncidentReporter.API.BLL
                     case "SiteShortCode": parts.Add(siteShortCode); break;
                     case "CurrentYear": parts.Add(DateTime.UtcNow.Year.ToString().Substring(2)); break;
                     case "PSSR": parts.Add("PSSR"); break;
+                    case "PS_SSC": parts.Add("PS"); break;
                     default: throw new InvalidOperationException($"Unknown PSSR UID attribute: {attribute}");
                 }
             }

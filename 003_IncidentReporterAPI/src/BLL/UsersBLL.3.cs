@@ -74,10 +74,11 @@ namespace IncidentReporter.API.BLL
                     PopulateSectionDetails(data[i]);
                     string jobDesignationNames = string.Empty;
                     data[i].JobDesignationIds = await _repo.GetJobDesignations(data[i].Id!.Value, usersFilter.OrgId.FirstOrDefault());
-                    // The preferences are looked up by the user's own organisation. If that
-                    // organisation has no entry, or OrgId was empty so nothing was loaded, the
-                    // indexer throws and the whole export ends in the Error response.
-                    var preferencesData = JsonConvert.DeserializeObject<PtwPreferences>(orgPreferences[data[i].OrganisationId!.Value]);
+                    // The preferences are looked up by the user's own organisation; one with no
+                    // permit preferences gets the empty ones, as GetAllUsers does.
+                    var preferencesData = orgPreferences.TryGetValue(data[i].OrganisationId!.Value, out string prefJson)
+                        ? JsonConvert.DeserializeObject<PtwPreferences>(prefJson)
+                        : new PtwPreferences();
                     if (preferencesData.PtwRoleNames != null && preferencesData.PtwRoleNames.Any())
                     {
                         ConvertJobDesignationNamesFromIds(data[i].JobDesignationIds, preferencesData.PtwRoleNames, out jobDesignationNames);
