@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace IncidentReporter.Tests
@@ -39,6 +40,28 @@ namespace IncidentReporter.Tests
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE " + org + ": " + TestEnv.Show(deleted));
             var gone = await TestEnv.CallApi(HttpMethod.Get, org, null, s.Token);
             Assert.True(gone.Body?["Data"]?["Organisation"] == null, "GET " + org + " after the delete: " + TestEnv.Show(gone));
+        }
+
+        // Switching Tickets and MOC on through the dashboard update gives the organisation their record-number formats
+        // (page flags) and their default statuses, as the module's first record needs them.
+        [Fact]
+        public async Task SwitchingModulesOnGivesTheirNumberFormatsAndStatuses()
+        {
+            var s = OrgSetupSession.Create("Organisations", "Tickets", "MOC");
+            string org = "Organisations/" + s.OrgId;
+            var modules = new[] { "Tickets", "MOC" }.Select(name =>
+            {
+                using (var db = TestEnv.OpenDb())
+                    return new { Id = System.Convert.ToInt32(new MySqlCommand("SELECT id FROM mimeto_modules WHERE name = '" + name + "' LIMIT 1", db).ExecuteScalar()), ModuleName = name, IsVisible = 1 };
+            }).ToArray();
+            var switched = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/UpdateOrganisation/" + s.OrgId, new { Id = s.OrgId, OrganisationName = "Switch " + s.OrgId, Modules = modules }, s.Token);
+            Assert.True((string)switched.Body?["Status"] == "Success", "PUT Dashboard/UpdateOrganisation: " + TestEnv.Show(switched));
+
+            var flags = (await TestEnv.CallApi(HttpMethod.Get, org, null, s.Token)).Body?["Data"]?["Organisation"]?["PageFlagsJson"];
+            Assert.True(flags?.SelectToken("$[?(@.mimetoModuleId == " + modules[0].Id + ")].TicketUIDFormatOptions.Attributes") != null
+                && flags.SelectToken("$[?(@.mimetoModuleId == " + modules[1].Id + ")].MocUIDFormatOptions.Attributes") != null, "page flags: " + flags);
+            var statuses = await TestEnv.CallApi(HttpMethod.Get, org + "/ManagementOfChange/Statuses", null, s.Token);
+            Assert.Equal(new[] { "Draft", "Submit", "PartiallyApprove", "Clarify", "Approve", "Cancel" }, statuses.Body?["Data"]?["MocStatuses"]?.Select(x => (string)x["Name"]));
         }
     }
 }
