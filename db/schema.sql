@@ -7328,8 +7328,9 @@ ALTER TABLE password_reset_tokens MODIFY notification_medium VARCHAR(255) NULL;
 -- TaltetorRepo.AddRolesComment writes a role's comment without its time (Roles/{roleId}/Comments lists it with its
 -- CreatedOn): a new row is dated when it is written.
 ALTER TABLE organisation_mimeto_role_history MODIFY created_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
--- UserDeviceRepo keeps a device's time of change in user_devices.updated (its ModifiedOn, written on every change).
-ALTER TABLE user_devices MODIFY updated DATETIME NULL;
+-- UserDeviceRepo keeps a device's time of change in user_devices.updated (its ModifiedOn, written on every change),
+-- the push token in device_id and the device type's name (DeviceType.ToString()) in device_type.
+ALTER TABLE user_devices MODIFY updated DATETIME NULL, MODIFY device_id VARCHAR(255) NULL, MODIFY device_type VARCHAR(255) NULL;
 
 -- permits: the work permit (V1) module as WorkPermitRepo writes it: the permit's location and approval flag, its
 -- checks row (checks JSON, status, audit columns), extension approvers as rows per approver, the status a history

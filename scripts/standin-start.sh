@@ -35,6 +35,11 @@ if command -v moto_server > /dev/null 2>&1; then
       curl -s -o /dev/null -m 5 "http://127.0.0.1:8087/" && break
       sleep 1
     done
+    # The push platform applications the API registers devices under (Web.config ANDROID_APP_ARN, IOS_APP_ARN).
+    for platform in GCM APNS; do
+      curl -s -o /dev/null -m 5 "http://127.0.0.1:8087/" -H "Authorization: AWS4-HMAC-SHA256 Credential=testing/20260101/us-east-1/sns/aws4_request" \
+        --data "Action=CreatePlatformApplication&Name=incident-reporter&Platform=$platform"
+    done
     echo "moto_server on http://127.0.0.1:8087/"
   fi
 else

@@ -78,6 +78,12 @@ namespace IncidentReporter.API.BLL
             {
                 invoice = new UsersRepo(_connectionString).GetActiveInvoice(reqParms.OrgId);
             }
+            else if (_isLicenseRequired)
+            {
+                // A path without an organisation (Users/{id}/..., UserDevices/{id}): the licence of the
+                // organisations the user belongs to, as AuthoriseOrgsConnected checks it.
+                invoice = new UsersRepo(_connectionString).GetUserInvoiceDetails(_repo.GetSubscribedOrgs(reqParms.CurentUserId));
+            }
 
             if (invoice == null && _isLicenseRequired)
             {
