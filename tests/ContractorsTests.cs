@@ -45,7 +45,7 @@ namespace IncidentReporter.Tests
         }
 
         // The company's fields go as JSON in the form field "data", a file (if named) beside them.
-        static Task<(int Status, JToken Body)> SendForm(HttpMethod method, string path, object data, string fileName, string token)
+        internal static Task<(int Status, JToken Body)> SendForm(HttpMethod method, string path, object data, string fileName, string token)
         {
             Func<HttpContent> form = () =>
             {

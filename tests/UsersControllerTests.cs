@@ -11,25 +11,25 @@ namespace IncidentReporter.Tests
     public class UsersControllerTests
     {
         /// <summary>
-        /// The owner of a paying organisation (an invoice running today, its settings and preferences, a contractor
-        /// company) adds a user with a site and an access-control role; the user is listed, read, changed, gets a QR code
-        /// PDF, is deleted and then no longer found; a user without a company is refused.
+        /// The owner of a paying organisation (an invoice running today, its settings and preferences) lists its users
+        /// while of no company, adds a contractor company (POST Contractors: no company type) and a user of it with a
+        /// site and an access-control role; the user is listed, read, changed, gets a QR code PDF, is deleted and then
+        /// no longer found; a user without a company is refused.
         /// </summary>
         [Fact]
         public async Task UserIsCreatedListedChangedAndDeleted()
         {
-            var s = OrgSetupSession.Create("Users");
-            int companyId;
+            var s = OrgSetupSession.Create("Users", "Companies");
             using (var db = TestEnv.OpenDb())
-            {
                 new MySqlCommand("INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                                  "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
                                  "INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
-                companyId = Convert.ToInt32(new MySqlCommand("INSERT INTO ptw_companies (company_name, company_type_id, organisation_id, status, is_active) VALUES ('Hand Ltd', 1, "
-                                                             + s.OrgId + ", 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
-            }
+            var owners = await TestEnv.CallApi(HttpMethod.Post, "Users", new { OrgId = new[] { s.OrgId }, PageNumber = 1, PageLimit = 10 }, s.Token);
+            Assert.True((string)owners.Body?["Status"] == "Success", "POST Users by the owner, of no company: " + TestEnv.Show(owners));
+            var company = await ContractorsTests.SendForm(HttpMethod.Post, "Organisations/" + s.OrgId + "/Contractors", new { CompanyName = "Hand Ltd", CompanyShortCode = "HL", IsActive = 1, SiteIds = new[] { s.SiteA } }, null, s.Token);
+            int companyId = (int)company.Body["Data"]["Contractor"]["Id"];
             string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
             string mobile = "77009" + new Random().Next(10000, 99999);
             Func<string, object> user = first => new

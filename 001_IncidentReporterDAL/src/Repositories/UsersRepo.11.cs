@@ -456,7 +456,7 @@ namespace IncidentReporter.DAL.Repositories
                 const string query = @"SELECT uo.user_type,
                                         puc.ptw_company_id
                                         FROM user_organisation uo
-                                        JOIN user_companies puc ON uo.user_id = puc.user_id AND uo.organisation_id = puc.organisation_id
+                                        LEFT JOIN user_companies puc ON uo.user_id = puc.user_id AND uo.organisation_id = puc.organisation_id
                                         WHERE uo.user_id = @userId AND uo.organisation_id = @orgId AND uo.is_active=1;";
 
                 var parameters = new

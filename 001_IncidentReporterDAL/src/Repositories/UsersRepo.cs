@@ -164,7 +164,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 isOpened = OpenConnection();
-                return (await _conn.QueryAsync<int>(sql, param)).FirstOrDefault();
+                return (await _conn.QueryAsync<int?>(sql, param)).FirstOrDefault() ?? 0;
             }
             finally
             {
