@@ -36,6 +36,37 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
+        /// The admin modules the admin routes check (AdminAuthorise's module names).
+        /// </summary>
+        private static readonly Dictionary<string, string> SeedModules = new Dictionary<string, string>
+        {
+            { "Users", "Admin portal users." },
+            { "Roles", "Admin roles and their privileges." },
+            { "Organisations", "Organisations of the admin portal." },
+            { "Impersonate", "Signing in as a customer's user (Support/Login)." }
+        };
+
+        /// <summary>
+        /// The admin setup, run once by an operator (002's ADMIN_SETUP): the admin portal's first user with the
+        /// given e-mail and password, the Admin role with full rights on the admin modules (those already there
+        /// are kept, the others added) and that user in the role. Answers the new user's id.
+        /// </summary>
+        public async Task<int> SeedAdminSetupAsync(string email, string password)
+        {
+            var now = DateTime.UtcNow;
+            int userId = await _adminRepo.CreateDashboardUserAsync(new AdminUserDbo { Email = email, Password = password, Name = "Admin" });
+            var seedRepo = new AdminRepo(_conn);
+            int roleId = seedRepo.SeedAdminRole(userId, now);
+            var moduleIds = new List<int>();
+            foreach (var module in SeedModules.Keys)
+                moduleIds.Add(await _adminRepo.GetModuleIdByNameAsync(module));
+            moduleIds.AddRange(seedRepo.SeedAdminModules(SeedModules.Where((m, i) => moduleIds[i] <= 0).ToList(), userId, now));
+            seedRepo.SeedRolePrivileges(roleId, moduleIds.Where(id => id > 0), userId, now);
+            seedRepo.SeedUserRoleMappings(new[] { userId }, roleId, userId, now);
+            return userId;
+        }
+
+        /// <summary>
         /// Gets organisation dropdown data for admin workflows.
         /// </summary>
         public async Task<BaseResponse> GetOrganisationDropDownAsync()

@@ -264,6 +264,15 @@ namespace IncidentReporter.RenewalReminder
 							var lifecycleAutoClose = new WorkPermitV2LifecycleAutoCloseHelper();
 							lifecycleAutoClose.WorkPermitV2LifecycleAutoCloseExecution();
 						}
+						else if (args[i].Equals(RemainderEvents.ADMIN_SETUP.ToString()) && i + 2 < args.Length)
+						{
+							// The admin portal's first user: ADMIN_SETUP <email> <password> (the two
+							// arguments after it are taken here, not run as events).
+							int adminUserId = new IncidentReporter.API.BLL.AdminBll(IncidentReporter.API.Handlers.AppConfig.Get("CONNECTION_STRING"))
+								.SeedAdminSetupAsync(args[i + 1], args[i + 2]).GetAwaiter().GetResult();
+							Console.WriteLine("Admin portal user " + adminUserId + " (" + args[i + 1] + ") set up with the Admin role.");
+							i += 2;
+						}
 						else {
 							_logger.Error("Invalid command line argument: " + args[i]);
 						}

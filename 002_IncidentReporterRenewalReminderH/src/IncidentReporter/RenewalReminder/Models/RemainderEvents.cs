@@ -26,6 +26,7 @@ namespace IncidentReporter.RenewalReminder.Models
         PRESENTATION_CRON,
         BATCH_REMINDER_CRON,
         WORK_PERMIT_V2_LIFECYCLE_AUTO_CLOSE,
-        NOTIFICATION_QUEUE_PROCESSOR
+        NOTIFICATION_QUEUE_PROCESSOR,
+        ADMIN_SETUP
     }
 }
