@@ -7,8 +7,9 @@ namespace IncidentReporter.Tests
 {
     public class CategoryConfigurationsTests
     {
-        // A record category of a module is created for a site (and offered while published), read, listed, changed,
-        // unpublished and deleted; one without a name is refused and a deleted one is no longer found.
+        // A record category of a module is created for a site (and offered while published), read, listed, changed (a
+        // drop-down check with its options and a module-association picker), unpublished and deleted; one without a
+        // name is refused and a deleted one is no longer found.
         [Fact]
         public async Task CategoryIsCreatedChangedAndDeleted()
         {
@@ -24,7 +25,8 @@ namespace IncidentReporter.Tests
             Assert.Contains(dropdown.Body["Data"], c => (int)c["CategoryId"] == categoryId);
 
             var changed = await TestEnv.CallApi(HttpMethod.Put, root + "/" + categoryId,
-                new { Name = "Daily toolbox talk", Configuration = new { Sections = new object[0] }, SiteIds = new[] { user.SiteA, user.SiteB } }, user.Token);
+                new { Name = "Daily toolbox talk", Configuration = new { Sections = new[] { new { Checks = new[] { new { Id = "c1", Type = "dropdown", CheckConfiguration = new {
+                    Options = new[] { new { Id = 1, Label = "Yes" } }, ModuleAssociationConfiguration = new { TargetModuleId = moduleId } } } } } } }, SiteIds = new[] { user.SiteA, user.SiteB } }, user.Token);
             Assert.True((string)changed.Body["Status"] == "Success", "PUT Categories: " + TestEnv.Show(changed));
 
             var unpublished = await TestEnv.CallApi(HttpMethod.Put, root + "/" + categoryId + "/Publish", new { IsPublished = false }, user.Token);

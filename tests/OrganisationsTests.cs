@@ -7,8 +7,8 @@ namespace IncidentReporter.Tests
 {
     public class OrganisationsTests
     {
-        // The organisation of a signed-in user with rights on Organisations is read, renamed through the dashboard
-        // update and read again; its severities, statistics and the module privileges of the user's role are listed;
+        // The organisation of a signed-in user with rights on Organisations is read, renamed and given an address
+        // (geocoded by the maps stand-in) through the dashboard update and read again; its severities, statistics and the module privileges of the user's role are listed;
         // a privileges request naming no role is refused; the organisation is then deleted and reads as none.
         [Fact]
         public async Task OrganisationIsReadChangedAndDeleted()
@@ -19,10 +19,11 @@ namespace IncidentReporter.Tests
             var read = await TestEnv.CallApi(HttpMethod.Get, org, null, s.Token);
             Assert.True((string)read.Body?["Status"] == "Success", "GET " + org + ": " + TestEnv.Show(read));
 
-            var renamed = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/UpdateOrganisation/" + s.OrgId, new { Id = s.OrgId, OrganisationName = "Harbour Works " + s.OrgId }, s.Token);
+            var renamed = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/UpdateOrganisation/" + s.OrgId, new { Id = s.OrgId, OrganisationName = "Harbour Works " + s.OrgId, Address = "51.5074,-0.1278" }, s.Token);
             Assert.True((string)renamed.Body?["Status"] == "Success", "PUT Dashboard/UpdateOrganisation: " + TestEnv.Show(renamed));
             read = await TestEnv.CallApi(HttpMethod.Get, org, null, s.Token);
             Assert.Equal("Harbour Works " + s.OrgId, (string)read.Body["Data"]["Organisation"]["OrganisationName"]);
+            Assert.Equal("51.5074,-0.1278", (string)read.Body["Data"]["Organisation"]["Address"]);
 
             var severities = await TestEnv.CallApi(HttpMethod.Get, org + "/Severities", null, s.Token);
             Assert.True((string)severities.Body?["Status"] == "Success", "GET Severities: " + TestEnv.Show(severities));
