@@ -33,8 +33,9 @@ namespace IncidentReporter.Tests
             Assert.Equal("State type not found.", (string)unknown.Body["Message"]);
         }
 
-        // A module's workflow is created, read, started and moved by the roles given, its static actors listed, then
-        // replaced and deleted through the State Router (the stand-in keeps it in the workflow_* tables).
+        // A module's workflow is created (a second one for the same module is refused), read with its states, started
+        // and moved by the roles given, its static actors listed, then replaced and deleted through the State Router
+        // (the stand-in keeps it in the workflow_* tables).
         [Fact]
         public async Task WorkflowIsCreatedReadUpdatedAndDeleted()
         {
@@ -50,6 +51,8 @@ namespace IncidentReporter.Tests
             Assert.True((string)created.Body?["Status"] == "Success" && (int?)created.Body["Data"]?["Result"]?["TotalTransitions"] == 3, "POST Workflows: " + TestEnv.Show(created));
             var read = await TestEnv.CallApi(HttpMethod.Post, root + "/States", new { }, user.Token);
             Assert.Equal(new[] { "Start", "Close", "Approve" }, read.Body["Data"]["Transitions"].Select(t => (string)t["Trigger"]).ToArray());
+            Assert.Equal(new[] { "Open", "Closed", "Approved" }, read.Body["Data"]["States"].Select(t => (string)t["StateName"]).ToArray());
+            Assert.Equal("Fail", (string)(await TestEnv.CallApi(HttpMethod.Post, root, new { Transitions = new[] { Step(null, "Open", "Start") } }, user.Token)).Body["Status"]);
             var startable = await TestEnv.CallApi(HttpMethod.Get, root + "/States/Startable", null, user.Token);
             Assert.True((string)startable.Body?["Data"]?[0]?["StateName"] == "Open", "Startable: " + TestEnv.Show(startable));
             var available = await TestEnv.CallApi(HttpMethod.Get, root + "/Transitions/Available?currentEntityState=Open", null, user.Token);

@@ -129,8 +129,10 @@ namespace IncidentReporter.API.BLL
                     CreatedBy = _currentUserDetails.CurentUserId
                 };
 
-                response.Data = await new EntityStateWorkflowHandler().CreateWorkflowAsync(orgId, moduleId, payload);
-                response.Status = ResponseStatus.Success;
+                var createResult = await new EntityStateWorkflowHandler().CreateWorkflowAsync(orgId, moduleId, payload);
+                response.Data = createResult;
+                // As on update: a workflow the State Router refused (no Result) answers Fail.
+                response.Status = createResult.Result != null ? ResponseStatus.Success : ResponseStatus.Fail;
                 return response;
             }
             catch (Exception ex)
