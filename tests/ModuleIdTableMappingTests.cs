@@ -25,7 +25,7 @@ namespace IncidentReporter.Tests
             var read = await TestEnv.CallApi(HttpMethod.Get, "Module-Id-Table-Mapping/" + source, null, s.Token);
             Assert.Equal("moc_v2", (string)read.Body["Data"]["TableName"]);
             var all = await TestEnv.CallApi(HttpMethod.Get, "Module-Id-Table-Mapping", null, s.Token);
-            Assert.Contains(all.Body["Data"], m => (int)m["ModuleId"] == source);
+            Assert.Contains(all.Body["Data"], m => (int)m["ModuleId"] == source && (int)m["Id"] > 0 && (string)m["Status"] == "Active");
 
             int recordId;
             using (var db = TestEnv.OpenDb())

@@ -96,9 +96,15 @@ namespace IncidentReporter.DAL.Repositories
                 // order.
                 return (await _conn.QueryAsync<ModuleIdTableMappingDbo>(@"
                     SELECT 
+                        id AS Id,
                         module_id AS ModuleId, 
                         table_name AS TableName, 
-                        entity_id_column_name AS EntityIdColumnName
+                        entity_id_column_name AS EntityIdColumnName,
+                        created_on AS CreatedOn,
+                        created_by AS CreatedBy,
+                        modified_on AS ModifiedOn,
+                        modified_by AS ModifiedBy,
+                        status AS Status
                     FROM module_id_table_mapping
                     WHERE status = 1;")
                     .ConfigureAwait(false)).ToList();
