@@ -67,7 +67,9 @@ namespace IncidentReporter.Tests
             Assert.NotEqual("Success", (string)gone.Body?["Status"]);
         }
 
-        static int Prepare(OrgSetupSession s, string moduleName, string uidFlag, string moduleCode, string reportTemplate)
+        /// <summary>The module's category and workflow in the user's organisation, and its record number format (none
+        /// when uidFlag is null).</summary>
+        public static int Prepare(OrgSetupSession s, string moduleName, string uidFlag, string moduleCode, string reportTemplate)
         {
             using (var db = TestEnv.OpenDb())
             {
@@ -78,6 +80,8 @@ namespace IncidentReporter.Tests
                 if (reportTemplate != null)
                     Scalar(db, "INSERT INTO org_module_jsreport_templates (organisation_id, module_id, category_id, template_id, template_name, file_extension, status) VALUES (@p0, @p1, @p2, @p3, @p3, 'pdf', 1)", s.OrgId, moduleId, categoryId, reportTemplate);
 
+                if (uidFlag == null)
+                    return categoryId;
                 var flags = new JArray(new JObject { [uidFlag] = new JObject { ["Attributes"] = new JArray("SiteShortCode", moduleCode, "FiveDigitSerialNumber"), ["Separator"] = "/" } });
                 object existing = Scalar(db, "SELECT page_flags FROM organisation_preferences WHERE org_id = @p0 LIMIT 1", s.OrgId);
                 if (existing == null)

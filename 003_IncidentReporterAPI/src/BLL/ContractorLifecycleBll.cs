@@ -216,6 +216,7 @@ namespace IncidentReporter.API.BLL
                         Checks = checksStr,
                         ActionChecks = actionChecks,
                         ListPageChecks = listPageChecksJson,
+                        TransitionHistory = JsonConvert.SerializeObject(new[] { transitionHistory }),
                         CreatedOn = now,
                         ModifiedOn = now,
                         CreatedBy = currentUserId,
@@ -540,6 +541,7 @@ namespace IncidentReporter.API.BLL
                         Checks = checksStr,
                         ActionChecks = actionChecksJson,
                         ListPageChecks = listPageChecksJson,
+                        TransitionHistory = JsonConvert.SerializeObject(new[] { transitionHistory }),
                         CreatedOn = now,
                         ModifiedOn = now,
                         CreatedBy = currentUserId,
@@ -774,17 +776,15 @@ namespace IncidentReporter.API.BLL
         {
             var organisationPreferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId).ConfigureAwait(false);
 
-            // PageFlags must be a JSON array of objects. A null preference row or null PageFlags
-            // throws here, and the create then fails with a generic error.
-            var pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(organisationPreferences.PageFlags);
-            var pageFlag = pageFlags.FirstOrDefault(p => p.ContainsKey("ContractorLifecycleUIDFormatOptions"));
+            // PageFlags must be a JSON array of objects. Without a preference row, PageFlags or the
+            // format entry, the UID takes the default format WorkflowRecordHelper.GenerateUidAsync gives.
+            var pageFlags = string.IsNullOrWhiteSpace(organisationPreferences?.PageFlags) ? null
+                : JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(organisationPreferences.PageFlags);
+            var pageFlag = pageFlags?.FirstOrDefault(p => p.ContainsKey("ContractorLifecycleUIDFormatOptions"));
 
-            if (pageFlag == null)
-            {
-                throw new InvalidOperationException("ContractorLifecycleUIDFormatOptions not found in PageFlags.");
-            }
-
-            var uidFormatOptions = (pageFlag["ContractorLifecycleUIDFormatOptions"] as JObject)?.ToObject<InspectionUIDFormatOptions>();
+            var uidFormatOptions = pageFlag == null
+                ? new InspectionUIDFormatOptions { Attributes = new List<string> { "OrganisationShortCode", "SiteShortCode", "ContractorLifecycleTypeShortCode", "FiveDigitSerialNumber" } }
+                : (pageFlag["ContractorLifecycleUIDFormatOptions"] as JObject)?.ToObject<InspectionUIDFormatOptions>();
 
             if (uidFormatOptions == null || uidFormatOptions.Attributes == null || !uidFormatOptions.Attributes.Any())
             {
