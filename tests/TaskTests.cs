@@ -9,8 +9,8 @@ namespace IncidentReporter.Tests
 {
     public class TaskTests
     {
-        // A task is created (its UID from the organisation's format), listed, read, changed through the multipart
-        // "Request" form and deleted; one without a description is refused, and a deleted one is not found.
+        // A task is created (its UID from the organisation's format), listed, read, counted on its site, changed through
+        // the multipart "Request" form and deleted; one without a description is refused, and a deleted one is not found.
         [Fact]
         public async Task TaskIsCreatedListedReadUpdatedAndDeleted()
         {
@@ -37,6 +37,11 @@ namespace IncidentReporter.Tests
 
             var read = await TestEnv.CallApi(HttpMethod.Get, tasks + "/" + taskId, null, s.Token);
             Assert.Equal(text, (string)read.Body["Data"]["TaskDescription"]);
+            string status;
+            using (var db = TestEnv.OpenDb())
+                status = Convert.ToString(new MySqlCommand("SELECT task_status FROM tasks WHERE id = " + taskId, db).ExecuteScalar());
+            var counts = await TestEnv.CallApi(HttpMethod.Get, tasks + "/List/Site/" + s.SiteA + "/Counts?Type=site&ChartStatusIds=" + status + "&SiteIds=" + s.SiteA, null, s.Token);
+            Assert.True((int?)counts.Body?["Data"]?["Result"]?["SiteTasksCount"] == 1 && (int)counts.Body["Data"]["Result"]["UpcomingTasks"] == 1, "GET site task counts: " + TestEnv.Show(counts));
 
             Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"TaskDescription\":\"" + text + " both sides\",\"Priority\":3}"), "Request" } };
             var put = await TestEnv.CallApi(HttpMethod.Put, tasks + "/" + taskId, form, s.Token);

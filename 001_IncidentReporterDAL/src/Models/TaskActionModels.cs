@@ -747,6 +747,18 @@ namespace IncidentReporter.DAL.Models
         public int OpenActions { get; set; }
         public int OverdueActions { get; set; }
     }
+    /// <summary>
+    /// One site's task counts beside the whole organisation's, under the names TaskRepo.GetDashboardTasksCounts
+    /// selects them (GET Organisations/{orgId}/Tasks/List/Site/{siteId}/Counts).
+    /// </summary>
+    public class SiteTasksDashboardCountsDTO
+    {
+        public int SiteTasksCount { get; set; }
+        public int EntireCompanyTasksCount { get; set; }
+        public int TotalTasksDueToday { get; set; }
+        public int OverDueTasks { get; set; }
+        public int UpcomingTasks { get; set; }
+    }
     public class MultiSiteTasksDashboardCountsDTO
     {
         public int SiteId { get; set; }

@@ -668,7 +668,7 @@ namespace IncidentReporter.DAL.Repositories
         /// site in the organisation, not only SiteId. With Type 'company' they count only sites
         /// listed in SiteIds. With any other Type those three counts are always 0.
         /// </summary>
-        public async Task<TasksDashboardCountsDTO> GetDashboardTasksCounts(
+        public async Task<SiteTasksDashboardCountsDTO> GetDashboardTasksCounts(
             int orgId, 
             int siteId, 
             DashboardTaskCountFilters filter)
@@ -744,7 +744,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // SUM over zero rows yields NULL, so with no matching tasks every count comes back
                 // NULL. The DTO properties must accept that.
-                return await SqlMapper.QueryFirstOrDefaultAsync<TasksDashboardCountsDTO>(_conn, sqlStatement, parms);
+                return await SqlMapper.QueryFirstOrDefaultAsync<SiteTasksDashboardCountsDTO>(_conn, sqlStatement, parms);
             }
             finally
             {
