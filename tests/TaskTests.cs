@@ -42,6 +42,8 @@ namespace IncidentReporter.Tests
                 status = Convert.ToString(new MySqlCommand("SELECT task_status FROM tasks WHERE id = " + taskId, db).ExecuteScalar());
             var counts = await TestEnv.CallApi(HttpMethod.Get, tasks + "/List/Site/" + s.SiteA + "/Counts?Type=site&ChartStatusIds=" + status + "&SiteIds=" + s.SiteA, null, s.Token);
             Assert.True((int?)counts.Body?["Data"]?["Result"]?["SiteTasksCount"] == 1 && (int)counts.Body["Data"]["Result"]["UpcomingTasks"] == 1, "GET site task counts: " + TestEnv.Show(counts));
+            var multi = await TestEnv.CallApi(HttpMethod.Post, tasks + "/List/Counts", new { SiteIds = new[] { s.SiteA } }, s.Token);
+            Assert.True((int?)multi.Body?["Data"]?["Sites"]?[0]?["Counts"]?["TotalActions"] == 1, "POST task counts: " + TestEnv.Show(multi));
 
             Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"TaskDescription\":\"" + text + " both sides\",\"Priority\":3}"), "Request" } };
             var put = await TestEnv.CallApi(HttpMethod.Put, tasks + "/" + taskId, form, s.Token);

@@ -749,7 +749,8 @@ namespace IncidentReporter.DAL.Models
     }
     /// <summary>
     /// One site's task counts beside the whole organisation's, under the names TaskRepo.GetDashboardTasksCounts
-    /// selects them (GET Organisations/{orgId}/Tasks/List/Site/{siteId}/Counts).
+    /// selects them (GET Organisations/{orgId}/Tasks/List/Site/{siteId}/Counts) and, but SiteTasksCount,
+    /// GetDashboardTasksCountsForUser (POST Organisations/{orgId}/Tasks/List/Counts with CurrentUserId).
     /// </summary>
     public class SiteTasksDashboardCountsDTO
     {

@@ -918,7 +918,7 @@ namespace IncidentReporter.DAL.Repositories
         /// or have an entity_id equal to userId. The inner join repeats a task once for each active
         /// entity row. A task linked to three entities adds 3 to every count it meets.
         /// </summary>
-        public async Task<TasksDashboardCountsDTO> GetDashboardTasksCountsForUser(
+        public async Task<SiteTasksDashboardCountsDTO> GetDashboardTasksCountsForUser(
             int orgId, 
             int userId, 
             MultiDashboardTaskCountFilters filter)
@@ -981,7 +981,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                return await SqlMapper.QueryFirstOrDefaultAsync<TasksDashboardCountsDTO>(_conn, sqlStatement, parms);
+                return await SqlMapper.QueryFirstOrDefaultAsync<SiteTasksDashboardCountsDTO>(_conn, sqlStatement, parms);
             }
             finally
             {
