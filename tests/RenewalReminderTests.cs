@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -252,20 +253,26 @@ namespace IncidentReporter.Tests
             Assert.Contains(queued, m => m.Contains("NOTIFICATION_FOR_HIRA_REMINDER") && m.Contains("H-" + tag));
         }
 
-        // The cron run's PPE return reminder: the issue still issued is reminded, the one returned is not.
+        // The cron run's PPE return reminder: of two issues made through the API, the one still issued is reminded, the one
+        // returned (PUT PPEIssues/{id}/Items) is not.
         [Fact]
-        public void CronRemindsTheIssuedPpeNotTheReturned()
+        public async System.Threading.Tasks.Task CronRemindsTheIssuedPpeNotTheReturned()
         {
             var s = OrgSetupSession.Create("PPE Issuance");
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
-            using (var db = TestEnv.OpenDb())
-                Scalar(db, "INSERT INTO ppe_issues (ppe_uid, organisation_id, site_id, issued_to, issue_status, status) VALUES (@i, @o, @s, @u, 1, 1), (@r, @o, @s, @u, 3, 1)",
-                    ("@i", "PPE-I-" + tag), ("@r", "PPE-R-" + tag), ("@o", s.OrgId), ("@s", s.SiteA), ("@u", s.UserId));
+            string org = "Organisations/" + s.OrgId;
+            int item = (int)(await TestEnv.CallApi(HttpMethod.Post, org + "/PPEItems", new { ItemName = "Helmet", SiteIds = new[] { s.SiteA } }, s.Token)).Body["Data"]["PPEItemId"];
+            int issued = (int)(await TestEnv.CallApi(HttpMethod.Get, org + "/PPEStatus", null, s.Token)).Body["Data"].First(t => (int)t["Position"] == 1)["Id"];
+            Func<System.Threading.Tasks.Task<JToken>> issue = async () => (await TestEnv.CallApi(HttpMethod.Post, org + "/PPEIssue", new { SiteId = s.SiteA, IssuedTo = s.UserId, PpeIssuanceStatusId = issued, PPEItems = new[] { new { PPEItemId = item } } }, s.Token)).Body;
+            string kept = (string)(await issue())["Data"]["PPEIssueId"], back = (string)(await issue())["Data"]["PPEIssueId"];
+            int backItem = (await TestEnv.CallApi(HttpMethod.Post, org + "/PPEIssues", new { PageNumber = 0, PageLimit = 10 }, s.Token)).Body.SelectTokens("$..PPEIssuedItemId").Max(t => (int)t);
+            var returned = await TestEnv.CallApi(HttpMethod.Put, org + "/PPEIssues/" + back + "/Items", new { PpeIssuanceStatusId = issued, PPEItems = new[] { new { PPEIssuedItemId = backItem, PPEItemId = item, ReturnedStatus = 1 } } }, s.Token);
+            Assert.True((string)returned.Body?["Status"] == "Success", "PUT PPEIssues/{id}/Items: " + TestEnv.Show(returned));
 
-            var reminded = Run("CRON_EXECUTE").Where(m => (string)m.Message["EventName"] == "NOTIFICATION_FOR_PPE_KIT_RETURN").Select(m => m.Message.ToString()).ToList();
+            var reminded = Run("CRON_EXECUTE").Where(m => (string)m.Message["EventName"] == "NOTIFICATION_FOR_PPE_KIT_RETURN")
+                .Select(m => (string)m.Message.SelectToken("$..[?(@.Key == 'PPEIssueId')].Value")).ToList();
 
-            Assert.Contains(reminded, m => m.Contains("PPE-I-" + tag));
-            Assert.DoesNotContain(reminded, m => m.Contains("PPE-R-" + tag));
+            Assert.Contains(kept, reminded);
+            Assert.DoesNotContain(back, reminded);
         }
 
         // An organisation's task escalation matrix (page flags of its Tasks module) escalates a task still open two days

@@ -324,7 +324,10 @@ namespace IncidentReporter.DAL.Repositories
                 created_on,
                 created_by,
                 status,
-                ppe_status_id
+                ppe_status_id,
+                issue_status,
+                issued_by,
+                ptw_id
               )
               VALUES
               (
@@ -335,7 +338,10 @@ namespace IncidentReporter.DAL.Repositories
                 @CreatedOn,
                 @CreatedBy,
                 @Status,
-                @PpeIssuanceStatusId
+                @PpeIssuanceStatusId,
+                @IssueStatus,
+                @IssuedBy,
+                @PtwId
               );
               SELECT LAST_INSERT_ID();";
 
@@ -817,8 +823,6 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                // Several properties here (PtwId, IssuedBy, IssueStatus, IssuedOn) have no
-                // placeholder in InsertPpeIssueQuery; Dapper only sends the ones the SQL names.
                 var param = new
                 {
                     ppeIssue.PPEUid,
@@ -827,7 +831,7 @@ namespace IncidentReporter.DAL.Repositories
                     ppeIssue.SiteId,
                     IssuedBy = ppeIssue.IssuedBy,
                     ppeIssue.IssuedTo,
-                    IssueStatus = ppeIssue.IssueStatus.ToString(),
+                    IssueStatus = (int)ppeIssue.IssueStatus,
                     ppeIssue.CreatedOn,
                     ppeIssue.CreatedBy,
                     ppeIssue.IssuedOn,
@@ -1545,7 +1549,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     PPEIssueId = ppeIssueId,
-                    IssuedStatus = (int)ReturnedStatus.NotReturned,
+                    IssuedStatus = (int)PPEIssueStatus.Issued,
                     ReturnedStatus = (int)PPEIssueStatus.Returned,
                     PartiallyReturnedStatus = (int)PPEIssueStatus.PartiallyReturned,
                     Returned = (int)ReturnedStatus.Returned
@@ -1577,6 +1581,7 @@ namespace IncidentReporter.DAL.Repositories
                 var query = @"UPDATE ppe_issues 
                                  SET issued_to = @IssuedTo,
                                      ppe_status_id = @PpeIssuanceStatusId,
+                                     issue_status = @IssueStatus,
                                      collected_by = @CollectedBy, 
                                      returned_on = @ReturnedOn,
                                      modified_on = @ModifiedOn

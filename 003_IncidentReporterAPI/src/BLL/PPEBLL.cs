@@ -391,6 +391,7 @@ namespace IncidentReporter.API.BLL
                 issue.ReturnedOn = request.ReturnedOn;
                 if (request.PpeIssuanceStatusId > 0)
                     issue.PpeIssuanceStatusId = request.PpeIssuanceStatusId;
+                issue.IssueStatus = await _repo.GetPPEIssueStatus(ppeIssueId);
                 issue.ModifiedOn = now;
                 issue.ModifiedBy = _currentUserDetails.CurentUserId;
                 await _repo.UpdatePPEIssue(issue);
