@@ -113,23 +113,29 @@ namespace IncidentReporter.Tests
 
         /// <summary>
         /// Events that the API publishes (HIRA_APPROVAL_INVITATION_NOTIFICATION, NOTIFICATION_FOR_PSSR_ASSIGNMENT,
-        /// PASSWORD_RESET, BULK_EXPORT_READY), with the arguments their publishers add, each reach their Notifier
+        /// PASSWORD_RESET, BULK_EXPORT_READY, INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION of an incident-management
+        /// record, which no route makes on its own), with the arguments their publishers add, each reach their Notifier
         /// method and end in a mail whose template's placeholders are all filled.
         /// </summary>
         [Fact]
         public void PublishedEventsAreMailedWithTheirTemplatesFilled()
         {
             var org = OrgSetupSession.Create();
-            string email;
+            string email, tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            object incident;
             using (var db = TestEnv.OpenDb())
+            {
                 email = (string)new MySqlCommand("SELECT email FROM users WHERE id = " + org.UserId, db).ExecuteScalar();
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+                incident = new MySqlCommand("INSERT INTO incident_management_incidents (organisation_id, site_id, uid, incident_date_time, status) VALUES ("
+                    + org.OrgId + ", " + org.SiteA + ", 'IM-" + tag + "', UTC_TIMESTAMP(), 1); SELECT LAST_INSERT_ID()", db).ExecuteScalar();
+            }
             string users = "[" + org.UserId + "]";
             var events = new[]
             {
                 new { Name = "HIRA_APPROVAL_INVITATION_NOTIFICATION", Mark = "HIRA-" + tag, Args = new object[] { "UserIds", users, "CreatorName", "Ann", "HiraId", "1", "HiraUid", "HIRA-" + tag, "SiteName", "North", "OrganisationName", "Org", "OrgId", org.OrgId, "InitiatedById", org.UserId } },
                 new { Name = "NOTIFICATION_FOR_PSSR_ASSIGNMENT", Mark = "PSSR-" + tag, Args = new object[] { "UserIds", users, "PssrId", 1, "PssrUid", "PSSR-" + tag, "OrganisationName", "Org", "SiteName", "North", "CreatedByUserName", "Ann", "OrgId", org.OrgId } },
                 new { Name = "PASSWORD_RESET", Mark = "Pw" + tag, Args = new object[] { "DisplayName", "Ann", "Password", "Pw" + tag, "Email", email, "OrganisationId", org.OrgId } },
+                new { Name = "INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION", Mark = "IM-" + tag, Args = new object[] { "UserId", org.UserId, "IncidentId", incident, "OrgId", org.OrgId, "PreviousApproverName", "Ann" } },
                 new { Name = "BULK_EXPORT_READY", Mark = "export-" + tag, Args = new object[] { "UserId", org.UserId, "DownloadLink", "http://127.0.0.1/export-" + tag } },
             };
 

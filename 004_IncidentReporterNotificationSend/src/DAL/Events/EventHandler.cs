@@ -131,6 +131,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             { NotificationEvents.DRAFT_HEALTH_RECORD_REMINDER, Call("SendDraftHealthRecordReminderEmail", "OrgId", "UserId", "Email", "DraftHealthRecordIds") },
             { NotificationEvents.INCIDENT_SUBMITTED_NOTIFICATION, Call("SendIncidentSubmittedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "InjuredCount") },
             { NotificationEvents.INCIDENT_VALIDATED_NOTIFICATION, Call("SendIncidentValidatedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "PreviousApproverName", "InjuredCount") },
+            { NotificationEvents.INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION, Call("SendIncidentInvestigationInProgressNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "InjuredCount", "PreviousApproverName") },
             { NotificationEvents.INCIDENT_FIRRELEASED_NOTIFICATION, Call("SendIncidentFIRReleasedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "PreviousApproverName", "InjuredCount") },
             { NotificationEvents.INCIDENT_REVERTED_NOTIFICATION, Call("SendIncidentRevertedNotificationAsync", "@EventName", "UserId", "IncidentId", "OrgId", "RevertComments") },
             { NotificationEvents.SAFETY_ALERT_ESCALATION_NOTIFICATION, Call("SendSafetyAlertEscalationNotification", "IncidentId", "IncidentUid", "OrgId", "UserId") },

@@ -194,9 +194,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var mimetoModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Incident Management");
             Dictionary<int, string> userTemplateContent = new Dictionary<int, string>();
             List<int> emailUserIds = new List<int>();
-            // userIds arrives as a JSON array of ids, for example "[12,15]", and is parsed into
-            // nullable ints.
-            var approverIds = JsonConvert.DeserializeObject<List<int?>>(userIds);
+            // userIds arrives as a JSON array of ids, for example "[12,15]", or as the one id the API
+            // publishes (UserId, "12"), and is parsed into nullable ints.
+            var approverIds = JsonConvert.DeserializeObject<List<int?>>(userIds.StartsWith("[") ? userIds : "[" + userIds + "]");
             int orgId = Convert.ToInt32(orgIdString);
             // The ids are narrowed to users active in this organisation. The same filtered list
             // drives both the e-mail loop and the push loop, so an inactive approver gets nothing
