@@ -6944,6 +6944,63 @@ SELECT v.phone_code, v.country_name FROM (
     ('+971', 'UnitedArabEmirates')
 ) v WHERE v.phone_code IS NOT NULL AND NOT EXISTS (SELECT 1 FROM countries c WHERE c.phone_code = v.phone_code);
 
+-- Reference data of GET Timezones and of every time conversion (TimeConverter, exports, lists, 002's statistics):
+-- the time zones, each region an IANA name and its code the id TimeZoneInfo.FindSystemTimeZoneById resolves under
+-- Mono (the same name). Sign-up gives a new organisation the zone of Web.config's DEFAULT_TIMEZONE_REGION.
+INSERT INTO timezones (timezone_region, timezone_code)
+SELECT v.timezone_region, v.timezone_code FROM (
+    SELECT NULL AS timezone_region, NULL AS timezone_code UNION ALL VALUES
+    ('UTC', 'UTC'),
+    ('Europe/London', 'Europe/London'),
+    ('Europe/Dublin', 'Europe/Dublin'),
+    ('Europe/Lisbon', 'Europe/Lisbon'),
+    ('Europe/Paris', 'Europe/Paris'),
+    ('Europe/Berlin', 'Europe/Berlin'),
+    ('Europe/Rome', 'Europe/Rome'),
+    ('Europe/Madrid', 'Europe/Madrid'),
+    ('Europe/Amsterdam', 'Europe/Amsterdam'),
+    ('Europe/Athens', 'Europe/Athens'),
+    ('Europe/Helsinki', 'Europe/Helsinki'),
+    ('Europe/Istanbul', 'Europe/Istanbul'),
+    ('Europe/Moscow', 'Europe/Moscow'),
+    ('Africa/Cairo', 'Africa/Cairo'),
+    ('Africa/Johannesburg', 'Africa/Johannesburg'),
+    ('Africa/Lagos', 'Africa/Lagos'),
+    ('Africa/Nairobi', 'Africa/Nairobi'),
+    ('Asia/Riyadh', 'Asia/Riyadh'),
+    ('Asia/Qatar', 'Asia/Qatar'),
+    ('Asia/Dubai', 'Asia/Dubai'),
+    ('Asia/Tehran', 'Asia/Tehran'),
+    ('Asia/Karachi', 'Asia/Karachi'),
+    ('Asia/Kolkata', 'Asia/Kolkata'),
+    ('Asia/Kathmandu', 'Asia/Kathmandu'),
+    ('Asia/Dhaka', 'Asia/Dhaka'),
+    ('Asia/Bangkok', 'Asia/Bangkok'),
+    ('Asia/Jakarta', 'Asia/Jakarta'),
+    ('Asia/Singapore', 'Asia/Singapore'),
+    ('Asia/Kuala_Lumpur', 'Asia/Kuala_Lumpur'),
+    ('Asia/Shanghai', 'Asia/Shanghai'),
+    ('Asia/Hong_Kong', 'Asia/Hong_Kong'),
+    ('Asia/Manila', 'Asia/Manila'),
+    ('Asia/Tokyo', 'Asia/Tokyo'),
+    ('Asia/Seoul', 'Asia/Seoul'),
+    ('Australia/Perth', 'Australia/Perth'),
+    ('Australia/Adelaide', 'Australia/Adelaide'),
+    ('Australia/Sydney', 'Australia/Sydney'),
+    ('Pacific/Auckland', 'Pacific/Auckland'),
+    ('America/Sao_Paulo', 'America/Sao_Paulo'),
+    ('America/Argentina/Buenos_Aires', 'America/Argentina/Buenos_Aires'),
+    ('America/Mexico_City', 'America/Mexico_City'),
+    ('America/New_York', 'America/New_York'),
+    ('America/Chicago', 'America/Chicago'),
+    ('America/Denver', 'America/Denver'),
+    ('America/Phoenix', 'America/Phoenix'),
+    ('America/Los_Angeles', 'America/Los_Angeles'),
+    ('America/Anchorage', 'America/Anchorage'),
+    ('Pacific/Honolulu', 'Pacific/Honolulu'),
+    ('America/Toronto', 'America/Toronto')
+) v WHERE v.timezone_region IS NOT NULL AND NOT EXISTS (SELECT 1 FROM timezones t WHERE t.timezone_region = v.timezone_region);
+
 -- DepartmentsRepo.CheckDepartmentHasAssociatedDataAsync (DELETE Organisations/{orgId}/Department/{deptId}) looks for
 -- the department's active records in each module's table, the MOC and PSSR requests among them.
 

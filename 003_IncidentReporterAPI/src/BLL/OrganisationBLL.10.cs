@@ -272,10 +272,10 @@ namespace IncidentReporter.API.BLL
                         }
                     }
 
-                    // organisationPreferences is null when no row exists; a non-empty pageFlags
-                    // result would then throw here and the insert path below would not be reached.
+                    // organisationPreferences is null when no row exists (an organisation from
+                    // before sign-up wrote one); the insert below then takes the page flags.
                     var pageFlags = GeneratePageFlagsJson(enabledModules, organisationPreferences);
-                    if (!string.IsNullOrWhiteSpace(pageFlags))
+                    if (!string.IsNullOrWhiteSpace(pageFlags) && organisationPreferences != null)
                     {
                         organisationPreferences.PageFlags = pageFlags;
                     }
@@ -297,14 +297,14 @@ namespace IncidentReporter.API.BLL
                     }
                     else
                     {
-                        // A new preferences row is saved with null page flags.
+                        // A new preferences row is saved with the generated page flags.
                         _repo.InsertIntoOrganisationPreferences(
                             JsonConvert.SerializeObject(organisationUpdateRequest.Modules,
                                 new JsonSerializerSettings
                                 {
                                     NullValueHandling = NullValueHandling.Ignore
                                 }),
-                            orgId, null);
+                            orgId, pageFlags);
                     }
                 }
 

@@ -109,7 +109,10 @@ namespace IncidentReporter.API.BLL
                 }
 
                 _conn.Open();
-                transaction = _conn.BeginTransaction();
+                // Read committed: the role inserts below (INSERT ... SELECT ... WHERE NOT EXISTS on the
+                // same table) then take no shared locks on the rows they read, which under repeatable
+                // read made two sign-ups at once deadlock on the auto-increment lock.
+                transaction = _conn.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
 
                 var user = new UserDBO
                 {
@@ -129,9 +132,21 @@ namespace IncidentReporter.API.BLL
                     Email = request.Email,
                     Address = request.Address,
                     UserId = user.Id,
-                    OwnerId = user.Id
+                    OwnerId = user.Id,
+                    TimezoneId = _repo.GetDefaultTimeZoneIdByRegion(ConfigurationManager.AppSettings["DEFAULT_TIMEZONE_REGION"])
                 };
-                organisation.Id = new OrganisationRepo(_conn).InsertOrganisation(organisation);
+                var organisationRepo = new OrganisationRepo(_conn);
+                organisation.Id = organisationRepo.InsertOrganisation(organisation);
+
+                // The organisation's preferences: no module on yet (PUT Dashboard/UpdateOrganisation switches
+                // them on), the default permit preferences and the default grid preferences.
+                organisationRepo.InsertIntoOrganisationPreferences("[]", organisation.Id.Value, "[]");
+                organisationRepo.InsertIntoPtwOrganisationPreferences(GenerateDefaultPtwPreferencesJson(), organisation.Id.Value, new PtwPreferenceFlags
+                {
+                    EnableAutoClose = OrgUidPageFlagConstants.PtwPreferenceConstants.DefaultEnableAutoClose,
+                    EnableAutoUpdates = OrgUidPageFlagConstants.PtwPreferenceConstants.DefaultEnableAutoUpdates,
+                    EnableAutoSuspend = OrgUidPageFlagConstants.PtwPreferenceConstants.DefaultEnableAutoSuspend
+                });
 
                 var userLogin = new UserLoginDBO
                 {
@@ -153,6 +168,7 @@ namespace IncidentReporter.API.BLL
                     Role = Role.Admin
                 };
                 userOrganisation.Id = _repo.InsertUserOrganisation(userOrganisation);
+                InsertDefaultGridOrganisation(organisation.Id.Value, user.Id.Value);
 
                 // The organisation's own Admin access-control role, with every module's privileges,
                 // held by the owner.
