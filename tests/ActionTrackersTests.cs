@@ -23,7 +23,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration)
                     SELECT @org, id, 'General', 'GN', 1, '{""Sections"":[]}' FROM mimeto_modules WHERE name = 'Action Trackers' LIMIT 1;
-                    INSERT INTO organisation_preferences (org_id, page_flags)
+                    DELETE FROM organisation_preferences WHERE org_id = @org; INSERT INTO organisation_preferences (org_id, page_flags)
                     VALUES (@org, '[{""ActionTrackerUidFormatOptions"":{""Attributes"":[""At_SSC"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
                     SELECT id FROM category_configurations WHERE organisation_id = @org LIMIT 1;", db);
                 cmd.Parameters.AddWithValue("@org", s.OrgId);

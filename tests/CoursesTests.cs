@@ -25,7 +25,7 @@ namespace IncidentReporter.Tests
                 // A licensed organisation (an invoice running today) with no page flags set, at whose first site the admin works.
                 new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId
                     + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
-                new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')", db).ExecuteNonQuery();
+                new MySqlCommand("DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')", db).ExecuteNonQuery();
                 new MySqlCommand("INSERT INTO incident_sites (incident_location_id, user_id) VALUES (" + s.SiteA + ", " + s.UserId + ")", db).ExecuteNonQuery();
             }
             string courses = "Organisations/" + s.OrgId + "/Courses";

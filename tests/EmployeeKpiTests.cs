@@ -35,7 +35,7 @@ namespace IncidentReporter.Tests
                 lookup.Parameters["@d"].Value = "Training attendance " + tag;
                 lookup.Parameters["@u"].Value = "Percentage";
                 attendance = Convert.ToInt32(lookup.ExecuteScalar());
-                new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) SELECT " + s.OrgId
+                new MySqlCommand("DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) SELECT " + s.OrgId
                     + ", CONCAT('[{\"mimetoModuleId\":', id, ',\"SendNotificationOnUpdate\":true}]') FROM mimeto_modules WHERE name = 'KPI' LIMIT 1", db).ExecuteNonQuery();
             }
             string kpi = "Organisation/" + s.OrgId + "/KPI/";

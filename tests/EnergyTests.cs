@@ -20,7 +20,7 @@ namespace IncidentReporter.Tests
             WorkflowRecordJob.AddWorkflow(s, "Esg");
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("UPDATE organisations SET short_code = 'GRN' WHERE id = " + s.OrgId + "; UPDATE incident_locations SET short_code = 'N1' WHERE id = " + s.SiteA + "; " +
-                                 "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId + ", " +
+                                 "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId + ", " +
                                  "'[{\"EsgPurchaseUIDFormatOptions\":{\"Attributes\":[\"ES_SSC\",\"OrganisationShortCode\",\"SiteShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]', '[]')", db).ExecuteNonQuery();
             string org = "Organisations/" + s.OrgId;
 

@@ -67,7 +67,7 @@ namespace IncidentReporter.Tests
                     new JObject { ["HealthUIDFormatOptions"] = new JObject { ["Attributes"] = new JArray("HT_SSC", "FiveDigitSerialNumber"), ["Separator"] = "/" } },
                     new JObject { ["DepartmentInputOptional"] = new JArray(typeId) },
                     new JObject { ["ProcessInputOptional"] = new JArray(typeId) });
-                var cmd = new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@org, @flags); "
+                var cmd = new MySqlCommand("DELETE FROM organisation_preferences WHERE org_id = @org; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@org, @flags); "
                     + "INSERT INTO health_organisation_statuses (organisation_id, name, past_tense_name, position, status) VALUES (@org, 'Open', 'Opened', 1, 1); "
                     + "SELECT LAST_INSERT_ID();", db);
                 cmd.Parameters.AddWithValue("@org", s.OrgId);

@@ -144,7 +144,7 @@ namespace IncidentReporter.Tests
                 divisionId = Insert(db, "INSERT INTO organisation_divisions (division_name, organisation_id, status) VALUES ('Spills', " + s.OrgId + ", 1)");
                 Insert(db, "INSERT INTO site_module_association (organisation_id, site_id, module_id, module_type_id, status) SELECT " + s.OrgId +
                     ", -1, id, " + divisionId + ", 1 FROM mimeto_modules WHERE name = 'Tickets' LIMIT 1");
-                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
+                Insert(db, "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]')");
                 new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId, db).ExecuteNonQuery();
                 Insert(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)");
                 Insert(db, "INSERT INTO incident_statuses (name, past_tense_name, position, organisation_id, status) VALUES ('Open', 'Opened', 1, " + s.OrgId + ", 1)");

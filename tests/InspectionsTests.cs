@@ -24,7 +24,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO inspection_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Open', 'Opened', 1, 1), (@o, 'Completed', 'Completed', 2, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""InspectionUIDFormatOptions"":{""Attributes"":[""InspectionTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""InspectionUIDFormatOptions"":{""Attributes"":[""InspectionTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
                 cmd.Parameters.AddWithValue("@o", s.OrgId);
                 cmd.ExecuteNonQuery();
                 open = Convert.ToInt32(new MySqlCommand("SELECT id FROM inspection_statuses WHERE organisation_id = " + s.OrgId + " AND position = 1", db).ExecuteScalar());

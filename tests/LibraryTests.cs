@@ -22,7 +22,7 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("UPDATE organisations SET short_code = 'LIB' WHERE id = " + s.OrgId + "; " +
                                  "INSERT INTO organisation_settings (organisation_id, image_size, file_size) VALUES (" + s.OrgId + ", 500, 500); " +
-                                 "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId + ", " +
+                                 "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId + ", " +
                                  "'[{\"LibraryUIDFormatOptions\":{\"Attributes\":[\"L_SSC\",\"OrganisationShortCode\",\"LibraryCategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]', '[]')", db).ExecuteNonQuery();
             string org = "Organisations/" + s.OrgId;
 

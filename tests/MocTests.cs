@@ -24,7 +24,7 @@ namespace IncidentReporter.Tests
                 var cmd = new MySqlCommand(@"INSERT INTO moc_organisation_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Submit', 'Submitted', 2, 1), (@o, 'Assign', 'Assigned', 3, 1), (@o, 'Clarify', 'Sent for clarification', 4, 1),
                            (@o, 'Approve', 'Approved', 5, 1), (@o, 'Cancel', 'Cancelled', 6, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""MocUIDFormatOptions"":{""Attributes"":[""MocTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""MocUIDFormatOptions"":{""Attributes"":[""MocTypeShortCode"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
                     INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@site, @u);", db);
                 cmd.Parameters.AddWithValue("@o", s.OrgId);
                 cmd.Parameters.AddWithValue("@site", s.SiteA);

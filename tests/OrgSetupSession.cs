@@ -10,10 +10,11 @@ using Xunit;
 namespace IncidentReporter.Tests
 {
     /// <summary>
-    /// A customer who signs up (POST Register makes the user, owner of a new organisation) and signs in (POST Login)
-    /// through the API; before the sign-in the organisation gets two sites and a time zone, and the user an
-    /// access-control role with full rights on the given modules (read from MariaDB by the access-control stand-in),
-    /// so the token that Login hands out carries that role.
+    /// A customer who signs up (POST Register makes the user, owner of a new organisation with its default time zone,
+    /// holding its Admin access-control role with full rights on every module) and signs in (POST Login) through the
+    /// API, then adds two sites (POST IncidentLocations). The given modules, and Sites, are made known to the
+    /// access-control service (mimeto_modules, the product's module list, which no route writes) before the sign-up,
+    /// so the Admin role (RoleId) holds rights on them.
     /// </summary>
     public sealed class OrgSetupSession
     {
@@ -31,6 +32,16 @@ namespace IncidentReporter.Tests
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             string email = "setup-" + tag + "@example.com";
             const string password = "Setup#2026pass";
+            using (var db = TestEnv.OpenDb())
+            {
+                foreach (string module in modules.Concat(new[] { "Sites" }))
+                {
+                    var find = new MySqlCommand("SELECT id FROM mimeto_modules WHERE name = @name LIMIT 1", db);
+                    find.Parameters.AddWithValue("@name", module);
+                    if (find.ExecuteScalar() == null)
+                        InsertNamed(db, "INSERT INTO mimeto_modules (name, status) VALUES (@name, 1)", module);
+                }
+            }
             var registered = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Register", new
             {
                 FirstName = "Set",
@@ -42,32 +53,22 @@ namespace IncidentReporter.Tests
             Assert.True(registered.Status == 200 && (string)registered.Body["Status"] == "Success", "POST Register: " + TestEnv.Show(registered));
             s.UserId = (int)registered.Body["Data"]["Id"];
             s.OrgId = (int)registered.Body["Data"]["Organisation"]["Id"];
-            using (var db = TestEnv.OpenDb())
-            {
-                int tz = Insert(db, "INSERT INTO timezones (timezone_code) VALUES ('UTC')");
-                new MySqlCommand("UPDATE organisations SET timezone_id = " + tz + " WHERE id = " + s.OrgId, db).ExecuteNonQuery();
-                s.SiteA = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('North " + tag + "', " + s.OrgId + ", 1, 1)");
-                s.SiteB = Insert(db, "INSERT INTO incident_locations (location_name, organisation_id, status, is_active) VALUES ('South " + tag + "', " + s.OrgId + ", 1, 1)");
-                s.RoleId = Insert(db, "INSERT INTO mimeto_roles (name, status) VALUES ('Setup " + tag + "', 1)");
-                Insert(db, "INSERT INTO user_mimeto_role (mimeto_role_id, org_id, user_id) VALUES (" + s.RoleId + ", " + s.OrgId + ", " + s.UserId + ")");
-                foreach (string module in modules)
-                {
-                    var find = new MySqlCommand("SELECT id FROM mimeto_modules WHERE name = @name LIMIT 1", db);
-                    find.Parameters.AddWithValue("@name", module);
-                    object found = find.ExecuteScalar();
-                    int moduleId = found != null ? Convert.ToInt32(found) : InsertNamed(db, "INSERT INTO mimeto_modules (name, status) VALUES (@name, 1)", module);
-                    Insert(db, "INSERT INTO mimeto_module_privileges (mimeto_module_id, mimeto_role_id, `read`, `create`, `update`) VALUES (" + moduleId + ", " + s.RoleId + ", 2, 2, 2)");
-                }
-            }
             var signedIn = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Login", new { Email = email, Password = password })).GetAwaiter().GetResult();
             s.Token = signedIn.Body?.SelectTokens("$..Token").Select(t => (string)t).FirstOrDefault(t => !string.IsNullOrEmpty(t));
             Assert.True(signedIn.Status == 200 && !string.IsNullOrEmpty(s.Token), "POST Login: " + TestEnv.Show(signedIn));
+            using (var db = TestEnv.OpenDb())
+                s.RoleId = Convert.ToInt32(new MySqlCommand("SELECT mimeto_role_id FROM user_mimeto_role WHERE user_id = " + s.UserId + " AND org_id = " + s.OrgId + " LIMIT 1", db).ExecuteScalar());
+            s.SiteA = s.AddSite("North " + tag);
+            s.SiteB = s.AddSite("South " + tag);
             return s;
         }
 
-        static int Insert(MySqlConnection db, string sql)
+        int AddSite(string name)
         {
-            return Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"LocationName\":\"" + name + "\",\"IsActive\":1}"), "Request" } };
+            var created = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Organisations/" + OrgId + "/IncidentLocations", form, Token)).GetAwaiter().GetResult();
+            Assert.True((string)created.Body?["Status"] == "Success", "POST IncidentLocations: " + TestEnv.Show(created));
+            return (int)created.Body["Data"]["Id"];
         }
 
         static int InsertNamed(MySqlConnection db, string sql, string name)

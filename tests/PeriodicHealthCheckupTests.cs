@@ -18,7 +18,7 @@ namespace IncidentReporter.Tests
             var s = OrgSetupSession.Create("Periodic Health Checkup", "Processes");
             string org = "Organisations/" + s.OrgId;
             using (var db = TestEnv.OpenDb())
-                new MySqlCommand("INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId
+                new MySqlCommand("DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId
                     + ", '[{\"PeriodicHealthCheckupUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')", db).ExecuteNonQuery();
 
             var process = await TestEnv.CallApi(HttpMethod.Post, org + "/Processes", new { ProcessName = "Welding" }, s.Token);

@@ -23,7 +23,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO pssr_organisation_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Open', 'Opened', 1, 1), (@o, 'Closed', 'Closed', 4, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""PssrUIDFormatOptions"":{""Attributes"":[""PSSR"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""PssrUIDFormatOptions"":{""Attributes"":[""PSSR"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
                     INSERT INTO pssr_categories (category_name, organisation_id, configuration, status) VALUES ('Commissioning', @o, '{""Sections"":[{""SectionName"":""Readiness""}]}', 1);
                     INSERT INTO moc_requests (uid, organisation_id, name, site_id, status) VALUES ('MOC/00001', @o, 'New pump', @site, 1);
                     SELECT LAST_INSERT_ID();", db);

@@ -48,7 +48,7 @@ namespace IncidentReporter.Tests
             var s = OrgSetupSession.Create("Permit To Work");
             if (Scalar("SELECT id FROM users WHERE user_uid = 'SYSTEM_USER_001'") == null)
                 Scalar("INSERT INTO users (first_name, last_name, display_name, user_uid, status) VALUES ('System', 'User', 'System User', 'SYSTEM_USER_001', 1)");
-            Scalar("INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates, ptw_preferences) VALUES (@o, @c, @s, 0, @p)",
+            Scalar("DELETE FROM ptw_organisation_preference WHERE organisation_id = @o; INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates, ptw_preferences) VALUES (@o, @c, @s, 0, @p)",
                 ("@o", s.OrgId), ("@c", autoClose), ("@s", autoSuspend), ("@p", preferences));
             return s;
         }

@@ -173,8 +173,8 @@ namespace IncidentReporter.Tests
             var p = PermitPastItsEnd();
             using (var db = TestEnv.OpenDb())
             {
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[]', '[{\"ModuleName\":\"Work Permit V2\",\"IsVisible\":1}]')", ("@o", p.S.OrgId));
-                Scalar(db, "INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates) VALUES (@o, 1, 0, 0)", ("@o", p.S.OrgId));
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[]', '[{\"ModuleName\":\"Work Permit V2\",\"IsVisible\":1}]')", ("@o", p.S.OrgId));
+                Scalar(db, "DELETE FROM ptw_organisation_preference WHERE organisation_id = @o; INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates) VALUES (@o, 1, 0, 0)", ("@o", p.S.OrgId));
             }
 
             Run("CRON_EXECUTE");
@@ -235,7 +235,7 @@ namespace IncidentReporter.Tests
                 int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Tasks' LIMIT 1"));
                 string flags = "[{\"mimetoModuleId\":" + module + ",\"EscalationMatrix\":[{\"CcRoleIds\":[],\"SendDaysAfterDueDate\":2,\"RecurringDays\":0,"
                     + "\"TemplateHtmlPath\":\"Templates/TaskEscalation.html\",\"EscalateOnStatuses\":[1]}]}]";
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId), ("@f", flags));
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId), ("@f", flags));
                 task = Convert.ToInt32(Scalar(db, "INSERT INTO tasks (organisation_id, task_title, task_uid, task_status, due_date, status) VALUES (@o, 'Fix the guard rail', 'TSK-RR-2', 1, UTC_DATE() - INTERVAL 2 DAY, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
             }
 
@@ -256,7 +256,7 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
             {
                 int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Incident Management' LIMIT 1"));
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')",
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')",
                     ("@o", s.OrgId), ("@f", "[{\"mimetoModuleId\":" + module + ",\"EnableSupervisorAlert\":true,\"SupervisorAlertTimeGapHours\":2}]"));
                 int health = Convert.ToInt32(Scalar(db, "INSERT INTO health_requests (organisation_id, supervisor_id, status) VALUES (@o, @u, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@u", s.UserId)));
                 int pending = Convert.ToInt32(Scalar(db, "INSERT INTO incident_management_incident_statuses (organisation_id, position, status) VALUES (@o, 1, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
@@ -282,7 +282,7 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
             {
                 int module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Health' LIMIT 1"));
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId),
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId),
                     ("@f", "[{\"mimetoModuleId\":" + module + ",\"DraftHealthRecordReminderConfig\":{\"Roles\":[" + s.RoleId + "],\"HealthRecordStatuses\":[1]}}]"));
                 Scalar(db, "UPDATE user_organisation SET status = 1 WHERE user_id = @u AND organisation_id = @o", ("@u", s.UserId), ("@o", s.OrgId));
                 Scalar(db, "INSERT INTO user_mimeto_role (user_id, org_id, mimeto_role_id) VALUES (@u, @o, @r)", ("@u", s.UserId), ("@o", s.OrgId), ("@r", s.RoleId));
@@ -306,7 +306,7 @@ namespace IncidentReporter.Tests
             int soon, tomorrow;
             using (var db = TestEnv.OpenDb())
             {
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[{\"EnableTniNominationButton\":true}]', '[]')", ("@o", s.OrgId));
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[{\"EnableTniNominationButton\":true}]', '[]')", ("@o", s.OrgId));
                 int course = Convert.ToInt32(Scalar(db, "INSERT INTO courses (organisation_id, status) VALUES (@o, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
                 soon = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B1', 5, UTC_DATE() + INTERVAL 2 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
                 tomorrow = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B2', 5, UTC_DATE() + INTERVAL 1 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
@@ -329,7 +329,7 @@ namespace IncidentReporter.Tests
             string uid = "PTW-RR-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             using (var db = TestEnv.OpenDb())
             {
-                Scalar(db, "INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates, ptw_preferences) VALUES (@o, 0, 0, 0, '{\"PtwReminderForClosingInMinutes\":30,\"ClosableStatus\":[1]}')", ("@o", s.OrgId));
+                Scalar(db, "DELETE FROM ptw_organisation_preference WHERE organisation_id = @o; INSERT INTO ptw_organisation_preference (organisation_id, enable_auto_close, enable_auto_suspend, enable_auto_updates, ptw_preferences) VALUES (@o, 0, 0, 0, '{\"PtwReminderForClosingInMinutes\":30,\"ClosableStatus\":[1]}')", ("@o", s.OrgId));
                 Scalar(db, @"INSERT INTO permit_to_work (organisation_id, site_id, ptw_uid, ptw_status, is_online, status, ptw_end_date, ptw_end_time)
                     VALUES (@o, @s, @u, 1, 1, 1, DATE(UTC_TIMESTAMP() + INTERVAL 30 MINUTE), TIME(UTC_TIMESTAMP() + INTERVAL 30 MINUTE))", ("@o", s.OrgId), ("@s", s.SiteA), ("@u", uid));
             }
@@ -370,7 +370,7 @@ namespace IncidentReporter.Tests
             string email = "weekly." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
             using (var db = TestEnv.OpenDb())
             {
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
                 Scalar(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@a, @u), (@b, @u)", ("@a", s.SiteA), ("@b", s.SiteB), ("@u", s.UserId));
                 Scalar(db, "INSERT INTO organisation_settings (organisation_id, additional_settings, created, modified) VALUES (@o, @a, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@o", s.OrgId),
                     ("@a", "{\"SummaryEmail\":[{\"SummaryEmailId\":1,\"RolesToSend\":[],\"EmailTemplateHtmlPath\":\"WeeklySummary.html\"}],"
@@ -394,7 +394,7 @@ namespace IncidentReporter.Tests
             string email = "monthly." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
             using (var db = TestEnv.OpenDb())
             {
-                Scalar(db, "INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
+                Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences, enable_summary_email) VALUES (@o, '[]', '[]', 1)", ("@o", s.OrgId));
                 Scalar(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@a, @u)", ("@a", s.SiteA), ("@u", s.UserId));
                 Scalar(db, "INSERT INTO organisation_settings (organisation_id, additional_settings, created, modified) VALUES (@o, @a, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@o", s.OrgId),
                     ("@a", "{\"SummaryEmail\":[{\"SummaryEmailId\":2,\"RolesToSend\":[],\"EmailTemplateHtmlPath\":\"MonthlyReport.html\",\"ExternalUserEmails\":[\"" + email + "\"]}]}"));

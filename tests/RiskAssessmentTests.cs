@@ -24,7 +24,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO risk_assessment_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Draft', 'Drafted', 1, 1), (@o, 'Submitted', 'Submitted', 2, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""HiraUIDFormatOptions"":{""Attributes"":[""H_SSC"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""HiraUIDFormatOptions"":{""Attributes"":[""H_SSC"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');", db);
                 cmd.Parameters.AddWithValue("@o", s.OrgId);
                 cmd.ExecuteNonQuery();
                 draft = Convert.ToInt32(new MySqlCommand("SELECT id FROM risk_assessment_statuses WHERE organisation_id = " + s.OrgId + " AND name = 'Draft'", db).ExecuteScalar());

@@ -20,7 +20,7 @@ namespace IncidentReporter.Tests
             {
                 var cmd = new MySqlCommand(@"INSERT INTO safety_kaizen_organisation_statuses (organisation_id, name, past_tense_name, position, status)
                     VALUES (@o, 'Draft', 'Drafted', 1, 1), (@o, 'Open', 'Opened', 2, 1);
-                    INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""SafetyKaizenUIDFormatOptions"":{""Attributes"":[""SK"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[{""SafetyKaizenUIDFormatOptions"":{""Attributes"":[""SK"",""FiveDigitSerialNumber""],""Separator"":""/""}}]');
                     SELECT id FROM safety_kaizen_organisation_statuses WHERE organisation_id = @o AND position = 2;", db);
                 cmd.Parameters.AddWithValue("@o", s.OrgId);
                 open = System.Convert.ToInt32(cmd.ExecuteScalar());

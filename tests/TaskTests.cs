@@ -18,7 +18,7 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
             {
                 new MySqlCommand("UPDATE organisations SET short_code = 'TST' WHERE id = " + s.OrgId
-                    + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId
+                    + "; DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId
                     + ", '[{\"TaskUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"Ta_SSC\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')"
                     + "; INSERT INTO task_statuses (organisation_id, name, past_tense_name, status, v_status, closable_status) VALUES ("
                     + s.OrgId + ", 'Open', 'Open', 1, 0, '0'), (" + s.OrgId + ", 'Assigned', 'Assigned', 1, 0, '0')", db).ExecuteNonQuery();

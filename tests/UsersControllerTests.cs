@@ -26,7 +26,7 @@ namespace IncidentReporter.Tests
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                                  "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
-                                 "INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
+                                 "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
                 companyId = Convert.ToInt32(new MySqlCommand("INSERT INTO ptw_companies (company_name, company_type_id, organisation_id, status, is_active) VALUES ('Hand Ltd', 1, "
                                                              + s.OrgId + ", 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
             }

@@ -35,7 +35,7 @@ namespace IncidentReporter.Tests
                     "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", LAST_INSERT_ID(), UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); " +
                     "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                     "INSERT INTO organisation_settings (organisation_id, user_consent_required) VALUES (" + s.OrgId + ", 0); " +
-                    "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]'); " +
+                    "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[]'); " +
                     "INSERT INTO ptw_companies (company_name, company_type_id, organisation_id, status, is_active) VALUES ('Gate Ltd', 1, " + s.OrgId + ", 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
                 categoryId = Convert.ToInt32(new MySqlCommand("SET @m = (SELECT id FROM mimeto_modules WHERE name = 'Visitor Management' LIMIT 1); " +
                                  "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES (" + s.OrgId + ", @m, 'Guest', 'GU', 1, '{\"Sections\":[]}'); SET @c = LAST_INSERT_ID(); " +

@@ -30,7 +30,7 @@ namespace IncidentReporter.Tests
                         + s.OrgId + ", '" + names[i] + "', '" + names[i] + "', " + (i + 1) + ", 1)");
                 submitStatusId = Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = "
                     + s.OrgId + " AND position = 2", db).ExecuteScalar());
-                Insert(db, "INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[{\"WorkPermitUIDFormatOptions\":"
+                Insert(db, "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[{\"WorkPermitUIDFormatOptions\":"
                     + "{\"Attributes\":[\"WP_SSC\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')");
             }
 

@@ -30,7 +30,7 @@ namespace IncidentReporter.Tests
                 // The organisation prints its permits through its report template (JsReport).
                 scalar("INSERT INTO org_module_jsreport_templates (organisation_id, module_id, category_id, template_id, template_name, file_extension, status) VALUES ("
                     + s.OrgId + ", " + moduleId + ", " + categoryId + ", 'permit-v2', 'permit-v2', 'pdf', 1)");
-                scalar("INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId
+                scalar("DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (" + s.OrgId
                     + ", '[{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]', '[]')");
             }
             WorkflowRecordJob.AddWorkflow(s, "Work Permit V2");
