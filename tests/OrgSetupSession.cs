@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace IncidentReporter.Tests
@@ -58,15 +59,17 @@ namespace IncidentReporter.Tests
             Assert.True(signedIn.Status == 200 && !string.IsNullOrEmpty(s.Token), "POST Login: " + TestEnv.Show(signedIn));
             using (var db = TestEnv.OpenDb())
                 s.RoleId = Convert.ToInt32(new MySqlCommand("SELECT mimeto_role_id FROM user_mimeto_role WHERE user_id = " + s.UserId + " AND org_id = " + s.OrgId + " LIMIT 1", db).ExecuteScalar());
-            s.SiteA = s.AddSite("North " + tag);
-            s.SiteB = s.AddSite("South " + tag);
+            s.SiteA = AddSite(s.OrgId, s.Token, "North " + tag);
+            s.SiteB = AddSite(s.OrgId, s.Token, "South " + tag);
             return s;
         }
 
-        int AddSite(string name)
+        /// <summary>A site of the organisation (POST IncidentLocations, active, with the short code given), open to its creator.</summary>
+        public static int AddSite(int orgId, string token, string name, string shortCode = null)
         {
-            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent("{\"LocationName\":\"" + name + "\",\"IsActive\":1}"), "Request" } };
-            var created = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Organisations/" + OrgId + "/IncidentLocations", form, Token)).GetAwaiter().GetResult();
+            string request = JsonConvert.SerializeObject(new { LocationName = name, SiteShortCode = shortCode, IsActive = 1 });
+            Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent(request), "Request" } };
+            var created = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Organisations/" + orgId + "/IncidentLocations", form, token)).GetAwaiter().GetResult();
             Assert.True((string)created.Body?["Status"] == "Success", "POST IncidentLocations: " + TestEnv.Show(created));
             return (int)created.Body["Data"]["Id"];
         }

@@ -39,8 +39,7 @@ namespace IncidentReporter.Tests
                     : Convert.ToInt32(scalar("INSERT INTO mimeto_modules (name, status) VALUES ('" + moduleName + "', 1); SELECT LAST_INSERT_ID();"));
                 int categoryId = Convert.ToInt32(scalar("INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES ("
                     + OrgId + ", " + moduleId + ", 'General', 'GEN', 1, '{}'); SELECT LAST_INSERT_ID();"));
-                int siteId = Convert.ToInt32(scalar("INSERT INTO incident_locations (organisation_id, location_name, short_code, status, is_active) VALUES ("
-                    + OrgId + ", 'North Yard', 'NY', 1, 1); SELECT LAST_INSERT_ID();"));
+                int siteId = OrgSetupSession.AddSite(OrgId, Token, "North Yard", "NY");
                 scalar("UPDATE organisations SET short_code = 'PT' WHERE id = " + OrgId);
                 string flags = "[{\"mimetoModuleId\":" + moduleId + ",\"" + uidFormatFlag + "\":{\"Attributes\":[\"OrganisationShortCode\",\"" + typeCodeAttribute
                     + "\",\"CurrentYear\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]";
