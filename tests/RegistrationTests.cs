@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
@@ -26,6 +27,10 @@ namespace IncidentReporter.Tests
             });
             Assert.True(registered.Status == 200, "POST Register: " + TestEnv.Show(registered));
             int userId = (int)registered.Body["Data"]["Id"];
+            // Sign-ups at the same moment all go through (Register's role inserts do not deadlock one another).
+            var together = await Task.WhenAll(Enumerable.Range(0, 5).Select(i => TestEnv.CallApi(HttpMethod.Post, "Register",
+                new { FirstName = "Asha", Email = i + email, Password = "Secret#123", OrganisationName = "Rao Works " + i + " " + DateTime.UtcNow.Ticks })));
+            Assert.All(together, r => Assert.True((string)r.Body?["Status"] == "Success", "POST Register (at once): " + TestEnv.Show(r)));
 
             var wrong = await TestEnv.CallApi(HttpMethod.Post, "Login", new { Email = email, Password = "not-it" });
             Assert.True(wrong.Status == 400, "POST Login (wrong password): " + TestEnv.Show(wrong));
