@@ -25,7 +25,7 @@ namespace IncidentReporter.Tests
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                                  "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
-                                 "INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
+                                 "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
             var owners = await TestEnv.CallApi(HttpMethod.Post, "Users", new { OrgId = new[] { s.OrgId }, PageNumber = 1, PageLimit = 10 }, s.Token);
             Assert.True((string)owners.Body?["Status"] == "Success", "POST Users by the owner, of no company: " + TestEnv.Show(owners));
             var company = await ContractorsTests.SendForm(HttpMethod.Post, "Organisations/" + s.OrgId + "/Contractors", new { CompanyName = "Hand Ltd", CompanyShortCode = "HL", IsActive = 1, SiteIds = new[] { s.SiteA } }, null, s.Token);
