@@ -19,7 +19,7 @@ namespace IncidentReporter.Tests
         {
             string[] names = { "Tickets", "HIRA", "MOC", "Work Permit", "Audit Management", "Audit V2", "Setup", "Departments" };
             string name = "First Records " + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var s = OrgSetupSession.SignUp(name, names);
+            var s = OrgSetupSession.SignUp(name, names.Concat(new[] { "Organisations" }).ToArray());
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("INSERT INTO packages (name) VALUES ('Paid " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); "
                     + "INSERT INTO package_features (package_id, feature_id, feature_threshold, enabled) VALUES (@p, 3, '10', 1); "
@@ -66,6 +66,14 @@ namespace IncidentReporter.Tests
             await post(audit + "Workflows/States/Types", new { Names = new[] { "Open" } });
             await post(audit + "Workflows", new { Transitions = new[] { new { FromStateName = (string)null, ToStateName = "Open", TriggerName = "Create", TriggerDisplayName = "Create", TransitionType = 1, ActorRules = new object[0] } } });
             await post(org + "AuditV2", new { SiteId = s.SiteA, CategoryId = auditType, StartTrigger = "Create", Checks = checks });
+            // The work permit's record-number format has no generator: the product's staff set it (admin portal, PUT PageFlags).
+            string admin = "root." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            TestEnv.RunProgram("out/reminder/IncidentReporter.RenewalReminder.exe", new[] { "ADMIN_SETUP", admin, "Admin#2026pass" });
+            string staff = (string)(await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = admin, Password = "Admin#2026pass" })).Body.SelectToken("$..Token");
+            var flags = JArray.Parse((string)(await TestEnv.CallApi(HttpMethod.Get, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", null, staff)).Body.SelectToken("$..PageFlags"));
+            flags.Add(JObject.Parse("{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"WP_SSC\",\"CurrentYear\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}"));
+            var flagsSet = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", new { OrgId = s.OrgId, PageFlags = flags.ToString() }, staff);
+            Assert.True((string)flagsSet.Body?["Status"] == "Success", "PUT Dashboard/Organisations/{orgId}/PageFlags: " + TestEnv.Show(flagsSet));
             int permitType = (int)(await post(org + "WorkPermit/Category", new { CategoryName = "Hot Work", SiteIds = new[] { s.SiteA } }))["categoryId"];
             var permitStatuses = (await TestEnv.CallApi(HttpMethod.Get, org + "WorkPermit/Statuses", null, s.Token)).Body;
             await post(org + "WorkPermit", new
@@ -74,7 +82,6 @@ namespace IncidentReporter.Tests
                 Location = "Boiler room", Description = "Weld the header", StartDate = "2026-12-15", EndDate = "2026-12-15", StartTime = "08:00:00", EndTime = "17:00:00",
                 Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } }, Checks = checks
             });
-
         }
     }
 }
