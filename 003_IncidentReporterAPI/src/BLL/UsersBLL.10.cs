@@ -318,7 +318,7 @@ namespace IncidentReporter.API.BLL
                 var userOrgDivisionDetails = userDivisions != null && userDivisions.Count > 0 ? String.Join(", ", userDivisions.Select(division => division.DivisionName).ToList()) : String.Empty;
 
                 var siteLocations = incidentSites != null && incidentSites.Count > 0 ? String.Join(", ", incidentSites.Select(site => site.LocationName).ToList()) : String.Empty;
-                var isConsentRequired = orgSettings.IsConsentRequired;
+                var isConsentRequired = orgSettings?.IsConsentRequired ?? false;
                 var isUserConsentRecordPresent = _repo.IsUserConsentRecordPresent(userId, organisation.Id.Value);
                 var portalUserFullName = regRequest.FirstName + " " + regRequest.LastName;
                 var portalUserMobileNumber = regRequest.CountryCode + regRequest.MobileNumber;
