@@ -173,7 +173,8 @@ namespace IncidentReporter.API.BLL
                         IsPortalUser = false,
                         Role = Role.AppUser,
                         IsSelectAll = regRequest.IsSelectAll,
-                        IsSelectAllFieldStaff = regRequest.IsSelectAllFieldStaff
+                        IsSelectAllFieldStaff = regRequest.IsSelectAllFieldStaff,
+                        IsActive = true
                     };
                     userOrganisation.Id = _repo.InsertUserOrganisation(userOrganisation);
                 }
