@@ -11,10 +11,11 @@ namespace IncidentReporter.Tests
     public class UsersControllerTests
     {
         /// <summary>
-        /// The owner of a paying organisation (an invoice running today, its settings and preferences) lists its users
-        /// while of no company, adds a contractor company (POST Contractors: no company type) and a user of it with a
-        /// site and an access-control role; the user is listed, read, changed, gets a QR code PDF, is deleted and then
-        /// no longer found; a user without a company is refused.
+        /// The owner of a paying organisation (an invoice running today, its preferences; no organisation settings, which
+        /// are optional) lists its users while of no company, adds a contractor company (POST Contractors: no company
+        /// type) and a user of it with a site and an access-control role, who is mailed by the sender (004); the user is
+        /// listed, read, changed, gets a QR code PDF, is deleted and then no longer found; a user without a company is
+        /// refused.
         /// </summary>
         [Fact]
         public async Task UserIsCreatedListedChangedAndDeleted()
@@ -24,7 +25,6 @@ namespace IncidentReporter.Tests
                 new MySqlCommand("INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
-                                 "INSERT INTO organisation_settings (organisation_id, user_consent_required, additional_settings) VALUES (" + s.OrgId + ", 0, '{}'); " +
                                  "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
             var owners = await TestEnv.CallApi(HttpMethod.Post, "Users", new { OrgId = new[] { s.OrgId }, PageNumber = 1, PageLimit = 10 }, s.Token);
             Assert.True((string)owners.Body?["Status"] == "Success", "POST Users by the owner, of no company: " + TestEnv.Show(owners));
@@ -32,6 +32,7 @@ namespace IncidentReporter.Tests
             int companyId = (int)company.Body["Data"]["Contractor"]["Id"];
             string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
             string mobile = "77009" + new Random().Next(10000, 99999);
+            int id;
             Func<string, object> user = first => new
             {
                 FirstName = first, LastName = "Hand " + tag, Email = "lee." + tag + "@example.test", CountryCode = "+44", MobileNumber = mobile,
@@ -39,9 +40,16 @@ namespace IncidentReporter.Tests
                 ResponsibleDivisionsArray = new object[0], IsActive = true
             };
 
-            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", user("Lee"), s.Token);
-            Assert.True(created.Status == 200 && (string)created.Body["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(created));
-            int id = (int)created.Body["Data"]["User"]["Id"];
+            using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+            {
+                var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", user("Lee"), s.Token);
+                Assert.True(created.Status == 200 && (string)created.Body["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(created));
+                id = (int)created.Body["Data"]["User"]["Id"];
+                Func<bool> mailed = () => TestEnv.StandInRequests().Any(r => ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
+                    ((string)r["body"] ?? "").Contains("lee." + tag + "@example.test"));
+                for (var deadline = DateTime.UtcNow.AddSeconds(480); DateTime.UtcNow < deadline && !mailed();) await Task.Delay(500);
+                Assert.True(mailed(), "no gateway mail to the added user; sender output:\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
+            }
 
             var listed = await TestEnv.CallApi(HttpMethod.Get, "PortalUsers?OrgId=" + s.OrgId + "&LocationId=" + s.SiteA + "&PageNumber=1&PageLimit=20", null, s.Token);
             Assert.Contains(listed.Body.SelectTokens("$.Data.Users[*].Id"), x => (int)x == id);
@@ -64,6 +72,30 @@ namespace IncidentReporter.Tests
             var companyless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes",
                 new { FirstName = "Ann", LastName = "Other", Email = "ann." + tag + "@example.test", RoleIds = new[] { 2 } }, s.Token);
             Assert.True((string)companyless.Body.SelectToken("$.Data.error") == "Company Id is required", "POST AddAllUserTypes without a company: " + TestEnv.Show(companyless));
+        }
+
+        /// <summary>
+        /// Two app users added by the owner of a paying organisation (POST AddAppUser, each on a site) are active members:
+        /// the organisation's stats over its two sites count them (GET OrganisationStats).
+        /// </summary>
+        [Fact]
+        public async Task AppUsersAreCountedInOrganisationStats()
+        {
+            var s = OrgSetupSession.Create("Users", "Dashboard");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); " +
+                                 "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId, db).ExecuteNonQuery();
+            foreach (int site in new[] { s.SiteA, s.SiteB })
+            {
+                var added = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAppUser", new
+                {
+                    DisplayName = "Field " + site, CountryCode = "+44", MobileNumber = "77008" + new Random().Next(10000, 99999), IncidentSitesArray = new[] { site }, IncidentSites = new object[0]
+                }, s.Token);
+                Assert.True(added.Status == 200 && (string)added.Body["Status"] == "Success", "POST AddAppUser: " + TestEnv.Show(added));
+            }
+            var stats = await TestEnv.CallApi(HttpMethod.Get, "Organisation/" + s.OrgId + "/OrganisationStats?IncidentLocationId=" + s.SiteA + "&IncidentLocationId=" + s.SiteB +
+                "&FromDate=" + DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd") + "&ToDate=" + DateTime.UtcNow.ToString("yyyy-MM-dd"), null, s.Token);
+            Assert.True((int?)stats.Body?.SelectToken("$.Data.OrgStats[0].AppUsers") == 2, "GET OrganisationStats: " + TestEnv.Show(stats));
         }
     }
 }
