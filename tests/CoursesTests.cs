@@ -15,7 +15,8 @@ namespace IncidentReporter.Tests
         // A signed-in owner of a licensed organisation with rights on Courses and the Training register creates a course (a form whose "Request" field
         // carries the course), schedules a batch of it with himself as participant, lists and reads them, changes the batch,
         // exports the batch's QR PDF and its participants list, records a training need of the course (enabled, with a
-        // remark), and deletes the batch and the course; a course sent without its IsOnlineTraining flag is refused.
+        // remark) for his Admin role, whose system batch takes him as participant, and deletes the batch and the course;
+        // a course sent without its IsOnlineTraining flag is refused.
         [Fact]
         public async Task CourseAndBatchAreCreatedListedChangedExportedAndDeleted()
         {
@@ -75,10 +76,13 @@ namespace IncidentReporter.Tests
 
             var participants = await TestEnv.CallApi(HttpMethod.Get, batches + "/" + batchId + "/ExportBatchParticipants", null, s.Token);
             Assert.True((string)participants.Body?["Status"] == "Success", "GET ExportBatchParticipants: " + TestEnv.Show(participants));
-            var tni = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/TrainingNeedIdentification", new { TniName = "TNI " + code,
+            var tni = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/TrainingNeedIdentification", new { TniName = "TNI " + code, RoleIds = new[] { s.RoleId },
                 StartDate = DateTime.UtcNow.AddDays(5), CourseDetails = new[] { new { CourseId = courseId, CourseName = "Work at height", IsEnabled = 1, Remark = "new joiners" } } }, s.Token);
             var tniRead = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/TrainingNeedIdentification/" + tni.Body?.SelectToken("$.Data.TniId"), null, s.Token);
             Assert.True((int?)tniRead.Body?.SelectToken("$..IsEnabled") == 1 && tniRead.Body.ToString().Contains("new joiners"), "TNI: " + TestEnv.Show(tniRead));
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(s.UserId + "", new MySqlCommand("SELECT GROUP_CONCAT(COALESCE(bp.user_id, 'NULL')) FROM batch_participants bp JOIN course_batches cb ON cb.id = bp.batch_id WHERE cb.training_need_identification_id = "
+                    + tni.Body?.SelectToken("$.Data.TniId"), db).ExecuteScalar() + "");
 
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, batches + "/" + batchId, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Batches/{id}: " + TestEnv.Show(deleted));

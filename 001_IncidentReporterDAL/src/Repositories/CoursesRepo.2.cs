@@ -963,7 +963,7 @@ namespace IncidentReporter.DAL.Repositories
                 var rows = batchParticipants.Select(p => new
                 {
                     BatchId = p.BatchId != 0 ? p.BatchId : p.CourseBatchesId,
-                    UserId = p.UserId != 0 ? p.UserId : p.ParticipantId,
+                    UserId = p.UserId.GetValueOrDefault() != 0 || p.ParticipantId == 0 ? p.UserId : p.ParticipantId,
                     p.ParticipantCourseStatus,
                     p.ParticipantName,
                     p.EmpCode,
