@@ -113,9 +113,11 @@ namespace IncidentReporter.Tests
 
         /// <summary>
         /// Events that the API publishes (HIRA_APPROVAL_INVITATION_NOTIFICATION, NOTIFICATION_FOR_PSSR_ASSIGNMENT,
-        /// PASSWORD_RESET, BULK_EXPORT_READY, INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION of an incident-management
-        /// record, which no route makes on its own), with the arguments their publishers add, each reach their Notifier
-        /// method and end in a mail whose template's placeholders are all filled.
+        /// NOTIFICATION_FOR_SAFETY_KAIZEN_VALIDATED, PASSWORD_RESET, BULK_EXPORT_READY,
+        /// INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION of an incident-management record, which no route makes on its
+        /// own), with the arguments their publishers add, each reach their Notifier method and end in a mail whose
+        /// template's placeholders are all filled; the PSSR and safety kaizen mails link to their record (one portal
+        /// base, then the organisation and the record).
         /// </summary>
         [Fact]
         public void PublishedEventsAreMailedWithTheirTemplatesFilled()
@@ -134,6 +136,7 @@ namespace IncidentReporter.Tests
             {
                 new { Name = "HIRA_APPROVAL_INVITATION_NOTIFICATION", Mark = "HIRA-" + tag, Args = new object[] { "UserIds", users, "CreatorName", "Ann", "HiraId", "1", "HiraUid", "HIRA-" + tag, "SiteName", "North", "OrganisationName", "Org", "OrgId", org.OrgId, "InitiatedById", org.UserId } },
                 new { Name = "NOTIFICATION_FOR_PSSR_ASSIGNMENT", Mark = "PSSR-" + tag, Args = new object[] { "UserIds", users, "PssrId", 1, "PssrUid", "PSSR-" + tag, "OrganisationName", "Org", "SiteName", "North", "CreatedByUserName", "Ann", "OrgId", org.OrgId } },
+                new { Name = "NOTIFICATION_FOR_SAFETY_KAIZEN_VALIDATED", Mark = "SK-" + tag, Args = new object[] { "SafetyKaizenId", "7", "RecipientIds", users, "SiteName", "North", "SafetyKaizenUid", "SK-" + tag, "OrgId", org.OrgId, "OrganisationName", "Org", "CreatedByName", "Ann", "Status", "Validated", "Comment", "Fine" } },
                 new { Name = "PASSWORD_RESET", Mark = "Pw" + tag, Args = new object[] { "DisplayName", "Ann", "Password", "Pw" + tag, "Email", email, "OrganisationId", org.OrgId } },
                 new { Name = "INCIDENT_INVESTIGATION_INPROGRESS_NOTIFICATION", Mark = "IM-" + tag, Args = new object[] { "UserId", org.UserId, "IncidentId", incident, "OrgId", org.OrgId, "PreviousApproverName", "Ann" } },
                 new { Name = "BULK_EXPORT_READY", Mark = "export-" + tag, Args = new object[] { "UserId", org.UserId, "DownloadLink", "http://127.0.0.1/export-" + tag } },
@@ -163,6 +166,9 @@ namespace IncidentReporter.Tests
                     string log = sender.Output;
                     Assert.True(!unsent().Any(), "not mailed filled: " + string.Join(", ", unsent()) + "; sender output:\n" +
                         (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
+                    string mails = string.Join("\n", TestEnv.StandInRequests().Select(r => (string)r["body"] ?? ""));
+                    Assert.Matches("PSSR-" + tag + ";.*; Link: http://[^/;]+/pssr/" + org.OrgId + "/1;", mails);
+                    Assert.Matches("SK-" + tag + ";.*; Safety Kaizen Link: http://[^/;]+/safety-kaizen/" + org.OrgId + "/7;", mails);
                 }
             }
             finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
