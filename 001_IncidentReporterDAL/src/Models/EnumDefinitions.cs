@@ -824,6 +824,7 @@ namespace IncidentReporter.DAL.Models
         Planned,
         Draft,
         Completed,
+        Closed,
     }
 
 /// <summary>
