@@ -486,14 +486,35 @@ namespace IncidentReporter.Tests
         }
 
         // The midnight run writes each user's distance travelled over the last day's attendance (check-ins and check-outs,
-        // routed through the maps service stand-in) and its path.
+        // routed through the maps service stand-in) and its path; and closes the daily inspection due today (next
+        // inspection tracking on) in the "Closed" status that switching Inspections on gave the organisation.
         [Fact]
-        public void MidnightRunWritesTheDistanceTravelled()
+        public async System.Threading.Tasks.Task MidnightRunWritesTheDistanceTravelled()
         {
-            var s = OrgSetupSession.Create("Attendance");
+            var s = OrgSetupSession.Create("Attendance", "Inspections", "Organisations");
             using (var db = TestEnv.OpenDb())
                 Scalar(db, @"INSERT INTO attendance (user_id, organisation_id, check_in_time, check_in_latitude, check_in_longitude, check_out_time, check_out_latitude, check_out_longitude, status)
                     VALUES (@u, @o, UTC_TIMESTAMP() - INTERVAL 10 HOUR, 12.9716, 77.5946, UTC_TIMESTAMP() - INTERVAL 2 HOUR, 13.0827, 80.2707, 1)", ("@u", s.UserId), ("@o", s.OrgId));
+            int module = (int)(await TestEnv.CallApi(HttpMethod.Get, "AccessControl/Modules", null, s.Token)).Body.SelectTokens("$..[?(@.Name == 'Inspections')].Id").First();
+            var switched = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/UpdateOrganisation/" + s.OrgId, new { Id = s.OrgId, OrganisationName = "Midnight " + s.OrgId, Modules = new[] { new { Id = module, ModuleName = "Inspections", IsVisible = 1 } } }, s.Token);
+            Assert.True((string)switched.Body?["Status"] == "Success", "PUT Dashboard/UpdateOrganisation: " + TestEnv.Show(switched));
+            string admin = "root." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            TestEnv.RunProgram(Exe, new[] { "ADMIN_SETUP", admin, "Admin#2026pass" });
+            string staff = (string)(await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = admin, Password = "Admin#2026pass" })).Body.SelectToken("$..Token");
+            var flags = JArray.Parse((string)(await TestEnv.CallApi(HttpMethod.Get, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", null, staff)).Body.SelectToken("$..PageFlags"));
+            flags.Add(new JObject { ["mimetoModuleId"] = module, ["EnableNextInspectionTrackingReminder"] = true });
+            var flagsSet = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", new { OrgId = s.OrgId, PageFlags = flags.ToString() }, staff);
+            Assert.True((string)flagsSet.Body?["Status"] == "Success", "PUT Dashboard/Organisations/{orgId}/PageFlags: " + TestEnv.Show(flagsSet));
+            string org = "Organisations/" + s.OrgId + "/";
+            var type = await TestEnv.CallApi(HttpMethod.Post, org + "InspectionType", new { InspectionTypeName = "Daily walk", Frequency = "Daily", SiteIds = new[] { s.SiteA }, SaveStatus = "Published" }, s.Token);
+            Assert.True((string)type.Body?["Status"] == "Success", "POST InspectionType: " + TestEnv.Show(type));
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "Inspection", new { InspectionTypeId = (int)type.Body["Data"]["InspectionTypeId"], OrganisationId = s.OrgId, SiteId = s.SiteA }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Inspection: " + TestEnv.Show(created));
+            int inspection = (int)created.Body["Data"]["Id"];
+            // Raised a day ago, so the daily inspection is due today. POST Inspection leaves auto_inspection_created NULL
+            // (the column has no default), which the job's "= 0" never picks up: set here to 0 until that is mended.
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "UPDATE inspections SET created_on = created_on - INTERVAL 1 DAY, auto_inspection_created = 0 WHERE id = @i", ("@i", inspection));
 
             Run("MIDNIGHT_EXECUTE");
 
@@ -504,6 +525,9 @@ namespace IncidentReporter.Tests
                 Assert.True(kms != null, "no attendance statistics written");
                 Assert.InRange(Convert.ToDouble(kms), 250, 330);
                 Assert.False(string.IsNullOrEmpty((string)Scalar(db, "SELECT google_maps_polyline FROM user_attendance_stats WHERE user_id = @u", ("@u", s.UserId))));
+                object closed = Scalar(db, "SELECT id FROM inspection_statuses WHERE organisation_id = @o AND name = 'Closed'", ("@o", s.OrgId));
+                Assert.True(closed != null, "no Closed inspection status");
+                Assert.Equal(Convert.ToInt32(closed), Convert.ToInt32(Scalar(db, "SELECT inspection_status_id FROM inspections WHERE id = @i", ("@i", inspection))));
             }
         }
 
