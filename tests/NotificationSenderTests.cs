@@ -89,7 +89,7 @@ namespace IncidentReporter.Tests
         /// <summary>
         /// A support request of an organisation's owner (POST Organisations/{orgId}/EmailSupport) is queued as
         /// SUPPORT_EMAIL_NOTIFICATION; the running sender (004) mails it, on its template, to product support through the
-        /// gateway stand-in.
+        /// gateway stand-in, with the two files the request carried (which the API keeps in its site folder) attached.
         /// </summary>
         [Fact]
         public async Task SupportRequestIsMailedThroughTheGateway()
@@ -98,14 +98,17 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
             string text = "The export hangs " + Guid.NewGuid().ToString("N");
+            var files = new[] { "%PDF-1.4 screen " + text, "log line " + text }.Select(f => System.Text.Encoding.UTF8.GetBytes(f)).ToArray();
             using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
             {
                 var sent = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmailSupport", (Func<HttpContent>)(() =>
-                    new MultipartFormDataContent { { new StringContent(text), "Description" }, { new StringContent("High"), "Severity" } }), s.Token);
+                    new MultipartFormDataContent { { new StringContent(text), "Description" }, { new StringContent("High"), "Severity" },
+                    { new ByteArrayContent(files[0]), "file1", "screen.pdf" }, { new ByteArrayContent(files[1]), "file2", "log.txt" } }), s.Token);
                 Assert.True((string)sent.Body?["Status"] == "Success", "POST EmailSupport: " + TestEnv.Show(sent));
 
                 Func<bool> mailed = () => TestEnv.StandInRequests().Any(r => ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
-                    ((string)r["body"] ?? "").Contains(text) && ((string)r["body"] ?? "").Contains("support request (High)"));
+                    ((string)r["body"] ?? "").Contains(text) && ((string)r["body"] ?? "").Contains("support request (High)") &&
+                    files.All(f => ((string)r["body"]).Contains(Convert.ToBase64String(f))));
                 for (var deadline = DateTime.UtcNow.AddSeconds(480); DateTime.UtcNow < deadline && !mailed();) await Task.Delay(500);
                 Assert.True(mailed(), "no gateway mail with the support request; sender output:\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
             }
