@@ -2017,7 +2017,7 @@ CREATE TABLE IF NOT EXISTS `inspections` (
   `area_id` INT NULL,
   `asset_id` INT NULL,
   `asset_type_id` INT NULL,
-  `auto_inspection_created` VARCHAR(255) NULL,
+  `auto_inspection_created` TINYINT(1) NOT NULL DEFAULT 0,
   `company_id` INT NULL,
   `created_by` INT NULL,
   `created_on` DATETIME NULL,

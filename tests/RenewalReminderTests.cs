@@ -511,10 +511,9 @@ namespace IncidentReporter.Tests
             var created = await TestEnv.CallApi(HttpMethod.Post, org + "Inspection", new { InspectionTypeId = (int)type.Body["Data"]["InspectionTypeId"], OrganisationId = s.OrgId, SiteId = s.SiteA }, s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST Inspection: " + TestEnv.Show(created));
             int inspection = (int)created.Body["Data"]["Id"];
-            // Raised a day ago, so the daily inspection is due today. POST Inspection leaves auto_inspection_created NULL
-            // (the column has no default), which the job's "= 0" never picks up: set here to 0 until that is mended.
+            // Raised a day ago, so the daily inspection is due today.
             using (var db = TestEnv.OpenDb())
-                Scalar(db, "UPDATE inspections SET created_on = created_on - INTERVAL 1 DAY, auto_inspection_created = 0 WHERE id = @i", ("@i", inspection));
+                Scalar(db, "UPDATE inspections SET created_on = created_on - INTERVAL 1 DAY WHERE id = @i", ("@i", inspection));
 
             Run("MIDNIGHT_EXECUTE");
 
