@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace IncidentReporter.Tests
@@ -72,6 +73,22 @@ namespace IncidentReporter.Tests
             var created = Task.Run(() => TestEnv.CallApi(HttpMethod.Post, "Organisations/" + orgId + "/IncidentLocations", form, token)).GetAwaiter().GetResult();
             Assert.True((string)created.Body?["Status"] == "Success", "POST IncidentLocations: " + TestEnv.Show(created));
             return (int)created.Body["Data"]["Id"];
+        }
+
+        /// <summary>
+        /// A page flag that no module generator writes, added to the organisation's page flags as the product's staff do:
+        /// the operator's first admin (002 ADMIN_SETUP) signs in to the admin portal (POST Dashboard/Login) and saves the
+        /// flags with the one added (GET, then PUT Dashboard/Organisations/{orgId}/PageFlags).
+        /// </summary>
+        public async Task AddPageFlagAsStaff(JObject flag)
+        {
+            string admin = "root." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            TestEnv.RunProgram("out/reminder/IncidentReporter.RenewalReminder.exe", new[] { "ADMIN_SETUP", admin, "Admin#2026pass" });
+            string staff = (string)(await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = admin, Password = "Admin#2026pass" })).Body.SelectToken("$..Token");
+            var flags = JArray.Parse((string)(await TestEnv.CallApi(HttpMethod.Get, "Dashboard/Organisations/" + OrgId + "/PageFlags", null, staff)).Body.SelectToken("$..PageFlags"));
+            flags.Add(flag);
+            var flagsSet = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/Organisations/" + OrgId + "/PageFlags", new { OrgId, PageFlags = flags.ToString() }, staff);
+            Assert.True((string)flagsSet.Body?["Status"] == "Success", "PUT Dashboard/Organisations/{orgId}/PageFlags: " + TestEnv.Show(flagsSet));
         }
 
         static int InsertNamed(MySqlConnection db, string sql, string name)

@@ -498,13 +498,7 @@ namespace IncidentReporter.Tests
             int module = (int)(await TestEnv.CallApi(HttpMethod.Get, "AccessControl/Modules", null, s.Token)).Body.SelectTokens("$..[?(@.Name == 'Inspections')].Id").First();
             var switched = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/UpdateOrganisation/" + s.OrgId, new { Id = s.OrgId, OrganisationName = "Midnight " + s.OrgId, Modules = new[] { new { Id = module, ModuleName = "Inspections", IsVisible = 1 } } }, s.Token);
             Assert.True((string)switched.Body?["Status"] == "Success", "PUT Dashboard/UpdateOrganisation: " + TestEnv.Show(switched));
-            string admin = "root." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
-            TestEnv.RunProgram(Exe, new[] { "ADMIN_SETUP", admin, "Admin#2026pass" });
-            string staff = (string)(await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = admin, Password = "Admin#2026pass" })).Body.SelectToken("$..Token");
-            var flags = JArray.Parse((string)(await TestEnv.CallApi(HttpMethod.Get, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", null, staff)).Body.SelectToken("$..PageFlags"));
-            flags.Add(new JObject { ["mimetoModuleId"] = module, ["EnableNextInspectionTrackingReminder"] = true });
-            var flagsSet = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", new { OrgId = s.OrgId, PageFlags = flags.ToString() }, staff);
-            Assert.True((string)flagsSet.Body?["Status"] == "Success", "PUT Dashboard/Organisations/{orgId}/PageFlags: " + TestEnv.Show(flagsSet));
+            await s.AddPageFlagAsStaff(new JObject { ["mimetoModuleId"] = module, ["EnableNextInspectionTrackingReminder"] = true });
             string org = "Organisations/" + s.OrgId + "/";
             var type = await TestEnv.CallApi(HttpMethod.Post, org + "InspectionType", new { InspectionTypeName = "Daily walk", Frequency = "Daily", SiteIds = new[] { s.SiteA }, SaveStatus = "Published" }, s.Token);
             Assert.True((string)type.Body?["Status"] == "Success", "POST InspectionType: " + TestEnv.Show(type));

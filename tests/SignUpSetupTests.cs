@@ -67,13 +67,7 @@ namespace IncidentReporter.Tests
             await post(audit + "Workflows", new { Transitions = new[] { new { FromStateName = (string)null, ToStateName = "Open", TriggerName = "Create", TriggerDisplayName = "Create", TransitionType = 1, ActorRules = new object[0] } } });
             await post(org + "AuditV2", new { SiteId = s.SiteA, CategoryId = auditType, StartTrigger = "Create", Checks = checks });
             // The work permit's record-number format has no generator: the product's staff set it (admin portal, PUT PageFlags).
-            string admin = "root." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
-            TestEnv.RunProgram("out/reminder/IncidentReporter.RenewalReminder.exe", new[] { "ADMIN_SETUP", admin, "Admin#2026pass" });
-            string staff = (string)(await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = admin, Password = "Admin#2026pass" })).Body.SelectToken("$..Token");
-            var flags = JArray.Parse((string)(await TestEnv.CallApi(HttpMethod.Get, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", null, staff)).Body.SelectToken("$..PageFlags"));
-            flags.Add(JObject.Parse("{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"WP_SSC\",\"CurrentYear\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}"));
-            var flagsSet = await TestEnv.CallApi(HttpMethod.Put, "Dashboard/Organisations/" + s.OrgId + "/PageFlags", new { OrgId = s.OrgId, PageFlags = flags.ToString() }, staff);
-            Assert.True((string)flagsSet.Body?["Status"] == "Success", "PUT Dashboard/Organisations/{orgId}/PageFlags: " + TestEnv.Show(flagsSet));
+            await s.AddPageFlagAsStaff(JObject.Parse("{\"WorkPermitUIDFormatOptions\":{\"Attributes\":[\"WP_SSC\",\"CurrentYear\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}"));
             int permitType = (int)(await post(org + "WorkPermit/Category", new { CategoryName = "Hot Work", SiteIds = new[] { s.SiteA } }))["categoryId"];
             var permitStatuses = (await TestEnv.CallApi(HttpMethod.Get, org + "WorkPermit/Statuses", null, s.Token)).Body;
             await post(org + "WorkPermit", new
