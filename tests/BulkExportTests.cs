@@ -49,7 +49,7 @@ namespace IncidentReporter.Tests
             int exportId = (int)item["Id"];
 
             JToken export = null;
-            for (int i = 0; i < 60 && (string)export?["Status"] != "Processed"; i++)
+            for (int i = 0; i < 240 && (string)export?["Status"] != "Processed"; i++)
             {
                 await Task.Delay(500);
                 export = (await TestEnv.CallApi(HttpMethod.Get, exports + exportId, null, s.Token)).Body["Data"];

@@ -139,11 +139,16 @@ namespace ServiceStandIn
                 }
             }
             Batches[batch.Id] = batch;
-            // The client stores the batch id from this answer; the event follows once it had time to.
+            // The client stores the batch id from this answer and turns the event away until it has: the event is sent
+            // again until the client accepts it.
             Task.Run(async () =>
             {
-                await Task.Delay(1500);
-                await Notify("batch.completed", new { batch_id = batch.Id, completed_jobs = batch.Files.Count, failed_jobs = 0 });
+                for (int i = 0; i < 60; i++)
+                {
+                    await Task.Delay(1500);
+                    if (await Notify("batch.completed", new { batch_id = batch.Id, completed_jobs = batch.Files.Count, failed_jobs = 0 }))
+                        break;
+                }
             });
             json = new { batch_id = batch.Id, status = "queued" };
             return 201;
@@ -167,18 +172,24 @@ namespace ServiceStandIn
             await Notify("zip.completed", new { batch_id = batch.Id, task_id = batch.Id });
         }
 
-        static async Task Notify(string eventName, object data)
+        // Posts the event to the client's webhook; true when the client answers it with Status Success.
+        static async Task<bool> Notify(string eventName, object data)
         {
             string url = Environment.GetEnvironmentVariable("TASK_ENGINE_WEBHOOK_URL") ?? "http://127.0.0.1:8085/Internal/BulkExport/Webhook";
             var payload = JsonConvert.SerializeObject(new { @event = eventName, timestamp = DateTime.UtcNow.ToString("o"), data });
             try
             {
                 using (var client = new HttpClient())
-                    await client.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
+                {
+                    var response = await client.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
+                    string answer = await response.Content.ReadAsStringAsync();
+                    return response.IsSuccessStatusCode && answer.Contains("\"Success\"");
+                }
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine("ServiceStandIn task engine: " + ex.Message);
+                return false;
             }
         }
     }
