@@ -59,6 +59,13 @@ namespace IncidentReporter.Tests
             }
         }
 
+        /// <summary>The organisation's time zone (its timezone_code, as the jobs read it) and its date now.</summary>
+        static (TimeZoneInfo Zone, DateTime Today) OrgDate(MySqlConnection db, int orgId)
+        {
+            var zone = TimeZoneInfo.FindSystemTimeZoneById((string)Scalar(db, "SELECT t.timezone_code FROM organisations o JOIN timezones t ON o.timezone_id = t.id WHERE o.id = @o", ("@o", orgId)));
+            return (zone, TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date);
+        }
+
         [Fact]
         public void KpiEventsWriteAchievedNumbersAndRatings()
         {
@@ -288,7 +295,8 @@ namespace IncidentReporter.Tests
                 string flags = "[{\"mimetoModuleId\":" + module + ",\"EscalationMatrix\":[{\"CcRoleIds\":[],\"SendDaysAfterDueDate\":2,\"RecurringDays\":0,"
                     + "\"TemplateHtmlPath\":\"Templates/TaskEscalation.html\",\"EscalateOnStatuses\":[1]}]}]";
                 Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, @f, '[]')", ("@o", s.OrgId), ("@f", flags));
-                task = Convert.ToInt32(Scalar(db, "INSERT INTO tasks (organisation_id, task_title, task_uid, task_status, due_date, status) VALUES (@o, 'Fix the guard rail', 'TSK-RR-2', 1, UTC_DATE() - INTERVAL 2 DAY, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
+                task = Convert.ToInt32(Scalar(db, "INSERT INTO tasks (organisation_id, task_title, task_uid, task_status, due_date, status) VALUES (@o, 'Fix the guard rail', 'TSK-RR-2', 1, @d, 1); SELECT LAST_INSERT_ID();",
+                    ("@o", s.OrgId), ("@d", OrgDate(db, s.OrgId).Today.AddDays(-2))));
             }
 
             var queued = Run("TASK_ESCALATIONS");
@@ -360,8 +368,11 @@ namespace IncidentReporter.Tests
             {
                 Scalar(db, "DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags, preferences) VALUES (@o, '[{\"EnableTniNominationButton\":true}]', '[]')", ("@o", s.OrgId));
                 int course = Convert.ToInt32(Scalar(db, "INSERT INTO courses (organisation_id, status) VALUES (@o, 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId)));
-                soon = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B1', 5, UTC_DATE() + INTERVAL 2 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
-                tomorrow = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B2', 5, UTC_DATE() + INTERVAL 1 DAY + INTERVAL 10 HOUR, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course)));
+                // Start dates are stored in UTC: 10:00 of the organisation's day after tomorrow and of its tomorrow.
+                var (zone, today) = OrgDate(db, s.OrgId);
+                Func<int, DateTime> startsIn = days => TimeZoneInfo.ConvertTimeToUtc(today.AddDays(days).AddHours(10), zone);
+                soon = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B1', 5, @d, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course), ("@d", startsIn(2))));
+                tomorrow = Convert.ToInt32(Scalar(db, "INSERT INTO course_batches (course_id, batch_name, training_need_identification_id, start_date, batch_status, status) VALUES (@c, 'B2', 5, @d, 'SCHEDULED', 1); SELECT LAST_INSERT_ID();", ("@c", course), ("@d", startsIn(1))));
             }
 
             var queued = RunWithDotEnv("BRIDAZA_ORG_ID=" + s.OrgId + "\n", "BATCH_REMINDER_CRON");
