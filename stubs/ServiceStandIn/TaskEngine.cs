@@ -139,16 +139,11 @@ namespace ServiceStandIn
                 }
             }
             Batches[batch.Id] = batch;
-            // The client stores the batch id from this answer and turns the event away until it has: the event is sent
-            // again until the client accepts it.
+            // The client stores the batch id from this answer and turns the event away until it has; Notify sends it again.
             Task.Run(async () =>
             {
-                for (int i = 0; i < 60; i++)
-                {
-                    await Task.Delay(1500);
-                    if (await Notify("batch.completed", new { batch_id = batch.Id, completed_jobs = batch.Files.Count, failed_jobs = 0 }))
-                        break;
-                }
+                await Task.Delay(1500);
+                await Notify("batch.completed", new { batch_id = batch.Id, completed_jobs = batch.Files.Count, failed_jobs = 0 });
             });
             json = new { batch_id = batch.Id, status = "queued" };
             return 201;
@@ -172,24 +167,30 @@ namespace ServiceStandIn
             await Notify("zip.completed", new { batch_id = batch.Id, task_id = batch.Id });
         }
 
-        // Posts the event to the client's webhook; true when the client answers it with Status Success.
-        static async Task<bool> Notify(string eventName, object data)
+        // Posts the event to the client's webhook, again every 1.5 s (60 tries at most) until the client answers it with
+        // Status Success: the client may not have stored the batch id yet, and it throttles its callers by address (429).
+        static async Task Notify(string eventName, object data)
         {
             string url = Environment.GetEnvironmentVariable("TASK_ENGINE_WEBHOOK_URL") ?? "http://127.0.0.1:8085/Internal/BulkExport/Webhook";
             var payload = JsonConvert.SerializeObject(new { @event = eventName, timestamp = DateTime.UtcNow.ToString("o"), data });
-            try
+            for (int i = 0; i < 60; i++)
             {
-                using (var client = new HttpClient())
+                if (i > 0)
+                    await Task.Delay(1500);
+                try
                 {
-                    var response = await client.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
-                    string answer = await response.Content.ReadAsStringAsync();
-                    return response.IsSuccessStatusCode && answer.Contains("\"Success\"");
+                    using (var client = new HttpClient())
+                    {
+                        var response = await client.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
+                        string answer = await response.Content.ReadAsStringAsync();
+                        if (response.IsSuccessStatusCode && answer.Contains("\"Success\""))
+                            return;
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine("ServiceStandIn task engine: " + ex.Message);
-                return false;
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine("ServiceStandIn task engine: " + ex.Message);
+                }
             }
         }
     }
