@@ -63,10 +63,10 @@ namespace IncidentReporter.DAL.Helpers
         /// </summary>
         public static string GeneratePasswordFromRegex(string regex)
         {
-            bool hasDigit = Regex.IsMatch(regex, "(?=.*\\d)");
-            bool hasUpper = Regex.IsMatch(regex, "(?=.*[A-Z])");
-            bool hasLower = Regex.IsMatch(regex, "(?=.*[a-z])");
-            bool hasSpecial = Regex.IsMatch(regex, "(?=.*[@$!%*?&])");
+            bool hasDigit = regex.Contains("(?=.*\\d)");
+            bool hasUpper = regex.Contains("(?=.*[A-Z])");
+            bool hasLower = regex.Contains("(?=.*[a-z])");
+            bool hasSpecial = regex.Contains("(?=.*[@$!%*?&])");
 
             var characterSets = new List<string>();
             if (hasLower) characterSets.Add("abcdefghijklmnopqrstuvwxyz");
