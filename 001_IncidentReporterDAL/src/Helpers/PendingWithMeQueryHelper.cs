@@ -127,6 +127,20 @@ namespace IncidentReporter.DAL.Helpers
                                   AND jt.jt_stage_order = wtar.stage_order - 1
                             )
                         )
+                        AND NOT EXISTS (
+                            SELECT 1
+                            FROM JSON_TABLE(
+                                IFNULL(c.action_checks, '{{""ActionsTaken"":[]}}'),
+                                '$.ActionsTaken[*]' COLUMNS (
+                                    jt_action_type   VARCHAR(50) PATH '$.ActionType',
+                                    jt_transition_id INT         PATH '$.TransitionId',
+                                    jt_stage_order   INT         PATH '$.StageOrder'
+                                )
+                            ) AS jt_done
+                            WHERE jt_done.jt_action_type IS NOT NULL
+                              AND jt_done.jt_transition_id = wt.id
+                              AND jt_done.jt_stage_order = wtar.stage_order
+                        )
                   )
                   AND (
                       c.action_checks IS NULL
