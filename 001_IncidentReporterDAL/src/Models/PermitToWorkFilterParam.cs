@@ -152,12 +152,18 @@ namespace IncidentReporter.DAL.Models
         [StringLength(255, ErrorMessage = "CHECK_MAX_LENGTH_EXCEEDED")]
         public string Check { get; set; }
         /// <summary>
-        /// StringLength accepts only strings, so a non-string dynamic value makes validation throw
-        /// instead of reporting an error.
+        /// The length rule is applied only when the dynamic value holds a string; other values pass.
         /// </summary>
-        [StringLength(255, ErrorMessage = "VALUE_MAX_LENGTH_EXCEEDED")]
+        [DynamicStringLength(255, ErrorMessage = "VALUE_MAX_LENGTH_EXCEEDED")]
         public dynamic Value { get; set; }
         public string Type { get; set; }
+
+        private sealed class DynamicStringLengthAttribute : StringLengthAttribute
+        {
+            public DynamicStringLengthAttribute(int maximumLength) : base(maximumLength) { }
+
+            public override bool IsValid(object value) => !(value is string) || base.IsValid(value);
+        }
     }
 
     /// <summary>
