@@ -52,10 +52,10 @@ namespace IncidentReporter.DAL.Models
         public int? Status { get; set; }
         public string Type { get; set; }
         /// <summary>
-        /// StringLength on an object property is evaluated against the runtime value, so non-string
-        /// values can fail validation in ways a string would not.
+        /// The length limit applies only when the runtime value is a string; other values are not
+        /// length-checked.
         /// </summary>
-        [StringLength(255, ErrorMessage = "VALUE_MAX_LENGTH_EXCEEDED")]
+        [StringValueLength(255, ErrorMessage = "VALUE_MAX_LENGTH_EXCEEDED")]
         public object Value { get; set; }
         public string FileType { get; set; }
         public int? IsMandatory { get; set; }
@@ -75,6 +75,16 @@ namespace IncidentReporter.DAL.Models
         public CheckConfiguration CheckConfiguration { get; set; }
         public string CheckConfigurationJson { get; set; }
         public int Rank { get; set; }
+
+        private sealed class StringValueLengthAttribute : StringLengthAttribute
+        {
+            public StringValueLengthAttribute(int maximumLength) : base(maximumLength) { }
+
+            public override bool IsValid(object value)
+            {
+                return !(value is string) || base.IsValid(value);
+            }
+        }
     }
     public class SignatureConfiguration
     {
