@@ -43,6 +43,18 @@ namespace IncidentReporter.Tests
             var read = await TestEnv.CallApi(HttpMethod.Get, "Admin/Users/" + id, null, token);
             Assert.True((string)read.Body["Data"]["Name"] == "Sam Operator" && read.Body["Data"]["RoleIds"].Any(r => (int)r == newRoleId), "GET Admin/Users: " + TestEnv.Show(read));
 
+            // Sam (given the root's password, no route sets one) reads the users through the role, and no longer once the role is deleted.
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("UPDATE dashboard_users SET password = (SELECT p FROM (SELECT password AS p FROM dashboard_users WHERE email = @root) r) WHERE user_id = @id", db)
+                    { Parameters = { new MySqlParameter("@root", email), new MySqlParameter("@id", id) } }.ExecuteNonQuery();
+            var samLogin = await TestEnv.CallApi(HttpMethod.Post, "Dashboard/Login", new { Email = "sam." + tag + "@example.test", Password = "Admin#2026pass" });
+            string samToken = (string)samLogin.Body["Data"]["DashboardLogin"]["Token"];
+            var samList = await TestEnv.CallApi(HttpMethod.Post, "Admin/Users/All", new { PageNumber = 1, PageSize = 100 }, samToken);
+            Assert.True(samList.Status == 200 && (string)samList.Body["Status"] == "Success", "Admin/Users/All as Sam: " + TestEnv.Show(samList));
+            var roleGone = await TestEnv.CallApi(HttpMethod.Delete, "Admin/Roles/" + newRoleId, null, token);
+            Assert.True((string)roleGone.Body["Status"] == "Success", "DELETE Admin/Roles: " + TestEnv.Show(roleGone));
+            Assert.Equal(403, (await TestEnv.CallApi(HttpMethod.Post, "Admin/Users/All", new { PageNumber = 1, PageSize = 100 }, samToken)).Status);
+
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, "Admin/Users/" + id, null, token);
             Assert.True((string)deleted.Body["Status"] == "Success", "DELETE Admin/Users: " + TestEnv.Show(deleted));
             var gone = await TestEnv.CallApi(HttpMethod.Get, "Admin/Users/" + id, null, token);

@@ -1033,9 +1033,8 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 // A soft delete that sets status to 0. The role's privilege rows and its user
-                // mappings are not changed here. GetRolesForUsersAsync and the role-name search
-                // hide the role through the ar.status join, but GetActiveRoleIdsByUserAsync still
-                // returns its ID.
+                // mappings are not changed here. GetRolesForUsersAsync, GetActiveRoleIdsByUserAsync
+                // and the role-name search hide the role through the ar.status join.
                 var affected = await _conn.ExecuteAsync(@"
                     UPDATE admin_roles
                     SET    status      = 0,
@@ -1091,12 +1090,14 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
 
-                // Only the mapping's status is checked here, not the role's, so a role
-                // soft-deleted through DeleteRoleAsync is still returned. Its privileges stay
+                // Both the mapping's status and the role's are checked here, so a role
+                // soft-deleted through DeleteRoleAsync is not returned. Its privileges stay
                 // active unless they were replaced.
                 return (await _conn.QueryAsync<int>(@"
-                    SELECT role_id FROM admin_user_roles
-                    WHERE  user_id = @UserId AND status = 1;",
+                    SELECT aur.role_id FROM admin_user_roles aur
+                    JOIN   admin_roles ar
+                           ON aur.role_id = ar.id AND ar.status = 1
+                    WHERE  aur.user_id = @UserId AND aur.status = 1;",
                     new { UserId = userId })).ToList();
             }
             finally { CloseConnection(isOpened); }
