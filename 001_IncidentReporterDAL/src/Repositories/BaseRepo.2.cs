@@ -25,9 +25,10 @@ namespace IncidentReporter.DAL.Repositories
         /// <param name="conn">Database connection</param>
         public BaseRepo(MySqlConnection conn)
         {
-            // With this constructor _connectionString stays null, so ExecuteQuery and
-            // ExecuteQueryAsync create connections without a connection string.
+            // With this constructor _connectionString is taken from the given connection, so
+            // ExecuteQuery and ExecuteQueryAsync use the same connection string.
             _conn = conn;
+            _connectionString = conn?.ConnectionString;
         }
 
         /// <summary>
