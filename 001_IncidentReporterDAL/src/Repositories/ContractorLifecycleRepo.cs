@@ -314,7 +314,8 @@ namespace IncidentReporter.DAL.Repositories
                         action_checks = @ActionChecks,
                         list_page_checks = @ListPageChecks,
                         modified_on = @ModifiedOn,
-                        modified_by = @ModifiedBy
+                        modified_by = @ModifiedBy,
+                        transition_history = @TransitionHistory
                     WHERE contractor_lifecycle_id = @ContractorLifecycleId
                       AND organisation_id = @OrganisationId
                       AND status = @Status;";

@@ -541,7 +541,9 @@ namespace IncidentReporter.API.BLL
                         Checks = checksStr,
                         ActionChecks = actionChecksJson,
                         ListPageChecks = listPageChecksJson,
-                        TransitionHistory = JsonConvert.SerializeObject(new[] { transitionHistory }),
+                        // The new entry is added after the stored history rather than replacing it.
+                        TransitionHistory = JsonConvert.SerializeObject((JsonConvert.DeserializeObject<List<AuditLogTransitionHistoryDbo>>(oldChecks?.TransitionHistory ?? "[]")
+                            ?? new List<AuditLogTransitionHistoryDbo>()).Append(transitionHistory)),
                         CreatedOn = now,
                         ModifiedOn = now,
                         CreatedBy = currentUserId,
