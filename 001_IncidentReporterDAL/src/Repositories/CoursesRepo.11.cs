@@ -741,14 +741,21 @@ namespace IncidentReporter.DAL.Repositories
                   SELECT 1
                   FROM user_mimeto_role ua
                   WHERE ua.user_id = bp.user_id
-                    AND ua.org_id = 387
+                    AND ua.org_id = @OrganisationId
                     AND ua.mimeto_role_id IN @RollRoleIds
                   )
                   AND EXISTS (
                       SELECT 1
                       FROM incident_sites i
                       WHERE i.user_id = bp.user_id
-                  )
+                  )");
+
+            if (filter.SiteIds == null || !filter.SiteIds.Any())
+            {
+                return;
+            }
+
+            sql.Append(@"
                   AND EXISTS (
                       SELECT 1
                       FROM batch_sites bs2
