@@ -103,22 +103,24 @@ namespace IncidentReporter.DAL.Repositories
                 // --- STEP 3: DELETE MAIN TNI COHORTS & ROLES ---
                 string deleteTniSql = @"
                     -- Delete TNI Roles
-                    UPDATE training_need_identification_roles
-                    SET status = @DeletedStatus
-                    WHERE training_need_identification_id = @TniId AND status = @ActiveStatus;
+                    UPDATE training_need_identification_roles tr
+                    INNER JOIN training_need_identification t ON tr.training_need_identification_id = t.id
+                    SET tr.status = @DeletedStatus
+                    WHERE tr.training_need_identification_id = @TniId AND t.organisation_id = @OrgId AND tr.status = @ActiveStatus;
 
                     -- Delete TNI Courses
-                    UPDATE training_need_identification_courses
-                    SET status = @DeletedStatus
-                    WHERE training_need_identification_id = @TniId AND status = @ActiveStatus;
+                    UPDATE training_need_identification_courses tc
+                    INNER JOIN training_need_identification t ON tc.training_need_identification_id = t.id
+                    SET tc.status = @DeletedStatus
+                    WHERE tc.training_need_identification_id = @TniId AND t.organisation_id = @OrgId AND tc.status = @ActiveStatus;
 
                     -- Delete Main TNI Record
                     UPDATE training_need_identification
                     SET status = @DeletedStatus, modified_on = @Now, modified_by = @ModifiedBy
                     WHERE id = @TniId AND organisation_id = @OrgId AND status = @ActiveStatus;
                 ";
-                // The main record is filtered by organisation here, while the batch, role and
-                // course updates match on the need id alone.
+                // The main record, roles and courses are filtered by organisation here, while the
+                // batch updates match on the need id alone.
                 int rows = await _conn.ExecuteAsync(deleteTniSql, new { TniId = tniId, OrgId = orgId, DeletedStatus = deletedStatus, ActiveStatus = activeStatus, Now = now, ModifiedBy = modifiedBy }, transaction).ConfigureAwait(false);
 
                 // Zero means no active roles, courses or training need matched for this id and
