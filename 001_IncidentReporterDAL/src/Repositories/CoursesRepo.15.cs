@@ -261,9 +261,9 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpen = false;
             try
             {
-                // modified_on is set to the new start date itself, not to the current time. No
+                // modified_on is set to the current UTC time. No
                 // organisation or status filter is applied here.
-                string sql = "UPDATE course_batches SET start_date = @NewDate, modified_on = @NewDate, modified_by = @ModifiedBy WHERE id = @BatchId";
+                string sql = "UPDATE course_batches SET start_date = @NewDate, modified_on = UTC_TIMESTAMP(), modified_by = @ModifiedBy WHERE id = @BatchId";
 
                 // With a caller-supplied transaction, the connection is left as the caller opened
                 // it. It is opened and closed only when this method runs alone.
