@@ -595,7 +595,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             else if (sortColumn == "SiteName")
             {
-                dbName = "il.location_name";
+                dbName = "cb.location";
             }
             else if (sortColumn == "FacultyUser")
             {
