@@ -472,7 +472,7 @@ namespace IncidentReporter.DAL.Repositories
                                     SET status = @Status
                                 WHERE batch_id = @BatchId
                                 AND id NOT IN (SELECT batch_participant_id FROM batch_face_recognition
-                                        WHERE batch_id = @BatchId);";
+                                        WHERE batch_id = @BatchId AND batch_participant_id IS NOT NULL);";
 
         isOpen = OpenConnection();
 
