@@ -213,7 +213,7 @@ namespace IncidentReporter.DAL.Repositories
                                     WHERE cb2.training_need_identification_id = tni.id
                                       AND cb2.status = @Status
                                 ) AS AssignedCount,
-                                SUM(CASE WHEN bp.participant_course_status = 'Completed' THEN 1 ELSE 0 END) AS CompletedCount
+                                COUNT(DISTINCT CASE WHEN bp.participant_course_status = 'Completed' THEN bp.user_id END) AS CompletedCount
                             FROM training_need_identification AS tni
                             JOIN training_need_identification_roles AS tir 
                                   ON tir.training_need_identification_id = tni.id 
