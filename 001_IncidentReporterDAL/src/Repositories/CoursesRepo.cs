@@ -117,6 +117,7 @@ namespace IncidentReporter.DAL.Repositories
                     c.organisation_id = @OrgId
                     AND cb.status = @ActiveStatus
                     AND bp.user_id IS NOT NULL
+                    AND bp.status = @ActiveStatus
                     AND bp.participant_course_status = 'Completed'
                     AND pc.id = org.default_company_id     -- On Role only for 8hr compliance
                     AND cb.modified_on BETWEEN @YearStart AND @YearEnd
@@ -302,6 +303,7 @@ namespace IncidentReporter.DAL.Repositories
             c.organisation_id = @OrgId
             AND cb.status = @ActiveStatus
             AND bp.user_id IS NOT NULL
+            AND bp.status = @ActiveStatus
             AND bp.participant_course_status = 'Completed'
             AND cb.start_date BETWEEN @YearStart AND @YearEnd
             AND cb.modified_on BETWEEN @YearStart AND @YearEnd
@@ -804,6 +806,7 @@ namespace IncidentReporter.DAL.Repositories
                     string sortingOrder = string.Empty;
                     string sortColumn = string.Empty;
                     string sortByColumn = string.Empty;
+                    bool orderByWritten = false;
                     for (int i = 0; i < courseFilters.SortingOrder.Count; i++)
                     {
                         sortingColumn = courseFilters.SortingColumn[i].ToString();
@@ -817,12 +820,12 @@ namespace IncidentReporter.DAL.Repositories
                         if (!string.IsNullOrWhiteSpace(sortColumn))
                         {
                             sortByColumn = sortColumn + " " + sortingOrder;
-                            // ORDER BY is written only when i is 0. If the first sort column does
-                            // not map, later terms start with a comma and no ORDER BY keyword
-                            // before them.
-                            if (i == 0)
+                            // ORDER BY is written before the first mapped sort term; later terms
+                            // are joined with commas.
+                            if (!orderByWritten)
                             {
                                 sbCourseQuery.Append(" ORDER BY " + sortByColumn);
+                                orderByWritten = true;
                             }
                             else
                             {
