@@ -926,11 +926,12 @@ namespace IncidentReporter.DAL.Repositories
                 var query = @"
                     SELECT department_id 
                     FROM user_departments 
-                    WHERE user_id = @UserId AND status = @Status;";
+                    WHERE user_id = @UserId AND organisation_id = @OrgId AND status = @Status;";
 
                 return _conn.Query<int>(query, new
                 {
                     UserId = userId,
+                    OrgId = orgId,
                     Status = (int)RecordStatus.Active                    
                 }).ToList();
             }
