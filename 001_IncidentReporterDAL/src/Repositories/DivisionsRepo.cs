@@ -161,9 +161,9 @@ namespace IncidentReporter.DAL.Repositories
                 }
                 if (siteIds != null && siteIds.Count > 0)
                 {
-                    // This site filter has no "OR sma.site_id = -1" branch, unlike the other site
-                    // filters in this class.
-                    q1.Append(" AND sma.site_id IN @siteIds");
+                    // Rows with site_id -1 are kept regardless of the site filter, as in the other
+                    // site filters in this class.
+                    q1.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
                 }
                 q1.Append(" GROUP BY d.id ORDER BY d.division_name ASC ");
                 var parms = new
@@ -2002,12 +2002,17 @@ namespace IncidentReporter.DAL.Repositories
 
                 // This runs after the update because a row whose only entry was the removed id is
                 // left with an empty user_id. Those rows are dropped here.
-                string deleteQuery = @"DELETE FROM escalate_master WHERE TRIM(user_id) = '';";
+                string selectQuery = @"SELECT id FROM escalate_master WHERE FIND_IN_SET(@UserId, REPLACE(user_id, ' ', '')) > 0;";
+                string deleteQuery = @"DELETE FROM escalate_master WHERE TRIM(user_id) = '' AND id IN @Ids;";
                 _isOpened = OpenConnection();
+                var ids = _conn.Query<int>(selectQuery, parms).ToList();
                 // The update must run before the delete. Reversing them would keep the rows that
                 // the update has just emptied.
                 _conn.Execute(updateQuery, parms);
-                _conn.Execute(deleteQuery, null);
+                if (ids.Count > 0)
+                {
+                    _conn.Execute(deleteQuery, new { Ids = ids });
+                }
             }
             finally
             {
