@@ -395,10 +395,14 @@ namespace IncidentReporter.DAL.Repositories
                         OR DATE_FORMAT(ht.modified_on, '%d-%b-%Y') LIKE @SearchPattern
                     )");
 
-                    // The count matches the name only, while the row query also matches formatted
-                    // created and modified dates. A date-only hit can show rows yet be left out of
-                    // TotalCount.
-                    countQuery.Append(" AND ht.health_type_name LIKE @SearchPattern");
+                    // The count matches the same name and formatted created and modified dates as
+                    // the row query.
+                    countQuery.Append(@" AND (
+                        ht.health_type_name LIKE @SearchPattern
+                        OR DATE_FORMAT(ht.created_on, '%d-%b-%Y')
+                          LIKE @SearchPattern
+                        OR DATE_FORMAT(ht.modified_on, '%d-%b-%Y') LIKE @SearchPattern
+                    )");
                     parameters.Add("@SearchPattern", $"%{filter.SearchTerm}%");
                 }
 
