@@ -269,6 +269,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     var relatedParams = new
                     {
+                        OrganisationId = organisationId,
                         IncidentId = incidentId,
                         InactiveStatus = (int)RecordStatus.Inactive,
                         ActiveStatus = (int)RecordStatus.Active
@@ -280,6 +281,8 @@ namespace IncidentReporter.DAL.Repositories
                         UPDATE {table}
                         SET status = @InactiveStatus
                         WHERE incident_management_incident_id = @IncidentId
+                          AND incident_management_incident_id IN (SELECT id FROM incident_management_incidents
+                              WHERE id = @IncidentId AND organisation_id = @OrganisationId)
                           AND status = @ActiveStatus
                     ";
 
@@ -390,14 +393,17 @@ namespace IncidentReporter.DAL.Repositories
                         WHERE module_type_id = @CategoryId
                             AND module_id = (SELECT id FROM mimeto_modules 
                                 WHERE name = @ModuleName LIMIT 1)
+                            AND EXISTS (SELECT 1 FROM incident_management_incident_categories
+                                WHERE id = @CategoryId AND organisation_id = @OrganisationId)
                             AND status = @ActiveStatus
                 ";
 
-                // The association is matched by category id and module name only, with no
-                // organisation filter; if several modules share the name, LIMIT 1 picks just one
-                // of them.
+                // The association is matched by category id and module name, and only when the
+                // category belongs to this organisation; if several modules share the name,
+                // LIMIT 1 picks just one of them.
                 _ = await _conn.ExecuteAsync(updateSiteModuleAssociationSql, new
                     {
+                        OrganisationId = organisationId,
                         CategoryId = categoryId,
                         InactiveStatus = (int)RecordStatus.Inactive,
                         ActiveStatus = (int)RecordStatus.Active,
