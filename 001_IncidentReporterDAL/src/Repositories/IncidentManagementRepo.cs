@@ -204,7 +204,7 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
         /// <summary>
-        /// Matches entity_type against the enum name from ToString().
+        /// Matches entity_type against the enum's underlying int.
         /// InsertInsvestigationAttachments writes the same column as an int cast. The two only
         /// agree if the stored form matches what each side sends.
         /// </summary>
@@ -226,7 +226,7 @@ namespace IncidentReporter.DAL.Repositories
                             a.file_name as FileName
                          FROM attachments a
                          WHERE a.entity_id = @EntityId AND a.entity_type = @EntityType",
-               new { EntityId = entityId, EntityType = entityType.ToString() });
+               new { EntityId = entityId, EntityType = (int)entityType });
 
                 return result.ToList();
             }
