@@ -521,6 +521,7 @@ namespace IncidentReporter.DAL.Repositories
                                     u.display_name AS CreatedBy,
                                     ih.created AS Created
                                     FROM incident_history ih
+                                    LEFT JOIN incidents AS i ON i.id = ih.incident_id
                                     LEFT JOIN incident_statuses AS ts ON ts.id = i.incident_status_id AND ts.status = @Status
                                     JOIN users u ON ih.created_by = u.id
                                 WHERE ih.incident_id=@IncidentId ORDER BY ih.created DESC;";
@@ -555,6 +556,7 @@ namespace IncidentReporter.DAL.Repositories
                                     ih.created as Created,
                                     ih.incident_id as IncidentId
                                     from incident_history ih
+                                    LEFT JOIN incidents AS i ON i.id = ih.incident_id
                                     LEFT JOIN incident_statuses AS ts ON ts.id = i.incident_status_id AND ts.status = @Status
                                     join users u on ih.created_by = u.id
                                     where ih.incident_id IN @IncidentIds AND 
@@ -849,19 +851,19 @@ namespace IncidentReporter.DAL.Repositories
             var isOpened = false;
             try
             {
-                // The month and year columns are combined and parsed with the '%m %Y' format, then
+                // The month and year columns are combined with day 01 and parsed with the '%d %m %Y' format, then
                 // compared against the range bounds. DISTINCT returns each division once, however
                 // many months it appears in.
                 var sql = @"SELECT DISTINCT division_id FROM incident_stats
                                 WHERE organisation_id = @orgId
-                                AND STR_TO_DATE(CONCAT(month,' ',year), '%m %Y') BETWEEN @startDate AND @endDate;";
+                                AND STR_TO_DATE(CONCAT('01 ',month,' ',year), '%d %m %Y') BETWEEN @startDate AND @endDate;";
                 isOpened = OpenConnection();
 
                 var param = new
                 {
                     orgId,
-                    startDate = $"{reportFilter.StartYear}-{monthMap[reportFilter.StartMonth.ToLower()]}-00",
-                    endDate = $"{reportFilter.EndYear}-{monthMap[reportFilter.EndMonth.ToLower()]}-00"
+                    startDate = $"{reportFilter.StartYear}-{monthMap[reportFilter.StartMonth.ToLower()]}-01",
+                    endDate = $"{reportFilter.EndYear}-{monthMap[reportFilter.EndMonth.ToLower()]}-01"
                 };
                 return _conn.Query<int>(sql, param).ToList();
             }
