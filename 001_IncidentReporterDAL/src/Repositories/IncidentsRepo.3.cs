@@ -84,7 +84,7 @@ namespace IncidentReporter.DAL.Repositories
                                WHERE
                                 i.organisation_id = @OrganisationId
                                 AND i.division_id = @DivisionId
-                                AND created BETWEEN @StartDate AND @EndDate 
+                                AND DATE(i.created) BETWEEN @StartDate AND @EndDate 
                                 AND i.status = @Status
                                 AND og.status = @Status
                                 AND ogd.status = @Status;";
