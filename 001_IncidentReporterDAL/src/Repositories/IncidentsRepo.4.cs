@@ -70,7 +70,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 // When anonymously_reported is set, the reporter's user id, name, mobile number
                 // and country code come back as null, so the reporter cannot be identified from
-                // this result. ul.email is not wrapped in the same check. The left joins keep an
+                // this result. ul.email is wrapped in the same check. The left joins keep an
                 // incident even when its location, reporter, organisation, division or assignee
                 // row is missing. The inner join to incident_statuses drops any incident whose
                 // status row is not active for the same organisation. SimilarIncidentsCount counts
@@ -105,7 +105,7 @@ namespace IncidentReporter.DAL.Repositories
                                                           i.users_involved as UsersInvolved,
                                                           (SELECT COUNT(*) from duplicate_incidents WHERE (incident_id = i.id OR duplicate_incident_id = i.id) AND status=1 ) as SimilarIncidentsCount,
                                                           i.owner_id as OwnerId,
-                                                          ul.email as UserEmail,
+                                                          if(i.anonymously_reported,null,ul.email) as UserEmail,
                                                           i.assigned_to as AssignedToID,
                                                           l.location_name as LocationName,
                                                           l.id as LocationId,
@@ -793,8 +793,8 @@ namespace IncidentReporter.DAL.Repositories
                                 WHERE
                                     MONTH(i.resolved_on) = @Month
                                     AND YEAR(i.resolved_on) = @Year
-                                    AND MONTH(i.created) != @Month
-                                    AND YEAR(i.created) != @Year
+                                    AND NOT (MONTH(i.created) = @Month
+                                    AND YEAR(i.created) = @Year)
                                     AND i.status = @Status
                                     AND ts.position = @StatusPosition
                                     AND og.status = @Status
