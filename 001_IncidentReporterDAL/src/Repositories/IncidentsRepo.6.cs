@@ -88,7 +88,7 @@ namespace IncidentReporter.DAL.Repositories
 
         public int GetIncidentStatusUserByIncidentId(int incidentId, IncidentStatus incidentStatus)
         {
-            string query = "SELECT user_id FROM incident_status_users WHERE incident_id = @incidentId and incident_status = @incidentStatus;";
+            string query = "SELECT user_id FROM incident_status_users WHERE incident_id = @incidentId and incident_status_id = @incidentStatus;";
 
             return _conn.QueryFirstOrDefault<int>(query, new { incidentId, incidentStatus });
         }
@@ -420,6 +420,7 @@ namespace IncidentReporter.DAL.Repositories
                                 users u ON i.user_id = u.id
                                WHERE
                                 i.modified >= @FromDate
+                                AND i.organisation_id = @OrgId
                                 AND i.modified <= @ToDate
                                 AND i.status = @ActiveStatus
                                 AND i.incident_status = @IncidentStatus
@@ -429,6 +430,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 var result = await _conn.QueryAsync<IncidentDBO>(query, new
                 {
+                    OrgId = orgId,
                     FromDate = fromDate,
                     ToDate = toDate,
                     IncidentStatus = IncidentStatus.Closed,
@@ -1056,8 +1058,8 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                // Calculate the period: from April 1st of current year to the current date
-                DateTime periodStart = new DateTime(currentDate.Year, 4, 1);
+                // Calculate the period: from the most recent April 1st to the current date
+                DateTime periodStart = new DateTime(currentDate.Month < 4 ? currentDate.Year - 1 : currentDate.Year, 4, 1);
                 DateTime periodEnd = currentDate;
 
                 StringBuilder query = new StringBuilder();
