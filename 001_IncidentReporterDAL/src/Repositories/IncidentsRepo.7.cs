@@ -449,7 +449,7 @@ namespace IncidentReporter.DAL.Repositories
                 }
 
                 // Filter by assigned user if provided
-                if (userId != null)
+                if (userId > 0)
                 {
                     // Limits the count to incidents the user reported or is actively assigned to
                     // within this organisation.
