@@ -529,7 +529,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 openConn = this.OpenConnection();
-                result = _conn.ExecuteScalar<int>(sqlQuery, param);
+                result = _conn.ExecuteScalar<int?>(sqlQuery, param);
             }
             finally
             {
