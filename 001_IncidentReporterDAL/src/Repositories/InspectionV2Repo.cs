@@ -293,6 +293,7 @@ namespace IncidentReporter.DAL.Repositories
                         checks = @Checks,
                         action_checks = @ActionChecks,
                         list_page_checks = @ListPageChecks,
+                        transition_history = JSON_MERGE_PRESERVE(COALESCE(NULLIF(transition_history, ''), '[]'), COALESCE(@TransitionHistory, '[]')),
                         modified_on = @ModifiedOn,
                         modified_by = @ModifiedBy
                     WHERE inspection_id = @InspectionId
