@@ -445,6 +445,11 @@ namespace IncidentReporter.DAL.Repositories
                     query.Append(" AND i.inspection_status_id IN @InspectionStatusId");
                 }
 
+                if (appFilters.Filters.DepartmentId != null && appFilters.Filters.DepartmentId.Any())
+                {
+                    query.Append(" AND i.department_id IN @DepartmentId");
+                }
+
                 // FromDate and ToDate are converted to UTC from appFilters.TimeZone in the
                 // parameter object below when a time zone is given; created_on is compared as
                 // stored.
