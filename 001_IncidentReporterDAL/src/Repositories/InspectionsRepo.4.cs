@@ -603,27 +603,32 @@ namespace IncidentReporter.DAL.Repositories
                 string updateHistoryQuery = $"UPDATE inspection_history " +
                                             $"SET status = @Status\r\n " +
                                             $"WHERE entity_type = @EntityType AND\r\n       " +
-                                            $"      entity_id = @InspectionId";
+                                            $"      entity_id = @InspectionId AND " +
+                                            $"      entity_id IN (SELECT id FROM inspections WHERE organisation_id = @OrgId)";
 
                 //Updating inspection signature status
                 string updateSignaturesQuery = $"UPDATE inspection_signature_departments " +
                     $"SET status = @Status " +
-                    $"WHERE inspection_id = @InspectionId";
+                    $"WHERE inspection_id = @InspectionId " +
+                    $"AND inspection_id IN (SELECT id FROM inspections WHERE organisation_id = @OrgId)";
 
                 //Updating inspection checks status
                 string updateChecksQuery = $"UPDATE inspection_checks " +
                     $"SET status = @Status " +
-                    $"WHERE inspection_id = @InspectionId";
+                    $"WHERE inspection_id = @InspectionId " +
+                    $"AND inspection_id IN (SELECT id FROM inspections WHERE organisation_id = @OrgId)";
 
                 //Updating inspection tasks status
                 string updateTasksQuery = $"UPDATE inspection_tasks " +
                     $"SET status = @Status " +
-                    $"WHERE inspection_id = @InspectionId";
+                    $"WHERE inspection_id = @InspectionId " +
+                    $"AND inspection_id IN (SELECT id FROM inspections WHERE organisation_id = @OrgId)";
 
                 //Updating inspection Assignee status
                 string updateInspectionAssignee = $"UPDATE inspection_assignees " +
                     $"SET status = @Status " +
-                    $"WHERE inspection_id = @InspectionId";
+                    $"WHERE inspection_id = @InspectionId " +
+                    $"AND inspection_id IN (SELECT id FROM inspections WHERE organisation_id = @OrgId)";
 
                 var parms = new
                 {
@@ -635,9 +640,8 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                // The inspection row is updated first. It is the only query here filtered by
-                // organisation_id. The child updates that follow are keyed only by inspection id,
-                // so they still run even when the inspection does not belong to orgId. None of the
+                // The inspection row is updated first. The child updates that follow only touch
+                // rows whose inspection belongs to orgId. None of the
                 // six statements share a transaction, so a failure partway through leaves some
                 // tables inactive and others not.
                 await _conn.ExecuteAsync(updateInspectionStatusQuery, parms);
