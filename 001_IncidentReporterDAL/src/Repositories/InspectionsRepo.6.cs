@@ -28,11 +28,13 @@ namespace IncidentReporter.DAL.Repositories
                         SUM(CASE
                             -- Completed: Inspections with a final status, using a common past tense name like 'Inspected'
                             WHEN ins.past_tense_name = 'Inspected'
+                            AND i.created_on BETWEEN @LastWeekStart AND @LastWeekEnd
                             THEN 1 ELSE 0
                         END) AS CompletedInspections,
                         SUM(CASE
                             -- Overdue: Inspections not in a final/complete status AND due date is past
                             WHEN ins.past_tense_name != 'Inspected' AND i.due_date < @Now
+                            AND i.created_on BETWEEN @LastWeekStart AND @LastWeekEnd
                             THEN 1 ELSE 0
                         END) AS OverdueInspections
                     FROM inspections i
