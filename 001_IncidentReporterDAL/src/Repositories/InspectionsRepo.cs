@@ -295,7 +295,7 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>
-        /// Only the mapping's status and organisation are checked. The department's own status is
+        /// Only the mapping's status and the department's organisation are checked. The department's own status is
         /// not filtered, so inactive departments still appear if the mapping is active.
         /// </summary>
         public List<DepartmentDBO> GetUserDepartments(int userId, int orgId)
@@ -318,7 +318,7 @@ namespace IncidentReporter.DAL.Repositories
                     FROM departments d
                     INNER JOIN user_departments ud ON d.id = ud.department_id
                     WHERE ud.user_id = @UserId AND ud.status = @Status
-                        AND ud.organisation_id = @OrgId",
+                        AND d.organisation_id = @OrgId",
                     new
                     {
                         UserId = userId,
