@@ -841,11 +841,17 @@ namespace IncidentReporter.DAL.Repositories
             if (filter.InventoryIds != null && filter.InventoryIds.Any())
             {
                 // When explicit inventory ids are given, the join condition is widened so those
-                // rows can still pick up a checks row even if it is not active. Because this is a
+                // rows can still pick up a checks row even if it is not active. At most one checks
+                // row joins per item, an active one first and then the latest. Because this is a
                 // LEFT JOIN, rows with no match still appear, with null ActionChecks and
                 // ListPageChecks.
                 query.Append(@"
-                AND (bmc.status = @Status OR inventory.id IN @FilterInventoryIds)");
+                AND bmc.id = (
+                    SELECT ic.id FROM inventory_checks ic
+                    WHERE ic.inventory_id = inventory.id
+                      AND (ic.status = @Status OR inventory.id IN @FilterInventoryIds)
+                    ORDER BY ic.status = @Status DESC, ic.id DESC
+                    LIMIT 1)");
             }
             else
             {
