@@ -118,9 +118,13 @@ namespace IncidentReporter.DAL.Repositories
                         // these two words can ever reach the SQL.
                         sortOrder = string.Equals(sortOrder, "desc", StringComparison.OrdinalIgnoreCase) ? "desc" : "asc";
 
-                        // An unknown column name gives "" from the mapping, so the clause becomes
-                        // just " asc" or " desc" with no column.
+                        // An unknown column name gives "" from the mapping, so that entry sorts
+                        // on i.created instead.
                         dbColumnName = ReturnDBColumnName(sortColumn);
+                        if (dbColumnName == string.Empty)
+                        {
+                            dbColumnName = "i.created";
+                        }
 
                         sortBy = dbColumnName + " " + sortOrder;
                         if (i == 0)
@@ -528,8 +532,8 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     @orgId = orgId,
-                    @pageNumber = pageNumber,
-                    @pageLimit = pageLimit
+                    @pageNumber = pageNumber ?? 0,
+                    @pageLimit = pageLimit ?? int.MaxValue
                 };
 
                 openConnection = OpenConnection();
