@@ -64,6 +64,10 @@ namespace IncidentReporter.Tests
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, org + "/Library/Document/" + id, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Library/Document: " + TestEnv.Show(deleted));
             Assert.Equal(404, (await TestEnv.CallApi(HttpMethod.Get, org + "/document/" + id, null, s.Token)).Status);
+
+            // The deleted document's name is free again: a new document of that name is filed under the category.
+            var refiled = await TestEnv.CallApi(HttpMethod.Post, org + "/LibraryDocument", Form(new { Name = "Tower Crane Lift Plan", CategoryIds = new[] { categoryId } }, "plan.pdf"), s.Token);
+            Assert.True((string)refiled.Body?["Status"] == "Success", "POST LibraryDocument with a deleted one's name: " + TestEnv.Show(refiled));
         }
 
         // The document's fields go as JSON in the form field "Request", a small file (if named) beside them.

@@ -323,8 +323,8 @@ namespace IncidentReporter.DAL.Repositories
                                 d.uploaded_by AS UploadedBy,
                                 COALESCE(NULLIF(u.display_name, ''), CONCAT(u.first_name, ' ', u.last_name)) AS UploadedByName
                                 FROM library_documents d
-                                INNER JOIN library_category_documents lcd ON lcd.document_id = d.id
-                                INNER JOIN library_document_files f ON f.library_document_id = d.id
+                                INNER JOIN library_category_documents lcd ON lcd.document_id = d.id AND lcd.status = @Status
+                                INNER JOIN library_document_files f ON f.library_document_id = d.id AND f.status = @Status
                                 LEFT JOIN users u ON u.id = d.uploaded_by
                                 WHERE lcd.library_category_id = @CategoryId
                                 AND d.organisation_id = @OrgId
@@ -345,7 +345,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var query = @"SELECT COUNT(*) FROM library_documents WHERE name = @DocumentName AND organisation_id = @OrgId AND is_active = @Status";
+                var query = @"SELECT COUNT(*) FROM library_documents WHERE name = @DocumentName AND organisation_id = @OrgId AND is_active = @Status AND status = @Status";
                 var parameters = new { DocumentName = documentName, OrgId = orgId, Status = RecordStatus.Active };
                 var count = await _conn.ExecuteScalarAsync<int>(query, parameters);
                 return count > 0;
@@ -760,7 +760,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (filterParams.PageNumber > 0 || filterParams.PageLimit > 0)
                 {
-                    sql.Append(" LIMIT @PageNumber, @PageLimit;");
+                    sql.Append(" LIMIT @PageOffset, @PageLimit;");
                     // The count is a second statement in the same batch. QueryMultiple must read
                     // the document grid first and the FOUND_ROWS grid second.
                     sql.Append(" SELECT FOUND_ROWS();");
@@ -792,6 +792,7 @@ namespace IncidentReporter.DAL.Repositories
                     CategoryIds = filterParams.CategoryIds,
                     SearchTerm = filterParams.SearchTerm,
                     PageNumber = filterParams.PageNumber,
+                    PageOffset = (filterParams.PageNumber > 0) ? (filterParams.PageNumber - 1) * filterParams.PageLimit : 0,
                     PageLimit = filterParams.PageLimit,
                     UploadedBy = filterParams.UploadedBy,
                     FromDate = filterParams.FromDate?.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -1025,13 +1026,15 @@ namespace IncidentReporter.DAL.Repositories
                             SET status = @Status
                             WHERE organisation_id = @OrgId AND id = @DocumentId", parms);
 
-                await _conn.ExecuteAsync(@"UPDATE library_category_documents
-                            SET status = @Status
-                            WHERE document_id = @DocumentId", parms);
+                await _conn.ExecuteAsync(@"UPDATE library_category_documents lcd
+                            INNER JOIN library_documents d ON d.id = lcd.document_id
+                            SET lcd.status = @Status
+                            WHERE lcd.document_id = @DocumentId AND d.organisation_id = @OrgId", parms);
 
-                await _conn.ExecuteAsync(@"UPDATE library_document_files
-                             SET status = @Status
-                             WHERE library_document_id = @DocumentId", parms);
+                await _conn.ExecuteAsync(@"UPDATE library_document_files f
+                             INNER JOIN library_documents d ON d.id = f.library_document_id
+                             SET f.status = @Status
+                             WHERE f.library_document_id = @DocumentId AND d.organisation_id = @OrgId", parms);
             }
             finally
             {
@@ -1044,7 +1047,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var parms = new { OrgId = orgId, CategoryId = categoryId, Status = RecordStatus.Inactive };
+                var parms = new { OrgId = orgId, CategoryId = categoryId, Status = RecordStatus.Inactive, ActiveStatus = RecordStatus.Active };
                 isOpened = this.OpenConnection();
 
                 await _conn.ExecuteAsync(@"UPDATE library_categories
@@ -1057,12 +1060,15 @@ namespace IncidentReporter.DAL.Repositories
                                 SET status = @Status
                                 WHERE library_category_id = @CategoryId", parms);
 
-                // Marks inactive the files of every document linked to this category, including
-                // documents that are also linked to other categories.
+                // Marks inactive the files of documents linked to this category, except documents
+                // that are still linked to other categories through active links.
                 await _conn.ExecuteAsync(@" UPDATE library_document_files f
                                             INNER JOIN library_category_documents lcd ON lcd.document_id = f.library_document_id
+                                            LEFT JOIN library_category_documents o ON o.document_id = f.library_document_id
+                                                AND o.library_category_id <> @CategoryId AND o.status = @ActiveStatus
                                             SET f.status = @Status
-                                            WHERE lcd.library_category_id = @CategoryId", parms);
+                                            WHERE lcd.library_category_id = @CategoryId
+                                            AND o.document_id IS NULL", parms);
 
             }
             finally
@@ -1108,7 +1114,7 @@ namespace IncidentReporter.DAL.Repositories
                             f.file_name AS FileName,
                             f.attachment_type AS FileType
                         FROM library_documents d
-                        LEFT JOIN library_document_files f ON f.library_document_id = d.id
+                        LEFT JOIN library_document_files f ON f.library_document_id = d.id AND f.status = @Status
                         WHERE d.id = @DocumentId
                         AND d.organisation_id = @OrgId
                         AND d.status = @Status
