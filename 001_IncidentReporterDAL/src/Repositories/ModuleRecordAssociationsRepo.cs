@@ -1234,13 +1234,15 @@ namespace IncidentReporter.DAL.Repositories
             // records. Here each record counts once.
             string countSql = "SELECT COUNT(DISTINCT mra.source_record_id) " + baseWhere + ";";
 
-            string firstQuery = "SELECT DISTINCT mra.source_record_id AS source_record_id " + baseWhere
+            string firstQuery = "SELECT DISTINCT mra.source_record_id AS source_record_id "
+                + (hasCreatedOn ? ", tgt.created_on " : "") + baseWhere
                 + (hasCreatedOn
                     ? " ORDER BY tgt.created_on ASC, mra.source_record_id ASC"
                     : " ORDER BY mra.source_record_id ASC")
                 + " LIMIT @Limit;";
 
-            string lastQuery = "SELECT DISTINCT mra.source_record_id AS source_record_id " + baseWhere
+            string lastQuery = "SELECT DISTINCT mra.source_record_id AS source_record_id "
+                + (hasCreatedOn ? ", tgt.created_on " : "") + baseWhere
                 + (hasCreatedOn
                     ? " ORDER BY tgt.created_on DESC, mra.source_record_id DESC"
                     : " ORDER BY mra.source_record_id DESC")
@@ -1476,14 +1478,14 @@ namespace IncidentReporter.DAL.Repositories
                     + " OR (inv.created_on = @PivotDate AND inv.id < @CursorId))";
                 // On the cursor path, FirstRecordIds holds the records strictly older than the
                 // cursor, nearest first. The cursor record itself is excluded from both lists.
-                string firstQuery = "SELECT DISTINCT inv.id AS record_id " + lastWhere
+                string firstQuery = "SELECT DISTINCT inv.id AS record_id, inv.created_on " + lastWhere
                     + " ORDER BY inv.created_on DESC, inv.id DESC LIMIT @Limit;";
 
                 string nextWhere = baseWhere
                     + " AND (inv.created_on > @PivotDate"
                     + " OR (inv.created_on = @PivotDate AND inv.id > @CursorId))";
                 // LastRecordIds holds the records strictly newer than the cursor, nearest first.
-                string nextQuery = "SELECT DISTINCT inv.id AS record_id " + nextWhere
+                string nextQuery = "SELECT DISTINCT inv.id AS record_id, inv.created_on " + nextWhere
                     + " ORDER BY inv.created_on ASC, inv.id ASC LIMIT @Limit;";
 
                 using (var cmd = new MySqlCommand(firstQuery, conn))
@@ -1518,13 +1520,15 @@ namespace IncidentReporter.DAL.Repositories
             // No cursor: total count plus the first-N and last-N record ids.
             string countSql = "SELECT COUNT(DISTINCT inv.id) " + baseWhere + ";";
 
-            string forwardQuery = "SELECT DISTINCT inv.id AS record_id " + baseWhere
+            string forwardQuery = "SELECT DISTINCT inv.id AS record_id "
+                + (hasCreatedOn ? ", inv.created_on " : "") + baseWhere
                 + (hasCreatedOn
                     ? " ORDER BY inv.created_on ASC, inv.id ASC"
                     : " ORDER BY inv.id ASC")
                 + " LIMIT @Limit;";
 
-            string lastQuery = "SELECT DISTINCT inv.id AS record_id " + baseWhere
+            string lastQuery = "SELECT DISTINCT inv.id AS record_id "
+                + (hasCreatedOn ? ", inv.created_on " : "") + baseWhere
                 + (hasCreatedOn
                     ? " ORDER BY inv.created_on DESC, inv.id DESC"
                     : " ORDER BY inv.id DESC")
