@@ -482,16 +482,16 @@ namespace IncidentReporter.DAL.Repositories
         {
             // All five statements run as one command, and the returned count is the total across
             // all of them. The result is therefore true when any statement touched a row. The
-            // child tables are matched on nomination_id alone.
+            // child tables are only touched when the nomination belongs to the organisation.
             int rowsAffected = await _conn.ExecuteAsync(@"
                 UPDATE training_nominations 
                 SET status = 0, modified_on = @Now, modified_by = @UserId 
                 WHERE id = @NominationId AND organisation_id = @OrgId;
 
-                UPDATE training_nomination_sites SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId;
-                UPDATE training_nomination_departments SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId;
-                UPDATE training_nomination_courses SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId;
-                UPDATE training_nomination_users SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId;
+                UPDATE training_nomination_sites SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId AND EXISTS (SELECT 1 FROM training_nominations WHERE id = @NominationId AND organisation_id = @OrgId);
+                UPDATE training_nomination_departments SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId AND EXISTS (SELECT 1 FROM training_nominations WHERE id = @NominationId AND organisation_id = @OrgId);
+                UPDATE training_nomination_courses SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId AND EXISTS (SELECT 1 FROM training_nominations WHERE id = @NominationId AND organisation_id = @OrgId);
+                UPDATE training_nomination_users SET status = 0, modified_on = @Now, modified_by = @UserId WHERE nomination_id = @NominationId AND EXISTS (SELECT 1 FROM training_nominations WHERE id = @NominationId AND organisation_id = @OrgId);
             ", new { Now = DateTime.UtcNow, UserId = currentUserId, NominationId = nominationId, OrgId = orgId }, transaction: tx).ConfigureAwait(false);
             return rowsAffected > 0;
         }
@@ -943,7 +943,7 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         { "UserName", "COALESCE(u.display_name, CONCAT_WS(' ', u.first_name, u.last_name))" },
                         { "DepartmentName", "MIN(d.name)" },
-                        { "MimetoRole", "ar.name" }
+                        { "MimetoRole", "MIN(ar.name)" }
                     };
 
                     string sortColumn = filters.SortingColumn.First();
