@@ -755,12 +755,13 @@ namespace IncidentReporter.DAL.Repositories
                     )");
             }
 
-            // This is added only when ShowPendingWithMe is set and the id list has items. If the
-            // flag is set but the list is empty, this filter is skipped entirely rather than
-            // returning no rows.
-            if (filter.ShowPendingWithMe && filter.PendingWithMeIds != null && filter.PendingWithMeIds.Any())
+            // This is added only when ShowPendingWithMe is set. If the flag is set but the id
+            // list is empty, the filter matches no rows.
+            if (filter.ShowPendingWithMe)
             {
-                query.Append(" AND ncr.id IN @PendingWithMeIds");
+                query.Append(filter.PendingWithMeIds != null && filter.PendingWithMeIds.Any()
+                    ? " AND ncr.id IN @PendingWithMeIds"
+                    : " AND 1 = 0");
             }
 
             AppendAssociationFilters(query, filter.AssociationFilters);
