@@ -286,7 +286,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             else if (sortColumn == "ScheduledTime")
             {
-                sortName = "no.scheduled_time";
+                sortName = "no.schedule_time";
             }
             return sortName;
         }
