@@ -597,7 +597,7 @@ namespace IncidentReporter.DAL.Repositories
                 // Nullable ids bind as SQL NULL when absent.
                 var props = new { OrgId = organisationId, UserId = userid };
 
-                isOpened = OpenConnection();
+                isOpened |= OpenConnection();
 
                 // The statement has no SELECT, so ExecuteScalar gets no result set and yields
                 // null; Convert.ToInt32(null) gives 0. Callers therefore get 0 on success, not a
