@@ -584,7 +584,7 @@ namespace IncidentReporter.DAL.Repositories
                     sql = @"DELETE FROM incident_sites
                                  WHERE incident_location_id IN @locationIds";
 
-                    needCloseConnection = OpenConnection();
+                    needCloseConnection |= OpenConnection();
 
                     var deleteParam = new
                     {
@@ -1179,7 +1179,7 @@ namespace IncidentReporter.DAL.Repositories
                     sql = @"DELETE FROM checklist_reponses
                                  WHERE checklist_id IN @checklistIds";
 
-                    needCloseConnection = OpenConnection();
+                    needCloseConnection |= OpenConnection();
 
                     var deleteParam = new
                     {
