@@ -609,7 +609,7 @@ namespace IncidentReporter.DAL.Repositories
                                     SELECT COUNT(ec.escalated_master_id)
                                     FROM escalate_cron ec
                                     LEFT JOIN escalate_master em ON em.id = ec.escalated_master_id
-                                    LEFT JOIN user_organisation uo ON uo.id = em.user_id
+                                    LEFT JOIN user_organisation uo ON uo.user_id = em.user_id
                                     WHERE uo.role_id = 3
                                       AND uo.organisation_id = @OrgId
                                       AND uo.status = @Status
