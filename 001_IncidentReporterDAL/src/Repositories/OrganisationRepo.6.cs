@@ -48,6 +48,7 @@ namespace IncidentReporter.DAL.Repositories
         }
         public List<IncidentStatDBO> GetIncidentStatsData()
         {
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -56,13 +57,13 @@ namespace IncidentReporter.DAL.Repositories
                                         month AS Month,
                                         year AS Year
                                     FROM incident_stats;";
-                OpenConnection();
+                isOpened = base.OpenConnection();
                 return _conn.Query<IncidentStatDBO>(query)
                             .ToList();
             }
             finally
             {
-                _conn.Close();
+                base.CloseConnection(isOpened);
             }
         }
         /// <summary>
