@@ -516,9 +516,10 @@ namespace IncidentReporter.DAL.Repositories
                     var order = string.Empty;
                     var sortingColumn = string.Empty;
                     var orderBy = string.Empty;
+                    var hasOrderBy = false;
                     // The loop runs over SortingOrder and reads SortingColumn at the same index.
                     // SortingColumn must hold at least as many entries as SortingOrder. The first
-                    // entry opens ORDER BY and later ones are appended as further sort keys.
+                    // mapped entry opens ORDER BY and later ones are appended as further sort keys.
                     for (int i = 0; i < dashboardFilter.SortingOrder.Count; i++)
                     {
                         column = dashboardFilter.SortingColumn[i].ToString();
@@ -528,10 +529,16 @@ namespace IncidentReporter.DAL.Repositories
                         order = string.Equals(order.Trim(), "desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
                         // The column name is mapped through a fixed list rather than taken from
                         // the request.
-                        orderBy = ReturnDBColumnName(column) + " " + order;
-                        if (i == 0)
+                        orderBy = ReturnDBColumnName(column);
+                        if (string.IsNullOrEmpty(orderBy))
+                        {
+                            continue;
+                        }
+                        orderBy = orderBy + " " + order;
+                        if (!hasOrderBy)
                         {
                             query.Append(" order by " + orderBy);
+                            hasOrderBy = true;
                         }
                         else
                         {
