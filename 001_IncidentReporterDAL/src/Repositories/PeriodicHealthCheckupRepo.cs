@@ -1052,7 +1052,8 @@ namespace IncidentReporter.DAL.Repositories
                         AND ou.organisation_id = @OrgId
                         AND ou.status = @Status
                         AND u.status = @Status
-                    GROUP BY u.id";
+                    ORDER BY d.id IS NULL, d.id
+                    LIMIT 1";
 
                 var row = await _conn.QueryFirstOrDefaultAsync<dynamic>(
                     query,
