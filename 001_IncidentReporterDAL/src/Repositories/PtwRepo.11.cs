@@ -185,8 +185,9 @@ namespace IncidentReporter.DAL.Repositories
                 if ((permitToWorkFilter.PermitToWorkStatus == null || !permitToWorkFilter.PermitToWorkStatus.Any())
                     && permitToWorkFilter.Live is null && permitToWorkFilter.Pending is null)
                 {
-                    // Only when no status list, Live or Pending is given does the default apply:
-                    // every status except ValidationRequested.
+                    // With no status list, Live or Pending the default applies: every status
+                    // except ValidationRequested. The branch below falls back to it as well when
+                    // Live and Pending are false and no status is left.
                     strBuilder.Append($" AND p.ptw_status NOT IN ({(int)WorkPermitStatus.ValidationRequested})");
                 }
                 else
@@ -236,14 +237,17 @@ namespace IncidentReporter.DAL.Repositories
                     }
 
                     HashSet<int> combinedStatusSet = new HashSet<int>(
-                    permitToWorkFilter.PermitToWorkStatus.Select(status => (int)status)
+                    (permitToWorkFilter.PermitToWorkStatus ?? Enumerable.Empty<WorkPermitStatus>()).Select(status => (int)status)
                     );
 
                     string PermitToWorkStatus = string.Join(", ", combinedStatusSet);
 
                     // The values are integers taken from the enum, which is why they are
                     // concatenated into the SQL instead of being bound as parameters.
-                    strBuilder.Append(" AND p.ptw_status IN (" + PermitToWorkStatus + ") ");
+                    if (combinedStatusSet.Any())
+                        strBuilder.Append(" AND p.ptw_status IN (" + PermitToWorkStatus + ") ");
+                    else
+                        strBuilder.Append($" AND p.ptw_status NOT IN ({(int)WorkPermitStatus.ValidationRequested})");
                 }
 
                 //Search terms condition
