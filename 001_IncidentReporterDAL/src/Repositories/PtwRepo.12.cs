@@ -18,14 +18,14 @@ namespace IncidentReporter.DAL.Repositories
                 string sql = @"
                                 SELECT sm.id, sm.entityType, sm.entityId, sm.site_image_id, sm.created_on, sm.x_coord AS XCoord, sm.y_coord AS YCoord
                                 FROM site_markers sm
-                                WHERE sm.entityId = @PtwId";
+                                WHERE sm.entityId = @PtwId AND sm.entityType = @EntityType";
 
                 // Rows are grouped by marker id, so several rows with the same id become one
                 // marker with several pins. For example, two rows with id 5 give one marker
                 // holding two pins.
                 var markersDict = new Dictionary<int, SiteMarkerDBO>();
 
-                var rows = _conn.Query(sql, new { PtwId = ptwId }).ToList();
+                var rows = _conn.Query(sql, new { PtwId = ptwId, EntityType = SiteMarkerEntityType.PermitToWork.ToString() }).ToList();
 
                 foreach (var row in rows)
                 {
