@@ -114,7 +114,7 @@ namespace IncidentReporter.DAL.Repositories
                     for (int i = 0; i < filterParams.SortingColumns.Count; i++)
                     {
                         var column = filterParams.SortingColumns[i];
-                        var order = filterParams.SortingOrders[i];
+                        var order = i < filterParams.SortingOrders.Count ? filterParams.SortingOrders[i] : "ASC";
                         // Any sort direction other than Asc or Desc, in any letter case, falls
                         // back to ASC. Only the two fixed keywords ever reach the SQL text.
                         if (!order.Equals("Asc", StringComparison.OrdinalIgnoreCase) && !order.Equals("Desc", StringComparison.OrdinalIgnoreCase))
