@@ -662,6 +662,11 @@ namespace IncidentReporter.DAL.Repositories
 
                 var ptwConfig = _conn.Query<string>(sql, param).FirstOrDefault();
 
+                if (ptwConfig == null)
+                {
+                    return null;
+                }
+
                 return JsonConvert.DeserializeObject<PtwConfigJson>(ptwConfig);
             }
             finally
@@ -824,6 +829,7 @@ namespace IncidentReporter.DAL.Repositories
                                 JOIN user_organisation uo ON uo.user_id = u.id
                                 JOIN incident_sites ins ON ins.user_id = u.id
                                 JOIN user_companies uc ON uc.user_id = u.id
+                                    AND uc.organisation_id = @OrgId
                                 JOIN ptw_user_job_designations pujd ON pujd.user_id = u.id 
                                     AND pujd.organisation_id=@OrgId
                                 WHERE uo.organisation_id = @OrgId AND uo.status = 1
