@@ -186,10 +186,10 @@ namespace IncidentReporter.DAL.Repositories
 
             // Filter for Pagination
             var pageNumber = permitToWorkFilter.PageNumber - 1;
-            // PageNumber is 1-based. ORDER BY and LIMIT/OFFSET are appended only when PageNumber
-            // is 2 or higher. For PageNumber 1 or less, the list comes back with no ordering and
-            // no limit.
-            if (pageNumber > 0)
+            // PageNumber is 1-based. ORDER BY and LIMIT/OFFSET are appended when PageNumber is 2
+            // or higher, or when PageNumber is 1 and a page limit is set. Otherwise the list comes
+            // back with no ordering and no limit.
+            if (pageNumber > 0 || (pageNumber == 0 && permitToWorkFilter.PageLimit > 0))
             {
                 // Rows whose request status is 0 sort first, then the newest by creation date.
                 // @pPageLimit and @rCount must be supplied in parms for this clause to bind.
