@@ -389,12 +389,10 @@ namespace IncidentReporter.DAL.Repositories
                     builder.Append(" AND ptw_start_date BETWEEN @FromDate AND @ToDate ");
                 }
 
-                // With no explicit status list and neither Live nor Pending set, permits in
-                // statuses 6 and 22 are left out. If Live or Pending is false but not null, the
-                // else branch runs instead, and PermitToWorkStatus must then be non-null or the
-                // HashSet construction throws.
+                // With no explicit status list and neither Live nor Pending set to true, permits in
+                // statuses 6 and 22 are left out.
                 if ((permitToWorkFilter.PermitToWorkStatus == null || !permitToWorkFilter.PermitToWorkStatus.Any())
-                    && permitToWorkFilter.Live == null && permitToWorkFilter.Pending == null)
+                    && permitToWorkFilter.Live != true && permitToWorkFilter.Pending != true)
                 {
                     builder.Append(string.Format(" AND p.ptw_status NOT IN ({0}, {1})", 6, 22));
                 }
@@ -446,9 +444,8 @@ namespace IncidentReporter.DAL.Repositories
 
                     // The values are integers taken from the enum, so they are placed into the SQL
                     // text directly rather than passed as a parameter. If Live or Pending is true,
-                    // combinedStatuses is non-empty and the list is never empty here. An empty
-                    // list can only come from an explicit empty PermitToWorkStatus with Live or
-                    // Pending set to false, and that would produce "IN ()".
+                    // combinedStatuses is non-empty; otherwise an explicit non-empty
+                    // PermitToWorkStatus is given, so the list is never empty here.
                     var PtwValidationStatus = new HashSet<int>(permitToWorkFilter.PermitToWorkStatus // HashSet for uniqueness
                                      .Select(status => (int)status)); // Convert each enum to int
 
