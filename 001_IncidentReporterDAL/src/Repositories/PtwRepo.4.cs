@@ -333,7 +333,7 @@ namespace IncidentReporter.DAL.Repositories
                                               AND p.status = 1 AND (@PtwVersion IS NULL OR p.ptw_version = @PtwVersion);";
                 // Duration is passed but the statement does not reference it.
                 var parameters = new { PtwId = request.PtwId, Duration = request.Duration, ReviewedStatus = PTWTertiaryStatus.ExtReviewed.ToString(), ExtensionUid = request.ExtensionUID, PtwVersion = request.PtwVersion };
-                opened = OpenConnection();
+                opened |= OpenConnection();
                 return _conn.Execute(updateQuery, parameters);
             }
             finally
