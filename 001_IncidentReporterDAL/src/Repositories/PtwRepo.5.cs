@@ -319,7 +319,7 @@ namespace IncidentReporter.DAL.Repositories
                     PermitToWorkId = ptwId
                 };
                 flag = this.OpenConnection();
-                return this._conn.ExecuteScalar<int>(sql, param, null, null, null);
+                return this._conn.Execute(sql, param, null, null, null);
             }
             finally
             {
