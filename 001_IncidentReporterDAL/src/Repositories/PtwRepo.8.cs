@@ -418,7 +418,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = userCompany.OrganisationId,
                     userCompany.CompanyId
                 };
-                return _conn.ExecuteScalar<int>(sql, param);
+                return _conn.Execute(sql, param);
 
             }
             finally
