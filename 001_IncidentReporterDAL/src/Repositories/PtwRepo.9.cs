@@ -50,7 +50,7 @@ namespace IncidentReporter.DAL.Repositories
                                     c.check AS `Check`, 
                                     c.section_id AS SectionId, 
                                     c.job_type_id AS JobTypeId, 
-                                    c.created_on AS CreatedOn, 
+                                    c.created_on AS CheckCreatedOn, 
                                     c.check_type AS Type, 
                                     c.check_type_value AS Value,
                                     c.is_mandatory AS IsMandatory,
@@ -160,7 +160,7 @@ namespace IncidentReporter.DAL.Repositories
                                     Type = check.Type,
                                     Value = check.Value,
                                     IsMandatory = check.IsMandatory,
-                                    CreatedOn = check.CreatedOn,
+                                    CreatedOn = check.CheckCreatedOn,
                                     StringSignatureConfiguration = check.StringSignatureConfiguration,
                                     CheckConfigurationJson = check.CheckConfigurationJson
                                 })
