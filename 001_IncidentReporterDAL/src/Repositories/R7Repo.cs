@@ -299,6 +299,7 @@ namespace IncidentReporter.DAL.Repositories
                         checks = @Checks,
                         action_checks = @ActionChecks,
                         list_page_checks = @ListPageChecks,
+                        transition_history = COALESCE(@TransitionHistory, transition_history),
                         modified_on = @ModifiedOn,
                         modified_by = @ModifiedBy
                     WHERE r7_id = @R7Id
