@@ -57,7 +57,7 @@ namespace IncidentReporter.DAL.Repositories
                                LEFT JOIN organisations as o ON o.id=i.organisation_id
                                LEFT JOIN users as u2 ON u2.id=i.assigned_to
                                LEFT JOIN users as u ON u.id=i.owner_id
-                               LEFT JOIN  incidents ON i.id=i.assigned_to
+                               LEFT JOIN  incidents ON incidents.id=i.id AND i.id=i.assigned_to
                                WHERE i.organisation_id = @orgId AND i.status = 1 ");
 
                 if (divId != null && divId.Count > 0)
