@@ -35,6 +35,9 @@ namespace IncidentReporter.Tests
             var type = await TestEnv.CallApi(HttpMethod.Post, org + "RiskAssessmentType", new { Name = "Work at height", SiteIds = new[] { s.SiteA }, RiskScoreMaxLimit = 25, Configuration = new { Sections = new object[0] } }, s.Token);
             Assert.True((string)type.Body?["Status"] == "Success", "POST RiskAssessmentType: " + TestEnv.Show(type));
             int typeId = (int)type.Body["Data"]["Id"];
+            // The type is listed with its risk score limit.
+            var types = await TestEnv.CallApi(HttpMethod.Post, org + "RiskAssessmentType/All", new { PageNumber = 0, PageLimit = 10 }, s.Token);
+            Assert.True((int?)types.Body?.SelectToken("$.Data.RiskAssessmentTypes[?(@.Id == " + typeId + ")].RiskScoreMaxLimit") == 25, "POST RiskAssessmentType/All: " + TestEnv.Show(types));
 
             var activity = await TestEnv.CallApi(HttpMethod.Post, org + "RiskAssessment/Activity", new { ActivityName = "Roof repair", SubactivityName = "Ladder access" }, s.Token);
             Assert.True((string)activity.Body?["Status"] == "Success", "POST RiskAssessment/Activity: " + TestEnv.Show(activity));

@@ -218,7 +218,7 @@ namespace IncidentReporter.DAL.Repositories
                     result.TotalRecordCount = result.RiskAssessmentTypes.Count;
                 }
                 // This second grouping by Id keeps the first row for each type. RiskScoreMaxLimit
-                // is not copied into the new objects. SiteIdsString is split on commas, empty
+                // is copied into the new objects. SiteIdsString is split on commas, empty
                 // entries are dropped and each part is parsed as an int, so "3,7,12" becomes [3,
                 // 7, 12].
                 var distinctRaTypes = result.RiskAssessmentTypes
@@ -233,6 +233,7 @@ namespace IncidentReporter.DAL.Repositories
                     CreatedOn = group.First().CreatedOn,
                     ModifiedOn = group.First().ModifiedOn,
                     Status = group.First().Status,
+                    RiskScoreMaxLimit = group.First().RiskScoreMaxLimit,
 
                     SiteIds = !string.IsNullOrEmpty(group.First().SiteIdsString)
                         ? group.First().SiteIdsString
