@@ -218,6 +218,11 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
+                if (!TaskIds.Any())
+                {
+                    return;
+                }
+
                 // Construct values of RA Id and Task ids associations.
                 var values = string.Join(",", TaskIds.Select(taskId => $"({riskAssessmentId}, {taskId})"));
 
