@@ -338,8 +338,10 @@ namespace IncidentReporter.DAL.Repositories
                                     appr.modified_on AS ModifiedOn,
                                     appru.display_name AS ApproverName
                                 FROM risk_assessment_approvers appr
+                                INNER JOIN risk_assessments r ON r.id = appr.risk_assessment_id
                                 LEFT JOIN users appru ON appru.id = appr.user_id AND appru.status = @Status
                                 WHERE appr.risk_assessment_id = @RiskAssessmentId
+                                  AND r.organisation_id = @OrganisationId
                                   AND appr.status = @Status
                                 ORDER BY appr.sequence ASC", parameters);
 
