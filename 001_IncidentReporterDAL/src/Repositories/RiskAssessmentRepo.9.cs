@@ -86,7 +86,7 @@ namespace IncidentReporter.DAL.Repositories
                     @CurrentDate,
                     @CurrentUserId,
                     @Status
-                    );", requestDto);
+                    ); SELECT LAST_INSERT_ID();", requestDto);
             }
             finally
             {
@@ -181,6 +181,9 @@ namespace IncidentReporter.DAL.Repositories
                             FROM users u 
                             JOIN risk_assessment_approvers ra 
                             ON u.id = ra.user_id
+                            JOIN risk_assessments r
+                            ON r.id = ra.risk_assessment_id
+                            AND r.organisation_id = @OrganisationId
                             WHERE ra.risk_assessment_id = @RiskAssessmentId
                             AND ra.is_approved = 1 
                             and ra.status = @Status
