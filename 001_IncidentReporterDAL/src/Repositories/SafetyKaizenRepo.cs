@@ -1256,20 +1256,22 @@ namespace IncidentReporter.DAL.Repositories
 
                 opened = OpenConnection();
 
-                // The join uses skr.status_id, and Name and PastTenseName are not selected, so
-                // both stay unset on the returned object.
+                // The join uses skr.safety_kaizen_status_id, and the fields come from the status
+                // row.
                 return _conn.QueryFirstOrDefault<SafetyKaizenStatusDBO>(@"
                             SELECT 
-                            skr.id AS Id,
-                            skr.organisation_id AS OrganisationId,
-                            skr.position AS Position,
-                            skr.created_on AS CreatedOn,
-                            skr.modified_on AS ModifiedOn,
-                            skr.created_by AS CreatedBy,
-                            skr.modified_by AS ModifiedBy,
-                            skr.status AS Status
+                            skos.id AS Id,
+                            skos.organisation_id AS OrganisationId,
+                            skos.name AS Name,
+                            skos.past_tense_name AS PastTenseName,
+                            skos.position AS Position,
+                            skos.created_on AS CreatedOn,
+                            skos.modified_on AS ModifiedOn,
+                            skos.created_by AS CreatedBy,
+                            skos.modified_by AS ModifiedBy,
+                            skos.status AS Status
                             FROM safety_kaizen_requests skr
-                            INNER JOIN safety_kaizen_organisation_statuses skos ON skos.id = skr.status_id
+                            INNER JOIN safety_kaizen_organisation_statuses skos ON skos.id = skr.safety_kaizen_status_id
                             WHERE skr.id = @SafetyKaizenId 
                             AND skr.organisation_id = @OrganisationId 
                             AND skr.status = @Status 
@@ -2078,10 +2080,9 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var year = currentDate.Year;
-                // The range starts on 1 April of currentDate's calendar year and ends at
-                // currentDate. A date in January to March therefore gives a start date later than
-                // the end date, and BETWEEN then matches nothing.
+                var year = currentDate.Month < 4 ? currentDate.Year - 1 : currentDate.Year;
+                // The range starts on the most recent 1 April on or before currentDate and ends
+                // at currentDate.
                 var startDate = new DateTime(year, 4, 1);
                 var endDate = currentDate;
                 var parms = new { OrgId = orgId, Status = 1, StartDate = startDate, EndDate = endDate };
