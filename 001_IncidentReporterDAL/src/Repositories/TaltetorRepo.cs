@@ -922,7 +922,8 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>
-        /// The caller supplies the id explicitly, and the return value comes from LAST_INSERT_ID.
+        /// The caller supplies the id explicitly, and that id is returned. LAST_INSERT_ID is used
+        /// only when the supplied id is 0 and the table generates one.
         /// </summary>
         public int InsertContractorInOrganisationModule(int id)
         {
@@ -933,7 +934,8 @@ namespace IncidentReporter.DAL.Repositories
                                 VALUES (@Id, 'Contractors', 0, 1);SELECT LAST_INSERT_ID();";
                 isOpened = OpenConnection();
                 var param = new { id };
-                return _conn.ExecuteScalar<int>(query, param);
+                var insertedId = _conn.ExecuteScalar<int>(query, param);
+                return id != 0 ? id : insertedId;
             }
             catch (Exception ex)
             {
@@ -1285,8 +1287,9 @@ namespace IncidentReporter.DAL.Repositories
                 };
                 var query = @"
                                 SELECT 1
-                                FROM mimeto_roles
-                                WHERE id = @Id
+                                FROM mimeto_roles AS ar
+                                JOIN organisation_mimeto_role AS oar ON oar.mimeto_role_id = ar.id AND oar.organisation_id = @OrgId
+                                WHERE ar.id = @Id
                                 LIMIT 1;";
                 isOpened = OpenConnection();
 
