@@ -255,6 +255,7 @@ namespace IncidentReporter.DAL.Repositories
                                         INNER JOIN (
                                             SELECT task_id
                                             FROM task_assignees
+                                            WHERE status = @Status
                                             GROUP BY task_id
                                         ) ta ON t.id = ta.task_id
                                         WHERE t.status = @Status
