@@ -72,6 +72,13 @@ namespace IncidentReporter.Tests
             var companyless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes",
                 new { FirstName = "Ann", LastName = "Other", Email = "ann." + tag + "@example.test", RoleIds = new[] { 2 } }, s.Token);
             Assert.True((string)companyless.Body.SelectToken("$.Data.error") == "Company Id is required", "POST AddAllUserTypes without a company: " + TestEnv.Show(companyless));
+
+            // The owner, an owner of a second organisation too (no route adds a signed-up user to another one), lists the users of both at once.
+            var s2 = OrgSetupSession.Create("Users");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO user_organisation (user_id, organisation_id, role_id, status, is_active, verification_status) VALUES (" + s.UserId + ", " + s2.OrgId + ", 2, 1, 1, 1)", db).ExecuteNonQuery();
+            var both = await TestEnv.CallApi(HttpMethod.Post, "Users", new { OrgId = new[] { s.OrgId, s2.OrgId }, PageNumber = 1, PageLimit = 10 }, s.Token);
+            Assert.True((string)both.Body?["Status"] == "Success", "POST Users of two organisations: " + TestEnv.Show(both));
         }
 
         /// <summary>

@@ -457,7 +457,7 @@ namespace IncidentReporter.DAL.Repositories
                                         puc.ptw_company_id
                                         FROM user_organisation uo
                                         LEFT JOIN user_companies puc ON uo.user_id = puc.user_id AND uo.organisation_id = puc.organisation_id
-                                        WHERE uo.user_id = @userId AND uo.organisation_id = @orgId AND uo.is_active=1;";
+                                        WHERE uo.user_id = @userId AND uo.organisation_id IN @orgId AND uo.is_active=1;";
 
                 var parameters = new
                 {
