@@ -40,7 +40,7 @@ namespace IncidentReporter.DAL.Repositories
                                         il.status = @Status AND il.is_active = @Status
                                     LEFT JOIN users AS u ON u.id = i.user_id AND u.status = 1
                                     WHERE i.incident_location_id IN @SiteIds 
-                                    AND i.user_id IN @UserIds;";
+                                    AND i.user_id IN @FacultyUserIds;";
 
                 isOpened = this.OpenConnection();
 
@@ -493,6 +493,7 @@ namespace IncidentReporter.DAL.Repositories
                                     FROM user_mimeto_role AS ua
                                     JOIN user_organisation AS uo 
                                         ON uo.organisation_id = ua.org_id
+                                        AND uo.user_id = ua.user_id
                                         AND uo.status = @Status 
                                         AND uo.is_active = @Status
                                     JOIN incident_sites AS isite 
