@@ -590,18 +590,19 @@ namespace IncidentReporter.DAL.Repositories
                 _conn.Execute(insertQuery, parameters);
 
                 // MySQL's LAST_INSERT_ID() after a multi-row INSERT returns the id of the first
-                // row in that statement, not the last. The two queries below then read every id
-                // from that value upward.
+                // row in that statement, not the last. The two queries below then read the ids
+                // from that value up to the number of rows in this batch.
                 var lastInsertedId = _conn.ExecuteScalar<int>("SELECT LAST_INSERT_ID();");
+                var upperBoundId = lastInsertedId + userMultiplePhotos.Count;
                 // This count only decides whether the id query runs. When it is zero, an empty
                 // list is returned.
-                var idCount = _conn.ExecuteScalar<int>($"SELECT COUNT(*) FROM user_associated_photos WHERE id >= {lastInsertedId};");
+                var idCount = _conn.ExecuteScalar<int>($"SELECT COUNT(*) FROM user_associated_photos WHERE id >= {lastInsertedId} AND id < @UpperBoundId;", new { UpperBoundId = upperBoundId });
                 if (idCount > 0)
                 {
                     // Ids are read back in ascending order so that, where they belong to this
                     // batch, they line up with the order of the input list.
-                    var idQuery = $"SELECT id FROM user_associated_photos WHERE id >= {lastInsertedId} ORDER BY id ASC;";
-                    insertedIds = _conn.Query<int>(idQuery, buffered: true).ToList();
+                    var idQuery = $"SELECT id FROM user_associated_photos WHERE id >= {lastInsertedId} AND id < @UpperBoundId ORDER BY id ASC;";
+                    insertedIds = _conn.Query<int>(idQuery, new { UpperBoundId = upperBoundId }, buffered: true).ToList();
                 }
             }
             finally
