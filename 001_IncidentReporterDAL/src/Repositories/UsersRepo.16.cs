@@ -521,7 +521,7 @@ namespace IncidentReporter.DAL.Repositories
                             INNER JOIN incident_sites i 
                                 ON i.user_id = u.id
                             INNER JOIN incident_locations il 
-                                ON il.id = i.incident_location_id
+                                ON il.id = i.incident_location_id AND il.organisation_id = uo.organisation_id
                             WHERE uo.organisation_id IN @OrgIds
                               AND il.status = @Status
                               AND il.is_active = @Status
