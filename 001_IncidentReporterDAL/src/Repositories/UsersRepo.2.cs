@@ -230,9 +230,9 @@ namespace IncidentReporter.DAL.Repositories
                     const string insertQry = @"INSERT INTO ptw_user_job_designations(user_id, job_designation_id, organisation_id)
                                    VALUES(@userId, @jobDesignationId, @orgId);";
                     var parameter = new { userId, jobDesignationId = Ids, orgId };
-                    // OpenConnection is called again on each pass, and isOpened takes the last
-                    // result, which is what the finally block uses to decide whether to close.
-                    isOpened = OpenConnection();
+                    // OpenConnection is called again on each pass, and isOpened stays true once any
+                    // call opened the connection, which is what the finally block uses to decide whether to close.
+                    isOpened |= OpenConnection();
                     _conn.Execute(insertQry, parameter);
                 }
                 // Returns the number of ids requested, not the rows the database reports as
