@@ -123,7 +123,7 @@ namespace IncidentReporter.DAL.Repositories
             // Both contract dates are required. A single bound adds no filter.
             if (usersFilter.FromDateForContractExpiry != null && usersFilter.ToDateForContractExpiry != null)
             {
-                query.Append(@" AND uo.contract_started_on >= @FromDateForContractExpiry 
+                query.Append(@" AND uo.contract_expires_on >= @FromDateForContractExpiry 
                 AND uo.contract_expires_on <= @ToDateForContractExpiry ");
             }
 
