@@ -61,13 +61,12 @@ namespace IncidentReporter.DAL.Repositories
                                 em.parent_uuid as ParentUuid
                                 from escalate_master as em ");
 
-                // The LIKE with wildcards on both sides matches any user_id value that contains
-                // the digits of userId as a substring. For example, userId 5 gives the pattern
-                // "%5%", which matches "5", "15", "50" and "3,5,7".
-                selectListSql.Append(@"where em.user_id LIKE @userIdPattern ");
-                // The pattern is passed as a parameter rather than built into the SQL text. Only
-                // the surrounding percent signs come from the code.
-                var param = new { userIdPattern = "%" + userId + "%" };
+                // FIND_IN_SET matches userId only as a whole element of the comma-separated
+                // user_id value, spaces removed. For example, userId 5 matches "5" and "3, 5, 7"
+                // but not "15" or "50".
+                selectListSql.Append(@"where FIND_IN_SET(@userId, REPLACE(em.user_id, ' ', '')) > 0 ");
+                // The id is passed as a parameter rather than built into the SQL text.
+                var param = new { userId };
 
 
                 needToCloseConn = OpenConnection();
@@ -101,9 +100,9 @@ namespace IncidentReporter.DAL.Repositories
 
                 // The inner join keeps only configs whose division belongs to orgId. A config
                 // whose division_id has no row in organisation_divisions is never returned.
-                selectListSql.Append(" WHERE em.user_id LIKE @userIdPattern AND od.organisation_id = @orgId");
-                // This uses the same substring match as the method above. userId 5 gives "%5%".
-                var param = new { userIdPattern = "%" + userId + "%", orgId };
+                selectListSql.Append(" WHERE FIND_IN_SET(@userId, REPLACE(em.user_id, ' ', '')) > 0 AND od.organisation_id = @orgId");
+                // This uses the same whole-element list match as the method above.
+                var param = new { userId, orgId };
 
 
                 needToCloseConn = OpenConnection();
@@ -207,7 +206,7 @@ namespace IncidentReporter.DAL.Repositories
             var needToCloseConn = false;
             try
             {
-                // This is an exact equality match on user_id. It does not use the substring LIKE
+                // This is an exact equality match on user_id. It does not use the list element
                 // match of the escalate reads above.
                 var deleteQuery = @"DELETE From escalate_master WHERE user_id = @userId";
                 needToCloseConn = OpenConnection();
