@@ -309,11 +309,11 @@ namespace IncidentReporter.DAL.Repositories
                 queryStr.Append(@"SELECT DISTINCT(user_id) AS UserId,
                                       organisation_id AS OrgId
                                       FROM user_organisation 
-                                      WHERE is_portal_user = 1 AND is_active = 1 
+                                      WHERE is_portal_user = 1 AND is_active = 1 AND organisation_id IN @orgIds
                                       ORDER By organisation_id;");
 
                 isOpened = OpenConnection();
-                return _conn.Query<PortalUserOrganisationDBO>(queryStr.ToString()).ToList();
+                return _conn.Query<PortalUserOrganisationDBO>(queryStr.ToString(), new { orgIds = orgIds }).ToList();
             }
             finally
             {
@@ -330,11 +330,11 @@ namespace IncidentReporter.DAL.Repositories
                 queryStr.Append(@"SELECT DISTINCT(user_id) AS UserId,
                                       organisation_id AS OrgId
                                       FROM user_organisation 
-                                      WHERE role_id = @role AND is_active = 1
+                                      WHERE role_id = @role AND is_active = 1 AND organisation_id IN @orgIds
                                       ORDER By organisation_id;");
 
                 isOpened = OpenConnection();
-                return _conn.Query<AppUserOrganisationDBO>(queryStr.ToString(), new { role = role }).ToList();
+                return _conn.Query<AppUserOrganisationDBO>(queryStr.ToString(), new { role = role, orgIds = orgIds }).ToList();
             }
             finally
             {
