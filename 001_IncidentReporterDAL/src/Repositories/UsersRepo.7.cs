@@ -10,8 +10,8 @@ namespace IncidentReporter.DAL.Repositories
     public sealed partial class UsersRepo : BaseRepo
     {
         /// <summary>
-        /// Convert.ToInt32 turns a null scalar into 0. The value returned is whatever the INSERT
-        /// statement yields as its first column.
+        /// Convert.ToInt32 turns a null scalar into 0. The value returned is the id generated for
+        /// the inserted row.
         /// </summary>
         public int InsertOrgFieldStaff(OrganisationFieldStaffDBO newRecord)
         {
@@ -22,7 +22,8 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 string insertQry = @"INSERT INTO organisation_field_staff(user_id,organisation_id)
-                                        VALUES(@UserId,@OrganisationId);";
+                                        VALUES(@UserId,@OrganisationId);
+                                        SELECT LAST_INSERT_ID();";
                 connClosedAfterMethodCall = OpenConnection();
                 return Convert.ToInt32(_conn.ExecuteScalar(insertQry, newRecord));
             }
