@@ -44,7 +44,7 @@ namespace IncidentReporter.DAL.Repositories
                         LEFT JOIN users u               ON u.id = hr.initiated_by
                         LEFT JOIN departments d         ON d.id = hr.department_id
                         LEFT JOIN health_type ht        ON ht.id = hr.category_id
-                        LEFT JOIN health_checks hc      ON hr.id = hc.health_id AND hc.status = @Status
+                        LEFT JOIN (SELECT DISTINCT health_id FROM health_checks WHERE status = @Status) hc ON hr.id = hc.health_id
                         LEFT JOIN incident_locations il ON il.id = hr.site_id AND il.status = @Status AND il.is_active = @Status
                         LEFT JOIN health_organisation_statuses hos ON hos.id = hr.health_status_id
                         WHERE hr.organisation_id = @OrgId 
