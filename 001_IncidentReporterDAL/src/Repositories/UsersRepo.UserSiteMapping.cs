@@ -32,7 +32,7 @@ namespace IncidentReporter.DAL.Repositories
                         il.location_name AS SiteName,
                         ar.name AS MimetoRole
                     FROM users u
-                    LEFT JOIN user_organisation uo ON uo.user_id = u.id
+                    LEFT JOIN user_organisation uo ON uo.user_id = u.id AND uo.organisation_id = @OrgId
                     INNER JOIN user_mimeto_role uar 
                         ON u.id = uar.user_id AND uar.mimeto_role_id IN @RoleIds AND uar.org_id = @OrgId
                     LEFT JOIN mimeto_roles ar ON ar.id = uar.mimeto_role_id
@@ -43,7 +43,7 @@ namespace IncidentReporter.DAL.Repositories
                     WHERE
                         u.status = @ActiveStatus AND uo.is_active = @ActiveStatus
                     GROUP BY
-                        u.id, u.email, u.display_name, il.id, il.location_name
+                        u.id, u.email, u.display_name, il.id, il.location_name, ar.name
                     ORDER BY
                         u.display_name, il.location_name;
                 ";
