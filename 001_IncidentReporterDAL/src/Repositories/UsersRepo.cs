@@ -688,6 +688,7 @@ namespace IncidentReporter.DAL.Repositories
                                  FROM users u
                                  JOIN user_logins ul ON ul.user_id = u.id
                                  LEFT JOIN user_organisation uo ON uo.user_id = u.id
+                                                               AND uo.organisation_id = @OrgId
                                                                AND uo.is_active = 1
                                                                AND uo.status = 1
                                  LEFT JOIN organisations o ON o.id = uo.organisation_id
