@@ -132,17 +132,16 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                // The start and end are cut to midnight, and BETWEEN is inclusive. So with an end
-                // of 17:30 on some day, the bound becomes 00:00 that day, and a permit starting at
-                // 09:00 that day is left out. With a null filter or a null date, BETWEEN compares
-                // with NULL and no permit is counted.
+                // The start is cut to midnight, and the end becomes the following midnight as an
+                // exclusive bound, so every permit starting on the end day is counted. With a null
+                // filter or a null date, the comparison is with NULL and no permit is counted.
                 var parameters = new
                 {
                     OrgId = orgId,
                     HiderSiteId = siteId,
                     Status = RecordStatus.Active,
                     StartDate = filter?.StartDate?.Date,
-                    EndDate = filter?.EndDate?.Date,
+                    EndDate = filter?.EndDate?.Date.AddDays(1),
                     SiteId = filter?.SiteId,
                 };
 
@@ -177,7 +176,7 @@ namespace IncidentReporter.DAL.Repositories
                                   AND (wp.company_id = @HiderSiteId OR wp.site_id = @HiderSiteId )
                                   AND s.position IN (2)
                                   AND wp.status = @Status
-                                  AND wp.start_date BETWEEN @StartDate AND @EndDate
+                                  AND wp.start_date >= @StartDate AND wp.start_date < @EndDate
                                 ";
 
                 // The site filter is appended only for a non-empty list. A null or empty list
@@ -267,7 +266,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     Status = RecordStatus.Active,
                     StartDate = filter?.StartDate?.Date,
-                    EndDate = filter?.EndDate?.Date,
+                    EndDate = filter?.EndDate?.Date.AddDays(1),
                     SiteId = filter?.SiteId,
                 };
 
@@ -299,7 +298,7 @@ namespace IncidentReporter.DAL.Repositories
                             WHERE wp.organisation_id = @OrgId and wp.start_date is not null
                               AND s.position IN (2)
                               AND wp.status = @Status
-                              AND wp.start_date BETWEEN @StartDate AND @EndDate
+                              AND wp.start_date >= @StartDate AND wp.start_date < @EndDate
                             ";
 
                 if (filter?.SiteId != null && filter.SiteId.Count > 0)
