@@ -339,6 +339,8 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
+                // Disposing a transaction started here rolls it back if it was not committed.
+                if (isTransactionCreated) transaction.Dispose();
                 // Closes only when this call opened the connection, so a connection the caller
                 // already had open stays open after the update.
                 if (isActionOpened) CloseConnection(isActionOpened);
