@@ -417,8 +417,8 @@ namespace IncidentReporter.DAL.Repositories
 
             var sqlChecklistDetails = @"
                                 SELECT 
-                                    ck.id AS ChecklistId,
-                                    ck.description AS ChecklistDescription,
+                                    ck.id AS SectionCheckId,
+                                    ck.description AS SectionCheckDescription,
                                     ck.badge_name AS BadgeName,
                                     ck.badge_color AS BadgeColor,
                                     ck.checklist_category_id AS CategoryId,
@@ -609,7 +609,9 @@ namespace IncidentReporter.DAL.Repositories
                               AND p.status = 'Active'
                               AND d.special_work_permit = 0
                               AND p.is_extension = 0
-                              AND (p.arc_flag != 1 OR p.arc_flag IS NULL)";
+                              AND (p.arc_flag != 1 OR p.arc_flag IS NULL)
+                              AND DATE(p.start_date) <= @RequestedDateTime
+                              AND DATE(p.end_date) >= @RequestedDateTime";
 
                 // Add permit type filter if specified
                 if (permitTypeId.HasValue)
@@ -789,7 +791,7 @@ namespace IncidentReporter.DAL.Repositories
                     if (response?.ToUpperInvariant() == "YES" || response?.ToUpperInvariant() == "NA")
                     {
                         var availableTransitions = GetAvailableNextSteps(statusName);
-                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").FirstOrDefault();
 
                         return new NextStepStatusResponseDTO
                         {
@@ -804,7 +806,7 @@ namespace IncidentReporter.DAL.Repositories
                         rejectCount = 1;
                         // NO for Check, Verify, Void, Firewatch 
                         var availableTransitions = GetAvailableNextSteps(statusName);
-                        var moveForward = availableTransitions.Failure.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.Failure.Where(x => x.Condition == "NONE").FirstOrDefault();
 
                         return new NextStepStatusResponseDTO
                         {
@@ -817,7 +819,7 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         // Questions with response "" will move straight to the next. 
                         var availableTransitions = GetAvailableNextSteps(statusName);
-                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").FirstOrDefault();
 
                         return new NextStepStatusResponseDTO
                         {
@@ -843,7 +845,7 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         // YES or NA for Check, Verify, Void, Firewatch 
                         var availableTransitions = GetAvailableNextSteps(statusName);
-                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").FirstOrDefault();
 
                         return new NextStepStatusResponseDTO
                         {
@@ -861,7 +863,7 @@ namespace IncidentReporter.DAL.Repositories
                         var availableTransitions = GetAvailableNextSteps(statusName);
                         // Only transitions with the "NONE" condition are taken. Conditional
                         // transitions such as HASHOT are never evaluated here.
-                        var moveForward = availableTransitions.RejectOrSuspend.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.RejectOrSuspend.Where(x => x.Condition == "NONE").FirstOrDefault();
 
                         return new NextStepStatusResponseDTO
                         {
@@ -874,7 +876,14 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         // Questions with response "" will move straight to the next. 
                         var availableTransitions = GetAvailableNextSteps(statusName);
-                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").First();
+                        var moveForward = availableTransitions.Success.Where(x => x.Condition == "NONE").FirstOrDefault();
+
+                        return new NextStepStatusResponseDTO
+                        {
+                            PermForm = statusName,
+                            Response = moveForward?.Target ?? statusName,
+                            RejectCount = 0
+                        };
                     }
 
                     break;
