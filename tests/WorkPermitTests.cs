@@ -83,6 +83,21 @@ namespace IncidentReporter.Tests
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE: " + TestEnv.Show(deleted));
             var gone = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
             Assert.Equal(404, gone.Status);
+
+            // A permit raised with a reminder for a user of its site (due today in the organisation's zone) is read with that reminder's user.
+            using (var db = TestEnv.OpenDb())
+                Insert(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (" + s.SiteA + ", " + s.UserId + ")");
+            string today = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Asia/Kolkata").ToString("yyyy-MM-dd");
+            var reminded = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId }, WorkPermitStatusId = submitStatusId, Location = "Boiler room",
+                Description = description + " (reminded)", StartDate = today, EndDate = today, StartTime = "08:00:00", EndTime = "17:00:00", DueDate = today + "T17:00:00",
+                Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } },
+                RemindersConfig = new[] { new { UserId = new[] { s.UserId }, Days = 0, Hours = 1, Minutes = 0, Notification = true, ReminderTime = 0 } }
+            }, s.Token);
+            var withReminder = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + (int?)reminded.Body?.SelectToken("$.Data.Id"), null, s.Token);
+            Assert.True((string)withReminder.Body?["Status"] == "Success" && withReminder.Body.SelectTokens("$.Data.WorkPermitReminders[*].UserId[*]").Any(u => (int)u == s.UserId),
+                "GET WorkPermit with a reminder: " + TestEnv.Show(withReminder));
         }
 
         static int Insert(MySqlConnection db, string sql)

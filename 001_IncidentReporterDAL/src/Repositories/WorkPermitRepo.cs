@@ -419,10 +419,10 @@ namespace IncidentReporter.DAL.Repositories
 
                 resultsList.ForEach(x =>
                 {
-                    // The user_id column holds a JSON array of ids, so each row's raw text is
-                    // parsed into a list before grouping; rows that share a WorkPermitUid are then
-                    // merged into one reminder.
-                    var userIds = Helper.JSONDeserializeWithHandling<List<int>>(x.UserIdRaw);
+                    // The user_id column holds one user id per row (INT), so each row's raw text is
+                    // read as a one-item JSON array before grouping; rows that share a WorkPermitUid
+                    // are then merged into one reminder.
+                    var userIds = Helper.JSONDeserializeWithHandling<List<int>>("[" + x.UserIdRaw + "]");
                     x.UserId = userIds;
                 });
 
