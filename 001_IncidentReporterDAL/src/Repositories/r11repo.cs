@@ -309,6 +309,7 @@ namespace IncidentReporter.DAL.Repositories
                         checks = @Checks,
                         action_checks = @ActionChecks,
                         list_page_checks = @ListPageChecks,
+                        transition_history = COALESCE(@TransitionHistory, transition_history),
                         modified_on = @ModifiedOn,
                         modified_by = @ModifiedBy
                     WHERE r11_id = @R11Id
