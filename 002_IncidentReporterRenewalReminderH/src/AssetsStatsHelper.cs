@@ -60,13 +60,16 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             .Select(item => (int)Math.Round((item.ResolvedOn.Value - item.Created.Value).TotalDays))
                             .ToList();
 
-                        // If every incident lacks Created or ResolvedOn, the list is empty and Max
-                        // throws, aborting the remaining assets.
-                        assetStatsRow.MaxResolvedDays = resolvedDaysList.Max();
-                        assetStatsRow.MinResolvedDays = resolvedDaysList.Min();
-                        // The average is rounded up: days 1, 2 and 2 give 1.67, stored as 2.
-                        assetStatsRow.AvgResolveDays = Convert.ToInt32(Math.Ceiling(resolvedDaysList.Average()));
-                        assetStatsRow.TotalResolvedDays = resolvedDaysList.Sum();
+                        // If every incident lacks Created or ResolvedOn, the list is empty and the
+                        // day figures stay null; the row still records the resolved incidents.
+                        if (resolvedDaysList.Any())
+                        {
+                            assetStatsRow.MaxResolvedDays = resolvedDaysList.Max();
+                            assetStatsRow.MinResolvedDays = resolvedDaysList.Min();
+                            // The average is rounded up: days 1, 2 and 2 give 1.67, stored as 2.
+                            assetStatsRow.AvgResolveDays = Convert.ToInt32(Math.Ceiling(resolvedDaysList.Average()));
+                            assetStatsRow.TotalResolvedDays = resolvedDaysList.Sum();
+                        }
                         assetStatsRow.IncidentsListStr = JsonConvert.SerializeObject(assetStatsRow.IncidentsList);
 
                         assetRepo.AddAssetStats(assetStatsRow);
