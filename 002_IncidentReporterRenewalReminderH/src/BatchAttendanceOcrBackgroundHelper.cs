@@ -133,6 +133,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             }
 
             var allParticipants = new List<BatchAttendanceParticipantEmailDto>();
+            var ocrCallFailed = false;
 
             foreach (var imgRelativePath in imagePaths)
             {
@@ -146,6 +147,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 var ocrResponse = await ExecuteOcrAsync(absolutePath, batch.OrganisationId);
 
+                if (ocrResponse == null || ocrResponse.Status != ResponseStatus.Success)
+                    ocrCallFailed = true;
+
                 if (!IsValidOcrResponse(ocrResponse))
                     continue;
 
@@ -155,8 +159,15 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     allParticipants.AddRange(participants);
             }
 
-            // When no image produced a participant, the job is marked processed here and nothing
-            // is registered or notified.
+            // When no image produced a participant and an OCR call failed, the job stays pending
+            // for a later run.
+            if (!allParticipants.Any() && ocrCallFailed)
+            {
+                _logger.Warn($"OCR call failed and no participants extracted for BatchId={batch.BatchId}. Leaving job pending.");
+                return;
+            }
+            // When no image produced a participant otherwise, the job is marked processed here and
+            // nothing is registered or notified.
             if (!HandleEmptyParticipants(allParticipants, batch.BatchId, job.Id, courseRepo))
                 return;
             // Rows with an employee id are treated as registered staff; the first row seen per id
