@@ -178,13 +178,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 facultyUserNameMapping = facultyDetails.ToDictionary(u => u.Id.Value, u => u.DisplayName);
 
                 // 3) Fetch site details, one DB call, and store in siteShortCodeMapping
-                var siteDetails = new IncidentsRepo(_dbConn).GetLocationsByOrgIdAndIds(courseSchedules.FirstOrDefault().OrganisationId.Value, allSiteIds);
+                var siteDetails = courseSchedules.Select(cs => cs.OrganisationId.Value).Distinct().SelectMany(orgId => new IncidentsRepo(_dbConn).GetLocationsByOrgIdAndIds(orgId, allSiteIds)).ToList();
                 siteShortCodeMapping = siteDetails.ToDictionary(s => s.Id.Value, s => s.SiteShortCode);
 
                 var allCourseBatches = new List<CourseBatchesDBO>();
                 var allBatchFaculties = new List<BatchFacultiesDBO>();
-                var timeZoneByOrgId = new OrganisationRepo(_dbConn).GetTimeZoneByOrgId(courseSchedules.FirstOrDefault().OrganisationId.Value);
-                var courseShortCode = courseRepo.GetCourseByIdAndOrgId(courseSchedules.FirstOrDefault().OrganisationId.Value, courseSchedules.FirstOrDefault().CourseId.Value).CourseShortCode;
                 // Batches get negative Ids (-1, -2, ...) before insert so faculties and sites can
                 // refer to a batch before its real Id exists; the bulk insert maps these to stored
                 // Ids.
@@ -194,6 +192,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 {
                     if (courseScheduleFacultySiteMapping.ContainsKey(courseSchedule.Id.Value))
                     {
+                        var timeZoneByOrgId = new OrganisationRepo(_dbConn).GetTimeZoneByOrgId(courseSchedule.OrganisationId.Value);
+                        var courseShortCode = courseRepo.GetCourseByIdAndOrgId(courseSchedule.OrganisationId.Value, courseSchedule.CourseId.Value).CourseShortCode;
                         // One batch per trainer per session: 2 trainers with 3 sessions give 6
                         // batches, each trainer's batch covering all of that trainer's valid
                         // sites.
@@ -265,7 +265,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     {
                         BatchId = batch.Id.Value,
                         SiteId = siteId,
-                        OrganisationId = courseSchedules.FirstOrDefault().OrganisationId.Value,
+                        OrganisationId = courseSchedules.First(cs => cs.Id == batch.CourseScheduleId).OrganisationId.Value,
                         CreatedBy = systemUserId
                     }));
                 }
