@@ -53,18 +53,18 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 if (allUserIds == null || !allUserIds.Any())
                 {
                     LogInfo("No users found for Health Daily report.", null, nameof(ExecuteDailyReport));
-                    // The first configuration with no users ends the whole run here, so any later
-                    // Health configurations are never processed.
-                    return groupedByUser;
+                    // A configuration with no users is skipped; later Health configurations are
+                    // still processed.
+                    continue;
                 }
 
                 var healthRecords = healthRepo.GetUsersWithDraftHealthRecords(orgId, allUserIds,cfg.PendingForSelfStatusIds);
 
                 if (!healthRecords.Any())
                 {
-                    // Returning here skips any remaining configurations, not just this one;
-                    // results gathered so far are kept.
-                    return groupedByUser;
+                    // Only this configuration is skipped; remaining configurations are still
+                    // processed and results gathered so far are kept.
+                    continue;
                 }
 
                 foreach (var record in healthRecords)
