@@ -219,6 +219,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// </summary>
         private static async Task<bool> GetEnableNextInspectionTrackingFlagAsync(OrganisationPreferences preferences, int moduleId)
         {
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
+            {
+                return false;
+            }
+
             var jsonArray = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences.PageFlags);
             const string key = "EnableNextInspectionTrackingReminder";
 
@@ -632,6 +637,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// </summary>
         private static async Task<bool> GetEnableNextInspectionAutoCreationFlagAsync(OrganisationPreferences preferences, int moduleId)
         {
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
+            {
+                return false;
+            }
+
             var jsonArray = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences.PageFlags);
             const string key = "EnableNextInspectionAutoCreation";
 
@@ -969,6 +979,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// </summary>
         private static async Task<bool> EnableNextInspectionReminderNotification(OrganisationPreferences preferences, int moduleId)
         {
+            if (string.IsNullOrWhiteSpace(preferences?.PageFlags))
+            {
+                return false;
+            }
+
             var jsonArray = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences.PageFlags);
             const string key = "EnableNextInspectionReminderNotification";
 
