@@ -51,9 +51,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         // The time zone lookup is one query per reminder; there is no caching
                         // across reminders that share an organisation.
                         var timeZone = organisationRepo.GetTimeZoneByOrgId(reminder.OrganisationId);
-                        // A reminder with no due date throws here, and no reminders in the batch
-                        // are sent.
-                        reminder.DueDate = TimeConverter.LocalTime(reminder.DueDate.Value, timeZone);
+                        // A reminder with no due date keeps a null date and an empty formatted
+                        // date.
+                        if (reminder.DueDate.HasValue)
+                            reminder.DueDate = TimeConverter.LocalTime(reminder.DueDate.Value, timeZone);
                         reminder.DueDateFormatted = reminder.DueDate.HasValue ? reminder.DueDate.Value.ToString("dd-MMM-yyyy hh:mm:ss tt") : string.Empty;
                     }
 
