@@ -146,7 +146,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 {
                                     UserEmail = new List<string> { email },
                                     OrganisationId = orgId,
-                                    EmailBody = htmlBody,
+                                    EmailBody = htmlBody.Replace("{DisplayName}", WebUtility.HtmlEncode(email)),
                                     EmailType = "Monthly Report",
                                     Month = periods.MonthStart.ToString("MMMM yyyy")
                                 });
