@@ -48,9 +48,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
             }
             catch (Exception ex)
             {
-                // Publish failures are only logged, so callers cannot tell that a message was
-                // lost.
+                // Publish failures are logged and rethrown, so callers can tell that a message was
+                // not sent.
                 _logger.Error(ex);
+                throw;
             }
         }
 
