@@ -200,8 +200,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
         private async Task<List<OrganisationSummaryData>> GetBulkSummaryData(MySqlConnection conn, List<int> orgIds, DateTime currentWeekStart, DateTime currentWeekEnd, DateTime nextWeekStart, DateTime nextWeekEnd)
         {
             var result = new List<OrganisationSummaryData>();
-            // One task is created per organisation. All of them are started before WhenAll awaits
-            // them, and each builds its own repository instances on the shared connection.
+            // One task is created per organisation. Each is started and awaited in turn, and each
+            // builds its own repository instances on the shared connection.
             var tasks = orgIds.Select(async orgId =>
             {
                 // Create repository instances inside the lambda
@@ -261,10 +261,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 return orgData;
             });
 
-            // WhenAll returns results in the same order as orgIds. If any organisation's task
+            // Results are returned in the same order as orgIds. If any organisation's task
             // throws, the exception propagates and no emails are built.
-            var results = await Task.WhenAll(tasks);
-            return results.ToList();
+            foreach (var task in tasks)
+            {
+                result.Add(await task);
+            }
+            return result;
         }
 
         private async Task<UserMappings> GetUserMappings(MySqlConnection conn, List<int> orgIds)
