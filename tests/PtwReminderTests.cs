@@ -75,12 +75,16 @@ namespace IncidentReporter.Tests
             var s = Org(0, 1, "{}");
             int overdue = Permit(s, 4, -1, 1, "00:00:00", "00:00:01");
             int running = Permit(s, 4, -1, 1, "00:00:00", "23:59:59");
+            // A permit whose validation was requested today, after its end time, is due at tomorrow's end: it stays requested (14).
+            int validating = Permit(s, 14, -1, 1, "00:00:00", "00:00:01");
+            Scalar("INSERT INTO ptw_validations (ptw_id, requested_on, created_on) VALUES (@p, UTC_TIMESTAMP(), UTC_TIMESTAMP())", ("@p", validating));
 
             Run("CRON_EXECUTE");
 
             Assert.Equal(16, Status(overdue));
             Assert.Equal("16 The status has changed to Temporarily_Suspended automatically.", History(overdue));
             Assert.Equal(4, Status(running));
+            Assert.Equal(14, Status(validating));
         }
 
         // Auto close: past its end, a permit in a closable status (Reviewed, the organisation's setting) is closed (6)

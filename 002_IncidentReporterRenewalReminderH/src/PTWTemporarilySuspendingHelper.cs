@@ -170,13 +170,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 {
                                     PtwValidationDBO validationPtwRecord = validationPtwRecords.ContainsKey(permit.Id.Value) ? validationPtwRecords[permit.Id.Value] : new PtwValidationDBO();
 
-                                    if (!CheckValidationPtwThatExceedsEndTime(permit, currentDateTime, validationPtwRecord))
+                                    if (!CheckValidationPtwThatExceedsEndTime(permit, currentDateTime, validationPtwRecord) || abandonPtwIds.Contains(permit.Id.Value))
                                     {
-                                        if (!abandonPtwIds.Contains(permit.Id.Value))
-                                        {
-                                            temporaryPtws.Add(permit);
-                                            continue;
-                                        }
+                                        continue;
                                     }
                                 }
                                 temporaryPtws.Add(permit);
