@@ -58,8 +58,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
         }
         private string GetSeverityFromLogLevel(LogLevel level)
         {
-            // Debug, Trace and Fatal all map to "Unknown"; only these three levels get a named
+            // Debug and Trace map to "Unknown"; only these four levels get a named
             // severity.
+            if (level == LogLevel.Fatal) return "Critical";
             if (level == LogLevel.Error) return "Critical";
             if (level == LogLevel.Warn) return "Moderate";
             if (level == LogLevel.Info) return "Low";
