@@ -17,8 +17,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
         private static Logger _exceptionLogger = LogManager.GetLogger("ExceptionLogger");
 
         /// <summary>
-        /// Any exception, including an unknown time zone id for one organisation, ends the loop, so
-        /// organisations after the failing one get no stats in this run.
+        /// An exception for one organisation, such as an unknown time zone id, is logged and skips
+        /// only that organisation; the others still get their stats in this run.
         /// </summary>
         public void AggregateAndInsertActivePtwStats()
         {
