@@ -187,35 +187,41 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             continue;
                         }
                         var allNotifications = new List<WeeklyReportEmailNotification>();
-
-                        var mainUser = _usersRepo.GetUserById(weeklyReport.UserId);
-                        var emailList = new List<string>();
-                        if (mainUser != null && !string.IsNullOrWhiteSpace(mainUser.Email))
+                        try
                         {
-                            emailList.Add(mainUser.Email);
-                        }
-
-                        var emailBody = ConstructEmailBody(weeklyReport);
-
-                        if (emailList.Any())
-                        { 
-                            allNotifications.Add(new WeeklyReportEmailNotification
+                            var mainUser = _usersRepo.GetUserById(weeklyReport.UserId);
+                            var emailList = new List<string>();
+                            if (mainUser != null && !string.IsNullOrWhiteSpace(mainUser.Email))
                             {
-                                UserId = weeklyReport.UserId,
-                                UserEmail = emailList,
-                                OrganisationId = orgId,
-                                OrganisationName = organisationName,
-                                EmailBody = emailBody.Replace("{DisplayName}", HtmlText(mainUser.DisplayName))
-                            });
+                                emailList.Add(mainUser.Email);
+                            }
 
-                            // Each notification is sent on its own batch of one, so a failure for
-                            // one user ends the whole run through the outer catch. Users after
-                            // that one, in this organisation and in later ones, get nothing.
-                            await SendWeeklyReportNotifications(allNotifications, reportType).ConfigureAwait(false);
+                            var emailBody = ConstructEmailBody(weeklyReport);
+
+                            if (emailList.Any())
+                            { 
+                                allNotifications.Add(new WeeklyReportEmailNotification
+                                {
+                                    UserId = weeklyReport.UserId,
+                                    UserEmail = emailList,
+                                    OrganisationId = orgId,
+                                    OrganisationName = organisationName,
+                                    EmailBody = emailBody.Replace("{DisplayName}", HtmlText(mainUser.DisplayName))
+                                });
+
+                                // Each notification is sent on its own batch of one, so a failure for
+                                // one user is logged and the run moves on to the next user.
+                                await SendWeeklyReportNotifications(allNotifications, reportType).ConfigureAwait(false);
+                            }
+                            // This runs once per user, including users with no email address, in which
+                            // case the count is zero.
+                            LogInfo($"Weekly Report email Process completed. Total notifications: {allNotifications.Count}", null, "ExecuteSendingWeeklyReportToUsersAsync");
                         }
-                        // This runs once per user, including users with no email address, in which
-                        // case the count is zero.
-                        LogInfo($"Weekly Report email Process completed. Total notifications: {allNotifications.Count}", null, "ExecuteSendingWeeklyReportToUsersAsync");
+                        catch (Exception ex)
+                        {
+                            _logger.Error(ex, $"Error while sending {reportType} report to UserId {weeklyReport.UserId}.");
+                            LogError(ex, null, "ExecuteSendingWeeklyReportToUsersAsync");
+                        }
                     }
                 }
             }
