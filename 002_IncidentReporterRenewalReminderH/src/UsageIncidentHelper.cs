@@ -63,7 +63,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // Distinct IDs let the lookups below run as one batch query each, instead of one
                 // query per asset.
-                var uniqueAssetIds = usageMaintenancesList.Select(u => u.AssetId.Value).Distinct().ToList();
+                var uniqueAssetIds = usageMaintenancesList.Where(u => u.AssetId.HasValue).Select(u => u.AssetId.Value).Distinct().ToList();
                 var uniqueOrgIds = usageMaintenancesList.Select(u => u.OrganisationId).Distinct().ToList();
                 var uniqueDivisionIds = usageMaintenancesList.Select(u => u.ModuleCategoryId).Distinct().ToList();
 
@@ -193,7 +193,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                     var currentUsageDiff = latestUsageBasedOnUsageLimitUnit.AssetUsage - dynamicOldestUsage;
                                     var limitMinusReminder = usageLimit.UsageLimit - usageLimit.ReminderAlertBefore.Value;
 
-                                    if ((int)(currentUsageDiff / limitMinusReminder) > 0)
+                                    if (limitMinusReminder != 0 && (int)(currentUsageDiff / limitMinusReminder) > 0)
                                     {
                                         shouldCreateEntry = true;
                                         markAsSent = true;
@@ -460,8 +460,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 // Create tasks
                 if (tasksToInsert.Any())
                 {
+                    int taskIndex = -1;
                     foreach (var tk in tasksToInsert)
                     {
+                        taskIndex++;
                         if (conn.State != ConnectionState.Open)
                         {
                             conn.Open();
@@ -475,14 +477,14 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         {
                             int taskId = taskRepo.CreateTask(tk, transaction);
 
-                            // Takes the first mapping that still has no task ID.
-                            var mapping = tasksToInsert_AssetIdMap.FirstOrDefault(m => m.TaskId == 0);
+                            // Takes the mapping added alongside this task.
+                            var mapping = tasksToInsert_AssetIdMap[taskIndex];
 
                             if (mapping.AssetId > 0)
                             {
                                 taskRepo.InsertIntoTaskAssets(taskId, mapping.AssetId, systemUserId, transaction);
                                 // Update map so retry doesn't recreate the same task
-                                var idx = tasksToInsert_AssetIdMap.FindIndex(x => x.TaskId == 0 && x.AssetId == mapping.AssetId);
+                                var idx = taskIndex;
                                 if (idx >= 0) tasksToInsert_AssetIdMap[idx] = (taskId, mapping.AssetId);
                             }
 
@@ -490,7 +492,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         }
                         catch (Exception ex)
                         {
-                            var mapping = tasksToInsert_AssetIdMap.FirstOrDefault(m => m.TaskId == 0);
+                            var mapping = tasksToInsert_AssetIdMap[taskIndex];
                             _logger.Error(ex, $"Failed to create task for AssetId: {mapping.AssetId}");
                             transaction.Rollback();
                         }
