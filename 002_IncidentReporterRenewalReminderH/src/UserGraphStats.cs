@@ -54,12 +54,15 @@ namespace IncidentReporter.RenewalReminder.Helpers
                        .Select(item => (int)Math.Round((item.ResolvedOn.Value - item.Created.Value).TotalDays))
                        .ToList();
                         // Max, Min and Average throw on an empty list, which happens if every
-                        // resolved incident lacks a date; the catch below then ends the whole run.
-                        fieldStaffStats.MaxResolvedDays = resolvedIncidents.Max();
-                        fieldStaffStats.MinResolvedDays = resolvedIncidents.Min();
-                        // Average is rounded up, so day counts 1, 2 and 2 give an average of 2.
-                        fieldStaffStats.AverageResolvedDays = Convert.ToInt32(Math.Ceiling(resolvedIncidents.Average()));
-                        fieldStaffStats.TotalResolvedDays = resolvedIncidents.Sum();
+                        // resolved incident lacks a date; the day figures are then left unset.
+                        if (resolvedIncidents.Any())
+                        {
+                            fieldStaffStats.MaxResolvedDays = resolvedIncidents.Max();
+                            fieldStaffStats.MinResolvedDays = resolvedIncidents.Min();
+                            // Average is rounded up, so day counts 1, 2 and 2 give an average of 2.
+                            fieldStaffStats.AverageResolvedDays = Convert.ToInt32(Math.Ceiling(resolvedIncidents.Average()));
+                            fieldStaffStats.TotalResolvedDays = resolvedIncidents.Sum();
+                        }
                         repo.AddFieldstaffStats(fieldStaffStats);
                     }
                 }
