@@ -150,8 +150,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             .Select(g => g.First())
                             .ToList();
 
-                        // Assignment rather than merge: if a user appears in two configs, the
-                        // later config's list replaces the earlier one.
+                        // If a user appears in two configs, the lists are merged and duplicate
+                        // TaskIds are dropped, keeping the earlier copy.
+                        if (report.TryGetValue(user.Id.Value, out var existingTasks))
+                            userTasks = existingTasks.Concat(userTasks).GroupBy(t => t.TaskId).Select(g => g.First()).ToList();
                         report[user.Id.Value] = userTasks;
 
                         PelrivoHelper.LogInfo($"User {user.Id.Value} has {userTasks.Count} pending tasks", null, "ExecuteWeeklyReport");
