@@ -698,6 +698,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 HealthIllnessMTD = SumMatchingTypes(mtdData, "Health Illness"),
                 HealthIllnessYTD = SumMatchingTypes(ytdData, "Health Illness"),
 
+                HealthReviewLastWeek = SumMatchingTypes(lastWeekData, "Health Review"),
+                HealthReviewMTD = SumMatchingTypes(mtdData, "Health Review"),
+                HealthReviewYTD = SumMatchingTypes(ytdData, "Health Review"),
+
                 NewJoineeLastWeek = SumMatchingTypes(lastWeekData, "New Joinee"),
                 NewJoineeMTD = SumMatchingTypes(mtdData, "New Joinee"),
                 NewJoineeYTD = SumMatchingTypes(ytdData, "New Joinee"),
@@ -911,6 +915,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 HealthIllnessLastWeek = sitesData.Sum(s => s.OHCWalkins?.HealthIllnessLastWeek ?? 0),
                 HealthIllnessMTD = sitesData.Sum(s => s.OHCWalkins?.HealthIllnessMTD ?? 0),
                 HealthIllnessYTD = sitesData.Sum(s => s.OHCWalkins?.HealthIllnessYTD ?? 0),
+                HealthReviewLastWeek = sitesData.Sum(s => s.OHCWalkins?.HealthReviewLastWeek ?? 0),
                 HealthReviewMTD = sitesData.Sum(s => s.OHCWalkins?.HealthReviewMTD ?? 0),
                 HealthReviewYTD = sitesData.Sum(s => s.OHCWalkins?.HealthReviewYTD ?? 0),
                 NewJoineeLastWeek = sitesData.Sum(s => s.OHCWalkins?.NewJoineeLastWeek ?? 0),
@@ -1034,9 +1039,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
             LogInfo("Weekly email template - " + emailTemplatePath);
 
             var data = userReportData.AggregatedData;
-            // Each Replace substitutes every occurrence of its token. Tokens missing from the
+            // Each Replace substitutes every occurrence of its token, except the first
+            // [PERCENTAGE], which alone takes the closed percentage. Tokens missing from the
             // template are left alone.
-            string emailTemplate = emailTemplatePath
+            string emailTemplate = ReplaceFirst(emailTemplatePath, "[PERCENTAGE]", $"{data.ActionTracker?.ActionsClosedPercentage:F1}%")
                 .Replace("[PLANT_NAME]", data.PlantName)
                 .Replace("[REPORT_DATE]", data.ReportDate.ToString("MMM dd, yyyy"))
                 .Replace("[LAST_WEEK_NUMBERS]", data.SafetyAlert?.LastWeekNumbers.ToString() ?? "0")
@@ -1048,7 +1054,6 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 .Replace("[ACTIONS_OPEN]", data.ActionTracker?.ActionsOpen.ToString() ?? "0")
                 .Replace("[ACTIONS_OVERDUE_30]", data.ActionTracker?.ActionsOverdueLess30.ToString() ?? "0")
                 .Replace("[ACTIONS_OVERDUE_30_PLUS]", data.ActionTracker?.ActionsOverdueMore30.ToString() ?? "0")
-                .Replace("[PERCENTAGE]", $"{data.ActionTracker?.ActionsClosedPercentage:F1}%" ?? "0%")
                 .Replace("[PERCENTAGE]", $"{data.ActionTracker?.ActionsOpenPercentage:F1}%" ?? "0%")
                 .Replace("[ON_ROLE_TRAINED]", data.Training?.OnRoleTrained.ToString() ?? "0")
                 .Replace("[OFF_ROLE_TRAINED]", data.Training?.OffRoleTrained.ToString() ?? "0")
@@ -1108,6 +1113,15 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
             LogInfo("Outside ReplaceKPIDataDynamically");
             return emailTemplate;
+        }
+
+        private static string ReplaceFirst(string text, string token, string value)
+        {
+            int index = text.IndexOf(token, StringComparison.Ordinal);
+            if (index < 0)
+                return text;
+
+            return text.Substring(0, index) + value + text.Substring(index + token.Length);
         }
 
         private string ReplaceKPIDataDynamically(string template, List<PlantHSEKPIData> kpis)
