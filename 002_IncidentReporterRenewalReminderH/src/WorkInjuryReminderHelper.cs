@@ -61,39 +61,47 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         continue;
                     }
 
-                    // PageFlags holds a JSON array of objects; the entry whose mimetoModuleId matches
-                    // the Incident Management module supplies the settings.
-                    var pageFlagsList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences.PageFlags);
-
-                    if (pageFlagsList == null || pageFlagsList.Count == 0)
+                    try
                     {
-                        _logger.Warn($"Page flags deserialization resulted in null or empty list for OrgId: {orgId}");
-                        continue;
+                        // PageFlags holds a JSON array of objects; the entry whose mimetoModuleId matches
+                        // the Incident Management module supplies the settings.
+                        var pageFlagsList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(preferences.PageFlags);
+
+                        if (pageFlagsList == null || pageFlagsList.Count == 0)
+                        {
+                            _logger.Warn($"Page flags deserialization resulted in null or empty list for OrgId: {orgId}");
+                            continue;
+                        }
+
+                        var supervisorAlertConfigData = pageFlagsList.FirstOrDefault(p =>
+                            p.ContainsKey("mimetoModuleId") && Convert.ToInt32(p["mimetoModuleId"]) == incidentManagementModuleId
+                        );
+
+                        bool isSupervisorAlertSetting = false;
+                        // Defaults to 8 hours when there is no matching entry or the key is absent;
+                        // alerts stay off unless EnableSupervisorAlert is true.
+                        int supervisorAlertTimeGapHours = 8;
+
+                        if (supervisorAlertConfigData != null)
+                        {
+                            isSupervisorAlertSetting = supervisorAlertConfigData.ContainsKey("EnableSupervisorAlert")
+                                ? Convert.ToBoolean(supervisorAlertConfigData["EnableSupervisorAlert"])
+                                : false;
+
+                            supervisorAlertTimeGapHours = supervisorAlertConfigData.ContainsKey("SupervisorAlertTimeGapHours")
+                                ? Convert.ToInt32(supervisorAlertConfigData["SupervisorAlertTimeGapHours"])
+                                : 8;
+                        }
+
+                        if (isSupervisorAlertSetting)
+                        {
+                            ProcessWorkInjuryReminderForOrg(orgId, supervisorAlertTimeGapHours);
+                        }
                     }
-
-                    var supervisorAlertConfigData = pageFlagsList.FirstOrDefault(p =>
-                        p.ContainsKey("mimetoModuleId") && Convert.ToInt32(p["mimetoModuleId"]) == incidentManagementModuleId
-                    );
-
-                    bool isSupervisorAlertSetting = false;
-                    // Defaults to 8 hours when there is no matching entry or the key is absent;
-                    // alerts stay off unless EnableSupervisorAlert is true.
-                    int supervisorAlertTimeGapHours = 8;
-
-                    if (supervisorAlertConfigData != null)
+                    catch (Exception ex)
                     {
-                        isSupervisorAlertSetting = supervisorAlertConfigData.ContainsKey("EnableSupervisorAlert")
-                            ? Convert.ToBoolean(supervisorAlertConfigData["EnableSupervisorAlert"])
-                            : false;
-
-                        supervisorAlertTimeGapHours = supervisorAlertConfigData.ContainsKey("SupervisorAlertTimeGapHours")
-                            ? Convert.ToInt32(supervisorAlertConfigData["SupervisorAlertTimeGapHours"])
-                            : 8;
-                    }
-
-                    if (isSupervisorAlertSetting)
-                    {
-                        ProcessWorkInjuryReminderForOrg(orgId, supervisorAlertTimeGapHours);
+                        _logger.Warn($"Could not process supervisor work injury alert for OrgId: {orgId}");
+                        LogError(ex, methodNameOrCallerName: nameof(WorkInjuryReminderExecution));
                     }
                 }
             }
