@@ -119,48 +119,54 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
             int affectedRows = 0;
             // Rows are held until every permit has been tried. If a later close throws, the
-            // earlier permits are already closed but their lifecycle rows are never written.
+            // rows collected so far are still written before the exception is passed on.
             var closedLifecycles = new List<ModuleEntityLifecycleDbo>();
-            foreach (WorkPermitV2Dbo workPermit in permits)
+            try
             {
-                var autoClosed = await workPermitV2Bll.AutoCloseWorkPermitV2Async(
-                    workPermit.OrganisationId,
-                    workPermit,
-                    closedStateTypeId,
-                    closedStateName,
-                    AutoCloseComment,
-                    config.AutoCloseTrigger).ConfigureAwait(false);
-                if (autoClosed)
+                foreach (WorkPermitV2Dbo workPermit in permits)
                 {
-                    // The time is read per permit, so each row's close time comes after its own
-                    // close call.
-                    var closedOn = DateTime.UtcNow;
-                    // A new lifecycle chain starts at this permit: it is its own root, has no
-                    // parent, and has a renewal count of zero.
-                    closedLifecycles.Add(new ModuleEntityLifecycleDbo
+                    var autoClosed = await workPermitV2Bll.AutoCloseWorkPermitV2Async(
+                        workPermit.OrganisationId,
+                        workPermit,
+                        closedStateTypeId,
+                        closedStateName,
+                        AutoCloseComment,
+                        config.AutoCloseTrigger).ConfigureAwait(false);
+                    if (autoClosed)
                     {
-                        OrganisationId = workPermit.OrganisationId,
-                        ModuleId = moduleId,
-                        EntityId = workPermit.Id,
-                        ParentEntityId = null,
-                        RootEntityId = workPermit.Id,
-                        RenewalCount = 0,
-                        IsRenewed = false,
-                        RenewedEntityId = null,
-                        ClosedOn = closedOn,
-                        RenewalDeadline = closedOn.AddDays(config.RenewalWindowDays),
-                        CreatedOn = closedOn,
-                        ModifiedOn = closedOn,
-                        CreatedBy = systemUserId,
-                        ModifiedBy = systemUserId,
-                        Status = RecordStatus.Active
-                    });
-                    affectedRows++;
+                        // The time is read per permit, so each row's close time comes after its own
+                        // close call.
+                        var closedOn = DateTime.UtcNow;
+                        // A new lifecycle chain starts at this permit: it is its own root, has no
+                        // parent, and has a renewal count of zero.
+                        closedLifecycles.Add(new ModuleEntityLifecycleDbo
+                        {
+                            OrganisationId = workPermit.OrganisationId,
+                            ModuleId = moduleId,
+                            EntityId = workPermit.Id,
+                            ParentEntityId = null,
+                            RootEntityId = workPermit.Id,
+                            RenewalCount = 0,
+                            IsRenewed = false,
+                            RenewedEntityId = null,
+                            ClosedOn = closedOn,
+                            RenewalDeadline = closedOn.AddDays(config.RenewalWindowDays),
+                            CreatedOn = closedOn,
+                            ModifiedOn = closedOn,
+                            CreatedBy = systemUserId,
+                            ModifiedBy = systemUserId,
+                            Status = RecordStatus.Active
+                        });
+                        affectedRows++;
+                    }
                 }
             }
-            var moduleEntityLifecycleRepo = new ModuleEntityLifecycleRepo(connectionString);
-            // This call still runs when the list is empty, for example when no close succeeded.
-            await moduleEntityLifecycleRepo.UpsertClosedLifecyclesAsync(closedLifecycles, null).ConfigureAwait(false);
+            finally
+            {
+                var moduleEntityLifecycleRepo = new ModuleEntityLifecycleRepo(connectionString);
+                // This call still runs when the list is empty, for example when no close succeeded.
+                await moduleEntityLifecycleRepo.UpsertClosedLifecyclesAsync(closedLifecycles, null).ConfigureAwait(false);
+            }
 
             return affectedRows;
         }
