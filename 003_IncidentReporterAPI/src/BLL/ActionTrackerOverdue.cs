@@ -74,7 +74,20 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Timestamp takes priority over ActedOn when both are present.
-                string timestamp = (action["Timestamp"] ?? action["ActedOn"])?.ToString();
+                JToken stamp = action["Timestamp"] ?? action["ActedOn"];
+                if (stamp is JValue offsetToken && offsetToken.Value is DateTimeOffset offsetValue)
+                {
+                    return offsetValue.UtcDateTime;
+                }
+
+                if (stamp is JValue dateToken && dateToken.Value is DateTime dateValue)
+                {
+                    return dateValue.Kind == DateTimeKind.Unspecified
+                        ? DateTime.SpecifyKind(dateValue, DateTimeKind.Utc)
+                        : dateValue.ToUniversalTime();
+                }
+
+                string timestamp = stamp?.ToString();
                 // Values without an offset are treated as UTC and all results are returned as UTC,
                 // which is what toOrgLocal receives.
                 if (DateTime.TryParse(
