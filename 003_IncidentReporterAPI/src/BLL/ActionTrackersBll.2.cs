@@ -240,7 +240,7 @@ namespace IncidentReporter.API.BLL
                 // mapped to disk for writing and is then used as the storage key and returned to
                 // the caller.
                 var exportsFolder = ConfigurationManager.AppSettings["ACTION_TRACKER_EXPORTS_FOLDER"];
-                var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, actionTracker.CategoryId).ConfigureAwait(false);
+                var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, actionTracker.CategoryId);
                 var relativePath = System.IO.Path.Combine(
                     exportsFolder,
                     JsReportPdfExportHelper.BuildExportFileName("TELMEVO_ActionTracker_", actionTracker.Uid.ToString().Replace("/", "_"), actionTracker.CategoryName, extension, timeZone));
