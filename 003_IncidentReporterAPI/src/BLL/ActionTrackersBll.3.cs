@@ -275,7 +275,7 @@ namespace IncidentReporter.API.BLL
                 .Date("ModifiedOn", row => row.ModifiedOn, null)
                 .Text("LocationName", row => row.LocationName)
                 .Text("Location", row => row.Location)
-                .Text("Departments", row => showDepartment ? row.Departments : null)
+                .Text("Department", row => showDepartment ? row.Departments : null)
                 .Text("CategoryName", row => row.Category)
                 .Text("Priority", row => row.Priority)
                 .Date("DueDate", row => row.DueDate, "dd-MMM-yyyy")
