@@ -335,29 +335,29 @@ namespace IncidentReporter.API.BLL
         }
 
 
-        private static List<string> GenerateBulkUids(string baseUid, int count)
+        private static List<string> GenerateBulkUids(string baseUid, int count, string separator)
         {
             var uids = new List<string>();
 
             int startingSequence = 0;
             string prefix = baseUid;
 
-            // The sequence is taken only after the last "/", whatever separator the organisation
-            // configured. If the base has no "/", or the tail is not numeric, the sequence starts
+            // The sequence is taken only after the last occurrence of the configured separator.
+            // If the base has no separator, or the tail is not numeric, the sequence starts
             // at 0 and the whole base becomes the prefix.
-            int lastSlashIndex = baseUid.LastIndexOf("/");
+            int lastSlashIndex = string.IsNullOrEmpty(separator) ? -1 : baseUid.LastIndexOf(separator, StringComparison.Ordinal);
             if (lastSlashIndex > -1)
             {
                 prefix = baseUid.Substring(0, lastSlashIndex);
-                int.TryParse(baseUid.Substring(lastSlashIndex + 1), out startingSequence);
+                int.TryParse(baseUid.Substring(lastSlashIndex + separator.Length), out startingSequence);
             }
 
             for (int siteId = 0; siteId < count; siteId++)
             {
-                // Each UID is the prefix, a "/" and the sequence padded to five digits, starting
+                // Each UID is the prefix, the separator and the sequence padded to five digits, starting
                 // at the parsed base number. For example, base "ORG/SITE/AT/26/00005" with count 3
                 // gives 00005, 00006 and 00007. A sequence past 99999 simply gets wider.
-                uids.Add($"{prefix}{"/"}{(startingSequence + siteId).ToString("D5")}");
+                uids.Add($"{prefix}{separator}{(startingSequence + siteId).ToString("D5")}");
             }
 
             return uids;
@@ -393,7 +393,8 @@ namespace IncidentReporter.API.BLL
                 var baseUid = await GenerateActionTrackerUidAsync(orgId, singleSiteShortCodeDto);
 
                 // Generate the block of UIDs for this specific site
-                var uids = GenerateBulkUids(baseUid, group.Count());
+                var uidParts = await PrepareUidPartsAsync(orgId, singleSiteShortCodeDto);
+                var uids = GenerateBulkUids(baseUid, group.Count(), uidParts.Separator);
 
                 result[siteId] = uids;
             }
