@@ -353,6 +353,7 @@ namespace IncidentReporter.API.BLL
                     isUpdate: true);
 
                 transaction.Commit();
+                transaction = null;
 
                 // From here on, ActorContext maps "AssignedUser" to the new assignee list,
                 // replacing whatever the caller sent. Notification rules keyed by that dynamic
