@@ -28,6 +28,7 @@ namespace IncidentReporter.API.BLL
         private readonly ActivitiesRepo _activitiesRepo;
         private const string ExportsFolderConfigKey = "ACTIVITIES_EXPORTS_FOLDER";
         private const string DefaultExportsFolder = @"attachments\activities\exports";
+        private static readonly System.Threading.SemaphoreSlim UidCreateLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public ActivitiesBll(string connectionString, RequestParams currentUserDetails)
         {
@@ -41,6 +42,7 @@ namespace IncidentReporter.API.BLL
         {
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
+            bool uidLockHeld = false;
             try
             {
                 if (request == null)
@@ -115,6 +117,8 @@ namespace IncidentReporter.API.BLL
                     ActivitiesTypeShortCode = categoryShortCode
                 };
                 // The UID is generated outside the transaction, before the insert.
+                await UidCreateLock.WaitAsync().ConfigureAwait(false);
+                uidLockHeld = true;
                 var uid = await GenerateActivitiesUidAsync(orgId, shortCodes).ConfigureAwait(false);
                 var activitiesToInsert = new ActivitiesDbo
                 {
@@ -250,6 +254,10 @@ namespace IncidentReporter.API.BLL
                 if (_conn.State == System.Data.ConnectionState.Open)
                 {
                     _conn.Close();
+                }
+                if (uidLockHeld)
+                {
+                    UidCreateLock.Release();
                 }
             }
             return response;
@@ -731,8 +739,8 @@ namespace IncidentReporter.API.BLL
             }
             int startValue = 1;
             // Max + 1, not count + 1, so gaps from deleted records are not reused. Example:
-            // existing 00001 and 00004 give 00005. Two creates running at once can read the same
-            // max and produce the same UID.
+            // existing 00001 and 00004 give 00005. Creates in this process are serialised until
+            // commit, so two of them do not read the same max.
             int serialNumber = existingSerialNumbers.Any() ? existingSerialNumbers.Max() + 1 : startValue;
             // "D5" pads to at least five digits; from 100000 onwards the serial simply grows wider
             // and still parses on the next call.
