@@ -53,7 +53,8 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>
         /// One page of the organisations' appointments, filtered by a search over the user's name
         /// and number and the purpose, a period of start times, sites and a user; the number of all
-        /// matches comes out in total. With no sorting the newest start comes first.
+        /// matches comes out in total. With no sorting the newest start comes first. pageNumber is the
+        /// row offset, which AppointmentsBLL works out from the page index.
         /// </summary>
         public List<AppointmentDBO> GetAppointments(List<int> orgIds, int? pageNumber, int? pageLimit, string searchTerm,
             List<string> sortingColumns, List<string> sortingOrders, DateTime? fromDate, DateTime? toDate,
@@ -88,7 +89,7 @@ namespace IncidentReporter.DAL.Repositories
             string orderBy = " ORDER BY " + (order.Count > 0 ? string.Join(", ", order) : "a.appointment_start_time DESC");
 
             int limit = pageLimit.GetValueOrDefault() > 0 ? pageLimit.Value : 10;
-            int offset = (Math.Max(pageNumber.GetValueOrDefault(1), 1) - 1) * limit;
+            int offset = Math.Max(pageNumber.GetValueOrDefault(), 0);
 
             var parameters = new
             {

@@ -86,6 +86,7 @@ namespace IncidentReporter.API.BLL
                     response.Status = ResponseStatus.Fail;
                     return response;
                 }
+                appointmentFilter.PageNumber = (appointmentFilter.PageNumber - 1) * appointmentFilter.PageLimit;
                 List<AppointmentDBO> appointments = _repo.GetAppointments(appointmentFilter.OrgId, appointmentFilter.PageNumber, appointmentFilter.PageLimit, appointmentFilter.SearchTerm, appointmentFilter.SortingColumn, appointmentFilter.SortingOrder, appointmentFilter.FromDate, appointmentFilter.ToDate, appointmentFilter.LocationId,appointmentFilter.UserId, out total);
                 if (appointments == null || appointments.Count == 0)
                 {
