@@ -433,6 +433,10 @@ namespace IncidentReporter.API.BLL
             try
             {
                 AssetDBO asset = new AssetDBO();
+                if (_repo.GetAssetByOrgIdAssetId(orgId, id) == null)
+                {
+                    return response;
+                }
                 _repo.DeleteLocationIdByAssetId(id);
                 asset.Id = id;
                 asset.OrganisationId = orgId;
@@ -543,7 +547,7 @@ namespace IncidentReporter.API.BLL
                     #region Update Asset Locations
                     if (assetData.IncidentLocations != null)
                     {
-                        _orgSiteRepo.RemoveSites(assetData.Id, assetData.IncidentLocations.First(), 7);
+                        _orgSiteRepo.RemoveSites(assetData.Id, assetData.IncidentLocations.FirstOrDefault(), 7);
                         foreach (var location in assetData.IncidentLocations)
                         {
                             int locationId = _repo.InsertIncidentLocationForAsset(location, id);
@@ -592,6 +596,11 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "UpdateAsset");
             }
+            finally
+            {
+                transaction?.Dispose();
+                _conn.Close();
+            }
             
             return response;
         }
@@ -638,6 +647,7 @@ namespace IncidentReporter.API.BLL
                 if (_repo.UpdateAssetType(orgId, assetTypeId, request.AssetType, configJson) > 0)
                 {
                     transaction.Commit();
+                    transaction = null;
                     response.Status = ResponseStatus.Success;
                     response.Message = "Asset type updated successfully";
                 }
@@ -673,6 +683,11 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "UpdateAssetType");
+            }
+            finally
+            {
+                transaction?.Dispose();
+                _conn.Close();
             }
             return response;
         }
@@ -797,7 +812,7 @@ namespace IncidentReporter.API.BLL
         {
             List<object> records = new List<object>();
 
-            DateTime startDate = start_date.Value;
+            DateTime startDate = start_date.GetValueOrDefault();
             DateTime currentDate = startDate.Date;
 
             records.Add(new
