@@ -417,9 +417,9 @@ namespace IncidentReporter.API.BLL
 
                 // GET ATTACHED FILES
                 JArray attachedFiles = new JArray();
-                // Unlike create, this reads request.Checks without a null check, so a null Checks
-                // object ends in the generic error path.
-                JArray sectionsArray = request.Checks["Sections"] as JArray;
+                // As in create, a null Checks object is tolerated here and leaves no sections to
+                // scan.
+                JArray sectionsArray = request.Checks?["Sections"] as JArray;
                 if (sectionsArray != null)
                 {
                     foreach (JObject section in sectionsArray)
