@@ -165,6 +165,7 @@ namespace IncidentReporter.API.BLL
                 string newExternalAuditors = await _repo.GetExternalAuditorNamesByAuditIdAsync(auditId);
 
                 txn.Commit();
+                txn = null;
 
                 // The associated task is published only on a change into Submitted, after the
                 // commit, so a failed update never publishes it.
@@ -215,7 +216,7 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
-                // If the log write fails after the commit, the catch below still rolls back. The
+                // If the log write fails after the commit, the catch below does not roll back. The
                 // saved changes remain, but the response reports an error.
                 await LogAuditAsync(auditId, AuditLogEntityType.Audit, AuditLogChangeType.Updated, old, nw, auditRequest.Comment);
 
