@@ -182,6 +182,7 @@ namespace IncidentReporter.API.BLL
                 // Everything after the commit runs outside the transaction. The audit stays saved
                 // even if a lookup, the history entry or a notification fails later.
                 transaction.Commit();
+                transaction = null;
 
                 var siteName = _repo.GetSiteName(request.OrganisationId, request.SiteId);
                 var organisationName = organisation.OrganisationName;
