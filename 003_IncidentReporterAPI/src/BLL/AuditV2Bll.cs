@@ -283,6 +283,7 @@ namespace IncidentReporter.API.BLL
                 // Notifications are queued only after commit, so a rolled-back save never sends
                 // one.
                 transaction.Commit();
+                transaction = null;
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Audit v2 created successfully.";
@@ -330,8 +331,7 @@ namespace IncidentReporter.API.BLL
                         LogInfo("Pushing AuditV2 create notification events to NSQ");
                         var orchestratorTopicName = System.Configuration.ConfigurationManager.AppSettings["NOTIFICATIONS_ORCHESTRATOR_TOPIC_NAME"];
                         // Queueing runs after commit but inside the try block; if it throws, the
-                        // catch sets an error response even though the audit is saved, and
-                        // Rollback on a committed transaction may throw as well.
+                        // catch sets an error response even though the audit is saved.
                         NsqHelper.AddToNSQ(dynamicNotifications, orchestratorTopicName, false);
                     }
                 }
@@ -620,6 +620,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 transaction.Commit();
+                transaction = null;
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Audit v2 updated successfully.";
@@ -648,7 +649,7 @@ namespace IncidentReporter.API.BLL
                             RecipientScopePolicy = n.RecipientScopePolicy,
                             NotificationContext = new Services.NotificationContextBuilder().Build(orgId, context.ModuleId, "audit_v2", auditId, contextParams),
                             EntityType = "audit_v2",
-                            NotifyUserId = Handlers.EntityStateWorkflowHandler.ResolveNotifyUserId(n, audit.CreatedBy, oldChecks.ActionChecks),
+                            NotifyUserId = Handlers.EntityStateWorkflowHandler.ResolveNotifyUserId(n, audit.CreatedBy, oldChecks?.ActionChecks),
                             NotifyRoleId = n.NotifyRoleId,
                             NotifyDynamicActor = n.DynamicActorKey,
                             EntityContext = new DAL.Models.DTOs.NotificationOrchestrator.EntityContextDto
