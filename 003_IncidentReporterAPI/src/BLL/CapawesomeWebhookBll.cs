@@ -110,8 +110,24 @@ namespace IncidentReporter.API.BLL
                     .Replace("-", "")
                     .ToLower();
 
-                return computedHex.Equals(receivedSignature.ToLower(), StringComparison.OrdinalIgnoreCase);
+                return FixedTimeEquals(computedHex, receivedSignature.ToLower());
             }
+        }
+
+        private static bool FixedTimeEquals(string a, string b)
+        {
+            if (a.Length != b.Length)
+            {
+                return false;
+            }
+
+            int diff = 0;
+            for (int i = 0; i < a.Length; i++)
+            {
+                diff |= a[i] ^ b[i];
+            }
+
+            return diff == 0;
         }
     }
 }
