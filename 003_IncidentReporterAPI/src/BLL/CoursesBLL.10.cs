@@ -154,15 +154,18 @@ namespace IncidentReporter.API.BLL
                         }
                     }
                     // This write is followed by the soft delete at 160 and a second insert of the
-                    // same rows, so only the rows from 170 stay active. This line needs a non-null
-                    // CourseDetails, or it throws and the catch returns Error.
-                    var trainingNeedIdentificationCourses = request.CourseDetails.Select(c => new TrainingNeedIdentificationCourseDBO
+                    // same rows, so only the rows from 170 stay active. It is skipped when
+                    // CourseDetails is null.
+                    if (request.CourseDetails != null)
                     {
-                        TrainingNeedIdentificationId = tniId,
-                        CourseId = c.CourseId,
-                        IsEnabled =Convert.ToInt32(c.IsEnabled),
-                    }).ToList();
-                    await _repo.InsertTniCoursesAsync(trainingNeedIdentificationCourses);
+                        var trainingNeedIdentificationCourses = request.CourseDetails.Select(c => new TrainingNeedIdentificationCourseDBO
+                        {
+                            TrainingNeedIdentificationId = tniId,
+                            CourseId = c.CourseId,
+                            IsEnabled =Convert.ToInt32(c.IsEnabled),
+                        }).ToList();
+                        await _repo.InsertTniCoursesAsync(trainingNeedIdentificationCourses);
+                    }
                 }
                 var trainingNeedIdentification = new TrainingNeedIdentificationDBO()
                 {
