@@ -67,7 +67,7 @@ namespace IncidentReporter.API.BLL
                     filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(filter.ToDate.Value.Date.AddDays(1).AddTicks(-1), timeZoneInfo);
                 }
 
-                filter.RollRoleIds = await FilterOnOfRoll(filter, orgId).ConfigureAwait(false);
+                filter.RollRoleIds = await FilterOnOfRoll(filter, orgId);
                 OrganisationPreferences preferences =  await orgRepo.GetOrganisationPreferences(orgId);
                 // PageFlags holds a JSON array with one object per MIMETO module. Each module's flags
                 // are found by matching its "mimetoModuleId" entry.
