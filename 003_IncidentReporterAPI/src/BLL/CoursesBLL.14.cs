@@ -28,6 +28,8 @@ namespace IncidentReporter.API.BLL
 {
     public partial class CoursesBLL : BaseBLL
     {
+        private static readonly SemaphoreSlim _allocationLock = new SemaphoreSlim(1, 1);
+
         /// <summary>
         /// Starts attendee allocation for one TNI. Checks run in order: organisation exists (404 if
         /// not), request has a positive TNI id, TNI exists, it is not already in progress or done,
@@ -36,6 +38,7 @@ namespace IncidentReporter.API.BLL
         public async Task<BaseResponse> AllocateAttendeesForTniAsync(int orgId, AllocateBatchesToTniDto request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
+            bool lockTaken = false;
             try
             {
                 // 0. Validate the Organisation exists
@@ -56,6 +59,8 @@ namespace IncidentReporter.API.BLL
 
                 int tniId = request.TrainingNeedIdentificationId;
 
+                await _allocationLock.WaitAsync().ConfigureAwait(false);
+                lockTaken = true;
                 // 3. Fetch details using the repo
                 var tniDetails = await _repo.GetTniByIdAsync(orgId, tniId);
 
@@ -65,8 +70,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
                 // A TNI already marked InProgress is rejected so that only one background
-                // allocation runs for it at a time; the check and the later status update are
-                // separate calls, so two requests arriving together can both pass here.
+                // allocation runs for it at a time; the check and the later status update run
+                // under a shared lock, so two requests arriving together cannot both pass here.
                 if (tniDetails.AttendeeAllocationStatus == AttendeeAllocationStatus.Processing)
                 {
                     response.Status = ResponseStatus.Error;
@@ -121,6 +126,13 @@ namespace IncidentReporter.API.BLL
                 LogError(ex, null, "AllocateAttendeesForTniAsync");
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    _allocationLock.Release();
+                }
             }
 
             return response;
