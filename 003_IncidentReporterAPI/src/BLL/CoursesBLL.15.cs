@@ -193,8 +193,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                // When the course has no batch size, batches are filled up to 40 participants.
-                int batchSize = course.BatchSize ?? 40;
+                // When the course has no positive batch size, batches are filled up to 40 participants.
+                int batchSize = course.BatchSize > 0 ? course.BatchSize.Value : 40;
 
                 var baseBatches = _repo.GetCompletedBatchesByTniAndCourse(orgId, TNIId, courseId);
 
