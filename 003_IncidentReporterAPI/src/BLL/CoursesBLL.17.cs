@@ -231,7 +231,7 @@ namespace IncidentReporter.API.BLL
                                 var localTime = TimeConverter.LocalTime(nowUtc, tzInfo);
                                 string completionAttachmentPath = null;
                                 // Create gate pass so the export is available with the completion notification.
-                                var dummyParticipant = participants.FirstOrDefault(p => p.UserId.HasValue && p.UserId.Value > 0);
+                                var dummyParticipant = participants.FirstOrDefault(p => p.ParticipantId == participantId && p.UserId.HasValue && p.UserId.Value > 0);
                                 if (dummyParticipant != null && dummyParticipant.UserId.HasValue && dummyParticipant.UserId.Value > 0)
                                 {
                                     var integrationRepo = new VisitorManagementRepo(_conn);
