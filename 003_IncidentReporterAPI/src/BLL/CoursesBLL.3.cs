@@ -314,6 +314,7 @@ namespace IncidentReporter.API.BLL
                 ProcessBatchCompanies(batch);
 
                 transaction.Commit();
+                transaction = null;
 
                 // Notifications are queued only after commit, so consumers never receive Ids for
                 // rows that were rolled back.
