@@ -110,8 +110,8 @@ namespace IncidentReporter.API.BLL
                 batch.CourseId = updatedCourseId;
                 batch.ModifiedBy = _currentUserDetails.CurentUserId;
                 batch.Location = !string.IsNullOrWhiteSpace(batch.Location) ? batch.Location : existingBatch.Location;
-                batch.Comments = !string.IsNullOrWhiteSpace(batch.Comments) ? batch.Comments : existingBatch.Comments;
                 batch.CommentedBy = !string.IsNullOrWhiteSpace(batch.Comments) ? _currentUserDetails.CurentUserId : existingBatch.CommentedBy;
+                batch.Comments = !string.IsNullOrWhiteSpace(batch.Comments) ? batch.Comments : existingBatch.Comments;
                 _repo.UpdateBatch(batch, courseId);
 
                 if (batch.DeleteAttendanceAttachmentIds != null && batch.DeleteAttendanceAttachmentIds.Any())
@@ -210,6 +210,7 @@ namespace IncidentReporter.API.BLL
                                     ? ParticipantCourseStatus.Completed.ToString()
                                     : participant.ParticipantCourseStatus;
                                 participant.Id = _repo.AddBatchParticipant(participant);
+                                batchParticipantIds.Add(participant.Id.Value);
                             }
                         }
                     }
@@ -323,6 +324,7 @@ namespace IncidentReporter.API.BLL
                 ProcessBatchCompaniesOnUpdate(batch);
 
                 transaction.Commit();
+                transaction = null;
 
                 if (enableTniButton && existingBatch.StartDate != batch.StartDate
                         && batch.BatchStatus != CourseBatchStatus.COMPLETED
