@@ -399,7 +399,7 @@ namespace IncidentReporter.API.BLL
             {
                 // Any time part sent by the client is dropped; the start bound is always local
                 // midnight of the given day, converted to UTC with the organisation's zone.
-                DateTime localStart = filter.FromDate.Value.Date;
+                DateTime localStart = DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified);
                 filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(localStart, zone);
             }
             else
@@ -409,7 +409,7 @@ namespace IncidentReporter.API.BLL
 
             if (filter.ToDate != null && filter.ToDate != DateTime.MinValue)
             {
-                DateTime localEnd = filter.ToDate.Value.Date;
+                DateTime localEnd = DateTime.SpecifyKind(filter.ToDate.Value.Date, DateTimeKind.Unspecified);
                 // The end bound is the last tick of the local day, not midnight of the next day,
                 // so an inclusive comparison covers the whole day. Example: ToDate 2024-03-10 in a
                 // UTC+05:30 zone becomes 23:59:59.9999999 local, which is 18:29:59.9999999 UTC on
