@@ -624,6 +624,7 @@ namespace IncidentReporter.API.BLL
                 ProcessBatchCompanies(batch);
 
                 transaction.Commit();
+                transaction = null;
 
                 // Sent after commit so that notifications never describe a batch that was rolled
                 // back.
@@ -639,8 +640,8 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                // Is null when the failure happens before the transaction opens, so there is
-                // nothing to roll back.
+                // Is null when the failure happens before the transaction opens or after it
+                // commits, so there is nothing to roll back.
                 if (transaction != null)
                     transaction.Rollback();
 
