@@ -72,9 +72,9 @@ namespace IncidentReporter.API.BLL
                 // Nothing runs in one transaction. If a later step throws, the rows already
                 // written stay, and the caller gets a generic error.
                 var tniId = await _repo.CreateTniAsync(tni);
-                // Only courses with IsEnabled equal to 1 get a batch. CourseDetails is not
-                // null-checked here, unlike further down.
-                if (!isNominationsEnabled)
+                // Only courses with IsEnabled equal to 1 get a batch. A missing CourseDetails
+                // list skips batch setup, as further down.
+                if (!isNominationsEnabled && request.CourseDetails != null)
                 {
                     // Batches, sites and participants are set up only when nominations are off.
                     // With nominations on, the assessment is saved without batches and the people
