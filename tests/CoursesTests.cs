@@ -84,6 +84,16 @@ namespace IncidentReporter.Tests
                 Assert.Equal(s.UserId + "", new MySqlCommand("SELECT GROUP_CONCAT(COALESCE(bp.user_id, 'NULL')) FROM batch_participants bp JOIN course_batches cb ON cb.id = bp.batch_id WHERE cb.training_need_identification_id = "
                     + tni.Body?.SelectToken("$.Data.TniId"), db).ExecuteScalar() + "");
 
+            // A course sent with a schedule (starting a week ahead in the organisation's zone, the owner training at his site) gets its batch.
+            var scheduled = await TestEnv.CallApi(HttpMethod.Post, courses, form(new
+            {
+                CourseName = "Scaffold erection", CourseShortCode = "S" + code, IsOnlineTraining = false, CourseHrs = 4, CourseDays = 1, BatchSize = 20, SiteIds = new[] { s.SiteA },
+                CourseSchedule = new[] { new { StartDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Asia/Kolkata").Date.AddDays(7).ToString("yyyy-MM-dd"), FacultyUserIds = new[] { s.UserId }, SiteIds = new[] { s.SiteA } } }
+            }), s.Token);
+            Assert.True((string)scheduled.Body?["Status"] == "Success", "POST Courses with a schedule: " + TestEnv.Show(scheduled));
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM course_batches WHERE course_id = " + (int)scheduled.Body["Data"]["Course"]["Id"], db).ExecuteScalar()));
+
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, batches + "/" + batchId, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Batches/{id}: " + TestEnv.Show(deleted));
             var gone = await TestEnv.CallApi(HttpMethod.Delete, courses + "/" + courseId, null, s.Token);

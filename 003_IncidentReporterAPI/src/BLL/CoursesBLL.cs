@@ -438,6 +438,7 @@ namespace IncidentReporter.API.BLL
                                     FacultyUserId = facultyUserId,
                                     Batch = new CourseBatchesDBO
                                     {
+                                        Id = tempBatchId--,
                                         CourseId = course.Id.Value,
                                         CourseScheduleId = courseSchedule.Id,
                                         BatchName = $"{facultyUserNameMapping[facultyUserId]} - {organisationName} / {siteShortCodeMapping[siteId]}",
