@@ -126,6 +126,11 @@ namespace IncidentReporter.API.BLL
                 _logger.Error(ex);
                 transaction?.Rollback();
             }
+            finally
+            {
+                transaction?.Dispose();
+                _conn.Close();
+            }
 
             return response;
         }
@@ -267,6 +272,11 @@ namespace IncidentReporter.API.BLL
                 transaction?.Rollback();
                 _logger.Error(ex);
                 response.Message = "An unexpected error occurred.";
+            }
+            finally
+            {
+                transaction?.Dispose();
+                _conn.Close();
             }
 
             return response;
