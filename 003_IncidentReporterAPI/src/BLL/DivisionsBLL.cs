@@ -1061,6 +1061,10 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, nameof(Update));
             }
+            finally
+            {
+                _conn.Close();
+            }
             return response;
         }
 
