@@ -205,7 +205,7 @@ namespace IncidentReporter.API.BLL
                         {
                             Primary = NullIfJsonNull(entry["primary"]),
                             Options = NullIfJsonNull(entry["options"]),
-                            Error = entry["error"]?.ToString()
+                            Error = NullIfJsonNull(entry["error"])?.ToString()
                         }
                         : EmbedChartDataResultDTO.Failed(ChartFailedMessage);
 
