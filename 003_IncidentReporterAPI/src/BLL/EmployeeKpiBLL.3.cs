@@ -55,7 +55,7 @@ namespace IncidentReporter.API.BLL
                        );
                 }
                
-                var config = _repo.GetUserKpiMasterConfig(orgId, filter.KpiMasterId.Value);
+                var config = filter.KpiMasterId.HasValue ? _repo.GetUserKpiMasterConfig(orgId, filter.KpiMasterId.Value) : null;
                 // Groups rows by indicator set, then by user and overall rating within each set.
                 // One user with two different overall ratings in the same set therefore shows up
                 // as two summary entries. Every group gets the same config, which is read for the
