@@ -160,6 +160,7 @@ namespace IncidentReporter.API.BLL
                 // Commits before the notification check, so a failure while publishing is caught
                 // below after the data is already saved.
                 transaction.Commit();
+                transaction = null;
 
                 // The notification is sent only after a successful commit and only when the
                 // organisation has enabled it for creation.
@@ -320,6 +321,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 transaction.Commit();
+                transaction = null;
 
                 // --- TRIGGER NOTIFICATION: KPI_MASTER : UPDATE ---
                 bool sendOnCreate = await GetSendNotificationOnUpdateAsync(orgId);
@@ -336,7 +338,7 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
                 LogError(ex, null, "UpdateKpiMaster");
-                transaction.Rollback();
+                transaction?.Rollback();
             }
 
             return response;
