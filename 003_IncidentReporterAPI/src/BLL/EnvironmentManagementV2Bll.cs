@@ -546,8 +546,8 @@ namespace IncidentReporter.API.BLL
                     return jsReportExportResponse;
                 }
 
-                // The path gets a ".csv" extension even though it is written by ExcelHelper.
-                var relativeFilePath = Path.Combine(folder, $"{fileName}{".csv"}");
+                // The path gets an ".xls" extension because it is written by ExcelHelper.
+                var relativeFilePath = Path.Combine(folder, $"{fileName}{".xls"}");
 
                 var needToUploadFilePath = HttpContext.Current.Server.MapPath("~/" + relativeFilePath);
 
