@@ -1046,7 +1046,7 @@ namespace IncidentReporter.API.BLL
                 string fileName = $"{sheetName}{".csv"}";
 
                 string relativeDirectoryPath = Path.Combine(exportsFolder, fileName);
-                string serverPath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativeDirectoryPath));
+                string serverPath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", relativeDirectoryPath));
                 string directoryPath = Path.GetDirectoryName(serverPath);
                 if (string.IsNullOrWhiteSpace(directoryPath))
                 {
@@ -1435,7 +1435,7 @@ namespace IncidentReporter.API.BLL
                     fir.CategoryName,
                     extension,
                     timeZone));
-                string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
+                string filePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", relativePath));
 
                 var associatedActionTrackers = await JsReportPdfExportHelper.GetAssociatedActionTrackersAsync(
                     _connectionString,
