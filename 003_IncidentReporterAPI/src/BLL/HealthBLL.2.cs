@@ -294,7 +294,7 @@ namespace IncidentReporter.API.BLL
                 // --- Build audit log entries from pre-update (old) and post-update (new) records ---
                 // Parse the old sections from the record fetched before the update
                 List<JToken> oldSections = null;
-                if (!string.IsNullOrWhiteSpace(existing.HealthChecks))
+                if (!string.IsNullOrWhiteSpace(existing.HealthChecks) && existing.HealthChecks != "null")
                 {
                     // JObject.Parse throws if the stored checks are not a JSON object. The outer
                     // catch then rolls back the whole update, so malformed stored checks block any
@@ -504,6 +504,16 @@ namespace IncidentReporter.API.BLL
                 {
                     var incidentsRepo = new IncidentsRepo(_conn);
                     filters.SiteIds = incidentsRepo.GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+                }
+                else
+                {
+                    var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+                    if (accessibleSiteIds == null || filters.SiteIds.Except(accessibleSiteIds).Any())
+                    {
+                        response.Message = "Access denied to one or more requested sites.";
+                        response.HttpStatusCode = 403;
+                        return response;
+                    }
                 }
 
                 // Authorization guard: if no HealthType filter was supplied by the caller,
