@@ -79,9 +79,9 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
                 
-                // The extension is ".csv" while the content is written by the Excel helper; both
+                // The extension matches the workbook written by the Excel helper; both
                 // the local file and the S3 key use this name.
-                var exportFileExtension = ".csv";
+                var exportFileExtension = ".xls";
                 
                 //to get values from web.config
                 var folderPath = ConfigurationManager.AppSettings["HELATH_EXPORT_CSV_FOLDER"];
