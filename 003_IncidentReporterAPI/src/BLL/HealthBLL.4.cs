@@ -137,9 +137,10 @@ namespace IncidentReporter.API.BLL
         {
             // A supplied company id wins. Only the blank name is filled, and any typed company
             // name is ignored.
-            if (request.PatientCompanyId.HasValue && string.IsNullOrWhiteSpace(request.PatientCompany))
+            if (request.PatientCompanyId.HasValue)
             {
-                request.PatientCompany = _repo.GetCompanyNameById(request.PatientCompanyId.Value, request.OrganisationId);
+                if (string.IsNullOrWhiteSpace(request.PatientCompany))
+                    request.PatientCompany = _repo.GetCompanyNameById(request.PatientCompanyId.Value, request.OrganisationId);
                 return;
             }
 
