@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Hosting;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Helpers;
 using IncidentReporter.API.Models;
@@ -935,7 +936,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 var fileRelativePath = Path.Combine(folder, $"{fileName}.csv");
-                var filepath = HttpContext.Current.Server.MapPath($"~/{fileRelativePath}");
+                var filepath = HostingEnvironment.MapPath($"~/{fileRelativePath}");
 
                 var directory = Path.GetDirectoryName(filepath);
                 if (!Directory.Exists(directory))
@@ -1153,7 +1154,7 @@ namespace IncidentReporter.API.BLL
                 var relativePath = Path.Combine(attachmentsFolder,
                     JsReportPdfExportHelper.BuildExportFileName("TELMEVO_HealthV2_", healthUid, health.CategoryName, extension, timeZone));
 
-                var filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
+                var filePath = HostingEnvironment.MapPath(Path.Combine("~", relativePath));
                 var directory = Path.GetDirectoryName(filePath);
                 if (!Directory.Exists(directory))
                 {
