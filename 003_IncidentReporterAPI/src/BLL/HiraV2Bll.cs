@@ -713,7 +713,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 string filePathToExport = Path.Combine(exportsFolder, fileName + ".xls");
-                string webRootPath = HttpContext.Current.Server.MapPath("~/" + filePathToExport);
+                string webRootPath = System.Web.Hosting.HostingEnvironment.MapPath("~/" + filePathToExport);
                 Directory.CreateDirectory(Path.GetDirectoryName(webRootPath));
 
                 DataTable mainDataTable = ConvertHiraV2ToDataTable(result.Hiras, timeZone);
