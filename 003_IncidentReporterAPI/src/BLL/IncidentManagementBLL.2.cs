@@ -29,15 +29,18 @@ namespace IncidentReporter.API.BLL
             var organisationPreference = await organisationRepo.GetOrganisationPreferences(orgId);
             Dictionary<string, object> reportableInjuryFlag;
             int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Incident Management");
-            // Unlike the other readers, this one has no null or blank check on PageFlags and no
-            // catch, so a missing preference row or malformed JSON surfaces as an exception to the
-            // caller.
+            // Unlike the other readers, this one has no catch, so malformed JSON surfaces as an
+            // exception to the caller.
+            if (organisationPreference == null || string.IsNullOrWhiteSpace(organisationPreference.PageFlags))
+            {
+                return false;
+            }
             List<Dictionary<string, object>> pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(organisationPreference.PageFlags);
             string key = "SetReportableInjury";
 
             // Only entries that carry both the module id and the key qualify, so an Incident
             // Management entry without "SetReportableInjury" is skipped rather than read as false.
-            reportableInjuryFlag = pageFlags.FirstOrDefault(p =>
+            reportableInjuryFlag = pageFlags?.FirstOrDefault(p =>
                                         p.ContainsKey("mimetoModuleId") &&
                                         Convert.ToInt32(p["mimetoModuleId"]) == moduleId &&
                                         p.ContainsKey(key));
