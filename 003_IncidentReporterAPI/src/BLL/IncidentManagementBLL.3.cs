@@ -270,6 +270,7 @@ namespace IncidentReporter.API.BLL
 
                 // Commit the transaction
                 transaction.Commit();
+                transaction = null;
 
                 // Notifications go out only after the commit, so they never describe an incident
                 // that was rolled back.
