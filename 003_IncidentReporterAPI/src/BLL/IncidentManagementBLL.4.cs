@@ -56,7 +56,7 @@ namespace IncidentReporter.API.BLL
                                                     CreatedOn = DateTime.UtcNow,
                                                     Status = (int)RecordStatus.Active
                                                 };
-                        success = await this._dapperInsert.InsertMultipleWithTransaction<InvestigationSiteCategoryDBO>(siteIncCategories);
+                        success = await this._dapperInsert.InsertMultipleWithTransaction<InvestigationSiteCategoryDBO>(siteIncCategories) && sitecatinsert;
                         if(success == true)
                         {
                          updateCategoryResponse.Success = true;
@@ -67,7 +67,10 @@ namespace IncidentReporter.API.BLL
                         }
 
                
-                        transaction.Commit();
+                        if (success == true)
+                            transaction.Commit();
+                        else
+                            transaction.Rollback();
                     }
                     catch (Exception ex)
                     {
@@ -121,7 +124,6 @@ namespace IncidentReporter.API.BLL
                                                         Status = (int)RecordStatus.Active
                                                     };
                         success = await this._dapperInsert.InsertMultipleWithTransaction<InvestigationSiteCategoryDBO>(investigationCategory);
-                        success = true;
                        
                         if(success == true)
                         {
@@ -132,7 +134,10 @@ namespace IncidentReporter.API.BLL
                         updateCategorySitesResponse.StatusCode =  System.Net.HttpStatusCode.BadRequest;
                         }
                
-                        transaction.Commit();
+                        if (success == true)
+                            transaction.Commit();
+                        else
+                            transaction.Rollback();
                     }
                     catch (Exception ex)
                     {
