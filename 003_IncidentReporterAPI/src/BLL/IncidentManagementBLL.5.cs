@@ -206,7 +206,7 @@ namespace IncidentReporter.API.BLL
                     var ic = new InvestigationCheckDBO
                     {
                         InvestigationId = investigationId,
-                        ChecksString = incoming,
+                        ChecksString = JsonConvert.SerializeObject(model.Checks),
                         ModifiedBy = userId,
                         ModifiedOn = DateTime.UtcNow
                     };
