@@ -68,6 +68,7 @@ namespace IncidentReporter.API.BLL
                     // earlier commits in place and the later tasks still processed.
                     using (var transaction = _conn.BeginTransaction())
                     {
+                        bool isCommitted = false;
                         try
                         {
                             singleTaskStopwatch.Restart();
@@ -196,9 +197,10 @@ namespace IncidentReporter.API.BLL
                                 await SoftDeleteTaskById(taskId, orgId, transaction).ConfigureAwait(false);
                                 // The commit comes before notifications and emails, so a failure
                                 // in steps 8 or 9 cannot undo the created children. The catch
-                                // would then call Rollback on a transaction that is already
+                                // then skips Rollback, as the transaction is already
                                 // committed.
                                 transaction.Commit();
+                                isCommitted = true;
                                 singleTaskStopwatch.Stop();
                                 _logger.Info($"[PublishInvestigationAssociatedTasks] Step 7 - Generate child tasks and commit for TaskId {taskId}: {singleTaskStopwatch.ElapsedMilliseconds}ms");
 
@@ -240,7 +242,10 @@ namespace IncidentReporter.API.BLL
                         }
                         catch (Exception ex)
                         {
-                            transaction.Rollback();
+                            if (!isCommitted)
+                            {
+                                transaction.Rollback();
+                            }
                             _logger.Error(ex, $"[PublishInvestigationAssociatedTasks] Error processing TaskId: {taskId}");
                             LogError(ex, null, nameof(PublishInvestigationAssociatedTasks));
                         }
