@@ -96,6 +96,9 @@ namespace IncidentReporter.Tests
             Assert.True(sites != null && (int)counts.Body["Data"]["TotalAlertsAggregated"] == 3, "POST Incidents/Counts: " + TestEnv.Show(counts));
             Assert.Equal(2, (int)sites.Single(x => (int)x["SiteId"] == s.SiteA)["Counts"]["TotalAlert"]);
             Assert.Equal(1, (int)sites.Single(x => (int)x["SiteId"] == s.SiteB)["Counts"]["OpenAlert"]);
+            // A period sent in UTC (its dates end in Z) is read in the organisation's zone, not refused.
+            var dated = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Incidents/Counts", new { SiteIds = new[] { s.SiteA, s.SiteB }, FromDate = DateTime.UtcNow.AddDays(-1), ToDate = DateTime.UtcNow.AddDays(1) }, s.Token);
+            Assert.True((int?)dated.Body?["Data"]?["TotalAlertsAggregated"] == 3, "POST Incidents/Counts with a period: " + TestEnv.Show(dated));
             var siteA = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Incidents/Site/" + s.SiteA + "/Counts", null, s.Token);
             Assert.True((int?)siteA.Body?["Data"]?["Data"]?["TotalAlert"] == 2, "GET Incidents/Site/{siteId}/Counts: " + TestEnv.Show(siteA));
 

@@ -348,7 +348,7 @@ namespace IncidentReporter.API.BLL
                 // Any time of day on FromDate is dropped, so the range starts at local midnight of
                 // that date before it is converted to UTC.
                 var localFrom = filter.FromDate.Value.Date;
-                filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(localFrom, orgTimeZone);
+                filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localFrom, DateTimeKind.Unspecified), orgTimeZone);
             }
 
             if (filter.ToDate.HasValue)
@@ -359,7 +359,7 @@ namespace IncidentReporter.API.BLL
                 var localTo = filter.ToDate.Value.Date
                                 .AddDays(1)
                                 .AddTicks(-1); // End of day in org time zone        
-                filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(localTo, orgTimeZone);
+                filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localTo, DateTimeKind.Unspecified), orgTimeZone);
             }
 
         }
