@@ -94,10 +94,10 @@ namespace IncidentReporter.API.BLL
                     // links above are inserted without an organisation filter.
                     siteNames = _repo.GetSiteNames(orgId, createDepartmentRequest.SiteIds);
                 }
-                // The audit is written only after commit. If the audit step throws, the catch
-                // still calls Rollback on a committed transaction, and the department and its site
-                // links are already stored.
+                // The audit is written only after commit. If the audit step throws, the department
+                // and its site links are already stored and the catch has nothing to roll back.
                 transaction.Commit();
+                transaction = null;
 
                 var userRepo = new UsersRepo(_connectionString);
                 var newValue = new AuditLogDepartmentDTO
@@ -241,9 +241,10 @@ namespace IncidentReporter.API.BLL
 
 
                 // Commit comes before the audit write, so a failure while logging the audit still
-                // reaches the catch, but the rollback there has nothing left to undo and the
+                // reaches the catch, but there is no transaction left to roll back and the
                 // update stays saved.
                 transaction.Commit();
+                transaction = null;
 
                 // ---- 6) Prepare NEW AUDIT VALUE ----
                 var newValue = new AuditLogDepartmentDTO

@@ -985,6 +985,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 sqlTransaction.Commit();
+                sqlTransaction = null;
 
                 // Fetch the new values after the update
                 string newSites = division.Sites != null && division.Sites.Any()
