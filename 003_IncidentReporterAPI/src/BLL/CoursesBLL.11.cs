@@ -123,13 +123,13 @@ namespace IncidentReporter.API.BLL
         {
             if (filter.FromDate.HasValue)
             {
-                var dtOrgFrom = filter.FromDate.Value.Date;
+                var dtOrgFrom = DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified);
                 filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(dtOrgFrom, orgTimeZone);
             }
 
             if (filter.ToDate.HasValue)
             {
-                var dtOrgTo = filter.ToDate.Value.Date;
+                var dtOrgTo = DateTime.SpecifyKind(filter.ToDate.Value.Date, DateTimeKind.Unspecified);
                 // A ToDate of 2024-03-10 in a UTC+5:30 zone becomes 2024-03-10 23:59:59.9999999
                 // local, which is 18:29:59.9999999 UTC the same day.
                 filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(dtOrgTo.AddDays(1).AddTicks(-1), orgTimeZone);

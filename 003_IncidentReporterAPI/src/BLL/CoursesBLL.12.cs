@@ -114,8 +114,8 @@ namespace IncidentReporter.API.BLL
 
                 if (filter.FromDate.HasValue && filter.ToDate.HasValue)
                 {
-                    filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(filter.FromDate.Value.Date, orgTimeZone);
-                    filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(filter.ToDate.Value.Date.AddDays(1).AddTicks(-1), orgTimeZone);
+                    filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified), orgTimeZone);
+                    filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(filter.ToDate.Value.Date, DateTimeKind.Unspecified).AddDays(1).AddTicks(-1), orgTimeZone);
                 }
 
                 filter.RollRoleIds = await FilterOnOfRoll(filter, orgId).ConfigureAwait(false);
@@ -225,13 +225,13 @@ namespace IncidentReporter.API.BLL
         {
             if (filter.FromDate.HasValue)
             {
-                var fromDate = filter.FromDate.Value.Date;
+                var fromDate = DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified);
                 filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(fromDate, orgTimeZone);
             }
 
             if (filter.ToDate.HasValue)
             {
-                var toDate = filter.ToDate.Value.Date;
+                var toDate = DateTime.SpecifyKind(filter.ToDate.Value.Date, DateTimeKind.Unspecified);
                 filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(toDate.AddDays(1).AddTicks(-1), orgTimeZone);
             }
         }

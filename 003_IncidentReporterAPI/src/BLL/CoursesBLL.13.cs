@@ -59,12 +59,12 @@ namespace IncidentReporter.API.BLL
                     // Both bounds are taken from the start of the local day in the organisation's
                     // time zone and converted to UTC. They are converted only when both dates are
                     // set, so a single bound is passed on as given.
-                    filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(filter.FromDate.Value.Date, timeZoneInfo);
+                    filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified), timeZoneInfo);
 
                     // Widen the end date to the last tick of that day (23:59:59.9999999 local), so
                     // a range like 1 to 3 March covers all of 3 March before the conversion to
                     // UTC.
-                    filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(filter.ToDate.Value.Date.AddDays(1).AddTicks(-1), timeZoneInfo);
+                    filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(filter.ToDate.Value.Date, DateTimeKind.Unspecified).AddDays(1).AddTicks(-1), timeZoneInfo);
                 }
 
                 filter.RollRoleIds = await FilterOnOfRoll(filter, orgId);

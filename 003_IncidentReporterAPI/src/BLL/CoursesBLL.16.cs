@@ -187,12 +187,12 @@ namespace IncidentReporter.API.BLL
             {
                 // Any time part is dropped so the filter starts at local midnight in the
                 // organisation's zone. It is then converted to UTC to match stored values.
-                var fromDateLocal = batchFilters.FromDate.Value.Date;
+                var fromDateLocal = DateTime.SpecifyKind(batchFilters.FromDate.Value.Date, DateTimeKind.Unspecified);
                 batchFilters.FromDate = TimeZoneInfo.ConvertTimeToUtc(fromDateLocal, timezoneInfo);
             }
             if (batchFilters.ToDate.HasValue)
             {
-                var toDateLocal = batchFilters.ToDate.Value.Date;
+                var toDateLocal = DateTime.SpecifyKind(batchFilters.ToDate.Value.Date, DateTimeKind.Unspecified);
                 // The end date is widened to the last tick of that local day before it is
                 // converted, so batches on the final day still match. For example, a ToDate of 10
                 // March becomes 10 March 23:59:59.9999999 local time, then moves to UTC.

@@ -66,12 +66,12 @@ namespace IncidentReporter.API.BLL
                 {
                     // Only the calendar date is kept. A time sent by the client is dropped, and
                     // the local midnight of the organisation's zone is converted to UTC.
-                    var fromDate = batchFilters.FromDate.Value.Date;
+                    var fromDate = DateTime.SpecifyKind(batchFilters.FromDate.Value.Date, DateTimeKind.Unspecified);
                     batchFilters.FromDate = TimeZoneInfo.ConvertTimeToUtc((DateTime)fromDate, tz);
                 }
                 if (batchFilters.ToDate.HasValue)
                 {
-                    var toDate = batchFilters.ToDate.Value.Date;
+                    var toDate = DateTime.SpecifyKind(batchFilters.ToDate.Value.Date, DateTimeKind.Unspecified);
                     // Extends the end date to the last tick of that local day, so a batch at 23:59
                     // on the To date is still included. For example, 5 March becomes 5 March
                     // 23:59:59.9999999 before the UTC conversion.
