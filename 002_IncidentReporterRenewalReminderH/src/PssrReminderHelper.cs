@@ -50,9 +50,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         // The time zone is looked up per reminder, since reminders from different
                         // organisations may need different zones.
                         var timeZone = organisationRepo.GetTimeZoneByOrgId(reminder.OrganisationId);
-                        // DueDate.Value throws when a reminder has no due date, which aborts the
-                        // whole batch and sends no notification.
-                        reminder.DueDate = TimeConverter.LocalTime(reminder.DueDate.Value, timeZone);
+                        // A reminder with no due date keeps a null date and an empty formatted
+                        // date.
+                        if (reminder.DueDate.HasValue)
+                            reminder.DueDate = TimeConverter.LocalTime(reminder.DueDate.Value, timeZone);
                         // hh with tt gives a 12-hour clock, e.g. "05-Mar-2024 02:30:00 PM".
                         reminder.DueDateFormatted = reminder.DueDate.HasValue ? reminder.DueDate.Value.ToString("dd-MMM-yyyy hh:mm:ss tt") : string.Empty;
                     }
