@@ -46,9 +46,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         // The time zone is looked up once per reminder, so a batch with many
                         // reminders for one organisation repeats the same query.
                         string TimeZone = _OrganisationRepo.GetTimeZoneByOrgId(notification.OrganisationId);
-                        // DueDate.Value throws if a reminder has no due date, and that aborts the
-                        // whole batch through the catch below.
-                        notification.DueDate = TimeConverter.LocalTime(notification.DueDate.Value, TimeZone);
+                        // A reminder with no due date keeps a null date.
+                        if (notification.DueDate.HasValue)
+                            notification.DueDate = TimeConverter.LocalTime(notification.DueDate.Value, TimeZone);
                     }
 
 
