@@ -64,9 +64,9 @@ namespace IncidentReporter.NotificationSender.Helpers
         /// </summary>
         private string GetSeverityFromLogLevel(LogLevel level)
         {
-            // Only Error, Warn and Info have a mapping; Fatal, Debug and Trace all report as
-            // "Unknown".
-            if (level == LogLevel.Error)
+            // Fatal and Error map to "Critical", Warn and Info have their own mapping; Debug and
+            // Trace report as "Unknown".
+            if (level == LogLevel.Fatal || level == LogLevel.Error)
                 return "Critical";
 
             if (level == LogLevel.Warn)
