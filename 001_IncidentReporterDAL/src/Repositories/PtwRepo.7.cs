@@ -186,7 +186,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgIds = orgIds
                 };
 
-                isClose = OpenConnection();
+                isClose |= OpenConnection();
 
                 // Dapper expands IN @PtwStatus and IN @OrgIds into one parameter per item. An
                 // empty orgIds list matches no rows.
@@ -259,7 +259,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgIds = orgIds
                 };
 
-                isClose = OpenConnection();
+                isClose |= OpenConnection();
 
                 return _conn.Query<PermitToWorkDBO>(query, model).ToList();
             }
@@ -316,7 +316,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgIds = orgIds
                 };
 
-                isClose = OpenConnection();
+                isClose |= OpenConnection();
 
                 return _conn.Query<PermitToWorkDBO>(query, model).ToList();
             }
