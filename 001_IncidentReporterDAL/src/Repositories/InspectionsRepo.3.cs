@@ -177,6 +177,10 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     q.Append(" AND i.inspection_status_id IN @InspectionStatusId");
                 }
+                if (appFilter.Filters.DepartmentId != null && appFilter.Filters.DepartmentId.Any())
+                {
+                    q.Append(" AND i.department_id IN @DepartmentId");
+                }
                 // The from date is compared as given when no time zone is supplied, otherwise it
                 // is converted from that zone to UTC first, so created_on is assumed to be stored
                 // in UTC in that case.
@@ -232,6 +236,7 @@ namespace IncidentReporter.DAL.Repositories
                     AssignedTo = appFilter.Filters.AssignedTo,
                     InspectionTypeId = appFilter.Filters.InspectionTypeId,
                     InspectionStatusId = appFilter.Filters.InspectionStatusId,
+                    DepartmentId = appFilter.Filters.DepartmentId,
                     FromDate = appFilter.Filters.FromDate == null
                         ? (DateTime?)null
                         : (appFilter.TimeZone == null
