@@ -585,6 +585,7 @@ namespace IncidentReporter.DAL.Repositories
                         WHERE name = @DocumentName 
                         AND organisation_id = @OrgId 
                         AND is_active = @Status 
+                        AND status = @Status 
                         AND id != @DocumentId";
                 var count = await _conn.ExecuteScalarAsync<int>(query, parameters);
                 return count > 0;
