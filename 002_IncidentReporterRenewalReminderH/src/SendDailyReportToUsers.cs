@@ -24,8 +24,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Any exception aborts the whole run, including organisations not yet processed, because
-        /// the catch sits outside the organisation loop.
+        /// An exception while building or sending one user's report is logged and skips only that
+        /// user; any other exception aborts the whole run, including organisations not yet processed.
         /// </summary>
         public async Task ExecuteSendingDailyReportToUsersAsync()
         {
@@ -105,34 +105,41 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     foreach (var weeklyReport in reports)
                     {
                       var notifications = new List<WeeklyReportEmailNotification>();
-                        var user = usersRepo.GetUserById(weeklyReport.UserId);
-
-                        var recipientEmails = new List<string>();
-                        if (user != null && !string.IsNullOrWhiteSpace(user.Email))
+                        try
                         {
-                            recipientEmails.Add(user.Email);
-                        }
-                        // The body is built even for users without an email address; only the send
-                        // is skipped.
-                        var htmlBody = ConstructEmailBody(weeklyReport);
-                        if (recipientEmails.Any())
-                        { 
-                            notifications.Add(new WeeklyReportEmailNotification
-                            {
-                                UserId = weeklyReport.UserId,
-                                UserEmail = recipientEmails,
-                                OrganisationId = orgId,
-                                OrganisationName = organisationName,
-                                EmailBody = htmlBody.Replace("{DisplayName}",HtmlText(user.DisplayName))
-                            });
-                            // Sent per user, so each queue message carries exactly one
-                            // notification.
-                            SendDailyReportNotifications(notifications);
-                        }     
-                        LogInfo($"Daily Report email Process completed. " +
-                              $"Total notifications: {notifications.Count}",
-                   methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                            var user = usersRepo.GetUserById(weeklyReport.UserId);
 
+                            var recipientEmails = new List<string>();
+                            if (user != null && !string.IsNullOrWhiteSpace(user.Email))
+                            {
+                                recipientEmails.Add(user.Email);
+                            }
+                            // The body is built even for users without an email address; only the send
+                            // is skipped.
+                            var htmlBody = ConstructEmailBody(weeklyReport);
+                            if (recipientEmails.Any())
+                            { 
+                                notifications.Add(new WeeklyReportEmailNotification
+                                {
+                                    UserId = weeklyReport.UserId,
+                                    UserEmail = recipientEmails,
+                                    OrganisationId = orgId,
+                                    OrganisationName = organisationName,
+                                    EmailBody = htmlBody.Replace("{DisplayName}",HtmlText(user.DisplayName))
+                                });
+                                // Sent per user, so each queue message carries exactly one
+                                // notification.
+                                SendDailyReportNotifications(notifications);
+                            }     
+                            LogInfo($"Daily Report email Process completed. " +
+                                  $"Total notifications: {notifications.Count}",
+                       methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.Error(ex, $"Error while sending Daily report to UserId {weeklyReport.UserId}.");
+                            LogError(ex, methodNameOrCallerName: nameof(ExecuteSendingDailyReportToUsersAsync));
+                        }
                     }
                 }
             }
