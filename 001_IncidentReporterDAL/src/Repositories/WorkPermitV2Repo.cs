@@ -1444,8 +1444,8 @@ namespace IncidentReporter.DAL.Repositories
                 // hold: its current state is the from-state of an active transition in the
                 // module's workflows, and a category-scoped transition has an actor rule that
                 // matches the user. That rule's stage must be open: stage 1, or the previous stage
-                // acted on this transition during the current visit. The user must also not have
-                // acted during the current visit.
+                // acted on this transition during the current visit, and the stage itself not yet
+                // acted on. The user must also not have acted during the current visit.
                 var query = @"
                     SELECT DISTINCT wp.id
                     FROM work_permits_v2 wp
@@ -1559,6 +1559,22 @@ namespace IncidentReporter.DAL.Repositories
                                       AND {CURRENT_VISIT_JT}
                                 )
                             )
+                            AND NOT EXISTS (
+                                SELECT 1
+                                FROM JSON_TABLE(
+                                    IFNULL(wpc.action_checks, '{""ActionsTaken"":[]}'),
+                                    '$.ActionsTaken[*]' COLUMNS (
+                                        ord              FOR ORDINALITY,
+                                        jt_action_type   VARCHAR(50) PATH '$.ActionType',
+                                        jt_transition_id INT         PATH '$.TransitionId',
+                                        jt_stage_order   INT         PATH '$.StageOrder'
+                                    )
+                                ) AS jt_done
+                                WHERE jt_done.jt_action_type IS NOT NULL
+                                  AND jt_done.jt_transition_id = wt.id
+                                  AND jt_done.jt_stage_order = wtar.stage_order
+                                  AND {CURRENT_VISIT_DONE_JT}
+                            )
                       )
                       AND NOT EXISTS (
                           SELECT 1 FROM JSON_TABLE(
@@ -1574,6 +1590,7 @@ namespace IncidentReporter.DAL.Repositories
                             AND {CURRENT_VISIT_MINE_JT}
                       );"
                         .Replace("{CURRENT_VISIT_JT}", CurrentStateVisitCondition("wpc", "wp", "jt"))
+                        .Replace("{CURRENT_VISIT_DONE_JT}", CurrentStateVisitCondition("wpc", "wp", "jt_done"))
                         .Replace("{CURRENT_VISIT_MINE_JT}", CurrentStateVisitCondition("wpc", "wp", "mine_jt"));
                 
                 isOpened = OpenConnection();
