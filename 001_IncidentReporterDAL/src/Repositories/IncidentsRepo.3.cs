@@ -43,15 +43,15 @@ namespace IncidentReporter.DAL.Repositories
                                 LEFT JOIN organisation_divisions OrgDiv ON IncStat.division_id = OrgDiv.id
                                 WHERE IncStat.organisation_id = @orgId
                                 AND IncStat.division_id = @divisionId
-                                AND STR_TO_DATE(CONCAT(IncStat.month,' ',IncStat.year), '%m %Y') BETWEEN @startDate AND @endDate;";
+                                AND STR_TO_DATE(CONCAT('01 ',IncStat.month,' ',IncStat.year), '%d %m %Y') BETWEEN @startDate AND @endDate;";
 
                 isConnected = OpenConnection();
                 var param = new
                 {
                     orgId = orgId,
                     divisionId = reportFilter.DivisionId,
-                    startDate = string.Format("{0}-{1}-00", reportFilter.StartYear, months[reportFilter.StartMonth.ToLower()]),
-                    endDate = string.Format("{0}-{1}-00", reportFilter.EndYear, months[reportFilter.EndMonth.ToLower()])
+                    startDate = string.Format("{0}-{1}-01", reportFilter.StartYear, months[reportFilter.StartMonth.ToLower()]),
+                    endDate = string.Format("{0}-{1}-01", reportFilter.EndYear, months[reportFilter.EndMonth.ToLower()])
                 };
                 return _conn.Query<IncidentStatDBO>(sqlQuery, param).ToList();
             }
