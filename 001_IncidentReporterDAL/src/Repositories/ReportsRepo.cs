@@ -878,7 +878,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Month and year are joined and parsed as a date, so the range check compares
                 // whole months.
-                sql.Append(" AND STR_TO_DATE(CONCAT(fs.month,' ',fs.year), '%m %Y') BETWEEN @startDate AND @endDate; ");
+                sql.Append(" AND STR_TO_DATE(CONCAT('01 ',fs.month,' ',fs.year), '%d %m %Y') BETWEEN @startDate AND @endDate; ");
 
                 isOpened = OpenConnection();
 
@@ -889,8 +889,8 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         orgId = orgId,
                         userId = fieldstaffStats.UserId,
-                        startDate = $"{fieldstaffStats.StartYear}-{monthNumber[fieldstaffStats.StartMonth.ToLower()]}-00",
-                        endDate = $"{fieldstaffStats.EndYear}-{monthNumber[fieldstaffStats.EndMonth.ToLower()]}-00"
+                        startDate = $"{fieldstaffStats.StartYear}-{monthNumber[fieldstaffStats.StartMonth.ToLower()]}-01",
+                        endDate = $"{fieldstaffStats.EndYear}-{monthNumber[fieldstaffStats.EndMonth.ToLower()]}-01"
                     }
                 );
 
@@ -929,12 +929,12 @@ namespace IncidentReporter.DAL.Repositories
                 var request = new
                 {
                     orgId = orgId,
-                    startDate = $"{reportFilter.StartYear}-{monthNumber[reportFilter.StartMonth.ToLower()]}-00",
-                    endDate = $"{reportFilter.EndYear}-{monthNumber[reportFilter.EndMonth.ToLower()]}-00"
+                    startDate = $"{reportFilter.StartYear}-{monthNumber[reportFilter.StartMonth.ToLower()]}-01",
+                    endDate = $"{reportFilter.EndYear}-{monthNumber[reportFilter.EndMonth.ToLower()]}-01"
                 };
                 return _conn.Query<int>(@"SELECT DISTINCT user_id FROM fieldstaff_stats
                                 WHERE organisation_id = @orgId
-                                AND STR_TO_DATE(CONCAT(month,' ',year), '%m %Y') 
+                                AND STR_TO_DATE(CONCAT('01 ',month,' ',year), '%d %m %Y') 
                                 BETWEEN @startDate AND @endDate;", request).ToList();
             }
             finally
