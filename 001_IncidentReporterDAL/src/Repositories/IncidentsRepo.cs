@@ -185,7 +185,7 @@ namespace IncidentReporter.DAL.Repositories
                                                           ts.name AS IncidentStatusName,
                                                           i.comments as Comments,
                                                           i.owner_id as OwnerId,
-                                                          ul.email as UserEmail
+                                                          if(i.anonymously_reported,null,ul.email) as UserEmail
                                                           from incidents i
                                                           left join users u on i.user_id=u.id  
                                                           left join countries c on u.country_id=c.id
