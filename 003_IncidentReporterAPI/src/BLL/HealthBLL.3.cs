@@ -45,6 +45,16 @@ namespace IncidentReporter.API.BLL
                     // org".
                     filters.SiteIds = incidentsRepo.GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
                 }
+                else
+                {
+                    var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+                    if (accessibleSiteIds == null || filters.SiteIds.Except(accessibleSiteIds).Any())
+                    {
+                        response.Message = "Access denied to one or more requested sites.";
+                        response.HttpStatusCode = 403;
+                        return response;
+                    }
+                }
                 
                 // Apply HealthTypeId filter if not provided
                 if (filters.HealthTypeId == null || !filters.HealthTypeId.Any())
