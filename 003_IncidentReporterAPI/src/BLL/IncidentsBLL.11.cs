@@ -45,14 +45,14 @@ namespace IncidentReporter.API.BLL
                 if (objIncidentFilter.StartDate.HasValue)
                 {
                     DateTime localStartDate = objIncidentFilter.StartDate.Value.Date; // Start of the day in local time
-                    objIncidentFilter.StartDate = TimeZoneInfo.ConvertTimeToUtc(localStartDate, timeZoneInfo);
+                    objIncidentFilter.StartDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localStartDate, DateTimeKind.Unspecified), timeZoneInfo);
                 }
 
                 if (objIncidentFilter.EndDate.HasValue)
                 {
                     // Move EndDate to the last tick of the day to cover the full day up to 23:59:59.999
                     DateTime localEndDate = objIncidentFilter.EndDate.Value.Date.AddDays(1).AddTicks(-1);
-                    objIncidentFilter.EndDate = TimeZoneInfo.ConvertTimeToUtc(localEndDate, timeZoneInfo);
+                    objIncidentFilter.EndDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localEndDate, DateTimeKind.Unspecified), timeZoneInfo);
                 }
 
                 var ticketStatusCounts = _repo.GetTicketStatusCount(objIncidentFilter);

@@ -188,7 +188,7 @@ namespace IncidentReporter.API.BLL
                     // Only the date part is kept, so any time of day sent by the caller is dropped
                     // and the range starts at local midnight.
                     var startDate = ((DateTime)objIncidentFilter.StartDate).Date;
-                    objIncidentFilter.StartDate = TimeZoneInfo.ConvertTimeToUtc(startDate, tz);
+                    objIncidentFilter.StartDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(startDate, DateTimeKind.Unspecified), tz);
                 }
 
                 // Convert EndDate from the organisation's time zone to UTC
@@ -198,7 +198,7 @@ namespace IncidentReporter.API.BLL
                     // EndDate is widened to the last tick of that day in the organisation's zone
                     // before conversion, so the whole end day is included. For example, 2024-03-10
                     // becomes 23:59:59.9999999 local, then is shifted to UTC.
-                    objIncidentFilter.EndDate = TimeZoneInfo.ConvertTimeToUtc(endDate.AddDays(1).AddTicks(-1), tz);
+                    objIncidentFilter.EndDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(endDate.AddDays(1).AddTicks(-1), DateTimeKind.Unspecified), tz);
                 }
                 UsersRepo _usersRepo = new UsersRepo(_connectionString);
                 List<int> divisionList = new List<int>();

@@ -100,9 +100,9 @@ namespace IncidentReporter.API.BLL
                 string timezone = orgRepo.GetTimeZoneByOrgId(orgId);
                 TimeZoneInfo tz = TimeZoneInfo.FindSystemTimeZoneById(timezone);
                 if (request.StartDate != null)
-                    request.StartDate = TimeZoneInfo.ConvertTimeToUtc(((DateTime)request.StartDate).Date, tz);
+                    request.StartDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(((DateTime)request.StartDate).Date, DateTimeKind.Unspecified), tz);
                 if (request.EndDate != null)
-                    request.EndDate = TimeZoneInfo.ConvertTimeToUtc(((DateTime)request.EndDate).Date.AddDays(1).AddTicks(-1), tz);
+                    request.EndDate = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(((DateTime)request.EndDate).Date.AddDays(1).AddTicks(-1), DateTimeKind.Unspecified), tz);
 
                 List<IncidentDBO> incidents = _repo.Get(request, out int recordCount);
                 var incidentIds = incidents.Select(incident => (int)incident.Id).ToList();
