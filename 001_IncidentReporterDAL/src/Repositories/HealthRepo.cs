@@ -388,21 +388,17 @@ namespace IncidentReporter.DAL.Repositories
                 // still acts as a LIKE wildcard.
                 if (!string.IsNullOrWhiteSpace(filter.SearchTerm))
                 {
-                    sql.Append(@" AND (
+                    const string searchClause = @" AND (
                         ht.health_type_name LIKE @SearchPattern
                         OR DATE_FORMAT(ht.created_on, '%d-%b-%Y')
                           LIKE @SearchPattern
                         OR DATE_FORMAT(ht.modified_on, '%d-%b-%Y') LIKE @SearchPattern
-                    )");
+                    )";
+                    sql.Append(searchClause);
 
                     // The count matches the same name and formatted created and modified dates as
                     // the row query.
-                    countQuery.Append(@" AND (
-                        ht.health_type_name LIKE @SearchPattern
-                        OR DATE_FORMAT(ht.created_on, '%d-%b-%Y')
-                          LIKE @SearchPattern
-                        OR DATE_FORMAT(ht.modified_on, '%d-%b-%Y') LIKE @SearchPattern
-                    )");
+                    countQuery.Append(searchClause);
                     parameters.Add("@SearchPattern", $"%{filter.SearchTerm}%");
                 }
 
