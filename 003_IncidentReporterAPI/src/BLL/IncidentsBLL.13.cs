@@ -183,6 +183,15 @@ namespace IncidentReporter.API.BLL
                 // picture.
                 if (incidentHistory?.IncidentUpdateComments != null || incidentHistory?.Attachments.Count > 0 || incidentHistory?.Picture != null)
                 {
+                    if (incidentHistory.IncidentUpdateComments != null)
+                    {
+                        bool isBlockedComment = IncidentValidation.ValidateIncidentPasteContent(incidentHistory.IncidentUpdateComments, out string blockedReason);
+                        if (isBlockedComment)
+                        {
+                            throw new Exception(blockedReason);
+                        }
+                        incidentHistory.IncidentUpdateComments = _htmlStripper.Sanitize(incidentHistory.IncidentUpdateComments.RemoveHtmlMails());
+                    }
                     string readComments;
                     if (organisationPreference?.IsMaskingEnabled == true)
                     {
@@ -438,8 +447,8 @@ namespace IncidentReporter.API.BLL
                     string maskingPattern = _caseMgmtRepo.GetMaskingPattern(MaskingSetting);
                     incident.IncidentHistory.IncidentUpdateComments = Regex.Replace(incident.IncidentHistory.IncidentUpdateComments, maskingPattern, MaskingSetting.Pattern);
 
-                    incident.PinCode = new Regex(maskingPattern, RegexOptions.IgnoreCase).Replace(incident.PinCode, MaskingSetting.Pattern);
-                    incident.IncidentNo = new Regex(maskingPattern, RegexOptions.IgnoreCase).Replace(incident.IncidentNo, MaskingSetting.Pattern);
+                    incident.PinCode = incident.PinCode != null ? new Regex(maskingPattern, RegexOptions.IgnoreCase).Replace(incident.PinCode, MaskingSetting.Pattern) : incident.PinCode;
+                    incident.IncidentNo = incident.IncidentNo != null ? new Regex(maskingPattern, RegexOptions.IgnoreCase).Replace(incident.IncidentNo, MaskingSetting.Pattern) : incident.IncidentNo;
                     foreach (var n in incident.Associations)
                     {
                         // JIRA ticket numbers are read by reflection, so associations without that
