@@ -275,6 +275,7 @@ namespace IncidentReporter.API.BLL
 				}
 
                 transaction.Commit();
+                transaction = null;
 
                 // Create FIR if Enable Create FIR is true and Incident Severity is High
                 if (enableCreateFirFromTickets && incident.Severity != null && incident.Severity == Severity.Major)
