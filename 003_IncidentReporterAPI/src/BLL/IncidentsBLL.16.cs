@@ -77,7 +77,7 @@ namespace IncidentReporter.API.BLL
                 {
                     // Joins UserIds into the comma-separated form that the Split and int.Parse
                     // below expect.
-                    users = string.Join(",", requiredUser[i].UserIds);
+                    users = string.IsNullOrEmpty(users) ? string.Join(",", requiredUser[i].UserIds) : users + "," + string.Join(",", requiredUser[i].UserIds);
 
                 }
                 UserDBO user = null;
@@ -232,6 +232,7 @@ namespace IncidentReporter.API.BLL
                 if (data.SiteShortCode != null && _repo.GetSiteShortCode(data.SiteShortCode, orgId) != null)
                 {
                     response.Message = "Short code with the same name already exists. Please create a new short code";
+                    trans.Rollback();
                     return response;
                 }
 
@@ -239,6 +240,7 @@ namespace IncidentReporter.API.BLL
                 if (_repo.GetLocationbyorgIdandLocationName(orgId, locationname) != null)
                 {
                     response.ErrorCode = ErrorCode.SiteNameAlreadyExists;
+                    trans.Rollback();
                     return response;
                 }
 
@@ -311,6 +313,7 @@ namespace IncidentReporter.API.BLL
                     if (attachment == null || !attachment.AttachmentType.HasValue)
                     {
                         response.ErrorCode = ErrorCode.InvalidAttachmentType;
+                        trans.Rollback();
                         return response;
                     }
                     var type = AttachmentsHelper.GetFileAttachmentType(
@@ -318,6 +321,7 @@ namespace IncidentReporter.API.BLL
                     if (type == null)
                     {
                         response.ErrorCode = ErrorCode.InvalidAttachmentType;
+                        trans.Rollback();
                         return response;
                     }
                     attachmentType.Add(type);
