@@ -168,8 +168,11 @@ namespace IncidentReporter.API.BLL
                             }
 
                             //Validating Longitude and Latitude
-                            if (Convert.ToDecimal(incident["Latitude"].ToString().Trim()) == 0
-                                || Convert.ToDecimal(incident["Longitude"].ToString().Trim()) == 0)
+                            decimal latitudeValue, longitudeValue;
+                            if (!decimal.TryParse(incident["Latitude"].ToString().Trim(), out latitudeValue)
+                                || !decimal.TryParse(incident["Longitude"].ToString().Trim(), out longitudeValue)
+                                || latitudeValue == 0
+                                || longitudeValue == 0)
                             {
                                 errorMeassges.Add(this.IncidentErrors["INVALID_LATITUDE/LONGITUDE"]);
                                 import.Errors = string.Join(",", errorMeassges);
@@ -673,7 +676,7 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception exc)
             {
-                // Any throw, such as a missing column or bad coordinates, loses the valid-list and
+                // Any throw, such as a missing column, loses the valid-list and
                 // error-sheet data, though earlier rows stay created.
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
