@@ -49,7 +49,7 @@ namespace IncidentReporter.API.BLL
                 table.Columns.Add("Company");
                 table.Columns.Add("Person Name");
             }
-            if (exportFilter.Column.Contains("IncidentChecklistDescription"))
+            if (exportFilter.Column.Contains("IncidentChecklistDescription") || exportFilter.Column.Contains("Description"))
                 table.Columns.Add("Description");
             if (exportFilter.Column.Contains("ResolvedOn"))
                 table.Columns.Add("Resolved On");
@@ -148,10 +148,8 @@ namespace IncidentReporter.API.BLL
                     row["Resolved On"] = incident.ResolvedOn.HasValue ? Utils.FormatDateTime(incident.ResolvedOn, dateFormat) : null;
                 if (exportFilter.Column.Contains("ResolvedBy"))
                     row["Resolved By"] = incident.ResolvedBy;
-                // The filter keys "Description" and "IncidentChecklistDescription" both write the
-                // "Description" column, but only "IncidentChecklistDescription" creates it. With
-                // "Description" alone in the filter, this line throws because the column does not
-                // exist.
+                // The filter keys "Description" and "IncidentChecklistDescription" both create and
+                // write the "Description" column.
                 if (exportFilter.Column.Contains("Description"))
                     row["Description"] = incident.Description;
                 if (exportFilter.Column.Contains("PendingWith"))
