@@ -48,9 +48,9 @@ namespace IncidentReporter.API.BLL
                 bool isContractorSafetyAlertDisabled = await IsContractorSafetyAlertCheckDisabledAsync(orgId);
 
                 // Contractor restrictions apply only when the org has not disabled the check and
-                // both the viewer and the reporter resolve to users. If the reporter has no UserId
-                // or either lookup returns null, every check is skipped.
-                if (!isContractorSafetyAlertDisabled && currentUser != null && reportedByUser != null)
+                // the viewer resolves to a user. A reporter that has no UserId or is not found is
+                // treated as outside the contractor's company.
+                if (!isContractorSafetyAlertDisabled && currentUser != null)
                 {
                     if (isUserContractor)
                     {
@@ -60,7 +60,7 @@ namespace IncidentReporter.API.BLL
                         // assignees.
                         if (currentUser.ShowAllIncidents)
                         {
-                            if (currentUser.UserCompanyId != reportedByUser.UserCompanyId &&
+                            if ((reportedByUser == null || currentUser.UserCompanyId != reportedByUser.UserCompanyId) &&
                             (assignedUsers == null || !assignedUsers.Contains(_currentUserDetails.CurentUserId)))
                             {
                                 LogInfo($"The User CurrentUserId: {_currentUserDetails.CurentUserId} does not have permission " +
@@ -225,6 +225,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Data = new { Message = "Invalid division." };
+                    return division;
                 }
                 if (division.EscalateAfter != null && division.EscalateAfter > 0)
                     incident.CanEscalated = true;
@@ -261,6 +262,7 @@ namespace IncidentReporter.API.BLL
                 {
                     response.Status = ResponseStatus.Error;
                     response.Data = new { Message = "Invalid Location Id." };
+                    return location;
                 }
                 if (incident.Location != null && incident.Location != location.LocationName)
                 {
