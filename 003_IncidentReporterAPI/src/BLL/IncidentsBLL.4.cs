@@ -136,9 +136,8 @@ namespace IncidentReporter.API.BLL
                             }
                         }
                         cron.UserIds = string.Join(", ", temp);
-                        if (string.IsNullOrEmpty(cron.UserIds))
-                            cronInfo = null;
                     }
+                    cronInfo = cronInfo.Where(c => !string.IsNullOrEmpty(c.UserIds)).ToList();
                     if (cronInfo != null && cronInfo.Any())
                     {
                         var theEvent = new Event(Events.ESCALATE_NOTIFICATION.ToString());
