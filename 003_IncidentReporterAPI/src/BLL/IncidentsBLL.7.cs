@@ -214,9 +214,11 @@ namespace IncidentReporter.API.BLL
                 _repo.SoftDeleteSiteAssociations(orgId, siteId);
 
                 int affectedCount = _repo.DeleteSiteById(orgId, siteId);
-                // This runs whatever affectedCount is, so incident links are removed even when no
-                // site row matched the organisation.
-                _repo.DeletefromIncidentSites(siteId);
+                // Incident links are removed only when a site row matched the organisation.
+                if (affectedCount > 0)
+                {
+                    _repo.DeletefromIncidentSites(siteId);
+                }
 
                 // Zero affected rows leaves the status at Fail with no message.
                 if (affectedCount > 0)
