@@ -37,8 +37,7 @@ namespace IncidentReporter.API.BLL
                 return response;
             }
 
-            // Preferences are read without a null check. If they are missing, reading PageFlags
-            // below throws.
+            // Preferences may be missing; the optional statuses are then left out.
             var organisationPreferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
             var statuses = new List<StatusDTO>();
             statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.Open, Name = IncidentStatus.Open.ToString() });
@@ -46,20 +45,20 @@ namespace IncidentReporter.API.BLL
             // some page flag enables ShowAssignedStatus. The list order stays Open, Assigned,
             // Pending, PendingWithUser, InProgress, InProgressWithOthers, Close, with the optional
             // entries left out.
-            if (ShouldShowAssignedStatus(organisationPreferences.PageFlags))
+            if (ShouldShowAssignedStatus(organisationPreferences?.PageFlags))
             {
                 statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.Assigned, Name = IncidentStatus.Assigned.ToString() });
             }
 
             statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.Pending, Name = IncidentStatus.Pending.ToString() });
 
-            if (ShouldShowAssignedStatus(organisationPreferences.PageFlags))
+            if (ShouldShowAssignedStatus(organisationPreferences?.PageFlags))
             {
                 statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.PendingWithUser, Name = IncidentStatus.PendingWithUser.ToString() });
             }
             statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.InProgress, Name = IncidentStatus.InProgress.ToString() });
 
-            if (ShouldShowAssignedStatus(organisationPreferences.PageFlags))
+            if (ShouldShowAssignedStatus(organisationPreferences?.PageFlags))
             {
                 statuses.Add(new StatusDTO() { Id = (int)IncidentStatus.InProgressWithOthers, Name = IncidentStatus.InProgressWithOthers.ToString() });
             }
