@@ -77,6 +77,11 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "CreateIntegration");
             }
+            finally
+            {
+                if (tran != null) tran.Dispose();
+                _conn.Close();
+            }
             return response;
         }
 
@@ -199,6 +204,11 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "UpdateIntegrationSettings");
+            }
+            finally
+            {
+                if (tran != null) tran.Dispose();
+                _conn.Close();
             }
             return response;
         }
