@@ -1129,6 +1129,7 @@ namespace IncidentReporter.API.BLL
 
             try
             {
+                HttpContext httpContext = HttpContext.Current;
                 var organisationRepo = new OrganisationRepo(_conn);
                 var organisation = await organisationRepo.GetOrgById(orgId).ConfigureAwait(false);
                 if (organisation == null)
@@ -1174,7 +1175,7 @@ namespace IncidentReporter.API.BLL
                 string exportFileName = Path.Combine(folderPath, $"{mainSheetName}{".csv"}");
                 // This needs an active HTTP request: HttpContext.Current is null outside one, and
                 // MapPath resolves against the application root.
-                string absoluteFilePath = HttpContext.Current.Server.MapPath("~/" + exportFileName);
+                string absoluteFilePath = httpContext.Server.MapPath("~/" + exportFileName);
                 string directoryPath = Path.GetDirectoryName(absoluteFilePath);
 
                 if (!Directory.Exists(directoryPath))
