@@ -925,10 +925,13 @@ namespace IncidentReporter.API.BLL
             var response = new BaseResponse(ResponseStatus.Fail);
             try
             {
-                // The export does not fill SiteId with the user's accessible sites when it is
-                // empty, unlike the list, so an export without a site filter is not limited by
-                // site access.
+                // Like the list, the export fills SiteId with the user's accessible sites when it
+                // is empty.
                 if (filter == null) filter = new InvestigationListFilter();
+                if (filter.SiteId == null || !filter.SiteId.Any())
+                {
+                    filter.SiteId = new IncidentsRepo(_connectionString).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+                }
 
                 // force orgId and disable pagination
                 filter.OrgId = new List<int> { orgId };
