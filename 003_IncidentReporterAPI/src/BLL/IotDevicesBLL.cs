@@ -413,9 +413,9 @@ namespace IncidentReporter.API.BLL
                 if (deviceTypeId == (int) IotDeviceTypes.MapMyIndiaDevice)
                 {
                     var sortedDeviceCredentialsByClientId = deviceCredentials.Where(cred => 
-                        (!string.IsNullOrWhiteSpace(cred.Configuration.MapMyIndia.ClientId) && string.IsNullOrWhiteSpace(credentialFilter.SearchTerm)) 
+                        !string.IsNullOrWhiteSpace(cred.Configuration.MapMyIndia.ClientId) && (string.IsNullOrWhiteSpace(credentialFilter.SearchTerm) 
                         || 
-                        cred.Configuration.MapMyIndia.ClientId.ToLower().Contains(credentialFilter.SearchTerm.ToLower().Trim()))
+                        cred.Configuration.MapMyIndia.ClientId.ToLower().Contains(credentialFilter.SearchTerm.ToLower().Trim())))
                         .OrderByDescending(cred => cred.ModifiedOn);
 
                     totalNumOfRecords = sortedDeviceCredentialsByClientId.Count();
@@ -973,11 +973,23 @@ namespace IncidentReporter.API.BLL
                 Dictionary<int, IotDeviceAssetsMappingDTO> deviceAssetMappings;
 
                 // With an asset filter, the connector query is narrowed to the devices mapped to
-                // that asset. If the asset has no mappings, no deviceIds parameter is added, so
-                // the query is not narrowed.
+                // that asset. If the asset has no mappings, an empty list is returned without
+                // calling the connector.
                 if (deviceFilter.AssetId != null && deviceFilter.AssetId > 0)
                 {
                     deviceAssetMappings = _iotDevicesRepo.GetDeviceAssetMappingByAssetId(orgId, deviceFilter.DeviceTypeId, deviceFilter.AssetId);
+
+                    if (deviceAssetMappings == null || !deviceAssetMappings.Any())
+                    {
+                        response.Status = ResponseStatus.Success;
+                        response.Data = new BaseResponseData
+                        {
+                            TotalNumberOfRecords = 0,
+                            Devices = new List<IotDeviceAssetsMappingDTO>()
+                        };
+                        response.Message = "Successfully fetched the IoT devices";
+                        return response;
+                    }
 
                     if (deviceAssetMappings != null)
                     {
@@ -1612,7 +1624,7 @@ namespace IncidentReporter.API.BLL
                     Status = device.Status
                 });
 
-                if (isDeviceSnapshotExist)
+                if (isDeviceSnapshotExist && deviceSnapshot != null)
                 {
                     // Only positive odometer readings create a usage record. Null, zero or
                     // negative values are not stored. Each reading is timestamped with the
@@ -1826,7 +1838,7 @@ namespace IncidentReporter.API.BLL
                         Status = device.Status
                     });
 
-                    if (isDeviceSnapshotExist)
+                    if (isDeviceSnapshotExist && deviceSnapshot != null)
                     {
                         if (deviceSnapshot.OdometerStartReading != null && deviceSnapshot.OdometerStartReading > 0 && kmUnitId != null)
                         {
