@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace IncidentReporter.API.BLL
@@ -151,6 +152,12 @@ namespace IncidentReporter.API.BLL
                     ConnectionCreds = asset.ConnectionCreds,
                     ModelClasses = asset.ModelClasses
                 };
+                if (asset.LocationId == null || !asset.LocationId.Any() || asset.DivisionId == null || !asset.DivisionId.Any())
+                {
+                    response.Message = "Location and division are required.";
+                    response.Status = ResponseStatus.Error;
+                    return response;
+                }
                 LorviRioApiResponse apiResponse = await LorviRioApiHelper.PostAsync<LorviRioApiResponse>($"{ConfigurationManager.AppSettings["LORVIRIO_API_URL"]}/asset", apiRequest);
                 // A response Id of zero or less writes no local row and leaves Data null, yet the
                 // status stays Success.
