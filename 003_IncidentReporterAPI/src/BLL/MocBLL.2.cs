@@ -22,6 +22,7 @@ namespace IncidentReporter.API.BLL
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
+            bool committed = false;
             try
             {
                 var validateInput = await ValidateMocInput(request);
@@ -141,6 +142,7 @@ namespace IncidentReporter.API.BLL
                     var configObj = JToken.Parse(category.Configuration);
                 }
                 transaction.Commit();
+                committed = true;
                 var addedMoc = await _repo.GetMocRequestById(request.OrganisationId, mocId).ConfigureAwait(false);
                 var mocDetails = addedMoc;
                 var mocStatusName = _repo.GetStatusName(mocDetails.OrganisationId, mocDetails.MocStatusId);
@@ -221,7 +223,10 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                transaction?.Rollback();
+                if (!committed)
+                {
+                    transaction?.Rollback();
+                }
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "CreateMoc");
@@ -259,6 +264,13 @@ namespace IncidentReporter.API.BLL
                 if (siteIds == null || siteIds.Count == 0)
                 {
                     response.Message = "SiteId is Required";
+                    response.HttpStatusCode = 400;
+                    return response;
+                }
+                string validationMessage;
+                if (!IsValidMocCategoryInput(orgId, request, out validationMessage))
+                {
+                    response.Message = validationMessage;
                     response.HttpStatusCode = 400;
                     return response;
                 }
