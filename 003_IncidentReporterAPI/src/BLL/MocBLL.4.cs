@@ -292,7 +292,7 @@ namespace IncidentReporter.API.BLL
                 {
                     EntityId = mocId,
                     EntityType = MocCommentEntityType.Moc,
-                    StatusId = existingMocStatus.Id,
+                    StatusId = statusHistory != null ? updatedMocStatus.Id : existingMocStatus.Id,
                     CreatedBy = currentUserId,
                     ModifiedBy = currentUserId,
                     CreatedOn = now,
