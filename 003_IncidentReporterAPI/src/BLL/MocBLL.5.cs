@@ -304,6 +304,7 @@ namespace IncidentReporter.API.BLL
 
 
                 transaction.Commit();
+                transaction = null;
 
                 if (request.CommentRequest != null)
                 {
