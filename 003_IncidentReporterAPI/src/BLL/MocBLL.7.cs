@@ -145,6 +145,10 @@ namespace IncidentReporter.API.BLL
                 {
                     row["Status"] = moc.MocStatusPastTenseName;
                 }
+                if (exportFilter.Column.Contains("Location/Line"))
+                {
+                    row["Location/Line"] = moc.Location;
+                }
                 if (exportFilter.Column.Contains("Approvers"))
                 {
                     row["Approvers"] = moc.ApproverNamesList != null ? string.Join(", ", moc.ApproverNamesList) : string.Empty;
