@@ -219,12 +219,12 @@ namespace IncidentReporter.API.BLL
         {
             if (filter.FromDate.HasValue)
             {
-                var startOfDayInOrgTime = filter.FromDate.Value.Date;
+                var startOfDayInOrgTime = DateTime.SpecifyKind(filter.FromDate.Value.Date, DateTimeKind.Unspecified);
                 filter.FromDate = TimeZoneInfo.ConvertTimeToUtc(startOfDayInOrgTime, orgTimeZone);
             }
             if (filter.ToDate.HasValue)
             {
-                var endOfDayInOrgTime = filter.ToDate.Value.Date.AddDays(1).AddTicks(-1);
+                var endOfDayInOrgTime = DateTime.SpecifyKind(filter.ToDate.Value.Date.AddDays(1).AddTicks(-1), DateTimeKind.Unspecified);
                 filter.ToDate = TimeZoneInfo.ConvertTimeToUtc(endOfDayInOrgTime, orgTimeZone);
             }
         }
