@@ -188,7 +188,14 @@ namespace IncidentReporter.API.BLL
                 transaction.Commit();
 
                 // Sent only after commit, so recipients are told only about stored nominations.
-                await SendNominationSubmittedNotification(request, currentUserId, nominationId, orgId).ConfigureAwait(false);
+                try
+                {
+                    await SendNominationSubmittedNotification(request, currentUserId, nominationId, orgId).ConfigureAwait(false);
+                }
+                catch (Exception notifyEx)
+                {
+                    LogError(notifyEx, null, nameof(CreateNominationsAsync));
+                }
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Nomination created successfully.";
