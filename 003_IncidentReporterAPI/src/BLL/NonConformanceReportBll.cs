@@ -409,11 +409,10 @@ namespace IncidentReporter.API.BLL
                 };
                 
                 JArray attachedFiles = new JArray();
-                // Assumes request.Checks is not null. The null check further down comes after this
-                // access, so a null Checks fails here. When several "comment" sections exist, the
-                // last one's files are kept. A "comment" section with no SectionFiles array sets
-                // this to null.
-                if (request.Checks["Sections"] is JArray sections)
+                // A null request.Checks leaves this as an empty array. When several "comment"
+                // sections exist, the last one's files are kept. A "comment" section with no
+                // SectionFiles array sets this to null.
+                if (request.Checks?["Sections"] is JArray sections)
                 {
                     // Every element of Sections and of each Checks array must be a JSON object.
                     // Any other token throws an invalid cast exception.
@@ -1056,7 +1055,7 @@ namespace IncidentReporter.API.BLL
             // string, which can contain characters that are not valid in a path.
             string exportFileName = $"{exportedFileNamePrefix}{currentTimeZoneTime.ToString(dateFormat)}";
             var relativePath = Path.Combine(folderPath, $"{exportFileName}{".csv"}");
-            var filePath = HttpContext.Current.Server.MapPath("~/" + relativePath);
+            var filePath = System.Web.Hosting.HostingEnvironment.MapPath("~/" + relativePath);
             var directory = Path.GetDirectoryName(filePath);
             if (!Directory.Exists(directory))
             {
@@ -1193,7 +1192,7 @@ namespace IncidentReporter.API.BLL
                     extension,
                     timeZone));
 
-            var filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
+            var filePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", relativePath));
             var directory = Path.GetDirectoryName(filePath);
             if (!Directory.Exists(directory))
             {
