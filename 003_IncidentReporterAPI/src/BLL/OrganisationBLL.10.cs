@@ -47,29 +47,15 @@ namespace IncidentReporter.API.BLL
                 // changes to build the audit diff and package comment.
                 var dashboardAuditLog = auditLog;
 
-                // Update packages
-                int totalPackageUpdateCount = 0;
-                if (organisationUpdateRequest.Package != null)
+                // The time window is checked before anything is saved, so a bad window returns
+                // Error with no changes kept.
+                if (organisationUpdateRequest.NotificationTimeWindow != null &&
+                    !ValidateNotificationTimeWindow(organisationUpdateRequest.NotificationTimeWindow,
+                        out var errorMessage))
                 {
-                    // A package without an InvoiceId is new and gets inserted, taking the
-                    // generated id; one that has an id updates the existing invoice and its
-                    // comments.
-                    if (!organisationUpdateRequest.Package.InvoiceId.HasValue)
-                    {
-                        organisationUpdateRequest.Package.OrganisationId = organisationUpdateRequest.Id.Value;
-                        organisationUpdateRequest.Package.InvoiceId =
-                            _repo.InsertInvoiceDetails(organisationUpdateRequest.Package);
-                    }
-                    else
-                    {
-                        organisationUpdateRequest.Package.OrganisationId = organisationUpdateRequest.Id.Value;
-                        totalPackageUpdateCount +=
-                            _repo.UpdateInvoiceAndComments(organisationUpdateRequest.Package);
-                    }
-
-                    // Copied after the branch so the organisation row saved below points at the
-                    // invoice just inserted or updated.
-                    organisationUpdateRequest.InvoiceId = organisationUpdateRequest.Package.InvoiceId;
+                    response.Message = errorMessage;
+                    response.Status = ResponseStatus.Error;
+                    return response;
                 }
 
                 // Fetch existing org details
@@ -89,9 +75,7 @@ namespace IncidentReporter.API.BLL
                     }
                     catch (Exception ex)
                     {
-                        // The package insert or update above has already been written when this
-                        // returns, so a bad address leaves that change in place with no audit
-                        // entry.
+                        // Nothing has been written yet when this returns.
                         response.Status = ResponseStatus.Error;
                         response.Message = "Address you have provided is invalid";
 
@@ -115,6 +99,31 @@ namespace IncidentReporter.API.BLL
                     response.Message =
                         "Short code with the same name already exists. Please create a new short code";
                     return response;
+                }
+
+                // Update packages
+                int totalPackageUpdateCount = 0;
+                if (organisationUpdateRequest.Package != null)
+                {
+                    // A package without an InvoiceId is new and gets inserted, taking the
+                    // generated id; one that has an id updates the existing invoice and its
+                    // comments.
+                    if (!organisationUpdateRequest.Package.InvoiceId.HasValue)
+                    {
+                        organisationUpdateRequest.Package.OrganisationId = organisationUpdateRequest.Id.Value;
+                        organisationUpdateRequest.Package.InvoiceId =
+                            _repo.InsertInvoiceDetails(organisationUpdateRequest.Package);
+                    }
+                    else
+                    {
+                        organisationUpdateRequest.Package.OrganisationId = organisationUpdateRequest.Id.Value;
+                        totalPackageUpdateCount +=
+                            _repo.UpdateInvoiceAndComments(organisationUpdateRequest.Package);
+                    }
+
+                    // Copied after the branch so the organisation row saved below points at the
+                    // invoice just inserted or updated.
+                    organisationUpdateRequest.InvoiceId = organisationUpdateRequest.Package.InvoiceId;
                 }
 
                 // Serialize calendar config
@@ -333,16 +342,6 @@ namespace IncidentReporter.API.BLL
 
                 if (organisationUpdateRequest.NotificationTimeWindow != null)
                 {
-                    // The time window is checked only after everything above has been saved, so a
-                    // bad window returns Error with those changes already kept.
-                    if (!ValidateNotificationTimeWindow(organisationUpdateRequest.NotificationTimeWindow,
-                        out var errorMessage))
-                    {
-                        response.Message = errorMessage;
-                        response.Status = ResponseStatus.Error;
-                        return response;
-                    }
-
                     var dbOrgSettings = await _repo.GetOrganisationSettings(orgId);
 
                     // When no settings row exists the window is not saved and no error is
