@@ -396,6 +396,7 @@ namespace IncidentReporter.API.BLL
                         foreach (var locationId in incidentLocationIds)
                         {
                             var isLocationExist = false;
+                            if (organisation.IncidentSites != null)
                             foreach (var incidentSite in organisation.IncidentSites)
                             {
                                 if (locationId == incidentSite.Id)
@@ -414,6 +415,7 @@ namespace IncidentReporter.API.BLL
                         foreach (var incidentSite in organisation.IncidentSites)
                         {
                             var isLocationExist = false;
+                            if (incidentLocationIds != null)
                             foreach (var locationId in incidentLocationIds)
                             {
                                 if (locationId == incidentSite.Id)
