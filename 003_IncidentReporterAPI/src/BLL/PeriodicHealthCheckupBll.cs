@@ -994,10 +994,17 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                // Errors here are logged directly and Status stays Fail; this method never opens
-                // the connection's finally-close, so the connection stays open after it.
+                // Errors here are logged directly and Status stays Fail; the finally block below
+                // closes the connection.
                 _logger.Error(ex, "Error deleting periodic health checkup");
                 response.Message = "An unexpected error occurred while processing the request.";
+            }
+            finally
+            {
+                if (_conn != null && _conn.State == ConnectionState.Open)
+                {
+                    _conn.Close();
+                }
             }
 
             return response;
@@ -1035,6 +1042,13 @@ namespace IncidentReporter.API.BLL
             {
                 _logger.Error(ex, "Error deleting health checkup setup");
                 response.Message = "An unexpected error occurred while processing the request.";
+            }
+            finally
+            {
+                if (_conn != null && _conn.State == ConnectionState.Open)
+                {
+                    _conn.Close();
+                }
             }
 
             return response;
