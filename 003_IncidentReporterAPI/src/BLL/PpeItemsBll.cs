@@ -392,7 +392,7 @@ namespace IncidentReporter.API.BLL
 					Status = existingPpeItems.Status
 				};
 				JArray attachedFiles = new JArray();
-				if (request.Checks["Sections"] is JArray sectionsArray)
+				if (request.Checks?["Sections"] is JArray sectionsArray)
 				{
 					foreach (JObject section in sectionsArray)
 					{
