@@ -374,6 +374,7 @@ namespace IncidentReporter.API.BLL
                     existingMaintenance.CategoryId = request.CategoryId.Value;
                 }
 
+                var oldDueDate = existingMaintenance.DueDate;
                 // Only non-null fields are copied, so a null in the request keeps the stored
                 // value; there is no way to clear DueDate through this call.
                 if (request.DueDate.HasValue)
@@ -420,7 +421,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     OldValue = new
                     {
-                        dueDate = existingMaintenance.DueDate,
+                        dueDate = oldDueDate,
                         checks = !string.IsNullOrEmpty(oldChecksDbo?.Checks) ? JsonConvert.DeserializeObject<JToken>(oldChecksDbo.Checks) : null
                     },
                     NewValue = new
