@@ -30,6 +30,7 @@ namespace IncidentReporter.API.BLL
             }
 
             DbTransaction trans = null;
+            bool committed = false;
             try
             {
                 _conn.Open();
@@ -197,7 +198,7 @@ namespace IncidentReporter.API.BLL
                                 SiteImageId = siteMarker.SiteImageId,
                                 X = pin.X,
                                 Y = pin.Y,
-                                PtwId = siteMarker.PtwId
+                                PtwId = permitToWork.Id.Value
                             }).ToList();
 
                             _repo.InsertSiteMarkers(siteMarkersList);
@@ -413,6 +414,7 @@ namespace IncidentReporter.API.BLL
                     _repo.AddInspectionsToPtw(ptwInspections);
                 }
                 trans.Commit();
+                committed = true;
                 response.Status = ResponseStatus.Success;
                 response.Data = new { permitToWork };
                 var assignedUserId = new Tuple<List<int>, List<int>, List<int>>(new List<int>(), new List<int>(), new List<int>());
@@ -582,9 +584,12 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                trans?.Rollback();
-                response.Message = "An unexpected error occurred.";
-                response.Status = ResponseStatus.Error;
+                if (!committed)
+                {
+                    trans?.Rollback();
+                    response.Message = "An unexpected error occurred.";
+                    response.Status = ResponseStatus.Error;
+                }
                 _logger.Error(ex);
             }
             finally
