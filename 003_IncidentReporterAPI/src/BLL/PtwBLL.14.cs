@@ -212,7 +212,7 @@ namespace IncidentReporter.API.BLL
                                         .UpdatePermitStatusData(request, preferences.DefaultPermitPrefix, orgId), TaskCreationOptions.LongRunning);
                                     }
 
-                                    if (request.PermitFiles != null && request.PermitFiles.Any())
+                                    else if (request.PermitFiles != null && request.PermitFiles.Any())
                                     {
                                         new PtwStatusRepo(_conn).UpdatePermitStatusData(request, preferences.DefaultPermitPrefix, orgId);
                                     }
@@ -242,7 +242,10 @@ namespace IncidentReporter.API.BLL
                             transaction.Commit();
                         }
 
-                        response.Status = ResponseStatus.Success;
+                        if (response.Message != ResponseMessages.NoAccess)
+                        {
+                            response.Status = ResponseStatus.Success;
+                        }
                     }
 
                     if (ptwStatus != null && ptwStatus.ShouldCloseElements)
