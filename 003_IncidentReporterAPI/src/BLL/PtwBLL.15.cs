@@ -158,9 +158,9 @@ namespace IncidentReporter.API.BLL
 
                 var dbo = new PermitToWorkHistoryDBO();
                 // Overwritten at 176 by the PtwStatusId cast, so this value never reaches the
-                // history row; Enum.Parse would also throw if Status is null or has no same-named
-                // WorkPermitStatus member, which aborts and rolls back the transaction.
-                dbo.PtwStatus = (WorkPermitStatus)(Enum.Parse(typeof(WorkPermitStatus), request.Status.ToString()));
+                // history row; a null Status leaves it null, and Enum.Parse would throw if Status has
+                // no same-named WorkPermitStatus member, which aborts and rolls back the transaction.
+                dbo.PtwStatus = request.Status == null ? (WorkPermitStatus?)null : (WorkPermitStatus)(Enum.Parse(typeof(WorkPermitStatus), request.Status.ToString()));
                 dbo.EntityId = permitId;
                 dbo.EntityType = PtwEntityType.MainPtw;
                 dbo.CreatedBy = this._currentUserDetails.CurentUserId;
@@ -235,7 +235,10 @@ namespace IncidentReporter.API.BLL
                 else
                 {
                     // Find users at the site level
-                    _repo.GetUserExistsInSiteAndCompany(permitToWorkDetailsPrevious.SiteId.Value, request.CompanyId.Value, orgId, ref assignedUsersBySite, ref assignedUsersByCompany);
+                    if (request.CompanyId != null)
+                    {
+                        _repo.GetUserExistsInSiteAndCompany(permitToWorkDetailsPrevious.SiteId.Value, request.CompanyId.Value, orgId, ref assignedUsersBySite, ref assignedUsersByCompany);
+                    }
                     if (assignedUsersBySite.Item1.Count() > 0)
                     {
                         usersToNotify.AddRange(assignedUsersByCompany.Item1.Count() > 0 ? assignedUsersByCompany.Item1 : assignedUsersBySite.Item1);
