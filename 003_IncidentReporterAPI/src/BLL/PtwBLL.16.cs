@@ -53,6 +53,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Process checks for any "file" type updates
+                if (permitToWork.PermitToWorkChecks != null)
                 foreach (var section in permitToWork.PermitToWorkChecks)
                 {
                     foreach (var check in section.Checks)
@@ -301,9 +302,10 @@ namespace IncidentReporter.API.BLL
                             });
                             // This return happens inside the using block before any commit, so
                             // disposing the transaction discards the soft delete. The connection
-                            // is not closed on this path.
+                            // is closed before returning.
                             if (InValidRequest)
                             {
+                                _conn.Close();
                                 _response.Message = "Either Company Name or User Email is required.";
                                 return _response;
                             }
@@ -366,9 +368,9 @@ namespace IncidentReporter.API.BLL
                 var startDate = permitToWork.PermitToWorkStartDate.HasValue
                 ? permitToWork.PermitToWorkStartDate.Value.ToString(System.Configuration.ConfigurationManager.AppSettings["PTW_START_DATE_FORMAT"]) : null;
 
-                // JobTypeNames is only filled when job types are present, so a null here throws
-                // and ends up in the generic error response.
-                var jobTypeName = string.Join(", ", permitToWork.JobTypeNames);
+                // JobTypeNames is only filled when job types are present, so a null here is
+                // joined as an empty list.
+                var jobTypeName = string.Join(", ", permitToWork.JobTypeNames ?? Enumerable.Empty<string>());
 
                 // SiteId.Value throws when SiteId is null, which also reports an error after the
                 // saves have already happened.
