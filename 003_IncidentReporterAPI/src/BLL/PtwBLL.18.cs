@@ -52,7 +52,7 @@ namespace IncidentReporter.API.BLL
 
                 // Sites listed in PTWGeofenceEnabledSites require coordinates on submission. This
                 // rejection sets no HttpStatusCode, unlike the 404 cases above.
-                if (ptwPreferences.PTWGeofenceEnabledSites?.Contains(existingPermitToWork.SiteId.Value) == true &&
+                if (ptwPreferences?.PTWGeofenceEnabledSites?.Contains(existingPermitToWork.SiteId.Value) == true &&
                      (!permitToWork.Latitude.HasValue || !permitToWork.Longitude.HasValue))
                 {
                     result.Message = "Latitude and Longitude are required for this geofenced site.";
@@ -149,7 +149,7 @@ namespace IncidentReporter.API.BLL
                     };
                     activityStatus.Id = _repo.CreatePtwActivityStatus(activityStatus);
                 }
-                if (ptwPreferences.EnableUserInvolvedAssociation == true &&
+                if (ptwPreferences?.EnableUserInvolvedAssociation == true &&
                    permitToWork.PtwUsersInvolved != null && permitToWork.PtwUsersInvolved.Any())
                 {
                     var entityWorkers = new PtwUsersInvolved
@@ -170,7 +170,7 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
-                if (ptwPreferences.EnableUserInvolvedAssociation == true &&
+                if (ptwPreferences?.EnableUserInvolvedAssociation == true &&
                     !string.IsNullOrWhiteSpace(permitToWork.PtwOtherUsersInvolved))
                 {
                     // Other workers arrive as a comma-separated string. For example, "Ann, Bob
@@ -223,13 +223,13 @@ namespace IncidentReporter.API.BLL
                     {
                         // For the issuer, a missing custom role name falls back to an empty label.
                         // For the approver, it falls back to "Approver".
-                        var customStatusNameForIssuer = ptwPreferences.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)(PtwRole.ISSUER))?.DisplayName ?? string.Empty;
+                        var customStatusNameForIssuer = ptwPreferences?.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)(PtwRole.ISSUER))?.DisplayName ?? string.Empty;
                         assignedUserName = new UsersRepo(_conn).GetUserDisplayName(permitToWork.IssuerAssignedTo);
                         actionDescription += $"\nAssigned {customStatusNameForIssuer}: {assignedUserName}";
                     }
                     else if (permitToWork.ApproverAssignedTo != null)
                     {
-                        var customStatusNameForIssuer = ptwPreferences.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)(PtwRole.APPROVER))?.DisplayName ?? "Approver";
+                        var customStatusNameForIssuer = ptwPreferences?.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)(PtwRole.APPROVER))?.DisplayName ?? "Approver";
                         assignedUserName = new UsersRepo(_conn).GetUserDisplayName(permitToWork.ApproverAssignedTo);
                         actionDescription += $"\nAssigned {customStatusNameForIssuer}: {assignedUserName}";
 
@@ -270,7 +270,7 @@ namespace IncidentReporter.API.BLL
 
                 List<string> jobTypeNames = _repo.GetJobTypeNamesByPtwId(permitId);
                 string jobType = string.Join(", ", jobTypeNames);
-                var preferredCommunication = JsonConvert.DeserializeObject<PtwPreferences>(organisation.PtwPreferencesJson).PreferredCommunication;
+                var preferredCommunication = JsonConvert.DeserializeObject<PtwPreferences>(organisation.PtwPreferencesJson)?.PreferredCommunication;
 
                 var userDetails = new UsersRepo(_conn).GetUserById(record.RequestedBy.Value);
                 string statusChangedByUserDisplayName = !string.IsNullOrWhiteSpace(userDetails.DisplayName)
