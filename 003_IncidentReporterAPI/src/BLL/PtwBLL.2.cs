@@ -271,9 +271,9 @@ namespace IncidentReporter.API.BLL
                         // parse is skipped and the search goes on.
                         if (check.Check != null &&
                             check.Check.Trim().Equals("Number of Workers", StringComparison.OrdinalIgnoreCase) &&
-                            !string.IsNullOrEmpty((string)check.Value))
+                            !string.IsNullOrEmpty(Convert.ToString(check.Value)))
                         {
-                            if (int.TryParse((string)check.Value, out int count))
+                            if (int.TryParse(Convert.ToString(check.Value), out int count))
                             {
                                 return count;
                             }
@@ -332,7 +332,7 @@ namespace IncidentReporter.API.BLL
                     foreach (var check in section.Checks)
                     {
                         var checkName = check?.Check?.Trim();
-                        // Convert.ToString covers non-string values, unlike the cast used in
+                        // Convert.ToString covers non-string values, as in
                         // ExtractNoOfWorkersFromSections.
                         var checkValue = check?.Value != null ? Convert.ToString(check.Value).Trim() : null;
 
