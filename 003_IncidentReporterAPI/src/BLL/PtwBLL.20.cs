@@ -67,7 +67,7 @@ namespace IncidentReporter.API.BLL
 				}
 				// Sites listed as geofenced require both coordinates. A missing coordinate stops
 				// the request with a Fail status before anything is written.
-				if (ptwPreferences.PTWGeofenceEnabledSites?.Contains(workPermit.SiteId.Value) ?? false)
+				if (ptwPreferences?.PTWGeofenceEnabledSites?.Contains(workPermit.SiteId.Value) ?? false)
 				{
 					if (permitToWork.Latitude == null || permitToWork.Longitude == null)
 					{
@@ -162,14 +162,14 @@ namespace IncidentReporter.API.BLL
 						if (permitToWork.ApproverAssignedTo != null)
 						{
 							permitToWork.IssuerAssignedTo = null;
-							userRole = ptwPreferences.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)PtwAssignedUserType.Approver)?.DisplayName ?? string.Empty;
+							userRole = ptwPreferences?.PtwRoleNames?.FirstOrDefault(r => r.RoleId == (int)PtwAssignedUserType.Approver)?.DisplayName ?? string.Empty;
 							userDisplayName = userRepo.GetUserDisplayName(permitToWork.ApproverAssignedTo.Value);
 
 						}
 						else if (permitToWork.IssuerAssignedTo != null)
 						{
 							permitToWork.ApproverAssignedTo = null;
-							userRole = ptwPreferences.PtwRoleNames.FirstOrDefault(r => r.RoleId == (int)PtwAssignedUserType.Issuer)?.DisplayName ?? string.Empty;
+							userRole = ptwPreferences?.PtwRoleNames?.FirstOrDefault(r => r.RoleId == (int)PtwAssignedUserType.Issuer)?.DisplayName ?? string.Empty;
 							userDisplayName = userRepo.GetUserDisplayName(permitToWork.IssuerAssignedTo.Value);
 						}
 
@@ -203,13 +203,14 @@ namespace IncidentReporter.API.BLL
 				// call must run before anything that re-reads the permit's status.
 				ptwValidationDBO.Id = _repo.UpdatePtwValidationStatus(ptwValidationDBO, workPermit.PermitToWorkStatus.Value);
 				// Location activity is recorded only when both coordinates are present, and never
-				// for a rejection. It is linked to the validation row read before the update.
+				// for a rejection. It is linked to the validation row read before the update, the newest
+				// one, which the update changes; none is linked when the permit has no validation row.
 				if (permitToWork.Latitude != null && permitToWork.Longitude != null && permitToWork.PermitToWorkStatus != WorkPermitStatus.REJECTED)
 				{
 					PtwActivityStatusDBO ptwActivityStatus = new PtwActivityStatusDBO()
 					{
 						PtwId = ptwId,
-						PtwValidationId = ptwValidation.Id,
+						PtwValidationId = ptwValidation?.Id,
 						PtwActivityStatus = permitToWork.PermitToWorkStatus.ToString(),
 						Latitude = permitToWork.Latitude,
 						Longitude = permitToWork.Longitude,
@@ -232,7 +233,7 @@ namespace IncidentReporter.API.BLL
 				var jobTypesNames = _repo.GetJobTypeNamesByPtwId(ptwId);
 				var jobTypeString = string.Join(", ", jobTypesNames);
 				PtwPreferences ptwPref = Newtonsoft.Json.JsonConvert.DeserializeObject<PtwPreferences>(organisation.PtwPreferencesJson);
-				PreferredCommunication preferredCommunication = ptwPref.PreferredCommunication;
+				PreferredCommunication preferredCommunication = ptwPref?.PreferredCommunication;
 				UserDBO receiverUser = new UsersRepo(_conn).GetUserById(permitToWork.ModifiedBy.Value);
 				// The name shown to recipients is taken from the display name, then from first and
 				// last name, then from "A User". With only a last name set, the result keeps a
