@@ -241,7 +241,7 @@ namespace IncidentReporter.API.BLL
                     var oldCheck = oldSection.Checks.FirstOrDefault(c => c.Id == check.Id);
                     _logger.Info($"Previous Check: {oldCheck?.Check}");
                     _logger.Info($"Check: {check.Check}");
-                    if (oldCheck != null && !oldCheck.Value.Equals(check.Value))
+                    if (oldCheck != null && !object.Equals(oldCheck.Value, check.Value))
                     {
                       if (!sectionChanged)
                       {
