@@ -57,15 +57,14 @@ namespace IncidentReporter.API.BLL
                     response.Message = "Jobs Types not found";
                     return response;
                 }
-                // This is called before PermitToWorkChecks is filled from PermitToWorkChecksString
-                // below, so it sees whatever checks the repository object already holds.
-                var sectionsGroupedByJobType = GetSectionsGroupedByJobType(ptw);
-
                 if (ptw != null && !string.IsNullOrEmpty(ptw.PermitToWorkChecksString))
                 {
                     ptw.PermitToWorkChecks = JsonConvert.DeserializeObject<List<PermitToWorkSection>>(ptw.PermitToWorkChecksString);
                 }
                 ptw.PermitToWorkChecksString = null;
+                // This is called after PermitToWorkChecks is filled from PermitToWorkChecksString
+                // above, so it sees the stored checks.
+                var sectionsGroupedByJobType = GetSectionsGroupedByJobType(ptw);
 
                 ptw.WorkPermitHistory = _repo.GetWorkPermitHistoryByPermitId(ptwId: ptwId, organisationId: orgId, ptwStatusId: ptwStatusId);
                 foreach (var item in ptw.WorkPermitHistory)
@@ -292,7 +291,7 @@ namespace IncidentReporter.API.BLL
                             // The placeholder is replaced inside the shared body, so once this
                             // runs for one user, later users in the loop find no "@ManualURL@"
                             // left and keep the first URL.
-                            body = body.Replace("@ManualURL@", _textReplacements.ReplaceShortcodes(validatingUser.WebURL, ptwOrgSettings.StrShortCodes));
+                            body = body.Replace("@ManualURL@", ptwOrgSettings is not null ? _textReplacements.ReplaceShortcodes(validatingUser.WebURL, ptwOrgSettings.StrShortCodes) : validatingUser.WebURL);
                         }
                         var bodyWithReplacements = util.ReplaceEscapeSequences(body);
                         result = _helper.SendEmail(to, "", "", bodyWithReplacements, subject, false);
