@@ -42,11 +42,11 @@ namespace IncidentReporter.API.BLL
             string ptwExportsFolder = ConfigurationManager.AppSettings["PTW_EXPORTS_FOLDER"];
             string dateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
             // The file name is stamped with the organisation's local time in the configured
-            // format; two exports in the same unit of that format get the same name and the later
-            // one overwrites the earlier.
+            // format; each export is placed in its own subfolder so exports with the same name
+            // do not share a path.
             string fileName = $"{"TELMEVO_PTW_"}{localDateTime.ToString(dateFormat)}{".csv"}";
 
-            string relativePath = Path.Combine(ptwExportsFolder, fileName);
+            string relativePath = Path.Combine(ptwExportsFolder, Guid.NewGuid().ToString("N"), fileName);
             // MapPath needs a live HttpContext, so this method only works inside a request, and
             // the call must happen before any ConfigureAwait(false) continuation.
             string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
