@@ -23,6 +23,8 @@ namespace IncidentReporter.API.BLL
         /// </summary>
         public async void SendAuditForPtwSetup(PtwConfigurationRequest request, int ptwConfigId)
         {
+            try
+            {
             var sites = new IncidentsRepo(_conn).GetSiteNamesBySiteIds(request.SiteIds);
             // This clears JobType on the caller's request object, so the change is visible after
             // the call. The job type is left out of Sections because its name is recorded
@@ -53,6 +55,11 @@ namespace IncidentReporter.API.BLL
                 ChangedByName = userName
             },
             null);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, null, nameof(SendAuditForPtwSetup));
+            }
         }
 
         /// <summary>
@@ -61,6 +68,8 @@ namespace IncidentReporter.API.BLL
         /// </summary>
         public async void SendPtwSetupUpdateLog(PtwConfigurationRequest request, PtwConfigJson existingPtwConfig, List<int> existingSiteIds, int ptwConfigId)
         {
+            try
+            {
 
             var incidentsRepo = new IncidentsRepo(_conn);
             var sites = incidentsRepo.GetSiteNamesBySiteIds(request.SiteIds);
@@ -99,6 +108,11 @@ namespace IncidentReporter.API.BLL
                 ChangedByName = userName
             },
             null);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, null, nameof(SendPtwSetupUpdateLog));
+            }
         }
 
         /// <summary>
