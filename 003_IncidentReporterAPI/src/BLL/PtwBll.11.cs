@@ -23,8 +23,7 @@ namespace IncidentReporter.API.BLL
         /// <summary>
         /// Creates a permit, its site map pins, custom field answers and one child permit per works
         /// type, then queues board notifications. Everything runs inside one transaction that is
-        /// committed only on the valid path; the response is always marked successful, even when
-        /// validation fails.
+        /// committed only on the valid path; the response is marked successful only on that path.
         /// </summary>
         public async Task<BaseResponse> Create(CreatePermitToWorkDBO permitToWork, int organisationId) 
         {
@@ -233,11 +232,11 @@ namespace IncidentReporter.API.BLL
                                 if (authorisers != null && authorisers.Any())
                                 {
                                     maleList = authorisers.Select(a => (int?) a.Id).ToList();
-                                    // A null UserEmail on the works type throws here, as does a
-                                    // null authoriser Email. A match sets ignoreAuthoriserEmail
+                                    // A null UserEmail on the works type matches no authoriser; a
+                                    // null authoriser Email throws. A match sets ignoreAuthoriserEmail
                                     // for every notification after this point, not just this
                                     // child's.
-                                    var auth = authorisers.Find(a => a.Email.ToLower() == wtype.UserEmail.ToLower());
+                                    var auth = wtype.UserEmail == null ? null : authorisers.Find(a => a.Email.ToLower() == wtype.UserEmail.ToLower());
 
                                     if (auth != null)
                                     {
@@ -358,7 +357,7 @@ namespace IncidentReporter.API.BLL
                     PermitNumber = permitToWork.ShortCode
                 };
                 response.Payload = result;
-                response.IsSuccessful = true;
+                response.IsSuccessful = !InValidRequest;
                 return response;
             }
 		}
