@@ -163,14 +163,18 @@ namespace IncidentReporter.API.BLL
                 {
                     CalculateAvgResolutionTime(reports);
                     // Report type 2 keys each user's rows by the user id as a string. Type 3 keys
-                    // them by the user name taken from the first row instead. Dictionary.Add
-                    // throws on a duplicate key.
+                    // them by the user name taken from the first row instead, with " (user id)"
+                    // added when an earlier user has the same name.
                     fieldstaffStatsReport.Add(userId.ToString(), reports);
                 }
                 else if (reportType == 3)
                 {
                     string userName = reports[0].UserName;
                     CalculateAvgResolutionTime(reports);
+                    if (fieldstaffStatsReport.ContainsKey(userName))
+                    {
+                        userName = $"{userName} ({userId})";
+                    }
                     fieldstaffStatsReport.Add(userName, reports);
                 }
             }
