@@ -334,13 +334,13 @@ namespace IncidentReporter.API.BLL
                 // Separate dictionaries for Reportable and Non-Reportable counting
                 var reportableTypeCounts = new Dictionary<int, int>();
                 var reportableTypeNames = new Dictionary<int, string>();
-                var reportableCategoryCounts = new Dictionary<int, int>();
-                var reportableCategoryNames = new Dictionary<int, string>();
+                var reportableCategoryCounts = new Dictionary<Tuple<int, int>, int>();
+                var reportableCategoryNames = new Dictionary<Tuple<int, int>, string>();
 
                 var nonReportableTypeCounts = new Dictionary<int, int>();
                 var nonReportableTypeNames = new Dictionary<int, string>();
-                var nonReportableCategoryCounts = new Dictionary<int, int>();
-                var nonReportableCategoryNames = new Dictionary<int, string>();
+                var nonReportableCategoryCounts = new Dictionary<Tuple<int, int>, int>();
+                var nonReportableCategoryNames = new Dictionary<Tuple<int, int>, string>();
                 var departmentCounts = new Dictionary<int, int>();
 
                 foreach (var record in siteGroup)
@@ -349,6 +349,7 @@ namespace IncidentReporter.API.BLL
                     // dictionaries feed Reportable and NonReportable.
                     var typeName = record.ModuleName ?? "Unknown";
                     var categoryName = GetCategoryName(categoryNames, record.ModuleId, record.CategoryId);
+                    var categoryKey = Tuple.Create(record.ModuleId, record.CategoryId);
 
                     // A null Reportable flag counts as non-reportable.
                     if (record.Reportable == true)
@@ -363,14 +364,14 @@ namespace IncidentReporter.API.BLL
                         }
 
                         // Count categories
-                        if (reportableCategoryCounts.ContainsKey(record.CategoryId))
-                            reportableCategoryCounts[record.CategoryId]++;
+                        if (reportableCategoryCounts.ContainsKey(categoryKey))
+                            reportableCategoryCounts[categoryKey]++;
                         else
                         {
-                            reportableCategoryCounts[record.CategoryId] = 1;
+                            reportableCategoryCounts[categoryKey] = 1;
                             // The name is captured from the first record of each category, and
                             // later records do not change it.
-                            reportableCategoryNames[record.CategoryId] = categoryName;
+                            reportableCategoryNames[categoryKey] = categoryName;
                         }
                     }
                     else
@@ -385,12 +386,12 @@ namespace IncidentReporter.API.BLL
                         }
 
                         // Count categories
-                        if (nonReportableCategoryCounts.ContainsKey(record.CategoryId))
-                            nonReportableCategoryCounts[record.CategoryId]++;
+                        if (nonReportableCategoryCounts.ContainsKey(categoryKey))
+                            nonReportableCategoryCounts[categoryKey]++;
                         else
                         {
-                            nonReportableCategoryCounts[record.CategoryId] = 1;
-                            nonReportableCategoryNames[record.CategoryId] = categoryName;
+                            nonReportableCategoryCounts[categoryKey] = 1;
+                            nonReportableCategoryNames[categoryKey] = categoryName;
                         }
                     }
 
