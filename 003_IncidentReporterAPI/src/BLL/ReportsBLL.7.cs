@@ -70,6 +70,7 @@ namespace IncidentReporter.API.BLL
                         // plus today. Any other length keeps the dates the caller sent.
                         startDate = DateTime.Today.AddDays(-6);
                         endDate = DateTime.Today;
+                        data = await _repo.GetTrendDataRaw(orgId, divisionIds, startDate, endDate);
                     }
 
                     // 2. Recalculate days in period and set the dynamic "Last X days" message
@@ -155,21 +156,20 @@ namespace IncidentReporter.API.BLL
                     // hours when it has no row, so all series have the same length.
                     var divsDataForPeriod = divisions.Select(div => 
                     {
-                        // Only the first matching raw row in the period is taken, not a sum. A
-                        // division with several rows inside one month or year shows the first
-                        // row's count and hours only.
-                        var divRawData = data.FirstOrDefault(d => 
+                        // All matching raw rows in the period are summed, so a division with
+                        // several rows inside one month or year shows their total count and hours.
+                        var divRawData = data.Where(d => 
                             d.Date.HasValue && 
                             d.Date.Value.Date >= period.From.Date && 
                             d.Date.Value.Date <= period.To.Date && 
                             d.DivisionId == div.Id
-                        );
+                        ).ToList();
 
                         return new MonthlyDivisionDataDto
                         {
                             DivisionName = div.DivisionName,
-                            Count = divRawData?.Count ?? 0,
-                            TotalHours = divRawData?.TotalHours ?? 0
+                            Count = divRawData.Sum(d => d.Count),
+                            TotalHours = divRawData.Sum(d => d.TotalHours)
                         };
                     }).ToList();
 
@@ -185,7 +185,7 @@ namespace IncidentReporter.API.BLL
             {
                 // Other frequency types group by calendar day; rows without a date fall into
                 // today. Rows without a division id are dropped from each group.
-                grouped = data.GroupBy(d => d.Date?.Date ?? DateTime.Today).Select(g => new DivisionTrendWidgetResponseDto
+                grouped = data.GroupBy(d => d.Date?.Date ?? DateTime.Today).OrderBy(g => g.Key).Select(g => new DivisionTrendWidgetResponseDto
                 {
                     GroupTitle = g.Key.ToString("MMM-dd"), 
                     Data = g.Where(i => i.DivisionId.HasValue).Select(i => new MonthlyDivisionDataDto
@@ -194,7 +194,7 @@ namespace IncidentReporter.API.BLL
                         Count = i.Count,
                         TotalHours = i.TotalHours
                     }).ToList()
-                }).OrderBy(p => p.GroupTitle).ToList();
+                }).ToList();
             }
 
             return grouped;
@@ -790,7 +790,7 @@ namespace IncidentReporter.API.BLL
 
             // Reporting speed rows carry the year as text in ModuleName.
             var avgCurrentYearReportingSpeed = reportingSpeedResult.FirstOrDefault(x => x.ModuleName == currentYear.ToString())?.Count ?? 0;
-            var currentYearTrend = report.Where(x => x.Year == currentYear).Select(x => x.NearMiss).ToList();
+            var currentYearTrend = Enumerable.Range(1, 12).Select(m => report.Where(x => x.Year == currentYear && x.MonthNo == m).Sum(x => x.NearMiss)).ToList();
             var avgPreviousYearReportingSpeed = reportingSpeedResult.FirstOrDefault(x => x.ModuleName == prevYear.ToString())?.Count ?? 0;
 
             // Two summary rows are appended after the monthly rows; callers tell them apart by
@@ -1005,8 +1005,8 @@ namespace IncidentReporter.API.BLL
                 var catId = g.CategoryId;
                 var catName = GetCategoryName(categoryNames, siteId, catId);
                 
-                var currRow = rawCurr.FirstOrDefault(x => x.ModuleId == siteId && x.CategoryId == catId);
-                var prevRow = rawPrev.FirstOrDefault(x => x.ModuleId == siteId && x.CategoryId == catId);
+                var currYtd = rawCurr.Where(x => x.ModuleId == siteId && x.CategoryId == catId).Sum(x => Convert.ToDouble(x.Ytd));
+                var prevYtd = rawPrev.Where(x => x.ModuleId == siteId && x.CategoryId == catId).Sum(x => Convert.ToDouble(x.Ytd));
                 
                 results.Add(new LaggingIndicatorTrendsResponseDto
                 {
@@ -1015,8 +1015,8 @@ namespace IncidentReporter.API.BLL
                     CategoryName = catName, 
                     Trend = new System.Collections.Generic.List<IncidentReporter.DAL.Models.YearlyTrendDto> 
                     { 
-                        new IncidentReporter.DAL.Models.YearlyTrendDto { Year = currFromDate.Year, Value = (int)(currRow?.Ytd ?? 0) },
-                        new IncidentReporter.DAL.Models.YearlyTrendDto { Year = prevFromDate.Year, Value = (int)(prevRow?.Ytd ?? 0) }
+                        new IncidentReporter.DAL.Models.YearlyTrendDto { Year = currFromDate.Year, Value = (int)currYtd },
+                        new IncidentReporter.DAL.Models.YearlyTrendDto { Year = prevFromDate.Year, Value = (int)prevYtd }
                     }
                 });
             }
@@ -1182,7 +1182,7 @@ namespace IncidentReporter.API.BLL
                         {
                             Year = yearGroup.Key,
                             TotalHrs = yearGroup.Where(x => x.Hrs != null).Sum(x => x.Hrs ?? 0),
-                            CountRecordable = totalIncidentData.Where(x => x.Year == yearGroup.Key).Sum(x => x.Count)
+                            CountRecordable = totalIncidentData.Where(x => x.Year == yearGroup.Key.ToString()).Sum(x => x.Count)
                         });
                     }
                 }
@@ -1255,6 +1255,7 @@ namespace IncidentReporter.API.BLL
                     {
                         fromDate = DateTime.Today.AddDays(-6);
                         toDate = DateTime.Today;
+                        data = await _repo.DutyManagement15Days(orgId, moduleId, fromDate, toDate);
                     }
 
                     daysInPeriod = (int)(toDate - fromDate).TotalDays;
@@ -1278,7 +1279,7 @@ namespace IncidentReporter.API.BLL
                             Subtitle = "",
                             Order = monthDate.Month,
                             From = new DateTime(monthDate.Year, monthDate.Month, 1),
-                            To = DateTime.DaysInMonth(monthDate.Year, monthDate.Month) == monthDate.Day ? new DateTime(monthDate.Year, monthDate.Month, 1).AddMonths(1).AddDays(-1) : new DateTime(monthDate.Year, monthDate.Month, monthDate.Day)
+                            To = new DateTime(monthDate.Year, monthDate.Month, 1).AddMonths(1).AddDays(-1)
                         });
                     }
                 }
@@ -1335,9 +1336,9 @@ namespace IncidentReporter.API.BLL
                     Year = moduleId == 40 ? "Spill Statistics" : "Duty Management Violation",
                     GroupSubtitle = "", 
                     TimeLine = timeline.Select(t => {
-                        // Both bounds are inclusive on the full timestamp, so a row on a shared
-                        // weekly boundary day counts in both slices.
-                        var matchedData = data.Where(d => d.CalDate >= t.From && d.CalDate <= t.To).ToList();
+                        // Weekly slices exclude their end, except the last one, so a row on a
+                        // shared weekly boundary day counts in one slice only.
+                        var matchedData = data.Where(d => d.CalDate >= t.From && (frequencyType == "Weekly" && t != timeline[timeline.Count - 1] ? d.CalDate < t.To : d.CalDate <= t.To)).ToList();
                         
                         return new YearlyTrendDutyManagement15DaysTimelineWidgetResponseDto
                         {
