@@ -509,11 +509,12 @@ namespace IncidentReporter.API.BLL
                 // Populate missing dates with count = 0 using LINQ
                 var allDates = GetDates(localStart.Value, localEnd.Value).ToList();
 
-                var divisionLookup = divisionsData.ToDictionary(d => d.Id);
+                var divisionLookup = divisionsData.Where(d => d.Id.HasValue).ToDictionary(d => d.Id);
 
                 var missingDataList = allDates
                     .SelectMany(day => divisionsData, (day, division) => new { day, division })
                     .Where(combo => combo.division.Id.HasValue)
+                    .Where(combo => !data.Any(x => x.DivisionId == combo.division.Id && x.Date == combo.day))
                     .Select(combo => new IncidentCountDBO
                     {
                         Count = 0,
