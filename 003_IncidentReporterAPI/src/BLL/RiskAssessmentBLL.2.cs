@@ -48,6 +48,7 @@ namespace IncidentReporter.API.BLL
 
                 //get request values
                 var request = HttpContext.Current.Request.Form.Get("Request");
+                var requestFiles = HttpContext.Current.Request.Files;
                 var model = new CreateRiskAssessmentDTO();
                 if (!string.IsNullOrWhiteSpace(request))
                     model = Newtonsoft.Json.JsonConvert.DeserializeObject<CreateRiskAssessmentDTO>(request);
@@ -62,7 +63,7 @@ namespace IncidentReporter.API.BLL
 
 
                 //Verify the incoming values
-                response = await ValidateRiskAssessmentCreateRequestAsync(orgId, model).ConfigureAwait(false);
+                response = await ValidateRiskAssessmentCreateRequestAsync(orgId, model);
                 if (response.Status == ResponseStatus.Error)
                     return response;
 
@@ -78,7 +79,7 @@ namespace IncidentReporter.API.BLL
                 // tag the audit record written after commit.
                 var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("HIRA");
 
-                var organisationPreferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId).ConfigureAwait(false);
+                var organisationPreferences = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
                 var hiraSubmitNotificationConfig = FetchHiraSubmitNotificationConfig(moduleId, organisationPreferences, "HiraSubmitNotificationConfig");
 
                 _repo.GetRiskAssessmentStatus(orgId, model.RiskAssessmentStatusId);
@@ -103,7 +104,7 @@ namespace IncidentReporter.API.BLL
                 // Both identifiers are generated before the connection is opened and the
                 // transaction begins.
                 var hiraUid = await GenerateHiraUidAsync(orgId, hiraShortCodes);
-                var documentNumber = await GenerateHiraDocumentNumberAsync(orgId, hiraShortCodes).ConfigureAwait(false);
+                var documentNumber = await GenerateHiraDocumentNumberAsync(orgId, hiraShortCodes);
 
                 _conn.Open();
 
@@ -149,13 +150,13 @@ namespace IncidentReporter.API.BLL
 
                 // The database-assigned id is copied back because every child row below (activity
                 // config, tasks, approvers, attachments, reminders, audit) is keyed on it.
-                int id = await _repo.InsertRiskAssessment(riskAssessment, trans).ConfigureAwait(false);
+                int id = await _repo.InsertRiskAssessment(riskAssessment, trans);
                 riskAssessment.Id = id;
 
-                await InsertRiskAssessmentActivityConfig(model.RiskAssessmentActivityConfig, orgId, riskAssessment.Id, model.DepartmentId, trans).ConfigureAwait(false);
+                await InsertRiskAssessmentActivityConfig(model.RiskAssessmentActivityConfig, orgId, riskAssessment.Id, model.DepartmentId, trans);
                 // Read back after insert so the returned record and the post-commit audit checks
                 // use the stored form of the activity config.
-                riskAssessment.RiskAssessmentActivityConfig = await _repo.GetRiskAssessmentActivityConfigAsync(riskAssessment.Id).ConfigureAwait(false);
+                riskAssessment.RiskAssessmentActivityConfig = await _repo.GetRiskAssessmentActivityConfigAsync(riskAssessment.Id);
 
                 //save selected tasks if the risk assessment type is JSA
                 if (model.TaskIds != null && model.TaskIds.Count > 0)
@@ -215,7 +216,7 @@ namespace IncidentReporter.API.BLL
                         if (userIds.Count > 0)
                         {
                             var distinctUserIds = userIds.Distinct().ToList();
-                            await SendApprovalInvitationNotificationAsync(distinctUserIds, riskAssessment.Id, orgId).ConfigureAwait(false);
+                            await SendApprovalInvitationNotificationAsync(distinctUserIds, riskAssessment.Id, orgId);
                         }
 
                     }
@@ -225,9 +226,9 @@ namespace IncidentReporter.API.BLL
                 // Every uploaded file must convert and map to a known attachment type; the first
                 // one that fails ends the request with InvalidImage before the transaction is
                 // committed, and no Message is set.
-                for (int i = 0; i < HttpContext.Current.Request.Files.Count; i++)
+                for (int i = 0; i < requestFiles.Count; i++)
                 {
-                    var attachment = AttachmentsHelper.ConvertToAttachment(HttpContext.Current.Request.Files[i]);
+                    var attachment = AttachmentsHelper.ConvertToAttachment(requestFiles[i]);
                     if (attachment != null && attachment.AttachmentType != null)
                     {
                         var attachmentType = AttachmentsHelper.GetFileAttachmentType(AttachmentsHelper.GetFileExtension(attachment.FileName));
@@ -413,6 +414,11 @@ namespace IncidentReporter.API.BLL
                 response.Message = ex.Message;
                 response.Status = ResponseStatus.Error;
                 _logger.Error(ex);
+            }
+            finally
+            {
+                // Closing the connection rolls back any transaction that was not committed.
+                _conn.Close();
             }
 
             return response;
