@@ -184,7 +184,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 var exportsFolder = ConfigurationManager.AppSettings["SAFETY_ALERT_EXPORTS_FOLDER"];
-                var ext = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, safetyAlertsModuleId, alert.CategoryId, null).ConfigureAwait(false);
+                var ext = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, safetyAlertsModuleId, alert.CategoryId, null);
                 var tokenSafe = SanitizeFileNameToken(customModuleName);
                 // A custom name that sanitises to nothing falls back to the generic SafetyAlert
                 // prefix.
@@ -488,7 +488,7 @@ namespace IncidentReporter.API.BLL
             string fileName)
         {
             // Category 0 is passed because a list spans several categories.
-            var fileExt = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, 0, null).ConfigureAwait(false);
+            var fileExt = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, 0, null);
             var relativePath = Path.Combine(exportsFolder, $"{fileName}{fileExt}");
             var fullPath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
             var organisationRepo = new OrganisationRepo(_connectionString);
