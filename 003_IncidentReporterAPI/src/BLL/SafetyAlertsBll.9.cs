@@ -358,7 +358,7 @@ namespace IncidentReporter.API.BLL
                 DataTable dt = ConvertSafetyAlertsToDataTable(exportRows, filter, moduleName);
 
                 var filePath = Path.Combine(exportFilesName, $"{exportFileName}{".csv"}");
-                var savePath = HttpContext.Current.Server.MapPath(Path.Combine("~", filePath));
+                var savePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", filePath));
                 var emptyDataSets = new Dictionary<string, DataTable>();
                 // One sheet is written, named after the export file, with no extra data sets.
                 ExcelHelper.WriteMultipleSheetsDataToExcel(new KeyValuePair<string, DataTable>(exportFileName, dt), emptyDataSets, savePath);
