@@ -582,11 +582,13 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                // When Checks is null, the stored checks, action history and list checks are left
-                // unchanged. That also means this transition's action entry is not persisted.
-                if (request.Checks != null)
+                // When Checks is null, the stored checks and list checks are kept as they are, but
+                // this transition's action entry is still added to the stored action history.
+                if (request.Checks != null || oldChecks != null)
                 {
-                    string checksJson = request.Checks.ToString(Formatting.None);
+                    string checksJson = request.Checks != null
+                        ? request.Checks.ToString(Formatting.None)
+                        : oldChecks.Checks;
 
                     SafetyCommitteeMeetingChecksDbo safetyCommitteeMeetingChecksToUpdate =
                         new SafetyCommitteeMeetingChecksDbo
@@ -595,7 +597,7 @@ namespace IncidentReporter.API.BLL
                             OrganisationId = orgId,
                             Checks = checksJson,
                             ActionChecks = actionChecksJson,
-                            ListPageChecks = listPageChecksJson,
+                            ListPageChecks = request.Checks != null ? listPageChecksJson : oldChecks.ListPageChecks,
                             CreatedOn = utcNow,
                             ModifiedOn = utcNow,
                             CreatedBy = currentUserId,
