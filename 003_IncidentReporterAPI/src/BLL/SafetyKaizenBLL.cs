@@ -202,14 +202,13 @@ namespace IncidentReporter.API.BLL
                 var InitiatedBy = usersRepo.GetUserNameById(safetyKaizenData.InitiatedBy);
                 
 
-                // SiteId.Value throws for a record without a site, and the catch then returns the
-                // exception message.
+                // A record without a site is returned with the default SiteId.
                 var dto = new GetSafetyKaizenResponseDTO
                 {
                     Id = safetyKaizenData.Id,
                     Uid = safetyKaizenData.Uid,
                     OrganisationId = safetyKaizenData.OrganisationId,
-                    SiteId = safetyKaizenData.SiteId.Value,
+                    SiteId = safetyKaizenData.SiteId.GetValueOrDefault(),
                     SiteName = safetyKaizenData.SiteName,
                     Location = safetyKaizenData.Location ?? string.Empty,
                     DepartmentId = safetyKaizenData.DepartmentId,
@@ -527,9 +526,10 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // The commit comes before the audit log and notifications. A failure after this
-                // point cannot undo the created record; the catch block's Rollback then runs on a
-                // transaction that is already committed.
+                // point cannot undo the created record, so the committed transaction is cleared
+                // and the catch block does not roll it back.
                 transaction.Commit();
+                transaction = null;
 
                 // The record is reloaded so that the audit entry carries joined display names
                 // (site, category, department, initiator) rather than ids.
@@ -1781,6 +1781,7 @@ namespace IncidentReporter.API.BLL
 
                 // Commit transaction
                 transaction.Commit();
+                transaction = null;
 
 
                 var notifiedUserIds = new List<int>();
@@ -2065,6 +2066,11 @@ namespace IncidentReporter.API.BLL
             {
                 var pssrRepo = new PssrRepo(_conn);
 
+                if (!_repo.SafetyKaizenRequestExists(safetyKaizenId, orgId))
+                {
+                    return response;
+                }
+
                 await _repo.SoftDeleteSafetyKaizenApprovers(safetyKaizenId);
                 await _repo.SoftDeleteSafetyKaizenChecks(safetyKaizenId);
 
@@ -2098,6 +2104,12 @@ namespace IncidentReporter.API.BLL
 
             try
             {
+                var category = await _repo.GetSafetyKaizenCategoryById(orgId, safetyKaizenCategoryId);
+                if (category == null)
+                {
+                    return response;
+                }
+
                 var safetyKaizenIds = await _repo.GetAllSafetyKaizenBySafetyKaizenCategoryId(orgId, safetyKaizenCategoryId);
 
                 await _repo.SoftDeleteSafetyKaizenByCategoryId(orgId, safetyKaizenIds);
