@@ -140,6 +140,10 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "CreateSectionAsync");
             }
+            finally
+            {
+                _conn.Close();
+            }
             return response;
         }
 
@@ -275,6 +279,10 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "UpdateSectionAsync");
+            }
+            finally
+            {
+                _conn.Close();
             }
             return response;
         }
@@ -424,6 +432,10 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, "DeleteSectionByIdAsync");
+            }
+            finally
+            {
+                _conn.Close();
             }
             return response;
 		}
