@@ -701,6 +701,7 @@ namespace IncidentReporter.API.BLL
                 // A non-null result from this call is returned to the caller as it stands, and the
                 // local .xlsx path below is skipped. Null means the spreadsheet is written and
                 // uploaded here instead.
+                HttpContext httpContext = HttpContext.Current;
                 BaseResponse checkResponse = await JsReportListExporter.TryExportAsync(new JsReportListExportRequest
                 {
                     ConnectionString = _connectionString,
@@ -725,7 +726,7 @@ namespace IncidentReporter.API.BLL
                 // the storage key for the upload. The caller receives this relative path, not the
                 // mapped one.
                 string relativeExportPath = Path.Combine(exportsFolder, fileName + ".xlsx");
-                string exportPath = HttpContext.Current.Server.MapPath("~/" + relativeExportPath);
+                string exportPath = httpContext.Server.MapPath("~/" + relativeExportPath);
 
                 ExcelHelper.WriteMultipleSheetsDataToXlsx(
                     new Dictionary<string, System.Data.DataTable>
