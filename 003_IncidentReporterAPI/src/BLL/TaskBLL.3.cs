@@ -589,12 +589,26 @@ namespace IncidentReporter.API.BLL
                 // Audit entries and notifications run after the commit, outside the transaction.
                 foreach (var result in results)
                 {
-                    await AuditLogCreateTaskComment(result.TaskId, orgId, context.TimeZone);
+                    try
+                    {
+                        await AuditLogCreateTaskComment(result.TaskId, orgId, context.TimeZone);
+                    }
+                    catch (Exception auditEx)
+                    {
+                        LogError(auditEx, null, "CreateBulkImportTasksAsync");
+                    }
                 }
 
                 if (taskIdsWithAssignees.Any())
                 {
-                    await BulkSendTaskAssigneeNotifications(taskIdsWithAssignees, orgId);
+                    try
+                    {
+                        await BulkSendTaskAssigneeNotifications(taskIdsWithAssignees, orgId);
+                    }
+                    catch (Exception notifyEx)
+                    {
+                        LogError(notifyEx, null, "CreateBulkImportTasksAsync");
+                    }
                 }
 
                 return results;
