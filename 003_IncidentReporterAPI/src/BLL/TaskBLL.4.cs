@@ -74,8 +74,8 @@ namespace IncidentReporter.API.BLL
                     var orgTimeZone = TimeZoneInfo.FindSystemTimeZoneById(orgRepo.GetTimeZoneByOrgId(pr.OrganisationId));
                     // localDateTime is built from DateTime.UtcNow, so its Kind is Utc.
                     // ConvertTimeToUtc throws an ArgumentException when a Utc-kind value is paired
-                    // with a zone other than UTC.
-                    var utcReminderDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, orgTimeZone);
+                    // with a zone other than UTC, so the UTC zone is used for a Utc-kind value.
+                    var utcReminderDateTime = TimeZoneInfo.ConvertTimeToUtc(localDateTime, localDateTime.Kind == DateTimeKind.Utc ? TimeZoneInfo.Utc : orgTimeZone);
 
                     foreach (var userId in reminder.UserId)
                     {
