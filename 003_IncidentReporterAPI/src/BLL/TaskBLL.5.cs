@@ -89,11 +89,11 @@ namespace IncidentReporter.API.BLL
                                 }
 
                                 // An audit auto-assign user forces Assigned even for incomplete
-                                // sub tasks. This needs the Assigned status to exist, or .Value
-                                // throws.
+                                // sub tasks. Without an Assigned status the parent's status is
+                                // used.
                                 if (auditAutoAssignUserId != null)
                                 {
-                                        taskStatus = assignedStatusId.Value;//Get Assigned Status Id
+                                        taskStatus = (assignedStatusId != null && assignedStatusId > 0) ? assignedStatusId.Value : parentTask.TaskStatus;//Get Assigned Status Id
                                 }
 
                                 var now = DateTime.UtcNow;
