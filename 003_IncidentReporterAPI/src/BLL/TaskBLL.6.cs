@@ -366,6 +366,7 @@ namespace IncidentReporter.API.BLL
                 _repo.UpdateTasksStatus(taskId, organisationId, extensionRequestedStatus, transaction);
 
                 transaction.Commit();
+                transaction = null;
 
                 // Update task
                 existingTask.TaskStatusName = "Extension Requested";
@@ -407,9 +408,8 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                // Rollback runs only when a transaction was started; if the exception comes after
-                // the commit, calling Rollback on the committed transaction may throw again from
-                // inside this catch.
+                // Rollback runs only when a transaction was started and not yet committed; after
+                // the commit the reference is cleared, so Rollback is skipped.
                 transaction?.Rollback();
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
