@@ -58,7 +58,7 @@ namespace IncidentReporter.API.BLL
                         nsqMessage.Add("TaskId", task.Id);
                         nsqMessage.Add("OrganisationId", orgId);
                         nsqMessage.Add("TaskUid", task.TaskUid);
-                        nsqMessage.Add("TaskPriority", ((IncidentReporter.DAL.Models.Priority)task.Priority.Value).ToString());
+                        nsqMessage.Add("TaskPriority", task.Priority.HasValue ? ((IncidentReporter.DAL.Models.Priority)task.Priority.Value).ToString() : String.Empty);
                         nsqMessage.Add("TaskDescription", task.TaskDescription);
                         nsqMessage.Add("DueDate", jsonPayload);
                         nsqMessage.Add("AssigneeUserDetails", JsonConvert.SerializeObject(assigneeUserDetails));
