@@ -354,13 +354,14 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                AppendTransitionHistory(existingChecks?.TransitionHistory, transitionHistory);
+                var mergedTransitionHistory = AppendTransitionHistory(existingChecks?.TransitionHistory, transitionHistory);
 
                 var checksDbo = new TniChecksV2Dbo
                 {
                     TniId = tniId,
                     OrganisationId = orgId,
                     Checks = request.Checks?.ToString(Formatting.None),
+                    TransitionHistory = mergedTransitionHistory,
                     CreatedOn = utcNow,
                     ModifiedOn = utcNow,
                     CreatedBy = currentUserId,
