@@ -119,10 +119,15 @@ namespace IncidentReporter.API.BLL
             try
             {
                 var userDevice = _repo.GetUserDeviceByUserIdAndDeviceId(_currentUserDetails.CurentUserId, deviceId);
-                if (userDevice != null)
+                if (userDevice == null)
                 {
-                    ReleaseSnsResources(userDevice);
+                    response.Status = ResponseStatus.Error;
+                    response.Message = "Unable to find user device record";
+                    response.HttpStatusCode = (int)System.Net.HttpStatusCode.NotFound;
+                    return response;
                 }
+
+                ReleaseSnsResources(userDevice);
 
                 _repo.DeleteDevice(deviceId);
                 response.Status = ResponseStatus.Success;
