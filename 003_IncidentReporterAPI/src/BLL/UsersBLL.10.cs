@@ -310,6 +310,7 @@ namespace IncidentReporter.API.BLL
 
 
                 trx.Commit();
+                trx = null;
 
                 var organisation = await new OrganisationRepo(_conn).GetOrgById(_currentUserDetails.OrgId);
 
