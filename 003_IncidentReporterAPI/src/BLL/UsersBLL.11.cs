@@ -68,7 +68,7 @@ namespace IncidentReporter.API.BLL
                 CountryCode = (string.IsNullOrWhiteSpace(regRequest.CountryCode) ? existingUser.CountryCode : regRequest.CountryCode),
                 MobileNumber = (string.IsNullOrWhiteSpace(regRequest.MobileNumber) ? existingUser.MobileNumber : regRequest.MobileNumber),
                 Email = (string.IsNullOrWhiteSpace(regRequest.Email) ? existingUser.Email : regRequest.Email),
-                UserUid = (string.IsNullOrWhiteSpace(regRequest.UserUid) ? existingUser.MobileNumber : regRequest.UserUid),
+                UserUid = (string.IsNullOrWhiteSpace(regRequest.UserUid) ? existingUser.UserUid : regRequest.UserUid),
                 Id = userId,
                 EmergencyContactName = string.IsNullOrWhiteSpace(regRequest.EmergencyContactName) ? existingUser.EmergencyContactName : regRequest.EmergencyContactName,
                 EmergencyContactNumber = string.IsNullOrWhiteSpace(regRequest.EmergencyContactNumber) ? null : regRequest.EmergencyContactNumber,
