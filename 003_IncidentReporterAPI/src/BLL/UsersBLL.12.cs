@@ -56,7 +56,7 @@ namespace IncidentReporter.API.BLL
 
                 if (!string.IsNullOrWhiteSpace(regRequest.WhatsAppCountryCode))
                 {
-                    regRequest.CountryId = _repo.GetCountryIdByCountryCode(regRequest.WhatsAppCountryCode);
+                    regRequest.WhatsAppCountryId = _repo.GetCountryIdByCountryCode(regRequest.WhatsAppCountryCode);
                 }
 
                 if (regRequest.ContractStartedOn != null && regRequest.ContractEndsOn != null && regRequest.ContractStartedOn > regRequest.ContractEndsOn)
@@ -135,6 +135,12 @@ namespace IncidentReporter.API.BLL
                         {
                             visitor.Id = visitorInfo.Id;
                             _visitorsRepo.UpdateVisitor(visitor);
+                        }
+                        else
+                        {
+                            visitor.CreatedOn = DateTime.UtcNow;
+                            visitor.CreatedBy = _currentUserDetails.CurentUserId;
+                            _visitorsRepo.InsertVisitor(visitor);
                         }
 
                     }
@@ -296,6 +302,21 @@ namespace IncidentReporter.API.BLL
                     }
 
                     _repo.DeleteUserAssetTypes(userId, _currentUserDetails.OrgId, _currentUserDetails.CurentUserId);
+
+                    if (regRequest.AssetTypeIds != null && regRequest.AssetTypeIds.Any())
+                    {
+                        var assetsRepo = new AssetsRepo(_conn);
+                        var assetTypeCount = assetsRepo.GetAssetTypesByOrgAndAssetTypeIds(_currentUserDetails.OrgId, regRequest.AssetTypeIds).Count;
+
+                        if (assetTypeCount != regRequest.AssetTypeIds.Count)
+                        {
+                            response.Message = $"Invalid Asset Types: One or More AssetTypeId is Invalid OR does not belong to OrganizationId {_currentUserDetails.OrgId}.";
+                            response.Status = ResponseStatus.Error;
+                            return response;
+                        }
+
+                        _repo.InsertUserAssetTypes(userId, regRequest.AssetTypeIds, _currentUserDetails.CurentUserId, _currentUserDetails.OrgId);
+                    }
 
                     if (regRequest.ModuleAssociations != null && regRequest.ModuleAssociations.ModuleMappings != null && regRequest.ModuleAssociations.ModuleMappings.Any())
                     {
