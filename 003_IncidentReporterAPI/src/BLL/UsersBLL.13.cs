@@ -397,8 +397,11 @@ namespace IncidentReporter.API.BLL
             if (isPortalUser && existingUserLoginRecord.Email == null)
             {
                 userLogin.Email = regRequest.Email != null ? (string.IsNullOrWhiteSpace(regRequest.Email) ? null : regRequest.Email) : null;
-                userLogin.Password = (string.IsNullOrWhiteSpace(userLogin.Password) ? PasswordHelper.GenerateRandomPassword() : userLogin.Password);
-                originalPassword = userLogin.Password;
+                if (string.IsNullOrWhiteSpace(userLogin.Password))
+                {
+                    userLogin.Password = PasswordHelper.GenerateRandomPassword();
+                    originalPassword = userLogin.Password;
+                }
             }
 
             // A password supplied by the caller wins over any generated or kept password when
