@@ -461,7 +461,7 @@ namespace IncidentReporter.API.BLL
                         coursesWhereUserHasCompleted.Add(copy);
                     }
                 }
-                response.Data = new { UpcomingBatches = coursesWhereUserHasCompleted, CompletedBatches = coursesWhereUserIsWaitingForAction };
+                response.Data = new { UpcomingBatches = coursesWhereUserIsWaitingForAction, CompletedBatches = coursesWhereUserHasCompleted };
                 response.Status = ResponseStatus.Success;
             }
             catch (Exception ex)
