@@ -172,7 +172,7 @@ namespace IncidentReporter.API.BLL{
 
                 foreach (IncidentSitesDBO incidentSites in userAccess.Sites){
                     incidentSites.IncidentType = divisionsRepo.GetDivisionsBySiteId(incidentSites.Id, orgId);
-                    incidentTypes = incidentSites.IncidentType.Select(x => x.DivisionId ?? 0).ToList();
+                    incidentTypes.AddRange(incidentSites.IncidentType.Select(x => x.DivisionId ?? 0));
                     foreach (UserAccessDivisionDBO divisonAccess in incidentSites.IncidentType){
                         divisonAccess.CheckLists = divisionsRepo.GetChecklistByDivisionId(divisonAccess.DivisionId.Value);
                         foreach (CheckListDBO checkList in divisonAccess.CheckLists){
