@@ -54,6 +54,7 @@ namespace IncidentReporter.API.BLL
         public async System.Threading.Tasks.Task<BaseResponse> PwaOtpVerificationAsync(PwaOtpVerificationDTO pwaOtpVerification)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
+            System.Data.IDbTransaction transaction = null;
 
             try
             {
@@ -107,7 +108,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 _conn.Open();
-                var transaction = _conn.BeginTransaction();
+                transaction = _conn.BeginTransaction();
 
                 // create user
                 var user = CreateUser(pwaOtpVerification);
@@ -148,6 +149,7 @@ namespace IncidentReporter.API.BLL
                 var roles = _repo.GetOrgRolesByUserId(user.Id.Value);
 
                 var jwt = JWTHelper.GenerateToken(user.Id.Value, validity, salt, JsonConvert.SerializeObject(roles), Guid.NewGuid().ToString(), false, false);
+                _repo.DeactivateOTP(otp.Id.Value);
 
                 response.Status = ResponseStatus.Success;
                 response.Data = new BaseResponseData
@@ -164,6 +166,14 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, nameof(PwaOtpVerificationAsync));
+            }
+            finally
+            {
+                transaction?.Dispose();
+                if (transaction != null)
+                {
+                    _conn.Close();
+                }
             }
 
             return response;
