@@ -35,9 +35,12 @@ namespace IncidentReporter.API.BLL
 
             var findUserRoleById = new TaltetorRepo(_conn).GetUserRoleByUserId(userId, orgId);
 
-            // Only the first role is used. This throws if the user has no role row or the role has
-            // no MimetoRoleId.
-            var findRoleNameById = new TaltetorRepo(_conn).GetMimetoRoleNameById(findUserRoleById.FirstOrDefault().MimetoRoleId.Value);
+            // Only the first role is used. A user with no role row, or a role with no MimetoRoleId,
+            // gets an empty role name.
+            var firstUserRole = findUserRoleById?.FirstOrDefault();
+            var findRoleNameById = firstUserRole?.MimetoRoleId != null
+                ? new TaltetorRepo(_conn).GetMimetoRoleNameById(firstUserRole.MimetoRoleId.Value)
+                : string.Empty;
 
             var jobDesignationMap = new Dictionary<int, string>
             {
@@ -217,13 +220,13 @@ namespace IncidentReporter.API.BLL
 
                     var oldHashes = _repo.GetOldPasswordHashesByUserId((int)user.Id);
 
-                    // A failed update is told apart here: if the supplied old password verifies
+                    // A failed update is told apart here: if the supplied new password verifies
                     // against any stored previous hash, the caller gets the reuse message,
                     // otherwise the incorrect-password message. Empty stored hashes are skipped
                     // rather than verified.
                     bool matchesOldPassword = oldHashes != null && oldHashes.Any(hash =>
                       !string.IsNullOrEmpty(hash) &&
-                      IncidentReporter.DAL.Helpers.PasswordHelper.VerifyPassword(oldPassword, hash)
+                      IncidentReporter.DAL.Helpers.PasswordHelper.VerifyPassword(newPassword, hash)
                     );
 
                     if (matchesOldPassword)
