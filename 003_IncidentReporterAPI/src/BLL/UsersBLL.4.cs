@@ -465,7 +465,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // find if the email is already associated with an existing userId & if yes validate if the userId would be the same as the requested user
-                UserLoginDBO existingUserId = _repo.GetUserLoginRecordByEmail(userId);
+                UserLoginDBO existingUserId = _repo.GetUserLoginByEmail(user.Email);
                 // Only a login belonging to a different user blocks the update; the user's own
                 // login passes.
                 if (existingUserId != null && existingUserId.UserId != user.Id)
@@ -482,13 +482,12 @@ namespace IncidentReporter.API.BLL
                 List<int> locationList = _repo.GetIncidentLocationsByOrgIdUserId(_currentUserDetails.OrgId, user.Id.Value);
                 List<int> locationsToBeDeleted = new List<int>();
 
-                if (locationList != null)
+                if (locationList != null && user.IncidentSites != null)
                 {
                     foreach (int locationid in locationList)
                     {
                         bool existsInSites = false;
-                        // IncidentSites is read here without a null check whenever stored
-                        // locations exist.
+                        // A missing IncidentSites list leaves the stored locations as they are.
                         foreach (IncidentSitesDBO site in user.IncidentSites)
                         {
                             if (locationid == site.Id)
@@ -590,6 +589,7 @@ namespace IncidentReporter.API.BLL
             {
                 _repo.DeleteOrgFieldStaff(userId, orgId);
                 _repo.DeleteDivisionFieldStaff(userId, orgId);
+                response.Status = ResponseStatus.Success;
 
             }
             catch (Exception ex)
@@ -599,7 +599,6 @@ namespace IncidentReporter.API.BLL
                 LogError(ex);
             }
 
-            response.Status = ResponseStatus.Success;
             return response;
         }
 
@@ -699,7 +698,7 @@ namespace IncidentReporter.API.BLL
                 List<int> locationList = _repo.GetIncidentLocationsByOrgIdUserId(_currentUserDetails.OrgId, userId);
                 List<int> locationsToBeDeleted = new List<int>();
 
-                if (locationList != null)
+                if (locationList != null && fieldStaffDetails.IncidentSites != null)
                 {
                     foreach (int locationid in locationList)
                     {
