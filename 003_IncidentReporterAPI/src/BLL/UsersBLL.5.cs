@@ -223,11 +223,10 @@ public sealed partial class UsersBLL : BaseBLL
 			{
 				List<int> incidentLocationsByOrgIdUserId = this._repo.GetIncidentLocationsByOrgIdUserId(this._currentUserDetails.OrgId, this._currentUserDetails.ResourceId);
 				List<int> list = new List<int>();
-				if (incidentLocationsByOrgIdUserId != null)
+				if (incidentLocationsByOrgIdUserId != null && ((UserDBO)userOrganisation).IncidentSites != null)
 				{
-					// Stored sites absent from the request are gathered for removal. IncidentSites
-					// is read here without a null check, so a null list with stored sites throws
-					// into the catch.
+					// Stored sites absent from the request are gathered for removal. A request
+					// without an IncidentSites list leaves the stored sites in place.
 					foreach (int num in incidentLocationsByOrgIdUserId)
 					{
 						bool flag = false;
