@@ -313,8 +313,14 @@ namespace IncidentReporter.API.BLL
 
 
                 // Get Current domain URL
-                string currentDomain = HttpContext.Current.Request.UrlReferrer?.ToString();
-                if (string.IsNullOrEmpty(currentDomain))
+                // The link goes only to a configured portal host: a host of SUBDOMAIN_HOST_PATTERNS or
+                // the request's subdomain under one of its patterns.
+                Uri referrer = HttpContext.Current.Request.UrlReferrer;
+                string currentDomain = referrer?.ToString();
+                var portalHosts = SubDomainUrlHelper.ParseHostPatterns(IncidentReporter.API.Handlers.AppConfig.Get("SUBDOMAIN_HOST_PATTERNS"));
+                if (string.IsNullOrEmpty(currentDomain)
+                    || !(portalHosts.ContainsKey(referrer.Host) || (!string.IsNullOrEmpty(subdomain)
+                        && portalHosts.Values.Any(p => string.Equals(p.Replace("{domain}", subdomain), referrer.Host, StringComparison.OrdinalIgnoreCase)))))
                 {
                     result.Status = ResponseStatus.Error;
                     result.Message = "Invalid Referer URL";
