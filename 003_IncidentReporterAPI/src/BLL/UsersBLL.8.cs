@@ -102,7 +102,7 @@ namespace IncidentReporter.API.BLL
                 var removedLocationIds = new List<int>();
 
                 // Iterate through each existing locationId assigned to a user
-                if (assignedLocationIds != null)
+                if (assignedLocationIds != null && regRequest.IncidentSites != null)
                 {
                     // Assigned sites absent from the request are gathered first and deleted only
                     // after all inserts, so a site present in both lists is never removed and
@@ -136,6 +136,7 @@ namespace IncidentReporter.API.BLL
                         bool found = false;
 
                         // Iterate through each existing locationId
+                        if (assignedLocationIds != null)
                         foreach (var assginedLocationId in assignedLocationIds)
                         {
                             // If the locationId matches, mark it as found
@@ -248,9 +249,9 @@ namespace IncidentReporter.API.BLL
                 }
                 // Commit happens before the organisation, site and division lookups and before
                 // queueing, so a failure after this point reports an error although the user is
-                // already saved; the rollback in the catch block then runs on a committed
-                // transaction.
+                // already saved; the rollback in the catch block is skipped once committed.
                 transaction.Commit();
+                transaction = null;
                 // Fetching the required data from database
                 OrganisationDBO org =  await new OrganisationRepo(_conn).GetOrgById(_currentUserDetails.OrgId);
                 // Sites are read back by the orgId parameter, while the assignments above were
@@ -516,6 +517,8 @@ namespace IncidentReporter.API.BLL
                 IncidentsRepo incidentsRepo = new IncidentsRepo(_conn);
                 IncidentsFilter incidentsFilter = new IncidentsFilter();
                 incidentsFilter.OrgId = _currentUserDetails.ConnectedOrgs;
+                if (incidentsFilter.OrgId == null)
+                    incidentsFilter.OrgId = _currentUserDetails.OwnedOrgs;
                 incidentsFilter.UserId = _currentUserDetails.CurentUserId;
                 // Tickets are limited to the first 500 rows; later rows are not exported.
                 incidentsFilter.PageLimit = 500;
