@@ -207,6 +207,7 @@ namespace IncidentReporter.API.BLL
                     {
                         bool canInsert = false;
                         //to check this is alredy Exist Or not
+                        if (incidentLocationsIds != null)
                         foreach (int i in incidentLocationsIds)
                         {
                             if (i == l.Id)
