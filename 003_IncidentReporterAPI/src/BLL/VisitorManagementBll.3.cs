@@ -71,7 +71,7 @@ namespace IncidentReporter.API.BLL
                 // rather than UTC.
                 string baseName = $"{"TELMEVO_Visitor_Management_"}{localDate.ToString(dateFormat)}";
                 string relativePath = Path.Combine(exportsFolder, $"{baseName}.csv");
-                string filePath = HttpContext.Current.Server.MapPath($"~/{relativePath}");
+                string filePath = System.Web.Hosting.HostingEnvironment.MapPath($"~/{relativePath}");
                 string directory = Path.GetDirectoryName(filePath);
                 // The exports folder may not exist on a fresh server; the file write would fail
                 // without it.
