@@ -279,7 +279,7 @@ namespace IncidentReporter.API.BLL
                             (optionalModules.PageFlags);
                         int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Work Permit");
                         var key = "ExtensionApprovers";
-                        var config = jToken.FirstOrDefault(c => c[key] != null);
+                        var config = jToken.FirstOrDefault(c => c.ContainsKey(key) && c[key] != null);
                         if (config == null)
                             LogInfo($"Configuration '{key}' not found for module {moduleId}");
 
