@@ -225,6 +225,14 @@ namespace IncidentReporter.API.BLL
 
             try
             {
+                var wp = await _repo.GetWorkPermitById(orgId, workPermitId).ConfigureAwait(false);
+                if (wp == null)
+                {
+                    response.Message = "Work Permit not Found";
+                    response.HttpStatusCode = 404;
+                    return response;
+                }
+
                 await _repo.SoftDeleteWorkPermitApprovers(workPermitId);
                 await _repo.SoftDeleteWorkPermitChecks(workPermitId);
 
@@ -507,11 +515,12 @@ namespace IncidentReporter.API.BLL
                 recordCount = workPermitHistoryDetails.Count;
 
                 // Attachments are fetched for every merged row at once on the shared repository.
-                // An Id taken from an audit comment is still looked up as a WorkPermitHistory
-                // entity.
+                // Rows taken from audit comments are not looked up and get an empty list.
                 await Task.WhenAll(workPermitHistoryDetails.Select(async history =>
                 {
-                    var attachments = await _repo.GetWorkPermitHistoryAttachments(history.Id, DAL.Models.EntityType.WorkPermitHistory);
+                    var attachments = merged.Any(m => ReferenceEquals(m, history))
+                        ? null
+                        : await _repo.GetWorkPermitHistoryAttachments(history.Id, DAL.Models.EntityType.WorkPermitHistory);
                     history.Attachments = attachments ?? new List<WorkPermitHistoryAttachmentDBO>();
                 }));
 
