@@ -309,7 +309,7 @@ namespace IncidentReporter.DAL.Repositories
         /// Records one delivery of a reminder; the connection must already be open, because this
         /// method does not open or close it.
         /// </summary>
-        public async Task InsertWorkPermitReminderStatus(WorkPermitReminderStatusDBO reminderStatus)
+        public async Task InsertWorkPermitReminderStatus(WorkPermitReminderStatusDBO reminderStatus, IDbTransaction transaction = null)
         {
 
             const string sql = @"INSERT INTO work_permit_reminder_status
@@ -330,7 +330,7 @@ namespace IncidentReporter.DAL.Repositories
                 ModifiedOn = reminderStatus.ModifiedOn
             };
 
-            await _conn.ExecuteAsync(sql, parameters);
+            await _conn.ExecuteAsync(sql, parameters, transaction);
 
         }
 
@@ -338,7 +338,7 @@ namespace IncidentReporter.DAL.Repositories
         /// Soft-deletes every reminder of the permit by setting status to false, and returns the
         /// number of rows changed; their delivery records stay until removed separately.
         /// </summary>
-        public async Task<int> DeleteWorkPermitRemindersByWorkPermitId(int workPermitId)
+        public async Task<int> DeleteWorkPermitRemindersByWorkPermitId(int workPermitId, IDbTransaction transaction = null)
         {
             bool isOpened = false;
             try
@@ -351,7 +351,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                return await _conn.ExecuteAsync(sql, parameters);
+                return await _conn.ExecuteAsync(sql, parameters, transaction);
             }
             finally
             {
@@ -365,7 +365,7 @@ namespace IncidentReporter.DAL.Repositories
         /// Unlike reminders, delivery records are removed for good; the return value is the number
         /// of rows deleted, which is 0 when there were none.
         /// </summary>
-        public async Task<int> DeleteWorkPermitReminderStatusByWorkPermitId(int workPermitId)
+        public async Task<int> DeleteWorkPermitReminderStatusByWorkPermitId(int workPermitId, IDbTransaction transaction = null)
         {
             bool isOpened = false;
             try
@@ -377,7 +377,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                return await _conn.ExecuteAsync(sql, parameters);
+                return await _conn.ExecuteAsync(sql, parameters, transaction);
             }
             finally
             {

@@ -117,9 +117,9 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = null
                     };
 
-                    // The status row is inserted without the transaction, unlike the reminder row,
-                    // so the two inserts are not rolled back together.
-                    await _repo.InsertWorkPermitReminderStatus(workPermitReminderStatus);
+                    // The status row is inserted inside the same transaction as the reminder row,
+                    // so the two inserts are rolled back together.
+                    await _repo.InsertWorkPermitReminderStatus(workPermitReminderStatus, transaction);
 
                     finalUsers.Add(userId);
                 }
@@ -149,10 +149,10 @@ namespace IncidentReporter.API.BLL
         /// </summary>
         private async Task UpdateWorkPermitRemindersAsync(UpdateWorkPermitRequestDTO request, WorkPermitDBO workPermit, MySqlTransaction transaction)
         {
-            // The deletes run before the inserts and outside the transaction. If a later step
-            // fails, the old reminders are already gone.
-            await _repo.DeleteWorkPermitRemindersByWorkPermitId(workPermit.Id);
-            await _repo.DeleteWorkPermitReminderStatusByWorkPermitId(workPermit.Id);
+            // The deletes run before the inserts and inside the transaction. If a later step
+            // fails, the old reminders are restored on rollback.
+            await _repo.DeleteWorkPermitRemindersByWorkPermitId(workPermit.Id, transaction);
+            await _repo.DeleteWorkPermitReminderStatusByWorkPermitId(workPermit.Id, transaction);
 
             List<WorkPermitReminderDTO> groupedReminders = new List<WorkPermitReminderDTO>();
 
@@ -220,7 +220,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = DateTime.UtcNow
                     };
 
-                    await _repo.InsertWorkPermitReminderStatus(workPermitReminderStatus);
+                    await _repo.InsertWorkPermitReminderStatus(workPermitReminderStatus, transaction);
 
                     finalUsers.Add(userId);
                 }
