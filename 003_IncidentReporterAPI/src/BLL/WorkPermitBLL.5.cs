@@ -284,7 +284,7 @@ namespace IncidentReporter.API.BLL
                 // With no roles the privilege query is skipped and the user is not privileged.
                 bool isPrivileged = roleIds.Any() 
                     && await IsWorkPermitUserPrivilegedAsync(orgId, roleIds)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
 
                 // Only privileged users see all permits. Everyone else gets access level OwnOnly, and
                 // the repository then filters on CurrentUserId.
