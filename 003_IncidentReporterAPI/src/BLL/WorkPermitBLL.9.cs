@@ -352,6 +352,7 @@ namespace IncidentReporter.API.BLL
                 // The commit comes before the status lookup and the notifications, so a missing
                 // status below still leaves the permit stored.
                 transaction.Commit();
+                transaction = null;
 
                 // This list is never used below. The notification methods are given only the ids.
                 List<WorkPermitApproverDBO> wpApprovers = workPermitApprovers.Where(x => x.ApproverLevel == 0).ToList();
