@@ -396,9 +396,9 @@ namespace IncidentReporter.API.BLL
                 ).ConfigureAwait(false);
                 var fileName = JsReportPdfExportHelper.BuildExportFileName("TELMEVO_WORK_PERMIT_", safeUid, categoryShortCode, fileExtension, timeZone);
                 var relativePath = System.IO.Path.Combine(exportsFolder, fileName);
-                // Maps the app-relative path to a disk path, so this needs a live HTTP request;
-                // with no request HttpContext.Current is null and the export ends in the catch.
-                var filePath = HttpContext.Current.Server.MapPath(System.IO.Path.Combine("~", relativePath));
+                // Maps the app-relative path to a disk path through the hosting environment, so it
+                // does not depend on the current request context.
+                var filePath = System.Web.Hosting.HostingEnvironment.MapPath(System.IO.Path.Combine("~", relativePath));
 
                 var categoryId = workPermit.CategoryIds != null && workPermit.CategoryIds.Any() ? workPermit.CategoryIds.First() : 0;
                 var pdfChecksToken = IncidentReporter.API.Helpers.InspectionV2JsReportPayloadBuilder.ToToken(checksJson) ?? new JObject();
