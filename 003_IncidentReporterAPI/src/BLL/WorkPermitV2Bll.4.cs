@@ -20,13 +20,23 @@ namespace IncidentReporter.API.BLL
         /// </summary>
         private void ApplyUserScopeToListFilter(int orgId, int moduleId, WorkPermitV2FilterParamDto filter)
         {
-            // Only fills sites when the caller gave none; a caller-supplied site list is passed on
-            // as is rather than intersected with the user's accessible sites here.
+            // Fills sites when the caller gave none; a caller-supplied site list is narrowed to
+            // the user's accessible sites here.
+            var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(
+                orgId,
+                _currentUserDetails.CurentUserId);
             if (filter.SiteIds == null || !filter.SiteIds.Any())
             {
-                filter.SiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(
-                    orgId,
-                    _currentUserDetails.CurentUserId);
+                filter.SiteIds = accessibleSiteIds;
+            }
+            else
+            {
+                // An empty list would drop the site filter in the repository, so no accessible site
+                // leaves site id 0, which matches no permit.
+                filter.SiteIds = filter.SiteIds
+                    .Where(id => accessibleSiteIds != null && accessibleSiteIds.Contains(id))
+                    .DefaultIfEmpty(0)
+                    .ToList();
             }
 
             // The requested permit type ids are replaced by the result of the access check, so the
