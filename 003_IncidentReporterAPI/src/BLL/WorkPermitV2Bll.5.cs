@@ -130,10 +130,10 @@ namespace IncidentReporter.API.BLL
                 }
                 // The same relative path is used for the local file, the S3 key and the path
                 // handed back to the client.
-                var relativePath = Path.Combine(folder, $"{fileName}{".csv"}");
-                // Relies on a live HTTP context; calling this outside a request throws and ends in
-                // the Error response.
-                var filePath = System.Web.HttpContext.Current.Server.MapPath("~/" + relativePath);
+                var relativePath = Path.Combine(folder, $"{fileName}{".xls"}");
+                // Maps through the hosting environment, so it does not depend on the request
+                // context that the awaits above do not keep.
+                var filePath = System.Web.Hosting.HostingEnvironment.MapPath("~/" + relativePath);
                 var directory = Path.GetDirectoryName(filePath);
                 if (!Directory.Exists(directory))
                     Directory.CreateDirectory(directory);
