@@ -200,6 +200,10 @@ namespace IncidentReporter.API.BLL
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, nameof(CreateZoneAsync));
             }
+            finally
+            {
+                _conn.Close();
+            }
             return response;
         }
 
@@ -303,6 +307,10 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, nameof(UpdateZoneAsync));
+            }
+            finally
+            {
+                _conn.Close();
             }
 
             return response;
@@ -444,6 +452,10 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 LogError(ex, null, nameof(DeleteZoneByIdAsync));
+            }
+            finally
+            {
+                _conn.Close();
             }
 
             return response;
