@@ -77,11 +77,11 @@ namespace IncidentReporter.API.Controllers
         }
 
         /// <summary>
-        /// This delete checks for the update right on Users, not the delete right.
+        /// This delete checks for the delete right on Users.
         /// </summary>
         [HttpDelete]
         [Authorise(AuthType.ADMIN_ONLY, false)]
-        [AdminAuthorise(ModuleName = "Users", RequireUpdate = true)]
+        [AdminAuthorise(ModuleName = "Users", RequireDelete = true)]
         [Route("Admin/Users/{userId}")]
         public async Task<BaseResponse> DeleteDashboardUser(int userId)
         {
@@ -154,8 +154,8 @@ namespace IncidentReporter.API.Controllers
         }
 
         /// <summary>
-        /// Deleting a role requires the delete right on Roles. User deletion is gated by the update
-        /// right instead.
+        /// Deleting a role requires the delete right on Roles. User deletion is gated by the delete
+        /// right on Users.
         /// </summary>
         [HttpDelete]
         [Authorise(AuthType.ADMIN_ONLY, false)]
