@@ -3,6 +3,7 @@ using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using IncidentReporter.DAL.Models;
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -129,6 +130,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Attendance, RequestPropertyName = "Orgid", PropertyLocation = PropertyLocationEnum.Body)]
         public async Task<BaseResponse> ExportAttendanceRecords(int orgId, [FromBody] ExportAttendanceFilter exportFilter)
         {
+            if (orgId > 0 && exportFilter?.Orgid != orgId)
+                throw new HttpResponseException(HttpStatusCode.Forbidden);
             AttendanceBLL _attendanceBLL = new AttendanceBLL(AppConfig.Conn("CONNECTION_STRING"), this.CurrentUserDetails);
             return await _attendanceBLL.ExportAttendance(orgId, exportFilter);
         }
