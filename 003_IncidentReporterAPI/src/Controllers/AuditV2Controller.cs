@@ -143,7 +143,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Audit V2", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Audit V2", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.AuditV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/AuditV2/{auditId}")]
         public async Task<BaseResponse> UpdateAuditAsync(int orgId, int auditId, [FromBody] UpdateAuditV2RequestDto request)
