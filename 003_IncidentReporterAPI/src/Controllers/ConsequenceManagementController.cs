@@ -46,7 +46,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [Route("Organisations/{orgId}/ConsequenceManagement/{consequenceManagementId}")]
-        [MimetoAuthorise(ModuleName = "Consequence Management", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Consequence Management", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.ConsequenceManagement, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateConsequenceManagementAsync(int orgId, int consequenceManagementId, [FromBody] UpdateConsequenceManagementRequestDto request)
         {
