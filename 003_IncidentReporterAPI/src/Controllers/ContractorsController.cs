@@ -140,12 +140,13 @@ namespace IncidentReporter.API.Controllers
         /// <param name="contractorsFilterParams">The contractors filter parameters.</param>
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
+        [MimetoAuthorise(ModuleName = "Companies", Read = 2)]
         [Route("Organisations/{orgId}/Contractors/All")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Companies, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllContractors(int orgId, [FromUri]ContractorsFilterParam contractorsFilterParams)
         {
-            // This GET has no MimetoAuthorise attribute, unlike the POST on the same route, so only
-            // the token and organisation-access checks run before the listing.
+            // This GET carries the same MimetoAuthorise attribute as the POST on the same route, so
+            // the token, module-permission and organisation-access checks run before the listing.
             ContractorBLL contractorBLL = new ContractorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
 
             // The same BLL method serves the POST on this route, so the two must stay in step if
