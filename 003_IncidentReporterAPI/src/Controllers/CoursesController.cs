@@ -186,13 +186,13 @@ namespace IncidentReporter.API.Controllers
         /// <param name="userId">User Id</param>
         [HttpDelete]
         [Authorise(AuthType.OWNED_ORGS, true)]
+        [MimetoAuthorise(ModuleName = "Training register", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.TrainingRegister, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Courses/{courseId}/Batches/{batchId}/Participants/{userId}")]
         public BaseResponse DeleteBatchParticipant(int orgId, int courseId, int batchId, int userId)
         {
-            // Guarded only by token ownership and organisation access for the Training register
-            // module. This action carries no MimetoAuthorise attribute, unlike the batch create and
-            // update actions.
+            // Guarded by token ownership, organisation access for the Training register module,
+            // and Update = 2 on "Training register", following the batch deletion convention.
             CoursesBLL coursesBLL = new CoursesBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             return coursesBLL.DeleteBatchParticipant(orgId, courseId, batchId, userId);
         }
