@@ -41,7 +41,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Departments", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Departments", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Departments,
             RequestPropertyName = "orgId",
             PropertyLocation = PropertyLocationEnum.Route)]
