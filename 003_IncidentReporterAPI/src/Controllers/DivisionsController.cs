@@ -232,6 +232,7 @@ namespace IncidentReporter.API.Controllers
         /// update options json for all existing question in division check list
         /// </summary>
         [HttpPut]
+        [Authorise(AuthType.ADMIN_ONLY, false)]
         [Route("UpdateOptionsJsonForExistingCheckListWithMCQs")]
         public BaseResponse UpdateOptionsJsonForExistingCheckListWithMCQs()
         {
