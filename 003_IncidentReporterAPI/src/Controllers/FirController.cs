@@ -43,7 +43,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [Route("Organisations/{orgId}/Fir/{firId}")]
-        [MimetoAuthorise(ModuleName = "FIR", Create = 2)]
+        [MimetoAuthorise(ModuleName = "FIR", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Fir, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateFirByIdAsync(int orgId, int firId, [FromBody] UpdateFirRequestDto request)
         {
