@@ -444,6 +444,7 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
+        [MimetoAuthorise(ModuleName = "Inspections", Read = (int)ModulePrivilegesEnum.All)]
         [Route("Organisations/{orgId}/Inspections")]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionList(int orgId, [FromBody] InspectionFilterDBO filter)
@@ -513,6 +514,7 @@ namespace IncidentReporter.API.Controllers
         [HttpGet]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/InspectionTypeDropDown")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Inspection, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInspectionTypeDropDownByAssetTypeId(int orgId,
             [FromUri] InspectionTypeFilterParams filterParams )
         {
