@@ -21,6 +21,8 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Route("Organisations/{orgId}/LorviRio/Assets")]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAssetsList(int orgId, [FromBody] LorviRioAssetFilters filters)
         {
             var bll = new LorviRioBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -29,6 +31,8 @@ namespace IncidentReporter.API.Controllers
 
         [HttpGet]
         [Route("Organisations/{orgId}/LorviRio/Assets/{assetId}")]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAssetById(int orgId, int assetId)
         {
             var bll = new LorviRioBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -37,6 +41,8 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Route("Organisations/{orgId}/LorviRio/AddAsset")]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> InsertAsset(int orgId, [FromBody] LorviRioAssetRequest assetRequest)
         {
             var bll = new LorviRioBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -45,6 +51,8 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Route("Organisations/{orgId}/LorviRio/UpdateAsset/{assetId}")]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateAsset(int orgId, int assetId, [FromBody] LorviRioAssetRequest assetRequest)
         {
             var bll = new LorviRioBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
@@ -52,6 +60,8 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpDelete]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/LorviRio/Assets/{assetId}")]
 
         public async Task<BaseResponse> DeleteAsset(int orgId, int assetId)
@@ -62,6 +72,8 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPost]
         [Route("Organisations/{orgId}/LorviRio/Assets/TestCreds")]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Assets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         // For testing assets credentials
         public async Task<BaseResponse> TestCreds(int orgId, [FromBody] ConnectionCreds credsRequest)
         {
