@@ -749,7 +749,11 @@ namespace IncidentReporter.API.Controllers
         /// </summary>
         /// <returns>Returns the Mimeto roles for dropdown</returns>
         [HttpGet]
+        [Authorise(AuthType.TOKEN_VALIDATION, true)]
         [Route("Organisation/{orgId}/MimetoRolesDropDown")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Organisations,
+                                RequestPropertyName = "orgId",
+                                PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetMimetoRolesForDropDown(int orgId)
         {
             var orgBLL = new OrganisationBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
