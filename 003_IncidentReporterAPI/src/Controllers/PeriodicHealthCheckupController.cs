@@ -233,7 +233,9 @@ namespace IncidentReporter.API.Controllers
         /// <param name="orgId">Organisation Id</param>
         /// <param name="userId">user Id</param>
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true)]
+        [MimetoAuthorise(ModuleName = "Periodic Health Checkup", Read = 2)]
         [System.Web.Http.Route("Organisations/{orgId}/PeriodicHealthCheckup/{userId}/DetailsExport")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.PeriodicHealthCheckup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportPeriodicHealthCheckupDetailsByUserId(int orgId, int userId)
         {
             PeriodicHealthCheckupBll periodicHealthCheckupBll = new PeriodicHealthCheckupBll(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
