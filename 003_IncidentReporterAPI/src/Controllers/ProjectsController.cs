@@ -22,7 +22,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Projects", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Projects", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Projects, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Project/{projectId}")]
         public async Task<BaseResponse> UpdateProject(UpdateProjectRequestDto request, int orgId, int projectId)
