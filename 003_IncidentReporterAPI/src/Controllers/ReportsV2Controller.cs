@@ -44,7 +44,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [Route("Organisations/{orgId}/reports-v2/{reportsV2Id}")]
-        [MimetoAuthorise(ModuleName = "Reports V2", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Reports V2", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.ReportsV2, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateReportsV2Async(int orgId, int reportsV2Id, [FromBody] UpdateReportsV2RequestDto request)
         {
