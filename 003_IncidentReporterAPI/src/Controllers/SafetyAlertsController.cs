@@ -51,7 +51,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/Safety-Alerts/{alertId}")]
-        [MimetoAuthorise(ModuleName = "Safety Alerts", Create = (short)MimetoPermissionType.WritePermit)]
+        [MimetoAuthorise(ModuleName = "Safety Alerts", Update = (short)MimetoPermissionType.WritePermit)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.SafetyAlerts, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateSafetyAlertByIdAsync(int orgId, int alertId, [FromBody] UpdateSafetyAlertRequestDto request)
         {
