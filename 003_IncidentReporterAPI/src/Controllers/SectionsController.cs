@@ -22,7 +22,7 @@ namespace IncidentReporter.API.Controllers
 
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION, true)]
-        [MimetoAuthorise(ModuleName = "Sections", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Sections", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Sections, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Section/{sectionId}")]
         public async Task<BaseResponse> UpdateSection(UpdateSectionRequestDto request, int orgId, int sectionId)
