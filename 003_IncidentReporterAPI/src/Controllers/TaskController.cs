@@ -493,7 +493,7 @@ namespace IncidentReporter.API.Controllers
         /// <returns>Base Response: Success True with the response payload else Success False</returns>
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
-        [MimetoAuthorise(ModuleName = "Tasks", Read = 2)]
+        [MimetoAuthorise(ModuleName = "Tasks", Create = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Tasks, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [Route("Organisations/{orgId}/Task/UploadAttachments")]
         public async Task<BaseResponse> UploadSubTaskAttachments(int orgId)
