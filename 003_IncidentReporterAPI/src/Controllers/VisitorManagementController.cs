@@ -48,7 +48,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPut]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/VisitorManagement/{visitorManagementId}")]
-        [MimetoAuthorise(ModuleName = "Visitor Management", Create = 2)]
+        [MimetoAuthorise(ModuleName = "Visitor Management", Update = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.VisitorManagement, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateVisitorManagementByIdAsync(int orgId, int visitorManagementId, [FromBody] UpdateVisitorManagementRequestDto request)
         {
@@ -106,6 +106,7 @@ namespace IncidentReporter.API.Controllers
         [HttpPost]
         [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("Organisations/{orgId}/VisitorManagement/{visitorManagementId}/ExportPass")]
+        [MimetoAuthorise(ModuleName = "Visitor Management", Read = 2)]
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.VisitorManagement, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
 
         public async Task<BaseResponse> ExportVisitorPassPdfAsync(int orgId, int visitorManagementId)
