@@ -13,7 +13,7 @@ namespace IncidentReporter.Tests
         // A consent request for a permit's users is handed to the queue as ASK_USER_CONSENT; the running sender (004)
         // sends it to the user through Twilio's messages endpoint (the stand-in) and keeps the conversation under the
         // message's SID; a WhatsApp "Yes" that answers that message is recorded on the conversation; a reply to no known
-        // message, or a request without a permit, is refused.
+        // message, or a request without a permit, is refused. The consent route takes a signed-in user's token.
         [Fact]
         public async Task ConsentIsAskedAndTheAnswerRecorded()
         {
@@ -24,10 +24,10 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 userInvolvedId = Convert.ToInt32(new MySqlCommand("INSERT INTO ptw_users_involved (ptw_id, worker_name, country_code, mobile_number, status) VALUES (" + ptwId + ", 'Wes Worker', '+1', '" + mobile + "', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
 
-            string sid;
+            string token = OrgSetupSession.Create().Token, sid;
             using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
             {
-                var asked = await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { UserInvolvedIds = new[] { userInvolvedId }, PtwId = ptwId, PtwUid = ptwUid, JobType = "Hot work", Site = "North" });
+                var asked = await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { UserInvolvedIds = new[] { userInvolvedId }, PtwId = ptwId, PtwUid = ptwUid, JobType = "Hot work", Site = "North" }, token);
                 Assert.True((string)asked.Body?["Status"] == "Success", "POST send-consent: " + TestEnv.Show(asked));
 
                 Func<string> stored = () => { using (var db = TestEnv.OpenDb()) return (string)new MySqlCommand("SELECT message_sid FROM conversations WHERE ptw_id = " + ptwId, db).ExecuteScalar(); };
@@ -44,7 +44,7 @@ namespace IncidentReporter.Tests
                 Assert.Equal("1", Convert.ToString(new MySqlCommand("SELECT user_response FROM conversations WHERE ptw_id = " + ptwId, db).ExecuteScalar()));
 
             Assert.NotEqual("Success", (string)(await Reply("SM-unknown-" + sid, "Yes")).Body?["Status"]);
-            Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { PtwUid = ptwUid })).Body?["Status"]);
+            Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { PtwUid = ptwUid }, token)).Body?["Status"]);
         }
 
         static Task<(int Status, Newtonsoft.Json.Linq.JToken Body)> Reply(string repliedSid, string text)

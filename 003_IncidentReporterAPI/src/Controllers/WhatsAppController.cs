@@ -23,6 +23,7 @@ namespace IncidentReporter.API.Controllers
         /// This endpoint will be called when there's a Ptw conset request has to be sent to Vendor or Employee.
         /// </summary>
         [HttpPost]
+        [Authorise(AuthType.TOKEN_VALIDATION)]
         [Route("api/whatsapp/send-consent")]
         public BaseResponse SendConsentMessage(PtwConsentMessage message)
         {
