@@ -24,6 +24,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows/States/Types")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateStateTypesAsync(int orgId, int moduleId, CreateWorkflowStateTypeRequestDto request)
         {
             var bll = new WorkflowsBll(CurrentUserDetails);
@@ -32,6 +33,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpDelete, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows/States/Types/{typeId}")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteStateTypeAsync(int orgId, int moduleId, int typeId)
         {
             var bll = new WorkflowsBll(CurrentUserDetails);
@@ -40,6 +42,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateWorkflowAsync(int orgId, int moduleId, CreateWorkflowRequestDto request)
         {
             WorkflowsBll bll = new WorkflowsBll(CurrentUserDetails);
@@ -47,6 +50,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpPut, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateWorkflowAsync(int orgId, int moduleId, CreateWorkflowRequestDto request)
         {
             WorkflowsBll bll = new WorkflowsBll(CurrentUserDetails);
@@ -54,6 +58,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpDelete, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteWorkflowAsync(int orgId, int moduleId, EntityWorkflowDimensionsDictionaryDto request)
         {
             WorkflowsBll bll = new WorkflowsBll(CurrentUserDetails);
@@ -61,6 +66,7 @@ namespace IncidentReporter.API.Controllers
         }
 
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION), Route("Organisations/{orgId}/Modules/{moduleId}/Workflows/States")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.Setup, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetWorkflowAsync(int orgId, int moduleId, EntityWorkflowDimensionsDictionaryDto request)
         {
             WorkflowsBll bll = new WorkflowsBll(CurrentUserDetails);
