@@ -270,7 +270,7 @@ public static class ExportAuditExcelHelper
                             scoreOptionsCount = scoreOptions.Children().Count();
                         }
                     }
-                    int averageRatingCol = scoreColStart + scoreOptionsCount;
+                    int averageRatingCol = scoreColStart > 0 ? scoreColStart + scoreOptionsCount : mergeEnd + 2;
                     worksheet.Cells[currentRow, averageRatingCol - 1].Value = "Average Rating";
                     worksheet.Cells[currentRow, averageRatingCol - 1].Style.Font.Bold = true;
                     worksheet.Cells[currentRow, averageRatingCol - 1].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
@@ -1315,8 +1315,9 @@ public static class ExportAuditExcelHelper
 
         // Invariant culture is tried first so "12.5" parses the same on every server. The current
         // culture is a second chance for values such as "12,5" on a comma-decimal locale.
-        // NumberStyles.Any also accepts currency symbols and thousands separators.
-        if (double.TryParse(rawValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out numericValue))
+        // The invariant pass takes no thousands separators, so "12,5" reaches the second pass;
+        // NumberStyles.Any there also accepts currency symbols and thousands separators.
+        if (double.TryParse(rawValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numericValue))
         {
             return true;
         }
