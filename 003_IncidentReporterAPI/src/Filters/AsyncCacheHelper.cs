@@ -106,8 +106,9 @@ namespace IncidentReporter.API.Filters
             var result = await fetchFunction();
 
             // Store in cache for ttlMinutes
-            _cache.Set(cacheKey, result,
-                DateTimeOffset.Now.AddMinutes(ttlMinutes));
+            if (result != null)
+                _cache.Set(cacheKey, result,
+                    DateTimeOffset.Now.AddMinutes(ttlMinutes));
 
             return result;
         }
