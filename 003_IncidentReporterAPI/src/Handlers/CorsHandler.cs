@@ -29,7 +29,7 @@ namespace IncidentReporter.API.Handlers
                     {
                         response.Headers.Add(ConfigurationManager.AppSettings["ACCESS_CONTROL_ALLOW_METHODS"], MethodHeader);
                     }
-                    var requestedHeaders = string.Join(", ", request.Headers.GetValues(ConfigurationManager.AppSettings["ACCESS_CONTROL_REQUEST_HEADERS"]));
+                    var requestedHeaders = request.Headers.Contains(ConfigurationManager.AppSettings["ACCESS_CONTROL_REQUEST_HEADERS"]) ? string.Join(", ", request.Headers.GetValues(ConfigurationManager.AppSettings["ACCESS_CONTROL_REQUEST_HEADERS"])) : string.Empty;
                     if (!string.IsNullOrEmpty(requestedHeaders))
                     {
                         response.Headers.Add(ConfigurationManager.AppSettings["ACCESS_CONTROL_ALLOW_HEADERS"], requestedHeaders);
