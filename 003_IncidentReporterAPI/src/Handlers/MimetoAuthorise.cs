@@ -89,7 +89,7 @@ namespace IncidentReporter.API.Handlers
                     dynamic request = JsonConvert.DeserializeObject(requestBody);
                     if (request != null && request.OrgId != null)
                     {
-                        if (request.OrgId is int || request.OrgId is int?)
+                        if (request.OrgId is int || request.OrgId is int? || (request.OrgId is JValue && ((JValue)request.OrgId).Type == JTokenType.Integer))
                             orgId = request.OrgId.ToString();
                         else if (request.OrgId is JArray)
                         {
@@ -107,6 +107,8 @@ namespace IncidentReporter.API.Handlers
             List<string> moduleNames = ModuleName.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                       .Select(name => name.Trim())
                                       .ToList();
+            if (!moduleNames.Any() && ModuleId != -1)
+                moduleNames.Add(ModuleName);
 
             authData.OrgMimetoRoles = JsonConvert.DeserializeObject<Dictionary<int, List<int>>>(authData.OrgRoles);
 
@@ -120,8 +122,8 @@ namespace IncidentReporter.API.Handlers
             bool passed = false;
 
             List<int> roles;
-            int orgRoleKey = Convert.ToInt32(orgId);
-            if (authData.OrgMimetoRoles != null 
+            int orgRoleKey;
+            if (int.TryParse(orgId ?? "0", out orgRoleKey) && authData.OrgMimetoRoles != null 
                 && authData.OrgMimetoRoles.TryGetValue(orgRoleKey, out roles))
             {
                 roles = authData.OrgMimetoRoles[Convert.ToInt32(orgId)];
@@ -237,11 +239,11 @@ namespace IncidentReporter.API.Handlers
             string authToken = string.Empty;
             try
             {
-                IEnumerable<string> headerValues = actionContext.Request.Headers.GetValues("Authorization");
-                if (headerValues != null && headerValues.Count() > 0)
+                IEnumerable<string> headerValues;
+                if (actionContext.Request.Headers.TryGetValues("Authorization", out headerValues) && headerValues != null && headerValues.Count() > 0)
                 {
                     authToken = headerValues.First() ?? string.Empty;
-                    token = authToken.Substring(7).Trim();
+                    token = authToken.Length >= 7 ? authToken.Substring(7).Trim() : string.Empty;
                 }
             }
             catch (Exception)
