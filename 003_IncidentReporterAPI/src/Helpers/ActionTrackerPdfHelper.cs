@@ -208,7 +208,7 @@ namespace IncidentReporter.API.Helpers
             var checks = section["Checks"] as JArray;
 
             // If all checks are signature/signature with approval type, render as signature table
-            if (checks != null && checks.All(c => string.Equals(c["Type"]?.ToString(), "signature", StringComparison.OrdinalIgnoreCase)
+            if (checks != null && checks.Count > 0 && checks.All(c => string.Equals(c["Type"]?.ToString(), "signature", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(c["Type"]?.ToString(), "signature with approval", StringComparison.OrdinalIgnoreCase)))
             {
                 foreach (var c in checks)
