@@ -71,7 +71,7 @@ namespace IncidentReporter.API.Helpers
             string relativeDbPath = Path.Combine(uploadFolderPath, attachment.FileUniqueName);
 
             // Special handling for HEIC images
-            if (Path.GetExtension(relativeDbPath) == ".heic")
+            if (string.Equals(Path.GetExtension(relativeDbPath), ".heic", StringComparison.OrdinalIgnoreCase))
             {
                 return SaveHeicAsPng(attachment.File, relativeDbPath);
             }
@@ -180,6 +180,10 @@ namespace IncidentReporter.API.Helpers
         private static string GetExtension(string fileName)
         {
             var lastIndex = fileName.LastIndexOf('.');
+            if (lastIndex < 0)
+            {
+                return string.Empty;
+            }
             return fileName.Substring(lastIndex);
         }
 
