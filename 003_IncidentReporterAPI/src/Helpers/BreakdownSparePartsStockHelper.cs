@@ -68,7 +68,9 @@ namespace IncidentReporter.API.Helpers
 
             foreach (var section in sections)
             {
-                if (!IsSparePartsTableSection(section, sectionConfig))
+                if (!IsSparePartsTableSection(section, sectionConfig)
+                    && !((sectionConfig == null || !sectionConfig.HasSectionFilter)
+                        && HasInventoryAssociationColumn(section, inventoryModuleId)))
                 {
                     continue;
                 }
@@ -165,7 +167,7 @@ namespace IncidentReporter.API.Helpers
             // in the column config, the item id is read straight from the stored value.
             var columnsDef = section["TableConfig"]?["CheckConfiguration"]?["columnsItems"] as JArray;
             JArray inventoryOptions = null;
-            if (columnsDef != null)
+            if (columnsDef != null && columnsDef.Count > 0)
             {
                 foreach (JObject colObj in columnsDef)
                 {
@@ -458,7 +460,8 @@ namespace IncidentReporter.API.Helpers
                         return true;
                     }
 
-                    if (!string.IsNullOrWhiteSpace(optionText)
+                    if (optionId > 0
+                        && !string.IsNullOrWhiteSpace(optionText)
                         && string.Equals(optionText.Trim(), text, StringComparison.OrdinalIgnoreCase))
                     {
                         inventoryId = optionId;
@@ -466,7 +469,8 @@ namespace IncidentReporter.API.Helpers
                         return true;
                     }
 
-                    if (!string.IsNullOrWhiteSpace(optionUid)
+                    if (optionId > 0
+                        && !string.IsNullOrWhiteSpace(optionUid)
                         && string.Equals(optionUid.Trim(), text, StringComparison.OrdinalIgnoreCase))
                     {
                         inventoryId = optionId;
