@@ -50,7 +50,7 @@ namespace IncidentReporter.API.Helpers
             result.AddRange(ReadCalendar(orgConfigJson, "Organisation", fromDay, toDay));
             result.AddRange(ReadCalendar(siteConfigJson, "Site", fromDay, toDay));
 
-            return result.OrderBy(h => h.Date).ToList();
+            return result.GroupBy(h => h.Date).Select(g => g.First()).OrderBy(h => h.Date).ToList();
         }
 
         private static IEnumerable<HolidayDto> ReadCalendar(
