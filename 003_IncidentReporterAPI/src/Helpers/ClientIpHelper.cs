@@ -10,7 +10,7 @@ namespace IncidentReporter.API.Helpers
     /// <summary>
     /// Resolves the real client IP for an inbound HTTP request.
     /// When the direct caller is a trusted reverse proxy
-    /// (TRUSTED_PROXY_IPS in Web.config), the first entry of X-Forwarded-For
+    /// (TRUSTED_PROXY_IPS in Web.config), the last entry of X-Forwarded-For
     /// is used; otherwise the caller IP is returned unchanged. This prevents
     /// X-Forwarded-For spoofing from direct connections while still logging
     /// the genuine client IP when traffic flows through the known proxy.
@@ -53,7 +53,7 @@ namespace IncidentReporter.API.Helpers
             // address, for example with IPv6 zero compression, is not treated as trusted.
             if (trustedProxyIps.Contains(callerIp) && !string.IsNullOrWhiteSpace(forwardedFor))
             {
-                var clientIp = forwardedFor.Split(',')[0].Trim();
+                var clientIp = forwardedFor.Split(',').Last().Trim();
                 if (IsValidIp(clientIp))
                 {
                     return clientIp;
