@@ -146,7 +146,13 @@ namespace IncidentReporter.API.Helpers
                         if (typeToken == null || typeToken.Value<string>() != "date-time") continue;
 
                         var valueToken = check["Value"];
-                        if (valueToken == null || valueToken.Type != JTokenType.String) continue;
+                        if (valueToken == null) continue;
+                        if (valueToken.Type == JTokenType.Date)
+                        {
+                            ((JObject)check)["Value"] = valueToken.Value<DateTime>().ToString("dd-MMM-yyyy hh:mm:ss tt");
+                            continue;
+                        }
+                        if (valueToken.Type != JTokenType.String) continue;
 
                         var valueStr = valueToken.Value<string>();
                         if (string.IsNullOrWhiteSpace(valueStr)) continue;
