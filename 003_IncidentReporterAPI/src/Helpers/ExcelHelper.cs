@@ -21,9 +21,9 @@ namespace IncidentReporter.API.Helpers
             var linesToRemove = (int)importFileType;
             var dt = new DataTable();
             var csvData = File.ReadAllText(csvPath).Trim();
-            csvData.Replace("\r\n", "\n");
-            csvData.Replace("\r", "\n");
-            csvData.Replace("\n\n", "\n");
+            csvData = csvData.Replace("\r\n", "\n");
+            csvData = csvData.Replace("\r", "\n");
+            csvData = csvData.Replace("\n\n", "\n");
             var allLines = csvData.Split('\n');
             // The skip is by position only, so if the file has fewer lines than the skip count,
             // nothing is left to parse.
@@ -36,7 +36,7 @@ namespace IncidentReporter.API.Helpers
 
             // The first remaining line supplies the column names, trimmed. DataTable.Columns.Add
             // throws DuplicateNameException if two names match after trimming.
-            var columns = csvData.Split('\n')[0].Split(',');
+            var columns = SplitCsvLine(csvData.Split('\n')[0]);
             foreach (var column in columns)
             {
                 dt.Columns.Add(column.Trim(), typeof(string));
@@ -51,10 +51,10 @@ namespace IncidentReporter.API.Helpers
                 {
                     dt.Rows.Add();
                     int i = 0;
-                    // Cells are split on every comma with no quote handling. A row with more cells
-                    // than columns makes the column indexer throw. A row with fewer cells leaves
-                    // the rest as DBNull.
-                    var cells = row.Split(',');
+                    // Cells are split on commas outside double quotes, and the quotes are removed.
+                    // A row with more cells than columns makes the column indexer throw. A row with
+                    // fewer cells leaves the rest as DBNull.
+                    var cells = SplitCsvLine(row);
                     foreach (string cell in cells)
                     {
                         dt.Rows[dt.Rows.Count - 1][i] = cell.Trim();
@@ -67,6 +67,51 @@ namespace IncidentReporter.API.Helpers
             // throws.
             dt.Rows[0].Delete();
             return dt;
+        }
+
+        private static string[] SplitCsvLine(string line)
+        {
+            var cells = new List<string>();
+            var current = new System.Text.StringBuilder();
+            var inQuotes = false;
+            for (var i = 0; i < line.Length; i++)
+            {
+                var c = line[i];
+                if (inQuotes)
+                {
+                    if (c == '"')
+                    {
+                        if (i + 1 < line.Length && line[i + 1] == '"')
+                        {
+                            current.Append('"');
+                            i++;
+                        }
+                        else
+                        {
+                            inQuotes = false;
+                        }
+                    }
+                    else
+                    {
+                        current.Append(c);
+                    }
+                }
+                else if (c == '"')
+                {
+                    inQuotes = true;
+                }
+                else if (c == ',')
+                {
+                    cells.Add(current.ToString());
+                    current.Clear();
+                }
+                else
+                {
+                    current.Append(c);
+                }
+            }
+            cells.Add(current.ToString());
+            return cells.ToArray();
         }
 
         public static void WriteDataToFile(DataTable dt, string filePath, string sheetName)
@@ -1009,11 +1054,11 @@ namespace IncidentReporter.API.Helpers
         {
             var dataString = new System.Text.StringBuilder();
 
-            // Instruction lines are appended exactly as given, with no separator added, followed
-            // directly by the header line.
+            // Each instruction line is written on its own line, followed directly by the header
+            // line.
             foreach (string instruction in instructionLine)
             {
-                dataString.Append(instruction);
+                dataString.AppendLine(instruction);
             }
 
             var columnNames = dt.Columns.Cast<DataColumn>().Select(column => column.ColumnName);
@@ -1035,9 +1080,9 @@ namespace IncidentReporter.API.Helpers
         {
             var csvData = File.ReadAllText(csvPath).Trim();
             var linesToRemove = (int)importFileType;
-            csvData.Replace("\r\n", "\n");
-            csvData.Replace("\r", "\n");
-            csvData.Replace("\n\n", "\n");
+            csvData = csvData.Replace("\r\n", "\n");
+            csvData = csvData.Replace("\r", "\n");
+            csvData = csvData.Replace("\n\n", "\n");
             var allLines = csvData
                 .Split('\n')
                 .Take(linesToRemove)
