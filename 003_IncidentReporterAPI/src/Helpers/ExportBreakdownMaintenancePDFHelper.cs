@@ -94,13 +94,13 @@ namespace IncidentReporter.API.Helpers
                     new ContentMetaData(){ Placeholder = "ProductLogo", Content = productLogo },
                     new ContentMetaData(){ Placeholder = "ModuleCustomName", Content = moduleCustomName }
                 };
-              contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Organisation", Content = string.IsNullOrWhiteSpace(organisationName) ? "NA" : organisationName });
+              contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Organisation", Content = string.IsNullOrWhiteSpace(organisationName) ? "NA" : HttpUtility.HtmlEncode(organisationName) });
                 contentMetaDataList.Add(new ContentMetaData() { Placeholder = "BreakdownMaintenanceUID", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.Uid) ? "NA" : breakdownMaintenance.Uid });
                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Status", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.BreakdownMaintenanceStatusName) ? "NA" : breakdownMaintenance.BreakdownMaintenanceStatusName });
                 contentMetaDataList.Add(new ContentMetaData() { Placeholder = "DueDateRow", Content = breakdownMaintenance.DueDate.HasValue ? string.Format("<tr><td class='key'>Due Date</td><td class='value'>{0}</td></tr>", breakdownMaintenance.DueDate.Value.ToString("dd-MMM-yyyy")) : string.Empty });
-                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Site", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.SiteName) ? "NA" : breakdownMaintenance.SiteName });
-               contentMetaDataList.Add(new ContentMetaData() { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.CategoryName) ? "NA" : breakdownMaintenance.CategoryName });
-                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "InitiatedByName", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.InitiatedByName) ? "NA" : breakdownMaintenance.InitiatedByName });
+                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Site", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.SiteName) ? "NA" : HttpUtility.HtmlEncode(breakdownMaintenance.SiteName) });
+               contentMetaDataList.Add(new ContentMetaData() { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.CategoryName) ? "NA" : HttpUtility.HtmlEncode(breakdownMaintenance.CategoryName) });
+                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "InitiatedByName", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.InitiatedByName) ? "NA" : HttpUtility.HtmlEncode(breakdownMaintenance.InitiatedByName) });
                 contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Checklist", Content = string.IsNullOrWhiteSpace(checklistHtml) ? string.Empty : checklistHtml });
                 contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Images", Content = string.IsNullOrWhiteSpace(imagesHtml) ? "NA" : imagesHtml });
                contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Videos", Content = string.IsNullOrWhiteSpace(videosHtml) ? "NA" : videosHtml });
@@ -173,7 +173,7 @@ namespace IncidentReporter.API.Helpers
                             {
                                 foreach (var p in pathsArray)
                                 {
-                                    var path = p["Path"]?.ToString() ?? p["Url"]?.ToString() ?? p.ToString();
+                                    var path = p is JObject ? (p["Path"]?.ToString() ?? p["Url"]?.ToString() ?? p.ToString()) : p.ToString();
                                     if (!string.IsNullOrWhiteSpace(path))
                                     {
                                         var fullUrl = $"{mediaServerUrl}{path}".Replace("\\", "/");
@@ -224,7 +224,7 @@ namespace IncidentReporter.API.Helpers
                     {
                         foreach (var f in sectionFilesArray)
                         {
-                            var path = f["Path"]?.ToString() ?? f["Url"]?.ToString() ?? f.ToString();
+                            var path = f is JObject ? (f["Path"]?.ToString() ?? f["Url"]?.ToString() ?? f.ToString()) : f.ToString();
                             if (!string.IsNullOrWhiteSpace(path))
                             {
                                 var fullUrl = $"{mediaServerUrl}{path}".Replace("\\", "/");
