@@ -292,10 +292,10 @@ namespace IncidentReporter.API.Helpers
                     placeholders
                 };
                 var debugJson = JsonConvert.SerializeObject(debugData, Formatting.Indented);
-                // The debug file name comes from replacing every ".pdf" in the output path, not
-                // only the extension; a path without ".pdf" gets the debug JSON written over the
-                // output path itself, before the PDF is produced.
-                File.WriteAllText(outputAbsoluteFilePath.Replace(".pdf", "_DEBUG.json"), debugJson);
+                // The debug file name comes from the output path with only its file extension
+                // replaced by "_DEBUG.json", so it never coincides with the output path itself.
+                var debugFilePath = Path.ChangeExtension(outputAbsoluteFilePath, null) + "_DEBUG.json";
+                File.WriteAllText(debugFilePath, debugJson);
 
                 try
                 {
@@ -310,9 +310,10 @@ namespace IncidentReporter.API.Helpers
                 }
                 finally
                 {
-                    // The temp HTML is removed even when generation throws, so failed exports
-                    // leave no files in the temp folder.
+                    // The temp HTML and the debug file are removed even when generation throws, so
+                    // exports leave no such files behind.
                     if (File.Exists(tempHydratedHtmlPath)) File.Delete(tempHydratedHtmlPath);
+                    if (File.Exists(debugFilePath)) File.Delete(debugFilePath);
                 }
             }
             else
