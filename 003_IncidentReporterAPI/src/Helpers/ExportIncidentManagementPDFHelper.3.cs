@@ -75,7 +75,7 @@ using System.Text;
                     {
                         selectedOptions = new List<CheckOption>();
                     }
-                    derivedValue = !selectedOptions.Any() ? DefaultNaValue : string.Join(", ", selectedOptions.Select(o => WebUtility.HtmlEncode(o.OptionText)));
+                    derivedValue = (selectedOptions == null || !selectedOptions.Any()) ? DefaultNaValue : string.Join(", ", selectedOptions.Select(o => WebUtility.HtmlEncode(o.OptionText)));
                 }
                 else if (string.Equals(c.Type, "select", StringComparison.OrdinalIgnoreCase))
                 {
