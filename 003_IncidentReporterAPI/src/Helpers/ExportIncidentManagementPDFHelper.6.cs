@@ -176,7 +176,7 @@ using System.Text.RegularExpressions;
                     {
                         // Both shapes of array item are accepted: an object with an OptionId, or a
                         // bare string. Any other item never matches.
-                        if (item["OptionId"]?.ToString() == optionId) return true;
+                        if (item.Type == JTokenType.Object && item["OptionId"]?.ToString() == optionId) return true;
                         // Also compare scalar items (some formats store just the op ID)
                         if (item.Type == JTokenType.String && item.ToString() == optionId) return true;
                     }
@@ -442,7 +442,7 @@ using System.Text.RegularExpressions;
                     var selectedParts = new System.Collections.Generic.List<string>();
                     foreach (var s in (JArray)checkValue)
                     {
-                        string optText = s["OptionText"]?.ToString();
+                        string optText = s.Type == JTokenType.Object ? s["OptionText"]?.ToString() : null;
                         // Array items without OptionText are skipped. An array of plain OptionIds
                         // therefore renders as an empty string.
                         if (!string.IsNullOrWhiteSpace(optText)) { selectedParts.Add(optText); continue; }
@@ -607,7 +607,12 @@ using System.Text.RegularExpressions;
                             {
                                 // Merge checks: keep investigation checks, ADD incident checks
                                 // that are not already present (by check Id within the section)
-                                var existingChecks = existing["Checks"] as JArray ?? new JArray();
+                                var existingChecks = existing["Checks"] as JArray;
+                                if (existingChecks == null)
+                                {
+                                    existingChecks = new JArray();
+                                    existing["Checks"] = existingChecks;
+                                }
                                 var incCheks = s["Checks"] as JArray;
                                 if (incCheks != null)
                                 {
