@@ -83,6 +83,10 @@ namespace IncidentReporter.API.Helpers
 
                 if (incidentLevelOfInjuryCheck != null)
                 {
+                    if (backendConfig == null)
+                        backendConfig = new InvestigationCheckConfig { Sections = new List<InvestigationSection>() };
+                    if (backendConfig.Sections == null)
+                        backendConfig.Sections = new List<InvestigationSection>();
                     var standAloneSection = backendConfig.Sections.FirstOrDefault(s =>
                         s.SectionName?.IndexOf("StandAlone", StringComparison.OrdinalIgnoreCase) >= 0);
                     if (standAloneSection == null)
@@ -109,6 +113,10 @@ namespace IncidentReporter.API.Helpers
 
                 if (incidentDescriptionCheck != null)
                 {
+                    if (backendConfig == null)
+                        backendConfig = new InvestigationCheckConfig { Sections = new List<InvestigationSection>() };
+                    if (backendConfig.Sections == null)
+                        backendConfig.Sections = new List<InvestigationSection>();
                     var standAloneSection = backendConfig.Sections.FirstOrDefault(s =>
                         s.SectionName?.IndexOf("StandAlone", StringComparison.OrdinalIgnoreCase) >= 0);
                     if (standAloneSection == null)
@@ -193,7 +201,7 @@ namespace IncidentReporter.API.Helpers
                 new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "InvestigationCategoryName", Content = investigation.InvestigationDetails.InvestigationCategoryName ?? DefaultNaValue },
                 new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "StatusName", Content = investigation.InvestigationDetails.StatusPastTenseName ?? DefaultNaValue },
                 new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "CreatedOn", Content = DAL.Helpers.TimeConverter.LocalTime(investigation.InvestigationDetails.CreatedOn, timeZone).ToString(ConfigurationManager.AppSettings["DATE_FORMAT"]) },
-                new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "ModifiedOn", Content = DAL.Helpers.TimeConverter.LocalTime(investigation.InvestigationDetails.ModifiedOn.Value, timeZone).ToString(ConfigurationManager.AppSettings["DATE_FORMAT"]) },
+                new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "ModifiedOn", Content = investigation.InvestigationDetails.ModifiedOn.HasValue ? DAL.Helpers.TimeConverter.LocalTime(investigation.InvestigationDetails.ModifiedOn.Value, timeZone).ToString(ConfigurationManager.AppSettings["DATE_FORMAT"]) : DefaultNaValue },
 
                 //Organisation banner
                 new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "OrganisationBanner", Content = logoContent ?? ""},
