@@ -431,6 +431,10 @@ namespace IncidentReporter.API.Helpers
             var attachmentKey = Path.Combine("attachments\\incidents\\exports",
                                  $"{fileName}{incidentCode}{".pdf"}");
             var outPutAbsoluteFilePath = Path.Combine(host, attachmentKey);
+            if (File.Exists(outPutAbsoluteFilePath))
+            {
+                File.Delete(outPutAbsoluteFilePath);
+            }
             ExportIncidentPDFHelper.ExportIncidentPDF(incident, organisationBannerRelativePath, outPutAbsoluteFilePath, ticketModuleCustomName, enableReportedByType);
 
             // If rendering failed and no file exists, this read throws, and the upload is never
