@@ -98,13 +98,13 @@ namespace IncidentReporter.API.Helpers
                 {
                     new ContentMetaData { Placeholder = "OrganisationBanner", Content = organisationBanner },
                     new ContentMetaData { Placeholder = "ProductLogo", Content = productLogo },
-                    new ContentMetaData { Placeholder = "ModuleCustomName", Content = moduleCustomName },
-                    new ContentMetaData { Placeholder = "Organisation", Content = string.IsNullOrWhiteSpace(organisationName) ? "NA" : organisationName },
-                    new ContentMetaData { Placeholder = "LastMinuteRiskAssessmentUID", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.Uid) ? "NA" : lastMinuteRiskAssessment.Uid },
-                    new ContentMetaData { Placeholder = "Status", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.LastMinuteRiskAssessmentStatusName) ? "NA" : lastMinuteRiskAssessment.LastMinuteRiskAssessmentStatusName },
-                    new ContentMetaData { Placeholder = "Site", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.SiteName) ? "NA" : lastMinuteRiskAssessment.SiteName },
-                    new ContentMetaData { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.CategoryName) ? "NA" : lastMinuteRiskAssessment.CategoryName },
-                    new ContentMetaData { Placeholder = "InitiatedByName", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.InitiatedByName) ? "NA" : lastMinuteRiskAssessment.InitiatedByName },
+                    new ContentMetaData { Placeholder = "ModuleCustomName", Content = WebUtility.HtmlEncode(moduleCustomName) },
+                    new ContentMetaData { Placeholder = "Organisation", Content = string.IsNullOrWhiteSpace(organisationName) ? "NA" : WebUtility.HtmlEncode(organisationName) },
+                    new ContentMetaData { Placeholder = "LastMinuteRiskAssessmentUID", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.Uid) ? "NA" : WebUtility.HtmlEncode(lastMinuteRiskAssessment.Uid) },
+                    new ContentMetaData { Placeholder = "Status", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.LastMinuteRiskAssessmentStatusName) ? "NA" : WebUtility.HtmlEncode(lastMinuteRiskAssessment.LastMinuteRiskAssessmentStatusName) },
+                    new ContentMetaData { Placeholder = "Site", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.SiteName) ? "NA" : WebUtility.HtmlEncode(lastMinuteRiskAssessment.SiteName) },
+                    new ContentMetaData { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.CategoryName) ? "NA" : WebUtility.HtmlEncode(lastMinuteRiskAssessment.CategoryName) },
+                    new ContentMetaData { Placeholder = "InitiatedByName", Content = string.IsNullOrWhiteSpace(lastMinuteRiskAssessment.InitiatedByName) ? "NA" : WebUtility.HtmlEncode(lastMinuteRiskAssessment.InitiatedByName) },
                     new ContentMetaData { Placeholder = "Checklist", Content = string.IsNullOrWhiteSpace(checklistHtml) ? string.Empty : checklistHtml },
                     new ContentMetaData { Placeholder = "Images", Content = string.IsNullOrWhiteSpace(imagesHtml) ? "NA" : imagesHtml },
                     new ContentMetaData { Placeholder = "Videos", Content = string.IsNullOrWhiteSpace(videosHtml) ? "NA" : videosHtml },
@@ -351,7 +351,9 @@ namespace IncidentReporter.API.Helpers
                         {
                             foreach (JToken fileToken in sectionFiles)
                             {
-                                string filePath = fileToken["Path"]?.ToString() ?? fileToken["Url"]?.ToString();
+                                string filePath = fileToken.Type == JTokenType.Object
+                                    ? fileToken["Path"]?.ToString() ?? fileToken["Url"]?.ToString()
+                                    : fileToken.ToString();
                                 if (string.IsNullOrWhiteSpace(filePath))
                                     continue;
                                 string absoluteUrl = WebUtility.HtmlEncode(string.Format("{0}{1}", mediaServerUrl, filePath).Replace("\\", "/"));
