@@ -205,10 +205,9 @@ namespace IncidentReporter.API.Helpers
                                 {
                                     // Both Path and Url are read first because the token may be an
                                     // object; a bare string token falls through to its own text.
-                                    // Indexing a string token by name may throw rather than return
-                                    // null, and nothing here catches it, so it would reach the
-                                    // outer handler in ExportMocV2PDF and no PDF would be written.
-                                    string relativePath = fileToken["Path"]?.ToString() ?? fileToken["Url"]?.ToString() ?? fileToken.ToString();
+                                    // Only an object token is indexed by name, so a string token
+                                    // is read as its own text.
+                                    string relativePath = (fileToken as JObject)?["Path"]?.ToString() ?? (fileToken as JObject)?["Url"]?.ToString() ?? fileToken.ToString();
                                     if (!string.IsNullOrWhiteSpace(relativePath))
                                     {
                                         string absoluteUrl = string.Format("{0}{1}", mediaServerUrl, relativePath).Replace("\\", "/");
@@ -268,7 +267,7 @@ namespace IncidentReporter.API.Helpers
                     {
                         foreach (JToken fileToken in sectionFiles)
                         {
-                            string relativePath = fileToken["Path"]?.ToString() ?? fileToken["Url"]?.ToString() ?? fileToken.ToString();
+                            string relativePath = (fileToken as JObject)?["Path"]?.ToString() ?? (fileToken as JObject)?["Url"]?.ToString() ?? fileToken.ToString();
                             if (!string.IsNullOrWhiteSpace(relativePath))
                             {
                                 string absoluteUrl = string.Format("{0}{1}", mediaServerUrl, relativePath).Replace("\\", "/");
@@ -380,7 +379,7 @@ namespace IncidentReporter.API.Helpers
                             {
                                 // Unlike the checklist parser, a bare string token gives null here
                                 // and is skipped, so only objects with Path or Url are shown.
-                                string relativePath = fileToken["Path"]?.ToString() ?? fileToken["Url"]?.ToString();
+                                string relativePath = (fileToken as JObject)?["Path"]?.ToString() ?? (fileToken as JObject)?["Url"]?.ToString();
                                 if (!string.IsNullOrWhiteSpace(relativePath))
                                 {
                                     string absoluteUrl = WebUtility.HtmlEncode(string.Format("{0}{1}", mediaServerUrl, relativePath).Replace("\\", "/"));
