@@ -62,13 +62,13 @@ namespace IncidentReporter.API.Helpers
                 new ContentMetaData { Placeholder = "OrganisationBanner", Content = bannerHtmlContent },
                 new ContentMetaData { Placeholder = "PssrProductLogo", Content = productLogo },
                 
-                new ContentMetaData { Placeholder = "PssrUID", Content = pssr.Uid ?? "N/A" },
-                new ContentMetaData { Placeholder = "Status", Content = pssr.PssrState ?? "N/A" },
-                new ContentMetaData { Placeholder = "Site", Content = pssr.SiteName ?? "N/A" },
-                new ContentMetaData { Placeholder = "InitiatedBy", Content = pssr.CreatedByName ?? "N/A" },
-                new ContentMetaData { Placeholder = "Location", Content = pssr.Location ?? "N/A" },
-                new ContentMetaData { Placeholder = "Department", Content = pssr.DepartmentName ?? "N/A" },
-                new ContentMetaData { Placeholder = "MocUID", Content = associatedMoc?.Uid ?? "N/A" },
+                new ContentMetaData { Placeholder = "PssrUID", Content = System.Web.HttpUtility.HtmlEncode(pssr.Uid ?? "N/A") },
+                new ContentMetaData { Placeholder = "Status", Content = System.Web.HttpUtility.HtmlEncode(pssr.PssrState ?? "N/A") },
+                new ContentMetaData { Placeholder = "Site", Content = System.Web.HttpUtility.HtmlEncode(pssr.SiteName ?? "N/A") },
+                new ContentMetaData { Placeholder = "InitiatedBy", Content = System.Web.HttpUtility.HtmlEncode(pssr.CreatedByName ?? "N/A") },
+                new ContentMetaData { Placeholder = "Location", Content = System.Web.HttpUtility.HtmlEncode(pssr.Location ?? "N/A") },
+                new ContentMetaData { Placeholder = "Department", Content = System.Web.HttpUtility.HtmlEncode(pssr.DepartmentName ?? "N/A") },
+                new ContentMetaData { Placeholder = "MocUID", Content = System.Web.HttpUtility.HtmlEncode(associatedMoc?.Uid ?? "N/A") },
                 new ContentMetaData { Placeholder = "Approvers", Content = "N/A" },
                 
                 // Dates
