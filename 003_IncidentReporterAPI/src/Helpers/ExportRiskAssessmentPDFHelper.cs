@@ -154,7 +154,7 @@ namespace IncidentReporter.API.Helpers
                                     // Sub-activity name as bold paragraph
                                     activitiesHtml.AppendFormat("<div style='font-weight:700; font-size:20px; margin-top:15px; margin-left:0px;'>Sub-Activity: {0}</div>", HttpUtility.HtmlEncode(subActivity.Name));
                                 }
-                                var sections = subActivity.Configuration?["Sections"].ToObject<List<RiskAssessmentSection>>();
+                                var sections = subActivity.Configuration?["Sections"]?.ToObject<List<RiskAssessmentSection>>();
                                 _logger.Debug(
                                     "[RiskAssessmentPDF] Processing sub-activity for UID: {Uid}. SubActivityName={SubName}, SectionCount={SecCount}",
                                     exportData.RiskAssessment.Uid,
@@ -206,7 +206,7 @@ namespace IncidentReporter.API.Helpers
                                     activitiesHtml.AppendFormat("<h4>Sub-Activity: {0} (Type: {1})</h4>", HttpUtility.HtmlEncode(subActivity.Name), HttpUtility.HtmlEncode(subActivity.TypeName));
                                 }
 
-                                var sections = subActivity.Configuration?["Sections"].ToObject<List<RiskAssessmentSection>>();
+                                var sections = subActivity.Configuration?["Sections"]?.ToObject<List<RiskAssessmentSection>>();
                                 _logger.Debug(
                                     "[RiskAssessmentPDF] Processing sub-activity for UID: {Uid}. SubActivityName={SubName}, SectionCount={SecCount}",
                                     exportData.RiskAssessment.Uid,
@@ -340,19 +340,19 @@ namespace IncidentReporter.API.Helpers
                 new ContentMetaData { Placeholder = "OrganisationBanner", Content = organisationBanner },
                 new ContentMetaData { Placeholder = "ProductLogo", Content = productLogo ?? string.Empty },
                 new ContentMetaData { Placeholder = "UID", Content = exportData.RiskAssessment.Uid ?? DefaultNaValue },
-                new ContentMetaData { Placeholder = "Title", Content = exportData.RiskAssessment.Title ?? DefaultNaValue },
-                new ContentMetaData { Placeholder = "DocumentNumber", Content = exportData.RiskAssessment.DocumentNumber ?? DefaultNaValue },
-                new ContentMetaData { Placeholder = "Department", Content = exportData.RiskAssessment.DepartmentName ?? DefaultNaValue},
-                new ContentMetaData { Placeholder = "Company", Content = exportData.RiskAssessment.CompanyName ?? DefaultNaValue },
-                new ContentMetaData { Placeholder = "SiteName", Content = exportData.RiskAssessment.SiteName ?? DefaultNaValue },
+                new ContentMetaData { Placeholder = "Title", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.Title ?? DefaultNaValue) },
+                new ContentMetaData { Placeholder = "DocumentNumber", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.DocumentNumber ?? DefaultNaValue) },
+                new ContentMetaData { Placeholder = "Department", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.DepartmentName ?? DefaultNaValue)},
+                new ContentMetaData { Placeholder = "Company", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.CompanyName ?? DefaultNaValue) },
+                new ContentMetaData { Placeholder = "SiteName", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.SiteName ?? DefaultNaValue) },
                 new ContentMetaData { Placeholder = "RiskAssessmentType", Content = exportData.RiskAssessment.RiskAssessmentTypeName ?? DefaultNaValue },
                 new ContentMetaData { Placeholder = "Status", Content = exportData.RiskAssessment.RiskAssessmentStatusName ?? DefaultNaValue },
                 new ContentMetaData { Placeholder = "NextRevisionDate", Content = exportData.RiskAssessment.NextRevisionDate?.ToString("dd-MMM-yyyy") ?? DefaultNaValue },
                 new ContentMetaData { Placeholder = "RevisionNumber", Content = exportData.RiskAssessment.RevisionNumber?.ToString() ?? DefaultNaValue },
-                new ContentMetaData { Placeholder = "CreatedBy", Content = exportData.RiskAssessment.CreatedByName ?? DefaultNaValue },
+                new ContentMetaData { Placeholder = "CreatedBy", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.CreatedByName ?? DefaultNaValue) },
                 new ContentMetaData { Placeholder = "CreatedOn", Content = exportData.RiskAssessment.CreatedOn.ToString("dd-MMM-yyyy hh:mm:ss tt") },
                 new ContentMetaData { Placeholder = "ModifiedOn", Content = exportData.RiskAssessment.ModifiedOn.ToString("dd-MMM-yyyy hh:mm:ss tt") },
-                new ContentMetaData { Placeholder = "ApprovedByName", Content = exportData.RiskAssessment.ApprovedByNames ?? DefaultNaValue },
+                new ContentMetaData { Placeholder = "ApprovedByName", Content = HttpUtility.HtmlEncode(exportData.RiskAssessment.ApprovedByNames ?? DefaultNaValue) },
                 new ContentMetaData { Placeholder = "PublishedDate", Content = exportData.RiskAssessment.PublishedDate?.ToString("dd-MMM-yyyy hh:mm:ss tt") ?? DefaultNaValue },
                 new ContentMetaData { Placeholder = "Activities", Content = activitiesHtml.ToString() },
                 new ContentMetaData { Placeholder = "AttachmentAudios", Content = string.IsNullOrWhiteSpace(attachmentsAudioHtml) ? DefaultNaValue : attachmentsAudioHtml },
@@ -448,7 +448,7 @@ namespace IncidentReporter.API.Helpers
                         string imgPath = HttpUtility.HtmlEncode($"{mediaServerUrl}{check.Value}".Replace("\\", "/"));
                         cellValue = $"<div style='text-align:center;'><a href='{imgPath}' target='_blank'><img src='{imgPath}' alt='Image' style='width:100%; height:auto;' class='image-grid'></a></div>";
                     }
-                    else cellValue = ResolveRiskAssessmentCheckValue(check);
+                    else cellValue = ResolveRiskAssessmentCheckValue(check, userIdNameMap);
 
                     sb.Append("<tr>");
                     if (check != null && !string.IsNullOrWhiteSpace(check.Check))
