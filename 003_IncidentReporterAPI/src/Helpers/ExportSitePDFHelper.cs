@@ -50,7 +50,7 @@ namespace IncidentReporter.API.Helpers
             {
                 // Without a banner image the organisation name is shown as a heading instead,
                 // encoded because it is inserted as HTML.
-                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}<h2>";
+                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}</h2>";
             }
 
             var callToActionText = string.Empty;
