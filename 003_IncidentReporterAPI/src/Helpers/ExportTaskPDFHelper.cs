@@ -178,7 +178,7 @@ namespace IncidentReporter.API.Helpers
 
             var pdfMetaData = new List<ContentMetaData>
             {
-                new ContentMetaData { Placeholder = "ModuleName", Content = taskModuleCustomName },
+                new ContentMetaData { Placeholder = "ModuleName", Content = WebUtility.HtmlEncode(taskModuleCustomName) },
                 new ContentMetaData { Placeholder = "OrganisationBanner", Content = bannerImageHtml },
                 new ContentMetaData { Placeholder = "TaskProductLogo", Content = productLogoPath }
             };
