@@ -45,8 +45,8 @@ namespace IncidentReporter.API.Helpers
             else
             {
                 // Without a banner image the organisation name stands in as a heading; it is
-                // inserted as raw HTML.
-                organisationBannerHtml = $"<h2>{organisationName}</h2>";
+                // HTML-encoded before insertion.
+                organisationBannerHtml = $"<h2>{System.Net.WebUtility.HtmlEncode(organisationName)}</h2>";
             }
             userQrImageHtml = $"<img src='{qrImageUrl}' alt='User QR Code' class='qr-code' />";
 
