@@ -22,8 +22,8 @@ namespace IncidentReporter.API.Helpers
         private HttpClient CreateClient()
         {
             var client = new HttpClient();
-            // Each call creates a new client that sends the API key header. The client is never
-            // disposed.
+            // Each call creates a new client that sends the API key header. The caller disposes
+            // the client.
             client.DefaultRequestHeaders.Add("x-api-key", _apiKey);
             return client;
         }
@@ -98,25 +98,27 @@ namespace IncidentReporter.API.Helpers
                     // receives.
                     content.Add(fileContent, "groupPhoto", fileName);
 
-                    var client = CreateClient();
-                    _logger.Info($"Calling POST {_baseUrl}/recognize with groupPhoto: {fileName}");
-                    var response = await client.PostAsync($"{_baseUrl}/recognize", content);
-
-                    _logger.Info($"Response StatusCode: {response.StatusCode}");
-                    // A non-success status throws here, so the error branch below never runs.
-                    // Failures reach the catch and return null.
-                    response.EnsureSuccessStatusCode();
-
-                    if (response.IsSuccessStatusCode)
+                    using (var client = CreateClient())
                     {
-                        var resultJson = await response.Content.ReadAsStringAsync();
-                        _logger.Info($"Recognize Faces Success Response Content: {resultJson}");
-                        return resultJson;
-                    }
+                        _logger.Info($"Calling POST {_baseUrl}/recognize with groupPhoto: {fileName}");
+                        var response = await client.PostAsync($"{_baseUrl}/recognize", content);
 
-                    var resultError = await response.Content.ReadAsStringAsync();
-                    _logger.Error($"Cannot recognize face from photo. Error Response: {resultError}, StatusCode: {response.StatusCode}");
-                    return null;
+                        _logger.Info($"Response StatusCode: {response.StatusCode}");
+                        // A non-success status throws here, so the error branch below never runs.
+                        // Failures reach the catch and return null.
+                        response.EnsureSuccessStatusCode();
+
+                        if (response.IsSuccessStatusCode)
+                        {
+                            var resultJson = await response.Content.ReadAsStringAsync();
+                            _logger.Info($"Recognize Faces Success Response Content: {resultJson}");
+                            return resultJson;
+                        }
+
+                        var resultError = await response.Content.ReadAsStringAsync();
+                        _logger.Error($"Cannot recognize face from photo. Error Response: {resultError}, StatusCode: {response.StatusCode}");
+                        return null;
+                    }
                 }
             }
             catch (Exception ex)
