@@ -183,7 +183,7 @@ namespace IncidentReporter.API.Helpers
                     string id = chk["Id"]?.ToString();
                     if (string.IsNullOrWhiteSpace(id)) continue;
                     entry.Checks[id] = chk;
-                    result.AllChecks[id] = chk;
+                    result.AllChecks[sectionId + "_" + id] = chk;
                 }
                 entry.ChecksOrdered = checksArray.ToList();
 
@@ -484,10 +484,7 @@ namespace IncidentReporter.API.Helpers
                     string propKey = "check_" + cNum;
                     string cellValue = rowCheck[propKey]?.ToString() ?? string.Empty;
 
-                    // If cellValue already contains our safe HTML links, preserve it raw
-                    if (cellValue.Contains("<a ") || cellValue.Contains("<img"))
-                        return m.Groups[1].Value + cellValue + m.Groups[6].Value;
-
+                    // Stored cell values are plain text, so markup in them is encoded like any other value
                     return m.Groups[1].Value + HtmlEncode(cellValue) + m.Groups[6].Value;
                 }, RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
