@@ -62,6 +62,11 @@ namespace IncidentReporter.API.Helpers
                     {
                         itemNameValue = GetCheckValue(check);
                     }
+                    else if (string.IsNullOrEmpty(itemIdValue)
+                        && string.Equals(checkName, ItemIdCheck, System.StringComparison.OrdinalIgnoreCase))
+                    {
+                        itemIdValue = GetCheckValue(check);
+                    }
                 }
             }
 
