@@ -383,7 +383,7 @@ namespace IncidentReporter.API.Helpers
                     continue;
                 }
 
-                JToken layoutMetadataToken = check["LayoutMetadata"];
+                JToken layoutMetadataToken = check["LayoutMetadata"] as JObject;
                 // The fallback row is the count of object checks seen so far, whether or not they
                 // had a RowNumber. Example: checks with RowNumber 1, none, and none land in rows
                 // 1, 1 and 2.
@@ -405,7 +405,7 @@ namespace IncidentReporter.API.Helpers
                 // int.MaxValue. Ties are broken by the Id string, which compares ordinally per
                 // culture, not numerically ("10" sorts before "9").
                 List<int> orderedIndexes = rowEntry.Value
-                    .OrderBy(index => (checks[index] as JObject)?["LayoutMetadata"]?["ColumnOrder"]?.Value<int?>() ?? int.MaxValue)
+                    .OrderBy(index => ((checks[index] as JObject)?["LayoutMetadata"] as JObject)?["ColumnOrder"]?.Value<int?>() ?? int.MaxValue)
                     .ThenBy(index => (checks[index] as JObject)?["Id"]?.ToString() ?? string.Empty)
                     .ToList();
 
@@ -498,9 +498,9 @@ namespace IncidentReporter.API.Helpers
                     ["RawValueText"] = checkObj["RawValueText"] ?? string.Empty,
                     ["Value"] = CloneToken(checkObj["Value"]) ?? JValue.CreateNull(),
                     ["IsMandatory"] = checkObj["IsMandatory"] ?? false,
-                    ["RowNumber"] = checkObj["LayoutMetadata"]?["RowNumber"] ?? null,
-                    ["ColumnOrder"] = checkObj["LayoutMetadata"]?["ColumnOrder"] ?? null,
-                    ["WidthPercentage"] = checkObj["LayoutMetadata"]?["WidthPercentage"] ?? null
+                    ["RowNumber"] = (checkObj["LayoutMetadata"] as JObject)?["RowNumber"] ?? null,
+                    ["ColumnOrder"] = (checkObj["LayoutMetadata"] as JObject)?["ColumnOrder"] ?? null,
+                    ["WidthPercentage"] = (checkObj["LayoutMetadata"] as JObject)?["WidthPercentage"] ?? null
                 });
             }
 
@@ -706,10 +706,10 @@ namespace IncidentReporter.API.Helpers
                 return string.Empty;
             }
 
-            JToken checkConfig = check["CheckConfiguration"]?["ModuleAssociationConfiguration"];
+            JToken checkConfig = (check["CheckConfiguration"] as JObject)?["ModuleAssociationConfiguration"] as JObject;
             if (checkConfig == null)
             {
-                checkConfig = check["CheckConfiguration"]?["moduleAssociationConfiguration"];
+                checkConfig = (check["CheckConfiguration"] as JObject)?["moduleAssociationConfiguration"] as JObject;
             }
 
             // Both camel and Pascal casing of the config and of targetModuleId are accepted. A
