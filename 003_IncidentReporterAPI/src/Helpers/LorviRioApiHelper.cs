@@ -42,11 +42,16 @@ namespace IncidentReporter.API.Helpers
             }
             catch (HttpRequestException)
             {
-                // This falls back to the raw body when there is no "detail" field; a body that is
-                // not JSON throws a parsing error from inside the catch instead.
-                string message = JsonConvert.DeserializeObject<JObject>(content)?["detail"]?.ToString() ?? content;
-                throw new LorviRioApiException(response.StatusCode, message);
+                throw new LorviRioApiException(response.StatusCode, DetailOrBody(content));
             }
+        }
+
+        // The "detail" field of an error body, or the raw body when it has none or is not a JSON
+        // object.
+        private static string DetailOrBody(string body)
+        {
+            try { return JsonConvert.DeserializeObject<JObject>(body)?["detail"]?.ToString() ?? body; }
+            catch (JsonException) { return body; }
         }
         public static async Task<T> PostAsync<T>(string url, object data)
         {
@@ -68,8 +73,7 @@ namespace IncidentReporter.API.Helpers
             }
             catch (HttpRequestException)
             {
-                var message = JsonConvert.DeserializeObject<JObject>(result)?["detail"]?.ToString() ?? result;
-                throw new LorviRioApiException(response.StatusCode, message);
+                throw new LorviRioApiException(response.StatusCode, DetailOrBody(result));
             }
         }
         public static async Task<T> PutAsync<T>(string url, object data)
@@ -90,8 +94,7 @@ namespace IncidentReporter.API.Helpers
             }
             catch (HttpRequestException)
             {
-                var message = JsonConvert.DeserializeObject<JObject>(result)?["detail"]?.ToString() ?? result;
-                throw new LorviRioApiException(response.StatusCode, message);
+                throw new LorviRioApiException(response.StatusCode, DetailOrBody(result));
             }
         }
         public static async Task<T> DeleteAsync<T>(string url)
@@ -105,8 +108,7 @@ namespace IncidentReporter.API.Helpers
             }
             catch (HttpRequestException)
             {
-                string message = JsonConvert.DeserializeObject<JObject>(content)?["detail"]?.ToString() ?? content;
-                throw new LorviRioApiException(response.StatusCode, message);
+                throw new LorviRioApiException(response.StatusCode, DetailOrBody(content));
             }
         }
     }
