@@ -56,6 +56,12 @@ namespace IncidentReporter.API.Helpers
             }
 
             var trimmed = name.Trim();
+            var trimmedId = ResolveExact(trimmed);
+            if (trimmedId.HasValue)
+            {
+                return trimmedId;
+            }
+
             // Probed in this order, so adding a suffix wins over stripping one: "DGField" tries
             // "DGFields" before "DGField" without its "s".
             var variants = new[]
