@@ -74,7 +74,7 @@ namespace IncidentReporter.API.Helpers
                     .ToList();
 
                 // Extract checks from Sections wrapper if present (edit payload), else use root array
-                JToken sectionsToken = sectionsJson?["Sections"] ?? sectionsJson;
+                JToken sectionsToken = (sectionsJson as JObject)?["Sections"] ?? sectionsJson;
 
                 // The check list is built once per save and shared by every config, so each config
                 // only filters it and never re-reads the JSON.
