@@ -960,8 +960,8 @@ namespace IncidentReporter.API.Helpers
             var physicalPath = Path.Combine(ConfigurationManager.AppSettings["EXPORTS_FOLDER"], string.Format("PTW_{0}_{1}.pdf", ptw.PermitToWorkUId, Guid.NewGuid()));
             var virtualPath = Path.Combine(basepath, physicalPath);
 
-            // Rebuilds the grouping that ExportPtwPDF needs from the permit itself. The (string)
-            // cast throws if a check value is present but not a string. No org preference is
+            // Rebuilds the grouping that ExportPtwPDF needs from the permit itself. Check values
+            // are passed on as they are, numbers included. No org preference is
             // passed, so the users involved rows are left out.
             var sectionsGroupedByJobType = ptw.JobTypes.Select(jobType => new JobTypeSectionsDTO
             {
@@ -977,7 +977,7 @@ namespace IncidentReporter.API.Helpers
                             Id = check.Id,
                             Check = check.Check,
                             Type = check.Type,
-                            Value = (string)check.Value,
+                            Value = check.Value,
                             IsMandatory = check.IsMandatory
                         }).ToList()
                     }).ToList()
