@@ -154,7 +154,7 @@ namespace IncidentReporter.API.Helpers
                         // The stored value is a JSON array of selected options; a null value is
                         // treated as an empty selection and unparsable JSON leaves every box
                         // unchecked instead of failing the export.
-                        selectedOptions = JsonConvert.DeserializeObject<List<CheckOption>>(field.Value?.ToString() ?? "[]");
+                        selectedOptions = JsonConvert.DeserializeObject<List<CheckOption>>(field.Value?.ToString() ?? "[]") ?? new List<CheckOption>();
                     }
                     catch { selectedOptions = new List<CheckOption>(); }
                     if (field.CheckOptions != null && field.CheckOptions.Any())
