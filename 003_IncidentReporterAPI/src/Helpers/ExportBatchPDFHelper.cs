@@ -48,7 +48,7 @@ namespace IncidentReporter.API.Helpers
             {
                 // Falls back to the organisation name as a heading when no banner path is given,
                 // even for a blank name.
-                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}<h2>";
+                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}</h2>";
             }
 
             var callToActionText = "Scan the QR Code to access this course batch";
