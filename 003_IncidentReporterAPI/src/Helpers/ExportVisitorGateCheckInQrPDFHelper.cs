@@ -53,7 +53,7 @@ namespace IncidentReporter.API.Helpers
             else
             {
                 // With no banner path, the organisation name is shown as an encoded heading.
-                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}<h2>";
+                organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}</h2>";
             }
 
             // Kept after the join above; the join already normalised slashes, so this changes only
