@@ -43,8 +43,8 @@ namespace IncidentReporter.API.Helpers
             else
             {
                 // Without a banner image the organisation name is shown as a heading instead and
-                // goes into the markup unescaped.
-                organisationBannerHtml = $"<h2>{organisationName}</h2>";
+                // is HTML-encoded before insertion.
+                organisationBannerHtml = $"<h2>{HttpUtility.HtmlEncode(organisationName)}</h2>";
             }
 
             // 3. Set final content into content data model
