@@ -59,7 +59,7 @@ public class InspectionV2PDFHelper
         }
         else
         {
-            organisationBanner = $"<h2>{organisationName}</h2>";
+            organisationBanner = $"<h2>{WebUtility.HtmlEncode(organisationName)}</h2>";
         }
         #endregion
 
