@@ -92,7 +92,7 @@ namespace IncidentReporter.API.Helpers
                 {
                    new ContentMetaData(){ Placeholder = "OrganisationBanner", Content = organisationBannerHTML },
                     new ContentMetaData(){ Placeholder = "ProductLogo", Content = productLogo },
-                    new ContentMetaData(){ Placeholder = "ModuleCustomName", Content = moduleCustomName }
+                    new ContentMetaData(){ Placeholder = "ModuleCustomName", Content = HttpUtility.HtmlEncode(moduleCustomName) }
                 };
               contentMetaDataList.Add(new ContentMetaData() { Placeholder = "Organisation", Content = string.IsNullOrWhiteSpace(organisationName) ? "NA" : HttpUtility.HtmlEncode(organisationName) });
                 contentMetaDataList.Add(new ContentMetaData() { Placeholder = "BreakdownMaintenanceUID", Content = string.IsNullOrWhiteSpace(breakdownMaintenance.Uid) ? "NA" : breakdownMaintenance.Uid });
