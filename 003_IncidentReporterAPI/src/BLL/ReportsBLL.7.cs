@@ -161,7 +161,7 @@ namespace IncidentReporter.API.BLL
                         var divRawData = data.Where(d => 
                             d.Date.HasValue && 
                             d.Date.Value.Date >= period.From.Date && 
-                            d.Date.Value.Date <= period.To.Date && 
+                            (frequencyType == "Weekly" && period != timeline[timeline.Count - 1] ? d.Date.Value.Date < period.To.Date : d.Date.Value.Date <= period.To.Date) && 
                             d.DivisionId == div.Id
                         ).ToList();
 
