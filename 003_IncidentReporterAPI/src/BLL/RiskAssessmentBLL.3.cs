@@ -381,6 +381,11 @@ namespace IncidentReporter.API.BLL
                 response.Status = ResponseStatus.Error;
                 _logger.Error(ex);
             }
+            finally
+            {
+                // Closing the connection rolls back any transaction that was not committed.
+                _conn.Close();
+            }
 
             return response;
         }
