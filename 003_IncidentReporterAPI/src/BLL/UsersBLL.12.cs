@@ -606,6 +606,7 @@ namespace IncidentReporter.API.BLL
 
 
                     transaction.Commit();
+                    transaction = null;
 
                     if (regRequest.ShowAllIncidents != null)
                     {
