@@ -41,7 +41,7 @@ namespace IncidentReporter.API.Helpers
 
             // Special handling for HEIC images
             // Note: DateStamper is not applied here
-            if (Path.GetExtension(relativeDbPath) == ".heic")
+            if (string.Equals(Path.GetExtension(relativeDbPath), ".heic", StringComparison.OrdinalIgnoreCase))
             {
                 return SaveHeicAsPng(uploadedfile, relativeDbPath);
             }
@@ -116,7 +116,7 @@ namespace IncidentReporter.API.Helpers
             string relativeDbPath = Path.Combine(baseFolder, attachment.FileUniqueName);
 
             // Special handling for HEIC images
-            if (Path.GetExtension(relativeDbPath) == ".heic")
+            if (string.Equals(Path.GetExtension(relativeDbPath), ".heic", StringComparison.OrdinalIgnoreCase))
             {
                 return SaveHeicAsPng(attachment.File, relativeDbPath);
             }
