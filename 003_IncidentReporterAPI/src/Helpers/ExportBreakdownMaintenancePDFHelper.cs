@@ -319,7 +319,7 @@ namespace IncidentReporter.API.Helpers
                         {
                             foreach (var f in filesArray)
                             {
-                                var path = f["Path"]?.ToString() ?? f["Url"]?.ToString();
+                                var path = f is JObject ? (f["Path"]?.ToString() ?? f["Url"]?.ToString()) : f.ToString();
                                 if (!string.IsNullOrWhiteSpace(path))
                                 {
                                     var fullUrl = HttpUtility.HtmlAttributeEncode($"{mediaServerUrl}{path}".Replace("\\", "/"));
