@@ -226,6 +226,12 @@ namespace IncidentReporter.API.BLL
                     ConnectionCreds = asset.ConnectionCreds,
                     ModelClasses = asset.ModelClasses
                 };
+                if (asset.LocationId == null || !asset.LocationId.Any() || asset.DivisionId == null || !asset.DivisionId.Any())
+                {
+                    response.Message = "Location and division are required.";
+                    response.Status = ResponseStatus.Error;
+                    return response;
+                }
                 LorviRioApiResponse apiResponse = await LorviRioApiHelper.PutAsync<LorviRioApiResponse>($"{ConfigurationManager.AppSettings["LORVIRIO_API_URL"]}/asset/{assetId}", apiRequest);
                 if (apiResponse.Id > 0) {
                     LorviRioAssetDBO dbRequest = new LorviRioAssetDBO
