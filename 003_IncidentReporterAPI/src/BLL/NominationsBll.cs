@@ -269,7 +269,14 @@ namespace IncidentReporter.API.BLL
 
                 // The same submitted notification is reused for updates. It is only sent when the
                 // chosen status is named "Nominated".
-                await SendNominationSubmittedNotification(request, currentUserId, nominationId, orgId).ConfigureAwait(false);
+                try
+                {
+                    await SendNominationSubmittedNotification(request, currentUserId, nominationId, orgId).ConfigureAwait(false);
+                }
+                catch (Exception notifyEx)
+                {
+                    LogError(notifyEx, null, nameof(UpdateNominationsByIdAsync));
+                }
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Nomination updated successfully.";
