@@ -387,6 +387,7 @@ namespace IncidentReporter.API.BLL
                 int ticketModuleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Tickets");
                 await UpdateAssociatedTaskStatus(existing, orgId, ticketModuleId, transaction);
                 transaction.Commit();
+                transaction = null;
 
                 _repo.CreateIncidentHistory(new IncidentHistoryDBO
                 {
