@@ -309,6 +309,7 @@ namespace IncidentReporter.API.BLL
                 await conn.OpenAsync().ConfigureAwait(false);
                 using (var transaction = conn.BeginTransaction())
                 {
+                    bool committed = false;
                     try
                     {
                         // OrganisationId, LocationId, UserId and DivisionId are read with .Value
@@ -369,14 +370,14 @@ namespace IncidentReporter.API.BLL
                         await CreateApproversAsync(record.Id, orgId, incident.LocationId.Value, signedRoleIds, currentUserId, repo, transaction).ConfigureAwait(false);
                         // Notifications go out only after the commit, so they never describe a FIR
                         // that was rolled back. If sending fails after the commit, the rows
-                        // remain, and the catch still calls Rollback on a transaction that has
-                        // already been committed.
+                        // remain and the catch does not roll back.
                         transaction.Commit();
+                        committed = true;
                         await incidentManagementBLL.SendIncidentStatusUpdateNotificationsAsync(record.Id, orgId).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
-                        transaction.Rollback();
+                        if (!committed) transaction.Rollback();
                         LogError(ex, null, "CreateFirBasedOnTicketDetails");
                         throw;
                     }
