@@ -625,6 +625,7 @@ request.WorkPermitClosureChecks != null
                 // The comment is added after the commit, so a failed comment still leaves the
                 // permit updated but returns Error.
                 transaction.Commit();
+                transaction = null;
 
 
                 if (request.CommentRequest != null)
