@@ -334,6 +334,7 @@ namespace IncidentReporter.API.BLL
 
                 // ----------- Step 7)----------- Commit DB Transaction
                 tran.Commit();
+                tran = null;
 
                 // ----------- Step 8)----------- Post-commit: Notifications & Events
                 PublishWorkPermitV2NotificationEvents(
@@ -379,8 +380,8 @@ namespace IncidentReporter.API.BLL
             }
             catch (Exception ex)
             {
-                // If the exception happens after commit, for example while publishing events, a
-                // rollback call on a committed transaction can throw inside this catch.
+                // After the commit tran is null, so an exception while publishing events skips
+                // the rollback.
                 tran?.Rollback();
                 LogError(ex, callerName: "CreateWorkPermitV2Async");
                 response.Status = ResponseStatus.Error;
