@@ -340,6 +340,7 @@ namespace IncidentReporter.API.BLL
                 // Notifications are sent only after the commit, so users are never told about a
                 // permit that was rolled back.
                 transaction.Commit();
+                transaction = null;
 
                 PublishWorkPermitV2NonTelmevoUserNotifications(userNotificationItem, request.StartTrigger, request.Checks, orgId, workPermitId, organisation, moduleId);
 
