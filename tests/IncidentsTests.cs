@@ -38,6 +38,11 @@ namespace IncidentReporter.Tests
             Assert.True((string)read.Body?["Status"] == "Success", "GET ticket: " + TestEnv.Show(read));
             Assert.Equal(description, (string)read.Body["Data"]["Incident"]["IncidentDescription"]);
 
+            // A ticket export that asks for the Description column alone writes the file.
+            var csv = await TestEnv.CallApi(HttpMethod.Post, "ExportIncidents", new { OrgId = new[] { s.OrgId }, Column = new[] { "IncidentUid", "Description" } }, s.Token);
+            string csvPath = (string)csv.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True((string)csv.Body?["Status"] == "Success" && csvPath != null && File.Exists(Path.Combine(TestEnv.Root, "out", "site", csvPath)), "POST ExportIncidents: " + TestEnv.Show(csv));
+
             var resolved = await TestEnv.CallApi(HttpMethod.Put, org + "/Incidents/" + id, new { IncidentStatusId = resolvedId, Comments = "Cleaned up" }, s.Token);
             Assert.True((string)resolved.Body?["Status"] == "Success", "PUT ticket: " + TestEnv.Show(resolved));
             var reread = await TestEnv.CallApi(HttpMethod.Get, org + "/Incidents/" + id, null, s.Token);
