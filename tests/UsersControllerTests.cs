@@ -14,8 +14,9 @@ namespace IncidentReporter.Tests
         /// The owner of a paying organisation (an invoice running today, its preferences; no organisation settings, which
         /// are optional) lists its users while of no company, adds a contractor company (POST Contractors: no company
         /// type) and a user of it with a site and an access-control role, who is mailed by the sender (004); the user is
-        /// listed, read, changed, gets a QR code PDF, is deleted and then no longer found; a user without a company is
-        /// refused.
+        /// listed, read, changed, updated as a portal user without a site list (keeping its site), gets a QR code PDF, is
+        /// deleted and then no longer found; a user without a company is refused; a users CSV whose quoted address holds a
+        /// comma is imported (the package allows web portal users).
         /// </summary>
         [Fact]
         public async Task UserIsCreatedListedChangedAndDeleted()
@@ -23,6 +24,7 @@ namespace IncidentReporter.Tests
             var s = OrgSetupSession.Create("Users", "Companies");
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("INSERT INTO packages (name) VALUES ('Users " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
+                                 "INSERT INTO package_features (package_id, feature_id, feature_threshold, enabled) VALUES (@p, 2, '10', 1); " +
                                  "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
                                  "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId + "; " +
                                  "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, preferences, page_flags) VALUES (" + s.OrgId + ", '[]', '[]')", db).ExecuteNonQuery();
@@ -58,6 +60,12 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT AddAllUserTypes: " + TestEnv.Show(changed));
             var read = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id, null, s.Token);
             Assert.True((string)read.Body.SelectToken("$.Data.UserOrganisation.FirstName") == "Leo", "GET Users/{userId}: " + TestEnv.Show(read));
+            // A portal-user update that leaves IncidentSites out keeps the user's site.
+            var kept = await TestEnv.CallApi(HttpMethod.Put, "Organisations/" + s.OrgId + "/PortalUsers/" + id,
+                new { FirstName = "Leo", LastName = "Hand " + tag, Email = "lee." + tag + "@example.test", CountryCode = "+44", MobileNumber = mobile }, s.Token);
+            Assert.True((string)kept.Body?["Status"] == "Success", "PUT PortalUsers without IncidentSites: " + TestEnv.Show(kept));
+            var sites = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id + "/incidentsites", null, s.Token);
+            Assert.True(sites.Body?.SelectTokens("$.Data..Id").Any(x => (int)x == s.SiteA) == true, "GET incidentsites after PUT PortalUsers: " + TestEnv.Show(sites));
 
             var qr = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/User/" + id + "/QrcodeFile", null, s.Token);
             string file = (string)qr.Body.SelectToken("$.Data.ExportResponse.FilePath");
@@ -72,6 +80,15 @@ namespace IncidentReporter.Tests
             var companyless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes",
                 new { FirstName = "Ann", LastName = "Other", Email = "ann." + tag + "@example.test", RoleIds = new[] { 2 } }, s.Token);
             Assert.True((string)companyless.Body.SelectToken("$.Data.error") == "Company Id is required", "POST AddAllUserTypes without a company: " + TestEnv.Show(companyless));
+
+            // A users CSV (twelve instruction lines, then the header) whose quoted address holds a comma imports it whole.
+            string csv = string.Concat(Enumerable.Repeat("Instructions\n", 12)) + "First Name,Last Name,Email ID,Country Code,Company Name,Address,Mobile number,User Type\n" +
+                "Dee,Dock " + tag + ",dee." + tag + "@example.test,+44,Hand Ltd,\"1 Dock Road, Leeds\",77006" + new Random().Next(10000, 99999) + ",Employee\n";
+            var imported = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/ImportUsers",
+                (Func<HttpContent>)(() => new MultipartFormDataContent { { new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(csv)), "file", "users.csv" } }), s.Token);
+            Assert.True((string)imported.Body?["Status"] == "Success" && imported.Body.SelectToken("$.Data.UserIds")?.Count() == 1, "POST ImportUsers: " + TestEnv.Show(imported));
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal("1 Dock Road, Leeds", (string)new MySqlCommand("SELECT address FROM users WHERE id = " + (int)imported.Body["Data"]["UserIds"][0], db).ExecuteScalar());
 
             // The owner, an owner of a second organisation too (no route adds a signed-up user to another one), lists the users of both at once.
             var s2 = OrgSetupSession.Create("Users");
