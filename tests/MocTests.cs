@@ -12,8 +12,9 @@ namespace IncidentReporter.Tests
     public class MocTests
     {
         // A management-of-change request is raised in a new MOC type for an approver (the approvers' notice goes to the
-        // queue), listed, read, sent back for clarification, changed with the clarification answered, approved, exported
-        // to a spreadsheet and deleted by a signed-in user with MOC rights; a request of an unknown type answers an error.
+        // queue), listed, counted for the organisation's date (sent as UTC), read, sent back for clarification, changed with
+        // the clarification answered, approved, exported to a spreadsheet and deleted by a signed-in user with MOC rights; a
+        // request of an unknown type answers an error.
         [Fact]
         public async Task MocIsRaisedClarifiedApprovedExportedAndDeleted()
         {
@@ -70,6 +71,9 @@ namespace IncidentReporter.Tests
 
             var list = await TestEnv.CallApi(HttpMethod.Post, org + "ManagementOfChangeList", new { PageNumber = 1, PageLimit = 10 }, s.Token);
             Assert.True(list.Body?.ToString().Contains(uid) == true, "POST ManagementOfChangeList: " + TestEnv.Show(list));
+            string today = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Asia/Kolkata").ToString("yyyy-MM-dd");
+            var counted = await TestEnv.CallApi(HttpMethod.Post, org + "ManagementOfChangeList/Counts", new { SiteIds = new[] { s.SiteA }, FromDate = today + "T00:00:00Z", ToDate = today + "T00:00:00Z" }, s.Token);
+            Assert.True((string)counted.Body?["Status"] == "Success" && (int?)counted.Body.SelectToken("$.Data.TotalMocAggregated") == 1, "POST ManagementOfChangeList/Counts with UTC dates: " + TestEnv.Show(counted));
             var read = await TestEnv.CallApi(HttpMethod.Get, org + "ManagementOfChange/" + id, null, s.Token);
             Assert.True((string)read.Body?["Status"] == "Success" && read.Body.ToString().Contains("Affects safety"), "GET ManagementOfChange: " + TestEnv.Show(read));
 
