@@ -500,20 +500,11 @@ namespace IncidentReporter.API.BLL
 
                 // Authorization guard: if the caller supplied no site filter, default to
                 // all sites that the requesting user has access to in their current organisation.
-                if (filters.SiteIds == null || !filters.SiteIds.Any())
+                if (!ScopeToAccessibleSites(orgId, filters))
                 {
-                    var incidentsRepo = new IncidentsRepo(_conn);
-                    filters.SiteIds = incidentsRepo.GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
-                }
-                else
-                {
-                    var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
-                    if (accessibleSiteIds == null || filters.SiteIds.Except(accessibleSiteIds).Any())
-                    {
-                        response.Message = "Access denied to one or more requested sites.";
-                        response.HttpStatusCode = 403;
-                        return response;
-                    }
+                    response.Message = "Access denied to one or more requested sites.";
+                    response.HttpStatusCode = 403;
+                    return response;
                 }
 
                 // Authorization guard: if no HealthType filter was supplied by the caller,
@@ -549,6 +540,22 @@ namespace IncidentReporter.API.BLL
             }
 
             return response;
+        }
+
+        /// <summary>
+        /// Fills an empty site filter with every site the current user can access, which also
+        /// scopes the repository query, so an empty filter never means "all sites in the org".
+        /// Returns false when an asked site is not one of them.
+        /// </summary>
+        private bool ScopeToAccessibleSites(int orgId, HealthFilterDTO filters)
+        {
+            var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+            if (filters.SiteIds == null || !filters.SiteIds.Any())
+            {
+                filters.SiteIds = accessibleSiteIds;
+                return true;
+            }
+            return accessibleSiteIds != null && !filters.SiteIds.Except(accessibleSiteIds).Any();
         }
 
         public async Task<BaseResponse> GetHealthOrganisationStatuses(int orgId)

@@ -37,23 +37,11 @@ namespace IncidentReporter.API.BLL
 
                 // Apply SiteIds filter if not provided
                 // If no site IDs are provided in the filter, fetch all accessible sites for the current user
-                if (filters.SiteIds == null || !filters.SiteIds.Any())
+                if (!ScopeToAccessibleSites(orgId, filters))
                 {
-                    var incidentsRepo = new IncidentsRepo(_conn);
-                    // Filling SiteIds here also scopes the repository query, so an empty site
-                    // filter means "every site this user can access", never "all sites in the
-                    // org".
-                    filters.SiteIds = incidentsRepo.GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
-                }
-                else
-                {
-                    var accessibleSiteIds = new IncidentsRepo(_conn).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
-                    if (accessibleSiteIds == null || filters.SiteIds.Except(accessibleSiteIds).Any())
-                    {
-                        response.Message = "Access denied to one or more requested sites.";
-                        response.HttpStatusCode = 403;
-                        return response;
-                    }
+                    response.Message = "Access denied to one or more requested sites.";
+                    response.HttpStatusCode = 403;
+                    return response;
                 }
                 
                 // Apply HealthTypeId filter if not provided
