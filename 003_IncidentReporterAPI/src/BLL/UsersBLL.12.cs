@@ -301,21 +301,12 @@ namespace IncidentReporter.API.BLL
                         await _repo.AddUserReportingManagers(reportingManagers);
                     }
 
-                    _repo.DeleteUserAssetTypes(userId, _currentUserDetails.OrgId, _currentUserDetails.CurentUserId);
-
-                    if (regRequest.AssetTypeIds != null && regRequest.AssetTypeIds.Any())
+                    string assetTypeError = ReplaceUserAssetTypes(userId, regRequest.AssetTypeIds);
+                    if (assetTypeError != null)
                     {
-                        var assetsRepo = new AssetsRepo(_conn);
-                        var assetTypeCount = assetsRepo.GetAssetTypesByOrgAndAssetTypeIds(_currentUserDetails.OrgId, regRequest.AssetTypeIds).Count;
-
-                        if (assetTypeCount != regRequest.AssetTypeIds.Count)
-                        {
-                            response.Message = $"Invalid Asset Types: One or More AssetTypeId is Invalid OR does not belong to OrganizationId {_currentUserDetails.OrgId}.";
-                            response.Status = ResponseStatus.Error;
-                            return response;
-                        }
-
-                        _repo.InsertUserAssetTypes(userId, regRequest.AssetTypeIds, _currentUserDetails.CurentUserId, _currentUserDetails.OrgId);
+                        response.Message = assetTypeError;
+                        response.Status = ResponseStatus.Error;
+                        return response;
                     }
 
                     if (regRequest.ModuleAssociations != null && regRequest.ModuleAssociations.ModuleMappings != null && regRequest.ModuleAssociations.ModuleMappings.Any())
@@ -582,21 +573,12 @@ namespace IncidentReporter.API.BLL
                         await _repo.AddUserReportingManagers(reportingManagers);
                     }
 
-                    _repo.DeleteUserAssetTypes(userId, _currentUserDetails.OrgId, _currentUserDetails.CurentUserId);
-
-                    if (regRequest.AssetTypeIds != null && regRequest.AssetTypeIds.Any())
+                    string assetTypeError = ReplaceUserAssetTypes(userId, regRequest.AssetTypeIds);
+                    if (assetTypeError != null)
                     {
-                        var assetsRepo = new AssetsRepo(_conn);
-                        var assetTypeCount = assetsRepo.GetAssetTypesByOrgAndAssetTypeIds(_currentUserDetails.OrgId, regRequest.AssetTypeIds).Count;
-
-                        if (assetTypeCount != regRequest.AssetTypeIds.Count)
-                        {
-                            response.Message = $"Invalid Asset Types: One or More AssetTypeId is Invalid OR does not belong to OrganizationId {_currentUserDetails.OrgId}.";
-                            response.Status = ResponseStatus.Error;
-                            return response;
-                        }
-
-                        _repo.InsertUserAssetTypes(userId, regRequest.AssetTypeIds, _currentUserDetails.CurentUserId, _currentUserDetails.OrgId);
+                        response.Message = assetTypeError;
+                        response.Status = ResponseStatus.Error;
+                        return response;
                     }
 
                     if (regRequest.ModuleAssociations != null && regRequest.ModuleAssociations.ModuleMappings != null && regRequest.ModuleAssociations.ModuleMappings.Any())
@@ -640,6 +622,28 @@ namespace IncidentReporter.API.BLL
                 _conn.Close();
             }
             return response;
+        }
+
+        /// <summary>
+        /// Replaces the user's asset types with the given ones. Returns the error message when one
+        /// of them is not an asset type of the organisation (the old ones are then already
+        /// removed), else null.
+        /// </summary>
+        private string ReplaceUserAssetTypes(int userId, List<int> assetTypeIds)
+        {
+            _repo.DeleteUserAssetTypes(userId, _currentUserDetails.OrgId, _currentUserDetails.CurentUserId);
+
+            if (assetTypeIds != null && assetTypeIds.Any())
+            {
+                var assetTypeCount = new AssetsRepo(_conn).GetAssetTypesByOrgAndAssetTypeIds(_currentUserDetails.OrgId, assetTypeIds).Count;
+                if (assetTypeCount != assetTypeIds.Count)
+                {
+                    return $"Invalid Asset Types: One or More AssetTypeId is Invalid OR does not belong to OrganizationId {_currentUserDetails.OrgId}.";
+                }
+
+                _repo.InsertUserAssetTypes(userId, assetTypeIds, _currentUserDetails.CurentUserId, _currentUserDetails.OrgId);
+            }
+            return null;
         }
     }
 }
