@@ -879,22 +879,27 @@ namespace IncidentReporter.API.Helpers
                 {
                     var checkId = item["Id"]?.ToString();
                     var checkName = item["Check"]?.ToString();
-                    // A check matches on either Id or name, case-insensitively. The first match in
-                    // section order wins, so a same-named check can be picked even when its Id
-                    // differs. An empty parameter CheckId never matches by Id.
+                    // A check matches on either Id or name, case-insensitively. An Id match wins
+                    // over a name match; otherwise the first name match in section order is used.
+                    // An empty parameter CheckId never matches by Id.
                     var matchesId = !string.IsNullOrWhiteSpace(parameter.CheckId)
                                     && string.Equals(checkId, parameter.CheckId, StringComparison.OrdinalIgnoreCase);
                     var matchesName = string.Equals(checkName, parameter.Name, StringComparison.OrdinalIgnoreCase);
 
-                    if (matchesId || matchesName)
+                    if (matchesId)
                     {
                         check = item;
                         return true;
                     }
+
+                    if (matchesName && check == null)
+                    {
+                        check = item;
+                    }
                 }
             }
 
-            return false;
+            return check != null;
         }
 
         private static string FormatCheckupDate(DateTime? checkupDate)
@@ -919,9 +924,11 @@ namespace IncidentReporter.API.Helpers
                         var catParams = ExtractParametersFromCheckupData(cat.CheckupData);
                         foreach (var p in catParams)
                         {
-                            // Deduplicated by CheckId across checkups. The first checkup to
-                            // contain a check supplies its unit and range.
-                            if (!parameters.Any(existing => existing.CheckId == p.CheckId))
+                            // Deduplicated by CheckId across checkups, or by name when the Id is
+                            // missing. The first checkup to contain a check supplies its unit and range.
+                            if (!parameters.Any(existing => string.IsNullOrWhiteSpace(p.CheckId)
+                                    ? string.IsNullOrWhiteSpace(existing.CheckId) && string.Equals(existing.Name, p.Name, StringComparison.OrdinalIgnoreCase)
+                                    : existing.CheckId == p.CheckId))
                             {
                                 parameters.Add(p);
                             }
