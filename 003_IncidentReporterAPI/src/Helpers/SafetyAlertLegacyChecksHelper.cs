@@ -420,19 +420,25 @@ namespace IncidentReporter.API.Helpers
 
             // Saved checks not in the configuration are kept after the configured ones, so saved
             // answers are never lost.
+            var usedSuffixes = new HashSet<int>(alignedChecks.OfType<JObject>().Select(check => ExtractCheckIdSuffix(check["Id"]?.ToString())));
             foreach (var unconfiguredCheck in preservedChecks)
             {
                 var preservedCheck = (JObject)unconfiguredCheck.DeepClone();
                 var checkIdSuffix = ExtractCheckIdSuffix(preservedCheck["Id"]?.ToString());
-                if (checkIdSuffix <= 0)
+                if (checkIdSuffix <= 0 || usedSuffixes.Contains(checkIdSuffix))
                 {
-                    // A preserved check with no usable numeric suffix is numbered by its position
-                    // after the configured checks. With three configured checks, the first such
-                    // check gets suffix 4.
+                    // A preserved check with no usable or free numeric suffix is numbered by its
+                    // position after the configured checks, skipping suffixes already in use.
+                    // With three configured checks, the first such check gets suffix 4.
                     checkIdSuffix = alignedChecks.Count + 1;
+                    while (usedSuffixes.Contains(checkIdSuffix))
+                    {
+                        checkIdSuffix++;
+                    }
                 }
-                // Preserved checks keep their own suffix but are moved under the configured
-                // section's Id, so every Id in the section shares one section prefix.
+                usedSuffixes.Add(checkIdSuffix);
+                // Preserved checks keep their own suffix when it is free but are moved under the
+                // configured section's Id, so every Id in the section shares one section prefix.
                 preservedCheck["Id"] = SafetyAlertDateTimeSectionDefinition.BuildCheckId(sectionId, checkIdSuffix);
                 alignedChecks.Add(preservedCheck);
             }
