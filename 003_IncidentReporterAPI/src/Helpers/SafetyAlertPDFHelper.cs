@@ -804,8 +804,8 @@ namespace IncidentReporter.API.Helpers
             string telmevoBaseLink = (ConfigurationManager.AppSettings["TELMEVO_BASE_LINK"] ?? string.Empty).TrimEnd('/');
             string portalLink = $"{telmevoBaseLink}/#/safety-alerts-v2/edit-safety-alert-v2/{sa.Details.AlertId}";
             string supportEmail = ConfigurationManager.AppSettings["PRODUCT_SUPPORT_EMAIL"] ?? string.Empty;
-            html = SetElementText(html, "footer_portal_link", $"<a href='{portalLink}' style='text-decoration:none;color:inherit;'>{portalLink}</a>");
-            html = SetElementText(html, "footer_support_email", $"<a href='mailto:{supportEmail}' style='text-decoration:none;color:inherit;'>{supportEmail}</a>");
+            html = SetElementText(html, "footer_portal_link", $"<a href='{HtmlEncode(portalLink)}' style='text-decoration:none;color:inherit;'>{HtmlEncode(portalLink)}</a>", isHtml: true);
+            html = SetElementText(html, "footer_support_email", $"<a href='mailto:{HtmlEncode(supportEmail)}' style='text-decoration:none;color:inherit;'>{HtmlEncode(supportEmail)}</a>", isHtml: true);
 
             // 2.8 Signoffs from history
             html = InjectSignoffFromHistory(html, sm, timeZone);
@@ -1711,15 +1711,16 @@ namespace IncidentReporter.API.Helpers
         /// <summary>
         /// Replaces the content of every element whose id is exactly elementId. The content runs
         /// only up to the first closing tag of any name, so the target element must hold plain text
-        /// and no nested markup. The text is HTML-encoded here, so callers pass raw values, not
-        /// markup. When no element carries the id, the html comes back unchanged.
+        /// and no nested markup. The text is HTML-encoded here unless isHtml is set, so callers pass
+        /// raw values, or markup whose values they encode. When no element carries the id, the html
+        /// comes back unchanged.
         /// </summary>
-        private static string SetElementText(string html, string elementId, string text)
+        private static string SetElementText(string html, string elementId, string text, bool isHtml = false)
         {
             var pattern = @"(<[a-z][a-z0-9]*(?=[^>]*\bid=""" + Regex.Escape(elementId) +
                           @"""[^>]*)(?:[^>]*)>)([\s\S]*?)(</[a-z][a-z0-9]*>)";
             return Regex.Replace(html, pattern,
-                m => m.Groups[1].Value + HtmlEncode(text) + m.Groups[3].Value,
+                m => m.Groups[1].Value + (isHtml ? text : HtmlEncode(text)) + m.Groups[3].Value,
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
