@@ -60,29 +60,33 @@ namespace IncidentReporter.API.Helpers
         {
             string MimetoURL = ConfigurationManager.AppSettings["TALTETOR_API_URL"];
             HttpClientHandler handler = new HttpClientHandler();
-            HttpClient client = new HttpClient(handler);
-            client.BaseAddress = new Uri(MimetoURL);
-            client.Timeout = TimeSpan.FromSeconds(30);
-            HttpResponseMessage Res;
-            Task<HttpResponseMessage> task = null;
-            // The module name goes into the query string without encoding, and null ids become
-            // empty values.
-            task = client.GetAsync($"/api/access-control/modules/validate-access/roles/{roleId}?moduleId={moduleId}&moduleName={moduleName}&read={read}&create={create}&update={update}");
+            using (HttpClient client = new HttpClient(handler))
+            {
+                client.BaseAddress = new Uri(MimetoURL);
+                client.Timeout = TimeSpan.FromSeconds(30);
+                HttpResponseMessage Res;
+                Task<HttpResponseMessage> task = null;
+                // The module name goes into the query string without encoding, and null ids become
+                // empty values.
+                task = client.GetAsync($"/api/access-control/modules/validate-access/roles/{roleId}?moduleId={moduleId}&moduleName={moduleName}&read={read}&create={create}&update={update}");
 
 
-            Res = task.Result;
-            var Read = Res.Content.ReadAsStringAsync().Result;
-            if (Res.StatusCode == HttpStatusCode.OK)
-            {
-                // A 200 response carries the verdict in Data, 401 means access is denied, and any
-                // other status throws.
-                return JsonConvert.DeserializeObject<MimetoBaseResponse<bool>>(Read).Data;
+                using (Res = task.Result)
+                {
+                    var Read = Res.Content.ReadAsStringAsync().Result;
+                    if (Res.StatusCode == HttpStatusCode.OK)
+                    {
+                        // A 200 response carries the verdict in Data, 401 means access is denied, and any
+                        // other status throws.
+                        return JsonConvert.DeserializeObject<MimetoBaseResponse<bool>>(Read).Data;
+                    }
+                    if (Res.StatusCode == HttpStatusCode.Unauthorized)
+                    {
+                        return false;
+                    }
+                    else { throw new Exception("Error returned from access module"); }
+                }
             }
-            if (Res.StatusCode == HttpStatusCode.Unauthorized)
-            {
-                return false;
-            }
-            else { throw new Exception("Error returned from access module"); }
 
         }
     }
