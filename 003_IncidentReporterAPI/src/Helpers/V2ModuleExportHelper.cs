@@ -169,7 +169,7 @@ namespace IncidentReporter.API.Helpers
             string exportFileExtension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(request.ConnectionString,
                 request.OrgId,
                 request.ModuleId,
-                request.CategoryId).ConfigureAwait(false);
+                request.CategoryId);
             string fileName = JsReportPdfExportHelper.BuildExportFileName(request.FileNamePrefix,
                 request.Uid?.Replace('/', '_'),
                 request.CategoryName,
