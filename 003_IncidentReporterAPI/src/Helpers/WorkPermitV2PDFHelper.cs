@@ -250,8 +250,8 @@ namespace IncidentReporter.API.Helpers
                 new ContentMetaData { Placeholder = "SWLCapacity", Content = EncodeWithBreaks(swlCapacity) },
                 new ContentMetaData { Placeholder = "StartDate", Content = FormatDateOnly(details.StartDate, timeZone) },
                 new ContentMetaData { Placeholder = "EndDate", Content = FormatDateOnly(details.EndDate, timeZone) },
-                new ContentMetaData { Placeholder = "StartTime", Content = FormatTimeWithoutConversion(details.StartDate) },
-                new ContentMetaData { Placeholder = "EndTime", Content = FormatTimeWithoutConversion(details.EndDate) },
+                new ContentMetaData { Placeholder = "StartTime", Content = FormatTimeOnly(details.StartDate, timeZone) },
+                new ContentMetaData { Placeholder = "EndTime", Content = FormatTimeOnly(details.EndDate, timeZone) },
                 new ContentMetaData { Placeholder = "DueDate", Content = FormatNullableDate(details.DueDate, timeZone) },
                 new ContentMetaData { Placeholder = "CreatedOn", Content = FormatDate(details.CreatedOn, timeZone) },
                 new ContentMetaData { Placeholder = "ModifiedOn", Content = FormatDate(details.ModifiedOn, timeZone) },
@@ -1401,12 +1401,6 @@ namespace IncidentReporter.API.Helpers
             {
                 return date.ToString(format);
             }
-        }
-
-        private static string FormatTimeWithoutConversion(DateTime date)
-        {
-            var format = ConfigurationManager.AppSettings["PTW_TIME_FORMAT"] ?? "hh:mm:ss tt";
-            return date.ToString(format);
         }
 
         private static bool IsRadioCheck(JToken check)
