@@ -123,8 +123,8 @@ namespace IncidentReporter.DAL.Helpers
 
             try
             {
-                var setup = JToken.Parse(setupJson);
-                var data = JToken.Parse(dataJson);
+                var setup = JToken.ReadFrom(new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(setupJson)) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+                var data = JToken.ReadFrom(new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(dataJson)) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
 
                 string error;
                 if (!ValidatePropertyStructure(setup, data, out error))
