@@ -80,13 +80,13 @@ public class InspectionV2PDFHelper
         var scalarReplacements = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "OrganisationBanner",  organisationBanner },
-            { "InspectionUID",       inspection.Uid ?? DefaultNaValue },
-            { "InspectionDate",      FormatNullableDate(inspection.CreatedOn, timeZone, DefaultNaValue) },
-            { "InspectionStatus",    inspection.InspectionStatusName ?? DefaultNaValue },
-            { "CategoryName",        inspection.CategoryName ?? DefaultNaValue },
-            { "SiteName",            inspection.SiteName ?? DefaultNaValue },
-            { "InitiatedBy",         inspection.InitiatedByName ?? DefaultNaValue },
-            { "OrganisationName",    organisationName ?? DefaultNaValue }
+            { "InspectionUID",       HtmlEncode(inspection.Uid ?? DefaultNaValue) },
+            { "InspectionDate",      HtmlEncode(FormatNullableDate(inspection.CreatedOn, timeZone, DefaultNaValue)) },
+            { "InspectionStatus",    HtmlEncode(inspection.InspectionStatusName ?? DefaultNaValue) },
+            { "CategoryName",        HtmlEncode(inspection.CategoryName ?? DefaultNaValue) },
+            { "SiteName",            HtmlEncode(inspection.SiteName ?? DefaultNaValue) },
+            { "InitiatedBy",         HtmlEncode(inspection.InitiatedByName ?? DefaultNaValue) },
+            { "OrganisationName",    HtmlEncode(organisationName ?? DefaultNaValue) }
         };
 
         foreach (var kvp in scalarReplacements)
@@ -98,7 +98,7 @@ public class InspectionV2PDFHelper
         if (html.Contains("{ChecklistTableBody"))
         {
             var skipSections = ExtractSkipSectionTypes(html);
-            var rows = BuildChecklistTableBody(checksRoot, inspection.UserIdNameMap, skipSections);
+            var rows = BuildChecklistTableBody(checksRoot, inspection.UserIdNameMap, skipSections.Count > 0 ? skipSections : null);
 
             // Replace the placeholder with the table rows
             html = Regex.Replace(html, @"\{ChecklistTableBody(?::[^}]+)?\}", rows);
@@ -1108,7 +1108,7 @@ public class InspectionV2PDFHelper
                 {
                     string fVal = f["Value"]?.ToString();
                     if (string.IsNullOrWhiteSpace(fVal)) continue;
-                    string fullFUrl = mediaServerUrl + fVal.TrimStart('/');
+                    string fullFUrl = HtmlEncode(mediaServerUrl + fVal.TrimStart('/'));
 
                     string fType = f["FileType"]?.ToString() ?? string.Empty;
                     if (string.Equals(fType, "Image", StringComparison.OrdinalIgnoreCase) ||
@@ -1150,7 +1150,7 @@ public class InspectionV2PDFHelper
 
                 foreach (var raw in raws)
                 {
-                    string fullUrl = mediaServerUrl + raw.TrimStart('/');
+                    string fullUrl = HtmlEncode(mediaServerUrl + raw.TrimStart('/'));
                     bool isImage = Regex.IsMatch(raw, @"\.(jpg|jpeg|png|gif|bmp|webp|heic)$", RegexOptions.IgnoreCase);
 
                     if (isImage)
