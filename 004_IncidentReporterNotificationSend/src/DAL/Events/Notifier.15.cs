@@ -371,8 +371,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         }
 
         /// <summary>
-        /// This is async void and has no try/catch. An exception here, such as userDetails being
-        /// null, escapes to the synchronisation context instead of being logged.
+        /// This is async void and has no try/catch. An exception here escapes to the
+        /// synchronisation context instead of being logged.
         /// </summary>
         public async void ContractExpiryNotification(string ContractExpiryNotification)
         {
@@ -383,7 +383,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 var userDetails = await _userRepo.GetUserDetailsByUserIdAndOrgId(ContractUser.UserId, ContractUser.OrganisationId);
                 var orgName = _orgRepo.GetOrganisationName(ContractUser.OrganisationId);
-                if (!string.IsNullOrWhiteSpace(userDetails.WhatsAppNumber))
+                if (userDetails != null && !string.IsNullOrWhiteSpace(userDetails.WhatsAppNumber))
                 {
                     var messagePayload = new
                     {
