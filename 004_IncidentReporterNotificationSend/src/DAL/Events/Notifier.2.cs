@@ -490,7 +490,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         if (incident.IncidentAttachments[i].Type == "Image")
                         {
                             WhatsappBodyDBO whatsappBodyDBO = new WhatsappBodyDBO();
-                            whatsappBodyDBO.MobileNumber = staff.MobileNumber;
+                            whatsappBodyDBO.MobileNumber = staff.CountryCode + staff.MobileNumber;
                             var mediaURL = (ConfigurationManager.AppSettings["MEDIA_SERVER_URL"] + incident.IncidentAttachments[i].MediaUrl).Replace("\\", "/");
                             whatsappBodyDBO.components.Add(whatsappBodyDBO.GetFileHeaderComponent("image", $"NewIncident.jpg", mediaURL));
                             if (isWhatsappWithImages)
@@ -602,7 +602,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             if (incident.IncidentAttachments[i].Type == "Image")
                             {
                                 WhatsappBodyDBO whatsappBodyDBO = new WhatsappBodyDBO();
-                                whatsappBodyDBO.MobileNumber = user.MobileNumber;
+                                whatsappBodyDBO.MobileNumber = user.CountryCode + user.MobileNumber;
                                 var mediaURL = (ConfigurationManager.AppSettings["MEDIA_SERVER_URL"] + incident.IncidentAttachments[i].MediaUrl).Replace("\\", "/");
                                 whatsappBodyDBO.components.Add(whatsappBodyDBO.GetFileHeaderComponent("image", $"NewIncident.jpg", mediaURL));
                                 if (isWhatsappWithImages)
