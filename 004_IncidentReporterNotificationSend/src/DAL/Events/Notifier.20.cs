@@ -398,8 +398,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             incident = iBLL.GetConvertedTimeZone(incident);
 
             UsersRepo usersRepo = new UsersRepo(_conn);
-            // closedBy is not null-checked, so an unknown user id throws before anything is sent.
+            // An unknown user id ends the method before anything is sent.
             UserDBO closedBy = usersRepo.GetUserById((int)closedById);
+            if (closedBy == null) return;
 
             DateTime? startDateTime = incident.CreatedOn.Value;
             // An empty or null reporter is shown as "a user" in the messages.
