@@ -46,8 +46,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             OrganisationDBO orgDetails = await organisationRepo.GetOrgById(orgId).ConfigureAwait(false);
             var orgAdditionalPreferences = await organisationRepo.GetOrganisationPreferences(orgId);
             // orgDetails may be null here, and the footer is then whatever
-            // GetValueFromAdditionalSettings returns for null settings. The push loop below,
-            // however, dereferences orgDetails.OrganisationName without a check.
+            // GetValueFromAdditionalSettings returns for null settings. The push loop below
+            // then passes a null organisation name.
             string emailFooter = GetValueFromAdditionalSettings(orgDetails?.AdditionalSettings, "emailFooter");
             string timeZone = organisationRepo.GetTimeZoneByOrgId(orgId);
 
@@ -56,6 +56,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // PortalLink supplies a format string for this org, with {0} filled by orgId and {1}
             // by the investigation id.
             string viewLink = string.Format(PortalLink("INCIDENT_MANAGEMENT_INVESTIGATION_VIEW_LINK", orgId), orgId, incidentNotificationDetails.InvestigationId);
+            if (user == null)
+            {
+                _objLogger.Info($"User {userIdInt} not found for incident {incidentId}.");
+                return;
+            }
             // The WhatsApp number is preferred over the mobile number, with the country code
             // prefixed and every "+" removed. For example, "+44" and "7700900123" become
             // "447700900123". A user with neither number still gets the country code alone, which
@@ -158,7 +163,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     _objLogger.Debug("Sending Investigation Submitted Notification for Investigation Id:" + incidentNotificationDetails.InvestigationId.ToString());
                     // A failed push is only logged, and the loop carries on with the remaining
                     // devices.
-                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, orgDetails.OrganisationName, connectionString, notificationProperties);
+                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, orgDetails?.OrganisationName, connectionString, notificationProperties);
 
                     if (!result)
                     {
@@ -208,6 +213,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string viewLink = string.Format(PortalLink("INCIDENT_MANAGEMENT_INVESTIGATION_VIEW_LINK", orgId), orgId, incidentNotificationDetails.InvestigationId);
             UsersRepo usersRepo = new UsersRepo(_conn);
             UserDBO user = usersRepo.GetUserById(userIdInt);
+            if (user == null)
+            {
+                _objLogger.Info($"User {userIdInt} not found for incident {incidentId}.");
+                return;
+            }
 
             string approverPhoneNum = (!string.IsNullOrWhiteSpace(user.WhatsAppNumber) ? user.CountryCode + user.WhatsAppNumber : user.CountryCode + user.MobileNumber).Replace("+", "");
             string userDisplayName = !String.IsNullOrWhiteSpace(user.DisplayName) ? user.DisplayName : (user.FirstName + " " + user.LastName).Trim();
@@ -291,7 +301,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     LogInfo("# User device exists #", null, nameof(SendInvestigationValidatedNotificationAsync));
                     _objLogger.Debug("Sending Investigation Validated Notification for Investigation Id:" + incidentNotificationDetails.InvestigationId.ToString());
-                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, orgDetails.OrganisationName, connectionString, notificationProperties);
+                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, orgDetails?.OrganisationName, connectionString, notificationProperties);
 
                     if (!result)
                     {
@@ -336,7 +346,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var user = usersRepo.GetUserById(userIdInt);
             // The reverted path checks the user before sending: it stops with a log line when the
             // user is missing, has no email, or has no database Id. The submitted and validated
-            // paths use user without these checks.
+            // paths check only that the user is not missing.
             if (!TryGetValidUserForEmail(user, userIdInt, investigationId, orgId,
                 out int recipientUserDbId, out string displayName))
             {
@@ -387,9 +397,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     LogInfo("# User device exists #", null, nameof(SendInvestigationRevertedNotificationAsync));
                     _objLogger.Debug("Sending Investigation Reverted Notification for Investigation Id:" + details.InvestigationId.ToString());
-                    // organisation can be null after the lookup above, yet it is dereferenced here
-                    // for every device that exists.
-                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, organisation.OrganisationName, connectionString, notificationProperties);
+                    // organisation can be null after the lookup above, in which case a null
+                    // organisation name is passed for every device that exists.
+                    var result = AwsHelper.SendAppNotification(userDevice, notificationMessage, organisation?.OrganisationName, connectionString, notificationProperties);
 
                     if (!result)
                     {
