@@ -270,8 +270,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // e-mail. A null list sends no pushes.
             foreach (int? userId in auditorsUserIds ?? new List<int?>())
             {
-                // Every id in the payload list must be non-null here; a null entry throws and
-                // stops the remaining pushes.
+                // A null entry in the payload list is skipped, and the remaining pushes are sent.
+                if (!userId.HasValue)
+                {
+                    continue;
+                }
                 int auditorUserId = userId.Value;
                 foreach (var userDevice in GetTargetedUserDevices(eventName, orgId, auditorUserId))
                 {
