@@ -153,7 +153,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         LogInfo($"# User device exists #");
 
                         _objLogger.Debug("Sending Assigned To Notification for Inspection Id:" + inspectionId);
-                        if (!AwsHelper.SendAppNotification(userDevice, genericNotificationModal, organisationDbo.OrganisationName, connectionString, notificationProperties))
+                        if (!AwsHelper.SendAppNotification(userDevice, genericNotificationModal, organisationDbo?.OrganisationName, connectionString, notificationProperties))
                         {
                             LogInfo($"# Push notification did not send #");
                         }
