@@ -378,10 +378,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             if (sections != null && sections.Type == JTokenType.Array)
             {
-                foreach (var section in sections)
+                foreach (var section in sections.ToList())
                 {
                     // ToObject creates a separate IncidentSection from the JSON token. Timezone
-                    // changes here go to that object, not to ConfigChecksJson.
+                    // changes go to that object, which then replaces the token in ConfigChecksJson.
                     var incidentSection = section.ToObject<IncidentSection>();
                     if (incidentSection != null)
                     {
@@ -393,6 +393,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 ConvertIncidentCheckDates(check, timeZone, orgId);
                             }
                         }
+                        section.Replace(JToken.FromObject(incidentSection));
                     }
                 }
             }
