@@ -103,6 +103,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Convert.ToInt32 returns 0 for a missing (null) setting. A missing delay key
             // therefore means no pause.
             int batchSize = Convert.ToInt32(ConfigurationManager.AppSettings["LIBRARY_DOCUMENT_BATCH_SIZE"]);
+            if (batchSize <= 0) batchSize = usersInfo.Count;
             int perEmailStaggerMs = Convert.ToInt32(ConfigurationManager.AppSettings["LIBRARY_DOCUMENT_PER_EMAIL_DELAY_MS"]);
             int interBatchDelayMs = Convert.ToInt32(ConfigurationManager.AppSettings["LIBRARY_DOCUMENT_INTER_BATCH_DELAY_MS"]);
 
@@ -339,6 +340,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var userTemplateContent = new ConcurrentDictionary<int, string>();
             // Missing pacing settings convert to 0, which disables the corresponding delay.
             int batchSize = Convert.ToInt32(ConfigurationManager.AppSettings["KPI_MASTER_CREATED_BATCH_SIZE"]);
+            if (batchSize <= 0) batchSize = usersInfo.Count;
 
             int perEmailStaggerMs = Convert.ToInt32(ConfigurationManager.AppSettings["KPI_MASTER_CREATED_PER_EMAIL_DELAY_MS"]);
 
