@@ -371,9 +371,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 TitleOverride = notificationTempateSubject,
             };
 
-            // This loops over the original approver ids, not the filtered ApproversInfo, so device
-            // lookup is not limited to active users. A null id makes the cast throw.
-            foreach (var targetedApprover in approverIds)
+            // This loops over the filtered ApproversInfo, so devices are looked up for active
+            // approvers only.
+            foreach (var targetedApprover in notificationData.ApproversInfo.Select(a => a.Id))
             {
                 int userId= (int)targetedApprover;
                 List<UserDeviceDBO> userDevices = GetTargetedUserDevices(eventName, (int)orgId, userId);
