@@ -191,8 +191,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // userIds must be a JSON array of numbers or nulls, for example "[3,null,8]". Invalid
             // JSON throws here, before anything is sent.
             var userIdList = JsonConvert.DeserializeObject<List<int?>>(userIds);
-            // Nulls are dropped here, before the active-user filter below. UserIds therefore still
-            // holds inactive users, while Users holds only active ones. UserIds drives the push
+            // Nulls are dropped here, and the list is rebuilt after the active-user filter below,
+            // so UserIds, like Users, holds only active ones. UserIds drives the push
             // loop and the in-app record; Users drives email and WhatsApp.
             var validUserIds = userIdList.Where(x => x.HasValue).Select(x => x.Value).ToList();
 
@@ -200,6 +200,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // This reassigns userIdList, so only ids active in this organisation reach
             // GetUserDetailsByIds.
             userIdList = GetActiveUserIdsForOrganisation(userIdList, (int)orgId);
+            validUserIds = userIdList.Where(x => x.HasValue).Select(x => x.Value).ToList();
             var users = userRepo.GetUserDetailsByIds(userIdList);
             TaltetorRepo taltetorRepo = new TaltetorRepo(_conn);
             var moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("HIRA");
