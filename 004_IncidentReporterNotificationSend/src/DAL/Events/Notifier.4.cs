@@ -17,8 +17,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
     {
         /// <summary>
         /// Places a voice call per escalation job and records the outcome on the fetched job row.
-        /// The row is changed in memory only, because this method never calls
-        /// UpdateEscalatedCronById, so the status and retry count set here are not written back.
+        /// The status and retry count set here are written back with UpdateEscalatedCronById.
         /// Any exception ends the whole batch and is only logged.
         /// </summary>
         public void SendCronCallNotifications(List<CronDBO> cronData, string isImmediateNotification = null)
@@ -121,6 +120,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 LogError("Escalate_cron failed for id " + cronData[i].EscalateCronId.ToString() + " Response : " + fetchedCronData.Response);
                                 LogInfo("Updating escalate_cron to failed for id " + cronData[i].EscalateCronId.ToString());
                             }
+                            incidentsRepo.UpdateEscalatedCronById(fetchedCronData);
                         }
                     }
                 }
