@@ -426,7 +426,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Distinct then collapses repeated user ids.
             string joinedUsers = string.Join(",", divisionsRepoInObj.GetEscalateUserByUUID(escalateDetails.ParentUuid));
             escalateDetails.NotifierUserIds = joinedUsers
-                .Split(',')
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(int.Parse)
                 .ToList()
                 .Distinct()
