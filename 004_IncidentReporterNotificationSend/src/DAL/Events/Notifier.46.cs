@@ -14,6 +14,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace IncidentReporter.NotificationSender.DAL.Events
 {
@@ -24,11 +25,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         /// <summary>
         /// Sends the closure-validation notices for one incident to every user configured for the
         /// given validation level. Only the site safety officer level and the safety head level are
-        /// handled; any other level sends nothing and records nothing. The method is async void, so
-        /// callers cannot await it, and an exception thrown after the first await does not reach
-        /// the caller.
+        /// handled; any other level sends nothing and records nothing. The caller awaits the
+        /// returned task, so an exception reaches the caller.
         /// </summary>
-        public async void SendIncidentClosureNotification(long incidentId, long closedById, int validationLevel, string eventName)
+        public async Task SendIncidentClosureNotification(long incidentId, long closedById, int validationLevel, string eventName)
         {
             var organisationRepo = new OrganisationRepo(_conn);
             var userDeviceRepo = new UserDeviceRepo(_conn);
@@ -134,11 +134,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 var userPreference = await organisationRepo.GetOrganisationPreferences((int)incident.OrganisationId);
 
                                 // PageFlags is a JSON array of objects. If the organisation has no
-                                // preferences row, or PageFlags is empty, this throws before the
-                                // e-mail goes out. Reported-by stays hidden unless some entry
+                                // preferences row, or PageFlags is empty, no flags are read and
+                                // the e-mail still goes out. Reported-by stays hidden unless some entry
                                 // holds "EnableReportedByType" with a value that parses as a
                                 // boolean.
-                                var pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(userPreference.PageFlags);
+                                var pageFlags = string.IsNullOrWhiteSpace(userPreference?.PageFlags) ? new List<Dictionary<string, object>>() : JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(userPreference.PageFlags) ?? new List<Dictionary<string, object>>();
                                 var showReportedBy = false;
                                 var reportedByPreference = pageFlags.FirstOrDefault(p => p.ContainsKey("EnableReportedByType"));
                                 if (reportedByPreference != null
