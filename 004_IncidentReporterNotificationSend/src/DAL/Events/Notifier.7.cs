@@ -46,7 +46,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 : JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson);
 
             // Determine status names using custom statuses if available
-            string mailToIssuersPtwStatus = string.Empty;
+            string mailToIssuersPtwStatus = "Requested";
 
             var presentTenseStatus = nextStatus; // Initialize with status value
             var pastTenseStatus = nextStatus; // Initialize with status value
@@ -108,9 +108,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // there is none, and every "+" is removed. For example, "+44" and "7700" give
                 // "447700". A user with only a country code still produces a non-empty number.
                 string whatsappNumber = !string.IsNullOrWhiteSpace(issuerDetail.WhatsAppNumber) ? (issuerDetail.CountryCode + issuerDetail.WhatsAppNumber).Replace("+", "") : (issuerDetail.CountryCode + issuerDetail.MobileNumber).Replace("+", "");
-                // E-mail is also sent inside this check, so an issuer with no phone digits and no
-                // country code gets no e-mail even when e-mail is enabled.
-                if (!string.IsNullOrWhiteSpace(whatsappNumber))
+                // E-mail is also sent inside this check, so the check also lets through an issuer
+                // with e-mail enabled; WhatsApp is sent only when a number exists.
+                if (!string.IsNullOrWhiteSpace(whatsappNumber) || (mode != null && mode.Email))
                 {
                     if (!string.IsNullOrWhiteSpace(assignToUserDisplayName))
                     {
@@ -129,7 +129,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + ptwId.ToString());
                         // A null preference means WhatsApp only: e-mail below needs an explicit
                         // mode with Email set.
-                        if(mode == null || mode.Whatsapp)
+                        if((mode == null || mode.Whatsapp) && !string.IsNullOrWhiteSpace(whatsappNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_assigned_to_generic_template_v4.ToString(), model, whatsappNumber);
                         }
@@ -167,7 +167,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             linkUrl = linkUrl
                         };
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + ptwId.ToString());
-                        if (mode == null || mode.Whatsapp)
+                        if ((mode == null || mode.Whatsapp) && !string.IsNullOrWhiteSpace(whatsappNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), model, whatsappNumber);
                         }
