@@ -90,24 +90,23 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             if (nextStatusDetails != null)
             {
                 // nextStatus now holds the custom present-tense name. The Approved and Reviewed
-                // checks below match only when there is no custom name, or when that name equals
-                // the enum name.
+                // checks below therefore use the custom status id when one is configured.
                 nextStatus = nextStatusDetails.PresentTenseName;
                 nextStatusPresentTense = nextStatusDetails.PresentTenseName;
             }
 
-            if (nextStatus == WorkPermitStatus.Approved.ToString())
+            if (nextStatusDetails != null ? nextStatusDetails.StatusId == (int)WorkPermitStatus.Approved : nextStatus == WorkPermitStatus.Approved.ToString())
             {
                 // Without a custom status, the action sent in the message is "Approve" rather than
                 // the raw "Approved".
-                nextStatusPresentTense = "Approve";
+                nextStatusPresentTense = nextStatusDetails?.PresentTenseName ?? "Approve";
                 // Example: past tense "Approved" and issuer "Sam" with no custom status give "This
                 // has been approved by Sam, please approve."
                 reviewerBody = $"This has been {nextStatusPastTense.ToLower()} by {permitToWork.IssuedByName}, please {(nextStatusDetails?.PresentTenseName.ToLower() ?? "approve")}.";
             }
-            else if (nextStatus == WorkPermitStatus.Reviewed.ToString())
+            else if (nextStatusDetails != null ? nextStatusDetails.StatusId == (int)WorkPermitStatus.Reviewed : nextStatus == WorkPermitStatus.Reviewed.ToString())
             {
-                nextStatusPresentTense = "Review";
+                nextStatusPresentTense = nextStatusDetails?.PresentTenseName ?? "Review";
                 // Each part begins with its own space so the two parts can be joined directly.
                 // Issued by "Sam" and approved by "Lee" give "This has been  reviewed by Sam
                 // approved by Lee, please review."
