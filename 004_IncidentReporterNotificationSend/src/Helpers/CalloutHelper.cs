@@ -52,7 +52,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                         From = ConfigurationManager.AppSettings["TWILIO_CALL_Number"],
                         To = mobileNumber,
                         Url = string.IsNullOrWhiteSpace(url) ? string.Empty : url,
-                        Twiml = (string.IsNullOrWhiteSpace(url) && string.IsNullOrWhiteSpace(twiml)) ? twimlXml : string.Empty
+                        Twiml = !string.IsNullOrWhiteSpace(url) ? string.Empty : (string.IsNullOrWhiteSpace(twiml) ? twimlXml : twiml)
                     }
                 };
 
@@ -98,8 +98,8 @@ namespace IncidentReporter.NotificationSender.Helpers
         {
             try
             {
-                // ASCII turns any non-ASCII character in names or sites into "?".
-                byte[] data = Encoding.ASCII.GetBytes(requestBody);
+                // UTF-8 keeps non-ASCII characters in names or sites intact.
+                byte[] data = Encoding.UTF8.GetBytes(requestBody);
                 ServicePointManager.Expect100Continue = true;
                 // Sets process-wide protocol settings, affecting every later request in the
                 // process.
