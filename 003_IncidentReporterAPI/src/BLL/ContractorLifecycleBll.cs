@@ -1097,7 +1097,7 @@ namespace IncidentReporter.API.BLL
             // Slashes in the UID are replaced so that a UID like "A/B/00001" does not create
             // subfolders in the file path.
             var uidForFile = lifecycle.Uid?.Replace('/', '_');
-            var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, lifecycle.CategoryId, sectionId).ConfigureAwait(false);
+            var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, lifecycle.CategoryId, sectionId);
             var relativePath = Path.Combine(
                 attachmentsFolder,
                 JsReportPdfExportHelper.BuildExportFileName(

@@ -1095,7 +1095,7 @@ namespace IncidentReporter.API.BLL
             // Slashes in the UID are replaced so that a UID like "A/B/00001" does not create
             // subfolders in the file path.
             var uidForFile = lotoDevice.Uid?.Replace('/', '_');
-            var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, lotoDevice.CategoryId, sectionId).ConfigureAwait(false);
+            var extension = await JsReportPdfExportHelper.GetConfiguredFileExtensionAsync(_connectionString, orgId, moduleId, lotoDevice.CategoryId, sectionId);
             var relativePath = Path.Combine(
                 attachmentsFolder,
                 JsReportPdfExportHelper.BuildExportFileName(
