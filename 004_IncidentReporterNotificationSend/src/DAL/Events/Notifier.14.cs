@@ -350,7 +350,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             OrganisationRepo orgRepo = new OrganisationRepo(_conn);
             // This blocks synchronously on the async lookup. A missing organisation gives a null
-            // footer, but the push below would then throw on org.OrganisationName.
+            // footer and a null organisation name in the push below.
             OrganisationDBO org = orgRepo.GetOrgById((int)orgId).GetAwaiter().GetResult();
 
             var emailFooter = GetValueFromAdditionalSettings(org?.AdditionalSettings, "emailFooter");
@@ -448,7 +448,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         LogInfo("# User device exists #", null, nameof(SendNotificationToTaskAssignees));
                         _objLogger.Debug("Sending Task Assignment Notification for Task Id:" + taskId);
 
-                        var pushStatus = AwsHelper.SendAppNotification(userDeviceDetail, notificationDBO, org.OrganisationName, connectionString, pushProperties);
+                        var pushStatus = AwsHelper.SendAppNotification(userDeviceDetail, notificationDBO, org?.OrganisationName, connectionString, pushProperties);
 
                         if (!pushStatus)
                         {

@@ -158,7 +158,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         _objLogger.Debug("Sending Assigned To Notification for Inspection Id:" + inspectionId);
                         // A failed push is logged only. It does not stop delivery to the remaining
                         // devices or users.
-                        if (!AwsHelper.SendAppNotification(device, dbo, organisation.OrganisationName, connectionString, notificationProperties))
+                        if (!AwsHelper.SendAppNotification(device, dbo, organisation?.OrganisationName, connectionString, notificationProperties))
                         {
                             PelrivoHelper.LogInfo($"# Push notification did not send #", null, nameof(SendNotificationForInspectionAssignees));
                         }

@@ -447,9 +447,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     LogInfo("# User device exists #", callerName: "SendIncidentSubmittedNotificationAsync");
                     _objLogger.Debug("Sending Incident Submitted Notification for Incident Id:" + incidentId);
-                    // This push reads OrganisationName from the org record, unlike the earlier
-                    // null-tolerant footer lookup.
-                    var sendAppNotification = AwsHelper.SendAppNotification(userDevice, notificationBody, organisationConfig.OrganisationName, connectionString, notificationProperties);
+                    var sendAppNotification = AwsHelper.SendAppNotification(userDevice, notificationBody, organisationConfig?.OrganisationName, connectionString, notificationProperties);
 
                     if (!sendAppNotification)
                     {
@@ -582,7 +580,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     LogInfo("# User device exists #", callerName: "SendIncidentValidatedNotificationAsync");
                     _objLogger.Debug("Sending Incident Validated Notification for Incident Id:" + incidentId);
-                    var sendAppNotification = AwsHelper.SendAppNotification(userDevice, notificationBody, organisationConfig.OrganisationName, connectionString, notificationProperties);
+                    var sendAppNotification = AwsHelper.SendAppNotification(userDevice, notificationBody, organisationConfig?.OrganisationName, connectionString, notificationProperties);
 
                     if (!sendAppNotification)
                     {

@@ -167,7 +167,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     _objLogger.Debug("Sending Incident FIR Released Notification for Incident Id:" + incidentId.ToString());
                     // A failed push is only logged. There is no retry, and the loop carries on to
                     // the remaining devices.
-                    var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org.OrganisationName, connectionString, notificationSlice);
+                    var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org?.OrganisationName, connectionString, notificationSlice);
                     if (!successStatus)
                     {
                         LogInfo("# Push notification did not send #", callerName: "SendIncidentFIRReleasedNotificationAsync");
@@ -330,7 +330,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         LogInfo("# User device exists #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
                         _objLogger.Debug("Sending Investigation In Progress Notification for Investigation Id:" + incidentNotificationDetails.InvestigationId.ToString());
-                        var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org.OrganisationName, connectionString, notificationSlice);
+                        var successStatus = AwsHelper.SendAppNotification(userDevice, notificationObject, org?.OrganisationName, connectionString, notificationSlice);
                         if (!successStatus)
                         {
                             LogInfo("# Push notification did not send #", callerName: "SendIncidentInvestigationInProgressNotificationAsync");
@@ -457,7 +457,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     var successStatus = AwsHelper.SendAppNotification(
                         userDevice,
                         notificationObject,
-                        organisation.OrganisationName,
+                        organisation?.OrganisationName,
                         connectionString,
                         notificationSlice);
 

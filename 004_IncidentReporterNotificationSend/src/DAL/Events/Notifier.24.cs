@@ -44,7 +44,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string linkUrl = string.Format(taskViewLinkFormat, taskId, orgIdParameter);
 
             // Blocks on the async lookup, since this method is synchronous. The footer lookup
-            // below tolerates a null org, but the push step later reads org.OrganisationName.
+            // and the push step below tolerate a null org.
             var org = orgRepo.GetOrgById((int)orgId).GetAwaiter().GetResult();
             string EmailFooter = GetValueFromAdditionalSettings(org?.AdditionalSettings, "emailFooter");
             string timeZone = new OrganisationRepo(_conn).GetTimeZoneByOrgId(Convert.ToInt32(orgId));
@@ -181,7 +181,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                                 // A failed push is only logged. Remaining devices and users are
                                 // still tried.
-                                if (!AwsHelper.SendAppNotification(device, notification, org.OrganisationName, connectionString, pushNotificationProperties))
+                                if (!AwsHelper.SendAppNotification(device, notification, org?.OrganisationName, connectionString, pushNotificationProperties))
                                 {
                                     PelrivoHelper.LogInfo($"# Push notification did not send #", null, "SendTaskClosureNotification");
                                 }
@@ -292,7 +292,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                 PelrivoHelper.LogInfo($"# User device exists #", null, "SendTaskClosureNotification");
                                 _objLogger.Debug($"Sending Task Closure Level 2 Notification for Task Id:{taskDetails.Id}");
 
-                                if (!AwsHelper.SendAppNotification(device, notification, org.OrganisationName, connectionString, pushNotificationProperties))
+                                if (!AwsHelper.SendAppNotification(device, notification, org?.OrganisationName, connectionString, pushNotificationProperties))
                                 {
                                     PelrivoHelper.LogInfo($"# Push notification did not send #", null, "SendTaskClosureNotification");
                                 }
@@ -482,7 +482,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         PelrivoHelper.LogInfo($"# User device exists #", null, "SendTaskRejectionNotification");
                         _objLogger.Debug($"Sending Task Rejection Notification for Task Id:{taskDetails.Id}");
 
-                        if (!AwsHelper.SendAppNotification(device, notification, org.OrganisationName, connectionString, pushNotificationProperties))
+                        if (!AwsHelper.SendAppNotification(device, notification, org?.OrganisationName, connectionString, pushNotificationProperties))
                         {
                             PelrivoHelper.LogInfo($"# Push notification did not send #", null, "SendTaskRejectionNotification");
                         }

@@ -286,7 +286,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         LogInfo($"# User device exists #", null, "DispatchNotificationsAsync");
                         _objLogger.Debug("Sending Audit Notification for Audit Id:" + auditId);
 
-                        var snsSend = AwsHelper.SendAppNotification(userDevice, notification, organisation.OrganisationName, connectionString, pushNotificationProperties);
+                        var snsSend = AwsHelper.SendAppNotification(userDevice, notification, organisation?.OrganisationName, connectionString, pushNotificationProperties);
 
                         if (!snsSend)
                         {

@@ -375,7 +375,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
 							PelrivoHelper.LogInfo("# User device exists #", null, "SendTaskOpenDetailsToSiteEHS");
 							_objLogger.Debug($"Sending Site EHS Notification for Task Id:{objTasks.Id}");
-							if (!AwsHelper.SendAppNotification(device, notification, organisation.OrganisationName, connectionString, notificationProperties))
+							if (!AwsHelper.SendAppNotification(device, notification, organisation?.OrganisationName, connectionString, notificationProperties))
 							{
 								PelrivoHelper.LogInfo("# Push notification did not send #", null, "SendTaskOpenDetailsToSiteEHS");
 							}

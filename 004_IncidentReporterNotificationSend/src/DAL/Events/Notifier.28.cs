@@ -343,10 +343,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 					{
 						LogInfo("# User device exists #", null, nameof(SendHealthIncidentFIRCreationNotificationAsync));
 						_objLogger.Debug("Sending Health Incident Creation Notification for Incident Id:" + incidentId.ToString());
-						// This uses org.OrganisationName, not a passed-in name, so a null org from
-						// GetOrgById throws here. The other methods pass the organisationName
-						// parameter instead.
-						if (!AwsHelper.SendAppNotification(d, notificationDbo, org.OrganisationName, connectionString, targetedParameters))
+						// This uses org?.OrganisationName, not a passed-in name. The other methods
+						// pass the organisationName parameter instead.
+						if (!AwsHelper.SendAppNotification(d, notificationDbo, org?.OrganisationName, connectionString, targetedParameters))
 							LogInfo("# Push notification did not send #", null, nameof(SendHealthIncidentFIRCreationNotificationAsync));
 						else
 							LogInfo("# Push notification sent #", null, nameof(SendHealthIncidentFIRCreationNotificationAsync));

@@ -32,9 +32,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var organisation = organisationRepo.GetOrgById((int)orgId).GetAwaiter().GetResult();
             string orgBannerPath = organisation?.OrganisationBanner ?? string.Empty;
 
-            // orgName reads organisation without a null check, unlike the lines around it, so a
-            // missing organisation throws here.
-            string orgName = organisation.OrganisationName;
+            string orgName = organisation?.OrganisationName;
             string emailFooter = GetValueFromAdditionalSettings(organisation?.AdditionalSettings, "emailFooter");
 
             WorkPermitRepo workPermitRepo = new WorkPermitRepo(_conn);
@@ -401,9 +399,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             PelrivoHelper.LogInfo("# User device exists #", null, "SendTaskExtensionRequestNotification");
                             //send push message
                             _objLogger.Debug("Sending Task Extension Request Notification for Task Id:" + taskId.ToString());
-                            // organisation is dereferenced here without a null check, unlike the
-                            // footer lookup above.
-                            var sendPushAppNotification = AwsHelper.SendAppNotification(device, dbObj, organisation.OrganisationName, connectionString, properties);
+                            var sendPushAppNotification = AwsHelper.SendAppNotification(device, dbObj, organisation?.OrganisationName, connectionString, properties);
                             if (!sendPushAppNotification)
                             {
                                 PelrivoHelper.LogInfo("# Push notification did not send #", null, "SendTaskExtensionRequestNotification");

@@ -23,6 +23,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var userIdInt = Convert.ToInt32(userId);
             var usersRepo = new UsersRepo(connectionString);
             var user = usersRepo.GetUserById(userIdInt);
+            if (user == null)
+            {
+                return;
+            }
 
             // The query string tells the portal link to open the inspection view for this
             // organisation. The portal template must contain a {0} placeholder for it.
@@ -119,9 +123,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 {
                     PelrivoHelper.LogInfo("# User device exists #", null, "SendNotificationForInspectionCompletion");
                     _objLogger.Debug("Sending Assigned To Notification for Inspection Id:" + inspectionId);
-                    // organisationDetails is dereferenced here without a null check, unlike the
-                    // footer lookup above.
-                    var notificationSent = AwsHelper.SendAppNotification(userDevice, notificationDBO, organisationDetails.OrganisationName, connectionString, properties);
+                    var notificationSent = AwsHelper.SendAppNotification(userDevice, notificationDBO, organisationDetails?.OrganisationName, connectionString, properties);
                     if (!notificationSent)
                     {
                         PelrivoHelper.LogInfo("# Push notification did not send #", null, "SendNotificationForInspectionCompletion");
@@ -347,9 +349,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string orgBannerPath = organisation != null
     ? organisation.OrganisationBanner
     : string.Empty;
-            // organisation is dereferenced directly here, although the banner line above allows
-            // for null.
-            var orgName = organisation.OrganisationName;
+            var orgName = organisation?.OrganisationName;
 
             // ConfigChecks can hold the literal text "null" as well as being empty. Both are
             // skipped, because JToken.Parse("null") would give a null-typed token whose "Sections"

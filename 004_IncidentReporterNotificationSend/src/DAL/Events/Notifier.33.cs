@@ -41,7 +41,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             string emailFooter = GetValueFromAdditionalSettings(organisation?.AdditionalSettings, "emailFooter");
             string timeZoneOfOrg = organisationRepo.GetTimeZoneByOrgId(orgId);
             string orgBannerPath = organisation != null ? organisation.OrganisationBanner : string.Empty;
-            string orgName = organisation.OrganisationName;
+            string orgName = organisation?.OrganisationName;
             _objLogger.Info("Executing email notifications to external users about the final report release");
 
             var investigationDetails = await repo.GetInvestigationByIdAsync(orgId, investigationId);

@@ -208,7 +208,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         _objLogger.Debug($"Sending Kaizen Validated Notification for Safety Kaizen Id:{safetyKaizenIdInt.ToString()}");
                         // A failed push is only logged. Remaining devices and recipients still get
                         // theirs.
-                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName.OrganisationName, connectionString, properties))
+                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName?.OrganisationName, connectionString, properties))
                         { // SendAppNotification
                             LogInfo($"# Push notification did not send #", null, nameof(SendSafetyKaizenValidatedNotification));
                         }
@@ -395,7 +395,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     {
                         LogInfo($"# User device exists #", null, nameof(SendSafetyKaizenRejectedNotification));
                         _objLogger.Debug($"Sending Kaizen Rejected Notification for Safety Kaizen Id:{safetyKaizenIdInt.ToString()}");
-                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName.OrganisationName, connectionString, properties))
+                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName?.OrganisationName, connectionString, properties))
                         { // SendAppNotification
                             LogInfo($"# Push notification did not send #", null, nameof(SendSafetyKaizenRejectedNotification));
                         }
@@ -578,7 +578,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         _objLogger.Debug($"Sending Kaizen Created Notification for Safety Kaizen Id:{safetyKaizenIdInt.ToString()}");
                         // The push uses the looked-up organisation name, not the organisationName
                         // argument.
-                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName.OrganisationName, connectionString, properties))
+                        if (!AwsHelper.SendAppNotification(userDevice, notificationDBO, orgName?.OrganisationName, connectionString, properties))
                         { // SendAppNotification
                             LogInfo($"# Push notification did not send #", null, nameof(SendSafetyKaizenCreatedNotification));
                         }
