@@ -33,10 +33,11 @@ namespace IncidentReporter.NotificationSender.Helpers
             try
             {
                 var allowed = false;
-                var pageFlags = new OrganisationRepo(conn).GetOrganisationPreferencesByOrgId(orgId).PageFlags;
+                var pageFlags = new OrganisationRepo(conn).GetOrganisationPreferencesByOrgId(orgId)?.PageFlags;
                 // PageFlags is a JSON array of objects, each of which may carry an mimetoModuleId. A
-                // null or invalid value throws here and is rethrown below.
-                var flags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags);
+                // missing row or empty value gives no flags; an invalid value throws here and is
+                // rethrown below.
+                var flags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags ?? "") ?? new List<Dictionary<string, object>>();
                 int notificationMimetoModuleId = new TaltetorRepo(conn).GetMimetoModuleIdByModuleName("Notifications");
                 var notificationPreference = flags.FirstOrDefault(
                     p => p.ContainsKey("mimetoModuleId") && Convert.ToInt32(p["mimetoModuleId"]) == notificationMimetoModuleId

@@ -349,7 +349,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // "EnableReportedByType" decides the flag. A missing key, a null value or a value
                 // that does not parse as a bool leaves the flag false.
                 var response = await organisationRepo.GetOrganisationPreferences(incident.OrganisationId.Value);
-                var prefListJson = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response.PageFlags);
+                var prefListJson = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response?.PageFlags ?? "") ?? new List<Dictionary<string, object>>();
                 var enableReportedByType = false;
                 var enableReportedByTypeDictObj = prefListJson.FirstOrDefault(p => p.ContainsKey("EnableReportedByType"));
                 if (enableReportedByTypeDictObj != null && enableReportedByTypeDictObj["EnableReportedByType"] != null &&

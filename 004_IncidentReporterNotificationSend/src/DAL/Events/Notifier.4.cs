@@ -402,11 +402,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                 string orgBannerPath = orgDetails != null ? orgDetails.OrganisationBanner : string.Empty;
 
-                // PageFlags is parsed as a list of dictionaries. A null preferences object or null
-                // JSON makes the FirstOrDefault call below throw.
+                // PageFlags is parsed as a list of dictionaries. A missing preferences row or empty
+                // PageFlags gives no flags.
                 var pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(
-                    (await organisationRepo.GetOrganisationPreferences(incident.OrganisationId.Value)).PageFlags
-                );
+                    (await organisationRepo.GetOrganisationPreferences(incident.OrganisationId.Value))?.PageFlags ?? ""
+                ) ?? new List<Dictionary<string, object>>();
 
 
                 var enableReportedByTypeAboveIncidentDescribe = false;

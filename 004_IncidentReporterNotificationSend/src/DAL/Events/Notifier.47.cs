@@ -62,7 +62,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // PageFlags is a JSON array of single-key objects; the first object holding
                 // "EnableReportedByType" decides the flag, and a missing flag or a value that does
                 // not parse as a boolean leaves it false.
-                List<Dictionary<string, object>> pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlagsExists.PageFlags);
+                List<Dictionary<string, object>> pageFlags = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlagsExists?.PageFlags ?? "") ?? new List<Dictionary<string, object>>();
                 bool isReportedByTypeEnabled = false;
                 Dictionary<string, object> incidentReportedByPageFlag = pageFlags
                     .FirstOrDefault(p => p.ContainsKey("EnableReportedByType"));
