@@ -93,9 +93,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var emailUserIds = new ConcurrentBag<int>();
             var userTemplateContent = new ConcurrentDictionary<int, string>();
 
-            // These settings are required: a missing batch size converts to 0, the offset never
-            // advances, and the loop never ends once there are any recipients.
+            // A missing or zero batch size sends everyone in one batch.
             int batchSize = Convert.ToInt32(ConfigurationManager.AppSettings["KPI_MASTER_UPDATED_BATCH_SIZE"]);
+            if (batchSize <= 0) batchSize = usersInfo.Count;
             int perEmailStaggerMs = Convert.ToInt32(ConfigurationManager.AppSettings["KPI_MASTER_UPDATED_PER_EMAIL_DELAY_MS"]);
             int interBatchDelayMs = Convert.ToInt32(ConfigurationManager.AppSettings["KPI_MASTER_UPDATED_INTER_BATCH_DELAY_MS"]);
 
