@@ -415,8 +415,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 }
             }
 
-            // Records all ids from the original list, including users filtered out as inactive and
-            // users whose email failed.
+            // Records all active ids, including users whose email failed.
             AddUserModuleNotificationHelper.AddUserModuleNotification((int)context.OrgId, (int)context.HiraId, context.UserIds, emailUserContent, context.ModuleId, UserModuleNotificationType.Email, context.UserIds.FirstOrDefault(), connectionString,context.Link);
         }
 
@@ -426,13 +425,14 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var hiraDetails = hiraInfo.GetHiraDetailsById(Convert.ToInt32(orgId), Convert.ToInt32(hiraId));
 
-            // currentUsers keeps every non-null id before the active filter. Push and the
-            // notification record use currentUsers, while emails use the filtered users only.
+            // currentUsers keeps every non-null id and is rebuilt after the active filter, so push,
+            // the notification record and emails all reach active users only.
             var usersId = JsonConvert.DeserializeObject<List<int?>>(userIds);
             var currentUsers = usersId.Where(x => x.HasValue).Select(x => x.Value).ToList();
 
             var usersRepo = new UsersRepo(_conn);
             usersId = GetActiveUserIdsForOrganisation(usersId, (int)orgId);
+            currentUsers = usersId.Where(x => x.HasValue).Select(x => x.Value).ToList();
             List<UserDBO> users = usersRepo.GetUserDetailsByIds(usersId);
 
             var osmRepo = new TaltetorRepo(_conn);
