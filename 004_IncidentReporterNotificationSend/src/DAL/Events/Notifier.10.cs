@@ -94,7 +94,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // the country code with every "+" removed. For example, "+44" and "7700900123"
                 // give "447700900123".
                 var mobileNumber = !String.IsNullOrWhiteSpace(user.WhatsAppNumber) ? (user.CountryCode + user.WhatsAppNumber).Replace("+", "") : (user.CountryCode + user.MobileNumber).Replace("+", "");
-                if (!String.IsNullOrWhiteSpace(mobileNumber))
+                if (!String.IsNullOrWhiteSpace(mobileNumber) || (communications != null && communications.Email))
                 {
                     object messageParams;
                     // The template depends on whether there is an assignee. With an assignee, the
@@ -117,7 +117,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             R9 = link
                         };
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + permitId.ToString());
-                        if (communications == null || communications.Whatsapp)
+                        if ((communications == null || communications.Whatsapp) && !String.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_assigned_to_generic_template_v4.ToString(), messageParams, mobileNumber);
                         }
@@ -159,7 +159,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             R8 = link
                         };
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + permitId.ToString());
-                        if (communications == null || communications.Whatsapp)
+                        if ((communications == null || communications.Whatsapp) && !String.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), messageParams, mobileNumber);
                         }
@@ -350,7 +350,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     ? (user.CountryCode + user.WhatsAppNumber).Replace("+", "")
                     : (user.CountryCode + user.MobileNumber).Replace("+", "");
 
-                if (!String.IsNullOrWhiteSpace(mobileNumber))
+                if (!String.IsNullOrWhiteSpace(mobileNumber) || (communications != null && communications.Email))
                 {
                     object messageParams;
                     if (!String.IsNullOrWhiteSpace(assignToUserDisplayName))
@@ -368,7 +368,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             R9 = link
                         };
                         IncidentReporter.NotificationSender.Helpers.PelrivoHelper.LogInfo("Sending notification to approver of the comapny regarding permit to work " + ptwId.ToString(), null, "SendNotificationToEitherReviewerOrApproverForExtendedPTW");
-                         if (communications == null || communications.Whatsapp)
+                         if ((communications == null || communications.Whatsapp) && !String.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_assigned_to_generic_template_v4.ToString(), messageParams, mobileNumber);
                         }
@@ -403,7 +403,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             R8 = link
                         };
                         IncidentReporter.NotificationSender.Helpers.PelrivoHelper.LogInfo("Sending notification to approver of the comapny regarding permit to work " + ptwId.ToString(), null, "SendNotificationToEitherReviewerOrApproverForExtendedPTW");
-                        if (communications == null || communications.Whatsapp)
+                        if ((communications == null || communications.Whatsapp) && !String.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), messageParams, mobileNumber);
                         }

@@ -75,8 +75,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 var userMobileNumber = !string.IsNullOrWhiteSpace(user.WhatsAppNumber) ? $"{user.CountryCode}{user.WhatsAppNumber}".Replace("+", "") :
                  $"{user.CountryCode}{user.MobileNumber}".Replace("+", "");
                 // A user is skipped only when the country code and the chosen number are both
-                // blank. A country code alone still counts as a number.
-                if (string.IsNullOrWhiteSpace(userMobileNumber))
+                // blank and e-mail is not enabled. A country code alone still counts as a number.
+                if (string.IsNullOrWhiteSpace(userMobileNumber) && !(preferredCommunication != null && preferredCommunication.Email))
                     continue;
                 {
                     // A blank work location is sent as a single space, so that template parameter
@@ -89,7 +89,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     _objLogger.Debug($"Sending notification to requester regarding permit to work {ptwId.ToString()}");
                     // With no stored preferences, WhatsApp is still sent. E-mail below needs
                     // preferences that explicitly allow it.
-                    if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                    if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(userMobileNumber))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), pushParams, userMobileNumber);
                     }
@@ -223,7 +223,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // and '+' signs are stripped.
                 var userMobileNumber = !string.IsNullOrWhiteSpace(user.WhatsAppNumber) ? $"{user.CountryCode}{user.WhatsAppNumber}".Replace("+", "") :
                  $"{user.CountryCode}{user.MobileNumber}".Replace("+", "");
-                if (string.IsNullOrWhiteSpace(userMobileNumber))
+                if (string.IsNullOrWhiteSpace(userMobileNumber) && !(preferredCommunication != null && preferredCommunication.Email))
                     continue;
                 {
                     // The rejection format takes five values: status, changer, duration, change
@@ -232,7 +232,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         string.Format(ptwExtensionRejected,rejectedStatusPastTense, statusChangeUserDisplayName, durationInHours, statusChangedTime, rejectionReason), requestAgainStatusPresentTense, ptwLink);
                     _objLogger.Debug($"Sending notification for extension rejection status regarding permit to work with Id: {ptwId.ToString()}");
 
-                    if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                    if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(userMobileNumber))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), pushParams, userMobileNumber);
                     }

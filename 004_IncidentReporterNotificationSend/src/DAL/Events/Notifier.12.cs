@@ -102,9 +102,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // country code is prefixed and every "+" is removed, so "+44" and "7700900123"
                 // become "447700900123".
                 var toNumber = !string.IsNullOrWhiteSpace(userDBO.WhatsAppNumber) ? (userDBO.CountryCode + userDBO.WhatsAppNumber).Replace("+", "") : (userDBO.CountryCode + userDBO.MobileNumber).Replace("+", "");
-                // A user with no usable number is skipped entirely, including e-mail. This holds
-                // even when the user has an e-mail address.
-                if (!string.IsNullOrWhiteSpace(toNumber))
+                // A user with no usable number still gets e-mail when it is enabled, but no WhatsApp.
+                if (!string.IsNullOrWhiteSpace(toNumber) || (!(modeOfNotificationList is null) && modeOfNotificationList.Email))
                 {
                     //1. referencenumber or permitno 
                     //2. date
@@ -130,7 +129,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + ptwId);
                         // WhatsApp is sent when no preference exists or when WhatsApp is enabled.
-                        if (modeOfNotificationList is null || modeOfNotificationList.Whatsapp)
+                        if ((modeOfNotificationList is null || modeOfNotificationList.Whatsapp) && !string.IsNullOrWhiteSpace(toNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_assigned_to_generic_template_v4.ToString(), templateObject, toNumber);
                         }
@@ -183,7 +182,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + ptwId);
 
-                        if (modeOfNotificationList is null || modeOfNotificationList.Whatsapp)
+                        if ((modeOfNotificationList is null || modeOfNotificationList.Whatsapp) && !string.IsNullOrWhiteSpace(toNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), templateObject, toNumber);
                         }
@@ -328,8 +327,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // The number is built the same way as in the request flow: WhatsApp number first,
                 // then mobile, with the country code prefixed and "+" removed.
                 var toNumber = !string.IsNullOrWhiteSpace(userDBO.WhatsAppNumber) ? (userDBO.CountryCode + userDBO.WhatsAppNumber).Replace("+", "") : (userDBO.CountryCode + userDBO.MobileNumber).Replace("+", "");
-                // Users without a usable number get neither WhatsApp nor e-mail.
-                if (!string.IsNullOrWhiteSpace(toNumber))
+                // Users without a usable number get no WhatsApp, only e-mail when it is enabled.
+                if (!string.IsNullOrWhiteSpace(toNumber) || (!(modeOfNotificationList is null) && modeOfNotificationList.Email))
                 {
                     //1. referencenumber or permitno 
                     //2. date
@@ -348,7 +347,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         linkUrl = deepLinkurl
                     };
                     _objLogger.Debug("Sending notification for approving validation request of permit to work " + ptwId);
-                    if (modeOfNotificationList is null || modeOfNotificationList.Whatsapp)
+                    if ((modeOfNotificationList is null || modeOfNotificationList.Whatsapp) && !string.IsNullOrWhiteSpace(toNumber))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), templateObject, toNumber);
                     }

@@ -103,7 +103,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // become "447700900000". When both numbers are blank, the country code alone can
                 // still pass the check below.
                 var mobileNumber = !string.IsNullOrWhiteSpace(u.WhatsAppNumber) ? (u.CountryCode + u.WhatsAppNumber).Replace("+", "") : (u.CountryCode + u.MobileNumber).Replace("+", "");
-                if (!string.IsNullOrWhiteSpace(mobileNumber))
+                if (!string.IsNullOrWhiteSpace(mobileNumber) || (preferredCommunication != null && preferredCommunication.Email))
                 {
                     // The assigned-to template carries the extra AssignedTo field. Without an
                     // assignee, the generic status template is used, with the same fields minus
@@ -118,7 +118,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         // When no preference is given (null), WhatsApp is sent by default and
                         // email is not. Email requires an explicit opt-in plus a non-blank
                         // address.
-                        if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                        if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_assigned_to_generic_template_v4.ToString(), valuesObject, mobileNumber);
                         }
@@ -143,7 +143,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         var valuesObject = new { PTWUId = permitToWorkUId, StartDate = startDate, JobType = jobType, Site = siteName, Location = !string.IsNullOrWhiteSpace(workLocation) ? workLocation : " ", Status = string.Format(ptwStatusBodyTemplate, validationIssuedStatusString, statusChangeUserDisplayName, statusChangedTime), NextAction = approveValidationStatusString, ReqLink = ptwLink };
                         _objLogger.Debug("Sending notification to issuers of the comapny regarding permit to work " + ptwId);
 
-                        if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                        if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), valuesObject, mobileNumber);
                         }
@@ -270,13 +270,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             foreach (var u in userDetails)
             {
                 var mobileNumber = !string.IsNullOrWhiteSpace(u.WhatsAppNumber) ? (u.CountryCode + u.WhatsAppNumber).Replace("+", "") : (u.CountryCode + u.MobileNumber).Replace("+", "");
-                if (!string.IsNullOrWhiteSpace(mobileNumber))
+                if (!string.IsNullOrWhiteSpace(mobileNumber) || (preferredCommunication != null && preferredCommunication.Email))
                 {
                     // The rejected-status format takes the rejection reason as a fourth argument
                     // {3}, in addition to the status, the actor and the time.
                     var valuesObject = new { PTWUId = permitToWorkUId, StartDate = startDate, JobType = jobType, Site = siteName, Location = !string.IsNullOrWhiteSpace(workLocation) ? workLocation : " ", Status = string.Format(ptwStatusBodyTemplate, validationRejectedString, statusChangeUserDisplayName, statusChangedTime, rejectionReason), NextAction = "Request again", ReqLink = ptwLink };
                     _objLogger.Debug("Sending notification for extension rejection status regarding permit to work with Id: " + ptwId);
-                    if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                    if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), valuesObject, mobileNumber);
                     }

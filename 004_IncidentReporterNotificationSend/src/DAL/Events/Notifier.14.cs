@@ -195,7 +195,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                                         : (user.CountryCode + user.MobileNumber).Replace("+", "");
                 // No message goes out without an assigned user's name. Its " " fallback in the
                 // payload below can therefore never apply.
-                if (!string.IsNullOrWhiteSpace(whatsappNumbers) && !string.IsNullOrWhiteSpace(assignedToUserDisplayName))
+                if ((!string.IsNullOrWhiteSpace(whatsappNumbers) || (ptwNotification != null && ptwNotification.Email)) && !string.IsNullOrWhiteSpace(assignedToUserDisplayName))
                 {
                     // The status label always uses the Draft status's past-tense name, or
                     // "Requested", whatever the permit's real next status is.
@@ -218,7 +218,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     // Chat is the default. It is sent when preferences are absent, but email needs
                     // an explicit opt-in.
-                    if (ptwNotification == null || ptwNotification.Whatsapp)
+                    if ((ptwNotification == null || ptwNotification.Whatsapp) && !string.IsNullOrWhiteSpace(whatsappNumbers))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_signature_template.ToString(), newSignaturePayload, whatsappNumbers);
                     }

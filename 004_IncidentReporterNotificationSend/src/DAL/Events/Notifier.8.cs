@@ -139,7 +139,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // "447700900123".
                 string mobileNumber = !string.IsNullOrWhiteSpace(user.WhatsAppNumber) ? $"{user.CountryCode}{user.WhatsAppNumber}".Replace("+", "") : $"{user.CountryCode}{user.MobileNumber}".Replace("+", "");
 
-                if (!string.IsNullOrWhiteSpace(mobileNumber))
+                if (!string.IsNullOrWhiteSpace(mobileNumber) || (preferredCommunication != null && preferredCommunication.Email))
                 {
                     // An assignee name selects the "assigned to" template, which carries
                     // assignToUserDisplayName. Otherwise the generic status template is used.
@@ -160,7 +160,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         PelrivoHelper.LogInfo("Sending notification to approver of the comapny regarding permit to work " + permitToWork.Id.ToString());
                         // When no preference is supplied, WhatsApp is sent by default. E-mail goes
                         // out only when a preference exists and enables it.
-                        if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                        if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage($"{WhatsAppEvents.ptw_assigned_to_generic_template_v4}", ptwData, mobileNumber);
                         }
@@ -197,7 +197,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                             link = linkUrl
                         };
                         PelrivoHelper.LogInfo("Sending notification to approver of the comapny regarding permit to work " + permitToWork.Id.ToString());
-                        if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                        if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                         {
                             WhatsappHelper.SendWhatsAppMessage($"{WhatsAppEvents.ptw_generic_status_template_v4}", ptwData, mobileNumber);
                         }
@@ -386,7 +386,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 string mobileNumber = !string.IsNullOrWhiteSpace(user.WhatsAppNumber)  ? $"{user.CountryCode}{user.WhatsAppNumber}".Replace("+", "") : $"{user.CountryCode}{user.MobileNumber}".Replace("+", "");
 
 
-                if (!string.IsNullOrWhiteSpace(mobileNumber))
+                if (!string.IsNullOrWhiteSpace(mobileNumber) || (preferredCommunication != null && preferredCommunication.Email))
                 {
                     var ptwData = new
                     {
@@ -401,7 +401,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     };
                     _objLogger.Debug("Sending notification to requester regarding permit to work " + ptwId.ToString());
                     // As in the method above, a missing preference means WhatsApp only.
-                    if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                    if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumber))
                     {
                         WhatsappHelper.SendWhatsAppMessage($"{WhatsAppEvents.ptw_generic_status_template_v4}", ptwData, mobileNumber);
                     }

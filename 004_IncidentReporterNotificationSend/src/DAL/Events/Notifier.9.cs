@@ -296,9 +296,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 string mobileNumberWithCountryCode = !string.IsNullOrWhiteSpace(item.WhatsAppNumber) ? (item.CountryCode + item.WhatsAppNumber).Replace("+", "") : (item.CountryCode + item.MobileNumber).Replace("+", "");
 
-                // This check only skips users for whom the number concatenation gives empty or
-                // whitespace text. A missing number on one user does not stop the others.
-                if (!string.IsNullOrWhiteSpace(mobileNumberWithCountryCode))
+                // This check skips users for whom the number concatenation gives empty or
+                // whitespace text, unless e-mail is enabled. A missing number on one user does not
+                // stop the others.
+                if (!string.IsNullOrWhiteSpace(mobileNumberWithCountryCode) || (preferredCommunication != null && preferredCommunication.Email))
                 {
 
                     var ptwDetails = new
@@ -314,7 +315,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     };
 
                     _objLogger.Debug("Sending notification for rejection status regarding permit to work with Id: " + ptwId.ToString());
-                    if (preferredCommunication == null || preferredCommunication.Whatsapp)
+                    if ((preferredCommunication == null || preferredCommunication.Whatsapp) && !string.IsNullOrWhiteSpace(mobileNumberWithCountryCode))
                     {
                         WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.ptw_generic_status_template_v4.ToString(), ptwDetails, mobileNumberWithCountryCode);
                     }
