@@ -177,6 +177,59 @@ namespace IncidentReporter.Tests
             finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
         }
 
+        /// <summary>
+        /// A contract-expiry event (CONTARACT_EXPIRY_NOTIFICATION, as the 002 reminder job publishes it) whose first contractor
+        /// has no company link (so the details lookup finds no one) still reaches the second contractor's WhatsApp, and the
+        /// sender (004) keeps running.
+        /// </summary>
+        [Fact]
+        public void ContractExpiryGoesOnPastAContractorWithoutACompany()
+        {
+            string whatsAppNumber = "7700" + (DateTime.UtcNow.Ticks % 1000000).ToString("D6");
+            int orgId, unlinked, linked;
+            using (var db = TestEnv.OpenDb())
+            {
+                Func<string, int> insert = sql => Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+                orgId = insert("INSERT INTO organisations (organisation_name, sub_domain, status) VALUES ('Contract Org', 'contract-org', 1)");
+                int company = insert($"INSERT INTO ptw_companies (company_name, organisation_id, status, is_active) VALUES ('Crane Hire', {orgId}, 1, 1)");
+                unlinked = insert("INSERT INTO users (first_name, last_name, status) VALUES ('Una', 'Unlinked', 1)");
+                linked = insert($"INSERT INTO users (first_name, last_name, country_code, whatsapp_number, status) VALUES ('Carl', 'Contractor', '+44', '{whatsAppNumber}', 1)");
+                insert($"INSERT INTO user_companies (user_id, organisation_id, ptw_company_id) VALUES ({linked}, {orgId}, {company})");
+                foreach (int user in new[] { unlinked, linked })
+                    insert($"INSERT INTO user_organisation (user_id, organisation_id, user_type, status, is_active) VALUES ({user}, {orgId}, 'Contractor', 1, 1)");
+            }
+            DateTime expires = DateTime.UtcNow.Date.AddDays(7);
+            var contracts = new[] { unlinked, linked }.Select(u => new { UserId = u, OrganisationId = orgId, UserType = 2, ContractStartedOn = expires.AddYears(-1), ContractExpiresOn = expires });
+
+            string spool = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
+            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test-contract"));
+            try
+            {
+                using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+                {
+                    var producer = new NsqSharp.Producer("127.0.0.1:4150");
+                    producer.Publish("notifications", JsonConvert.SerializeObject(new
+                    {
+                        EventName = "CONTARACT_EXPIRY_NOTIFICATION",
+                        EventArgs = new[] { new { Key = "ContractExpiryNotification", Value = JsonConvert.SerializeObject(contracts) } },
+                    }));
+                    producer.Stop();
+
+                    Func<bool> sent = () => TestEnv.StandInRequests().Any(r =>
+                        ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
+                        ((string)r["body"] ?? "").Contains("contractor_reminder_template") && ((string)r["body"] ?? "").Contains("44" + whatsAppNumber));
+                    var deadline = DateTime.UtcNow.AddSeconds(90);
+                    while (DateTime.UtcNow < deadline && !sent() && !sender.Process.HasExited)
+                        Thread.Sleep(500);
+
+                    string log = sender.Output;
+                    Assert.True(sent() && !sender.Process.HasExited, "no contractor reminder to the second contractor, or the sender exited; sender output:\n" +
+                        (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
+        }
+
         static bool SentToGateway(string mobileNumber, string otp)
         {
             return TestEnv.StandInRequests().Any(r =>
