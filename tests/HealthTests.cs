@@ -57,6 +57,29 @@ namespace IncidentReporter.Tests
             Assert.Equal(404, (await TestEnv.CallApi(HttpMethod.Get, org + "/Type/" + (typeId + 100000), null, s.Token)).Status);
         }
 
+        // A health request whose text check holds a date-like text is recorded and changed: the check is still text against
+        // the type's text check, so neither POST nor PUT Health/Request refuses it as a schema mismatch.
+        [Fact]
+        public async Task RequestWithDateLikeTextCheckIsRecordedAndChanged()
+        {
+            var s = OrgSetupSession.Create("Health");
+            string org = "Organisations/" + s.OrgId + "/Health";
+            var config = JObject.Parse("{\"Sections\":[{\"SectionId\":1,\"SectionName\":\"Details\",\"Checks\":[{\"Id\":\"c1\",\"Check\":\"Injury\",\"Type\":\"text\",\"Value\":\"\"}]}]}");
+            var type = await TestEnv.CallApi(HttpMethod.Post, org + "/Type", new { Name = "First Aid", SiteIds = new[] { s.SiteA }, Configuration = config }, s.Token);
+            Assert.True((string)type.Body?["Status"] == "Success", "POST Health/Type: " + TestEnv.Show(type));
+            int typeId = (int)type.Body["Data"]["Id"];
+            int statusId = Prepare(s, typeId);
+
+            var checks = JObject.Parse("{\"Sections\":[{\"SectionId\":1,\"SectionName\":\"Details\",\"Checks\":[{\"Id\":\"c1\",\"Check\":\"Injury\",\"Type\":\"text\",\"Value\":\"2026-03-02T08:00:00\"}]}]}");
+            var request = new { OrganisationId = s.OrgId, SiteId = s.SiteA, CategoryId = typeId, HealthStatusId = statusId, HealthChecks = checks, PatientType = 1, PatientId = s.UserId, PatientName = "Set Up" };
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/Request", request, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Health/Request: " + TestEnv.Show(created));
+            int healthId = (int)created.Body["Data"]["HealthRequestId"];
+
+            var changed = await TestEnv.CallApi(HttpMethod.Put, org + "/Request/" + healthId, request, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT Health/Request: " + TestEnv.Show(changed));
+        }
+
         // The organisation's health statuses (an open one is returned), its health UID format, and the type's department
         // and processes made optional, as the organisation's page flags set them.
         static int Prepare(OrgSetupSession s, int typeId)
