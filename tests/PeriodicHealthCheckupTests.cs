@@ -1,7 +1,9 @@
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -69,6 +71,37 @@ namespace IncidentReporter.Tests
             Assert.True((string)setupDeleted.Body?["Status"] == "Success", "DELETE HealthCheckupSetup/{id}: " + TestEnv.Show(setupDeleted));
             var setupGone = await TestEnv.CallApi(HttpMethod.Get, org + "/HealthCheckupSetup/" + setupId, null, s.Token);
             Assert.Equal("Health checkup setup not found for this organisation", (string)setupGone.Body?["Message"]);
+        }
+
+        // A checkup with a check of the same name ("Hb") in two sections: the user's details export shows each section's
+        // own value, 15.7 as well as 13.1.
+        [Fact]
+        public async Task DetailsExportShowsEachSectionsOwnValueOfASameNamedCheck()
+        {
+            var s = OrgSetupSession.Create("Periodic Health Checkup", "Processes");
+            string org = "Organisations/" + s.OrgId;
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId
+                    + ", '[{\"PeriodicHealthCheckupUIDFormatOptions\":{\"Attributes\":[\"OrganisationShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')", db).ExecuteNonQuery();
+            var process = await TestEnv.CallApi(HttpMethod.Post, org + "/Processes", new { ProcessName = "Welding" }, s.Token);
+            int processId = (int)process.Body["Data"]["ProcessId"];
+
+            var data = JObject.Parse("{\"Sections\":[{\"SectionName\":\"A\",\"Rank\":1,\"Checks\":[{\"Id\":\"1_1\",\"Check\":\"Hb\",\"Type\":\"number\",\"Value\":\"13.1\"}]},"
+                + "{\"SectionName\":\"B\",\"Rank\":2,\"Checks\":[{\"Id\":\"2_1\",\"Check\":\"Hb\",\"Type\":\"number\",\"Value\":\"15.7\"}]}]}");
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/PeriodicHealthCheckup",
+                new { UserId = s.UserId, ProcessId = processId, SiteId = s.SiteA, CheckupDate = "2026-11-02T00:00:00Z", CheckupData = data }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST PeriodicHealthCheckup: " + TestEnv.Show(created));
+
+            var exported = await TestEnv.CallApi(HttpMethod.Get, org + "/PeriodicHealthCheckup/" + s.UserId + "/DetailsExport", null, s.Token);
+            string file = (string)exported.Body?.SelectToken("$..FilePath");
+            Assert.True(file != null, "GET PeriodicHealthCheckup/{userId}/DetailsExport: " + TestEnv.Show(exported));
+            using (var zip = new ZipArchive(File.OpenRead(Path.Combine(TestEnv.Root, "out", "site", file))))
+            using (var reader = new StreamReader(zip.GetEntry("xl/sharedStrings.xml").Open()))
+            {
+                string text = reader.ReadToEnd();
+                Assert.Contains(">13.1<", text);
+                Assert.Contains(">15.7<", text);
+            }
         }
     }
 }
