@@ -65,5 +65,61 @@ namespace IncidentReporter.Tests
             }
             finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
         }
+
+        /// <summary>
+        /// A new permit's NOTIFICATION_TO_ISSUER, as the API publishes it, for an issuer with e-mail enabled but no phone
+        /// number, and an organisation with no custom statuses, mails the issuer with the status named "Requested".
+        /// </summary>
+        [Fact]
+        public void PtwIssuerWithoutPhoneGetsRequestedMail()
+        {
+            string email = "ivan" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@permit.test";
+            string permitUid = "PTW-ISS-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int orgId, userId;
+            using (var db = TestEnv.OpenDb())
+            {
+                orgId = Convert.ToInt32(new MySqlCommand("INSERT INTO organisations (organisation_name, sub_domain, status) VALUES ('Permit Org', 'permit-org', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+                var user = new MySqlCommand("INSERT INTO users (display_name, email, status) VALUES ('Ivan Issuer', @e, 1); SELECT LAST_INSERT_ID();", db);
+                user.Parameters.AddWithValue("@e", email);
+                userId = Convert.ToInt32(user.ExecuteScalar());
+                new MySqlCommand($"INSERT INTO user_organisation (user_id, organisation_id, status, is_active) VALUES ({userId}, {orgId}, 1, 1)", db).ExecuteNonQuery();
+            }
+
+            string spool = Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR");
+            Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", Path.Combine(TestEnv.Root, ".run", "nsq-spool-test-ptw"));
+            try
+            {
+                using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+                {
+                    var args = new object[]
+                    {
+                        new { Key = "PtwId", Value = (object)4712 }, new { Key = "OrganisationId", Value = (object)orgId },
+                        new { Key = "CompanyId", Value = (object)1 }, new { Key = "StringIssuerIds", Value = (object)("[" + userId + "]") },
+                        new { Key = "StringReceieveAllPtwUserIds", Value = (object)"[]" }, new { Key = "PermitToWorkUID", Value = (object)permitUid },
+                        new { Key = "JobType", Value = (object)"Hot work" }, new { Key = "StatusChangeByUserDisplayName", Value = (object)"Sam Supervisor" },
+                        new { Key = "RequestedOnTime", Value = (object)"14-Dec-2026 05:00" }, new { Key = "SiteName", Value = (object)"North plant" },
+                        new { Key = "StartDate", Value = (object)"14-Dec-2026" }, new { Key = "WorkLocation", Value = (object)"Boiler room" },
+                        new { Key = "AssignedUserDisplayName", Value = (object)"" }, new { Key = "ModeOfNotifications", Value = (object)"{\"Whatsapp\":true,\"Email\":true}" },
+                        new { Key = "NextStatus", Value = (object)"IssuePermitToWork" }, new { Key = "CustomStatusNames", Value = (object)"[]" },
+                    };
+                    var producer = new NsqSharp.Producer("127.0.0.1:4150");
+                    producer.Publish("notifications", JsonConvert.SerializeObject(new { EventName = "NOTIFICATION_TO_ISSUER", EventArgs = args }));
+                    producer.Stop();
+
+                    Func<bool> sent = () => TestEnv.StandInRequests().Any(r =>
+                        ((string)r["path"] ?? "").EndsWith("/notifications", StringComparison.OrdinalIgnoreCase) &&
+                        ((string)r["body"] ?? "").Contains(email) && ((string)r["body"] ?? "").Contains(permitUid) &&
+                        ((string)r["body"] ?? "").Contains("Status Change: Ptw status Requested;"));
+                    var deadline = DateTime.UtcNow.AddSeconds(90);
+                    while (DateTime.UtcNow < deadline && !sent())
+                        Thread.Sleep(500);
+
+                    string log = sender.Output;
+                    Assert.True(sent(), "no gateway mail to the issuer saying Requested; sender output:\n" +
+                        (log.Length > 3000 ? log.Substring(log.Length - 3000) : log));
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("NSQ_SPOOL_DIR", spool); }
+        }
     }
 }
