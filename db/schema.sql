@@ -5,7 +5,7 @@
 
 -- ==================== 001 DAL: tables the repositories read and write ====================
 
--- Every table that the SQL in 001_IncidentReporterDAL/src/Repositories reads or writes, with the columns
+-- Every table that the SQL in IncidentReporter.DAL/src/Repositories reads or writes, with the columns
 -- that SQL names. Types follow the DBO/DTO property that Dapper fills from a column (by its AS name or
 -- its own name), else the column name (ids INT, *_on/*_at DATETIME, is_*/can_* TINYINT(1), json and
 -- free text TEXT, geo_fence/center GEOMETRY, other text VARCHAR(255)). Every column is nullable; each table has

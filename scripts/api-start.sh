@@ -10,7 +10,7 @@ mkdir -p "$RUN"
 export MONO_IOMAP=all
 
 if [ ! -f "$SITE/bin/IncidentReporter.API.dll" ] || [ ! -f "$SITE/bin/AspNetHost.exe" ]; then
-  (cd "$ROOT" && dotnet build 003_IncidentReporterAPI/IncidentReporter.API.csproj -v q -clp:NoSummary)
+  (cd "$ROOT" && dotnet build IncidentReporter.API/IncidentReporter.API.csproj -v q -clp:NoSummary)
 fi
 
 if [ -f "$RUN/api.pid" ] && kill -0 "$(cat "$RUN/api.pid")" 2> /dev/null; then
