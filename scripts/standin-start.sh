@@ -29,6 +29,13 @@ if command -v moto_server > /dev/null 2>&1; then
   if [ -f "$RUN/moto.pid" ] && kill -0 "$(cat "$RUN/moto.pid")" 2> /dev/null; then
     echo "moto_server already running"
   else
+    # moto_server's app imports flask_cors; where its Python lacks that module, Debian's python3-flask-cors is put on
+    # its path alone (not the rest of Debian's dist-packages, which would shadow moto's own Flask).
+    if ! python3 -c "import flask_cors" 2> /dev/null && [ -d /usr/lib/python3/dist-packages/flask_cors ]; then
+      mkdir -p "$RUN/pylib"
+      ln -sfn /usr/lib/python3/dist-packages/flask_cors "$RUN/pylib/flask_cors"
+      export PYTHONPATH=$RUN/pylib${PYTHONPATH:+:$PYTHONPATH}
+    fi
     nohup moto_server -H 127.0.0.1 -p 8087 > "$RUN/moto.log" 2>&1 < /dev/null &
     echo $! > "$RUN/moto.pid"
     for _ in $(seq 1 30); do
