@@ -14,7 +14,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 {
     public partial class Notifier : PelrivoHelper
     {
-        // VELLATOR-3146: Send a notification to all issuers when a approver requests for validatation for a particular PTW
+        // Send a notification to all issuers when a approver requests for validatation for a particular PTW
         public void SendNotificationOfValidationRequestedToAllExceptRequester(string eventName, long ptwId, string stringUserIds, string stringPrevStateUserIds,
                                 string stringReceiveAllPtwUserIds, long orgId, string siteName, string jobType, string statusChangeUserDisplayName, string requestedOnTime,
                                 string permitToWorkUId, string forDate, string workLocation, string assignToUserDisplayName, string nextStatus, string modeOfNotifications, string customStatusJson)
@@ -31,7 +31,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var prevStatusUsers = DeserializeUserIds(stringPrevStateUserIds);
             var receiveAllPtwNotifyUsers = DeserializeUserIds(stringReceiveAllPtwUserIds);
 
-            // VELLATOR-3146: Combining assigned to users with users whose preference are set for getting the notifications related to PTWs.
+            // Combining assigned to users with users whose preference are set for getting the notifications related to PTWs.
             List<int?> combinedUsers = assignedToUsers.Union(prevStatusUsers.Union(receiveAllPtwNotifyUsers)).ToList();
 
             //Get Mimeto module Id for permit to work
@@ -50,7 +50,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // assigned users who pass that filter, so the two audiences can differ.
             devices = GetTargetedUserDevices(eventName, (int)orgId, combinedUsers);
 
-            //VELLATOR-3132 - Deep Link URL
+            //Deep Link URL
             var deepLinkurl = BuildPtwLink(Convert.ToInt64(orgId), Convert.ToInt64(ptwId));
 
             // PTW_STATUS_FORMAT is filled with {0} the past-tense name, {1} the display name of
@@ -111,7 +111,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     // 4:location                    
                     //5. validation Requested/Approved/Started/Completed/Revoked by (1:name) - Template content 1st placeholder
                     //6. Action Validate/Issued/Approve/Started/Completed/Revoked
-                    //7. Assigned worker/applicant/issuer - VELLATOR-3250 Issuer submit validation ,  Template content 3rd placeholder and 8th placeholder - VELLATOR-2971 ws template
+                    //7. Assigned worker/applicant/issuer - Issuer submit validation ,  Template content 3rd placeholder and 8th placeholder - ws template
                     if (!string.IsNullOrWhiteSpace(assignToUserDisplayName))
                     {
                         var templateObject = new
@@ -265,7 +265,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             }
         }
 
-        // VELLATOR-3146: Send a notification to all issuers and previous state users when a new worker approves a validation requested permit to work, So that the approved validation request can be seen in issuer's side. 
+        // Send a notification to all issuers and previous state users when a new worker approves a validation requested permit to work, So that the approved validation request can be seen in issuer's side. 
         public void SendNotificationForApprovingValidationRequestToAllExceptApproved(string eventName, long ptwId, string permitToWorkUId, string stringUserIds,
                                         string stringPrevStateUserIds,  long orgId, string jobType, string statusChangeUserDisplayName, string statusChangedTime,
                                         string startDate, string workLocation, string siteName, string modeOfNotifications, string customStatusJson)
@@ -279,7 +279,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             var assignedToUsers = DeserializeUserIds(stringUserIds);
             var prevApprovedUsers = DeserializeUserIds(stringPrevStateUserIds);
 
-            // VELLATOR-3146: Combining assigned to users with users who are available in previous user ids.
+            // Combining assigned to users with users who are available in previous user ids.
             List<int?> combinedUsers = assignedToUsers.Union(prevApprovedUsers).ToList();
 
             //Get Mimeto module Id for permit to work
@@ -305,7 +305,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             var ptwStatusFormat = ConfigurationManager.AppSettings["PTW_STATUS_FORMAT"];
 
-            //VELLATOR-3132 - Single Click enablement
+            //Single Click enablement
             var deepLinkurl = BuildPtwLink(Convert.ToInt64(orgId), Convert.ToInt64(ptwId));
 
             var customStatusList = !string.IsNullOrWhiteSpace(customStatusJson) ? JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson) : new List<PtwCustomStatus>();
