@@ -164,7 +164,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 userDetails = userRepo.GetUserById((int)cronData[i].UserId);
                 // The number is the country code followed by the mobile number, with no '+'
                 // removal, unlike the call and WhatsApp paths.
-                string cc = userDetails != null ? userDetails.CountryCode + userDetails.MobileNumber : null;
+                string mobileNumber = userDetails != null ? userDetails.CountryCode + userDetails.MobileNumber : null;
                 // A missing user leaves the job row unchanged and does not count as a retry, so
                 // the job is picked up again next time.
                 if (userDetails != null)
@@ -185,13 +185,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         string templateIdFormobile = ConfigurationManager.AppSettings["IMMEDIATE_SMS_TEMPLATE_ID"];
                         // This overload passes the application config object, while SendCronSMS
                         // passes the DLT principal entity ID in the same position.
-                        sent = EmailHelper.SendSMS(immidiateEmailTemplate, dynamicData, cc, templateIdFormobile, null);
+                        sent = EmailHelper.SendSMS(immidiateEmailTemplate, dynamicData, mobileNumber, templateIdFormobile, null);
                     }
                     else
                     {
                         string escalationEmailTemplate = ConfigurationManager.AppSettings["ESCALATED_SMS_TEMPLATE"];
                         string templateIdFormobile = ConfigurationManager.AppSettings["ESCALATED_SMS_TEMPLATE_ID"];
-                        sent = EmailHelper.SendSMS(escalationEmailTemplate, dynamicData, cc, templateIdFormobile, null);
+                        sent = EmailHelper.SendSMS(escalationEmailTemplate, dynamicData, mobileNumber, templateIdFormobile, null);
                     }
 
                     // On success the status, response and recipient snapshot are persisted. The
@@ -205,7 +205,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         var userDetailsJson = new
                         {
                             UserId = cronData[i].UserId.ToString(),
-                            MobileNumber = cc
+                            MobileNumber = mobileNumber
                         };
 
                         string userDetailsString = JsonConvert.SerializeObject(userDetailsJson);
@@ -225,7 +225,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         var userDetailsJson = new
                         {
                             UserId = cronData[i].UserId.ToString(),
-                            MobileNumber = cc
+                            MobileNumber = mobileNumber
                         };
 
                         string userDetailsString = JsonConvert.SerializeObject(userDetailsJson);

@@ -117,9 +117,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 				_objLogger.Info("Executing whatsapp notifications to HIRA Approvers about the Pending approval");
 				if (!string.IsNullOrWhiteSpace(whatsappUserPhoneNumber))
 				{
-					var model2 = new { UserName = recipientName, HiraUid = hiraUid, SiteName = siteName, OrganisationName = organisationName, CreatorName = creatorName, ViewLink = viewLink, EmailFooter = emailFooter };
+					var whatsAppModel = new { UserName = recipientName, HiraUid = hiraUid, SiteName = siteName, OrganisationName = organisationName, CreatorName = creatorName, ViewLink = viewLink, EmailFooter = emailFooter };
 					_objLogger.Debug($"Sending WhatsApp Notification for HIRA Approval to user: {user.Id}");
-					WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.telmevo_risk_approval_invitation_v2.ToString(), model2, whatsappUserPhoneNumber);
+					WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.telmevo_risk_approval_invitation_v2.ToString(), whatsAppModel, whatsappUserPhoneNumber);
 				}
 			}
 

@@ -54,19 +54,19 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             OrganisationDBO orgDetails = orgrepo.GetOrgById((int)orgId).GetAwaiter().GetResult();
             string emailFooterCondition = GetValueFromAdditionalSettings(orgDetails?.AdditionalSettings, "emailFooter");
 
-            var changedBy1 = usersList.FirstOrDefault(u => u.Id == changedById);
+            var changedByUser = usersList.FirstOrDefault(u => u.Id == changedById);
             string changedByName = "User";
 
-            if (changedBy1 != null)
+            if (changedByUser != null)
             {
-                if (!string.IsNullOrWhiteSpace(changedBy1.DisplayName))
+                if (!string.IsNullOrWhiteSpace(changedByUser.DisplayName))
                 {
-                    changedByName = changedBy1.DisplayName;
+                    changedByName = changedByUser.DisplayName;
 
                 }
-                else if (!string.IsNullOrWhiteSpace(changedBy1.FirstName) || !string.IsNullOrWhiteSpace(changedBy1.LastName))
+                else if (!string.IsNullOrWhiteSpace(changedByUser.FirstName) || !string.IsNullOrWhiteSpace(changedByUser.LastName))
                 {
-                    changedByName = (changedBy1.FirstName + " " + changedBy1.LastName).Trim();
+                    changedByName = (changedByUser.FirstName + " " + changedByUser.LastName).Trim();
 
                 }
             }

@@ -20,11 +20,11 @@ namespace IncidentReporter.NotificationSender.DAL.Events
         {
             WorkPermitStatus nextStatusEnum;
             PtwRepo dbContext = new PtwRepo(connectionString);
-            UsersRepo dcuContext = new UsersRepo(connectionString);
+            UsersRepo usersRepo = new UsersRepo(connectionString);
             UserDeviceRepo dcudContext = new UserDeviceRepo(connectionString);
             var mode = JsonConvert.DeserializeObject<IncidentReporter.DAL.Models.PreferredCommunication>(modeOfNotifications);
-            var ac = new TaltetorRepo(connectionString);
-            int moduleId = ac.GetMimetoModuleIdByModuleName("Permit to work");
+            var taltetorRepo = new TaltetorRepo(connectionString);
+            int moduleId = taltetorRepo.GetMimetoModuleIdByModuleName("Permit to work");
 
             List<int?> stringIssuerIdsDeserialized = DeserializeUserIds(stringIssuerIds);
             var receiveAllUserIdsDeserialized = DeserializeUserIds(stringReceieveAllPtwUserIds);
@@ -36,8 +36,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // push audience keeps its own filtering inside GetTargetedUserDevices.
             stringIssuerIdsDeserialized = GetActiveUserIdsForOrganisation(stringIssuerIdsDeserialized, (int)orgId);
 
-            List<UserDBO> issuersDetail = dcuContext.GetUserDetailsByIds((from userId in stringIssuerIdsDeserialized select userId).ToList());
-            List<UserDeviceDBO> Users = GetTargetedUserDevices(eventName, (int)orgId, targetedUsers);
+            List<UserDBO> issuersDetail = usersRepo.GetUserDetailsByIds((from userId in stringIssuerIdsDeserialized select userId).ToList());
+            List<UserDeviceDBO> userDevices = GetTargetedUserDevices(eventName, (int)orgId, targetedUsers);
             string linkUrl = BuildPtwLink(Convert.ToInt64(orgId), Convert.ToInt64(ptwId));
             string ptwStatusFormat = ConfigurationManager.AppSettings["PTW_STATUS_FORMAT"];
             // Parse custom statuses
@@ -220,7 +220,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
             // One push goes out per device, so a user with several devices receives several
             // notifications. Every device gets the same notification object and properties.
-            foreach (var user in Users)
+            foreach (var user in userDevices)
             {
                 LogInfo("# Checking for device existence #");
                 if (user != null)
@@ -245,7 +245,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
         public void SendNotificationForInspectionCreation(string userIds, string inspectionUID, string name, string type, string organisation, string site, string department, string asset, string status, string createdBy, string createdOn, long organisationId)
         {
-            UsersRepo dbContext = new UsersRepo(connectionString);
+            UsersRepo usersRepo = new UsersRepo(connectionString);
             UserDeviceRepo dcudContext = new UserDeviceRepo(connectionString);
 
             // Unlike the permit path, these ids are parsed straight from JSON. A null or "null"
@@ -253,7 +253,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             List<int?> associatedUserDeserialized = JsonConvert.DeserializeObject<List<int?>>(userIds);
             associatedUserDeserialized = GetActiveUserIdsForOrganisation(associatedUserDeserialized, (int)organisationId);
 
-            List<UserDBO> associatedUsersDetail = dbContext.GetUserDetailsByIds((from userId in associatedUserDeserialized select userId).ToList());
+            List<UserDBO> associatedUsersDetail = usersRepo.GetUserDetailsByIds((from userId in associatedUserDeserialized select userId).ToList());
 
             // The async lookup is blocked on synchronously. A missing organisation only blanks the
             // footer here, but organisationDetail.OrganisationName further down would then throw.

@@ -55,7 +55,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 }
                 // A new notification object is built for each faculty, so one faculty's body and
                 // link never carry over to the next.
-                NotificationDBO n = new NotificationDBO();
+                NotificationDBO notification = new NotificationDBO();
 
                 string title = ConfigurationManager.AppSettings["NEW_BATCH_CREATE_PUSH_NOTIFICATION_TEMPLATE_SUBJECT"];
                 string body = ConfigurationManager.AppSettings["NEW_BATCH_CREATE_PUSH_NOTIFICATION_TEMPLATE_BODY"];
@@ -68,8 +68,8 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     batchFacultyNotification.BatchName
                 );
 
-                n.Description = body;
-                n.LinkUrl = link;
+                notification.Description = body;
+                notification.LinkUrl = link;
 
                 PushNotificationProperties pushProperties = new PushNotificationProperties
                 {
@@ -97,7 +97,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                         // A failed push only writes a log line. It never stops the loop, so the
                         // other devices are still tried.
-                        var pushStatus = AwsHelper.SendAppNotification(userDeviceDetail, n, batchFacultyNotification.OrganisationName, connectionString, pushProperties);
+                        var pushStatus = AwsHelper.SendAppNotification(userDeviceDetail, notification, batchFacultyNotification.OrganisationName, connectionString, pushProperties);
 
                         if (!pushStatus)
                         {
@@ -415,13 +415,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                         moduleName = tasksModuleName,
                         emailFooter = emailFooter,
                     };
-                    string body1 = ConfigurationManager.AppSettings["TASK_ASSIGNEE_EMAIL_TEMPLATE"];
-                    var subject1 = string.Format(ConfigurationManager.AppSettings["TASK_ASSIGNEE_EMAIL_SUBJECT"], tasksModuleName, taskUid);
+                    string emailTemplate = ConfigurationManager.AppSettings["TASK_ASSIGNEE_EMAIL_TEMPLATE"];
+                    var emailSubject = string.Format(ConfigurationManager.AppSettings["TASK_ASSIGNEE_EMAIL_SUBJECT"], tasksModuleName, taskUid);
                     _objLogger?.Debug("Sending Task Assignment Email for TaskId: " + taskId + ", UserId: " + user.Id);
 
                     // The sender address is taken from the organisation mapping. When no mapping
                     // exists, the default value is passed.
-                    var emailResponse = EmailHelper.SendEmail(body1, subject1, emailPayload, user.Email, "", null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId));
+                    var emailResponse = EmailHelper.SendEmail(emailTemplate, emailSubject, emailPayload, user.Email, "", null, null, null, organisationEmailFromMappings.GetValueOrDefault((int)orgId));
 
                     if (emailResponse != null && emailResponse.isSent)
                     {
