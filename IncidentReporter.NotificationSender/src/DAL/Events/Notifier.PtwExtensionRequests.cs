@@ -64,10 +64,10 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             List<PtwCustomStatus> customStatuses = !String.IsNullOrWhiteSpace(customStatusJson) ? JsonConvert.DeserializeObject<List<PtwCustomStatus>>(customStatusJson) : new List<PtwCustomStatus>();
             // Each organisation may rename statuses. A missing record falls back to the fixed
             // English text below.
-            var extendedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 9);
-            var issuedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 10);
-            var approvedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 12);
-            var reviewedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 11);
+            var extendedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtRequested);
+            var issuedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtIssued);
+            var approvedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtApproved);
+            var reviewedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtReviewed);
 
             // Extract status text for WhatsApp template parameters
             var currentStatusName = extendedStatus?.PastTenseName ?? "Extension requested";
@@ -291,9 +291,9 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 nextActualStatusRecord = customStatuses.FirstOrDefault(s => s.StatusId == (int)Enum.Parse(typeof(WorkPermitStatus), nextStatus));
             }
-            var issuedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 10);
-            var approvedStatus = customStatuses.FirstOrDefault(s => s.StatusId == 12);
-            var startStatus = customStatuses.FirstOrDefault(s => s.StatusId == 20);
+            var issuedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtIssued);
+            var approvedStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.ExtApproved);
+            var startStatus = customStatuses.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.StartWork);
 
             // Extract status text for WhatsApp template parameters
             var currentStatusName = statusToSend?.PastTenseName ?? permitToWorkStatus;

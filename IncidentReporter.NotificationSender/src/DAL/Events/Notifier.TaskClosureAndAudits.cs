@@ -65,7 +65,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // Levels differ only in the preference status used to pick recipients (Closed for
             // level 1, Verified for level 2) and in the config keys for the email subject and push
             // texts.
-            if (validationLevel == 1)
+            if (validationLevel == (int)ValidationLevel.SiteEHSOfficer)
             {
                 PelrivoHelper.LogInfo("## Sending notification to Site EHS user ##", null, "SendTaskClosureNotification");
                 // Recipients come from notification preferences for this organisation, module and
@@ -200,7 +200,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 }
 
             }
-            else if (validationLevel == 2)
+            else if (validationLevel == (int)ValidationLevel.EHSHead)
             {
                 PelrivoHelper.LogInfo("## Sending notification to EHS head user ##", null, "SendTaskClosureNotification");
 
