@@ -144,13 +144,13 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     try
                     {
-                        string by = "User";
-                        if (!string.IsNullOrWhiteSpace(user.DisplayName)) by = user.DisplayName;
-                        else if (!string.IsNullOrWhiteSpace(user.FirstName) || !string.IsNullOrWhiteSpace(user.LastName)) by = $"{user.FirstName} {user.LastName}".Trim();
+                        string recipientName = "User";
+                        if (!string.IsNullOrWhiteSpace(user.DisplayName)) recipientName = user.DisplayName;
+                        else if (!string.IsNullOrWhiteSpace(user.FirstName) || !string.IsNullOrWhiteSpace(user.LastName)) recipientName = $"{user.FirstName} {user.LastName}".Trim();
 
                         var parms = new
                         {
-                            To = by,
+                            To = recipientName,
                             DocumentName = documentName,
                             UpdatedBy = updatedByName,
                             OrganisationName = organisation?.OrganisationName ?? string.Empty,
@@ -231,8 +231,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // emailed or had an email address.
             foreach (var userId in userIds)
             {
-                int? nullableId = userId;
-                int uid = nullableId.Value;
+                int uid = userId.Value;
 
                 var userDevice = GetTargetedUserDevices(eventName, (int)orgId, uid);
 
@@ -378,15 +377,15 @@ namespace IncidentReporter.NotificationSender.DAL.Events
 
                     try
                     {
-                        string by = "User";
-                        if (!string.IsNullOrWhiteSpace(user.DisplayName)) by = user.DisplayName;
-                        else if (!string.IsNullOrWhiteSpace(user.FirstName) || !string.IsNullOrWhiteSpace(user.LastName)) by = (user.FirstName + " " + user.LastName).Trim();
+                        string recipientName = "User";
+                        if (!string.IsNullOrWhiteSpace(user.DisplayName)) recipientName = user.DisplayName;
+                        else if (!string.IsNullOrWhiteSpace(user.FirstName) || !string.IsNullOrWhiteSpace(user.LastName)) recipientName = (user.FirstName + " " + user.LastName).Trim();
 
                         // kpiMasterUid is what recipients see as the KPI name, both here and in
                         // the push body.
                         var parms = new
                         {
-                            To = by,
+                            To = recipientName,
                             OrganisationName = organisation?.OrganisationName ?? string.Empty,
                             KpiMasterName = kpiMasterUid,
                             CreatedBy = createdByName,
@@ -461,8 +460,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             // above.
             foreach (var userId in userIds)
             {
-                int? nullableId = userId;
-                int uid = nullableId.Value;
+                int uid = userId.Value;
 
                 var userDevice = GetTargetedUserDevices(eventName, orgId, uid);
 

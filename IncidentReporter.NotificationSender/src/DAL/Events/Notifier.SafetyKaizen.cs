@@ -187,7 +187,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 NotificationType = NotificationType.SAFETY_KAIZEN_NOTIFICATION,
                 OrganisationId = (int)orgId,
-                KaizenId = (int)safetyKaizenIdInt,
+                KaizenId = safetyKaizenIdInt,
                 TitleOverride = safetyKaizenValidatedPushNotificationTemplateSubject
             };
 
@@ -379,7 +379,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 NotificationType = NotificationType.SAFETY_KAIZEN_NOTIFICATION,
                 OrganisationId = (int)orgId,
-                KaizenId = (int)safetyKaizenIdInt,
+                KaizenId = safetyKaizenIdInt,
                 TitleOverride = safetyKaizenValidatedPushNotificationTemplateSubject
             };
 
@@ -560,7 +560,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
             {
                 NotificationType = NotificationType.SAFETY_KAIZEN_NOTIFICATION,
                 OrganisationId = (int)orgId,
-                KaizenId = (int)safetyKaizenIdInt,
+                KaizenId = safetyKaizenIdInt,
                 TitleOverride = safetyKaizenCreatedPushNotificationTemplateSubject
             };
 

@@ -276,7 +276,7 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                 // pushes are sent. The placeholders are organisation, course and batch ids in that
                 // order.
                 string batchLinkUrl = string.Format(ConfigurationManager.AppSettings["BATCH_RECORD_VIEW_MODE_LINK"], orgId, batchDetails.CourseId, batchId);
-                string portalBaseUrl = PortalLink("TELMEVO_PORTAL_BASE_URL", (long)orgId);
+                string portalBaseUrl = PortalLink("TELMEVO_PORTAL_BASE_URL", orgId);
                 string linkUrl = portalBaseUrl + batchLinkUrl;
 
                 // One notification object and one set of properties are shared by every device
