@@ -249,10 +249,10 @@ namespace IncidentReporter.NotificationSender.Helpers
 
                 // Noise lines are counted but never shown, and they alone never mark a case as
                 // failed.
-                var noise2 = logged.Where(IsEnvironmentNoise).ToList();
+                var caseNoise = logged.Where(IsEnvironmentNoise).ToList();
                 var real = logged.Where(e => !IsEnvironmentNoise(e)).ToList();
 
-                noise += noise2.Count;
+                noise += caseNoise.Count;
 
                 foreach (var line in built)
                 {

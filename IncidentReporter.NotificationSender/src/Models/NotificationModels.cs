@@ -409,7 +409,7 @@ namespace IncidentReporter.NotificationSender.Models
         /// </summary>
         public WhatsAppComponent GetFileHeaderComponent(string type, string filename, string link)
         {
-            var tempComponent = new WhatsAppComponent()
+            var component = new WhatsAppComponent()
             {
                 type = "header"
             };
@@ -440,8 +440,8 @@ namespace IncidentReporter.NotificationSender.Models
                     Link = link,
                 };
             }
-            tempComponent.parameters.Add(param);
-            return tempComponent;
+            component.parameters.Add(param);
+            return component;
         }
 
         /// <summary>
@@ -451,20 +451,20 @@ namespace IncidentReporter.NotificationSender.Models
         /// </summary>
         public WhatsAppComponent GetBodyComponentWithTextParams(List<string> parameters)
         {
-            var tempComponent = new WhatsAppComponent()
+            var component = new WhatsAppComponent()
             {
                 type = "body"
             };
             parameters.ForEach(param =>
             {
-                var tempParam = new WhatsAppParameter()
+                var textParam = new WhatsAppParameter()
                 {
                     type = "text",
                     text = param
                 };
-                tempComponent.parameters.Add(tempParam);
+                component.parameters.Add(textParam);
             });
-            return tempComponent;
+            return component;
         }
 
         public List<WhatsAppComponent> components { get; set; } = new List<WhatsAppComponent>();
