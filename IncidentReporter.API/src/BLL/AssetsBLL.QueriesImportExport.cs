@@ -17,7 +17,7 @@ using ResponseStatus = IncidentReporter.API.Models.ResponseStatus;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The AssetsBLL members its other parts and AssetsController call and no part declares: the organisation lookup,
+    /// The AssetsBLL members its other parts and AssetsController call: the organisation lookup,
     /// the asset record built from the asset form, the task details of an asset's tasks, and the controller's lists,
     /// type details, usage, stats, export/imports, maintenance modules and categories, and history.
     /// </summary>

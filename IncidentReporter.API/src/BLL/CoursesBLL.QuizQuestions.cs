@@ -27,7 +27,7 @@ namespace IncidentReporter.API.BLL
     public partial class CoursesBLL : BaseBLL
     {
         /// <summary>
-        /// Step 5.5-A: Identify existing question IDs no longer present in the incoming questions and soft-delete them along with their options.
+        /// Identify existing question IDs no longer present in the incoming questions and soft-delete them along with their options.
         /// </summary>
         private void SoftDeleteObsoleteQuizQuestions(int courseId, List<CourseQuizQuestionDBO> incomingQuestions, CourseQuizType type)
         {
@@ -53,7 +53,7 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// Step 5.6-A: Preserve existing reference image values for retained pre/post quiz questions
+        /// Preserve existing reference image values for retained pre/post quiz questions
         /// when the course-details edit payload does not explicitly resend/clear them.
         /// </summary>
         private void PreserveExistingReferenceImagesForQuizQuestions(CoursesDBO course, int courseId)
@@ -103,7 +103,7 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
-        /// Step 5.3-A: Upsert quiz questions and their options for a given course and quiz type.
+        /// Upsert quiz questions and their options for a given course and quiz type.
         /// Questions with Id = null are inserted; questions with Id > 0 are updated on question-level fields and
         /// have their option rows replaced (soft-deleted then re-inserted).
         /// </summary>
@@ -138,7 +138,7 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
-            // Step 5.3-B: Track new question IDs by their position in the inserts list, before bulk options write.
+            // Track new question IDs by their position in the inserts list, before bulk options write.
             var insertQuestionIdBySourceIndex = new Dictionary<int, int>();
             if (inserts.Any())
             {
@@ -149,7 +149,7 @@ namespace IncidentReporter.API.BLL
                 insertQuestionIdBySourceIndex = _repo.BulkInsertCourseQuestions(inserts);
             }
 
-            // Step 5.3-C: Preserve existing reference image when the incoming update doesn't provide
+            // Preserve existing reference image when the incoming update doesn't provide
             // a new image or explicitly request removal.
             if (updates.Any())
             {
@@ -172,7 +172,7 @@ namespace IncidentReporter.API.BLL
                 _repo.BulkUpdateCourseQuestions(updates);
             }
 
-            // Step 5.3-D: Replace options for updated questions — soft-delete old ones first.
+            // Replace options for updated questions — soft-delete old ones first.
             var updatedQuestionIds = updates.Select(q => q.Id.Value).ToList();
             if (updatedQuestionIds.Any())
             {
@@ -182,7 +182,7 @@ namespace IncidentReporter.API.BLL
                 _repo.SoftDeleteCourseQuizOptionsByQuestionIds(updatedQuestionIds);
             }
 
-            // Step 5.3-E: Aggregate options from both inserts and updates into a single insert batch.
+            // Aggregate options from both inserts and updates into a single insert batch.
             var allOptions = new List<CourseQuizOptionDBO>();
 
             for (int i = 0; i < inserts.Count; i++)

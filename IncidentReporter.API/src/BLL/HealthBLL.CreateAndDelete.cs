@@ -14,8 +14,8 @@ using System.Threading.Tasks;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The health members the controller and the other parts call that no part declares, written
-    /// from their callers and the repository members that serve them.
+    /// Health members the controller and the other parts call: deleting health types and requests,
+    /// creating a health request with its incident, and the export's data sheets.
     /// </summary>
     public partial class HealthBLL
     {

@@ -19,8 +19,8 @@ using System.Web;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The members of OrganisationBLL that OrganisationsController and the other parts of the class call but that no
-    /// part of it holds, written from those calls over the organisation repositories.
+    /// Members of OrganisationBLL that OrganisationsController and the other parts of the class call: deletion,
+    /// severities, banner, exports and stats, module, package and role lookups, and their helpers.
     /// </summary>
     public partial class OrganisationBLL
     {

@@ -17,8 +17,7 @@ using IncidentReporter.DAL.Repositories;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// Members UsersController calls that no part of UsersBLL holds, written from the controller's calls
-    /// and the repository methods beside them: the user import, the user lists by company, site, role, job
+    /// Members UsersController calls, over the user repository methods: the user import, the user lists by company, site, role, job
     /// type and training access, the user's QR code as a PDF, and several pictures of a user at once.
     /// </summary>
     public sealed partial class UsersBLL

@@ -22,7 +22,7 @@ namespace IncidentReporter.API.BLL
     /// </summary>
     public sealed partial class UsersBLL : BaseBLL
     {
-        // _conn, _repo and _currentUserDetails are declared with the other parts' helpers (UsersBLL.14).
+        // _conn, _repo and _currentUserDetails are declared with the other parts' helpers (UsersBLL.RolesAndAssignments.cs).
         private readonly string _connectionString;
         private readonly JwtRepo _jwtRepo;
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();

@@ -17,8 +17,7 @@ using RestSharp;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// Members the other parts of UsersBLL call that the first commit does not hold, written from
-    /// their callers: the user export's column helpers, a company's short code, and the module type
+    /// Members the other parts of UsersBLL call: the user export's column helpers, a company's short code, and the module type
     /// helpers of the user's module associations.
     /// </summary>
     public sealed partial class UsersBLL
