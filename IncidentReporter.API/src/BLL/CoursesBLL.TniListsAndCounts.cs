@@ -176,8 +176,8 @@ namespace IncidentReporter.API.BLL
                     {
                         // Role ids arrive as a JSON array stored inside an object value, so they
                         // are re-parsed from text.
-                        var obj = JArray.Parse(trainingUserRoles["TrainingUserCountRoleIds"].ToString());
-                        trainingUserRolesToCount = obj.Select(id => (int)id).ToList();
+                        var roleIdArray = JArray.Parse(trainingUserRoles["TrainingUserCountRoleIds"].ToString());
+                        trainingUserRolesToCount = roleIdArray.Select(id => (int)id).ToList();
                     }
                 }
                 var counts = await _repo.GetDashboardCoursesCounts(orgId, siteId, filter, durationCriteria);
@@ -242,8 +242,8 @@ namespace IncidentReporter.API.BLL
                 {
                     if(trainingUserRoles["TrainingUserCountRoleIds"] != null)
                     {
-                        var obj = JArray.Parse(trainingUserRoles["TrainingUserCountRoleIds"].ToString());
-                        trainingUserRolesToCount = obj.Select(id => (int)id).ToList();
+                        var roleIdArray = JArray.Parse(trainingUserRoles["TrainingUserCountRoleIds"].ToString());
+                        trainingUserRolesToCount = roleIdArray.Select(id => (int)id).ToList();
                     }
                 }
                 if (filter.CurrentUserId.HasValue) // Individual users dashboard courses counts

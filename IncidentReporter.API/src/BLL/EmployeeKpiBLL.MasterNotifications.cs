@@ -214,9 +214,9 @@ namespace IncidentReporter.API.BLL
                 {
                     var page = pages[i];
                     if (page == null || page.Type != JTokenType.Object) continue;
-                    var obj = (JObject)page;
+                    var moduleEntry = (JObject)page;
 
-                    var mimetoModuleIdToken = obj["mimetoModuleId"];
+                    var mimetoModuleIdToken = moduleEntry["mimetoModuleId"];
                     if (mimetoModuleIdToken == null) continue;
                     if (mimetoModuleIdToken.Type != JTokenType.Integer && mimetoModuleIdToken.Type != JTokenType.Float) continue;
                     // A numeric id such as 7.0 casts to 7 and matches; the first object whose id
@@ -224,7 +224,7 @@ namespace IncidentReporter.API.BLL
                     // consulted.
                     if ((int)mimetoModuleIdToken != kpiModuleId) continue;
 
-                    var val = obj["SendNotificationOnCreate"];
+                    var val = moduleEntry["SendNotificationOnCreate"];
                     // A missing flag on the matching KPI entry stops the search and yields false
                     // rather than looking at other entries.
                     if (val == null) break;
@@ -261,9 +261,9 @@ namespace IncidentReporter.API.BLL
                 {
                     var page = pages[i];
                     if (page == null || page.Type != JTokenType.Object) continue;
-                    var obj = (JObject)page;
+                    var moduleEntry = (JObject)page;
 
-                    var mimetoModuleIdToken = obj["mimetoModuleId"];
+                    var mimetoModuleIdToken = moduleEntry["mimetoModuleId"];
                     if (mimetoModuleIdToken == null) continue;
                     if (mimetoModuleIdToken.Type != JTokenType.Integer && mimetoModuleIdToken.Type != JTokenType.Float) continue;
                     if ((int)mimetoModuleIdToken != kpiModuleId) continue;
@@ -271,7 +271,7 @@ namespace IncidentReporter.API.BLL
                     // Same lookup rules as the create flag: first matching KPI entry wins, a
                     // missing or unparsable value yields false, and any exception also yields
                     // false.
-                    var val = obj["SendNotificationOnUpdate"];
+                    var val = moduleEntry["SendNotificationOnUpdate"];
                     if (val == null) break;
 
                     if (val.Type == JTokenType.Boolean) return (bool)val;

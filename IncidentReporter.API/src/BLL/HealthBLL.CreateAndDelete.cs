@@ -304,7 +304,7 @@ namespace IncidentReporter.API.BLL
                 if (patientCreated)
                 {
                     await AssignMimetoRolesToUserAsync(request.PatientId.Value, orgId);
-                    GenerateAndAssignQrCodeToUserAsync(request.PatientId.Value, orgId);
+                    GenerateAndAssignQrCodeToUser(request.PatientId.Value, orgId);
                 }
 
                 await LogAuditAsync(healthId, AuditLogEntityType.Health, AuditLogChangeType.Created, null,

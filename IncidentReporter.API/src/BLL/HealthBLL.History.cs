@@ -153,7 +153,7 @@ namespace IncidentReporter.API.BLL
         /// Despite the name this runs synchronously. The QR code JSON from UsersBLL is saved
         /// against the user's site record for this organisation.
         /// </summary>
-        public void GenerateAndAssignQrCodeToUserAsync(int userId, int orgId)
+        public void GenerateAndAssignQrCodeToUser(int userId, int orgId)
         {
             var bll = new UsersBLL(connectionString, _currentUserDetails);
             var userRepo = new UsersRepo(_conn);

@@ -34,11 +34,11 @@ namespace IncidentReporter.API.BLL
             _currentUserDetails = currentUserDetails;
         }
 
-        private sealed partial class clo
+        private sealed partial class IncidentContext
         {
             public int incidentId;
             public int orgId;
-            public IncidentManagementBLL urd;
+            public IncidentManagementBLL owner;
         }
 
         /// <summary>

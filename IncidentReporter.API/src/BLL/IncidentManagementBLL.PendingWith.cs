@@ -11,9 +11,9 @@ namespace IncidentReporter.API.BLL
 {
     public partial class IncidentManagementBLL : BaseBLL
     {
-        private sealed partial class clo
+        private sealed partial class IncidentContext
         {
-            internal IncidentManagementIncidentHistoryDBO ure(IncidentReporter.DAL.Models.AuditLogHistoryDbo c)
+            internal IncidentManagementIncidentHistoryDBO ToHistoryEntry(IncidentReporter.DAL.Models.AuditLogHistoryDbo c)
             {
                 // History rows are tagged as audit-log entries. Both name fields take the
                 // commented-by name.
@@ -32,7 +32,7 @@ namespace IncidentReporter.API.BLL
                 };
             }
         }
-        private sealed class clp
+        private sealed class ReportPayloadContext
         {
             public IncidentManagementIncidentResponseDTO incidentDetails;
             public OrganisationDBO organisation;
@@ -40,9 +40,9 @@ namespace IncidentReporter.API.BLL
             public List<IncidentManagementIncidentHistoryDBO> incidentHistory;
             public string timeZoneByOrgId;
             public IncidentManagementExportDBO exportData;
-            public IncidentManagementBLL.clo urf;
+            public IncidentManagementBLL.IncidentContext incidentContext;
 
-            internal Task<JObject> urg()
+            internal Task<JObject> BuildReportPayload()
             {
                 // Text fields default to empty strings so the report template never receives
                 // nulls. Dates use the round-trip "o" format, for example
@@ -51,7 +51,7 @@ namespace IncidentReporter.API.BLL
                 {
                     ["Id"] = incidentDetails.Id,
                     ["Uid"] = incidentDetails.Uid ?? string.Empty,
-                    ["OrganisationId"] = urf.orgId,
+                    ["OrganisationId"] = incidentContext.orgId,
                     ["OrganisationName"] = organisation.OrganisationName ?? string.Empty,
                     ["OrganisationBanner"] = organisation.OrganisationBanner ?? string.Empty,
                     ["SiteName"] = incidentDetails.SiteName ?? string.Empty,
@@ -73,7 +73,7 @@ namespace IncidentReporter.API.BLL
                     transitionHistoryToken: InspectionV2JsReportPayloadBuilder.ToToken(incidentHistory),
                     actionChecksToken: null,
                     timeZone: timeZoneByOrgId,
-                    userIdNameMap: UserAssociationMapBuilder.BuildForConfigChecksJson(incidentDetails.ConfigChecks, urf.urd._connectionString),
+                    userIdNameMap: UserAssociationMapBuilder.BuildForConfigChecksJson(incidentDetails.ConfigChecks, incidentContext.owner._connectionString),
                     associationNameMapByModuleId: null);
                 // ExportData is attached after the base payload is built, so the normalisation
                 // below also covers it.

@@ -350,13 +350,13 @@ namespace IncidentReporter.API.BLL
                 var auditLogDescription = await LogAuditTicketsAsync((int)incident.Id, AuditLogEntityType.Tickets, AuditLogChangeType.Created, null, auditLogObject);
 
                 var incidentHistoryComment = auditLogDescription;
-                var tempUserId = _currentUserDetails.CurentUserId;
+                var currentUserId = _currentUserDetails.CurentUserId;
                 _repo.CreateIncidentHistory(new IncidentHistoryDBO
                 {
                     IncidentId = (int)incident.Id,
                     IncidentUpdateComments = incidentHistoryComment,
-                    CreatedBy = tempUserId.ToString(),
-                    ModifiedBy = tempUserId.ToString(),
+                    CreatedBy = currentUserId.ToString(),
+                    ModifiedBy = currentUserId.ToString(),
                     IncidentStatusId = incident.IncidentStatusId
                 });
 

@@ -24,7 +24,7 @@ namespace IncidentReporter.API.BLL
         /// position has no row in the data, FirstOrDefault leaves it at 0. An empty or null input
         /// returns an empty DTO without querying the repository.
         /// </summary>
-        public TicketStatusCountDTO GetTicketStatusCountAsync(List<IncidentStatusCountDTO> incidentStatusCountData, int orgId)
+        public TicketStatusCountDTO GetTicketStatusCount(List<IncidentStatusCountDTO> incidentStatusCountData, int orgId)
         {
             TicketStatusCountDTO ticketStatusCountDTO = new TicketStatusCountDTO();
 

@@ -446,7 +446,7 @@ namespace IncidentReporter.API.BLL
             string baseLinkForSubDomain = string.Format(ConfigurationManager.AppSettings["TELMEVO_BASE_LINK_DOMAIN"], subDomain);
 
             // Check if geo-fence based attendance validation is disabled for the org
-            bool disableGeoFence = IsGeofenceValidationDisabledAsync(orgId);
+            bool disableGeoFence = IsGeofenceValidationDisabled(orgId);
 
             System.Text.StringBuilder linkToQRCode = new System.Text.StringBuilder(baseLinkForSubDomain);
             // The flag is written as "True" or "False", the way bool.ToString() writes it.

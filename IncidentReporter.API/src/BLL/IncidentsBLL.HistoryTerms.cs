@@ -36,19 +36,19 @@ namespace IncidentReporter.API.BLL
         /// <summary>
         /// This method updates the status of a document.
         /// </summary>
-        /// <param name="input">Document Id which needs to be updated</param>
+        /// <param name="documentId">Document Id which needs to be updated</param>
         /// <param name="orgKey">org key against which the status needs to be updated</param>
         /// <param name="peopleId">person updating the document</param>
         /// <returns></returns>
-        private string GetDocumentUrl(int input, string orgKey, int? peopleId)
+        private string UpdateDocumentStatus(int documentId, string orgKey, int? peopleId)
         {
             // GetDocsNamesById is only a presence check; the status update runs only when the
             // document exists, otherwise an empty string is returned.
-            var doc = _incidentsRepo.GetDocsNamesById(input, orgKey);
+            var doc = _incidentsRepo.GetDocsNamesById(documentId, orgKey);
             string delDoc = string.Empty;
             if (doc != null)
             {
-                delDoc = _incidentsRepo.UpdateIncidentDocStatus(input, orgKey, (int)Modules.Incidents, peopleId);
+                delDoc = _incidentsRepo.UpdateIncidentDocStatus(documentId, orgKey, (int)Modules.Incidents, peopleId);
             }
             return delDoc;
         }
@@ -577,13 +577,13 @@ namespace IncidentReporter.API.BLL
             return !string.IsNullOrWhiteSpace(incidentsNo) ? new Regex(maskingPattern, RegexOptions.IgnoreCase).Replace(incidentsNo, CurrentUser.CurrentOrgKey) : incidentsNo;
         }
 
-        private int OutInt32(string id)
+        private int ParseIdOrZero(string id)
         {
             // Surrounding spaces are trimmed and non-numeric text gives 0; a null id throws.
             return int.TryParse(id.Trim(), out var value) ? value : 0;
         }
 
-        private object RAndTest2(List<int> userFrequent, List<IncidentStatusCountDTO> myCountResult)
+        private object SumFrequentAndFirstStatusCounts(List<int> userFrequent, List<IncidentStatusCountDTO> myCountResult)
         {
             // A null or empty frequent list returns null rather than 0.
             if (userFrequent == null || userFrequent.Count == 0)
@@ -592,9 +592,9 @@ namespace IncidentReporter.API.BLL
             }
             // The result adds the counts of the user's frequent statuses to the counts at position
             // 0, for example 3 + 2 gives 5.
-            var m1 = myCountResult.Where(x => userFrequent.Contains(x.IncidentStatusId)).Sum(x => x.StatusCount);
-            var m2 = myCountResult.Where(x => x.IncidentStatusPosition == 0).Sum(x => x.StatusCount);
-            return m1 + m2;
+            var frequentStatusCount = myCountResult.Where(x => userFrequent.Contains(x.IncidentStatusId)).Sum(x => x.StatusCount);
+            var firstStatusCount = myCountResult.Where(x => x.IncidentStatusPosition == 0).Sum(x => x.StatusCount);
+            return frequentStatusCount + firstStatusCount;
         }
     }
 }

@@ -127,15 +127,15 @@ namespace IncidentReporter.API.BLL
                         // Each cron row holds a comma-separated list of user ids. Only users with
                         // access to the incident's location are kept for the alert.
                         var userIds = cron.UserIds?.Split(',')?.Select(int.Parse)?.ToList();
-                        var temp = new List<int>();
+                        var usersWithSiteAccess = new List<int>();
                         for (var i = 0; i < userIds.Count; i++)
                         {
                             if (CheckIfUserIdHasAccessToSite(userIds[i],incidentdata.LocationId))
                             { 
-                                temp.Add(userIds[i]);
+                                usersWithSiteAccess.Add(userIds[i]);
                             }
                         }
-                        cron.UserIds = string.Join(", ", temp);
+                        cron.UserIds = string.Join(", ", usersWithSiteAccess);
                     }
                     cronInfo = cronInfo.Where(c => !string.IsNullOrEmpty(c.UserIds)).ToList();
                     if (cronInfo != null && cronInfo.Any())

@@ -155,7 +155,7 @@ namespace IncidentReporter.API.BLL
             statuses.RemoveAll(x => statusSet.Contains(x.Id));
         }
 
-        private bool IsGeofenceValidationDisabledAsync(int orgId)
+        private bool IsGeofenceValidationDisabled(int orgId)
         {
             var organisationRepo = new OrganisationRepo(_conn);
             var orgSetting =  organisationRepo.GetOrganisationSettingByOrgId(orgId);

@@ -56,7 +56,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 var ticketStatusCounts = _repo.GetTicketStatusCount(objIncidentFilter);
-                ticketStatusCount = GetTicketStatusCountAsync(ticketStatusCounts, orgId);
+                ticketStatusCount = GetTicketStatusCount(ticketStatusCounts, orgId);
                 response.Status = ResponseStatus.Success;
                 response.Data = new BaseResponseData
                 {

@@ -32,7 +32,7 @@ namespace IncidentReporter.API.BLL
                 var mimetoRoles = new UsersRepo(_conn).GetUserMimetoRoleByUserIdOrgId(_currentUserDetails.CurentUserId, orgId).Where(mimetoRole => mimetoRole.MimetoRoleId != null).Select(mimetoRole => mimetoRole.MimetoRoleId.Value).ToList();
 
                 // fetch the entity properties
-                var dimensions = await GetWorkflowDimensionsDataFromEntityAsyc(orgId, moduleId, request.EntityId);
+                var dimensions = await GetWorkflowDimensionsDataFromEntityAsync(orgId, moduleId, request.EntityId);
 
                 // Actions already taken are passed to the engine, so they can affect which
                 // transitions are returned.

@@ -20,7 +20,7 @@ namespace IncidentReporter.API.BLL
         /// Builds the workflow dimensions for one record by dispatching on the module's display
         /// name. The name must match a case label exactly, including spacing and case.
         /// </summary>
-        private async Task<Dictionary<string, List<string>>> GetWorkflowDimensionsDataFromEntityAsyc(int orgId, int moduleId, int? entityId)
+        private async Task<Dictionary<string, List<string>>> GetWorkflowDimensionsDataFromEntityAsync(int orgId, int moduleId, int? entityId)
         {
             // With no entity there is no record to read categories from, so the caller gets an
             // empty dictionary.

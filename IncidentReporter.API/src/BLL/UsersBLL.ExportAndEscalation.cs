@@ -412,12 +412,12 @@ namespace IncidentReporter.API.BLL
                         {
                             continue;
                         }
-                        var obj = new UserDivisionDBO()
+                        var userDivision = new UserDivisionDBO()
                         {
                             DivisionId = y,
                             UserId = userId
                         };
-                        divisionRepo.CreateDivisionUsers(new List<UserDivisionDBO>() { obj });
+                        divisionRepo.CreateDivisionUsers(new List<UserDivisionDBO>() { userDivision });
                     }
                 }
             }
@@ -463,12 +463,12 @@ namespace IncidentReporter.API.BLL
                         {
                             continue;
                         }
-                        var obj = new UserDivisionDBO()
+                        var userDivision = new UserDivisionDBO()
                         {
                             DivisionId = y,
                             UserId = userId
                         };
-                        divisionRepo.CreateDivisionUsers(new List<UserDivisionDBO>() { obj });
+                        divisionRepo.CreateDivisionUsers(new List<UserDivisionDBO>() { userDivision });
                     }
                 }
             }
