@@ -740,8 +740,7 @@ namespace IncidentReporter.API.BLL
             if (locationIds == null)
                 return new System.Collections.Generic.List<int>();
 
-            var locations = _repo.GetIncidentLocationsByOrgIdandLocationId(organisationId, locationIds);
-            return locations;
+            return _repo.GetIncidentLocationsByOrgIdandLocationId(organisationId, locationIds);
         }
         private List<int> GetListOfIntegers(string commaSeparatedNumbersList)
         {

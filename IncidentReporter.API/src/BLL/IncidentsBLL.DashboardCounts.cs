@@ -313,14 +313,12 @@ namespace IncidentReporter.API.BLL
                         ? Math.Round((decimal)closedAlertsAggregated * 100 / totalAlertsAggregated, 2)
                         : 0;
 
-                    var obj = new MultiSiteTicketDashboardCountsResponseDTO
+                    response.Data = new MultiSiteTicketDashboardCountsResponseDTO
                     {
                         Sites = sites,
                         TotalAlertsAggregated = totalAlertsAggregated,
                         ClosedPercentage = closedPercentage
                     };
-
-                    response.Data = obj;
                 }
 
                 response.Status = ResponseStatus.Success;

@@ -300,7 +300,7 @@ namespace IncidentReporter.API.BLL
                     // Entries are matched by comparing the severity's string form to SeverityName.
                     // The first match wins. If nothing matches, all durations become 0 and the
                     // target date is the current time.
-                    if (incident.Severity.ToString() == (string)severity.SeverityName)
+                    if (incident.Severity.ToString() == severity.SeverityName)
                     {
                         severityConfig.SeverityName = severity.SeverityName;
                         severityConfig.Days = severity.Days;

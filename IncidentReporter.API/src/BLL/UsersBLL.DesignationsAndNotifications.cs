@@ -464,8 +464,7 @@ namespace IncidentReporter.API.BLL
         public List<int> GetModuleNamesExcludingAppModules()
         {
             var taltetorRepo = new TaltetorRepo(_conn);
-            var moduleIds = taltetorRepo.GetPortalModulesIds();
-            return moduleIds;
+            return taltetorRepo.GetPortalModulesIds();
         }
 
         public async Task<BaseResponse> GetAllNotificationSounds()

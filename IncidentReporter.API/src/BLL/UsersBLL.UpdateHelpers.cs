@@ -149,7 +149,7 @@ namespace IncidentReporter.API.BLL
             {
                 // A true result from this repository call is treated as the number already being
                 // taken by another user. The cast throws if the call yields null.
-                if (!string.IsNullOrWhiteSpace(regRequest.MobileNumber) && (bool)_repo.CheckIfMobileNumberIsUnique(userId, regRequest.MobileNumber, regRequest.CountryId))
+                if (!string.IsNullOrWhiteSpace(regRequest.MobileNumber) && _repo.CheckIfMobileNumberIsUnique(userId, regRequest.MobileNumber, regRequest.CountryId))
                 {
 
                     response.ErrorCode = ErrorCode.MobileInUse;
@@ -160,7 +160,7 @@ namespace IncidentReporter.API.BLL
 
                 // The UID is checked only when login is by UID. As with the mobile check, true
                 // means the UID is in use.
-                if (loginUsingUid && (bool)_repo.CheckIfUserUidIsUnique(userId, regRequest.UserUid))
+                if (loginUsingUid && _repo.CheckIfUserUidIsUnique(userId, regRequest.UserUid))
                 {
                     response.ErrorCode = ErrorCode.UIdInUse;
                     response.Message = @"The entered unique user id is already in use by some other user.";
