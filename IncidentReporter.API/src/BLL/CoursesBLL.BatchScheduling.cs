@@ -316,7 +316,7 @@ namespace IncidentReporter.API.BLL
                         absentee.ModifiedOn = now;
                         absentee.CreatedBy = _currentUserDetails.CurentUserId;
                         absentee.ModifiedBy = _currentUserDetails.CurentUserId;
-                        absentee.Status = 1;
+                        absentee.Status = (int)RecordStatus.Active;
 
                         newParticipantMappings.Add(absentee);
                         toFill--;
@@ -350,7 +350,7 @@ namespace IncidentReporter.API.BLL
                         absentee.ModifiedOn = now;
                         absentee.CreatedBy = _currentUserDetails.CurentUserId;
                         absentee.ModifiedBy = _currentUserDetails.CurentUserId;
-                        absentee.Status = 1;
+                        absentee.Status = (int)RecordStatus.Active;
 
                         newParticipantMappings.Add(absentee);
                         assignedInThisNewBatch++;

@@ -78,7 +78,7 @@ namespace IncidentReporter.API.BLL
                     Comment = comment,
                     CreatedBy = userId,
                     CreatedOn = DateTime.UtcNow,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 history.EntityType = TniCommentEntityType.Tni;
                 await _repo.AddTniComment(history);

@@ -437,7 +437,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = now,
                         CreatedBy = currentUserId,
                         ModifiedBy = currentUserId,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     });
                 }
 

@@ -273,7 +273,7 @@ namespace IncidentReporter.API.BLL
                     Checks = dataJson,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 }, transaction);
 
                 if (request.ProcessListIds != null && request.ProcessListIds.Any())

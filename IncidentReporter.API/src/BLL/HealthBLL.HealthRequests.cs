@@ -195,7 +195,7 @@ namespace IncidentReporter.API.BLL
                     Checks = dataJson,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 // The return value of this insert is not checked, unlike the update and delete

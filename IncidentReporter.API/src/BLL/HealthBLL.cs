@@ -95,7 +95,7 @@ namespace IncidentReporter.API.BLL
                     HealthTypeName = name,
                     Description = request.Description,
                     ConfigurationJson = configJsonString,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow
                 };
@@ -121,7 +121,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedBy = _currentUserDetails.CurentUserId,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     if (!_repo.InsertHealthTypeSites(siteMappings, transaction))
@@ -351,7 +351,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = now,
                         ModifiedBy = userId,
                         ModifiedOn = now,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     bool insertedMappings = _repo.InsertHealthTypeSites(newSiteMappings, transaction);

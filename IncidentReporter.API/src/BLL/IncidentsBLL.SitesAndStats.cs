@@ -414,7 +414,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedOn = site.ModifiedOn,
                         AllowSiteAllUsers = site.AllowSiteAllUsers,
                         IsActive = site.IsActive,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                 DataTable dataTable = await ConvertSitesToDataTableAsync(projectedSites, exportFilter, orgId).ConfigureAwait(false);

@@ -332,7 +332,7 @@ namespace IncidentReporter.API.BLL
                     Id = moduleId,
                     Name = request.Name,
                     Description = request.Description,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     OrganisationModuleId = organisationModuleId
                 };
 

@@ -366,7 +366,7 @@ namespace IncidentReporter.API.BLL
                     ParticipantCourseStatus = ParticipantCourseStatus.NotStarted.ToString(),
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = userId,
                     ModifiedBy = userId,
                 };
