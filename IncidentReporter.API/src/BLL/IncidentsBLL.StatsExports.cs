@@ -26,7 +26,7 @@ namespace IncidentReporter.API.BLL
 
             try
             {
-                if (reportType != 1 && reportType != 2 && reportType != 3)
+                if (reportType != (int)IncidentStatReportType.DIVISION && reportType != (int)IncidentStatReportType.MULTIPLE_DIVISION && reportType != (int)IncidentStatReportType.MULTIPLE_DIVISION_V2)
                 {
                     result.Data = "Invalid report type.";
                     return result;
@@ -53,7 +53,7 @@ namespace IncidentReporter.API.BLL
                 {
                     if (reportFilter.StartYear <= currentYear && reportFilter.EndYear <= currentYear)
                     {
-                        if (reportType == 1)
+                        if (reportType == (int)IncidentStatReportType.DIVISION)
                         {
                             var inicidentStatsReport = _repo.GetIncidentStatReportsByDivisionId(orgId, reportFilter);
                             foreach (IncidentStatDBO issDBO in inicidentStatsReport)
@@ -79,7 +79,7 @@ namespace IncidentReporter.API.BLL
                                 incidentStatsReportData.Add(reportFilter.DivisionId.ToString(), inicidentStatsReport);
                         }
 
-                        else if (reportType == 2 || reportType == 3)
+                        else if (reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION || reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION_V2)
                         {
                             var incidentIdDivisionIdMappings = _repo.GetDivisionIdsOfInicidentStatReport(orgId, reportFilter);
 
@@ -99,7 +99,7 @@ namespace IncidentReporter.API.BLL
                                 }
                                 #endregion
 
-                                if (reportType == 2)
+                                if (reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION)
                                 {
                                     foreach (IncidentStatDBO isDBO in incidentStatsReport)
                                     {
@@ -114,7 +114,7 @@ namespace IncidentReporter.API.BLL
                                     }
                                     incidentStatsReportData.Add(divisionId.ToString(), incidentStatsReport);
                                 }
-                                else if (reportType == 3)
+                                else if (reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION_V2)
                                 {
                                     string divisionName = incidentStatsReport[0].DivisionName;
                                     foreach (IncidentStatDBO isDBO in incidentStatsReport)
@@ -148,11 +148,11 @@ namespace IncidentReporter.API.BLL
                 #region Export To CSV - Generating CSV File
                 string incidentName = _repo.GetIncidentNameByDivisionId(reportFilter.DivisionId.ToString());
                 DataTable dataTable = null;
-                if (reportType == 1)
+                if (reportType == (int)IncidentStatReportType.DIVISION)
                 {
                     dataTable = ConvertMonthlyReportToDataTable(incidentName, reportFilter, incidentStatsReportData, months);
                 }
-                else if (reportType == 2 || reportType == 3)
+                else if (reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION || reportType == (int)IncidentStatReportType.MULTIPLE_DIVISION_V2)
                 {
                     dataTable = OverallReportToDataTable(incidentName, reportFilter, incidentStatsReportData, months);
                 }
