@@ -414,7 +414,7 @@ namespace IncidentReporter.API.BLL
                 }
                 List<int> targetRoleIds = null;
 
-                var moduleIds = GetModuleNamesExcludingAppModules();
+                var moduleIds = GetPortalModuleIds();
 
                 targetRoleIds = _repo.GetRolesWithPortalAccess(moduleIds, organisationId);
 
@@ -461,7 +461,7 @@ namespace IncidentReporter.API.BLL
             return response;
         }
 
-        public List<int> GetModuleNamesExcludingAppModules()
+        public List<int> GetPortalModuleIds()
         {
             var taltetorRepo = new TaltetorRepo(_conn);
             return taltetorRepo.GetPortalModulesIds();
