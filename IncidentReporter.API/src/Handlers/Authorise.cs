@@ -28,8 +28,8 @@ namespace IncidentReporter.API.Handlers
         private NLog.Logger _logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// The named options are those the actions pass; the first commit shows no rule for them
-        /// here, so they are kept on the attribute for the checks that read them.
+        /// The named options are those the actions pass; no check here reads them, and they are
+        /// kept on the attribute as read-only properties.
         /// </summary>
         public Authorise(AuthType authType = AuthType.TOKEN_VALIDATION, bool licenseRequired = true,
             bool TokenVerrification = false, bool CheckCompanyAdmin = false, bool isMasterUserRequired = false,

@@ -8,8 +8,8 @@ using NLog;
 namespace IncidentReporter.API.Helpers
 {
     /// <summary>
-    /// Push registration of a device with Amazon SNS (not in the first commit; written from its
-    /// callers, UserDeviceBLL and UsersBLL): a device token gets one live platform endpoint,
+    /// Push registration of a device with Amazon SNS (used by UserDeviceBLL and UsersBLL): a
+    /// device token gets one live platform endpoint,
     /// subscribed to the deployment's topic, and on sign-out both are removed. It goes through
     /// AWSConnector with the AWS_ACCESS_KEY / AWS_SECRET_KEY settings, as the notification sender does.
     /// </summary>

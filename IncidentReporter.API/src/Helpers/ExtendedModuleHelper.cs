@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace IncidentReporter.API.Helpers
 {
     /// <summary>
-    /// Modules that extend another module (not in the first commit; written from its caller,
-    /// UsersBLL.GetModuleNamesIncludingKeyAndValues): a module's name, as the modules table and
+    /// Modules that extend another module (read by UsersBLL.GetModuleNamesIncludingKeyAndValues):
+    /// a module's name, as the modules table and
     /// ModuleNameEnum's descriptions give it, to the names of its newer versions, so access asked
     /// of one module is asked of its versions too.
     /// </summary>

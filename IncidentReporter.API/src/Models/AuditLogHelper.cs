@@ -30,8 +30,8 @@ namespace IncidentReporter.API.Models
     /// <summary>
     /// Compares the old and new values of a changed entity, stores the comparison in audit_logs and
     /// turns it into the readable history comment the modules keep ("X set to 'v'", "X has been
-    /// updated to 'v'"). Not in the first commit: written from its callers (the module BLLs and
-    /// AuditLogController) and the comment format of the reminder's inspection audit.
+    /// updated to 'v'"), for the module BLLs and AuditLogController, in the comment format of the
+    /// reminder's inspection audit.
     /// </summary>
     public class AuditLogHelper
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.API.Models
 {
-    // The response shapes of the Courses routes (CoursesBLL), written from their readers.
+    // The response shapes of the Courses routes (CoursesBLL).
 
     /// <summary>A response's data wrapped under one name, as the Courses routes answer it.</summary>
     public class Payload<T>

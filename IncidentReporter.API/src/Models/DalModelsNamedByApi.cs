@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace IncidentReporter.DAL.Models
 {
     // Answer shapes that only the API names (BaseResponseData and the BLLs that fill it), in the
-    // models namespace where the callers look for them. No repository reads them yet, so they carry
-    // no members until a caller needs one; if the DAL declares one of them, this copy goes.
+    // DAL's models namespace. No repository reads them, so they carry no members.
 
     public class AuditStatusDBO { }
 
@@ -24,14 +23,13 @@ namespace IncidentReporter.DAL.Models
     {
         /// <summary>
         /// App module names whose portal module is not the name without its "app-" prefix (app name
-        /// to portal name). The first commit names no such module, so every app module maps by the
-        /// prefix rule until one is listed here.
+        /// to portal name). None is listed, so every app module maps by the prefix rule.
         /// </summary>
         public static readonly Dictionary<string, string> AppToPortalModuleExceptions =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Column headers by which the certification reminder (002) recognises, in an asset's table
+        /// Column headers by which the certification reminder (RenewalReminder) recognises, in an asset's table
         /// section, the certificate name column and the due date column.
         /// </summary>
         public static readonly List<string> ExpectedCertificateNameKeys = new List<string>
@@ -81,8 +79,8 @@ namespace IncidentReporter.DAL.Models
 
         /// <summary>
         /// Data properties that JsonSanitizationHelper.CompareJsonSchema lets through without a
-        /// counterpart in the setup JSON. The first commit names none, so every data property must
-        /// stand in the setup until one is listed here.
+        /// counterpart in the setup JSON. None is listed, so every data property must stand in the
+        /// setup.
         /// </summary>
         public static readonly HashSet<string> IgnoredJsonSchemaProperties = new HashSet<string>(StringComparer.Ordinal);
     }

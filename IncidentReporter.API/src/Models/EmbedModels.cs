@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace IncidentReporter.API.Models
 {
-    // The embedded (Superset) dashboards' requests and answers, written from EmbedController,
+    // The embedded (Superset) dashboards' requests and answers, used by EmbedController,
     // EmbedBll and EmbedMobileBll, and the Superset REST bodies those send (SupersetClient).
 
     /// <summary>A guest token for a dashboard: ResourceType "master_dashboard" (ResourceUuid is the master row id) or "wrapper" (its embed uuid).</summary>

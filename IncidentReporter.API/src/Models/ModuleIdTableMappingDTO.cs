@@ -2,8 +2,8 @@ namespace IncidentReporter.API.Models
 {
     /// <summary>
     /// Request body of POST Module-Id-Table-Mapping: the module id and the table (and its id
-    /// column) that the module's records live in. Not in the first commit; written from
-    /// ModuleIdTableMappingBLL.InsertModuleIdTableMappingRecord, which reads these three values.
+    /// column) that the module's records live in, the three values that
+    /// ModuleIdTableMappingBLL.InsertModuleIdTableMappingRecord reads.
     /// </summary>
     public class ModuleIdTableMappingDTO
     {

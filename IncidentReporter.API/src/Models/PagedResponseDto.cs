@@ -4,8 +4,7 @@ namespace IncidentReporter.API.Models
 {
     /// <summary>
     /// Answer data of one page of a list: its items, the number of all matches, and the page asked for and
-    /// the number of pages. Not in the first commit; written from AdminBll, which answers its user and role
-    /// lists with it.
+    /// the number of pages. AdminBll answers its user and role lists with it.
     /// </summary>
     public class PagedResponseDto<T>
     {

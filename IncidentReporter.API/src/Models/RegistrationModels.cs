@@ -4,8 +4,7 @@ using Newtonsoft.Json;
 
 namespace IncidentReporter.API.Models
 {
-    // Request and response bodies of sign-up and sign-in (RegistrationController, UsersBLL), with the
-    // members their callers read and set.
+    // Request and response bodies of sign-up and sign-in (RegistrationController, UsersBLL).
 
     /// <summary>
     /// Sign-in: Email and Password (portal), UserUid and Password, or CountryCode, MobileNumber and OTP;

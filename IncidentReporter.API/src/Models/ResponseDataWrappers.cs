@@ -1,8 +1,8 @@
 namespace IncidentReporter.API.Models
 {
     /// <summary>
-    /// Answer data holding only the id of what was created, as text ({ "Id": "12" }). Not in the first
-    /// commit; written from CategoryConfigurationsBll, which answers a create or update with it.
+    /// Answer data holding only the id of what was created, as text ({ "Id": "12" }).
+    /// CategoryConfigurationsBll answers a create or update with it.
     /// </summary>
     public class StringIdDto<T>
     {
@@ -15,8 +15,8 @@ namespace IncidentReporter.API.Models
     }
 
     /// <summary>
-    /// Answer data wrapping one object under Data. Not in the first commit; written from
-    /// CategoryConfigurationsBll, which answers a single category configuration with it.
+    /// Answer data wrapping one object under Data. CategoryConfigurationsBll answers a single
+    /// category configuration with it.
     /// </summary>
     public class DataResponse<T>
     {

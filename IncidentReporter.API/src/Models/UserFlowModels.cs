@@ -4,8 +4,7 @@ using IncidentReporter.DAL.Models;
 
 namespace IncidentReporter.API.Models
 {
-    // Types of the user flows (UsersBLL, UsersController) that the first commit names but does not
-    // hold, written with the members their readers use.
+    // Types of the user flows (UsersBLL, UsersController).
 
     /// <summary>A user signing in from Azure AD (POST of UsersController.InsertAzureUser).</summary>
     public class AzureUserDBO

@@ -4,8 +4,7 @@ using IncidentReporter.DAL.Models;
 
 namespace IncidentReporter.API.Models
 {
-    // Request bodies of the user administration calls (UsersController, UsersBLL), with the members
-    // their callers read.
+    // Request bodies of the user administration calls (UsersController, UsersBLL).
 
     /// <summary>A portal user added to the caller's organisation (AddUser, AddAppUser).</summary>
     public class AddUserRequest
