@@ -26,18 +26,18 @@ public class InspectionV2PDFHelper
 
         string pdfTemplateFolder = ConfigurationManager.AppSettings["PDF_TEMPLATES_ROOT_FOLDER"];
         var orgSpecificTemplate = ConfigurationManager.AppSettings["INSPECTION_PDF_TEMPLATE"];
-        var subFolder = ConfigurationManager.AppSettings["INSPECTION_TYPE"] + (inspection as BaseInspectionV2ResponseDto).CategoryId.ToString();
-        string htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, (inspection as BaseInspectionV2ResponseDto).OrganisationId.ToString(), "Inspections", subFolder, orgSpecificTemplate);
+        var subFolder = ConfigurationManager.AppSettings["INSPECTION_TYPE"] + inspection.CategoryId.ToString();
+        string htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, inspection.OrganisationId.ToString(), "Inspections", subFolder, orgSpecificTemplate);
         string defaultTemplateFolder = ConfigurationManager.AppSettings["TEMPLATES_FOLDER"];
 
         if(!File.Exists(htmlTemplatePath))
         {
-            htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, (inspection as BaseInspectionV2ResponseDto).OrganisationId.ToString(), "Inspections", orgSpecificTemplate);
+            htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, inspection.OrganisationId.ToString(), "Inspections", orgSpecificTemplate);
         }
 
         if (!File.Exists(htmlTemplatePath))
         {
-            htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, (inspection as BaseInspectionV2ResponseDto).OrganisationId.ToString(), orgSpecificTemplate);
+            htmlTemplatePath = Path.Combine(apiBaseFolder, pdfTemplateFolder, inspection.OrganisationId.ToString(), orgSpecificTemplate);
         }
 
         if (!File.Exists(htmlTemplatePath))

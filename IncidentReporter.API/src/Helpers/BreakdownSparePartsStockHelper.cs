@@ -353,8 +353,8 @@ namespace IncidentReporter.API.Helpers
                 return false;
             }
 
-            var config = (column["moduleAssociationConfiguration"] as JToken)
-                ?? (column["ModuleAssociationConfiguration"] as JToken);
+            var config = column["moduleAssociationConfiguration"]
+                ?? column["ModuleAssociationConfiguration"];
             if (config == null)
             {
                 return false;
@@ -363,8 +363,8 @@ namespace IncidentReporter.API.Helpers
             if (inventoryModuleId.HasValue)
             {
                 // A missing target id becomes 0 and falls through to the name check below.
-                var moduleId = (config["targetModuleId"] as JToken)?.Value<int?>()
-                    ?? (config["TargetModuleId"] as JToken)?.Value<int?>()
+                var moduleId = config["targetModuleId"]?.Value<int?>()
+                    ?? config["TargetModuleId"]?.Value<int?>()
                     ?? 0;
                 if (moduleId == inventoryModuleId.Value)
                 {
@@ -444,7 +444,7 @@ namespace IncidentReporter.API.Helpers
                         continue;
                     }
 
-                    var optionId = (optionObj["OptionId"] as JToken)?.Value<int?>() ?? 0;
+                    var optionId = optionObj["OptionId"]?.Value<int?>() ?? 0;
                     var optionText = optionObj["OptionText"]?.ToString();
                     var optionUid = optionObj["OptionUid"]?.ToString() ?? optionObj["uid"]?.ToString();
 

@@ -314,7 +314,7 @@ namespace IncidentReporter.API.Helpers
 
                     if (entry.SectionFiles != null && entry.SectionFiles.HasValues)
                     {
-                        var filesArray = entry.SectionFiles as JArray;
+                        var filesArray = entry.SectionFiles;
                         if (filesArray != null)
                         {
                             foreach (var f in filesArray)

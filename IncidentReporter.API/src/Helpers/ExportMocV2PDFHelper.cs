@@ -372,7 +372,7 @@ namespace IncidentReporter.API.Helpers
 
                     if (item.SectionFiles != null && item.SectionFiles.HasValues)
                     {
-                        var files = item.SectionFiles as JArray;
+                        var files = item.SectionFiles;
                         if (files != null)
                         {
                             foreach (JToken fileToken in files)

@@ -634,7 +634,7 @@ namespace IncidentReporter.API.Helpers
             {
                 // Each item is resolved as if it were the check's only value, on a deep clone so
                 // the real check is not touched.
-                JObject singleValueCheck = (JObject)((JToken)check).DeepClone();
+                JObject singleValueCheck = (JObject)check.DeepClone();
                 singleValueCheck["Value"] = CloneToken(item) ?? JValue.CreateNull();
                 values.Add(ResolveDisplayValue(singleValueCheck, timeZone, userIdNameMap, associationNameMapByModuleId));
             }
