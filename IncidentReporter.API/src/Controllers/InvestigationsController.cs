@@ -43,8 +43,8 @@ namespace IncidentReporter.API.Controllers
         {
             // CurrentUserDetails is passed in so the business layer acts as the caller. It is read
             // here, after the Authorise filter has run, rather than in the constructor.
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.CreateInvestigationAsync(orgId, request);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.CreateInvestigationAsync(orgId, request);
         }
 
         /// <summary>
@@ -63,8 +63,8 @@ namespace IncidentReporter.API.Controllers
         {
             // orgId and investigationId both go to the business layer. The UserOrganisationAccess
             // attribute checks only orgId from the route, not investigationId.
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.UpdateInvestigationByIdAsync(orgId, investigationId, request);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.UpdateInvestigationByIdAsync(orgId, investigationId, request);
         }
 
         /// <summary>
@@ -80,8 +80,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Investigations, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInvestigationByIdAsync(int orgId, int investigationId)
         {
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.GetInvestigationByIdAsync(orgId, investigationId);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.GetInvestigationByIdAsync(orgId, investigationId);
         }
 
         /// <summary>
@@ -97,8 +97,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Investigations, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetInvestigationsAsync(int orgId, [FromBody] InvestigationListFilter filter)
         {
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.GetInvestigationsAsync(orgId, filter);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.GetInvestigationsAsync(orgId, filter);
         }
 
         /// <summary>
@@ -114,8 +114,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Investigations, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteInvestigationAsync(int orgId, int investigationId)
         {
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.DeleteInvestigationAsync(orgId, investigationId);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.DeleteInvestigationAsync(orgId, investigationId);
         }
 
         /// <summary>
@@ -131,8 +131,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Investigations, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportInvestigationsAsync(int orgId, [FromBody] InvestigationListFilter filter)
         {
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.ExportInvestigationsAsync(orgId, filter);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.ExportInvestigationsAsync(orgId, filter);
         }
 
         /// <summary>
@@ -148,8 +148,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Investigations, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> ExportInvestigationPDFAsync(int orgId, int investigationId)
         {
-            var obj = new InvestigationsBll(_connectionString, CurrentUserDetails);
-            return await obj.ExportInvestigationPDFAsync(orgId, investigationId);
+            var investigationsBll = new InvestigationsBll(_connectionString, CurrentUserDetails);
+            return await investigationsBll.ExportInvestigationPDFAsync(orgId, investigationId);
         }
     }
 }

@@ -41,8 +41,8 @@ namespace IncidentReporter.API.Controllers
         {
             // orgId and filters are passed through untouched. Paging, filter defaults and a null
             // body are left to NominationsBll.
-            NominationsBll request = new NominationsBll(_connectionString, CurrentUserDetails);
-            BaseResponse result = await request.GetAllNominationsAsync(orgId, filters);
+            NominationsBll bll = new NominationsBll(_connectionString, CurrentUserDetails);
+            BaseResponse result = await bll.GetAllNominationsAsync(orgId, filters);
             return result;
         }
 
@@ -58,8 +58,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Nominations/{nominationId}")]
         public async Task<BaseResponse> GetNominationsByIdAsync(int orgId, int nominationId)
         {
-            NominationsBll request = new NominationsBll(_connectionString, CurrentUserDetails);
-            BaseResponse result = await request.GetNominationsByIdAsync(orgId, nominationId);
+            NominationsBll bll = new NominationsBll(_connectionString, CurrentUserDetails);
+            BaseResponse result = await bll.GetNominationsByIdAsync(orgId, nominationId);
             return result;
         }
 
@@ -125,8 +125,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Nominations/Nomination-Statuses")]
         public async Task<BaseResponse> GetNominationsStatusesAsync(int orgId)
         {
-            NominationsBll request = new NominationsBll(_connectionString, CurrentUserDetails);
-            BaseResponse result = await request.GetNominationsStatusesAsync(orgId);
+            NominationsBll bll = new NominationsBll(_connectionString, CurrentUserDetails);
+            BaseResponse result = await bll.GetNominationsStatusesAsync(orgId);
             return result;
         }
 
@@ -190,8 +190,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Nominations/Users")]
         public async Task<BaseResponse> GetAllUsersForNominationPageAsync(int orgId, NominationsUsersFilterParamDto filters)
         {
-            NominationsBll request = new NominationsBll(_connectionString, CurrentUserDetails);
-            BaseResponse result = await request.GetAllUsersForNominationPageAsync(orgId, filters);
+            NominationsBll bll = new NominationsBll(_connectionString, CurrentUserDetails);
+            BaseResponse result = await bll.GetAllUsersForNominationPageAsync(orgId, filters);
             return result;
         }
 

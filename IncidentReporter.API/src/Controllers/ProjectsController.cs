@@ -16,8 +16,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Project")]
         public async Task<BaseResponse> CreateProject(CreateProjectRequestDto request, int orgId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.CreateProjectAsync(request, orgId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.CreateProjectAsync(request, orgId);
         }
 
         [HttpPut]
@@ -27,8 +27,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Project/{projectId}")]
         public async Task<BaseResponse> UpdateProject(UpdateProjectRequestDto request, int orgId, int projectId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.UpdateProjectAsync(request, orgId, projectId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.UpdateProjectAsync(request, orgId, projectId);
         }
 
         [HttpPost]
@@ -38,8 +38,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Projects/All")]
         public async Task<BaseResponse> GetAllProjects(int orgId, ProjectFilterDto filter)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.GetAllProjectsAsync(orgId, filter);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.GetAllProjectsAsync(orgId, filter);
         }
 
         [HttpGet]
@@ -49,8 +49,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Project/{projectId}")]
         public async Task<BaseResponse> GetProjectById(int orgId, int projectId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.GetProjectByIdAsync(orgId, projectId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.GetProjectByIdAsync(orgId, projectId);
         }
 
         [HttpDelete]
@@ -60,8 +60,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Projects, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteProjectById(int orgId, int projectId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.DeleteProjectByIdAsync(orgId, projectId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.DeleteProjectByIdAsync(orgId, projectId);
         }
 
         [HttpGet]
@@ -71,8 +71,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Project/{projectId}/Sites")]
         public async Task<BaseResponse> GetSitesByProjectId(int orgId, int projectId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.GetSitesByProjectIdAsync(orgId, projectId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.GetSitesByProjectIdAsync(orgId, projectId);
         }
 
         [HttpGet]
@@ -82,8 +82,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Projects, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetProjectsAsync(int orgId)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.GetProjectsAsync(orgId);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.GetProjectsAsync(orgId);
         }
 
         [HttpPost]
@@ -93,8 +93,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Projects, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetSitesByProjectIdsAsync(int orgId, [FromBody] ProjectSitesRequestDto request)
         {
-            var project = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await project.GetSitesByProjectIdsAsync(orgId, request);
+            var projectsBll = new ProjectsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await projectsBll.GetSitesByProjectIdsAsync(orgId, request);
         }
     }
 }

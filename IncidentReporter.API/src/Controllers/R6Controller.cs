@@ -35,8 +35,8 @@ namespace IncidentReporter.API.Controllers
             // Each request builds its own business-layer object with the caller's details, so no
             // state is shared between requests.
             var r6Bll = new R6Bll(_connectionString, CurrentUserDetails);
-            var transformResponse = await r6Bll.CreateR6Async(orgId, request);
-            return transformResponse;
+            var response = await r6Bll.CreateR6Async(orgId, request);
+            return response;
         }
         
         /// <summary>
@@ -51,8 +51,8 @@ namespace IncidentReporter.API.Controllers
             // Update checks the Create permission rather than Update, so changing who may edit
             // reports means changing this attribute, not only the permission data.
             var r6Bll = new R6Bll(_connectionString, CurrentUserDetails);
-            var transformResponse = await r6Bll.UpdateR6Async(orgId,r6Id,request);
-            return transformResponse;
+            var response = await r6Bll.UpdateR6Async(orgId,r6Id,request);
+            return response;
         }
         
         /// <summary>
@@ -65,8 +65,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.R6, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetR6DetailsById(int orgId, int r6Id) {
             var r6Bll = new R6Bll(_connectionString, CurrentUserDetails);
-            var transformResponse = await r6Bll.GetR6DetailsByIdAsync(orgId,r6Id);
-            return transformResponse;
+            var response = await r6Bll.GetR6DetailsByIdAsync(orgId,r6Id);
+            return response;
         }
         
         /// <summary>
@@ -82,8 +82,8 @@ namespace IncidentReporter.API.Controllers
             // because the path is literal, it does not collide with the GET route that takes a
             // report id.
             var r6Bll = new R6Bll(_connectionString, CurrentUserDetails);
-            var transformResponse = await r6Bll.GetAllR6(orgId,filter);
-            return transformResponse;
+            var response = await r6Bll.GetAllR6(orgId,filter);
+            return response;
         }
         
         /// <summary>
@@ -98,8 +98,8 @@ namespace IncidentReporter.API.Controllers
             // Deleting is gated on the module's Update permission, not a separate delete flag, so
             // any user allowed to update reports can also delete them.
             var r6Bll = new R6Bll(_connectionString, CurrentUserDetails);
-            var transformResponse = await r6Bll.DeleteR6Async(orgId,r6Id);
-            return transformResponse;
+            var response = await r6Bll.DeleteR6Async(orgId,r6Id);
+            return response;
         }
     }
 }

@@ -23,8 +23,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Dashboard/Login")]
         public async Task<BaseResponse> DashBoardLogin(LoginRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.DashBoardLogin(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.DashBoardLogin(request);
         }
 
         /// <summary>
@@ -38,8 +38,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Login")]
         public async Task<BaseResponse> Login(LoginRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.Login(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.Login(request);
         }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Register")]
         public BaseResponse Register(RegistrationRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.Register(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.Register(request);
         }
 
         /// <summary>
@@ -68,8 +68,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Otp")]
         public BaseResponse Otp(UserDBO request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.SendOTP(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.SendOTP(request);
         }
 
         /// <summary>
@@ -84,8 +84,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Resources/{fileName}")]
         public BaseResponse GetResourceFileData(string fileName, [FromUri] int? orgId = default)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.GetResourceFileData(orgId, fileName);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.GetResourceFileData(orgId, fileName);
         }
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Demo")]
         public BaseResponse Demo(DemoRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.DemoRequest(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.DemoRequest(request);
         }
 
         /// <summary>
@@ -114,8 +114,8 @@ namespace IncidentReporter.API.Controllers
         [Route("ResetPassword")]
         public BaseResponse ResetPassword(RegistrationRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.ResetPassword(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.ResetPassword(request);
         }
 
         /// <summary>
@@ -129,8 +129,8 @@ namespace IncidentReporter.API.Controllers
         [Route("ForgotPassword")]
         public BaseResponse ForgotPassword(ForgotPasswordRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.ForgotPassword(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.ForgotPassword(request);
         }
 
         /// <summary>
@@ -144,8 +144,8 @@ namespace IncidentReporter.API.Controllers
         [Route("ResetPassword/Token")]
         public BaseResponse ResetPasswordWithToken(ResetPasswordWithTokenRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.ResetPasswordWithToken(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.ResetPasswordWithToken(request);
         }
 
         /// <summary>
@@ -158,8 +158,8 @@ namespace IncidentReporter.API.Controllers
         [Route("OrganisationTokenInfo")]
         public async Task<BaseResponse> GetOrganisationInfoByToken(OrganisationInfoByTokenRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.GetOrganisationInfoByTokenAsync(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.GetOrganisationInfoByTokenAsync(request);
         }
 
         /// <summary>
@@ -173,8 +173,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Admin-Portal/ResetPassword")]
         public BaseResponse AdminPortalResetPassword(ResetPasswordRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.AdminPortalResetPassword(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.AdminPortalResetPassword(request);
         }
 
         /// <summary>
@@ -187,8 +187,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Countries")]
         public BaseResponse Countries()
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.GetCountries();
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.GetCountries();
         }
 
 
@@ -203,8 +203,8 @@ namespace IncidentReporter.API.Controllers
         [Route("App/Login")]
         public async Task<BaseResponse> AppLogin(LoginRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.AppLogin(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.AppLogin(request);
         }
 
 
@@ -282,8 +282,8 @@ namespace IncidentReporter.API.Controllers
         [Route("PwaOTP")]
         public async Task<BaseResponse> PwaOtp(PwaOtpRequestDTO pwaOtpRequest)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.SendPwaOTP(pwaOtpRequest);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.SendPwaOTP(pwaOtpRequest);
         }
 
         /// <summary>
@@ -297,8 +297,8 @@ namespace IncidentReporter.API.Controllers
         [Route("PwaOtpVerification")]
         public async Task<BaseResponse> PwaOtpVerification(PwaOtpVerificationDTO pwaOtpVerification)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.PwaOtpVerificationAsync(pwaOtpVerification);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.PwaOtpVerificationAsync(pwaOtpVerification);
         }
 
         /// <summary>
@@ -313,8 +313,8 @@ namespace IncidentReporter.API.Controllers
         [Authorise(AuthType.ADMIN_ONLY, true)]
         public BaseResponse DisableOtp(DisableOtpRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), null);
-            return usb.DisableOtpForUser(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), null);
+            return usersBll.DisableOtpForUser(request);
         }
 
         /// <summary>
@@ -333,9 +333,9 @@ namespace IncidentReporter.API.Controllers
         [AdminAuthorise(ModuleName = "Impersonate",RequireCreate = true)]
         public async Task<BaseResponse> ImpersonateUser(ImpersonateRequest request)
         {
-            var processContext = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"),CurrentUserDetails);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"),CurrentUserDetails);
 
-            return await processContext.LoginUsingImpersonation(request);
+            return await usersBll.LoginUsingImpersonation(request);
         }
 
         /// <summary>
@@ -349,8 +349,8 @@ namespace IncidentReporter.API.Controllers
         [Route("UserLogin")]
         public async Task<BaseResponse> UserLogin(LoginRequest request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await usb.UserLogin(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await usersBll.UserLogin(request);
         }
 
         /// <summary>
@@ -365,16 +365,16 @@ namespace IncidentReporter.API.Controllers
         [Route("ChangePassword/User/{id}")]
         public BaseResponse ChangeUserPassword(PasswordUpdateRequest passwordUpdateRequest)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.ChangeUserPassword(passwordUpdateRequest);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.ChangeUserPassword(passwordUpdateRequest);
         }
 
         [HttpPost]
         [Route("UserOtp")]
         public BaseResponse UserOtp(UserDBO request)
         {
-            var usb = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return usb.SendUserOTP(request);
+            var usersBll = new UsersBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return usersBll.SendUserOTP(request);
         }
     }
 }

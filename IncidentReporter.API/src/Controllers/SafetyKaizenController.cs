@@ -34,8 +34,8 @@ namespace IncidentReporter.API.Controllers
         {
             // Each action builds its own SafetyKaizenBLL from the connection string and the
             // current user, so nothing is shared between requests.
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenStatuses(orgId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenStatuses(orgId);
         }
 
         [Authorise()]
@@ -46,8 +46,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> GetSafetyKaizenRequests(int orgId, [FromBody] SafetyKaizenFilterDTO filters)
         {
 
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenRequestsAsync(orgId,filters);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenRequestsAsync(orgId,filters);
         }
 
         /// <summary>
@@ -62,8 +62,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> UploadSafetyKaizenHistoryAttachments(int orgId, int safetyKaizenId,int safetyKaizenCommentId)
         {
 
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.UploadSafetyKaizenHistoryAttachments(orgId, safetyKaizenId, safetyKaizenCommentId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.UploadSafetyKaizenHistoryAttachments(orgId, safetyKaizenId, safetyKaizenCommentId);
         }
 
         /// <summary>
@@ -78,10 +78,10 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen")]
         public async Task<BaseResponse> CreateSafetyKaizen(int orgId, [FromBody] CreateSafetyKaizenRequestDTO request)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // Only the request body is passed on. The route orgId is used by the access attributes
             // but is not handed to CreateSafetyKaizen.
-            return await b.CreateSafetyKaizen(request);
+            return await safetyKaizenBll.CreateSafetyKaizen(request);
         }
 
         [Authorise()]
@@ -91,8 +91,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/{safetyKaizenId}")]
         public async Task<BaseResponse> GetSafetyKaizen(int orgId, int safetyKaizenId)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenById(orgId, safetyKaizenId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenById(orgId, safetyKaizenId);
         }
 
         [Authorise()]
@@ -102,8 +102,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Category")]
         public async Task<BaseResponse> CreateSafetyKaizenCategory(int orgId, [FromBody] CreateSafetyKaizenCategoryRequestDTO request)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.CreateSafetyKaizenCategory(orgId, request);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.CreateSafetyKaizenCategory(orgId, request);
         }
 
         [Authorise()]
@@ -113,10 +113,10 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Category/{categoryId}")]
         public async Task<BaseResponse> UpdateSafetyKaizenCategory(int orgId, int categoryId, [FromBody] UpdateSafetyKaizenCategoryRequestDTO request)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // categoryId comes from the route, so an id inside the body is not what decides which
             // category is updated.
-            return await b.UpdateSafetyKaizenCategory(orgId, categoryId, request);
+            return await safetyKaizenBll.UpdateSafetyKaizenCategory(orgId, categoryId, request);
         }
 
         [Authorise()]
@@ -126,8 +126,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Category/{categoryId}")]
         public async Task<BaseResponse> GetSafetyKaizenCategoryById(int orgId, int categoryId)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenCategoryById(orgId,categoryId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenCategoryById(orgId,categoryId);
         }
 
         /// <summary>
@@ -141,8 +141,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Categories")]
         public async Task<BaseResponse> GetAllSafetyKaizenCategories(int orgId, SafetyKaizenCategoryFilterDTO filter)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetAllSafetyKaizenCategories(orgId, filter);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetAllSafetyKaizenCategories(orgId, filter);
         }
 
         [Authorise(AuthType.TOKEN_VALIDATION, hasNoToken:true)]
@@ -152,10 +152,10 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/{safetyKaizenId}/SafetyKaizenHistory")]
         public async Task<BaseResponse> GetSafetyKaizenHistory(int orgId, int safetyKaizenId, [FromUri] SafetyKaizenHistoryFilterDTO filter)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // The same history query serves suggestions and categories. The entity type tells
             // GetSafetyKaizenHistory which kind of record the id refers to.
-            return await b.GetSafetyKaizenHistory(orgId, safetyKaizenId, filter, SafetyKaizenCommentEntityType.SafetyKaizen);
+            return await safetyKaizenBll.GetSafetyKaizenHistory(orgId, safetyKaizenId, filter, SafetyKaizenCommentEntityType.SafetyKaizen);
         }
 
         [Authorise(AuthType.TOKEN_VALIDATION, hasNoToken: true)]
@@ -165,10 +165,10 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Category/{categoryId}/History")]
         public async Task<BaseResponse> GetSafetyKaizenCategoryHistory(int orgId, int categoryId, [FromUri] SafetyKaizenHistoryFilterDTO filter)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // Here the id passed is a category id, not a suggestion id. It is paired with
             // SafetyKaizenCategory so history is read for the category.
-            return await b.GetSafetyKaizenHistory(orgId, categoryId, filter, SafetyKaizenCommentEntityType.SafetyKaizenCategory);
+            return await safetyKaizenBll.GetSafetyKaizenHistory(orgId, categoryId, filter, SafetyKaizenCommentEntityType.SafetyKaizenCategory);
         }
 
         /// <summary>
@@ -182,8 +182,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/{safetyKaizenId}/Comment")]
         public async Task<BaseResponse> AddSafetyKaizenCommentAsync(int orgId,int safetyKaizenId, [FromBody] CreateSafetyKaizenCommentRequestDTO request)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.AddSafetyKaizenCommentAsync(orgId,safetyKaizenId, request);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.AddSafetyKaizenCommentAsync(orgId,safetyKaizenId, request);
         }
 
         [Authorise(AuthType.TOKEN_VALIDATION, hasNoToken: true)]
@@ -193,9 +193,9 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/{safetyKaizenId}")]
         public async Task<BaseResponse> UpdateSafetyKaizen(int orgId, int safetyKaizenId, [FromBody] UpdateSafetyKaizenRequestDTO request)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // safetyKaizenId comes from the route in the same way as for category updates.
-            return await b.UpdateSafetyKaizen(orgId, safetyKaizenId, request);
+            return await safetyKaizenBll.UpdateSafetyKaizen(orgId, safetyKaizenId, request);
         }
 
         [MimetoAuthorise(ModuleName = "Safety Kaizen", Create = 2)]
@@ -205,11 +205,11 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizenFileUpload")]
         public async Task<BaseResponse> UploadSafetyKaizenFiles(int orgId)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // The raw HttpContext request is passed on rather than a bound model, so the multipart
             // body reaches the business layer unread; this action takes no [FromBody] parameter
             // that would consume the stream first.
-            return await b.UploadFiles(orgId, HttpContext.Current.Request);
+            return await safetyKaizenBll.UploadFiles(orgId, HttpContext.Current.Request);
         }
 
         /// <summary>
@@ -222,8 +222,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/{safetyKaizenId}")]
         public async Task<BaseResponse> DeletesafetyKaizenById(int orgId, int safetyKaizenId)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.DeleteSafetyKaizenByIdAsync(orgId, safetyKaizenId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.DeleteSafetyKaizenByIdAsync(orgId, safetyKaizenId);
         }
 
         /// <summary>
@@ -236,8 +236,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Category/{categoryId}")]
         public async Task<BaseResponse> DeleteSafetyKaizenCategory(int orgId, int categoryId)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.DeleteSafetyKaizenCategoryAsync(orgId, categoryId);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.DeleteSafetyKaizenCategoryAsync(orgId, categoryId);
         }
 
         /// <summary>
@@ -252,8 +252,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> ExportSafetyKaizenRequests(int orgId, [FromBody] SafetyKaizenExportFilter filters)
         {
 
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.ExportSafetyKaizenRequests(orgId, filters);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.ExportSafetyKaizenRequests(orgId, filters);
         }
 
         [Authorise()]
@@ -263,8 +263,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Site/{siteId}/Counts")]
         public async Task<BaseResponse> GetSafetyKaizenCounts(int orgId, int siteId, [FromUri] DashboardCountFilters filters)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenCounts(orgId, siteId,filters);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenCounts(orgId, siteId,filters);
         }
 
         /// <summary>
@@ -278,8 +278,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizenList/Counts")]
         public async Task<BaseResponse> GetMultiSiteSafetyKaizenCounts(int orgId,[FromBody] MultiDashboardCountFilters filters)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetMultiSiteSafetyKaizenCounts(orgId, filters);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetMultiSiteSafetyKaizenCounts(orgId, filters);
         }
 
         /// <summary>
@@ -293,8 +293,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/SafetyKaizen/Categories/DropDown")]
         public async Task<BaseResponse> GetSafetyKaizenCategoriesDropDown(int orgId, [FromUri]SafetyKaizenCategoryFilterDTO filter)
         {
-            SafetyKaizenBLL b = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await b.GetSafetyKaizenCategoriesDropDown(orgId, filter);
+            SafetyKaizenBLL safetyKaizenBll = new SafetyKaizenBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await safetyKaizenBll.GetSafetyKaizenCategoriesDropDown(orgId, filter);
         }
     }
 }

@@ -16,8 +16,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Section")]
         public async Task<BaseResponse> CreateSection(CreateSectionRequestDto request, int orgId)
         {
-            var section = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await section.CreateSectionAsync(request, orgId);
+            var sectionsBll = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await sectionsBll.CreateSectionAsync(request, orgId);
         }
 
         [HttpPut]
@@ -28,8 +28,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> UpdateSection(UpdateSectionRequestDto request, int orgId, int sectionId)
         {
             request.SectionId = sectionId;
-            var section = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await section.UpdateSectionAsync(request, orgId);
+            var sectionsBll = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await sectionsBll.UpdateSectionAsync(request, orgId);
         }
 
         [HttpPost]
@@ -39,8 +39,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Section/All")]
         public async Task<BaseResponse> GetAllSections(int orgId, SectionFilterDto filter)
         {
-            var section = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await section.GetAllSectionsAsync(orgId, filter);
+            var sectionsBll = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await sectionsBll.GetAllSectionsAsync(orgId, filter);
         }
 
         [HttpGet]
@@ -50,8 +50,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Section/{sectionId}")]
         public async Task<BaseResponse> GetSectionById(int orgId, int sectionId)
         {
-            var section = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await section.GetSectionByIdAsync(orgId, sectionId);
+            var sectionsBll = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await sectionsBll.GetSectionByIdAsync(orgId, sectionId);
         }
 
         [HttpDelete]
@@ -61,8 +61,8 @@ namespace IncidentReporter.API.Controllers
         [UserOrganisationAccess(ModuleName = ModuleNameEnum.Sections, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteSectionById(int orgId, int sectionId)
         {
-            var section = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await section.DeleteSectionByIdAsync(orgId, sectionId);
+            var sectionsBll = new SectionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await sectionsBll.DeleteSectionByIdAsync(orgId, sectionId);
         }
 
     }

@@ -23,8 +23,8 @@ public class SkillsController : BaseController
 [Route("Organisations/{orgId}/Skills")]
 public async Task<Models.BaseResponse> GetSkills(int orgId, [FromUri] string searchText = null, [FromUri] List<int> siteIds = null)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetSkillsAsync(orgId, searchText, siteIds);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetSkillsAsync(orgId, searchText, siteIds);
 }
 
 /// <summary>
@@ -40,8 +40,8 @@ public async Task<Models.BaseResponse> GetSkillsPage(int orgId, [FromBody] Skill
 {
 // The filter is bound from the body. When the body is absent, null is passed on to the BLL
 // unchanged.
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetSkillsPageAsync(orgId, filter);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetSkillsPageAsync(orgId, filter);
 }
 
 [HttpGet]
@@ -51,8 +51,8 @@ return await biss.GetSkillsPageAsync(orgId, filter);
 [Route("Organisations/{orgId}/Skills/Categories")]
 public async Task<Models.BaseResponse> GetSkillCategories(int orgId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetSkillCategoriesAsync(orgId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetSkillCategoriesAsync(orgId);
 }
 
 [HttpPost]
@@ -64,8 +64,8 @@ public async Task<Models.BaseResponse> CreateSkill(int orgId, SkillRequestDto re
 {
 // This route matches GET Organisations/{orgId}/Skills, and only the verb tells the two apart.
 // Changing either verb would make the two routes collide.
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.CreateSkillAsync(orgId, request);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.CreateSkillAsync(orgId, request);
 }
 
 /// <summary>
@@ -79,8 +79,8 @@ return await biss.CreateSkillAsync(orgId, request);
 [Route("Organisations/{orgId}/Skills/{skillId:int}")]
 public async Task<Models.BaseResponse> GetSkillById(int orgId, int skillId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetSkillByIdAsync(orgId, skillId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetSkillByIdAsync(orgId, skillId);
 }
 
 [HttpPut]
@@ -90,8 +90,8 @@ return await biss.GetSkillByIdAsync(orgId, skillId);
 [Route("Organisations/{orgId}/Skills/{skillId:int}")]
 public async Task<Models.BaseResponse> UpdateSkill(int orgId, int skillId, SkillRequestDto request)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.UpdateSkillAsync(orgId, skillId, request);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.UpdateSkillAsync(orgId, skillId, request);
 }
 
 /// <summary>
@@ -105,8 +105,8 @@ return await biss.UpdateSkillAsync(orgId, skillId, request);
 [Route("Organisations/{orgId}/Skills/{skillId:int}")]
 public async Task<Models.BaseResponse> DeleteSkill(int orgId, int skillId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.DeleteSkillAsync(orgId, skillId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.DeleteSkillAsync(orgId, skillId);
 }
 
 // ===================== Levels =====================
@@ -118,8 +118,8 @@ return await biss.DeleteSkillAsync(orgId, skillId);
 [Route("Organisations/{orgId}/Skills/Levels")]
 public async Task<Models.BaseResponse> GetSkillLevels(int orgId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetLevelsAsync(orgId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetLevelsAsync(orgId);
 }
 
 [HttpPost]
@@ -129,8 +129,8 @@ return await biss.GetLevelsAsync(orgId);
 [Route("Organisations/{orgId}/Skills/Levels")]
 public async Task<Models.BaseResponse> CreateSkillLevel(int orgId, SkillLevelRequestDto request)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.CreateLevelAsync(orgId, request);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.CreateLevelAsync(orgId, request);
 }
 
 /// <summary>
@@ -145,8 +145,8 @@ return await biss.CreateLevelAsync(orgId, request);
 public async Task<Models.BaseResponse> ReorderSkillLevels(int orgId, ReorderSkillLevelsRequestDto request)
 {
 // The request carries the whole new ordering in one call rather than one level at a time.
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.ReorderLevelsAsync(orgId, request);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.ReorderLevelsAsync(orgId, request);
 }
 
 [HttpPut]
@@ -156,8 +156,8 @@ return await biss.ReorderLevelsAsync(orgId, request);
 [Route("Organisations/{orgId}/Skills/Levels/{levelId:int}")]
 public async Task<Models.BaseResponse> UpdateSkillLevel(int orgId, int levelId, SkillLevelRequestDto request)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.UpdateLevelAsync(orgId, levelId, request);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.UpdateLevelAsync(orgId, levelId, request);
 }
 
 /// <summary>
@@ -170,8 +170,8 @@ return await biss.UpdateLevelAsync(orgId, levelId, request);
 [Route("Organisations/{orgId}/Skills/Levels/{levelId:int}")]
 public async Task<Models.BaseResponse> DeleteSkillLevel(int orgId, int levelId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.DeleteLevelAsync(orgId, levelId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.DeleteLevelAsync(orgId, levelId);
 }
 
 // ===================== Matrix =====================
@@ -183,8 +183,8 @@ return await biss.DeleteLevelAsync(orgId, levelId);
 [Route("Organisations/{orgId}/Skills/Matrix")]
 public async Task<Models.BaseResponse> GetSkillMatrix(int orgId, SkillMatrixFilterDto filter)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetMatrixAsync(orgId, filter);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetMatrixAsync(orgId, filter);
 }
 
 /// <summary>
@@ -198,8 +198,8 @@ return await biss.GetMatrixAsync(orgId, filter);
 [Route("Organisations/{orgId}/Skills/Matrix/Export")]
 public async Task<Models.BaseResponse> ExportSkillMatrix(int orgId, SkillMatrixFilterDto filter)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.ExportMatrixAsync(orgId, filter);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.ExportMatrixAsync(orgId, filter);
 }
 
 /// <summary>
@@ -213,8 +213,8 @@ return await biss.ExportMatrixAsync(orgId, filter);
 [Route("Organisations/{orgId}/Skills/Matrix")]
 public async Task<Models.BaseResponse> UpdateSkillMatrix(int orgId, List<SkillMatrixUpdateItemDto> changes)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.UpdateMatrixAsync(orgId, changes);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.UpdateMatrixAsync(orgId, changes);
 }
 
 /// <summary>
@@ -227,8 +227,8 @@ return await biss.UpdateMatrixAsync(orgId, changes);
 [Route("Organisations/{orgId}/Skills/AuditTypeMatrix")]
 public async Task<Models.BaseResponse> GetAuditTypeMatrix(int orgId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetAuditTypeMatrixAsync(orgId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetAuditTypeMatrixAsync(orgId);
 }
 
 // ===================== Users =====================
@@ -240,8 +240,8 @@ return await biss.GetAuditTypeMatrixAsync(orgId);
 [Route("Organisations/{orgId}/Users/{userId:int}/Skills")]
 public async Task<Models.BaseResponse> GetUserSkills(int orgId, int userId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetUserSkillsAsync(orgId, userId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetUserSkillsAsync(orgId, userId);
 }
 
 /// <summary>
@@ -254,8 +254,8 @@ return await biss.GetUserSkillsAsync(orgId, userId);
 [Route("Organisations/{orgId}/Users/{userId:int}/Skills")]
 public async Task<Models.BaseResponse> UpdateUserSkills(int orgId, int userId, List<UserSkillUpdateItemDto> skills)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.UpdateUserSkillsAsync(orgId, userId, skills);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.UpdateUserSkillsAsync(orgId, userId, skills);
 }
 
 /// <summary>
@@ -269,8 +269,8 @@ return await biss.UpdateUserSkillsAsync(orgId, userId, skills);
 [Route("Organisations/{orgId}/Users/{userId:int}/Skills/History")]
 public async Task<Models.BaseResponse> GetUserSkillHistory(int orgId, int userId)
 {
-SkillsBLL biss = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-return await biss.GetUserSkillHistoryAsync(orgId, userId);
+SkillsBLL skillsBll = new SkillsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+return await skillsBll.GetUserSkillHistoryAsync(orgId, userId);
 }
 }
 }

@@ -18,8 +18,8 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllModules(int orgId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetAllModules(orgId);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetAllModules(orgId);
         }
 
         /// <summary>
@@ -29,8 +29,8 @@ namespace IncidentReporter.API.Controllers
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("AccessControl/Modules")]
         public async Task<BaseResponse> GetAllModules()
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetAllModulesAsync();
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetAllModulesAsync();
         }
 
         /// <summary>
@@ -41,16 +41,16 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateRole([FromBody] RoleRequest request)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.CreateRoleAsync(request);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.CreateRoleAsync(request);
         }
 
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}")]
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetRoleById(int roleId, int orgId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetRoleById(roleId, orgId);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetRoleById(roleId, orgId);
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> UpdateRole(int roleId, [FromBody] RoleRequest request)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.UpdateRoleAsync(roleId, request);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.UpdateRoleAsync(roleId, request);
         }
 
         /// <summary>
@@ -73,8 +73,8 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> DeleteRoleById(int orgId, int roleId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.DeleteRoleById(orgId, roleId);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.DeleteRoleById(orgId, roleId);
         }
 
         /// <summary>
@@ -85,16 +85,16 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllRoles(int orgId, [FromUri] RolesFilterDTO filter)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetAllRoles(orgId,filter);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetAllRoles(orgId,filter);
         }
 
         [HttpGet, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles/{roleId}/Users")]
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAllUsersByRoleId(int orgId, int roleId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetAllUsersByRoleId(orgId,roleId);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetAllUsersByRoleId(orgId,roleId);
         }        
 
         /// <summary>
@@ -107,9 +107,9 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/Roles/{roleId}/Comments")]
         public async Task<BaseResponse> GetRolesComments(int orgId, int roleId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
             // The entity type is fixed, so this action returns only role comments.
-            return await appConfig.GetRolesComments(orgId, roleId, RolesCommentEntityType.ROLE_COMMENT);
+            return await taltetorBll.GetRolesComments(orgId, roleId, RolesCommentEntityType.ROLE_COMMENT);
         }
 
         /// <summary>
@@ -119,8 +119,8 @@ namespace IncidentReporter.API.Controllers
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
         public async Task<BaseResponse> GetAppVisibleModules(int orgId)
         {
-            var appConfig = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await appConfig.GetAppVisibleModules(orgId);
+            var taltetorBll = new TaltetorBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await taltetorBll.GetAppVisibleModules(orgId);
         }
     }
 }
