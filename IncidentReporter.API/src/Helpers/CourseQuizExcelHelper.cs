@@ -322,7 +322,7 @@ namespace IncidentReporter.API.Helpers
                 Question = questionText,
                 QuizType = quizType,
                 DisplayOrder = displayOrder,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 IsMandatory = isMandatory,
                 QuestionType = QuestionTypeMcq,
                 NoOfOptions = options.Count,

@@ -939,7 +939,7 @@ namespace IncidentReporter.API.Helpers
             {
                 // An existing config that is not active is returned as null, so it is never
                 // reactivated or duplicated here.
-                if (existing.Status != 1)
+                if (existing.Status != (int)RecordStatus.Active)
                 {
                     Trace.TraceWarning($"[ModuleAssociationHelper.EnsureActionTrackerParentConfigAsync] Association config {existing.Id} (org {orgId}, source module {sourceModuleId} to Action Trackers) is inactive; skipping the parent link.");
                     return null;

@@ -73,7 +73,7 @@ namespace IncidentReporter.API.Helpers
                 // A missing, inactive or foreign template all give the same "not found" message,
                 // so the caller cannot tell them apart.
                 var valid = template != null
-                            && template.Status == 1
+                            && template.Status == (int)RecordStatus.Active
                             && (!template.OrganisationId.HasValue || template.OrganisationId == orgId)
                             && (allowed.Count == 0 || allowed.Contains(template.EntityType ?? string.Empty));
 
