@@ -52,8 +52,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<IHttpActionResult> GeneratePresentation(int orgId,[FromBody] BrirovelPresentationRequestDTO request)
         {
             var connectionString = AppConfig.Conn("CONNECTION_STRING");
-            var BLL = new BrirovelBLL(connectionString, CurrentUserDetails);
-            var response = await BLL.GeneratePresentationForUser(orgId,request);
+            var brirovelBll = new BrirovelBLL(connectionString, CurrentUserDetails);
+            var response = await brirovelBll.GeneratePresentationForUser(orgId,request);
             return Ok(response);
         }
 

@@ -13,31 +13,31 @@ namespace IncidentReporter.API.Helpers
 {
     public class AWSConnector :IDisposable
     {
-        private AmazonSimpleNotificationServiceClient _asnServiceClient;
+        private AmazonSimpleNotificationServiceClient _snsServiceClient;
         private bool blnDisposed = false;
 
         private const string MESSAGE_STRUCTURE = "json";
         public AWSConnector(string strAccessKeyId, string strSecretKey, RegionEndpoint region)
         {
             if (!string.IsNullOrEmpty(strAccessKeyId) && !string.IsNullOrEmpty(strSecretKey))
-                _asnServiceClient = new AmazonSimpleNotificationServiceClient(strAccessKeyId, strSecretKey, region);
+                _snsServiceClient = new AmazonSimpleNotificationServiceClient(strAccessKeyId, strSecretKey, region);
             else
-                _asnServiceClient = new AmazonSimpleNotificationServiceClient(region);
+                _snsServiceClient = new AmazonSimpleNotificationServiceClient(region);
 
         }
         public string CreateDeviceEndpoint(string strToken, string strAppPlatformArn, string strUserID)
         {
             try
             {
-                var endpointResposne = _asnServiceClient.CreatePlatformEndpoint(new CreatePlatformEndpointRequest
+                var endpointResponse = _snsServiceClient.CreatePlatformEndpoint(new CreatePlatformEndpointRequest
                 {
                     Token = strToken,
                     PlatformApplicationArn = strAppPlatformArn,
                     CustomUserData = strUserID
                 });
 
-                if ((endpointResposne.HttpStatusCode == System.Net.HttpStatusCode.OK) || (!string.IsNullOrEmpty(endpointResposne.EndpointArn)))
-                    return endpointResposne.EndpointArn;
+                if ((endpointResponse.HttpStatusCode == System.Net.HttpStatusCode.OK) || (!string.IsNullOrEmpty(endpointResponse.EndpointArn)))
+                    return endpointResponse.EndpointArn;
             }
             catch (Exception)
             {
@@ -51,7 +51,7 @@ namespace IncidentReporter.API.Helpers
             bool blnEndPointDeleted = false;
             try
             {
-                if (_asnServiceClient.DeleteEndpoint(new DeleteEndpointRequest { EndpointArn = strEndPointArn }).HttpStatusCode == System.Net.HttpStatusCode.OK)
+                if (_snsServiceClient.DeleteEndpoint(new DeleteEndpointRequest { EndpointArn = strEndPointArn }).HttpStatusCode == System.Net.HttpStatusCode.OK)
                 {
                     blnEndPointDeleted = true;
                 }
@@ -68,7 +68,7 @@ namespace IncidentReporter.API.Helpers
             IDictionary<string, string> dictEndpointAttributes = new Dictionary<string, string>();
             try
             {
-                var endPointAttributesResponse = _asnServiceClient.GetEndpointAttributes(new GetEndpointAttributesRequest { EndpointArn = strEndPointArn });
+                var endPointAttributesResponse = _snsServiceClient.GetEndpointAttributes(new GetEndpointAttributesRequest { EndpointArn = strEndPointArn });
                 if ((endPointAttributesResponse.HttpStatusCode == System.Net.HttpStatusCode.OK))
                 {
                     dictEndpointAttributes = endPointAttributesResponse.Attributes;
@@ -98,7 +98,7 @@ namespace IncidentReporter.API.Helpers
 
             try
             {
-                var endPointAttributesResponse = _asnServiceClient.GetEndpointAttributes(new GetEndpointAttributesRequest { EndpointArn = strEndPointArn });
+                var endPointAttributesResponse = _snsServiceClient.GetEndpointAttributes(new GetEndpointAttributesRequest { EndpointArn = strEndPointArn });
                 if (endPointAttributesResponse.HttpStatusCode != System.Net.HttpStatusCode.OK)
                 {
                     return null;
@@ -130,7 +130,7 @@ namespace IncidentReporter.API.Helpers
 
             try
             {
-                return _asnServiceClient.DeleteEndpoint(new DeleteEndpointRequest { EndpointArn = strEndPointArn }).HttpStatusCode == System.Net.HttpStatusCode.OK;
+                return _snsServiceClient.DeleteEndpoint(new DeleteEndpointRequest { EndpointArn = strEndPointArn }).HttpStatusCode == System.Net.HttpStatusCode.OK;
             }
             catch (NotFoundException)
             {
@@ -151,7 +151,7 @@ namespace IncidentReporter.API.Helpers
 
             try
             {
-                return _asnServiceClient.Unsubscribe(new UnsubscribeRequest { SubscriptionArn = strSubscriptionArn }).HttpStatusCode == System.Net.HttpStatusCode.OK;
+                return _snsServiceClient.Unsubscribe(new UnsubscribeRequest { SubscriptionArn = strSubscriptionArn }).HttpStatusCode == System.Net.HttpStatusCode.OK;
             }
             catch (NotFoundException)
             {
@@ -168,7 +168,7 @@ namespace IncidentReporter.API.Helpers
             bool blnAttributesSet = false;
             try
             {
-                if (_asnServiceClient.SetEndpointAttributes(new SetEndpointAttributesRequest
+                if (_snsServiceClient.SetEndpointAttributes(new SetEndpointAttributesRequest
                 {
                     EndpointArn = strEndPointArn,
                     Attributes = dictAttributes
@@ -189,7 +189,7 @@ namespace IncidentReporter.API.Helpers
             bool blnMessagePushed = false;
             try
             {
-                PublishResponse publishResponse = _asnServiceClient.Publish(new PublishRequest
+                PublishResponse publishResponse = _snsServiceClient.Publish(new PublishRequest
                 {
                     Subject = strSubject,
                     TargetArn = strEndPointArn,
@@ -272,7 +272,7 @@ namespace IncidentReporter.API.Helpers
             bool blnMessagePushed = false;
             try
             {
-                PublishResponse publishResponse = await _asnServiceClient.PublishAsync(new PublishRequest
+                PublishResponse publishResponse = await _snsServiceClient.PublishAsync(new PublishRequest
                 {
                     Subject = strSubject,
                     TargetArn = strEndPointArn,
@@ -297,7 +297,7 @@ namespace IncidentReporter.API.Helpers
             string strSubscriptionArn = string.Empty;
             try
             {
-                var getResponse = _asnServiceClient.Subscribe(new SubscribeRequest { TopicArn=strTopicArn, Endpoint = strDeviceEndPointArn, Protocol = strProtocal });
+                var getResponse = _snsServiceClient.Subscribe(new SubscribeRequest { TopicArn=strTopicArn, Endpoint = strDeviceEndPointArn, Protocol = strProtocal });
                 if(getResponse.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                 {
                     strSubscriptionArn = getResponse.SubscriptionArn;
@@ -316,7 +316,7 @@ namespace IncidentReporter.API.Helpers
             bool blnTopicUnSubscribed = false;
             try
             {
-                if(_asnServiceClient.Unsubscribe(new UnsubscribeRequest { SubscriptionArn=strSubscriptionArn }).HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
+                if(_snsServiceClient.Unsubscribe(new UnsubscribeRequest { SubscriptionArn=strSubscriptionArn }).HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                 {
                     blnTopicUnSubscribed = true;
                 }
@@ -341,7 +341,7 @@ namespace IncidentReporter.API.Helpers
                 return;
             if (disposing)
             {
-                _asnServiceClient.Dispose();
+                _snsServiceClient.Dispose();
             }
             blnDisposed = true;
         }

@@ -73,12 +73,12 @@ namespace IncidentReporter.API.Helpers
 
                 using (Res = task.Result)
                 {
-                    var Read = Res.Content.ReadAsStringAsync().Result;
+                    var responseBody = Res.Content.ReadAsStringAsync().Result;
                     if (Res.StatusCode == HttpStatusCode.OK)
                     {
                         // A 200 response carries the verdict in Data, 401 means access is denied, and any
                         // other status throws.
-                        return JsonConvert.DeserializeObject<MimetoBaseResponse<bool>>(Read).Data;
+                        return JsonConvert.DeserializeObject<MimetoBaseResponse<bool>>(responseBody).Data;
                     }
                     if (Res.StatusCode == HttpStatusCode.Unauthorized)
                     {
