@@ -27,9 +27,9 @@ namespace IncidentReporter.API.Controllers
         {
             // The organisation-access check runs on "OrgId" from the request body before this
             // action runs. Only the filter reaches the business layer.
-            AppointmentsBLL aBLL = new AppointmentsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            AppointmentsBLL appointmentsBll = new AppointmentsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
 
-            return aBLL.ExportAppointments(appointmentFilter);
+            return appointmentsBll.ExportAppointments(appointmentFilter);
         }
 
         /// <summary>

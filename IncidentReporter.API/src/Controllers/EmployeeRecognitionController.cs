@@ -33,8 +33,8 @@ namespace IncidentReporter.API.Controllers
 
         public async Task<BaseResponse> CreateEmployeeRecognition(int orgId, [FromBody] CreateEmployeeRecognitionRequestDto request)
         {
-            var helper = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
-            return await helper.CreateEmployeeRecognition(orgId, request);
+            var employeeRecognitionBll = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
+            return await employeeRecognitionBll.CreateEmployeeRecognition(orgId, request);
         }
 
         [HttpGet]
@@ -44,8 +44,8 @@ namespace IncidentReporter.API.Controllers
 
         public async Task<BaseResponse> GetEmployeeRecognitions(int orgId)
         {
-            var helper = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
-            return await helper.GetEmployeeRecognitions(orgId);
+            var employeeRecognitionBll = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
+            return await employeeRecognitionBll.GetEmployeeRecognitions(orgId);
         }
 
         [HttpPut]
@@ -55,8 +55,8 @@ namespace IncidentReporter.API.Controllers
 
         public async Task<BaseResponse> UpdateEmployeeRecognition(int orgId, [FromBody] UpdateEmployeeRecognitionRequestDto request)
         {
-            var helper = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
-            return await helper.UpdateEmployeeRecognition(orgId, request);
+            var employeeRecognitionBll = new EmployeeRecognitionBll(_connectionString, CurrentUserDetails);
+            return await employeeRecognitionBll.UpdateEmployeeRecognition(orgId, request);
         }
 
         /// <summary>

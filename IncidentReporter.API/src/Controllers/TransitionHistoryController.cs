@@ -30,8 +30,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Transition-History")]
         public async Task<BaseResponse> GetTransitionHistory(int orgId, int moduleId, int entityId)
         {
-            TransitionHistoryBLL BLL = new TransitionHistoryBLL(_connectionString, CurrentUserDetails);
-            return await BLL.GetTransitionHistoryForRecord(orgId, moduleId, entityId);
+            TransitionHistoryBLL transitionHistoryBll = new TransitionHistoryBLL(_connectionString, CurrentUserDetails);
+            return await transitionHistoryBll.GetTransitionHistoryForRecord(orgId, moduleId, entityId);
         }
     }
 }

@@ -25,8 +25,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Modules/Version/All")]
         public async Task<BaseResponse> GetAllModuleVersions([FromUri] string AppVersion)
         {
-            VersionsBLL BLL = new VersionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await BLL.GetAllModuleVersions(AppVersion);
+            VersionsBLL versionsBll = new VersionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await versionsBll.GetAllModuleVersions(AppVersion);
         }
         /// <summary>
         /// Lists the endpoints of each module and takes no parameters.
@@ -36,8 +36,8 @@ namespace IncidentReporter.API.Controllers
         [Route("Modules/APIs")]
         public async Task<BaseResponse> GetAllModuleApis()
         {
-            VersionsBLL BLL = new VersionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await BLL.GetAllModuleApis();
+            VersionsBLL versionsBll = new VersionsBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
+            return await versionsBll.GetAllModuleApis();
         }
     }
 }
