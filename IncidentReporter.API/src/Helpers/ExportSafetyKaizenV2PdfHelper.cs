@@ -1025,10 +1025,10 @@ namespace IncidentReporter.API.Helpers
                 var mapped = new List<string>();
                 foreach (var child in (JArray)valueToken)
                 {
-                    var x = ResolveOptionTextFromOptions(child, options);
-                    if (!string.IsNullOrWhiteSpace(x))
+                    var optionText = ResolveOptionTextFromOptions(child, options);
+                    if (!string.IsNullOrWhiteSpace(optionText))
                     {
-                        mapped.Add(x);
+                        mapped.Add(optionText);
                     }
                 }
 
