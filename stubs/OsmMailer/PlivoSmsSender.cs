@@ -1,5 +1,5 @@
 // Stand-in for OsmMailer.SMS.Plivo.PlivoSmsSender and OsmMailer.SMS.Plivo.Models.PlivoMessage (the
-// maker's SMS client, not in the first commit), written from EmailHelper.SendPlivoSMS. It sends the
+// maker's SMS client, not in this repository), as EmailHelper.SendPlivoSMS uses them. It sends the
 // message the way Plivo's message API takes it: POST {base}/v1/Account/{authId}/Message/ with basic
 // authentication and a JSON body {src, dst, text, type}, dst being the numbers joined by "<".
 // The base address is the app setting PLIVO_API_URL (this machine: the outside-services stand-in).
