@@ -4,7 +4,7 @@ using MySql.Data.MySqlClient;
 namespace IncidentReporter.Tests
 {
     /// <summary>
-    /// Master rows the module-configuration tests (issue 9) stand on that no route of theirs creates: a module of the
+    /// Master rows the module-configuration tests stand on that no route of theirs creates: a module of the
     /// access-control catalogue, a record category of a module, and a state-machine module's table registration.
     /// </summary>
     public static class ModulesTestData
