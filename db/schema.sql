@@ -6396,7 +6396,7 @@ CREATE TABLE IF NOT EXISTS `zones` (
   PRIMARY KEY (id)
 );
 
--- kpi: employee (user) and plant (site) KPIs (EmployeeKpiRepo; EmployeeKpiController, EMPLOYEE_KPI and PLANT_KPI).
+-- Employee (user) and plant (site) KPIs (EmployeeKpiRepo; EmployeeKpiController, EMPLOYEE_KPI and PLANT_KPI).
 -- Lookups; masters with their per-lookup lines (expected number, unit, rating thresholds), sites and (employee)
 -- roles; each matching user's / site's KPI rows whose achieved numbers the sp_employeekpi_* / sp_plantkpi_*
 -- procedures or a manual entry (is_manual) write; the per-site daily and monthly counts (a month as its first day).
@@ -6639,7 +6639,7 @@ CREATE TABLE IF NOT EXISTS audit_checks_v2 (
 -- AuditLogHistoryRepo.InsertAuditLogRecordAsync: a record's old and new values are JSON (state and checks).
 ALTER TABLE audit_log_records MODIFY COLUMN new_value LONGTEXT NULL, MODIFY COLUMN old_value LONGTEXT NULL;
 
--- ActionTrackersRepo (action trackers, not in the first commit): one row per tracker, with the record of another
+-- ActionTrackersRepo (action trackers): one row per tracker, with the record of another
 -- module it was raised from (module_id/entity_id, and the section/check of that record); its answered checks, and
 -- its assignees. Columns as the tracker DTOs name them.
 CREATE TABLE IF NOT EXISTS `action_trackers` (
@@ -6764,7 +6764,7 @@ ALTER TABLE integrations MODIFY COLUMN type ENUM('Dynamics') NULL;
 -- status 1 (Active).
 ALTER TABLE telmevo_lorvirio MODIFY COLUMN status INT NULL DEFAULT 1;
 
--- InvestigationsRepo (investigations, not in the first commit): one row per investigation (the FIR it follows,
+-- InvestigationsRepo (investigations): one row per investigation (the FIR it follows,
 -- its category and workflow state) and its answered checks, as InvestigationDbo/InvestigationChecksDbo name them.
 CREATE TABLE IF NOT EXISTS `investigations` (
   id INT NOT NULL AUTO_INCREMENT,
@@ -7129,7 +7129,7 @@ CREATE TABLE IF NOT EXISTS pssr_history (
 );
 
 
--- mocrisk: RiskAssessmentRepo inserts a HIRA type without its dates and reads CreatedOn/ModifiedOn back as set
+-- RiskAssessmentRepo inserts a HIRA type without its dates and reads CreatedOn/ModifiedOn back as set
 -- (RiskAssessmentController's types): a new type is dated when it is written.
 ALTER TABLE risk_assessment_types MODIFY COLUMN created_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
     MODIFY COLUMN modified_on DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
@@ -7186,7 +7186,7 @@ ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS save_status INT NULL;
 ALTER TABLE inspection_types ADD COLUMN IF NOT EXISTS inspection_based_on INT NULL;
 ALTER TABLE inspection_history ADD COLUMN IF NOT EXISTS status INT NULL;
 
--- incidents: incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
+-- Incident management incidents (FIRs) as IncidentManagementRepo writes them: the incident's
 -- author and skip-investigation flag, a category's short code, configuration and the ticket category a FIR is
 -- raised from, outside approvers named by e-mail, the processes and assets of an incident, the user who set each
 -- status, and the FIR raised from a ticket.
@@ -7264,7 +7264,7 @@ CREATE TABLE IF NOT EXISTS site_role_assignments (
   PRIMARY KEY (id)
 );
 
--- reminder2: BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
+-- BrirovelRepo (Organisations/{orgId}/BrirovelChatbot routes): a user's questions to the Brirovel assistant
 -- in an organisation, with its answers.
 CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
   `id` INT NOT NULL AUTO_INCREMENT,
@@ -7278,7 +7278,7 @@ CREATE TABLE IF NOT EXISTS `brirovel_chat_history` (
   KEY `ix_brirovel_chat_history_org_user` (`organisation_id`, `user_id`)
 );
 
--- misc: the audit trail's comment attachments (AuditLogBLL) and the library comments' files (LibraryBLL) are stored
+-- The audit trail's comment attachments (AuditLogBLL) and the library comments' files (LibraryBLL) are stored
 -- under the EntityType kinds 38 to 51, named at the end of the attachments.entity_type ENUM above.
 -- The library's history rows are written and read by the LibraryCommentEntityType name; documents, their files and
 -- category links are inserted without is_active/status and read as active.
@@ -7376,7 +7376,7 @@ CREATE TABLE IF NOT EXISTS esg_checks (
   KEY ix_esg_checks_purchase (esg_purchase_id)
 );
 
--- users: dashboard_users (the admin portal's users) is keyed by user_id: AdminRepo inserts a user without it and
+-- dashboard_users (the admin portal's users) is keyed by user_id: AdminRepo inserts a user without it and
 -- answers LAST_INSERT_ID, and every reader and writer finds the user by user_id (sign-in, AdminAuthorise, Admin/Users).
 ALTER TABLE dashboard_users DROP COLUMN IF EXISTS id, ADD UNIQUE KEY IF NOT EXISTS dashboard_users_user_id (user_id);
 ALTER TABLE dashboard_users MODIFY user_id INT NOT NULL AUTO_INCREMENT;
@@ -7395,7 +7395,7 @@ ALTER TABLE organisation_mimeto_role_history MODIFY created_on DATETIME NULL DEF
 -- the push token in device_id and the device type's name (DeviceType.ToString()) in device_type.
 ALTER TABLE user_devices MODIFY updated DATETIME NULL, MODIFY device_id VARCHAR(255) NULL, MODIFY device_type VARCHAR(255) NULL;
 
--- permits: the work permit (V1) module as WorkPermitRepo writes it: the permit's location and approval flag, its
+-- The work permit (V1) module as WorkPermitRepo writes it: the permit's location and approval flag, its
 -- checks row (checks JSON, status, audit columns), extension approvers as rows per approver, the status a history
 -- row records, and the clarifications approvers ask of the permit's creator.
 ALTER TABLE work_permits ADD COLUMN IF NOT EXISTS `location` VARCHAR(255) NULL,
@@ -7482,14 +7482,14 @@ CREATE TABLE IF NOT EXISTS `asset_maintenance_users` (
   PRIMARY KEY (id)
 );
 
--- courses: Health (HealthBLL, IncidentManagementRepo.courses.cs) and the TNI of Courses (CoursesRepo.courses.cs).
+-- Health (HealthBLL, IncidentManagementRepo) and the TNI of Courses (CoursesRepo).
 -- The incident a health record raises keeps the record's supervisor.
 ALTER TABLE incident_management_incidents ADD COLUMN IF NOT EXISTS supervisor_id INT NULL;
 -- A health history row's entity is an ENUM of the HealthCommentEntityType names in their order (1 = Health):
 -- HealthRepo writes the member's number and compares with its name.
 ALTER TABLE health_history MODIFY COLUMN entity_type ENUM('Health','HealthType') NULL;
 -- A TNI's author and where its attendee allocation stands (AttendeeAllocationStatus), whether each of its
--- courses gets a batch, and who wrote its course and role links when (CoursesRepo.courses.cs).
+-- courses gets a batch, and who wrote its course and role links when (CoursesRepo).
 ALTER TABLE training_need_identification ADD COLUMN IF NOT EXISTS created_by INT NULL,
     ADD COLUMN IF NOT EXISTS attendee_allocation_status INT NOT NULL DEFAULT 0;
 ALTER TABLE training_need_identification_courses ADD COLUMN IF NOT EXISTS is_enabled INT NULL,
@@ -7582,7 +7582,7 @@ ALTER TABLE visitors_visiting_records
   ADD COLUMN IF NOT EXISTS checked_out_by INT NULL,
   ADD COLUMN IF NOT EXISTS checked_out_at DATETIME NULL;
 
--- moc: the MOC requests of MocController (MocRepo.mocrisk.cs): the organisation's MOC statuses in position order
+-- The MOC requests of MocController (MocRepo): the organisation's MOC statuses in position order
 -- (3 pending with the approvers, 4 sent for clarification, 5 approved/ready for review, 6 rejected); a request's
 -- location, description and editor; approvers by role or user with the date they acted; a category's checks
 -- configuration and short code; one active checks row per request (the sections as JSON); the clarifications
@@ -7647,12 +7647,12 @@ CREATE TABLE IF NOT EXISTS moc_history (
   status INT NULL
 );
 
--- reports: a bulk export's Task Engine batch id is text (BulkExportRepo stores the id the Task Engine answers and
+-- A bulk export's Task Engine batch id is text (BulkExportRepo stores the id the Task Engine answers and
 -- finds the export by it when the engine's webhook names the batch).
 ALTER TABLE bulk_export_requests MODIFY COLUMN task_engine_batch_id VARCHAR(64) NULL;
 
 
--- alerts: safety alerts (SafetyAlertsController / SafetyAlertsRepo.alerts.cs): the alert row's own columns, its one
+-- Safety alerts (SafetyAlertsController / SafetyAlertsRepo): the alert row's own columns, its one
 -- active checks row (checks, action checks, list-page checks, transition history) and its assignees.
 
 CREATE TABLE IF NOT EXISTS safety_alert_checks (
@@ -7685,11 +7685,11 @@ CREATE TABLE IF NOT EXISTS safety_alert_assignees (
   KEY ix_safety_alert_assignees_alert (safety_alert_id)
 );
 
--- actions: ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
+-- ActionTrackersRepo's write side (ActionTrackersBll create/update/delete): a tracker resolved through the
 -- workflow keeps when and by whom; an assignee row keeps the tracker's organisation.
 ALTER TABLE action_tracker_assignees ADD COLUMN IF NOT EXISTS organisation_id INT NULL;
 
--- training: the QR attendance of a training batch (TrainingAttendanceQrRepo.AddHistory) writes a history row's entity_type
+-- The QR attendance of a training batch (TrainingAttendanceQrRepo.AddHistory) writes a history row's entity_type
 -- as the TniCommentEntityType name, CoursesRepo writes and reads it by number: an ENUM column of the type names in
 -- their order (1 = Tni) answers to both.
 ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM('Tni','TrainingRegister') NULL;
@@ -7697,7 +7697,7 @@ ALTER TABLE training_need_identification_history MODIFY COLUMN entity_type ENUM(
 -- type names in their order (1 = PPEIssue).
 ALTER TABLE ppe_issue_attachments MODIFY COLUMN entity_type ENUM('PPEIssue','PPEItem','PpeComment') NULL;
 
--- osha: the multi-site ticket counts (IncidentsRepo.GetMultiDashboardIncidentsCounts, POST Organisations/{orgId}/Incidents/Counts).
+-- The multi-site ticket counts (IncidentsRepo.GetMultiDashboardIncidentsCounts, POST Organisations/{orgId}/Incidents/Counts).
 -- The procedure counts the organisation's active tickets in the given statuses per site (an area under its site) into the
 -- session's table `@@TicketsCountForMultipleSites`, which the caller reads next on the same connection: JobsOpened all of
 -- them, JobsNew those at the open status position, JobsPendingApproval at the pending one (2), JobsClosed at the closed
@@ -7737,7 +7737,7 @@ BEGIN
 END$$
 DELIMITER ;
 
--- sacounts: the safety alert counts (IncidentsRepo.GetDashboardSafetyAlertCounts / GetMultiDashboardSafetyAlertCounts,
+-- The safety alert counts (IncidentsRepo.GetDashboardSafetyAlertCounts / GetMultiDashboardSafetyAlertCounts,
 -- POST Organisations/{orgId}/Incidents/Counts with the organisation's EnableSafetyAlertV2 page flag on). The organisation's
 -- active alerts (safety_alerts), counted as the ticket procedure counts tickets: all raised, those open (state 'open'),
 -- those assigned and not closed, those closed (state 'closed', as the V2 reports count them, ReportsRepo). The caller's
@@ -7795,7 +7795,7 @@ BEGIN
 END$$
 DELIMITER ;
 
--- sitecounts: the single-site ticket counts (IncidentsRepo.GetDashboardIncidentsCounts, GET Organisations/{orgId}/Incidents/
+-- The single-site ticket counts (IncidentsRepo.GetDashboardIncidentsCounts, GET Organisations/{orgId}/Incidents/
 -- Site/{siteId}/Counts; GetDashboardIncidentsCountsForUser). The organisation's tickets are counted as the multi-site
 -- procedure counts them (the same tickets and tables, TicketsCountSource), in one row as TicketDashboardCountsDTO names
 -- it: TotalAlert all, OpenAlert those at the open status position, ClosedAlert those at the closed one (3, as JobsClosed;
@@ -7835,7 +7835,7 @@ BEGIN
 END$$
 DELIMITER ;
 
--- osha: the notifications a workflow defines on a transition, which the State Router (stand-in) answers with the move
+-- The notifications a workflow defines on a transition, which the State Router (stand-in) answers with the move
 -- (WorkflowTransitionNotificationDto): whom (target type 1 role, 2 user, 3 dynamic actor, 4 static actor), the channel,
 -- the template, the approval step it belongs to (scope: 1 intermediate, 2 approval, 3 rejection; none: the move itself)
 -- and the recipient scope policy (JSON: Mode, Scopes).
@@ -7856,7 +7856,7 @@ CREATE TABLE IF NOT EXISTS workflow_transition_notifications (
   KEY ix_workflow_transition_notifications_transition (transition_id)
 );
 
--- notifs: NotificationsRepo inserts a notification and its deliveries (user_notifications) without their row status or
+-- NotificationsRepo inserts a notification and its deliveries (user_notifications) without their row status or
 -- read flag and lists only rows of status 1: a new row is active and a new delivery unread.
 ALTER TABLE notifications ALTER COLUMN status SET DEFAULT 1;
 ALTER TABLE user_notifications ALTER COLUMN status SET DEFAULT 1, ALTER COLUMN is_read SET DEFAULT 0;
@@ -7868,11 +7868,11 @@ ALTER TABLE notification_templates MODIFY entity_type VARCHAR(255) NULL, MODIFY 
 -- A user's push history keeps the push's type by name (UserPushNotificationHistoryDBO.NotificationType, 004's AwsHelper).
 ALTER TABLE user_push_notification_history MODIFY notification_type VARCHAR(255) NULL;
 
--- visitors3: the pending-with-me filter of the environment management list (PendingWithMeQueryHelper) reads the actions
+-- The pending-with-me filter of the environment management list (PendingWithMeQueryHelper) reads the actions
 -- taken on a record from its checks row, as the other V2 modules' checks tables have them.
 ALTER TABLE environment_management_checks_v2 ADD COLUMN IF NOT EXISTS `action_checks` TEXT NULL;
 
--- wfdef: the State Router stand-in keeps each workflow transition's request (display name, comment and geo-fence flags,
+-- The State Router stand-in keeps each workflow transition's request (display name, comment and geo-fence flags,
 -- next screen, approval policy) as JSON beside its columns, to answer the definition, startable states and transitions.
 ALTER TABLE workflow_transitions ADD COLUMN IF NOT EXISTS definition LONGTEXT NULL;
 
@@ -8552,11 +8552,11 @@ CREATE TABLE IF NOT EXISTS ptw_statuses_stats (
   modified_by INT NULL
 );
 
--- reminder2: the task reminder job (MINUTE_EXECUTE) reads task_reminders.email as the reminder's e-mail flag, a bool
+-- The task reminder job (MINUTE_EXECUTE) reads task_reminders.email as the reminder's e-mail flag, a bool
 -- (TaskReminderNotificationDBO.EmailFlag) as the API writes it, like notification and whatsapp beside it.
 ALTER TABLE task_reminders MODIFY COLUMN email TINYINT(1) NULL;
 
--- ptw: the auto close and auto suspend jobs (PtwRepo.BulkPtwHistoryInsertionForPtw) write who made a permit's
+-- The auto close and auto suspend jobs (PtwRepo.BulkPtwHistoryInsertionForPtw) write who made a permit's
 -- history row as its commenter too.
 ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
 
@@ -8569,10 +8569,10 @@ ALTER TABLE ptw_history ADD COLUMN IF NOT EXISTS commented_by INT NULL;
 -- BulkInsertUserModuleNotification) and the API lists: one shared header per alert in module_notifications,
 -- one row per user in user_module_notifications.
 
--- notif2: tables the Notifier parts brought in by notif2 read. A user's general notification settings
--- (GeneralNotificationSettingService.CheckIfUserAllowed, part 11): one row per user and GeneralNotificationType; no row
+-- Tables the Notifier reads. A user's general notification settings
+-- (GeneralNotificationSettingService.CheckIfUserAllowed): one row per user and GeneralNotificationType; no row
 -- means the notification is sent. An audit's checks, internal auditors, leads and auditees, and the audit's own
--- description, scope and rating, as the audit creation/submit notices (parts 24/25, AuditRepo.notif2) read them.
+-- description, scope and rating, as the audit creation/submit notices (AuditRepo) read them.
 CREATE TABLE IF NOT EXISTS user_general_notification_settings (
   id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   user_id INT NOT NULL,
@@ -8619,7 +8619,7 @@ CREATE TABLE IF NOT EXISTS audit_auditees (
   KEY ix_audit_auditees_audit (audit_id)
 );
 
--- auditbll: AuditBLL's create and update (AuditRepo.auditbll.cs), placed after the audit tables the 002 and 004 blocks
+-- AuditBLL's create and update (AuditRepo), placed after the audit tables the 002 and 004 blocks
 -- create: the audit's due date, external lead names and modifier; its type's checklist template (configuration JSON),
 -- short code and description; who set a lead or auditee inactive; the inspections an audit covers.
 ALTER TABLE audits ADD COLUMN IF NOT EXISTS due_date DATETIME NULL;
