@@ -83,12 +83,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                         if (inspectionData != null && inspectionData.Count > 0)
                         {
-                            var autoInspectionCreationFlag = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
+                            var autoInspectionCreatedStatusId = await AutoInspectionCreatedStatusIdAsync(preferences, moduleId).ConfigureAwait(false);
                             // Zero means no creation status is configured for the module. Follow-ups
                             // then start in the organisation's "Draft" status.
-                            if (autoInspectionCreationFlag == 0)
+                            if (autoInspectionCreatedStatusId == 0)
                             {
-                                autoInspectionCreationFlag = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Draft");
+                                autoInspectionCreatedStatusId = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Draft");
                             }
 
                             var closedStatusId = await inspectionsRepo.GetInspectionStatusIdByNameAsync(orgId, "Closed");
@@ -98,7 +98,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 CurentUserId = systemUserId,
                                 OrgId = orgId
                             };
-                            var inspectionsBll = new AssetMaintenanceHelper();
+                            var assetMaintenanceHelper = new AssetMaintenanceHelper();
                             var timeZoneByOrgId = organisationRepo.GetTimeZoneByOrgId(orgId);
                             var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
                             // Rebuilt so that notifications describe the newly created follow-ups
@@ -107,7 +107,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                             foreach (var inspection in inspectionData)
                             {
-                                var inspectedInspection = await CreateNextInspectionCloneForDueDateAsync(inspection, inspectionsRepo, inspectionsBll, autoInspectionCreationFlag, systemUserId, timeZoneByOrgId, hideInspectionNameFlag).ConfigureAwait(false);
+                                var inspectedInspection = await CreateNextInspectionCloneForDueDateAsync(inspection, inspectionsRepo, assetMaintenanceHelper, autoInspectionCreatedStatusId, systemUserId, timeZoneByOrgId, hideInspectionNameFlag).ConfigureAwait(false);
                                 // If creating the follow-up fails, the original inspection is still
                                 // notified, so recipients are told about every due inspection either
                                 // way.
@@ -156,22 +156,22 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                                 // The inspection is re-read after the update so that the history
                                 // compares stored values rather than values assumed here.
-                                var inspectionData2 = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
-                                if (inspectionData2 != null)
+                                var closedInspectionData = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, inspection.InspectionId).ConfigureAwait(false);
+                                if (closedInspectionData != null)
                                 {
                                     var newData = new AuditLogInspectionDTO
                                     {
-                                        Site = inspectionData2.SiteName,
-                                        Department = inspectionData2.DepartmentName,
-                                        InspectionName = hideInspectionNameFlag ? null : inspectionData2.Name,
-                                        AssetType = inspectionData2.AssetTypeName,
-                                        InspectionType = inspectionData2.InspectionType,
-                                        Asset = inspectionData2.AssetName,
-                                        NonTelmevoAssets = inspectionData2.NonTelmevoAssets,
-                                        Status = inspectionData2.InspectionPastStatusName,
+                                        Site = closedInspectionData.SiteName,
+                                        Department = closedInspectionData.DepartmentName,
+                                        InspectionName = hideInspectionNameFlag ? null : closedInspectionData.Name,
+                                        AssetType = closedInspectionData.AssetTypeName,
+                                        InspectionType = closedInspectionData.InspectionType,
+                                        Asset = closedInspectionData.AssetName,
+                                        NonTelmevoAssets = closedInspectionData.NonTelmevoAssets,
+                                        Status = closedInspectionData.InspectionPastStatusName,
                                         AssignedTo = currentAssignedUsers,
-                                        DueDate = inspectionData2.DueDate != null ? TimeConverter.LocalTime(inspectionData2.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
-                                        Area = inspectionData2.AreaName
+                                        DueDate = closedInspectionData.DueDate != null ? TimeConverter.LocalTime(closedInspectionData.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
+                                        Area = closedInspectionData.AreaName
                                     };
                                     var userId = systemUserId > 0 ? systemUserId : 0;
                                     // This writes only fields whose value changed and is not blank. If
@@ -525,13 +525,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 CurentUserId = systemUserId > 0 ? systemUserId : 0,
                                 OrgId = orgId
                             };
-                            var inspectionsBll = new AssetMaintenanceHelper();
+                            var assetMaintenanceHelper = new AssetMaintenanceHelper();
                             var hideInspectionNameFlag = GetHideInspectionNameFlag(preferences, moduleId);
                             foreach (var inspection in inspectionData)
                             {
                                 int newInspectionCheckId = 0;
                                 var shortCode = inspectionsRepo.GetShortCodeAutoInspection(orgId, inspection.SiteId, inspection.InspectionTypeId);
-                                var uid = await inspectionsBll.GenerateInspectionUidAsync(orgId, shortCode);
+                                var uid = await assetMaintenanceHelper.GenerateInspectionUidAsync(orgId, shortCode);
                                 var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
                                 if (newInspectionId > 0)
                                 {
@@ -547,8 +547,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                     // Marks the template inspection after its successor exists.
                                     await inspectionsRepo.UpdateParentInspectionFlag(inspection.InspectionId).ConfigureAwait(false);
                                     // Assignees are copied from the template onto the new inspection.
-                                    var UserIds = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
-                                    var assignedUserIds = UserIds.Select(u => u.AssignedToUserId).ToList();
+                                    var assignees = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
+                                    var assignedUserIds = assignees.Select(u => u.AssignedToUserId).ToList();
                                     var assignedUsers = assignedUserIds.Select(userId => new InspectionAssignedToUser
                                     {
                                         InspectionId = newInspectionId,
@@ -564,7 +564,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                     var newInspectionData = await inspectionsRepo.GetInspectionByOrgIdInspectionId(orgId, newInspectionId).ConfigureAwait(false);
                                     if (newInspectionData != null)
                                     {
-                                        string assignedUsers2 = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, orgId);
+                                        string newAssigneeNames = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, orgId);
                                         var newData = new AuditLogInspectionDTO
                                         {
                                             InspectionName = hideInspectionNameFlag ? null : newInspectionData.Name,
@@ -576,7 +576,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                             NonTelmevoAssets = newInspectionData.NonTelmevoAssets,
                                             DueDate = newInspectionData.DueDate != null ? TimeConverter.LocalTime(newInspectionData.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
                                             Department = newInspectionData.DepartmentName,
-                                            AssignedTo = assignedUsers2,
+                                            AssignedTo = newAssigneeNames,
                                             Area = newInspectionData.AreaName
                                         };
                                         var userId = systemUserId > 0 ? systemUserId : 0;
@@ -890,10 +890,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// its creation. It returns a notification item for the new inspection, or null if creating
         /// the inspection or its checks failed.
         /// </summary>
-        private static async Task<InspectionDueTodayResponseDto> CreateNextInspectionCloneForDueDateAsync(InspectionDueTodayResponseDto inspection, InspectionsRepo inspectionsRepo, AssetMaintenanceHelper inspectionsBll, int statusId, int systemUserId, string timeZoneByOrgId, bool isHideInspectionNameEnabled)
+        private static async Task<InspectionDueTodayResponseDto> CreateNextInspectionCloneForDueDateAsync(InspectionDueTodayResponseDto inspection, InspectionsRepo inspectionsRepo, AssetMaintenanceHelper assetMaintenanceHelper, int statusId, int systemUserId, string timeZoneByOrgId, bool isHideInspectionNameEnabled)
         {
             var shortCode = inspectionsRepo.GetShortCodeAutoInspection(inspection.OrganisationId, inspection.SiteId, inspection.InspectionTypeId);
-            var uid = await inspectionsBll.GenerateInspectionUidAsync(inspection.OrganisationId, shortCode);
+            var uid = await assetMaintenanceHelper.GenerateInspectionUidAsync(inspection.OrganisationId, shortCode);
             var newInspectionId = await inspectionsRepo.CreateNextInspectionAsync(inspection.InspectionId, uid, statusId).ConfigureAwait(false);
             if (newInspectionId <= 0)
             {
@@ -911,8 +911,8 @@ namespace IncidentReporter.RenewalReminder.Helpers
             }
 
             await inspectionsRepo.UpdateParentInspectionFlag(inspection.InspectionId).ConfigureAwait(false);
-            var UserIds = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
-            var assignedUserIds = UserIds.Select(u => u.AssignedToUserId).ToList();
+            var assignees = await inspectionsRepo.GetInspectionAssignees(inspection.InspectionId);
+            var assignedUserIds = assignees.Select(u => u.AssignedToUserId).ToList();
             var assignedUsers = assignedUserIds.Select(userId => new InspectionAssignedToUser
             {
                 InspectionId = newInspectionId,
@@ -932,7 +932,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             var newInspectionData = await inspectionsRepo.GetInspectionByOrgIdInspectionId(inspection.OrganisationId, newInspectionId).ConfigureAwait(false);
             if (newInspectionData != null)
             {
-                string assignedUsers2 = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, inspection.OrganisationId);
+                string newAssigneeNames = inspectionsRepo.GetInspectionAssigneeNames(newInspectionId, inspection.OrganisationId);
                 var newData = new AuditLogInspectionDTO
                 {
                     InspectionName = isHideInspectionNameEnabled ? null : newInspectionData.Name,
@@ -944,7 +944,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     NonTelmevoAssets = newInspectionData.NonTelmevoAssets,
                     DueDate = newInspectionData.DueDate != null ? TimeConverter.LocalTime(newInspectionData.DueDate.Value, timeZoneByOrgId).ToString(DateFormat) : null,
                     Department = newInspectionData.DepartmentName,
-                    AssignedTo = assignedUsers2,
+                    AssignedTo = newAssigneeNames,
                     Area = newInspectionData.AreaName
                 };
                 var userId = systemUserId > 0 ? systemUserId : 0;
