@@ -291,10 +291,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// The last parameter is the zero-based session index, not a count; index 0 gives suffix
         /// "01". Example: "CS_A_B_Jane_05-03-2024_02".
         /// </summary>
-        private string CreateBatchName(string courseShortCode, DateTime createdOn, string siteShortCode, string facultyName, int numberOfSessions)
+        private string CreateBatchName(string courseShortCode, DateTime createdOn, string siteShortCode, string facultyName, int sessionIndex)
         {
-            var batchNumer = (numberOfSessions + 1).ToString("00");
-            return string.Format("{0}_{1}_{2}_{3:dd-MM-yyyy}_{4}", courseShortCode, siteShortCode, facultyName, createdOn, batchNumer);
+            var batchNumber = (sessionIndex + 1).ToString("00");
+            return string.Format("{0}_{1}_{2}_{3:dd-MM-yyyy}_{4}", courseShortCode, siteShortCode, facultyName, createdOn, batchNumber);
         }
 
         private BatchFacultyNotificationDBO CreateBatchFacultyNotification(CourseScheduleDBO courseSchedule, CourseBatchesDBO courseBatch, string timeZoneByOrgId)
