@@ -302,13 +302,13 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                         // Uses the first checklist question of the division whose
                                         // text contains "description", ignoring case. When none
                                         // matches, 0 is stored as the checklist ID.
-                                        int? descriptionCheckLiskId = (divisionCheckLists == null || !divisionCheckLists.Any()) ? null : 
+                                        int? descriptionCheckListId = (divisionCheckLists == null || !divisionCheckLists.Any()) ? null : 
                                             divisionCheckLists.Where(c => c.Question.ToLower().Contains("Description".ToLower()))
                                             ?.FirstOrDefault()?.Id;
 
                                         checkListResponses.Add(new CheckListDetails
                                         {
-                                            CheckListId = descriptionCheckLiskId == null ? 0 : descriptionCheckLiskId.Value,
+                                            CheckListId = descriptionCheckListId == null ? 0 : descriptionCheckListId.Value,
                                             Answer = lastServiceDate
                                         });
 
