@@ -89,11 +89,11 @@ namespace IncidentReporter.RenewalReminder
 							var assetMaintenanceObj = new AssetMaintenanceHelper();
 							assetMaintenanceObj.AssetMaintenanceExecution().GetAwaiter().GetResult();
 
-							var l1PtwtatsObj = new PtwStatsHelper();
+							var ptwStatusStatsObj = new PtwStatsHelper();
 							// This task and the others put in pending run alongside the following
 							// jobs; they are waited for, and their exceptions logged, once the
 							// argument's jobs have all started.
-							pending.Add(l1PtwtatsObj.PtwStatusStatsExecution());
+							pending.Add(ptwStatusStatsObj.PtwStatusStatsExecution());
 							var ptwstatsActiveObj = new PtwStatsHelper();
 							 // Synchronous, unlike its neighbours, so it finishes before the total
 							 // stats job starts.
