@@ -553,7 +553,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                     {
                                         InspectionId = newInspectionId,
                                         AssignedToUserId = userId,
-                                        Status = 1,
+                                        Status = (int)RecordStatus.Active,
                                         CreatedOn = DateTime.UtcNow,
                                         ModifiedOn = DateTime.UtcNow,
                                         CreatedBy = systemUserId > 0 ? systemUserId : 0,
@@ -917,7 +917,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
             {
                 InspectionId = newInspectionId,
                 AssignedToUserId = userId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 CreatedOn = DateTime.UtcNow,
                 ModifiedOn = DateTime.UtcNow,
                 CreatedBy = 0,

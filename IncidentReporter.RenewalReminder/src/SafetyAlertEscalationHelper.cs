@@ -132,7 +132,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         CreatedBy = systemUserId,
                         ModifiedOn = null,
                         ModifiedBy = null,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     };
 
                     int escalationId = await incidentsRepo.InsertIncidentEscalationAsync(escalation);
@@ -253,7 +253,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                         CreatedBy = systemUserId,
                         ModifiedOn = null,
                         ModifiedBy = null,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     };
 
                     await incidentsRepo.InsertIncidentEscalationAsync(nextEscalation);
