@@ -214,7 +214,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 SiteId = incidentLocation.Id,
                 TaskStatus = this.taskRepo.GetFirstTaskStatus(assetMaintenance.OrganisationId.Value),
                 CompanyId = null,
-                Priority = 2,
+                Priority = (byte)Priority.Medium,
                 TaskTitle = "Asset Scheduled Maintenance Task",
                 TaskDescription = $"A task has been created for asset '{asset.Name}' as per its maintenance schedule.",
                 TaskCategoryId = assetMaintenance.ModuleCategoryId,
