@@ -176,11 +176,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
                                 closedStatusDisplayNames[org.OrganisationId] = completedStatusName;
 
                                 // For Abandoned status
-                                var readyForApprovalStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Abandoned);
-                                string readyForApprovalStatusName = readyForApprovalStatus == null
+                                var abandonedStatus = preferences.PtwStatusNames.FirstOrDefault(s => s.StatusId == (int)WorkPermitStatus.Abandoned);
+                                string abandonedStatusName = abandonedStatus == null
                                     ? ((WorkPermitStatusDisplayName)WorkPermitStatus.Abandoned).ToString()
-                                    : readyForApprovalStatus.PastTenseName;
-                                abandonedStatusDisplayNames[org.OrganisationId] = readyForApprovalStatusName;
+                                    : abandonedStatus.PastTenseName;
+                                abandonedStatusDisplayNames[org.OrganisationId] = abandonedStatusName;
                             }
                         }
                         catch (Exception ex)
