@@ -37,7 +37,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 // Initialize repositories
                 var usersRepo = new UsersRepo(_conn);
                 var orgRepo = new OrganisationRepo(_conn);
-                var alratecRepo = new TaltetorRepo(_conn);
+                var taltetorRepo = new TaltetorRepo(_conn);
                 var taskRepo = new TaskRepo(_conn);
 
                 // Fetch all orgs
@@ -45,7 +45,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // The module id is looked up once and then used to find the matching page-flag
                 // entry for every organisation.
-                int actionTrackerModuleId = alratecRepo.GetMimetoModuleIdByModuleName("Tasks");
+                int actionTrackerModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Tasks");
                 // Iterate over organizations
                 foreach (var orgId in orgIds)
                 {

@@ -949,10 +949,10 @@ namespace IncidentReporter.RenewalReminder.Helpers
         /// <param name="timeZoneByOrgId"> timezone Details</param>
         public void SendInspectionInformUsers(InspectionDBO inspection, InspectionTypeDBO existingInspectionType, IncidentSitesDBO incidentLocation, string timeZoneByOrgId)
         {
-            var notificationRepo = new TaltetorRepo(this._conn);
+            var taltetorRepo = new TaltetorRepo(this._conn);
             // The inspections module id is looked up by name, because inform-user preferences are
             // stored per module.
-            var mimetoId = notificationRepo.GetMimetoModuleIdByModuleName("Inspections");
+            var mimetoId = taltetorRepo.GetMimetoModuleIdByModuleName("Inspections");
 
             LogInfo($"## Sending notification to Inform-to users for Inspection ##", methodNameOrCallerName: "SendInspectionInformUsers");
             var userIds = inspectionsRepo.GetInformUsersFromPreferences(inspection.OrganisationId, mimetoId, incidentLocation.Id);

@@ -48,12 +48,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 var orgIds = employeeKpiRepo.GetorgsWithEmployeeKPIEnable();
 
-                TaltetorRepo alratecRepo = new TaltetorRepo(_conn);
+                TaltetorRepo taltetorRepo = new TaltetorRepo(_conn);
 
                 // These module ids are looked up once per run, before the organisation loop.
-                var tick = alratecRepo.GetMimetoModuleIdByModuleName("Tickets");
-                var task = alratecRepo.GetMimetoModuleIdByModuleName("Tasks");
-                var training = alratecRepo.GetMimetoModuleIdByModuleName("Training");
+                var ticketsModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Tickets");
+                var tasksModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Tasks");
+                var trainingModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Training");
 
                 foreach (var orgId in orgIds)
                 {
