@@ -24,14 +24,14 @@ namespace IncidentReporter.RenewalReminder.Helpers
             // including after an early return.
             using (var connection = new MySqlConnection(API.Handlers.AppConfig.Get("CONNECTION_STRING")))
             {
-                TaskRepo _forceTaskBookingRepo = new TaskRepo(connection);
+                TaskRepo taskRepo = new TaskRepo(connection);
                 OrganisationRepo _organisationRepo = new OrganisationRepo(connection);
 
                 try
                 {
                     _logger.Info("Fetching task reminders from repository...");
 
-                    var taskReminders = _forceTaskBookingRepo.GetTaskRemindersByCurrentTimestamp();
+                    var taskReminders = taskRepo.GetTaskRemindersByCurrentTimestamp();
 
                     if (taskReminders == null || taskReminders.Count == 0)
                     {

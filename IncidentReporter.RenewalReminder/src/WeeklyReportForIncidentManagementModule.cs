@@ -24,7 +24,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 		{
 			var talteTorRepo = new TaltetorRepo(_connectionString);
 			var incidentManagementRepo = new IncidentManagementRepo(_connectionString);
-			var usersRepo = new IncidentsRepo(_connectionString);
+			var incidentsRepo = new IncidentsRepo(_connectionString);
 
 			// Only configuration rows for the module with this name are used; others passed in are
 			// ignored.
@@ -60,7 +60,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 					{
 						// Site access is looked up per user, so both incident queries only return
 						// incidents at sites that user can reach.
-						var userSiteDetails = usersRepo.GetUserAccessibleSites(orgId, userId);
+						var userSiteDetails = incidentsRepo.GetUserAccessibleSites(orgId, userId);
 
 						// Self-pending statuses return only incidents where this user is the
 						// investigator.
