@@ -336,7 +336,7 @@ public sealed partial class UsersBLL : BaseBLL
 		try
 		{
 			IEnumerable<UserMimetoRoleDBO> userRoleByUserId = new TaltetorRepo(this._conn).GetUserRoleByUserId(this._currentUserDetails.CurentUserId, orgId);
-			if (userRoleByUserId.Any((UserMimetoRoleDBO role) => role.MimetoRoleId != null && TaltetorApiHelper.ValidateAccessAsync(role.MimetoRoleId.Value, null, "Users", 2, null, null)))
+			if (userRoleByUserId.Any((UserMimetoRoleDBO role) => role.MimetoRoleId != null && TaltetorApiHelper.ValidateAccess(role.MimetoRoleId.Value, null, "Users", 2, null, null)))
 			{
 				return true;
 			}

@@ -79,7 +79,7 @@ namespace IncidentReporter.API.Handlers
                 {
                     try
                     {
-                        return TaltetorApiHelper.ValidateAccessAsync(role, moduleId, null, 1, null, null);
+                        return TaltetorApiHelper.ValidateAccess(role, moduleId, null, 1, null, null);
                     }
                     catch (Exception ex)
                     {

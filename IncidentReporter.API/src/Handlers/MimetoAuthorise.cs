@@ -173,7 +173,7 @@ namespace IncidentReporter.API.Handlers
                 {
                     try
                     {
-                        if (TaltetorApiHelper.ValidateAccessAsync(role, null, appModuleName, read, create, update))
+                        if (TaltetorApiHelper.ValidateAccess(role, null, appModuleName, read, create, update))
                             return true;
                     }
                     catch (Exception e)
@@ -184,7 +184,7 @@ namespace IncidentReporter.API.Handlers
             }
 
             // Call the existing validation function for each module
-            return TaltetorApiHelper.ValidateAccessAsync(role, moduleId, moduleName, read, create, update);
+            return TaltetorApiHelper.ValidateAccess(role, moduleId, moduleName, read, create, update);
         }
 
         private List<string> GetAppModuleNames(string moduleName)

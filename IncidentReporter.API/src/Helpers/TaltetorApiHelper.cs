@@ -53,10 +53,10 @@ namespace IncidentReporter.API.Helpers
             return JsonConvert.DeserializeObject<T>(content);
         }
         /// <summary>
-        /// Despite its name this call is synchronous: it blocks on Result, so it must not run where
+        /// The call is synchronous: it blocks on Result, so it must not run where
         /// blocking an async context can deadlock.
         /// </summary>
-        public static Boolean ValidateAccessAsync(int roleId, int? moduleId, string moduleName, int? read, int? create, int? update)
+        public static Boolean ValidateAccess(int roleId, int? moduleId, string moduleName, int? read, int? create, int? update)
         {
             string MimetoURL = ConfigurationManager.AppSettings["TALTETOR_API_URL"];
             HttpClientHandler handler = new HttpClientHandler();
