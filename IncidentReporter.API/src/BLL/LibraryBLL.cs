@@ -21,8 +21,8 @@ namespace IncidentReporter.API.BLL
 {
     /// <summary>
     /// Business logic of the document library: categories, documents with their files and
-    /// categories, the comment history of both (with files on a comment) and the document export.
-    /// Written from LibraryController's calls over LibraryRepo.
+    /// categories, the comment history of both (with files on a comment) and the document export,
+    /// over LibraryRepo.
     /// </summary>
     public class LibraryBLL : BaseBLL
     {

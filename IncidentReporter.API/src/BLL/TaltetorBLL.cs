@@ -12,8 +12,8 @@ namespace IncidentReporter.API.BLL
 {
     /// <summary>
     /// The access-control routes (TaltetorController): the modules, an organisation's roles with their module
-    /// privileges, the users holding a role, a role's comments and the app modules the user may open. Not in
-    /// the first commit; written from the controller's calls over TaltetorRepo's tables (mimeto_roles,
+    /// privileges, the users holding a role, a role's comments and the app modules the user may open, over
+    /// TaltetorRepo's tables (mimeto_roles,
     /// organisation_mimeto_role, mimeto_module_privileges, user_mimeto_role, organisation_mimeto_role_history),
     /// the same tables the access-control service reads the roles from.
     /// </summary>

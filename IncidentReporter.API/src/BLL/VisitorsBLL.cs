@@ -14,7 +14,7 @@ using System.Web;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// Business logic of the Visitors module, written from VisitorsController's calls: the visit
+    /// Business logic of the Visitors module: the visit
     /// types and request statuses offered, visits (with the visitor's photo and their check-in and
     /// check-out), the organisation's visitor list, and the visitor's mobile number confirmed by a
     /// one-time password sent as the users' OTPs are (UsersBLL's WhatsApp message, the otps table).
