@@ -178,7 +178,7 @@ namespace IncidentReporter.API.BLL
                         Comments = request.Comment,
                         CreatedBy = currentUserId,
                         CreatedOn = DateTime.UtcNow,
-                        Status = 1,
+                        Status = (int)RecordStatus.Active,
                     };
                     // The insert runs on a repository built from the CONNECTION_STRING setting,
                     // not on _conn. The row count is not checked, so Success is returned whenever

@@ -507,7 +507,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = userId,
                     ModifiedBy = userId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CommentedBy = userId
                 };
                 await _repo.InsertDepartmentHistoryAsync(history);

@@ -108,7 +108,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     CategoryName = request.TypeName,
                     ConfigurationJson = updatedJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
                 };
@@ -136,7 +136,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedBy = _currentUserDetails.CurentUserId,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var mappingSuccess = _repo.InsertEnergySiteMappings(siteMappings, transaction);
@@ -348,7 +348,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = now,
                         ModifiedBy = userId,
                         ModifiedOn = now,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var inserted = _repo.InsertEnergySiteMappings(newMappings, transaction);
@@ -600,7 +600,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedBy = userId,
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     EntityType = (int)EnergyCommentEntityType.EsgPurchase
                 };
 
@@ -1254,7 +1254,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedBy = _currentUserDetails.CurentUserId,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1,
+                        Status = (int)RecordStatus.Active,
                         EntityType = (int)EnergyCommentEntityType.EsgPurchase,
                     };
                     // This call is not given the transaction, so the comment is written outside it

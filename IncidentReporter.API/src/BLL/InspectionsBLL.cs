@@ -854,7 +854,7 @@ namespace IncidentReporter.API.BLL
                     await _repo.InsertInspectionReminderStatus(new InspectionReminderStatusDBO
                     {
                         OrganisationId = inspection.OrganisationId, ReminderId = reminderId, InspectionId = inspection.Id, UserId = userId,
-                        ReminderStatus = 0, ReminderTriggerDate = trigger
+                        ReminderStatus = (int)ReminderStatus.Pending, ReminderTriggerDate = trigger
                     }).ConfigureAwait(false);
                 }
             }

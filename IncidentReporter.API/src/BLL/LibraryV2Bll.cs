@@ -75,7 +75,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 // Runs inside the open transaction, so the new library row stays invisible to
@@ -125,7 +125,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn          = DateTime.UtcNow,
                     CreatedBy           = _currentUserDetails.CurentUserId,
                     ModifiedBy          = _currentUserDetails.CurentUserId,
-                    Status              = 1
+                    Status              = (int)RecordStatus.Active
                 };
 
                 await _repo.CreateLibraryV2ChecksAsync(checksDbo, transaction);
@@ -556,7 +556,7 @@ namespace IncidentReporter.API.BLL
                 CreatedBy           = _currentUserDetails.CurentUserId,
                 ModifiedOn          = DateTime.UtcNow,
                 ModifiedBy          = _currentUserDetails.CurentUserId,
-                Status              = 1
+                Status              = (int)RecordStatus.Active
             };
         }
 
@@ -732,7 +732,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 // Inserts or updates one checks row keyed by attachment id with entity type

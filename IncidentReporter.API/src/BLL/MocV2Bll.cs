@@ -169,7 +169,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = now,
                     CreatedBy = currentUserId,
                     ModifiedBy = currentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 conn = new MySqlConnection(_connectionString);
@@ -262,7 +262,7 @@ namespace IncidentReporter.API.BLL
                             ModifiedOn = now,
                             CreatedBy = currentUserId,
                             ModifiedBy = currentUserId,
-                            Status = 1
+                            Status = (int)RecordStatus.Active
                         }, conn, transaction).ConfigureAwait(false);
                     }
 
@@ -623,7 +623,7 @@ namespace IncidentReporter.API.BLL
                                 ModifiedOn = now,
                                 CreatedBy = currentUserId,
                                 ModifiedBy = currentUserId,
-                                Status = 1
+                                Status = (int)RecordStatus.Active
                             }, conn, transaction).ConfigureAwait(false);
                         }
 

@@ -297,7 +297,7 @@ namespace IncidentReporter.API.BLL
                             TableName = referencedTable,
                             NameColumn = "uid",
                             ModuleDisplayName = !string.IsNullOrWhiteSpace(moduleName) ? moduleName : $"Module {filter.TargetModuleId}",
-                            Status = 1
+                            Status = (int)RecordStatus.Active
                         };
                     }
                 }

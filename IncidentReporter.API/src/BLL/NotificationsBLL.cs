@@ -326,7 +326,7 @@ namespace IncidentReporter.API.BLL
                 Variables = NormalizeTemplateVariables(request.Variables),
                 HtmlPreview = request.HtmlPreview,
                 JsReportTemplateId = string.IsNullOrWhiteSpace(request.JsReportTemplateId) ? null : request.JsReportTemplateId.Trim(),
-                Status = 1
+                Status = (int)RecordStatus.Active
             };
 
             if (!string.IsNullOrWhiteSpace(template.JsReportTemplateId))

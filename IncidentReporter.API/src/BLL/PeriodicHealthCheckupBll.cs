@@ -92,7 +92,7 @@ namespace IncidentReporter.API.BLL
                     OrgId = orgId,
                     HealthCheckupType = request.HealthCheckupType,
                     CheckupData = checkupDataJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
                     CheckupDate = request.CheckupDate
@@ -226,7 +226,7 @@ namespace IncidentReporter.API.BLL
                     OrgId = orgId,
                     HealthCheckupType = request.HealthCheckupType ?? existingCheckup.HealthCheckupType,
                     CheckupData = checkupDataJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                     ModifiedOn = DateTime.UtcNow,
                     CheckupDate = request.CheckupDate ?? existingCheckup.CheckupDate
@@ -423,7 +423,7 @@ namespace IncidentReporter.API.BLL
                     Name = request.Name,
                     Description = request.Description,
                     Config = configJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow
                 };
@@ -574,7 +574,7 @@ namespace IncidentReporter.API.BLL
                     Name = request.Name,
                     Description = request.Description,
                     Config = configJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                     ModifiedOn = DateTime.UtcNow
                 };

@@ -691,7 +691,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     CategoryName = request.CategoryName,
                     ConfigurationJson = configJsonString,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
          
@@ -718,7 +718,7 @@ namespace IncidentReporter.API.BLL
                         CreatedBy = _currentUserDetails.CurentUserId,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
 
@@ -1129,7 +1129,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = now,
                         ModifiedBy = createdBy,
                         ModifiedOn = now,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var siteInserted = _repo.InsertSafetyKaizenSiteCategories(siteMappings, transaction);

@@ -204,7 +204,7 @@ namespace IncidentReporter.API.BLL
                     Description = NullIfBlank(request.Description),
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 skill.Id = await _repo.InsertSkillAsync(skill, siteIds);
@@ -386,7 +386,7 @@ namespace IncidentReporter.API.BLL
                     Color = NullIfBlank(request.Color),
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 level.Id = await _repo.InsertLevelAsync(level);
