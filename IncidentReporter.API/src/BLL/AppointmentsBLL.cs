@@ -93,15 +93,15 @@ namespace IncidentReporter.API.BLL
                     response.Status = ResponseStatus.Fail;
                     return response;
                 }
-                DataTable table1 = ConvertAppointmentsToDataTable(appointments);
+                DataTable appointmentsTable = ConvertAppointmentsToDataTable(appointments);
                 OrganisationRepo orgRepo = new OrganisationRepo(_conn);
                 string timeZone = orgRepo.GetTimeZoneByOrgId(appointmentFilter.OrgId.FirstOrDefault());
-                DateTime DateTime= TimeConverter.LocalTime(DateTime.UtcNow,timeZone);
+                DateTime localNow= TimeConverter.LocalTime(DateTime.UtcNow,timeZone);
                 string exportRelativeFolder = ConfigurationManager.AppSettings["EXPORTS_FOLDER"];
                 string exportedDateFormat = ConfigurationManager.AppSettings["EXPORTED_FILE_DATE_FORMAT"];
-                string exportFileName =  Path.Combine(exportRelativeFolder, $"{"TELMEVO_Appointments_"}{DateTime.ToString(exportedDateFormat)}{".csv"}");
+                string exportFileName =  Path.Combine(exportRelativeFolder, $"{"TELMEVO_Appointments_"}{localNow.ToString(exportedDateFormat)}{".csv"}");
                 string exportFilePath = HttpContext.Current.Server.MapPath(Path.Combine("~", exportFileName));
-                ExcelHelper.WriteDataToCSV(table1, exportFilePath);
+                ExcelHelper.WriteDataToCSV(appointmentsTable, exportFilePath);
                 AttachmentsHelper.UploadFileToS3(exportFilePath, exportFileName);
                 response.Data = new BaseResponseData
                 {

@@ -495,7 +495,7 @@ namespace IncidentReporter.API.BLL
 
                 // Falls back to the stored state when the transition gives no state name, so the
                 // action entry always names a state.
-                var _updatingStateAction = string.IsNullOrWhiteSpace(newEntityState) ? existingAssetsV2.AssetsV2State : newEntityState;
+                var updatingStateAction = string.IsNullOrWhiteSpace(newEntityState) ? existingAssetsV2.AssetsV2State : newEntityState;
                 var actionChecksJson = IncidentReporter.API.Helpers.ActionChecksHelper.AppendAction(
                     oldChecks?.ActionChecks,
                     request.Checks,
@@ -504,7 +504,7 @@ namespace IncidentReporter.API.BLL
                     {
                         UserId = currentUserId,
                         UserName = transitionUserAuditLog?.DisplayName,
-                        StateName = _updatingStateAction,
+                        StateName = updatingStateAction,
                         DynamicActor = transitionResult.RecordedAction?.DynamicActorKey,
                         TimestampUtc = utcNow,
                         ActionType = transitionResult.RecordedAction?.ActionType,

@@ -1548,8 +1548,8 @@ namespace IncidentReporter.API.BLL
         {
             if (!string.IsNullOrWhiteSpace(additionalSettingsJson))
             {
-                var obj = JObject.Parse(additionalSettingsJson);
-                var value = obj?[key];
+                var settings = JObject.Parse(additionalSettingsJson);
+                var value = settings?[key];
                 if (value != null && value.Type == JTokenType.String)
                 {
                     return value.ToString();

@@ -811,13 +811,13 @@ namespace IncidentReporter.API.BLL
                 LogInfo($"[BulkExport] Sending email notification for exportId={exportRequest.Id} requestedBy={exportRequest.RequestedBy}", null, nameof(SendBulkExportEmailAsync));
                 var portalBaseUrl = AppConfig.Get("TELMEVO_PORTAL_BASE_URL");
                 var downloadLink = $"{portalBaseUrl}/#/downloads?exportId={exportRequest.Id}";
-                var _event = new Event(Events.BULK_EXPORT_READY.ToString());
-                _event.Add("UserId", exportRequest.RequestedBy.ToString());
-                _event.Add("DownloadLink", downloadLink);
-                _event.Add("ExportId", exportRequest.Id.ToString());
+                var bulkExportReadyEvent = new Event(Events.BULK_EXPORT_READY.ToString());
+                bulkExportReadyEvent.Add("UserId", exportRequest.RequestedBy.ToString());
+                bulkExportReadyEvent.Add("DownloadLink", downloadLink);
+                bulkExportReadyEvent.Add("ExportId", exportRequest.Id.ToString());
                 var notificationsTopicName = ConfigurationManager.AppSettings["NOTIFICATIONS_TOPIC_NAME"];
                 LogInfo($"[BulkExport] Pushing email notification to NSQ for exportId={exportRequest.Id} userId={exportRequest.RequestedBy}", null, nameof(SendBulkExportEmailAsync));
-                NsqHelper.AddToNSQ(_event, notificationsTopicName, true);
+                NsqHelper.AddToNSQ(bulkExportReadyEvent, notificationsTopicName, true);
                 LogInfo($"[BulkExport] Email notification queued successfully for exportId={exportRequest.Id}", null, nameof(SendBulkExportEmailAsync));
             }
             catch (Exception ex)

@@ -441,7 +441,7 @@ namespace IncidentReporter.API.BLL
                 var complaints = await _customerComplaintsRepo
                     .GetCustomerComplaintConfigurations(orgId, configIdsBySites, hasSiteFilter);
 
-                var res = complaints != null && complaints.Any()
+                var configurationResponses = complaints != null && complaints.Any()
                     ? complaints.Select(config => new BaseCustomerComplaintConfigurationResponseDto
                     {
                         Id = config.Id,
@@ -457,7 +457,7 @@ namespace IncidentReporter.API.BLL
 
                 response.Status = ResponseStatus.Success;
                 response.Message = "Customer complaint configurations fetched successfully.";
-                response.Data = res;
+                response.Data = configurationResponses;
             }
             catch (Exception ex)
             {

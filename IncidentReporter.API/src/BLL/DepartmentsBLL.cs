@@ -172,14 +172,14 @@ namespace IncidentReporter.API.BLL
                 var oldSites = _repo.GetSitesByDepartmentId(existingDepartment.Id);
                 // An empty mapping list gives an empty string, not null. For example, two sites
                 // "North" and "South" give "North, South".
-                string oldSites1 = string.Join(", ", oldSites.Select(x => x.SiteName));
+                string oldSiteNames = string.Join(", ", oldSites.Select(x => x.SiteName));
 
                 // ---- 3) Build old audit DTO ----
                 var oldValue = new AuditLogDepartmentDTO
                 {
                     DepartmentName = existingDepartment.Name,
                     Location = existingDepartment.Location,
-                    Sites = oldSites1
+                    Sites = oldSiteNames
                 };
 
 

@@ -813,8 +813,8 @@ namespace IncidentReporter.API.BLL
 
                 division.CheckLists = division.CheckLists ?? new List<CheckListDBO>();
                 List<int?> checkListIdsFromRequest = new List<int?>();
-                List<CheckListDBO> list1 = new List<CheckListDBO>();
-                List<CheckListDBO> list2 = new List<CheckListDBO>(); 
+                List<CheckListDBO> newCheckLists = new List<CheckListDBO>();
+                List<CheckListDBO> existingCheckLists = new List<CheckListDBO>(); 
                 if (division.CheckLists != null && division.CheckLists.Count > 0)
                 {
                     for (int i = 0; i < division.CheckLists.Count; i++)
@@ -828,11 +828,11 @@ namespace IncidentReporter.API.BLL
                         if (division.CheckLists[i].Id != null)
                         {
                             checkListIdsFromRequest.Add(division.CheckLists[i].Id);
-                            list2.Add(division.CheckLists[i]);
+                            existingCheckLists.Add(division.CheckLists[i]);
                         }
                         else
                         {
-                            list1.Add(division.CheckLists[i]);
+                            newCheckLists.Add(division.CheckLists[i]);
                         }
                     }
                 }
@@ -849,11 +849,11 @@ namespace IncidentReporter.API.BLL
                         if (division.Investigation[i].Id != null)
                         {
                             checkListIdsFromRequest.Add(division.Investigation[i].Id);
-                            list2.Add(division.Investigation[i]);
+                            existingCheckLists.Add(division.Investigation[i]);
                         }
                         else
                         {
-                            list1.Add(division.Investigation[i]);
+                            newCheckLists.Add(division.Investigation[i]);
                         }
                     }
                 }
@@ -865,13 +865,13 @@ namespace IncidentReporter.API.BLL
                         _repo.UpdateCheckListStatus(checkListIdsList);
                     }
                 }
-                if (list1.Count > 0)
+                if (newCheckLists.Count > 0)
                 {
-                    _repo.CreateCheckList(list1);
+                    _repo.CreateCheckList(newCheckLists);
                 }
-                if (list2.Count > 0)
+                if (existingCheckLists.Count > 0)
                 {
-                    _repo.UpdateCheckList(list2);
+                    _repo.UpdateCheckList(existingCheckLists);
                 }
 
                 if (division.EscalateConfig != null && division.EscalateConfig.Count > 0)

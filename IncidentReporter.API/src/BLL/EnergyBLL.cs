@@ -262,9 +262,9 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                string configJson1 = configJson != null ? configJson.ToString(Formatting.None) : "{}";
+                string configJsonText = configJson != null ? configJson.ToString(Formatting.None) : "{}";
 
-                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson1, isSetupJson: true);
+                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJsonText, isSetupJson: true);
                 if (validationResponse.Status != ResponseStatus.Success)
                 {
                     return validationResponse;
@@ -284,9 +284,9 @@ namespace IncidentReporter.API.BLL
                 {
                     oldConfigObj = JObject.Parse(existing.ConfigurationJson);
                 }
-                if (!string.IsNullOrWhiteSpace(configJson1) && configJson1 != "null")
+                if (!string.IsNullOrWhiteSpace(configJsonText) && configJsonText != "null")
                 {
-                    newConfigObj = JObject.Parse(configJson1);
+                    newConfigObj = JObject.Parse(configJsonText);
                 }
 
                 var oldValue = new AuditLogEnergyTypeDTO
@@ -304,7 +304,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 existing.CategoryName = categoryName;
-                existing.ConfigurationJson = configJson1;
+                existing.ConfigurationJson = configJsonText;
                 existing.ModifiedBy = _currentUserDetails.CurentUserId;
                 existing.ModifiedOn = DateTime.UtcNow;
 

@@ -118,7 +118,7 @@ namespace IncidentReporter.API.BLL
                 // Only the first MIMETO role is recorded in the audit entry. A user with no roles is
                 // recorded with a null role.
                 int? transitionUserRoleId = roleIdsForAudit.Count > 0 ? roleIdsForAudit.First() : (int?)null;
-                JToken audit_location = GeoHelper.ExtractLocationFromChecks(request.Checks);
+                JToken auditLocation = GeoHelper.ExtractLocationFromChecks(request.Checks);
 
                 var auditLogTransitionJson = new AuditLogTransitionHistoryDbo
                 {
@@ -131,7 +131,7 @@ namespace IncidentReporter.API.BLL
                     UserMimetoRoleId = transitionUserRoleId,
                     TransitionedAt = DateTime.UtcNow,
                     CreatedByPicture = userDBO?.Photo,
-                    Location = audit_location,
+                    Location = auditLocation,
                 };
 
                 conn = new MySqlConnection(_connectionString);

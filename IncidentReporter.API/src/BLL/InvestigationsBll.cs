@@ -224,8 +224,8 @@ namespace IncidentReporter.API.BLL
 
                     // Associations are synced even when Checks is null, and a failed sync undoes
                     // the record insert.
-                    var is_associations_synced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, insertedId, request.CategoryId, request.Checks, currentMimetoUserId, false);
-                    if (!is_associations_synced)
+                    var associationsSynced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, insertedId, request.CategoryId, request.Checks, currentMimetoUserId, false);
+                    if (!associationsSynced)
                     {
                         transaction.Rollback();
                         response.Message = "Failed to sync module associations.";
@@ -582,8 +582,8 @@ namespace IncidentReporter.API.BLL
 
                     // The trailing true is passed only on update; on create the argument is left
                     // out.
-                    var is_associations_synced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, investigation.Id, request.CategoryId, effectiveChecks, currentUserId, true);
-                    if (!is_associations_synced)
+                    var associationsSynced = await ModuleAssociationHelper.SyncAssociationsAsync(conn, transaction, orgId, moduleId, investigation.Id, request.CategoryId, effectiveChecks, currentUserId, true);
+                    if (!associationsSynced)
                     {
                         transaction.Rollback();
                         response.Message = "Failed to sync module associations.";

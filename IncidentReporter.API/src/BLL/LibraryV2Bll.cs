@@ -454,12 +454,12 @@ namespace IncidentReporter.API.BLL
                 // can exist without a file.
                 if (addDocumentWithoutAttachment)
                 {
-                    var _dbo = CreateLibraryDocumentDbObject(libraryId, null, true);
-                    List<LibraryV2AttachmentDBO> _result = _repo.InsertLibraryV2Documents(new List<LibraryV2AttachmentDBO> { _dbo });
-                    var _finalResult = _result.Select(x => new { id = x.Id, path = x.Path, FileName = x.FileName }).ToList();
+                    var placeholderDocument = CreateLibraryDocumentDbObject(libraryId, null, true);
+                    List<LibraryV2AttachmentDBO> insertedDocuments = _repo.InsertLibraryV2Documents(new List<LibraryV2AttachmentDBO> { placeholderDocument });
+                    var documentSummaries = insertedDocuments.Select(x => new { id = x.Id, path = x.Path, FileName = x.FileName }).ToList();
 
                     response.Status = ResponseStatus.Success;
-                    response.Data = new { documents = _finalResult };
+                    response.Data = new { documents = documentSummaries };
                     return response;
                 }
 

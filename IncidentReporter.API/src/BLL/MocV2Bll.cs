@@ -1483,10 +1483,10 @@ namespace IncidentReporter.API.BLL
                 // Invalid JSON throws here. Only a string value is returned, and a missing or
                 // non-string key falls back to the default footer.
                 var settings = JObject.Parse(additionalSettingsJson);
-                var tkn = settings?[key];
-                if (tkn != null && tkn.Type == JTokenType.String)
+                var value = settings?[key];
+                if (value != null && value.Type == JTokenType.String)
                 {
-                    return tkn.ToString();
+                    return value.ToString();
                 }
             }
             return "TELMEVO Team";

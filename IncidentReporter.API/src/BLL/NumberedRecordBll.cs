@@ -614,13 +614,13 @@ namespace IncidentReporter.API.BLL
             string flagName = _moduleName + "UIDFormatOptions";
             var pageFlags = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId).ConfigureAwait(false);
 
-            var pf = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags.PageFlags)
+            var uidFormatFlag = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags.PageFlags)
                                     .FirstOrDefault(p => p.ContainsKey(flagName));
-            if (pf == null)
+            if (uidFormatFlag == null)
             {
                 throw new InvalidOperationException(flagName + " not found in PageFlags.");
             }
-            var uidConfig = (pf[flagName] as JObject)?.ToObject<InspectionUIDFormatOptions>();
+            var uidConfig = (uidFormatFlag[flagName] as JObject)?.ToObject<InspectionUIDFormatOptions>();
             if (uidConfig == null || uidConfig.Attributes == null || !uidConfig.Attributes.Any())
             {
                 throw new InvalidOperationException("Invalid " + _moduleName + " UID format configuration.");

@@ -962,8 +962,8 @@ namespace IncidentReporter.API.BLL
             OrganisationDBO organisation = await new OrganisationRepo(_conn).GetOrgById(orgId).ConfigureAwait(false);
             if (organisation == null) return "No Organisation found for given orgId";
 
-            LocationDBO sl = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
-            if (sl == null) return "Site not found or inactive for given site Id";
+            LocationDBO location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(orgId, siteId);
+            if (location == null) return "Site not found or inactive for given site Id";
 
             return null;
         }

@@ -434,7 +434,7 @@ namespace IncidentReporter.API.BLL
 					SectionFiles = attachedFiles,
 					Location = location
 				};
-				AuditLogPpeItemsDbo auditLogAuditLogPpeItemsDbo = new AuditLogPpeItemsDbo
+				AuditLogPpeItemsDbo oldAuditLogPpeItemsDbo = new AuditLogPpeItemsDbo
 				{
 					Checks = ((oldChecks?.Checks != null) ? JsonConvert.DeserializeObject<JToken>(oldChecks.Checks) : null)
 				};
@@ -443,7 +443,7 @@ namespace IncidentReporter.API.BLL
 					ModuleId = moduleId,
 					EntityId = ppeItemsId,
 					OrganisationId = orgId,
-					OldValue = auditLogAuditLogPpeItemsDbo,
+					OldValue = oldAuditLogPpeItemsDbo,
 					NewValue = new AuditLogPpeItemsDbo
 					{
 						Checks = request.Checks

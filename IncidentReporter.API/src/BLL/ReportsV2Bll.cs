@@ -693,14 +693,14 @@ namespace IncidentReporter.API.BLL
         {
             var pageFlags = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId).ConfigureAwait(false);
 
-            var pf = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags.PageFlags)
+            var uidFormatFlag = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(pageFlags.PageFlags)
                                     .FirstOrDefault(p => p.ContainsKey("ReportsV2UIDFormatOptions"));
 
-            if (pf == null)
+            if (uidFormatFlag == null)
             {
                 throw new InvalidOperationException("ReportsV2UIDFormatOptions not found in PageFlags.");
             }
-            var uidConfig = (pf["ReportsV2UIDFormatOptions"] as JObject)?.ToObject<IncidentReporter.DAL.Models.InspectionUIDFormatOptions>();
+            var uidConfig = (uidFormatFlag["ReportsV2UIDFormatOptions"] as JObject)?.ToObject<IncidentReporter.DAL.Models.InspectionUIDFormatOptions>();
             if (uidConfig == null || uidConfig.Attributes == null || !uidConfig.Attributes.Any())
             {
                 throw new InvalidOperationException("Invalid reportsV2 UID format configuration.");

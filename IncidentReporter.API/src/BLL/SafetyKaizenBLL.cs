@@ -2254,10 +2254,10 @@ namespace IncidentReporter.API.BLL
 
                 DataTable kaizenData;
                 OrganisationPreferences pageFlagsInformation = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
-                int moduleId2 = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Safety Kaizen");
+                int safetyKaizenModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Safety Kaizen");
                 // The org flag decides whether to use the fixed column set or only the columns
                 // named in filters.Column.
-                if (Utils.GetExportAllColumnsByDefaultFlag(pageFlagsInformation, moduleId2))
+                if (Utils.GetExportAllColumnsByDefaultFlag(pageFlagsInformation, safetyKaizenModuleId))
                 {
                     kaizenData = ConvertSafetyKaizensToDataTable(result.SafetyKaizenRequestList);
                 }
@@ -2785,10 +2785,10 @@ namespace IncidentReporter.API.BLL
         {
             LogInfo($"Preparing to send SafetyKaizen 'Created' notification.");
 
-            var sk = await _repo.GetSafetyKaizenRequestById(orgId, safetyKaizenId);
+            var safetyKaizen = await _repo.GetSafetyKaizenRequestById(orgId, safetyKaizenId);
 
             var usersRepo = new UsersRepo(_conn);
-            var createdByName = usersRepo.GetUserNameById(sk.InitiatedBy);
+            var createdByName = usersRepo.GetUserNameById(safetyKaizen.InitiatedBy);
             var org = await new OrganisationRepo(_conn).GetOrgById(orgId);
 
             var userIds = new HashSet<int>();
@@ -2800,8 +2800,8 @@ namespace IncidentReporter.API.BLL
             var notificationObject = new Event(Models.Events.NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED.ToString());
             notificationObject.Add("SafetyKaizenId", safetyKaizenId.ToString());
             notificationObject.Add("RecipientIds", notifiedUserIdsJson);
-            notificationObject.Add("SiteName", sk.SiteName);
-            notificationObject.Add("SafetyKaizenUid", sk.Uid);
+            notificationObject.Add("SiteName", safetyKaizen.SiteName);
+            notificationObject.Add("SafetyKaizenUid", safetyKaizen.Uid);
             notificationObject.Add("OrgId", orgId);
             notificationObject.Add("OrganisationName", org?.OrganisationName);
             notificationObject.Add("CreatedByName", createdByName);

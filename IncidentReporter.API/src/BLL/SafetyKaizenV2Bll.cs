@@ -1127,12 +1127,12 @@ namespace IncidentReporter.API.BLL
         {
             if (!string.IsNullOrWhiteSpace(additionalSettingsJson))
             {
-                var obj = JObject.Parse(additionalSettingsJson);
+                var settings = JObject.Parse(additionalSettingsJson);
                 
                 // Only a string value is used. A missing or non-string key falls back to the
                 // default footer. Malformed JSON throws.
-                if (obj?[key] != null && obj[key].Type == JTokenType.String)
-                    return obj[key].ToString();
+                if (settings?[key] != null && settings[key].Type == JTokenType.String)
+                    return settings[key].ToString();
             }
             return "TELMEVO Team";
         }

@@ -45,8 +45,8 @@ namespace IncidentReporter.API.BLL
                 // Only the writes below are given this transaction; the org lookup, duplicate
                 // check and section read run on the connection without it.
                 var transaction = _conn.BeginTransaction();
-                var  _repo1 = new OrganisationRepo(_conn);
-                var orgExists = await _repo1.GetOrgById(orgId);
+                var  orgRepo = new OrganisationRepo(_conn);
+                var orgExists = await orgRepo.GetOrgById(orgId);
                 if (orgExists == null)
                 {
                     response.Message = "No Organisation found for given orgId";
@@ -159,8 +159,8 @@ namespace IncidentReporter.API.BLL
                 _conn.Open();
                 var transaction = _conn.BeginTransaction();
 
-                var _repo1 = new OrganisationRepo(_conn);
-                var orgExists = await _repo1.GetOrgById(orgId);
+                var orgRepo = new OrganisationRepo(_conn);
+                var orgExists = await orgRepo.GetOrgById(orgId);
                 if (orgExists == null)
                 {
                     response.Message = "No Organisation found for given orgId";
@@ -296,8 +296,8 @@ namespace IncidentReporter.API.BLL
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             try
             {
-                var  _repo1 = new OrganisationRepo(_conn);
-                var orgExists = await _repo1.GetOrgById(orgId);
+                var  orgRepo = new OrganisationRepo(_conn);
+                var orgExists = await orgRepo.GetOrgById(orgId);
                 if (orgExists == null)
                 {
                     response.Message = "No Organisation found for given orgId";
@@ -342,8 +342,8 @@ namespace IncidentReporter.API.BLL
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             try
             {
-                var _repo1 = new OrganisationRepo(_conn);
-                var orgExists = await _repo1.GetOrgById(orgId);
+                var orgRepo = new OrganisationRepo(_conn);
+                var orgExists = await orgRepo.GetOrgById(orgId);
                 if (orgExists == null)
                 {
                     response.Message = "No Organisation found for given orgId";
@@ -394,8 +394,8 @@ namespace IncidentReporter.API.BLL
             {
                 _conn.Open();
                 var transaction = _conn.BeginTransaction();
-                var _repo1 = new OrganisationRepo(_conn);
-                var orgExists = await _repo1.GetOrgById(orgId);
+                var orgRepo = new OrganisationRepo(_conn);
+                var orgExists = await orgRepo.GetOrgById(orgId);
                 if (orgExists == null)
                 {
                     response.Message = "No Organisation found for given orgId";

@@ -131,13 +131,13 @@ namespace IncidentReporter.API.BLL
 
                         //-------------- Action Trackers' module id is what decides whether a
                         // forward module-association rule applies. --------------
-                        List<DependencyRuleMimetoModuleRow> acms = await repo.GetActiveMimetoModulesAsync().ConfigureAwait(false);
+                        List<DependencyRuleMimetoModuleRow> activeMimetoModules = await repo.GetActiveMimetoModulesAsync().ConfigureAwait(false);
 
-                        mimetoNames = acms
+                        mimetoNames = activeMimetoModules
                             .GroupBy(m => m.Id)
                             .ToDictionary(g => g.Key, g => g.First().Name);
 
-                        MimetoModuleNameResolver resolver = new MimetoModuleNameResolver(acms);
+                        MimetoModuleNameResolver resolver = new MimetoModuleNameResolver(activeMimetoModules);
                         const string ACTION_TRACKERS = "Action Trackers";
 
                         // Null when no active module is named exactly "Action Trackers"; then
