@@ -405,8 +405,7 @@ namespace IncidentReporter.API.BLL
                 }
                 else if (request.SiteIds != null && request.SiteIds.Any())
                 {
-                    var organisationRepo1 = new OrganisationRepo(_conn);
-                    var siteIds = organisationRepo1.GetSiteIdsByOrgId(orgId);
+                    var siteIds = organisationRepo.GetSiteIdsByOrgId(orgId);
                     // Each requested site must belong to the organisation; one foreign id rejects
                     // the whole request before anything is written.
                     var areSitesValid = request.SiteIds.All(siteId => siteIds.Contains(siteId));
@@ -554,8 +553,7 @@ namespace IncidentReporter.API.BLL
                 }
                 else if (request.SiteIds != null && request.SiteIds.Any())
                 {
-                    var organisationRepo1 = new OrganisationRepo(_conn);
-                    var siteIds = organisationRepo1.GetSiteIdsByOrgId(orgId);
+                    var siteIds = organisationRepo.GetSiteIdsByOrgId(orgId);
                     var areSitesValid = request.SiteIds.All(siteId => siteIds.Contains(siteId));
                     if (!areSitesValid)
                     {
