@@ -390,7 +390,6 @@ namespace IncidentReporter.API.BLL
                     }
                 }
                 var userDetailsMimeto = await new UsersRepo(_connectionString).GetUserDetailsAsync(_currentUserDetails.CurentUserId, orgId);
-                var transitionUserAuditLog = userDetailsMimeto;
                 int? mimetoRoleId = userMimetoRoles.Count > 0 ? userMimetoRoles.First() : (int?)null;
                 var geoCheckpoint = GeoHelper.ExtractLocationFromChecks(request.Checks);
                 var wfHistoryUpdate = new AuditLogTransitionHistoryDbo
@@ -400,10 +399,10 @@ namespace IncidentReporter.API.BLL
                     StateTypeId      = newStateTypeId,
                     Trigger          = request.Trigger,
                     UserId           = _currentUserDetails.CurentUserId,
-                    UserName         = transitionUserAuditLog?.DisplayName,
+                    UserName         = userDetailsMimeto?.DisplayName,
                     UserMimetoRoleId    = mimetoRoleId,
                     TransitionedAt   = DateTime.UtcNow,
-                    CreatedByPicture = transitionUserAuditLog?.Photo,
+                    CreatedByPicture = userDetailsMimeto?.Photo,
                     SectionFiles     = attachedFiles,
                     Location         = geoCheckpoint
                 };
@@ -418,7 +417,7 @@ namespace IncidentReporter.API.BLL
                     },
                     NewValue = new AuditLogActivitiesDbo { Checks = request.Checks },
                     CreatedBy = _currentUserDetails.CurentUserId,
-                    CreatedByName = transitionUserAuditLog?.DisplayName,
+                    CreatedByName = userDetailsMimeto?.DisplayName,
                     CreatedOn = DateTime.UtcNow,
                     TransitionHistoryData = wfHistoryUpdate
                 };
@@ -431,7 +430,7 @@ namespace IncidentReporter.API.BLL
                 var actionCheckEntry = new ActionCheckEntryDto
                 {
                     UserId             = currentUserId,
-                    UserName           = transitionUserAuditLog?.DisplayName,
+                    UserName           = userDetailsMimeto?.DisplayName,
                     StateName          = actionStateName,
                     DynamicActor       = transitionResult.RecordedAction?.DynamicActorKey,
                     TimestampUtc       = utcNow,

@@ -197,10 +197,9 @@ namespace IncidentReporter.API.BLL
                 {
                     var subDomain = await new OrganisationRepo(_conn).GetSubDomainByOrgIdAsync(orgId).ConfigureAwait(false);
                     var utils = new Utils();
-                    var recordLinkForEmail = subDomain;
                     // The QR code path is updated on request.Checks before it is serialized below,
                     // so the stored checks carry the link to the new record.
-                    utils.UpdateQrCodePath(request.Checks, "Audit V2", insertAuditV2Record, $"/#/audit-v2/edit/{insertAuditV2Record}?dlType=viewRecord&orgId={orgId}", recordLinkForEmail, hostUrlWithoutProtocol);
+                    utils.UpdateQrCodePath(request.Checks, "Audit V2", insertAuditV2Record, $"/#/audit-v2/edit/{insertAuditV2Record}?dlType=viewRecord&orgId={orgId}", subDomain, hostUrlWithoutProtocol);
 
                     var actionChecksJson = ActionChecksHelper.AppendAction(null, request.Checks, request.ActorContext, new ActionCheckEntryDto
                     {

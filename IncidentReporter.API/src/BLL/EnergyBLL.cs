@@ -1273,8 +1273,7 @@ namespace IncidentReporter.API.BLL
                     var purchasedate = DateTime.Parse(updatedAuditDetails.PurchaseDate);
                     var timeZone = new OrganisationRepo(_conn).GetTimeZoneByOrgId(orgId);
                     purchasedate = TimeConverter.LocalTime(purchasedate, timeZone);
-                    var result1 = purchasedate.ToString("dd-MMM-yyyy hh:mm:ss tt");
-                    updatedAuditDetails.PurchaseDate = result1;
+                    updatedAuditDetails.PurchaseDate = purchasedate.ToString("dd-MMM-yyyy hh:mm:ss tt");
                 }
 
                 // "null" is shown only when the assignees went from some to none, so the diff

@@ -987,8 +987,7 @@ namespace IncidentReporter.API.BLL
             // digits, so 100000 and above come out as six digits and still parse as numbers.
             parts.Add(serialNumber.ToString("D5")); // Pad serial number to 5 digits
 
-            var uid = string.Join(separator, parts);
-            return uid;
+            return string.Join(separator, parts);
         }
 
         private async Task<string> ValidateCreateInputAsync(CreateSafetyCommitteeMeetingRequestDto request, int orgId, int moduleId)

@@ -2248,8 +2248,7 @@ namespace IncidentReporter.API.BLL
                     UserId = filters.UserId
                 };
 
-                var retsult = await GetAllSafetyKaizenPendingWithList(result.SafetyKaizenRequestList,orgId, filterForSafety);
-                result.SafetyKaizenRequestList = retsult;
+                result.SafetyKaizenRequestList = await GetAllSafetyKaizenPendingWithList(result.SafetyKaizenRequestList,orgId, filterForSafety);
 
 
                 DataTable kaizenData;
