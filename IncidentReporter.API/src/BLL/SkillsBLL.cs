@@ -1354,7 +1354,7 @@ namespace IncidentReporter.API.BLL
         {
             return int.TryParse(ConfigurationManager.AppSettings["MAX_PAGE_LIMIT"], out int maxPageLimit)
                 ? maxPageLimit
-                : 100;
+                : SkillListQueryHelper.DefaultMaxPageLimit;
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace IncidentReporter.API.BLL
         {
             userId = 0;
             if (string.IsNullOrWhiteSpace(payload)
-                || payload.Length > 2048)
+                || payload.Length > ScanTrainingAttendanceQrRequest.MaximumPayloadLength)
             {
                 return false;
             }
@@ -483,7 +483,7 @@ namespace IncidentReporter.API.BLL
                 // Oversized or empty payloads are rejected before any database access.
                 if (request == null
                     || string.IsNullOrWhiteSpace(request.QrPayload)
-                    || request.QrPayload.Length > 2048)
+                    || request.QrPayload.Length > ScanTrainingAttendanceQrRequest.MaximumPayloadLength)
                 {
                     throw new TrainingAttendanceQrException(
                         "INVALID_USER_QR",
@@ -530,7 +530,7 @@ namespace IncidentReporter.API.BLL
             {
                 if (request == null
                     || request.Accept == null
-                    || (request.Reason != null && request.Reason.Length > 1000))
+                    || (request.Reason != null && request.Reason.Length > DecideTrainingAttendanceQrRequest.MaximumReasonLength))
                 {
                     throw new TrainingAttendanceQrException(
                         "INVALID_QR_DECISION",
