@@ -108,7 +108,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     CategoryName = request.TypeName,
                     ConfigurationJson = updatedJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
                 };
@@ -136,7 +136,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         ModifiedBy = _currentUserDetails.CurentUserId,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var mappingSuccess = _repo.InsertEnergySiteMappings(siteMappings, transaction);
@@ -262,9 +262,9 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                string configJson1 = configJson != null ? configJson.ToString(Formatting.None) : "{}";
+                string configJsonText = configJson != null ? configJson.ToString(Formatting.None) : "{}";
 
-                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJson1, isSetupJson: true);
+                var validationResponse = JsonSanitizationHelper.ValidateJsonStructure(configJsonText, isSetupJson: true);
                 if (validationResponse.Status != ResponseStatus.Success)
                 {
                     return validationResponse;
@@ -284,9 +284,9 @@ namespace IncidentReporter.API.BLL
                 {
                     oldConfigObj = JObject.Parse(existing.ConfigurationJson);
                 }
-                if (!string.IsNullOrWhiteSpace(configJson1) && configJson1 != "null")
+                if (!string.IsNullOrWhiteSpace(configJsonText) && configJsonText != "null")
                 {
-                    newConfigObj = JObject.Parse(configJson1);
+                    newConfigObj = JObject.Parse(configJsonText);
                 }
 
                 var oldValue = new AuditLogEnergyTypeDTO
@@ -304,7 +304,7 @@ namespace IncidentReporter.API.BLL
                 };
 
                 existing.CategoryName = categoryName;
-                existing.ConfigurationJson = configJson1;
+                existing.ConfigurationJson = configJsonText;
                 existing.ModifiedBy = _currentUserDetails.CurentUserId;
                 existing.ModifiedOn = DateTime.UtcNow;
 
@@ -348,7 +348,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = now,
                         ModifiedBy = userId,
                         ModifiedOn = now,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var inserted = _repo.InsertEnergySiteMappings(newMappings, transaction);
@@ -600,7 +600,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedBy = userId,
                     CreatedOn = DateTime.UtcNow,
                     ModifiedOn = DateTime.UtcNow,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     EntityType = (int)EnergyCommentEntityType.EsgPurchase
                 };
 
@@ -1254,7 +1254,7 @@ namespace IncidentReporter.API.BLL
                         ModifiedBy = _currentUserDetails.CurentUserId,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1,
+                        Status = (int)RecordStatus.Active,
                         EntityType = (int)EnergyCommentEntityType.EsgPurchase,
                     };
                     // This call is not given the transaction, so the comment is written outside it
@@ -1273,8 +1273,7 @@ namespace IncidentReporter.API.BLL
                     var purchasedate = DateTime.Parse(updatedAuditDetails.PurchaseDate);
                     var timeZone = new OrganisationRepo(_conn).GetTimeZoneByOrgId(orgId);
                     purchasedate = TimeConverter.LocalTime(purchasedate, timeZone);
-                    var result1 = purchasedate.ToString("dd-MMM-yyyy hh:mm:ss tt");
-                    updatedAuditDetails.PurchaseDate = result1;
+                    updatedAuditDetails.PurchaseDate = purchasedate.ToString("dd-MMM-yyyy hh:mm:ss tt");
                 }
 
                 // "null" is shown only when the assignees went from some to none, so the diff

@@ -75,7 +75,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 // Runs inside the open transaction, so the new library row stays invisible to
@@ -125,7 +125,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn          = DateTime.UtcNow,
                     CreatedBy           = _currentUserDetails.CurentUserId,
                     ModifiedBy          = _currentUserDetails.CurentUserId,
-                    Status              = 1
+                    Status              = (int)RecordStatus.Active
                 };
 
                 await _repo.CreateLibraryV2ChecksAsync(checksDbo, transaction);
@@ -454,12 +454,12 @@ namespace IncidentReporter.API.BLL
                 // can exist without a file.
                 if (addDocumentWithoutAttachment)
                 {
-                    var _dbo = CreateLibraryDocumentDbObject(libraryId, null, true);
-                    List<LibraryV2AttachmentDBO> _result = _repo.InsertLibraryV2Documents(new List<LibraryV2AttachmentDBO> { _dbo });
-                    var _finalResult = _result.Select(x => new { id = x.Id, path = x.Path, FileName = x.FileName }).ToList();
+                    var placeholderDocument = CreateLibraryDocumentDbObject(libraryId, null, true);
+                    List<LibraryV2AttachmentDBO> insertedDocuments = _repo.InsertLibraryV2Documents(new List<LibraryV2AttachmentDBO> { placeholderDocument });
+                    var documentSummaries = insertedDocuments.Select(x => new { id = x.Id, path = x.Path, FileName = x.FileName }).ToList();
 
                     response.Status = ResponseStatus.Success;
-                    response.Data = new { documents = _finalResult };
+                    response.Data = new { documents = documentSummaries };
                     return response;
                 }
 
@@ -556,7 +556,7 @@ namespace IncidentReporter.API.BLL
                 CreatedBy           = _currentUserDetails.CurentUserId,
                 ModifiedOn          = DateTime.UtcNow,
                 ModifiedBy          = _currentUserDetails.CurentUserId,
-                Status              = 1
+                Status              = (int)RecordStatus.Active
             };
         }
 
@@ -732,7 +732,7 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     ModifiedBy = _currentUserDetails.CurentUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 // Inserts or updates one checks row keyed by attachment id with entity type

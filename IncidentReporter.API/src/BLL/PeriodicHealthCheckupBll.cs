@@ -92,7 +92,7 @@ namespace IncidentReporter.API.BLL
                     OrgId = orgId,
                     HealthCheckupType = request.HealthCheckupType,
                     CheckupData = checkupDataJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
                     CheckupDate = request.CheckupDate
@@ -226,7 +226,7 @@ namespace IncidentReporter.API.BLL
                     OrgId = orgId,
                     HealthCheckupType = request.HealthCheckupType ?? existingCheckup.HealthCheckupType,
                     CheckupData = checkupDataJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                     ModifiedOn = DateTime.UtcNow,
                     CheckupDate = request.CheckupDate ?? existingCheckup.CheckupDate
@@ -405,8 +405,7 @@ namespace IncidentReporter.API.BLL
                 }
                 else if (request.SiteIds != null && request.SiteIds.Any())
                 {
-                    var organisationRepo1 = new OrganisationRepo(_conn);
-                    var siteIds = organisationRepo1.GetSiteIdsByOrgId(orgId);
+                    var siteIds = organisationRepo.GetSiteIdsByOrgId(orgId);
                     // Each requested site must belong to the organisation; one foreign id rejects
                     // the whole request before anything is written.
                     var areSitesValid = request.SiteIds.All(siteId => siteIds.Contains(siteId));
@@ -423,7 +422,7 @@ namespace IncidentReporter.API.BLL
                     Name = request.Name,
                     Description = request.Description,
                     Config = configJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow
                 };
@@ -554,8 +553,7 @@ namespace IncidentReporter.API.BLL
                 }
                 else if (request.SiteIds != null && request.SiteIds.Any())
                 {
-                    var organisationRepo1 = new OrganisationRepo(_conn);
-                    var siteIds = organisationRepo1.GetSiteIdsByOrgId(orgId);
+                    var siteIds = organisationRepo.GetSiteIdsByOrgId(orgId);
                     var areSitesValid = request.SiteIds.All(siteId => siteIds.Contains(siteId));
                     if (!areSitesValid)
                     {
@@ -574,7 +572,7 @@ namespace IncidentReporter.API.BLL
                     Name = request.Name,
                     Description = request.Description,
                     Config = configJson,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModifiedBy = _currentUserDetails.CurentUserId,
                     ModifiedOn = DateTime.UtcNow
                 };

@@ -691,7 +691,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     CategoryName = request.CategoryName,
                     ConfigurationJson = configJsonString,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow,
          
@@ -718,7 +718,7 @@ namespace IncidentReporter.API.BLL
                         CreatedBy = _currentUserDetails.CurentUserId,
                         CreatedOn = DateTime.UtcNow,
                         ModifiedOn = DateTime.UtcNow,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
 
@@ -1129,7 +1129,7 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = now,
                         ModifiedBy = createdBy,
                         ModifiedOn = now,
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ToList();
 
                     var siteInserted = _repo.InsertSafetyKaizenSiteCategories(siteMappings, transaction);
@@ -2248,16 +2248,15 @@ namespace IncidentReporter.API.BLL
                     UserId = filters.UserId
                 };
 
-                var retsult = await GetAllSafetyKaizenPendingWithList(result.SafetyKaizenRequestList,orgId, filterForSafety);
-                result.SafetyKaizenRequestList = retsult;
+                result.SafetyKaizenRequestList = await GetAllSafetyKaizenPendingWithList(result.SafetyKaizenRequestList,orgId, filterForSafety);
 
 
                 DataTable kaizenData;
                 OrganisationPreferences pageFlagsInformation = await new OrganisationRepo(_conn).GetOrganisationPreferences(orgId);
-                int moduleId2 = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Safety Kaizen");
+                int safetyKaizenModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Safety Kaizen");
                 // The org flag decides whether to use the fixed column set or only the columns
                 // named in filters.Column.
-                if (Utils.GetExportAllColumnsByDefaultFlag(pageFlagsInformation, moduleId2))
+                if (Utils.GetExportAllColumnsByDefaultFlag(pageFlagsInformation, safetyKaizenModuleId))
                 {
                     kaizenData = ConvertSafetyKaizensToDataTable(result.SafetyKaizenRequestList);
                 }
@@ -2785,10 +2784,10 @@ namespace IncidentReporter.API.BLL
         {
             LogInfo($"Preparing to send SafetyKaizen 'Created' notification.");
 
-            var sk = await _repo.GetSafetyKaizenRequestById(orgId, safetyKaizenId);
+            var safetyKaizen = await _repo.GetSafetyKaizenRequestById(orgId, safetyKaizenId);
 
             var usersRepo = new UsersRepo(_conn);
-            var createdByName = usersRepo.GetUserNameById(sk.InitiatedBy);
+            var createdByName = usersRepo.GetUserNameById(safetyKaizen.InitiatedBy);
             var org = await new OrganisationRepo(_conn).GetOrgById(orgId);
 
             var userIds = new HashSet<int>();
@@ -2800,8 +2799,8 @@ namespace IncidentReporter.API.BLL
             var notificationObject = new Event(Models.Events.NOTIFICATION_FOR_SAFETY_KAIZEN_CREATED.ToString());
             notificationObject.Add("SafetyKaizenId", safetyKaizenId.ToString());
             notificationObject.Add("RecipientIds", notifiedUserIdsJson);
-            notificationObject.Add("SiteName", sk.SiteName);
-            notificationObject.Add("SafetyKaizenUid", sk.Uid);
+            notificationObject.Add("SiteName", safetyKaizen.SiteName);
+            notificationObject.Add("SafetyKaizenUid", safetyKaizen.Uid);
             notificationObject.Add("OrgId", orgId);
             notificationObject.Add("OrganisationName", org?.OrganisationName);
             notificationObject.Add("CreatedByName", createdByName);
