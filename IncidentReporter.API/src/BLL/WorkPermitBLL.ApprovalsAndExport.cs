@@ -191,13 +191,13 @@ namespace IncidentReporter.API.BLL
                 // The approvers list holds every current-level approver across all sequences, not
                 // just this one, so the status at position 5 is chosen only once every sequence
                 // has signed. An empty list also lands here, because 0 equals 0.
-                return _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5);
+                return _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve);
             }
             else
             {
                 // At least one current-level approver at any sequence has not yet approved, so the
                 // status at position 3 is returned.
-                return _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                return _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove);
             }
         }
 

@@ -64,7 +64,7 @@ namespace IncidentReporter.API.BLL
                         return response;
                     }
 
-                    if (tempStatus.Position == 5)
+                    if (tempStatus.Position == (int)WorkPermitStatusEnum.Approve)
                     {
                         //Mark Approver As Signed
                         approver = null;
@@ -80,7 +80,7 @@ namespace IncidentReporter.API.BLL
                         }
 
                         var clarifications = await _repo.GetPendingClarificationsByWorkPermitId(workPermitId).ConfigureAwait(false);
-                        newStatus = clarifications.Count == 0 ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                        newStatus = clarifications.Count == 0 ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove);
 
                         var approversLevel1 = _repo.GetApproversByLevelAndWorkPermitId(workPermitId, orgId, ApproverLevel.LevelOne);
                         int totalApprovers = approversLevel1.Count();
@@ -88,27 +88,27 @@ namespace IncidentReporter.API.BLL
 
 
 
-                        var tempNewStatus = (totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3));
-                        if (tempNewStatus.Position == 5 && newStatus.Position == 5)
+                        var tempNewStatus = (totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove));
+                        if (tempNewStatus.Position == (int)WorkPermitStatusEnum.Approve && newStatus.Position == (int)WorkPermitStatusEnum.Approve)
                         {
-                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 5);
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve);
                         }
                         else
                         {
-                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove);
                         }
 
 
 
                         var l2Approvers = _repo.GetApproversByWorkPermitId(workPermitId, orgId);
-                        if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == 5)
+                        if (l2Approvers.Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Status == RecordStatus.Active).ToList().Count > 0 && newStatus.Position == (int)WorkPermitStatusEnum.Approve)
                         {
                             if (approver != null && approver.ApproverLevel == ApproverLevel.LevelOne)
                             {
                                 await SendNotificationToNextL2Approvers(workPermitId, orgId, 1).ConfigureAwait(false);
                             }
 
-                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 3);
+                            newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove);
                             if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.LevelTwo)
                             {
                                 //Process Next NEAR ME Approver
@@ -133,7 +133,7 @@ namespace IncidentReporter.API.BLL
                             };
                         }
                     }
-                    else if (tempStatus.Position == 3)
+                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.PartiallyApprove)
                     {
                         if (createWorkPermitCommentRequest.ApproverLevel != null && createWorkPermitCommentRequest.Sequence != null)
                             approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
@@ -145,7 +145,7 @@ namespace IncidentReporter.API.BLL
                             newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
                         }
                     }
-                    else if (tempStatus.Position == 4)
+                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.Clarify)
                     {
                         approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
 
@@ -442,20 +442,20 @@ namespace IncidentReporter.API.BLL
 
                         await SendWorkPermitSubmitNotificationDepartmentIncharge(workPermitId, newStatus.Id, orgId);
                     }
-                    else if (newStatus.Position == 6)
+                    else if (newStatus.Position == (int)WorkPermitStatusEnum.Cancel)
                     {
                         await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
                     }
-                    else if (newStatus.Position == 8)
+                    else if (newStatus.Position == (int)WorkPermitStatusEnum.Close)
                     {
                         await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
                     }
-                    else if (newStatus.Position == 7)
+                    else if (newStatus.Position == (int)WorkPermitStatusEnum.Reject)
                     {
                         await SendWorkPermitStatusChangeNotificationAsync(workPermitId, newStatus.Position, orgId).ConfigureAwait(false);
                     }
 
-                    if (newStatus.Position == 5)
+                    if (newStatus.Position == (int)WorkPermitStatusEnum.Approve)
                     {
                         var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Work Permit");
                         var approvers = new IncidentsRepo(_conn).GetInformToUsersFromModulePreferences(orgId, moduleId, newStatus.Name, workPermit.SiteId.Value).Distinct().ToList();
@@ -468,7 +468,7 @@ namespace IncidentReporter.API.BLL
                 }
                 if (newStatus != null && newStatus.Position != currentStatus.Position)
                 {
-                    var available = newStatus.Position == 8
+                    var available = newStatus.Position == (int)WorkPermitStatusEnum.Close
                       ? await _repo.AreAllActiveWorkPermitApproversApproved(workPermitId).ConfigureAwait(false) : (bool?)null;
                     await _repo.UpdateWorkPermitIsApproved(workPermitId, available).ConfigureAwait(false);
                 }

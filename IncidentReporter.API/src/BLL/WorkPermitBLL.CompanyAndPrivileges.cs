@@ -130,7 +130,7 @@ namespace IncidentReporter.API.BLL
                 CompanyTypeId = companyTypeId,
                 OrganisationId = organisationId,
                 IsActive = 1,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 CreatedBy = currentUserId,
                 UpdatedBy = currentUserId,
                 CreatedOn = DateTime.UtcNow,

@@ -355,7 +355,7 @@ namespace IncidentReporter.API.BLL
                 transaction = null;
 
                 // This list is never used below. The notification methods are given only the ids.
-                List<WorkPermitApproverDBO> wpApprovers = workPermitApprovers.Where(x => x.ApproverLevel == 0).ToList();
+                List<WorkPermitApproverDBO> wpApprovers = workPermitApprovers.Where(x => x.ApproverLevel == ApproverLevel.LevelOne).ToList();
 
                 WorkPermitStatusDBO statusDBO = _repo.GetWorkPermitStatusById(request.WorkPermitStatusId, request.OrganisationId);
 
@@ -368,7 +368,7 @@ namespace IncidentReporter.API.BLL
 
                 // Submit notifications go out only when the status sits at position 2. Any other
                 // position stores the permit without notifying anyone.
-                if (statusDBO.Position == 2)
+                if (statusDBO.Position == (int)WorkPermitStatusEnum.Submit)
                 {
                     await SendWorkPermitSubmitNotificationAsync(workPermitId, request.WorkPermitStatusId, request.OrganisationId);
                     await SendWorkPermitSubmitNotificationDepartmentIncharge(workPermitId, request.WorkPermitStatusId, request.OrganisationId);

@@ -142,7 +142,7 @@ namespace IncidentReporter.API.BLL {
 			// When every L2 approver of this extension has approved, the status at position 11 is
 			// returned; otherwise position 10 is returned. With no L2 approvers at all, both
 			// counts are 0 and position 11 is returned.
-			var newStatusId = totalCount == completedCount ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 11) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, 10);
+			var newStatusId = totalCount == completedCount ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionApprove) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.ExtensionPartiallyApprove);
 			// 4. Return response appropriately
 			return newStatusId;
 		}

@@ -110,7 +110,7 @@ namespace IncidentReporter.API.BLL
                         ReminderId = reminderId,
                         WorkPermitId = workPermitResponse.Id,
                         UserId = userId,
-                        ReminderStatus = 0,
+                        ReminderStatus = (int)ReminderStatus.Pending,
                         TriggeredOn = DateTime.UtcNow,
                         ReminderTriggerDate = reminderTriggerDate,
                         CreatedOn = DateTime.UtcNow,
@@ -213,7 +213,7 @@ namespace IncidentReporter.API.BLL
                         ReminderId = reminderId,
                         WorkPermitId = workPermit.Id,
                         UserId = userId,
-                        ReminderStatus = 0,
+                        ReminderStatus = (int)ReminderStatus.Pending,
                         TriggeredOn = DateTime.UtcNow,
                         ReminderTriggerDate = reminderTriggerDate,
                         CreatedOn = DateTime.UtcNow,
@@ -274,13 +274,13 @@ namespace IncidentReporter.API.BLL
             // in the branch below.
             switch (statusPosition)
             {
-                case 2: statusName = "Submitted"; break;
-                case 6: statusName = "Cancelled"; break;
-                case 5: statusName = "Approved"; break;
-                case 4: statusName = "Clarified"; break;
-                case 8: statusName = "Closed"; break;
+                case (int)WorkPermitStatusEnum.Submit: statusName = "Submitted"; break;
+                case (int)WorkPermitStatusEnum.Cancel: statusName = "Cancelled"; break;
+                case (int)WorkPermitStatusEnum.Approve: statusName = "Approved"; break;
+                case (int)WorkPermitStatusEnum.Clarify: statusName = "Clarified"; break;
+                case (int)WorkPermitStatusEnum.Close: statusName = "Closed"; break;
             }
-            if (statusPosition == 7)
+            if (statusPosition == (int)WorkPermitStatusEnum.Reject)
             {
                 int creatorId = workPermit.InitiatedBy;
                 List<int> creatorIds = new List<int> { creatorId };
