@@ -152,7 +152,7 @@ namespace IncidentReporter.API.BLL
                     await _repo.InsertAuditReminderStatusAsync(new AuditReminderStatusDBO
                     {
                         OrganisationId = orgId, ReminderId = reminderId, AuditId = auditId, UserId = userId,
-                        ReminderStatus = 0, ReminderTriggerDate = trigger
+                        ReminderStatus = (int)ReminderStatus.Pending, ReminderTriggerDate = trigger
                     }, transaction).ConfigureAwait(false);
                 }
             }

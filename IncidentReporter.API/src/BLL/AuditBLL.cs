@@ -115,7 +115,7 @@ namespace IncidentReporter.API.BLL
                     EndDate = request.EndDate,
                     CreatedOn = DateTime.UtcNow,
                     CreatedBy = _currentUserDetails.CurentUserId,
-                    Status = 1,
+                    Status = (byte)RecordStatus.Active,
                     DueDate = request.DueDate,
 	                AuditRating = request.AuditRating,
                 };

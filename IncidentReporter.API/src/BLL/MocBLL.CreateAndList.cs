@@ -286,7 +286,7 @@ namespace IncidentReporter.API.BLL
                     OrganisationId = orgId,
                     CategoryName = request.CategoryName,
                     ConfigurationJson = configString,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CreatedBy = _currentUserDetails.CurentUserId,
                     CreatedOn = DateTime.UtcNow
                 };

@@ -333,7 +333,7 @@ namespace IncidentReporter.API.BLL
                 var customStatuses = await _repo.GetPtwStatusNames(orgId);
                 // Status ids 20 and 21 are left out. Rows carrying those ids are not counted in
                 // Totals or GrandTotal.
-                var customStatus = customStatuses.Where(s => !(s.StatusId == 20 || s.StatusId == 21)).OrderBy(s => s.StatusId);
+                var customStatus = customStatuses.Where(s => !(s.StatusId == (int)WorkPermitStatus.StartWork || s.StatusId == (int)WorkPermitStatus.RequestAgain)).OrderBy(s => s.StatusId);
                 var customStatusToList = customStatus.ToList();
 
                 // Cache a FLAT list (rows). Keep key short & reuse builder.

@@ -1040,7 +1040,7 @@ namespace IncidentReporter.API.BLL
                         ReminderId = reminderId,
                         RiskAssessmentId = riskAssessment.Id,
                         UserId = userId,
-                        ReminderStatus = 0,
+                        ReminderStatus = (int)ReminderStatus.Pending,
                         ReminderTriggerDate = triggerDate
                     }).ConfigureAwait(false);
                 }

@@ -88,7 +88,7 @@ namespace IncidentReporter.API.BLL
                             TaskReminderId = 1,
                             TaskId = subTaskId,
                             UserId = userId,
-                            ReminderStatus = 0,
+                            ReminderStatus = (int)ReminderStatus.Pending,
                             TaskReminderDate = utcReminderDateTime,
                             TriggeredOn = DateTime.UtcNow,
                             CreatedOn = DateTime.UtcNow
