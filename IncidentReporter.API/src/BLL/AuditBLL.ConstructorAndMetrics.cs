@@ -13,8 +13,7 @@ using System.Threading.Tasks;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The fields and constructor of AuditBLL (as its sibling BLLs declare them in their main part),
-    /// and the audit scores and remarks the dashboard reports show.
+    /// The fields and constructor of AuditBLL, and the audit scores and remarks the dashboard reports show.
     /// </summary>
     public partial class AuditBLL : BaseBLL
     {

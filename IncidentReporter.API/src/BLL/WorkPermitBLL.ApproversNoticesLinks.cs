@@ -13,9 +13,8 @@ using System.Threading.Tasks;
 namespace IncidentReporter.API.BLL
 {
     /// <summary>
-    /// The WorkPermitBLL members that its other parts and WorkPermitController call and no part
-    /// declares: the approver replacement of an update, three notifications, the active permit of a
-    /// user and the permits a ticket can be linked to.
+    /// WorkPermitBLL's approver replacement of an update, three notifications, the active permit of
+    /// a user and the permits a ticket can be linked to.
     /// </summary>
     public partial class WorkPermitBLL
     {
