@@ -458,7 +458,7 @@ namespace IncidentReporter.API.BLL
 					await CalculateOverdueDaysAsync(orgId, moduleId, data).ConfigureAwait(false);
 				}
 
-				var data1 = new BaseResponseData
+				var responseData = new BaseResponseData
 				{
 					ActionTrackers = data
 				};
@@ -467,9 +467,9 @@ namespace IncidentReporter.API.BLL
 				// value is positive.
 				if (objActionTrackerFilter.PageNumber > 0 || objActionTrackerFilter.PageLimit > 0)
 				{
-					data1.TotalNumberOfRecords = recordCount;
+					responseData.TotalNumberOfRecords = recordCount;
 				}
-				response.Data = data1;
+				response.Data = responseData;
 			}
 			catch (Exception ex)
 			{

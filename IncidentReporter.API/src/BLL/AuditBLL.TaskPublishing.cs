@@ -66,7 +66,7 @@ namespace IncidentReporter.API.BLL
                             }
 
                             //PREP DBO TASK
-                            var task1 = new TasksDBO
+                            var taskDbo = new TasksDBO
                             {
                                 Id = taskId,
                                 OrganisationId = orgId,
@@ -86,7 +86,7 @@ namespace IncidentReporter.API.BLL
                             {
                                 // Each draft maps to one subtask detail. Assignee ids are copied
                                 // into a new list, and a null stays null.
-                                task1.TaskDetails = parentTask.TempSubTask.Select(temp => new TaskDetailsDTO
+                                taskDbo.TaskDetails = parentTask.TempSubTask.Select(temp => new TaskDetailsDTO
                                 {
                                     TaskDescription = temp.TaskDescription,
                                     AssigneeIds = temp.AssigneeIds?.ToList(),
@@ -97,17 +97,17 @@ namespace IncidentReporter.API.BLL
                             }
                             else
                             {
-                                task1.TaskDetails = new List<TaskDetailsDTO>();
+                                taskDbo.TaskDetails = new List<TaskDetailsDTO>();
                             }
 
                             // only temporary subtasks are attached for publish
                             var orgName = await new OrganisationRepo(_conn).GetOrgById(orgId);
-                            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(task1.OrganisationId, task1.SiteId);
+                            var location = new IncidentsRepo(_conn).GetLocationByOrgIdAndId(taskDbo.OrganisationId, taskDbo.SiteId);
                             // Stays null when the parent has no category, and that null goes into
                             // the reference-number template.
                             var taskCategoryShortCode = default(string);
-                            if (task1.TaskCategoryId.HasValue)
-                                taskCategoryShortCode = await taskRepo.GetTaskCategoryShortCodeById(orgId, task1.TaskCategoryId.Value);
+                            if (taskDbo.TaskCategoryId.HasValue)
+                                taskCategoryShortCode = await taskRepo.GetTaskCategoryShortCodeById(orgId, taskDbo.TaskCategoryId.Value);
 
                             // The organisation, site and category short codes are passed to
                             // subtask creation as template data for reference numbers.
@@ -118,16 +118,16 @@ namespace IncidentReporter.API.BLL
                                 TaskCategoryShortCode = taskCategoryShortCode
                             };
 
-                            if (task1.TaskDetails != null && task1.TaskDetails.Any())
+                            if (taskDbo.TaskDetails != null && taskDbo.TaskDetails.Any())
                             {
                                 // Drafts are deleted only when there is at least one detail to
                                 // publish. A parent with no drafts is left untouched, and its
                                 // transaction is never committed.
                                 await taskRepo.DeleteTemporaryTasksAsync(taskId,orgId);
-                                task1.IsChildTaskCreated = true;
+                                taskDbo.IsChildTaskCreated = true;
                                 // InsertedTaskIds is read after this call to address the
                                 // notifications.
-                                await taskBll.GenerateTaskByParentTask(task1, task1.TaskDetails, refNumberTemplateData, transaction);
+                                await taskBll.GenerateTaskByParentTask(taskDbo, taskDbo.TaskDetails, refNumberTemplateData, transaction);
                                 await SoftDeleteTaskById(taskId, orgId, transaction);
                                 // The commit comes before any notification, so emails go out only
                                 // for subtasks already stored.
@@ -135,17 +135,17 @@ namespace IncidentReporter.API.BLL
 
 
                                 //SEND EMAIL FOR TASK ASSIGNMENT
-                                if (task1.InsertedTaskIds != null && task1.InsertedTaskIds.Any())
+                                if (taskDbo.InsertedTaskIds != null && taskDbo.InsertedTaskIds.Any())
                                 {
-                                    await taskBll.BulkSendTaskAssigneeNotifications(task1.InsertedTaskIds,orgId);
+                                    await taskBll.BulkSendTaskAssigneeNotifications(taskDbo.InsertedTaskIds,orgId);
                                 }
                                 // SEND EMAIL FOR TASK STATUS UPDATE
-                                var resultDict = taskRepo.GetTaskStatusesByIds(orgId, task1.InsertedTaskIds)
+                                var resultDict = taskRepo.GetTaskStatusesByIds(orgId, taskDbo.InsertedTaskIds)
                                                          .ToDictionary(r => r.Id, r => r.TaskPastTenseName);
 
                                 // Each new subtask gets a status email using the past-tense name
                                 // of its current status.
-                                foreach (var insertedTaskId in task1.InsertedTaskIds)
+                                foreach (var insertedTaskId in taskDbo.InsertedTaskIds)
                                 {
                                     var taskStatus = resultDict[insertedTaskId];
                                     taskBll.SendTaskStatusUpdateEmail(insertedTaskId, taskStatus, orgId);

@@ -187,7 +187,7 @@ namespace IncidentReporter.API.BLL
                     DueDate = auditDb.DueDate
                 };
 
-                var nw = new AuditLogAuditDTO
+                var newValues = new AuditLogAuditDTO
                 {
                     Site = newSite,
                     AuditType = newAuditType,
@@ -218,7 +218,7 @@ namespace IncidentReporter.API.BLL
 
                 // If the log write fails after the commit, the catch below does not roll back. The
                 // saved changes remain, but the response reports an error.
-                await LogAuditAsync(auditId, AuditLogEntityType.Audit, AuditLogChangeType.Updated, old, nw, auditRequest.Comment);
+                await LogAuditAsync(auditId, AuditLogEntityType.Audit, AuditLogChangeType.Updated, old, newValues, auditRequest.Comment);
 
                 result.Data = new { auditRequest, comment = auditRequest.Comment }; 
                 result.Status = ResponseStatus.Success;

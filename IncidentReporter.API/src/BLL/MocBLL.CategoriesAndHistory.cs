@@ -182,7 +182,7 @@ namespace IncidentReporter.API.BLL
 
                     var mimetoModuleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("MOC");
                     var changedByName = new UsersRepo(_conn).GetUserNameById(_currentUserDetails.CurentUserId);
-                    var request1 = new LogGenericAuditRequest
+                    var auditRequest = new LogGenericAuditRequest
                     {
                         ModuleId = mimetoModuleId,
                         EntityId = categoryId,
@@ -197,7 +197,7 @@ namespace IncidentReporter.API.BLL
 
                     // A null second argument goes to LogGenericAuditAsync as it stands.
                     await new AuditLogHelper()
-                   .LogGenericAuditAsync(request1, null);
+                   .LogGenericAuditAsync(auditRequest, null);
 
                     response.Status = ResponseStatus.Success;
                     response.Message = "MOC Category updated successfully.";

@@ -49,11 +49,11 @@ namespace IncidentReporter.API.BLL
                     response.HttpStatusCode = 400;
                     return response;
                 }
-                var response1 = JsonSanitizationHelper.ValidateJsonStructure(checkJson, false);
-                if (response1.Status != ResponseStatus.Success)
+                var structureCheck = JsonSanitizationHelper.ValidateJsonStructure(checkJson, false);
+                if (structureCheck.Status != ResponseStatus.Success)
                 {
-                    response.Message = response1.Message;
-                    response.Status = response1.Status;
+                    response.Message = structureCheck.Message;
+                    response.Status = structureCheck.Status;
                     response.HttpStatusCode = 400;
                     return response;
                 }
@@ -334,7 +334,7 @@ namespace IncidentReporter.API.BLL
                     };
                     var moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("MOC");
                     var userFullName = new UsersRepo(_conn).GetUserNameById(_currentUserDetails.CurentUserId);
-                    var request1 = new LogGenericAuditRequest
+                    var auditRequest = new LogGenericAuditRequest
                     {
                         ModuleId = moduleId,
                         EntityId = categoryId,
@@ -346,7 +346,7 @@ namespace IncidentReporter.API.BLL
                         OrganisationId = orgId,
                         ChangedByName = userFullName
                     };
-                    await new AuditLogHelper().LogGenericAuditAsync(request1);
+                    await new AuditLogHelper().LogGenericAuditAsync(auditRequest);
                     response.Status = ResponseStatus.Success;
                     response.Message = "MOC Category created successfully.";
                     response.Data = new

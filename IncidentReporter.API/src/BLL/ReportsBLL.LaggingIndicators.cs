@@ -102,7 +102,7 @@ namespace IncidentReporter.API.BLL
                     var moduleId = moduleColumnToFirstModuleId["Safety Alerts"];
                     var uniqueIds = moduleCategoryIdsMap["Safety Alerts"].Distinct().ToList();
 
-                    var result2 = await categoryConfigRepo.GetCategoryConfigurationsAsync(
+                    var safetyAlertConfigurations = await categoryConfigRepo.GetCategoryConfigurationsAsync(
                         orgId: orgId,
                         moduleId: moduleId,
                         filter: new CategoryConfigurationFilterParamsDto
@@ -115,7 +115,7 @@ namespace IncidentReporter.API.BLL
                     );
 
                     // Map result to dictionary (Id -> Name)
-                    var configurations = result2.CategoryConfigurations
+                    var configurations = safetyAlertConfigurations.CategoryConfigurations
                         .Select(c => new CategoryConfigurationsDbo { Id = c.Id, Name = c.Name }).ToList();
                     // ToDictionary throws on a repeated Id. The catch below would then return the
                     // result as it stands, which is still empty at this stage.

@@ -56,15 +56,15 @@ namespace IncidentReporter.API.BLL
 
                 if (isStatusChange)
                 {
-                    var tempStatus = _repo.GetWorkPermitStatusById(createWorkPermitCommentRequest.StatusId.Value, orgId);
-                    if (tempStatus is null)
+                    var requestedStatus = _repo.GetWorkPermitStatusById(createWorkPermitCommentRequest.StatusId.Value, orgId);
+                    if (requestedStatus is null)
                     {
                         response.Message = "Work Permit Status Not Found";
                         response.Status = ResponseStatus.Error;
                         return response;
                     }
 
-                    if (tempStatus.Position == (int)WorkPermitStatusEnum.Approve)
+                    if (requestedStatus.Position == (int)WorkPermitStatusEnum.Approve)
                     {
                         //Mark Approver As Signed
                         approver = null;
@@ -88,8 +88,8 @@ namespace IncidentReporter.API.BLL
 
 
 
-                        var tempNewStatus = (totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove));
-                        if (tempNewStatus.Position == (int)WorkPermitStatusEnum.Approve && newStatus.Position == (int)WorkPermitStatusEnum.Approve)
+                        var approvalStatus = (totalApprovers == totalApproved ? _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve) : _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.PartiallyApprove));
+                        if (approvalStatus.Position == (int)WorkPermitStatusEnum.Approve && newStatus.Position == (int)WorkPermitStatusEnum.Approve)
                         {
                             newStatus = _repo.GetWorkPermitStatusByOrgIdAndPosition(orgId, (int)WorkPermitStatusEnum.Approve);
                         }
@@ -112,7 +112,7 @@ namespace IncidentReporter.API.BLL
                             if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.LevelTwo)
                             {
                                 //Process Next NEAR ME Approver
-                                newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
+                                newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, requestedStatus).ConfigureAwait(false);
                             }
                         }
 
@@ -133,7 +133,7 @@ namespace IncidentReporter.API.BLL
                             };
                         }
                     }
-                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.PartiallyApprove)
+                    else if (requestedStatus.Position == (int)WorkPermitStatusEnum.PartiallyApprove)
                     {
                         if (createWorkPermitCommentRequest.ApproverLevel != null && createWorkPermitCommentRequest.Sequence != null)
                             approver = _repo.GetApproverByLevelSequenceUserId(currentUserId, createWorkPermitCommentRequest.ApproverLevel.Value, createWorkPermitCommentRequest.Sequence.Value, workPermitId, orgId);
@@ -142,16 +142,16 @@ namespace IncidentReporter.API.BLL
                         if (createWorkPermitCommentRequest.Sequence != null && approver != null && approver.ApproverLevel == ApproverLevel.LevelTwo)
                         {
                             //Process Next NEAR ME Approver
-                            newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, tempStatus).ConfigureAwait(false);
+                            newStatus = await ProcessWorkPermitNextApproversAsync(orgId, workPermitId, createWorkPermitCommentRequest.Sequence.Value, requestedStatus).ConfigureAwait(false);
                         }
                     }
-                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.Clarify)
+                    else if (requestedStatus.Position == (int)WorkPermitStatusEnum.Clarify)
                     {
                         approver = _repo.GetApproverById(currentUserId, workPermitId, orgId);
 
-                        if (tempStatus.Id != currentStatus.Id)
+                        if (requestedStatus.Id != currentStatus.Id)
                         {
-                            newStatus = tempStatus;
+                            newStatus = requestedStatus;
 
                             statusHistory = new WorkPermitHistoryDBO()
                             {
@@ -264,7 +264,7 @@ namespace IncidentReporter.API.BLL
                         }
                         
                     }
-                    else if (tempStatus.Position == (int)WorkPermitStatusEnum.ExtensionApprove)
+                    else if (requestedStatus.Position == (int)WorkPermitStatusEnum.ExtensionApprove)
                     {
                         var activeExtension = await _repo.GetLastActiveWorkPermitExtensionId(workPermitId).ConfigureAwait(false);
                         if (!activeExtension.HasValue || !activeExtension.HasValue)
@@ -364,7 +364,7 @@ namespace IncidentReporter.API.BLL
                     }
                     else
                     {
-                        newStatus = tempStatus;
+                        newStatus = requestedStatus;
                         if (newStatus != null)
                         {
                             if (newStatus.Position != currentStatus.Position)

@@ -64,14 +64,14 @@ namespace IncidentReporter.API.BLL
 
                 // Both counts are always computed. The IsLive and IsPending flags only decide
                 // which of them is returned.
-                var res = await _repo.GetPtwStatusCounts(orgId, filter, liveStatusIds: liveStatusIds, pendingStatusIds: pendingStatusIds);
+                var statusCounts = await _repo.GetPtwStatusCounts(orgId, filter, liveStatusIds: liveStatusIds, pendingStatusIds: pendingStatusIds);
 
                 // A count is returned only when its flag is exactly true. If the flag is false or
                 // null, that count is null, not zero.
                 var result = new PtwStatusCountsResponseDTO
                 {
-                    TotalLivePtwsCount = (filter.IsLive == true) ? res.TotalLivePtwsCount : null,
-                    TotalPendingPtwsCount = (filter.IsPending == true) ? res.TotalPendingPtwsCount : null
+                    TotalLivePtwsCount = (filter.IsLive == true) ? statusCounts.TotalLivePtwsCount : null,
+                    TotalPendingPtwsCount = (filter.IsPending == true) ? statusCounts.TotalPendingPtwsCount : null
                 };
 
                 response.Status = ResponseStatus.Success;

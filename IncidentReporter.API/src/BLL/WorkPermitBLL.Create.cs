@@ -380,10 +380,10 @@ namespace IncidentReporter.API.BLL
                 // The shift is loaded again here because the earlier lookup runs only when every
                 // date and time part is present. Here a ShiftId alone is enough to fill the audit
                 // shift name.
-                WorkPermitShiftTiming shift2 = null;
+                WorkPermitShiftTiming requestedShift = null;
                 if (request.ShiftId != null)
                 {
-                    shift2 = await _repo.GetShiftByIdAsync(request.ShiftId.Value).ConfigureAwait(false);
+                    requestedShift = await _repo.GetShiftByIdAsync(request.ShiftId.Value).ConfigureAwait(false);
                 }
 
 
@@ -402,7 +402,7 @@ namespace IncidentReporter.API.BLL
                     TypeOfPermit = _repo.GetCategoryNamesByWorkPermitId(request.OrganisationId, workPermitId),
                     Contractor = wp.Contractor,
                     NameOfRequestor = insertedPermit.InitiatedByName,
-                    Shift = shift2?.Name,
+                    Shift = requestedShift?.Name,
                     WorkPermitDateStart = auditStart.ToString(ptwDateFormat),
                     WorkPermitDateEnd = auditEnd.ToString(ptwDateFormat),
                     WorkPermitTimeStart = auditStart.ToString(ptwTimeFormat),

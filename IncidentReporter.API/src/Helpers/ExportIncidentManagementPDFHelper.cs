@@ -398,13 +398,13 @@ namespace IncidentReporter.API.Helpers
 
                 string teamNames = approverNames.Any() ? WebUtility.HtmlEncode(string.Join(", ", approverNames)) : DefaultNaValue;
 
-                var sb1 = new StringBuilder();
-                sb1.AppendLine("<h4>Investigation Team</h4>");
-                sb1.AppendLine("<table class='section-table' style='width:100%'>");
-                sb1.AppendLine($"<tr><td style='padding:6px;'>{teamNames}</td></tr>");
-                sb1.AppendLine("</table>");
+                var teamTable = new StringBuilder();
+                teamTable.AppendLine("<h4>Investigation Team</h4>");
+                teamTable.AppendLine("<table class='section-table' style='width:100%'>");
+                teamTable.AppendLine($"<tr><td style='padding:6px;'>{teamNames}</td></tr>");
+                teamTable.AppendLine("</table>");
 
-                investigationTeamHtml = sb1.ToString();
+                investigationTeamHtml = teamTable.ToString();
             }
 
             templatePlaceholderMapping.Add(new DocumentService.Pdf.Models.ContentMetaData { Placeholder = "FIRTeamDetails", Content = investigationTeamHtml });
