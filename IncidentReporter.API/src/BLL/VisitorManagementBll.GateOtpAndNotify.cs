@@ -180,13 +180,13 @@ namespace IncidentReporter.API.BLL
                         var pwaRecipients = await _notificationOrchestratorService.ProcessRequestAsync(request).ConfigureAwait(false);
                         
                         // Post-Filtration of the User ID and Role ID to match the Title and Message data with it
-                        var formattedrecipiets= pwaRecipients.Where(a => a.UserId!=null).ToList();
+                        var formattedRecipients= pwaRecipients.Where(a => a.UserId!=null).ToList();
                         
                         // Recipients with a user id are kept, and recipients with role 105 are
                         // appended; an entry that has both appears twice in the list.
-                        formattedrecipiets.AddRange(pwaRecipients.Where(a => a.RoleId ==105).ToList());
+                        formattedRecipients.AddRange(pwaRecipients.Where(a => a.RoleId ==105).ToList());
                         
-                        BuildTaskDetailsResponse(formattedrecipiets, request.NotificationContext, recipientType:TaskType.Task,moduleId,orgId);
+                        StorePwaNotifications(formattedRecipients, request.NotificationContext, recipientType:TaskType.Task,moduleId,orgId);
                         // The count uses every resolved recipient, including those filtered out
                         // above.
                         pwaSent += pwaRecipients.Count;

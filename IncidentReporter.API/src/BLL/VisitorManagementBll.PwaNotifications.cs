@@ -26,7 +26,7 @@ namespace IncidentReporter.API.BLL
         /// Stores a PWA notification for the PWA to fetch: one module notification about the record, with a copy for each
         /// recipient user (the recipient type, entity type and id as its body); recipients without a user get none.
         /// </summary>
-        private void BuildTaskDetailsResponse(List<(int? UserId, int? RoleId, string DynamicActorKey)> recipients, NotificationContextDto context,
+        private void StorePwaNotifications(List<(int? UserId, int? RoleId, string DynamicActorKey)> recipients, NotificationContextDto context,
             TaskType recipientType, int moduleId, int orgId)
         {
             var userIds = recipients.Where(r => r.UserId.HasValue).Select(r => r.UserId.Value).Distinct().ToList();
