@@ -412,8 +412,7 @@ namespace IncidentReporter.API.BLL
                 // The actual update is delegated. userIdDeviceIdTimestamp is null for any status
                 // with no validator above, so Process must accept null.
                 PtwBLL_StatusZero statusZero = new PtwBLL_StatusZero(_repo, _conn, _auditLogHelper);
-                var response_statusZero = statusZero.Process(request, orgId, userIdDeviceIdTimestamp, _currentUserDetails, _logger);
-                return response_statusZero;
+                return statusZero.Process(request, orgId, userIdDeviceIdTimestamp, _currentUserDetails, _logger);
             }
             catch (Exception ex)
             {

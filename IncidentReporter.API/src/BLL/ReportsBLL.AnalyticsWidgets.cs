@@ -926,8 +926,7 @@ namespace IncidentReporter.API.BLL
             var categoryNames = await _repo.GetAllCategoryNames();
             int currentYear = DateTime.Now.Year;
 
-            var aggregatedResults = AggregateQuarterLaggingTrends(data, categoryNames, currentYear);
-            return aggregatedResults;
+            return AggregateQuarterLaggingTrends(data, categoryNames, currentYear);
         }
 
         private void SumMetricForPeriod(

@@ -208,7 +208,7 @@ namespace IncidentReporter.API.BLL
                         UserName = currentUserName,
                         UserMimetoRoleId = firstRoleModel,
                         TransitionedAt = actionTimestampUtc,
-                        CreatedByPicture = isAnonymous ? (string)null : currentUser?.Photo,
+                        CreatedByPicture = isAnonymous ? null : currentUser?.Photo,
                         Location = capturedLocation
                     };
 

@@ -157,7 +157,7 @@ namespace IncidentReporter.API.BLL
                     // StartTimeHours 12 on EndDate 10th gives a window from 18:00 on the 9th to
                     // 06:00 on the 10th, so overnight shifts work.
                     TimeSpan shiftEndTime = TimeSpan.Parse(shift.EndTime);
-                    TimeSpan shiftStartTime = TimeSpan.FromHours((double)shift.StartTimeHours);
+                    TimeSpan shiftStartTime = TimeSpan.FromHours(shift.StartTimeHours);
 
                     DateTime shiftEnd = request.EndDate.Value.Date.Add(shiftEndTime);
                     DateTime shiftStart = shiftEnd - shiftStartTime;
