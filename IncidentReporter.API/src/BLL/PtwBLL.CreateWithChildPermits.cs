@@ -362,17 +362,17 @@ namespace IncidentReporter.API.BLL
             }
 		}
 
-        private void board_send_approve_controller(CreatePermitToWorkDBO par, int? templateId, int organisationId, bool ignoreAuthoriserEmail)
+        private void board_send_approve_controller(CreatePermitToWorkDBO permitToWork, int? templateId, int organisationId, bool ignoreAuthoriserEmail)
         {
             var mobileData1 = new
             {
                 method = "createPtw",
                 data = new
                 {
-                    ptwId = par.Id,
+                    ptwId = permitToWork.Id,
                     refId = templateId,
                     orgId = organisationId,
-                    siteId = par.SiteId,
+                    siteId = permitToWork.SiteId,
                     ignoreAuthoriserEmails = ignoreAuthoriserEmail
                 }
             };

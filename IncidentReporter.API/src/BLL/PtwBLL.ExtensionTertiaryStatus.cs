@@ -165,38 +165,38 @@ namespace IncidentReporter.API.BLL
                 dbo.EntityType = PtwEntityType.MainPtw;
                 dbo.CreatedBy = this._currentUserDetails.CurentUserId;
                 dbo.ModifiedBy = this._currentUserDetails.CurentUserId;
-                var message1 = request.Duration != null ? $"{request.Duration} hour(s)" : string.Empty;
-                var message2 = request.Status != null ? $"The status has changed to {(string.IsNullOrWhiteSpace(request.PtwTertiaryStatus) ? request.Status.Value.ToString() : request.PtwTertiaryStatus)}." : string.Empty;
-                var message3 = string.Empty;
-                var message4 = string.Empty;
+                var durationText = request.Duration != null ? $"{request.Duration} hour(s)" : string.Empty;
+                var statusComment = request.Status != null ? $"The status has changed to {(string.IsNullOrWhiteSpace(request.PtwTertiaryStatus) ? request.Status.Value.ToString() : request.PtwTertiaryStatus)}." : string.Empty;
+                var assigneeName = string.Empty;
+                var assigneeRoleName = string.Empty;
                 var permitUsersRepo = new UsersRepo(this._connectionString);
                 if (request.IssuerAssignedTo != null)
                 {
                     // Role ids 2, 3 and 4 select the issuer, approver and reviewer display names;
                     // only the first assignee set, in that order, is named in the history comment.
-                    message4 = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 2)?.DisplayName ?? string.Empty;
-                    message3 = permitUsersRepo.GetUserDisplayName(request.IssuerAssignedTo);
+                    assigneeRoleName = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 2)?.DisplayName ?? string.Empty;
+                    assigneeName = permitUsersRepo.GetUserDisplayName(request.IssuerAssignedTo);
                 }
                 else if (request.ApproverAssignedTo != null)
                 {
-                    message4 = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 3)?.DisplayName ?? string.Empty;
-                    message3 = permitUsersRepo.GetUserDisplayName(request.ApproverAssignedTo);
+                    assigneeRoleName = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 3)?.DisplayName ?? string.Empty;
+                    assigneeName = permitUsersRepo.GetUserDisplayName(request.ApproverAssignedTo);
                 }
                 else if (request.ReviewerAssignedTo != null)
                 {
-                    message4 = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 4)?.DisplayName ?? string.Empty;
-                    message3 = permitUsersRepo.GetUserDisplayName(request.ReviewerAssignedTo);
+                    assigneeRoleName = orgPreference.PtwRoleNames.FirstOrDefault(r => r.RoleId == 4)?.DisplayName ?? string.Empty;
+                    assigneeName = permitUsersRepo.GetUserDisplayName(request.ReviewerAssignedTo);
                 }
 
-                if (!string.IsNullOrEmpty(message3))
+                if (!string.IsNullOrEmpty(assigneeName))
                 {
-                    message2 += $"\nAssigned {message4}: {message3}";
+                    statusComment += $"\nAssigned {message4}: {message3}";
                 }
 
                 // Example: Duration 4 gives "\nDuration: 4 hour(s)." appended after the status
                 // sentence.
-                var message5 = request.Duration != null ? $"\nDuration: {message1}." : string.Empty;
-                dbo.Comments = message2 + message5;
+                var durationSentence = request.Duration != null ? $"\nDuration: {message1}." : string.Empty;
+                dbo.Comments = statusComment + durationSentence;
                 dbo.CommentedBy = this._currentUserDetails.CurentUserId;
                 dbo.PtwStatus = request.PtwStatusId == null ? (WorkPermitStatus?)null : (WorkPermitStatus)request.PtwStatusId;
                 dbo.Id = repo.CreateWorkPermitHistory(dbo, dbTransaction);
@@ -303,7 +303,7 @@ namespace IncidentReporter.API.BLL
                     var notificationObject = new Event(Models.Events.NOTIFICATION_TO_ISSUER_FOR_EXTENDED_PTW.ToString());
                     notificationObject.Add("PtwId", permitId);
                     notificationObject.Add("PermitToWorkUID", permitToWorkDetailsPrevious.PermitToWorkUId);
-                    notificationObject.Add("DurationInHours", message1);
+                    notificationObject.Add("DurationInHours", durationText);
                     notificationObject.Add("StringUserIds", userIds);
                     notificationObject.Add("StringReceiveAllPtwUserIds", usersToNotifyReceiveAfterAssignedJson);
                     notificationObject.Add("StatusChangeByUserDisplayName", changedByDisplayName);
@@ -313,7 +313,7 @@ namespace IncidentReporter.API.BLL
                     notificationObject.Add("SiteName", siteName);
                     notificationObject.Add("OrganisationId", orgId);
                     notificationObject.Add("WorkLocation", !string.IsNullOrWhiteSpace(permitToWorkDetailsPrevious.WorkLocation) ? permitToWorkDetailsPrevious.WorkLocation : string.Empty);
-                    notificationObject.Add("AssignedUserDisplayName", !string.IsNullOrWhiteSpace(message3) ? message3 : string.Empty);
+                    notificationObject.Add("AssignedUserDisplayName", !string.IsNullOrWhiteSpace(assigneeName) ? assigneeName : string.Empty);
                     notificationObject.Add("NextStatus", nextStatus);
                     notificationObject.Add("CustomStatusNames", JsonConvert.SerializeObject(customStatusNames));
                     notificationObject.Add("ModeOfNotifications", modeOfCommunication != null ? JsonConvert.SerializeObject(modeOfCommunication) : string.Empty);
