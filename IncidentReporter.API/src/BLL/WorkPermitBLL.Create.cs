@@ -355,7 +355,7 @@ namespace IncidentReporter.API.BLL
                 transaction = null;
 
                 // This list is never used below. The notification methods are given only the ids.
-                List<WorkPermitApproverDBO> wpApprovers = workPermitApprovers.Where(x => x.ApproverLevel == 0).ToList();
+                List<WorkPermitApproverDBO> wpApprovers = workPermitApprovers.Where(x => x.ApproverLevel == ApproverLevel.LevelOne).ToList();
 
                 WorkPermitStatusDBO statusDBO = _repo.GetWorkPermitStatusById(request.WorkPermitStatusId, request.OrganisationId);
 
@@ -368,7 +368,7 @@ namespace IncidentReporter.API.BLL
 
                 // Submit notifications go out only when the status sits at position 2. Any other
                 // position stores the permit without notifying anyone.
-                if (statusDBO.Position == 2)
+                if (statusDBO.Position == (int)WorkPermitStatusEnum.Submit)
                 {
                     await SendWorkPermitSubmitNotificationAsync(workPermitId, request.WorkPermitStatusId, request.OrganisationId);
                     await SendWorkPermitSubmitNotificationDepartmentIncharge(workPermitId, request.WorkPermitStatusId, request.OrganisationId);
@@ -380,10 +380,10 @@ namespace IncidentReporter.API.BLL
                 // The shift is loaded again here because the earlier lookup runs only when every
                 // date and time part is present. Here a ShiftId alone is enough to fill the audit
                 // shift name.
-                WorkPermitShiftTiming shift2 = null;
+                WorkPermitShiftTiming requestedShift = null;
                 if (request.ShiftId != null)
                 {
-                    shift2 = await _repo.GetShiftByIdAsync(request.ShiftId.Value).ConfigureAwait(false);
+                    requestedShift = await _repo.GetShiftByIdAsync(request.ShiftId.Value).ConfigureAwait(false);
                 }
 
 
@@ -402,7 +402,7 @@ namespace IncidentReporter.API.BLL
                     TypeOfPermit = _repo.GetCategoryNamesByWorkPermitId(request.OrganisationId, workPermitId),
                     Contractor = wp.Contractor,
                     NameOfRequestor = insertedPermit.InitiatedByName,
-                    Shift = shift2?.Name,
+                    Shift = requestedShift?.Name,
                     WorkPermitDateStart = auditStart.ToString(ptwDateFormat),
                     WorkPermitDateEnd = auditEnd.ToString(ptwDateFormat),
                     WorkPermitTimeStart = auditStart.ToString(ptwTimeFormat),
