@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    // The request and result shapes of the Courses routes (CoursesController, CoursesBLL, CourseQuizExcelHelper),
-    // written from their readers.
+    // The request and result shapes of the Courses routes (CoursesController, CoursesBLL, CourseQuizExcelHelper).
 
     /// <summary>A course of a training need identification, as the create/update request names it.</summary>
     public class TniCourseDetailDTO

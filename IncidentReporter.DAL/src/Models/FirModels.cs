@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    // The FIR (first information report) records as FirBll, FirRepo and FirPDFHelper read them; not in the first
-    // commit, written from those readers after the investigation models beside them.
+    // The FIR (first information report) records as FirBll, FirRepo and FirPDFHelper read them.
 
     /// <summary>A FIR row (table fir) with the names the list shows.</summary>
     public class FirDbo

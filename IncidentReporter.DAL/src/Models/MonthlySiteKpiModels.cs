@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace IncidentReporter.DAL.Models
 {
     // The monthly site KPI report (EmployeeKpiBLL's batch response and ExcelHelper's workbook of
-    // it), with the members their readers use.
+    // it).
 
     /// <summary>A plant KPI lookup entry: its id, description, section label and order.</summary>
     public partial class PlantKpiDBO

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 
 namespace IncidentReporter.DAL.Models
 {
-    // Types of the user flows (UsersBLL, UsersRepo) that the first commit names but does not hold,
-    // written with the members their readers use.
+    // Types of the user flows (UsersBLL, UsersRepo).
 
     /// <summary>A role of the user in an organisation (role id and name).</summary>
     public class GetUserRolesDTO

@@ -27,8 +27,7 @@ namespace IncidentReporter.DAL.Repositories
     }
 
     /// <summary>
-    /// The audit_logs table (not in the first commit: written from AuditLogHelper's callers and
-    /// the AuditLogDTO / AuditLogResponseDTO shapes of the API).
+    /// Inserts, pages and counts the rows of the audit_logs table.
     /// </summary>
     public class AuditLogRepo : BaseRepo
     {

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
-    /// Repository of the energy (ESG) module, written from EnergyBLL's calls: energy types (ESG
+    /// Repository of the energy (ESG) module: energy types (ESG
     /// material types) with the sites they apply to, ESG purchases with their assignees and checks,
     /// and the comment history of both. Methods given a transaction run on its connection.
     /// </summary>

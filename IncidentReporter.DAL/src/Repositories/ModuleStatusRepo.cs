@@ -13,8 +13,7 @@ namespace IncidentReporter.DAL.Repositories
     /// <summary>
     /// Sets the workflow state of one record of a state-machine module (the tables of
     /// ModuleAssociationConstants), found through module_table_configs, and appends the change to
-    /// the transition_history of the record's checks row. Not in the first commit: written from ModuleStatusBll and
-    /// TriggerConfigsBll, which call UpdateStatusAsync and SupportsModule.
+    /// the transition_history of the record's checks row.
     /// </summary>
     public class ModuleStatusRepo : BaseRepo
     {
