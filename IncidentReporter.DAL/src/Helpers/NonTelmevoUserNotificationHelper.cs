@@ -45,12 +45,12 @@ namespace IncidentReporter.DAL.Helpers {
       // The count is checked before any entry is parsed, so an oversized array is rejected without
       // per-entry errors.
       if (entries.Count > maxEntries) {
-        result.Error = string.Format("{0} can hold at most {1} entries.", (object) NonTelmevoUserNotificationHelper.PayloadKey, (object) maxEntries);
+        result.Error = string.Format("{0} can hold at most {1} entries.", NonTelmevoUserNotificationHelper.PayloadKey, maxEntries);
         return result;
       }
       // Section ids are gathered from every nesting level, so an entry may point at a subsection.
       // Blank ids are left out so they can never match.
-      HashSet<string> sectionIds = new HashSet<string>(NonTelmevoUserNotificationHelper.FlattenSections(checks["Sections"] as JArray).Select<JObject, string>(new Func<JObject, string>(NonTelmevoUserNotificationHelper.GetSectionId)).Where<string>((Func<string, bool>) (id => !string.IsNullOrWhiteSpace(id))));
+      HashSet<string> sectionIds = new HashSet<string>(NonTelmevoUserNotificationHelper.FlattenSections(checks["Sections"] as JArray).Select<JObject, string>(new Func<JObject, string>(NonTelmevoUserNotificationHelper.GetSectionId)).Where<string>(id => !string.IsNullOrWhiteSpace(id)));
       for (int index = 0; index < entries.Count; ++index) {
         NonTelmevoUserNotificationHelper.EntryParseResult entryParseResult = NonTelmevoUserNotificationHelper.ParseEntry(entries[index], index, sectionIds);
         if (entryParseResult.Error != null) {
@@ -64,7 +64,7 @@ namespace IncidentReporter.DAL.Helpers {
     private static NonTelmevoUserNotificationHelper.EntryParseResult ParseEntry(JToken token, int index, HashSet<string> sectionIds) {
       // The prefix names the key and index in each error, such as
       // "NonTelmevoUserNotifications[2].Trigger is required.".
-      string prefix = string.Format("{0}[{1}]", (object) NonTelmevoUserNotificationHelper.PayloadKey, (object) index);
+      string prefix = string.Format("{0}[{1}]", NonTelmevoUserNotificationHelper.PayloadKey, index);
       JObject parent = token as JObject;
       if (parent == null)
         return new NonTelmevoUserNotificationHelper.EntryParseResult() { Error = prefix + " must be an object." };
@@ -117,7 +117,7 @@ namespace IncidentReporter.DAL.Helpers {
         recipientParseResult.Error = prefix + ".Recipients must be an array.";
         return recipientParseResult;
       }
-      using (IEnumerator<JToken> enumerator = ((IEnumerable<JToken>) recipients).GetEnumerator())
+      using (IEnumerator<JToken> enumerator = recipients.GetEnumerator())
       {
         while (enumerator.MoveNext())
         {
@@ -156,7 +156,7 @@ namespace IncidentReporter.DAL.Helpers {
       if (entries == null || string.IsNullOrWhiteSpace(trigger))
         return new List<NonTelmevoUserNotificationDto>();
       string normalisedTrigger = trigger.Trim();
-      return entries.Where<NonTelmevoUserNotificationDto>((Func<NonTelmevoUserNotificationDto, bool>) (entry => string.Equals(entry.Trigger, normalisedTrigger, StringComparison.OrdinalIgnoreCase))).ToList<NonTelmevoUserNotificationDto>();
+      return entries.Where<NonTelmevoUserNotificationDto>(entry => string.Equals(entry.Trigger, normalisedTrigger, StringComparison.OrdinalIgnoreCase)).ToList<NonTelmevoUserNotificationDto>();
     }
     /// <summary>
     /// Keeps only recipients whose contact appears among the answers of the entry's source section.
@@ -173,13 +173,13 @@ namespace IncidentReporter.DAL.Helpers {
         return recipientResolutionResult;
       // If the source section is no longer present, no contact is allowed and every recipient with
       // a contact is dropped.
-      JObject source = NonTelmevoUserNotificationHelper.FlattenSections((checks as JObject)?["Sections"] as JArray).FirstOrDefault<JObject>((Func<JObject, bool>) (s => NonTelmevoUserNotificationHelper.GetSectionId(s) == entry.SourceSectionId));
+      JObject source = NonTelmevoUserNotificationHelper.FlattenSections((checks as JObject)?["Sections"] as JArray).FirstOrDefault<JObject>(s => NonTelmevoUserNotificationHelper.GetSectionId(s) == entry.SourceSectionId);
       List<string> sectionValues = source == null ? new List<string>() : NonTelmevoUserNotificationHelper.CollectSectionValues(source);
       bool isEmail = entry.NotificationChannel == "Email";
-      HashSet<string> allowedEmails = new HashSet<string>(((IEnumerable<string>) sectionValues).Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.NormaliseEmail)).Where<string>((Func<string, bool>) (v => v != null)));
+      HashSet<string> allowedEmails = new HashSet<string>(sectionValues.Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.NormaliseEmail)).Where<string>(v => v != null));
       // Phone answers keep digits only and must have at least 6 of them, so short numeric answers
       // such as counts cannot count as a phone match.
-      List<string> allowedNumbers = ((IEnumerable<string>) sectionValues).Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.DigitsOnly)).Where<string>((Func<string, bool>) (v => v.Length >= 6)).Distinct<string>().ToList<string>();
+      List<string> allowedNumbers = sectionValues.Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.DigitsOnly)).Where<string>(v => v.Length >= 6).Distinct<string>().ToList<string>();
       HashSet<string> seen = new HashSet<string>();
       // A negative cap is treated as 0, which drops every recipient that would otherwise be kept.
       int cap = Math.Max(maxRecipients, 0);
@@ -206,7 +206,7 @@ namespace IncidentReporter.DAL.Helpers {
     {
       // On Email, only Address is used. On the phone channels, Number is tried first and Address
       // is the fallback.
-      string phone = isEmail ? (string) null : NonTelmevoUserNotificationHelper.PickPhone(recipient);
+      string phone = isEmail ? null : NonTelmevoUserNotificationHelper.PickPhone(recipient);
       string address = isEmail ? recipient.Address : phone;
       if (string.IsNullOrWhiteSpace(address))
         return new NonTelmevoUserNotificationHelper.RecipientResolution();
@@ -221,7 +221,7 @@ namespace IncidentReporter.DAL.Helpers {
         };
       NonTelmevoRecipientDto nonTelmevoRecipientDto = new NonTelmevoRecipientDto()
       {
-        Name = string.IsNullOrWhiteSpace(recipient.Name) ? (string) null : recipient.Name,
+        Name = string.IsNullOrWhiteSpace(recipient.Name) ? null : recipient.Name,
         Address = isEmail ? address.Trim() : key
       };
       return new NonTelmevoUserNotificationHelper.RecipientResolution()
@@ -238,7 +238,7 @@ namespace IncidentReporter.DAL.Helpers {
       if (address == null)
         return false;
       if (!isEmail)
-        return allowedNumbers.Any<string>((Func<string, bool>) (value => address == value || address.EndsWith(value, StringComparison.Ordinal)));
+        return allowedNumbers.Any<string>(value => address == value || address.EndsWith(value, StringComparison.Ordinal));
       return allowedEmails.Contains(address);
     }
     public static string Mask(string address) {
@@ -258,15 +258,15 @@ namespace IncidentReporter.DAL.Helpers {
     }
     public static string NormaliseChannel(string channel) {
       if (string.IsNullOrWhiteSpace(channel))
-        return (string) null;
-      return NonTelmevoUserNotificationHelper.SupportedChannels.FirstOrDefault<string>((Func<string, bool>) (supported => string.Equals(supported, channel.Trim(), StringComparison.OrdinalIgnoreCase)));
+        return null;
+      return NonTelmevoUserNotificationHelper.SupportedChannels.FirstOrDefault<string>(supported => string.Equals(supported, channel.Trim(), StringComparison.OrdinalIgnoreCase));
     }
     private static string PickPhone(
       NonTelmevoUserNotificationRecipientDto recipient) {
       if (!string.IsNullOrWhiteSpace(recipient.Number))
         return recipient.Number;
       if (string.IsNullOrWhiteSpace(recipient.Address) || recipient.Address.Contains("@"))
-        return (string) null;
+        return null;
       return recipient.Address;
     }
     /// <summary>
@@ -275,13 +275,13 @@ namespace IncidentReporter.DAL.Helpers {
     /// </summary>
     private static string NormaliseEmail(string value) {
       if (string.IsNullOrWhiteSpace(value))
-        return (string) null;
+        return null;
       string input = value.Trim().ToLowerInvariant();
-      return !NonTelmevoUserNotificationHelper.EmailRegex.IsMatch(input) ? (string) null : input;
+      return !NonTelmevoUserNotificationHelper.EmailRegex.IsMatch(input) ? null : input;
     }
     private static string NormalisePhone(string value) {
       if (string.IsNullOrWhiteSpace(value))
-        return (string) null;
+        return null;
       string trimmed = value.Trim();
       if (trimmed.StartsWith("+"))
         trimmed = trimmed.Substring(1);
@@ -290,12 +290,12 @@ namespace IncidentReporter.DAL.Helpers {
       string digits = Regex.Replace(trimmed, "[\\s\\-()]", string.Empty, RegexOptions.None, NonTelmevoUserNotificationHelper.RegexTimeout);
       // The result must have 6 to 15 digits. Values outside that range give null, and such a
       // recipient is then dropped as not in the section.
-      return digits.Length < 6 || digits.Length > 15 || !digits.All<char>(new Func<char, bool>(char.IsDigit)) ? (string) null : digits;
+      return digits.Length < 6 || digits.Length > 15 || !digits.All<char>(new Func<char, bool>(char.IsDigit)) ? null : digits;
     }
     private static string DigitsOnly(string value) {
       if (string.IsNullOrEmpty(value))
         return string.Empty;
-      return new string(((IEnumerable<char>) value).Where<char>(new Func<char, bool>(char.IsDigit)).ToArray<char>());
+      return new string(value.Where<char>(new Func<char, bool>(char.IsDigit)).ToArray<char>());
     }
     /// <summary>
     /// Depth-first order: each section is yielded before its SubSections.
@@ -338,7 +338,7 @@ namespace IncidentReporter.DAL.Helpers {
         case JTokenType.Object:
         case JTokenType.Array:
           foreach (JToken current in token.Children())
-            NonTelmevoUserNotificationHelper.CollectLeafValues((current is JProperty property ? property.Value : (JToken) null) ?? current, values);
+            NonTelmevoUserNotificationHelper.CollectLeafValues((current is JProperty property ? property.Value : null) ?? current, values);
           break;
         // Only string and integer leaves count. Floats, booleans and dates are skipped.
         case JTokenType.String:
@@ -355,7 +355,7 @@ namespace IncidentReporter.DAL.Helpers {
     /// </summary>
     private static string AsText(JToken token) {
       if (token == null || token.Type == JTokenType.Null || (token.Type == JTokenType.Array || token.Type == JTokenType.Object))
-        return (string) null;
+        return null;
       return token.ToString();
     }
     public sealed class ParseResult {

@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Helpers {
     /// </summary>
     public static Dictionary<string, string> ParseHostPatterns(
       string configuredPatterns) {
-      Dictionary<string, string> patterns = new Dictionary<string, string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+      Dictionary<string, string> patterns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       if (string.IsNullOrWhiteSpace(configuredPatterns))
         return patterns;
       foreach (string triple in configuredPatterns.Split(";,".ToCharArray())) {
@@ -87,7 +87,7 @@ namespace IncidentReporter.DAL.Helpers {
       int dotIndex = label.IndexOf('.');
       if (dotIndex > 0)
         label = label.Substring(0, dotIndex);
-      if (label.Length == 0 || label[0] == '-' || (label[label.Length - 1] == '-' || !label.All<char>((Func<char, bool>) (c => char.IsLetterOrDigit(c) || c == '-'))))
+      if (label.Length == 0 || label[0] == '-' || (label[label.Length - 1] == '-' || !label.All<char>(c => char.IsLetterOrDigit(c) || c == '-')))
         return string.Empty;
       return label;
     }
@@ -101,9 +101,9 @@ namespace IncidentReporter.DAL.Helpers {
       // The outcome compares exact strings, so a rewrite that produces an identical URL is logged
       // as "unchanged". A missing or non-positive organisation id prints "NONE".
       string outcome = string.Equals(configuredUrl, result, StringComparison.Ordinal) ? "unchanged" : "rewritten";
-      string organisation = organisationId.HasValue && organisationId.Value > 0L ? organisationId.Value.ToString((IFormatProvider) CultureInfo.InvariantCulture) : "NONE";
+      string organisation = organisationId.HasValue && organisationId.Value > 0L ? organisationId.Value.ToString(CultureInfo.InvariantCulture) : "NONE";
       string sub = string.IsNullOrWhiteSpace(subDomain) ? "-" : subDomain;
-      return string.Format((IFormatProvider) CultureInfo.InvariantCulture, "PortalLink {0} key={1} org={2} sub={3} {4} | {5} -> {6}", (object) source, (object) configKey, (object) organisation, (object) sub, (object) outcome, (object) configuredUrl, (object) result);
+      return string.Format(CultureInfo.InvariantCulture, "PortalLink {0} key={1} org={2} sub={3} {4} | {5} -> {6}", source, configKey, organisation, sub, outcome, configuredUrl, result);
     }
   }
 }

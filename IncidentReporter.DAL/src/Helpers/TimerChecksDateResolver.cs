@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Helpers {
       out DateTime resolvedDateTime,
       out string error) {
       resolvedDateTime = new DateTime();
-      error = (string) null;
+      error = null;
       if (checks == null || checks.Type == JTokenType.Null) {
         error = "Checks payload is missing.";
         return false;
@@ -30,7 +30,7 @@ namespace IncidentReporter.DAL.Helpers {
       }
       string[] parts = dateSourceKey.Split('|');
       string dateCheckId = parts[0].Trim();
-      string timeCheckId = parts.Length > 1 ? parts[1].Trim() : (string) null;
+      string timeCheckId = parts.Length > 1 ? parts[1].Trim() : null;
       // More than one '|' is rejected. An empty time part after '|' means date only.
       if (parts.Length > 2 || string.IsNullOrWhiteSpace(dateCheckId)) {
         error = "Date source key must be dateCheckId or dateCheckId|timeCheckId.";
@@ -61,40 +61,40 @@ namespace IncidentReporter.DAL.Helpers {
     }
     private static JToken FindCheck(JToken checks, string checkId) {
       if (!(checks["Sections"] is JArray sections))
-        return (JToken) null;
+        return null;
       foreach (JToken section in sections) {
         if (section != null && section.Type == JTokenType.Object && section["Checks"] is JArray sectionChecks) {
           // Only top-level sections are searched, and the first check whose Id matches, ignoring
           // case, wins.
-          JToken match = sectionChecks.FirstOrDefault<JToken>((Func<JToken, bool>) (check => check != null && check.Type == JTokenType.Object && string.Equals(check["Id"]?.ToString(), checkId, StringComparison.OrdinalIgnoreCase)));
+          JToken match = sectionChecks.FirstOrDefault<JToken>(check => check != null && check.Type == JTokenType.Object && string.Equals(check["Id"]?.ToString(), checkId, StringComparison.OrdinalIgnoreCase));
           if (match != null)
             return match;
         }
       }
-      return (JToken) null;
+      return null;
     }
     private static string ReadValue(JToken check) {
       JToken value = check?["Value"];
       if (value != null && value.Type != JTokenType.Null)
-        return Convert.ToString((object) value, (IFormatProvider) CultureInfo.InvariantCulture);
-      return (string) null;
+        return Convert.ToString(value, CultureInfo.InvariantCulture);
+      return null;
     }
     private static bool TryParseDate(string value, out DateTime parsed) {
       parsed = new DateTime();
       // Invariant culture is tried first, then the current culture, so the result of the fallback
       // depends on the server's locale.
-      return !string.IsNullOrWhiteSpace(value) && (DateTime.TryParse(value, (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.RoundtripKind, out parsed) || DateTime.TryParse(value, (IFormatProvider) CultureInfo.CurrentCulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.RoundtripKind, out parsed));
+      return !string.IsNullOrWhiteSpace(value) && (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.RoundtripKind, out parsed) || DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.RoundtripKind, out parsed));
     }
     private static bool TryParseTime(string value, out TimeSpan parsed) {
       parsed = new TimeSpan();
       DateTime dateTime;
       // A value containing ':' is parsed as a clock time, so "14:30" or "2:30 PM" both work.
       // Otherwise the value must be a TimeSpan from 0 up to, but not including, one day.
-      if (value != null && ((IEnumerable<char>) value).Contains<char>(':') && DateTime.TryParse(value, (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dateTime)) {
+      if (value != null && value.Contains<char>(':') && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dateTime)) {
         parsed = dateTime.TimeOfDay;
         return true;
       }
-      return TimeSpan.TryParse(value, (IFormatProvider) CultureInfo.InvariantCulture, out parsed) && parsed >= TimeSpan.Zero && parsed < TimeSpan.FromDays(1.0);
+      return TimeSpan.TryParse(value, CultureInfo.InvariantCulture, out parsed) && parsed >= TimeSpan.Zero && parsed < TimeSpan.FromDays(1.0);
     }
   }
 }
