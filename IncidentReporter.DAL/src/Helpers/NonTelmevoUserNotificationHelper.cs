@@ -32,7 +32,7 @@ namespace IncidentReporter.DAL.Helpers {
     /// A missing or null payload key is not an error and gives an empty result. The first failing
     /// entry stops the parse and only its error is returned.
     /// </summary>
-    public static ParseResult Parse(JToken checks, int maxEntries = 10) {
+    public static ParseResult Parse(JToken checks, int maxEntries = DefaultMaxEntries) {
       ParseResult result = new ParseResult();
       JToken token = (checks as JObject)?[NonTelmevoUserNotificationHelper.PayloadKey];
       if (token == null || token.Type == JTokenType.Null)
@@ -179,7 +179,7 @@ namespace IncidentReporter.DAL.Helpers {
       HashSet<string> allowedEmails = new HashSet<string>(sectionValues.Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.NormaliseEmail)).Where<string>(v => v != null));
       // Phone answers keep digits only and must have at least 6 of them, so short numeric answers
       // such as counts cannot count as a phone match.
-      List<string> allowedNumbers = sectionValues.Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.DigitsOnly)).Where<string>(v => v.Length >= 6).Distinct<string>().ToList<string>();
+      List<string> allowedNumbers = sectionValues.Select<string, string>(new Func<string, string>(NonTelmevoUserNotificationHelper.DigitsOnly)).Where<string>(v => v.Length >= MinPhoneDigits).Distinct<string>().ToList<string>();
       HashSet<string> seen = new HashSet<string>();
       // A negative cap is treated as 0, which drops every recipient that would otherwise be kept.
       int cap = Math.Max(maxRecipients, 0);
@@ -249,12 +249,12 @@ namespace IncidentReporter.DAL.Helpers {
       if (atIndex >= 0) {
         string local = trimmed.Substring(0, atIndex);
         // A local part of 2 or fewer characters is shown whole before the "***".
-        return (local.Length <= 2 ? local : local.Substring(0, 2)) + "***" + trimmed.Substring(atIndex);
+        return (local.Length <= MaskPrefixLength ? local : local.Substring(0, MaskPrefixLength)) + "***" + trimmed.Substring(atIndex);
       }
       string digits = NonTelmevoUserNotificationHelper.DigitsOnly(trimmed);
-      if (digits.Length <= 6)
+      if (digits.Length <= MaskVisibleDigits)
         return new string('*', digits.Length);
-      return digits.Substring(0, 2) + new string('*', digits.Length - 6) + digits.Substring(digits.Length - 4);
+      return digits.Substring(0, MaskPrefixLength) + new string('*', digits.Length - MaskVisibleDigits) + digits.Substring(digits.Length - MaskSuffixLength);
     }
     public static string NormaliseChannel(string channel) {
       if (string.IsNullOrWhiteSpace(channel))
@@ -290,7 +290,7 @@ namespace IncidentReporter.DAL.Helpers {
       string digits = Regex.Replace(trimmed, "[\\s\\-()]", string.Empty, RegexOptions.None, NonTelmevoUserNotificationHelper.RegexTimeout);
       // The result must have 6 to 15 digits. Values outside that range give null, and such a
       // recipient is then dropped as not in the section.
-      return digits.Length < 6 || digits.Length > 15 || !digits.All<char>(new Func<char, bool>(char.IsDigit)) ? null : digits;
+      return digits.Length < MinPhoneDigits || digits.Length > MaxPhoneDigits || !digits.All<char>(new Func<char, bool>(char.IsDigit)) ? null : digits;
     }
     private static string DigitsOnly(string value) {
       if (string.IsNullOrEmpty(value))
