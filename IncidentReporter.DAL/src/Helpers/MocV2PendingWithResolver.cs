@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IncidentReporter.DAL.Models;
+using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -68,7 +69,7 @@ namespace IncidentReporter.DAL.Helpers
 
         private static bool IsRunningApproval(MocV2PendingRecordDbo record, MocV2PendingRuleDbo rule)
         {
-            return rule.ApprovalMode != 0
+            return rule.ApprovalMode != (int)ApprovalMode.None
                 && (IsInState(record, rule.FromState, rule.FromStateTypeId)
                     || IsInState(record, rule.IntermediateState, rule.IntermediateStateTypeId));
         }
@@ -123,7 +124,7 @@ namespace IncidentReporter.DAL.Helpers
             List<int> approved,
             MocV2PendingActorsDbo pending)
         {
-            if (rule.ActorType == 1 && rule.RoleId != null)
+            if (rule.ActorType == (int)ActorType.Role && rule.RoleId != null)
             {
                 pending.Roles.Add(new MocV2PendingRoleDbo
                 {
@@ -145,20 +146,20 @@ namespace IncidentReporter.DAL.Helpers
 
         private static IEnumerable<int> GetRuleUsers(MocV2PendingRecordDbo record, MocV2PendingRuleDbo rule)
         {
-            if (rule.ActorType == 2 && rule.UserId != null)
+            if (rule.ActorType == (int)ActorType.User && rule.UserId != null)
             {
                 return new[] { rule.UserId.Value };
             }
 
             // Static actors resolve only the Creator key, compared case-insensitively. Any other
             // static key, or a record with no initiator, yields no one.
-            if (rule.ActorType == 4 && IsSame(rule.StaticActorKey, CreatorActorKey)
+            if (rule.ActorType == (int)ActorType.StaticActor && IsSame(rule.StaticActorKey, CreatorActorKey)
                 && record.InitiatorUserId != null)
             {
                 return new[] { record.InitiatorUserId.Value };
             }
 
-            return rule.ActorType == 3 && !string.IsNullOrWhiteSpace(rule.DynamicActorKey)
+            return rule.ActorType == (int)ActorType.DynamicActor && !string.IsNullOrWhiteSpace(rule.DynamicActorKey)
                 ? ActorFieldUsersHelper.GetUserIds(ParseObject(record.Checks), rule.DynamicActorKey)
                 : Enumerable.Empty<int>();
         }

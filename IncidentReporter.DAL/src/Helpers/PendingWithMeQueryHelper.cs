@@ -1,4 +1,5 @@
 using Dapper;
+using IncidentReporter.DAL.Models.DTOs.EntityStateWorkflow;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -158,10 +159,10 @@ namespace IncidentReporter.DAL.Helpers
                 OrgId = orgId,
                 ModuleId = moduleId,
                 CurrentUserId = currentUserId,
-                ActorTypeRole = 1,
-                ActorTypeUser = 2,
-                ActorTypeDynamic = 3,
-                ActorTypeStatic = 4
+                ActorTypeRole = (int)ActorType.Role,
+                ActorTypeUser = (int)ActorType.User,
+                ActorTypeDynamic = (int)ActorType.DynamicActor,
+                ActorTypeStatic = (int)ActorType.StaticActor
             }).ToList();
         }
     }
