@@ -18,12 +18,12 @@ namespace IncidentReporter.DAL.Helpers {
       Dictionary<string, string> patterns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       if (string.IsNullOrWhiteSpace(configuredPatterns))
         return patterns;
-      foreach (string triple in configuredPatterns.Split(";,".ToCharArray())) {
-        if (!string.IsNullOrWhiteSpace(triple)) {
-          int separatorIndex = triple.IndexOf('=');
+      foreach (string item in configuredPatterns.Split(";,".ToCharArray())) {
+        if (!string.IsNullOrWhiteSpace(item)) {
+          int separatorIndex = item.IndexOf('=');
           if (separatorIndex > 0) {
-            string host = triple.Substring(0, separatorIndex).Trim().Trim('.');
-            string pattern = triple.Substring(separatorIndex + 1).Trim();
+            string host = item.Substring(0, separatorIndex).Trim().Trim('.');
+            string pattern = item.Substring(separatorIndex + 1).Trim();
             if (host.Length != 0 && pattern.IndexOf(DomainPlaceholder, StringComparison.OrdinalIgnoreCase) >= 0)
               patterns[host] = pattern;
           }

@@ -11,15 +11,15 @@ namespace IncidentReporter.DAL.Helpers
         /// Converts a UTC time to the zone given. An unknown id makes FindSystemTimeZoneById throw,
         /// so the null branch is not reached in practice.
         /// </summary>
-        public static DateTime LocalTime(DateTime localDateTime, string timezone)
+        public static DateTime LocalTime(DateTime utcDateTime, string timezone)
         {
-            var utcTimezone = TimeZoneInfo.FindSystemTimeZoneById(timezone);
+            var targetTimeZone = TimeZoneInfo.FindSystemTimeZoneById(timezone);
             var utc = TimeZoneInfo.Utc;
-            if (utcTimezone != null)
+            if (targetTimeZone != null)
             {
                 // ConvertTime throws if the DateTime Kind is Local, because the source zone is
                 // given as UTC.
-                return TimeZoneInfo.ConvertTime(localDateTime, utc, utcTimezone);
+                return TimeZoneInfo.ConvertTime(utcDateTime, utc, targetTimeZone);
             }
             else
             {

@@ -36,7 +36,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 // Divisions are included only if they have an active site_module_association row
                 // for the "Tickets" module. A division with no such row never appears.
-                StringBuilder q1 = new StringBuilder(@"
+                StringBuilder query = new StringBuilder(@"
                     SELECT d.id as Id, 
                         d.division_name as DivisionName, 
                         d.preferred_emails as PreferredEmails,
@@ -63,19 +63,19 @@ namespace IncidentReporter.DAL.Repositories
                 // organisation is returned.
                 if (divisionIds != null && divisionIds.Count > 0)
                 {
-                    q1.Append(" and d.id IN @divisionIds ");
+                    query.Append(" and d.id IN @divisionIds ");
                 }
 
                 if (siteIds != null && siteIds.Count > 0)
                 {
                     // Rows with site_id -1 are kept regardless of the site filter, alongside rows
                     // for the requested sites.
-                    q1.Append(" and (sma.site_id IN @siteIds OR sma.site_id = -1)");
+                    query.Append(" and (sma.site_id IN @siteIds OR sma.site_id = -1)");
                 }
 
                 // The join can produce one row per site association. Grouping by d.id leaves one
                 // row per division.
-                q1.Append(" group by d.id order by d.division_name asc ");
+                query.Append(" group by d.id order by d.division_name asc ");
 
                 // Dapper expands list parameters used with IN into one parameter per element.
                 // Lists that the query text does not reference are ignored.
@@ -88,7 +88,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 _isOpened = OpenConnection();
-                return _conn.Query<DivisionDBO>(q1.ToString(), parms).ToList();
+                return _conn.Query<DivisionDBO>(query.ToString(), parms).ToList();
             }
             finally
             {
@@ -106,7 +106,7 @@ namespace IncidentReporter.DAL.Repositories
             bool _isOpened = false;
             try
             {
-                var q1 = @"SELECT id FROM organisation_divisions 
+                var query = @"SELECT id FROM organisation_divisions 
                         WHERE organisation_id = @OrgId AND status = @Status";
                 var parms = new
                 {
@@ -114,7 +114,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 _isOpened = OpenConnection();
-                return _conn.Query<int>(q1, parms).ToList();
+                return _conn.Query<int>(query, parms).ToList();
             }
             finally
             {
@@ -132,7 +132,7 @@ namespace IncidentReporter.DAL.Repositories
             bool _isOpened = false;
             try
             {
-                StringBuilder q1 = new StringBuilder(@"
+                StringBuilder query = new StringBuilder(@"
                     SELECT d.id AS Id, 
                         d.division_name AS DivisionName, 
                         d.preferred_emails AS PreferredEmails,                                                          
@@ -157,15 +157,15 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (divisionIds != null && divisionIds.Count > 0)
                 {
-                    q1.Append(" AND d.id IN @divisionIds ");
+                    query.Append(" AND d.id IN @divisionIds ");
                 }
                 if (siteIds != null && siteIds.Count > 0)
                 {
                     // Rows with site_id -1 are kept regardless of the site filter, as in the other
                     // site filters in this class.
-                    q1.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
+                    query.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
                 }
-                q1.Append(" GROUP BY d.id ORDER BY d.division_name ASC ");
+                query.Append(" GROUP BY d.id ORDER BY d.division_name ASC ");
                 var parms = new
                 {
                     orgId = orgId,
@@ -175,7 +175,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 _isOpened = OpenConnection();
-                return (await _conn.QueryAsync<DivisionDBO>(q1.ToString(), parms)).ToList();
+                return (await _conn.QueryAsync<DivisionDBO>(query.ToString(), parms)).ToList();
             }
             finally
             {
@@ -193,7 +193,7 @@ namespace IncidentReporter.DAL.Repositories
             bool _isOpened = false;
             try
             {
-                StringBuilder q1 = new StringBuilder(@"
+                StringBuilder query = new StringBuilder(@"
                     SELECT d.id as Id, 
                         d.division_name as DivisionName
                     FROM organisation_divisions as d   
@@ -206,15 +206,15 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (divisionIds != null && divisionIds.Count > 0)
                 {
-                    q1.Append(" and d.id IN @divisionIds");
+                    query.Append(" and d.id IN @divisionIds");
                 }
 
                 if (siteIds != null && siteIds.Count > 0)
                 {
-                    q1.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
+                    query.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
                 }
 
-                q1.Append(" group by d.id order by d.division_name asc");
+                query.Append(" group by d.id order by d.division_name asc");
                 var parms = new
                 {
                     orgId = orgId,
@@ -224,7 +224,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 _isOpened = OpenConnection();
-                return (await _conn.QueryAsync<DivisionsDataDBO>(q1.ToString(), parms).ConfigureAwait(false)).ToList();
+                return (await _conn.QueryAsync<DivisionsDataDBO>(query.ToString(), parms).ConfigureAwait(false)).ToList();
             }
             finally
             {
@@ -3069,7 +3069,7 @@ namespace IncidentReporter.DAL.Repositories
             bool _isOpened = false;
             try
             {
-                StringBuilder q1 = new StringBuilder(@"
+                StringBuilder query = new StringBuilder(@"
                     SELECT d.id as Id, 
                         d.division_name as DivisionName,
                         d.created_at as CreatedOn,
@@ -3090,26 +3090,26 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (divisionIds != null && divisionIds.Count > 0)
                 {
-                    q1.Append(" and d.id IN @divisionIds ");
+                    query.Append(" and d.id IN @divisionIds ");
                 }
                 if (siteIds != null && siteIds.Count > 0)
                 {
-                    q1.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
+                    query.Append(" AND (sma.site_id IN @siteIds OR sma.site_id = -1)");
                 }
 
                 // Access clauses are appended only when both userId and mimetoModuleId are positive.
                 // The site-association clause is added only when no site filter was given.
                 if (userId.HasValue && userId.Value > 0 && mimetoModuleId.HasValue && mimetoModuleId.Value > 0)
                 {
-                    q1.Append(DAL.Helpers.UserAccessSqlHelper.BuildModuleTypeAccessClause("d.id", "@MimetoModuleId", "@Status", "@orgId"));
+                    query.Append(DAL.Helpers.UserAccessSqlHelper.BuildModuleTypeAccessClause("d.id", "@MimetoModuleId", "@Status", "@orgId"));
 
                     if (siteIds == null || !siteIds.Any())
                     {
-                        q1.Append(DAL.Helpers.UserAccessSqlHelper.BuildSiteAssociationExistsClause("d.id", "@MimetoModuleId", "@Status", "@orgId"));
+                        query.Append(DAL.Helpers.UserAccessSqlHelper.BuildSiteAssociationExistsClause("d.id", "@MimetoModuleId", "@Status", "@orgId"));
                     }
                 }
 
-                q1.Append(" group by d.id order by d.division_name asc ");
+                query.Append(" group by d.id order by d.division_name asc ");
                 var parms = new
                 {
                     orgId = orgId,
@@ -3121,7 +3121,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 _isOpened = OpenConnection();
-                return (await _conn.QueryAsync<DivisionDBO>(q1.ToString(), parms).ConfigureAwait(false)).ToList();
+                return (await _conn.QueryAsync<DivisionDBO>(query.ToString(), parms).ConfigureAwait(false)).ToList();
             }
             finally
             {

@@ -146,27 +146,27 @@ namespace IncidentReporter.DAL.Repositories
                 // so it does not escape the organisation and status conditions before it.
                 if (!string.IsNullOrWhiteSpace(notificationFilter.SearchTerm))
                 {
-                    var searchquery = string.Empty;
-                    var searchquery1 = string.Empty;
-                    var searchquery2 = string.Empty;
-                    var searchquery3 = string.Empty;
-                    var searchquery4 = string.Empty;
-                    var searchquery5 = string.Empty;
-                    var searchquery6 = string.Empty;
-                    var searchquery7 = string.Empty;
+                    var createdOnSearch = string.Empty;
+                    var statusSearch = string.Empty;
+                    var descriptionSearch = string.Empty;
+                    var typeSearch = string.Empty;
+                    var fileUrlSearch = string.Empty;
+                    var linkUrlSearch = string.Empty;
+                    var searchClause = string.Empty;
+                    var scheduleTimeSearch = string.Empty;
                     query.Append(" AND ");
-                    searchquery2 = "no.description LIKE @SearchTerm";
-                    searchquery3 = "OR no.notification_type LIKE @SearchTerm";
+                    descriptionSearch = "no.description LIKE @SearchTerm";
+                    typeSearch = "OR no.notification_type LIKE @SearchTerm";
                     // Dates are matched as text in the form day-abbreviated month-year plus
                     // 12-hour time, so a user can search a date the way the grid shows it rather
                     // than the stored value.
-                    searchquery = " OR date_format(no.created,'%d-%b-%Y %r') LIKE @SearchTerm";
-                    searchquery1 = "OR no.notification_status LIKE @SearchTerm";
-                    searchquery4 = "OR no.file_url LIKE @SearchTerm";
-                    searchquery5 = "OR no.link_url LIKE @SearchTerm";
-                    searchquery7 = " OR date_format(no.schedule_time,'%d-%b-%Y %r') LIKE @SearchTerm";
-                    searchquery6 = "(" + searchquery2 + " " + searchquery3 + " " + searchquery + " " + searchquery1 + " " + searchquery4 + " " + searchquery5 + searchquery7 + ")";
-                    query.Append(searchquery6);
+                    createdOnSearch = " OR date_format(no.created,'%d-%b-%Y %r') LIKE @SearchTerm";
+                    statusSearch = "OR no.notification_status LIKE @SearchTerm";
+                    fileUrlSearch = "OR no.file_url LIKE @SearchTerm";
+                    linkUrlSearch = "OR no.link_url LIKE @SearchTerm";
+                    scheduleTimeSearch = " OR date_format(no.schedule_time,'%d-%b-%Y %r') LIKE @SearchTerm";
+                    searchClause = "(" + descriptionSearch + " " + typeSearch + " " + createdOnSearch + " " + statusSearch + " " + fileUrlSearch + " " + linkUrlSearch + scheduleTimeSearch + ")";
+                    query.Append(searchClause);
                 }
                 // SortingColumn and SortingOrder are read by the same index, so SortingColumn must
                 // have at least as many entries as SortingOrder. When no sorting is given, the

@@ -387,7 +387,7 @@ namespace IncidentReporter.DAL.Repositories
         }
         public string GetCategoryName(int orgId, int categoryId)
         {
-            var params0 = new { OrgId = orgId, CategoryId = categoryId };
+            var parms = new { OrgId = orgId, CategoryId = categoryId };
 
             // This is synchronous and runs on the connection as it is. It returns null when the
             // category is missing, inactive, or belongs to another organisation.
@@ -396,18 +396,18 @@ namespace IncidentReporter.DAL.Repositories
                                   FROM safety_kaizen_categories
                                  WHERE organisation_id = @OrgId
                                    AND id              = @CategoryId
-                                   AND status          = 1;", params0);
+                                   AND status          = 1;", parms);
         }
         public string GetStatusName(int orgId, int statusId)
         {
-            var params0 = new { OrgId = orgId, StatusId = statusId };
+            var parms = new { OrgId = orgId, StatusId = statusId };
 
             return _conn.QueryFirstOrDefault<string>(@"
                                 SELECT name
                                   FROM safety_kaizen_organisation_statuses
                                  WHERE organisation_id = @OrgId
                                    AND id              = @StatusId
-                                   AND status          = 1;", params0);
+                                   AND status          = 1;", parms);
         }
         public async Task<int> CreateSafetyKaizenRequest(
             SafetyKaizenRequestDBO dto,
@@ -1506,13 +1506,13 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var params0 = new { OrgId = orgId, SafetyKaizenCategoryId = safetyKaizenCategoryId, InactiveStatus = RecordStatus.Inactive };
+                var parms = new { OrgId = orgId, SafetyKaizenCategoryId = safetyKaizenCategoryId, InactiveStatus = RecordStatus.Inactive };
 
                 isOpened = OpenConnection();
 
                 var ans = await _conn.ExecuteAsync(@"UPDATE safety_kaizen_categories 
                          SET status = @InactiveStatus
-                         WHERE id = @SafetyKaizenCategoryId AND organisation_id = @OrgId", params0);
+                         WHERE id = @SafetyKaizenCategoryId AND organisation_id = @OrgId", parms);
                 return ans > 0;
             }
             finally
@@ -1580,7 +1580,7 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var params0 = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenCategoryId = safetyKaizenCategoryId, UpdatedOn = DateTime.UtcNow, ModuleName = "Safety Kaizen" };
+                var parms = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenCategoryId = safetyKaizenCategoryId, UpdatedOn = DateTime.UtcNow, ModuleName = "Safety Kaizen" };
 
                 // Categories are found only through the module row named "Safety Kaizen". The
                 // result is false when the category had no links.
@@ -1589,7 +1589,7 @@ namespace IncidentReporter.DAL.Repositories
                             updated_on = @UpdatedOn
                     WHERE module_type_id = @SafetyKaizenCategoryId
                         AND module_id = (SELECT id FROM mimeto_modules 
-                        WHERE name = @ModuleName LIMIT 1)", params0).ConfigureAwait(false);
+                        WHERE name = @ModuleName LIMIT 1)", parms).ConfigureAwait(false);
                 return ans > 0;
             }
             finally
@@ -1607,11 +1607,11 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var params0 = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenId = safetyKaizenId };
+                var parms = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenId = safetyKaizenId };
 
                 var ans = await _conn.ExecuteAsync(@"UPDATE safety_kaizen_approvers
                                 SET status = @InactiveStatus 
-                                WHERE safety_kaizen_id = @SafetyKaizenId", params0);
+                                WHERE safety_kaizen_id = @SafetyKaizenId", parms);
                 return ans > 0;
             }
             finally
@@ -1625,12 +1625,12 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var params0 = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenId = safetyKaizenId };
+                var parms = new { InactiveStatus = RecordStatus.Inactive, SafetyKaizenId = safetyKaizenId };
 
                 var sql = @"UPDATE safety_kaizen_checks
                                 SET status = @InactiveStatus 
                                 WHERE safety_kaizen_id = @SafetyKaizenId";
-                var ans = await _conn.ExecuteAsync(sql, params0);
+                var ans = await _conn.ExecuteAsync(sql, parms);
                 return ans > 0;
             }
             finally
