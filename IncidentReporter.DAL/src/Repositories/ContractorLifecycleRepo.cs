@@ -988,8 +988,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
 
-                var result = await _conn.QueryFirstOrDefaultAsync<ContractorLifecycleChecksDbo>(query, queryParams).ConfigureAwait(false);
-                return result;
+                return await _conn.QueryFirstOrDefaultAsync<ContractorLifecycleChecksDbo>(query, queryParams).ConfigureAwait(false);
             }
             finally
             {
@@ -1017,8 +1016,7 @@ namespace IncidentReporter.DAL.Repositories
                     ContractorLifecycleId = contractorLifecycleId,
                     Status = RecordStatus.Active
                 };
-                var result = await _conn.QueryFirstOrDefaultAsync<string>(query, queryParams).ConfigureAwait(false);
-                return result;
+                return await _conn.QueryFirstOrDefaultAsync<string>(query, queryParams).ConfigureAwait(false);
             }
             finally
             {

@@ -347,8 +347,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     integrationId = integrationId,
                 };
-                var count = _conn.ExecuteScalar<int>(SQL, parameters);
-                return count;
+                return _conn.ExecuteScalar<int>(SQL, parameters);
             }
             finally
             {

@@ -929,8 +929,7 @@ namespace IncidentReporter.DAL.Repositories
                          WHERE id = @CategoryId 
                          AND organisation_id = @OrganisationId 
                          AND status = @Status";
-                var result = await _conn.QueryFirstOrDefaultAsync<string>(selectQuery, parameters);
-                return result;
+                return await _conn.QueryFirstOrDefaultAsync<string>(selectQuery, parameters);
             }
             finally
             {

@@ -2257,8 +2257,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                var result = _conn.Query<PPEIssuedItemDetailsDTO>(PpeItemsSelectQuery, param).ToList();
-                return result;
+                return _conn.Query<PPEIssuedItemDetailsDTO>(PpeItemsSelectQuery, param).ToList();
             }
             finally
             {

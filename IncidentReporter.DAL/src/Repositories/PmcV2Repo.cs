@@ -125,8 +125,7 @@ namespace IncidentReporter.DAL.Repositories
                          @CreatedBy, @ModifiedBy, @Status);
                     SELECT LAST_INSERT_ID();";
 
-                var insertedRows = await _conn.ExecuteScalarAsync<int>(query, pmc, tx).ConfigureAwait(false);
-                return insertedRows;
+                return await _conn.ExecuteScalarAsync<int>(query, pmc, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -161,8 +160,7 @@ namespace IncidentReporter.DAL.Repositories
                       AND id = @Id
                       AND status = @Status;";
 
-                var updatedRows = await _conn.ExecuteAsync(query, pmc, tx).ConfigureAwait(false);
-                return updatedRows;
+                return await _conn.ExecuteAsync(query, pmc, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -191,8 +189,7 @@ namespace IncidentReporter.DAL.Repositories
                         (@PmcId, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks,
                          @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status, @TransitionHistory);";
 
-                var insertedRows = await _conn.ExecuteAsync(query, pmcChecks, tx).ConfigureAwait(false);
-                return insertedRows;
+                return await _conn.ExecuteAsync(query, pmcChecks, tx).ConfigureAwait(false);
             }
             finally
             {

@@ -301,8 +301,7 @@ namespace IncidentReporter.DAL.Repositories {
                 if (tx == null) {
                     isOpened = OpenConnection();
                 }
-                var result = await _conn.ExecuteAsync(query, ppeItemsChecks, tx).ConfigureAwait(false);
-                return result;
+                return await _conn.ExecuteAsync(query, ppeItemsChecks, tx).ConfigureAwait(false);
             }
             finally {
                 if (tx == null) {

@@ -143,8 +143,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // LAST_INSERT_ID is read in the same command on the same connection, so it returns
                 // the id of this insert even when other sessions are inserting at the same time.
-                var id = await _conn.ExecuteScalarAsync<int>(query, maintenance, tx).ConfigureAwait(false);
-                return id;
+                return await _conn.ExecuteScalarAsync<int>(query, maintenance, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -180,8 +179,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Returns the number of affected rows. Zero means there was no active record with
                 // that id in that organisation, because inactive records are not updated.
-                var result = await _conn.ExecuteAsync(query, maintenance, tx).ConfigureAwait(false);
-                return result;
+                return await _conn.ExecuteAsync(query, maintenance, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -253,8 +251,7 @@ namespace IncidentReporter.DAL.Repositories
                 parameters.Add("@MaintenanceId", maintenanceId);
 
                 isOpened = OpenConnection();
-                var result = await _conn.QueryFirstOrDefaultAsync<BasePreventiveMaintenanceResponseDto>(queryBuilder.ToString(), parameters).ConfigureAwait(false);
-                return result;
+                return await _conn.QueryFirstOrDefaultAsync<BasePreventiveMaintenanceResponseDto>(queryBuilder.ToString(), parameters).ConfigureAwait(false);
             }
             finally
             {
@@ -281,8 +278,7 @@ namespace IncidentReporter.DAL.Repositories
                          @CreatedBy, @ModifiedBy, @Status);
                     SELECT LAST_INSERT_ID();";
 
-                var id = await _conn.ExecuteScalarAsync<int>(query, checks, tx).ConfigureAwait(false);
-                return id;
+                return await _conn.ExecuteScalarAsync<int>(query, checks, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -316,8 +312,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // The checks row is found by maintenance id, not by its own id. If several active
                 // rows exist for one maintenance record, all of them are overwritten.
-                var result = await _conn.ExecuteAsync(query, checks, tx).ConfigureAwait(false);
-                return result;
+                return await _conn.ExecuteAsync(query, checks, tx).ConfigureAwait(false);
             }
             finally
             {
@@ -858,8 +853,7 @@ namespace IncidentReporter.DAL.Repositories
                 }
 
                 isOpened = OpenConnection();
-                var result = await _conn.ExecuteScalarAsync<int>(queryBuilder.ToString(), parameters).ConfigureAwait(false);
-                return result;
+                return await _conn.ExecuteScalarAsync<int>(queryBuilder.ToString(), parameters).ConfigureAwait(false);
             }
             finally
             {

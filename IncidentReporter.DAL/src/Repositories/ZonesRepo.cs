@@ -429,8 +429,7 @@ namespace IncidentReporter.DAL.Repositories
 
             zone.Status = RecordStatus.Active;
 
-            var result = await _conn.ExecuteScalarAsync<int>(insertZone, zone, transaction).ConfigureAwait(false);
-            return result;
+            return await _conn.ExecuteScalarAsync<int>(insertZone, zone, transaction).ConfigureAwait(false);
         }
 
         /// <summary>
