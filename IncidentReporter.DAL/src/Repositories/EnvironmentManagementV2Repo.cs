@@ -320,11 +320,9 @@ namespace IncidentReporter.DAL.Repositories
                       AND status = @Status
                     LIMIT 1;";
 
-                EnvironmentManagementV2Dbo result = await _conn.QueryFirstOrDefaultAsync<EnvironmentManagementV2Dbo>(
+                return await _conn.QueryFirstOrDefaultAsync<EnvironmentManagementV2Dbo>(
                     query,
                     new { OrgId = orgId, EnvironmentManagementId = environmentManagementId, Status = RecordStatus.Active }).ConfigureAwait(false);
-
-                return result;
             }
             finally
             {
@@ -437,12 +435,10 @@ namespace IncidentReporter.DAL.Repositories
                     ORDER BY id DESC
                     LIMIT 1;";
 
-                EnvironmentManagementChecksV2Dbo result = await _conn.QueryFirstOrDefaultAsync<EnvironmentManagementChecksV2Dbo>(
+                return await _conn.QueryFirstOrDefaultAsync<EnvironmentManagementChecksV2Dbo>(
                     query,
                     new { OrgId = orgId, EnvironmentManagementId = environmentManagementId, Status = RecordStatus.Active })
                     .ConfigureAwait(false);
-
-                return result;
             }
             finally
             {
@@ -827,12 +823,10 @@ namespace IncidentReporter.DAL.Repositories
                       AND status = @Status
                     LIMIT 1;";
 
-                EntityWorkflowDimensionsDto result = await _conn.QueryFirstOrDefaultAsync<EntityWorkflowDimensionsDto>(
+                return await _conn.QueryFirstOrDefaultAsync<EntityWorkflowDimensionsDto>(
                     query,
                     new { OrgId = orgId, EnvironmentManagementId = environmentManagementId, Status = RecordStatus.Active })
                     .ConfigureAwait(false);
-
-                return result;
             }
             finally
             {

@@ -427,9 +427,8 @@ namespace IncidentReporter.DAL.Repositories {
             var parameters = new { OrgId = orgId, PpeItemsId = ppeItemsId, Status = Models.RecordStatus.Active };
             try {
                 isOpened = OpenConnection();
-                var result = await _conn.QueryFirstOrDefaultAsync<Models.PpeItemsDbo>(query, parameters)
+                return await _conn.QueryFirstOrDefaultAsync<Models.PpeItemsDbo>(query, parameters)
                     .ConfigureAwait(false);
-                return result;
             }
             finally {
                 CloseConnection(isOpened);

@@ -932,10 +932,8 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
 
-                var data = await _conn.QueryFirstOrDefaultAsync<string>(query, parameters)
+                return await _conn.QueryFirstOrDefaultAsync<string>(query, parameters)
                 .ConfigureAwait(false);
-
-                return data;
             }
             finally
             {

@@ -62,7 +62,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 // Returns null when the id does not exist or the section is inactive.
-                SectionDetailsDbo result = await _conn.QueryFirstOrDefaultAsync<SectionDetailsDbo>(
+                return await _conn.QueryFirstOrDefaultAsync<SectionDetailsDbo>(
                     @"SELECT id as Id, name as Name, description as Description, 
                                        organisation_id as OrganisationId, created_by as CreatedBy, 
                                        modified_by as ModifiedBy, created_on as CreatedOn, 
@@ -70,7 +70,6 @@ namespace IncidentReporter.DAL.Repositories
                                        FROM organisation_sections WHERE id = @SectionId 
                                        AND status = @Status",
                     new { SectionId = sectionId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
-                return result;
             }
             finally
             {

@@ -158,9 +158,8 @@ namespace IncidentReporter.DAL.Repositories
                                        LEFT JOIN users um ON z.modified_by = um.id
                                        WHERE z.id = @ZoneId 
                                        AND z.status = @Status";
-                var result = await _conn.QueryFirstOrDefaultAsync<ZoneDetailsDbo>(query,
+                return await _conn.QueryFirstOrDefaultAsync<ZoneDetailsDbo>(query,
                     new { ZoneId = zoneId, Status = 1 }).ConfigureAwait(false);
-                return result;
             }
             finally
             {
