@@ -276,7 +276,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrganisationId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
                 const string query = @"SELECT id 

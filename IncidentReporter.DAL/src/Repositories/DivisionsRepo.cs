@@ -3051,7 +3051,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     SiteIds = siteIds,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModuleName = "Tickets"
                 };
 
@@ -3458,7 +3458,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     EntityId = entityId,
                     EntityType = entityType.ToString(),
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 _isOpened = OpenConnection();

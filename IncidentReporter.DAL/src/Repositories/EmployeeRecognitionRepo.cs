@@ -237,8 +237,8 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     RequestedIds = requestedIds,
-                    DeletedStatus = 0,
-                    ActiveStatus = 1,
+                    DeletedStatus = (int)RecordStatus.Inactive,
+                    ActiveStatus = (int)RecordStatus.Active,
                     ModifiedOn = DateTime.UtcNow,
                     ModifiedBy = modifiedBy
                 }).ConfigureAwait(false);

@@ -233,7 +233,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     HealthTypeId = healthTypeId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModuleName = "Health"
                 };
 
@@ -274,7 +274,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     HealthTypeId = healthTypeId,
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -1905,7 +1905,7 @@ namespace IncidentReporter.DAL.Repositories
                 var p = new
                 {
                     OrgId = orgId,
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     SiteIds = siteIds,
                     LastWeekStart = periods.LastWeekStart,
                     LastWeekEnd = periods.LastWeekEnd,
@@ -2131,7 +2131,7 @@ namespace IncidentReporter.DAL.Repositories
                 var p = new
                 {
                     OrgId = orgId,
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     SiteIds = siteIds,
                     LastMonthStart = periods.LastMonthStart,
                     LastMonthEnd = periods.LastMonthEnd,

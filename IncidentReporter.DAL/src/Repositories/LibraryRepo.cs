@@ -1215,7 +1215,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     EntityId = entityId,
                     EntityType = type.ToString(),   // <-- convert enum to string for SQL
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     Offset = (filter.PageNumber - 1) * filter.PageLimit,
                     PageLimit = filter.PageLimit
                 };
@@ -1284,7 +1284,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 int? exists = _conn.ExecuteScalar<int?>(
                     SQL,
-                    new { DocumentId = documentId, OrgId = organisationId, Status = 1 });
+                    new { DocumentId = documentId, OrgId = organisationId, Status = (int)RecordStatus.Active });
 
                 // ExecuteScalar gives null when no row matches, so HasValue means the active
                 // document exists.
@@ -1311,7 +1311,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 int? exists = _conn.ExecuteScalar<int?>(
                     SQL,
-                    new { CategoryId = categoryId, OrgId = organisationId, Status = 1 });
+                    new { CategoryId = categoryId, OrgId = organisationId, Status = (int)RecordStatus.Active });
 
                 // Null from ExecuteScalar means no active category with this id in the
                 // organisation.
@@ -1409,7 +1409,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 return _conn.QueryFirstOrDefault<LibraryDocumentFileDBO>(
                     sql,
-                    new { DocumentId = documentId, Status = 1 });
+                    new { DocumentId = documentId, Status = (int)RecordStatus.Active });
             }
             finally
             {

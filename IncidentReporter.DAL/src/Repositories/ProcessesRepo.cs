@@ -471,7 +471,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    Status = 1,           // Active status
+                    Status = (int)RecordStatus.Active,           // Active status
                     ProcessIds = processIds // Dapper will convert list to IN (...)
                 };
 

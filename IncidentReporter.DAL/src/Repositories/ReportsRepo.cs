@@ -2074,7 +2074,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var result = _conn.Execute(updateDashboardSql, new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     ModifiedBy = modifiedBy,
                     ModifiedOn = DateTime.UtcNow,
                     DashboardId = dashboardId,
@@ -2091,7 +2091,7 @@ namespace IncidentReporter.DAL.Repositories
                 // Their count is not returned.
                 _conn.Execute(updateChecksSql, new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     ModifiedBy = modifiedBy,
                     ModifiedOn = DateTime.UtcNow,
                     DashboardId = dashboardId,

@@ -363,7 +363,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var parms = new { Status = 1 };
+                var parms = new { Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 var sql = @"
                                 SELECT 
@@ -668,7 +668,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var parms = new { Status = 1 };
+                var parms = new { Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 var sql = @"
                     SELECT 
@@ -754,7 +754,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     SafetyKaizenId = safetyKaizenId,
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
 
@@ -1223,7 +1223,7 @@ namespace IncidentReporter.DAL.Repositories
             bool opened = false;
             try
             {
-                var param = new { StatusId = statusId, OrganisationId = organisationId, Status = 1 };
+                var param = new { StatusId = statusId, OrganisationId = organisationId, Status = (int)RecordStatus.Active };
 
                 opened = OpenConnection();
 
@@ -1252,7 +1252,7 @@ namespace IncidentReporter.DAL.Repositories
             bool opened = false;
             try
             {
-                var param = new { SafetyKaizenId = safetyKaizenId, OrganisationId = organisationId, Status = 1 };
+                var param = new { SafetyKaizenId = safetyKaizenId, OrganisationId = organisationId, Status = (int)RecordStatus.Active };
 
                 opened = OpenConnection();
 
@@ -1308,7 +1308,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // This returns the first active status found at that position for the
                 // organisation, or null if there is none.
-                var param = new { OrganisationId = organisationId, Position = position, Status = 1 };
+                var param = new { OrganisationId = organisationId, Position = position, Status = (int)RecordStatus.Active };
 
                 opened = OpenConnection();
 
@@ -1465,7 +1465,7 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var parms = new { OrgId = orgId, Status = 1 };
+                var parms = new { OrgId = orgId, Status = (int)RecordStatus.Active };
                 opened = OpenConnection();
                 var sql = @"SELECT 
                             id AS Id,
@@ -1785,7 +1785,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     DepartmentId = departmentId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 });
             }
             finally { CloseConnection(opened); }
@@ -1800,7 +1800,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     SafetyKaizenId = safetyKaizenId,
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
 
@@ -2170,7 +2170,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parms = new
                 {
                     OrganisationId = organisationId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CategoryName = categoryName,
                     ExcludeId = excludeCategoryId
                 };

@@ -192,7 +192,7 @@ namespace IncidentReporter.DAL.Repositories
                 LIMIT 1;", new
             {
                 ModuleName = moduleName,
-                Status = 1
+                Status = (int)RecordStatus.Active
             })).ConfigureAwait(false);
 
         public async Task<bool> IsOrgAdminAsync(int userId, int orgId)
@@ -229,7 +229,7 @@ namespace IncidentReporter.DAL.Repositories
                 ORDER BY category, name;", new
             {
                 OrgId = orgId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 Search = search
             })).ConfigureAwait(false);
 
@@ -246,7 +246,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 SkillId = skillId,
                 OrgId = orgId,
-                Status = 1
+                Status = (int)RecordStatus.Active
             })).ConfigureAwait(false);
 
         public async Task<List<SkillDbo>> GetVisibleSkillsAsync(
@@ -268,7 +268,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills",
                 Search = LikePattern(searchText),
                 FilterSites = sites.Count > 0 ? 1 : 0,
@@ -298,7 +298,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills",
                 Search = LikePattern(data.SearchTerm),
                 MatchAllSites = SkillListQueryHelper.MatchesAllSitesText(data.SearchTerm) ? 1 : 0,
@@ -369,7 +369,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills"
             })).ConfigureAwait(false);
 
@@ -391,7 +391,7 @@ namespace IncidentReporter.DAL.Repositories
                 SkillId = skillId,
                 OrgId = orgId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills"
             })).ConfigureAwait(false);
 
@@ -414,7 +414,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills",
                 SkillIds = skillIds.ToList()
             })).ConfigureAwait(false);
@@ -443,7 +443,7 @@ namespace IncidentReporter.DAL.Repositories
                   AND s.id IN @SkillIds;", new
             {
                 OrgId = orgId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills",
                 SkillIds = skillIds.ToList()
             })).ConfigureAwait(false);
@@ -494,7 +494,7 @@ namespace IncidentReporter.DAL.Repositories
                 OrgId = orgId,
                 Name = name,
                 ExcludeId = excludeSkillId,
-                Status = 1
+                Status = (int)RecordStatus.Active
             })).ConfigureAwait(false);
 
             return count > 0;
@@ -640,7 +640,7 @@ namespace IncidentReporter.DAL.Repositories
                 Category = skill.Category,
                 Description = skill.Description,
                 ModifiedBy = skill.ModifiedBy,
-                Status = 1
+                Status = (int)RecordStatus.Active
             }, transaction).ConfigureAwait(false);
 
             return rows > 0;
@@ -843,7 +843,7 @@ namespace IncidentReporter.DAL.Repositories
                 INNER JOIN skills s ON s.id = us.skill_id
                 WHERE us.organisation_id = @OrgId
                   AND us.skill_level_id = @LevelId
-                  AND s.status = @Status;", new { OrgId = orgId, LevelId = levelId, Status = 1 }))
+                  AND s.status = @Status;", new { OrgId = orgId, LevelId = levelId, Status = (int)RecordStatus.Active }))
                 .ConfigureAwait(false);
 
             return count > 0;
@@ -863,7 +863,7 @@ namespace IncidentReporter.DAL.Repositories
                 INNER JOIN skills s ON s.id = us.skill_id
                 WHERE us.organisation_id = @OrgId
                   AND us.skill_level_id = @LevelId
-                  AND s.status <> @Status;", new { LevelId = levelId, OrgId = orgId, Status = 1 }).ConfigureAwait(false);
+                  AND s.status <> @Status;", new { LevelId = levelId, OrgId = orgId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
 
                 // Callers are expected to run IsLevelAssignedToUsersAsync first, since assignments
                 // on active skills are not removed here.
@@ -948,7 +948,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 ModuleId = auditModuleId,
-                Status = 1
+                Status = (int)RecordStatus.Active
             })).ConfigureAwait(false);
 
             return rows.ToList();
@@ -1112,7 +1112,7 @@ namespace IncidentReporter.DAL.Repositories
                   AND us.user_id IN @UserIds;", new
             {
                 OrgId = orgId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 UserIds = userIds.ToList()
             })).ConfigureAwait(false);
 
@@ -1146,7 +1146,7 @@ namespace IncidentReporter.DAL.Repositories
                 OrgId = orgId,
                 TargetUserId = userId,
                 UserId = callerId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillsModule = "Skills"
             })).ConfigureAwait(false);
 
@@ -1196,7 +1196,7 @@ namespace IncidentReporter.DAL.Repositories
                   AND id IN @SkillIds;", new
             {
                 OrgId = orgId,
-                Status = 1,
+                Status = (int)RecordStatus.Active,
                 SkillIds = skillIds.ToList()
             })).ConfigureAwait(false);
 

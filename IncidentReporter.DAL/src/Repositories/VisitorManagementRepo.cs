@@ -436,7 +436,7 @@ namespace IncidentReporter.DAL.Repositories
                   AND status = @Status
                 ORDER BY id DESC
                 LIMIT 1;",
-                new { VisitorUserId = dto.VisitorUserId.Value, Status = 1 }).ConfigureAwait(false);
+                new { VisitorUserId = dto.VisitorUserId.Value, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
 
             if (induction != null)
             {

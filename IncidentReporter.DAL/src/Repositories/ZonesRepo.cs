@@ -159,7 +159,7 @@ namespace IncidentReporter.DAL.Repositories
                                        WHERE z.id = @ZoneId 
                                        AND z.status = @Status";
                 return await _conn.QueryFirstOrDefaultAsync<ZoneDetailsDbo>(query,
-                    new { ZoneId = zoneId, Status = 1 }).ConfigureAwait(false);
+                    new { ZoneId = zoneId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
             }
             finally
             {
@@ -181,7 +181,7 @@ namespace IncidentReporter.DAL.Repositories
                                        AND il.status = @Status";
 
                 var result = await _conn.QueryAsync<ZoneSiteDetailsDbo>(query,
-                    new { ZoneId = zoneId, Status = 1 }).ConfigureAwait(false);
+                    new { ZoneId = zoneId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
                 return result.ToList();
             }
             finally
@@ -211,7 +211,7 @@ namespace IncidentReporter.DAL.Repositories
                                        AND il.status = @Status";
 
                 var result = await _conn.QueryAsync<ZoneSiteDetailsDbo>(sql,
-                    new { ZoneIds = zoneIds, Status = 1 }).ConfigureAwait(false);
+                    new { ZoneIds = zoneIds, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
                 return result.ToList();
             }
             finally
