@@ -301,8 +301,7 @@ namespace IncidentReporter.DAL.Repositories {
                 if (tx == null) {
                     isOpened = OpenConnection();
                 }
-                var result = await _conn.ExecuteAsync(query, ppeItemsChecks, tx).ConfigureAwait(false);
-                return result;
+                return await _conn.ExecuteAsync(query, ppeItemsChecks, tx).ConfigureAwait(false);
             }
             finally {
                 if (tx == null) {
@@ -428,9 +427,8 @@ namespace IncidentReporter.DAL.Repositories {
             var parameters = new { OrgId = orgId, PpeItemsId = ppeItemsId, Status = Models.RecordStatus.Active };
             try {
                 isOpened = OpenConnection();
-                var result = await _conn.QueryFirstOrDefaultAsync<Models.PpeItemsDbo>(query, parameters)
+                return await _conn.QueryFirstOrDefaultAsync<Models.PpeItemsDbo>(query, parameters)
                     .ConfigureAwait(false);
-                return result;
             }
             finally {
                 CloseConnection(isOpened);

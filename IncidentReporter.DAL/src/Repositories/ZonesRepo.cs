@@ -158,9 +158,8 @@ namespace IncidentReporter.DAL.Repositories
                                        LEFT JOIN users um ON z.modified_by = um.id
                                        WHERE z.id = @ZoneId 
                                        AND z.status = @Status";
-                var result = await _conn.QueryFirstOrDefaultAsync<ZoneDetailsDbo>(query,
-                    new { ZoneId = zoneId, Status = 1 }).ConfigureAwait(false);
-                return result;
+                return await _conn.QueryFirstOrDefaultAsync<ZoneDetailsDbo>(query,
+                    new { ZoneId = zoneId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
             }
             finally
             {
@@ -182,7 +181,7 @@ namespace IncidentReporter.DAL.Repositories
                                        AND il.status = @Status";
 
                 var result = await _conn.QueryAsync<ZoneSiteDetailsDbo>(query,
-                    new { ZoneId = zoneId, Status = 1 }).ConfigureAwait(false);
+                    new { ZoneId = zoneId, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
                 return result.ToList();
             }
             finally
@@ -212,7 +211,7 @@ namespace IncidentReporter.DAL.Repositories
                                        AND il.status = @Status";
 
                 var result = await _conn.QueryAsync<ZoneSiteDetailsDbo>(sql,
-                    new { ZoneIds = zoneIds, Status = 1 }).ConfigureAwait(false);
+                    new { ZoneIds = zoneIds, Status = (int)RecordStatus.Active }).ConfigureAwait(false);
                 return result.ToList();
             }
             finally
@@ -429,8 +428,7 @@ namespace IncidentReporter.DAL.Repositories
 
             zone.Status = RecordStatus.Active;
 
-            var result = await _conn.ExecuteScalarAsync<int>(insertZone, zone, transaction).ConfigureAwait(false);
-            return result;
+            return await _conn.ExecuteScalarAsync<int>(insertZone, zone, transaction).ConfigureAwait(false);
         }
 
         /// <summary>
