@@ -46,7 +46,7 @@ namespace IncidentReporter.API.Helpers
         public string Validate(JToken checks, int orgId, IEnumerable<string> allowedEntityTypes,
             out List<NonTelmevoUserNotificationDto> entries)
         {
-            var parsed = NonTelmevoUserNotificationHelper.Parse(checks, ReadLimit(MaxEntriesConfigKey, 10));
+            var parsed = NonTelmevoUserNotificationHelper.Parse(checks, ReadLimit(MaxEntriesConfigKey, NonTelmevoUserNotificationHelper.DefaultMaxEntries));
             entries = parsed.Entries;
 
             // A parse error, or no entries at all, ends validation here. With no entries and no
@@ -112,7 +112,7 @@ namespace IncidentReporter.API.Helpers
                 // One recipient budget is shared across all matching entries, so later entries may
                 // get fewer recipients or none. For example, with a limit of 50 and a first entry
                 // taking 48, the next entry can take at most 2.
-                var remaining = ReadLimit(MaxRecipientsConfigKey, 50);
+                var remaining = ReadLimit(MaxRecipientsConfigKey, NonTelmevoUserNotificationHelper.DefaultMaxRecipients);
                 var orchestratorRequests = new List<NotificationOrchestratorRequestDto>();
 
                 foreach (var entry in matching)
