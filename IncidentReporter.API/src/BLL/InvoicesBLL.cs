@@ -53,7 +53,7 @@ namespace IncidentReporter.API.BLL
                     response.Status = ResponseStatus.Fail;
                     return response;
                 }
-                DataTable invoicesTable = ConvertInvoicesToDataTable(invoices);
+                DataTable final = ConvertInvoicesToDataTable(invoices);
 
                 string orgTimezone = orgRepo.GetTimeZoneByOrgId(_currentUserDetails.OwnedOrgs.FirstOrDefault());
                 DateTime orgTime = TimeConverter.LocalTime(DateTime.UtcNow, orgTimezone);
@@ -66,7 +66,7 @@ namespace IncidentReporter.API.BLL
                 // The relative name is kept for S3 and the response, while the mapped server path
                 // is used only for the local write.
                 string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", fileName));
-                ExcelHelper.WriteDataToCSV(invoicesTable, filePath);
+                ExcelHelper.WriteDataToCSV(final, filePath);
                 AttachmentsHelper.UploadFileToS3(filePath, fileName);
 
                 response.Data = new BaseResponseData()
