@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
     /// the action_trackers row, its one active checks row in action_tracker_checks (checks, action checks, list-page
     /// checks, transition history), its assignees in action_tracker_assignees, its attachments (attachments rows
     /// of the ActionTrackers entity type) and its departments (module_record_associations rows from the tracker to
-    /// the Departments module). Not in the first commit: written from the BLL's calls.
+    /// the Departments module).
     /// </summary>
     public partial class ActionTrackersRepo
     {

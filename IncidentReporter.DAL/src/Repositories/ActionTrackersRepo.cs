@@ -11,8 +11,8 @@ namespace IncidentReporter.DAL.Repositories
     /// Action trackers (module "Action Trackers"): one row per tracker in action_trackers, its answered checks
     /// in action_tracker_checks and its assignees in action_tracker_assignees. A tracker raised from another
     /// module's record keeps that record in module_id/entity_id (and the section/check it was raised from).
-    /// Not in the first commit: written from its callers (this part: the API's record PDFs, workflow
-    /// dimensions and category look-ups; the class and its constructors stand in ModuleCountRepos.cs).
+    /// This part: the reads of the API's record PDFs, workflow dimensions and category look-ups
+    /// (the class and its constructors stand in ModuleCountRepos.cs).
     /// </summary>
     public partial class ActionTrackersRepo
     {

@@ -7,8 +7,8 @@ using IncidentReporter.DAL.Models;
 namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
-    /// Reads that the API and the notification sender call on an incident but that no file of the
-    /// first commit declares; written from those callers.
+    /// Reads that the API and the notification sender call on an incident: its attachments, its
+    /// field staff and the immediate notification details of its division.
     /// </summary>
     public partial class IncidentsRepo : BaseRepo
     {

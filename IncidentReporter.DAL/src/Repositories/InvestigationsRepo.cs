@@ -7,8 +7,8 @@ namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
     /// Investigations (table investigations, checks in investigation_checks): a record's workflow dimensions and
-    /// the records of given categories, as the API's shared look-ups call them. Not in the first commit: written
-    /// from its callers; the members the investigation BLL calls are added as further parts of this class.
+    /// the records of given categories, as the API's shared look-ups call them; the members the investigation BLL
+    /// calls are further parts of this class.
     /// </summary>
     public partial class InvestigationsRepo : ModuleRepoBase
     {
