@@ -17,10 +17,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int UpdateDocumentExtractorJobAsProcessed(int jobId)
         {
-            bool isOpend = false;
+            bool isOpened = false;
             try
             {
-                isOpend = OpenConnection();
+                isOpened = OpenConnection();
 
                 var sql = @"
                     UPDATE batch_attendance_ocr_jobs
@@ -32,7 +32,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isOpend);
+                CloseConnection(isOpened);
             }
         }
 
@@ -42,10 +42,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int DeleteBatchAttendanceOcrJobByBatchId(int batchId)
         {
-            bool isOpend = false;
+            bool isOpened = false;
             try
             {
-                isOpend = OpenConnection();
+                isOpened = OpenConnection();
 
                 var sql = @"
                     UPDATE batch_attendance_ocr_jobs
@@ -57,7 +57,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isOpend);
+                CloseConnection(isOpened);
             }
         }
 
@@ -66,10 +66,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public BatchAttendanceNotificationDto GetBatchAttendanceNotificationContextByBatchId(int batchId)
         {
-            bool isOpend = false;
+            bool isOpened = false;
             try
             {
-                isOpend = OpenConnection();
+                isOpened = OpenConnection();
 
                 var sql = @"
                         SELECT
@@ -89,7 +89,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isOpend);
+                CloseConnection(isOpened);
             }
         }
 

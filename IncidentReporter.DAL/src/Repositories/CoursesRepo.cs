@@ -781,7 +781,7 @@ namespace IncidentReporter.DAL.Repositories
                     // AND.
                     sbCourseQuery.Append(@" AND ");
                     string courseNameSearch = @" c.course_name LIKE CONCAT('%', @SearchTerm, '%') ";
-                    string descriptionSearchh = @"OR c.description LIKE CONCAT('%', @SearchTerm, '%') ";
+                    string descriptionSearch = @"OR c.description LIKE CONCAT('%', @SearchTerm, '%') ";
                     string courseCertificationSearch = @"OR c.course_certification LIKE CONCAT('%', @SearchTerm, '%') ";
                     string coursePrerequisitesSearch = @"OR c.course_prerequisites LIKE CONCAT('%', @SearchTerm, '%') ";
                     string courseWeeksSearch = @"OR c.course_weeks LIKE CONCAT('%', @SearchTerm, '%') ";
@@ -791,7 +791,7 @@ namespace IncidentReporter.DAL.Repositories
                     // time, so a search term such as "Mar-2024" can match the displayed date text.
                     string createdOnSearch = @" OR date_format(c.created_on,'%d-%b-%Y %r') LIKE CONCAT('%', @SearchTerm, '%')";
                     string isOnlineTrainingSearch = @" OR c.is_online_training LIKE CONCAT('%', @SearchTerm, '%')";
-                    string combinedQuery = "(" + courseNameSearch + " " + descriptionSearchh + " " + courseCertificationSearch + " " + coursePrerequisitesSearch + " " + courseWeeksSearch + " " + courseDaysSearch + " " + courseHrsSearch + " " + createdOnSearch + " " + isOnlineTrainingSearch + ")";
+                    string combinedQuery = "(" + courseNameSearch + " " + descriptionSearch + " " + courseCertificationSearch + " " + coursePrerequisitesSearch + " " + courseWeeksSearch + " " + courseDaysSearch + " " + courseHrsSearch + " " + createdOnSearch + " " + isOnlineTrainingSearch + ")";
                     sbCourseQuery.Append(combinedQuery);
                 }
 

@@ -330,7 +330,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public void InsertRelatedAppModulesForModules(PortalAppModulesDBO portalAppModules)
         {
-            bool isopened = false;
+            bool isOpened = false;
             try
             {
                 portalAppModules.ModifiedBy = portalAppModules.CreatedBy;
@@ -353,12 +353,12 @@ namespace IncidentReporter.DAL.Repositories
                           AND mimeto_app_module_id = @MimetoAppModuleId
                     );";
 
-                isopened = OpenConnection();
+                isOpened = OpenConnection();
                 _conn.ExecuteScalar(sql, portalAppModules);
             }
             finally
             {
-                CloseConnection(isopened);
+                CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -367,7 +367,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public Dictionary<int, List<int>> FetchAppModuleIdsFromModuleIds(List<int> moduleIds)
         {
-            bool isopened = false;
+            bool isOpened = false;
             try
             {
                 var sql = @"SELECT
@@ -389,7 +389,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isopened);
+                CloseConnection(isOpened);
             }
         
         }

@@ -21,7 +21,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </returns>
         public PermitToWorkExportDBO GetWorkPermitDetailsById(int permitId, int orgId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // The site and company conditions in the WHERE clause require matching rows in
@@ -145,12 +145,12 @@ namespace IncidentReporter.DAL.Repositories
                 // OpenConnection reports whether this call opened the connection. The finally
                 // block then closes it only in that case, so a connection the caller already
                 // opened stays open.
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 return _conn.Query<PermitToWorkExportDBO>(sql, param).FirstOrDefault();
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -164,7 +164,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </returns>
         public string GetCompanyShortCode(string CompanyShortCode, int orgId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // This is an exact match within the organisation and among active companies only.
@@ -180,12 +180,12 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                 };
 
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 return _conn.Query<string>(sql, param).FirstOrDefault();
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -200,7 +200,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </returns>
         public string GetCompanyShortCodeById(string CompanyShortCode, int orgId, int ptwCompanyId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // The current company is excluded, so that on edit a company may keep its own
@@ -218,13 +218,13 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                 };
 
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response= _conn.Query<string>(sql, param).FirstOrDefault();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -238,7 +238,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </returns>
         public CompanyDBO GetCompanyByCompanyId(int ptwCompanyId, int orgId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // Only active-status companies of the given organisation are found. A company id
@@ -263,13 +263,13 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                 };
 
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<CompanyDBO>(sql, param).FirstOrDefault();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -280,7 +280,7 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns>A list of SiteUserDBO objects containing user IDs and incident location IDs.</returns>
         public List<SiteUserDBO> GetUsersRelatedToSiteId(int siteId, List<int> userIds)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // userIds is expanded by Dapper into an IN list. The result holds only the given
@@ -296,13 +296,13 @@ namespace IncidentReporter.DAL.Repositories
                     siteId,
                     userIds
                 };
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<SiteUserDBO>(sql, param).ToList();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -313,7 +313,7 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns>A list of job type names corresponding to the provided IDs.</returns>
         public List<string> GetJobTypeNamesByIds(List<int> jobTypeIds, int organisationId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // Only active job types of this organisation are returned. Unknown or foreign ids
@@ -325,19 +325,19 @@ namespace IncidentReporter.DAL.Repositories
                            AND id IN @jobTypeIds 
                            AND status = 1;";
                 var parameters = new { jobTypeIds, organisationId };
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<string>(sql, parameters).ToList();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
         public PtwValidationDBO GetValidationsDataByPermitId(int permitId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // The newest validation by requested_on wins. When the permit has no validations,
@@ -347,13 +347,13 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     PermitId = permitId,
                 };
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<PtwValidationDBO>(sql, param).FirstOrDefault();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 
@@ -439,7 +439,7 @@ namespace IncidentReporter.DAL.Repositories
 
         public List<PtwUsersInvolved> GetUsersInvolvedByPtwId(int permitId, DateTime? requestedDate = default)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // Joining users drops involved rows whose user is missing or inactive. Rows with
@@ -467,18 +467,18 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                 };
 
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
         public List<PtwUsersInvolved> GetOtherUsersInvolvedByPtwId(int permitId, DateTime? requestedDate = default)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 StringBuilder sql = new StringBuilder(@"SELECT
@@ -504,18 +504,18 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                 };
 
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response = _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
         public int CreatePtwValidation(PtwValidationDBO validation)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // LAST_INSERT_ID runs in the same batch on the same connection, so it returns the
@@ -524,18 +524,18 @@ namespace IncidentReporter.DAL.Repositories
                 var sql = @"INSERT INTO ptw_validations(ptw_id, requested_by, requested_on, ptw_previous_data, ptw_data, created_on,Created_by, issuer_assigned_to, approver_assigned_to)
                          VALUES(@PtwId, @RequestedBy, @RequestedOn, @PtwPreviousData, @PtwData, @CreatedOn, @CreatedBy, @IssuerAssignedTo, @ApproverAssignedTo);
                          SELECT LAST_INSERT_ID();";
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 // Returns the new ptw_validations id.
                 return _conn.ExecuteScalar<int>(sql, validation);
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
         public PermitToWorkValidationDBO GetWorkPermitDataByPermitId(int permitId, int orgId)
         {
-            var idOpened = false;
+            var isOpened = false;
             try
             {
                 // This is a narrower read of the permit, used to build validation data. Unlike the
@@ -564,13 +564,13 @@ namespace IncidentReporter.DAL.Repositories
                     PermitId = permitId,
                     Status = 1,
                 };
-                idOpened = OpenConnection();
+                isOpened = OpenConnection();
                 var response=_conn.Query<PermitToWorkValidationDBO>(sql, param).FirstOrDefault();
                 return response;
             }
             finally
             {
-                CloseConnection(idOpened);
+                CloseConnection(isOpened);
             }
         }
 

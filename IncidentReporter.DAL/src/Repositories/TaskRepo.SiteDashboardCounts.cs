@@ -69,7 +69,7 @@ namespace IncidentReporter.DAL.Repositories
                 Status = RecordStatus.Active,
                 CategoryId = filter?.CategoryId
             };
-            var _openConnFlag = OpenConnection();
+            var isOpened = OpenConnection();
             try
             {
                 // splitOn "TotalActions" maps SiteId and SiteName to the site object and the count
@@ -89,7 +89,7 @@ namespace IncidentReporter.DAL.Repositories
             finally
             {
                 // Runs even when the query throws, so the connection state is restored on failure.
-                CloseConnection(_openConnFlag);
+                CloseConnection(isOpened);
             }
         }
     }

@@ -423,13 +423,13 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns></returns>
         public int DeleteUserMIMETORoles(int userId)
         {
-            var isOpnend = false;
+            var isOpened = false;
             try
             {
                 // This removes the user's roles in every organisation. Use the org-scoped method
                 // below to affect a single organisation.
                 var query = @"DELETE FROM user_mimeto_role WHERE user_id = @userId";
-                isOpnend = OpenConnection();
+                isOpened = OpenConnection();
 
                 var @params = new
                 {
@@ -440,7 +440,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isOpnend);
+                CloseConnection(isOpened);
             }
         }
 
@@ -452,11 +452,11 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns></returns>
         public int DeleteUserMIMETORolesByOrgId(int userId, int orgId)
         {
-            var isOpnend = false;
+            var isOpened = false;
             try
             {
                 var query = @"DELETE FROM user_mimeto_role WHERE user_id = @userId AND org_id = @orgId";
-                isOpnend = OpenConnection();
+                isOpened = OpenConnection();
 
                 var @params = new
                 {
@@ -468,7 +468,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(isOpnend);
+                CloseConnection(isOpened);
             }
         }
 

@@ -501,10 +501,10 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         private bool IsModuleWithoutSiteTypeAssociation(int moduleId)
         {
-            var fensanixRepo = new TaltetorRepo(_conn);
+            var taltetorRepo = new TaltetorRepo(_conn);
 
-            int assetsModuleId = fensanixRepo.GetMimetoModuleIdByModuleName("Assets");
-            int libraryModuleId = fensanixRepo.GetMimetoModuleIdByModuleName("Library");
+            int assetsModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Assets");
+            int libraryModuleId = taltetorRepo.GetMimetoModuleIdByModuleName("Library");
 
             return moduleId == assetsModuleId || moduleId == libraryModuleId;
         }

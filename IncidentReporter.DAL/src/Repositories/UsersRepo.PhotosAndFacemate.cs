@@ -138,10 +138,10 @@ namespace IncidentReporter.DAL.Repositories
 
                 // This update touches every row for the user. Only when no row matched is a new
                 // row inserted, so a user never gets a second row from this method.
-                int afctedRows = _conn.Execute(Query, prms);
+                int affectedRows = _conn.Execute(Query, prms);
 
                 // Insert new data on the block below
-                if (afctedRows == 0)
+                if (affectedRows == 0)
                 {
                     // The insert runs on the same open connection as the update, but without a
                     // transaction around the pair.

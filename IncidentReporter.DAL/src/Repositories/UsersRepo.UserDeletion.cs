@@ -182,13 +182,13 @@ namespace IncidentReporter.DAL.Repositories
                 _conn.Execute(deleteQuery);
                 deleteQuery = @"DELETE FROM escalate_cron where escalated_master_id = @emId";
                 var param = new { emId };
-                int excuteData = _conn.Execute(deleteQuery, param);
+                int deletedRows = _conn.Execute(deleteQuery, param);
                 // Safe-updates mode is switched back on after the delete, so later statements on
-                // this connection run with it on. excuteData keeps the row count from the delete,
+                // this connection run with it on. deletedRows keeps the row count from the delete,
                 // not from this SET.
                 deleteQuery = @"SET SQL_SAFE_UPDATES = 1;";
                 _conn.Execute(deleteQuery);
-                return excuteData;
+                return deletedRows;
             }
             finally
             {
