@@ -24,7 +24,7 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var IncidentManagementIncidentDbo = new
+                var parameters = new
                 {
                     IncidentId = IncidentId,
                     OrganisationId = organisationId,
@@ -43,7 +43,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Gives null when no row matches and 1 when one does, so HasValue is the existence
                 // test.
-                int? result = _conn.ExecuteScalar<int?>(hasAccessToIncidentQuery, IncidentManagementIncidentDbo); ;
+                int? result = _conn.ExecuteScalar<int?>(hasAccessToIncidentQuery, parameters); ;
 
                 return result.HasValue;
             }
@@ -160,7 +160,7 @@ namespace IncidentReporter.DAL.Repositories
 
             try
             {
-                var IncidentManagementIncidentDbo = new
+                var parameters = new
                 {
                     IncidentId = incidentId,
                     OrganisationId = organisationId,
@@ -179,7 +179,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Same check as for incidents, but it runs against the investigation table; the
                 // value passed as incidentId is compared with the investigation id.
-                int? result = _conn.ExecuteScalar<int?>(hasAccessToIncidentQuery, IncidentManagementIncidentDbo); ;
+                int? result = _conn.ExecuteScalar<int?>(hasAccessToIncidentQuery, parameters); ;
 
                 return result.HasValue;
             }

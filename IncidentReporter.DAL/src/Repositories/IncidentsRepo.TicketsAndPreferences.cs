@@ -66,7 +66,7 @@ namespace IncidentReporter.DAL.Repositories
                         GROUP BY t.id";
 
                 // The same active value is used for the task, the link row and both site flags.
-                var objectList = new
+                var parameters = new
                 {
                     OrgId = orgId,
                     Status = (int)RecordStatus.Active,
@@ -74,7 +74,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 var result =
-                    await _conn.QueryAsync<TaskDTO>(sqlQuery.ToString(), objectList);
+                    await _conn.QueryAsync<TaskDTO>(sqlQuery.ToString(), parameters);
 
                 return result.ToList();
             }
@@ -118,12 +118,12 @@ namespace IncidentReporter.DAL.Repositories
                             FROM incidents 
                             WHERE organisation_id = @OrgId";
 
-                var objectList = new
+                var parameters = new
                 {
                     OrgId = orgId
                 };
                 isOpened = OpenConnection();
-                var result = await _conn.QueryAsync<string>(sqlQuery, objectList);
+                var result = await _conn.QueryAsync<string>(sqlQuery, parameters);
                 return result.ToList();
             }
             finally
@@ -147,14 +147,14 @@ namespace IncidentReporter.DAL.Repositories
                                 (SELECT short_code FROM organisation_divisions WHERE id = @DivisionId ) AS TicketCategoryShortCode,
                                 (SELECT short_code FROM incident_locations WHERE organisation_id = @OrganisationId AND id = @siteId) AS SiteShortCode;";
 
-                var objectList = new
+                var parameters = new
                 {
                     OrganisationId = incident.OrganisationId,
                     SiteId = incident.LocationId,
                     DivisionId = incident.DivisionId
                 };
                 isOpened = OpenConnection();
-                return _conn.Query<TicketShortCodesDTO>(sqlQuery, objectList).FirstOrDefault();
+                return _conn.Query<TicketShortCodesDTO>(sqlQuery, parameters).FirstOrDefault();
             }
             finally
             {
@@ -179,13 +179,13 @@ namespace IncidentReporter.DAL.Repositories
                                         FROM incident_locations 
                                         WHERE id IN @SiteIds AND status = @Status;";
 
-                var objectList = new
+                var parameters = new
                 {
                     SiteIds = siteIds,
                     Status = (int)RecordStatus.Active,
                 };
                 isOpened = OpenConnection();
-                return _conn.Query<string>(sqlQuery, objectList).ToList();
+                return _conn.Query<string>(sqlQuery, parameters).ToList();
             }
             finally
             {
@@ -211,14 +211,14 @@ namespace IncidentReporter.DAL.Repositories
                                   AND isa.user_id = @UserId 
                                   AND il.status = @Status;";
 
-                var objectList = new
+                var parameters = new
                 {
                     SiteId = siteId,
                     UserId = userId,
                     Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
-                return _conn.Query<int>(sqlQuery, objectList).FirstOrDefault() > 0;
+                return _conn.Query<int>(sqlQuery, parameters).FirstOrDefault() > 0;
             }
             finally
             {
@@ -239,12 +239,12 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                var objectList = new
+                var parameters = new
                 {
                     SiteId = siteId,
                     UserId = userId
                 };
-                _conn.ExecuteScalar(sqlQuery, objectList);
+                _conn.ExecuteScalar(sqlQuery, parameters);
             }
             finally
             {
@@ -301,14 +301,14 @@ namespace IncidentReporter.DAL.Repositories
                         WHERE organisation_id = @OrgId 
                         AND status = @Status;";
 
-            var objectList = new
+            var parameters = new
             {
                 UserId = userId,
                 OrgId = organisationId,
                 Status = (int)RecordStatus.Active
             };
 
-            using (var multi = await connection.QueryMultipleAsync(sqlQuery, objectList))
+            using (var multi = await connection.QueryMultipleAsync(sqlQuery, parameters))
             {
                 var result = new OrganisationDetailsDBO();
 
@@ -484,7 +484,7 @@ namespace IncidentReporter.DAL.Repositories
                     objStrBldr.Append(" SELECT FOUND_ROWS();");
                 }
 
-                var objectList = new
+                var parameters = new
                 {
                     StartDate = objIncidentFilter.StartDate,
                     EndDate = objIncidentFilter.EndDate,
@@ -512,7 +512,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     // Result sets are read in statement order: first the incident rows, then the
                     // single FOUND_ROWS value.
-                    var reader = _conn.QueryMultiple(objStrBldr.ToString(), objectList);
+                    var reader = _conn.QueryMultiple(objStrBldr.ToString(), parameters);
                     var dto = reader.Read<IncidentDBO>(true).ToList();
                     recordCount = reader.Read<int>(true).Single();
                     return dto;
@@ -520,7 +520,7 @@ namespace IncidentReporter.DAL.Repositories
                 else
                 {
                     recordCount = 0;
-                    return _conn.Query<IncidentDBO>(objStrBldr.ToString(), objectList,buffered:true).ToList();
+                    return _conn.Query<IncidentDBO>(objStrBldr.ToString(), parameters,buffered:true).ToList();
                 }
             }
             finally
@@ -596,14 +596,14 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                var objectList = new
+                var parameters = new
                 {
                     OrgId = orgId,
                     ModuleId = moduleId,
                     Status = 1  
                 };
 
-                var result = _conn.Query<int>(sqlQuery, objectList);
+                var result = _conn.Query<int>(sqlQuery, parameters);
 
                 return result.Distinct().ToList();
             }

@@ -168,12 +168,12 @@ namespace IncidentReporter.DAL.Repositories
                                     AND isite.incident_location_id IN @SiteIds
                                     AND puj.user_id = @UserId;";
 
-                var parametres = new { SignatureCheckIds = signatureCheckIds, OrgId = orgId, SiteIds = siteIds, UserId = userId };
+                var parameters = new { SignatureCheckIds = signatureCheckIds, OrgId = orgId, SiteIds = siteIds, UserId = userId };
 
                 _connCreated = OpenConnection();
                 // The result is read as int? so that a NULL job_type_id comes back as null instead
                 // of failing the mapping.
-                return _conn.Query<int?>(sql, parametres).ToList();
+                return _conn.Query<int?>(sql, parameters).ToList();
             }
 
             finally

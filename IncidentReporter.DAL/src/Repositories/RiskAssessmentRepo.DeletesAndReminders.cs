@@ -16,7 +16,7 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public async Task<List<int>> GetInactiveSiteIdsByRiskAssessmentTypeId(int typeId)
 		{
-            var obj = new
+            var parameters = new
             {
                 RiskAssessmentTypeId = typeId,
                 Status = RecordStatus.Inactive,
@@ -37,7 +37,7 @@ namespace IncidentReporter.DAL.Repositories
                     AND module_id = (SELECT id FROM mimeto_modules 
                         WHERE name = @ModuleName LIMIT 1)
                     AND status = @Status;";
-                result = (await _conn.QueryAsync<int>(text, obj)).ToList<int>();
+                result = (await _conn.QueryAsync<int>(text, parameters)).ToList<int>();
             }
 			finally
 			{
@@ -187,7 +187,7 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public async Task<List<int>> GetAllRiskAssessmentByRiskAssessmentTypeId(int orgId, int riskAssessmentTypeId)
 		{
-            var obj = new
+            var parameters = new
             {
                 OrgId = orgId,
                 RiskAssessmentTypeId = riskAssessmentTypeId,
@@ -203,7 +203,7 @@ namespace IncidentReporter.DAL.Repositories
                          WHERE organisation_id = @OrgId 
                          AND risk_assessment_type_id = @RiskAssessmentTypeId 
                          AND status = @Status";
-                result = (await _conn.QueryAsync<int>(text, obj)).ToList<int>();
+                result = (await _conn.QueryAsync<int>(text, parameters)).ToList<int>();
 			}
 			finally
 			{
@@ -265,7 +265,7 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public async Task<int> UpdateRiskAssessmentDueDate(int riskAssessmentId, DateTime? dueDate, int modifiedBy, IDbTransaction transaction)
 		{
-            var obj = new
+            var parameters = new
             {
                 RiskAssessmentId = riskAssessmentId,
                 DueDate = dueDate,
@@ -284,7 +284,7 @@ namespace IncidentReporter.DAL.Repositories
                          WHERE id = @RiskAssessmentId";
                 // The transaction passed in must belong to the same connection that OpenConnection
                 // provides.
-                result = await _conn.ExecuteAsync(text, obj, transaction);
+                result = await _conn.ExecuteAsync(text, parameters, transaction);
 			}
 			finally
 			{
@@ -370,7 +370,7 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public async Task<int> DeleteRiskAssessmentRemindersById(int riskAssessmentId)
 		{
-            var obj = new
+            var parameters = new
             {
                 RiskAssessmentId = riskAssessmentId
             };
@@ -382,7 +382,7 @@ namespace IncidentReporter.DAL.Repositories
 				string text = @"UPDATE risk_assessment_reminders 
                          SET status = FALSE, modified_on = NOW() 
                          WHERE risk_assessment_id = @RiskAssessmentId";
-                result = await _conn.ExecuteAsync(text, obj);
+                result = await _conn.ExecuteAsync(text, parameters);
 			}
 			finally
 			{

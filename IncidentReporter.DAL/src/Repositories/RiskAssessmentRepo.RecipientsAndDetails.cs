@@ -208,7 +208,7 @@ namespace IncidentReporter.DAL.Repositories
             var isOpened = false;
             try
             {
-                var efcComponent = new
+                var parameters = new
                 {
                     OrgId = orgId,
                     RiskAssessmentTypeId = riskAssessmentTypeid,
@@ -245,7 +245,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // The await and ToList both finish before the finally block, so the rows are read
                 // while the connection is still open.
-                return (await _conn.QueryAsync<RiskAssessmentByStatusResponseDto>(sql, efcComponent)).ToList();
+                return (await _conn.QueryAsync<RiskAssessmentByStatusResponseDto>(sql, parameters)).ToList();
             }
             finally
             {

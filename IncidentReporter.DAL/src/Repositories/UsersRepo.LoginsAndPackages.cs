@@ -41,8 +41,8 @@ namespace IncidentReporter.DAL.Repositories
                 string removeQry = @"DELETE FROM organisation_field_staff
                                     WHERE user_id = @userId AND organisation_id = @orgId";
                 connClosedAfterMethodCall = OpenConnection();
-                var removeObject = new { userId = userId, orgId = orgId };
-                return _conn.Execute(removeQry, removeObject);
+                var parameters = new { userId = userId, orgId = orgId };
+                return _conn.Execute(removeQry, parameters);
             }
             finally
             {
@@ -62,8 +62,8 @@ namespace IncidentReporter.DAL.Repositories
                 string removeQry = @"DELETE FROM incident_sites
                                     WHERE user_id=@userId and incident_location_id IN (select id from incident_locations where organisation_id=@orgId)";
                 connClosedAfterMethodCall = OpenConnection();
-                var removeObject = new { userId = userId, orgId = orgId };
-                return _conn.Execute(removeQry, removeObject);
+                var parameters = new { userId = userId, orgId = orgId };
+                return _conn.Execute(removeQry, parameters);
             }
             finally
             {
@@ -90,8 +90,8 @@ namespace IncidentReporter.DAL.Repositories
                     removeQry += " and role_id=@roleId ";
                 }
                 connClosedAfterMethodCall = OpenConnection();
-                var removeObject = new { userId = userId, orgId = orgId ,roleId=roleId};
-                return _conn.Execute(removeQry, removeObject);
+                var parameters = new { userId = userId, orgId = orgId ,roleId=roleId};
+                return _conn.Execute(removeQry, parameters);
             }
             finally
             {
@@ -111,8 +111,8 @@ namespace IncidentReporter.DAL.Repositories
                 string removeQry = @"DELETE FROM division_field_staff
                                     WHERE user_id=@userId";
                 connClosedAfterMethodCall = OpenConnection();
-                var removeObject = new { userId = userId};
-                return _conn.Execute(removeQry, removeObject);
+                var parameters = new { userId = userId};
+                return _conn.Execute(removeQry, parameters);
             }
             finally
             {
@@ -133,9 +133,9 @@ namespace IncidentReporter.DAL.Repositories
                                  u.user_id as UserId
                                  from user_logins as u
                                  WHERE email=@email";
-                var userObj = new { email = email };
+                var parameters = new { email = email };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<UserLoginDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<UserLoginDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -182,9 +182,9 @@ namespace IncidentReporter.DAL.Repositories
                                  u.password as Password
                                  from user_logins as u
                                  WHERE u.email=@email";
-                var userObj = new { email = email };
+                var parameters = new { email = email };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<UserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<UserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -203,9 +203,9 @@ namespace IncidentReporter.DAL.Repositories
                                 name AS Name 
                                 FROM dashboard_users
                                 WHERE email = @email;";
-                var userObj = new { email = email };
+                var parameters = new { email = email };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<DashBoardUserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<DashBoardUserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -224,9 +224,9 @@ namespace IncidentReporter.DAL.Repositories
                                 name AS Name 
                                 FROM dashboard_users
                                 WHERE user_id = @userId;";
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<DashBoardUserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<DashBoardUserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -247,9 +247,9 @@ namespace IncidentReporter.DAL.Repositories
                                  from user_organisation as u
                                  WHERE u.user_id=@userId
                                  AND u.role_id=2 AND u.is_active=1";
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<UserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<UserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -318,9 +318,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT c.id 
                                         from countries as c 
                                 WHERE c.phone_code=@countryCode";
-                var userObj = new { countryCode= countryCode };
+                var parameters = new { countryCode= countryCode };
                 connClosedAfterMethodCall = OpenConnection();
-                return Convert.ToInt32(_conn.ExecuteScalar<int>(userQry, userObj));
+                return Convert.ToInt32(_conn.ExecuteScalar<int>(userQry, parameters));
             }
             finally
             {
@@ -340,9 +340,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT c.phone_code 
                                         from countries as c 
                                 WHERE c.id=@countryId";
-                var userObj = new { countryId = countryId };
+                var parameters = new { countryId = countryId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<string>(userQry, userObj);
+                return _conn.ExecuteScalar<string>(userQry, parameters);
                    
             }
             finally
@@ -408,9 +408,9 @@ namespace IncidentReporter.DAL.Repositories
                                     join  package_features pf on pf.package_id = p.id and pf.feature_id = @portalUsersFeature     
                                     where o.id = @orgId and @today >= i.start_date and @today <= i.end_date;";
 
-                var userObj = new { orgId = orgId,portalUsersFeature=Features.WEB_PORTAL_USERS,today=DateTime.UtcNow.Date};
+                var parameters = new { orgId = orgId,portalUsersFeature=Features.WEB_PORTAL_USERS,today=DateTime.UtcNow.Date};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(qry, userObj);
+                return _conn.ExecuteScalar<int>(qry, parameters);
             }
             finally
             {
@@ -432,9 +432,9 @@ namespace IncidentReporter.DAL.Repositories
                                 where uo.organisation_id = @orgId
                                       and uo.is_portal_user = true AND uo.status = 1 AND uo.is_active=1";
 
-                var userObj = new { orgId = orgId };
+                var parameters = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(qry, userObj);
+                return _conn.ExecuteScalar<int>(qry, parameters);
             }
             finally
             {
@@ -458,9 +458,9 @@ namespace IncidentReporter.DAL.Repositories
                                         from users as u
                                         join user_logins as ul on ul.user_id=u.id
                                         WHERE ul.user_id=@userId";
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<UserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<UserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -485,10 +485,10 @@ namespace IncidentReporter.DAL.Repositories
                         FROM user_mimeto_role 
                         WHERE user_id = @userId;";
                 connClosedAfterMethodCall = OpenConnection();
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 // The casts assume mimeto_role_id and org_id are non-null integers. A NULL in either
                 // column throws while building the dictionary.
-                var result = _conn.Query(userQry, userObj)
+                var result = _conn.Query(userQry, parameters)
                    .GroupBy(row => (int)row.org_id)
                    .ToDictionary(
                        group => group.Key,
@@ -514,9 +514,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT  uo.organisation_id as organisationId									       
                                          FROM user_organisation uo                                       
 										 where uo.user_id=@userId AND uo.is_active=1";
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<UserDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<UserDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -534,9 +534,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT  uo.organisation_id as organisationId									       
                                          FROM user_organisation uo                                       
 										 where uo.user_id=@userId AND uo.is_portal_user=true AND uo.is_active=1";
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<int>(userQry, userObj).ToList();
+                return _conn.Query<int>(userQry, parameters).ToList();
             }
             finally
             {
@@ -559,9 +559,9 @@ namespace IncidentReporter.DAL.Repositories
                                          FROM organisations o
                                          join invoices i on o.invoice_id=i.id
                                          where o.id=@orgId";
-                var userObj = new { orgId = orgId };
+                var parameters = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -584,9 +584,9 @@ namespace IncidentReporter.DAL.Repositories
 										 i.end_date as EndDate                                         
                                          FROM invoices i
                                          where i.organisation_id=@orgId and @today>=i.start_date and @today<=i.end_date";
-                var userObj = new {orgId=orgId,today=DateTime.UtcNow.Date};
+                var parameters = new {orgId=orgId,today=DateTime.UtcNow.Date};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -609,9 +609,9 @@ namespace IncidentReporter.DAL.Repositories
 										 i.end_date as EndDate                                         
                                          FROM invoices i
                                          where i.organisation_id In @orgId and @today>=i.start_date and @today<=i.end_date";
-                var userObj = new { orgId = orgId, today = DateTime.UtcNow.Date };
+                var parameters = new { orgId = orgId, today = DateTime.UtcNow.Date };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, userObj).ToList();
+                return _conn.Query<InvoicesDBO>(userQry, parameters).ToList();
             }
             finally
             {
@@ -634,9 +634,9 @@ namespace IncidentReporter.DAL.Repositories
                                 i.end_date as EndDate
                                 FROM invoices i
                                 WHERE i.organisation_id=@orgId ORDER BY i.end_date DESC LIMIT 1;";
-                var userObj = new { orgId = orgId };
+                var parameters = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -654,9 +654,9 @@ namespace IncidentReporter.DAL.Repositories
                                          p.price_per_month_inr as PricePerMonthINR
                                          FROM packages p
                                          where p.id=@pakgId";
-                var userObj = new { pakgId = pakgId };
+                var parameters = new { pakgId = pakgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<PackagesDBO>(userQry, userObj).FirstOrDefault();
+                return _conn.Query<PackagesDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -681,9 +681,9 @@ namespace IncidentReporter.DAL.Repositories
                                         from features as f                                      
                                         join package_features as pf on pf.feature_id=f.id
                                         where pf.package_id=@packId order by f.sorting_order ";
-                var userObj = new { packId = packId};
+                var parameters = new { packId = packId};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<FeaturesDBO>(userQry, userObj).ToList();
+                return _conn.Query<FeaturesDBO>(userQry, parameters).ToList();
             }
             finally
             {
@@ -705,9 +705,9 @@ namespace IncidentReporter.DAL.Repositories
                                 where uo.user_id = @userId
                                       and uo.is_portal_user=true and uo.status=1 AND uo.is_active=1";
 
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar <int>(qry, userObj)>=1;
+                return _conn.ExecuteScalar <int>(qry, parameters)>=1;
             }
             finally
             {
@@ -729,9 +729,9 @@ namespace IncidentReporter.DAL.Repositories
                                 WHERE uo.user_id = @userId
                                       AND uo.status=1 AND uo.is_active=1";
 
-                var userObj = new { userId = userId };
+                var parameters = new { userId = userId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(qry, userObj) >= 1;
+                return _conn.ExecuteScalar<int>(qry, parameters) >= 1;
             }
             finally
             {
@@ -758,8 +758,8 @@ namespace IncidentReporter.DAL.Repositories
                                 join organisations o on o.id = uo.organisation_id
                                 WHERE uo.organisation_id = @orgId AND uo.user_id = @userId AND uo.is_active=1;";
                 connClosedAfterMethodCall = OpenConnection();
-                var userObj = new { userId = userId,orgId=orgId };
-                return _conn.Query<OrganisationDBO>(userQry, userObj).FirstOrDefault();
+                var parameters = new { userId = userId,orgId=orgId };
+                return _conn.Query<OrganisationDBO>(userQry, parameters).FirstOrDefault();
             }
             finally
             {
@@ -779,9 +779,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT MAX(i.package_id) as PackageId
                                         FROM invoices i 
                                  WHERE i.organisation_id = @orgId AND @today<= i.end_date ";
-                var userObj = new { orgId = orgId, today= DateTime.UtcNow.Date };
+                var parameters = new { orgId = orgId, today= DateTime.UtcNow.Date };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(userQry, userObj);
+                return _conn.ExecuteScalar<int>(userQry, parameters);
             }
             finally
             {

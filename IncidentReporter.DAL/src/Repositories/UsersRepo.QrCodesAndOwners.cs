@@ -466,10 +466,10 @@ namespace IncidentReporter.DAL.Repositories
                                     modified_by = @ModifiedBy 
                                 WHERE id IN @KpiIds";
 
-                var paramss = new { KpiIds, ModifiedOn = DateTime.UtcNow, modifiedBy, Status = RecordStatus.Inactive };
+                var parameters = new { KpiIds, ModifiedOn = DateTime.UtcNow, modifiedBy, Status = RecordStatus.Inactive };
 
                 isOpened = OpenConnection();
-                await _conn.ExecuteAsync(updateCommand, paramss);
+                await _conn.ExecuteAsync(updateCommand, parameters);
             }
             finally
             {
