@@ -868,12 +868,12 @@ namespace IncidentReporter.DAL.Repositories
                 if (courseFilters.PageNumber > 0 || courseFilters.PageLimit > 0)
                 {
                     var multiResults = _conn.QueryMultiple(sbCourseQuery.ToString(), param);
-                    var dt = multiResults.Read<CoursesDBO>().ToList();
+                    var courses = multiResults.Read<CoursesDBO>().ToList();
                     // Single() throws unless the second result set holds exactly one row.
                     // FOUND_ROWS() always returns one row, so this holds as long as the query ends
                     // with that select.
                     recordCount = multiResults.Read<int>().Single();
-                    return dt;
+                    return courses;
                 }
                 else
                 {

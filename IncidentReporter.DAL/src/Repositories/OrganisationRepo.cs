@@ -504,11 +504,11 @@ namespace IncidentReporter.DAL.Repositories
                 if (!string.IsNullOrWhiteSpace(dashboardFilter.SearchTerm))
                 {
                     query.Append(query.ToString().Contains(" WHERE ") ? " AND " : " WHERE ");
-                    var a = "o.organisation_name LIKE @SearchTerm";
-                    var b = "OR o.email  LIKE @SearchTerm";
-                    var c = "OR u.display_name LIKE @SearchTerm";
-                    var d = "( " + a + "  " + b + " " + c + ")";
-                    query.Append(d);
+                    var nameSearch = "o.organisation_name LIKE @SearchTerm";
+                    var emailSearch = "OR o.email  LIKE @SearchTerm";
+                    var creatorSearch = "OR u.display_name LIKE @SearchTerm";
+                    var searchCondition = "( " + nameSearch + "  " + emailSearch + " " + creatorSearch + ")";
+                    query.Append(searchCondition);
                 }
                 if (dashboardFilter.SortingColumn != null && dashboardFilter.SortingOrder != null && dashboardFilter.SortingOrder.Count > 0)
                 {

@@ -22,9 +22,9 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkTertiaryStatusDTO> GetPermitToWorkTertiaryStatusData(int permitId, List<string> tertiaryData)
         {
-            // flag stays false unless OpenConnection is reached, and this value is what
+            // isOpened stays false unless OpenConnection is reached, and this value is what
             // CloseConnection in the finally block receives.
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"
@@ -53,12 +53,12 @@ namespace IncidentReporter.DAL.Repositories
                     PermitId = permitId,
                     ExtensionUids = tertiaryData
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkTertiaryStatusDTO>(query, value, null, true, null, null).ToList<PermitToWorkTertiaryStatusDTO>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -67,7 +67,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<string> GetPermitToWorkTertiaryStatusUsingQuery(int permitId, DateTime? extensionRequestedDate)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // A null date gives a null string here, so the pattern becomes "%" and matches
@@ -80,17 +80,17 @@ namespace IncidentReporter.DAL.Repositories
                 // The pattern is the day followed by "%". For example, "yyyy-MM-dd%" covers
                 // everything from 00:00:00 to 23:59:59 of that day.
                 object value = new { PermitId = permitId, CreatedOnPattern = text + "%" };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<string>(query.ToString(), value, null, true, null, null).ToList<string>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         public List<PermitToWorkExtensionChecks> GetPtwExtensionChecksByOrgId(int orgId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT pec.id AS Id,
@@ -104,12 +104,12 @@ namespace IncidentReporter.DAL.Repositories
                                    FROM ptw_extension_checks pec
                                    WHERE pec.organisation_id = @orgId";
                 object value = new { orgId };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkExtensionChecks>(query.ToString(), value, null, true, null, null).ToList<PermitToWorkExtensionChecks>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -117,7 +117,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkStatuses> GetPtwStatusesByOrgId()
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -130,12 +130,12 @@ namespace IncidentReporter.DAL.Repositories
                         position AS Position
                        FROM ptw_statuses
                        ORDER BY position ASC";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkStatuses>(query.ToString(), null, null, true, null, null).ToList<PermitToWorkStatuses>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -143,7 +143,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkStatuses> GetPtwStatusesByOrgId(int Level)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -158,12 +158,12 @@ namespace IncidentReporter.DAL.Repositories
                        WHERE level = @Level
                        ORDER BY position ASC";
                 object value = new { Level };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkStatuses>(query.ToString(), value, null, true, null, null).ToList<PermitToWorkStatuses>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -172,7 +172,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public bool PermitUIdExists(string permitUId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string sql = "SELECT COUNT(1) FROM permit_to_work WHERE ptw_uid = @PermitUId AND status = @ActiveStatus;";
@@ -181,17 +181,17 @@ namespace IncidentReporter.DAL.Repositories
                     PermitUId = permitUId,
                     ActiveStatus = 1
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.ExecuteScalar<int>(sql, param, null, null, null) > 0;
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         public int UpdatePermitToWork(PermitToWorkDBO permitToWork)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // This sets ModifiedOn on the caller's object as well as in the database, because
@@ -224,12 +224,12 @@ namespace IncidentReporter.DAL.Repositories
                                         ptw_version = ptw_version + 1
                                         WHERE id = @Id AND organisation_id = @OrganisationId AND status = 1
                                           AND (@PtwVersion IS NULL OR ptw_version = @PtwVersion)";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Execute(query, permitToWork, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -237,7 +237,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<int> GetJobTypesFromPtwId(int ptwId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT job_type_id 
@@ -247,12 +247,12 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     PermitToWorkId = ptwId
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<int>(query, value, null, true, null, null).ToList<int>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -260,19 +260,19 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int AddJobTypeToPtw(PtwJobTypeDBO ptwJobType)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"INSERT INTO permit_to_work_job_types 
                                     (permit_to_work_id, job_type_id, status, created_by, created_on, modified_by, modified_on)
                                     VALUES
                                     (@PermitToWorkId, @JobTypeId, @Status, @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn);";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Execute(query, ptwJobType, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -286,19 +286,19 @@ namespace IncidentReporter.DAL.Repositories
             {
                 return new List<string>();
             }
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @" SELECT job_type
                             FROM ptw_job_types
                             WHERE id IN @JobTypeIds;";
                 object value = new { JobTypeIds = jobTypeIds };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<string>(query, value, null, true, null, null).ToList<string>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -307,7 +307,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int UpdatePermitToWorkChecks(string permitToWorkChecksJson, int? ptwId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string sql = @"Update ptw_checks
@@ -318,12 +318,12 @@ namespace IncidentReporter.DAL.Repositories
                     PTWChecks = permitToWorkChecksJson,
                     PermitToWorkId = ptwId
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Execute(sql, param, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -331,7 +331,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PTWTertiaryStatusUpdateDTO> GetExtensionsRecordsByExtensionUid(string extensionUid)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -342,13 +342,13 @@ namespace IncidentReporter.DAL.Repositories
                                     duration AS Duration
                                     FROM ptw_tertiary_status_users
                                     WHERE extension_uid = @extensionUid;";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 object value = new { extensionUid };
                 return this._conn.Query<PTWTertiaryStatusUpdateDTO>(query, value, null, true, null, null).ToList<PTWTertiaryStatusUpdateDTO>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -357,19 +357,19 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<int> GetUserIdsForExtensionPermitToWork(string extensionUid)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT user_id AS UserId
                                     FROM ptw_tertiary_status_users
                                     WHERE extension_uid = @extensionUid AND user_id IS NOT NULL;";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 object value = new { extensionUid };
                 return this._conn.Query<int>(query, value, null, true, null, null).ToList<int>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -378,7 +378,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int UpdatePtwCompany(CompanyDTO company)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 company.UpdatedOn = new DateTime?(DateTime.UtcNow);
@@ -387,12 +387,12 @@ namespace IncidentReporter.DAL.Repositories
                                         company_type_id = @CompanyTypeId,
                                         short_code = @CompanyShortCode
                                  WHERE id = @Id AND organisation_id = @OrganisationId AND status = 1 AND is_active = 1;";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Execute(query, company, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -404,7 +404,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkDBO> GetPermitToWorkExceedingEndTimeWithoutClosableStatus(string currentDateTime, List<int> orgIds)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -456,12 +456,12 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                     OrgIds = orgIds
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkDBO>(query, value, null, true, null, null).ToList<PermitToWorkDBO>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -471,7 +471,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkDBO> GetPermitToWorkExceedingEndTime(string currentDateTime, int orgId, List<int> closableStatuses)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -516,12 +516,12 @@ namespace IncidentReporter.DAL.Repositories
                     CurrentDateTime = currentDateTime,
                     OrgId = orgId
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkDBO>(query, value, null, true, null, null).ToList<PermitToWorkDBO>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -532,7 +532,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public Dictionary<int, List<int>> GetClosableStatusForOrganisations()
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT organisation_id, ptw_preferences
@@ -542,7 +542,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     EnableAutoClose = OrganisationPreference.Enable
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 List<dynamic> source = this._conn.Query<dynamic>(query, value, null, true, null, null).ToList<dynamic>();
                 Dictionary<int, List<int>> result = new Dictionary<int, List<int>>();
                 foreach (dynamic item in source)
@@ -565,7 +565,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -576,7 +576,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public List<PermitToWorkDBO> GetPermitToWorkExceedingAutoUpdateInterval(List<int> orgIds)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 string query = @"SELECT id AS Id,
@@ -627,12 +627,12 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 1,
                     OrgIds = orgIds
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Query<PermitToWorkDBO>(query, value, null, true, null, null).ToList<PermitToWorkDBO>();
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -641,7 +641,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int InsertPtwExtension(PTWTertiaryStatusUserDBO request)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 request.CreatedOn = new DateTime?(DateTime.UtcNow);
@@ -651,12 +651,12 @@ namespace IncidentReporter.DAL.Repositories
                 string query = @"INSERT INTO ptw_tertiary_status_users(ptw_id, extension_uid, user_id, company_id, status, created_on, created_by, modified_by, modified_on)
                         VALUES(@PtwId, @ExtensionUID, @UserId, @CompanyId, @PtwTertiaryStatus, @CreatedOn, @CreatedBy, @ModifiedBy, @ModifiedOn);
                         SELECT LAST_INSERT_ID();";
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.ExecuteScalar<int>(query, request, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
         /// <summary>
@@ -667,7 +667,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public int BulkUpdatePermitToWorkStatus(List<int?> permitToWorkIds, int systemUserId, WorkPermitStatus status)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 StringBuilder query = new StringBuilder();
@@ -698,12 +698,12 @@ namespace IncidentReporter.DAL.Repositories
                     StatusUpdatedOn = DateTime.UtcNow,
                     PermitToWorkIds = permitToWorkIds
                 };
-                flag = this.OpenConnection();
+                isOpened = this.OpenConnection();
                 return this._conn.Execute(query.ToString(), value, null, null, null);
             }
             finally
             {
-                this.CloseConnection(flag);
+                this.CloseConnection(isOpened);
             }
         }
     }

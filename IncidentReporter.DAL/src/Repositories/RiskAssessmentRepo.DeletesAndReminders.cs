@@ -22,11 +22,11 @@ namespace IncidentReporter.DAL.Repositories
                 Status = RecordStatus.Inactive,
                 ModuleName = "HIRA"
             };
-            bool flag = false;
+            bool isOpened = false;
 			List<int> result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
                 string text = @"
                 SELECT 
                     site_id 
@@ -41,7 +41,7 @@ namespace IncidentReporter.DAL.Repositories
             }
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -193,11 +193,11 @@ namespace IncidentReporter.DAL.Repositories
                 RiskAssessmentTypeId = riskAssessmentTypeId,
                 Status = RecordStatus.Active
             };
-            bool flag = false;
+            bool isOpened = false;
 			List<int> result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				string text = @"SELECT id 
                          FROM risk_assessments 
                          WHERE organisation_id = @OrgId 
@@ -207,7 +207,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -272,11 +272,11 @@ namespace IncidentReporter.DAL.Repositories
                 ModifiedOn = DateTime.UtcNow,
                 ModifiedBy = modifiedBy
             };
-            bool flag = false;
+            bool isOpened = false;
 			int result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				string text = @"UPDATE risk_assessments 
                          SET due_date = @DueDate,
                              modified_on = @ModifiedOn,
@@ -288,7 +288,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -374,11 +374,11 @@ namespace IncidentReporter.DAL.Repositories
             {
                 RiskAssessmentId = riskAssessmentId
             };
-            bool flag = false;
+            bool isOpened = false;
 			int result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				string text = @"UPDATE risk_assessment_reminders 
                          SET status = FALSE, modified_on = NOW() 
                          WHERE risk_assessment_id = @RiskAssessmentId";
@@ -386,7 +386,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -396,11 +396,11 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public List<RiskAssessmentReminderDTO> GetRiskAssessmentRemindersById(int riskAssessmentId)
 		{
-			bool flag = false;
+			bool isOpened = false;
 			List<RiskAssessmentReminderDTO> result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 			
 				List<RiskAssessmentReminderDBO> list = (
 					from reminder in _conn.Query<RiskAssessmentReminderDBO>(@"SELECT 
@@ -444,7 +444,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -454,11 +454,11 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public List<int> GetUserIdsBySite(int siteId)
 		{
-			bool flag = false;
+			bool isOpened = false;
 			List<int> result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				string query = @"
             SELECT user_id
             FROM incident_sites
@@ -471,7 +471,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -484,14 +484,14 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public List<HiraReminderNotificationDBO> GetHiraRemindersByCurrentTimestamp()
 		{
-			bool flag = false;
+			bool isOpened = false;
 			List<HiraReminderNotificationDBO> result;
 			try
 			{
 				// The current time is taken once, in UTC, so the stored trigger dates are compared
 				// against UTC.
 				DateTime utcNow = DateTime.UtcNow;
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				// The LIKE pattern is the current time cut to the minute plus a wildcard. At
 				// 09:41:27 UTC it is "YYYY-MM-DD 09:41%", so any trigger time from 09:41:00 to
 				// 09:41:59 matches. The match is done on text, so the stored trigger date must
@@ -547,7 +547,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -558,11 +558,11 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public List<RiskAssessmentReminderDTO> GetRiskAssessmentRemindersByAssessmentId(int riskAssessmentId)
 		{
-			bool flag = false;
+			bool isOpened = false;
 			List<RiskAssessmentReminderDTO> result;
 			try
 			{
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				
 				List<RiskAssessmentReminderDBO> list = (
 					from item in _conn.Query<RiskAssessmentReminderDBO>(@"
@@ -608,7 +608,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}
@@ -620,7 +620,7 @@ namespace IncidentReporter.DAL.Repositories
 		/// </summary>
 		public string GetSiteNames(int organisationId, List<int> siteIds)
 		{
-			bool flag = false;
+			bool isOpened = false;
 			string result;
 			try
 			{
@@ -630,7 +630,7 @@ namespace IncidentReporter.DAL.Repositories
 					OrganisationId = organisationId,
 					Status = RecordStatus.Active
 				};
-				flag = OpenConnection();
+				isOpened = OpenConnection();
 				const string query = @"SELECT location_name 
                          FROM incident_locations 
                          WHERE id IN @SiteIds
@@ -643,7 +643,7 @@ namespace IncidentReporter.DAL.Repositories
 			}
 			finally
 			{
-				CloseConnection(flag);
+				CloseConnection(isOpened);
 			}
 			return result;
 		}

@@ -535,11 +535,11 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (!string.IsNullOrWhiteSpace(taskCategoryFilter.SearchTerm))
                 {
-                    string searchClause1 = "ts.name LIKE @SearchTerm";
+                    string nameSearch = "ts.name LIKE @SearchTerm";
                     // Search also matches the creation date as formatted text, e.g. "05-Mar-2024
                     // 02:15:00 PM", so typing part of a displayed date finds the row.
-                    string searchClause2 = "OR date_format(ts.created_on,'%d-%b-%Y %r') LIKE @SearchTerm";
-                    taskQuery.Append(" AND (" + searchClause1 + " " + searchClause2 + ")");
+                    string createdOnSearch = "OR date_format(ts.created_on,'%d-%b-%Y %r') LIKE @SearchTerm";
+                    taskQuery.Append(" AND (" + nameSearch + " " + createdOnSearch + ")");
                 }
 
                 // Rows are grouped by category id, so joins added by the access helper clauses

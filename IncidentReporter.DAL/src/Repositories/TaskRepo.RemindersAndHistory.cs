@@ -213,18 +213,18 @@ namespace IncidentReporter.DAL.Repositories
 
                 if (!string.IsNullOrWhiteSpace(taskCategoryFilter.SearchTerm))
                 {
-                    string query1 = string.Empty;
-                    string query2 = string.Empty;
+                    string nameSearch = string.Empty;
+                    string createdOnSearch = string.Empty;
                     string wholeQuery = string.Empty;
                     // This begins with "and" because the WHERE clause above is always present. It
                     // relies on that clause never being made conditional.
                     query.Append(" and ");
-                    query1 = "ts.name LIKE CONCAT('%', @SearchTerm, '%')";
+                    nameSearch = "ts.name LIKE CONCAT('%', @SearchTerm, '%')";
                     // Searching also matches the creation date as formatted for display, for
                     // example "05-Mar-2024 02:15:00 PM". A search term for a month or year can
                     // therefore match categories whose names don't contain it.
-                    query2 = "OR date_format(ts.created_on,'%d-%b-%Y %r') LIKE CONCAT('%', @SearchTerm, '%')";
-                    wholeQuery = "(" + query1 + " " + query2 + ")";
+                    createdOnSearch = "OR date_format(ts.created_on,'%d-%b-%Y %r') LIKE CONCAT('%', @SearchTerm, '%')";
+                    wholeQuery = "(" + nameSearch + " " + createdOnSearch + ")";
                     query.Append(wholeQuery);
                 }
 
@@ -304,13 +304,13 @@ namespace IncidentReporter.DAL.Repositories
                 if (taskCategoryFilter.PageNumber > 0 || taskCategoryFilter.PageLimit > 0)
                 {
                     // Execute database operation to fetch paginated task category records, including total record count.
-                    var oDetailsTuple = _conn.QueryMultiple(query.ToString(), filterParams);
+                    var gridReader = _conn.QueryMultiple(query.ToString(), filterParams);
 
                     // Read the first part of the result — the list of task categories for the requested page
-                    var taskCategory = oDetailsTuple.Read<GetAllTaskCategoryDTO>().ToList();
+                    var taskCategory = gridReader.Read<GetAllTaskCategoryDTO>().ToList();
 
                     // Read the second part of the result — the total count of all matching task categories
-                    recordCount = oDetailsTuple.Read<int>().Single();
+                    recordCount = gridReader.Read<int>().Single();
 
                     // Return the paginated list of task categories
                     return taskCategory;

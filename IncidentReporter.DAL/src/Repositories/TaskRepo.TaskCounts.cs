@@ -62,12 +62,12 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public DateTime? GetTaskDueDate(int taskId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // OpenConnection's result is passed to CloseConnection so the finally block can
                 // release the connection even if the query throws.
-                flag = OpenConnection();
+                isOpened = OpenConnection();
                 string sql = @"SELECT due_date 
                         FROM tasks 
                         WHERE id = @TaskId 
@@ -80,7 +80,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(flag);
+                CloseConnection(isOpened);
             }
         }
 
@@ -90,7 +90,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<TasksDashboardCountsDTO> GetTaskCountsAsync(int siteId, int orgId, DashboardTaskCountFilters filter = null)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // ✅ Builder query
@@ -124,7 +124,7 @@ namespace IncidentReporter.DAL.Repositories
                     sb.Append(" AND t.category_id IN @CategoryId");
 
                 // ✅ Open connection
-                flag = OpenConnection();
+                isOpened = OpenConnection();
 
                 // ✅ Execute query with Dapper
                 var urgency = await _conn.QueryFirstOrDefaultAsync<TasksDashboardCountsDTO>(
@@ -145,7 +145,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(flag);
+                CloseConnection(isOpened);
             }
 
         }
@@ -156,7 +156,7 @@ namespace IncidentReporter.DAL.Repositories
         int orgId, 
         MultiDashboardTaskCountFilters filter = null)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // Build dynamic query based on filters
@@ -194,7 +194,7 @@ namespace IncidentReporter.DAL.Repositories
                 if (filter?.CategoryId != null && filter.CategoryId.Any())
                     sb.Append(" AND t.category_id IN @CategoryId");
 
-                flag = OpenConnection();
+                isOpened = OpenConnection();
 
                 var urgency = await _conn.QueryFirstOrDefaultAsync<TasksDashboardCountsDTO>(
                     sb.ToString(),
@@ -214,7 +214,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(flag);
+                CloseConnection(isOpened);
             }
         }
 
@@ -225,7 +225,7 @@ namespace IncidentReporter.DAL.Repositories
         /// </summary>
         public async Task<List<MultiSiteTasksDashboardCountsDTO>> GetMultiSiteTaskCountsByAssigneeAsync(MultiDashboardTaskCountFilters filter, int orgId)
         {
-            bool flag = false;
+            bool isOpened = false;
             try
             {
                 // Build the base query
@@ -279,7 +279,7 @@ namespace IncidentReporter.DAL.Repositories
                 // site id and facility keeps one row per site.
                 sb.Append(" GROUP BY t.site_id, s.facility");
 
-                flag = OpenConnection();
+                isOpened = OpenConnection();
 
                 // Map site columns and counts columns into the site DTO
                 var rows = await _conn.QueryAsync<MultiSiteTasksDashboardCountsDTO, TasksDashboardCountsDTO, MultiSiteTasksDashboardCountsDTO>(
@@ -307,7 +307,7 @@ namespace IncidentReporter.DAL.Repositories
             }
             finally
             {
-                CloseConnection(flag);
+                CloseConnection(isOpened);
             }
         }
 
