@@ -28,7 +28,7 @@ namespace IncidentReporter.DAL.Repositories
             var permitToWorkResult = new GetPtwListDTO();
             // Parameter names in the object built here must match every @-name used in the SQL
             // below, including the paging ones.
-            var parms = this.PermitToWorkLisiting(userId, userSiteId, permitToWorkFilter);
+            var parms = this.PermitToWorkListingParameters(userId, userSiteId, permitToWorkFilter);
             var finalQuery = new System.Text.StringBuilder();
 
             // A single-status request for Live or Extended counts as a live-only listing. It
@@ -455,7 +455,7 @@ namespace IncidentReporter.DAL.Repositories
         /// one-element lists, because the query tests the same name with IS NULL: a list holding
         /// NULL leaves that filter open.
         /// </summary>
-        private DynamicParameters PermitToWorkLisiting(int userId, int userSiteId, PermitToWorkFilterParam permitToWorkFilter)
+        private DynamicParameters PermitToWorkListingParameters(int userId, int userSiteId, PermitToWorkFilterParam permitToWorkFilter)
         {
             var parms = new DynamicParameters();
             var searchTerm = permitToWorkFilter.SearchTerm?.Trim();

@@ -15,7 +15,7 @@ namespace IncidentReporter.DAL.Repositories
         /// Trim, a null key throws, and an unknown key returns null, so callers must handle null
         /// rather than pass it into SQL.
         /// </summary>
-        private string ReturnAssetDBColumnName(string sortColumn)
+        private string ReturnPermitDBColumnName(string sortColumn)
         {
             switch (sortColumn.Trim())
             {
