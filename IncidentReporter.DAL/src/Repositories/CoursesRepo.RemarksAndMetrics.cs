@@ -128,8 +128,7 @@ namespace IncidentReporter.DAL.Repositories
                 // Each row is one participant in one batch, so a user in several batches, or
                 // several users in one batch, give several rows. A course with no course_sites
                 // entry drops out entirely because of the inner joins.
-                var rows = _conn.Query<CourseBatchesDBO>(sql, parameters, buffered: true).ToList();
-                return rows;
+                return _conn.Query<CourseBatchesDBO>(sql, parameters, buffered: true).ToList();
             }
             finally
             {

@@ -299,8 +299,7 @@ namespace IncidentReporter.DAL.Repositories
                                WHERE id = @id AND organisation_id = @orgId AND 
                                 status = @Status";
                 isOpened = OpenConnection();
-                var dapperResponse = _conn.Query<LocationDBO>(sql, param).FirstOrDefault();
-                return dapperResponse;
+                return _conn.Query<LocationDBO>(sql, param).FirstOrDefault();
             }
             finally
             {
@@ -495,8 +494,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 isOpened = OpenConnection();
-                var taskCount = _conn.ExecuteScalar<int>(sql, param);
-                return taskCount;
+                return _conn.ExecuteScalar<int>(sql, param);
             }
             finally
             {
@@ -681,8 +679,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentId = incidentId
                 };
                 isOpened = OpenConnection();
-                var result = _conn.ExecuteScalar<int>(sql, param);
-                return result;
+                return _conn.ExecuteScalar<int>(sql, param);
             }
             finally
             {

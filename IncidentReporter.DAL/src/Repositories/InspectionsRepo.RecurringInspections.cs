@@ -213,8 +213,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = RecordStatus.Active
                 };
                 isOpened = OpenConnection();
-                var assignedToUsers = await _conn.QueryFirstOrDefaultAsync<string>(query, parameters).ConfigureAwait(false);
-                return assignedToUsers;
+                return await _conn.QueryFirstOrDefaultAsync<string>(query, parameters).ConfigureAwait(false);
             }
             finally
             {

@@ -32,8 +32,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 // Returns the number of rows removed. 0 means nothing matched, not an error.
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -60,8 +59,7 @@ namespace IncidentReporter.DAL.Repositories
                     jobTypeIds = jobTypeIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -88,8 +86,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -112,8 +109,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -140,8 +136,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                List<int> ids = _conn.Query<int>(sql, param).ToList();
-                return ids;
+                return _conn.Query<int>(sql, param).ToList();
             }
             finally
             {
@@ -169,8 +164,7 @@ namespace IncidentReporter.DAL.Repositories
                     ptwSectionIds = ptwSectionIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -193,8 +187,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -253,8 +246,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -324,8 +316,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -352,8 +343,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -376,8 +366,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -404,8 +393,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -428,8 +416,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -455,8 +442,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -484,8 +470,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                List<int> ids = _conn.Query<int>(sql, param).ToList();
-                return ids;
+                return _conn.Query<int>(sql, param).ToList();
             }
             finally
             {
@@ -513,8 +498,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -544,8 +528,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                List<int> ids = _conn.Query<int>(sql, param).ToList();
-                return ids;
+                return _conn.Query<int>(sql, param).ToList();
             }
             finally
             {
@@ -623,8 +606,7 @@ namespace IncidentReporter.DAL.Repositories
                     divisionIds = divisionIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -650,8 +632,7 @@ namespace IncidentReporter.DAL.Repositories
                     userId = userId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -678,8 +659,7 @@ namespace IncidentReporter.DAL.Repositories
                     userId = userId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -713,8 +693,7 @@ namespace IncidentReporter.DAL.Repositories
                     Status = 0
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -744,8 +723,7 @@ namespace IncidentReporter.DAL.Repositories
                     lastLoginAt = DateTime.UtcNow
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -777,8 +755,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -802,8 +779,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -827,8 +803,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -852,8 +827,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -881,8 +855,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -906,8 +879,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -931,8 +903,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -999,8 +970,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1024,8 +994,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1052,8 +1021,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1077,8 +1045,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1106,8 +1073,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1136,8 +1102,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                List<int> ids = _conn.Query<int>(sql, param).ToList();
-                return ids;
+                return _conn.Query<int>(sql, param).ToList();
             }
             finally
             {
@@ -1215,8 +1180,7 @@ namespace IncidentReporter.DAL.Repositories
                     divisionIds = divisionIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1273,8 +1237,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1342,8 +1305,7 @@ namespace IncidentReporter.DAL.Repositories
                     incidentIds = incidentIds
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {
@@ -1411,8 +1373,7 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                int rowCount = _conn.Execute(sql, param);
-                return rowCount;
+                return _conn.Execute(sql, param);
             }
             finally
             {

@@ -68,8 +68,7 @@ namespace IncidentReporter.DAL.Repositories
                                  WHERE organisation_id=@orgId";
                 needsClose = OpenConnection();
                 var parm = new { orgId = orgId };
-                int org_invoice_result = _conn.Execute(org_invoices_query, parm);
-                return org_invoice_result;
+                return _conn.Execute(org_invoices_query, parm);
             }
             finally
             {
@@ -137,8 +136,7 @@ namespace IncidentReporter.DAL.Repositories
                 needsClose = OpenConnection();
                 // Dapper binds each @name to the property of the same name on organisation and
                 // ignores the other properties.
-                var result = _conn.Execute(sb.ToString(), organisation);
-                return result;
+                return _conn.Execute(sb.ToString(), organisation);
             }
             finally
             {
@@ -192,8 +190,7 @@ namespace IncidentReporter.DAL.Repositories
                                         i.comments = @Comments
                                         WHERE i.organisation_id = @OrganisationId and i.id=@InvoiceId;";
                 needsClose = OpenConnection();
-                var result = _conn.Execute(query, package);
-                return result;
+                return _conn.Execute(query, package);
             }
             finally
             {

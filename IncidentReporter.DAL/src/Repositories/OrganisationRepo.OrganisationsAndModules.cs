@@ -152,8 +152,7 @@ namespace IncidentReporter.DAL.Repositories
                 // industry types, permit preferences and settings keep the organisation row when
                 // those are missing, but more than one preference or settings row per organisation
                 // would return several rows, and only the first is used.
-                var organisation = (await _conn.QueryAsync<OrganisationDBO>(sbOrg.ToString(), orgParam)).FirstOrDefault();
-                return organisation;
+                return (await _conn.QueryAsync<OrganisationDBO>(sbOrg.ToString(), orgParam)).FirstOrDefault();
             }
             finally
             {
@@ -382,8 +381,7 @@ namespace IncidentReporter.DAL.Repositories
                                                             @OrganisationIcon,@Email,@OwnerId,ST_GeomFromText(@GeoFenceText),@Address,ST_GeomFromText(@CenterText),@EnablePayments,@PayPalEmail,@FeedStatus,@LastLoginAt,@AllowSms,@IndustryTypeId,@TimezoneId,@OrganisationShortCode,@GeofencingBufferDistanceMeters);
                                                         SELECT LAST_INSERT_ID();");
                 isOpened = OpenConnection();
-                var id = _conn.ExecuteScalar<int>(sbInsertOrganisationQuery.ToString(), organisation);
-                return id;
+                return _conn.ExecuteScalar<int>(sbInsertOrganisationQuery.ToString(), organisation);
             }
             finally
             {
@@ -601,8 +599,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameter = new { userId = userId, roleIds = new Role[] { Role.FieldStaff ,Role.Subscriber }};
 
                 isOpened = OpenConnection();
-                var organisation = (await _conn.QueryAsync<UserOrganisationDBO>(sql, parameter)).ToList();
-                return organisation;
+                return (await _conn.QueryAsync<UserOrganisationDBO>(sql, parameter)).ToList();
             }
             finally
             {

@@ -297,8 +297,7 @@ namespace IncidentReporter.DAL.Repositories
                     isOpened = OpenConnection();
                 }
 
-                var result = _conn.Query<int>(query, new { UserId = userId, OrganisationId = organisationId }, transaction).ToList();
-                return result;
+                return _conn.Query<int>(query, new { UserId = userId, OrganisationId = organisationId }, transaction).ToList();
             }
             finally
             {
@@ -321,8 +320,7 @@ namespace IncidentReporter.DAL.Repositories
                 }
                 // Returns the number of rows the server deleted. This can be less than the list
                 // length if some ids are already gone.
-                var rowsAffected = _conn.Execute(query, new { Ids = recordIdsToDelete }, transaction);
-                return rowsAffected;
+                return _conn.Execute(query, new { Ids = recordIdsToDelete }, transaction);
             }
             finally
             {
@@ -343,8 +341,7 @@ namespace IncidentReporter.DAL.Repositories
                                 WHERE mimeto_module_id = 0;";
 
                 isOpened = OpenConnection();
-                var result = _conn.Query<int>(query, null, buffered: true).ToList();
-                return result;
+                return _conn.Query<int>(query, null, buffered: true).ToList();
             }
             finally
             {
@@ -367,8 +364,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // Returns the number of rows deleted. An empty id list deletes nothing and returns
                 // 0.
-                var rowsAffected = _conn.Execute(query, queryParams);
-                return rowsAffected;
+                return _conn.Execute(query, queryParams);
             }
             finally
             {
@@ -386,8 +382,7 @@ namespace IncidentReporter.DAL.Repositories
                                 WHERE mimeto_module_id = 0;";
 
                 isOpened = OpenConnection();
-                var result = _conn.Query<int>(query, null, buffered: true).ToList();
-                return result;
+                return _conn.Query<int>(query, null, buffered: true).ToList();
             }
             finally
             {
@@ -409,8 +404,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 };
                 isOpened = OpenConnection();
-                var result = _conn.Query<int>(query, queryParams, buffered: true).ToList();
-                return result;
+                return _conn.Query<int>(query, queryParams, buffered: true).ToList();
             }
             finally
             {
@@ -433,8 +427,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // Returns the number of organisation rows deleted. This method removes only the
                 // listed organisation rows.
-                var rowsAffected = _conn.Execute(query, queryParams);
-                return rowsAffected;
+                return _conn.Execute(query, queryParams);
             }
             finally
             {

@@ -639,8 +639,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Query<int?> with FirstOrDefault gives null on no rows, which is how absence is
                 // reported.
-                var result = _conn.Query<int?>(sql, props, buffered: true).FirstOrDefault();
-                return result;
+                return _conn.Query<int?>(sql, props, buffered: true).FirstOrDefault();
             }
             finally
             {

@@ -292,8 +292,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = this.OpenConnection();
                 // Execute returns the number of affected rows, which is 0 when no organisation has
                 // that id.
-                var response = _conn.Execute(query, parameters);
-                return response;
+                return _conn.Execute(query, parameters);
             }
             finally
             {

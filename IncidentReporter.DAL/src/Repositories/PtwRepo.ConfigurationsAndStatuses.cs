@@ -25,8 +25,7 @@ namespace IncidentReporter.DAL.Repositories
                 { "@Status", RecordStatus.Active }
             };
 
-            var result = _conn.Query<int>(sql, parameters).ToList();
-            return result;
+            return _conn.Query<int>(sql, parameters).ToList();
         }
 
         public int InsertPtwConfiguration(int organisationId,int jobTypeId, string ptwConfigJson,int currentUserId,int ? siteId)
@@ -365,8 +364,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new { OrgId = orgId, SignatureCheckType = SignatureType.Closure };
 
                 isOpened = OpenConnection();
-                var closureChecks = _conn.Query<PtwClosureChecksDBO>(sql.ToString(),parameters).ToList();
-                return closureChecks;
+                return _conn.Query<PtwClosureChecksDBO>(sql.ToString(),parameters).ToList();
 
             }
             finally
@@ -466,8 +464,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new { PtwId = ptwId };
                 isOpened = OpenConnection();
                 // Returns null when the permit has no ptw_checks row.
-                var result = _conn.Query<string>(sql, parameters).FirstOrDefault();
-                return result;
+                return _conn.Query<string>(sql, parameters).FirstOrDefault();
             }
             finally
             {

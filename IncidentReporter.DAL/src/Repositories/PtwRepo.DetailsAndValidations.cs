@@ -264,8 +264,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                var response = _conn.Query<CompanyDBO>(sql, param).FirstOrDefault();
-                return response;
+                return _conn.Query<CompanyDBO>(sql, param).FirstOrDefault();
             }
             finally
             {
@@ -297,8 +296,7 @@ namespace IncidentReporter.DAL.Repositories
                     userIds
                 };
                 isOpened = OpenConnection();
-                var response = _conn.Query<SiteUserDBO>(sql, param).ToList();
-                return response;
+                return _conn.Query<SiteUserDBO>(sql, param).ToList();
             }
             finally
             {
@@ -326,8 +324,7 @@ namespace IncidentReporter.DAL.Repositories
                            AND status = 1;";
                 var parameters = new { jobTypeIds, organisationId };
                 isOpened = OpenConnection();
-                var response = _conn.Query<string>(sql, parameters).ToList();
-                return response;
+                return _conn.Query<string>(sql, parameters).ToList();
             }
             finally
             {
@@ -348,8 +345,7 @@ namespace IncidentReporter.DAL.Repositories
                     PermitId = permitId,
                 };
                 isOpened = OpenConnection();
-                var response = _conn.Query<PtwValidationDBO>(sql, param).FirstOrDefault();
-                return response;
+                return _conn.Query<PtwValidationDBO>(sql, param).FirstOrDefault();
             }
             finally
             {
@@ -468,8 +464,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                var response = _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
-                return response;
+                return _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
             }
             finally
             {
@@ -505,8 +500,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                var response = _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
-                return response;
+                return _conn.Query<PtwUsersInvolved>(sql.ToString(), param).ToList();
             }
             finally
             {
@@ -632,8 +626,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                var response = _conn.Query<int>(sql, param).ToList();
-                return response;
+                return _conn.Query<int>(sql, param).ToList();
             }
             finally
             {

@@ -241,8 +241,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // COUNT(*) always returns one row, so FirstOrDefault yields 0 when there are no
                 // matches.
-                var result = _conn.Query<int>(SqlQuery, queryParameters, commandType: System.Data.CommandType.Text).FirstOrDefault();
-                return result;
+                return _conn.Query<int>(SqlQuery, queryParameters, commandType: System.Data.CommandType.Text).FirstOrDefault();
             }
             finally
             {

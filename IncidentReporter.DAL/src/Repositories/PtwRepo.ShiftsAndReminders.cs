@@ -246,8 +246,7 @@ namespace IncidentReporter.DAL.Repositories
                 string qry = @"SELECT inspection_id FROM ptw_inspections WHERE ptw_id = @PermitId AND status = @Status";
                 var paras = new { PermitId = permitId, Status = RecordStatus.Active };
                 isOpened = OpenConnection();
-                var result = _conn.Query<int>(qry, paras).ToList();
-                return result;
+                return _conn.Query<int>(qry, paras).ToList();
 
             }
             finally
@@ -268,8 +267,7 @@ namespace IncidentReporter.DAL.Repositories
                 string qry = @"UPDATE conversations SET status = @Status WHERE ptw_id = @PermitId;";
                 var paras = new { PermitId = permitId, Status = 0 };
                 isOpened = OpenConnection();
-                var affectedRows = await _conn.ExecuteAsync(qry, paras);
-                return affectedRows;
+                return await _conn.ExecuteAsync(qry, paras);
             }
             finally { CloseConnection(isOpened); }
         }
@@ -282,8 +280,7 @@ namespace IncidentReporter.DAL.Repositories
                 string qry = @"UPDATE permit_to_work_activity SET status = @Status WHERE ptw_id = @PermitId;";
                 var paras = new { PermitId = permitId, Status = 0 };
                 isOpened = OpenConnection();
-                var affectedRows = await _conn.ExecuteAsync(qry, paras);
-                return affectedRows;
+                return await _conn.ExecuteAsync(qry, paras);
             }
             finally { CloseConnection(isOpened); }
         }
@@ -296,8 +293,7 @@ namespace IncidentReporter.DAL.Repositories
                 string qry = @"UPDATE permit_to_work_job_types SET status = @Status WHERE permit_to_work_id = @PermitId;";
                 var paras = new { PermitId = permitId, Status = 0 };
                 isOpened = OpenConnection();
-                var affectedRows = await _conn.ExecuteAsync(qry, paras);
-                return affectedRows;
+                return await _conn.ExecuteAsync(qry, paras);
             }
             finally { CloseConnection(isOpened); }
         }
@@ -351,8 +347,7 @@ namespace IncidentReporter.DAL.Repositories
                 string qry = @"UPDATE ptw_users_involved SET status = @Status WHERE ptw_id = @PermitId;";
                 var paras = new { PermitId = permitId, Status = 0 };
                 isOpened = OpenConnection();
-                var affectedRows = await _conn.ExecuteAsync(qry, paras);
-                return affectedRows;
+                return await _conn.ExecuteAsync(qry, paras);
             }
             finally { CloseConnection(isOpened); }
         }
@@ -372,8 +367,7 @@ namespace IncidentReporter.DAL.Repositories
                                  WHERE id = @PermitId;";
                 var paras = new { PermitId = permitId, Status = 0 };
                 isOpened = OpenConnection();
-                var affectedRows = await _conn.ExecuteAsync(qry, paras);
-                return affectedRows;
+                return await _conn.ExecuteAsync(qry, paras);
             }
             finally { CloseConnection(isOpened); }
         }

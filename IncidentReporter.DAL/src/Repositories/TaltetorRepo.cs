@@ -405,8 +405,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 var param = new { RoleName = roleName };
-                int? existingRoleId = _conn.Query<int?>(@"SELECT id FROM mimeto_roles WHERE name = @RoleName", param).FirstOrDefault();
-                return existingRoleId;
+                return _conn.Query<int?>(@"SELECT id FROM mimeto_roles WHERE name = @RoleName", param).FirstOrDefault();
             }
             finally { CloseConnection(isOpened); }
         }
@@ -424,8 +423,7 @@ namespace IncidentReporter.DAL.Repositories
                 var insertQuery = "INSERT INTO mimeto_roles (name, description, status) VALUES (@RoleName, @RoleDescription, @Status); SELECT LAST_INSERT_ID();";
                 isOpened = OpenConnection();
                 var param = new { RoleName = roleName, RoleDescription = roleDescription, Status = 1 };
-                int newRoleId = _conn.Query<int>(insertQuery, param).Single();
-                return newRoleId;
+                return _conn.Query<int>(insertQuery, param).Single();
             }
             finally { CloseConnection(isOpened); }
 
@@ -792,8 +790,7 @@ namespace IncidentReporter.DAL.Repositories
                     "WHERE ar.name = @RoleName AND o.organisation_id = @OrgId AND ar.status = @Status;";
                 isOpened = OpenConnection();
                 var param = new { RoleName = roleName, OrgId = orgId, Status = 1 };
-                int? existingRoleId = _conn.Query<int?>(selectRoleIdQuery, param).FirstOrDefault();
-                return existingRoleId;
+                return _conn.Query<int?>(selectRoleIdQuery, param).FirstOrDefault();
             }
             finally { CloseConnection(isOpened); }
         }

@@ -130,8 +130,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
 
                 // Execute the query using Dapper and return the results as a list
-                var result = _conn.Query<TaskCategoryChecklistDTO>(query, parameters).ToList();
-                return result;
+                return _conn.Query<TaskCategoryChecklistDTO>(query, parameters).ToList();
             }
             finally
             {
@@ -676,8 +675,7 @@ namespace IncidentReporter.DAL.Repositories
             var isOpened = OpenConnection();
             try
             {
-                var result = _conn.Query<TaskHistoryDTO>(query, commentParams).ToList();
-                return result;
+                return _conn.Query<TaskHistoryDTO>(query, commentParams).ToList();
             }
             finally
             {
@@ -761,8 +759,7 @@ namespace IncidentReporter.DAL.Repositories
                     CurrentDateTime = DateTime.UtcNow
                 };
                 isOpened = OpenConnection();
-                var result = _conn.Query<TaskReminderNotificationDBO>(query, parameter).ToList();
-                return result;
+                return _conn.Query<TaskReminderNotificationDBO>(query, parameter).ToList();
             }
 
             finally

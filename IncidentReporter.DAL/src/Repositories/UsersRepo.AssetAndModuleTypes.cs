@@ -382,8 +382,7 @@ namespace IncidentReporter.DAL.Repositories
                 };
 
                 isOpened = OpenConnection();
-                var result = _conn.Execute(sql, param);
-                return result;
+                return _conn.Execute(sql, param);
             }
             finally
             {

@@ -144,8 +144,7 @@ namespace IncidentReporter.DAL.Repositories
                                 LIMIT 1";
 
                 isOpened = OpenConnection();
-                var record = _conn.QueryFirstOrDefault<FailedLoginAttemptDTO>(sql, new { loginIdentifier, ipAddress });
-                return record;
+                return _conn.QueryFirstOrDefault<FailedLoginAttemptDTO>(sql, new { loginIdentifier, ipAddress });
             }
             finally
             {
@@ -313,8 +312,7 @@ namespace IncidentReporter.DAL.Repositories
                                     (@OrganisationId, @UserId, @DashboardName, @DashboardPreference, @Status, @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy);
                                  SELECT LAST_INSERT_ID();";
                 isOpened = OpenConnection();
-                var dashboardId = await _conn.ExecuteScalarAsync<int>(sql, dashboard);
-                return dashboardId;
+                return await _conn.ExecuteScalarAsync<int>(sql, dashboard);
             }
             finally
             {

@@ -595,8 +595,7 @@ namespace IncidentReporter.DAL.Repositories {
                     LIMIT 1;";
 
                 // Reading into int? makes "no row" come back as null rather than 0.
-                var userId = await _conn.QueryFirstOrDefaultAsync<int?>(sql, param).ConfigureAwait(false);
-                return userId;
+                return await _conn.QueryFirstOrDefaultAsync<int?>(sql, param).ConfigureAwait(false);
             }
             finally
             {

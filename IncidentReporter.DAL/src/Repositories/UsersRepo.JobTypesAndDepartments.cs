@@ -609,8 +609,7 @@ namespace IncidentReporter.DAL.Repositories
                         orgIds = orgIds
                     };
 
-                    var result = _conn.Query<string>(query, @params).ToList();
-                    return result;
+                    return _conn.Query<string>(query, @params).ToList();
 
 
                 }
@@ -681,8 +680,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // If no organisation has settings, the date list is empty and Dapper expands the
                 // IN to match nothing, so the result is an empty list.
-                var result = _conn.Query<UserContractDetails>(query, @params).ToList();
-                return result;
+                return _conn.Query<UserContractDetails>(query, @params).ToList();
             }
             finally
             {

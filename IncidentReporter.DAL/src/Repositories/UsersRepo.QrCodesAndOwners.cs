@@ -149,8 +149,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var pars = new { Status = RecordStatus.Active };
                 isOpened = OpenConnection();
-                var portalUsers = _conn.Query<UserDBO>(sb.ToString(), pars, buffered: true).ToList();
-                return portalUsers;
+                return _conn.Query<UserDBO>(sb.ToString(), pars, buffered: true).ToList();
             }
             finally
             {

@@ -705,8 +705,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                 };
                 isOpened = OpenConnection();
-                var user = _conn.Query<UserDBO>(sql, param).FirstOrDefault();
-                return user;
+                return _conn.Query<UserDBO>(sql, param).FirstOrDefault();
             }
             finally
             {

@@ -296,8 +296,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // The transaction is passed through so the insert can commit or roll back with the
                 // caller's other writes; when it is null the statement runs on its own.
-                var id = await _conn.ExecuteScalarAsync<int>(sql, parameters, transaction);
-                return id;
+                return await _conn.ExecuteScalarAsync<int>(sql, parameters, transaction);
             }
             finally
             {
