@@ -48,8 +48,8 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,                   
                     SiteId = filter.SiteId,
                     CompanyId = filter.CompanyId,                    
-                    FromDate = filter.FromDate as DateTime?,
-                    ToDate = filter.ToDate as DateTime?,                   
+                    FromDate = filter.FromDate,
+                    ToDate = filter.ToDate,                   
                     Status = RecordStatus.Active
 
                 };
@@ -120,8 +120,8 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,                   
                     SiteId = filter.SiteId,
                     CompanyId = filter.CompanyId,                    
-                    FromDate = filter.FromDate as DateTime?,
-                    ToDate = filter.ToDate as DateTime?,                   
+                    FromDate = filter.FromDate,
+                    ToDate = filter.ToDate,                   
                     Status = RecordStatus.Active
                 };
 
