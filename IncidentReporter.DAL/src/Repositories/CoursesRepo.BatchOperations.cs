@@ -177,7 +177,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // A row is returned only when the participant, batch, course and user are all
                 // active.
-                return _conn.Query<AllocatedParticipantDto>(sql, new { TniId = tniId, ActiveStatus = 1 }).ToList();
+                return _conn.Query<AllocatedParticipantDto>(sql, new { TniId = tniId, ActiveStatus = (int)RecordStatus.Active }).ToList();
             }
             finally
             {
@@ -278,7 +278,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     TargetDate = targetDate,
                     BatchStatus = CourseBatchStatus.COMPLETED.ToString(),
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 var results = await _conn.QueryAsync<CourseBatchesDBO>(sql, queryParam).ConfigureAwait(false);
@@ -309,7 +309,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 // Participants whose user record is inactive or missing are left out by the inner
                 // join.
-                return _conn.Query<BatchParticipantContactDto>(sql, new { BatchId = batchId, ActiveStatus = 1 }).ToList();
+                return _conn.Query<BatchParticipantContactDto>(sql, new { BatchId = batchId, ActiveStatus = (int)RecordStatus.Active }).ToList();
             }
             finally
             {
@@ -348,7 +348,7 @@ namespace IncidentReporter.DAL.Repositories
                     UtcStart = utcStart,
                     UtcEnd = utcEnd,
                     BatchStatus = CourseBatchStatus.COMPLETED.ToString(),
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 var results = await _conn.QueryAsync<CourseBatchesDBO>(sql, queryParam).ConfigureAwait(false);
@@ -397,7 +397,7 @@ namespace IncidentReporter.DAL.Repositories
                                 UserIds = request.ParticipantIdsFromSourceToTarget,
                                 ModifiedOn = DateTime.UtcNow,
                                 ModifiedBy = currentUserId,
-                                ActiveStatus = 1
+                                ActiveStatus = (int)RecordStatus.Active
                             }, transaction);
                             totalUpdatedRows += rows;
                         }
@@ -414,7 +414,7 @@ namespace IncidentReporter.DAL.Repositories
                                 UserIds = request.ParticipantIdsFromTargetToSource,
                                 ModifiedOn = DateTime.UtcNow,
                                 ModifiedBy = currentUserId,
-                                ActiveStatus = 1
+                                ActiveStatus = (int)RecordStatus.Active
                             }, transaction);
                             totalUpdatedRows += rows;
                         }
@@ -507,7 +507,7 @@ namespace IncidentReporter.DAL.Repositories
                     DepartmentIds = request.DepartmentIds,
                     BatchStatusCompleted = CourseBatchStatus.COMPLETED.ToString(),
                     OrgId = orgId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -611,7 +611,7 @@ namespace IncidentReporter.DAL.Repositories
                     FromDate = request.FromDate,
                     ToDate = request.ToDate,
                     OrgId = orgId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -679,7 +679,7 @@ namespace IncidentReporter.DAL.Repositories
                     ModifiedBy = modifiedBy,
                     BatchIds = batchIds,
                     OrgId = orgId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -776,7 +776,7 @@ namespace IncidentReporter.DAL.Repositories
                     CourseIds = courseIds,
                     OrganisationId = orgId,
                     ThresholdDate = thresholdUtcDate,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

@@ -749,7 +749,7 @@ namespace IncidentReporter.DAL.Repositories
                     ModifiedOn = DateTime.UtcNow,
                     ModifiedBy = modifiedBy,
                     BatchId = batchId,
-                    Status = 0
+                    Status = (int)RecordStatus.Inactive
                 });
             }
             finally

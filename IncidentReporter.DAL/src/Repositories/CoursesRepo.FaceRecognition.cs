@@ -91,7 +91,7 @@ namespace IncidentReporter.DAL.Repositories
         // the list update the same row once.
         var parameters = new
         {
-          Status = 0,
+          Status = (int)RecordStatus.Inactive,
           ModifiedBy = modifiedBy,
           ModifiedOn = modifiedOn,
           BatchAttachmentIds = batchAttachmentIds
@@ -479,7 +479,7 @@ namespace IncidentReporter.DAL.Repositories
         var parameters = new
         {
           BatchId = batchId,
-          Status = 0
+          Status = (int)RecordStatus.Inactive
         };
 
         _conn.Execute(sqlQuery, parameters);

@@ -52,7 +52,7 @@ namespace IncidentReporter.DAL.Repositories
                         OrgId = orgId,
                         SiteId = siteId,
                         UserType = UserType.Visitor.ToString(),
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ConfigureAwait(false);
 
                 return result.ToList();
@@ -101,7 +101,7 @@ namespace IncidentReporter.DAL.Repositories
                         OrgId = orgId,
                         SiteId = siteId,
                         UserType = UserType.Visitor.ToString(),
-                        Status = 1
+                        Status = (int)RecordStatus.Active
                     }).ConfigureAwait(false);
 
                 // This is null when the user is not an active participant of any active visitor
@@ -160,7 +160,7 @@ namespace IncidentReporter.DAL.Repositories
                     SiteId = siteId,
                     RoleIds = roleIds,
                     UserType = userType.ToString(),
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 var result = await _conn.QueryAsync<PwaDefaultCourseBatchDBO>(query, parms);
 
@@ -337,7 +337,7 @@ namespace IncidentReporter.DAL.Repositories
                 var queryParameters = new
                 {
                     OrgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     PageNumber = filter.PageNumber,
                     PageLimit = filter.PageLimit,
                     SearchTerm = filter.SearchTerm,

@@ -534,7 +534,7 @@ namespace IncidentReporter.DAL.Repositories
         {
             // Status 1 is applied only to the area join; a mismatched area yields a null Area and
             // the incident row is still returned.
-            var par = new { IncidentId = incidentId, Status = 1 };
+            var par = new { IncidentId = incidentId, Status = (int)RecordStatus.Active };
             // The incident is matched by id only, with no organisation or status filter, so
             // inactive incidents are returned as well. The date is formatted in SQL, so the caller
             // receives text and not a DateTime.

@@ -573,7 +573,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationId = investigationId
                 };
 
@@ -601,7 +601,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationId = investigationId
                 };
 
@@ -628,7 +628,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationId = investigationId
                 };
 
@@ -656,7 +656,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     CategoryId = categoryId,
                     OrgId = orgId
                 };
@@ -686,7 +686,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationIds = investigationIds
                 };
 
@@ -713,7 +713,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationIds = investigationIds
                 };
 
@@ -741,7 +741,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     InvestigationIds = investigationIds
                 };
 
@@ -769,7 +769,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     CategoryId = categoryId
                 };
 
@@ -798,7 +798,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var paras = new
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     UpdatedOn = DateTime.UtcNow,
                     CategoryId = categoryId,
                     InvestigationModuleId = 500
@@ -831,7 +831,7 @@ namespace IncidentReporter.DAL.Repositories
                 var paras = new
                 {
                     CategoryId = categoryId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     ModuleName = "Incident Management"
                 };
 
@@ -863,7 +863,7 @@ namespace IncidentReporter.DAL.Repositories
                 var paras = new
                 {
                     CategoryId = categoryId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     InvestigationModuleId = 500
                 };
 

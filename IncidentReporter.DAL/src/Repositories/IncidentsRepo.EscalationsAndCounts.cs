@@ -59,7 +59,7 @@ namespace IncidentReporter.DAL.Repositories
                         AND ia.assigned_to IS NOT NULL
                         AND (@HasSiteFilter = 0 OR i.location_id IN @SiteIds)
                         AND i.created <= DATE_SUB(@CurrentTime, INTERVAL @HoursThreshold HOUR);",
-                    new { OrgId = orgId, StatusIds = statusIds, Status = 1, HoursThreshold = hoursThreshold, CurrentTime = DateTime.UtcNow, HasSiteFilter = siteFilter ? 1 : 0, SiteIds = siteIds }).ConfigureAwait(false);
+                    new { OrgId = orgId, StatusIds = statusIds, Status = (int)RecordStatus.Active, HoursThreshold = hoursThreshold, CurrentTime = DateTime.UtcNow, HasSiteFilter = siteFilter ? 1 : 0, SiteIds = siteIds }).ConfigureAwait(false);
 
                 // Dapper expands the StatusIds and SiteIds lists into IN lists. An empty statusIds
                 // list matches no rows, so the result is an empty list.
@@ -590,7 +590,7 @@ namespace IncidentReporter.DAL.Repositories
                         AND e.escalation_status = 'Pending'
                         AND e.next_escalation_at <= @CurrentTime
                         AND (@HasSiteFilter = 0 OR i.location_id IN @SiteIds);",
-                    new { OrgId = orgId, Status = 1, CurrentTime = currentUtcTime, HasSiteFilter = siteFilter ? 1 : 0, SiteIds = siteIds ?? new List<int>() }).ConfigureAwait(false);
+                    new { OrgId = orgId, Status = (int)RecordStatus.Active, CurrentTime = currentUtcTime, HasSiteFilter = siteFilter ? 1 : 0, SiteIds = siteIds ?? new List<int>() }).ConfigureAwait(false);
 
                 return result.ToList();
             }

@@ -355,7 +355,7 @@ namespace IncidentReporter.DAL.Repositories
                                FROM incident_history AS i
                                LEFT JOIN incident_statuses AS ts ON ts.id = i.incident_status_id AND ts.status = @Status
                                WHERE i.id = @incidentHistoryId";
-                var param = new { incidentHistoryId = incidentHistoryId, Status = 1 };
+                var param = new { incidentHistoryId = incidentHistoryId, Status = (int)RecordStatus.Active };
                 isConnected = OpenConnection();
                 return _conn.Query<IncidentHistoryDBO>(sqlQuery, param).FirstOrDefault();
             }
@@ -388,7 +388,7 @@ namespace IncidentReporter.DAL.Repositories
                     DivisionId = productSupportDivisionId,
                     Questions = question,
                     Answers = answer,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Query<int>(stringBuilder.ToString(), param).ToList();
@@ -643,7 +643,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrganisationId = assignedToUser.OrganisationId,
                     StartDate = startDateStr,
                     EndDate = endDateStr,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Query<IncidentDBO>(sqlQuery, param).ToList();
@@ -677,7 +677,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrganisationId = assignedToUser.OrganisationId,
                     StartDate = startDateStr,
                     EndDate = endDateStr,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Query<int>(sqlQuery, param).ToList();

@@ -526,7 +526,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     IncidentId = incidentId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
                 return _conn.Query<IncidentHistoryDBO>(sql, param).FirstOrDefault();
@@ -566,7 +566,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     IncidentIds = incidentIds,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 isOpened = OpenConnection();
                 return _conn.Query<IncidentHistoryDBO>(sql, param).ToList();
@@ -773,8 +773,8 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     IncidentId = incidentId,
                     MimetoModuleId = mimetoModuleId,
-                    ActiveStatus = 1,
-                    InactiveStatus = 0
+                    ActiveStatus = (int)RecordStatus.Active,
+                    InactiveStatus = (int)RecordStatus.Inactive
                 });
 
                 // Insert new tasks

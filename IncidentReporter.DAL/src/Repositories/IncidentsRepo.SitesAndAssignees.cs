@@ -304,7 +304,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     SystemUserId = systemUserId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 
                 isOpened = OpenConnection();
@@ -805,7 +805,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     Month = date.Month,
                     Year = date.Year,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     StatusPosition = 2,
                 };
 
@@ -1229,7 +1229,7 @@ namespace IncidentReporter.DAL.Repositories
                                     AND ogd.status = @Status;";
 
                 isOpened = OpenConnection();
-                return _conn.Query<IncidentDBO>(strQuery, new { Month = date.Month, Year = date.Year, Status = 1, StatusPosition = 2 }).ToList();
+                return _conn.Query<IncidentDBO>(strQuery, new { Month = date.Month, Year = date.Year, Status = (int)RecordStatus.Active, StatusPosition = 2 }).ToList();
             }
             finally
             {

@@ -196,7 +196,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 _conn.Execute(query, new
                 {
-                    InactiveStatus = 0,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     ModifiedBy = modifiedBy,
                     TaskIds = taskIds,
                     ActiveStatus = 1  // RecordStatus.Active
@@ -1096,8 +1096,8 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    Status = 1,
-                    ActiveStatus = 1,
+                    Status = (int)RecordStatus.Active,
+                    ActiveStatus = (int)RecordStatus.Active,
                     OpenStatus = 1,
                     StartDate = periodStart,
                     EndDate = periodEnd

@@ -248,7 +248,7 @@ namespace IncidentReporter.DAL.Repositories
                                  JOIN incident_sites i ON i.user_id = uar.user_id
                                  WHERE pref.organisation_id = @OrgId AND pref.mimeto_module_id = @ModuleId AND i.incident_location_id = @SiteId
                                    AND pref.status = @Status AND pref.inform_to_mimeto_role_id IS NOT NULL
-                                 GROUP BY uar.user_id", new { OrgId = orgId, SiteId = siteId, ModuleId = moduleId, Status = 1 }).ToList();
+                                 GROUP BY uar.user_id", new { OrgId = orgId, SiteId = siteId, ModuleId = moduleId, Status = (int)RecordStatus.Active }).ToList();
             }
             finally { CloseConnection(isOpened); }
         }

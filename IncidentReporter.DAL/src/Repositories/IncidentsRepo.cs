@@ -498,7 +498,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     IncidentId = incidentId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 openConn = this.OpenConnection();
                 return _conn.Query<IncidentDBO>(sqlQuery, param).FirstOrDefault();
@@ -560,7 +560,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     userId = userId,
                     orgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     IncidentStatusPosition = 1
                 };
                 openConn = this.OpenConnection();
@@ -591,7 +591,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     orgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     IncidentStatusPosition = 1
                 };
                 openConn = this.OpenConnection();
@@ -684,7 +684,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     StatusPosition = 1,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 openConn = OpenConnection();
                 return _conn.Query<IncidentDBO>(sqlQuery.ToString(), param).ToList();
@@ -1062,7 +1062,7 @@ namespace IncidentReporter.DAL.Repositories
                                 ORDER BY ts.position, ts.id";
 
                 openConn = this.OpenConnection();
-                return _conn.Query<IncidentOrgStatusDBO>(sqlQuery, new { OrgId = orgId, Status = 1 }).ToList();
+                return _conn.Query<IncidentOrgStatusDBO>(sqlQuery, new { OrgId = orgId, Status = (int)RecordStatus.Active }).ToList();
             }
             finally
             {
@@ -1176,7 +1176,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     EntityType = (int)EntityType.IncidentHistory,
                     IncidentId = incidentId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 }).ToList();
             }
             finally
@@ -1232,7 +1232,7 @@ namespace IncidentReporter.DAL.Repositories
                                 LIMIT 1";
 
                 openConn = this.OpenConnection();
-                return _conn.QueryFirstOrDefault<int>(sqlQuery, new { OrgId = orgId, Status = 1, OpenPosition = 1 });
+                return _conn.QueryFirstOrDefault<int>(sqlQuery, new { OrgId = orgId, Status = (int)RecordStatus.Active, OpenPosition = 1 });
             }
             finally
             {
@@ -1368,7 +1368,7 @@ namespace IncidentReporter.DAL.Repositories
                                 ORDER BY u.display_name";
 
                 openConn = this.OpenConnection();
-                return _conn.Query<(int IncidentId, string DisplayName)>(sqlQuery, new { IncidentIds = incidentIds, Status = 1 })
+                return _conn.Query<(int IncidentId, string DisplayName)>(sqlQuery, new { IncidentIds = incidentIds, Status = (int)RecordStatus.Active })
                             .GroupBy(r => r.IncidentId)
                             .ToDictionary(g => g.Key, g => g.Select(r => r.DisplayName).Distinct().ToList());
             }

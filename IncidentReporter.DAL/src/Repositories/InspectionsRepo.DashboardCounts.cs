@@ -91,7 +91,7 @@ namespace IncidentReporter.DAL.Repositories
 					filter.DepartmentId,
 					filter.CompanyId,
 					filter.InspectionStatusId,
-					Status = 1
+					Status = (int)RecordStatus.Active
 				};
 
 				isOpened = OpenConnection();

@@ -53,7 +53,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     SiteIds = siteIds,
                     LastWeekStart = periods.LastWeekStart,
                     LastWeekEnd = periods.LastWeekEnd,
@@ -139,7 +139,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     SiteIds = siteIds,
                     MonthStart = periods.MonthStart,
                     MonthEnd = periods.MonthEnd,

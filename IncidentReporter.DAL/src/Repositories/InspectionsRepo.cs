@@ -609,7 +609,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     UserRoleIds = userRoleIds,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     IsForQrUser = isForQrUser,
                 };
 
@@ -660,7 +660,7 @@ namespace IncidentReporter.DAL.Repositories
                 var statusList = await _conn.QueryAsync<InspectionStatusDTO>(query, new
                 {
                     OrgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 });
 
                 return statusList.ToList();

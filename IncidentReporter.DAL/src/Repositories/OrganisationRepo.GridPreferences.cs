@@ -40,7 +40,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
 
                 result = _conn
-                    .Query(query, new { OrganisationId = organisationId, ModuleIds = mimetoModuleIds, ActiveStatus = 1 })
+                    .Query(query, new { OrganisationId = organisationId, ModuleIds = mimetoModuleIds, ActiveStatus = (int)RecordStatus.Active })
                     .GroupBy(row => (int)row.mimeto_module_id)
                     .ToDictionary(g => g.Key, g => (string)g.First().custom_name);
             }
@@ -79,7 +79,7 @@ namespace IncidentReporter.DAL.Repositories
                 // The await completes inside the try, so the connection is released in finally
                 // only after the rows have been read.
                 result = (await _conn
-                    .QueryAsync(query, new { OrganisationId = organisationId, ModuleIds = mimetoModuleIds, ActiveStatus = 1 }))
+                    .QueryAsync(query, new { OrganisationId = organisationId, ModuleIds = mimetoModuleIds, ActiveStatus = (int)RecordStatus.Active }))
                     .GroupBy(row => (int)row.mimeto_module_id)
                     .ToDictionary(g => g.Key, g => (string)g.First().custom_name);
             }
@@ -142,7 +142,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -311,7 +311,7 @@ namespace IncidentReporter.DAL.Repositories
                     ModifiedOn = orgGridPrerence.ModifiedOn,
                     ModifiedBy = orgGridPrerence.ModifiedBy,
                     MimetoModuleId = orgGridPrerence.MimetoModuleId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -368,7 +368,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     PortalModuleName = portalModuleName,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

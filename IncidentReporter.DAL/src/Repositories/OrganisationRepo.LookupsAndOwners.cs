@@ -413,7 +413,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = base.OpenConnection();
                 return _conn.Query<int>(query, new
                 {
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 }).ToList();
             }
             finally
@@ -440,7 +440,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = base.OpenConnection();
                 return _conn.Query(query, new
                 {
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 }).ToDictionary(row => (int)row.id, row => (int)row.default_company_id);
             }
             finally

@@ -716,7 +716,7 @@ namespace IncidentReporter.DAL.Repositories
                 var query = @"SELECT id FROM mimeto_app_modules_lookup
                                  WHERE mimeto_portal_module_id = @PortalModuleId AND mimeto_app_module_id = @AppModuleId AND status = @Status LIMIT 1";
 
-                var param = new { PortalModuleId = portalModuleId, AppModuleId = appModuleId, Status = 1 };
+                var param = new { PortalModuleId = portalModuleId, AppModuleId = appModuleId, Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 return _conn.Query<int?>(query, param, null, true).FirstOrDefault();
             }
@@ -739,7 +739,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 var query = @"SELECT id FROM mimeto_modules WHERE name = @Name AND status = @Status LIMIT 1";
                 isOpened = OpenConnection();
-                return _conn.Query<int?>(query, new { Name = name, Status = 1 }, null, true).FirstOrDefault();
+                return _conn.Query<int?>(query, new { Name = name, Status = (int)RecordStatus.Active }, null, true).FirstOrDefault();
             }
             finally
             {

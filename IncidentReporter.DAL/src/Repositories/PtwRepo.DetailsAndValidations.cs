@@ -177,7 +177,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     CompanyShortCode = CompanyShortCode,
                     OrganisationId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
 
                 isOpened = OpenConnection();
@@ -215,7 +215,7 @@ namespace IncidentReporter.DAL.Repositories
                     PtwCompanyId = ptwCompanyId,
                     OrganisationId = orgId,
                     CompanyShortCode = CompanyShortCode,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
 
                 isOpened = OpenConnection();
@@ -260,7 +260,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     ptwCompanyId = ptwCompanyId,
                     orgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
 
                 isOpened = OpenConnection();
@@ -421,7 +421,7 @@ namespace IncidentReporter.DAL.Repositories
                     RequestedStatus = WorkPermitStatus.ValidationRequested.ToString(),
                     IssuedStatus = WorkPermitStatus.ValidationIssued.ToString(),
                     ApprovedStatus = WorkPermitStatus.ValidationApproved.ToString(),
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
                 isOpened = OpenConnection();
                 var result = await _conn.QueryAsync<PtwValidationDBO>(sql, parameters);
@@ -460,7 +460,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     PermitId = permitId,
                     RequestedDate = requestedDate,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
 
                 isOpened = OpenConnection();
@@ -496,7 +496,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     PermitId = permitId,
                     RequestedDate = requestedDate,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
 
                 isOpened = OpenConnection();
@@ -556,7 +556,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = orgId,
                     PermitId = permitId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                 };
                 isOpened = OpenConnection();
                 var response=_conn.Query<PermitToWorkValidationDBO>(sql, param).FirstOrDefault();

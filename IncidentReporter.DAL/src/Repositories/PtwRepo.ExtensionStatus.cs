@@ -490,7 +490,7 @@ namespace IncidentReporter.DAL.Repositories
                                     AND ptw_activity_status = @PtwStatus AND status = @Status;";
                     // The extension row's Id is matched against ptw_extension_id, and its status
                     // name against ptw_activity_status. Only activity rows with status 1 count.
-                    var parameters = new { PermitId = existingExtension.PtwId, ExtensionId = existingExtension.Id, PtwStatus = existingExtension.Status.ToString(), Status = 1 };
+                    var parameters = new { PermitId = existingExtension.PtwId, ExtensionId = existingExtension.Id, PtwStatus = existingExtension.Status.ToString(), Status = (int)RecordStatus.Active };
                     opened = OpenConnection();
                     var result = _conn.QueryFirstOrDefault<PtwActivityStatusDBO>(query, parameters);
                     return result != null ? result : null;
@@ -536,7 +536,7 @@ namespace IncidentReporter.DAL.Repositories
                                     AND ptw_activity_status = @PtwStatus 
                                     AND status = @Status 
                                     AND ptw_extension_id IS NULL AND ptw_validation_id IS NULL;";
-                var parameters = new { PermitId = ptwId, PtwStatus = ptwStatus, Status = 1 };
+                var parameters = new { PermitId = ptwId, PtwStatus = ptwStatus, Status = (int)RecordStatus.Active };
                 opened = OpenConnection();
                 return _conn.QueryFirstOrDefault<PtwActivityStatusDBO>(query, parameters);
             }
@@ -746,7 +746,7 @@ namespace IncidentReporter.DAL.Repositories
                                     WHERE ptw_id = @PermitId AND 
                                     ptw_extension_id = @PtwExtensionId AND 
                                     ptw_activity_status = @PtwStatus AND status = @Status;";
-                var parameters = new { PermitId = permitId, PtwExtensionId = tertiaryStatus.Id, PtwStatus = tertiaryStatus.Status.ToString(), Status = 1 };
+                var parameters = new { PermitId = permitId, PtwExtensionId = tertiaryStatus.Id, PtwStatus = tertiaryStatus.Status.ToString(), Status = (int)RecordStatus.Active };
                 opened = OpenConnection();
                 return _conn.Query<PtwActivityStatusDBO>(query, parameters)?.FirstOrDefault();
             }

@@ -429,7 +429,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     PtwConfigId = ptwConfigId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 return _conn.Query<int>(sql, param).ToList();
@@ -470,7 +470,7 @@ namespace IncidentReporter.DAL.Repositories
                     SiteIds = siteIds,
                     ModifiedBy = modifiedById,
                     ModifiedOn = DateTime.UtcNow,
-                    Status = 0
+                    Status = (int)RecordStatus.Inactive
                 };
 
                 return _conn.Execute(sql, param);
@@ -686,7 +686,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 string sql = @"SELECT site_id FROM ptw_configuration_sites WHERE ptw_configuration_id = @PtwConfigid AND status = @Status;";
 
-                var param = new { PtwConfigid = ptwConfigId, Status = 1 };
+                var param = new { PtwConfigid = ptwConfigId, Status = (int)RecordStatus.Active };
 
                 return _conn.Query<int>(sql, param).ToList();
             }
@@ -718,7 +718,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     CompanyType = "Others",
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = this.OpenConnection();
@@ -761,7 +761,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     CompanyName = companyName,
                     OrgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = this.OpenConnection();

@@ -237,7 +237,7 @@ namespace IncidentReporter.DAL.Repositories
                 string SqlQuery = "SELECT COUNT(*) FROM ptw_job_types WHERE organisation_id = @OrgId AND status = @Status;";
                 // Status 1 is written as a literal here; other queries pass RecordStatus.Active
                 // for the same check.
-                var queryParameters = new { OrgId = orgId, Status = 1 };
+                var queryParameters = new { OrgId = orgId, Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 // COUNT(*) always returns one row, so FirstOrDefault yields 0 when there are no
                 // matches.
@@ -568,7 +568,7 @@ namespace IncidentReporter.DAL.Repositories
                                         WHERE ph.entity_id = @PermitId AND pt.organisation_id = @OrgId AND pt.status = @Status
                                         ORDER BY ph.created_on";
 
-                var queryParameters = new { OrgId = orgId, PermitId = permitId, Status = 1, EntityType = PtwEntityType.Ptw };
+                var queryParameters = new { OrgId = orgId, PermitId = permitId, Status = (int)RecordStatus.Active, EntityType = PtwEntityType.Ptw };
                 isOpened = OpenConnection();
                 var result = _conn.Query<string>(sqlQuery, queryParameters, commandType: System.Data.CommandType.Text);
                 return result.ToList();

@@ -265,7 +265,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 string qry = @"UPDATE conversations SET status = @Status WHERE ptw_id = @PermitId;";
-                var paras = new { PermitId = permitId, Status = 0 };
+                var paras = new { PermitId = permitId, Status = (int)RecordStatus.Inactive };
                 isOpened = OpenConnection();
                 return await _conn.ExecuteAsync(qry, paras);
             }
@@ -278,7 +278,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 string qry = @"UPDATE permit_to_work_activity SET status = @Status WHERE ptw_id = @PermitId;";
-                var paras = new { PermitId = permitId, Status = 0 };
+                var paras = new { PermitId = permitId, Status = (int)RecordStatus.Inactive };
                 isOpened = OpenConnection();
                 return await _conn.ExecuteAsync(qry, paras);
             }
@@ -291,7 +291,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 string qry = @"UPDATE permit_to_work_job_types SET status = @Status WHERE permit_to_work_id = @PermitId;";
-                var paras = new { PermitId = permitId, Status = 0 };
+                var paras = new { PermitId = permitId, Status = (int)RecordStatus.Inactive };
                 isOpened = OpenConnection();
                 return await _conn.ExecuteAsync(qry, paras);
             }
@@ -312,14 +312,14 @@ namespace IncidentReporter.DAL.Repositories
 
                 string selectQry = @"SELECT id FROM ppe_issues WHERE ptw_id = @PermitId AND status = @Status;";
                 var ppeConnParamsForIssuedItems
-                    = await _conn.QueryAsync<int>(selectQry, new { PermitId = permitId, Status = 1 });
+                    = await _conn.QueryAsync<int>(selectQry, new { PermitId = permitId, Status = (int)RecordStatus.Active });
 
                 var ppeIssueIds = ppeConnParamsForIssuedItems.ToList();
 
                 // With no matching issues, both updates are skipped and the method returns 0.
                 if (ppeIssueIds.Any())
                 {
-                    var updateParms = new { Ids = ppeIssueIds, Status = 0 };
+                    var updateParms = new { Ids = ppeIssueIds, Status = (int)RecordStatus.Inactive };
 
                     // Issues are updated before their items. Both updates use the same id list, so
                     // the order does not change which rows are hit.
@@ -345,7 +345,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 string qry = @"UPDATE ptw_users_involved SET status = @Status WHERE ptw_id = @PermitId;";
-                var paras = new { PermitId = permitId, Status = 0 };
+                var paras = new { PermitId = permitId, Status = (int)RecordStatus.Inactive };
                 isOpened = OpenConnection();
                 return await _conn.ExecuteAsync(qry, paras);
             }
@@ -365,7 +365,7 @@ namespace IncidentReporter.DAL.Repositories
                                  SET status = @Status,
                                      ptw_version = ptw_version + 1
                                  WHERE id = @PermitId;";
-                var paras = new { PermitId = permitId, Status = 0 };
+                var paras = new { PermitId = permitId, Status = (int)RecordStatus.Inactive };
                 isOpened = OpenConnection();
                 return await _conn.ExecuteAsync(qry, paras);
             }

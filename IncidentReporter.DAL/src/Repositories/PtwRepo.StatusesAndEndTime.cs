@@ -179,7 +179,7 @@ namespace IncidentReporter.DAL.Repositories
                 object param = new
                 {
                     PermitUId = permitUId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
                 isOpened = this.OpenConnection();
                 return this._conn.ExecuteScalar<int>(sql, param, null, null, null) > 0;
@@ -624,7 +624,7 @@ namespace IncidentReporter.DAL.Repositories
                         10,
                         9
                     },
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     OrgIds = orgIds
                 };
                 isOpened = this.OpenConnection();

@@ -224,7 +224,7 @@ namespace IncidentReporter.DAL.Repositories
                 // not appended. Unused parameters are left out of the command.
                 var parameters = new
                 {
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     OrgId = orgId,
                     SiteId = filter.SiteId,
                     CompanyId = filter.CompanyId,
@@ -257,7 +257,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 var parameters = new
                 {
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     OrgId = orgId
                 };
 

@@ -789,7 +789,7 @@ namespace IncidentReporter.DAL.Repositories
                 var selectRoleIdQuery = "SELECT o.mimeto_role_id FROM organisation_mimeto_role AS o JOIN mimeto_roles AS ar ON ar.id = o.mimeto_role_id " +
                     "WHERE ar.name = @RoleName AND o.organisation_id = @OrgId AND ar.status = @Status;";
                 isOpened = OpenConnection();
-                var param = new { RoleName = roleName, OrgId = orgId, Status = 1 };
+                var param = new { RoleName = roleName, OrgId = orgId, Status = (int)RecordStatus.Active };
                 return _conn.Query<int?>(selectRoleIdQuery, param).FirstOrDefault();
             }
             finally { CloseConnection(isOpened); }
@@ -1040,7 +1040,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     MimetoRoleId = roleId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 return _conn.Query<UsersDropDownDBO>(query.ToString(), param).ToList();
             }
@@ -1057,7 +1057,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 isOpened = OpenConnection();
-                var param = new { AdminRole = "Admin", OrgId = orgId, Status = 1 };
+                var param = new { AdminRole = "Admin", OrgId = orgId, Status = (int)RecordStatus.Active };
                 return _conn.Query<int>(@"SELECT 
 	                                ac.id
                                 FROM mimeto_roles AS ac
@@ -1094,7 +1094,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var param = new { OrgId = orgId, ModuleName = moduleName, Status = 1 };
+                var param = new { OrgId = orgId, ModuleName = moduleName, Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 return _conn.Query<string>(@"SELECT
                                     mn.custom_name
@@ -1138,7 +1138,7 @@ namespace IncidentReporter.DAL.Repositories
                                  FROM modules_name_customisations
                                  WHERE organisation_id = @OrganisationId
                                      AND status = @ActiveStatus",
-                    new { OrganisationId = organisationId, ActiveStatus = 1 }
+                    new { OrganisationId = organisationId, ActiveStatus = (int)RecordStatus.Active }
                 ).GroupBy(row => (int)row.mimeto_module_id)
                   .ToDictionary(g => g.Key, g => (string)g.First().custom_name);
             }

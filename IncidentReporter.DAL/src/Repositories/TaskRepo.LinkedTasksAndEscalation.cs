@@ -75,7 +75,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrganisationId = task.OrganisationId,
                     ModifiedBy = task.ModifiedBy,
                     ModifiedOn = task.ModifiedOn,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     AssignedStatusName = "Assigned",
                     ValidatedStatusName = "Validated",
                     ClosedStatusName = "Closed",

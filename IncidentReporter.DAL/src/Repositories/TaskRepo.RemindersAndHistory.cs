@@ -668,7 +668,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 EntityId = taskId,
                 EntityType = TaskCommentEntityType.Task,
-                Status = 1
+                Status = (int)RecordStatus.Active
             };
             // The connection is opened before the try block. If OpenConnection throws, the finally
             // block does not run.

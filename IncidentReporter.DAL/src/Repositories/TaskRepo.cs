@@ -178,7 +178,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     CategoryId = categoryId,
                     ModuleName = "Tasks",
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 }).ToList();
             }
             finally
@@ -430,7 +430,7 @@ namespace IncidentReporter.DAL.Repositories
                 var query = @"SELECT asset_type_id 
                          FROM task_category_asset_type 
                          WHERE task_category_id = @CategoryId AND status = @Status";
-                return _conn.Query<int>(query, new { CategoryId = taskCategoryId, Status = 1 }).ToList();
+                return _conn.Query<int>(query, new { CategoryId = taskCategoryId, Status = (int)RecordStatus.Active }).ToList();
             }
             finally
             {
@@ -455,7 +455,7 @@ namespace IncidentReporter.DAL.Repositories
                 var deleteQuery = @"UPDATE task_category_asset_type 
                          SET status = @Status, modified_by = @ModifiedBy, modified_on = @ModifiedOn 
                          WHERE task_category_id = @CategoryId AND status = @CurrentStatus";
-                _conn.Execute(deleteQuery, new { CategoryId = taskCategoryId, ModifiedBy = modifiedBy, ModifiedOn = modifiedOn, Status = 0, CurrentStatus = 1 });
+                _conn.Execute(deleteQuery, new { CategoryId = taskCategoryId, ModifiedBy = modifiedBy, ModifiedOn = modifiedOn, Status = (int)RecordStatus.Inactive, CurrentStatus = 1 });
             }
             finally
             {

@@ -426,7 +426,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     UserUid = userUid,
                     ExcludedUserId = excludedUserId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -461,7 +461,7 @@ namespace IncidentReporter.DAL.Repositories
                     MobileNumber = mobileNumber,
                     CountryId = countryId,
                     ExcludedUserId = excludedUserId,
-                    ActiveStatus = 1
+                    ActiveStatus = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

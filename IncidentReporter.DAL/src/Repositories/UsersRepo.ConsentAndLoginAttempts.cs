@@ -823,7 +823,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     UserId = userId,
                     OrgId = orgId,
-                    Status = 0
+                    Status = (int)RecordStatus.Inactive
                 };
 
                 isOpened = OpenConnection();

@@ -397,7 +397,7 @@ namespace IncidentReporter.DAL.Repositories
                 _isOpened = OpenConnection();
                 // Status 1 filters both the user and the joined notification sound. An inactive
                 // sound leaves the user row with a null NotificationSoundName.
-                var parameter = new { userId, Status= 1 };
+                var parameter = new { userId, Status= (int)RecordStatus.Active };
                 // Returns null for an unknown or inactive user.
                 return _conn.Query<UserDBO>(qry, parameter).FirstOrDefault();
             }
@@ -668,7 +668,7 @@ namespace IncidentReporter.DAL.Repositories
                                 LEFT JOIN countries AS c on c.id=u.country_id
                                 WHERE u.id IN @UserIds AND u.status = @Status;";
                 _isOpened = OpenConnection();
-                var parameter = new { UserIds = userIds, Status = 1 };
+                var parameter = new { UserIds = userIds, Status = (int)RecordStatus.Active };
                 return _conn.Query<UserDBO>(qry, parameter).ToList();
             }
             finally

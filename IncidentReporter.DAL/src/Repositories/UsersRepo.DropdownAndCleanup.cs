@@ -255,7 +255,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrganisationId = organisationId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     VerificationStatus = 1,
                     SiteIds = userDropDownFilter.SiteId,
                     MimetoRoleIds = mimetoRoleIds,
@@ -512,7 +512,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     orgId = orgId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

@@ -127,7 +127,7 @@ namespace IncidentReporter.DAL.Repositories
                     {
                         OrganisationId = organisationId,
                         ModuleIds = distinctModuleIds,
-                        ActiveStatus = 1,
+                        ActiveStatus = (int)RecordStatus.Active,
                         HasSiteFilter = hasSiteFilter ? 1 : 0,
                         SiteIds = siteIds
                     }).ToList();
@@ -214,14 +214,14 @@ namespace IncidentReporter.DAL.Repositories
                     orgFilter = $" AND {orgCol} = @OrgId";
                     // A null filterIds means no id filter; an empty list means no ids are allowed.
                     queryParams = filterIds == null
-                        ? (object)new { OrgId = orgId, ActiveStatus = 1 }
-                        : new { OrgId = orgId, ActiveStatus = 1, Ids = filterIds };
+                        ? (object)new { OrgId = orgId, ActiveStatus = (int)RecordStatus.Active }
+                        : new { OrgId = orgId, ActiveStatus = (int)RecordStatus.Active, Ids = filterIds };
                 }
                 else
                 {
                     queryParams = filterIds == null
-                        ? (object)new { ActiveStatus = 1 }
-                        : new { ActiveStatus = 1, Ids = filterIds };
+                        ? (object)new { ActiveStatus = (int)RecordStatus.Active }
+                        : new { ActiveStatus = (int)RecordStatus.Active, Ids = filterIds };
                 }
 
                 string sql = $@"
@@ -451,7 +451,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 ModuleId = moduleId,
-                ActiveStatus = 1,
+                ActiveStatus = (int)RecordStatus.Active,
                 SiteIds = accessibleSiteIds
             });
 
@@ -490,7 +490,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgId = orgId,
                 ModuleId = moduleId,
-                ActiveStatus = 1,
+                ActiveStatus = (int)RecordStatus.Active,
                 SiteIds = accessibleSiteIds
             });
 

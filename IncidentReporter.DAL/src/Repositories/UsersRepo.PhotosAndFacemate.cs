@@ -36,7 +36,7 @@ namespace IncidentReporter.DAL.Repositories
                 // Every id in the list gets the same UTC modification time and modifier.
                 var prms = new 
                 {
-                    Status = 0,
+                    Status = (int)RecordStatus.Inactive,
                     ModifiedBy = modifiedBy,
                     ModifiedOn = DateTime.UtcNow
                 };

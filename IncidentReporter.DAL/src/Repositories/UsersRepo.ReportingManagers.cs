@@ -66,9 +66,9 @@ namespace IncidentReporter.DAL.Repositories
                 // GetUserReportingManagers.
                 var parameters = new
                 {
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     UpdatedOn = DateTime.UtcNow,
-                    InactiveStatus = 0,
+                    InactiveStatus = (int)RecordStatus.Inactive,
                     UserId = userId
                 };
 
@@ -112,7 +112,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    ActiveStatus = 1,
+                    ActiveStatus = (int)RecordStatus.Active,
                     UserId = userId
                 };
                 return _conn.Query<ReportingManagersDTO>(sql, parameters).ToList();

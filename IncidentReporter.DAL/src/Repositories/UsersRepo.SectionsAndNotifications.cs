@@ -374,7 +374,7 @@ namespace IncidentReporter.DAL.Repositories
                       AND u.email IS NOT NULL AND u.email != '';";
 
                 // Status 1 is used here for both users.status and user_organisation.status.
-                var queryParams = new { OrgId = orgId, RoleIds = roleIds, Status = 1 }; // 1: Active status
+                var queryParams = new { OrgId = orgId, RoleIds = roleIds, Status = (int)RecordStatus.Active }; // 1: Active status
 
                 isOpened = OpenConnection();
                 return _conn.Query<string>(query, queryParams).ToList();
@@ -400,7 +400,7 @@ namespace IncidentReporter.DAL.Repositories
                 var queryParams = new
                 {
                     Subdomain = subdomain,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -434,7 +434,7 @@ namespace IncidentReporter.DAL.Repositories
                 var queryParams = new
                 {
                     OrganisationId = organisationId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -471,7 +471,7 @@ namespace IncidentReporter.DAL.Repositories
                 var queryParams = new
                 {
                     UserUid = userUid,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();
@@ -510,7 +510,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     Mobile = mobile,
                     CountryId = countryId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
 
                 isOpened = OpenConnection();

@@ -226,7 +226,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     IsActive = 1,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     MimetoModuleId = mimetoModuleId
                 };
 
@@ -268,7 +268,7 @@ namespace IncidentReporter.DAL.Repositories
                 var param = new
                 {
                     OrgId = orgId,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     MimetoModuleId = mimetoModuleId
                 };
 
@@ -321,7 +321,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     IsActive = 1,
-                    Status = 1,
+                    Status = (int)RecordStatus.Active,
                     MimetoModuleId = mimetoModuleId
                 };
 

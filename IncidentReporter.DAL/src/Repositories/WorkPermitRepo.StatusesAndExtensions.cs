@@ -418,8 +418,8 @@ namespace IncidentReporter.DAL.Repositories
             {
                 WorkPermitId = workPermitId,
                 CategoryIds = categoryIds,
-                Status = 0,
-                ActiveStatus = 1,
+                Status = (int)RecordStatus.Inactive,
+                ActiveStatus = (int)RecordStatus.Active,
                 ModifiedOn = DateTime.UtcNow
             };
 
