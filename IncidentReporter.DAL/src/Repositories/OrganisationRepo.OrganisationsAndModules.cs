@@ -322,7 +322,7 @@ namespace IncidentReporter.DAL.Repositories
 
                 // Status 1 and verification status 2 are fixed here; memberships with verification
                 // status 2 are excluded by the != condition.
-                var parameter = new { userId = userId, verificationStatus = 2, status = 1, orgId = orgId };
+                var parameter = new { userId = userId, verificationStatus = (int)VerificationStatus.Rejected, status = (int)RecordStatus.Active, orgId = orgId };
 
                 isOpened = OpenConnection();
                 return _conn.Query<UserOrganisationDBO>(sql.ToString(), parameter).ToList();

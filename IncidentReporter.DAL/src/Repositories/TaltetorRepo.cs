@@ -305,7 +305,7 @@ namespace IncidentReporter.DAL.Repositories
         public int GetUserCountByRoleIdAndOrgId(int roleId, int orgId)
         {
             bool isOpened = false;
-            var verificationStatus = 0;
+            var verificationStatus = (int)VerificationStatus.Pending;
             var status = 1;
             var role_status = 1;
             try

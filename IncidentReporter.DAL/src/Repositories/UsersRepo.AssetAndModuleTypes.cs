@@ -341,7 +341,7 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     Status = (int)RecordStatus.Active,
                     AssetTypeId = assetTypeId,
-                    VerificationStatus = 1,
+                    VerificationStatus = (int)VerificationStatus.Verified,
                     LocationIds = siteIds,
                     MimetoRoleIds = mimetoRoleIds
                 };

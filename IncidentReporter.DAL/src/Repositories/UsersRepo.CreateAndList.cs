@@ -605,7 +605,7 @@ namespace IncidentReporter.DAL.Repositories
                 _isOpened = OpenConnection();
                 // verificationStatus 2 is excluded from the list. Status is RecordStatus.Active,
                 // and it is also compared against pc.is_active.
-                var parameter = new { OrgIds = usersFilter.OrgId, CompanyIds = usersFilter.CompanyId, verificationStatus = 2, PageNumber = usersFilter.PageNumber, PageLimit = usersFilter.PageLimit,LocationIds=usersFilter.LocationId,Status= RecordStatus.Active, SearchTerm = usersFilter.SearchTerm };
+                var parameter = new { OrgIds = usersFilter.OrgId, CompanyIds = usersFilter.CompanyId, verificationStatus = (int)VerificationStatus.Rejected, PageNumber = usersFilter.PageNumber, PageLimit = usersFilter.PageLimit,LocationIds=usersFilter.LocationId,Status= RecordStatus.Active, SearchTerm = usersFilter.SearchTerm };
                 if (usersFilter.PageNumber > 0 || usersFilter.PageLimit > 0)
                 {
                     // The paged query sends two result sets, the user rows and then the FOUND_ROWS

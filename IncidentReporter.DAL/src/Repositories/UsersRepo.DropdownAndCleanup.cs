@@ -256,7 +256,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrganisationId = organisationId,
                     Status = (int)RecordStatus.Active,
-                    VerificationStatus = 1,
+                    VerificationStatus = (int)VerificationStatus.Verified,
                     SiteIds = userDropDownFilter.SiteId,
                     MimetoRoleIds = mimetoRoleIds,
                     DepartmentIds = userDropDownFilter.DepartmentId,

@@ -327,7 +327,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 OrgIds = usersFilter.OrgId,
                 CompanyIds = usersFilter.CompanyId,
-                verificationStatus = 2,
+                verificationStatus = (int)VerificationStatus.Rejected,
                 PageNumber = usersFilter.PageNumber,
                 PageLimit = usersFilter.PageLimit,
                 LocationIds = usersFilter.LocationId,
@@ -448,7 +448,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parms = new
                 {
                     OrgIds = usersFilter.OrgId,
-                    verificationStatus = 2,
+                    verificationStatus = (int)VerificationStatus.Rejected,
                     LocationIds = usersFilter.LocationId
                 };
 
@@ -515,7 +515,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parms = new
                 {
                     OrgIds = usersFilter.OrgId,
-                    verificationStatus = 2,
+                    verificationStatus = (int)VerificationStatus.Rejected,
                     RoleId = (usersFilter.Role != null && usersFilter.Role != Role.Subscriber) ? (int?)usersFilter.Role : null,
                     LocationIds = usersFilter.LocationId,
                     DivisionId = usersFilter.DivisionId
