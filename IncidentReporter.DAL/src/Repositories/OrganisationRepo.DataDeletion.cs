@@ -903,7 +903,8 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                return _conn.Execute(sql, param);
+                int rowCount = _conn.Execute(sql, param);
+                return rowCount;
             }
             finally
             {
@@ -1045,7 +1046,8 @@ namespace IncidentReporter.DAL.Repositories
                     orgId = orgId
                 };
 
-                return _conn.Execute(sql, param);
+                int rowCount = _conn.Execute(sql, param);
+                return rowCount;
             }
             finally
             {

@@ -68,7 +68,8 @@ namespace IncidentReporter.DAL.Repositories
                                  WHERE organisation_id=@orgId";
                 needsClose = OpenConnection();
                 var parm = new { orgId = orgId };
-                return _conn.Execute(org_invoices_query, parm);
+                int org_invoice_result = _conn.Execute(org_invoices_query, parm);
+                return org_invoice_result;
             }
             finally
             {
@@ -190,7 +191,8 @@ namespace IncidentReporter.DAL.Repositories
                                         i.comments = @Comments
                                         WHERE i.organisation_id = @OrganisationId and i.id=@InvoiceId;";
                 needsClose = OpenConnection();
-                return _conn.Execute(query, package);
+                var result = _conn.Execute(query, package);
+                return result;
             }
             finally
             {

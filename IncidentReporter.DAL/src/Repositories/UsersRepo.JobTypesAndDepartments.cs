@@ -680,7 +680,8 @@ namespace IncidentReporter.DAL.Repositories
 
                 // If no organisation has settings, the date list is empty and Dapper expands the
                 // IN to match nothing, so the result is an empty list.
-                return _conn.Query<UserContractDetails>(query, @params).ToList();
+                var result = _conn.Query<UserContractDetails>(query, @params).ToList();
+                return result;
             }
             finally
             {

@@ -408,9 +408,9 @@ namespace IncidentReporter.DAL.Repositories
                                     join  package_features pf on pf.package_id = p.id and pf.feature_id = @portalUsersFeature     
                                     where o.id = @orgId and @today >= i.start_date and @today <= i.end_date;";
 
-                var parameters = new { orgId = orgId,portalUsersFeature=Features.WEB_PORTAL_USERS,today=DateTime.UtcNow.Date};
+                var userObj = new { orgId = orgId,portalUsersFeature=Features.WEB_PORTAL_USERS,today=DateTime.UtcNow.Date};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(qry, parameters);
+                return _conn.ExecuteScalar<int>(qry, userObj);
             }
             finally
             {
@@ -432,9 +432,9 @@ namespace IncidentReporter.DAL.Repositories
                                 where uo.organisation_id = @orgId
                                       and uo.is_portal_user = true AND uo.status = 1 AND uo.is_active=1";
 
-                var parameters = new { orgId = orgId };
+                var userObj = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(qry, parameters);
+                return _conn.ExecuteScalar<int>(qry, userObj);
             }
             finally
             {
@@ -559,9 +559,9 @@ namespace IncidentReporter.DAL.Repositories
                                          FROM organisations o
                                          join invoices i on o.invoice_id=i.id
                                          where o.id=@orgId";
-                var parameters = new { orgId = orgId };
+                var userObj = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
             }
             finally
             {
@@ -584,9 +584,9 @@ namespace IncidentReporter.DAL.Repositories
 										 i.end_date as EndDate                                         
                                          FROM invoices i
                                          where i.organisation_id=@orgId and @today>=i.start_date and @today<=i.end_date";
-                var parameters = new {orgId=orgId,today=DateTime.UtcNow.Date};
+                var userObj = new {orgId=orgId,today=DateTime.UtcNow.Date};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
             }
             finally
             {
@@ -609,9 +609,9 @@ namespace IncidentReporter.DAL.Repositories
 										 i.end_date as EndDate                                         
                                          FROM invoices i
                                          where i.organisation_id In @orgId and @today>=i.start_date and @today<=i.end_date";
-                var parameters = new { orgId = orgId, today = DateTime.UtcNow.Date };
+                var userObj = new { orgId = orgId, today = DateTime.UtcNow.Date };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, parameters).ToList();
+                return _conn.Query<InvoicesDBO>(userQry, userObj).ToList();
             }
             finally
             {
@@ -634,9 +634,9 @@ namespace IncidentReporter.DAL.Repositories
                                 i.end_date as EndDate
                                 FROM invoices i
                                 WHERE i.organisation_id=@orgId ORDER BY i.end_date DESC LIMIT 1;";
-                var parameters = new { orgId = orgId };
+                var userObj = new { orgId = orgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<InvoicesDBO>(userQry, parameters).FirstOrDefault();
+                return _conn.Query<InvoicesDBO>(userQry, userObj).FirstOrDefault();
             }
             finally
             {
@@ -654,9 +654,9 @@ namespace IncidentReporter.DAL.Repositories
                                          p.price_per_month_inr as PricePerMonthINR
                                          FROM packages p
                                          where p.id=@pakgId";
-                var parameters = new { pakgId = pakgId };
+                var userObj = new { pakgId = pakgId };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<PackagesDBO>(userQry, parameters).FirstOrDefault();
+                return _conn.Query<PackagesDBO>(userQry, userObj).FirstOrDefault();
             }
             finally
             {
@@ -681,9 +681,9 @@ namespace IncidentReporter.DAL.Repositories
                                         from features as f                                      
                                         join package_features as pf on pf.feature_id=f.id
                                         where pf.package_id=@packId order by f.sorting_order ";
-                var parameters = new { packId = packId};
+                var userObj = new { packId = packId};
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.Query<FeaturesDBO>(userQry, parameters).ToList();
+                return _conn.Query<FeaturesDBO>(userQry, userObj).ToList();
             }
             finally
             {
@@ -779,9 +779,9 @@ namespace IncidentReporter.DAL.Repositories
                 string userQry = @"SELECT MAX(i.package_id) as PackageId
                                         FROM invoices i 
                                  WHERE i.organisation_id = @orgId AND @today<= i.end_date ";
-                var parameters = new { orgId = orgId, today= DateTime.UtcNow.Date };
+                var userObj = new { orgId = orgId, today= DateTime.UtcNow.Date };
                 connClosedAfterMethodCall = OpenConnection();
-                return _conn.ExecuteScalar<int>(userQry, parameters);
+                return _conn.ExecuteScalar<int>(userQry, userObj);
             }
             finally
             {
