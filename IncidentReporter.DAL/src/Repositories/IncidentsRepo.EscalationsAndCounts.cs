@@ -151,7 +151,7 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>
         /// Returns 0 when the location does not exist, in the same way as GetIncidentOrgId.
         /// </summary>
-        public int GetIncidentLocationOrgId(int incidentlocationId)
+        public int GetIncidentLocationOrgId(int incidentLocationId)
         {
             bool isOpened = false;
             try
@@ -159,7 +159,7 @@ namespace IncidentReporter.DAL.Repositories
                 isOpened = OpenConnection();
                 var model = new
                 {
-                    incidentslocationId = incidentlocationId
+                    incidentslocationId = incidentLocationId
                 };
 
                 string query = @"SELECT organisation_id FROM incident_locations 

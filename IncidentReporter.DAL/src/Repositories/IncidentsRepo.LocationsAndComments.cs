@@ -793,7 +793,7 @@ namespace IncidentReporter.DAL.Repositories
                 CloseConnection(isOpened);
             }
         }
-        public void UpdateIncidentAssets(List<int> assets, int incidetId)
+        public void UpdateIncidentAssets(List<int> assets, int incidentId)
         {
             var isOpened = false;
             try
@@ -806,7 +806,7 @@ namespace IncidentReporter.DAL.Repositories
                                  WHERE incident_id = @incidetId;";
                 var param = new
                 {
-                    incidetId = incidetId
+                    incidetId = incidentId
                 };
                 isOpened = OpenConnection();
                 _conn.Execute(sql, param);
@@ -814,7 +814,7 @@ namespace IncidentReporter.DAL.Repositories
                 //Assets are deleted and added here
                 foreach (var asset in assets)
                 {
-                    AddIncidentAssets(asset, incidetId);
+                    AddIncidentAssets(asset, incidentId);
                 }
 
                 return;

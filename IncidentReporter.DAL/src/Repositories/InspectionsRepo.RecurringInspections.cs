@@ -803,7 +803,7 @@ namespace IncidentReporter.DAL.Repositories
         /// unknown type id inserts nothing, and the returned LAST_INSERT_ID() then reflects this
         /// connection's previous insert.
         /// </summary>
-        public async Task<int> CreateNextInspectionCheck(int NewinspectionId, int InspectionTypeId)
+        public async Task<int> CreateNextInspectionCheck(int newInspectionId, int InspectionTypeId)
         {
             bool isOpened = false;
 
@@ -811,7 +811,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 var parameters = new
                 {
-                    NewInspectionId = NewinspectionId,
+                    NewInspectionId = newInspectionId,
                     InspectionTypeId = InspectionTypeId,
                     Status = (int)RecordStatus.Active,
                 };

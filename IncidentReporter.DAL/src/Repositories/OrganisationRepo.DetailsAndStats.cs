@@ -422,9 +422,9 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>
         /// Gets Listed Associated Organisations Ids.
         /// </summary>
-        /// <param name="curentUserId"></param>
+        /// <param name="currentUserId"></param>
         /// <returns></returns>
-        public List<int> GetAssociatedOrganisation(int curentUserId)
+        public List<int> GetAssociatedOrganisation(int currentUserId)
         {
             bool needsClose = false;
             try
@@ -432,7 +432,7 @@ namespace IncidentReporter.DAL.Repositories
                 // GROUP BY collapses duplicate membership rows, so each organisation id appears
                 // once.
                 string query = @"select organisation_id from user_organisation where user_id = @Id and is_active=1 group by organisation_id;";
-                var parm = new { Id = curentUserId };
+                var parm = new { Id = currentUserId };
                 needsClose = OpenConnection();
                 return _conn.Query<int>(query, parm).ToList();
             }

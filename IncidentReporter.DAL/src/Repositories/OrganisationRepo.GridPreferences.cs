@@ -282,7 +282,7 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
-        public int UpdateAllGridPreference(int orgId, OrgGridPreferenceLookupDBO orgGridPrerence)
+        public int UpdateAllGridPreference(int orgId, OrgGridPreferenceLookupDBO orgGridPreference)
         {
             var isOpened = false;
 
@@ -307,10 +307,10 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    PreferencesJson = orgGridPrerence.PreferencesJson,
-                    ModifiedOn = orgGridPrerence.ModifiedOn,
-                    ModifiedBy = orgGridPrerence.ModifiedBy,
-                    MimetoModuleId = orgGridPrerence.MimetoModuleId,
+                    PreferencesJson = orgGridPreference.PreferencesJson,
+                    ModifiedOn = orgGridPreference.ModifiedOn,
+                    ModifiedBy = orgGridPreference.ModifiedBy,
+                    MimetoModuleId = orgGridPreference.MimetoModuleId,
                     Status = (int)RecordStatus.Active
                 };
 

@@ -203,7 +203,7 @@ namespace IncidentReporter.DAL.Repositories
             }
         }
 
-        public async Task<List<RiskAssessmentByStatusResponseDto>> GetRiskAssessmentsByTypeIdAndStatusId(int orgId, int riskAssessmentTypeid, int? riskAssessmentStatusId = null)
+        public async Task<List<RiskAssessmentByStatusResponseDto>> GetRiskAssessmentsByTypeIdAndStatusId(int orgId, int riskAssessmentTypeId, int? riskAssessmentStatusId = null)
         {
             var isOpened = false;
             try
@@ -211,7 +211,7 @@ namespace IncidentReporter.DAL.Repositories
                 var parameters = new
                 {
                     OrgId = orgId,
-                    RiskAssessmentTypeId = riskAssessmentTypeid,
+                    RiskAssessmentTypeId = riskAssessmentTypeId,
                     RiskAssessmentStatusId = riskAssessmentStatusId,
                     Status = (int)RecordStatus.Active
                 };

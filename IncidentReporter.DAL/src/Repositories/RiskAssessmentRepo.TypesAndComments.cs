@@ -468,21 +468,21 @@ namespace IncidentReporter.DAL.Repositories
         /// Inserts a new type as Active and returns its generated id from LAST_INSERT_ID() on the
         /// same connection.
         /// </summary>
-        public async Task<int> InsertRiskAssessmentTypesAsync(RiskAssessMentTypetDBO riskAssessMenTypetDBO)
+        public async Task<int> InsertRiskAssessmentTypesAsync(RiskAssessMentTypetDBO riskAssessmentType)
         {
             bool isOpened = false;
             try
             {
                 var param = new
                 {
-                    Name = riskAssessMenTypetDBO.Name,
-                    Configuration = riskAssessMenTypetDBO.Configuration,
-                    OrganisationId = riskAssessMenTypetDBO.OrganisationId,
-                    CreatedBy = riskAssessMenTypetDBO.CreatedBy,
-                    ModifiedBy = riskAssessMenTypetDBO.ModifiedBy,
-                    RiskScoreMaxLimit = riskAssessMenTypetDBO.RiskScoreMaxLimit,
+                    Name = riskAssessmentType.Name,
+                    Configuration = riskAssessmentType.Configuration,
+                    OrganisationId = riskAssessmentType.OrganisationId,
+                    CreatedBy = riskAssessmentType.CreatedBy,
+                    ModifiedBy = riskAssessmentType.ModifiedBy,
+                    RiskScoreMaxLimit = riskAssessmentType.RiskScoreMaxLimit,
                     Status = RecordStatus.Active,
-                    ShortCode = riskAssessMenTypetDBO.ShortCode
+                    ShortCode = riskAssessmentType.ShortCode
                 };
                 string sql = @"INSERT INTO risk_assessment_types 
             (name, configuration, organisation_id, created_by, modified_by, 
