@@ -305,7 +305,7 @@ namespace IncidentReporter.DAL.Repositories
         public int GetUserCountByRoleIdAndOrgId(int roleId, int orgId)
         {
             bool isOpened = false;
-            var verificationStatus = 0;
+            var verificationStatus = (int)VerificationStatus.Pending;
             var status = 1;
             var role_status = 1;
             try
@@ -405,8 +405,7 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 var param = new { RoleName = roleName };
-                int? existingRoleId = _conn.Query<int?>(@"SELECT id FROM mimeto_roles WHERE name = @RoleName", param).FirstOrDefault();
-                return existingRoleId;
+                return _conn.Query<int?>(@"SELECT id FROM mimeto_roles WHERE name = @RoleName", param).FirstOrDefault();
             }
             finally { CloseConnection(isOpened); }
         }
@@ -424,8 +423,7 @@ namespace IncidentReporter.DAL.Repositories
                 var insertQuery = "INSERT INTO mimeto_roles (name, description, status) VALUES (@RoleName, @RoleDescription, @Status); SELECT LAST_INSERT_ID();";
                 isOpened = OpenConnection();
                 var param = new { RoleName = roleName, RoleDescription = roleDescription, Status = 1 };
-                int newRoleId = _conn.Query<int>(insertQuery, param).Single();
-                return newRoleId;
+                return _conn.Query<int>(insertQuery, param).Single();
             }
             finally { CloseConnection(isOpened); }
 
@@ -791,9 +789,8 @@ namespace IncidentReporter.DAL.Repositories
                 var selectRoleIdQuery = "SELECT o.mimeto_role_id FROM organisation_mimeto_role AS o JOIN mimeto_roles AS ar ON ar.id = o.mimeto_role_id " +
                     "WHERE ar.name = @RoleName AND o.organisation_id = @OrgId AND ar.status = @Status;";
                 isOpened = OpenConnection();
-                var param = new { RoleName = roleName, OrgId = orgId, Status = 1 };
-                int? existingRoleId = _conn.Query<int?>(selectRoleIdQuery, param).FirstOrDefault();
-                return existingRoleId;
+                var param = new { RoleName = roleName, OrgId = orgId, Status = (int)RecordStatus.Active };
+                return _conn.Query<int?>(selectRoleIdQuery, param).FirstOrDefault();
             }
             finally { CloseConnection(isOpened); }
         }
@@ -1043,7 +1040,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     OrgId = orgId,
                     MimetoRoleId = roleId,
-                    Status = 1
+                    Status = (int)RecordStatus.Active
                 };
                 return _conn.Query<UsersDropDownDBO>(query.ToString(), param).ToList();
             }
@@ -1060,7 +1057,7 @@ namespace IncidentReporter.DAL.Repositories
             try
             {
                 isOpened = OpenConnection();
-                var param = new { AdminRole = "Admin", OrgId = orgId, Status = 1 };
+                var param = new { AdminRole = "Admin", OrgId = orgId, Status = (int)RecordStatus.Active };
                 return _conn.Query<int>(@"SELECT 
 	                                ac.id
                                 FROM mimeto_roles AS ac
@@ -1097,7 +1094,7 @@ namespace IncidentReporter.DAL.Repositories
             bool isOpened = false;
             try
             {
-                var param = new { OrgId = orgId, ModuleName = moduleName, Status = 1 };
+                var param = new { OrgId = orgId, ModuleName = moduleName, Status = (int)RecordStatus.Active };
                 isOpened = OpenConnection();
                 return _conn.Query<string>(@"SELECT
                                     mn.custom_name
@@ -1141,7 +1138,7 @@ namespace IncidentReporter.DAL.Repositories
                                  FROM modules_name_customisations
                                  WHERE organisation_id = @OrganisationId
                                      AND status = @ActiveStatus",
-                    new { OrganisationId = organisationId, ActiveStatus = 1 }
+                    new { OrganisationId = organisationId, ActiveStatus = (int)RecordStatus.Active }
                 ).GroupBy(row => (int)row.mimeto_module_id)
                   .ToDictionary(g => g.Key, g => (string)g.First().custom_name);
             }
