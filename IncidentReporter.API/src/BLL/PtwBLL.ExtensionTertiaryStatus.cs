@@ -190,12 +190,12 @@ namespace IncidentReporter.API.BLL
 
                 if (!string.IsNullOrEmpty(assigneeName))
                 {
-                    statusComment += $"\nAssigned {message4}: {message3}";
+                    statusComment += $"\nAssigned {assigneeRoleName}: {assigneeName}";
                 }
 
                 // Example: Duration 4 gives "\nDuration: 4 hour(s)." appended after the status
                 // sentence.
-                var durationSentence = request.Duration != null ? $"\nDuration: {message1}." : string.Empty;
+                var durationSentence = request.Duration != null ? $"\nDuration: {durationText}." : string.Empty;
                 dbo.Comments = statusComment + durationSentence;
                 dbo.CommentedBy = this._currentUserDetails.CurentUserId;
                 dbo.PtwStatus = request.PtwStatusId == null ? (WorkPermitStatus?)null : (WorkPermitStatus)request.PtwStatusId;
