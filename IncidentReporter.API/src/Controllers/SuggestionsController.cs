@@ -30,7 +30,9 @@ namespace IncidentReporter.API.Controllers
         /// <param name="request"></param>
         /// <returns></returns>
         [HttpPost]
+        [Authorise(AuthType.TOKEN_VALIDATION, false)]
         [Route("Organisations/{orgId}/Suggestions")]
+        [UserOrganisationAccess(ModuleName = ModuleNameEnum.None, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         public async Task<BaseResponse> CreateSuggestion(int orgId, [FromBody] CreateSuggestionRequestDto request)
         {
             SuggestionsBLL bll = new SuggestionsBLL(_connectionString);
