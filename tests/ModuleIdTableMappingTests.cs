@@ -11,7 +11,7 @@ namespace IncidentReporter.Tests
     {
         // A module's table mapping is added, read and listed (a second one for the same module is refused); a record of
         // another module linked to a source record is listed in the source's associated-module history with its portal
-        // link, and a pair the organisation does not allow is refused.
+        // link, and a pair the organisation does not allow is refused, as is the history to a user of another organisation.
         [Fact]
         public async Task MappingIsKeptAndAssociatedRecordsAreListed()
         {
@@ -48,6 +48,8 @@ namespace IncidentReporter.Tests
 
             var refused = await TestEnv.CallApi(HttpMethod.Post, route, new { SourceModuleId = target, SourceRecordId = new[] { 77 }, TargetModuleId = source }, s.Token);
             Assert.Equal("Association not allowed for this module pair in the given organisation.", (string)refused.Body["Message"]);
+            var foreign = await TestEnv.CallApi(HttpMethod.Post, route, new { SourceModuleId = source, SourceRecordId = new[] { 77 }, TargetModuleId = target }, OrgSetupSession.Create().Token);
+            Assert.Equal(403, foreign.Status);
         }
     }
 }

@@ -42,6 +42,7 @@ namespace IncidentReporter.API.Controllers
 
         [Route("Organisations/{orgId:int}/Associated-Module-History")]
         [Authorise(AuthType.TOKEN_VALIDATION, false)]
+        [UserOrganisationAccess(RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
         [HttpPost]
         public async Task<BaseResponse> GetAssociatedModuleHistory(int orgId, [FromBody] AssociatedModuleHistoryFilter filter)
         {
