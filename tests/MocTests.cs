@@ -82,6 +82,20 @@ namespace IncidentReporter.Tests
             var asked = await TestEnv.CallApi(HttpMethod.Get, org + "ManagementOfChange/" + id, null, s.Token);
             int clarificationId = (int)asked.Body["Data"]["MocClarifications"][0]["Id"];
 
+            // Another request's change that answers this request's clarification is refused.
+            var other = await TestEnv.CallApi(HttpMethod.Post, org + "ManagementOfChange", new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = department, CategoryId = categoryId, MocStatusId = submitted, MocChecks = checks,
+                Description = "Spare pump", Approvers = new[] { new { UserId = s.UserId, Sequence = 0, ApproverLevel = 0 } }
+            }, s.Token);
+            var foreign = await TestEnv.CallApi(HttpMethod.Put, org + "ManagementOfChange/" + (int?)other.Body?.SelectToken("$.Data.Id"), new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = department, CategoryId = categoryId, MocChecks = checks, Description = "Spare pump",
+                Approvers = new[] { new { UserId = s.UserId, Sequence = 0, ApproverLevel = 0 } },
+                ClarificationRequest = new[] { new { ClarificationId = clarificationId, Comment = "Spare pump answer" } }
+            }, s.Token);
+            Assert.True((string)foreign.Body?["Status"] == "Error", "PUT another MOC with this MOC's clarification: " + TestEnv.Show(foreign));
+
             var changed = await TestEnv.CallApi(HttpMethod.Put, org + "ManagementOfChange/" + id, new
             {
                 OrganisationId = s.OrgId, SiteId = s.SiteA, Location = "Pump house, bay 2", DepartmentId = department, CategoryId = categoryId, MocChecks = checks,

@@ -82,7 +82,7 @@ namespace IncidentReporter.API.BLL
             var clarificationIds = commentsList.Select(x => x.ClarificationId).Distinct().ToList();
             var clarificationsFromDb = await _repo.GetClarificationsByIdsAsync(clarificationIds).ConfigureAwait(false);
 
-            if (clarificationsFromDb.Count != clarificationIds.Count)
+            if (clarificationsFromDb.Count != clarificationIds.Count || clarificationsFromDb.Any(x => x.MocId != mocId))
             {
                 response.Message = "One or more clarification IDs are invalid.";
                 response.Status = ResponseStatus.Error;
