@@ -20,7 +20,7 @@ namespace IncidentReporter.Tests
         {
             var s = OrgSetupSession.Create("Work Permit");
             string org = "Organisations/" + s.OrgId;
-            int departmentId, submitStatusId;
+            int departmentId, submitStatusId, clarifyStatusId;
             using (var db = TestEnv.OpenDb())
             {
                 departmentId = Insert(db, "INSERT INTO departments (name, organisation_id, status) VALUES ('Maintenance', " + s.OrgId + ", 1)");
@@ -30,6 +30,8 @@ namespace IncidentReporter.Tests
                         + s.OrgId + ", '" + names[i] + "', '" + names[i] + "', " + (i + 1) + ", 1)");
                 submitStatusId = Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = "
                     + s.OrgId + " AND position = 2", db).ExecuteScalar());
+                clarifyStatusId = Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = "
+                    + s.OrgId + " AND position = 4", db).ExecuteScalar());
                 Insert(db, "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[{\"WorkPermitUIDFormatOptions\":"
                     + "{\"Attributes\":[\"WP_SSC\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')");
             }
@@ -43,14 +45,15 @@ namespace IncidentReporter.Tests
             Assert.True(unnamed.Status == 400, "a category without a name: " + TestEnv.Show(unnamed));
 
             string description = "Weld the header pipe " + Guid.NewGuid().ToString("N");
-            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", new
+            var raise = new
             {
                 OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId },
                 WorkPermitStatusId = submitStatusId, Location = "Boiler room", Description = description,
                 StartDate = "2026-12-15", EndDate = "2026-12-15", StartTime = "08:00:00", EndTime = "17:00:00",
                 Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } },
                 Checks = new { Sections = new[] { new { SectionId = 1, SectionName = "Safety", Checks = new[] { new { Id = "c1", Check = "Extinguisher at hand", Type = "boolean", Value = true } } } } }
-            }, s.Token);
+            };
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", raise, s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST WorkPermit: " + TestEnv.Show(created));
             int permitId = (int)created.Body["Data"]["Id"];
             string uid = (string)created.Body["Data"]["Uid"];
@@ -72,6 +75,25 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT WorkPermit: " + TestEnv.Show(changed));
             var read = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
             Assert.Equal(description + " (changed)", (string)read.Body?["Data"]?["Description"]);
+
+            // A clarification asked on this permit is not answered through another permit's change, in its answers or in its comment.
+            Func<object, object, object> change = (answers, comment) => new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId },
+                Description = description + " (changed)", StartDate = "2026-12-15", EndDate = "2026-12-15", StartTime = "08:00:00", EndTime = "18:00:00",
+                Approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 } }, ClarificationRequest = answers, CommentRequest = comment
+            };
+            await TestEnv.CallApi(HttpMethod.Put, org + "/WorkPermit/" + permitId, change(null, new { StatusId = clarifyStatusId, Comment = "Which welder?" }), s.Token);
+            var asked = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
+            int clarificationId = (int)asked.Body.SelectToken("$.Data.WorkPermitClarifications[0].Id");
+            var second = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", raise, s.Token);
+            string secondPermit = org + "/WorkPermit/" + (int?)second.Body?.SelectToken("$.Data.Id");
+            var answered = await TestEnv.CallApi(HttpMethod.Put, secondPermit, change(new[] { new { ClarificationId = clarificationId, Comment = "Welder A" } }, null), s.Token);
+            var commented = await TestEnv.CallApi(HttpMethod.Put, secondPermit, change(null, new { StatusId = clarifyStatusId, ClarificationId = clarificationId, Comment = "Welder A" }), s.Token);
+            var unanswered = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId, null, s.Token);
+            Assert.True((string)answered.Body?["Status"] == "Error" && (string)commented.Body?["Status"] == "Error"
+                && (int?)unanswered.Body?.SelectToken("$.Data.WorkPermitClarifications[0].AnsweredBy") == 0,
+                "another permit's PUT with this permit's clarification: " + TestEnv.Show(answered) + " / " + TestEnv.Show(commented) + " / " + TestEnv.Show(unanswered));
 
             var export = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + permitId + "/Export", null, s.Token);
             string pdfPath = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];

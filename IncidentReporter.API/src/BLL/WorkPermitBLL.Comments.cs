@@ -198,7 +198,7 @@ namespace IncidentReporter.API.BLL
                                 else
                                 {
                                     var currentClarification = await _repo.GetClarificationById(createWorkPermitCommentRequest.ClarificationId.Value).ConfigureAwait(false);
-                                    if (currentClarification == null)
+                                    if (currentClarification == null || currentClarification.WorkPermitId != workPermitId)
                                     {
                                         response.Message = "Invalid Clarification.";
                                         response.Status = ResponseStatus.Error;

@@ -255,8 +255,8 @@ namespace IncidentReporter.API.BLL
             var clarificationIds = commentsList.Select(x => x.ClarificationId).Distinct().ToList();
             var existingClarifications = await _repo.GetClarificationsByIdsAsync(clarificationIds).ConfigureAwait(false);
 
-            // Check if any IDs are invalid
-            if (existingClarifications.Count != clarificationIds.Count)
+            // Check if any IDs are invalid or belong to another work permit
+            if (existingClarifications.Count != clarificationIds.Count || existingClarifications.Any(x => x.WorkPermitId != workPermitId))
             {
                 response.Message = "One or more clarification IDs are invalid.";
                 response.Status = ResponseStatus.Error;
