@@ -250,7 +250,7 @@ namespace IncidentReporter.API.BLL
                     List<int> deletedIds = new List<int>();
                     foreach (InvestigationAttachmentDBO attachment in attachments)
                     {
-                        if (attachment != null && !string.IsNullOrWhiteSpace(attachment.Path))
+                        if (attachment != null && attachment.EntityType == EntityType.Investigation && attachment.EntityId == investigationId && !string.IsNullOrWhiteSpace(attachment.Path))
                         {
                             string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", attachment.Path));
                             if (File.Exists(filePath))
