@@ -12,7 +12,7 @@ namespace IncidentReporter.Tests
     public class HealthTests
     {
         // A signed-in user with rights on Health sets up a health record type for a site, records a health request of
-        // that type, reads, lists, changes and exports it, then deletes the request and the type; a type without a name
+        // that type, reads (its comments not from another organisation), lists, changes and exports it, then deletes the request and the type; a type without a name
         // and an unknown type get their error answers.
         [Fact]
         public async Task HealthTypeAndRequestAreRecordedChangedExportedAndDeleted()
@@ -39,6 +39,11 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT Health/Request: " + TestEnv.Show(changed));
             var read = await TestEnv.CallApi(HttpMethod.Get, org + "/Request/" + healthId, null, s.Token);
             Assert.Contains("Workshop", read.Body.ToString());
+            // The request's comments are read under its own organisation, not under another one.
+            Assert.Equal("Success", (string)(await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/HealthRecordType/" + healthId + "/Comments", null, s.Token)).Body?["Status"]);
+            var other = OrgSetupSession.Create("Health");
+            var foreign = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + other.OrgId + "/HealthRecordType/" + healthId + "/Comments", null, other.Token);
+            Assert.NotEqual("Success", (string)foreign.Body?["Status"]);
             var list = await TestEnv.CallApi(HttpMethod.Post, org + "/List", new { PageNumber = 1, PageLimit = 10 }, s.Token);
             Assert.Contains("\"Id\": " + healthId, list.Body.ToString());
 

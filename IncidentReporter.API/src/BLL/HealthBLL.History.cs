@@ -177,8 +177,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                // The type lookup only runs for HealthTypeManagement. For other types the ID is
-                // passed straight to the history query.
+                // The ID must belong to orgId: a health type for HealthTypeManagement, a health
+                // request for the other types, before the history query reads it by ID.
                 if (type == HealthCommentEntityType.HealthType)
                 {
                     var healthType = await _repo.GetHealthTypeById(orgId, healthTypeId);
@@ -188,6 +188,12 @@ namespace IncidentReporter.API.BLL
                         response.Message = "Health type not found for the given ID.";
                         return response;
                     }
+                }
+                else if (await _repo.GetHealthRequestById(orgId, healthTypeId) == null)
+                {
+                    response.Status = ResponseStatus.Error;
+                    response.Message = "Health request not found.";
+                    return response;
                 }
 
                 var healthHistory = _repo.GetHealthRequestHistoryByTypeId(healthTypeId, type);
