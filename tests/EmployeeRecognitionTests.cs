@@ -9,8 +9,9 @@ namespace IncidentReporter.Tests
 {
     public class EmployeeRecognitionTests
     {
-        // A recognition picture is uploaded, the organisation's recognitions are added, listed, replaced by an update (one
-        // changed, the other dropped) and an empty request is refused.
+        // A recognition picture is uploaded (one over the size limit, sent as base64, is refused), the organisation's
+        // recognitions are added, listed, replaced by an update (one changed, the other dropped) and an empty request is
+        // refused.
         [Fact]
         public async Task RecognitionsAreAddedListedAndReplaced()
         {
@@ -28,6 +29,10 @@ namespace IncidentReporter.Tests
             var uploaded = (await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload", form, s.Token)).Body;
             string picture = (string)uploaded.SelectToken("$..FilePath");
             Assert.True(picture != null && File.Exists(Path.Combine(TestEnv.Root, "out", "site", picture)), "upload: " + uploaded);
+            // The same picture sent as base64 takes the same size limit.
+            System.Func<HttpContent> large = () => new MultipartFormDataContent { { new StringContent("data:image/png;base64," + System.Convert.ToBase64String(new byte[6000])), "file" } };
+            var refused = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/EmployeeRecognitionFileUpload", large, s.Token);
+            Assert.NotEqual("Success", (string)refused.Body?["Status"]);
 
             var empty = await TestEnv.CallApi(HttpMethod.Post, path, new { Recognitions = new object[0] }, s.Token);
             Assert.NotEqual("Success", (string)empty.Body?["Status"]);

@@ -287,6 +287,14 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
+            // The base64 files of the form are written too, so they take the same checks.
+            var base64Error = AttachmentsHelper.ValidateBase64Files(HttpContext.Current.Request, orgSettings);
+            if (base64Error != null)
+            {
+                response.Message = base64Error;
+                return false;
+            }
+
             return true;
         }
 

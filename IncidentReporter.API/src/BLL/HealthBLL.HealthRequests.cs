@@ -620,6 +620,14 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = AttachmentsHelper.ValidateBase64Files(request, orgAttachmentSettings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 // The HEALTH_ATTACHMENTS_FOLDER setting is a format string where {0} is replaced
                 // by orgId. This gives each organisation its own folder under the site root.
                 string serverFolderRelative = string.Format(ConfigurationManager.AppSettings["HEALTH_ATTACHMENTS_FOLDER"], orgId);

@@ -386,6 +386,14 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = AttachmentsHelper.ValidateBase64Files(request, organisationSettings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 // Upload directory setup
                 string mocUploadFolder = string.Format(ConfigurationManager.AppSettings["MOC_ATTACHMENTS_FOLDER"], orgId);
                 string uploadDirectory = Path.Combine(HttpContext.Current.Server.MapPath("~/" + mocUploadFolder));

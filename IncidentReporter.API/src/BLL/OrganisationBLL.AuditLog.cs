@@ -147,6 +147,14 @@ namespace IncidentReporter.API.BLL
                     // so the list order must match the order of Request.Files.
                     safeFileNames.Add(safeFileName);
                 }
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = AttachmentsHelper.ValidateBase64Files(request, organisationSettings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 Directory.CreateDirectory(uploadFolder);
 
                 var fileDetails = new List<object>();

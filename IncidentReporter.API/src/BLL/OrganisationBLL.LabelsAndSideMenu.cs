@@ -198,6 +198,14 @@ namespace IncidentReporter.API.BLL
 
                 }
 
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = AttachmentsHelper.ValidateBase64Files(request, organisationSettings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 // This relative path is used both to map the folder on disk and to build the
                 // returned URLs, so the two stay in step, for example
                 // attachments/module_record_attachments/7/3.

@@ -1851,6 +1851,14 @@ namespace IncidentReporter.API.BLL
                         return response;
                     }
                 }
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = AttachmentsHelper.ValidateBase64Files(request, organisationSettings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 string folderPath = string.Format(ConfigurationManager.AppSettings["SAFETY_KAIZEN_ATTACHMENTS_FOLDER"], orgId);
                 string root = System.Web.HttpContext.Current.Server.MapPath("~/" + folderPath);
                 var assetDir = System.IO.Path.Combine(root);

@@ -283,6 +283,14 @@ namespace IncidentReporter.API.BLL
                     }
                 }
 
+                // The base64 files of the form are written too, so they take the same checks.
+                var base64Error = IncidentReporter.API.Helpers.AttachmentsHelper.ValidateBase64Files(request, settings);
+                if (base64Error != null)
+                {
+                    response.Message = base64Error;
+                    return response;
+                }
+
                 // The configured folder is a format string whose {0} takes orgId, which keeps each
                 // organisation's files in its own folder.
                 var relativeWorkPermitBase = string.Format(

@@ -346,6 +346,36 @@ namespace IncidentReporter.API.Helpers
             }
         }
 
+        /// <summary>
+        /// The type and size checks of the multipart files, for the base64 files (data URIs) of the form that
+        /// ProcessBase64Files writes: the message for the first file that fails them, or null when all pass.
+        /// </summary>
+        public static string ValidateBase64Files(HttpRequest request, OrganisationSettings organisationSettings)
+        {
+            foreach (string key in request.Form.AllKeys)
+            {
+                foreach (string base64String in request.Form.GetValues(key) ?? new string[0])
+                {
+                    if (base64String.StartsWith("data:") && base64String.Contains("base64,"))
+                    {
+                        string fileType = base64String.Substring(5, base64String.IndexOf(";") - 5).Split('/')[1];
+                        var attachmentType = GetAttachmentType("." + fileType);
+                        if (!attachmentType.HasValue)
+                        {
+                            return "Upload request contains invalid attachment.";
+                        }
+
+                        int fileSize = Convert.FromBase64String(base64String.Substring(base64String.IndexOf("base64,") + 7)).Length;
+                        if (!ValidateFileSize(attachmentType.Value, fileSize, organisationSettings))
+                        {
+                            return "File size exceeds the allowed limit";
+                        }
+                    }
+                }
+            }
+            return null;
+        }
+
         private static string GenerateFileNameWithTimestamp(string originalFileName)
         {
             if (originalFileName != null)
