@@ -10,7 +10,8 @@ namespace IncidentReporter.Tests
     {
         /// <summary>
         /// A new customer signs up and signs in; the token opens a guarded route, a missing header and a wrong
-        /// password get their error answers, and after sign-out (and after a password change) the same token is refused.
+        /// password get their error answers, and after sign-out (and after a password change) the same token is refused; a sign-in
+        /// through an organisation's own address is refused without the captcha that the organisation asks for.
         /// </summary>
         [Fact]
         public async Task SignUpSignInAndOut()
@@ -61,6 +62,14 @@ namespace IncidentReporter.Tests
 
             var refused = await TestEnv.CallApi(HttpMethod.Put, guarded, new { OldPassword = "Secret#456", NewPassword = "Secret#789" }, token);
             Assert.True(refused.Status == 403, "PUT " + guarded + " after sign-out: " + TestEnv.Show(refused));
+
+            // An organisation that asks for the captcha on its portal: a sign-in through its address without one is refused.
+            var s = OrgSetupSession.Create();
+            using (var db = TestEnv.OpenDb())
+                new MySql.Data.MySqlClient.MySqlCommand("UPDATE organisations SET sub_domain = 'org" + s.OrgId + "' WHERE id = " + s.OrgId + "; INSERT INTO organisation_settings (organisation_id, additional_settings) VALUES (" + s.OrgId + ", '{\"IsCaptchaRequiredForPortal\":true}')", db).ExecuteNonQuery();
+            var viaAddress = await TestEnv.CallApi(HttpMethod.Post, "UserLogin", new { UserUid = "U" + s.UserId, Password = "Secret#123" }, null,
+                new System.Collections.Generic.Dictionary<string, string> { ["Origin"] = "http://org" + s.OrgId + ".portal.localhost" });
+            Assert.Equal("CaptchaVerificationFailed", (string)viaAddress.Body?["ErrorCode"]);
         }
     }
 }

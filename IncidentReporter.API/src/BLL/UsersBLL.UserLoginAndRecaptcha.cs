@@ -191,12 +191,23 @@ namespace IncidentReporter.API.BLL
                         return response;
                     }
                     organisationId = otpOrgId.Value;
+
+                    // On its subdomain the organisation's settings say whether the captcha is
+                    // checked, for an app client (DeviceType sent) or for the portal.
+                    var additionalSettings = new OrganisationRepo(_conn).GetAdditionalSettings(organisationId);
+                    if ((loginRequest.DeviceType.HasValue ? additionalSettings?.IsCaptchaRequiredForApp : additionalSettings?.IsCaptchaRequiredForPortal) == true)
+                    {
+                        var subdomainRecaptchaResponse = await VerifyRecaptchaToken(loginRequest);
+                        if (subdomainRecaptchaResponse != null)
+                        {
+                            return subdomainRecaptchaResponse;
+                        }
+                    }
                 }
                 else
                 {
-                    // The captcha is checked only on the no-subdomain path; subdomain logins skip
-                    // it. A null result means the check passed, and any non-null response is
-                    // returned to the caller as is.
+                    // Without a subdomain the captcha is always checked. A null result means the
+                    // check passed, and any non-null response is returned to the caller as is.
                     var recaptchaResponse = await VerifyRecaptchaToken(loginRequest);
                     if (recaptchaResponse != null)
                     {
