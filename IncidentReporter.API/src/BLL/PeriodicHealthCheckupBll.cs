@@ -1499,8 +1499,8 @@ namespace IncidentReporter.API.BLL
                     return response;
                 }
 
-                // Existence is checked only for the setup entity type; other types read history
-                // for the id as passed.
+                // The id must belong to orgId: a setup for the setup entity type, a checkup for
+                // the other type, before the history is read for it.
                 if (entityType == HealthCheckupEntityType.HealthCheckupSetup)
                 {
                     bool exists = await _repo.SetupExists(orgId, setupId);
@@ -1509,6 +1509,11 @@ namespace IncidentReporter.API.BLL
                         response.Message = "Health checkup setup not found for this organisation";
                         return response;
                     }
+                }
+                else if (!await _repo.CheckupExists(orgId, setupId))
+                {
+                    response.Message = "Periodic health checkup not found";
+                    return response;
                 }
 
                 HealthCheckupHistoryResultDto result = await _repo.GetHealthCheckupHistoryByEntityIdAndType(setupId, entityType);
