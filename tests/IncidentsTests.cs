@@ -61,6 +61,26 @@ namespace IncidentReporter.Tests
             Assert.Equal(400, noSite.Status);
         }
 
+        // A ticket reported anonymously by a user known by a uid (no mobile number) is listed among the user's tickets
+        // without the uid, as without the name and number.
+        [Fact]
+        public async Task AnonymousTicketIsListedWithoutTheReportersUid()
+        {
+            var (s, divisionId, _) = SetUpTickets();
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("UPDATE users SET user_uid = 'EMP-" + s.UserId + "', mobile_number = NULL WHERE id = " + s.UserId, db).ExecuteNonQuery();
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Tickets",
+                new { DivisionId = divisionId, LocationId = s.SiteA, IncidentDescription = "Loose cable", AnonymouslyReported = true }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Incident"]["Id"];
+
+            var listed = await TestEnv.CallApi(HttpMethod.Get, "Organisation/" + s.OrgId + "/Users/" + s.UserId + "/AssociatedIncidents",
+                new { OrgId = new[] { s.OrgId }, UserId = s.UserId, PageNumber = 1, PageLimit = 20 }, s.Token);
+            var ticket = listed.Body?["Data"]?["Incidents"]?.FirstOrDefault(i => (int)i["Id"] == id);
+            Assert.True(ticket != null && (bool)ticket["AnonymouslyReported"], "GET AssociatedIncidents: " + TestEnv.Show(listed));
+            Assert.True(string.IsNullOrEmpty((string)ticket["UserUid"]), "the anonymous reporter's uid is listed: " + ticket);
+        }
+
         // The OSHA 300 log (with its 300A summary) of the organisation's tickets in a period, and the OSHA 301 report of
         // one ticket, come back as workbooks filled from the templates with the ticket's row.
         [Fact]
