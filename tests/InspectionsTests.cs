@@ -101,5 +101,25 @@ namespace IncidentReporter.Tests
             var typeDeleted = await TestEnv.CallApi(HttpMethod.Delete, org + "InspectionType/" + typeId, null, s.Token);
             Assert.True((string)typeDeleted.Body?["Status"] == "Success", "DELETE InspectionType: " + TestEnv.Show(typeDeleted));
         }
+
+        // A site's dashboard counts for a given day count an open inspection due at any time of that day as due today.
+        [Fact]
+        public async Task SiteCountsCountAnInspectionDueLaterThatDay()
+        {
+            var s = OrgSetupSession.Create("Inspections");
+            using (var db = TestEnv.OpenDb())
+            {
+                var cmd = new MySqlCommand(@"INSERT INTO inspection_statuses (organisation_id, name, past_tense_name, position, status) VALUES (@o, 'Open', 'Opened', 1, 1);
+                    SET @st = LAST_INSERT_ID();
+                    INSERT INTO inspections (organisation_id, site_id, due_date, inspection_status_id, status) VALUES (@o, @site, '2030-05-14 10:00:00', @st, 1);
+                    INSERT INTO inspections_team_member_status_view (due_date, inspection_id, is_my_turn, organisation_id, raised_by, site_id, status_id)
+                        VALUES ('2030-05-14 10:00:00', LAST_INSERT_ID(), 0, @o, 1, @site, @st);", db);
+                cmd.Parameters.AddWithValue("@o", s.OrgId);
+                cmd.Parameters.AddWithValue("@site", s.SiteA);
+                cmd.ExecuteNonQuery();
+            }
+            var counts = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Inspections/Site/" + s.SiteA + "/Counts?DueToday=2030-05-14", null, s.Token);
+            Assert.True((int?)counts.Body?["Data"]?["DueToday"] == 1, "GET Inspections/Site/{siteId}/Counts?DueToday=: " + TestEnv.Show(counts));
+        }
     }
 }

@@ -664,7 +664,7 @@ namespace IncidentReporter.DAL.Repositories
                     ActiveStatus = (int)RecordStatus.Active,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
-                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
+                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday.Value.AddDays(1).AddSeconds(-1) : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
                 };
 
                 isOpened = OpenConnection();
@@ -727,7 +727,7 @@ namespace IncidentReporter.DAL.Repositories
                     moduleId = (int)AssetMimetoModules.INSPECTION,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
-                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
+                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday.Value.AddDays(1).AddSeconds(-1) : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
                 };
 
                 isOpened = OpenConnection();
@@ -819,7 +819,7 @@ namespace IncidentReporter.DAL.Repositories
                     moduleId = (int)AssetMimetoModules.INSPECTION,
                     dueToday = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
                     startOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc),
-                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
+                    endOfDay = filter != null && filter.DueToday != null ? filter.DueToday.Value.AddDays(1).AddSeconds(-1) : DateTime.SpecifyKind(DateTime.UtcNow.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Utc)
 
                 };
 
