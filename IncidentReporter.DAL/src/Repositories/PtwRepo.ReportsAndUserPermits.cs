@@ -327,6 +327,12 @@ namespace IncidentReporter.DAL.Repositories
                     p.reviewer_assigned_to AS ReviewerAssignedTo,
                     p.approver_assigned_to AS ApproverAssignedTo,
                     IFNULL(u_issuer.display_name, '') AS IssuerAssignedToName,
+                    CASE
+                        WHEN p.ptw_status = 3 THEN COALESCE(u_issuer.display_name, u_approver.display_name, u_reviewer.display_name, CONCAT(u.first_name, ' ', u.last_name))
+                        WHEN p.ptw_status = 2 THEN COALESCE(u_approver.display_name, u_reviewer.display_name, CONCAT(u.first_name, ' ', u.last_name))
+                        WHEN p.ptw_status = 1 THEN COALESCE(u_reviewer.display_name, CONCAT(u.first_name, ' ', u.last_name))
+                        WHEN p.ptw_status IN (6, 4) THEN ''
+                    END AS PendingWith,
                     IFNULL(CONCAT(u.first_name, ' ', u.last_name), 'Unknown User') AS RequestedByName,
                     GROUP_CONCAT(DISTINCT ptwjt.job_type) AS JobTypeNamesString,
                     GROUP_CONCAT(DISTINCT ptwjtmap.job_type_id) AS JobTypeIdsString
@@ -339,6 +345,8 @@ namespace IncidentReporter.DAL.Repositories
                 LEFT JOIN departments d ON d.id = p.department_id
                 LEFT JOIN users u ON p.requested_by = u.id
                 LEFT JOIN users u_issuer ON p.issuer_assigned_to = u_issuer.id
+                LEFT JOIN users u_approver ON p.approver_assigned_to = u_approver.id
+                LEFT JOIN users u_reviewer ON p.reviewer_assigned_to = u_reviewer.id
                 LEFT JOIN ptw_statuses ps ON ps.id = p.ptw_status
                 LEFT JOIN permit_to_work_job_types ptwjtmap ON ptwjtmap.permit_to_work_id = p.id AND ptwjtmap.status = @Status
                 LEFT JOIN ptw_job_types ptwjt ON ptwjt.id = ptwjtmap.job_type_id AND ptwjt.status = @Status
