@@ -1013,6 +1013,8 @@ namespace IncidentReporter.API.BLL
 
                 NormalizeDateFilterToUtc(filter, orgTimeZone);
 
+                filter.SiteId = ResolveAccessibleSiteIds(orgId, filter.SiteId);
+
                 var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Moc V2");
                 filter.CategoryId = ResolveAccessibleModuleTypeIds(_connectionString, _currentUserDetails.CurentUserId, orgId, moduleId, filter.CategoryId);
 
@@ -1430,6 +1432,17 @@ namespace IncidentReporter.API.BLL
             }
 
             return dataTable;
+        }
+
+        /// <summary>
+        /// The site filter kept to the sites the current user can access: every accessible site when
+        /// none is given, else the given sites the user can access, or the id -1, which matches no
+        /// record, when the user can access none of them.
+        /// </summary>
+        private List<int> ResolveAccessibleSiteIds(int orgId, List<int> siteIds)
+        {
+            var accessibleSiteIds = new IncidentsRepo(_connectionString).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
+            return siteIds == null || !siteIds.Any() ? accessibleSiteIds : siteIds.Intersect(accessibleSiteIds).DefaultIfEmpty(-1).ToList();
         }
 
         /// <summary>
