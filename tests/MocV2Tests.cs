@@ -17,10 +17,10 @@ namespace IncidentReporter.Tests
             return WorkflowRecordJob.Run("Moc V2", "MocV2", "MocV2UIDFormatOptions", "MOC_SSC");
         }
 
-        // A MoC raised at the second site stays out of the user's export once the user no longer has that site, whether
-        // the filter names the site or names none.
+        // A MoC raised at the second site stays out of the user's list and export once the user no longer has that site,
+        // whether the filter names the site or (export) names none.
         [Fact]
-        public async Task MocOfASiteTheUserLostIsNotExported()
+        public async Task MocOfASiteTheUserLostIsNeitherListedNorExported()
         {
             var s = OrgSetupSession.Create("Moc V2");
             int categoryId = WorkflowRecordJob.Prepare(s, "Moc V2", "MocV2UIDFormatOptions", "MOC_SSC", null);
@@ -30,6 +30,8 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 new MySqlCommand("DELETE FROM incident_sites WHERE incident_location_id = " + s.SiteB + " AND user_id = " + s.UserId, db).ExecuteNonQuery();
 
+            var list = await TestEnv.CallApi(HttpMethod.Post, path + "/All", new { SiteId = new[] { s.SiteB }, PageNumber = 1, PageLimit = 10 }, s.Token);
+            Assert.True((string)list.Body?["Status"] == "Success" && !list.Body["Data"].SelectTokens("$..Id").Any(), "POST MocV2/All: " + TestEnv.Show(list));
             foreach (var filter in new object[] { new { }, new { SiteId = new[] { s.SiteB } } })
             {
                 var exported = await TestEnv.CallApi(HttpMethod.Post, path + "/Export", filter, s.Token);

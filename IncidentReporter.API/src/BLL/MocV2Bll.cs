@@ -856,12 +856,9 @@ namespace IncidentReporter.API.BLL
 
                 filter.OrgId = new List<int> { orgId };
 
-                // An empty site filter is replaced with the sites the user can access, so a list
-                // never spans inaccessible sites by default.
-                if (filter.SiteId == null || !filter.SiteId.Any())
-                {
-                    filter.SiteId = new IncidentsRepo(_connectionString).GetUserAccessibleSites(orgId, _currentUserDetails.CurentUserId);
-                }
+                // An empty site filter is replaced with the sites the user can access, and a given
+                // one keeps only those, so a list never spans inaccessible sites.
+                filter.SiteId = ResolveAccessibleSiteIds(orgId, filter.SiteId);
 
                 var moduleId = new TaltetorRepo(_connectionString).GetMimetoModuleIdByModuleName("Moc V2");
 
