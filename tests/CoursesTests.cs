@@ -91,8 +91,15 @@ namespace IncidentReporter.Tests
                 CourseSchedule = new[] { new { StartDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Asia/Kolkata").Date.AddDays(7).ToString("yyyy-MM-dd"), FacultyUserIds = new[] { s.UserId }, SiteIds = new[] { s.SiteA } } }
             }), s.Token);
             Assert.True((string)scheduled.Body?["Status"] == "Success", "POST Courses with a schedule: " + TestEnv.Show(scheduled));
+            int scheduledId = (int)scheduled.Body["Data"]["Course"]["Id"];
             using (var db = TestEnv.OpenDb())
-                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM course_batches WHERE course_id = " + (int)scheduled.Body["Data"]["Course"]["Id"], db).ExecuteScalar()));
+                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM course_batches WHERE course_id = " + scheduledId, db).ExecuteScalar()));
+            // The owner, its faculty, reads that batch (no participants yet) as his.
+            object scheduledBatch;
+            using (var db = TestEnv.OpenDb())
+                scheduledBatch = new MySqlCommand("SELECT id FROM course_batches WHERE course_id = " + scheduledId, db).ExecuteScalar();
+            var asFaculty = await TestEnv.CallApi(HttpMethod.Get, "Users/" + s.UserId + "/Courses/" + scheduledId + "/Batches/" + scheduledBatch, null, s.Token);
+            Assert.True((string)asFaculty.Body?["Status"] == "Success", "GET Users/{id}/Courses/{id}/Batches/{id} (faculty): " + TestEnv.Show(asFaculty));
 
             var deleted = await TestEnv.CallApi(HttpMethod.Delete, batches + "/" + batchId, null, s.Token);
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Batches/{id}: " + TestEnv.Show(deleted));
