@@ -598,11 +598,12 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         // In MySQL, LAST_INSERT_ID() after a multi-row INSERT returns only the id generated for
-        // the first row. The returned list therefore has one element, not one id per participant.
+        // the first row.
         sqlQuery += string.Join(", ", insertValues) + "; SELECT LAST_INSERT_ID();";
 
-        // Query runs both statements together and reads the result of the trailing SELECT.
-        insertedIds = _conn.Query<int>(sqlQuery, parameters).ToList();
+        // The ids of one multi-row insert run on from the first, one per participant in the
+        // order given, so the callers can pair them with the participants by position.
+        insertedIds = Enumerable.Range(_conn.ExecuteScalar<int>(sqlQuery, parameters), batchParticipants.Count).ToList();
       }
       finally
       {
