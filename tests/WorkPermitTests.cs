@@ -98,6 +98,25 @@ namespace IncidentReporter.Tests
             var withReminder = await TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/" + (int?)reminded.Body?.SelectToken("$.Data.Id"), null, s.Token);
             Assert.True((string)withReminder.Body?["Status"] == "Success" && withReminder.Body.SelectTokens("$.Data.WorkPermitReminders[*].UserId[*]").Any(u => (int)u == s.UserId),
                 "GET WorkPermit with a reminder: " + TestEnv.Show(withReminder));
+
+            // A body that names another customer's organisation raises and changes the permit, with its contractor
+            // contacts, in the organisation of the route.
+            int otherOrgId = OrgSetupSession.Create().OrgId;
+            var elsewhere = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit", new
+            {
+                OrganisationId = otherOrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId }, WorkPermitStatusId = submitStatusId,
+                Location = "Boiler room", Description = description + " (elsewhere)", StartDate = today, EndDate = today, StartTime = "08:00:00", EndTime = "17:00:00"
+            }, s.Token);
+            Assert.True((string)elsewhere.Body?["Status"] == "Success", "POST WorkPermit naming another organisation: " + TestEnv.Show(elsewhere));
+            string permit = org + "/WorkPermit/" + (int)elsewhere.Body["Data"]["Id"];
+            var contacted = await TestEnv.CallApi(HttpMethod.Put, permit, new
+            {
+                OrganisationId = otherOrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId }, Description = description + " (elsewhere)",
+                StartDate = today, EndDate = today, StartTime = "08:00:00", EndTime = "17:00:00", WorkPermitCompanyUsers = new[] { new { CompanyName = "Acme Welding", UserEmail = "acme@example.com" } }
+            }, s.Token);
+            var contacts = await TestEnv.CallApi(HttpMethod.Get, permit, null, s.Token);
+            Assert.True(contacts.Body?.SelectTokens("$.Data.WorkPermitCompanyUsers[*].CompanyName").Any(n => (string)n == "Acme Welding") == true,
+                "PUT WorkPermit naming another organisation: " + TestEnv.Show(contacted) + "\nGET: " + TestEnv.Show(contacts));
         }
 
         static int Insert(MySqlConnection db, string sql)

@@ -25,13 +25,14 @@ namespace IncidentReporter.API.BLL
         /// instead of throwing, except exceptions, which roll back the transaction and return the
         /// exception message.
         /// </summary>
-        public async Task<BaseResponse> CreateWorkPermitAsync(CreateWorkPermitRequestDTO request)
+        public async Task<BaseResponse> CreateWorkPermitAsync(int orgId, CreateWorkPermitRequestDTO request)
         {
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
 
             try
             {
+                request.OrganisationId = orgId;
                 WorkPermitInputValidation workPermitInputValidation = await ValidateWorkPermitInput(request);
                 if (!workPermitInputValidation.IsValid)
                 {

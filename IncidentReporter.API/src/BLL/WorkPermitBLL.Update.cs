@@ -39,6 +39,7 @@ namespace IncidentReporter.API.BLL
             MySqlTransaction transaction = null;
             try
             {
+                request.OrganisationId = orgId;
                 var validation = await ValidateWorkPermitUpdateInput(orgId);
                 if (!validation.IsValid)
                 {

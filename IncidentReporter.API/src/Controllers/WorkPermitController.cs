@@ -34,10 +34,9 @@ namespace IncidentReporter.API.Controllers
         [Route("Organisations/{orgId}/WorkPermit")]
         public async Task<BaseResponse> CreateWorkPermitAsync(int orgId, [FromBody]CreateWorkPermitRequestDTO request)
         {
-            // Only the request body reaches the BLL, so the permit's organisation comes from the
-            // body; the route orgId is used only by the UserOrganisationAccess check.
+            // The route orgId, checked by UserOrganisationAccess, is the permit's organisation.
             WorkPermitBLL workPermitBLL = new WorkPermitBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            return await workPermitBLL.CreateWorkPermitAsync(request);
+            return await workPermitBLL.CreateWorkPermitAsync(orgId, request);
         }
 
         /// <summary>
@@ -154,7 +153,7 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> CreateWorkPermitCategory(int orgId, [FromBody]CreateWorkPermitCategoryRequestDTO request)
         {
             WorkPermitBLL workPermitBLL = new WorkPermitBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            // Unlike permit creation, the route orgId is handed to the BLL, so the category is
+            // As with permit creation, the route orgId is handed to the BLL, so the category is
             // created in the organisation checked by UserOrganisationAccess.
             return await workPermitBLL.CreateWorkPermitCategory(orgId, request);
         }
