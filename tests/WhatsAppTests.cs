@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -12,8 +14,8 @@ namespace IncidentReporter.Tests
     {
         // A consent request for a permit's users is handed to the queue as ASK_USER_CONSENT; the running sender (004)
         // sends it to the user through Twilio's messages endpoint (the stand-in) and keeps the conversation under the
-        // message's SID; a WhatsApp "Yes" that answers that message is recorded on the conversation; a reply to no known
-        // message, or a request without a permit, is refused. The consent route takes a signed-in user's token.
+        // message's SID; a WhatsApp "Yes" that answers that message is recorded on the conversation; a reply that Twilio
+        // did not sign, a reply to no known message, or a request without a permit, is refused. The consent route takes a signed-in user's token.
         [Fact]
         public async Task ConsentIsAskedAndTheAnswerRecorded()
         {
@@ -38,6 +40,8 @@ namespace IncidentReporter.Tests
                     "no Twilio consent message and conversation for " + ptwUid + ":\n" + sender.Output.Substring(Math.Max(0, sender.Output.Length - 3000)));
             }
 
+            // A reply that Twilio did not sign (no X-Twilio-Signature) records nothing.
+            Assert.NotEqual("Success", (string)(await Reply(sid, "No", null)).Body?["Status"]);
             var answered = await Reply(sid, "Yes");
             Assert.True((string)answered.Body?["Status"] == "Success", "POST receive-message: " + TestEnv.Show(answered));
             using (var db = TestEnv.OpenDb())
@@ -47,10 +51,18 @@ namespace IncidentReporter.Tests
             Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/send-consent", new { PtwUid = ptwUid }, token)).Body?["Status"]);
         }
 
-        static Task<(int Status, Newtonsoft.Json.Linq.JToken Body)> Reply(string repliedSid, string text)
+        // Twilio's reply form, signed as Twilio signs it: X-Twilio-Signature, the HMAC-SHA1 of the URL and the fields in
+        // name order under the account's auth token (the site's TWILIO_AUTH_TOKEN); a null token sends it unsigned.
+        static Task<(int Status, Newtonsoft.Json.Linq.JToken Body)> Reply(string repliedSid, string text, string authToken = "local-twilio-token")
         {
-            Func<HttpContent> form = () => new FormUrlEncodedContent(new Dictionary<string, string> { ["OriginalRepliedMessageSid"] = repliedSid, ["ButtonText"] = text, ["From"] = "whatsapp:+15550001" });
-            return TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/receive-message", form);
+            var fields = new Dictionary<string, string> { ["OriginalRepliedMessageSid"] = repliedSid, ["ButtonText"] = text, ["From"] = "whatsapp:+15550001" };
+            Func<HttpContent> form = () => new FormUrlEncodedContent(fields);
+            var headers = new Dictionary<string, string>();
+            if (authToken != null)
+                using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(authToken)))
+                    headers["X-Twilio-Signature"] = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(TestEnv.ApiBase + "api/whatsapp/receive-message"
+                        + string.Concat(fields.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + f.Value)))));
+            return TestEnv.CallApi(HttpMethod.Post, "api/whatsapp/receive-message", form, null, headers);
         }
     }
 }

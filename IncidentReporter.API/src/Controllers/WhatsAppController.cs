@@ -2,10 +2,12 @@ using IncidentReporter.API.BLL;
 using IncidentReporter.API.Handlers;
 using IncidentReporter.API.Models;
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
+using Twilio.Security;
 
 namespace IncidentReporter.API.Controllers
 {
@@ -37,6 +39,10 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> ReceiveMessage()
         {
             var formData = await Request.Content.ReadAsFormDataAsync();
+            // Twilio signs what it posts with the account's auth token (X-Twilio-Signature over the URL and the form).
+            string signature = Request.Headers.Contains("X-Twilio-Signature") ? Request.Headers.GetValues("X-Twilio-Signature").FirstOrDefault() : null;
+            if (string.IsNullOrEmpty(signature) || !new RequestValidator(AppConfig.Get("TWILIO_AUTH_TOKEN")).Validate(Request.RequestUri.AbsoluteUri, formData, signature))
+                return new BaseResponse(ResponseStatus.Error) { Message = "Unauthorized: Invalid Signature" };
             return _whatsAppBll.HandleIncomingMessage(formData);
         }
     }
