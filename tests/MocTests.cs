@@ -96,6 +96,15 @@ namespace IncidentReporter.Tests
             }, s.Token);
             Assert.True((string)foreign.Body?["Status"] == "Error", "PUT another MOC with this MOC's clarification: " + TestEnv.Show(foreign));
 
+            // A body that names another customer's organisation raises the request in the organisation of the route.
+            var elsewhere = await TestEnv.CallApi(HttpMethod.Post, org + "ManagementOfChange", new
+            {
+                OrganisationId = OrgSetupSession.Create().OrgId, SiteId = s.SiteA, DepartmentId = department, CategoryId = categoryId, MocStatusId = submitted,
+                MocChecks = checks, Description = "Relief valve", Approvers = new[] { new { UserId = s.UserId, Sequence = 0, ApproverLevel = 0 } }
+            }, s.Token);
+            Assert.True((string)elsewhere.Body?["Status"] == "Success" && (int?)elsewhere.Body.SelectToken("$.Data.OrganisationId") == s.OrgId,
+                "POST ManagementOfChange naming another organisation: " + TestEnv.Show(elsewhere));
+
             var changed = await TestEnv.CallApi(HttpMethod.Put, org + "ManagementOfChange/" + id, new
             {
                 OrganisationId = s.OrgId, SiteId = s.SiteA, Location = "Pump house, bay 2", DepartmentId = department, CategoryId = categoryId, MocChecks = checks,

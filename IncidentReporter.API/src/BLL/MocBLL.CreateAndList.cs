@@ -18,13 +18,14 @@ namespace IncidentReporter.API.BLL
 {
     public partial class MocBLL : BaseBLL
     {
-        public async Task<BaseResponse> CreateMoc(CreateMocRequestDTO request)
+        public async Task<BaseResponse> CreateMoc(int orgId, CreateMocRequestDTO request)
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction transaction = null;
             bool committed = false;
             try
             {
+                request.OrganisationId = orgId;
                 var validateInput = await ValidateMocInput(request);
                 if (!validateInput.IsValid)
                 {

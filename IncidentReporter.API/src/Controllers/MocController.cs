@@ -99,9 +99,8 @@ namespace IncidentReporter.API.Controllers
         public async Task<BaseResponse> CreateMOC(int orgId, [FromBody]CreateMocRequestDTO request)
         {
             var mocBll = new MocBLL(AppConfig.Conn("CONNECTION_STRING"), CurrentUserDetails);
-            // Only the request body is passed to the business layer. The route orgId is used by
-            // the UserOrganisationAccess filter before this action runs.
-            return await mocBll.CreateMoc(request);
+            // The route orgId, checked by UserOrganisationAccess, is the change request's organisation.
+            return await mocBll.CreateMoc(orgId, request);
         }
 
         /// <summary>
