@@ -34,8 +34,8 @@ namespace IncidentReporter.API.Controllers
         }
 
         /// <summary>
-        /// The route's organisation id is checked for access but not passed on, so the BLL takes
-        /// the target organisation from the request body.
+        /// The route's organisation id, checked for access, reaches the BLL as the current user's
+        /// OrgId (Authorise reads it from the route); the role is created in that organisation.
         /// </summary>
         [HttpPost, Authorise(AuthType.TOKEN_VALIDATION, true), Route("Organisation/{orgId}/AccessControl/Roles")]
         [Handlers.UserOrganisationAccess(ModuleName = Models.ModuleNameEnum.Taltetor, RequestPropertyName = "orgId", PropertyLocation = Models.PropertyLocationEnum.Route)]
