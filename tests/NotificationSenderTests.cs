@@ -55,21 +55,20 @@ namespace IncidentReporter.Tests
         }
 
         /// <summary>
-        /// A suggestion sent to the API (POST Organisations/{orgId}/Suggestions) is queued as SUGGESTION_REQUEST; the
-        /// running sender (004, on the API's queue folder) mails it through the gateway stand-in.
+        /// A suggestion that a member of the organisation sends to the API (POST Organisations/{orgId}/Suggestions) is
+        /// queued as SUGGESTION_REQUEST; the running sender (004, on the API's queue folder) mails it through the gateway stand-in.
         /// </summary>
         [Fact]
         public async Task SuggestionFromTheApiIsMailedThroughTheGateway()
         {
-            int orgId;
-            using (var db = TestEnv.OpenDb())
-                orgId = Convert.ToInt32(new MySqlCommand("INSERT INTO organisations (organisation_name, sub_domain, status) VALUES ('Notified Org', 'notified-org', 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+            var member = OrgSetupSession.SignUp("Notified Org");
+            int orgId = member.OrgId;
             string text = "Paint the stairs " + Guid.NewGuid().ToString("N");
 
             using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
             {
                 var sent = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + orgId + "/Suggestions",
-                    new { Name = "Ann", PhoneNumber = "+15550002", Suggestion = text });
+                    new { Name = "Ann", PhoneNumber = "+15550002", Suggestion = text }, member.Token);
                 Assert.True(sent.Status == 200 && (string)sent.Body["Status"] == "Success", "POST Suggestions: " + TestEnv.Show(sent));
 
                 Func<bool> mailed = () => TestEnv.StandInRequests().Any(r =>
