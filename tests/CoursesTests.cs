@@ -92,12 +92,13 @@ namespace IncidentReporter.Tests
             }), s.Token);
             Assert.True((string)scheduled.Body?["Status"] == "Success", "POST Courses with a schedule: " + TestEnv.Show(scheduled));
             int scheduledId = (int)scheduled.Body["Data"]["Course"]["Id"];
-            using (var db = TestEnv.OpenDb())
-                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM course_batches WHERE course_id = " + scheduledId, db).ExecuteScalar()));
-            // The owner, its faculty, reads that batch (no participants yet) as his.
             object scheduledBatch;
             using (var db = TestEnv.OpenDb())
+            {
+                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM course_batches WHERE course_id = " + scheduledId, db).ExecuteScalar()));
                 scheduledBatch = new MySqlCommand("SELECT id FROM course_batches WHERE course_id = " + scheduledId, db).ExecuteScalar();
+            }
+            // The owner, its faculty, reads that batch (no participants yet) as his.
             var asFaculty = await TestEnv.CallApi(HttpMethod.Get, "Users/" + s.UserId + "/Courses/" + scheduledId + "/Batches/" + scheduledBatch, null, s.Token);
             Assert.True((string)asFaculty.Body?["Status"] == "Success", "GET Users/{id}/Courses/{id}/Batches/{id} (faculty): " + TestEnv.Show(asFaculty));
 
