@@ -186,5 +186,21 @@ namespace IncidentReporter.Tests
         {
             return Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());
         }
+
+        // A ticket's owner resolves it through its resolve route (PUT Incidents/{id}/Resolve): the ticket takes the status.
+        [Fact]
+        public async Task TicketIsResolvedThroughItsResolveRoute()
+        {
+            var (s, divisionId, resolvedId) = SetUpTickets();
+            string org = "Organisations/" + s.OrgId;
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/Tickets", new { DivisionId = divisionId, LocationId = s.SiteA, IncidentDescription = "Leaking valve" }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Tickets: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Incident"]["Id"];
+
+            var resolved = await TestEnv.CallApi(HttpMethod.Put, org + "/Incidents/" + id + "/Resolve", new { IncidentStatusId = resolvedId, IncidentStatus = 2, Comments = "Valve replaced" }, s.Token);
+            Assert.True((string)resolved.Body?["Status"] == "Success", "PUT Incidents/{id}/Resolve: " + TestEnv.Show(resolved));
+            var reread = await TestEnv.CallApi(HttpMethod.Get, org + "/Incidents/" + id, null, s.Token);
+            Assert.Equal(resolvedId, (int)reread.Body["Data"]["Incident"]["IncidentStatusId"]);
+        }
     }
 }

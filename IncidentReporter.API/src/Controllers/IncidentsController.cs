@@ -246,7 +246,7 @@ namespace IncidentReporter.API.Controllers
         /// <param name="incidentId">Incident ID</param>
         /// <param name="incident">Status 0: Open, Status 1: Resolved</param>
         /// <returns>Return Success/failure message</returns>
-        [Route("Organisations/{orgId}/Incidents/{incidentId}")]
+        [Route("Organisations/{orgId}/Incidents/{incidentId}/Resolve")]
         [Handlers.Authorise(AuthType.INCIDENT_OWNER, true)]
         [Handlers.MimetoAuthorise(ModuleName = "Tickets", Create = 2)]
         [Handlers.UserOrganisationAccess(ModuleName = ModuleNameEnum.Tickets, RequestPropertyName = "orgId", PropertyLocation = PropertyLocationEnum.Route)]
