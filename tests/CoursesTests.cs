@@ -154,5 +154,17 @@ namespace IncidentReporter.Tests
 
             Assert.Equal(400, (await TestEnv.CallApi(HttpMethod.Post, quiz + "/Import", upload(new byte[] { 1, 2, 3 }, "quiz.txt"), s.Token)).Status);
         }
+
+        // The training summary asked for with no filter body (POST Batches/Summary) counts the organisation's batches at the
+        // owner's sites, as with an empty filter.
+        [Fact]
+        public async Task BatchSummaryIsGivenWithoutAFilterBody()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+            var summary = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Batches/Summary", null, s.Token);
+            Assert.True((string)summary.Body?["Status"] == "Success", "POST Batches/Summary (no body): " + TestEnv.Show(summary));
+        }
     }
 }

@@ -157,7 +157,7 @@ namespace IncidentReporter.API.BLL
         /// This fills in defaults, caps the page size, converts the page number to an offset, and
         /// moves date bounds into UTC using the first organisation's time zone.
         /// </summary>
-        private void PrepareBatchFilters(BatchFilters batchFilters)
+        private void PrepareBatchFilters(ref BatchFilters batchFilters)
         {
             int MAX_PAGE_LIMIT = Convert.ToInt32(ConfigurationManager.AppSettings["MAX_PAGE_LIMIT"]);
             if (batchFilters == null)

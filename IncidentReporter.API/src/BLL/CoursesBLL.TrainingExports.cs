@@ -561,12 +561,14 @@ namespace IncidentReporter.API.BLL
             BaseResponse response = new BaseResponse(ResponseStatus.Fail);
             try
             {
+                if (batchFilters == null)
+                    batchFilters = new BatchFilters();
                 // The organisation scope is always replaced with only the caller's organisation,
                 // whatever the request sent.
                 batchFilters.OrgId = new List<int>() { orgId };
                 // The filters are prepared before the summary query so that the repository gets
                 // the final criteria.
-                PrepareBatchFilters(batchFilters);
+                PrepareBatchFilters(ref batchFilters);
                 var summary = _repo.GetCompletedBatchesSummary(batchFilters);
                 var responseData = new BatchSummaryResponseDTO
                 {
