@@ -1098,7 +1098,7 @@ namespace IncidentReporter.API.BLL
                 // The Excel file gets a ".xls" extension, and the same relative path serves as the
                 // local file path and the S3 key.
                 string exportFilePath = Path.Combine(exportsFolder, $"{fileName}{".xls"}");
-                string filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", exportFilePath));
+                string filePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", exportFilePath));
                 ExcelHelper.WriteMultipleSheetsDataToExcel(
                     new KeyValuePair<string, DataTable>(fileName, dataTable), new Dictionary<string, DataTable>(), filePath);
 
@@ -1592,7 +1592,7 @@ namespace IncidentReporter.API.BLL
                     attachmentsFolder,
                     JsReportPdfExportHelper.BuildExportFileName(
                         "TELMEVO_MOC_", mocUid, moc.CategoryName, metaFileExtension, timeZone));
-                var filePath = HttpContext.Current.Server.MapPath(Path.Combine("~", relativePath));
+                var filePath = System.Web.Hosting.HostingEnvironment.MapPath(Path.Combine("~", relativePath));
 
                 var dirPath = Path.GetDirectoryName(filePath);
                 if (!Directory.Exists(dirPath))
