@@ -70,7 +70,7 @@ namespace IncidentReporter.API.BLL
                 { (int)ModuleTypeEnum.ActionTracker, new Dictionary<int, string>() },
                 { (int)ModuleTypeEnum.Site, new Dictionary<int, string>() }
             };
-            var reportType = InspectionV2TemplateSource.CommitteeReport.ToString();
+            var reportType = InspectionV2TemplateSource.ActionTracker.ToString();
 
             // Checks may be null when ActionChecks is neither a token nor a non-blank string, and
             // the drilled associations can also be null.
