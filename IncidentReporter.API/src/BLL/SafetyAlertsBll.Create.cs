@@ -157,10 +157,11 @@ namespace IncidentReporter.API.BLL
 
                 try
                 {
-                    // The alert is inserted through the repository field, not through the
-                    // connection opened above; only the association sync below is handed this
-                    // connection and transaction.
-                    var insertedAlertId = await _safetyAlertsRepo.InsertSafetyAlertAsync(safetyAlert);
+                    // The alert, its audit record, checks and assignees are written through
+                    // repositories on the connection opened above, so they take part in its
+                    // transaction with the association sync and a rollback undoes them all.
+                    var transactionRepo = new SafetyAlertsRepo(connection);
+                    var insertedAlertId = await transactionRepo.InsertSafetyAlertAsync(safetyAlert);
 
                     // A non-positive id is treated as a failed insert. The transaction is rolled
                     // back and nothing further is written.
@@ -213,7 +214,7 @@ namespace IncidentReporter.API.BLL
                     };
 
                     // Step 2.7: Insert audit log record
-                    var auditLogRepo = new AuditLogHistoryRepo(_conn);
+                    var auditLogRepo = new AuditLogHistoryRepo(connection);
                     var auditLogRecord = new AuditLogRecordsDbo
                     {
                         ModuleId = moduleId,
@@ -289,7 +290,7 @@ namespace IncidentReporter.API.BLL
                             ModifiedBy = currentUserId,
                             Status = RecordStatus.Active
                         };
-                        await _safetyAlertsRepo.InsertSafetyAlertChecksAsync(alertChecks);
+                        await transactionRepo.InsertSafetyAlertChecksAsync(alertChecks);
                     }
 
                     // Associations are synced on this connection and transaction, so a false
@@ -331,7 +332,7 @@ namespace IncidentReporter.API.BLL
                                 Status = RecordStatus.Active
                             });
                         }
-                        await _safetyAlertsRepo.InsertSafetyAlertAssigneesAsync(assignees);
+                        await transactionRepo.InsertSafetyAlertAssigneesAsync(assignees);
                     }
 
                     // Only the two checked failure paths and an exception roll back explicitly; if
