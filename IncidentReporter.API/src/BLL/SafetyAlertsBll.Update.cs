@@ -281,9 +281,10 @@ namespace IncidentReporter.API.BLL
                 await conn.OpenAsync();
                 using (var transaction = await conn.BeginTransactionAsync())
                 {
-                    // The repository calls do not receive conn or transaction. Only the
-                    // association sync is given them explicitly.
-                    int rowsUpdated = await _safetyAlertsRepo.UpdateSafetyAlertAsync(alert);
+                    // The repository is built on conn, so the alert, checks and assignee writes
+                    // take part in this transaction with the association sync.
+                    var transactionRepo = new SafetyAlertsRepo(conn);
+                    int rowsUpdated = await transactionRepo.UpdateSafetyAlertAsync(alert);
                     if (rowsUpdated <= 0)
                     {
                         transaction.Rollback();
@@ -293,7 +294,7 @@ namespace IncidentReporter.API.BLL
 
                     // Zero updated rows means the alert has no checks row yet. An insert follows
                     // only when the request carries checks.
-                    var rowsCheckUpdated = await _safetyAlertsRepo.UpdateSafetyAlertChecksAsync(new SafetyAlertChecksDbo
+                    var rowsCheckUpdated = await transactionRepo.UpdateSafetyAlertChecksAsync(new SafetyAlertChecksDbo
                     {
                         SafetyAlertId = alert.Id,
                         OrganisationId = orgId,
@@ -307,7 +308,7 @@ namespace IncidentReporter.API.BLL
 
                     if (request.Checks != null && rowsCheckUpdated <= 0)
                     {
-                        await _safetyAlertsRepo.InsertSafetyAlertChecksAsync(new SafetyAlertChecksDbo
+                        await transactionRepo.InsertSafetyAlertChecksAsync(new SafetyAlertChecksDbo
                         {
                             SafetyAlertId = alert.Id,
                             OrganisationId = orgId,
@@ -341,7 +342,7 @@ namespace IncidentReporter.API.BLL
                     
                     // Assignees are replaced rather than merged. An empty or null AssignedTo
                     // leaves the alert with no assignees.
-                    await _safetyAlertsRepo.DeleteSafetyAlertAssigneesByAlertIdAsync(alertId, currentUserId);
+                    await transactionRepo.DeleteSafetyAlertAssigneesByAlertIdAsync(alertId, currentUserId);
                     if (request.AssignedTo != null && request.AssignedTo.Any())
                     {
                         var assigneesList = new List<SafetyAlertAssigneeDbo>();
@@ -358,7 +359,7 @@ namespace IncidentReporter.API.BLL
                                 Status = RecordStatus.Active
                             });
                         }
-                        await _safetyAlertsRepo.InsertSafetyAlertAssigneesAsync(assigneesList);
+                        await transactionRepo.InsertSafetyAlertAssigneesAsync(assigneesList);
                     }
 
                     // The trigger, the timer event and the notifications are published only after
