@@ -142,14 +142,13 @@ namespace IncidentReporter.API.BLL
 
                 conn = new MySqlConnection(_connectionString);
                 await conn.OpenAsync().ConfigureAwait(false);
-                // Rollback and Commit run on this transaction, but InsertAsync and
-                // InsertChecksAsync are not given conn or transaction. Only the association sync
-                // receives them.
+                // InsertAsync, InsertChecksAsync and the association sync all run on this
+                // transaction, so Rollback undoes the record and its checks with the sync.
                 var transaction = await conn.BeginTransactionAsync().ConfigureAwait(false);
                 int id;
                 using (transaction)
                 {
-                    id = await _repo.InsertAsync(entity).ConfigureAwait(false);
+                    id = await _repo.InsertAsync(entity, transaction).ConfigureAwait(false);
                     // Zero or a negative id means the insert did not produce a row. In that case
                     // nothing after this point is written.
                     if (id <= 0)
@@ -205,7 +204,7 @@ namespace IncidentReporter.API.BLL
                             CreatedBy = userId,
                             ModifiedBy = userId,
                             Status = RecordStatus.Active
-                        }).ConfigureAwait(false);
+                        }, transaction).ConfigureAwait(false);
                     }
 
                     // Sync module associations
@@ -364,7 +363,7 @@ namespace IncidentReporter.API.BLL
 
                 using (transaction)
                 {
-                    var rows = await _repo.UpdateAsync(entity).ConfigureAwait(false);
+                    var rows = await _repo.UpdateAsync(entity, transaction).ConfigureAwait(false);
                     if (rows <= 0)
                     {
                         transaction.Rollback();
@@ -407,7 +406,7 @@ namespace IncidentReporter.API.BLL
                     var listPageChecksJson = ListPageChecksHelper.BuildListPageChecksJson(request.Checks);                    
 
                     var checksRows = await _repo.UpdateChecksAsync(
-                        orgId, id, checksJson, actionChecksJson, listPageChecksJson, currentUserId, utcNow)
+                        orgId, id, checksJson, actionChecksJson, listPageChecksJson, currentUserId, utcNow, transaction)
                         .ConfigureAwait(false);
 
                     // Falls back to inserting when no checks row was updated, for example a record
@@ -426,7 +425,7 @@ namespace IncidentReporter.API.BLL
                             CreatedBy = currentUserId,
                             ModifiedBy = currentUserId,
                             Status = RecordStatus.Active
-                        }).ConfigureAwait(false);
+                        }, transaction).ConfigureAwait(false);
                     }
 
                     // Sync module associations

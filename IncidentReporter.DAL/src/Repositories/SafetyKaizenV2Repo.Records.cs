@@ -4,6 +4,7 @@ using IncidentReporter.DAL.Models;
 using IncidentReporter.DAL.Models.DTOs.SafetyKaizenV2;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -11,7 +12,8 @@ namespace IncidentReporter.DAL.Repositories
 {
     /// <summary>
     /// The kaizen records (safety_kaizen_v2) and their checks (safety_kaizen_v2_checks) as SafetyKaizenV2Bll reads and
-    /// writes them, in the shape of the other V2 modules' repositories. Each call runs on the repository's own connection.
+    /// writes them, in the shape of the other V2 modules' repositories. Each call runs on the repository's own connection,
+    /// except a write given the caller's transaction, which runs on that transaction's connection.
     /// </summary>
     public partial class SafetyKaizenV2Repo
     {
@@ -36,28 +38,34 @@ namespace IncidentReporter.DAL.Repositories
                 LEFT JOIN users u ON u.id = sk.created_by
                 LEFT JOIN safety_kaizen_v2_checks chk ON chk.safety_kaizen_v2_id = sk.id AND chk.status = @Status";
 
-        public async Task<int> InsertAsync(SafetyKaizenV2Dbo entity)
+        /// <summary>Runs the query on the caller's transaction when one is given, else on a connection of its own.</summary>
+        private Task<T> RunAsync<T>(IDbTransaction transaction, Func<IDbConnection, IDbTransaction, Task<T>> query)
         {
-            return await ExecuteQueryAsync(connection => connection.ExecuteScalarAsync<int>(@"
+            return transaction == null ? ExecuteQueryAsync(connection => query(connection, null)) : query(transaction.Connection, transaction);
+        }
+
+        public async Task<int> InsertAsync(SafetyKaizenV2Dbo entity, IDbTransaction transaction = null)
+        {
+            return await RunAsync(transaction, (connection, tx) => connection.ExecuteScalarAsync<int>(@"
                 INSERT INTO safety_kaizen_v2
                     (organisation_id, site_id, category_id, uid, state, state_type_id,
                      created_on, modified_on, created_by, modified_by, status)
                 VALUES
                     (@OrganisationId, @SiteId, @CategoryId, @Uid, @State, @StateTypeId,
                      @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                SELECT LAST_INSERT_ID();", entity)).ConfigureAwait(false);
+                SELECT LAST_INSERT_ID();", entity, tx)).ConfigureAwait(false);
         }
 
-        public async Task<int> InsertChecksAsync(SafetyKaizenV2ChecksDbo checks)
+        public async Task<int> InsertChecksAsync(SafetyKaizenV2ChecksDbo checks, IDbTransaction transaction = null)
         {
-            return await ExecuteQueryAsync(connection => connection.ExecuteScalarAsync<int>(@"
+            return await RunAsync(transaction, (connection, tx) => connection.ExecuteScalarAsync<int>(@"
                 INSERT INTO safety_kaizen_v2_checks
                     (safety_kaizen_v2_id, organisation_id, checks, action_checks, list_page_checks,
                      created_on, modified_on, created_by, modified_by, status)
                 VALUES
                     (@SafetyKaizenV2Id, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks,
                      @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                SELECT LAST_INSERT_ID();", checks)).ConfigureAwait(false);
+                SELECT LAST_INSERT_ID();", checks, tx)).ConfigureAwait(false);
         }
 
         /// <summary>The active kaizen of the organisation, or null.</summary>
@@ -83,20 +91,20 @@ namespace IncidentReporter.DAL.Repositories
         }
 
         /// <summary>Writes the kaizen's site, category, state and modifier; the UID and creation fields stay.</summary>
-        public async Task<int> UpdateAsync(SafetyKaizenV2Dbo entity)
+        public async Task<int> UpdateAsync(SafetyKaizenV2Dbo entity, IDbTransaction transaction = null)
         {
-            return await ExecuteQueryAsync(connection => connection.ExecuteAsync(@"
+            return await RunAsync(transaction, (connection, tx) => connection.ExecuteAsync(@"
                 UPDATE safety_kaizen_v2
                 SET site_id = @SiteId, category_id = @CategoryId, state = @State, state_type_id = @StateTypeId,
                     modified_on = @ModifiedOn, modified_by = @ModifiedBy
-                WHERE id = @Id AND organisation_id = @OrganisationId", entity)).ConfigureAwait(false);
+                WHERE id = @Id AND organisation_id = @OrganisationId", entity, tx)).ConfigureAwait(false);
         }
 
         /// <summary>Returns the number of checks rows changed; 0 when the kaizen has no active checks row.</summary>
         public async Task<int> UpdateChecksAsync(int orgId, int id, string checks, string actionChecks, string listPageChecks,
-            int modifiedBy, DateTime modifiedOn)
+            int modifiedBy, DateTime modifiedOn, IDbTransaction transaction = null)
         {
-            return await ExecuteQueryAsync(connection => connection.ExecuteAsync(@"
+            return await RunAsync(transaction, (connection, tx) => connection.ExecuteAsync(@"
                 UPDATE safety_kaizen_v2_checks
                 SET checks = COALESCE(@Checks, checks), action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
                     modified_on = @ModifiedOn, modified_by = @ModifiedBy
@@ -105,7 +113,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     Id = id, OrgId = orgId, Checks = checks, ActionChecks = actionChecks, ListPageChecks = listPageChecks,
                     ModifiedOn = modifiedOn, ModifiedBy = modifiedBy, Status = RecordStatus.Active
-                })).ConfigureAwait(false);
+                }, tx)).ConfigureAwait(false);
         }
 
         public async Task<SafetyKaizenV2ResponseDto> GetDetailsByIdAsync(int orgId, int id)
