@@ -202,6 +202,8 @@ namespace IncidentReporter.API.BLL
                     safetyAlertsDAL.GetSafetyAlertsAssignedUsers(request.AlertId) ?? new List<int>();
                 var oldRecords =
                     safetyAlertsDAL.GetSafetyAlertRecords(request.AlertId) ?? new List<ModuleAssociationRecord>();
+                // A missing row gives oldState 0.
+                var oldState = safetyAlertsDAL.GetSafetyAlertsById(request.AlertId)?.CurrentState ?? 0;
 
                 var ack = safetyAlertsDAL.UpdateSafetyAlert(
                     request, userId, workflowState, workflowState.WorkflowStatusKey, orgId);
@@ -213,11 +215,9 @@ namespace IncidentReporter.API.BLL
                 safetyAlertsDAL.PersistSafetyAlertStateFromWorkflowNewCreateResult(
                     request.AlertId, orgId, workflowState.PrimaryActionCheckNextValues);
 
-                // This read comes after the update, so CurrentState, AssignedTo and
-                // AlertResolutionSummary reflect the stored row after UpdateSafetyAlert. A missing
-                // row gives oldState 0.
+                // This read comes after the update, so AssignedTo and AlertResolutionSummary
+                // reflect the stored row after UpdateSafetyAlert; the old state is read above.
                 var existing = safetyAlertsDAL.GetSafetyAlertsById(request.AlertId);
-                var oldState = existing?.CurrentState ?? 0;
 
                 // From here on, the id returned by the DAL is used in place of the requested one.
                 request.AlertId = ack.AlertId;
