@@ -10,10 +10,10 @@ namespace IncidentReporter.Tests
 {
     public class NotificationsTests
     {
-        // The owner of a licensed organisation schedules a notification to its members (one without a description is
-        // refused): it is listed among the organisation's notifications and among the user's unread ones; marked read,
-        // the user's unread count drops to none and the notification's views count rises to one; an unknown delivery
-        // cannot be marked read; deleted, the notification is no longer listed.
+        // The owner of a licensed organisation schedules a notification to its members (one without a description, or with
+        // a file of no allowed type, is refused): it is listed among the organisation's notifications and among the user's
+        // unread ones; marked read, the user's unread count drops to none and the notification's views count rises to one;
+        // an unknown delivery cannot be marked read; deleted, the notification is no longer listed.
         [Fact]
         public async Task NotificationIsListedMarkedReadAndCounted()
         {
@@ -29,6 +29,9 @@ namespace IncidentReporter.Tests
             string create = "Organisations/" + s.OrgId + "/Notifications", unread = "Users/" + s.UserId + "/Notifications?IsRead=false&PageNumber=1&PageLimit=10";
 
             Assert.Equal(400, (await TestEnv.CallApi(HttpMethod.Post, create, form(""), s.Token)).Status);
+            // A file of no allowed type (here one without an extension) is refused.
+            Func<HttpContent> untyped = () => { var c = (MultipartFormDataContent)form("Site map")(); c.Add(new StringContent("2"), "FileType"); c.Add(new ByteArrayContent(new byte[] { 1, 2, 3 }), "File", "sitemap"); return c; };
+            Assert.Equal(400, (await TestEnv.CallApi(HttpMethod.Post, create, untyped, s.Token)).Status);
             var created = await TestEnv.CallApi(HttpMethod.Post, create, form("Evacuation drill at noon"), s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST Notifications: " + TestEnv.Show(created));
             long id = (long)created.Body["Data"]["Notification"]["Id"];

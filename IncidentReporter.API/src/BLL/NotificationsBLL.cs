@@ -615,11 +615,6 @@ namespace IncidentReporter.API.BLL
 
             try
             {
-                if (!ValidateEmailSupportAttachmentType(attachments))
-                {
-                    response.ErrorCode = ErrorCode.FILETYPE_ERROR;
-                    return response;
-                }
                 for (int i = 0; i < HttpContext.Current.Request.Files.Count; i++)
                 {
                     attachment = AttachmentsHelper.ConvertToAttachment(HttpContext.Current.Request.Files[i]);
@@ -631,6 +626,11 @@ namespace IncidentReporter.API.BLL
                     }
                     attachments.Add(attachment);
 
+                }
+                if (!ValidateEmailSupportAttachmentType(attachments))
+                {
+                    response.ErrorCode = ErrorCode.FILETYPE_ERROR;
+                    return response;
                 }
                 //1.Establish Connection
                 _conn.Open();
