@@ -19,8 +19,8 @@ namespace IncidentReporter.API.BLL
     public partial class VisitorManagementBll : BaseBLL
     {
         /// <summary>
-        /// Returns Fail for a missing record, a missing visitor user or a missing phone, and Error
-        /// for any exception; only a completed send sets Success.
+        /// Returns Fail for a missing record, a missing visitor user, a missing phone or a message
+        /// the gateway did not take, and Error for any exception; only a completed send sets Success.
         /// </summary>
         public async Task<BaseResponse> SendGateOtpAsync(int orgId, int visitorManagementId)
         {
@@ -107,7 +107,11 @@ namespace IncidentReporter.API.BLL
 
                 var usersBll = new UsersBLL(_connectionString, _currentUserDetails);
                 string payload = usersBll.BuildOtpWhatsappPayload(fullPhone, otp);
-                usersBll.SendMessage(payload);
+                if (!usersBll.SendMessage(payload))
+                {
+                    response.Message = "OTP could not be sent.";
+                    return response;
+                }
 
                 LogInfo($"[VM-GateOtp] OTP sent — visitorManagementId={visitorManagementId} to={fullPhone}");
 

@@ -135,7 +135,11 @@ namespace IncidentReporter.API.BLL
                 if (string.IsNullOrEmpty(testOtp))
                 {
                     var usersBLL = new UsersBLL(_connectionString, _currentUserDetails);
-                    usersBLL.SendMessage(usersBLL.BuildOtpWhatsappPayload(visitorOtp.CountryCode + mobileNumber, otp.Otp));
+                    if (!usersBLL.SendMessage(usersBLL.BuildOtpWhatsappPayload(visitorOtp.CountryCode + mobileNumber, otp.Otp)))
+                    {
+                        response.Message = "OTP could not be sent.";
+                        return response;
+                    }
                 }
 
                 response.Status = ResponseStatus.Success;
