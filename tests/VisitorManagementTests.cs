@@ -22,7 +22,8 @@ namespace IncidentReporter.Tests
 
         // At the gate: a visitor whose mobile number is a user's (added through the API) is registered and linked to that
         // user; a gate OTP is sent to the number through the gateway stand-in and verified once; the visitor's pass OTP
-        // (issued when the visitor passes the site's induction quiz) issues the gate pass as a PDF, once.
+        // (issued when the visitor passes the site's induction quiz) issues the gate pass as a PDF, once (a request with a
+        // photo that is no image is refused without using it up).
         [Fact]
         public async Task VisitorGetsGateOtpAndGatePass()
         {
@@ -86,6 +87,9 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 passOtp = (string)new MySqlCommand("SELECT pass_otp FROM visitor_management WHERE id = " + id, db).ExecuteScalar();
             Func<HttpContent> form = () => new MultipartFormDataContent { { new StringContent(passOtp), "Otp" } };
+            // A photo that is no image is refused, and the code still issues the pass after.
+            Func<HttpContent> notImage = () => new MultipartFormDataContent { { new StringContent(passOtp), "Otp" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "File", "notes.txt" } };
+            Assert.NotEqual("Success", (string)(await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/ExportPass", notImage, s.Token)).Body?["Status"]);
             var pass = await TestEnv.CallApi(HttpMethod.Post, path + "/" + id + "/ExportPass", form, s.Token);
             Assert.True((string)pass.Body?["Status"] == "Success", "POST ExportPass: " + TestEnv.Show(pass));
             string pdf = Path.Combine(TestEnv.Root, "out", "site", ((string)pass.Body.SelectToken("$.Data.export.FilePath")).Replace('\\', '/'));

@@ -74,7 +74,7 @@ namespace IncidentReporter.API.BLL
                 if (await IsVisitorImageCaptureMandatoryAsync(orgId).ConfigureAwait(false))
                 {
                     // This check covers only whether a photo is present. Its type is checked
-                    // further down, and only after the code has been consumed.
+                    // further down, before the code is consumed.
                     if (file == null || file.ContentLength <= 0)
                     {
                         responseModel.ErrorCode = ErrorCode.ATTACHMENT_UPLOAD_FAIL;
@@ -113,29 +113,6 @@ namespace IncidentReporter.API.BLL
                     return responseModel;
                 }
 
-                // Consume the OTP before any state changes.
-                // Guards against double-consumption from concurrent requests.
-                int rowsAffected = await _visitorManagementRepo
-                    .ConsumePassOtpAsync(orgId, visitorManagementId, resolvedOtp)
-                    .ConfigureAwait(false);
-
-                // Zero rows means the conditional consume lost a race with another request between
-                // the validity check and this call, so this request must stop here even though the
-                // check above passed.
-                if (rowsAffected <= 0)
-                {
-                    LogInfo(
-                        "[VM-ExportPass] ConsumePassOtpAsync affected 0 rows for " +
-                        $"visitorManagementId={visitorManagementId} — OTP already consumed " +
-                        "by a concurrent request.",
-                        null,
-                        "ExportVisitorPassPdfAsync"
-                    );
-                    responseModel.ErrorCode = ErrorCode.INVALID_PASS_OTP;
-                    responseModel.Message = "Invalid or already used OTP.";
-                    return responseModel;
-                }
-
                 // Slashes in the Uid would otherwise become extra directory levels in the folder
                 // path and file name, so they become underscores. A null Uid stays null.
                 string visitorUid = visitor.Uid?.Replace('/', '_');
@@ -144,8 +121,8 @@ namespace IncidentReporter.API.BLL
                     "VISITOR_MANAGEMENT_ATTACHMENTS_FOLDER"
                 ];
 
-                // This check runs after the code is consumed, so a missing setting still uses up
-                // the visitor's code.
+                // This check runs before the code is consumed, so a missing setting leaves the
+                // visitor's code unused.
                 if (string.IsNullOrWhiteSpace(attachmentFolder))
                 {
                     responseModel.Message =
@@ -162,7 +139,7 @@ namespace IncidentReporter.API.BLL
                 {
                     var attachment = AttachmentsHelper.ConvertToAttachment(file);
                     // Only image attachments are accepted. Anything else ends the request with
-                    // Fail after the code has already been consumed.
+                    // Fail before the code is consumed.
                     if (
                         attachment == null
                         || attachment.AttachmentType != AttachmentType.Image
@@ -243,6 +220,30 @@ namespace IncidentReporter.API.BLL
                 if (!pdfBuilt)
                 {
                     responseModel.Message = "PDF template is not configured for this module/category.";
+                    return responseModel;
+                }
+
+                // Consume the OTP only once the request has passed its checks and the pass is
+                // rendered, before the workflow transition, the upload and the notifications.
+                // Guards against double-consumption from concurrent requests.
+                int rowsAffected = await _visitorManagementRepo
+                    .ConsumePassOtpAsync(orgId, visitorManagementId, resolvedOtp)
+                    .ConfigureAwait(false);
+
+                // Zero rows means the conditional consume lost a race with another request between
+                // the validity check and this call, so this request must stop here even though the
+                // check above passed.
+                if (rowsAffected <= 0)
+                {
+                    LogInfo(
+                        "[VM-ExportPass] ConsumePassOtpAsync affected 0 rows for " +
+                        $"visitorManagementId={visitorManagementId} — OTP already consumed " +
+                        "by a concurrent request.",
+                        null,
+                        "ExportVisitorPassPdfAsync"
+                    );
+                    responseModel.ErrorCode = ErrorCode.INVALID_PASS_OTP;
+                    responseModel.Message = "Invalid or already used OTP.";
                     return responseModel;
                 }
 
