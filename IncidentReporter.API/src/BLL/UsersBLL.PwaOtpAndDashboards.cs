@@ -42,7 +42,11 @@ namespace IncidentReporter.API.BLL
             if (string.IsNullOrEmpty(testOtp))
             {
                 var payload = BuildOtpWhatsappPayload(countryCodeWithMobile, otpDetails.Otp);
-                SendMessage(payload);
+                if (!SendMessage(payload))
+                {
+                    response.Message = "OTP could not be sent.";
+                    return response;
+                }
             }
 
             response.Status = ResponseStatus.Success;

@@ -293,7 +293,11 @@ namespace IncidentReporter.API.BLL
                         // The message is built before the code is cleared below, so it carries the
                         // real code.
                         var payload = BuildOtpWhatsappPayload(mobileNumber, otp.Otp);
-                        SendMessage(payload);
+                        if (!SendMessage(payload))
+                        {
+                            response.Message = "OTP could not be sent.";
+                            return response;
+                        }
                     }
                 }
 
