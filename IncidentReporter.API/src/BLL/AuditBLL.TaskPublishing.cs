@@ -36,6 +36,7 @@ namespace IncidentReporter.API.BLL
                     // task's writes and the loop moves on to the next task.
                     using (MySqlTransaction transaction = _conn.BeginTransaction())
                     {
+                        bool committed = false;
                         try
                         {
                             // GET PARENT TASK
@@ -130,8 +131,10 @@ namespace IncidentReporter.API.BLL
                                 await taskBll.GenerateTaskByParentTask(taskDbo, taskDbo.TaskDetails, refNumberTemplateData, transaction);
                                 await SoftDeleteTaskById(taskId, orgId, transaction);
                                 // The commit comes before any notification, so emails go out only
-                                // for subtasks already stored.
+                                // for subtasks already stored. A failure after it leaves them
+                                // stored and the catch does not roll back.
                                 transaction.Commit();
+                                committed = true;
 
 
                                 //SEND EMAIL FOR TASK ASSIGNMENT
@@ -154,7 +157,7 @@ namespace IncidentReporter.API.BLL
                         }
                         catch (Exception ex)
                         {
-                            transaction.Rollback();
+                            if (!committed) transaction.Rollback();
                             LogError(ex, callerName: $"{nameof(PublishAuditAssociatedTask)}");
                         }
                     }
