@@ -92,14 +92,13 @@ namespace IncidentReporter.API.BLL
                     Status = RecordStatus.Active
                 };
 
-                // The repository is built from the connection string alone and does not receive
-                // this connection or its transaction. So Rollback and Commit here act only on
-                // statements sent through this connection, not on the repo's own calls.
+                // The repository's writes are given this connection's transaction, so Rollback
+                // and Commit here act on them.
                 conn = new MySqlConnection(_connectionString);
                 await conn.OpenAsync();
                 using (var transaction = await conn.BeginTransactionAsync())
                 {
-                    configId = await _customerComplaintsRepo.InsertCustomerComplaintConfiguration(configurationDbo);
+                    configId = await _customerComplaintsRepo.InsertCustomerComplaintConfiguration(configurationDbo, transaction);
                     if (configId <= 0)
                     {
                         transaction.Rollback();
@@ -120,7 +119,7 @@ namespace IncidentReporter.API.BLL
                         Status = RecordStatus.Active
                     }).ToList();
 
-                    var insertMapping = await _customerComplaintsRepo.InsertConfigurationSiteMappings(configurationSites);
+                    var insertMapping = await _customerComplaintsRepo.InsertConfigurationSiteMappings(configurationSites, transaction);
                     if (!insertMapping)
                     {
                         transaction.Rollback();
@@ -255,7 +254,7 @@ namespace IncidentReporter.API.BLL
 
                 using (var transaction = await conn.BeginTransactionAsync())
                 {
-                    var updated = await _customerComplaintsRepo.UpdateCustomerComplaintConfiguration(complaintConfiguration);
+                    var updated = await _customerComplaintsRepo.UpdateCustomerComplaintConfiguration(complaintConfiguration, transaction);
                     if (updated <= 0)
                     {
                         transaction.Rollback();
@@ -265,7 +264,7 @@ namespace IncidentReporter.API.BLL
 
                     // All existing site mappings for the configuration are deleted before the new
                     // list is inserted. The site set is replaced as a whole, never merged.
-                    await _customerComplaintsRepo.DeleteCustomerComplaintConfigurationSitesByConfigId(configId);
+                    await _customerComplaintsRepo.DeleteCustomerComplaintConfigurationSitesByConfigId(configId, transaction);
 
                     var configurationSites = request.SiteIds.Select(siteId => new CustomerComplaintConfigurationsSitesDbo
                     {
@@ -278,7 +277,7 @@ namespace IncidentReporter.API.BLL
                         Status = RecordStatus.Active
                     }).ToList();
 
-                    var inserted = await _customerComplaintsRepo.InsertConfigurationSiteMappings(configurationSites);
+                    var inserted = await _customerComplaintsRepo.InsertConfigurationSiteMappings(configurationSites, transaction);
                     if (!inserted)
                     {
                         transaction.Rollback();
