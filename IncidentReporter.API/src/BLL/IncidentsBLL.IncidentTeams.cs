@@ -132,7 +132,9 @@ namespace IncidentReporter.API.BLL
                     incidentDBO.AssignedToName = assignTo.DisplayName;
                 }
 
-                incidentDBO.Id = _repo.CreateIncident(incidentDBO);
+                // The incident and its checklist rows are written on the transaction's connection,
+                // so a failure before the commit rolls back both.
+                incidentDBO.Id = new IncidentsRepo(_conn).CreateIncident(incidentDBO);
 
                 if (incident.CheckListData != null)
                 {
@@ -140,7 +142,7 @@ namespace IncidentReporter.API.BLL
                     {
                         item.IncidentId = incidentDBO.Id;
                     }
-                    var divisionsRepo = new DivisionsRepo(_connectionString);
+                    var divisionsRepo = new DivisionsRepo(_conn);
                     divisionsRepo.CreateCheckListResponse(incident.CheckListData);
                     incidentDBO.CheckListData = incident.CheckListData;
                 }
