@@ -27,5 +27,23 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
                 Assert.Equal(0L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM integrations WHERE organisation_id = " + user.OrgId, db).ExecuteScalar()));
         }
+
+        // A licensed organisation whose CRM setting is refused by the database (an address longer than the 255 characters
+        // key_value holds) gets an error and no integration row: the integration and its settings are one transaction.
+        [Fact]
+        public async Task RefusedSettingLeavesNoIntegration()
+        {
+            var user = OrgSetupSession.Create();
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + user.OrgId
+                    + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+
+            var added = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + user.OrgId + "/Integrations",
+                new { IntegrationType = 1, IntegrationSettings = new[] { new { KeyName = "CRM_URL", KeyValue = "http://127.0.0.1:8086/crm/" + new string('a', 260) } } }, user.Token);
+            Assert.True((string)added.Body?["Status"] == "Error", "POST Integrations (setting too long): " + TestEnv.Show(added));
+
+            using (var db = TestEnv.OpenDb())
+                Assert.Equal(0L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM integrations WHERE organisation_id = " + user.OrgId, db).ExecuteScalar()));
+        }
     }
 }

@@ -23,9 +23,10 @@ namespace IncidentReporter.API.BLL
         public IntegrationsBLL(string connectionString, RequestParams currentUserDetails)
         {
             // One connection per instance; the transactional methods open it, so an instance
-            // serves a single call that opens it.
+            // serves a single call that opens it. The repository shares it, so its writes take
+            // part in those methods' transaction.
             _conn = new MySqlConnection(connectionString);
-            _repo = new IntegrationsRepo(connectionString);
+            _repo = new IntegrationsRepo(_conn);
             _currentUserDetails = currentUserDetails;
             _connectionString = connectionString;
         }
