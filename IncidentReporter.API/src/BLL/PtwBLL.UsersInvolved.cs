@@ -136,9 +136,9 @@ namespace IncidentReporter.API.BLL
 
           if (usersIdsToDelete != null && usersIdsToDelete.Any())
           {
-            // Deletion works on involvement row ids looked up from the user ids, not on the user
-            // ids themselves.
-            List<int> userInvolvedIds = _repo.GetUserInvolvedIdByUserIds(usersIdsToDelete);
+            // Deletion works on this permit's involvement row ids looked up from the user ids, not
+            // on the user ids themselves.
+            List<int> userInvolvedIds = _repo.GetUsersInvolvedByPtwId(ptwId).Where(ui => usersIdsToDelete.Contains(ui.UserId.Value)).Select(ui => ui.Id.Value).ToList();
             _repo.DeleteUserInvolvedByPermitIds(userInvolvedIds, permitToWork.ModifiedBy.Value);
           }
 
@@ -208,8 +208,9 @@ namespace IncidentReporter.API.BLL
 
           if (workersToDelete != null && workersToDelete.Any())
           {
-            // External workers are matched for deletion by name, since they have no user id.
-            List<int> workerInvolvedIds = _repo.GetUserInvolvedIdByWorkerNames(workersToDelete);
+            // External workers are matched for deletion by name among this permit's rows, since
+            // they have no user id.
+            List<int> workerInvolvedIds = _repo.GetOtherUsersInvolvedByPtwId(ptwId).Where(w => workersToDelete.Contains(w.WorkerName)).Select(w => w.Id.Value).ToList();
             _repo.DeleteUserInvolvedByPermitIds(workerInvolvedIds, permitToWork.ModifiedBy.Value);
           }
 
