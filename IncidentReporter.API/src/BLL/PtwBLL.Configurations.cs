@@ -317,24 +317,23 @@ namespace IncidentReporter.API.BLL
                     CurrentUserId = currentUserId
                 };
 
-                // Site mappings are changed before the config row is updated. If the config update
-                // then fails, the site changes and the audit log entry below have already been
-                // written.
-                UpdatePtwConfigurationSites(ptwConfigId, request.SiteIds);
-
+                // Site mappings are changed and the audit log entry is sent only once the config
+                // row is updated; a failed config update leaves them as they were.
                 var isUpdated = _repo.UpdatePtwConfiguration(ptwConfig);
-                request.PtwConfig.TypeOfPermitName = request.JobTypeName;
-                // This assumes GetExistingPtwConfigWithPtwConfigId returned a config. A null
-                // result throws here and is reported as an unexpected error.
-                oldPtwConfig.TypeOfPermitName = oldPtwConfig.JobType;
-                SendPtwSetupUpdateLog(request, oldPtwConfig, oldSiteIds, ptwConfigId);
-
                 if (!isUpdated)
                 {
                     response.Status = ResponseStatus.Fail;
                     response.Message = "Failed to insert PTW Configuration.";
                     return response;
                 }
+
+                UpdatePtwConfigurationSites(ptwConfigId, request.SiteIds);
+
+                request.PtwConfig.TypeOfPermitName = request.JobTypeName;
+                // This assumes GetExistingPtwConfigWithPtwConfigId returned a config. A null
+                // result throws here and is reported as an unexpected error.
+                oldPtwConfig.TypeOfPermitName = oldPtwConfig.JobType;
+                SendPtwSetupUpdateLog(request, oldPtwConfig, oldSiteIds, ptwConfigId);
 
                 // --- Response ---
                 response.Status = ResponseStatus.Success;
