@@ -24,7 +24,7 @@ namespace IncidentReporter.Tests
             using (var db = TestEnv.OpenDb())
             {
                 departmentId = Insert(db, "INSERT INTO departments (name, organisation_id, status) VALUES ('Maintenance', " + s.OrgId + ", 1)");
-                string[] names = { "Draft", "Submit", "PartiallyApprove", "Clarify", "Approve", "Cancel", "Reject", "Close" };
+                string[] names = { "Draft", "Submit", "PartiallyApprove", "Clarify", "Approve", "Cancel", "Reject", "Close", "ExtensionRequest", "ExtensionPartiallyApprove", "ExtensionApprove", "ExtensionReject" };
                 for (int i = 0; i < names.Length; i++)
                     Insert(db, "INSERT INTO work_permit_statuses (organisation_id, name, past_tense_name, position, status) VALUES ("
                         + s.OrgId + ", '" + names[i] + "', '" + names[i] + "', " + (i + 1) + ", 1)");
@@ -33,7 +33,7 @@ namespace IncidentReporter.Tests
                 clarifyStatusId = Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = "
                     + s.OrgId + " AND position = 4", db).ExecuteScalar());
                 Insert(db, "DELETE FROM organisation_preferences WHERE org_id = " + s.OrgId + "; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (" + s.OrgId + ", '[{\"WorkPermitUIDFormatOptions\":"
-                    + "{\"Attributes\":[\"WP_SSC\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}}]')");
+                    + "{\"Attributes\":[\"WP_SSC\",\"CategoryShortCode\",\"FiveDigitSerialNumber\"],\"Separator\":\"/\"}},{\"ExtensionApprovers\":true}]')");
             }
 
             var category = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit/Category",
@@ -139,6 +139,21 @@ namespace IncidentReporter.Tests
             var contacts = await TestEnv.CallApi(HttpMethod.Get, permit, null, s.Token);
             Assert.True(contacts.Body?.SelectTokens("$.Data.WorkPermitCompanyUsers[*].CompanyName").Any(n => (string)n == "Acme Welding") == true,
                 "PUT WorkPermit naming another organisation: " + TestEnv.Show(contacted) + "\nGET: " + TestEnv.Show(contacts));
+
+            // An extension approved by its level-1 approver invites the level-2 approver of the next sequence.
+            var approvers = new[] { new { UserId = s.UserId, ApproverLevel = 0, Sequence = 0 }, new { UserId = s.UserId, ApproverLevel = 1, Sequence = 1 } };
+            Func<int, int> statusAt = position => { using (var db = TestEnv.OpenDb()) return Convert.ToInt32(new MySqlCommand("SELECT id FROM work_permit_statuses WHERE organisation_id = " + s.OrgId + " AND position = " + position, db).ExecuteScalar()); };
+            var extended = await TestEnv.CallApi(HttpMethod.Put, permit, new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId }, Description = description + " (elsewhere)",
+                StartDate = today, EndDate = today, StartTime = "08:00:00", EndTime = "17:00:00", Approvers = approvers,
+                Extensions = new[] { new { StartDate = today + "T17:00:00", EndDate = today + "T20:00:00", ExtensionStatus = statusAt(9), Approvers = approvers } },
+                CommentRequest = new { StatusId = statusAt(11), Comment = "Extension approved" }
+            }, s.Token);
+            string extensionPermit = "{\"Key\":\"WorkPermitId\",\"Value\":\"" + (int)elsewhere.Body["Data"]["Id"] + "\"}";
+            bool invited = Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Any(f => { try { string m = File.ReadAllText(f); return m.Contains("WORK_PERMIT_EXTENSION_APPROVAL_INVITATION_NOTIFICATION") && m.Contains(extensionPermit); } catch (IOException) { return false; } });
+            Assert.True(invited, "no WORK_PERMIT_EXTENSION_APPROVAL_INVITATION_NOTIFICATION with " + extensionPermit + "; PUT: " + TestEnv.Show(extended));
         }
 
         static int Insert(MySqlConnection db, string sql)

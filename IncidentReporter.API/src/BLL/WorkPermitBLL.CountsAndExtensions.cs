@@ -181,11 +181,10 @@ namespace IncidentReporter.API.BLL
         /// <returns></returns>
         public async Task SendExtensionNotificationToNextL2Approvers(int workPermitId, int orgId, int sequence)
         {
-            // Only L1 approvers whose Sequence equals the given sequence are selected, even though
-            // the method name says L2. User ids of zero or below are discarded. If nothing
-            // matches, no event is queued.
+            // Only L2 approvers whose Sequence equals the given sequence are selected. User ids of
+            // zero or below are discarded. If nothing matches, no event is queued.
             var userIds = _repo.GetApproversByWorkPermitId(workPermitId, orgId)
-       .Where(a => a.ApproverLevel == ApproverLevel.LevelOne && a.Sequence == sequence)
+       .Where(a => a.ApproverLevel == ApproverLevel.LevelTwo && a.Sequence == sequence)
        .Where(a => a.UserId > 0)
        .Select(a => a.UserId)
        .ToList();
