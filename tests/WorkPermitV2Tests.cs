@@ -18,11 +18,11 @@ namespace IncidentReporter.Tests
         public async Task PermitGoesThroughItsWorkflow()
         {
             var s = OrgSetupSession.Create("Work Permit V2");
-            int categoryId;
+            int categoryId, moduleId;
             using (var db = TestEnv.OpenDb())
             {
                 Func<string, object> scalar = sql => new MySqlCommand(sql, db).ExecuteScalar();
-                int moduleId = Convert.ToInt32(scalar("SELECT id FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1"));
+                moduleId = Convert.ToInt32(scalar("SELECT id FROM mimeto_modules WHERE name = 'Work Permit V2' LIMIT 1"));
                 categoryId = Convert.ToInt32(scalar("INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status, configuration) VALUES ("
                     + s.OrgId + ", " + moduleId + ", 'Hot Work', 'HW', 1, '{}'); SELECT LAST_INSERT_ID();"));
                 scalar("UPDATE organisations SET short_code = 'PT' WHERE id = " + s.OrgId);
@@ -48,6 +48,9 @@ namespace IncidentReporter.Tests
             var created = await Call(HttpMethod.Post, path, new { SiteId = siteId, CategoryIds = new[] { categoryId }, StartTrigger = "Create", Checks = checks("Hot work on tank 4") });
             Assert.True((string)created.Body?["Status"] == "Success", "POST WorkPermitV2: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["workPermitId"];
+            var trigger = await Call(HttpMethod.Post, "Organisations/" + s.OrgId + "/Modules/" + moduleId + "/Categories/" + categoryId + "/Trigger-Configs/Sync", new { TriggerEvent = "record_updated",
+                Triggers = new[] { new { Name = "Follow-up permit", Status = 1, ActionType = "create_record", TargetModuleId = moduleId, TargetModuleTypeId = categoryId } } });
+            Assert.True((string)trigger.Body?["Status"] == "Success", "POST Trigger-Configs/Sync: " + TestEnv.Show(trigger));
 
             var listed = await Call(HttpMethod.Post, path + "/All", new { PageNumber = 1, PageLimit = 20 });
             Assert.True((string)listed.Body?["Status"] == "Success", "POST WorkPermitV2/All: " + TestEnv.Show(listed));
@@ -63,6 +66,11 @@ namespace IncidentReporter.Tests
             var reread = await Call(HttpMethod.Get, path + "/" + id);
             Assert.Contains("Hot work finished", reread.Body.ToString());
             Assert.Contains("Closed", reread.Body.ToString());
+            // The organisation's record-updated trigger for the category gets one event for the update, with the closed state type.
+            string triggers = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
+            var updatedEvents = Directory.EnumerateFiles(triggers, "*.msg", SearchOption.AllDirectories).Select(f => JObject.Parse(File.ReadAllText(f)))
+                .Where(t => (int?)t["SourceRecordId"] == id && (int?)t["OrgId"] == s.OrgId && (string)t["TriggerEvent"] == "record_updated").ToList();
+            Assert.True(updatedEvents.Count == 1 && (int?)updatedEvents[0]["NewStateTypeId"] == 3, "record_updated events for permit " + id + ": " + string.Join("\n", updatedEvents));
 
             var printed = await Call(HttpMethod.Get, path + "/" + id + "/Export");
             string file = (string)printed.Body?.SelectToken("$.Data.ExportResponse.FilePath");

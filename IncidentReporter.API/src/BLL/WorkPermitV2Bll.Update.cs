@@ -394,37 +394,6 @@ namespace IncidentReporter.API.BLL
 
                 // Each step after the commit has its own try block. A failure is logged and does
                 // not change the response the caller receives.
-                try
-                {
-                    var workPermit = await _workPermitV2Repo.GetWorkPermitV2ByIdAsync(orgId, workPermitId)
-                        .ConfigureAwait(false);
-                    var moduleTriggerConfigsRepo = new ModuleTriggerConfigsRepo(_connectionString);
-                    var hasConfig = await moduleTriggerConfigsRepo.HasActiveTriggerConfigAsync(orgId, moduleId, "record_updated", workPermit.CategoryIds.FirstOrDefault()).ConfigureAwait(false);
-
-                    LogInfo($"Trigger config check for Module: Work Permit V2, TriggerEvent: record_updated, CategoryId: {workPermit.CategoryIds.FirstOrDefault()} returned: {hasConfig}", callerName: "UpdateWorkPermitV2ByIdAsync");
-
-                    if (hasConfig)
-                    {
-                        ModuleTriggerHelper.PublishTriggerEvent(new ModuleTriggerEventDto
-                        {
-                            OrgId = orgId,
-                            SourceModuleId = moduleId,
-                            SourceRecordId = workPermitId,
-                            TriggerEvent = "record_updated",
-                            CurrentUserId = currentUserId,
-                            PreviousStateTypeId = previousStateTypeId,
-                            NewStateTypeId = 2,
-                            SourceModuleTypeId = workPermit.CategoryIds.FirstOrDefault(),
-                            SourceChecksJson = request.Checks != null ? JsonConvert.SerializeObject(request.Checks) : null,
-                            SourceDbColumns = ModuleTriggerHelper.ExtractDbColumns(workPermit)
-                        });
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
-                }
-
                 // Publish timer event
                 try
                 {
