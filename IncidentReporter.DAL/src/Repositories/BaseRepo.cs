@@ -169,5 +169,14 @@ namespace IncidentReporter.DAL.Repositories
                 return await query(connection);
             }
         }
+
+        /// <summary>
+        /// Runs the query on the connection of the caller's transaction when one is given, so the
+        /// write takes part in it; otherwise on a connection of its own.
+        /// </summary>
+        protected Task<T> ExecuteQueryAsync<T>(IDbTransaction transaction, Func<IDbConnection, Task<T>> query)
+        {
+            return transaction != null ? query(transaction.Connection) : ExecuteQueryAsync(query);
+        }
     }
 }

@@ -17,15 +17,6 @@ namespace IncidentReporter.DAL.Repositories
         {
         }
 
-        /// <summary>
-        /// Runs the query on the connection of the caller's transaction when one is given, so the
-        /// write takes part in it; otherwise on a connection of its own.
-        /// </summary>
-        private Task<T> ExecuteQueryAsync<T>(IDbTransaction transaction, Func<IDbConnection, Task<T>> query)
-        {
-            return transaction != null ? query(transaction.Connection) : ExecuteQueryAsync(query);
-        }
-
         public async Task<int> InsertCustomerComplaintConfiguration(CustomerComplaintConfigurationsDbo config, IDbTransaction transaction = null)
         {
             return await ExecuteQueryAsync(transaction, async connection =>

@@ -38,34 +38,28 @@ namespace IncidentReporter.DAL.Repositories
                 LEFT JOIN users u ON u.id = sk.created_by
                 LEFT JOIN safety_kaizen_v2_checks chk ON chk.safety_kaizen_v2_id = sk.id AND chk.status = @Status";
 
-        /// <summary>Runs the query on the caller's transaction when one is given, else on a connection of its own.</summary>
-        private Task<T> RunAsync<T>(IDbTransaction transaction, Func<IDbConnection, IDbTransaction, Task<T>> query)
-        {
-            return transaction == null ? ExecuteQueryAsync(connection => query(connection, null)) : query(transaction.Connection, transaction);
-        }
-
         public async Task<int> InsertAsync(SafetyKaizenV2Dbo entity, IDbTransaction transaction = null)
         {
-            return await RunAsync(transaction, (connection, tx) => connection.ExecuteScalarAsync<int>(@"
+            return await ExecuteQueryAsync(transaction, connection => connection.ExecuteScalarAsync<int>(@"
                 INSERT INTO safety_kaizen_v2
                     (organisation_id, site_id, category_id, uid, state, state_type_id,
                      created_on, modified_on, created_by, modified_by, status)
                 VALUES
                     (@OrganisationId, @SiteId, @CategoryId, @Uid, @State, @StateTypeId,
                      @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                SELECT LAST_INSERT_ID();", entity, tx)).ConfigureAwait(false);
+                SELECT LAST_INSERT_ID();", entity, transaction)).ConfigureAwait(false);
         }
 
         public async Task<int> InsertChecksAsync(SafetyKaizenV2ChecksDbo checks, IDbTransaction transaction = null)
         {
-            return await RunAsync(transaction, (connection, tx) => connection.ExecuteScalarAsync<int>(@"
+            return await ExecuteQueryAsync(transaction, connection => connection.ExecuteScalarAsync<int>(@"
                 INSERT INTO safety_kaizen_v2_checks
                     (safety_kaizen_v2_id, organisation_id, checks, action_checks, list_page_checks,
                      created_on, modified_on, created_by, modified_by, status)
                 VALUES
                     (@SafetyKaizenV2Id, @OrganisationId, @Checks, @ActionChecks, @ListPageChecks,
                      @CreatedOn, @ModifiedOn, @CreatedBy, @ModifiedBy, @Status);
-                SELECT LAST_INSERT_ID();", checks, tx)).ConfigureAwait(false);
+                SELECT LAST_INSERT_ID();", checks, transaction)).ConfigureAwait(false);
         }
 
         /// <summary>The active kaizen of the organisation, or null.</summary>
@@ -93,18 +87,18 @@ namespace IncidentReporter.DAL.Repositories
         /// <summary>Writes the kaizen's site, category, state and modifier; the UID and creation fields stay.</summary>
         public async Task<int> UpdateAsync(SafetyKaizenV2Dbo entity, IDbTransaction transaction = null)
         {
-            return await RunAsync(transaction, (connection, tx) => connection.ExecuteAsync(@"
+            return await ExecuteQueryAsync(transaction, connection => connection.ExecuteAsync(@"
                 UPDATE safety_kaizen_v2
                 SET site_id = @SiteId, category_id = @CategoryId, state = @State, state_type_id = @StateTypeId,
                     modified_on = @ModifiedOn, modified_by = @ModifiedBy
-                WHERE id = @Id AND organisation_id = @OrganisationId", entity, tx)).ConfigureAwait(false);
+                WHERE id = @Id AND organisation_id = @OrganisationId", entity, transaction)).ConfigureAwait(false);
         }
 
         /// <summary>Returns the number of checks rows changed; 0 when the kaizen has no active checks row.</summary>
         public async Task<int> UpdateChecksAsync(int orgId, int id, string checks, string actionChecks, string listPageChecks,
             int modifiedBy, DateTime modifiedOn, IDbTransaction transaction = null)
         {
-            return await RunAsync(transaction, (connection, tx) => connection.ExecuteAsync(@"
+            return await ExecuteQueryAsync(transaction, connection => connection.ExecuteAsync(@"
                 UPDATE safety_kaizen_v2_checks
                 SET checks = COALESCE(@Checks, checks), action_checks = @ActionChecks, list_page_checks = @ListPageChecks,
                     modified_on = @ModifiedOn, modified_by = @ModifiedBy
@@ -113,7 +107,7 @@ namespace IncidentReporter.DAL.Repositories
                 {
                     Id = id, OrgId = orgId, Checks = checks, ActionChecks = actionChecks, ListPageChecks = listPageChecks,
                     ModifiedOn = modifiedOn, ModifiedBy = modifiedBy, Status = RecordStatus.Active
-                }, tx)).ConfigureAwait(false);
+                }, transaction)).ConfigureAwait(false);
         }
 
         public async Task<SafetyKaizenV2ResponseDto> GetDetailsByIdAsync(int orgId, int id)
