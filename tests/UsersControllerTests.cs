@@ -121,5 +121,24 @@ namespace IncidentReporter.Tests
                 "&FromDate=" + DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd") + "&ToDate=" + DateTime.UtcNow.ToString("yyyy-MM-dd"), null, s.Token);
             Assert.True((int?)stats.Body?.SelectToken("$.Data.OrgStats[0].AppUsers") == 2, "GET OrganisationStats: " + TestEnv.Show(stats));
         }
+
+        /// <summary>
+        /// The owner of a paying organisation lists its users for a drop-down (GET Organisation/{orgId}/Users/DropDown): he
+        /// is listed, and left out once his Admin role is excluded (ExcludedRoleId) with no role list asked for.
+        /// </summary>
+        [Fact]
+        public async Task DropDownLeavesOutUsersOfAnExcludedRole()
+        {
+            var s = OrgSetupSession.Create("Users");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); " +
+                                 "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId, db).ExecuteNonQuery();
+            string dropDown = "Organisation/" + s.OrgId + "/Users/DropDown";
+            var all = await TestEnv.CallApi(HttpMethod.Get, dropDown, null, s.Token);
+            Assert.True(all.Body?.SelectTokens("$.Data[*].Id").Any(x => (int)x == s.UserId) == true, "GET Users/DropDown: " + TestEnv.Show(all));
+            var excluded = await TestEnv.CallApi(HttpMethod.Get, dropDown + "?ExcludedRoleId=" + s.RoleId, null, s.Token);
+            Assert.True((string)excluded.Body?["Status"] == "Success" && !excluded.Body.SelectTokens("$.Data[*].Id").Any(x => (int)x == s.UserId),
+                "GET Users/DropDown?ExcludedRoleId: " + TestEnv.Show(excluded));
+        }
     }
 }

@@ -91,17 +91,6 @@ namespace IncidentReporter.DAL.Repositories
                                 ");
                 }
 
-                if (userDropDownFilter.ExcludedRoleId != null && userDropDownFilter.ExcludedRoleId.Any())
-                {
-                    sqlBuilder.Append(@"
-                        AND NOT EXISTS (
-                            SELECT 1
-                            FROM user_mimeto_role ur2
-                            WHERE ur2.user_id = u.id
-                              AND ur2.org_id = uo.organisation_id
-                              AND ur2.mimeto_role_id IN @ExcludedRoleIds)");
-                }
-
                 // This join adds one row per matching site. Duplicates are absorbed by the user
                 // dictionary further down.
                 if (userDropDownFilter.SiteId != null && userDropDownFilter.SiteId.Any())
@@ -168,6 +157,16 @@ namespace IncidentReporter.DAL.Repositories
                 if (userDropDownFilter.UserType != null && userDropDownFilter.UserType.Any())
                 {
                     sqlBuilder.Append(" AND uo.user_type IN @UserTypes ");
+                }
+                if (userDropDownFilter.ExcludedRoleId != null && userDropDownFilter.ExcludedRoleId.Any())
+                {
+                    sqlBuilder.Append(@"
+                        AND NOT EXISTS (
+                            SELECT 1
+                            FROM user_mimeto_role ur2
+                            WHERE ur2.user_id = u.id
+                              AND ur2.org_id = uo.organisation_id
+                              AND ur2.mimeto_role_id IN @ExcludedRoleIds)");
                 }
                 // Zone, area and section are written as EXISTS subqueries rather than joins, so
                 // they narrow the users without multiplying rows.
