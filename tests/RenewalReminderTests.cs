@@ -535,6 +535,33 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // An organisation with the Inspection V2 next-inspection reminder on (page flags of the module): its weekly
+        // inspection raised seven days ago is due again today, and the midnight run queues the reminder for its creator.
+        [Fact]
+        public async System.Threading.Tasks.Task MidnightRunRemindsTheInspectionV2DueAgain()
+        {
+            var s = OrgSetupSession.Create("Inspection V2");
+            WorkflowRecordJob.AddWorkflow(s, "Inspection V2");
+            int module, category;
+            using (var db = TestEnv.OpenDb())
+            {
+                module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Inspection V2' LIMIT 1"));
+                category = Convert.ToInt32(Scalar(db, "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status) VALUES (@o, @m, 'Scaffold', 'SC', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@m", module)));
+            }
+            await s.AddPageFlagAsStaff(new JObject { ["mimetoModuleId"] = module, ["EnableNextInspectionReminderNotification"] = true });
+            var checks = new { Sections = new[] { new { SectionId = 1, Checks = new[] { new { Id = "f1", Check = "Frequency", Type = "select", Value = "Weekly" } } } } };
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/InspectionV2", new { SiteId = s.SiteA, CategoryId = category, StartTrigger = "Create", Checks = checks }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST InspectionV2: " + TestEnv.Show(created));
+            int inspection = (int)created.Body["Data"]["InspectionId"];
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "UPDATE inspections_v2 SET created_on = created_on - INTERVAL 7 DAY WHERE id = @i", ("@i", inspection));
+
+            var queued = Run("MIDNIGHT_EXECUTE");
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == "NEXT_INSPECTION_V2_CREATION_NOTIFICATION"
+                && m.Message.SelectTokens("$..[?(@.Key == 'NextInspectionV2CreationReminder')].Value").Any(v => JObject.Parse((string)v).SelectTokens("$..InspectionId").Any(i => (int)i == inspection)));
+        }
+
         // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats, past an
         // organisation without a time zone.
         [Fact]

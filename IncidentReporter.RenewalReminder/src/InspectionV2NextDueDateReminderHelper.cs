@@ -41,15 +41,20 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
 
                 List<int> orgIds = organisationRepo.GetAllActiveOrganisations();
-                orgIds = new List<int> { 256 };//for testing and rollout
                 foreach (int orgId in orgIds)
                 {
-                    await organisationRepo.GetOrganisationPreferences(orgId).ConfigureAwait(false);
+                    OrganisationPreferences preferences = await organisationRepo.GetOrganisationPreferences(orgId).ConfigureAwait(false);
 
                     int moduleId = new TaltetorRepo(_conn).GetMimetoModuleIdByModuleName("Inspection V2");
-                    int inspectionTypeId = 2; // InspectionV2 data does not have an InspectionTypeId; it is treated as a Full Inspection by default.
-                    List<int> inspectionStatusIds = new List<int> { 1 }; // 1 = Recommendation
-                    List<InspectionDueTodayResponseDto> inspectionData = await inspectionV2Repo.GetCreationInspectionsV2DueAsync(orgId, moduleId, inspectionTypeId, inspectionStatusIds).ConfigureAwait(false);
+                    // Each organisation turns the reminder on, and sets its days ahead and its state types, in the
+                    // Inspection V2 module's page flags.
+                    if (!EnableNextInspectionReminderNotification(preferences, moduleId))
+                    {
+                        continue;
+                    }
+                    int daysBeforeReminder = GetDaysBeforeReminderFlag(preferences, moduleId);
+                    List<int> inspectionStatusIds = GetAllowedNextInspectionCreationStatusIds(preferences, moduleId);
+                    List<InspectionDueTodayResponseDto> inspectionData = await inspectionV2Repo.GetCreationInspectionsV2DueAsync(orgId, moduleId, daysBeforeReminder, inspectionStatusIds).ConfigureAwait(false);
                     Dictionary<int, List<InspectionDueTodayResponseDto>> userInspectionData = MapInspectionsByCreatedByUser(inspectionData);
 
                     if (userInspectionData == null || userInspectionData.Count == 0)
