@@ -106,6 +106,44 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // An organisation counting, per site and month, the completed batches of a course and their participants (plant
+        // KPI lookups 84 and 83, mapped to the course in its page flags): a batch started last month and set Completed now
+        // (PUT Batches/{id}) counts this month, as the job's month runs on the machine's clock.
+        [Fact]
+        public async System.Threading.Tasks.Task BatchCompletedThisMonthCountsThisMonth()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (@o, UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1);
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[]')", ("@o", s.OrgId));
+            string courses = "Organisations/" + s.OrgId + "/Courses";
+            string request = Newtonsoft.Json.JsonConvert.SerializeObject(new { CourseName = "Rigging", CourseShortCode = "RG" + Guid.NewGuid().ToString("N").Substring(0, 5), IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA } });
+            var course = await TestEnv.CallApi(HttpMethod.Post, courses, (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent(request), "Request" } }), s.Token);
+            Assert.True((string)course.Body?["Status"] == "Success", "POST Courses: " + TestEnv.Show(course));
+            int courseId = (int)course.Body.SelectToken("$..Id");
+            string batches = courses + "/" + courseId + "/Batches";
+            DateTime month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            Func<int, object> batch = status => new { BatchName = "Rigging 1", StartDate = month.AddDays(-3).AddHours(10), BatchStatus = status, SiteId = s.SiteA, SiteIds = new[] { s.SiteA }, Location = "Yard", BatchParticipants = new[] { new { UserId = s.UserId } } };
+            var planned = await TestEnv.CallApi(HttpMethod.Post, batches, batch(3), s.Token);
+            Assert.True((string)planned.Body?["Status"] == "Success", "POST Batches: " + TestEnv.Show(planned));
+            var completed = await TestEnv.CallApi(HttpMethod.Put, batches + "/" + (int)planned.Body["Data"]["batch"]["Id"], batch(2), s.Token);
+            Assert.True((string)completed.Body?["Status"] == "Success", "PUT Batches/{id} (Completed): " + TestEnv.Show(completed));
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO plant_kpi_master_lookup (id, description, frequency, is_computed, status) VALUES (83, 'Participants trained', 'Monthly', 1, 1), (84, 'Batches completed', 'Monthly', 1, 1)
+                        ON DUPLICATE KEY UPDATE frequency = 'Monthly', is_computed = 1, status = 1;
+                    INSERT INTO plant_kpi_master (organisation_id, kpi_master_name, status) VALUES (@o, 'Training', 1); SET @pm = LAST_INSERT_ID();
+                    INSERT INTO plant_kpi_master_config (plant_kpi_master_id, plant_kpi_master_lookup_id, status) VALUES (@pm, 83, 1), (@pm, 84, 1);
+                    UPDATE organisation_preferences SET page_flags = @f WHERE org_id = @o",
+                    ("@o", s.OrgId), ("@f", "[{\"MonthlyKpiLookupCategoryMapping\":{\"83\":[" + courseId + "],\"84\":[" + courseId + "]}}]"));
+
+            Run("PLANT_KPI");
+
+            using (var db = TestEnv.OpenDb())
+                foreach (int lookup in new[] { 83, 84 })
+                    Assert.Equal(1, Convert.ToInt32(Scalar(db, "SELECT count FROM monthly_site_kpi_counts WHERE organisation_id = @o AND site_id = @s AND plant_kpi_master_lookup_id = @l AND kpi_month = @m",
+                        ("@o", s.OrgId), ("@s", s.SiteA), ("@l", lookup), ("@m", month))));
+        }
+
         // A notification held in notification_queue and due is handed to the queue on its topic and marked processed.
         [Fact]
         public void QueuedNotificationIsPublishedAndMarkedProcessed()

@@ -378,10 +378,11 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED)
                         .ToList())
                     {
-                        // The batch start date is the date compared against the month window. Only
-                        // its date part is used, so a batch that starts at any time today is
-                        // included.
-                        var completionDate = batch.StartDate;
+                        // The batch's last change, which sets it Completed, is the date compared
+                        // against the month window, so a batch started last month and completed
+                        // this month counts this month. Only its date part is used, so a batch
+                        // completed at any time today is included.
+                        var completionDate = batch.ModifiedOn;
                         var completionDateOnly = completionDate.Date;
 
                         if (completionDateOnly < monthStart || completionDateOnly > monthEnd)
@@ -466,12 +467,12 @@ namespace IncidentReporter.RenewalReminder.Helpers
                     var batches = coursesRepo.GetCourseBatchesByCourseId(courseId);
                     if (batches == null || batches.Count == 0) continue;
 
-                    // Uses the same completed-status and start-date window as the batch count
+                    // Uses the same completed-status and completion-date window as the batch count
                     // handler, so the two KPIs cover the same batches.
                     foreach (var batch in batches.Where(x => x.BatchStatus == CourseBatchStatus.COMPLETED)
                         .ToList())
                     {
-                        var completionDate = batch.StartDate;
+                        var completionDate = batch.ModifiedOn;
                         var completionDateOnly = completionDate.Date;
 
                         if (completionDateOnly < monthStart || completionDateOnly > monthEnd)

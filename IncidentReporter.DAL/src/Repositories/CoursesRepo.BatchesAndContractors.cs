@@ -8,7 +8,7 @@ namespace IncidentReporter.DAL.Repositories
     public partial class CoursesRepo
     {
         /// <summary>
-        /// The course's active batches (id, course, start date and batch status), oldest first.
+        /// The course's active batches (id, course, start date, batch status and last change), oldest first.
         /// </summary>
         public List<CourseBatchesDBO> GetCourseBatchesByCourseId(int courseId)
         {
@@ -17,7 +17,8 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isOpened = OpenConnection();
                 return _conn.Query<CourseBatchesDBO>(@"SELECT cb.id AS Id, cb.course_id AS CourseId, cb.batch_name AS BatchName,
-                                                              cb.start_date AS StartDate, cb.batch_status AS BatchStatus, cb.location AS Location
+                                                              cb.start_date AS StartDate, cb.batch_status AS BatchStatus, cb.location AS Location,
+                                                              cb.modified_on AS ModifiedOn
                                                        FROM course_batches cb
                                                        WHERE cb.course_id = @CourseId AND cb.status = 1
                                                        ORDER BY cb.start_date, cb.id;", new { CourseId = courseId }).ToList();
