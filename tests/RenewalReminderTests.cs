@@ -106,6 +106,44 @@ namespace IncidentReporter.Tests
             }
         }
 
+        // An organisation counting, per site and month, the completed batches of a course and their participants (plant
+        // KPI lookups 84 and 83, mapped to the course in its page flags): a batch started last month and set Completed now
+        // (PUT Batches/{id}) counts this month, as the job's month runs on the machine's clock.
+        [Fact]
+        public async System.Threading.Tasks.Task BatchCompletedThisMonthCountsThisMonth()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (@o, UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1);
+                    DELETE FROM organisation_preferences WHERE org_id = @o; INSERT INTO organisation_preferences (org_id, page_flags) VALUES (@o, '[]')", ("@o", s.OrgId));
+            string courses = "Organisations/" + s.OrgId + "/Courses";
+            string request = Newtonsoft.Json.JsonConvert.SerializeObject(new { CourseName = "Rigging", CourseShortCode = "RG" + Guid.NewGuid().ToString("N").Substring(0, 5), IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA } });
+            var course = await TestEnv.CallApi(HttpMethod.Post, courses, (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent(request), "Request" } }), s.Token);
+            Assert.True((string)course.Body?["Status"] == "Success", "POST Courses: " + TestEnv.Show(course));
+            int courseId = (int)course.Body.SelectToken("$..Id");
+            string batches = courses + "/" + courseId + "/Batches";
+            DateTime month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            Func<int, object> batch = status => new { BatchName = "Rigging 1", StartDate = month.AddDays(-3).AddHours(10), BatchStatus = status, SiteId = s.SiteA, SiteIds = new[] { s.SiteA }, Location = "Yard", BatchParticipants = new[] { new { UserId = s.UserId } } };
+            var planned = await TestEnv.CallApi(HttpMethod.Post, batches, batch(3), s.Token);
+            Assert.True((string)planned.Body?["Status"] == "Success", "POST Batches: " + TestEnv.Show(planned));
+            var completed = await TestEnv.CallApi(HttpMethod.Put, batches + "/" + (int)planned.Body["Data"]["batch"]["Id"], batch(2), s.Token);
+            Assert.True((string)completed.Body?["Status"] == "Success", "PUT Batches/{id} (Completed): " + TestEnv.Show(completed));
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, @"INSERT INTO plant_kpi_master_lookup (id, description, frequency, is_computed, status) VALUES (83, 'Participants trained', 'Monthly', 1, 1), (84, 'Batches completed', 'Monthly', 1, 1)
+                        ON DUPLICATE KEY UPDATE frequency = 'Monthly', is_computed = 1, status = 1;
+                    INSERT INTO plant_kpi_master (organisation_id, kpi_master_name, status) VALUES (@o, 'Training', 1); SET @pm = LAST_INSERT_ID();
+                    INSERT INTO plant_kpi_master_config (plant_kpi_master_id, plant_kpi_master_lookup_id, status) VALUES (@pm, 83, 1), (@pm, 84, 1);
+                    UPDATE organisation_preferences SET page_flags = @f WHERE org_id = @o",
+                    ("@o", s.OrgId), ("@f", "[{\"MonthlyKpiLookupCategoryMapping\":{\"83\":[" + courseId + "],\"84\":[" + courseId + "]}}]"));
+
+            Run("PLANT_KPI");
+
+            using (var db = TestEnv.OpenDb())
+                foreach (int lookup in new[] { 83, 84 })
+                    Assert.Equal(1, Convert.ToInt32(Scalar(db, "SELECT count FROM monthly_site_kpi_counts WHERE organisation_id = @o AND site_id = @s AND plant_kpi_master_lookup_id = @l AND kpi_month = @m",
+                        ("@o", s.OrgId), ("@s", s.SiteA), ("@l", lookup), ("@m", month))));
+        }
+
         // A notification held in notification_queue and due is handed to the queue on its topic and marked processed.
         [Fact]
         public void QueuedNotificationIsPublishedAndMarkedProcessed()
@@ -533,6 +571,33 @@ namespace IncidentReporter.Tests
                 Assert.True(closed != null, "no Closed inspection status");
                 Assert.Equal(Convert.ToInt32(closed), Convert.ToInt32(Scalar(db, "SELECT inspection_status_id FROM inspections WHERE id = @i", ("@i", inspection))));
             }
+        }
+
+        // An organisation with the Inspection V2 next-inspection reminder on (page flags of the module): its weekly
+        // inspection raised seven days ago is due again today, and the midnight run queues the reminder for its creator.
+        [Fact]
+        public async System.Threading.Tasks.Task MidnightRunRemindsTheInspectionV2DueAgain()
+        {
+            var s = OrgSetupSession.Create("Inspection V2");
+            WorkflowRecordJob.AddWorkflow(s, "Inspection V2");
+            int module, category;
+            using (var db = TestEnv.OpenDb())
+            {
+                module = Convert.ToInt32(Scalar(db, "SELECT id FROM mimeto_modules WHERE name = 'Inspection V2' LIMIT 1"));
+                category = Convert.ToInt32(Scalar(db, "INSERT INTO category_configurations (organisation_id, module_id, name, short_code, status) VALUES (@o, @m, 'Scaffold', 'SC', 1); SELECT LAST_INSERT_ID();", ("@o", s.OrgId), ("@m", module)));
+            }
+            await s.AddPageFlagAsStaff(new JObject { ["mimetoModuleId"] = module, ["EnableNextInspectionReminderNotification"] = true });
+            var checks = new { Sections = new[] { new { SectionId = 1, Checks = new[] { new { Id = "f1", Check = "Frequency", Type = "select", Value = "Weekly" } } } } };
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/InspectionV2", new { SiteId = s.SiteA, CategoryId = category, StartTrigger = "Create", Checks = checks }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST InspectionV2: " + TestEnv.Show(created));
+            int inspection = (int)created.Body["Data"]["InspectionId"];
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "UPDATE inspections_v2 SET created_on = created_on - INTERVAL 7 DAY WHERE id = @i", ("@i", inspection));
+
+            var queued = Run("MIDNIGHT_EXECUTE");
+
+            Assert.Contains(queued, m => (string)m.Message["EventName"] == "NEXT_INSPECTION_V2_CREATION_NOTIFICATION"
+                && m.Message.SelectTokens("$..[?(@.Key == 'NextInspectionV2CreationReminder')].Value").Any(v => JObject.Parse((string)v).SelectTokens("$..InspectionId").Any(i => (int)i == inspection)));
         }
 
         // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats, past an
