@@ -23,6 +23,7 @@ namespace IncidentReporter.API.BLL
         {
             var response = new BaseResponse(ResponseStatus.Fail);
             MySqlTransaction txn = null;
+            bool committed = false;
 
             try
             {
@@ -168,12 +169,13 @@ namespace IncidentReporter.API.BLL
                 }
 
                 txn.Commit();
+                committed = true;
                 response.Message = "KPI Master updated successfully.";
                 response.Status = ResponseStatus.Success;
 
                 // Runs after Commit, so a failure while reading the setting or publishing is
-                // caught below after the data is already saved; Rollback is then called on a
-                // committed transaction and the caller gets Error although the update stands.
+                // caught below after the data is already saved; the catch then neither rolls back
+                // nor turns the Success answer into Error, as the update stands.
                 var sendNotificationOnUpdate = await GetSendNotificationOnUpdateAsync(orgId).ConfigureAwait(false);
                 if (sendNotificationOnUpdate)
                 {
@@ -188,8 +190,9 @@ namespace IncidentReporter.API.BLL
             {
                 // Null-conditional because an exception from Open or BeginTransaction leaves txn
                 // unset.
-                txn?.Rollback();
+                if (!committed) txn?.Rollback();
                 LogError(exp, null, nameof(UpdateKpiMaster));
+                if (committed) return response;
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
             }
