@@ -322,6 +322,8 @@ namespace IncidentReporter.API.BLL
 
                 transaction.Commit();
                 transaction = null;
+                response.Message = "KPI Master updated successfully.";
+                response.Status = ResponseStatus.Success;
 
                 // --- TRIGGER NOTIFICATION: KPI_MASTER : UPDATE ---
                 bool sendOnCreate = await GetSendNotificationOnUpdateAsync(orgId);
@@ -329,12 +331,12 @@ namespace IncidentReporter.API.BLL
                 {
                     await PublishKpiMasterUpdatedAsync(orgId, masterId, (await _repo.GetUserKpiMasterById(masterId))?.MasterUid ?? string.Empty, "Low");
                 }
-
-                response.Message = "KPI Master updated successfully.";
-                response.Status = ResponseStatus.Success;
             }
             catch (Exception ex)
             {
+                // A failure while notifying comes after the commit: the update stands and keeps its
+                // Success answer.
+                if (response.Status == ResponseStatus.Success) { LogError(ex, null, "UpdateKpiMaster"); return response; }
                 response.Message = "An unexpected error occurred.";
                 response.Status = ResponseStatus.Error;
                 LogError(ex, null, "UpdateKpiMaster");
