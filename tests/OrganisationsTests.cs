@@ -64,5 +64,19 @@ namespace IncidentReporter.Tests
             var statuses = await TestEnv.CallApi(HttpMethod.Get, org + "/ManagementOfChange/Statuses", null, s.Token);
             Assert.Equal(new[] { "Draft", "Submit", "PartiallyApprove", "Clarify", "Approve", "Cancel" }, statuses.Body?["Data"]?["MocStatuses"]?.Select(x => (string)x["Name"]));
         }
+
+        // The owner's membership (Admin, a field-staff-side role) lists the organisation with fieldStaff=true and not
+        // with fieldStaff=false, which asks for the subscriber memberships as no flag does.
+        [Fact]
+        public async Task FieldStaffFalseListsNoFieldStaffSideMembership()
+        {
+            var s = OrgSetupSession.Create("Organisations");
+            foreach (bool fieldStaff in new[] { true, false })
+            {
+                var orgs = await TestEnv.CallApi(HttpMethod.Get, "Users/" + s.UserId + "/Organisations?fieldStaff=" + fieldStaff, null, s.Token);
+                Assert.True((string)orgs.Body?["Status"] == "Success", "GET Users/{Id}/Organisations: " + TestEnv.Show(orgs));
+                Assert.Equal(fieldStaff, orgs.Body["Data"]["UserOrganisations"].Any(o => (int)o["OrganisationId"] == s.OrgId));
+            }
+        }
     }
 }

@@ -306,9 +306,8 @@ namespace IncidentReporter.DAL.Repositories
                     sql.Append(" AND uo.organisation_id = @orgId ");
                 }
 
-                // fieldStaff is tested only for having a value: true and false both select role
-                // ids 2 or 3, and only null selects role 1.
-                if (fieldStaff.HasValue)
+                // fieldStaff true selects role ids 2 or 3; false and null select role 1.
+                if (fieldStaff == true)
                 {
                     sql.Append(" AND (uo.role_id=2 OR uo.role_id=3) ");
                 }
