@@ -137,7 +137,8 @@ namespace IncidentReporter.DAL.Repositories
               comp.status = @Status AND
               comp.is_active = @Status AND
               ptw.status = @Status AND 
-              comp.status = @Status;";
+              comp.status = @Status
+        GROUP BY ptw.id;";
                 // One value, 1, serves as the active flag for permit, site and company status and
                 // for is_active.
                 var param = new { OrgId = orgId, PermitId = permitId, Status = 1 };
