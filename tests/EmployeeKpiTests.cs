@@ -94,5 +94,38 @@ namespace IncidentReporter.Tests
             Assert.Equal("User Kpi Master Record Not Found", (string)(await TestEnv.CallApi(HttpMethod.Get, kpi + "EmployeeMaster/" + (masterId + 100000), null, s.Token)).Body["Message"]);
             Assert.Equal("Invalid KPI payload.", (string)(await TestEnv.CallApi(HttpMethod.Put, "Organisation/" + s.OrgId + "/EmployeeKpi/ManualLookup", new object[0], s.Token)).Body["Message"]);
         }
+
+        // A site's daily KPI report of one week (seven day columns and the total) exports to a workbook whose merged
+        // header cells (its MERGEDCELLS records, 0x00E5: first and last row, first and last column) each span more than one
+        // cell and overlap no other.
+        [Fact]
+        public async Task DailySiteKpiReportOfAWeekExportsWithoutOverlappingMerges()
+        {
+            var s = OrgSetupSession.Create("KPI");
+            int lookup;
+            using (var db = TestEnv.OpenDb())
+            {
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId
+                    + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+                lookup = Convert.ToInt32(new MySqlCommand("INSERT INTO plant_kpi_master_lookup (description, frequency, is_computed, status) VALUES ('Near misses', 'Daily', 1, 1); SELECT LAST_INSERT_ID();", db).ExecuteScalar());
+            }
+            string kpi = "Organisation/" + s.OrgId + "/KPI/";
+            var master = await TestEnv.CallApi(HttpMethod.Post, kpi + "PlantMaster", new { KpiMasterName = "Plant", StartDate = "2026-01-01", EndDate = "2026-12-31",
+                ExpectedNumbers = new[] { new { PlantKpiMasterLookupId = lookup, ExpectedNumber = 1 } }, SiteIds = new[] { s.SiteA } }, s.Token);
+            Assert.True((string)master.Body?["Status"] == "Success", "POST PlantMaster: " + TestEnv.Show(master));
+
+            var export = await TestEnv.CallApi(HttpMethod.Post, kpi + "DailySiteKpi/Export", new { SiteId = s.SiteA, KpiLookupIds = new[] { lookup }, FromDate = "2026-03-02", ToDate = "2026-03-08" }, s.Token);
+            string file = (string)export.Body?["Data"]?["ExportResponse"]?["FilePath"];
+            Assert.True(file != null, "Export: " + TestEnv.Show(export));
+            byte[] xls = await TestEnv.Api.GetByteArrayAsync(file);
+            var merges = new System.Collections.Generic.List<int[]>();
+            for (int at = Enumerable.Range(512, xls.Length - 520).First(i => xls[i] == 9 && xls[i + 1] == 8 && xls[i + 2] == 16 && xls[i + 5] == 6), len;
+                 at + 4 <= xls.Length && at + 4 + (len = BitConverter.ToUInt16(xls, at + 2)) <= xls.Length; at += 4 + len)
+                for (int k = 0; BitConverter.ToUInt16(xls, at) == 0xE5 && k < (len - 2) / 8; k++)
+                    merges.Add(Enumerable.Range(0, 4).Select(j => (int)BitConverter.ToUInt16(xls, at + 6 + k * 8 + j * 2)).ToArray());
+            Assert.NotEmpty(merges);
+            Assert.All(merges, m => Assert.True((m[1] - m[0] + 1) * (m[3] - m[2] + 1) > 1
+                && merges.Count(o => o[0] <= m[1] && m[0] <= o[1] && o[2] <= m[3] && m[2] <= o[3]) == 1, "merge " + string.Join(",", m)));
+        }
     }
 }

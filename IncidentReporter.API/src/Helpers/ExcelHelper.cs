@@ -204,8 +204,8 @@ namespace IncidentReporter.API.Helpers
             DateTime reportMonthDate,
             string logoSource)
         {
-            // A null table still produces the header block. It has two columns because
-            // totalColumns has a minimum of 2.
+            // A null table still produces the header block. It has ten columns because
+            // totalColumns has a minimum of 10.
             if (dt == null)
             {
                 dt = new DataTable();
@@ -227,9 +227,9 @@ namespace IncidentReporter.API.Helpers
                 .Where(c => !string.Equals(c.ColumnName, "Section", StringComparison.OrdinalIgnoreCase)
                             && !string.Equals(c.ColumnName, "KPI", StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            // One column holds the KPI name and the rest hold sites. For example, 3 site columns
-            // give 4 columns, and 0 site columns still give 2.
-            var totalColumns = Math.Max(2, siteColumns.Count + 1);
+            // One column holds the KPI name and the rest hold sites. For example, 12 site columns
+            // give 13 columns; fewer than 9 still give the 10 that the header block's merges need.
+            var totalColumns = Math.Max(10, siteColumns.Count + 1);
 
             var headerStyle = workbook.CreateCellStyle();
             headerStyle.BorderTop = BorderStyle.Thin;
