@@ -69,6 +69,20 @@ namespace IncidentReporter.Tests
             Assert.NotEqual("Success", (string)gone.Body?["Status"]);
         }
 
+        /// <summary>The text of the PDF printed (GET {route}/{id}/Export) for a new record of the module holding these checks.</summary>
+        public static async Task<string> PrintedRecord(string moduleName, string route, string uidFlag, string moduleCode, string checks)
+        {
+            var s = OrgSetupSession.Create(moduleName);
+            int categoryId = Prepare(s, moduleName, uidFlag, moduleCode, null);
+            string path = "Organisations/" + s.OrgId + "/" + route;
+            var created = await TestEnv.CallApi(HttpMethod.Post, path, new { SiteId = s.SiteA, CategoryId = categoryId, StartTrigger = "Create", Checks = JObject.Parse(checks) }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST " + route + ": " + TestEnv.Show(created));
+            int id = created.Body["Data"].SelectTokens("$..*").Where(t => t.Type == JTokenType.Integer).Select(t => (int)t).First();
+            var printed = await TestEnv.CallApi(HttpMethod.Get, path + "/" + id + "/Export", null, s.Token);
+            Assert.True((string)printed.Body?["Status"] == "Success", "GET " + route + "/{id}/Export: " + TestEnv.Show(printed));
+            return File.ReadAllText(Path.Combine(TestEnv.Root, "out", "site", (string)printed.Body.SelectToken("$..FilePath")));
+        }
+
         /// <summary>The module's category and workflow in the user's organisation, and its record number format (none
         /// when uidFlag is null).</summary>
         public static int Prepare(OrgSetupSession s, string moduleName, string uidFlag, string moduleCode, string reportTemplate)

@@ -122,6 +122,7 @@ namespace IncidentReporter.API.Helpers
                     new ContentMetaData { Placeholder = "SiteName", Content = string.IsNullOrWhiteSpace(envMgmt.SiteName) ? "NA" : WebUtility.HtmlEncode(envMgmt.SiteName) },
                     new ContentMetaData { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(envMgmt.CategoryName) ? "NA" : WebUtility.HtmlEncode(envMgmt.CategoryName) },
                     new ContentMetaData { Placeholder = "CreatedByName", Content = string.IsNullOrWhiteSpace(envMgmt.CreatedByName) ? "NA" : WebUtility.HtmlEncode(envMgmt.CreatedByName) },
+                    new ContentMetaData { Placeholder = "Checklist", Content = string.IsNullOrWhiteSpace(checklistContent) ? "NA" : checklistContent },
                     new ContentMetaData { Placeholder = "Images", Content = string.IsNullOrWhiteSpace(imageAttachmentsHtml) ? "NA" : imageAttachmentsHtml },
                     new ContentMetaData { Placeholder = "Videos", Content = string.IsNullOrWhiteSpace(videoAttachmentsHtml) ? "NA" : videoAttachmentsHtml },
                     new ContentMetaData { Placeholder = "Audios", Content = string.IsNullOrWhiteSpace(audioAttachmentsHtml) ? "NA" : audioAttachmentsHtml },
@@ -263,34 +264,34 @@ namespace IncidentReporter.API.Helpers
                             htmlBuilder.Append("</tr>");
                         }
                     }
+                }
 
-                    // Section files are appended after the files from that section's checks, so
-                    // each list keeps document order.
-                    var sectionFiles = section["SectionFiles"] as JArray;
-                    if (sectionFiles != null)
+                // Section files are appended after the files from that section's checks, so
+                // each list keeps document order.
+                var sectionFiles = section["SectionFiles"] as JArray;
+                if (sectionFiles != null)
+                {
+                    foreach (var fileObj in sectionFiles)
                     {
-                        foreach (var fileObj in sectionFiles)
+                        string filePath = fileObj is JObject fo
+                            ? (fo["Path"]?.ToString() ?? fo["Url"]?.ToString() ?? fo["Value"]?.ToString() ?? fileObj.ToString())
+                            : fileObj.ToString();
+
+                        if (!string.IsNullOrWhiteSpace(filePath))
                         {
-                            string filePath = fileObj is JObject fo
-                                ? (fo["Path"]?.ToString() ?? fo["Url"]?.ToString() ?? fo["Value"]?.ToString() ?? fileObj.ToString())
-                                : fileObj.ToString();
+                            // Same URL building and extension sorting as for check attachments
+                            // above.
+                            string fullUrl = $"{mediaServerUrl}{filePath}".Replace("\\", "/");
+                            string ext = Path.GetExtension(filePath)?.ToLowerInvariant() ?? "";
 
-                            if (!string.IsNullOrWhiteSpace(filePath))
-                            {
-                                // Same URL building and extension sorting as for check attachments
-                                // above.
-                                string fullUrl = $"{mediaServerUrl}{filePath}".Replace("\\", "/");
-                                string ext = Path.GetExtension(filePath)?.ToLowerInvariant() ?? "";
-
-                                if (ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".gif" || ext == ".bmp" || ext == ".webp")
-                                    imageUrls.Add(fullUrl);
-                                else if (ext == ".mp4" || ext == ".avi" || ext == ".mov" || ext == ".wmv" || ext == ".mkv")
-                                    videoUrls.Add(fullUrl);
-                                else if (ext == ".mp3" || ext == ".wav" || ext == ".aac" || ext == ".ogg" || ext == ".m4a")
-                                    audioUrls.Add(fullUrl);
-                                else
-                                    fileUrls.Add(fullUrl);
-                            }
+                            if (ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".gif" || ext == ".bmp" || ext == ".webp")
+                                imageUrls.Add(fullUrl);
+                            else if (ext == ".mp4" || ext == ".avi" || ext == ".mov" || ext == ".wmv" || ext == ".mkv")
+                                videoUrls.Add(fullUrl);
+                            else if (ext == ".mp3" || ext == ".wav" || ext == ".aac" || ext == ".ogg" || ext == ".m4a")
+                                audioUrls.Add(fullUrl);
+                            else
+                                fileUrls.Add(fullUrl);
                         }
                     }
                 }

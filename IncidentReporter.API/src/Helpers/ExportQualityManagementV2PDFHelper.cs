@@ -102,8 +102,6 @@ namespace IncidentReporter.API.Helpers
 
                     if (checksToken != null)
                     {
-                        // The checklist HTML built here is not placed into any placeholder below.
-                        // Only the media URL lists are used.
                         ParseChecksForPdf(checksToken, mediaServerUrl, out checklistHtml, out imageUrls, out videoUrls, out audioUrls, out fileUrls);
                     }
                 }
@@ -146,6 +144,7 @@ namespace IncidentReporter.API.Helpers
                     new ContentMetaData { Placeholder = "SiteName", Content = string.IsNullOrWhiteSpace(qmMgmt.SiteName) ? "NA" : WebUtility.HtmlEncode(qmMgmt.SiteName) },
                     new ContentMetaData { Placeholder = "CategoryName", Content = string.IsNullOrWhiteSpace(qmMgmt.CategoryName) ? "NA" : WebUtility.HtmlEncode(qmMgmt.CategoryName) },
                     new ContentMetaData { Placeholder = "CreatedByName", Content = string.IsNullOrWhiteSpace(qmMgmt.CreatedByName) ? "NA" : WebUtility.HtmlEncode(qmMgmt.CreatedByName) },
+                    new ContentMetaData { Placeholder = "Checklist", Content = string.IsNullOrWhiteSpace(checklistHtml) ? "NA" : checklistHtml },
                     new ContentMetaData { Placeholder = "Images", Content = string.IsNullOrWhiteSpace(imagesHtml) ? "NA" : imagesHtml },
                     new ContentMetaData { Placeholder = "Videos", Content = string.IsNullOrWhiteSpace(videosHtml) ? "NA" : videosHtml },
                     new ContentMetaData { Placeholder = "Audios", Content = string.IsNullOrWhiteSpace(audiosHtml) ? "NA" : audiosHtml },
@@ -303,47 +302,47 @@ namespace IncidentReporter.API.Helpers
                             sb.Append("</tr>");
                         }
                     }
+                }
 
-                    // Check SectionFiles for files
-                    JArray sectionFiles = section["SectionFiles"] as JArray;
-                    if (sectionFiles != null)
+                // Check SectionFiles for files
+                JArray sectionFiles = section["SectionFiles"] as JArray;
+                if (sectionFiles != null)
+                {
+                    foreach (JToken sectionFile in sectionFiles)
                     {
-                        foreach (JToken sectionFile in sectionFiles)
+                        string p = string.Empty;
+                        JObject jObj = sectionFile as JObject;
+                        if (jObj != null)
                         {
-                            string p = string.Empty;
-                            JObject jObj = sectionFile as JObject;
-                            if (jObj != null)
-                            {
-                                p = jObj["Path"]?.ToString()
-                                    ?? jObj["Url"]?.ToString()
-                                    ?? jObj["Value"]?.ToString()
-                                    ?? sectionFile.ToString();
-                            }
-                            else if (sectionFile != null)
-                            {
-                                p = sectionFile.ToString();
-                            }
+                            p = jObj["Path"]?.ToString()
+                                ?? jObj["Url"]?.ToString()
+                                ?? jObj["Value"]?.ToString()
+                                ?? sectionFile.ToString();
+                        }
+                        else if (sectionFile != null)
+                        {
+                            p = sectionFile.ToString();
+                        }
 
-                            if (!string.IsNullOrWhiteSpace(p))
+                        if (!string.IsNullOrWhiteSpace(p))
+                        {
+                            string fileUrl = string.Format("{0}{1}", mediaServerUrl, p).Replace("\\", "/");
+                            string extension = Path.GetExtension(p)?.ToLowerInvariant();
+                            if (extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".gif" || extension == ".bmp" || extension == ".webp")
                             {
-                                string fileUrl = string.Format("{0}{1}", mediaServerUrl, p).Replace("\\", "/");
-                                string extension = Path.GetExtension(p)?.ToLowerInvariant();
-                                if (extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".gif" || extension == ".bmp" || extension == ".webp")
-                                {
-                                    imageUrls.Add(fileUrl);
-                                }
-                                else if (extension == ".mp4" || extension == ".avi" || extension == ".mov" || extension == ".wmv" || extension == ".mkv")
-                                {
-                                    videoUrls.Add(fileUrl);
-                                }
-                                else if (extension == ".mp3" || extension == ".wav" || extension == ".aac" || extension == ".ogg" || extension == ".m4a")
-                                {
-                                    audioUrls.Add(fileUrl);
-                                }
-                                else
-                                {
-                                    fileUrls.Add(fileUrl);
-                                }
+                                imageUrls.Add(fileUrl);
+                            }
+                            else if (extension == ".mp4" || extension == ".avi" || extension == ".mov" || extension == ".wmv" || extension == ".mkv")
+                            {
+                                videoUrls.Add(fileUrl);
+                            }
+                            else if (extension == ".mp3" || extension == ".wav" || extension == ".aac" || extension == ".ogg" || extension == ".m4a")
+                            {
+                                audioUrls.Add(fileUrl);
+                            }
+                            else
+                            {
+                                fileUrls.Add(fileUrl);
                             }
                         }
                     }
