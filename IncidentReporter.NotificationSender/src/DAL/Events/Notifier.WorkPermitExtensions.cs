@@ -548,22 +548,20 @@ namespace IncidentReporter.NotificationSender.DAL.Events
                     WhatsappHelper.SendWhatsAppMessage(WhatsAppEvents.telmevo_workpermit_approver_notification.ToString(), whatsAppTemplate, sentToWhatsappNumber);
                 }
                 #endregion WhatsApp Integration
-                if (emailSentUsers.Any())
-                {
-                    #region Alert Notification
-                    // The call receives the list of users e-mailed so far, including users already
-                    // passed on an earlier call.
-                    AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId),
-                                                                              Convert.ToInt32(workPermitId),
-                                                                              emailSentUsers,
-                                                                              _templateContents,
-                                                                              mimetoModuleId,
-                                                                              UserModuleNotificationType.Email,
-                                                                              emailSentUsers.FirstOrDefault(),
-                                                                              connectionString,
-                                                                              urlWorkPermit);
-                    #endregion Alert Notification
-                }
+            }
+            if (emailSentUsers.Any())
+            {
+                #region Alert Notification
+                AddUserModuleNotificationHelper.AddUserModuleNotification(Convert.ToInt32(orgId),
+                                                                          Convert.ToInt32(workPermitId),
+                                                                          emailSentUsers,
+                                                                          _templateContents,
+                                                                          mimetoModuleId,
+                                                                          UserModuleNotificationType.Email,
+                                                                          emailSentUsers.FirstOrDefault(),
+                                                                          connectionString,
+                                                                          urlWorkPermit);
+                #endregion Alert Notification
             }
 
 
