@@ -49,9 +49,7 @@ namespace IncidentReporter.NotificationSender.Helpers
                     }
                 };
 
-                // The two replacements cancel out, so the serialized JSON is passed through
-                // unchanged.
-                var requestBody = JsonConvert.SerializeObject(textBody).ToString().Replace("\"", "'").Replace("'", "\"");
+                var requestBody = JsonConvert.SerializeObject(textBody).ToString();
 
                 return SendMessage(requestBody);
             }
