@@ -54,5 +54,27 @@ namespace IncidentReporter.Tests
             Assert.True((string)deleted.Body?["Status"] == "Success", "DELETE Divisions/{id}: " + TestEnv.Show(deleted));
             Assert.DoesNotContain((await TestEnv.CallApi(HttpMethod.Get, org, null, s.Token)).Body["Data"]["Divisions"], d => (int)d["Id"] == id);
         }
+
+        // A change refused partway (a multiple-choice question whose thirty options do not fit the options column) answers
+        // an error and leaves the division as it was: the name written before the refusal is rolled back with it.
+        [Fact]
+        public async Task RefusedChangeLeavesDivisionUnchanged()
+        {
+            var s = OrgSetupSession.Create("Setup", "Tickets");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("UPDATE user_organisation SET role_id = 2, status = 1, verification_status = 1 WHERE user_id = " + s.UserId + " AND organisation_id = " + s.OrgId + "; " +
+                                 "INSERT INTO packages (name) VALUES ('Divisions " + s.OrgId + "'); SET @p = LAST_INSERT_ID(); " +
+                                 "INSERT INTO package_features (package_id, feature_id, feature_threshold, enabled) VALUES (@p, 3, '10', 1); " +
+                                 "INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId + ", @p, UTC_DATE() - INTERVAL 30 DAY, UTC_DATE() + INTERVAL 335 DAY, 1); " +
+                                 "UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId, db).ExecuteNonQuery();
+            string org = "Organisations/" + s.OrgId + "/Divisions";
+            var created = await TestEnv.CallApi(HttpMethod.Post, org, new { DivisionName = "Electrical", Sites = new[] { s.SiteA } }, s.Token);
+            int id = (int)created.Body["Data"]["Division"]["Id"];
+
+            var question = new { Question = "Which area?", QuestionType = 2, CheckListType = 1, Options = Enumerable.Range(1, 30).Select(i => "Area number " + i).ToArray() };
+            var changed = await TestEnv.CallApi(HttpMethod.Put, org + "/" + id, new { Id = id, DivisionName = "Electrical Works", Sites = new[] { s.SiteA }, CheckLists = new[] { question } }, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Error", "PUT Divisions/{id} (options too long): " + TestEnv.Show(changed));
+            Assert.Equal("Electrical", (string)(await TestEnv.CallApi(HttpMethod.Get, org + "/" + id, null, s.Token)).Body["Data"]["Division"]["DivisionName"]);
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace IncidentReporter.API.BLL
         public DivisionsBLL(string connectionString, RequestParams currentUserDetails)
         {
             _conn = new MySqlConnection(connectionString);
-            _repo = new DivisionsRepo(connectionString);
+            _repo = new DivisionsRepo(_conn);
             _currentUserDetails = currentUserDetails;
             _connectionString = connectionString;
         }
@@ -952,7 +952,7 @@ namespace IncidentReporter.API.BLL
 
                 if (division.FieldStaff != null && division.FieldStaff.Count > 0)
                 {
-                    var repoUser = new UsersRepo(_connectionString);
+                    var repoUser = new UsersRepo(_conn);
                     foreach (var fieldstaff in division.FieldStaff)
                     {
 
