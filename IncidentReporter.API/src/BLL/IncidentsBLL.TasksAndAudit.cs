@@ -379,17 +379,19 @@ namespace IncidentReporter.API.BLL
 
         /// <summary>
         /// Replaces the assignees of every task linked to the incident. The existing rows are
-        /// soft-deleted first, outside the transaction, so if the later insert fails the deletion
-        /// is not rolled back with it. An empty user list leaves the tasks with no active
+        /// soft-deleted first, on the transaction's connection, so if the later insert fails the
+        /// deletion is rolled back with it. An empty user list leaves the tasks with no active
         /// assignees.
         /// </summary>
         private async Task UpdateTaskAssigneesForIncident(int incidentId, List<int> assignedUserIds, int orgId, MySqlTransaction transaction)
         {
             // Get task IDs associated with the incident
             var taskIds = _repo.GetTaskIdsByIncidentId(incidentId);
+            // The writes run on the transaction's connection, so they take part in it.
+            var transactionRepo = new IncidentsRepo(transaction.Connection);
 
             // Soft delete existing task assignees
-            _repo.SoftDeleteTaskAssignees(taskIds, _currentUserDetails.CurentUserId);
+            transactionRepo.SoftDeleteTaskAssignees(taskIds, _currentUserDetails.CurentUserId);
             // Prepare task assignees for insertion
             var newAssignees = new List<TaskAssigneeDBO>();
             foreach (var taskId in taskIds)
@@ -410,7 +412,7 @@ namespace IncidentReporter.API.BLL
             // Bulk insert new task assignees
             if (newAssignees.Any())
             {
-                _repo.BulkInsertTaskAssignees(newAssignees, transaction);
+                transactionRepo.BulkInsertTaskAssignees(newAssignees, transaction);
             }
         }
 
