@@ -1189,7 +1189,7 @@ CREATE TABLE IF NOT EXISTS `escalate_master` (
   `modified` DATETIME NULL,
   `notification_type` INT NULL,
   `parent_uuid` VARCHAR(255) NULL,
-  `user_id` INT NULL,
+  `user_id` VARCHAR(255) NULL,
   PRIMARY KEY (id)
 );
 

@@ -11,7 +11,8 @@ namespace IncidentReporter.Tests
     public class DivisionsTests
     {
         // The owner of a licensed organisation (an invoice running today, its package allowing ten incident types) creates
-        // a division (incident type) on a site, lists, reads and renames it (the change shows in its tracked history),
+        // a division (incident type) on a site, with an escalation that notifies the assignee by push and e-mail, lists,
+        // reads and renames it (the change shows in its tracked history),
         // exports the divisions to a file and deletes the division; a division without a name and a second one of the
         // same name are refused.
         [Fact]
@@ -30,9 +31,11 @@ namespace IncidentReporter.Tests
             }
             string org = "Organisations/" + s.OrgId + "/Divisions";
 
-            var created = await TestEnv.CallApi(HttpMethod.Post, org, new { DivisionName = "Electrical", Sites = new[] { s.SiteA } }, s.Token);
+            var escalation = new { Days = 1, NotificationTypeIds = new[] { "1", "2" }, NotifierUserIds = new int[0], AssignedToNotification = true };
+            var created = await TestEnv.CallApi(HttpMethod.Post, org, new { DivisionName = "Electrical", Sites = new[] { s.SiteA }, EscalateConfig = new[] { escalation } }, s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST Divisions: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["Division"]["Id"];
+            Assert.NotEmpty((await TestEnv.CallApi(HttpMethod.Get, org + "/" + id, null, s.Token)).Body["Data"]["Division"]["Escalates"]);
             Assert.Equal("DivisionName is required.", (string)(await TestEnv.CallApi(HttpMethod.Post, org, new { DivisionName = "", Sites = new[] { s.SiteA } }, s.Token)).Body["Data"]["Message"]);
             Assert.Equal("DivisionAlreadyExists", (string)(await TestEnv.CallApi(HttpMethod.Post, org, new { DivisionName = "Electrical", Sites = new[] { s.SiteA } }, s.Token)).Body["ErrorCode"]);
 
