@@ -600,6 +600,32 @@ namespace IncidentReporter.Tests
                 && m.Message.SelectTokens("$..[?(@.Key == 'NextInspectionV2CreationReminder')].Value").Any(v => JObject.Parse((string)v).SelectTokens("$..InspectionId").Any(i => (int)i == inspection)));
         }
 
+        // A course scheduled daily from yesterday (the job's day is UTC's) with two trainers at a site (the owner and a
+        // user who signed up elsewhere): the midnight run makes one batch per trainer, each notified to its own trainer.
+        [Fact]
+        public async System.Threading.Tasks.Task MidnightRunNotifiesEachScheduledBatchToItsOwnTrainer()
+        {
+            var s = OrgSetupSession.Create("Courses", "Training register");
+            var trainer = OrgSetupSession.Create();
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (@o, UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", ("@o", s.OrgId));
+                Scalar(db, "INSERT INTO incident_sites (incident_location_id, user_id) VALUES (@a, @u), (@a, @t)", ("@a", s.SiteA), ("@u", s.UserId), ("@t", trainer.UserId));
+                if (Scalar(db, "SELECT id FROM users WHERE user_uid = 'SYSTEM_USER_001'") == null)
+                    Scalar(db, "INSERT INTO users (first_name, last_name, display_name, user_uid, status) VALUES ('System', 'User', 'System User', 'SYSTEM_USER_001', 1)");
+            }
+            string request = Newtonsoft.Json.JsonConvert.SerializeObject(new { CourseName = "Crane signals", CourseShortCode = "CS" + Guid.NewGuid().ToString("N").Substring(0, 5), IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA },
+                CourseSchedule = new[] { new { StartDate = DateTime.UtcNow.Date.AddDays(-1).ToString("yyyy-MM-dd"), Frequency = 1, NumberOfSessions = 1, FacultyUserIds = new[] { s.UserId, trainer.UserId }, SiteIds = new[] { s.SiteA } } } });
+            var created = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Courses", (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent(request), "Request" } }), s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Courses with a schedule: " + TestEnv.Show(created));
+            int course = (int)created.Body["Data"]["Course"]["Id"];
+
+            var notified = Run("MIDNIGHT_EXECUTE").Where(m => (string)m.Message["EventName"] == "NEW_BATCH_CREATION")
+                .SelectMany(m => m.Message.SelectTokens("$..[?(@.Key == 'AllBatchFacultyNotifications')].Value").SelectMany(v => JArray.Parse((string)v)))
+                .Where(n => (int?)n["CourseId"] == course).ToList();
+            Assert.Equal(new[] { s.UserId, trainer.UserId }.OrderBy(i => i), notified.Select(n => (int)n["FacultyUserId"]).OrderBy(i => i));
+        }
+
         // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats, past an
         // organisation without a time zone.
         [Fact]

@@ -188,7 +188,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 // Ids.
                 var tempBatchId = -1;
                 _logger.Info("## Creating new batches according to the sessions ##");
-                foreach (var courseSchedule in courseSchedules.Where(cs => cs.Id.HasValue))
+                // The schedules come one row per site and trainer pair, so each schedule is taken
+                // once here.
+                foreach (var courseSchedule in courseSchedules.Where(cs => cs.Id.HasValue).GroupBy(cs => cs.Id).Select(g => g.First()))
                 {
                     if (courseScheduleFacultySiteMapping.ContainsKey(courseSchedule.Id.Value))
                     {
@@ -244,10 +246,9 @@ namespace IncidentReporter.RenewalReminder.Helpers
                             BatchId = b.Batch.Id.Value,
                             CreatedBy = systemUserId
                         }));
-                        // The notification is built from fields of the schedule and not per
-                        // trainer, so each batch's notification carries the schedule's own trainer
-                        // and site fields.
-                        allBatchFacultyNotifications.AddRange(allBatches.Select(b => CreateBatchFacultyNotification(courseSchedule, b.Batch, timeZoneByOrgId)));
+                        // Each batch's notification is built from the schedule's row of the batch's
+                        // own trainer, at one of the batch's sites where such a row exists.
+                        allBatchFacultyNotifications.AddRange(allBatches.Select(b => CreateBatchFacultyNotification(courseSchedules.Where(cs => cs.Id == courseSchedule.Id && cs.FacultyUserId == b.FacultyUserId).OrderByDescending(cs => b.Batch.SiteIds.Contains(cs.SiteId.Value)).First(), b.Batch, timeZoneByOrgId)));
                     }
                 }
 
