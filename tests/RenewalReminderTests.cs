@@ -601,7 +601,8 @@ namespace IncidentReporter.Tests
         }
 
         // A course scheduled daily from yesterday (the job's day is UTC's) with two trainers at a site (the owner and a
-        // user who signed up elsewhere): the midnight run makes one batch per trainer, each notified to its own trainer.
+        // user who signed up elsewhere): the midnight run makes one batch per trainer, each notified by its id to its own
+        // trainer.
         [Fact]
         public async System.Threading.Tasks.Task MidnightRunNotifiesEachScheduledBatchToItsOwnTrainer()
         {
@@ -624,6 +625,8 @@ namespace IncidentReporter.Tests
                 .SelectMany(m => m.Message.SelectTokens("$..[?(@.Key == 'AllBatchFacultyNotifications')].Value").SelectMany(v => JArray.Parse((string)v)))
                 .Where(n => (int?)n["CourseId"] == course).ToList();
             Assert.Equal(new[] { s.UserId, trainer.UserId }.OrderBy(i => i), notified.Select(n => (int)n["FacultyUserId"]).OrderBy(i => i));
+            using (var db = TestEnv.OpenDb())
+                Assert.All(notified, n => Assert.Equal((int?)n["FacultyUserId"], Scalar(db, "SELECT MAX(user_id) FROM batch_faculties WHERE batch_id = @b", ("@b", (int?)n["BatchId"])) as int?));
         }
 
         // The hourly run counts the day's permits (PTW) of each site, job type and status into ptw_statuses_stats, past an

@@ -254,6 +254,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
 
                 // Bulk insert batches
                 var batchIdsFacultyIdsMapping = courseRepo.BulkInsertBatches(allCourseBatches);
+                allBatchFacultyNotifications.ForEach(n => n.BatchId = batchIdsFacultyIdsMapping[n.BatchId.Value]);
                 courseRepo.BulkInsertBatchFaculties(allBatchFaculties, batchIdsFacultyIdsMapping);
 
                 // Extract all batch sites for bulk insert
@@ -315,7 +316,7 @@ namespace IncidentReporter.RenewalReminder.Helpers
                 WhatsappNumber = courseSchedule.WhatsappNumber,
                 CourseId = courseSchedule.CourseId,
                 OrganisationId = courseSchedule.OrganisationId,
-                BatchId = courseBatch.BatchId,
+                BatchId = courseBatch.Id,
                 BatchName = courseBatch.BatchName
             };
         }
