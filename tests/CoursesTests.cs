@@ -155,6 +155,27 @@ namespace IncidentReporter.Tests
             Assert.Equal(400, (await TestEnv.CallApi(HttpMethod.Post, quiz + "/Import", upload(new byte[] { 1, 2, 3 }, "quiz.txt"), s.Token)).Status);
         }
 
+        // The TNI progress of a training need (a course, for the owner's role) exported as its first page lists the need.
+        [Fact]
+        public async Task TniProgressFirstPageIsExported()
+        {
+            var s = OrgSetupSession.Create("Courses", "TNI", "TNI Progress");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+            string code = "TP" + Guid.NewGuid().ToString("N").Substring(0, 5);
+            var course = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/Courses", (Func<HttpContent>)(() => new MultipartFormDataContent { { new StringContent(JsonConvert.SerializeObject(new
+            {
+                CourseName = "First aid", CourseShortCode = code, IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA }
+            })), "Request" } }), s.Token);
+            var tni = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/TrainingNeedIdentification", new { TniName = "TNI " + code, RoleIds = new[] { s.RoleId },
+                StartDate = DateTime.UtcNow.AddDays(5), CourseDetails = new[] { new { CourseId = (int)course.Body.SelectToken("$..Id"), CourseName = "First aid", IsEnabled = 1 } } }, s.Token);
+            Assert.True((string)tni.Body?["Status"] == "Success", "POST TrainingNeedIdentification: " + TestEnv.Show(tni));
+
+            var exported = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/TNI/Progress/Export", new { PageNumber = 1, PageLimit = 10 }, s.Token);
+            Assert.True((string)exported.Body?["Status"] == "Success", "POST TNI/Progress/Export: " + TestEnv.Show(exported));
+            Assert.Contains("TNI " + code, File.ReadAllText(Path.Combine(TestEnv.Root, "out", "site", (string)exported.Body.SelectToken("$..FilePath"))));
+        }
+
         // The training summary asked for with no filter body (POST Batches/Summary) counts the organisation's batches at the
         // owner's sites, as with an empty filter.
         [Fact]

@@ -473,8 +473,8 @@ namespace IncidentReporter.API.BLL
             try
             {
                 filter = filter ?? new TniProgressFilters();
-                // The progress filter is passed as received, with no page-to-offset conversion.
-                // The paging values reach the repository unchanged.
+                // The one-based page number becomes a row offset, as for the progress list.
+                filter.PageNumber = (filter.PageNumber - 1) * filter.PageLimit;
                 var data = await _repo.GetTNIProgressAsync(filter, orgId);
 
 
