@@ -176,6 +176,32 @@ namespace IncidentReporter.Tests
             Assert.Contains("TNI " + code, File.ReadAllText(Path.Combine(TestEnv.Root, "out", "site", (string)exported.Body.SelectToken("$..FilePath"))));
         }
 
+        // A course made with an Image module and changed with a File module, each time with a quiz question's reference
+        // image uploaded first (under the question's key): each module gets its own file, not the quiz image.
+        [Fact]
+        public async Task NewModulesGetTheirFilesBesideAQuizImage()
+        {
+            var s = OrgSetupSession.Create("Courses");
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", db).ExecuteNonQuery();
+            string courses = "Organisations/" + s.OrgId + "/Courses", code = "CS" + Guid.NewGuid().ToString("N").Substring(0, 5);
+            byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+            Func<int, string, string, byte[], Func<HttpContent>> form = (type, module, file, bytes) => () => new MultipartFormDataContent {
+                { new StringContent(JsonConvert.SerializeObject(new { CourseName = "Crane signals", CourseShortCode = code, IsOnlineTraining = false, CourseHrs = 2, CourseDays = 1, BatchSize = 10, SiteIds = new[] { s.SiteA },
+                    CourseContents = new[] { new { ModuleName = module, ContentType = type } },
+                    PostTrainingQuizQuestions = new[] { new { Question = "Which sign means stop?", QuestionType = "Single Choice", NoOfOptions = 2, ReferenceImageKey = "q1",
+                        QuestionOptions = new[] { new { Label = "Fist", ExpectedAnswer = true }, new { Label = "Wave", ExpectedAnswer = false } } } } })), "Request" },
+                { new ByteArrayContent(png), "q1", "sign.png" }, { new ByteArrayContent(bytes), "content", file } };
+            var created = await TestEnv.CallApi(HttpMethod.Post, courses, form(3, "Diagram", "diagram.png", png), s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST Courses: " + TestEnv.Show(created));
+            string path = courses + "/" + (int)created.Body.SelectToken("$..Course.Id");
+            var changed = await TestEnv.CallApi(HttpMethod.Put, path, form(1, "Manual", "manual.pdf", System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n")), s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT Courses/{id}: " + TestEnv.Show(changed));
+            var read = await TestEnv.CallApi(HttpMethod.Get, path, null, s.Token);
+            Assert.Contains("diagram_", (string)read.Body?.SelectTokens("$..[?(@.ModuleName == 'Diagram')].FileUrl").FirstOrDefault() ?? TestEnv.Show(read));
+            Assert.Contains("manual_", (string)read.Body?.SelectTokens("$..[?(@.ModuleName == 'Manual')].FileUrl").FirstOrDefault() ?? TestEnv.Show(read));
+        }
+
         // The training summary asked for with no filter body (POST Batches/Summary) counts the organisation's batches at the
         // owner's sites, as with an empty filter.
         [Fact]

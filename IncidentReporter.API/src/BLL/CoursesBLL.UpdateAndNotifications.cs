@@ -131,9 +131,9 @@ namespace IncidentReporter.API.BLL
                 }
 
                 // Uploads are split by form field name. Files under "ExistingContent" replace the
-                // files of existing modules; all other files belong to new modules. Each list
-                // keeps upload order, and that order is what pairs files with modules further
-                // down.
+                // files of existing modules; files under a quiz question's ReferenceImageKey are its
+                // reference images; all other files belong to new modules. Each list keeps upload
+                // order, and that order is what pairs files with modules further down.
                 List<Attachment> contents = new List<Attachment>();
                 List<Attachment> newContents = new List<Attachment>();
                 for (int i = 0; i < HttpContext.Current.Request.Files.Count; i++)
@@ -154,7 +154,8 @@ namespace IncidentReporter.API.BLL
                     {
                         contents.Add(attachMent);
                     }
-                    else
+                    else if (!(course.PreTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>()).Concat(course.PostTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
+                        .Any(q => q.ReferenceImageKey == HttpContext.Current.Request.Files.AllKeys[i]))
                     {
                         newContents.Add(attachMent);
                     }

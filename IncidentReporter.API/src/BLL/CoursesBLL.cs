@@ -197,7 +197,13 @@ namespace IncidentReporter.API.BLL
                         return response;
                     }
 
-                    attachments.Add(attachment);
+                    // A quiz question's reference image, under its ReferenceImageKey, is no
+                    // content file.
+                    if (!(course.PreTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>()).Concat(course.PostTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
+                        .Any(q => q.ReferenceImageKey == HttpContext.Current.Request.Files.AllKeys[i]))
+                    {
+                        attachments.Add(attachment);
+                    }
                 }
 
                 // Save all attachments and get their URLs
