@@ -18,7 +18,7 @@ namespace IncidentReporter.Tests
         [Fact]
         public async Task PermitIsRaisedListedChangedExportedAndDeleted()
         {
-            var s = OrgSetupSession.Create("Work Permit");
+            var s = OrgSetupSession.Create("Work Permit", "Notifications", "Users", "Companies");
             string org = "Organisations/" + s.OrgId;
             int departmentId, submitStatusId, clarifyStatusId;
             using (var db = TestEnv.OpenDb())
@@ -154,6 +154,30 @@ namespace IncidentReporter.Tests
             bool invited = Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
                 .Any(f => { try { string m = File.ReadAllText(f); return m.Contains("WORK_PERMIT_EXTENSION_APPROVAL_INVITATION_NOTIFICATION") && m.Contains(extensionPermit); } catch (IOException) { return false; } });
             Assert.True(invited, "no WORK_PERMIT_EXTENSION_APPROVAL_INVITATION_NOTIFICATION with " + extensionPermit + "; PUT: " + TestEnv.Show(extended));
+
+            // Where extensions need no approval, an extension taken tells each approver of the permit once in-app, with two approvers mailed.
+            string mobile = "77007" + new Random().Next(10000, 99999);
+            using (var db = TestEnv.OpenDb())
+                Insert(db, "INSERT INTO packages (name) VALUES ('Permits " + s.OrgId + "'); INSERT INTO invoices (organisation_id, package_id, start_date, end_date, status) VALUES (" + s.OrgId
+                    + ", LAST_INSERT_ID(), UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1); UPDATE organisations SET invoice_id = LAST_INSERT_ID() WHERE id = " + s.OrgId
+                    + "; UPDATE organisation_preferences SET page_flags = CONCAT('[{\"ExtensionApprovers\":false},{\"EnableUserModuleNotification\":true,\"mimetoModuleId\":', "
+                    + "(SELECT id FROM mimeto_modules WHERE name = 'Notifications' LIMIT 1), '}]') WHERE org_id = " + s.OrgId);
+            var company = await ContractorsTests.SendForm(HttpMethod.Post, org + "/Contractors", new { CompanyName = "Rao Ltd", CompanyShortCode = "RL", IsActive = 1, SiteIds = new[] { s.SiteA } }, null, s.Token);
+            var added = await TestEnv.CallApi(HttpMethod.Post, org + "/AddAllUserTypes", new { FirstName = "Ravi", LastName = "Rao " + mobile, Email = "ravi." + mobile + "@example.test", CountryCode = "+44",
+                MobileNumber = mobile, RoleIds = new[] { 2 }, MimetoRoleId = new[] { s.RoleId }, CompanyId = (int?)company.Body?.SelectToken("$.Data.Contractor.Id"), IncidentSitesArray = new[] { s.SiteA }, ResponsibleDivisionsArray = new object[0], IsActive = true }, s.Token);
+            Assert.True((string)added.Body?["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(added));
+            int[] both = { s.UserId, (int)added.Body["Data"]["User"]["Id"] };
+            var taken = await TestEnv.CallApi(HttpMethod.Put, permit, new
+            {
+                OrganisationId = s.OrgId, SiteId = s.SiteA, DepartmentId = departmentId, CategoryIds = new[] { categoryId }, Description = description + " (elsewhere)",
+                StartDate = today, EndDate = today, StartTime = "08:00:00", EndTime = "17:00:00", Approvers = both.Select((u, i) => new { UserId = u, ApproverLevel = 0, Sequence = i }),
+                Extensions = new[] { new { Duration = 3, ExtensionStatus = statusAt(9), Approvers = new object[0] } }, CommentRequest = new { StatusId = statusAt(11), Comment = "Extension taken" }
+            }, s.Token);
+            Func<int[]> alerts = () => { using (var db = TestEnv.OpenDb()) return both.Select(u => Convert.ToInt32(new MySqlCommand("SELECT COUNT(*) FROM user_module_notifications WHERE user_id = " + u
+                + " AND organisation_id = " + s.OrgId + " AND notification_body LIKE '%Work permit extension information:%'", db).ExecuteScalar())).ToArray(); };
+            using (var sender = TestEnv.StartProgram("out/notif/IncidentReporter.NotificationSender.exe"))
+                for (var deadline = DateTime.UtcNow.AddSeconds(300); DateTime.UtcNow < deadline && alerts().Contains(0);) await Task.Delay(500);
+            Assert.True(alerts().All(n => n == 1), "in-app extension information alerts per approver: " + string.Join(", ", alerts()) + "; PUT: " + TestEnv.Show(taken));
         }
 
         static int Insert(MySqlConnection db, string sql)
