@@ -73,6 +73,17 @@ namespace IncidentReporter.API.BLL
         }
 
         /// <summary>
+        /// Whether an uploaded file's form field name is a quiz question's ReferenceImageKey, which
+        /// makes it that question's reference image and no content file.
+        /// </summary>
+        private static bool IsQuizReferenceImageKey(CoursesDBO course, string fieldName)
+        {
+            return (course.PreTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
+                .Concat(course.PostTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
+                .Any(q => q.ReferenceImageKey == fieldName);
+        }
+
+        /// <summary>
         /// Replaces a course's details, content modules, quiz questions, sites and schedules from
         /// the "Request" form field and the uploaded files. Files are written to disk before the
         /// transaction opens, so a later rollback leaves them on disk. All database writes share
@@ -154,8 +165,7 @@ namespace IncidentReporter.API.BLL
                     {
                         contents.Add(attachMent);
                     }
-                    else if (!(course.PreTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>()).Concat(course.PostTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
-                        .Any(q => q.ReferenceImageKey == HttpContext.Current.Request.Files.AllKeys[i]))
+                    else if (!IsQuizReferenceImageKey(course, HttpContext.Current.Request.Files.AllKeys[i]))
                     {
                         newContents.Add(attachMent);
                     }

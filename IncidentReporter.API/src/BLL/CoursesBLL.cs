@@ -199,8 +199,7 @@ namespace IncidentReporter.API.BLL
 
                     // A quiz question's reference image, under its ReferenceImageKey, is no
                     // content file.
-                    if (!(course.PreTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>()).Concat(course.PostTrainingQuizQuestions ?? new List<CourseQuizQuestionDBO>())
-                        .Any(q => q.ReferenceImageKey == HttpContext.Current.Request.Files.AllKeys[i]))
+                    if (!IsQuizReferenceImageKey(course, HttpContext.Current.Request.Files.AllKeys[i]))
                     {
                         attachments.Add(attachment);
                     }
