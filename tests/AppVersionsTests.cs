@@ -28,6 +28,14 @@ namespace IncidentReporter.Tests
             var all = await TestEnv.CallApi(HttpMethod.Get, "AppVersions/All?PageNumber=1&PageLimit=50&SearchTerm=" + version);
             Assert.True(all.Status == 200, "GET AppVersions/All: " + TestEnv.Show(all));
             Assert.Contains(all.Body.SelectTokens("$..Version"), v => (string)v == version);
+
+            // A sort by IsTelmevo, or by a name the repository does not map, still lists the version.
+            var byFlag = await TestEnv.CallApi(HttpMethod.Get, "AppVersions?DeviceType=android&SortingColumn=IsTelmevo&SortingOrder=asc&SearchTerm=" + version);
+            Assert.True((string)byFlag.Body?["Status"] == "Success", "GET AppVersions by IsTelmevo: " + TestEnv.Show(byFlag));
+            Assert.Contains(byFlag.Body.SelectTokens("$..Version"), v => (string)v == version);
+            var byOther = await TestEnv.CallApi(HttpMethod.Get, "AppVersions/All?SortingColumn=Build&SortingOrder=desc&SearchTerm=" + version);
+            Assert.True((string)byOther.Body?["Status"] == "Success", "GET AppVersions/All by Build: " + TestEnv.Show(byOther));
+            Assert.Contains(byOther.Body.SelectTokens("$..Version"), v => (string)v == version);
         }
     }
 }

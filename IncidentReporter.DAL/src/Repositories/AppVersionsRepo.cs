@@ -135,8 +135,7 @@ namespace IncidentReporter.DAL.Repositories
                         order = appVersionsFilter.SortingOrder[i].ToString().Trim().StartsWith("desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
 
                         // Column names come only from the fixed map in ReturnDBColumnName; an
-                        // unknown name maps to an empty string, which leaves just " ASC" or "
-                        // DESC" in the ORDER BY.
+                        // unknown name maps to the id column.
                         Sort = ReturnDBColumnName(column) + " " + order;
 
                         if (i == 0)
@@ -271,7 +270,7 @@ namespace IncidentReporter.DAL.Repositories
                         order = filterAppVersion.SortingOrder[i].ToString().Trim().StartsWith("desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
 
                         // Uses the unaliased column names because this query has no table alias;
-                        // unknown names map to an empty string.
+                        // unknown names map to the id column.
                         modifier = ReturnDBColumn(column);
 
                         // The version column gets a numeric sort on its parts instead of the text
@@ -440,8 +439,8 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns>column name</returns>
         private string ReturnDBColumn(string sortColumn)
         {
-            // Falls through to an empty string for any name not listed, including null.
-            string DBcolumn = string.Empty;
+            // Falls back to the id column for any name not listed, including null.
+            string DBcolumn = "id";
 
             if (sortColumn == "DeviceType")
             {
@@ -490,9 +489,8 @@ namespace IncidentReporter.DAL.Repositories
         /// <returns>column name</returns>
         private string ReturnDBColumnName(string sortColumn)
         {
-            // Unlike ReturnDBColumn, IsTelmevo is not mapped here, so sorting by it in Get produces
-            // an empty column name.
-            string DBcolumn = string.Empty;
+            // Falls back to the id column for any name not listed, including null.
+            string DBcolumn = "a.id";
 
             if (sortColumn == "DeviceType")
             {
@@ -525,6 +523,10 @@ namespace IncidentReporter.DAL.Repositories
             else if (sortColumn == "IsLatestVersion")
             {
                 DBcolumn = "a.is_latest_version";
+            }
+            else if (sortColumn == "IsTelmevo")
+            {
+                DBcolumn = "a.is_telmevo";
             }
 
             return DBcolumn;
