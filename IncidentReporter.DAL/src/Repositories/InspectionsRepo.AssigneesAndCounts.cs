@@ -430,13 +430,14 @@ namespace IncidentReporter.DAL.Repositories
 
                 isOpened = OpenConnection();
 
-                // Task links are not filtered by their own status, only the task itself must be
-                // active. Names are sorted by title, and the result is an empty string when there
-                // are none.
+                // Task links count unless soft-deleted (a link saved without a status is active),
+                // and the task itself must be active. Names are sorted by title, and the result is
+                // an empty string when there are none.
                 var result = _conn.Query<string>(@"SELECT t.task_title
                          FROM inspection_tasks it
                          INNER JOIN tasks t ON t.id = it.task_id
                          WHERE it.inspection_id = @InspectionId
+                           AND IFNULL(it.status, @Status) = @Status
                            AND t.organisation_id = @OrganisationId
                            AND t.status = @Status
                          ORDER BY t.task_title", data);
