@@ -10,7 +10,8 @@ namespace IncidentReporter.Tests
     {
         // A signed-in user with rights on Customer Complaints sets up a complaint form for a site, raises a complaint
         // on it through the organisation's workflow, reads and lists it, closes it by an update and reads its history;
-        // a complaint that is not there answers an error.
+        // a complaint or change whose checks are too long is refused and saves nothing; a complaint that is not there
+        // answers an error.
         [Fact]
         public async Task ComplaintIsRaisedClosedAndItsHistoryKept()
         {
@@ -28,10 +29,21 @@ namespace IncidentReporter.Tests
             Assert.True((string)raised.Body?["Status"] == "Success", "POST Customer-Complaints: " + TestEnv.Show(raised));
             int id = (int)raised.Body["Data"]["ComplaintId"];
 
+            // Checks too long for their column are refused, and the refused create and update leave nothing behind.
+            var longChecks = JObject.Parse(checks.ToString().Replace("Late delivery", new string('x', 70000)));
+            var refused = await TestEnv.CallApi(HttpMethod.Post, path,
+                new { SiteId = s.SiteA, ConfigurationId = configurationId, AssignedTo = new[] { s.UserId }, StartTrigger = "Create", Checks = longChecks }, s.Token);
+            Assert.True((string)refused.Body?["Status"] == "Error", "POST Customer-Complaints (checks too long): " + TestEnv.Show(refused));
+            var refusedChange = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id,
+                new { SiteId = s.SiteB, ConfigurationId = configurationId, AssignedTo = new[] { s.UserId }, Trigger = "Close", Checks = longChecks }, s.Token);
+            Assert.True((string)refusedChange.Body?["Status"] == "Error", "PUT Customer-Complaints (checks too long): " + TestEnv.Show(refusedChange));
+
             var read = await TestEnv.CallApi(HttpMethod.Get, path + "/" + id, null, s.Token);
             Assert.Equal("Open", (string)read.Body["Data"]["CustomerComplaint"]["ComplaintState"]);
+            Assert.Equal(s.SiteA, (int)read.Body["Data"]["CustomerComplaint"]["SiteId"]);
+            Assert.Contains("Late delivery", read.Body["Data"]["CustomerComplaint"]["ChecksJson"].ToString());
             var list = await TestEnv.CallApi(HttpMethod.Post, path + "/All", new { PageNumber = 1, PageLimit = 10 }, s.Token);
-            Assert.Contains(list.Body["Data"]["CustomerComplaints"], c => (int)c["Id"] == id);
+            Assert.Equal(id, (int)Assert.Single(list.Body["Data"]["CustomerComplaints"])["Id"]);
 
             var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id,
                 new { SiteId = s.SiteA, ConfigurationId = configurationId, AssignedTo = new[] { s.UserId }, Trigger = "Close", Comments = "refunded", Checks = checks }, s.Token);

@@ -560,7 +560,7 @@ namespace IncidentReporter.API.BLL
 
                 using (var transaction = await conn.BeginTransactionAsync())
                 {
-                    var complaintId = await _customerComplaintsRepo.InsertCustomerComplaint(customerComplaint);
+                    var complaintId = await _customerComplaintsRepo.InsertCustomerComplaint(customerComplaint, transaction);
                     if (complaintId <= 0)
                     {
                         transaction.Rollback();
@@ -580,7 +580,7 @@ namespace IncidentReporter.API.BLL
                             ModifiedBy = userId,
                             Status = RecordStatus.Active
                         };
-                        await _customerComplaintsRepo.InsertCustomerComplaintChecks(checksDbo);
+                        await _customerComplaintsRepo.InsertCustomerComplaintChecks(checksDbo, transaction);
                     }
 
                     if (request.AssignedTo != null && request.AssignedTo.Any())
@@ -599,7 +599,7 @@ namespace IncidentReporter.API.BLL
                                 Status = RecordStatus.Active
                             });
                         }
-                        await _customerComplaintsRepo.InsertCustomerComplaintAssignees(assignees);
+                        await _customerComplaintsRepo.InsertCustomerComplaintAssignees(assignees, transaction);
                     }
 
                     var usersRepo = new UsersRepo(_connectionString);
@@ -785,7 +785,7 @@ namespace IncidentReporter.API.BLL
 
                 using (var transaction = await conn.BeginTransactionAsync())
                 {
-                    var updated = await _customerComplaintsRepo.UpdateCustomerComplaint(customerComplaint);
+                    var updated = await _customerComplaintsRepo.UpdateCustomerComplaint(customerComplaint, transaction);
                     if (updated <= 0)
                     {
                         transaction.Rollback();
@@ -796,7 +796,7 @@ namespace IncidentReporter.API.BLL
                     // Checks and assignees are always deleted and then re-inserted from the
                     // request. A null Checks or AssignedTo therefore clears them rather than
                     // leaving them as they were.
-                    await _customerComplaintsRepo.DeleteCustomerComplaintChecksByComplaintId(complaintId, userId);
+                    await _customerComplaintsRepo.DeleteCustomerComplaintChecksByComplaintId(complaintId, userId, transaction);
 
                     if (request.Checks != null)
                     {
@@ -810,10 +810,10 @@ namespace IncidentReporter.API.BLL
                             ModifiedBy = userId,
                             Status = RecordStatus.Active
                         };
-                        await _customerComplaintsRepo.InsertCustomerComplaintChecks(checksDbo);
+                        await _customerComplaintsRepo.InsertCustomerComplaintChecks(checksDbo, transaction);
                     }
 
-                    await _customerComplaintsRepo.DeleteCustomerComplaintAssigneesByComplaintId(complaintId, userId);
+                    await _customerComplaintsRepo.DeleteCustomerComplaintAssigneesByComplaintId(complaintId, userId, transaction);
 
                     if (request.AssignedTo != null && request.AssignedTo.Any())
                     {
@@ -831,7 +831,7 @@ namespace IncidentReporter.API.BLL
                                 Status = RecordStatus.Active
                             });
                         }
-                        await _customerComplaintsRepo.InsertCustomerComplaintAssignees(assignees);
+                        await _customerComplaintsRepo.InsertCustomerComplaintAssignees(assignees, transaction);
                     }
 
                     await LogAuditAsync(

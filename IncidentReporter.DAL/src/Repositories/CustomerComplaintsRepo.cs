@@ -259,9 +259,9 @@ namespace IncidentReporter.DAL.Repositories
         }
 
 
-        public async Task<int> InsertCustomerComplaint(CustomerComplaintsDbo customerComplaint)
+        public async Task<int> InsertCustomerComplaint(CustomerComplaintsDbo customerComplaint, IDbTransaction transaction = null)
         {
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
             {
                 var newComplaint = await connection.ExecuteScalarAsync<int>(@"
                     INSERT INTO customer_complaints
@@ -273,15 +273,15 @@ namespace IncidentReporter.DAL.Repositories
                          @ComplaintStateTypeId, @CreatedOn, @CreatedBy,
                          @ModifiedOn, @ModifiedBy, @Status);
                     SELECT LAST_INSERT_ID();
-                ", customerComplaint).ConfigureAwait(false);
+                ", customerComplaint, transaction).ConfigureAwait(false);
 
                 return newComplaint;
             }).ConfigureAwait(false);
         }
 
-        public async Task<int> InsertCustomerComplaintChecks(CustomerComplaintChecksDbo check)
+        public async Task<int> InsertCustomerComplaintChecks(CustomerComplaintChecksDbo check, IDbTransaction transaction = null)
         {
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
             {
                 // The value returned is the new check row's id from LAST_INSERT_ID(), not a count
                 // of rows inserted.
@@ -293,19 +293,19 @@ namespace IncidentReporter.DAL.Repositories
                         (@CustomerComplaintId, @Checks,
                          @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status);
                     SELECT LAST_INSERT_ID();
-                ", check).ConfigureAwait(false);
+                ", check, transaction).ConfigureAwait(false);
 
                 return insertedCheckCount;
             }).ConfigureAwait(false);
         }
 
-        public async Task<int> InsertCustomerComplaintAssignees(List<CustomerComplaintAssigneesDbo> assignees)
+        public async Task<int> InsertCustomerComplaintAssignees(List<CustomerComplaintAssigneesDbo> assignees, IDbTransaction transaction = null)
         {
             // A null or empty list returns 0 without touching the database.
             if (assignees == null || assignees.Count == 0) { return 0; }
 
             // Dapper runs one INSERT per assignee and returns the total number of rows affected.
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
 
                await connection.ExecuteAsync(@"
                     INSERT INTO customer_complaints_assignees
@@ -314,7 +314,7 @@ namespace IncidentReporter.DAL.Repositories
                     VALUES
                         (@CustomerComplaintId,@AssignedTo,
                          @CreatedOn, @CreatedBy, @ModifiedOn, @ModifiedBy, @Status);
-                ", assignees).ConfigureAwait(false)).ConfigureAwait(false);
+                ", assignees, transaction).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
         public async Task<CustomerComplaintsDbo> GetCustomerComplaintById(int orgId, int complaintId)
@@ -390,7 +390,7 @@ namespace IncidentReporter.DAL.Repositories
         /// SiteId, ConfigurationId and the state fields are all overwritten, so callers must pass
         /// the current values for any field they do not mean to change.
         /// </summary>
-        public async Task<int> UpdateCustomerComplaint(CustomerComplaintsDbo customerComplaint)
+        public async Task<int> UpdateCustomerComplaint(CustomerComplaintsDbo customerComplaint, IDbTransaction transaction = null)
         {
             var parameters = new
             {
@@ -404,7 +404,7 @@ namespace IncidentReporter.DAL.Repositories
                 customerComplaint.OrganisationId
             };
 
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
             await connection.ExecuteAsync(
                     @"
                 UPDATE customer_complaints
@@ -419,7 +419,7 @@ namespace IncidentReporter.DAL.Repositories
                     id = @Id AND 
                     organisation_id = @OrganisationId;
             ",
-                    parameters
+                    parameters, transaction
             ).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
@@ -427,7 +427,7 @@ namespace IncidentReporter.DAL.Repositories
         /// This soft-deletes the active checks for the complaint and records who made the change.
         /// It returns the number of rows marked Inactive.
         /// </summary>
-        public async Task<int> DeleteCustomerComplaintChecksByComplaintId(int complaintId, int modifiedBy)
+        public async Task<int> DeleteCustomerComplaintChecksByComplaintId(int complaintId, int modifiedBy, IDbTransaction transaction = null)
         {
             var parameters = new
             {
@@ -438,7 +438,7 @@ namespace IncidentReporter.DAL.Repositories
                 Status = RecordStatus.Active
             };
 
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
                await connection.ExecuteAsync(
                    @"
                 UPDATE customer_complaint_checks
@@ -450,11 +450,11 @@ namespace IncidentReporter.DAL.Repositories
                     customer_complaint_id = @ComplaintId AND
                     status = @Status;
             ",
-                   parameters).ConfigureAwait(false)
+                   parameters, transaction).ConfigureAwait(false)
             ).ConfigureAwait(false);
         }
 
-        public async Task<int> DeleteCustomerComplaintAssigneesByComplaintId(int complaintId, int modifiedBy)
+        public async Task<int> DeleteCustomerComplaintAssigneesByComplaintId(int complaintId, int modifiedBy, IDbTransaction transaction = null)
         {
             var parameters = new
             {
@@ -465,7 +465,7 @@ namespace IncidentReporter.DAL.Repositories
                 Status = RecordStatus.Active
             };
 
-            return await ExecuteQueryAsync(async connection =>
+            return await ExecuteQueryAsync(transaction, async connection =>
                 await connection.ExecuteAsync(
                     @"
                 UPDATE customer_complaints_assignees
@@ -477,7 +477,7 @@ namespace IncidentReporter.DAL.Repositories
                     customer_complaint_id = @ComplaintId AND
                     status = @Status;
             ",
-                    parameters).ConfigureAwait(false)
+                    parameters, transaction).ConfigureAwait(false)
              ).ConfigureAwait(false);
         }
 
