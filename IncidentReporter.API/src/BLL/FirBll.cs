@@ -136,13 +136,12 @@ namespace IncidentReporter.API.BLL
 
                 conn = new MySqlConnection(_connectionString);
                 await conn.OpenAsync().ConfigureAwait(false);
-                // The transaction is opened on this method's own connection, while the repo
-                // inserts and the audit insert use their own connections. Only the association
-                // sync receives conn and transaction directly.
+                // The transaction is opened on this method's own connection, and the repo inserts,
+                // the audit insert and the association sync all run on it.
                 using (var transaction = await conn.BeginTransactionAsync().ConfigureAwait(false))
                 {
 
-                    int firId = await _firRepo.InsertFirAsync(firDbo).ConfigureAwait(false);
+                    int firId = await new FirRepo(conn).InsertFirAsync(firDbo).ConfigureAwait(false);
                     // A non-positive id means the insert failed, and the method stops before any
                     // checks, audit or association rows are written.
                     if (firId <= 0)
@@ -189,7 +188,7 @@ namespace IncidentReporter.API.BLL
 
                         string listPageChecksJson = ListPageChecksHelper.BuildListPageChecksJson(request.Checks);
 
-                        await _firRepo.InsertFirChecksAsync(new FirChecksDbo
+                        await new FirRepo(conn).InsertFirChecksAsync(new FirChecksDbo
                         {
                             FirId = firId,
                             OrganisationId = orgId,
@@ -219,9 +218,9 @@ namespace IncidentReporter.API.BLL
                         CreatedOn = DateTime.UtcNow,
                         TransitionHistoryData = auditLogTransitionJson,
                     };
-                    // The audit row is written before the association sync, so a later rollback
-                    // may leave it in place if it did not go through this transaction.
-                    await new AuditLogHistoryRepo(_conn).InsertAuditLogRecordAsync(auditLogDbo).ConfigureAwait(false);
+                    // The audit row is written before the association sync, on this connection, so a
+                    // later rollback removes it with the record.
+                    await new AuditLogHistoryRepo(conn).InsertAuditLogRecordAsync(auditLogDbo).ConfigureAwait(false);
 
                     // Sync association relationships for fir (create path)
                     bool assocUpdated = await ModuleAssociationHelper.SyncAssociationsAsync(
@@ -512,7 +511,7 @@ namespace IncidentReporter.API.BLL
                 await conn.OpenAsync().ConfigureAwait(false);
                 using (var transaction = await conn.BeginTransactionAsync().ConfigureAwait(false))
                 {
-                    int affectedRows = await _firRepo.UpdateFirAsync(fir).ConfigureAwait(false);
+                    int affectedRows = await new FirRepo(conn).UpdateFirAsync(fir).ConfigureAwait(false);
                     if (affectedRows <= 0)
                     {
                         transaction.Rollback();
@@ -524,7 +523,7 @@ namespace IncidentReporter.API.BLL
                         ? JsonConvert.SerializeObject(effectiveChecks)
                         : oldChecks?.Checks;
 
-                    int checksAffectedRows = await _firRepo.UpdateFirChecksByFirIdAsync(
+                    int checksAffectedRows = await new FirRepo(conn).UpdateFirChecksByFirIdAsync(
                         orgId,
                         fir.Id,
                         serializedChecks,
@@ -538,7 +537,7 @@ namespace IncidentReporter.API.BLL
                     // created.
                     if (checksAffectedRows <= 0 && serializedChecks != null)
                     {
-                        await _firRepo.InsertFirChecksAsync(new FirChecksDbo
+                        await new FirRepo(conn).InsertFirChecksAsync(new FirChecksDbo
                         {
                             FirId = fir.Id,
                             OrganisationId = orgId,
