@@ -5,11 +5,11 @@ namespace IncidentReporter.Tests
 {
     public class QualityManagementV2Tests
     {
-        // The module's job (WorkflowRecordJob): create, read, list, close, Excel export, PDF (with its transitions), delete.
+        // The module's job (WorkflowRecordJob): create, read, list, close (its notification queued as Quality Management V2), Excel export, PDF (with its transitions), delete.
         [Fact]
         public Task QualityManagementV2Job()
         {
-            return WorkflowRecordJob.Run("Quality Management", "QualityManagementV2", "QualityManagementV2UIDFormatOptions", "QUALITY_MANAGEMENT_V2_SSC", pdf: true, pdfTransitions: true);
+            return WorkflowRecordJob.Run("Quality Management", "QualityManagementV2", "QualityManagementV2UIDFormatOptions", "QUALITY_MANAGEMENT_V2_SSC", pdf: true, pdfTransitions: true, entityType: "quality_management_v2");
         }
 
         // A record's PDF lists its answered checks (label and value) and the files of a section that holds no checks.

@@ -20,7 +20,7 @@ namespace IncidentReporter.Tests
     /// </summary>
     public static class WorkflowRecordJob
     {
-        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true, string reportTemplate = null, bool pdfTransitions = false)
+        public static async Task Run(string moduleName, string route, string uidFlag, string moduleCode, bool pdf = false, bool export = true, string reportTemplate = null, bool pdfTransitions = false, string entityType = null)
         {
             var s = OrgSetupSession.Create(moduleName);
             int categoryId = Prepare(s, moduleName, uidFlag, moduleCode, reportTemplate);
@@ -40,9 +40,12 @@ namespace IncidentReporter.Tests
             Assert.True((string)list.Body?["Status"] == "Success", "POST " + route + "/All: " + TestEnv.Show(list));
             Assert.Contains(list.Body["Data"].SelectTokens("$..Id"), t => t.Type == JTokenType.Integer && (int)t == id);
 
+            if (entityType != null)  // the workflow notifies the user on Close, as a notification of the module's entity type
+                SafetyAlertsTests.NotifyOnClose(s, moduleName, 43);
             var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id,
                 new { SiteId = s.SiteA, CategoryId = categoryId, Trigger = "Close", Comments = "fixed", Checks = checks }, s.Token);
             Assert.True((string)closed.Body?["Status"] == "Success", "PUT " + route + ": " + TestEnv.Show(closed));
+            Assert.True(entityType == null || SafetyAlertsTests.NotificationQueued(entityType, 43, s.UserId), "no " + entityType + " notification of record " + id + " queued");
             Assert.Contains("Closed", (await TestEnv.CallApi(HttpMethod.Get, path + "/" + id, null, s.Token)).Body.ToString());
 
             if (export)

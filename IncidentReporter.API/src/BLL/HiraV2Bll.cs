@@ -456,7 +456,7 @@ namespace IncidentReporter.API.BLL
                         TemplateId = n.TemplateId,
                         TargetType = n.TargetType,
                         RecipientScopePolicy = n.RecipientScopePolicy,
-                        EntityType = "audit_v2",
+                        EntityType = "hira_v2",
                         NotifyUserId = EntityStateWorkflowHandler.ResolveNotifyUserId(n, existing.CreatedBy, existingChecks?.ActionChecks),
                         NotifyRoleId = n.NotifyRoleId,
                         NotifyDynamicActor = n.DynamicActorKey,

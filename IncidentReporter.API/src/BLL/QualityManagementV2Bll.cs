@@ -546,7 +546,7 @@ namespace IncidentReporter.API.BLL
                         TemplateId = n.TemplateId,
                         TargetType = n.TargetType,
                         RecipientScopePolicy = n.RecipientScopePolicy,
-                        EntityType = "audit_v2",
+                        EntityType = "quality_management_v2",
                         NotifyUserId = EntityStateWorkflowHandler.ResolveNotifyUserId(n, existingCourse.CreatedBy, (JToken)existingChecks?.ActionChecks),
                         NotifyRoleId = n.NotifyRoleId,
                         NotifyDynamicActor = n.DynamicActorKey,
