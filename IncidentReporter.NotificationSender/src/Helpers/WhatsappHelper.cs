@@ -216,9 +216,8 @@ namespace IncidentReporter.NotificationSender.Helpers
         {
             try
             {
-                // ASCII encoding turns every non-ASCII character into '?', so such text in a plain
-                // message is not sent as written.
-                byte[] data = new ASCIIEncoding().GetBytes(apiBody);
+                // UTF-8, the encoding of JSON, keeps non-ASCII text of a plain message as written.
+                byte[] data = new UTF8Encoding().GetBytes(apiBody);
 
                 // These are process-wide settings, so every HTTP call in the service is pinned to
                 // TLS 1.2.
