@@ -260,6 +260,7 @@ namespace IncidentReporter.API.BLL
                         // have already been added at this point.
                         if (string.IsNullOrWhiteSpace(courseContent.ModuleName))
                         {
+                            transaction.Rollback();
                             response.Status = ResponseStatus.Error;
                             response.Data = new { ModuleName = "Module name is required" };
                             return response;
