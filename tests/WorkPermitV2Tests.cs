@@ -48,6 +48,10 @@ namespace IncidentReporter.Tests
             var created = await Call(HttpMethod.Post, path, new { SiteId = siteId, CategoryIds = new[] { categoryId }, StartTrigger = "Create", Checks = checks("Hot work on tank 4") });
             Assert.True((string)created.Body?["Status"] == "Success", "POST WorkPermitV2: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["workPermitId"];
+            // An update that leaves the form out keeps the stored one.
+            var unchanged = await Call(HttpMethod.Put, path + "/" + id, new { SiteId = siteId, CategoryIds = new[] { categoryId } });
+            Assert.True((string)unchanged.Body?["Status"] == "Success", "PUT WorkPermitV2 without checks: " + TestEnv.Show(unchanged));
+            Assert.Contains("Hot work on tank 4", (await Call(HttpMethod.Get, path + "/" + id)).Body.ToString());
             var trigger = await Call(HttpMethod.Post, "Organisations/" + s.OrgId + "/Modules/" + moduleId + "/Categories/" + categoryId + "/Trigger-Configs/Sync", new { TriggerEvent = "record_updated",
                 Triggers = new[] { new { Name = "Follow-up permit", Status = 1, ActionType = "create_record", TargetModuleId = moduleId, TargetModuleTypeId = categoryId } } });
             Assert.True((string)trigger.Body?["Status"] == "Success", "POST Trigger-Configs/Sync: " + TestEnv.Show(trigger));

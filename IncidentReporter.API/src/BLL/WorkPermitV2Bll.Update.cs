@@ -173,7 +173,7 @@ namespace IncidentReporter.API.BLL
                 // If several comment sections exist, the last one wins. If that section has no
                 // SectionFiles array, attachedFiles ends up null.
                 JArray attachedFiles = new JArray();
-                var sections = request.Checks["Sections"] as JArray;
+                var sections = request.Checks?["Sections"] as JArray;
                 if (sections != null)
                 {
                     foreach (JObject section in sections)
@@ -365,6 +365,7 @@ namespace IncidentReporter.API.BLL
                 // Notifications and events are sent only after the commit, so they are based on
                 // saved data.
                 transaction.Commit();
+                transaction = null;
 
                 // A permit closed by its user (moved to the lifecycle's closed state) gets its lifecycle row, as
                 // 002's auto close gives one, so that it can be renewed.
