@@ -20,6 +20,31 @@ namespace IncidentReporter.Tests
             return WorkflowRecordJob.Run("Visitor Management", "VisitorManagement", "VisitorManagementUIDFormatOptions", "VisitorManagement_SSC", pdf: true, reportTemplate: "visitor-management-record");
         }
 
+        // A visitor's registration is told to the module's triggers as a record created, and its transitions (its create,
+        // then the update that closes it) are kept in its history, in order.
+        [Fact]
+        public async Task VisitorCreateIsTriggeredAndTransitionsAreKept()
+        {
+            var s = OrgSetupSession.Create("Visitor Management");
+            int categoryId = WorkflowRecordJob.Prepare(s, "Visitor Management", "VisitorManagementUIDFormatOptions", "VisitorManagement_SSC", null);
+            string path = "Organisations/" + s.OrgId + "/VisitorManagement";
+            var checks = JObject.Parse("{\"Sections\":[{\"SectionId\":1,\"SectionName\":\"Visitor\",\"Checks\":[{\"Id\":\"c1\",\"Check\":\"Name\",\"Value\":\"Asha Iyer\"}]}]}");
+            var created = await TestEnv.CallApi(HttpMethod.Post, path, new { SiteId = s.SiteA, CategoryId = categoryId, StartTrigger = "Create", Checks = checks }, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success", "POST VisitorManagement: " + TestEnv.Show(created));
+            int id = (int)created.Body["Data"]["Id"];
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
+            var events = Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories).Select(f => JObject.Parse(File.ReadAllText(f)))
+                .Where(t => (int?)t["SourceRecordId"] == id && (int?)t["OrgId"] == s.OrgId).Select(t => (string)t["TriggerEvent"]).ToList();
+            Assert.Equal(new[] { "record_created" }, events);
+
+            var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id, new { SiteId = s.SiteA, CategoryId = categoryId, Trigger = "Close", Checks = checks }, s.Token);
+            Assert.True((string)closed.Body?["Status"] == "Success", "PUT VisitorManagement: " + TestEnv.Show(closed));
+            string history;
+            using (var db = TestEnv.OpenDb())
+                history = new MySqlCommand("SELECT transition_history FROM visitor_management_checks WHERE visitor_management_id = " + id + " AND status = 1", db).ExecuteScalar() as string;
+            Assert.Equal(new[] { "Create", "Close" }, JArray.Parse(history ?? "[]").Select(t => (string)t["Trigger"]).ToArray());
+        }
+
         // At the gate: a visitor whose mobile number is a user's (added through the API) is registered and linked to that
         // user; a gate OTP is sent to the number through the gateway stand-in and verified once; the visitor's pass OTP
         // (issued when the visitor passes the site's induction quiz) issues the gate pass as a PDF, once (a request with a

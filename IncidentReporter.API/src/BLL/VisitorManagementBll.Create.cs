@@ -196,7 +196,8 @@ namespace IncidentReporter.API.BLL
                     ModifiedOn = now,
                     CreatedBy = userId,
                     ModifiedBy = userId,
-                    Status = RecordStatus.Active
+                    Status = RecordStatus.Active,
+                    TransitionHistory = JsonConvert.SerializeObject(new List<AuditLogTransitionHistoryDbo> { transitionHistory })
                 };
 
                 await _visitorManagementRepo.InsertChecksAsync(visitorManagementChecks, trans).ConfigureAwait(false);
@@ -251,7 +252,7 @@ namespace IncidentReporter.API.BLL
                     OrgId                 = orgId,
                     SourceModuleId        = moduleId,
                     SourceRecordId        = visitorId,
-                    TriggerEvent          = "record_updated",
+                    TriggerEvent          = "record_created",
                     PreviousStateTypeId   = null,   // create — previous record unavailable
                     NewStateTypeId        = workflowResult.StateTypeId,
                     CurrentUserId         = userId,

@@ -173,7 +173,8 @@ namespace IncidentReporter.API.BLL
                     Checks = request.Checks?.ToString(Newtonsoft.Json.Formatting.None),
                     ModifiedOn = utcNow,
                     ModifiedBy = currentUserId,
-                    Status = RecordStatus.Active
+                    Status = RecordStatus.Active,
+                    TransitionHistory = JsonConvert.SerializeObject(auditTransitions)
                 };
 
                 int checksRows = await _visitorManagementRepo.UpdateChecksAsync(checks, transaction)

@@ -12,6 +12,7 @@ namespace IncidentReporter.DAL.Models
         public DateTime ModifiedOn { get; set; }
         public int OrganisationId { get; set; }
         public RecordStatus Status { get; set; }
+        public string TransitionHistory { get; set; }
         public int VisitorManagementId { get; set; }
     }
 }
