@@ -14,9 +14,9 @@ namespace IncidentReporter.Tests
         /// The owner of a paying organisation (an invoice running today, its preferences; no organisation settings, which
         /// are optional) lists its users while of no company, adds a contractor company (POST Contractors: no company
         /// type) and a user of it with a site and an access-control role, who is mailed by the sender (004); the user is
-        /// listed, read, changed, updated as a portal user without a site list (keeping its site), gets a QR code PDF, is
-        /// deleted and then no longer found; a user without a company is refused; a users CSV whose quoted address holds a
-        /// comma is imported (the package allows web portal users).
+        /// listed, read, changed, updated and updated as a portal user without a site list (keeping its site), gets a QR code
+        /// PDF, is deleted and then no longer found; a user without a site list is added; a user without a company is
+        /// refused; a users CSV whose quoted address holds a comma is imported (the package allows web portal users).
         /// </summary>
         [Fact]
         public async Task UserIsCreatedListedChangedAndDeleted()
@@ -60,7 +60,11 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT AddAllUserTypes: " + TestEnv.Show(changed));
             var read = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id, null, s.Token);
             Assert.True((string)read.Body.SelectToken("$.Data.UserOrganisation.FirstName") == "Leo", "GET Users/{userId}: " + TestEnv.Show(read));
-            // A portal-user update that leaves IncidentSites out keeps the user's site.
+            // An update (PUT AddAllUserTypes) and a portal-user update that leave the site list out keep the user's site.
+            var siteless = Newtonsoft.Json.Linq.JObject.FromObject(user("Leo"));
+            siteless.Remove("IncidentSitesArray");
+            var changedSiteless = await TestEnv.CallApi(HttpMethod.Put, "Organisations/" + s.OrgId + "/AddAllUserTypes/" + id, siteless, s.Token);
+            Assert.True((string)changedSiteless.Body?["Status"] == "Success", "PUT AddAllUserTypes without IncidentSitesArray: " + TestEnv.Show(changedSiteless));
             var kept = await TestEnv.CallApi(HttpMethod.Put, "Organisations/" + s.OrgId + "/PortalUsers/" + id,
                 new { FirstName = "Leo", LastName = "Hand " + tag, Email = "lee." + tag + "@example.test", CountryCode = "+44", MobileNumber = mobile }, s.Token);
             Assert.True((string)kept.Body?["Status"] == "Success", "PUT PortalUsers without IncidentSites: " + TestEnv.Show(kept));
@@ -77,6 +81,9 @@ namespace IncidentReporter.Tests
             var gone = await TestEnv.CallApi(HttpMethod.Get, "Organisations/" + s.OrgId + "/Users/" + id, null, s.Token);
             Assert.True(gone.Status == 404, "GET a deleted user: " + TestEnv.Show(gone));
 
+            var createdSiteless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", new { FirstName = "Kim", LastName = "Hand " + tag, Email = "kim." + tag + "@example.test",
+                CountryCode = "+44", MobileNumber = "77007" + new Random().Next(10000, 99999), RoleIds = new[] { 2 }, MimetoRoleId = new[] { s.RoleId }, CompanyId = companyId, ResponsibleDivisionsArray = new object[0], IsActive = true }, s.Token);
+            Assert.True((string)createdSiteless.Body?["Status"] == "Success", "POST AddAllUserTypes without IncidentSitesArray: " + TestEnv.Show(createdSiteless));
             var companyless = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes",
                 new { FirstName = "Ann", LastName = "Other", Email = "ann." + tag + "@example.test", RoleIds = new[] { 2 } }, s.Token);
             Assert.True((string)companyless.Body.SelectToken("$.Data.error") == "Company Id is required", "POST AddAllUserTypes without a company: " + TestEnv.Show(companyless));

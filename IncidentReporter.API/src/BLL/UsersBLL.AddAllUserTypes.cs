@@ -120,7 +120,7 @@ namespace IncidentReporter.API.BLL
                 }
 
                 regRequest.IncidentSites = new List<IncidentSitesDBO>();
-                regRequest.IncidentSitesArray.ForEach(req =>
+                regRequest.IncidentSitesArray?.ForEach(req =>
                 {
                     regRequest.IncidentSites.Add(new IncidentSitesDBO { Id = req.Value });
                 });

@@ -322,8 +322,9 @@ namespace IncidentReporter.API.BLL
                 }
                 else
                 {
-                    regRequest.IncidentSites = new List<IncidentSitesDBO>();
-                    regRequest.IncidentSitesArray.ForEach(req => regRequest.IncidentSites.Add(new IncidentSitesDBO { Id = req.Value }));
+                    // An omitted site list leaves the user's stored sites as they are.
+                    regRequest.IncidentSites = regRequest.IncidentSitesArray == null ? null : new List<IncidentSitesDBO>();
+                    regRequest.IncidentSitesArray?.ForEach(req => regRequest.IncidentSites.Add(new IncidentSitesDBO { Id = req.Value }));
                     _conn.Open();
                     transaction = _conn.BeginTransaction();
                     UserLoginDBO userLogin = new UserLoginDBO { Email = _repo.GetEmailbyUserId(userId) };
@@ -467,7 +468,7 @@ namespace IncidentReporter.API.BLL
 
                     List<int> locationIdsToDelete = new List<int>();
 
-                    if (existingLocationIds != null)
+                    if (existingLocationIds != null && regRequest.IncidentSites != null)
                     {
                         FindSitesToDelete(existingLocationIds, regRequest.IncidentSites, locationIdsToDelete);
                     }
