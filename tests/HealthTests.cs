@@ -85,6 +85,30 @@ namespace IncidentReporter.Tests
             Assert.True((string)changed.Body?["Status"] == "Success", "PUT Health/Request: " + TestEnv.Show(changed));
         }
 
+        // A "Workplace Injury" health request without a department, where the type's department is optional, raises an
+        // incident in the organisation's "Injury" category (no route adds one, nor its UID format) and is changed still
+        // without a department.
+        [Fact]
+        public async Task WorkplaceInjuryWithoutDepartmentIsRecordedAndChanged()
+        {
+            var s = OrgSetupSession.Create("Health");
+            string org = "Organisations/" + s.OrgId + "/Health";
+            var config = JObject.Parse("{\"Sections\":[]}");
+            var type = await TestEnv.CallApi(HttpMethod.Post, org + "/Type", new { Name = "Workplace Injury", SiteIds = new[] { s.SiteA }, Configuration = config }, s.Token);
+            Assert.True((string)type.Body?["Status"] == "Success", "POST Health/Type: " + TestEnv.Show(type));
+            int typeId = (int)type.Body["Data"]["Id"];
+            int statusId = Prepare(s, typeId);
+            using (var db = TestEnv.OpenDb())
+                new MySqlCommand("INSERT INTO incident_management_incident_categories (category_name, organisation_id, status) VALUES ('Injury', " + s.OrgId + ", 1); "
+                    + "UPDATE organisation_preferences SET page_flags = JSON_ARRAY_APPEND(page_flags, '$', JSON_EXTRACT('{\"IncidentManagementIncidentUIDFormatOptions\":{\"Attributes\":[\"IMF_SSC\",\"FiveDigitSerialNumber\"]}}', '$')) WHERE org_id = " + s.OrgId, db).ExecuteNonQuery();
+
+            var request = new { OrganisationId = s.OrgId, SiteId = s.SiteA, CategoryId = typeId, HealthStatusId = statusId, HealthChecks = config, PatientType = 1, PatientId = s.UserId, PatientName = "Set Up" };
+            var created = await TestEnv.CallApi(HttpMethod.Post, org + "/Request", request, s.Token);
+            Assert.True((string)created.Body?["Status"] == "Success" && created.Body.SelectToken("$.Data.IncidentId")?.Type == JTokenType.Integer, "POST Health/Request: " + TestEnv.Show(created));
+            var changed = await TestEnv.CallApi(HttpMethod.Put, org + "/Request/" + (int)created.Body["Data"]["HealthRequestId"], request, s.Token);
+            Assert.True((string)changed.Body?["Status"] == "Success", "PUT Health/Request: " + TestEnv.Show(changed));
+        }
+
         // The organisation's health statuses (an open one is returned), its health UID format, and the type's department
         // and processes made optional, as the organisation's page flags set them.
         static int Prepare(OrgSetupSession s, int typeId)

@@ -352,7 +352,7 @@ namespace IncidentReporter.API.BLL
                 StatusId = incidentDetails.StatusId,
                 OrganisationId = request.OrganisationId,
                 SiteId = request.SiteId,
-                DepartmentId = request.DepartmentId.Value,
+                DepartmentId = request.DepartmentId ?? 0,
                 ReportedBy = userId,
                 IncidentDateTime = incidentDetails.IncidentDateTime,
                 IncidentDescription = incidentDescription,
