@@ -79,13 +79,11 @@ namespace IncidentReporter.API.BLL
 
                     foreach (var userId in reminder.UserId)
                     {
-                        // Each sub-task gets one status row per reminder user, and every row
-                        // carries a TaskReminderId of 1 rather than the id of the reminder
-                        // inserted alongside it.
+                        // Each sub-task gets one status row per reminder user; its TaskReminderId
+                        // is set below to the id of the reminder inserted alongside it.
                         statusesToInsert.Add(new TaskReminderStatusDBO
                         {
                             OrganisationId = pr.OrganisationId,
-                            TaskReminderId = 1,
                             TaskId = subTaskId,
                             UserId = userId,
                             ReminderStatus = (int)ReminderStatus.Pending,
@@ -97,7 +95,8 @@ namespace IncidentReporter.API.BLL
                 }
             }
 
-            await _repo.BulkInsertRemindersAsync(allRemindersToInsert, transaction);
+            var reminderIds = await _repo.BulkInsertRemindersAsync(allRemindersToInsert, transaction);
+            for (int i = 0; i < statusesToInsert.Count; i++) statusesToInsert[i].TaskReminderId = reminderIds[i];
 
             if (statusesToInsert.Any())
             {

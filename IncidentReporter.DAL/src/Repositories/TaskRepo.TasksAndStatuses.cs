@@ -214,20 +214,22 @@ namespace IncidentReporter.DAL.Repositories
             await Run(() => _conn.ExecuteAsync(sql, rows, transaction), transaction);
         }
 
-        /// <summary>One task_reminders row per reminder and user.</summary>
-        public async Task BulkInsertRemindersAsync(List<TaskReminderDBO> reminders, MySqlTransaction transaction)
+        /// <summary>One task_reminders row per reminder and user; returns the new rows' ids in that order.</summary>
+        public async Task<List<int>> BulkInsertRemindersAsync(List<TaskReminderDBO> reminders, MySqlTransaction transaction)
         {
             var rows = reminders.SelectMany(r => (r.UserId ?? new List<int>()).Select(u => new
             {
                 r.OrganisationId, r.TaskId, UserId = u, r.Days, r.Hours, r.Minutes, r.Notification, r.Email, r.Whatsapp,
                 r.ReminderTime, r.ParentUid, r.CreatedBy, r.CreatedOn, r.ModifiedBy, r.ModifiedOn, Status = r.Status ? 1 : 0
             })).ToList();
-            if (!rows.Any()) return;
+            var ids = new List<int>();
+            if (!rows.Any()) return ids;
             const string sql = @"INSERT INTO task_reminders (organisation_id, task_id, user_id, days, hours, minutes, notification, email, whatsapp,
                                      reminder_time, parent_uid, created_by, created_on, modified_by, modified_on, status)
                                  VALUES (@OrganisationId, @TaskId, @UserId, @Days, @Hours, @Minutes, @Notification, @Email, @Whatsapp,
-                                     @ReminderTime, @ParentUid, @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn, @Status)";
-            await Run(() => _conn.ExecuteAsync(sql, rows, transaction), transaction);
+                                     @ReminderTime, @ParentUid, @CreatedBy, @CreatedOn, @ModifiedBy, @ModifiedOn, @Status); SELECT LAST_INSERT_ID();";
+            foreach (var row in rows) ids.Add(await Run(() => _conn.ExecuteScalarAsync<int>(sql, row, transaction), transaction));
+            return ids;
         }
 
         public async Task BulkInsertReminderStatusAsync(List<TaskReminderStatusDBO> statuses, MySqlTransaction transaction)
