@@ -153,7 +153,8 @@ namespace IncidentReporter.API.BLL
                     {
                         Id = sectionId,
                         OrganisationId = user.OrganisationId ?? 0,
-                        Name = index < sectionNames.Length ? sectionNames[index].Trim() : string.Empty
+                        Name = index < sectionNames.Length ? sectionNames[index].Trim() : string.Empty,
+                        signOffFormId = user.UserStaffFlags.First(sf => sf.OrganisationSectionId == sectionId).SignOffFormId
                     };
 
                     var insertedSections = oldSectionIds.Select(CreateMapping).ToList();
