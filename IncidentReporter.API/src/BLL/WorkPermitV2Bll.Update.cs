@@ -366,6 +366,12 @@ namespace IncidentReporter.API.BLL
                 // saved data.
                 transaction.Commit();
                 transaction = null;
+                // Success is reported once the commit is done, whether or not the steps and events
+                // below go through.
+                response.Status = ResponseStatus.Success;
+                response.Message = "Work permit v2 updated successfully.";
+                response.Data = new { WorkPermitId = workPermitId };
+                response.NextUiScreen = nextUiScreen;
 
                 // A permit closed by its user (moved to the lifecycle's closed state) gets its lifecycle row, as
                 // 002's auto close gives one, so that it can be renewed.
@@ -410,13 +416,6 @@ namespace IncidentReporter.API.BLL
                     LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
                 }
 
-                // Success is reported once the commit is done, whether or not the events above
-                // were published.
-                response.Status = ResponseStatus.Success;
-                response.Message = "Work permit v2 updated successfully.";
-                response.Data = new { WorkPermitId = workPermitId };
-                response.NextUiScreen = nextUiScreen;
-
                 try
                 {
                     var moduleTriggerConfigsRepo = new ModuleTriggerConfigsRepo(_connectionString);
@@ -458,6 +457,8 @@ namespace IncidentReporter.API.BLL
             {
                 transaction?.Rollback();
                 LogError(ex, callerName: "UpdateWorkPermitV2ByIdAsync");
+                // A failure after the commit leaves the saved update with its Success answer.
+                if (response.Status == ResponseStatus.Success) return response;
                 response.Status = ResponseStatus.Error;
                 response.Message = "An unexpected error occurred.";
                 return response;
