@@ -249,6 +249,42 @@ namespace IncidentReporter.Tests
                 Assert.Equal(7, Convert.ToInt32(Scalar(db, "SELECT renewal_days_left FROM renewal_reminders WHERE organisation_id = @o", ("@o", org))));
         }
 
+        // Two organisations alert 7 and 30 days before a contractor's contract ends (ContractEndingAlertInDays of their
+        // settings, which no route writes): of the first one's contractors, the one ending in 7 days is listed, not the one
+        // ending in 30 days, the other organisation's alert date. The job counts in UTC dates.
+        [Fact]
+        public async System.Threading.Tasks.Task ContractExpiryListsContractsOnTheirOwnOrganisationsAlertDate()
+        {
+            var s = OrgSetupSession.Create("Users", "Companies");
+            int other = OrgSetupSession.Create().OrgId;
+            using (var db = TestEnv.OpenDb())
+            {
+                Scalar(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (@o, UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)", ("@o", s.OrgId));
+                foreach (var (org, days) in new[] { (s.OrgId, 7), (other, 30) })
+                    Scalar(db, "DELETE FROM organisation_settings WHERE organisation_id = @o; INSERT INTO organisation_settings (organisation_id, additional_settings) VALUES (@o, @a)",
+                        ("@o", org), ("@a", "{\"ContractEndingAlertInDays\":" + days + "}"));
+            }
+            var company = await ContractorsTests.SendForm(HttpMethod.Post, "Organisations/" + s.OrgId + "/Contractors", new { CompanyName = "Crane Hire", CompanyShortCode = "CH", IsActive = 1, SiteIds = new[] { s.SiteA } }, null, s.Token);
+            var contractors = new List<int>();
+            foreach (int days in new[] { 7, 30 })
+            {
+                string mobile = "77008" + new Random().Next(10000, 99999);
+                var added = await TestEnv.CallApi(HttpMethod.Post, "Organisations/" + s.OrgId + "/AddAllUserTypes", new { FirstName = "Cara", LastName = "Contract " + mobile, Email = "cara." + mobile + "@example.test",
+                    CountryCode = "+44", MobileNumber = mobile, RoleIds = new[] { 2 }, MimetoRoleId = new[] { s.RoleId }, CompanyId = (int?)company.Body?.SelectToken("$.Data.Contractor.Id"), IncidentSitesArray = new[] { s.SiteA },
+                    ResponsibleDivisionsArray = new object[0], IsActive = true, UserType = 2, ContractStartedOn = DateTime.UtcNow.Date.AddYears(-1), ContractEndsOn = DateTime.UtcNow.Date.AddDays(days) }, s.Token);
+                Assert.True((string)added.Body?["Status"] == "Success", "POST AddAllUserTypes: " + TestEnv.Show(added));
+                contractors.Add((int)added.Body["Data"]["User"]["Id"]);
+            }
+            // AddAllUserTypes stores the type's number; the job reads its name, as the job designation update stores it.
+            using (var db = TestEnv.OpenDb())
+                Scalar(db, "UPDATE user_organisation SET user_type = 'Contractor' WHERE organisation_id = @o AND user_type = '2'", ("@o", s.OrgId));
+
+            var listed = Run("SIMPLE_EXECUTE").Where(m => (string)m.Message["EventName"] == "CONTARACT_EXPIRY_NOTIFICATION")
+                .SelectMany(m => m.Message.SelectTokens("$..[?(@.Key == 'ContractExpiryNotification')].Value").SelectMany(v => JArray.Parse((string)v)))
+                .Where(c => (int)c["OrganisationId"] == s.OrgId).Select(c => (int)c["UserId"]);
+            Assert.Equal(new[] { contractors[0] }, listed);
+        }
+
         // A task reminder falling due this minute: the reminder of the task, with its due date in the organisation's
         // time, is queued for the notification sender.
         [Fact]

@@ -587,8 +587,8 @@ namespace IncidentReporter.DAL.Repositories
         /// Get Organistaion Settings
         /// </summary>
         /// <param name="orgIds"></param>
-        /// <returns>Non-empty additional settings JSON of the given organisations</returns>
-        public List<string> GetOrganistaionSettings(List<int> orgIds)
+        /// <returns>Non-empty additional settings JSON of the given organisations, each with its organisation id</returns>
+        public List<(int OrganisationId, string Settings)> GetOrganistaionSettings(List<int> orgIds)
         {
             {
                 var isOpened = false;
@@ -597,7 +597,7 @@ namespace IncidentReporter.DAL.Repositories
                     // Null and empty settings are filtered out in SQL. Whitespace-only values can
                     // still come through and are skipped by the caller.
                     const string query = @"
-                                SELECT additional_settings FROM organisation_settings 
+                                SELECT organisation_id, additional_settings FROM organisation_settings 
                                 WHERE organisation_id IN @orgIds 
                                 AND additional_settings IS NOT NULL 
                                 AND additional_settings <> ''";
@@ -609,7 +609,7 @@ namespace IncidentReporter.DAL.Repositories
                         orgIds = orgIds
                     };
 
-                    return _conn.Query<string>(query, @params).ToList();
+                    return _conn.Query<(int OrganisationId, string Settings)>(query, @params).ToList();
 
 
                 }
@@ -639,12 +639,11 @@ namespace IncidentReporter.DAL.Repositories
 
                 // This call opens and closes the connection on its own before the contract query
                 // below opens it again.
-                List<string> orgSettingsJsons = GetOrganistaionSettings(activeOrgs);
-                List<DateTime> contractExpiryDates = new List<DateTime>();
-                // Dates are gathered from every active organisation into one shared list. A
-                // contract therefore matches if it expires on any organisation's alert date, not
-                // only its own organisation's.
-                foreach (var json in orgSettingsJsons)
+                List<(int OrganisationId, string Settings)> orgSettingsJsons = GetOrganistaionSettings(activeOrgs);
+                List<(int OrganisationId, DateTime Date)> contractExpiryDates = new List<(int OrganisationId, DateTime Date)>();
+                // Each alert date is kept with its organisation, so a contract matches only on its
+                // own organisation's alert date.
+                foreach (var (orgId, json) in orgSettingsJsons)
                 {
                     if (!string.IsNullOrWhiteSpace(json))
                     {
@@ -655,7 +654,7 @@ namespace IncidentReporter.DAL.Repositories
                         // For example, with today 10 March and settings of 7 and 30 days, the
                         // dates are 17 March and 9 April. Two organisations with the same count
                         // add the same date twice, which the IN list tolerates.
-                        contractExpiryDates.Add(todayUTC.AddDays(orgSettings.ContractEndingAlertInDays));
+                        contractExpiryDates.Add((orgId, todayUTC.AddDays(orgSettings.ContractEndingAlertInDays)));
                     }
                 }
 
@@ -675,12 +674,13 @@ namespace IncidentReporter.DAL.Repositories
                 var @params = new
                 {
                     UserType = UserType.Contractor.ToString(),
-                    ContactExpiringDates = contractExpiryDates
+                    ContactExpiringDates = contractExpiryDates.Select(d => d.Date)
                 };
 
                 // If no organisation has settings, the date list is empty and Dapper expands the
                 // IN to match nothing, so the result is an empty list.
-                var result = _conn.Query<UserContractDetails>(query, @params).ToList();
+                var result = _conn.Query<UserContractDetails>(query, @params)
+                    .Where(c => contractExpiryDates.Contains((c.OrganisationId, c.ContractExpiresOn))).ToList();
                 return result;
             }
             finally
