@@ -180,6 +180,29 @@ namespace IncidentReporter.Tests
             Assert.True(alerts().All(n => n == 1), "in-app extension information alerts per approver: " + string.Join(", ", alerts()) + "; PUT: " + TestEnv.Show(taken));
         }
 
+        // A category's history of one page a time holds each audit comment once: two comments read one per page, the
+        // newer first, and the count tells both.
+        [Fact]
+        public async Task CategoryHistoryPagesItsAuditComments()
+        {
+            var s = OrgSetupSession.Create("Work Permit");
+            using (var db = TestEnv.OpenDb())
+                Insert(db, "INSERT INTO invoices (organisation_id, start_date, end_date, status) VALUES (" + s.OrgId + ", UTC_DATE() - INTERVAL 1 DAY, UTC_DATE() + INTERVAL 30 DAY, 1)");
+            string org = "Organisations/" + s.OrgId;
+            var category = await TestEnv.CallApi(HttpMethod.Post, org + "/WorkPermit/Category", new { CategoryName = "Confined Space", SiteIds = new[] { s.SiteA } }, s.Token);
+            int categoryId = (int)category.Body["Data"]["categoryId"];
+            foreach (string comment in new[] { "First check", "Second check" })
+            {
+                var added = await TestEnv.CallApi(HttpMethod.Post, "Comments", new { OrganisationId = s.OrgId, ModuleId = 1, EntityId = categoryId, EntityType = 27, Comment = comment }, s.Token);
+                Assert.True((string)added.Body?["Status"] == "Success", "POST Comments: " + TestEnv.Show(added));
+                await Task.Delay(1100);
+            }
+
+            var pages = new[] { 1, 2 }.Select(page => TestEnv.CallApi(HttpMethod.Get, org + "/WorkPermit/Category/" + categoryId + "/History?PageNumber=" + page + "&PageLimit=1", null, s.Token).Result).ToList();
+            Assert.True(pages.All(p => (int?)p.Body?.SelectToken("$.Data.WorkPermitComments.RecordCount") == 2), "History: " + string.Join("\n", pages.Select(TestEnv.Show)));
+            Assert.Equal(new[] { "Second check", "First check" }, pages.SelectMany(p => p.Body.SelectTokens("$.Data.WorkPermitComments.WorkPermitComments[*].Comments")).Select(c => (string)c));
+        }
+
         static int Insert(MySqlConnection db, string sql)
         {
             return Convert.ToInt32(new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", db).ExecuteScalar());

@@ -482,7 +482,9 @@ namespace IncidentReporter.API.BLL
                 // becomes offset 40. Page 0 or a negative page gives a negative offset.
                 filter.PageNumber = (filter.PageNumber - 1) * filter.PageLimit;
 
-                var workPermitHistoryDetails = _repo.GetWorkPermitHistoryByEntityIdAndType(filter, entityId, type, out recordCount);
+                // The history rows up to the end of the page are read, so the page can be cut from
+                // them merged with the audit comments.
+                var workPermitHistoryDetails = _repo.GetWorkPermitHistoryByEntityIdAndType(new WorkPermitHistoryFilterDTO { PageLimit = filter.PageNumber + filter.PageLimit }, entityId, type, out recordCount);
 
                 AuditLogBLL workPermitHistory = new AuditLogBLL(_connectionString, _currentUserDetails);
                 var entityComments = await workPermitHistory.GetEntityComments(orgId, null, entityId, type.ToString());
@@ -510,17 +512,17 @@ namespace IncidentReporter.API.BLL
                 {
                     workPermitHistoryDetails = new List<WorkPermitHistoryDBO>();
                 }
-                // Audit comments are appended without paging and then re-sorted by CreatedOn,
-                // newest first. Repository rows and audit comments therefore interleave by time no
-                // matter which source they came from.
+                // Audit comments are merged with the history rows, re-sorted by CreatedOn, newest
+                // first, and the requested page is taken from the merged list. Repository rows and
+                // audit comments therefore interleave by time no matter which source they came from.
                 workPermitHistoryDetails = workPermitHistoryDetails
                 .Concat(merged)
                 .OrderByDescending(x => x.CreatedOn)
+                .Skip(filter.PageNumber)
+                .Take(filter.PageLimit > 0 ? filter.PageLimit : int.MaxValue)
                 .ToList();
-                // This replaces the count the repository returned with the size of the merged
-                // list. That list holds only the repository's page plus every audit comment, so
-                // the count follows the merge rather than the repository's total.
-                recordCount = workPermitHistoryDetails.Count;
+                // The count is the repository's total plus every audit comment.
+                recordCount += merged.Count;
 
                 // Attachments are fetched for every merged row at once on the shared repository.
                 // Rows taken from audit comments are not looked up and get an empty list.
