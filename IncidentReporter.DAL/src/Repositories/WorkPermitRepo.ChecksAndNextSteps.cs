@@ -133,25 +133,27 @@ namespace IncidentReporter.DAL.Repositories
         {
             var sql = @"
                         SELECT 
-                            r.id AS reminder_id,
-                            r.permit_id,
-                            r.site_id,
+                            r.id AS Id,
+                            r.permit_id AS PermitId,
+                            r.site_id AS SiteId,
                             r.work_permit_status,
-                            r.scheduled_time,
-                            r.sent_time, 
-                            r.users, 
-                            r.sent_status,
-                            r.sent_status_updated_on AS last_attempted_on,
-                            r.sent_status_updated_by AS last_attempted_by,
-                            r.created_by,
-                            r.created_on,
-                            wp.description,
+                            r.scheduled_time AS ScheduledTime,
+                            r.sent_time AS SentTime, 
+                            r.users AS UserIdRaw, 
+                            r.sent_status AS SentStatus,
+                            r.sent_status_updated_on AS LastAttemptedOn,
+                            r.sent_status_updated_by AS LastAttemptedBy,
+                            r.created_by AS CreatedBy,
+                            r.created_on AS CreatedOn,
                             p.permit_number,
-                            l.location_name AS site_name
+                            wp.description,
+                            l.location_name AS site_name,
+                            u.display_name AS created_by_name
                         FROM work_permit_reminders r 
                         LEFT JOIN work_permits wp ON r.permit_id = wp.id 
                         LEFT JOIN permit_definitions p ON wp.permit_definition_id = p.id
                         LEFT JOIN incident_locations l ON r.site_id = l.id AND l.organisation_id = @OrgId
+                        LEFT JOIN users u ON r.created_by = u.id
                         WHERE r.work_permit_status = @SubmittedStatus
                           AND r.sent_status = 'Pending'
                           AND r.organisation_id = @OrgId
@@ -209,7 +211,8 @@ namespace IncidentReporter.DAL.Repositories
                     OrgId = orgId,
                     SubmittedStatus = WorkPermitStatusEnum.Submit.ToString(),
                     Pending = ReminderStatus.Pending
-                })).ToList();
+                },
+                splitOn: "permit_number,description,site_name,created_by_name")).ToList();
         }
 
         public async Task<List<WorkPermitExtensionApproverResponseDTO>> GetWorkPermitExtensionApproversAsync(int orgId, List<int> permitIds)
