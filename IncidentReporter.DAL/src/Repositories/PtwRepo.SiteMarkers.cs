@@ -79,25 +79,30 @@ namespace IncidentReporter.DAL.Repositories
             {
                 isTransientConnection = OpenConnection();
 
-                // The row is matched by marker id only. A marker with several pins runs this
-                // statement once per pin against the same row, so the last pin's coordinates are
-                // the ones left stored.
+                // The row is matched by marker id only. A row holds one pin, so a marker's first
+                // pin updates its row and each further pin is added as a row of the same entity
+                // and image, as new pins are.
                 string sql = @"
                                UPDATE site_markers 
                                SET x_coord = @XCoord, 
                                    y_coord = @YCoord
                                WHERE id = @Id";
+                string insertSql = @"
+                               INSERT INTO site_markers (entityType, entityId, site_image_id, x_coord, y_coord, created_on)
+                               SELECT entityType, entityId, site_image_id, @XCoord, @YCoord, UTC_TIMESTAMP() FROM site_markers WHERE id = @Id";
 
                 // Prepare the parameters for batch execution
-                var updateParams = siteMarkers.SelectMany(marker => marker.Pins.Select(pin => new
+                var updateParams = siteMarkers.SelectMany(marker => marker.Pins.Select((pin, index) => new
                 {
                     Id = marker.Id,
                     XCoord = pin.XCoord,
-                    YCoord = pin.YCoord
+                    YCoord = pin.YCoord,
+                    IsFirstPin = index == 0
                 })).ToList();
 
                 // Dapper runs the statement once per element of the parameter list.
-                _conn.Execute(sql, updateParams);  // Batch update all markers
+                _conn.Execute(sql, updateParams.Where(p => p.IsFirstPin));  // Batch update all markers
+                _conn.Execute(insertSql, updateParams.Where(p => !p.IsFirstPin));
             }
             finally
             {
