@@ -136,12 +136,13 @@ namespace IncidentReporter.API.BLL
 
                 conn = new MySqlConnection(_connectionString);
                 await conn.OpenAsync().ConfigureAwait(false);
+                var firRepo = new FirRepo(conn);
                 // The transaction is opened on this method's own connection, and the repo inserts,
                 // the audit insert and the association sync all run on it.
                 using (var transaction = await conn.BeginTransactionAsync().ConfigureAwait(false))
                 {
 
-                    int firId = await new FirRepo(conn).InsertFirAsync(firDbo).ConfigureAwait(false);
+                    int firId = await firRepo.InsertFirAsync(firDbo).ConfigureAwait(false);
                     // A non-positive id means the insert failed, and the method stops before any
                     // checks, audit or association rows are written.
                     if (firId <= 0)
@@ -188,7 +189,7 @@ namespace IncidentReporter.API.BLL
 
                         string listPageChecksJson = ListPageChecksHelper.BuildListPageChecksJson(request.Checks);
 
-                        await new FirRepo(conn).InsertFirChecksAsync(new FirChecksDbo
+                        await firRepo.InsertFirChecksAsync(new FirChecksDbo
                         {
                             FirId = firId,
                             OrganisationId = orgId,
@@ -509,9 +510,10 @@ namespace IncidentReporter.API.BLL
 
                 conn = new MySqlConnection(_connectionString);
                 await conn.OpenAsync().ConfigureAwait(false);
+                var firRepo = new FirRepo(conn);
                 using (var transaction = await conn.BeginTransactionAsync().ConfigureAwait(false))
                 {
-                    int affectedRows = await new FirRepo(conn).UpdateFirAsync(fir).ConfigureAwait(false);
+                    int affectedRows = await firRepo.UpdateFirAsync(fir).ConfigureAwait(false);
                     if (affectedRows <= 0)
                     {
                         transaction.Rollback();
@@ -523,7 +525,7 @@ namespace IncidentReporter.API.BLL
                         ? JsonConvert.SerializeObject(effectiveChecks)
                         : oldChecks?.Checks;
 
-                    int checksAffectedRows = await new FirRepo(conn).UpdateFirChecksByFirIdAsync(
+                    int checksAffectedRows = await firRepo.UpdateFirChecksByFirIdAsync(
                         orgId,
                         fir.Id,
                         serializedChecks,
@@ -537,7 +539,7 @@ namespace IncidentReporter.API.BLL
                     // created.
                     if (checksAffectedRows <= 0 && serializedChecks != null)
                     {
-                        await new FirRepo(conn).InsertFirChecksAsync(new FirChecksDbo
+                        await firRepo.InsertFirChecksAsync(new FirChecksDbo
                         {
                             FirId = fir.Id,
                             OrganisationId = orgId,
