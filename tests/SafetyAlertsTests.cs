@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -46,10 +47,7 @@ namespace IncidentReporter.Tests
             Assert.True((string)created.Body?["Status"] == "Success", "POST Safety-Alerts: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["id"];
 
-            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
-            bool queued = Directory.Exists(spool) && Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
-                .Any(f => { try { var t = JObject.Parse(File.ReadAllText(f)); return (int?)t["SourceRecordId"] == id && (int?)t["OrgId"] == s.OrgId; } catch (Exception) { return false; } });
-            Assert.True(queued, "no record_created event for safety alert " + id + " under " + spool);
+            Assert.True(TriggerEvents(s.OrgId, id).Any(), "no record_created event for safety alert " + id);
 
             var counts = await TestEnv.CallApi(HttpMethod.Post, path + "/StatusGroupCount", new { }, s.Token);
             Assert.True((string)counts.Body?["Status"] == "Success", "POST Safety-Alerts/StatusGroupCount: " + TestEnv.Show(counts));
@@ -79,6 +77,14 @@ namespace IncidentReporter.Tests
         }
 
         /// <summary>Whether the notification orchestrator's topic holds a notification of the template to the user.</summary>
+        /// <summary>The module trigger events queued for a record of the organisation.</summary>
+        internal static List<JObject> TriggerEvents(int orgId, int recordId)
+        {
+            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
+            return !Directory.Exists(spool) ? new List<JObject>() : Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories)
+                .Select(f => JObject.Parse(File.ReadAllText(f))).Where(t => (int?)t["SourceRecordId"] == recordId && (int?)t["OrgId"] == orgId).ToList();
+        }
+
         internal static bool NotificationQueued(string entityType, int templateId, int userId)
         {
             string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "notifications_orchestrator");

@@ -32,9 +32,7 @@ namespace IncidentReporter.Tests
             var created = await TestEnv.CallApi(HttpMethod.Post, path, new { SiteId = s.SiteA, CategoryId = categoryId, StartTrigger = "Create", Checks = checks }, s.Token);
             Assert.True((string)created.Body?["Status"] == "Success", "POST VisitorManagement: " + TestEnv.Show(created));
             int id = (int)created.Body["Data"]["Id"];
-            string spool = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
-            var events = Directory.EnumerateFiles(spool, "*.msg", SearchOption.AllDirectories).Select(f => JObject.Parse(File.ReadAllText(f)))
-                .Where(t => (int?)t["SourceRecordId"] == id && (int?)t["OrgId"] == s.OrgId).Select(t => (string)t["TriggerEvent"]).ToList();
+            var events = SafetyAlertsTests.TriggerEvents(s.OrgId, id).Select(t => (string)t["TriggerEvent"]).ToList();
             Assert.Equal(new[] { "record_created" }, events);
 
             var closed = await TestEnv.CallApi(HttpMethod.Put, path + "/" + id, new { SiteId = s.SiteA, CategoryId = categoryId, Trigger = "Close", Checks = checks }, s.Token);

@@ -71,9 +71,7 @@ namespace IncidentReporter.Tests
             Assert.Contains("Hot work finished", reread.Body.ToString());
             Assert.Contains("Closed", reread.Body.ToString());
             // The organisation's record-updated trigger for the category gets one event for the update, with the closed state type.
-            string triggers = Path.Combine(Environment.GetEnvironmentVariable("NSQ_SPOOL_DIR") ?? "/tmp/nsq-spool", "module_trigger_events");
-            var updatedEvents = Directory.EnumerateFiles(triggers, "*.msg", SearchOption.AllDirectories).Select(f => JObject.Parse(File.ReadAllText(f)))
-                .Where(t => (int?)t["SourceRecordId"] == id && (int?)t["OrgId"] == s.OrgId && (string)t["TriggerEvent"] == "record_updated").ToList();
+            var updatedEvents = SafetyAlertsTests.TriggerEvents(s.OrgId, id).Where(t => (string)t["TriggerEvent"] == "record_updated").ToList();
             Assert.True(updatedEvents.Count == 1 && (int?)updatedEvents[0]["NewStateTypeId"] == 3, "record_updated events for permit " + id + ": " + string.Join("\n", updatedEvents));
 
             var printed = await Call(HttpMethod.Get, path + "/" + id + "/Export");
